@@ -1,0 +1,5 @@
+namespace Orders;
+/// <summary>
+/// SymbolCloses defaults to null, so readers must cope with its absence.
+/// </summary>
+internal sealed record TradeStateSnapshot(int Version, BracketOrder[] Links, OrderRecord[] Orders, PositionCloseRecord2[] PendingFollowUps, System.Collections.Generic.Dictionary<string, long[]> SymbolCloses = null);

@@ -1,0 +1,4 @@
+using System.Runtime.CompilerServices;
+using WELVORO.Core.Models;
+
+namespace WELVORO.Core.Futures;

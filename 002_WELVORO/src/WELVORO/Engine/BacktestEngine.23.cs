@@ -1,0 +1,379 @@
+using System.Runtime.CompilerServices;
+using WELVORO.Core.Algorithms;
+using WELVORO.Core.Execution;
+using WELVORO.Core.Models;
+using WELVORO.Data.Consolidation;
+using WELVORO.Data.Loading;
+using WELVORO.Engine.Execution;
+using WELVORO.Engine.Native;
+using Microsoft.Extensions.Logging;
+
+namespace WELVORO.Engine;
+
+/// <summary>
+/// Event-driven backtest engine.
+/// </summary>
+public sealed partial class BacktestEngine : IAlgorithmExecutionContext
+{
+    #region Public Members
+    #region Drawdown start-check
+
+    /// <summary>
+    /// Evaluates the start-of-run drawdown condition against the account equity. When the
+    /// configured limit is exceeded, the halt is recorded, added to the validation errors
+    /// and logged. The check is skipped once a halt has been recorded or when the equity
+    /// has not changed since the last evaluation.
+    /// </summary>
+    private void RunDrawdownStartCheck(decimal accountEquity)
+    {
+        if (xr)
+        {
+            return;
+        }
+        Nullable<decimal> maxDrawdownFromStartPct = xp?.MaxDrawdownFromStartPct;
+        // A missing, zero or negative limit turns the check off entirely.
+        if (!maxDrawdownFromStartPct.HasValue
+            || maxDrawdownFromStartPct.Value <= decimal.Zero)
+        {
+            return;
+        }
+        // The equity is cached before evaluating, so an untriggered result for the same equity is
+        // not evaluated again. Any change in equity triggers a new evaluation.
+        if (yc.HasValue && yc.Value == accountEquity)
+        {
+            return;
+        }
+        yc = new decimal?(accountEquity);
+        NativeDrawdownStopResult drawdownStopResult = NativeCore.EvaluateStartDrawdown(accountEquity, maxDrawdownFromStartPct.Value);
+        if (!drawdownStopResult.Triggered)
+        {
+            return;
+        }
+        // Once set, every later call returns at the first guard, so a halt is recorded and logged
+        // only once.
+        xr = true;
+        xt = new DateTime?(xb);
+        xs = $"Backtest halted: start-check drawdown ${drawdownStopResult.DrawdownAmount:F4} exceeds limit ${drawdownStopResult.AllowedDrawdown:F4} (threshold={maxDrawdownFromStartPct.Value:F4})";
+        xn.Add(xs);
+        ILogger<BacktestEngine>? logger = wg;
+        if (logger != null)
+        {
+            logger.LogWarning("[BacktestEngine] {Reason}", xs);
+        }
+    }
+    #endregion
+    #region Consolidator registration
+
+    /// <summary>
+    /// Registers a bar consolidator for a (Symbol, Timeframe) pair.
+    /// </summary>
+    public void RegisterConsolidator(Symbol symbol, Timeframe targetTimeframe)
+    {
+        EnsureRegisteredInstrument(symbol);
+        if (!xd)
+        {
+            SymbolConfig? sourceConfig = xp?.Symbols.FirstOrDefault(candidate => candidate.Symbol == symbol);
+            if (sourceConfig != null
+                && SourceBarResolution.IsCoarse(B(sourceConfig))
+                && targetTimeframe < B(sourceConfig))
+            {
+                throw new InvalidOperationException($"[BacktestEngine] RegisterConsolidator for {symbol.Ticker}: target {targetTimeframe} is finer than the coarse source timeframe {B(sourceConfig)}.");
+            }
+            SymbolConfig? symbolConfig = xp?.Symbols.FirstOrDefault(candidate => candidate.Symbol == symbol);
+            if (symbolConfig != null)
+            {
+                Timeframe feedTimeframe = SourceBarResolution.Resolve(symbolConfig.DataResolution, symbolConfig.SourceResolution);
+                // Only a feed that resolves to ticks falls back to DataResolution for the
+                // finer-target check.
+                if (feedTimeframe.IsTick)
+                {
+                    feedTimeframe = symbolConfig.DataResolution;
+                    if (!feedTimeframe.IsTick && targetTimeframe < symbolConfig.DataResolution)
+                    {
+                        throw new InvalidOperationException($"RegisterConsolidator called for ticker {symbol.Ticker} with an invalid target granularity: {targetTimeframe}. "
+                            + "(FillForward invariant: data is never finer than its finest consumer). "
+                            + $"This data feed was loaded at {symbolConfig.DataResolution}; the target {targetTimeframe} is finer than the loaded data. "
+                            + "Pick a coarser target, or change the AddEquity call to load data at a finer timeframe.");
+                    }
+                }
+            }
+        }
+
+        // The feed timeframe in wr takes precedence over wq. A daily target on a daily feed needs
+        // no consolidator and is never recorded in wk.
+        bool isTargetDaily = false;
+        if (targetTimeframe == Timeframe.Daily)
+        {
+            if (wr.TryGetValue(symbol, out Timeframe feedTimeframe2))
+            {
+                isTargetDaily = feedTimeframe2 == Timeframe.Daily;
+            }
+            else if (wq.TryGetValue(symbol, out Timeframe symbolTimeframe))
+            {
+                isTargetDaily = symbolTimeframe == Timeframe.Daily;
+            }
+        }
+        if (isTargetDaily)
+        {
+            return;
+        }
+        // The pair is recorded whether or not xd is set. Once xd is set, a consolidator is built
+        // only when the target is coarser than the feed. An equal or finer target gets none.
+        wk.Add((symbol, targetTimeframe));
+        if (!xd)
+        {
+            return;
+        }
+        if (!wr.TryGetValue(symbol, out Timeframe feedTimeframe3))
+        {
+            return;
+        }
+        if (targetTimeframe > feedTimeframe3)
+        {
+            // TryAdd keeps the first consolidator for a pair, so registering the same pair twice
+            // does not replace it.
+            wn.TryAdd(new(symbol, targetTimeframe), new BarConsolidator(targetTimeframe, D(symbol)));
+        }
+    }
+    #endregion
+    #region Portfolio and instrument queries
+    /// <summary>Returns the last price recorded for the symbol during this run.</summary>
+    public decimal GetLastPrice(Symbol symbol)
+    {
+        EnsureRegisteredInstrument(symbol);
+        return this.b(symbol);
+    }
+
+    /// <summary>
+    /// Returns the contract size registered for the symbol.
+    /// </summary>
+    public decimal GetContractSize(Symbol symbol)
+    {
+        EnsureRegisteredInstrument(symbol);
+        return wj.GetContractSize(symbol);
+    }
+
+    /// <summary>Ensures a symbol is part of the declared instrument set.</summary>
+    private void EnsureRegisteredInstrument(Symbol symbol)
+    {
+        ArgumentNullException.ThrowIfNull(symbol, nameof(symbol));
+        // Without a config, every symbol is accepted.
+        if (xp == null)
+        {
+            return;
+        }
+        if (xy.Contains(symbol))
+        {
+            return;
+        }
+        // For an unscoped symbol, two or more trading configs sharing its provider symbol make the
+        // request ambiguous. That case gets its own error.
+        if (!symbol.EngineIdentity.HasValue)
+        {
+            Symbol symbol2 = symbol.ToProviderSymbol();
+            if (ya.TryGetValue(symbol2, out var registrations) && registrations > 1)
+            {
+                DefaultInterpolatedStringHandler handler = new DefaultInterpolatedStringHandler(65, 2);
+                handler.AppendLiteral("Requested instrument ");
+                handler.AppendFormatted(symbol2);
+                handler.AppendLiteral(" has ");
+                handler.AppendFormatted(registrations);
+                handler.AppendLiteral(" live instrument registrations; ");
+                throw new InvalidOperationException(handler.ToStringAndClear()
+                    + "user code must access the instrument by its scoped identity, not by the shared Lean ticker/security type.");
+            }
+        }
+        DefaultInterpolatedStringHandler handler2 = new DefaultInterpolatedStringHandler(55, 1);
+        handler2.AppendLiteral("Requested instrument ");
+        handler2.AppendFormatted(symbol);
+        handler2.AppendLiteral(" is not part of the declared live instrument set; declare all context instruments before accessing them.");
+        throw new InvalidOperationException(handler2.ToStringAndClear());
+    }
+
+    /// <summary>Builds the declared, trading and provider-symbol registries from the validated config.</summary>
+    private void BuildRegisteredSymbolHashes(BacktestConfig config)
+    {
+        // Clearing first makes a rebuild replace the earlier registries instead of adding to their
+        // counts.
+        xy.Clear();
+        xz.Clear();
+        ya.Clear();
+        foreach (SymbolConfig symbolConfig in config.Symbols)
+        {
+            xy.Add(symbolConfig.Symbol);
+            // Currency-conversion-only symbols can be accessed but are neither trading symbols nor
+            // counted per provider symbol.
+            if (symbolConfig.IsCurrencyConversionOnly)
+            {
+                continue;
+            }
+            xz.Add(symbolConfig.Symbol);
+            Symbol providerSymbol = symbolConfig.ProviderSymbol;
+            // A missing key leaves registrations at 0. For example, two trading configs with the
+            // same provider symbol end at 2.
+            ya.TryGetValue(providerSymbol, out int registrations);
+            ya[providerSymbol] = registrations + 1;
+        }
+    }
+    #endregion
+    #region Timer wrappers — synchronous pass-throughs to native
+
+    /// <summary>
+    /// Registers a named task that runs once per DATE at the specified time of day, UTC.
+    ///
+    /// Surface mirrors LEAN's <c>IAlgorithm.Schedule(DateRule, Action)</c>:
+    /// name + time-of-day + callback.
+    ///
+    /// Re-registering the same name replaces the prior task.
+    /// </summary>
+    public void Schedule(string name, TimeSpan timeOfDay, Action callback)
+    {
+        // Removing and re-adding moves a replaced task to the end of the dispatch order and gives
+        // it a new fired-date state.
+        ww.RemoveAll(candidate => candidate.Name == name);
+        ww.Add(new ScheduledCall
+        {
+            Name = name,
+            TimeOfDay = timeOfDay,
+            Callback = callback
+        });
+    }
+
+    /// <summary>
+    /// Cancels a previously-registered <see cref="Schedule"/> by name.
+    /// No-op if no task with that name exists. Subsequent days that would have
+    /// fired will not.
+    /// </summary>
+    public void Unschedule(string name)
+    {
+        ww.RemoveAll(candidate => candidate.Name == name);
+    }
+
+    /// <summary>
+    /// Invokes every Schedule whose:
+    ///   1. LastFiredDate is strictly before the bar's date (= "hasn't fired today")
+    ///   2. Bar's TimeOfDay >= schedule's TimeOfDay (= "today's time has been reached")
+    /// then records LastFiredDate = bar date. Idempotent — safe even if called
+    /// multiple times with the same bar.
+    /// </summary>
+    private void DispatchTimeRules(DateTime barTimeUtc)
+    {
+        if (xh)
+        {
+            return;
+        }
+        if (barTimeUtc < xg)
+        {
+            return;
+        }
+        // Invoke callbacks in declaration order.
+        foreach (ScheduledCall call in ww)
+        {
+            // Hasn't fired today?
+            if (!(barTimeUtc.Date > call.LastFiredDate))
+            {
+                continue;
+            }
+            if (!(barTimeUtc.TimeOfDay >= call.TimeOfDay))
+            {
+                continue;
+            }
+            // The date is recorded before invoking, so a callback that throws is not retried on
+            // later bars of the same date.
+            call.LastFiredDate = barTimeUtc.Date;
+            try
+            {
+                call.Callback();
+            }
+            catch (Exception ex)
+            {
+                ILogger<BacktestEngine>? logger = wg;
+                if (logger != null)
+                {
+                    logger.LogError(ex, "Scheduled callback '{Name}' threw", call.Name);
+                }
+            }
+        }
+    }
+
+    /// <summary>Starts, or restarts, the native timer registered for one closure.</summary>
+    public void StartTimer(TimeSpan interval, Action callback)
+    {
+        if (interval <= TimeSpan.Zero)
+        {
+            throw new ArgumentException("Timer interval must be positive.", nameof(interval));
+        }
+        if (aac && !xd && !aad && xp?.HistoricalQuoteExecution == null)
+        {
+            aaa = true;
+            aab = new DateTime?(xb);
+        }
+        // Timers are matched by delegate equality. Passing a new closure each time creates a new
+        // timer instead of restarting the old one.
+        RegisteredTimer? registered = wx.FirstOrDefault(candidate => candidate.Callback == callback);
+        if (registered != null)
+        {
+            // xa is incremented only on a stopped-to-running transition, so restarting a running
+            // timer does not count it twice.
+            if (!registered.IsRunning)
+            {
+                xa++;
+            }
+            registered.IsRunning = true;
+            registered.Interval = interval;
+            // The first firing is one interval after A(xb, xg). With a 5-minute interval, it falls
+            // 5 minutes after that time.
+            registered.NextFireUtc = A(xb, xg).Add(interval);
+            NativeCore.StartTimer(registered.NativeId, interval, A(xb, xg));
+            return;
+        }
+        // Ids are taken from wz and incremented. Stopped timers stay in wx, so their ids are
+        // reused on restart and never reissued.
+        int nativeId = wz++;
+        var replacement = new RegisteredTimer
+        {
+            NativeId = nativeId,
+            Interval = interval,
+            Callback = callback,
+            IsRunning = true,
+            NextFireUtc = A(xb, xg).Add(interval)
+        };
+        wx.Add(replacement);
+        wy[nativeId] = replacement;
+        xa++;
+        NativeCore.StartTimer(nativeId, interval, A(xb, xg));
+    }
+
+    /// <summary>Stops the native timer registered for one closure.</summary>
+    public void StopTimer(Action callback)
+    {
+        RegisteredTimer? registered = wx.FirstOrDefault(candidate => candidate.Callback == callback);
+        // Stopping an unknown callback does nothing.
+        if (registered == null)
+        {
+            return;
+        }
+        // xa is decremented only for a running timer, so repeated stops cannot push it below the
+        // number of running timers.
+        if (registered.IsRunning)
+        {
+            xa--;
+        }
+        registered.IsRunning = false;
+        NativeCore.StopTimer(registered.NativeId);
+    }
+
+    /// <summary>Stops all native timers.</summary>
+    public void StopAllTimers()
+    {
+        // Entries stay in wx, so a later StartTimer with the same callback reuses its native id.
+        foreach (RegisteredTimer registered in wx)
+        {
+            registered.IsRunning = false;
+        }
+        xa = 0;
+        NativeCore.StopAllTimers();
+    }
+    #endregion
+    #endregion
+}

@@ -1,0 +1,13 @@
+using System.Runtime.CompilerServices;
+using WELVORO.Core.Enums;
+
+namespace WELVORO.Engine.Execution;
+
+/// <summary>
+/// Omitting either required value in an initializer fails to compile.
+/// </summary>
+public sealed record LeverageTierConfig
+{
+    public required decimal UpToNotional { get; init; }
+    public required decimal Leverage { get; init; }
+}

@@ -1,0 +1,144 @@
+using welvoro.model.api.com.agent;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
+using CommandLine;
+
+namespace welvoro.engine.com.agents.helpers;
+
+public class ExcelConfigurationReader
+{
+    private SpreadsheetDocument _document;
+
+    public ExcelConfigurationReader(string path)
+    {
+        SpreadsheetDocument document = SpreadsheetDocument.Open(path, isEditable: false);
+        _document = document;
+    }
+
+    public Dictionary<string, string> GetAgentConfiguration(string agentType)
+    {
+        Dictionary<string, string> config = new Dictionary<string, string>();
+
+        return config;
+    }
+
+    /// <summary>
+    /// Scans sheets in order for a row whose first cell equals agentType; the next row is taken as
+    /// the header and every later row on that sheet as one configuration, keyed by header name.
+    /// Returns an empty list when no sheet has a match.
+    /// </summary>
+    public List<Dictionary<string, string>> GetAgentConfigurationList(string agentType)
+    {
+        bool foundConfiguration = false;
+        bool lookingForConfigurationValues = false;
+
+        List<string> header = new List<string>();
+        List<Dictionary<string, string>> configurationList = new List<Dictionary<string, string>>();
+
+        WorkbookPart workbookPart = _document.WorkbookPart;
+
+        foreach (Sheet worksheet in workbookPart.Workbook.Descendants<Sheet>())
+        {
+            SheetData sheetData = ((WorksheetPart)workbookPart.GetPartById(worksheet.Id)).Worksheet.GetFirstChild<SheetData>();
+
+            foundConfiguration = false;
+
+            // Once the header has been read, every following row is treated as values, so a later
+            // agent block on the same sheet would also be collected.
+            foreach (Row row in sheetData)
+            {
+                // Search for the configuration values
+                if (lookingForConfigurationValues == true)
+                {
+                    Dictionary<string, string> configuration = new Dictionary<string, string>();
+                    int headerPtr = 0;
+
+                    foreach (Cell cell in row.Descendants<Cell>())
+                    {
+                        // Cells without a value are skipped without advancing headerPtr, so a
+                        // blank cell shifts later values onto earlier header names.
+                        if (cell.CellValue is not null)
+                        {
+                            // Parse cell value
+                            string value = getCellContent(cell, workbookPart);
+
+                            // Add to config
+                            configuration[header[headerPtr]] = value;
+
+                            // Iterate
+                            headerPtr += 1;
+                        }
+                    }
+
+                    // Only add if there is at least one element
+                    if (configuration.Count > 0) { configurationList.Add(configuration); }
+                }
+
+                // Looking for the configuration header
+                if (foundConfiguration == true)
+                {
+                    foreach (Cell cell in row.Descendants<Cell>())
+                    {
+                        // Parse cell value
+                        string value = getCellContent(cell, workbookPart);
+
+                        // Store value
+                        header.Add(value);
+                    }
+
+                    // Clearing this flag lets the check below run again on the header row itself,
+                    // but the header's first cell would have to equal agentType to re-trigger.
+                    foundConfiguration = false;
+                    lookingForConfigurationValues = true;
+                }
+
+                // Try to find the configuration
+                if (foundConfiguration == false)
+                {
+                    // First() throws on a row that has no cells.
+                    Cell firstCell = row.Descendants<Cell>().First();
+
+                    if (firstCell.CellValue is not null)
+                    {
+                        string value = getCellContent(firstCell, workbookPart);
+
+                        if ( value == agentType)
+                        {
+                            foundConfiguration = true;
+                        }
+                    }
+                }
+            }
+
+            // Don't look in other worksheets
+            if (lookingForConfigurationValues == true)
+            {
+                break;
+            }
+        }
+
+        return configurationList;
+    }
+
+    private string getCellContent(Cell cell, WorkbookPart workbookPart)
+    {
+        string value = "";
+        int sstIndex;
+
+        // A numeric inner text with a data type set is read as an index into the shared string
+        // table; numbers without a data type are returned as their raw text.
+        if ( int.TryParse(cell.InnerText, out sstIndex) && cell.DataType is not null)
+        {
+            // Shared string id
+            value = workbookPart.SharedStringTablePart.SharedStringTable
+                                                      .Elements<SharedStringItem>()
+                                                      .ElementAt(sstIndex).InnerText;
+        } else {
+            // Number, boolean, date and time, or string formula
+            value = cell.CellValue.InnerText;
+        }
+
+        return value;
+    }
+}

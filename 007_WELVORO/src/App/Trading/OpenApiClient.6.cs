@@ -1,0 +1,55 @@
+using WELVORO.Core;
+using WELVORO.Data;
+using Google.Protobuf;
+
+namespace App.Trading;
+
+internal sealed partial class OpenApiClient : IAsyncDisposable
+{
+    private async Task HandleGetTickDataAsync(ProtoMessage requestMessage, string clientMsgId, CancellationToken cancellationToken)
+    {
+        ProtoOAGetTickDataReq request = ProtoOAGetTickDataReq.Parser.ParseFrom(requestMessage.Payload);
+        List<(long, long)> list = new List<(long, long)>();
+        // Fetched once before streaming because every price conversion in the loop needs the
+        // symbol.
+        ProtoOASymbol protoOASymbol = await this.GetSymbolAsync(request.SymbolId, cancellationToken).ConfigureAwait(false);
+
+        await foreach (var (item, item2) in this.venue.GetTickDataAsync(request.SymbolId, request.Type, request.FromTimestamp, request.ToTimestamp, cancellationToken).ConfigureAwait(false))
+        {
+            list.Add((item, ToProviderPrice(item2, protoOASymbol)));
+            // Checked after adding, so the reply holds at most TickDataLimit ticks, yet at least
+            // one whenever the venue yields any, even with a limit of zero or less. Breaking stops
+            // the venue stream early.
+            if (list.Count >= this.options.TickDataLimit)
+            {
+                break;
+            }
+        }
+
+        ProtoOAGetTickDataRes message = new ProtoOAGetTickDataRes
+        {
+            PayloadType = ProtoOAPayloadType.ProtoOaGetTickDataRes,
+            CtidTraderAccountId = this.ResolveAccountId(request.CtidTraderAccountId),
+            HasMore = false
+        };
+        message.TickData.AddRange(ToTickData(list));
+
+        await this.SendPayloadAsync(message, ProtoOAPayloadType.ProtoOaGetTickDataRes, clientMsgId, cancellationToken).ConfigureAwait(false);
+    }
+
+    private async Task HandleGetTraderAsync(ProtoMessage requestMessage, string clientMsgId, CancellationToken cancellationToken)
+    {
+        ProtoOATraderReq request = ProtoOATraderReq.Parser.ParseFrom(requestMessage.Payload);
+        ProtoOATrader trader = RequireTrader(await this.venue.GetTraderAsync(cancellationToken).ConfigureAwait(false));
+        // The venue's trader is stamped with the account id resolved from the request, and the
+        // reply repeats it.
+        trader.CtidTraderAccountId = this.ResolveAccountId(request.CtidTraderAccountId);
+
+        await this.SendPayloadAsync(new ProtoOATraderRes
+        {
+            PayloadType = ProtoOAPayloadType.ProtoOaTraderRes,
+            CtidTraderAccountId = trader.CtidTraderAccountId,
+            Trader = trader
+        }, ProtoOAPayloadType.ProtoOaTraderRes, clientMsgId, cancellationToken).ConfigureAwait(false);
+    }
+}

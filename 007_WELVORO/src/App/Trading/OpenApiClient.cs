@@ -1,0 +1,219 @@
+using System.Collections.Concurrent;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography.X509Certificates;
+using WELVORO.CTrader;
+using WELVORO.CTrader.Replica;
+using WELVORO.Data;
+using Google.Protobuf;
+using Localization;
+using Microsoft.Extensions.Logging;
+using OpenAPI.Net;
+
+namespace App.Trading;
+
+internal sealed partial class OpenApiClient : IAsyncDisposable
+{
+    private readonly TcpClient client;
+    private readonly ICTraderReplicaVenue venue;
+    private readonly CTraderReplicaOpenApiServerOptions options;
+    private readonly X509Certificate2? serverCertificate;
+    private readonly ILogger? logger;
+    private readonly ConcurrentDictionary<long, ProtoOASymbol> symbolsById = new();
+    private readonly HashSet<long> accountIds = [];
+    private readonly CancellationTokenSource cancellation = new();
+    private Stream? stream;
+    private CTraderOpenApiMessageWriter? messageWriter;
+
+    public OpenApiClient(
+        TcpClient tcpClient,
+        ICTraderReplicaVenue venue,
+        CTraderReplicaOpenApiServerOptions options,
+        X509Certificate2? serverCertificate,
+        ILogger? logger)
+    {
+        client = tcpClient ?? throw new ArgumentNullException(nameof(tcpClient));
+        this.venue = venue ?? throw new ArgumentNullException(nameof(venue));
+        this.options = options ?? throw new ArgumentNullException(nameof(options));
+        this.serverCertificate = serverCertificate;
+        this.logger = logger;
+    }
+
+    public async Task RunAsync(CancellationToken cancellationToken)
+    {
+        using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, cancellation.Token);
+
+        await using var stream = await OpenStreamAsync(linkedCts.Token);
+        this.stream = stream;
+        messageWriter = new CTraderOpenApiMessageWriter(stream);
+
+        logger?.LogInformation(WelvoroCTraderLogEvent(WelvoroCTraderLogEvents.Connect), "CTrader replica connect: peer={Peer} tls={Tls}", client.Client.RemoteEndPoint, options.UseTls);
+
+        while (!linkedCts.IsCancellationRequested && client.Connected)
+        {
+            ProtoMessage message;
+            try
+            {
+                message = await ReadMessageAsync(stream, linkedCts.Token);
+            }
+            catch (Exception ex) when (!linkedCts.IsCancellationRequested)
+            {
+                logger?.LogDebug(ex, WelvoroCTraderLogEvent(WelvoroCTraderLogEvents.Error), "CTrader replica read loop ended");
+                break;
+            }
+
+            await DispatchAsync(message, linkedCts.Token);
+        }
+
+        logger?.LogInformation(WelvoroCTraderLogEvent(WelvoroCTraderLogEvents.Disconnect), "CTrader replica disconnect: peer={Peer}", client.Client.RemoteEndPoint);
+    }
+
+    private async Task<Stream> OpenStreamAsync(CancellationToken cancellationToken)
+    {
+        NetworkStream networkStream = client.GetStream();
+        if (!options.UseTls)
+        {
+            return networkStream;
+        }
+
+        if (serverCertificate is null)
+        {
+            throw new WelvoroDataException(WelvoroDataMessages.CTraderReplicaServerCertificateRequired);
+        }
+
+        var sslStream = new SslStream(networkStream, leaveInnerStreamOpen: false);
+        await sslStream.AuthenticateAsServerAsync(
+            serverCertificate,
+            clientCertificateRequired: false,
+            SslProtocols.Tls12,
+            checkCertificateRevocation: false);
+        return sslStream;
+    }
+
+    private Task DispatchAsync(ProtoMessage message, CancellationToken cancellationToken)
+    {
+        string? clientMsgId = message.HasClientMsgId ? message.ClientMsgId : null;
+
+        switch (message.PayloadType)
+        {
+            case (uint)ProtoOAPayloadType.ProtoOaApplicationAuthReq:
+                return HandleAppAuthAsync(message, clientMsgId, cancellationToken);
+
+            case (uint)ProtoOAPayloadType.ProtoOaAccountAuthReq:
+                return HandleAccountAuthAsync(message, clientMsgId, cancellationToken);
+
+            case (uint)ProtoOAPayloadType.ProtoOaNewOrderReq:
+                return HandleVersionAsync(message, clientMsgId, cancellationToken);
+
+            case (uint)ProtoOAPayloadType.ProtoOaCancelOrderReq:
+                return PostMessageAsync(message, clientMsgId, cancellationToken);
+
+            case (uint)ProtoOAPayloadType.ProtoOaAmendOrderReq:
+                return HandleErrorAsync(message, clientMsgId, cancellationToken);
+
+            case (uint)ProtoOAPayloadType.ProtoOaAmendPositionSltpReq:
+                return SendMessageAsync(message, clientMsgId, cancellationToken);
+
+            case (uint)ProtoOAPayloadType.ProtoOaClosePositionReq:
+                return HandleLogoutAsync(message, clientMsgId, cancellationToken);
+
+            case (uint)ProtoOAPayloadType.ProtoOaAssetListReq:
+                return HandleNewOrderAsync(message, clientMsgId, cancellationToken);
+
+            case (uint)ProtoOAPayloadType.ProtoOaSymbolsListReq:
+                return HandleMessageAsync(message, clientMsgId, cancellationToken);
+
+            case (uint)ProtoOAPayloadType.ProtoOaSymbolByIdReq:
+                return SendMessageAsync2(message, clientMsgId, cancellationToken);
+
+            case (uint)ProtoOAPayloadType.ProtoOaTraderReq:
+                return HandleReconcileAsync(message, clientMsgId, cancellationToken);
+
+            case (uint)ProtoOAPayloadType.ProtoOaReconcileReq:
+                return HandleOrderAsync(message, clientMsgId, cancellationToken);
+
+            case (uint)ProtoOAPayloadType.ProtoOaSubscribeSpotsReq:
+                return ForwardAsync(message, clientMsgId, cancellationToken);
+
+            case (uint)ProtoOAPayloadType.ProtoOaUnsubscribeSpotsReq:
+                return HandleSymbolListAsync(message, clientMsgId, cancellationToken);
+
+            case (uint)ProtoOAPayloadType.ProtoOaDealListReq:
+                return HandleSymbolAsync(message, clientMsgId, cancellationToken);
+
+            case (uint)ProtoOAPayloadType.ProtoOaGetTrendbarsReq:
+                return QueueMessageAsync(message, clientMsgId, cancellationToken);
+
+            case (uint)ProtoOAPayloadType.ProtoOaCashFlowHistoryListReq:
+                return HandleTradeAsync(message, clientMsgId, cancellationToken);
+
+            case (uint)ProtoOAPayloadType.ProtoOaGetTickdataReq:
+                return SendCommandAsync(message, clientMsgId, cancellationToken);
+
+            case (uint)ProtoOAPayloadType.ProtoOaGetAccountsByAccessTokenReq:
+                return HandleAccountListRequest(message, clientMsgId, cancellationToken);
+
+            case (uint)ProtoOAPayloadType.ProtoOaOrderListReq:
+                return HandleTraderAsync(message, clientMsgId, cancellationToken);
+
+            case (uint)ProtoPayloadType.HeartbeatEvent:
+                return SendHeartbeatAsync(clientMsgId, cancellationToken);
+
+            default:
+                return SendErrorAsync(
+                    clientMsgId,
+                    StringTable.StringEntry145(),
+                    $"{StringTable.StringEntry146()}{message.PayloadType}{StringTable.StringEntry101()}",
+                    cancellationToken);
+        }
+    }
+
+    private Task HandleAppAuthAsync(ProtoMessage message, string? clientMsgId, CancellationToken cancellationToken)
+    {
+        ProtoOAApplicationAuthReq.Parser.ParseFrom(message.Payload);
+        return SendPayloadAsync(
+            new ProtoOAApplicationAuthRes { PayloadType = ProtoOAPayloadType.ProtoOaApplicationAuthRes },
+            ProtoOAPayloadType.ProtoOaApplicationAuthRes,
+            clientMsgId,
+            cancellationToken);
+    }
+
+    private Task HandleAccountAuthAsync(ProtoMessage message, string? clientMsgId, CancellationToken cancellationToken)
+    {
+        var request = ProtoOAAccountAuthReq.Parser.ParseFrom(message.Payload);
+        return SendPayloadAsync(
+            new ProtoOAAccountAuthRes
+            {
+                PayloadType = ProtoOAPayloadType.ProtoOaAccountAuthRes,
+                CtidTraderAccountId = ResolveAccountId(request.CtidTraderAccountId),
+            },
+            ProtoOAPayloadType.ProtoOaAccountAuthRes,
+            clientMsgId,
+            cancellationToken);
+    }
+
+    private Task HandleAccountListRequest(ProtoMessage message, string? clientMsgId, CancellationToken cancellationToken)
+    {
+        var request = ProtoOAGetAccountListByAccessTokenReq.Parser.ParseFrom(message.Payload);
+        long accountId = ResolveAccountId(0L);
+        var response = new ProtoOAGetAccountListByAccessTokenRes
+        {
+            PayloadType = ProtoOAPayloadType.ProtoOaGetAccountsByAccessTokenRes,
+            AccessToken = request.AccessToken,
+            PermissionScope = ProtoOAClientPermissionScope.ScopeTrade,
+        };
+        response.CtidTraderAccount.Add(new ProtoOACtidTraderAccount
+        {
+            CtidTraderAccountId = checked((ulong)accountId),
+            IsLive = options.IsLiveAccount,
+            TraderLogin = accountId,
+        });
+
+        return SendPayloadAsync(
+            response,
+            ProtoOAPayloadType.ProtoOaGetAccountsByAccessTokenRes,
+            clientMsgId,
+            cancellationToken);
+    }
+}

@@ -1,0 +1,226 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using WELVORO.Core.LiveBroker;
+using Trading;
+
+namespace WELVORO.InteractiveBrokers
+{
+    public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositions, ILiveBrokerAccountValuesSource, ILiveBrokerEquityHistorySource, IInteractiveBrokersClient, IDisposable, IInteractiveBrokersProtectedOrders, ILiveBrokerPositionProtectionCapabilities, ILiveBrokerPositionUnrealizedPnlSource, ILiveBrokerProtectionOrderSource, ILiveBrokerNativeProtectionExecutionSource, ILiveBrokerExecutionFeeSource, ILiveBrokerOwnedPositionReduction<ProtoOAExecutionEvent, ProtoOATradeSide>, ILiveBrokerOwnedProtectionAmend<ProtoOAExecutionEvent>, ILiveBrokerOwnedExitOrderProbe, ILiveBrokerProtectionResizePolicy, ILiveBrokerCapabilityGate
+    {
+        private sealed class CompletionFilter
+        {
+            public Action OnComplete;
+            public bool IsCompleted;
+            public string ExpectedKey;
+            public long ExpectedId;
+            public Func<(long, long?, string), bool> KeyPredicate;
+
+            internal void Complete()
+            {
+                // The flag is set before the callback runs, so it stays set even if OnComplete
+                // throws. A null OnComplete throws after the flag is already set.
+                IsCompleted = true;
+                OnComplete();
+            }
+
+            internal bool MatchesKey((long, long?, string) J)
+            {
+                // This is an ordinal comparison, so a null ExpectedKey matches only a null key.
+                return string.Equals(J.Item3, ExpectedKey, StringComparison.Ordinal);
+            }
+
+            internal bool DiffersFromId((long, long?, string) J)
+            {
+                return J.Item1 != ExpectedId;
+            }
+        }
+
+        private sealed class PrefixFilter
+        {
+            public string Prefix;
+
+            internal bool MatchesPrefix(KeyValuePair<string, AccountValues> J)
+            {
+                // The match ignores case and accepts either the exact prefix or the prefix
+                // followed by the resource separator. This keeps a longer key that merely starts
+                // with the same letters from matching.
+                if (string.Equals(J.Key, Prefix, StringComparison.OrdinalIgnoreCase))
+                    return true;
+                return J.Key.StartsWith(Prefix + Resources.Messages.aE(), StringComparison.OrdinalIgnoreCase);
+            }
+        }
+
+        private sealed class PendingProtection
+        {
+            public (long, long?, string) Target;
+
+            internal bool MatchesTarget((string, string, long, double) J)
+            {
+                return string.Equals(J.Item2, Target.Item3, StringComparison.Ordinal);
+            }
+        }
+
+        private sealed class ConidHolder
+        {
+            public long Conid4;
+        }
+
+        private sealed class ParentOrderFilter
+        {
+            public long ParentOrderId2;
+            public ConidHolder ConidSource;
+            public Func<OrderSnapshot2, bool> Predicate;
+
+            internal bool MatchesParentOrder(OrderSnapshot2 J)
+            {
+                // The conid must match before the parent id is compared, so equal parent ids on
+                // different contracts never match.
+                if (J.Conid != ConidSource.Conid4)
+                    return false;
+                return J.ParentOrderId == ParentOrderId2;
+            }
+        }
+
+        private sealed class NativeOrderFilter
+        {
+            public long NativeOrderId;
+
+            internal bool MatchesNativeOrder(OrderReference J)
+            {
+                // The kind is compared ordinally, so references of any other kind are rejected
+                // even when their native id is equal.
+                if (!string.Equals(J.Kind, Resources.Messages.hm(), StringComparison.Ordinal))
+                    return false;
+                return J.NativeOrderId == NativeOrderId;
+            }
+        }
+
+        private sealed class PositionSideFilter
+        {
+            public ProtoOAPosition Position;
+
+            internal bool MatchesPositionSide(LiveBrokerProtectionOrder J)
+            {
+                // A protection order closes the position, so it must be on the opposite side: buy
+                // orders match sell positions and sell orders match buy positions.
+                return J.IsBuy == (Position.TradeData.TradeSide == ProtoOATradeSide.Sell);
+            }
+        }
+
+        private sealed class PriceSelector
+        {
+            public bool UseStopPrice;
+
+            internal bool HasPrice(LiveBrokerProtectionOrder J)
+            {
+                // Only the selected price field is tested; a value in the other field is ignored.
+                decimal? price = UseStopPrice ? J.StopPrice : J.LimitPrice;
+                return price.HasValue;
+            }
+
+            internal decimal? SelectPrice(LiveBrokerProtectionOrder J)
+            {
+                if (UseStopPrice)
+                    return J.StopPrice;
+                return J.LimitPrice;
+            }
+        }
+
+        private sealed partial class AmendProtectionState
+        {
+            public InteractiveBrokersClient Owner;
+            public bool HasLimitValue;
+            public double? LimitValue;
+            public bool HasStopValue;
+            public double? StopValue;
+            public CancellationToken CancellationToken;
+            public long PositionId9;
+            public IReadOnlyList<long> OrderIds;
+            public IReadOnlyList<LiveBrokerOwnedEntry> OwnedEntries;
+            public long? ParentOrderId3;
+            public Func<ProtoOAPosition, bool> PositionPredicate;
+            public Func<long, OrderBracket> EntryLookup;
+            public Func<OrderBracket, bool> EntryPredicate;
+            public Func<OrderBracket, LiveBrokerOwnedEntry> EntrySelector;
+            public Func<long, bool> OrderPredicate;
+            public Func<LiveBrokerOwnedEntry, bool> OwnedEntryPredicate;
+            public Func<long, bool> FilledOrderPredicate;
+            public Func<OrderBracket, bool> EntryFilter;
+            public Func<OrderBracket, LiveBrokerOwnedEntry> EntryMapper;
+            public Func<ProtoOAPosition, bool> PositionFilter;
+
+            internal bool IsPosition(ProtoOAPosition J)
+            {
+                return J.PositionId == PositionId9;
+            }
+
+            internal OrderBracket FindEntry(long J)
+            {
+                OrderBracket fl;
+                // Returns null when the bracket lookup fails.
+                if (!Owner.ExitProbeField.A(J, out fl)) return null;
+                return fl;
+            }
+
+            internal bool IsEntryActive(OrderBracket J)
+            {
+                OrderSnapshot2 fm;
+                if (!Owner.trackedOrders.TryGetValue(J.EntryOrderId, out fm)) return true;
+                // An entry missing from the tracked orders counts as active. A tracked entry is
+                // inactive only while it is Accepted with zero executed volume; any fill makes it
+                // active again.
+                return fm.Status != ProtoOAOrderStatus.OrderStatusAccepted || fm.ExecutedVolume > 0L;
+            }
+
+            internal LiveBrokerOwnedEntry ToOwnedEntry(OrderBracket J)
+            {
+                return new LiveBrokerOwnedEntry(J.EntryOrderId, Owner.GetExecutedVolume(J.EntryOrderId));
+            }
+
+            internal bool HasOpenExits(LiveBrokerOwnedEntry J)
+            {
+                // An entry with a positive filled volume always qualifies. An unfilled one
+                // qualifies only if at least one of its exit orders is tracked and Accepted. The
+                // predicate is created on first use and then reused.
+                if (J.FilledVolume <= 0L)
+                    return Owner.ExitProbeField.A(J.OrderId).Any(OrderPredicate ??= IsOrderFilled);
+                return true;
+            }
+
+            internal bool IsOrderFilled(long J)
+            {
+                OrderSnapshot2 gg;
+                if (Owner.trackedOrders.TryGetValue(J, out gg))
+                    return gg.Status == ProtoOAOrderStatus.OrderStatusAccepted;
+                return false;
+            }
+
+            internal bool HasFilledChild(OrderBracket J)
+            {
+                // True when any exit order of the bracket is tracked with status Accepted. The
+                // predicate is cached on first call.
+                return Owner.ExitProbeField.A(J.EntryOrderId).Any(FilledOrderPredicate ??= IsOrderFilledStatus);
+            }
+
+            internal bool IsOrderFilledStatus(long J)
+            {
+                OrderSnapshot2 gh;
+                if (Owner.trackedOrders.TryGetValue(J, out gh))
+                    return gh.Status == ProtoOAOrderStatus.OrderStatusAccepted;
+                return false;
+            }
+
+            internal LiveBrokerOwnedEntry BuildOwnedEntry(OrderBracket J)
+            {
+                return new LiveBrokerOwnedEntry(J.EntryOrderId, Owner.GetExecutedVolume(J.EntryOrderId));
+            }
+
+            internal bool MatchesPositionId(ProtoOAPosition J)
+            {
+                return J.PositionId == PositionId9;
+            }
+        }
+    }
+}

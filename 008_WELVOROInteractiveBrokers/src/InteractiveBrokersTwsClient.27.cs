@@ -1,0 +1,96 @@
+using WELVORO.Core.LiveBroker;
+using Microsoft.Extensions.Logging;
+using System.Collections.Concurrent;
+using Trading;
+
+namespace WELVORO.InteractiveBrokers;
+
+/// <summary>
+/// TWS API <see cref="IInteractiveBrokersClient"/>, additionally
+/// implementing <see cref="ILiveBrokerAccountValuesSource"/>,
+/// <see cref="ILiveBrokerPositionUnrealizedPnlSource"/> and
+/// <see cref="ILiveBrokerAccountPositions"/>.
+/// </summary>
+public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPositions, IInteractiveBrokersClient, IDisposable, ILiveBrokerAccountValuesSource, ILiveBrokerEquityHistorySource, ILiveBrokerExecutionFeeSource, ILiveBrokerMarketDataContinuitySource, ILiveBrokerPositionUnrealizedPnlSource, IInteractiveBrokersProtectedOrders, ILiveBrokerPositionProtectionCapabilities, ILiveBrokerNativeProtectionExecutionSource, ILiveBrokerProtectionOrderSource, ILiveBrokerOwnedPositionReduction<ProtoOAExecutionEvent, ProtoOATradeSide>, ILiveBrokerOwnedProtectionAmend<ProtoOAExecutionEvent>, ILiveBrokerOwnedExitOrderProbe, ILiveBrokerProtectionResizePolicy, ILiveBrokerCapabilityGate, ILiveBrokerTradePrintStream
+{
+    private sealed partial class OrderContext
+    {
+        public async Task<ProtoOAExecutionEvent> ExecuteAsync(Action continuation)
+        {
+            // These checks run before any connection is made.
+            if (Client.configuration.CryptoOnly) throw new NotSupportedException(Resources.Messages.RF());
+            Protection.EnsureValid();
+            if (Protection.Kind != BrokerEntryProtectionKind.Native) throw new NotSupportedException(Resources.Messages.Rf());
+            await Client.ConnectAsync(CancelToken).ConfigureAwait(false);
+            await Client.GetAccountCurrencyAsync(CancelToken).ConfigureAwait(false);
+            var contract = await Client.RequestAccountStateAsync(PositionId, CancelToken).ConfigureAwait(false);
+            Client.ValidateSecurityType(contract);
+            InteractiveBrokersTwsClient.EnsureNotExpired(contract);
+            if (contract.SecurityType == Resources.Messages.Df()) throw new NotSupportedException(Resources.Messages.RG());
+            MarketClock.EnsureTradingAllowed(ReduceOnlyFlag, contract.SecurityType, contract.Currency, contract.Name, Client.ExtendedHoursClock());
+            if (TradeSide5 is not (ProtoOATradeSide.Buy or ProtoOATradeSide.Sell)) throw new ArgumentException(Resources.Messages.Rb(), Resources.Messages.dG());
+            var amount = InteractiveBrokersTwsClient.NormalizeQuantity(contract, SizeValue);
+            InteractiveBrokersTwsClient.ValidateOrderPrices(contract, OrderType6, StopPrice6, LimitPrice4);
+            // Market entries have no reference price; other types use the stop price, falling back
+            // to the limit.
+            InteractiveBrokersTwsClient.ValidateBracketPrices(contract, TradeSide5, Protection.StopLoss, Protection.TakeProfit, OrderType6 != ProtoOAOrderType.Market ? (decimal?)(StopPrice6 ?? LimitPrice4) : null);
+            using var lease = await Client.session.A(CancelToken).ConfigureAwait(false);
+            // The gate is static and keyed by the cache file path, so every client sharing that
+            // file submits one entry at a time.
+            var gate = InteractiveBrokersTwsClient.symbolGates.GetOrAdd(Client.cacheFilePath, static _ => new SemaphoreSlim(1, 1));
+            await gate.WaitAsync(CancelToken).ConfigureAwait(false);
+            try
+            {
+                var clientSession = new ClientSession { Session = this };
+                Client.RaiseMutationIndeterminate(PositionId);
+                await Client.GetOpenDealIdsAsync(CancelToken).ConfigureAwait(false);
+                Client.RaiseMutationIndeterminate(PositionId);
+                var position = (await Client.GetPositionsAsync(CancelToken).ConfigureAwait(false)).FirstOrDefault(MatchesPosition);
+                // A position on the opposite side is rejected; a same-side position is added to.
+                if (position is not null && position.TradeData.TradeSide != TradeSide5) throw new InvalidOperationException(Resources.Messages.Rg());
+                clientSession.Side12 = TradeSide5 == ProtoOATradeSide.Buy ? Resources.Messages.dH() : Resources.Messages.eA();
+                // Refuses while a cancelled order matching this session is still known.
+                if (Client.cancelledOrderIds.Keys.Any(clientSession.IsMatchingOpenOrder)) throw new InvalidOperationException(Resources.Messages.qo());
+                int orderId = Client.session.b();
+                // Both exits share one OCA group, so a fill on one cancels the other.
+                var ocaGroup = Resources.Messages.pr() + Guid.NewGuid().ToString(Resources.Messages.K());
+                var entryAction = TradeSide5 == ProtoOATradeSide.Buy ? Resources.Messages.eA() : Resources.Messages.dH();
+                // Exits always take the opposite action to the entry.
+                var exitAction = TradeSide5 == ProtoOATradeSide.Buy ? Resources.Messages.dH() : Resources.Messages.eA();
+                var orders = new List<OrderRecord>
+                {
+                    new OrderRecord(orderId, PositionId, Resources.Messages.IB() + Guid.NewGuid().ToString(Resources.Messages.K()), Label14, Comment8, OrderType6, InteractiveBrokersTwsClient.Now, true, DateTime.UtcNow.Ticks, Resources.Messages.hm(), StopPrice6, LimitPrice4, entryAction, amount, false, orderId, 0, Resources.Messages.Ib(), Resources.Messages.cl(), false, false, null, false)
+                };
+                if (Protection.TakeProfit.HasValue)
+                    orders.Add(Client.CreatePendingOrder(orderId, orderId, PositionId, exitAction, amount, Resources.Messages.CV(), (double)Protection.TakeProfit.Value, ocaGroup, Label14, Comment8, false));
+                // Take-profit is added before stop-loss, so the stop-loss ends up last when both
+                // exist.
+                if (Protection.StopLoss.HasValue)
+                    orders.Add(Client.CreatePendingOrder(orderId, orderId, PositionId, exitAction, amount, Resources.Messages.CU(), (double)Protection.StopLoss.Value, ocaGroup, Label14, Comment8, false));
+                // Only the last order is marked to transmit, so TWS holds the earlier ones until
+                // it arrives. With both exits that is the stop-loss; with neither, the entry
+                // carries the flag itself.
+                orders[^1] = orders[^1] with { Transmit = true };
+                Client.durableGate.A(orderId, PositionId, (int)TradeSide5, Label14, Comment8);
+                foreach (var order in orders)
+                {
+                    Client.pendingOrders[order.Id] = order;
+                    var role = order.Role;
+                    if (role == Resources.Messages.CU() || role == Resources.Messages.CV())
+                        Client.durableGate.A(orderId, PositionId, (int)TradeSide5, order.Id, Label14, Comment8);
+                }
+                // Entry and exit records are persisted before submission, so a failure during
+                // submission still leaves them on disk.
+                Client.SaveState();
+                // Runs inside the gate after state is saved and before the orders are sent.
+                continuation();
+                return await Client.RunProtectionAmendAsync(contract, orders, CancelToken).ConfigureAwait(false);
+            }
+            finally
+            {
+                // Released on every path, including failed submission.
+                gate.Release();
+            }
+        }
+    }
+}

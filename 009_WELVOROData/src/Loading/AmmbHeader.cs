@@ -1,0 +1,23 @@
+namespace WELVORO.Data.Loading;
+
+using BinaryBarReader;
+
+/// <summary>
+/// AMMB file header.
+/// </summary>
+public sealed record AmmbHeader(
+    long FileLength,
+    ushort Version,
+    uint RecordCount,
+    uint PriceDivisor,
+    string TimezoneId,
+    BarType RecordType,
+    TimeframeType? Timeframe,
+    int RecordSize,
+    int DataOffset)
+{
+    /// <summary>
+    /// uint times int widens to long, so no 32-bit wrap; 64 + 1000*32 = 32064.
+    /// </summary>
+    public long RecordRegionEnd => DataOffset + RecordCount * RecordSize;
+}

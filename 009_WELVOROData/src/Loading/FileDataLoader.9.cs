@@ -1,0 +1,14 @@
+using System.Runtime.CompilerServices;
+using WELVORO.Core.Enums;
+using WELVORO.Core.Exceptions;
+using WELVORO.Core.Models;
+using WELVORO.Data.Caching;
+using WELVORO.Engine.Native;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace WELVORO.Data.Loading;
+
+public sealed partial class FileDataLoader : IDataLoader, ITickReplayDataLoader, IDataLoaderCacheIdentity, IDataLoaderTimestampRange
+{
+}

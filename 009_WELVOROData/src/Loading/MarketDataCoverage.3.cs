@@ -1,0 +1,36 @@
+using System;
+using System.Collections.Generic;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using WELVORO.Core.Enums;
+using WELVORO.Core.Models.Bars;
+using WELVORO.Core.Models.Ticks;
+using WELVORO.Core.Session;
+using WELVORO.Core.ValueObjects;
+using WELVORO.Engine.Native.Bars;
+using WELVORO.Engine.Native.Ticks;
+
+namespace WELVORO.Data.Loading;
+
+public static partial class MarketDataCoverage
+{
+    private sealed partial record CoverageEntry(MarketDataCoverageIdentity Identity, MarketDataCoverageReceipt Receipt);
+
+    /// <summary>
+    /// Provisional is dropped from the JSON only when null, not when empty, so pass null to omit
+    /// it. Files without the property read back as null.
+    /// </summary>
+    private sealed record ArchiveFile(
+        int Version,
+        string ArchivePath,
+        IReadOnlyList<CoverageEntry2> Entries,
+        [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] IReadOnlyList<ProvisionalRecord>? Provisional = null);
+
+    /// <summary>
+    /// Unlike ArchiveFile, Provisional here is declared non-nullable.
+    /// </summary>
+    private sealed record CoverageSnapshot(IReadOnlyList<CoverageEntry2> Entries, IReadOnlyList<ProvisionalRecord> Provisional);
+
+    private sealed partial record ProvisionalRecord(MarketDataCoverageIdentity Identity, DateTime FromUtc, DateTime ToUtc);
+}

@@ -1,0 +1,7 @@
+namespace App.Serialization
+{
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::App.Serialization.OrderOwnership))]
+    internal partial class OrderJsonContext : global::System.Text.Json.Serialization.JsonSerializerContext
+    {
+    }
+}

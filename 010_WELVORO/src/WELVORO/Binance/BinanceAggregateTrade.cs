@@ -1,0 +1,9 @@
+namespace WELVORO.Binance;
+
+/// <summary>Represents an aggregate trade from Binance.</summary>
+public sealed record BinanceAggregateTrade(
+    long Id,
+    long Timestamp,
+    decimal Price,
+    decimal Quantity,
+    bool BuyerIsMaker);

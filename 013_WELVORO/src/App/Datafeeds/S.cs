@@ -1,0 +1,159 @@
+using WELVORO.Api.Services;
+using WELVORO.Core.MarketData;
+using WELVORO.Core.Models;
+using System;
+using System.Threading;
+using Bar = WELVORO.Core.Models.Bar;
+
+namespace App.Datafeeds
+{
+    internal sealed partial class DailyBarBuilder : Backtesting.J
+    {
+        private readonly IChartSessionCalendar sessionCalendar;
+
+        private Bar currentBar;
+
+        private DateTime currentDayOpenUtc;
+
+        private DateTime currentCompletionUtc;
+
+        private Action<Bar> barCompleted;
+
+        /// <summary>
+        /// Order matters: a change of session day is detected against currentDayOpenUtc before that
+        /// field is overwritten below, and B() runs while currentBar still holds the old day.
+        /// </summary>
+        public void Update(Bar bar)
+        {
+            DateTime dateTime = sessionCalendar.GetDailyBarOpenUtc(bar.Timestamp);
+            DateTime dateTime2 = a(dateTime);
+            if (currentBar is not null && dateTime != currentDayOpenUtc)
+            {
+                B();
+            }
+
+            if (currentBar is not null)
+            {
+                currentBar = A(currentBar, bar);
+                return;
+            }
+
+            // The stored bar is stamped with a(dateTime), but the raw session open goes into
+            // currentDayOpenUtc, and later days are compared against that raw value.
+            currentBar = new Bar(bar.Symbol, dateTime2, bar.Open, bar.High, bar.Low, bar.Close, bar.Volume, Timeframe.Daily, 0L, null, null, bar.VolumeScale)
+            {
+                VolumeKind = bar.VolumeKind
+            };
+            currentDayOpenUtc = dateTime;
+            currentCompletionUtc = sessionCalendar.GetDailyBarCompletionUtc(bar.Timestamp);
+        }
+
+        /// <summary>
+        /// Only a preview: no field is written. On the same session day it returns the running bar
+        /// merged with this one, otherwise a daily bar from this bar alone.
+        /// </summary>
+        public Bar BuildDailyBar(Bar bar)
+        {
+            DateTime dateTime = sessionCalendar.GetDailyBarOpenUtc(bar.Timestamp);
+            DateTime dateTime2 = a(dateTime);
+            if (currentBar is not null && dateTime == currentDayOpenUtc)
+            {
+                return A(currentBar, bar);
+            }
+
+            return new Bar(bar.Symbol, dateTime2, bar.Open, bar.High, bar.Low, bar.Close, bar.Volume, Timeframe.Daily, 0L, null, null, bar.VolumeScale)
+            {
+                VolumeKind = bar.VolumeKind
+            };
+        }
+    }
+
+    internal sealed partial class TradeBarBuilder : Backtesting.J
+    {
+        private Symbol symbol;
+        private BarAccumulator accumulator;
+        private DateTime lastCompletedDay;
+        private Bar latestBar;
+
+        private Action<Bar> barCompleted;
+
+        internal void ProcessTradePrint(TradePrint trade)
+        {
+            DateTimeOffset dateTimeOffset = DateTimeOffset.FromUnixTimeMilliseconds(trade.TimestampUnixMilliseconds);
+            DateTime dateTime = MassiveLiveBrokerClient.c(dateTimeOffset.UtcDateTime);
+            // Prints on or before the last completed day are dropped, so a finished day never
+            // reopens.
+            if (dateTime <= lastCompletedDay)
+            {
+                return;
+            }
+
+            // A default Day means nothing has been accumulated yet.
+            if (accumulator.Day != default(DateTime))
+            {
+                if (dateTime > accumulator.Day)
+                {
+                    A();
+                }
+                else if (dateTime < accumulator.Day)
+                {
+                    return;
+                }
+            }
+
+            BarAccumulator next = accumulator.Apply(dateTime, trade);
+            // Apply returns this only when the print changes nothing; any other result has a
+            // higher Count, so equality means no change.
+            if (next == accumulator)
+            {
+                return;
+            }
+
+            accumulator = next;
+            // Volatile.Write lets readers on other threads see the new Bar reference.
+            Volatile.Write(ref latestBar, next.A(symbol));
+        }
+
+        internal readonly partial record struct BarAccumulator(DateTime Day, decimal Open, decimal High, decimal Low, decimal Close, long Volume, long VolumeScale, long Count)
+        {
+            internal BarAccumulator Apply(DateTime day, TradePrint trade)
+            {
+                bool flag = trade.UpdatesHighLow && !trade.AdditionalIntradayHighLow;
+                bool flag2 = trade.UpdatesOpenClose && !trade.AdditionalIntradayOpenClose;
+                // A print that touches no field returns this and is not counted.
+                if (!flag && !flag2 && !trade.UpdatesVolume)
+                {
+                    return this;
+                }
+
+                // Zero means a field is not yet set. An open/close-only print still seeds the
+                // range while High is zero: High 0, price 10 gives High 10, Low 10.
+                bool flag3 = flag || (flag2 && High == decimal.Zero);
+                long num;
+                long num2;
+                if (trade.UpdatesVolume)
+                {
+                    (long, long) sum = MarketDataQuantityEncoding.Add(Volume, (VolumeScale == 0L) ? trade.SizeScale : VolumeScale, trade.Size, trade.SizeScale);
+                    num = sum.Item1;
+                    num2 = sum.Item2;
+                }
+                else
+                {
+                    num = Volume;
+                    // With no volume yet, the print's size scale is adopted.
+                    num2 = (VolumeScale == 0L) ? trade.SizeScale : VolumeScale;
+                }
+
+                return new BarAccumulator(
+                    day,
+                    (flag2 && Open == decimal.Zero) ? trade.Price : Open,
+                    flag3 ? Math.Max(High, trade.Price) : High,
+                    flag3 ? ((Low == decimal.Zero) ? trade.Price : Math.Min(Low, trade.Price)) : Low,
+                    flag2 ? trade.Price : Close,
+                    num,
+                    num2,
+                    checked(Count + 1L));
+            }
+        }
+    }
+}

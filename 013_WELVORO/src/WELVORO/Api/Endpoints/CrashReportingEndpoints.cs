@@ -1,0 +1,17 @@
+using System.Text.Json;
+
+namespace WELVORO.Api.Endpoints;
+
+public static class CrashReportingEndpoints
+{
+    /// <summary>
+    /// Error report from the UI; nullable members may be absent.
+    /// </summary>
+    public sealed record UiErrorReport(
+        string Source,
+        string Message,
+        string? StackTrace,
+        DateTime? Timestamp,
+        string? Route,
+        long? DurationMs);
+}

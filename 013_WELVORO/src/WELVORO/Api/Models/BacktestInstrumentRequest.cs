@@ -1,0 +1,62 @@
+using WELVORO.Core.Models;
+
+namespace WELVORO.Api.Models;
+
+/// <summary>
+/// Any JSON property that matches no constructor parameter makes deserialization throw, so a
+/// misspelled field fails the request instead of being dropped. This attribute does not reject
+/// absent fields. Record equality compares TickTiers by list reference, so two requests whose tier
+/// lists hold equal items in separate lists are unequal.
+/// </summary>
+[System.Text.Json.Serialization.JsonUnmappedMemberHandling(
+    System.Text.Json.Serialization.JsonUnmappedMemberHandling.Disallow)]
+public sealed record BacktestInstrumentRequest(
+    string? Symbol,
+    DateTime? EffectiveFromUtc,
+    InstrumentDeclaration? Instrument,
+    string? AssetClass,
+    string? SessionRule,
+    string? OptionUnderlyingSymbol,
+    string? OptionType,
+    string? Strike,
+    string? OptionExpirationUtc,
+    string? OptionStyle,
+    string? OptionMultiplier,
+    string? OptionSettlementType,
+    BacktestCorporateActionPolicyRequest? CorporateActionPolicy,
+    string? FutureRootSymbol,
+    BacktestSimulationInstrumentRequest? SimulationInstrument,
+    string? ReferenceCurrency,
+    string? FXBaseCurrency,
+    string? FXQuoteCurrency,
+    bool? TradingDisabled,
+    bool FractionalQuantityAllowed,
+    bool IsShortable,
+    bool IsMarginable,
+    decimal LotSize,
+    decimal QuantityStep,
+    decimal? MinimumQuantity,
+    bool? ForceDeterministicVwap,
+    int? VolumePrecision,
+    decimal ExecutionQuotePrecision,
+    decimal TickValue,
+    List<PriceIncrementRule>? TickTiers,
+    string? PriceIncrementSchedule,
+    decimal MinimumTickValue,
+    string? ValuePerPipCurrency,
+    decimal PipSize,
+    decimal ValuePerPipAtStandardLot,
+    decimal ContractMultiplierPerLot,
+    bool NonDivisiblePriceIncrements,
+    bool ValuePerPipConversionImplemented,
+    BacktestCommissionScheduleRequest? CommissionSchedule,
+    string? BaseAsset,
+    decimal PricePrecision,
+    string? QuoteAsset,
+    string? SettlementAsset,
+    RecordedQuoteScenario? FallbackExecutionQuoteScenario,
+    decimal Leverage,
+    string? TimeZoneId,
+    TimeSpan? LocalSessionOpen,
+    TimeSpan? LocalSessionClose,
+    TimeSpan? SettlementTime);

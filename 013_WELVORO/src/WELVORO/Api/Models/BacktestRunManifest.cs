@@ -1,0 +1,43 @@
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
+using System.Diagnostics.CodeAnalysis;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using WELVORO.Core.Models;
+using WELVORO.Core.Settings;
+using WELVORO.Optimization;
+
+namespace WELVORO.Api.Models;
+
+/// <summary>
+/// Record equality compares the List members by reference, so two manifests built from separate
+/// lists with identical contents are not equal.
+/// </summary>
+public sealed record BacktestRunManifest(
+    BacktestHistoricalQuoteExecutionProvenance HistoricalQuoteExecution,
+    BacktestRequest Request,
+    string ExecutionSettingsFile,
+    string ExecutionSettingsFileSha256,
+    double FixedSlippagePips,
+    bool EnableProcessPricingSlippage,
+    bool UseFileSlippageSettingsWhenEnableModelSelected,
+    string ExecutionSlippageFile,
+    string ExecutionSlippageSettingsSha256,
+    List<BacktestEffectiveExecutionAccountSettings> ExecutionAccounts,
+    List<BacktestEffectiveMarginScheduleSettings> MarginSchedules,
+    int ActiveExecutionAccountIndex,
+    List<BacktestContentFingerprint> ExecutionAccountCredentialFiles,
+    List<BacktestMarketDataFingerprint> MarketDataArtifacts,
+    List<BacktestEffectiveInstrumentSettings> InstrumentSettings,
+    List<BacktestMarketDepthFingerprint> MarketDepthArtifacts,
+    List<BacktestMarketDataDependencyFingerprint> MarketDataDependencies,
+    BacktestFuturesAutoRollManifest FuturesAutoRoll,
+    string PolicyVersion)
+{
+    /// <summary>
+    /// Redeclared with a public setter, so only this list can be replaced after construction; the
+    /// other members stay init-only.
+    /// </summary>
+    public List<BacktestMarketDataDependencyFingerprint> MarketDataDependencies { get; set; } = MarketDataDependencies;
+}

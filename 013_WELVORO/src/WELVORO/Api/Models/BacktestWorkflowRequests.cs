@@ -1,0 +1,130 @@
+using System.Text.Json.Serialization;
+using WELVORO.Engine;
+
+namespace WELVORO.Api.Models;
+
+/// <summary>
+/// TradeArchive stays null unless a manifest is given.
+/// </summary>
+public sealed record BacktestMarketDataSourceFile(
+    string Path,
+    string ContentSha256,
+    string SchemaVersion,
+    string Kind,
+    WELVORO.Data.Loading.CompactTradeArchive.Manifest? TradeArchive = null);
+
+public sealed record BacktestMarketDataDependencyFile(
+    string Path,
+    string ContentSha256,
+    string SchemaVersion,
+    string Kind,
+    bool IncludeInTradableUniverse);
+
+/// <summary>
+/// Any JSON property without a matching member fails deserialization instead of being ignored, so
+/// misspelled fields are rejected.
+/// </summary>
+[JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
+public sealed record BacktestRequest(
+    List<BacktestInstrumentRequest> Instruments,
+    DateTime From,
+    DateTime To,
+    string EventsCsvPath,
+    Dictionary<string, object>? Parameters = null,
+    Dictionary<string, string>? InstrumentTokens = null,
+    Dictionary<string, string>? Metadata = null,
+    string? Transport = null,
+    string? ServerToken = null,
+    string? PipeName = null,
+    int MaxQueuedEvents = 2048,
+    int IdleTimeoutSeconds = 30,
+    bool IsMinuteBarReplay = false,
+    decimal? Balance = null,
+    decimal? Equity = null,
+    int? Leverage = null,
+    DateTime? ReplayFrom = null,
+    string? SimulationTime = null,
+    string schemaVersion = null,
+    List<BacktestExecutionAccountRequest>? ExecutionAccounts = null,
+    string? CashCurrency = null,
+    List<BacktestMarginScheduleRequest>? MarginSchedules = null,
+    string? ExecutionAccountId = null,
+    List<BacktestCurrencyConversionRouteRequest>? BinanceLiveMarkConversionRoutes = null,
+    string EventsTime = null,
+    BacktestIndexUniverseRequest IndexUniverse = null,
+    BacktestHistoricalQuoteExecutionRequest HistoricalQuoteExecution = null,
+    BacktestTerminalPositionHandlingRequest TerminalPositionHandling = null)
+{
+    /// <summary>
+    /// Declaring the properties get-only replaces the record's init accessors, so with-expressions
+    /// cannot set them and cannot skip these null checks. An empty list still passes.
+    /// </summary>
+    public List<BacktestInstrumentRequest> Instruments { get; } =
+        Instruments ?? throw new ArgumentNullException(nameof(Instruments));
+
+    /// <summary>
+    /// Nothing here checks that From is before To.
+    /// </summary>
+    public DateTime From { get; } = From;
+
+    public DateTime To { get; } = To;
+
+    /// <summary>
+    /// The path can only be checked for null here. An empty string still passes.
+    /// </summary>
+    public string EventsCsvPath { get; } = EventsCsvPath ?? throw new ArgumentNullException(nameof(EventsCsvPath));
+
+    public Dictionary<string, object>? Parameters { get; } = Parameters;
+
+    public Dictionary<string, string>? InstrumentTokens { get; } = InstrumentTokens;
+
+    public Dictionary<string, string>? Metadata { get; } = Metadata;
+
+    public string? Transport { get; } = Transport;
+
+    public string? ServerToken { get; } = ServerToken;
+
+    public string? PipeName { get; } = PipeName;
+
+    /// <summary>
+    /// The defaults of 2048 events and 30 seconds apply only when the value is left out. No range
+    /// check is made here.
+    /// </summary>
+    public int MaxQueuedEvents { get; } = MaxQueuedEvents;
+
+    public int IdleTimeoutSeconds { get; } = IdleTimeoutSeconds;
+
+    public bool IsMinuteBarReplay { get; } = IsMinuteBarReplay;
+
+    /// <summary>
+    /// Null means the value was not supplied. No fallback value is set here.
+    /// </summary>
+    public decimal? Balance { get; } = Balance;
+    public decimal? Equity { get; } = Equity;
+    public int? Leverage { get; } = Leverage;
+
+    public DateTime? ReplayFrom { get; } = ReplayFrom;
+
+    public string? SimulationTime { get; } = SimulationTime;
+
+    public string schemaVersion { get; } = schemaVersion;
+
+    public List<BacktestExecutionAccountRequest>? ExecutionAccounts { get; } = ExecutionAccounts;
+    public string? CashCurrency { get; } = CashCurrency;
+    public List<BacktestMarginScheduleRequest>? MarginSchedules { get; } = MarginSchedules;
+    public string? ExecutionAccountId { get; } = ExecutionAccountId;
+    public string EventsTime { get; } = EventsTime;
+    public BacktestIndexUniverseRequest? IndexUniverse { get; } = IndexUniverse;
+    public BacktestHistoricalQuoteExecutionRequest? HistoricalQuoteExecution { get; } =
+        HistoricalQuoteExecution;
+    public BacktestTerminalPositionHandlingRequest? TerminalPositionHandling { get; } =
+        TerminalPositionHandling;
+};
+
+public sealed record BacktestIndexUniverseRequest(
+    string ArtifactPath,
+    string ManifestPath,
+    string ContentSha256,
+    IndexUniverseDataset Dataset,
+    EquitySessionCalendarDataset SessionCalendar,
+    Dictionary<string, string> UniverseParameters);

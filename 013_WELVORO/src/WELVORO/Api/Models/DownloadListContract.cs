@@ -1,0 +1,34 @@
+using WELVORO.PluginSdk;
+using System;
+
+namespace WELVORO.Api.Models;
+
+/// <summary>
+/// Summary item for download list views.
+/// </summary>
+public record DownloadListContract
+{
+    /// <summary>Platform symbol name (e.g., AAPL.US)</summary>
+    public required string SymbolName { get; init; }
+
+    /// <summary>Original vendor identifier used to request the download</summary>
+    public required string VendorIdentifier { get; init; }
+
+    /// <summary>When this download record was created</summary>
+    public required DateTime RequestedAtUtc { get; init; }
+
+    /// <summary>When the last data item was received (null if none yet)</summary>
+    public DateTime? LastDataReceivedUtc { get; init; }
+
+    /// <summary>Number of quote bars downloaded so far</summary>
+    public int QuoteDownloadCount { get; init; }
+
+    /// <summary>Number of trade bars downloaded so far</summary>
+    public int TradeDownloadCount { get; init; }
+
+    /// <summary>Total bytes consumed by cached data for this request</summary>
+    public long TotalBytesUsed { get; init; }
+
+    /// <summary>Error message if the request failed; otherwise null</summary>
+    public string? ErrorMessage { get; init; }
+}

@@ -1,0 +1,22 @@
+using WELVORO.Execution;
+
+namespace WELVORO.Api.Security;
+
+/// <summary>Release entitlement decisions shared by the Professional-gated API and MCP surfaces.</summary>
+public static class CustomerReleaseMode
+{
+    public static async Task RequireProfessionalAsync(
+        IProfessionalTierGate? gate,
+        string operation,
+        CancellationToken cancellationToken)
+    {
+        // Throws only when a gate is supplied and it denies the Professional entitlement. The
+        // exception names the operation.
+        if (gate is null || await gate.IsProfessionalAllowedAsync(cancellationToken).ConfigureAwait(false))
+        {
+            return;
+        }
+
+        throw new ProfessionalTierRequiredException(operation);
+    }
+}

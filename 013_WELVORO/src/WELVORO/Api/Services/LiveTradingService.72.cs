@@ -1,0 +1,299 @@
+using WELVORO.Engine.Portfolio;
+using WELVORO.Engine.UI.Services;
+using WELVORO.Api.Models;
+using WELVORO.Api.Services.AccountFigures;
+using WELVORO.Api.Services.Notifications;
+using WELVORO.Execution;
+using WELVORO.Core.Abstractions;
+using WELVORO.Core.LiveBroker;
+using WELVORO.Core.Models;
+using WELVORO.Engine.Native;
+using WELVORO.Optimization;
+using WELVORO.Optimization.Native;
+using WELVORO.Platform.LiveExecution;
+using Serilog;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using StructureEngineOptions = WELVORO.Engine.Core.StructureEngineOptions;
+using WELVORO.Data.Repositories;
+using WELVORO.Execution.Native;
+
+namespace WELVORO.Api.Services;
+
+public sealed partial class LiveTradingService : WELVORO.Api.Services.AccountFigures.IAccountFiguresTargetSource, IDisposable, INotificationActionExecutor
+{
+	/// <summary>
+	/// Returns (null, null, null) for a blank scope id or when nothing matches. Binding is null
+	/// when only the fallback pass below finds the account, so callers must handle a missing
+	/// session.
+	/// </summary>
+	private (PositionKey Shared, LiveSessionEntry Binding, PositionAccountMetadata Metadata) LocateSharedAccount(string scopeId, bool createIfMissing = false)
+	{
+		if (string.IsNullOrWhiteSpace(scopeId))
+		{
+			return (null, null, null);
+		}
+		foreach (LiveSessionEntry current in EnumerateSessions())
+		{
+			(string, bool, string, string, long, string)? tuple = GetAccountIdentity(current);
+			if (!tuple.HasValue)
+			{
+				continue;
+			}
+			var value = tuple.GetValueOrDefault();
+			if (!string.Equals(BuildAccountScopeId(current, value.Item1), scopeId, StringComparison.Ordinal))
+			{
+				continue;
+			}
+			if (!UsesSharedBroker(current))
+			{
+				continue;
+			}
+			string text = current.SharedBrokerKey;
+			if (text == null)
+			{
+				continue;
+			}
+			if (!sharedBrokerStates.TryGetValue(text, out var value2))
+			{
+				continue;
+			}
+			// Remote sessions, cancelled sessions and shared states that are stopping or
+			// market-data-only never match. A matching session ends the search even when its
+			// metadata is null, so the fallback pass is not tried.
+			if (value2.isMarketDataOnly || value2.isStopping || current.IsRemote || current.Cts.IsCancellationRequested)
+			{
+				continue;
+			}
+			object stateLock = value2.stateLock;
+			PositionAccountMetadata item;
+			lock (stateLock)
+			{
+				item = value2.PositionAccountMetadata;
+			}
+			// Metadata is built only for the same provider and the same broker client instance as
+			// the session. It is returned but not stored on the shared state here.
+			if (item == null && createIfMissing && SupportsAccountMetadata(value2.ProviderId) && value2.ProviderId == value.Item3 && value2.BrokerClient == current.BrokerClient)
+			{
+				LiveVenueConnectionOptions liveVenueConnectionOptions = GetVenueOptions(current);
+				item = new PositionAccountMetadata(scopeId, value.Item1, true, value.Item3, value.Item4, liveVenueConnectionOptions.ProfileId, liveVenueConnectionOptions, liveVenueConnectionOptions.CredentialCacheAccountId);
+			}
+			return (value2, current, item);
+		}
+		// Fallback pass: finds a shared state whose stored metadata already carries this scope id,
+		// with no session bound.
+		foreach (PositionKey current2 in sharedBrokerStates.Values)
+		{
+			if (current2.isMarketDataOnly)
+			{
+				continue;
+			}
+			if (current2.isStopping)
+			{
+				continue;
+			}
+			if (current2.PollCts.IsCancellationRequested)
+			{
+				continue;
+			}
+			PositionAccountMetadata item2;
+			object stateLock2 = current2.stateLock;
+			lock (stateLock2)
+			{
+				item2 = current2.PositionAccountMetadata;
+			}
+			if (item2 != null && string.Equals(item2.ScopeId, scopeId, StringComparison.Ordinal))
+			{
+				return (current2, null, item2);
+			}
+		}
+		return (null, null, null);
+	}
+
+	private static void ValidateActionRequest(LiveBrokerAccountActionRequest request)
+	{
+		long? positionId = request.PositionId;
+		bool incomplete = positionId.GetValueOrDefault() <= 0
+			|| request.VolumeUnits.GetValueOrDefault() <= 0
+			|| string.IsNullOrWhiteSpace(request.Symbol);
+		// Side must equal one of the two side strings that ComputeNetQuantity uses to sign
+		// positions. Here the comparison is case-sensitive; there it ignores case.
+		if (!incomplete && (request.Side == Localization.Messages.kd() || request.Side == Localization.Messages.kE()))
+		{
+			return;
+		}
+		throw new LiveFleetRequestException(400, Localization.Messages.amk(), Localization.Messages.dwJ());
+	}
+
+	private string ResolveAccountId(PositionKey shared, string symbol, string mode, string accountId)
+	{
+		// In this mode an explicit account id wins. With no matching sessions it falls through to
+		// the provider checks below.
+		if (string.Equals(mode, Localization.Messages.dLA(), StringComparison.OrdinalIgnoreCase))
+		{
+			if (!string.IsNullOrWhiteSpace(accountId))
+			{
+				return accountId;
+			}
+			List<LiveSessionEntry> list = GetSessionsForSymbol(shared, symbol).ToList();
+			if (list.Count > 0)
+			{
+				if (list.Count == 1)
+				{
+					return list[0].Id;
+				}
+				// More than one session trades the symbol, so a marker value is returned instead
+				// of picking one id.
+				return Localization.Messages.dwj();
+			}
+		}
+		// Account-scoped providers resolve to null here rather than to a session id.
+		if (IsAccountScopedProvider(shared.ProviderId))
+		{
+			return null;
+		}
+		List<LiveSessionEntry> list2 = GetSessionsForSymbol(shared, symbol).ToList();
+		if (list2.Count <= 0)
+		{
+			return null;
+		}
+		if (list2.Count == 1)
+		{
+			return list2[0].Id;
+		}
+		return Localization.Messages.dwj();
+	}
+
+	/// <summary>
+	/// Returns a position id and a signed transport volume: positive for long, negative for short.
+	/// Every failure is raised before anything is submitted.
+	/// </summary>
+	private (long Native, long Transport) ComputeNetQuantity(LiveSessionEntry session, Order order, long positionId)
+	{
+		if (UsesVirtualAllocation(session))
+		{
+			decimal lots;
+			// For the session's own virtual orders, the broker-backed allocation is preferred.
+			// Otherwise the engine position is used. A zero size is rejected in both cases.
+			if (session.VirtualOrderIds.ContainsKey(order.Id))
+			{
+				VirtualAllocation? brokerBackedVirtualAllocation;
+				object allocationGate = session.VirtualAllocationGate;
+				lock (allocationGate)
+				{
+					// The allocation is snapshotted under its gate and then read outside it.
+					brokerBackedVirtualAllocation = session.BrokerBackedVirtualAllocation;
+				}
+				if (brokerBackedVirtualAllocation.HasValue)
+				{
+					VirtualAllocation value = brokerBackedVirtualAllocation.GetValueOrDefault();
+					lots = value.SignedQuantityLots;
+					if (lots == 0m)
+					{
+						throw WELVORO.Core.LiveBroker.LiveBrokerExceptionData.MarkSubmissionNotSent<InvalidOperationException>(new InvalidOperationException(Localization.Messages.dwm()));
+					}
+				}
+				else
+				{
+					lots = 0m;
+					object engineGate = session.EngineGate;
+					lock (engineGate)
+					{
+						if (session.Engine != null)
+						{
+							Position position = session.Engine.Positions.GetPosition(GetEngineSymbol(session));
+							if (position.Quantity != 0m)
+							{
+								decimal absoluteLots = GetQuantityContract(session).ConvertNativeToLots(Math.Abs(position.Quantity));
+								// The engine quantity is native units. Its absolute value is
+								// converted to lots and the sign is restored, so -3 native becomes
+								// minus the lots for 3.
+								lots = ((!(position.Quantity < 0m)) ? absoluteLots : (-absoluteLots));
+							}
+						}
+					}
+					if (lots == 0m)
+					{
+						throw WELVORO.Core.LiveBroker.LiveBrokerExceptionData.MarkSubmissionNotSent<InvalidOperationException>(new InvalidOperationException(Localization.Messages.dwM()));
+					}
+				}
+			}
+			else
+			{
+				VirtualAllocation allocation = RequireVirtualAllocation(session, Localization.Messages.dwN());
+				lots = allocation.SignedQuantityLots;
+			}
+			LiveBrokerQuantityContract contract = GetQuantityContract(session);
+			// Lots go to native units and then to transport units on the absolute value, and the
+			// sign is applied afterwards.
+			long transportVolume = contract.ConvertNativeToTransport(contract.ConvertLotsToNative(Math.Abs(lots)), session.Symbol.ToString());
+			return (positionId, lots < 0m ? checked(0L - transportVolume) : transportVolume);
+		}
+		long? resolvedPositionId = ResolvePositionId(session, order.Symbol, order.TargetPositionId);
+		LivePositionDto brokerPosition = null;
+		if (!resolvedPositionId.HasValue)
+		{
+			throw WELVORO.Core.LiveBroker.LiveBrokerExceptionData.MarkSubmissionNotSent<InvalidOperationException>(new InvalidOperationException(Localization.Messages.dwn()));
+		}
+		TryGetBrokerPosition(session, resolvedPositionId.Value, out brokerPosition);
+		if (brokerPosition == null || brokerPosition.VolumeUnits <= 0)
+		{
+			throw WELVORO.Core.LiveBroker.LiveBrokerExceptionData.MarkSubmissionNotSent<InvalidOperationException>(new InvalidOperationException(Localization.Messages.dwn()));
+		}
+		long signedVolume;
+		// A position of 500 units on the first side gives +500 and on the other gives -500. Any
+		// other side string throws.
+		if (string.Equals(brokerPosition.Side, Localization.Messages.kd(), StringComparison.OrdinalIgnoreCase))
+		{
+			signedVolume = brokerPosition.VolumeUnits;
+		}
+		else if (string.Equals(brokerPosition.Side, Localization.Messages.kE(), StringComparison.OrdinalIgnoreCase))
+		{
+			signedVolume = checked(0L - brokerPosition.VolumeUnits);
+		}
+		else
+		{
+			throw WELVORO.Core.LiveBroker.LiveBrokerExceptionData.MarkSubmissionNotSent<InvalidOperationException>(new InvalidOperationException(Localization.Messages.dwO()));
+		}
+		return (resolvedPositionId.Value, signedVolume);
+	}
+
+	internal static Task<ProtoOAExecutionEvent> SubmitNativeOrder(NativeLiveOrderCommand command, Func<ProtoOATradeSide, long, CancellationToken, Task<ProtoOAExecutionEvent>> submit, CancellationToken cancellationToken)
+	{
+		// Only positive-volume market orders on the OpenApi route are accepted.
+		if (command.Route != NativeLiveOrderRoute.OpenApi || command.Kind != NativeLiveOrderKind.Market || command.VolumeUnits <= 0)
+		{
+			throw WELVORO.Core.LiveBroker.LiveBrokerExceptionData.MarkSubmissionNotSent<NotSupportedException>(new NotSupportedException(Localization.Messages.dwo()));
+		}
+		double? num = command.LimitPrice;
+		double? num2 = command.StopPrice;
+		// Any price, time in force, entry protection or extended-hours flag is rejected before
+		// submit is called. A plain market order cannot carry them.
+		if (command.TimeInForce != null || num.HasValue || num2.HasValue || command.HasEntryProtection || command.ExtendedHours)
+		{
+			throw WELVORO.Core.LiveBroker.LiveBrokerExceptionData.MarkSubmissionNotSent<InvalidOperationException>(new InvalidOperationException(Localization.Messages.dwP()));
+		}
+		NativeLiveOrderSide side = command.Side;
+		ProtoOATradeSide item;
+		if (side == NativeLiveOrderSide.Buy)
+		{
+			item = ProtoOATradeSide.Buy;
+		}
+		else if (side == NativeLiveOrderSide.Sell)
+		{
+			item = ProtoOATradeSide.Sell;
+		}
+		else
+		{
+			throw WELVORO.Core.LiveBroker.LiveBrokerExceptionData.MarkSubmissionNotSent<InvalidOperationException>(new InvalidOperationException(Localization.Messages.dwP()));
+		}
+		return submit(item, command.VolumeUnits, cancellationToken);
+	}
+}

@@ -1,0 +1,35 @@
+using WELVORO.Api.Models;
+using WELVORO.Core.Models;
+using WELVORO.Data.Services;
+using WELVORO.Optimization.Models;
+
+namespace WELVORO.Api.Services;
+
+/// <summary>
+/// Record equality compares Instruments by list reference, not by its items.
+/// </summary>
+public sealed record PortfolioStrategyArtifactDescriptor(
+    string StrategyId,
+    string StrategyType,
+    string SourceOptimizationId,
+    string SourceBacktestId,
+    string SourceResultPath,
+    string PortfolioReportingCurrency,
+    string? PrimaryInstrumentId,
+    IReadOnlyList<PortfolioArtifactInstrumentDescriptor> Instruments);
+
+/// <summary>
+/// Trades and Orders compare by reference, so snapshots holding separate but equal lists are
+/// unequal.
+/// </summary>
+public sealed record PortfolioSourceArtifactSnapshot(
+    string StrategyId,
+    string StrategyType,
+    string SourceOptimizationId,
+    string SourceBacktestId,
+    string SourceResultPath,
+    decimal StartingEquity,
+    BacktestRunManifest RunManifest,
+    PortfolioStrategyArtifactDescriptor Descriptor,
+    List<TradeDto> Trades,
+    List<BacktestOrderDto> Orders);

@@ -1,0 +1,8 @@
+namespace WELVORO.Optimization.Portfolio;
+
+public sealed class PortfolioRequestValidationException : ArgumentException
+{
+    public PortfolioRequestValidationException(string message) : base(message)
+    {
+    }
+}

@@ -1,0 +1,29 @@
+using WELVORO.BrokerManager.Models;
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+namespace WELVORO.BrokerManager.Serialization;
+
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
+[JsonSerializable(typeof(BrokerManagerRootResponse))]
+[JsonSerializable(typeof(BrokerManagerHealthResponse))]
+[JsonSerializable(typeof(BrokerRelayMetricsResponse))]
+[JsonSerializable(typeof(Services.RelayMonitorMetricsSnapshot))]
+[JsonSerializable(typeof(Services.RelayMonitorEventMessage))]
+[JsonSerializable(typeof(Services.RelayMonitorClientInfo))]
+[JsonSerializable(typeof(Services.RelayMonitorLeaseInfo))]
+[JsonSerializable(typeof(List<Services.RelayMonitorClientInfo>))]
+[JsonSerializable(typeof(RithmicManagerSessionRequest))]
+[JsonSerializable(typeof(RithmicManagerConnectRequest))]
+[JsonSerializable(typeof(RithmicManagerSystemsRequest))]
+[JsonSerializable(typeof(RithmicManagerSystemsResponse))]
+[JsonSerializable(typeof(RithmicManagerErrorResponse))]
+[JsonSerializable(typeof(RithmicManagerStatusResponse))]
+[JsonSerializable(typeof(RithmicManagerPlantStatus))]
+[JsonSerializable(typeof(RithmicManagerAccountStatus))]
+[JsonSerializable(typeof(CqgManagerSessionRequest))]
+[JsonSerializable(typeof(CqgManagerConnectRequest))]
+[JsonSerializable(typeof(CqgManagerErrorResponse))]
+[JsonSerializable(typeof(CqgManagerStatusResponse))]
+[JsonSerializable(typeof(CqgManagerAccountStatus))]
+public partial class BrokerManagerJsonSerializerContext : JsonSerializerContext;

@@ -1,0 +1,11 @@
+namespace welvoro.model.com.financial.securities.enums
+{
+    /// <summary>
+    /// Says whether an asset is named by symbol or by security description.
+    /// </summary>
+    public enum AssetType {Symbol, SecDesc};
+
+    //	end of enum:AssetType
+}
+
+//end of namespace:welvoro.model.com.financial.securities.enums

@@ -1,0 +1,478 @@
+using WELVORO.Core.Models;
+
+namespace WELVORO.Core.LiveBroker;
+
+/// <summary>
+/// Parses ticker text into <see cref="Symbol"/> using the same venue-specific rules as live adapters.
+/// </summary>
+public static class TradingVenueSymbolResolver
+{
+    /// <summary>
+    /// Compared ordinally against an uppercased candidate.
+    /// </summary>
+    private static readonly string[] KnownFuturesExchanges = { aha.aow.xr(), aha.aow.xS(), aha.aow.xs(), aha.aow.xT() };
+
+    private static readonly string[] FuturesSymbolSuffixes = { aha.aow.xt(), aha.aow.xU() };
+
+    /// <summary>
+    /// Resolves <paramref name="symbolText"/> into a <see cref="Symbol"/> for the given data provider.
+    /// </summary>
+    public static Symbol ResolveForDataFeed(string symbolText, string providerId)
+    {
+        // A null input becomes empty, so it takes the same throw as blank text.
+        var raw = (symbolText ?? string.Empty).Trim();
+        if (string.IsNullOrWhiteSpace(raw))
+            throw new ArgumentException(aha.aow.xD(), aha.aow.oz());
+
+        // A null result from Normalize, meaning no provider matched, uses generic parsing with no
+        // venue-specific rules.
+        var id = TradingVenueIds.Normalize(providerId);
+        if (id == null)
+            return Symbol.Parse(raw);
+
+        if (id == aha.aow.nf())
+            return ParseMassiveEquity(raw);
+
+        if (id == aha.aow.Cj())
+            return ParseRithmic(raw);
+
+        if (id == aha.aow.CK())
+            return ParseCqg(raw);
+
+        if (id == aha.aow.CN())
+            return ParseIbkr(raw);
+
+        if (id == aha.aow.wY())
+            return new Symbol(InteractiveBrokersCryptoRules.NormalizePair(raw), AssetClass.Crypto, Market.InteractiveBrokersCrypto);
+
+        if (id == aha.aow.Cn())
+            return ParseAlpaca(raw);
+
+        if (id == aha.aow.wx())
+            return ParseAlpacaCrypto(raw);
+
+        if (id == aha.aow.CO())
+            return new Symbol(NormalizeBinanceSymbol(raw, aha.aow.Cl()), AssetClass.Crypto, Market.Binance);
+
+        // Both ids share the cTrader parsing rules.
+        if (id == aha.aow.CG() || id == aha.aow.oP())
+            return ParseCTrader(raw);
+
+        if (id == aha.aow.op())
+            return ParseCustom(raw);
+
+        // A recognised provider without dedicated rules also falls back to generic parsing.
+        return Symbol.Parse(raw);
+    }
+
+    /// <summary>
+    /// Converts a venue-specific symbol back to the ticker used for lookup against a given provider.
+    /// Not the same as <see cref="ResolveForDataFeed"/>, which returns a fully parsed <see cref="Symbol"/> for data loading.
+    /// </summary>
+    public static string NormalizeLookupSymbol(string symbolText, string providerId, string fallbackTicker)
+    {
+        var id = TradingVenueIds.Normalize(providerId);
+        if (id == aha.aow.CG() || id == aha.aow.oP())
+            return NormalizeCTraderSymbol(symbolText, fallbackTicker);
+        if (id == aha.aow.Cn())
+            return NormalizeAlpacaSymbol(symbolText, fallbackTicker);
+        if (id == aha.aow.wx())
+            return NormalizeAlpacaCryptoSymbol(symbolText, fallbackTicker);
+        if (id == aha.aow.CO())
+            return NormalizeBinanceSymbol(symbolText, fallbackTicker);
+        if (id == aha.aow.CN())
+            return NormalizeInteractiveBrokersSymbol(symbolText, fallbackTicker);
+        if (id == aha.aow.wY())
+            return InteractiveBrokersCryptoRules.NormalizePair(string.IsNullOrWhiteSpace(symbolText) ? fallbackTicker : symbolText);
+        if (id == aha.aow.nf())
+            return NormalizeMassiveSymbol(symbolText, fallbackTicker);
+        if (id == aha.aow.Cj())
+            return NormalizeRithmicSymbol(symbolText, fallbackTicker);
+        if (id == aha.aow.CK())
+            return NormalizeCqgSymbol(symbolText, fallbackTicker);
+        // For an unrecognised provider the symbol text is ignored and the fallback is returned
+        // unchanged.
+        return fallbackTicker;
+    }
+
+    /// <summary>
+    /// Normalizes a cTrader symbol string by stripping a known venue suffix.
+    /// </summary>
+    public static string NormalizeCTraderSymbol(string symbolText, string fallbackTicker = "")
+    {
+        // A null input falls back without trimming; whitespace-only input trims to empty and falls
+        // back below.
+        var f = symbolText?.Trim() ?? fallbackTicker;
+        foreach (var suffix in new[] { aha.aow.xd(), aha.aow.xE(), aha.aow.xe() })
+        {
+            if (!f.EndsWith(suffix, StringComparison.OrdinalIgnoreCase))
+                continue;
+
+            // Only the first matching suffix is removed, so the order of the array decides which
+            // one wins when suffixes overlap.
+            f = f.Substring(0, f.Length - suffix.Length);
+            break;
+        }
+
+        return string.IsNullOrWhiteSpace(f) ? fallbackTicker : f.Trim();
+    }
+
+    /// <summary>Normalizes an Alpaca symbol by stripping the venue suffix.</summary>
+    public static string NormalizeAlpacaSymbol(string symbolText, string fallbackTicker = "")
+    {
+        var f = symbolText?.Trim() ?? fallbackTicker;
+        if (f.EndsWith(aha.aow.xF(), StringComparison.OrdinalIgnoreCase))
+        {
+            var ff = f;
+            var j = aha.aow.xF().Length;
+            f = ff.Substring(0, ff.Length - j);
+        }
+
+        return string.IsNullOrWhiteSpace(f) ? fallbackTicker : f.Trim();
+    }
+
+    /// <summary>
+    /// Normalizes an Alpaca crypto symbol to slash-delimited pair form, stripping a venue suffix
+    /// and inserting the separator before a known quote currency.
+    /// </summary>
+    public static string NormalizeAlpacaCryptoSymbol(string symbolText, string fallbackTicker = "")
+    {
+        // Uppercasing first lets the suffix and quote checks below use Ordinal comparison.
+        var f = (symbolText ?? fallbackTicker).Trim().ToUpperInvariant();
+        foreach (var suffix in new[] { aha.aow.xf(), aha.aow.xG(), aha.aow.xF() })
+        {
+            if (!f.EndsWith(suffix, StringComparison.Ordinal))
+                continue;
+
+            f = f.Substring(0, f.Length - suffix.Length);
+            break;
+        }
+
+        if (!f.Contains('/'))
+        {
+            // First match wins, so if one quote ends with another the longer one has to be listed
+            // first.
+            foreach (var quote in new[] { aha.aow.jY(), aha.aow.jy(), aha.aow.cf(), aha.aow.cd() })
+            {
+                // Requiring the text to be longer than the quote keeps a bare quote currency from
+                // being split into an empty base.
+                if (f.Length <= quote.Length || !f.EndsWith(quote, StringComparison.Ordinal))
+                    continue;
+
+                f = f.Substring(0, f.Length - quote.Length) + aha.aow.dR() + quote;
+                break;
+            }
+        }
+
+        // Exactly one slash with a non-empty alphanumeric part on each side; "A/B/C", "/X" and
+        // text with no recognised quote all throw.
+        var parts = f.Split('/');
+        if (parts.Length != 2 || parts.Any(IsInvalidPairPart))
+            throw new ArgumentException(aha.aow.xg(), aha.aow.oz());
+
+        return f;
+    }
+
+    private static Symbol ParseAlpacaCrypto(string raw)
+    {
+        return new Symbol(NormalizeAlpacaCryptoSymbol(raw, aha.aow.Cl()), AssetClass.Crypto, Market.AlpacaCrypto);
+    }
+
+    /// <summary>
+    /// Normalizes a Binance symbol to slash-delimited pair form, stripping the venue suffix
+    /// and inserting the separator before a known quote currency.
+    /// </summary>
+    public static string NormalizeBinanceSymbol(string symbolText, string fallbackTicker = "")
+    {
+        var f = (symbolText ?? fallbackTicker).Trim().ToUpperInvariant();
+        if (f.EndsWith(aha.aow.xH(), StringComparison.Ordinal))
+            f = f.Substring(0, f.Length - 8);
+
+        if (!f.Contains('/'))
+        {
+            var quotes = new[]
+            {
+                aha.aow.xh(), aha.aow.jY(), aha.aow.jy(), aha.aow.xI(), aha.aow.xi(), aha.aow.xJ(), aha.aow.cd(), aha.aow.cE(), aha.aow.xj(),
+                aha.aow.cf(), aha.aow.cG(), aha.aow.cg(), aha.aow.ch(), aha.aow.xK(), aha.aow.cN(), aha.aow.cH(), aha.aow.cm()
+            };
+            foreach (var quote in quotes)
+            {
+                if (f.Length <= quote.Length || !f.EndsWith(quote, StringComparison.Ordinal))
+                    continue;
+
+                f = f.Substring(0, f.Length - quote.Length) + aha.aow.dR() + quote;
+                break;
+            }
+        }
+
+        var parts = f.Split('/');
+        if (parts.Length != 2 || parts.Any(IsInvalidPairPart))
+            throw new ArgumentException(aha.aow.xk(), aha.aow.oz());
+
+        return f;
+    }
+
+    /// <summary>Normalizes an Interactive Brokers symbol by stripping the routing suffix.</summary>
+    public static string NormalizeInteractiveBrokersSymbol(string symbolText, string fallbackTicker = "")
+    {
+        var f = symbolText?.Trim() ?? fallbackTicker;
+        if (f.EndsWith(aha.aow.oY(), StringComparison.OrdinalIgnoreCase))
+        {
+            var ff = f;
+            var j = aha.aow.oY().Length;
+            f = ff.Substring(0, ff.Length - j);
+        }
+
+        return string.IsNullOrWhiteSpace(f) ? fallbackTicker : f.Trim();
+    }
+
+    /// <summary>
+    /// Normalizes a Massive symbol by stripping a known suffix and normalizing the share-class separator.
+    /// </summary>
+    public static string NormalizeMassiveSymbol(string symbolText, string fallbackTicker = "")
+    {
+        var f = symbolText?.Trim() ?? fallbackTicker;
+        foreach (var p in new[] { aha.aow.xL(), aha.aow.xl(), aha.aow.xM(), aha.aow.xm() })
+        {
+            if (!f.EndsWith(p, StringComparison.OrdinalIgnoreCase))
+                continue;
+
+            var ff = f;
+            var span = p.Length;
+            f = ff.Substring(0, ff.Length - span);
+            break;
+        }
+
+        return string.IsNullOrWhiteSpace(f) ? fallbackTicker : NormalizeShareClassSeparator(f.Trim());
+    }
+
+    /// <summary>Normalizes a Massive reference symbol.</summary>
+    public static string NormalizeMassiveReferenceSymbol(string symbolText) =>
+        NormalizeMassiveSymbol(symbolText, aha.aow.Cl());
+
+    private static string NormalizeShareClassSeparator(string f)
+    {
+        // Rewrites only the shape "alphanumeric body, '-' or '/', one letter", so "BRK-B" and
+        // "BRK/B" both become "BRK" plus the canonical separator plus "B"; "BR-B2" and "-B" are
+        // left unchanged.
+        if (f.Length >= 3
+            && (f[^2] == '-' || f[^2] == '/')
+            && char.IsAsciiLetter(f[^1])
+            && f.Substring(0, f.Length - 2).All(char.IsAsciiLetterOrDigit))
+        {
+            return f.Substring(0, f.Length - 2) + aha.aow.bE() + f[^1];
+        }
+
+        return f;
+    }
+
+    /// <summary>
+    /// True when <paramref name="symbol"/> contains a lowercase ASCII letter and no uppercase ASCII letter after the first character.
+    /// </summary>
+    public static bool CanRetryMassiveReferenceUppercase(string symbol) =>
+        symbol.Any(char.IsAsciiLetterLower) && !symbol.Skip(1).Any(char.IsAsciiLetterUpper);
+
+    /// <summary>Normalizes a Massive archive ticker to uppercase; mixed-case tickers are rejected.</summary>
+    public static string NormalizeMassiveArchiveTicker(string ticker)
+    {
+        // All-lowercase tickers are accepted and uppercased; only text that mixes cases is
+        // rejected.
+        if (ticker.Any(char.IsLower) && ticker.Any(char.IsUpper))
+            throw new ArgumentException(aha.aow.xN(), aha.aow.lM());
+
+        return NormalizeShareClassSeparator(ticker).ToUpperInvariant();
+    }
+
+    /// <summary>Normalizes a Rithmic symbol by removing a known exchange suffix.</summary>
+    public static string NormalizeRithmicSymbol(string symbolText, string fallbackTicker = "")
+    {
+        return SplitFuturesExchange(symbolText, fallbackTicker).Item1;
+    }
+
+    /// <summary>Normalizes a CQG symbol by removing a known exchange suffix.</summary>
+    public static string NormalizeCqgSymbol(string symbolText, string fallbackTicker = "")
+    {
+        return SplitFuturesExchange(symbolText, fallbackTicker).Item1;
+    }
+
+    /// <summary>
+    /// Splits a futures symbol into its uppercase ticker and a known exchange code, if one follows a <c>.</c> or <c>:</c>.
+    /// </summary>
+    public static (string CleanSymbol, string Exchange) SplitFuturesExchange(string symbolText, string fallbackTicker = "")
+    {
+        var raw = symbolText?.Trim() ?? fallbackTicker;
+        string exchange = null;
+        foreach (var suffix in FuturesSymbolSuffixes)
+        {
+            if (!raw.EndsWith(suffix, StringComparison.OrdinalIgnoreCase))
+                continue;
+
+            raw = raw.Substring(0, raw.Length - suffix.Length);
+            break;
+        }
+
+        raw = raw.Trim();
+        // When nothing is left after the suffix is stripped, the fallback comes back as given, not
+        // uppercased, with no exchange.
+        if (string.IsNullOrWhiteSpace(raw))
+            return (fallbackTicker, exchange);
+
+        // Only the last '.' or ':' is considered, and only when it is neither the first nor the
+        // last character, so "A.B.C" tests "C" and a leading or trailing separator never splits.
+        var idx = raw.LastIndexOfAny(new[] { '.', ':' });
+        if (idx > 0 && idx < raw.Length - 1)
+        {
+            var candidate = raw.Substring(idx + 1).Trim().ToUpperInvariant();
+            // A trailing suffix on the exchange code is removed before the lookup, so a code
+            // carrying that suffix still matches.
+            if (candidate.EndsWith(aha.aow.xn(), StringComparison.Ordinal))
+                candidate = candidate.Substring(0, candidate.Length - aha.aow.xn().Length);
+
+            // An exchange is split off only when the code is known; otherwise the whole text,
+            // separator included, stays as the ticker.
+            if (KnownFuturesExchanges.Contains(candidate, StringComparer.Ordinal))
+            {
+                exchange = candidate;
+                raw = raw.Substring(0, idx);
+            }
+        }
+
+        // The ticker is always uppercased; the exchange is null unless a known code was split off.
+        return (raw.ToUpperInvariant(), exchange);
+    }
+
+    private static Symbol ParseRithmic(string raw)
+    {
+        var f = NormalizeRithmicSymbol(raw, aha.aow.Cl());
+        if (string.IsNullOrWhiteSpace(f))
+            throw new ArgumentException(aha.aow.xD(), aha.aow.oz());
+
+        return new Symbol(f, AssetClass.Future, Market.Rithmic);
+    }
+
+    private static Symbol ParseCqg(string raw)
+    {
+        var f = NormalizeCqgSymbol(raw, aha.aow.Cl());
+        if (string.IsNullOrWhiteSpace(f))
+            throw new ArgumentException(aha.aow.xD(), aha.aow.oz());
+
+        return new Symbol(f, AssetClass.Future, Market.Cqg);
+    }
+
+    private static Symbol ParseIbkr(string raw)
+    {
+        var f = NormalizeInteractiveBrokersSymbol(raw, aha.aow.Cl()).ToUpperInvariant();
+        string ticker;
+        AssetClass? assetClass = null;
+        // CFD suffixes are tested before the equity ones, and each removal count has to equal the
+        // length of the suffix it goes with.
+        if (f.EndsWith(aha.aow.lm(), StringComparison.OrdinalIgnoreCase) || f.EndsWith(aha.aow.lO(), StringComparison.OrdinalIgnoreCase))
+        {
+            ticker = f.Substring(0, f.Length - 4);
+            assetClass = AssetClass.CFD;
+        }
+        else if (f.EndsWith(aha.aow.xO(), StringComparison.OrdinalIgnoreCase) || f.EndsWith(aha.aow.xo(), StringComparison.OrdinalIgnoreCase))
+        {
+            ticker = f.Substring(0, f.Length - 4);
+            assetClass = AssetClass.Equity;
+        }
+        else if (f.EndsWith(aha.aow.xP(), StringComparison.OrdinalIgnoreCase))
+        {
+            ticker = f.Substring(0, f.Length - 6);
+            assetClass = AssetClass.Equity;
+        }
+        else
+        {
+            ticker = f;
+        }
+
+        // With no suffix hint, Symbol.Parse infers the asset class, but the market is always
+        // forced to Interactive Brokers.
+        if (!assetClass.HasValue)
+        {
+            var parsed = Symbol.Parse(ticker);
+            return new Symbol(parsed.Ticker, parsed.AssetClass, Market.InteractiveBrokers);
+        }
+
+        var symbol = new Symbol(ticker, assetClass.Value, Market.InteractiveBrokers);
+        return symbol;
+    }
+
+    private static Symbol ParseAlpaca(string raw)
+    {
+        var p = Symbol.Parse(NormalizeAlpacaSymbol(raw, aha.aow.Cl()).ToUpperInvariant());
+        return new Symbol(p.Ticker, p.AssetClass, Market.Alpaca);
+    }
+
+    private static Symbol ParseCTrader(string raw)
+    {
+        var f = NormalizeCTraderSymbol(raw, aha.aow.Cl()).ToUpperInvariant();
+        var f2 = new Symbol(f, CTraderAssetClassRules.Determine(f), Market.CTrader);
+        return f2;
+    }
+
+    private static Symbol ParseMassiveEquity(string raw)
+    {
+        var ticker = NormalizeMassiveArchiveTicker(NormalizeMassiveSymbol(raw, aha.aow.Cl()));
+        var f = new Symbol(ticker, GetMassiveAssetClass(ticker), Market.Massive);
+        return f;
+    }
+
+    private static Symbol ParseCustom(string raw)
+    {
+        var f = raw.Trim().ToUpperInvariant();
+        // The Ordinal check is only correct because the text was uppercased just above.
+        if (!f.EndsWith(aha.aow.xp(), StringComparison.Ordinal))
+            return Symbol.Parse(raw);
+
+        // This removes four characters, which has to equal the length of the suffix checked above.
+        var value2 = f.Substring(0, f.Length - 4);
+        // A futures result keeps the full uppercased text with its suffix, while every other path
+        // re-parses the original raw text.
+        return LooksLikeFuturesSymbol(value2)
+            ? new Symbol(f, AssetClass.Future, Market.Custom)
+            : Symbol.Parse(raw);
+    }
+
+    /// <summary>Derives the <see cref="AssetClass"/> from a Massive ticker string.</summary>
+    public static AssetClass GetMassiveAssetClass(string ticker)
+    {
+        // Uppercasing here matters because the futures check compares its prefix ordinally.
+        var f = ticker.ToUpperInvariant();
+        if (LooksLikeFuturesSymbol(f))
+            return AssetClass.Future;
+        else
+            return Symbol.Parse(f).AssetClass;
+    }
+
+    private static bool LooksLikeFuturesSymbol(string f)
+    {
+        if (f.StartsWith(aha.aow.dR(), StringComparison.Ordinal))
+            return true;
+
+        if (f.EndsWith(aha.aow.xQ(), StringComparison.OrdinalIgnoreCase) || f.EndsWith(aha.aow.xq(), StringComparison.OrdinalIgnoreCase))
+            return true;
+
+        if (f.Length < 3)
+            return false;
+
+        // Starting at index 1 and stopping before the last character means the marker can never be
+        // first and at least one digit must follow it, which keeps "All" off an empty tail.
+        for (var i = 1; i < f.Length - 1; i++)
+        {
+            if (!aha.aow.xR().Contains(f[i]))
+                continue;
+
+            if (f.Substring(i + 1).All(char.IsDigit))
+                return true;
+        }
+
+        return false;
+    }
+
+    private static bool IsInvalidPairPart(string part)
+    {
+        // Any non-ASCII-alphanumeric character, including '-' or a space, makes the part invalid.
+        return part.Length == 0 || !part.All(char.IsAsciiLetterOrDigit);
+    }
+}

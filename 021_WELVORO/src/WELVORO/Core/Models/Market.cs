@@ -1,0 +1,22 @@
+namespace WELVORO.Core.Models;
+
+/// <summary>
+/// Values follow declaration order, so inserting a member renumbers every later market.
+/// </summary>
+public enum Market
+{
+    USA,
+    FXCM,
+    Oanda,
+    Binance,
+    Coinbase,
+    Alpaca,
+    InteractiveBrokers,
+    Massive,
+    CTrader,
+    Custom,
+    Rithmic,
+    AlpacaCrypto,
+    InteractiveBrokersCrypto,
+    Cqg
+}

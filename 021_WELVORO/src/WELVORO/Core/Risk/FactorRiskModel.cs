@@ -1,0 +1,76 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace WELVORO.Core.Risk
+{
+    /// <summary>
+    /// Return observation for a factor over a date interval.
+    /// </summary>
+    public sealed record FactorRiskObservation(DateOnly Date, double Return, DateOnly? PreviousDate = null);
+
+    public sealed record FactorRiskProvenance
+    {
+        public string Source { get; init; } = string.Empty;
+        public string SourceId { get; init; } = string.Empty;
+        public string DataVersion { get; init; } = string.Empty;
+        public string ReturnBasis { get; init; } = string.Empty;
+        public string RightsBasis { get; init; } = string.Empty;
+        public DateTimeOffset? RetrievedAtUtc { get; init; }
+    }
+
+    /// <summary>
+    /// Deterministic unconstrained/constrained factor-model scenario evaluator.
+    /// </summary>
+    public sealed partial class FactorRiskEngine : IFactorRiskEngine
+    {
+        private sealed partial class o
+        {
+            internal FactorRiskScenarioResult A(FactorRiskScenario scenario)
+            {
+                // This runs before the loop, which reads FactorShocks.
+                FactorRiskEngine.A(
+                    scenario is not null && !string.IsNullOrWhiteSpace(scenario.Name) && scenario.FactorShocks is not null,
+                    aha.aow.afc(),
+                    aha.aow.aHS());
+
+                foreach (var (factorId, shock) in scenario.FactorShocks)
+                {
+                    // Every listed shock must name a known factor, be finite and lie within ±100.
+                    // One bad entry fails the whole scenario.
+                    FactorRiskEngine.A(
+                        bid.Contains(factorId) && double.IsFinite(shock) && Math.Abs(shock) <= 100d,
+                        aha.aow.afc(),
+                        $"{aha.aow.aHs()}{scenario.Name}{aha.aow.aHT()}{factorId}{aha.aow.bH()}");
+                }
+
+                // Factors absent from the scenario get a zero shock, and the array follows the
+                // order of bie, so index i always matches bie[i].
+                var factorShocks = bie.Select(factor => scenario.FactorShocks.GetValueOrDefault(factor.Id)).ToArray();
+
+                // big is read by the asset's position, so its order must match bif.
+                var assetReturns = bif
+                    .Select((asset, index) => (asset.Id, Value: FactorRiskEngine.A(big[index], factorShocks)))
+                    .ToDictionary(x => x.Id, x => x.Value);
+
+                // A factor listed with an explicit zero shock still counts as shocked here, unlike
+                // an absent factor, which only receives the default zero above.
+                var shockedIndices = Enumerable.Range(0, bie.Length)
+                    .Where(index => scenario.FactorShocks.ContainsKey(bie[index].Id))
+                    .ToArray();
+
+                var propagatedShocks = FactorRiskEngine.A(factorShocks, shockedIndices, a);
+
+                return new FactorRiskScenarioResult(scenario.Name, 0d, 0d, assetReturns)
+                {
+                    PropagatedFactorShocks = bie
+                        .Select((factor, index) => (factor.Id, Value: propagatedShocks[index]))
+                        .ToDictionary(x => x.Id, x => x.Value),
+                    PropagatedAssetReturns = bif
+                        .Select((asset, index) => (asset.Id, Value: FactorRiskEngine.A(big[index], propagatedShocks)))
+                        .ToDictionary(x => x.Id, x => x.Value)
+                };
+            }
+        }
+    }
+}

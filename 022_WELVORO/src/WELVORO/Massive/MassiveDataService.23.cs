@@ -1,0 +1,383 @@
+using System;
+using System.Buffers;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO.Hashing;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Runtime.CompilerServices;
+using System.Runtime.Intrinsics;
+using System.Runtime.Intrinsics.X86;
+using System.Text;
+
+namespace WELVORO.Massive
+{
+    public sealed partial class MassiveDataService : IDisposable
+    {
+        private readonly partial struct TradeRecord : IEquatable<TradeRecord>
+        {
+            /// <summary>
+            /// Writes every column position as a label and its number, in declaration order, with
+            /// ExpectedColumnCount last. It always returns true.
+            /// </summary>
+            private bool AppendFields(StringBuilder builder)
+            {
+                builder.Append(Resources.Messages.Eo());
+                builder.Append(Symbol.ToString());
+                builder.Append(Resources.Messages.IO());
+                builder.Append(Price.ToString());
+                builder.Append(Resources.Messages.fi());
+                builder.Append(Size.ToString());
+                builder.Append(Resources.Messages.Io());
+                builder.Append(Conditions.ToString());
+                builder.Append(Resources.Messages.IP());
+                builder.Append(Correction.ToString());
+                builder.Append(Resources.Messages.Ip());
+                builder.Append(Exchange.ToString());
+                builder.Append(Resources.Messages.IQ());
+                builder.Append(TradeId.ToString());
+                builder.Append(Resources.Messages.jM());
+                builder.Append(Sequence.ToString());
+                builder.Append(Resources.Messages.jm());
+                builder.Append(Sip.ToString());
+                builder.Append(Resources.Messages.jN());
+                builder.Append(Participant.ToString());
+                builder.Append(Resources.Messages.jn());
+                builder.Append(Trf.ToString());
+                builder.Append(Resources.Messages.Is());
+                builder.Append(TrfId.ToString());
+                builder.Append(Resources.Messages.jO());
+                builder.Append(ExpectedColumnCount.ToString());
+
+                return true;
+            }
+
+            public static bool operator !=(TradeRecord left, TradeRecord right) => !(left == right);
+
+            public static bool operator ==(TradeRecord left, TradeRecord right) => left.Equals(right);
+
+            /// <summary>
+            /// Each int hashes to its own value, so this is a plain weighted sum in field order.
+            /// With every position 0 and ExpectedColumnCount 13 the result is 13. Swapping two
+            /// positions usually changes the hash. The products overflow and wrap, which only works
+            /// in an unchecked context.
+            /// </summary>
+            public override int GetHashCode()
+            {
+                return (((((((((((EqualityComparer<int>.Default.GetHashCode(symbol) * -1521134295 +
+                    EqualityComparer<int>.Default.GetHashCode(price)) * -1521134295 +
+                    EqualityComparer<int>.Default.GetHashCode(size)) * -1521134295 +
+                    EqualityComparer<int>.Default.GetHashCode(conditions)) * -1521134295 +
+                    EqualityComparer<int>.Default.GetHashCode(correction)) * -1521134295 +
+                    EqualityComparer<int>.Default.GetHashCode(exchange)) * -1521134295 +
+                    EqualityComparer<int>.Default.GetHashCode(tradeId)) * -1521134295 +
+                    EqualityComparer<int>.Default.GetHashCode(sequence)) * -1521134295 +
+                    EqualityComparer<int>.Default.GetHashCode(sip)) * -1521134295 +
+                    EqualityComparer<int>.Default.GetHashCode(participant)) * -1521134295 +
+                    EqualityComparer<int>.Default.GetHashCode(trf)) * -1521134295 +
+                    EqualityComparer<int>.Default.GetHashCode(trfId)) * -1521134295 +
+                    EqualityComparer<int>.Default.GetHashCode(expectedColumnCount);
+            }
+
+            /// <summary>
+            /// A null argument or a boxed value of any other type gives false before unboxing.
+            /// </summary>
+            public override bool Equals(object? obj) => obj is TradeRecord && Equals((TradeRecord)obj);
+
+            /// <summary>
+            /// All thirteen positions count, so two layouts that differ only in ExpectedColumnCount
+            /// are unequal.
+            /// </summary>
+            public bool Equals(TradeRecord other)
+            {
+                return EqualityComparer<int>.Default.Equals(symbol, other.symbol) &&
+                    EqualityComparer<int>.Default.Equals(price, other.price) &&
+                    EqualityComparer<int>.Default.Equals(size, other.size) &&
+                    EqualityComparer<int>.Default.Equals(conditions, other.conditions) &&
+                    EqualityComparer<int>.Default.Equals(correction, other.correction) &&
+                    EqualityComparer<int>.Default.Equals(exchange, other.exchange) &&
+                    EqualityComparer<int>.Default.Equals(tradeId, other.tradeId) &&
+                    EqualityComparer<int>.Default.Equals(sequence, other.sequence) &&
+                    EqualityComparer<int>.Default.Equals(sip, other.sip) &&
+                    EqualityComparer<int>.Default.Equals(participant, other.participant) &&
+                    EqualityComparer<int>.Default.Equals(trf, other.trf) &&
+                    EqualityComparer<int>.Default.Equals(trfId, other.trfId) &&
+                    EqualityComparer<int>.Default.Equals(expectedColumnCount, other.expectedColumnCount);
+            }
+
+            /// <summary>
+            /// The out parameters follow declaration order, and positional patterns and tuple
+            /// deconstruction depend on that order.
+            /// </summary>
+            public void Deconstruct(out int Symbol, out int Price, out int Size, out int Conditions, out int Correction, out int Exchange, out int TradeId, out int Sequence, out int Sip, out int Participant, out int Trf, out int TrfId, out int ExpectedColumnCount)
+            {
+                Symbol = this.Symbol;
+                Price = this.Price;
+                Size = this.Size;
+                Conditions = this.Conditions;
+                Correction = this.Correction;
+                Exchange = this.Exchange;
+                TradeId = this.TradeId;
+                Sequence = this.Sequence;
+                Sip = this.Sip;
+                Participant = this.Participant;
+                Trf = this.Trf;
+                TrfId = this.TrfId;
+                ExpectedColumnCount = this.ExpectedColumnCount;
+            }
+        }
+
+        /// <summary>
+        /// A request compares by value over symbol, time range and security identity. Two requests
+        /// built from the same inputs are interchangeable as dictionary keys.
+        /// </summary>
+        private sealed class ArchiveRequest2 : IEquatable<ArchiveRequest2>
+        {
+            private readonly string symbol;
+            private readonly DateTime fromUtc;
+            private readonly DateTime toUtc;
+            private readonly string securityIdentity;
+
+            /// <summary>
+            /// Nothing is checked here: null strings and a FromUtc later than ToUtc are both stored
+            /// as given.
+            /// </summary>
+            public ArchiveRequest2(string Symbol, DateTime FromUtc, DateTime ToUtc, string SecurityIdentity)
+            {
+                symbol = Symbol;
+                fromUtc = FromUtc;
+                toUtc = ToUtc;
+                securityIdentity = SecurityIdentity;
+            }
+            /// <summary>
+            /// The class is sealed, so this is always the same Type. It only adds a constant term
+            /// to the hash.
+            /// </summary>
+            private Type EqualityContract => typeof(ArchiveRequest2);
+
+            public string Symbol
+            {
+                get => symbol;
+                init => symbol = value;
+            }
+
+            public DateTime FromUtc
+            {
+                get => fromUtc;
+                init => fromUtc = value;
+            }
+
+            public DateTime ToUtc
+            {
+                get => toUtc;
+                init => toUtc = value;
+            }
+
+            public string SecurityIdentity
+            {
+                get => securityIdentity;
+                init => securityIdentity = value;
+            }
+
+            public override string ToString()
+            {
+                var builder = new StringBuilder();
+                builder.Append(Resources.Messages.jo());
+                builder.Append(Resources.Messages.av());
+                if (AppendFields(builder))
+                    builder.Append(' ');
+                builder.Append('}');
+                return builder.ToString();
+            }
+
+            private bool AppendFields(StringBuilder builder)
+            {
+                // Throws InsufficientExecutionStackException instead of overflowing the stack if
+                // printing nests deeply.
+                RuntimeHelpers.EnsureSufficientExecutionStack();
+                builder.Append(Resources.Messages.Eo());
+                // The cast to object makes a null Symbol append nothing rather than fail.
+                builder.Append((object)Symbol);
+                builder.Append(Resources.Messages.EP());
+                // DateTime.ToString uses the current culture, so this text changes from machine to
+                // machine and should not be parsed.
+                builder.Append(FromUtc.ToString());
+                builder.Append(Resources.Messages.Ep());
+                builder.Append(ToUtc.ToString());
+                builder.Append(Resources.Messages.EQ());
+                builder.Append((object)SecurityIdentity);
+                return true;
+            }
+
+            public static bool operator !=(ArchiveRequest2 left, ArchiveRequest2 right) => !(left == right);
+
+            /// <summary>
+            /// Two nulls compare equal. A null on only one side gives false without calling Equals.
+            /// </summary>
+            public static bool operator ==(ArchiveRequest2 left, ArchiveRequest2 right)
+            {
+                if ((object)left != right)
+                    return (object)left != null && left.Equals(right);
+                return true;
+            }
+
+            /// <summary>
+            /// EqualityComparer&lt;string&gt;.Default hashes a null string to 0, so requests with
+            /// null fields still hash.
+            /// </summary>
+            public override int GetHashCode()
+            {
+                return (((EqualityComparer<Type>.Default.GetHashCode(this.EqualityContract) * -1521134295 + EqualityComparer<string>.Default.GetHashCode(symbol)) * -1521134295 + EqualityComparer<DateTime>.Default.GetHashCode(fromUtc)) * -1521134295 + EqualityComparer<DateTime>.Default.GetHashCode(toUtc)) * -1521134295 + EqualityComparer<string>.Default.GetHashCode(securityIdentity);
+            }
+
+            public override bool Equals(object? obj) => Equals(obj as ArchiveRequest2);
+
+            public bool Equals(ArchiveRequest2? other)
+            {
+                // DateTime equality compares ticks only and ignores Kind. A Local and a Utc value
+                // with the same ticks count as the same request. String fields compare ordinally
+                // and are case-sensitive.
+                if ((object)this != other)
+                    return (object)other != null && this.EqualityContract == other.EqualityContract && EqualityComparer<string>.Default.Equals(symbol, other.symbol) && EqualityComparer<DateTime>.Default.Equals(fromUtc, other.fromUtc) && EqualityComparer<DateTime>.Default.Equals(toUtc, other.toUtc) && EqualityComparer<string>.Default.Equals(securityIdentity, other.securityIdentity);
+                return true;
+            }
+
+            /// <summary>
+            /// Copies the four fields. The strings are shared references, which is harmless because
+            /// strings are immutable.
+            /// </summary>
+            public ArchiveRequest2 Clone() => new ArchiveRequest2(this);
+
+            private ArchiveRequest2(ArchiveRequest2 original)
+            {
+                symbol = original.symbol;
+                fromUtc = original.fromUtc;
+                toUtc = original.toUtc;
+                securityIdentity = original.securityIdentity;
+            }
+
+            public void Deconstruct(out string Symbol, out DateTime FromUtc, out DateTime ToUtc, out string SecurityIdentity)
+            {
+                Symbol = this.Symbol;
+                FromUtc = this.FromUtc;
+                ToUtc = this.ToUtc;
+                SecurityIdentity = this.SecurityIdentity;
+            }
+        }
+
+        private sealed partial class ArchivePage : IEquatable<ArchivePage>
+        {
+            /// <summary>
+            /// Offset is a long, so pages can start beyond 2 GB. Length is an int, so one page can
+            /// cover at most int.MaxValue bytes.
+            /// </summary>
+            private readonly long offset;
+            private readonly int length;
+            private readonly int records;
+            private readonly string sha256;
+
+            /// <summary>
+            /// No range checks: negative offsets, lengths or record counts and a null Sha256 are
+            /// all accepted.
+            /// </summary>
+            public ArchivePage(long Offset, int Length, int Records, string Sha256)
+            {
+                offset = Offset;
+                length = Length;
+                records = Records;
+                sha256 = Sha256;
+            }
+
+            private Type EqualityContract => typeof(ArchivePage);
+
+            public long Offset
+            {
+                get => offset;
+                init => offset = value;
+            }
+
+            public int Length
+            {
+                get => length;
+                init => length = value;
+            }
+
+            public int Records
+            {
+                get => records;
+                init => records = value;
+            }
+
+            public string Sha256
+            {
+                get => sha256;
+                init => sha256 = value;
+            }
+
+            public override string ToString()
+            {
+                var builder = new StringBuilder();
+                builder.Append(Resources.Messages.jP());
+                builder.Append(Resources.Messages.av());
+                if (AppendFields(builder))
+                    builder.Append(' ');
+                builder.Append('}');
+                return builder.ToString();
+            }
+
+            private bool AppendFields(StringBuilder builder)
+            {
+                RuntimeHelpers.EnsureSufficientExecutionStack();
+                builder.Append(Resources.Messages.jp());
+                builder.Append(Offset.ToString());
+                builder.Append(Resources.Messages.jQ());
+                builder.Append(Length.ToString());
+                builder.Append(Resources.Messages.em());
+                builder.Append(Records.ToString());
+                builder.Append(Resources.Messages.EU());
+                builder.Append((object)Sha256);
+                return true;
+            }
+
+            public static bool operator !=(ArchivePage left, ArchivePage right) => !(left == right);
+
+            public static bool operator ==(ArchivePage left, ArchivePage right)
+            {
+                if ((object)left != right)
+                    return (object)left != null && left.Equals(right);
+                return true;
+            }
+
+            public override int GetHashCode()
+            {
+                // A long hashes as its low 32 bits XOR its high 32 bits. Offset 4294967297 (2^32 +
+                // 1) gives 1 ^ 1 = 0, the same term as offset 0.
+                return (((EqualityComparer<Type>.Default.GetHashCode(this.EqualityContract) * -1521134295 + EqualityComparer<long>.Default.GetHashCode(offset)) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(length)) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(records)) * -1521134295 + EqualityComparer<string>.Default.GetHashCode(sha256);
+            }
+
+            public override bool Equals(object? obj) => Equals(obj as ArchivePage);
+
+            public bool Equals(ArchivePage? other)
+            {
+                // Sha256 compares ordinally, so two spellings of one digest that differ only in
+                // letter case make the pages unequal.
+                if ((object)this != other)
+                    return (object)other != null && this.EqualityContract == other.EqualityContract && EqualityComparer<long>.Default.Equals(offset, other.offset) && EqualityComparer<int>.Default.Equals(length, other.length) && EqualityComparer<int>.Default.Equals(records, other.records) && EqualityComparer<string>.Default.Equals(sha256, other.sha256);
+                return true;
+            }
+
+            /// <summary>
+            /// A field-for-field copy that equals the original under Equals and ==.
+            /// </summary>
+            public ArchivePage Clone() => new ArchivePage(this);
+
+            private ArchivePage(ArchivePage original)
+            {
+                offset = original.offset;
+                length = original.length;
+                records = original.records;
+                sha256 = original.sha256;
+            }
+        }
+    }
+}

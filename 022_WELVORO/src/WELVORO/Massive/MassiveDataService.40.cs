@@ -1,0 +1,300 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
+using System.IO;
+using System.IO.Compression;
+using System.Threading;
+using System.Threading.Tasks;
+using WELVORO.Massive.Models;
+
+namespace WELVORO.Massive
+{
+    public sealed
+    partial
+    class MassiveDataService: IDisposable
+    {
+        private sealed partial class ArchiveLoader2
+        {
+            internal async Task<MassiveFilteredSourceReceipt>
+            FilterReceiptAsync
+            (
+                MassiveMarketArchiveReceipt it, IReadOnlyDictionary<string, long> o
+            )
+            {
+                // WaitAsync only stops this wait on cancellation; PendingTask itself keeps
+                // running.
+                await this.PendingTask.WaitAsync( this.Cancellation ).ConfigureAwait( false );
+                MassiveFilteredSourceReceipt
+                    lx =
+                        new ()
+                        {
+                            CohortSha256 = this.ProviderName, SourceFingerprintId = this.Archive5.SourceFingerprintId, Source = it,
+                            SelectedRecords = it.Records,
+                            SelectedSymbolRecords =
+                                new Dictionary<string, long>( collection: o, comparer: StringComparer.Ordinal )
+                        };
+                lx.SelectedBytes += it.StoredBytes;
+                global::Archive.ArchiveLoader.ReceiptManifestState
+                    state = await this.Archive5.CertifyAsync( it, o, this.Cancellation, null ).ConfigureAwait( continueOnCapturedContext: false );
+                // A reused manifest state skips processing, but the hash, timing and storage steps
+                // below still run.
+                if ( !state.Reused )
+                    await this.Owner.ProcessReceiptAsync( lx, state, this.Cancellation ).ConfigureAwait( continueOnCapturedContext: false );
+                lx.ManifestHashes
+                        [key: this.Owner.ToRelativeArchivePath( this.Owner.ResolveArchivePath( it.SourcePath ) )] =
+                    it.Sha256;
+                // Elapsed time is read after certification and processing, so it covers everything
+                // up to storage.
+                lx.CaptureSeconds = this.Timer.Elapsed.TotalSeconds;
+                // The receipt is stored only once the manifest hash and capture time are set.
+                await MassiveDataService.StoreReceiptAsync( this.ErrorMessage, lx, this.Cancellation ).ConfigureAwait( continueOnCapturedContext: false );
+                return lx;
+            }
+        }
+
+        private sealed class
+        OverlapFilter
+        {
+            public DateTime
+                StartUtc2;
+
+            public DateTime
+                EndUtc2;
+
+            public Func<MassiveArchiveSecurityWindow, bool> Predicate;
+
+            public OverlapFilter() { }
+
+            /// <summary>
+            /// True only when the window starts before StartUtc2 and ends after EndUtc2, both
+            /// strictly, and its quote availability matches the resource value.
+            /// </summary>
+            internal Boolean Overlaps ( MassiveArchiveSecurityWindow ca ) => ca.QuoteAvailability == Resources.Messages.bi ()
+                                                                   && ca.FromUtc < this.StartUtc2
+                                                                   && ca.ToUtc > this.EndUtc2;
+        }
+
+        private sealed class
+        IntervalScope
+        {
+            public MassiveProviderUnavailableInterval
+                UnavailableInterval;
+
+            public IntervalScope() { }
+
+            /// <summary>
+            /// Overlap with shared endpoints excluded: a window from 10:00 to 11:00 against an
+            /// interval from 11:00 to 12:00 gives false.
+            /// </summary>
+            internal Boolean IsWithinUnavailable ( MassiveArchiveSecurityWindow ca ) => ca.FromUtc < this.UnavailableInterval.ToUtc
+                                                                   && ca.ToUtc > this.UnavailableInterval.FromUtc;
+        }
+
+        private sealed class
+        TupleWindowFilter
+        {
+            public (DateOnly, Boolean, DateTime, DateTime, IReadOnlyDictionary<string, long>)
+                WindowTuple;
+
+            /// <summary>
+            /// Item3 acts as the lower bound and Item4 as the upper bound.
+            /// </summary>
+            internal Boolean IsInTupleRange ( MassiveArchiveSecurityWindow ca ) => ca.FromUtc < this.WindowTuple.Item4
+                                                                   && ca.ToUtc > this.WindowTuple.Item3;
+        }
+
+        private sealed class
+        LoadContext2
+        {
+            public IReadOnlyList<(DateTime, DateTime)>
+                ExcludedRanges;
+
+            public DateTime
+                Day;
+
+            public Boolean
+                Enabled;
+
+            public MassiveQuoteStorageMode?
+                StorageMode;
+
+            /// <summary>
+            /// Excluded ranges are merged into coverage, so they count as covered. The check spans
+            /// Day to Day plus one day.
+            /// </summary>
+            internal Boolean AcceptsArchive ( MassiveQuoteArchive.ArchiveManifest ca ) =>
+                MassiveQuoteArchive.DescribeManifest ( ca ) == null
+                && MassiveQuoteArchive.FindFirstCoverageGap
+                   (
+                       MassiveDataService.MergeTimeWindows ( MassiveQuoteArchive.MergeCoverage ( ca ), this.ExcludedRanges ),
+                       this.Day, this.Day.AddDays ( value: 1.0 )
+                   ) == null;
+
+            /// <summary>
+            /// Enabled is tested first, so a disabled context skips the manifest and gap checks.
+            /// </summary>
+            internal Boolean AcceptsWithMode ( MassiveQuoteArchive.ArchiveManifest ca ) => this.Enabled
+                                                                   && this.AcceptsArchive ( ca )
+                                                                   && MassiveDataService.MatchesStorageMode ( ca, this.StorageMode );
+        }
+
+        private sealed class
+        QueryWindow
+        {
+            public IReadOnlyList<(DateTime, DateTime)>
+                ExcludedWindows;
+
+            public DateTime
+                SliceStart;
+
+            public DateTime
+                SliceEnd;
+
+            /// <summary>
+            /// This is the same rule as AcceptsArchive, applied to an explicit slice instead of a
+            /// whole day.
+            /// </summary>
+            internal Boolean AcceptsSlice ( MassiveQuoteArchive.ArchiveManifest ca ) =>
+                MassiveQuoteArchive.DescribeManifest ( ca ) == null
+                && MassiveQuoteArchive.FindFirstCoverageGap
+                   (
+                       MassiveDataService.MergeTimeWindows ( MassiveQuoteArchive.MergeCoverage ( ca ), this.ExcludedWindows ),
+                       this.SliceStart, this.SliceEnd
+                   ) == null;
+        }
+
+        private sealed class
+        ArchiveJob2
+        {
+            public List<MassiveQuoteTick>
+                Ticks;
+
+            public String
+                SourcePath3;
+
+            public MassiveQuoteArchive.ArchiveManifest
+                Archive6;
+
+            public CancellationToken
+                CancelToken;
+
+            public DateTime
+                StartUtc4;
+
+            public DateTime
+                EndUtc4;
+
+            internal async Task WriteAsync ()
+            {
+                // An empty buffer adds no block.
+                if ( this.Ticks.Count == 0 )
+                    return;
+                MassiveQuoteArchive.ArchiveBlock
+                    block =
+                        await MassiveQuoteArchive.CompressQuoteBlockAsync
+                        (
+                            this.SourcePath3, this.Archive6, this.Ticks, this.CancelToken,
+                            CompressionLevel.SmallestSize
+                        ).ConfigureAwait ( continueOnCapturedContext: false );
+                block.Transport = Resources.Messages.bK ();
+                // Every block gets the job's full start and end bounds, not the times of its own
+                // ticks.
+                block.CoverageStartUtc = this.StartUtc4;
+                block.CoverageEndUtc = this.EndUtc4;
+                this.Archive6.Blocks.Add ( block );
+                // Ticks are cleared only after the block is added. If compression throws, the
+                // buffer and Blocks stay unchanged.
+                this.Ticks.Clear ();
+                MassiveDataService.EnsureDiskSpace ( this.SourcePath3 );
+            }
+
+            internal async Task AddTickAsync ( MassiveQuoteTick tick )
+            {
+                this.Ticks.Add ( item: tick );
+                // The count is checked for equality because each flush clears the list, so it
+                // never goes past 50,000. The caller must call WriteAsync to flush a final partial
+                // batch.
+                if ( this.Ticks.Count == 50000 )
+                    await this.WriteAsync ().ConfigureAwait ( continueOnCapturedContext: false );
+            }
+        }
+
+        private sealed class
+        ProofWriter
+        {
+            public ArchiveProof
+                Proof;
+
+            /// <summary>
+            /// The proof bytes are written in one call. The stream is neither flushed nor disposed
+            /// here.
+            /// </summary>
+            internal Task WriteProofAsync ( Stream ca, CancellationToken cb ) => ca.WriteAsync ( this.Proof.ProofBytes, cb ).AsTask ();
+        }
+
+        private sealed class
+        SecurityWindowSource
+        {
+            public DateTime
+                UpperBoundUtc;
+
+            public DateTime
+                LowerBoundUtc;
+
+            internal Boolean OverlapsRange ( MassiveArchiveSecurityWindow ca ) => ca.FromUtc < this.UpperBoundUtc
+                                                                   && ca.ToUtc > this.LowerBoundUtc;
+
+            /// <summary>
+            /// This gives the intersection of the window and the bounds. For example, a window from
+            /// 09:00 to 17:00 with bounds 10:00 to 12:00 gives (10:00, 12:00). Start is not above
+            /// end only when OverlapsRange holds.
+            /// </summary>
+            internal (DateTime, DateTime) ClipToRange ( MassiveArchiveSecurityWindow ca ) =>
+                ( ca.FromUtc > this.LowerBoundUtc ? ca.FromUtc : this.LowerBoundUtc,
+                  ca.ToUtc < this.UpperBoundUtc ? ca.ToUtc : this.UpperBoundUtc );
+        }
+
+        private sealed class
+        MergeContext
+        {
+            public DateTime
+                StartUtc3;
+
+            public DateTime
+                EndUtc3;
+
+            public Func<MassiveArchiveSecurityWindow, bool> Predicate;
+
+            /// <summary>
+            /// This is the same strict containment test as OverlapFilter, without the availability
+            /// check.
+            /// </summary>
+            internal Boolean OverlapsBound ( MassiveArchiveSecurityWindow ca ) => ca.FromUtc < this.StartUtc3
+                                                                   && ca.ToUtc > this.EndUtc3;
+        }
+
+        private sealed class
+        ArchiveCursor
+        {
+            public DateTime
+                StartUtc5;
+
+            public DateTime
+                EndUtc5;
+
+            internal Boolean OverlapsSpan ( MassiveArchiveSecurityWindow ca ) => ca.FromUtc < this.StartUtc5
+                                                                   && ca.ToUtc > this.EndUtc5;
+        }
+
+        private sealed partial class
+        CohortContext2
+        {
+            public String
+                Label;
+
+            public Func<MassiveArchiveSecurityWindow, bool> FirstFilter;
+
+            public Func<MassiveArchiveSecurityWindow, bool> SecondFilter;
+        }
+    }
+}

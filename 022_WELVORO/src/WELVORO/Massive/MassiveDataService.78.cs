@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Net.Http.Headers;
+using System.IO.Compression;
+using System.Net.WebSockets;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using Microsoft.Extensions.Logging;
+using WELVORO.Data;
+using WELVORO.Massive.Models;
+using WELVORO.Core;
+using Resources;
+
+namespace WELVORO.Massive;
+
+public sealed partial class MassiveDataService : IDisposable
+{
+    internal async Task<IReadOnlyCollection<MassiveTickerDetails>> LoadAllTickerDetailsAsync(CancellationToken cancellationToken)
+    {
+        // Keys ignore case, so tickers differing only in letter case count as the same ticker.
+        var tickerDetailsByTicker = new Dictionary<string, MassiveTickerDetails>(StringComparer.OrdinalIgnoreCase);
+        var query = new Dictionary<string, string>
+        {
+            [Messages.cS()] = Messages.lA(),
+            [Messages.cU()] = Messages.lb(),
+            [Messages.@do()] = Messages.lC(),
+            [Messages.dn()] = Messages.Bw(),
+            [Messages.dm()] = Messages.dN()
+        };
+
+        await foreach (var element in RestClient.b(Messages.Lz(), query, cancellationToken).ConfigureAwait(false))
+        {
+            // A single non-object element aborts the whole load rather than being skipped.
+            if (element.ValueKind != JsonValueKind.Object)
+                throw new InvalidDataException(Messages.mE());
+
+            var type = ReadOptionalString(element, Messages.ct(), Messages.cR());
+            if (type == null || !IsSupportedValue(type))
+                continue;
+
+            var details = ParseTickerDetails(element, (string)null);
+            if (!details.Active)
+                continue;
+
+            // A repeated ticker is tolerated only when it compares equal to the stored entry; the
+            // first entry is kept, and any conflicting repeat throws.
+            if (!tickerDetailsByTicker.TryAdd(details.Ticker, details)
+                && tickerDetailsByTicker[details.Ticker] != details)
+                throw new InvalidDataException(Messages.me() + details.Ticker + Messages.ah());
+        }
+
+        // An empty result is treated as bad data, never returned to callers.
+        if (tickerDetailsByTicker.Count == 0)
+            throw new InvalidDataException(Messages.mF());
+
+        return tickerDetailsByTicker.Values;
+    }
+
+    internal async Task<List<MassiveAggregateBar>> GetAggregateBarsAsync(
+        string ticker,
+        string timespan,
+        DateTime from,
+        DateTime to,
+        CancellationToken cancellationToken,
+        int multiplier,
+        CoverageRecorder coverageRecorder)
+    {
+        (from, to) = NormalizeUtcRange(from, to, Messages.mf());
+
+        // Runs after UTC normalization, widening the range to whole days: a start of 10:30 becomes
+        // 00:00 that day.
+        if (timespan == Messages.cG())
+        {
+            from = from.Date;
+            to = ToEndOfDayUtc(to);
+        }
+
+        if (timespan == Messages.Lu() && multiplier == 1)
+            return await GetAggregateBarsAsync(ticker, from, to, coverageRecorder, cancellationToken).ConfigureAwait(false);
+
+        // Flat files are used only with multiplier 1, the preference enabled and a client present;
+        // otherwise the request falls through to the API path.
+        if (multiplier == 1
+            && configuration.PreferFlatFiles
+            && (timespan == Messages.cG() || timespan == Messages.LV())
+            && FlatFileClient != null)
+            return await GetAggregateBarsRefreshAsync(ticker, timespan, from, to, cancellationToken, coverageRecorder).ConfigureAwait(false);
+
+        return await GetAggregateBarsDetailedAsync(ticker, timespan, from, to, cancellationToken, multiplier, true, false, coverageRecorder, null).ConfigureAwait(false);
+    }
+}

@@ -1,0 +1,168 @@
+using System.Text;
+using WELVORO.Core.Models;
+using WELVORO.Data.Fusion;
+using WELVORO.Data.Loading;
+using WELVORO.Massive.Models;
+using global::WELVORO.Engine.Native;
+
+using Microsoft.Extensions.Logging;
+
+namespace WELVORO.Massive;
+
+public sealed partial class MassiveDataWriter
+{
+   private async Task WriteBarsAsync(
+      string symbol,
+      AssetClass assetClass,
+      string folderName,
+      NativeAmmbTimeframeType timeframe,
+      IReadOnlyList<MassiveAggregateBar> bars,
+      CancellationToken cancellationToken,
+      Func<string, CancellationToken, Task> onFileWritten,
+      MarketDataCoverageRange? coverage = null)
+   {
+      var writer = new BarStreamWriter();
+      writer.Timeframe = timeframe;
+      string path = Path.Combine(
+         dataFolder,
+         GetAssetClassFolder(assetClass),
+         rr.vt.bg(),
+         folderName,
+         symbol.ToLowerInvariant() + rr.vt.bS());
+      writer.BarsByTime = new SortedDictionary<DateTime, MassiveAggregateBar>();
+
+      if (File.Exists(path))
+      {
+         AmmbHeader header = AmmbHeaderReader.Read(path);
+         BinaryBarReader.BarType recordType = header.RecordType;
+         bool supported = recordType is BinaryBarReader.BarType.Legacy
+            or BinaryBarReader.BarType.Massive
+            or BinaryBarReader.BarType.MassiveWide;
+         if (!supported)
+            throw CreateFormatException(path, rr.vt.oL());
+
+         AmmbFileIntegrity.RequireCompatibleForMerge(path, 2, (int)header.RecordType, writer.Timeframe, null, true, rr.vt.ol(), null);
+         long scale = AmmbQuantityEncoding.ReadMassiveScale(path);
+         var range = BinaryBarReader.GetTimestampRange(path);
+         if (range.HasValue)
+         {
+            NativeAmmbBarRecord[] records = NativeEngine.DecodeAmmbBars(
+               path,
+               range.Value.Item1,
+               range.Value.Item2.AddMilliseconds(1d),
+               TimeZoneInfo.Utc.Id);
+            for (int i = 0; i < records.Length; i++)
+            {
+               NativeAmmbBarRecord record = records[i];
+               cancellationToken.ThrowIfCancellationRequested();
+               // Stored bars inside the refreshed span are dropped, so that span holds only the
+               // new bars. Add throws if the file yields a timestamp twice.
+               if (!IsWithinCoverageRange(coverage, record.Timestamp))
+               {
+                  writer.BarsByTime.Add(
+                     record.Timestamp,
+                     new MassiveAggregateBar(
+                        symbol,
+                        record.Timestamp,
+                        record.Open,
+                        record.High,
+                        record.Low,
+                        record.Close,
+                        (decimal)record.Volume / scale,
+                        record.VolumeWeightedAveragePrice,
+                        record.SourceCount));
+               }
+            }
+         }
+      }
+
+      foreach (MassiveAggregateBar bar in bars)
+      {
+         DateTime key = writer.Timeframe == NativeAmmbTimeframeType.Daily
+            ? bar.TimestampUtc.Date
+            : bar.TimestampUtc;
+         // The indexer overwrites, so a new bar replaces a stored bar with the same key. Daily
+         // keys are cut to the date, so any time of day lands on one entry.
+         writer.BarsByTime[key] = bar with { TimestampUtc = key };
+      }
+
+      // Scales are chosen after the merge so they fit both stored and new bars.
+      writer.QuantityScale = AmmbQuantityEncoding.SelectScale(writer.BarsByTime.Values.Select(bar => bar.Volume));
+      writer.PriceScaleExponent = FindScaleIndex(writer.BarsByTime.Values, true, int.MaxValue);
+      // The wide format is used when no price scale fits the int bound or any bar lacks a weighted
+      // price. It is then retried against the long bound.
+      writer.HasTradeCounts = writer.PriceScaleExponent < 0
+         || writer.BarsByTime.Values.Any(bar => !bar.VolumeWeightedPrice.HasValue);
+      if (writer.HasTradeCounts)
+         writer.PriceScaleExponent = FindScaleIndex(writer.BarsByTime.Values, false, long.MaxValue);
+      // A negative index means no scale fits even the wide format. The check also keeps the table
+      // lookup below in range.
+      if (writer.PriceScaleExponent < 0)
+         throw new InvalidDataException(rr.vt.oM());
+
+      writer.HeaderFlags = LookupTable[writer.PriceScaleExponent];
+      writer.BarKind = writer.HasTradeCounts ? BinaryBarReader.BarType.MassiveWide : BinaryBarReader.BarType.Massive;
+      string headerText = writer.Timeframe == NativeAmmbTimeframeType.Daily ? rr.vt.Fd() : rr.vt.aR();
+      writer.Payload = Encoding.UTF8.GetBytes(headerText);
+      await AmmbAtomicFileWriter.WriteAsync(path, writer.WriteAsync, onFileWritten, cancellationToken).ConfigureAwait(false);
+   }
+
+   internal async Task WriteBarsWithReplaceAsync(
+      string symbol,
+      AssetClass assetClass,
+      IEnumerable<MassiveAggregateBar> bars,
+      Func<string, CancellationToken, Task> onFileWritten,
+      CancellationToken cancellationToken,
+      MarketDataCoverageRange? coverage = null)
+   {
+      // Materialized once because the bars are enumerated more than once.
+      var barList = bars.ToList();
+      ValidateBars(barList, rr.vt.Lu());
+      if (IsCachedFileCurrent(symbol, assetClass, rr.vt.DT(), barList))
+      {
+         await WriteBarsAsync(
+            symbol,
+            assetClass,
+            rr.vt.DT(),
+            NativeAmmbTimeframeType.MinuteMs,
+            barList,
+            cancellationToken,
+            onFileWritten,
+            coverage).ConfigureAwait(false);
+         return;
+      }
+
+      string directory = Path.Combine(dataFolder, GetAssetClassFolder(assetClass), rr.vt.bg(), rr.vt.DT());
+      Directory.CreateDirectory(directory);
+      string filePath = Path.Combine(directory, symbol.ToLowerInvariant() + rr.vt.bS());
+      var encodedBars = new SortedDictionary<long, EncodedBar>();
+      if (File.Exists(filePath))
+         await WriteIntKeyedFileAsync(filePath, encodedBars, cancellationToken, coverage).ConfigureAwait(false);
+
+      foreach (MassiveAggregateBar bar in barList)
+      {
+         DateTime local = TimeZoneInfo.ConvertTimeFromUtc(bar.TimestampUtc, MarketZone);
+         TimeSpan timeOfDay = local.TimeOfDay;
+         // Day and time come from the market zone, not UTC.
+         int date = local.Year * 10000 + local.Month * 100 + local.Day;
+         int msFromMidnight = (int)timeOfDay.TotalMilliseconds;
+         // The key packs the day as yyyyMMdd times 10^8 plus milliseconds since midnight, so keys
+         // sort by day, then time. Milliseconds stay below 86,400,000, so they never spill into
+         // the day digits. For example, 09:30 adds 34,200,000.
+         long key = date * 100000000L + msFromMidnight;
+         encodedBars[key] = new EncodedBar(
+            date,
+            msFromMidnight,
+            EncodePrice(bar.Open),
+            EncodePrice(bar.High),
+            EncodePrice(bar.Low),
+            EncodePrice(bar.Close),
+            MassiveQuantity.RequireWholeUnits(bar.Volume, rr.vt.om()),
+            ToInt32Checked(bar.TradeCount.GetValueOrDefault(), rr.vt.oN()),
+            EncodeOptionalPrice(bar.VolumeWeightedPrice));
+      }
+
+      await WriteTickFileWithHookAsync(filePath, rr.vt.aR(), encodedBars, onFileWritten, cancellationToken).ConfigureAwait(false);
+      logger?.LogDebug(rr.vt.on(), encodedBars.Count, symbol);
+   }
+}
