@@ -11,6 +11,7 @@ using Trading;
 using WELVORO.Core.LiveBroker;
 using Google.Protobuf;
 using Microsoft.Extensions.Logging;
+using ResourceLookup = Resources;
 
 namespace WELVORO.InteractiveBrokers;
 

@@ -1,5 +1,6 @@
 using WELVORO.Core.LiveBroker;
 using Trading;
+using Resources;
 
 namespace WELVORO.InteractiveBrokers;
 

@@ -7,6 +7,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using WELVORO.Core.Models;
+using ResourceLookup = Resources;
 
 namespace WELVORO.InteractiveBrokers;
 

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Trading;
+using ResourceLookup = Resources;
 
 namespace WELVORO.InteractiveBrokers;
 

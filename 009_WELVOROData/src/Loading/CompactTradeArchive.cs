@@ -3,6 +3,7 @@ using System.IO.Compression;
 using System.Text.Json;
 using WELVORO.Core.Models;
 using App.Text;
+using Messages = App.Text;
 
 namespace WELVORO.Data.Loading;
 

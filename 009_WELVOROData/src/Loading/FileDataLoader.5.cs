@@ -7,6 +7,7 @@ using Microsoft.Extensions.Logging;
 using WELVORO.Core.AmbPersistence;
 using WELVORO.Engine.Native;
 using App.Text;
+using Messages = App.Text;
 
 namespace WELVORO.Data.Loading;
 

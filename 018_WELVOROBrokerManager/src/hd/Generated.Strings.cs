@@ -3,7 +3,7 @@ using System.Text;
 namespace hd
 {
     [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
-    internal partial class StringTable
+    internal partial class jz
     {
         /// <summary>
         /// This holds the UTF-8 bytes of every entry back to back, with no separators or length

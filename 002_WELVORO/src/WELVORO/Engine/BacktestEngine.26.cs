@@ -17,6 +17,7 @@ using WELVORO.Engine.EventQueue;
 using WELVORO.Engine.Results;
 using WELVORO.Engine.Scheduling;
 using WELVORO.Optimization;
+using Resources;
 
 namespace WELVORO.Engine;
 

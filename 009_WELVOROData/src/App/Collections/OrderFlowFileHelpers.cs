@@ -8,6 +8,7 @@ using App.Text;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using Messages = App.Text;
 
 namespace App.Collections;
 

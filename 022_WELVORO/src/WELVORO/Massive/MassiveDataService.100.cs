@@ -1,3 +1,4 @@
+using Resources;
 namespace WELVORO.Massive;
 
 public sealed partial class MassiveDataService : IDisposable

@@ -2,7 +2,7 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using WELVORO.Data.Loading;
-using WELVORO.Massive.Resources;
+using Resources;
 using Archive;
 
 namespace WELVORO.Massive;

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text.Json;
 using WELVORO.Data.Loading;
+using Resources;
 
 namespace WELVORO.Massive;
 

@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using WELVORO.Core.IO;
 using WELVORO.Data.Loading;
+using Resources;
 
 namespace WELVORO.Massive;
 

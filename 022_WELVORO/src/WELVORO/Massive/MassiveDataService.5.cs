@@ -6,6 +6,7 @@ using System.Linq;
 using WELVORO.Core.MarketData;
 using WELVORO.Massive.Models;
 using WELVORO.Data.Loading;
+using rr = Resources;
 namespace WELVORO.Massive;
 
 /// <summary>

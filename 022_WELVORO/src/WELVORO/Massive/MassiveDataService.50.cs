@@ -12,6 +12,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using WELVORO.Massive.rr;
 using Archive;
+using Resources;
 
 namespace WELVORO.Massive;
 

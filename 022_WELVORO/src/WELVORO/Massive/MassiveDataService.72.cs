@@ -9,6 +9,7 @@ using WELVORO.Data.Models;
 using WELVORO.Data.Services;
 using WELVORO.Massive.Models;
 using Microsoft.Extensions.Logging;
+using rr = Resources;
 
 namespace WELVORO.Massive;
 

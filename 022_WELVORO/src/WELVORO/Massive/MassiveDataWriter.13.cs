@@ -3,6 +3,7 @@ using WELVORO.Data.Loading;
 using WELVORO.Engine.Native;
 using WELVORO.Massive.Models;
 using Microsoft.Extensions.Logging;
+using Resources;
 
 namespace WELVORO.Massive;
 

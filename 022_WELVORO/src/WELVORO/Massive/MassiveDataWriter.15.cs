@@ -6,6 +6,7 @@ using WELVORO.Massive.Models;
 using global::WELVORO.Engine.Native;
 
 using Microsoft.Extensions.Logging;
+using rr = Resources;
 
 namespace WELVORO.Massive;
 

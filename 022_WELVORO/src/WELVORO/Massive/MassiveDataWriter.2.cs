@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using WELVORO.Core.Models;
 using WELVORO.Data.Loading;
 using WELVORO.Massive.Models;
+using Resources;
 
 namespace WELVORO.Massive;
 

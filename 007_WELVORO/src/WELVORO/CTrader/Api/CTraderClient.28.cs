@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using WELVORO.CTrader.Configuration;
 using WELVORO.Core.Concurrency;
 using WELVORO.Core.Security;
+using Localization2 = Localization;
 
 namespace WELVORO.CTrader.Api;
 

@@ -7,6 +7,7 @@ using WELVORO.Api.Services.AccountFigures;
 using WELVORO.Api.Services.Notifications;
 using WELVORO.Core.LiveBroker;
 using WELVORO.CTrader.Configuration;
+using Messages = Localization.Messages;
 
 namespace WELVORO.Api.Services
 {

@@ -11,6 +11,7 @@ using WELVORO.Api.Services.Notifications;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
 using WELVORO.Engine.Execution.OrderManager;
+using Messages = Localization.Messages;
 
 namespace WELVORO.Api.Services
 {

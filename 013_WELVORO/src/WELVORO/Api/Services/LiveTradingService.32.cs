@@ -6,6 +6,7 @@ using WELVORO.CTrader.Services;
 using WELVORO.Core.Models;
 using WELVORO.Data.Loading;
 using Microsoft.Extensions.Logging;
+using Messages = Localization.Messages;
 
 namespace WELVORO.Api.Services
 {

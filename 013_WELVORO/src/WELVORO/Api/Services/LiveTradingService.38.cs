@@ -35,6 +35,7 @@ using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text.Json;
 using System.Threading.Channels;
+using Messages = Localization.Messages;
 namespace WELVORO.Api.Services
 {
     public sealed partial class LiveTradingService : AccountFigures.IAccountFiguresTargetSource, IDisposable, INotificationActionExecutor

@@ -8,6 +8,7 @@ using WELVORO.Api.Models;
 using WELVORO.Api.Services.AccountFigures;
 using WELVORO.Api.Services.Notifications;
 using Backtesting;
+using Messages = Localization.Messages;
 
 namespace WELVORO.Api.Services;
 

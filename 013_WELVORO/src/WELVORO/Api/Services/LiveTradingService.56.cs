@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using WELVORO.Api.Services.Notifications;
+using Messages = Localization.Messages;
 
 namespace WELVORO.Api.Services
 {

@@ -22,6 +22,7 @@ using Microsoft.Extensions.Logging;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Platform.Contracts.Domain;
 using WELVORO.Api.Services.Notifications;
+using Messages = Localization.Messages;
 
 namespace WELVORO.Api.Services;
 

@@ -10,6 +10,7 @@ using WELVORO.Core.Services;
 using WELVORO.Execution;
 using WELVORO.PluginSdk;
 using WELVORO.Platform.Contracts;
+using Messages = Localization.Messages;
 
 namespace WELVORO.Api.Services;
 

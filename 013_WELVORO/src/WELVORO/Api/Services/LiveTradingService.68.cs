@@ -12,6 +12,7 @@ using WELVORO.CTrader.Api;
 using WELVORO.CTrader.Services;
 using WELVORO.Data.Loading;
 using Microsoft.Extensions.Logging;
+using Messages = Localization.Messages;
 
 namespace WELVORO.Api.Services;
 

@@ -50,6 +50,7 @@ using WELVORO.Data.Contracts;
 using WELVORO.Data.Execution;
 using WELVORO.Simulation;
 using Backtesting;
+using Messages = Localization.Messages;
 
 namespace WELVORO.Api.Services;
 

@@ -4,6 +4,7 @@ using WELVORO.Engine;
 using WELVORO.CTrader.Api;
 using WELVORO.Api.Models;
 using Microsoft.Extensions.Logging;
+using Messages = Localization.Messages;
 
 namespace WELVORO.Api.Services;
 

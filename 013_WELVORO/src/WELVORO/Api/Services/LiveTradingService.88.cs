@@ -8,6 +8,7 @@ using WELVORO.Api.Services.Notifications;
 using WELVORO.Core.Events;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
+using Messages = Localization.Messages;
 
 namespace WELVORO.Api.Services;
 

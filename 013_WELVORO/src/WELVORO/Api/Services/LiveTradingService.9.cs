@@ -6,6 +6,7 @@ using WELVORO.Api.Services.Notifications;
 using WELVORO.Api.Models;
 using WELVORO.Data.Loading;
 using Analytics.Series;
+using Messages = Localization.Messages;
 
 namespace WELVORO.Api.Services;
 

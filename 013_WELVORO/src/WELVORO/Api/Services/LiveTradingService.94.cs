@@ -4,6 +4,7 @@ using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
 using WELVORO.Engine;
 using Microsoft.Extensions.Logging;
+using Messages = Localization.Messages;
 
 namespace WELVORO.Api.Services;
 

@@ -8,6 +8,7 @@ using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
 using Backtesting;
 using Microsoft.Extensions.Logging;
+using Messages = Localization.Messages;
 
 namespace WELVORO.Api.Services;
 public sealed partial class LiveTradingService : IAccountFiguresTargetSource, IDisposable, INotificationActionExecutor

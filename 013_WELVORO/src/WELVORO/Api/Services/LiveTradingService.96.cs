@@ -3,6 +3,7 @@ using WELVORO.Api.Services.Notifications;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Massive;
 using Microsoft.Extensions.Logging;
+using Messages = Localization.Messages;
 
 namespace WELVORO.Api.Services;
 

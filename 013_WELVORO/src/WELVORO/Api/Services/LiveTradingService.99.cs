@@ -2,6 +2,7 @@ using WELVORO.Api.Models;
 using WELVORO.Api.Services.Notifications;
 using WELVORO.Core.LiveBroker;
 using Microsoft.Extensions.Logging;
+using Messages = Localization.Messages;
 
 namespace WELVORO.Api.Services;
 

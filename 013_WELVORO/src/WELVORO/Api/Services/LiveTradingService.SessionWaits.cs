@@ -1,6 +1,7 @@
 using WELVORO.Api.Models;
 using WELVORO.Core.LiveBroker;
 using Microsoft.Extensions.Logging;
+using Messages = Localization.Messages;
 
 namespace WELVORO.Api.Services;
 
