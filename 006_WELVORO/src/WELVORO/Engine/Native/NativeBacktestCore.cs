@@ -512,6 +512,27 @@ public sealed partial class NativeBacktestCore : IDisposable
         }
     }
 
+    /// <summary>
+    /// Batch drain into the shared fire buffer. A batch that fills the buffer may have more fires
+    /// behind it, so the drain repeats until a batch comes back short.
+    /// </summary>
+    private unsafe NativeTimerFire[] Drain(TimerFireCallback pinvoke) {
+        var buffer = GetTimerFireBuffer();
+        var fires = new List<NativeTimerFire>();
+        while (true) {
+            int count;
+            fixed (RawTimerFire* firesPtr = buffer) {
+                NativeEngine.ThrowOnError(pinvoke(firesPtr, &count));
+            }
+            for (var index = 0; index < count; index++) {
+                fires.Add(buffer[index].ToTimerFire(timeKind));
+            }
+            if (count < TimerFireBufferCapacity) {
+                return fires.ToArray();
+            }
+        }
+    }
+
     private RawTimerFire[] GetTimerFireBuffer() {
         // Fast path without the lock once the buffer exists. The lock is only taken for the first
         // allocation, and the null check is repeated inside it so two racing callers allocate

@@ -676,8 +676,8 @@ public static partial class NativeEngine
             ref raw, ref notional, ref minimumValue, ref maximumValue, ref percentValue,
             (int)rounding, ref incrementValue, ref priorValue, out var delta,out var assessed));
         return new NativeCommissionAssessment(
-            delta.ToDecimal(),
-            assessed.ToDecimal());
+            assessed.ToDecimal(),
+            delta.ToDecimal());
     }
 
     public static NativeCorporateActionSplitAdjustment ApplyCorporateActionSplit(
@@ -1488,7 +1488,7 @@ public static partial class NativeEngine
         internal static partial void AmmbTickReaderClose(nint reader);
 
         [LibraryImport(LibraryName, EntryPoint = "welvoro_native_ammb_consolidate_bars")]
-        internal static unsafe partial NativeEngineError AmmbConsolidateBars(BarRecordNative* bars, int count, int sourceTimeframe, int targetTimeframe, int sourceType, long startTicks, long endExclusiveTicks, BarBuffer* result);
+        internal static unsafe partial NativeEngineError AmmbConsolidateBars(BarRecordNative* bars, int count, int targetUnit, int targetValue, int alignmentMode, long sessionOffsetTicks, long flushTicks, BarBuffer* result);
 
         [LibraryImport(LibraryName, EntryPoint = "welvoro_native_ammb_free_bars")]
         internal static unsafe partial void AmmbFreeBars(BarRecordNative* items);
@@ -1533,7 +1533,7 @@ public static partial class NativeEngine
         internal static unsafe partial NativeEngineError DotF64(double* left, double* right, int length, double* result);
 
         [LibraryImport(LibraryName, EntryPoint = "welvoro_native_accounting_tiered_margin")]
-        internal static unsafe partial NativeEngineError AccountingTieredMargin(int direction, CompactDecimal* quantity, CompactDecimal* price, CompactDecimal* contractSize, TierValue* tiers, int tierCount, CompactDecimal* result);
+        internal static unsafe partial NativeEngineError AccountingTieredMargin(int schemaVersion, CompactDecimal* exposureBefore, CompactDecimal* exposureAfter, CompactDecimal* accountLeverage, TierValue* tiers, int tierCount, CompactDecimal* result);
 
         [LibraryImport(LibraryName, EntryPoint = "welvoro_native_factor_residual_shrinkage")]
         internal static unsafe partial NativeEngineError FactorResidualShrinkage(int mode, int baseFactorCount, double* xtx, double* xty, double* yty, int sampleCount, int* selected, double* ridge, double* weights);
@@ -1586,10 +1586,10 @@ public static partial class NativeEngine
         internal static unsafe partial NativeEngineError OptimizationAverageFitness(double* fitness, int* validity, int count, int start, int length, double* average, int* validCount, int* invalidCount);
 
         [LibraryImport(LibraryName, EntryPoint = "welvoro_native_optimization_equity_metrics")]
-        internal static unsafe partial NativeEngineError OptimizationEquityMetrics(long* timestampsTicks, double* equity, int count, double startingCash, NativeOptimizationEquityMetricsResult* result);
+        internal static unsafe partial NativeEngineError OptimizationEquityMetrics(long* timestampsTicks, double* equity, int count, double recencyLambda, NativeOptimizationEquityMetricsResult* result);
 
         [LibraryImport(LibraryName, EntryPoint = "welvoro_native_optimization_equity_risk_metrics")]
-        internal static unsafe partial NativeEngineError OptimizationEquityRiskMetrics(long* timestampsTicks, double* equity, int count, double startingCash, NativeOptimizationEquityRiskMetricsResult* result);
+        internal static unsafe partial NativeEngineError OptimizationEquityRiskMetrics(long* timestampsTicks, double* equity, int count, double recencyLambda, NativeOptimizationEquityRiskMetricsResult* result);
 
         [LibraryImport(LibraryName, EntryPoint = "welvoro_native_optimization_fitness_score")]
         internal static unsafe partial NativeEngineError OptimizationFitnessScore(NativeOptimizationFitnessInput* input, NativeOptimizationFitnessResult* result);
@@ -1604,7 +1604,7 @@ public static partial class NativeEngine
         internal static unsafe partial NativeEngineError PortfolioCombineEquity(long* timestampsTicks, double* cumulativeReturns, int timestampCount, int strategyCount, double* weights, double startingCash, double* equity, DoubleBlock* metrics);
 
         [LibraryImport(LibraryName, EntryPoint = "welvoro_native_accounting_portfolio_observation")]
-        internal static unsafe partial NativeEngineError AccountingPortfolioObservation(NativePortfolioPositionObservation* positions, int positionCount, NativePortfolioAccountObservation* accounts, int accountCount, CompactDecimal* stopOutLevelPct, CompactDecimal* equity, AccountingObservationBuilder* result);
+        internal static unsafe partial NativeEngineError AccountingPortfolioObservation(NativePortfolioPositionObservation* positions, int positionCount, NativePortfolioAccountObservation* accounts, int accountCount, CompactDecimal* peakEquity, CompactDecimal* maxDrawdown, AccountingObservationBuilder* result);
 
         [LibraryImport(LibraryName, EntryPoint = "welvoro_native_portfolio_analyze_equity")]
         internal static unsafe partial NativeEngineError PortfolioAnalyzeEquity(long* timestampsTicks, CompactDecimal* equityValues, double* weights, int weightCount, double* returns, int returnCount, UIntDoubleRecord* records, NativePortfolioAnalyticsSchedule* schedules, int scheduleCount, NativePortfolioAnalyticsWindow* windows, int windowCount, NativePortfolioAnalyticsResult* result);

@@ -45,7 +45,16 @@ public enum NativeEngineCapabilities : ulong
     PortfolioAnalytics = 1UL << 20,
     OptimizationEquityVolatility = 1UL << 21,
     Selection = 1UL << 22,
-    FactorResidualShrinkage = 1UL << 23
+    FactorResidualShrinkage = 1UL << 23,
+    HistoricalQuoteDrain = 1UL << 24,
+    CorporateActions = 1UL << 25,
+    RegimeEngine = 1UL << 26,
+    ExecutionOrchestration = 1UL << 27,
+    RustBacktestDriver = 1UL << 28,
+    NativePluginHost = 1UL << 29,
+    StrategyHostSupervision = 1UL << 30,
+    BrokerPackExecutionRouting = 1UL << 31,
+    StrategyProcessBridge = 1UL << 32
 }
 
 /// <summary>
