@@ -1,4 +1,3 @@
-using WELVORO.Core.Brokerage.Cqg;
 
 namespace WELVORO.Core.Configuration;
 

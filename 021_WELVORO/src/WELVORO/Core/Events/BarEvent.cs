@@ -5,7 +5,7 @@ namespace WELVORO.Core.Events;
 /// <summary>
 /// Emitted by DataEngine when a new bar closes for any subscribed symbol/timeframe.
 /// </summary>
-public sealed record BarEvent(Bar Bar) : EngineEvent
+public sealed record BarEvent(Bar Bar) : EngineEvent(Bar.Timestamp)
 {
     /// <summary>
     /// Read through Bar on each access, so these always match the wrapped bar, even after a

@@ -1,4 +1,3 @@
-using WELVORO.Engine.Native.Types;
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
 

@@ -1,3 +1,4 @@
+using System.Diagnostics.CodeAnalysis;
 using WELVORO.Core.Models;
 
 namespace WELVORO.Core.Events;
@@ -8,6 +9,14 @@ namespace WELVORO.Core.Events;
 /// </summary>
 public sealed record OrderEvent : EngineEvent
 {
+    [SetsRequiredMembers]
+    public OrderEvent(Order Order, OrderStatus PreviousStatus)
+        : base(Order.SubmittedTime)
+    {
+        this.Order = Order;
+        this.PreviousStatus = PreviousStatus;
+    }
+
     public required Order       Order          { get; init; }
     public required OrderStatus PreviousStatus { get; init; }
 

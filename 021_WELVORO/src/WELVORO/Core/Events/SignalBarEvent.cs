@@ -9,7 +9,7 @@ namespace WELVORO.Core.Events;
 /// Separate from BarEvent so the signal heartbeat is unambiguous — strategies
 /// subscribe to SignalBarEvent for evaluation and BarEvent for contextual data.
 /// </summary>
-public sealed record SignalBarEvent(Bar Bar) : EngineEvent
+public sealed record SignalBarEvent(Bar Bar) : EngineEvent(Bar.Timestamp)
 {
     /// <summary>
     /// Computed from Bar rather than stored, so a copy made with a different Bar cannot carry a

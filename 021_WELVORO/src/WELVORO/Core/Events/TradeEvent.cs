@@ -2,10 +2,18 @@ namespace WELVORO.Core.Events;
 
 using System.Text;
 using WELVORO.Core.Models;
-using WELVORO.Core.Engines.Brokers;
 
 public sealed record TradeEvent : EngineEvent
 {
+    /// <summary>A trade event without an entry flag is an exit.</summary>
+    public TradeEvent(Trade Trade, bool IsEntry = false, BrokerExecutionIdentity? BrokerExecution = null)
+        : base(IsEntry ? Trade.EntryTime : Trade.ExitTime ?? Trade.EntryTime)
+    {
+        this.Trade = Trade;
+        this.IsEntry = IsEntry;
+        this.BrokerExecution = BrokerExecution;
+    }
+
     public Trade Trade { get; init; }
 
     /// <summary>

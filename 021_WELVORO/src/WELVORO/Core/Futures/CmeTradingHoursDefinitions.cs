@@ -150,7 +150,7 @@ public static partial class CmeTradingHoursDefinitions
         // closure tomorrow also closes tonight from the reopen time to midnight. An early close
         // tomorrow leaves tonight open.
         CmeHoliday? next = CmeHolidayCalendar.Find(group, date.AddDays(1));
-        if (next is not null && next.Kind != CmeClosureKind.EarlyClose)
+        if (next is not null && next.Kind != CmeHolidayKind.EarlyClose)
         {
             yield return (resumeSecond, SecondsPerDay, next.Name);
         }
@@ -159,7 +159,7 @@ public static partial class CmeTradingHoursDefinitions
         {
             // Early-close entries must carry EarlyCloseLocal, or this throws. Both kinds stay
             // closed until the evening reopen; e.g. a full Globex holiday closes 00:00 to 17:00.
-            yield return current.Kind == CmeClosureKind.EarlyClose
+            yield return current.Kind == CmeHolidayKind.EarlyClose
                 ? (Seconds(current.EarlyCloseLocal!.Value), resumeSecond, current.Name + EarlyCloseTag)
                 : (0, resumeSecond, current.Name);
         }
@@ -181,7 +181,7 @@ public static partial class CmeTradingHoursDefinitions
             2000,
             CmeHolidayCalendar.DefinitionLastYear))
         {
-            if (holiday.Kind == CmeClosureKind.EarlyClose)
+            if (holiday.Kind == CmeHolidayKind.EarlyClose)
             {
                 windows.Add((
                     holiday.TradingDate,

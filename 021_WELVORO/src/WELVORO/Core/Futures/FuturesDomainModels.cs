@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using WELVORO.Core.Contracts.Enums;
 
 namespace WELVORO.Core.Futures;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using WELVORO.Engine.OpenApi;
 
 namespace WELVORO.Core.LiveBroker;
 

@@ -2,7 +2,6 @@ namespace WELVORO.Core.Models;
 
 using System.Collections.Concurrent;
 using System.Threading;
-using WELVORO.Engine.Instruments;
 
 /// <summary>
 /// Determines whether a bare cTrader symbol name is Crypto, Forex or CFD.

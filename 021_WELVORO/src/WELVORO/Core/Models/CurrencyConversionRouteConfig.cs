@@ -1,4 +1,3 @@
-using WELVORO.Engine.Instruments;
 
 namespace WELVORO.Core.Models;
 

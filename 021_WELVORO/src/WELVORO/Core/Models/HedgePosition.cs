@@ -1,4 +1,3 @@
-using WELVORO.Core.Records;
 using System;
 namespace WELVORO.Core.Models;
 

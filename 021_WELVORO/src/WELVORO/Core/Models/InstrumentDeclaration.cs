@@ -1,6 +1,5 @@
 namespace WELVORO.Core.Models;
 
-using WELVORO.Core.Records;
 using System;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;

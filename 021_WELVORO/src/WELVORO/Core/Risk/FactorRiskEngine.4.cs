@@ -8,7 +8,7 @@ namespace WELVORO.Core.Risk;
 
 public sealed partial class FactorRiskEngine : IFactorRiskEngine
 {
-    private static FactorRiskModel EstimateModel(double[][] factors, double[][] returns, int start, int end, FactorRiskSettings settings, CancellationToken cancellationToken)
+    private static EstimateResult EstimateModel(double[][] factors, double[][] returns, int start, int end, FactorRiskSettings settings, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
         int observations = end - start;
@@ -171,7 +171,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
             }
         }
 
-        return new FactorRiskModel(observations, effective, betas, alphas, rSquared, factorCov, residualCov, covariance, sampleFactorCov, weights, residuals, meanResiduals, meanReturns, maxRelativeError);
+        return new EstimateResult(observations, effective, betas, alphas, rSquared, factorCov, residualCov, covariance, sampleFactorCov, weights, residuals, meanResiduals, meanReturns, maxRelativeError);
     }
 
     private static double[] CreateWeights(int count, double halfLife)
@@ -209,12 +209,12 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
         return matrix.Select((row, i) => row.Select((value, j) => value * scales[i] * scales[j]).ToArray()).ToArray();
     }
 
-    private static (double, double) ResidualStatistics(FactorRiskModel model, CancellationToken cancellationToken)
+    private static (double, double) ResidualStatistics(EstimateResult model, CancellationToken cancellationToken)
     {
         return NativeEngine.A(model.Weights, model.Residuals, model.ResidualMeans, model.RSquared, cancellationToken);
     }
 
-    private static double[][] LagCovariance(double[][] returns, int start, FactorRiskModel model, CancellationToken cancellationToken)
+    private static double[][] LagCovariance(double[][] returns, int start, EstimateResult model, CancellationToken cancellationToken)
     {
         int assetCount = model.AssetMeans.Length;
         double[][] matrix = CreateMatrix(assetCount, assetCount);

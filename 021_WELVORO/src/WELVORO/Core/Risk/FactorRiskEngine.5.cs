@@ -1,5 +1,3 @@
-using WELVORO.Core.Domain;
-using WELVORO.Core.Pricing;
 
 namespace WELVORO.Core.Risk;
 
@@ -118,7 +116,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
             variance > 0d ? returns.Average(x => Math.Pow(x - averageReturn, order)) / Math.Pow(variance, order / 2d) : null;
     }
 
-    private static FactorRiskFitDiagnostics A(FactorRiskEngine.ais fit, string[] factorIds)
+    private static FactorRiskFitDiagnostics A(EstimateResult fit, string[] factorIds)
     {
         var factorCount = factorIds.Length;
         var correlations = A(factorCount, factorCount);

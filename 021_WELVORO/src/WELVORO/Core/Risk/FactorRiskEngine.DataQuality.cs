@@ -1,4 +1,3 @@
-using WELVORO.Core.Financial;
 using WELVORO.Core.Models;
 
 namespace WELVORO.Core.Risk;

@@ -1,6 +1,4 @@
 using System.Collections.Immutable;
-using WELVORO.Core.Corporate;
-using WELVORO.Core.PortfolioConstruction;
 
 namespace WELVORO.Core.Risk;
 

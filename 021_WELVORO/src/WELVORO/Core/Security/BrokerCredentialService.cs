@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using WELVORO.Core.Configuration;
 using WELVORO.Core.Concurrency;
+using WELVORO.Core.Policy;
 
 namespace WELVORO.Core.Security;
 
@@ -302,7 +303,7 @@ public sealed class BrokerCredentialService : IBrokerCredentialService
         latest.Entries.Add(nextEntry);
         // Last cancellation point; once the file is replaced the call runs to completion.
         cancellationToken.ThrowIfCancellationRequested();
-        string payload = JsonSerializer.Serialize(latest, BrokerCredentialJsonContext.Default.BrokerCredentialDocument);
+        string payload = JsonSerializer.Serialize(latest, MigratedBrokerCredentialJsonContext.Default.BrokerCredentialDocument);
         if (Encoding.UTF8.GetByteCount(payload) > MaxBytes)
             throw new IOException("The broker credential inventory exceeds the supported size.");
         OwnerOnlyAtomicFile.WriteAllText(_path, payload);
@@ -511,7 +512,7 @@ public sealed class BrokerCredentialService : IBrokerCredentialService
                 // deserialization, so a second value for the same key cannot be silently shadowed.
                 EnsureJsonNative(parsed.RootElement);
                 document = JsonSerializer.Deserialize(content,
-                    BrokerCredentialJsonContext.Default.BrokerCredentialDocument) ?? throw new InvalidDataException(
+                    MigratedBrokerCredentialJsonContext.Default.BrokerCredentialDocument) ?? throw new InvalidDataException(
                     "The broker credential inventory is malformed.");
             }
         }
