@@ -73,11 +73,14 @@ namespace WELVORO.Core.Configuration
             return venue;
         }
 
+        public const string LiveTradingBaseUrlValue = "https://api.alpaca.markets";
+        public const string PaperTradingBaseUrlValue = "https://paper-api.alpaca.markets";
+
         /// <summary>Base URL for live trading API.</summary>
-        public string LiveTradingBaseUrl { get; set; } = "https://api.alpaca.markets";
+        public string LiveTradingBaseUrl { get; set; } = LiveTradingBaseUrlValue;
 
         /// <summary>Paper-trading REST URL unambiguously beginning with paper-api.</summary>
-        public string PaperTradingBaseUrl { get; set; } = "https://paper-api.alpaca.markets";
+        public string PaperTradingBaseUrl { get; set; } = PaperTradingBaseUrlValue;
 
         /// <summary>Override for the trade-update stream, useful for private proxies and tests.</summary>
         public string? LiveTradingWebSocketUrl { get; set; }

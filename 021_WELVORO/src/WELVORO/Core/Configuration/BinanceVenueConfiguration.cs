@@ -31,7 +31,7 @@ public static class BinanceVenueConfiguration
         BinanceApiConfiguration? defaults = null)
     {
         var normalized = options.Normalize();
-        if (normalized.ProviderId != BinanceApiConfiguration.ProviderIdValue)
+        if (normalized.ProviderId != TradingVenueIds.Binance)
             throw new ArgumentException("Expected Binance provider family.", nameof(options));
 
         defaults ??= new BinanceApiConfiguration();

@@ -4,7 +4,7 @@ using System.Net;
 
 public sealed class InteractiveBrokersApiConfiguration
 {
-    public string ConnectionType { get; set; } = WELVORO.Core.TradingAccounts.TradingAccountProviderTypes.NativeInteractiveBrokers;
+    public string ConnectionType { get; set; } = InteractiveBrokersConnectionTypes.WebApi;
     public string TwsHost { get; set; } = "127.0.0.1";
     public int TwsPort { get; set; } = 7497;
     public int TwsClientId { get; set; } = 1;

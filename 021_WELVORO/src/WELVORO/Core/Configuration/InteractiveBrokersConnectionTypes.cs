@@ -6,6 +6,9 @@ public static class InteractiveBrokersConnectionTypes
 
     public const string Tws = "tws";
 
+    /// <summary>TWS or Gateway on this machine, the default socket host.</summary>
+    public const string LocalTwsHost = "127.0.0.1";
+
     public static string Normalize(string? value)
     {
         // Input is trimmed and lower-cased, so " TWS " gives "tws", and null or blank gives

@@ -155,10 +155,9 @@ public sealed class MassiveApiConfiguration
     public int DelayedDataLagMinutes { get; set; } = 15;
 
     /// <summary>
-    /// Selected Massive stocks WebSocket arm: legacy_websocket, real_time_websocket,
-    /// or delayed_websocket.
+    /// Selected Massive live stocks transport: websocket or rest.
     /// </summary>
-    public string LiveTransport { get; set; } = MassiveLiveTransportIds.LegacyWebSocket;
+    public string LiveTransport { get; set; } = MassiveLiveTransportIds.WebSocket;
 
     /// <summary>
     /// When UseDelayedWebSocket is set, the override is ignored and DelayedWebSocketUrl is always
@@ -197,11 +196,11 @@ public sealed class MassiveApiConfiguration
     }
 
     /// <summary>
-    /// Both conditions must hold: the transport must normalize to the delayed id, and the selected
+    /// Both conditions must hold: the transport must normalize to the WebSocket id, and the selected
     /// URL must resolve to a known delay.
     /// </summary>
     public bool UsesDelayedLiveWebSocket(string? realTimeUrlOverride = null) =>
-        MassiveLiveTransportIds.Normalize(LiveTransport) == MassiveLiveTransportIds.DelayedWebSocket &&
+        MassiveLiveTransportIds.Normalize(LiveTransport) == MassiveLiveTransportIds.WebSocket &&
         GetWebSocketDelayMinutes(realTimeUrlOverride).HasValue;
 
     /// <summary>

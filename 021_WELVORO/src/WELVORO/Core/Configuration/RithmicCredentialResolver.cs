@@ -31,7 +31,7 @@ public static class RithmicCredentialResolver
     // configured one, else the live default. The explicit password is never filtered.
     bool configuredPasswordIsTrusted = IsTrustedPasswordSource(
       explicitUri,
-      NormalizeValue(storedCredentials?.Uri) ?? NormalizeValue(configuration.Uri) ?? RithmicSecurity.LiveInternetUri);
+      NormalizeValue(storedCredentials?.Uri) ?? NormalizeValue(configuration.Uri) ?? RithmicApiConfiguration.DefaultUri);
 
     (RithmicCredentialSource Source, string? User, string? Password)[] userSources =
     [
@@ -50,14 +50,14 @@ public static class RithmicCredentialResolver
         configuredPasswordIsTrusted ? NormalizeSecret(configuration.Password) : null)
     ];
 
-    string? resolvedUri = NormalizeValue(uri) ?? NormalizeValue(storedCredentials?.Uri) ?? NormalizeValue(configuration.Uri) ?? RithmicSecurity.LiveInternetUri;
+    string? resolvedUri = NormalizeValue(uri) ?? NormalizeValue(storedCredentials?.Uri) ?? NormalizeValue(configuration.Uri) ?? RithmicApiConfiguration.DefaultUri;
     // Validation runs before anything is returned, so a rejected uri yields no credentials.
     configuration.ValidateServerUri(resolvedUri);
 
     string? resolvedSystem = NormalizeValue(systemName)
       ?? NormalizeValue(storedCredentials?.SystemName)
       ?? NormalizeValue(configuration.SystemName)
-      ?? RithmicSecurity.DefaultSystemName;
+      ?? RithmicApiConfiguration.DefaultSystemName;
 
     string? resolvedUser = null;
     string? resolvedPassword = null;

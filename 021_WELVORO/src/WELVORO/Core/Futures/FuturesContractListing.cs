@@ -47,7 +47,7 @@ public static class FuturesContractListing
         var items = new List<FuturesListingItem>();
         // The continuous row is added only when an active contract resolves, so a product may list
         // just dated months.
-        var active = FuturesRollRules.ResolveActive(product, now, daysOverride: daysOverride, rollOverrides: rollOverrides);
+        var active = FuturesRollRules.ResolveActive(product, now, daysOverride: daysOverride, overrides: rollOverrides);
         if (active is not null)
             items.Add(ActiveItem(product, active));
 
@@ -57,7 +57,7 @@ public static class FuturesContractListing
         // The calendar spans the same MonthsAhead + 1 months as the loop below. ToDictionary
         // throws if two entries share a symbol, ignoring case.
         var calendar = FuturesRollRules.BuildCalendar(
-                product, chicagoDate.Year, chicagoDate.Month, MonthsAhead + 1, daysOverride: daysOverride, rollOverrides: rollOverrides)
+                product, chicagoDate.Year, chicagoDate.Month, MonthsAhead + 1, daysOverride: daysOverride, overrides: rollOverrides)
             .ToDictionary(e => e.Symbol, StringComparer.OrdinalIgnoreCase);
 
         // Only Year and Month are read, so a day clamped by AddMonths (31 Jan to 28 Feb) does not
@@ -115,7 +115,7 @@ public static class FuturesContractListing
         // Null parts means a front-month symbol rather than a dated contract.
         if (parts is not { } contract)
         {
-            var active = FuturesRollRules.ResolveActive(product, now, daysOverride: daysOverride, rollOverrides: rollOverrides);
+            var active = FuturesRollRules.ResolveActive(product, now, daysOverride: daysOverride, overrides: rollOverrides);
             if (active is null)
                 return false;
 
@@ -127,7 +127,7 @@ public static class FuturesContractListing
         // The roll date is computed directly here, so a resolved contract outside the listing
         // window still gets a roll time.
         var rollDate = FuturesRollRules.GetRollTradingDate(
-            product, contract.Year, contract.Month, expiry, daysOverride: daysOverride, rollOverrides: rollOverrides);
+            product, contract.Year, contract.Month, expiry, daysOverride: daysOverride, overrides: rollOverrides);
         item = new FuturesListingItem(
             contract.ToShortSymbol(),
             product.Root,

@@ -162,7 +162,7 @@ public static class FuturesProductCatalog
                 // Contracts with no estimated expiration, or one before fromDate, are skipped, so
                 // the current month drops out once it has expired.
                 if (contract?.ExpirationDate is DateOnly expiration && expiration >= fromDate)
-                    contracts.Add(contract.Value with { Symbol = $"{product.Root}{FuturesSymbology.MonthCode(month)}{year % 100:00}" });
+                    contracts.Add(contract with { Symbol = $"{product.Root}{FuturesSymbology.MonthCode(month)}{year % 100:00}" });
             }
 
             month++;

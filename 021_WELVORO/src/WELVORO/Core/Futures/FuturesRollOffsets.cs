@@ -25,7 +25,7 @@ public static class FuturesRollOffsets
 
     /// <summary>
     /// Only closes taken from the pricing session may freeze, and only once that session has ended.
-    /// FallbackClose never freezes.
+    /// FirstCommonBarAfterRoll never freezes.
     /// </summary>
     public static bool CanFreeze(
         FuturesRollOffsetSource source,
@@ -106,7 +106,7 @@ public static class FuturesRollOffsets
             return new FuturesRollPrices(
                 fromBar.Close,
                 toBar.Close,
-                FuturesRollOffsetSource.FallbackClose,
+                FuturesRollOffsetSource.FirstCommonBarAfterRoll,
                 string.Create(CultureInfo.InvariantCulture, $"common bar {fromBar.Timestamp:O} (pricing {pricingDate:O})"),
                 fromBar.Timestamp);
         }

@@ -44,7 +44,7 @@ public static class FuturesRollRules
 
         var rule = product.Family switch
         {
-            FuturesProductFamily.Equity
+            FuturesProductFamily.EquityIndex
                 => new FuturesRollRule(FuturesRollAnchor.LastTradingDay, EquityAndFxCalendarDays, FuturesRollDayCount.CalendarDays),
             FuturesProductFamily.Energy
                 => new FuturesRollRule(FuturesRollAnchor.LastTradingDay, DeliveryBusinessDays, FuturesRollDayCount.BusinessDays),
@@ -76,7 +76,7 @@ public static class FuturesRollRules
             return null;
         }
 
-        if (product.Family is not (FuturesProductFamily.Energy or FuturesProductFamily.Metal or FuturesProductFamily.Agriculture))
+        if (product.Family is not (FuturesProductFamily.Energy or FuturesProductFamily.Metals or FuturesProductFamily.Grains))
         {
             return null;
         }
@@ -107,7 +107,7 @@ public static class FuturesRollRules
 
         var rule = GetRule(product, daysOverride);
         // Families other than Equity, Energy and Currency anchor on first notice day, but only
-        // Metal and Agriculture get an estimate, so the rest return null unless a first notice
+        // Metals and Grains get an estimate, so the rest return null unless a first notice
         // date is supplied.
         var anchor = rule.Anchor == FuturesRollAnchor.FirstNoticeDay
             ? firstNoticeDate ?? EstimateFirstNoticeDate(product, year, month)

@@ -69,8 +69,8 @@ public sealed record FuturesRollInfo
     /// <returns>The adjusted price</returns>
     public decimal AdjustPrice(decimal priceBeforeRoll)
     {
-        // Unadjusted ignores Adjustment entirely, whatever value it holds.
-        if (AdjustmentMode == ContinuousContractAdjustment.Unadjusted)
+        // None ignores Adjustment entirely, whatever value it holds.
+        if (AdjustmentMode == ContinuousContractAdjustment.None)
             return priceBeforeRoll;
 
         // Ratio mode scales the price, e.g. 100 with Adjustment 1.02 gives 102; an Adjustment of 0
@@ -87,7 +87,7 @@ public sealed record FuturesRollInfo
     /// </summary>
     public FuturesRollInfo()
     {
-        // Any mode other than Unadjusted or BackAdjustedRatio falls through to addition, e.g. 100
+        // Any mode other than None or BackAdjustedRatio falls through to addition, e.g. 100
         // with Adjustment 2.5 gives 102.5. The constructor body runs before object initializers,
         // so this default holds only when a caller doesn't set AdjustmentMode.
         AdjustmentMode = ContinuousContractAdjustment.BackAdjustedDifference; // Default

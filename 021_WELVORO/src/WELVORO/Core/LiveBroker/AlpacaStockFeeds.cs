@@ -132,8 +132,8 @@ public static class AlpacaStockFeeds
     public static string StreamPath(string feed) => Normalize(feed) switch
     {
         Otc => null,
-        Boats or Overnight => "v2/" + Normalize(feed),
-        var name => "v2/" + name,
+        Boats or Overnight => "/v2/" + Normalize(feed),
+        var name => "/v2/" + name,
     };
 
     /// <summary>

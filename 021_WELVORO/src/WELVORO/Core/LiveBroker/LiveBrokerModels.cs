@@ -17,7 +17,7 @@ public sealed record LiveBrokerSymbolSearchResult(
 {
     public LiveBrokerSymbolSearchResult EnsureValid()
     {
-        LiveBrokerMarketDataRoute.EnsureValid(Symbol);
+        LiveBrokerMarketDataRoute.ValidateIdentifier(Symbol);
         // The response's asset class must be non-blank, at most 32 characters and free of control
         // characters.
         if (SymbolId <= 0 ||
@@ -40,7 +40,7 @@ public sealed record LiveBrokerSymbolSearchRequest
 
     public void Validate()
     {
-        LiveBrokerMarketDataRoute.EnsureValid(Query);
+        LiveBrokerMarketDataRoute.ValidateIdentifier(Query);
         // A null filter skips the bounds check. Unlike the result's asset class, an empty or
         // whitespace filter is accepted here.
         if (AssetClass is null)

@@ -65,8 +65,8 @@ public sealed class SimulationVenueOptions
         }
 
         // Routes and the profit-currency check see only the instruments returned here.
-        var instList = SimulationMarketDataOptions.AllowedReplayExecutionInstruments(this.Instruments);
-        var accountCurrency = SimulationInstrumentContract.NormalizeCurrencyCode(this.AccountCurrency, "AccountCurrency", false);
+        var instList = SimulationMarketDataOptions.NormalizeInstruments(this.Instruments);
+        var accountCurrency = SimulationInstrumentContract.NormalizeIdentifier(this.AccountCurrency, "AccountCurrency", false);
         var routes = NormalizeRoutes(this.CurrencyConversionRoutes, instList);
         var supportedConversions = routes
             .Select(static route => (FromCurrency: route.FromCurrency, ToCurrency: route.ToCurrency))
@@ -186,9 +186,9 @@ public sealed class SimulationVenueOptions
             // rejected at the instrument check below.
             var sourceIsCrypto = contractsByInstrument.TryGetValue(instrumentId, out var candidate)
                 && candidate.InstrumentClass == SimulationInstrumentClass.Crypto;
-            var fromCurrency = SimulationInstrumentContract.NormalizeCurrencyCode(
+            var fromCurrency = SimulationInstrumentContract.NormalizeIdentifier(
                 route.FromCurrency, "FromCurrency", sourceIsCrypto);
-            var toCurrency = SimulationInstrumentContract.NormalizeCurrencyCode(
+            var toCurrency = SimulationInstrumentContract.NormalizeIdentifier(
                 route.ToCurrency, "ToCurrency", sourceIsCrypto);
             // Ids are unique after trimming and compared ordinally, so "R1" and " R1 " collide but
             // "R1" and "r1" do not.

@@ -68,7 +68,7 @@ public static class TradingVenueDataPaths
 
     /// <summary>True when <see cref="EquityTradingHoursDataLoader"/> should supply bars for this symbol and provider.</summary>
     public static bool ShouldUseEquityDataLoader(string? providerId, Symbol symbol) =>
-        symbol.AssetClass == SecurityType.Equity
+        symbol.AssetClass == AssetClass.Equity
         && TradingVenueIds.Normalize(providerId) is not (TradingVenueIds.CTrader
             or TradingVenueIds.CTraderReplica
             or TradingVenueIds.Usa

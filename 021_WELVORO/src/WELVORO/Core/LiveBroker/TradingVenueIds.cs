@@ -9,6 +9,7 @@ public static class TradingVenueIds
     public const string CTraderReplica = "ctrader-replica";
     public const string Alpaca = "alpaca";
     public const string AlpacaCrypto = "alpaca-crypto";
+    public const string AlpacaBroker = "alpaca-broker";
     public const string Binance = "binance";
     public const string InteractiveBrokers = "interactivebrokers";
     public const string InteractiveBrokersCrypto = "interactivebrokers-crypto";

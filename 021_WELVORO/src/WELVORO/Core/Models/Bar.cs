@@ -230,8 +230,8 @@ public sealed class Bar
         var timeframe = Timeframe;
 
         // For intraday bars, always derive from the timeframe duration
-        if (timeframe.Unit is Timeframe.TimeframeUnit.Seconds or Timeframe.TimeframeUnit.Minutes
-            or Timeframe.TimeframeUnit.Hours or Timeframe.TimeframeUnit.Milliseconds)
+        if (timeframe.Unit is Timeframe.TimeframeUnit.Second or Timeframe.TimeframeUnit.Minute
+            or Timeframe.TimeframeUnit.Hour)
         {
             return timeframe.AddTo(Timestamp);
         }
@@ -243,7 +243,7 @@ public sealed class Bar
             if (MarketData.CTraderTradingCalendarRules.IsTradingDateOpen(Timestamp))
                 return MarketData.CTraderTradingCalendarRules.GetPeriodEndUtc(Timeframe, Timestamp);
         }
-        else if (Symbol?.Market == Market.Massive && Symbol.AssetClass == AssetClass.Stock
+        else if (Symbol?.Market == Market.Massive && Symbol.AssetClass == AssetClass.Equity
             && Timestamp.Kind == DateTimeKind.Utc
             && Timestamp == MarketData.UsEquityCalendarRules.GetNewYorkMidnightUtc(Timestamp))
         {

@@ -14,6 +14,8 @@ public sealed class RunEntityIdScope : IDisposable
     {
         public long TcnEntityIdCounter;
         public long PlannedEntityIdCounter;
+        public long OrderIdCounter;
+        public long TradeIdCounter;
         public bool ScopedTcnEntityIdsActive;
     }
 
@@ -70,6 +72,24 @@ public sealed class RunEntityIdScope : IDisposable
         return scope is not null
             ? Interlocked.Increment(ref scope.PlannedEntityIdCounter)
             : Interlocked.Increment(ref fallbackPlannedCounter);
+    }
+
+    /// <summary>Next order id. Uses the run scope when open; otherwise the caller fallback.</summary>
+    internal static long AllocateNext(ref long fallbackCounter)
+    {
+        var scope = Current.Value;
+        return scope is not null
+            ? Interlocked.Increment(ref scope.OrderIdCounter)
+            : Interlocked.Increment(ref fallbackCounter);
+    }
+
+    /// <summary>Next trade id. Uses the run scope when open; otherwise the caller fallback.</summary>
+    internal static long NextTradeId(ref long fallbackCounter)
+    {
+        var scope = Current.Value;
+        return scope is not null
+            ? Interlocked.Increment(ref scope.TradeIdCounter)
+            : Interlocked.Increment(ref fallbackCounter);
     }
 
     public void Dispose()

@@ -47,7 +47,7 @@ public sealed class Symbol : IEquatable<Symbol>
         // For example, "AAPL" on USA gives "AAPL_USA", and an InteractiveBrokers CFD "XYZ" gives
         // "XYZpm_InteractiveBrokers".
         var raw = $"{Ticker}{suffix}_{Market}";
-        _id = EngineIdentity.HasValue ? $"{raw}#{EngineInstrumentIdentity.ToToken(EngineIdentity.Value.Value)}" : raw;
+        _id = EngineIdentity.HasValue ? $"{raw}#{EngineInstrumentIdentity.Encode(EngineIdentity.Value.Value)}" : raw;
     }
 
     public string Ticker { get; }
@@ -90,7 +90,7 @@ public sealed class Symbol : IEquatable<Symbol>
         {
             if (tokenIndex == 0 || tokenIndex == value.Length - 1)
                 throw new FormatException(value);
-            identity = new EngineInstrumentIdentity(EngineInstrumentIdentity.FromToken(value[(tokenIndex + 1)..]));
+            identity = new EngineInstrumentIdentity(EngineInstrumentIdentity.Decode(value[(tokenIndex + 1)..]));
             value = value[..tokenIndex];
         }
 
@@ -132,7 +132,7 @@ public sealed class Symbol : IEquatable<Symbol>
             return new Symbol(ticker.Substring(0, ticker.Length - 4), AssetClass.CFD, Market.InteractiveBrokers, identity);
 
         AssetClass assetClass;
-        if (marketParsed && market is Market.Binance or Market.Bybit or Market.Coinbase or Market.Kraken)
+        if (marketParsed && market is Market.Binance or Market.Coinbase)
             assetClass = AssetClass.Crypto;
         else if (marketParsed && market is Market.Rithmic or Market.Cqg)
             assetClass = AssetClass.Future;

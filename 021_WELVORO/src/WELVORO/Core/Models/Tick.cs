@@ -286,7 +286,7 @@ public sealed class Tick
         // TickCount, and otherwise the kind is Unknown. Object initializers run after this line
         // and may override it.
         VolumeKind = tickType == TickType.Trade
-            ? BarVolumeKind.Actual
+            ? BarVolumeKind.TradedQuantity
             : BarVolumeSemantics.ResolveKind(symbol) == BarVolumeKind.TickCount ? BarVolumeKind.TickCount : BarVolumeKind.Unknown;
         Price = price;
         Size = size;

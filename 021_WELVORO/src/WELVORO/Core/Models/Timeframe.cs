@@ -63,6 +63,13 @@ public readonly partial struct Timeframe : IEquatable<Timeframe>, IComparable<Ti
     }
 
     /// <summary>
+    /// The time one period after <paramref name="start"/>. Unlike <see cref="ToTimeSpan"/>, months
+    /// follow the calendar; a tick adds nothing.
+    /// </summary>
+    public DateTime AddTo(DateTime start) =>
+        _unit == TimeframeUnit.Month ? start.AddMonths(_value) : start + ToTimeSpan();
+
+    /// <summary>
     /// Each output parses back to an equal value, for example "5Seconds" and "2Daily".
     /// </summary>
     public override string ToString()

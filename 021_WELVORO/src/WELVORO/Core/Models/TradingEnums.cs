@@ -26,7 +26,10 @@ public enum OrderStatus
     Filled,
     Cancelled,
     Rejected,
-    Expired
+    Expired,
+    New,
+    Failed,
+    Cancelling
 }
 
 /// <summary>

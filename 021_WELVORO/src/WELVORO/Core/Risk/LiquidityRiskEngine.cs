@@ -387,14 +387,9 @@ public sealed class LiquidityRiskEngine
             "stop_out_level_pct_invalid", "Stop-out level must be 0% through 100%.");
         return accounts.Select(c =>
         {
-            var result = new LiquidityFundingAccount
-            {
-                AccountKey = c.AccountKey,
-                StopOutLevelPct = stopOutLevelPct,
-                Equity = c.Equity,
-                UsedMargin = c.UsedMargin,
-                WorstDayLoss = c.WorstDayLoss,
-            };
+            var result = new LiquidityFundingAccount(
+                c.AccountKey, "UNAVAILABLE", null, c.Equity, c.UsedMargin, null, null,
+                stopOutLevelPct, null, null, c.WorstDayLoss, null);
             if (c.Equity is null || c.UsedMargin is null)
                 return result with { Reason = c.UnavailableReason ?? "NO_MODELED_EXPOSURE" };
 
@@ -410,22 +405,21 @@ public sealed class LiquidityRiskEngine
             // Equity can fall to the stop-out share of used margin. For example, 10,000 equity,
             // 5,000 used and 50% give 7,500, and the margin level is 200%.
             var lossToStopOut = equity - stopOutLevelPct / 100 * used;
-            var state = result with
+            return result with
             {
                 Status = "MODELED",
                 FreeMargin = equity - used,
                 MarginLevelPct = equity / used * 100,
                 LossToStopOut = lossToStopOut,
+                // For example, 7,500 against a gross of 150,000 is a 5% adverse move.
+                AdverseMovePctToStopOut = c.GrossNotional is > 0
+                    ? lossToStopOut / c.GrossNotional.Value * 100
+                    : null,
+                // For example, 7,500 against a worst day of 2,500 is 3 days.
+                WorstDaysToStopOut = c.WorstDayLoss is > 0
+                    ? lossToStopOut / c.WorstDayLoss.Value
+                    : null,
             };
-            // For example, 7,500 against a gross of 150,000 is a 5% adverse move.
-            state.AdverseMovePctToStopOut = c.GrossNotional is > 0
-                ? lossToStopOut / c.GrossNotional.Value * 100
-                : null;
-            // For example, 7,500 against a worst day of 2,500 is 3 days.
-            state.WorstDaysToStopOut = c.WorstDayLoss is > 0
-                ? lossToStopOut / c.WorstDayLoss.Value
-                : null;
-            return state;
         }).ToArray();
     }
 

@@ -349,10 +349,10 @@ public sealed class BrokerCredentialService : IBrokerCredentialService
             UpdatedAtUtc = entry?.UpdatedAtUtc,
             Endpoint = effective.Endpoints.Count == 1 ? effective.Endpoints[0] : null,
             IsDemo = effective.IsDemo,
-            TransportOrigins = effective.TransportOrigins
+            TransportOrigins = effective.TransportOrigins,
+            ExternalOverride = effective.Source == BrokerCredentialSources.EnvironmentOverride
+                || effective.Source == BrokerCredentialSources.OfficialBinding
         };
-        status.ExternalOverride = effective.Source == BrokerCredentialSources.EnvironmentOverride
-            || effective.Source == BrokerCredentialSources.OfficialBinding;
         return status;
     }
 

@@ -314,7 +314,7 @@ public static class LiveBrokerRelayClientSecurity
         // The shared secret is sent only to loopback hosts, even over wss.
         if (!string.IsNullOrEmpty(sharedSecret) && IsLoopbackHost(relayUri))
         {
-            options.SetRequestHeader(OpenApiBrokerModels.OpenApiBrokerRequestHeaders.SharedSecret, sharedSecret);
+            options.SetRequestHeader(LiveBroker.LiveBrokerProtocol.SharedSecretHeader, sharedSecret);
         }
 
         if (IsTlsScheme(relayUri))
@@ -355,7 +355,7 @@ public static class LiveBrokerRelayClientSecurity
 
         if (!string.IsNullOrWhiteSpace(sharedSecret) && IsLoopbackHost(baseUri))
         {
-            request.Headers.TryAddWithoutValidation(OpenApiBrokerModels.OpenApiBrokerRequestHeaders.SharedSecret, sharedSecret.Trim());
+            request.Headers.TryAddWithoutValidation(LiveBroker.LiveBrokerProtocol.SharedSecretHeader, sharedSecret.Trim());
         }
     }
 

@@ -330,7 +330,7 @@ public sealed class InstrumentOverrideStore
         var path = HistoryPathFor(market, symbol);
         if (path is null) return;
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        var entry = new InstrumentOverrideHistoryEntry(DateTimeOffset.UtcNow, market, symbol, action, custom, ChangedFieldsCore(before, after), before, after);
+        var entry = new InstrumentOverrideHistoryEntry { TimestampUtc = DateTime.UtcNow, Market = market, Symbol = symbol, Action = action, IsCustom = custom, ChangedFields = ChangedFieldsCore(before, after), Before = before, After = after };
         var line = JsonSerializer.Serialize(entry, HistoryJsonOptions) + Environment.NewLine;
         lock (HistoryLock)
         {

@@ -155,7 +155,7 @@ public static class SymbolPropertiesCsvWriter
         var rows = new List<Dictionary<string, string>>();
         var leadingComments = new List<string>();
 
-        foreach (var values in SymbolPropertiesDatabase.ReadRawRows(path))
+        foreach (var values in SymbolPropertiesDatabase.ParseCsvFile(path))
         {
             // Blank lines are not kept in the rewritten file.
             if (values.Length == 0 || values.All(string.IsNullOrWhiteSpace))

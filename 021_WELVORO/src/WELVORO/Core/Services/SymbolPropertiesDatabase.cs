@@ -32,6 +32,32 @@ public sealed class SymbolPropertiesDatabase
     private const string RithmicMarket = "rithmic";  // Rithmic/NinjaTrader market code
     private const string CqgMarket = "cqg";           // CQG market code
 
+    // Column headers of a symbol properties CSV, as SymbolPropertiesCsvWriter writes them.
+    public const string MarketColumn = RuntimeMetadataFiles.CatalogMarketHeader;
+    public const string SymbolColumn = RuntimeMetadataFiles.CatalogSymbolHeader;
+    public const string SecurityTypeColumn = RuntimeMetadataFiles.CatalogSecurityTypeHeader;
+    public const string DescriptionColumn = RuntimeMetadataFiles.CatalogDescriptionHeader;
+    public const string QuoteCurrencyColumn = RuntimeMetadataFiles.CatalogQuoteCurrencyHeader;
+    public const string ContractMultiplierColumn = RuntimeMetadataFiles.CatalogContractMultiplierHeader;
+    public const string MinimumPriceVariationColumn = RuntimeMetadataFiles.CatalogMinimumPriceVariationHeader;
+    public const string LotSizeColumn = RuntimeMetadataFiles.CatalogLotSizeHeader;
+    public const string MarketTickerColumn = "MARKETTICKER";
+    public const string MinVolumeColumn = "MINVOLUME";
+    public const string MaxVolumeColumn = "MAXVOLUME";
+    public const string PriceMagnifierColumn = "PRICEMAGNIFIER";
+    public const string DigitsColumn = RuntimeMetadataFiles.CatalogDigitsHeader;
+    public const string PipPositionColumn = RuntimeMetadataFiles.CatalogPipPositionHeader;
+    public const string VolumeStepLotsColumn = "VOLUMESTEPLOTS";
+    public const string TradingHoursDefinitionIdColumn = RuntimeMetadataFiles.CatalogTradingHoursIdHeader;
+    public const string ExchangeColumn = RuntimeMetadataFiles.CatalogExchangeHeader;
+    public const string RootSymbolColumn = RuntimeMetadataFiles.CatalogRootSymbolHeader;
+    public const string ContractMonthColumn = RuntimeMetadataFiles.CatalogContractMonthHeader;
+    public const string ExpirationDateColumn = RuntimeMetadataFiles.CatalogExpirationDateHeader;
+    public const string TickValueColumn = RuntimeMetadataFiles.CatalogTickValueHeader;
+    public const string InitialMarginPerContractColumn = RuntimeMetadataFiles.CatalogInitialMarginHeader;
+    public const string MaintenanceMarginPerContractColumn = RuntimeMetadataFiles.CatalogMaintenanceMarginHeader;
+    public const string SettlementMethodColumn = RuntimeMetadataFiles.CatalogSettlementMethodHeader;
+
 
     /// <summary>
     /// Loads synchronously. File errors or a malformed CSV propagate out of the constructor.

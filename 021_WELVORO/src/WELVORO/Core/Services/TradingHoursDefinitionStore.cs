@@ -14,7 +14,7 @@ public sealed class TradingHoursDefinitionStore
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(dataFolder);
         _directory = Path.Combine(dataFolder, "TradingHours");
-        _jsonOptions = InstrumentOverrideStore.CreateSerializerOptions();
+        _jsonOptions = InstrumentOverrideStore.CreateOptions();
     }
 
     public string Directory => _directory;
@@ -123,7 +123,7 @@ public sealed class TradingHoursDefinitionStore
 
     private string? GetPath(string id)
     {
-        var safeId = InstrumentOverrideStore.CreateSafeLookupKey(id);
+        var safeId = InstrumentOverrideStore.SafeFileName(id);
         // An id with no usable lookup key has no file; callers treat null as "not found" or reject
         // it.
         if (string.IsNullOrEmpty(safeId))
