@@ -3,7 +3,5 @@ namespace WELVORO.Core.Risk;
 /// <summary>Model versions stamped on risk results.</summary>
 public static class RiskEngines
 {
-    public const string FactorVersion = FactorRiskEngine.CurrentVersion;
-
     public const string LiquidityVersion = "welvoro-liquidity-risk-v1";
 }
