@@ -24,7 +24,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
         Require(effective > factorCount + 2, aha.aow.aFb(), aha.aow.aFC());
         double[] meanFactors = Weighted(factors, start, end, weights);
         double[] meanReturns = Weighted(returns, start, end, weights);
-        double[][] sampleFactorCov = Covariance(factors, start, end, weights, meanFactors, cancellationToken);
+        double[][] sampleFactorCov = EwmaCovariance(factors, start, end, weights, meanFactors, cancellationToken);
         double[] factorStdDevs = sampleFactorCov.Select((row, index) => Math.Sqrt(row[index])).ToArray();
 
         for (int factor = 0; factor < factorCount; factor++)
@@ -32,7 +32,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
             Require(factorStdDevs[factor] > 1e-12 && double.IsFinite(factorStdDevs[factor]), aha.aow.aFc(), $"{aha.aow.aFD()}{factor}{aha.aow.aFd()}");
         }
 
-        double[][] correlation = CreateMatrix(factorCount, factorCount);
+        double[][] correlation = Matrix(factorCount, factorCount);
         for (int row = 0; row < factorCount; row++)
         {
             for (int column = 0; column < factorCount; column++)
@@ -55,9 +55,9 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
         }
 
         double[][] factorInverse = Inverse(correlation, 1e-14, aha.aow.aey());
-        double[][] betas = CreateMatrix(assetCount, factorCount);
+        double[][] betas = Matrix(assetCount, factorCount);
         double[] alphas = new double[assetCount];
-        double[][] residuals = CreateMatrix(observations, assetCount);
+        double[][] residuals = Matrix(observations, assetCount);
         double?[] rSquared = new double?[assetCount];
 
         for (int asset = 0; asset < assetCount; asset++)
@@ -89,7 +89,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
             }
 
             Require(returnVariance > 1e-24, aha.aow.aFG(), $"{aha.aow.aFF()}{asset}{aha.aow.aFg()}");
-            double[] standardizedBetas = Multiply(factorInverse, crossMoments);
+            double[] standardizedBetas = MatrixVector(factorInverse, crossMoments);
 
             for (int factor = 0; factor < factorCount; factor++)
             {
@@ -98,21 +98,21 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
 
             // Because the weights sum to 1, this alpha gives the residuals a weighted mean of
             // zero.
-            alphas[asset] = meanReturns[asset] - DotProduct(betas[asset], meanFactors);
+            alphas[asset] = meanReturns[asset] - Dot(betas[asset], meanFactors);
             double residualSumOfSquares = 0d;
 
             for (int observation = 0; observation < observations; observation++)
             {
-                residuals[observation][asset] = returns[start + observation][asset] - alphas[asset] - DotProduct(betas[asset], factors[start + observation]);
+                residuals[observation][asset] = returns[start + observation][asset] - alphas[asset] - Dot(betas[asset], factors[start + observation]);
                 residualSumOfSquares += weights[observation] * residuals[observation][asset] * residuals[observation][asset];
             }
 
             rSquared[asset] = 1d - residualSumOfSquares / returnVariance;
         }
 
-        double[][] factorCov = Shrink(sampleFactorCov, settings.CovarianceShrinkage);
+        double[][] factorCov = ShrinkCovariance(sampleFactorCov, settings.CovarianceShrinkage);
         double[] meanResiduals = Weighted(residuals, 0, observations, weights);
-        double[][] residualCov = Covariance(residuals, 0, observations, weights, meanResiduals, cancellationToken);
+        double[][] residualCov = EwmaCovariance(residuals, 0, observations, weights, meanResiduals, cancellationToken);
         double[] residualVariances = residualCov.Select((row, index) => row[index]).ToArray();
         double[][] scaledBetas = betas.Select(beta => beta.Select((value, factor) => value * factorStdDevs[factor]).ToArray()).ToArray();
         // With RidgePenalty 0 this is 0 and residualCov is unchanged. Example: penalty 0.01 with
@@ -123,11 +123,11 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
         {
             for (int column = 0; column < assetCount; column++)
             {
-                residualCov[row][column] += ridgeScale * DotProduct(scaledBetas[row], scaledBetas[column]);
+                residualCov[row][column] += ridgeScale * Dot(scaledBetas[row], scaledBetas[column]);
             }
         }
 
-        residualCov = Shrink(residualCov, settings.ResidualCovarianceShrinkage);
+        residualCov = ShrinkCovariance(residualCov, settings.ResidualCovarianceShrinkage);
         double maxRelativeError = 0d;
 
         // Both sides use the same shrunk residual variance, so this measures the largest relative
@@ -137,11 +137,11 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
         {
             for (int asset = 0; asset < assetCount; asset++)
             {
-                double sampleVariance = DotProduct(betas[asset], MatrixVectorProduct(sampleFactorCov, betas[asset])) + residualCov[asset][asset];
+                double sampleVariance = Dot(betas[asset], MatrixVector(sampleFactorCov, betas[asset])) + residualCov[asset][asset];
 
                 if (sampleVariance > 0d)
                 {
-                    maxRelativeError = Math.Max(maxRelativeError, Math.Abs(DotProduct(betas[asset], MatrixVectorProduct(factorCov, betas[asset])) + residualCov[asset][asset] - sampleVariance) / sampleVariance);
+                    maxRelativeError = Math.Max(maxRelativeError, Math.Abs(Dot(betas[asset], MatrixVector(factorCov, betas[asset])) + residualCov[asset][asset] - sampleVariance) / sampleVariance);
                 }
             }
         }
@@ -156,8 +156,8 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
             residualCov = Rescale(residualCov, VarianceScales(residuals, 0, observations, varianceWeights, residualVariances));
         }
 
-        double[][] covariance = CreateMatrix(assetCount, assetCount);
-        double[][] exposures = betas.Select(beta => MatrixVectorProduct(factorCov, beta)).ToArray();
+        double[][] covariance = Matrix(assetCount, assetCount);
+        double[][] exposures = betas.Select(beta => MatrixVector(factorCov, beta)).ToArray();
 
         for (int row = 0; row < assetCount; row++)
         {
@@ -165,7 +165,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
             // symmetric.
             for (int column = 0; column <= row; column++)
             {
-                double value = DotProduct(betas[row], exposures[column]) + residualCov[row][column];
+                double value = Dot(betas[row], exposures[column]) + residualCov[row][column];
                 Require(double.IsFinite(value), aha.aow.aey(), aha.aow.aFH());
                 covariance[row][column] = covariance[column][row] = value;
             }
@@ -217,7 +217,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
     private static double[][] LagCovariance(double[][] returns, int start, EstimateResult model, CancellationToken cancellationToken)
     {
         int assetCount = model.AssetMeans.Length;
-        double[][] matrix = CreateMatrix(assetCount, assetCount);
+        double[][] matrix = Matrix(assetCount, assetCount);
         double denominator = 1d - model.Weights.Sum(weight => weight * weight);
 
         for (int i = 0; i < assetCount; i++)

@@ -63,8 +63,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
                     .Select((_, start) => (Return: Math.Exp(returns.Skip(start).Take(x).Sum()) - 1d, EndIndex: start + x - 1))
                     .OrderBy(row => row.Return)
                     .First();
-                DateOnly? endDate = previousDate is null ? null : dates[worst.EndIndex];
-                return new FactorRiskStressWindow(x, worst.Return, endDate, worst.EndIndex, worst.EndIndex - x + 1);
+                return new FactorRiskStressWindow(x, worst.Return, worst.Return * result.PortfolioValue, dates[worst.EndIndex - x + 1], dates[worst.EndIndex]);
             })
             .ToArray();
 
@@ -119,7 +118,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
     private static FactorRiskFitDiagnostics A(EstimateResult fit, string[] factorIds)
     {
         var factorCount = factorIds.Length;
-        var correlations = A(factorCount, factorCount);
+        var correlations = Matrix(factorCount, factorCount);
         var maximumCorrelation = 0d;
         var pair = Array.Empty<string>();
         for (var i = 0; i < factorCount; i++)
@@ -137,14 +136,14 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
             }
         }
 
-        var inverse = A(correlations, 1e-10, aha.aow.aFE());
-        var multipliers = A(factorCount, factorCount);
+        var inverse = Inverse(correlations, 1e-10, aha.aow.aFE());
+        var multipliers = Matrix(factorCount, factorCount);
 
         for (var j = 0; j < factorCount; j++)
         {
             var unit = new double[factorCount];
             unit[j] = 1d;
-            var response = a(inverse, unit);
+            var response = MatrixVector(inverse, unit);
             for (var i = 0; i < factorCount; i++) multipliers[i][j] = response[i];
         }
 

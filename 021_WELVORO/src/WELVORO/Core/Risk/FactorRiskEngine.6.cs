@@ -98,6 +98,27 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
     }
 
     /// <summary>
+    /// Writes one series to the fingerprint: its labels, provenance and the dated returns in use,
+    /// in date order with each row's previous date, so input order cannot change the hash.
+    /// </summary>
+    private static void WriteSeries(string id, string name, string group, FactorRiskProvenance? provenance,
+        Dictionary<DateOnly, double> values, IReadOnlyList<FactorRiskObservation> observations, BinaryWriter writer)
+    {
+        writer.Write(id);
+        writer.Write(name);
+        writer.Write(group);
+        writer.Write(JsonSerializer.Serialize(provenance));
+        var previousDates = observations.Where(row => values.ContainsKey(row.Date)).ToDictionary(row => row.Date, row => row.PreviousDate);
+        writer.Write(values.Count);
+        foreach (var (date, value) in values.OrderBy(pair => pair.Key))
+        {
+            writer.Write(date.DayNumber);
+            writer.Write(value);
+            writer.Write(previousDates[date] is { } previous ? previous.DayNumber : -1);
+        }
+    }
+
+    /// <summary>
     /// This returns the transpose of rows start..end−1 times residuals. The residuals are indexed
     /// from start, so they need at least end − start entries, and the matrix must have a row 0.
     /// </summary>
@@ -226,6 +247,32 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
 
     private static double[][] Matrix(int rows, int columns) =>
         Enumerable.Range(0, rows).Select(_ => new double[columns]).ToArray();
+
+    /// <summary>Weighted column sums of rows start..end−1; with weights summing to 1, the weighted means.</summary>
+    private static double[] Weighted(double[][] matrix, int start, int end, double[] weights)
+    {
+        var result = new double[matrix[start].Length];
+        for (var row = start; row < end; row++)
+        {
+            for (var column = 0; column < result.Length; column++)
+            {
+                result[column] += weights[row - start] * matrix[row][column];
+            }
+        }
+
+        return result;
+    }
+
+    /// <summary>Inverse of a symmetric positive-definite matrix, column by column from its Cholesky factor.</summary>
+    private static double[][] Inverse(double[][] matrix, double jitterScale, string name)
+    {
+        var lower = CholeskyLower(matrix, jitterScale, name);
+        var columns = Enumerable.Range(0, matrix.Length)
+            .Select(column => Solve(lower, Enumerable.Range(0, matrix.Length).Select(row => row == column ? 1d : 0d).ToArray()))
+            .ToArray();
+        // The inverse is symmetric, so its columns are also its rows.
+        return columns;
+    }
 
     private static double[] MatrixVector(double[][] matrix, double[] vector) =>
         matrix.Select(row => Dot(row, vector)).ToArray();

@@ -70,7 +70,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
         // weighted date has no observation.
         var sourceDates = observations.ToDictionary(
             observation => observation.Date,
-            observation => observation.FactorDate);
+            observation => observation.PreviousDate);
         // Sorting by date makes the hash independent of dictionary enumeration order.
         foreach (var (date, weight) in weightsByDate.OrderBy(pair => pair.Key))
         {

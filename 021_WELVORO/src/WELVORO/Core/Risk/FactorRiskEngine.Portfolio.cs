@@ -24,7 +24,7 @@ public sealed partial class FactorRiskEngine
         double[][] observedCovariance = observed
             .Select(row => observed.Select(column => covariance[row][column]).ToArray())
             .ToArray();
-        double[] solution = Solve(Factorize(observedCovariance, 0.0, "factor risk conditional covariance"),
+        double[] solution = Solve(CholeskyLower(observedCovariance, 0.0, "factor risk conditional covariance"),
             observed.Select(index => values[index]).ToArray());
 
         for (int index = 0; index < values.Length; index++)

@@ -29,7 +29,7 @@ namespace WELVORO.Core.Risk
             internal FactorRiskScenarioResult A(FactorRiskScenario scenario)
             {
                 // This runs before the loop, which reads FactorShocks.
-                FactorRiskEngine.A(
+                FactorRiskEngine.Require(
                     scenario is not null && !string.IsNullOrWhiteSpace(scenario.Name) && scenario.FactorShocks is not null,
                     aha.aow.afc(),
                     aha.aow.aHS());
@@ -38,7 +38,7 @@ namespace WELVORO.Core.Risk
                 {
                     // Every listed shock must name a known factor, be finite and lie within ±100.
                     // One bad entry fails the whole scenario.
-                    FactorRiskEngine.A(
+                    FactorRiskEngine.Require(
                         bid.Contains(factorId) && double.IsFinite(shock) && Math.Abs(shock) <= 100d,
                         aha.aow.afc(),
                         $"{aha.aow.aHs()}{scenario.Name}{aha.aow.aHT()}{factorId}{aha.aow.bH()}");
@@ -50,7 +50,7 @@ namespace WELVORO.Core.Risk
 
                 // big is read by the asset's position, so its order must match bif.
                 var assetReturns = bif
-                    .Select((asset, index) => (asset.Id, Value: FactorRiskEngine.A(big[index], factorShocks)))
+                    .Select((asset, index) => (asset.Id, Value: FactorRiskEngine.Dot(big[index], factorShocks)))
                     .ToDictionary(x => x.Id, x => x.Value);
 
                 // A factor listed with an explicit zero shock still counts as shocked here, unlike
@@ -59,7 +59,7 @@ namespace WELVORO.Core.Risk
                     .Where(index => scenario.FactorShocks.ContainsKey(bie[index].Id))
                     .ToArray();
 
-                var propagatedShocks = FactorRiskEngine.A(factorShocks, shockedIndices, a);
+                var propagatedShocks = FactorRiskEngine.Condition(factorShocks, shockedIndices, a);
 
                 return new FactorRiskScenarioResult(scenario.Name, 0d, 0d, assetReturns)
                 {
@@ -67,7 +67,7 @@ namespace WELVORO.Core.Risk
                         .Select((factor, index) => (factor.Id, Value: propagatedShocks[index]))
                         .ToDictionary(x => x.Id, x => x.Value),
                     PropagatedAssetReturns = bif
-                        .Select((asset, index) => (asset.Id, Value: FactorRiskEngine.A(big[index], propagatedShocks)))
+                        .Select((asset, index) => (asset.Id, Value: FactorRiskEngine.Dot(big[index], propagatedShocks)))
                         .ToDictionary(x => x.Id, x => x.Value)
                 };
             }

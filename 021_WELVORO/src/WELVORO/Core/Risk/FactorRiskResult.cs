@@ -76,4 +76,7 @@ public sealed partial record FactorRiskResult
     public FactorRiskFitDiagnostics FitDiagnostics { get; init; }
     public FactorRiskCovarianceDiagnostics CovarianceDiagnostics { get; init; }
     public IReadOnlyList<string> Diagnostics { get; init; } = Array.Empty<string>();
+
+    /// <summary>A default text of the result, read from the Core's hidden-string block by name.</summary>
+    private static string Hdr(string name) => Models.AhaEncoding.Adr(name);
 }
