@@ -1,4 +1,3 @@
-using WELVORO.Core.Domain;
 
 namespace WELVORO.Execution;
 

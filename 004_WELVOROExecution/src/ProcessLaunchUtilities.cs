@@ -1,4 +1,3 @@
-using WELVORO.Core.Base;
 using System;
 using System.Diagnostics;
 using System.IO;

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using WELVORO.Core.Backtesting;
 
 namespace WELVORO.Optimization.Portfolio;
 

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json;
-using WELVORO.Core.Integration.RustEngine;
 using Microsoft.Extensions.Logging;
 
 namespace WELVORO.Optimization.Portfolio;

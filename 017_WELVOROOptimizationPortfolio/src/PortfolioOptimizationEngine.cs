@@ -2,7 +2,6 @@ using System.Buffers.Binary;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
-using WELVORO.Core.Utilities;
 using Microsoft.Extensions.Logging;
 
 namespace WELVORO.Optimization.Portfolio;

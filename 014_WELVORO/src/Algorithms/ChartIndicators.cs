@@ -1,24 +1,6 @@
 namespace WELVORO.Algorithms;
 
 /// <summary>
-/// Built-in chart indicator types exposed by the SDK.
-/// </summary>
-public enum ChartIndicatorType
-{
-    /// <summary>
-    /// Values are numbered implicitly from zero, so inserting or reordering members changes any
-    /// integer form of existing entries.
-    /// </summary>
-    Sma,
-    Ema,
-    BollingerBands,
-    Rsi,
-    Macd,
-    PivotPoints,
-    Custom
-}
-
-/// <summary>
 /// Explicit calendar boundaries for a session-anchored plugin indicator. Host and
 /// engine adapters provide market/account session semantics; algorithms request
 /// logical session sets instead of comparing UTC dates.

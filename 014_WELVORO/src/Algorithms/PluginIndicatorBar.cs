@@ -62,7 +62,7 @@ public sealed record PluginIndicatorBar
             Close = bar.Close,
             Volume = bar.Volume,
             VolumeScale = bar.VolumeScale,
-            VolumeKind = bar.VolumeKind,
+            VolumeKind = (PluginIndicatorVolumeKind)bar.VolumeKind,
             SourceTickCount = bar.SourceTickCount
         };
 }

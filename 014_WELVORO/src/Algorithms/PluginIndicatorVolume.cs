@@ -22,5 +22,5 @@ public static class PluginIndicatorVolume
     /// identically.
     /// </summary>
     public static PluginIndicatorVolumeKind ResolveKind(Symbol symbol) =>
-        BarVolumeSemantics.ResolveKind(symbol);
+        (PluginIndicatorVolumeKind)BarVolumeSemantics.ResolveKind(symbol);
 }

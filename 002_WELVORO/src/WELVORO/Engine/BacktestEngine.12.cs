@@ -1,20 +1,9 @@
 using System.Buffers;
 using System.Runtime.CompilerServices;
-using WELVORO.Core.AlgorithmInterface;
-using WELVORO.Core.Analytics.Diagnostics;
 using WELVORO.Core.Models;
-using WELVORO.Core.Platform;
 using WELVORO.Core.Services;
 using WELVORO.Data.Loading;
-using WELVORO.Data.Persistence;
-using WELVORO.Data.Stores;
-using WELVORO.Engine.Analytics;
-using WELVORO.Engine.Diagnostics;
 using WELVORO.Engine.Execution;
-using WELVORO.Engine.Execution.FillRules;
-using WELVORO.Engine.Latency;
-using WELVORO.Engine.Portfolio.MarginRisk;
-using WELVORO.MarketData.Subscriptions;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace WELVORO.Engine;

@@ -1,17 +1,8 @@
-using WELVORO.Core.Enums;
-using WELVORO.Core.Interfaces;
 using WELVORO.Core.Models;
-using WELVORO.Core.Logging;
-using WELVORO.Optimization.Models;
-using WELVORO.Engine.Exceptions;
 using WELVORO.Engine.Execution;
 using WELVORO.Engine.Portfolio;
-using WELVORO.Engine.Positions;
 using WELVORO.Data.Loading;
 using WELVORO.Data.Consolidation;
-using WELVORO.Data.Sources;
-using WELVORO.Data.Universes;
-using WELVORO.Data.Subscription;
 using System.Collections.Concurrent;
 using System.Text.Json;
 

@@ -1,14 +1,9 @@
 using Microsoft.Extensions.Logging;
-using WELVORO.Core.Enums;
-using WELVORO.Core.Exceptions;
-using WELVORO.Core.Memory;
 using WELVORO.Core.Models;
 using WELVORO.Data.Consolidation;
 using WELVORO.Data.Loading;
-using WELVORO.Engine.Configuration;
 using WELVORO.Engine.Execution;
 using WELVORO.Engine.Native;
-using WELVORO.Engine.Results;
 
 namespace WELVORO.Engine
 {

@@ -1,5 +1,4 @@
 using System.IO;
-using static WELVORO.Core.Constants.FormatConstants;
 using WELVORO.Core.Models;
 using WELVORO.Data.Consolidation;
 using WELVORO.Data.Loading;

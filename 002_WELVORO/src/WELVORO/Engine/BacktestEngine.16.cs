@@ -1,19 +1,14 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
-using WELVORO.Core.Enums;
 using WELVORO.Core.Events;
 using WELVORO.Core.MarketData;
 using WELVORO.Core.Models;
 using WELVORO.Data.Loading;
 using WELVORO.Engine.Execution;
-using WELVORO.Engine.Merging;
 using WELVORO.Engine.Native;
-using AlgorithmTick = WELVORO.Core.MarketData.Tick;
 using CoreSymbol = WELVORO.Core.Models.Symbol;
 using CoreTick = WELVORO.Core.Models.Tick;
-using EngineOrder = WELVORO.Core.Backtesting.Order;
 using TickType = WELVORO.Core.Models.TickType;
-using TruncateOrder = WELVORO.Core.Enums.TruncateOrder;
 
 namespace WELVORO.Engine;
 

@@ -1,9 +1,6 @@
 using WELVORO.Core;
-using WELVORO.Core.Helpers;
-using WELVORO.Core.Interfaces;
 using WELVORO.Core.Models;
 using WELVORO.Data.Consolidation;
-using WELVORO.Data.Database;
 using WELVORO.Data.Loading;
 using WELVORO.Engine.Native;
 using WELVORO.Optimization;

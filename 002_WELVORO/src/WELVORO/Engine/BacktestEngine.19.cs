@@ -6,7 +6,6 @@ namespace WELVORO.Engine;
 
 public sealed partial class BacktestEngine : IAlgorithmExecutionContext
 {
-    private IAlgorithm? _algorithm;
     private bool _stopRequested;
     private void Dispatch(DateTime timestamp, Dictionary<Symbol, List<Bar>> barsBySymbol)
     {

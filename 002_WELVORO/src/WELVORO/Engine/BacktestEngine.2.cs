@@ -1,9 +1,5 @@
-using WELVORO.Core.Execution;
 using WELVORO.Core.Futures;
-using WELVORO.Core.Interfaces;
 using WELVORO.Core.Models;
-using WELVORO.Core.State;
-using WELVORO.Data.Providers;
 using WELVORO.Engine.Native;
 using Microsoft.Extensions.Logging;
 

@@ -1,10 +1,6 @@
 using System.Buffers;
 using WELVORO.Core;
 using WELVORO.Core.Events;
-using WELVORO.Core.Exceptions;
-using WELVORO.Core.Execution;
-using WELVORO.Core.Fees;
-using WELVORO.Core.Logging;
 using WELVORO.Core.Models;
 using WELVORO.Engine.Execution;
 using Microsoft.Extensions.Logging;

@@ -1,16 +1,11 @@
 using WELVORO.Core;
-using WELVORO.Core.Backtesting;
 using WELVORO.Core.Events;
-using WELVORO.Core.Execution;
 using WELVORO.Core.Models;
 using WELVORO.Core.Services;
 using WELVORO.Data;
 using WELVORO.Data.Consolidation;
-using WELVORO.Data.DataLoading;
-using WELVORO.Data.DataLoading.TickReplay;
 using WELVORO.Engine.Execution;
 using WELVORO.Core.Futures;
-using WELVORO.Core.Indicators;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 

@@ -1,6 +1,4 @@
 using System.Runtime.CompilerServices;
-using WELVORO.Core.Algorithms;
-using WELVORO.Core.Execution;
 using WELVORO.Core.Models;
 using WELVORO.Data.Consolidation;
 using WELVORO.Data.Loading;
@@ -141,7 +139,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     public decimal GetLastPrice(Symbol symbol)
     {
         EnsureRegisteredInstrument(symbol);
-        return this.b(symbol);
+        return GetLastPrice(symbol, decimal.Zero);
     }
 
     /// <summary>

@@ -1,21 +1,13 @@
 using System.Collections.Generic;
 using Microsoft.Extensions.Logging;
-using WELVORO.Core.Analytics;
-using WELVORO.Core.Algorithms;
 using WELVORO.Core.Configuration;
-using WELVORO.Core.Contracts;
-using WELVORO.Core.Instruments;
 using WELVORO.Core.Models;
-using WELVORO.Core.Orders;
 using WELVORO.Core.Services;
 using WELVORO.Data.Consolidation;
-using WELVORO.Data.Historical;
-using WELVORO.Data.Replay;
 using WELVORO.Engine.CorporateActions;
 using WELVORO.Engine.Execution;
 using WELVORO.Engine.Native;
 using WELVORO.Engine.Portfolio;
-using WELVORO.Optimization.Parameters;
 
 namespace WELVORO.Engine;
 

@@ -1,21 +1,12 @@
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using WELVORO.Core;
-using WELVORO.Core.Backtesting;
 using WELVORO.Core.Diagnostics;
-using WELVORO.Core.Machines;
 using WELVORO.Core.Models;
-using WELVORO.Core.Negotiation;
-using WELVORO.Data.History;
 using WELVORO.Data.Loading;
-using WELVORO.Engine.CurrencyConversion;
 using WELVORO.Engine.Execution;
 using WELVORO.Engine.CorporateActions;
 using WELVORO.Engine.Native;
-using WELVORO.Engine.PercentagePositions;
-using WELVORO.Engine.EventQueue;
-using WELVORO.Engine.Results;
-using WELVORO.Engine.Scheduling;
 using WELVORO.Optimization;
 using Resources;
 

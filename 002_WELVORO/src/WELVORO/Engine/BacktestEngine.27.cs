@@ -1,15 +1,8 @@
 using WELVORO.Core.Configuration;
-using WELVORO.Core.Extensions;
 using WELVORO.Core.Models;
-using WELVORO.Data.Providers;
 using WELVORO.Engine.Execution;
 using WELVORO.Engine.Portfolio;
-using WELVORO.Engine.Fixes;
 using WELVORO.Engine.Native;
-using WELVORO.Optimization.Configuration;
-using WELVORO.Optimization.Evaluation;
-using WELVORO.Optimization.Tuning;
-using WELVORO.Optimization.Diagnostics;
 using Microsoft.Extensions.Logging;
 using System.Collections.Immutable;
 using System.Buffers;

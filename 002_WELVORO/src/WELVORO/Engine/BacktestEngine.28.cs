@@ -15,7 +15,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     /// <summary>
     /// Resets per-run tracking state before a fresh run.
     /// </summary>
-    private void ResetState()
+    private void ResetRuntimeState()
     {
         za.Clear();
         zb.Clear();

@@ -1,7 +1,6 @@
 #pragma warning disable CA2016
 
 using System.Runtime.CompilerServices;
-using WELVORO.Core.Backtesting;
 using WELVORO.Core.Events;
 using WELVORO.Core.Models;
 using WELVORO.Data.Loading;

@@ -1,12 +1,7 @@
-using WELVORO.Core.Commands.Models;
 using WELVORO.Core.Models;
-using WELVORO.Core.Models.Numeric;
 using WELVORO.Core.Futures;
-using WELVORO.Core.Registry;
 using WELVORO.Core.Services;
 using WELVORO.Data.Loading;
-using WELVORO.Data.Models;
-using WELVORO.Data.Serialization;
 using WELVORO.Engine.Execution;
 using WELVORO.Engine.Native;
 using WELVORO.Engine.Portfolio;

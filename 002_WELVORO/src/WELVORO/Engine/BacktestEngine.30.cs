@@ -1,17 +1,9 @@
 using System.Buffers.Binary;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
-using WELVORO.Core.Abstractions;
-using WELVORO.Core.Enums;
 using WELVORO.Core.Models;
 using WELVORO.Data.Loading;
-using WELVORO.Data.Persistence;
-using WELVORO.Data.Quotes;
-using WELVORO.Engine.Calibration;
-using WELVORO.Engine.Diagnostics;
 using WELVORO.Engine.Execution;
-using WELVORO.Optimization.Process;
-using WELVORO.Optimization.Reporting;
 using Microsoft.Extensions.Logging;
 
 namespace WELVORO.Engine;

@@ -1,11 +1,7 @@
 using WELVORO.Core.Models;
-using WELVORO.Engine.Analytics;
-using WELVORO.Engine.Conversion;
 using WELVORO.Data.Loading;
 using WELVORO.Engine.Execution;
-using WELVORO.Engine.IO;
 using WELVORO.Engine.Native;
-using WELVORO.Engine.ProtectionOrders;
 using WELVORO.Engine.Portfolio;
 using WELVORO.Optimization;
 using Microsoft.Extensions.Logging;

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Immutable;
 using System.Linq;
-using WELVORO.Core.Abstractions;
 using WELVORO.Core.Models;
-using WELVORO.Core.Options;
 using WELVORO.Data.Consolidation;
 using WELVORO.Data.Loading;
 using WELVORO.Engine.Native;

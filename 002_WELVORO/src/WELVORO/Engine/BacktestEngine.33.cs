@@ -4,18 +4,12 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using WELVORO.Core;
-using WELVORO.Core.Encoding;
-using WELVORO.Core.Enums;
 using WELVORO.Core.Events;
-using WELVORO.Core.Events.Declarative;
 using WELVORO.Core.Models;
 using WELVORO.Data.Loading;
-using WELVORO.Engine.Core;
 using WELVORO.Engine.Execution;
 using WELVORO.Engine.Native;
 using WELVORO.Engine.Portfolio;
-using WELVORO.Optimization.Common;
-using WELVORO.Data.ProData;
 using Microsoft.Extensions.Logging;
 namespace WELVORO.Engine;
 

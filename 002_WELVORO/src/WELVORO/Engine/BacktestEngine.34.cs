@@ -8,15 +8,11 @@ using System.Runtime.CompilerServices;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using WELVORO.Core;
-using WELVORO.Core.Execution;
-using WELVORO.Core.Contracts;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
 using WELVORO.Data.Loading;
 using WELVORO.Engine.Execution;
-using WELVORO.Engine.Metrics;
 using WELVORO.Engine.Portfolio;
-using WELVORO.Engine.Statistics;
 using WelvoroOptimization = WELVORO.Optimization;
 using Microsoft.Extensions.Logging;
 
@@ -171,7 +167,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
                 $"Fill style cannot change for currency conversion instrument '{symbolConfiguration.InstrumentId}'.");
         }
         // The change is refused while b reports a nonzero value for the symbol.
-        if (this.b(symbol) != decimal.Zero)
+        if (GetLastPrice(symbol, decimal.Zero) != decimal.Zero)
         {
             throw new InvalidOperationException(
                 $"Fill style cannot change while state exists for trading instrument '{symbolConfiguration.InstrumentId}'.");

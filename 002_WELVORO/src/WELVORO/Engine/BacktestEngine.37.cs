@@ -1,5 +1,4 @@
 using System.Globalization;
-using WELVORO.Core.Enums;
 using WELVORO.Core.Models;
 using WELVORO.Data.Consolidation;
 using WELVORO.Data.Loading;

@@ -1,15 +1,9 @@
 using System.Linq;
 using System.Text;
 using WELVORO.Core;
-using WELVORO.Core.Enums;
 using WELVORO.Core.Events;
-using WELVORO.Core.Exceptions;
 using WELVORO.Core.Futures;
-using WELVORO.Core.Metrics;
 using WELVORO.Core.Models;
-using WELVORO.Core.Optimization;
-using WELVORO.Core.Time;
-using WELVORO.Data.Providers;
 using WELVORO.Engine.Native;
 using Microsoft.Extensions.Logging;
 

@@ -4,14 +4,8 @@ using System.Text;
 using WELVORO.Core.Models;
 using WELVORO.Data.Consolidation;
 using WELVORO.Data.Loading;
-using WELVORO.Data.Providers.Historical;
-using WELVORO.Core.Time;
-using WELVORO.Data.Walkforward;
-using WELVORO.Engine.Analytics;
 using WELVORO.Engine.CorporateActions;
-using WELVORO.Engine.Orders;
 using WELVORO.Engine.Portfolio;
-using WELVORO.Engine.Walkforward;
 
 namespace WELVORO.Engine;
 

@@ -1,30 +1,14 @@
 using WELVORO.Engine.Native;
-using WELVORO.Core.Algorithms;
 using WELVORO.Core.Events;
-using WELVORO.Core.Events.EventArguments;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System;
 using System.Collections.Immutable;
 using Microsoft.Extensions.Logging;
-using WELVORO.Core.Interfaces.Providers;
 using WELVORO.Core.Models;
 using WELVORO.Data.Consolidation;
 using WELVORO.Data.Loading;
-using WELVORO.Engine.Brokers;
 using WELVORO.Engine.CorporateActions;
-using WELVORO.Engine.Evaluation;
-using WELVORO.Engine.Fills;
-using WELVORO.Engine.Interfaces;
-using WELVORO.Engine.MarketData;
-using WELVORO.Engine.Orders.Brackets;
-using WELVORO.Engine.Orders.OptionExpiration;
-using WELVORO.Engine.Orders.Validation;
-using WELVORO.Engine.Orders.WorkingOrders;
-using WELVORO.Engine.Reporting;
-using WELVORO.Optimization.Models;
-using WELVORO.Optimization.Interfaces;
-using Trade = WELVORO.Core.Events.EventArguments.Trade;
 
 namespace WELVORO.Engine;
 

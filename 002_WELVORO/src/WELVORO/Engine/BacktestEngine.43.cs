@@ -1,17 +1,4 @@
-using WELVORO.Data.Providers.BacktestTiming;
-using WELVORO.Data.Providers.Database.Models.Enums;
-using WELVORO.Data.Providers.Database.Models.MarketDataSource;
-using WELVORO.Data.Repositories.State;
-using WELVORO.Engine.Optimization.JobManager;
-using WELVORO.Engine.Optimization.JobManager.Runtime.Runners;
-using WELVORO.Engine.Optimization.JobManager.Models;
-using WELVORO.Engine.Trading;
-using WELVORO.Engine.MarketData.Client;
-using WELVORO.Engine.TradeDataProcessing;
 using Microsoft.Extensions.Logging;
-using WELVORO.Data.Repositories.TradeData;
-using WELVORO.Data.Repositories.TradeData.Request;
-using WELVORO.Data.Domain.Aggregator;
 using System.Text.Json;
 
 namespace WELVORO.Engine;

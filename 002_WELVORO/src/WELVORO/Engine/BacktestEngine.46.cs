@@ -1,6 +1,4 @@
-using WELVORO.Core.Enums;
 using WELVORO.Core.Events;
-using WELVORO.Core.Interfaces;
 using WELVORO.Core.Models;
 using WELVORO.Data.Consolidation;
 using WELVORO.Data.Loading;

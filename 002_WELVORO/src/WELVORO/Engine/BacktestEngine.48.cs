@@ -1,18 +1,9 @@
 using System.Runtime.CompilerServices;
 using WELVORO.Algorithms;
-using WELVORO.Algorithms.Enums;
-using WELVORO.Algorithms.EventArgs;
-using WELVORO.Algorithms.Models;
-using WELVORO.Core.Debugging;
-using WELVORO.Core.Enums;
-using WELVORO.Core.Factories;
 using WELVORO.Core.Models;
 using WELVORO.Data.Consolidation;
 using WELVORO.Data.Loading;
-using WELVORO.Data.Utilities;
 using WELVORO.Engine.Native;
-using WELVORO.Engine.Results;
-using WELVORO.Optimization.Models;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 

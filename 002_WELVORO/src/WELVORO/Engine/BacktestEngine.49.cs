@@ -1,17 +1,9 @@
-using WELVORO.Core.Abstractions;
-using WELVORO.Core.Expressions;
-using WELVORO.Core.Indicators.Composition;
-using WELVORO.Core.Indicators.Nodes;
-using WELVORO.Core.Indicators.Registry;
 using WELVORO.Core.Models;
-using WELVORO.Core.Models.Options;
-using WELVORO.Data.Intraday;
 using WELVORO.Data.Loading;
 using WELVORO.Optimization;
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
-using WELVORO.Core.Runtime;
 
 namespace WELVORO.Engine;
 

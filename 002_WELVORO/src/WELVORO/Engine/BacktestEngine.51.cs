@@ -2,23 +2,11 @@ using System.Runtime.InteropServices;
 
 using WELVORO.Core.Configuration;
 using WELVORO.Core.Models;
-using WELVORO.Core.Optimization;
-using WELVORO.Data.Analytics;
 using WELVORO.Data.Consolidation;
 using WELVORO.Data.Loading;
-using WELVORO.Engine.Analysis;
-using WELVORO.Engine.Caching;
-using WELVORO.Engine.PerformanceAnalytics;
-using WELVORO.Engine.PortfolioSizing;
-using WELVORO.Engine.Processing;
-using WELVORO.Engine.SecurityMaster;
-using WELVORO.Engine.Telemetry;
-using WELVORO.Engine.RiskManagement;
-using WELVORO.Engine.Univers;
 using WELVORO.Optimization;
 
 using Microsoft.Extensions.Logging;
-using WELVORO.Engine.Settings;
 
 namespace WELVORO.Engine;
 

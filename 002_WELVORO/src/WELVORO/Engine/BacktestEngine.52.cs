@@ -1,5 +1,4 @@
 using System.Runtime.ExceptionServices;
-using WELVORO.Core.Interfaces;
 using WELVORO.Core.Models;
 using WELVORO.Data.Consolidation;
 using WELVORO.Data.Loading;

@@ -1,5 +1,3 @@
-using WELVORO.Core.Enums;
-using WELVORO.Core.Interfaces;
 using WELVORO.Core.Models;
 using WELVORO.Data.Loading;
 using WELVORO.Optimization;

@@ -1,5 +1,4 @@
 using System.IO;
-using WELVORO.Core.Interfaces;
 using WELVORO.Core.Models;
 using WELVORO.Data.Loading;
 

@@ -1,6 +1,4 @@
 using WELVORO.Core;
-using WELVORO.Core.Enums;
-using WELVORO.Core.Interfaces;
 using WELVORO.Core.Models;
 using WELVORO.Data.Loading;
 using WELVORO.Engine.Native;

@@ -1,13 +1,9 @@
 using Microsoft.Extensions.Logging;
 using System.Runtime.InteropServices;
-using WELVORO.Core.Enums;
 using WELVORO.Core.Events;
-using WELVORO.Core.Exceptions;
-using WELVORO.Core.Interfaces;
 using WELVORO.Core.Models;
 using WELVORO.Core.Services;
 using WELVORO.Data.Loading;
-using WELVORO.Optimization.Models;
 
 namespace WELVORO.Engine;
 

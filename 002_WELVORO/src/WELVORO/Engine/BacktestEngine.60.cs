@@ -1,12 +1,7 @@
 using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
-using WELVORO.Core.Bars;
 using WELVORO.Core.Configuration;
-using WELVORO.Core.Execution;
-using WELVORO.Core.Indicators;
 using WELVORO.Core.Models;
-using WELVORO.Core.Strategy;
-using WELVORO.Data.Cache;
 using WELVORO.Engine.Native;
 using Microsoft.Extensions.Logging;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using WELVORO.Core.Abstractions;
 using WELVORO.Core.Events;
 using WELVORO.Core.Models;
 using WELVORO.Core.Services;

@@ -1,13 +1,5 @@
-using WELVORO.Algorithms.Sdk;
-using WELVORO.Core.Interfaces.Messaging;
 using WELVORO.Core.Models;
-using WELVORO.Core.Models.BacktestResults;
-using WELVORO.Core.Models.Configurations.Backtest;
 using WELVORO.Data.Loading;
-using WELVORO.Engine.Backtest.Cache;
-using WELVORO.Engine.Backtest.History;
-using WELVORO.Engine.Backtest.Messaging;
-using WELVORO.Engine.Backtest.Session;
 using Microsoft.Extensions.Logging;
 
 namespace WELVORO.Engine;

@@ -1,19 +1,9 @@
 using WELVORO.Core.Configuration;
-using WELVORO.Core.Enums;
 using WELVORO.Core.Events;
-using WELVORO.Core.Execution;
-using WELVORO.Core.Logging;
 using WELVORO.Core.Models;
-using WELVORO.Core.Models.Market;
 using WELVORO.Data.Loading;
-using WELVORO.Data.Processing;
-using WELVORO.Engine.Data;
 using WELVORO.Engine.Execution;
-using WELVORO.Engine.Indicators;
-using WELVORO.Engine.Native.Native;
 using WELVORO.Engine.Portfolio;
-using WELVORO.Engine.Results;
-using WELVORO.Optimization.Tuning;
 using Microsoft.Extensions.Logging;
 
 namespace WELVORO.Engine

@@ -5,7 +5,6 @@ using WELVORO.Core.Models;
 using WELVORO.Engine.Execution;
 using WELVORO.Engine.Native;
 using WELVORO.Engine.Portfolio;
-using WELVORO.Engine.Time;
 
 using System.Collections.Concurrent;
 using System.Collections.Generic;

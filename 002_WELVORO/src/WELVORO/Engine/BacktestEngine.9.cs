@@ -2,14 +2,8 @@ using WELVORO.Core.Events;
 using WELVORO.Core.Models;
 using WELVORO.Data.Consolidation;
 using System.Buffers.Text;
-using WELVORO.Data.DataFetching;
-using WELVORO.Data.MarketData;
-using WELVORO.Data.Storage;
 using WELVORO.Engine.Portfolio;
 using WELVORO.Engine.Execution;
-using WELVORO.Engine.Analytics;
-using WELVORO.Engine.Infrastructure;
-using WELVORO.Engine.Recording;
 using WELVORO.Engine.Native;
 using WELVORO.Optimization;
 using Microsoft.Extensions.Logging;
@@ -37,8 +31,6 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
             _initialCapital,
             activeConfig.CapTimerGapsAtMidnight);
     }
-
-    private decimal GetLastPrice(Symbol symbol) => GetLastPrice(symbol, decimal.Zero);
 
     private decimal GetLastPrice(Symbol symbol, decimal defaultPrice)
     {

@@ -1,5 +1,4 @@
 using WELVORO.Core;
-using WELVORO.Core.Extensions;
 using WELVORO.Core.Events;
 using WELVORO.Core.Futures;
 using WELVORO.Core.Models;

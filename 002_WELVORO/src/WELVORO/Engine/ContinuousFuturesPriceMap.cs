@@ -51,11 +51,11 @@ public sealed class ContinuousFuturesPriceMap
         for (var rollIndex = _rolls.Length - 1; rollIndex >= 0; rollIndex--)
         {
             var roll = _rolls[rollIndex];
-            _offsets[rollIndex] = mode == ContinuousContractAdjustment.Additive
+            _offsets[rollIndex] = mode == ContinuousContractAdjustment.BackAdjustedDifference
                 ? _offsets[rollIndex + 1] + (roll.ToPrice - roll.FromPrice)
                 : 0m;
 
-            if (mode == ContinuousContractAdjustment.Ratio)
+            if (mode == ContinuousContractAdjustment.BackAdjustedRatio)
             {
                 if (roll.FromPrice <= 0m || roll.ToPrice <= 0m)
                 {
@@ -123,9 +123,9 @@ public sealed class ContinuousFuturesPriceMap
 
         // Only the ratio path snaps to the tick grid, and ToAdjusted never does. Skipping factor 1
         // leaves unshifted prices unrounded.
-        if (_adjustment == ContinuousContractAdjustment.Additive)
+        if (_adjustment == ContinuousContractAdjustment.BackAdjustedDifference)
             raw = adjusted - _offsets[segment];
-        else if (_adjustment == ContinuousContractAdjustment.Ratio && _factors[segment] != 1m)
+        else if (_adjustment == ContinuousContractAdjustment.BackAdjustedRatio && _factors[segment] != 1m)
             raw = Tick(adjusted / _factors[segment]);
         else
             raw = adjusted;
@@ -138,9 +138,9 @@ public sealed class ContinuousFuturesPriceMap
         decimal adjusted;
         ValidateSegment(segment);
 
-        if (_adjustment == ContinuousContractAdjustment.Additive)
+        if (_adjustment == ContinuousContractAdjustment.BackAdjustedDifference)
             adjusted = raw + _offsets[segment];
-        else if (_adjustment == ContinuousContractAdjustment.Ratio && _factors[segment] != 1m)
+        else if (_adjustment == ContinuousContractAdjustment.BackAdjustedRatio && _factors[segment] != 1m)
             adjusted = raw * _factors[segment];
         else
             adjusted = raw;
@@ -160,9 +160,9 @@ public sealed class ContinuousFuturesPriceMap
         ValidateSegment(segment);
         var shifted = false;
         var mode = Mode;
-        if (mode == ContinuousContractAdjustment.Additive)
+        if (mode == ContinuousContractAdjustment.BackAdjustedDifference)
             shifted = _offsets[segment] != 0m;
-        else if (mode == ContinuousContractAdjustment.Ratio)
+        else if (mode == ContinuousContractAdjustment.BackAdjustedRatio)
             shifted = _factors[segment] != 1m;
         return shifted;
     }

@@ -1,25 +1,9 @@
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
-using WELVORO.Core.Continuity;
 using WELVORO.Core.Futures;
 using WELVORO.Core.Models;
-using WELVORO.Core.Models.Bars;
-using WELVORO.Core.Models.Common;
-using WELVORO.Core.Processing;
 
 namespace WELVORO.Engine;
-
-public enum ContinuousRollKind
-{
-    /// <summary>
-    /// This is the zero value, so default(ContinuousRollKind) reads as None.
-    /// </summary>
-    None,
-    Automatic,
-    Manual,
-    HistoricalLineage,
-    DataSourceSwitch,
-}
 
 /// <summary>
 /// Record equality compares the id lists by reference, so two rolls holding equal but separately

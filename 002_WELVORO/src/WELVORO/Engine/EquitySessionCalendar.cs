@@ -1,7 +1,4 @@
 using System.Collections.Frozen;
-using WELVORO.Engine.Models.Bonds;
-using WELVORO.Engine.Primitives;
-using WELVORO.Engine.TimeSeries;
 
 namespace WELVORO.Engine;
 

@@ -3,9 +3,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using WELVORO.Data.Loading;
-using WELVORO.Engine.Models.Bonds;
-using WELVORO.Engine.Primitives;
-using WELVORO.Engine.TimeSeries;
 using WELVORO.Engine.Portfolio;
 
 namespace WELVORO.Engine;
@@ -44,7 +41,7 @@ public static class EquityTickReplaySessionFilter
         var identity = new StringBuilder(IdentityPrefix);
         if (scheduleHash is not null)
         {
-            identity.Append(nameof(OpeningRangeBreakoutParams.EntryHorizonBars)).Append(Convert.ToHexString(scheduleHash));
+            identity.Append("EntryHorizonBars").Append(Convert.ToHexString(scheduleHash));
         }
         if (calendarDataset is not null)
         {
@@ -61,7 +58,7 @@ public static class EquityTickReplaySessionFilter
                     .Append(session.Date.ToString("O", System.Globalization.CultureInfo.InvariantCulture))
                     .Append(':').Append(session.OpenUtc.Ticks.ToString(System.Globalization.CultureInfo.InvariantCulture))
                     .Append(':').Append(session.CloseUtc.Ticks.ToString(System.Globalization.CultureInfo.InvariantCulture));
-            identity.Append(nameof(OpeningRangeBreakoutParams.EntryCooldownBars))
+            identity.Append("EntryCooldownBars")
                 .Append(Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(calendarMaterial.ToString()))));
         }
 

@@ -63,16 +63,16 @@ public sealed class ExecutionAccountConfig
         {
             throw new InvalidOperationException($"Execution account profile '{Id}' must define a strictly positive stop-out level.");
         }
-        // A stop-out level is required exactly when a liquidation policy other than Disabled is
-        // set; Disabled with no level passes, Disabled with a level fails.
-        if (StopOutLevelPct.HasValue != (MarginLiquidationPolicy != MarginLiquidationPolicy.Disabled))
+        // A stop-out level is required exactly when a liquidation policy other than None is
+        // set; None with no level passes, None with a level fails.
+        if (StopOutLevelPct.HasValue != (MarginLiquidationPolicy != MarginLiquidationPolicy.None))
         {
             throw new InvalidOperationException($"Execution account profile '{Id}' must configure a stop-out level if and only if forced liquidation is enabled.");
         }
         // The unsigned cast turns negative values into large ones, so one comparison rejects those
-        // and anything above HardStopOut; this relies on HardStopOut being the highest supported
+        // and anything above SmartStopOutLargestMargin; this relies on it being the highest supported
         // member.
-        if ((uint)MarginLiquidationPolicy > (uint)MarginLiquidationPolicy.HardStopOut)
+        if ((uint)MarginLiquidationPolicy > (uint)MarginLiquidationPolicy.SmartStopOutLargestMargin)
         {
             throw new InvalidOperationException($"Execution account profile '{Id}' has an unsupported stop-out policy '{MarginLiquidationPolicy}'.");
         }

@@ -2,9 +2,6 @@ using System.Collections.Frozen;
 using WELVORO.Core;
 using WELVORO.Core.Configuration;
 using WELVORO.Core.Models;
-using WELVORO.Data.Cache;
-using WELVORO.Data.Csv;
-using WELVORO.Data.Execution;
 using WELVORO.Data.Loading;
 
 namespace WELVORO.Engine;

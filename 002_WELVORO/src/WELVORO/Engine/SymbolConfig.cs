@@ -1,5 +1,3 @@
-using WELVORO.Core.Abstractions;
-using WELVORO.Core.Backtest;
 using WELVORO.Core.Futures;
 using WELVORO.Core.Models;
 using WELVORO.Data.Consolidation;
@@ -24,7 +22,7 @@ public sealed class SymbolConfig
     public Symbol ProviderSymbol => Symbol.ToProviderSymbol();
     public required string ExecutionAccountId { get; init; }
     public required string InstrumentId { get; init; }
-    public WELVORO.Core.Models.InstrumentSource Source { get; set; } = WELVORO.Core.Models.InstrumentSource.Manual;
+    public WELVORO.Core.Models.InstrumentSource Source { get; set; } = WELVORO.Core.Models.InstrumentSource.Form;
     public DateTime? AddedAtUtc { get; set; }
     public WELVORO.Core.Models.InstrumentDeclaration? Declaration { get; set; }
     public WELVORO.Core.Models.FillStyle? FillStyle { get; set; }
@@ -45,7 +43,7 @@ public sealed class SymbolConfig
     /// Empty by default, so an instrument with no rolls configured has none.
     /// </summary>
     public IReadOnlyList<FuturesRollEvent> FuturesRolls { get; init; } = Array.Empty<FuturesRollEvent>();
-    public ContinuousContractAdjustment FuturesRollAdjustment { get; init; } = ContinuousContractAdjustment.BackwardRatio;
+    public ContinuousContractAdjustment FuturesRollAdjustment { get; init; } = ContinuousContractAdjustment.BackAdjustedRatio;
     public MarketDepthReplayConfig? MarketDepthReplay { get; init; }
     public WELVORO.Engine.Execution.CommissionSchedule CommissionSchedule { get; init; } = WELVORO.Engine.Execution.CommissionSchedule.None;
     /// <summary>
@@ -67,7 +65,7 @@ public sealed class SymbolConfig
     public decimal MinimumPriceVariation { get; init; } = 0.01m;
     public IReadOnlyList<PriceIncrementRule> PriceIncrementRules { get; init; } = Array.Empty<PriceIncrementRule>();
     public decimal UnitsPerLot { get; init; } = 1m;
-    public OrderQuantityUnit QuantityUnit { get; init; } = OrderQuantityUnit.NativeQuantity;
+    public OrderQuantityUnit QuantityUnit { get; init; } = OrderQuantityUnit.Units;
     public decimal QuantityStep { get; init; } = 1m;
     public decimal MinimumQuantity { get; init; } = 0m;
     public decimal MaximumQuantity { get; init; } = 1_000_000m;

@@ -1,5 +1,4 @@
 using WELVORO.Core.Models;
-using WELVORO.Engine.Trading;
 using System.Collections.Immutable;
 
 namespace WELVORO.Engine.CorporateActions;

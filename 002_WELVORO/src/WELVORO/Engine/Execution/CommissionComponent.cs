@@ -23,13 +23,13 @@ namespace WELVORO.Engine.Execution
         /// AssessmentScope is not passed to the native form.
         /// </summary>
         internal NativeCommissionComponent ToNative() => new(
-            Basis,
-            Side,
+            (NativeCommissionBasis)Basis,
+            (NativeCommissionSide)Side,
             Rate,
             Minimum,
             Maximum,
             MaximumPercentNotional,
-            Rounding,
+            (NativeCommissionRounding)Rounding,
             RoundingIncrement,
             Tiers.Select(c => new NativeCommissionTier(c.UpToBasis, c.Rate)).ToArray());
     }

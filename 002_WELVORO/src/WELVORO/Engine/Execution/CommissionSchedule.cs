@@ -23,14 +23,14 @@ public sealed record CommissionSchedule
     public string? AccumulationTimeZoneId { get; init; }
     public string? AccumulationGroupId { get; init; }
     public CommissionAccumulationScope AccumulationScope { get; init; } =
-        CommissionAccumulationScope.Overall;
+        CommissionAccumulationScope.ExecutionAccount;
     public CommissionSettlementMode SettlementMode { get; init; } =
-        CommissionSettlementMode.FillTime;
+        CommissionSettlementMode.Immediate;
     public CommissionRounding SettlementRounding { get; init; } =
         CommissionRounding.None;
     public decimal SettlementRoundingIncrement { get; init; }
     public CommissionOrderAssessmentLifecycle OrderAssessmentLifecycle { get; init; } =
-        CommissionOrderAssessmentLifecycle.CompletedExposureLifecycle;
+        CommissionOrderAssessmentLifecycle.Order;
     public IReadOnlyList<CommissionComponent> Components { get; init; } =
         Array.Empty<CommissionComponent>();
 
@@ -113,7 +113,7 @@ public sealed record CommissionSchedule
                 sourceLabel + " deferred settlement requires an accumulation period.");
         // Fill-time settlement takes no settlement rounding. Deferred settlement pairs rounding
         // None with a zero increment, and any other rounding with a positive increment.
-        if ((SettlementMode == CommissionSettlementMode.FillTime &&
+        if ((SettlementMode == CommissionSettlementMode.Immediate &&
                 (SettlementRounding != CommissionRounding.None ||
                     SettlementRoundingIncrement != 0m)) ||
             (SettlementMode == CommissionSettlementMode.AccumulationPeriodEnd &&

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using WELVORO.Core.Enums;
 
 namespace WELVORO.Engine.Execution;
 

@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using WELVORO.Core.Models;
-using WELVORO.Core.Orders;
 using WELVORO.Data;
 using WELVORO.Engine;
 using WELVORO.Engine.Native;

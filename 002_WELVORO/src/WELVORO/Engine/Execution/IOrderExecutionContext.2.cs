@@ -5,7 +5,7 @@ namespace WELVORO.Engine.Execution;
 /// <summary>
 /// Read-only view of execution-account state.
 /// </summary>
-public interface IOrderExecutionContext
+public partial interface IOrderExecutionContext
 {
     /// <summary>
     /// The id and currency come from the configuration of the symbol's execution account.

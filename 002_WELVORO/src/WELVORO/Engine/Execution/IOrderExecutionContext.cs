@@ -6,7 +6,7 @@ namespace WELVORO.Engine.Execution;
 /// Execution operations for orders and protective levels. Position-scoped stop and take-profit
 /// lookups have default bodies, so implementations without hedge positions need not provide them.
 /// </summary>
-public interface IOrderExecutionContext
+public partial interface IOrderExecutionContext
 {
     IReadOnlyList<Order> PendingOrders { get; }
 

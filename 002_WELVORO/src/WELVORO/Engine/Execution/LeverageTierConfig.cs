@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using WELVORO.Core.Enums;
 
 namespace WELVORO.Engine.Execution;
 

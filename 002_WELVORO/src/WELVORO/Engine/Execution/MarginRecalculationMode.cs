@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using WELVORO.Core.Futures;
 using WELVORO.Core.Models;
-using WELVORO.Core.Orders;
 using WELVORO.Data;
 using WELVORO.Engine;
 using WELVORO.Engine.Portfolio;

@@ -1,14 +1,8 @@
 using System.IO;
 using System.Runtime.CompilerServices;
-using WELVORO.Core.Context;
-using WELVORO.Core.Enums;
 using WELVORO.Core.Models;
-using WELVORO.Data.Entities;
-using WELVORO.Core.Models.Execution;
 using System.Diagnostics.CodeAnalysis;
-using WELVORO.Core.Entities;
 using WELVORO.Engine.Native;
-using WELVORO.Optimization.Models;
 
 namespace WELVORO.Engine.Execution;
 

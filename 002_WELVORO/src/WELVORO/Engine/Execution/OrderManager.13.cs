@@ -1,6 +1,5 @@
 using WELVORO.Core.Models;
 using WELVORO.Core.Events;
-using WELVORO.Core.Contracts;
 using WELVORO.Engine.Portfolio;
 using WELVORO.Engine.Native;
 namespace WELVORO.Engine.Execution;

@@ -1,22 +1,7 @@
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
-using WELVORO.Core.Common;
-using WELVORO.Core.Config;
-using WELVORO.Core.Enums;
-using WELVORO.Core.Interfaces;
 using WELVORO.Core.Models;
-using WELVORO.Data.Services;
-using WELVORO.Engine.Accounting;
-using WELVORO.Engine.Accounting.Models;
-using WELVORO.Engine.Messaging;
 using WELVORO.Engine.Portfolio;
-using WELVORO.Engine.Indicators.Core;
-using WELVORO.Engine.Instruments;
-using WELVORO.Engine.Internal;
-using WELVORO.Engine.Security;
-using WELVORO.Engine.Securities;
-using WELVORO.Engine.Storage.Services;
-using WELVORO.Engine.Variables;
 using Microsoft.Extensions.Logging;
 
 namespace WELVORO.Engine.Execution;

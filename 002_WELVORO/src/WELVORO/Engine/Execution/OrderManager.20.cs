@@ -1,12 +1,8 @@
 using System.Collections.Concurrent;
-using WELVORO.Core.Interfaces;
 using WELVORO.Core.Events;
 using WELVORO.Core.Models;
-using WELVORO.Core.Exceptions;
-using WELVORO.Core.Logging;
 using WELVORO.Engine.Portfolio;
 using Microsoft.Extensions.Logging;
-using WELVORO.Optimization.Domain;
 
 namespace WELVORO.Engine.Execution;
 

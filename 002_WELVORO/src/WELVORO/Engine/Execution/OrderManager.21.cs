@@ -1,9 +1,4 @@
-using WELVORO.Core.Contracts;
-using WELVORO.Core.Enums;
-using WELVORO.Core.EventBus;
 using WELVORO.Core.Events;
-using WELVORO.Core.Extensions;
-using WELVORO.Core.Help.GlobalConstant;
 using WELVORO.Core.Models;
 using Microsoft.Extensions.Logging;
 using System;

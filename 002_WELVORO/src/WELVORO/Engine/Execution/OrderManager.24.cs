@@ -1,10 +1,6 @@
 using WELVORO.Core;
-using WELVORO.Core.Enums;
-using WELVORO.Core.Interfaces;
 using WELVORO.Core.Models;
 using WELVORO.Data;
-using WELVORO.Data.Factories;
-using WELVORO.Engine.Interfaces;
 using WELVORO.Engine.Native;
 using WELVORO.Engine.Portfolio;
 using Microsoft.Extensions.Logging;

@@ -1,10 +1,6 @@
 using System.IO;
-using WELVORO.Core.Contracts;
 using WELVORO.Core.Events;
 using WELVORO.Core.Models;
-using WELVORO.Data.Contracts;
-using WELVORO.Data.Trading;
-using WELVORO.Engine.Contracts;
 using WELVORO.Engine.Native;
 using WELVORO.Engine.Portfolio;
 using Microsoft.Extensions.Logging;

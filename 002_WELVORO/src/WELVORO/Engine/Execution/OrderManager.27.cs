@@ -1,5 +1,4 @@
 using WELVORO.Core.Events;
-using WELVORO.Core.Interfaces;
 using WELVORO.Core.Models;
 using WELVORO.Engine.Portfolio;
 using WELVORO.Engine.Native;

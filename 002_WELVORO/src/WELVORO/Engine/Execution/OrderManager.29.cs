@@ -1,6 +1,5 @@
 using WELVORO.Core.Events;
 using WELVORO.Core.Models;
-using WELVORO.Engine.Data;
 using WELVORO.Engine.Portfolio;
 using Microsoft.Extensions.Logging;
 

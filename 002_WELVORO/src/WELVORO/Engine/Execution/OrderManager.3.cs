@@ -1,5 +1,4 @@
 using WELVORO.Core.Models;
-using WELVORO.Data.Providers.Mt5;
 using WELVORO.Engine.Native;
 using WELVORO.Optimization;
 

@@ -1,27 +1,7 @@
-using WELVORO.Core.Contracts;
-using WELVORO.Core.DecisionManifest;
-using WELVORO.Core.Enums;
 using WELVORO.Core.Events;
-using WELVORO.Core.Execution.Results;
-using WELVORO.Core.FxPnL;
-using WELVORO.Core.FxPnL.FxRateProvider;
-using WELVORO.Core.Helpers;
-using WELVORO.Core.Helpers.Stops;
 using WELVORO.Core.Models;
-using WELVORO.Core.Processors;
-using WELVORO.Core.Processors.CloseRequest;
-using WELVORO.Core.Processors.Options;
-using WELVORO.Core.Processors.Stops;
-using WELVORO.Core.Processors.Types;
-using WELVORO.Data.Persistence.Recovery;
-using WELVORO.Engine.Config;
-using WELVORO.Engine.Execution.Options;
-using WELVORO.Engine.Execution.Resolvers;
-using WELVORO.Engine.Execution.Results;
-using WELVORO.Engine.Interfaces;
 using WELVORO.Engine.Native;
 using WELVORO.Engine.Portfolio;
-using WELVORO.Engine.Strategy;
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
@@ -30,8 +10,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using AccountingPosition = WELVORO.Engine.Portfolio.Position;
 using DiagnosticsStopwatch = System.Diagnostics.Stopwatch;
-using CorePositionIntent = WELVORO.Core.Models.Intent;
-using FenrisIntent = WELVORO.Engine.Config.Intent;
 
 namespace WELVORO.Engine.Execution;
 

@@ -1,12 +1,7 @@
-using WELVORO.Core.Constants;
 using WELVORO.Core.Events;
 using WELVORO.Core.Models;
-using WELVORO.Core.Simulation;
-using WELVORO.Core.Utilities;
-using WELVORO.Data.Models;
 using WELVORO.Engine.Native;
 using WELVORO.Engine.Portfolio;
-using WELVORO.Engine.Services;
 using WELVORO.Optimization;
 using System;
 using System.Collections.Concurrent;

@@ -1,4 +1,3 @@
-using WELVORO.Core.Enums;
 using WELVORO.Core.Events;
 using WELVORO.Core.Models;
 using WELVORO.Engine.Native;

@@ -1,21 +1,11 @@
 using System.Collections.Concurrent;
 using System.Threading.Channels;
 using Microsoft.Extensions.Logging;
-using WELVORO.Core.Brokers.NT8;
-using WELVORO.Core.ContractTranslation;
-using WELVORO.Core.Contracts.Futures;
-using WELVORO.Core.Enums;
-using WELVORO.Core.Interfaces;
 using WELVORO.Core.Models;
 using WELVORO.Core.Events;
 using WELVORO.Data;
-using WELVORO.Data.Repositories;
 using WELVORO.Engine.Native;
 using Microsoft.Extensions.Logging.Abstractions;
-using WELVORO.Core.Execution;
-using WELVORO.Core.ExecutionRisk;
-using WELVORO.Core.FuturesRoll;
-using WELVORO.Core.Observability;
 
 namespace WELVORO.Engine.Execution;
 

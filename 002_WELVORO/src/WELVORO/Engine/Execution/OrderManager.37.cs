@@ -1,7 +1,3 @@
-using WELVORO.Engine.Core.Config;
-using WELVORO.Engine.Execution.Managers;
-using WELVORO.Engine.Hosting;
-using WELVORO.Engine.Logging.Abstractions;
 using WELVORO.Engine.Native;
 using WELVORO.Core;
 

@@ -1,25 +1,10 @@
-using WELVORO.Core.Instruments;
 using WELVORO.Core.Models;
-using WELVORO.Core.Persistence;
-using WELVORO.Data.Execution;
-using WELVORO.Data.Market;
-using WELVORO.Data.Persistence.Interfaces;
-using WELVORO.Engine.Diagnostics;
-using WELVORO.Engine.Common.Models;
-using WELVORO.Engine.Indicators.Interfaces;
-using WELVORO.Engine.Indicators.Services;
 using WELVORO.Engine.Native;
-using WELVORO.Engine.Options;
-using WELVORO.Engine.Strategy.Interfaces;
-using WELVORO.Optimization.Utils;
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
 using System.Collections.Frozen;
 using System.Collections.Immutable;
 using System.Text.Json;
-using WELVORO.Core.Instruments.Currencies;
-using WELVORO.Core.ManualEdit;
-using WELVORO.Core.ManualEdit.Models;
 
 namespace WELVORO.Engine.Execution;
 

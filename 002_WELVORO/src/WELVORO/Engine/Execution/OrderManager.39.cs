@@ -7,24 +7,6 @@ namespace WELVORO.Engine.Execution;
 public sealed partial class OrderManager : IOrderExecutionContext
 {
     /// <summary>
-    /// Immutable account snapshot.
-    /// </summary>
-    public readonly partial record struct ExecutionAccountSnapshot(
-        string Id,
-        string BrokerId,
-        string BrokerAccountId,
-        string AccountCurrency,
-        PositionAccountingMode AccountingMode,
-        TotalMarginCalculationMode TotalMarginCalculationMode,
-        decimal StartingCash,
-        decimal Cash,
-        decimal Equity,
-        decimal UsedMargin,
-        bool StoppedOut)
-    {
-    }
-
-    /// <summary>
     /// Changeable account state: Cash and StoppedOut can change, while Config is fixed once
     /// initialized.
     /// </summary>

@@ -1,7 +1,4 @@
-using WELVORO.Core.Contracts;
-using WELVORO.Core.Enums;
 using WELVORO.Core.Models;
-using WELVORO.Data.Interfaces;
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
 

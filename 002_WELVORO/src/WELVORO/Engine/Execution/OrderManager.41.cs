@@ -1,4 +1,3 @@
-using WELVORO.Core.Abstractions;
 using WELVORO.Core.Models;
 
 namespace WELVORO.Engine.Execution;

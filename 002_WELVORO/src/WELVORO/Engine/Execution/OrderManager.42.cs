@@ -1,8 +1,5 @@
-using WELVORO.Core.Abstractions;
-using WELVORO.Core.Welvoro;
 using WELVORO.Core.Events;
 using WELVORO.Core.Models;
-using WELVORO.Core.Optimization;
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
 using System.Text;

@@ -1,14 +1,5 @@
 using System.Runtime.CompilerServices;
-using WELVORO.Core.Backtesting;
-using WELVORO.Core.Commissions;
-using WELVORO.Core.Entities.Backtesting;
-using WELVORO.Core.Entities.Brokerage;
-using WELVORO.Core.Entities.Securities;
-using WELVORO.Core.Execution;
-using WELVORO.Core.Extensions;
-using WELVORO.Core.Services.Interfaces;
 using WELVORO.Engine.Native;
-using WELVORO.Optimization.Runtime;
 using Microsoft.Extensions.Logging;
 
 namespace WELVORO.Engine.Execution;

@@ -4,16 +4,10 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
 using System.Text;
-using WELVORO.Core.Enums;
 using WELVORO.Core.Models;
-using WELVORO.Core.Models.Sessions;
-using WELVORO.Data.CandleSeries;
-using WELVORO.Engine.Events;
 using WELVORO.Engine.Native;
-using WELVORO.Engine.Orders;
 using WELVORO.Engine.Portfolio;
 using Microsoft.Extensions.Logging;
-using NativeLib = WELVORO.Engine.Native.NativeLib;
 
 namespace WELVORO.Engine.Execution;
 

@@ -1,13 +1,6 @@
-using WELVORO.Core.Abstractions;
-using WELVORO.Core.Enums;
 using WELVORO.Core.Models;
-using WELVORO.Data.Repositories;
-using WELVORO.Engine.Diagnostics;
-using WELVORO.Engine.HedgeFundModel;
-using WELVORO.Engine.Indicators;
 using WELVORO.Engine.Native;
 using WELVORO.Engine.Portfolio;
-using WELVORO.Engine.Risk;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Concurrent;

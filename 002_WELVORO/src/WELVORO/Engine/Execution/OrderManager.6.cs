@@ -5,14 +5,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
-using WELVORO.Core.Abstractions;
 using WELVORO.Core.Models;
-using WELVORO.Core.Optimization;
-using WELVORO.Engine.Connectivity;
-using WELVORO.Engine.Configuration;
 using WELVORO.Engine.Native;
-using WELVORO.Engine.Risk;
-using WELVORO.Engine.Logic;
 
 namespace WELVORO.Engine.Execution;
 

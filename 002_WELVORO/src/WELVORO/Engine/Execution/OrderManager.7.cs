@@ -1,12 +1,5 @@
-using WELVORO.Core.Abstractions;
 using WELVORO.Core.Models;
 using WELVORO.Data;
-using WELVORO.Data.Providers.Portfolio;
-using WELVORO.Engine.Configuration;
-using WELVORO.Engine.Execution.Models;
-using WELVORO.Engine.Execution.Sessions;
-using WELVORO.Engine.Execution.TransactionCosts;
-using WELVORO.Engine.Logging;
 using WELVORO.Engine.Native;
 using WELVORO.Engine.Portfolio;
 using WELVORO.Optimization;

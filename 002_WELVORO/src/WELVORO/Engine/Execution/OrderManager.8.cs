@@ -1,15 +1,7 @@
 using System.IO;
 using System.Linq;
-using WELVORO.Core.Enums;
 using WELVORO.Core.Events;
-using WELVORO.Core.Exceptions;
-using WELVORO.Core.Interfaces;
 using WELVORO.Core.Models;
-using WELVORO.Core.Records;
-using WELVORO.Data.Logging;
-using WELVORO.Engine.Adaptation;
-using WELVORO.Engine.Calculations;
-using WELVORO.Engine.Infrastructure;
 using WELVORO.Engine.Native;
 
 namespace WELVORO.Engine.Execution;

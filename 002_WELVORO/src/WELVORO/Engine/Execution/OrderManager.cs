@@ -1,20 +1,8 @@
-using WELVORO.Core.BaseClasses;
-using WELVORO.Core.CurrencyConversion;
-using WELVORO.Core.Enums;
 using WELVORO.Core.Events;
-using WELVORO.Core.Helpers;
 using WELVORO.Core.Models;
-using WELVORO.Core.Validation;
-using WELVORO.Data.Models;
-using WELVORO.Data.Utils;
 using WELVORO.Engine.Portfolio;
 using WELVORO.Optimization;
-using WELVORO.Optimization.Optimizers;
-using WELVORO.Engine.Indices;
-using WELVORO.Engine.Integrations.NT8;
-using WELVORO.Engine.Logging;
 using WELVORO.Engine.Native;
-using WELVORO.Engine.Storage;
 using Microsoft.Extensions.Logging;
 
 namespace WELVORO.Engine.Execution;

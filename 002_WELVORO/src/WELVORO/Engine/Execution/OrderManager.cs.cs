@@ -1,9 +1,6 @@
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using WELVORO.Core.Models;
-using WELVORO.Engine.Contract;
-using WELVORO.Engine.Maintenance;
-using WELVORO.Engine.Monitoring;
 using Microsoft.Extensions.Logging;
 
 namespace WELVORO.Engine.Execution;

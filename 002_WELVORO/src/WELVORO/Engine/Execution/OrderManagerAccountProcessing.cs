@@ -1,11 +1,7 @@
 using System;
-using WELVORO.Core.Enums;
 using WELVORO.Core.Models;
-using WELVORO.Core.Models.Sessions;
-using WELVORO.Data.CandleSeries;
 using WELVORO.Engine.Native;
 using WELVORO.Engine.Portfolio;
-using NativeLib=WELVORO.Engine.Native.NativeLib;
 
 namespace WELVORO.Engine.Execution;
 

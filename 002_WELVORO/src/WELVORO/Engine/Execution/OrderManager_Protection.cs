@@ -2,11 +2,9 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using WELVORO.Core;
-using WELVORO.Core.Diagnostics.P03Trace;
 using WELVORO.Core.Events;
 using WELVORO.Core.MarketData;
 using WELVORO.Core.Models;
-using WELVORO.Engine.Local;
 using WELVORO.Engine.Native;
 using WELVORO.Engine.Portfolio;
 

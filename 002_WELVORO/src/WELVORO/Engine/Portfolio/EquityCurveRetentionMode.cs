@@ -1,19 +1,13 @@
 using System.Runtime.CompilerServices;
-using WELVORO.Core.Macro;
 using WELVORO.Core.MarketData;
 using WELVORO.Core.Models;
 using WELVORO.Core.Futures;
-using WELVORO.Core.TimeSeries;
 using WELVORO.Data;
 using WELVORO.Engine;
-using WELVORO.Engine.Brokers;
 using WELVORO.Engine.CorporateActions;
-using WELVORO.Engine.Events;
 using WELVORO.Engine.Execution;
-using WELVORO.Engine.Futures;
 using WELVORO.Engine.Market;
 using WELVORO.Engine.Native;
-using WELVORO.Engine.Options;
 using Microsoft.Extensions.Logging;
 
 namespace WELVORO.Engine.Portfolio;

@@ -67,7 +67,7 @@ internal sealed class CurrencyConverter : ICurrencyConverter
                 amount,
                 quote.Bid,
                 quote.Ask,
-                route.Config.Direction == CurrencyConversionDirection.Divide);
+                route.Config.Direction == CurrencyConversionDirection.InverseQuoteToBase);
     }
 
     public NativeCurrencyConversionObservation ConvertForLedger(
@@ -87,8 +87,8 @@ internal sealed class CurrencyConverter : ICurrencyConverter
         return new NativeCurrencyConversionObservation(
                 quote.Bid,
                 quote.Ask,
-                route.Config.Direction == CurrencyConversionDirection.Divide,
-                mappedToNativeLedger: false);
+                route.Config.Direction == CurrencyConversionDirection.InverseQuoteToBase,
+                Identity: false);
     }
 
     private (RouteState Route, CurrencyConversionQuote Quote) GetRouteAndQuote(
