@@ -58,11 +58,16 @@ public sealed record Position
 
     public Position Fill(decimal quantity, decimal price)
     {
+        // Leverage, commission and contract size do not move quantity or average price, so the
+        // neutral 1, 0 and 1 are passed.
         var transition = NativeEngine.CalculateNettingPositionTransition(
             Quantity,
             AveragePrice,
             quantity,
-            price);
+            price,
+            1m,
+            0m,
+            1m);
 
         // Returns a new record and leaves this one unchanged; Symbol carries over.
         return this with
