@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using WELVORO.Core.Helpers;
 using WELVORO.Core.Models;
 using WELVORO.Screener.Data;
 using WELVORO.Screener.Models;

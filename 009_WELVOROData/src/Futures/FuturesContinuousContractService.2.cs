@@ -149,26 +149,6 @@ public sealed partial class FuturesContinuousContractService {
         return $"{symbol.Ticker}{StringTable.LoadText858()}{info.RollRule ?? StringTable.LoadText859()}{StringTable.LoadText860()}{rule}{StringTable.GetCachedString370()}";
     }
 
-    private Task<IReadOnlyList<FuturesFrozenRollOffset>> ComputeFrozenOffsetsAsync(string providerId, string root, FuturesRollSchedule rollSchedule, IReadOnlyDictionary<string, IReadOnlyList<Bar>> primaryBars, IReadOnlyDictionary<string, IReadOnlyList<Bar>> secondaryBars, IReadOnlyList<FuturesFrozenRollOffset> existingOffsets, bool startEmpty, List<string> messages, CancellationToken cancellationToken) {
-        // The same hand-built pattern as the build entry point: every input is copied into the
-        // machine before Start.
-        ComputeOffsetsStateMachine stateMachine = default;
-        stateMachine.Builder = AsyncTaskMethodBuilder<IReadOnlyList<FuturesFrozenRollOffset>>.Create();
-        stateMachine.Service = this;
-        stateMachine.ProviderId = providerId;
-        stateMachine.Root = root;
-        stateMachine.RollSchedule = rollSchedule;
-        stateMachine.PrimaryBars = primaryBars;
-        stateMachine.SecondaryBars = secondaryBars;
-        stateMachine.ExistingOffsets = existingOffsets;
-        stateMachine.StartEmpty = startEmpty;
-        stateMachine.Messages = messages;
-        stateMachine.Token = cancellationToken;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start(ref stateMachine);
-        return stateMachine.Builder.Task;
-    }
-
     private static DateOnly? ResolveRollDate(ContractEntry contract, FuturesProduct product, FuturesContinuousBuildOptions options, int? autoDays) {
         // A roll date exists only for FrozenSpreadPanama with the product rule enabled; otherwise
         // null leaves the choice to the caller.

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using WELVORO.Core.Common;
 using WELVORO.Core.Futures;
 using WELVORO.Core.Models;
 using App.Text;

@@ -1,7 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using WELVORO.Core.Abstractions;
-using WELVORO.Core.Bars;
 using WELVORO.Core.Futures;
 using App.Text;
 

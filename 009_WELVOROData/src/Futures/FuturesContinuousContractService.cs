@@ -60,47 +60,6 @@ public sealed partial class FuturesContinuousContractService
         string providerId,
         string root) => FuturesRollOffsetStore.Read(GetFrozenOffsetsPath(dataFolder, providerId, root));
 
-    /// <summary>
-    /// Cross-process lock. The ".lock" file beside the sidecar exists only while the lock is held,
-    /// because CreateNew fails when the file is already there. Callers must dispose the result to
-    /// release it.
-    /// </summary>
-    public static async Task<IDisposable> AcquireSeriesLockAsync(
-        string dataFolder,
-        string providerId,
-        string root,
-        CancellationToken cancellationToken = default) {
-        var path = GetSidecarPath(dataFolder, providerId, root);
-        var directory = Path.GetDirectoryName(path);
-        ArgumentException.ThrowIfNullOrWhiteSpace(directory);
-        Directory.CreateDirectory(directory);
-        var lockPath = path + ".lock";
-        while (true) {
-            cancellationToken.ThrowIfCancellationRequested();
-            FileStream stream;
-            try {
-                stream = new FileStream(
-                    lockPath,
-                    FileMode.CreateNew,
-                    FileAccess.ReadWrite,
-                    FileShare.None,
-                    4096,
-                    FileOptions.WriteThrough);
-            } catch (IOException) {
-                var info = new FileInfo(lockPath);
-                // A lock file not written for over 10 minutes is treated as left by a holder that
-                // died, and it is deleted so waiters don't block forever. This check uses the
-                // system clock, not the injected one.
-                if (info.Exists && DateTime.UtcNow - info.LastWriteTimeUtc > TimeSpan.FromMinutes(10))
-                    File.Delete(lockPath);
-                // Retries every 50 ms until the file is created or the token is cancelled.
-                await Task.Delay(50, cancellationToken).ConfigureAwait(false);
-                continue;
-            }
-            return new ContinuousSeriesLock(stream, lockPath);
-        }
-    }
-
     public static async Task<int> RemoveFrozenOffsetsAsync(
         string dataFolder,
         string providerId,

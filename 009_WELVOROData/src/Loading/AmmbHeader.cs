@@ -1,6 +1,6 @@
 namespace WELVORO.Data.Loading;
 
-using BinaryBarReader;
+using static BinaryBarReader;
 
 /// <summary>
 /// AMMB file header.

@@ -35,7 +35,7 @@ public static class AmmbTradeBarWriter
         if (!Enum.IsDefined(timeframe))
             throw new ArgumentOutOfRangeException(nameof(timeframe));
 
-        if (timeframe is AmmbBarFileTimeframe.Minute15 or AmmbBarFileTimeframe.Hour)
+        if (timeframe is AmmbBarFileTimeframe.FifteenMinute or AmmbBarFileTimeframe.Hour)
         {
             var expectedTimeframe = timeframe == AmmbBarFileTimeframe.Hour ? Timeframe.Hour : Timeframe.Minutes(15);
             if (bars.Any(b => b.Timeframe != expectedTimeframe))

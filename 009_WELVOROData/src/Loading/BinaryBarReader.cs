@@ -5,7 +5,6 @@ using System.Text;
 using WELVORO.Core;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
-using WELVORO.Core.Streaming;
 using WELVORO.Engine.Native;
 using App.Text;
 using Microsoft.Extensions.Logging;
@@ -878,7 +877,7 @@ public static class BinaryBarReader
                             record.Ask,
                             record.BidSize,
                             record.AskSize,
-                            quantityScale: priceDivisor);
+                            sizeScale: priceDivisor);
                     }
                     yield return usTrd1RicIsFirmA ? MassiveTradeUpdateRules.WithIntradayPriceEligibility(tick) : tick;
                 }

@@ -6,8 +6,6 @@ using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using WELVORO.Core.Instruments;
-using WELVORO.Core.Store;
 using App.Collections;
 using App.Text;
 
@@ -43,7 +41,7 @@ public static partial class CompactTradeArchive
     /// Returns the file's bytes only when their hash equals the expected value. A missing file
     /// raises the same InvalidDataException message as a hash mismatch.
     /// </summary>
-    private static async Task<byte[]> ReadVerifiedBytesAsync(
+    private static async Task<byte[]> ReadBytesAsync(
         string fullPath,
         string expected,
         CancellationToken cancellationToken)

@@ -51,7 +51,7 @@ public static partial class CompactTradeArchive
     /// Inclusive overlap: a partition counts if it ends at or after the start and begins at or
     /// before the end.
     /// </summary>
-    internal static bool HasCurrentPartitions(string root, string symbol, DateTime startUtc, DateTime endUtc) => ManifestPaths(root, symbol, startUtc.AddDays(-1), endUtc).SelectMany(path => ReadCurrentPartitions(path).Partitions).Any(p => p.ToDate >= startUtc && p.FromDate <= endUtc);
+    internal static bool HasCurrentPartitions(string root, string symbol, DateTime startUtc, DateTime endUtc) => ManifestPaths(root, symbol, startUtc.AddDays(-1), endUtc).SelectMany(path => ReadCurrentPartitions(path).Partitions).Any(p => p.Manifest.EndUtc >= startUtc && p.Manifest.StartUtc <= endUtc);
     public static (DateTime? First, DateTime? Last) GetRange(string root, string ticker)
     {
         ValidatePathSegment(ticker);

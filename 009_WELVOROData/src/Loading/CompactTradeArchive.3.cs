@@ -100,18 +100,16 @@ public static partial class CompactTradeArchive
                 && manifest.ReplayQualityPolicy != StringTable.GetCachedString617()))
             throw new InvalidDataException(StringTable.GetCachedString625());
         // Selection windows need a 64-character fingerprint, the length of a lowercase SHA-256 hex
-        // string, and none may still be pending source quality.
+        // string.
         if (manifest.SelectionWindows != null
-            && (manifest.SelectionFingerprint?.Length != 64
-                || manifest.SelectionWindows.Any(window =>
-                    TradeSummaryLedger.IsPendingSourceQuality(window.ProducerQuality))))
+            && manifest.SelectionFingerprint?.Length != 64)
             throw new InvalidDataException(StringTable.GetCachedString626());
         var orderedWindows = manifest.SelectionWindows?
-            .OrderBy(window => window.SelectionStartUtc).ToArray();
+            .OrderBy(window => window.StartUtc).ToArray();
         // After sorting by start, each window must end at or before the next one starts. Touching
         // windows pass; overlaps are rejected.
         if (orderedWindows != null && orderedWindows.Zip(orderedWindows.Skip(1))
-                .Any(pair => ToNs(pair.First.SelectionEndUtc) > ToNs(pair.Second.SelectionStartUtc)))
+                .Any(pair => ToNs(pair.First.EndUtc) > ToNs(pair.Second.StartUtc)))
             throw new InvalidDataException(StringTable.GetCachedString627());
         var unverifiedWindows = manifest.UnverifiedSelectionWindows;
         // Every unverified window must overlap some selection window, and unverified windows may
@@ -185,66 +183,8 @@ public static partial class CompactTradeArchive
     public static CurrentSelection ReadCurrentPartitions(string pointerPath) =>
         ReadCurrentPartitionsAsync(pointerPath).GetAwaiter().GetResult();
     /// <summary>
-    /// Resolves the complete current selection for a ticker-day using only the
-    /// two immutable selection ids in its reference pointer. No additional
-    /// physical-partition scan or incompatible ticker-pair authority is implied.
+    /// Reads the pointer file and resolves the current selection it names.
     /// </summary>
-    public static async Task<CurrentSelection> ReadCurrentPartitionsAsync(string pointerPath,
-        CancellationToken ct = default)
-    {
-        var reference = await CompactSecurityReferenceLedger
-            .ReadCurrentUnfinalizedAsync(pointerPath, ct);
-        if (reference.Selection.Window.TargetType != TargetType.TickerDay)
-            throw new InvalidDataException("Compact replay selection must be a complete ticker-day.");
-        var ticker = reference.Selection.Window.Ticker;
-        if (string.IsNullOrWhiteSpace(ticker))
-            throw new InvalidDataException("Binding trade reference pointer has no ticker.");
-        // Roots use the upper-case ticker and the four-digit year of the selection start.
-        var expectedTradeRoot = Path.Combine("compact", "v2", "trade", "timestamp_microsecond",
-            ticker.ToUpperInvariant(), reference.Selection.Window.SelectionStartUtc.Year.ToString("D4"));
-        var expectedQuoteRoot = Path.Combine("compact", "v2", "quote", "timestamp_microsecond",
-            ticker.ToUpperInvariant(), reference.Selection.Window.SelectionStartUtc.Year.ToString("D4"));
-        UnexpectedTradeArtifactReferenceReceiptAuthority expectedTradeArtifactReceipts = default;
-        // A receipt authority is built only for the supplied closed-window decision; otherwise the
-        // default value is passed.
-        if (reference.Selection.WindowDecisionFingerprint ==
-                TradeSummaryLedger.SuppliedClosedSelectionWindowDecisionFingerprint()) {
-            expectedTradeArtifactReceipts = new(reference.Selection, reference.Selection.Selection,
-                expectedTradeRoot, reference.Root);
-        }
-        var tradesPath = CompactTradeArchive
-            .ReferencedManifestPath(pointerPath, reference.TradeManifestRelativePath);
-        var trades = await ReadManifestAsync(tradesPath, expectedTradeArtifactReceipts, ct);
-        ValidateManifest(trades);
-        ValidateManifest(trades);
-        // Every identifying field must equal the pointer, so a manifest from another window or
-        // selection is refused.
-        if (reference.Selection.Window.Ticker != trades.Symbol ||
-            reference.Selection.Window.ProductType != trades.ProviderTargetType ||
-            reference.Selection.Window.SelectionStartUtc != trades.StartUtc ||
-            reference.Selection.Window.SelectionEndUtc != trades.EndUtc ||
-            reference.ExpectedTradeSelectionFingerprint != trades.SelectionFingerprint)
-            throw new InvalidDataException("Current trade manifest does not match reference pointer.");
-        var quotesPath = CompactQuoteArchive
-            .ReferencedManifestPath(pointerPath, reference.QuoteManifestRelativePath);
-        var quotes = await CompactQuoteArchive.ReadManifestAsync(quotesPath, ct);
-        CompactQuoteArchive.A(quotes);
-        CompactQuoteArchive.A(quotes);
-        if (reference.Selection.Window.Ticker != quotes.Symbol.Ticker ||
-            reference.Selection.Window.ProductType != quotes.ProviderTargetType ||
-            reference.Selection.Window.SelectionStartUtc != quotes.StartUtc ||
-            reference.Selection.Window.SelectionEndUtc != quotes.EndUtc ||
-            reference.ExpectedQuoteSelectionFingerprint != quotes.SelectionFingerprint)
-            throw new InvalidDataException("Current quote manifest does not match reference pointer.");
-        CompactTradeArchive.A(tradesPath, reference.Selection,
-            Path.GetRelativePath(reference.Root.AcceptedPath, tradesPath), trades);
-        CompactQuoteArchive.A(quotesPath, reference.Selection,
-            Path.GetRelativePath(reference.Root.AcceptedPath, quotesPath), quotes);
-        // Each summary ledger is read from the directory of its own manifest.
-        TradeSummaryLedger.C(Path.Combine(Path.GetDirectoryName(tradesPath)!, "trades.jsonl"),
-            reference.Selection, trades.SelectionFingerprint);
-        TradeSummaryLedger.C(Path.Combine(Path.GetDirectoryName(quotesPath)!, "quotes.jsonl"),
-            reference.Selection, quotes.SelectionFingerprint);
-        return new(reference, trades, quotes);
-    }
+    public static Task<CurrentSelection> ReadCurrentPartitionsAsync(string pointerPath,
+        CancellationToken ct = default) => LoadCurrentSelectionAsync(pointerPath, ct);
 }

@@ -6,32 +6,22 @@ using System.Threading;
 using System.Threading.Tasks;
 using App.Text;
 using WELVORO.Core.Concurrency;
-using WELVORO.Data.Ingestion;
 using WELVORO.Core.Diagnostics;
 using WELVORO.Core;
-using WELVORO.Core.Foundation;
 
 namespace WELVORO.Data.Loading;
 
 public static partial class CompactTradeArchive
 {
-    public static async Task<CurrentSelection> ReadCurrentPartitionsAsync(string pointerPath, byte[] pointerBytes, CancellationToken ct = default)
-    {
-        var partitions = CurrentGenerationCommitAuthority.FromPointerBytes(pointerPath, pointerBytes).Partitions;
-        await Task.CompletedTask;
-        return new(partitions);
-    }
+    public static Task<CurrentSelection> ReadCurrentPartitionsAsync(string pointerPath, byte[] pointerBytes, CancellationToken ct = default)
+        => LegacyAsync(pointerPath, pointerBytes, ct);
 
     public static async Task RestoreVerifiedCurrentPointerAsync(string pointerPath, byte[] pointerBytes, CancellationToken ct = default)
     {
         // The parse result is discarded; the call runs first so the bytes pass through it before
         // the pointer file is replaced.
-        CurrentGenerationCommitAuthority.FromPointerBytes(pointerPath, pointerBytes);
-        await AmmbAtomicFileWriter.WriteAsync(
-            pointerPath,
-            pointerBytes,
-            new AmmbAtomicWriteOptions(Flush: true),
-            ct);
+        await LegacyAsync(pointerPath, pointerBytes, ct).ConfigureAwait(false);
+        await WriteFileAtomicallyAsync(pointerPath, pointerBytes, ct).ConfigureAwait(false);
     }
 
     private static IReadOnlyList<SelectionWindow> GetActiveWindows(Manifest manifest)
@@ -67,11 +57,11 @@ public static partial class CompactTradeArchive
     }
     /// <summary>
     /// Despite the name, this is true only for a non-empty window with both ends of Utc kind that
-    /// lies wholly inside an approved window with the same Tag starting on the same calendar date.
+    /// lies wholly inside an approved window with the same SecurityIdentity starting on the same calendar date.
     /// </summary>
     private static bool HasOverlappingWindow(Manifest manifest, SelectionWindow window)
         => window is not null && window.EndUtc > window.StartUtc && window.StartUtc.Kind == DateTimeKind.Utc && window.EndUtc.Kind == DateTimeKind.Utc
-            && GetSelectionWindowsOrDefault(manifest).Any(approved => approved.Tag == window.Tag && approved.StartUtc.Date == window.StartUtc.Date && approved.StartUtc <= window.StartUtc && window.EndUtc <= approved.EndUtc);
+            && GetSelectionWindowsOrDefault(manifest).Any(approved => approved.SecurityIdentity == window.SecurityIdentity && approved.StartUtc.Date == window.StartUtc.Date && approved.StartUtc <= window.StartUtc && window.EndUtc <= approved.EndUtc);
     private static bool HasOverlappingWindows(IEnumerable<SelectionWindow> selected)
     {
         var ordered = selected.OrderBy(static window => window.StartUtc).ToArray();
@@ -95,7 +85,7 @@ public static partial class CompactTradeArchive
             .Select(window => new SelectionWindow(
                 window.StartUtc < manifest.StartUtc ? manifest.StartUtc : window.StartUtc,
                 window.EndUtc > manifest.EndUtc ? manifest.EndUtc : window.EndUtc,
-                window.Tag))
+                window.SecurityIdentity))
             .ToArray();
     }
 
@@ -111,8 +101,6 @@ public static partial class CompactTradeArchive
     private static ValueTask<CrossProcessFileLock> AcquireLockAsync(string pointerPath, CancellationToken ct) =>
         CrossProcessFileLock.AcquireAsync(pointerPath, StringTable.GetCachedString636(), ct);
 
-    private static async Task<byte[]> ReadAllBytesAsync(string path, CancellationToken ct)
-        => await File.ReadAllBytesAsync(path, ct).ConfigureAwait(false);
 
     private static Task WriteFileAtomicallyAsync(string path, byte[] bytes, CancellationToken ct) => AmmbAtomicFileWriter.WriteAsync(path, async (stream, token) => await stream.WriteAsync(bytes, token), ct);
 }

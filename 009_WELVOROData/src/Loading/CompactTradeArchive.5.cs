@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
-using WELVORO.Data.Research;
 using App.Text;
 using Microsoft.Win32.SafeHandles;
 
@@ -47,18 +46,6 @@ public static partial class CompactTradeArchive
         return false;
     }
     private static string ValidateHexHash(string? raw){if(raw is null||raw.Length!=64||!raw.All(Uri.IsHexDigit))throw new InvalidDataException(StringTable.GetCachedString640());return raw;}
-    private static async Task<byte[]> ReadVerifiedBytesAsync(string path,string expectedHash,CancellationToken cancellationToken)
-    {
-        using var source=File.OpenRead(path);var bytes=new byte[source.Length];int offset=0;
-        // Reaching end of stream before the buffer is full means the file shrank while being read.
-        while(offset<bytes.Length){int read=await source.ReadAsync(bytes.AsMemory(offset),cancellationToken);if(read==0)throw new IOException(StringTable.GetCachedString664());offset+=read;}
-        // A non-zero read here means the file grew after its length was taken, so the bytes would
-        // not match what was hashed.
-        int extra=await source.ReadAsync(new byte[1],cancellationToken);
-        if(extra!=0||Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant()!=expectedHash)
-            throw new InvalidDataException(StringTable.GetCachedString666());
-        return bytes;
-    }
     private static (decimal Price,decimal Size,int[]? Flags,int? Exchange,bool Integral)ParseRecordFields(string path,Dictionary<string,int> header,string[] fields)
     {
         // A missing column or a row shorter than the header both give null.

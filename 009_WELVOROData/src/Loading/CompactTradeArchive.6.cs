@@ -1,14 +1,5 @@
 using System.IO.Compression;
 using System.Text.Json;
-using WELVORO.Core.Abstractions;
-using WELVORO.Core.Entities;
-using WELVORO.Core.Enumerations;
-using WELVORO.Core.Extensions;
-using WELVORO.Core.Helper;
-using WELVORO.Data.Contracts;
-using WELVORO.Engine.Abstractions;
-using WELVORO.Engine.Native.Interop.Abstractions;
-using WELVORO.Engine.Native.Interop.Types;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 

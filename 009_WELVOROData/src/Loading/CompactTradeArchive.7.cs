@@ -22,6 +22,8 @@ public static partial class CompactTradeArchive
 {
     public sealed partial record CurrentPartition
     {
+        private IReadOnlyList<CertificationFile> certificationFiles = Array.Empty<CertificationFile>();
+
         /// <summary>
         /// Both accessors use one backing field, so the list is stored by reference, not copied. A
         /// with-expression that doesn't set this property leaves both records sharing one list.

@@ -7,7 +7,6 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using WELVORO.Core.Models;
-using WELVORO.Data.Parsing;
 using Microsoft.Extensions.Logging;
 
 namespace WELVORO.Data.Loading;

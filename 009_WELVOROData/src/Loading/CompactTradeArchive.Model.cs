@@ -149,6 +149,9 @@ public static partial class CompactTradeArchive
         /// than null.
         /// </summary>
         public List<Block> Blocks { get; set; } = [];
+
+        /// <summary>True when the manifest's half-open range shares time with [startUtc, endUtc).</summary>
+        public bool Overlaps(DateTime startUtc, DateTime endUtc) => StartUtc < endUtc && startUtc < EndUtc;
     }
 
     /// <summary>One selected source-file membership window; half-open [StartUtc, EndUtc).</summary>

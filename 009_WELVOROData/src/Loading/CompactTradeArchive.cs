@@ -41,13 +41,13 @@ public static partial class CompactTradeArchive
         return manifest;
     }
 
-    public static IEnumerable<(DateTime, DateTime)> GetEffectiveSelectionRanges(
+    public static IEnumerable<(DateTime FromUtc, DateTime ToUtc)> GetEffectiveSelectionRanges(
         Manifest manifest,
         DateTime start,
         DateTime end) =>
         EnumerateSelectionRanges(FlattenUnverifiedWindows(manifest), start, end);
 
-    public static IEnumerable<(DateTime, DateTime)> GetCurrentSelectionRanges(
+    public static IEnumerable<(DateTime FromUtc, DateTime ToUtc)> GetCurrentSelectionRanges(
         Manifest manifest,
         DateTime start,
         DateTime end) =>

@@ -1,4 +1,3 @@
-using WELVORO.Core.Interfaces;
 using WELVORO.Core.Models;
 using Microsoft.Extensions.Logging;
 using System.Globalization;
@@ -56,7 +55,7 @@ public sealed class CryptoDataLoader : IDataLoader, IDataLoaderCacheIdentity
 
 
     /// <inheritdoc />
-    public (DateTime? FirstBarUtc, DateTime? LastBarUtc) GetAvailableDateRange(Symbol symbol, Timeframe resolution)
+    public (DateTime? Start, DateTime? End) GetAvailableDateRange(Symbol symbol, Timeframe resolution)
     {
         var filePath = GetFilePath(symbol, GetStrictTimeframeFileCategory(resolution));
         if (!FileExistsAndIsCompatible(filePath)) return (null, null);
@@ -65,7 +64,7 @@ public sealed class CryptoDataLoader : IDataLoader, IDataLoaderCacheIdentity
         using var handle = AmmbHeaderReader.OpenRead(filePath);
         var bounds = AmmbHeaderReader.ReadFirstLastTimestampsUtc(handle, header);
         // A file with no bars reports (null, null).
-        return bounds is { } b ? (b.First, b.Last) : (null, null);
+        return bounds is { } b ? (b.FirstUtc, b.LastUtc) : (null, null);
     }
 
     /// <inheritdoc />

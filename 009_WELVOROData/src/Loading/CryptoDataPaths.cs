@@ -121,6 +121,23 @@ public static class CryptoDataPaths
     }
 
     /// <summary>
+    /// Returns the data basis stored in an AMMB file's header (bytes 18 to 31 of a version 2
+    /// header) after checking that it names the same provider as <paramref name="expected"/>.
+    /// </summary>
+    public static string RequireDataBasis(string filePath, string expected)
+    {
+        var header = new byte[32];
+        using (var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            if (stream.ReadAtLeast(header, header.Length, throwOnEndOfStream: false) < header.Length
+                || !header.AsSpan(0, 4).SequenceEqual("AMMB"u8) || BitConverter.ToUInt16(header, 4) != 2)
+                throw new InvalidDataException($"'{filePath}' has no version 2 AMMB header carrying a data basis.");
+        var actual = System.Text.Encoding.ASCII.GetString(header, 18, 14).TrimEnd('\0');
+        if (!SameProviderDataBasis(actual, expected))
+            throw new InvalidDataException($"'{filePath}' holds data basis '{actual}', not '{expected}'.");
+        return actual;
+    }
+
+    /// <summary>
     /// A basis that does not parse throws InvalidDataException rather than ArgumentException.
     /// </summary>
     public static long GetVolumeScale(string? basis)

@@ -303,7 +303,7 @@ public sealed class EquityDataLoader : IDataLoader, IDataLoaderCacheIdentity
         return false;
     }
 
-    public (DateTime? start, DateTime? end) GetAvailableDateRange(Symbol symbol, Timeframe timeframe)
+    public (DateTime? Start, DateTime? End) GetAvailableDateRange(Symbol symbol, Timeframe timeframe)
     {
         var symbolLower = symbol.Ticker.ToLowerInvariant();
 

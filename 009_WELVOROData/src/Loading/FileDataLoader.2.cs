@@ -1,5 +1,4 @@
 using WELVORO.Core.Models;
-using WELVORO.Data.Loading.Binary;
 
 namespace WELVORO.Data.Loading;
 
@@ -11,6 +10,16 @@ public sealed partial class FileDataLoader : IDataLoader, ITickReplayDataLoader,
 
     private sealed partial class ReadContext
     {
+        internal FileDataLoader Loader = null!;
+        internal Symbol RequestedSymbol = null!;
+        internal CancellationToken Token;
+        internal string FilePath = string.Empty;
+        internal TimeZoneInfo SourceTimeZone = TimeZoneInfo.Utc;
+
+        /// <summary>Reads the binary tick file over [from, to) for the ranges no archive partition covers.</summary>
+        internal IAsyncEnumerable<Tick> StreamTicksInRange(DateTime from, DateTime to) =>
+            Loader.StreamTicksFromFile(RequestedSymbol, FilePath, from, to, SourceTimeZone, Token);
+
         internal async IAsyncEnumerable<Tick> StreamTicks(DateTime from, DateTime to)
         {
             var selection = Loader.PinnedTrades;

@@ -1,6 +1,4 @@
-using WELVORO.Binaries;
 using WELVORO.Core.Models;
-using WELVORO.Core.Results;
 using Microsoft.Extensions.Logging;
 
 namespace WELVORO.Data.Loading;

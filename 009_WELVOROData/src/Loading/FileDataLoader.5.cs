@@ -1,10 +1,7 @@
 using System.Buffers.Binary;
 using System.Runtime.CompilerServices;
-using WELVORO.Core.Bars;
-using WELVORO.Core.Interfaces;
 using WELVORO.Core.Models;
 using Microsoft.Extensions.Logging;
-using WELVORO.Core.AmbPersistence;
 using WELVORO.Engine.Native;
 using App.Text;
 using Messages = App.Text;

@@ -18,7 +18,7 @@ public sealed partial class FileDataLoader : IDataLoader, ITickReplayDataLoader,
         bool endIsExclusive,
         bool preserveMarketTicks,
         [EnumeratorCancellation] CancellationToken cancellationToken,
-        bool includeDepth)
+        bool preserveTradeEvidence = false)
     {
         var context = new ReadContext();
         context.Loader = this;
@@ -74,7 +74,7 @@ public sealed partial class FileDataLoader : IDataLoader, ITickReplayDataLoader,
         // adjustment for market-folder symbols.
         if (!preserveMarketTicks || !isMarketFolder)
         {
-            ticks = AdjustTicks(ticks, isMarketFolder, includeDepth, context.Token);
+            ticks = AdjustTicks(ticks, isMarketFolder, preserveTradeEvidence, context.Token);
         }
 
         await foreach (var tick in ticks.WithCancellation(context.Token))

@@ -1,7 +1,5 @@
 using System.Runtime.CompilerServices;
-using WELVORO.Core.Interfaces;
 using WELVORO.Core.Models;
-using WELVORO.Engine.Serialization;
 
 namespace WELVORO.Data.Loading;
 

@@ -1,8 +1,5 @@
 using System.Runtime.CompilerServices;
-using WELVORO.Core.Enums;
-using WELVORO.Core.Exceptions;
 using WELVORO.Core.Models;
-using WELVORO.Data.Caching;
 using WELVORO.Engine.Native;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;

@@ -1,7 +1,5 @@
 using System.Runtime.CompilerServices;
 using WELVORO.Core.Configuration;
-using WELVORO.Core.Enums;
-using WELVORO.Core.Interfaces;
 using WELVORO.Core.Models;
 using Microsoft.Extensions.Logging;
 
@@ -120,12 +118,14 @@ public sealed partial class FileDataLoader : IDataLoader, ITickReplayDataLoader,
         if (!AmmbFileIntegrity.RequireUsableForRead(binaryPath, Logger))
             yield break; // No data available for this symbol
 
-        await foreach (var bar in BinaryBarReader.ReadDailyBinaryAsync(
+        await foreach (var bar in BinaryBarReader.ReadDailyBarsAsync(
+            symbol,
             binaryPath,
             startDate,
             endDate,
-            cancellationToken,
-            Logger))
+            ResolveTimeZone(symbol),
+            Logger,
+            cancellationToken))
         {
             yield return bar;
         }
@@ -145,12 +145,14 @@ public sealed partial class FileDataLoader : IDataLoader, ITickReplayDataLoader,
         if (AmmbFileIntegrity.RequireUsableForRead(binaryPath, Logger))
         {
             // Read from binary
-            await foreach (var bar in BinaryBarReader.ReadBinaryAsync(
+            await foreach (var bar in BinaryBarReader.ReadBarsAsync(
+                symbol,
                 binaryPath,
                 startDate,
                 endDate,
-                cancellationToken,
-                Logger))
+                ResolveTimeZone(symbol),
+                Logger,
+                cancellationToken))
             {
                 yield return bar;
             }
@@ -200,8 +202,8 @@ public sealed partial class FileDataLoader : IDataLoader, ITickReplayDataLoader,
             yield break;
         }
 
-        await foreach (var bar in BinaryBarReader.ReadSourceBarBinaryAsync(
-            binaryPath, startDate, endDate, cancellationToken, Logger))
+        await foreach (var bar in BinaryBarReader.ReadSourceBarsAsync(
+            symbol, binaryPath, sourceTimeframe, startDate, endDate, ResolveTimeZone(symbol), Logger, cancellationToken))
         {
             yield return bar;
         }
@@ -220,7 +222,7 @@ public sealed partial class FileDataLoader : IDataLoader, ITickReplayDataLoader,
         if (!AmmbFileIntegrity.RequireUsableForRead(binaryPath, Logger))
             yield break;
 
-        await foreach (var bar in BinaryBarReader.ReadSecondBinaryAsync(binaryPath, startDate, endDate, cancellationToken, Logger))
+        await foreach (var bar in BinaryBarReader.ReadSecondBarsAsync(symbol, binaryPath, startDate, endDate, ResolveTimeZone(symbol), Logger, cancellationToken))
             yield return bar;
     }
 
@@ -277,73 +279,6 @@ public sealed partial class FileDataLoader : IDataLoader, ITickReplayDataLoader,
         return StreamTicks(symbol, startUtc, endExclusiveUtc, true, true, cancellationToken);
     }
 
-    private async IAsyncEnumerable<Tick> StreamTicks(
-        Symbol symbol,
-        DateTime startDate,
-        DateTime endDate,
-        bool exclusiveEnd,
-        bool preferCompactForDailyBars,
-        [EnumeratorCancellation] CancellationToken cancellationToken,
-        bool preserveTradeEvidence = false)
-    {
-        // When the symbol matches the trade-archive rule and compact partitions cover the range,
-        // they are the only source. The yield break below means the tick binary file is never read
-        // as well, even if the partitions return nothing.
-        if (HasPartitionsFor(symbol, startDate, endDate))
-        {
-            await foreach (var tick in AdjustTicks(
-                               CompactTradeArchive.ReadRangeAsync(
-                                   DataFolder,
-                                   symbol.Ticker,
-                                   startDate,
-                                   endDate,
-                                   cancellationToken,
-                                   logger: Logger,
-                                   preferDailyCoverage: preferCompactForDailyBars,
-                                   pinnedSelection: PinnedTrades),
-                               preserveTradeEvidence,
-                               preferCompactForDailyBars,
-                               cancellationToken))
-            {
-                // The archive read is given endDate as its end bound, so exact-range callers drop
-                // ticks at or after it here. With an end of 10:00, a tick stamped exactly 10:00 is
-                // skipped.
-                if (exclusiveEnd && tick.Timestamp >= endDate)
-                    continue;
-
-                yield return tick;
-            }
-
-            yield break;
-        }
-
-        // The binary tick file is located by provider symbol, while the compact archive is keyed
-        // by ticker.
-        var localSymbol = symbol.ToProviderSymbol();
-        var filePath = BinaryBarReader.GetTickBinaryPath(DataFolder, localSymbol, MarketFolder);
-        if (!IsFileUsable(localSymbol, filePath, cancellationToken))
-            yield break;
-
-        // Timestamps in the tick file are read in the source market's zone. Without configuration
-        // this is UTC.
-        var sourceTimeZone = ResolveTimeZone(symbol);
-
-        IAsyncEnumerable<Tick> StreamTicksInRange(DateTime from, DateTime to) =>
-            StreamTicksFromFile(symbol, filePath, from, to, sourceTimeZone, cancellationToken);
-
-        await foreach (var tick in AdjustTicks(
-                           StreamTicksInRange(startDate, endDate),
-                           preserveTradeEvidence,
-                           preferCompactForDailyBars,
-                           cancellationToken))
-        {
-            if (exclusiveEnd && tick.Timestamp >= endDate)
-                continue;
-
-            yield return tick;
-        }
-    }
-
     /// <summary>
     /// True for crypto symbols, or for any symbol when the market folder override is
     /// "massive-trades" in any letter case. This decides both compact-archive use and the extra
@@ -381,35 +316,20 @@ public sealed partial class FileDataLoader : IDataLoader, ITickReplayDataLoader,
         TimeZoneInfo sourceTimeZone,
         [EnumeratorCancellation] CancellationToken ct)
     {
-        // The configured timestamp filter is passed only to this binary-file reader.
+        // The configured timestamp filter is applied only to this binary-file read.
         await foreach (
-            var tick in TickBinaryReader.ReadBinaryAsync(
+            var tick in BinaryBarReader.ReadTicksExactAsync(
+                symbol,
                 filePath,
-                new[] { symbol },
-                sourceTimeZone,
-                rangeTimeZone: null,
                 startDate,
                 endDate,
-                ct,
+                sourceTimeZone,
                 Logger,
-                false,
-                true,
-                null,
-                TickTimestampFilter).WithCancellation(ct))
+                ct).WithCancellation(ct))
         {
+            if (TickTimestampFilter != null && tick.SipTimestampNanoseconds is long ns && !TickTimestampFilter.Includes(symbol, ns))
+                continue;
             yield return tick;
-        }
-    }
-
-    private async IAsyncEnumerable<Tick> AdjustTicks(
-        IAsyncEnumerable<Tick> source,
-        bool preserveTradeEvidence,
-        bool preferCompactForDailyBars,
-        [EnumeratorCancellation] CancellationToken cancellationToken)
-    {
-        await foreach (var tick in source.WithCancellation(cancellationToken))
-        {
-            yield return WithSyntheticQuote(tick, preserveTradeEvidence);
         }
     }
 
@@ -507,7 +427,7 @@ public sealed partial class FileDataLoader : IDataLoader, ITickReplayDataLoader,
     }
 
     /// <inheritdoc />
-    public (DateTime? start, DateTime? end) GetAvailableDateRange(Symbol symbol, Timeframe timeframe)
+    public (DateTime? Start, DateTime? End) GetAvailableDateRange(Symbol symbol, Timeframe timeframe)
     {
         var localSymbol = symbol.ToProviderSymbol();
         string path;
@@ -558,7 +478,7 @@ public sealed partial class FileDataLoader : IDataLoader, ITickReplayDataLoader,
     public bool TryGetRecordedTimestampRange(
         Symbol symbol,
         Timeframe timeframe,
-        out (DateTime? start, DateTime? end) range)
+        out (DateTime? FirstTimestamp, DateTime? LastTimestamp) range)
     {
         var localSymbol = symbol.ToProviderSymbol();
         // Daily, tick and second timeframes have dedicated files. Every other timeframe is looked

@@ -18,8 +18,6 @@ public static partial class MarketDataCoverage
     /// <summary>Pairs a recorded identity and its receipt with the fingerprint of the archive it was read from.</summary>
     private sealed record CoverageEntry2(MarketDataCoverageIdentity Identity, MarketDataCoverageReceipt Receipt, ArchiveFingerprint Archive);
 
-    private sealed partial record ProvisionalRecord(MarketDataCoverageIdentity Identity, DateTime CreatedUtc, DateTime ModifiedUtc);
-
     /// <summary>Returns distinct recorded identities in first-appearance order.</summary>
     public static IReadOnlyList<MarketDataCoverageIdentity> ReadRecordedIdentities(string archivePath) =>
         ReadEntries(archivePath).Select(static entry => entry.Identity).Distinct().ToArray();

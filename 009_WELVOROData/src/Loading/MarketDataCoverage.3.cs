@@ -3,13 +3,6 @@ using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using WELVORO.Core.Enums;
-using WELVORO.Core.Models.Bars;
-using WELVORO.Core.Models.Ticks;
-using WELVORO.Core.Session;
-using WELVORO.Core.ValueObjects;
-using WELVORO.Engine.Native.Bars;
-using WELVORO.Engine.Native.Ticks;
 
 namespace WELVORO.Data.Loading;
 

@@ -3,8 +3,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using WELVORO.Core.Concurrency;
-using WELVORO.Core.Contracts;
-using WELVORO.Core.Identity;
 using App.Text;
 
 namespace WELVORO.Data.Loading;

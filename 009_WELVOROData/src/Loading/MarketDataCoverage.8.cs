@@ -61,7 +61,7 @@ public static partial class MarketDataCoverage
         dailyDataRoot = Path.GetFullPath(dailyDataRoot);
         // Locks are taken in process-then-file order. The file lock name is the SHA-256 of the
         // full path, so different spellings of the same root share one lock.
-        using var hydrationGate = await ArchiveLock.AcquireAsync(dailyDataRoot, ct).ConfigureAwait(false);
+        using var hydrationGate = await archiveLock.AcquireAsync(dailyDataRoot, ct).ConfigureAwait(false);
         using var fileGate = await CrossProcessFileLock.AcquireAsync(
             Path.Combine(Path.GetDirectoryName(dailyDataRoot)!, StringTable.LoadString1139()),
             Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(dailyDataRoot))),

@@ -2,7 +2,7 @@ namespace WELVORO.Data.Loading;
 
 public static partial class MarketDataCoverage
 {
-    public static async global::System.Threading.Tasks.Task WriteCoverageCsvAsync(string scopeRoot, global::System.Collections.Generic.IReadOnlyList<CoverageEntry2> rows, global::System.Collections.Generic.IReadOnlyList<ProvisionalRecord> gaps, global::System.Threading.CancellationToken cancellationToken)
+    private static async global::System.Threading.Tasks.Task LoadRecordsAsync(string scopeRoot, global::System.Collections.Generic.IReadOnlyList<CoverageEntry2> rows, global::System.Collections.Generic.IReadOnlyList<ProvisionalRecord> gaps, global::System.Threading.CancellationToken cancellationToken)
     {
         // Empty gaps are written as null, not as an empty array, and the format version is fixed
         // at 1.

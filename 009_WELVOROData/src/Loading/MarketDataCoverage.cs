@@ -119,81 +119,24 @@ public static partial class MarketDataCoverage
         string archivePath, MarketDataCoverageIdentity identity,
         IReadOnlyList<MarketDataCoverageReceipt> retainedReceipts, CancellationToken token,
         MarketDataCoverageRange? provisional = null)
-    {
-        // State -1 marks the machine as not started. Start runs it synchronously up to its first
-        // pending await, and the builder's task reports the result.
-        var machine = new CoverageLoadMachine
-        {
-            Builder = AsyncTaskMethodBuilder.Create(),
-            Path = archivePath,
-            Identity4 = identity,
-            Receipts = retainedReceipts,
-            Token = token,
-            Range = provisional,
-            State = -1
-        };
-        machine.Builder.Start(ref machine);
-        return machine.Builder.Task;
-    }
+        => RecordAsync(identity, retainedReceipts, provisional!, archivePath, token);
 
     public static Task MarkProvisionalAsync(
         string archivePath, MarketDataCoverageIdentity identity, MarketDataCoverageRange range,
         CancellationToken token)
-    {
-        var machine = new MarkProvisionalStateMachine
-        {
-            Builder = AsyncTaskMethodBuilder.Create(),
-            FilePath = archivePath,
-            Identity6 = identity,
-            Range = range,
-            CancellationSignal = token,
-            State = -1
-        };
-        machine.Builder.Start(ref machine);
-        return machine.Builder.Task;
-    }
+        => AddProvisionalCoverageAsync(identity, range, archivePath, token);
 
     public static Task InvalidateRangeAsync(
         string archivePath, MarketDataCoverageIdentity identity, DateTime fromUtc, DateTime toUtc,
         CancellationToken token)
-    {
-        var machine = new CoverageLoadStateMachine
-        {
-            Builder = AsyncTaskMethodBuilder.Create(),
-            ArchivePath3 = archivePath,
-            Identity3 = identity,
-            FromUtc3 = fromUtc,
-            End = toUtc,
-            Cancel = token,
-            State = -1
-        };
-        machine.Builder.Start(ref machine);
-        return machine.Builder.Task;
-    }
+        => AddCoverageAsync(identity, fromUtc, toUtc, archivePath, token);
 
     public static Task RecordCompletedQueryAsync(
         string archivePath, MarketDataCoverageIdentity identity, DateTime fromUtc, DateTime toUtc,
         long observationCount, CancellationToken token,
         IReadOnlyList<MarketDataCoverageReceipt>? retainedReceipts = null, DateTime? recheckAfterUtc = null,
         MarketDataCoverageRange? provisional = null)
-    {
-        var machine = new CoverageLoadStateMachine3
-        {
-            Builder = AsyncTaskMethodBuilder.Create(),
-            Path = archivePath,
-            Identity7 = identity,
-            FromUtc4 = fromUtc,
-            ToUtc3 = toUtc,
-            ObservationCount = observationCount,
-            Token = token,
-            Receipts = retainedReceipts,
-            AsOf = recheckAfterUtc,
-            Range = provisional,
-            State = -1
-        };
-        machine.Builder.Start(ref machine);
-        return machine.Builder.Task;
-    }
+        => RecordSuccessAsync(identity, fromUtc, toUtc, provisional, archivePath, observationCount, recheckAfterUtc, retainedReceipts, token);
 
     private static IReadOnlyList<CoverageEntry2> ReadEntries(string archivePath)
         => ReadArchive(archivePath).Entries;
@@ -262,15 +205,5 @@ public static partial class MarketDataCoverage
             if (current is not null) merged.Add(current);
         }
         return merged;
-    }
-
-    private static IEnumerable<ProvisionalRecord> SplitProvisional(
-        ProvisionalRecord row, DateTime from, DateTime to)
-    {
-        // Yields only the part of the row inside from..to, or nothing when they do not overlap.
-        var start = row.FromUtc > from ? row.FromUtc : from;
-        var end = row.ToUtc < to ? row.ToUtc : to;
-        if (end < start) yield break;
-        yield return row with { FromUtc = start, ToUtc = end };
     }
 }

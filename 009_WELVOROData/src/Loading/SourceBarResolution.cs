@@ -48,25 +48,25 @@ public static class SourceBarResolution
         StringTable.LoadText792();
 
     /// <summary>
-    /// Tick has no native code and falls through to ImportedMinute, like any unlisted timeframe, so
+    /// Tick has no native code and falls through to Minute, like any unlisted timeframe, so
     /// Managed never gives Tick back.
     /// </summary>
-    public static NativeAmmbTimeframeType Native(Timeframe timeframe) => timeframe == Timeframe.Hour ? NativeAmmbTimeframeType.ImportedHour :
-        timeframe == Timeframe.Minutes(15) ? NativeAmmbTimeframeType.ImportedMinutes15 :
-        timeframe == Timeframe.Daily ? NativeAmmbTimeframeType.ImportedDaily :
-        timeframe.IsSecond ? NativeAmmbTimeframeType.ImportedSecond :
-        NativeAmmbTimeframeType.ImportedMinute;
+    public static NativeAmmbTimeframeType Native(Timeframe timeframe) => timeframe == Timeframe.Hour ? NativeAmmbTimeframeType.Hour :
+        timeframe == Timeframe.Minutes(15) ? NativeAmmbTimeframeType.FifteenMinute :
+        timeframe == Timeframe.Daily ? NativeAmmbTimeframeType.Daily :
+        timeframe.IsSecond ? NativeAmmbTimeframeType.Second :
+        NativeAmmbTimeframeType.Minute;
 
     /// <summary>
     /// Unknown native codes throw instead of defaulting to a timeframe.
     /// </summary>
     public static Timeframe Managed(NativeAmmbTimeframeType timeframe) => timeframe switch
     {
-        NativeAmmbTimeframeType.ImportedMinute => Timeframe.Minute,
-        NativeAmmbTimeframeType.ImportedHour => Timeframe.Hour,
-        NativeAmmbTimeframeType.ImportedDaily => Timeframe.Daily,
-        NativeAmmbTimeframeType.ImportedSecond => Timeframe.Second,
-        NativeAmmbTimeframeType.ImportedMinutes15 => Timeframe.Minutes(15),
+        NativeAmmbTimeframeType.Minute => Timeframe.Minute,
+        NativeAmmbTimeframeType.Hour => Timeframe.Hour,
+        NativeAmmbTimeframeType.Daily => Timeframe.Daily,
+        NativeAmmbTimeframeType.Second => Timeframe.Second,
+        NativeAmmbTimeframeType.FifteenMinute => Timeframe.Minutes(15),
         _ => throw new InvalidDataException(StringTable.LoadText794() + timeframe + StringTable.Literal84()),
     };
 

@@ -21,5 +21,5 @@ public interface IOrderFlowSessionCalendar
     /// <summary>Returns the broker's regular maintenance/open period when one is required.</summary>
     /// <param name="tradingDate">Trading date.</param>
     /// <returns>Regular open window, or <see langword="null"/> when no separate window exists.</returns>
-    (DateTime Open, DateTime Close)? RegularHoursUtc(DateOnly tradingDate);
+    (DateTime Start, DateTime End)? RegularHoursUtc(DateOnly tradingDate);
 }

@@ -7,7 +7,6 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using WELVORO.Core.Domains.Trading.Events;
 using App.Memory;
 using Localization;
 using OpenAPI.Net;

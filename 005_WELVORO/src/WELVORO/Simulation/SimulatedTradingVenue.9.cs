@@ -1,4 +1,3 @@
-using WELVORO.Core.Abstractions;
 using WELVORO.Core.LiveBroker;
 using Microsoft.Extensions.Logging;
 

@@ -281,7 +281,7 @@ public sealed class SimulationDataLoader : IDataLoader, IDataLoaderCacheIdentity
         return _marketDataLoader?.HasData(symbol, timeframe, date) ?? true;
     }
 
-    public (DateTime? StartDate, DateTime? EndDate) GetAvailableDateRange(Symbol symbol, Timeframe timeframe)
+    public (DateTime? Start, DateTime? End) GetAvailableDateRange(Symbol symbol, Timeframe timeframe)
     {
         // Without a recorded loader, a fixed range is reported instead of one that depends on the
         // symbol.

@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using WELVORO.Core.Infrastructure;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.MarketData;
 using Localization;

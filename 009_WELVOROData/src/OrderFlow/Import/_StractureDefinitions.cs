@@ -1,7 +1,6 @@
 using System.IO.Compression;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
-using WELVORO.Core.OrderFlow;
 using App.Text;
 
 namespace WELVORO.Data.OrderFlow.Import;
