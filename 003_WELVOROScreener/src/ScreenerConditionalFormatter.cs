@@ -85,8 +85,8 @@ public sealed class ScreenerConditionalFormatter
         foreach (var rule in _rules)
         {
             if (rule.Scope != ConditionalFormatScope.Row) continue;
-            // Only Filter rules color rows; Heatmap and any other kinds are skipped.
-            if (rule.Kind != ConditionalFormatKind.Filter) continue;
+            // Only Solid rules color rows; Heatmap and any other kinds are skipped.
+            if (rule.Kind != ScreenerCellFormatKind.Solid) continue;
             if (rule.Condition == null) continue;
             if (!ScreenerCriteriaEvaluator.Evaluate(rule.Condition, current, previous)) continue;
 
@@ -105,7 +105,7 @@ public sealed class ScreenerConditionalFormatter
         IScreenerRowValues current,
         IScreenerRowValues? previous)
     {
-        if (rule.Kind == ConditionalFormatKind.Heatmap)
+        if (rule.Kind == ScreenerCellFormatKind.Heatmap)
         {
             var v = current.GetColumnValue(ruleColumnId);
             if (v == null) return null;

@@ -24,8 +24,8 @@ public sealed partial class ScreenerSession
         /// Merges a streaming bar update into the bucket matching its timeframe. Returns
         /// <see cref="MassiveBarChange.None"/> when the bucket is not present, the bar belongs to another timeframe, the
         /// bar is identical to the one already stored, or it is older than everything in a full bucket.
-        /// Returns <see cref="MassiveBarChange.Append"/> when the bar lands at the tail (new last bar or an update of the
-        /// last bar) and <see cref="MassiveBarChange.Reseed"/> when it changes earlier history.
+        /// Returns <see cref="MassiveBarChange.Latest"/> when the bar lands at the tail (new last bar or an update of the
+        /// last bar) and <see cref="MassiveBarChange.Older"/> when it changes earlier history.
         /// </summary>
         public MassiveBarChange UpsertBar(Timeframe timeframe, Bar bar)
         {
@@ -60,15 +60,15 @@ public sealed partial class ScreenerSession
 
             MassiveBarChange change;
             // Tail means the insertion point is past the end or hits the last bar's timestamp.
-            // With bars at 10:00, 10:01 and 10:02, a 10:02 bar is Append and a 10:01 bar is
-            // Reseed.
+            // With bars at 10:00, 10:01 and 10:02, a 10:02 bar is Latest and a 10:01 bar is
+            // Older.
             if (low == bars.Count || (low == bars.Count - 1 && bars[low].Timestamp == bar.Timestamp))
             {
-                change = MassiveBarChange.Append;
+                change = MassiveBarChange.Latest;
             }
             else
             {
-                change = MassiveBarChange.Reseed;
+                change = MassiveBarChange.Older;
             }
 
             // A replacement keeps Count unchanged, so the capacity trim is not needed on this

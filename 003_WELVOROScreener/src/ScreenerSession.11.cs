@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using WELVORO.Core.Models;
-using WELVORO.PluginSdk;
 using WELVORO.Screener.Data;
 using WELVORO.Screener.Models;
 using Timer = System.Timers.Timer;
@@ -16,6 +15,10 @@ public sealed partial class ScreenerSession
 {
     private sealed partial class RefreshContext
     {
+        internal ScreenerSession Session = null!;
+        internal ScreenerColumnSpec Column = null!;
+        internal IScreenerDataSource DataSource = null!;
+
         internal async ValueTask LoadSparklineAsync(ScreenerRowState state, CancellationToken cancellationToken)
         {
             Timeframe timeframe = ResolveSparklineTimeframe(Column, state.EffectiveTimeframe);

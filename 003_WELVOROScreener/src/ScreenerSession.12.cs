@@ -6,7 +6,7 @@ namespace WELVORO.Screener;
 public sealed partial class ScreenerSession
 {
     /// <summary>Reads recent bars, trying each fallback timeframe until one returns data.</summary>
-    private static async Task<IReadOnlyList<Bar>> FetchBarsAsync(
+    private static async Task<IReadOnlyList<Bar>> LoadBarsAsync(
         Data.IScreenerDataSource dataSource,
         Symbol symbol,
         Timeframe timeframe,
@@ -56,7 +56,7 @@ public sealed partial class ScreenerSession
         await Parallel.ForEachAsync(
             peers,
             new ParallelOptions { MaxDegreeOfParallelism = workers, CancellationToken = ct },
-            async (w, t) => await w.RefreshAsync(src, t).ConfigureAwait(false)).ConfigureAwait(false);
+            async (w, t) => await RefreshRowAsync(src, w, t).ConfigureAwait(false)).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -81,6 +81,6 @@ public sealed partial class ScreenerSession
         await Parallel.ForEachAsync(
             starts,
             new ParallelOptions { MaxDegreeOfParallelism = src.Mode == ScreenerRefreshMode.Replay ? 1 : 8, CancellationToken = ct },
-            async (w, t) => await w.RefreshColumnAsync(src, spec, t).ConfigureAwait(false)).ConfigureAwait(false);
+            async (w, t) => await new RefreshContext { Session = this, Column = spec, DataSource = src }.LoadSparklineAsync(w, t).ConfigureAwait(false)).ConfigureAwait(false);
     }
 }

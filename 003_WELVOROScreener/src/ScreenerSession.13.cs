@@ -26,7 +26,7 @@ public sealed partial class ScreenerSession
             {
                 // USA rows fetch at least the core lookback for extra timeframes. Other markets
                 // use the spec's lookback, never below 1.
-                lookbackByTimeframe[timeframe] = item.Symbol.Market == Market.Usa
+                lookbackByTimeframe[timeframe] = item.Symbol.Market == Market.USA
                     ? Math.Max(coreCount, item.Spec.LookbackBars)
                     : Math.Max(1, item.Spec.LookbackBars);
             }
@@ -66,7 +66,7 @@ public sealed partial class ScreenerSession
             }
             else
             {
-                var lookback = item.Symbol.Market == Market.Usa
+                var lookback = item.Symbol.Market == Market.USA
                     ? coreCount
                     : Math.Max(1, item.Spec.LookbackBars);
                 extraBars = await LoadBarsAsync(above, item.Symbol, extra, lookback, cancellationToken).ConfigureAwait(false);

@@ -25,14 +25,15 @@ public sealed partial class ScreenerSession {
     private enum SparklineAdvance {
         None,
         Append,
-        ReplaceLast
+        ReplaceLast,
+        Reset
     }
 
-    internal async Task RefreshRowAsync(IScreenerDataSource screenerDataSource, ScreenerRowState row, CancellationToken cancellationToken) {
+    private async Task ProcessRowAsync(IScreenerDataSource screenerDataSource, ScreenerRowState row, CancellationToken cancellationToken) {
         ScreenerColumnSpec[] columns;
         // Copy the qualifying columns under the lock so later column edits cannot change the list
         // while fetches await.
-        lock (this.syncRoot) columns = this.columnSpecs.Where(spec => spec.Field is not null && spec.Aggregate != RollupAggregate.None).ToArray();
+        lock (this.syncRoot) columns = this.columnSpecs.Where(spec => spec.Kind == ScreenerColumnKind.Sparkline).ToArray();
         if (columns.Length == 0)
             return;
         var warm = false;

@@ -75,8 +75,8 @@ public sealed partial class ScreenerSession
             // All flags are false, so rows are re-evaluated without being treated as having
             // received a new bar and without advancing sparklines.
             foreach (var state in rowStates.Values)
-                RefreshRows(state, primaryBarArrived: false, isMostRecentPrimaryBar: false,
-                         SparklineAdvance.None, isSeeding: false);
+                RefreshRows(state, false, false,
+                         SparklineAdvance.None, false);
         }
     }
 
@@ -168,13 +168,13 @@ public sealed partial class ScreenerSession
             if (value.Symbol.Market == Market.Massive)
             {
                 massiveBarChange = value.UpsertBar(value.PrimaryRequestedTimeframe, bar);
-                if (massiveBarChange == MassiveBarChange.Unchanged)
+                if (massiveBarChange == MassiveBarChange.None)
                 {
                     return;
                 }
                 // The quote is rebuilt from the whole recent history because an upsert may have
                 // replaced an older bar rather than added one.
-                value.Quote.A((IReadOnlyList<Bar>)value.RecentBars);
+                value.Quote.ApplyBarHistory(value.RecentBars);
                 value.HasData = true;
                 value.LastReceivedUtc = clock();
                 // The upserted bar can be older than the newest one, so the last bar time only
@@ -185,10 +185,10 @@ public sealed partial class ScreenerSession
                 }
                 RefreshRows(
                     value,
-                    primaryBarArrived: false,
+                    false,
                     massiveBarChange == MassiveBarChange.Latest,
                     SparklineAdvance.Append,
-                    isSeeding: false);
+                    false);
                 return;
             }
             // Futures bars may revise an existing bar, while other markets only append.
@@ -206,27 +206,27 @@ public sealed partial class ScreenerSession
                 value.LastBarTime = bar.Timestamp;
                 RefreshRows(
                     value,
-                    primaryBarArrived: false,
-                    isMostRecentPrimaryBar: true,
+                    false,
+                    true,
                     SparklineAdvance.Append,
-                    isSeeding: false);
+                    false);
                 return;
             }
-            if (retainedBarChange == RetainedBarChange.Unchanged)
+            if (retainedBarChange == RetainedBarChange.None)
             {
                 return;
             }
             // A revised bar updates the quote in place and does not feed the engine. It counts as
             // the most recent bar only when it revised the latest one.
-            value.Quote.A(bar, retainedBarChange == RetainedBarChange.Latest, retainedBarChange == RetainedBarChange.Previous);
+            value.Quote.ProcessBar(bar, retainedBarChange == RetainedBarChange.Latest, retainedBarChange == RetainedBarChange.Previous);
             value.HasData = true;
             value.LastReceivedUtc = clock();
             RefreshRows(
                 value,
-                primaryBarArrived: false,
+                false,
                 retainedBarChange == RetainedBarChange.Latest,
                 SparklineAdvance.Append,
-                isSeeding: false);
+                false);
         }
     }
 
@@ -255,7 +255,7 @@ public sealed partial class ScreenerSession
                     RetainedBarChange retainedBarChange = state.Symbol.Market == Market.Futures
                         ? state.UpsertRetainedBar(requestedTimeframe, bar)
                         : state.AppendRetainedBar(requestedTimeframe, bar);
-                    if (retainedBarChange == RetainedBarChange.Unchanged)
+                    if (retainedBarChange == RetainedBarChange.None)
                         return;
                     state.HasData = true;
                     state.LastReceivedUtc = clock();
@@ -265,14 +265,14 @@ public sealed partial class ScreenerSession
                     // the most recent bar. Sparklines are not advanced on this path.
                     bool isMostRecentPrimaryBar =
                         retainedBarChange is RetainedBarChange.Appended or RetainedBarChange.Latest;
-                    RefreshRows(state, primaryBarArrived: false, isMostRecentPrimaryBar,
-                        SparklineAdvance.None, isSeeding: false);
+                    RefreshRows(state, false, isMostRecentPrimaryBar,
+                        SparklineAdvance.None, false);
                     return;
                 }
                 // Massive bars at a secondary timeframe are upserted and then share the tail below
                 // with primary-timeframe bars.
                 massiveBarChange = state.UpsertBar(requestedTimeframe, bar);
-                if (massiveBarChange == MassiveBarChange.Unchanged)
+                if (massiveBarChange == MassiveBarChange.None)
                     return;
             }
             state.HasData = true;
@@ -281,8 +281,8 @@ public sealed partial class ScreenerSession
             if (bar.Timestamp > state.LastBarTime)
                 state.LastBarTime = bar.Timestamp;
             state.SyncAdditionalFormingBar(requestedTimeframe);
-            RefreshRows(state, primaryBarArrived: false, massiveBarChange == MassiveBarChange.Latest,
-                         SparklineAdvance.Append, isSeeding: false);
+            RefreshRows(state, false, massiveBarChange == MassiveBarChange.Latest,
+                         SparklineAdvance.Append, false);
         }
     }
 }

@@ -50,7 +50,7 @@ public sealed partial class ScreenerSession
             // The primary timeframe rebuilds the quote from RecentBars; any other timeframe only
             // resyncs its own forming bar.
             if (primary)
-                state.Quote.Apply(state.RecentBars);
+                state.Quote.ApplyBarHistory(state.RecentBars);
             else
                 state.SyncAdditionalFormingBar(timeframe);
 
@@ -93,7 +93,7 @@ public sealed partial class ScreenerSession
             var rowApplied = massiveTrade && state.ApplyTick(tick);
 
             var previousUpdate = state.Quote.LastUpdateUtc;
-            var barChanged = state.Quote.ApplyTickToCurrentBar(tick, state.EffectiveTimeframe);
+            var barChanged = state.Quote.ApplyTick(tick, state.EffectiveTimeframe);
             var updateChanged = state.Quote.LastUpdateUtc != previousUpdate;
             // The forming bar counts as changed when the row accepted a Massive trade or the quote
             // now holds a different forming-bar object. ReferenceEquals cannot see edits made in
@@ -160,74 +160,6 @@ public sealed partial class ScreenerSession
         return true;
     }
 
-    /// <summary>
-    /// Seeds rows of the column's symbol with historical bars for a newly
-    /// added sparkline column.
-    /// </summary>
-    public async Task SeedAddedSparklineAsync(
-        IScreenerDataSource dataSource,
-        ScreenerColumnSpec column,
-        CancellationToken cancellationToken = default)
-    {
-        var count = column.EffectiveResolution switch
-        {
-            ScreenerIndicatorResolution.Backtest => ScreenerIndicatorResolutionProfile.BacktestLookbackCount,
-            ScreenerIndicatorResolution.Optimize => ScreenerIndicatorResolutionProfile.OptimizeLookbackCount,
-            _ => SparklineColumns.BarsRequired,
-        };
-        var effectiveTimeframe = column.EffectiveTimeframe;
-        // Custom and point-and-figure columns load at the timeframe named in TimeframeCustom when
-        // it parses, otherwise at the column's own timeframe.
-        var serviceTimeframe = effectiveTimeframe is Timeframe.Custom or Timeframe.PointAndFigure
-            && !string.IsNullOrWhiteSpace(column.TimeframeCustom)
-            && Enum.TryParse<Timeframe>(column.TimeframeCustom, ignoreCase: true, out var parsed)
-                ? parsed
-                : effectiveTimeframe;
-        // Count-based lookback passes DateTime.MinValue, so no calendar start is given and only
-        // count bounds the load.
-        var startTime = column.LookbackMode == ScreenerLookbackMode.Calendar
-            ? ScreenerLookbackMath.StartTime(clock(), column.LookbackAmount, column.LookbackUnit)
-            : DateTime.MinValue;
-        List<Bar> bars;
-        try
-        {
-            // The load and the data-date lookup run outside the lock; only the seeding itself
-            // holds it.
-            bars = [.. await dataSource.LoadHistoricalBarsSnapshotAsync(
-                cancellationToken,
-                column.Symbol,
-                count,
-                serviceTimeframe,
-                startTime).ConfigureAwait(false)];
-        }
-        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
-        {
-            // A cancellation not raised by the caller's token gets one retry after a one-second
-            // pause. A second failure of any kind propagates.
-            await Task.Delay(1_000, cancellationToken).ConfigureAwait(false);
-            bars = [.. await dataSource.LoadHistoricalBarsSnapshotAsync(
-                cancellationToken,
-                column.Symbol,
-                count,
-                serviceTimeframe,
-                startTime).ConfigureAwait(false)];
-        }
-        var seedStartUtc = clock();
-        var dataDate = (await dataSource.GetDataDateAsync(column.Symbol).ConfigureAwait(false))?.Date;
-
-        lock (syncRoot)
-        {
-            var rows = rowStates.Values
-                .Where(r => EqualityComparer<Symbol>.Default.Equals(r.Symbol, column.Symbol))
-                .ToList();
-            var fresh = rows.Where(r => r.CreatedUtc >= seedStartUtc).ToList();
-            foreach (var state in fresh)
-            {
-                state.ApplySparklineSeed(column.Id, effectiveTimeframe, startTime, bars, dataDate);
-            }
-        }
-    }
-
     /// <summary>Removes a column and drops its derived state.</summary>
     /// <param name="columnId">The id of the column to remove.</param>
     public void RemoveColumn(string columnId)
@@ -268,7 +200,7 @@ public sealed partial class ScreenerSession
         ArgumentNullException.ThrowIfNull(group);
         lock (syncRoot)
         {
-            if (groupSpecs.Any(g => g.Id == group.Id)) return false;
+            if (groupSpecs.Any(g => g.GroupId == group.GroupId)) return false;
             // Order the group after everything already in the list.
             var nextOrder = groupSpecs.Count == 0 ? 0 : groupSpecs.Max(g => g.Order) + 1;
             groupSpecs.Add(group with { Order = nextOrder });

@@ -100,7 +100,7 @@ public sealed partial class ScreenerSession
 
     public IReadOnlyList<ScreenerRowSpec> CurrentRows
     {
-      get { lock (syncRoot) return new ReadOnlyArray<ScreenerRowSpec>(rowSpecs.ToArray()); }
+      get { lock (syncRoot) return Array.AsReadOnly(rowSpecs.ToArray()); }
     }
 
     public bool AddTextRow(ScreenerTextRowSpec textRow)

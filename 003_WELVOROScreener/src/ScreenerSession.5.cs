@@ -11,7 +11,7 @@ public sealed partial class ScreenerSession
         {
             var result = new List<ScreenerRowRuntime>();
             var emittedRowIds = new HashSet<string>(StringComparer.Ordinal);
-            var orderedGroups = groupSpecs.OrderBy(group => group.SortOrder).ToList();
+            var orderedGroups = groupSpecs.OrderBy(group => group.Order).ToList();
             var emptyGroups = new List<ScreenerGroupSpec>();
 
             foreach (var group in orderedGroups)
@@ -33,7 +33,7 @@ public sealed partial class ScreenerSession
                     continue;
                 }
 
-                foreach (var textRow in TextRows.Where(row => row.GroupId == group.GroupId).OrderBy(row => row.SortOrder))
+                foreach (var textRow in TextRows.Where(row => row.GroupId == group.GroupId).OrderBy(row => row.Order))
                     result.Add(CreateTextRow(textRow));
                 foreach (var row in rowSpecs.Where(row => row.GroupId == group.GroupId))
                 {
@@ -43,7 +43,7 @@ public sealed partial class ScreenerSession
                 }
             }
 
-            foreach (var textRow in TextRows.Where(row => row.GroupId is null).OrderBy(row => row.SortOrder))
+            foreach (var textRow in TextRows.Where(row => row.GroupId is null).OrderBy(row => row.Order))
                 result.Add(CreateTextRow(textRow));
 
             foreach (var row in rowSpecs)

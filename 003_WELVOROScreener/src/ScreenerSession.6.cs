@@ -1,5 +1,4 @@
 using WELVORO.Core.Models;
-using WELVORO.PluginSdk;
 using WELVORO.Screener.Models;
 using App.ScreenerRows;
 using App.Text;

@@ -45,7 +45,7 @@ public sealed partial class ScreenerSession
 
     private int ResolveDecimalPlaces(ScreenerRowState row, ScreenerColumnSpec column)
     {
-        if (column.Kind != ScreenerColumnKind.QuotePrice || column.QuoteField is not { } field)
+        if (column.Kind != ScreenerColumnKind.Quote || column.QuoteField is not { } field)
             return decimalsResolver(row.Spec.Symbol, row.Spec.Market);
         // Volume and time show no decimals and change percent shows two, whatever the symbol's
         // precision.

@@ -204,4 +204,13 @@ public sealed partial class ScreenerSession
     }
 
     private readonly record struct AdvanceOutcome(bool Appended);
+
+    /// <summary>The row and sparkline column whose bar values a refill reads.</summary>
+    private sealed class SparklineUpdate
+    {
+        public ScreenerRowState State = null!;
+        public ScreenerColumnSpec Column = null!;
+
+        public double SelectSparklineValue(Bar bar) => ExtractBarValue(State, Column, bar).GetValueOrDefault();
+    }
 }

@@ -55,7 +55,7 @@ public sealed partial class ScreenerSession
         criteria = config.Criteria;
         conditionalFormatter = new ScreenerConditionalFormatter(config.ConditionalFormats);
         this.pluginFactory = pluginFactory;
-        var resolveSymbol = symbolResolver ?? (r => Symbol.Create(r.Instrument));
+        var resolveSymbol = symbolResolver ?? ((ScreenerRowSpec r) => Symbol.Parse(r.Symbol));
         // By default every format and currency resolves to 2 decimals.
         this.decimalsResolver = decimalsResolver ?? ((_, _) => 2);
         // By default the parsed timeframe is kept unchanged.
@@ -197,7 +197,7 @@ public sealed partial class ScreenerSession
             lock (syncRoot)
             {
                 // The array copy keeps later column edits from reaching the caller.
-                return new ReadOnlyArray<ScreenerColumnSpec>(columnSpecs.ToArray());
+                return Array.AsReadOnly(columnSpecs.ToArray());
             }
         }
     }

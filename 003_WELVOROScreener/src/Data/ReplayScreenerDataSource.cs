@@ -185,7 +185,7 @@ public sealed class ReplayScreenerDataSource : IScreenerDataSource
             // one more item.
             cancellationToken.ThrowIfCancellationRequested();
             // Each bar becomes one trade at its close. Negative volume is clamped to zero.
-            onTick(Tick.Trade(symbol, bar.Timestamp, bar.Close, Math.Max(0L, bar.Volume), default, 1, null, volumeScale: bar.VolumeScale));
+            onTick(Tick.Trade(symbol, bar.Timestamp, bar.Close, Math.Max(0L, bar.Volume), default, 1, null, sizeScale: bar.VolumeScale));
             previous = bar;
         }
     }

@@ -101,7 +101,7 @@ public static class ScreenerHistoryLoader
             consolidator.BarConsolidated += buffer.OnBarConsolidated;
             await foreach (var tick in loader.LoadTicksForBarConsolidationAsync(symbol, start, end, cancellationToken).ConfigureAwait(false))
             {
-                consolidator.Update(tick);
+                consolidator.Update(tick.Symbol, tick.Timestamp, tick.Price, tick.Size, tick.UpdatesHighLow, tick.UpdatesOpenClose, tick.UpdatesVolume, tick.SizeScale, out _);
             }
             // Flush emits the bar that is still being built from the last ticks.
             consolidator.Flush();

@@ -1,6 +1,5 @@
 using WELVORO.Screener.Models;
 using WELVORO.Core.Models;
-using WELVORO.PluginSdk;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -232,6 +231,13 @@ public sealed class ScreenerIndicatorEngine
         // column. The result is true when there are no columns.
         return _pluginColumns.Values.All(c => c.Extract(recentBars) != null);
     }
+
+    /// <summary>
+    /// A column without a plugin indicator has nothing to warm up; a plugin column is ready once
+    /// it yields a value from these bars.
+    /// </summary>
+    public bool IsReady(string columnId, IReadOnlyList<Bar> recentBars) =>
+        !_pluginColumns.TryGetValue(columnId, out var column) || column.Extract(recentBars) != null;
 
     /// <summary>
     /// This passes an empty bar list, so readiness depends on what each indicator returns with no

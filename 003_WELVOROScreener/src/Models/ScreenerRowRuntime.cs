@@ -1,7 +1,5 @@
 #nullable disable
 using System.Collections.Generic;
-using WELVORO.Screener.Sdk;
-using WELVORO.Screener.Sdk.Models;
 
 namespace WELVORO.Screener.Models
 {

@@ -48,7 +48,7 @@ public sealed partial class FuturesContinuousContractService
                 continue;
             }
 
-            var symbol = new Symbol(symbolString, AssetClass.Futures, marketEnum);
+            var symbol = new Symbol(symbolString, AssetClass.Future, marketEnum);
 
             var hasBinary = File.Exists(BinaryBarReader.GetBinaryPath(cacheRoot, symbol));
             var hasDaily = File.Exists(BinaryBarReader.GetDailyBinaryPath(cacheRoot, symbol));

@@ -45,7 +45,7 @@ public sealed partial class FuturesContinuousContractService
         int? rollDaysOverride = useProductRule ? spec.RollDaysOverride ?? FuturesRollRules.ReadDaysOverride(cacheRoot, providerId, root) : null;
         FuturesRollOverrides rollOverrides = FuturesRollOverrides.Load(cacheRoot, providerId);
         string continuousTicker = FuturesSymbology.ContinuousSymbol(root);
-        Symbol continuousSymbol = new Symbol(continuousTicker, AssetClass.Futures, market);
+        Symbol continuousSymbol = new Symbol(continuousTicker, AssetClass.Future, market);
         List<string> warnings = [];
         List<ContractEntry> contracts = DiscoverContracts(providerId, market, root, exchange, warnings);
         if (contracts.Count == 0)

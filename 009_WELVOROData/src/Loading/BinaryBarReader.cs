@@ -853,7 +853,7 @@ public static class BinaryBarReader
                             tradeConditions: record.TradeConditions,
                             tradeCorrection: record.TradeCorrection,
                             tradeExchange: record.TradeExchange,
-                            tradeId: record.TradeId ?? (symbol.AssetClass == AssetClass.UsOption &&
+                            tradeId: record.TradeId ?? (symbol.AssetClass == AssetClass.Option &&
                                                         priceDivisor == 1_000_000_000 &&
                                                         record.TradeSequenceNumber is { } sequenceNumber
                                 ? sequenceNumber.ToString(CultureInfo.InvariantCulture)
@@ -931,10 +931,10 @@ public static class BinaryBarReader
     {
         return assetClass switch
         {
-            AssetClass.UsEquity => StringTable.Literal320(),
+            AssetClass.Equity => StringTable.Literal320(),
             AssetClass.Crypto => StringTable.Literal321(),
             AssetClass.Forex => StringTable.Literal322(),
-            AssetClass.UsOption => StringTable.Literal88(),
+            AssetClass.Option => StringTable.Literal88(),
             AssetClass.Future => StringTable.Literal89(),
             AssetClass.Index => StringTable.Literal323(),
             _ => StringTable.Literal324()
@@ -950,7 +950,7 @@ public static class BinaryBarReader
         // A non-blank override wins and is trimmed.
         if (!string.IsNullOrWhiteSpace(marketFolderOverride))
             return marketFolderOverride.Trim();
-        if (symbol.Market == Market.Usa && symbol.AssetClass == AssetClass.UsEquity)
+        if (symbol.Market == Market.USA && symbol.AssetClass == AssetClass.Equity)
             return AlpacaStockFeeds.ResolveMarketFolder(dataFolder, null, null);
         if (symbol.Market == Market.Coinbase)
             return StringTable.Literal104();

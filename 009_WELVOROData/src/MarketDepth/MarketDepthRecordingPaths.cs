@@ -15,9 +15,9 @@ public static class MarketDepthRecordingPaths
     public static string GetAssetFolder(AssetClass assetClass) => assetClass switch
     {
         AssetClass.Crypto => "Crypto",
-        AssetClass.FX => "FX",
+        AssetClass.Forex => "FX",
         AssetClass.Stocks => "Stocks",
-        AssetClass.Futures => "Futures",
+        AssetClass.Future => "Futures",
         AssetClass.Commodities => "Commodities",
         AssetClass.Derivatives => "Derivatives",
         _ => "Other"
