@@ -849,7 +849,7 @@ public static class BinaryBarReader
                             symbol: symbol,
                             timestamp: record.Timestamp,
                             price: record.Price,
-                            volume: record.Size,
+                            size: record.Size,
                             tradeConditions: record.TradeConditions,
                             tradeCorrection: record.TradeCorrection,
                             tradeExchange: record.TradeExchange,
@@ -865,7 +865,7 @@ public static class BinaryBarReader
                             updatesHighLow: record.UpdatesHighLow,
                             updatesOpenClose: record.UpdatesOpenClose,
                             updatesVolume: record.UpdatesVolume,
-                            quantityScale: priceDivisor),
+                            sizeScale: priceDivisor),
                             record.AggressorCode);
                     }
                     else
