@@ -62,7 +62,7 @@ public sealed partial class SimulatedTradingVenue : IDisposable
         }
     }
 
-    private async Task RunSessionAsync(CancellationToken stopToken)
+    private async Task RunAsync(CancellationToken stopToken)
     {
         var pollDelay = TimeSpan.FromMilliseconds(connectionOptions.Simulation.LiveTickIntervalMs);
 

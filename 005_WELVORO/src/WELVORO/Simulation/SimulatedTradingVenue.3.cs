@@ -5,6 +5,7 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using WELVORO.Core.LiveBroker;
+using App.Collections;
 using App.Memory;
 using Google.Protobuf;
 using Localization;

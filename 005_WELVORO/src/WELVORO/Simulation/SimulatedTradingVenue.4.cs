@@ -209,48 +209,6 @@ public sealed partial class SimulatedTradingVenue : IDisposable
         return Task.FromResult(report);
     }
 
-    public async IAsyncEnumerable<ProtoOATrendbar> GetTrendbarsAsync(
-        long symbolId,
-        ProtoOATrendbarPeriod period,
-        long fromTimestamp,
-        long toTimestamp,
-        [EnumeratorCancellation] CancellationToken cancellationToken = default)
-    {
-        // In an async iterator this runs on the first MoveNextAsync, not when the method is
-        // called. Any failure therefore surfaces when enumeration starts.
-        GetSymbol(symbolId);
-
-        // A reversed range is accepted; the bounds are swapped.
-        var start = DateTimeOffset.FromUnixTimeMilliseconds(Math.Min(fromTimestamp, toTimestamp)).UtcDateTime;
-        var end = DateTimeOffset.FromUnixTimeMilliseconds(Math.Max(fromTimestamp, toTimestamp)).UtcDateTime;
-        // MN1 uses an average month of 30.436875 days, so a bar spans 1440 × 30.436875 = 43829.1
-        // minutes rather than a calendar month.
-        double periodMinutes = period switch
-        {
-            ProtoOATrendbarPeriod.M1 => 1,
-            ProtoOATrendbarPeriod.M5 => 5,
-            ProtoOATrendbarPeriod.M15 => 15,
-            ProtoOATrendbarPeriod.M30 => 30,
-            ProtoOATrendbarPeriod.H1 => 60,
-            ProtoOATrendbarPeriod.H4 => 240,
-            ProtoOATrendbarPeriod.H12 => 720,
-            ProtoOATrendbarPeriod.D1 => 1440,
-            ProtoOATrendbarPeriod.W1 => 1440 * 7,
-            ProtoOATrendbarPeriod.MN1 => 1440 * 30.436875,
-            _ => throw new ArgumentOutOfRangeException(nameof(period), period, null)
-        };
-
-        List<DateTime> bars = marketCalendarService.BarsBetween(start, end, TimeSpan.FromMinutes(periodMinutes));
-        foreach (DateTime time in bars)
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-            OHLC ohlc = ResolveOHLC(symbolId, time);
-            // Yielding keeps each item from completing synchronously on the caller's thread.
-            await Task.Yield();
-            yield return ProtoOATrendbarMapper.ToTrendbar(time, ohlc);
-        }
-    }
-
     public async IAsyncEnumerable<(long Timestamp, long Price)> GetTickDataAsync(
         long symbolId,
         ProtoOAQuoteType quoteType,

@@ -1,4 +1,5 @@
 using System.Runtime.ExceptionServices;
+using App.Collections;
 using App.Memory;
 using Localization;
 
