@@ -1,7 +1,8 @@
 namespace WELVORO.Data.MarketDepth;
 
 /// <summary>
-/// Distinguishes the only three meanings assigned to prior-book-held cTrader clears.
+/// Distinguishes the three meanings assigned to prior-book-held cTrader clears; None marks a
+/// clear the writer makes itself when the book's sequence restarts.
 /// </summary>
 public enum MarketDepthBookClearReason : byte
 {
@@ -13,4 +14,7 @@ public enum MarketDepthBookClearReason : byte
 
     /// <summary>A bounded recording synchronously published a final empty terminal.</summary>
     RecordingStopped,
+
+    /// <summary>The writer reset its own book; no venue clear took place.</summary>
+    None,
 }

@@ -241,7 +241,7 @@ public sealed class MarketDepthRecordingWriter : IDisposable
         if (!bookKnown)
         {
             CommitIncoming(book);
-            WriteSnapshotRecord(timestamp, MarketDepthSnapshotKind.Initial);
+            WriteSnapshotRecord(timestamp, MarketDepthSnapshotKind.Resync);
             return;
         }
 
@@ -267,7 +267,7 @@ public sealed class MarketDepthRecordingWriter : IDisposable
         asks.CopyFrom(incomingAsks);
         hasOrderCounts = book.HasOrderCounts;
         sequence = book.Sequence;
-        BeginRecord(MarketDepthRecordKind.Delta, timestamp);
+        BeginRecord(MarketDepthRecordKind.Changes, timestamp);
         // A negative sequence is recorded as 0.
         blockPayload.WriteVarUInt((ulong)Math.Max(0L, sequence));
         blockPayload.WriteByte(hasOrderCounts ? (byte)1 : (byte)0);
@@ -588,7 +588,7 @@ public sealed class MarketDepthRecordingWriter : IDisposable
 
     private void WriteClearRecord(long timestamp, MarketDepthBookClearReason reason)
     {
-        BeginRecord(MarketDepthRecordKind.Clear, timestamp);
+        BeginRecord(MarketDepthRecordKind.BookClear, timestamp);
         blockPayload.WriteByte((byte)reason);
         blockPayload.WriteVarUInt((ulong)Math.Max(0L, sequence));
         if (reason != MarketDepthBookClearReason.None)

@@ -204,7 +204,7 @@ public sealed class OrderFlowBarBuilder
     /// </summary>
     private TradeAggressor ClassifyAggressor(TradeAggressor printAggressor, decimal price)
     {
-        if (options.DeltaType != DeltaType.Ruleset)
+        if (options.DeltaType != OrderFlowDeltaType.UpDownTick)
         {
             previousPrice = price;
             return printAggressor;

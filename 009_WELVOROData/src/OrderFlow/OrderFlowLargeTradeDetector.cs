@@ -22,7 +22,7 @@ public sealed class OrderFlowLargeTradeDetector
         var price = MarketDepthPrice.Normalize(print.Print.Price);
         switch (_mode)
         {
-            case OrderFlowLargeTradeMode.Timestamp:
+            case OrderFlowLargeTradeMode.Block:
                 // The 1 ms window is measured from the group's first print, not from the latest
                 // one.
                 if (_current is not null && _side == print.Side && print.TimeUtc - _current.Time <= TimeSpan.FromMilliseconds(1)) Merge(_current, price, in print);

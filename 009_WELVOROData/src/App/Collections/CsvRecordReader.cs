@@ -188,6 +188,12 @@ internal sealed class CsvRecordReader : IDisposable
         return (long)dec;
     }
 
+    /// <summary>
+    /// Reads a column of UTC DateTime ticks, such as "TimeTicksUtc", as Unix milliseconds.
+    /// </summary>
+    public long GetUnixMilliseconds(int index) =>
+        (this.GetLong(index) - DateTime.UnixEpoch.Ticks) / TimeSpan.TicksPerMillisecond;
+
     /// <summary>Decimal accessor for required price columns.</summary>
     public decimal GetDecimal(int index)
     {

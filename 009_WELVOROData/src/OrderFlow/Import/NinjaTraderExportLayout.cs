@@ -89,6 +89,6 @@ public static class NinjaTraderExportLayout
     {
         if (path == null) return long.MaxValue;
         using var reader = new CsvRecordReader(path, new[] { "TimeTicksUtc" });
-        return reader.ReadRow() ? reader.GetTimestamp(0) : long.MaxValue;
+        return reader.ReadRow() ? reader.GetUnixMilliseconds(0) : long.MaxValue;
     }
 }
