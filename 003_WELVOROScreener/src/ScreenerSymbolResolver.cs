@@ -149,7 +149,7 @@ public static class ScreenerSymbolResolver
 
         if (profile == StringTable.GetText64() || profile == StringTable.GetText65() || profile == StringTable.GetText66())
         {
-            market = Market.IBKR;
+            market = Market.InteractiveBrokers;
             return true;
         }
 

@@ -15,9 +15,9 @@ public static class MarketDepthRecordingPaths
     public static string GetAssetFolder(AssetClass assetClass) => assetClass switch
     {
         AssetClass.Crypto => "Crypto",
-        AssetClass.FX => "FX",
-        AssetClass.Stocks => "Stocks",
-        AssetClass.Futures => "Futures",
+        AssetClass.Forex => "FX",
+        AssetClass.Equity => "Stocks",
+        AssetClass.Future => "Futures",
         AssetClass.Commodities => "Commodities",
         AssetClass.Derivatives => "Derivatives",
         _ => "Other"

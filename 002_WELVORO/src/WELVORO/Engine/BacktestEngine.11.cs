@@ -15,7 +15,7 @@ public sealed partial class BacktestEngine  :  IAlgorithmExecutionContext {
       // get Utc.
       if(configuredSymbol.DayStartFromDataFeed) {
          return configuredSymbol.Symbol.Market switch {
-            Market.Usa => configuredSymbol.Symbol.AssetClass==AssetClass.Equity ? BarPeriodAlignment.NewYorkEquityCalendar : BarPeriodAlignment.Utc,
+            Market.USA => configuredSymbol.Symbol.AssetClass==AssetClass.Equity ? BarPeriodAlignment.NewYorkEquityCalendar : BarPeriodAlignment.Utc,
             Market.Forex => BarPeriodAlignment.CTraderCalendar,
             Market.Cme or Market.Cbot => BarPeriodAlignment.CmeGlobex,
             _ => BarPeriodAlignment.Utc

@@ -72,7 +72,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
             // roll.
             if (symbol.FuturesRolls.Count == 0 &&
                 (symbol.FuturesContract != null ||
-                 symbol.Symbol.Market == Market.CME ||
+                 symbol.Symbol.Market == Market.Cme ||
                  symbol.Symbol.AssetClass == AssetClass.Future ||
                  symbol.Symbol.AssetClass == AssetClass.Option))
                 throw new ArgumentException(Messages.PANIC20());

@@ -36,7 +36,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
 			|| config.FillMarketOrdersOnBarClose
 			|| config.ClosePositionsOnEnd
 			|| config.BrokerManagedExecution
-			|| symbolConfigs.Any(static symbol => symbol.AssetClass == AssetClass.Stocks)
+			|| symbolConfigs.Any(static symbol => symbol.AssetClass == AssetClass.Equity)
 			|| config.ExecutionAccounts.Any(static account => account.TaxAdjustmentPolicy is not null))
 		{
 			throw new ArgumentException(BacktestExecutionErrors.EquitySessionCalendarMissing);

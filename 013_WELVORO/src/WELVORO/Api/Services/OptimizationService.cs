@@ -401,7 +401,7 @@ public sealed partial class OptimizationService : IDisposable, IAsyncDisposable
         // FX symbols with an unknown asset class bucket on the New York equity calendar, and
         // everything else buckets on UTC.
         var alignment = symbol is not null
-                        && symbol.Market == Market.FX
+                        && symbol.Market == Market.Forex
                         && symbol.AssetClass == AssetClass.Unknown
             ? BarPeriodAlignment.NewYorkEquityCalendar
             : BarPeriodAlignment.Utc;

@@ -14,7 +14,10 @@ public enum AssetClass
     CFD,
     Crypto,
     Future,
-    Option
+    Option,
+    Index,
+    Commodities,
+    Derivatives
 }
 
 /// <summary>

@@ -18,5 +18,20 @@ public enum Market
     Rithmic,
     AlpacaCrypto,
     InteractiveBrokersCrypto,
-    Cqg
+    Cqg,
+    Crypto,
+    Forex,
+    Cme,
+    CmeMini,
+    NymexMini,
+    NyseArca,
+    USFirmA,
+    Futures,
+    Continuous,
+    Indices,
+    WS,
+    Manual,
+    CryptoIbHistorical,
+    Tradovate,
+    NinjaTrader
 }
