@@ -31,7 +31,7 @@ namespace WELVORO.Licensing.Client;
 [System.Text.Json.Serialization.JsonSerializable(typeof(LicenseNoticeStatusApiResponse))]
 [System.Text.Json.Serialization.JsonSerializable(typeof(LicenseNoticeAcceptApiResponse))]
 [System.Text.Json.Serialization.JsonSerializable(typeof(List<LicenseNoticeQueuedAcceptance>))]
-[System.Text.Json.Serialization.JsonSerializable(typeof(List<LicenseDenialCodes.LicenseIdentity>))]
+[System.Text.Json.Serialization.JsonSerializable(typeof(List<LicenseDenialCodes.LicenseIdentity>), TypeInfoPropertyName = "ListBrowserLicenseInstallation")]
 [System.Text.Json.Serialization.JsonSerializable(typeof(NativeLicenseProofPayload))]
 internal partial class LicenseJsonContext : System.Text.Json.Serialization.JsonSerializerContext
 {

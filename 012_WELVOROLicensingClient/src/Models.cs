@@ -195,8 +195,8 @@ public sealed class LicenseDeactivateApiRequest
 
 public sealed class LicenseNoticeStatusApiRequest
 {
-    public string InstallationId { get; init; } = string.Empty;
-    public string RefreshCredential { get; init; } = string.Empty;
+    public string InstallationId { get; set; } = string.Empty;
+    public string RefreshCredential { get; set; } = string.Empty;
 }
 
 public sealed class LicenseUserTradingSettingsRequest

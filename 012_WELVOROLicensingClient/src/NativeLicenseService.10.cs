@@ -57,7 +57,7 @@ public sealed partial class NativeLicenseService
             // The license is refreshed only when the flush reports success.
             if (await TryFlushAcceptancesAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false))
             {
-                await RefreshLicenseAsync2(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                await TryRefreshAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             }
         }
         finally

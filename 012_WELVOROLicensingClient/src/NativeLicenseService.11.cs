@@ -44,7 +44,7 @@ public sealed partial class NativeLicenseService
             {
                 return;
             }
-            string? installationId = await ReadStoredTokenAsync(cancellationToken).ConfigureAwait(false);
+            string? installationId = await EnsureInstallationIdAsync(cancellationToken).ConfigureAwait(false);
             // Working copy, so receipts can be removed while the original list is iterated; the
             // count comparison further down relies on pending staying unchanged.
             var remaining = new List<LicenseNoticeQueuedAcceptance>(pending);

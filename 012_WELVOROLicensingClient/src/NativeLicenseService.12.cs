@@ -14,7 +14,7 @@ namespace WELVORO.Licensing.Client;
 
 public sealed partial class NativeLicenseService
 {
-    private async Task<(string Key, string Token)?> ReadDeviceCredentialAsync(
+    public async Task<(string Key, string Token)?> GetDeviceCredentialAsync(
         CancellationToken ct)
     {
         var path = GetStatePath();

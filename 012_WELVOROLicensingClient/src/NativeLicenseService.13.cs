@@ -22,7 +22,7 @@ public sealed partial class NativeLicenseService
                         return new RiskNoticeResponse();
                 }
 
-                await WarmUpAsync(cancellationToken).ConfigureAwait(false);
+                await EnsureAcceptanceCacheAsync(cancellationToken).ConfigureAwait(false);
                 string refreshCredential = await ReadLicenseFileAsync(cancellationToken).ConfigureAwait(false);
                 LicenseNoticeStatusApiResponse? status = null;
                 bool online = false;
@@ -35,7 +35,7 @@ public sealed partial class NativeLicenseService
                         {
                                 using HttpClient httpClient = CreateHttpClient();
                                 LicenseNoticeStatusApiRequest request = new();
-                                request.InstallationId = await ReadStoredTokenAsync(cancellationToken).ConfigureAwait(false);
+                                request.InstallationId = await EnsureInstallationIdAsync(cancellationToken).ConfigureAwait(false);
                                 request.RefreshCredential = refreshCredential;
                                 using HttpResponseMessage response = await httpClient.PostAsJsonAsync(StringTable.Text298(), request, LicenseJsonContext.Default.LicenseNoticeStatusApiRequest, cancellationToken).ConfigureAwait(false);
                                 if (response.IsSuccessStatusCode)
@@ -96,7 +96,7 @@ public sealed partial class NativeLicenseService
 
                 if (online)
                 {
-                        await RefreshLicenseAsync2(cancellationToken).ConfigureAwait(false);
+                        await TryRefreshAsync(cancellationToken).ConfigureAwait(false);
                 }
                 else
                 {

@@ -10,7 +10,7 @@ public sealed partial class NativeLicenseService
     /// Returns null without reading only when the file is absent; I/O and JSON errors reach the
     /// caller, unlike the other loaders here.
     /// </summary>
-    private async Task<SignedLicenseEnvelope?> LoadCachedLicenseAsync(CancellationToken cancellationToken)
+    private async Task<SignedLicenseEnvelope?> RequestLicenseAsync(CancellationToken cancellationToken)
     {
         string id = GetLicensePath();
         if (!File.Exists(id))

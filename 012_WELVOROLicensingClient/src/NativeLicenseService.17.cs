@@ -10,7 +10,7 @@ namespace WELVORO.Licensing.Client;
 
 public sealed partial class NativeLicenseService
 {
-    private async Task<List<LicenseNoticeQueuedAcceptance>> LoadAcceptanceQueueAsync(CancellationToken cancellationToken)
+    private async Task<List<LicenseNoticeQueuedAcceptance>> LoadQueuedAcceptancesAsync(CancellationToken cancellationToken)
     {
         var queuePath = GetQueuePath();
         if (!File.Exists(queuePath)) return [];
@@ -29,7 +29,7 @@ public sealed partial class NativeLicenseService
         }
     }
 
-    private async Task<string?> ReadStoredTokenAsync(CancellationToken cancellationToken)
+    private async Task<string?> ReadLicenseFileAsync(CancellationToken cancellationToken)
     {
         var path = GetKeyPath();
         if (!File.Exists(path)) return null;

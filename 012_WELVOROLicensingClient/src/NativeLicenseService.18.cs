@@ -22,7 +22,7 @@ public sealed partial class NativeLicenseService
         // no-credential path.
         if (!string.IsNullOrWhiteSpace(licensingConfiguration.ServerUrl))
         {
-            refreshCredential = await ReadStoredTokenAsync(ct).ConfigureAwait(false);
+            refreshCredential = await ReadLicenseFileAsync(ct).ConfigureAwait(false);
         }
 
         if (string.IsNullOrWhiteSpace(refreshCredential))
@@ -39,7 +39,7 @@ public sealed partial class NativeLicenseService
             return unavailable;
         }
 
-        string installationId = await ReadLicenseFileAsync(ct).ConfigureAwait(false);
+        string installationId = await EnsureInstallationIdAsync(ct).ConfigureAwait(false);
 
         using var client = CreateHttpClient();
 
@@ -66,7 +66,7 @@ public sealed partial class NativeLicenseService
         {
             // Retryable send failures switch to the token-based refresh. Any other exception
             // propagates.
-            return await RefreshWithTokenAsync(StringTable.Text308(), ct).ConfigureAwait(false);
+            return await RefreshAsync(StringTable.Text308(), ct).ConfigureAwait(false);
         }
 
         using (response)
@@ -119,7 +119,7 @@ public sealed partial class NativeLicenseService
                 await WriteLicenseFileAsync(activation.RefreshCredential, ct).ConfigureAwait(false);
             }
 
-            await ProcessInstallationAsync(activation.Entitlement, ct).ConfigureAwait(false);
+            await SaveLicenseAsync(activation.Entitlement, ct).ConfigureAwait(false);
 
             ReloadNoticeFile();
 

@@ -53,7 +53,7 @@ public sealed partial class NativeLicenseService
         // The key defaults to null but is required. Null, empty or whitespace keys throw before
         // any load.
         ArgumentException.ThrowIfNullOrWhiteSpace(key, Localization.StringTable.Text326());
-        var settings = (await this.LoadUserTradingSettingsAsync(key, useCache, cancellationToken).ConfigureAwait(continueOnCapturedContext: false)).Settings;
+        var settings = (await this.GetUserTradingSettingsAsync(cancellationToken, useCache, key).ConfigureAwait(continueOnCapturedContext: false)).Settings;
         return settings;
     }
 

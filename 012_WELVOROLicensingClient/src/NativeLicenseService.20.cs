@@ -59,7 +59,7 @@ public sealed partial class NativeLicenseService
                             ConfirmOnLive = confirmOnLive,
                             RefreshCredential = accessToken,
                             ExpectedUserId = expectedUserId,
-                            InstallationId = await ReadStoredTokenAsync(cancellationToken).ConfigureAwait(false)
+                            InstallationId = await EnsureInstallationIdAsync(cancellationToken).ConfigureAwait(false)
                         }, LicenseJsonContext.Default.LicenseUserTradingSettingsRequest);
 
                         using var response = await client.SendAsync(request, cancellationToken).ConfigureAwait(false);

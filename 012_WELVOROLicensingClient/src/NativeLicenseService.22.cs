@@ -13,7 +13,7 @@ public sealed partial class NativeLicenseService
     /// Stores the Selnorix-issued bearer for license calls. On Windows it is protected with DPAPI for the current user,
     /// on macOS with the keychain; the plain bytes are cleared afterwards.
     /// </summary>
-    public async Task StoreSelnorixBearerTokenAsync(string accessToken, CancellationToken cancellationToken = default)
+    public async Task WriteLicenseFileAsync(string accessToken, CancellationToken cancellationToken = default)
     {
         var path = GetKeyPath();
         System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));

@@ -56,12 +56,12 @@ namespace WELVORO.Licensing.Client
 
         public Task<string?> GetInstallationIdForDiagnosticsAsync(CancellationToken cancellationToken = default)
         {
-            return ReadStoredTokenAsync(cancellationToken);
+            return EnsureInstallationIdAsync(cancellationToken);
         }
 
         public Task<RiskNoticeResponse> GetRiskNoticeAsync(CancellationToken cancellationToken = default)
         {
-            return RunLicenseOperationAsync<RiskNoticeResponse>(() => FetchRiskNoticeAsync(cancellationToken), cancellationToken);
+            return RunLicenseOperationAsync<RiskNoticeResponse>(() => PrepareRiskNoticeAsync(cancellationToken), cancellationToken);
         }
 
         public Task<RiskNoticeAcceptResponse> AcceptRiskNoticeAsync(RiskNoticeAcceptRequest request, CancellationToken cancellationToken = default)

@@ -68,7 +68,7 @@ public sealed partial class NativeLicenseService
 
     public Task<RefreshLicenseResponse> RefreshAsync(CancellationToken cancellationToken = default)
     {
-        return RunLicenseOperationAsync(() => RefreshLicenseAsync(cancellationToken), cancellationToken);
+        return RunLicenseOperationAsync(() => TryRefreshAsync(cancellationToken), cancellationToken);
     }
 
     public Task<RefreshLicenseResponse> DeactivateAsync(DeactivateLicenseRequest request, CancellationToken cancellationToken = default)
@@ -156,7 +156,7 @@ public sealed partial class NativeLicenseService
 
     public Task<UserTradingSettingsRead> ReadUserTradingSettingsAsync(CancellationToken cancellationToken = default)
     {
-        return LoadUserTradingSettingsAsync(null, null, cancellationToken);
+        return GetUserTradingSettingsAsync(cancellationToken, null, null);
     }
 
     private static bool IsNoticeStatusValid(LicenseNoticeStatusApiResponse payload)

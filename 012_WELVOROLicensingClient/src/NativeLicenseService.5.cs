@@ -48,7 +48,7 @@ public sealed partial class NativeLicenseService
         // The receipt is saved to disk before the in-memory accepted set changes, so it survives
         // if a later step throws.
         await PersistQueuedAcceptancesAsync(queue, cancellationToken).ConfigureAwait(false);
-        await WarmUpAsync(cancellationToken).ConfigureAwait(false);
+        await EnsureAcceptanceCacheAsync(cancellationToken).ConfigureAwait(false);
 
         bool changed;
         lock (noticeLock)
@@ -65,7 +65,7 @@ public sealed partial class NativeLicenseService
             riskNoticeStateChanged?.Invoke();
         }
 
-        await RefreshLicenseAsync2(cancellationToken).ConfigureAwait(false);
+        await TryRefreshAsync(cancellationToken).ConfigureAwait(false);
 
         lock (noticeLock)
         {

@@ -31,7 +31,7 @@ public sealed partial class NativeLicenseService
         }
 
         using HttpClient client = CreateHttpClient();
-        string installationId = await ReadStoredTokenAsync(cancellationToken).ConfigureAwait(false);
+        string installationId = await EnsureInstallationIdAsync(cancellationToken).ConfigureAwait(false);
         // Declared outside the try so that the using below takes ownership only when a response
         // actually arrived.
         HttpResponseMessage pendingResponse = default;
@@ -95,7 +95,7 @@ public sealed partial class NativeLicenseService
         LicenseEnvelopeApiResponse responseEnvelope = await httpResponse.Content.ReadFromJsonAsync<LicenseEnvelopeApiResponse>(LicenseJsonContext.Default.LicenseEnvelopeApiResponse, cancellationToken).ConfigureAwait(false) ?? new LicenseEnvelopeApiResponse();
         ApplyLicenseEnvelope(responseEnvelope);
         await WriteLicenseFileAsync(responseEnvelope.RefreshCredential, cancellationToken).ConfigureAwait(false);
-        await ProcessInstallationAsync(responseEnvelope.Entitlement, cancellationToken).ConfigureAwait(false);
+        await SaveLicenseAsync(responseEnvelope.Entitlement, cancellationToken).ConfigureAwait(false);
         ReloadNoticeFile();
         await ProcessInstallationAsync(request.InstallationName, cancellationToken).ConfigureAwait(false);
 

@@ -41,7 +41,7 @@ public sealed partial class NativeLicenseService
             ?? Guid.NewGuid().ToString(StringTable.Text142());
 
         LicenseEnvelopeApiResponse? envelope;
-        (envelope, context.LicenseId) = await RequestLicenseAsync(client, context.InstallationId, licenseKey, cancellationToken).ConfigureAwait(false);
+        (envelope, context.LicenseId) = await ActivateAsync(client, context.InstallationId, licenseKey, cancellationToken).ConfigureAwait(false);
 
         if (envelope == null)
         {
@@ -63,7 +63,7 @@ public sealed partial class NativeLicenseService
             foreach (var candidate in candidates.Append(Guid.NewGuid().ToString(StringTable.Text142())))
             {
                 context.InstallationId = candidate;
-                (envelope, _) = await RequestLicenseAsync(client, context.InstallationId, licenseKey, cancellationToken).ConfigureAwait(false);
+                (envelope, _) = await ActivateAsync(client, context.InstallationId, licenseKey, cancellationToken).ConfigureAwait(false);
                 if (envelope != null)
                 {
                     break;

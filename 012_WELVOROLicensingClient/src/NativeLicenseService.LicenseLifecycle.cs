@@ -18,7 +18,7 @@ public sealed partial class NativeLicenseService
 
         if (!string.IsNullOrWhiteSpace(licensingConfiguration.ServerUrl))
         {
-            var installationId = await ReadStoredTokenAsync(cancellationToken).ConfigureAwait(false);
+            var installationId = await EnsureInstallationIdAsync(cancellationToken).ConfigureAwait(false);
             var credential = await ReadLicenseFileAsync(cancellationToken).ConfigureAwait(false);
             if (string.IsNullOrWhiteSpace(credential))
             {

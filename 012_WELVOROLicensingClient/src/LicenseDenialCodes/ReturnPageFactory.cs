@@ -22,7 +22,7 @@ internal static class ReturnPageFactory
     private const string ReturnToSynoVikHelp = "Return to SynoVik and choose Sign in / renew access on the Licensing page.";
 
     public static BrowserReturnPage CreateSignInPage() => new(
-        BrowserReturnState.InvalidProof,
+        BrowserReturnState.Invalid,
         "We couldn't finish",
         "This page doesn't look like valid SynoVik access. You can close this tab.")
     {
@@ -32,7 +32,7 @@ internal static class ReturnPageFactory
     };
 
     public static BrowserReturnPage CreateSessionExpiredPage() => new(
-        BrowserReturnState.Inspected,
+        BrowserReturnState.Invalid,
         "You're signed in",
         "You can close this tab and return to SynoVik.")
     {
@@ -43,7 +43,7 @@ internal static class ReturnPageFactory
     };
 
     public static BrowserReturnPage CreateRenewalPage() => new(
-        BrowserReturnState.ExpiredProof,
+        BrowserReturnState.Failure,
         "This account needs attention",
         "Your access can't be restored right now. You can close this tab.")
     {
@@ -68,7 +68,7 @@ internal static class ReturnPageFactory
     };
 
     public static BrowserReturnPage CreateOfflinePage() => new(
-        BrowserReturnState.Inspected,
+        BrowserReturnState.Invalid,
         "That proof is for a different account",
         "The returned proof doesn't match the account open on this device. You can close this tab.")
     {
@@ -79,7 +79,7 @@ internal static class ReturnPageFactory
     };
 
     public static BrowserReturnPage CreateSeatLimitPage() => new(
-        BrowserReturnState.AwaitingRedirect,
+        BrowserReturnState.InProgress,
         "Tap Open browser above",
         "Approve on GitHub. The browser returns automatically.")
     {
@@ -95,7 +95,7 @@ internal static class ReturnPageFactory
     /// reason, and anything unlisted gives 500 with a generic reason.
     /// </summary>
     public static BrowserReturnPage CreateErrorPage(Exception exception) => new(
-        BrowserReturnState.ExpiredProof,
+        BrowserReturnState.Failure,
         "This account needs attention",
         "Access for your account couldn't be restored from this page. You can close this tab or try the action below.")
     {
