@@ -230,22 +230,22 @@ public sealed class RefreshLicenseResponse
     /// <summary>
     /// Gets a value indicating whether the refresh completed successfully.
     /// </summary>
-    public bool Refreshed { get; init; }
+    public bool Refreshed { get; set; }
 
     /// <summary>
     /// Gets the normalized result status such as refreshed, deferred, or blocked.
     /// </summary>
-    public string Status { get; init; } = string.Empty;
+    public string Status { get; set; } = string.Empty;
 
     /// <summary>
     /// Gets the human-readable refresh message.
     /// </summary>
-    public string? Message { get; init; }
+    public string? Message { get; set; }
 
     /// <summary>
     /// Gets the post-refresh license snapshot.
     /// </summary>
-    public NativeLicenseStatusResponse LicenseStatus { get; init; } = new();
+    public NativeLicenseStatusResponse LicenseStatus { get; set; } = new();
 }
 
 /// <summary>

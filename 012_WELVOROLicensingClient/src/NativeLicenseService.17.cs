@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using WELVORO.Core.Interfaces;
 using LicenseDenialCodes;
 using Localization;
 using Microsoft.Extensions.Logging;
