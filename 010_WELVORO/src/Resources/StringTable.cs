@@ -15,11 +15,11 @@ namespace Resources
         /// </summary>
         internal static byte[] Data;
         /// <summary>
-        /// One slot per accessor, 239 in all; null until the entry is decoded. Nothing assigns it.
+        /// One slot per accessor, 245 in all; null until the entry is decoded. Nothing assigns it.
         /// </summary>
         internal static string[] Cache;
         /// <summary>
-        /// Entry n runs from Offsets[n] to Offsets[n + 1] in Data (240 bounds). Nothing assigns it.
+        /// Entry n runs from Offsets[n] to Offsets[n + 1] in Data (246 bounds). Nothing assigns it.
         /// </summary>
         internal static int[] Offsets;
 
@@ -269,6 +269,12 @@ namespace Resources
         public static string ResourceText436() { return Cache[236] ?? Decode(236); }
         public static string ResourceText437() { return Cache[237] ?? Decode(237); }
         public static string ResourceText603() { return Cache[238] ?? Decode(238); }
+        public static string ResourceText20() { return Cache[239] ?? Decode(239); }
+        public static string ResourceText21() { return Cache[240] ?? Decode(240); }
+        public static string ResourceText24() { return Cache[241] ?? Decode(241); }
+        public static string ResourceText238() { return Cache[242] ?? Decode(242); }
+        public static string ResourceText378() { return Cache[243] ?? Decode(243); }
+        public static string ResourceText384() { return Cache[244] ?? Decode(244); }
     }
 }
 

@@ -1,8 +1,5 @@
 using WELVORO.Core;
-using WELVORO.Core.Logging;
 using WELVORO.Core.LiveBroker;
-using WELVORO.Data.Chain;
-using WELVORO.Data.Serialization;
 using System;
 using System.Buffers;
 using System.Buffers.Binary;

@@ -16,6 +16,7 @@ using WELVORO.Core.LiveBroker;
 using WELVORO.Data;
 using App.Serialization;
 using Microsoft.Extensions.Logging;
+using BinanceResources = global::Resources.BinanceResources;
 
 namespace WELVORO.Binance;
 

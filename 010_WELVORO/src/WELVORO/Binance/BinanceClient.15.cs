@@ -5,8 +5,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 
 using WELVORO.Core.LiveBroker;
-using WELVORO.Core.LiveBroker.CTrader.Models;
-using WELVORO.Data.DataSource;
 
 using App.Serialization;
 

@@ -157,7 +157,7 @@ public sealed partial class BinanceClient
         CancellationToken cancellationToken
     )
     {
-        _ = await GetExchangeSymbolsAsync(cancellationToken)
+        _ = await GetSymbolsAsync(cancellationToken)
             .ConfigureAwait(false);
         if (!symbolsById.TryGetValue(symbolId, out BinanceSymbol? symbol))
         {
@@ -191,7 +191,7 @@ public sealed partial class BinanceClient
         CancellationToken cancellationToken
     )
     {
-        _ = await GetExchangeSymbolsAsync(cancellationToken)
+        _ = await GetSymbolsAsync(cancellationToken)
             .ConfigureAwait(false);
         // Only whitespace is trimmed; case is kept for the lookup.
         if (!symbolsByName.TryGetValue(symbolName.Trim(), out BinanceSymbol? symbol))

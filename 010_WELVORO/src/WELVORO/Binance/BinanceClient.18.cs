@@ -17,7 +17,7 @@ public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, IDis
     public async Task<string?> ResolveSymbolNameAsync(long symbolId, CancellationToken ct = default)
     {
         // An unknown id yields null.
-        await GetExchangeSymbolsAsync(ct).ConfigureAwait(false);
+        await GetSymbolsAsync(ct).ConfigureAwait(false);
         return symbolsById.TryGetValue(symbolId, out var sym) ? sym.Pair : null;
     }
 

@@ -12,6 +12,7 @@ using WELVORO.Core.LiveBroker;
 using WELVORO.Core.MarketData;
 using WELVORO.Data;
 using App.Serialization;
+using BinanceResources = global::Resources.BinanceResources;
 
 /// <summary>
 /// Binance implementation of the live broker contract.
@@ -26,7 +27,6 @@ public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, IDis
 	/// Holds shards 1 and up; shard 0 lives in marketSocket.
 	/// </summary>
 	private readonly ConcurrentDictionary<int, ClientWebSocket> shardSockets = new();
-	private readonly ConcurrentDictionary<string, int> clientOrderIds = new(StringComparer.Ordinal);
 	private TimeSpan marketControlInterval = TimeSpan.FromMilliseconds(120);
 	/// <summary>
 	/// Keys compare case-insensitively, so names differing only in case share one entry.
@@ -129,15 +129,15 @@ public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, IDis
 		ApplySubscriptionAsync(symbolIds, BinanceResources.StringTable.ResourceText21(), cancellationToken, null);
 
 	public Task SubscribeTradePrintsAsync(long symbolId, CancellationToken cancellationToken = default) =>
-		ChangeSubscriptionsAsync(new SingleItemEnumerable<long>(symbolId), BinanceResources.StringTable.ResourceText22(), cancellationToken);
+		ChangeSubscriptionsAsync(new[] { symbolId }, BinanceResources.StringTable.ResourceText22(), cancellationToken);
 
 	public Task UnsubscribeTradePrintsAsync(long symbolId, CancellationToken cancellationToken = default) =>
-		ApplySubscriptionAsync(new SingleItemEnumerable<long>(symbolId), BinanceResources.StringTable.ResourceText22(), cancellationToken, null);
+		ApplySubscriptionAsync(new[] { symbolId }, BinanceResources.StringTable.ResourceText22(), cancellationToken, null);
 
 	public async Task SubscribeDepthAsync(long symbolId, int maxLevels, CancellationToken cancellationToken = default)
 	{
 		// If the subscription throws, the exception propagates and no depth book is bootstrapped.
-		await ApplySubscriptionAsync(new SingleItemEnumerable<long>(symbolId), BinanceResources.StringTable.ResourceText24(), cancellationToken).ConfigureAwait(false);
+		await ApplySubscriptionAsync(new[] { symbolId }, BinanceResources.StringTable.ResourceText24(), cancellationToken).ConfigureAwait(false);
 		await BootstrapDepthBookAsync(symbolId, maxLevels, cancellationToken).ConfigureAwait(false);
 	}
 
@@ -147,7 +147,7 @@ public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, IDis
 		// The callback drops the stored book, so GetDepthSnapshot returns null for this symbol
 		// afterwards.
 		return ApplySubscriptionAsync(
-			new SingleItemEnumerable<long>(symbolId),
+			new[] { symbolId },
 			BinanceResources.StringTable.ResourceText24(),
 			cancellationToken,
 			() => depthBooks.TryRemove(symbolId, out var _));

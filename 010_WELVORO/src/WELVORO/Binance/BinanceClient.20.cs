@@ -57,9 +57,9 @@ public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, IDis
 
     public async Task<IReadOnlyDictionary<string, long>> GetExchangeSymbolIdsAsync(CancellationToken cancellationToken = default)
     {
-        IReadOnlyList<BinanceSymbol> symbols = await GetExchangeSymbolsAsync(cancellationToken).ConfigureAwait(false);
+        IReadOnlyList<BinanceSymbol> symbols = await GetSymbolsAsync(cancellationToken).ConfigureAwait(false);
         return symbols
-            .Where(s => s.Id > 0)
-            .ToDictionary(s => s.Symbol, s => s.Id, StringComparer.OrdinalIgnoreCase);
+            .Where(s => s.SymbolId > 0)
+            .ToDictionary(s => s.Symbol, s => s.SymbolId, StringComparer.OrdinalIgnoreCase);
     }
 }

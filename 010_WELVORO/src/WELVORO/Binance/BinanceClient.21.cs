@@ -9,7 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using WELVORO.Core;
 using WELVORO.Core.LiveBroker;
-using WELVORO.Core.LiveBroker.Normalization;
 using Microsoft.Extensions.Logging;
 using Resources;
 

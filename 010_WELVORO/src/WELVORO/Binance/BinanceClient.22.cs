@@ -1,12 +1,10 @@
 #pragma warning disable CS8625, CS8602, CS8603
 
-using WELVORO.Core.Agent;
 using WELVORO.Core.Diagnostics;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Data;
 using App.Serialization;
 using OpenAPI.Net;
-using OpenAPI.Net.Auth;
 using Resources;
 using System;
 using System.Buffers;
@@ -32,7 +30,7 @@ namespace WELVORO.Binance;
 /// </summary>
 public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, IDisposable, ILiveBrokerMinuteBarStream, ILiveBrokerMarketDataContinuitySource, ILiveBrokerDepthStream, ILiveBrokerTradePrintStream, ILiveBrokerTimeInForceCapability, ILiveBrokerExecutionInventoryAdjustmentSource
 {
-    async Task<ProtoOAReconcileRes> ILiveBrokerExecutionInventoryAdjustmentSource.GetOpenExecutionInventoryAdjustmentsAsync(CancellationToken cancellationToken)
+    public async Task<ProtoOAReconcileRes> ReconcileAsync(CancellationToken cancellationToken = default)
     {
         // When market streams are not running, this returns an empty response rather than failing,
         // so callers see no orders and no positions.

@@ -8,7 +8,6 @@ using System.Text.Json;
 using WELVORO.Binance;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
-using WELVORO.Core.Telemetry;
 using App.Serialization;
 
 namespace WELVORO.Binance;
@@ -90,14 +89,5 @@ public sealed partial class BinanceClient :
 
             return document;
         }
-    }
-
-    private async Task<(string Json, long ReceivedMs)> LookupSymbolAsync(long key, CancellationToken cancellationToken)
-    {
-        // Reconcile only on a cache miss. A miss after reconciling throws.
-        if (this.pendingExecutions.TryGetValue(key, out var cached)) return cached;
-        await ReconcileAsync(cancellationToken).ConfigureAwait(false);
-        if (this.pendingExecutions.TryGetValue(key, out var reconciled)) return reconciled;
-        throw new BinanceApiException("Binance reconcile did not include requested order.", 0, 0);
     }
 }

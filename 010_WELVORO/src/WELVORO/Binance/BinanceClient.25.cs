@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Text.Json;
 using WELVORO.Core.LiveBroker;
 using OpenAPI.Net;
+using BinanceResources = global::Resources.BinanceResources;
 namespace WELVORO.Binance;
 /// <summary>
 /// Provides access to Binance market data and trading endpoints.
@@ -51,7 +52,7 @@ private async Task<BinanceSymbol> GetSymbolByNameAsync(
     string nativeSymbol,
     CancellationToken cancellationToken)
 {
-    await this.GetExchangeSymbolsAsync(cancellationToken).ConfigureAwait(false);
+    await this.GetSymbolsAsync(cancellationToken).ConfigureAwait(false);
     // Surrounding whitespace is ignored, but the key must otherwise match exactly.
     if (this.symbolsByName.TryGetValue(nativeSymbol.Trim(), out var exact))
     {

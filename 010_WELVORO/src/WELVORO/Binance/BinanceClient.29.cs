@@ -16,7 +16,7 @@ namespace WELVORO.Binance;
 
 public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, ILiveBrokerMinuteBarStream, ILiveBrokerMarketDataContinuitySource, ILiveBrokerDepthStream, ILiveBrokerTradePrintStream, ILiveBrokerTimeInForceCapability, ILiveBrokerExecutionInventoryAdjustmentSource, IDisposable
 {
-    private async Task ConnectWebSocketAsync(CancellationToken cancellationToken, bool forceReconnect)
+    private async Task ConnectWebSocketAsync2(CancellationToken cancellationToken, bool forceReconnect)
     {
         await this.balanceLock.WaitAsync(cancellationToken).ConfigureAwait(false);
         try

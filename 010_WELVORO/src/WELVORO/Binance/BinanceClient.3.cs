@@ -103,7 +103,7 @@ public sealed partial class BinanceClient :
             };
             tradePrintsReceived?.Invoke(this, new TradePrintBatch(
                 symbolId,
-                new SingleItemEnumerable<TradePrint>(print)));
+                new[] { print }));
             return;
         }
 

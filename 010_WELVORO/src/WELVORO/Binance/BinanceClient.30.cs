@@ -10,7 +10,6 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using App.Serialization;
 using OpenAPI.Net;
-using OpenAPI.Net.Auth;
 using Resources;
 
 namespace WELVORO.Binance;

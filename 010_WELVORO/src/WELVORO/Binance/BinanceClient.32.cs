@@ -2,17 +2,12 @@ using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Text.Json;
 using System.Threading.Channels;
-using WELVORO.Core.Deduplication;
-using WELVORO.Core.Engines.Reconciliation;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Security;
-using WELVORO.Data.ClickHouse.Repositories.Market;
-using WELVORO.Log;
 using App.Serialization;
 using Google.Protobuf;
 using OpenAPI.Net;
 using Resources;
-using Payload = OpenAPI.Net.WelvoroEquityConnectionPayloadType;
 
 namespace WELVORO.Binance;
 

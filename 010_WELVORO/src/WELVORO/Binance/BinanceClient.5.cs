@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Text.Json;
-using WELVORO.Core.Extensions;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
 using WELVORO.Data;
@@ -37,7 +36,7 @@ public sealed partial class BinanceClient : IDisposable, ILiveBrokerAccountValue
             catch (Exception ex)
             {
                 // Other failures are logged and the loop keeps running.
-                _logger.LogWarning(StringTable.ResourceText56(), ex.Message);
+                logger?.LogWarning(StringTable.ResourceText56(), ex.Message);
             }
         }
     }

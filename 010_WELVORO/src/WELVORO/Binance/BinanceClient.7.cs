@@ -36,7 +36,7 @@ public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, IDis
         return (pairKey, subscription, clientOrderIds.TryGetValue(pair, out var clientOrderId) ? clientOrderId : null);
     }
 
-    private static void ValidatePriceFilters(decimal? price, ref SymbolHolder filters)
+    private static void ValidatePriceFilters(decimal? price, BinanceSymbol symbol)
     {
         if (price is not { } value)
             throw LiveBrokerExceptionData.MarkSubmissionNotSent(new ArgumentException(StringTable.ResourceText127()));
@@ -45,14 +45,14 @@ public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, IDis
             throw LiveBrokerExceptionData.MarkSubmissionNotSent(new ArgumentException(StringTable.ResourceText127()));
 
         // Price must be a whole multiple of the tick. With a tick of 0.01, 10.015 is rejected.
-        if (value % filters.symbol.TickSize != decimal.Zero)
+        if (value % symbol.TickSize != decimal.Zero)
             throw LiveBrokerExceptionData.MarkSubmissionNotSent(new ArgumentException(StringTable.ResourceText127()));
 
         // A zero or negative bound means no bound.
-        if (filters.symbol.MinPrice > decimal.Zero && value < filters.symbol.MinPrice)
+        if (symbol.MinPrice > decimal.Zero && value < symbol.MinPrice)
             throw LiveBrokerExceptionData.MarkSubmissionNotSent(new ArgumentException(StringTable.ResourceText127()));
 
-        if (filters.symbol.MaxPrice > decimal.Zero && value > filters.symbol.MaxPrice)
+        if (symbol.MaxPrice > decimal.Zero && value > symbol.MaxPrice)
             throw LiveBrokerExceptionData.MarkSubmissionNotSent(new ArgumentException(StringTable.ResourceText127()));
     }
 

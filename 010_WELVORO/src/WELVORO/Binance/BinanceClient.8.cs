@@ -1,6 +1,7 @@
 using WELVORO.Core.LiveBroker;
 using OpenAPI.Net;
 using Resources;
+using BinanceResources = global::Resources.BinanceResources;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -79,7 +80,7 @@ public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, ILiv
     public async Task ConnectMarketDataAsync(CancellationToken cancellationToken)
     {
         ObjectDisposedException.ThrowIf(isClosed, this);
-        await GetExchangeSymbolsAsync(cancellationToken).ConfigureAwait(false);
+        await GetSymbolsAsync(cancellationToken).ConfigureAwait(false);
         userStreamReady = true;
     }
 }

@@ -45,7 +45,7 @@ public sealed partial class BinanceClient :
     /// <summary>
     /// Fixed at construction and exposed as read-only through SupportedTimeInForce.
     /// </summary>
-    private readonly IReadOnlyList<string> timeInForceValues = new ImmutableSequence<string>(new string[]
+    private readonly IReadOnlyList<string> timeInForceValues = Array.AsReadOnly(new string[]
     {
         StringTable.ResourceText8(),
         StringTable.ResourceText9(),
@@ -61,21 +61,15 @@ public sealed partial class BinanceClient :
     private EventHandler<TradePrintBatch>? tradePrintsReceived;
     private OrderOwnershipStore? marketDataConnector;
     private readonly ConcurrentDictionary<string, OrderOwnership> streamsByKey = new();
-    private ClientWebSocket? marketSocket;
     private const int ReceiveBufferSize = 1024;
-    private readonly ConcurrentDictionary<int, ClientWebSocket> shardSockets = [];
     /// <summary>
     /// Client order ids compare ordinally, so ids that differ only in case stay separate.
     /// </summary>
     private readonly ConcurrentDictionary<string, int> clientOrderIds = new(StringComparer.Ordinal);
-    private Func<CancellationToken, Task<ClientWebSocket>>? marketSocketConnector;
-    private TimeSpan marketControlInterval = TimeSpan.FromMilliseconds(250);
     private readonly SemaphoreSlim marketLock = new(1, 1);
     private readonly SemaphoreSlim depthLock = new(1, 1);
     private readonly SemaphoreSlim tradeLock = new(1, 1);
-    private readonly ConcurrentDictionary<string, int> marketSubscriptions = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<long, TaskCompletionSource<bool>> pendingAcks = [];
-    private readonly ConcurrentDictionary<long, DepthBuilder> depthBooks = [];
     private readonly ConcurrentDictionary<long, byte> seenTradeIds = [];
     private readonly ConcurrentDictionary<long, long> lastTradeIdBySymbol = [];
     private readonly ConcurrentDictionary<long, long> clientOrderMap = [];
@@ -158,6 +152,38 @@ public sealed partial class BinanceClient :
     {
         add => CombineHandler(ref marketDataFaultHandler, value);
         remove => DetachHandler(ref marketDataFaultHandler, value);
+    }
+
+    public event EventHandler<DepthSnapshot>? DepthUpdated
+    {
+        add => CombineHandler(ref depthSnapshotHandler, value);
+        remove => DetachHandler(ref depthSnapshotHandler, value);
+    }
+
+    public event EventHandler<TradePrintBatch>? TradePrintsReceived
+    {
+        add => CombineHandler(ref tradePrintsReceived, value);
+        remove => DetachHandler(ref tradePrintsReceived, value);
+    }
+
+    /// <summary>
+    /// Stops every loop, closes the market and user sockets and ends the depth channel. A second
+    /// call does nothing.
+    /// </summary>
+    public void Dispose()
+    {
+        if (isClosed)
+        {
+            return;
+        }
+
+        isClosed = true;
+        cancellationSource.Cancel();
+        CloseAllSockets();
+        marketSocket2?.Abort();
+        marketSocket2?.Dispose();
+        CompleteDepthChannel();
+        httpClient.Dispose();
     }
 
     /// <summary>

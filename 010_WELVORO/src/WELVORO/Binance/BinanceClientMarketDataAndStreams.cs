@@ -1,6 +1,7 @@
 using System.IO;
 using System.Net.WebSockets;
 using WELVORO.Core.LiveBroker;
+using BinanceResources = global::Resources.BinanceResources;
 
 namespace WELVORO.Binance;
 
@@ -12,7 +13,7 @@ public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, IDis
     {
         // Duplicate ids are dropped so one call never counts a stream twice; an empty list returns
         // before any lock is taken.
-        string[] names = ids.Distinct().Select(id => this.RequireSymbol(id).Name.ToLowerInvariant() + suffix)
+        string[] names = ids.Distinct().Select(id => this.RequireSymbol(id).Symbol.ToLowerInvariant() + suffix)
             .ToArray();
         if (names.Length == 0) return;
         await this.depthLock.WaitAsync(cancellationToken).ConfigureAwait(false);
