@@ -1,6 +1,6 @@
 namespace App.Serialization
 {
-    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::App.Serialization.OrderOwnership))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::App.Serialization.OrderOwnership), TypeInfoPropertyName = "BinanceOrderOwnership")]
     internal partial class OrderJsonContext : global::System.Text.Json.Serialization.JsonSerializerContext
     {
     }

@@ -17,7 +17,7 @@ namespace WELVORO.Binance;
 
 public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, IDisposable, ILiveBrokerMinuteBarStream, ILiveBrokerMarketDataContinuitySource, ILiveBrokerDepthStream, ILiveBrokerTradePrintStream, ILiveBrokerTimeInForceCapability, ILiveBrokerExecutionInventoryAdjustmentSource
 {
-    private async Task ReceiveMarketLoopAsync(CancellationToken cancellationToken)
+    private async Task ConnectMarketStreamsAsync(CancellationToken cancellationToken)
     {
         foreach (var symbol in marketSubscriptions.Keys)
         {
@@ -56,7 +56,7 @@ public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, IDis
             else
                 marketSocket = socket;
 
-            RunSocketAsync(socket);
+            _ = ReceiveMarketMessagesAsync(socket);
             var symbols = this.clientOrderIds.Where(w => this.clientOrderIds[w.Key] == group).Select(s => s.Key).ToArray();
             // A group with no symbols stays connected but sends no subscription.
             if (symbols.Length > 0)

@@ -19,7 +19,7 @@ public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, IDis
 
 		try
 		{
-			await ReceiveLoopAsync(cancellationToken).ConfigureAwait(false);
+			await RestoreOrderOwnershipAsync(cancellationToken).ConfigureAwait(false);
 			await ConnectWebSocketAsync2(cancellationToken, reconnect).ConfigureAwait(false);
 			await ListenAsync(cancellationToken).ConfigureAwait(false);
 
@@ -34,8 +34,8 @@ public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, IDis
 				using JsonDocument snapshot = await SendRequestAsync(HttpMethod.Get, StringTable.ResourceText263(), null, false, cancellationToken).ConfigureAwait(false);
 				long firstId = JsonElementExtensions.GetInt64Property(snapshot.RootElement, StringTable.ResourceText264(), 0L);
 
-				await RunSessionAsync(cancellationToken, true).ConfigureAwait(false);
-				await RunStreamAsync(cancellationToken).ConfigureAwait(false);
+				await RefreshAccountAsync(cancellationToken, true).ConfigureAwait(false);
+				await ResyncTrackedOrdersAsync(cancellationToken).ConfigureAwait(false);
 
 				using JsonDocument confirmation = await SendRequestAsync(HttpMethod.Get, StringTable.ResourceText263(), null, false, cancellationToken).ConfigureAwait(false);
 				long lastId = JsonElementExtensions.GetInt64Property(confirmation.RootElement, StringTable.ResourceText264(), 0L);

@@ -32,7 +32,7 @@ public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, IDis
         try
         {
             EnsureReady();
-            await RunSessionAsync(ct, false).ConfigureAwait(false);
+            await RefreshAccountAsync(ct, false).ConfigureAwait(false);
             EnsureReady();
 
             var balance = await GetAccountCurrencyAsync(ct).ConfigureAwait(false);

@@ -53,7 +53,7 @@ public sealed partial class BinanceClient :
        var scale =
     PowerOfTen(CountDecimalPlaces(symbol.TickSize));
 
-        await foreach (var k in GetKlinesAsync(
+        await foreach (var k in StreamKlinesAsync(
             symbol.Symbol,
             interval,
             startTime,

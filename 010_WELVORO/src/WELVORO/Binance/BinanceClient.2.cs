@@ -137,8 +137,8 @@ public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, IDis
 	public async Task SubscribeDepthAsync(long symbolId, int maxLevels, CancellationToken cancellationToken = default)
 	{
 		// If the subscription throws, the exception propagates and no depth book is bootstrapped.
-		await ApplySubscriptionAsync(new[] { symbolId }, BinanceResources.StringTable.ResourceText24(), cancellationToken).ConfigureAwait(false);
-		await BootstrapDepthBookAsync(symbolId, maxLevels, cancellationToken).ConfigureAwait(false);
+		await ApplySubscriptionAsync(new[] { symbolId }, BinanceResources.StringTable.ResourceText24(), cancellationToken, null).ConfigureAwait(false);
+		await SubscribeDepthAsync(symbolId, cancellationToken, maxLevels).ConfigureAwait(false);
 	}
 
 	public Task UnsubscribeDepthAsync(long symbolId, CancellationToken cancellationToken = default)

@@ -47,7 +47,7 @@ public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, IDis
         {
             this.EnsureReady();
             this.ValidateCredentials();
-            await this.RunSessionAsync(cancellationToken, false).ConfigureAwait(false);
+            await this.RefreshAccountAsync(cancellationToken, false).ConfigureAwait(false);
             using JsonDocument document = await this.SendRequestAsync(HttpMethod.Get, StringTable.ResourceText360(), null, true, cancellationToken).ConfigureAwait(false);
             // Readiness is checked again because the session and request awaits may have changed
             // client state.
@@ -62,7 +62,7 @@ public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, IDis
                 {
                     // One order on an unknown symbol fails the whole call without retry, so no
                     // partial inventory is returned.
-                    throw new BinanceApiException(StringTable.ResourceText55(), 0, 0, responseBody: null, retryable: false);
+                    throw new BinanceApiException(StringTable.ResourceText55(), 0, 0, null, false);
                 }
 
                 // Orders quoted in another currency are left out; quoteAsset is trimmed and
@@ -124,7 +124,7 @@ public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, IDis
                     this.faultRaised = false;
                 }
 
-                await this.ReceiveMessagesAsync(cancellationToken).ConfigureAwait(false);
+                await this.RestartMarketDataAsync(cancellationToken).ConfigureAwait(false);
 
                 if (this.marketStreamsStarted)
                 {

@@ -84,9 +84,8 @@ public sealed partial class BinanceClient :
         {
             // The ownership is persisted before the in-memory entry is replaced, so that entry
             // never shows it settled unless the store write succeeded.
-            var resolved = ownership.Clone();
-            resolved.Unresolved = false;
-            await OrderOwnershipStore.A(resolved, CancellationToken.None).ConfigureAwait(false);
+            var resolved = ownership with { Unresolved = false };
+            await OrderOwnershipStore.SaveAsync(resolved, CancellationToken.None).ConfigureAwait(false);
             streamsByKey[clientOrderId] = resolved;
         }
         orderIdsByClientId.TryRemove(clientOrderId, out _);
@@ -94,9 +93,9 @@ public sealed partial class BinanceClient :
 
     private async Task PlaceOrderAsync(string clientOrderId, BinanceSymbol symbol, string ownerKey, string ownerName, CancellationToken cancellationToken)
     {
-        var ownership = OrderOwnershipStore.A(clientOrderId, symbol, ownerKey, ownerName);
+        var ownership = OrderOwnershipStore.CreateOwnership(clientOrderId, symbol, ownerKey, ownerName);
         orderIdsByClientId[clientOrderId] = symbol.SymbolId;
-        await OrderOwnershipStore.A(ownership, cancellationToken).ConfigureAwait(false);
+        await OrderOwnershipStore.SaveAsync(ownership, cancellationToken).ConfigureAwait(false);
         streamsByKey[clientOrderId] = ownership;
     }
 }

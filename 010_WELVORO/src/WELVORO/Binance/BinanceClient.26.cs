@@ -29,7 +29,7 @@ public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, IDis
         if (!HasMarketSubscriptions)
             return;
 
-        await RunControlLoopAsync(cancellationToken).ConfigureAwait(false);
+        await ConnectMarketStreamsSerializedAsync(cancellationToken).ConfigureAwait(false);
 
         foreach (var symbolId in depthBooks.Keys)
             await SendDepthRequestAsync(symbolId, cancellationToken, false).ConfigureAwait(false);

@@ -20,7 +20,7 @@ public sealed partial class BinanceClient : ILiveBrokerTimeInForceCapability, IL
                 // 1, 2, 4, 8 and 16 seconds, and later ones wait 32 seconds capped to 30.
                 var delay = TimeSpan.FromSeconds(Math.Min(30d, Math.Pow(2d, Math.Min(attempt, 5))));
                 await Task.Delay(delay, cancellationSource.Token).ConfigureAwait(false);
-                await RunControlLoopAsync(cancellationSource.Token).ConfigureAwait(false);
+                await ConnectMarketStreamsSerializedAsync(cancellationSource.Token).ConfigureAwait(false);
                 foreach (var symbolId in depthBooks.Keys)
                     await SendDepthRequestAsync(symbolId, cancellationSource.Token, false).ConfigureAwait(false);
                 return;
@@ -40,7 +40,7 @@ public sealed partial class BinanceClient : ILiveBrokerTimeInForceCapability, IL
     // Rebuilds the in-memory order lookups from the persisted ownership records.
     private async Task RestoreOrderOwnershipAsync(CancellationToken cancellationToken)
     {
-        var ownerships = await OrderOwnershipStore.LoadAsync(cancellationToken).ConfigureAwait(false);
+        var ownerships = await OrderOwnershipStore.LoadAllAsync(cancellationToken).ConfigureAwait(false);
         foreach (var ownership in ownerships)
         {
             streamsByKey[ownership.ClientOrderId] = ownership;

@@ -64,8 +64,8 @@ public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, ILiv
                 this.isStarted = true;
                 // Neither call is awaited, so reading and subscribing keep running after the lock
                 // is released.
-                this.ReadSocketAsync(socket);
-                this.SendSubscriptionAsync(socket, listenKey);
+                _ = this.ReceiveUserMessagesAsync(socket);
+                _ = this.MaintainListenKeyAsync(listenKey, socket);
                 return;
             }
 
@@ -89,9 +89,9 @@ public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, ILiv
             var signature = ComputeHmacSha256Hex(canonical, this.apiConfiguration.ApiSecret);
             // The timestamp is parsed back from the signed parameters, so the sent value always
             // equals the signed one.
-            var request = JsonSerializer.SerializeToUtf8Bytes(new TripleRecord<string, string, SignedRequest<string, long, string>>(
+            var logon = JsonSerializer.SerializeToUtf8Bytes(new TripleRecord<string, string, SignedRequest<string, long, string>>(
                 StringTable.ResourceText394(), StringTable.ResourceText395(), new SignedRequest<string, long, string>(this.apiConfiguration.ApiKey, long.Parse(parameters[StringTable.ResourceText368()], CultureInfo.InvariantCulture), signature)));
-            await socket.SendAsync(request.AsMemory(), WebSocketMessageType.Text, true, connectTokenSource.Token).ConfigureAwait(false);
+            await socket.SendAsync(logon.AsMemory(), WebSocketMessageType.Text, true, connectTokenSource.Token).ConfigureAwait(false);
             using var response = await ReceiveJsonAsync(socket, connectTokenSource.Token).ConfigureAwait(false);
             // A reply without a status reads as 0 and fails, so isStarted stays false and the new
             // socket is never stored.
@@ -102,7 +102,7 @@ public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, ILiv
             }
             this.marketSocket2 = socket;
             this.isStarted = true;
-            this.ReadSocketAsync(socket);
+            _ = this.ReceiveUserMessagesAsync(socket);
         }
         finally
         {

@@ -20,10 +20,6 @@ public sealed partial class BinanceClient : WELVORO.Core.LiveBroker.ILiveBrokerA
 	// On failure the previous book (if any) is restored.
 	public async Task SubscribeDepthAsync(long symbolId, CancellationToken cancellationToken, int depth)
 	{
-		var context = new AsyncCallContext();
-		context.client = this;
-		context.accountId = symbolId;
-		context.cancellation = cancellationToken;
 		string streamName = RequireSymbol(symbolId).Symbol.ToLowerInvariant() + StringTable.ResourceText23();
 		// Depths outside 1..100 are clamped, e.g. 0 becomes 1 and 500 becomes 100.
 		int levels = Math.Clamp(depth, 1, 100);
@@ -40,7 +36,7 @@ public sealed partial class BinanceClient : WELVORO.Core.LiveBroker.ILiveBrokerA
 				depthBooks[symbolId] = book;
 				try
 				{
-					await SendRequestAsync(new[] { streamName }, cancellationToken, context.InvokeAsyncCall).ConfigureAwait(false);
+					await SendRequestAsync(new[] { streamName }, cancellationToken, () => SendDepthRequestAsync(symbolId, cancellationToken, true)).ConfigureAwait(false);
 					// Depth only grows, and only after the send succeeds; a reused book keeps its
 					// larger level count.
 					book.Levels = Math.Max(book.Levels, levels);

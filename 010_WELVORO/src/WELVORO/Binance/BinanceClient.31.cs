@@ -10,10 +10,9 @@ public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, IDis
 {
     private async Task ApplySubscriptionAsync(IEnumerable<long> symbolIds, string suffix, CancellationToken ct, Action? callback)
     {
-        var streamNames = new DepthStreamNameBuilder { client = this, suffix = suffix };
         // Distinct means a symbol repeated in the input releases only one reference. For example,
         // ids [5, 5] give one stream, decremented once.
-        var streams = symbolIds.Distinct().Select(streamNames.BuildDepthStreamName).ToArray();
+        var streams = symbolIds.Distinct().Select(id => RequireSymbol(id).Symbol.ToLowerInvariant() + suffix).ToArray();
         // depthLock is always taken before marketLock. Taking them in the other order elsewhere
         // could deadlock.
         await depthLock.WaitAsync(ct).ConfigureAwait(false);

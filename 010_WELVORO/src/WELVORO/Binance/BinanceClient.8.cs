@@ -20,12 +20,10 @@ public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, ILiv
         if (!pendingExecutions.TryGetValue(order.OrderId, out var pending) || pending.Item1 != ownership.Symbol)
             throw new BinanceApiException(BinanceResources.StringTable.ResourceText258(), 0, 0, null, false, null);
 
-        // Changes go to a clone, so if the upsert throws, the map keeps the old unresolved record.
-        var updated = ownership.Clone();
-        updated.Unresolved = false;
-        updated.NativeOrderId = pending.Item2;
+        // Changes go to a copy, so if the save throws, the map keeps the old unresolved record.
+        var updated = ownership with { Unresolved = false, NativeOrderId = pending.Item2 };
 
-        await OrderOwnershipStore.UpsertAsync(updated, CancellationToken.None).ConfigureAwait(false);
+        await OrderOwnershipStore.SaveAsync(updated, CancellationToken.None).ConfigureAwait(false);
         streamsByKey[clientOrderId] = updated;
         orderIdsByClientId.TryRemove(clientOrderId, out _);
     }

@@ -60,6 +60,11 @@ public sealed partial class BinanceClient :
     private EventHandler<DepthSnapshot>? depthSnapshotHandler;
     private EventHandler<TradePrintBatch>? tradePrintsReceived;
     private OrderOwnershipStore? marketDataConnector;
+    /// <summary>
+    /// The order ownership records of this account and quote currency, under the data folder.
+    /// </summary>
+    private OrderOwnershipStore OrderOwnershipStore =>
+        marketDataConnector ??= new OrderOwnershipStore(dataDirectory, AccountIdentifier, apiConfiguration.AccountCurrency);
     private readonly ConcurrentDictionary<string, OrderOwnership> streamsByKey = new();
     private const int ReceiveBufferSize = 1024;
     /// <summary>
