@@ -1,0 +1,47 @@
+using App.Serialization;
+using WELVORO.Binance;
+using Xunit;
+
+namespace WELVORO.Tests.Binance;
+
+public class BinanceMarketDataTests
+{
+    private static OrderBookUpdate Update(long firstId, long lastId, (decimal, decimal)[] bids, (decimal, decimal)[] asks) =>
+        new(firstId, lastId, 1_700_000_000_000, bids, asks);
+
+    /// <summary>
+    /// The depth book buffers updates until its snapshot, applies those that follow it, deletes
+    /// zero-size levels, and drops out of sync at a gap in the update ids.
+    /// </summary>
+    [Fact]
+    public void DepthBookFollowsTheSnapshotAndStopsAtAGap()
+    {
+        var book = new DepthBuilder(7, 2);
+        Assert.False(book.ApplyUpdate(Update(99, 101, [(100m, 2m)], [])));
+        Assert.True(book.LoadSnapshot(100, [(99.5m, 1m)], [(100.5m, 0.25m), (101m, 3m)]));
+
+        var snapshot = book.Snapshot!;
+        Assert.Equal([100m, 99.5m], snapshot.Bids.Select(level => level.Price));
+        Assert.Equal(1_000_000_000L, snapshot.SizeScale);
+        Assert.Equal(250_000_000L, snapshot.Asks[0].Size);
+
+        Assert.True(book.ApplyUpdate(Update(102, 102, [(100m, 0m)], [])));
+        Assert.Equal(99.5m, book.Snapshot!.Bids[0].Price);
+
+        Assert.False(book.ApplyUpdate(Update(105, 106, [(98m, 1m)], [])));
+        Assert.Null(book.Snapshot);
+    }
+
+    /// <summary>
+    /// Kline volumes are stored at the finest power-of-ten scale that holds every value exactly;
+    /// a value too large for it lowers the scale, and one finer than nine places is refused.
+    /// </summary>
+    [Fact]
+    public void VolumesUseTheFinestExactScale()
+    {
+        Assert.Equal((123_456_789L, 1_000_000_000L), BinanceVolumeEncoding.Encode(0.123456789m));
+        Assert.Equal(100_000_000L, BinanceVolumeEncoding.SelectScale([2m, 10_000_000_000.5m]));
+        Assert.Throws<InvalidDataException>(() => BinanceVolumeEncoding.SelectScale([0.0000000001m]));
+        Assert.Throws<InvalidDataException>(() => BinanceVolumeEncoding.Encode(1.5m, 3));
+    }
+}
