@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using WELVORO.Core.Interfaces;
 using LicenseDenialCodes;
 using Localization;
 using Microsoft.Extensions.Logging;
@@ -10,7 +9,7 @@ namespace WELVORO.Licensing.Client;
 
 public sealed partial class NativeLicenseService
 {
-    private async Task<List<LicenseNoticeQueuedAcceptance>> LoadAcceptanceQueueAsync(CancellationToken cancellationToken)
+    private async Task<List<LicenseNoticeQueuedAcceptance>> LoadQueuedAcceptancesAsync(CancellationToken cancellationToken)
     {
         var queuePath = GetQueuePath();
         if (!File.Exists(queuePath)) return [];
@@ -29,7 +28,7 @@ public sealed partial class NativeLicenseService
         }
     }
 
-    private async Task<string?> ReadStoredTokenAsync(CancellationToken cancellationToken)
+    private async Task<string?> ReadLicenseFileAsync(CancellationToken cancellationToken)
     {
         var path = GetKeyPath();
         if (!File.Exists(path)) return null;

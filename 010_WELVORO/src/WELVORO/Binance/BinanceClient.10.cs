@@ -1,8 +1,5 @@
 using WELVORO.Core;
-using WELVORO.Core.Logging;
 using WELVORO.Core.LiveBroker;
-using WELVORO.Data.Chain;
-using WELVORO.Data.Serialization;
 using System;
 using System.Buffers;
 using System.Buffers.Binary;
@@ -20,7 +17,7 @@ namespace WELVORO.Binance;
 
 public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, IDisposable, ILiveBrokerMinuteBarStream, ILiveBrokerMarketDataContinuitySource, ILiveBrokerDepthStream, ILiveBrokerTradePrintStream, ILiveBrokerTimeInForceCapability, ILiveBrokerExecutionInventoryAdjustmentSource
 {
-    private async Task ReceiveMarketLoopAsync(CancellationToken cancellationToken)
+    private async Task ConnectMarketStreamsAsync(CancellationToken cancellationToken)
     {
         foreach (var symbol in marketSubscriptions.Keys)
         {
@@ -59,7 +56,7 @@ public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, IDis
             else
                 marketSocket = socket;
 
-            RunSocketAsync(socket);
+            _ = ReceiveMarketMessagesAsync(socket);
             var symbols = this.clientOrderIds.Where(w => this.clientOrderIds[w.Key] == group).Select(s => s.Key).ToArray();
             // A group with no symbols stays connected but sends no subscription.
             if (symbols.Length > 0)

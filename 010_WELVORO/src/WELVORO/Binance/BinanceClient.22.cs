@@ -1,12 +1,10 @@
 #pragma warning disable CS8625, CS8602, CS8603
 
-using WELVORO.Core.Agent;
 using WELVORO.Core.Diagnostics;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Data;
 using App.Serialization;
 using OpenAPI.Net;
-using OpenAPI.Net.Auth;
 using Resources;
 using System;
 using System.Buffers;
@@ -32,7 +30,7 @@ namespace WELVORO.Binance;
 /// </summary>
 public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, IDisposable, ILiveBrokerMinuteBarStream, ILiveBrokerMarketDataContinuitySource, ILiveBrokerDepthStream, ILiveBrokerTradePrintStream, ILiveBrokerTimeInForceCapability, ILiveBrokerExecutionInventoryAdjustmentSource
 {
-    async Task<ProtoOAReconcileRes> ILiveBrokerExecutionInventoryAdjustmentSource.GetOpenExecutionInventoryAdjustmentsAsync(CancellationToken cancellationToken)
+    public async Task<ProtoOAReconcileRes> ReconcileAsync(CancellationToken cancellationToken = default)
     {
         // When market streams are not running, this returns an empty response rather than failing,
         // so callers see no orders and no positions.
@@ -49,7 +47,7 @@ public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, IDis
         {
             this.EnsureReady();
             this.ValidateCredentials();
-            await this.RunSessionAsync(cancellationToken, false).ConfigureAwait(false);
+            await this.RefreshAccountAsync(cancellationToken, false).ConfigureAwait(false);
             using JsonDocument document = await this.SendRequestAsync(HttpMethod.Get, StringTable.ResourceText360(), null, true, cancellationToken).ConfigureAwait(false);
             // Readiness is checked again because the session and request awaits may have changed
             // client state.
@@ -64,7 +62,7 @@ public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, IDis
                 {
                     // One order on an unknown symbol fails the whole call without retry, so no
                     // partial inventory is returned.
-                    throw new BinanceApiException(StringTable.ResourceText55(), 0, 0, responseBody: null, retryable: false);
+                    throw new BinanceApiException(StringTable.ResourceText55(), 0, 0, null, false);
                 }
 
                 // Orders quoted in another currency are left out; quoteAsset is trimmed and
@@ -126,7 +124,7 @@ public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, IDis
                     this.faultRaised = false;
                 }
 
-                await this.ReceiveMessagesAsync(cancellationToken).ConfigureAwait(false);
+                await this.RestartMarketDataAsync(cancellationToken).ConfigureAwait(false);
 
                 if (this.marketStreamsStarted)
                 {
