@@ -13,6 +13,14 @@ namespace welvoro.model.api.com.market
         Starting,
         Running,
         Stopping,
-        Stopped
+        Stopped,
+        // The names the markets use: a logged-on market is running, a closing one is stopping
+        // and a logged-out one is stopped.
+        READY = Running,
+        RUNNING = Running,
+        CLOSED = Stopping,
+        OCLOSED = Stopping,
+        NOT_READY = Stopped,
+        STOPPED = Stopped
     }
 }

@@ -7,6 +7,9 @@ namespace welvoro.model.api.com.playback
     {
         OneTickCloud_Book10,
         OneTickCloud_TAQ_Trades,
-        EconomicNumbers
+        EconomicNumbers,
+        OTC_BOOK_10 = OneTickCloud_Book10,
+        OTC_TAQ_TRADES = OneTickCloud_TAQ_Trades,
+        TREASURY_YIELD = EconomicNumbers
     }
 }

@@ -17,7 +17,10 @@ namespace welvoro.logging.com.basic {
         /// writer, which uses the default.
         /// </summary>
         private static int BufferSize = 52428;
-        public enum VBLEntryType { Agent, TOB, OrderBook, AgentInventory, OpenOrders, MarketOrders, MarketMaker, IntradayParam, FundamentalInst }
+        public enum VBLEntryType { Agent, TOB, OrderBook, AgentInventory, OpenOrders, MarketOrders, MarketMaker, IntradayParam, FundamentalInst,
+            // The names the agents and markets log under, each written to the file of its kind
+            BASE = Agent, ORDER = MarketOrders, MarketEngineTOB = TOB, MarketEngineBook = OrderBook, AGENT_STATE = MarketMaker,
+            SIM_SETTINGS = IntradayParam, AGENT_PARAM = IntradayParam, DefaultValuation = FundamentalInst }
         /// <summary>
         /// Flush period per writer; at 2000000 lines most files reach disk only when closed at
         /// shutdown.

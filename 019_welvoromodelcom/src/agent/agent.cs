@@ -77,7 +77,6 @@ namespace welvoro.model.com.agent
         /// wall time.
         /// </summary>
         void Run(long timestamp);
-        void Start();
         bool Cancel();
         bool IsCancelled();
         bool IsDone();
@@ -95,8 +94,6 @@ namespace welvoro.model.com.agent
     /// </summary>
     public interface IAgent<TConfig> : IRunnable where TConfig : api.com.config.IAgentConfig
     {
-        void UpdateAgentDetails();
-        void UpdateAgentTimerInfo();
         /// <summary>
         /// When true, fills are taken off the passive orders automatically instead of by the
         /// strategy.
@@ -122,11 +119,6 @@ namespace welvoro.model.com.agent
         void AddActiveMarketOrder(IMarketOrderWrapper market);
         IDictionary<String, IMarketOrderWrapper> ActiveMarketOrdersMap { get; }
         ICollection<IMarketOrderWrapper> ActiveMarketOrders { get; }
-        void SendUserAlert(AlertSeverityEnum severity, String headline, String body, bool requireAck);
-        /// <summary>
-        /// This form reports the acknowledgement to the listener and gives up after timeoutSeconds.
-        /// </summary>
-        void SendUserAlert(AlertSeverityEnum severity, String headline, String body, IUserAlertAckListener listener, long timeoutSeconds);
         void EnqueueEvent(IAgentEvent agentEvent);
         /// <summary>
         /// Start and Stop both return the event that records the state change.

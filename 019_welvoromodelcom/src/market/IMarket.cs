@@ -58,15 +58,8 @@ namespace welvoro.model.com.market
 
         void ResetMarketData();
 
-        /// <summary>
-        /// Callers check these before routing an order, so a market can decline order types or
-        /// time-in-force values it does not simulate.
-        /// </summary>
-        bool SupportsOrdType(OrdTypeEnum ordType);
-        bool SupportsTimeInForce(TimeInForceEnum timeInForce);
 
 
-        void SetUseRiskLimits(bool useRiskLimits);
         void SetCheckPosition(bool checkPosition);
 
         IEngine Engine { get; }
@@ -79,7 +72,6 @@ namespace welvoro.model.com.market
         /// </summary>
         void AcknowledgeTrade(IExecutionReport erm, bool ack, bool auto);
 
-        void AcknowledgeTradeImpl(IExecutionReport er);
 
         IMarketConfig SessionConfig { get; set; }
 
@@ -109,26 +101,16 @@ namespace welvoro.model.com.market
 
         void CancelOrderImpl(IOrderCancel oc);
 
-        void CancelOpenOrders();
 
-        void RegisterBookListener(IInstrument instrument, IEventListener<IAgentEvent> listener);
 
-        void RegisterTASListener(IInstrument instrument, IEventListener<IAgentEvent> listener);
 
-        void RegisterMarketEventListener(IInstrument instrument, IEventListener<IAgentEvent> listener);
 
-        /// <summary>
-        /// The listener receives this market itself, not an agent event, each time the timer fires.
-        /// </summary>
-        void RegisterTimerListener(long millis, IEventListener<IMarket> listener);
 
         string GetNextOrderId();
 
 
         int GetNumSecDefs();
 
-        // Should use the lsd's symbol as found in secdefs received from the market. 
-        IInstrument GetSecDefFromLeg(ILegSecurityDef lsd);
 
         bool IgnoreLegFills { get; set; }
 
@@ -158,9 +140,7 @@ namespace welvoro.model.com.market
 
         void RegisterMarketDataEventListener(IInstrument instrument, IMarketDataSubscription sub);
 
-        void RequestTargetOrdersBroadcast();
 
-        void RequestActiveOrdersBroadcast();
 
         void UnregisterMarketDataEventListener(IAgent<IAgentConfig> listener, IInstrument instrument);
 
@@ -181,7 +161,6 @@ namespace welvoro.model.com.market
         void Process(AMMarketEvent mEvent, IInstrument instrument, long timeStamp);
         void Process(ISessionHighLow highLow, IInstrument instrument, long timeStamp);
 
-        void ProcessManualTrade(IExecutionReport erm, IAgent<IAgentConfig> agent);
 
         /// <summary>
         /// Returns a success flag, unlike the other Process overloads, which return nothing.

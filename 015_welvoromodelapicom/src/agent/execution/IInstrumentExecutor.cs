@@ -12,7 +12,10 @@ namespace welvoro.model.api.com.agent.execution
         VWAP_P10        = 3,    //  1.0% an instrument's expected day volume
         VWAP_P20        = 4,    //  2.0% an instrument's expected day volume
         VWAP_P100       = 5,    // 10.0% an instrument's expected day volume
-        No_Rush         = 6     // Like a more patient 10%, the double delay is used (50x <-> 350x, mean 200x)
+        No_Rush         = 6,    // Like a more patient 10%, the double delay is used (50x <-> 350x, mean 200x)
+        // The palette the executors run, by participation
+        Aggressive, Defensive, Passive, VeryPassive, VeryPassive2, Still, None,
+        PASSIVE = Passive, VWAP_PASSIVE = Passive
     };
 
 	/// <summary>

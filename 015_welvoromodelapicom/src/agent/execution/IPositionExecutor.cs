@@ -13,7 +13,14 @@ namespace welvoro.model.api.com.agent.execution
         // Manually adjusting trajectory goals
         Flat = 3, // Attempting to reach zero and holding
         Rebalancing = 4, // Target is nonzero, so long as the position is further along the trajectory curve, the valuation will be ignored
-        Updating = 5 // Any new trade details indicate that the current target should be updated to the new execution target.  Ignores valuation.
+        Updating = 5, // Any new trade details indicate that the current target should be updated to the new execution target.  Ignores valuation.
+        // The names the executors set and the portfolios read
+        ACCUMULATION = Accumulating, EXECUTING = Accumulating, Executing = Accumulating,
+        OPTIMAL = Holding, Rest = Holding, READY_FOR_CLOSE = Holding,
+        DISTRIBUTION = Distributing, CLOSING = Distributing,
+        NONE = Flat, NEW = Flat, NEUTRAL = Flat,
+        REBALANCING = Rebalancing,
+        ADJUSTMENT = Updating
     };
 
 	/// <summary>

@@ -10,6 +10,12 @@ namespace welvoro.model.api.com.financial.marketdata
         PreMarket,
         MarketClosed,
         TradingHalt,
-        Unknown
+        Unknown,
+        READY_TO_TRADE = ReadyToTrade,
+        POST_TRADE = PostMarket,
+        PRE_TRADE = PreMarket,
+        MARKET_CLOSED = MarketClosed,
+        TRADING_HALT = TradingHalt,
+        UNKNOWN = Unknown
     }
 }

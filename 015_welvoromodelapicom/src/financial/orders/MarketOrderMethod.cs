@@ -50,6 +50,35 @@ namespace welvoro.model.api.com.financial.orders
 		/// The parameter is a tick offset from the same-side best; positive is more aggressive for
 		/// both sides, and it never crosses.
 		/// </summary>
-		Join_Bbo_Ticks
+		Join_Bbo_Ticks,
+		/// <summary>
+		/// The methods the market prices. MARKET crosses 1000 ticks through the far touch;
+		/// AGGRESSIVE_NO_WORSE_THAN, its IoC form and the fill-or-kill ONE_SHOT cross at most the
+		/// parameter's ticks through it; ATTRACT rests the parameter's ticks behind the near touch;
+		/// the AT_RATE and NO_WORSE_THAN forms rest at the parameter's tick price.
+		/// </summary>
+		MARKET = Market,
+		AGGRESSIVE_NO_WORSE_THAN,
+		IOC_AGGRESSIVE_NO_WORSE_THAN,
+		ONE_SHOT,
+		ATTRACT,
+		PASSIVE_AT_RATE_OR_BETTER = Limit_At_Ticks,
+		IOC_PASSIVE_AT_RATE_OR_BETTER = Limit_At_Ticks_IoC,
+		PASSIVE_NO_WORSE_THAN = Limit_At_Ticks_FoK,
+		/// <summary>
+		/// The names the agents and their execution algorithms ask for: firm orders go at market,
+		/// aggressive ones cross at most the parameter's ticks and passive ones rest behind the
+		/// near touch.
+		/// </summary>
+		AGGRESSIVE_FIRM = MARKET,
+		AGGRESSIVE = AGGRESSIVE_NO_WORSE_THAN,
+		ACTIVE = AGGRESSIVE_NO_WORSE_THAN,
+		VolumeTarget = AGGRESSIVE_NO_WORSE_THAN,
+		Limit = AGGRESSIVE_NO_WORSE_THAN,
+		BestOffer = AGGRESSIVE_NO_WORSE_THAN,
+		PASSIVE = ATTRACT,
+		PASSIVE_PRICE_TO_SIDE = ATTRACT,
+		PASSIVE_DEPTH_UP = ATTRACT,
+		BestBid = ATTRACT
 	}
 }

@@ -45,7 +45,6 @@ namespace welvoro.model.com.financial.securities
         /// </summary>
         void ClearPassiveOrders(String agent);
 
-        void SetPassiveOrders(String agent, IOrderManager om);
 
         AMPassiveOrders PassiveOrdersByAgent(string agent);
 

@@ -36,16 +36,9 @@ namespace welvoro.model.com.market.managers
 
         MarketStateEnum GetMarketState(string name);
 
-        IMarket GetNamedSession(string name);
 
-        IMarketConfig GetNamedConfig(string name);
 
-        /// <summary>
-        /// Returns the config it removed.
-        /// </summary>
-        IMarketConfig RemoveNamedConfig (string name);
 
-        Collection<IMarketConfig> GetAllConfigs();
 
         void StopMarket(string name);
 
@@ -56,13 +49,7 @@ namespace welvoro.model.com.market.managers
 
 
         
-        /// <summary>
-        /// Market ids are single characters, so the number of distinct ids is bounded by the char
-        /// range.
-        /// </summary>
-        char GetNextMarketId();
 
-        void AddMarketId(char id);
 
         #region Properties
 

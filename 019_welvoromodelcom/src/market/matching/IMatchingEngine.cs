@@ -21,10 +21,6 @@ namespace welvoro.model.com.market.matching
         void PublishOrderBook();
 
 
-        /// <summary>
-        /// A fill on a spread is broken into per-leg fills, which are then sent to the market.
-        /// </summary>
-        void CreateLegFillsFromSpreadHeaderFillAndSendToMarket(IVirtualOrderSingle vos, IExecutionReport erm);
 
     }
 

@@ -5,14 +5,14 @@ namespace welvoro.model.api.com.financial.marketdata.marketevent
     /// </summary>
     public enum MarketEventType
     {
-        Heartbeat,
+        HEARTBEAT,
         Open,
         Close,
         Halt,
         Resume,
-        EconomicNumber,
-        MarketState,
-        Future,
+        MARKET_DATA_ECONOMIC_NUMBER_EVENT,
+        MARKET_STATE,
+        FUTURE_EVENTS,
         CompanyFundamental,
         CompanyForecast
     }

@@ -6,6 +6,12 @@ namespace welvoro.model.api.com.financial.securities.enums
     public enum InstrumentTypeEnum
     {
         Matching,
-        Historical
+        Historical,
+        // The matching engine's order-entry instruments, its event instrument among them, and
+        // the replayed market-data instruments, which the replay agent takes as futures
+        OrderEntry = Matching,
+        Unknown = Matching,
+        MarketData = Historical,
+        FUTURE = Historical
     }
 }

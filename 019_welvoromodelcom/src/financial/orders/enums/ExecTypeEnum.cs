@@ -47,7 +47,15 @@ namespace welvoro.model.com.financial.orders.enums
             TRADE,
             TRADE_CORRECTED,
             TRADE_CANCELLED,
-            STATUS
+            STATUS,
+            REPLACED,
+            CALCULATED,
+            STOPPED,
+            UNKNOWN,
+            // The names the market reads the acknowledgements under
+            CANCELED = CANCEL,
+            PENDING_CANCEL = PENDING_CANCELED,
+            ORDER_STATUS = STATUS
         }
 
         public readonly InnerEnum innerEnumValue;

@@ -49,7 +49,8 @@ namespace welvoro.model.com.financial.orders.enums
             EXPIRED,
             ACCEPTED_FOR_BIDDING,
             PENDING_REPLACE,
-            TRADE_CANCELLED
+            TRADE_CANCELLED,
+            DONE_FOR_DAY = DONE_FOR_THE_DAY
         }
 
         public readonly InnerEnum innerEnumValue;

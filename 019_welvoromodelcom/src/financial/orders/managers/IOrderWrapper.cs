@@ -12,7 +12,11 @@ namespace welvoro.model.com.financial.orders.managers
         // ackd, but not in the book yet...
         Pending,
         // the final state...
-        Dead
+        Dead,
+        ALIVE = Alive,
+        LIVE = Alive,
+        PENDING = Pending,
+        DEAD = Dead
     }
 
     /// <summary>

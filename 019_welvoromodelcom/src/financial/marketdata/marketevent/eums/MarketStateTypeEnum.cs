@@ -11,5 +11,10 @@ namespace welvoro.model.com.financial.marketdata.marketevent.eums
         , OutcryClose           // nyseez "9"
         , HaltStart            // nyseez "3"
         , HaltStop             // nyseez "4"
+        , PreOpen
+        , AfterClose
+        , OPEN = Open
+        , CLOSED = Close
+        , Closed = Close
     }
 }

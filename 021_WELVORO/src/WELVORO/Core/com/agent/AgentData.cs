@@ -1,4 +1,3 @@
-using welvoro.collections.com.queue;
 using welvoro.core.com.agent;
 using welvoro.core.com.agent.events;
 using welvoro.model.api.com.agent;

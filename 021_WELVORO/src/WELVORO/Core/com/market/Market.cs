@@ -996,6 +996,13 @@ namespace welvoro.core.com.market {
 			info.SetPassiveOrdersByAgent(source.Name, currentPassiveOrders);
 			CheckPassiveOrders(source, info);
 		}
+		/// <summary>
+		/// Only the matching engine market takes agents' market events, in its order batches.
+		/// </summary>
+		public virtual void SetMarketEvents (welvoro.model.com.agent.IAgent<welvoro.model.api.com.config.IAgentConfig> source,
+				welvoro.model.api.com.financial.securities.IInstrument instrument, System.Collections.Generic.List<welvoro.model.api.com.financial.marketdata.AMMarketEvent> marketEvents, bool useBatch) {
+			throw new System.NotSupportedException("Market events are not taken by market " + _name);
+		}
 #endregion
 		public System.String Name { get => _name; set => _name = value; }
 		public long PendingOrderTimeout { get => _pendingOrderTimeout; set => _pendingOrderTimeout = value; }

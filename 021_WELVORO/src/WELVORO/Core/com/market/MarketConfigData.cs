@@ -1,6 +1,5 @@
 using welvoro.model.api.com.config.parent;
 using welvoro.model.api.com.market;
-using welvoro.model.api.com.market.data;
 using welvoro.model.com.market;
 using System;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using welvoro.model.api.com.financial.marketdata;
 using welvoro.model.api.com.config;
-using welvoro.model.com.util;
 using welvoro.collections.time;
 using welvoro.core.com.financial.marketdata.marketevent;
 using welvoro.model.api.com.financial.securities;
@@ -11,7 +10,6 @@ using welvoro.model.com.financial.marketdata.marketevent.eums;
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using welvoro.model.api.com.financial.marketdata.marketevent;
-using welvoro.model.api.com.market.data.market;
 using welvoro.model.api.com.config.parent;
 using welvoro.core.com.financial.marketdata;
 

@@ -1,6 +1,7 @@
 using System;
 
 using welvoro.collections.time;
+using welvoro.collections.wrappers;
 using welvoro.model.api.com.financial.securities;
 using welvoro.model.api.com.playback;
 using welvoro.model.com.financial.securities.enums;

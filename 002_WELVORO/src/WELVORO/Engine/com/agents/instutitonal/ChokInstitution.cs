@@ -2,7 +2,6 @@ using System;
 using welvoro.collections.containers;
 using welvoro.collections.utils;
 using welvoro.core.com.agent.valuation;
-using welvoro.core.com.utils.attributes;
 using welvoro.model.api.com.agent;
 using welvoro.model.api.com.agent.execution;
 using welvoro.model.api.com.config.parent;

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using welvoro.collections.utils;
 using welvoro.core.com.agent.valuation;
 using welvoro.core.com.ExternalRPCMarket;
-using welvoro.core.com.utils.attributes;
 using welvoro.engine.com.agents.helpers;
-using welvoro.engine.com.agents.short_event_agents;
 using welvoro.model.api.com.agent;
 using welvoro.model.api.com.agent.execution;
 using welvoro.model.api.com.config;
@@ -13,7 +11,6 @@ using welvoro.model.api.com.config.latency;
 using welvoro.model.api.com.config.parent;
 using welvoro.model.api.com.events;
 using welvoro.model.api.com.financial.securities;
-using welvoro.model.api.com.utils;
 namespace welvoro.engine.com.agents.instutitonal
 {
     /// <summary>

@@ -5,18 +5,14 @@ using welvoro.core.com.agent.portfolio;
 using welvoro.core.com.agent.valuation;
 using welvoro.core.com.agent.tools;
 using welvoro.core.com.ExternalRPCMarket;
-using welvoro.core.com.utils.attributes;
 using welvoro.engine.com.agents.helpers;
-using welvoro.engine.com.agents.short_event_agents;
 using welvoro.model.api.com.agent;
 using welvoro.model.api.com.agent.execution;
 using welvoro.model.api.com.config;
 using welvoro.model.api.com.config.latency;
 using welvoro.model.api.com.config.parent;
 using welvoro.model.api.com.events;
-using welvoro.model.api.com.events.eventargs;
 using welvoro.model.api.com.financial.securities;
-using welvoro.model.api.com.utils;
 namespace welvoro.engine.com.agents.instutitonal
 {
     /// <summary>

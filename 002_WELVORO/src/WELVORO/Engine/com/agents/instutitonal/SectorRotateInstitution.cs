@@ -4,7 +4,6 @@ using welvoro.core.com.agent.valuation;
 using welvoro.model.api.com.agent;
 using welvoro.model.api.com.config.parent;
 using welvoro.model.api.com.events;
-using welvoro.model.api.com.financial.dataservice;
 
 namespace welvoro.engine.com.agents.instutitonal
 {

@@ -2,7 +2,6 @@ using welvoro.engine.com.agents.helpers;
 using welvoro.model.api.com.config;
 using welvoro.model.api.com.config.latency;
 using welvoro.model.api.com.config.parent;
-using welvoro.model.api.threading;
 
 namespace welvoro.engine.com.agents.intraday;
 

@@ -9,7 +9,6 @@ using welvoro.model.api.com.events;
 using welvoro.model.api.com.financial.marketdata;
 using welvoro.model.api.com.financial.orders;
 using welvoro.model.api.com.financial.securities;
-using welvoro.model.api.com.utils.parent;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,3 @@
-using welvoro.collections.math.utils;
-using welvoro.core.com.agent.configurator;
 using welvoro.model.api.com.agent;
 using welvoro.model.api.com.config;
 using welvoro.model.api.com.config.latency;

@@ -6,7 +6,6 @@ using welvoro.core.com.agent.tools;
 using welvoro.model.api.com.agent;
 using welvoro.model.api.com.config.latency;
 using welvoro.model.api.com.events;
-using welvoro.model.api.com.exchange.priceimpactmodels;
 using welvoro.model.api.com.financial.marketdata;
 using welvoro.model.api.com.financial.orders;
 using welvoro.model.api.com.financial.securities;

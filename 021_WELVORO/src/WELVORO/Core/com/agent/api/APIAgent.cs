@@ -1,10 +1,8 @@
 using welvoro.core.com.financial.marketdata;
 using welvoro.model.api.com.agent;
-using welvoro.model.api.com.common.events;
 using welvoro.model.api.com.events;
 using welvoro.model.api.com.financial.marketdata;
 using welvoro.model.api.com.financial.marketdata.marketevent;
-using welvoro.model.api.com.financial.marketdata.marketevent.algo;
 using welvoro.model.api.com.financial.orders;
 using welvoro.model.api.com.financial.securities;
 using welvoro.model.api.com.financial.securities.enums;

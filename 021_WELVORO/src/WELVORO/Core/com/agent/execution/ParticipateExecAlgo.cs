@@ -1,4 +1,3 @@
-using welvoro.collections.extensions;
 using welvoro.collections.time;
 using welvoro.model.api.com.agent;
 using welvoro.model.api.com.events;

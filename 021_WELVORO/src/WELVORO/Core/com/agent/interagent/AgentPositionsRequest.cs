@@ -1,5 +1,3 @@
-using welvoro.model.com.message;
-using welvoro.model.com.market.securityPosition;
 using welvoro.model.com.agent.interagent;
 using welvoro.model.com.agent;
 using welvoro.model.api.com.config;

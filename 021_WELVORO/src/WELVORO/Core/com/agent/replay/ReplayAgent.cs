@@ -4,15 +4,11 @@ using welvoro.model.api.com.config.parent;
 using welvoro.model.api.com.financial.marketdata;
 using welvoro.model.api.com.financial.securities;
 using welvoro.model.api.com.financial.securities.enums;
-using welvoro.model.api.com.logging;
 using welvoro.model.com.agent.enums;
 using welvoro.model.com.agent.replay;
 using welvoro.model.com.agent.replay.logic;
-using welvoro.model.com.chronos.time;
-using welvoro.model.api.com.data.common.enums.time;
 using welvoro.model.com.financial.marketdata;
 using welvoro.model.com.financial.marketdata.marketevent;
-using welvoro.model.com.financial.market.enums.time.session;
 using welvoro.model.com.financial.orders;
 using welvoro.model.com.financial.securities;
 using welvoro.model.com.market;
@@ -22,9 +18,7 @@ using System.Collections.Generic;
 using welvoro.core.com.agent.replay.logic;
 using welvoro.core.com.market.managers;
 using welvoro.core.com.market.matching;
-using welvoro.model.api.com.common.events;
 using welvoro.model.api.com.financial.marketdata.marketevent;
-using welvoro.model.api.com.financial.marketdata.marketevent.algo;
 
 namespace welvoro.core.com.agent.replay
 {

@@ -1,4 +1,3 @@
-using welvoro.collections.extensions;
 using welvoro.core.com.financial.marketdata.marketevent;
 using welvoro.model.api.com.events;
 using welvoro.model.api.com.financial.marketdata;

@@ -101,6 +101,11 @@ namespace welvoro.core.com.financial.orders
 							_executionReport.OrdStatus == ordStatus.REPLACED;
 		}
 
+		public string GetOrderID()
+		{
+			return _executionReport.OrderID;
+		}
+
 		public void SetOrderID(string orderId)
 		{
 			_executionReport.OrderID = orderId;  

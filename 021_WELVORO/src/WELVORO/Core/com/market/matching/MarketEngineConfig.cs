@@ -1,5 +1,4 @@
 using welvoro.model.api.com.config;
-using welvoro.model.api.com.config.agent;
 using welvoro.model.api.com.config.latency;
 
 namespace welvoro.core.com.market.matching

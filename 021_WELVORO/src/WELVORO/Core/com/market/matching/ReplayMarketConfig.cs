@@ -2,8 +2,6 @@ using welvoro.model;
 using welvoro.model.api.com.config;
 using welvoro.model.api.com.financial.securities;
 using welvoro.model.com.market.matching;
-using welvoro.core.com.simulation;
-using welvoro.collections.structures;
 
 using System.Collections.Generic;
 using welvoro.model.api.com.config.latency;

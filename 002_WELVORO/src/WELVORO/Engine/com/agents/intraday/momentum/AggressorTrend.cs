@@ -1,4 +1,3 @@
-using welvoro.core.com.agent.@base.agent;
 using welvoro.core.com.agent.execution;
 using welvoro.core.com.agent.tools;
 using welvoro.model.api.com.events;

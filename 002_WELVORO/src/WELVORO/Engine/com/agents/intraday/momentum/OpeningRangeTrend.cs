@@ -5,14 +5,11 @@ using welvoro.collections.containers;
 using welvoro.collections.time;
 using welvoro.core.com.agent;
 using welvoro.core.com.agent.execution;
-using welvoro.core.com.utils.attributes;
 using welvoro.model.api.com.agent;
 using welvoro.model.api.com.config.parent;
 using welvoro.model.api.com.events;
-using welvoro.model.api.com.events.eventargs;
 using welvoro.model.api.com.financial.marketdata;
 using welvoro.model.api.com.financial.securities;
-using welvoro.model.api.com.utils;
 
 namespace welvoro.engine.com.agents.intraday.momentum
 {

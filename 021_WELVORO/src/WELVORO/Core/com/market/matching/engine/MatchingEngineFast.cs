@@ -1,3 +1,5 @@
+using welvoro.model.api.com.financial.marketdata;
+using welvoro.model.com.financial.marketdata;
 using welvoro.model.com.market.matching;
 
 namespace welvoro.core.com.market.matching.engine
@@ -15,5 +17,11 @@ namespace welvoro.core.com.market.matching.engine
         ) : base(parentMarket, config)
         {
         }
+
+        public abstract void InjectMD(AMMarketEvent me);
+
+        public abstract void InjectMD(IOrderBook ob);
+
+        public abstract void InjectMD(ITimeAndSales ts);
     }
 }
