@@ -39,13 +39,13 @@ public class DuplicateNotAllowedException : Exception
 /// <summary>Dictionary whose keys are kept in ascending order.</summary>
 public class TreeDictionary<K, V> : IDirectedEnumerable<KeyValuePair<K, V>>
 {
-    private readonly SortedDictionary<K, V> _map;
+    private readonly SortedList<K, V> _map;
 
     public TreeDictionary() : this(Comparer<K>.Default) { }
 
     public TreeDictionary(IComparer<K> comparer)
     {
-        _map = new SortedDictionary<K, V>(comparer);
+        _map = new SortedList<K, V>(comparer);
     }
 
     public int Count => _map.Count;
@@ -66,6 +66,11 @@ public class TreeDictionary<K, V> : IDirectedEnumerable<KeyValuePair<K, V>>
         {
             throw new DuplicateNotAllowedException("Key " + key + " already in dictionary");
         }
+    }
+
+    public void AddAll(IEnumerable<KeyValuePair<K, V>> pairs)
+    {
+        foreach (var pair in pairs.ToList()) Add(pair.Key, pair.Value);
     }
 
     public bool Contains(K key) => _map.ContainsKey(key);
@@ -91,24 +96,70 @@ public class TreeDictionary<K, V> : IDirectedEnumerable<KeyValuePair<K, V>>
     }
 
     /// <summary>Removes every key at or above bot.</summary>
-    public void RemoveRangeFrom(K bot) => RemoveWhere(k => _map.Comparer.Compare(k, bot) >= 0);
-
-    /// <summary>Removes every key below top.</summary>
-    public void RemoveRangeTo(K top) => RemoveWhere(k => _map.Comparer.Compare(k, top) < 0);
-
-    private void RemoveWhere(Func<K, bool> match)
+    public void RemoveRangeFrom(K bot)
     {
-        foreach (var key in _map.Keys.Where(match).ToList()) _map.Remove(key);
+        int from = FirstAtOrAbove(bot);
+        while (_map.Count > from) _map.RemoveAt(_map.Count - 1);
     }
 
-    public KeyValuePair<K, V> FindMin() => Pairs().First();
-    public KeyValuePair<K, V> FindMax() => Pairs().Last();
+    /// <summary>Removes every key below top.</summary>
+    public void RemoveRangeTo(K top)
+    {
+        int count = FirstAtOrAbove(top);
+        for (int i = 0; i < count; i++) _map.RemoveAt(0);
+    }
 
-    public IDirectedEnumerable<KeyValuePair<K, V>> Backwards() => new SortedView<KeyValuePair<K, V>>(Pairs().Reverse().ToList());
+    /// <summary>The pairs whose keys are at or above bot, ascending.</summary>
+    public IDirectedEnumerable<KeyValuePair<K, V>> RangeFrom(K bot) => Slice(FirstAtOrAbove(bot), _map.Count);
 
-    private IEnumerable<KeyValuePair<K, V>> Pairs() => _map.Select(p => new KeyValuePair<K, V>(p.Key, p.Value));
+    /// <summary>The pairs whose keys are below top, ascending.</summary>
+    public IDirectedEnumerable<KeyValuePair<K, V>> RangeTo(K top) => Slice(0, FirstAtOrAbove(top));
 
-    public IEnumerator<KeyValuePair<K, V>> GetEnumerator() => Pairs().GetEnumerator();
+    public KeyValuePair<K, V> FindMin() => _map.Count > 0 ? PairAt(0) : throw new InvalidOperationException("Empty dictionary");
+    public KeyValuePair<K, V> FindMax() => _map.Count > 0 ? PairAt(_map.Count - 1) : throw new InvalidOperationException("Empty dictionary");
+
+    /// <summary>The pair with the greatest key below the given one.</summary>
+    public bool TryPredecessor(K key, out KeyValuePair<K, V> pair)
+    {
+        int index = FirstAtOrAbove(key) - 1;
+        pair = index >= 0 ? PairAt(index) : default;
+        return index >= 0;
+    }
+
+    /// <summary>The pair with the least key above the given one.</summary>
+    public bool TrySuccessor(K key, out KeyValuePair<K, V> pair)
+    {
+        int index = FirstAtOrAbove(key);
+        if (index < _map.Count && _map.Comparer.Compare(_map.Keys[index], key) == 0) index++;
+        pair = index < _map.Count ? PairAt(index) : default;
+        return index < _map.Count;
+    }
+
+    public IDirectedEnumerable<KeyValuePair<K, V>> Backwards() => Slice(0, _map.Count).Backwards();
+
+    /// <summary>Index of the first key not below the given one, by binary search.</summary>
+    private int FirstAtOrAbove(K key)
+    {
+        int lo = 0, hi = _map.Count;
+        while (lo < hi)
+        {
+            int mid = (lo + hi) / 2;
+            if (_map.Comparer.Compare(_map.Keys[mid], key) < 0) lo = mid + 1;
+            else hi = mid;
+        }
+        return lo;
+    }
+
+    private KeyValuePair<K, V> PairAt(int index) => new KeyValuePair<K, V>(_map.Keys[index], _map.Values[index]);
+
+    private SortedView<KeyValuePair<K, V>> Slice(int from, int to)
+    {
+        var items = new List<KeyValuePair<K, V>>(Math.Max(0, to - from));
+        for (int i = from; i < to; i++) items.Add(PairAt(i));
+        return new SortedView<KeyValuePair<K, V>>(items);
+    }
+
+    public IEnumerator<KeyValuePair<K, V>> GetEnumerator() => Slice(0, _map.Count).GetEnumerator();
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }
 

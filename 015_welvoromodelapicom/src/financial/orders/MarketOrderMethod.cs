@@ -57,11 +57,11 @@ namespace welvoro.model.api.com.financial.orders
 		/// parameter's ticks through it; ATTRACT rests the parameter's ticks behind the near touch;
 		/// the AT_RATE and NO_WORSE_THAN forms rest at the parameter's tick price.
 		/// </summary>
-		MARKET = Market,
 		AGGRESSIVE_NO_WORSE_THAN,
 		IOC_AGGRESSIVE_NO_WORSE_THAN,
 		ONE_SHOT,
 		ATTRACT,
+		MARKET = Market,
 		PASSIVE_AT_RATE_OR_BETTER = Limit_At_Ticks,
 		IOC_PASSIVE_AT_RATE_OR_BETTER = Limit_At_Ticks_IoC,
 		PASSIVE_NO_WORSE_THAN = Limit_At_Ticks_FoK,

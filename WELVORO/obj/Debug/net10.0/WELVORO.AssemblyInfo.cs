@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("WELVORO")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+550809570bf07c840c8908d4ae22ad20d7212223")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+5dcc69bfc239e41497c0f4151398ffb49ed68b59")]
 [assembly: System.Reflection.AssemblyProductAttribute("WELVORO")]
 [assembly: System.Reflection.AssemblyTitleAttribute("WELVORO")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]

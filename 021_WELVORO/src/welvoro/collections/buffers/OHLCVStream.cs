@@ -17,6 +17,7 @@ namespace welvoro.collections.buffers
             Ranges = new DoubleStream(lookback);
             CloseCloseReturns = new DoubleStream(lookback);
             VolumeImbalances = new DoubleStream(lookback);
+            Volumes = new DoubleStream(lookback);
         }
 
         public CircularBuffer<OHLCV> OHLCVs { get; }
@@ -26,6 +27,7 @@ namespace welvoro.collections.buffers
         /// <summary>The price change from one bar's close to the next one's.</summary>
         public DoubleStream CloseCloseReturns { get; }
         public DoubleStream VolumeImbalances { get; }
+        public DoubleStream Volumes { get; }
 
         public void AddTrade(long timestamp, double price, long size, int side)
         {
@@ -46,6 +48,7 @@ namespace welvoro.collections.buffers
             Closes.Add(bar.Close);
             Ranges.Add(bar.Range);
             VolumeImbalances.Add(bar.VolumeImbalance);
+            Volumes.Add(bar.Volume);
             _current = null;
             return bar;
         }
@@ -59,6 +62,7 @@ namespace welvoro.collections.buffers
             Ranges.Clear();
             CloseCloseReturns.Clear();
             VolumeImbalances.Clear();
+            Volumes.Clear();
         }
     }
 }

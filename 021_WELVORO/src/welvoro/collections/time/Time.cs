@@ -17,11 +17,11 @@ namespace welvoro.collections.time
 
         public static long MicrosecToNanosec(long micros) => micros * 1000;
         public static long MillisecToNanosec(long millis) => millis * 1000000;
-        public static long SecToNanosec(long secs) => secs * 1000000000;
+        public static long SecToNanosec(double secs) => (long)(secs * 1000000000);
         public static long HourToNanosec(long hours) => hours * 3600 * 1000000000;
         public static long NanoToMillisec(long nanos) => nanos / 1000000;
-        public static long SecToMillis(long secs) => secs * 1000;
-        public static long MinToMillis(long mins) => mins * 60 * 1000;
+        public static long SecToMillis(double secs) => (long)(secs * 1000);
+        public static long MinToMillis(double mins) => (long)(mins * 60 * 1000);
 
         /// <summary>Nanoseconds since the epoch of a universal time.</summary>
         public static long NanoTime(DateTime utc) => (utc.Ticks - DateTime.UnixEpoch.Ticks) * 100;

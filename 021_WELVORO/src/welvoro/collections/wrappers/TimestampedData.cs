@@ -3,14 +3,14 @@ using System;
 namespace welvoro.collections.wrappers
 {
     /// <summary>
-    /// An event or message with the key it belongs to and its time in nanoseconds; instances order
-    /// by time, so queues of them hand out the earliest first.
+    /// An event or message with the key it belongs to and its time in nanoseconds, which the
+    /// market may restamp; instances order by time, so queues of them hand out the earliest first.
     /// </summary>
     public class TimestampedData<K> : IComparable<TimestampedData<K>>
     {
         public readonly object data;
         public readonly K Key;
-        public readonly long timestamp;
+        public long timestamp;
 
         public TimestampedData(object data, K key, long timestamp)
         {

@@ -118,7 +118,8 @@ public static class Runner
         public string? configFile { get; set; }
 
         /// <summary>
-        /// Positional index 3, not 2, so the logger directory is the fourth bare argument.
+        /// Positional index 3 with no index 2: the parser fills the values in index order, so the
+        /// logger directory is the third bare argument.
         /// </summary>
         [Value(3, HelpText = "LoggerDirectory")]
         public string? loggerDirectory { get; set; }

@@ -41,7 +41,7 @@ public abstract partial class Agent
     private ConcurrentQueue<IAgentEvent> _queue = new ConcurrentQueue<IAgentEvent>();
     private Inventory _inventory;
     private Dictionary<IInstrument, IInstrumentInfo> _instrumentInfos;
-    private Dictionary<IInstrument, bool> _marketOpenMap;
+    protected Dictionary<IInstrument, bool> _marketOpenMap;
     private Dictionary<IFungibleAsset, IPosition> _positionByAsset;
     private Dictionary<IFungibleAsset, Dictionary<string, IInstrumentInfo>> _instrumentInfoByAsset;
     private Dictionary<string, IMarketOrderWrapper> _activeMarketOrdersMap;

@@ -1106,7 +1106,7 @@ public abstract partial class Agent : IAgent<IAgentConfig>, IRunnable, AMAgentMa
     protected void BroadcastInterAgentMessage(IInstrument instrument, object payload)
     {
         HashSet<IAgentThread> hashSet =
-            AgentConfigManager.Instance.GetRunningAgents();
+            new HashSet<IAgentThread>(AgentConfigManager.Instance.GetRunningAgents());
         {
             foreach (IAgentThread agentThread in hashSet)
             {

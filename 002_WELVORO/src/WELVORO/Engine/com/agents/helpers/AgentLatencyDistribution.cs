@@ -31,13 +31,13 @@ namespace welvoro.engine.com.agents.helpers
             // The market id is cast to int when the generator is picked, so ids outside the int
             // range wrap around.
             return new WeibullLatencySettings(
-                dataFrom_baseMeanLatencyNs: meanlatencyNs,
-                dataFrom_baseShape: latencyShape,
-                dataTo_baseMeanLatencyNs: meanlatencyNs,
-                dataTo_baseShape: latencyShape,
-                orders_baseMeanLatencyNs: meanlatencyNs,
-                orders_baseShape: latencyShape,
-                minLatencyNs: minLatencyNs,
+                orderFromAgentNanosMean: meanlatencyNs,
+                orderFromAgentShape: latencyShape,
+                dataToAgentNanosMean: meanlatencyNs,
+                dataToAgentShape: latencyShape,
+                orderToAgentNanosMean: meanlatencyNs,
+                orderToAgentShape: latencyShape,
+                minLatencyNanos: minLatencyNs,
                 random: AMRandom.Instance.GetRandomForSim((int)matchingMarketId)
             );
         }
@@ -53,11 +53,11 @@ namespace welvoro.engine.com.agents.helpers
             var latencyStdevPct = Convert.ToDouble(externalConfig["latencyStdevPct"]);
 
             return new GaussianLatencySettings(            
-                dataFrom_baseMeanLatencyNs: meanlatencyNs,                
-                dataTo_baseMeanLatencyNs: meanlatencyNs,                
-                orders_baseMeanLatencyNs: meanlatencyNs,
-                minLatencyNs: minLatencyNs,
-                latencyStdevPct: latencyStdevPct,                
+                orderFromAgentNanosMean: meanlatencyNs,                
+                dataToAgentNanosMean: meanlatencyNs,                
+                orderToAgentNanosMean: meanlatencyNs,
+                minLatencyNanos: minLatencyNs,
+                stdev: latencyStdevPct,                
                 random: AMRandom.Instance.GetRandomForSim((int)matchingMarketId)
             );
         }
@@ -73,9 +73,9 @@ namespace welvoro.engine.com.agents.helpers
             var dataToLatencyNs = Time.MicrosecToNanosec(Convert.ToInt64(externalConfig["dataToLatency"]));
 
             return new ConstantLatencySettings(
-                orders_fromLatencyNs: orderFromLatencyNs,
-                orders_toLatencyNs: orderToLatencyNs,
-                dataTo_latencyNs: dataToLatencyNs
+                orderFromAgentNanos: orderFromLatencyNs,
+                orderToAgentNanos: orderToLatencyNs,
+                dataToAgentNanos: dataToLatencyNs
             );
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using welvoro.collections.utils;
 using welvoro.core.com.agent.valuation;
 using welvoro.core.com.ExternalRPCMarket;
@@ -160,6 +161,31 @@ namespace welvoro.engine.com.agents.instutitonal
 
         private bool _applyAgentLatency;
         
+
+        /// <summary>
+        /// Read once from a string key-value table; every key read here must be present.
+        /// </summary>
+        public dividendInstitution_ExternalConfig(string matchingMarketName, long matchingMarketId, List<string> subcriberIDs,
+            Dictionary<string, string> externalConfig)
+        {
+            _name = externalConfig["name"];
+            _matchingMarketName = matchingMarketName;
+            _matchingMarketId = matchingMarketId;
+            _subcriberIDs = subcriberIDs;
+            _handlePassiveOnSet = _baseLogger = _useBatchPassives = _isStandardAgent = _applyAgentLatency = true;
+            EntryThreshold = Convert.ToDouble(externalConfig["entryThreshold"]);
+            ForecastRange = (Convert.ToInt32(externalConfig["forecastMin"]), Convert.ToInt32(externalConfig["forecastMax"]));
+            ExecutionRange = (Convert.ToInt32(externalConfig["executionMin"]), Convert.ToInt32(externalConfig["executionMax"]));
+            SizeRange = (Convert.ToDouble(externalConfig["sizeMin"]), Convert.ToDouble(externalConfig["sizeMax"]));
+            DefaultVol = Convert.ToDouble(externalConfig["defaultVol"]);
+            DividendToPriceRange = (Convert.ToDouble(externalConfig["dividendToPriceMin"]), Convert.ToDouble(externalConfig["dividendToPriceMax"]));
+            ValuationStd = Convert.ToDouble(externalConfig["valuationStd"]);
+            InitialAgentCash = Convert.ToDouble(externalConfig["initialCash"]);
+            // The palette is a comma-separated list of algorithm names, e.g. "Passive, VeryPassive".
+            ExeEnum = externalConfig["executionAlgos"].Replace(" ", string.Empty).Split(",")
+                .Select(Enum.Parse<ExecutionAlgoEnum>).ToArray();
+            _latencySettings = AgentLatencyDistribution.MakeGaussianLatencyDistribution(externalConfig, _matchingMarketId);
+        }
 
         public long MatchingMarketID
         {

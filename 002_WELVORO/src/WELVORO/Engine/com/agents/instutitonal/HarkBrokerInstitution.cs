@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using welvoro.collections.utils;
 using welvoro.core.com.agent.portfolio;
 using welvoro.core.com.agent.valuation;
@@ -156,6 +157,25 @@ namespace welvoro.engine.com.agents.instutitonal
 
         private bool _applyAgentLatency;
         
+
+        /// <summary>
+        /// Read once from a string key-value table; every key read here must be present.
+        /// </summary>
+        public harkBrokerInstitution_ExternalConfig(string matchingMarketName, long matchingMarketId, List<string> subcriberIDs,
+            Dictionary<string, string> externalConfig)
+        {
+            _name = externalConfig["name"];
+            _matchingMarketName = matchingMarketName;
+            _matchingMarketId = matchingMarketId;
+            _subcriberIDs = subcriberIDs;
+            _handlePassiveOnSet = _baseLogger = _useBatchPassives = _isStandardAgent = _applyAgentLatency = true;
+            BrokerSide = externalConfig["brokerSide"];
+            InitialAgentCash = Convert.ToDouble(externalConfig["initialCash"]);
+            // The palette is a comma-separated list of algorithm names, e.g. "Passive, VeryPassive".
+            ExeEnum = externalConfig["executionAlgos"].Replace(" ", string.Empty).Split(",")
+                .Select(Enum.Parse<ExecutionAlgoEnum>).ToArray();
+            _latencySettings = AgentLatencyDistribution.MakeGaussianLatencyDistribution(externalConfig, _matchingMarketId);
+        }
 
         public long MatchingMarketID
         {

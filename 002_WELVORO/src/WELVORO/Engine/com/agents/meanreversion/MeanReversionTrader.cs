@@ -5,6 +5,7 @@ using welvoro.engine.com.agents.helpers;
 using welvoro.engine.com.agents.momentum;
 using welvoro.model.api.com.agent;
 using welvoro.model.api.com.events;
+using welvoro.model.api.com.financial.marketdata;
 using welvoro.model.api.com.financial.orders;
 using welvoro.model.api.com.financial.securities;
 

@@ -4,6 +4,7 @@ using welvoro.collections.time;
 using welvoro.engine.com.agents.helpers;
 using welvoro.model.api.com.agent;
 using welvoro.model.api.com.events;
+using welvoro.model.api.com.financial.marketdata;
 using welvoro.model.api.com.financial.orders;
 using welvoro.model.api.com.financial.securities;
 

@@ -190,7 +190,7 @@ namespace welvoro.engine.com.agents.pairstrader
         private void HandleMarketClose(object sender, InstrumentEventArgs e)
         {
             // Final Check - Delete all MarketOrders
-            Dictionary<string, AMMarketOrder> currMarketOrderDict = _manager.GetActiveMarketOrders();
+            IDictionary<string, AMMarketOrder> currMarketOrderDict = _manager.GetActiveMarketOrders();
             foreach (var orderId in currMarketOrderDict.Keys) // Killing  MarketOrders Live
             {
                 if (!_manager.CancelMarketOrder(orderId)) { throw new Exception ("Unable To Cancel Market Order"); }
@@ -227,7 +227,7 @@ namespace welvoro.engine.com.agents.pairstrader
                 var orderSize = kvPair.Value - _expectedPosition[kvPair.Key];
                 if (orderSize != 0)
                 {
-                    _manager.PlaceMarketOrder(kvPair.Key, orderSize);
+                    _manager.PlaceMarketOrder(kvPair.Key, orderSize, MarketOrderMethod.MARKET, 0);
                     _expectedPosition[kvPair.Key] += orderSize;
                 }
             }

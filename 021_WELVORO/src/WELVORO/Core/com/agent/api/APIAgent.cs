@@ -26,6 +26,9 @@ namespace welvoro.core.com.agent.api
     /// </summary>
     public class APIAgent: Agent, AMAgentEventsHandler
     {
+        private AMAgent _agent;
+        private IAgentConfig _config;
+
         /// <summary>
         /// The AMAgent gets its manager and events handler before init() is called, so init() can
         /// already subscribe to the events below. The value init() returns is stored as

@@ -1,3 +1,4 @@
+using welvoro.collections.extensions;
 using welvoro.collections.time;
 using welvoro.core.com.agent.portfolio;
 using welvoro.model.api.com.agent;

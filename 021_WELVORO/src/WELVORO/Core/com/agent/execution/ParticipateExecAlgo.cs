@@ -1,3 +1,4 @@
+using welvoro.collections.extensions;
 using welvoro.collections.time;
 using welvoro.model.api.com.agent;
 using welvoro.model.api.com.events;

@@ -29,6 +29,9 @@ namespace welvoro.core.com.agent.replay
     /// </summary>
     public class ReplayAgent : Agent, IReplayAgent
     {
+        private Dictionary<IInstrument, IReplayLogic> _instLogicMap;
+        private IReplayAgentConfig _config;
+
         /// <summary>
         /// Holds only the instruments whose logic finished init(). Instruments that were skipped,
         /// or whose setup threw, have no entry, so their events are ignored.

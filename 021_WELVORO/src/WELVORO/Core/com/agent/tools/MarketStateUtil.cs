@@ -1,3 +1,4 @@
+using welvoro.collections.extensions;
 using welvoro.core.com.financial.marketdata.marketevent;
 using welvoro.model.api.com.events;
 using welvoro.model.api.com.financial.marketdata;

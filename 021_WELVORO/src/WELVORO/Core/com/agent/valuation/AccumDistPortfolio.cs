@@ -142,7 +142,7 @@ namespace welvoro.core.com.agent.valuation
                 return;
             }
 
-            var update = handlers.Item1.DailyValuationUpdate(price);
+            (int newHorizon, double vol, double bigTheta, double scaledBigTheta) update = handlers.Item1.DailyValuationUpdate(price);
             if (mode == ExecutionModeEnum.NEUTRAL)
             {
                 // Enters only when |bigTheta| per unit of horizon reaches the threshold; e.g.

@@ -74,7 +74,7 @@ namespace welvoro.core.com.agent.valuation
 
         public (int,double,double,double) DailyValuationUpdate(double price, int? horizon = null, int dayNumber = 0)
         {
-            Position curPos = _manager.GetPosition(_inst);
+            var curPos = _manager.GetPosition(_inst);
             // With fewer than 3 closes, volatility defaults to price times the default volatility.
             // It never drops below that floor.
             double trueVol = (_dailyBars.Closes.getLength()<3) ? price*_DEFAULT_VOL : _dailyBars.CloseCloseReturns.getStdDev();

@@ -40,12 +40,12 @@ namespace welvoro.core.com.agent.valuation {
             if (_books.Values.All(b => b != null)) {
                 // check if we should close, and check that we don't close and open.
                 // READY_FOR_CLOSE
-                if (ad.Count(h => h.Value.posExecutor.CheckPosition().Equals(ExecutionModeEnum.READY_FOR_CLOSE)) > 0) {
+                if (handlers.Count(h => h.Value.executor.CheckPosition().Equals(ExecutionModeEnum.READY_FOR_CLOSE)) > 0) {
                     // All stops at the first false result, so books after an executor that returns
                     // false are neither marked traded nor executed.
-                    ad.All((h) => {
+                    handlers.All((h) => {
                         _tradedToday[h.Key] = true;
-                        return h.Value.posExecutor.ExecuteNextDay();
+                        return h.Value.executor.ExecuteNextDay(double.NaN);
                     });
                 } else {
                     // all books have valuations
@@ -55,33 +55,33 @@ namespace welvoro.core.com.agent.valuation {
                     double currentAvgPctDiff =
                             _books
                             .Average(
-                                b => GetHandlers(b.Key).valuator
+                                b => GetHandlers(b.Key).forecaster
                                     .DailyValuationUpdate(b.Value.Midprice, currentForecastHorizon).Item4);
                     // check for NEW
-                    if (ad.All(h => h.Value.posExecutor.CheckPosition().Equals(ExecutionModeEnum.NEW))) {
+                    if (handlers.All(h => h.Value.executor.CheckPosition().Equals(ExecutionModeEnum.NEW))) {
                         // check if we exceed entry threshold
                         CheckForEntryTrigger(true);
-                    } else if (ad.Any(h => h.Value.valuator.LastHorizon <= 0)) {
+                    } else if (handlers.Any(h => h.Value.forecaster.LastHorizon <= 0)) {
                         // check if we should close
                         int execPeriod = ExecutionPeriod;
                         // Same short-circuit as above: a false from ClosePosition leaves later
                         // books untouched for this call.
-                        ad.All(
+                        handlers.All(
                             h => {
                                 _tradedToday[h.Key] = true;
-                                return h.Value.posExecutor.ClosePosition(execPeriod);
+                                return h.Value.executor.ClosePosition(execPeriod);
                             });
                     } else {
                         // check if we execute
-                        foreach (var p in ad) {
+                        foreach (var p in handlers) {
                             // Only keeps executing while the position sign agrees with the group's
                             // average gap, e.g. long 100 with an average gap of +0.05 continues,
                             // with -0.05 it stops.
-                            if (p.Value.posExecutor.CheckPosition().Equals(ExecutionModeEnum.EXECUTING)
+                            if (p.Value.executor.CheckPosition().Equals(ExecutionModeEnum.EXECUTING)
                                 && _manager.GetPosition(p.Key).PositionSize * currentAvgPctDiff > 0) {
                                 // we always open on close if executing
-                                var result = p.Value.posExecutor.ExecuteNextDay(
-                                        price: p.Value.valuator.LastValuation);
+                                var result = p.Value.executor.ExecuteNextDay(
+                                        valuation: p.Value.forecaster.LastValuation);
                                 if (result) {
                                     _tradedToday[p.Key] = true;
                                 }
@@ -98,7 +98,7 @@ namespace welvoro.core.com.agent.valuation {
         protected bool CheckForEntryTrigger(bool occurredOnOpen) {
             // Entry is only allowed when the whole group is flat; a partly open group never
             // re-enters.
-            if (!ad.All(h => h.Value.posExecutor.CheckPosition().Equals(ExecutionModeEnum.NEW))) {
+            if (!handlers.All(h => h.Value.executor.CheckPosition().Equals(ExecutionModeEnum.NEW))) {
                 return false;
             }
             // get combined pct diff, scaled pct diff
@@ -106,7 +106,7 @@ namespace welvoro.core.com.agent.valuation {
             double combinedDiff = 0;
             foreach (var p in _books) {
                 var (diff, scaled) =
-                        GetHandlers(p.Key).valuator
+                        GetHandlers(p.Key).forecaster
                             .CalcPctDiffs(p.Value.Midprice);
                 combinedScaled += scaled;
                 combinedDiff += diff;
@@ -121,13 +121,13 @@ namespace welvoro.core.com.agent.valuation {
                 return false;
             } else {
                 // update handlers
-                foreach (var p in ad) {
+                foreach (var p in handlers) {
                     // we have to update valuation for all instruments to keep in sync
-                    GetHandlers(p.Key).valuator
+                    GetHandlers(p.Key).forecaster
                         .SetValuation(
                             price: _books[p.Key].Midprice,
                             pctDiff: combinedDiff,
-                            forecastHorizon: p.Value.valuator.LastHorizon);
+                            forecastHorizon: p.Value.forecaster.LastHorizon);
                 }
                 // open position on all, before execution
                 var assetWeight = NextAllocationDollars;
@@ -138,13 +138,13 @@ namespace welvoro.core.com.agent.valuation {
                     var position = Convert.ToInt64(Math.Sign(combinedDiff) *
                                     Math.Round(
                                         assetWeight /
-                                            (AnnualizedScaler * ad[p.Key].valuator.LastVolatility)));
+                                            (AnnualizedScaler * handlers[p.Key].forecaster.LastVolatility)));
                     // take position
-                    ad[p.Key].posExecutor.InitiatePosition(
+                    handlers[p.Key].executor.InitiatePosition(
                         position,
                         execPeriod,
-                        ad[p.Key].valuator.LastValuation,
-                        occurredOnOpen: occurredOnOpen);
+                        handlers[p.Key].forecaster.LastValuation,
+                        useNormalDelay: occurredOnOpen);
                     _tradedToday[p.Key] = true;
                 }
                 return true;

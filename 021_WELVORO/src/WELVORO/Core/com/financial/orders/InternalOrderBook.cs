@@ -63,7 +63,7 @@ public class InternalOrderBook : IInternalOrderBook
 		set => _securityTradingStatus = value;
 	}
 	
-	public IVirtualOrderSingle AddOrder(IVirtualOrderSingle vos, bool forceProcess)
+	public IVirtualOrderSingle AddOrder(IVirtualOrderSingle vos, bool forceProcess = false)
 	{
 		// Only BUY goes to bids; every other side, including short sells, goes to offers.
 		if (((INewOrderSingle)vos).Side == SideEnum.BUY)

@@ -204,7 +204,7 @@ namespace welvoro.core.com.financial.orders
                 // OrigClOrdID.
                 orderMap[or.OrigClOrdID] = vos;
 
-                IOrderCancel cxl = new OrderCancel(vos.Trader, vos.GetExecutionReport());
+                IOrderCancel cxl = new OrderCancel(vos.Trader, (IExecutionReport)vos.GetExecutionReport());
                 cxl.ClOrdID = or.ClOrdID;
 
                 vos = CancelOrder(cxl);

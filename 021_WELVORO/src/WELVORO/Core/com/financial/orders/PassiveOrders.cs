@@ -89,11 +89,11 @@ namespace welvoro.core.com.financial.orders
         public void CopyTo(AMPassiveOrders target)
         {
             target.Clear();
-            foreach (KeyValuePair<long, long> kvp in _bids)
+            foreach (var kvp in _bids)
             {
                 target.SetBid(kvp.Key, kvp.Value);
             }
-            foreach (KeyValuePair<long, long> kvp in _offers)
+            foreach (var kvp in _offers)
             {
                 target.SetAsk(kvp.Key, kvp.Value);
             }
@@ -105,11 +105,11 @@ namespace welvoro.core.com.financial.orders
         /// </summary>
         public void MergeTo(AMPassiveOrders target)
         {
-            foreach (KeyValuePair<long, long> kvp in _bids)
+            foreach (var kvp in _bids)
             {
                 target.AddToBid(kvp.Key, kvp.Value);
             }
-            foreach (KeyValuePair<long, long> kvp in _offers)
+            foreach (var kvp in _offers)
             {
                 target.AddToAsk(kvp.Key, kvp.Value);
             }
@@ -384,7 +384,7 @@ namespace welvoro.core.com.financial.orders
             if (t == null) 
                 return false;
 
-            foreach (KeyValuePair<long, long> kvp in _bids)
+            foreach (var kvp in _bids)
             {
                 long otherSize;
                 
@@ -394,7 +394,7 @@ namespace welvoro.core.com.financial.orders
                 if (kvp.Value != otherSize)
                     return false;
             }
-            foreach (KeyValuePair<long, long> kvp in _offers)
+            foreach (var kvp in _offers)
             {
                 long otherSize;
                 

@@ -1,3 +1,5 @@
+using System;
+using welvoro.collections.time;
 using welvoro.model.com.utility;
 
 namespace welvoro.core.com.market.matching
@@ -18,6 +20,35 @@ namespace welvoro.core.com.market.matching
             public IClock Get(bool timeKeepingCheck)
             {
                 return this;
+            }
+
+            /// <summary>The wall clock, for a market fed by live data.</summary>
+            public IClock GetSystemClock()
+            {
+                return new SystemClock();
+            }
+        }
+
+        private class SystemClock : IClock
+        {
+            public IClock Get()
+            {
+                return this;
+            }
+
+            public IClock Get(bool timeKeepingCheck)
+            {
+                return this;
+            }
+
+            public long GetNanoTime()
+            {
+                return Time.NanoTime(DateTime.UtcNow);
+            }
+
+            public long GetMilliTime()
+            {
+                return GetNanoTime() / 1000000;
             }
         }
     }

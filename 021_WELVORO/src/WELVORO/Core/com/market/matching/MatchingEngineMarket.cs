@@ -29,7 +29,7 @@ using System.Threading;
 using welvoro.core.com.market.matching.engine;
 
 namespace welvoro.core.com.market.matching{
-    public partial class MatchingEngineMarket : Market, IMatchingEngineMarket
+    public partial class MatchingEngineMarket : Market, IMatchingEngineMarket, ITimeKeepingRunnable
     {
         private readonly object _inboundMDLocker = new object();
         private readonly object _timerLocker = new object();

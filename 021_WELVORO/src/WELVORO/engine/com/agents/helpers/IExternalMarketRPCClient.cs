@@ -5,7 +5,7 @@ namespace welvoro.engine.com.agents.helpers
         public void Close();
         public void StartListening();
 
-        public Dictionary<int, Dictionary<string, object>> Data { get; set; }
+        public Dictionary<int, Dictionary<string, dynamic>> Data { get; set; }
 
 
         public bool EndSim { get; }

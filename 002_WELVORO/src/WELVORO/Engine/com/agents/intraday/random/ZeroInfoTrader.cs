@@ -6,7 +6,6 @@ using welvoro.collections.time;
 using welvoro.model.api.com.financial.marketdata;
 using welvoro.model.api.com.financial.securities;
 using welvoro.model.api.com.market;
-using C5;
 using welvoro.collections.containers;
 using welvoro.collections.buffers;
 
