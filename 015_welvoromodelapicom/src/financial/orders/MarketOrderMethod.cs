@@ -67,8 +67,8 @@ namespace welvoro.model.api.com.financial.orders
 		PASSIVE_NO_WORSE_THAN = Limit_At_Ticks_FoK,
 		/// <summary>
 		/// The names the agents and their execution algorithms ask for: firm orders go at market,
-		/// aggressive ones cross at most the parameter's ticks and passive ones rest behind the
-		/// near touch.
+		/// aggressive ones and the depth-taking passive one cross at most the parameter's ticks and
+		/// rest the remainder, and passive ones rest the parameter's ticks behind the near touch.
 		/// </summary>
 		AGGRESSIVE_FIRM = MARKET,
 		AGGRESSIVE = AGGRESSIVE_NO_WORSE_THAN,
@@ -76,9 +76,9 @@ namespace welvoro.model.api.com.financial.orders
 		VolumeTarget = AGGRESSIVE_NO_WORSE_THAN,
 		Limit = AGGRESSIVE_NO_WORSE_THAN,
 		BestOffer = AGGRESSIVE_NO_WORSE_THAN,
+		PASSIVE_DEPTH_UP = AGGRESSIVE_NO_WORSE_THAN,
 		PASSIVE = ATTRACT,
 		PASSIVE_PRICE_TO_SIDE = ATTRACT,
-		PASSIVE_DEPTH_UP = ATTRACT,
 		BestBid = ATTRACT
 	}
 }

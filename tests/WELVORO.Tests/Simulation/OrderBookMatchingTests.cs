@@ -1,0 +1,52 @@
+using welvoro.core.com.agent;
+using welvoro.core.com.financial.orders;
+using welvoro.core.com.financial.securities;
+using welvoro.core.com.market.matching;
+using welvoro.core.com.market.matching.engine;
+using welvoro.model.api.com.financial.marketdata;
+using welvoro.model.api.com.financial.securities;
+using welvoro.model.com.financial.orders;
+using welvoro.model.com.financial.orders.enums;
+using Xunit;
+
+namespace WELVORO.Tests.Simulation;
+
+public class OrderBookMatchingTests
+{
+    private sealed class FifoEngine : MatchingEngineFIFO
+    {
+        public FifoEngine(IInstrument instrument) : base(new MatchingEngineMarket(), new MatchingEngineConfig(instrument))
+        {
+        }
+
+        public Dictionary<string, KeyValuePair<double, long>> Matches(IVirtualOrderSingle vos) => GetMatches(vos);
+    }
+
+    private static IVirtualOrderSingle Order(IInstrument instrument, string id, SideEnum side, long qty, double price)
+    {
+        var nos = new NewOrderSingle(instrument, new Trader(), side, OrdTypeEnum.LIMIT, qty, price, instrument.ConvertPriceToTicks(price), TimeInForceEnum.Day, "agent-" + id)
+        {
+            ClOrdID = id
+        };
+        return new VirtualOrderSingle(nos);
+    }
+
+    [Fact]
+    public void BestPriceFillsFirstThenEarliestOrderAtThatPrice()
+    {
+        var instrument = new Instrument { Symbol = "ABC", SecurityExchange = "NYSE@1" };
+        var engine = new FifoEngine(instrument);
+        engine.Book.AddOrder(Order(instrument, "worse", SideEnum.SELL, 100, 101.0));
+        engine.Book.AddOrder(Order(instrument, "first", SideEnum.SELL, 100, 100.0));
+        engine.Book.AddOrder(Order(instrument, "second", SideEnum.SELL, 100, 100.0));
+        var buy = Order(instrument, "buy", SideEnum.BUY, 150, 101.0);
+        engine.Book.AddOrder(buy);
+
+        var matches = engine.Matches(buy);
+
+        Assert.Equal((100.0, 150L), (matches["buy"].Key, matches["buy"].Value));
+        Assert.Equal((100.0, 100L), (matches["first"].Key, matches["first"].Value));
+        Assert.Equal((100.0, 50L), (matches["second"].Key, matches["second"].Value));
+        Assert.False(matches.ContainsKey("worse"));
+    }
+}

@@ -1,0 +1,60 @@
+using System.Diagnostics;
+using Xunit;
+
+namespace WELVORO.Tests.Simulation;
+
+/// <summary>
+/// Each simulation runs in its own runner process, as a user starts it: the engine, the markets
+/// and the loggers are process-wide singletons.
+/// </summary>
+public class RunnerTests
+{
+    private static readonly string Conf = Path.Combine(AppContext.BaseDirectory, "conf");
+
+    private static (int ExitCode, string Output) Run(params string[] args)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "WELVORO.Runner.dll"));
+        foreach (var arg in args) start.ArgumentList.Add(arg);
+        using var process = Process.Start(start)!;
+        var output = process.StandardOutput.ReadToEndAsync();
+        var error = process.StandardError.ReadToEndAsync();
+        process.WaitForExit();
+        return (process.ExitCode, output.Result + error.Result);
+    }
+
+    [Theory]
+    [InlineData("UselessSim", "sim.xlsx", false)]
+    [InlineData("TestMakerTaker", "sim.xlsx", true)]
+    [InlineData("TestRandomTrader", "sim.xlsx", true)]
+    [InlineData("TestMarketMaker", "sim.xlsx", true)]
+    [InlineData("RunConfFromFile", "sim.xlsx", true)]
+    [InlineData("GetConfFromDir", "", true)]
+    public void SimulationRunsAndLogsTheAgentsTrades(string simulationType, string configFile, bool trades)
+    {
+        var logs = Path.Combine(Path.GetTempPath(), "welvoro-sim-" + Guid.NewGuid());
+        var config = Path.Combine(Conf, configFile);
+
+        var (exitCode, output) = Run(simulationType, config, logs);
+
+        Assert.True(exitCode == 0, output);
+        Assert.Contains($"Finished OK for {simulationType} {config} {logs}", output);
+        if (trades)
+        {
+            var matched = Directory.GetFiles(logs, "*-MatchedOrders.csv");
+            Assert.NotEmpty(matched);
+            Assert.Contains(matched, file => File.ReadLines(file).Skip(1).Any());
+        }
+    }
+
+    [Theory]
+    [InlineData("NoSuchSimulation", "sim.xlsx", "Unknown SimulationType")]
+    [InlineData("RunConfFromFile", "missing.xlsx", "missing.xlsx not found")]
+    public void BadArgumentsExitWithMinusOneAndTheReason(string simulationType, string configFile, string reason)
+    {
+        var (exitCode, output) = Run(simulationType, Path.Combine(Conf, configFile), Path.GetTempPath());
+
+        Assert.Equal(255, exitCode);
+        Assert.Contains(reason, output);
+    }
+}
