@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("WELVORO")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+f8afd38a7d09c754211f35d724affa6dfd2243d2")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+0b86bf6de438cd2887c6ca73cc9d860904e3fab8")]
 [assembly: System.Reflection.AssemblyProductAttribute("WELVORO")]
 [assembly: System.Reflection.AssemblyTitleAttribute("WELVORO")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
