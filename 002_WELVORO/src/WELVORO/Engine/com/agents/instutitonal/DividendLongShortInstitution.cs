@@ -1,11 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using welvoro.collections.utils;
 using welvoro.core.com.agent.valuation;
 using welvoro.core.com.ExternalRPCMarket;
-using welvoro.core.com.utils.attributes;
 using welvoro.engine.com.agents.helpers;
-using welvoro.engine.com.agents.short_event_agents;
 using welvoro.model.api.com.agent;
 using welvoro.model.api.com.agent.execution;
 using welvoro.model.api.com.config;
@@ -13,7 +12,6 @@ using welvoro.model.api.com.config.latency;
 using welvoro.model.api.com.config.parent;
 using welvoro.model.api.com.events;
 using welvoro.model.api.com.financial.securities;
-using welvoro.model.api.com.utils;
 namespace welvoro.engine.com.agents.instutitonal
 {
     /// <summary>
@@ -163,6 +161,31 @@ namespace welvoro.engine.com.agents.instutitonal
 
         private bool _applyAgentLatency;
         
+
+        /// <summary>
+        /// Read once from a string key-value table; every key read here must be present.
+        /// </summary>
+        public dividendInstitution_ExternalConfig(string matchingMarketName, long matchingMarketId, List<string> subcriberIDs,
+            Dictionary<string, string> externalConfig)
+        {
+            _name = externalConfig["name"];
+            _matchingMarketName = matchingMarketName;
+            _matchingMarketId = matchingMarketId;
+            _subcriberIDs = subcriberIDs;
+            _handlePassiveOnSet = _baseLogger = _useBatchPassives = _isStandardAgent = _applyAgentLatency = true;
+            EntryThreshold = Convert.ToDouble(externalConfig["entryThreshold"]);
+            ForecastRange = (Convert.ToInt32(externalConfig["forecastMin"]), Convert.ToInt32(externalConfig["forecastMax"]));
+            ExecutionRange = (Convert.ToInt32(externalConfig["executionMin"]), Convert.ToInt32(externalConfig["executionMax"]));
+            SizeRange = (Convert.ToDouble(externalConfig["sizeMin"]), Convert.ToDouble(externalConfig["sizeMax"]));
+            DefaultVol = Convert.ToDouble(externalConfig["defaultVol"]);
+            DividendToPriceRange = (Convert.ToDouble(externalConfig["dividendToPriceMin"]), Convert.ToDouble(externalConfig["dividendToPriceMax"]));
+            ValuationStd = Convert.ToDouble(externalConfig["valuationStd"]);
+            InitialAgentCash = Convert.ToDouble(externalConfig["initialCash"]);
+            // The palette is a comma-separated list of algorithm names, e.g. "Passive, VeryPassive".
+            ExeEnum = externalConfig["executionAlgos"].Replace(" ", string.Empty).Split(",")
+                .Select(Enum.Parse<ExecutionAlgoEnum>).ToArray();
+            _latencySettings = AgentLatencyDistribution.MakeGaussianLatencyDistribution(externalConfig, _matchingMarketId);
+        }
 
         public long MatchingMarketID
         {

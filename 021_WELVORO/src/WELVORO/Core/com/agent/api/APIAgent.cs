@@ -1,10 +1,8 @@
 using welvoro.core.com.financial.marketdata;
 using welvoro.model.api.com.agent;
-using welvoro.model.api.com.common.events;
 using welvoro.model.api.com.events;
 using welvoro.model.api.com.financial.marketdata;
 using welvoro.model.api.com.financial.marketdata.marketevent;
-using welvoro.model.api.com.financial.marketdata.marketevent.algo;
 using welvoro.model.api.com.financial.orders;
 using welvoro.model.api.com.financial.securities;
 using welvoro.model.api.com.financial.securities.enums;
@@ -28,6 +26,9 @@ namespace welvoro.core.com.agent.api
     /// </summary>
     public class APIAgent: Agent, AMAgentEventsHandler
     {
+        private AMAgent _agent;
+        private IAgentConfig _config;
+
         /// <summary>
         /// The AMAgent gets its manager and events handler before init() is called, so init() can
         /// already subscribe to the events below. The value init() returns is stored as

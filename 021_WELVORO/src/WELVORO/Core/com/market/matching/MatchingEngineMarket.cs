@@ -2,30 +2,23 @@ using welvoro.core.com.agent;
 using welvoro.core.com.agent.managers;
 using welvoro.core.com.financial.orders;
 using welvoro.core.com.market.collections;
-using welvoro.core.com.market.matching.generators;
 using welvoro.core.com.utility;
 using welvoro.collections.wrappers;
 using welvoro.collections.time;
-using welvoro.log;
 using welvoro.model.api.com.config;
 using welvoro.model.api.com.config.parent;
 using welvoro.model.api.com.financial;
-using welvoro.model.api.com.financial.exchange.halt;
 using welvoro.model.api.com.financial.marketdata;
 using welvoro.model.api.com.financial.marketdata.marketevent;
-using welvoro.model.api.com.financial.marketdata.time;
 using welvoro.model.api.com.financial.orders;
-using welvoro.model.api.com.financial.orders.status;
 using welvoro.model.api.com.financial.securities;
 using welvoro.model.api.com.market;
 using welvoro.model.api.com.playback;
 using welvoro.model.com.agent;
-using welvoro.model.com.financial.exchange.halt;
 using welvoro.model.com.financial.marketdata;
 using welvoro.model.com.financial.orders;
 using welvoro.model.com.market;
 using welvoro.model.com.market.matching;
-using welvoro.model.com.market.matching.shared;
 using welvoro.model.com.playback;
 using welvoro.model.com.utility;
 using System;
@@ -36,7 +29,7 @@ using System.Threading;
 using welvoro.core.com.market.matching.engine;
 
 namespace welvoro.core.com.market.matching{
-    public partial class MatchingEngineMarket : Market, IMatchingEngineMarket
+    public partial class MatchingEngineMarket : Market, IMatchingEngineMarket, ITimeKeepingRunnable
     {
         private readonly object _inboundMDLocker = new object();
         private readonly object _timerLocker = new object();

@@ -1,19 +1,11 @@
-using welvoro.core.com.agent.@base.agent;
 using welvoro.core.com.agent.execution;
-using welvoro.core.com.agent.order;
 using welvoro.core.com.agent.tools;
 using welvoro.model.api.com.events;
 using MathNet.Numerics.Distributions;
 using welvoro.collections.time;
-using welvoro.model.api.com.agent.messages;
-using welvoro.model.api.com.financial.collections;
-using welvoro.model.api.com.financial.execution;
 using welvoro.model.api.com.financial.marketdata;
 using welvoro.model.api.com.financial.securities;
 using welvoro.model.api.com.market;
-using welvoro.model.api.com.messages.market;
-using welvoro.model.api.com.utils;
-using C5;
 using welvoro.collections.containers;
 using welvoro.collections.buffers;
 
