@@ -1,6 +1,5 @@
 namespace App.Trading;
 
-using WELVORO.Core.Api;
 
 using Google.Protobuf;
 
@@ -90,16 +89,5 @@ internal sealed partial class OpenApiClient : IAsyncDisposable
 
         var execution = await this.venue.AmendPendingOrderAsync(request.OrderId, limitPrice, stopPrice, token).ConfigureAwait(false);
         await this.SendExecutionEvent(execution, this.ResolveAccountId(request.CtidTraderAccountId), clientMsgId, token).ConfigureAwait(false);
-    }
-
-    private async Task HandleAmendPositionSltpAsync(
-        ProtoMessage message,
-        string clientMsgId,
-        CancellationToken token)
-    {
-        var request = new ProtoOAAmendPositionSLTPReq();
-        request = ProtoOAAmendPositionSLTPReq.Parser.ParseFrom(message.Payload);
-        var execution = await this.venue.AmendPositionSltpAsync(request, token).ConfigureAwait(false);
-        await this.SendExecutionEvent(execution, request.CtidTraderAccountId, clientMsgId, token).ConfigureAwait(false);
     }
 }

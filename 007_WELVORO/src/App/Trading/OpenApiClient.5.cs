@@ -7,15 +7,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using WELVORO.CTrader.Replica;
 using WELVORO.Core;
-using WELVORO.Core.Execution.Replica;
-using WELVORO.Core.Protobuf;
 using WELVORO.Data;
 using WELVORO.Engine.Native;
-using WELVORO.Execution.TCP.TcpProtobuf;
 using Google.Protobuf;
 using Microsoft.Extensions.Logging;
-using ProtoOAExecutionType = WELVORO.Execution.TCP.TcpProtobuf.ProtoOAExecutionType;
-using ProtoOATrader = WELVORO.Execution.TCP.TcpProtobuf.ProtoOATrader;
 
 
 namespace App.Trading

@@ -1,12 +1,10 @@
 using System.Collections.Concurrent;
 using System.Net.Security;
-using WELVORO.Core.Interfaces;
 using Google.Protobuf;
 using Microsoft.Extensions.Logging.Abstractions;
 using OpenAPI.Net;
 using OpenAPI.Net.Helpers;
 using System.Text.Json;
-using OpenApiHelper = OpenAPI.Net.Helpers.OpenApiMessagesHelper;
 
 namespace App.Trading;
 
@@ -19,7 +17,7 @@ internal sealed partial class OpenApiClient : IAsyncDisposable
         ProtoOASymbol symbol = await this.GetSymbolAsync(request.SymbolId, cancellationToken).ConfigureAwait(false);
         ProtoOAGetTrendbarsRes response = new ProtoOAGetTrendbarsRes
         {
-            PayloadType = ProtoOAPayloadType.PROTO_OA_GET_TRENDBARS_RES,
+            PayloadType = ProtoOAPayloadType.ProtoOaGetTrendbarsRes,
             CtidTraderAccountId = this.ResolveAccountId(request.CtidTraderAccountId),
             Period = request.Period,
             SymbolId = request.SymbolId,
@@ -37,7 +35,7 @@ internal sealed partial class OpenApiClient : IAsyncDisposable
             }
             response.Trendbar.Add(OpenApiClient.DenormalizeTrendbar(trendbar, symbol));
         }
-        await this.SendPayloadAsync(response, ProtoOAPayloadType.PROTO_OA_GET_TRENDBARS_RES, clientMsgId, cancellationToken).ConfigureAwait(false);
+        await this.SendPayloadAsync(response, ProtoOAPayloadType.ProtoOaGetTrendbarsRes, clientMsgId, cancellationToken).ConfigureAwait(false);
     }
     private async Task HandleUnsubscribeSpotsAsync(ProtoMessage message, string clientMsgId, CancellationToken cancellationToken)
     {
@@ -52,8 +50,8 @@ internal sealed partial class OpenApiClient : IAsyncDisposable
         }
         await this.SendPayloadAsync((IMessage) new ProtoOAUnsubscribeSpotsRes
         {
-            PayloadType = ProtoOAPayloadType.PROTO_OA_UNSUBSCRIBE_SPOTS_RES,
+            PayloadType = ProtoOAPayloadType.ProtoOaUnsubscribeSpotsRes,
             CtidTraderAccountId = this.ResolveAccountId(request.CtidTraderAccountId)
-        }, ProtoOAPayloadType.PROTO_OA_UNSUBSCRIBE_SPOTS_RES, clientMsgId, cancellationToken).ConfigureAwait(false);
+        }, ProtoOAPayloadType.ProtoOaUnsubscribeSpotsRes, clientMsgId, cancellationToken).ConfigureAwait(false);
     }
 }

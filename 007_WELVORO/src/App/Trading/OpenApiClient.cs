@@ -69,28 +69,6 @@ internal sealed partial class OpenApiClient : IAsyncDisposable
         logger?.LogInformation(WelvoroCTraderLogEvent(WelvoroCTraderLogEvents.Disconnect), "CTrader replica disconnect: peer={Peer}", client.Client.RemoteEndPoint);
     }
 
-    private async Task<Stream> OpenStreamAsync(CancellationToken cancellationToken)
-    {
-        NetworkStream networkStream = client.GetStream();
-        if (!options.UseTls)
-        {
-            return networkStream;
-        }
-
-        if (serverCertificate is null)
-        {
-            throw new WelvoroDataException(WelvoroDataMessages.CTraderReplicaServerCertificateRequired);
-        }
-
-        var sslStream = new SslStream(networkStream, leaveInnerStreamOpen: false);
-        await sslStream.AuthenticateAsServerAsync(
-            serverCertificate,
-            clientCertificateRequired: false,
-            SslProtocols.Tls12,
-            checkCertificateRevocation: false);
-        return sslStream;
-    }
-
     private Task DispatchAsync(ProtoMessage message, CancellationToken cancellationToken)
     {
         string? clientMsgId = message.HasClientMsgId ? message.ClientMsgId : null;

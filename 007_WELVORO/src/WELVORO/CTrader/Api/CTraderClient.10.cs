@@ -8,40 +8,6 @@ namespace WELVORO.CTrader.Api;
 
 public sealed partial class CTraderClient : IDisposable
 {
-    private readonly partial struct PriceQuote : IEquatable<PriceQuote>
-    {
-        /// <summary>
-        /// Hashes the same four fields Equals compares, so equal quotes hash alike.
-        /// </summary>
-        public override int GetHashCode()
-        {
-            return ((EqualityComparer<ulong>.Default.GetHashCode(bidValue) * -1521134295
-                     + EqualityComparer<ulong>.Default.GetHashCode(askValue)) * -1521134295
-                    + EqualityComparer<bool>.Default.GetHashCode(hasBidFlag)) * -1521134295
-                   + EqualityComparer<bool>.Default.GetHashCode(hasAskFlag);
-        }
-
-        public override bool Equals(object? obj)
-        {
-            return obj is PriceQuote other && Equals(other);
-        }
-
-        public bool Equals(PriceQuote other)
-        {
-            return EqualityComparer<ulong>.Default.Equals(bidValue, other.bidValue)
-                   && EqualityComparer<ulong>.Default.Equals(askValue, other.askValue)
-                   && EqualityComparer<bool>.Default.Equals(hasBidFlag, other.hasBidFlag)
-                   && EqualityComparer<bool>.Default.Equals(hasAskFlag, other.hasAskFlag);
-        }
-
-        public void Deconstruct(out ulong bid, out ulong ask, out bool hasBid, out bool hasAsk)
-        {
-            bid = Bid;
-            ask = Ask;
-            hasBid = HasBid;
-            hasAsk = HasAsk;
-        }
-    }
 
     #region Live API
 

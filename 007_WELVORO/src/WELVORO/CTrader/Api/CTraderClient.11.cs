@@ -3,7 +3,6 @@ using Google.Protobuf;
 using Localization;
 using Microsoft.Extensions.Logging;
 using OpenAPI.Net;
-using OpenAPI.Net.Auth;
 using OpenAPI.Net.Helpers;
 
 namespace WELVORO.CTrader.Api;

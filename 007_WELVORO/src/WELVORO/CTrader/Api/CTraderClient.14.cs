@@ -127,35 +127,4 @@ public sealed partial class CTraderClient : IDisposable
 
         return ret;
     }
-
-    private async Task OpenConnectionAsync(CancellationToken cancellationToken = default)
-    {
-        ICTraderConnection? current = activeConnection;
-
-        // A live, authorized connection is reused untouched.
-        if (current != null && current.IsConnected && authorized)
-            return;
-
-        string host = ResolveHost();
-
-        ICTraderConnection socket = await ConnectAsync2(host, cancellationToken);
-
-        // The swap hands the old connection to exactly one caller, which disposes it.
-        ICTraderConnection? previousSocket = Interlocked.Exchange(ref activeConnection, socket);
-
-        previousSocket?.Dispose();
-
-        authorized = false;
-        connected = false;
-
-        try
-        {
-            await RunSessionAsync(cancellationToken);
-        }
-        catch
-        {
-            TryReleaseTransport(socket);
-            throw;
-        }
-    }
 }

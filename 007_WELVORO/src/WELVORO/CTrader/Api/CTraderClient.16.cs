@@ -88,38 +88,6 @@ public sealed partial class CTraderClient : IDisposable
         }
     }
 
-    private async Task<IReadOnlyDictionary<string, long>> LoadCachedSymbolsAsync(CancellationToken cancellationToken)
-    {
-        var request = new ProtoOASymbolsListReq
-        {
-            CtidTraderAccountId = configuration.AccountId
-        };
-
-        var response = await SendAsync<ProtoOASymbolsListRes>(
-            request,
-            ProtoOAPayloadType.ProtoOaSymbolsListReq,
-            cancellationToken,
-            15,
-            3);
-
-        // Names match case-insensitively, so for names differing only in case the last id wins.
-        // Blank names are skipped.
-        var dict = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
-        foreach (var symbol in response.Symbol)
-        {
-            if (string.IsNullOrWhiteSpace(symbol.SymbolName))
-            {
-                continue;
-            }
-
-            dict[symbol.SymbolName] = symbol.SymbolId;
-        }
-
-        logger?.LogInformation(StringTable.CachedString759(), dict.Count);
-
-        return dict;
-    }
-
     private async Task<string> TryGetPersistedAccessTokenRefreshAsync(CancellationToken cancellationToken)
     {
         // Concurrent first calls may each run the lookup, and the value written last is kept.

@@ -1,13 +1,10 @@
 using System.Buffers.Binary;
 using System.Net.Security;
 using System.Net.Sockets;
-using WELVORO.CTrader.Events;
-using WELVORO.CTrader.Stream;
 using Google.Protobuf;
 using Google.Protobuf.Reflection;
 using Google.Protobuf.WellKnownTypes;
 using Microsoft.Extensions.Logging;
-using OpenApi;
 
 namespace WELVORO.CTrader.Api;
 

@@ -5,8 +5,6 @@ using System.Net.WebSockets;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Json;
-using WELVORO.Core.Abstractions.Providers;
-using WELVORO.CTrader.Engine.Native;
 using WELVORO.CTrader.Models;
 using Google.Protobuf;
 using Localization;
@@ -56,53 +54,5 @@ public sealed partial class CTraderClient : IDisposable
         }
 
         return symbols;
-    }
-
-    private async Task<long?> GetSymbolIdAsync(string symbolName, CancellationToken cancellationToken)
-    {
-        var symbolIds = await LoadSymbolsFromSourceAsync(false, cancellationToken);
-        if (symbolIds.TryGetValue(symbolName, out var symbolId))
-        {
-            return symbolId;
-        }
-
-        // A miss against a fresh list returns null without reloading; otherwise the list is
-        // reloaded once per call, never more.
-        if (IsCacheFresh(lastSymbolRefreshUtc))
-        {
-            return null;
-        }
-
-        symbolIds = await LoadSymbolsFromSourceAsync(true, cancellationToken);
-        return symbolIds.TryGetValue(symbolName, out symbolId) ? symbolId : null;
-    }
-
-    private async Task<string?> GetSymbolNameAsync(long symbolId, CancellationToken cancellationToken)
-    {
-        // Non-positive ids return null without loading the symbol list.
-        if (symbolId <= 0)
-        {
-            return null;
-        }
-
-        await LoadSymbolsFromSourceAsync(false, cancellationToken);
-        // A blank name counts as a miss.
-        if (symbolNamesById.TryGetValue(symbolId, out var symbolName) && !string.IsNullOrWhiteSpace(symbolName))
-        {
-            return symbolName;
-        }
-
-        if (IsCacheFresh(lastSymbolRefreshUtc))
-        {
-            return null;
-        }
-
-        await LoadSymbolsFromSourceAsync(true, cancellationToken);
-        if (symbolNamesById.TryGetValue(symbolId, out symbolName) && !string.IsNullOrWhiteSpace(symbolName))
-        {
-            return symbolName;
-        }
-
-        return null;
     }
 }

@@ -3,17 +3,11 @@ using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using WELVORO.Core.Security;
 using Localization;
-using OpenApiCommon;
-using OpenApiMessages;
 
 namespace WELVORO.CTrader.Api;
 
 public sealed partial class CTraderClient : IDisposable
 {
-    private async Task<IReadOnlyDictionary<string, long>> LoadSymbolsAsync(CancellationToken ct)
-    {
-        return await LoadSymbolsFromSourceAsync(false, ct);
-    }
 
     private async Task SendInternalAsync(ProtoOAPayloadType payloadType, CancellationToken ct)
     {

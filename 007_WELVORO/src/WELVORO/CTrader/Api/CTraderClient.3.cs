@@ -1,6 +1,5 @@
 using WELVORO.Core.Security;
 using WELVORO.CTrader.Api.Connect;
-using WELVORO.CTrader.Api.Models;
 using WELVORO.CTrader.Configuration;
 using Localization;
 using Microsoft.Extensions.Logging;
@@ -85,15 +84,6 @@ public sealed partial class CTraderClient : IDisposable
 
         return BuildCredentialFileName(config);
     }
-
-    private static Task SeedCredentialsFileAsync(
-        string name,
-        string path,
-        string text) =>
-        CTraderApplicationCredentials.SeedEditorCredentialAsync(
-            name,
-            path,
-            text);
 
     /// <summary>
     /// Checks whether a credential file exists in the application state directory.
@@ -210,17 +200,6 @@ public sealed partial class CTraderClient : IDisposable
         }
 
         return symbolsByName;
-    }
-
-    public async Task<IReadOnlyList<ProtoOALightSymbol>> GetLightSymbolsAsync(CancellationToken cancellationToken = default)
-    {
-        var lightSymbols = new List<ProtoOALightSymbol>();
-        foreach (var symbol in await FetchLightSymbolsAsync(cancellationToken))
-        {
-            lightSymbols.Add(symbol);
-        }
-
-        return lightSymbols;
     }
 
     private async Task<IReadOnlyDictionary<string, long>> LoadSymbolsFromSourceAsync(bool useCache, CancellationToken cancellationToken)

@@ -4,10 +4,8 @@ using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
-using WELVORO.Core.Enums;
 using WELVORO.Core.Models;
 using WELVORO.CTrader.Configuration;
-using WELVORO.CTrader.Mapping;
 using App.Trading;
 using Microsoft.Extensions.Logging;
 

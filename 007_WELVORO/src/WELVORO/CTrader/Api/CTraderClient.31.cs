@@ -13,10 +13,12 @@ public sealed partial class CTraderClient : IDisposable
     {
         Normal = 0,
         Replay = 1,
-        Probe = 2
+        Probe = 2,
+        Confirm = 3,
+        Unsubscribe = 4
     }
 
-    private static async Task SeedCredentialsFileAsync(string path, string text, string name)
+    private static async Task SeedCredentialsFileAsync(string name, string path, string text)
     {
         try
         {

@@ -14,19 +14,6 @@ namespace WELVORO.CTrader.Api;
 /// </summary>
 public sealed partial class CTraderClient : IDisposable
 {
-    /// <summary>
-    /// Subscribes to spot quotes for the given symbol ids.
-    /// </summary>
-    public async Task SubscribeSpotsAsync(
-        IEnumerable<long> symbolIds,
-        bool includeTimestamp = true,
-        CancellationToken cancellationToken = default)
-    {
-        // The sequence is materialized once so it is enumerated a single time.
-        IReadOnlyList<long> requested = symbolIds.ToArray();
-        await SubscribeSpotsCore(requested, includeTimestamp, SpotSubscribeMode.Subscribe, cancellationToken)
-            .ConfigureAwait(false);
-    }
 
     /// <summary>
     /// Reconfirms an already-known spot subscription.
@@ -43,26 +30,6 @@ public sealed partial class CTraderClient : IDisposable
         // Broker failures and timeouts surface as exceptions, so reaching this line always means
         // the broker acknowledged.
         return LiveBrokerSpotSubscriptionState.Active;
-    }
-
-    /// <summary>
-    /// Sends a spot subscription request with an inner deadline for the broker acknowledgement.
-    /// The caller's outer token remains a separate deadline.
-    /// </summary>
-    private async Task<IReadOnlyList<long>> SubscribeSpotsCore(
-        IReadOnlyList<long> requested,
-        bool includeTimestamp,
-        SpotSubscribeMode mode,
-        CancellationToken cancellationToken)
-    {
-        // The linked source cancels on whichever comes first: the caller's token or the
-        // acknowledgement timeout.
-        using var innerTimeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        innerTimeout.CancelAfter(configuration.BrokerCancelAckTimeout);
-        var innerToken = innerTimeout.Token;
-        var result = new List<long>();
-        await SendSpotSubscriptions(requested, includeTimestamp, mode, result, innerToken).ConfigureAwait(false);
-        return result;
     }
 
     private async Task SendSpotSubscriptions(
@@ -201,26 +168,6 @@ public sealed partial class CTraderClient : IDisposable
         }
     }
 
-    private async Task SubscribeTrendbarCore(
-        long symbolId,
-        ProtoOATrendbarPeriod period,
-        CancellationToken innerToken)
-    {
-        var request = new ProtoOASubscribeLiveTrendbarReq
-        {
-            CtidTraderAccountId = AccountId,
-            SymbolId = symbolId,
-            Period = period
-        };
-        await SendAsync<ProtoOASubscribeLiveTrendbarRes>(
-                request,
-                ProtoOAPayloadType.ProtoOaSubscribeLiveTrendbarReq,
-                innerToken,
-                30,
-                0)
-            .ConfigureAwait(false);
-    }
-
     /// <summary>
     /// Re-sends the live trendbar subscriptions recorded for this session.
     /// </summary>
@@ -267,21 +214,6 @@ public sealed partial class CTraderClient : IDisposable
     }
 
     /// <summary>
-    /// Unsubscribes from quote events for the given symbol ids.
-    /// </summary>
-    public async Task UnsubscribeSpotsAsync(
-        IEnumerable<long> symbolIds,
-        CancellationToken cancellationToken = default)
-    {
-        await SubscribeSpotsCore(
-                symbolIds.ToArray(),
-                true,
-                SpotSubscribeMode.Unsubscribe,
-                cancellationToken)
-            .ConfigureAwait(false);
-    }
-
-    /// <summary>
     /// Loads the trader summary from the broker.
     /// The load runs under the client's own lifetime so it is never tied to one caller's token;
     /// the caller's <paramref name="cancellationToken"/> only bounds this wait.
@@ -307,18 +239,6 @@ public sealed partial class CTraderClient : IDisposable
         // Cancelling here abandons this wait only; the shared load runs on under the lifetime
         // token.
         return load.WaitAsync(cancellationToken);
-    }
-
-    private async Task<ProtoOATrader> FetchTraderAsync(CancellationToken cancellationToken)
-    {
-        var response = await SendAsync<ProtoOATraderRes>(
-                new ProtoOATraderReq { CtidTraderAccountId = AccountId },
-                ProtoOAPayloadType.ProtoOaTraderReq,
-                cancellationToken,
-                30,
-                0)
-            .ConfigureAwait(false);
-        return response.Trader;
     }
 
     /// <summary>
@@ -377,68 +297,6 @@ public sealed partial class CTraderClient : IDisposable
             cancellationToken,
             30,
             attempt);
-    }
-
-    /// <summary>
-    /// Performs reconciliation against broker state for the configured account.
-    /// </summary>
-    public async Task<ProtoOAReconcileRes> ReconcileAsync(CancellationToken cancellationToken = default)
-    {
-        var response = await SendAsync<ProtoOAReconcileRes>(
-            new ProtoOAReconcileReq { CtidTraderAccountId = AccountId },
-            ProtoOAPayloadType.ProtoOaReconcileReq,
-            cancellationToken,
-            30,
-            0).ConfigureAwait(false);
-        return response;
-    }
-
-    /// <summary>
-    /// Requests account-level position unrealized PnL from cTrader. The response is scoped to this
-    /// configured account and normalized by positionId.
-    /// </summary>
-    public async Task<IReadOnlyDictionary<long, LiveBrokerPositionUnrealizedPnl>> GetPositionUnrealizedPnlAsync(
-        CancellationToken cancellationToken = default)
-    {
-        var notes = await SendAsync<ProtoOAGetPositionUnrealizedPnLRes>(
-            new ProtoOAGetPositionUnrealizedPnLReq { CtidTraderAccountId = AccountId },
-            ProtoOAPayloadType.ProtoOaGetPositionUnrealizedPnlReq,
-            cancellationToken,
-            30,
-            0)
-            .ConfigureAwait(false);
-        // A response scoped to another account is rejected rather than mixed into this account's
-        // figures.
-        if (notes.CtidTraderAccountId != AccountId)
-        {
-            throw new InvalidOperationException(
-                $"cTrader account unrealized PnL response is scoped to accountId={notes.CtidTraderAccountId}, but configured account is {AccountId}.");
-        }
-
-        var result = new Dictionary<long, LiveBrokerPositionUnrealizedPnl>();
-        foreach (var note in notes.PositionUnrealizedPnL)
-        {
-            // Any invalid or duplicate id fails the whole call, so callers never receive a partial
-            // map. An empty list yields an empty dictionary.
-            if (note.PositionId <= 0)
-            {
-                throw new InvalidOperationException(
-                    $"cTrader account unrealized PnL response contains invalid positionId={note.PositionId}.");
-            }
-
-            if (!result.TryAdd(
-                    note.PositionId,
-                    new LiveBrokerPositionUnrealizedPnl(
-                        note.PositionId,
-                        note.GrossUnrealizedPnL,
-                        note.NetUnrealizedPnL)))
-            {
-                throw new InvalidOperationException(
-                    $"cTrader account unrealized PnL response contains duplicate positionId={note.PositionId}.");
-            }
-        }
-
-        return result;
     }
 
     /// <summary>

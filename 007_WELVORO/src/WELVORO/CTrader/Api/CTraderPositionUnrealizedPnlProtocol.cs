@@ -1,7 +1,6 @@
 using System.Text.Json;
 using WELVORO.Core.LiveBroker;
 using WELVORO.CTrader.Api.Connect;
-using OpenApiPb;
 
 namespace WELVORO.CTrader.Api;
 

@@ -1,14 +1,11 @@
 namespace WELVORO.CTrader.Api;
 
 /// <summary>
-/// Accessing error's members makes a null error throw during construction.
+/// Accessing the requirement's members makes a null requirement throw during construction.
 /// </summary>
-public sealed class CTraderSignInRequiredException(CTraderRpcError error) : CTraderApiException(error.ErrorCode, error.Description, error.MaintenanceEndTimestamp)
+public sealed class CTraderSignInRequiredException(CTraderSignInRequirement requirement, Exception? innerException) : CTraderApiException(SignInRequiredErrorCode, requirement.Reason, 0, innerException)
 {
     public const string SignInRequiredErrorCode = "CTRADER_SIGN_IN_REQUIRED";
 
-    public CTraderSignInRequirement Requirement { get; } = new(
-        error.ErrorCode,
-        error.Description,
-        error.MaintenanceEndTimestamp);
+    public CTraderSignInRequirement Requirement { get; } = requirement;
 }

@@ -1,4 +1,3 @@
-using WELVORO.CTrader.Json;
 using System.Security.Cryptography;
 
 namespace WELVORO.CTrader.Backtesting;

@@ -1,7 +1,5 @@
 using WELVORO.CTrader.Api;
 using WELVORO.CTrader.Models;
-using WELVORO.CTrader.Protobuf;
-using WELVORO.CTrader.Transport;
 using WELVORO.Core;
 using WELVORO.Core.LiveBroker;
 using OpenAPI.Net;

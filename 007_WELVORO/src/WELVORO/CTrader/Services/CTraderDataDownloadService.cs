@@ -1,11 +1,6 @@
 using WELVORO.CTrader.Api;
 using WELVORO.CTrader.Api.Connect;
-using WELVORO.CTrader.Api.OAuth;
-using WELVORO.CTrader.Api.Transport;
-using WELVORO.CTrader.Data.Repositories;
-using WELVORO.CTrader.Json;
 using WELVORO.CTrader.Models;
-using WELVORO.CTrader.Protobuf;
 using Microsoft.Win32;
 using Microsoft.Extensions.Logging;
 using OpenAPI.Net;

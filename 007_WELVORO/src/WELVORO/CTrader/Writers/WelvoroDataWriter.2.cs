@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using WELVORO.Data;
-using WELVORO.Core.Interfaces;
 
 namespace WELVORO.CTrader.Writers;
 

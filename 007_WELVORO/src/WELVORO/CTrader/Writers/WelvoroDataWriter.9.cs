@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using WELVORO.Core.Models;
-using WELVORO.Data.Configuration;
-using WELVORO.Data.Files;
 using WELVORO.Data.Loading;
 
 namespace WELVORO.CTrader.Writers;

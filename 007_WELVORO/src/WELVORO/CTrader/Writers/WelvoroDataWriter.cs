@@ -1,5 +1,4 @@
 using WELVORO.Core.Models;
-using WELVORO.Data.Binary;
 using WELVORO.Data.Loading;
 using Microsoft.Extensions.Logging;
 
@@ -25,37 +24,6 @@ public sealed partial class WelvoroDataWriter
         this.marketIdentifier = marketIdentifier ?? throw new ArgumentNullException(nameof(marketIdentifier));
         this.logger = logger;
         isEnabled = allowExistingFileRescale;
-    }
-
-    public async Task WriteDailyBarsAsync(
-        string ticker,
-        AssetClass assetClass,
-        IEnumerable<DailyBar> bars,
-        CancellationToken cancellationToken = default)
-    {
-        string filePath = Path.Combine(dataFolder, AssetClassName(assetClass), marketIdentifier, "Daily", DataPathResolver.GetFileNameStem(ticker, assetClass) + ".ammb");
-
-        // The list is built once so that scale selection and encoding enumerate the same bars.
-        var barList = bars.ToList();
-        uint scale = GetDailyBarScale(barList);
-
-        // The map is keyed by calendar day, so a later bar for the same day replaces an earlier
-        // one, and records come out in ascending date order.
-        var byDate = new SortedDictionary<int, DailyBar2>();
-        foreach (var bar in barList)
-        {
-            var ymd = bar.Timestamp;
-            int yyyymmdd = ymd.Year * 10000 + ymd.Month * 100 + ymd.Day;
-            byDate[yyyymmdd] = new DailyBar2(
-                yyyymmdd,
-                ToScaledInt32(bar.Open, scale),
-                ToScaledInt32(bar.High, scale),
-                ToScaledInt32(bar.Low, scale),
-                ToScaledInt32(bar.Close, scale),
-                ToSafeInt32(bar.Volume));
-        }
-
-        await WriteDailyFileAsync(filePath, byDate, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task WriteMinuteBarsAsync(
