@@ -586,7 +586,7 @@ internal sealed class TcpTransport : ICTraderConnection, IDisposable
         DefaultLivenessProbeResponseDeadline = TimeSpan.FromSeconds(10.0);
         DefaultLivenessCheckInterval = TimeSpan.FromSeconds(2.0);
         MaxTlsHandshakeTimeout = TimeSpan.FromSeconds(10.0);
-        linuxCipherSuites = new ReadOnlyList<TlsCipherSuite>(TlsCipherSuite.TLS_RSA_WITH_AES_128_CBC_SHA);
+        linuxCipherSuites = [TlsCipherSuite.TLS_RSA_WITH_AES_128_CBC_SHA];
     }
 
     private Task RunReceiveLoop()

@@ -68,6 +68,19 @@ internal sealed partial class CooldownStore
     /// </summary>
     private static string HashKey(string key) { ArgumentException.ThrowIfNullOrWhiteSpace(key, StringTable.LoadString422()); return StringTable.LoadString423() + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key))); }
 
+    /// <summary>
+    /// A missing file, or one that is not a whole record of this format version, reads as no
+    /// recorded send and no cooldown.
+    /// </summary>
+    private CooldownState ReadState(string key)
+    {
+        var path = Path.Combine(_directory, key + StringTable.LoadString424());
+        if (!File.Exists(path)) return default;
+        var bytes = File.ReadAllBytes(path);
+        if (bytes.Length != RecordSize || BinaryPrimitives.ReadInt64LittleEndian(bytes) != FormatVersion) return default;
+        return new CooldownState(BinaryPrimitives.ReadInt64LittleEndian(bytes.AsSpan(8)), BinaryPrimitives.ReadInt64LittleEndian(bytes.AsSpan(16)));
+    }
+
     private void WriteState(string key, CooldownState state)
     {
         Span<byte> bytes = stackalloc byte[RecordSize];

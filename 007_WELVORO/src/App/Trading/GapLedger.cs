@@ -1,5 +1,6 @@
 using System.Text.Json;
 using WELVORO.CTrader.Services;
+using WELVORO.Core.IO;
 using WELVORO.Data.Loading;
 using Localization;
 using Microsoft.Extensions.Logging;

@@ -104,6 +104,9 @@ namespace App.Trading
                                      select ToLightSymbol(item));
             await this.SendPayloadAsync(response, ProtoOAPayloadType.ProtoOaSymbolsListRes, clientMsgId, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         }
+
+        private static ProtoOALightSymbol ToLightSymbol(CTraderReplicaSymbol symbol) =>
+            new() { SymbolId = symbol.SymbolId, SymbolName = symbol.SymbolName };
     }
 
 }

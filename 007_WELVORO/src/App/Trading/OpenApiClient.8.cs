@@ -20,7 +20,7 @@ internal sealed partial class OpenApiClient : IAsyncDisposable
 			// Orders are rewritten on a clone, so the caller's message keeps its limit prices.
 			ProtoOAExecutionEvent clone = executionEvent.Clone();
 			result = clone;
-			orders = new ReadOnlyList<ProtoOAOrder>(clone.Order);
+			orders = [clone.Order];
 		}
 		else if (input is ProtoOAReconcileRes reconcileRes) {
 			ProtoOAReconcileRes clone = reconcileRes.Clone();

@@ -48,7 +48,7 @@ internal sealed partial class OpenApiClient : IAsyncDisposable
         this.stream = stream;
         messageWriter = new CTraderOpenApiMessageWriter(stream);
 
-        logger?.LogInformation(WelvoroCTraderLogEvent(WelvoroCTraderLogEvents.Connect), "CTrader replica connect: peer={Peer} tls={Tls}", client.Client.RemoteEndPoint, options.UseTls);
+        logger?.LogInformation(WelvoroCTraderLogEvent(WelvoroCTraderLogEvents.Connect), "CTrader replica connect: peer={Peer} tls={Tls}", client.Client.RemoteEndPoint, serverCertificate != null);
 
         while (!linkedCts.IsCancellationRequested && client.Connected)
         {
@@ -59,7 +59,7 @@ internal sealed partial class OpenApiClient : IAsyncDisposable
             }
             catch (Exception ex) when (!linkedCts.IsCancellationRequested)
             {
-                logger?.LogDebug(ex, WelvoroCTraderLogEvent(WelvoroCTraderLogEvents.Error), "CTrader replica read loop ended");
+                logger?.LogDebug(WelvoroCTraderLogEvent(WelvoroCTraderLogEvents.Error), ex, "CTrader replica read loop ended");
                 break;
             }
 
@@ -82,58 +82,58 @@ internal sealed partial class OpenApiClient : IAsyncDisposable
                 return HandleAccountAuthAsync(message, clientMsgId, cancellationToken);
 
             case (uint)ProtoOAPayloadType.ProtoOaNewOrderReq:
-                return HandleVersionAsync(message, clientMsgId, cancellationToken);
-
-            case (uint)ProtoOAPayloadType.ProtoOaCancelOrderReq:
-                return PostMessageAsync(message, clientMsgId, cancellationToken);
-
-            case (uint)ProtoOAPayloadType.ProtoOaAmendOrderReq:
-                return HandleErrorAsync(message, clientMsgId, cancellationToken);
-
-            case (uint)ProtoOAPayloadType.ProtoOaAmendPositionSltpReq:
-                return SendMessageAsync(message, clientMsgId, cancellationToken);
-
-            case (uint)ProtoOAPayloadType.ProtoOaClosePositionReq:
-                return HandleLogoutAsync(message, clientMsgId, cancellationToken);
-
-            case (uint)ProtoOAPayloadType.ProtoOaAssetListReq:
                 return HandleNewOrderAsync(message, clientMsgId, cancellationToken);
 
+            case (uint)ProtoOAPayloadType.ProtoOaCancelOrderReq:
+                return HandleCancelOrderAsync(message, clientMsgId, cancellationToken);
+
+            case (uint)ProtoOAPayloadType.ProtoOaAmendOrderReq:
+                return HandleAmendOrderAsync(message, clientMsgId, cancellationToken);
+
+            case (uint)ProtoOAPayloadType.ProtoOaAmendPositionSltpReq:
+                return HandleAmendPositionSltpAsync(message, clientMsgId, cancellationToken);
+
+            case (uint)ProtoOAPayloadType.ProtoOaClosePositionReq:
+                return HandleClosePositionAsync(message, clientMsgId, cancellationToken);
+
+            case (uint)ProtoOAPayloadType.ProtoOaAssetListReq:
+                return HandleAssetListAsync(message, clientMsgId, cancellationToken);
+
             case (uint)ProtoOAPayloadType.ProtoOaSymbolsListReq:
-                return HandleMessageAsync(message, clientMsgId, cancellationToken);
+                return HandleSymbolsListAsync(message, cancellationToken, clientMsgId);
 
             case (uint)ProtoOAPayloadType.ProtoOaSymbolByIdReq:
-                return SendMessageAsync2(message, clientMsgId, cancellationToken);
+                return HandleSymbolByIdAsync(message, cancellationToken, clientMsgId);
 
             case (uint)ProtoOAPayloadType.ProtoOaTraderReq:
-                return HandleReconcileAsync(message, clientMsgId, cancellationToken);
+                return HandleGetTraderAsync(message, clientMsgId, cancellationToken);
 
             case (uint)ProtoOAPayloadType.ProtoOaReconcileReq:
-                return HandleOrderAsync(message, clientMsgId, cancellationToken);
+                return HandleReconcileAsync(message, clientMsgId, cancellationToken);
 
             case (uint)ProtoOAPayloadType.ProtoOaSubscribeSpotsReq:
-                return ForwardAsync(message, clientMsgId, cancellationToken);
+                return HandleSubscribeSpotsAsync(message, cancellationToken, clientMsgId);
 
             case (uint)ProtoOAPayloadType.ProtoOaUnsubscribeSpotsReq:
-                return HandleSymbolListAsync(message, clientMsgId, cancellationToken);
+                return HandleUnsubscribeSpotsAsync(message, clientMsgId, cancellationToken);
 
             case (uint)ProtoOAPayloadType.ProtoOaDealListReq:
-                return HandleSymbolAsync(message, clientMsgId, cancellationToken);
+                return HandleDealListAsync(message, clientMsgId, cancellationToken);
 
             case (uint)ProtoOAPayloadType.ProtoOaGetTrendbarsReq:
-                return QueueMessageAsync(message, clientMsgId, cancellationToken);
+                return HandleGetTrendbarsAsync(message, clientMsgId, cancellationToken);
 
             case (uint)ProtoOAPayloadType.ProtoOaCashFlowHistoryListReq:
-                return HandleTradeAsync(message, clientMsgId, cancellationToken);
+                return HandleCashFlowHistoryAsync(message, clientMsgId, cancellationToken);
 
             case (uint)ProtoOAPayloadType.ProtoOaGetTickdataReq:
-                return SendCommandAsync(message, clientMsgId, cancellationToken);
+                return HandleGetTickDataAsync(message, clientMsgId, cancellationToken);
 
             case (uint)ProtoOAPayloadType.ProtoOaGetAccountsByAccessTokenReq:
                 return HandleAccountListRequest(message, clientMsgId, cancellationToken);
 
             case (uint)ProtoOAPayloadType.ProtoOaOrderListReq:
-                return HandleTraderAsync(message, clientMsgId, cancellationToken);
+                return HandleOrderListAsync(message, clientMsgId, cancellationToken);
 
             case (uint)ProtoPayloadType.HeartbeatEvent:
                 return SendHeartbeatAsync(clientMsgId, cancellationToken);
@@ -146,6 +146,15 @@ internal sealed partial class OpenApiClient : IAsyncDisposable
                     cancellationToken);
         }
     }
+
+    private enum WelvoroCTraderLogEvents
+    {
+        Connect = 1,
+        Disconnect = 2,
+        Error = 3,
+    }
+
+    private static EventId WelvoroCTraderLogEvent(WelvoroCTraderLogEvents logEvent) => new((int)logEvent, logEvent.ToString());
 
     private Task HandleAppAuthAsync(ProtoMessage message, string? clientMsgId, CancellationToken cancellationToken)
     {

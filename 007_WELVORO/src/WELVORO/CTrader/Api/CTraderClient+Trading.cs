@@ -14,30 +14,11 @@ public sealed partial class CTraderClient
         long? volume = null,
         CancellationToken cancellationToken = default)
     {
-        return BrokerSubmissionGuard.RunPreDispatchNotSentAsync(
-            (onSend) => QueueRequestWithContextAsync(
-                (cid, ct) =>
-                {
-                    // Called first inside the queued callback, so it runs only when this request
-                    // is actually being built and sent.
-                    onSend!();
-                    var request = new ProtoOAClosePositionReq
-                    {
-                        CtidTraderAccountId = _ctidTraderAccountId!.Value,
-                        PositionId = positionId
-                    };
-
-                    if (volume.HasValue)
-                        request.Volume = volume.Value;
-
-                    return _client.SendMessage(
-                        request,
-                        clientMsgId: cid,
-                        cancellationToken: ct);
-                },
-                static payload => ProtoOAExecutionEvent.Parser.ParseFrom(payload),
-                cancellationToken),
-            isSubmissionRequested: true);
+        var context = new ClosePositionContext
+        {
+            Client = this, CancelToken = cancellationToken, PositionId = positionId, Volume = volume
+        };
+        return BrokerSubmissionGuard.RunAsync(context.ClosePositionAsync2, markExitOrder: true);
     }
 
     public Task<ProtoOAExecutionEvent> AmendPositionProtectionAsync(
@@ -48,37 +29,14 @@ public sealed partial class CTraderClient
         bool clearTakeProfit = false,
         CancellationToken cancellationToken = default)
     {
-        return BrokerSubmissionGuard.RunPreDispatchNotSentAsync(
-            (onSend) => QueueRequestWithContextAsync(
-                (cid, ct) =>
-                {
-                    onSend!();
-                    var request = new ProtoOAAmendPositionSLTPReq
-                    {
-                        CtidTraderAccountId = _ctidTraderAccountId!.Value,
-                        PositionId = positionId
-                    };
-
-                    // A clear flag wins over any supplied value and sends zero. With neither a
-                    // flag nor a value, the field is left unset.
-                    if (clearStopLoss)
-                        request.StopLoss = 0;
-                    else if (stopLoss.HasValue)
-                        request.StopLoss = stopLoss.Value;
-
-                    if (clearTakeProfit)
-                        request.TakeProfit = 0;
-                    else if (takeProfit.HasValue)
-                        request.TakeProfit = takeProfit.Value;
-
-                    return _client.SendMessage(
-                        request,
-                        clientMsgId: cid,
-                        cancellationToken: ct);
-                },
-                static payload => ProtoOAExecutionEvent.Parser.ParseFrom(payload),
-                cancellationToken),
-            isSubmissionRequested: false);
+        // A clear flag wins over any supplied value, so a cleared level is sent as unset.
+        var context = new AmendPositionContext
+        {
+            Client = this, CancelToken = cancellationToken, PositionId = positionId,
+            StopLoss = clearStopLoss ? null : stopLoss, TakeProfit = clearTakeProfit ? null : takeProfit,
+            ResetStops = clearStopLoss || clearTakeProfit
+        };
+        return BrokerSubmissionGuard.RunAsync(context.AmendPositionAsync, markExitOrder: false);
     }
 
     public Task<ProtoOAExecutionEvent> AmendPendingOrderAsync(
@@ -87,32 +45,22 @@ public sealed partial class CTraderClient
         double? stopPrice = null,
         CancellationToken cancellationToken = default)
     {
-        return BrokerSubmissionGuard.RunPreDispatchNotSentAsync(
-            (onSend) => QueueRequestWithContextAsync(
-                (cid, ct) =>
-                {
-                    onSend!();
-                    var request = new ProtoOAAmendOrderReq
-                    {
-                        CtidTraderAccountId = _ctidTraderAccountId!.Value,
-                        OrderId = orderId
-                    };
-
-                    // Only the prices supplied are set; a null price leaves that field out of the
-                    // amend request.
-                    if (limitPrice.HasValue)
-                        request.LimitPrice = limitPrice.Value;
-                    if (stopPrice.HasValue)
-                        request.StopPrice = stopPrice.Value;
-
-                    return _client.SendMessage(
-                        request,
-                        clientMsgId: cid,
-                        cancellationToken: ct);
-                },
-                static payload => ProtoOAExecutionEvent.Parser.ParseFrom(payload),
-                cancellationToken),
-            isSubmissionRequested: false);
+        return BrokerSubmissionGuard.RunAsync(
+            async onSend =>
+            {
+                await RunAsync(cancellationToken);
+                // The request carries no order type, so the order is read back from the broker.
+                var reconcile = await ReconcileAsync(cancellationToken);
+                var existing = reconcile.Order.FirstOrDefault(order => order.OrderId == orderId)
+                    ?? throw new InvalidDataException($"cTrader reconciliation did not return order {orderId}.");
+                int? digits = existing.OrderType == ProtoOAOrderType.StopLimit
+                    ? (await GetSymbolDetailsAsync(existing.TradeData.SymbolId, cancellationToken)).Digits
+                    : null;
+                var request = BuildAmendOrderRequest(configuration.AccountId, existing, limitPrice, stopPrice, digits);
+                onSend();
+                return await SendAsync<ProtoOAExecutionEvent>(request, ProtoOAPayloadType.ProtoOaAmendOrderReq, cancellationToken, 5, 1);
+            },
+            markExitOrder: false);
     }
 
     /// <summary>
@@ -207,7 +155,7 @@ public sealed partial class CTraderClient
 
         entryProtection.EnsureValid();
 
-        if (entryProtection.Kind == BrokerEntryProtectionKind.ImmediateTradeSide)
+        if (entryProtection.Kind == BrokerEntryProtectionKind.AbsolutePrices)
         {
             if (!allowAbsolutePrices)
                 throw new NotSupportedException("The cTrader NewOrderReq wire protocol has no documented native side-aware wide-stop compound field; native wide-stop submission is rejected instead of being synthesized from a stale quote.");
@@ -219,7 +167,7 @@ public sealed partial class CTraderClient
         }
 
         // Any kind other than the two handled ones is rejected rather than ignored.
-        if (entryProtection.Kind != BrokerEntryProtectionKind.RelativeDistance)
+        if (entryProtection.Kind != BrokerEntryProtectionKind.RelativeDistances)
             throw new NotSupportedException($"cTrader entry protection Kind={entryProtection.Kind} is not supported for new order requests.");
 
         if (entryProtection.StopLoss is { } nativeStopLoss)

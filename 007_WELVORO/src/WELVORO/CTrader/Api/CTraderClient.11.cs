@@ -1,4 +1,5 @@
 using System.Net.Sockets;
+using WELVORO.Core.LiveBroker;
 using Google.Protobuf;
 using Localization;
 using Microsoft.Extensions.Logging;
@@ -11,6 +12,18 @@ public sealed partial class CTraderClient : IDisposable
 {
     private sealed partial class NewOrderContext
     {
+        public CTraderClient Owner = null!;
+        public CancellationToken Token;
+        public long SymbolId;
+        public ProtoOAOrderType OrderType;
+        public ProtoOATradeSide Side;
+        public long Volume;
+        public double? LimitPrice;
+        public double? StopPrice;
+        public string? Label;
+        public string? Comment;
+        public BrokerEntryProtection? Protection;
+
         internal async Task<ProtoOAExecutionEvent> SendPendingAsync(Action onSending)
         {
             // Market orders are rejected before any connection or lookup work.

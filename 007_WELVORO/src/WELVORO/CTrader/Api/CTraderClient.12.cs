@@ -12,6 +12,39 @@ public sealed partial class CTraderClient : IDisposable
 {
     private sealed partial class ExecutionEventHandler
     {
+        public CTraderClient Client = null!;
+        public ICTraderConnection ExpectedConnection = null!;
+        /// <summary>The quote epoch this binding was made under; TryApplySpotEvent drops older ones.</summary>
+        public long AccountId2;
+
+        internal void DispatchMessage(ProtoMessage message) {
+            if (Client.activeConnection != ExpectedConnection) {
+                return;
+            }
+
+            if (Client.TryHandleMessage(message, Client.accountAuthorized, out var reason)) {
+                Client.ReplaceHub(ExpectedConnection, reason);
+            }
+        }
+
+        internal void DispatchSpotEvent(ProtoOASpotEvent spotEvent) {
+            if (Client.activeConnection != ExpectedConnection) {
+                return;
+            }
+
+            Client.ApplySpotEvent(spotEvent);
+            if (!Client.TryApplySpotEvent(spotEvent, AccountId2, out var merged)) {
+                return;
+            }
+
+            try {
+                Client.spotEventHandler?.Invoke(Client, merged!);
+            }
+            catch (Exception ex) {
+                Client.logger?.LogWarning(ex, "cTrader spot event subscriber failed for symbol {SymbolId}.", spotEvent.SymbolId);
+            }
+        }
+
         internal void HandleExecutionEvent(ProtoOAExecutionEvent executionEvent) {
             // Events from a connection other than the one this handler was bound to are dropped,
             // so a replaced connection cannot deliver late events.
@@ -110,7 +143,8 @@ public sealed partial class CTraderClient : IDisposable
         };
         await SendAsync<ProtoOAAccountAuthRes>(request, ProtoOAPayloadType.ProtoOaAccountAuthReq, cancellationToken, 30, 2);
         // Reached only when the auth request did not throw.
-        ClearSignInRegistry();
+        CTraderSignInRegistry.Clear(registryKey);
+        accountAuthorized = true;
         logger?.LogInformation(Localization.StringTable.CachedString735(), configuration.AccountId);
     }
 

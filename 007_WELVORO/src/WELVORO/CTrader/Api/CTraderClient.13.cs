@@ -29,19 +29,18 @@ public sealed partial class CTraderClient : IDisposable
         lock (subscriptionLock)
         {
             if (!activeSubscriptions.Contains(symbolId))
-                return LiveBrokerSpotSubscriptionState.NotSubscribed;
+                return LiveBrokerSpotSubscriptionState.NotTracked;
             pendingChanges = hasPendingChanges;
         }
         // The connection is checked only after the lookup, so an unknown symbol returns
         // NotSubscribed even while disconnected.
         if (!IsConnected)
             throw new CTraderTransportDisconnectedException("SUBSCRIBE_SPOTS precondition failed: transport is disconnected.");
-        var subscribed = await SubscribeSpotsCore(new ReadOnlyList<long>(symbolId), pendingChanges, SpotSubscribeMode.Probe, ct);
-        // Any returned symbol counts as confirmation; an empty result means Unconfirmed, not
-        // NotSubscribed.
+        var subscribed = await SubscribeSpotsCore([symbolId], pendingChanges, SpotSubscribeMode.Probe, ct);
+        // Any returned symbol counts as confirmation; an empty result leaves it untracked.
         return subscribed.Count > 0
             ? LiveBrokerSpotSubscriptionState.Confirmed
-            : LiveBrokerSpotSubscriptionState.Unconfirmed;
+            : LiveBrokerSpotSubscriptionState.NotTracked;
     }
 
     private async Task<ICTraderConnection> ConnectAsync2(string host, CancellationToken ct)
@@ -49,7 +48,7 @@ public sealed partial class CTraderClient : IDisposable
         Interlocked.Increment(ref cacheVersion);
         // The version is bumped even when this cancellation check throws.
         ct.ThrowIfCancellationRequested();
-        var connection = transportClientFactory.Create(host, ResolvePort(), ApiInfo.ConnectionTimeout);
+        var connection = transportClientFactory.Schedule(host, ResolvePort(), ApiInfo.ConnectionTimeout);
         connection.SubscribeErrors(ex => HandleTransportFault(connection, ex));
         try
         {

@@ -25,7 +25,7 @@ public sealed partial class CTraderClient : IDisposable
             ObjectDisposedException.ThrowIf(isClosing, this);
             ICTraderConnection? connection = activeConnection;
             // Reuse only when the link is up and the session is marked ready.
-            if (connection != null && connection.IsConnected && sessionReady)
+            if (connection != null && connection.IsConnected && applicationAuthenticated)
             {
                 return;
             }
@@ -43,7 +43,7 @@ public sealed partial class CTraderClient : IDisposable
             {
                 try
                 {
-                    await RunSessionAsync(linkedToken);
+                    await AuthorizeApplicationAsync(linkedToken);
                 }
                 catch
                 {
@@ -63,7 +63,7 @@ public sealed partial class CTraderClient : IDisposable
         }
     }
 
-    private async Task EnsureConnectedAsync(CancellationToken cancellationToken)
+    private async Task RunAsync(CancellationToken cancellationToken)
     {
         if (IsConnected)
         {

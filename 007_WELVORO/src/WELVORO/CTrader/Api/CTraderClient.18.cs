@@ -30,8 +30,8 @@ namespace WELVORO.CTrader.Api
                 req,
                 ProtoOAPayloadType.ProtoOaSymbolsListReq,
                 ct,
-                ownerCost: 15,
-                queueCost: 3);
+                15,
+                3);
 
             // ToArray copies the repeated field, so the caller gets its own array apart from the
             // response message.
@@ -56,13 +56,13 @@ namespace WELVORO.CTrader.Api
             ValidateRange(fromTimestamp, toTimestamp, StringTable.CachedString785());
 
             // OrderId is the key for each collected order.
-            IReadOnlyCollection<ProtoOAOrder> orders = await AsyncRangeSearch.CollectAsync<ProtoOAOrder>(
-                fromTimestamp,
-                toTimestamp,
-                maxCount,
-                StringTable.CachedString785(),
+            IReadOnlyCollection<ProtoOAOrder> orders = await AsyncRangeSearch.SearchAsync<ProtoOAOrder>(
                 GetOrdersPageAsync,
                 order => order.OrderId,
+                maxCount,
+                fromTimestamp,
+                toTimestamp,
+                StringTable.CachedString785(),
                 cancellationToken).ConfigureAwait(false);
 
             // The collected orders are re-sorted newest first by last update, with OrderId
@@ -100,7 +100,7 @@ namespace WELVORO.CTrader.Api
             // UnitsPerLot 100,000 and a minimum and step of 0.01 lot.
             return new LiveBrokerQuantityContract
             {
-                QuantityUnit = OrderQuantityUnit.Lot,
+                QuantityUnit = OrderQuantityUnit.Lots,
                 UnitsPerLot = symbol.LotSize / 100m,
                 ContractMultiplier = symbol.LotSize / 100m,
                 MinimumQuantity = symbol.MinVolume / (decimal)symbol.LotSize,
@@ -139,8 +139,8 @@ namespace WELVORO.CTrader.Api
                 request,
                 ProtoOAPayloadType.ProtoOaGetPositionUnrealizedPnlReq,
                 cancellationToken,
-                ownerCost: 15,
-                queueCost: 1);
+                15,
+                1);
 
             // Entries are stamped with the local UTC time at conversion, not a server time.
             return CTraderPositionUnrealizedPnlProtocol.ToBrokerMap(response, DateTime.UtcNow);

@@ -10,9 +10,19 @@ public sealed partial class CTraderClient : IDisposable
     // ── Tick data ─────────────────────────────────────────────────────────
 
     /// <summary>
+    /// Counts the page requests of one tick-data stream for its closing log line.
+    /// </summary>
+    private sealed class FetchContext
+    {
+        public int RequestCount;
+
+        public int Next() => ++RequestCount;
+    }
+
+    /// <summary>
     /// Stream tick data for a time range, requested in chunks of at most one week.
     /// </summary>
-    private async IAsyncEnumerable<(long, long)> GetTickDataAsync(
+    public async IAsyncEnumerable<(long, long)> GetTickDataAsync(
         long accountId,
         ProtoOAQuoteType quoteType,
         long rangeStart,

@@ -41,13 +41,13 @@ public sealed partial class CTraderClient : IDisposable
         }
 
         var result =
-            await AsyncRangeSearch.A<ProtoOADeal>(
-                    fromTs,
-                    toTs,
-                    maxPages,
-                    nameof(GetDealsAsync),
+            await AsyncRangeSearch.SearchAsync<ProtoOADeal>(
                     Page,
                     d => d.DealId,
+                    maxPages,
+                    fromTs,
+                    toTs,
+                    nameof(GetDealsAsync),
                     ct)
                 .ConfigureAwait(false);
 

@@ -51,8 +51,8 @@ public sealed partial class CTraderClient : IDisposable
             reentrancyFlag.Value = true;
             try
             {
-                await RunSessionAsync(ct);
-                await DisconnectAsync(ct);
+                await AuthorizeApplicationAsync(ct);
+                await AuthorizeAccountAsync(configuration.AccessToken, ct);
                 logger?.LogInformation(Localization.StringTable.CachedString822(), configuration.AccountId);
                 // Set only once every session step has succeeded.
                 connected = true;

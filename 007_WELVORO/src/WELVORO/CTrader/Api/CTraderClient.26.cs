@@ -15,6 +15,20 @@ public sealed partial class CTraderClient : IDisposable
         return await RefreshAccessTokenAsync(cancellationToken);
     }
 
+    /// <summary>
+    /// Opens an application-authenticated connection for the token refresh when none is up. The
+    /// refresh runs under disposeGate, so this does not take it again.
+    /// </summary>
+    private async Task StopAsync(CancellationToken cancellationToken)
+    {
+        if (activeConnection is { IsConnected: true } && applicationAuthenticated)
+            return;
+
+        var connection = await ConnectAsync2(ResolveHost(), cancellationToken);
+        Interlocked.Exchange(ref activeConnection, connection)?.Dispose();
+        await AuthorizeApplicationAsync(cancellationToken);
+    }
+
     public async Task<string> RefreshAccessTokenAsync(CancellationToken cancellationToken = default)
     {
         // Captured before any lock, so a different stored refresh token found later shows that

@@ -43,7 +43,7 @@ public sealed partial class CTraderClient : IDisposable
             logger?.LogWarning(error, Localization.StringTable.CachedString835());
         }
 
-        var accessToken = await ResolveAccessTokenAsync(ct);
+        var accessToken = await RefreshAccessAsync(ct);
         // Without a token there is nothing to sign in with, so the original fault is rethrown as
         // the inner exception.
         if (string.IsNullOrWhiteSpace(accessToken))
@@ -54,7 +54,7 @@ public sealed partial class CTraderClient : IDisposable
 
         logger?.LogInformation(Localization.StringTable.CachedString838());
         configuration.AccessToken = accessToken;
-        await SubscribeAsync(accessToken, ct);
+        await AuthorizeAccountAsync(accessToken, ct);
     }
 
     /// <summary>Resubscribe to all previously subscribed symbols after reconnect.</summary>

@@ -53,8 +53,7 @@ public sealed partial class CTraderClient : IDisposable
             cancellationToken);
 
     /// <summary>
-    /// A lifetime of zero or less is stored as DateTimeOffset.MaxValue, which treats the token as
-    /// never expiring.
+    /// A lifetime of zero or less writes no expiry, which leaves the token lifetime unknown.
     /// </summary>
     public static Task SeedCredentialCacheAsync(
         CTraderConfiguration config,
@@ -62,18 +61,10 @@ public sealed partial class CTraderClient : IDisposable
         string refreshToken,
         long expiresInSeconds,
         CancellationToken cancellationToken = default) =>
-        CTraderApplicationCredentials.SeedBrokerCredentialAsync(
-            BuildEndpointKey(config),
-            new BrokerCredential(
-                accessToken,
-                refreshToken,
-                DateTimeOffset.MinValue,
-                expiresInSeconds <= 0
-                    ? DateTimeOffset.MaxValue
-                    : DateTimeOffset.UtcNow.AddSeconds(expiresInSeconds),
-                AccountId: config.CredentialCacheAccountId ?? config.AccountId,
-                AccountNumber: config.AccountId.ToString(CultureInfo.InvariantCulture)),
-            cancellationToken);
+        SeedCredentialsFileAsync(
+            Path.Combine(CTraderApplicationCredentials.GetStateDirectory(), BuildEndpointKey(config)),
+            Path.Combine(CTraderApplicationCredentials.GetStateDirectory(), BuildEndpointKey(config)) + "." + Guid.NewGuid().ToString("N") + ".tmp",
+            BuildCredentialsJson(accessToken, refreshToken, expiresInSeconds));
 
     /// <summary>
     /// Returns the credential cache file name for the given configuration.
@@ -189,14 +180,14 @@ public sealed partial class CTraderClient : IDisposable
         Dictionary<string, long> symbolsByName = new Dictionary<string, long>(lightSymbols.Count, StringComparer.OrdinalIgnoreCase);
         foreach (var symbol in lightSymbols)
         {
-            if (string.IsNullOrWhiteSpace(symbol.symbolName))
+            if (string.IsNullOrWhiteSpace(symbol.SymbolName))
             {
                 continue;
             }
 
             // Names are trimmed, and the keys compare case-insensitively. Two names that differ
             // only in case or surrounding spaces collapse into one entry, and the last one wins.
-            symbolsByName[symbol.symbolName!.Trim()] = symbol.symbolId;
+            symbolsByName[symbol.SymbolName!.Trim()] = symbol.SymbolId;
         }
 
         return symbolsByName;
@@ -214,16 +205,16 @@ public sealed partial class CTraderClient : IDisposable
         }
 
         try {
-            var symbols = await FetchLightSymbolsAsync(cancellationToken);
+            var symbols = await GetLightSymbolsAsync(cancellationToken);
             Dictionary<string, long> symbolsByName = new Dictionary<string, long>(symbols.Count, StringComparer.OrdinalIgnoreCase);
             foreach (var symbol in symbols)
             {
-                if (string.IsNullOrWhiteSpace(symbol.symbolName))
+                if (string.IsNullOrWhiteSpace(symbol.SymbolName))
                 {
                     continue;
                 }
 
-                symbolsByName[symbol.symbolName!.Trim()] = symbol.symbolId;
+                symbolsByName[symbol.SymbolName!.Trim()] = symbol.SymbolId;
             }
 
             var refreshedAtUtc = DateTime.UtcNow;
@@ -383,13 +374,13 @@ public sealed partial class CTraderClient : IDisposable
             try
             {
                 var fileContent = File.ReadAllText(cachedPath);
-                var payload = JsonSerializer.Deserialize<CachedSymbolListPayload>(fileContent);
+                var payload = JsonSerializer.Deserialize<AccountSession>(fileContent);
                 if (payload?.Symbols.Count is not > 0)
                 {
                     continue;
                 }
 
-                var match = payload.Symbols.FirstOrDefault(symbol => string.Equals(symbol.symbolName, symbolName, StringComparison.OrdinalIgnoreCase));
+                var match = payload.Symbols.Keys.FirstOrDefault(name => string.Equals(name, symbolName, StringComparison.OrdinalIgnoreCase));
                 if (match is null)
                 {
                     continue;
@@ -397,7 +388,7 @@ public sealed partial class CTraderClient : IDisposable
 
                 // The id is returned from the in-memory map, not from the file entry. A name found
                 // in the file but missing from memory yields null.
-                if (symbolIdsByName.TryGetValue(match.symbolName, out var cachedId) && cachedId > 0)
+                if (symbolIdsByName.TryGetValue(match, out var cachedId) && cachedId > 0)
                 {
                     return cachedId;
                 }

@@ -29,7 +29,7 @@ public sealed partial class CTraderClient : IDisposable
             cancellationToken).ConfigureAwait(false);
         // Broker failures and timeouts surface as exceptions, so reaching this line always means
         // the broker acknowledged.
-        return LiveBrokerSpotSubscriptionState.Active;
+        return LiveBrokerSpotSubscriptionState.Confirmed;
     }
 
     private async Task SendSpotSubscriptions(
@@ -312,26 +312,10 @@ public sealed partial class CTraderClient : IDisposable
         bool? enableExtendedHours = null,
         CancellationToken cancellationToken = default)
     {
-        return BrokerSubmissionGuard.RunPreDispatchNotSentAsync<ProtoOAExecutionEvent>(
-            async bind =>
-            {
-                // The request is built inside the guarded delegate, so its argument checks run
-                // under the guard as well.
-                var request = BuildNewOrderRequest(
-                    AccountId,
-                    symbolId,
-                    side,
-                    volume,
-                    label,
-                    comment,
-                    entryProtection);
-
-                return await SendOrderAsync(
-                        request,
-                        bind,
-                        cancellationToken)
-                    .ConfigureAwait(false);
-            },
+        // The request is built inside the guarded call, so its argument checks run under the
+        // guard as well.
+        return BrokerSubmissionGuard.RunAsync(
+            onSent => SendWithCallbackAsync(symbolId, side, volume, label, comment, entryProtection, onSent, cancellationToken),
             false);
     }
 
@@ -351,29 +335,13 @@ public sealed partial class CTraderClient : IDisposable
         bool? enableExtendedHours = null,
         CancellationToken cancellationToken = default)
     {
-        return BrokerSubmissionGuard.RunPreDispatchNotSentAsync<ProtoOAExecutionEvent>(
-            async bind =>
-            {
-                var request = BuildNewOrderRequest(
-                    AccountId,
-                    symbolId,
-                    orderType,
-                    side,
-                    volume,
-                    limitPrice,
-                    stopPrice,
-                    null,
-                    label,
-                    comment,
-                    entryProtection);
-
-                return await SendOrderAsync(
-                        request,
-                        bind,
-                        cancellationToken)
-                    .ConfigureAwait(false);
-            },
-            false);
+        var context = new NewOrderContext
+        {
+            Owner = this, Token = cancellationToken, SymbolId = symbolId, OrderType = orderType, Side = side,
+            Volume = volume, LimitPrice = limitPrice, StopPrice = stopPrice, Label = label, Comment = comment,
+            Protection = entryProtection
+        };
+        return BrokerSubmissionGuard.RunAsync(context.SendPendingAsync, false);
     }
 
     /// <summary>

@@ -136,10 +136,10 @@ public sealed partial class CTraderClient : IDisposable
         // A cached entry is used only when no refresh is forced and its stored version matches the
         // current cacheVersion.
         if (!forceRefresh && TryGetCachedSymbol(symbolId, out var symbol)) return symbol!;
-        _ = AdvanceSymbolCacheEpoch();
+        _ = Interlocked.Increment(ref cacheVersion);
 
         // Need to fetch from API — request full symbol details
-        return await GetSymbolDetailsSingleAsync(symbolId, cancellationToken).ConfigureAwait(false);
+        return await GetSymbolByIdAsync(symbolId, true, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -148,7 +148,7 @@ public sealed partial class CTraderClient : IDisposable
     public async Task<IReadOnlyDictionary<long, ProtoOASymbol>> GetSymbolDetailsBatchAsync(
         IReadOnlyList<long> symbolIds, CancellationToken cancellationToken = default)
     {
-        return await FetchSymbolDetailsBatchAsync(symbolIds, cancellationToken).ConfigureAwait(false);
+        return await GetSymbolsByIdAsync(symbolIds, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -174,30 +174,16 @@ public sealed partial class CTraderClient : IDisposable
     public async Task<LiveBrokerQuantityContract> GetQuantityContractAsync(long symbolId,
         CancellationToken cancellationToken = default)
     {
-        var symbol = await GetSymbolDetailsAsync(symbolId, cancellationToken).ConfigureAwait(false);
-        return new LiveBrokerQuantityContract
-        {
-            TotalQuantity = symbol.MaxVolume,
-            MinQuantity = symbol.MinVolume,
-            QuantityStep = symbol.StepVolume
-        };
+        return await GetSymbolQuantityContractAsync(symbolId, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
-    ///     Gets the top-of-book price contract (bid set, ask set) for a symbol.
+    ///     Gets the price contract (price precision) for a symbol.
     /// </summary>
     public async Task<LiveBrokerPriceContract> GetPriceContractAsync(long symbolId,
         CancellationToken cancellationToken = default)
     {
-        var symbol = await GetSymbolDetailsAsync(symbolId, cancellationToken).ConfigureAwait(false);
-
-        return new LiveBrokerPriceContract
-        {
-            BidSizes = [],
-            BidPrices = [],
-            AskPrices = [],
-            AskSizes = []
-        };
+        return await GetSymbolPriceContractAsync(symbolId, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -206,26 +192,7 @@ public sealed partial class CTraderClient : IDisposable
     public async Task<ProtoOAExecutionEvent> CancelOrderAsync(long orderId,
         CancellationToken cancellationToken = default)
     {
-        var client = _connectionManager.RequireClient();
-        var command = new ProtoOACancelOrderReq
-        {
-            CtidTraderAccountId = _accountId,
-            OrderId = orderId
-        };
-
-        var resp = await client.SendOrderRequestAsync(command, cancellationToken).ConfigureAwait(false);
-
-        // An order error event becomes an exception carrying its code, description and message.
-        // Any other response type yields an empty event instead of an error.
-        return resp switch
-        {
-            ProtoOAExecutionEvent evt => evt,
-
-            ProtoOAOrderErrorEvent err => throw new InvalidDataException(
-                $"Order submission failed (Code {err.ErrorCode}): {err.Description} (Message {err.Message})"),
-
-            _ => new ProtoOAExecutionEvent()
-        };
+        return await ExecuteCancelAsync(orderId, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -234,12 +201,12 @@ public sealed partial class CTraderClient : IDisposable
     public async Task<IReadOnlyList<ProtoOADeal>> GetRecentDealHistoryAsync(long fromTimestamp, long toTimestamp,
         int limit = 250, CancellationToken cancellationToken = default)
     {
-        var (result, _) = await GetDealsAsync(
+        var result = await GetDealsAsync(
             fromTimestamp,
             toTimestamp,
             limit,
             null,
             cancellationToken).ConfigureAwait(false);
-        return result;
+        return result.ToList();
     }
 }

@@ -16,19 +16,14 @@ public sealed partial class CTraderClient : IDisposable {
     /// </summary>
     public async Task<CTraderDealHistoryPage> GetDealHistoryPageAsync(long fromTimestamp, long toTimestamp, int pageSize, CancellationToken cancellationToken = default) {
         var req = new ProtoOADealListReq {
-            CtidTraderAccountId = _accountId,
+            CtidTraderAccountId = configuration.AccountId,
             FromTimestamp = fromTimestamp,
             ToTimestamp = toTimestamp,
             MaxRows = (int)Math.Clamp(pageSize, 1, int.MaxValue)
         };
-        var receiveTask = WaitForResponseAsync<ProtoOADealListRes>(ProtoOAPayloadType.ProtoOaDealListRes, cancellationToken);
-        await SendAsync(req, ProtoOAPayloadType.ProtoOaDealListReq, cancellationToken);
         // Throws TimeoutException after 60 s.
-        var resp = await receiveTask.WaitAsync(TimeSpan.FromSeconds(60), cancellationToken);
-        return new CTraderDealHistoryPage {
-            Deals = resp.Deal,
-            HasMore = resp.HasMore
-        };
+        var resp = await SendAsync<ProtoOADealListRes>(req, ProtoOAPayloadType.ProtoOaDealListReq, cancellationToken, 60);
+        return new CTraderDealHistoryPage(resp.Deal, resp.HasMore);
     }
 
     /// <summary>
@@ -97,16 +92,14 @@ public sealed partial class CTraderClient : IDisposable {
         long currentFrom = fromTimestamp;
         while (currentFrom <= toTimestamp) {
             var req = new ProtoOAGetTrendbarsReq {
-                CtidTraderAccountId = _accountId,
+                CtidTraderAccountId = configuration.AccountId,
                 SymbolId = symbolId,
                 Period = period,
                 FromTimestamp = currentFrom,
                 ToTimestamp = toTimestamp
             };
 
-            var receiveTask = WaitForResponseAsync<ProtoOAGetTrendbarsRes>(ProtoOAPayloadType.ProtoOaGetTrendbarsRes, cancellationToken);
-            await SendAsync(req, ProtoOAPayloadType.ProtoOaGetTrendbarsReq, cancellationToken);
-            var resp = await receiveTask.WaitAsync(TimeSpan.FromSeconds(60), cancellationToken);
+            var resp = await SendAsync<ProtoOAGetTrendbarsRes>(req, ProtoOAPayloadType.ProtoOaGetTrendbarsReq, cancellationToken, 60);
             {
                 // An empty page ends the stream.
                 if (resp.Trendbar == null || resp.Trendbar.Count == 0) break;

@@ -42,6 +42,114 @@ public sealed partial class CTraderClient : IDisposable
         where TResponse : IMessage, new()
         => SendAsync<TResponse>(request, expectedPayload, ct, requestTimeoutSeconds, maxAttempts, allowSessionRefresh: true);
 
+    /// <summary>
+    /// Sends one request on the active connection and waits for the response it expects, matched
+    /// by client message id. Requests of one throttle key run one at a time and are spaced by
+    /// SendInternalAsync. An error response becomes a CTraderApiException; one that carries a
+    /// retry-after is waited out and sent again while attempts remain, and an authorization
+    /// failure renews the access token once when allowSessionRefresh is set.
+    /// </summary>
+    private async Task<TResponse> SendAsync<TResponse>(
+        IMessage request,
+        ProtoOAPayloadType expectedPayload,
+        CancellationToken ct,
+        int requestTimeoutSeconds,
+        int maxAttempts,
+        bool allowSessionRefresh)
+        where TResponse : IMessage, new()
+    {
+        uint responsePayload = ToErrorCode(expectedPayload)
+            ?? throw new ArgumentOutOfRangeException(nameof(expectedPayload), expectedPayload, "No response is known for this request.");
+        for (int attempt = 1; ; attempt++)
+        {
+            var throttle = GetThrottle(expectedPayload);
+            if (throttle != null)
+                await throttle.WaitAsync(ct);
+            try
+            {
+                await SendInternalAsync(expectedPayload, ct);
+                return await ExchangeAsync<TResponse>(request, expectedPayload, responsePayload, requestTimeoutSeconds, ct);
+            }
+            catch (CTraderApiException ex) when (attempt < maxAttempts && IsRetryable(ex))
+            {
+                MarkRetryAfter(expectedPayload, ex.RetryAfterSeconds);
+            }
+            catch (CTraderApiException ex) when (allowSessionRefresh && IsTransientError(expectedPayload)
+                && expectedPayload != ProtoOAPayloadType.ProtoOaAccountAuthReq && ContainsSignInHint(ex.Message))
+            {
+                // One renewal per call: the retried request is sent without another refresh.
+                allowSessionRefresh = false;
+                await AuthorizeAccountAsync(await RefreshAccessAsync(ct), ct);
+            }
+            finally
+            {
+                throttle?.Release();
+            }
+        }
+    }
+
+    private async Task<TResponse> ExchangeAsync<TResponse>(
+        IMessage request,
+        ProtoOAPayloadType requestPayload,
+        uint responsePayload,
+        int requestTimeoutSeconds,
+        CancellationToken ct)
+        where TResponse : IMessage, new()
+    {
+        var connection = activeConnection
+            ?? throw new CTraderTransportDisconnectedException($"{requestPayload} was not sent: no open cTrader connection.");
+        var clientMessageId = Guid.NewGuid().ToString("N");
+        var reply = new TaskCompletionSource<ProtoMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
+        // Subscribed before sending, so a fast reply cannot pass unseen.
+        using var subscription = connection.ObserveMessages<ProtoMessage>().Subscribe(
+            message =>
+            {
+                if (message.ClientMsgId == clientMessageId)
+                    reply.TrySetResult(message);
+            },
+            error => reply.TrySetException(new CTraderTransportDisconnectedException($"{requestPayload} failed: the connection closed.", error)));
+        await connection.SendAsync(request, requestPayload, clientMessageId);
+
+        ProtoMessage response;
+        try
+        {
+            response = await reply.Task.WaitAsync(TimeSpan.FromSeconds(Math.Max(1, requestTimeoutSeconds)), ct);
+        }
+        catch (TimeoutException ex)
+        {
+            throw new TimeoutException($"cTrader did not answer {requestPayload} within {requestTimeoutSeconds} s.", ex);
+        }
+
+        if (response.PayloadType == responsePayload)
+        {
+            var result = new TResponse();
+            result.MergeFrom(response.Payload);
+            return result;
+        }
+
+        switch ((ProtoOAPayloadType)response.PayloadType)
+        {
+            case ProtoOAPayloadType.ProtoOaErrorRes:
+                var error = ProtoOAErrorRes.Parser.ParseFrom(response.Payload);
+                int retryAfterSeconds;
+                try
+                {
+                    retryAfterSeconds = ParseProtoField(response.Payload);
+                }
+                catch (InvalidDataException)
+                {
+                    retryAfterSeconds = 0;
+                }
+
+                throw new CTraderApiException(error.ErrorCode, error.Description, retryAfterSeconds);
+            case ProtoOAPayloadType.ProtoOaOrderErrorEvent:
+                var orderError = ProtoOAOrderErrorEvent.Parser.ParseFrom(response.Payload);
+                throw new CTraderApiException(orderError.ErrorCode, orderError.Description, 0);
+            default:
+                throw new InvalidDataException($"cTrader answered {requestPayload} with payload type {response.PayloadType}.");
+        }
+    }
+
     internal static int ParseProtoField(ByteString bytes)
     {
         ArgumentNullException.ThrowIfNull(bytes);

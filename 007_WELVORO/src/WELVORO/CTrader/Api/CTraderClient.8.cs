@@ -179,7 +179,7 @@ public sealed partial class CTraderClient : IDisposable
         // Only the raw message stream is given an error callback. The typed streams below have
         // none.
         messageSubscription = handler.ExpectedConnection.ObserveMessages<ProtoMessage>()
-            .Subscribe(handler.DispatchMessage, DelegateCache.Instance.IgnoreError);
+            .Subscribe(handler.DispatchMessage, static _ => { });
         heartbeatTimer = activeConnection.ObserveMessages<ProtoOASpotEvent>()
             .Subscribe(handler.DispatchSpotEvent);
         executionSubscription = activeConnection.ObserveMessages<ProtoOAExecutionEvent>()

@@ -102,7 +102,7 @@ public sealed partial class CTraderClient : IDisposable
         transport.Dispose();
         if (Volatile.Read(ref activeHub) == transport)
             RaiseTransportLost(transport, StringTable.LoadString412(), null);
-        _appAuthed = false;
+        applicationAuthenticated = false;
         connected = false;
         return true;
     }
@@ -170,7 +170,7 @@ public sealed partial class CTraderClient : IDisposable
             }
             activeConnection?.Dispose();
             activeConnection = null;
-            _appAuthed = false;
+            applicationAuthenticated = false;
             connected = false;
         }
         finally

@@ -89,6 +89,8 @@ public sealed partial class CTraderClient : IDisposable
     private ICTraderConnection? activeConnection;
     private bool trustWindowsRootCertificates;
     private volatile bool connected;
+    private volatile bool applicationAuthenticated;
+    private volatile bool accountAuthorized;
     private volatile bool isClosing;
     private int disposeFlag;
     private IDisposable? heartbeatTimer;
@@ -359,7 +361,7 @@ public sealed partial class CTraderClient : IDisposable
         cancellationToken.Register(verifier.Dispose);
         try
         {
-            await verifier.ConnectOpenApiAsync().ConfigureAwait(false);
+            await verifier.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
             // The flag is cleared before Dispose, so IsConnected already reads false while
             // teardown runs.
             verifier.connected = false;

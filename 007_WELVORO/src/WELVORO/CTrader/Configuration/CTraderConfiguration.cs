@@ -48,6 +48,9 @@ public sealed class CTraderConfiguration
     /// <summary>WebSocket port.</summary>
     public int? Port { get; set; }
 
+    /// <summary>How long a subscribe or unsubscribe request waits for the broker's acknowledgement.</summary>
+    public TimeSpan BrokerCancelAckTimeout { get; set; } = TimeSpan.FromSeconds(30);
+
     // -- Validation ------------------------------------------------------------
     /// <summary>
     /// Returns <c>true</c> when a selected cTrader account supplies the broker

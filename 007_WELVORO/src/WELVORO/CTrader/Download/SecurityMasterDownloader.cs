@@ -58,7 +58,7 @@ public sealed partial class SecurityMasterDownloader
 
         // The method reuses a live connection and connects only when none exists.
         if (!_client.IsConnected)
-            await _client.ConnectAsync(cancellationToken);
+            await _client.ReconnectIfDisconnectedAsync(cancellationToken);
 
         var lightSymbols = await _client.GetLightSymbolsAsync(cancellationToken);
         _logger?.LogInformation("Found {SymbolCount} symbols", lightSymbols.Count);
@@ -112,7 +112,7 @@ public sealed partial class SecurityMasterDownloader
             // The category lookup wins only when it loaded and the symbol carries a category id.
             // Otherwise, the name decides the type.
             var securityType = cryptoCategoryIds is not null && symbol.HasSymbolCategoryId && cryptoCategoryIds.Contains(symbol.SymbolCategoryId)
-                ? nameof(WELVORO.Core.Models.Security.SecurityType.Crypto)
+                ? nameof(WELVORO.Core.Models.SecurityType.Crypto)
                 : ParseCurrencyPair(symbolName);
 
             // An absent or blank description falls back to the symbol name, which the property
@@ -174,7 +174,7 @@ public sealed partial class SecurityMasterDownloader
         // This runs only after the securities file was written, and it receives every name
         // classified as crypto, whether by category or by name.
         WELVORO.Core.Models.CTraderAssetClassRules.RegisterBrokerCrypto(allSymbols
-            .Where(s => string.Equals(s.SecurityType, nameof(WELVORO.Core.Models.Security.SecurityType.Crypto), StringComparison.OrdinalIgnoreCase))
+            .Where(s => string.Equals(s.SecurityType, nameof(WELVORO.Core.Models.SecurityType.Crypto), StringComparison.OrdinalIgnoreCase))
             .Select(s => s.SymbolName));
 
         var swapsPath = Path.Combine(outputFolder, $"{marketIdentifier}.swaps.json");
@@ -247,7 +247,7 @@ public sealed partial class SecurityMasterDownloader
         // The crypto check sees the original casing, while the pair check uses the upper-cased
         // copy.
         if (CTraderSymbolRules.IsCrypto(symbolName))
-            return nameof(WELVORO.Core.Models.Security.SecurityType.Crypto);
+            return nameof(WELVORO.Core.Models.SecurityType.Crypto);
 
         var currencies = new[]
         {
@@ -425,6 +425,12 @@ public sealed partial class SecurityMasterDownloader
         var bytes = JsonSerializer.SerializeToUtf8Bytes(schedules, CTraderJsonSerializerContext.Default.ListScheduleInfo);
         await WriteJsonAtomicAsync(path, bytes, cancellationToken).ConfigureAwait(false);
     }
+
+    /// <summary>
+    /// Writes the serialized list so a reader sees either the old file or the whole new one.
+    /// </summary>
+    internal static Task WriteJsonAtomicAsync(string path, byte[] bytes, CancellationToken cancellationToken)
+        => WELVORO.Core.IO.DurableAtomicFile.WriteAllBytesAsync(path, bytes, cancellationToken);
 
     /// <summary>
     /// Quotes a CSV field when it contains a quote, a comma or a line break.

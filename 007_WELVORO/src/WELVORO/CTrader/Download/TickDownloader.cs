@@ -69,7 +69,7 @@ public sealed partial class TickDownloader
         CancellationToken cancellationToken = default)
     {
         if (!_client.IsConnected)
-            await _client.ConnectAsync(cancellationToken);
+            await _client.ReconnectIfDisconnectedAsync(cancellationToken);
 
         var symbolId = await _client.GetSymbolIdAsync(symbolName, cancellationToken);
         if (!symbolId.HasValue)
@@ -301,18 +301,40 @@ public sealed partial class TickDownloader
         if (quote.HasValue)
             return new BidAskPair(quote.Value.Item1, quote.Value.Item2);
 
-        // For example, dir/name.ammb yields dir/name_bid.ammb and dir/name_ask.ammb.
+        // For example, dir/name.ammb yields dir/name_Bid.ammb and dir/name_Ask.ammb, the names the writer gives the raw files.
         var basePath = Path.Combine(
             Path.GetDirectoryName(tickPath)!,
             Path.GetFileNameWithoutExtension(tickPath));
 
-        var bid = ReadLastQuoteBefore(basePath + "_bid.ammb", day, BinaryBarReader.BarType.RawTick);
-        var ask = ReadLastQuoteBefore(basePath + "_ask.ammb", day, BinaryBarReader.BarType.RawTick);
+        var bid = ReadLastQuoteBefore(basePath + "_Bid.ammb", day, BinaryBarReader.BarType.TradeTick);
+        var ask = ReadLastQuoteBefore(basePath + "_Ask.ammb", day, BinaryBarReader.BarType.TradeTick);
 
         if (bid.HasValue && ask.HasValue)
             return new BidAskPair(bid.Value.Item1, ask.Value.Item1);
 
         return default;
+    }
+
+    /// <summary>
+    /// The last stored quote strictly before the day: bid and ask from the quote tick file, or the
+    /// price twice from a raw bid or ask tick file. Null when the file is missing or holds nothing
+    /// earlier.
+    /// </summary>
+    private static (decimal, decimal)? ReadLastQuoteBefore(string path, DateTime day, BinaryBarReader.BarType kind)
+    {
+        if (!File.Exists(path))
+            return null;
+
+        Tick? last = null;
+        var symbol = Symbol.Parse(Path.GetFileNameWithoutExtension(path));
+        foreach (var tick in BinaryBarReader.ReadTicksExactAsync(symbol, path, DateTime.MinValue, day.Date, TimeZoneInfo.Utc).ToBlockingEnumerable())
+            last = tick;
+
+        if (last is null)
+            return null;
+        if (kind != BinaryBarReader.BarType.QuoteTick)
+            return (last.Price, last.Price);
+        return last.BidPrice is { } bid && last.AskPrice is { } ask ? (bid, ask) : null;
     }
 
     internal static List<QuoteTick> MergeQuoteTicks(

@@ -94,7 +94,7 @@ public sealed class TrendbarDownloader
     {
         // Connects on first use, so callers need not open the client beforehand.
         if (!_client.IsConnected)
-            await _client.ConnectAsync(cancellationToken);
+            await _client.ReconnectIfDisconnectedAsync(cancellationToken);
 
         var symbolId = await _client.GetSymbolIdAsync(symbolName, cancellationToken);
         if (symbolId == null)
@@ -156,7 +156,7 @@ public sealed class TrendbarDownloader
         bool continueFromLast = false)
     {
         if (!_client.IsConnected)
-            await _client.ConnectAsync(cancellationToken);
+            await _client.ReconnectIfDisconnectedAsync(cancellationToken);
 
         var symbolIdResult = await _client.GetSymbolIdAsync(symbolName, cancellationToken);
         // An unknown symbol or missing details stops the download before any request for bars is

@@ -258,13 +258,13 @@ public sealed class CTraderReplicaVenueAdapter : ICTraderReplicaVenue
             toTimestamp,
             cancellationToken);
 
-    public IAsyncEnumerable<(long TimestampMs, long AskRaw)> GetTickDataAsync(
+    public IAsyncEnumerable<(long Timestamp, long Price)> GetTickDataAsync(
         long symbolId,
         ProtoOAQuoteType quoteType,
         long fromTimestamp,
         long toTimestamp,
         CancellationToken cancellationToken = default)
-        => InvokeAsyncEnumerable<(long TimestampMs, long AskRaw)>(
+        => InvokeAsyncEnumerable<(long Timestamp, long Price)>(
             "GetTickDataAsync",
             symbolId,
             quoteType,

@@ -109,11 +109,11 @@ public sealed class CTraderMinuteDataSchedule
         // NextUtc is missing as well.
         var startsAtRangeBoundary =
             gap.Kind is BinaryBarReader.TimestampGapKind.Leading
-                or BinaryBarReader.TimestampGapKind.WholeRange;
+                or BinaryBarReader.TimestampGapKind.EmptyWindow;
 
         var endsAtRangeBoundary =
             gap.Kind is BinaryBarReader.TimestampGapKind.Trailing
-                or BinaryBarReader.TimestampGapKind.WholeRange;
+                or BinaryBarReader.TimestampGapKind.EmptyWindow;
 
         // With PreviousUtc at 10:05:00 after a stored bar, the first missing minute is 10:06. For
         // a leading gap, 10:05:30 gives 10:06 and 10:05:00 gives 10:05.

@@ -107,7 +107,7 @@ public sealed class LocalDataHighWatermarkResolver
 
             // SpecifyKind only relabels the value and does no time-zone shift, so stored tick
             // times are taken as UTC exactly as read.
-            var candidate = DateTime.SpecifyKind(range.Value.LastUtc, DateTimeKind.Utc);
+            var candidate = DateTime.SpecifyKind(range.Value.MaxUtc, DateTimeKind.Utc);
             if (best == null || candidate > best.Value)
                 best = candidate;
         }
@@ -131,7 +131,7 @@ public sealed class LocalDataHighWatermarkResolver
             if (range == null)
                 continue;
 
-            var candidate = DateTime.SpecifyKind(range.Value.FirstUtc, DateTimeKind.Utc);
+            var candidate = DateTime.SpecifyKind(range.Value.MinUtc, DateTimeKind.Utc);
             if (best == null || candidate < best.Value)
                 best = candidate;
         }
@@ -156,7 +156,7 @@ public sealed class LocalDataHighWatermarkResolver
                 continue;
 
             // GetDateRange returns the bar open date; the last millisecond of that day marks the whole day as present.
-            var candidate = DateTime.SpecifyKind(range.Value.LastUtc.AddDays(1).AddMilliseconds(-1), DateTimeKind.Utc);
+            var candidate = DateTime.SpecifyKind(range.Value.MaxDate.AddDays(1).AddMilliseconds(-1), DateTimeKind.Utc);
             if (best == null || candidate > best.Value)
                 best = candidate;
         }
@@ -182,7 +182,7 @@ public sealed class LocalDataHighWatermarkResolver
 
             // The earliest daily value is the first bar's open date, not padded. Earliest and
             // latest together therefore cover whole days.
-            var candidate = DateTime.SpecifyKind(range.Value.FirstUtc, DateTimeKind.Utc);
+            var candidate = DateTime.SpecifyKind(range.Value.MinDate, DateTimeKind.Utc);
             if (best == null || candidate < best.Value)
                 best = candidate;
         }
@@ -207,7 +207,7 @@ public sealed class LocalDataHighWatermarkResolver
             if (range == null)
                 continue;
 
-            var candidate = DateTime.SpecifyKind(range.Value.FirstUtc, DateTimeKind.Utc);
+            var candidate = DateTime.SpecifyKind(range.Value.MinUtc, DateTimeKind.Utc);
             if (best == null || candidate < best.Value)
                 best = candidate;
         }
@@ -231,7 +231,7 @@ public sealed class LocalDataHighWatermarkResolver
             if (range == null)
                 continue;
 
-            var candidate = DateTime.SpecifyKind(range.Value.LastUtc, DateTimeKind.Utc);
+            var candidate = DateTime.SpecifyKind(range.Value.MaxUtc, DateTimeKind.Utc);
             if (best == null || candidate > best.Value)
                 best = candidate;
         }
@@ -244,10 +244,10 @@ public sealed class LocalDataHighWatermarkResolver
     /// </summary>
     private string GetSymbolFilePath(string categoryFolder, string resolutionFolder, string symbolCode)
     {
-        // Only the folder matching this one entry maps to Metal. Every other category, including
+        // Only the folder matching this one entry maps to CFD. Every other category, including
         // any added later, is treated as Forex when building the file name stem.
         var assetClass = categoryFolder == StringTable.StringEntry57()
-            ? AssetClass.Metal
+            ? AssetClass.CFD
             : AssetClass.Forex;
         var stem = DataPathResolver.GetFileNameStem(symbolCode, assetClass);
         // The path layout is data folder, category, market, resolution folder, then file stem plus

@@ -132,7 +132,7 @@ public sealed partial class WelvoroDataWriter
         foreach (var bar in bars)
         {
             var record = ToQuoteBarRecord(bar, scale);
-            recordsByTime[GetRecordKey(record)] = record;
+            recordsByTime[QuoteBarSortKey(record)] = record;
         }
 
         await WriteBarGroupsAsync(path, StringTable.LoadString534(), scale, recordsByTime, cancellationToken);

@@ -54,8 +54,8 @@ public sealed partial class WelvoroDataWriter
                 result.Add(record);
                 continue;
             }
-            long key = GetRecordKey(record);
-            long lastKey = GetRecordKey(result[^1]);
+            long key = QuoteBarSortKey(record);
+            long lastKey = QuoteBarSortKey(result[^1]);
             // Keys may repeat but never decrease; on a repeat the later quote wins.
             if (key > lastKey)
                 result.Add(record);
@@ -93,7 +93,7 @@ public sealed partial class WelvoroDataWriter
         if (records.Count == 0)
             return new IndexData(dataOffset, count, count, count, header.ToArray(), Array.Empty<byte>(), Array.Empty<byte>());
 
-        long firstKey = GetRecordKey(records[0]);
+        long firstKey = QuoteBarSortKey(records[0]);
         uint start = count;
         // The stored tail is searched only when the new data starts at or before the last stored
         // key; otherwise start stays at count and everything is appended.
@@ -125,7 +125,7 @@ public sealed partial class WelvoroDataWriter
         {
             existing[i] = ParseQuoteBar(oldBytes.AsSpan(i * 48, 48));
             // Stored keys in the tail must strictly increase, or the merge below would be wrong.
-            if (i > 0 && GetRecordKey(existing[i]) <= GetRecordKey(existing[i - 1])) return null;
+            if (i > 0 && QuoteBarSortKey(existing[i]) <= QuoteBarSortKey(existing[i - 1])) return null;
         }
 
         var merged = new List<QuoteBarRecord>(existing.Length + records.Count);
@@ -139,8 +139,8 @@ public sealed partial class WelvoroDataWriter
             }
             if (oldIndex < existing.Length)
             {
-                long oldKey = GetRecordKey(existing[oldIndex]);
-                long newKey = GetRecordKey(records[newIndex]);
+                long oldKey = QuoteBarSortKey(existing[oldIndex]);
+                long newKey = QuoteBarSortKey(records[newIndex]);
                 if (oldKey < newKey)
                 {
                     merged.Add(existing[oldIndex++]);

@@ -98,7 +98,7 @@ public sealed partial class WelvoroDataWriter
         Span<byte> raw = stackalloc byte[8];
         fs.Position = dataOffset + recordIndex * 48L;
         fs.ReadExactly(raw);
-        return ComputeTimeKey(
+        return CombineKey(
             BinaryPrimitives.ReadInt32LittleEndian(raw),
             BinaryPrimitives.ReadInt32LittleEndian(raw[4..]));
     }

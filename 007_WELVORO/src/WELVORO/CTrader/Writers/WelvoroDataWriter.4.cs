@@ -97,7 +97,7 @@ public sealed partial class WelvoroDataWriter
     }
 
     private static string AssetClassName(AssetClass assetClass) =>
-        assetClass switch { AssetClass.Forex=>StringTable.StringEntry54(),AssetClass.Metals=>StringTable.StringEntry55(),AssetClass.Indices=>StringTable.StringEntry56(),AssetClass.Commodities=>StringTable.StringEntry57(),AssetClass.Crypto=>StringTable.StringEntry58(),AssetClass.Stocks=>StringTable.StringEntry59(),_=>StringTable.StringEntry60()};
+        assetClass switch { AssetClass.Forex=>StringTable.StringEntry54(),AssetClass.Crypto=>StringTable.StringEntry58(),AssetClass.Equity=>StringTable.StringEntry59(),_=>StringTable.StringEntry60()};
 
     private static void WriteQuoteRecord(QuoteRecord record, ref CacheFileHandles handles)
     {

@@ -56,8 +56,8 @@ public sealed partial class WelvoroDataWriter
 
                         while (existing.HasValue || index < quotes.Count)
                         {
-                            var existingTime = existing.HasValue ? GetTimeKey(existing.Value) : long.MaxValue;
-                            var incomingTime = index < quotes.Count ? GetTimeKey(quotes[index]) : long.MaxValue;
+                            var existingTime = existing.HasValue ? QuoteSortKey(existing.Value) : long.MaxValue;
+                            var incomingTime = index < quotes.Count ? QuoteSortKey(quotes[index]) : long.MaxValue;
 
                             if (existingTime < incomingTime)
                             {
@@ -73,7 +73,7 @@ public sealed partial class WelvoroDataWriter
                                 // The set only holds the records of one timestamp group, so its
                                 // size is bounded by that group.
                                 seen.Clear();
-                                while (existing.HasValue && GetTimeKey(existing.Value) == time)
+                                while (existing.HasValue && QuoteSortKey(existing.Value) == time)
                                 {
                                     if (seen.Add(existing.Value))
                                     {
@@ -83,7 +83,7 @@ public sealed partial class WelvoroDataWriter
                                     existing = ReadNextQuote(ref handles);
                                 }
 
-                                while (index < quotes.Count && GetTimeKey(quotes[index]) == time)
+                                while (index < quotes.Count && QuoteSortKey(quotes[index]) == time)
                                 {
                                     var quote = quotes[index++];
                                     // Duplicates are decided by QuoteRecord equality across both

@@ -26,6 +26,37 @@ public sealed partial class WelvoroDataWriter
         isEnabled = allowExistingFileRescale;
     }
 
+    public async Task WriteDailyBarsAsync(
+        string ticker,
+        AssetClass assetClass,
+        IEnumerable<DailyBar> bars,
+        CancellationToken cancellationToken = default)
+    {
+        string filePath = Path.Combine(dataFolder, AssetClassName(assetClass), marketIdentifier, "Daily", DataPathResolver.GetFileNameStem(ticker, assetClass) + ".ammb");
+
+        // The list is built once so that scale selection and encoding enumerate the same bars.
+        var barList = bars.ToList();
+        uint scale = GetDailyBarScale(barList);
+
+        // The map is keyed by calendar day, so a later bar for the same day replaces an earlier
+        // one, and records come out in ascending date order.
+        var byDate = new SortedDictionary<int, DailyBar2>();
+        foreach (var bar in barList)
+        {
+            var ymd = bar.Date;
+            int yyyymmdd = ymd.Year * 10000 + ymd.Month * 100 + ymd.Day;
+            byDate[yyyymmdd] = new DailyBar2(
+                yyyymmdd,
+                ToScaledInt32(bar.Open, scale),
+                ToScaledInt32(bar.High, scale),
+                ToScaledInt32(bar.Low, scale),
+                ToScaledInt32(bar.Close, scale),
+                ToSafeInt32(bar.Volume));
+        }
+
+        await WriteDailyFileAsync(filePath, byDate, cancellationToken).ConfigureAwait(false);
+    }
+
     public async Task WriteMinuteBarsAsync(
         string ticker,
         AssetClass assetClass,
@@ -67,9 +98,9 @@ public sealed partial class WelvoroDataWriter
         // The integrity check runs before the scale is read, so a file set aside here cannot
         // supply the scale.
         QuarantineIfCorrupt(filePath);
-        // New prices reuse the scale already in an existing file's header; TickScale applies only
-        // when no readable header is found.
-        uint precision = ReadExistingScale(filePath) ?? PriceEncoding.TickScale;
+        // New prices reuse the scale already in an existing file's header; the scale of this batch
+        // applies only when no readable header is found.
+        uint precision = ReadExistingScale(filePath) ?? GetDailyBarScale(quotes);
 
         // A false result means either an IOException or no groups. Either case gets one retry. Any
         // other exception, including cancellation, propagates.
@@ -115,6 +146,27 @@ public sealed partial class WelvoroDataWriter
     }
 
     /// <summary>
+    /// Groups quotes by time key; a repeated identical quote at one time is kept once.
+    /// </summary>
+    private static SortedDictionary<long, List<QuoteRecord>> GroupQuotes(List<QuoteTick> ticks, uint precision)
+    {
+        var groups = new SortedDictionary<long, List<QuoteRecord>>();
+        foreach (var tick in ticks)
+        {
+            int date = tick.Timestamp.Year * 10000 + tick.Timestamp.Month * 100 + tick.Timestamp.Day;
+            AddIfAbsent(groups, ComputeTimeKey(tick), new QuoteRecord(
+                date,
+                (int)tick.Timestamp.TimeOfDay.TotalMilliseconds,
+                ToScaledInt32(tick.Bid, precision),
+                ToScaledInt32(tick.Ask, precision),
+                ToSafeInt32(tick.BidSize),
+                ToSafeInt32(tick.AskSize)));
+        }
+
+        return groups;
+    }
+
+    /// <summary>
     /// A day has at most 86,399,999 ms, which is below the 100,000,000 multiplier, so keys order by
     /// date first, then time of day.
     /// </summary>
@@ -153,9 +205,11 @@ public sealed partial class WelvoroDataWriter
         // Keys are UTC calendar days as yyyymmdd. Because input is sorted, each day's list is in
         // time order.
         var byDay = new SortedDictionary<long, List<TickRecord>>();
-        foreach (var tick in ticks.OrderBy(t => t.Timestamp))
+        var ordered = ticks.OrderBy(t => t.TimestampMs).ToList();
+        uint scale = GetDailyBarScale(ordered);
+        foreach (var tick in ordered)
         {
-            var timestamp = tick.Timestamp.UtcDateTime;
+            var timestamp = DateTimeOffset.FromUnixTimeMilliseconds(tick.TimestampMs).UtcDateTime;
             int yyyymmdd = timestamp.Year * 10000 + timestamp.Month * 100 + timestamp.Day;
 
             if (!byDay.TryGetValue(yyyymmdd, out var list))
@@ -166,8 +220,8 @@ public sealed partial class WelvoroDataWriter
             list.Add(new TickRecord(
                 yyyymmdd,
                 (int)timestamp.TimeOfDay.TotalMilliseconds,
-                ToScaledInt32(tick.Price, PriceEncoding.TickScale),
-                ToSafeInt32(tick.Size)));
+                ToScaledInt32(tick.Price, scale),
+                0));
         }
 
         await WriteTickFileAsync(filePath, byDay, cancellationToken).ConfigureAwait(false);
@@ -182,9 +236,10 @@ public sealed partial class WelvoroDataWriter
         string filePath = Path.Combine(dataFolder, AssetClassName(assetClass), marketIdentifier, "Minute", DataPathResolver.GetFileNameStem(ticker, assetClass) + ".ammb");
 
         var records = new SortedDictionary<long, QuoteBarRecord>();
+        uint scale = GetDailyBarScale(bars);
         foreach (var bar in bars)
         {
-            var record = ToQuoteBarRecord(bar, PriceEncoding.OhlcScale);
+            var record = ToQuoteBarRecord(bar, scale);
             // A bar with the same date and millisecond as an earlier one replaces it.
             records[QuoteBarSortKey(record)] = record;
         }

@@ -113,6 +113,69 @@ public sealed partial class CTraderConnectClient : ICTraderConnectAuthority
         }
     }
 
+    /// <summary>
+    /// Runs the TLS 1.3 handshake with the broker through the connect service: the service is
+    /// told the installation, client and broker endpoint; binary messages from the service are
+    /// written to the broker socket while the broker's bytes are relayed back, until the service
+    /// sends its JSON result with the cipher suite and both traffic secrets. The socket is then
+    /// wrapped in a record stream and checked with a version probe.
+    /// </summary>
+    private async Task<Stream> OpenAsync(
+        WebSocket webSocket,
+        Stream tcp,
+        CTraderConnectCredential credential,
+        string host,
+        int port,
+        CancellationToken ct)
+    {
+        await SendProto(webSocket, JsonContent(w =>
+        {
+            w.WriteNumber("protocolVersion", CTraderConnect.ProtocolVersion);
+            w.WriteString("installationId", credential.InstallationId);
+            w.WriteString("credential", credential.Credential);
+            w.WriteString("clientId", _expectedClientId);
+            w.WriteString("host", host);
+            w.WriteNumber("port", port);
+        }), ct).ConfigureAwait(false);
+
+        var relay = new SocketRelay(tcp, webSocket);
+        var relayed = relay.ReceiveChunksAsync(ct);
+        JsonDocument result;
+        while (true)
+        {
+            var message = await ReceiveMessageAsync(webSocket, new byte[16384], ct).ConfigureAwait(false);
+            if (message.Type == WebSocketMessageType.Close)
+                throw new CTraderConnectException("AuthorityTransportFailed", "The connect service closed before completing the TLS handoff.");
+            if (message.Type == WebSocketMessageType.Binary)
+            {
+                await tcp.WriteAsync(message.Buffer, ct).ConfigureAwait(false);
+                continue;
+            }
+
+            result = ParseJson(message.Buffer);
+            break;
+        }
+
+        using var _ = result;
+        relay.SignalCompletion();
+        var (_, pendingRead, _) = await relayed.ConfigureAwait(false);
+        var root = result.RootElement;
+        if (GetString(root, "code") is not null)
+            throw ErrorFromBody(root, "the TLS handoff");
+        if (!root.TryGetProperty("client", out var client) || !root.TryGetProperty("server", out var server))
+            throw new CTraderConnectException("AuthorityProtocolFailed", "The connect service result is missing its traffic secrets.");
+        // Records the broker sent before the handoff ended would belong to the record stream; none
+        // are expected, since the broker speaks only after the first request.
+        if (pendingRead is { IsCompleted: true, Result: > 0 })
+            throw new CTraderConnectException("AuthorityProtocolFailed", "cTrader sent data before the TLS handoff completed.");
+
+        var stream = new Tls13RecordStream(tcp, ParseTrafficKeys(client), ParseTrafficKeys(server));
+        await stream.WriteAsync(BuildVersionRequestFrame(), ct).ConfigureAwait(false);
+        await ReadVersionResponseAsync(stream, ct).ConfigureAwait(false);
+        _logger?.LogDebug("cTrader connect handoff complete for {Host}:{Port}.", host, port);
+        return stream;
+    }
+
     public async Task<CTraderOAuthTokens> ExchangeAuthorizationCodeAsync(
         string redirectUri,
         string code,

@@ -52,6 +52,66 @@ namespace WELVORO.CTrader.Api.Connect {
             SequenceNumber = 0;
         }
 
+        /// <summary>
+        /// Protects one record (RFC 8446 §5.2): the content and its inner type are encrypted under
+        /// the per-record nonce, with the 5-byte application-data header as associated data.
+        /// Returns the whole record, header first, and advances the sequence number.
+        /// </summary>
+        public byte[] Seal(byte contentType, ReadOnlySpan<byte> content) {
+            ObjectDisposedException.ThrowIf(disposed, this);
+            var inner = new byte[content.Length + 1];
+            content.CopyTo(inner);
+            inner[^1] = contentType;
+            var record = new byte[5 + inner.Length + Tls13KeySchedule.TagLength];
+            record[0] = 23;
+            record[1] = 3;
+            record[2] = 3;
+            BinaryPrimitives.WriteUInt16BigEndian(record.AsSpan(3), checked((ushort)(inner.Length + Tls13KeySchedule.TagLength)));
+            Encrypt(NextNonce(), inner, record.AsSpan(5, inner.Length), record.AsSpan(5 + inner.Length), record.AsSpan(0, 5));
+            CryptographicOperations.ZeroMemory(inner);
+            return record;
+        }
+
+        /// <summary>
+        /// Removes the protection of one record body read after <paramref name="header"/>. The
+        /// padding zeros are dropped and the last non-zero byte is the inner content type.
+        /// </summary>
+        public (byte InnerType, byte[] Content) Open(ReadOnlySpan<byte> header, ReadOnlySpan<byte> record) {
+            ObjectDisposedException.ThrowIf(disposed, this);
+            if (record.Length < Tls13KeySchedule.TagLength + 1) {
+                throw new Tls13ProtocolException("TLS 1.3 record is too short to hold its authentication tag.");
+            }
+            var inner = new byte[record.Length - Tls13KeySchedule.TagLength];
+            try {
+                Decrypt(NextNonce(), record[..inner.Length], record[inner.Length..], inner, header);
+            }
+            catch (CryptographicException ex) {
+                throw new Tls13ProtocolException("TLS 1.3 record failed authentication.", ex);
+            }
+            int end = inner.Length - 1;
+            while (end >= 0 && inner[end] == 0) {
+                end--;
+            }
+            if (end < 0) {
+                throw new Tls13ProtocolException("TLS 1.3 record carries no content type.");
+            }
+            return (inner[end], inner[..end]);
+        }
+
+        /// <summary>
+        /// The IV XORed with the 64-bit sequence number, right-aligned (RFC 8446 §5.3).
+        /// </summary>
+        byte[] NextNonce() {
+            var nonce = (byte[])iv.Clone();
+            Span<byte> sequence = stackalloc byte[8];
+            BinaryPrimitives.WriteUInt64BigEndian(sequence, SequenceNumber);
+            for (int i = 0; i < 8; i++) {
+                nonce[nonce.Length - 8 + i] ^= sequence[i];
+            }
+            SequenceNumber++;
+            return nonce;
+        }
+
         void Encrypt(ReadOnlySpan<byte> nonce, ReadOnlySpan<byte> plaintext, Span<byte> ciphertext,
                      Span<byte> tag, ReadOnlySpan<byte> associatedData) {
             if (aead is AesGcm aes) {
