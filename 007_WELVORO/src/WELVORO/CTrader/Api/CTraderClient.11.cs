@@ -1,9 +1,9 @@
 using System.Net.Sockets;
+using WELVORO.Core.LiveBroker;
 using Google.Protobuf;
 using Localization;
 using Microsoft.Extensions.Logging;
 using OpenAPI.Net;
-using OpenAPI.Net.Auth;
 using OpenAPI.Net.Helpers;
 
 namespace WELVORO.CTrader.Api;
@@ -12,6 +12,18 @@ public sealed partial class CTraderClient : IDisposable
 {
     private sealed partial class NewOrderContext
     {
+        public CTraderClient Owner = null!;
+        public CancellationToken Token;
+        public long SymbolId;
+        public ProtoOAOrderType OrderType;
+        public ProtoOATradeSide Side;
+        public long Volume;
+        public double? LimitPrice;
+        public double? StopPrice;
+        public string? Label;
+        public string? Comment;
+        public BrokerEntryProtection? Protection;
+
         internal async Task<ProtoOAExecutionEvent> SendPendingAsync(Action onSending)
         {
             // Market orders are rejected before any connection or lookup work.

@@ -136,10 +136,10 @@ public sealed partial class CTraderClient : IDisposable
         // A cached entry is used only when no refresh is forced and its stored version matches the
         // current cacheVersion.
         if (!forceRefresh && TryGetCachedSymbol(symbolId, out var symbol)) return symbol!;
-        _ = AdvanceSymbolCacheEpoch();
+        _ = Interlocked.Increment(ref cacheVersion);
 
         // Need to fetch from API — request full symbol details
-        return await GetSymbolDetailsSingleAsync(symbolId, cancellationToken).ConfigureAwait(false);
+        return await GetSymbolByIdAsync(symbolId, true, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -148,7 +148,7 @@ public sealed partial class CTraderClient : IDisposable
     public async Task<IReadOnlyDictionary<long, ProtoOASymbol>> GetSymbolDetailsBatchAsync(
         IReadOnlyList<long> symbolIds, CancellationToken cancellationToken = default)
     {
-        return await FetchSymbolDetailsBatchAsync(symbolIds, cancellationToken).ConfigureAwait(false);
+        return await GetSymbolsByIdAsync(symbolIds, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -174,138 +174,16 @@ public sealed partial class CTraderClient : IDisposable
     public async Task<LiveBrokerQuantityContract> GetQuantityContractAsync(long symbolId,
         CancellationToken cancellationToken = default)
     {
-        var symbol = await GetSymbolDetailsAsync(symbolId, cancellationToken).ConfigureAwait(false);
-        return new LiveBrokerQuantityContract
-        {
-            TotalQuantity = symbol.MaxVolume,
-            MinQuantity = symbol.MinVolume,
-            QuantityStep = symbol.StepVolume
-        };
+        return await GetSymbolQuantityContractAsync(symbolId, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
-    ///     Gets the top-of-book price contract (bid set, ask set) for a symbol.
+    ///     Gets the price contract (price precision) for a symbol.
     /// </summary>
     public async Task<LiveBrokerPriceContract> GetPriceContractAsync(long symbolId,
         CancellationToken cancellationToken = default)
     {
-        var symbol = await GetSymbolDetailsAsync(symbolId, cancellationToken).ConfigureAwait(false);
-
-        return new LiveBrokerPriceContract
-        {
-            BidSizes = [],
-            BidPrices = [],
-            AskPrices = [],
-            AskSizes = []
-        };
-    }
-
-    /// <summary>
-    ///     Gets expected margin estimate from server margin calculation.
-    /// </summary>
-    public async Task<ProtoOAExpectedMarginRes> GetExpectedMarginAsync(long symbolId,
-        IReadOnlyCollection<long> volumes, CancellationToken cancellationToken = default)
-    {
-        // The lease is held for the whole round trip and released in finally, even when the
-        // request fails or is cancelled.
-        var lease = await _sessionService.BeginRequestLeaseAsync(
-            _accountService.ActiveSession, cancellationToken).ConfigureAwait(false);
-
-        try
-        {
-            var client = _connectionManager.RequireClient();
-            var req = new ProtoOAExpectedMarginReq
-            {
-                CtidTraderAccountId = _accountId,
-                SymbolId = symbolId
-            };
-            // Each volume becomes one entry of the repeated Volume field. An empty collection
-            // sends the request with no volumes.
-            req.Volume.AddRange(volumes);
-
-            var response = await client.SendRequestAsync(req, cancellationToken).ConfigureAwait(false);
-            return (ProtoOAExpectedMarginRes)response;
-        }
-        finally
-        {
-            lease.Dispose();
-        }
-    }
-
-    /// <summary>
-    ///     Gets all assets from cTrader.
-    /// </summary>
-    public async Task<IReadOnlyList<ProtoOAAsset>> GetAssetsAsync(CancellationToken cancellationToken = default)
-    {
-        var lease = await _sessionService.BeginRequestLeaseAsync(
-            _accountService.ActiveSession, cancellationToken).ConfigureAwait(false);
-
-        try
-        {
-            var client = _connectionManager.RequireClient();
-            var req = new ProtoOAAssetListReq
-            {
-                CtidTraderAccountId = _accountId
-            };
-            var response = await client.SendRequestAsync(req, cancellationToken).ConfigureAwait(false);
-            var assetList = (ProtoOAAssetListRes)response;
-            return assetList.Asset;
-        }
-        finally
-        {
-            lease.Dispose();
-        }
-    }
-
-    /// <summary>
-    ///     Gets asset class definitions (equities, ETFs, etc.).
-    /// </summary>
-    public async Task<IReadOnlyList<ProtoOAAssetClass>> GetAssetClassesAsync(CancellationToken cancellationToken = default)
-    {
-        var lease = await _sessionService.BeginRequestLeaseAsync(
-            _accountService.ActiveSession, cancellationToken).ConfigureAwait(false);
-
-        try
-        {
-            var client = _connectionManager.RequireClient();
-            var req = new ProtoOAAssetClassListReq
-            {
-                CtidTraderAccountId = _accountId
-            };
-            var response = await client.SendRequestAsync(req, cancellationToken).ConfigureAwait(false);
-            var classList = (ProtoOAAssetClassListRes)response;
-            return classList.AssetClass;
-        }
-        finally
-        {
-            lease.Dispose();
-        }
-    }
-
-    /// <summary>
-    ///     Gets symbol categories (instrument sector taxonomy).
-    /// </summary>
-    public async Task<IReadOnlyList<ProtoOASymbolCategory>> GetSymbolCategoriesAsync(
-        CancellationToken cancellationToken = default)
-    {
-        var lease = await _sessionService.BeginRequestLeaseAsync(
-            _accountService.ActiveSession, cancellationToken).ConfigureAwait(false);
-
-        try
-        {
-            var client = _connectionManager.RequireClient();
-            var req = new ProtoOASymbolCategoryListReq
-            {
-                CtidTraderAccountId = _accountId
-            };
-            var response = await client.SendRequestAsync(req, cancellationToken).ConfigureAwait(false);
-            var result = (ProtoOASymbolCategoryListRes)response;
-            return result.SymbolCategory;
-        }
-        finally
-        {
-            lease.Dispose();
-        }
+        return await GetSymbolPriceContractAsync(symbolId, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -314,44 +192,7 @@ public sealed partial class CTraderClient : IDisposable
     public async Task<ProtoOAExecutionEvent> CancelOrderAsync(long orderId,
         CancellationToken cancellationToken = default)
     {
-        var client = _connectionManager.RequireClient();
-        var command = new ProtoOACancelOrderReq
-        {
-            CtidTraderAccountId = _accountId,
-            OrderId = orderId
-        };
-
-        var resp = await client.SendOrderRequestAsync(command, cancellationToken).ConfigureAwait(false);
-
-        // An order error event becomes an exception carrying its code, description and message.
-        // Any other response type yields an empty event instead of an error.
-        return resp switch
-        {
-            ProtoOAExecutionEvent evt => evt,
-
-            ProtoOAOrderErrorEvent err => throw new InvalidDataException(
-                $"Order submission failed (Code {err.ErrorCode}): {err.Description} (Message {err.Message})"),
-
-            _ => new ProtoOAExecutionEvent()
-        };
-    }
-
-    /// <summary>
-    ///     Gets the order history for a specific time range.
-    /// </summary>
-    /// <param name="fromTimestamp">Start timestamp</param>
-    /// <param name="toTimestamp">End timestamp</param>
-    /// <param name="limit">Maximum number of orders to return (default: 250)</param>
-    /// <param name="cancellationToken">Cancellation token</param>
-    public async Task<IReadOnlyList<ProtoOAOrder>> GetOrderHistoryAsync(long fromTimestamp, long toTimestamp,
-        int limit = 250,
-        CancellationToken cancellationToken = default)
-    {
-        // Only the first page is fetched, and its HasMore flag is discarded. limit then trims that
-        // page on the client, so 250 caps the result but can never extend it.
-        var (result, _) = await GetOrdersPageAsync(fromTimestamp, toTimestamp, cancellationToken)
-            .ConfigureAwait(false);
-        return result.Take(limit).ToList();
+        return await ExecuteCancelAsync(orderId, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -360,89 +201,12 @@ public sealed partial class CTraderClient : IDisposable
     public async Task<IReadOnlyList<ProtoOADeal>> GetRecentDealHistoryAsync(long fromTimestamp, long toTimestamp,
         int limit = 250, CancellationToken cancellationToken = default)
     {
-        var (result, _) = await GetDealsAsync(
+        var result = await GetDealsAsync(
             fromTimestamp,
             toTimestamp,
             limit,
             null,
             cancellationToken).ConfigureAwait(false);
-        return result;
-    }
-
-    /// <summary>
-    ///     Gets complete deal history within an inclusive range by paging forward until the final partial page.
-    /// </summary>
-    public async Task<IReadOnlyList<ProtoOADeal>> GetCompleteDealHistoryAsync(long fromTimestamp, long toTimestamp,
-        int pageSize = 1000, CancellationToken cancellationToken = default)
-    {
-        // cTrader returns a maximum of 1000 deals per request.
-        // When we get exactly 1000, we know there might be more data to retrieve.
-        // We'll continue requesting with an updated fromTimestamp until we get less than 1000 results.
-        const int maxDealsPerRequest = 1000;
-        // Paging stops on an empty page, on a page shorter than 1000, or once the next start
-        // reaches toTimestamp.
-        var allDeals = new List<ProtoOADeal>();
-        var currentFromTimestamp = fromTimestamp;
-        do
-        {
-            // The first call passes null as the fourth argument. Later calls pass the advanced
-            // start timestamp.
-            var (deals, _) = await GetDealsAsync(
-                currentFromTimestamp,
-                toTimestamp,
-                pageSize,
-                allDeals.Count == 0 ? null : currentFromTimestamp,
-                cancellationToken).ConfigureAwait(false);
-
-            if (deals.Count == 0)
-                break;
-
-            allDeals.AddRange(deals);
-            // Only a full page of 1000 can have more behind it.
-            if (deals.Count < maxDealsPerRequest)
-                break;
-
-            // Continue from the timestamp of the last deal + 1 to avoid duplicates
-            currentFromTimestamp = deals[deals.Count - 1].ExecutionTimestamp + 1;
-        } while (currentFromTimestamp < toTimestamp);
-
-        return allDeals;
-    }
-
-    /// <summary>
-    ///     Retrieves a page of order history for the given range.
-    /// </summary>
-    private async Task<(IReadOnlyList<ProtoOAOrder> Orders, bool HasMore)>
-        GetOrdersPageAsync(long fromTimestamp, long toTimestamp, CancellationToken cancellationToken)
-    {
-        var lease = await _sessionService.BeginRequestLeaseAsync(
-            _accountService.ActiveSession, cancellationToken).ConfigureAwait(false);
-
-        try
-        {
-            var client = _connectionManager.RequireClient();
-            var req = new ProtoOAOrderListReq
-            {
-                CtidTraderAccountId = _accountId,
-                FromTimestamp = fromTimestamp,
-                ToTimestamp = toTimestamp
-            };
-
-            _logger.LogDebug(
-                "Requesting all orders history fromTimestamp: {FromTimestamp}, toTimestamp: {ToTimestamp}",
-                fromTimestamp, toTimestamp);
-            // A null response is treated as a timeout, so the cast below never sees null.
-            var response = await client.SendRequestAsync(req, cancellationToken).ConfigureAwait(false) ??
-                           throw new TimeoutException("Order History request timed out.");
-            var orderList = (ProtoOAOrderListRes)response;
-            var orders = orderList.Order.ToList();
-            var hasMore = orderList.HasMore;
-
-            return (orders, hasMore);
-        }
-        finally
-        {
-            lease.Dispose();
-        }
+        return result.ToList();
     }
 }
