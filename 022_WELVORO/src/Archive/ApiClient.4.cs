@@ -58,7 +58,7 @@ namespace Archive
 
         private async Task<RequestResult> LoadPageAsync(string request, IReadOnlyDictionary<string, string> queryOverrides, CancellationToken cancellationToken)
         {
-            (JsonDocument doc, string nextPageUrl) = await SendAttemptAsync(request, queryOverrides, true, false, cancellationToken).ConfigureAwait(false);
+            (JsonDocument doc, string nextPageUrl) = await SendWithStatusAsync(request, queryOverrides, true, cancellationToken, false, null, false).ConfigureAwait(false);
             return new RequestResult(doc, nextPageUrl);
         }
     }

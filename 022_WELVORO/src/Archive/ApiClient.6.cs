@@ -16,25 +16,6 @@ namespace Archive;
 /// </summary>
 internal sealed partial class ApiClient : IDisposable
 {
-    /// <summary>
-    /// Sends a GET request to the Massive API and returns the parsed root JSON document.
-    /// </summary>
-    public async Task<JsonDocument> GetJsonDocumentAsync(
-        string path,
-        IReadOnlyDictionary<string, string>? query,
-        CancellationToken cancellationToken)
-    {
-        var (document, _) = await SendAttemptAsync(
-                path,
-                query,
-                false,
-                true,
-                cancellationToken)
-            .ConfigureAwait(false);
-
-        return document;
-    }
-
     private async Task<(JsonDocument Document, string? ProviderStatus)> SendWithStatusAsync(
         string path,
         IReadOnlyDictionary<string, string>? query,
@@ -53,7 +34,7 @@ internal sealed partial class ApiClient : IDisposable
         for (var attempt = 1; ; attempt++)
         {
             // Every attempt, retries included, waits for the limiter.
-            await usageLimiter.WaitAsync(effectiveRequestsPerMinute, cancellationToken).ConfigureAwait(false);
+            await usageLimiter.ThrottleAsync(effectiveRequestsPerMinute, cancellationToken).ConfigureAwait(false);
 
             using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             // The timeout is per attempt and linked to the caller's token, so either one cancels
@@ -80,7 +61,7 @@ internal sealed partial class ApiClient : IDisposable
 
                 if (statusCode == HttpStatusCode.TooManyRequests)
                 {
-                    restUsageState.RecordThrottle();
+                    restUsageState.RecordRateLimit();
                 }
 
                 if (!response.IsSuccessStatusCode)

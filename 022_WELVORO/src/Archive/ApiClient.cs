@@ -123,22 +123,9 @@ internal sealed partial class ApiClient : IDisposable
                     path,
                     query,
                     false,
-                    cancellationToken)
-                .ConfigureAwait(continueOnCapturedContext: false);
-        return result.Item1;
-    }
-
-    internal async Task<JsonDocument> GetJsonDocumentAsync(
-        string path,
-        IReadOnlyDictionary<string, string> query,
-        CancellationToken cancellationToken)
-    {
-        var result =
-            await this.SendWithStatusAsync(
-                    path,
-                    query,
-                    true,
                     cancellationToken,
+                    false,
+                    null,
                     false)
                 .ConfigureAwait(continueOnCapturedContext: false);
         return result.Item1;

@@ -1,8 +1,6 @@
 using WELVORO.Core.Models;
 using WELVORO.Massive;
-using WELVORO.Massive.Internal;
 using WELVORO.Massive.Models;
-using WELVORO.Massive.Models.Options;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -66,7 +64,7 @@ internal sealed partial class ArchiveLoader : IAsyncDisposable
 				{
 					throw new InvalidDataException(Resources.Messages.PI());
 				}
-				List<MassiveQuoteTick> ticks = await MassiveQuoteArchive.ReadBlockTicksAsync(MassiveQuoteArchive.BuildArchivePath(cohortRoot, manifest.Symbol, manifest.StartUtc), block, manifest.Symbol, cancellationToken).ConfigureAwait(false);
+				List<MassiveQuoteTick> ticks = await MassiveQuoteArchive.ReadTicksAsync(MassiveQuoteArchive.BuildArchivePath(cohortRoot, manifest.Symbol, manifest.StartUtc), block, manifest.Symbol, cancellationToken).ConfigureAwait(false);
 				// Coverage is half-open, so a tick at exactly endNs fails.
 				if (ticks.Any((MassiveQuoteTick tick) => tick.Ns < startNs || tick.Ns >= endNs))
 				{

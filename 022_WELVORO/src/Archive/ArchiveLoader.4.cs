@@ -194,7 +194,7 @@ internal sealed partial class ArchiveLoader : IAsyncDisposable
                     var owner = plans.Single(plan => plan.Parts.Contains(block));
                     foreach (var sourceBlock in block.Manifest.Blocks)
                     {
-                        await MassiveQuoteArchive.ReadBlockTicksAsync(
+                        await MassiveQuoteArchive.ReadTicksAsync(
                                 MassiveQuoteArchive.BuildArchivePath(cohortRoot, symbol, day),
                                 sourceBlock,
                                 symbol,

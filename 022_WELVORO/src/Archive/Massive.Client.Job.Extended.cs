@@ -1,4 +1,3 @@
-using WELVORO.Core.Content.Accessors.Interfaces;
 using System.Text.Json;
 using RV = Resources.Messages;
 

@@ -74,7 +74,7 @@ public sealed partial class MassiveAdjustedDataLoader : IDataLoader, ITickReplay
         _actionsStore = new MassiveCorporateActionsStore(dataFolder);
         _normalizedAdjustmentMode = HistoricalDataAdjustmentModeIds.Parse(adjustmentMode);
         // Mode None reads no snapshot, so the refresh callback is dropped.
-        _prepareSnapshotAsync = _normalizedAdjustmentMode == HistoricalDataAdjustmentModes.None
+        _prepareSnapshotAsync = _normalizedAdjustmentMode == HistoricalDataAdjustmentModeIds.None
             ? null
             : prepareSnapshotAsync;
         // This tests the argument, not the field, so passing both throws even in mode None.
@@ -116,10 +116,10 @@ public sealed partial class MassiveAdjustedDataLoader : IDataLoader, ITickReplay
         ArgumentNullException.ThrowIfNull(symbol);
         return _normalizedAdjustmentMode switch
         {
-            HistoricalDataAdjustmentModes.None => CorporateActionPriceBasis.None,
-            HistoricalDataAdjustmentModes.SplitOnly => CorporateActionPriceBasis.SplitOnly,
-            HistoricalDataAdjustmentModes.DividendOnly => CorporateActionPriceBasis.DividendOnly,
-            HistoricalDataAdjustmentModes.SplitAndDividend => CorporateActionPriceBasis.SplitAndDividend,
+            HistoricalDataAdjustmentModeIds.None => CorporateActionPriceBasis.Raw,
+            HistoricalDataAdjustmentModeIds.Split => CorporateActionPriceBasis.SplitAdjusted,
+            HistoricalDataAdjustmentModeIds.Dividend => CorporateActionPriceBasis.DividendAdjusted,
+            HistoricalDataAdjustmentModeIds.SplitAndDividend => CorporateActionPriceBasis.SplitAndDividendAdjusted,
             _ => throw new InvalidOperationException($"The normalized Massive adjustment mode '{_normalizedAdjustmentMode}' is unsupported."),
         };
     }
@@ -215,7 +215,7 @@ public sealed partial class MassiveAdjustedDataLoader : IDataLoader, ITickReplay
         var observedThrough = ToExchangeDate(MassiveCorporateActionsStore.ComputeObservedThrough(
             snapshot,
             symbol.Ticker,
-            HistoricalDataAdjustmentModes.None,
+            HistoricalDataAdjustmentModeIds.None,
             true));
         var endDate = ToExchangeDate(endUtc);
         if (endDate > observedThrough)
@@ -229,12 +229,12 @@ public sealed partial class MassiveAdjustedDataLoader : IDataLoader, ITickReplay
             symbol.Ticker,
             ToExchangeDate(startUtc),
             MassiveCorporateActionsStore.GetCoveredFrom(snapshot, true),
-            HistoricalDataAdjustmentModes.SplitOnly);
+            HistoricalDataAdjustmentModeIds.Split);
         EnsureSnapshotCoversRequest(
             symbol.Ticker,
             ToExchangeDate(startUtc),
             MassiveCorporateActionsStore.GetCoveredFrom(snapshot, false),
-            HistoricalDataAdjustmentModes.DividendOnly);
+            HistoricalDataAdjustmentModeIds.Dividend);
 
         // Both sections are required here, even when the adjustment mode uses only one.
         if (snapshot.Splits is null || snapshot.Dividends is null)
@@ -541,14 +541,14 @@ public sealed partial class MassiveAdjustedDataLoader : IDataLoader, ITickReplay
     public bool HasData(Symbol symbol, Timeframe timeframe, DateTime date)
         => _rawLoader.HasData(symbol, timeframe, date);
 
-    public (DateTime? Earliest, DateTime? Latest) GetAvailableDateRange(Symbol symbol, Timeframe timeframe)
+    public (DateTime? Start, DateTime? End) GetAvailableDateRange(Symbol symbol, Timeframe timeframe)
         => _rawLoader.GetAvailableDateRange(symbol, timeframe);
 
     private AdjustmentTable? ResolveAdjustmentTable(string ticker)
     {
         // Mode None needs no snapshot. The null table is treated as identity by
         // GetAdjustmentFactor.
-        if (_normalizedAdjustmentMode == HistoricalDataAdjustmentModes.None)
+        if (_normalizedAdjustmentMode == HistoricalDataAdjustmentModeIds.None)
         {
             return null;
         }
@@ -676,7 +676,7 @@ public sealed partial class MassiveAdjustedDataLoader : IDataLoader, ITickReplay
         var factor = adjustments.Factor;
         // Only quotes with both prices are rebuilt as quotes, and missing bid or ask sizes fall
         // back to Size. All other ticks are rebuilt as trades from Price.
-        if (raw.TickType == TickType.BidAsk && raw.BidPrice.HasValue && raw.AskPrice.HasValue)
+        if (raw.TickType == TickType.Quote && raw.BidPrice.HasValue && raw.AskPrice.HasValue)
         {
             var (quoteVolumes, quoteVolumeScale) = AdjustVolumes(
                 raw.SizeScale,
@@ -731,7 +731,7 @@ public sealed partial class MassiveAdjustedDataLoader : IDataLoader, ITickReplay
         bool dateOnly = false)
     {
         // With no table, or in mode None, prices and volumes are left untouched.
-        if (table is null || _normalizedAdjustmentMode == HistoricalDataAdjustmentModes.None)
+        if (table is null || _normalizedAdjustmentMode == HistoricalDataAdjustmentModeIds.None)
         {
             return (1m, AdjustmentFactor.Identity);
         }
@@ -982,7 +982,7 @@ public sealed partial class MassiveAdjustedDataLoader : IDataLoader, ITickReplay
                 static record => record.ExecutionDate,
                 static record => record.HistoricalAdjustmentFactor,
                 ticker,
-                HistoricalDataAdjustmentModes.SplitOnly);
+                HistoricalDataAdjustmentModeIds.Split);
 
             var dividends = dividendSection
                 .Select(record => record ?? throw new InvalidDataException(
@@ -1018,7 +1018,7 @@ public sealed partial class MassiveAdjustedDataLoader : IDataLoader, ITickReplay
                 static record => record.ExDividendDate,
                 static record => record.HistoricalAdjustmentFactor!.Value,
                 ticker,
-                HistoricalDataAdjustmentModes.DividendOnly);
+                HistoricalDataAdjustmentModeIds.Dividend);
 
             // Dividends that share an ex-date collapse into one group, which takes the first
             // non-null factor in date-sorted order.
@@ -1064,7 +1064,7 @@ public sealed partial class MassiveAdjustedDataLoader : IDataLoader, ITickReplay
                     _ticker,
                     date,
                     SplitsCoveredFrom,
-                    HistoricalDataAdjustmentModes.SplitOnly);
+                    HistoricalDataAdjustmentModeIds.Split);
             }
 
             if (HistoricalDataAdjustmentModeIds.IncludesDividend(adjustmentMode))
@@ -1073,7 +1073,7 @@ public sealed partial class MassiveAdjustedDataLoader : IDataLoader, ITickReplay
                     _ticker,
                     date,
                     DividendsCoveredFrom,
-                    HistoricalDataAdjustmentModes.DividendOnly);
+                    HistoricalDataAdjustmentModeIds.Dividend);
             }
         }
 

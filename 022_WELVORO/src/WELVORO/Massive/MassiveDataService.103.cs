@@ -1,14 +1,7 @@
 #nullable enable
 
 using WELVORO.Core.Models;
-using WELVORO.Core.Processing;
 using WELVORO.Data.Loading;
-using WELVORO.Data.Sources.Massive;
-using WELVORO.Data.Sources.Massive.OptionsFlatFiles;
-using WELVORO.Data.Sources.Massive.OptionsMinuteAggregateFlatFiles;
-using WELVORO.Data.Sources.Massive.StocksMinuteAggregateFlatFiles;
-using WELVORO.Data.Sources.Massive.StocksTradeFlatFiles;
-using WELVORO.Data.Sources.Polygon.Rest.Models;
 using Archive;
 using System.Collections.Concurrent;
 using System.IO;

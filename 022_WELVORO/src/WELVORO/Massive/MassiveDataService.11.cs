@@ -1,7 +1,5 @@
-using WELVORO.Core.IO;
 using WELVORO.Core.Models;
 using WELVORO.Data.Loading;
-using WELVORO.Data.Providers;
 using System.Buffers;
 using System.Globalization;
 using Messages = Resources.Messages;
@@ -47,8 +45,6 @@ namespace WELVORO.Massive {
 			if (available < required)
 				throw new IOException($"Insufficient free space on {path}: {available} available, {required} required (pre-transfer preflight).");
 		}
-
-		private static Task WriteBytesAsync(string path, byte[] payload, CancellationToken token) => MassiveDataService.WriteBytesAsync2(path, payload, token);
 
 		public static async Task<int> MarkLegacyProvisionalTailsAsync(string dataFolder, CancellationToken token, Func<string, Timeframe, MarketDataCoverageIdentity?>? currentIdentity = null) {
 			var timeframes = new Timeframe[] {

@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using WELVORO.Core.Configuration;
-using WELVORO.Core.IO;
 using WELVORO.Data.Loading;
 using WELVORO.Massive.Models;
 using Archive;
@@ -100,7 +99,7 @@ public sealed partial class MassiveDataService : IDisposable
     private static void EnsureDiskSpace(string path)
     {
         // A free space exactly equal to the reserve passes.
-        if (StorageCapacity.GetAvailableBytes(path) < FilteredArchiveDiskReserve)
+        if (StorageVolume.ForPath(path).AvailableBytes < FilteredArchiveDiskReserve)
         {
             throw new IOException("Insufficient local storage for a complete compact quote archive and filtered-trades rebuild.");
         }

@@ -28,12 +28,4 @@ public sealed partial class MassiveDataService : IDisposable
         string SourceOrdinalBasis,
         long Records,
         IReadOnlyList<ArchiveSegment> Scopes);
-
-    private sealed partial record ArchiveEntry3(
-        string Symbol,
-        long Records,
-        string SourcePath,
-        string SourceSha256,
-        string ManifestPath,
-        string ManifestSha256);
 }

@@ -9,9 +9,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.Channels;
 using WELVORO.Data.Loading;
-using WELVORO.Data.Storage;
 using Microsoft.Extensions.Logging;
-using static WELVORO.Massive.MassiveProtocol;
 
 namespace WELVORO.Massive;
 
@@ -50,7 +48,7 @@ public sealed partial class MassiveDataService : IDisposable
     /// <summary>
     /// Pairs one symbol's entry with its source receipt and size in bytes.
     /// </summary>
-    private sealed record ReceiptBinding(
+    private sealed partial record ReceiptBinding(
         ArchiveEntry3 Binding,
         MassiveMarketArchiveReceipt Source,
         long Bytes);

@@ -1,8 +1,5 @@
 using WELVORO.Core;
-using WELVORO.Core.DomainModel;
 using WELVORO.Data;
-using WELVORO.Data.Models;
-using WELVORO.Data.Repositories;
 using System.Text.Json;
 
 namespace WELVORO.Massive

@@ -5,24 +5,6 @@ using Microsoft.Extensions.Logging;
 namespace WELVORO.Massive;
 
 public sealed partial class MassiveDataService : IDisposable {
-    private readonly partial struct DownloadProgress2 : IEquatable<DownloadProgress2> {
-        /// <summary>
-        /// Null or any other type gives false.
-        /// </summary>
-        public override bool Equals(object obj) {
-            switch (obj) {
-            case DownloadProgress2 other when Equals(other): return true;
-            default: return false;
-            }
-        }
-        public bool Equals(DownloadProgress2 other) => EqualityComparer<int>.Default.Equals(completedDays, other.completedDays) && EqualityComparer<int>.Default.Equals(totalDays, other.totalDays) && EqualityComparer<DateTime>.Default.Equals(currentDayUtc, other.currentDayUtc) && EqualityComparer<long>.Default.Equals(symbolBarsDownloaded, other.symbolBarsDownloaded);
-        public void Deconstruct(out int CompletedDays, out int TotalDays, out DateTime CurrentDayUtc, out long SymbolBarsDownloaded) {
-            CompletedDays = this.CompletedDays;
-            TotalDays = this.TotalDays;
-            CurrentDayUtc = this.CurrentDayUtc;
-            SymbolBarsDownloaded = this.SymbolBarsDownloaded;
-        }
-    }
     private readonly struct DownloadItem : IEquatable<DownloadItem> {
         private readonly Symbol symbol;
         private readonly DateTime from;
@@ -95,7 +77,7 @@ public sealed partial class MassiveDataService : IDisposable {
         public System.Collections.Generic.List<(DateTime From, DateTime End, long Start)> Queries => queries;
         public void Dispose() => Archive.Dispose();
     }
-    private sealed class FileCache : IAsyncDisposable {
+    private sealed partial class FileCache : IAsyncDisposable {
         private string directory;
         private int keepIdle;
         private ILogger logger;

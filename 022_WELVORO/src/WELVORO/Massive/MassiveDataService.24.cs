@@ -9,7 +9,7 @@ namespace WELVORO.Massive;
 
 public sealed partial class MassiveDataService : IDisposable
 {
-    private sealed partial record ArchivePage;
+    private sealed partial class ArchivePage;
     /// <summary>
     /// Pairs one ArchiveRequest2 scope with its record and condition totals and its list of pages.
     /// </summary>

@@ -7,51 +7,6 @@ namespace WELVORO.Massive
 {
     public sealed partial class MassiveDataService : IDisposable
     {
-        internal sealed partial class LoadOptions : IEquatable<LoadOptions>
-        {
-            public bool Equals(LoadOptions? other)
-            {
-                // Byte arrays and interval lists compare by reference here, so two options holding
-                // equal contents in separate arrays or lists are not equal. EqualityContract keeps
-                // instances of different runtime types unequal.
-                return ReferenceEquals(this, other)
-                    || (other is not null
-                        && EqualityContract == other.EqualityContract
-                        && EqualityComparer<string>.Default.Equals(sha256, other.sha256)
-                        && EqualityComparer<string>.Default.Equals(path, other.path)
-                        && EqualityComparer<IReadOnlyList<MassiveProviderUnavailableInterval>>.Default.Equals(intervals, other.intervals)
-                        && EqualityComparer<byte[]>.Default.Equals(bytes, other.bytes));
-            }
-
-            public LoadOptions Clone()
-            {
-                return new LoadOptions(this);
-            }
-
-            /// <summary>
-            /// Copies references only, so a clone shares its byte array and interval list with the
-            /// original and compares equal to it.
-            /// </summary>
-            private LoadOptions(LoadOptions original)
-            {
-                sha256 = original.sha256;
-                path = original.path;
-                intervals = original.intervals;
-                bytes = original.bytes;
-            }
-
-            /// <summary>
-            /// The byte payload is left out, so deconstruction yields only the hash, the path and
-            /// the intervals.
-            /// </summary>
-            public void Deconstruct(out string hash, out string filePath, out IReadOnlyList<MassiveProviderUnavailableInterval> unavailableIntervals)
-            {
-                hash = Sha256;
-                filePath = Path;
-                unavailableIntervals = Intervals;
-            }
-        }
-
         internal sealed record ArchiveProof(string Symbol, long Records, string ObjectKey, string ProofSha256, byte[] ProofBytes);
 
         private sealed record ArchiveEntry(DateTime StartUtc, DateTime EndUtc, MassiveMarketArchiveReceipt Source);
@@ -81,7 +36,7 @@ namespace WELVORO.Massive
             public ExceptionDispatchInfo? Error { get; set; }
         }
 
-        private sealed partial class ArchiveSlice : IEquatable<ArchiveSlice>
+        private sealed partial record ArchiveSlice
         {
             private readonly DateTime createdUtc;
             private readonly DateTime expiresUtc;

@@ -1,12 +1,10 @@
 using System.Collections.Concurrent;
-using WELVORO.Core.Logging;
 using Microsoft.Extensions.Logging;
 using System.Net.Http.Json;
 using System.Runtime.Versioning;
 using System.Text.Json;
 using WELVORO.Core.Configuration;
 using WELVORO.Core.Concurrency;
-using WELVORO.Core.IO;
 using WELVORO.Data.Loading;
 using WELVORO.Massive.Models;
 

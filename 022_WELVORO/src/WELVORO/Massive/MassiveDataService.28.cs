@@ -4,7 +4,6 @@ using System.IO.Compression;
 using System.Text.Json;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Data;
-using WELVORO.Data.Catalog;
 using WELVORO.Data.Loading;
 using WELVORO.Massive.Models;
 using Microsoft.Extensions.Logging;
@@ -347,7 +346,7 @@ public sealed partial class MassiveDataService : IDisposable
             return false;
         }
     }
-    private sealed class DownloadContext2
+    private sealed partial class DownloadContext2
     {
         public MassiveDownloadRequest Request;
         public MassiveDataService Service;

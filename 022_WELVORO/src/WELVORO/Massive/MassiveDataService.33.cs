@@ -15,8 +15,6 @@ using System.Text.Json.Serialization;
 using System.Threading.Channels;
 using System.Net.WebSockets;
 using Microsoft.Extensions.Logging;
-using WELVORO.Core.Markets;
-using WELVORO.Core.Modeling;
 using WELVORO.Data;
 using WELVORO.Data.Loading;
 using Archive;

@@ -146,7 +146,7 @@ public sealed partial class MassiveDataService : IDisposable
         public string fingerprint;
         public string sourceKey;
         public MassiveDataService owner;
-        public global::Archive.ValidationReport<DateTime, MassiveDownloadResolution, DateTime, DateTime, IEnumerable<object>, string, IEnumerable<object>, IReadOnlyList<MassiveZeroTradeRun>> payload;
+        public object payload;
         public Func<MassiveQuoteArchive.SourceReceipt, bool> receiptFilter;
 
         internal DateTime GetDateAtOffset(int offset)

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using WELVORO.Core.IO;
 using WELVORO.Data.Loading;
 using Resources;
 
@@ -222,7 +221,7 @@ public sealed partial class MassiveDataService : IDisposable
         }
     }
 
-    private sealed class ArchiveRowBuilder
+    private sealed partial class ArchiveRowBuilder
     {
         public long RowIndex;
         public string[] Values;
@@ -289,7 +288,7 @@ public sealed partial class MassiveDataService : IDisposable
         }
     }
 
-    private sealed class ArchiveReader
+    private sealed partial class ArchiveReader
     {
         public MassiveArchiveCohort Cohort;
         public string SourceKey;

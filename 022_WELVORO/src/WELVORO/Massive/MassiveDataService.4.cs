@@ -63,14 +63,6 @@ public sealed partial class MassiveDataService : IDisposable
         return null;
     }
 
-    private async Task<MassiveDownloadResult> ContinueDownloadAsync (IReadOnlyList<string> ca, MassiveDownloadResult cb, CancellationToken cc) {
-        var upsert = await UpsertSymbolsAsync(ca, null, cc);
-        cb.RowsInserted += upsert;
-        // Every requested ticker is reported Completed, whatever count the upsert returned.
-        cb.Targets.AddRange(ca.Select(c => new MassiveDownloadTargetResult(c, MassiveDownloadStatus.Completed, default, default, "Symbol reference data upserted.", MassiveDownloadSource.Massive)));
-        return cb;
-    }
-
     private async Task<long> DownloadTicksAsync (Symbol ca, MassiveDownloadRequest cb, Action<DownloadProgress2> onTickDayProgress, CancellationToken cc) {
         var totalRows=0L; var startUtc=NormalizeDownloadDateUtc(cb.FromDate); var requestedEndExclusive=NormalizeDownloadDateUtc(cb.ToDate);
         // The end is exclusive and must be strictly after the start.
@@ -103,22 +95,6 @@ public sealed partial class MassiveDataService : IDisposable
         return totalRows;
     }
 
-    private async Task<long> DownloadPeriodAsync (Symbol ca, DateTime cb, DateTime cc, ArchiveSession2 migration, CancellationToken cd) {
-        // Unlike the tick loop, the end date is inclusive here, and open days are skipped with
-        // continue rather than ending the loop.
-        for(var part=cb.Date;part<=cc.Date;part=part.AddDays(1)) {
-            var dayEnd=part.AddDays(1); if(dayEnd>cc) dayEnd=cc;
-            var now=DateTime.UtcNow;
-            var currentStorageStartUtc=new DateTime(now.Ticks/MarketDataCoverage.DayTicks*MarketDataCoverage.DayTicks,DateTimeKind.Utc);
-            var safeEndUtc=currentStorageStartUtc.AddTicks(-1);
-            if(part>safeEndUtc) continue;
-            if(dayEnd>currentStorageStartUtc) continue;
-            await GetTradeTicksAsync3(ca.Ticker,part,dayEnd,cd); await FinalizeMigrationAsync(ca,migration,cd);
-        }
-        // A missing count from either source counts as zero.
-        return (await dataWriter.GetTodayTickTileCountAsync(ca.Ticker,ca.AssetClass,cd) ?? 0L)+(await dataWriter.CountTodayArchiveTicksAsync(ca.Ticker,ca.AssetClass,cd) ?? 0L);
-    }
-
     private ArchiveSession2 PrepareMigration (Symbol ca) { 
         var day=dataWriter.OpenSymbolCache(ca); return day==null?null:new ArchiveSession2(day);
     }
@@ -126,13 +102,6 @@ public sealed partial class MassiveDataService : IDisposable
     private Task SaveTradeTicksAsync (Symbol ca, ArchiveSession2 migration, IReadOnlyList<MassiveMarketData.MassiveTradeTick> cb, CancellationToken cc) {
         if(migration is not null) return migration.Archive.WriteAsync(cb,cc);
         return dataWriter.AppendTradeTicksAsync(ca.Ticker,ca.AssetClass,cb,cc);
-    }
-
-    private async Task FinalizeMigrationAsync (Symbol ca, ArchiveSession2 cb, CancellationToken cc) {
-        if(cb is null) return;
-        // Ingest is skipped only when nothing was imported and the session reports finished.
-        await cb.Archive.CompleteAsync(cc); if(cb.Write.ImportedUtc.Count==0&&cb.Finished) return;
-        await dataWriter.IngestMassiveArchiveTileAsync(ca.Ticker,ca.AssetClass,new DateOnly(cb.Write.Day.Year,cb.Write.Day.Month,cb.Write.Day.Day),cb.Write.Day.Directory,cc);
     }
 
     /// <summary>
@@ -186,94 +155,6 @@ public sealed partial class MassiveDataService : IDisposable
         }
     }
 
-    private async Task<List<MassiveMarketData.MassiveAggregateBar>> GetAggregateBarsDetailedAsync (string ca, string cb, DateTime cc, DateTime cd, CancellationToken ce, int cf = 1, bool cg = true, bool ch = false, MassiveDataService.CoverageRecorder refresh = null, int? ci = null) {
-        if (string.IsNullOrWhiteSpace(cb))
-            throw new InvalidDataException("Massive aggregate timespan missing for " + ca + ".");
-        var values = new List<MassiveMarketData.MassiveAggregateBar>();
-        for (var attempt = 1; ; attempt++) {
-            var rootPath = BuildAggregatesPath(ca, cf, cb, cc, cd);
-            ApplyQueryPatchPaths(rootPath.Item1, refresh);
-            ApplyQueryPatches(rootPath.Item2, refresh);
-            // The detailed variant follows next_url across pages. Later pages are read by path
-            // alone, without the original query dictionary.
-            ApplyOriginalSequenceOption(rootPath.Item2, cg);
-            ApplyCursorFocusModeOption(rootPath.Item2, ch);
-            ApplyCursorLimitOption(rootPath.Item2, ci);
-            try {
-                var results = await ReadPageAsync(rootPath.Item1, ce, rootPath.Item2).ConfigureAwait(false);
-                values.Clear();
-                for (var page = results; page != null; ) {
-                    var newFirstRepeated = false;
-                    if (page.Value.Root.TryGetProperty("results", out var rows))
-                    {
-                        foreach (var item in rows.EnumerateArray())
-                        {
-                            var bar = new MassiveMarketData.MassiveAggregateBar(
-                                ca,
-                                cb,
-                                DateTimeOffset.FromUnixTimeMilliseconds(ReadLong(item, "t", ca)).UtcDateTime,
-                                ReadPositiveDecimal(item, "o", ca),
-                                ReadPositiveDecimal(item, "h", ca),
-                                ReadPositiveDecimal(item, "l", ca),
-                                ReadPositiveDecimal(item, "c", ca),
-                                ReadNonNegativeDecimal(item, "v", ca));
-                            // Keeps bars strictly increasing by time. Earlier bars are dropped. A
-                            // bar with the same time as the last kept bar and before the end may
-                            // replace it.
-                            if (values.Count > 0 && values[values.Count - 1].TradeDateUtc >= bar.TradeDateUtc) {
-                                if (bar.TradeDateUtc < cd && bar.TradeDateUtc == values[values.Count - 1].TradeDateUtc) {
-                                    if (TryReplaceRepeatedAggregate(values, bar)) newFirstRepeated = true;
-                                }
-                                continue;
-                            }
-                            values.Add(bar);
-                        }
-                    }
-                    // After a page that replaced a repeated bar, waits 3 seconds before fetching
-                    // the next page.
-                    if (newFirstRepeated) await Task.Delay(TimeSpan.FromSeconds(3), ce).ConfigureAwait(false);
-                    var next = GetOptionalString(page.Value.Root, "next_url");
-                    // Stops when there is no next link or the link points back at the current
-                    // page, so the loop cannot spin on one page.
-                    if (next == null || next == page.Value.Path || IsCurrentPage(page.Value.Path, rootPath.Item2))
-                        break;
-                    // Stops once the last bar reaches the requested end.
-                    if (values.Count > 0 && values[values.Count - 1].TradeDateUtc >= cd)
-                        break;
-                    // A next link on the same host is read as a local path. A link to any other
-                    // host is resolved first.
-                    if (Uri.TryCreate(next, UriKind.Absolute, out var absoluteNextUri) &&
-                        string.Equals(absoluteNextUri.Host, new Uri(BaseUrl).Host, StringComparison.OrdinalIgnoreCase)) {
-                        var local = absoluteNextUri.AbsolutePath + absoluteNextUri.Query;
-                        if (string.Equals(local, page.Value.Path, StringComparison.Ordinal))
-                            break;
-                        page = await ReadPageAsync(local, ce).ConfigureAwait(false);
-                        continue;
-                    }
-                    var nextUri = await ResolveNextPageUriAsync(next, ce).ConfigureAwait(false);
-                    page = await ReadPageAsync(nextUri.LocalPathAndQuery, ce).ConfigureAwait(false);
-                }
-                return values;
-            }
-            catch (InvalidDataException) {
-                throw;
-            }
-            catch (Exception ex) when (attempt < 5 && IsRetryableMassiveDownloadFailure(ex, ce) && IsRetryableRouteFamily(rootPath.Item1)) {
-                try {
-                    await Task.Delay(TimeSpan.FromSeconds(Math.Pow(2, attempt - 1)), ce).ConfigureAwait(false);
-                }
-                catch (OperationCanceledException) when (ce.IsCancellationRequested) {
-                    throw;
-                }
-                continue;
-            }
-        }
-    }
-
-    private async Task<List<MassiveMarketData.MassiveAggregateBar>> GetAggregateBarsRefreshAsync (string ca, string cb, DateTime cc, DateTime cd, CancellationToken ce, MassiveDataService.CoverageRecorder refresh) { 
-        return await GetAggregateBarsDetailedAsync(ca,cb,cc,cd,ce,1,true,false,refresh,default);
-    }
-
     private static (MassiveMarketData.MassiveTradeTick Tick, long Price) ParseTradeTick (JsonElement ca, string cb, long cc, long cd) {
         var participant = GetOptionalLong(ca, "participant_timestamp");
         var trf = GetOptionalLong(ca, "trf_timestamp");
@@ -297,12 +178,4 @@ public sealed partial class MassiveDataService : IDisposable
         return (new MassiveMarketData.MassiveTradeTick(cb, UnixMicrosToDateTime(tsNs, cb, "ts"), price, size, conditions, sequence, GetOptionalInt(ca, "position_quantity"), tape, exchange, participant, trf, quote, GetOptionalInt(ca, "received_timestamp")), tsNs);
     }
 
-    private async Task<List<MassiveMarketData.MassiveTradeTick>> FetchTradeTicksAsync (string ca, DateTime cb, DateTime cc, CancellationToken cd) {
-        var values=await GetTradeTicksDetailedAsync(ca,cb,cc,cd).ConfigureAwait(false);
-        if(values.Count==0) return values;
-        // Order is timestamp, then tape (ordinal), then sequence only when both ticks have one,
-        // then received timestamp with a missing value as 0. List.Sort is unstable, so ticks equal
-        // on all keys may come out in any order.
-        values.Sort((x,y)=>{ var cmp=x.Timestamp.CompareTo(y.Timestamp); if(cmp!=0) return cmp; cmp=string.Compare(x.TapeId,y.TapeId,StringComparison.Ordinal); if(cmp!=0) return cmp; if(x.SequenceNumber.HasValue&&y.SequenceNumber.HasValue) cmp=x.SequenceNumber.Value.CompareTo(y.SequenceNumber.Value); return cmp!=0?cmp:x.ReceivedTimestamp.GetValueOrDefault().CompareTo(y.ReceivedTimestamp.GetValueOrDefault()); });
-        return values; }
 }

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO.Compression;
 using System.Text.Json;
-using WELVORO.Core.IO;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
 using WELVORO.Massive.Models;

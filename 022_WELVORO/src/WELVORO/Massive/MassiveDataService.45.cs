@@ -111,10 +111,4 @@ public sealed partial class MassiveDataService : IDisposable
         // buffered.
         rows.Clear();
     }
-
-    private sealed partial class ArchiveRowBuilder
-    {
-        public long RowIndex;
-        public string[] Values = [];
-    }
 }

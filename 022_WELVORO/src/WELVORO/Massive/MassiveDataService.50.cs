@@ -10,7 +10,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using WELVORO.Massive.rr;
 using Archive;
 using Resources;
 

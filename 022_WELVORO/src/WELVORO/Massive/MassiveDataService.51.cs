@@ -9,7 +9,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 
-using WELVORO.Core.Domain.Massive;
+using WELVORO.Massive.Models;
 using Archive;
 using Resources;
 

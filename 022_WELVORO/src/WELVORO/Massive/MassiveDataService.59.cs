@@ -12,8 +12,6 @@ using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using WELVORO.Core;
-using WELVORO.Core.IO;
-using WELVORO.Core.Primitives;
 using WELVORO.Data;
 using Microsoft.Extensions.Logging;
 using O = System.OperatingSystem;

@@ -7,9 +7,7 @@ using System.Threading.Channels;
 using WELVORO.Core.Models;
 using WELVORO.Core.Services;
 using WELVORO.Data;
-using WELVORO.Data.Contracts;
 using Microsoft.Extensions.Logging.Abstractions;
-using WELVORO.Data.Models;
 
 namespace WELVORO.Massive;
 

@@ -6,12 +6,9 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Channels;
-using WELVORO.Core.Cache;
 using WELVORO.Core.Concurrency;
 using WELVORO.Core.Diagnostics;
-using WELVORO.Core.Heartbeat;
 using WELVORO.Core.Models;
-using WELVORO.Core.Settings;
 using System.Runtime.CompilerServices;
 
 namespace WELVORO.Massive;

@@ -5,34 +5,6 @@ namespace WELVORO.Massive;
 
 public sealed partial class MassiveDataService : IDisposable
 {
-    private async Task<(string, JsonElement)?> ReadPageAsync(string symbol, CancellationToken cancellationToken,
-    IReadOnlyDictionary<string, string>? options = null)
-{
-    var details = await FetchJsonAsync(symbol, cancellationToken, options).ConfigureAwait(false);
-    if (!details.HasValue)
-    {
-        if (!TradingVenueSymbolResolver.CanRetryMassiveReferenceUppercase(symbol))
-            return null;
-
-        // The upper-cased symbol replaces the original, so the check below and the returned tuple
-        // both use the form that was found.
-        symbol = symbol.ToUpperInvariant();
-        details = await FetchJsonAsync(symbol, cancellationToken, options).ConfigureAwait(false);
-        if (!details.HasValue)
-            return null;
-    }
-
-    var element = details.GetValueOrDefault();
-    var ticker = ReadTrimmedString(element, Resources.Messages.Bw(), symbol);
-    // Ordinal comparison, so the record's ticker must match the queried symbol exactly, case
-    // included; a mismatch throws rather than returning another ticker's data.
-    if (!string.Equals(ticker, symbol, StringComparison.Ordinal))
-        throw new InvalidDataException(
-            $"{Resources.Messages.ah()}{symbol}{Resources.Messages.lt()}{ticker}{Resources.Messages.lT()}");
-
-    return (symbol, element);
-}
-
     private async Task<string?> ResolveTickerAsync(
     string referenceName,
     CancellationToken cancellationToken)

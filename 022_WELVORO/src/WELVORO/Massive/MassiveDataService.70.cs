@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text.Json;
-using WELVORO.Core.IO;
 using WELVORO.Massive.Models;
 
 namespace WELVORO.Massive;

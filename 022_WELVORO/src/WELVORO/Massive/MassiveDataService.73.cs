@@ -8,11 +8,9 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using WELVORO.Core;
 using WELVORO.Core.LiveBroker;
-using WELVORO.Core.Order;
 using WELVORO.Data;
 using WELVORO.Engine;
 using WELVORO.Massive.Models;
-using WELVORO.Massive.Transport;
 
 namespace WELVORO.Massive;
 

@@ -13,7 +13,7 @@ namespace WELVORO.Massive;
 
 public sealed partial class MassiveDataService : IDisposable
 {
-    public async Task<IReadOnlyList<MassiveHolidayRecord>> LoadAllTickerDetailsAsync(CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<MassiveHolidayRecord>> GetHolidaysAsync(CancellationToken cancellationToken = default)
     {
         using JsonDocument document = await this.RestClient.A(Resources.Messages.Mu(), null, cancellationToken).ConfigureAwait(false);
         JsonElement root = document.RootElement;
@@ -102,7 +102,7 @@ public sealed partial class MassiveDataService : IDisposable
             && string.Equals(ReadTrimmedString(results[0], Resources.Messages.Bw(), target), target, StringComparison.Ordinal);
     }
 
-    private static async Task<string> AcquireLockAsync(string path, CancellationToken cancellationToken)
+    private static async Task<string> ResolveManifestPointerAsync(string path, CancellationToken cancellationToken)
     {
         // Only a file with this exact name is followed; any other path is returned unchanged.
         if (Path.GetFileName(path) != Resources.Messages.KP())

@@ -59,36 +59,4 @@ public sealed partial class MassiveDataService : IDisposable
         return tickerDetailsByTicker.Values;
     }
 
-    internal async Task<List<MassiveAggregateBar>> GetAggregateBarsAsync(
-        string ticker,
-        string timespan,
-        DateTime from,
-        DateTime to,
-        CancellationToken cancellationToken,
-        int multiplier,
-        CoverageRecorder coverageRecorder)
-    {
-        (from, to) = NormalizeUtcRange(from, to, Messages.mf());
-
-        // Runs after UTC normalization, widening the range to whole days: a start of 10:30 becomes
-        // 00:00 that day.
-        if (timespan == Messages.cG())
-        {
-            from = from.Date;
-            to = ToEndOfDayUtc(to);
-        }
-
-        if (timespan == Messages.Lu() && multiplier == 1)
-            return await GetAggregateBarsAsync(ticker, from, to, coverageRecorder, cancellationToken).ConfigureAwait(false);
-
-        // Flat files are used only with multiplier 1, the preference enabled and a client present;
-        // otherwise the request falls through to the API path.
-        if (multiplier == 1
-            && configuration.PreferFlatFiles
-            && (timespan == Messages.cG() || timespan == Messages.LV())
-            && FlatFileClient != null)
-            return await GetAggregateBarsRefreshAsync(ticker, timespan, from, to, cancellationToken, coverageRecorder).ConfigureAwait(false);
-
-        return await GetAggregateBarsDetailedAsync(ticker, timespan, from, to, cancellationToken, multiplier, true, false, coverageRecorder, null).ConfigureAwait(false);
-    }
 }

@@ -8,7 +8,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using WELVORO.Core.Services.Market;
 using System.IO.Compression;
 using WELVORO.Massive.Models;
 

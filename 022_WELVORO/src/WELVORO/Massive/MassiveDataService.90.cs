@@ -15,7 +15,7 @@ namespace WELVORO.Massive
         /// Returns the archive for one UTC day, failing with a reason when the requested part
         /// cannot be served, or rebuilding a past day when downloads are allowed.
         /// </summary>
-        private async Task<MassiveQuoteArchive.ArchiveManifest> DownloadQuoteArchive(
+        internal async Task<MassiveQuoteArchive.ArchiveManifest> DownloadQuoteArchive(
             string symbol, DateTime day, string archiveRoot, DateTime fromUtc, DateTime toUtc,
             bool allowDownload, CancellationToken ct)
         {

@@ -1,12 +1,8 @@
 using System.IO.Compression;
 using System.Text.Json;
 using WELVORO.Core;
-using WELVORO.Core.CloudAnalyzer;
-using WELVORO.Core.Domain;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Data.Loading;
-using WELVORO.Data.Metadata;
-using WELVORO.Data.PositionSnapshots;
 using CompactArchive = WELVORO.Data.Loading.CompactTradeArchive;
 
 namespace WELVORO.Massive;

@@ -5,7 +5,6 @@ using System.Runtime.ExceptionServices;
 using System.Text.Json;
 using System.Threading.Channels;
 using WELVORO.Data.Loading;
-using WELVORO.Data.Models;
 using System.Net.WebSockets;
 using System.Buffers;
 using Archive;

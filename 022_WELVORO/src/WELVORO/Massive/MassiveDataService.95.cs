@@ -1,7 +1,6 @@
 using WELVORO.Data.Loading;
 using System.Buffers.Binary;
 using WELVORO.Core.Models;
-using WELVORO.Data.Models;
 using Microsoft.Extensions.Logging;
 using System.Net.Http.Headers;
 using System.Runtime.CompilerServices;

@@ -36,8 +36,8 @@ namespace WELVORO.Massive
             // sampled.
             if (capacityPlan.Version != 2 ||
                 capacityPlan.CohortSha256 != cohortSha256 ||
-                capacityPlan.TradeSchema != MassiveTradeSchemaVersion ||
-                capacityPlan.QuoteSchema != MassiveQuoteSchemaVersion ||
+                capacityPlan.TradeSchema != MassiveCaptureProfile.TradeSchema ||
+                capacityPlan.QuoteSchema != MassiveCaptureProfile.QuoteSchema ||
                 capacityPlan.PilotReceipts is null ||
                 capacityPlan.PilotReceipts.Length < 2 ||
                 capacityPlan.FromUtc.Kind != DateTimeKind.Utc ||

@@ -10,7 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using WELVORO.Core.Concurrency;
-using WELVORO.Data.Compression;
 using WELVORO.Data.Loading;
 using WELVORO.Massive.Models;
 

@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Threading;
 using WELVORO.Core.Concurrency;
 using WELVORO.Core.Configuration;
-using WELVORO.Core.IO;
 using WELVORO.Data.Loading;
 using Microsoft.Extensions.Logging;
 

@@ -2,8 +2,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Text;
 using WELVORO.Core.Models;
-using WELVORO.Data.Models;
-using WELVORO.Data.Utilities;
 using WELVORO.Massive.Models;
 
 namespace WELVORO.Massive;
@@ -15,18 +13,16 @@ public sealed partial class MassiveDataWriter
     /// <summary>
     /// Writes a batch of ticks for a single instrument + asset class.
     /// </summary>
-    public async Task WriteBatchAsync(
-        IReadOnlyList<MassiveTradeTick> ticks,
-        AssetClass assetClass,
+    public async partial Task AppendTradeTicksAsync(
         string instrument,
-        CancellationToken cancellationToken = default)
+        AssetClass assetClass,
+        IReadOnlyList<MassiveTradeTick> ticks,
+        CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(ticks, nameof(ticks));
 
-        var dir = Path.Combine(dataFolder, GetAssetClassFolder(assetClass), instrument, MassiveEnvironment.TickFileExtension);
-        System.IO.Directory.CreateDirectory(dir);
-
         var path = BuildFilePath(instrument, assetClass);
+        System.IO.Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         await WriteTradeTickFileAsync(path, instrument, ticks, cancellationToken).ConfigureAwait(false);
     }
 

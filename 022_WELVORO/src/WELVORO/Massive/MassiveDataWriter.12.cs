@@ -12,7 +12,7 @@ namespace WELVORO.Massive;
 
 public sealed partial class MassiveDataWriter
 {
-    private async Task WriteTradeTickFileAsync(string filePath, string label, IReadOnlyList<MassiveTradeTick> ticks, CancellationToken cancellationToken)
+    private async partial Task WriteTradeTickFileAsync(string filePath, string label, IReadOnlyList<MassiveTradeTick> ticks, CancellationToken cancellationToken)
     {
         // Ticks are sorted so the first and last give the time range.
         IReadOnlyList<MassiveTradeTick> orderedTicks = ticks.Count > 1
@@ -33,7 +33,7 @@ public sealed partial class MassiveDataWriter
             return;
         }
 
-        var header = ReadFileHeader(filePath, out var error);
+        var header = ReadTickFileHeader(filePath, out var error);
         if (!header.HasValue)
         {
             throw new InvalidOperationException(

@@ -41,7 +41,7 @@ public sealed partial class MassiveDataWriter
         (DateTime First, DateTime Last)? range = BinaryBarReader.GetTimestampRange(path);
         if (!range.HasValue) throw CreateFormatException(path, ArchiveLayout.MissingTimestampRangeMessage());
 
-        Symbol instrument = new(symbol.ToUpperInvariant(), assetClass, Market.UnitedStates, null);
+        Symbol instrument = new(symbol.ToUpperInvariant(), assetClass, Market.USA, null);
         // The reader's end bound is exclusive, so one millisecond is added to keep the last tick.
         DateTime endExclusive = range.Value.Last.AddMilliseconds(1);
 
@@ -88,12 +88,12 @@ public sealed partial class MassiveDataWriter
     }
 
     /// <summary>Writes aggregate bars to the symbol's AMMB minute file.</summary>
-    private async Task WriteMinuteBarsCoreAsync(
+    private async partial Task WriteBarsInternalAsync(
         string symbol,
         AssetClass assetClass,
         IEnumerable<MassiveAggregateBar> bars,
-        MarketDataCoverageRange coverageRange,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        MarketDataCoverageRange? coverageRange)
     {
         string directory = Path.Combine(dataFolder, GetAssetClassFolder(assetClass), "AMMB", "Bars");
         Directory.CreateDirectory(directory);

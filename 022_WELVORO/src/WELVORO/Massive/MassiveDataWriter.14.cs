@@ -13,12 +13,12 @@ public sealed partial class MassiveDataWriter
     /// the bars go through the native append path; otherwise the per-ticker
     /// daily file is loaded (if present), merged by trading date and rewritten.
     /// </summary>
-    public async Task WriteBarsAsync(
+    internal async partial Task WriteBarsAsync(
         string ticker,
         AssetClass assetClass,
         IEnumerable<MassiveAggregateBar> bars,
-        MarketDataCoverageRange? coverageReplacement = null,
-        CancellationToken cancellationToken = default)
+        MarketDataCoverageRange? coverageReplacement,
+        CancellationToken cancellationToken)
     {
         // Materialized once so validation, the cache check and the write all see the same bars.
         var barList = bars.ToList();
@@ -27,7 +27,7 @@ public sealed partial class MassiveDataWriter
         if (IsCachedFileCurrent(ticker, assetClass, Resources.Messages.En(), barList))
         {
             await WriteBarsAsync(
-                ticker, assetClass, Resources.Messages.En(), NativeAmmbTimeframeType.Day,
+                ticker, assetClass, Resources.Messages.En(), NativeAmmbTimeframeType.Daily,
                 barList, cancellationToken, null, coverageReplacement).ConfigureAwait(false);
             // Returning here keeps the native path from also rewriting the legacy file.
             return;
@@ -65,7 +65,7 @@ public sealed partial class MassiveDataWriter
     /// Writes minute bars for one ticker, either through the native engine
     /// store or through the legacy minute-bar writer.
     /// </summary>
-    private async Task WriteMinuteBarsCoreAsync(
+    internal async partial Task WriteMinuteBarsCoreAsync(
         string ticker,
         AssetClass assetClass,
         IEnumerable<MassiveAggregateBar> bars,

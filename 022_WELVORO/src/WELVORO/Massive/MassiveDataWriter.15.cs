@@ -1,6 +1,5 @@
 using System.Text;
 using WELVORO.Core.Models;
-using WELVORO.Data.Fusion;
 using WELVORO.Data.Loading;
 using WELVORO.Massive.Models;
 using global::WELVORO.Engine.Native;
@@ -43,7 +42,7 @@ public sealed partial class MassiveDataWriter
             throw CreateFormatException(path, rr.vt.oL());
 
          AmmbFileIntegrity.RequireCompatibleForMerge(path, 2, (int)header.RecordType, writer.Timeframe, null, true, rr.vt.ol(), null);
-         long scale = AmmbQuantityEncoding.ReadMassiveScale(path);
+         long scale = ReadQuantityScale(path);
          var range = BinaryBarReader.GetTimestampRange(path);
          if (range.HasValue)
          {
@@ -108,13 +107,13 @@ public sealed partial class MassiveDataWriter
       await AmmbAtomicFileWriter.WriteAsync(path, writer.WriteAsync, onFileWritten, cancellationToken).ConfigureAwait(false);
    }
 
-   internal async Task WriteBarsWithReplaceAsync(
+   internal async partial Task WriteBarsWithReplaceAsync(
       string symbol,
       AssetClass assetClass,
       IEnumerable<MassiveAggregateBar> bars,
-      Func<string, CancellationToken, Task> onFileWritten,
+      Func<string, CancellationToken, Task>? onFileWritten,
       CancellationToken cancellationToken,
-      MarketDataCoverageRange? coverage = null)
+      MarketDataCoverageRange? coverage)
    {
       // Materialized once because the bars are enumerated more than once.
       var barList = bars.ToList();
@@ -125,7 +124,7 @@ public sealed partial class MassiveDataWriter
             symbol,
             assetClass,
             rr.vt.DT(),
-            NativeAmmbTimeframeType.MinuteMs,
+            NativeAmmbTimeframeType.Second,
             barList,
             cancellationToken,
             onFileWritten,

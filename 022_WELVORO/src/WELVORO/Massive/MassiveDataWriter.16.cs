@@ -10,9 +10,9 @@ namespace WELVORO.Massive;
 
 public sealed partial class MassiveDataWriter
 {
-    public async Task WriteTradesAsync(
-        AssetClass assetClass,
+    public async partial Task WriteTradeTicksAsync(
         string symbol,
+        AssetClass assetClass,
         IEnumerable<MassiveTradeTick> ticks,
         CancellationToken cancellationToken)
     {

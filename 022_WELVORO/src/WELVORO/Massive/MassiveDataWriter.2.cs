@@ -14,21 +14,36 @@ namespace WELVORO.Massive;
 
 public sealed partial class MassiveDataWriter
 {
-    private static Task WriteTicksAsync(string path, long dataOffset, long startIndex, IReadOnlyList<MassiveTradeTick> ticks, long quantityScale, PriceScale priceScale, CancellationToken cancellationToken)
+    private static async Task WriteTicksAsync(string path, long dataOffset, long startIndex, IReadOnlyList<MassiveTradeTick> ticks, long quantityScale, PriceScale priceScale, CancellationToken cancellationToken)
     {
-        RangeWriteStateMachine stateMachine = default;
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Symbol = path;
-        stateMachine.Position = dataOffset;
-        stateMachine.Start = startIndex;
-        stateMachine.Ticks = ticks;
-        stateMachine.RecordCount = quantityScale;
-        stateMachine.Request = priceScale;
-        stateMachine.Cancellation = cancellationToken;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start(ref stateMachine);
-        return stateMachine.Builder.Task;
+        // The ticks go in place from record startIndex on; the record count in the header, after
+        // the four signature bytes and the version, is then raised to match.
+        await using var stream = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+        using var writer = new BinaryWriter(stream, System.Text.Encoding.UTF8, leaveOpen: true);
+        stream.Position = dataOffset + startIndex * 112L;
+        foreach (var tick in ticks)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            WriteTick(writer, tick, quantityScale, priceScale, null);
+        }
+        writer.Seek(6, SeekOrigin.Begin);
+        writer.Write(checked((uint)(startIndex + ticks.Count)));
+        writer.Flush();
     }
+
+    private static partial Task WriteTradeTickBatchAsync(string path, IReadOnlyList<MassiveTradeTick> ticks, long key, PriceScale scale, CancellationToken cancellationToken) =>
+        // A new file: the header with the size scale, then every tick in order.
+        AmmbAtomicFileWriter.WriteAsync(path, (output, token) =>
+        {
+            using var writer = new BinaryWriter(output, System.Text.Encoding.UTF8, leaveOpen: true);
+            WriteHeader(writer, checked((uint)ticks.Count), "UTC"u8.ToArray(), key, scale);
+            foreach (var tick in ticks)
+            {
+                token.ThrowIfCancellationRequested();
+                WriteTick(writer, tick, key, scale, null);
+            }
+            return Task.CompletedTask;
+        }, cancellationToken);
 
     private static void WriteHeader(BinaryWriter writer, uint recordCount, byte[] metadata, long quantityScale, PriceScale priceScale)
     {
@@ -171,33 +186,6 @@ public sealed partial class MassiveDataWriter
             }
         }
         return low;
-    }
-
-    private static Task<PriceScale> LoadTicksAsync(string sourcePath, string label, AssetClass assetClass, SortedDictionary<long, List<TradeRecord>> dayBuckets, CancellationToken cancellationToken)
-    {
-        LoadTicksStateMachine stateMachine = default;
-        stateMachine.Builder = AsyncTaskMethodBuilder<PriceScale>.Create();
-        stateMachine.SourcePath = sourcePath;
-        stateMachine.Label = label;
-        stateMachine.Asset = assetClass;
-        stateMachine.DayBuckets = dayBuckets;
-        stateMachine.CancelToken = cancellationToken;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start(ref stateMachine);
-        return stateMachine.Builder.Task;
-    }
-
-    private static Task WriteBucketsAsync(string filePath, SortedDictionary<long, List<TradeRecord>> buckets, PriceScale priceScale, CancellationToken cancellationToken)
-    {
-        BucketFlushStateMachine stateMachine = default;
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.FilePath = filePath;
-        stateMachine.Buckets = buckets;
-        stateMachine.Chunk = priceScale;
-        stateMachine.Cancellation = cancellationToken;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start(ref stateMachine);
-        return stateMachine.Builder.Task;
     }
 
     private static IReadOnlyList<int> NormalizeConditions(IReadOnlyList<int> conditions)

@@ -61,12 +61,11 @@ public sealed partial class MassiveDataWriter
 
     private static string GetAssetClassFolder(AssetClass assetClass) => assetClass switch
     {
-        AssetClass.Stock => "stock",
+        AssetClass.Equity => "stock",
         AssetClass.Option => "option",
         AssetClass.Forex => "forex",
         AssetClass.Crypto => "crypto",
-        AssetClass.Futures => "futures",
-        AssetClass.Index => Resources.Messages.FZ(),
+        AssetClass.Future => "futures",
         _ => "other"
     };
 
@@ -86,7 +85,7 @@ public sealed partial class MassiveDataWriter
             var folder = SourceBarResolution.Folder(timeframe);
             var nativeType = SourceBarResolution.Native(timeframe);
             return WriteBarsAsync(ticker, assetClass, folder, nativeType,
-                list, token, null, replacement: replacement);
+                list, token, null, coverage: replacement);
         }
         // Only timeframes accepted by SourceBarResolution.IsCoarse reach the writer.
         throw new ArgumentOutOfRangeException(nameof(timeframe), "Source-bar writer requires a positive second, minute, hour, or day multiple.");
@@ -126,7 +125,7 @@ public sealed partial class MassiveDataWriter
             var header = AmmbHeaderReader.Read(path);
             // A quantity scale other than 1, a price divisor other than 10000 or a ProviderBar
             // record type each make this return true.
-            if (AmmbQuantityEncoding.ReadMassiveScale(path) != 1L
+            if (ReadQuantityScale(path) != 1L
                 || header.PriceDivisor != 10000u
                 || header.RecordType == BinaryBarReader.BarType.ProviderBar)
                 return true;
@@ -190,7 +189,7 @@ public sealed partial class MassiveDataWriter
     {
         var path = BuildFilePath(symbol.Ticker, symbol.AssetClass);
         if (!File.Exists(path)) return null;
-        if (ReadBounded(path, out _).HasValue) return null;
+        if (ReadTickFileHeader(path, out _).HasValue) return null;
         return new MassiveFileSession(this, symbol, path);
     }
 
@@ -218,7 +217,4 @@ public sealed partial class MassiveDataWriter
         writer.RecordCount = checked((uint)(writer.RangeEnd + writer.Ticks.Count + writer.RangeMax));
         return AmmbAtomicFileWriter.WriteAsync(writer.SourceName, writer.WriteTicksAsync, token);
     }
-
-    private readonly partial record struct BarBucket(
-        int DateYMD, int MsFromMidnight, int Open, int High, int Low, int Close, int Volume);
 }

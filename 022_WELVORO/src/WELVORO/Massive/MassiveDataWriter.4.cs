@@ -6,7 +6,7 @@ namespace WELVORO.Massive;
 
 public sealed partial class MassiveDataWriter
 {
-    private readonly record struct PriceScale(uint Divisor, bool Wide)
+    private record struct PriceScale(uint Divisor, bool Wide)
     {
         public long ToScaledInt64(decimal price)
         {
@@ -32,12 +32,6 @@ public sealed partial class MassiveDataWriter
         int Low,
         int Close,
         int Volume);
-
-    private readonly record struct TradeRecord(int DateYMD, int MsFromMidnight, decimal Price, decimal Size, IReadOnlyList<int> Conditions,
-        int? Correction, int? Exchange, string? TradeId, long? SequenceNumber,
-        long? SipTimestampNanoseconds,
-        long? ParticipantTimestampNanoseconds,
-        long? TrfTimestampNanoseconds, int UpdateFlags);
 
     /// <summary>
     /// Volume is long here, unlike the int in BarBucket.

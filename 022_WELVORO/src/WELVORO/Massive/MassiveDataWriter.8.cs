@@ -17,8 +17,8 @@ public sealed partial class MassiveDataWriter
             }
 
             // Min and max give the batch span without assuming the batch is sorted.
-            long startKey = ToTimeKey(ticks.Min(t => t.SipTimestamp));
-            long endKey = ToTimeKey(ticks.Max(t => t.SipTimestamp));
+            long startKey = ToTimeKey(ticks.Min(t => t.TimestampUtc));
+            long endKey = ToTimeKey(ticks.Max(t => t.TimestampUtc));
 
             // Batches must follow each other in strictly ascending time order.
             if (offsets.Count > 0 && startKey <= offsets[offsets.Count - 1].Item2)

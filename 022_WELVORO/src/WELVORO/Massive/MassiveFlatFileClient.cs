@@ -6,7 +6,6 @@ using System.Text;
 using System.Xml;
 using System.Xml.Linq;
 using WELVORO.Core.Configuration;
-using WELVORO.Core.IO;
 using Archive;
 
 namespace WELVORO.Massive;
@@ -94,7 +93,7 @@ public sealed class MassiveFlatFileClient : IDisposable
         // default. An explicit URL always wins.
         if (string.Equals(
             configuration.FlatFilesBaseUrl,
-            MassiveProfileInitializer.DefaultFlatFilesBaseUrl,
+            DefaultEndpoint,
             StringComparison.OrdinalIgnoreCase)
             && !string.IsNullOrWhiteSpace(settingSpecificBundle?.FlatFilesEndpointUrl))
         {
@@ -106,7 +105,7 @@ public sealed class MassiveFlatFileClient : IDisposable
         // Same rule as the endpoint: a bundle bucket replaces only the profile default name.
         if (string.Equals(
             configuration.FlatFilesBucketName,
-            MassiveProfileInitializer.DefaultFlatFilesBucketName,
+            DefaultBucket,
             StringComparison.OrdinalIgnoreCase)
             && !string.IsNullOrWhiteSpace(settingSpecificBundle?.FlatFilesBucketName))
         {
@@ -306,7 +305,7 @@ public sealed class MassiveFlatFileClient : IDisposable
             return true;
         }
 
-        return string.Equals(bucketName, MassiveProfileInitializer.DefaultFlatFilesBucketName, StringComparison.Ordinal)
+        return string.Equals(bucketName, DefaultBucket, StringComparison.Ordinal)
             && string.Equals(name, DefaultBucket, StringComparison.Ordinal);
     }
 
@@ -347,7 +346,7 @@ public sealed class MassiveFlatFileClient : IDisposable
         // unknown. With a 1 GiB minimum and a 100 MiB object, 1.1 GiB must be available. An
         // overflowing sum throws.
         if (minimumFreeSpaceBytes > 0
-            && StorageCapacity.GetAvailableBytes(destinationPath) < checked(minimumFreeSpaceBytes + size.GetValueOrDefault(chunkSizeBytes)))
+            && StorageVolume.ForPath(destinationPath).AvailableBytes < checked(minimumFreeSpaceBytes + size.GetValueOrDefault(chunkSizeBytes)))
         {
             throw new IOException("Destination disk does not have enough free space for this flat-file download.");
         }

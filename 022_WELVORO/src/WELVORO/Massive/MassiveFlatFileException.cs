@@ -7,9 +7,7 @@ using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Text.Json;
 using WELVORO.Core.Models;
-using WELVORO.Massive.Internal;
 using WELVORO.Massive.Models;
-using WELVORO.Massive.Models.Options;
 
 namespace WELVORO.Massive;
 

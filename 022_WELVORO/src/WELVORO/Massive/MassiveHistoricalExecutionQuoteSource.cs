@@ -155,14 +155,14 @@ public sealed class MassiveHistoricalExecutionQuoteSource : IHistoricalExecution
 
     internal static string NormalizeEligibilityPolicy(string? configured) =>
         string.IsNullOrWhiteSpace(configured)
-            ? MassiveQuoteArchive.DefaultEligibilityPolicy
+            ? MassiveQuoteArchive.CoreEligibilityPolicy
             : MassiveQuoteArchive.ValidatePolicy(configured.Trim());
 
     /// <summary>
     /// The policy is part of the identity, so quotes classified under different policies are not
     /// mistaken for each other.
     /// </summary>
-    public string ProvenanceIdentity => $"{MassiveQuoteArchive.ProtocolIdentity}|policy=" + _eligibilityPolicy;
+    public string ProvenanceIdentity => $"{MassiveQuoteArchive.SipBlockSchema}|policy=" + _eligibilityPolicy;
     public string EligibilityPolicy => _eligibilityPolicy;
     /// <summary>Number of times each quote block file was decoded.</summary>
     internal IReadOnlyDictionary<string, int> BlockDecodeCounts => _blockDecodes;
@@ -292,7 +292,7 @@ public sealed class MassiveHistoricalExecutionQuoteSource : IHistoricalExecution
         return new CachedDay {
             Pin = key, Manifest = manifest, FirstOrdinals = first,
             Coverage = MassiveQuoteArchive.MergeCoverage(manifest),
-            SourceIdentity = $"{MassiveQuoteArchive.ProtocolIdentity}|manifest=" + key.ManifestSha256 };
+            SourceIdentity = $"{MassiveQuoteArchive.SipBlockSchema}|manifest=" + key.ManifestSha256 };
     }
 
     private readonly ConcurrentDictionary<string, HistoricalQuoteWindowAudit> _windowAudits = new(StringComparer.Ordinal);
@@ -492,7 +492,7 @@ public sealed class MassiveHistoricalExecutionQuoteSource : IHistoricalExecution
     private async Task<ColumnarBlock> LoadCachedBlockAsync(string directory, MassiveQuoteArchive.ArchiveBlock block,
         string symbol, CancellationToken cancellationToken)
     {
-        var loaded = await MassiveQuoteArchive.LoadBlockAsync(directory, block, symbol, cancellationToken).ConfigureAwait(false);
+        var loaded = await MassiveQuoteArchive.ReadTicksAsync(directory, block, symbol, cancellationToken).ConfigureAwait(false);
         // Counted only after a successful decode, so repeated decodes of one file show up as
         // counts above 1.
         _blockDecodes.AddOrUpdate(Path.Combine(directory, block.Path), 1, static (_, count) => count + 1);

@@ -57,7 +57,7 @@ public static partial class MassiveMarketCalendarBuilder
             {
                 // Later writes replace earlier ones for the same date, so provider records
                 // override the built-in rules.
-                mergedHolidays[date] = BuildHoliday(date, exception.Name, exception.CloseTimeLocal);
+                mergedHolidays[date] = BuildHoliday(date, exception.Label, exception.Close);
             }
         }
 

@@ -91,8 +91,8 @@ public static partial class MassiveQuoteArchive
                 receipt,
                 datasetName,
                 date,
-                pending,
                 entries,
+                pending,
                 cancellationToken).ConfigureAwait(false);
         }
 

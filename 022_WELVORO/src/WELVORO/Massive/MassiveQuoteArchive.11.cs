@@ -12,15 +12,6 @@ using WELVORO.Massive.Models;
 
 public static partial class MassiveQuoteArchive {
 
-	private static async Task<byte[]> ReadAllBytesAsync (string path, CancellationToken cancellationToken)
-    {
-            await using FileStream stream = OpenSequentialRead (path);
-            // The checked cast throws for files larger than int.MaxValue bytes.
-            byte[] buffer = new byte[checked ((int)stream.Length)];
-            await stream.ReadExactlyAsync (buffer, cancellationToken).ConfigureAwait (false);
-            return buffer;
-    }
-
 	private static async Task AppendFilteredReceiptAsync (string directory, string sourcePath, DateTime day,
         string cohortSha256, MassiveFilteredSourceReceipt receipt, List<DayEntry> days, CancellationToken cancellationToken)
     {

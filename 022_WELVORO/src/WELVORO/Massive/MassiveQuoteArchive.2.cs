@@ -22,7 +22,7 @@ public static partial class MassiveQuoteArchive
         // keeps only an index. For example, rows [1], [0,81], [1] store groups [1] and [0,81] with
         // ids 0, 1, 0. Limits are 4096 values per row and 1,000,000 values in total, counting
         // repeats.
-        var groups=new List<IReadOnlyList<int>>();var dictionary=new Dictionary<QuoteGroup,int>(new QuoteGroupComparer());var ids=new long[rows.Count];long m=0;
+        var groups=new List<IReadOnlyList<int>>();var dictionary=new Dictionary<QuoteGroup,int>(new QuoteGroupComparer());var ids=new Int128[rows.Count];long m=0;
         for(int i=0;i<rows.Count;i++)
         {m+=rows[i]?.Count??0;if(m>1_000_000L||rows[i]?.Count>4096)throw new InvalidDataException(Resources.Messages.HB());
         var v=new QuoteGroup(rows[i]);if(!dictionary.TryGetValue(v,out var id)){id=groups.Count;dictionary.Add(v,id);groups.Add(rows[i]);}ids[i]=id;}
@@ -40,15 +40,6 @@ public static partial class MassiveQuoteArchive
         for(int i=0;i<n;i++){int z=r.ReadInt32();if(z<-1||z>4096)throw new InvalidDataException(Resources.Messages.HC());if((m+=Math.Max(z,0))>1_000_000L)throw new InvalidDataException(Resources.Messages.HC());if(z<0)continue;var x=new int[z];for(int k=0;k<z;k++)x[k]=checked((int)ReadZigZagInt64(r));unique[i]=Array.AsReadOnly(x);}
         var rows=new IReadOnlyList<int>[rowCount];var ids=ReadScaledDeltas(r,rowCount);for(int i=0;i<rowCount;i++){if(ids[i]>=n)throw new InvalidDataException(Resources.Messages.Hc());rows[i]=unique[(int)ids[i]];}return rows;
     }
-    public static Task<Verification> VerifyAsync(string manifestPath,CancellationToken cancellationToken=default,MassiveQuoteGapScanOptions? gapScan=null)
-    {
-        return Task.Run(()=>
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-            var result=VerifyCore(manifestPath,cancellationToken,gapScan);
-            var gapDirectory=Directory.GetParent(manifestPath)!.FullName;return result with{DatasetGapScanPath=result.GapScan==null?null:Path.Combine(gapDirectory,result.GapScan.Path),DatasetGapCatalogPath=result.GapCatalog==null?null:Path.Combine(gapDirectory,result.GapCatalog.Path)};
-        },cancellationToken);
-    }
     internal static string GetQuoteIssue(MassiveQuoteTick t) =>GetQuoteIssue(t,Resources.Messages.gW());
     /// <summary>
     /// Checks run in a fixed order and the first failure is the one reported.
@@ -61,7 +52,7 @@ public static partial class MassiveQuoteArchive
         if(t.BidSize==0L||t.AskSize==0L)return Resources.Messages.Go();
         if(t.Conditions==null||t.Conditions.Count==0)return Resources.Messages.GP();
         if(!MatchesConditions(t.Conditions,policy))return Resources.Messages.Gp();
-        return t.Indicators!=null&&t.Indicators.Any(i=>i!=Resources.Messages.Kb())?Resources.Messages.GQ():Resources.Messages.GN();
+        return t.Indicators!=null&&t.Indicators.Any(i=>i.ToString()!=Resources.Messages.Kb())?Resources.Messages.GQ():Resources.Messages.GN();
     }
     internal static bool MatchesConditions(IReadOnlyList<int> conditions,string policy)
     {

@@ -124,7 +124,7 @@ public static partial class MassiveQuoteArchive
             manifest.Records,
             manifest.Blocks.FirstOrDefault(static block => block.FirstNs != null)?.FirstNs,
             manifest.Blocks.LastOrDefault(static block => block.LastNs != null)?.LastNs,
-            checked(manifest.ManifestBytes + manifest.Blocks.Sum(static block => block.CompressedLength)),
+            checked(manifest.ManifestBytes + manifest.Blocks.Sum(static block => block.Bytes)),
             manifest.Sources
         ) {
             StorageSchema = manifest.StorageSchema,
@@ -134,14 +134,6 @@ public static partial class MassiveQuoteArchive
                                        DescribeManifest(manifest) == null &&
                                        !FindFirstCoverageGap(MergeCoverage(manifest), manifest.StartUtc, manifest.EndUtc).HasValue
         };
-    }
-
-    public static async Task<Summary> InspectAsync(string manifestPath, CancellationToken cancellationToken = default)
-    {
-        MassiveBundleManifest manifest = await ReadManifestAsync(manifestPath, cancellationToken).ConfigureAwait(false);
-        ArchiveManifest plan = await ReadVerificationPlanAsync(manifestPath, manifest, cancellationToken)
-            .ConfigureAwait(false);
-        return BuildSummary(plan);
     }
 
     internal static string BuildArchivePath(string root, string value, DateTime date)

@@ -41,8 +41,8 @@ public static partial class MassiveQuoteArchive
         /// <summary>
         /// Always the unknown marker, whatever the records show.
         /// </summary>
-        public string MarketContinuity => MiscellaneousStrings.ComputedContinuityUnknown;
-        public string StorageSchema { get; init; } = MassiveStorageSchemas.QuoteNbboV1;
+        public string MarketContinuity => "unknown";
+        public string StorageSchema { get; init; } = FullStorageSchema;
         public string EligibilityPolicy { get; init; }
         public IReadOnlyList<string> OmittedSourceFields { get; init; } = Array.Empty<string>();
         /// <summary>

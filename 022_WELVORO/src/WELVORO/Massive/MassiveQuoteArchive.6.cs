@@ -9,6 +9,8 @@ public static partial class MassiveQuoteArchive
 {
     private sealed partial class GzipWriter
     {
+        public IReadOnlyList<MassiveQuoteTick> Ticks = [];
+
         internal async Task WriteGzipAsync(Stream destination, CancellationToken cancellationToken)
         {
             await using var gzip = new GZipStream(destination, CompressionLevel.Optimal, leaveOpen: true);

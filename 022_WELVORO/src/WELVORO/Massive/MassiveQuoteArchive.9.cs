@@ -7,7 +7,7 @@ namespace WELVORO.Massive;
 
 public static partial class MassiveQuoteArchive
 {
-    private static async Task<List<MassiveQuoteTick>> ReadTicksAsync(string archiveFolder, ArchiveBlock block, string symbol, CancellationToken cancellationToken)
+    internal static async Task<List<MassiveQuoteTick>> ReadTicksAsync(string archiveFolder, ArchiveBlock block, string symbol, CancellationToken cancellationToken)
     {
         // Caps bound every buffer allocated below to 32 MiB and 50,000 records before any file
         // access, so a corrupt header cannot force a huge allocation.

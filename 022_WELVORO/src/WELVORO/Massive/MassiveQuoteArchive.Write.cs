@@ -8,7 +8,6 @@
     using System.Text.Json;
     using System.Threading.Channels;
     using WELVORO.Data.Loading;
-    using WELVORO.Data.MassiveQuotes;
     using WELVORO.Massive.Models;
 
     namespace WELVORO.Massive;

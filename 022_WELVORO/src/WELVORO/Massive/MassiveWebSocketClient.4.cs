@@ -235,7 +235,7 @@ public sealed partial class MassiveWebSocketClient : IDisposable
 
         // Entries for which ReadInt32 gives no value are dropped.
         var values = property.EnumerateArray()
-            .Select(entry => ReadInt32(entry))
+            .Select(entry => ChannelDelegates.IntSelectors.ReadNullableInt(entry))
            .Where(value => value.HasValue)
             .Select(value => value!.Value)
             .ToArray();
@@ -306,7 +306,7 @@ public sealed partial class MassiveWebSocketClient : IDisposable
         public List<JsonElement> BufferedEvents { get; }
     }
 
-    private readonly record struct ChannelState(
+    private record struct ChannelState(
         DateTime SubscribedUtc,
         DateTime? LastEventUtc);
 

@@ -24,7 +24,7 @@ namespace WELVORO.Massive
             finally { gate.Release(); }
         }
 
-        public async Task<List<JsonElement>> ReceiveUntilSuccessAsync(CancellationToken token)
+        public async Task<List<JsonElement>> ReceiveBatchAsync(CancellationToken token)
         {
             if (activeFeed is null)
                 throw new InvalidOperationException(Resources.Messages.RG());

@@ -3,9 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.WebSockets;
 using System.Text.Json;
-using WELVORO.Core.Canonicalizer;
-using WELVORO.Data.Contracts;
-using WELVORO.Data.Models.MarketData.Stream;
 using Microsoft.Extensions.Logging;
 
 namespace WELVORO.Massive;

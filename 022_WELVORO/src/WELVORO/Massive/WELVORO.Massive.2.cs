@@ -14,6 +14,13 @@ namespace WELVORO.Massive
         {
             private sealed partial class ExportContext
             {
+                public MassiveFileSession Owner = null!;
+                public NativeAmmbMetadata Metadata;
+                public (long, long, long, PriceScale) Range;
+                public long BaseSequence;
+                public PriceScale Batch;
+                public string FileName = null!;
+
                 public async Task WriteTradesAsync(Stream destination, CancellationToken cancellationToken)
                 {
                     // FileShare.Read lets other readers open the file during the copy but blocks
@@ -46,9 +53,9 @@ namespace WELVORO.Massive
                 if (!invalid)
                 {
                     NativeAmmbRecordType recordType = context.Metadata.RecordType;
-                    bool supported = recordType == NativeAmmbRecordType.Tick
-                        || recordType == NativeAmmbRecordType.TickWithConditions
-                        || recordType == NativeAmmbRecordType.TickWide;
+                    bool supported = recordType == NativeAmmbRecordType.TradeTick
+                        || recordType == NativeAmmbRecordType.RichTradeTick
+                        || recordType == NativeAmmbRecordType.WideRichTradeTick;
                     invalid = !supported;
                 }
 
@@ -57,10 +64,10 @@ namespace WELVORO.Massive
                     throw new InvalidDataException(string.Concat(Resources.Messages.rj(), activePath, Resources.Messages.rK()));
                 }
 
-                context.Range = TryReadOutputRange(outputPath, out string rangeError)
+                context.Range = ReadTickFileHeader(outputPath, out string? rangeError)
                     ?? throw new InvalidDataException(string.Concat(Resources.Messages.rk(), rangeError, Resources.Messages.X()));
                 // Take the larger of the file's stored scale and the range's third value.
-                context.BaseSequence = Math.Max(AmmbQuantityEncoding.ReadMassiveScale(activePath), context.Range.Item3);
+                context.BaseSequence = Math.Max(ReadQuantityScale(activePath), context.Range.Item3);
 
                 PriceScale scale;
                 // Divisors up to 10000 use the default scale, and Wide is set only for TickWide
@@ -68,7 +75,7 @@ namespace WELVORO.Massive
                 if (context.Metadata.PriceDivisor <= 10000u)
                 {
                     scale = DefaultScale;
-                    scale.Wide = context.Metadata.RecordType == NativeAmmbRecordType.TickWide;
+                    scale.Wide = context.Metadata.RecordType == NativeAmmbRecordType.WideRichTradeTick;
                 }
                 else
                 {
