@@ -15,11 +15,11 @@ internal partial class ArchiveLayout
     /// </summary>
     internal static byte[] Data;
     /// <summary>
-    /// One slot per accessor, 199 in all; null until the entry is decoded. Nothing assigns it.
+    /// One slot per accessor, 200 in all; null until the entry is decoded. Nothing assigns it.
     /// </summary>
     internal static string[] Cache;
     /// <summary>
-    /// Entry n runs from Offsets[n] to Offsets[n + 1] in Data (200 bounds). Nothing assigns it.
+    /// Entry n runs from Offsets[n] to Offsets[n + 1] in Data (201 bounds). Nothing assigns it.
     /// </summary>
     internal static int[] Offsets;
 
@@ -229,4 +229,5 @@ internal partial class ArchiveLayout
     public static string lj() { return Cache[196] ?? Decode(196); }
     public static string qf() { return Cache[197] ?? Decode(197); }
     public static string rP() { return Cache[198] ?? Decode(198); }
+    public static string @do() { return Cache[199] ?? Decode(199); }
 }

@@ -557,7 +557,7 @@ public sealed partial class MassiveAdjustedDataLoader : IDataLoader, ITickReplay
         if (pinned is not null)
         {
             // A pinned snapshot supplies its own table, and the store is not read.
-            return pinned.GetLoader(_normalizedAdjustmentMode);
+            return AdjustmentTable.Build(pinned.Snapshot, pinned.Ticker, _normalizedAdjustmentMode);
         }
 
         MassiveCorporateActionsSnapshot? snapshot;

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using WELVORO.Core.MarketData;
-using WELVORO.Data.Loading;
 using WELVORO.Massive.Models;
 
 namespace WELVORO.Massive;
@@ -34,11 +33,7 @@ public sealed class MassiveCorporateActionsStore
     }
 
     /// <summary>A snapshot pinned for the length of a run, with the SHA-256 of its stored bytes.</summary>
-    public sealed record PinnedSnapshot(string Ticker, MassiveCorporateActionsSnapshot Snapshot, string Sha256)
-    {
-        internal MassiveAdjustedDataLoader.AdjustmentTable GetLoader(string adjustmentMode) =>
-            MassiveAdjustedDataLoader.AdjustmentTable.Build(Snapshot, Ticker, adjustmentMode);
-    }
+    public sealed record PinnedSnapshot(string Ticker, MassiveCorporateActionsSnapshot Snapshot, string Sha256);
 
     public string GetPath(string ticker)
     {
@@ -73,13 +68,13 @@ public sealed class MassiveCorporateActionsStore
             cancellationToken);
     }
 
-    private static Task WriteAsync(string path, MassiveCorporateActionsSnapshot snapshot, CancellationToken cancellationToken)
+    /// <summary>Writes beside the target and moves over it, so readers never see half a snapshot.</summary>
+    private static async Task WriteAsync(string path, MassiveCorporateActionsSnapshot snapshot, CancellationToken cancellationToken)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        return AmmbAtomicFileWriter.WriteAsync(
-            path,
-            (stream, token) => JsonSerializer.SerializeAsync(stream, snapshot, JsonOptions, token),
-            cancellationToken);
+        var temporary = $"{path}.{Guid.NewGuid():N}.tmp";
+        await File.WriteAllBytesAsync(temporary, JsonSerializer.SerializeToUtf8Bytes(snapshot, JsonOptions), cancellationToken).ConfigureAwait(false);
+        File.Move(temporary, path, overwrite: true);
     }
 
     /// <summary>
@@ -103,8 +98,8 @@ public sealed class MassiveCorporateActionsStore
     }
 
     /// <summary>
-    /// Checks that a freshly fetched snapshot covers the request and that its records build the
-    /// adjustments the mode needs; throws InvalidDataException otherwise.
+    /// Checks that a freshly fetched snapshot covers the request; throws InvalidDataException
+    /// otherwise.
     /// </summary>
     public static void ApplyRequiredAdjustments(
         MassiveCorporateActionsSnapshot snapshot,
@@ -118,8 +113,6 @@ public sealed class MassiveCorporateActionsStore
         if (!Covers(snapshot, coveredFrom, coveredTo, adjustmentMode, asOfUtc))
             throw new InvalidDataException(
                 $"Massive corporate-action snapshot {ticker} does not cover {coveredFrom:yyyy-MM-dd} to {coveredTo:yyyy-MM-dd} in mode '{adjustmentMode}'.");
-        if (adjustmentMode != HistoricalDataAdjustmentModeIds.None)
-            MassiveAdjustedDataLoader.AdjustmentTable.Build(snapshot, ticker, adjustmentMode);
     }
 
     private static bool Covers(MassiveCorporateActionsSnapshot snapshot, DateOnly coveredFrom, DateTime coveredTo, string adjustmentMode, DateTime? asOfUtc)
