@@ -125,7 +125,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         }
         else if (normalized.Length == 6 && EligibleVenueCodes.Contains(normalized.Substring(0, 3)) && EligibleVenueCodes.Contains(normalized.Substring(3)))
         {
-            assetClass = AssetClass.FX;
+            assetClass = AssetClass.Forex;
             exchange = Resources.Messages.EI();
             currency = normalized.Substring(3);
         }
@@ -145,7 +145,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         var routes = new List<InstrumentAlias>();
         // FX routes are added as the full pair, then the base alone, then the base joined to the
         // currency.
-        if (assetClass == AssetClass.FX && currency != null)
+        if (assetClass == AssetClass.Forex && currency != null)
         {
             routes.Add(new InstrumentAlias(canonical, exchange));
             routes.Add(new InstrumentAlias(canonical.Substring(0, 3), exchange));
@@ -158,7 +158,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             routes.Add(new InstrumentAlias(canonical, null));
         }
 
-        var aliases = new Trading.ReadOnlyArray<string>(new[] { normalized, exchange + Resources.Messages.E() + canonical });
+        var aliases = new[] { normalized, exchange + Resources.Messages.E() + canonical };
         return new ContractRequest(normalized, canonical, exchange, assetClass, currency, routes, aliases);
     }
 

@@ -152,7 +152,7 @@ public sealed partial class InteractiveBrokersClient
         }
         else if (text == Resources.Messages.f())
         {
-            assetClass = AssetClass.Cfd;
+            assetClass = AssetClass.CFD;
         }
         else if (text == Resources.Messages.Dp())
         {

@@ -7,7 +7,6 @@ using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
-using WELVORO.Core.Margin;
 using WELVORO.Data;
 using WELVORO.Engine.Native;
 
@@ -99,8 +98,8 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
 
         // Both checks share one holder by reference, so any change made during the stop-loss check
         // is seen by the take-profit check.
-        ValidatePriceIncrement(stopLoss, "stop-loss", ref holder);
-        ValidatePriceIncrement(takeProfit, "take-profit", ref holder);
+        ValidatePriceIncrement(stopLoss, "stop-loss", holder.Value2);
+        ValidatePriceIncrement(takeProfit, "take-profit", holder.Value2);
     }
 
     private static void ValidateOrderType(long volume, PositionSnapshot snapshot, string orderType)

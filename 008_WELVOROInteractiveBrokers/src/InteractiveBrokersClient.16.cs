@@ -155,7 +155,7 @@ public sealed partial class InteractiveBrokersClient :
       bool? enableExtendedHours,
       CancellationToken cancellationToken)
    {
-      return BrokerSubmissionGuard.RunPreDispatchNotSentAsync(
+      return BrokerSubmissionGuard.RunAsync(
          requestContinuation =>
             PlaceProtectedOrderAsyncCore(
                conid,

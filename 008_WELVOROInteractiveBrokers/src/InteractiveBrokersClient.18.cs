@@ -25,7 +25,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
  public Task<ProtoOAExecutionEvent> ReduceOwnedPositionAsync(LiveBrokerOwnedExitPlan<ProtoOATradeSide> plan, CancellationToken cancellationToken = default)
  {
   var execution = new ExitPlanExecutionClosure { Client = this, Plan = plan, CancelToken = cancellationToken };
-  return BrokerSubmissionGuard.RunPreDispatchNotSentAsync<ProtoOAExecutionEvent>(execution.ExecuteExitAsync, true);
+  return BrokerSubmissionGuard.RunAsync<ProtoOAExecutionEvent>(execution.ExecuteExitAsync, true);
  }
 
  private long ResolveEntryVolume(long conid, IReadOnlyList<long> entryOrderIds, long closeOrderId = 0L)

@@ -42,34 +42,6 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
     /// Accepts 1 to 128 characters: Unicode letters or digits, underscore and hyphen.
     /// </summary>
     private static bool HasOnlyAllowedCharacters(string value) => value.Length > 0 && value.Length <= 128 && value.All(character => char.IsLetterOrDigit(character) || character is '_' or '-');
-    [UnconditionalSuppressMessage("Trimming", "IL2026", Justification = "Provider request dictionaries are serialized only at the existing HTTP boundary.")]
-    [UnconditionalSuppressMessage("AOT", "IL3050", Justification = "Provider request dictionaries are serialized only at the existing HTTP boundary.")]
-    internal async Task<JsonDocument> SendRequestAsync(string path, object body, CancellationToken cancellationToken, Action? onBeforeDispatch = null)
-    {
-        if (onBeforeDispatch is not null)
-        {
-            // Runs before anything is sent. If it throws, no request goes out.
-            onBeforeDispatch();
-        }
-
-        var response = await httpClient.PostAsJsonAsync(path, body, cancellationToken);
-        var failure = response.IsSuccessStatusCode ? null : new InteractiveBrokersApiException(Resources.Messages.Bk() + ((int)response.StatusCode).ToString(CultureInfo.InvariantCulture) + Resources.Messages.d() + response.StatusCode + Resources.Messages.FZ() + path + Resources.Messages.fz(), response.StatusCode);
-        if (failure is not null)
-        {
-            // Marks the failure as a rejected submission before it is thrown below.
-            LiveBrokerExceptionData.MarkSubmissionRejected(failure);
-        }
-        else if (response.Content.Headers.ContentLength == 0L)
-        {
-            // An empty success body is an error but is not marked as rejected. An unknown (null)
-            // length falls through to parsing.
-            throw new InteractiveBrokersApiException(Resources.Messages.Bk() + ((int)response.StatusCode).ToString(CultureInfo.InvariantCulture) + Resources.Messages.gA() + path + Resources.Messages.gc());
-        }
-
-        // On a non-success status, failure is always set here, so the marked exception is the one
-        // thrown.
-        return response.IsSuccessStatusCode ? await JsonDocument.ParseAsync(await response.Content.ReadAsStreamAsync(cancellationToken), cancellationToken: cancellationToken) : throw failure ?? throw new InvalidOperationException();
-    }
     private static bool IsSuccessResponse(JsonElement element)
     {
         if (element.ValueKind == JsonValueKind.Array)

@@ -156,9 +156,4 @@ public sealed partial class InteractiveBrokersClient :
         return contract.DisplayTicker;
     }
 
-    public async Task<InteractiveBrokersAuthenticationStatus> GetAuthenticationStatusAsync(
-        CancellationToken cancellationToken = default)
-    {
-        return await RequestAuthenticationStatusAsync(false, cancellationToken);
-    }
 }

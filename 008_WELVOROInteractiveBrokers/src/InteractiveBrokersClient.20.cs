@@ -18,7 +18,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         PortfolioCache = new ConcurrentDictionary<string, AccountEntryCache>(StringComparer.OrdinalIgnoreCase);
         AccountCache = new ConcurrentDictionary<string, AccountInfo>(StringComparer.OrdinalIgnoreCase);
         // The time zone is resolved once, on first use.
-        ExchangeTimeZone = new Lazy<TimeZoneInfo>(GetBrokerTimeZone);
+        ExchangeTimeZone = new Lazy<TimeZoneInfo>(() => ResolveTimeZone(["America/New_York", "Eastern Standard Time"]));
         PositionFieldNames = [Resources.Messages.GD(), Resources.Messages.dM(), Resources.Messages.dl()];
         CashTagNames = [Resources.Messages.dL(), Resources.Messages.dk(), Resources.Messages.dl()];
         CashFlowFieldNames = [Resources.Messages.Gd(), Resources.Messages.dm(), Resources.Messages.GE()];

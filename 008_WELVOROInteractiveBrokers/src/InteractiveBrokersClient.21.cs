@@ -24,20 +24,20 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
     ILiveBrokerProtectionResizePolicy,
     ILiveBrokerCapabilityGate
 {
-    private static void ParseTradeRecords(JsonElement node, ref ExecutionRecordBuffer records)
+    private static void ParseTradeRecords(JsonElement node, List<(long, long?, string)> records)
     {
         switch (node.ValueKind)
         {
             case JsonValueKind.Array:
                 foreach (var item in node.EnumerateArray())
-                    ParseTradeRecords(item, ref records);
+                    ParseTradeRecords(item, records);
 
                 break;
 
             // An object carrying the nested property is parsed only through it. Its other fields
             // are ignored, unlike contract details, which parse both.
             case JsonValueKind.Object when node.TryGetProperty(Resources.Messages.fj(), out var nested):
-                ParseTradeRecords(nested, ref records);
+                ParseTradeRecords(nested, records);
                 break;
 
             case JsonValueKind.Object:
@@ -53,7 +53,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                     parentId = parsedParentId;
 
                 var text = GetSingleStringProperty(node, new[] { Resources.Messages.fS(), Resources.Messages.Fi() });
-                records.Entries3.Add((recordId.Value, parentId, text));
+                records.Add((recordId.Value, parentId, text));
                 break;
         }
     }

@@ -170,7 +170,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         }
     }
 
-    private readonly partial struct InstrumentAlias : IEquatable<InstrumentAlias>
+    private readonly partial record struct InstrumentAlias : IEquatable<InstrumentAlias>
     {
         private readonly string symbol;
         private readonly string secType;

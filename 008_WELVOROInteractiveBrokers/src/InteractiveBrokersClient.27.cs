@@ -76,7 +76,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         }
     }
 
-    private sealed partial class ExecutionRecord : IEquatable<ExecutionRecord>
+    private sealed partial record ExecutionRecord : IEquatable<ExecutionRecord>
     {
         /// <summary>
         /// Only account has a non-nullable type; every other value may be absent, so readers must
@@ -179,7 +179,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         }
     }
 
-    private sealed partial class OrderSnapshot2 : IEquatable<OrderSnapshot2>
+    private sealed partial record OrderSnapshot2 : IEquatable<OrderSnapshot2>
     {
         private bool AppendMembers(StringBuilder builder)
         {
@@ -225,48 +225,29 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             return true;
         }
 
-        public static bool operator !=(OrderSnapshot2? left, OrderSnapshot2? right) => !(left == right);
-
-        public static bool operator ==(OrderSnapshot2? left, OrderSnapshot2? right)
-        {
-            // The reference check first covers both sides being null as well as the same instance.
-            // A null left with a non-null right then returns false without calling Equals.
-            if ((object?)left == right)
-                return true;
-            if (left is null)
-                return false;
-            return left.Equals(right);
-        }
-
         public override int GetHashCode()
         {
             // Folds exactly the fields that Equals compares, so equal snapshots always get equal
             // hashes. The multiplications wrap silently on overflow. A null string hashes to 0, so
             // the ! only silences the nullable warning.
             return (((((((((((((((EqualityComparer<Type>.Default.GetHashCode(EqualityContract) * -1521134295
-                + EqualityComparer<long>.Default.GetHashCode(orderId)) * -1521134295
-                + EqualityComparer<long>.Default.GetHashCode(conid)) * -1521134295
-                + EqualityComparer<ProtoOATradeSide>.Default.GetHashCode(side)) * -1521134295
-                + EqualityComparer<string?>.Default.GetHashCode(rawOrderType!)) * -1521134295
-                + EqualityComparer<ProtoOAOrderType>.Default.GetHashCode(orderType)) * -1521134295
-                + EqualityComparer<ProtoOAOrderStatus>.Default.GetHashCode(status)) * -1521134295
-                + EqualityComparer<string?>.Default.GetHashCode(rawStatus!)) * -1521134295
-                + EqualityComparer<long>.Default.GetHashCode(volume)) * -1521134295
-                + EqualityComparer<long>.Default.GetHashCode(executedVolume)) * -1521134295
-                + EqualityComparer<double?>.Default.GetHashCode(limitPrice)) * -1521134295
-                + EqualityComparer<double?>.Default.GetHashCode(stopPrice)) * -1521134295
-                + EqualityComparer<long?>.Default.GetHashCode(parentOrderId)) * -1521134295
-                + EqualityComparer<string?>.Default.GetHashCode(clientOrderId!)) * -1521134295
-                + EqualityComparer<string?>.Default.GetHashCode(ocaGroupId!)) * -1521134295
-                + EqualityComparer<long>.Default.GetHashCode(updatedTimestampMs)) * -1521134295
-                + EqualityComparer<ProtoOAOrder>.Default.GetHashCode(protoOrder!);
+                + EqualityComparer<long>.Default.GetHashCode(OrderId)) * -1521134295
+                + EqualityComparer<long>.Default.GetHashCode(Conid)) * -1521134295
+                + EqualityComparer<ProtoOATradeSide>.Default.GetHashCode(Side)) * -1521134295
+                + EqualityComparer<string?>.Default.GetHashCode(RawOrderType!)) * -1521134295
+                + EqualityComparer<ProtoOAOrderType>.Default.GetHashCode(OrderType)) * -1521134295
+                + EqualityComparer<ProtoOAOrderStatus>.Default.GetHashCode(Status)) * -1521134295
+                + EqualityComparer<string?>.Default.GetHashCode(RawStatus!)) * -1521134295
+                + EqualityComparer<long>.Default.GetHashCode(Volume)) * -1521134295
+                + EqualityComparer<long>.Default.GetHashCode(ExecutedVolume)) * -1521134295
+                + EqualityComparer<double?>.Default.GetHashCode(LimitPrice)) * -1521134295
+                + EqualityComparer<double?>.Default.GetHashCode(StopPrice)) * -1521134295
+                + EqualityComparer<long?>.Default.GetHashCode(ParentOrderId)) * -1521134295
+                + EqualityComparer<string?>.Default.GetHashCode(ClientOrderId!)) * -1521134295
+                + EqualityComparer<string?>.Default.GetHashCode(OcaGroupId!)) * -1521134295
+                + EqualityComparer<long>.Default.GetHashCode(UpdatedTimestampMs)) * -1521134295
+                + EqualityComparer<ProtoOAOrder>.Default.GetHashCode(ProtoOrder!);
         }
-
-        /// <summary>
-        /// Any object that is not an OrderSnapshot2 becomes null here, so the typed Equals returns
-        /// false.
-        /// </summary>
-        public override bool Equals(object? obj) => Equals(obj as OrderSnapshot2);
 
         public bool Equals(OrderSnapshot2? other)
         {
@@ -279,22 +260,22 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             // rather than references.
             return other is not null
                 && EqualityContract == other.EqualityContract
-                && EqualityComparer<long>.Default.Equals(orderId, other.orderId)
-                && EqualityComparer<long>.Default.Equals(conid, other.conid)
-                && EqualityComparer<ProtoOATradeSide>.Default.Equals(side, other.side)
-                && EqualityComparer<string?>.Default.Equals(rawOrderType, other.rawOrderType)
-                && EqualityComparer<ProtoOAOrderType>.Default.Equals(orderType, other.orderType)
-                && EqualityComparer<ProtoOAOrderStatus>.Default.Equals(status, other.status)
-                && EqualityComparer<string?>.Default.Equals(rawStatus, other.rawStatus)
-                && EqualityComparer<long>.Default.Equals(volume, other.volume)
-                && EqualityComparer<long>.Default.Equals(executedVolume, other.executedVolume)
-                && EqualityComparer<double?>.Default.Equals(limitPrice, other.limitPrice)
-                && EqualityComparer<double?>.Default.Equals(stopPrice, other.stopPrice)
-                && EqualityComparer<long?>.Default.Equals(parentOrderId, other.parentOrderId)
-                && EqualityComparer<string?>.Default.Equals(clientOrderId, other.clientOrderId)
-                && EqualityComparer<string?>.Default.Equals(ocaGroupId, other.ocaGroupId)
-                && EqualityComparer<long>.Default.Equals(updatedTimestampMs, other.updatedTimestampMs)
-                && EqualityComparer<ProtoOAOrder>.Default.Equals(protoOrder, other.protoOrder);
+                && EqualityComparer<long>.Default.Equals(OrderId, other.OrderId)
+                && EqualityComparer<long>.Default.Equals(Conid, other.Conid)
+                && EqualityComparer<ProtoOATradeSide>.Default.Equals(Side, other.Side)
+                && EqualityComparer<string?>.Default.Equals(RawOrderType, other.RawOrderType)
+                && EqualityComparer<ProtoOAOrderType>.Default.Equals(OrderType, other.OrderType)
+                && EqualityComparer<ProtoOAOrderStatus>.Default.Equals(Status, other.Status)
+                && EqualityComparer<string?>.Default.Equals(RawStatus, other.RawStatus)
+                && EqualityComparer<long>.Default.Equals(Volume, other.Volume)
+                && EqualityComparer<long>.Default.Equals(ExecutedVolume, other.ExecutedVolume)
+                && EqualityComparer<double?>.Default.Equals(LimitPrice, other.LimitPrice)
+                && EqualityComparer<double?>.Default.Equals(StopPrice, other.StopPrice)
+                && EqualityComparer<long?>.Default.Equals(ParentOrderId, other.ParentOrderId)
+                && EqualityComparer<string?>.Default.Equals(ClientOrderId, other.ClientOrderId)
+                && EqualityComparer<string?>.Default.Equals(OcaGroupId, other.OcaGroupId)
+                && EqualityComparer<long>.Default.Equals(UpdatedTimestampMs, other.UpdatedTimestampMs)
+                && EqualityComparer<ProtoOAOrder>.Default.Equals(ProtoOrder, other.ProtoOrder);
         }
 
         /// <summary>
@@ -305,22 +286,22 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
 
         private OrderSnapshot2(OrderSnapshot2 original)
         {
-            orderId = original.orderId;
-            conid = original.conid;
-            side = original.side;
-            rawOrderType = original.rawOrderType;
-            orderType = original.orderType;
-            status = original.status;
-            rawStatus = original.rawStatus;
-            volume = original.volume;
-            executedVolume = original.executedVolume;
-            limitPrice = original.limitPrice;
-            stopPrice = original.stopPrice;
-            parentOrderId = original.parentOrderId;
-            clientOrderId = original.clientOrderId;
-            ocaGroupId = original.ocaGroupId;
-            updatedTimestampMs = original.updatedTimestampMs;
-            protoOrder = original.protoOrder;
+            OrderId = original.OrderId;
+            Conid = original.Conid;
+            Side = original.Side;
+            RawOrderType = original.RawOrderType;
+            OrderType = original.OrderType;
+            Status = original.Status;
+            RawStatus = original.RawStatus;
+            Volume = original.Volume;
+            ExecutedVolume = original.ExecutedVolume;
+            LimitPrice = original.LimitPrice;
+            StopPrice = original.StopPrice;
+            ParentOrderId = original.ParentOrderId;
+            ClientOrderId = original.ClientOrderId;
+            OcaGroupId = original.OcaGroupId;
+            UpdatedTimestampMs = original.UpdatedTimestampMs;
+            ProtoOrder = original.ProtoOrder;
         }
 
         public void Deconstruct(

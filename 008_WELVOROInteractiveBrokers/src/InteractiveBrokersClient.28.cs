@@ -30,7 +30,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
     ILiveBrokerProtectionResizePolicy,
     ILiveBrokerCapabilityGate
 {
-    private sealed partial class ExecutionRecord : IEquatable<ExecutionRecord>
+    private sealed partial record ExecutionRecord : IEquatable<ExecutionRecord>
     {
         /// <summary>
         /// Init-only: set only in an object initializer or constructor. The record stays fixed
@@ -134,31 +134,6 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         }
 
         /// <summary>
-        /// Defined through == so the two operators can never disagree.
-        /// </summary>
-        public static bool operator !=(ExecutionRecord? left, ExecutionRecord? right)
-        {
-            return !(left == right);
-        }
-
-        /// <summary>
-        /// The reference check covers both-null and the same instance. After it, a null left side
-        /// means the right side is non-null, so the result is false.
-        /// </summary>
-        public static bool operator ==(ExecutionRecord? left, ExecutionRecord? right)
-        {
-            if ((object?)left == right)
-            {
-                return true;
-            }
-            if (left is null)
-            {
-                return false;
-            }
-            return left.Equals(right);
-        }
-
-        /// <summary>
         /// Hashes exactly the fields that Equals compares, in the same order, so equal records
         /// always hash alike. A field added to Equals must be added here too, or dictionary and set
         /// lookups will miss.
@@ -187,15 +162,6 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             hash = hash * -1521134295 + EqualityComparer<string?>.Default.GetHashCode(securityType!);
             hash = hash * -1521134295 + EqualityComparer<string?>.Default.GetHashCode(exchange!);
             return hash;
-        }
-
-        /// <summary>
-        /// The 'as' cast turns any non-ExecutionRecord, and null, into null, which the typed Equals
-        /// treats as unequal.
-        /// </summary>
-        public override bool Equals(object? obj)
-        {
-            return Equals(obj as ExecutionRecord);
         }
 
         /// <summary>

@@ -29,7 +29,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             {
                 ClientOrderId2 = Resources.Messages.qL();
                 InteractiveBrokersCryptoRules.ResolveTimeInForce(true, ClientOrderId2);
-                var referencePrice = await Client.GetPriceIncrementAsync(instrument, CancelToken);
+                var referencePrice = await Client.GetUnrealizedPnlAsync(instrument, CancelToken);
                 // The limit is derived from the reference price and the contract's price
                 // increment, so it should be marketable and still sit on a valid tick.
                 limitPrice = (double)InteractiveBrokersCryptoRules.MarketableBuyLimit(

@@ -29,7 +29,7 @@ public sealed partial class InteractiveBrokersClient
             if (Broker.configuration.CryptoOnly)
                 throw new NotSupportedException(Resources.Messages.qN());
             EntryProtection.EnsureValid();
-            if (EntryProtection.Kind != BrokerEntryProtectionKind.Native)
+            if (EntryProtection.Kind != BrokerEntryProtectionKind.AbsolutePrices)
                 throw new NotSupportedException(Resources.Messages.qn());
             TradeSideToCode(Side8);
             if (OrderType4 != ProtoOAOrderType.Market)

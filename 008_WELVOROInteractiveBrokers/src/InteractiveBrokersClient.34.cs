@@ -160,7 +160,7 @@ namespace WELVORO.InteractiveBrokers
             {
                 OrderBracket fl;
                 // Returns null when the bracket lookup fails.
-                if (!Owner.ExitProbeField.A(J, out fl)) return null;
+                if (!Owner.ExitProbeField.TryGetLink(J, out fl)) return null;
                 return fl;
             }
 
@@ -185,7 +185,7 @@ namespace WELVORO.InteractiveBrokers
                 // qualifies only if at least one of its exit orders is tracked and Accepted. The
                 // predicate is created on first use and then reused.
                 if (J.FilledVolume <= 0L)
-                    return Owner.ExitProbeField.A(J.OrderId).Any(OrderPredicate ??= IsOrderFilled);
+                    return Owner.ExitProbeField.GetProtectionOrderIds(J.OrderId).Any(OrderPredicate ??= IsOrderFilled);
                 return true;
             }
 
@@ -201,7 +201,7 @@ namespace WELVORO.InteractiveBrokers
             {
                 // True when any exit order of the bracket is tracked with status Accepted. The
                 // predicate is cached on first call.
-                return Owner.ExitProbeField.A(J.EntryOrderId).Any(FilledOrderPredicate ??= IsOrderFilledStatus);
+                return Owner.ExitProbeField.GetProtectionOrderIds(J.EntryOrderId).Any(FilledOrderPredicate ??= IsOrderFilledStatus);
             }
 
             internal bool IsOrderFilledStatus(long J)

@@ -61,7 +61,7 @@ public sealed partial class InteractiveBrokersClient :
                     await Owner.FlushOrdersAsync(CancellationToken, PositionId9).ConfigureAwait(false);
 
                 IReadOnlyList<long> orderIds = OrderIds
-                    ?? Owner.ExitProbeField.GetBrackets(PositionId9, null)
+                    ?? Owner.ExitProbeField.GetLinksByConid(PositionId9, null)
                         .Select(DelegateCache.Instance.GetDefinitionEntryId)
                         .ToArray();
 
@@ -124,7 +124,7 @@ public sealed partial class InteractiveBrokersClient :
                 {
                     direction = position.TradeData.TradeSide;
 
-                    ownedEntries = Owner.ExitProbeField.GetBrackets(PositionId9, (int)direction)
+                    ownedEntries = Owner.ExitProbeField.GetLinksByConid(PositionId9, (int)direction)
                         .Where(IsEntryActive)
                         .Select(ToOwnedEntry)
                         .Where(HasOpenExits)
@@ -138,7 +138,7 @@ public sealed partial class InteractiveBrokersClient :
                     if (!isFinal)
                         throw new InvalidOperationException(Resources.Messages.qU());
 
-                    var brackets = Owner.ExitProbeField.GetBrackets(PositionId9, null)
+                    var brackets = Owner.ExitProbeField.GetLinksByConid(PositionId9, null)
                         .Where(HasFilledChild)
                         .ToArray();
                     var sides = brackets
@@ -195,7 +195,7 @@ public sealed partial class InteractiveBrokersClient :
                     Owner.ValidateProtectionLevels(snapshot, direction, limitPrice, stopPrice, null);
                 }
 
-                var trailingBiases = Owner.ExitProbeField.GetPositionTrailingProtectionBiasesByOrderId(entryIds, 0L);
+                var trailingBiases = Owner.ExitProbeField.GetAllocatedVolumes(entryIds, 0L);
                 var plan = OrderFillCalculator.BuildSubmissionSummary(
                     ownedEntries,
                     fees,
@@ -308,7 +308,7 @@ public sealed partial class InteractiveBrokersClient :
                 {
                     // The mutation callback runs before each broker-side change.
                     session.Callback();
-                    await Owner.CancelOrderAsync2(cancelId, CancellationToken).ConfigureAwait(false);
+                    await Owner.CancelPendingOrderAsync(cancelId, CancellationToken).ConfigureAwait(false);
                 }
 
                 // Exit orders go on the opposite side of the position's direction.
@@ -411,7 +411,7 @@ public sealed partial class InteractiveBrokersClient :
 
                     // The bracket's label and comment carry over when it is still tracked, and are
                     // null otherwise.
-                    var bracket = Owner.ExitProbeField.TryGetBracket(entryId, out var foundBracket) ? foundBracket : null;
+                    var bracket = Owner.ExitProbeField.TryGetLink(entryId, out var foundBracket) ? foundBracket : null;
 
                     session.Callback();
                     await Owner.AmendProtectionAsync(

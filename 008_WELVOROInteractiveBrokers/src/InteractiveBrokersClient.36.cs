@@ -218,6 +218,7 @@ public sealed partial class InteractiveBrokersClient
         public ProtoOAOrder ExistingOrder;
         public ProtoOAExecutionEvent ExecutionEvent;
         public ProtoOATradeSide ClosingSide;
+        public ProtoOATradeSide PositionSide;
         public ExitOrderContext PlanMatcher;
 
         internal Task<ProtoOAExecutionEvent> ExecuteCloseAsync(CancellationToken cancellationToken)
@@ -225,12 +226,12 @@ public sealed partial class InteractiveBrokersClient
             var client = PlanMatcher.Client;
             // The close is recorded before the subscription and order steps, so the record exists
             // even if a later step throws.
-            client.ExitProbeField.Record(new CloseOrder(
+            client.ExitProbeField.SetFollowUp(new CloseOrder(
                 OrderKey,
                 PlanMatcher.Plan.SymbolId,
                 (int)PlanMatcher.Plan.ClosingSide,
                 ClosingVolumeOverride,
-                Entries.Select(entry => new LiveBrokerOwnedEntryDto(entry.OrderId, entry.FilledVolume)).ToArray(),
+                Entries.Select(entry => new LiveBrokerOwnedEntryDto { OrderId = entry.OrderId, FilledVolume = entry.FilledVolume }).ToArray(),
                 DateTime.UtcNow.Ticks,
                 RemainingVolume,
                 PlanMatcher.IsReversal,

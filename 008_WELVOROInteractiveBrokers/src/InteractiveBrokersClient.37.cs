@@ -21,21 +21,21 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             // Only volume beyond OppositeVolume is reduced, and never below zero. Executed 300
             // with OppositeVolume 100 reduces 200; executed 80 reduces nothing.
             long remaining = Math.Max(0L, volume - OppositeVolume);
-            if (remaining > 0L && api.Length != 0)
+            if (remaining > 0L && Entries.Length != 0)
             {
-                await PlanMatcher.Client.SubmitReductionAsync(
+                await PlanMatcher.Client.RenotifyTouchedProtectionAsync(
+                    Entries,
                     PlanMatcher.Context,
-                    app,
-                    api,
+                    cancellationToken,
+                    OrderKey,
                     ClosingVolumeOverride,
                     RemainingVolume,
-                    OrderKey,
                     remaining,
-                    cancellationToken).ConfigureAwait(false);
+                    PlanMatcher.Plan.ClosingSide).ConfigureAwait(false);
             }
         }
 
-        public async Task<ProtoOAExecutionEvent> CloseExitAsync(CancellationToken cancellationToken)
+        public async Task<ProtoOAExecutionEvent> ProcessExitAsync(CancellationToken cancellationToken)
         {
             // Removed before the position read, so it is gone even if that read throws.
             PlanMatcher.Client.ExitProbeField.RemoveFollowUp(OrderKey);
@@ -46,12 +46,12 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             try
             {
                 position = (await PlanMatcher.Client.GetPositionsAsync(cancellationToken).ConfigureAwait(false))
-                    .SingleOrDefault(PlanMatcher.MatchesPlanPosition) ?? CreatePosition(PlanMatcher.Plan.SymbolId, app);
+                    .SingleOrDefault(PlanMatcher.MatchesPlanPosition) ?? CreatePosition(PlanMatcher.Plan.SymbolId, PlanMatcher.Plan.ClosingSide);
             }
             catch (Exception ex) when (!PlanMatcher.Client.ProtectionsEnabled)
             {
                 PlanMatcher.Client.logger?.LogWarning(ex, Resources.Messages.qY(), OrderKey);
-                position = CreatePosition(PlanMatcher.Plan.SymbolId, app);
+                position = CreatePosition(PlanMatcher.Plan.SymbolId, PlanMatcher.Plan.ClosingSide);
             }
             // The stored event is cloned so that setting Position does not change ExecutionEvent.
             ProtoOAExecutionEvent executionEvent = ExecutionEvent?.Clone() ?? new ProtoOAExecutionEvent
@@ -63,14 +63,14 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             return PlanMatcher.Client.ProcessExecution(executionEvent);
         }
 
-        public async Task<ProtoOAExecutionEvent> ExecuteCloseAsync(CancellationToken cancellationToken)
+        public async Task<ProtoOAExecutionEvent> EndWithoutFillAsync(CancellationToken cancellationToken)
         {
             PlanMatcher.Client.ExitProbeField.RemoveFollowUp(OrderKey);
             // More than one match makes SingleOrDefault throw, and no match falls back to a
-            // position built from the plan symbol. Unlike CloseExitAsync, a failed read is never
+            // position built from the plan symbol. Unlike ProcessExitAsync, a failed read is never
             // caught here.
             ProtoOAPosition position = (await PlanMatcher.Client.GetPositionsAsync(cancellationToken).ConfigureAwait(false))
-                .SingleOrDefault(PlanMatcher.MatchesPosition) ?? CreatePosition(PlanMatcher.Plan.SymbolId, app);
+                .SingleOrDefault(PlanMatcher.MatchesPosition) ?? CreatePosition(PlanMatcher.Plan.SymbolId, PlanMatcher.Plan.ClosingSide);
             bool cancelled = ExistingOrder?.OrderStatus == ProtoOAOrderStatus.OrderStatusCancelled;
             ProtoOAExecutionEvent closeEvent = ExitCloseHelpers.BuildCloseEvent(ExecutionEvent, position, cancelled);
             if (ExistingOrder is not null)
@@ -88,7 +88,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                 PlanMatcher.Plan.SymbolId,
                 (int)PlanMatcher.Plan.ClosingSide,
                 ClosingVolumeOverride,
-                api.Select(DelegateCache.Instance.ToDto).ToArray(),
+                Entries.Select(DelegateCache.Instance.ToDto).ToArray(),
                 DateTime.UtcNow.Ticks,
                 RemainingVolume,
                 PlanMatcher.IsReversal,
@@ -142,8 +142,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                 PlanMatcher.Client.ExitProbeField.SetCloseConid(OrderKey, PlanMatcher.Plan.SymbolId);
             }
 
-            CloseOrder closeEvidence = pending.Clone();
-            closeEvidence.CloseOrderId = OrderKey;
+            CloseOrder closeEvidence = pending with { CloseOrderId = OrderKey };
             PlanMatcher.Client.ExitProbeField.SetFollowUp(closeEvidence);
         }
     }

@@ -35,17 +35,14 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             // Only an index position with Contract4's sec type and currency gets Fallback, and
             // only if it has no multiplier or already has Fallback. Any other position throws, so
             // a conflicting multiplier is never overwritten.
-            if (existing.AssetClass == AssetClass.Index
+            if (existing.AssetClass == AssetClass.CFD
                 && string.Equals(existing.SecType, Contract4.SecType, StringComparison.OrdinalIgnoreCase)
                 && existing.Currency == Contract4.Currency
                 && (!existing.ContractMultiplier.HasValue
                     || existing.ContractMultiplier.GetValueOrDefault() == Fallback))
             {
-                // The multiplier is set on the value Clone6 returns, and that value is returned
-                // instead of existing.
-                var c = existing.Clone6();
-                c.ContractMultiplier = Fallback;
-                return c;
+                // The multiplier is set on a copy, and that copy is returned instead of existing.
+                return existing with { ContractMultiplier = Fallback };
             }
             throw new InteractiveBrokersApiException(
                 "No unique unresolved index instrument matches the requested exposure",
@@ -199,31 +196,11 @@ private sealed class ClientContext
         {
             // The order is stored only after submission completes. If submission throws, neither
             // positionsByKey nor the exit probe is touched.
-            global::Trading.OrderRequest order = Order5.Clone();
-            order.Unresolved = false;
+            global::Trading.OrderRequest order = Order5 with { Unresolved = false };
             // Submission uses CancellationToken.None, so it cannot be cancelled from here.
-            await Client.OrderRouterField.A(order, CancellationToken.None);
+            await Client.OrderRouterField.SaveAsync(order, CancellationToken.None);
             Client.positionsByKey[OrderKey] = order;
-            Client.ExitProbeField.A(OrderKey);
+            Client.ExitProbeField.RemoveInFlight(OrderKey);
         }
-    }
-    [StructLayout(LayoutKind.Auto)]
-    private partial struct AmendOrderOperation : IAsyncStateMachine
-    {
-        public int State;
-        public AsyncTaskMethodBuilder< ProtoOAExecutionEvent > Builder;
-        public long OrderId7;
-        public InteractiveBrokersClient Client;
-        public CancellationToken CancellationToken;
-        private BrokerSession Session;
-        public double? LimitPrice2;
-        public double? OptionalLimit;
-        public Action Completion;
-        private JsonDocument ResponseDocument;
-        private TaskAwaiter< ProtoOAOrder > OrderAwaiter;
-        private TaskAwaiter< PositionSnapshot > PositionAwaiter;
-        private TaskAwaiter< JsonDocument> DocumentAwaiter;
-        private TaskAwaiter VoidAwaiter;
-        private TaskAwaiter< ProtoOAExecutionEvent > ExecutionAwaiter;
     }
 }

@@ -1,6 +1,4 @@
-using WELVORO.Core.Execution;
 using WELVORO.Core.LiveBroker;
-using WELVORO.Core.Live.State;
 using WELVORO.Core.Models;
 using WELVORO.Data;
 using Google.Protobuf;
@@ -21,7 +19,7 @@ namespace WELVORO.InteractiveBrokers;
 public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositions, ILiveBrokerAccountValuesSource, ILiveBrokerEquityHistorySource, IInteractiveBrokersClient, IDisposable, IInteractiveBrokersProtectedOrders, ILiveBrokerPositionProtectionCapabilities, ILiveBrokerPositionUnrealizedPnlSource, ILiveBrokerProtectionOrderSource, ILiveBrokerNativeProtectionExecutionSource, ILiveBrokerExecutionFeeSource, ILiveBrokerOwnedPositionReduction<ProtoOAExecutionEvent, ProtoOATradeSide>, ILiveBrokerOwnedProtectionAmend<ProtoOAExecutionEvent>, ILiveBrokerOwnedExitOrderProbe, ILiveBrokerProtectionResizePolicy, ILiveBrokerCapabilityGate {
 
     private Task<ProtoOAOrder> MapOrderAsync(JsonElement order, CancellationToken cancellationToken, bool includeHistory = false) {
-        return MapOrderCoreAsync(order, cancellationToken, includeHistory);
+        return MapOrderCoreAsync(order, cancellationToken);
     }
 
     private static decimal? ReadOptionalPrice(JsonElement order, ProtoOAOrderType orderType, out bool blankPriceIgnored) {
@@ -85,7 +83,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         // The normalized pair must contain '/'; without one the range throws. For example,
         // "BTC/USD" gives base "BTC".
         var baseCurrency = pair[..pair.IndexOf('/')];
-        return new ContractRequest(pair, baseCurrency, Resources.Messages.Dp(), AssetClass.CRYPTO, Resources.Messages.al(), new SingleItemList<InstrumentAlias>(new InstrumentAlias(baseCurrency, null)), new ReadOnlyArray<string>(new[] { pair, Resources.Messages.DQ() + baseCurrency }));
+        return new ContractRequest(pair, baseCurrency, Resources.Messages.Dp(), AssetClass.Crypto, Resources.Messages.al(), new InstrumentAlias[] { new InstrumentAlias(baseCurrency, null) }, new[] { pair, Resources.Messages.DQ() + baseCurrency });
     }
 
     private static bool TryReadSymbol(

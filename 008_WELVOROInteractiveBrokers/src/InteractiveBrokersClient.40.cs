@@ -14,7 +14,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         BrokerSession session = new BrokerSession();
         session.NativeOrderId = orderId;
         // An order id matched here is refused before any broker call is made.
-        if (ExitProbeField.A(session.NativeOrderId, out _))
+        if (ExitProbeField.TryGetEntryIdForClose(session.NativeOrderId, out _))
         {
             throw new InvalidOperationException(Resources.Messages.Ml());
         }
@@ -58,7 +58,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         {
             ValidateOrderType(session.Order4.TradeData.Volume, contract, orderType);
         }
-        Trading.OrderSnapshot[] protectiveOrders = CollectProtectiveOrders(contract.Conid, new Trading.SingleItemList<long>(session.NativeOrderId));
+        Trading.OrderSnapshot[] protectiveOrders = CollectProtectiveOrders(contract.Conid, new long[] { session.NativeOrderId });
         if (protectiveOrders.Length != 0)
         {
             Trading.OrderSnapshot primaryProtection = protectiveOrders.FirstOrDefault(DelegateCache.Instance.MatchesPrimaryRole);

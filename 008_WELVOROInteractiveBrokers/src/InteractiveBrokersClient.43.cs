@@ -36,13 +36,11 @@ namespace WELVORO.InteractiveBrokers
 
         private async Task AmendVolumeAsync(Trading.OrderRequest request, long orderId)
         {
-            var pendingOrder = request.Clone();
-            pendingOrder.Unresolved = false;
-            pendingOrder.NativeOrderId = orderId;
+            var pendingOrder = request with { Unresolved = false, NativeOrderId = orderId };
 
             // The router call is awaited before any cache is written, so if it throws, no cache or
             // exit tracking is updated for this order.
-            await OrderRouterField.A(pendingOrder, CancellationToken.None).ConfigureAwait(false);
+            await OrderRouterField.SaveAsync(pendingOrder, CancellationToken.None).ConfigureAwait(false);
             positionsByKey[pendingOrder.ClientOrderId] = pendingOrder;
             RegisterClientOrderId(orderId, pendingOrder.ClientOrderId);
             orderCache[orderId] = ToProtectedOrder(pendingOrder);
@@ -50,16 +48,16 @@ namespace WELVORO.InteractiveBrokers
 
             if (request.IsClosingOrder)
             {
-                ExitProbeField.A(orderId, request.SymbolId);
-                ExitProbeField.a(request.ClientOrderId, orderId);
+                ExitProbeField.SetCloseConid(orderId, request.SymbolId);
+                ExitProbeField.AssignFollowUp(request.ClientOrderId, orderId);
             }
             else
             {
-                ExitProbeField.A(orderId, request.SymbolId, request.Side, request.Label, request.Comment);
+                ExitProbeField.UpsertLink(orderId, request.SymbolId, request.Side, request.Label, request.Comment);
             }
 
-            ExitProbeField.A(request.ClientOrderId);
-            ExitProbeField.a(orderId);
+            ExitProbeField.RemoveInFlight(request.ClientOrderId);
+            ExitProbeField.RemoveInFlightByNativeOrderId(orderId);
         }
 
         public async Task ConnectAsync(CancellationToken cancellationToken = default)

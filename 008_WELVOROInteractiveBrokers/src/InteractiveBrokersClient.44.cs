@@ -76,7 +76,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         logger?.LogInformation(Resources.Messages.MX(), configuration.AccountCode, configuration.BaseUrl);
     }
 
-    private async Task ReconnectAsync(CancellationToken cancellationToken)
+    public partial async Task ConnectMarketDataAsync(CancellationToken cancellationToken)
     {
         ThrowIfDisposed();
         if (IsDisposed)

@@ -132,7 +132,7 @@ public sealed partial class InteractiveBrokersClient
         var lotMultiplier = assetClass switch
         {
             AssetClass.Forex => 100000m,
-            AssetClass.Stock or AssetClass.Crypto or AssetClass.Index or AssetClass.Commodity or AssetClass.Future => 1m,
+            AssetClass.Equity or AssetClass.Crypto or AssetClass.CFD or AssetClass.CFD or AssetClass.Future => 1m,
             _ => throw new NotSupportedException(
                 $"{Resources.Messages.EX()}{assetClass}{Resources.Messages.mI()}")
         };
@@ -206,7 +206,7 @@ public sealed partial class InteractiveBrokersClient
 
         // Crypto contracts go through a further resolution step before being returned.
         return assetClass == AssetClass.Crypto
-            ? await ResolveContractAsync(enriched, cancellationToken).ConfigureAwait(false)
+            ? await NormalizeContractAsync(enriched, cancellationToken).ConfigureAwait(false)
             : enriched;
     }
 }

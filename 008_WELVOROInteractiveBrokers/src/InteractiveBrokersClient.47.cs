@@ -53,7 +53,7 @@ public sealed partial class InteractiveBrokersClient
 
         // If an order's outcome is still unknown, this throws instead of going on with another
         // mutation.
-        var exitReference = ExitProbeField.A(request.SymbolFilter);
+        var exitReference = ExitProbeField.FindInFlightByConid(request.SymbolFilter);
         if (exitReference != null)
             throw new LiveBrokerMutationIndeterminateException(
                 $"{Resources.Messages.mN()}{exitReference.ClientOrderId}{Resources.Messages.Cw()}{exitReference.Kind}{Resources.Messages.mn()}"
@@ -100,7 +100,7 @@ public sealed partial class InteractiveBrokersClient
     private async Task StartExecutionStreamAsync(CancellationToken cancellationToken)
     {
         var request = new AccountRefreshRequest();
-        request.BrokerClient = this;
+        request.Client = this;
 
         await protectionLock.WaitAsync(cancellationToken);
         try

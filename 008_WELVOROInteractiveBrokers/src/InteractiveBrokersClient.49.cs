@@ -11,7 +11,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
     /// with one execution event. Contract checks run before the gate is taken, so a bad symbol or
     /// volume fails without blocking other requests.
     /// </summary>
-    private async Task<ProtoOAExecutionEvent> ReduceOwnedPositionCoreAsync(LiveBrokerOwnedExitPlan plan, bool isReversal, Action callback, CancellationToken ct)
+    private async Task<ProtoOAExecutionEvent> ReduceOwnedPositionCoreAsync(LiveBrokerOwnedExitPlan<ProtoOATradeSide> plan, bool isReversal, Action callback, CancellationToken ct)
     {
         ExitOrderContext exitContext = new ExitOrderContext
         {
@@ -39,7 +39,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             // A reversal takes its ids from the brackets on the held side, and a plain exit from
             // the plan's own entries.
             long[] positionIds = isReversal
-                ? ExitProbeField.GetBrackets(plan.SymbolId, (int)exitSnapshot.PositionSide).Select(DelegateCache.Instance.GetDefinitionEntryKey).ToArray()
+                ? ExitProbeField.GetLinksByConid(plan.SymbolId, (int)exitSnapshot.PositionSide).Select(DelegateCache.Instance.GetDefinitionEntryKey).ToArray()
                 : plan.Entries.Select(DelegateCache.Instance.GetOwnedIdValue).ToArray();
             if (positionIds.Length != 0)
             {
@@ -71,7 +71,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                 {
                     OpenOrderIds = protectiveOrders.Select(DelegateCache.Instance.GetRoleEntryId).ToHashSet()
                 };
-                exitSnapshot.Entries = ExitProbeField.GetBrackets(plan.SymbolId, (int)exitSnapshot.PositionSide)
+                exitSnapshot.Entries = ExitProbeField.GetLinksByConid(plan.SymbolId, (int)exitSnapshot.PositionSide)
                     .Where(exitContext.HasFilledEntry)
                     .Select(exitContext.CreateEntry)
                     .Where(filter.IsWorkingOrder)
@@ -91,7 +91,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             exitSnapshot.SequenceNumber = plan.CloseVolume;
             Dictionary<long, long> filledVolumes = exitSnapshot.Entries.Length == 0
                 ? new Dictionary<long, long>()
-                : ExitProbeField.GetFilledVolumes(entryIds, 0L);
+                : ExitProbeField.GetAllocatedVolumes(entryIds, 0L);
             Trading.OrderSnapshot[] entryOrders = exitSnapshot.Entries.Length == 0
                 ? Array.Empty<Trading.OrderSnapshot>()
                 : CollectProtectiveOrders(plan.SymbolId, entryIds);
@@ -192,11 +192,11 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                 executionEvent = await ExitCloseHelpers.RunAsync(new ExitPlan<ProtoOAExecutionEvent>
                 {
                     CloseFirst = true,
-                    SendCloseAsync = exitSnapshot.StartExitAsync,
+                    SendCloseAsync = exitSnapshot.WaitForExitAsync,
                     SettleCloseAsync = exitSnapshot.CloseExitAsync,
                     AnswerWorkingAsync = exitSnapshot.ExecuteCloseAsync,
-                    FinishWithoutFillAsync = exitSnapshot.WaitForExitAsync,
-                    CancelProtectionAsync = exitSnapshot.CancelExitAsync,
+                    FinishWithoutFillAsync = exitSnapshot.EndWithoutFillAsync,
+                    CancelProtectionAsync = exitSnapshot.StartExitAsync,
                     ProtectRemainderAsync = DelegateCache.Instance.CompletedTask,
                     CompleteAsync = exitSnapshot.ProcessExitAsync
                 }, ct).ConfigureAwait(false);

@@ -72,11 +72,11 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
     private static PositionSnapshot FindContract(IReadOnlyList<PositionSnapshot> contracts, ContractRequest request)
     {
         var normalized = contracts
-            .Where(contract => string.Equals(contract.RawSymbol, request.RawSymbol, StringComparison.OrdinalIgnoreCase)
-                || string.Equals(contract.BaseSymbol, request.BaseSymbol, StringComparison.OrdinalIgnoreCase))
+            .Where(contract => string.Equals(contract.DisplayTicker, request.RawSymbol, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(contract.Symbol, request.BaseSymbol, StringComparison.OrdinalIgnoreCase))
             .Where(IsLiveCrypto)
             .ToList()
-            .OrderBy(contract => string.Equals(contract.Exchange, InteractiveBrokersCryptoRules.DefaultExchange, StringComparison.OrdinalIgnoreCase) ? 0 : 1)
+            .OrderBy(contract => string.Equals(contract.Exchange, InteractiveBrokersCryptoRules.Paxos, StringComparison.OrdinalIgnoreCase) ? 0 : 1)
             .FirstOrDefault();
         return normalized ?? throw new InteractiveBrokersApiException($"No Interactive Brokers crypto contract matched {request.RawSymbol} ({request.BaseSymbol}).", null, null);
     }

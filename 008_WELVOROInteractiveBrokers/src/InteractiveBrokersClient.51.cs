@@ -8,10 +8,7 @@ using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
 using System.Text.Json;
-using WELVORO.Core.Interfaces;
-using WELVORO.Core.Market;
 using WELVORO.Core.LiveBroker;
-using WELVORO.Data.Sources.Remote.OpenApi.Messages;
 using Google.Protobuf;
 using Microsoft.Extensions.Logging;
 

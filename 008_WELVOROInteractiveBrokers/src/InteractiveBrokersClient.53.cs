@@ -39,7 +39,7 @@ public sealed partial class InteractiveBrokersClient :
         // loop only returns a strictly positive value.
         for (int attempt = 0; attempt < 4; attempt++)
         {
-            using var document = await this.SendDocumentRequestAsync(HttpMethod.Get, $"{global::Resources.Messages.mu()}{contract.Conid}{global::Resources.Messages.Nm()}", null, cancellationToken).ConfigureAwait(false);
+            using var document = await this.SendDocumentRequestAsync(HttpMethod.Get, $"{Resources.Messages.mu()}{contract.Conid}{Resources.Messages.Nm()}", null, cancellationToken).ConfigureAwait(false);
             foreach (var element in EnumerateArrayElements(document.RootElement))
             {
                 var conid = ReadOptionalLong(element, new[] { global::Resources.Messages.DG(), global::Resources.Messages.Dg(), global::Resources.Messages.DH() });
@@ -81,7 +81,7 @@ public sealed partial class InteractiveBrokersClient :
             Array.Empty<PriceIncrementRule2>(),
             new HashSet<NativeProviderOrderType>(),
             null);
-        var resolved = await this.RefreshContractAsync(placeholder, cancellationToken);
+        var resolved = await this.EnrichContractAsync(placeholder, cancellationToken);
         // Keyed by the resolved conid. If another caller stored an entry first, that entry is
         // returned and this one is dropped.
         return this.instrumentsByConid.GetOrAdd(resolved.Conid, resolved);
@@ -98,7 +98,7 @@ public sealed partial class InteractiveBrokersClient :
         window.ToUtc = DateTime.SpecifyKind(window.ToUtc, DateTimeKind.Utc);
         // Equal bounds pass; only a reversed range throws.
         if (window.ToUtc < window.FromUtc) throw new ArgumentOutOfRangeException(global::Resources.Messages.NO());
-        var points = await this.LoadEquityHistoryAsync(cancellationToken, true).ConfigureAwait(false);
+        var points = await this.GetDailyEquityAsync(window.FromUtc, window.ToUtc, cancellationToken).ConfigureAwait(false);
         return points.Where(window.IsInEquityRange).ToArray();
     }
 
@@ -112,7 +112,7 @@ public sealed partial class InteractiveBrokersClient :
         range.FromUtc = DateTime.SpecifyKind(range.FromUtc, DateTimeKind.Utc);
         range.ToUtc = DateTime.SpecifyKind(range.ToUtc, DateTimeKind.Utc);
         if (range.ToUtc < range.FromUtc) throw new ArgumentOutOfRangeException(global::Resources.Messages.NO(), global::Resources.Messages.No());
-        var points = await this.LoadEquityHistoryAsync(cancellationToken, false);
+        var points = await this.GetDailyEquityAsync(range.FromUtc, range.ToUtc, cancellationToken);
         return points.Where(range.IsInRange).ToList();
     }
 }

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
-using WELVORO.Core.Abstractions;
 using WELVORO.Core.Models;
 
 namespace WELVORO.InteractiveBrokers
@@ -53,7 +52,7 @@ namespace WELVORO.InteractiveBrokers
 
             // Position quantities are applied from every own-account record before the time
             // filter, so records outside the window still count.
-            var records = await FetchAccountRecordsAsync(cancellation);
+            var records = await FetchTradeRecordsAsync(days, cancellation);
             foreach (var record in records)
             {
                 if (IsOwnAccount(record))

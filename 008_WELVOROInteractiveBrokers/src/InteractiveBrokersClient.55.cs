@@ -49,14 +49,14 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             .ToList();
     }
 
-    private async Task<ProtoOAOrder> GetOrderAsync(long orderId, CancellationToken cancellationToken)
+    private async Task<ProtoOAOrder> GetOrderAsync2(long orderId, CancellationToken cancellationToken)
     {
-        using JsonDocument document = await SendDocumentRequestAsync(HttpMethod.Get, $"{global::Resources.Messages.Nw()}{orderId}", null, cancellationToken);
+        using JsonDocument document = await SendDocumentRequestAsync(HttpMethod.Get, $"{Resources.Messages.Nw()}{orderId}", null, cancellationToken);
         ProtoOAOrder order = await MapOrderAsync(document.RootElement, cancellationToken, false);
         // A null mapping passes through unchanged, but an answer for any other order id is
         // rejected.
         if (order != null && order.OrderId != orderId)
-            throw new InvalidDataException($"{global::Resources.Messages.NX()}{order.OrderId}{global::Resources.Messages.Nx()}{orderId}{global::Resources.Messages.aE()}");
+            throw new InvalidDataException($"{Resources.Messages.NX()}{order.OrderId}{Resources.Messages.Nx()}{orderId}{Resources.Messages.aE()}");
         return order;
     }
 }

@@ -16,7 +16,7 @@ namespace WELVORO.InteractiveBrokers
 {
     public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositions, ILiveBrokerAccountValuesSource, ILiveBrokerEquityHistorySource, IInteractiveBrokersClient, IDisposable, IInteractiveBrokersProtectedOrders, ILiveBrokerPositionProtectionCapabilities, ILiveBrokerPositionUnrealizedPnlSource, ILiveBrokerProtectionOrderSource, ILiveBrokerNativeProtectionExecutionSource, ILiveBrokerExecutionFeeSource, ILiveBrokerOwnedPositionReduction<ProtoOAExecutionEvent, ProtoOATradeSide>, ILiveBrokerOwnedProtectionAmend<ProtoOAExecutionEvent>, ILiveBrokerOwnedExitOrderProbe, ILiveBrokerProtectionResizePolicy, ILiveBrokerCapabilityGate
     {
-        private async Task<IReadOnlyList<ProtoOAOrder>> LoadDirectOrdersAsync(CancellationToken ct)
+        private async Task<IReadOnlyList<ProtoOAOrder>> GetOpenOrdersAsync(CancellationToken ct)
         {
             using JsonDocument document = await SendDocumentRequestAsync(HttpMethod.Get, Resources.Messages.EE(), null, ct).ConfigureAwait(false);
             JsonElement root = document.RootElement;

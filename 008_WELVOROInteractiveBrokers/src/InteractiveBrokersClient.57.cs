@@ -5,7 +5,7 @@ namespace WELVORO.InteractiveBrokers;
 
 public sealed partial class InteractiveBrokersClient
 {
-    public async Task<IReadOnlyDictionary<long, LiveBrokerPositionUnrealizedPnl>> GetUnrealizedPnlByPositionIdAsync(
+    public async Task<IReadOnlyDictionary<long, LiveBrokerPositionUnrealizedPnl>> GetPositionUnrealizedPnlAsync(
         CancellationToken cancellationToken)
     {
         using var document = await SendDocumentRequestAsync(
@@ -25,7 +25,7 @@ public sealed partial class InteractiveBrokersClient
             var conid = ReadOptionalLong(row, "conid", "contractId");
             var quantity = ReadRequiredDecimal(row, "position", "quantity", "size");
             var unrealizedPnl = ReadRequiredDecimal(row, "unrealizedPnl", "unrealized_pnl", "unrealizedpnl");
-            // Unlike GetOpenPositionsAsync, rows without a positive conid or a quantity are
+            // Unlike GetPositionsAsync, rows without a positive conid or a quantity are
             // skipped here rather than rejected. Flat positions and rows without an unrealized PnL
             // are skipped too.
             if (conid is not > 0 || quantity is null || quantity.Value == 0 || unrealizedPnl is null)
@@ -46,7 +46,7 @@ public sealed partial class InteractiveBrokersClient
         return byPositionId;
     }
 
-    public async Task<IReadOnlyList<ProtoOAPosition>> GetOpenPositionsAsync(CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<ProtoOAPosition>> GetPositionsAsync(CancellationToken cancellationToken)
     {
         using var document = await SendDocumentRequestAsync(
             HttpMethod.Get,

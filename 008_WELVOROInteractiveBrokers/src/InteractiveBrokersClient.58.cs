@@ -43,10 +43,10 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         // as bad contract data.
         var quantityUnit = contract.AssetClass switch
         {
-            AssetClass.Stock => OrderQuantityUnit.Shares,
-            AssetClass.Forex or AssetClass.Crypto => OrderQuantityUnit.BaseUnits,
+            AssetClass.Equity => OrderQuantityUnit.Shares,
+            AssetClass.Forex or AssetClass.Crypto => OrderQuantityUnit.Units,
             AssetClass.Future => OrderQuantityUnit.Contracts,
-            AssetClass.Option or AssetClass.Cfd => throw new NotSupportedException(
+            AssetClass.Option or AssetClass.CFD => throw new NotSupportedException(
                 $"{Resources.Messages.EX()}{contract.AssetClass}{Resources.Messages.ni()}" + Resources.Messages.nJ()),
             _ => throw new InvalidDataException(
                 $"{Resources.Messages.DC()}{contract.DisplayTicker}{Resources.Messages.nj()}{contract.AssetClass}{Resources.Messages.aE()}"),
@@ -56,7 +56,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         var unitsPerLot = contract.AssetClass switch
         {
             AssetClass.Forex => 100000m,
-            AssetClass.Stock or AssetClass.Future or AssetClass.Crypto => 1m,
+            AssetClass.Equity or AssetClass.Future or AssetClass.Crypto => 1m,
             _ => throw new InvalidDataException(
                 $"{Resources.Messages.DC()}{contract.DisplayTicker}{Resources.Messages.nL()}{contract.AssetClass}{Resources.Messages.aE()}"),
         };

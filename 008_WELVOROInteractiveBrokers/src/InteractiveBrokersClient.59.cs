@@ -1,4 +1,3 @@
-using WELVORO.Core.Constants;
 using WELVORO.Core.Diagnostics;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
@@ -14,7 +13,7 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 namespace WELVORO.InteractiveBrokers;
 public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositions, ILiveBrokerAccountValuesSource, ILiveBrokerEquityHistorySource, IInteractiveBrokersClient, System.IDisposable, IInteractiveBrokersProtectedOrders, ILiveBrokerPositionProtectionCapabilities, ILiveBrokerPositionUnrealizedPnlSource, ILiveBrokerProtectionOrderSource, ILiveBrokerNativeProtectionExecutionSource, ILiveBrokerExecutionFeeSource, ILiveBrokerOwnedPositionReduction<ProtoOAExecutionEvent, ProtoOATradeSide>, ILiveBrokerOwnedProtectionAmend<ProtoOAExecutionEvent>, ILiveBrokerOwnedExitOrderProbe, ILiveBrokerProtectionResizePolicy, ILiveBrokerCapabilityGate {
-public async Task<IReadOnlyList<ProtoOADeal>> GetDealListAsync(long fromTimestamp, long toTimestamp, int maxRows, CancellationToken cancellationToken){
+public async Task<IReadOnlyList<ProtoOADeal>> GetRecentDealHistoryAsync(long fromTimestamp, long toTimestamp, int maxRows = 250, CancellationToken cancellationToken = default){
 var dealQuery=new DealQueryContext();
 dealQuery.FromTimestamp=fromTimestamp;
 dealQuery.ToTimestamp=toTimestamp;
@@ -27,7 +26,7 @@ IReadOnlyList<ProtoOADeal> deals=await GetDealsAsync(dealQuery.FromTimestamp,dea
 // to the higher DealId, which keeps the order stable.
 return deals.Where(dealQuery.IsInDealWindow).OrderByDescending(static deal => deal.ExecutionTimestamp).ThenByDescending(static deal => deal.DealId).Take(maxRows).ToList();
 }
-public async Task<ProtoOASymbol> GetSymbolAsync(long contractId, CancellationToken cancellationToken){
+public async Task<ProtoOASymbol> GetSymbolDetailsAsync(long contractId, CancellationToken cancellationToken = default){
 ThrowIfDisposed();
 // A zero or negative id returns null without connecting.
 if(contractId<=0){return null;}
@@ -35,13 +34,13 @@ await ConnectMarketDataAsync(cancellationToken);
 PositionSnapshot contract=await GetContractAsync(contractId,cancellationToken);
 return contract.ToProtoSymbol();
 }
-public async Task<long?> FindConidAsync(string symbolName, CancellationToken cancellationToken){
+public partial async Task<long?> GetSymbolIdAsync(string symbolName, CancellationToken cancellationToken){
 ThrowIfDisposed();
 // A null or blank name returns null before any lookup.
 if(string.IsNullOrWhiteSpace(symbolName)){return null;}
 ContractRequest request=ResolveInstrument(symbolName);
 // Indices with no quote currency skip the cache and resolve through the market-data connection.
-if(request.AssetClass==AssetClass.Indices&&request.QuoteCurrency==null){
+if(request.AssetClass==AssetClass.CFD&&request.QuoteCurrency==null){
 await ConnectMarketDataAsync(cancellationToken);
 PositionSnapshot indexContract=await GetPositionAsync(request,cancellationToken);
 return indexContract.Conid;

@@ -8,7 +8,7 @@ namespace WELVORO.InteractiveBrokers;
 
 public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositions, ILiveBrokerAccountValuesSource, ILiveBrokerEquityHistorySource, IInteractiveBrokersClient, IDisposable, IInteractiveBrokersProtectedOrders, ILiveBrokerPositionProtectionCapabilities, ILiveBrokerPositionUnrealizedPnlSource, ILiveBrokerProtectionOrderSource, ILiveBrokerNativeProtectionExecutionSource, ILiveBrokerExecutionFeeSource, ILiveBrokerOwnedPositionReduction<ProtoOAExecutionEvent, ProtoOATradeSide>, ILiveBrokerOwnedProtectionAmend<ProtoOAExecutionEvent>, ILiveBrokerOwnedExitOrderProbe, ILiveBrokerProtectionResizePolicy, ILiveBrokerCapabilityGate
 {
-    public partial Task<ProtoOAExecutionEvent> PlaceOrderWithTimeInForceAsync(
+    public Task<ProtoOAExecutionEvent> PlaceOrderWithTimeInForceAsync(
         long symbolId,
         ProtoOAOrderType orderType,
         ProtoOATradeSide side,
@@ -18,7 +18,10 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         double? stopPrice = null,
         string? label = null,
         string? comment = null,
-        CancellationToken cancellationToken = default);
+        CancellationToken cancellationToken = default) =>
+        BrokerSubmissionGuard.RunAsync(
+            it => SubmitOrderCoreAsync(orderType, side, volume, symbolId, null, limitPrice, stopPrice, label, comment, it,
+                orderType == ProtoOAOrderType.Market, cancellationToken, null, timeInForce));
 
     /// <summary>
     /// Only the configuration flag changes; the call completes synchronously and sends nothing to
@@ -98,7 +101,6 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
     private readonly ConcurrentDictionary<long, EntryOrderRequest> positionCache = new();
     private readonly ConcurrentDictionary<long, int> positionQuantities = new();
     private volatile IReadOnlyList<string> accountCodes = Array.Empty<string>();
-    private readonly ConcurrentDictionary<long, byte> spotSubscriptions = new();
     private readonly ConcurrentDictionary<long, byte> closedOrders = new();
     private readonly ConcurrentDictionary<long, byte> cancelledOrders = new();
     private readonly ConcurrentDictionary<long, byte> deferredOrders = new();
@@ -138,8 +140,8 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             ?? throw new InvalidOperationException("The HTTP client has no base address.");
         // The role suffix keeps primary and market-data pacing in separate entries for the same
         // gateway address.
-        PrimaryPacer = ContractLookup.GetOrAdd(baseUrl + "|primary", CreateSession);
-        MarketDataGate = ContractLookup.GetOrAdd(baseUrl + "|market-data", CreateSessionForKey);
+        PrimaryPacer = ContractLookup.GetOrAdd(baseUrl + "|primary", DelegateCache.Instance.MakeSession);
+        MarketDataGate = ContractLookup.GetOrAdd(baseUrl + "|market-data", DelegateCache.Instance.MakeSession);
         // Without an explicit folder, state is kept under a "data" directory beside the
         // application binaries.
         var folder = dataFolder ?? Path.Combine(AppContext.BaseDirectory, "data");
@@ -148,7 +150,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         // share one file and one semaphore.
         OrderRouterField = new Trading.OwnershipStore(folder, configuration.BaseUrl, configuration.AccountCode, configuration.IsDemo);
         ExitProbeField = new Trading.EventSink(Path.Combine(folder, "state", "ownership", OrderRouterField.Scope + ".json"));
-        RequestGate = AccountLocks.GetOrAdd(OrderRouterField.Scope, CreateSemaphore2);
+        RequestGate = AccountLocks.GetOrAdd(OrderRouterField.Scope, DelegateCache.Instance.MakeSemaphore);
     }
 
     public bool IsConnected => StreamsStarted && !ProtectionsEnabled;
@@ -160,6 +162,15 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
     public long AccountId => GetUpperSymbolHash(configuration.AccountCode);
 
     public string AccountCode => configuration.AccountCode;
+
+    /// <summary>
+    /// The name the data service records as the history source of this client's bars.
+    /// </summary>
+    internal const string CompatibilityClientName = "CLRNet";
+
+    public string BackendName => CompatibilityClientName;
+
+    public string BackendVersion => "1";
 
     public event EventHandler<ProtoOASpotEvent> SpotEventReceived
     {
@@ -179,11 +190,18 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         remove => OrderErrorReceived -= value;
     }
 
-    public partial Task ConnectAsync(CancellationToken cancellationToken = default);
-
     public partial Task ConnectMarketDataAsync(CancellationToken cancellationToken = default);
 
-    public partial Task ForceReconnectAsync(CancellationToken cancellationToken = default);
+    /// <summary>
+    /// Marks the session for reconnection, so ConnectAsync re-checks the gateway and clears the
+    /// contract caches even when the streams are already started.
+    /// </summary>
+    public async Task ForceReconnectAsync(CancellationToken cancellationToken = default)
+    {
+        ThrowIfDisposed();
+        ReconnectPending = true;
+        await ConnectAsync(cancellationToken);
+    }
 
     public partial Task<long?> GetSymbolIdAsync(string symbolName, CancellationToken cancellationToken = default);
 }

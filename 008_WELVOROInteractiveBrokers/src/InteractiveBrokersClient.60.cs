@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Net.Http.Json;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
-using WELVORO.Core.Data;
 using WELVORO.Core.LiveBroker;
 using Google.Protobuf;
 using Microsoft.Extensions.Logging;

@@ -17,7 +17,7 @@ public sealed partial class InteractiveBrokersClient : IInteractiveBrokersClient
     /// InvalidDataException for malformed prices, quantities or timestamps. Every return or throw
     /// before the cache write leaves orderCache unchanged.
     /// </summary>
-    private async Task<ProtoOAOrder?> ParseExecutionAsync(JsonElement payload, CancellationToken cancellation)
+    private async Task<ProtoOAOrder?> MapOrderCoreAsync(JsonElement payload, CancellationToken cancellation)
     {
         var request = new OrderRequestContext();
         request.NativeId = ReadOptionalLong(payload, new[] { Resources.Messages.dz(), Resources.Messages.Fz() });
@@ -38,8 +38,8 @@ public sealed partial class InteractiveBrokersClient : IInteractiveBrokersClient
         // record is an error or just another party's order.
         var isMarketOrder = trackedOrders.ContainsKey(orderId)
             || orderCache.ContainsKey(orderId)
-            || ExitProbeField.A(orderId, out OrderBracket _)
-            || ExitProbeField.A(orderId, out long _)
+            || ExitProbeField.TryGetLink(orderId, out OrderBracket _)
+            || ExitProbeField.TryGetEntryIdForClose(orderId, out long _)
             || positionsByKey.Values.Any(request.MatchesOrder);
         if (!isMarketOrder && !IsOwnAccount(payload))
             return null;

@@ -7,11 +7,11 @@ namespace WELVORO.InteractiveBrokers;
 
 public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositions, ILiveBrokerAccountValuesSource, ILiveBrokerEquityHistorySource, IInteractiveBrokersClient, IDisposable, IInteractiveBrokersProtectedOrders, ILiveBrokerPositionProtectionCapabilities, ILiveBrokerPositionUnrealizedPnlSource, ILiveBrokerProtectionOrderSource, ILiveBrokerNativeProtectionExecutionSource, ILiveBrokerExecutionFeeSource, ILiveBrokerOwnedPositionReduction<ProtoOAExecutionEvent, ProtoOATradeSide>, ILiveBrokerOwnedProtectionAmend<ProtoOAExecutionEvent>, ILiveBrokerOwnedExitOrderProbe, ILiveBrokerProtectionResizePolicy, ILiveBrokerCapabilityGate
 {
-    public async Task<ProtoOAExecutionEvent> PlacePendingOrderAsync(long positionId, ProtoOAOrderType orderType, ProtoOATradeSide side, long volume, double? stopLoss, double? takeProfit, string? comment, string? label, CancellationToken cancellationToken, bool? isReduceOnly)
+    public async Task<ProtoOAExecutionEvent> PlacePendingOrderAsync(long positionId, ProtoOAOrderType orderType, ProtoOATradeSide side, long volume, double? limitPrice = null, double? stopPrice = null, string? label = null, string? comment = null, bool? isReduceOnly = null, CancellationToken cancellationToken = default)
     {
         ThrowIfDisposed();
         // No symbol is passed; the order is dispatched by position id alone.
-        return await DispatchPendingOrder(positionId, orderType, side, volume, stopLoss, takeProfit, comment, label, null, cancellationToken, isReduceOnly);
+        return await DispatchPendingOrder(positionId, orderType, side, volume, limitPrice, stopPrice, label, comment, null, cancellationToken, isReduceOnly);
     }
 
     public async Task<ProtoOAExecutionEvent> PlaceOrderAsync(string symbolName, ProtoOAOrderType orderType, long positionId, ProtoOATradeSide side, long volume, double? stopLoss, double? takeProfit, string? comment, string? label, CancellationToken cancellationToken)
@@ -43,7 +43,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         return await DispatchPendingOrder(positionId, orderType, side, volume, stopLoss, takeProfit, comment, label, symbolName, cancellationToken, null).ConfigureAwait(false);
     }
 
-    public async Task<ProtoOAExecutionEvent> PlaceMarketOrderAsync(long positionId, ProtoOATradeSide side, long volume, double? stopLoss, double? takeProfit, string? comment, string? label, bool? isReduceOnly, CancellationToken cancellationToken)
+    public async Task<ProtoOAExecutionEvent> PlaceMarketOrderAsync(long positionId, ProtoOATradeSide side, long volume, string? label = null, string? comment = null, double? stopLoss = null, double? takeProfit = null, bool? isReduceOnly = null, CancellationToken cancellationToken = default)
     {
         ThrowIfDisposed();
 
@@ -54,9 +54,9 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             // Levels are absolute prices, not distances from entry. The double values are cast to
             // decimal; a side left null stays null.
             var protection = BrokerEntryProtection.AbsolutePrices((decimal?)stopLoss, (decimal?)takeProfit);
-            return await PlaceProtectedMarketOrderAsync(positionId, side, volume, protection, comment, label, isReduceOnly, cancellationToken);
+            return await PlaceProtectedMarketOrderAsync(positionId, side, volume, protection, label, comment, isReduceOnly, cancellationToken);
         }
 
-        return await DispatchMarketOrder(positionId, side, volume, comment, label, null, cancellationToken, isReduceOnly);
+        return await DispatchMarketOrder(positionId, side, volume, label, comment, null, cancellationToken, isReduceOnly);
     }
 }

@@ -13,10 +13,8 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using WELVORO.Core;
-using WELVORO.Core.DataProvider;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
-using WELVORO.Data.Models;
 using Microsoft.Extensions.Logging;
 using Google.Protobuf;
 
@@ -37,16 +35,16 @@ public sealed partial class InteractiveBrokersClient : IInteractiveBrokersClient
     ILiveBrokerEquityHistorySource,
     ILiveBrokerCapabilityGate
 {
-    public async Task<LiveBrokerAccountPosition?> GetAccountPositionAsync(long positionId, CancellationToken cancellationToken)
+    public async Task<LiveBrokerAccountPosition> ReadAccountPositionAsync(long positionId, CancellationToken cancellationToken = default)
     {
         // Taken before connecting and fetching, so the returned time marks when the request began,
         // not when the data arrived.
         var requestedAtUtc = DateTime.UtcNow;
         await ConnectAsync(cancellationToken).ConfigureAwait(false);
         IReadOnlyList<ProtoOAPosition> positions = await GetPositionsAsync(cancellationToken).ConfigureAwait(false);
-        // SingleOrDefault throws if two positions share the id; no match gives null.
+        // SingleOrDefault throws if two positions share the id; no match gives an empty position.
         ProtoOAPosition? position = positions.SingleOrDefault(candidate => candidate.PositionId == positionId);
-        return position is null ? null : new LiveBrokerAccountPosition(positionId, GetSignedVolume(position), requestedAtUtc);
+        return position is null ? default : new LiveBrokerAccountPosition(positionId, GetSignedVolume(position), requestedAtUtc);
     }
 
     private static async Task<string> ReadContentStringAsync(HttpContent content, CancellationToken cancellationToken)

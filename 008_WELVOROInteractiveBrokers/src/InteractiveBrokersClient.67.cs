@@ -65,7 +65,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
 		if (deals.Count == 0)
 		{
 			return isTerminal
-				? new SingleItemList<ProtoOAExecutionEvent>(BuildExecutionEvent(order, ProtoOAExecutionType.OrderAccepted))
+				? new ProtoOAExecutionEvent[] { BuildExecutionEvent(order, ProtoOAExecutionType.OrderAccepted) }
 				: null;
 		}
 
@@ -141,9 +141,9 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
 					throw new InteractiveBrokersApiException(Resources.Messages.OU(), null, null);
 				}
 
-				string symbol = ReadUniqueString(new string[] { Resources.Messages.DR(), Resources.Messages.Dq(), Resources.Messages.Db() }, ref holder);
+				string symbol = ReadUniqueString(new string[] { Resources.Messages.DR(), Resources.Messages.Dq(), Resources.Messages.Db() }, holder.Payload);
 				bool isKnownSymbol = symbol == Resources.Messages.Df() || symbol == Resources.Messages.eL();
-				if (isKnownSymbol && ReadUniqueString(new string[] { Resources.Messages.DD() }, ref holder) == contract.Currency?.ToUpperInvariant())
+				if (isKnownSymbol && ReadUniqueString(new string[] { Resources.Messages.DD() }, holder.Payload) == contract.Currency?.ToUpperInvariant())
 				{
 					return symbol;
 				}

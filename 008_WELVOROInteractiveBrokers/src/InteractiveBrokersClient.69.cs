@@ -4,7 +4,7 @@ namespace WELVORO.InteractiveBrokers;
 
 public sealed partial class InteractiveBrokersClient : WELVORO.Core.LiveBroker.ILiveBrokerAccountPositions, WELVORO.Core.LiveBroker.ILiveBrokerAccountValuesSource, WELVORO.Core.LiveBroker.ILiveBrokerEquityHistorySource, WELVORO.InteractiveBrokers.IInteractiveBrokersClient, IDisposable, WELVORO.InteractiveBrokers.IInteractiveBrokersProtectedOrders, WELVORO.Core.LiveBroker.ILiveBrokerPositionProtectionCapabilities, WELVORO.Core.LiveBroker.ILiveBrokerPositionUnrealizedPnlSource, WELVORO.Core.LiveBroker.ILiveBrokerProtectionOrderSource, WELVORO.Core.LiveBroker.ILiveBrokerNativeProtectionExecutionSource, WELVORO.Core.LiveBroker.ILiveBrokerExecutionFeeSource, WELVORO.Core.LiveBroker.ILiveBrokerOwnedPositionReduction<ProtoOAExecutionEvent, ProtoOATradeSide>, WELVORO.Core.LiveBroker.ILiveBrokerOwnedProtectionAmend<ProtoOAExecutionEvent>, WELVORO.Core.LiveBroker.ILiveBrokerOwnedExitOrderProbe, WELVORO.Core.LiveBroker.ILiveBrokerProtectionResizePolicy, WELVORO.Core.LiveBroker.ILiveBrokerCapabilityGate
 {
-	public async Task<ProtoOAReconcileRes> GetReconcileAsync(CancellationToken cancellationToken = default(CancellationToken))
+	public async Task<ProtoOAReconcileRes> ReconcileAsync(CancellationToken cancellationToken = default(CancellationToken))
 	{
 		ThrowIfDisposed();
 		await ConnectAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
@@ -18,8 +18,8 @@ public sealed partial class InteractiveBrokersClient : WELVORO.Core.LiveBroker.I
 		select item.NativeOrderId.Value).Concat(from item in ExitProbeField.GetInFlightByConid(null)
 		where item.NativeOrderId.HasValue
 		select item.NativeOrderId.Value).Concat(from item in ExitProbeField.GetFollowUpsByConid(null)
-		where item.OrderId.HasValue && item.OrderId.Value > 0
-		select item.OrderId.Value).ToHashSet();
+		where item.CloseOrderId > 0
+		select item.CloseOrderId).ToHashSet();
 		// Client ids compare ordinally, so ids differing only in case count as different.
 		HashSet<string> hashSet2 = (from item in positionsByKey.Values
 		where !string.IsNullOrWhiteSpace(item.ClientOrderId)
@@ -62,10 +62,10 @@ public sealed partial class InteractiveBrokersClient : WELVORO.Core.LiveBroker.I
 		// Fetches, one by one, the position ids from in-flight probes and tracked orders that the
 		// open-order list does not already contain. Distinct stops the same id being requested
 		// twice.
-		foreach (long num in ExitProbeField.GetInFlightByConid(null).Where(x => x.PositionId > 0).Select(x => x.PositionId)
+		foreach (long num in ExitProbeField.GetInFlightByConid(null).Where(x => x.NativeOrderId > 0).Select(x => x.NativeOrderId!.Value)
 			.Concat(from x in trackedOrders.Values
-				where x.PositionId > 0
-				select x.PositionId)
+				where x.OrderId > 0
+				select x.OrderId)
 			.Distinct()
 			.Where((long id) => !knownOrderIds.Contains(id))
 			.ToArray())

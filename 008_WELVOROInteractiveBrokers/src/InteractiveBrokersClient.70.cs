@@ -24,7 +24,7 @@ namespace WELVORO.InteractiveBrokers
 	{
 		private async Task FlushOrdersAsync(CancellationToken cancellationToken, long? closeOrderId)
 		{
-			if (ExitProbeField.B((long?)null).Length == 0)
+			if (ExitProbeField.GetFollowUpsByConid((long?)null).Length == 0)
 			{
 				return;
 			}
@@ -33,7 +33,7 @@ namespace WELVORO.InteractiveBrokers
 			try
 			{
 				// Read again under the gate, since the list may have changed while waiting.
-				var closeOrders = ExitProbeField.B((long?)null)
+				var closeOrders = ExitProbeField.GetFollowUpsByConid((long?)null)
 					.Where(closeOrder => closeOrderId is null || closeOrder.CloseOrderId == closeOrderId.Value)
 					.ToArray();
 
@@ -76,9 +76,9 @@ namespace WELVORO.InteractiveBrokers
 									long filledVolume = filledByEntry.Values.Sum();
 									if (filledVolume > closeOrder.PreProtFilled)
 									{
-										var currentEntries = closeOrder.Entries.Select(entry => entry.ToEntry()).ToArray();
+										var currentEntries = closeOrder.Entries.Select(entry => new LiveBrokerOwnedEntry(entry.OrderId, entry.FilledVolume)).ToArray();
 										var protectiveOrders = CollectProtectiveOrders(closeOrder.Conid, entryOrderIds);
-										var closeFills = ExitProbeField.A(entryOrderIds, closeOrder.CloseOrderId);
+										var closeFills = ExitProbeField.GetAllocatedVolumes(entryOrderIds, closeOrder.CloseOrderId);
 										long openVolume = OrderFillCalculator.CapVolumeToOpen(
 											OrderFillCalculator.SumNetFilledVolume(currentEntries, filledByEntry, closeFills, protectiveOrders),
 											filledVolume,
@@ -90,7 +90,7 @@ namespace WELVORO.InteractiveBrokers
 											// CancellationToken.None keeps the caller's
 											// cancellation from stopping this cancel partway,
 											// which could leave an unneeded close order live.
-											await CancelOrderAsync2(closeOrder.CloseOrderId, CancellationToken.None).ConfigureAwait(false);
+											await CancelPendingOrderAsync(closeOrder.CloseOrderId, CancellationToken.None).ConfigureAwait(false);
 											// Re-read after the cancel to see fills that arrived
 											// first. If the re-read returns null, the earlier
 											// snapshot is kept.
@@ -101,7 +101,7 @@ namespace WELVORO.InteractiveBrokers
 											}
 											else
 											{
-												ExitProbeField.B(closeOrder.CloseOrderId);
+												ExitProbeField.RemoveFollowUp(closeOrder.CloseOrderId);
 											}
 										}
 									}
@@ -128,23 +128,23 @@ namespace WELVORO.InteractiveBrokers
 							long reductionVolume = Math.Max(0L, executedVolume - closeOrder.OutsideSharesBeforeClose);
 							if (reductionVolume <= 0 || closeOrder.Entries.Length == 0)
 							{
-								ExitProbeField.B(closeOrder.CloseOrderId);
+								ExitProbeField.RemoveFollowUp(closeOrder.CloseOrderId);
 								continue;
 							}
 
 							var contract = await GetContractAsync(closeOrder.Conid, cancellationToken).ConfigureAwait(false);
 							var closingSide = OppositeTradeSide((ProtoOATradeSide)closeOrder.ClosingSide);
-							var ownedEntries = closeOrder.Entries.Select(entry => entry.ToEntry()).ToArray();
-							await SubmitReductionAsync(
-								contract,
-								closingSide,
+							var ownedEntries = closeOrder.Entries.Select(entry => new LiveBrokerOwnedEntry(entry.OrderId, entry.FilledVolume)).ToArray();
+							await RenotifyTouchedProtectionAsync(
 								ownedEntries,
+								contract,
+								cancellationToken,
+								closeOrder.CloseOrderId,
 								closeOrder.HolderVolumeBeforeExit,
 								closeOrder.PreProtFilled,
-								closeOrder.CloseOrderId,
 								reductionVolume,
-								cancellationToken).ConfigureAwait(false);
-							ExitProbeField.B(closeOrder.CloseOrderId);
+								closingSide).ConfigureAwait(false);
+							ExitProbeField.RemoveFollowUp(closeOrder.CloseOrderId);
 						}
 						catch (Exception ex) when (ex is not OperationCanceledException)
 						{

@@ -88,7 +88,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                 await GetOrderAsync2(positionId, cancellationToken).ConfigureAwait(false);
             }
 
-            foreach (long orderId in ExitProbeField.A(positionId))
+            foreach (long orderId in ExitProbeField.GetProtectionOrderIds(positionId))
             {
                 if (!openOrderIds.Contains(orderId))
                 {

@@ -49,7 +49,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                 try
                 {
                     var samples = ParseEquityPoints(document.RootElement, accountId)
-                        .Where(sample => sample.Time <= cutoff)
+                        .Where(sample => sample.TimeUtc <= cutoff)
                         .ToList();
                     results[accountId] = new AccountEquityResult(samples, null);
                 }

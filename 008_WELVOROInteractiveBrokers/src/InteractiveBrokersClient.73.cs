@@ -74,7 +74,7 @@ public sealed partial class InteractiveBrokersClient :
       : SelectContract(contracts, session.Spec);
     var contract = instrumentsByConid.TryGetValue(candidate.Conid, out var cached)
       ? cached
-      : await RefreshContractAsync(candidate, cancellationToken);
+      : await EnrichContractAsync(candidate, cancellationToken);
 
     EnsureSupported(contract);
 

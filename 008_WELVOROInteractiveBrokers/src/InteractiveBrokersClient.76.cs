@@ -15,8 +15,8 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
 {
     public async Task LoadLiveOrdersAsync(CancellationToken ct = default)
     {
-        IReadOnlyList<global::Trading.OrderRequest> orders = await OrderRouterField.A(ct).ConfigureAwait(false);
-        ExitProbeField.A();
+        IReadOnlyList<global::Trading.OrderRequest> orders = await OrderRouterField.LoadAllAsync(ct).ConfigureAwait(false);
+        ExitProbeField.Load();
         foreach (global::Trading.OrderRequest item in orders)
         {
             // Keyed by client order id, so a repeated id keeps the last order. Orders without a
@@ -45,7 +45,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                 // just keeps waiting.
                 if (closedOrders.IsEmpty)
                     continue;
-                await ConnectAsync2(ct);
+                await ForceReconnectAsync(ct);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {

@@ -29,7 +29,7 @@ public sealed partial class InteractiveBrokersClient :
     WELVORO.Core.LiveBroker.ILiveBrokerProtectionResizePolicy,
     WELVORO.Core.LiveBroker.ILiveBrokerCapabilityGate
 {
-    public async Task<IReadOnlyList<InteractiveBrokersSymbolSearchResult>> SearchSymbolsAsync(string query, string? assetType, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<InteractiveBrokersSymbolSearchResult>> SearchContractsAsync(string query, string? assetType = null, CancellationToken cancellationToken = default)
     {
         ThrowIfDisposed();
         // A blank query returns empty even in crypto-only mode, because this check runs before the
@@ -76,11 +76,11 @@ public sealed partial class InteractiveBrokersClient :
                 return Array.Empty<InteractiveBrokersSymbolSearchResult>();
 
             PositionSnapshot cryptoContract = await GetPositionAsync(cryptoRequest, cancellationToken).ConfigureAwait(false);
-            return new Collections2.SingleItemList<InteractiveBrokersSymbolSearchResult>(
+            return new InteractiveBrokersSymbolSearchResult[] { 
                 new InteractiveBrokersSymbolSearchResult(
                     string.Concat(cryptoRequest.BaseSymbol, Resources.Messages.O()),
                     Resources.Messages.s(),
-                    cryptoContract.Conid));
+                    cryptoContract.Conid) };
         }
 
         var resultsBySymbol = new Dictionary<string, InteractiveBrokersSymbolSearchResult>(StringComparer.OrdinalIgnoreCase);

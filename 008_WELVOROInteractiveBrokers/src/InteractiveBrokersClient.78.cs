@@ -6,11 +6,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using WELVORO.Core.Experts;
 using WELVORO.Core.LiveBroker;
-using WELVORO.Data.AlgoLab;
-using WELVORO.Data.CTrader;
-using WELVORO.Engine.CTrader;
 using Google.Protobuf;
 using Microsoft.Extensions.Logging;
 using OpenAPI.Net;
@@ -35,7 +31,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                 }
             }
 
-            IDisposable? lease = conversationHeld ? null : await AcquireConversationLockAsync(cancellationToken);
+            IDisposable? lease = conversationHeld ? null : await AcquireWebGatewayConversationLockTransferAsync(cancellationToken);
             try
             {
                 if (pacer != null)

@@ -31,7 +31,7 @@ namespace WELVORO.InteractiveBrokers
 
             // Confirmations are one conversation, so the lock keeps them from interleaving. The
             // scope is restored in the finally.
-            using var conversationLock = await AcquireConversationLockAsync(cancellationToken).ConfigureAwait(false);
+            using var conversationLock = await AcquireWebGatewayConversationLockTransferAsync(cancellationToken).ConfigureAwait(false);
             var previousConversationKey = CurrentRequestScope.Value;
             CurrentRequestScope.Value = WebGatewayConversationKey;
             try

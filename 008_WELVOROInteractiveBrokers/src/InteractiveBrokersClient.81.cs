@@ -21,7 +21,7 @@ namespace WELVORO.InteractiveBrokers;
 /// </summary>
 public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositions, ILiveBrokerAccountValuesSource, ILiveBrokerEquityHistorySource, IInteractiveBrokersClient, IDisposable, IInteractiveBrokersProtectedOrders, ILiveBrokerPositionProtectionCapabilities, ILiveBrokerPositionUnrealizedPnlSource, ILiveBrokerProtectionOrderSource, ILiveBrokerNativeProtectionExecutionSource, ILiveBrokerExecutionFeeSource, ILiveBrokerOwnedPositionReduction<ProtoOAExecutionEvent, ProtoOATradeSide>, ILiveBrokerOwnedProtectionAmend<ProtoOAExecutionEvent>, ILiveBrokerOwnedExitOrderProbe, ILiveBrokerProtectionResizePolicy, ILiveBrokerCapabilityGate
 {
-    public async Task SubscribeSpotsAsync(IEnumerable<long> symbolIds, CancellationToken cancellationToken = default)
+    public async Task SubscribeSpotsAsync(IEnumerable<long> symbolIds, bool includeTimestamp = true, CancellationToken cancellationToken = default)
     {
         ThrowIfDisposed();
         await ConnectMarketDataAsync(cancellationToken);
@@ -52,77 +52,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         }
 
         await SubscribePositionsAsync(ids, cancellationToken);
-        await ReconnectAsync(cancellationToken);
+        await ConnectMarketDataAsync(cancellationToken);
     }
 
-    private async Task<PositionSnapshot> EnrichContractAsync(PositionSnapshot contract, CancellationToken cancellationToken)
-    {
-        var state = new ContractFetchState();
-        state.Contract4 = contract;
-
-        using JsonDocument document = await SendDocumentRequestAsync(
-            HttpMethod.Get,
-            $"{Resources.Messages.Os()}{state.Contract4.Conid}",
-            null,
-            cancellationToken).ConfigureAwait(false);
-
-        JsonElement root = document.RootElement;
-        // The response must hold exactly one result. An empty array or several matches is rejected
-        // rather than guessed between.
-        if (root.ValueKind != JsonValueKind.Object
-            || !root.TryGetProperty(Resources.Messages.OT(), out JsonElement results)
-            || results.ValueKind != JsonValueKind.Array
-            || results.GetArrayLength() != 1)
-        {
-            throw new InteractiveBrokersApiException(Resources.Messages.oY(), default(HttpStatusCode?), null);
-        }
-
-        state.Element = results[0];
-        if (state.Element.ValueKind != JsonValueKind.Object)
-        {
-            throw new InteractiveBrokersApiException(Resources.Messages.oy(), default(HttpStatusCode?), null);
-        }
-
-        // The conid may come from either of two property names. If it is missing, the value is
-        // null, never equals the contract's conid, and so throws.
-        long? conid = GetNullableLongProperty(state.Element, new[] { Resources.Messages.DG(), Resources.Messages.Oq() });
-        if (conid != state.Contract4.Conid)
-        {
-            throw new InteractiveBrokersApiException(Resources.Messages.oy(), default(HttpStatusCode?), null);
-        }
-
-        if (ExtractSymbol(state.Element) != Resources.Messages.f())
-        {
-            throw new InteractiveBrokersApiException(Resources.Messages.oy(), default(HttpStatusCode?), null);
-        }
-
-        if (!state.Element.TryGetProperty(Resources.Messages.DD(), out JsonElement currency)
-            || currency.ValueKind != JsonValueKind.String
-            || !string.Equals(currency.GetString(), state.Contract4.Currency, StringComparison.OrdinalIgnoreCase))
-        {
-            throw new InteractiveBrokersApiException(Resources.Messages.oy(), default(HttpStatusCode?), null);
-        }
-
-        // The multiplier may appear under any of three property names. Distinct merges equal
-        // values, so 100 under two names counts once, while 100 and 10 disagree and are rejected.
-        decimal?[] multipliers = new[] { Resources.Messages.mb(), Resources.Messages.oZ(), Resources.Messages.oz() }
-            .Select(state.LookupNullableDecimal)
-            .Where(DelegateCache.Instance.CheckDecimalValue)
-            .Distinct()
-            .ToArray();
-
-        // Exactly one distinct multiplier is accepted, and only if it is positive. A zero or
-        // missing value throws.
-        if (multipliers.Length != 1 || !(multipliers[0] > decimal.Zero))
-        {
-            throw new InteractiveBrokersApiException(Resources.Messages.PA(), default(HttpStatusCode?), null);
-        }
-
-        state.Fallback = multipliers[0].Value;
-
-        PositionSnapshot updated = state.Contract4 with { ContractMultiplier = state.Fallback };
-        // A new conid stores the enriched copy. An existing entry is passed to
-        // AdjustForMultiplier, and the stored result is returned.
-        return instrumentsByConid.AddOrUpdate(state.Contract4.Conid, updated, state.AdjustForMultiplier);
-    }
 }

@@ -33,7 +33,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         RegisterAccountForScope();
     }
 
-    private async Task<(DateTime, bool)> FetchAccountStatusAsync(bool includeDemo, CancellationToken cancellationToken)
+    private async Task<(DateTime, bool)> ReadServerTimeAsync(bool includeDemo, CancellationToken cancellationToken)
     {
         using JsonDocument accountsDocument = await SendOptionsRequestAsync(HttpMethod.Get, "/accounts", null, cancellationToken, false, true, null).ConfigureAwait(false);
         using JsonDocument accountDocument = await SendOptionsRequestAsync(HttpMethod.Get, "/accounts/", null, cancellationToken, false, true, null).ConfigureAwait(false);

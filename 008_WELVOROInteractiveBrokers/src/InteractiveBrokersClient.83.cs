@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using WELVORO.Core;
 using WELVORO.Core.LiveBroker;
-using WELVORO.Core.Validation;
 using Google.Protobuf;
 using Microsoft.Extensions.Logging;
 using OpenAPI.Net;

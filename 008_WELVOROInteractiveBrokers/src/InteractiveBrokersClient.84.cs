@@ -4,7 +4,6 @@ using System.Net.Http.Headers;
 using System.Text.Json;
 using WELVORO.Core.Configuration;
 using WELVORO.Core.LiveBroker;
-using WELVORO.Core.Logging;
 using Microsoft.Extensions.Logging;
 namespace WELVORO.InteractiveBrokers;
 /// <summary>Immutable symbol-search match surfaced from IB's live symbol-search endpoint.</summary>

@@ -192,7 +192,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
 
     private bool MatchesContractQuery(PositionSnapshot instrument, ContractRequest request)
     {
-        if (instrument.AssetClass != AssetClass.Cfd
+        if (instrument.AssetClass != AssetClass.CFD
             || !string.Equals(instrument.SecType, Resources.Messages.f(), StringComparison.OrdinalIgnoreCase)
             || instrument.Currency != request.QuoteCurrency
             || NormalizeInstrumentSymbol(instrument.DisplayTicker, instrument.Currency) != request.BaseSymbol)

@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using WELVORO.Core.LiveBroker;
-using WELVORO.InteractiveBrokers.ProtoOA.OpenApiModelMessages;
 
 namespace WELVORO.InteractiveBrokers;
 
@@ -109,7 +108,7 @@ public sealed partial class InteractiveBrokersClient
             }
         }
 
-        await OrderRouterField.A(context.Order5, cancellationToken);
+        await OrderRouterField.SaveAsync(context.Order5, cancellationToken);
         positionsByKey[context.OrderKey] = context.Order5;
         ExitProbeField.UpsertInFlight(
             context.OrderKey,

@@ -102,7 +102,6 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
     private static readonly ConcurrentDictionary<string, SemaphoreSlim> ScopeGates;
     private static readonly AsyncLocal<string> CurrentRequestScope;
     private static string ActiveScope;
-    public string AccountCode { get; }
     /// <summary>
     /// Positions are never pushed. The event accessors discard subscribers, so callers must poll
     /// ReadAccountPositionAsync.
@@ -113,46 +112,6 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         add { }
         remove { }
     }
-    public async Task<LiveBrokerAccountPosition> ReadAccountPositionAsync(long symbolId, CancellationToken cancellationToken = default)
-    {
-        await EnsureConnectedAsync(cancellationToken);
-
-        var portfolio = await pnl(cancellationToken);
-        foreach (var row in enumt(portfolio.GetProperty("upnl")))
-        {
-            if (!row.TryGetProperty("conid", out var conidProperty) || conidProperty.ValueKind != JsonValueKind.Number)
-            {
-                continue;
-            }
-
-            var conid = conidProperty.GetInt64();
-            // Negative conids are skipped. Only the first row matching the contract is used.
-            if (conid < 0 || contractId(symbolId) != conid)
-            {
-                continue;
-            }
-
-            var amount = dec(
-                row,
-                "position","pos_value","position_value","position_starting","position_opening",
-                "positionValue","posValue","marketValue","market_value","posSize",
-                "existingPositionBeforeExecution","existingPositionBeforeExecutionAssetClass",
-                "position_market_value","position_size","pos_size");
-
-            // decimal.Round uses banker's rounding, so 2.5 becomes 2 and 3.5 becomes 4. A missing
-            // or zero amount gives Volume 0 with Direction Buy. A short position keeps its sign,
-            // so -3 gives Volume -3 with Direction Sell.
-            var signed = amount is { } value && value != 0m ? decimal.Round(value) : 0m;
-            return new LiveBrokerAccountPosition
-            {
-                Volume = (long)signed,
-                Direction = signed < 0m ? ProtoOATradeSide.Sell : ProtoOATradeSide.Buy,
-            };
-        }
-
-        // An account with no row for the contract reads as a default, empty position.
-        return new LiveBrokerAccountPosition();
-    }
 
     private string PacingScope => httpClient.BaseAddress.AbsoluteUri;
     /// <summary>
@@ -162,74 +121,10 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
     private RequestPacer PartitionedPnlRequestPacer => ContractLookup.GetOrAdd(
         PacingScope + PartitionedPnlEndpoint,
         _ => new RequestPacer(PacingWindow));
-    public async Task<LiveBrokerAccountValues> GetAccountValuesAsync(CancellationToken cancellationToken = default)
-    {
-        await EnsureConnectedAsync(cancellationToken);
-        var portfolio = await pnl(cancellationToken);
-
-        var bookValue = dec(
-            portfolio,
-            "bookValue", "book_value", "portfolioValue", "portfolio_value");
-        var cashBalance = dec(
-            portfolio,
-            "totalCashBalance", "total_cash_balance", "cashBalance", "cash_balance");
-        // When gross exposure is not reported, it is derived as book value minus cash, for example
-        // 100000 - 40000 = 60000. It stays null if either input is missing.
-        var grossPositionValue = dec(portfolio, "grossPositionValue", "gross_position_value")
-            ?? (bookValue is null || cashBalance is null ? (decimal?)null : bookValue.Value - cashBalance.Value);
-        string source;
-        string chosenField;
-        decimal equity;
-        // Equity comes only from the book-value fields. Every other branch throws, so cash or
-        // gross exposure never stands in for equity.
-        if (bookValue is decimal reportedEquity)
-        {
-            source="IB /pa/performance NAV, the broker's account net asset value at the most recent trading day";
-            chosenField="book_value (equivalently portfolioValue, portfolio_value, NetLiquidation) - this broker's official end-of-day account NAV. Cash or gross exposure remains separate and is never substituted for equity.";
-            equity=reportedEquity;
-        }
-        else if (portfolio.ValueKind == JsonValueKind.Object)
-        {
-            var details = fields(portfolio);
-            var sample = details.Length==0?"none":string.Join(",",details);
-            logger.LogWarning("IB account summary omitted NAV. Endpoint={Endpoint} ConfiguredAccount={Account} Values={MultiNode} SummaryProperties={Sample}",PartitionedPnlEndpoint,configuration.AccountCode,details.Length!=0,sample);
-            throw new InvalidDataException($"{PortfolioPnlSourceName} did not expose the account's net asset value within 17:00 in the U.S. Eastern timezone. The configured account was {configuration.AccountCode}, values-multi-node={details.Length!=0}, and {PortfolioPnlSourceName} summary contains properties: {sample}.");
-        }
-        else
-        {
-            logger.LogWarning("IB account summary has unexpected shape. Endpoint={Endpoint} ConfiguredAccount={Account} ValueKind={ValueKind}",PartitionedPnlEndpoint,configuration.AccountCode,portfolio.ValueKind);
-            throw new InvalidDataException($"{PortfolioPnlSourceName} in the latest Performance Analytics report must be an object keyed by IB account codes. The configured account was {configuration.AccountCode}, and the response kind was {portfolio.ValueKind}.");
-        }
-
-        // Balance tries the explicit cash fields first, then cashBalance, and finally equity minus
-        // gross exposure. For example, equity 100000 with gross 60000 gives 40000. The last step
-        // is reached only when gross was reported directly, because a derived gross needs
-        // cashBalance, which would already have been taken.
-        return new LiveBrokerAccountValues
-        {
-            Balance = dec(portfolio, "totalCashValue", "NetCashBalance")
-                ?? cashBalance
-                ?? (grossPositionValue is not null
-                    ? reportedEquity - grossPositionValue.Value
-                    : (decimal?)null),
-            Equity = equity,
-            UnrealizedPnl = dec(
-                portfolio,
-                "unrealized_pnl", "unrealizedPnL", "unrealized", "unrealizedPnl",
-                "unrealized_total", "unrealizedTotal", "unrealized_u", "unrealized_tot",
-                "total_unrealizedPnl"),
-            RealizedPnl = dec(
-                portfolio,
-                "realized_pnl", "realizedPnL", "realized", "realizedPnl",
-                "realized_total", "realizedTotal", "realized_u", "realized_tot"),
-            EquitySource = source,
-            EquityValueField = chosenField,
-        };
-    }
 
     public async Task<IReadOnlyList<LiveBrokerEquityPoint>> GetDailyEquityAsync(DateTime fromUtc, DateTime toUtc, CancellationToken cancellationToken = default)
     {
-        await EnsureConnectedAsync(cancellationToken);
+        await ConnectAsync(cancellationToken);
         // Both bounds are cut to whole days, so the filter below includes every point on the first
         // and last day.
         var from = fromUtc.Date;
@@ -265,7 +160,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                 // An empty dates array skips parsing and ends in the no-observations error below.
                 var points = dates.GetArrayLength()==0
                     ? new List<LiveBrokerEquityPoint>()
-                    : performanceNavPoints(dates, datasets);
+                    : ParseEquityPoints(document.RootElement, configuration.AccountCode);
                 if (points.Count==0)
                 {
                     throw new InvalidDataException($"{PortfolioPnlSourceName} returned no equity observations for account {configuration.AccountCode}, endpoint {path}.");
@@ -300,6 +195,9 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
 
             throw new InvalidDataException($"{PortfolioPnlSourceName} endpoint {path} for account {configuration.AccountCode} returned {document.RootElement.ValueKind}, expected an object- or array-shaped aggregate.");
         }
+
+        Task<HttpResponseMessage> getAsync(string path, Dictionary<string, string?> query, CancellationToken getCancellationToken, bool preferPost) =>
+            httpClient.GetAsync(path + "?" + string.Join("&", query.Select(pair => Uri.EscapeDataString(pair.Key) + "=" + Uri.EscapeDataString(pair.Value ?? string.Empty))), getCancellationToken);
     }
 
     public Task<IReadOnlyList<LiveBrokerAccountCashFlow>> GetAccountCashFlowsAsync(

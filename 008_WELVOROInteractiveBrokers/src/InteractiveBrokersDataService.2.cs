@@ -59,7 +59,7 @@ namespace WELVORO.InteractiveBrokers
             Symbol symbol = ParseSymbol(symbolText);
             string assetFolder = symbol.AssetClass == AssetClass.Forex
                 ? "forex"
-                : symbol.AssetClass == AssetClass.Stock ? "stocks" : "crypto";
+                : symbol.AssetClass == AssetClass.Equity ? "stocks" : "crypto";
             // The ticker is lower-cased for the file name. For example, "AAPL.STK" at minute
             // resolution maps to stocks/iv1/M1/aapl.csv under the data folder.
             string[] segments = { dataFolder, assetFolder, "iv1", resolutionFolder, symbol.Ticker.ToLowerInvariant() + ".csv" };
@@ -69,7 +69,7 @@ namespace WELVORO.InteractiveBrokers
         public MarketDataCoverageIdentity GetHistoryCoverageIdentity(string symbolText, Timeframe resolution)
         {
             EnsureSupportedTimeframe(resolution);
-            bool requested = !configuration.CryptoOnly && ParseSymbol(symbolText).AssetClass == AssetClass.Stock;
+            bool requested = !configuration.CryptoOnly && ParseSymbol(symbolText).AssetClass == AssetClass.Equity;
             bool isLive = this.TryGetRoute(symbolText, out var route);
             // With a resolved route, its conids, source, security type, currency and magnifier are
             // part of the identity, so a change to any of them no longer matches stored coverage.
@@ -337,33 +337,6 @@ namespace WELVORO.InteractiveBrokers
             ((IDisposable?)client)?.Dispose();
         }
 
-        private async Task<List<HistoryBar>> FetchHistoryBarsAsync(
-            long conid,
-            ProtoOASymbol symbol,
-            Timeframe resolution,
-            DateTime fromUtc,
-            DateTime toUtc,
-            CancellationToken cancellationToken)
-        {
-            var bars =
-                await client!.GetHistoricalBarsAsync(conid, resolution, fromUtc, toUtc, cancellationToken);
-            return bars
-                .OrderBy(bar => bar.Timestamp)
-                .Skip(1)
-                .Where(bar => bar.Timestamp >= fromUtc && bar.Timestamp <= toUtc)
-                .Select(bar => new HistoryBar
-                (
-                bar.Timestamp,
-                bar.BaseValueSpecified ? ConvertPrice(bar.Open, symbol.Digits) : throw new InvalidDataException("IB historical bar is missing its Open price."),
-                ConvertPrice((bar.BaseValueSpecified ? bar.Open : 0L) + (bar.DeltaHighSpecified ? bar.DeltaHigh : 0L), symbol.Digits),
-                ConvertPrice((bar.BaseValueSpecified ? bar.Open : 0L) + (bar.DeltaLowSpecified ? bar.DeltaLow : 0L), symbol.Digits),
-                bar.CloseSpecified ? ConvertPrice((bar.BaseValueSpecified ? bar.Open : 0L) + bar.Close, symbol.Digits) : throw new InvalidDataException("IB historical bar is missing its Close price."),
-                bar.VolumeSpecified ? bar.Volume : 0L
-                )
-                )
-                .ToList();
-        }
-
         /// <summary>
         /// Order matters. A .STK suffix gives a stock with four characters stripped, and venue
         /// suffixes give crypto. Six letters made of two known currencies give forex. Everything
@@ -373,7 +346,7 @@ namespace WELVORO.InteractiveBrokers
         {
             string symbol = NormalizeSymbol(symbolText).ToUpperInvariant();
             if (symbol.EndsWith(".STK", StringComparison.OrdinalIgnoreCase))
-                return new Symbol(symbol.Substring(0, symbol.Length - 4), AssetClass.Stock, Market.InteractiveBrokers, null);
+                return new Symbol(symbol.Substring(0, symbol.Length - 4), AssetClass.Equity, Market.InteractiveBrokers, null);
             if (symbol.EndsWith(".PAXOS", StringComparison.OrdinalIgnoreCase) ||
                 symbol.EndsWith(".ZEROHASH", StringComparison.OrdinalIgnoreCase) ||
                 symbol.EndsWith(".CRYPTO", StringComparison.OrdinalIgnoreCase) ||
@@ -406,7 +379,7 @@ namespace WELVORO.InteractiveBrokers
             return NativeEngine.ConvertProviderPrice(value, digits);
         }
 
-        private sealed record ContractRouteKey(
+        private sealed partial record ContractRouteKey(
             long ExecutionConid,
             long DataConid,
             string SecurityType,

@@ -47,7 +47,7 @@ public sealed partial class InteractiveBrokersDataService : IDisposable
         if (!this.routeCache.TryGetValue(InteractiveBrokersDataService.NormalizeInstrument(routePath), out var route))
             return;
 
-        var isSupported = (route.AssetClass is AssetClass.Crypto or AssetClass.Forex or AssetClass.Commodities)
+        var isSupported = (route.AssetClass is AssetClass.Crypto or AssetClass.Forex or AssetClass.CFD)
             && (route.Source == Resources.Messages.p() || route.Source == Resources.Messages.Q());
         if (!isSupported)
             return;

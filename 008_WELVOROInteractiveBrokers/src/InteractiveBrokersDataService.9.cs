@@ -7,7 +7,7 @@ public sealed partial class InteractiveBrokersDataService : IDisposable
     private async Task ValidateArchiveRouteAsync(string symbol, string archivePath, CancellationToken cancellationToken)
     {
         // Only crypto symbols on a feed not limited to crypto are checked.
-        if (configuration.CryptoOnly || ParseSymbol(symbol).AssetClass != AssetClass.Cryptocurrency)
+        if (configuration.CryptoOnly || ParseSymbol(symbol).AssetClass != AssetClass.Crypto)
         {
             return;
         }

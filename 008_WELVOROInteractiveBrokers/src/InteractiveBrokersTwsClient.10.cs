@@ -257,33 +257,33 @@ public sealed partial class InteractiveBrokersTwsClient :
             {
                 participates =
                     !IsTerminalOrderStatus(order.Status) ||
-                    (IsTerminalOrderStatus2(order.Status) &&
+                    (IsCancelledOrderStatus(order.Status) &&
                      order.Limit == record.ExpectedLimit &&
                      order.Stop == record.ExpectedStop);
             }
             else
             {
                 participates =
-                    IsTerminalOrderStatus2(order.Status) ||
+                    IsCancelledOrderStatus(order.Status) ||
                     !IsTerminalOrderStatus(order.Status);
             }
         }
 
         // The stored record is replaced with a modified copy rather than edited in place.
-        OrderRecord updatedRecord = record.Clone14();
-        updatedRecord.Type = orderType;
         // A zero quantity or an empty OCA group from the broker keeps the previous value.
-        updatedRecord.Quantity =
-            order.Quantity > 0m
+        OrderRecord updatedRecord = record with
+        {
+            Type = orderType,
+            Quantity = order.Quantity > 0m
                 ? order.Quantity
-                : record.Quantity;
-        updatedRecord.OutsideRth = order.OutsideRth;
-        updatedRecord.BrokerOcaGroup =
-            !string.IsNullOrEmpty(order.OcaGroup)
+                : record.Quantity,
+            OutsideRth = order.OutsideRth,
+            BrokerOcaGroup = !string.IsNullOrEmpty(order.OcaGroup)
                 ? order.OcaGroup
-                : record.BrokerOcaGroup;
-        updatedRecord.Unresolved = !participates;
-        updatedRecord.Updated = DateTime.UtcNow.Ticks;
+                : record.BrokerOcaGroup,
+            Unresolved = !participates,
+            Updated = DateTime.UtcNow.Ticks
+        };
 
         pendingOrders[order.NativeId] = updatedRecord;
 
@@ -397,7 +397,7 @@ public sealed partial class InteractiveBrokersTwsClient :
         {
             if (snapshotsById.TryGetValue(
                     order.Id,
-                    out OrderSnapshot? previous) &&
+                    out OrderSnapshot previous) &&
                 previous == snapshot)
             {
                 return;

@@ -57,7 +57,7 @@ public sealed partial class InteractiveBrokersTwsClient : WELVORO.Core.LiveBroke
         // one.
         if (record?.Role == "Protection")
         {
-            var snapshots = BuildOrderSnapshots(order.Conid, new global::Trading.SingleItemList<long>(order.NativeId));
+            var snapshots = BuildOrderSnapshots(order.Conid, new long[] { order.NativeId });
             for (var index = 0; index < snapshots.Length; index++)
             {
                 var snapshot = snapshots[index];

@@ -4,7 +4,6 @@ using System.Text.Json;
 using WELVORO.Core;
 using WELVORO.Core.IO;
 using WELVORO.Core.LiveBroker;
-using WELVORO.Core.Symbols;
 using Trading;
 using Google.Protobuf;
 using OpenAPI.Net;
@@ -80,7 +79,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
             Directory.CreateDirectory(Path.GetDirectoryName(cacheFilePath)!);
 
             AccountSnapshot state = new(
-                Schema: 2,
+                Version: 2,
                 Owned: pendingOrders.Values.ToArray(),
                 Orders: brokerOrdersById.Values.ToArray(),
                 Executions: contractsBySymbol.Values.ToArray(),

@@ -64,7 +64,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
             // 0.5 becomes 500000000. A blank OCA group becomes null.
             result.Add(new(order.Id, parentBrokerOrderId, role, order.Type, role == Resources.Messages.CU() ? order.Stop : order.Limit, ToExactLong(remaining, 1000000000L), ToExactLong(order.Filled, 1000000000L), string.IsNullOrWhiteSpace(order.OcaGroup) ? null : order.OcaGroup));
         }
-        return result.OrderBy(order => order.BrokerOrderId).ToArray();
+        return result.OrderBy(order => order.OrderId).ToArray();
     }
 
     /// <summary>

@@ -21,7 +21,7 @@ namespace WELVORO.InteractiveBrokers
                 TrackedOrder order;
                 if (!brokerOrdersById.TryGetValue(id, out order)) continue;
                 if (order.Conid != symbolId || order.Account != AccountCode) continue;
-                if (!IsTerminalOrderStatus2(order.Status) || order.Status == Resources.Messages.hU()) continue;
+                if (!IsCancelledOrderStatus(order.Status) || order.Status == Resources.Messages.hU()) continue;
 
                 long positionId = 0L;
                 // The position is looked up in a fixed order: the durable close link first, then
@@ -189,7 +189,7 @@ namespace WELVORO.InteractiveBrokers
             request.OrderIds = entryOrderIds;
             request.Entries = entries;
             request.ParentOrderId = holderVolume;
-            return BrokerSubmissionGuard.RunPreDispatchNotSentAsync<ProtoOAExecutionEvent>(request.RunOwnedEntriesAsync, false);
+            return BrokerSubmissionGuard.RunAsync<ProtoOAExecutionEvent>(request.RunOwnedEntriesAsync, false);
         }
     }
 }

@@ -123,7 +123,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         executor.ExitPlan = plan;
         executor.Client = this;
         executor.CancelToken = cancellationToken;
-        return BrokerSubmissionGuard.RunPreDispatchNotSentAsync<ProtoOAExecutionEvent>(new Func<Action, Task<ProtoOAExecutionEvent>>(executor.ExecuteExitPlanAsync), true);
+        return BrokerSubmissionGuard.RunAsync<ProtoOAExecutionEvent>(new Func<Action, Task<ProtoOAExecutionEvent>>(executor.ExecuteExitPlanAsync), true);
     }
 
     private void ScheduleReduction(int requestId)

@@ -52,7 +52,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         {
             try
             {
-                handler(this, new TradePrintBatch(subscription.SymbolId, new SingleItemList<TradePrint>(trade)));
+                handler(this, new TradePrintBatch(subscription.SymbolId, new TradePrint[] { trade }));
             }
             catch (Exception ex)
             {

@@ -6,22 +6,10 @@ using System.Net.Sockets;
 using System.Runtime;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
-using WELVORO.Core.Draw;
-using WELVORO.Core.Draw.Line;
-using WELVORO.Core.Interfaces;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
-using WELVORO.Core.Native;
-using WELVORO.Core.Statistics.Portfolio;
-using WELVORO.Core.Time;
-using WELVORO.Core.Utils;
 using WELVORO.Data;
-using WELVORO.Data.CTrader;
-using WELVORO.Data.Interactive_Brokers;
 using Microsoft.Extensions.Logging;
-using Protobuf.Messages;
-using static WELVORO.Core.Utils.Enums;
-using static WELVORO.Data.Interactive_Brokers.Constants;
 
 namespace WELVORO.InteractiveBrokers;
 

@@ -11,80 +11,8 @@ namespace WELVORO.InteractiveBrokers
     /// </summary>
     public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPositions, IInteractiveBrokersClient, IDisposable, ILiveBrokerAccountValuesSource, ILiveBrokerEquityHistorySource, ILiveBrokerExecutionFeeSource, ILiveBrokerMarketDataContinuitySource, ILiveBrokerPositionUnrealizedPnlSource, IInteractiveBrokersProtectedOrders, ILiveBrokerPositionProtectionCapabilities, ILiveBrokerNativeProtectionExecutionSource, ILiveBrokerProtectionOrderSource, ILiveBrokerOwnedPositionReduction<ProtoOAExecutionEvent, ProtoOATradeSide>, ILiveBrokerOwnedProtectionAmend<ProtoOAExecutionEvent>, ILiveBrokerOwnedExitOrderProbe, ILiveBrokerProtectionResizePolicy, ILiveBrokerCapabilityGate, ILiveBrokerTradePrintStream
     {
-        private readonly partial struct OrderSnapshot : IEquatable<OrderSnapshot>
-        {
-            /// <summary>
-            /// Defined through Equals so that == and != always agree with the field-wise
-            /// comparison.
-            /// </summary>
-            public static bool operator !=(OrderSnapshot left, OrderSnapshot right) => !left.Equals(right);
 
-            public static bool operator ==(OrderSnapshot left, OrderSnapshot right) => left.Equals(right);
-
-            /// <summary>
-            /// Combines every field in the same order as Equals, so snapshots that compare equal
-            /// always hash equal. The multiply-and-add overflows and wraps silently in the default
-            /// unchecked context. A null string field hashes as 0 rather than throwing.
-            /// </summary>
-            public override int GetHashCode() => ((((((((((((((EqualityComparer<string>.Default.GetHashCode(rawStatus) * -1521134295 + EqualityComparer<ProtoOAOrderStatus>.Default.GetHashCode(protoStatus)) * -1521134295 + EqualityComparer<ProtoOAOrderType>.Default.GetHashCode(orderType)) * -1521134295 + EqualityComparer<ProtoOATradeSide>.Default.GetHashCode(tradeSide)) * -1521134295 + EqualityComparer<long>.Default.GetHashCode(volume)) * -1521134295 + EqualityComparer<long>.Default.GetHashCode(executedVolume)) * -1521134295 + EqualityComparer<double?>.Default.GetHashCode(limitPrice)) * -1521134295 + EqualityComparer<double?>.Default.GetHashCode(stopPrice)) * -1521134295 + EqualityComparer<double?>.Default.GetHashCode(executionPrice)) * -1521134295 + EqualityComparer<double?>.Default.GetHashCode(stopLoss)) * -1521134295 + EqualityComparer<double?>.Default.GetHashCode(takeProfit)) * -1521134295 + EqualityComparer<bool>.Default.GetHashCode(closingOrder)) * -1521134295 + EqualityComparer<string>.Default.GetHashCode(label)) * -1521134295 + EqualityComparer<string>.Default.GetHashCode(comment)) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(parentId)) * -1521134295 + EqualityComparer<string>.Default.GetHashCode(ocaGroup);
-
-            /// <summary>
-            /// A null or any non-OrderSnapshot object yields false. A boxed snapshot is unboxed and
-            /// compared field by field.
-            /// </summary>
-            public override bool Equals(object obj) => obj is OrderSnapshot && Equals((OrderSnapshot)obj);
-
-            public bool Equals(OrderSnapshot other)
-            {
-                // Equality covers every field, including the free-text label and comment. A change
-                // in any of them, such as a partial fill raising executedVolume, makes two
-                // snapshots unequal. Nullable prices compare null to null as equal and null to a
-                // value as unequal.
-                return EqualityComparer<string>.Default.Equals(rawStatus, other.rawStatus)
-                    && EqualityComparer<ProtoOAOrderStatus>.Default.Equals(protoStatus, other.protoStatus)
-                    && EqualityComparer<ProtoOAOrderType>.Default.Equals(orderType, other.orderType)
-                    && EqualityComparer<ProtoOATradeSide>.Default.Equals(tradeSide, other.tradeSide)
-                    && EqualityComparer<long>.Default.Equals(volume, other.volume)
-                    && EqualityComparer<long>.Default.Equals(executedVolume, other.executedVolume)
-                    && EqualityComparer<double?>.Default.Equals(limitPrice, other.limitPrice)
-                    && EqualityComparer<double?>.Default.Equals(stopPrice, other.stopPrice)
-                    && EqualityComparer<double?>.Default.Equals(executionPrice, other.executionPrice)
-                    && EqualityComparer<double?>.Default.Equals(stopLoss, other.stopLoss)
-                    && EqualityComparer<double?>.Default.Equals(takeProfit, other.takeProfit)
-                    && EqualityComparer<bool>.Default.Equals(closingOrder, other.closingOrder)
-                    && EqualityComparer<string>.Default.Equals(label, other.label)
-                    && EqualityComparer<string>.Default.Equals(comment, other.comment)
-                    && EqualityComparer<int>.Default.Equals(parentId, other.parentId)
-                    && EqualityComparer<string>.Default.Equals(ocaGroup, other.ocaGroup);
-            }
-
-            /// <summary>
-            /// Outputs follow the same field order as Equals and GetHashCode. A positional pattern
-            /// or tuple deconstruction depends on that order, so a new field must be appended in
-            /// the same slot everywhere.
-            /// </summary>
-            public void Deconstruct(out string rawStatus, out ProtoOAOrderStatus protoStatus, out ProtoOAOrderType orderType, out ProtoOATradeSide tradeSide, out long volume, out long executedVolume, out double? limitPrice, out double? stopPrice, out double? executionPrice, out double? stopLoss, out double? takeProfit, out bool closingOrder, out string label, out string comment, out int parentId, out string ocaGroup)
-            {
-                rawStatus = RawStatus;
-                protoStatus = ProtoStatus;
-                orderType = OrderType;
-                tradeSide = TradeSide;
-                volume = Volume;
-                executedVolume = ExecutedVolume;
-                limitPrice = LimitPrice;
-                stopPrice = StopPrice;
-                executionPrice = ExecutionPrice;
-                stopLoss = StopLoss;
-                takeProfit = TakeProfit;
-                closingOrder = ClosingOrder;
-                label = Label;
-                comment = Comment;
-                parentId = ParentId;
-                ocaGroup = OcaGroup;
-            }
-        }
-
-        private sealed partial class OrderRecord : IEquatable<OrderRecord>
+        private sealed partial record OrderRecord : IEquatable<OrderRecord>
         {
             private readonly int id;
 
@@ -299,29 +227,6 @@ namespace WELVORO.InteractiveBrokers
                 return true;
             }
 
-            public static bool operator !=(OrderRecord left, OrderRecord right) => !(left == right);
-
-            /// <summary>
-            /// Returns true when both sides are the same instance or both are null. A null left
-            /// side with a non-null right side returns false. A non-null left side defers to
-            /// Equals, which also receives a null right side.
-            /// </summary>
-            public static bool operator ==(OrderRecord left, OrderRecord right)
-            {
-                // The object cast forces a reference comparison. Comparing the typed operands here
-                // would call this operator again and recurse.
-                if ((object)left == right)
-                {
-                    return true;
-                }
-                // Guards the left.Equals call below from a null receiver. Both-null was already
-                // handled by the reference check above.
-                if ((object)left == null)
-                {
-                    return false;
-                }
-                return left.Equals(right);
-            }
         }
     }
 }

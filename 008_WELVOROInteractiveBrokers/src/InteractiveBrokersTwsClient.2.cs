@@ -131,17 +131,17 @@ namespace WELVORO.InteractiveBrokers
         private static AssetClass ToAssetClass(string secType) {
             AssetClass result;
             if(secType==Messages.aX()) {
-                result=AssetClass.Stock;
+                result=AssetClass.Equity;
             } else if(secType==Messages.EI()) {
                 result=AssetClass.Forex;
             } else if(secType==Messages.f()) {
-                result=AssetClass.Cfd;
+                result=AssetClass.CFD;
             } else if(secType==Messages.Df()) {
-                result=AssetClass.Stock;
+                result=AssetClass.Equity;
             } else if(secType==Messages.Dp()) {
                 result=AssetClass.Crypto;
             } else if(secType==Messages.eL()) {
-                result=AssetClass.Futures;
+                result=AssetClass.Future;
             } else {
                 throw new NotSupportedException(Messages.Hh()+secType+Messages.aE());
             }

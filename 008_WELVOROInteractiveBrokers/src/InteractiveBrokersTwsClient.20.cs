@@ -12,15 +12,7 @@ using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using WELVORO.Core.Backtest;
-using WELVORO.Core.Common;
-using WELVORO.Core.DataSource;
-using WELVORO.Core.Domain;
 using WELVORO.Core.LiveBroker;
-using WELVORO.Core.LiveBroker.Blackbox;
-using WELVORO.Core.Logging;
-using WELVORO.Core.RiskManager.Backtest;
-using WELVORO.Data.Entities;
 using WELVORO.Engine.Native;
 using Google.Protobuf;
 using Google.Protobuf.Collections;
@@ -32,7 +24,7 @@ using OpenAPI.Net;
 
 public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPositions, IInteractiveBrokersClient, IDisposable, ILiveBrokerAccountValuesSource, ILiveBrokerEquityHistorySource, ILiveBrokerExecutionFeeSource, ILiveBrokerMarketDataContinuitySource, ILiveBrokerPositionUnrealizedPnlSource, IInteractiveBrokersProtectedOrders, ILiveBrokerPositionProtectionCapabilities, ILiveBrokerNativeProtectionExecutionSource, ILiveBrokerProtectionOrderSource, ILiveBrokerOwnedPositionReduction<global::OpenAPI.Net.ProtoOAExecutionEvent, global::OpenAPI.Net.ProtoOATradeSide>, ILiveBrokerOwnedProtectionAmend<global::OpenAPI.Net.ProtoOAExecutionEvent>, ILiveBrokerOwnedExitOrderProbe, ILiveBrokerProtectionResizePolicy, ILiveBrokerCapabilityGate, ILiveBrokerTradePrintStream
 {
-    private sealed partial class TrackedOrder : IEquatable<TrackedOrder>
+    private sealed partial record TrackedOrder : IEquatable<TrackedOrder>
     {
         /// <summary>
         /// Field-for-field copy used by Clone15. Strings are immutable, so sharing them between the
@@ -41,30 +33,30 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         /// </summary>
         private TrackedOrder(TrackedOrder original)
         {
-            day = original.day;
-            nativeId = original.nativeId;
-            conid = original.conid;
-            securityType = original.securityType;
-            account = original.account;
-            clientId = original.clientId;
-            permId = original.permId;
-            reference = original.reference;
-            side = original.side;
-            quantity = original.quantity;
-            orderType = original.orderType;
-            tif = original.tif;
-            limit = original.limit;
-            stop = original.stop;
-            status = original.status;
-            filled = original.filled;
-            averageFillPrice = original.averageFillPrice;
-            updated = original.updated;
-            parentId = original.parentId;
-            ocaGroup = original.ocaGroup;
-            ocaType = original.ocaType;
-            transmit = original.transmit;
-            outsideRth = original.outsideRth;
-            observedAt = original.observedAt;
+            Id = original.Id;
+            NativeId = original.NativeId;
+            Conid = original.Conid;
+            SecurityType = original.SecurityType;
+            Account = original.Account;
+            ClientId = original.ClientId;
+            PermId = original.PermId;
+            Reference = original.Reference;
+            Side = original.Side;
+            Quantity = original.Quantity;
+            Type = original.Type;
+            Tif = original.Tif;
+            Limit = original.Limit;
+            Stop = original.Stop;
+            Status = original.Status;
+            Filled = original.Filled;
+            AverageFillPrice = original.AverageFillPrice;
+            Updated = original.Updated;
+            ParentId = original.ParentId;
+            OcaGroup = original.OcaGroup;
+            OcaType = original.OcaType;
+            Transmit = original.Transmit;
+            OutsideRth = original.OutsideRth;
+            ObservedAt = original.ObservedAt;
         }
 
         /// <summary>
@@ -130,31 +122,6 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         }
 
         /// <summary>
-        /// Defined through == so the two operators can never disagree.
-        /// </summary>
-        public static bool operator !=(TrackedOrder left, TrackedOrder right)
-        {
-            return !(left == right);
-        }
-
-        /// <summary>
-        /// Same reference, including both null, is equal. A null left side with a non-null right is
-        /// unequal. A null right side is handled inside Equals.
-        /// </summary>
-        public static bool operator ==(TrackedOrder left, TrackedOrder right)
-        {
-            if ((object)left == (object)right)
-            {
-                return true;
-            }
-            if ((object)left == null)
-            {
-                return false;
-            }
-            return left.Equals(right);
-        }
-
-        /// <summary>
         /// Hashes exactly the fields Equals compares, in the same order, so equal instances always
         /// share a hash. Changing the field list in one method without the other breaks dictionary
         /// and set lookups.
@@ -162,46 +129,39 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         public override int GetHashCode()
         {
             int hash = EqualityComparer<System.Type>.Default.GetHashCode(EqualityContract);
-            hash = hash * -1521134295 + EqualityComparer<long>.Default.GetHashCode(day);
-            hash = hash * -1521134295 + EqualityComparer<int>.Default.GetHashCode(nativeId);
-            hash = hash * -1521134295 + EqualityComparer<long>.Default.GetHashCode(conid);
+            hash = hash * -1521134295 + EqualityComparer<long>.Default.GetHashCode(Id);
+            hash = hash * -1521134295 + EqualityComparer<int>.Default.GetHashCode(NativeId);
+            hash = hash * -1521134295 + EqualityComparer<long>.Default.GetHashCode(Conid);
             // Default string comparison is ordinal and case-sensitive, and a null string hashes to
             // zero, so null and null match.
-            hash = hash * -1521134295 + EqualityComparer<string>.Default.GetHashCode(securityType);
-            hash = hash * -1521134295 + EqualityComparer<string>.Default.GetHashCode(account);
-            hash = hash * -1521134295 + EqualityComparer<int>.Default.GetHashCode(clientId);
-            hash = hash * -1521134295 + EqualityComparer<long>.Default.GetHashCode(permId);
-            hash = hash * -1521134295 + EqualityComparer<string>.Default.GetHashCode(reference);
-            hash = hash * -1521134295 + EqualityComparer<string>.Default.GetHashCode(side);
+            hash = hash * -1521134295 + EqualityComparer<string>.Default.GetHashCode(SecurityType);
+            hash = hash * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Account);
+            hash = hash * -1521134295 + EqualityComparer<int>.Default.GetHashCode(ClientId);
+            hash = hash * -1521134295 + EqualityComparer<long>.Default.GetHashCode(PermId);
+            hash = hash * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Reference);
+            hash = hash * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Side);
             // Decimal equality ignores trailing zeros. 1.0m and 1.00m compare and hash equal even
             // though they print differently.
-            hash = hash * -1521134295 + EqualityComparer<decimal>.Default.GetHashCode(quantity);
-            hash = hash * -1521134295 + EqualityComparer<string>.Default.GetHashCode(orderType);
-            hash = hash * -1521134295 + EqualityComparer<string>.Default.GetHashCode(tif);
+            hash = hash * -1521134295 + EqualityComparer<decimal>.Default.GetHashCode(Quantity);
+            hash = hash * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Type);
+            hash = hash * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Tif);
             // Two null prices are equal. Double.Equals treats NaN as equal to NaN, so NaN limits
             // also match.
-            hash = hash * -1521134295 + EqualityComparer<double?>.Default.GetHashCode(limit);
-            hash = hash * -1521134295 + EqualityComparer<double?>.Default.GetHashCode(stop);
-            hash = hash * -1521134295 + EqualityComparer<string>.Default.GetHashCode(status);
-            hash = hash * -1521134295 + EqualityComparer<decimal>.Default.GetHashCode(filled);
-            hash = hash * -1521134295 + EqualityComparer<decimal>.Default.GetHashCode(averageFillPrice);
-            hash = hash * -1521134295 + EqualityComparer<long>.Default.GetHashCode(updated);
-            hash = hash * -1521134295 + EqualityComparer<int>.Default.GetHashCode(parentId);
-            hash = hash * -1521134295 + EqualityComparer<string>.Default.GetHashCode(ocaGroup);
-            hash = hash * -1521134295 + EqualityComparer<int>.Default.GetHashCode(ocaType);
-            hash = hash * -1521134295 + EqualityComparer<bool>.Default.GetHashCode(transmit);
-            hash = hash * -1521134295 + EqualityComparer<bool>.Default.GetHashCode(outsideRth);
+            hash = hash * -1521134295 + EqualityComparer<double?>.Default.GetHashCode(Limit);
+            hash = hash * -1521134295 + EqualityComparer<double?>.Default.GetHashCode(Stop);
+            hash = hash * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Status);
+            hash = hash * -1521134295 + EqualityComparer<decimal>.Default.GetHashCode(Filled);
+            hash = hash * -1521134295 + EqualityComparer<decimal>.Default.GetHashCode(AverageFillPrice);
+            hash = hash * -1521134295 + EqualityComparer<long>.Default.GetHashCode(Updated);
+            hash = hash * -1521134295 + EqualityComparer<int>.Default.GetHashCode(ParentId);
+            hash = hash * -1521134295 + EqualityComparer<string>.Default.GetHashCode(OcaGroup);
+            hash = hash * -1521134295 + EqualityComparer<int>.Default.GetHashCode(OcaType);
+            hash = hash * -1521134295 + EqualityComparer<bool>.Default.GetHashCode(Transmit);
+            hash = hash * -1521134295 + EqualityComparer<bool>.Default.GetHashCode(OutsideRth);
             // Updated and ObservedAt take part in equality, so two snapshots of the same order
             // taken at different times are never equal.
-            hash = hash * -1521134295 + EqualityComparer<long>.Default.GetHashCode(observedAt);
+            hash = hash * -1521134295 + EqualityComparer<long>.Default.GetHashCode(ObservedAt);
             return hash;
-        }
-
-        public override bool Equals(object obj)
-        {
-            // Any object that is not a TrackedOrder, and null, becomes null here, and Equals then
-            // returns false.
-            return Equals(obj as TrackedOrder);
         }
 
         public bool Equals(TrackedOrder other)
@@ -214,34 +174,34 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
             // field is compared. The first differing field ends the comparison.
             return (object)other != null
                 && EqualityContract == other.EqualityContract
-                && EqualityComparer<long>.Default.Equals(day, other.day)
-                && EqualityComparer<int>.Default.Equals(nativeId, other.nativeId)
-                && EqualityComparer<long>.Default.Equals(conid, other.conid)
-                && EqualityComparer<string>.Default.Equals(securityType, other.securityType)
-                && EqualityComparer<string>.Default.Equals(account, other.account)
-                && EqualityComparer<int>.Default.Equals(clientId, other.clientId)
-                && EqualityComparer<long>.Default.Equals(permId, other.permId)
-                && EqualityComparer<string>.Default.Equals(reference, other.reference)
-                && EqualityComparer<string>.Default.Equals(side, other.side)
-                && EqualityComparer<decimal>.Default.Equals(quantity, other.quantity)
-                && EqualityComparer<string>.Default.Equals(orderType, other.orderType)
-                && EqualityComparer<string>.Default.Equals(tif, other.tif)
-                && EqualityComparer<double?>.Default.Equals(limit, other.limit)
-                && EqualityComparer<double?>.Default.Equals(stop, other.stop)
-                && EqualityComparer<string>.Default.Equals(status, other.status)
-                && EqualityComparer<decimal>.Default.Equals(filled, other.filled)
-                && EqualityComparer<decimal>.Default.Equals(averageFillPrice, other.averageFillPrice)
-                && EqualityComparer<long>.Default.Equals(updated, other.updated)
-                && EqualityComparer<int>.Default.Equals(parentId, other.parentId)
-                && EqualityComparer<string>.Default.Equals(ocaGroup, other.ocaGroup)
-                && EqualityComparer<int>.Default.Equals(ocaType, other.ocaType)
-                && EqualityComparer<bool>.Default.Equals(transmit, other.transmit)
-                && EqualityComparer<bool>.Default.Equals(outsideRth, other.outsideRth)
-                && EqualityComparer<long>.Default.Equals(observedAt, other.observedAt);
+                && EqualityComparer<long>.Default.Equals(Id, other.Id)
+                && EqualityComparer<int>.Default.Equals(NativeId, other.NativeId)
+                && EqualityComparer<long>.Default.Equals(Conid, other.Conid)
+                && EqualityComparer<string>.Default.Equals(SecurityType, other.SecurityType)
+                && EqualityComparer<string>.Default.Equals(Account, other.Account)
+                && EqualityComparer<int>.Default.Equals(ClientId, other.ClientId)
+                && EqualityComparer<long>.Default.Equals(PermId, other.PermId)
+                && EqualityComparer<string>.Default.Equals(Reference, other.Reference)
+                && EqualityComparer<string>.Default.Equals(Side, other.Side)
+                && EqualityComparer<decimal>.Default.Equals(Quantity, other.Quantity)
+                && EqualityComparer<string>.Default.Equals(Type, other.Type)
+                && EqualityComparer<string>.Default.Equals(Tif, other.Tif)
+                && EqualityComparer<double?>.Default.Equals(Limit, other.Limit)
+                && EqualityComparer<double?>.Default.Equals(Stop, other.Stop)
+                && EqualityComparer<string>.Default.Equals(Status, other.Status)
+                && EqualityComparer<decimal>.Default.Equals(Filled, other.Filled)
+                && EqualityComparer<decimal>.Default.Equals(AverageFillPrice, other.AverageFillPrice)
+                && EqualityComparer<long>.Default.Equals(Updated, other.Updated)
+                && EqualityComparer<int>.Default.Equals(ParentId, other.ParentId)
+                && EqualityComparer<string>.Default.Equals(OcaGroup, other.OcaGroup)
+                && EqualityComparer<int>.Default.Equals(OcaType, other.OcaType)
+                && EqualityComparer<bool>.Default.Equals(Transmit, other.Transmit)
+                && EqualityComparer<bool>.Default.Equals(OutsideRth, other.OutsideRth)
+                && EqualityComparer<long>.Default.Equals(ObservedAt, other.ObservedAt);
         }
 
         /// <summary>
-        /// Returns a new instance that is equal by value but never the same reference.
+        /// Returns a new instance that is equal by value but never the same Reference.
         /// </summary>
         public TrackedOrder Clone15()
         {
@@ -252,32 +212,32 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         /// The order of the out parameters fixes positional deconstruction and pattern order.
         /// Reordering them silently swaps values at every call site that deconstructs this type.
         /// </summary>
-        public void Deconstruct(out long id, out int nativeId, out long conid, out string securityType, out string account, out int clientId, out long permId, out string reference, out string side, out decimal quantity, out string type, out string tif, out double? limit, out double? stop, out string status, out decimal filled, out decimal averageFillPrice, out long updated, out int parentId, out string ocaGroup, out int ocaType, out bool transmit, out bool outsideRth, out long observedAt)
+        public void Deconstruct(out long id, out int NativeId, out long Conid, out string SecurityType, out string Account, out int ClientId, out long PermId, out string Reference, out string Side, out decimal Quantity, out string type, out string Tif, out double? Limit, out double? Stop, out string Status, out decimal Filled, out decimal AverageFillPrice, out long Updated, out int ParentId, out string OcaGroup, out int OcaType, out bool Transmit, out bool OutsideRth, out long ObservedAt)
         {
             id = this.Id;
-            nativeId = this.NativeId;
-            conid = this.Conid;
-            securityType = this.SecurityType;
-            account = this.Account;
-            clientId = this.ClientId;
-            permId = this.PermId;
-            reference = this.Reference;
-            side = this.Side;
-            quantity = this.Quantity;
+            NativeId = this.NativeId;
+            Conid = this.Conid;
+            SecurityType = this.SecurityType;
+            Account = this.Account;
+            ClientId = this.ClientId;
+            PermId = this.PermId;
+            Reference = this.Reference;
+            Side = this.Side;
+            Quantity = this.Quantity;
             type = this.Type;
-            tif = this.Tif;
-            limit = this.Limit;
-            stop = this.Stop;
-            status = this.Status;
-            filled = this.Filled;
-            averageFillPrice = this.AverageFillPrice;
-            updated = this.Updated;
-            parentId = this.ParentId;
-            ocaGroup = this.OcaGroup;
-            ocaType = this.OcaType;
-            transmit = this.Transmit;
-            outsideRth = this.OutsideRth;
-            observedAt = this.ObservedAt;
+            Tif = this.Tif;
+            Limit = this.Limit;
+            Stop = this.Stop;
+            Status = this.Status;
+            Filled = this.Filled;
+            AverageFillPrice = this.AverageFillPrice;
+            Updated = this.Updated;
+            ParentId = this.ParentId;
+            OcaGroup = this.OcaGroup;
+            OcaType = this.OcaType;
+            Transmit = this.Transmit;
+            OutsideRth = this.OutsideRth;
+            ObservedAt = this.ObservedAt;
         }
     }
 

@@ -514,72 +514,72 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
 
     private sealed class OrderQuery
     {
-        public InteractiveBrokersTwsClient owner;
-        public long from;
-        public long to;
+        public InteractiveBrokersTwsClient Owner;
+        public long FromTicks;
+        public long ToTicks;
 
         /// <summary>
         /// Both ends of the update window are inclusive.
         /// </summary>
         internal bool Matches(TrackedOrder order)
         {
-            return order.Account == owner.AccountCode
-                   && owner.IsAllowedSecurityType(order.SecurityType)
-                   && order.Updated >= from
-                   && order.Updated <= to;
+            return order.Account == Owner.AccountCode
+                   && Owner.IsAllowedSecurityType(order.SecurityType)
+                   && order.Updated >= FromTicks
+                   && order.Updated <= ToTicks;
         }
     }
 
     private sealed class OrderMatch
     {
-        public string reference;
+        public string Reference;
 
         internal bool Matches(OrderRecord order)
         {
-            return order.Reference == reference;
+            return order.Reference == Reference;
         }
     }
 
     private sealed class DealFilter
     {
-        public InteractiveBrokersTwsClient owner;
-        public long from;
-        public long to;
+        public InteractiveBrokersTwsClient Owner;
+        public long AccountId;
+        public long Ctid;
         public Func<ExecutionRecord, bool> filter;
 
         internal bool Matches(ExecutionRecord execution)
         {
             // Both ends of the timestamp window are inclusive.
-            return execution.Account == owner.AccountCode
-                   && owner.IsAllowedSecurityType(execution.SecurityType)
-                   && execution.Timestamp >= from
-                   && execution.Timestamp <= to;
+            return execution.Account == Owner.AccountCode
+                   && Owner.IsAllowedSecurityType(execution.SecurityType)
+                   && execution.Timestamp >= AccountId
+                   && execution.Timestamp <= Ctid;
         }
     }
 
     private sealed class PositionSubscriptionState
     {
-        public int requestId;
-        public InteractiveBrokersTwsClient owner;
-        public LiveSymbolTracker tracker;
-        public TwsObject contract;
+        public int RequestId;
+        public InteractiveBrokersTwsClient Owner;
+        public LiveSymbolTracker Tracker;
+        public TwsObject Request;
         public Func<string, bool> unclaimedFilter;
 
         /// <summary>
-        /// This has a side effect: it records the id and maps it to the tracker, replacing any
-        /// tracker already held under that id. Calling it twice leaves both ids mapped.
+        /// This has a side effect: it records the id and maps it to the Tracker, replacing any
+        /// Tracker already held under that id. Calling it twice leaves both ids mapped.
         /// </summary>
-        internal object[] BuildRequest(int id)
+        internal object[] BuildRequestArgs(int id)
         {
-            requestId = id;
-            owner.ordersByRequestId[id] = tracker;
-            return new object[] { id, contract };
+            RequestId = id;
+            Owner.ordersByRequestId[id] = Tracker;
+            return new object[] { id, Request };
         }
 
-        internal bool IsUnclaimed(string key)
+        internal bool IsPending(string key)
         {
             // A key counts as unclaimed when claimSlots has no entry for it.
-            return !owner.claimSlots.ContainsKey(key);
+            return !Owner.claimSlots.ContainsKey(key);
         }
     }
 
@@ -615,18 +615,9 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
 
     private sealed partial class ExecutionResultHolder
     {
-        public InteractiveBrokersTwsClient owner;
-        public CancellationToken cancellationToken;
-        public long symbolId;
         public ProtoOATradeSide side;
-        public long volume;
-        public ProtoOAOrderType orderType;
-        public double? limitPrice;
-        public double? stopPrice;
         public bool? optionalFlag;
-        public string label;
         public bool flag;
-        public string comment;
         public string note;
     }
 }

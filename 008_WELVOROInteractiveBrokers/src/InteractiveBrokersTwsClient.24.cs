@@ -109,7 +109,7 @@ public sealed partial class InteractiveBrokersTwsClient :
             // Crypto market sells go out unchanged.
             if (owner.configuration.CryptoOnly && orderType == ProtoOAOrderType.Market && tradeSide == ProtoOATradeSide.Buy)
             {
-                IReadOnlyList<object[]> bars = await owner.session.RequestHistoricalDataAsync(
+                IReadOnlyList<object[]> bars = await owner.session.RequestAsync(
                     Resources.Messages.KN(),
                     new Func<int, object[]>(arguments.BuildArguments),
                     Resources.Messages.hi(),
@@ -143,7 +143,7 @@ public sealed partial class InteractiveBrokersTwsClient :
                 effectiveOrderType = ProtoOAOrderType.Limit;
             }
 
-            using IDisposable lease = await owner.session.AcquireOrderLeaseAsync(cancellationToken).ConfigureAwait(false);
+            using IDisposable lease = await owner.session.AcquireGateAsync(cancellationToken).ConfigureAwait(false);
 
             // One single-count semaphore exists per cache file path. All orders sharing that path
             // are serialized through the position check, the save and the send.
@@ -207,11 +207,11 @@ public sealed partial class InteractiveBrokersTwsClient :
                 owner.pendingOrders[orderId] = record;
                 if (isExit)
                 {
-                    owner.durableGate.TrackExitOrder(clientOrderId, symbolId, Resources.Messages.hm(), orderId);
+                    owner.durableGate.UpsertInFlight(clientOrderId, symbolId, Resources.Messages.hm(), orderId);
                 }
                 else
                 {
-                    owner.durableGate.TrackEntryOrder(orderId, symbolId, (int)tradeSide, label, comment);
+                    owner.durableGate.UpsertLink(orderId, symbolId, (int)tradeSide, label, comment);
                 }
 
                 owner.SaveState();

@@ -30,7 +30,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         internal async Task<ProtoOAExecutionEvent> PlaceOrderAsync(Action onPlaced)
         {
             await Client.ConnectAsync(CancelToken).ConfigureAwait(false);
-            using (await Client.session.AcquireAsync(CancelToken).ConfigureAwait(false))
+            using (await Client.session.AcquireGateAsync(CancelToken).ConfigureAwait(false))
             {
                 // The gate lives in a static map keyed by the cache file path, so every client
                 // sharing that file serialises amends. It is taken inside the session lock, always
@@ -75,7 +75,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                     // marked Unresolved with the mutation recorded.
                     Client.pendingOrders[order.NativeId] = updated;
 
-                    Client.durableGate.RecordMutation(updated.Reference, order.Conid, Resources.Messages.ho(), new long?((long)order.NativeId));
+                    Client.durableGate.UpsertInFlight(updated.Reference, order.Conid, Resources.Messages.ho(), new long?((long)order.NativeId));
                     Client.SaveState();
                     TwsObject payload = Client.BuildOrderPayload(updated, orderType, limitPrice, stopPrice, order.Tif);
                     // This callback runs before the request is sent, so it has already fired even
@@ -123,7 +123,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         {
             // A matching id alone is not enough. A position with the same id on the other side
             // returns false.
-            if (position.PositionId == Arguments.ResultHolder.positionId)
+            if (position.PositionId == Arguments.ResultHolder.symbolId)
             {
                 return position.TradeData.TradeSide == TradeSide3;
             }

@@ -20,7 +20,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
             // These checks run before any connection is made.
             if (Client.configuration.CryptoOnly) throw new NotSupportedException(Resources.Messages.RF());
             Protection.EnsureValid();
-            if (Protection.Kind != BrokerEntryProtectionKind.Native) throw new NotSupportedException(Resources.Messages.Rf());
+            if (Protection.Kind != BrokerEntryProtectionKind.AbsolutePrices) throw new NotSupportedException(Resources.Messages.Rf());
             await Client.ConnectAsync(CancelToken).ConfigureAwait(false);
             await Client.GetAccountCurrencyAsync(CancelToken).ConfigureAwait(false);
             var contract = await Client.RequestAccountStateAsync(PositionId, CancelToken).ConfigureAwait(false);
@@ -34,7 +34,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
             // Market entries have no reference price; other types use the stop price, falling back
             // to the limit.
             InteractiveBrokersTwsClient.ValidateBracketPrices(contract, TradeSide5, Protection.StopLoss, Protection.TakeProfit, OrderType6 != ProtoOAOrderType.Market ? (decimal?)(StopPrice6 ?? LimitPrice4) : null);
-            using var lease = await Client.session.A(CancelToken).ConfigureAwait(false);
+            using var lease = await Client.session.AcquireGateAsync(CancelToken).ConfigureAwait(false);
             // The gate is static and keyed by the cache file path, so every client sharing that
             // file submits one entry at a time.
             var gate = InteractiveBrokersTwsClient.symbolGates.GetOrAdd(Client.cacheFilePath, static _ => new SemaphoreSlim(1, 1));
@@ -51,7 +51,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                 clientSession.Side12 = TradeSide5 == ProtoOATradeSide.Buy ? Resources.Messages.dH() : Resources.Messages.eA();
                 // Refuses while a cancelled order matching this session is still known.
                 if (Client.cancelledOrderIds.Keys.Any(clientSession.IsMatchingOpenOrder)) throw new InvalidOperationException(Resources.Messages.qo());
-                int orderId = Client.session.b();
+                int orderId = Client.session.NextOrderId();
                 // Both exits share one OCA group, so a fill on one cancels the other.
                 var ocaGroup = Resources.Messages.pr() + Guid.NewGuid().ToString(Resources.Messages.K());
                 var entryAction = TradeSide5 == ProtoOATradeSide.Buy ? Resources.Messages.eA() : Resources.Messages.dH();
@@ -71,13 +71,13 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                 // it arrives. With both exits that is the stop-loss; with neither, the entry
                 // carries the flag itself.
                 orders[^1] = orders[^1] with { Transmit = true };
-                Client.durableGate.A(orderId, PositionId, (int)TradeSide5, Label14, Comment8);
+                Client.durableGate.UpsertLink(orderId, PositionId, (int)TradeSide5, Label14, Comment8);
                 foreach (var order in orders)
                 {
                     Client.pendingOrders[order.Id] = order;
                     var role = order.Role;
                     if (role == Resources.Messages.CU() || role == Resources.Messages.CV())
-                        Client.durableGate.A(orderId, PositionId, (int)TradeSide5, order.Id, Label14, Comment8);
+                        Client.durableGate.AddProtectionOrderId(orderId, PositionId, (int)TradeSide5, order.Id, Label14, Comment8);
                 }
                 // Entry and exit records are persisted before submission, so a failure during
                 // submission still leaves them on disk.

@@ -47,7 +47,7 @@ public sealed partial class InteractiveBrokersTwsClient :
                 || order.Side != Side12
                 || order.Account != Session.Client.AccountCode
                 || !IsTerminalOrderStatus(order.Status)
-                || Session.Client.durableGate.A(order.Id, out long _))
+                || Session.Client.durableGate.TryGetEntryIdForClose(order.Id, out long _))
                 return false;
 
             // A pending record whose role is CU or CV also excludes the order. A pending record
@@ -98,7 +98,7 @@ public sealed partial class InteractiveBrokersTwsClient :
         }
     }
 
-    private sealed class AmendRequest
+    private sealed partial class AmendRequest
     {
         public InteractiveBrokersTwsClient Client;
         public bool UseLimit;
@@ -118,7 +118,7 @@ public sealed partial class InteractiveBrokersTwsClient :
 
         internal OrderBracket FindRecord(long orderId)
         {
-            return Client.durableGate.A(orderId, out OrderBracket bracket) ? bracket : null;
+            return Client.durableGate.TryGetLink(orderId, out OrderBracket bracket) ? bracket : null;
         }
 
         internal LiveBrokerOwnedEntry ToOwnedEntry(OrderBracket bracket)
@@ -138,7 +138,7 @@ public sealed partial class InteractiveBrokersTwsClient :
         {
             // Counts as active when at least one snapshot exists for this entry order on the
             // position.
-            return Client.BuildOrderSnapshots(PositionId, (IReadOnlyCollection<long>)new SingleItemList<long>(bracket.EntryOrderId)).Length != 0;
+            return Client.BuildOrderSnapshots(PositionId, (IReadOnlyCollection<long>)new long[] { bracket.EntryOrderId }).Length != 0;
         }
 
         internal long ToTicks(long orderId)

@@ -88,7 +88,7 @@ public sealed partial class InteractiveBrokersTwsClient
                 Scope.ExitPlan.SymbolId,
                 (int)Scope.ExitPlan.ClosingSide,
                 ExpectedVolume,
-                OwnedEntries.Select(entry => new LiveBrokerOwnedEntryDto(entry.OrderId, entry.FilledVolume)).ToArray(),
+                OwnedEntries.Select(entry => new LiveBrokerOwnedEntryDto { OrderId = entry.OrderId, FilledVolume = entry.FilledVolume }).ToArray(),
                 DateTime.UtcNow.Ticks,
                 RequestTicks,
                 Scope.IsFinal,

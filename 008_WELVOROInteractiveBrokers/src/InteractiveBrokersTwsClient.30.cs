@@ -13,11 +13,11 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
 {
     private sealed partial class CloseContext
     {
-        internal async Task<ProtoOAExecutionEvent> BuildExecutionEventAsync(CancellationToken cancellationToken)
+        internal async Task<ProtoOAExecutionEvent> ExecuteWithEventAsync(CancellationToken cancellationToken)
         {
             var client = Scope.Client;
-            client.durableGate.A(ExitKey);
-            client.durableGate.B(ExitOrderId);
+            client.durableGate.RemoveInFlight(ExitKey);
+            client.durableGate.RemoveFollowUp(ExitOrderId);
             var pending = client.pendingOrders;
             // The record is copied with Unresolved cleared and a fresh tick stamp. It is saved
             // before the awaits below, so the persisted state already holds it.
@@ -46,7 +46,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
             return closeEvent;
         }
 
-        internal async Task ExecuteWithEventAsync(CancellationToken cancellationToken)
+        internal async Task ExecuteAsync(CancellationToken cancellationToken)
         {
             var client = Scope.Client;
             try
@@ -68,12 +68,12 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
             {
                 // Only BrokerRequestException gets this call before being wrapped. Other
                 // exceptions propagate without it.
-                client.durableGate.B(ExitOrderId);
+                client.durableGate.RemoveFollowUp(ExitOrderId);
                 throw ExitCloseHelpers.WrapNotSent(ex, false);
             }
         }
 
-        internal async Task<OwnedExitClose> NotifyExitAsync(CancellationToken cancellationToken)
+        internal async Task<OwnedExitClose> ExecuteCloseAsync(CancellationToken cancellationToken)
         {
             var client = Scope.Client;
             // A rejection already known skips the bounded wait.
@@ -99,7 +99,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                             break;
 
                         await Task.Delay(150, linked.Token).ConfigureAwait(false);
-                        await client.ConnectAsync3(linked.Token).ConfigureAwait(false);
+                        await client.RefreshTrackedOrdersAsync(linked.Token).ConfigureAwait(false);
                     }
                 }
                 catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested && !Scope.CancelToken.IsCancellationRequested)
@@ -109,7 +109,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
 
                 // A final refresh uses the caller token, because the linked token may already have
                 // timed out.
-                await client.ConnectAsync3(cancellationToken).ConfigureAwait(false);
+                await client.RefreshTrackedOrdersAsync(cancellationToken).ConfigureAwait(false);
 
                 if (client.brokerOrdersById.TryGetValue(ExitOrderId, out var tracked))
                 {

@@ -153,7 +153,7 @@ public sealed partial class InteractiveBrokersTwsClient :
         IReadOnlyList<object[]> accountRows;
         try
         {
-            accountRows = await this.session.QueryRowsAsync(
+            accountRows = await this.session.RequestAsync(
                 Messages.KI(),
                 scope.BuildRequestArgs,
                 Messages.iI(),

@@ -26,11 +26,11 @@ public sealed partial class InteractiveBrokersTwsClient :
     ILiveBrokerCapabilityGate,
     ILiveBrokerTradePrintStream
 {
-    private async Task<ProtoOAExecutionEvent> GetOrderStateAsync(long orderId, CancellationToken cancellationToken)
+    public async Task<ProtoOAExecutionEvent> CancelOrderAsync(long orderId, CancellationToken cancellationToken = default)
     {
         await ConnectAsync(cancellationToken).ConfigureAwait(false);
 
-        using (var subscription = await session.A(cancellationToken).ConfigureAwait(false))
+        using (var subscription = await session.AcquireGateAsync(cancellationToken).ConfigureAwait(false))
         {
             // One semaphore per key, created once. Callers sharing this key run this block one at
             // a time.
@@ -41,11 +41,13 @@ public sealed partial class InteractiveBrokersTwsClient :
                 await GetOpenDealIdsAsync(cancellationToken).ConfigureAwait(false);
 
                 var order = FindOrderById(orderId);
-                var record = pendingOrders[order.NativeId].Clone14();
-                record.Quantity = order.Quantity;
-                record.Unresolved = true;
-                record.Updated = DateTime.UtcNow.Ticks;
-                record.Mutation = Resources.Messages.Ic();
+                var record = pendingOrders[order.NativeId] with
+                {
+                    Quantity = order.Quantity,
+                    Unresolved = true,
+                    Updated = DateTime.UtcNow.Ticks,
+                    Mutation = Resources.Messages.Ic()
+                };
                 pendingOrders[order.NativeId] = record;
                 // The record is saved as unresolved before the request goes out, so if the process
                 // stops after sending, the saved state already shows the change in flight.
@@ -70,11 +72,13 @@ public sealed partial class InteractiveBrokersTwsClient :
     private async Task ProcessExitCleanupAsync(int orderId, CancellationToken cancellationToken)
     {
         var order = FindOrderById(orderId);
-        var record = pendingOrders[orderId].Clone14();
-        record.Quantity = order.Quantity;
-        record.Unresolved = true;
-        record.Mutation = Resources.Messages.Ic();
-        record.Updated = DateTime.UtcNow.Ticks;
+        var record = pendingOrders[orderId] with
+        {
+            Quantity = order.Quantity,
+            Unresolved = true,
+            Mutation = Resources.Messages.Ic(),
+            Updated = DateTime.UtcNow.Ticks
+        };
         pendingOrders[orderId] = record;
         SaveState();
 
@@ -93,7 +97,7 @@ public sealed partial class InteractiveBrokersTwsClient :
     public async Task ConnectAsync(CancellationToken cancellationToken)
     {
         ObjectDisposedException.ThrowIf(isDisposed, this);
-        await session.a(cancellationToken).ConfigureAwait(false);
+        await session.ConnectAsync(cancellationToken).ConfigureAwait(false);
 
         // The account-code prefix must agree with the demo flag either way, so a demo
         // configuration never trades a live account and a live configuration never trades a demo

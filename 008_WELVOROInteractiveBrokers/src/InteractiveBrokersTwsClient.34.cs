@@ -30,7 +30,7 @@ namespace WELVORO.InteractiveBrokers
             };
             // ToArray runs the row projection once and returns a fixed list, not a lazy query that
             // would rerun the mapping on each enumeration.
-            return (await session.A(Resources.Messages.Kk(), rowMapper.BuildArgs, Resources.Messages.JF(), Resources.Messages.iF(), cancellationToken, null, false, null, 60, null, true).ConfigureAwait(false))
+            return (await session.RequestAsync(Resources.Messages.Kk(), rowMapper.BuildArgs, Resources.Messages.JF(), Resources.Messages.iF(), cancellationToken, null, false, null, 60, null, true).ConfigureAwait(false))
                 .Select(DelegateCache.Instance.GetRowItemOne).ToArray();
         }
     }

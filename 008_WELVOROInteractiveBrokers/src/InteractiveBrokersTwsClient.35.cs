@@ -9,7 +9,7 @@ namespace WELVORO.InteractiveBrokers;
 
 public sealed partial class InteractiveBrokersTwsClient : IInteractiveBrokersClient, IDisposable, ILiveBrokerAccountValuesSource, ILiveBrokerAccountPositions, ILiveBrokerEquityHistorySource, ILiveBrokerExecutionFeeSource, ILiveBrokerMarketDataContinuitySource, ILiveBrokerPositionUnrealizedPnlSource, IInteractiveBrokersProtectedOrders, ILiveBrokerPositionProtectionCapabilities, ILiveBrokerNativeProtectionExecutionSource, ILiveBrokerProtectionOrderSource, ILiveBrokerOwnedPositionReduction<ProtoOAExecutionEvent, ProtoOATradeSide>, ILiveBrokerOwnedProtectionAmend<ProtoOAExecutionEvent>, ILiveBrokerOwnedExitOrderProbe, ILiveBrokerProtectionResizePolicy, ILiveBrokerCapabilityGate, ILiveBrokerTradePrintStream
 {
-    private async Task<ProtoOAExecutionEvent> RunReductionAsync(LiveBrokerOwnedExitPlan exitPlan, bool skipsReduction, Action continuation, CancellationToken cancellationToken)
+    private async Task<ProtoOAExecutionEvent> RunReductionAsync(LiveBrokerOwnedExitPlan<ProtoOATradeSide> exitPlan, bool skipsReduction, Action continuation, CancellationToken cancellationToken)
     {
         ProtoOAExecutionEvent result = null;
         var request = new CloseRequest();
@@ -26,7 +26,7 @@ public sealed partial class InteractiveBrokersTwsClient : IInteractiveBrokersCli
         EnsureNotExpired(request.Context);
         var quantity = NormalizeQuantity(request.Context, request.ExitPlan.CloseVolume);
         var reductionOrderId = 0;
-        using (await session.AcquireAsync(request.CancelToken).ConfigureAwait(false))
+        using (await session.AcquireGateAsync(request.CancelToken).ConfigureAwait(false))
         {
             var gate = symbolGates.GetOrAdd(cacheFilePath, DelegateCache.Instance.CreateGate);
             await gate.WaitAsync(request.CancelToken).ConfigureAwait(false);
@@ -180,7 +180,7 @@ public sealed partial class InteractiveBrokersTwsClient : IInteractiveBrokersCli
                 SaveState();
                 context.ExistingEvent = null;
                 RaiseMutationIndeterminate(request.ExitPlan.SymbolId);
-                await ConnectAsync3(request.CancelToken).ConfigureAwait(false);
+                await RefreshTrackedOrdersAsync(request.CancelToken).ConfigureAwait(false);
                 RaiseMutationIndeterminate(request.ExitPlan.SymbolId);
 
                 // The whole exit run is limited to 90 seconds.

@@ -73,7 +73,7 @@ public sealed partial class InteractiveBrokersTwsClient
         return matches.DistinctBy(DelegateCache.Instance.GetRowConid).ToArray();
     }
 
-    private async Task ReconnectAsync(CancellationToken cancellationToken)
+    public async Task ForceReconnectAsync(CancellationToken cancellationToken = default)
     {
         await session.ResetAsync(cancellationToken).ConfigureAwait(false);
         await ConnectAsync(cancellationToken).ConfigureAwait(false);

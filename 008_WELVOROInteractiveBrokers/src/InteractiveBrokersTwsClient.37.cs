@@ -22,10 +22,10 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
     ILiveBrokerTradePrintStream,
     IDisposable
 {
-    public async Task<IReadOnlyList<LiveBrokerEquityPoint>> GetEquityHistoryAsync(
+    public async Task<IReadOnlyList<LiveBrokerEquityPoint>> GetDailyEquityAsync(
         DateTime from,
         DateTime to,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         await ConnectAsync(cancellationToken).ConfigureAwait(false);
         // The base URL is checked only after connecting, so a missing or blank value still opens
@@ -56,7 +56,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                     null);
         }
 
-        return await client.GetDailyEquityReportingAsync(from, to, cancellationToken)
+        return await client.GetDailyEquityAsync(from, to, cancellationToken)
             .ConfigureAwait(false);
     }
 
@@ -78,7 +78,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         await ConnectAsync(cancellationToken).ConfigureAwait(false);
         await GetOpenDealIdsAsync(cancellationToken).ConfigureAwait(false);
 
-        var rows = await session.RequestRowsAsync(
+        var rows = await session.RequestAsync(
                 Resources.Messages.AccountCode(),
                 DelegateCache.Instance.CreateDefaultFlagRow,
                 Resources.Messages.FromDate(),

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using WELVORO.Core.Interfaces;
 using WELVORO.Core.LiveBroker;
 using Trading;
 
@@ -12,7 +11,7 @@ namespace WELVORO.InteractiveBrokers;
 
 public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPositions, IInteractiveBrokersClient, IDisposable, ILiveBrokerAccountValuesSource, ILiveBrokerEquityHistorySource, ILiveBrokerExecutionFeeSource, ILiveBrokerMarketDataContinuitySource, ILiveBrokerPositionUnrealizedPnlSource, IInteractiveBrokersProtectedOrders, ILiveBrokerPositionProtectionCapabilities, ILiveBrokerNativeProtectionExecutionSource, ILiveBrokerProtectionOrderSource, ILiveBrokerOwnedPositionReduction<ProtoOAExecutionEvent, ProtoOATradeSide>, ILiveBrokerOwnedProtectionAmend<ProtoOAExecutionEvent>, ILiveBrokerOwnedExitOrderProbe, ILiveBrokerProtectionResizePolicy, ILiveBrokerCapabilityGate, ILiveBrokerTradePrintStream
 {
-    public async Task<LiveBrokerQuantityContract> GetSymbolQuantityContractAsync(
+    public async Task<LiveBrokerQuantityContract> GetQuantityContractAsync(
         long ContractId,
         CancellationToken cancellationToken = default)
     {
@@ -20,10 +19,10 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         return metadata!.Quantity;
     }
 
-    public async Task<IReadOnlyList<ProtoOADeal>> GetAccountDealsAsync(
+    public async Task<IReadOnlyList<ProtoOADeal>> GetRecentDealHistoryAsync(
         long accountId,
         long ctid,
-        int takeCount,
+        int takeCount = 250,
         CancellationToken cancellationToken = default)
     {
         DealFilter filter = new DealFilter();

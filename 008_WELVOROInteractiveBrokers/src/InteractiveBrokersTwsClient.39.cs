@@ -28,7 +28,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
     /// Returns null for a blank alias. Otherwise it returns a cached id, or searches and accepts
     /// exactly one distinct contract id, which it then caches.
     /// </summary>
-    private async Task<long?> ResolveContractIdAsync(string AccountId8, CancellationToken CancellationToken)
+    public async Task<long?> GetSymbolIdAsync(string AccountId8, CancellationToken CancellationToken = default)
     {
         if (string.IsNullOrWhiteSpace(AccountId8))
         {

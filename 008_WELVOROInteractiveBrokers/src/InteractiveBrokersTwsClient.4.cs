@@ -85,7 +85,7 @@ public sealed partial class InteractiveBrokersTwsClient :
 
         // A supplied shared session is acquired instead of opening another gateway connection.
         session = sharedSession?.Acquire() ?? global::Trading.TwsSession.GetOrCreate(config, transport);
-        session.AddConnected(HandleRequest);
+        session.AddCallback(HandleRequest);
         session.AddConnected(StartMessagePump);
         var builder = new StringBuilder();
         builder.Append(config.TwsHost.ToLowerInvariant());

@@ -26,7 +26,7 @@ namespace WELVORO.InteractiveBrokers
         ILiveBrokerTradePrintStream,
         IDisposable
     {
-        private async Task<string?> GetContractNameAsync(long contractId, CancellationToken cancellationToken)
+        public async Task<string?> GetSymbolNameAsync(long contractId, CancellationToken cancellationToken = default)
         {
             // Ids of zero or below return null without making a request.
             if (contractId <= 0L)

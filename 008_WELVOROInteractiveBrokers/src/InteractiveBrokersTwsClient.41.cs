@@ -17,14 +17,14 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
     /// </summary>
     private async Task PlaceBracketOrderAsync(ContractDetails spec, long orderId, ProtoOATradeSide side, string label, string account, string venue, string note, IReadOnlyList<ReplacementOrder> instructions, CancellationToken cancellationToken)
     {
-        // Legs go out in ascending Position order, whatever order the caller passes them in.
-        foreach (ReplacementOrder instruction in instructions.OrderBy((ReplacementOrder order) => order.Position))
+        // Legs go out in ascending price order, whatever order the caller passes them in.
+        foreach (ReplacementOrder instruction in instructions.OrderBy((ReplacementOrder order) => order.Price))
         {
             decimal quantity = NormalizeQuantity(spec, instruction.Volume);
             OrderRecord pendingOrder = CreatePendingOrder((int)orderId, 0, spec.Id, label, quantity, instruction.Role, instruction.Price, account, venue, note, true);
             pendingOrders[pendingOrder.Id] = pendingOrder;
-            durableGate.TrackProtectionLeg(orderId, spec.Id, (int)side, (long)pendingOrder.Id, venue, note);
-            durableGate.TrackReference(pendingOrder.Reference, spec.Id, Resources.Messages.ProtectionReferenceKind(), (long?)pendingOrder.Id);
+            durableGate.AddProtectionOrderId(orderId, spec.Id, (int)side, (long)pendingOrder.Id, venue, note);
+            durableGate.UpsertInFlight(pendingOrder.Reference, spec.Id, Resources.Messages.ProtectionReferenceKind(), (long?)pendingOrder.Id);
             // The leg is saved before it is sent, so an interruption mid-send still leaves a
             // record of it.
             SaveState();
@@ -45,7 +45,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
 
                 // A reply means the outcome is known, so the reference is released before checking
                 // for rejection.
-                durableGate.ReleaseReference(pendingOrder.Reference);
+                durableGate.RemoveInFlight(pendingOrder.Reference);
                 if (protoOAExecutionEvent.ExecutionType == ProtoOAExecutionType.OrderRejected)
                 {
                     throw LiveBrokerExceptionData.MarkSubmissionRejected(new InvalidOperationException(protoOAExecutionEvent.ErrorCode));
@@ -57,11 +57,11 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                 // may have reached the broker.
                 if (LiveBrokerExceptionData.IsSubmissionNotSent(ex))
                 {
-                    durableGate.ReleaseReference(pendingOrder.Reference);
+                    durableGate.RemoveInFlight(pendingOrder.Reference);
                 }
                 else if (LiveBrokerExceptionData.IsSubmissionRejected(ex))
                 {
-                    durableGate.ReleaseReference(pendingOrder.Reference);
+                    durableGate.RemoveInFlight(pendingOrder.Reference);
                 }
 
                 throw;

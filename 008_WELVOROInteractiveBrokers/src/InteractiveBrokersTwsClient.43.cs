@@ -1,5 +1,4 @@
 using WELVORO.Core.LiveBroker;
-using WELVORO.InteractiveBrokers.Protocol;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Net.Sockets;
@@ -16,7 +15,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
     /// </summary>
     private async Task<HashSet<long>> GetOpenDealIdsAsync(CancellationToken cancellationToken)
     {
-        IReadOnlyList<object[]> rows = await session.A(
+        IReadOnlyList<object[]> rows = await session.RequestAsync(
             Resources.Messages.Km(),
             DelegateCache.EmptyRowFactory ??= new Func<int, object[]>(DelegateCache.Instance.b),
             Resources.Messages.cd(),

@@ -30,7 +30,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
 
         try
         {
-            var Rows = await session.RequestRowsAsync(
+            var Rows = await session.RequestAsync(
                     Resources.Messages.AccountRowsRequest(),
                     Request15.BuildRequestArgs,
                     Resources.Messages.AccountRowsEnd(),
@@ -120,7 +120,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         }
     }
 
-    private async Task<InteractiveBrokersMarketDataRoute> GetMarketDataRouteAsync(
+    public async Task<InteractiveBrokersMarketDataRoute> ResolveMarketDataRouteAsync(
         string Symbol10,
         CancellationToken CancelToken)
     {

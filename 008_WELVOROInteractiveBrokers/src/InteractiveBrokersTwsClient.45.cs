@@ -42,7 +42,7 @@ public sealed partial class InteractiveBrokersTwsClient :
                  underlyingType == Resources.Messages.aX() ||
                  underlyingType == Resources.Messages.EI()))
             {
-                var resolved = await GetOrderStateAsync(requested.UnderlyingId, cancellationToken).ConfigureAwait(false);
+                var resolved = await RequestAccountStateAsync(requested.UnderlyingId, cancellationToken).ConfigureAwait(false);
                 // A null lookup leaves the requested contract as its own data source.
                 if (resolved != null)
                 {
@@ -115,7 +115,7 @@ public sealed partial class InteractiveBrokersTwsClient :
                 }
 
                 // Sent outside the lock because C# forbids await inside a lock statement.
-                await session.A(
+                await session.SendAsync(
                     Resources.Messages.KN(),
                     new object[] { subscription.RequestId, subscription.Contract, Resources.Messages.cl(), false, false, null },
                     cancellationToken,
@@ -129,7 +129,7 @@ public sealed partial class InteractiveBrokersTwsClient :
             {
                 // The checked cast throws OverflowException for a Conid beyond int range, which
                 // stops the remaining requests.
-                await session.A(
+                await session.SendAsync(
                     Resources.Messages.Kj(),
                     new object[] { deal.RequestId, AccountCode, Resources.Messages.cl(), checked((int)deal.Conid) },
                     cancellationToken,

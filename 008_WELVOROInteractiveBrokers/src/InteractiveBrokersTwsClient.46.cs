@@ -23,22 +23,4 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         }
     }
 
-    /// <summary>
-    /// Sends run one after another. If a send throws, the remaining subscriptions are not sent.
-    /// </summary>
-    private async Task ResubscribeMarketDataAsync(CancellationToken cancellationToken)
-    {
-        foreach (ActiveSubscription subscription in callbacksByRequestId.Values)
-        {
-            // Each subscription keeps its original request id.
-            await session.SendAsync(Resources.Messages.Kf(), new object[]
-            {
-                subscription.RequestId,
-                subscription.Contract,
-                Resources.Messages.Qp(),
-                0,
-                false
-            }, cancellationToken, null, false).ConfigureAwait(false);
-        }
-    }
 }

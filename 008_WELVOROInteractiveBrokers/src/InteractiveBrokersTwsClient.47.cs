@@ -7,7 +7,7 @@ namespace WELVORO.InteractiveBrokers;
 
 public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPositions, IInteractiveBrokersClient, IDisposable, ILiveBrokerAccountValuesSource, ILiveBrokerEquityHistorySource, ILiveBrokerExecutionFeeSource, ILiveBrokerMarketDataContinuitySource, ILiveBrokerPositionUnrealizedPnlSource, IInteractiveBrokersProtectedOrders, ILiveBrokerPositionProtectionCapabilities, ILiveBrokerNativeProtectionExecutionSource, ILiveBrokerProtectionOrderSource, ILiveBrokerOwnedPositionReduction<ProtoOAExecutionEvent, ProtoOATradeSide>, ILiveBrokerOwnedProtectionAmend<ProtoOAExecutionEvent>, ILiveBrokerOwnedExitOrderProbe, ILiveBrokerProtectionResizePolicy, ILiveBrokerCapabilityGate, ILiveBrokerTradePrintStream
 {
-    public async ValueTask<IReadOnlyList<InteractiveBrokersSymbolSearchResult>> SymbolSearchAsync(string Query, string? Pattern, CancellationToken Token)
+    public async Task<IReadOnlyList<InteractiveBrokersSymbolSearchResult>> SearchContractsAsync(string Query, string? Pattern = null, CancellationToken Token = default)
     {
         var Parameters = new SearchRequest();
         Parameters.SymbolText = Query;
@@ -70,7 +70,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                 return [];
 
             string name = await GetSymbolNameAsync(OptionalId.Value, Token).ConfigureAwait(false);
-            return new SingleItemList<InteractiveBrokersSymbolSearchResult>(new InteractiveBrokersSymbolSearchResult(name, Resources.Messages.s(), OptionalId.Value));
+            return new InteractiveBrokersSymbolSearchResult[] { new InteractiveBrokersSymbolSearchResult(name, Resources.Messages.s(), OptionalId.Value) };
         }
 
         // CryptoOnly sends every remaining query through this single-id lookup, whatever its
@@ -85,7 +85,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                 return [];
 
             string name = await GetSymbolNameAsync(OptionalId.Value, Token).ConfigureAwait(false);
-            return new SingleItemList<InteractiveBrokersSymbolSearchResult>(new InteractiveBrokersSymbolSearchResult(name, configuration.CryptoOnly ? Resources.Messages.aV() : Resources.Messages.S(), OptionalId.Value));
+            return new InteractiveBrokersSymbolSearchResult[] { new InteractiveBrokersSymbolSearchResult(name, configuration.CryptoOnly ? Resources.Messages.aV() : Resources.Messages.S(), OptionalId.Value) };
         }
 
         if (Text == Resources.Messages.S())
@@ -94,7 +94,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         if (Parameters.Contract6.Type == Resources.Messages.f())
             Text = Resources.Messages.s();
 
-        IReadOnlyList<object[]> Rows = await session.MakeRequestAsync(Resources.Messages.KK(), new Func<int, object[]>(Parameters.BuildRow), Resources.Messages.Jq(), Resources.Messages.Jq(), Token, null, false, null, 60, null, true).ConfigureAwait(false);
+        IReadOnlyList<object[]> Rows = await session.RequestAsync(Resources.Messages.KK(), new Func<int, object[]>(Parameters.BuildRow), Resources.Messages.Jq(), Resources.Messages.Jq(), Token, null, false, null, 60, null, true).ConfigureAwait(false);
 
         var Results = new List<InteractiveBrokersSymbolSearchResult>();
         foreach (object[] row in Rows)

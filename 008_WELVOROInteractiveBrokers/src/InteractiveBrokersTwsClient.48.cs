@@ -3,12 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Net.Sockets;
 using System.Text.Json;
 using System.Threading.Channels;
-using WELVORO.Core.Bar;
-using WELVORO.Core.Bar.Backtest.Events;
-using WELVORO.Core.Bar.Live.Events;
-using WELVORO.Core.Bar.OrderFlow;
-using WELVORO.Core.Bar.Tick.Backtest.Events;
-using WELVORO.Core.Bar.Tick.Live.Events;
 using WELVORO.Core.LiveBroker;
 using Microsoft.Extensions.Logging;
 using Trading;
@@ -56,7 +50,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
     {
         try
         {
-            Task sendTask = this.session.A(command, arguments, ct, onSent, command == Resources.Messages.Kn()
+            Task sendTask = this.session.SendAsync(command, arguments, ct, onSent, command == Resources.Messages.Kn()
                 && this.pendingOrders.TryGetValue(requestId, out var order)
                 && order.Mutation == Resources.Messages.hm());
             await sendTask.ConfigureAwait(false);
@@ -71,7 +65,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                     Unresolved = false,
                     Updated = DateTime.UtcNow.Ticks
                 };
-            this.durableGate.a((long)requestId);
+            this.durableGate.RemoveInFlightByNativeOrderId((long)requestId);
             // State is saved before rethrowing, so the persisted record already shows the resolved
             // order.
             SaveState();

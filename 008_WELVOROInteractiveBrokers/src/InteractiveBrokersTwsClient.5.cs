@@ -31,7 +31,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         isDisposed = true;
         // Handlers are removed before cancelling so that a reconnect cannot restart request
         // handling or the message pump on a disposed client.
-        session.RemoveConnected(HandleRequest);
+        session.RemoveCallback(HandleRequest);
         session.RemoveConnected(StartMessagePump);
         cancellation.Cancel();
 
@@ -67,63 +67,6 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         return response;
     }
 
-    public async Task<IReadOnlyList<ProtoOAOrder>> GetOrderHistoryAsync(long fromTimestamp, long toTimestamp,
-        int limit = 250, CancellationToken cancellationToken = default)
-    {
-        var orders = new Dictionary<long, ProtoOAOrder>();
-
-        foreach (var execution in (await _GetExecutionDetails(AccountCode, cancellationToken)
-                                        .ConfigureAwait(false))
-                 .Where(execution => execution.TimeMilliseconds >= fromTimestamp &&
-                                     execution.TimeMilliseconds <= toTimestamp)
-                 .OrderByDescending(execution => execution.TimeMilliseconds))
-        {
-            var order = projectedExecutionByOrder(execution);
-
-            // Executions are visited newest first, so each order keeps its newest execution.
-            // Example: with limit 2 and executions for orders A, A, B, C, only A and B are kept,
-            // and the loop stops at B. A limit of zero or less stops after the first order, and
-            // Take then returns nothing.
-            if (orders.TryAdd(order.OrderId, order) && orders.Count >= limit)
-                break;
-        }
-
-        return orders.Values.OrderByDescending(order => order.UtcLastUpdateTimestamp).Take(limit).ToArray();
-    }
-
-    public async Task<IReadOnlyList<ProtoOADeal>> GetRecentDealHistoryAsync(long fromTimestamp, long toTimestamp,
-        int limit = 250, CancellationToken cancellationToken = default)
-    {
-        var executionDeals = (await _GetExecutionDetails(AccountCode, cancellationToken)
-                .ConfigureAwait(false))
-            .Where(execution => execution.TimeMilliseconds >= fromTimestamp &&
-                                execution.TimeMilliseconds <= toTimestamp)
-            .OrderBy(execution => execution.TimeMilliseconds)
-            .ThenBy(execution => execution.ExecId)
-            .Select(execution => dealByExecution(execution))
-            .Where(deal => deal is not null)
-            .Cast<ProtoOADeal>();
-
-        var deals = new Dictionary<long, ProtoOADeal>();
-        // Unlike order history, this keeps the oldest deals. It does not stop early: it goes on
-        // scanning but stops adding once the limit is reached.
-        foreach (var deal in executionDeals)
-            if (!deals.ContainsKey(deal.DealId) && deals.Count < limit)
-                deals[deal.DealId] = deal;
-
-        return deals.Values.OrderBy(deal => deal.ExecutionTimestamp).Take(limit).ToArray();
-    }
-
-    private async Task<IReadOnlyList<object[]>> QueryAccountRowsAsync(CancellationToken cancellationToken,
-        bool forceRefresh = false)
-    {
-        ObjectDisposedException.ThrowIf(isDisposed, this);
-        cancellationToken.ThrowIfCancellationRequested();
-        LoadState();
-
-        return await _RequestAccountRowsAsync(forceRefresh, cancellationToken).ConfigureAwait(false);
-    }
-
     public Task<IReadOnlyList<LiveBrokerExecutionFee>> GetExecutionFeesAsync(IReadOnlyList<long> dealIds,
         CancellationToken cancellationToken = default)
     {
@@ -136,42 +79,12 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         // Answers from locally loaded state without a gateway round trip. Only executions for this
         // account are counted, with the account compared case-insensitively.
         return Task.FromResult<IReadOnlyList<LiveBrokerExecutionFee>>(contractsBySymbol.Values
-            .Where(execution => string.Equals(execution.account, AccountCode, StringComparison.OrdinalIgnoreCase))
-            .Where(execution => requestedDealIds.Contains(execution.DealId))
-            .Select(execution => (execution, commission: FindCommission(execution)))
-            .Where(item => item.commission is not null && IsCurrencyCode(item.commission.currency))
-            .Select(static item =>
-            {
-                var (_, amount, currency) = item.commission!;
-                return new LiveBrokerExecutionFee(item.execution.DealId, amount, currency);
-            })
+            .Where(execution => string.Equals(execution.Account, AccountCode, StringComparison.OrdinalIgnoreCase))
+            .Where(execution => requestedDealIds.Contains(ComputeStableId(execution.Id)))
+            .Select(execution => (execution, commission: claimSlots.GetValueOrDefault(execution.Id)))
+            .Where(item => item.commission is not null && IsCurrencyCode(item.commission.Currency))
+            .Select(static item => new LiveBrokerExecutionFee(ComputeStableId(item.execution.Id), item.commission!.Amount, item.commission.Currency))
             .ToArray());
-    }
-
-    private async Task<HashSet<long>> GetOpenDealIdsAsync(CancellationToken cancellationToken)
-    {
-        var dealIds = new HashSet<long>();
-        // The hash set merges ids seen in positions, order history and deal history. The histories
-        // are read over the full time range with no limit.
-        dealIds.UnionWith(
-            (await GetPositionsAsync(cancellationToken).ConfigureAwait(false))
-            .Select(static position => position.PositionId));
-
-        dealIds.UnionWith(
-            (await GetOrderHistoryAsync(0, long.MaxValue, int.MaxValue, cancellationToken)
-                    .ConfigureAwait(false))
-            .Select(static order => order.PositionId));
-
-        dealIds.UnionWith((await GetRecentDealHistoryAsync(0, long.MaxValue, int.MaxValue, cancellationToken)
-                .ConfigureAwait(false))
-            .Select(static deal => deal.PositionId));
-
-        return dealIds;
-    }
-
-    private async Task<IReadOnlyList<ProtoOAPosition>> GetPositionsAsync(CancellationToken cancellationToken)
-    {
-        return await GetOpenPositionsAsync(AccountCode, cancellationToken).ConfigureAwait(false);
     }
 
     public Task<ProtoOAExecutionEvent> PlaceMarketOrderAsync(long symbolId, ProtoOATradeSide side,
@@ -221,14 +134,22 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
     {
         // The order is built inside the guard, so a failure while building it, such as an unmapped
         // order type, counts as not sent.
-        return BrokerSubmissionGuard.RunPreDispatchNotSentAsync(invokeAd =>
+        return BrokerSubmissionGuard.RunAsync(new ExecutionResultHolder
         {
-            var wireOrder = CreateOrder(symbolId, orderType, side, volume, limitPrice, stopPrice, label, comment,
-                timeInForce, attachBrokerProtection, enableExtendedHours);
-
-            return SendRequestAsync(wireOrder.OrderId, wireOrder.Command, wireOrder.Arguments, cancellationToken,
-                invokeAd);
-        }, attachBrokerProtection);
+            owner = this,
+            cancellationToken = cancellationToken,
+            symbolId = symbolId,
+            tradeSide = side,
+            orderType = orderType,
+            limitPrice = limitPrice,
+            stopPrice = stopPrice,
+            outsideRegularHours = enableExtendedHours,
+            timeInForce = timeInForce,
+            isExit = attachBrokerProtection,
+            label = label,
+            comment = comment,
+            volume = volume
+        }.ExecuteAsync, attachBrokerProtection);
     }
 
 
@@ -285,48 +206,4 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         return new TwsObject(values);
     }
 
-    private async Task<ProtoOAExecutionEvent>
-        SendRequestAsync(int requestId, string command, object[] arguments, CancellationToken cancellationToken, Action? beforeInvoke = null)
-    {
-        ObjectDisposedException.ThrowIf(isDisposed, this);
-        cancellationToken.ThrowIfCancellationRequested();
-        LoadState();
-
-        var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, cancellation.Token);
-        TaskCompletionSource<ProtoOAExecutionEvent> source;
-        ProtoOAExecutionEvent execution;
-        try
-        {
-            // RunContinuationsAsynchronously keeps the awaiting caller's continuation from running
-            // inline on the thread that completes the source from a gateway reply.
-            source = new TaskCompletionSource<ProtoOAExecutionEvent>(TaskCreationOptions
-                .RunContinuationsAsynchronously);
-            // A reused order id is rejected before anything is sent, and it is marked as not sent
-            // so callers know the gateway never saw it.
-            if (!pendingExecutions.TryAdd(requestId, source))
-                throw LiveBrokerExceptionData.MarkSubmissionNotSent(new InvalidOperationException(
-                    "An Interactive Brokers order id was submitted twice in the same local session."));
-            // If the caller's token or the client-wide token fires, the waiting source is
-            // cancelled. Disposing the client therefore ends every in-flight wait.
-            using var registration = linked.Token.Register(() => source.TrySetCanceled(linked.Token));
-            // Runs only after the order id is registered and just before the send, so anything it
-            // records already has a matching pending entry.
-            beforeInvoke?.Invoke();
-
-            await session.SendAsync(command, [requestId, .. arguments], linked.Token, null, false)
-                .ConfigureAwait(false);
-
-            // Waits at most 30 seconds for the terminal reply. After that WaitAsync throws
-            // TimeoutException, even if the order was already sent to the gateway.
-            execution = await source.Task.WaitAsync(TimeSpan.FromSeconds(30), linked.Token).ConfigureAwait(false);
-        }
-        finally
-        {
-            // The linked source is released whether the send succeeds, fails, times out or is
-            // cancelled.
-            linked.Dispose();
-        }
-
-        return execution;
-    }
 }

@@ -18,7 +18,7 @@ public sealed partial class InteractiveBrokersTwsClient
         {
             // One stream per conid: later callers only raise the reference count, under
             // connectLock.
-            ActiveSubscription? existing = callbacksByRequestId.Values.FirstOrDefault(subscription => subscription.Conid == conid);
+            ActiveSubscription? existing = callbacksByRequestId.Values.FirstOrDefault(subscription => subscription.SymbolId == conid);
             if (existing != null)
             {
                 existing.References++;

@@ -2,7 +2,6 @@ using System.Buffers.Binary;
 using System.Net.Sockets;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
-using WELVORO.InteractiveBrokers.Models;
 
 namespace WELVORO.InteractiveBrokers;
 

@@ -1,7 +1,5 @@
 using WELVORO.Core.LiveBroker;
-using WELVORO.Core.LiveTrading;
 using WELVORO.Core.Models;
-using WELVORO.Core.Services.MT5;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace WELVORO.InteractiveBrokers;

@@ -2,11 +2,7 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Text.Json;
 using WELVORO.Core.Contracts;
-using WELVORO.Core.Historical;
-using WELVORO.Core.Replay;
 using WELVORO.Core.LiveBroker;
-using OpenApi;
-using OpenApi.Messages;
 using Microsoft.Extensions.Logging;
 namespace WELVORO.InteractiveBrokers;
 /// <summary>
@@ -47,7 +43,7 @@ public sealed partial class InteractiveBrokersTwsClient :
             {
                 marketDataStates.TryRemove(request.RequestId, out _);
                 if (session.IsConnected)
-                    await session.A(Resources.Messages.HS(),
+                    await session.SendAsync(Resources.Messages.HS(),
                         new object[] { request.RequestId },
                         cancellationToken,
                         null,
@@ -80,7 +76,7 @@ public sealed partial class InteractiveBrokersTwsClient :
             // is disconnected, the local state is still cleared.
             callbacksByRequestId.TryRemove(request.RequestId, out _);
             if (session.IsConnected)
-                await session.A(Resources.Messages.Kh(),
+                await session.SendAsync(Resources.Messages.Kh(),
                     new object[] { request.RequestId },
                     cancellationToken,
                     null,

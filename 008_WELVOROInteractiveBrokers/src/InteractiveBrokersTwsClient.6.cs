@@ -19,7 +19,7 @@ public sealed partial class InteractiveBrokersTwsClient : global::WELVORO.Core.L
         closure.FallbackPrice = stopPrice;
         // The amend runs only through the pre-dispatch guard. The closure carries the order id and
         // both prices, and either price may be null.
-        return BrokerSubmissionGuard.RunPreDispatchNotSentAsync<ProtoOAExecutionEvent>(closure.PlaceOrderAsync, false);
+        return BrokerSubmissionGuard.RunAsync<ProtoOAExecutionEvent>(closure.PlaceOrderAsync, false);
     }
 
     public Task<ProtoOAExecutionEvent> ClosePositionAsync(long positionId, long? volume = null, CancellationToken cancellationToken = default)
@@ -44,7 +44,7 @@ public sealed partial class InteractiveBrokersTwsClient : global::WELVORO.Core.L
         closure.PositionId = positionId;
         closure.ContractId = volume;
         closure.TradeSide4 = expectedSide;
-        return BrokerSubmissionGuard.RunPreDispatchNotSentAsync<ProtoOAExecutionEvent>(closure.ClosePositionAsync2, true);
+        return BrokerSubmissionGuard.RunAsync<ProtoOAExecutionEvent>(closure.ClosePositionAsync2, true);
     }
 
     /// <summary>

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Runtime.Loader;
-using WELVORO.Core.Execution;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
 using Microsoft.Extensions.Logging;

@@ -34,7 +34,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
     /// <summary>
     /// Fetches every position and keeps the first with this symbol. Returns null when none matches.
     /// </summary>
-    public async Task<LiveBrokerAccountPosition?> ReadAccountPositionAsync(long symbolId, CancellationToken cancellationToken = default) =>
+    public async Task<LiveBrokerAccountPosition> ReadAccountPositionAsync(long symbolId, CancellationToken cancellationToken = default) =>
         (await GetAccountPositionsAsync(null, cancellationToken).ConfigureAwait(false)).FirstOrDefault(item => item.SymbolId == symbolId);
 
     private bool MatchesOrder(ExecutionRecord execution)

@@ -31,12 +31,12 @@ public sealed partial class InteractiveBrokersTwsClient
       ILiveBrokerCapabilityGate,
       ILiveBrokerTradePrintStream
 {
-    public async Task<LiveBrokerAccountValues?> GetTradingAccountValuesAsync(CancellationToken cancellationToken)
+    public async Task<LiveBrokerAccountValues?> GetAccountValuesAsync(CancellationToken cancellationToken = default)
     {
         var summary = new AccountSummaryState();
         summary.Owner = this;
         await ConnectAsync(cancellationToken).ConfigureAwait(false);
-        var rows = await session.A(
+        var rows = await session.RequestAsync(
                 Resources.Messages.Kd(),
                 DelegateCache.Instance.CreateRowValues,
                 Resources.Messages.ig(),
@@ -50,7 +50,7 @@ public sealed partial class InteractiveBrokersTwsClient
                 true)
             .ConfigureAwait(false);
         summary.SummaryByTag = rows
-            .Where(summary.A)
+            .Where(summary.IsOwnAccountRow)
             .GroupBy(DelegateCache.Instance.GetRowThirdText, StringComparer.Ordinal)
             .ToDictionary(
                 DelegateCache.Instance.GetGroupKey,
@@ -85,8 +85,8 @@ public sealed partial class InteractiveBrokersTwsClient
         // The currency is stored here, before the equity check below. It is kept even if that
         // check throws.
         accountCurrency = currency;
-        var equity = summary.A(Resources.Messages.pU());
-        var balance = summary.A(Resources.Messages.pu());
+        var equity = summary.ReadValue(Resources.Messages.pU());
+        var balance = summary.ReadValue(Resources.Messages.pu());
         // Either equity or balance may be missing, but not both. One figure is enough to return a
         // result.
         if (!equity.HasValue && !balance.HasValue)
@@ -94,15 +94,15 @@ public sealed partial class InteractiveBrokersTwsClient
                 Resources.Messages.pW() + AccountCode + Resources.Messages.cm());
 
         decimal? dayPnl = null;
-        var openPnl = summary.A(Resources.Messages.pw());
+        var openPnl = summary.ReadValue(Resources.Messages.pw());
         // The profit request is best effort. Only API errors and timeouts are caught, and they are
         // logged at debug level. In that case the day profit stays null and the open profit keeps
         // its summary value. Any other exception propagates.
         try
         {
-            var pnlRows = await session.A(
+            var pnlRows = await session.RequestAsync(
                     Resources.Messages.KD(),
-                    summary.A,
+                    summary.BuildRequest,
                     Resources.Messages.ij(),
                     Resources.Messages.ij(),
                     cancellationToken,
@@ -140,36 +140,4 @@ public sealed partial class InteractiveBrokersTwsClient
     }
 
 
-    private async Task<ContractDetails> RequestAccountStateAsync(long requestedId, CancellationToken cancellationToken)
-    {
-        var contract = new ContractState();
-        contract.ExpectedKey = requestedId;
-        // The id must fit a positive int. Zero, negatives and values above int.MaxValue are
-        // rejected before the cache lookup.
-        if (contract.ExpectedKey <= 0 || contract.ExpectedKey > int.MaxValue)
-            throw new ArgumentOutOfRangeException(Resources.Messages.Go());
-        // A cached entry is returned without connecting to market data.
-        if (contractsById.TryGetValue(contract.ExpectedKey, out var cached))
-            return cached;
-
-        await ConnectMarketDataAsync(cancellationToken).ConfigureAwait(false);
-        var response = await ProcessTwsObjectAsync(
-                TwsObject.Of(
-                    (Resources.Messages.hq(), (object)contract.ExpectedKey),
-                    (Resources.Messages.KP(), (object)true)),
-                cancellationToken)
-            .ConfigureAwait(false);
-        var matches = response.Where(contract.MatchesKey).ToArray();
-        // Exactly one response entry must match the id. No match or a duplicate throws, and the
-        // message includes the count.
-        if (matches.Length != 1)
-            throw new InvalidDataException(
-                $"{Resources.Messages.pY()}{contract.ExpectedKey}{Resources.Messages.aE()}{matches.Length}{Resources.Messages.py()}");
-
-        var details = await ResolveContractDetailsAsync(matches[0], cancellationToken).ConfigureAwait(false);
-        // An entry is cached only after it resolves successfully, so a failed lookup is retried on
-        // the next call.
-        contractsById[contract.ExpectedKey] = details;
-        return details;
-    }
 }

@@ -1,4 +1,3 @@
-using WELVORO.Core.Abstractions.Brokerage;
 
 namespace WELVORO.InteractiveBrokers;
 

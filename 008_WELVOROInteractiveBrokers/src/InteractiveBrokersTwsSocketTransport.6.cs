@@ -45,7 +45,7 @@ namespace WELVORO.InteractiveBrokers
             {
                 return;
             }
-            writer.WriteNullableBool(GetNullableInt(filter, FieldCodes.KR()));
+            writer.WriteNullableInt(GetNullableInt(filter, FieldCodes.KR()));
             List<object> dates = GetList(filter, FieldCodes.Kr());
             // The count comes first so the reader knows how many dates follow. An empty list
             // writes only 0.

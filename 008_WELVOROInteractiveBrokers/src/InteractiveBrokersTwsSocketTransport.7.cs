@@ -26,8 +26,8 @@ public sealed partial class InteractiveBrokersTwsSocketTransport : IInteractiveB
         writer.WriteString(GetString(order, Messages.HV()));
         writer.WriteDecimal(GetDecimal(order, Messages.Hv()));
         writer.WriteString(orderType);
-        writer.WriteNullableBool(GetNullableDouble(order, Messages.Hx()));
-        writer.WriteNullableBool(GetNullableDouble(order, Messages.HY()));
+        writer.WriteNullableDouble(GetNullableDouble(order, Messages.Hx()));
+        writer.WriteNullableDouble(GetNullableDouble(order, Messages.HY()));
         writer.WriteString(GetString(order, Messages.Hw()));
         writer.WriteString(GetString(order, Messages.hu()));
         writer.WriteString(GetString(order, Messages.Ht()));
@@ -39,7 +39,7 @@ public sealed partial class InteractiveBrokersTwsSocketTransport : IInteractiveB
         writer.WriteInt(GetInt(order, Messages.hv(), 0));
         writer.WriteBool(GetBool(order, Messages.jF(), false));
         writer.WriteBool(GetBool(order, Messages.jf(), false));
-        writer.WriteNullableBool(GetNullableInt(order, Messages.je()));
+        writer.WriteNullableInt(GetNullableInt(order, Messages.je()));
         writer.WriteInt(GetInt(order, Messages.jH(), 0));
         writer.WriteBool(GetBool(order, Messages.Cg(), false));
         writer.WriteBool(GetBool(order, Messages.Jx(), false));
@@ -69,7 +69,7 @@ public sealed partial class InteractiveBrokersTwsSocketTransport : IInteractiveB
             writer.WriteInt(orderComboLegs.Count);
             foreach (object leg in orderComboLegs)
             {
-                writer.WriteNullableBool(GetNullableDouble(leg, Messages.hY()));
+                writer.WriteNullableDouble(GetNullableDouble(leg, Messages.hY()));
             }
 
             List<object> smartComboRoutingParams = GetList(order, Messages.Ku());
@@ -106,26 +106,26 @@ public sealed partial class InteractiveBrokersTwsSocketTransport : IInteractiveB
         writer.WriteString(GetString(order, Messages.jB()));
         writer.WriteString(GetString(order, Messages.jC()));
         writer.WriteBool(GetBool(order, Messages.jG(), false));
-        writer.WriteNullableBool(GetNullableInt(order, Messages.jg()));
-        writer.WriteNullableBool(GetNullableDouble(order, Messages.jb()));
+        writer.WriteNullableInt(GetNullableInt(order, Messages.jg()));
+        writer.WriteNullableDouble(GetNullableDouble(order, Messages.jb()));
         // These three slots are constant regardless of the order: false, false and an empty
         // nullable.
         writer.WriteBool(false);
         writer.WriteBool(false);
-        writer.WriteNullableBool(default(double?));
+        writer.WriteNullableDouble(default(double?));
         writer.WriteInt(GetInt(order, Messages.jE(), 0));
-        writer.WriteNullableBool(GetNullableDouble(order, Messages.Kw()));
-        writer.WriteNullableBool(GetNullableDouble(order, Messages.KX()));
-        writer.WriteNullableBool(GetNullableDouble(order, Messages.Kx()));
-        writer.WriteNullableBool(GetNullableDouble(order, Messages.KY()));
-        writer.WriteNullableBool(GetNullableDouble(order, Messages.Ky()));
+        writer.WriteNullableDouble(GetNullableDouble(order, Messages.Kw()));
+        writer.WriteNullableDouble(GetNullableDouble(order, Messages.KX()));
+        writer.WriteNullableDouble(GetNullableDouble(order, Messages.Kx()));
+        writer.WriteNullableDouble(GetNullableDouble(order, Messages.KY()));
+        writer.WriteNullableDouble(GetNullableDouble(order, Messages.Ky()));
         writer.WriteBool(GetBool(order, Messages.KZ(), false));
-        writer.WriteNullableBool(GetNullableDouble(order, Messages.Kz()));
-        writer.WriteNullableBool(GetNullableInt(order, Messages.kA()));
+        writer.WriteNullableDouble(GetNullableDouble(order, Messages.Kz()));
+        writer.WriteNullableInt(GetNullableInt(order, Messages.kA()));
 
         string deltaNeutralOrderType = GetString(order, Messages.ka());
         writer.WriteString(deltaNeutralOrderType);
-        writer.WriteNullableBool(GetNullableDouble(order, Messages.kB()));
+        writer.WriteNullableDouble(GetNullableDouble(order, Messages.kB()));
         // An empty delta-neutral order type sends no further delta-neutral fields. A non-empty one
         // always sends all eight, whatever their values.
         if (deltaNeutralOrderType.Length > 0)
@@ -141,14 +141,14 @@ public sealed partial class InteractiveBrokersTwsSocketTransport : IInteractiveB
         }
 
         writer.WriteBool(GetBool(order, Messages.kf(), false));
-        writer.WriteNullableBool(GetNullableInt(order, Messages.kG()));
-        writer.WriteNullableBool(GetNullableDouble(order, Messages.jh()));
-        writer.WriteNullableBool(GetNullableDouble(order, Messages.jI()));
-        writer.WriteNullableBool(GetNullableInt(order, Messages.kg()));
-        writer.WriteNullableBool(GetNullableInt(order, Messages.kH()));
+        writer.WriteNullableInt(GetNullableInt(order, Messages.kG()));
+        writer.WriteNullableDouble(GetNullableDouble(order, Messages.jh()));
+        writer.WriteNullableDouble(GetNullableDouble(order, Messages.jI()));
+        writer.WriteNullableInt(GetNullableInt(order, Messages.kg()));
+        writer.WriteNullableInt(GetNullableInt(order, Messages.kH()));
 
         double? scalePriceIncrement = GetNullableDouble(order, Messages.kh());
-        writer.WriteNullableBool(scalePriceIncrement);
+        writer.WriteNullableDouble(scalePriceIncrement);
         // The scale block follows only for a strictly positive, finite-below-MaxValue increment.
         // Null, zero, negative, NaN or double.MaxValue still write the increment itself but skip
         // all seven follow-up fields.
@@ -157,12 +157,12 @@ public sealed partial class InteractiveBrokersTwsSocketTransport : IInteractiveB
             double increment = scalePriceIncrement.GetValueOrDefault();
             if (increment > 0d && increment < double.MaxValue)
             {
-                writer.WriteNullableBool(GetNullableDouble(order, Messages.kI()));
-                writer.WriteNullableBool(GetNullableInt(order, Messages.ki()));
-                writer.WriteNullableBool(GetNullableDouble(order, Messages.kJ()));
+                writer.WriteNullableDouble(GetNullableDouble(order, Messages.kI()));
+                writer.WriteNullableInt(GetNullableInt(order, Messages.ki()));
+                writer.WriteNullableDouble(GetNullableDouble(order, Messages.kJ()));
                 writer.WriteBool(GetBool(order, Messages.kj(), false));
-                writer.WriteNullableBool(GetNullableInt(order, Messages.kK()));
-                writer.WriteNullableBool(GetNullableInt(order, Messages.kk()));
+                writer.WriteNullableInt(GetNullableInt(order, Messages.kK()));
+                writer.WriteNullableInt(GetNullableInt(order, Messages.kk()));
                 writer.WriteBool(GetBool(order, Messages.kL(), false));
             }
         }
@@ -211,19 +211,19 @@ public sealed partial class InteractiveBrokersTwsSocketTransport : IInteractiveB
         {
             writer.WriteInt(GetInt(order, Messages.kt(), 0));
             writer.WriteBool(GetBool(order, Messages.kU(), false));
-            writer.WriteNullableBool(GetNullableDouble(order, Messages.ku()));
-            writer.WriteNullableBool(GetNullableDouble(order, Messages.kV()));
+            writer.WriteNullableDouble(GetNullableDouble(order, Messages.ku()));
+            writer.WriteNullableDouble(GetNullableDouble(order, Messages.kV()));
             writer.WriteString(GetString(order, Messages.kv()));
         }
 
         // Constant 0 in a fixed slot.
         writer.WriteInt(0);
         writer.WriteString(GetString(order, Messages.kW()));
-        writer.WriteNullableBool(GetNullableDouble(order, Messages.kw()));
-        writer.WriteNullableBool(GetNullableDouble(order, Messages.kX()));
-        writer.WriteNullableBool(GetNullableDouble(order, Messages.kx()));
-        writer.WriteNullableBool(GetNullableDouble(order, Messages.kY()));
-        writer.WriteNullableBool(GetNullableDouble(order, Messages.ky()));
+        writer.WriteNullableDouble(GetNullableDouble(order, Messages.kw()));
+        writer.WriteNullableDouble(GetNullableDouble(order, Messages.kX()));
+        writer.WriteNullableDouble(GetNullableDouble(order, Messages.kx()));
+        writer.WriteNullableDouble(GetNullableDouble(order, Messages.kY()));
+        writer.WriteNullableDouble(GetNullableDouble(order, Messages.ky()));
         writer.WriteInt(GetInt(order, Messages.kZ(), 0));
         writer.WriteString(GetString(order, Messages.jm()));
 
@@ -231,7 +231,7 @@ public sealed partial class InteractiveBrokersTwsSocketTransport : IInteractiveB
         object softDollarTier = ValueReader.ReadMember(order, Messages.kz());
         writer.WriteString(GetString(softDollarTier, Messages.LA()));
         writer.WriteString(GetString(softDollarTier, Messages.Kv()));
-        writer.WriteNullableBool(GetNullableDouble(order, Messages.jJ()));
+        writer.WriteNullableDouble(GetNullableDouble(order, Messages.jJ()));
         writer.WriteString(GetString(order, Messages.La()));
         writer.WriteString(GetString(order, Messages.LB()));
         writer.WriteString(GetString(order, Messages.Lb()));
@@ -245,12 +245,12 @@ public sealed partial class InteractiveBrokersTwsSocketTransport : IInteractiveB
         // version belongs after the highest existing gate.
         if (serverVersion >= 158)
         {
-            writer.WriteNullableBool(GetNullableInt(order, Messages.jj()));
+            writer.WriteNullableInt(GetNullableInt(order, Messages.jj()));
         }
 
         if (serverVersion >= 160)
         {
-            writer.WriteNullableBool(GetNullableInt(order, Messages.jK()));
+            writer.WriteNullableInt(GetNullableInt(order, Messages.jK()));
         }
 
         if (serverVersion >= 162)
@@ -274,15 +274,15 @@ public sealed partial class InteractiveBrokersTwsSocketTransport : IInteractiveB
         {
             if (string.Equals(GetString(contract, Messages.HH()), Messages.Lf(), StringComparison.Ordinal))
             {
-                writer.WriteNullableBool(GetNullableInt(order, Messages.LG()));
+                writer.WriteNullableInt(GetNullableInt(order, Messages.LG()));
             }
 
             bool sendMidOffsets = false;
             if (string.Equals(orderType, Messages.Lg(), StringComparison.Ordinal))
             {
-                writer.WriteNullableBool(GetNullableInt(order, Messages.LH()));
+                writer.WriteNullableInt(GetNullableInt(order, Messages.LH()));
                 double? competeAgainstBestOffset = GetNullableDouble(order, Messages.Lh());
-                writer.WriteNullableBool(competeAgainstBestOffset);
+                writer.WriteNullableDouble(competeAgainstBestOffset);
                 // Mid offsets follow this order type only when the compete-against value is
                 // exactly positive infinity. Any finite value or null leaves them out.
                 if (competeAgainstBestOffset.HasValue && double.IsPositiveInfinity(competeAgainstBestOffset.Value))
@@ -297,8 +297,8 @@ public sealed partial class InteractiveBrokersTwsSocketTransport : IInteractiveB
 
             if (sendMidOffsets)
             {
-                writer.WriteNullableBool(GetNullableDouble(order, Messages.Li()));
-                writer.WriteNullableBool(GetNullableDouble(order, Messages.LJ()));
+                writer.WriteNullableDouble(GetNullableDouble(order, Messages.Li()));
+                writer.WriteNullableDouble(GetNullableDouble(order, Messages.LJ()));
             }
         }
 
@@ -317,7 +317,7 @@ public sealed partial class InteractiveBrokersTwsSocketTransport : IInteractiveB
         if (serverVersion >= MessageCode187 && serverVersion < FractionalPositionsVersion)
         {
             writer.WriteString(Messages.cl());
-            writer.WriteNullableBool(default(int?));
+            writer.WriteNullableInt(default(int?));
         }
 
         if (serverVersion >= ServerVersion189)
@@ -327,7 +327,7 @@ public sealed partial class InteractiveBrokersTwsSocketTransport : IInteractiveB
 
         if (serverVersion >= MessageCode192)
         {
-            writer.WriteNullableBool(GetNullableInt(order, Messages.jN()));
+            writer.WriteNullableInt(GetNullableInt(order, Messages.jN()));
         }
 
         if (serverVersion >= ServerVersion199)

@@ -41,7 +41,7 @@ public sealed partial class InteractiveBrokersTwsSocketTransport : IInteractiveB
         {
             writer.WriteString(Messages.cl());
             writer.WriteString(Messages.cl());
-            writer.WriteNullableBool(default(int?));
+            writer.WriteNullableInt(default(int?));
         }
         if (serverVersion >= MessageCode192)
         {
@@ -49,7 +49,7 @@ public sealed partial class InteractiveBrokersTwsSocketTransport : IInteractiveB
             // extra fields.
             writer.WriteString(orderCancel is string ? Messages.cl() : GetString(orderCancel, Messages.jm()));
             // GetNullableInt yields null for a missing or blank member and for Int32.MaxValue.
-            writer.WriteNullableBool(orderCancel is string ? null : GetNullableInt(orderCancel, Messages.jN()));
+            writer.WriteNullableInt(orderCancel is string ? null : GetNullableInt(orderCancel, Messages.jN()));
         }
     }
 

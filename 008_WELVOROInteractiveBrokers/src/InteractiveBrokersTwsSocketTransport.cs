@@ -375,7 +375,7 @@ public sealed partial class InteractiveBrokersTwsSocketTransport : IInteractiveB
             if (generation == Interlocked.Read(ref activeGeneration))
             {
                 ResetConnection(generation);
-                DispatchMessage(generation, TwsWireCallback.ErrorName, new object[] { ex });
+                DispatchMessage(generation, EngineProtocol.Events.TransportError, new object[] { ex });
             }
         }
         finally
@@ -385,7 +385,7 @@ public sealed partial class InteractiveBrokersTwsSocketTransport : IInteractiveB
             if (generation == Interlocked.Read(ref activeGeneration))
             {
                 ResetConnection(generation);
-                DispatchMessage(generation, TwsWireCallback.ConnectionClosedName, Array.Empty<object>());
+                DispatchMessage(generation, EngineProtocol.Events.ConnectionClosed, Array.Empty<object>());
             }
         }
     }

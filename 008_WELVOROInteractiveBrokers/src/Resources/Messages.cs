@@ -15,11 +15,11 @@ internal partial class Messages
     /// </summary>
     internal static byte[] Data;
     /// <summary>
-    /// One slot per accessor, 2077 in all; null until the entry is decoded. Nothing assigns it.
+    /// One slot per accessor, 2082 in all; null until the entry is decoded. Nothing assigns it.
     /// </summary>
     internal static string[] Cache;
     /// <summary>
-    /// Entry n runs from Offsets[n] to Offsets[n + 1] in Data (2078 bounds). Nothing assigns it.
+    /// Entry n runs from Offsets[n] to Offsets[n + 1] in Data (2083 bounds). Nothing assigns it.
     /// </summary>
     internal static int[] Offsets;
 
@@ -2107,4 +2107,9 @@ internal partial class Messages
     public static string x() { return Cache[2074] ?? Decode(2074); }
     public static string y() { return Cache[2075] ?? Decode(2075); }
     public static string z() { return Cache[2076] ?? Decode(2076); }
+    public static string @do() { return Cache[2077] ?? Decode(2077); }
+    public static string @if() { return Cache[2078] ?? Decode(2078); }
+    public static string @in() { return Cache[2079] ?? Decode(2079); }
+    public static string @is() { return Cache[2080] ?? Decode(2080); }
+    public static string @or() { return Cache[2081] ?? Decode(2081); }
 }

@@ -25,6 +25,34 @@ internal static class ExitCloseHelpers
         return executionEvent;
     }
 
+    /// <summary>
+    /// With CloseFirst the close goes out before any protection is touched; otherwise the
+    /// protection is cancelled first.
+    /// </summary>
+    public static async Task<T> RunAsync<T>(ExitPlan<T> plan, CancellationToken token)
+    {
+        if (!plan.CloseFirst)
+            await plan.CancelProtectionAsync(token).ConfigureAwait(false);
+        return await SendAndFinishCloseAsync(plan, token).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Spreads amount over the slots in order, each up to its capacity; what does not fit is left
+    /// out. Capacities [5, 3] with 6 give [5, 1].
+    /// </summary>
+    public static long[] DistributeVolume(long[] capacities, long amount)
+    {
+        var allocation = new long[capacities.Length];
+        var left = Math.Max(0L, amount);
+        for (var index = 0; index < capacities.Length && left > 0; index++)
+        {
+            allocation[index] = Math.Min(left, Math.Max(0L, capacities[index]));
+            left -= allocation[index];
+        }
+
+        return allocation;
+    }
+
     public static async Task<T> SendAndFinishCloseAsync<T>(ExitPlan<T> plan, CancellationToken token)
     {
         // If sending throws, settling never runs.

@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace Trading;
 
-[JsonSerializable(typeof(CloseLedger))]
+[JsonSerializable(typeof(CloseLedger), TypeInfoPropertyName = "OrderLinkStoreSnapshot")]
 internal partial class OrderJsonContext : JsonSerializerContext
 {
 }

@@ -262,6 +262,16 @@ internal sealed class TwsSession : IDisposable
         }
     }
 
+    /// <summary>
+    /// Drops the current connection, so the next ConnectAsync opens a new one.
+    /// </summary>
+    public Task ResetAsync(CancellationToken token)
+    {
+        token.ThrowIfCancellationRequested();
+        this.transport.Disconnect();
+        return Task.CompletedTask;
+    }
+
     public int NextRequestId()
     {
         return Interlocked.Increment(ref this.nextRequestId);

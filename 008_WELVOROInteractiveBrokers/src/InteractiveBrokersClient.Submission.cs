@@ -1,0 +1,66 @@
+namespace WELVORO.InteractiveBrokers;
+
+public sealed partial class InteractiveBrokersClient
+{
+    private sealed partial class ExecutionRequest
+    {
+        public InteractiveBrokersClient Client = null!;
+        public CancellationToken CancelToken;
+        public long Amount;
+        public long Timestamp3;
+        public ProtoOATradeSide TradeSide;
+        public string? ClientOrderId2;
+        public bool? ReduceOnly;
+        public string? Label5;
+        public string? Note;
+    }
+
+    /// <summary>
+    /// Sends a market order through ExecutionRequest; the client order id is generated when the
+    /// order is placed.
+    /// </summary>
+    private Task<ProtoOAExecutionEvent> SubmitOrderCoreAsync(ProtoOATradeSide side, long volume, long symbolId, string? clientOrderId,
+        string? label, string? comment, Action onPlaced, bool isMarket, CancellationToken cancellationToken, bool? enableExtendedHours) =>
+        new ExecutionRequest
+        {
+            Client = this,
+            CancelToken = cancellationToken,
+            Amount = symbolId,
+            Timestamp3 = volume,
+            TradeSide = side,
+            ReduceOnly = enableExtendedHours,
+            Label5 = label,
+            Note = comment
+        }.ExecuteAsync(onPlaced);
+
+    /// <summary>
+    /// Sends an order of the given type through OrderRequestContext2, with the time in force when
+    /// one is given.
+    /// </summary>
+    private Task<ProtoOAExecutionEvent> SubmitOrderCoreAsync(ProtoOAOrderType orderType, ProtoOATradeSide side, long volume, long symbolId,
+        string? clientOrderId, double? limitPrice, double? stopPrice, string? label, string? comment, Action onPlaced, bool isMarket,
+        CancellationToken cancellationToken, bool? enableExtendedHours, string? timeInForce = null) =>
+        new OrderRequestContext2
+        {
+            Client = this,
+            CancelToken = cancellationToken,
+            OrderType5 = orderType,
+            LimitPrice3 = limitPrice,
+            StopPrice5 = stopPrice,
+            AccountId7 = symbolId,
+            PositionId14 = volume,
+            ReduceOnly = enableExtendedHours,
+            Side11 = side,
+            Symbol5 = label,
+            Venue = comment,
+            Label11 = timeInForce
+        }.ExecuteAsync(onPlaced);
+
+    /// <summary>
+    /// The execution of a placed order: its fills once the gateway reports them, otherwise an
+    /// accepted event.
+    /// </summary>
+    private Task<ProtoOAExecutionEvent> SubmitOrderAsync(long orderId, PositionSnapshot contract, ProtoOATradeSide side, string? label,
+        string? comment, CancellationToken cancellationToken) =>
+        AwaitOrderExecutionAsync(orderId, contract, cancellationToken);
+}

@@ -1,0 +1,12 @@
+namespace WELVORO.InteractiveBrokers;
+
+/// <summary>
+/// The contract kind that extended-hours rules apply to: MarketClock compares a contract's
+/// security type and currency against these.
+/// </summary>
+internal static class InteractiveBrokersOrderCapabilities
+{
+    public const string SmartRoutingId = "STK";
+
+    public const string ExtendedHoursTime = "USD";
+}
