@@ -4,6 +4,9 @@ namespace WELVORO.Core.Localization;
 
 internal static class RiskText
 {
+    /// <summary>Fills a format entry of the table with its arguments.</summary>
+    internal static string Format(string format, params object[] args) => string.Format(System.Globalization.CultureInfo.InvariantCulture, format, args);
+
     /// <summary>
     /// Hidden-string table read by the Core code. The text behind it is not part of the
     /// project: nothing assigns Data, Cache or Offsets, so a call into the table fails at run time,
