@@ -1,4 +1,3 @@
-using WELVORO.Api.Auth;
 using WELVORO.Api.Models;
 using WELVORO.Api.Services;
 

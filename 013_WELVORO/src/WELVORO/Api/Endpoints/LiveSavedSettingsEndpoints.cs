@@ -1,7 +1,5 @@
 using WELVORO.Api.Models;
 using WELVORO.Api.Services;
-using MarketSharp.PlatformCore;
-using MarketSharp.Financial.PortfolioCore.Contracts;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
 using System.Text.Json;

@@ -1,6 +1,5 @@
 using WELVORO.CTrader.Configuration;
 using WELVORO.Core.Configuration;
-using WELVORO.Platform.Connector;
 
 namespace WELVORO.Api.Services;
 

@@ -8,15 +8,8 @@ using WELVORO.Api.Services.AccountFigures;
 using WELVORO.Core;
 using WELVORO.Core.Events;
 using WELVORO.Core.Futures;
-using WELVORO.Core.Execution;
-using WELVORO.Core.Interfaces;
 using WELVORO.Core.Models;
-using WELVORO.Data.TimescaleDB;
-using WELVORO.Platform.Contracts.Instruments;
-using WELVORO.Optimization.Genetic;
-using WELVORO.Optimization.Strategies;
 using System.Text.Json;
-using WELVORO.Core.Paths;
 using Microsoft.Extensions.Logging;
 
 namespace WELVORO.Api.Services;

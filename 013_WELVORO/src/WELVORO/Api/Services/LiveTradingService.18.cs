@@ -1,23 +1,11 @@
 using WELVORO.Api.Models;
 using WELVORO.Api.Services.AccountFigures;
-using WELVORO.Api.Services.Approvals;
 using WELVORO.Api.Services.Notifications;
 using WELVORO.Api.Services;
-using WELVORO.Api.Services.Recovery;
 using WELVORO.Core;
-using WELVORO.Core.DealCode;
 using WELVORO.Core.LiveBroker;
-using WELVORO.Core.Symbols;
-using WELVORO.Core.Strategies;
 using WELVORO.CTrader.Api;
-using WELVORO.Data.Repositories;
 using WELVORO.Engine;
-using WELVORO.Execution.Simulation;
-using WELVORO.Execution.Tick;
-using WELVORO.Optimization.Strategies;
-using WELVORO.Platform.Contracts.Trades;
-using WELVORO.PluginSdk.Instruments;
-using WELVORO.PluginSdk.Strategies;
 using WELVORO.Simulation;
 using Microsoft.Extensions.Caching.Memory;
 

@@ -10,7 +10,6 @@ using WELVORO.Core.Security;
 using WELVORO.Core.Services;
 using WELVORO.CTrader.Api;
 using WELVORO.CTrader.Configuration;
-using WELVORO.CTrader.Messages;
 using WELVORO.CTrader.Services;
 using WELVORO.Engine.Native;
 using WELVORO.Api.Services.AccountFigures;

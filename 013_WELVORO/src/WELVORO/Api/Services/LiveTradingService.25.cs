@@ -10,7 +10,6 @@ using WELVORO.Api.Models;
 using WELVORO.Api.Services.Notifications;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
-using WELVORO.Engine.Execution.OrderManager;
 using Messages = Localization.Messages;
 
 namespace WELVORO.Api.Services

@@ -1,21 +1,11 @@
 using Microsoft.Extensions.Logging;
 using WELVORO.Api.Models;
 using WELVORO.Api.Services.AccountFigures;
-using WELVORO.Api.Services.CrossMarket;
 using WELVORO.Api.Services.Notifications;
-using WELVORO.Api.Services.Sizing;
-using WELVORO.Api.Services.Trading.References;
-using WELVORO.Optimization.Validation;
-using WELVORO.Core.Enums;
 using WELVORO.Core.Models;
 using WELVORO.Engine;
-using WELVORO.Engine.Decisions;
 using WELVORO.Execution;
 using WELVORO.InteractiveBrokers;
-using WELVORO.PluginSdk;
-using WELVORO.PluginSdk.Context;
-using WELVORO.PluginSdk.Enums;
-using WELVORO.PluginSdk.Models;
 using Backtesting;
 using System.Runtime.CompilerServices;
 

@@ -1,13 +1,6 @@
 using WELVORO.Api.Models;
-using WELVORO.Api.Options;
-using WELVORO.Api.Services.CTrader;
 using WELVORO.CTrader;
-using WELVORO.Core.Spec;
-using WELVORO.Core.Strategy;
 using WELVORO.Core.LiveBroker;
-using WELVORO.Core.Results;
-using WELVORO.Data.Abstractions;
-using WELVORO.Data.Models;
 using WELVORO.Execution;
 using Microsoft.Extensions.Options;
 using System;

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using WELVORO.Alpaca;
-using WELVORO.Api.Contracts;
 using WELVORO.Api.Services.AccountFigures;
 using WELVORO.Api.Services.Notifications;
 using WELVORO.Binance;

@@ -4,11 +4,9 @@ using System.Linq;
 using WELVORO.Api.Models;
 using WELVORO.Api.Services.AccountFigures;
 using WELVORO.Api.Services.Notifications;
-using WELVORO.Core.Interfaces;
 using WELVORO.Core.Models;
 using WELVORO.Core.Services;
 using WELVORO.Execution;
-using WELVORO.PluginSdk;
 using WELVORO.Platform.Contracts;
 using Messages = Localization.Messages;
 

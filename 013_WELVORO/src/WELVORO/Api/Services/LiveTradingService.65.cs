@@ -1,10 +1,8 @@
-using WELVORO.Api.Hosting;
 using WELVORO.Api.Models;
 using WELVORO.Api.Services.Notifications;
 using WELVORO.Core.Contracts;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
-using WELVORO.CTrader.Common;
 using WELVORO.Engine;
 using WELVORO.Optimization;
 using WELVORO.Screener;

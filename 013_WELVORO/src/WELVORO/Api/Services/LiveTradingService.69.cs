@@ -2,7 +2,6 @@ using WELVORO.Api.Models;
 using WELVORO.Api.Services.Instruments;
 using WELVORO.Api.Services.Notifications;
 using WELVORO.Core;
-using WELVORO.Core.Exceptions;
 using WELVORO.Core.MarketData;
 using WELVORO.Core.Models;
 using WELVORO.Engine;

@@ -1,16 +1,12 @@
 using WELVORO.Engine.Portfolio;
-using WELVORO.Engine.UI.Services;
 using WELVORO.Api.Models;
 using WELVORO.Api.Services.AccountFigures;
 using WELVORO.Api.Services.Notifications;
 using WELVORO.Execution;
-using WELVORO.Core.Abstractions;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
 using WELVORO.Engine.Native;
 using WELVORO.Optimization;
-using WELVORO.Optimization.Native;
-using WELVORO.Platform.LiveExecution;
 using Serilog;
 using System;
 using System.Collections.Concurrent;
@@ -22,8 +18,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using StructureEngineOptions = WELVORO.Engine.Core.StructureEngineOptions;
-using WELVORO.Data.Repositories;
-using WELVORO.Execution.Native;
 
 namespace WELVORO.Api.Services;
 

@@ -6,7 +6,6 @@ using WELVORO.Api.Services.Notifications;
 using WELVORO.Core;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
-using WELVORO.Data.TimeSeries;
 using Microsoft.Extensions.Options;
 
 namespace WELVORO.Api.Services;

@@ -5,7 +5,6 @@ using WELVORO.Api.Services.Notifications;
 using WELVORO.Core.Configuration;
 using WELVORO.Core.Diagnostics;
 using WELVORO.Core.LiveBroker;
-using WELVORO.Core.Logging;
 using WELVORO.Core.Models;
 using WELVORO.Core.Services;
 using WELVORO.Data;

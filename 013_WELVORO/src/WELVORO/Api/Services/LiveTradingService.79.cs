@@ -5,13 +5,8 @@ using System.Runtime.CompilerServices;
 using System.Collections.Concurrent;
 using System.Threading;
 using WELVORO.Api.Models;
-using WELVORO.Api.Services.Accounts;
 using WELVORO.Api.Services.AccountFigures;
-using WELVORO.Api.Services.GridPolicy;
-using WELVORO.Api.Services.Licensing;
-using WELVORO.Api.Services.LiveSessions;
 using WELVORO.Api.Services.Notifications;
-using WELVORO.Core.Interfaces;
 using WELVORO.Core.Models;
 using WELVORO.Core.MarketData;
 using WELVORO.Data;
@@ -21,7 +16,6 @@ using WELVORO.Optimization;
 using WELVORO.Platform;
 using Analytics.Series;
 using Backtesting;
-using Equality;
 using Strings = Localization.Messages;
 
 namespace WELVORO.Api.Services

@@ -1,21 +1,14 @@
 using WELVORO.Core;
 using WELVORO.Core.Models;
-using WELVORO.Core.Services.Interfaces;
 using WELVORO.Data;
-using WELVORO.Data.Entities;
-using WELVORO.Data.Repositories.Interfaces;
 using WELVORO.Engine;
 using WELVORO.Engine.Native;
 using WELVORO.Optimization;
 using WELVORO.Api.Endpoints;
 using WELVORO.Api.Services.AccountFigures;
-using WELVORO.Api.Services.Trading;
-using WELVORO.Api.Services.MarketData;
 using WELVORO.Api.Models;
 using Serilog;
 using Microsoft.Extensions.Logging;
-using WELVORO.Core.Models.Brokers;
-using WELVORO.Core.Connectors;
 using System.Collections.Concurrent;
 namespace WELVORO.Api.Services
 {

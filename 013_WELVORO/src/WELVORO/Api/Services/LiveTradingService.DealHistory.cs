@@ -1,7 +1,6 @@
 using System.IO;
 using System.Linq;
 using WELVORO.Core.LiveBroker;
-using WELVORO.CTrader.Messages;
 using Microsoft.Extensions.Logging;
 
 namespace WELVORO.Api.Services;

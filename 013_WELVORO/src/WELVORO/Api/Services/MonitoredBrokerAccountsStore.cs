@@ -3,7 +3,6 @@ using WELVORO.Api.Models;
 using WELVORO.Core;
 using WELVORO.Core.Configuration;
 using WELVORO.Core.LiveBroker;
-using WELVORO.PluginSdk;
 
 namespace WELVORO.Api.Services;
 

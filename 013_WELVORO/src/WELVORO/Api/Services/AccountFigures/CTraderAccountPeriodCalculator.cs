@@ -1,4 +1,3 @@
-using WELVORO.Data.Api;
 using WELVORO.Platform.Contracts;
 
 namespace WELVORO.Api.Services.AccountFigures;

@@ -1,0 +1,11 @@
+namespace WELVORO.Api.Models;
+
+/// <summary>
+/// A strategy run with its trade events and cumulative result.
+/// </summary>
+public sealed class LiveStrategyRunAuditDetailDto
+{
+    public LiveStrategyRunAuditDto StrategyRun { get; init; } = new();
+    public IReadOnlyList<LiveTradeAuditEventDto> TradeEvents { get; init; } = [];
+    public decimal CumulativePnl { get; init; }
+}
