@@ -11,8 +11,6 @@ namespace WELVORO.Api.Services;
 
 public sealed partial class LiveTradingService : IAccountFiguresTargetSource, IDisposable, INotificationActionExecutor
 {
-    private readonly WelvoroConfiguration TradingConfiguration;
-
     private bool IsHistoryAvailable(LiveSessionEntry session)
     {
         if (IsBlank(session.HistoricalSymbol))

@@ -48,35 +48,6 @@ namespace WELVORO.Api.Services;
 
 public sealed partial class LiveTradingService : IAccountFiguresTargetSource, IDisposable, INotificationActionExecutor
 {
-    private sealed partial class PositionAccountMetadata : IEquatable<PositionAccountMetadata>
-    {
-        /// <summary>
-        /// Value equality over every connection field, tokens included, so a refreshed AccessToken
-        /// or RefreshToken makes two otherwise identical metadata values unequal.
-        /// </summary>
-        public bool Equals(PositionAccountMetadata other)
-        {
-            // A reference match returns early before any field comparison.
-            if ((object)this == other)
-            {
-                return true;
-            }
-
-            // The EqualityContract check keeps instances of different runtime types unequal even
-            // when all listed fields match; two null AccountNumber values compare equal.
-            return other is not null
-                   && EqualityContract == other.EqualityContract
-                   && EqualityComparer<string>.Default.Equals(Login, other.Login)
-                   && EqualityComparer<string>.Default.Equals(Endpoint, other.Endpoint)
-                   && EqualityComparer<bool>.Default.Equals(UseDemo, other.UseDemo)
-                   && EqualityComparer<string>.Default.Equals(AccessToken, other.AccessToken)
-                   && EqualityComparer<string>.Default.Equals(RefreshToken, other.RefreshToken)
-                   && EqualityComparer<string>.Default.Equals(ClientId, other.ClientId)
-                   && EqualityComparer<LiveVenueConnectionOptions>.Default.Equals(Options, other.Options)
-                   && EqualityComparer<long?>.Default.Equals(AccountNumber, other.AccountNumber);
-        }
-    }
-
     private sealed partial class PositionKey
     {
         private readonly string key;
