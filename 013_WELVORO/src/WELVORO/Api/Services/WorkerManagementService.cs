@@ -504,7 +504,7 @@ public sealed partial class WorkerManagementService
 
             // A successful service stop ends here. Otherwise the process is killed over SSH, and
             // the client stop is still sent.
-            if (serviceResult is { Success: true })
+            if (serviceResult is { IsSuccess: true })
                 return serviceResult;
 
             var killSsh = ResolveSshConnection(remoteWorkerName);
@@ -533,7 +533,7 @@ public sealed partial class WorkerManagementService
                 : await client.StartWindowsServiceAsync(cancellationToken, wait).ConfigureAwait(false);
 
             // A failed result is mapped to null so callers take their fallback path.
-            return result.Success ? result : null;
+            return result.IsSuccess ? result : null;
         }
         catch (InvalidOperationException ex) when (ex.Message.Contains("no control channel", StringComparison.OrdinalIgnoreCase))
         {

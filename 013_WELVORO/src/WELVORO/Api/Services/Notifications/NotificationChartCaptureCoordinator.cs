@@ -1,6 +1,6 @@
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
-using WELVORO.Api.Hubs;
+using WELVORO.Api.Models;
 
 namespace WELVORO.Api.Services.Notifications;
 
