@@ -20,7 +20,7 @@ public static class SystemStatusEndpoints
     {
         ArgumentNullException.ThrowIfNull(app);
 
-        app.MapGet("/api/system-info", ([FromServices] SystemInfoService service) => Results.Ok(service.GetInfo()));
+        app.MapGet("/api/system-info", ([FromServices] SystemInfoService service) => Results.Ok(service.GetPaths()));
         app.MapGet("/api/connections/status", async ([FromServices] ConnectionsStatusService service, CancellationToken cancellationToken) =>
             Results.Ok(await service.GetStatusAsync(cancellationToken).ConfigureAwait(false)));
         // Resource usage needs the live trading service, so it is injected here and passed

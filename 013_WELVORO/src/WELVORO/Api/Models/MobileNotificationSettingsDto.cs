@@ -1,0 +1,4 @@
+namespace WELVORO.Api.Models;
+
+/// <summary>The notification settings of the paired mobile devices.</summary>
+public sealed record MobileNotificationSettingsDto;

@@ -1,0 +1,4 @@
+namespace WELVORO.Api.Models;
+
+/// <summary>How sent alerts are kept.</summary>
+public sealed record SentAlertSettingsDto;
