@@ -25,6 +25,7 @@ internal sealed class SharedAlpacaStream(
 
     public void AddLease() => _leaseCount = checked(_leaseCount + 1);
     public int RemoveLease() => --_leaseCount;
+    public int GetReferenceCount() => _leaseCount;
 
     public async Task SubscribeSpotsAsync(IReadOnlyCollection<long> symbolIds, bool option, CancellationToken cancellationToken)
     {

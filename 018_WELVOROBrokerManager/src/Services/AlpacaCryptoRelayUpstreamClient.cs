@@ -1,3 +1,4 @@
+using A;
 using WELVORO.Alpaca;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.MarketData;
@@ -31,8 +32,8 @@ public sealed class AlpacaCryptoRelayUpstreamClient : AlpacaRelayUpstreamClient,
     }
 
     internal AlpacaCryptoRelayUpstreamClient(
-        AlpacaTradingLease tradingLease,
-        AlpacaMarketDataLease marketDataLease,
+        ClientLease tradingLease,
+        SharedAlpacaStream marketDataLease,
         ILogger<AlpacaRelayUpstreamClient> logger)
         : base(tradingLease, marketDataLease, enableExtendedHours: false, logger)
     {

@@ -1,3 +1,4 @@
+using A;
 using WELVORO.Alpaca;
 using WELVORO.Core.LiveBroker;
 using Microsoft.Extensions.Logging;
@@ -31,8 +32,8 @@ public class AlpacaRelayUpstreamClient :
 
     private readonly AlpacaClient _tradingClient;
     private readonly AlpacaClient _marketDataClient;
-    private readonly SharedAlpacaTradingConnection? _sharedTradingConnection;
-    private readonly SharedAlpacaMarketDataConnection? _sharedMarketDataConnection;
+    private readonly ClientLease? _sharedTradingConnection;
+    private readonly SharedAlpacaStream? _sharedMarketDataConnection;
     private readonly bool? _defaultEnableExtendedHours;
     private readonly bool? _initialResizeProtectionAfterOutsideTrade;
     private readonly ILogger<AlpacaRelayUpstreamClient>? _logger;
@@ -88,8 +89,8 @@ public class AlpacaRelayUpstreamClient :
     /// Uses the shared clients. The subscription sets and filtering apply only on this path.
     /// </summary>
     internal AlpacaRelayUpstreamClient(
-        SharedAlpacaTradingConnection sharedTrading,
-        SharedAlpacaMarketDataConnection sharedMarket,
+        ClientLease sharedTrading,
+        SharedAlpacaStream sharedMarket,
         bool defaultEnableExtendedHours,
         ILogger<AlpacaRelayUpstreamClient>? logger,
         bool? initialResizeProtectionAfterOutsideTrade = null)
@@ -784,8 +785,11 @@ public class AlpacaRelayUpstreamClient :
         }
 
         // Subscriptions are handed back outside the gate, as a list taken while the gate was held.
-        _sharedMarketDataConnection?.ReleaseSubscriptions(spotSubscriptions, minuteBarSubscriptions);
-        _sharedTradingConnection?.Release();
+        // Each lease is released once per client, so its idle callback finds the count that is left.
+        _sharedMarketDataConnection?.RemoveLease();
+        _sharedMarketDataConnection?.RemoveSubscriptions(spotSubscriptions, minuteBarSubscriptions);
+        if (_sharedTradingConnection?.Release() == 0)
+            _sharedTradingConnection.NotifyReleased();
     }
 
     private void OnMarketSpotEventReceived(object? sender, ProtoOASpotEvent args) =>

@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
+using A;
 using WELVORO.Alpaca;
 using WELVORO.Core.Configuration;
 using WELVORO.Core.LiveBroker;
@@ -21,8 +22,8 @@ public sealed class AlpacaRelayUpstreamClientFactory : IRelayUpstreamClientFacto
 
     private readonly ILoggerFactory loggerFactory;
     private readonly object sharedLeaseLock = new();
-    private readonly Dictionary<string, AlpacaMarketDataLease> marketDataLeases = new(StringComparer.Ordinal);
-    private readonly Dictionary<string, AlpacaTradingLease> tradingLeases = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, SharedAlpacaStream> marketDataLeases = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, ClientLease> tradingLeases = new(StringComparer.Ordinal);
     private readonly string dataFolder;
     private readonly Func<AlpacaApiConfiguration, AlpacaClient> clientFactory;
 
@@ -59,17 +60,17 @@ public sealed class AlpacaRelayUpstreamClientFactory : IRelayUpstreamClientFacto
             marketDataConfiguration.ResolveMarketDataBaseUrl());
         var disposeMarketDataOnFailure = false;
 
-        AlpacaMarketDataLease marketDataLease;
-        AlpacaTradingLease tradingLease;
+        SharedAlpacaStream marketDataLease;
+        ClientLease tradingLease;
         lock (sharedLeaseLock)
         {
             if (!marketDataLeases.TryGetValue(marketDataCredentialHash, out marketDataLease!))
             {
-                marketDataLease = new AlpacaMarketDataLease(
+                marketDataLease = new SharedAlpacaStream(
                     clientFactory(marketDataConfiguration),
                     normalizedMarketDataBaseUrl,
                     () => DisposeMarketDataLeaseIfIdle(marketDataCredentialHash),
-                    loggerFactory.CreateLogger<AlpacaMarketDataLease>());
+                    loggerFactory.CreateLogger<SharedAlpacaStream>());
                 // The new lease is stored only after the trading lease exists. If that step
                 // throws, the lease is disposed here instead.
                 disposeMarketDataOnFailure = true;
@@ -91,7 +92,7 @@ public sealed class AlpacaRelayUpstreamClientFactory : IRelayUpstreamClientFacto
             {
                 if (!tradingLeases.TryGetValue(tradingCredentialHash, out tradingLease!))
                 {
-                    tradingLease = new AlpacaTradingLease(
+                    tradingLease = new ClientLease(
                         clientFactory(configuration),
                         () => DisposeTradingLeaseIfIdle(tradingCredentialHash));
                 }
@@ -115,8 +116,8 @@ public sealed class AlpacaRelayUpstreamClientFactory : IRelayUpstreamClientFacto
             tradingLeases[tradingCredentialHash] = tradingLease;
             // References are added under the lock. Otherwise an idle callback could dispose a
             // lease between lookup and use.
-            marketDataLease.AddReference();
-            tradingLease.AddReference();
+            marketDataLease.AddLease();
+            tradingLease.Retain();
         }
 
         if (configuration.UseCrypto)
@@ -233,7 +234,7 @@ public sealed class AlpacaRelayUpstreamClientFactory : IRelayUpstreamClientFacto
 
     private void DisposeTradingLeaseIfIdle(string credentialHash)
     {
-        AlpacaTradingLease? idleTradingLease = null;
+        ClientLease? idleTradingLease = null;
         lock (sharedLeaseLock)
         {
             if (!tradingLeases.TryGetValue(credentialHash, out var tradingLease)

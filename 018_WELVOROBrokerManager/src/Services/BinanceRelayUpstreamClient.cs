@@ -362,7 +362,7 @@ public sealed class BinanceRelayUpstreamClient :
         CancellationToken cancellationToken = default) =>
         this.inner.GetTrendbarsAsync(symbolId, period, fromTimestamp, toTimestamp, cancellationToken);
 
-    public IAsyncEnumerable<(long Timestamp, long Tick)> GetTickDataAsync(
+    public IAsyncEnumerable<(long Timestamp, long Price)> GetTickDataAsync(
         long symbolId,
         ProtoOAQuoteType quoteType,
         long fromTimestamp,

@@ -269,7 +269,7 @@ public static class BrokerRelayHostFactory
         if (string.IsNullOrEmpty(brokerSharedSecret))
             return true;
 
-        var queryToken = request.Headers[BrokerRelayProtocol.SharedSecretQueryKey].ToString();
+        var queryToken = request.Headers[WELVORO.Core.LiveBroker.LiveBrokerProtocol.SharedSecretHeader].ToString();
         // FixedTimeEquals returns false when lengths differ. A missing header gives an empty
         // string, which never matches a non-empty secret. The secret is trimmed but the sent token
         // is not, so " abc" fails against "abc".

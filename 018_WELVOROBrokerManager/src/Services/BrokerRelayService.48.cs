@@ -9,11 +9,11 @@ namespace WELVORO.BrokerManager.Services;
 public sealed partial class BrokerRelayService : IDisposable
 {
     /// <summary>Registers a relay client session and processes its requests until the connection closes.</summary>
-    public async Task RelayAsync(BrokerRelayClientSession client, CancellationToken ct)
+    public async Task RunSessionAsync(BrokerRelayClientSession client, CancellationToken ct)
     {
         await LogRelayEventAsync("relay_client_connected", "Debug", "[services] Relay client connecting.", client.ConnectionId, null, null, null, null, null, null, null, null, null);
-        _clients[client.ConnectionId] = 0;
-        _sessions[client.ConnectionId] = client;
+        connectedClientIds[client.ConnectionId] = 0;
+        clients[client.ConnectionId] = client;
         // Linked so either the caller's token or our own cancel in the finally stops the loop and
         // every request started from it.
         using var connectionCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -30,7 +30,7 @@ public sealed partial class BrokerRelayService : IDisposable
                     // A null or whitespace-only message ends the session.
                     if (string.IsNullOrWhiteSpace(message))
                     {
-                        _logger.LogWarning("Relay client {ConnectionId} sent an empty message; aborting connection.", client.ConnectionId);
+                        logger.LogWarning("Relay client {ConnectionId} sent an empty message; aborting connection.", client.ConnectionId);
                         client.Abort();
                         break;
                     }
@@ -41,7 +41,7 @@ public sealed partial class BrokerRelayService : IDisposable
                     }
                     catch (Exception exception)
                     {
-                        _logger.LogWarning(exception, "Relay client {ConnectionId} sent a message that could not be parsed.", client.ConnectionId);
+                        logger.LogWarning(exception, "Relay client {ConnectionId} sent a message that could not be parsed.", client.ConnectionId);
                         // The raw message is sanitized and cut to 2000 characters before it is
                         // recorded.
                         await LogRelayEventAsync("relay_request_rejected", "Warning", "[services] Relay request could not be parsed.", client.ConnectionId, null, null, null, null, null, exception.Message, null, null, Truncate(SanitizeForLog(message), 2000));
@@ -49,11 +49,11 @@ public sealed partial class BrokerRelayService : IDisposable
                         break;
                     }
                     if (incomingRequest == null
-                        || !string.Equals(incomingRequest.Type, WsMessageTypes.HEARTBEAT, StringComparison.Ordinal)
+                        || !string.Equals(incomingRequest.Type, LiveBrokerMessageTypes.Request, StringComparison.Ordinal)
                         || string.IsNullOrWhiteSpace(incomingRequest.RequestId)
                         || string.IsNullOrWhiteSpace(incomingRequest.Operation))
                     {
-                        _logger.LogWarning("Relay client {ConnectionId} sent an invalid request.", client.ConnectionId);
+                        logger.LogWarning("Relay client {ConnectionId} sent an invalid request.", client.ConnectionId);
                         await LogRelayEventAsync("relay_request_rejected", "Warning", "[services] Relay request rejected: type, request id and operation are required.", client.ConnectionId, null, null, null, null, null, null, null, null, null);
                         client.Abort();
                         break;
@@ -62,7 +62,7 @@ public sealed partial class BrokerRelayService : IDisposable
                     // more.
                     if (pendingTasks.Count >= 128)
                     {
-                        _logger.LogWarning("Relay client {ConnectionId} reached the pending request limit {Limit}.", client.ConnectionId, 128);
+                        logger.LogWarning("Relay client {ConnectionId} reached the pending request limit {Limit}.", client.ConnectionId, 128);
                         client.Abort();
                         break;
                     }
@@ -77,11 +77,11 @@ public sealed partial class BrokerRelayService : IDisposable
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
             catch (WebSocketException exception)
             {
-                _logger.LogInformation(exception, "Relay client {ConnectionId} disconnected.", client.ConnectionId);
+                logger.LogInformation(exception, "Relay client {ConnectionId} disconnected.", client.ConnectionId);
             }
             catch (Exception exception)
             {
-                _logger.LogWarning(exception, "Relay loop for {ConnectionId} failed.", client.ConnectionId);
+                logger.LogWarning(exception, "Relay loop for {ConnectionId} failed.", client.ConnectionId);
             }
         }
         finally
@@ -105,7 +105,7 @@ public sealed partial class BrokerRelayService : IDisposable
                         }
                         catch (Exception exception)
                         {
-                            _logger.LogWarning(exception, "Pending relay requests for {ConnectionId} ended with an error.", client.ConnectionId);
+                            logger.LogWarning(exception, "Pending relay requests for {ConnectionId} ended with an error.", client.ConnectionId);
                         }
                     }
                     // The connection token is already cancelled here, so disconnecting with it
@@ -114,15 +114,15 @@ public sealed partial class BrokerRelayService : IDisposable
                 }
                 catch (Exception exception)
                 {
-                    _logger.LogWarning(exception, "Disconnecting relay client {ConnectionId} failed.", client.ConnectionId);
+                    logger.LogWarning(exception, "Disconnecting relay client {ConnectionId} failed.", client.ConnectionId);
                 }
             }
             finally
             {
                 // These removals run even if waiting or disconnecting throws, so a closed session
                 // never stays registered.
-                _clients.TryRemove(client.ConnectionId, out _);
-                _sessions.TryRemove(client.ConnectionId, out _);
+                connectedClientIds.TryRemove(client.ConnectionId, out _);
+                clients.TryRemove(client.ConnectionId, out _);
                 await LogRelayEventAsync("relay_client_disconnected", "Debug", "[services] Relay client disconnected.", client.ConnectionId, null, null, null, null, null, null, null, null, null);
             }
         }

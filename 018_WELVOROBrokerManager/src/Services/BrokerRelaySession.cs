@@ -3,18 +3,8 @@
 
 using WELVORO.CTrader.Api;
 using WELVORO.Core.Configuration;
-using WELVORO.Core.Constants;
-using WELVORO.Core.Enums;
-using WELVORO.Core.Extensions;
-using WELVORO.Core.Interfaces;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
-using WELVORO.Alpaca.Broker;
-using WELVORO.Binance.Broker;
-using WELVORO.CTrader.Broker;
-using WELVORO.InteractiveBrokers.Broker;
-using WELVORO.Simulation.Broker;
-using WELVORO.Core.Logging;
 
 namespace WELVORO.BrokerManager.Services;
 
@@ -38,12 +28,12 @@ public interface IRelayBinanceConfigurationResolver
 
 public interface IRelayCqgLoginResolver
 {
-    (string Username, string Password) ResolveCqgLogin(LiveBrokerConnectRequest request);
+    (string WebSocketUrl, string Username) ResolveCqgLogin(LiveBrokerConnectRequest request);
 }
 
 public interface IRelayRithmicLoginResolver
 {
-    (string Username, string Password, string SystemName) ResolveRithmicLogin(LiveBrokerConnectRequest request);
+    (string WebSocketUrl, string SystemName, string Username) ResolveRithmicLogin(LiveBrokerConnectRequest request);
 }
 
 public interface IRelayDealHistoryPageSource

@@ -34,6 +34,8 @@ internal sealed class ClientLease : IDisposable
         return --this.useCount;
     }
 
+    public int GetReferenceCount() => this.useCount;
+
     public void NotifyReleased()
     {
         releaseLease();

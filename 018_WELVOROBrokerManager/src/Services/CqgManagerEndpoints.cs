@@ -51,7 +51,7 @@ public static class CqgManagerEndpoints
             return Error("Cross-origin CQG requests are blocked.", "cqg_origin_forbidden", StatusCodes.Status403Forbidden);
         if (secret is null)
             return null;
-        var provided = context.Request.Headers[BrokerManagerHandshakeTransport.SharedSecretHeaderName];
+        var provided = context.Request.Headers[WELVORO.Core.LiveBroker.LiveBrokerProtocol.SharedSecretHeader];
         // FixedTimeEquals returns false when the lengths differ. A missing header compares as
         // empty bytes, so it fails.
         if (!CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(provided.ToString()), Encoding.UTF8.GetBytes(secret)))

@@ -460,7 +460,7 @@ public class InteractiveBrokersRelayUpstreamClient :
 		return innerClient.GetTrendbarsAsync(symbolId, period, fromTimestamp, toTimestamp, cancellationToken);
 	}
 
-	public IAsyncEnumerable<(long Timestamp, long Tick)> GetTickDataAsync(long symbolId, ProtoOAQuoteType quoteType, long fromTimestamp, long toTimestamp, CancellationToken cancellationToken = default(CancellationToken))
+	public IAsyncEnumerable<(long Timestamp, long Price)> GetTickDataAsync(long symbolId, ProtoOAQuoteType quoteType, long fromTimestamp, long toTimestamp, CancellationToken cancellationToken = default(CancellationToken))
 	{
 		return innerClient.GetTickDataAsync(symbolId, quoteType, fromTimestamp, toTimestamp, cancellationToken);
 	}

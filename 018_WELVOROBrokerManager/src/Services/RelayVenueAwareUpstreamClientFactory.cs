@@ -1,9 +1,7 @@
 using WELVORO.Alpaca;
 using WELVORO.Binance;
 using WELVORO.Core.Configuration;
-using WELVORO.InteractiveBrokers.Api;
 using WELVORO.CTrader.Configuration;
-using WELVORO.CTrader.Transport;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Simulation;
 using Microsoft.Extensions.Logging;
@@ -67,12 +65,12 @@ public sealed class RelayVenueAwareUpstreamClientFactory : IRelayUpstreamClientF
         // IsSimulated takes the raw id and normalizes it itself. In forced mode an id it cannot
         // normalize counts as simulated, so it never reaches the Unsupported branch.
         var providerId = IsSimulated(request.ProviderId)
-            ? TradingVenueIds.Simulated
+            ? TradingVenueIds.Simulation
             : TradingVenueIds.Normalize(request.ProviderId);
 
         return providerId switch
         {
-            TradingVenueIds.Simulated => _simulatedRelayUpstreamClientFactory.Create(request),
+            TradingVenueIds.Simulation => _simulatedRelayUpstreamClientFactory.Create(request),
             TradingVenueIds.CTrader or TradingVenueIds.CTraderReplica
                 => _cTraderRelayUpstreamClientFactory.Create(request),
             TradingVenueIds.Alpaca

@@ -66,7 +66,7 @@ public static class RithmicManagerEndpoints
             return null;
         }
 
-        var presented = context.Request.Headers[BrokerManagerLicenseAuthenticator.SecretHeaderName];
+        var presented = context.Request.Headers[LiveBrokerProtocol.SharedSecretHeader];
 
         // FixedTimeEquals returns false for byte arrays of different lengths, and for equal
         // lengths its timing does not depend on where they differ. The stored secret is trimmed,

@@ -260,7 +260,7 @@ public sealed class SimulatedRelayUpstreamClient :
         CancellationToken cancellationToken = default)
         => venue.GetTrendbarsAsync(symbolId, period, fromTimestamp, toTimestamp, cancellationToken);
 
-    public IAsyncEnumerable<(long Timestamp, long Tick)> GetTickDataAsync(
+    public IAsyncEnumerable<(long Timestamp, long Price)> GetTickDataAsync(
         long symbolId,
         ProtoOAQuoteType quoteType,
         long fromTimestamp,

@@ -26,7 +26,7 @@ public sealed class SimulatedRelayUpstreamClientFactory : IRelayUpstreamClientFa
         // Simulation descriptor throws before any venue is built.
         var options = new LiveVenueConnectionOptions
         {
-            ProviderId = SimulationVenueProvider.ProviderId,
+            ProviderId = TradingVenueIds.Simulation,
             AccountId = request.AccountId,
             IsDemo = request.IsDemo,
             Simulation = request.Simulation

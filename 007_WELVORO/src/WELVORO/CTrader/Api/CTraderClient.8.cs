@@ -90,6 +90,11 @@ public sealed partial class CTraderClient : IDisposable
     }
 
     /// <summary>
+    /// Opens the session: connects, then authorizes the application and the account.
+    /// </summary>
+    public Task ConnectAsync(CancellationToken cancellationToken = default) => ConnectCoreAsync(cancellationToken, false);
+
+    /// <summary>
     /// Reconnects only when the current session is not connected.
     /// </summary>
     public Task ReconnectIfDisconnectedAsync(CancellationToken cancellationToken = default)
