@@ -5,6 +5,7 @@ using System.Linq;
 using WELVORO.Api.Models;
 using WELVORO.Api.Serialization;
 using WELVORO.Core.Configuration;
+using WELVORO.Core.Security;
 using Microsoft.Extensions.Logging;
 using Validation;
 
@@ -247,7 +248,7 @@ public sealed partial class McpCompanionAccessService
 
             // The access flag is stored before the file is published or removed.
             StartupCoordinator.SetCompanionAccess(configPath, enabled);
-            var resolved = Path.Combine(configPath, "mcp");
+            var resolved = Path.Combine(configPath, LocalApiConnectionFile.FileName);
             if (enabled)
             {
                 // Without a listen host, access is enabled but no file is written, so the response

@@ -1,19 +1,19 @@
 namespace WELVORO.Api.Mcp;
 
 /// <summary>
-/// Value type, so each recorded request is copied. StatusCode, DurationMs and ObservedAt are always
+/// Value type, so each recorded request is copied. StatusCode, DurationMs and TimestampUtc are always
 /// present.
 /// </summary>
 public readonly record struct McpObservedRequest(
-    string? RequestId,
+    string ClientKey,
+    string? SessionId,
+    string? ClientName,
+    string? UserAgent,
     string? Transport,
-    string? JsonRpcMethod,
+    string? RemoteAddress,
+    string? Method,
     string? ToolName,
-    string? Resource,
-    string? ClientId,
-    string? Scope,
-    string? ErrorCode,
     int StatusCode,
     long DurationMs,
-    string? Message,
-    DateTime ObservedAt);
+    string? Label,
+    DateTime TimestampUtc);

@@ -1,0 +1,74 @@
+using System.Net;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+using ModelContextProtocol.Protocol;
+using WELVORO.Api.Mcp;
+using WELVORO.Api.Services.RestApiCatalogue;
+using WELVORO.Core.Configuration;
+using WELVORO.Core.Security;
+using Validation;
+
+/// <summary>
+/// The API server's start: the settings (appsettings.json, then the command line, bound to
+/// <see cref="WelvoroConfiguration"/>), the services, the endpoint groups and handlers, and the MCP
+/// server at <c>Mcp:HttpPath</c>, on the loopback listener <c>Api:BindAddress</c>:<c>Api:HttpPort</c>.
+/// </summary>
+public partial class Program
+{
+    public static Task Main(string[] args) => CreateApp(args).RunAsync();
+
+    internal static WebApplication CreateApp(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        var configuration = builder.Configuration.Get<WelvoroConfiguration>() ?? new WelvoroConfiguration();
+        var api = configuration.Api ?? new ApiConfiguration();
+        builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Parse(api.BindAddress), api.HttpPort));
+        var companionFolder = Path.GetDirectoryName(LocalApiConnectionFile.DefaultCustomerPath())!;
+
+        var services = builder.Services;
+        services.Configure<WelvoroConfiguration>(builder.Configuration);
+        services.AddSingleton(sp => sp.GetRequiredService<IOptions<WelvoroConfiguration>>().Value);
+        services.AddHttpContextAccessor();
+        services.AddEndpointsApiExplorer();
+
+        // MCP server
+        services.AddHttpClient(RestMcpToolAdapter.HttpClientName).ConfigurePrimaryHttpMessageHandler(RestMcpToolAdapter.CreateHttpHandler);
+        services.AddSingleton<RestApiCatalogueService>();
+        services.AddSingleton<RestMcpToolAdapter>();
+        services.AddSingleton<McpServerSettingsStore>();
+        services.AddSingleton<McpConnectionTracker>();
+        services.AddSingleton<McpToolCatalog>();
+        services.AddSingleton<McpClientSnippetBuilder>();
+        services.AddSingleton<McpServerControlService>();
+        services.AddSingleton(sp => new McpCompanionAccessService(companionFolder, api.HttpPort, api.BindAddress,
+            sp.GetRequiredService<ILogger<McpCompanionAccessService>>()));
+        services.AddMcpServer(options => options.ServerInfo = new Implementation
+            {
+                Name = configuration.Mcp?.ServerName ?? new McpConfiguration().ServerName,
+                Version = typeof(Program).Assembly.GetName().Version?.ToString(3) ?? "1.0.0"
+            })
+            .WithHttpTransport()
+            .WithListToolsHandler((request, _) =>
+                ValueTask.FromResult(new ListToolsResult { Tools = request.Services!.GetRequiredService<RestMcpToolAdapter>().GetTools().ToList() }))
+            .WithCallToolHandler((request, cancellationToken) =>
+                request.Services!.GetRequiredService<RestMcpToolAdapter>().CallToolAsync(request.Params!, cancellationToken));
+
+        var app = builder.Build();
+
+        app.MapGet("/api/mcp/status", (McpServerControlService control, HttpRequest request) =>
+            Results.Ok(control.GetStatus($"{request.Scheme}://{request.Host}")));
+        app.MapMcp(app.Services.GetRequiredService<McpClientSnippetBuilder>().HttpPath);
+
+        // Companion access, once granted, is published at every start and withdrawn at shutdown.
+        app.Lifetime.ApplicationStarted.Register(() =>
+        {
+            if (StartupCoordinator.IsCompanionAccessGranted(companionFolder))
+                app.Services.GetRequiredService<McpCompanionAccessService>().SetEnabled(true);
+        });
+        app.Lifetime.ApplicationStopping.Register(() => StartupCoordinator.RevokeCompanionAccess(companionFolder));
+        return app;
+    }
+}

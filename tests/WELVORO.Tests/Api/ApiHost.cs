@@ -1,0 +1,52 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using Microsoft.AspNetCore.Builder;
+using WELVORO.Api.Mcp;
+using Xunit;
+
+namespace WELVORO.Tests.Api;
+
+/// <summary>The API started in-process through its own start, on a free loopback port, over a data folder of its own.</summary>
+public sealed class ApiHost : IAsyncDisposable
+{
+    public string DataFolder { get; } = Directory.CreateTempSubdirectory("api-data-").FullName;
+    public WebApplication App { get; private set; } = null!;
+    public HttpClient Http { get; private set; } = null!;
+    public Uri BaseUrl { get; private set; } = null!;
+
+    public static async Task<ApiHost> StartAsync(params string[] args)
+    {
+        var host = new ApiHost();
+        var port = FreePort();
+        host.BaseUrl = new Uri($"http://127.0.0.1:{port}");
+        var createApp = typeof(McpServerControlService).Assembly.GetType("Program")!
+            .GetMethod("CreateApp", BindingFlags.NonPublic | BindingFlags.Static)!;
+        host.App = (WebApplication)createApp.Invoke(null, [args.Concat(["--Api:HttpPort=" + port, "--DataFolder=" + host.DataFolder]).ToArray()])!;
+        await host.App.StartAsync();
+        host.Http = new HttpClient { BaseAddress = host.BaseUrl };
+        return host;
+    }
+
+    private static int FreePort()
+    {
+        using var socket = new TcpListener(IPAddress.Loopback, 0);
+        socket.Start();
+        return ((IPEndPoint)socket.LocalEndpoint).Port;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        Http.Dispose();
+        await App.StopAsync();
+        await App.DisposeAsync();
+        Directory.Delete(DataFolder, recursive: true);
+    }
+}
+
+/// <summary>Tests that set the process's connection-file variable run alone, after the parallel ones.</summary>
+[CollectionDefinition(Name, DisableParallelization = true)]
+public sealed class ProcessEnvironmentCollection
+{
+    public const string Name = "process environment";
+}
