@@ -4,28 +4,14 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using WELVORO.Api.Models;
 using WELVORO.Api.Services;
-using WELVORO.Api.Services.Brokers;
-using WELVORO.Api.Services.WalkForward;
 using WELVORO.Core;
 using WELVORO.Core.Models;
-using WELVORO.Data.Services;
-using WELVORO.Engine.Backtesting;
-using WELVORO.Engine.Optimization;
 using WELVORO.Optimization;
-using WELVORO.Optimization.Integration;
-using WELVORO.PluginSdk;
 using WELVORO.Platform.Contracts;
-using WELVORO.Platform.Licensing.Client;
-using FillArchiveEntry = WELVORO.Data.FillArchiveEntry;
-using FillArchiveQuery = WELVORO.Data.FillArchiveQuery;
-using IFillArchiveStore = WELVORO.Data.IFillArchiveStore;
 using ModelContextProtocol.AspNetCore;
 using ModelContextProtocol.Server;
-using OpenAPI.Net.Auth;
 using Serilog;
 using Serilog.Events;
-using PriceSeriesMetadata = WELVORO.Api.Models.PriceSeriesMetadata;
-using ProviderCapabilities = WELVORO.Api.Models.ProviderCapabilities;
 
 
 public partial class Program
@@ -96,7 +82,7 @@ public partial class Program
                 return Results.Problem($"Local worker '{localWorker.WorkerName}' is unavailable for plugin hashing.", statusCode: StatusCodes.Status503ServiceUnavailable);
             // The name is escaped so that a name with slashes, spaces or '?' stays a single path
             // segment in the forwarded URL.
-            return ToProxyResult(await client.GetRawAsync($"/api/plugins/{Uri.EscapeDataString(name)}/hash"));
+            return ToProxyResult(await client.ProxyGetAsync($"/api/plugins/{Uri.EscapeDataString(name)}/hash"));
         }
 
         var hash = loader.GetPluginHash(name);

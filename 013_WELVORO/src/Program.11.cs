@@ -36,7 +36,7 @@ public partial class Program
                         return Results.Problem(detail: Localization.Messages.edN() + localWorkerRouter.WorkerName + Localization.Messages.edn(),
                             statusCode: StatusCodes.Status503ServiceUnavailable);
                     }
-                    var (status, text, contentType) = await client.PostBytesRawAsync(
+                    var (status, contentType, text) = await client.ProxyPostAsync(
                         Localization.Messages.Elt() + Uri.EscapeDataString(sourcePath),
                         stream.ToArray(), request.ContentType ?? Localization.Messages.EMZ());
                     // A non-2xx worker reply is passed back with its own status and body, and no

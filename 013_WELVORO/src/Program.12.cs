@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using WELVORO.Api.Models;
 using WELVORO.Api.Services;
 using App.Conversion;
-using Equality;
 using Microsoft.AspNetCore.Http;
 using Validation;
 

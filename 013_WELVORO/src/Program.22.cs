@@ -2,31 +2,12 @@ using WELVORO.Api.Endpoints;
 using WELVORO.Api.Mcp;
 using WELVORO.Api.Models;
 using WELVORO.Api.Services;
-using WELVORO.Broker.Contracts;
-using WELVORO.Broker.Contracts.Features;
-using WELVORO.Api.Middleware;
-using WELVORO.Connector.Contracts;
-using WELVORO.Core.Connectors;
-using WELVORO.Core.Features.Backtest.Services;
-using WELVORO.Core.Features.Backtest.Optimization.Services;
-using WELVORO.Core.Features.Screener.Models;
-using WELVORO.Core.Features.Screener.Services;
-using WELVORO.Core.Features.Market.Models;
-using WELVORO.Core.Features.Market.Services;
-using WELVORO.Core.Features.System.Models;
-using WELVORO.Core.Features.System.Services;
-using WELVORO.Core.Features.Runtime.Models;
-using WELVORO.Core.Features.Account.Services;
-using WELVORO.Core.Features.Backtest.Mtf;
-using WELVORO.Data.Common;
 using WELVORO.Alpaca;
 using WELVORO.Binance;
 using WELVORO.CTrader;
 using WELVORO.InteractiveBrokers;
 using WELVORO.Licensing.Client;
-using WELVORO.Massive.HistoricalConnector;
 using WELVORO.Simulation;
-using WELVORO.Core.Features.Account.Models;
 using WELVORO.Platform.Contracts;
 using ModelContextProtocol.AspNetCore;
 using ModelContextProtocol.Protocol;
@@ -105,8 +86,8 @@ public partial class Program
 
             // The worker's JSON is passed through unchanged rather than deserialized and
             // re-serialized here.
-            return RawJsonResult(
-                await remoteWorkerClient.GetRawAsync("chart-indicator-catalog", default));
+            return ToProxyResult(
+                await remoteWorkerClient.ProxyGetAsync("chart-indicator-catalog", default));
         }
 
         return Results.Ok(chartIndicatorCatalogService.GetCatalog());
@@ -130,8 +111,8 @@ public partial class Program
                     statusCode: StatusCodes.Status503ServiceUnavailable);
             }
 
-            return RawJsonResult(
-                await remoteWorkerClient.GetRawAsync("trading-systems", default));
+            return ToProxyResult(
+                await remoteWorkerClient.ProxyGetAsync("trading-systems", default));
         }
 
         return Results.Ok(tradingSystemsService.GetCatalog());
@@ -167,8 +148,8 @@ public partial class Program
             // The worker takes name as systemType and mode as systemVersion. Escaping keeps
             // reserved characters from splitting the query, so "a&b" is sent as "a%26b".
             var queryString = $"systemType={Uri.EscapeDataString(name)}&systemVersion={Uri.EscapeDataString(mode)}";
-            return RawJsonResult(
-                await remoteWorkerClient.GetRawAsync($"trading-system-examples/{Uri.EscapeDataString(id)}?{queryString}", default));
+            return ToProxyResult(
+                await remoteWorkerClient.ProxyGetAsync($"trading-system-examples/{Uri.EscapeDataString(id)}?{queryString}", default));
         }
 
         try

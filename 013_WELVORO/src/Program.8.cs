@@ -25,7 +25,7 @@ public partial class Program
                 return Results.Problem(Localization.Messages.edN() + router.WorkerName + Localization.Messages.edn(), statusCode: 503);
             }
 
-            return Program.jgf(await client.GetRawAsync(Localization.Messages.Elb(), default));
+            return ToProxyResult(await client.ProxyGetAsync(Localization.Messages.Elb(), default));
         }
 
         IEnumerable<AlgorithmInfo> algorithms = algorithmDiscovery.GetAlgorithms();
@@ -48,7 +48,7 @@ public partial class Program
             string relativeUrl = Localization.Messages.edo() + Uri.EscapeDataString(name) + Localization.Messages.eAr();
             // The body is forwarded as its raw JSON text in UTF-8, so the worker parses exactly
             // what the client sent.
-            return Program.jgf(await client.PostBytesRawAsync(relativeUrl, Encoding.UTF8.GetBytes(body.GetRawText()), Localization.Messages.BZe(), default));
+            return ToProxyResult(await client.ProxyPostAsync(relativeUrl, Encoding.UTF8.GetBytes(body.GetRawText()), Localization.Messages.BZe(), default));
         }
 
         try
@@ -82,7 +82,7 @@ public partial class Program
 
             // A null path adds no query at all; a given path is escaped like the id.
             string versionQuery = path == null ? string.Empty : Localization.Messages.edP() + Uri.EscapeDataString(path);
-            return Program.jgf(await client.GetRawAsync(Localization.Messages.edo() + Uri.EscapeDataString(algorithmId) + Localization.Messages.eAs() + versionQuery, default));
+            return ToProxyResult(await client.ProxyGetAsync(Localization.Messages.edo() + Uri.EscapeDataString(algorithmId) + Localization.Messages.eAs() + versionQuery, default));
         }
 
         AlgorithmSourceResponse? source = sourceReader.ReadAlgorithmSource(algorithmId, path);
@@ -107,7 +107,7 @@ public partial class Program
                 return Results.Problem(Localization.Messages.edN() + router.WorkerName + Localization.Messages.edn(), statusCode: 503);
             }
 
-            return Program.jgf(await client.GetRawAsync(Localization.Messages.ElW(), default));
+            return ToProxyResult(await client.ProxyGetAsync(Localization.Messages.ElW(), default));
         }
 
         return Results.Ok(new PluginsResponse

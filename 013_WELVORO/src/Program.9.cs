@@ -13,38 +13,18 @@ using System.Text.Encodings.Web;
 using System.Text.Json.Serialization;
 using System.Threading.Channels;
 using Microsoft.AspNetCore.Cors.Infrastructure;
-using WELVORO.Api.Authentication;
-using WELVORO.Api.DB;
 using WELVORO.Api.Mcp;
 using WELVORO.Api.Models;
-using WELVORO.Api.Realtime;
 using WELVORO.Api.Security;
 using WELVORO.Api.Services;
-using WELVORO.Api.Services.BrokerAdapters;
-using WELVORO.Core.ApiErrors;
-using WELVORO.Core.Bootstrap;
-using WELVORO.Core.Paper;
 using WELVORO.Core.Plugins;
 using WELVORO.Core.Resources;
 using WELVORO.Engine;
-using WELVORO.Core.StrategyPresets;
-using WELVORO.Core.Instance;
-using WELVORO.Core.TradeCopier;
-using WELVORO.Core.Connections;
 using WELVORO.Core.Licensing;
-using WELVORO.Core.TickArchive;
 using WELVORO.Data;
 using WELVORO.Platform.Contracts;
-using WELVORO.Platform.Contracts.PluginEcosystem;
-using WELVORO.Platform.Contracts.Edge;
-using WELVORO.Platform.Contracts.TenantOnboarding;
 using WELVORO.Licensing.Client;
 using WELVORO.Optimization;
-using WELVORO.Optimization.Checkpoints;
-using WELVORO.Optimization.Jobs;
-using WELVORO.Optimization.Bot;
-using WELVORO.Optimization.Data.Downloaders;
-using WELVORO.PluginSdk;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.AspNetCore.Http.Features;
@@ -92,7 +72,7 @@ public partial class Program
             var path = string.IsNullOrWhiteSpace(pluginId)
                 ? Localization.Messages.edq()
                 : Localization.Messages.edQ() + Uri.EscapeDataString(pluginId);
-            return jgf(await workerClient.GetRawAsync(path, default));
+            return ToProxyResult(await workerClient.ProxyGetAsync(path, default));
         }
 
         // Locally the pluginId is passed as given, including empty, and the catalog service
@@ -117,7 +97,7 @@ public partial class Program
             // The artifact name is escaped so it stays one segment between the fixed prefix and
             // suffix.
             var path = Localization.Messages.edR() + Uri.EscapeDataString(artifactName) + Localization.Messages.edr();
-            return jgf(await workerClient.GetRawAsync(path, default));
+            return ToProxyResult(await workerClient.ProxyGetAsync(path, default));
         }
 
         // An unknown artifact name gives a 404, not an empty body.
@@ -140,7 +120,7 @@ public partial class Program
             }
 
             // Reads and updates use the same worker path, one by GET and one by POST.
-            return jgf(await workerClient.GetRawAsync(Localization.Messages.ElV(), default));
+            return ToProxyResult(await workerClient.ProxyGetAsync(Localization.Messages.ElV(), default));
         }
 
         return Results.Ok(managementService.GetSettings());
@@ -166,7 +146,7 @@ public partial class Program
                     return Results.Problem(Localization.Messages.edN() + router.WorkerName + Localization.Messages.edn(), statusCode: 503);
                 }
 
-                return jgf(await workerClient.PostJsonRawAsync(Localization.Messages.ElV(), updateRequest, default));
+                return ToProxyResult(await workerClient.PostJsonRawAsync(Localization.Messages.ElV(), updateRequest, default));
             }
 
             return Results.Ok(await managementService.SaveSettingsAsync(updateRequest));

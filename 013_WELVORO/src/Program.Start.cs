@@ -5,7 +5,9 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using ModelContextProtocol.Protocol;
+using WELVORO.Api.Endpoints;
 using WELVORO.Api.Mcp;
+using WELVORO.Api.Services;
 using WELVORO.Api.Services.RestApiCatalogue;
 using WELVORO.Core.Configuration;
 using WELVORO.Core.Security;
@@ -33,6 +35,9 @@ public partial class Program
         services.AddSingleton(sp => sp.GetRequiredService<IOptions<WelvoroConfiguration>>().Value);
         services.AddHttpContextAccessor();
         services.AddEndpointsApiExplorer();
+
+        // Services of the endpoint groups and handlers
+        services.AddSingleton<WebSocketHandler>();
 
         // MCP server
         services.AddHttpClient(RestMcpToolAdapter.HttpClientName).ConfigurePrimaryHttpMessageHandler(RestMcpToolAdapter.CreateHttpHandler);
@@ -62,6 +67,12 @@ public partial class Program
             Results.Ok(control.GetStatus($"{request.Scheme}://{request.Host}")));
         app.MapMcp(app.Services.GetRequiredService<McpClientSnippetBuilder>().HttpPath);
 
+        // Endpoint groups and handlers
+        app.MapAlgorithmOutputEndpoints();
+        MapAlgorithmHandlers(app);
+        MapPluginHandlers(app);
+        MapBacktestHandlers(app);
+
         // Companion access, once granted, is published at every start and withdrawn at shutdown.
         app.Lifetime.ApplicationStarted.Register(() =>
         {
@@ -71,4 +82,12 @@ public partial class Program
         app.Lifetime.ApplicationStopping.Register(() => StartupCoordinator.RevokeCompanionAccess(companionFolder));
         return app;
     }
+
+    // The handlers of partial class Program, mapped in Program.Routes.*.cs; a group whose handlers'
+    // files do not compile yet is left out of the build with its routes file, and maps nothing.
+    static partial void MapAlgorithmHandlers(WebApplication app);
+
+    static partial void MapPluginHandlers(WebApplication app);
+
+    static partial void MapBacktestHandlers(WebApplication app);
 }

@@ -150,13 +150,13 @@ public sealed partial class PluginAlgorithmLoader
     /// wins, and within a folder the alphabetically first manifest path wins. The result is ordered
     /// by priority, then by ID.
     /// </summary>
-    internal IReadOnlyList<ChartOptions> DiscoverPlugins(
+    internal IReadOnlyList<ChartRequest> DiscoverPlugins(
         HashSet<string>? unreadableDirectories = null)
     {
         unreadableDirectories ??= new HashSet<string>();
         IReadOnlyList<string> folders = watchedFolders;
 
-        var requestsById = new Dictionary<string, ChartOptions>(StringComparer.OrdinalIgnoreCase);
+        var requestsById = new Dictionary<string, ChartRequest>(StringComparer.OrdinalIgnoreCase);
         for (int rootIndex = 0; rootIndex < folders.Count; rootIndex++)
         {
             string folder = folders[rootIndex];
@@ -405,7 +405,7 @@ public sealed partial class PluginAlgorithmLoader
     private bool TryLoadLegacyBinding(
         string manifestPath,
         int folderRootPriority,
-        out ChartOptions? request,
+        out ChartRequest? request,
         out string reason)
     {
         request = null;
@@ -451,7 +451,7 @@ public sealed partial class PluginAlgorithmLoader
                 return false;
             }
 
-            request = new ChartOptions
+            request = new ChartRequest
             {
                 PluginId = manifest.PluginId.Trim(),
                 ManifestPath = fullManifestPath,

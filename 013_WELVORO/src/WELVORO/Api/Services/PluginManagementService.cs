@@ -2,7 +2,6 @@ using WELVORO.Api.Models;
 using WELVORO.Core.Configuration;
 using WELVORO.Core.Licensing;
 using WELVORO.Core.Plugins;
-using WELVORO.Engine.Native.Algorithm;
 using WELVORO.Optimization;
 using Microsoft.Extensions.Logging;
 

@@ -11,7 +11,6 @@ using System.Security.Cryptography;
 using System.Text;
 using WELVORO.Api.Models;
 using WELVORO.Api.Services;
-using WELVORO.PluginSdk;
 using Serilog;
 
 namespace WELVORO.Api.Services

@@ -1,7 +1,6 @@
 using System.Net;
 using WELVORO.Api.Models;
 using WELVORO.Api.Serialization;
-using WELVORO.Engine.Interfaces;
 
 namespace WELVORO.Api.Services;
 

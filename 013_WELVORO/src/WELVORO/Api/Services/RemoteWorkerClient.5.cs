@@ -1,6 +1,5 @@
 using System.Net;
 using WELVORO.Api.Models;
-using WELVORO.Api.Options;
 using WELVORO.Api.Serialization;
 using Microsoft.Extensions.Logging;
 

@@ -11,7 +11,7 @@ public sealed partial class RemoteWorkerClient : IDisposable
     {
         try
         {
-            using HttpResponseMessage response = await httpClient.GetAsync(Resources.ProviderCatalog.ELe() + optimizationId, ct);
+            using HttpResponseMessage response = await _http.GetAsync(Resources.ProviderCatalog.ELe() + optimizationId, ct);
             // An unknown id yields null; any other error status throws below and is logged and
             // rethrown.
             if (response.StatusCode == HttpStatusCode.NotFound)
@@ -32,7 +32,7 @@ public sealed partial class RemoteWorkerClient : IDisposable
     {
         try
         {
-            HttpResponseMessage response = await httpClient.GetAsync(Resources.ProviderCatalog.Elt() + type + Resources.ProviderCatalog.ElU(), ct);
+            HttpResponseMessage response = await _http.GetAsync(Resources.ProviderCatalog.Elt() + type + Resources.ProviderCatalog.ElU(), ct);
             // Non-success statuses return null without logging.
             if (!response.IsSuccessStatusCode)
             {
@@ -55,7 +55,7 @@ public sealed partial class RemoteWorkerClient : IDisposable
         // contentType must be a bare media type, because this constructor throws on parameters
         // such as a charset.
         content.Headers.ContentType = new MediaTypeHeaderValue(contentType);
-        using HttpResponseMessage response = await httpClient.PostAsync(path, content, ct);
+        using HttpResponseMessage response = await _http.PostAsync(path, content, ct);
         string responseBody = await response.Content.ReadAsStringAsync(ct);
         // Error statuses pass through unchanged; the fallback covers responses that carry no
         // content type.
@@ -64,7 +64,7 @@ public sealed partial class RemoteWorkerClient : IDisposable
 
     public async Task<(int StatusCode, string ContentType, string Body)> ProxyGetAsync(string pathAndQuery, CancellationToken ct = default(CancellationToken))
     {
-        using HttpResponseMessage response = await httpClient.GetAsync(pathAndQuery, ct);
+        using HttpResponseMessage response = await _http.GetAsync(pathAndQuery, ct);
         string responseBody = await response.Content.ReadAsStringAsync(ct);
         return ((int)response.StatusCode, response.Content.Headers.ContentType?.ToString() ?? Resources.ProviderCatalog.BZe(), responseBody);
     }

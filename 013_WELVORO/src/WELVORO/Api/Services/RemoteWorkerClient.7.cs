@@ -1,5 +1,4 @@
 using System.Net.Http.Headers;
-using WELVORO.Api.Configuration;
 using WELVORO.Api.Models;
 using WELVORO.Api.Serialization;
 using Microsoft.Extensions.Logging;
@@ -10,7 +9,7 @@ public sealed partial class RemoteWorkerClient : IDisposable
 {
     public async Task<TResponse?> PostJsonAsync<TRequest, TResponse>(string relativePath, TRequest request, CancellationToken cancellationToken)
     {
-        using var response = await WelvoroJsonSerializer.PostAsJsonAsync(_httpClient, relativePath, request, WriteJsonOptions, cancellationToken);
+        using var response = await WelvoroJsonSerializer.PostAsJsonAsync(_http, relativePath, request, WriteJsonOptions, cancellationToken);
         // A non-success status throws here, so error bodies are never read as TResponse.
         response.EnsureSuccessStatusCode();
         return await WelvoroJsonSerializer.ReadFromJsonAsync<TResponse>(response.Content, ReadJsonOptions, cancellationToken);
@@ -23,7 +22,7 @@ public sealed partial class RemoteWorkerClient : IDisposable
     /// </summary>
     public async Task<(int StatusCode, string ContentType, string Body)> PostJsonRawAsync<T>(string relativePath, T request, CancellationToken cancellationToken)
     {
-        using var response = await WelvoroJsonSerializer.PostAsJsonAsync(_httpClient, relativePath, request, WriteJsonOptions, cancellationToken);
+        using var response = await WelvoroJsonSerializer.PostAsJsonAsync(_http, relativePath, request, WriteJsonOptions, cancellationToken);
         var body = await response.Content.ReadAsStringAsync(cancellationToken);
         return ((int)response.StatusCode, response.Content.Headers.ContentType?.ToString() ?? "application/json", body);
     }
@@ -33,7 +32,7 @@ public sealed partial class RemoteWorkerClient : IDisposable
         try
         {
             using var response = await WelvoroJsonSerializer.PostAsJsonAsync(
-                _httpClient,
+                _http,
                 $"/internal/runtime/sessions/{sessionId}/restart",
                 new LiveSessionRestartRequest { RecoveryModeOverride = string.IsNullOrWhiteSpace(RecoveryMode) ? null : RecoveryMode.Trim() },
                 WriteJsonOptions,
@@ -55,7 +54,7 @@ public sealed partial class RemoteWorkerClient : IDisposable
     {
         try
         {
-            return (await _httpClient.PostAsync($"/internal/runtime/jobs/{Path}/stop", content: null, cancellationToken)).IsSuccessStatusCode;
+            return (await _http.PostAsync($"/internal/runtime/jobs/{Path}/stop", content: null, cancellationToken)).IsSuccessStatusCode;
         }
         catch (Exception ex)
         {
@@ -68,7 +67,7 @@ public sealed partial class RemoteWorkerClient : IDisposable
     {
         try
         {
-            using var response = await _httpClient.PostAsync($"/internal/runtime/sessions/{sessionId}/stop", content: null, cancellationToken);
+            using var response = await _http.PostAsync($"/internal/runtime/sessions/{sessionId}/stop", content: null, cancellationToken);
             return response.IsSuccessStatusCode;
         }
         catch (Exception ex)

@@ -4,7 +4,6 @@ using System.Net.WebSockets;
 using System.Text.Json;
 using WELVORO.Api.Models;
 using WELVORO.Api.Serialization;
-using Equality;
 using WalkForwardAudit;
 
 namespace WELVORO.Api.Services;

@@ -1,7 +1,6 @@
 using System.Net.Http.Headers;
 using WELVORO.Api.Models;
 using WELVORO.Api.Serialization;
-using WELVORO.Core.MalApi;
 using Microsoft.Extensions.Logging;
 
 namespace WELVORO.Api.Services;

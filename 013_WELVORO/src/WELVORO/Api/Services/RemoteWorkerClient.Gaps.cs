@@ -1,0 +1,37 @@
+using System.Text.Json;
+using WELVORO.Api.Serialization;
+using WELVORO.Core.Configuration;
+
+namespace WELVORO.Api.Services;
+
+public sealed partial class RemoteWorkerClient
+{
+    private static readonly JsonSerializerOptions WriteJsonOptions = WelvoroJsonSerializer.Options;
+    private static readonly JsonSerializerOptions ReadJsonOptions = WelvoroJsonSerializer.Options;
+
+    public RemoteWorkerClient(
+        HttpClient http,
+        RemoteWorkerConfiguration configuration,
+        ILogger<RemoteWorkerClient> logger,
+        TimeSpan pollInterval,
+        Func<IReadOnlyList<LoadedPluginSourcePayload>>? loadedPluginSourcesProvider)
+    {
+        _http = http;
+        this.configuration = configuration;
+        this.logger = logger;
+        _pollInterval = pollInterval;
+        _loadedPluginSourcesProvider = loadedPluginSourcesProvider;
+    }
+
+    /// <summary>The plugin sources this process has loaded; none when no provider was given.</summary>
+    private IReadOnlyList<LoadedPluginSourcePayload> GetLoadedPluginSources() =>
+        _loadedPluginSourcesProvider?.Invoke() ?? Array.Empty<LoadedPluginSourcePayload>();
+
+    public void Dispose()
+    {
+        if (_disposed)
+            return;
+        _disposed = true;
+        _http.Dispose();
+    }
+}
