@@ -10,6 +10,7 @@ namespace WELVORO.Api.Mcp;
 public sealed partial class WelvoroLiveTradingMcpTools
 {
     /// <summary>Starts live execution; on licensing failure mirrors HTTP 402 message semantics.</summary>
+    [McpServerTool]
     public async Task<LiveSessionStartResponse> StartLiveSessionAsync(
         LiveSessionStartRequest request)
     {
