@@ -38,6 +38,8 @@ public partial class Program
 
         // Services of the endpoint groups and handlers
         services.AddSingleton<WebSocketHandler>();
+        AddPluginServices(services, configuration);
+        AddWorkerServices(services);
 
         // MCP server
         services.AddHttpClient(RestMcpToolAdapter.HttpClientName).ConfigurePrimaryHttpMessageHandler(RestMcpToolAdapter.CreateHttpHandler);
@@ -82,6 +84,11 @@ public partial class Program
         app.Lifetime.ApplicationStopping.Register(() => StartupCoordinator.RevokeCompanionAccess(companionFolder));
         return app;
     }
+
+    // Services whose classes compile only with other parts; each is written in Program.Services.*.cs.
+    static partial void AddPluginServices(IServiceCollection services, WelvoroConfiguration configuration);
+
+    static partial void AddWorkerServices(IServiceCollection services);
 
     // The handlers of partial class Program, mapped in Program.Routes.*.cs; a group whose handlers'
     // files do not compile yet is left out of the build with its routes file, and maps nothing.
