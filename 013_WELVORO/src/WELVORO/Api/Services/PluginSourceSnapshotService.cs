@@ -13,18 +13,6 @@ using WELVORO.Api.Models;
 using WELVORO.Api.Services;
 using Serilog;
 
-namespace WELVORO.Api.Services
-{
-    public sealed record LoadedPluginSourcePayload
-    {
-        private readonly string _sourcePath;
-        private readonly string _content;
-        private readonly string _displayPath;
-        private readonly string _origin;
-        private readonly IReadOnlyList<LoadedPluginSourceFile> _files;
-    }
-}
-
 namespace Analytics.Series
 {
     /// <summary>

@@ -13,7 +13,7 @@ public sealed partial class RemoteWorkerClient : IDisposable
     {
         try
         {
-            var response = await _httpClient.GetAsync("health", cancellationToken);
+            var response = await _http.GetAsync("health", cancellationToken);
             return response.IsSuccessStatusCode
                 ? (true, null)
                 : (false, $"Remote worker returned HTTP {response.StatusCode}");
@@ -38,22 +38,22 @@ public sealed partial class RemoteWorkerClient : IDisposable
         CancellationToken cancellationToken)
     {
         // Escaping keeps a slash in action inside one path segment.
-        using var response = await _httpClient.PostAsJsonAsync(
+        using var response = await _http.PostAsJsonAsync(
             "internal/v1/brokers/live/" + Uri.EscapeDataString(action),
             request,
-            RequestSerializerOptions,
+            WriteJsonOptions,
             cancellationToken);
 
         if (response.IsSuccessStatusCode)
         {
             return await response.Content.ReadFromJsonAsync<LiveBrokerAccountActionResponse>(
-                ResponseSerializerOptions,
+                ReadJsonOptions,
                 cancellationToken);
         }
 
         if ((int)response.StatusCode >= 400)
         {
-            var error = await response.Content.ReadFromJsonAsync<ErrorResponse>(ResponseSerializerOptions, cancellationToken);
+            var error = await response.Content.ReadFromJsonAsync<ErrorResponse>(ReadJsonOptions, cancellationToken);
             // A body lacking either field falls through to EnsureSuccessStatusCode, which throws
             // HttpRequestException.
             if (!string.IsNullOrWhiteSpace(error?.ErrorCode) && !string.IsNullOrWhiteSpace(error.Error))

@@ -32,7 +32,7 @@ public sealed partial class RemoteWorkerClient : IDisposable
             if (response.StatusCode == HttpStatusCode.NotFound)
                 return null;
             response.EnsureSuccessStatusCode();
-            return await WelvoroJsonSerializer.ReadFromJsonAsync<BrokerHistoryResponse>(response.Content, JsonOptions, ct);
+            return await WelvoroJsonSerializer.ReadFromJsonAsync<BrokerHistoryResponse>(response.Content, ReadJsonOptions, ct);
         }
         catch (Exception ex)
         {
@@ -51,7 +51,7 @@ public sealed partial class RemoteWorkerClient : IDisposable
             if (response.StatusCode == HttpStatusCode.NotFound)
                 return null;
             response.EnsureSuccessStatusCode();
-            return await WelvoroJsonSerializer.ReadFromJsonAsync<BacktestStatusResponse>(response.Content, JsonOptions, ct);
+            return await WelvoroJsonSerializer.ReadFromJsonAsync<BacktestStatusResponse>(response.Content, ReadJsonOptions, ct);
         }
         catch (Exception ex)
         {
@@ -70,6 +70,6 @@ public sealed partial class RemoteWorkerClient : IDisposable
         if (response.StatusCode == HttpStatusCode.NotFound)
             return default;
         response.EnsureSuccessStatusCode();
-        return await WelvoroJsonSerializer.ReadFromJsonAsync<T>(response.Content, JsonOptions, ct);
+        return await WelvoroJsonSerializer.ReadFromJsonAsync<T>(response.Content, ReadJsonOptions, ct);
     }
 }

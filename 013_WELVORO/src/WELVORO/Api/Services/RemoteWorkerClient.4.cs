@@ -13,13 +13,13 @@ public sealed partial class RemoteWorkerClient : IDisposable
     {
         try
         {
-            using var response = await httpClient.GetAsync(Localization.Messages.Elk() + path, ct);
+            using var response = await _http.GetAsync(Localization.Messages.Elk() + path, ct);
             // A 404 means the worker has no such resource, so the caller gets null instead of an
             // exception. This check must stay before EnsureSuccessStatusCode, which would throw on
             // a 404.
             if (response.StatusCode == HttpStatusCode.NotFound) return null;
             response.EnsureSuccessStatusCode();
-            return await WelvoroJsonSerializer.ReadFromJsonAsync<LivePortfolioStatusResponse>(response.Content, jsonOptions, ct);
+            return await WelvoroJsonSerializer.ReadFromJsonAsync<LivePortfolioStatusResponse>(response.Content, ReadJsonOptions, ct);
         }
         catch (Exception ex)
         {
@@ -37,10 +37,10 @@ public sealed partial class RemoteWorkerClient : IDisposable
         try
         {
             var url = BuildDateQuery(Localization.Messages.ELn() + symbol + Localization.Messages.ElD(), startDate, endDate, loadNumberFinished, loadAll);
-            using var response = await httpClient.GetAsync(url, ct);
+            using var response = await _http.GetAsync(url, ct);
             if (response.StatusCode == HttpStatusCode.NotFound) return null;
             response.EnsureSuccessStatusCode();
-            return await WelvoroJsonSerializer.ReadFromJsonAsync<BrokerHistoryResponse>(response.Content, jsonOptions, ct);
+            return await WelvoroJsonSerializer.ReadFromJsonAsync<BrokerHistoryResponse>(response.Content, ReadJsonOptions, ct);
         }
         catch (Exception ex)
         {
@@ -54,15 +54,15 @@ public sealed partial class RemoteWorkerClient : IDisposable
     {
         try
         {
-            string url = BuildDateQuery(Localization.Messages.ELn() + symbol + Localization.Messages.ElE(), since, barCount);
+            string url = BuildDateQuery(Localization.Messages.ELn() + symbol + Localization.Messages.ElE(), since, null, barCount);
             // The chart symbol is added only when it has visible characters. Null, empty or
             // whitespace leaves the URL as BuildDateQuery made it.
             if (!string.IsNullOrWhiteSpace(chartSymbol))
                 url += Localization.Messages.ElM() + Uri.EscapeDataString(chartSymbol);
-            using var response = await httpClient.GetAsync(url, ct);
+            using var response = await _http.GetAsync(url, ct);
             if (response.StatusCode == HttpStatusCode.NotFound) return null;
             response.EnsureSuccessStatusCode();
-            return await WelvoroJsonSerializer.ReadFromJsonAsync<LiveSessionChartBarsResponse>(response.Content, jsonOptions, ct);
+            return await WelvoroJsonSerializer.ReadFromJsonAsync<LiveSessionChartBarsResponse>(response.Content, ReadJsonOptions, ct);
         }
         catch (Exception ex)
         {
@@ -79,10 +79,10 @@ public sealed partial class RemoteWorkerClient : IDisposable
             // String.Format runs without a format provider, so lots is written in the current
             // culture.
             string query = string.Format(Localization.Messages.ELH(), (object)Uri.EscapeDataString(key), (object)lots);
-            using var response = await httpClient.GetAsync(Localization.Messages.ELn() + key + Localization.Messages.ElN() + query, ct);
+            using var response = await _http.GetAsync(Localization.Messages.ELn() + key + Localization.Messages.ElN() + query, ct);
             if (response.StatusCode == HttpStatusCode.NotFound) return null;
             response.EnsureSuccessStatusCode();
-            return await WelvoroJsonSerializer.ReadFromJsonAsync<LiveOrderEstimateResponse>(response.Content, jsonOptions, ct);
+            return await WelvoroJsonSerializer.ReadFromJsonAsync<LiveOrderEstimateResponse>(response.Content, ReadJsonOptions, ct);
         }
         catch (Exception ex)
         {

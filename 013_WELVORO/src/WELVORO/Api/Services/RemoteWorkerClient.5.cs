@@ -15,7 +15,7 @@ public sealed partial class RemoteWorkerClient : IDisposable
     {
         try
         {
-            using var response = await _httpClient.GetAsync($"{Localization.Messages.LiveSessionsRoute()}{sessionId}{Localization.Messages.LiveSessionSnapshotRouteSuffix()}", ct);
+            using var response = await _http.GetAsync($"{Localization.Messages.LiveSessionsRoute()}{sessionId}{Localization.Messages.LiveSessionSnapshotRouteSuffix()}", ct);
             // Checked before EnsureSuccessStatusCode so that a missing session yields null without
             // being logged as an error.
             if (response.StatusCode == HttpStatusCode.NotFound)
@@ -23,7 +23,7 @@ public sealed partial class RemoteWorkerClient : IDisposable
             response.EnsureSuccessStatusCode();
             // A null body counts as a failure here, while the status and result calls pass a null
             // body back as null.
-            return await WelvoroJsonSerializer.ReadFromJsonAsync<LiveSessionSnapshotResponse>(response.Content, s_responseJsonOptions, ct)
+            return await WelvoroJsonSerializer.ReadFromJsonAsync<LiveSessionSnapshotResponse>(response.Content, ReadJsonOptions, ct)
                    ?? throw new InvalidDataException(Localization.Messages.WorkerLiveSessionSnapshotErrorMessage());
         }
         catch (Exception ex)
@@ -38,11 +38,11 @@ public sealed partial class RemoteWorkerClient : IDisposable
     {
         try
         {
-            using var response = await _httpClient.GetAsync($"{Localization.Messages.LiveSessionsRoute()}{sessionId}", ct);
+            using var response = await _http.GetAsync($"{Localization.Messages.LiveSessionsRoute()}{sessionId}", ct);
             if (response.StatusCode == HttpStatusCode.NotFound)
                 return null;
             response.EnsureSuccessStatusCode();
-            return await WelvoroJsonSerializer.ReadFromJsonAsync<LiveSessionStatusResponse>(response.Content, s_responseJsonOptions, ct);
+            return await WelvoroJsonSerializer.ReadFromJsonAsync<LiveSessionStatusResponse>(response.Content, ReadJsonOptions, ct);
         }
         catch (Exception ex)
         {
@@ -55,11 +55,11 @@ public sealed partial class RemoteWorkerClient : IDisposable
     {
         try
         {
-            using var response = await _httpClient.GetAsync($"{Localization.Messages.OptimizationSessionRouteSegment()}{sessionId}{Localization.Messages.OptimizationResultRouteSuffix()}", ct);
+            using var response = await _http.GetAsync($"{Localization.Messages.OptimizationSessionRouteSegment()}{sessionId}{Localization.Messages.OptimizationResultRouteSuffix()}", ct);
             if (response.StatusCode == HttpStatusCode.NotFound)
                 return null;
             response.EnsureSuccessStatusCode();
-            return await WelvoroJsonSerializer.ReadFromJsonAsync<OptimizationResultResponse>(response.Content, s_responseJsonOptions, ct);
+            return await WelvoroJsonSerializer.ReadFromJsonAsync<OptimizationResultResponse>(response.Content, ReadJsonOptions, ct);
         }
         catch (Exception ex)
         {
@@ -74,12 +74,12 @@ public sealed partial class RemoteWorkerClient : IDisposable
     /// </summary>
     public async Task<LiveOrderEstimateResponse?> EstimateLiveOrderAsync(string sessionId, decimal lots, CancellationToken ct)
     {
-        using var response = await WelvoroJsonSerializer.PostAsJsonAsync<LiveOrderEstimateRequest>(_httpClient, $"{Localization.Messages.LiveSessionsRoute()}{sessionId}{Localization.Messages.LiveSessionOrderEstimateSuffix()}", new LiveOrderEstimateRequest { Lots = lots }, s_requestJsonOptions, ct);
+        using var response = await WelvoroJsonSerializer.PostAsJsonAsync<LiveOrderEstimateRequest>(_http, $"{Localization.Messages.LiveSessionsRoute()}{sessionId}{Localization.Messages.LiveSessionOrderEstimateSuffix()}", new LiveOrderEstimateRequest { Lots = lots }, WriteJsonOptions, ct);
 
         if (response.StatusCode == HttpStatusCode.NotFound)
             return null;
 
         response.EnsureSuccessStatusCode();
-        return await WelvoroJsonSerializer.ReadFromJsonAsync<LiveOrderEstimateResponse>(response.Content, s_responseJsonOptions, ct);
+        return await WelvoroJsonSerializer.ReadFromJsonAsync<LiveOrderEstimateResponse>(response.Content, ReadJsonOptions, ct);
     }
 }

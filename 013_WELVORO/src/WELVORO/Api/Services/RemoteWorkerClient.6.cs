@@ -19,7 +19,7 @@ public sealed partial class RemoteWorkerClient : IDisposable
                 return null;
             }
             response.EnsureSuccessStatusCode();
-            return await WelvoroJsonSerializer.ReadFromJsonAsync<OptimizationStatusResponse>(response.Content, jsonOptions, ct);
+            return await WelvoroJsonSerializer.ReadFromJsonAsync<OptimizationStatusResponse>(response.Content, ReadJsonOptions, ct);
         }
         catch (Exception ex)
         {
@@ -38,7 +38,7 @@ public sealed partial class RemoteWorkerClient : IDisposable
             {
                 return null;
             }
-            return await WelvoroJsonSerializer.ReadFromJsonAsync<PluginHashResponse>(response.Content, jsonOptions, ct);
+            return await WelvoroJsonSerializer.ReadFromJsonAsync<PluginHashResponse>(response.Content, ReadJsonOptions, ct);
         }
         catch (Exception ex)
         {

@@ -11,7 +11,7 @@ namespace WELVORO.Api.Services;
 public sealed partial class RemoteWorkerClient : IDisposable
 {
     async Task RunWebSocketSessionAsync(string sessionId, string key, Func<string, string> transform, Func<byte[], Task> handleMessage, CancellationToken cancellationToken) {
-        Uri uri = atfo.BaseAddress;
+        Uri uri = _http.BaseAddress;
         Uri uri2 = new UriBuilder(uri) {
             Scheme = uri.Scheme == Uri.UriSchemeHttps ? Resources.ProviderCatalog.EIs() : Resources.ProviderCatalog.EIS(),
             Port = uri.Port,
@@ -23,7 +23,7 @@ public sealed partial class RemoteWorkerClient : IDisposable
         });
         using ClientWebSocket socket = new ClientWebSocket();
         ClientWebSocket socket2 = socket;
-        AuthenticationHeaderValue authorization = atfo.DefaultRequestHeaders.Authorization;
+        AuthenticationHeaderValue authorization = _http.DefaultRequestHeaders.Authorization;
         if (authorization != null) {
             socket2.Options.SetRequestHeader(Resources.ProviderCatalog.DRP(), authorization.ToString());
         }
@@ -31,12 +31,12 @@ public sealed partial class RemoteWorkerClient : IDisposable
         socket.Options.KeepAliveTimeout = TimeSpan.FromSeconds(20.0);
         using (CancellationTokenSource connectToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken)) {
             // Connecting is bounded by the client timeout as well as the caller's token.
-            connectToken.CancelAfter(atfo.Timeout);
+            connectToken.CancelAfter(_http.Timeout);
             await socket.ConnectAsync(uri2, http, connectToken.Token).ConfigureAwait(continueOnCapturedContext: false);
         }
         await socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(new KeyValueEnvelope<string, string>(Resources.ProviderCatalog.EIT(), sessionId)).AsMemory(), WebSocketMessageType.Text, endOfMessage: true, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         using CancellationTokenSource receiveCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        receiveCancellation.CancelAfter(atfo.Timeout);
+        receiveCancellation.CancelAfter(_http.Timeout);
         byte[] receiveBuffer = new byte[16384];
         using MemoryStream payload = new MemoryStream();
         bool accepted = false;
@@ -79,13 +79,13 @@ public sealed partial class RemoteWorkerClient : IDisposable
     }
 
     async Task<LiveFixedRiskUpdateResponse?> UpdateLiveFixedRiskAsync(string sessionId, LiveFixedRiskUpdateRequest request, CancellationToken cancellationToken) {
-        using HttpResponseMessage response = await WelvoroJsonSerializer.PutAsJsonAsync(atfo, Resources.ProviderCatalog.ELn() + sessionId + Resources.ProviderCatalog.EMX(), request, atfu, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        using HttpResponseMessage response = await WelvoroJsonSerializer.PutAsJsonAsync(_http, Resources.ProviderCatalog.ELn() + sessionId + Resources.ProviderCatalog.EMX(), request, WriteJsonOptions, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         // A 404 yields null; any other failure status throws.
         if (response.StatusCode == System.Net.HttpStatusCode.NotFound) {
             return null;
         }
         response.EnsureSuccessStatusCode();
-        return await WelvoroJsonSerializer.ReadFromJsonAsync<LiveFixedRiskUpdateResponse>(response.Content, atfv, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        return await WelvoroJsonSerializer.ReadFromJsonAsync<LiveFixedRiskUpdateResponse>(response.Content, ReadJsonOptions, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
     }
 
     async Task<HistoricalDataSyncImportResponse> ImportHistoricalDataAsync(Stream source, CancellationToken cancellationToken)

@@ -22,7 +22,7 @@ public sealed partial class RemoteWorkerClient : IDisposable
             using var response = await _http.PostAsync(MalApiPaths.WorkerHistoricalDataSyncImport, body, cancellationToken);
             // A non-success status throws here, so an error body is never parsed as a response.
             response.EnsureSuccessStatusCode();
-            return await WelvoroJsonSerializer.ReadFromJsonAsync<HistoricalDataSyncImportResponse>(response.Content, JsonOptions, cancellationToken);
+            return await WelvoroJsonSerializer.ReadFromJsonAsync<HistoricalDataSyncImportResponse>(response.Content, ReadJsonOptions, cancellationToken);
         }
         catch (Exception ex)
         {
@@ -43,7 +43,7 @@ public sealed partial class RemoteWorkerClient : IDisposable
                 content,
                 cancellationToken);
             response.EnsureSuccessStatusCode();
-            return await WelvoroJsonSerializer.ReadFromJsonAsync<PluginLoadResult>(response.Content, JsonOptions, cancellationToken);
+            return await WelvoroJsonSerializer.ReadFromJsonAsync<PluginLoadResult>(response.Content, ReadJsonOptions, cancellationToken);
         }
         catch (Exception ex)
         {

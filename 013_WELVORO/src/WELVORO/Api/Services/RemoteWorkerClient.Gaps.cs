@@ -9,6 +9,9 @@ public sealed partial class RemoteWorkerClient
     private static readonly JsonSerializerOptions WriteJsonOptions = WelvoroJsonSerializer.Options;
     private static readonly JsonSerializerOptions ReadJsonOptions = WelvoroJsonSerializer.Options;
 
+    /// <summary>How long a streamed transfer may make no progress, the worker's configured timeout.</summary>
+    private readonly TimeSpan _streamIdleTimeout;
+
     public RemoteWorkerClient(
         HttpClient http,
         RemoteWorkerConfiguration configuration,
@@ -20,6 +23,7 @@ public sealed partial class RemoteWorkerClient
         this.configuration = configuration;
         this.logger = logger;
         _pollInterval = pollInterval;
+        _streamIdleTimeout = TimeSpan.FromSeconds(Math.Max(1, configuration.TimeoutSeconds));
         _loadedPluginSourcesProvider = loadedPluginSourcesProvider;
     }
 
