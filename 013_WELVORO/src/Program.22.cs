@@ -86,8 +86,8 @@ public partial class Program
 
             // The worker's JSON is passed through unchanged rather than deserialized and
             // re-serialized here.
-            return RawJsonResult(
-                await remoteWorkerClient.GetRawAsync("chart-indicator-catalog", default));
+            return ToProxyResult(
+                await remoteWorkerClient.ProxyGetAsync("chart-indicator-catalog", default));
         }
 
         return Results.Ok(chartIndicatorCatalogService.GetCatalog());
@@ -111,8 +111,8 @@ public partial class Program
                     statusCode: StatusCodes.Status503ServiceUnavailable);
             }
 
-            return RawJsonResult(
-                await remoteWorkerClient.GetRawAsync("trading-systems", default));
+            return ToProxyResult(
+                await remoteWorkerClient.ProxyGetAsync("trading-systems", default));
         }
 
         return Results.Ok(tradingSystemsService.GetCatalog());
@@ -148,8 +148,8 @@ public partial class Program
             // The worker takes name as systemType and mode as systemVersion. Escaping keeps
             // reserved characters from splitting the query, so "a&b" is sent as "a%26b".
             var queryString = $"systemType={Uri.EscapeDataString(name)}&systemVersion={Uri.EscapeDataString(mode)}";
-            return RawJsonResult(
-                await remoteWorkerClient.GetRawAsync($"trading-system-examples/{Uri.EscapeDataString(id)}?{queryString}", default));
+            return ToProxyResult(
+                await remoteWorkerClient.ProxyGetAsync($"trading-system-examples/{Uri.EscapeDataString(id)}?{queryString}", default));
         }
 
         try

@@ -15,7 +15,7 @@ public class ManagerSecurityTests
     public void TheShippedSettingsGiveALoopbackOnlyListener()
     {
         var settings = new ConfigurationBuilder()
-            .AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json"), optional: false)
+            .AddJsonFile(ShippedSettings(), optional: false)
             .Build();
         BrokerManagerSecurityBoundary.RejectAlternateListenerConfiguration(settings, []);
         var configuration = settings.Get<WelvoroConfiguration>()!;
@@ -29,6 +29,14 @@ public class ManagerSecurityTests
         Assert.False(boundary.IsHostAllowed(new HostString("example.com:5110")));
         Assert.True(boundary.IsOriginAllowed("http://localhost:3000"));
         Assert.False(boundary.IsOriginAllowed("https://example.com"));
+    }
+
+    // The API's settings file lands in the same test output folder, so the manager's is read where it ships.
+    private static string ShippedSettings()
+    {
+        var folder = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(folder.FullName, "WELVORO.slnx"))) folder = folder.Parent!;
+        return Path.Combine(folder.FullName, "WELVORO.Manager", "appsettings.json");
     }
 
     [Fact]

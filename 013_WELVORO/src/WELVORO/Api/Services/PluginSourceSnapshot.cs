@@ -1,9 +1,9 @@
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The plug-in hashes a worker must hold and the sources sent with them. Null hashes ask for
-/// none; null sources mean a requested hash matched no loaded plug-in.
+/// The plugin hashes a worker run requires and the sources sent with it; null Payloads means a
+/// required source could not be matched to a loaded plugin.
 /// </summary>
-internal sealed record PluginSourceSnapshot(
+public sealed record PluginSourceSnapshot(
     IReadOnlyDictionary<string, string>? RequiredHashes,
-    IReadOnlyList<LoadedPluginSourcePayload>? Sources);
+    IReadOnlyList<LoadedPluginSourcePayload>? Payloads);

@@ -11,20 +11,7 @@ using System.Security.Cryptography;
 using System.Text;
 using WELVORO.Api.Models;
 using WELVORO.Api.Services;
-using WELVORO.PluginSdk;
 using Serilog;
-
-namespace WELVORO.Api.Services
-{
-    public sealed record LoadedPluginSourcePayload
-    {
-        private readonly string _sourcePath;
-        private readonly string _content;
-        private readonly string _displayPath;
-        private readonly string _origin;
-        private readonly IReadOnlyList<LoadedPluginSourceFile> _files;
-    }
-}
 
 namespace Analytics.Series
 {
