@@ -22,10 +22,18 @@ public sealed class ApiHost : IAsyncDisposable
         host.BaseUrl = new Uri($"http://127.0.0.1:{port}");
         var createApp = typeof(McpServerControlService).Assembly.GetType("Program")!
             .GetMethod("CreateApp", BindingFlags.NonPublic | BindingFlags.Static)!;
-        host.App = (WebApplication)createApp.Invoke(null, [args.Concat(["--Api:HttpPort=" + port, "--DataFolder=" + host.DataFolder]).ToArray()])!;
+        host.App = (WebApplication)createApp.Invoke(null, [args.Concat(["--contentRoot=" + ShippedFolder(), "--Api:HttpPort=" + port, "--DataFolder=" + host.DataFolder]).ToArray()])!;
         await host.App.StartAsync();
         host.Http = new HttpClient { BaseAddress = host.BaseUrl };
         return host;
+    }
+
+    // The manager's settings file lands in the same test output folder, so the API's is read where it ships.
+    private static string ShippedFolder()
+    {
+        var folder = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(folder.FullName, "WELVORO.slnx"))) folder = folder.Parent!;
+        return Path.Combine(folder.FullName, "WELVORO.Api");
     }
 
     private static int FreePort()
