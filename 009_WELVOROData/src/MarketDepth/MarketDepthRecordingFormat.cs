@@ -168,6 +168,53 @@ public static class MarketDepthRecordingFormat
         return bytes;
     }
 
+    /// <summary>
+    /// Reads the header that <see cref="EncodeHeader"/> writes at the start of the stream. Returns
+    /// null when the magic, version, length or checksum does not match.
+    /// </summary>
+    internal static MarketDepthRecordingHeader? ReadHeader(Stream stream, string path, out int headerLength)
+    {
+        headerLength = 0;
+        stream.Position = 0;
+        Span<byte> fixedPart = stackalloc byte[FixedHeaderBytes];
+        if (!ReadExactly(stream, fixedPart) || !fixedPart[..4].SequenceEqual(FileMagic))
+            return null;
+        var version = BinaryPrimitives.ReadUInt16LittleEndian(fixedPart[4..]);
+        int totalBytes = BinaryPrimitives.ReadUInt16LittleEndian(fixedPart[6..]);
+        if (version is not (Version or FractionalQuantityVersion) || totalBytes < FixedHeaderBytes + 6)
+            return null;
+        var bytes = new byte[totalBytes];
+        fixedPart.CopyTo(bytes);
+        if (!ReadExactly(stream, bytes.AsSpan(FixedHeaderBytes)))
+            return null;
+        if (ComputeCrc32C(bytes.AsSpan(0, totalBytes - 4)) != BinaryPrimitives.ReadUInt32LittleEndian(bytes.AsSpan(totalBytes - 4)))
+            return null;
+
+        var offset = FixedHeaderBytes;
+        int providerLength = bytes[offset++];
+        if (offset + providerLength + 1 > totalBytes - 4)
+            return null;
+        var provider = System.Text.Encoding.UTF8.GetString(bytes, offset, providerLength);
+        offset += providerLength;
+        int symbolLength = bytes[offset++];
+        if (offset + symbolLength != totalBytes - 4 || bytes[9] > MaxPriceScale)
+            return null;
+        var priceScale = bytes[8];
+        var tickScaled = BinaryPrimitives.ReadInt64LittleEndian(bytes.AsSpan(16));
+        headerLength = totalBytes;
+        return new MarketDepthRecordingHeader
+        {
+            SizeScale = PowerOfTen(bytes[9]),
+            Provider = provider,
+            Symbol = System.Text.Encoding.UTF8.GetString(bytes, offset, symbolLength),
+            PriceScale = priceScale,
+            TickSize = tickScaled > 0 && priceScale <= MaxPriceScale ? UnscalePrice(tickScaled, priceScale) : null,
+            Levels = BinaryPrimitives.ReadUInt16LittleEndian(bytes.AsSpan(10)),
+            Date = YmdToDate(BinaryPrimitives.ReadInt32LittleEndian(bytes.AsSpan(12))),
+            CreatedUnixMilliseconds = BinaryPrimitives.ReadInt64LittleEndian(bytes.AsSpan(24))
+        };
+    }
+
     internal static void ValidateHeader(MarketDepthRecordingHeader header)
     {
         ArgumentNullException.ThrowIfNull(header);
