@@ -12,7 +12,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         List<Bar> orderedBars = barsBySymbol
             .SelectMany(bucket => bucket.Value)
             .Where(IsAggregatedBar)
-            .OrderByDescending(bar => bar.Duration)
+            .OrderByDescending(bar => bar.Timeframe.ToTimeSpan())
             .ThenBy(bar => bar.Symbol.ToString(), StringComparer.Ordinal)
             .ThenBy(bar => bar.Timestamp)
             .ToList();

@@ -229,7 +229,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         // Removing and re-adding moves a replaced task to the end of the dispatch order and gives
         // it a new fired-date state.
         ww.RemoveAll(candidate => candidate.Name == name);
-        ww.Add(new ScheduledCall
+        ww.Add(new DailyCallback
         {
             Name = name,
             TimeOfDay = timeOfDay,
@@ -265,7 +265,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
             return;
         }
         // Invoke callbacks in declaration order.
-        foreach (ScheduledCall call in ww)
+        foreach (DailyCallback call in ww)
         {
             // Hasn't fired today?
             if (!(barTimeUtc.Date > call.LastFiredDate))
@@ -308,7 +308,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         }
         // Timers are matched by delegate equality. Passing a new closure each time creates a new
         // timer instead of restarting the old one.
-        RegisteredTimer? registered = wx.FirstOrDefault(candidate => candidate.Callback == callback);
+        NativeTimer? registered = wx.FirstOrDefault(candidate => candidate.Callback == callback);
         if (registered != null)
         {
             // xa is incremented only on a stopped-to-running transition, so restarting a running
@@ -328,7 +328,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         // Ids are taken from wz and incremented. Stopped timers stay in wx, so their ids are
         // reused on restart and never reissued.
         int nativeId = wz++;
-        var replacement = new RegisteredTimer
+        var replacement = new NativeTimer
         {
             NativeId = nativeId,
             Interval = interval,
@@ -345,7 +345,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     /// <summary>Stops the native timer registered for one closure.</summary>
     public void StopTimer(Action callback)
     {
-        RegisteredTimer? registered = wx.FirstOrDefault(candidate => candidate.Callback == callback);
+        NativeTimer? registered = wx.FirstOrDefault(candidate => candidate.Callback == callback);
         // Stopping an unknown callback does nothing.
         if (registered == null)
         {
@@ -365,7 +365,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     public void StopAllTimers()
     {
         // Entries stay in wx, so a later StartTimer with the same callback reuses its native id.
-        foreach (RegisteredTimer registered in wx)
+        foreach (NativeTimer registered in wx)
         {
             registered.IsRunning = false;
         }

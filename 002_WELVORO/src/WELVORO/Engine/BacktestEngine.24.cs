@@ -131,10 +131,10 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
 
         FinalizeExecutionAudits();
         var trades = NormalizeReportedTrades(wj.AllTrades
-            .Select(trade => ConvertTradeToReportingCurrency(trade, config.ReportingCurrency, evaluatedUtc))
+            .Select(trade => ConvertTradeToReportingCurrency(trade, config.PortfolioReportingCurrency, evaluatedUtc))
             .ToArray());
 
-        var exits = trades.Where(static trade => trade.Closed).ToList();
+        var exits = trades.Where(static trade => !trade.IsOpen).ToList();
         var grossProfits = ClosedTradeGrossProfits(trades);
         // A zero gross profit counts as a win.
         var wins = grossProfits.Where(static p => p >= 0m).ToList();
@@ -158,14 +158,17 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
             .Concat(yz)
             .Concat(settlements
                 .Select(settlement => new TimeWeightedTradeProfitPoint(
-                    settlement.Timestamp,
-                    settlement.ReportingCurrencyAmount)));
+                    settlement.SettledAtUtc,
+                    settlement.ReportingAmount)));
 
         var executionAccounts = wj.GetExecutionAccountSnapshots(GetPositionNotionalValue)
-            .Select(static account => new BacktestExecutionAccountResult(
-                account.AccountId, account.AccountCurrency, account.SettlementCurrency,
-                account.UsesCrossCurrencyExecution, account.Balance, account.OpenPositionPnL,
-                account.Equity, account.RealizedPnL, account.UnrealizedPnL, account.ReportedCommission))
+            .Select(static account => new BacktestExecutionAccountResult
+            {
+                Id = account.Id, BrokerId = account.BrokerId, BrokerAccountId = account.BrokerAccountId,
+                AccountCurrency = account.AccountCurrency, AccountingMode = account.AccountingMode,
+                TotalMarginCalculationMode = account.TotalMarginCalculationMode, StartingCash = account.StartingCash,
+                Cash = account.Cash, Equity = account.Equity, UsedMargin = account.UsedMargin, StoppedOut = account.StoppedOut
+            })
             .ToList();
 
         // With no losses, ProfitFactor is decimal.MaxValue if there is any profit, otherwise 0.

@@ -160,7 +160,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     {
         // The symbol is checked before any equity is computed, so an invalid symbol throws instead
         // of yielding a partial figure.
-        ValidateSymbol(symbol);
+        EnsureRegisteredInstrument(symbol);
         return wj.GetAccountEquityUsingClosePrices(symbol, GetPositionClosePrice);
     }
 }

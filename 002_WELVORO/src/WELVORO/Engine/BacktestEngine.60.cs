@@ -16,7 +16,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     {
         // Ordinal sort makes load and replay order independent of input order and culture.
         var orderedSymbols = symbols
-            .OrderBy(s => s.Symbol.Value, StringComparer.Ordinal)
+            .OrderBy(s => s.Symbol.ToString(), StringComparer.Ordinal)
             .ToList();
 
         DateTime runStartForIndicators;
@@ -41,7 +41,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
             orderedSymbols.Count);
 
         // ToDictionary throws if two entries share a Symbol.
-        var symbolTimeframes = orderedSymbols.ToDictionary(s => s.Symbol, s => s.Timeframe);
+        var symbolTimeframes = orderedSymbols.ToDictionary(s => s.Symbol, s => s.DataResolution);
 
         RunInternalAsync(
             barsBySymbol,

@@ -68,7 +68,7 @@ namespace WELVORO.Engine
 
                 algorithm.Initialize(this);
                 algorithm.SkipIndicatorUpdateInOnBar =
-                    config.AlgorithmDispatchMode == AlgorithmDispatchMode.IndicatorUpdateOnly;
+                    config.AlgorithmDispatchMode == AlgorithmDispatchMode.GroupedDataSlice;
                 _messageBus.Publish(new StartEvent(config.StartDate));
                 algorithm.OnStart();
                 MarkRunStarted();
@@ -137,7 +137,7 @@ namespace WELVORO.Engine
                 _warmupStarted = true;
 
                 var symbolsToWarmup = config.Symbols
-                                            .Where(x => string.IsNullOrWhiteSpace(x.Ticker) == false)
+                                            .Where(x => string.IsNullOrWhiteSpace(x.Symbol.Ticker) == false)
                                             .ToList();
                 RegisterWarmupSymbols(symbolsToWarmup);
 

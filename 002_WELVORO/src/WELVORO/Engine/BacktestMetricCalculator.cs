@@ -70,4 +70,9 @@ public static class BacktestMetricCalculator
 }
 
 /// <summary>Immutable source data for one backtest trade's time-weighted performance calculation.</summary>
-public readonly record struct TimeWeightedTradeProfitPoint(DateTime TradeTime, decimal NetProfit);
+public readonly record struct TimeWeightedTradeProfitPoint(DateTime TradeTime, decimal NetProfit)
+{
+    /// <summary>A closed trade's net profit, in the reporting currency when it has one, at its entry time.</summary>
+    public static TimeWeightedTradeProfitPoint FromTrade(Trade trade) =>
+        new(trade.EntryTime, trade.NetProfitReportingCurrency ?? trade.NetProfit.GetValueOrDefault());
+}

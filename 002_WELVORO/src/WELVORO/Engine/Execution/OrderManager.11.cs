@@ -82,7 +82,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
  
          // The latest call wins, and no check is made that the timestamp is newer than the stored
          // quote.
-         crd[symbol] = new SubmissionQuote(timestamp, bid, ask);
+         crd[symbol] = new Q(timestamp, bid, ask);
      }
  
      public void SetClosePriceFunction(Func<Position, decimal> getCurrentClosePrice)
@@ -389,7 +389,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
             throw new ArgumentOutOfRangeException(nameof(maximumQuantity));
         }
 
-        cpt[symbol] = new LiveBrokerQuantityContract(
+        cpt[symbol] = new SymbolQuantityRules(
             unitsPerLot,
             quantityUnit,
             quantityStep,

@@ -3,7 +3,7 @@ namespace WELVORO.Engine.Execution;
 
 public sealed partial class OrderManager : IOrderExecutionContext
 {
-    private TargetHoldingsOrderConstraints GetConstraintsOrThrow(Symbol symbol)
+    private SymbolQuantityRules GetConstraintsOrThrow(Symbol symbol)
     {
         ValidateSymbol(symbol);
         if (!cpt.TryGetValue(symbol, out var constraints)) throw new InvalidOperationException($"No order quantity constraints are registered for {symbol}.");
@@ -43,11 +43,11 @@ public sealed partial class OrderManager : IOrderExecutionContext
             // falls through to an Open order of normalized size.
             if (requestedSignedQuantity == 0m && cra.Count != 0 && cpl.TryGetValue(symbol, out var trade) && cra.Contains(trade.Id))
             {
-                var closeOrder = Order.Market(symbol, Math.Abs(delta), direction, submittedTime, OrderIntent.Close);
+                var closeOrder = Order.Market(symbol, Math.Abs(delta), direction, submittedTime, OrderIntent.Exit);
                 if (FindClosingTradeId(closeOrder).HasValue) return [SubmitOrder(closeOrder)];
             }
             var qty = NormalizeTargetOrderQuantity(symbol, Math.Abs(delta)); if (qty == 0m) return Array.Empty<Order>();
-            return [SubmitOrder(Order.Market(symbol, qty, direction, submittedTime, OrderIntent.Open))];
+            return [SubmitOrder(Order.Market(symbol, qty, direction, submittedTime, OrderIntent.Entry))];
         }
         var hedges = coz.GetHedgePositions(symbol).OrderBy(h => h.Id).ToArray();
         decimal target;
@@ -82,8 +82,8 @@ public sealed partial class OrderManager : IOrderExecutionContext
         }
         var orders = new List<Order>(close.Count + (remaining > 0m ? 1 : 0));
         // Close orders come first, in Id order, followed by the single open order.
-        foreach (var h in close.OrderBy(p => p.Id)) { orders.Add(Order.Market(symbol, h.Quantity, h.IsLong ? OrderDirection.Sell : OrderDirection.Buy, submittedTime, OrderIntent.Close, h.Id)); }
-        if (remaining > 0m) { orders.Add(Order.Market(symbol, remaining, targetDirection == TradeDirection.Long ? OrderDirection.Buy : OrderDirection.Sell, submittedTime, OrderIntent.Open)); }
+        foreach (var h in close.OrderBy(p => p.Id)) { orders.Add(Order.Market(symbol, h.Quantity, h.IsLong ? OrderDirection.Sell : OrderDirection.Buy, submittedTime, OrderIntent.Exit, h.Id)); }
+        if (remaining > 0m) { orders.Add(Order.Market(symbol, remaining, targetDirection == TradeDirection.Long ? OrderDirection.Buy : OrderDirection.Sell, submittedTime, OrderIntent.Entry)); }
         return SubmitOrders(orders);
     }
 }

@@ -103,10 +103,9 @@ public sealed partial class OrderManager : IOrderExecutionContext
 
         public override int GetHashCode()
         {
-            // Hash and equality both read cwj and a, not the printed ScopeIdentity and GroupId.
-            // Keep these two methods over the same pair so that keys comparing equal always hash
-            // alike.
-            return (EqualityComparer<string>.Default.GetHashCode(cwj) * -1521134295) + EqualityComparer<string>.Default.GetHashCode(a);
+            // Hash and equality both read ScopeIdentity and GroupId. Keep these two methods over the
+            // same pair so that keys comparing equal always hash alike.
+            return (EqualityComparer<string>.Default.GetHashCode(ScopeIdentity) * -1521134295) + EqualityComparer<string>.Default.GetHashCode(GroupId);
         }
 
         public override bool Equals(object obj)
@@ -116,7 +115,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
 
         public bool Equals(N other)
         {
-            return EqualityComparer<string>.Default.Equals(cwj, other.cwj) && EqualityComparer<string>.Default.Equals(a, other.a);
+            return EqualityComparer<string>.Default.Equals(ScopeIdentity, other.ScopeIdentity) && EqualityComparer<string>.Default.Equals(GroupId, other.GroupId);
         }
 
         public void Deconstruct(out string ScopeIdentity, out string GroupId)

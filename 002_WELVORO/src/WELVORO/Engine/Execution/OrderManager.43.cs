@@ -12,9 +12,9 @@ public sealed partial class OrderManager : IOrderExecutionContext
         {
             // Two quotes are equal only when all three stored fields match. The DateTime
             // comparison uses ticks alone and ignores Kind.
-            return EqualityComparer<DateTime>.Default.Equals(cwz, other.cwz)
-                && EqualityComparer<decimal>.Default.Equals(cxa, other.cxa)
-                && EqualityComparer<decimal>.Default.Equals(a, other.a);
+            return EqualityComparer<DateTime>.Default.Equals(Timestamp, other.Timestamp)
+                && EqualityComparer<decimal>.Default.Equals(Bid, other.Bid)
+                && EqualityComparer<decimal>.Default.Equals(Ask, other.Ask);
         }
 
         /// <summary>

@@ -66,6 +66,12 @@ public sealed class RunEntityIdScope : IDisposable
     }
 
     /// <summary>Next planned raft entity id. Uses the run scope when open; otherwise the caller fallback.</summary>
+    /// <summary>
+    /// Switches the open scope to database entity ids, which the database assigns, so the scope
+    /// hands out TCN id 0 meanwhile.
+    /// </summary>
+    public static void SwitchDbMode(bool active) => SetScopedTcnEntityIdsActive(active);
+
     internal static long NextPlannedEntityId(ref long fallbackPlannedCounter)
     {
         var scope = Current.Value;
