@@ -86,6 +86,19 @@ public class BacktestEngineTests
         Assert.Contains("NativePortfolioAccountObservation", error!.StackTrace);
     }
 
+    [Fact]
+    public async Task WithTheFileLoaderTheRunStopsAtTheDataPathsHiddenTable()
+    {
+        // The API joins the engine with the file loader, whose asset-class folder names come from
+        // the hidden App.Text string table.
+        var engine = new BacktestEngine(new FileDataLoader(Path.GetTempPath()), new EventBus());
+
+        var error = await Record.ExceptionAsync(() => engine.RunAsync(new MovingAverageCrossoverAlgorithm { FastPeriod = 3, SlowPeriod = 6 }, Config()));
+
+        Assert.Contains("App.Text.StringTable", error!.StackTrace);
+        Assert.Contains("FetchInitialTradeableSymbolDataAsync", error.StackTrace);
+    }
+
     [Theory]
     [InlineData(0, 5)]
     [InlineData(5, 5)]

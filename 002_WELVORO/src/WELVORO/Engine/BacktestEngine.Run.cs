@@ -55,6 +55,11 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
             throw new InvalidOperationException($"Backtest configuration invalid: EndDate '{config.EndDate:O}' must be after StartDate '{config.StartDate:O}'.");
         if (config.HistoricalQuoteExecution is not null || config.ContinuousPriceMode == ContinuousPriceMode.AdjustedSeries || config.ExecutionAccounts.Any(account => account.EnableSwaps))
             throw new NotSupportedException("Historical quote execution, back-adjusted continuous futures and swap financing are not run by this engine.");
+        var reporting = config.PortfolioReportingCurrency;
+        if (config.CurrencyConversionRoutes.Count != 0
+            || config.ExecutionAccounts.Any(account => !string.Equals(account.AccountCurrency, reporting, StringComparison.OrdinalIgnoreCase))
+            || config.Symbols.Any(symbol => symbol.ProfitCurrency.Length != 0 && !string.Equals(symbol.ProfitCurrency, reporting, StringComparison.OrdinalIgnoreCase)))
+            throw new NotSupportedException($"Accounts and instruments in currencies other than the reporting currency {reporting} need currency conversion, which this engine does not run.");
 
         ResetState();
         xp = config;
