@@ -214,6 +214,9 @@ internal sealed class HistoricalQuoteProvider : IQuoteProvider
         return TimeSpan.FromHours(1);
     }
 
+    public void RefreshQuotes(SimulatedSymbol symbol, DateTime fromUtc, DateTime toUtc) =>
+        EnsureLoaded(symbol, fromUtc, toUtc, CancellationToken.None);
+
     private void EnsureLoaded(SimulatedSymbol symbol, DateTime fromUtc, DateTime toUtc, CancellationToken cancellationToken)
     {
         var from = DateTime.SpecifyKind(fromUtc, DateTimeKind.Utc);

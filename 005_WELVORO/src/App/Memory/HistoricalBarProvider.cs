@@ -36,6 +36,11 @@ namespace App.Memory
         /// Returns the timestamp one second after the provided time.
         /// </summary>
         DateTime? GetNextExpiry(IReadOnlyCollection<SimulatedSymbol> instruments, DateTime afterUtc);
+
+        /// <summary>
+        /// Loads the quotes of a UTC range ahead of the reads that follow.
+        /// </summary>
+        void RefreshQuotes(SimulatedSymbol instrument, DateTime fromUtc, DateTime toUtc);
     }
 }
 
@@ -104,6 +109,11 @@ namespace App.Marketdata
             // Never null; it steps one second, matching the StreamQuotes cadence. 10:00:00 gives
             // 10:00:01.
             return DateTime.SpecifyKind(afterUtc, DateTimeKind.Utc).AddSeconds(1);
+        }
+
+        // Synthetic quotes are computed on demand, so there is nothing to load ahead.
+        public void RefreshQuotes(SimulatedSymbol instrument, DateTime fromUtc, DateTime toUtc)
+        {
         }
     }
 }

@@ -22,7 +22,7 @@ internal sealed class SyntheticPriceGenerator
     }
 
     /// <summary>Builds the venue's instrument for a contract; its cycle phases come from the seed and id.</summary>
-    public SimulatedSymbol CreateInstrument(SimulationInstrumentContract contract, int symbolId)
+    public SimulatedSymbol CreateInstrument(SimulationInstrumentContract contract, long symbolId)
     {
         ArgumentNullException.ThrowIfNull(contract);
         var random = new XorShiftRandom(Mix(seed, (ulong)symbolId));

@@ -142,7 +142,7 @@ public sealed partial class SimulatedTradingVenue : IDisposable
 				state.MboLevels = 0;
 				state.MboOrders = 0;
 				state.MboSeeded = false;
-				state.Mbo.Clear();
+				state.Mbo.Reset();
 			}
 		}
 

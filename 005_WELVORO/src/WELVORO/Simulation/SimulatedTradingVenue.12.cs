@@ -141,7 +141,7 @@ public sealed partial class SimulatedTradingVenue : IDisposable
         var day = cursor.Day;
         // CompletedSteps counts finished steps, so the step just advanced is one less.
         var step = cursor.CompletedSteps - 1;
-        if (!day.Plan.ContainsStep(step))
+        if (!day.Plan.IsOpenAt(step))
         {
             return;
         }
@@ -171,7 +171,7 @@ public sealed partial class SimulatedTradingVenue : IDisposable
         EmitExecutionEvents(subscription, cursor, timestampMilliseconds, events);
         if (subscription.MboRefs > 0)
         {
-            subscription.Mbo.ApplyStep(cursor, prints, 60);
+            subscription.Mbo.RefreshLevels(cursor, prints, 60);
             subscription.MboDirty = true;
         }
         subscription.DepthDirty = true;

@@ -138,7 +138,7 @@ public sealed partial class SimulatedTradingVenue
         var symbol = GetSeries(symbolId);
         var start = DateTimeOffset.FromUnixTimeMilliseconds(fromMs).UtcDateTime;
         var end = DateTimeOffset.FromUnixTimeMilliseconds(toMs).UtcDateTime;
-        await foreach (var quote in calendar.GetQuotesAsync(symbol, start, end, token).ConfigureAwait(false))
+        await foreach (var quote in calendar.StreamQuotes(symbol, start, end, token).ConfigureAwait(false))
         {
             // Checked again for each quote, so the loop stops between items even while the source
             // keeps yielding.

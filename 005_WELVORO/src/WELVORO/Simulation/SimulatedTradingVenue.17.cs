@@ -26,12 +26,12 @@ public sealed partial class SimulatedTradingVenue : IDisposable
         // ms start give 60000.
         var currentBarTime = FloorToInterval(DateTimeOffset.FromUnixTimeMilliseconds(fromTimestamp).UtcDateTime, barInterval);
         var endTime = DateTimeOffset.FromUnixTimeMilliseconds(toTimestamp).UtcDateTime;
-        calendar.Preload(symbol, currentBarTime, endTime);
+        calendar.RefreshQuotes(symbol, currentBarTime, endTime);
 
         while (currentBarTime < endTime)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var bar = calendar.GetBar(symbol, currentBarTime, barInterval);
+            var bar = calendar.GetTermQuote(symbol, currentBarTime, barInterval);
             // A missing bar is skipped, and yielding keeps long gaps from running synchronously.
             if (bar.HasValue == false)
             {

@@ -7,6 +7,7 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
+using App.Collections;
 using App.Memory;
 using Localization;
 using OpenAPI.Net;
@@ -216,7 +217,7 @@ public sealed partial class SimulatedTradingVenue : IDisposable
         long toTimestamp,
         [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
-        GetSymbol(symbolId);
+        GetSeries(symbolId);
 
         var start = DateTimeOffset.FromUnixTimeMilliseconds(Math.Min(fromTimestamp, toTimestamp)).UtcDateTime;
         var end = DateTimeOffset.FromUnixTimeMilliseconds(Math.Max(fromTimestamp, toTimestamp)).UtcDateTime;
@@ -225,7 +226,7 @@ public sealed partial class SimulatedTradingVenue : IDisposable
         while (cursor < end)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            OHLC bar = ResolveOHLC(symbolId, cursor);
+            Quote2 bar = GetQuote(symbolId, cursor);
             await Task.Yield();
             // The price is scaled by 100000 and rounded, so 1.23456 becomes 123456. One sample is
             // taken per minute, and end is exclusive.

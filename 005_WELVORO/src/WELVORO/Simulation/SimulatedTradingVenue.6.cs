@@ -497,7 +497,7 @@ public sealed partial class SimulatedTradingVenue : IDisposable
             sourceAmount,
             quote.Bid,
             quote.Ask,
-            route.Direction == CurrencyConversionDirection.BaseToAccountCurrency);
+            route.Direction == CurrencyConversionDirection.InverseQuoteToBase);
     }
 
     /// <summary>

@@ -339,7 +339,7 @@ public sealed partial class SimulatedTradingVenue : IDisposable
         if (entryProtection
                 .Kind ==
             BrokerEntryProtectionKind
-                .RelativeDistance)
+                .RelativeDistances)
         {
             if (entryProtection
                     .StopLoss
@@ -372,7 +372,7 @@ public sealed partial class SimulatedTradingVenue : IDisposable
         if (entryProtection
                 .Kind !=
             BrokerEntryProtectionKind
-                .AbsolutePrice)
+                .AbsolutePrices)
         {
             throw new
                 InvalidDataException(
@@ -454,7 +454,7 @@ public sealed partial class SimulatedTradingVenue : IDisposable
         if (entryProtection
                 .Kind ==
             BrokerEntryProtectionKind
-                .AbsolutePrice)
+                .AbsolutePrices)
         {
             return
                 (
@@ -484,7 +484,7 @@ public sealed partial class SimulatedTradingVenue : IDisposable
         if (entryProtection
                 .Kind !=
             BrokerEntryProtectionKind
-                .RelativeDistance
+                .RelativeDistances
             || !side.HasValue)
         {
             return (null, null);

@@ -37,8 +37,8 @@ public sealed partial class SimulatedTradingVenue : IDisposable
 
         foreach (var order in snapshot.OpenOrdersBase64)
         {
-            var parsed = Parse<ProtoOAOrder>(order, ProtoOAOrder.Parser, "open order");
-            NormalizeOrder(parsed, expectOpen: true);
+            var parsed = DecodeMessage<ProtoOAOrder>(order, ProtoOAOrder.Parser, "open order");
+            ValidateOrder(parsed, isPendingOrder: true);
 
             if (!ordersById.TryAdd(parsed.OrderId, parsed.Clone()))
                 throw new InvalidDataException($"Duplicate open order {parsed.OrderId} in simulation state.");
@@ -46,7 +46,7 @@ public sealed partial class SimulatedTradingVenue : IDisposable
 
         foreach (var position in snapshot.OpenPositionsBase64)
         {
-            var parsed = Parse<ProtoOAPosition>(position, ProtoOAPosition.Parser, "position");
+            var parsed = DecodeMessage<ProtoOAPosition>(position, ProtoOAPosition.Parser, "position");
             if (!positionsById.TryAdd(parsed.PositionId, parsed.Clone()))
                 throw new InvalidDataException($"Duplicate open position {parsed.PositionId} in simulation state.");
         }
@@ -58,8 +58,8 @@ public sealed partial class SimulatedTradingVenue : IDisposable
         var knownOrderIds = new HashSet<long>();
         foreach (var order in snapshot.OrderHistoryBase64)
         {
-            var parsed = Parse<ProtoOAOrder>(order, ProtoOAOrder.Parser, "order history entry");
-            NormalizeOrder(parsed, expectOpen: false);
+            var parsed = DecodeMessage<ProtoOAOrder>(order, ProtoOAOrder.Parser, "order history entry");
+            ValidateOrder(parsed, isPendingOrder: false);
             if (!knownOrderIds.Add(parsed.OrderId))
                 throw new InvalidDataException($"Duplicate order history entry {parsed.OrderId} in simulation state.");
             openOrders.Add(parsed);
@@ -68,8 +68,8 @@ public sealed partial class SimulatedTradingVenue : IDisposable
         var knownDealIds = new HashSet<long>();
         foreach (var deal in snapshot.DealHistoryBase64)
         {
-            var parsed = Parse<ProtoOADeal>(deal, ProtoOADeal.Parser, "deal history entry");
-            Validate(parsed);
+            var parsed = DecodeMessage<ProtoOADeal>(deal, ProtoOADeal.Parser, "deal history entry");
+            ValidateDeal(parsed);
             if (!knownDealIds.Add(parsed.DealId))
                 throw new InvalidDataException($"Duplicate deal history entry {parsed.DealId} in simulation state.");
             dealHistory.Add(parsed);
@@ -137,7 +137,7 @@ public sealed partial class SimulatedTradingVenue : IDisposable
         // happens after the lock is released.
         lock (syncRoot)
         {
-            NotifyProcessedStateChanged();
+            ValidateNettingState();
             snapshot = new SimulationVenueStateSnapshot
             {
                 LiveAnchorTimeUtc = liveAnchorTime,
@@ -149,12 +149,12 @@ public sealed partial class SimulatedTradingVenue : IDisposable
                 IdentityBlock = lastIdentityBlockStart,
                 AccountBalance = balance,
                 AccountBalanceVersion = balanceVersion,
-                Symbols = [.. symbolStates.Values.OrderBy(item => item.SymbolId).Select(item => new SimulationSymbolState(item.SymbolId, item.SymbolName))],
+                Symbols = [.. symbolStates.Values.OrderBy(item => item.SymbolId).Select(item => new SimulationSymbolState { SymbolId = item.SymbolId, SymbolName = item.SymbolName })],
                 ActivatedStopLimitOrderIds = [.. TrackedOrderIds.OrderBy(id => id)],
-                OpenOrdersBase64 = [.. ordersById.Values.OrderBy(item => item.OrderId).Select(Encode)],
-                OpenPositionsBase64 = [.. positionsById.Values.OrderBy(item => item.PositionId).Select(Encode)],
-                OrderHistoryBase64 = [.. openOrders.OrderBy(item => item.OrderId).Select(Encode)],
-                DealHistoryBase64 = [.. dealHistory.OrderBy(item => item.DealId).Select(Encode)]
+                OpenOrdersBase64 = [.. ordersById.Values.OrderBy(item => item.OrderId).Select(EncodeMessage)],
+                OpenPositionsBase64 = [.. positionsById.Values.OrderBy(item => item.PositionId).Select(EncodeMessage)],
+                OrderHistoryBase64 = [.. openOrders.OrderBy(item => item.OrderId).Select(EncodeMessage)],
+                DealHistoryBase64 = [.. dealHistory.OrderBy(item => item.DealId).Select(EncodeMessage)]
             };
         }
 
@@ -189,6 +189,6 @@ public sealed partial class SimulatedTradingVenue : IDisposable
                 throw new InvalidDataException($"Multiple open positions reference symbol {tradeData.SymbolId}.");
         }
 
-        NotifyProcessedStateChanged();
+        ValidateNettingState();
     }
 }

@@ -121,10 +121,10 @@ public sealed partial class SimulatedTradingVenue : IDisposable
             instrument => instrument.SymbolName,
             StringComparer.Ordinal);
         instrumentsByName2 = simulation.Instruments.ToDictionary(
-            instrument => instrument.SimulationManifestSymbol,
+            instrument => instrument.InstrumentId,
             StringComparer.Ordinal);
         conversionRoutes = simulation.CurrencyConversionRoutes
-            .ToDictionary(route => (route.SourceCurrency, route.TargetCurrency));
+            .ToDictionary(route => (route.FromCurrency, route.ToCurrency));
         balance = initialBalance;
         // The balance version starts at 1 for the configured starting balance.
         balanceVersion = 1;

@@ -39,14 +39,14 @@ public sealed class SimulationDataLoader : IDataLoader, IDataLoaderCacheIdentity
         _priceGenerator = new SyntheticPriceGenerator(normalizedOptions.Mode, normalizedOptions.Seed, normalizedOptions.StartTimeUtc);
         _logger = logger;
         _timeProvider = timeProvider ?? TimeProvider.System;
-        _orderFlowMarket = string.Equals(normalizedOptions.Mode, SimulationMarketDataModes.OrderFlow, StringComparison.OrdinalIgnoreCase)
+        _orderFlowMarket = string.Equals(normalizedOptions.Mode, WELVORO.Core.LiveBroker.SimulationModeIds.Replay, StringComparison.OrdinalIgnoreCase)
             ? null
             : new SimulationOrderFlowMarket(normalizedOptions.Mode, normalizedOptions.Seed);
-        if (string.Equals(normalizedOptions.Mode, SimulationMarketDataModes.OrderFlow, StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(normalizedOptions.Mode, WELVORO.Core.LiveBroker.SimulationModeIds.Replay, StringComparison.OrdinalIgnoreCase))
         {
             _marketDataLoader = string.IsNullOrWhiteSpace(normalizedOptions.ReplayDataFolder)
                 ? throw new InvalidOperationException("The selected simulation market data mode requires a replay data folder.")
-                : new FileDataLoader(normalizedOptions.ReplayDataFolder, replayMarketFolder: normalizedOptions.ReplayMarketFolder);
+                : new FileDataLoader(normalizedOptions.ReplayDataFolder, marketFolderOverride: normalizedOptions.ReplayMarketFolder);
         }
 
         var cacheIdentityPart = _marketDataLoader is IDataLoaderCacheIdentity identity

@@ -88,7 +88,7 @@ public sealed partial class SimulationOrderFlowEngine
         var dow = date.DayOfWeek;
         if (dow is DayOfWeek.Saturday or DayOfWeek.Sunday)
             return false;
-        var holiday = CmeHolidayCalendar.Find(CmeProductGroup.ES, date);
+        var holiday = CmeHolidayCalendar.Find(CmeProductGroup.EquityIndex, date);
         return holiday is null || holiday.Kind != CmeHolidayKind.Closed;
     }
 
@@ -399,7 +399,7 @@ public sealed partial class SimulationOrderFlowEngine
     }
 
     public static bool IsMarketOpen(DateTime utc) =>
-        CmeTradingHoursDefinitions.IsOpen(CmeProductGroup.ES, utc);
+        CmeTradingHoursDefinitions.IsOpen(CmeProductGroup.EquityIndex, utc);
 
     public static IEnumerable<DateOnly> TradingDatesOverlapping(DateTime fromUtc, DateTime toUtc)
     {

@@ -30,14 +30,14 @@ public static class SimulationOrderFlowInstruments
     private static readonly IReadOnlyDictionary<string, SimulationOrderFlowProduct> Products =
         new Dictionary<string, SimulationOrderFlowProduct>(StringComparer.OrdinalIgnoreCase)
         {
-            [FuturesProduct.CmeAustralianDollar.Root] = CreateProduct(
-                FuturesProduct.CmeAustralianDollar.Root, "ADU2026", 7703.00m, 0.0060, 1.0, 1.0, 1.0),
-            [FuturesProduct.CmeEuro.Root] = CreateProduct(
-                FuturesProduct.CmeEuro.Root, "ADU2026", 7703.00m, 0.0060, 0.9, 0.4, 0.45),
-            [FuturesProduct.CmeGbpUsd.Root] = CreateProduct(
-                FuturesProduct.CmeGbpUsd.Root, "EURUSD Z26", 29396.25m, 0.0075, 0.85, 0.35, 0.14),
-            [FuturesProduct.NyseEuronextFtse100.Root] = CreateProduct(
-                FuturesProduct.NyseEuronextFtse100.Root, "EURUSD Z26", 29396.25m, 0.0075, 1.0, 0.30, 0.12)
+            ["ES"] = CreateProduct(
+                "ES", "ADU2026", 7703.00m, 0.0060, 1.0, 1.0, 1.0),
+            ["MES"] = CreateProduct(
+                "MES", "ADU2026", 7703.00m, 0.0060, 0.9, 0.4, 0.45),
+            ["NQ"] = CreateProduct(
+                "NQ", "EURUSD Z26", 29396.25m, 0.0075, 0.85, 0.35, 0.14),
+            ["MNQ"] = CreateProduct(
+                "MNQ", "EURUSD Z26", 29396.25m, 0.0075, 1.0, 0.30, 0.12)
         };
 
     private static readonly ConcurrentDictionary<string, SimulationOrderFlowContract> ResolvedContracts =
@@ -209,7 +209,7 @@ public static class SimulationOrderFlowInstruments
         // An explicit order-flow mode enables order flow regardless of instruments. Otherwise any
         // non-conversion instrument with a resolvable ".SIM" symbol enables it.
         if (string.Equals(
-                mode?.Trim(), LiveBrokerSimulationModes.OrderFlow, StringComparison.OrdinalIgnoreCase))
+                mode?.Trim(), SimulationModeIds.Replay, StringComparison.OrdinalIgnoreCase))
         {
             return true;
         }
@@ -237,7 +237,7 @@ public static class SimulationOrderFlowInstruments
         // session on a date shares one market path. Negative seeds keep their bit pattern through
         // the unchecked casts.
         return sessionSeed.HasValue && !string.Equals(
-                mode?.Trim(), LiveBrokerSimulationModes.OrderFlowFixed, StringComparison.OrdinalIgnoreCase)
+                mode?.Trim(), SimulationModeIds.Deterministic, StringComparison.OrdinalIgnoreCase)
             ? unchecked((int)MixSeed((uint)dateSeed, (uint)sessionSeed.Value))
             : dateSeed;
     }

@@ -148,6 +148,33 @@ public sealed class SimulationVenueStateStore
     }
 
     /// <summary>
+    /// Hands out the next identity block of this state folder, so orders, deals and positions of
+    /// a venue that starts without a recorded block never reuse ids of an earlier one. The
+    /// registry holds the last block handed out; the lock file keeps other processes out while
+    /// it is read and rewritten.
+    /// </summary>
+    public long ReserveIdentityBlock(LiveVenueConnectionOptions options)
+    {
+        string key = BuildStateKey(options);
+        string folder = Path.Combine(_rootFolder, IdentityBlocksFolderName);
+        lock (s_registryGate)
+        {
+            Directory.CreateDirectory(folder);
+            using FileStream registryLock = OpenLockFile(Path.Combine(folder, RegistryLockFileName));
+            string registryPath = Path.Combine(folder, RegistryFileName);
+            long lastBlock = File.Exists(registryPath)
+                ? System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(registryPath))?["lastBlock"]?.GetValue<long>() ?? 0
+                : 0;
+            long block = lastBlock + 1;
+            string tempPath = registryPath + ".tmp";
+            File.WriteAllText(tempPath, new System.Text.Json.Nodes.JsonObject { ["lastBlock"] = block }.ToJsonString());
+            File.Move(tempPath, registryPath, overwrite: true);
+            _logger?.LogInformation("Reserved identity block {Block} for simulation state {StateKey}", block, key);
+            return block;
+        }
+    }
+
+    /// <summary>
     /// FileShare.None plus FileAccess.ReadWrite, with a short retry while another holder
     /// releases the file.
     /// </summary>

@@ -1,7 +1,7 @@
 namespace App.Serialization
 {
     [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::App.Serialization.OrderOwnership), TypeInfoPropertyName = "BinanceOrderOwnership")]
-    internal partial class OrderJsonContext : global::System.Text.Json.Serialization.JsonSerializerContext
+    internal partial class BinanceOrderJsonContext : global::System.Text.Json.Serialization.JsonSerializerContext
     {
     }
 }

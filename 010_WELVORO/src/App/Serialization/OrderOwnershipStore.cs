@@ -58,7 +58,7 @@ internal sealed class OrderOwnershipStore
             OrderOwnership record;
             try
             {
-                record = JsonSerializer.Deserialize<OrderOwnership>(json, OrderJsonContext.Default.BinanceOrderOwnership)
+                record = JsonSerializer.Deserialize<OrderOwnership>(json, BinanceOrderJsonContext.Default.BinanceOrderOwnership)
                     ?? throw new InvalidDataException("Ownership record is null.");
             }
             catch (JsonException ex)
@@ -91,7 +91,7 @@ internal sealed class OrderOwnershipStore
                 ? @"\\?\UNC\" + fileName.Substring(2)
                 : @"\\?\" + fileName;
 
-        var content = JsonSerializer.Serialize(record, OrderJsonContext.Default.BinanceOrderOwnership);
+        var content = JsonSerializer.Serialize(record, BinanceOrderJsonContext.Default.BinanceOrderOwnership);
         return DurableAtomicFile.WriteAllTextAsync(fileName, content, cancellationToken);
     }
 

@@ -21,4 +21,5 @@ public enum SimulationInstrumentClass
     Commodity,
     Crypto,
     Generic,
+    Futures,
 }
