@@ -3,6 +3,7 @@ using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using WELVORO.Core.Futures;
+using WELVORO.Core.IO;
 
 namespace WELVORO.Data.Futures;
 

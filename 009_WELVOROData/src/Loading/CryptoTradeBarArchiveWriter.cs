@@ -127,8 +127,8 @@ public static class CryptoTradeBarArchiveWriter
         await MarketDataCoverage.PreserveAfterArchiveRewriteAsync(filePath,
             priorGeneration, retainedCoverage, token).ConfigureAwait(false);
         await CryptoHistoryCoverage.WriteAsync(filePath, coveredFromUtc, coveredToUtc, token,
-            dataBasis: exactDataBasis, barsMutated: existing != null,
-            incomingBarCount: incoming.Count).ConfigureAwait(false);
+            dataBasis: exactDataBasis, preserveExistingRanges: existing != null,
+            observationCount: incoming.Count).ConfigureAwait(false);
     }
 
     /// <summary>

@@ -168,6 +168,68 @@ public static class MarketDepthRecordingFormat
         return bytes;
     }
 
+    /// <summary>
+    /// Reads the header that EncodeHeader wrote at the start of the stream. Returns null when the
+    /// bytes are not a complete, checksummed header of a known version, so a writer can recreate
+    /// the file; headerLength is then 0.
+    /// </summary>
+    internal static MarketDepthRecordingHeader? ReadHeader(Stream stream, string path, out int headerLength)
+    {
+        headerLength = 0;
+        stream.Position = 0;
+        Span<byte> fixedPart = stackalloc byte[FixedHeaderBytes];
+        if (!ReadExactly(stream, fixedPart) || !fixedPart[..4].SequenceEqual(FileMagic))
+            return null;
+
+        var version = BinaryPrimitives.ReadUInt16LittleEndian(fixedPart[4..]);
+        int totalBytes = BinaryPrimitives.ReadUInt16LittleEndian(fixedPart[6..]);
+        int priceScale = fixedPart[8];
+        int sizeExponent = fixedPart[9];
+        if (version is not (Version or FractionalQuantityVersion) ||
+            totalBytes < FixedHeaderBytes + 6 || totalBytes > FixedHeaderBytes + 65 + 65 + 4 ||
+            priceScale > MaxPriceScale || sizeExponent > MaxPriceScale ||
+            (version == Version) != (sizeExponent == 0))
+            return null;
+
+        var bytes = new byte[totalBytes];
+        fixedPart.CopyTo(bytes);
+        if (!ReadExactly(stream, bytes.AsSpan(FixedHeaderBytes)))
+            return null;
+
+        var span = bytes.AsSpan();
+        if (BinaryPrimitives.ReadUInt32LittleEndian(span[(totalBytes - 4)..]) != ComputeCrc32C(span[..(totalBytes - 4)]))
+            return null;
+
+        var offset = FixedHeaderBytes;
+        int providerLength = span[offset++];
+        if (offset + providerLength + 1 > totalBytes - 4)
+            return null;
+        var provider = System.Text.Encoding.UTF8.GetString(span.Slice(offset, providerLength));
+        offset += providerLength;
+        int symbolLength = span[offset++];
+        if (offset + symbolLength != totalBytes - 4)
+            return null;
+        var symbol = System.Text.Encoding.UTF8.GetString(span.Slice(offset, symbolLength));
+
+        DateOnly date;
+        try { date = YmdToDate(BinaryPrimitives.ReadInt32LittleEndian(span[12..])); }
+        catch (ArgumentOutOfRangeException) { return null; }
+
+        var tickScaled = BinaryPrimitives.ReadInt64LittleEndian(span[16..]);
+        headerLength = totalBytes;
+        return new MarketDepthRecordingHeader
+        {
+            SizeScale = PowerOfTen(sizeExponent),
+            Provider = provider,
+            Symbol = symbol,
+            PriceScale = priceScale,
+            TickSize = tickScaled > 0 ? UnscalePrice(tickScaled, priceScale) : null,
+            Levels = BinaryPrimitives.ReadUInt16LittleEndian(span[10..]),
+            Date = date,
+            CreatedUnixMilliseconds = BinaryPrimitives.ReadInt64LittleEndian(span[24..]),
+        };
+    }
+
     internal static void ValidateHeader(MarketDepthRecordingHeader header)
     {
         ArgumentNullException.ThrowIfNull(header);

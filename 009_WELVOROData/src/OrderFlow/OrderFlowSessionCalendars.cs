@@ -16,13 +16,13 @@ public static class OrderFlowSessionCalendars
     public static IOrderFlowSessionCalendar CmeForSymbol(string symbol) =>
         (FuturesProductCatalog.TryResolveSymbol(StripSuffix(symbol), DateOnly.FromDateTime(DateTime.UtcNow), out var product, out _)
             ? product.Family
-            : FuturesProductFamily.Equity) switch
+            : FuturesProductFamily.EquityIndex) switch
         {
-            FuturesProductFamily.Grain => new CmeSessionCalendar(new TimeSpan(08, 00, 00), new TimeSpan(13, 30, 00)),
-            FuturesProductFamily.Equity or FuturesProductFamily.Bond => new CmeSessionCalendar(new TimeSpan(08, 30, 00), new TimeSpan(15, 00, 00)),
-            FuturesProductFamily.Energy or FuturesProductFamily.Crypto or FuturesProductFamily.Other => new CmeSessionCalendar(new TimeSpan(08, 30, 00), new TimeSpan(13, 20, 00)),
-            FuturesProductFamily.Metal => new CmeSessionCalendar(new TimeSpan(07, 20, 00), new TimeSpan(12, 30, 00)),
-            FuturesProductFamily.Fx => new CmeSessionCalendar(new TimeSpan(07, 20, 00), new TimeSpan(14, 00, 00)),
+            FuturesProductFamily.Grains => new CmeSessionCalendar(new TimeSpan(08, 00, 00), new TimeSpan(13, 30, 00)),
+            FuturesProductFamily.EquityIndex or FuturesProductFamily.InterestRate => new CmeSessionCalendar(new TimeSpan(08, 30, 00), new TimeSpan(15, 00, 00)),
+            FuturesProductFamily.Energy => new CmeSessionCalendar(new TimeSpan(08, 30, 00), new TimeSpan(13, 20, 00)),
+            FuturesProductFamily.Metals => new CmeSessionCalendar(new TimeSpan(07, 20, 00), new TimeSpan(12, 30, 00)),
+            FuturesProductFamily.Currency => new CmeSessionCalendar(new TimeSpan(07, 20, 00), new TimeSpan(14, 00, 00)),
             _ => new CmeSessionCalendar(new TimeSpan(08, 30, 00), new TimeSpan(13, 20, 00))
         };
 
