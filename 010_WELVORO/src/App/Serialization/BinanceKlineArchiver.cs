@@ -33,7 +33,7 @@ internal sealed class BinanceKlineArchiver(string dataFolder, string provider)
 		var barTf = binanceResolution == BinanceDownloadResolution.Second
 			? BinaryBarReader.TimeframeType.Second
 			: binanceResolution == BinanceDownloadResolution.Daily
-				? BinaryBarReader.TimeframeType.Day
+				? BinaryBarReader.TimeframeType.Daily
 				: BinaryBarReader.TimeframeType.Minute;
 
 		var outPath = CryptoDataPaths.GetFilePath(
@@ -92,7 +92,7 @@ internal sealed class BinanceKlineArchiver(string dataFolder, string provider)
 		{
 			existingHeader = AmmbHeaderReader.Read(outPath);
 			var existingTimeframe = existingHeader.Timeframe;
-			if (existingHeader.RecordRegionEnd != existingHeader.FileLength || existingHeader.Version != 2 || existingHeader.RecordType != BinaryBarReader.BarType.Bar32 || existingHeader.TimezoneId != StringTable.ResourceText409() || existingTimeframe != barTf)
+			if (existingHeader.RecordRegionEnd != existingHeader.FileLength || existingHeader.Version != 2 || existingHeader.RecordType != BinaryBarReader.BarType.TradeBarWide || existingHeader.TimezoneId != StringTable.ResourceText409() || existingTimeframe != barTf)
 				throw new InvalidDataException(StringTable.ResourceText435());
 			volumeScale = CryptoDataPaths.GetVolumeScale(CryptoDataPaths.RequireDataBasis(outPath, _dataBasis));
 		}
@@ -142,7 +142,7 @@ internal sealed class BinanceKlineArchiver(string dataFolder, string provider)
 			writer.Write((uint)0);
 			writer.Write(1000000000u);
 			writer.Write((ushort)3);
-			writer.Write((byte)BinaryBarReader.BarType.Bar32);
+			writer.Write((byte)BinaryBarReader.BarType.TradeBarWide);
 			writer.Write((byte)barTf);
 
 			AmmbEmbeddedDataBasis.Write(writer, outputBasis, 14);

@@ -97,8 +97,7 @@ public sealed partial class BinanceClient
                             || tradeId <= maximumSeenId)
                         {
                             throw new BinanceApiException(
-                                BinanceFailureDiagnostics.AccountValidationResponseIsNotTradeArray,
-                                category: BinanceFailureCategory.Unknown
+                                BinanceFailureDiagnostics.AccountValidationResponseIsNotTradeArray
                             );
                         }
 

@@ -43,12 +43,12 @@ public sealed partial class BinanceClient : IDisposable, ILiveBrokerAccountValue
 
     public Task<ProtoOAExecutionEvent> ClosePositionAsync(long positionId, long? volume = null, CancellationToken cancellationToken = default)
     {
-        return BrokerSubmissionGuard.RunPreDispatchNotSentAsync<ProtoOAExecutionEvent>(async dispatchStarted =>
+        return BrokerSubmissionGuard.RunAsync<ProtoOAExecutionEvent>(async dispatchStarted =>
         {
             using var doc = await SendRequestAsync(new HttpMethod(StringTable.ResourceText103()), StringTable.ResourceText157(), new Dictionary<string, string>
             {
                 [StringTable.ResourceText159()] = positionId.ToString(CultureInfo.InvariantCulture),
-                [StringTable.ResourceText161()] = BinanceSymbolCatalog.ResolveCrypto(positionId.ToString(CultureInfo.InvariantCulture)).BinanceSymbol.Symbol
+                [StringTable.ResourceText161()] = RequireSymbol(positionId).Symbol
             }, true, cancellationToken);
 
             var order = new ProtoOAOrder

@@ -44,7 +44,7 @@ public sealed record BinanceSymbol(
     public Core.LiveBroker.LiveBrokerQuantityContract QuantityContract =>
         new Core.LiveBroker.LiveBrokerQuantityContract
         {
-            QuantityUnit = Core.Models.OrderQuantityUnit.BaseUnit,
+            QuantityUnit = Core.Models.OrderQuantityUnit.Units,
             UnitsPerLot = 1m,
             ContractMultiplier = 1m,
             MinimumQuantity = MinQuantity,
