@@ -169,8 +169,9 @@ public static class MarketDepthRecordingFormat
     }
 
     /// <summary>
-    /// Reads the header that <see cref="EncodeHeader"/> writes at the start of the stream. Returns
-    /// null when the magic, version, length or checksum does not match.
+    /// Reads the header that EncodeHeader wrote at the start of the stream. Returns null when the
+    /// bytes are not a complete, checksummed header of a known version, so a writer can recreate
+    /// the file; headerLength is then 0.
     /// </summary>
     internal static MarketDepthRecordingHeader? ReadHeader(Stream stream, string path, out int headerLength)
     {
@@ -179,39 +180,53 @@ public static class MarketDepthRecordingFormat
         Span<byte> fixedPart = stackalloc byte[FixedHeaderBytes];
         if (!ReadExactly(stream, fixedPart) || !fixedPart[..4].SequenceEqual(FileMagic))
             return null;
+
         var version = BinaryPrimitives.ReadUInt16LittleEndian(fixedPart[4..]);
         int totalBytes = BinaryPrimitives.ReadUInt16LittleEndian(fixedPart[6..]);
-        if (version is not (Version or FractionalQuantityVersion) || totalBytes < FixedHeaderBytes + 6)
+        int priceScale = fixedPart[8];
+        int sizeExponent = fixedPart[9];
+        if (version is not (Version or FractionalQuantityVersion) ||
+            totalBytes < FixedHeaderBytes + 6 || totalBytes > FixedHeaderBytes + 65 + 65 + 4 ||
+            priceScale > MaxPriceScale || sizeExponent > MaxPriceScale ||
+            (version == Version) != (sizeExponent == 0))
             return null;
+
         var bytes = new byte[totalBytes];
         fixedPart.CopyTo(bytes);
         if (!ReadExactly(stream, bytes.AsSpan(FixedHeaderBytes)))
             return null;
-        if (ComputeCrc32C(bytes.AsSpan(0, totalBytes - 4)) != BinaryPrimitives.ReadUInt32LittleEndian(bytes.AsSpan(totalBytes - 4)))
+
+        var span = bytes.AsSpan();
+        if (BinaryPrimitives.ReadUInt32LittleEndian(span[(totalBytes - 4)..]) != ComputeCrc32C(span[..(totalBytes - 4)]))
             return null;
 
         var offset = FixedHeaderBytes;
-        int providerLength = bytes[offset++];
+        int providerLength = span[offset++];
         if (offset + providerLength + 1 > totalBytes - 4)
             return null;
-        var provider = System.Text.Encoding.UTF8.GetString(bytes, offset, providerLength);
+        var provider = System.Text.Encoding.UTF8.GetString(span.Slice(offset, providerLength));
         offset += providerLength;
-        int symbolLength = bytes[offset++];
-        if (offset + symbolLength != totalBytes - 4 || bytes[9] > MaxPriceScale)
+        int symbolLength = span[offset++];
+        if (offset + symbolLength != totalBytes - 4)
             return null;
-        var priceScale = bytes[8];
-        var tickScaled = BinaryPrimitives.ReadInt64LittleEndian(bytes.AsSpan(16));
+        var symbol = System.Text.Encoding.UTF8.GetString(span.Slice(offset, symbolLength));
+
+        DateOnly date;
+        try { date = YmdToDate(BinaryPrimitives.ReadInt32LittleEndian(span[12..])); }
+        catch (ArgumentOutOfRangeException) { return null; }
+
+        var tickScaled = BinaryPrimitives.ReadInt64LittleEndian(span[16..]);
         headerLength = totalBytes;
         return new MarketDepthRecordingHeader
         {
-            SizeScale = PowerOfTen(bytes[9]),
+            SizeScale = PowerOfTen(sizeExponent),
             Provider = provider,
-            Symbol = System.Text.Encoding.UTF8.GetString(bytes, offset, symbolLength),
+            Symbol = symbol,
             PriceScale = priceScale,
-            TickSize = tickScaled > 0 && priceScale <= MaxPriceScale ? UnscalePrice(tickScaled, priceScale) : null,
-            Levels = BinaryPrimitives.ReadUInt16LittleEndian(bytes.AsSpan(10)),
-            Date = YmdToDate(BinaryPrimitives.ReadInt32LittleEndian(bytes.AsSpan(12))),
-            CreatedUnixMilliseconds = BinaryPrimitives.ReadInt64LittleEndian(bytes.AsSpan(24))
+            TickSize = tickScaled > 0 ? UnscalePrice(tickScaled, priceScale) : null,
+            Levels = BinaryPrimitives.ReadUInt16LittleEndian(span[10..]),
+            Date = date,
+            CreatedUnixMilliseconds = BinaryPrimitives.ReadInt64LittleEndian(span[24..]),
         };
     }
 
