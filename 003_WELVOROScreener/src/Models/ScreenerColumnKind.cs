@@ -36,4 +36,10 @@ public enum ScreenerColumnKind
     /// </summary>
     [JsonStringEnumMemberName("label")]
     Label,
+
+    [JsonStringEnumMemberName("ctrader")]
+    Ctrader,
+
+    [JsonStringEnumMemberName("fundamental")]
+    Fundamental,
 }

@@ -14,6 +14,9 @@ namespace WELVORO.Screener.Models;
 /// </summary>
 public sealed record ScreenerConfig
 {
+    /// <summary>Id the configuration is stored under; blank when it has none yet.</summary>
+    public string? ScreenerId { get; init; }
+
     /// <summary>Human-readable screener name (e.g. "My Daily Watchlist").</summary>
     public required string Name { get; init; }
 

@@ -108,7 +108,7 @@ public sealed class TickConsolidator
         _pendingVolume = volume.Item1;
         _pendingVolumeScale = volume.Item2;
         if (_pendingVolumeKind != tick.VolumeKind)
-            _pendingVolumeKind = BarVolumeKind.None;
+            _pendingVolumeKind = BarVolumeKind.Unknown;
         _pendingSourceTickCount += tick.SourceTickCount;
     }
 
@@ -310,7 +310,7 @@ public sealed class TickConsolidator
         // Mixed volume kinds in one bar collapse to None. This happens even when the call adds no
         // volume.
         if (_activeVolumeKind != volumeKind)
-            _activeVolumeKind = BarVolumeKind.None;
+            _activeVolumeKind = BarVolumeKind.Unknown;
 
         if (updatesVolume)
         {
@@ -398,7 +398,7 @@ public sealed class TickConsolidator
         _accumulatedVolumeLow = volume.Item1;
         _accumulatedVolumeScale = volume.Item2;
         if (_activeVolumeKind != volumeKind)
-            _activeVolumeKind = BarVolumeKind.None;
+            _activeVolumeKind = BarVolumeKind.Unknown;
     }
 
     /// <summary>

@@ -5,9 +5,7 @@ using WELVORO.Api.Services.Screener;
 using WELVORO.Core;
 using WELVORO.Core.Configuration;
 using WELVORO.Execution;
-using WELVORO.Screener.Engine;
 using WELVORO.Screener.Models;
-using WELVORO.Screener.Services;
 using Microsoft.Extensions.Options;
 
 namespace WELVORO.Api.Endpoints;
@@ -83,7 +81,7 @@ public static class ScreenerEndpoints
         .Produces<ErrorResponse>(400);
 
         app.MapGet("/api/config/screeners", (ScreenerConfigStore store) =>
-            Results.Ok(store.ListAll()))
+            Results.Ok(store.List()))
         .WithName("ListScreenerConfigs")
         .WithTags(ScreenerTags.Group)
         .Produces<List<ScreenerConfigSummary>>(200);
@@ -207,7 +205,7 @@ public static class ScreenerEndpoints
             string colId;
             try
             {
-                colId = await screener.AddColumnAsync(id, col.Symbol, col.Algorithm)
+                colId = await screener.AddColumnAsync(id, col)
                     .ConfigureAwait(false);
             }
             catch (InvalidOperationException ex) when (ex.Message.Contains("already exists", StringComparison.OrdinalIgnoreCase))
@@ -237,8 +235,8 @@ public static class ScreenerEndpoints
 
         app.MapPost("/api/screeners/{id}/groups", (string id, ScreenerGroupSpec group, ScreenerManager screener) =>
         {
-            // Level is passed straight to AddGroup, so any range check happens there.
-            var groupId = screener.AddGroup(id, group.Level);
+            // The group is passed straight to AddGroup, so any check happens there.
+            var groupId = screener.AddGroup(id, group);
             return Results.Ok(new ScreenerGroupAddedResponse { GroupId = groupId });
         })
         .WithName("AddScreenerGroup")
@@ -256,7 +254,7 @@ public static class ScreenerEndpoints
                 {
                     // A missing Text is passed as an empty string, so AddTextRow never receives
                     // null text from this route.
-                    var rowId = screener.AddTextRow(id, body.Kind, body.Text ?? "", body.Emphasis, body.ClientId);
+                    var rowId = screener.AddTextRow(id, body with { Text = body.Text ?? "" });
                     return Results.Ok(new ScreenerTextRowAddedResponse { RowId = rowId });
                 }
                 catch (InvalidOperationException ex)
@@ -364,7 +362,7 @@ public static class ScreenerEndpoints
         .Produces<List<LiveChartIndicatorCatalogEntry>>(200);
 
         app.MapGet("/api/screener/column-catalog", (PluginAlgorithmLoader loader) =>
-            Results.Ok(loader.GetScreenerColumnCatalog()))
+            Results.Ok(ScreenerColumnCatalog.Build(loader)))
         .WithName("GetScreenerColumnCatalog")
         .WithTags(ScreenerTags.Group)
         .Produces<ScreenerColumnCatalogResponse>(200);

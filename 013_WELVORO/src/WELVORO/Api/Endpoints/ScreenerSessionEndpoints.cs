@@ -1,7 +1,6 @@
 using WELVORO.Api.Models;
 using WELVORO.Api.Services;
 using WELVORO.Api.Services.Screener;
-using WELVORO.Core.Interfaces;
 using WELVORO.Core.Models;
 using WELVORO.Screener.Models;
 using Microsoft.AspNetCore.Builder;
@@ -64,7 +63,7 @@ public static partial class ScreenerSessionEndpoints
             if (request.SortKeys is null || request.SortKeys.Any(static k => k.Kind == ScreenerSortKeyKind.Metric && k.MetricId is null)) return Results.BadRequest(new ErrorResponse { Error = "Metric sort key requires metricId" });
             var config = manager.GetConfig(id);
             if (config is null) return NotFound(id);
-            var columnIds = config.Columns.Select(static c => c.ColumnId).ToHashSet(StringComparer.Ordinal);
+            var columnIds = config.Columns.Select(static c => c.Id).ToHashSet(StringComparer.Ordinal);
             // "symbol" is always a valid sort column even though it is not one of the configured
             // columns.
             columnIds.Add("symbol");
@@ -136,4 +135,7 @@ public static partial class ScreenerSessionEndpoints
         var applied = await manager.ReplaceConfigAsync(id, config);
         return applied is not null ? Results.Ok(applied) : NotFound(id);
     }
+
+    private static IResult NotFound(string id) =>
+        Results.NotFound(new ErrorResponse { Error = $"Screener session {id} not found" });
 }

@@ -12,5 +12,12 @@ namespace WELVORO.Api.Models
         bool ShowHyperGrowth,
         double ScrollTop,
         List<string> SelectedColumns,
-        string SearchText);
+        string SearchText)
+    {
+        public double SymbolColumnWidth { get; init; } = 160;
+        public double PreviewWidth { get; init; } = 320;
+        public string HoverChartTimeframe { get; init; } = "1d";
+        public List<string>? CollapsedGroups { get; init; }
+        public string? SelectedRowId { get; init; }
+    }
 }

@@ -11,4 +11,6 @@ public sealed record ScreenerViewRequest(
     string? InterestedSlug = null,
     int? InitialRenderCount = null,
     int? LoadMoreCount = null,
-    ScreenerPresentationState? Presentation = null);
+    ScreenerPresentationState? Presentation = null,
+    int? StartIndex = null,
+    int? Count = null);

@@ -137,7 +137,7 @@ public static partial class ScreenerRequestBodyDiagnostics
 
         var remoteIp = connection.RemoteIpAddress;
         if (remoteIp != null && System.Net.IPAddress.IsLoopback(remoteIp))
-            parts.Add(TcpTableInterop.FindOwnerPid(remoteIp, connection.RemotePort, connection.LocalIpAddress, connection.LocalPort));
+            parts.Add("pid=" + (TcpTableInterop.FindOwnerPid(remoteIp, connection.RemotePort, connection.LocalIpAddress, connection.LocalPort)?.ToString() ?? "?"));
 
         var clientHeader = httpContext.Request.Headers["X-Client"].ToString();
         if (clientHeader.Length > 0)

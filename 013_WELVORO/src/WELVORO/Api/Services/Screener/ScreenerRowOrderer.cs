@@ -52,7 +52,7 @@ public static partial class ScreenerRowOrderer
         for (var i = 0; i < rows.Count; i++)
         {
             var row = rows[i];
-            if (row.Kind != ScreenerRowKind.Detail)
+            if (row.Kind != ScreenerRowKind.Data)
             {
                 continue;
             }

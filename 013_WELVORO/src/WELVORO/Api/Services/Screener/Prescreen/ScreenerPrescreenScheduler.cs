@@ -20,7 +20,7 @@ public sealed partial class ScreenerPrescreenScheduler : Microsoft.Extensions.Ho
             if (next is null || next.Value > d) continue;
             // Only ArgumentException marks the definition Failed with its message. Other
             // exceptions end the loop.
-            try { _service.Start(def, force: true); _logger.LogInformation("Scheduled crypto prescreen {Name} starting", def.Name); }
+            try { _service.Start(def, scheduled: true); _logger.LogInformation("Scheduled crypto prescreen {Name} starting", def.Name); }
             catch (ArgumentException ex) { _service.Store.Update(def.Id, current => current with { Status = ScreenerPrescreenStatus.Failed, LastError = ex.Message }); }
         }
     }

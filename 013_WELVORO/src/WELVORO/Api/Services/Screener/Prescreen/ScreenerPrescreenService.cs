@@ -138,9 +138,9 @@ public sealed partial class ScreenerPrescreenService
     internal static string DescribeFilter(ScreenerPrescreenFilter filter) => MetricLabel(filter.Metric) + " " + (filter.Comparator switch
     {
         ScreenerComparator.GreaterThan => ">",
-        ScreenerComparator.GreaterThanOrEqual => ">=",
+        ScreenerComparator.GreaterOrEqual => ">=",
         ScreenerComparator.LessThan => "<",
-        ScreenerComparator.LessThanOrEqual => "<=",
+        ScreenerComparator.LessOrEqual => "<=",
         ScreenerComparator.Equal => "=",
         ScreenerComparator.NotEqual => "≠",
         ScreenerComparator.CrossesAbove => "crosses above",
@@ -170,9 +170,9 @@ public sealed partial class ScreenerPrescreenService
     internal static bool Compare(decimal? a, ScreenerComparator comparator, decimal? b) => a.HasValue && b.HasValue && (comparator switch
     {
         ScreenerComparator.GreaterThan => a > b,
-        ScreenerComparator.GreaterThanOrEqual => a >= b,
+        ScreenerComparator.GreaterOrEqual => a >= b,
         ScreenerComparator.LessThan => a < b,
-        ScreenerComparator.LessThanOrEqual => a <= b,
+        ScreenerComparator.LessOrEqual => a <= b,
         ScreenerComparator.Equal => a == b,
         ScreenerComparator.NotEqual => a != b,
         _ => false
@@ -225,7 +225,7 @@ public sealed partial class ScreenerPrescreenService
         // The interval is clamped to the same 5-minute minimum that Validate enforces. For
         // example, 30 minutes after a 10:00 start gives 10:30.
         var interval = TimeSpan.FromMinutes(Math.Max(5, schedule.IntervalMinutes));
-        var lastUtc = definition.LastRun?.StartedAtUtc ?? definition.UpdatedAtUtc ?? definition.CreatedAtUtc ?? nowUtc;
+        var lastUtc = definition.LastRun?.RequestedUtc ?? definition.UpdatedAtUtc ?? definition.CreatedAtUtc ?? nowUtc;
         if (schedule.Kind == ScreenerPrescreenScheduleKinds.Interval) return lastUtc + interval;
         if (!TimeOnly.TryParseExact(schedule.TimeOfDay, "HH:mm", CultureInfo.InvariantCulture, DateTimeStyles.None, out var time)) return null;
         TimeZoneInfo timezone;

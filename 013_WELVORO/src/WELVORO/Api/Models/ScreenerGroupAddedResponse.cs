@@ -1,0 +1,6 @@
+namespace WELVORO.Api.Models;
+
+public sealed record ScreenerGroupAddedResponse
+{
+    public required string GroupId { get; init; }
+}
