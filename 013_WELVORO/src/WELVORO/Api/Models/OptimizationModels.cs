@@ -43,10 +43,10 @@ public sealed record OptimizationRequest
     public List<BacktestCurrencyConversionRouteRequest>? CurrencyConversionRoutes { get; init; }
 
     /// <summary>Simulation start.</summary>
-    public DateTime SimulationStart { get; init; }
+    public DateTime StartDate { get; init; }
 
     /// <summary>Simulation end.</summary>
-    public DateTime SimulationEnd { get; init; }
+    public DateTime EndDate { get; init; }
 
     /// <summary>Optimization strategy: BruteForce, GridSearch, or GeneticAlgorithm.</summary>
     public OptimizationStrategy Strategy { get; init; } = OptimizationStrategy.BruteForce;
@@ -57,7 +57,7 @@ public sealed record OptimizationRequest
     public List<ParameterRange> Parameters { get; init; } = new();
 
     /// <summary>Metric to rank results by. Defaults to Sharpe.</summary>
-    public OptimizationTarget TargetMetric { get; init; } = OptimizationTarget.Sharpe;
+    public OptimizationTarget TargetMetric { get; init; } = OptimizationTarget.SharpeRatio;
 
     /// <summary>Maximum results to return, sorted by TargetMetric descending. Default 0 (all results).</summary>
     public int ResultLimit { get; init; } = 0;
@@ -92,11 +92,20 @@ public sealed record OptimizationRequest
     /// <summary>Optional label for the run.</summary>
     public string? RunLabel { get; init; }
 
-    /// <summary>Number of warm-up bars.</summary>
-    public int WarmupBars { get; init; }
+    /// <summary>Number of warm-up days loaded before the start.</summary>
+    public int WarmupDays { get; init; }
 
-    /// <summary>Optional random seed.</summary>
-    public int? RandomSeed { get; init; }
+    /// <summary>Optional simulation seed.</summary>
+    public int? SimulationSeed { get; init; }
+
+    /// <summary>Optional simulated clock start.</summary>
+    public DateTime? SimulationStartTimeUtc { get; init; }
+
+    /// <summary>How bars are dispatched to the algorithm, by AlgorithmDispatchMode name.</summary>
+    public string? AlgorithmDispatchMode { get; init; }
+
+    /// <summary>Indicator history kept per series.</summary>
+    public int? IndicatorHistoryDepth { get; init; }
 
     /// <summary>Optional data cut-off point.</summary>
     public DateTime? DataAsOf { get; init; }

@@ -137,7 +137,7 @@ public sealed partial class ScreenerPrescreenService
     private static bool NeedsConfig(ScreenerPrescreenFilter filter) =>
         filter.Metric.Kind == ScreenerPrescreenMetricKinds.Column || filter.CompareTo?.Kind == ScreenerPrescreenMetricKinds.Column;
 
-    private static string TimeframeLabel(string? timeframe) => string.IsNullOrWhiteSpace(timeframe) ? "1d" : timeframe;
+    private static string TimeframeLabel(string? timeframe) => string.IsNullOrWhiteSpace(timeframe) ? "1m" : timeframe;
 
     private async Task RunAsync(ActiveRun entry, ScreenerPrescreenDefinition definition)
     {
@@ -237,10 +237,10 @@ public sealed partial class ScreenerPrescreenService
         {
             if (metric.Kind == ScreenerPrescreenMetricKinds.Column)
                 return (await ColumnValueAsync(metric, market, symbol, config!, cancellationToken).ConfigureAwait(false), null);
-            var timeframe = TimeframeLabel(metric.Timeframe);
+            var timeframe = metric.Timeframe ?? string.Empty;
             if (!barsByTimeframe.TryGetValue(timeframe, out var bars))
             {
-                bars = await ScreenerHistoryLoader.GetRecentBarsAsync(loader, parsed, ScreenerTimeframe.Parse(timeframe),
+                bars = await ScreenerHistoryLoader.GetRecentBarsAsync(loader, parsed, ScreenerTimeframe.Parse(metric.Timeframe),
                     Math.Max(definition.LookbackBars, (metric.Period ?? 0) + 2), cancellationToken).ConfigureAwait(false);
                 barsByTimeframe[timeframe] = bars;
             }
