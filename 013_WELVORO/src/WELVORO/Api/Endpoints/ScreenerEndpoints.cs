@@ -48,7 +48,7 @@ public static class ScreenerEndpoints
             var id = screener.CreateSession(config);
             return Results.Ok(new ScreenerCreatedResponse { ScreenerId = id });
         })
-        .WithRestContract(producesBody: true)
+        .WithRestContract(false, true)
         .WithName("CreateScreenerSession")
         .WithTags(ScreenerTags.Group)
         .Accepts<ScreenerConfig>("application/json")
@@ -73,7 +73,7 @@ public static class ScreenerEndpoints
             store.Save(id, cfg);
             return Results.Ok(new MessageResponse { Message = WelvoroPreferenceMessages.ApiScreenerSaved(id) });
         })
-        .WithRestContract(producesBody: true)
+        .WithRestContract(false, true)
         .WithName("SaveScreenerConfig")
         .WithTags(ScreenerTags.Group)
         .Accepts<ScreenerConfig>("application/json")
@@ -153,7 +153,7 @@ public static class ScreenerEndpoints
             store.Save(id, config);
             return Results.Ok(new ScreenerCreatedResponse { ScreenerId = id });
         })
-        .WithRestContract(producesBody: true)
+        .WithRestContract(false, true)
         .WithName("PersistPresetScreener")
         .WithTags(ScreenerTags.Group)
         .Accepts<ScreenerConfig>("application/json")
@@ -167,7 +167,7 @@ public static class ScreenerEndpoints
             screener.Start(id);
             return Results.Accepted();
         })
-        .WithRestContract(triggersAlgoLifecycle: true)
+        .WithRestContract(true, true)
         .WithName("StartScreener")
         .WithTags(ScreenerTags.Group)
         .Produces<MessageResponse>(202)
