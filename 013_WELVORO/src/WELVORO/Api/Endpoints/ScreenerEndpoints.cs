@@ -5,9 +5,7 @@ using WELVORO.Api.Services.Screener;
 using WELVORO.Core;
 using WELVORO.Core.Configuration;
 using WELVORO.Execution;
-using WELVORO.Screener.Engine;
 using WELVORO.Screener.Models;
-using WELVORO.Screener.Services;
 using Microsoft.Extensions.Options;
 
 namespace WELVORO.Api.Endpoints;
@@ -50,7 +48,7 @@ public static class ScreenerEndpoints
             var id = screener.CreateSession(config);
             return Results.Ok(new ScreenerCreatedResponse { ScreenerId = id });
         })
-        .WithRestContract(producesBody: true)
+        .WithRestContract(false, true)
         .WithName("CreateScreenerSession")
         .WithTags(ScreenerTags.Group)
         .Accepts<ScreenerConfig>("application/json")
@@ -75,7 +73,7 @@ public static class ScreenerEndpoints
             store.Save(id, cfg);
             return Results.Ok(new MessageResponse { Message = WelvoroPreferenceMessages.ApiScreenerSaved(id) });
         })
-        .WithRestContract(producesBody: true)
+        .WithRestContract(false, true)
         .WithName("SaveScreenerConfig")
         .WithTags(ScreenerTags.Group)
         .Accepts<ScreenerConfig>("application/json")
@@ -83,7 +81,7 @@ public static class ScreenerEndpoints
         .Produces<ErrorResponse>(400);
 
         app.MapGet("/api/config/screeners", (ScreenerConfigStore store) =>
-            Results.Ok(store.ListAll()))
+            Results.Ok(store.List()))
         .WithName("ListScreenerConfigs")
         .WithTags(ScreenerTags.Group)
         .Produces<List<ScreenerConfigSummary>>(200);
@@ -155,7 +153,7 @@ public static class ScreenerEndpoints
             store.Save(id, config);
             return Results.Ok(new ScreenerCreatedResponse { ScreenerId = id });
         })
-        .WithRestContract(producesBody: true)
+        .WithRestContract(false, true)
         .WithName("PersistPresetScreener")
         .WithTags(ScreenerTags.Group)
         .Accepts<ScreenerConfig>("application/json")
@@ -169,7 +167,7 @@ public static class ScreenerEndpoints
             screener.Start(id);
             return Results.Accepted();
         })
-        .WithRestContract(triggersAlgoLifecycle: true)
+        .WithRestContract(true, true)
         .WithName("StartScreener")
         .WithTags(ScreenerTags.Group)
         .Produces<MessageResponse>(202)
@@ -207,7 +205,7 @@ public static class ScreenerEndpoints
             string colId;
             try
             {
-                colId = await screener.AddColumnAsync(id, col.Symbol, col.Algorithm)
+                colId = await screener.AddColumnAsync(id, col)
                     .ConfigureAwait(false);
             }
             catch (InvalidOperationException ex) when (ex.Message.Contains("already exists", StringComparison.OrdinalIgnoreCase))
@@ -237,8 +235,8 @@ public static class ScreenerEndpoints
 
         app.MapPost("/api/screeners/{id}/groups", (string id, ScreenerGroupSpec group, ScreenerManager screener) =>
         {
-            // Level is passed straight to AddGroup, so any range check happens there.
-            var groupId = screener.AddGroup(id, group.Level);
+            // The group is passed straight to AddGroup, so any check happens there.
+            var groupId = screener.AddGroup(id, group);
             return Results.Ok(new ScreenerGroupAddedResponse { GroupId = groupId });
         })
         .WithName("AddScreenerGroup")
@@ -256,7 +254,7 @@ public static class ScreenerEndpoints
                 {
                     // A missing Text is passed as an empty string, so AddTextRow never receives
                     // null text from this route.
-                    var rowId = screener.AddTextRow(id, body.Kind, body.Text ?? "", body.Emphasis, body.ClientId);
+                    var rowId = screener.AddTextRow(id, body with { Text = body.Text ?? "" });
                     return Results.Ok(new ScreenerTextRowAddedResponse { RowId = rowId });
                 }
                 catch (InvalidOperationException ex)
@@ -364,7 +362,7 @@ public static class ScreenerEndpoints
         .Produces<List<LiveChartIndicatorCatalogEntry>>(200);
 
         app.MapGet("/api/screener/column-catalog", (PluginAlgorithmLoader loader) =>
-            Results.Ok(loader.GetScreenerColumnCatalog()))
+            Results.Ok(ScreenerColumnCatalog.Build(loader)))
         .WithName("GetScreenerColumnCatalog")
         .WithTags(ScreenerTags.Group)
         .Produces<ScreenerColumnCatalogResponse>(200);
