@@ -6,12 +6,6 @@ namespace Orders;
 
 internal sealed partial class AlpacaQuoteArchive
 {
-    [DllImport("libSystem.B.dylib", EntryPoint = "clonefile", SetLastError = true)]
-    private static extern int Clonefile(
-        [MarshalAs(UnmanagedType.LPUTF8Str)] string source,
-        [MarshalAs(UnmanagedType.LPUTF8Str)] string destination,
-        int flags);
-
     private static readonly KeyedAsyncLock keyedLock = new(StringComparer.OrdinalIgnoreCase);
 
     private static readonly TimeZoneInfo EasternTimeZone = FindExchangeTimeZone();

@@ -6,7 +6,7 @@ namespace Orders;
 
 internal sealed partial class AlpacaQuoteArchive
 {
-    private readonly partial struct TickRecord : IEquatable<TickRecord>
+    private readonly partial record struct TickRecord : IEquatable<TickRecord>
     {
         /// <summary>
         /// Writes all six fields in the order Deconstruct yields them, each preceded by its own
@@ -29,30 +29,13 @@ internal sealed partial class AlpacaQuoteArchive
             return true;
         }
 
-        /// <summary>
-        /// Defined through == so the two operators can never disagree.
-        /// </summary>
-        public static bool operator !=(TickRecord left, TickRecord right) =>
-            !(left == right);
-
-        /// <summary>
-        /// Uses Equals, which compares the same six fields GetHashCode mixes, so records equal here
-        /// always hash alike.
-        /// </summary>
-        public static bool operator ==(TickRecord left, TickRecord right) =>
-            left.Equals(right);
-
         /// <inheritdoc />
         public override int GetHashCode() =>
-            ((((EqualityComparer<int>.Default.GetHashCode(dateYmd) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(msFromMidnight)) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(price)) * -1521134295 + EqualityComparer<long>.Default.GetHashCode(size)) * -1521134295 + EqualityComparer<long>.Default.GetHashCode(tradeId)) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(exchange);
-
-        /// <inheritdoc />
-        public override bool Equals(object? obj) =>
-            (obj is TickRecord ext) && Equals(ext);
+            ((((EqualityComparer<int>.Default.GetHashCode(DateYmd) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(MsFromMidnight)) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(Price)) * -1521134295 + EqualityComparer<long>.Default.GetHashCode(Size)) * -1521134295 + EqualityComparer<long>.Default.GetHashCode(TradeId)) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(Exchange);
 
         /// <inheritdoc />
         public bool Equals(TickRecord other) =>
-            EqualityComparer<int>.Default.Equals(dateYmd, other.dateYmd) && EqualityComparer<int>.Default.Equals(msFromMidnight, other.msFromMidnight) && EqualityComparer<int>.Default.Equals(price, other.price) && EqualityComparer<long>.Default.Equals(size, other.size) && EqualityComparer<long>.Default.Equals(tradeId, other.tradeId) && EqualityComparer<int>.Default.Equals(exchange, other.exchange);
+            EqualityComparer<int>.Default.Equals(DateYmd, other.DateYmd) && EqualityComparer<int>.Default.Equals(MsFromMidnight, other.MsFromMidnight) && EqualityComparer<int>.Default.Equals(Price, other.Price) && EqualityComparer<long>.Default.Equals(Size, other.Size) && EqualityComparer<long>.Default.Equals(TradeId, other.TradeId) && EqualityComparer<int>.Default.Equals(Exchange, other.Exchange);
 
         /// <summary>
         /// The out-parameter order fixes positional unpacking, e.g. var (date, ms, price, size, id,

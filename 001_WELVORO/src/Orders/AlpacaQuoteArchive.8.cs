@@ -12,7 +12,7 @@ internal sealed partial class AlpacaQuoteArchive
     //--------------------------------------------------------------------------
     // Validates the bars, merges them by day into the symbol's bucket and
     // rewrites the bucket while holding its lock.
-    private async Task WriteBarsAsync(string symbol, AssetClass assetClass, IEnumerable<Bar> bars, CancellationToken ct)
+    private async Task SaveDailyBarsAsync(string symbol, AssetClass assetClass, IEnumerable<Bar> bars, CancellationToken ct)
     {
         PrimaryBlockSerializer serializer = new();
         // Sorting by time means that when several bars fall on one day, the later one overwrites

@@ -6,7 +6,7 @@ namespace Orders
 {
     internal sealed partial class AlpacaQuoteArchive
     {
-        private async Task WriteBarsAsync(
+        private async Task SaveMinuteBarsAsync(
             string assetName,
             AssetClass asset,
             IEnumerable<Bar> bars,

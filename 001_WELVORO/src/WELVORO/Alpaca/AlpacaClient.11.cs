@@ -1,6 +1,7 @@
 namespace WELVORO.Alpaca
 {
     using WELVORO.Core.LiveBroker;
+    using Orders;
     using System;
     using System.Collections.Concurrent;
     using System.Collections.Generic;
@@ -363,7 +364,7 @@ namespace WELVORO.Alpaca
             return "client_id:" + tag.ToLowerInvariant();
         }
 
-        private string ResolveOrderLabel(OrderContracts.OrderReport order)
+        private string ResolveOrderLabel(OrderSnapshot order)
         {
             long orderId = this.HashOrderId(order.AlpacaOrderId);
             if (this.pendingOrders.TryGetValue(orderId, out ProtectionState state)

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using WELVORO.Core;
 using WELVORO.Core.LiveBroker;
+using Orders;
 
 namespace WELVORO.Alpaca;
 
@@ -20,7 +21,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
                                                                       ILiveBrokerOwnedExitOrderProbe,
                                                                       ILiveBrokerProtectionResizePolicy
 {
-    private void CollectOrderIds(OrderContracts.OrderReport order, ISet<long> orderIds)
+    private void CollectOrderIds(OrderSnapshot order, ISet<long> orderIds)
     {
         orderIds.Add(HashOrderId(order.AlpacaOrderId));
         if (order.Legs == null) { return; }
@@ -30,9 +31,9 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         }
     }
 
-    private static IReadOnlyList<OrderContracts.OrderReport> ResolveOrderLegs(IReadOnlyList<OrderContracts.OrderReport> orders)
+    private static IReadOnlyList<OrderSnapshot> ResolveOrderLegs(IReadOnlyList<OrderSnapshot> orders)
     {
-        var topLevelById = new Dictionary<string, OrderContracts.OrderReport>(StringComparer.OrdinalIgnoreCase);
+        var topLevelById = new Dictionary<string, OrderSnapshot>(StringComparer.OrdinalIgnoreCase);
         foreach (var o in orders)
         {
             // Top-level ids must be unique, ignoring case. A repeat throws before any leg is
@@ -41,7 +42,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
                 throw new AlpacaApiException(Resources.Messages.cZ() + o.AlpacaOrderId + Resources.Messages.I(), null, null);
         }
 
-        var byAlpacaOrderId = new Dictionary<string, OrderContracts.OrderReport>(StringComparer.OrdinalIgnoreCase);
+        var byAlpacaOrderId = new Dictionary<string, OrderSnapshot>(StringComparer.OrdinalIgnoreCase);
         var parentOf = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var o in orders)
         {
@@ -65,10 +66,10 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         return orders.Where(o => !byAlpacaOrderId.ContainsKey(o.AlpacaOrderId)).ToArray();
     }
 
-    private static void ValidateOrderLegs(IReadOnlyList<OrderContracts.OrderReport>? orders,
+    private static void ValidateOrderLegs(IReadOnlyList<OrderSnapshot>? orders,
                                           string parentId,
                                           ISet<string> resolved,
-                                          IDictionary<string, OrderContracts.OrderReport> byAlpacaOrderId,
+                                          IDictionary<string, OrderSnapshot> byAlpacaOrderId,
                                           IDictionary<string, string> parentOf)
     {
         if (orders == null) { return; }
@@ -101,7 +102,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     /// The caller reads CurrentSequenceNumber first and passes it in. If any other position was
     /// recorded in between, this throws instead of overwriting.
     /// </summary>
-    private void RecordPosition(OrderContracts.PositionReport position, long expectedRevision)
+    private void RecordPosition(Position position, long expectedRevision)
     {
         long symbolId = ResolveSymbolId(position.Symbol);
         // Short positions are stored negative, so a short of 5 is kept as -5.
@@ -129,7 +130,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     private OrderCompletionWaiter RegisterOrderWaiter(long orderId)
     {
         // Continuations run asynchronously, so they never run inline while syncRoot is held.
-        var completion = new TaskCompletionSource<OrderContracts.OrderReport>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var completion = new TaskCompletionSource<OrderSnapshot>(TaskCreationOptions.RunContinuationsAsynchronously);
         // At most one waiter per order id; a second registration throws.
         if (!orderWaiters.TryAdd(orderId, completion))
             throw new InvalidOperationException($"{Resources.Messages.DE()}{orderId}{Resources.Messages.By()}");
@@ -144,7 +145,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         return new OrderCompletionWaiter(this, orderId, completion);
     }
 
-    private void CompleteOrderWaiter(OrderContracts.OrderReport order)
+    private void CompleteOrderWaiter(OrderSnapshot order)
     {
         if (!IsOrderFinished(order)) { return; }
         long orderId = HashOrderId(order.AlpacaOrderId);
@@ -152,7 +153,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
             completion.TrySetResult(order);
     }
 
-    private static bool IsOrderFinished(OrderContracts.OrderReport order)
+    private static bool IsOrderFinished(OrderSnapshot order)
     {
         return order.OrderStatus is ProtoOAOrderStatus.OrderStatusFilled
             or ProtoOAOrderStatus.OrderStatusRejected
@@ -164,7 +165,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     /// Only status and filled quantity are compared; changes to other fields count as the same
     /// state.
     /// </summary>
-    private static bool IsSameOrderState(OrderContracts.OrderReport left, OrderContracts.OrderReport right)
+    private static bool IsSameOrderState(OrderSnapshot left, OrderSnapshot right)
     {
         return left.OrderStatus == right.OrderStatus && left.FilledQuantity == right.FilledQuantity;
     }

@@ -9,7 +9,6 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 
-using WELVORO.Core.Common;
 using WELVORO.Core.LiveBroker;
 
 using Orders;

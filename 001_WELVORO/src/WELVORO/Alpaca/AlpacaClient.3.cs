@@ -4,15 +4,10 @@ using System.Globalization;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using WELVORO.Core.Data;
 using WELVORO.Core.Events;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.MarketData;
-using WELVORO.Core.Orders;
-using WELVORO.Core.State;
-using WELVORO.Data.Derived;
 using WELVORO.Engine.Native;
-using WELVORO.Telemetry;
 using OpenAPI.Net;
 
 namespace WELVORO.Alpaca;

@@ -2,12 +2,8 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text.Json;
 using System.Linq;
-using WELVORO.Core.ExecutionModel;
-using WELVORO.Core.ExecutionModel.Contracts;
-using WELVORO.Core.ExecutionModel.Fix44;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Contracts;
-using WELVORO.Core.Domain.MarketData;
 using Microsoft.Extensions.Logging;
 using Orders;
 
@@ -155,45 +151,6 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         CancellationToken cancellationToken = default)
         => SubmitAmendProtection(positionId, stopLoss, takeProfit, clearStopLoss, clearTakeProfit, cancellationToken);
 
-    /// <summary>
-    /// At least one price must be given, and the order must already be in orderIndex. The
-    /// replacement is patched against the broker id held there, not against orderId.
-    /// </summary>
-    public async Task<ProtoOAExecutionEvent> AmendPendingOrderAsync(
-        long orderId,
-        double? limitPrice = null,
-        double? stopPrice = null,
-        CancellationToken cancellationToken = default)
-    {
-        if (!limitPrice.HasValue && !stopPrice.HasValue)
-        {
-            throw new InvalidOperationException(AlpacaBrokerTruthText.PendingOrderAmendRequiresPriceDelta());
-        }
-
-        if (!orderIndex.TryGetOrder(orderId, out var reconcileEntry))
-        {
-            throw new InvalidOperationException(AlpacaBrokerTruthText.PendingOrderAmendMissingReconcileSnapshot(orderId.ToString(CultureInfo.InvariantCulture)));
-        }
-
-        var replacement = await SubmitPatchAsync(
-            array => array["replaces"] = reconcileEntry.AlpacaOrderId,
-            clientOrderProof: null,
-            cancellationToken).ConfigureAwait(false);
-        // The returned event carries the prices the caller requested, together with the
-        // replacement result.
-        return BuildPendingOrderAmendEvent(orderId, replacement, limitPrice, stopPrice);
-    }
-
-    /// <summary>
-    /// The event is built from orderId once the cancel call returns without throwing. It does not
-    /// come from a broker status read.
-    /// </summary>
-    public async Task<ProtoOAExecutionEvent> CancelOrderAsync(long orderId, CancellationToken cancellationToken = default)
-    {
-        await CancelOrderAsync2(orderId.ToString(CultureInfo.InvariantCulture), cancellationToken).ConfigureAwait(false);
-        return BuildExecutionEvent(ProtoOAExecutionType.OrderCancelled, orderId, order: orderId, error: "Canceled");
-    }
-
     public Task ResetSimulationStateAsync(CancellationToken cancellationToken = default)
     {
         throw new InvalidOperationException(AlpacaBrokerTruthText.UnsupportedSimulationReset());
@@ -290,15 +247,15 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         // null link.
         parentAlpacaOrderId = string.Empty;
         linkedEntryOrderId = null;
-        var isRetryPending = string.Equals(
+        var context = new ClientFlagPair { IsRetryPending = string.Equals(
             order.OrderClass?.Trim(),
             Resources.Messages.CQ(),
-            StringComparison.OrdinalIgnoreCase);
+            StringComparison.OrdinalIgnoreCase) };
 
         // Links are looked up in a fixed order: the parent id on the snapshot, then this order's
         // index record, then the record of the order it replaces.
         if (!string.IsNullOrWhiteSpace(order.ParentAlpacaOrderId)
-            && IsNonProtectiveOrder(order.ParentAlpacaOrderId, isRetryPending))
+            && IsNonProtectiveOrder(order.ParentAlpacaOrderId, ref context))
         {
             parentAlpacaOrderId = order.ParentAlpacaOrderId;
             // A linked entry id is copied only when it is positive.
@@ -311,14 +268,14 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         }
 
         if (orderIndex.TryGetOrderByAlpacaId(order.AlpacaOrderId, out var record)
-            && ResolveParentOrder(record, out parentAlpacaOrderId, out linkedEntryOrderId, isRetryPending))
+            && ResolveParentOrder(record, out parentAlpacaOrderId, out linkedEntryOrderId, ref context))
         {
             return true;
         }
 
         return !string.IsNullOrWhiteSpace(order.ReplacesAlpacaOrderId)
             && orderIndex.TryGetOrderByAlpacaId(order.ReplacesAlpacaOrderId, out var replacedRecord)
-            && ResolveParentOrder(replacedRecord, out parentAlpacaOrderId, out linkedEntryOrderId, isRetryPending);
+            && ResolveParentOrder(replacedRecord, out parentAlpacaOrderId, out linkedEntryOrderId, ref context);
     }
 
     private async Task<OrderSnapshot?> GetOrderByIdAsync(

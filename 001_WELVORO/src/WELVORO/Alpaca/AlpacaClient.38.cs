@@ -3,7 +3,6 @@ using System.Text.Json;
 using WELVORO.Core.Diagnostics;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
-using WELVORO.Core.Utilities;
 using WELVORO.Data;
 using Microsoft.Extensions.Logging;
 

@@ -6,15 +6,8 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using WELVORO.Core;
-using WELVORO.Core.Analysis.MarketStructure.Structs;
 using WELVORO.Core.LiveBroker;
-using WELVORO.Core.OrderExecution.Enums;
-using WELVORO.Core.OrderExecution.Records;
 using WELVORO.Core.MarketData;
-using WELVORO.Core.MarketData.Enums;
-using WELVORO.Core.MarketData.Models;
-using WELVORO.Core.NativeBridge.Client;
-using WELVORO.Core.Enums;
 using WELVORO.Core.Licensing;
 using WELVORO.Core.Models;
 

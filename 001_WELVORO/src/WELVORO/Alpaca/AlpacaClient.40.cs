@@ -23,30 +23,25 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     ILiveBrokerOwnedExitOrderProbe,
     ILiveBrokerProtectionResizePolicy
 {
-    internal sealed partial class MarketDataHealth : IEquatable<MarketDataHealth>
+    internal sealed partial record MarketDataHealth : IEquatable<MarketDataHealth>
     {
         /// <summary>
-        /// barFaults is compared by list reference. Two health values with equal faults in
+        /// BarFaults is compared by list reference. Two health values with equal faults in
         /// different lists are unequal.
         /// </summary>
         public bool Equals(MarketDataHealth? other)
             => ReferenceEquals(this, other) ||
                other is not null &&
                EqualityContract == other.EqualityContract &&
-               EqualityComparer<bool>.Default.Equals(ready, other.ready) &&
-               EqualityComparer<LiveBrokerMarketDataFault>.Default.Equals(terminalFault, other.terminalFault) &&
-               EqualityComparer<IReadOnlyList<LiveBrokerMarketDataFault>>.Default.Equals(barFaults, other.barFaults);
-
-        /// <summary>
-        /// The clone shares the barFaults list with the original.
-        /// </summary>
-        public MarketDataHealth Clone() => new MarketDataHealth(this);
+               EqualityComparer<bool>.Default.Equals(Ready, other.Ready) &&
+               EqualityComparer<LiveBrokerMarketDataFault>.Default.Equals(TerminalFault, other.TerminalFault) &&
+               EqualityComparer<IReadOnlyList<LiveBrokerMarketDataFault>>.Default.Equals(BarFaults, other.BarFaults);
 
         private MarketDataHealth(MarketDataHealth original)
         {
-            ready = original.ready;
-            terminalFault = original.terminalFault;
-            barFaults = original.barFaults;
+            Ready = original.Ready;
+            TerminalFault = original.TerminalFault;
+            BarFaults = original.BarFaults;
         }
 
         public void Deconstruct(out bool Ready, out LiveBrokerMarketDataFault TerminalFault, out IReadOnlyList<LiveBrokerMarketDataFault> BarFaults) { Ready = this.Ready; TerminalFault = this.TerminalFault; BarFaults = this.BarFaults; }

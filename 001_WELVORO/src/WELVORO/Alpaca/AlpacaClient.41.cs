@@ -1,5 +1,4 @@
 using WELVORO.Core;
-using WELVORO.Core.DataBento;
 using WELVORO.Core.LiveBroker;
 using Orders;
 using System.Collections.Concurrent;

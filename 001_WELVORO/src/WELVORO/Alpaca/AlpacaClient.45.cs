@@ -1,4 +1,3 @@
-using WELVORO.Core.Live;
 using WELVORO.Core.LiveBroker;
 using System;
 using System.Collections.Concurrent;

@@ -2,11 +2,7 @@ using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using WELVORO.Core;
-using WELVORO.Core.BootstrapCandidates;
 using WELVORO.Core.LiveBroker;
-using WELVORO.Core.PositionPartials;
-using WELVORO.Core.PositionProtection;
-using WELVORO.Core.PositionProtection.Primitives;
 using Microsoft.Extensions.Logging;
 
 namespace WELVORO.Alpaca;
@@ -28,7 +24,7 @@ public sealed partial class AlpacaClient :
     ILiveBrokerOwnedExitOrderProbe,
     ILiveBrokerProtectionResizePolicy
 {
-    public async Task<ProtoOAExecutionEvent> CancelOrderAsync(long positionId, CancellationToken cancellationToken)
+    public async Task<ProtoOAExecutionEvent> CancelOrderAsync(long positionId, CancellationToken cancellationToken = default)
     {
         var alpacaOrderId = GetAlpacaOrderId(positionId, false);
         // No known order: return an error event without sending a request.

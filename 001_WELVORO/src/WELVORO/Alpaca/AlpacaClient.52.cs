@@ -18,7 +18,7 @@ namespace WELVORO.Alpaca;
 public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<ProtoOADeal>, ILiveBrokerAccountValuesSource, ILiveBrokerEquityHistorySource, IDisposable, ILiveBrokerMinuteBarStream, ILiveBrokerMarketDataContinuitySource, ILiveBrokerLatestQuoteSource, ILiveBrokerCapabilityGate, ILiveBrokerPositionProtectionCapabilities, ILiveBrokerNativeProtectionExecutionSource, ILiveBrokerProtectionOrderSource, ILiveBrokerOwnedProtectionAmend<ProtoOAExecutionEvent>, ILiveBrokerOwnedPositionReduction<ProtoOAExecutionEvent, ProtoOATradeSide>, ILiveBrokerOwnedExitOrderProbe, ILiveBrokerProtectionResizePolicy
 {
     private async Task<ProtoOAExecutionEvent> SubmitOrderAsync(
-        LivePosition position,
+        Orders.Position position,
         long positionId,
         IReadOnlyList<LiveBrokerProtectionOrder> requests,
         IReadOnlyList<Orders.BrokerOrder> positions,

@@ -5,12 +5,13 @@ using System.Threading;
 using System.Threading.Tasks;
 using Google.Protobuf;
 using WELVORO.Core.LiveBroker;
+using Orders;
 
 namespace WELVORO.Alpaca;
 
 public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<ProtoOADeal>, ILiveBrokerAccountValuesSource, ILiveBrokerEquityHistorySource, IDisposable, ILiveBrokerMinuteBarStream, ILiveBrokerMarketDataContinuitySource, ILiveBrokerLatestQuoteSource, ILiveBrokerCapabilityGate, ILiveBrokerPositionProtectionCapabilities, ILiveBrokerNativeProtectionExecutionSource, ILiveBrokerProtectionOrderSource, ILiveBrokerOwnedProtectionAmend<ProtoOAExecutionEvent>, ILiveBrokerOwnedPositionReduction<ProtoOAExecutionEvent, ProtoOATradeSide>, ILiveBrokerOwnedExitOrderProbe, ILiveBrokerProtectionResizePolicy
 {
-    private async Task<OrderContracts.OrderReport?> LoadOrderAsync(string orderId, System.Threading.CancellationToken cancellationToken)
+    private async Task<OrderSnapshot?> LoadOrderAsync(string orderId, System.Threading.CancellationToken cancellationToken)
     {
         var request = new SendRequestDraft { Query = orderId };
         // Blank or whitespace identifiers return null without sending a request.

@@ -1,4 +1,5 @@
 using WELVORO.Core.LiveBroker;
+using Orders;
 using System.Collections.Concurrent;
 
 namespace WELVORO.Alpaca
@@ -9,7 +10,7 @@ namespace WELVORO.Alpaca
         , ILiveBrokerPositionProtectionCapabilities, ILiveBrokerNativeProtectionExecutionSource, ILiveBrokerProtectionOrderSource, ILiveBrokerOwnedProtectionAmend<ProtoOAExecutionEvent>, ILiveBrokerOwnedPositionReduction<ProtoOAExecutionEvent, ProtoOATradeSide>, ILiveBrokerOwnedExitOrderProbe
         , ILiveBrokerProtectionResizePolicy
     {
-        private async System.Threading.Tasks.Task<(IReadOnlyList<OrderContracts.PositionReport> Positions, IReadOnlyDictionary<long, DealExecution> Deals)> LoadConsistentPositionsAsync
+        private async System.Threading.Tasks.Task<(IReadOnlyList<Position> Positions, IReadOnlyDictionary<long, DealExecution> Deals)> LoadConsistentPositionsAsync
             (System.Threading.CancellationToken ct)
         {
             var cursor = new DealCursor();

@@ -4,7 +4,6 @@ using System.Net.Http.Headers;
 using System.Net.WebSockets;
 using System.Text.Json;
 using WELVORO.Core.LiveBroker;
-using WELVORO.Core.LiveBroker.Protection;
 using WELVORO.Data;
 using WELVORO.Engine;
 using Microsoft.Extensions.Logging;

@@ -5,11 +5,8 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using WELVORO.Core;
-using WELVORO.Core.Audit;
 using WELVORO.Core.LiveBroker;
 using Microsoft.Extensions.Logging;
-using WELVORO.Core.Execution;
-using WELVORO.Data.Alpaca;
 using Orders;
 
 namespace WELVORO.Alpaca

@@ -4,11 +4,7 @@ using System.IO.Compression;
 using System.Net.Http.Headers;
 using System.Net.WebSockets;
 using System.Text.Json;
-using WELVORO.Core.Capabilities;
 using WELVORO.Core.LiveBroker;
-using WELVORO.Core.Normalization;
-using WELVORO.Data.Protos;
-using WELVORO.Data.Reference.Ledger;
 using WELVORO.Engine.Native;
 using Google.Protobuf;
 

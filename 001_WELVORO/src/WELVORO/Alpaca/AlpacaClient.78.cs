@@ -3,7 +3,6 @@ using System.Runtime.ExceptionServices;
 using System.Text.Json;
 
 using WELVORO.Core.LiveBroker;
-using WELVORO.Data.Models;
 using WELVORO.Engine.Native;
 
 namespace WELVORO.Alpaca;

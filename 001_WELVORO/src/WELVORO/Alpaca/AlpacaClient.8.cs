@@ -4,6 +4,7 @@ using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
 using OpenAPI.Net;
 using Orders;
+using Bar = Orders.Bar;
 
 namespace WELVORO.Alpaca;
 

@@ -2,8 +2,6 @@ using Orders;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using WELVORO.Core.CTrader;
-using WELVORO.Core.CTrader.ProtobufOpenApi;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Data;
 #pragma warning disable CS0067

@@ -3,10 +3,8 @@ using System.Collections.Concurrent;
 using System.Net.Http.Headers;
 using System.Net.WebSockets;
 using System.Text.Json;
-using WELVORO.Core.BrokerConnector;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Engine.Native;
-using WELVORO.Core.Logger;
 using Orders;
 
 namespace WELVORO.Alpaca

@@ -5,9 +5,6 @@ using System.Text.Json;
 using WELVORO.Core.Models;
 using WELVORO.Data.Loading;
 using WELVORO.Core.LiveBroker;
-using WELVORO.Data.Messaging;
-using WELVORO.Data.State;
-using WELVORO.Data.Storage;
 
 namespace WELVORO.Alpaca;
 

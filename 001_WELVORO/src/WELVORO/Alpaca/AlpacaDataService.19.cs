@@ -6,7 +6,7 @@ namespace WELVORO.Alpaca;
 
 public sealed partial class AlpacaDataService : IDisposable
 {
-    public async Task<IReadOnlyList<Bar>> GetHistoricalBarsAsync (
+    internal async Task<IReadOnlyList<Bar>> GetHistoricalBarsAsync (
         string symbol,
         string timeframe,
         DateTime startUtc,

@@ -8,6 +8,7 @@ using WELVORO.Core.Models;
 using WELVORO.Data.Loading;
 using Microsoft.Extensions.Logging;
 using Orders;
+using Bar = Orders.Bar;
 
 namespace WELVORO.Alpaca;
 

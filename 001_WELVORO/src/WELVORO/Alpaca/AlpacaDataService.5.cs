@@ -7,9 +7,7 @@ using System.Collections.Frozen;
 using System.Diagnostics;
 using System.Globalization;
 using System.Text.Json;
-using WELVORO.Alpaca.Types;
 using WELVORO.Core.Concurrency;
-using WELVORO.Core.Telemetry;
 using Microsoft.Extensions.Logging;
 using Orders;
 

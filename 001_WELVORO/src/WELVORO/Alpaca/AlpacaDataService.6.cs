@@ -1,15 +1,12 @@
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Runtime.CompilerServices;
-using WELVORO.Core.Interfaces;
 using WELVORO.Core.Models;
-using WELVORO.Core.Enums;
 using WELVORO.Data;
 using WELVORO.Engine;
 using WELVORO.Engine.Native;
 using Microsoft.Extensions.Logging;
 using Orders;
-using static WELVORO.Data.PersistentStateService;
 using ThreadingInterlocked = System.Threading.Interlocked;
 
 namespace WELVORO.Alpaca

@@ -184,7 +184,7 @@ public sealed partial class AlpacaDataService : IDisposable
         }
     }
 
-    private sealed class DownloadContext
+    private sealed partial class DownloadContext
     {
         public AlpacaDataService Service;
         public AlpacaDownloadRequest Request;

@@ -1,11 +1,7 @@
 using WELVORO.Core;
-using WELVORO.Core.Bars;
 using WELVORO.Core.Concurrency;
-using WELVORO.Core.Intents;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
-using WELVORO.Data.Bars;
-using WELVORO.Data.Bars.Access;
 using Microsoft.Extensions.Logging;
 using System.Buffers;
 using System.Collections.Concurrent;
