@@ -65,17 +65,15 @@ internal sealed partial class AlpacaQuoteArchive
     {
         switch (assetClass)
         {
-            case AssetClass.US_EQUITIES:
+            case AssetClass.Equity:
                 return Resources.Messages.u();
-            case AssetClass.CRYPTO:
+            case AssetClass.Crypto:
                 return Resources.Messages.fM();
-            case AssetClass.US_OPTIONS:
+            case AssetClass.Option:
                 return Resources.Messages.fm();
-            case AssetClass.UNKNOWN:
-                return Resources.Messages.ah();
-            case AssetClass.FOREX:
+            case AssetClass.Forex:
                 return Resources.Messages.fN();
-            case AssetClass.US_FUTURES:
+            case AssetClass.Future:
                 return Resources.Messages.fn();
             default:
                 return Resources.Messages.fO();

@@ -16,7 +16,7 @@ internal sealed partial class AlpacaQuoteArchive
             // Hashing gives a fixed-length hex name (64 characters for SHA-256) that is valid in a
             // file name whatever the path contains.
             string pathHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(lockPath)));
-            CrossProcessFileLock fileLock = await CrossProcessFileLock.AcquireAsync(Path.Combine(DataFolder, Resources.Messages.ML()), Resources.Messages.nZ() + pathHash, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            CrossProcessFileLock fileLock = await CrossProcessFileLock.AcquireAsync(Path.Combine(dataFolder, Resources.Messages.ML()), Resources.Messages.nZ() + pathHash, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             return new CompositeLock(handle, fileLock);
         }
         catch
@@ -30,13 +30,13 @@ internal sealed partial class AlpacaQuoteArchive
 
     public async Task WriteQuotesAsync(string symbol, AssetClass assetClass, IReadOnlyList<Quote2> quotes, CancellationToken cancellationToken)
     {
-        string directory = QuoteTickDirectory ?? Path.Combine(DataFolder, GetAssetClassLabel(assetClass), Resources.Messages.BI(), Resources.Messages.eg());
+        string directory = customTickDirectory ?? Path.Combine(dataFolder, GetAssetClassLabel(assetClass), Resources.Messages.BI(), Resources.Messages.eg());
         Directory.CreateDirectory(directory);
         string targetPath = Path.Combine(directory, symbol.ToLowerInvariant() + Resources.Messages.eo());
         using (await OpenSourceAsync(targetPath, cancellationToken).ConfigureAwait(continueOnCapturedContext: false))
         {
             IReadOnlyList<Quote2> ordered;
-            if (HasUniqueTimestamps(quotes))
+            if (IsNonDecreasing(quotes))
             {
                 ordered = quotes;
             }
@@ -49,7 +49,7 @@ internal sealed partial class AlpacaQuoteArchive
                     .OrderBy(pair => pair.Item.TimestampUtc)
                     .ThenBy(pair => pair.Index)
                     .Select(pair => pair.Item)
-                    .DistinctBy(quote => new { quote.TimestampUtc, quote.Number, quote.Vwap, quote.Volatility, quote.UnadjustedVolume, quote.Volume })
+                    .DistinctBy(quote => new { quote.TimestampUtc, quote.BidPrice, quote.AskPrice, quote.BidSize, quote.AskSize })
                     .ToList();
             }
             if (ordered.Count == 0)
@@ -62,14 +62,14 @@ internal sealed partial class AlpacaQuoteArchive
                 // untouched.
                 ValidateQuote(quote);
             }
-            long firstKey = ToEncodedTimestamp(ordered[0].TimestampUtc);
-            long lastKey = ToEncodedTimestamp(ordered[ordered.Count - 1].TimestampUtc);
+            long firstKey = ConvertToScaledInt(ordered[0].TimestampUtc);
+            long lastKey = ConvertToScaledInt(ordered[ordered.Count - 1].TimestampUtc);
             if (!File.Exists(targetPath))
             {
                 await WriteQuotesFileAsync(targetPath, ordered, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
                 return;
             }
-            (long, long)? range = ReadTimestampRange(targetPath, out string reason);
+            (long, long)? range = TryReadValidRecordRegion(targetPath, out string reason);
             if (!range.HasValue)
             {
                 throw new InvalidDataException(Resources.Messages.nz() + targetPath + Resources.Messages.OA() + reason + Resources.Messages.dy());

@@ -22,7 +22,7 @@ internal sealed partial class AlpacaQuoteArchive
         try
         {
             ct.ThrowIfCancellationRequested();
-            var cloned = AllowArchiveCloning && TryCloneFile(path, tempPath);
+            var cloned = allowQuoteArchiveCloning && TryCloneFile(path, tempPath);
             await using (var source = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 await using (var target = new FileStream(tempPath, cloned ? FileMode.Open : FileMode.CreateNew, FileAccess.Write, FileShare.None))
@@ -61,7 +61,7 @@ internal sealed partial class AlpacaQuoteArchive
                         foreach (var quote in quotes)
                         {
                             ct.ThrowIfCancellationRequested();
-                            WriteQuoteRecord(writer, quote);
+                            WriteTick(writer, quote);
                         }
                         // Flushes before the tail is copied straight into target, so the new
                         // records land ahead of it.

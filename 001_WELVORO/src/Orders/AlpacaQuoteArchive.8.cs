@@ -12,7 +12,7 @@ internal sealed partial class AlpacaQuoteArchive
     //--------------------------------------------------------------------------
     // Validates the bars, merges them by day into the symbol's bucket and
     // rewrites the bucket while holding its lock.
-    private async Task SaveDailyBarsAsync(string symbol, AssetClass assetClass, IEnumerable<Bar> bars, CancellationToken ct)
+    internal async Task SaveDailyBarsAsync(string symbol, AssetClass assetClass, IEnumerable<Bar> bars, CancellationToken ct)
     {
         PrimaryBlockSerializer serializer = new();
         // Sorting by time means that when several bars fall on one day, the later one overwrites
@@ -21,7 +21,7 @@ internal sealed partial class AlpacaQuoteArchive
         List<Bar> orderedBars = bars.OrderBy(static bar => bar.TimestampUtc).ToList();
         foreach (Bar bar in orderedBars)
             ProviderMarketDataValidation.RequireValidBar(Messages.ProviderName(), bar.TimestampUtc, bar.Open, bar.High, bar.Low, bar.Close, (decimal)bar.Volume);
-        string bucketDirectory = Path.Combine(DataFolder, GetAssetClassLabel(assetClass), MarketFolder, Messages.BinaryBucketFolderName());
+        string bucketDirectory = Path.Combine(dataFolder, GetAssetClassLabel(assetClass), tickMarketFolder, Messages.BinaryBucketFolderName());
         Directory.CreateDirectory(bucketDirectory);
         // The symbol is lower-cased, so symbols differing only in case share one bucket file.
         string target = Path.Combine(bucketDirectory, $"{symbol.ToLowerInvariant()}{Messages.BinaryBucketExtension()}");
@@ -30,10 +30,10 @@ internal sealed partial class AlpacaQuoteArchive
         SortedDictionary<int, QuoteBar> rows = new();
         if (File.Exists(target))
         {
-            ValidateMarker(target);
+            EnsureSymbolModeMarker(target);
             // Stored rows are loaded first, so days missing from the new bars are kept and
             // same-day rows are replaced.
-            await WriteBarsByDateAsync(target, RawBarBasis, rows, ct).ConfigureAwait(false);
+            await WriteBarsByDateAsync(target, rawBarDataBasis, rows, ct).ConfigureAwait(false);
         }
         foreach (Bar bar in orderedBars)
         {
@@ -45,11 +45,11 @@ internal sealed partial class AlpacaQuoteArchive
         serializer.BlockIndex = CountEncodedPrices(rows.Values);
         serializer.Compressed = ValidateBars(rows.Values, serializer.BlockIndex);
         List<byte[]> records = rows.Values.Select(serializer.Serialize).ToList();
-        await WriteMarkerAsync(target, ct).ConfigureAwait(false);
+        await WriteSymbolModeMarkerAsync(target, ct).ConfigureAwait(false);
         // The scale is 10 to the block index, so index 2 gives 100. The checked cast throws once
         // the result no longer fits a uint.
         await WriteFileAsync(target, records, checked((uint)Math.Pow(10d, serializer.BlockIndex)), Messages.BinaryBucketFormatTag(), serializer.Compressed ? (byte)6 : (byte)0, (byte)1, ct).ConfigureAwait(false);
-        Logger?.LogDebug(Messages.BinaryBucketWriteDebug(), rows.Count, symbol);
+        logger?.LogDebug(Messages.BinaryBucketWriteDebug(), rows.Count, symbol);
     }
 
     //--------------------------------------------------------------------------
@@ -67,7 +67,7 @@ internal sealed partial class AlpacaQuoteArchive
     {
         SymbolExportWriter writer = new() { Symbol = path, Records = trades };
         if (File.Exists(writer.Symbol))
-            AmmbFileIntegrity.RequireCompatibleForMerge(writer.Symbol, 3, 5, NativeAmmbTimeframeType.Minute, 10000u, requireWholeFile: true, Messages.MergeValidationLabel());
+            AmmbFileIntegrity.RequireCompatibleForMerge(writer.Symbol, 3, 5, NativeAmmbTimeframeType.Minute, 10000u, requirePowerOfTenPriceDivisor: true, Messages.MergeValidationLabel());
         writer.RecordCount = 0u;
         await AmmbAtomicFileWriter.WriteAsync(writer.Symbol, writer.WriteAsync, ct).ConfigureAwait(false);
         return writer.RecordCount;

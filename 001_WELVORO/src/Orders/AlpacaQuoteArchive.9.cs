@@ -6,7 +6,7 @@ namespace Orders
 {
     internal sealed partial class AlpacaQuoteArchive
     {
-        private async Task SaveMinuteBarsAsync(
+        internal async Task SaveMinuteBarsAsync(
             string assetName,
             AssetClass asset,
             IEnumerable<Bar> bars,
@@ -20,7 +20,7 @@ namespace Orders
                 ProviderMarketDataValidation.RequireValidBar(Resources.Messages.fo(), bar.TimestampUtc, bar.Open, bar.High, bar.Low, bar.Close, bar.Volume);
             }
 
-            var directory = Path.Combine(DataFolder, GetAssetClassLabel(asset), MarketFolder, Resources.Messages.eF());
+            var directory = Path.Combine(dataFolder, GetAssetClassLabel(asset), tickMarketFolder, Resources.Messages.eF());
             Directory.CreateDirectory(directory);
             var filePath = Path.Combine(directory, assetName.ToLowerInvariant() + Resources.Messages.eo());
             // The handle is held until return, covering both the read and the rewrite.
@@ -29,10 +29,10 @@ namespace Orders
 
             if (File.Exists(filePath))
             {
-                ValidateMarker(filePath);
+                EnsureSymbolModeMarker(filePath);
                 // This runs before the new bars are added, so for any key the incoming bar is set
                 // last.
-                await WriteBarsByDateAsync(filePath, RawBarBasis, dailyBars, token).ConfigureAwait(false);
+                await WriteBarsByDateAsync(filePath, rawBarDataBasis, dailyBars, token).ConfigureAwait(false);
             }
 
             foreach (var bar in orderedBars)
@@ -51,24 +51,24 @@ namespace Orders
             var encodedBlocks = dailyBars.Values
                 .Select(bar => bar.ToBytes(blockIndex, compressed))
                 .ToList();
-            await WriteMarkerAsync(filePath, token).ConfigureAwait(false);
+            await WriteSymbolModeMarkerAsync(filePath, token).ConfigureAwait(false);
             // The scale is 10^blockIndex, so 2 gives 100. Above 9 the checked cast throws.
             await WriteFileAsync(filePath, encodedBlocks, checked((uint)Math.Pow(10, blockIndex)), Resources.Messages.Er(), compressed ? (byte)6 : (byte)0, 0, token).ConfigureAwait(false);
-            Logger?.LogDebug(Resources.Messages.OF(), dailyBars.Count, assetName);
+            logger?.LogDebug(Resources.Messages.OF(), dailyBars.Count, assetName);
         }
 
-        private async Task WriteBarsAsync(
+        internal async Task WriteBarsAsync(
             string assetName,
             AssetClass asset,
             IEnumerable<Trade2> quotes,
             CancellationToken token)
         {
-            var directory = Path.Combine(DataFolder, GetAssetClassLabel(asset), MarketFolder, Resources.Messages.eG());
+            var directory = Path.Combine(dataFolder, GetAssetClassLabel(asset), tickMarketFolder, Resources.Messages.eG());
             Directory.CreateDirectory(directory);
             var filePath = Path.Combine(directory, assetName.ToLowerInvariant() + Resources.Messages.eo());
             using var handle = await OpenSourceAsync(filePath, token).ConfigureAwait(false);
             var count = await WriteQuotesAsync(filePath, quotes, token).ConfigureAwait(false);
-            Logger?.LogDebug(Resources.Messages.Of(), count, assetName);
+            logger?.LogDebug(Resources.Messages.Of(), count, assetName);
         }
     }
 }

@@ -158,7 +158,7 @@ internal sealed partial class AlpacaQuoteArchive
     {
         // Date is written as year*10000+month*100+day; time as milliseconds since local midnight,
         // so 09:30:00 becomes 34,200,000.
-        var et = TimeZoneInfo.ConvertTimeFromUtc(tick.TimestampUtc, cmz);
+        var et = TimeZoneInfo.ConvertTimeFromUtc(tick.TimestampUtc, EasternTimeZone);
         var dateInt = et.Year * 10000 + et.Month * 100 + et.Day;
         writer.Write(dateInt);
         writer.Write((int)et.TimeOfDay.TotalMilliseconds);
@@ -172,7 +172,7 @@ internal sealed partial class AlpacaQuoteArchive
 
     private static long ConvertToScaledInt(DateTime time)
     {
-        var et = TimeZoneInfo.ConvertTimeFromUtc(time, cmz);
+        var et = TimeZoneInfo.ConvertTimeFromUtc(time, EasternTimeZone);
         var dateInt = et.Year * 10000 + et.Month * 100 + et.Day;
         // Milliseconds of a day stay below 86,400,000, so they fit under the 100,000,000
         // multiplier and values sort by date, then time. The long cast keeps the multiplication

@@ -58,7 +58,7 @@ internal sealed class HistoryLoader
         CancellationToken cancellationToken) => WriteAsync(
             provider,
             crypto ? Symbols.Crypto : Symbols.EquityBest,
-            BinaryBarReader.BarType.Bar,
+            BinaryBarReader.BarType.TradeBarWide,
             crypto ? BinaryBarReader.TimeframeType.Daily : BinaryBarReader.TimeframeType.Minute,
             bars.Select(static bar => new MarketRecord(
                 bar.TimestampUtc,
@@ -189,7 +189,7 @@ internal sealed class HistoryLoader
             }
         }
 
-        if (recordType == BinaryBarReader.BarType.Bar)
+        if (recordType == BinaryBarReader.BarType.TradeBarWide)
         {
             // ToDictionary throws if the existing file holds two bars with the same timestamp.
             Dictionary<DateTime, MarketRecord> byTimestamp = ordered.ToDictionary(static item => item.Timestamp);
@@ -265,7 +265,7 @@ internal sealed class HistoryLoader
             writer.Write((ushort)3);
             writer.Write((byte)recordType);
             writer.Write((byte)timeframeType);
-            AmmbEmbeddedDataBasis.Write(writer, Symbols.Storage.AlpacaBrokerAdjusted, recordBytes: 14);
+            AmmbEmbeddedDataBasis.Write(writer, Symbols.Storage.AlpacaBrokerAdjusted, reservedLength: 14);
             writer.Write("UTC"u8);
             foreach (MarketRecord record in ordered)
             {
@@ -324,8 +324,8 @@ internal sealed class HistoryLoader
         stream.Position = (long)header.DataOffset;
         // Column counts must match what the Load methods build. Bars have 4 prices and 1 integer,
         // trades have 1 price and 2 integers, and quotes have 2 and 2.
-        int priceCount = expectedType == BinaryBarReader.BarType.Bar ? 4 : expectedType == BinaryBarReader.BarType.Trade ? 1 : 2,
-            integerCount = expectedType == BinaryBarReader.BarType.Bar ? 1 : 2;
+        int priceCount = expectedType == BinaryBarReader.BarType.TradeBarWide ? 4 : expectedType == BinaryBarReader.BarType.Trade ? 1 : 2,
+            integerCount = expectedType == BinaryBarReader.BarType.TradeBarWide ? 1 : 2;
         for (ulong row = 0; row < header.RecordCount; row++)
         {
             int date = reader.ReadInt32(), time = reader.ReadInt32();

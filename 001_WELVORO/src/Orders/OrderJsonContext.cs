@@ -3,6 +3,6 @@ using System.Text.Json.Serialization;
 namespace Orders
 {
     [JsonSourceGenerationOptions(WriteIndented = false)]
-    [JsonSerializable(typeof(TradeStateSnapshot))]
-    internal sealed partial class OrderJsonContext : JsonSerializerContext { }
+    [JsonSerializable(typeof(TradeStateSnapshot), TypeInfoPropertyName = "AlpacaOrderLinkStoreSnapshot")]
+    internal sealed partial class AlpacaOrderJsonContext : JsonSerializerContext { }
 }

@@ -51,7 +51,7 @@ internal sealed class OrderLinkStore
     if (string.IsNullOrWhiteSpace(json))
      return;
 
-    var snapshot = JsonSerializer.Deserialize<TradeStateSnapshot>(json, OrderJsonContext.Default.AlpacaOrderLinkStoreSnapshot);
+    var snapshot = JsonSerializer.Deserialize<TradeStateSnapshot>(json, AlpacaOrderJsonContext.Default.AlpacaOrderLinkStoreSnapshot);
     if (snapshot == null)
      return;
 
@@ -926,7 +926,7 @@ internal sealed class OrderLinkStore
 
    var json = JsonSerializer.Serialize(
     snapshot,
-    OrderJsonContext.Default.AlpacaOrderLinkStoreSnapshot);
+    AlpacaOrderJsonContext.Default.AlpacaOrderLinkStoreSnapshot);
 
    var tempPath = _filePath + ".tmp." + Guid.NewGuid().ToString("N")[ ..8 ];
    File.WriteAllText(tempPath, json);

@@ -1,3 +1,4 @@
+using AlpacaMarketInactivityReasonText = Resources.Messages;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;

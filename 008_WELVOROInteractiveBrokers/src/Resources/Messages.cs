@@ -15,11 +15,11 @@ internal partial class Messages
     /// </summary>
     internal static byte[] Data;
     /// <summary>
-    /// One slot per accessor, 2082 in all; null until the entry is decoded. Nothing assigns it.
+    /// One slot per accessor, 2085 in all; null until the entry is decoded. Nothing assigns it.
     /// </summary>
     internal static string[] Cache;
     /// <summary>
-    /// Entry n runs from Offsets[n] to Offsets[n + 1] in Data (2083 bounds). Nothing assigns it.
+    /// Entry n runs from Offsets[n] to Offsets[n + 1] in Data (2086 bounds). Nothing assigns it.
     /// </summary>
     internal static int[] Offsets;
 
@@ -2112,4 +2112,7 @@ internal partial class Messages
     public static string @in() { return Cache[2079] ?? Decode(2079); }
     public static string @is() { return Cache[2080] ?? Decode(2080); }
     public static string @or() { return Cache[2081] ?? Decode(2081); }
+    public static string NotTrading() { return Cache[2082] ?? Decode(2082); }
+    public static string AfterMarketClosing() { return Cache[2083] ?? Decode(2083); }
+    public static string MarketClosed() { return Cache[2084] ?? Decode(2084); }
 }

@@ -1,5 +1,6 @@
 using WELVORO.Core.Models;
 using Orders;
+using Bar = Orders.Bar;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -27,7 +28,7 @@ public sealed partial class AlpacaDataService : IDisposable
 
         // The request's asset class must agree with the configured UseCrypto mode, so a crypto
         // request sent to an equity-configured service is rejected before a session is opened.
-        if (request.AssetClass != (configuration.UseCrypto ? AlpacaAssetClass.Crypto : AlpacaAssetClass.Equity))
+        if (request.AssetClass != (configuration.UseCrypto ? AssetClass.Crypto : AssetClass.Equity))
         {
             throw new ArgumentException("Request asset class must match configured UseCrypto setting.", nameof(request));
         }
@@ -114,10 +115,10 @@ public sealed partial class AlpacaDataService : IDisposable
         }
 
         IReadOnlyList<Bar2> batch = await FetchBarsAsync(target.Ticker, feed, start, end, cancellationToken).ConfigureAwait(false);
-        await historyStore.SaveBarsAsync(target.Ticker, batch, resolution == AlpacaDownloadResolution.Daily, cancellationToken).ConfigureAwait(false);
+        await historyStore.LoadBarsAsync(target.Ticker, batch, resolution == AlpacaDownloadResolution.Daily, cancellationToken).ConfigureAwait(false);
         // Coverage is recorded only after the save succeeds, using the clamped range, even when
         // the batch is empty.
-        await historyStore.RecordCoverageAsync(
+        await historyStore.LoadRangeAsync(
                 target.Ticker,
                 resolution == AlpacaDownloadResolution.Daily ? "daily" : "minute",
                 start,

@@ -5,7 +5,7 @@ namespace WELVORO.Alpaca;
 
 public sealed partial class AlpacaDataService : IDisposable
 {
-    private async Task<QuoteLoadResult> LoadCachedRangeAsync(
+    private async Task<QuoteLoadResult> FetchQuotesAsync(
         Symbol symbol,
         DateTime requestedFrom,
         DateTime requestedTo,
@@ -47,7 +47,7 @@ public sealed partial class AlpacaDataService : IDisposable
                         rangeEnd,
                         cancellationToken).ConfigureAwait(false);
                 }
-                await historyStore.AppendQuotesAsync(symbol.Ticker, historyPage.Quotes, cancellationToken).ConfigureAwait(false);
+                await historyStore.LoadQuotesAsync(symbol.Ticker, historyPage.Quotes, cancellationToken).ConfigureAwait(false);
                 totalQuotes += historyPage.Quotes.Count;
                 nonPositivePriceCount += historyPage.DiscardCounts.NonPositivePrice;
                 crossedPriceCount += historyPage.DiscardCounts.CrossedPrice;
@@ -55,7 +55,7 @@ public sealed partial class AlpacaDataService : IDisposable
                 if (historyPage.DiscardCounts.Total == 0)
                 {
                     // Only pages with no rejected quotes are recorded, including empty ones.
-                    await historyStore.AddPersistedTaskAsync(symbol.Ticker, Resources.Messages.DateDomain(), rangeStart, rangeEnd, cancellationToken, historyPage.Quotes.Count).ConfigureAwait(false);
+                    await historyStore.LoadRangeAsync(symbol.Ticker, Resources.Messages.DateDomain(), rangeStart, rangeEnd, cancellationToken, historyPage.Quotes.Count).ConfigureAwait(false);
                 }
                 if (rangeEnd == range.ToUtc)
                 {

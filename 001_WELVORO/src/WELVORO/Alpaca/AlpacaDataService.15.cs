@@ -22,7 +22,7 @@ public sealed partial class AlpacaDataService : IDisposable
         using var _ = await OpenSessionAsync(cancellationToken).ConfigureAwait(false);
         // Crypto returns here, skipping the asset-catalog checks. The session is still disposed.
         if (configuration.UseCrypto)
-            return await FetchSecurityMasterAsync(symbols, cancellationToken).ConfigureAwait(false);
+            return new AlpacaSecurityMasterResult { Success = await FetchSecurityMasterAsync(symbols, cancellationToken).ConfigureAwait(false) };
         var assets = await GetAssetsAsync(cancellationToken).ConfigureAwait(false);
         var instruments = AlpacaInstrumentCatalog.ToSortedListings(assets);
         var catalogSymbols = instruments.Select(item => item.Symbol)

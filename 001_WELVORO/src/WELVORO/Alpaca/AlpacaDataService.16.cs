@@ -1,3 +1,4 @@
+using App.Collections;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
@@ -16,15 +17,15 @@ public sealed partial class AlpacaDataService : IDisposable
 		{
 			var (startUtc, endUtc) = GetClampedRange(fromUtc, toUtc, null);
 			var bars = await FetchTradesAsync(symbol.Ticker, startUtc, endUtc, ct).ConfigureAwait(false);
-			await historyStore.A(symbol.Ticker, bars, ct).ConfigureAwait(false);
-			await historyStore.A(symbol.Ticker, Resources.Messages.eG(), startUtc, endUtc, ct, bars.Count).ConfigureAwait(false);
+			await historyStore.LoadQuotesAsync(symbol.Ticker, bars, ct).ConfigureAwait(false);
+			await historyStore.LoadRangeAsync(symbol.Ticker, Resources.Messages.eG(), startUtc, endUtc, ct, bars.Count).ConfigureAwait(false);
 			return bars.Count;
 		}
 
 		var trades = await GetTradesAsync(symbol.Ticker, fromUtc, toUtc, ct).ConfigureAwait(false);
 		// With no trades, the gateway is never called.
 		if (trades.Count == 0) return 0L;
-		await lazyGateway.Value.A(symbol.Ticker, symbol.AssetClass, trades, ct).ConfigureAwait(false);
+		await lazyGateway.Value.WriteBarsAsync(symbol.Ticker, symbol.AssetClass, trades, ct).ConfigureAwait(false);
 		return trades.Count;
 	}
 

@@ -116,7 +116,7 @@ public sealed partial class AlpacaDataService : IDisposable
 
         // Sorting gives ascending order no matter how the pages arrived.
         return bars
-            .OrderBy (b => b.Timestamp)
+            .OrderBy (b => b.TimestampUtc)
             .ToList ();
     }
 }

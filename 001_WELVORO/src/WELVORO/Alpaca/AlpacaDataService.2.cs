@@ -59,9 +59,9 @@ public sealed partial class AlpacaDataService : IDisposable
         var apiKeySalt = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(this.configuration.ApiKey ?? string.Empty)));
         logger = loggerFactory?.CreateLogger<AlpacaDataService>();
         // The archive is created only when the instrument catalog is first requested.
-        lazyGateway = new Lazy<AlpacaQuoteArchive>(() => new AlpacaQuoteArchive());
+        lazyGateway = new Lazy<AlpacaQuoteArchive>(new ClientFactory { SymbolKey = dataFolder, LoggerFactory = loggerFactory, Configuration = this.configuration, Service = this }.CreateClient);
         historyStore = new HistoryLoader(dataFolder);
-        tradingHttp = CreateHttpClient(
+        apiHttp = CreateHttpClient(
             NormalizeBaseUrl(this.configuration.ResolveTradingBaseUrl()),
             this.configuration.ApiKey,
             this.configuration.ApiSecret,
@@ -74,7 +74,7 @@ public sealed partial class AlpacaDataService : IDisposable
         // Stores are cached per key hash, role and URL authority. Clients that differ only in base
         // path share one store, while trading and data stores stay apart.
         archiveStore = ClientCache.GetOrAdd(
-            $"{apiKeySalt}|trading|{tradingHttp.BaseAddress!.GetLeftPart(UriPartial.Authority)}",
+            $"{apiKeySalt}|trading|{apiHttp.BaseAddress!.GetLeftPart(UriPartial.Authority)}",
             static _ => new ArchiveStore());
         manifestStore = ClientCache.GetOrAdd(
             $"{apiKeySalt}|data|{marketDataHttp.BaseAddress!.GetLeftPart(UriPartial.Authority)}",
@@ -95,76 +95,9 @@ public sealed partial class AlpacaDataService : IDisposable
         if (symbolText == null)
             throw new ArgumentNullException(nameof(symbolText));
 
-        var symbol = new Symbol(symbolText);
+        var symbol = Symbol.Parse(symbolText);
         var resolutionName = resolution.ToString();
         return await DownloadHistoryAsync(symbol, resolutionName, resolution, fromDateUtc, toDateUtc, cancellationToken).ConfigureAwait(false);
-    }
-
-    /// <summary>
-    /// Downloads historical data according to an WELVORO download request.
-    /// </summary>
-    /// <param name="request">Download request.</param>
-    /// <param name="cancellationToken">Cancellation token.</param>
-    /// <returns>Download result.</returns>
-    public async Task<AlpacaDownloadResult> DownloadAsync(
-        AlpacaDownloadRequest request,
-        CancellationToken cancellationToken = default)
-    {
-        // The symbol and data type are checked before the range, so a request missing either fails
-        // on that argument.
-        if (request.Symbol is null)
-            throw new ArgumentNullException(nameof(request.Symbol));
-        if (string.IsNullOrWhiteSpace(request.DataType))
-            throw new ArgumentException("Data type is required.", nameof(request.DataType));
-        ValidateRange(request.FromDateUtc, request.ToDateUtc);
-
-        long rows;
-        // Matching is case-insensitive and accepts singular or plural names. The original DataType
-        // text is passed on unchanged.
-        switch (request.DataType.ToLowerInvariant())
-        {
-            case "bar":
-            case "bars":
-            case "trade":
-            case "trades":
-            case "quote":
-            case "quotes":
-                rows = await DownloadSymbolDataAsync(
-                    request.Symbol,
-                    request.Resolution.ToString(),
-                    request.Resolution,
-                    request.DataType,
-                    request.FromDateUtc,
-                    request.ToDateUtc,
-                    cancellationToken).ConfigureAwait(false);
-                break;
-            default:
-                // Any other type fails before a request is sent.
-                throw new NotSupportedException($"Alpaca does not support downloading data type '{request.DataType}'.");
-        }
-
-        return new AlpacaDownloadResult(request.Symbol, request.DataType, rows);
-    }
-
-    /// <summary>
-    /// Retrieves all active tradable Alpaca symbols.
-    /// </summary>
-    /// <param name="cancellationToken">Cancellation token.</param>
-    /// <returns>Symbol list.</returns>
-    public async Task<IReadOnlyList<string>> GetSymbolsAsync(CancellationToken cancellationToken = default)
-    {
-        var assets = await GetTradableUsEquityAssetsAsync(cancellationToken).ConfigureAwait(false);
-        return assets.Select(asset => asset.Symbol).ToList();
-    }
-
-    /// <summary>
-    /// Retrieves Alpaca instrument metadata.
-    /// </summary>
-    /// <param name="cancellationToken">Cancellation token.</param>
-    public async Task<IReadOnlyList<AlpacaInstrumentListing>> DownloadInstrumentCatalogAsync(
-        CancellationToken cancellationToken = default)
-    {
-        return await lazyGateway.Value.RetrieveInstrumentsAsync(cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -174,15 +107,13 @@ public sealed partial class AlpacaDataService : IDisposable
         IReadOnlyCollection<string>? requestedSymbols = null,
         CancellationToken cancellationToken = default)
     {
-        var result = await FetchSecurityMasterAsync(requestedSymbols, cancellationToken).ConfigureAwait(false);
+        var result = await RefreshSecurityMasterAsync(requestedSymbols, cancellationToken).ConfigureAwait(false);
 
         logger?.LogInformation(
-            "Downloaded Alpaca security master for {InstrumentCount} instruments ({RequestedCount} requested, {MissingCount} missing) to {Path}",
-            result.InstrumentCount,
-            result.RequestedCount,
-            result.MissingCount,
-            result.SecurityMasterPath);
-        logger?.LogInformation("Downloaded {Count} Alpaca asset trading sessions", result.SyncedMarketCount);
+            "Downloaded Alpaca security master for {InstrumentCount} instruments to {Path}",
+            result.SymbolCount,
+            result.SymbolsPath);
+        logger?.LogInformation("Wrote the Alpaca trading schedule to {Path}", result.SchedulePath);
 
         return result;
     }
@@ -214,7 +145,7 @@ public sealed partial class AlpacaDataService : IDisposable
         disposed = true;
         // Only the two HTTP clients are disposed here. The stores taken from ClientCache are left
         // as they are.
-        tradingHttp.Dispose();
+        apiHttp.Dispose();
         marketDataHttp.Dispose();
     }
 
@@ -256,12 +187,6 @@ public sealed partial class AlpacaDataService : IDisposable
         ranges.Add(new CryptoHistoryRange(cursorUtc, toDateUtc));
 
         return ranges;
-    }
-
-    private async Task<IReadOnlyList<string>> LoadSymbolNamesAsync(CancellationToken cancellationToken)
-    {
-        var assets = await GetTradableUsEquityAssetsAsync(cancellationToken).ConfigureAwait(false);
-        return assets.Select(asset => asset.Symbol).ToList();
     }
 
     private static string EscapeQuotedValue(string value)

@@ -118,7 +118,7 @@ public sealed partial class AlpacaDataService : IDisposable
             .ToArray();
     }
 
-    private async Task<PagedResponse> GetQuoteHistoryAsync(
+    private async Task<PagedResponse> FetchSnapshotAsync(
         string symbol,
         DateTime start,
         DateTime end,

@@ -9,7 +9,7 @@ namespace WELVORO.Alpaca;
 
 public sealed partial class AlpacaDataService : IDisposable
 {
-    private async Task<AlpacaResult> GetDailyBarsPageAsync(
+    internal async Task<AlpacaResult> GetDailyBarsPageAsync(
         string symbol,
         long startUnixNs,
         long endUnixNs,
@@ -62,7 +62,7 @@ public sealed partial class AlpacaDataService : IDisposable
         return ParseOptionalRecord(doc.RootElement, sym);
     }
 
-    private async Task<IReadOnlyList<Quote2>> GetQuoteHistoryAsync(
+    internal async Task<IReadOnlyList<Quote2>> GetQuotesAsync(
         string symbol,
         DateTime from,
         DateTime to,

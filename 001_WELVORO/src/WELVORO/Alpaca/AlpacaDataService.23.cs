@@ -7,9 +7,9 @@ namespace WELVORO.Alpaca;
 
 public sealed partial class AlpacaDataService : global::System.IDisposable
 {
-    private async global::System.Threading.Tasks.Task<IReadOnlyList<string>> GetSymbolsAsync
+    public async global::System.Threading.Tasks.Task<IReadOnlyList<string>> GetSymbolsAsync
         (
-            global::System.Threading.CancellationToken token
+            global::System.Threading.CancellationToken token = default
         )
     {
         if (configuration.UseCrypto)
@@ -20,7 +20,7 @@ public sealed partial class AlpacaDataService : global::System.IDisposable
         return listings.Select(static listing => listing.Symbol).ToArray();
     }
 
-    private async global::System.Threading.Tasks.Task<CoverageBatch> GetAllQuotesAsync
+    private async global::System.Threading.Tasks.Task<CoverageBatch> GetBarsAsync
         (
             string symbol,
             global::System.DateTime from,

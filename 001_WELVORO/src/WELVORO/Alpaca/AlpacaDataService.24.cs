@@ -11,7 +11,7 @@ public sealed partial class AlpacaDataService : IDisposable
     /// Collects all pages for the range and returns unique trades sorted by timestamp. An end
     /// before the start throws; a range lying past the available history returns empty.
     /// </summary>
-    internal async Task<IReadOnlyList<Trade2>> GetTradeHistoryAsync(string symbol, DateTime fromUtc, DateTime toUtc, CancellationToken cancellationToken = default)
+    internal async Task<IReadOnlyList<Trade2>> GetTradesAsync(string symbol, DateTime fromUtc, DateTime toUtc, CancellationToken cancellationToken = default)
     {
         // ToUniversalTime treats Unspecified values as local time, so callers should pass UTC or
         // Local kinds.
@@ -144,6 +144,6 @@ public sealed partial class AlpacaDataService : IDisposable
 
     private async Task<JsonDocument> GetJsonAsync(string path, IReadOnlyDictionary<string, string> query, CancellationToken cancellationToken)
     {
-        return await SendJsonRequestAsync(btn, path, query, cancellationToken, null).ConfigureAwait(false);
+        return await SendJsonRequestAsync(apiHttp, path, query, cancellationToken, null).ConfigureAwait(false);
     }
 }

@@ -102,7 +102,7 @@ public sealed partial class AlpacaDataService : IDisposable
         // One symbol's bars can arrive across several pages, so each list is sorted by Timestamp
         // here; the sort is unstable, so bars with equal timestamps may swap.
         foreach (var list in result.Values)
-            list.Sort((x, y) => x.Timestamp.CompareTo(y.Timestamp));
+            list.Sort((x, y) => x.TimestampUtc.CompareTo(y.TimestampUtc));
 
         logger?.LogInformation(
             "Alpaca bars batch completed. Timeframe={Timeframe}, Symbols={SymbolCount}, Records={RecordCount}, Pages={PageCount}, Feed={Feed}, ElapsedMs={ElapsedMs}",
@@ -114,5 +114,34 @@ public sealed partial class AlpacaDataService : IDisposable
             sw.ElapsedMilliseconds);
 
         return result;
+    }
+
+    /// <summary>
+    /// A bar is kept only if all six fields parse, every price is positive, volume is non-negative
+    /// and high and low bound both open and close.
+    /// </summary>
+    private static bool TryParseBar(JsonElement element, out AlpacaOhlcv bar)
+    {
+        bar = null;
+        // A timestamp without an offset is read as UTC, so provider times never shift by the host's
+        // zone.
+        if (element.TryGetProperty("t", out JsonElement t) && t.ValueKind == JsonValueKind.String
+            && DateTime.TryParse(t.GetString(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var parsedTime)
+            && TryGetDecimalProperty(element, "o", out decimal o) && TryGetDecimalProperty(element, "h", out decimal h) && TryGetDecimalProperty(element, "l", out decimal l) && TryGetDecimalProperty(element, "c", out decimal c) && TryGetDecimalProperty(element, "v", out decimal v)
+            && o > 0m && h > 0m && l > 0m && c > 0m && v >= 0m && h >= Math.Max(o, c) && l <= Math.Min(o, c))
+        {
+            // The cast truncates fractional volume (12.7 becomes 12), and volumes above long.MaxValue
+            // are clamped instead of overflowing.
+            bar = new AlpacaOhlcv(DateTime.SpecifyKind(parsedTime, DateTimeKind.Utc), o, h, l, c, v > long.MaxValue ? long.MaxValue : (long)v);
+            return true;
+        }
+        return false;
+    }
+
+    private static bool TryGetDecimalProperty(JsonElement element, string name, out decimal value)
+    {
+        value = default;
+        // A number outside decimal's range makes TryGetDecimal fail, so the whole bar is dropped.
+        return element.TryGetProperty(name, out JsonElement p) && p.ValueKind == JsonValueKind.Number && p.TryGetDecimal(out value);
     }
 }

@@ -15,6 +15,16 @@ namespace WELVORO.Alpaca
     {
         private sealed partial record AlpacaSymbolSpec;
 
+        private sealed record PagedResponse(
+            IReadOnlyList<Quote> Quotes,
+            AlpacaQuoteDiscardCounts DiscardCounts);
+
+        private sealed partial record AlpacaSymbolSpec(
+            string Description,
+            decimal MinimumOrderSize,
+            decimal QuantityIncrement,
+            decimal PriceIncrement);
+
         private sealed class DisposableGroup : IDisposable
         {
             private readonly IReadOnlyList<IDisposable> disposables;
@@ -57,42 +67,6 @@ namespace WELVORO.Alpaca
             public void SetRequestLimit(int remaining)
             {
                 Volatile.Write(ref requestLimit, remaining);
-            }
-
-            /// <summary>
-            /// The semaphore stays held during the delay, so later callers queue behind the sleeper
-            /// and the 334 budget per window is never spent concurrently.
-            /// </summary>
-            public async Task WaitAsync(CancellationToken ct)
-            {
-                await _httpRateLimitSemaphore.WaitAsync(ct).ConfigureAwait(false);
-                try
-                {
-                    var now = DateTimeOffset.UtcNow;
-                    // The default start time makes the first call open a window.
-                    if (now - lastAttemptTime >= TimeSpan.FromMinutes(1))
-                    {
-                        lastAttemptTime = now;
-                        requestLimit = 334;
-                    }
-
-                    if (requestLimit <= 0)
-                    {
-                        // Waits out the rest of the window: started 10:00:20, now 10:00:50, sleeps
-                        // 30s. A cancelled delay throws before the budget is renewed.
-                        var toSleep = lastAttemptTime.AddMinutes(1) - now;
-                        _logger.Log(LogLevel.Information, $"[AlpacaDataService] Local HTTP rate-limit window exhausted. Sleeping {toSleep.TotalSeconds:0}s until next minute.");
-                        await Task.Delay(toSleep, ct).ConfigureAwait(false);
-                        lastAttemptTime = DateTimeOffset.UtcNow;
-                        requestLimit = 334;
-                    }
-
-                    requestLimit--;
-                }
-                finally
-                {
-                    _httpRateLimitSemaphore.Release();
-                }
             }
         }
     }

@@ -8,7 +8,7 @@ public sealed partial class AlpacaDataService
         internal async Task WaitAsync(CancellationToken cancellationToken)
         {
             // Callers pass one at a time, so each sees the slot the previous one reserved.
-            await semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
+            await _httpRateLimitSemaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
             try
             {
                 TimeSpan delay = lastAttemptTime - DateTimeOffset.UtcNow;
@@ -18,7 +18,7 @@ public sealed partial class AlpacaDataService
                 // caller waits until 300 ms later.
                 lastAttemptTime = DateTimeOffset.UtcNow.AddMilliseconds(Volatile.Read(ref requestLimit));
             }
-            finally { semaphore.Release(); }
+            finally { _httpRateLimitSemaphore.Release(); }
         }
     }
 

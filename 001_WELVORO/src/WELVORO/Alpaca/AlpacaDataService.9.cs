@@ -17,7 +17,7 @@ public sealed partial class AlpacaDataService : IDisposable
     /// another cannot change the cache at the same time. The caller owns the returned group and
     /// must dispose it to release everything.
     /// </summary>
-    private async Task<IDisposable> AcquireStorageMutationLocksAsync(
+    private async Task<IDisposable> OpenSessionAsync(
         CancellationToken token)
     {
         List<IDisposable> acquiredLocks =
@@ -147,7 +147,7 @@ public sealed partial class AlpacaDataService : IDisposable
                     downloaded = this.Request.Resolution switch
                     {
                         AlpacaDownloadResolution.Tick =>
-                            await this.Service.DownloadTicksAsync(
+                            await this.Service.DownloadTradesAsync(
                                 currentSymbol,
                                 this.Request.FromDate,
                                 this.Request.ToDate,

@@ -119,8 +119,8 @@ public sealed partial class AlpacaDataService : IDisposable
         AlpacaDownloadResolution resolution)
     {
         string credentialProfileId = configuration.UseCrypto
-            ? AlpacaBrokerAdapter.ConstVenueId
-            : AlpacaBrokerAdapter.StockVenueId;
+            ? TradingVenueIds.AlpacaCrypto
+            : TradingVenueIds.Alpaca;
         // Only a SHA-256 hex digest of the key goes into the identity, so archives fetched with
         // different keys stay apart. A null key hashes the same as an empty one.
         string apiKeyHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(configuration.ApiKey ?? string.Empty)));
@@ -189,7 +189,7 @@ public sealed partial class AlpacaDataService : IDisposable
             ? value.ToUniversalTime()
             : DateTime.SpecifyKind(value, DateTimeKind.Utc);
 
-    private string DataVenueId => configuration.UseCrypto ? AlpacaBrokerAdapter.ConstVenueId : AlpacaBrokerAdapter.StockVenueId;
+    private string DataVenueId => configuration.UseCrypto ? TradingVenueIds.AlpacaCrypto : TradingVenueIds.Alpaca;
 
     private static DateTime NormalizeToUtc(DateTime value)
         => value.Kind switch

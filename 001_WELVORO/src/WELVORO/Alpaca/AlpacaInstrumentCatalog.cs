@@ -12,6 +12,7 @@ namespace WELVORO.Alpaca;
 public static class AlpacaInstrumentCatalog
 {
     private const int MaximumCatalogBytes = 16 * 1024 * 1024;
+    internal const string ActiveStatus = "active";
 
     public static string PathFor(string dataFolder)
     {

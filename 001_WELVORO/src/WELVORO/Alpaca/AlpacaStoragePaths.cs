@@ -16,6 +16,11 @@ public static class AlpacaStoragePaths
     public const string TickSourceEnvironmentVariable = "ALPACA_TICK_SOURCE";
 
     /// <summary>
+    /// Name of the lock folder, inside each storage folder, that downloads hold while they change it.
+    /// </summary>
+    public const string StorageMutationLockFileName = ".alpaca-storage-mutation";
+
+    /// <summary>
     /// Path of the Alpaca crypto data file for <paramref name="ticker"/> in <paramref name="resolutionFolder"/>.
     /// </summary>
     public static string ResolveCryptoDataPath(string dataFolder, string ticker, string resolutionFolder) =>

@@ -96,7 +96,7 @@ public sealed class AlpacaHistoricalExecutionQuoteSource : IHistoricalExecutionQ
         }
         // The ticker becomes a directory name. This pattern allows only an uppercase letter
         // followed by up to 31 characters from A-Z, 0-9, '.' and '-'.
-        if (!Regex.IsMatch(symbol.Ticker, @"^[A-Z][A-Z0-9.-]{0,31}$", RegexOptions.CultureInvariant) || symbol.AssetClass != AssetClass.Stock)
+        if (!Regex.IsMatch(symbol.Ticker, @"^[A-Z][A-Z0-9.-]{0,31}$", RegexOptions.CultureInvariant) || symbol.AssetClass != AssetClass.Equity)
             throw new ArgumentException("The SIP quote source supports valid stock symbols only.");
 
         // The key is the ticker, "/", then the 14-digit start time. It picks the lock, names the
