@@ -49,7 +49,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         CancellationToken cancellationToken = default)
     {
         // Reductions pass true to the submission guard, while protection amendments pass false.
-        return BrokerSubmissionGuard.RunPreDispatchNotSentAsync(guardedSubmit =>
+        return BrokerSubmissionGuard.RunAsync(guardedSubmit =>
             RunOwnedExitPlanAsync(plan, enableExtendedHours, cancellationToken, guardedSubmit), true);
     }
 
@@ -64,7 +64,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         long? holderVolume = null,
         IReadOnlyList<LiveBrokerOwnedEntry>? entries = null)
     {
-        return BrokerSubmissionGuard.RunPreDispatchNotSentAsync(guardedAmendment =>
+        return BrokerSubmissionGuard.RunAsync(guardedAmendment =>
             RunOwnedEntryAsync(
                 positionId,
                 entryOrderIds,
@@ -85,7 +85,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         CancellationToken cancellationToken,
         ProtoOATradeSide? side = null)
     {
-        return BrokerSubmissionGuard.RunPreDispatchNotSentAsync(guardedSubmit =>
+        return BrokerSubmissionGuard.RunAsync(guardedSubmit =>
             ClosePositionAsync3(orderId, entryOrderId, hasProtectionOverride, side, cancellationToken, guardedSubmit), true);
     }
 
@@ -97,7 +97,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         bool skipTakeProfit,
         CancellationToken cancellationToken)
     {
-        return BrokerSubmissionGuard.RunPreDispatchNotSentAsync(guardedAmendment =>
+        return BrokerSubmissionGuard.RunAsync(guardedAmendment =>
             AmendProtectionAsync(positionId, stopLoss, takeProfit, skipStopLoss, skipTakeProfit, cancellationToken, guardedAmendment), false);
     }
 

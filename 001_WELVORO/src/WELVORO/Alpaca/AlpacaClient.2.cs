@@ -79,21 +79,6 @@ namespace WELVORO.Alpaca
             }
         }
 
-        public async System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyDictionary<long, LiveBrokerPositionUnrealizedPnl>> GetPositionUnrealizedPnlAsync(
-            System.Threading.CancellationToken cancellationToken = default)
-        {
-            var pos = await this.GetPositionsAsync(cancellationToken).ConfigureAwait(false);
-            var map = new System.Collections.Generic.Dictionary<long, LiveBrokerPositionUnrealizedPnl>();
-            foreach (var position in pos)
-            {
-                // A repeated position id overwrites the earlier entry, so the last position in the
-                // list wins.
-                map[position.PositionId] = new LiveBrokerPositionUnrealizedPnl(position.PositionId, position.UnrealizedNetProfit);
-            }
-
-            return map;
-        }
-
         private static System.Collections.Generic.IReadOnlyList<LiveBrokerEquityPoint> ParseEquityHistory(
             System.Text.Json.JsonElement body,
             System.DateTime fromDateUtc,

@@ -51,7 +51,7 @@ public sealed partial class AlpacaClient :
         string? label = null,
         string? comment = null,
         CancellationToken cancellationToken = default) =>
-        BrokerSubmissionGuard.RunPreDispatchNotSentAsync(
+        BrokerSubmissionGuard.RunAsync(
             dispatchBarrier => PlaceCryptoOrderAsync(
                 symbolId,
                 orderType,
@@ -65,23 +65,6 @@ public sealed partial class AlpacaClient :
                 dispatchBarrier,
                 cancellationToken),
             backoffOnDispatchedException: false);
-
-    public async Task ReleaseCryptoMarketDataLeaseAsync(
-        IReadOnlyCollection<long> depthIds,
-        IReadOnlyCollection<long> tradeIds)
-    {
-        // The cleanup runs under the stream gate so it cannot interleave with subscribe or
-        // unsubscribe bookkeeping.
-        await _streamGate.WaitAsync().ConfigureAwait(false);
-        try
-        {
-            DisposeOrphanPriceSequencesNoLeaseLocked();
-        }
-        finally
-        {
-            _streamGate.Release();
-        }
-    }
 
     /// <summary>
     /// Only crypto codes without a slash get a slash inserted. Anything with a slash, and every
@@ -133,172 +116,6 @@ public sealed partial class AlpacaClient :
         }
 
         return JsonSerializer.Serialize(message);
-    }
-
-    public async Task SubscribeDepthAsync(
-        long symbolId,
-        int maxLevels,
-        CancellationToken cancellationToken = default)
-    {
-        // The contract check runs before the gate is taken, so an undeclared symbol is rejected
-        // without waiting on other stream work.
-        if (UseCrypto && !_cryptoContracts.ContainsKey(symbolId))
-        {
-            throw new ArgumentException(
-                $"Crypto stream depth for symbol {symbolId.ToString(CultureInfo.InvariantCulture)} requires a declared crypto contract before subscription.",
-                nameof(symbolId));
-        }
-
-        bool shouldUpdateServer;
-        string symbol;
-        // The requested depth is clamped to 1..100, so 0 becomes 1 and 250 becomes 100.
-        var requestedLevels = Math.Clamp(maxLevels, 1, 100);
-        await _streamGate.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try
-        {
-            symbol = GetRequiredSymbolLocked(symbolId);
-            ValidateCryptoSymbol(symbol);
-            // Each subscriber adds one entry holding its depth, so the array length is the
-            // subscriber count for the symbol.
-            var subscribers = depthSubscriptions.AddOrUpdate(
-                symbolId,
-                [requestedLevels],
-                (_, current) => [.. current, requestedLevels]);
-            // Only the first subscriber sends a server message, and only while a stream exists.
-            // Later subscribers just join the local count.
-            shouldUpdateServer = subscribers.Length == 1 && _stream is not null;
-            if (shouldUpdateServer)
-            {
-                ++MarketDataValidationGeneration;
-                DisposeTransientPriceSequences();
-            }
-        }
-        finally
-        {
-            _streamGate.Release();
-        }
-
-        if (!shouldUpdateServer)
-        {
-            return;
-        }
-
-        try
-        {
-            if (UseCrypto)
-            {
-                await SendStreamMessageAsync(
-                    SerializeRequest(
-                        action: "subscribe",
-                        trades: [],
-                        quotes: [symbol]),
-                    cancellationToken).ConfigureAwait(false);
-            }
-            else
-            {
-                await SendStreamMessageAsync(
-                    $$"""{"action":"subscribe","depth":["{{symbol}}"]}""",
-                    cancellationToken).ConfigureAwait(false);
-            }
-        }
-        catch
-        {
-            // CancellationToken.None lets the rollback take the gate even when the caller's token
-            // is what made the send fail. Otherwise the count would keep a subscriber the server
-            // never received.
-            await _streamGate.WaitAsync(CancellationToken.None).ConfigureAwait(false);
-            try
-            {
-                if (depthSubscriptions.TryGetValue(symbolId, out var current))
-                {
-                    if (current.Length <= 1)
-                    {
-                        depthSubscriptions.TryRemove(symbolId, out _);
-                    }
-                    else
-                    {
-                        // This removes only the last entry equal to this caller's depth, so the
-                        // others keep their limits. For example, [5, 20, 5] rolled back for 5
-                        // becomes [5, 20].
-                        var index = Array.LastIndexOf(current, requestedLevels);
-                        depthSubscriptions[symbolId] = current.Where((_, i) => i != index).ToArray();
-                    }
-                }
-            }
-            finally
-            {
-                _streamGate.Release();
-            }
-
-            RequestStreamReconnect();
-            throw;
-        }
-    }
-
-    public async Task UnsubscribeDepthAsync(
-        long symbolId,
-        CancellationToken cancellationToken = default)
-    {
-        bool shouldUpdateServer;
-        string symbol;
-        await _streamGate.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try
-        {
-            symbol = GetRequiredSymbolLocked(symbolId);
-            if (depthSubscriptions.TryGetValue(symbolId, out var current))
-            {
-                if (current.Length <= 1)
-                {
-                    depthSubscriptions.TryRemove(symbolId, out _);
-                    ResetPriceSequencesLocked(new HashSet<long> { symbolId });
-                }
-                else
-                {
-                    // The newest entry is dropped, so the count falls by one and the remaining
-                    // entries still bound the snapshot depth.
-                    depthSubscriptions[symbolId] = current[..^1];
-                }
-            }
-
-            // The server unsubscribe and the book clear happen only once no symbol has any depth
-            // subscriber left.
-            shouldUpdateServer = depthSubscriptions.IsEmpty && _stream is not null;
-            if (depthSubscriptions.IsEmpty)
-            {
-                ClearDepthBooksLocked();
-            }
-        }
-        finally
-        {
-            _streamGate.Release();
-        }
-
-        if (shouldUpdateServer)
-        {
-            try
-            {
-                if (UseCrypto)
-                {
-                    await SendStreamMessageAsync(
-                        SerializeRequest(
-                            action: "unsubscribe",
-                            trades: [],
-                            quotes: [symbol]),
-                        cancellationToken).ConfigureAwait(false);
-                }
-                else
-                {
-                    await SendStreamMessageAsync(
-                        $$"""{"action":"unsubscribe","depth":["{{symbol}}"]}""",
-                        cancellationToken).ConfigureAwait(false);
-                }
-            }
-            catch
-            {
-                RequestStreamReconnect();
-                throw;
-            }
-        }
     }
 
     public async Task SubscribeTradePrintsAsync(

@@ -11,23 +11,6 @@ namespace WELVORO.Alpaca;
 
 public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<ProtoOADeal>, ILiveBrokerAccountValuesSource, ILiveBrokerEquityHistorySource, IDisposable, ILiveBrokerMinuteBarStream, ILiveBrokerMarketDataContinuitySource, ILiveBrokerLatestQuoteSource, ILiveBrokerCapabilityGate, ILiveBrokerPositionProtectionCapabilities, ILiveBrokerNativeProtectionExecutionSource, ILiveBrokerProtectionOrderSource, ILiveBrokerOwnedProtectionAmend<ProtoOAExecutionEvent>, ILiveBrokerOwnedPositionReduction<ProtoOAExecutionEvent, ProtoOATradeSide>, ILiveBrokerOwnedExitOrderProbe, ILiveBrokerProtectionResizePolicy
 {
-    /// <summary>
-    /// The broker is queried by UTC date, then the result is trimmed to the exact millisecond
-    /// bounds. Both bounds are inclusive, and orders with no CreatedTimestamp are dropped.
-    /// </summary>
-    public async Task<IReadOnlyList<ProtoOAOrder>> GetOrderHistoryAsync(
-        long fromTimestamp,
-        long toTimestamp,
-        int limit = 250,
-        CancellationToken cancellationToken = default)
-    {
-        var from = ConvertMillisToUtcDate(fromTimestamp);
-        var to = ConvertMillisToUtcDate(toTimestamp);
-        var orders = await GetOrdersAsync(from, to, limit, cancellationToken).ConfigureAwait(false);
-        return orders
-            .Where(order => order.CreatedTimestamp.HasValue && order.CreatedTimestamp.Value >= fromTimestamp && order.CreatedTimestamp.Value <= toTimestamp)
-            .ToArray();
-    }
 
     /// <summary>
     /// Same pattern as order history: query by date, then keep only deals whose ExecutionTimestamp
@@ -61,7 +44,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         double? takeProfit = null,
         bool? enableExtendedHours = null,
         CancellationToken cancellationToken = default)
-        => BrokerSubmissionGuard.RunPreDispatchNotSentAsync(emitNotSentRejection =>
+        => BrokerSubmissionGuard.RunAsync(emitNotSentRejection =>
             PlaceOrderCoreAsync(
                 symbolId,
                 ProtoOAOrderType.Market,
@@ -98,7 +81,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         CancellationToken cancellationToken = default,
         double? stopLoss = null,
         double? takeProfit = null)
-        => BrokerSubmissionGuard.RunPreDispatchNotSentAsync(emitNotSentRejection =>
+        => BrokerSubmissionGuard.RunAsync(emitNotSentRejection =>
             PlaceOrderCoreAsync(
                 symbolId,
                 orderType,
@@ -276,29 +259,6 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         return !string.IsNullOrWhiteSpace(order.ReplacesAlpacaOrderId)
             && orderIndex.TryGetOrderByAlpacaId(order.ReplacesAlpacaOrderId, out var replacedRecord)
             && ResolveParentOrder(replacedRecord, out parentAlpacaOrderId, out linkedEntryOrderId, ref context);
-    }
-
-    private async Task<OrderSnapshot?> GetOrderByIdAsync(
-        string alpacaOrderId,
-        CancellationToken cancellationToken)
-    {
-        // A failure becomes null only once cancellation is requested or on the last attempt index.
-        // Any other failure leaves through the exception.
-        for (ushort attempt = 0; attempt < MaximumOrderSnapshotHydration; attempt++)
-        {
-            try
-            {
-                return await LoadOrderAsync(alpacaOrderId, cancellationToken).ConfigureAwait(false);
-            }
-            catch
-                when (cancellationToken.IsCancellationRequested
-                    || attempt == MaximumOrderSnapshotHydration - 1)
-            {
-                return null;
-            }
-        }
-
-        return null;
     }
 
     private IReadOnlyList<OrderSnapshot> BuildRecentDeals(

@@ -226,12 +226,4 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     {
         return await C(cancellationToken);
     }
-    private async Task<Position> FetchOrderAsync(long orderId, CancellationToken cancellationToken)
-    {
-        return (await C(orderId, cancellationToken)).Order;
-    }
-    private async Task<OrderSnapshot> FetchOrderRecordAsync(long orderId, CancellationToken cancellationToken)
-    {
-        return await E(orderId, cancellationToken);
-    }
 }

@@ -109,7 +109,7 @@ public sealed partial class AlpacaClient :
 
     private long GetOrderSymbolId(OrderSnapshot order) => HashOrderId(order.AlpacaOrderId);
 
-    private Task StreamMinuteBars() => ReconnectAsync(connectCancellation.Token);
+    private Task StreamMinuteBars() => RunBackgroundAsync(connectCancellation.Token);
 
     /// <summary>
     /// Quantity is unsigned. A NetQuantity of -5 gives quantity 5 with the short flag set, and zero

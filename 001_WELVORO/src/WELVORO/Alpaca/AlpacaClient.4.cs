@@ -157,31 +157,6 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
             .ThenBy(activity => activity.Id, StringComparer.Ordinal)
             .ToList();
     }
-    private async Task RunBackgroundAsync(CancellationToken cancellation)
-    {
-        if (!TryAcquireCredentialLease(out var authHeader)) throw new AlpacaAuthenticationException("WELVORO license unavailable for crypto fee reconciliation.");
-        var lastEmpty = DateTime.MinValue;
-        while (!cancellation.IsCancellationRequested)
-        {
-            // The first pass looks back one minute. Later passes start at the previous successful
-            // end, so windows meet without a gap.
-            var end = DateTime.UtcNow; var overlap = _feeCursorUtc == DateTime.MinValue ? end.AddMinutes(-1) : _feeCursorUtc;
-            try
-            {
-                var activities = await GetCryptoFeeActivitiesAsync(new DateTimeOffset(overlap).ToUnixTimeMilliseconds(), new DateTimeOffset(end).ToUnixTimeMilliseconds(), 1000, cancellation).ConfigureAwait(false);
-                ReconcileFeeActivities(activities, fetchCompleted: true);
-                // The cursor advances only after fetch and reconcile succeed. A failed pass
-                // therefore retries the same window.
-                _feeCursorUtc = end;
-                if (activities.Count == 0) lastEmpty = DateTime.UtcNow;
-            }
-            catch (Exception ex) when (ex is not OperationCanceledException) { FinishCryptoFeeFetchFailed(); PublishAccountStatus($"CryptoFees:{ex.GetType().Name}"); }
-            var hasPending = false; lock (depthLock) hasPending = cryptoFeeActivities.Values.Any(v => !v.Item2);
-            // Polls every 250 ms while stored activities have a false flag. Within 5 s of an empty
-            // fetch it polls every 2 s, otherwise every 15 s.
-            await Task.Delay(hasPending ? TimeSpan.FromMilliseconds(250) : DateTime.UtcNow - lastEmpty < TimeSpan.FromSeconds(5) ? TimeSpan.FromSeconds(2) : TimeSpan.FromSeconds(15), cancellation).ConfigureAwait(false);
-        }
-    }
 
     private void ReconcileFeeActivities(IReadOnlyList<AlpacaCryptoFeeActivity> activities, bool fetchCompleted)
     {

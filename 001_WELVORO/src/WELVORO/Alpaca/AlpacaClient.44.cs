@@ -45,7 +45,7 @@ public sealed partial class AlpacaClient : ILiveBrokerAccountValuesSource,
 			try
 			{
 				var probe = new EntryOrderFilter();
-				owner.orderIndex.A();
+				owner.orderIndex.Load();
 				Position order2 = await owner.FetchOrderAsync(positionId, cancellation)
 						.ConfigureAwait(false);
 				ProtectionMode request = owner.GetStateSnapshot();
@@ -101,7 +101,7 @@ public sealed partial class AlpacaClient : ILiveBrokerAccountValuesSource,
 					// Creation time comes from the bracket index first, then the submitted order,
 					// else 0.
 					long createdTicks;
-					if (owner.orderIndex.A(lookup.TargetEntryOrderId, out BracketOrder bracket))
+					if (owner.orderIndex.TryGetEntry(lookup.TargetEntryOrderId, out BracketOrder bracket))
 					{
 						createdTicks = bracket.CreatedTicks;
 					}
@@ -129,7 +129,7 @@ public sealed partial class AlpacaClient : ILiveBrokerAccountValuesSource,
 					decimal fallback = target ?? (sameSide ? order2.Quantity : 0m);
 					long firstId = positiveIds[0];
 					long firstTicks;
-					if (owner.orderIndex.A(firstId, out BracketOrder firstBracket))
+					if (owner.orderIndex.TryGetEntry(firstId, out BracketOrder firstBracket))
 					{
 						firstTicks = firstBracket.CreatedTicks;
 					}

@@ -109,7 +109,7 @@ ILiveBrokerProtectionResizePolicy
 			await Client.streamGate.WaitAsync(CancelToken).ConfigureAwait(false);
 			try
 			{
-				Client.orderIndex.A();
+				Client.orderIndex.Load();
 				var slices = new PositionSliceFactory { Dispatch = this };
 				slices.Position = await Client.FetchOrderAsync(PositionId, CancelToken).ConfigureAwait(false);
 				// A missing position yields an error event rather than an exception.
@@ -167,7 +167,7 @@ ILiveBrokerProtectionResizePolicy
 							new Orders.RemainingEntry(
 								entryOrderIds[0],
 								slices.Position.Quantity,
-								entryOrderIds[0] > 0L && Client.orderIndex.A(entryOrderIds[0], out var bracket) ? bracket.CreatedTicks : 0L)
+								entryOrderIds[0] > 0L && Client.orderIndex.TryGetEntry(entryOrderIds[0], out var bracket) ? bracket.CreatedTicks : 0L)
 						};
 
 					return await Client.SubmitOrderAsync(slices.Position, PositionId, remaining, slices.Positions, stopLoss, takeProfit, SkipStopLoss, SkipTakeProfit, slices.Position.Quantity, callback, mode, CancelToken, true).ConfigureAwait(false);
@@ -200,7 +200,7 @@ ILiveBrokerProtectionResizePolicy
 		{
 			var matcher = new EntryOrderMatcher { OrderId6 = entryOrderId };
 			var remaining = Positions.Where(matcher.MatchesOrder).Max(DelegateCache.Instance.GetRemainingOfPositionB);
-			var createdTicks = matcher.OrderId6 > 0L && Dispatch.Client.orderIndex.A(matcher.OrderId6, out var bracket)
+			var createdTicks = matcher.OrderId6 > 0L && Dispatch.Client.orderIndex.TryGetEntry(matcher.OrderId6, out var bracket)
 				? bracket.CreatedTicks
 				: 0L;
 			// A slice never exceeds the position quantity, even if an order reports more

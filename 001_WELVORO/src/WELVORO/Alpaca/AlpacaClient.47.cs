@@ -70,9 +70,9 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
             if (newOrderId != orderId)
             {
                 // Bracket rebinding applies only outside crypto.
-                if (!UseCrypto && orderIndex.TryGetBracket(orderId, out BracketOrder _))
+                if (!UseCrypto && orderIndex.TryGetEntry(orderId, out BracketOrder _))
                 {
-                    orderIndex.Rebind(orderId, newOrderId, order.AlpacaOrderId);
+                    orderIndex.RelinkEntry(orderId, newOrderId, order.AlpacaOrderId);
                 }
 
                 // The two locks are nested with stateLock first; taking them in the opposite order

@@ -10,7 +10,7 @@ namespace WELVORO.Alpaca;
 
 public sealed partial class AlpacaClient
 {
-    private async Task ConnectMarketDataAsync(CancellationToken token)
+    private async Task ReconnectMarketDataAsync(CancellationToken token)
     {
         ObjectDisposedException.ThrowIf(isDisposed, this);
         ValidateCredentials();

@@ -38,7 +38,7 @@ namespace WELVORO.Alpaca
             }
         }
 
-        private async Task EnsureHeartbeatLoopAsync(CancellationToken cancellationToken)
+        private async Task RefreshAsync(CancellationToken cancellationToken)
         {
             await subscribeGate.WaitAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             try
@@ -80,7 +80,7 @@ namespace WELVORO.Alpaca
             await RunWorkerAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         }
 
-        private async Task EnsureReadLoopAsync(CancellationToken cancellationToken)
+        private async Task RunReceiveLoopAsync(CancellationToken cancellationToken)
         {
             await connectGate.WaitAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             try

@@ -67,18 +67,7 @@ WELVORO.Core.LiveBroker.ILiveBrokerProtectionResizePolicy
         return result;
     }
 
-    private async Task<IReadOnlyList<OrderSnapshot>> QueryDealsAsync(System.Threading.CancellationToken cancellationToken, ProtectionMode? timeframe)
-    {
-        // Asks for 2001 orders so that more than 2000 can be detected; instead of returning a
-        // silently cut-off list, the method then throws.
-        AcceptedOrderSet accepted=await GetDealsAsync(Messages.kj(), null, null, 2001, true, cancellationToken, false, false).ConfigureAwait(false);
-        if (accepted.AcceptedOrderCount>2000)
-            throw new AlpacaApiException($"{Messages.EA()}{2000}{Messages.kK()}");
-        IReadOnlyList<OrderSnapshot> orders=await A(accepted.Orders, cancellationToken).ConfigureAwait(false);
-        return timeframe.HasValue?BuildRecentDeals(orders, timeframe.Value):orders;
-    }
-
-    private async Task<OrderSnapshot?> FetchOrderAsync(long orderId, System.Threading.CancellationToken cancellationToken)
+    private async Task<OrderSnapshot?> FetchOrderRecordAsync(long orderId, System.Threading.CancellationToken cancellationToken)
     {
         RawGetRequest request=new RawGetRequest();
         request.RawPath=GetAlpacaOrderId(orderId, false);

@@ -103,7 +103,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     }
 
     public async Task<IReadOnlyDictionary<long, LiveBrokerPositionUnrealizedPnl>>
-        GetPositionUnrealizedPnlAsync(CancellationToken cancellationToken) {
+        GetPositionUnrealizedPnlAsync(CancellationToken cancellationToken = default) {
         ObjectDisposedException.ThrowIf(this.isDisposed, this);
         using var document = await this.GetJsonAsync(
             "/v2/positions", null, cancellationToken).ConfigureAwait(false);

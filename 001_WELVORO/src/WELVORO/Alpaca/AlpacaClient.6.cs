@@ -159,7 +159,7 @@ namespace WELVORO.Alpaca
             {
                 // Any failure, including cancellation, is recorded as a market-data fault, then
                 // rethrown unchanged.
-                MarkMarketDataFaulted(exception);
+                ReportException(exception);
                 throw;
             }
         }

@@ -99,18 +99,6 @@ public sealed partial class AlpacaClient :
     }
 
     /// <summary>
-    /// Reads one deal page and reports the deals that could not be read alongside it.
-    /// </summary>
-    public async Task<LiveBrokerReadableDealHistory<ProtoOADeal>> GetReadableDealHistoryAsync(
-        long fromTimestamp, long toTimestamp, int maxRows, CancellationToken cancellationToken)
-    {
-        var unreadableDeals = new List<LiveBrokerUnreadableDeal>();
-        var deals = await ReadDealPageAsync(fromTimestamp, toTimestamp, maxRows,
-            cancellationToken, unreadableDeals).ConfigureAwait(false);
-        return new LiveBrokerReadableDealHistory<ProtoOADeal>(deals, unreadableDeals);
-    }
-
-    /// <summary>
     /// Reads one deal page without collecting unreadable deals.
     /// </summary>
     public async Task<IReadOnlyList<ProtoOADeal>> GetDealHistoryAsync(

@@ -10,7 +10,7 @@ namespace WELVORO.Alpaca
         , ILiveBrokerPositionProtectionCapabilities, ILiveBrokerNativeProtectionExecutionSource, ILiveBrokerProtectionOrderSource, ILiveBrokerOwnedProtectionAmend<ProtoOAExecutionEvent>, ILiveBrokerOwnedPositionReduction<ProtoOAExecutionEvent, ProtoOATradeSide>, ILiveBrokerOwnedExitOrderProbe
         , ILiveBrokerProtectionResizePolicy
     {
-        private async System.Threading.Tasks.Task<(IReadOnlyList<Position> Positions, IReadOnlyDictionary<long, DealExecution> Deals)> LoadConsistentPositionsAsync
+        private async System.Threading.Tasks.Task<(IReadOnlyList<Position> Positions, IReadOnlyDictionary<long, DealExecution> Deals)> LoadSnapshotAsync
             (System.Threading.CancellationToken ct)
         {
             var cursor = new DealCursor();

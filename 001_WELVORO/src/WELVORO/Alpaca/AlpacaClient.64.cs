@@ -143,11 +143,11 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
             // Links the position id to the parent only when they differ.
             if (positionId.HasValue && positionId.Value != parentOrderId)
             {
-                orderIndex.A(positionId.Value, parentOrderId, parent.AlpacaOrderId);
+                orderIndex.RelinkEntry(positionId.Value, parentOrderId, parent.AlpacaOrderId);
             }
 
-            orderIndex.A(parentOrderId, parent.FilledQuantity, true);
-            orderIndex.A(parentOrderId, out BracketOrder? bracket);
+            orderIndex.ApplyFill(parentOrderId, parent.FilledQuantity, true);
+            orderIndex.TryGetEntry(parentOrderId, out BracketOrder? bracket);
 
             foreach (var leg in parent.Legs)
             {
@@ -173,16 +173,16 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
                 // If the leg replaces an order already in the index, the old numeric id is linked
                 // to the new leg.
                 if (!string.IsNullOrWhiteSpace(restored.ReplacesAlpacaOrderId)
-                    && orderIndex.A(restored.ReplacesAlpacaOrderId, out OrderRecord? replaced))
+                    && orderIndex.TryGetOrderByAlpacaId(restored.ReplacesAlpacaOrderId, out OrderRecord? replaced))
                 {
-                    orderIndex.A(replaced.NumericOrderId, legOrderId, restored.AlpacaOrderId, parent.AlpacaOrderId);
+                    orderIndex.ReplaceOrder(replaced.NumericOrderId, legOrderId, restored.AlpacaOrderId, parent.AlpacaOrderId);
                 }
 
                 var symbolId = ResolveSymbolId(restored.Symbol);
                 // The side comes from the stored bracket if there is one, otherwise from the
                 // parent.
                 var side = bracket != null ? bracket.Side : (int)parent.Side;
-                orderIndex.A(parentOrderId, parent.AlpacaOrderId, symbolId, restored.Symbol, side, legOrderId, restored.AlpacaOrderId, parent.AlpacaOrderId, bracket?.Label, bracket?.Comment, parent.AlpacaOrderId);
+                orderIndex.AddProtectionOrder(parentOrderId, parent.AlpacaOrderId, symbolId, restored.Symbol, side, legOrderId, restored.AlpacaOrderId, parent.AlpacaOrderId, bracket?.Label, bracket?.Comment, parent.AlpacaOrderId);
                 TrackOrderWithLegs(restored);
 
                 // The copy is made only when something is restored, so the caller's list is

@@ -117,7 +117,7 @@ namespace WELVORO.Alpaca
             }
         }
 
-        private async Task FetchJsonElementsAsync(IWebSocketConnection transport, CancellationToken cancellationToken)
+        private async Task SendRequestAsync(IWebSocketConnection transport, CancellationToken cancellationToken)
         {
             while (!cancellationToken.IsCancellationRequested)
             {

@@ -21,7 +21,7 @@ namespace WELVORO.Alpaca
             var matcher = new CloseOrderMatcher { CloseOrderId = closeOrderId };
             // This check runs before taking the gate, so calls with no matching record never wait
             // on streamGate.
-            if (!orderIndex.A((long?)null).Any(matcher.MatchesCloseOrder))
+            if (!orderIndex.GetPendingFollowUps((long?)null).Any(matcher.MatchesCloseOrder))
                 return;
 
             // Waiting happens outside the try, so a cancelled wait never calls Release on a gate
@@ -31,7 +31,7 @@ namespace WELVORO.Alpaca
             {
                 try
                 {
-                    var records = orderIndex.A((long?)null).Where(matcher.MatchesCloseOrderCheck).ToArray();
+                    var records = orderIndex.GetPendingFollowUps((long?)null).Where(matcher.MatchesCloseOrderCheck).ToArray();
                     if (records.Length == 0)
                         return;
 
@@ -54,7 +54,7 @@ namespace WELVORO.Alpaca
                         if (order == null || !IsOrderFinished(order))
                             continue;
 
-                        orderIndex.A(record.CloseOrderId, order.FilledQuantity, true);
+                        orderIndex.ApplyFill(record.CloseOrderId, order.FilledQuantity, true);
                         if (record.RestorableProtections.Length > 0)
                         {
                             var protections = BuildProtectionLegs(record.RestorableProtections, order.FilledQuantity);
@@ -72,7 +72,7 @@ namespace WELVORO.Alpaca
                             }
                         }
 
-                        orderIndex.b(record.CloseOrderId);
+                        orderIndex.RemoveCloseOrder(record.CloseOrderId);
                     }
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)

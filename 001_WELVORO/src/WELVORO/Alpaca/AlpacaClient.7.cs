@@ -22,17 +22,6 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     ILiveBrokerOwnedPositionReduction<ProtoOAExecutionEvent, ProtoOATradeSide>, ILiveBrokerOwnedExitOrderProbe,
     ILiveBrokerProtectionResizePolicy
 {
-    public async Task<LiveBrokerQuantityContract> GetQuantityContractAsync(
-        long symbolId,
-        CancellationToken cancellationToken = default)
-    {
-        var spec = await GetSpecificationAsync(symbolId, cancellationToken).ConfigureAwait(false);
-        return new LiveBrokerQuantityContract(
-            spec.MinimumOrderQuantity,
-            spec.QuantityStep,
-            spec.MaximumOrderQuantity,
-            AssetInfo.NotBlockingIntent);
-    }
 
     public async Task<LiveBrokerPriceContract> GetPriceContractAsync(
         long symbolId,
@@ -46,21 +35,6 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
             spec.MaximumPrice);
     }
 
-    /// <summary>
-    /// Returns at once once connected. A failed probe leaves isConnected false, so the next call
-    /// probes again. Each probe is bounded to ten seconds, or less if the caller's token fires
-    /// sooner.
-    /// </summary>
-    private async Task<bool> ConnectAsync2(CancellationToken cancellationToken)
-    {
-        if (isConnected)
-            return true;
-
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-        using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeout.Token);
-        isConnected = await dataService.ProbeAsync(linked.Token).ConfigureAwait(false);
-        return isConnected;
-    }
     /// <summary>
     /// A cache hit returns the stored specification. On a miss the fetched result is returned but
     /// not added to orderStates on this path.
@@ -117,30 +91,6 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     internal Task DisconnectAsync()
     {
         return Task.CompletedTask;
-    }
-
-    /// <summary>
-    /// Specifications are fetched for removed symbols as well as added ones, and removal never
-    /// evicts a cached entry. The set drops duplicates that appear in both lists.
-    /// </summary>
-    private async Task ApplySymbolChangesAsync(IReadOnlyCollection<long> addedSymbolIds, IReadOnlyCollection<long> removedSymbolIds)
-    {
-        await ConnectAsync2(CancellationToken.None).ConfigureAwait(false);
-
-        var symbolIds = addedSymbolIds.Concat(removedSymbolIds).ToFrozenSet();
-
-        var missingIds = new List<long>();
-        missingIds.AddRange(symbolIds.Where(x => !orderStates.ContainsKey(x)));
-
-        // Missing specifications are fetched concurrently and without cancellation. If one fetch
-        // fails, Task.WhenAll throws and nothing from this batch is cached.
-        var newSpecs = await Task.WhenAll(
-            missingIds.Select(x => FetchSpecificationAsync(x, CancellationToken.None))).ConfigureAwait(false);
-
-        // TryAdd keeps whichever entry got there first if another caller cached the same symbol
-        // meanwhile.
-        foreach (var s in newSpecs)
-            orderStates.TryAdd(s.SymbolId, s);
     }
 
     /// <inheritdoc/>

@@ -22,7 +22,7 @@ public sealed partial class AlpacaClient :
     ILiveBrokerOwnedExitOrderProbe,
     ILiveBrokerProtectionResizePolicy
 {
-    private async Task BuildSnapshot(
+    public async Task ReleaseCryptoMarketDataLeaseAsync(
         IReadOnlyCollection<long> depthSymbolIds,
         IReadOnlyCollection<long> tradeSymbolIds)
     {

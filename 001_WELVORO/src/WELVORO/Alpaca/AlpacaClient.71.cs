@@ -23,14 +23,14 @@ public sealed partial class AlpacaClient :
     ILiveBrokerOwnedExitOrderProbe,
     ILiveBrokerProtectionResizePolicy
 {
-    private async Task RunBackgroundAsync(CancellationToken cancellationToken)
+    private async Task StopWorkerAsync(CancellationToken cancellationToken)
     {
         var hasConnected = false;
         var attempt = 0;
 
         while (!cancellationToken.IsCancellationRequested)
         {
-            using var connection = retryPolicy.A();
+            using var connection = retryPolicy.CreateConnection();
             try
             {
                 try

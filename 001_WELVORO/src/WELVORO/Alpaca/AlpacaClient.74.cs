@@ -34,7 +34,7 @@ namespace WELVORO.Alpaca
         /// Tears down the market-data connection: clears subscription state,
         /// cancels and awaits the heartbeat loop and releases its cancellation source.
         /// </summary>
-        private async Task DisconnectMarketDataAsync()
+        private async Task ResubscribeAsync()
         {
             await subscribeGate.WaitAsync().ConfigureAwait(false);
             try
@@ -107,7 +107,7 @@ namespace WELVORO.Alpaca
         /// <summary>
         /// Re-announces the connection state and resubscribes while the market-data loop is running.
         /// </summary>
-        private async Task RestoreSubscriptionsAsync()
+        private async Task StopAsync()
         {
             // With no loop running there is nothing to restore, and no connection change is
             // announced.
@@ -131,7 +131,7 @@ namespace WELVORO.Alpaca
         /// Stops the trading stream: cancels and awaits the read loop, releases its
         /// cancellation source and resets the reconnect flag.
         /// </summary>
-        private async Task CancelQuoteStreamAsync()
+        private async Task MonitorConnectionAsync()
         {
             await connectGate.WaitAsync().ConfigureAwait(false);
             try

@@ -35,7 +35,7 @@ namespace WELVORO.Alpaca
             string? comment = null;
             // A non-positive id means no tracked position, so no bracket is looked up and label
             // and comment stay null.
-            if (positionId > 0L && orderIndex.A(positionId, out BracketOrder bracket))
+            if (positionId > 0L && orderIndex.TryGetEntry(positionId, out BracketOrder bracket))
             {
                 label = bracket.Label;
                 comment = bracket.Comment;
@@ -52,11 +52,11 @@ namespace WELVORO.Alpaca
             if (positionId > 0L)
             {
                 // This is empty when the position has no bracket entry.
-                string entryAlpacaOrderId = orderIndex.A(positionId, out BracketOrder entry) ? entry.EntryAlpacaOrderId : string.Empty;
+                string entryAlpacaOrderId = orderIndex.TryGetEntry(positionId, out BracketOrder entry) ? entry.EntryAlpacaOrderId : string.Empty;
                 // This is the side of the original entry, the opposite of exitSide: 2 for short, 1
                 // for long.
                 int entrySide = position.IsShort ? 2 : 1;
-                orderIndex.A(positionId, entryAlpacaOrderId, symbolId, position.Symbol, entrySide, orderId, order.AlpacaOrderId, null, label, comment, parentAlpacaOrderId);
+                orderIndex.AddProtectionOrder(positionId, entryAlpacaOrderId, symbolId, position.Symbol, entrySide, orderId, order.AlpacaOrderId, null, label, comment, parentAlpacaOrderId);
                 // The parent gets pending state only when there is a label or comment to carry,
                 // but every leg gets one below.
                 if (!string.IsNullOrWhiteSpace(label) || !string.IsNullOrWhiteSpace(comment))
@@ -69,7 +69,7 @@ namespace WELVORO.Alpaca
                     foreach (OrderSnapshot leg in order.Legs)
                     {
                         long legId = HashOrderId(leg.AlpacaOrderId);
-                        orderIndex.A(positionId, entryAlpacaOrderId, symbolId, position.Symbol, entrySide, legId, leg.AlpacaOrderId, order.AlpacaOrderId, label, comment, parentAlpacaOrderId);
+                        orderIndex.AddProtectionOrder(positionId, entryAlpacaOrderId, symbolId, position.Symbol, entrySide, legId, leg.AlpacaOrderId, order.AlpacaOrderId, label, comment, parentAlpacaOrderId);
                         // A leg falls back to the order's client id when there is no label, and it
                         // keeps its own side and update time rather than exitSide.
                         pendingOrders[legId] = new ProtectionState(label ?? order.ClientOrderId, comment, symbolId, leg.Side, leg.UpdatedAtUtc, true, true, 0L);
@@ -82,7 +82,7 @@ namespace WELVORO.Alpaca
                 // executions of this order and its legs still share one tag.
                 string syntheticLabel = string.Concat(Resources.Messages.cA(), position.Symbol);
                 string syntheticComment = string.Concat(Resources.Messages.ca(), position.Symbol);
-                orderIndex.A(orderId, order.AlpacaOrderId, symbolId, position.Symbol, null, parentAlpacaOrderId, syntheticLabel, syntheticComment);
+                orderIndex.RecordProtectionOrder(orderId, order.AlpacaOrderId, symbolId, position.Symbol, null, parentAlpacaOrderId, syntheticLabel, syntheticComment);
                 pendingOrders[orderId] = new ProtectionState(syntheticLabel, syntheticComment, symbolId, exitSide, order.UpdatedAtUtc, true, true, 0L);
 
                 if (order.Legs != null)
@@ -90,7 +90,7 @@ namespace WELVORO.Alpaca
                     foreach (OrderSnapshot leg in order.Legs)
                     {
                         long legId = HashOrderId(leg.AlpacaOrderId);
-                        orderIndex.A(legId, leg.AlpacaOrderId, symbolId, position.Symbol, order.AlpacaOrderId, parentAlpacaOrderId, syntheticLabel, syntheticComment);
+                        orderIndex.RecordProtectionOrder(legId, leg.AlpacaOrderId, symbolId, position.Symbol, order.AlpacaOrderId, parentAlpacaOrderId, syntheticLabel, syntheticComment);
                         pendingOrders[legId] = new ProtectionState(syntheticLabel, syntheticComment, symbolId, leg.Side, leg.UpdatedAtUtc, true, true, 0L);
                     }
                 }

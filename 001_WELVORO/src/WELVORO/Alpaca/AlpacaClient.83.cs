@@ -40,7 +40,7 @@ throw;
 finally{unsubscribeGate.Release();}
 }
 
-private async Task WaitForAuthenticationAsync(CancellationToken cancellationToken)
+private async Task RunWorkerAsync(CancellationToken cancellationToken)
 {
 Task authentication;
 lock(depthLock)

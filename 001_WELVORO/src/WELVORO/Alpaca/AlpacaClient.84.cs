@@ -111,7 +111,7 @@ public sealed partial class AlpacaClient :
     }
 
     // Waits while the client is reconnecting until the connection is signalled again.
-    private async Task ConnectAsync2(CancellationToken cancellationToken)
+    private async Task RunHeartbeatAsync(CancellationToken cancellationToken)
     {
         // Completion of the connected signal does not end reconnecting, so each pass re-reads the
         // state and may wait again.

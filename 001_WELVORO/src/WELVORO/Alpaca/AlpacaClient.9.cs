@@ -84,28 +84,6 @@ namespace WELVORO.Alpaca
             if (!required) return string.Empty;
             throw new AlpacaApiException($"No Alpaca order id is associated with order {orderId}.");
         }
-        /// <summary>
-        /// Every order is parsed before any is tracked, so a malformed entry throws before tracking
-        /// state changes for any order in the array.
-        /// </summary>
-        private IReadOnlyList<OrderSnapshot> ParseOrders(JsonElement element, bool track = true)
-        {
-            if (element.ValueKind != JsonValueKind.Array)
-                throw new AlpacaApiException("Expected an Alpaca order array.");
-
-            List<OrderSnapshot> orders = new();
-            foreach (JsonElement orderElement in element.EnumerateArray())
-            {
-                OrderSnapshot? order = this.ParseOrder(orderElement, null, null, false);
-                if (order != null) orders.Add(order);
-            }
-
-            if (!track)
-                return orders;
-
-            foreach (OrderSnapshot order in orders) this.TrackOrderWithLegs(order);
-            return orders;
-        }
         private static IReadOnlyList<OrderSnapshot> DeduplicateBySymbol(IReadOnlyList<OrderSnapshot> orders)
         {
             ClientOrderIdMapper mapper = new ClientOrderIdMapper();

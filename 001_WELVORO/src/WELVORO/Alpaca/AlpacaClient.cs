@@ -355,26 +355,6 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     }
 
     /// <summary>
-    /// Both bounds must be UTC, in order, and differ by fewer than 1000 calendar dates. Time of day
-    /// is ignored when counting.
-    /// </summary>
-    public async Task<IReadOnlyList<LiveBrokerEquityPoint>> GetDailyEquityAsync(DateTime fromUtc, DateTime toUtc, CancellationToken cancellationToken = default)
-    {
-        if (fromUtc.Kind != DateTimeKind.Utc || toUtc.Kind != DateTimeKind.Utc)
-            throw new ArgumentException("Equity range must use UTC", nameof(fromUtc));
-        if (toUtc < fromUtc || (toUtc.Date - fromUtc.Date).Days >= PollIntervalMs)
-            throw new ArgumentOutOfRangeException(nameof(toUtc), "Alpaca daily equity range must be bounded");
-
-        JsonElement history = await GetJsonAsync("/v2/account/portfolio/history", new Dictionary<string, string>
-        {
-            ["timeframe"] = "1D",
-            ["start"] = FormatDateTime(fromUtc),
-            ["end"] = FormatDateTime(toUtc)
-        }, cancellationToken).ConfigureAwait(false);
-        return ParseEquityHistory(history, fromUtc, toUtc);
-    }
-
-    /// <summary>
     /// Returns one record spanning the whole window, whose type is the activity codes prefixed with
     /// "unavailable:". No amounts are included.
     /// </summary>
@@ -387,23 +367,4 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
             AccountLabel)];
     }
 
-    /// <summary>
-    /// The broker is never queried here. A valid window always gets the single unavailable record
-    /// from UnmodeledCashFlows.
-    /// </summary>
-    public async Task<IReadOnlyList<LiveBrokerAccountCashFlow>> GetAccountCashFlowsAsync(DateTime fromUtc, DateTime toUtc, CancellationToken cancellationToken = default)
-    {
-        if (fromUtc.Kind != DateTimeKind.Utc || toUtc.Kind != DateTimeKind.Utc)
-            throw new ArgumentException("Account activity range must use UTC", nameof(fromUtc));
-        if (toUtc < fromUtc) throw new ArgumentOutOfRangeException(nameof(toUtc), "Cash-flow range cannot end before it starts");
-
-        DateTime windowStart = fromUtc;
-        DateTime windowEnd = toUtc;
-        // The limit is strict, so a span of exactly 365 days and 6 hours is rejected.
-        if ((windowEnd - windowStart).TotalDays >= 365.25) throw new ArgumentOutOfRangeException(nameof(toUtc), "Bounded cash flow range cannot exceed one Julian year");
-        // An empty window passes the earlier ordering check but fails here.
-        if (windowStart >= windowEnd) throw new ArgumentOutOfRangeException(nameof(toUtc), "Bounded cash flow range must have an effective window");
-
-        return UnmodeledCashFlows(fromUtc, toUtc);
-    }
 }

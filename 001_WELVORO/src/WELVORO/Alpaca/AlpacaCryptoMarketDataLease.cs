@@ -47,7 +47,7 @@ public sealed class AlpacaCryptoMarketDataLease : ILiveBrokerDepthStream, ILiveB
             {
                 // Always asks the client for the full 100 levels, so a later, larger demand is
                 // served by trimming locally rather than resubscribing.
-                await _client.SubscribeDepthAsync(symbolId,maxDepth:100,cancellationToken:cancellationToken).ConfigureAwait(false);
+                await _client.SubscribeDepthAsync(symbolId,depth:100,cancellationToken:cancellationToken).ConfigureAwait(false);
             }
             catch
             {
