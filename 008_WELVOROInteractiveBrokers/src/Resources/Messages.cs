@@ -15,11 +15,11 @@ internal partial class Messages
     /// </summary>
     internal static byte[] Data;
     /// <summary>
-    /// One slot per accessor, 2085 in all; null until the entry is decoded. Nothing assigns it.
+    /// One slot per accessor, 2086 in all; null until the entry is decoded. Nothing assigns it.
     /// </summary>
     internal static string[] Cache;
     /// <summary>
-    /// Entry n runs from Offsets[n] to Offsets[n + 1] in Data (2086 bounds). Nothing assigns it.
+    /// Entry n runs from Offsets[n] to Offsets[n + 1] in Data (2087 bounds). Nothing assigns it.
     /// </summary>
     internal static int[] Offsets;
 
@@ -2115,4 +2115,5 @@ internal partial class Messages
     public static string NotTrading() { return Cache[2082] ?? Decode(2082); }
     public static string AfterMarketClosing() { return Cache[2083] ?? Decode(2083); }
     public static string MarketClosed() { return Cache[2084] ?? Decode(2084); }
+    public static string UnsupportedSimulationReset() { return Cache[2085] ?? Decode(2085); }
 }

@@ -1,3 +1,4 @@
+using App.Collections;
 using System.Buffers;
 
 using System.Collections.Concurrent;
@@ -58,7 +59,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
             {
                 var tree = new List<OrderSnapshot> { order };
                 tree.AddRange(FlattenOrders(order.Legs));
-                legs = new ReadOnlyList<OrderSnapshot>(tree);
+                legs = tree.AsReadOnly();
                 hasLegs = true;
             }
             else
@@ -77,7 +78,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
                     // its nested legs are reviewed.
                     var tree = new List<OrderSnapshot>();
                     tree.AddRange(FlattenOrders(order.Legs));
-                    legs = new ReadOnlyList<OrderSnapshot>(tree);
+                    legs = tree.AsReadOnly();
                     hasLegs = true;
                 }
                 else

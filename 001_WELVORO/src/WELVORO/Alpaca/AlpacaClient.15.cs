@@ -16,7 +16,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         }
 
         // A non-positive id or an untracked symbol yields an empty list.
-        if (symbolId <= 0L || !positionStates.TryGetValue(symbolId, out SymbolEntry? state))
+        if (symbolId <= 0L || !positionStates.TryGetValue(symbolId, out SymbolEntry state))
         {
             return Array.Empty<LiveBrokerProtectionOrder>();
         }
@@ -78,8 +78,8 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
                     || (parent != null
                         && string.Equals(parentClass, Resources.Messages.BracketOrderClass(), StringComparison.OrdinalIgnoreCase)
                         && ((parent.ClientOrderId?.StartsWith(Resources.Messages.OwnedClientOrderIdPrefix(), StringComparison.OrdinalIgnoreCase) ?? false)
-                            || (pendingOrders.TryGetValue(HashOrderId(parent.AlpacaOrderId), out ProtectionState? parentState) && parentState.IsProtectiveOrder)))
-                    || (pendingOrders.TryGetValue(ownerAlpacaOrderId, out ProtectionState? ownerState) && ownerState.IsProtectiveOrder)
+                            || (pendingOrders.TryGetValue(HashOrderId(parent.AlpacaOrderId), out ProtectionState parentState) && parentState.IsProtectiveOrder)))
+                    || (pendingOrders.TryGetValue(ownerAlpacaOrderId, out ProtectionState ownerState) && ownerState.IsProtectiveOrder)
                     || (orderIndex.TryGetOrder(ownerAlpacaOrderId, out OrderRecord? ownedRecord) && ownedRecord.IsProtectiveOrder);
                 if (!isOwned)
                 {
@@ -172,7 +172,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
                 {
                     label = entry.Label;
                 }
-                else if (pendingOrders.TryGetValue(protectiveAlpacaOrderId, out ProtectionState? protection))
+                else if (pendingOrders.TryGetValue(protectiveAlpacaOrderId, out ProtectionState protection))
                 {
                     label = protection.Label;
                 }

@@ -29,7 +29,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
             volume,
             null,
             0L,
-            entryOrderIds.Select(static id => new LiveBrokerOwnedEntry(id)).ToArray(),
+            entryOrderIds.Select(static id => new LiveBrokerOwnedEntry(id, 0L)).ToArray(),
             label,
             comment,
             null), cancellationToken);

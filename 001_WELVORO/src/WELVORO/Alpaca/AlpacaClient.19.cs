@@ -17,19 +17,19 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
             string orderClass = parent.OrderClass?.Trim().ToLowerInvariant();
             // Ownership is decided once per parent, and every leg emitted from that parent
             // inherits it.
-            bool isOwned = this.IsOwnedOrder(parent) || this.orderIndex.TryGetEntry(parentOrderId, out _) || this.orderIndex.TryGetEntryOrderId(parentOrderId, out _);
+            bool isOwned = IsOwnedProtectionOrder(parent) || this.orderIndex.TryGetEntry(parentOrderId, out _) || this.orderIndex.TryGetEntryOrderId(parentOrderId, out _);
             bool isBracketClass = orderClass == Resources.Messages.CQ() || orderClass == Resources.Messages.Cq();
 
             if (isBracketClass && parent.Side != expectedSide) {
                 // An opposite-side bracket parent yields exit legs only once it has filled. A
                 // finished parent needs any fill, and a working parent needs a full fill. For
                 // example, a working parent with 3 of 10 filled is skipped.
-                bool lacksFill = this.IsOrderFinished(parent) ? parent.FilledQuantity <= decimal.Zero : parent.FilledQuantity < parent.Quantity;
+                bool lacksFill = IsOrderFinished(parent) ? parent.FilledQuantity <= decimal.Zero : parent.FilledQuantity < parent.Quantity;
                 if (lacksFill) {
                     continue;
                 }
 
-                OrderSnapshot[] children = this.FlattenLegs(parent.Legs).Where(item => item.Side == expectedSide).ToArray();
+                OrderSnapshot[] children = FlattenOrders(parent.Legs).Where(item => item.Side == expectedSide).ToArray();
                 // Legs count as siblings only when more than one survives the side filter.
                 bool hasChildren = children.Length > 1;
                 for (int i = 0; i < children.Length; i++) {
@@ -39,7 +39,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
                     // passes skip that id, so no order is emitted twice.
                     if (seenOrderIds.Add(orderId)) {
                         string groupKey = this.ResolveGroupKey(orderId, leg, parent.AlpacaOrderId);
-                        result.Add(this.BuildOrderSnapshot(leg, orderId, groupKey, parentOrderId, hasChildren, isOwned));
+                        result.Add(BuildOrderSnapshot(leg, orderId, groupKey, parentOrderId, hasChildren, isOwned));
                     }
                 }
 
@@ -51,11 +51,11 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
                 List<OrderSnapshot> child = new List<OrderSnapshot>();
                 // An unfinished same-side parent is itself a working exit and is listed ahead of
                 // its legs.
-                if (!this.IsOrderFinished(parent)) {
+                if (!IsOrderFinished(parent)) {
                     child.Add(parent);
                 }
 
-                child.AddRange(this.FlattenLegs(parent.Legs).Where(item => item.Side == expectedSide));
+                child.AddRange(FlattenOrders(parent.Legs).Where(item => item.Side == expectedSide));
                 bool hasChildren = child.Count > 1;
                 foreach (var leg in child) {
                     long orderId = this.HashOrderId(leg.AlpacaOrderId);
@@ -66,20 +66,20 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
                     // The parent's entry mapping wins; a leg's own mapping is only a fallback.
                     long? childPositionId = positionId ?? (this.orderIndex.TryGetEntryOrderId(orderId, out var mappedId) ? mappedId : default(long?));
                     string groupKey = this.ResolveGroupKey(orderId, leg, parent.AlpacaOrderId);
-                    result.Add(this.BuildOrderSnapshot(leg, orderId, groupKey, childPositionId, hasChildren, isOwned));
+                    result.Add(BuildOrderSnapshot(leg, orderId, groupKey, childPositionId, hasChildren, isOwned));
                 }
 
                 continue;
             }
 
-            if (parent.Side != expectedSide || this.IsOrderFinished(parent) || this.HasReplacement(parentOrderId)) {
+            if (parent.Side != expectedSide || IsOrderFinished(parent) || this.HasReplacement(parentOrderId)) {
                 continue;
             }
 
             // A bracket-class parent on the expected side counts as standalone only when it has no
             // legs and is not indexed as an entry.
             bool isStandalone = !isBracketClass || ((parent.Legs == null || parent.Legs.Count == 0) && !this.orderIndex.TryGetEntry(parentOrderId, out _));
-            if (!isStandalone || this.IsOrderFinished(parent, orders)) {
+            if (!isStandalone || IsOrderFinished(parent, orders)) {
                 continue;
             }
 
@@ -103,7 +103,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
             }
 
             string parentOrderCode = this.ResolveGroupKey(parentOrderId, parent, default(string));
-            result.Add(this.BuildOrderSnapshot(parent, parentOrderId, parentOrderCode, parentPositionId, false, isOwned));
+            result.Add(BuildOrderSnapshot(parent, parentOrderId, parentOrderCode, parentPositionId, false, isOwned));
         }
 
         // Group keys are compared case-insensitively. Keys "a", "A" and "b" give counts a=2 and

@@ -28,8 +28,8 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         // result is null.
         var brokerPositionIds = positionCatalog.Select(entry => entry.EntryOrderId).ToHashSet();
         return GetWorkingProtectionOrders(brokerPositionId)
-            .FirstOrDefault(order => order.IsTakeProfit == readTakeProfit &&
-                brokerPositionIds.Contains(order.BrokerPositionId))
+            .FirstOrDefault(order => order.LimitPrice.HasValue == readTakeProfit &&
+                brokerPositionIds.Contains(order.ParentOrderId ?? 0L))
             ?.LimitPrice;
     }
 
@@ -82,7 +82,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         {
             throw new WebSocketException(Messages.cJ(), ex);
         }
-        var timestamp = ReadOptionalUtcTimestamp(message, Messages.U()) ?? order.UpdatedAtUtc;
+        var timestamp = ReadNullableUtcTimestamp(message, Messages.U()) ?? order.UpdatedAtUtc;
         var executionId = GetOptionalString2(message, Messages.cj());
         // Fills must carry an execution id. Other events fall back to a second field for their
         // identity.
@@ -120,7 +120,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         if (!finished)
             return;
         if (orderIndex.GetPendingFollowUps(null).Any(closeRecord => closeRecord.CloseOrderId == closeOrderId))
-            _ = QueryDealsAsync(CancellationToken.None, closeOrderId);
+            _ = RestoreProtectionsAfterCloseAsync(closeOrderId, CancellationToken.None);
     }
 
     private bool TryApplyExecution(string eventType, OrderSnapshot order, DateTime timestamp, string executionIdentity, JsonElement payload)

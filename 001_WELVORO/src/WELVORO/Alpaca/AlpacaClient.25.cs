@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Net;
 using WELVORO.Core;
 using WELVORO.Core.LiveBroker;
 using Orders;
@@ -201,6 +202,6 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         }
         string message = Resources.Messages.aa() + operation + Resources.Messages.DG();
         LogFailure(Resources.Messages.Dg(), message, null);
-        throw new AlpacaApiException(message, null, true);
+        throw new AlpacaApiException(message, (HttpStatusCode?)null, true);
     }
 }

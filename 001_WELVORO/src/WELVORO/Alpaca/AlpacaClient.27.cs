@@ -170,8 +170,8 @@ public sealed partial class AlpacaClient
                         .OrderBy(position => position.Symbol, StringComparer.Ordinal)
                         .ToArray(),
                     snapshotOrders
-                        .OrderBy(order => order.SubmittedAt)
-                        .ThenBy(order => order.OrderId, StringComparer.Ordinal)
+                        .OrderBy(order => order.SubmittedAtUtc)
+                        .ThenBy(order => order.AlpacaOrderId, StringComparer.Ordinal)
                         .ToArray());
             }
         }

@@ -64,7 +64,7 @@ public sealed partial class AlpacaClient :
                 comment,
                 dispatchBarrier,
                 cancellationToken),
-            backoffOnDispatchedException: false);
+            markExitOrder: false);
 
     /// <summary>
     /// Only crypto codes without a slash get a slash inserted. Anything with a slash, and every
@@ -123,7 +123,7 @@ public sealed partial class AlpacaClient :
         CancellationToken cancellationToken = default)
     {
         if (UseCrypto &&
-            !_cryptoContracts.ContainsKey(symbolId))
+            !positionStates.ContainsKey(symbolId))
         {
             throw new ArgumentException(
                 $"Crypto stream trade prints for symbol {symbolId.ToString(CultureInfo.InvariantCulture)} require a declared crypto contract before subscription.",
@@ -131,7 +131,7 @@ public sealed partial class AlpacaClient :
         }
         bool shouldUpdateServer;
         string symbol;
-        await _streamGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        await streamGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
             symbol = GetRequiredSymbolLocked(symbolId);
@@ -142,7 +142,7 @@ public sealed partial class AlpacaClient :
                 symbolId,
                 1,
                 static (_, current) => checked(current + 1));
-            shouldUpdateServer = subscribers == 1 && _stream is not null;
+            shouldUpdateServer = subscribers == 1 && reconnectState is not null;
             if (shouldUpdateServer)
             {
                 ++MarketDataValidationGeneration;
@@ -151,7 +151,7 @@ public sealed partial class AlpacaClient :
         }
         finally
         {
-            _streamGate.Release();
+            streamGate.Release();
         }
 
         if (!shouldUpdateServer)
@@ -179,7 +179,7 @@ public sealed partial class AlpacaClient :
         }
         catch
         {
-            await _streamGate.WaitAsync(CancellationToken.None).ConfigureAwait(false);
+            await streamGate.WaitAsync(CancellationToken.None).ConfigureAwait(false);
             try
             {
                 // The rollback removes the entry at a count of 1 or when it is missing, so it
@@ -188,7 +188,7 @@ public sealed partial class AlpacaClient :
             }
             finally
             {
-                _streamGate.Release();
+                streamGate.Release();
             }
 
             RequestStreamReconnect();
@@ -202,7 +202,7 @@ public sealed partial class AlpacaClient :
     {
         bool shouldUpdateServer;
         string symbol;
-        await _streamGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        await streamGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
             symbol = GetRequiredSymbolLocked(symbolId);
@@ -219,7 +219,7 @@ public sealed partial class AlpacaClient :
                 }
             }
 
-            shouldUpdateServer = OrderSymbolIds.IsEmpty && _stream is not null;
+            shouldUpdateServer = OrderSymbolIds.IsEmpty && reconnectState is not null;
             // When the last trade-print subscriber of any symbol leaves, depth books and price
             // sequences are cleared as well.
             if (OrderSymbolIds.IsEmpty)
@@ -230,7 +230,7 @@ public sealed partial class AlpacaClient :
         }
         finally
         {
-            _streamGate.Release();
+            streamGate.Release();
         }
 
         if (shouldUpdateServer)
@@ -477,10 +477,7 @@ public sealed partial class AlpacaClient :
             .GroupBy(static level => level.Key)
             .Take(maxLevels)
             .Select(static group => new WELVORO.Core.MarketData.DepthLevel(
-                ChartPriceCodec.DecodeExactFinite(
-                        group.Key,
-                        nameof(levels))
-                    .ToString("R", CultureInfo.InvariantCulture),
+                group.Key,
                 group.Sum(static level => level.Value)))
             .ToArray();
     }

@@ -1,3 +1,4 @@
+using AlpacaBrokerTruthText = Resources.Messages;
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text.Json;
@@ -22,9 +23,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         int limit = 250,
         CancellationToken cancellationToken = default)
     {
-        var from = ConvertMillisToUtcDate(fromTimestamp);
-        var to = ConvertMillisToUtcDate(toTimestamp);
-        var deals = await GetDealHistoryAsync(from, to, limit, cancellationToken).ConfigureAwait(false);
+        var deals = await GetDealHistoryAsync(fromTimestamp, toTimestamp, limit, cancellationToken).ConfigureAwait(false);
         return deals
             .Where(deal => deal.ExecutionTimestamp >= fromTimestamp && deal.ExecutionTimestamp <= toTimestamp)
             .ToArray();
@@ -145,7 +144,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     {
         // The sync state is taken before any awaits, so BuildRecentDeals can refuse the result if
         // the stream or revisions moved while fetching.
-        var poll = requestedPoll ?? GetSyncState();
+        var poll = requestedPoll ?? GetStateSnapshot();
         // Window runs from UTC midnight 30 days back to the next UTC midnight. For example, on day
         // D it spans D-30 00:00 to D+1 00:00.
         var orders = await GetOrdersAsync(

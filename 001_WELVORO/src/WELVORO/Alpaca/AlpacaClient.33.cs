@@ -36,12 +36,10 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
             legs = clonedLegs;
         }
 
-        OrderSnapshot clone = order.Clone();
-        clone.IsPreservedUnobservedSnapshot = preserved;
+        OrderSnapshot clone = order with { IsPreservedUnobservedSnapshot = preserved };
         // With no legs, or an empty list, the clone keeps the original list reference instead of a
         // copy.
-        clone.Legs = legs ?? order.Legs;
-        return clone;
+        return clone with { Legs = legs ?? order.Legs };
     }
     private IReadOnlyList<BrokerOrderRecord> ParseOrders(JsonElement orders, bool tolerateIncomplete)
     {
@@ -68,14 +66,14 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
 
                 string symbol = NormalizeSymbol(rawSymbol, GetOptionalString(current, Resources.Messages.e()));
 
-                DateTime? timestamp = g(current, Resources.Messages.bN());
+                DateTime? timestamp = ReadNullableUtcTimestamp(current, Resources.Messages.bN());
                 if (!timestamp.HasValue)
                 {
                     throw new AlpacaApiException(Resources.Messages.bh() + orderId + Resources.Messages.bn());
                 }
 
                 DateTime submittedAt = timestamp.GetValueOrDefault();
-                timestamp = g(current, Resources.Messages.bO());
+                timestamp = ReadNullableUtcTimestamp(current, Resources.Messages.bO());
                 if (!timestamp.HasValue)
                 {
                     throw new AlpacaApiException(Resources.Messages.bh() + orderId + Resources.Messages.bo());

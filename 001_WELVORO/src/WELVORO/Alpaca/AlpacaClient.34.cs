@@ -224,6 +224,6 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     }
     private async Task<IReadOnlyList<Position>> ListOrdersAsync(CancellationToken cancellationToken)
     {
-        return await C(cancellationToken);
+        return await FetchPositionsAsync(cancellationToken);
     }
 }

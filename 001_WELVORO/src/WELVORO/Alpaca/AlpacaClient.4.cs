@@ -145,14 +145,18 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
             .Select(activity => new AlpacaCryptoFeeActivity(
                 ReadRequiredText(activity, "id"),
                 ReadRequiredText(activity, "activity_type"),
+                DateTime.Parse(ReadRequiredText(activity, "transaction_time"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal),
                 ReadRequiredText(activity, "symbol"),
-                ReadRequiredText(activity, "side"),
                 ReadRequiredDecimal(activity, "qty"),
                 ReadRequiredDecimal(activity, "price"),
                 ReadRequiredDecimal(activity, "net_amount"),
-                ReadRequiredText(activity, "transaction_time"),
+                ReadOptionalText(activity, "currency"),
                 ReadOptionalText(activity, "order_id"),
-                ReadOptionalText(activity, "symbol_id")))
+                ReadOptionalText(activity, "description"),
+                ReadOptionalText(activity, "status"))
+            {
+                TransactionTimeUtc = DateTime.Parse(ReadRequiredText(activity, "transaction_time"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal)
+            })
             .OrderBy(activity => activity.TransactionTimeUtc)
             .ThenBy(activity => activity.Id, StringComparer.Ordinal)
             .ToList();

@@ -32,11 +32,11 @@ public sealed partial class AlpacaClient : ILiveBrokerAccountValuesSource,
 			// No take-profit volume when reduceOnly is set or no limit price is given.
 			decimal? quantity = reduceOnly || !limitPrice.HasValue
 					? null
-					: owner.ValidateVolume(limitPrice.Value, Resources.Messages.El());
+					: owner.ToValidatedDecimal(limitPrice.Value, Resources.Messages.El());
 			// No stop volume when flag is set or no stop price is given.
 			decimal? price = flag || !stopPrice.HasValue
 					? null
-					: owner.ValidateVolume(stopPrice.Value, Resources.Messages.EM());
+					: owner.ToValidatedDecimal(stopPrice.Value, Resources.Messages.EM());
 			SymbolEntry symbol = owner.GetPositionSymbol(positionId);
 			string clientOrderId = symbol.Symbol.Ticker;
 			// The gate is held from the reload through the submit, so no other stream work
@@ -81,7 +81,7 @@ public sealed partial class AlpacaClient : ILiveBrokerAccountValuesSource,
 						.ToDictionary(DelegateCache.Instance.BuildDepthLevel,
 							DelegateCache.Instance.AggregateOrders);
 				Dictionary<long, OrderSnapshot> symbolOrders = owner.CollectSymbolOrders(clientOrderId);
-				foreach (OrderSnapshot order in UnsubscribeSymbolsAsync(orders))
+				foreach (OrderSnapshot order in EnumerateWithLegs(orders))
 				{
 					symbolOrders[owner.HashOrderId(order.AlpacaOrderId)] = order;
 				}

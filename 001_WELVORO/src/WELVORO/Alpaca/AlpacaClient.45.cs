@@ -122,7 +122,7 @@ ILiveBrokerProtectionResizePolicy
 				var exitSide = slices.Position.IsShort ? ProtoOATradeSide.Buy : ProtoOATradeSide.Sell;
 				var orders = await Client.QueryDealsAsync(CancelToken, mode).ConfigureAwait(false);
 				Client.CancelOrders(orders);
-				var plan = Client.A(slices.Position, orders);
+				var plan = Client.BuildExitPlan(slices.Position, orders);
 
 				// Any skip flag or new level counts as a request; with none, nothing is checked or
 				// submitted and the current state is reported back.

@@ -84,10 +84,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
                         // An entry that has already finished keeps its own final status.
                         if (trackedOrders.TryGetValue(orderId, out TrackedOrder tracked) && !IsOrderFinished(tracked.Snapshot))
                         {
-                            OrderSnapshot replaced = tracked.Snapshot.Clone();
-                            replaced.OrderStatus = ProtoOAOrderStatus.OrderStatusCancelled;
-                            replaced.RawStatus = Resources.Messages.ReplacedStatus();
-                            replaced.ReplacedByAlpacaOrderId = order.AlpacaOrderId;
+                            OrderSnapshot replaced = tracked.Snapshot with { OrderStatus = ProtoOAOrderStatus.OrderStatusCancelled, RawStatus = Resources.Messages.ReplacedStatus(), ReplacedByAlpacaOrderId = order.AlpacaOrderId };
                             tracked.Snapshot = replaced;
                             tracked.LastStreamGeneration = streamGeneration;
                             tracked.PreserveAcrossHealthyReconcile = true;

@@ -136,7 +136,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     }
 
     public bool UseCrypto => apiConfiguration.UseCrypto;
-    private string ProviderId => UseCrypto ? ProviderIdAlpacaCrypto : ProviderIdAlpaca;
+    private string ProviderId => UseCrypto ? TradingVenueIds.AlpacaCrypto : TradingVenueIds.Alpaca;
     /// <summary>
     /// Nine price digits in crypto mode, four otherwise.
     /// </summary>
@@ -275,6 +275,6 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(scope)))
             .Substring(0, 16)
             .ToLowerInvariant();
-        return new OrderLinkStore(Path.Combine(dataFolder, ProviderIdAlpaca, hash));
+        return new OrderLinkStore(Path.Combine(dataFolder, TradingVenueIds.Alpaca, hash));
     }
 }

@@ -13,7 +13,7 @@ namespace WELVORO.Alpaca
     public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<ProtoOADeal>, ILiveBrokerAccountValuesSource,
         ILiveBrokerEquityHistorySource, IDisposable, ILiveBrokerMinuteBarStream, ILiveBrokerMarketDataContinuitySource, ILiveBrokerLatestQuoteSource, ILiveBrokerCapabilityGate, ILiveBrokerPositionProtectionCapabilities, ILiveBrokerNativeProtectionExecutionSource, ILiveBrokerProtectionOrderSource, ILiveBrokerOwnedProtectionAmend<ProtoOAExecutionEvent>, ILiveBrokerOwnedPositionReduction<ProtoOAExecutionEvent, ProtoOATradeSide>, ILiveBrokerOwnedExitOrderProbe, ILiveBrokerProtectionResizePolicy
     {
-        private static IEnumerable<JsonElement> EnumerateObjectValues(JsonElement source, string path)
+        private static IEnumerable<JsonElement> EnumerateElements(JsonElement source, string path)
         {
             // A single object is yielded as a one-item sequence, so callers treat object and array
             // payloads alike.

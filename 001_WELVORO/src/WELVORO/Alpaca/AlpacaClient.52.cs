@@ -20,7 +20,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     private async Task<ProtoOAExecutionEvent> SubmitOrderAsync(
         Orders.Position position,
         long positionId,
-        IReadOnlyList<LiveBrokerProtectionOrder> requests,
+        IReadOnlyList<Orders.RemainingEntry> requests,
         IReadOnlyList<Orders.BrokerOrder> positions,
         decimal? requestedVolume,
         decimal? protectionPrice,

@@ -39,7 +39,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         await ResubscribeAsync().ConfigureAwait(false);
         await MonitorConnectionAsync().ConfigureAwait(false);
         if (wasAuthenticated)
-            ResetState(new WebSocketException(Resources.Messages.jw()));
+            ResetState(new System.Net.WebSockets.WebSocketException(Resources.Messages.jw()));
         await RunReceiveLoopAsync(cancellationToken).ConfigureAwait(false);
         // Stays false if the receive loop throws.
         isStreamAuthenticated = true;

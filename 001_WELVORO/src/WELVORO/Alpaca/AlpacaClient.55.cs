@@ -89,9 +89,9 @@ public sealed partial class AlpacaClient
 
                 // "date" takes precedence over "transaction_time", and TransactionTimeUtc keeps
                 // only the "date" value, so it is null when just "transaction_time" was present.
-                DateTime? transactionTime = ReadOptionalTimestamp(element, "date");
+                DateTime? transactionTime = ReadNullableUtcTimestamp(element, "date");
                 DateTime occurredAt = transactionTime
-                    ?? ReadOptionalTimestamp(element, "transaction_time")
+                    ?? ReadNullableUtcTimestamp(element, "transaction_time")
                     ?? throw new AlpacaApiException(
                         "Alpaca crypto-fee activity object must have unique non-empty id.");
                 decimal? netAmount = GetOptionalDecimal(element, "net_amount");

@@ -56,7 +56,7 @@ WELVORO.Core.LiveBroker.ILiveBrokerProtectionResizePolicy
         if (!SupportsLatestQuote)
             throw new NotSupportedException(Messages.kJ());
         SymbolEntry symbol=GetPositionSymbol(symbolId);
-        Quote2? latest=await dataService.A(symbol.Symbol.Ticker, cancellationToken).ConfigureAwait(false);
+        Quote2? latest=await dataService.GetLatestSnapshotAsync(symbol.Symbol.Ticker, cancellationToken).ConfigureAwait(false);
         // A missing quote gives null rather than an exception.
         if(latest is not Quote2 quote)return null;
         WELVORO.Core.LiveBroker.LiveBrokerLatestQuote result=new(){SymbolId=symbolId,Bid=quote.BidPrice,Ask=quote.AskPrice};

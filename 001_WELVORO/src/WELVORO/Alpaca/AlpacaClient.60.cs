@@ -44,7 +44,7 @@ public sealed partial class AlpacaClient :
             // still fits a long in transport units.
             return new LiveBrokerQuantityContract
             {
-                QuantityUnit = UseCrypto ? OrderQuantityUnit.BaseUnits : OrderQuantityUnit.Shares,
+                QuantityUnit = UseCrypto ? OrderQuantityUnit.Units : OrderQuantityUnit.Shares,
                 UnitsPerLot = 1m,
                 ContractMultiplier = 1m,
                 MinimumQuantity = 0.000000001m,
@@ -64,7 +64,7 @@ public sealed partial class AlpacaClient :
             long maximumNano = long.MaxValue - (long.MaxValue - minimumNano) % stepNano;
             return new LiveBrokerQuantityContract
             {
-                QuantityUnit = OrderQuantityUnit.BaseUnits,
+                QuantityUnit = OrderQuantityUnit.Units,
                 UnitsPerLot = 1m,
                 ContractMultiplier = 1m,
                 MinimumQuantity = asset.MinimumOrderSize,

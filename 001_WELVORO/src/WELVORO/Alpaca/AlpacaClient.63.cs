@@ -73,12 +73,12 @@ public sealed partial class AlpacaClient
 
         // Any period other than D1 fetches minute bars; the period is not used again.
         IReadOnlyList<Bar> bars = period != ProtoOATrendbarPeriod.D1
-            ? await dataService.GetMinuteBarsAsync(symbol.Symbol.Ticker, from, to, cancellationToken).ConfigureAwait(false)
-            : await dataService.GetDailyBarsAsync(symbol.Symbol.Ticker, from, to, cancellationToken).ConfigureAwait(false);
+            ? await dataService.GetHistoricalBarsAsync(symbol.Symbol.Ticker, "1Min", from, to, cancellationToken).ConfigureAwait(false)
+            : await dataService.GetHistoricalBarsAsync(symbol.Symbol.Ticker, "1Day", from, to, cancellationToken).ConfigureAwait(false);
 
         // Bars are sorted here rather than relying on the data service's order, and all are
         // fetched before the first yield.
-        foreach (var bar in bars.OrderBy(bar => bar.Timestamp))
+        foreach (var bar in bars.OrderBy(bar => bar.TimestampUtc))
         {
             cancellationToken.ThrowIfCancellationRequested();
             yield return ToProtoOATrendbar(bar, PriceDigits);

@@ -60,20 +60,20 @@ public sealed partial class AlpacaClient : IDisposable,
                 RenewRefreshSignal();
             }
         }
-        RemoveSymbols(materialized.Item1, materialized.Item2);
+        MergeLegs(materialized.Item1, materialized.Item2);
         if (!UseCrypto)
         {
-            orderIndex.Clear();
+            orderIndex.Load();
             CancelOrders(materialized.Item2);
-            await QueryDealsAsync(cancellationToken, (long?)null).ConfigureAwait(false);
+            await RestoreProtectionsAfterCloseAsync(null, cancellationToken).ConfigureAwait(false);
         }
         ProtoOAReconcileRes response = new();
-        response.Position.AddRange(materialized.Item1.Select(position => BuildPosition(position, materialized.Item2)));
+        response.Position.AddRange(materialized.Item1.Select(position => ToProtoOAPosition(position)));
         // Rejected orders are removed before deduplication, so a rejected copy cannot hide a live
         // order with the same ExternalId. DistinctBy keeps the first match, ignoring case.
-        response.Order.AddRange(FilterOrders(materialized.Item2)
-            .Where(order => order.Status != ProtoOAOrderStatus.OrderStatusRejected)
-            .DistinctBy(order => order.ExternalId, StringComparer.OrdinalIgnoreCase)
+        response.Order.AddRange(materialized.Item2
+            .Where(order => order.OrderStatus != ProtoOAOrderStatus.OrderStatusRejected)
+            .DistinctBy(order => order.AlpacaOrderId, StringComparer.OrdinalIgnoreCase)
             .Select(order => ToProtoOAOrder(order)));
         return response;
     }

@@ -27,12 +27,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         long symbolId,
         CancellationToken cancellationToken = default)
     {
-        var spec = await GetSpecificationAsync(symbolId, cancellationToken).ConfigureAwait(false);
-        return new LiveBrokerPriceContract(
-            spec.Digits,
-            spec.PriceFilter,
-            spec.MinimumPrice,
-            spec.MaximumPrice);
+        return await GetMinimumPriceIncrementAsync(symbolId, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -61,25 +56,24 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     /// <inheritdoc/>
     public async Task SubscribeSpotsAsync(IEnumerable<long> symbolIds, bool includeTimestamp = true,
         CancellationToken cancellationToken = default)
-        => await dataService.SubscribeSpotsAsync(symbolIds.ToFrozenSet(),
-            cancellationToken).ConfigureAwait(false);
+        => await SubscribeSpotTickersAsync(symbolIds, cancellationToken).ConfigureAwait(false);
 
     /// <inheritdoc/>
     public async Task UnsubscribeSpotsAsync(IEnumerable<long> symbolIds,
         CancellationToken cancellationToken = default)
-        => await dataService.UnsubscribeSpotsAsync(symbolIds.ToFrozenSet(), cancellationToken)
+        => await UnsubscribeAsync(symbolIds, cancellationToken)
             .ConfigureAwait(false);
 
     /// <inheritdoc/>
     public async Task SubscribeMinuteBarsAsync(IEnumerable<long> symbolIds,
         CancellationToken cancellationToken = default)
-        => await dataService.SubscribeMinuteBarsAsync(symbolIds.ToFrozenSet(), cancellationToken)
+        => await SubscribeLatestQuotesAsync(symbolIds, cancellationToken)
             .ConfigureAwait(false);
 
     /// <inheritdoc/>
     public async Task UnsubscribeMinuteBarsAsync(IEnumerable<long> symbolIds,
         CancellationToken cancellationToken = default)
-        => await dataService.UnsubscribeMinuteBarsAsync(symbolIds.ToFrozenSet(), cancellationToken)
+        => await RemoveMarketDataSubscriptionsAsync(symbolIds, cancellationToken)
             .ConfigureAwait(false);
 
     internal Task SubscribeSymbolsAsync(IReadOnlyCollection<long> symbolIds)
@@ -109,11 +103,11 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     {
         await ConnectAsync2(cancellationToken).ConfigureAwait(false);
 
-        var account = await dataService.GetAccountAsync(cancellationToken).ConfigureAwait(false);
+        var account = await GetAccountAsync(cancellationToken).ConfigureAwait(false);
         return new ProtoOATrader
         {
             TraderId = 0,
-            TraderLogin = account.AccountNumber,
+            TraderLogin = HashOrderId(account.AccountNumber),
             AccountType = ProtoOAAccountType.Hedged,
             BrokerName = "Alpaca",
             DepositAssetId = 0,
@@ -129,7 +123,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     {
         await ConnectAsync2(cancellationToken).ConfigureAwait(false);
 
-        var account = await dataService.GetAccountAsync(cancellationToken).ConfigureAwait(false);
+        var account = await GetAccountAsync(cancellationToken).ConfigureAwait(false);
         return account.Currency;
     }
 
@@ -161,8 +155,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         await ConnectAsync2(cancellationToken).ConfigureAwait(false);
 
         // The bounds are Unix milliseconds and are converted before the request.
-        await foreach (var bar in dataService.GetHistoricalBarsAsync(symbolId, period, FromUnixMilliseconds(fromTimestamp),
-            FromUnixMilliseconds(toTimestamp), cancellationToken).ConfigureAwait(false))
+        await foreach (var bar in GetTrendbarsAsync(symbolId, fromTimestamp, toTimestamp, period, cancellationToken).ConfigureAwait(false))
         {
             yield return bar;
         }
@@ -177,13 +170,8 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
 
         // The specification's Digits value becomes the precision, so Digits outside 0..9 makes
         // every quote throw.
-        var spec = await GetSpecificationAsync(symbolId, cancellationToken).ConfigureAwait(false);
-        await foreach (var q in dataService.GetHistoricalQuotesAsync(symbolId, FromUnixMilliseconds(fromTimestamp),
-            FromUnixMilliseconds(toTimestamp), cancellationToken).ConfigureAwait(false))
-            yield return (
-                checked(q.Time.ToUnixTimeMilliseconds()),
-                ToRelativePriceUnits(quoteType == ProtoOAQuoteType.Ask ? q.AskPrice : q.BidPrice, spec.Digits)
-            );
+        await foreach (var tick in StreamLiveQuoteTicksCoreAsync(symbolId, fromTimestamp, toTimestamp, quoteType, cancellationToken).ConfigureAwait(false))
+            yield return tick;
     }
 
     /// <summary>

@@ -54,7 +54,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
             // what this call added.
             var registered = pending.Where(RegisterQuoteTicker)
                                     .Select(entry => new KeyValuePair<long, string>
-                                                (entry.SymbolId, entry.Symbol.Name)).ToArray();
+                                                (entry.SymbolId, entry.Symbol.Ticker)).ToArray();
 
             Exception? failure = null;
 

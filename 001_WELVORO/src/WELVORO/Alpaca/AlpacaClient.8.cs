@@ -76,7 +76,7 @@ public sealed partial class AlpacaClient : WELVORO.Core.LiveBroker.ILiveBrokerRe
         var resolution = TradingVenueSymbolResolver.ResolveForDataFeed(ticker, this.ProviderId);
         // The resolved asset class must match the configured venue, crypto or US equity, or the
         // symbol is refused.
-        if (resolution.AssetClass != (apiConfiguration.UseCrypto ? AssetClass.CRYPTO : AssetClass.US_EQUITY))
+        if (resolution.AssetClass != (apiConfiguration.UseCrypto ? AssetClass.Crypto : AssetClass.Equity))
         {
             var venue = UseCrypto
                 ? "Alpaca broker instance is configured for crypto trading; "
@@ -86,7 +86,7 @@ public sealed partial class AlpacaClient : WELVORO.Core.LiveBroker.ILiveBrokerRe
 
         // The id is cached by the resolved ticker, not the raw input, so different spellings that
         // resolve to one ticker share one position id.
-        return symbolIds.GetOrAdd(resolution.Ticker, _ => TradingIntegerIdentity.CreateInventoryPositionId(resolution.Ticker));
+        return symbolIds.GetOrAdd(resolution.Ticker, _ => HashOrderId(resolution.Ticker));
     }
 
     /// <summary>

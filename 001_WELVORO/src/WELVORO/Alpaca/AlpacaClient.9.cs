@@ -146,13 +146,13 @@ namespace WELVORO.Alpaca
             bool partiallyFilled = string.Equals(status, "partially_filled", StringComparison.OrdinalIgnoreCase)
                 || (filledQuantity > 0m && filledQuantity < quantity);
 
-            DateTime? submittedAt = GetOptionalTimestamp(element, "submitted_at");
+            DateTime? submittedAt = ReadNullableUtcTimestamp(element, "submitted_at");
             if (!submittedAt.HasValue)
                 throw new AlpacaApiException($"Alpaca order {orderId} omitted its submission timestamp.");
-            DateTime? updatedAt = GetOptionalTimestamp(element, "updated_at");
+            DateTime? updatedAt = ReadNullableUtcTimestamp(element, "updated_at");
             if (!updatedAt.HasValue)
                 throw new AlpacaApiException($"Alpaca order {orderId} omitted its update timestamp.");
-            DateTime? filledAt = GetOptionalTimestamp(element, "filled_at");
+            DateTime? filledAt = ReadNullableUtcTimestamp(element, "filled_at");
             bool filled = string.Equals(status, "filled", StringComparison.OrdinalIgnoreCase);
             // A filled status requires a fill timestamp.
             if (filled && !filledAt.HasValue)
@@ -204,7 +204,7 @@ namespace WELVORO.Alpaca
             long orderId = this.HashOrderId(order.AlpacaOrderId);
             // Only unfinished orders are added to the numeric-to-Alpaca id map. A finished order
             // is not removed from the map here.
-            if (!this.IsOrderFinished(order))
+            if (!IsOrderFinished(order))
                 alpacaOrderIds[orderId] = order.AlpacaOrderId;
             ProtectionState state = this.ResolveOrder(order, orderId);
             this.SyncOrder(order, state, false);

@@ -27,7 +27,7 @@ namespace WELVORO.Alpaca
                 return null;
 
             await WaitForJsonMessageAsync(socket, IsMatchingJson, authCancellation.Token, null).ConfigureAwait(false);
-            await socket.SendAsync(JsonSerializer.Serialize(new ActionKeySecret<string, string, string>(Resources.Messages.jA(), apiConfiguration.ApiKey, apiConfiguration.ApiSecret)), cancellationToken).ConfigureAwait(false);
+            await socket.SendAsync(JsonSerializer.Serialize(new { action = Resources.Messages.jA(), key = apiConfiguration.ApiKey, secret = apiConfiguration.ApiSecret }), cancellationToken).ConfigureAwait(false);
             await WaitForJsonMessageAsync(socket, MatchesTypeAndStatus, authCancellation.Token, null).ConfigureAwait(false);
 
             await socket.SendAsync(SerializeRequest(Resources.Messages.ja(), symbols, ownedSymbols), cancellationToken).ConfigureAwait(false);
@@ -60,7 +60,7 @@ namespace WELVORO.Alpaca
         {
             // The login is sent before the timeout source exists, so the AuthTimeout window starts
             // after the send. Sends use only the caller's token.
-            await socket.SendAsync(JsonSerializer.Serialize(new ActionKeySecret<string, string, string>(Resources.Messages.jA(), apiConfiguration.ApiKey, apiConfiguration.ApiSecret)), cancellationToken).ConfigureAwait(false);
+            await socket.SendAsync(JsonSerializer.Serialize(new { action = Resources.Messages.jA(), key = apiConfiguration.ApiKey, secret = apiConfiguration.ApiSecret }), cancellationToken).ConfigureAwait(false);
 
             using CancellationTokenSource authCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             authCancellation.CancelAfter(AuthTimeout);

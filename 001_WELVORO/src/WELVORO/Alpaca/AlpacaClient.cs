@@ -144,9 +144,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
             fromTimestamp, toTimestamp, Math.Min(limit, MaxBatchSize), cancellationToken, unreadable).ConfigureAwait(false);
         return new LiveBrokerReadableDealHistory<ProtoOADeal>(
             deals,
-            unreadable.AsReadOnly(),
-            MaxBatchSize,
-            AccountLabel);
+            unreadable.AsReadOnly());
     }
 
     /// <summary>
@@ -163,13 +161,14 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     {
         DateTimeOffset from = DateTimeOffset.FromUnixTimeMilliseconds(fromTimestamp);
         DateTimeOffset to = DateTimeOffset.FromUnixTimeMilliseconds(toTimestamp);
-        JsonElement root = await GetJsonAsync("/v2/account/activities/FILL", new Dictionary<string, string>
+        using JsonDocument document = await GetJsonAsync("/v2/account/activities/FILL", new Dictionary<string, string>
         {
             ["after"] = FormatDateTime(from.UtcDateTime),
             ["until"] = FormatDateTime(to.UtcDateTime),
             ["direction"] = "asc",
             ["page_size"] = limit.ToString(CultureInfo.InvariantCulture)
         }, cancellationToken).ConfigureAwait(false);
+        JsonElement root = document.RootElement;
         if (root.ValueKind != JsonValueKind.Array)
             throw new AlpacaApiException("Alpaca account activities must be an array", null, null);
 
@@ -350,8 +349,8 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
 
     public async Task<LiveBrokerAccountValues> GetAccountValuesAsync(CancellationToken cancellationToken = default)
     {
-        var values = await GetAccountEquityAsync(cancellationToken).ConfigureAwait(false);
-        return new LiveBrokerAccountValues(values.Balance, values.Equity, values.MarginUsed, values.AccountCurrency, values.LedgerBalanceBaseCurrency);
+        var values = await GetAccountAsync(cancellationToken).ConfigureAwait(false);
+        return new LiveBrokerAccountValues { Balance = values.Balance, Equity = values.Equity, Currency = values.Currency, AsOfUtc = utcClock(), Source = AccountLabel };
     }
 
     /// <summary>
@@ -360,11 +359,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     /// </summary>
     private static IReadOnlyList<LiveBrokerAccountCashFlow> UnmodeledCashFlows(DateTime fromUtc, DateTime toUtc)
     {
-        return [new LiveBrokerAccountCashFlow(
-            fromUtc,
-            toUtc,
-            "unavailable:" + CashFlowActivityCodes,
-            AccountLabel)];
+        return [new LiveBrokerAccountCashFlow { TimeUtc = fromUtc, Kind = "unavailable:" + CashFlowActivityCodes }];
     }
 
 }

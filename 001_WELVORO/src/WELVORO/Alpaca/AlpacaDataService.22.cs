@@ -41,7 +41,7 @@ public sealed partial class AlpacaDataService : IDisposable
         return new AlpacaResult(Encoding.UTF8.GetBytes(doc.RootElement.GetRawText()), context.headers);
     }
 
-    private async Task<Quote2?> GetLatestSnapshotAsync(string symbol, CancellationToken cancellationToken = default)
+    internal async Task<Quote2?> GetLatestSnapshotAsync(string symbol, CancellationToken cancellationToken = default)
     {
         ObjectDisposedException.ThrowIf(disposed, this);
         ArgumentException.ThrowIfNullOrWhiteSpace(symbol, Messages.D());

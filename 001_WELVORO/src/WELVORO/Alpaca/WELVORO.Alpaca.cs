@@ -144,7 +144,7 @@ public sealed partial class AlpacaClient
 	{
 		Dictionary<long, OrderSnapshot> ordersById = CollectSymbolOrders(symbol);
 		// Passed snapshots replace collected ones that share the same hashed id.
-		foreach (OrderSnapshot order in a(orders))
+		foreach (OrderSnapshot order in EnumerateWithLegs(orders))
 			ordersById[HashOrderId(order.AlpacaOrderId)] = order;
 		var records = new List<EntryFillState>(plan.Entries.Count);
 		// Non-positive ids are skipped, and for duplicate ids only the first entry is used.
@@ -169,7 +169,7 @@ public sealed partial class AlpacaClient
 				if (countedIds.Add(protectionOrderId))
 					protectedQuantity += GetFilledQuantity(protectionOrderId, ordersById);
 			}
-			foreach (BrokerOrder child in brokerOrders.Where(x => x.ParentOrderId == entry.OrderId))
+			foreach (BrokerOrder child in brokerOrders.Where(x => x.EntryOrderId == entry.OrderId))
 			{
 				if (countedIds.Add(child.OrderId))
 					protectedQuantity += child.FilledQuantity;
@@ -195,7 +195,7 @@ public sealed partial class AlpacaClient
 			if (sourceQuantity <= decimal.Zero)
 			{
 				decimal childQuantity = brokerOrders
-					.Where(x => x.ParentOrderId == entry.OrderId)
+					.Where(x => x.EntryOrderId == entry.OrderId)
 					.Select(x => x.Quantity)
 					.DefaultIfEmpty(decimal.Zero)
 					.Max();
