@@ -1,6 +1,7 @@
 namespace WELVORO.Alpaca
 {
     using WELVORO.Core.LiveBroker;
+    using Orders;
     using System;
     using System.Collections.Concurrent;
     using System.Collections.Generic;
@@ -71,72 +72,6 @@ namespace WELVORO.Alpaca
                     // still run.
                     this.logger?.LogError(ex, "Alpaca OrderErrorEvent subscriber threw for error code {ErrorCode}.", evt.ErrorCode);
                 }
-            }
-        }
-
-        private async Task<JsonDocument> GetJsonAsync(string route, IReadOnlyDictionary<string, string> query, CancellationToken ct)
-        {
-            Uri requestUri = BuildRequestUri(route, query);
-            // The factory builds a fresh request on every attempt, because an HttpRequestMessage
-            // cannot be sent twice.
-            ApiResponse response = await this.SendWithRetryAsync(() => new HttpRequestMessage(HttpMethod.Get, requestUri), ct).ConfigureAwait(false);
-            (HttpStatusCode statusCode, bool isSuccess, string body) = response;
-            if (!isSuccess)
-            {
-                throw BuildApiException(body, statusCode);
-            }
-
-            // The caller owns the returned JsonDocument and must dispose it.
-            return JsonDocument.Parse(body);
-        }
-
-        private async Task<ApiResponse> SendWithRetryAsync(Func<HttpRequestMessage> requestFactory, CancellationToken ct)
-        {
-            // Example with no rate headers and a 2 s budget: waits of 500, 1000 and 500 ms (the
-            // last capped by the budget) empty it. The fourth throttled reply is then returned.
-            TimeSpan budget = AlpacaClient.ThrottledReadRetryBudget;
-
-            for (int attempt = 0; ; attempt++)
-            {
-                using HttpResponseMessage response = await this.SendAsync(requestFactory(), ct).ConfigureAwait(false);
-
-                if (!AlpacaClient.IsRetryableStatus(response.StatusCode))
-                {
-                    if (attempt > 0)
-                    {
-                        this.logger?.LogInformation(
-                            "Alpaca throttled read recovered after {Attempts} attempt(s) returning {StatusCode}.",
-                            attempt + 1,
-                            response.StatusCode);
-                    }
-
-                    string body = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
-                    return new ApiResponse(response.StatusCode, response.IsSuccessStatusCode, body);
-                }
-
-                // When the budget runs out the throttled reply is returned, not thrown.
-                // GetJsonAsync then raises it through BuildApiException.
-                if (budget <= TimeSpan.Zero)
-                {
-                    this.logger?.LogError(
-                        "Alpaca throttled read exhausted the {BudgetMs} ms retry budget after {Attempts} attempt(s). Returning the throttled response to the caller.",
-                        AlpacaClient.ThrottledReadRetryBudget.TotalMilliseconds,
-                        attempt + 1);
-
-                    string throttledBody = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
-                    return new ApiResponse(response.StatusCode, response.IsSuccessStatusCode, throttledBody);
-                }
-
-                TimeSpan delay = AlpacaClient.ResolveRetryDelay(response, attempt, budget);
-
-                this.logger?.LogWarning(
-                    "Alpaca returned {StatusCode} (attempt {Attempt}); delaying {DelayMs} ms before retry.",
-                    response.StatusCode,
-                    attempt + 1,
-                    delay.TotalMilliseconds);
-
-                await Task.Delay(delay, ct).ConfigureAwait(false);
-                budget -= delay;
             }
         }
 
@@ -363,7 +298,7 @@ namespace WELVORO.Alpaca
             return "client_id:" + tag.ToLowerInvariant();
         }
 
-        private string ResolveOrderLabel(OrderContracts.OrderReport order)
+        private string ResolveOrderLabel(OrderSnapshot order)
         {
             long orderId = this.HashOrderId(order.AlpacaOrderId);
             if (this.pendingOrders.TryGetValue(orderId, out ProtectionState state)

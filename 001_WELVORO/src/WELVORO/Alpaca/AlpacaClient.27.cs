@@ -9,7 +9,6 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 
-using WELVORO.Core.Common;
 using WELVORO.Core.LiveBroker;
 
 using Orders;
@@ -171,8 +170,8 @@ public sealed partial class AlpacaClient
                         .OrderBy(position => position.Symbol, StringComparer.Ordinal)
                         .ToArray(),
                     snapshotOrders
-                        .OrderBy(order => order.SubmittedAt)
-                        .ThenBy(order => order.OrderId, StringComparer.Ordinal)
+                        .OrderBy(order => order.SubmittedAtUtc)
+                        .ThenBy(order => order.AlpacaOrderId, StringComparer.Ordinal)
                         .ToArray());
             }
         }

@@ -4,15 +4,10 @@ using System.Globalization;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using WELVORO.Core.Data;
 using WELVORO.Core.Events;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.MarketData;
-using WELVORO.Core.Orders;
-using WELVORO.Core.State;
-using WELVORO.Data.Derived;
 using WELVORO.Engine.Native;
-using WELVORO.Telemetry;
 using OpenAPI.Net;
 
 namespace WELVORO.Alpaca;
@@ -56,7 +51,7 @@ public sealed partial class AlpacaClient :
         string? label = null,
         string? comment = null,
         CancellationToken cancellationToken = default) =>
-        BrokerSubmissionGuard.RunPreDispatchNotSentAsync(
+        BrokerSubmissionGuard.RunAsync(
             dispatchBarrier => PlaceCryptoOrderAsync(
                 symbolId,
                 orderType,
@@ -69,24 +64,7 @@ public sealed partial class AlpacaClient :
                 comment,
                 dispatchBarrier,
                 cancellationToken),
-            backoffOnDispatchedException: false);
-
-    public async Task ReleaseCryptoMarketDataLeaseAsync(
-        IReadOnlyCollection<long> depthIds,
-        IReadOnlyCollection<long> tradeIds)
-    {
-        // The cleanup runs under the stream gate so it cannot interleave with subscribe or
-        // unsubscribe bookkeeping.
-        await _streamGate.WaitAsync().ConfigureAwait(false);
-        try
-        {
-            DisposeOrphanPriceSequencesNoLeaseLocked();
-        }
-        finally
-        {
-            _streamGate.Release();
-        }
-    }
+            markExitOrder: false);
 
     /// <summary>
     /// Only crypto codes without a slash get a slash inserted. Anything with a slash, and every
@@ -140,178 +118,12 @@ public sealed partial class AlpacaClient :
         return JsonSerializer.Serialize(message);
     }
 
-    public async Task SubscribeDepthAsync(
-        long symbolId,
-        int maxLevels,
-        CancellationToken cancellationToken = default)
-    {
-        // The contract check runs before the gate is taken, so an undeclared symbol is rejected
-        // without waiting on other stream work.
-        if (UseCrypto && !_cryptoContracts.ContainsKey(symbolId))
-        {
-            throw new ArgumentException(
-                $"Crypto stream depth for symbol {symbolId.ToString(CultureInfo.InvariantCulture)} requires a declared crypto contract before subscription.",
-                nameof(symbolId));
-        }
-
-        bool shouldUpdateServer;
-        string symbol;
-        // The requested depth is clamped to 1..100, so 0 becomes 1 and 250 becomes 100.
-        var requestedLevels = Math.Clamp(maxLevels, 1, 100);
-        await _streamGate.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try
-        {
-            symbol = GetRequiredSymbolLocked(symbolId);
-            ValidateCryptoSymbol(symbol);
-            // Each subscriber adds one entry holding its depth, so the array length is the
-            // subscriber count for the symbol.
-            var subscribers = depthSubscriptions.AddOrUpdate(
-                symbolId,
-                [requestedLevels],
-                (_, current) => [.. current, requestedLevels]);
-            // Only the first subscriber sends a server message, and only while a stream exists.
-            // Later subscribers just join the local count.
-            shouldUpdateServer = subscribers.Length == 1 && _stream is not null;
-            if (shouldUpdateServer)
-            {
-                ++MarketDataValidationGeneration;
-                DisposeTransientPriceSequences();
-            }
-        }
-        finally
-        {
-            _streamGate.Release();
-        }
-
-        if (!shouldUpdateServer)
-        {
-            return;
-        }
-
-        try
-        {
-            if (UseCrypto)
-            {
-                await SendStreamMessageAsync(
-                    SerializeRequest(
-                        action: "subscribe",
-                        trades: [],
-                        quotes: [symbol]),
-                    cancellationToken).ConfigureAwait(false);
-            }
-            else
-            {
-                await SendStreamMessageAsync(
-                    $$"""{"action":"subscribe","depth":["{{symbol}}"]}""",
-                    cancellationToken).ConfigureAwait(false);
-            }
-        }
-        catch
-        {
-            // CancellationToken.None lets the rollback take the gate even when the caller's token
-            // is what made the send fail. Otherwise the count would keep a subscriber the server
-            // never received.
-            await _streamGate.WaitAsync(CancellationToken.None).ConfigureAwait(false);
-            try
-            {
-                if (depthSubscriptions.TryGetValue(symbolId, out var current))
-                {
-                    if (current.Length <= 1)
-                    {
-                        depthSubscriptions.TryRemove(symbolId, out _);
-                    }
-                    else
-                    {
-                        // This removes only the last entry equal to this caller's depth, so the
-                        // others keep their limits. For example, [5, 20, 5] rolled back for 5
-                        // becomes [5, 20].
-                        var index = Array.LastIndexOf(current, requestedLevels);
-                        depthSubscriptions[symbolId] = current.Where((_, i) => i != index).ToArray();
-                    }
-                }
-            }
-            finally
-            {
-                _streamGate.Release();
-            }
-
-            RequestStreamReconnect();
-            throw;
-        }
-    }
-
-    public async Task UnsubscribeDepthAsync(
-        long symbolId,
-        CancellationToken cancellationToken = default)
-    {
-        bool shouldUpdateServer;
-        string symbol;
-        await _streamGate.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try
-        {
-            symbol = GetRequiredSymbolLocked(symbolId);
-            if (depthSubscriptions.TryGetValue(symbolId, out var current))
-            {
-                if (current.Length <= 1)
-                {
-                    depthSubscriptions.TryRemove(symbolId, out _);
-                    ResetPriceSequencesLocked(new HashSet<long> { symbolId });
-                }
-                else
-                {
-                    // The newest entry is dropped, so the count falls by one and the remaining
-                    // entries still bound the snapshot depth.
-                    depthSubscriptions[symbolId] = current[..^1];
-                }
-            }
-
-            // The server unsubscribe and the book clear happen only once no symbol has any depth
-            // subscriber left.
-            shouldUpdateServer = depthSubscriptions.IsEmpty && _stream is not null;
-            if (depthSubscriptions.IsEmpty)
-            {
-                ClearDepthBooksLocked();
-            }
-        }
-        finally
-        {
-            _streamGate.Release();
-        }
-
-        if (shouldUpdateServer)
-        {
-            try
-            {
-                if (UseCrypto)
-                {
-                    await SendStreamMessageAsync(
-                        SerializeRequest(
-                            action: "unsubscribe",
-                            trades: [],
-                            quotes: [symbol]),
-                        cancellationToken).ConfigureAwait(false);
-                }
-                else
-                {
-                    await SendStreamMessageAsync(
-                        $$"""{"action":"unsubscribe","depth":["{{symbol}}"]}""",
-                        cancellationToken).ConfigureAwait(false);
-                }
-            }
-            catch
-            {
-                RequestStreamReconnect();
-                throw;
-            }
-        }
-    }
-
     public async Task SubscribeTradePrintsAsync(
         long symbolId,
         CancellationToken cancellationToken = default)
     {
         if (UseCrypto &&
-            !_cryptoContracts.ContainsKey(symbolId))
+            !positionStates.ContainsKey(symbolId))
         {
             throw new ArgumentException(
                 $"Crypto stream trade prints for symbol {symbolId.ToString(CultureInfo.InvariantCulture)} require a declared crypto contract before subscription.",
@@ -319,7 +131,7 @@ public sealed partial class AlpacaClient :
         }
         bool shouldUpdateServer;
         string symbol;
-        await _streamGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        await streamGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
             symbol = GetRequiredSymbolLocked(symbolId);
@@ -330,7 +142,7 @@ public sealed partial class AlpacaClient :
                 symbolId,
                 1,
                 static (_, current) => checked(current + 1));
-            shouldUpdateServer = subscribers == 1 && _stream is not null;
+            shouldUpdateServer = subscribers == 1 && reconnectState is not null;
             if (shouldUpdateServer)
             {
                 ++MarketDataValidationGeneration;
@@ -339,7 +151,7 @@ public sealed partial class AlpacaClient :
         }
         finally
         {
-            _streamGate.Release();
+            streamGate.Release();
         }
 
         if (!shouldUpdateServer)
@@ -367,7 +179,7 @@ public sealed partial class AlpacaClient :
         }
         catch
         {
-            await _streamGate.WaitAsync(CancellationToken.None).ConfigureAwait(false);
+            await streamGate.WaitAsync(CancellationToken.None).ConfigureAwait(false);
             try
             {
                 // The rollback removes the entry at a count of 1 or when it is missing, so it
@@ -376,7 +188,7 @@ public sealed partial class AlpacaClient :
             }
             finally
             {
-                _streamGate.Release();
+                streamGate.Release();
             }
 
             RequestStreamReconnect();
@@ -390,7 +202,7 @@ public sealed partial class AlpacaClient :
     {
         bool shouldUpdateServer;
         string symbol;
-        await _streamGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        await streamGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
             symbol = GetRequiredSymbolLocked(symbolId);
@@ -407,7 +219,7 @@ public sealed partial class AlpacaClient :
                 }
             }
 
-            shouldUpdateServer = OrderSymbolIds.IsEmpty && _stream is not null;
+            shouldUpdateServer = OrderSymbolIds.IsEmpty && reconnectState is not null;
             // When the last trade-print subscriber of any symbol leaves, depth books and price
             // sequences are cleared as well.
             if (OrderSymbolIds.IsEmpty)
@@ -418,7 +230,7 @@ public sealed partial class AlpacaClient :
         }
         finally
         {
-            _streamGate.Release();
+            streamGate.Release();
         }
 
         if (shouldUpdateServer)
@@ -665,10 +477,7 @@ public sealed partial class AlpacaClient :
             .GroupBy(static level => level.Key)
             .Take(maxLevels)
             .Select(static group => new WELVORO.Core.MarketData.DepthLevel(
-                ChartPriceCodec.DecodeExactFinite(
-                        group.Key,
-                        nameof(levels))
-                    .ToString("R", CultureInfo.InvariantCulture),
+                group.Key,
                 group.Sum(static level => level.Value)))
             .ToArray();
     }

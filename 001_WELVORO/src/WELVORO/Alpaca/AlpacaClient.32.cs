@@ -1,13 +1,10 @@
+using AlpacaBrokerTruthText = Resources.Messages;
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text.Json;
 using System.Linq;
-using WELVORO.Core.ExecutionModel;
-using WELVORO.Core.ExecutionModel.Contracts;
-using WELVORO.Core.ExecutionModel.Fix44;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Contracts;
-using WELVORO.Core.Domain.MarketData;
 using Microsoft.Extensions.Logging;
 using Orders;
 
@@ -15,23 +12,6 @@ namespace WELVORO.Alpaca;
 
 public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<ProtoOADeal>, ILiveBrokerAccountValuesSource, ILiveBrokerEquityHistorySource, IDisposable, ILiveBrokerMinuteBarStream, ILiveBrokerMarketDataContinuitySource, ILiveBrokerLatestQuoteSource, ILiveBrokerCapabilityGate, ILiveBrokerPositionProtectionCapabilities, ILiveBrokerNativeProtectionExecutionSource, ILiveBrokerProtectionOrderSource, ILiveBrokerOwnedProtectionAmend<ProtoOAExecutionEvent>, ILiveBrokerOwnedPositionReduction<ProtoOAExecutionEvent, ProtoOATradeSide>, ILiveBrokerOwnedExitOrderProbe, ILiveBrokerProtectionResizePolicy
 {
-    /// <summary>
-    /// The broker is queried by UTC date, then the result is trimmed to the exact millisecond
-    /// bounds. Both bounds are inclusive, and orders with no CreatedTimestamp are dropped.
-    /// </summary>
-    public async Task<IReadOnlyList<ProtoOAOrder>> GetOrderHistoryAsync(
-        long fromTimestamp,
-        long toTimestamp,
-        int limit = 250,
-        CancellationToken cancellationToken = default)
-    {
-        var from = ConvertMillisToUtcDate(fromTimestamp);
-        var to = ConvertMillisToUtcDate(toTimestamp);
-        var orders = await GetOrdersAsync(from, to, limit, cancellationToken).ConfigureAwait(false);
-        return orders
-            .Where(order => order.CreatedTimestamp.HasValue && order.CreatedTimestamp.Value >= fromTimestamp && order.CreatedTimestamp.Value <= toTimestamp)
-            .ToArray();
-    }
 
     /// <summary>
     /// Same pattern as order history: query by date, then keep only deals whose ExecutionTimestamp
@@ -43,9 +23,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         int limit = 250,
         CancellationToken cancellationToken = default)
     {
-        var from = ConvertMillisToUtcDate(fromTimestamp);
-        var to = ConvertMillisToUtcDate(toTimestamp);
-        var deals = await GetDealHistoryAsync(from, to, limit, cancellationToken).ConfigureAwait(false);
+        var deals = await GetDealHistoryAsync(fromTimestamp, toTimestamp, limit, cancellationToken).ConfigureAwait(false);
         return deals
             .Where(deal => deal.ExecutionTimestamp >= fromTimestamp && deal.ExecutionTimestamp <= toTimestamp)
             .ToArray();
@@ -65,7 +43,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         double? takeProfit = null,
         bool? enableExtendedHours = null,
         CancellationToken cancellationToken = default)
-        => BrokerSubmissionGuard.RunPreDispatchNotSentAsync(emitNotSentRejection =>
+        => BrokerSubmissionGuard.RunAsync(emitNotSentRejection =>
             PlaceOrderCoreAsync(
                 symbolId,
                 ProtoOAOrderType.Market,
@@ -102,7 +80,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         CancellationToken cancellationToken = default,
         double? stopLoss = null,
         double? takeProfit = null)
-        => BrokerSubmissionGuard.RunPreDispatchNotSentAsync(emitNotSentRejection =>
+        => BrokerSubmissionGuard.RunAsync(emitNotSentRejection =>
             PlaceOrderCoreAsync(
                 symbolId,
                 orderType,
@@ -155,45 +133,6 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         CancellationToken cancellationToken = default)
         => SubmitAmendProtection(positionId, stopLoss, takeProfit, clearStopLoss, clearTakeProfit, cancellationToken);
 
-    /// <summary>
-    /// At least one price must be given, and the order must already be in orderIndex. The
-    /// replacement is patched against the broker id held there, not against orderId.
-    /// </summary>
-    public async Task<ProtoOAExecutionEvent> AmendPendingOrderAsync(
-        long orderId,
-        double? limitPrice = null,
-        double? stopPrice = null,
-        CancellationToken cancellationToken = default)
-    {
-        if (!limitPrice.HasValue && !stopPrice.HasValue)
-        {
-            throw new InvalidOperationException(AlpacaBrokerTruthText.PendingOrderAmendRequiresPriceDelta());
-        }
-
-        if (!orderIndex.TryGetOrder(orderId, out var reconcileEntry))
-        {
-            throw new InvalidOperationException(AlpacaBrokerTruthText.PendingOrderAmendMissingReconcileSnapshot(orderId.ToString(CultureInfo.InvariantCulture)));
-        }
-
-        var replacement = await SubmitPatchAsync(
-            array => array["replaces"] = reconcileEntry.AlpacaOrderId,
-            clientOrderProof: null,
-            cancellationToken).ConfigureAwait(false);
-        // The returned event carries the prices the caller requested, together with the
-        // replacement result.
-        return BuildPendingOrderAmendEvent(orderId, replacement, limitPrice, stopPrice);
-    }
-
-    /// <summary>
-    /// The event is built from orderId once the cancel call returns without throwing. It does not
-    /// come from a broker status read.
-    /// </summary>
-    public async Task<ProtoOAExecutionEvent> CancelOrderAsync(long orderId, CancellationToken cancellationToken = default)
-    {
-        await CancelOrderAsync2(orderId.ToString(CultureInfo.InvariantCulture), cancellationToken).ConfigureAwait(false);
-        return BuildExecutionEvent(ProtoOAExecutionType.OrderCancelled, orderId, order: orderId, error: "Canceled");
-    }
-
     public Task ResetSimulationStateAsync(CancellationToken cancellationToken = default)
     {
         throw new InvalidOperationException(AlpacaBrokerTruthText.UnsupportedSimulationReset());
@@ -205,7 +144,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     {
         // The sync state is taken before any awaits, so BuildRecentDeals can refuse the result if
         // the stream or revisions moved while fetching.
-        var poll = requestedPoll ?? GetSyncState();
+        var poll = requestedPoll ?? GetStateSnapshot();
         // Window runs from UTC midnight 30 days back to the next UTC midnight. For example, on day
         // D it spans D-30 00:00 to D+1 00:00.
         var orders = await GetOrdersAsync(
@@ -290,15 +229,15 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         // null link.
         parentAlpacaOrderId = string.Empty;
         linkedEntryOrderId = null;
-        var isRetryPending = string.Equals(
+        var context = new ClientFlagPair { IsRetryPending = string.Equals(
             order.OrderClass?.Trim(),
             Resources.Messages.CQ(),
-            StringComparison.OrdinalIgnoreCase);
+            StringComparison.OrdinalIgnoreCase) };
 
         // Links are looked up in a fixed order: the parent id on the snapshot, then this order's
         // index record, then the record of the order it replaces.
         if (!string.IsNullOrWhiteSpace(order.ParentAlpacaOrderId)
-            && IsNonProtectiveOrder(order.ParentAlpacaOrderId, isRetryPending))
+            && IsNonProtectiveOrder(order.ParentAlpacaOrderId, ref context))
         {
             parentAlpacaOrderId = order.ParentAlpacaOrderId;
             // A linked entry id is copied only when it is positive.
@@ -311,37 +250,14 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         }
 
         if (orderIndex.TryGetOrderByAlpacaId(order.AlpacaOrderId, out var record)
-            && ResolveParentOrder(record, out parentAlpacaOrderId, out linkedEntryOrderId, isRetryPending))
+            && ResolveParentOrder(record, out parentAlpacaOrderId, out linkedEntryOrderId, ref context))
         {
             return true;
         }
 
         return !string.IsNullOrWhiteSpace(order.ReplacesAlpacaOrderId)
             && orderIndex.TryGetOrderByAlpacaId(order.ReplacesAlpacaOrderId, out var replacedRecord)
-            && ResolveParentOrder(replacedRecord, out parentAlpacaOrderId, out linkedEntryOrderId, isRetryPending);
-    }
-
-    private async Task<OrderSnapshot?> GetOrderByIdAsync(
-        string alpacaOrderId,
-        CancellationToken cancellationToken)
-    {
-        // A failure becomes null only once cancellation is requested or on the last attempt index.
-        // Any other failure leaves through the exception.
-        for (ushort attempt = 0; attempt < MaximumOrderSnapshotHydration; attempt++)
-        {
-            try
-            {
-                return await LoadOrderAsync(alpacaOrderId, cancellationToken).ConfigureAwait(false);
-            }
-            catch
-                when (cancellationToken.IsCancellationRequested
-                    || attempt == MaximumOrderSnapshotHydration - 1)
-            {
-                return null;
-            }
-        }
-
-        return null;
+            && ResolveParentOrder(replacedRecord, out parentAlpacaOrderId, out linkedEntryOrderId, ref context);
     }
 
     private IReadOnlyList<OrderSnapshot> BuildRecentDeals(

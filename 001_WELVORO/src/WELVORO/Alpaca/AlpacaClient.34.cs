@@ -224,14 +224,6 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     }
     private async Task<IReadOnlyList<Position>> ListOrdersAsync(CancellationToken cancellationToken)
     {
-        return await C(cancellationToken);
-    }
-    private async Task<Position> FetchOrderAsync(long orderId, CancellationToken cancellationToken)
-    {
-        return (await C(orderId, cancellationToken)).Order;
-    }
-    private async Task<OrderSnapshot> FetchOrderRecordAsync(long orderId, CancellationToken cancellationToken)
-    {
-        return await E(orderId, cancellationToken);
+        return await FetchPositionsAsync(cancellationToken);
     }
 }

@@ -6,15 +6,8 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using WELVORO.Core;
-using WELVORO.Core.Analysis.MarketStructure.Structs;
 using WELVORO.Core.LiveBroker;
-using WELVORO.Core.OrderExecution.Enums;
-using WELVORO.Core.OrderExecution.Records;
 using WELVORO.Core.MarketData;
-using WELVORO.Core.MarketData.Enums;
-using WELVORO.Core.MarketData.Models;
-using WELVORO.Core.NativeBridge.Client;
-using WELVORO.Core.Enums;
 using WELVORO.Core.Licensing;
 using WELVORO.Core.Models;
 
@@ -152,42 +145,21 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
             .Select(activity => new AlpacaCryptoFeeActivity(
                 ReadRequiredText(activity, "id"),
                 ReadRequiredText(activity, "activity_type"),
+                DateTime.Parse(ReadRequiredText(activity, "transaction_time"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal),
                 ReadRequiredText(activity, "symbol"),
-                ReadRequiredText(activity, "side"),
                 ReadRequiredDecimal(activity, "qty"),
                 ReadRequiredDecimal(activity, "price"),
                 ReadRequiredDecimal(activity, "net_amount"),
-                ReadRequiredText(activity, "transaction_time"),
+                ReadOptionalText(activity, "currency"),
                 ReadOptionalText(activity, "order_id"),
-                ReadOptionalText(activity, "symbol_id")))
+                ReadOptionalText(activity, "description"),
+                ReadOptionalText(activity, "status"))
+            {
+                TransactionTimeUtc = DateTime.Parse(ReadRequiredText(activity, "transaction_time"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal)
+            })
             .OrderBy(activity => activity.TransactionTimeUtc)
             .ThenBy(activity => activity.Id, StringComparer.Ordinal)
             .ToList();
-    }
-    private async Task RunBackgroundAsync(CancellationToken cancellation)
-    {
-        if (!TryAcquireCredentialLease(out var authHeader)) throw new AlpacaAuthenticationException("WELVORO license unavailable for crypto fee reconciliation.");
-        var lastEmpty = DateTime.MinValue;
-        while (!cancellation.IsCancellationRequested)
-        {
-            // The first pass looks back one minute. Later passes start at the previous successful
-            // end, so windows meet without a gap.
-            var end = DateTime.UtcNow; var overlap = _feeCursorUtc == DateTime.MinValue ? end.AddMinutes(-1) : _feeCursorUtc;
-            try
-            {
-                var activities = await GetCryptoFeeActivitiesAsync(new DateTimeOffset(overlap).ToUnixTimeMilliseconds(), new DateTimeOffset(end).ToUnixTimeMilliseconds(), 1000, cancellation).ConfigureAwait(false);
-                ReconcileFeeActivities(activities, fetchCompleted: true);
-                // The cursor advances only after fetch and reconcile succeed. A failed pass
-                // therefore retries the same window.
-                _feeCursorUtc = end;
-                if (activities.Count == 0) lastEmpty = DateTime.UtcNow;
-            }
-            catch (Exception ex) when (ex is not OperationCanceledException) { FinishCryptoFeeFetchFailed(); PublishAccountStatus($"CryptoFees:{ex.GetType().Name}"); }
-            var hasPending = false; lock (depthLock) hasPending = cryptoFeeActivities.Values.Any(v => !v.Item2);
-            // Polls every 250 ms while stored activities have a false flag. Within 5 s of an empty
-            // fetch it polls every 2 s, otherwise every 15 s.
-            await Task.Delay(hasPending ? TimeSpan.FromMilliseconds(250) : DateTime.UtcNow - lastEmpty < TimeSpan.FromSeconds(5) ? TimeSpan.FromSeconds(2) : TimeSpan.FromSeconds(15), cancellation).ConfigureAwait(false);
-        }
     }
 
     private void ReconcileFeeActivities(IReadOnlyList<AlpacaCryptoFeeActivity> activities, bool fetchCompleted)

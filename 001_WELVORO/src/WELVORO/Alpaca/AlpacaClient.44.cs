@@ -32,11 +32,11 @@ public sealed partial class AlpacaClient : ILiveBrokerAccountValuesSource,
 			// No take-profit volume when reduceOnly is set or no limit price is given.
 			decimal? quantity = reduceOnly || !limitPrice.HasValue
 					? null
-					: owner.ValidateVolume(limitPrice.Value, Resources.Messages.El());
+					: owner.ToValidatedDecimal(limitPrice.Value, Resources.Messages.El());
 			// No stop volume when flag is set or no stop price is given.
 			decimal? price = flag || !stopPrice.HasValue
 					? null
-					: owner.ValidateVolume(stopPrice.Value, Resources.Messages.EM());
+					: owner.ToValidatedDecimal(stopPrice.Value, Resources.Messages.EM());
 			SymbolEntry symbol = owner.GetPositionSymbol(positionId);
 			string clientOrderId = symbol.Symbol.Ticker;
 			// The gate is held from the reload through the submit, so no other stream work
@@ -45,7 +45,7 @@ public sealed partial class AlpacaClient : ILiveBrokerAccountValuesSource,
 			try
 			{
 				var probe = new EntryOrderFilter();
-				owner.orderIndex.A();
+				owner.orderIndex.Load();
 				Position order2 = await owner.FetchOrderAsync(positionId, cancellation)
 						.ConfigureAwait(false);
 				ProtectionMode request = owner.GetStateSnapshot();
@@ -81,7 +81,7 @@ public sealed partial class AlpacaClient : ILiveBrokerAccountValuesSource,
 						.ToDictionary(DelegateCache.Instance.BuildDepthLevel,
 							DelegateCache.Instance.AggregateOrders);
 				Dictionary<long, OrderSnapshot> symbolOrders = owner.CollectSymbolOrders(clientOrderId);
-				foreach (OrderSnapshot order in UnsubscribeSymbolsAsync(orders))
+				foreach (OrderSnapshot order in EnumerateWithLegs(orders))
 				{
 					symbolOrders[owner.HashOrderId(order.AlpacaOrderId)] = order;
 				}
@@ -101,7 +101,7 @@ public sealed partial class AlpacaClient : ILiveBrokerAccountValuesSource,
 					// Creation time comes from the bracket index first, then the submitted order,
 					// else 0.
 					long createdTicks;
-					if (owner.orderIndex.A(lookup.TargetEntryOrderId, out BracketOrder bracket))
+					if (owner.orderIndex.TryGetEntry(lookup.TargetEntryOrderId, out BracketOrder bracket))
 					{
 						createdTicks = bracket.CreatedTicks;
 					}
@@ -129,7 +129,7 @@ public sealed partial class AlpacaClient : ILiveBrokerAccountValuesSource,
 					decimal fallback = target ?? (sameSide ? order2.Quantity : 0m);
 					long firstId = positiveIds[0];
 					long firstTicks;
-					if (owner.orderIndex.A(firstId, out BracketOrder firstBracket))
+					if (owner.orderIndex.TryGetEntry(firstId, out BracketOrder firstBracket))
 					{
 						firstTicks = firstBracket.CreatedTicks;
 					}

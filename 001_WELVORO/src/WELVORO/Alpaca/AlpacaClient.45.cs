@@ -1,4 +1,3 @@
-using WELVORO.Core.Live;
 using WELVORO.Core.LiveBroker;
 using System;
 using System.Collections.Concurrent;
@@ -110,7 +109,7 @@ ILiveBrokerProtectionResizePolicy
 			await Client.streamGate.WaitAsync(CancelToken).ConfigureAwait(false);
 			try
 			{
-				Client.orderIndex.A();
+				Client.orderIndex.Load();
 				var slices = new PositionSliceFactory { Dispatch = this };
 				slices.Position = await Client.FetchOrderAsync(PositionId, CancelToken).ConfigureAwait(false);
 				// A missing position yields an error event rather than an exception.
@@ -123,7 +122,7 @@ ILiveBrokerProtectionResizePolicy
 				var exitSide = slices.Position.IsShort ? ProtoOATradeSide.Buy : ProtoOATradeSide.Sell;
 				var orders = await Client.QueryDealsAsync(CancelToken, mode).ConfigureAwait(false);
 				Client.CancelOrders(orders);
-				var plan = Client.A(slices.Position, orders);
+				var plan = Client.BuildExitPlan(slices.Position, orders);
 
 				// Any skip flag or new level counts as a request; with none, nothing is checked or
 				// submitted and the current state is reported back.
@@ -168,7 +167,7 @@ ILiveBrokerProtectionResizePolicy
 							new Orders.RemainingEntry(
 								entryOrderIds[0],
 								slices.Position.Quantity,
-								entryOrderIds[0] > 0L && Client.orderIndex.A(entryOrderIds[0], out var bracket) ? bracket.CreatedTicks : 0L)
+								entryOrderIds[0] > 0L && Client.orderIndex.TryGetEntry(entryOrderIds[0], out var bracket) ? bracket.CreatedTicks : 0L)
 						};
 
 					return await Client.SubmitOrderAsync(slices.Position, PositionId, remaining, slices.Positions, stopLoss, takeProfit, SkipStopLoss, SkipTakeProfit, slices.Position.Quantity, callback, mode, CancelToken, true).ConfigureAwait(false);
@@ -201,7 +200,7 @@ ILiveBrokerProtectionResizePolicy
 		{
 			var matcher = new EntryOrderMatcher { OrderId6 = entryOrderId };
 			var remaining = Positions.Where(matcher.MatchesOrder).Max(DelegateCache.Instance.GetRemainingOfPositionB);
-			var createdTicks = matcher.OrderId6 > 0L && Dispatch.Client.orderIndex.A(matcher.OrderId6, out var bracket)
+			var createdTicks = matcher.OrderId6 > 0L && Dispatch.Client.orderIndex.TryGetEntry(matcher.OrderId6, out var bracket)
 				? bracket.CreatedTicks
 				: 0L;
 			// A slice never exceeds the position quantity, even if an order reports more

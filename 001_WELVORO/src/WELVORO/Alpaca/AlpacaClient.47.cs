@@ -19,7 +19,7 @@ namespace WELVORO.Alpaca;
 public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<ProtoOADeal>, ILiveBrokerAccountValuesSource, ILiveBrokerEquityHistorySource, IDisposable, ILiveBrokerMinuteBarStream, ILiveBrokerMarketDataContinuitySource, ILiveBrokerLatestQuoteSource, ILiveBrokerCapabilityGate
     , ILiveBrokerPositionProtectionCapabilities, ILiveBrokerNativeProtectionExecutionSource, ILiveBrokerProtectionOrderSource, ILiveBrokerOwnedProtectionAmend<ProtoOAExecutionEvent>, ILiveBrokerOwnedPositionReduction<ProtoOAExecutionEvent, ProtoOATradeSide>, ILiveBrokerOwnedExitOrderProbe, ILiveBrokerProtectionResizePolicy
 {
-    private async Task<ProtoOAExecutionEvent> AmendPendingOrderAsync(long orderId, double? stopPrice, double? limitPrice, CancellationToken cancellationToken)
+    public async Task<ProtoOAExecutionEvent> AmendPendingOrderAsync(long orderId, double? limitPrice = null, double? stopPrice = null, CancellationToken cancellationToken = default)
     {
         string alpacaOrderId = GetAlpacaOrderId(orderId, true);
         Dictionary<string, object> parameters = new Dictionary<string, object>();
@@ -70,9 +70,9 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
             if (newOrderId != orderId)
             {
                 // Bracket rebinding applies only outside crypto.
-                if (!UseCrypto && orderIndex.TryGetBracket(orderId, out BracketOrder _))
+                if (!UseCrypto && orderIndex.TryGetEntry(orderId, out BracketOrder _))
                 {
-                    orderIndex.Rebind(orderId, newOrderId, order.AlpacaOrderId);
+                    orderIndex.RelinkEntry(orderId, newOrderId, order.AlpacaOrderId);
                 }
 
                 // The two locks are nested with stateLock first; taking them in the opposite order
@@ -84,10 +84,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
                         // An entry that has already finished keeps its own final status.
                         if (trackedOrders.TryGetValue(orderId, out TrackedOrder tracked) && !IsOrderFinished(tracked.Snapshot))
                         {
-                            OrderSnapshot replaced = tracked.Snapshot.Clone();
-                            replaced.OrderStatus = ProtoOAOrderStatus.OrderStatusCancelled;
-                            replaced.RawStatus = Resources.Messages.ReplacedStatus();
-                            replaced.ReplacedByAlpacaOrderId = order.AlpacaOrderId;
+                            OrderSnapshot replaced = tracked.Snapshot with { OrderStatus = ProtoOAOrderStatus.OrderStatusCancelled, RawStatus = Resources.Messages.ReplacedStatus(), ReplacedByAlpacaOrderId = order.AlpacaOrderId };
                             tracked.Snapshot = replaced;
                             tracked.LastStreamGeneration = streamGeneration;
                             tracked.PreserveAcrossHealthyReconcile = true;

@@ -13,7 +13,7 @@ namespace WELVORO.Alpaca
     public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<ProtoOADeal>, ILiveBrokerAccountValuesSource,
         ILiveBrokerEquityHistorySource, IDisposable, ILiveBrokerMinuteBarStream, ILiveBrokerMarketDataContinuitySource, ILiveBrokerLatestQuoteSource, ILiveBrokerCapabilityGate, ILiveBrokerPositionProtectionCapabilities, ILiveBrokerNativeProtectionExecutionSource, ILiveBrokerProtectionOrderSource, ILiveBrokerOwnedProtectionAmend<ProtoOAExecutionEvent>, ILiveBrokerOwnedPositionReduction<ProtoOAExecutionEvent, ProtoOATradeSide>, ILiveBrokerOwnedExitOrderProbe, ILiveBrokerProtectionResizePolicy
     {
-        private static IEnumerable<JsonElement> EnumerateObjectValues(JsonElement source, string path)
+        private static IEnumerable<JsonElement> EnumerateElements(JsonElement source, string path)
         {
             // A single object is yielded as a one-item sequence, so callers treat object and array
             // payloads alike.
@@ -38,7 +38,7 @@ namespace WELVORO.Alpaca
             }
         }
 
-        private async Task EnsureHeartbeatLoopAsync(CancellationToken cancellationToken)
+        private async Task RefreshAsync(CancellationToken cancellationToken)
         {
             await subscribeGate.WaitAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             try
@@ -80,7 +80,7 @@ namespace WELVORO.Alpaca
             await RunWorkerAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         }
 
-        private async Task EnsureReadLoopAsync(CancellationToken cancellationToken)
+        private async Task RunReceiveLoopAsync(CancellationToken cancellationToken)
         {
             await connectGate.WaitAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             try
@@ -106,67 +106,6 @@ namespace WELVORO.Alpaca
                 connectGate.Release();
             }
             await RunHeartbeatAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        }
-
-        private sealed partial class ItemEnumerator : IEnumerable<OrderSnapshot>, IEnumerable, IEnumerator<OrderSnapshot>, IEnumerator, IDisposable
-        {
-            private int state;
-
-            private OrderSnapshot current;
-
-            private int initialThreadId;
-
-            private IReadOnlyList<OrderSnapshot> items;
-
-            public IReadOnlyList<OrderSnapshot> Items;
-
-            private IEnumerator<OrderSnapshot> itemEnumerator;
-
-            private OrderSnapshot currentItem;
-
-            private IEnumerator<OrderSnapshot> legEnumerator;
-
-            [DebuggerHidden]
-            public ItemEnumerator(int initialState)
-            {
-                state = initialState;
-                initialThreadId = Environment.CurrentManagedThreadId;
-            }
-
-            [DebuggerHidden]
-            void IDisposable.Dispose()
-            {
-                int num = state;
-                // States -4 and 2 hold the leg enumerator open as well as the item enumerator; -3
-                // and 1 hold only the item enumerator.
-                if (num == -4 || num == -3 || num == 1 || num == 2)
-                {
-                    try
-                    {
-                        if (num == -4 || num == 2)
-                        {
-                            try
-                            {
-                            }
-                            finally
-                            {
-                                // The leg enumerator is disposed first, and the outer finally
-                                // still disposes the item enumerator if that throws.
-                                DisposeLegEnumerator();
-                            }
-                        }
-                    }
-                    finally
-                    {
-                        DisposeItemEnumerator();
-                    }
-                }
-                itemEnumerator = null;
-                currentItem = null;
-                legEnumerator = null;
-                // -2 marks this enumerator as disposed.
-                state = -2;
-            }
         }
     }
 }

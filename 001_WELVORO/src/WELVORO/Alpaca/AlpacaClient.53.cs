@@ -5,12 +5,13 @@ using System.Threading;
 using System.Threading.Tasks;
 using Google.Protobuf;
 using WELVORO.Core.LiveBroker;
+using Orders;
 
 namespace WELVORO.Alpaca;
 
 public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<ProtoOADeal>, ILiveBrokerAccountValuesSource, ILiveBrokerEquityHistorySource, IDisposable, ILiveBrokerMinuteBarStream, ILiveBrokerMarketDataContinuitySource, ILiveBrokerLatestQuoteSource, ILiveBrokerCapabilityGate, ILiveBrokerPositionProtectionCapabilities, ILiveBrokerNativeProtectionExecutionSource, ILiveBrokerProtectionOrderSource, ILiveBrokerOwnedProtectionAmend<ProtoOAExecutionEvent>, ILiveBrokerOwnedPositionReduction<ProtoOAExecutionEvent, ProtoOATradeSide>, ILiveBrokerOwnedExitOrderProbe, ILiveBrokerProtectionResizePolicy
 {
-    private async Task<OrderContracts.OrderReport?> LoadOrderAsync(string orderId, System.Threading.CancellationToken cancellationToken)
+    private async Task<OrderSnapshot?> LoadOrderAsync(string orderId, System.Threading.CancellationToken cancellationToken)
     {
         var request = new SendRequestDraft { Query = orderId };
         // Blank or whitespace identifiers return null without sending a request.
@@ -38,7 +39,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         await ResubscribeAsync().ConfigureAwait(false);
         await MonitorConnectionAsync().ConfigureAwait(false);
         if (wasAuthenticated)
-            ResetState(new WebSocketException(Resources.Messages.jw()));
+            ResetState(new System.Net.WebSockets.WebSocketException(Resources.Messages.jw()));
         await RunReceiveLoopAsync(cancellationToken).ConfigureAwait(false);
         // Stays false if the receive loop throws.
         isStreamAuthenticated = true;

@@ -44,7 +44,7 @@ public sealed partial class AlpacaClient :
             // still fits a long in transport units.
             return new LiveBrokerQuantityContract
             {
-                QuantityUnit = UseCrypto ? OrderQuantityUnit.BaseUnits : OrderQuantityUnit.Shares,
+                QuantityUnit = UseCrypto ? OrderQuantityUnit.Units : OrderQuantityUnit.Shares,
                 UnitsPerLot = 1m,
                 ContractMultiplier = 1m,
                 MinimumQuantity = 0.000000001m,
@@ -64,7 +64,7 @@ public sealed partial class AlpacaClient :
             long maximumNano = long.MaxValue - (long.MaxValue - minimumNano) % stepNano;
             return new LiveBrokerQuantityContract
             {
-                QuantityUnit = OrderQuantityUnit.BaseUnits,
+                QuantityUnit = OrderQuantityUnit.Units,
                 UnitsPerLot = 1m,
                 ContractMultiplier = 1m,
                 MinimumQuantity = asset.MinimumOrderSize,
@@ -96,18 +96,6 @@ public sealed partial class AlpacaClient :
             MaximumQuantity = (decimal)maximum / 1_000_000_000m,
             TransportUnitsPerNativeQuantity = 1_000_000_000L
         }.EnsureValid($"{Resources.Messages.SymbolContractPrefix()}{symbolId}");
-    }
-
-    /// <summary>
-    /// Reads one deal page and reports the deals that could not be read alongside it.
-    /// </summary>
-    public async Task<LiveBrokerReadableDealHistory<ProtoOADeal>> GetReadableDealHistoryAsync(
-        long fromTimestamp, long toTimestamp, int maxRows, CancellationToken cancellationToken)
-    {
-        var unreadableDeals = new List<LiveBrokerUnreadableDeal>();
-        var deals = await ReadDealPageAsync(fromTimestamp, toTimestamp, maxRows,
-            cancellationToken, unreadableDeals).ConfigureAwait(false);
-        return new LiveBrokerReadableDealHistory<ProtoOADeal>(deals, unreadableDeals);
     }
 
     /// <summary>

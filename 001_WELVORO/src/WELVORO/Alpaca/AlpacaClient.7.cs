@@ -22,45 +22,14 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     ILiveBrokerOwnedPositionReduction<ProtoOAExecutionEvent, ProtoOATradeSide>, ILiveBrokerOwnedExitOrderProbe,
     ILiveBrokerProtectionResizePolicy
 {
-    public async Task<LiveBrokerQuantityContract> GetQuantityContractAsync(
-        long symbolId,
-        CancellationToken cancellationToken = default)
-    {
-        var spec = await GetSpecificationAsync(symbolId, cancellationToken).ConfigureAwait(false);
-        return new LiveBrokerQuantityContract(
-            spec.MinimumOrderQuantity,
-            spec.QuantityStep,
-            spec.MaximumOrderQuantity,
-            AssetInfo.NotBlockingIntent);
-    }
 
     public async Task<LiveBrokerPriceContract> GetPriceContractAsync(
         long symbolId,
         CancellationToken cancellationToken = default)
     {
-        var spec = await GetSpecificationAsync(symbolId, cancellationToken).ConfigureAwait(false);
-        return new LiveBrokerPriceContract(
-            spec.Digits,
-            spec.PriceFilter,
-            spec.MinimumPrice,
-            spec.MaximumPrice);
+        return await GetMinimumPriceIncrementAsync(symbolId, cancellationToken).ConfigureAwait(false);
     }
 
-    /// <summary>
-    /// Returns at once once connected. A failed probe leaves isConnected false, so the next call
-    /// probes again. Each probe is bounded to ten seconds, or less if the caller's token fires
-    /// sooner.
-    /// </summary>
-    private async Task<bool> ConnectAsync2(CancellationToken cancellationToken)
-    {
-        if (isConnected)
-            return true;
-
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-        using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeout.Token);
-        isConnected = await dataService.ProbeAsync(linked.Token).ConfigureAwait(false);
-        return isConnected;
-    }
     /// <summary>
     /// A cache hit returns the stored specification. On a miss the fetched result is returned but
     /// not added to orderStates on this path.
@@ -87,25 +56,24 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     /// <inheritdoc/>
     public async Task SubscribeSpotsAsync(IEnumerable<long> symbolIds, bool includeTimestamp = true,
         CancellationToken cancellationToken = default)
-        => await dataService.SubscribeSpotsAsync(symbolIds.ToFrozenSet(),
-            cancellationToken).ConfigureAwait(false);
+        => await SubscribeSpotTickersAsync(symbolIds, cancellationToken).ConfigureAwait(false);
 
     /// <inheritdoc/>
     public async Task UnsubscribeSpotsAsync(IEnumerable<long> symbolIds,
         CancellationToken cancellationToken = default)
-        => await dataService.UnsubscribeSpotsAsync(symbolIds.ToFrozenSet(), cancellationToken)
+        => await UnsubscribeAsync(symbolIds, cancellationToken)
             .ConfigureAwait(false);
 
     /// <inheritdoc/>
     public async Task SubscribeMinuteBarsAsync(IEnumerable<long> symbolIds,
         CancellationToken cancellationToken = default)
-        => await dataService.SubscribeMinuteBarsAsync(symbolIds.ToFrozenSet(), cancellationToken)
+        => await SubscribeLatestQuotesAsync(symbolIds, cancellationToken)
             .ConfigureAwait(false);
 
     /// <inheritdoc/>
     public async Task UnsubscribeMinuteBarsAsync(IEnumerable<long> symbolIds,
         CancellationToken cancellationToken = default)
-        => await dataService.UnsubscribeMinuteBarsAsync(symbolIds.ToFrozenSet(), cancellationToken)
+        => await RemoveMarketDataSubscriptionsAsync(symbolIds, cancellationToken)
             .ConfigureAwait(false);
 
     internal Task SubscribeSymbolsAsync(IReadOnlyCollection<long> symbolIds)
@@ -117,30 +85,6 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     internal Task DisconnectAsync()
     {
         return Task.CompletedTask;
-    }
-
-    /// <summary>
-    /// Specifications are fetched for removed symbols as well as added ones, and removal never
-    /// evicts a cached entry. The set drops duplicates that appear in both lists.
-    /// </summary>
-    private async Task ApplySymbolChangesAsync(IReadOnlyCollection<long> addedSymbolIds, IReadOnlyCollection<long> removedSymbolIds)
-    {
-        await ConnectAsync2(CancellationToken.None).ConfigureAwait(false);
-
-        var symbolIds = addedSymbolIds.Concat(removedSymbolIds).ToFrozenSet();
-
-        var missingIds = new List<long>();
-        missingIds.AddRange(symbolIds.Where(x => !orderStates.ContainsKey(x)));
-
-        // Missing specifications are fetched concurrently and without cancellation. If one fetch
-        // fails, Task.WhenAll throws and nothing from this batch is cached.
-        var newSpecs = await Task.WhenAll(
-            missingIds.Select(x => FetchSpecificationAsync(x, CancellationToken.None))).ConfigureAwait(false);
-
-        // TryAdd keeps whichever entry got there first if another caller cached the same symbol
-        // meanwhile.
-        foreach (var s in newSpecs)
-            orderStates.TryAdd(s.SymbolId, s);
     }
 
     /// <inheritdoc/>
@@ -159,11 +103,11 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     {
         await ConnectAsync2(cancellationToken).ConfigureAwait(false);
 
-        var account = await dataService.GetAccountAsync(cancellationToken).ConfigureAwait(false);
+        var account = await GetAccountAsync(cancellationToken).ConfigureAwait(false);
         return new ProtoOATrader
         {
             TraderId = 0,
-            TraderLogin = account.AccountNumber,
+            TraderLogin = HashOrderId(account.AccountNumber),
             AccountType = ProtoOAAccountType.Hedged,
             BrokerName = "Alpaca",
             DepositAssetId = 0,
@@ -179,7 +123,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     {
         await ConnectAsync2(cancellationToken).ConfigureAwait(false);
 
-        var account = await dataService.GetAccountAsync(cancellationToken).ConfigureAwait(false);
+        var account = await GetAccountAsync(cancellationToken).ConfigureAwait(false);
         return account.Currency;
     }
 
@@ -211,8 +155,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         await ConnectAsync2(cancellationToken).ConfigureAwait(false);
 
         // The bounds are Unix milliseconds and are converted before the request.
-        await foreach (var bar in dataService.GetHistoricalBarsAsync(symbolId, period, FromUnixMilliseconds(fromTimestamp),
-            FromUnixMilliseconds(toTimestamp), cancellationToken).ConfigureAwait(false))
+        await foreach (var bar in GetTrendbarsAsync(symbolId, fromTimestamp, toTimestamp, period, cancellationToken).ConfigureAwait(false))
         {
             yield return bar;
         }
@@ -227,13 +170,8 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
 
         // The specification's Digits value becomes the precision, so Digits outside 0..9 makes
         // every quote throw.
-        var spec = await GetSpecificationAsync(symbolId, cancellationToken).ConfigureAwait(false);
-        await foreach (var q in dataService.GetHistoricalQuotesAsync(symbolId, FromUnixMilliseconds(fromTimestamp),
-            FromUnixMilliseconds(toTimestamp), cancellationToken).ConfigureAwait(false))
-            yield return (
-                checked(q.Time.ToUnixTimeMilliseconds()),
-                ToRelativePriceUnits(quoteType == ProtoOAQuoteType.Ask ? q.AskPrice : q.BidPrice, spec.Digits)
-            );
+        await foreach (var tick in StreamLiveQuoteTicksCoreAsync(symbolId, fromTimestamp, toTimestamp, quoteType, cancellationToken).ConfigureAwait(false))
+            yield return tick;
     }
 
     /// <summary>

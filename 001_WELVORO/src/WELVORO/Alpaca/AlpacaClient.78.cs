@@ -3,7 +3,6 @@ using System.Runtime.ExceptionServices;
 using System.Text.Json;
 
 using WELVORO.Core.LiveBroker;
-using WELVORO.Data.Models;
 using WELVORO.Engine.Native;
 
 namespace WELVORO.Alpaca;
@@ -55,7 +54,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
             // what this call added.
             var registered = pending.Where(RegisterQuoteTicker)
                                     .Select(entry => new KeyValuePair<long, string>
-                                                (entry.SymbolId, entry.Symbol.Name)).ToArray();
+                                                (entry.SymbolId, entry.Symbol.Ticker)).ToArray();
 
             Exception? failure = null;
 

@@ -2,8 +2,6 @@ using Orders;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using WELVORO.Core.CTrader;
-using WELVORO.Core.CTrader.ProtobufOpenApi;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Data;
 #pragma warning disable CS0067
@@ -42,7 +40,7 @@ throw;
 finally{unsubscribeGate.Release();}
 }
 
-private async Task WaitForAuthenticationAsync(CancellationToken cancellationToken)
+private async Task RunWorkerAsync(CancellationToken cancellationToken)
 {
 Task authentication;
 lock(depthLock)

@@ -3,10 +3,8 @@ using System.Collections.Concurrent;
 using System.Net.Http.Headers;
 using System.Net.WebSockets;
 using System.Text.Json;
-using WELVORO.Core.BrokerConnector;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Engine.Native;
-using WELVORO.Core.Logger;
 using Orders;
 
 namespace WELVORO.Alpaca
@@ -86,28 +84,6 @@ namespace WELVORO.Alpaca
             if (!required) return string.Empty;
             throw new AlpacaApiException($"No Alpaca order id is associated with order {orderId}.");
         }
-        /// <summary>
-        /// Every order is parsed before any is tracked, so a malformed entry throws before tracking
-        /// state changes for any order in the array.
-        /// </summary>
-        private IReadOnlyList<OrderSnapshot> ParseOrders(JsonElement element, bool track = true)
-        {
-            if (element.ValueKind != JsonValueKind.Array)
-                throw new AlpacaApiException("Expected an Alpaca order array.");
-
-            List<OrderSnapshot> orders = new();
-            foreach (JsonElement orderElement in element.EnumerateArray())
-            {
-                OrderSnapshot? order = this.ParseOrder(orderElement, null, null, false);
-                if (order != null) orders.Add(order);
-            }
-
-            if (!track)
-                return orders;
-
-            foreach (OrderSnapshot order in orders) this.TrackOrderWithLegs(order);
-            return orders;
-        }
         private static IReadOnlyList<OrderSnapshot> DeduplicateBySymbol(IReadOnlyList<OrderSnapshot> orders)
         {
             ClientOrderIdMapper mapper = new ClientOrderIdMapper();
@@ -170,13 +146,13 @@ namespace WELVORO.Alpaca
             bool partiallyFilled = string.Equals(status, "partially_filled", StringComparison.OrdinalIgnoreCase)
                 || (filledQuantity > 0m && filledQuantity < quantity);
 
-            DateTime? submittedAt = GetOptionalTimestamp(element, "submitted_at");
+            DateTime? submittedAt = ReadNullableUtcTimestamp(element, "submitted_at");
             if (!submittedAt.HasValue)
                 throw new AlpacaApiException($"Alpaca order {orderId} omitted its submission timestamp.");
-            DateTime? updatedAt = GetOptionalTimestamp(element, "updated_at");
+            DateTime? updatedAt = ReadNullableUtcTimestamp(element, "updated_at");
             if (!updatedAt.HasValue)
                 throw new AlpacaApiException($"Alpaca order {orderId} omitted its update timestamp.");
-            DateTime? filledAt = GetOptionalTimestamp(element, "filled_at");
+            DateTime? filledAt = ReadNullableUtcTimestamp(element, "filled_at");
             bool filled = string.Equals(status, "filled", StringComparison.OrdinalIgnoreCase);
             // A filled status requires a fill timestamp.
             if (filled && !filledAt.HasValue)
@@ -228,7 +204,7 @@ namespace WELVORO.Alpaca
             long orderId = this.HashOrderId(order.AlpacaOrderId);
             // Only unfinished orders are added to the numeric-to-Alpaca id map. A finished order
             // is not removed from the map here.
-            if (!this.IsOrderFinished(order))
+            if (!IsOrderFinished(order))
                 alpacaOrderIds[orderId] = order.AlpacaOrderId;
             ProtectionState state = this.ResolveOrder(order, orderId);
             this.SyncOrder(order, state, false);

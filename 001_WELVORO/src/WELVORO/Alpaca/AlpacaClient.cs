@@ -144,9 +144,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
             fromTimestamp, toTimestamp, Math.Min(limit, MaxBatchSize), cancellationToken, unreadable).ConfigureAwait(false);
         return new LiveBrokerReadableDealHistory<ProtoOADeal>(
             deals,
-            unreadable.AsReadOnly(),
-            MaxBatchSize,
-            AccountLabel);
+            unreadable.AsReadOnly());
     }
 
     /// <summary>
@@ -163,13 +161,14 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     {
         DateTimeOffset from = DateTimeOffset.FromUnixTimeMilliseconds(fromTimestamp);
         DateTimeOffset to = DateTimeOffset.FromUnixTimeMilliseconds(toTimestamp);
-        JsonElement root = await GetJsonAsync("/v2/account/activities/FILL", new Dictionary<string, string>
+        using JsonDocument document = await GetJsonAsync("/v2/account/activities/FILL", new Dictionary<string, string>
         {
             ["after"] = FormatDateTime(from.UtcDateTime),
             ["until"] = FormatDateTime(to.UtcDateTime),
             ["direction"] = "asc",
             ["page_size"] = limit.ToString(CultureInfo.InvariantCulture)
         }, cancellationToken).ConfigureAwait(false);
+        JsonElement root = document.RootElement;
         if (root.ValueKind != JsonValueKind.Array)
             throw new AlpacaApiException("Alpaca account activities must be an array", null, null);
 
@@ -350,28 +349,8 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
 
     public async Task<LiveBrokerAccountValues> GetAccountValuesAsync(CancellationToken cancellationToken = default)
     {
-        var values = await GetAccountEquityAsync(cancellationToken).ConfigureAwait(false);
-        return new LiveBrokerAccountValues(values.Balance, values.Equity, values.MarginUsed, values.AccountCurrency, values.LedgerBalanceBaseCurrency);
-    }
-
-    /// <summary>
-    /// Both bounds must be UTC, in order, and differ by fewer than 1000 calendar dates. Time of day
-    /// is ignored when counting.
-    /// </summary>
-    public async Task<IReadOnlyList<LiveBrokerEquityPoint>> GetDailyEquityAsync(DateTime fromUtc, DateTime toUtc, CancellationToken cancellationToken = default)
-    {
-        if (fromUtc.Kind != DateTimeKind.Utc || toUtc.Kind != DateTimeKind.Utc)
-            throw new ArgumentException("Equity range must use UTC", nameof(fromUtc));
-        if (toUtc < fromUtc || (toUtc.Date - fromUtc.Date).Days >= PollIntervalMs)
-            throw new ArgumentOutOfRangeException(nameof(toUtc), "Alpaca daily equity range must be bounded");
-
-        JsonElement history = await GetJsonAsync("/v2/account/portfolio/history", new Dictionary<string, string>
-        {
-            ["timeframe"] = "1D",
-            ["start"] = FormatDateTime(fromUtc),
-            ["end"] = FormatDateTime(toUtc)
-        }, cancellationToken).ConfigureAwait(false);
-        return ParseEquityHistory(history, fromUtc, toUtc);
+        var values = await GetAccountAsync(cancellationToken).ConfigureAwait(false);
+        return new LiveBrokerAccountValues { Balance = values.Balance, Equity = values.Equity, Currency = values.Currency, AsOfUtc = utcClock(), Source = AccountLabel };
     }
 
     /// <summary>
@@ -380,30 +359,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     /// </summary>
     private static IReadOnlyList<LiveBrokerAccountCashFlow> UnmodeledCashFlows(DateTime fromUtc, DateTime toUtc)
     {
-        return [new LiveBrokerAccountCashFlow(
-            fromUtc,
-            toUtc,
-            "unavailable:" + CashFlowActivityCodes,
-            AccountLabel)];
+        return [new LiveBrokerAccountCashFlow { TimeUtc = fromUtc, Kind = "unavailable:" + CashFlowActivityCodes }];
     }
 
-    /// <summary>
-    /// The broker is never queried here. A valid window always gets the single unavailable record
-    /// from UnmodeledCashFlows.
-    /// </summary>
-    public async Task<IReadOnlyList<LiveBrokerAccountCashFlow>> GetAccountCashFlowsAsync(DateTime fromUtc, DateTime toUtc, CancellationToken cancellationToken = default)
-    {
-        if (fromUtc.Kind != DateTimeKind.Utc || toUtc.Kind != DateTimeKind.Utc)
-            throw new ArgumentException("Account activity range must use UTC", nameof(fromUtc));
-        if (toUtc < fromUtc) throw new ArgumentOutOfRangeException(nameof(toUtc), "Cash-flow range cannot end before it starts");
-
-        DateTime windowStart = fromUtc;
-        DateTime windowEnd = toUtc;
-        // The limit is strict, so a span of exactly 365 days and 6 hours is rejected.
-        if ((windowEnd - windowStart).TotalDays >= 365.25) throw new ArgumentOutOfRangeException(nameof(toUtc), "Bounded cash flow range cannot exceed one Julian year");
-        // An empty window passes the earlier ordering check but fails here.
-        if (windowStart >= windowEnd) throw new ArgumentOutOfRangeException(nameof(toUtc), "Bounded cash flow range must have an effective window");
-
-        return UnmodeledCashFlows(fromUtc, toUtc);
-    }
 }

@@ -6,7 +6,7 @@ namespace WELVORO.Alpaca;
 
 public sealed partial class AlpacaDataService : IDisposable
 {
-    public async Task<IReadOnlyList<Bar>> GetHistoricalBarsAsync (
+    internal async Task<IReadOnlyList<Bar>> GetHistoricalBarsAsync (
         string symbol,
         string timeframe,
         DateTime startUtc,
@@ -116,7 +116,7 @@ public sealed partial class AlpacaDataService : IDisposable
 
         // Sorting gives ascending order no matter how the pages arrived.
         return bars
-            .OrderBy (b => b.Timestamp)
+            .OrderBy (b => b.TimestampUtc)
             .ToList ();
     }
 }

@@ -7,9 +7,7 @@ using System.Collections.Frozen;
 using System.Diagnostics;
 using System.Globalization;
 using System.Text.Json;
-using WELVORO.Alpaca.Types;
 using WELVORO.Core.Concurrency;
-using WELVORO.Core.Telemetry;
 using Microsoft.Extensions.Logging;
 using Orders;
 
@@ -148,75 +146,4 @@ public sealed partial class AlpacaDataService : IDisposable
       _ => false,
     };
   }
-
-  private Task<Dictionary<string, List<AlpacaOhlcv>>> FetchOhlcvBySymbolsAsync(string[] symbols, string timeframe, DateTime fromUtc, DateTime toUtc, string feed, CancellationToken cancellationToken)
-  {
-    Dictionary<string, List<AlpacaOhlcv>> results = new(symbols.Length);
-    List<Task> readTasks = new(symbols.Length);
-
-    foreach (string symbol in symbols)
-    {
-      KeyedAsyncLock.Handle cacheLock = GetExactTimeframeCacheLock(symbol, timeframe);
-
-      Task task = Task.Run(async () =>
-      {
-        try
-        {
-          List<AlpacaOhlcv> bars = await ReadExactTimeframeCacheAsync(symbol, timeframe, feed);
-          // Reads run in parallel, so every write to results is taken under its lock.
-          lock (results) results[symbol] = [.. bars];
-        }
-        catch (Exception ex)
-        {
-          // A failed cache read is logged and treated as an empty cache instead of failing the
-          // batch.
-          _logger.LogWarning(ex, "AlpacaDataService: {Ticker} exact timeframe cache read failed; treating as empty.", symbol);
-          lock (results) results[symbol] = [];
-        }
-      }, cancellationToken);
-      readTasks.Add(task);
-      cacheLock.Dispose();
-    }
-
-    return Task.WhenAll(readTasks).ContinueWith(_ => results as Dictionary<string, List<AlpacaOhlcv>>, cancellationToken);
-  }
-
-  /// <summary>
-  /// A bar is kept only if all six fields parse, every price is positive, volume is non-negative
-  /// and high and low bound both open and close.
-  /// </summary>
-  private static bool TryParseBar(JsonElement element, out AlpacaOhlcv bar)
-  {
-    bar = null;
-    // A timestamp without an offset is read as UTC, so provider times never shift by the host's
-    // zone.
-    if (element.TryGetProperty("t", out JsonElement t) && t.ValueKind == JsonValueKind.String
-      && DateTime.TryParse(t.GetString(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var parsedTime)
-      && TryGetDecimalProperty(element, "o", out decimal o) && TryGetDecimalProperty(element, "h", out decimal h) && TryGetDecimalProperty(element, "l", out decimal l) && TryGetDecimalProperty(element, "c", out decimal c) && TryGetDecimalProperty(element, "v", out decimal v)
-      && o > 0m && h > 0m && l > 0m && c > 0m && v >= 0m && h >= Math.Max(o, c) && l <= Math.Min(o, c))
-    {
-      // The cast truncates fractional volume (12.7 becomes 12), and volumes above long.MaxValue
-      // are clamped instead of overflowing.
-      bar = new AlpacaOhlcv(DateTime.SpecifyKind(parsedTime, DateTimeKind.Utc), o, h, l, c, v > long.MaxValue ? long.MaxValue : (long)v);
-      return true;
-    }
-    return false;
-  }
-
-  private static bool TryGetDecimalProperty(JsonElement element, string name, out decimal value)
-  {
-    value = default;
-    // A number outside decimal's range makes TryGetDecimal fail, so the whole bar is dropped.
-    return element.TryGetProperty(name, out JsonElement p) && p.ValueKind == JsonValueKind.Number && p.TryGetDecimal(out value);
-  }
-
-  private sealed record PagedResponse(
-    IReadOnlyList<Quote> Quotes,
-    AlpacaQuoteDiscardCounts DiscardCounts);
-
-  private sealed partial record AlpacaSymbolSpec(
-    string Description,
-    decimal MinimumOrderSize,
-    decimal QuantityIncrement,
-    decimal PriceIncrement);
 }

@@ -1,11 +1,7 @@
 using WELVORO.Core;
-using WELVORO.Core.Bars;
 using WELVORO.Core.Concurrency;
-using WELVORO.Core.Intents;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
-using WELVORO.Data.Bars;
-using WELVORO.Data.Bars.Access;
 using Microsoft.Extensions.Logging;
 using System.Buffers;
 using System.Collections.Concurrent;
@@ -21,7 +17,7 @@ public sealed partial class AlpacaDataService : IDisposable
     /// another cannot change the cache at the same time. The caller owns the returned group and
     /// must dispose it to release everything.
     /// </summary>
-    private async Task<IDisposable> AcquireStorageMutationLocksAsync(
+    private async Task<IDisposable> OpenSessionAsync(
         CancellationToken token)
     {
         List<IDisposable> acquiredLocks =
@@ -151,7 +147,7 @@ public sealed partial class AlpacaDataService : IDisposable
                     downloaded = this.Request.Resolution switch
                     {
                         AlpacaDownloadResolution.Tick =>
-                            await this.Service.DownloadTicksAsync(
+                            await this.Service.DownloadTradesAsync(
                                 currentSymbol,
                                 this.Request.FromDate,
                                 this.Request.ToDate,
