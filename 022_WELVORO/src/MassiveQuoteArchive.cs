@@ -12,7 +12,7 @@ public static partial class MassiveQuoteArchive
   /// Compares the stored file's hash to the manifest before hashing it with the generation, so a
   /// file that no longer matches its manifest throws instead of producing a digest.
   /// </summary>
-  private static async Task<string> ComputeArchiveDigestAsync(string directory, ArchiveManifest manifest, CancellationToken cancellationToken)
+  internal static async Task<string> ComputeArchiveDigestAsync(string directory, ArchiveManifest manifest, CancellationToken cancellationToken)
   {
     byte[] bytes = await ReadAllBytesAsync(Path.Combine(directory, Resources.Messages.KP()), cancellationToken).ConfigureAwait(false);
     if (ComputeSha256Hex(bytes) != manifest.ContentSha256)
@@ -69,7 +69,7 @@ public static partial class MassiveQuoteArchive
     return false;
   }
 
-  private static async Task<string> ComputeManifestKeyAsync(string path, ArchiveManifest manifest, CancellationToken cancellationToken)
+  internal static async Task<string> ComputeManifestKeyAsync(string path, ArchiveManifest manifest, CancellationToken cancellationToken)
   {
     // Set before serializing so the hashed bytes record completion. The hash and size are assigned
     // afterwards, so the serialized bytes do not contain them.

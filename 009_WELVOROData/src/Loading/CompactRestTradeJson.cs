@@ -24,6 +24,8 @@ public static class CompactRestTradeJson
     /// <summary>Read-time decode recipe for generated views.</summary>
     public const string RecipeColumn = "_rest_json_recipe";
 
+    public static string Encode(JsonElement element, IReadOnlyDictionary<string, string> projected) => CreateRecipe(Encoding.UTF8.GetBytes(element.GetRawText()), projected);
+
     private static string CreateRecipe(
         ReadOnlySpan<byte> raw, IReadOnlyDictionary<string, string> projected)
     {

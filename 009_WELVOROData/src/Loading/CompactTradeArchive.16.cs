@@ -13,7 +13,7 @@ namespace WELVORO.Data.Loading;
 
 public static partial class CompactTradeArchive
 {
-    private static async Task<Manifest> ReadManifestAsync(
+    internal static async Task<Manifest> ReadManifestAsync(
         string path,
         CancellationToken cancellationToken)
     {

@@ -46,7 +46,7 @@ internal sealed partial class ApiClient : IDisposable
         httpClient.Dispose();
     }
 
-    private async IAsyncEnumerable<JsonElement> EnumerateAllAsync(
+    internal async IAsyncEnumerable<JsonElement> EnumerateAllAsync(
         string endpoint,
         IReadOnlyDictionary<string, string>? parameters,
         [EnumeratorCancellation] CancellationToken cancellationToken,

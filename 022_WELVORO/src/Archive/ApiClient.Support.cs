@@ -42,7 +42,7 @@ internal sealed partial class ApiClient : IDisposable
     }
 
     /// <summary>The link to the next page of a listing, or null on the last page.</summary>
-    private static string? ReadStringValue(JsonElement root) =>
+    internal static string? ReadStringValue(JsonElement root) =>
         root.TryGetProperty("next_url", out var next) && next.ValueKind == JsonValueKind.String
             ? next.GetString()
             : null;

@@ -159,7 +159,7 @@ internal sealed partial class ApiClient : IDisposable
         return TimeSpan.FromSeconds(seconds);
     }
 
-    private static bool IsTransientFailure(Exception exception)
+    internal static bool IsTransientFailure(Exception exception)
     {
         // Network, I/O, timeout and cancellation exceptions all count as transient without further
         // checks.

@@ -25,12 +25,12 @@ internal sealed partial class ArchiveLoader : IAsyncDisposable
 	{
 		// Symbols must match in order, not just as a set; selections are compared by their JSON
 		// form.
-		if (plan.Version != 1 || JsonSerializer.Serialize(plan.Selection, jsonOptions) != JsonSerializer.Serialize(selectionWindows, jsonOptions) || plan.CohortFingerprint != CohortFingerprint || plan.Parts.Count != retainedBlocks.Count || plan.SourceFingerprintId != expectedFingerprintId || !plan.Symbols.SequenceEqual(symbols))
+		if (plan.Version != 1 || JsonSerializer.Serialize(plan.Selection, Options) != JsonSerializer.Serialize(selectionWindows, Options) || plan.CohortFingerprint != CohortFingerprint || plan.Parts.Count != retainedBlocks.Count || plan.SourceFingerprintId != expectedFingerprintId || !plan.Symbols.SequenceEqual(symbols))
 		{
 			throw new InvalidDataException(Resources.Messages.Pg());
 		}
 		ValidateSelection(plan);
-		ValidateReceiptDay(plan.Source, sourceDate);
+		Verify(plan.Source, sourceDate);
 		plan.QuoteProof = await BuildReceiptProofAsync(plan.Source, sourceDate, cancellationToken).ConfigureAwait(false);
 		// With the equal part count checked above, rejecting repeated keys means each retained
 		// block is used exactly once.
@@ -66,7 +66,7 @@ internal sealed partial class ArchiveLoader : IAsyncDisposable
 				}
 				List<MassiveQuoteTick> ticks = await MassiveQuoteArchive.ReadTicksAsync(MassiveQuoteArchive.BuildArchivePath(cohortRoot, manifest.Symbol, manifest.StartUtc), block, manifest.Symbol, cancellationToken).ConfigureAwait(false);
 				// Coverage is half-open, so a tick at exactly endNs fails.
-				if (ticks.Any((MassiveQuoteTick tick) => tick.Ns < startNs || tick.Ns >= endNs))
+				if (ticks.Any((MassiveQuoteTick tick) => tick.SipTimestampNanoseconds < startNs || tick.SipTimestampNanoseconds >= endNs))
 				{
 					throw new InvalidDataException(Resources.Messages.Pi());
 				}
@@ -80,7 +80,7 @@ internal sealed partial class ArchiveLoader : IAsyncDisposable
 		foreach (string symbol in symbols)
 		{
 			// A symbol absent from the receipt counts as 0 there.
-			if (!plan.SelectedExpectedCounts.TryGetValue(symbol, out long expected) || expected < 0L || expected > plan.Source.Symbols.GetValueOrDefault(symbol) || plan.Parts.Where((ArchiveBlock p) => p.Symbol == symbol).Sum((ArchiveBlock p) => p.SelectedRecordCount) != expected)
+			if (!plan.SelectedExpectedCounts.TryGetValue(symbol, out long expected) || expected < 0L || expected > plan.Source.Symbols.GetValueOrDefault(symbol) || plan.Parts.Where((ArchiveBlock p) => p.Manifest.Symbol == symbol).Sum((ArchiveBlock p) => p.Manifest.Records) != expected)
 			{
 				throw new InvalidDataException(Resources.Messages.PJ());
 			}

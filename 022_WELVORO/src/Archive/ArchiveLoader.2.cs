@@ -43,7 +43,7 @@ internal sealed partial class ArchiveLoader : IAsyncDisposable
     {
         // Backslashes become slashes so Windows and Unix forms compare equal.
         var candidate = potentialPath.Replace('\\', '/');
-        var relative = Path.GetRelativePath(epn, metadataRoot).Replace('\\', '/');
+        var relative = Path.GetRelativePath(dataRoot, metadataRoot).Replace('\\', '/');
         if (candidate == relative) return true;
         // Rooted paths are compared ordinally, so a case difference fails even on Windows.
         if (Path.IsPathRooted(potentialPath)) return Path.GetFullPath(potentialPath).Equals(metadataRoot, StringComparison.Ordinal);
@@ -55,7 +55,7 @@ internal sealed partial class ArchiveLoader : IAsyncDisposable
 
     public ValueTask DisposeAsync()
     {
-        epw.Dispose();
+        fileLock.Dispose();
         return ValueTask.CompletedTask;
     }
 

@@ -7,7 +7,7 @@ namespace Archive;
 
 internal sealed partial class ArchiveLoader : IAsyncDisposable
 {
-    private async Task AppendTickAsync(string symbol, MassiveQuoteTick tick, long sequence, CancellationToken cancellationToken)
+    internal async Task AppendTickAsync(string symbol, MassiveQuoteTick tick, long sequence, CancellationToken cancellationToken)
     {
         if (isComplete)
             throw new InvalidOperationException(Resources.Messages.@or());
@@ -93,9 +93,9 @@ internal sealed partial class ArchiveLoader : IAsyncDisposable
                 // With windows supplied, every ticker needs an entry, and no window may start
                 // after it ends.
                 if (!searchIntervalsByTicker.TryGetValue(ticker, out IReadOnlyList<MassiveQuoteArchive.SelectionWindow>? windows)
-                    || windows.Any(window => window.StartExclusive > window.EndInclusive))
+                    || windows.Any(window => window.StartUtc > window.EndUtc))
                     throw new ArgumentException(Resources.Messages.oU());
-                normalizedIntervals.Add(ticker, [.. windows.OrderBy(window => window.StartExclusive)]);
+                normalizedIntervals.Add(ticker, [.. windows.OrderBy(window => window.StartUtc)]);
             }
         }
 

@@ -33,7 +33,7 @@ internal sealed partial class ArchiveLoader : IAsyncDisposable
             if (receipt == null)
                 throw new ArgumentNullException(Resources.Messages.ReceiptParameterName());
 
-            ValidateReceiptDay(receipt, sourceDate);
+            Verify(receipt, sourceDate);
             var selectedCounts = symbols.ToDictionary(
                 symbol => symbol,
                 symbol => symbolCounts.TryGetValue(symbol, out var count) ? count : 0L,
@@ -82,8 +82,8 @@ internal sealed partial class ArchiveLoader : IAsyncDisposable
         // The selections are compared by their serialized JSON, so equal content counts as
         // unchanged and a stored null differs from any supplied selection.
         if (certifiedSelection != null &&
-            JsonSerializer.Serialize(resumeState.CertifiedSelection, jsonOptions) !=
-            JsonSerializer.Serialize(certifiedSelection, jsonOptions))
+            JsonSerializer.Serialize(resumeState.CertifiedSelection, Options) !=
+            JsonSerializer.Serialize(certifiedSelection, Options))
         {
             resumeState.CertifiedSelection = certifiedSelection;
 
@@ -98,7 +98,7 @@ internal sealed partial class ArchiveLoader : IAsyncDisposable
                 ? resumeState.SourceFingerprintId
                 : resumeState.SourceFingerprintId.Substring(0, separatorIndex);
             var selectionHash = MassiveQuoteArchive.ComputeSha256Hex(
-                JsonSerializer.SerializeToUtf8Bytes(certifiedSelection, jsonOptions));
+                JsonSerializer.SerializeToUtf8Bytes(certifiedSelection, Options));
             resumeState.SourceFingerprintId = string.Concat(
                 baseFingerprint,
                 Resources.Messages.FingerprintSeparator(),
@@ -136,7 +136,7 @@ internal sealed partial class ArchiveLoader : IAsyncDisposable
                 pendingFileName,
                 pendingFolderName,
                 MassiveQuoteArchive.ComputeSha256Hex(pendingBytes)),
-            jsonOptions);
+            Options);
         await AmmbAtomicFileWriter.WriteAsync(
                 markerPath,
                 (stream, token) => stream.WriteAsync(payload, token).AsTask(),
@@ -203,8 +203,8 @@ internal sealed partial class ArchiveLoader : IAsyncDisposable
                         // The JSON round trip makes a separate copy, so renumbering the ordinals
                         // leaves the plan's own block untouched.
                         var copy = JsonSerializer.Deserialize<MassiveQuoteArchive.ArchiveBlock>(
-                            JsonSerializer.Serialize(sourceBlock, jsonOptions),
-                            jsonOptions)!;
+                            JsonSerializer.Serialize(sourceBlock, Options),
+                            Options)!;
                         // Ordinals continue from the manifest's record count. For example, with
                         // Records at 100 and a 50-record copy, the copy spans 100..149. The
                         // checked arithmetic throws OverflowException instead of wrapping.

@@ -73,7 +73,7 @@ namespace Archive {
                 }
             }
 
-            ArchivePlan receipt = JsonSerializer.Deserialize<ArchivePlan>(fileBytes, jsonOptions);
+            ArchivePlan receipt = JsonSerializer.Deserialize<ArchivePlan>(fileBytes, Options);
             if (receipt == null)
             {
                 throw new InvalidDataException(Resources.Messages.oZ());
@@ -103,7 +103,7 @@ namespace Archive {
         private async Task SaveBlockAsync(string path, CancellationToken cancellationToken)
         {
             PayloadWriter writer = new PayloadWriter();
-            writer.Payload = JsonSerializer.SerializeToUtf8Bytes(resumeState, jsonOptions);
+            writer.Payload = JsonSerializer.SerializeToUtf8Bytes(resumeState, Options);
             string hash = MassiveQuoteArchive.ComputeSha256Hex(writer.Payload);
 
             // An existing file is never overwritten. The read-back below then requires its bytes

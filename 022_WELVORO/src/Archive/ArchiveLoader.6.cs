@@ -41,8 +41,8 @@ internal sealed partial class ArchiveLoader : IAsyncDisposable
         var expectedCoverage = MassiveQuoteArchive.MergeCoverage(expected);
         // Fallback happens only when the saved coverage strictly exceeds the expected one: it must
         // contain it and not be contained by it, so equal coverage also returns null.
-        if (!MassiveQuoteArchive.CoverageContains(currentCoverage, expectedCoverage)
-            || MassiveQuoteArchive.CoverageContains(expectedCoverage, currentCoverage))
+        if (!MassiveQuoteArchive.Contains(currentCoverage, expectedCoverage)
+            || MassiveQuoteArchive.Contains(expectedCoverage, currentCoverage))
             return null;
 
         var refreshed = await LoadManifestAsync(directory, symbol, day, CohortFingerprint, cancellationToken).ConfigureAwait(false);
@@ -57,7 +57,7 @@ internal sealed partial class ArchiveLoader : IAsyncDisposable
     /// carry the given fingerprint is returned directly. Otherwise the generation manifest is
     /// consulted and preferred only when the saved manifest's coverage contains it.
     /// </summary>
-    private static async Task<MassiveQuoteArchive.ArchiveManifest?> OpenManifestAsync(string archiveRoot, string symbol, DateTime day, string fingerprint, CancellationToken cancellationToken)
+    internal static async Task<MassiveQuoteArchive.ArchiveManifest?> OpenManifestAsync(string archiveRoot, string symbol, DateTime day, string fingerprint, CancellationToken cancellationToken)
     {
         var filter = new FingerprintFilter { ExpectedFingerprint = fingerprint };
 
@@ -83,7 +83,7 @@ internal sealed partial class ArchiveLoader : IAsyncDisposable
 
         // When the generation's coverage is not contained, null is returned rather than the saved
         // manifest.
-        return MassiveQuoteArchive.CoverageContains(MassiveQuoteArchive.MergeCoverage(archive), MassiveQuoteArchive.MergeCoverage(generation))
+        return MassiveQuoteArchive.Contains(MassiveQuoteArchive.MergeCoverage(archive), MassiveQuoteArchive.MergeCoverage(generation))
             ? generation
             : null;
     }

@@ -15,7 +15,7 @@ internal sealed partial class ArchiveLoader : IAsyncDisposable
         var context = new ImportContext { Archive = this };
         // The first date key whose storage path exists wins, so the enumeration order sets
         // precedence.
-        string filePath = MassiveDataService.EnumerateDateKeys(asOfDate)
+        string filePath = MassiveDataService.EnumerateCalendarDateTexts(asOfDate)
             .Select(context.ToStoragePath)
             .FirstOrDefault(File.Exists);
         if (filePath == null)
@@ -36,7 +36,7 @@ internal sealed partial class ArchiveLoader : IAsyncDisposable
             || fingerprintId.Substring(0, 64).Any(FuncCache.Instance.IsNonHexCharacter)
             || !fingerprintId.EndsWith(Resources.Messages.Br(), StringComparison.Ordinal)
             || context.Key == null
-            || !MassiveDataService.EnumerateDateKeys(asOfDate).Any(context.KeyMatches))
+            || !MassiveDataService.EnumerateCalendarDateTexts(asOfDate).Any(context.KeyMatches))
         {
             throw new InvalidDataException(Resources.Messages.Pb());
         }
@@ -49,18 +49,18 @@ internal sealed partial class ArchiveLoader : IAsyncDisposable
             throw new InvalidDataException(Resources.Messages.Pc());
         }
 
-        ArchivePlan plan = JsonSerializer.Deserialize<ArchivePlan>(bytes, jsonOptions)
+        ArchivePlan plan = JsonSerializer.Deserialize<ArchivePlan>(bytes, Options)
             ?? throw new InvalidDataException(Resources.Messages.PD());
 
-        ValidateReceiptDay(plan.Source, asOfDate);
+        Verify(plan.Source, asOfDate);
 
         // Selection windows are compared as serialized JSON, so the same windows in a different
-        // order or shape under jsonOptions count as a mismatch; symbols must also match in order.
+        // order or shape under Options count as a mismatch; symbols must also match in order.
         if (plan.Version != 1
             || FileNameToken(plan.SourceFingerprintId) != fingerprintId
             || plan.CohortFingerprint != CohortFingerprint
             || !((ReadOnlySpan<string>)plan.Symbols).SequenceEqual(symbols)
-            || JsonSerializer.Serialize(plan.Selection, jsonOptions) != JsonSerializer.Serialize(selectionWindows, jsonOptions))
+            || JsonSerializer.Serialize(plan.Selection, Options) != JsonSerializer.Serialize(selectionWindows, Options))
         {
             throw new InvalidDataException(Resources.Messages.Pd());
         }
@@ -87,7 +87,7 @@ internal sealed partial class ArchiveLoader : IAsyncDisposable
 
         // A cache path that differs from the recorded source path throws, while a missing cache
         // file only yields no proof.
-        if (!IsSameRelativePath(receipt.SourcePath, cachePath))
+        if (!IsScoped(receipt.SourcePath, cachePath))
         {
             throw new InvalidDataException(Resources.Messages.PE());
         }

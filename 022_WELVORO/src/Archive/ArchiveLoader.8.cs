@@ -17,7 +17,7 @@ internal sealed partial class ArchiveLoader
         if (!File.Exists(pointerPath)) return null;
 
         byte[] bytes = await File.ReadAllBytesAsync(pointerPath, cancellationToken).ConfigureAwait(false);
-        ArchiveQuote quote = JsonSerializer.Deserialize<ArchiveQuote>(bytes, jsonOptions) ?? throw new InvalidDataException(Resources.Messages.Pe());
+        ArchiveQuote quote = JsonSerializer.Deserialize<ArchiveQuote>(bytes, Options) ?? throw new InvalidDataException(Resources.Messages.Pe());
         // The pointer is rejected unless its version is 1, its cohort fingerprint equals the
         // requested one and its generation parses as a Guid.
         if (quote.Version != 1 || quote.CohortFingerprint != context.Fingerprint || !Guid.TryParseExact(quote.Generation, Resources.Messages.gw(), out _))
@@ -41,7 +41,7 @@ internal sealed partial class ArchiveLoader
         // The source folder comes first; the first date key is skipped.
         yield return (sourceFolder, sourceFingerprint);
         string datePrefix = MassiveDataService.BuildDatePrefix(sourceDate);
-        foreach (string key in MassiveDataService.EnumerateDateKeys(sourceDate).Skip(1))
+        foreach (string key in MassiveDataService.EnumerateCalendarDateTexts(sourceDate).Skip(1))
         {
             string folder = Path.Combine(cohortFolder, key.Replace(Resources.Messages.BR(), Resources.Messages.DJ(), StringComparison.Ordinal));
             yield return (Path.Combine(folder, FileNameToken(sourceFingerprint)), sourceFingerprint);

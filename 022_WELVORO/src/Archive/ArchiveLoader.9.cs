@@ -34,8 +34,8 @@ internal sealed partial class ArchiveLoader : IAsyncDisposable
         var newCoverage = MassiveQuoteArchive.MergeCoverage(newEntry);
         // Continue only when retained coverage strictly exceeds the new coverage; equal coverage
         // returns null.
-        if (!MassiveQuoteArchive.Covers(currentCoverage, newCoverage)
-            || MassiveQuoteArchive.Covers(newCoverage, currentCoverage))
+        if (!MassiveQuoteArchive.Contains(currentCoverage, newCoverage)
+            || MassiveQuoteArchive.Contains(newCoverage, currentCoverage))
             return null;
 
         await MassiveQuoteArchive.ComputeArchiveDigestAsync(
@@ -66,7 +66,7 @@ internal sealed partial class ArchiveLoader : IAsyncDisposable
                 ManifestSha256 = newEntry.ContentSha256,
                 RetainedCurrentGeneration = currentEntry.Generation,
                 RetainedCurrentSha256 = currentEntry.ContentSha256
-            }, jsonOptions);
+            }, Options);
 
         await AmmbAtomicFileWriter.WriteAsync(
                 BuildManifestPath(cacheRoot, CohortFingerprint),

@@ -78,7 +78,7 @@ internal sealed partial class ArchiveLoader : IAsyncDisposable
         this.symbols = symbols;
         fileLock = lease;
         selectionWindows = selection;
-        selectionBounds = selection?.ToDictionary(x => x.Key, x => x.Value.Select(y => (y.StartNanos, y.EndNanos)).ToArray(), StringComparer.Ordinal);
+        selectionBounds = selection?.ToDictionary(x => x.Key, x => x.Value.Select(y => (MassiveQuoteArchive.ToUnixNanoseconds(y.StartUtc), MassiveQuoteArchive.ToUnixNanoseconds(y.EndUtc))).ToArray(), StringComparer.Ordinal);
         this.compressionLevel = compressionLevel;
         this.requireSpace = requireSpace;
         var day = MassiveDataService.GetDayRange(sourceDate, Resources.Messages.bI());
@@ -137,7 +137,7 @@ internal sealed partial class ArchiveLoader : IAsyncDisposable
         // or after the previous window's end. Touching windows pass; overlapping ones are
         // rejected. A null certified selection skips every check.
         if (plan.Selection == null || windows.Count != plan.Symbols.Length
-            || plan.Symbols.Any(symbol => !windows.TryGetValue(symbol, out var certified) || certified.Zip(certified.Skip(1)).Any(pair => pair.Second.StartNanos < pair.First.EndNanos)))
+            || plan.Symbols.Any(symbol => !windows.TryGetValue(symbol, out var certified) || certified.Zip(certified.Skip(1)).Any(pair => pair.Second.StartUtc < pair.First.EndUtc)))
             throw new InvalidDataException(Resources.Messages.ff());
     }
 
@@ -147,7 +147,7 @@ internal sealed partial class ArchiveLoader : IAsyncDisposable
     /// </summary>
     private static bool SourcesMatch(MassiveQuoteArchive.ArchiveManifest left, MassiveQuoteArchive.ArchiveManifest right) =>
         left.Blocks.Select(block => block.Sha256).SequenceEqual(right.Blocks.Select(block => block.Sha256))
-        && JsonSerializer.Serialize(left.Sources, jsonOptions) == JsonSerializer.Serialize(right.Sources, jsonOptions);
+        && JsonSerializer.Serialize(left.Sources, Options) == JsonSerializer.Serialize(right.Sources, Options);
 
     private static string BuildManifestPath(string directory, string key) =>
         Path.Combine(directory, Resources.Messages.fG() + HashText(key) + Resources.Messages.Br());

@@ -216,7 +216,7 @@ public sealed partial class MassiveDataService : IDisposable
                     .Select(window => new CompactTradeArchive.SelectionWindow(window.FromUtc, window.ToUtc, window.SecurityIdentity))
                     .ToList();
                 manifest8.UnverifiedSelectionWindows = compactSelectionsByKey?.GetValueOrDefault(symbol) ?? new List<CompactTradeArchive.SelectionWindow>();
-                await CompactTradeArchive.PublishAsync(key, manifest8, cancelToken).ConfigureAwait(false);
+                await CompactTradeArchive.SaveAsync(manifest8, key, cancelToken).ConfigureAwait(false);
                 var manifestName = Path.Combine(key, manifest8.Generation + Messages.Kh());
                 var renames = filteredReceipt.ManifestHashes;
                 var suffix = ToRelativeArchivePath(manifestName);

@@ -114,8 +114,8 @@ public sealed partial class MassiveDataService : IDisposable
                 if (skipRanges is not null &&
                     skipRanges.Any(range => range.Symbol == symbol &&
                                             range.SecurityIdentity == window.SecurityIdentity &&
-                                            range.From == window.From &&
-                                            range.To == window.To))
+                                            range.FromUtc == window.From &&
+                                            range.ToUtc == window.To))
                 {
                     skippedCount++;
                     quoteWindows?[symbol].Add(new MassiveQuoteArchive.SelectionWindow(window.From, window.To));

@@ -55,13 +55,14 @@ namespace WELVORO.Massive {
 				Timeframe.Daily
 			};
 			var total = 0;
-			var current = currentIdentity ?? ((symbol, timeframe) => new MarketDataCoverageIdentity(symbol, timeframe, DateTime.MinValue, DateTime.MinValue, 0L, 0uL, 0uL, 0uL, 0, CoverageAuthority.Unknown, default, 1uL, default, default) { });
+			// Without a coverage identity no tail can be confirmed.
+			var current = currentIdentity ?? (static (_, _) => null);
 			foreach (var timeframe in timeframes) {
 				total += WELVORO.Data.Loading.MassiveTailState.MarkLegacy(dataFolder, timeframe, token, decl => {
 					var coverage = current(decl.Symbol, timeframe);
 					// Coverage is returned only when it extends strictly past the declared end; a
-					// null coverage compares false and yields null.
-					return coverage?.CoveredUntilUtc > decl.EndValueUtc ? coverage : null;
+					// null coverage yields null.
+					return coverage is not null && MarketDataCoverage.Read(decl.ArchivePath, coverage).Any(receipt => receipt.ToUtc > decl.EndValueUtc) ? coverage : null;
 				});
 			}
 			return total;
@@ -92,7 +93,7 @@ namespace WELVORO.Massive {
 		/// Unreadable headers, missing timestamps and I/O, format or access errors all yield null;
 		/// other exceptions propagate.
 		/// </summary>
-		private static DateTime? ReadLastTimestampUtc(string path) {
+		internal static DateTime? ReadLastTimestampUtc(string path) {
 			try {
 				using var handle = AmmbHeaderReader.OpenRead(path);
 				if (!AmmbHeaderReader.TryRead(handle, out var header, out _))
@@ -139,7 +140,7 @@ namespace WELVORO.Massive {
 			if (dayUtc >= DateTime.UtcNow.Date)
 				throw new ArgumentException(Messages.DW(), Messages.cG());
 
-			return this.ArchiveMarketDayAsync(BuildDatedKey(dataset, dayUtc), dataset, dayUtc, cancellationToken, true, null);
+			return this.DownloadMarketArchiveDayAsync(BuildDatedKey(dataset, dayUtc), dayUtc, cancellationToken, dataset, true, null);
 		}
 
 		public Task<MassiveMarketArchiveReceipt> DownloadMarketArchiveDayAsync(string dataset, DateTime dayUtc, CancellationToken cancellationToken = default) {
@@ -153,7 +154,7 @@ namespace WELVORO.Massive {
 			if (dayUtc >= DateTime.UtcNow.Date)
 				throw new ArgumentException(Messages.DX(), Messages.Dx());
 
-			return this.ArchiveMarketDayAsync(BuildDatedKey(dataset, dayUtc), dataset, dayUtc, cancellationToken, false, null);
+			return this.DownloadMarketArchiveDayAsync(BuildDatedKey(dataset, dayUtc), dayUtc, cancellationToken, dataset, false, null);
 		}
 
 		public static string MarketArchiveDirectory(string dataFolder, string dataset, DateTime dayUtc) =>

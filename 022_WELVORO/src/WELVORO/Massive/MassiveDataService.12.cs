@@ -18,7 +18,7 @@ public sealed partial class MassiveDataService : IDisposable
         // A session dataset may instead carry a final receipt on the UTC-day basis covering
         // exactly day to day+1. Such a receipt skips the coverage and basis checks below.
         bool finalLedger = IsSessionDataset(expectedDataset) &&
-            r.DateBasis == MassiveMarketArchiveReceipt.UtcDayIntervalBasisV1 &&
+            r.DateBasis == Resources.Messages.Dz() &&
             r.CoverageStartUtc == day &&
             r.CoverageEndUtc == day.AddDays(1);
         // Only version 2 is accepted. The hash must be exactly 64 hex digits, in either case.
@@ -31,7 +31,7 @@ public sealed partial class MassiveDataService : IDisposable
             r.StoredBytes <= 0 || r.Records < 0 || r.Sha256 is not { Length: 64 } ||
             !r.Sha256.All(Uri.IsHexDigit) || r.Symbols == null ||
             (!finalLedger && (r.CoverageStartUtc != expectedStart || r.CoverageEndUtc != expectedEnd ||
-                r.DateBasis != (IsSessionDataset(expectedDataset) ? MassiveMarketArchiveReceipt.PublishedDateIdentityKiBasisV1 : MassiveMarketArchiveReceipt.UtcDayIntervalBasisV1)))) throw new InvalidDataException("invalid market archive receipt");
+                r.DateBasis != (IsSessionDataset(expectedDataset) ? Resources.Messages.bL() : Resources.Messages.Dz())))) throw new InvalidDataException("invalid market archive receipt");
         // Per-symbol counts must be non-negative and sum exactly to Records. Each count is checked
         // against what remains before it is subtracted, so the sum cannot overflow. For example,
         // Records 10 with counts 4 and 7 fails at 7, since only 6 remain.
@@ -64,7 +64,7 @@ public sealed partial class MassiveDataService : IDisposable
     internal static bool IsKnownObjectKey(string objectKey, DateTime day) =>
         objectKey != null &&
         objectKey.StartsWith(ArchiveLayout.ObjectKeyPrefix(), StringComparison.Ordinal) &&
-        EnumerateDateKeys(day).Contains(objectKey.Substring(ArchiveLayout.ObjectKeyPrefix().Length), StringComparer.Ordinal);
+        EnumerateCalendarDateTexts(day).Contains(objectKey.Substring(ArchiveLayout.ObjectKeyPrefix().Length), StringComparer.Ordinal);
 
     internal static string BuildCachePath(string root, DateTime day, string objectKey, string sha256)
     {
@@ -80,8 +80,7 @@ public sealed partial class MassiveDataService : IDisposable
 
     private static DateTimeFormatInfo[] GetCalendarFormats()
     {
-        CalendarFormatList formatList = default;
-        formatList.formats = new List<DateTimeFormatInfo>();
+        var formats = new List<DateTimeFormatInfo>();
         // Gregorian is seeded, so it is never added. Every other calendar type is added once, from
         // the first culture that offers it.
         var seenCalendars = new HashSet<Type> { typeof(GregorianCalendar) };
@@ -94,14 +93,14 @@ public sealed partial class MassiveDataService : IDisposable
                 {
                     // Hijri is added five times, once for each adjustment from -2 to 2.
                     for (int adjustment = -2; adjustment <= 2; adjustment++)
-                        AddCalendarFormat(culture, new HijriCalendar { HijriAdjustment = adjustment }, ref formatList);
+                        AddCalendarFormat(culture, new HijriCalendar { HijriAdjustment = adjustment }, formats);
                 }
                 else
                 {
-                    AddCalendarFormat(culture, calendar, ref formatList);
+                    AddCalendarFormat(culture, calendar, formats);
                 }
             }
         }
-        return formatList.formats.ToArray();
+        return formats.ToArray();
     }
 }

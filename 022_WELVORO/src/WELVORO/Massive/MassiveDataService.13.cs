@@ -34,7 +34,7 @@ public sealed partial class MassiveDataService : IDisposable
                         throw new InvalidDataException(
                             "Massive cohort windows of one symbol overlap with different security identities.");
                     if (clipped.ToUtc > last.ToUtc)
-                        result[^1] = last with { ToUtc = clipped.ToUtc };
+                        result[^1] = new ArchiveRequest2(last.Symbol, last.FromUtc, clipped.ToUtc, last.SecurityIdentity);
                     continue;
                 }
             }

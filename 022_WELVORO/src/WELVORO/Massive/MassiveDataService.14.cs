@@ -105,20 +105,12 @@ public sealed partial class MassiveDataService : IDisposable
         }
     }
 
-    public Task<MassiveQuoteArchive.Summary> CompactQuoteDayAsync(string ticker, DateTime utcDay, CancellationToken cancellationToken = default(CancellationToken))
-    {
-        // The method starts its async state machine directly. State -1 marks it as not yet
-        // started, and Start runs it synchronously up to its first await.
-        CompactQuoteDayState stateMachine = default(CompactQuoteDayState);
-        stateMachine.Builder = AsyncTaskMethodBuilder<MassiveQuoteArchive.Summary>.Create();
-        stateMachine.Service = this;
-        stateMachine.Symbol5 = ticker;
-        stateMachine.Date = utcDay;
-        stateMachine.CancelToken = cancellationToken;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start(ref stateMachine);
-        return stateMachine.Builder.Task;
-    }
+    /// <summary>
+    /// Brings a symbol's quote day to its compact (execution-core) archive, from the local archive,
+    /// and returns that archive's summary.
+    /// </summary>
+    public Task<MassiveQuoteArchive.Summary> CompactQuoteDayAsync(string ticker, DateTime utcDay, CancellationToken cancellationToken = default(CancellationToken)) =>
+        InspectExecutionCoreArchiveAsync(ticker, utcDay, cancellationToken);
 
     /// <summary>
     /// A null mode matches every manifest. Otherwise an execution-core manifest matches only
@@ -133,58 +125,75 @@ public sealed partial class MassiveDataService : IDisposable
         return MassiveQuoteArchive.IsExecutionCoreDescriptor(manifest) == (mode == MassiveQuoteStorageMode.ExecutionCore);
     }
 
-    private static Task<MassiveQuoteArchive.ArchiveManifest> WriteArchiveAsync(string directory, MassiveQuoteArchive.ArchiveManifest entry, CancellationToken cancellationToken)
+    /// <summary>Writes the execution-core archive derived from a verified full archive.</summary>
+    private static Task<MassiveQuoteArchive.ArchiveManifest> WriteArchiveAsync(string directory, MassiveQuoteArchive.ArchiveManifest entry, CancellationToken cancellationToken) =>
+        DeriveExecutionCoreArchiveAsync(entry, directory, cancellationToken);
+
+    /// <summary>Downloads the given tickers as the request asks, one symbol at a time.</summary>
+    private Task<MassiveDownloadResult> DownloadAsync3(IReadOnlyList<string> tickers, MassiveDownloadRequest request, Action<MassiveDownloadProgressEvent> progress, CancellationToken cancellationToken) =>
+        DownloadSymbolsAsync(request, [.. tickers], progress, cancellationToken);
+
+    /// <summary>
+    /// The quote flat file of a market day, fetched and verified through its archive receipt, with
+    /// the span it covers.
+    /// </summary>
+    private async Task<List<ArchiveEntry>> GetSymbolsForDayAsync(DateTime startDate, CancellationToken cancellationToken)
     {
-        ArchiveReadStateMachine stateMachine = default(ArchiveReadStateMachine);
-        stateMachine.Builder = AsyncTaskMethodBuilder<MassiveQuoteArchive.ArchiveManifest>.Create();
-        stateMachine.Directory2 = directory;
-        stateMachine.Entry = entry;
-        stateMachine.CancelToken = cancellationToken;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start(ref stateMachine);
-        return stateMachine.Builder.Task;
+        string dataset = Resources.Messages.bI();
+        MassiveMarketArchiveReceipt receipt = await DownloadMarketArchiveDayAsync(dataset, startDate, cancellationToken).ConfigureAwait(false);
+        (DateTime fromUtc, DateTime toUtc) = GetDayRange(receipt.DayUtc, dataset);
+        return [new ArchiveEntry(fromUtc, toUtc, receipt)];
     }
 
-    private Task<MassiveDownloadResult> DownloadAsync3(IReadOnlyList<string> tickers, MassiveDownloadRequest request, Action<MassiveDownloadProgressEvent> progress, CancellationToken cancellationToken)
+    /// <summary>
+    /// Reads the quote flat files of a day and writes each wanted symbol's ticks into its quote
+    /// archive, in blocks of at most 50,000 ticks. Returns the ticks written and, per symbol, the
+    /// archive directory.
+    /// </summary>
+    private async Task<(long ExportCount, Dictionary<string, string> SourceRows)> WriteTicksAsync(IReadOnlyList<ArchiveEntry> sources, DateTime fromDate, IReadOnlyCollection<string> symbols, string archiveName, CancellationToken cancellationToken, MassiveQuoteStorageMode storageMode = MassiveQuoteStorageMode.Full)
     {
-        DownloadStateMachine5 stateMachine = default(DownloadStateMachine5);
-        stateMachine.Builder = AsyncTaskMethodBuilder<MassiveDownloadResult>.Create();
-        stateMachine.Service = this;
-        stateMachine.Tickers = tickers;
-        stateMachine.Request = request;
-        stateMachine.Progress = progress;
-        stateMachine.CancellationToken = cancellationToken;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start(ref stateMachine);
-        return stateMachine.Builder.Task;
-    }
-
-    private Task<List<ArchiveEntry>> GetSymbolsForDayAsync(DateTime startDate, CancellationToken cancellationToken)
-    {
-        LoadSecuritiesState stateMachine = default(LoadSecuritiesState);
-        stateMachine.Builder = AsyncTaskMethodBuilder<List<ArchiveEntry>>.Create();
-        stateMachine.Service = this;
-        stateMachine.StartDate = startDate;
-        stateMachine.Token = cancellationToken;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start(ref stateMachine);
-        return stateMachine.Builder.Task;
-    }
-
-    private Task<(long ExportCount, Dictionary<string, string> SourceRows)> WriteTicksAsync(IReadOnlyList<ArchiveEntry> sources, DateTime fromDate, IReadOnlyCollection<string> symbols, string archiveName, CancellationToken cancellationToken, MassiveQuoteStorageMode storageMode = MassiveQuoteStorageMode.Full)
-    {
-        ArchiveExportStateMachine stateMachine = default(ArchiveExportStateMachine);
-        stateMachine.builder = AsyncTaskMethodBuilder<(long, Dictionary<string, string>)>.Create();
-        stateMachine.service = this;
-        stateMachine.sources = sources;
-        stateMachine.fromDate = fromDate;
-        stateMachine.symbols = symbols;
-        stateMachine.archiveName = archiveName;
-        stateMachine.cancellationToken = cancellationToken;
-        stateMachine.storageMode = storageMode;
-        stateMachine.state = -1;
-        stateMachine.builder.Start(ref stateMachine);
-        return stateMachine.builder.Task;
+        var context = new ArchiveContext { Date = fromDate, StorageMode = storageMode, RootDirectory = archiveName, CancellationToken = cancellationToken };
+        var writers = new Dictionary<string, ArchiveWriter>(StringComparer.Ordinal);
+        var archives = new Dictionary<string, MassiveQuoteArchive.ArchiveManifest>(StringComparer.Ordinal);
+        long exported = 0;
+        foreach (ArchiveEntry source in sources)
+        {
+            await using var file = OpenReadStream(source.Source.SourcePath);
+            await using var gzip = new System.IO.Compression.GZipStream(file, System.IO.Compression.CompressionMode.Decompress);
+            using var reader = new StreamReader(gzip);
+            string? header = await reader.ReadLineAsync(cancellationToken).ConfigureAwait(false);
+            if (header is null)
+                continue;
+            Func<string, MassiveQuoteTick> parse = CreateQuoteTickParser(header);
+            var export = new ExportContext { Window = source };
+            for (string? line; (line = await reader.ReadLineAsync(cancellationToken).ConfigureAwait(false)) is not null;)
+            {
+                if (line.Length == 0)
+                    continue;
+                MassiveQuoteTick tick = parse(line);
+                if (!symbols.Contains(tick.Ticker))
+                    continue;
+                if (!writers.TryGetValue(tick.Ticker, out ArchiveWriter? writer))
+                {
+                    archives[tick.Ticker] = context.OpenArchive(tick.Ticker);
+                    writers[tick.Ticker] = writer = new ArchiveWriter { Symbol23 = tick.Ticker, Ticks = [], Archives = archives, Context = context };
+                }
+                export.Writer = writer;
+                await export.AppendAsync(tick).ConfigureAwait(false);
+                exported++;
+            }
+            foreach (ArchiveWriter writer in writers.Values)
+                await writer.WriteAsync(source, isLive: false).ConfigureAwait(false);
+        }
+        var directories = new Dictionary<string, string>(StringComparer.Ordinal);
+        foreach ((string symbol, MassiveQuoteArchive.ArchiveManifest manifest) in archives)
+        {
+            manifest.Records = manifest.Blocks.Sum(static block => (long)block.Records);
+            string directory = MassiveQuoteArchive.BuildArchivePath(archiveName, symbol, fromDate);
+            await MassiveQuoteArchive.WriteManifestAsync(directory, manifest, true, cancellationToken).ConfigureAwait(false);
+            directories[symbol] = directory;
+        }
+        return (exported, directories);
     }
 
     private static MassiveQuoteTick BuildQuoteTick(IReadOnlyList<string> fields, IReadOnlyDictionary<string, int> columnIndex, IReadOnlyList<string> header, string symbol, DateTime day, long? minimumTimestamp)
@@ -237,7 +246,7 @@ public sealed partial class MassiveDataService : IDisposable
         // 1_700_000_000_123_456_789 becomes 17_000_000_001_234_567 ticks after the epoch. The last
         // two digits survive only in the raw timestamp argument. Extra columns become JSON only
         // when at least one remains, otherwise null.
-        return new MassiveQuoteTick(symbol, DateTime.UnixEpoch.AddTicks(timestamp / 100), bid, ask, bidSize, askSize, timestamp, ParseOptionalInt64(state.Columns, FindColumnIndex(state.ColumnIndex, new[] { MassiveArchiveSchema.Exchange })), ParseOptionalInt64(state.Columns, FindColumnIndex(state.ColumnIndex, new[] { MassiveArchiveSchema.BidExchange })), ParseOptionalInt32(state.Columns, FindColumnIndex(state.ColumnIndex, new[] { MassiveArchiveSchema.Sequence })), ParseOptionalInt32(state.Columns, FindColumnIndex(state.ColumnIndex, new[] { MassiveArchiveSchema.Participant })), ParseOptionalInt32(state.Columns, FindColumnIndex(state.ColumnIndex, new[] { MassiveArchiveSchema.Indicators })), ParseIntArray(state.Columns, FindColumnIndex(state.ColumnIndex, new[] { MassiveArchiveSchema.Trf })), ParseIntArray(state.Columns, FindColumnIndex(state.ColumnIndex, new[] { MassiveArchiveSchema.TrfTimestamp })), ((dictionary.Count == 0) ? null : JsonSerializer.Serialize(dictionary)));
+        return new MassiveQuoteTick(symbol, DateTime.UnixEpoch.AddTicks(timestamp / 100), bid, ask, bidSize, askSize, timestamp, ParseOptionalInt64(state.Columns, FindColumnIndex(state.ColumnIndex, new[] { MassiveArchiveSchema.ParticipantTimestamp })), ParseOptionalInt64(state.Columns, FindColumnIndex(state.ColumnIndex, new[] { MassiveArchiveSchema.SequenceNumber })), ParseOptionalInt32(state.Columns, FindColumnIndex(state.ColumnIndex, new[] { MassiveArchiveSchema.BidExchange })), ParseOptionalInt32(state.Columns, FindColumnIndex(state.ColumnIndex, new[] { MassiveArchiveSchema.AskExchange })), ParseOptionalInt32(state.Columns, FindColumnIndex(state.ColumnIndex, new[] { MassiveArchiveSchema.Tape })), ParseIntArray(state.Columns, FindColumnIndex(state.ColumnIndex, new[] { MassiveArchiveSchema.Conditions })), ParseIntArray(state.Columns, FindColumnIndex(state.ColumnIndex, new[] { MassiveArchiveSchema.Indicators })), ((dictionary.Count == 0) ? null : JsonSerializer.Serialize(dictionary)));
     }
 
     /// <summary>
@@ -249,41 +258,20 @@ public sealed partial class MassiveDataService : IDisposable
         QuoteTickParserState state = new QuoteTickParserState();
         state.Header = SplitCsvFields(headerLine);
         state.HeaderIndex = BuildHeaderIndex(state.Header);
-        state.SymbolIndex = GetRequiredColumnIndex(state.HeaderIndex, MassiveArchiveSchema.SequenceNumber, headerLine);
+        state.SymbolIndex = GetRequiredColumnIndex(state.HeaderIndex, MassiveArchiveSchema.Ticker, headerLine);
         state.TimestampIndex = GetRequiredColumnIndex(state.HeaderIndex, MassiveArchiveSchema.Timestamp, headerLine);
         return state.ParseTick;
     }
 
     public static TimeSpan DelayedStockRestLag => LockTimeout;
 
-    public Task<TimeSpan> GetStockRestDelayAsync(DateTime wallTimeUtc, CancellationToken cancellationToken = default(CancellationToken))
-    {
-        DurationStateMachine stateMachine = default(DurationStateMachine);
-        stateMachine.Builder = AsyncTaskMethodBuilder<TimeSpan>.Create();
-        stateMachine.Service = this;
-        stateMachine.StartTime = wallTimeUtc;
-        stateMachine.CancellationToken = cancellationToken;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start(ref stateMachine);
-        return stateMachine.Builder.Task;
-    }
+    /// <summary>How far behind the wall clock stock REST data is: the delayed lag on a delayed plan.</summary>
+    public Task<TimeSpan> GetStockRestDelayAsync(DateTime wallTimeUtc, CancellationToken cancellationToken = default(CancellationToken)) =>
+        Task.FromResult(configuration.UsesDelayedLiveWebSocket(null) ? DelayedStockRestLag : TimeSpan.Zero);
 
-    internal Task<ArchivedReceiptRecord> QueryWindowsAsync(DateTime startedAt, IReadOnlyList<MassiveArchiveSecurityWindow> securityWindows, string archivePath, string archiveName, IReadOnlyList<ProbeRecord> entries, CancellationToken cancellationToken, List<CompactTradeArchive.SelectionWindow>? unavailable = null)
-    {
-        ArchiveBuildStateMachine stateMachine = default(ArchiveBuildStateMachine);
-        stateMachine.Builder = AsyncTaskMethodBuilder<ArchivedReceiptRecord>.Create();
-        stateMachine.Owner = this;
-        stateMachine.StartedAt = startedAt;
-        stateMachine.SecurityWindows = securityWindows;
-        stateMachine.ArchivePath = archivePath;
-        stateMachine.ArchiveName = archiveName;
-        stateMachine.Entries = entries;
-        stateMachine.Cancellation = cancellationToken;
-        stateMachine.SelectionWindows = unavailable;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start(ref stateMachine);
-        return stateMachine.Builder.Task;
-    }
+    /// <summary>Archives the filtered trades of one symbol's day; see ArchiveFilteredTradeDayAsync.</summary>
+    internal Task<ArchivedReceiptRecord> QueryWindowsAsync(DateTime startedAt, IReadOnlyList<MassiveArchiveSecurityWindow> securityWindows, string archivePath, string archiveName, IReadOnlyList<ProbeRecord> entries, CancellationToken cancellationToken, List<CompactTradeArchive.SelectionWindow>? unavailable = null) =>
+        ArchiveFilteredTradeDayAsync(archiveName, startedAt, archivePath, securityWindows, entries, unavailable, cancellationToken);
 
     /// <summary>
     /// Builds a stable key for a request rather than a URL to send. The same path and parameters,

@@ -196,11 +196,9 @@ public sealed partial class MassiveDataService : IDisposable
     private static Dictionary<string, ArchiveSlice[]> GroupScopesBySymbol(string symbol, DateTime day, IReadOnlyList<MassiveArchiveSecurityWindow> windows)
     {
         var dayRange = GetDayRange(day, symbol);
-        // Bounds are in nanoseconds. ValidUntil runs to the last nanosecond of its millisecond, so
-        // 1000 ms gives 1_000_999_999; with no ValidUntil the window is open-ended at
-        // long.MaxValue. HasRows starts true for an exact archive with an event inside these
-        // inclusive bounds, or for a complete administrative-missing atom.
-        return windows.GroupBy(window => window.Symbol, StringComparer.Ordinal).ToDictionary(group => group.Key, group => group.Select(window => new ArchiveSlice { FromNs = window.ValidFrom.ToUnixTimeMilliseconds() * 1_000_000L, ToNs = window.ValidUntil?.ToUnixTimeMilliseconds() * 1_000_000L + 999_999L ?? long.MaxValue, HasRows = window.Reliability == MassiveArchiveReliability.ArchiveExact && window.Events.Any(archiveEvent => archiveEvent.TimestampNs >= window.ValidFrom.ToUnixTimeMilliseconds() * 1_000_000L && archiveEvent.TimestampNs <= (window.ValidUntil?.ToUnixTimeMilliseconds() * 1_000_000L + 999_999L ?? long.MaxValue)) || MassiveArchiveAtomCategories.IsAdministrativeMissing(window.Atom) && TickIntegrity.IsComplete(window.Atom) }).ToArray(), StringComparer.Ordinal);
+        // Each window becomes a slice of its symbol over the window's own span, in the window's
+        // security identity; HasRows starts false until a row lands in it.
+        return windows.GroupBy(window => window.Symbol, StringComparer.Ordinal).ToDictionary(group => group.Key, group => group.Select(window => new ArchiveSlice(window.FromUtc, window.ToUtc, window.SecurityIdentity)).ToArray(), StringComparer.Ordinal);
     }
 
     private static bool IsTimestampInScopes(ArchiveSlice[] scopes, long timestamp)
@@ -245,7 +243,7 @@ public sealed partial class MassiveDataService : IDisposable
             {
                 // The result is ignored; the call is made only to mark scopes that received
                 // quotes.
-                IsTimestampInScopes(scopes, tick.SipTimestamp);
+                IsTimestampInScopes(scopes, tick.SipTimestampNanoseconds ?? MassiveQuoteArchive.ToUnixNanoseconds(tick.TimestampUtc));
             }
         };
     }

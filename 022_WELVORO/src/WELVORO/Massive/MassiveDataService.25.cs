@@ -17,6 +17,15 @@ public sealed partial class MassiveDataService : IDisposable
 
     internal sealed partial record ArchiveManifest
     {
+        private readonly string transport = Transport;
+        private readonly string order = Order;
+        private readonly DateTime sourceNyDate = SourceNyDate;
+        private readonly string cohortSha256 = CohortSha256;
+        private readonly DateTime startUtc = StartUtc;
+        private readonly DateTime endUtc = EndUtc;
+        private readonly long records = Records;
+        private readonly ArchiveRequest3[] scopes = Scopes;
+
         public string Transport { get => transport; init => transport = value; }
         public string Order { get => order; init => order = value; }
         public DateTime SourceNyDate { get => sourceNyDate; init => sourceNyDate = value; }

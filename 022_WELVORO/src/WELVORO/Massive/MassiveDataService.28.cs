@@ -13,6 +13,8 @@ public sealed partial class MassiveDataService : IDisposable
 {
     private sealed partial class DelegateCache
     {
+        public static readonly DelegateCache Instance = new();
+
         internal bool HasMatchingAvailability(MassiveArchiveSecurityWindow ca)
         {
             return ca.QuoteAvailability == Resources.Messages.Dj();

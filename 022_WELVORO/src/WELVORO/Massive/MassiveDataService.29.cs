@@ -41,7 +41,7 @@ public sealed partial class MassiveDataService : IDisposable
 					IReadOnlyList<MarketDataCoverageReceipt> receipts = MarketDataCoverage.Read(requestKey, sessionKey, null);
 					if (trades.Count > 0) {
 						if (cursor.request.Migration != null) {
-							await cursor.request.Migration.Archive.A(trades, CancelToken).ConfigureAwait(false);
+							await cursor.request.Migration.Archive.WriteAsync(trades, CancelToken).ConfigureAwait(false);
 							cursor.request.Migration.Queries.Add((windowStart, windowEnd, (long)trades.Count));
 						} else {
 							await Service.SaveTradeTicksAsync(cursor.request.Symbol, null, trades, CancelToken).ConfigureAwait(false);
@@ -100,7 +100,7 @@ public sealed partial class MassiveDataService : IDisposable
 
 	private sealed class DownloadCursor
 	{
-		public DownloadItem request = null!;
+		public DownloadItem request;
 
 		internal bool IsWithinRange(MassiveTradeTick tick)
 		{

@@ -18,23 +18,6 @@ namespace WELVORO.Massive;
 /// <summary>Context-aware service for Massive stock history, live REST reads, and WebSocket trade/quote streams.</summary>
 public sealed partial class MassiveDataService : IDisposable
 {
-    /// <summary>
-    /// This always sets WaitingForLock, so it suits only events raised before the per-pair loop
-    /// starts.
-    /// </summary>
-    private static MassiveDownloadProgressEvent CreateProgressEvent(
-        MassiveDownloadResolution resolution,
-        int totalSymbols,
-        string message)
-    {
-        return new MassiveDownloadProgressEvent
-        {
-            Resolution = resolution,
-            TotalSymbols = totalSymbols,
-            WaitingForLock = true,
-            Message = message
-        };
-    }
 
     /// <summary>
     /// This wraps a single symbol and resolution into a full request with no progress callback, and
@@ -475,11 +458,6 @@ public sealed partial class MassiveDataService : IDisposable
         });
 
         return result;
-    }
-
-    public async Task<IReadOnlyList<string>> GetSymbolsAsync(CancellationToken cancellationToken = default)
-    {
-        return await ListTickerSymbolsAsync(cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>

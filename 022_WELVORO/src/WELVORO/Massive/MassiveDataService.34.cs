@@ -65,7 +65,7 @@ public sealed partial class MassiveDataService : IDisposable
                     continue;
                 }
 
-                (string currentSymbol, long timestamp) = MassiveDataService.A(line, ColumnNames.Length, firstIndex, depth, ref continuation);
+                (string currentSymbol, long timestamp) = MassiveDataService.ReadRowKey(line, ColumnNames.Length, firstIndex, depth, ref continuation);
                 if (currentSymbol.Length == 0 || timestamp < position || timestamp >= endTicks)
                 {
                     throw new InvalidDataException(Resources.Messages.rC());
@@ -107,7 +107,7 @@ public sealed partial class MassiveDataService : IDisposable
                     // Dividing by 100 turns nanoseconds into .NET ticks of 100 ns each; for
                     // example, 1,500 ns becomes 15 ticks.
                     MassiveQuoteTick tick = BuildQuoteTick(currentFields, columnIndex, ColumnNames, currentSymbol, DateTime.UnixEpoch.AddTicks(timestamp / 100L).Date, null);
-                    await Options.A(currentSymbol, tick, lineNumber, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                    await Options.AppendTickAsync(currentSymbol, tick, lineNumber, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
                     continue;
                 }
 
@@ -127,7 +127,7 @@ public sealed partial class MassiveDataService : IDisposable
                 }
             }
 
-            await chunkStream.A(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            await chunkStream.CompleteAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             await FlushAsync().ConfigureAwait(continueOnCapturedContext: false);
             return true;
         }

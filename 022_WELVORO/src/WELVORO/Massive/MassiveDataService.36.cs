@@ -34,7 +34,7 @@ public sealed partial class MassiveDataService : IDisposable
                     transport, stopToken).ConfigureAwait(false);
                 // The archive size is measured once and reused on later calls through the cached
                 // offset.
-                OptionalOffset ??= await MeasureArchiveSizeAsync(Tag, stopToken).ConfigureAwait(false);
+                OptionalOffset ??= await MeasureSelectedBytesAsync(Tag, stopToken).ConfigureAwait(false);
                 long transferSlotBytes = ComputeDiskReserve(plan.RequiredFreeBytes, OptionalOffset.Value, true);
                 bool flatFiles = transport == MassiveTradeArchiveTransport.FlatFiles;
                 bool parallelTransfer = owner.configuration.FilteredArchiveFastTransfer || owner.configuration.FlatFilesMaxParallelDownloads > 1;
@@ -136,6 +136,6 @@ public sealed partial class MassiveDataService : IDisposable
 
     private sealed partial class ArchiveIndex
     {
-        public (DateTime, DateTime) Window;
+        public (DateTime FromUtc, DateTime ToUtc) Window;
     }
 }

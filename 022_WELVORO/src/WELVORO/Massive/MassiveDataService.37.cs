@@ -122,8 +122,8 @@ public sealed partial class MassiveDataService : IDisposable
             Cancellation,
             SelectionWindows,
             Owner.FilteredArchiveCompression,
+            new Action<string>(Owner.ReserveDiskSpace),
             null,
-            null,
-            new Action<string>(Owner.ReserveDiskSpace));
+            null);
     }
 }

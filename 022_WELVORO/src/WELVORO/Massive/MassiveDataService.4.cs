@@ -14,8 +14,8 @@ public sealed partial class MassiveDataService : IDisposable
     /// in the Authorization header.
     /// </summary>
     private async Task<(string Path, JsonElement Root)?> ReadPageAsync (string ca, CancellationToken cb, IReadOnlyDictionary<string, string> query=null) {
-        using var http = CreateHttpClient();
-        const string baseUrl = "https://api.massive.com";
+        using var http = global::Archive.HttpClientFactory.CreateHttpClient(HttpHandler);
+        var baseUrl = configuration.BaseUrl.TrimEnd('/');
         var uri = new Uri(baseUrl + ca, UriKind.Absolute);
         var builder = new UriBuilder(uri);
         if (query != null && query.Count > 0) {
@@ -33,7 +33,7 @@ public sealed partial class MassiveDataService : IDisposable
         // Strips any remaining leading '?' from the query before the request URI is read.
         builder.Query = builder.Query.TrimStart('?');
         using var request = new HttpRequestMessage(HttpMethod.Get, builder.Uri);
-        request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + apiKey);
+        request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + MassiveApiKeyResolver.Resolve(configuration));
         using var response = await http.SendAsync(request, cb).ConfigureAwait(false);
         var text = await response.Content.ReadAsStringAsync(cb).ConfigureAwait(false);
         // A non-success status throws with the numeric code, its name and the body's message, so
@@ -70,10 +70,10 @@ public sealed partial class MassiveDataService : IDisposable
         var migration=PrepareMigration(ca);
         // Unless resuming and existing coverage already spans the range, the range is widened to
         // storage-period boundaries.
-        if(!cb.ResumeIfPossible||!MarketDataCoverage.Covers(await dataWriter.GetTickCoverageAsync(ca.Ticker,ca.AssetClass,cc),await dataWriter.CountTradeTicksAsync(ca.Ticker,ca.AssetClass,cc),startUtc,requestedEndExclusive)) { var aligned=MarketDataCoverage.AlignToStoragePeriod(startUtc,requestedEndExclusive); startUtc=aligned.Item1; requestedEndExclusive=aligned.Item2; }
-        // Truncates now down to a multiple of DayTicks to get the start of the current storage
+        if(!cb.ResumeIfPossible||!MarketDataCoverage.Covers(BuildArchiveFilePath(ca,MassiveDownloadResolution.Tick),CreateCoverageIdentity(ca,MassiveDownloadResolution.Tick),startUtc,requestedEndExclusive)) { var aligned=MarketDataCoverage.AlignToStoragePeriod(startUtc,requestedEndExclusive,TimeSpan.TicksPerDay); startUtc=aligned.Item1; requestedEndExclusive=aligned.Item2; }
+        // Truncates now down to a whole day to get the start of the current storage
         // period. Anything at or after it is still open.
-        var now=DateTime.UtcNow; var currentStorageStartUtc=new DateTime(now.Ticks/MarketDataCoverage.DayTicks*MarketDataCoverage.DayTicks,DateTimeKind.Utc); var safeEndUtc=currentStorageStartUtc.AddTicks(-1);
+        var now=DateTime.UtcNow; var currentStorageStartUtc=new DateTime(now.Ticks/TimeSpan.TicksPerDay*TimeSpan.TicksPerDay,DateTimeKind.Utc); var safeEndUtc=currentStorageStartUtc.AddTicks(-1);
         // Rounds up so a partial trailing day still counts: 2.5 days gives 3.
         var totalDays=(int)Math.Ceiling((requestedEndExclusive-startUtc).TotalDays); var dayIndex=0;
         for(var day=startUtc;day<requestedEndExclusive;day=day.AddDays(1),dayIndex++)
@@ -130,13 +130,14 @@ public sealed partial class MassiveDataService : IDisposable
                     foreach (var item in rows.EnumerateArray())
                         values.Add(new MassiveMarketData.MassiveAggregateBar(
                             ca,
-                            cb,
                             DateTimeOffset.FromUnixTimeMilliseconds(ReadLong(item, "t", ca)).UtcDateTime,
                             ReadPositiveDecimal(item, "o", ca),
                             ReadPositiveDecimal(item, "h", ca),
                             ReadPositiveDecimal(item, "l", ca),
                             ReadPositiveDecimal(item, "c", ca),
-                            ReadNonNegativeDecimal(item, "v", ca)));
+                            ReadNonNegativeDecimal(item, "v", ca),
+                            null,
+                            null));
                 }
                 return values;
             }

@@ -39,11 +39,10 @@ namespace WELVORO.Massive
             // the overlap check.
             var windows = securityWindows
                 .Where(window => window.FromUtc < range.Item2 && window.ToUtc > range.Item1)
-                .Select(window => new CompactTradeArchive.SelectionWindow
-                {
-                    StartUtc = window.FromUtc > range.Item1 ? window.FromUtc : range.Item1,
-                    EndUtc = window.ToUtc < range.Item2 ? window.ToUtc : range.Item2,
-                })
+                .Select(window => new CompactTradeArchive.SelectionWindow(
+                    window.FromUtc > range.Item1 ? window.FromUtc : range.Item1,
+                    window.ToUtc < range.Item2 ? window.ToUtc : range.Item2,
+                    window.SecurityIdentity))
                 .Distinct()
                 .OrderBy(window => window.StartUtc)
                 .ThenBy(window => window.EndUtc)
@@ -52,7 +51,7 @@ namespace WELVORO.Massive
             // A probe must match a clipped window exactly. Probes are what allow a window to
             // return no rows further down.
             if (probes.Any(probe => !string.Equals(probe.Symbol, symbol, StringComparison.Ordinal))
-                || probes.Any(probe => !windows.Any(window => window.StartUtc == probe.StartUtc && window.EndUtc == probe.EndUtc)))
+                || probes.Any(probe => !windows.Any(window => window.StartUtc == probe.FromUtc && window.EndUtc == probe.ToUtc)))
                 throw new InvalidDataException(Resources.Messages.kb());
             if (windows.Length == 0) throw new InvalidDataException(Resources.Messages.KZ());
             // Windows that only touch, where End equals the next Start, are allowed. Any real
@@ -191,7 +190,7 @@ namespace WELVORO.Massive
                 // A fetched window that produced no rows is an error unless a probe covers exactly
                 // that window.
                 if (recordCount == recordsBefore
-                    && !probes.Any(probe => probe.StartUtc == window.StartUtc && probe.EndUtc == window.EndUtc))
+                    && !probes.Any(probe => probe.FromUtc == window.StartUtc && probe.ToUtc == window.EndUtc))
                     throw new InvalidDataException(Resources.Messages.ke());
             }
 
@@ -246,7 +245,7 @@ namespace WELVORO.Massive
             manifest.SourceSha256 = sourceSha256;
             manifest.SourceObjectKey = objectKey;
             manifest.SourceRecords = recordCount;
-            await CompactTradeArchive.PublishAsync(directory, manifest, cancellationToken).ConfigureAwait(false);
+            await CompactTradeArchive.SaveAsync(manifest, directory, cancellationToken).ConfigureAwait(false);
             // The published count must equal the rows appended here. Otherwise the receipt and the
             // archive would disagree.
             if (manifest.Records != recordCount) throw new InvalidDataException(Resources.Messages.kF());
@@ -278,7 +277,7 @@ namespace WELVORO.Massive
                 sourcePath,
                 sourceSha256,
                 recordCount,
-                checked(manifest.Blocks.Sum(block => block.StoredBytes) + manifestBytes.Length + payload.Length));
+                checked(manifest.Blocks.Sum(block => block.Bytes) + manifestBytes.Length + payload.Length));
         }
     }
 }

@@ -17,7 +17,7 @@ public sealed partial class MassiveDataService : IDisposable
     {
         // Every page is buffered in memory before the list is returned.
         var items = new List<JsonElement>();
-        await foreach (var item in RestClient.b(query, parameters, cancellationToken))
+        await foreach (var item in RestClient.EnumerateElements(query, parameters, cancellationToken))
         {
             items.Add(item);
         }

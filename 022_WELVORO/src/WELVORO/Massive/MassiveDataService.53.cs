@@ -80,7 +80,7 @@ namespace WELVORO.Massive
             {
                 EnsureDiskSpace(directory);
 
-                var ticks = await MassiveQuoteArchive.a(
+                var ticks = await MassiveQuoteArchive.ReadTicksAsync(
                     directory,
                     sourceBlock,
                     sourceManifest.Symbol,

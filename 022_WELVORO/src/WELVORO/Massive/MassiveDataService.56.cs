@@ -20,7 +20,7 @@ public sealed partial class MassiveDataService : IDisposable
         }
 
         if (request.CompactArchive
-            && request.Resolution is not (MassiveDownloadResolution.TradeTick or MassiveDownloadResolution.QuoteTick))
+            && request.Resolution is not (MassiveDownloadResolution.Tick or MassiveDownloadResolution.QuoteTick))
         {
             throw new ArgumentException(Resources.Messages.Ld(), Resources.Messages.bw());
         }
@@ -52,7 +52,7 @@ public sealed partial class MassiveDataService : IDisposable
         if (!Enum.IsDefined(request.TradeArchiveTransport)
             || (request.TradeArchiveTransport == MassiveTradeArchiveTransport.DayScopedRest
                 && (!request.CompactArchive
-                    || request.Resolution != MassiveDownloadResolution.TradeTick)))
+                    || request.Resolution != MassiveDownloadResolution.Tick)))
         {
             throw new ArgumentException(Resources.Messages.Lf(), Resources.Messages.bw());
         }

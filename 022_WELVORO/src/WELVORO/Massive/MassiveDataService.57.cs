@@ -57,7 +57,7 @@ public sealed partial class MassiveDataService : IDisposable
 
         if (refreshSplits)
         {
-            IReadOnlyList<MassiveSplitRecord> splits = await GetSplitsAsync(ticker, today, cancellationToken).ConfigureAwait(false);
+            IReadOnlyList<MassiveSplitRecord> splits = await GetStockSplitsAsync(ticker, today, cancellationToken).ConfigureAwait(false);
             // A null splitsFrom compares as false, so it alone never asks for full history.
             bool needsFullHistory = splitsFrom < lookbackStart || existing?.SplitsCoveredFrom == MassiveCorporateActionsStore.DividendEpoch;
             // The archive check runs only when no fetched split is executed by the cutoff and full

@@ -32,10 +32,10 @@ public sealed partial class MassiveDataService : IDisposable
         {
             return await FetchCorporateActionsAsync(
                     normalizedTicker,
-                    verifyCloud: true,
-                    reconcileSqlArchive: true,
-                    commandFrom: null,
-                    commandTo: null,
+                    true,
+                    true,
+                    null,
+                    null,
                     ct)
                 .ConfigureAwait(false);
         }

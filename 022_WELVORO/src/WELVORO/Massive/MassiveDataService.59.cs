@@ -118,7 +118,7 @@ public sealed partial class MassiveDataService : IDisposable
         // Existing archive bytes are measured only when resuming. Otherwise they count as zero
         // toward the reserve.
         long existingBytes = request.ResumeIfPossible
-            ? await MeasureArchiveSizeAsync(context.Label, cancellationToken).ConfigureAwait(false)
+            ? await MeasureSelectedBytesAsync(context.Label, cancellationToken).ConfigureAwait(false)
             : 0L;
 
         if (!string.IsNullOrWhiteSpace(request.ArchiveCapacityPlanPath))
@@ -170,7 +170,7 @@ public sealed partial class MassiveDataService : IDisposable
             }
         }
 
-        context.DatasetName = request.Resolution == MassiveDownloadResolution.TradeTick
+        context.DatasetName = request.Resolution == MassiveDownloadResolution.Tick
             ? Resources.ArchiveLayout.bk()
             : Resources.ArchiveLayout.bI();
         string? objectKey2 = context.UseCache
@@ -204,7 +204,7 @@ public sealed partial class MassiveDataService : IDisposable
         // Only the flat-file transport lists remote objects. Both REST transports get an empty
         // list.
         IReadOnlyList<MassiveArchiveObject> listed = !(context.UseCache | context.Paused)
-            ? await ListArchiveObjectsAsync(firstDay, lastDay, new Archive.SingleItemList<string>(context.DatasetName), cancellationToken).ConfigureAwait(false)
+            ? await ListArchiveObjectsAsync(new Archive.SingleItemList<string>(context.DatasetName), firstDay, lastDay, cancellationToken).ConfigureAwait(false)
             : Array.Empty<MassiveArchiveObject>();
         MassiveArchiveObject[] objects = listed.OrderBy(o => o.DayUtc).ToArray();
         if (objects.Length != 0 && objects.Any(context.IsOversized))

@@ -32,7 +32,7 @@ public sealed partial class MassiveDataService : IDisposable
         // becomes 00:00 UTC on the same date.
         context.Day = DateTime.SpecifyKind(context.Day.Date, DateTimeKind.Utc);
         symbol = WELVORO.Core.LiveBroker.TradingVenueSymbolResolver
-            .NormalizeMassiveSymbol(symbol, WELVORO.Core.LiveBroker.MassiveUsMicrostructurePolicy.CanonicalTicker)
+            .NormalizeMassiveSymbol(symbol, Resources.Messages.DJ())
             .ToUpperInvariant();
         string archivePath = MassiveQuoteArchive.BuildArchivePath(rootDirectory, symbol, context.Day);
         // This path skips the current-day rejection and the storage-mode check.

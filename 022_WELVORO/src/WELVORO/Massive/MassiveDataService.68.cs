@@ -404,7 +404,7 @@ public sealed partial class MassiveDataService : IDisposable
                         manifest.SourceRecords = loadContext.TotalRows;
                     manifest.UnverifiedSelectionWindows = report.WithheldTrades?.GetValueOrDefault(symbol)
                         ?? new List<CompactTradeArchive.SelectionWindow>();
-                    await CompactTradeArchive.PublishAsync(loadContext.BlockKeys[symbol], manifest, cancellationToken)
+                    await CompactTradeArchive.SaveAsync(manifest, loadContext.BlockKeys[symbol], cancellationToken)
                         .ConfigureAwait(false);
 
                     var manifestPath = Path.Combine(

@@ -16,7 +16,7 @@ public sealed partial class MassiveDataService : IDisposable
     if (!(referenceName.Length == 9 && referenceName.All(c => char.IsAsciiLetterOrDigit(c))))
         return null;
 
-    var refDocument = await RestClient.A(
+    var refDocument = await RestClient.SendJsonAsync(
         Resources.Messages.Lz(),
         new Dictionary<string, string>
         {

@@ -6,7 +6,7 @@ namespace WELVORO.Massive;
 
 public sealed partial class MassiveDataService : IDisposable
 {
-    private async Task<IReadOnlyList<MassiveArchiveCohortCatalogEntry>> ListArchiveCohortsAsync(CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<MassiveArchiveCohortCatalogEntry>> GetArchiveCohortsAsync(CancellationToken cancellationToken)
     {
         // Volume cache keys ignore case only on Windows, following that platform's path
         // comparison. One cache is shared by every cohort, so each volume is opened once per
@@ -55,7 +55,7 @@ public sealed partial class MassiveDataService : IDisposable
                 cohort.Name,
                 cohort.FromUtc,
                 cohort.ToUtc,
-                cohort.Windows.Select(static window => window.MassiveTicker).Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal).ToArray(),
+                cohort.Windows.Select(static window => window.Symbol).Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal).ToArray(),
                 path,
                 flatFileArchive.Item1,
                 flatFileArchive.Item2 == null,
@@ -63,7 +63,7 @@ public sealed partial class MassiveDataService : IDisposable
                 flatFileArchive.Item3,
                 flatFileArchive.Item4,
                 reader.Offset6,
-                cohort.Windows.Where(static window => window.RequiresAdjustedPriceQuote).Select(static window => window.MassiveTicker).Distinct(StringComparer.Ordinal).ToArray(),
+                cohort.Windows.Where(static window => window.UnavailableReason is not null).Select(static window => window.Symbol).Distinct(StringComparer.Ordinal).ToArray(),
                 dayScopedArchive.Item1,
                 dayScopedArchive.Item2 == null,
                 dayScopedArchive.Item2,

@@ -96,7 +96,7 @@ public sealed partial class MassiveDataService : IDisposable
             [Resources.Messages.@do()] = Resources.Messages.Mg()
         };
 
-        JsonElement[] results = await RestClient.a(path, query, configuration.UsesDelayedLiveWebSocket((string)null), useDelayedFeed, cancellationToken).ConfigureAwait(false);
+        JsonElement[] results = await RestClient.EnumerateAllAsync(path, query, cancellationToken, useDelayedFeed).ToArrayAsync(cancellationToken).ConfigureAwait(false);
 
         MassiveQuoteTick? latest = null;
         for (int index = 0; index < results.Length; index++)

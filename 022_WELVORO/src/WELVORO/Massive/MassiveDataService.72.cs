@@ -42,7 +42,7 @@ public sealed partial class MassiveDataService : IDisposable
 
         // The first flag is set when either the caller or the configuration asks for the delayed
         // feed. The second carries only the caller's request.
-        JsonElement[] results = await RestClient.a(path, query, useDelayedFeed || configuration.UsesDelayedLiveWebSocket(null), useDelayedFeed, cancellationToken).ConfigureAwait(false);
+        JsonElement[] results = await RestClient.EnumerateAllAsync(path, query, cancellationToken, useDelayedFeed).ToArrayAsync(cancellationToken).ConfigureAwait(false);
         MassiveTradeTick? latest = null;
         // This starting value is never compared on its own, because the `latest is null` check
         // accepts the first trade that passes the filter.
@@ -79,7 +79,7 @@ public sealed partial class MassiveDataService : IDisposable
     public async Task<MassiveQuoteTick> GetLatestStockQuoteAsync(string symbol, CancellationToken cancellationToken)
     {
         string normalizedSymbol = TradingVenueSymbolResolver.NormalizeMassiveSymbol(symbol, rr.ArchiveLayout.DJ());
-        using (JsonDocument document = await RestClient.A(string.Concat(rr.ArchiveLayout.MI(), Uri.EscapeDataString(normalizedSymbol)), null, cancellationToken).ConfigureAwait(false))
+        using (JsonDocument document = await RestClient.SendJsonAsync(string.Concat(rr.ArchiveLayout.MI(), Uri.EscapeDataString(normalizedSymbol)), null, cancellationToken).ConfigureAwait(false))
         {
             // A missing or non-object results property does not return null. It falls through to
             // the exception below.

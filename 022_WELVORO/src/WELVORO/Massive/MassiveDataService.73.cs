@@ -27,7 +27,7 @@ public sealed partial class MassiveDataService : IDisposable
         // The delayed argument is set when the caller or the configuration asks for it. The last
         // argument carries only the caller's flag.
         var trades = await this.GetTradeTicksDetailedAsync(
-                TradingVenueSymbolResolver.NormalizeMassiveSymbol(symbol, LiveBrokerProvider.Massive),
+                TradingVenueSymbolResolver.NormalizeMassiveSymbol(symbol, Resources.Messages.DJ()),
                 fromUtc,
                 toUtc,
                 cancellationToken,
@@ -48,7 +48,7 @@ public sealed partial class MassiveDataService : IDisposable
         CancellationToken cancellationToken = default,
         bool includeExtended = false)
     {
-        var normalizedSymbol = TradingVenueSymbolResolver.NormalizeMassiveSymbol(symbol, LiveBrokerProvider.Massive);
+        var normalizedSymbol = TradingVenueSymbolResolver.NormalizeMassiveSymbol(symbol, Resources.Messages.DJ());
         (fromUtc, toUtc) = NormalizeUtcRange(fromUtc, toUtc, nameof(GetLiveBackfillQuoteTicksAsync));
         var startNanoseconds = MassiveQuoteArchive.ToUnixNanoseconds(fromUtc);
         // checked makes an overflow throw instead of wrapping. The upper bound is widened by 100
@@ -67,12 +67,13 @@ public sealed partial class MassiveDataService : IDisposable
         // includeExtended only reaches the raw enumerator. Without the delayed live WebSocket it
         // is ignored.
         var stream = this.configuration.UsesDelayedLiveWebSocket()
-            ? this.RestClient.GetAsyncEnumeratorRaw(
+            ? this.RestClient.EnumerateElements(
                 $"{MassiveDataConstants.Stocks.QuotesEndpoint}{Uri.EscapeDataString(normalizedSymbol)}",
                 query2,
                 cancellationToken,
+                true,
                 includeExtended)
-            : this.RestClient.GetAsyncEnumerator(
+            : this.RestClient.EnumerateElements(
                 $"{MassiveDataConstants.Stocks.QuotesEndpoint}{Uri.EscapeDataString(normalizedSymbol)}",
                 query2,
                 cancellationToken);

@@ -15,7 +15,7 @@ public sealed partial class MassiveDataService : IDisposable
 {
     public async Task<IReadOnlyList<MassiveHolidayRecord>> GetHolidaysAsync(CancellationToken cancellationToken = default)
     {
-        using JsonDocument document = await this.RestClient.A(Resources.Messages.Mu(), null, cancellationToken).ConfigureAwait(false);
+        using JsonDocument document = await this.RestClient.SendJsonAsync(Resources.Messages.Mu(), null, cancellationToken).ConfigureAwait(false);
         JsonElement root = document.RootElement;
         if (root.ValueKind != JsonValueKind.Array)
         {
@@ -82,7 +82,7 @@ public sealed partial class MassiveDataService : IDisposable
             [Resources.Messages.cU()] = Resources.Messages.lB(),
             [Resources.Messages.@do()] = Resources.Messages.Mg()
         };
-        using JsonDocument document = await this.RestClient.A(Resources.Messages.Lz(), query, cancellationToken).ConfigureAwait(false);
+        using JsonDocument document = await this.RestClient.SendJsonAsync(Resources.Messages.Lz(), query, cancellationToken).ConfigureAwait(false);
         JsonElement root = document.RootElement;
         // A response without the results property counts as "not found", but one whose results are
         // not an array throws.

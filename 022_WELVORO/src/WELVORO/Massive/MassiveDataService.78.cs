@@ -31,7 +31,7 @@ public sealed partial class MassiveDataService : IDisposable
             [Messages.dm()] = Messages.dN()
         };
 
-        await foreach (var element in RestClient.b(Messages.Lz(), query, cancellationToken).ConfigureAwait(false))
+        await foreach (var element in RestClient.EnumerateElements(Messages.Lz(), query, cancellationToken).ConfigureAwait(false))
         {
             // A single non-object element aborts the whole load rather than being skipped.
             if (element.ValueKind != JsonValueKind.Object)

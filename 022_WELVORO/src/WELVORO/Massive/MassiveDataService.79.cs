@@ -97,7 +97,7 @@ public sealed partial class MassiveDataService : IDisposable
         }
 
         // OrderBy is stable, so bars come back in time order whatever order the pages arrived in.
-        return bars.OrderBy(bar => bar.Timestamp).ToList();
+        return bars.OrderBy(bar => bar.TimestampUtc).ToList();
     }
 
     private async Task<List<MassiveAggregateBar>> GetAggregateBarsRefreshAsync(
@@ -167,6 +167,6 @@ public sealed partial class MassiveDataService : IDisposable
             }
         }
 
-        return request.bars.OrderBy(bar => bar.Timestamp).ToList();
+        return request.bars.OrderBy(bar => bar.TimestampUtc).ToList();
     }
 }

@@ -56,12 +56,13 @@ public sealed partial class MassiveDataService : IDisposable
             tradesByExecution = new();
 
         IAsyncEnumerable<JsonElement> items = resetCache
-            ? RestClient.GetObjectsPageAsync(
+            ? RestClient.EnumerateElements(
                 uri,
                 queryParameters,
                 cancellationToken,
+                true,
                 streaming)
-            : RestClient.GetObjectsAsync(
+            : RestClient.EnumerateElements(
                 uri,
                 queryParameters,
                 cancellationToken);

@@ -39,8 +39,8 @@ namespace WELVORO.Massive
                 // starting at its end, is not counted for that day.
                 var tickersForDay = effectiveCoverage
                     .Where(pair =>
-                        pair.Value.FromUtc < dayWindow.endUtc &&
-                        dayWindow.startUtc < pair.Value.ToUtc)
+                        pair.Value.FromUtc < dayWindow.ToUtc &&
+                        dayWindow.FromUtc < pair.Value.ToUtc)
                     .Select(static pair => pair.Key)
                     .ToHashSet(StringComparer.Ordinal);
 
@@ -65,8 +65,8 @@ namespace WELVORO.Massive
                     // from the window is pulled back one tick so the next day's start is excluded.
                     var ticksForDay = await GetTradeTicksDetailedAsync(
                         ticker,
-                        symbolCoverage.FromUtc > dayWindow.startUtc ? symbolCoverage.FromUtc : dayWindow.startUtc,
-                        symbolCoverage.ToUtc < dayWindow.endUtc ? symbolCoverage.ToUtc : dayWindow.endUtc.AddTicks(-1),
+                        symbolCoverage.FromUtc > dayWindow.FromUtc ? symbolCoverage.FromUtc : dayWindow.FromUtc,
+                        symbolCoverage.ToUtc < dayWindow.ToUtc ? symbolCoverage.ToUtc : dayWindow.ToUtc.AddTicks(-1),
                         ct,
                         false,
                         false).ConfigureAwait(false);
@@ -109,8 +109,8 @@ namespace WELVORO.Massive
                 var dayWindow = GetDayRange(dayUtc, Messages.bk());
                 var ticksForDay = await GetTradeTicksDetailedAsync(
                     ticker,
-                    fromUtc > dayWindow.startUtc ? fromUtc : dayWindow.startUtc,
-                    toUtc < dayWindow.endUtc ? toUtc : dayWindow.endUtc.AddTicks(-1),
+                    fromUtc > dayWindow.FromUtc ? fromUtc : dayWindow.FromUtc,
+                    toUtc < dayWindow.ToUtc ? toUtc : dayWindow.ToUtc.AddTicks(-1),
                     ct,
                     false,
                     false).ConfigureAwait(false);
@@ -119,7 +119,7 @@ namespace WELVORO.Massive
 
             // Days are fetched in order but sources are mixed, so ticks are sorted by time; the
             // stable sort keeps equal timestamps in arrival order.
-            return ticks.OrderBy(x => x.AtUtc).ToList();
+            return ticks.OrderBy(x => x.TimestampUtc).ToList();
         }
     }
 }

@@ -91,7 +91,7 @@ public sealed partial class MassiveDataService : IDisposable
         return markedCount;
     }
 
-    private static IEnumerable<DateTime> EnumerateDays(DateTime startUtc, DateTime endUtc, string dataset)
+    internal static IEnumerable<DateTime> EnumerateDays(DateTime startUtc, DateTime endUtc, string dataset)
     {
         // Session datasets take the date in market time, so an instant just after UTC midnight can
         // still fall on the previous market day. Both ends are inclusive, and nothing is yielded
@@ -140,9 +140,9 @@ public sealed partial class MassiveDataService : IDisposable
             cancellationToken,
             selections,
             CompressionLevel.SmallestSize,
-            CreateQuoteSink(layouts),
+            null,
             sourceReceipt,
-            null).ConfigureAwait(false);
+            CreateQuoteSink(layouts)).ConfigureAwait(false);
         // Only a complete archive is returned. An incomplete one is disposed before throwing so it
         // is not leaked.
         if (archive.IsAlreadyComplete)

@@ -89,8 +89,8 @@ public sealed partial class MassiveDataService : IDisposable
                 Low: ParseDecimalField(dataValues, lowIndex, MassiveFlatFiles.AggregateLowColumn),
                 Close: ParseDecimalField(dataValues, closeIndex, MassiveFlatFiles.AggregateCloseColumn),
                 Volume: ParseDecimalField(dataValues, volumeIndex, MassiveFlatFiles.AggregateVolumeColumn),
-                VolumeWeightedAveragePrice: null,
-                ExpectedTicks: ParseNonNegativeInt64Field(dataValues, transactionsIndex));
+                VolumeWeightedPrice: null,
+                TradeCount: ParseNonNegativeInt64Field(dataValues, transactionsIndex));
             WELVORO.Core.MarketData.ProviderMarketDataValidation.RequireValidBar(
                 nameof(MassiveDataService),
                 bar.TimestampUtc,

@@ -12,7 +12,7 @@ namespace WELVORO.Massive;
 
 public sealed partial class MassiveDataService : IDisposable
 {
-    private static IEnumerable<string> EnumerateCalendarDateTexts(DateTime date)
+    internal static IEnumerable<string> EnumerateCalendarDateTexts(DateTime date)
     {
         string invariantText = date.ToString(Resources.Messages.W(), CultureInfo.InvariantCulture);
         yield return invariantText;
@@ -52,7 +52,7 @@ public sealed partial class MassiveDataService : IDisposable
         // preserved if the archive is rewritten.
         IReadOnlyList<MarketDataCoverageReceipt> receipts = MarketDataCoverage.Read(archivePath, identity, null);
 
-        if (await session.Archive.A(cancellationToken).ConfigureAwait(false))
+        if (await session.Archive.CompleteAsync(cancellationToken).ConfigureAwait(false))
         {
             await MarketDataCoverage.PreserveAfterArchiveRewriteAsync(archivePath, identity, receipts, cancellationToken, null).ConfigureAwait(false);
         }
@@ -71,7 +71,7 @@ public sealed partial class MassiveDataService : IDisposable
         CompactTradeArchive.Manifest manifest = request.Manifest;
         ArchiveBlock committedReceipt = new ArchiveBlock(1, label, day, manifest.Symbol, manifest.SourceObjectKey, manifest.Generation, manifest.SourceOrdinalBasis, manifest.Records, request.Scopes);
 
-        MassiveMarketArchiveReceipt receipt = await A<ArchiveBlock>(
+        MassiveMarketArchiveReceipt receipt = await CreateReceiptAsync<ArchiveBlock>(
             Path.Combine(archivePath, manifest.Symbol),
             Resources.Messages.NB(),
             manifest.SourceObjectKey,
@@ -88,7 +88,7 @@ public sealed partial class MassiveDataService : IDisposable
         // receipt's hash and record count.
         manifest.SourceSha256 = receipt.Sha256;
         manifest.SourceRecords = manifest.Records;
-        await CompactTradeArchive.PublishAsync(request.Directory, manifest, cancellationToken).ConfigureAwait(false);
+        await CompactTradeArchive.SaveAsync(manifest, request.Directory, cancellationToken).ConfigureAwait(false);
 
         string filePath = Path.Combine(request.Directory, manifest.Generation + Resources.Messages.Kh());
         // The file is read back after publishing so that its hash covers the bytes as written.

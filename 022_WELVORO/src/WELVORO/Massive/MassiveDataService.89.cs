@@ -101,7 +101,7 @@ namespace WELVORO.Massive
                 cancellationToken.ThrowIfCancellationRequested();
                 try
                 {
-                    await DownloadCorporateActionsAsync(ticker, cancellationToken).ConfigureAwait(false);
+                    await GetCorporateActionsSnapshotAsync(ticker, cancellationToken).ConfigureAwait(false);
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
                 {

@@ -66,8 +66,8 @@ namespace WELVORO.Massive
                         manifest.Generation = Guid.NewGuid().ToString(Messages.gw());
                         manifest.UnverifiedSelectionWindows = remaining;
                         var repairPath = Path.GetDirectoryName(archivePath)!;
-                        await WELVORO.Data.Loading.CompactTradeArchive.PublishAsync(
-                            repairPath, manifest, centralAdmissionGate).ConfigureAwait(false);
+                        await WELVORO.Data.Loading.CompactTradeArchive.SaveAsync(manifest, 
+                            repairPath, centralAdmissionGate).ConfigureAwait(false);
                         var repairListPath = Path.Combine(repairPath, manifest.Generation + Messages.Kh());
                         var repairListBytes = await File.ReadAllBytesAsync(repairListPath, centralAdmissionGate)
                             .ConfigureAwait(false);

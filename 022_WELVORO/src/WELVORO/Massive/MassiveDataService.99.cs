@@ -119,7 +119,7 @@ public sealed partial class MassiveDataService : IDisposable
             recibo.LastNs = recibo.LastNs.HasValue ? Math.Max(recibo.LastNs.Value, timestamp) : timestamp;
         }
 
-        await gzip.A(c).ConfigureAwait(false);
+        await gzip.CompleteAsync(c).ConfigureAwait(false);
 
         recibo.Sha256 = hashing.Sha256;
         recibo.GzipValidationPolicy = Messages.bl();

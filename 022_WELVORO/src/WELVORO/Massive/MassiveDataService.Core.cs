@@ -24,13 +24,13 @@ public sealed partial class MassiveDataService
             cancellationToken.ThrowIfCancellationRequested();
             // Resolution sits outside the try, so a failure here ends the whole call instead of
             // being recorded for one symbol.
-            var normalized = TradingVenueSymbolResolver.ResolveForDataFeed(symbol, _asyncBroker.BrokerType);
+            var normalized = TradingVenueSymbolResolver.ResolveForDataFeed(symbol, TradingVenueIds.Massive);
 
             try
             {
                 if (request.RefreshCorporateActions)
                 {
-                    await DownloadCorporateActionsAsync(normalized.Ticker, cancellationToken)
+                    await GetCorporateActionsSnapshotAsync(normalized.Ticker, cancellationToken)
                         .ConfigureAwait(false);
                 }
 
@@ -92,7 +92,7 @@ public sealed partial class MassiveDataService
 
                     var coverage = symbolsForDay.ToDictionary(
                         p => p.Symbol.Ticker,
-                        p => GetCoverageRange(request.Timeframe, day, day),
+                        p => GetCoverageRange(ToTimeframe(request.Resolution), day, day),
                         StringComparer.Ordinal);
 
                     var dayFuture = Task.Run(async () =>

@@ -22,7 +22,7 @@ public sealed partial class MassiveDataService
     /// <summary>
     /// Stream all tickers for a given AsOf and write a deterministic, reproducible snapshot.
     /// </summary>
-    public async Task<MassiveUniverseSnapshotResult> CreateUniverseSnapshotAsync(
+    public async Task<MassiveUniverseSnapshotResult> DownloadUniverseSnapshotAsync(
         DateOnly asOf,
         CancellationToken ct = default)
     {
@@ -42,9 +42,9 @@ public sealed partial class MassiveDataService
         {
             var active = passes[passIdx];
 
-            await foreach (var el in RestClient.GetPagedResultsAsync(
+            await foreach (var el in RestClient.EnumerateElements(
                                path: "/v3/reference/tickers",
-                               queryParams: new Dictionary<string, string>
+                               query: new Dictionary<string, string>
                                {
                                    ["market"] = "stocks",
                                    ["locale"] = "us",
@@ -73,14 +73,14 @@ public sealed partial class MassiveDataService
                 // The element is cloned so the record stays valid after the pager moves past its
                 // page.
                 var record = new MassiveHistoricalTicker(
-                    ticker,
-                    ReadOptionalString(el, "share_class_figi", ticker),
-                    ReadOptionalString(el, "composite_figi", ticker),
-                    recordActive,
-                    ReadOptionalString(el, "cik", ticker),
-                    ReadOptionalString(el, "type", ticker),
-                    ReadOptionalString(el, "delisted_utc", ticker),
-                    el.Clone());
+                    Ticker: ticker,
+                    ShareClassFigi: ReadOptionalString(el, "share_class_figi", ticker),
+                    CompositeFigi: ReadOptionalString(el, "composite_figi", ticker),
+                    Active: recordActive,
+                    Cik: ReadOptionalString(el, "cik", ticker),
+                    Type: ReadOptionalString(el, "type", ticker),
+                    Name: ReadOptionalString(el, "name", ticker),
+                    ProviderRecord: el.Clone());
 
                 // Serializing the fields as a JSON array keeps nulls and embedded separators from
                 // making two different identities share a key. Type and the active flag are part
@@ -126,8 +126,8 @@ public sealed partial class MassiveDataService
 
         var snapshot = new MassiveUniverseSnapshot(
             SchemaVersion: 1,
-            AsOf: asOf,
-            WrittenAtUtc: DateTime.UtcNow,
+            AsOfDate: asOf,
+            FetchedAtUtc: DateTime.UtcNow,
             Tickers: sorted);
 
         // Write snapshot
@@ -147,8 +147,8 @@ public sealed partial class MassiveDataService
                     WELVOROBrotliCodec.CompressionLevel.Maximum,
                     leaveOpen: false);
 
-                // Only the sorted ticker records are passed to the writer; SchemaVersion, AsOf and
-                // WrittenAtUtc are not.
+                // Only the sorted ticker records are passed to the writer; SchemaVersion, AsOfDate and
+                // FetchedAtUtc are not.
                 await JsonFileIO.WriteJsonlAsync(brotli, snapshot.Tickers, token).ConfigureAwait(false);
             },
             cancellationToken: ct).ConfigureAwait(false);

@@ -8,152 +8,22 @@ namespace WELVORO.Massive;
 public sealed partial class MassiveDataService
 {
     /// <summary>
-    /// Every argument is copied into the state before Start. Start runs the body synchronously up
-    /// to its first incomplete await. The returned task completes or faults when that body ends.
+    /// The local archive manifest of a symbol's day as stored, complete or not; null when none
+    /// is stored.
     /// </summary>
-    [AsyncStateMachine(typeof(DownloadArchiveState))]
-    internal Task<MassiveQuoteArchive.ArchiveManifest> DownloadQuoteArchive(string symbol, DateTime fromDate, string prefix, DateTime endDate, DateTime anchorDate, bool isFinal, CancellationToken cancellationToken)
+    private async Task<MassiveQuoteArchive.ArchiveManifest?> ImportArchiveAsync(string root, string key, DateTime date, CancellationToken cancellationToken)
     {
-        DownloadArchiveState state = default;
-        state.Builder = AsyncTaskMethodBuilder<MassiveQuoteArchive.ArchiveManifest>.Create();
-        state.Owner = this;
-        state.Symbol13 = symbol;
-        state.FromDate = fromDate;
-        state.Prefix = prefix;
-        state.EndDate = endDate;
-        state.AnchorDate = anchorDate;
-        state.IsFinal = isFinal;
-        state.CancelToken = cancellationToken;
-        // A state of -1 marks the machine as not yet started. The other wrappers here follow the
-        // same pattern.
-        state.State = -1;
-        state.Builder.Start(ref state);
-        return state.Builder.Task;
+        string manifestPath = Path.Combine(MassiveQuoteArchive.BuildArchivePath(root, key, date), Resources.Messages.ManifestFileName());
+        return File.Exists(manifestPath)
+            ? await MassiveQuoteArchive.LoadManifestAsync(manifestPath, key, date, false, cancellationToken).ConfigureAwait(false)
+            : null;
     }
-    [AsyncStateMachine(typeof(ArchiveFetchStateMachine))]
-    private Task<MassiveQuoteArchive.ArchiveManifest> ImportArchiveAsync(string root, string key, DateTime date, CancellationToken cancellationToken)
-    {
-        ArchiveFetchStateMachine state = default;
-        state.Builder = AsyncTaskMethodBuilder<MassiveQuoteArchive.ArchiveManifest>.Create();
-        state.Owner = this;
-        state.Root = root;
-        state.Key = key;
-        state.Date = date;
-        state.Token = cancellationToken;
-        state.State = -1;
-        state.Builder.Start(ref state);
-        return state.Builder.Task;
-    }
-    [AsyncStateMachine(typeof(LoadSeriesStateMachine))]
-    private Task<MassiveQuoteArchive.ArchiveManifest> VerifyArchiveAsync(string directory, string archiveFolder, MassiveQuoteArchive.ArchiveManifest manifest, CancellationToken cancellationToken)
-    {
-        LoadSeriesStateMachine state = default;
-        state.Builder = AsyncTaskMethodBuilder<MassiveQuoteArchive.ArchiveManifest>.Create();
-        state.Owner = this;
-        state.Directory3 = directory;
-        state.ArchiveFolder = archiveFolder;
-        state.Manifest6 = manifest;
-        state.CancelToken = cancellationToken;
-        state.State = -1;
-        state.Builder.Start(ref state);
-        return state.Builder.Task;
-    }
-    [AsyncStateMachine(typeof(ArchiveWriteStateMachine))]
-    private Task<MassiveQuoteArchive.ArchiveManifest> SaveQuoteArchiveAsync(string key, DateTime timestamp, string filePath, MassiveQuoteStorageMode storageMode, IReadOnlyList<(DateTime Start, DateTime End)> unavailable, Func<MassiveQuoteArchive.ArchiveManifest, bool> filter, CancellationToken cancellationToken)
-    {
-        ArchiveWriteStateMachine state = default;
-        state.Builder = AsyncTaskMethodBuilder<MassiveQuoteArchive.ArchiveManifest>.Create();
-        state.Service = this;
-        state.Key = key;
-        state.Timestamp = timestamp;
-        state.FilePath = filePath;
-        state.StorageMode = storageMode;
-        state.Ranges = unavailable;
-        state.Filter = filter;
-        state.CancellationToken = cancellationToken;
-        state.State = -1;
-        state.Builder.Start(ref state);
-        return state.Builder.Task;
-    }
-    [AsyncStateMachine(typeof(ArchiveBuildStateMachine2))]
-    internal Task<ArchiveProof> StreamQuoteTicksAsync(string symbol, IReadOnlyList<(DateTime Start, DateTime End)> scopes, Func<MassiveQuoteTick, Task> onTick, CancellationToken cancellationToken)
-    {
-        ArchiveBuildStateMachine2 state = default;
-        state.Builder = AsyncTaskMethodBuilder<ArchiveProof>.Create();
-        state.Owner = this;
-        state.Symbol4 = symbol;
-        state.DateRanges = scopes;
-        state.OnTick = onTick;
-        state.Cancel = cancellationToken;
-        // StepIndex plays the role State has in the other wrappers, and -1 marks the start.
-        state.StepIndex = -1;
-        state.Builder.Start(ref state);
-        return state.Builder.Task;
-    }
-    [AsyncStateMachine(typeof(ArchiveProofWriter))]
-    private static Task PersistQuoteCacheAsync(string directory, ArchiveProof proof, CancellationToken cancellationToken)
-    {
-        ArchiveProofWriter state = default;
-        state.Builder = AsyncTaskMethodBuilder.Create();
-        state.Directory4 = directory;
-        state.Proof = proof;
-        state.Token = cancellationToken;
-        state.State = -1;
-        state.Builder.Start(ref state);
-        return state.Builder.Task;
-    }
-    [AsyncStateMachine(typeof(FindMissingRangesState))]
-    private Task<IReadOnlyList<(DateTime Start, DateTime End)>> FindMissingRangesAsync(string key, DateTime fromUtc, DateTime toUtc, CancellationToken cancellationToken)
-    {
-        FindMissingRangesState state = default;
-        state.Builder = AsyncTaskMethodBuilder<IReadOnlyList<(DateTime Start, DateTime End)>>.Create();
-        state.Service = this;
-        state.Key = key;
-        state.EndDay = fromUtc;
-        state.FromUtc2 = toUtc;
-        state.CancelToken = cancellationToken;
-        state.State = -1;
-        state.Builder.Start(ref state);
-        return state.Builder.Task;
-    }
-    [AsyncStateMachine(typeof(BuildArchiveNameStateMachine))]
-    internal Task<string> GetDownloadLinkAsync(string archiveName, DateTime fromUtc, DateTime toUtc, CancellationToken cancellationToken)
-    {
-        BuildArchiveNameStateMachine state = default;
-        state.Builder = AsyncTaskMethodBuilder<string>.Create();
-        state.Owner = this;
-        state.ArchiveName = archiveName;
-        state.EndTime = fromUtc;
-        state.StartTime = toUtc;
-        state.CancelToken = cancellationToken;
-        state.State = -1;
-        state.Builder.Start(ref state);
-        return state.Builder.Task;
-    }
-    [AsyncStateMachine(typeof(CohortFileLoader))]
-    private Task<IReadOnlyList<MassiveArchiveSecurityWindow>> GetSecurityWindowsAsync(string archiveRoot, CancellationToken cancellationToken)
-    {
-        CohortFileLoader state = default;
-        state.Builder = AsyncTaskMethodBuilder<IReadOnlyList<MassiveArchiveSecurityWindow>>.Create();
-        state.Service = this;
-        state.ArchiveRoot = archiveRoot;
-        state.CancelToken = cancellationToken;
-        state.State = -1;
-        state.Builder.Start(ref state);
-        return state.Builder.Task;
-    }
-    [AsyncStateMachine(typeof(AvailableWindowsState))]
-    internal Task<IReadOnlyList<(DateTime Start, DateTime End)>> GetAvailableWindowsAsync(string symbol, CancellationToken cancellationToken)
-    {
-        AvailableWindowsState state = default;
-        state.Builder = AsyncTaskMethodBuilder<IReadOnlyList<(DateTime Start, DateTime End)>>.Create();
-        state.Service = this;
-        state.Symbol11 = symbol;
-        state.Token = cancellationToken;
-        state.State = -1;
-        state.Builder.Start(ref state);
-        return state.Builder.Task;
-    }
+    /// <summary>
+    /// Why the provider has no data for a symbol in a span, or null; the same question that
+    /// GetProviderUnavailableDescriptionAsync answers.
+    /// </summary>
+    internal Task<string> GetDownloadLinkAsync(string archiveName, DateTime fromUtc, DateTime toUtc, CancellationToken cancellationToken) =>
+        GetProviderUnavailableDescriptionAsync(archiveName, fromUtc, toUtc, cancellationToken);
     /// <summary>
     /// Windows from both inputs are pooled, so which list a window came from never matters. Windows
     /// whose start is not before their end are dropped. The rest are sorted by start and folded

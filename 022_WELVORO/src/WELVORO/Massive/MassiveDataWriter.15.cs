@@ -35,9 +35,9 @@ public sealed partial class MassiveDataWriter
       {
          AmmbHeader header = AmmbHeaderReader.Read(path);
          BinaryBarReader.BarType recordType = header.RecordType;
-         bool supported = recordType is BinaryBarReader.BarType.Legacy
-            or BinaryBarReader.BarType.Massive
-            or BinaryBarReader.BarType.MassiveWide;
+         bool supported = recordType is BinaryBarReader.BarType.Trade
+            or BinaryBarReader.BarType.TradeBarWithCount
+            or BinaryBarReader.BarType.TradeBarWithExactMetadata;
          if (!supported)
             throw CreateFormatException(path, rr.vt.oL());
 
@@ -101,7 +101,7 @@ public sealed partial class MassiveDataWriter
          throw new InvalidDataException(rr.vt.oM());
 
       writer.HeaderFlags = LookupTable[writer.PriceScaleExponent];
-      writer.BarKind = writer.HasTradeCounts ? BinaryBarReader.BarType.MassiveWide : BinaryBarReader.BarType.Massive;
+      writer.BarKind = writer.HasTradeCounts ? BinaryBarReader.BarType.TradeBarWithExactMetadata : BinaryBarReader.BarType.TradeBarWithCount;
       string headerText = writer.Timeframe == NativeAmmbTimeframeType.Daily ? rr.vt.Fd() : rr.vt.aR();
       writer.Payload = Encoding.UTF8.GetBytes(headerText);
       await AmmbAtomicFileWriter.WriteAsync(path, writer.WriteAsync, onFileWritten, cancellationToken).ConfigureAwait(false);

@@ -69,6 +69,10 @@ public sealed partial class MassiveDataWriter
         _ => "other"
     };
 
+    /// <summary>The archive file of one ticker in one resolution folder.</summary>
+    internal string GetArchivePath(string ticker, AssetClass assetClass, string resolutionFolder) =>
+        Path.Combine(dataFolder, GetAssetClassFolder(assetClass), Resources.Messages.bg(), resolutionFolder, ticker.ToLowerInvariant() + Resources.Messages.bS());
+
     public Task WriteSourceBarsAsync(string ticker, AssetClass assetClass, WELVORO.Core.Models.Timeframe timeframe,
         IEnumerable<MassiveAggregateBar> bars, CancellationToken token = default)
         => WriteSourceBarsCore(ticker, assetClass, timeframe, bars, null, token);
@@ -123,13 +127,13 @@ public sealed partial class MassiveDataWriter
             // Without a cached file there is nothing to compare, so this returns false.
             if (!File.Exists(path)) return false;
             var header = AmmbHeaderReader.Read(path);
-            // A quantity scale other than 1, a price divisor other than 10000 or a ProviderBar
+            // A quantity scale other than 1, a price divisor other than 10000 or a wide (exact-metadata)
             // record type each make this return true.
             if (ReadQuantityScale(path) != 1L
                 || header.PriceDivisor != 10000u
-                || header.RecordType == BinaryBarReader.BarType.ProviderBar)
+                || header.RecordType == BinaryBarReader.BarType.TradeBarWithExactMetadata)
                 return true;
-            return scan.HasWritten && header.RecordType == BinaryBarReader.BarType.OhlcvMinute;
+            return scan.HasWritten && header.RecordType == BinaryBarReader.BarType.TradeBarWithCount;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

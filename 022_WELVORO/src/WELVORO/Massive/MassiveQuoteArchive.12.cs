@@ -14,7 +14,7 @@ namespace WELVORO.Massive;
 
 public static partial class MassiveQuoteArchive
 {
-    private static async Task<ArchiveBlock> CompressQuoteBlockAsync(string directory, ArchiveManifest manifest, IReadOnlyList<MassiveQuoteTick> ticks, CancellationToken cancellationToken, CompressionLevel compressionLevel)
+    internal static async Task<ArchiveBlock> CompressQuoteBlockAsync(string directory, ArchiveManifest manifest, IReadOnlyList<MassiveQuoteTick> ticks, CancellationToken cancellationToken, CompressionLevel compressionLevel)
     {
         // Rejects manifests written under another eligibility policy and blocks of more than 50000
         // ticks.

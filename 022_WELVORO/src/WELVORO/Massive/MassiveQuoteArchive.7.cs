@@ -26,7 +26,7 @@ public static partial class MassiveQuoteArchive
         return path;
     }
 
-    private static async Task WriteManifestAsync(string directory, ArchiveManifest manifest, bool finalized, CancellationToken cancellationToken)
+    internal static async Task WriteManifestAsync(string directory, ArchiveManifest manifest, bool finalized, CancellationToken cancellationToken)
     {
         string path = Path.Combine(directory, Resources.Messages.KP());
         // An existing manifest must load and its digest must be computed before it is replaced. A

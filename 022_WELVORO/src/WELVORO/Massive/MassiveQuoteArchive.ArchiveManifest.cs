@@ -6,6 +6,9 @@ namespace WELVORO.Massive;
 
 public static partial class MassiveQuoteArchive
 {
+    /// <summary>Ticks asked for in one REST page, and held in one stored block.</summary>
+    internal const int PageSize = 50000;
+
     /// <summary>
     /// The manifest of one symbol's UTC-day quote archive: its window, storage schema, the blocks
     /// written so far and the sources they came from. Complete, ContentSha256 and ManifestBytes
@@ -25,6 +28,13 @@ public static partial class MassiveQuoteArchive
         public bool Complete { get; set; }
         public List<ArchiveBlock> Blocks { get; set; } = [];
         public List<SourceReceipt> Sources { get; set; } = [];
+        public string? SourceObjectKey { get; set; }
+        public string? SourceSha256 { get; set; }
+        /// <summary>Where a partial REST source left off; null once the source is exhausted.</summary>
+        public string? NextPageUrl { get; set; }
+        /// <summary>For a derived (execution-core) archive: the manifest it was made from.</summary>
+        public string? DerivedFromManifestSha256 { get; set; }
+        public string? DerivedFromManifestFile { get; set; }
         /// <summary>The SHA-256 of the stored manifest bytes; set on load and write, never stored.</summary>
         [JsonIgnore] public string? ContentSha256 { get; set; }
         [JsonIgnore] public long ManifestBytes { get; set; }
@@ -66,6 +76,12 @@ public static partial class MassiveQuoteArchive
         public long LastRecordOrdinal { get; set; }
         public string? SourceObjectKey { get; set; }
         public string? SourceSha256 { get; set; }
+        public string? Transport { get; set; }
+        public DateTime? CoverageStartUtc { get; set; }
+        public DateTime? CoverageEndUtc { get; set; }
+        /// <summary>The block's first and last record positions in its source object.</summary>
+        public long? SourceFirstRecordOrdinal { get; set; }
+        public long? SourceLastRecordOrdinal { get; set; }
     }
 
     /// <summary>The provider object an archive's records were taken from, and what it covers.</summary>

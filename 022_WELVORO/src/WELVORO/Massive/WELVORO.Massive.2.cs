@@ -41,8 +41,7 @@ namespace WELVORO.Massive
                     return false;
                 }
 
-                string error = null!;
-                if (!AmmbFileIntegrity.ValidatePhysicalIntegrity(activePath, ref error))
+                if (!AmmbFileIntegrity.ValidatePhysicalIntegrity(activePath, out string? error))
                 {
                     throw new InvalidDataException($"{Resources.Messages.rJ()}{activePath}{Resources.Messages.Dq()}{error}{Resources.Messages.X()}");
                 }
