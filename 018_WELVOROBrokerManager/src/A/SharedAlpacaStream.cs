@@ -150,9 +150,9 @@ internal sealed class SharedAlpacaStream(
                 try
                 {
                     if (failedSpots.Length > 0)
-                        Client.A(failedSpots).GetAwaiter().GetResult();
+                        Client.SubscribeSymbolsAsync(failedSpots).GetAwaiter().GetResult();
                     if (failedMinuteBars.Length > 0)
-                        Client.a(failedMinuteBars).GetAwaiter().GetResult();
+                        Client.UnsubscribeSymbolsAsync(failedMinuteBars).GetAwaiter().GetResult();
                     Client.ConnectMarketDataAsync(CancellationToken.None).GetAwaiter().GetResult();
                 }
                 catch (Exception ex)

@@ -53,7 +53,7 @@ public sealed partial class AlpacaClient
         RaiseMarketDataFault(fault);
     }
 
-    internal MarketDataHealth BuildSnapshot(IReadOnlyCollection<long> quoteSymbolIds, IReadOnlyCollection<long> barSymbolIds)
+    internal AlpacaMarketDataSnapshot BuildSnapshot(IReadOnlyCollection<long> quoteSymbolIds, IReadOnlyCollection<long> barSymbolIds)
     {
         lock (depthLock)
         {
@@ -69,9 +69,15 @@ public sealed partial class AlpacaClient
             .Select(
             GetMarketDataFault)
             .ToArray();
-            return new MarketDataHealth(ready, lastFault, faults);
+            return new AlpacaMarketDataSnapshot(ready, lastFault, faults);
         }
     }
+
+    /// <summary>
+    /// The relay's asynchronous form of BuildSnapshot: quote-stream ids first, then minute-bar ids.
+    /// </summary>
+    internal Task<AlpacaMarketDataSnapshot?> GetMarketSnapshotAsync(long[] quoteSymbolIds, long[] barSymbolIds)
+        => Task.FromResult<AlpacaMarketDataSnapshot?>(BuildSnapshot(quoteSymbolIds, barSymbolIds));
 
     private void RaiseMinuteBar(LiveBrokerMinuteBar bar)
     {

@@ -27,5 +27,5 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     /// </summary>
     private readonly record struct ExitPlan(ProtectionLevels State, IReadOnlyList<OrderSnapshot> ManagedRootOrders, bool HasUnmanagedProtection, bool HasAmbiguousProtection);
 
-    internal sealed partial record MarketDataHealth(bool Ready, LiveBrokerMarketDataFault TerminalFault, IReadOnlyList<LiveBrokerMarketDataFault> BarFaults);
+    internal sealed partial record AlpacaMarketDataSnapshot(bool Ready, LiveBrokerMarketDataFault TerminalFault, IReadOnlyList<LiveBrokerMarketDataFault> BarFaults);
 }

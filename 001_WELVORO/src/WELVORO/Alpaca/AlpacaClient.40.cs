@@ -23,13 +23,13 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     ILiveBrokerOwnedExitOrderProbe,
     ILiveBrokerProtectionResizePolicy
 {
-    internal sealed partial record MarketDataHealth : IEquatable<MarketDataHealth>
+    internal sealed partial record AlpacaMarketDataSnapshot : IEquatable<AlpacaMarketDataSnapshot>
     {
         /// <summary>
         /// BarFaults is compared by list reference. Two health values with equal faults in
         /// different lists are unequal.
         /// </summary>
-        public bool Equals(MarketDataHealth? other)
+        public bool Equals(AlpacaMarketDataSnapshot? other)
             => ReferenceEquals(this, other) ||
                other is not null &&
                EqualityContract == other.EqualityContract &&
@@ -37,7 +37,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
                EqualityComparer<LiveBrokerMarketDataFault>.Default.Equals(TerminalFault, other.TerminalFault) &&
                EqualityComparer<IReadOnlyList<LiveBrokerMarketDataFault>>.Default.Equals(BarFaults, other.BarFaults);
 
-        private MarketDataHealth(MarketDataHealth original)
+        private AlpacaMarketDataSnapshot(AlpacaMarketDataSnapshot original)
         {
             Ready = original.Ready;
             TerminalFault = original.TerminalFault;

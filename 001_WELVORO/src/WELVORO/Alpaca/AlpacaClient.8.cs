@@ -94,7 +94,7 @@ public sealed partial class AlpacaClient : WELVORO.Core.LiveBroker.ILiveBrokerRe
     /// here differs. Non-positive ids, ids this instance already holds, the same instance, and ids
     /// the source does not know all pass.
     /// </summary>
-    internal void VerifyPositionOwnership(AlpacaClient source, long positionId)
+    internal void CacheSymbolReference(AlpacaClient source, long positionId)
     {
         if (positionId <= 0)
         {
