@@ -124,10 +124,10 @@ public sealed class BrokerRelayTests : IAsyncLifetime
         return (await http.GetFromJsonAsync("/metrics", BrokerManagerJsonSerializerContext.Default.BrokerRelayMetricsResponse))!;
     }
 
-    private static Task SendTextAsync(WebSocket socket, string text) =>
+    internal static Task SendTextAsync(WebSocket socket, string text) =>
         socket.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, CancellationToken.None);
 
-    private static async Task<string> ReceiveTextAsync(WebSocket socket)
+    internal static async Task<string> ReceiveTextAsync(WebSocket socket)
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
         var buffer = new byte[64 * 1024];
@@ -144,7 +144,7 @@ public sealed class BrokerRelayTests : IAsyncLifetime
         return Encoding.UTF8.GetString(message.ToArray());
     }
 
-    private static async Task WaitUntilAsync(Func<Task<bool>> condition)
+    internal static async Task WaitUntilAsync(Func<Task<bool>> condition)
     {
         for (var attempt = 0; attempt < 100 && !await condition(); attempt++)
             await Task.Delay(50);
