@@ -159,43 +159,56 @@ public sealed partial class BrokerRelayService
     {
         var provider = TradingVenueIds.TryNormalize(request.ProviderId, out var normalized) ? normalized : request.ProviderId;
         var sharedKey = $"{provider}:{request.AccountId}:{(request.IsDemo ? "demo" : "live")}:{(request.MarketDataOnly ? "data" : "trading")}";
-        await connectAttemptLimiter.WaitAsync(ct);
-        SharedBrokerConnection connection;
+        // One lock a shared key: a connect joins or builds the connection and registers its lease
+        // while no release of the same key can close it.
+        var keyLock = replacementLocks.GetOrAdd(sharedKey, _ => new SemaphoreSlim(1, 1));
+        await keyLock.WaitAsync(ct);
+        SharedBrokerConnection? connection;
+        string leaseId;
         try
         {
-            if (!connections.TryGetValue(sharedKey, out connection!))
+            if (!connections.TryGetValue(sharedKey, out connection))
             {
-                var upstream = upstreamFactory.Create(request);
+                await connectAttemptLimiter.WaitAsync(ct);
+                IRelayUpstreamClient upstream;
                 try
                 {
-                    if (request.MarketDataOnly)
-                        await upstream.ConnectMarketDataAsync(ct);
-                    else
-                        await upstream.ConnectAsync(ct);
+                    upstream = upstreamFactory.Create(request);
+                    try
+                    {
+                        if (request.MarketDataOnly)
+                            await upstream.ConnectMarketDataAsync(ct);
+                        else
+                            await upstream.ConnectAsync(ct);
+                    }
+                    catch
+                    {
+                        upstream.Dispose();
+                        throw;
+                    }
                 }
-                catch
+                finally
                 {
-                    upstream.Dispose();
-                    throw;
+                    connectAttemptLimiter.Release();
                 }
-                connection = new SharedBrokerConnection(request, sharedKey, upstream);
-                upstream.SpotEventReceived += (_, spot) => connection.UpstreamEvents.Writer.TryWrite(ToEvent(LiveBrokerEvents.Spot, sharedKey, spot));
-                upstream.ExecutionEventReceived += (_, execution) => connection.UpstreamEvents.Writer.TryWrite(ToEvent(LiveBrokerEvents.Execution, sharedKey, execution));
-                upstream.OrderErrorEventReceived += (_, orderError) => connection.UpstreamEvents.Writer.TryWrite(ToEvent(LiveBrokerEvents.OrderError, sharedKey, orderError));
-                connections[sharedKey] = connection;
-                _ = Task.Run(() => PumpUpstreamEventsAsync(connection));
+                var created = connection = new SharedBrokerConnection(request, sharedKey, upstream);
+                upstream.SpotEventReceived += (_, spot) => created.UpstreamEvents.Writer.TryWrite(ToEvent(LiveBrokerEvents.Spot, sharedKey, spot));
+                upstream.ExecutionEventReceived += (_, execution) => created.UpstreamEvents.Writer.TryWrite(ToEvent(LiveBrokerEvents.Execution, sharedKey, execution));
+                upstream.OrderErrorEventReceived += (_, orderError) => created.UpstreamEvents.Writer.TryWrite(ToEvent(LiveBrokerEvents.OrderError, sharedKey, orderError));
+                connections[sharedKey] = created;
+                _ = Task.Run(() => PumpUpstreamEventsAsync(created));
             }
+
+            leaseId = "lease-" + Interlocked.Increment(ref sessionSequence).ToString(System.Globalization.CultureInfo.InvariantCulture);
+            lock (connection.SyncRoot)
+                connection.LeaseIds.Add(leaseId);
+            leases[leaseId] = new LeaseContext { SharedKey = sharedKey, Client = client };
+            client.AddLease(leaseId);
         }
         finally
         {
-            connectAttemptLimiter.Release();
+            keyLock.Release();
         }
-
-        var leaseId = "lease-" + Interlocked.Increment(ref sessionSequence).ToString(System.Globalization.CultureInfo.InvariantCulture);
-        lock (connection.SyncRoot)
-            connection.LeaseIds.Add(leaseId);
-        leases[leaseId] = new LeaseContext { SharedKey = sharedKey, Client = client };
-        client.AddLease(leaseId);
         await LogRelayEventAsync(RelayMonitorEventTypes.LeaseConnected, "Information", "[services] Relay lease created.", client.ConnectionId, leaseId, sharedKey, null, LiveBrokerOperations.Connect, true, null, null, null, null);
         return LiveBrokerJson.SerializeToNode(new LiveBrokerConnectResponse
         {
@@ -345,18 +358,25 @@ public sealed partial class BrokerRelayService
         client.RemoveLease(leaseId);
         if (!leases.TryRemove(leaseId, out var lease) || !connections.TryGetValue(lease.SharedKey, out var connection))
             return;
-        bool last;
-        lock (connection.SyncRoot)
+        var keyLock = replacementLocks.GetOrAdd(lease.SharedKey, _ => new SemaphoreSlim(1, 1));
+        await keyLock.WaitAsync();
+        try
         {
-            connection.LeaseIds.Remove(leaseId);
-            connection.SymbolSubscriptionsByLease.Remove(leaseId);
-            connection.MinuteBarSubscriptionsByLease.Remove(leaseId);
-            last = connection.LeaseIds.Count == 0;
+            lock (connection.SyncRoot)
+            {
+                connection.LeaseIds.Remove(leaseId);
+                connection.SymbolSubscriptionsByLease.Remove(leaseId);
+                connection.MinuteBarSubscriptionsByLease.Remove(leaseId);
+            }
+            if (connection.LeaseIds.Count == 0 && connections.TryRemove(lease.SharedKey, out _))
+            {
+                connection.UpstreamEvents.Writer.TryComplete();
+                connection.Upstream.Dispose();
+            }
         }
-        if (last && connections.TryRemove(lease.SharedKey, out _))
+        finally
         {
-            connection.UpstreamEvents.Writer.TryComplete();
-            connection.Upstream.Dispose();
+            keyLock.Release();
         }
         await LogRelayEventAsync(RelayMonitorEventTypes.LeaseDisconnected, "Information", "[services] Relay lease released.", client.ConnectionId, leaseId, lease.SharedKey, null, LiveBrokerOperations.Disconnect, true, null, null, null, null);
     }

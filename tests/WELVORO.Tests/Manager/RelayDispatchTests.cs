@@ -1,11 +1,13 @@
 using System.Net.Http.Json;
 using System.Net.WebSockets;
+using System.Reflection;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using OpenAPI.Net;
 using WELVORO.BrokerManager.Models;
 using WELVORO.BrokerManager.Serialization;
 using WELVORO.BrokerManager.Services;
@@ -19,9 +21,11 @@ namespace WELVORO.Tests.Manager;
 /// The relay's request dispatch over the simulated venue's upstream factory, mapped as the
 /// manager's Program maps it.
 /// </summary>
-public sealed class RelayDispatchTests : IAsyncLifetime
+public sealed class RelayDispatchTests : IAsyncLifetime, IRelayUpstreamClientFactory
 {
     private WebApplication app = null!;
+    private SimulatedRelayUpstreamClientFactory simulatedFactory = null!;
+    private readonly List<string> upstreamCalls = [];
     private ClientWebSocket client = null!;
     private int requestNumber;
 
@@ -30,10 +34,11 @@ public sealed class RelayDispatchTests : IAsyncLifetime
         var builder = WebApplication.CreateBuilder();
         builder.WebHost.UseUrls("http://127.0.0.1:0");
         builder.Logging.ClearProviders();
-        builder.Services.AddSingleton<IRelayUpstreamClientFactory>(sp => new SimulatedRelayUpstreamClientFactory(sp.GetRequiredService<ILoggerFactory>()));
+        builder.Services.AddSingleton<IRelayUpstreamClientFactory>(this);
         builder.Services.AddSingleton<BrokerRelayService>();
         builder.Services.AddSingleton<RelayMonitorService>();
         app = builder.Build();
+        simulatedFactory = new SimulatedRelayUpstreamClientFactory(app.Services.GetRequiredService<ILoggerFactory>());
         app.UseWebSockets();
         app.MapGet("/metrics", (BrokerRelayService relay, RelayMonitorService monitor) => Results.Json(
             BrokerRelayMetricsResponse.Create(relay, monitor),
@@ -45,9 +50,22 @@ public sealed class RelayDispatchTests : IAsyncLifetime
             await relay.RunSessionAsync(session, context.RequestAborted);
         });
         await app.StartAsync();
-        client = new ClientWebSocket();
-        await client.ConnectAsync(new Uri(new UriBuilder(app.Urls.First()) { Scheme = "ws", Path = "/ws" }.Uri.ToString()), CancellationToken.None);
+        client = await ConnectClientAsync();
     }
+
+    private async Task<ClientWebSocket> ConnectClientAsync()
+    {
+        var socket = new ClientWebSocket();
+        await socket.ConnectAsync(new UriBuilder(app.Urls.First()) { Scheme = "ws", Path = "/ws" }.Uri, CancellationToken.None);
+        return socket;
+    }
+
+    /// <summary>
+    /// Venue "recording" gets an upstream that records its calls and echoes each order as a fill
+    /// event; every other venue goes to the manager's simulated venue factory.
+    /// </summary>
+    public IRelayUpstreamClient Create(LiveBrokerConnectRequest request) =>
+        request.ProviderId == "recording" ? RecordingUpstream.Create(upstreamCalls) : simulatedFactory.Create(request);
 
     public async Task DisposeAsync()
     {
@@ -82,17 +100,44 @@ public sealed class RelayDispatchTests : IAsyncLifetime
         Assert.Equal("BROKER_RELAY_OPERATION_NOT_SUPPORTED", (string?)unknown["errorCode"]);
     }
 
-    /// <summary>Sends one request and returns its response, passing over the events between.</summary>
-    private async Task<JsonNode> SendAsync(string operation, string? leaseId, JsonNode? payload)
+    /// <summary>
+    /// Two clients on one account share one upstream: each gets its own lease, an order's fill
+    /// reaches both leases as an event, and the upstream closes with the last lease.
+    /// </summary>
+    [Fact]
+    public async Task LeasesOfOneAccountShareItsUpstreamUntilTheLastLeaves()
     {
+        var connectPayload = LiveBrokerJson.SerializeToNode(new LiveBrokerConnectRequest { ProviderId = "recording", AccountId = 9 });
+        var first = (string)(await SendAsync("connect", null, connectPayload))["payload"]!["leaseId"]!;
+        using var other = await ConnectClientAsync();
+        var second = (string)(await SendAsync("connect", null, connectPayload!.DeepClone(), other))["payload"]!["leaseId"]!;
+        Assert.NotEqual(first, second);
+        Assert.Equal((1, 2), ((await MetricsAsync()).ActiveSharedConnections, (await MetricsAsync()).ActiveLeases));
+
+        var fill = await SendAsync("place_market_order", first, new JsonObject { ["symbolId"] = 1, ["side"] = 1, ["volume"] = 100 });
+        Assert.Equal(ProtoOAExecutionType.OrderFilled, ProtoOAExecutionEvent.Parser.ParseFrom(Convert.FromBase64String((string)fill["payload"]!["dataBase64"]!)).ExecutionType);
+        var otherEvent = JsonNode.Parse(await ReceiveTextAsync(other))!;
+        Assert.Equal(("execution", second), ((string?)otherEvent["eventName"], (string?)otherEvent["leaseId"]));
+
+        Assert.True((bool?)(await SendAsync("disconnect", first, null))["success"]);
+        Assert.DoesNotContain("Dispose", upstreamCalls);
+        await other.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+        await WaitUntilAsync(async () => (await MetricsAsync()).ActiveSharedConnections == 0);
+        Assert.Equal(["ConnectAsync", "PlaceMarketOrderAsync", "Dispose"], upstreamCalls);
+    }
+
+    /// <summary>Sends one request and returns its response, passing over the events between.</summary>
+    private async Task<JsonNode> SendAsync(string operation, string? leaseId, JsonNode? payload, ClientWebSocket? socket = null)
+    {
+        socket ??= client;
         var requestId = "r" + ++requestNumber;
-        await SendTextAsync(client, new JsonObject
+        await SendTextAsync(socket, new JsonObject
         {
             ["type"] = "request", ["requestId"] = requestId, ["operation"] = operation, ["leaseId"] = leaseId, ["payload"] = payload
         }.ToJsonString());
         while (true)
         {
-            var message = JsonNode.Parse(await ReceiveTextAsync(client))!;
+            var message = JsonNode.Parse(await ReceiveTextAsync(socket))!;
             if ((string?)message["type"] == "response" && (string?)message["requestId"] == requestId)
                 return message;
         }
@@ -102,5 +147,39 @@ public sealed class RelayDispatchTests : IAsyncLifetime
     {
         using var http = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
         return (await http.GetFromJsonAsync("/metrics", BrokerManagerJsonSerializerContext.Default.BrokerRelayMetricsResponse))!;
+    }
+
+    /// <summary>An upstream that records the relay's calls to it; an order is answered and raised as a fill.</summary>
+    public class RecordingUpstream : DispatchProxy
+    {
+        private List<string> calls = null!;
+        private EventHandler<ProtoOAExecutionEvent>? executions;
+
+        public static IRelayUpstreamClient Create(List<string> calls)
+        {
+            var upstream = DispatchProxy.Create<IRelayUpstreamClient, RecordingUpstream>();
+            ((RecordingUpstream)(object)upstream).calls = calls;
+            return upstream;
+        }
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+        {
+            switch (method!.Name)
+            {
+                case "add_ExecutionEventReceived":
+                    executions += (EventHandler<ProtoOAExecutionEvent>)args![0]!;
+                    return null;
+                case "PlaceMarketOrderAsync":
+                    var fill = new ProtoOAExecutionEvent { ExecutionType = ProtoOAExecutionType.OrderFilled };
+                    executions?.Invoke(this, fill);
+                    calls.Add(method.Name);
+                    return Task.FromResult(fill);
+                case "ConnectAsync" or "Dispose":
+                    calls.Add(method.Name);
+                    return method.Name == "Dispose" ? null : Task.CompletedTask;
+                default:
+                    return method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
+            }
+        }
     }
 }
