@@ -40,6 +40,7 @@ public partial class Program
         services.AddSingleton<WebSocketHandler>();
         AddPluginServices(services, configuration);
         AddWorkerServices(services);
+        AddLiveServices(services);
 
         // MCP server
         services.AddHttpClient(RestMcpToolAdapter.HttpClientName).ConfigurePrimaryHttpMessageHandler(RestMcpToolAdapter.CreateHttpHandler);
@@ -74,6 +75,7 @@ public partial class Program
         MapAlgorithmHandlers(app);
         MapPluginHandlers(app);
         MapBacktestHandlers(app);
+        MapLiveHandlers(app);
 
         // Companion access, once granted, is published at every start and withdrawn at shutdown.
         app.Lifetime.ApplicationStarted.Register(() =>
@@ -90,6 +92,8 @@ public partial class Program
 
     static partial void AddWorkerServices(IServiceCollection services);
 
+    static partial void AddLiveServices(IServiceCollection services);
+
     // The handlers of partial class Program, mapped in Program.Routes.*.cs; a group whose handlers'
     // files do not compile yet is left out of the build with its routes file, and maps nothing.
     static partial void MapAlgorithmHandlers(WebApplication app);
@@ -97,4 +101,6 @@ public partial class Program
     static partial void MapPluginHandlers(WebApplication app);
 
     static partial void MapBacktestHandlers(WebApplication app);
+
+    static partial void MapLiveHandlers(WebApplication app);
 }

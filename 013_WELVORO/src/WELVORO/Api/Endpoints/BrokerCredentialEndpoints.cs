@@ -36,9 +36,9 @@ public static partial class BrokerCredentialEndpoints
     /// </summary>
     public static IEndpointRouteBuilder MapBrokerCredentialEndpoints(this IEndpointRouteBuilder app)
     {
-        app.MapGet("/credentials", async (IBrokerCredentialService credentials) =>
+        app.MapGet("/credentials", (IBrokerCredentialService credentials) =>
         {
-            var statuses = await credentials.ListAsync();
+            var statuses = new[] { BrokerCredentialProviders.Alpaca, BrokerCredentialProviders.Binance }.SelectMany(credentials.ListProfiles);
             // The status sequence is materialized because the response model holds a list.
             var response = new BrokerCredentialsIndexResponse { Brokers = statuses.ToList() };
             return Results.Json(response, BrokerCredentialApiJsonContext.Default.BrokerCredentialsIndexResponse);
@@ -109,7 +109,7 @@ public static partial class BrokerCredentialEndpoints
     {
         try
         {
-            var status = await credentials.GetStatusAsync(brokerCode, store);
+            var status = credentials.GetStatus(brokerCode, store);
             return Results.Json(status, BrokerCredentialApiJsonContext.Default.BrokerCredentialStatus);
         }
         catch (ArgumentException ex)
@@ -231,8 +231,8 @@ public static partial class BrokerCredentialEndpoints
     {
         try
         {
-            var migratedGenerations = await credentials.MigrateSavedSettingsCredentialsAsync(
-                liveSettings, httpContext.RequestAborted);
+            var migratedGenerations = await liveSettings.MigrateSavedSettingsCredentialsAsync(
+                credentials, httpContext.RequestAborted);
             return Results.Json(
                 new BrokerCredentialsSavedSettingsMigrationResponse { MigratedGenerations = migratedGenerations },
                 BrokerCredentialApiJsonContext.Default.BrokerCredentialsSavedSettingsMigrationResponse);

@@ -944,7 +944,7 @@ public sealed partial class LiveSettingsStore
                         var alpaca = (_configuration.Alpaca ?? new AlpacaApiConfiguration())
                             .ForVenue(GetString(binding, Catalog.aBj())!.Trim());
                         authorityLocation = alpaca.ResolveTradingBaseUrl(isDemo, GetString(binding, Catalog.aBy()));
-                        authorities = BrokerConnectionFactory.CredentialAuthorities(
+                        authorities = BrokerConnectionFactory.ResolveEndpoints(
                             alpaca,
                             isDemo,
                             authorityLocation,

@@ -501,7 +501,7 @@ public sealed class BrokerCredentialService : IBrokerCredentialService
         ValidateDirectory(_directory);
         string? content = OwnerOnlySecretFile.ReadUtf8IfExists(_path, "broker credential inventory", MaxBytes);
         if (content == null)
-            return new BrokerCredentialDocument();
+            return new BrokerCredentialDocument { Version = 1 };
 
         BrokerCredentialDocument document;
         try
