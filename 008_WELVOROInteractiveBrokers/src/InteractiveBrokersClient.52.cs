@@ -47,7 +47,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         if (!TryGetBoolProperty(document.RootElement, out var connected, new[] { "connected" })) throw new InvalidDataException("IB authentication status did not include the connected flag.");
         if (!TryGetBoolProperty(document.RootElement, out var authenticated, new[] { "authenticated" })) throw new InvalidDataException("IB authentication status did not include the authenticated flag.");
         if (!TryGetBoolProperty(document.RootElement, out var competing, new[] { "competing" })) throw new InvalidDataException("IB authentication status did not include the competing flag.");
-        return new InteractiveBrokersAuthenticationStatus(connected, authenticated, competing);
+        return new InteractiveBrokersAuthenticationStatus(authenticated, connected, competing);
     }
     public async Task<InteractiveBrokersAccountStatus> GetAccountStatusAsync(CancellationToken cancellationToken = default)
     {

@@ -1,9 +1,38 @@
 using WELVORO.Api.Endpoints;
+using WELVORO.Api.Models;
+using WELVORO.Api.Services;
 
 public partial class Program
 {
+    // The broker credential group, and the Interactive Brokers gateway session routes as the
+    // other versions' starts name them.
     static partial void MapLiveHandlers(WebApplication app)
     {
         app.MapBrokerCredentialEndpoints();
+
+        app.MapPost("/api/live/interactive-brokers/auth/status", async (InteractiveBrokersGatewayAuthService service, InteractiveBrokersAuthRequest request, CancellationToken cancellationToken) =>
+        {
+            try
+            {
+                return Results.Ok(await service.GetStatusAsync(request, cancellationToken));
+            }
+            catch (Exception ex)
+            {
+                return Results.BadRequest(new ErrorResponse { Error = ex.Message });
+            }
+        });
+
+        app.MapPost("/api/live/interactive-brokers/auth/clear", async (InteractiveBrokersGatewayAuthService service, InteractiveBrokersAuthRequest request, CancellationToken cancellationToken) =>
+        {
+            try
+            {
+                var cleared = await service.ClearPersistedSessionAsync(request, cancellationToken);
+                return Results.Ok(new ClearedResponse { Cleared = cleared });
+            }
+            catch (Exception ex)
+            {
+                return Results.BadRequest(new ErrorResponse { Error = ex.Message });
+            }
+        });
     }
 }

@@ -9,5 +9,7 @@ public partial class Program
         services.AddSingleton<BrokerCredentialService>(sp => new BrokerCredentialService(sp.GetRequiredService<WelvoroConfiguration>()));
         services.AddSingleton<IBrokerCredentialService>(sp => sp.GetRequiredService<BrokerCredentialService>());
         services.AddSingleton<LiveSettingsStore>();
+        services.AddSingleton<InteractiveBrokersAuthStateStore>();
+        services.AddSingleton<InteractiveBrokersGatewayAuthService>();
     }
 }

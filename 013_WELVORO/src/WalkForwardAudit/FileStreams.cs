@@ -1,0 +1,15 @@
+namespace WalkForwardAudit;
+
+/// <summary>File opening and owner-only access for the API's small state files.</summary>
+internal static class FileStreams
+{
+    public static FileStream OpenWrite(string path, FileMode mode, FileOptions options, int bufferSize)
+        => new(path, mode, FileAccess.Write, FileShare.None, bufferSize, options);
+
+    /// <summary>Leaves the file readable and writable by its owner only (on Windows the folder's access rules apply).</summary>
+    public static void RestrictAccess(string path)
+    {
+        if (!OperatingSystem.IsWindows())
+            File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+    }
+}
