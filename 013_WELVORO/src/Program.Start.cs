@@ -41,6 +41,7 @@ public partial class Program
         AddPluginServices(services, configuration);
         AddWorkerServices(services);
         AddScreenerServices(services, configuration);
+        AddLiveServices(services);
 
         // MCP server
         services.AddHttpClient(RestMcpToolAdapter.HttpClientName).ConfigurePrimaryHttpMessageHandler(RestMcpToolAdapter.CreateHttpHandler);
@@ -76,6 +77,7 @@ public partial class Program
         MapPluginHandlers(app);
         MapBacktestHandlers(app);
         MapScreenerHandlers(app);
+        MapLiveHandlers(app);
 
         // Companion access, once granted, is published at every start and withdrawn at shutdown.
         app.Lifetime.ApplicationStarted.Register(() =>
@@ -93,6 +95,7 @@ public partial class Program
     static partial void AddWorkerServices(IServiceCollection services);
 
     static partial void AddScreenerServices(IServiceCollection services, WelvoroConfiguration configuration);
+    static partial void AddLiveServices(IServiceCollection services);
 
     // The handlers of partial class Program, mapped in Program.Routes.*.cs; a group whose handlers'
     // files do not compile yet is left out of the build with its routes file, and maps nothing.
@@ -103,4 +106,5 @@ public partial class Program
     static partial void MapBacktestHandlers(WebApplication app);
 
     static partial void MapScreenerHandlers(WebApplication app);
+    static partial void MapLiveHandlers(WebApplication app);
 }
