@@ -10,6 +10,12 @@ namespace WELVORO.Data.Loading;
 public static partial class CompactTradeArchive
 {
     public const string Schema = "massive-exact-columns-trades-v1";
+    public const string EnvironmentName = "WELVORO_COMPACT_TRADE_ARCHIVE_ROOT";
+
+    // The archive's market folder and its equity partition: the two folders under Root's first one.
+    public static string LogicalRoot => Messages.StringTable.GetCachedString584();
+
+    public static string EquityPartition => Messages.StringTable.GetCachedString585();
 
     public static string Root(string dataFolder) =>
         Path.Combine(dataFolder, Messages.StringTable.Literal320(), Messages.StringTable.GetCachedString584(), Messages.StringTable.GetCachedString585());

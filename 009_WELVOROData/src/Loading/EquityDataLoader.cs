@@ -311,7 +311,7 @@ public sealed class EquityDataLoader : IDataLoader, IDataLoaderCacheIdentity
         {
             var file = ResolveBarFile(symbolLower, SourceBarResolution.Folder(timeframe));
             if (IsUsableForRead(file, true) && BinaryBarReader.GetDateRange(file) is { } range)
-                return (range.start, range.end);
+                return (range.MinDate, range.MaxDate);
             return (null, null);
         }
 
@@ -319,7 +319,7 @@ public sealed class EquityDataLoader : IDataLoader, IDataLoaderCacheIdentity
         {
             var filePath = ResolveBarFile(symbolLower, AmmbBarIntervals.Day);
             if (IsUsableForRead(filePath, true) && BinaryBarReader.GetDateRange(filePath) is { } range)
-                return (range.start, range.end);
+                return (range.MinDate, range.MaxDate);
             return (null, null);
         }
 
@@ -327,7 +327,7 @@ public sealed class EquityDataLoader : IDataLoader, IDataLoaderCacheIdentity
         {
             var minuteFile = ResolveBarFile(symbolLower, AmmbBarIntervals.Minute);
             if (IsUsableForRead(minuteFile, true) && BinaryBarReader.GetDateRange(minuteFile) is { } minuteRange)
-                return (minuteRange.start, minuteRange.end);
+                return (minuteRange.MinDate, minuteRange.MaxDate);
             return (null, null);
         }
 
@@ -337,10 +337,10 @@ public sealed class EquityDataLoader : IDataLoader, IDataLoaderCacheIdentity
         {
             var secondFile = ResolveBarFile(symbolLower, AmmbBarIntervals.Second);
             if (IsTrustedSecondFile(symbol, secondFile) && BinaryBarReader.GetDateRange(secondFile) is { } secondRange)
-                return (secondRange.start, secondRange.end);
+                return (secondRange.MinDate, secondRange.MaxDate);
             var tickFile = ResolveTickFile(symbolLower);
             if (IsUsableForRead(tickFile, _rawDataBasis == AlpacaDataBasis.Sip) && BinaryBarReader.GetDateRange(tickFile) is { } tickRange)
-                return (tickRange.start, tickRange.end);
+                return (tickRange.MinDate, tickRange.MaxDate);
             return (null, null);
         }
 
@@ -356,8 +356,8 @@ public sealed class EquityDataLoader : IDataLoader, IDataLoaderCacheIdentity
             if (!IsUsableForRead(tickFile, _rawDataBasis == AlpacaDataBasis.Sip)
                 || BinaryBarReader.GetDateRange(tickFile) is not { } range)
                 return archive;
-            var start = archive.start.HasValue && archive.start.Value < range.start ? archive.start : range.start;
-            var end = archive.end.HasValue && archive.end.Value > range.end ? archive.end : range.end;
+            var start = archive.start.HasValue && archive.start.Value < range.MinDate ? archive.start : range.MinDate;
+            var end = archive.end.HasValue && archive.end.Value > range.MaxDate ? archive.end : range.MaxDate;
             return (start, end);
         }
 

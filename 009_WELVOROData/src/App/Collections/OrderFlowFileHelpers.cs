@@ -2,6 +2,7 @@ using System.Buffers.Binary;
 using WELVORO.Core.Concurrency;
 using System.IO;
 using WELVORO.Data.Loading;
+using WELVORO.Data.MarketDepth;
 using WELVORO.Data.OrderFlow;
 using WELVORO.Data.OrderFlow.Import;
 using App.Text;
@@ -37,6 +38,140 @@ internal static class OrderFlowFileHelpers
         }
         catch (System.IO.IOException) {} // intentional: cleanup is best-effort
         catch (System.UnauthorizedAccessException) {}
+    }
+
+    /// <summary>
+    /// Replaces the records of [fromKey, toKey) in the tick file with the staged records (raw
+    /// 112-byte records at the given divisor), keeping the existing records on either side, and
+    /// hands every written record to onRecord in file order. The file is rebuilt beside the target
+    /// and moved over it; returns the number of records written.
+    /// </summary>
+    public static long WriteTickFile(string path, string stagingPath, uint divisor, long fromKey, long toKey,
+        Action<ReadOnlySpan<byte>>? onRecord, CancellationToken cancellationToken)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+        var temp = CreateTempName(path);
+        var read = new ReadContext { Divisor3 = divisor, OnRecord = onRecord, Token = cancellationToken };
+        var existing = new FileContext();
+        var staged = new FileContext();
+        try
+        {
+            if (File.Exists(path))
+            {
+                existing.Header = RichTradeTickFile.ReadHeader(path);
+                existing.Stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+                existing.Stream.Position = existing.Header.DataOffset;
+            }
+
+            staged.Stream = new FileStream(stagingPath, FileMode.Open, FileAccess.Read, FileShare.Read);
+            staged.Header = new RichTradeTickFileHeader(staged.Stream.Length / RichTradeTickFile.RecordSize, 0, divisor, 1, true);
+            var output = new StreamState { Stream = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None) };
+            using (output.Stream)
+            {
+                RichTradeTickFile.WriteHeader(output.Stream, 0, divisor);
+                var existingRecord = new ReadState { Buffer = new byte[RichTradeTickFile.RecordSize] };
+                var stagedRecord = new ReadState { Buffer = new byte[RichTradeTickFile.RecordSize] };
+                var hasExisting = TryReadNextTick(ref read, ref existing, ref existingRecord);
+                while (hasExisting && RichTradeTickFile.RecordKey(existingRecord.Buffer) < fromKey)
+                {
+                    WriteRecordBytes(existingRecord.Buffer, ref read, ref output);
+                    hasExisting = TryReadNextTick(ref read, ref existing, ref existingRecord);
+                }
+
+                while (TryReadNextTick(ref read, ref staged, ref stagedRecord))
+                    WriteRecordBytes(stagedRecord.Buffer, ref read, ref output);
+
+                // Existing records inside the window are the ones the import replaces.
+                while (hasExisting && RichTradeTickFile.RecordKey(existingRecord.Buffer) < toKey)
+                    hasExisting = TryReadNextTick(ref read, ref existing, ref existingRecord);
+                while (hasExisting)
+                {
+                    WriteRecordBytes(existingRecord.Buffer, ref read, ref output);
+                    hasExisting = TryReadNextTick(ref read, ref existing, ref existingRecord);
+                }
+
+                Span<byte> count = stackalloc byte[4];
+                BinaryPrimitives.WriteUInt32LittleEndian(count, checked((uint)read.Position));
+                output.Stream.Position = 6;
+                output.Stream.Write(count);
+                output.Stream.Flush(true);
+            }
+        }
+        catch
+        {
+            DeleteFileIfExists(temp);
+            throw;
+        }
+        finally
+        {
+            existing.Stream?.Dispose();
+            staged.Stream?.Dispose();
+        }
+
+        File.Move(temp, path, true);
+        return read.Position;
+    }
+
+    /// <summary>
+    /// Replaces the bars of [fromKey, toKey) in the bar file with the staged bars (raw 56-byte
+    /// BarRecord rows), keeping the existing bars on either side. Prices are carried at the finer
+    /// of the two divisors, and a wide file stays wide. Returns the number of bars written.
+    /// </summary>
+    public static long WriteBarFile(string path, string stagingPath, ImportBarFileKind kind, uint divisor, bool wide,
+        string? dataBasisId, long fromKey, long toKey, CancellationToken cancellationToken)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+        var temp = CreateTempName(path);
+        using var existing = File.Exists(path) ? BarFileReader.Open(path, kind, dataBasisId ?? string.Empty) : null;
+        var target = Math.Max(divisor, existing?.Divisor ?? divisor);
+        var context = new WriteContext { Kind = kind, DataBasisId = dataBasisId ?? string.Empty, Token = cancellationToken };
+        var state = new WriteState { Divisor2 = target, Wide2 = wide || existing?.Wide == true };
+        var buffer = new RecordBuffer { Bytes = new byte[kind == ImportBarFileKind.Second ? 40 : state.Wide2 ? 48 : 28] };
+        try
+        {
+            var output = new StreamHolder { Stream = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None) };
+            using (output.Stream)
+            {
+                WriteHeader(output.Stream, kind, state.Wide2, target, context.DataBasisId);
+                BarRecord bar = default;
+                var hasExisting = existing is not null && existing.ReadRecord(out bar);
+                while (hasExisting && bar.BarKey < fromKey)
+                {
+                    WriteBar(bar, existing!.Divisor, ref context, ref state, ref output, ref buffer);
+                    hasExisting = existing.ReadRecord(out bar);
+                }
+
+                using (var staged = new FileStream(stagingPath, FileMode.Open, FileAccess.Read, FileShare.Read))
+                {
+                    var row = new byte[BarRecord.RecordSize];
+                    while (MarketDepthRecordingFormat.ReadExactly(staged, row))
+                        WriteBar(BarRecord.ReadFrom(row), divisor, ref context, ref state, ref output, ref buffer);
+                }
+
+                while (hasExisting && bar.BarKey < toKey)
+                    hasExisting = existing!.ReadRecord(out bar);
+                while (hasExisting)
+                {
+                    WriteBar(bar, existing!.Divisor, ref context, ref state, ref output, ref buffer);
+                    hasExisting = existing.ReadRecord(out bar);
+                }
+
+                Span<byte> count = stackalloc byte[4];
+                BinaryPrimitives.WriteUInt32LittleEndian(count, checked((uint)state.RecordIndex));
+                output.Stream.Position = 6;
+                output.Stream.Write(count);
+                output.Stream.Flush(true);
+            }
+        }
+        catch
+        {
+            DeleteFileIfExists(temp);
+            throw;
+        }
+
+        existing?.Dispose();
+        File.Move(temp, path, true);
+        return state.RecordIndex;
     }
 
     // Rescales the bar's prices from the source divisor to the target divisor, in place.

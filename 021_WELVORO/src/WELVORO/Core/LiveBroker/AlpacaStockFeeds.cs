@@ -23,6 +23,7 @@ public static class AlpacaStockFeeds
     public const string Overnight = "overnight";
     public const string LegacyMarketFolder = "alpaca";
     public const string MarketFolderPrefix = "alpaca-";
+    public const string RawMarketDataTimeZoneId = "America/New_York";
 
     public const string OvernightNoHistoryReason = "Alpaca keeps no history for the Overnight feed (its bars and trades endpoints answer 400 \"invalid feed: overnight\"), so downloads, backtests and chart history cannot use it. Choose BOATS for overnight trades with history.";
 
