@@ -40,6 +40,15 @@ public partial class Program
         services.AddSingleton<WebSocketHandler>();
         AddPluginServices(services, configuration);
         AddWorkerServices(services);
+        AddUiControlServices(services);
+        AddManualForwardServices(services);
+        AddDataOpsServices(services);
+        AddDataCapacityServices(services);
+        AddRiskServices(services);
+        AddFactorRiskServices(services);
+        AddMarketCommentaryServices(services);
+        AddMassiveArchiveServices(services);
+        AddAlertServices(services);
 
         // MCP server
         services.AddHttpClient(RestMcpToolAdapter.HttpClientName).ConfigurePrimaryHttpMessageHandler(RestMcpToolAdapter.CreateHttpHandler);
@@ -74,6 +83,18 @@ public partial class Program
         MapAlgorithmHandlers(app);
         MapPluginHandlers(app);
         MapBacktestHandlers(app);
+        MapSystemHandlers(app);
+        MapUiControlHandlers(app);
+        MapManualForwardHandlers(app);
+        MapDataOpsHandlers(app);
+        MapBinanceHandlers(app);
+        MapAlpacaDataHandlers(app);
+        MapDataCapacityHandlers(app);
+        MapRiskHandlers(app);
+        MapFactorRiskHandlers(app);
+        MapMarketCommentaryHandlers(app);
+        MapMassiveArchiveHandlers(app);
+        MapAlertHandlers(app);
 
         // Companion access, once granted, is published at every start and withdrawn at shutdown.
         app.Lifetime.ApplicationStarted.Register(() =>
@@ -90,6 +111,24 @@ public partial class Program
 
     static partial void AddWorkerServices(IServiceCollection services);
 
+    static partial void AddUiControlServices(IServiceCollection services);
+
+    static partial void AddManualForwardServices(IServiceCollection services);
+
+    static partial void AddDataOpsServices(IServiceCollection services);
+
+    static partial void AddDataCapacityServices(IServiceCollection services);
+
+    static partial void AddRiskServices(IServiceCollection services);
+
+    static partial void AddFactorRiskServices(IServiceCollection services);
+
+    static partial void AddMarketCommentaryServices(IServiceCollection services);
+
+    static partial void AddMassiveArchiveServices(IServiceCollection services);
+
+    static partial void AddAlertServices(IServiceCollection services);
+
     // The handlers of partial class Program, mapped in Program.Routes.*.cs; a group whose handlers'
     // files do not compile yet is left out of the build with its routes file, and maps nothing.
     static partial void MapAlgorithmHandlers(WebApplication app);
@@ -97,4 +136,28 @@ public partial class Program
     static partial void MapPluginHandlers(WebApplication app);
 
     static partial void MapBacktestHandlers(WebApplication app);
+
+    static partial void MapSystemHandlers(WebApplication app);
+
+    static partial void MapUiControlHandlers(WebApplication app);
+
+    static partial void MapManualForwardHandlers(WebApplication app);
+
+    static partial void MapDataOpsHandlers(WebApplication app);
+
+    static partial void MapBinanceHandlers(WebApplication app);
+
+    static partial void MapAlpacaDataHandlers(WebApplication app);
+
+    static partial void MapDataCapacityHandlers(WebApplication app);
+
+    static partial void MapRiskHandlers(WebApplication app);
+
+    static partial void MapFactorRiskHandlers(WebApplication app);
+
+    static partial void MapMarketCommentaryHandlers(WebApplication app);
+
+    static partial void MapMassiveArchiveHandlers(WebApplication app);
+
+    static partial void MapAlertHandlers(WebApplication app);
 }

@@ -1,0 +1,10 @@
+using WELVORO.Api.Services;
+
+public partial class Program
+{
+    static partial void AddManualForwardServices(IServiceCollection services)
+    {
+        services.AddSingleton<ManualForwardConfigurationStore>();
+        services.AddSingleton<ManualForwardTestService>();
+    }
+}

@@ -1,0 +1,6 @@
+using WELVORO.Api.Services;
+
+public partial class Program
+{
+    static partial void AddMassiveArchiveServices(IServiceCollection services) => services.AddSingleton<MassiveArchiveCoordinator>();
+}
