@@ -35,7 +35,7 @@ public sealed class AlpacaCryptoRelayUpstreamClient : AlpacaRelayUpstreamClient,
         ClientLease tradingLease,
         SharedAlpacaStream marketDataLease,
         ILogger<AlpacaRelayUpstreamClient> logger)
-        : base(tradingLease, marketDataLease, enableExtendedHours: false, logger)
+        : base(tradingLease, marketDataLease, defaultEnableExtendedHours: false, logger)
     {
         // Extended hours are always off for crypto.
         this.marketDataLease = new AlpacaCryptoMarketDataLease(marketDataLease.Client, logger);

@@ -524,7 +524,7 @@ public class AlpacaRelayUpstreamClient :
         BrokerEntryProtection? entryProtection = null,
         bool? enableExtendedHours = null,
         CancellationToken cancellationToken = default) =>
-        BrokerSubmissionGuard.RunPreDispatchNotSentAsync(async markDispatched =>
+        BrokerSubmissionGuard.RunAsync(async markDispatched =>
         {
             // The protection check runs before markDispatched, so an invalid or unsupported
             // protection throws before the order counts as dispatched.
@@ -554,7 +554,7 @@ public class AlpacaRelayUpstreamClient :
         BrokerEntryProtection? entryProtection = null,
         bool? enableExtendedHours = null,
         CancellationToken cancellationToken = default) =>
-        BrokerSubmissionGuard.RunPreDispatchNotSentAsync(async markDispatched =>
+        BrokerSubmissionGuard.RunAsync(async markDispatched =>
         {
             var protection = _AlpacaStopLoss(entryProtection);
             markDispatched();
@@ -574,7 +574,7 @@ public class AlpacaRelayUpstreamClient :
         }, false);
 
     /// <summary>
-    /// Only the StopLossPrice kind is accepted. Stop loss and take profit are each optional and
+    /// Only the AbsolutePrices kind is accepted. Stop loss and take profit are each optional and
     /// converted to double. Null protection yields (null, null). EnsureValid runs before the kind
     /// check.
     /// </summary>
@@ -585,8 +585,8 @@ public class AlpacaRelayUpstreamClient :
             return (null, null);
 
         entryProtection.EnsureValid();
-        if (entryProtection.Kind != BrokerEntryProtectionKind.StopLossPrice)
-            throw new NotSupportedException($"Alpaca supports native entry bracket children only as {nameof(BrokerEntryProtectionKind.StopLossPrice)}.");
+        if (entryProtection.Kind != BrokerEntryProtectionKind.AbsolutePrices)
+            throw new NotSupportedException($"Alpaca supports native entry bracket children only as {nameof(BrokerEntryProtectionKind.AbsolutePrices)}.");
 
         return (
             entryProtection.StopLoss.HasValue ? (double)entryProtection.StopLoss.Value : null,

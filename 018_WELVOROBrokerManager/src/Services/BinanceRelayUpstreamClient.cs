@@ -118,17 +118,17 @@ public sealed class BinanceRelayUpstreamClient :
 
     public Task<IReadOnlyDictionary<string, long>> LoadSymbolsAsync(
         CancellationToken cancellationToken = default) =>
-        this.inner.LoadSymbolsAsync(cancellationToken);
+        this.inner.GetExchangeSymbolIdsAsync(cancellationToken);
 
     public Task<string> GetSymbolNameAsync(
         long symbolId,
         CancellationToken cancellationToken = default) =>
-        this.inner.GetSymbolNameAsync(symbolId, cancellationToken);
+        this.inner.ResolveSymbolNameAsync(symbolId, cancellationToken);
 
     public Task<ProtoOASymbol> GetSymbolDetailsAsync(
         long symbolId,
         CancellationToken cancellationToken = default) =>
-        this.inner.GetSymbolDetailsAsync(symbolId, cancellationToken);
+        this.inner.GetSymbolByIdAsync(symbolId, cancellationToken);
 
     public Task<LiveBrokerQuantityContract> GetQuantityContractAsync(
         long symbolId,
@@ -159,14 +159,14 @@ public sealed class BinanceRelayUpstreamClient :
         long toTimestamp,
         int limit = 250,
         CancellationToken cancellationToken = default) =>
-        this.inner.GetOrderHistoryAsync(fromTimestamp, toTimestamp, limit, cancellationToken);
+        this.inner.GetOrderHistoryAsync(toTimestamp, fromTimestamp, cancellationToken, limit);
 
     public Task<IReadOnlyList<ProtoOADeal>> GetRecentDealHistoryAsync(
         long fromTimestamp,
         long toTimestamp,
         int limit = 250,
         CancellationToken cancellationToken = default) =>
-        this.inner.GetRecentDealHistoryAsync(fromTimestamp, toTimestamp, limit, cancellationToken);
+        this.inner.GetRecentDealsAsync(toTimestamp, fromTimestamp, cancellationToken, limit);
 
     public Task SubscribeSpotsAsync(
         IEnumerable<long> symbolIds,
@@ -223,7 +223,7 @@ public sealed class BinanceRelayUpstreamClient :
 
     public Task<ProtoOATrader> GetTraderAsync(
         CancellationToken cancellationToken = default) =>
-        this.inner.GetTraderAsync(cancellationToken);
+        this.inner.GetAccountInfoAsync(cancellationToken);
 
     public Task<string> GetAccountCurrencyAsync(
         CancellationToken cancellationToken = default) =>

@@ -7,7 +7,7 @@ namespace WELVORO.Binance;
 
 public sealed partial class BinanceClient : IDisposable, ILiveBrokerAccountValuesSource, ILiveBrokerMinuteBarStream, ILiveBrokerMarketDataContinuitySource, ILiveBrokerDepthStream, ILiveBrokerTradePrintStream, ILiveBrokerTimeInForceCapability, ILiveBrokerExecutionInventoryAdjustmentSource
 {
-    private async Task<IReadOnlyList<ProtoOAOrder>> GetOrderHistoryAsync(long endTime, long startTime, CancellationToken cancellationToken, int limit)
+    public async Task<IReadOnlyList<ProtoOAOrder>> GetOrderHistoryAsync(long endTime, long startTime, CancellationToken cancellationToken, int limit)
     {
         var orders = new List<ProtoOAOrder>();
         foreach (var symbolId in this.processedExecutionIds.Keys)

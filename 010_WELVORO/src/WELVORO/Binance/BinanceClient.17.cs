@@ -15,7 +15,7 @@ public sealed partial class BinanceClient
         ILiveBrokerExecutionInventoryAdjustmentSource,
         ILiveBrokerMinuteBarStream
 {
-    private async Task<IReadOnlyList<ProtoOADeal>> GetRecentDealsAsync(
+    public async Task<IReadOnlyList<ProtoOADeal>> GetRecentDealsAsync(
         long endMilliseconds,
         long lowerBoundMilliseconds,
         CancellationToken cancellationToken,

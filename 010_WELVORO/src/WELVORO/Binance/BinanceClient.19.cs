@@ -19,7 +19,7 @@ public sealed partial class BinanceClient :
     /// Runs lazily as an async iterator, so an unsupported period or unknown symbol throws on the
     /// first MoveNextAsync, not when the method is called.
     /// </summary>
-    private async IAsyncEnumerable<ProtoOATrendbar> GetTrendbarsAsync(
+    public async IAsyncEnumerable<ProtoOATrendbar> GetTrendbarsAsync(
         long symbolId,
         ProtoOATrendbarPeriod period,
         long startTime,

@@ -106,7 +106,7 @@ public sealed partial class BinanceClient : ILiveBrokerAccountValuesSource, IDis
         }
     }
 
-    private async Task ReconnectAsync(CancellationToken cancellationToken)
+    public async Task ReconnectAsync(CancellationToken cancellationToken)
     {
         await this.subscribeLock.WaitAsync(cancellationToken).ConfigureAwait(false);
 

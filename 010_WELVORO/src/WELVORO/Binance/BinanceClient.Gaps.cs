@@ -75,7 +75,7 @@ public sealed partial class BinanceClient
     /// first and marked as not sent when it fails; the ownership record is saved before the
     /// request, and the order is linked to it from the response.
     /// </summary>
-    private Task<ProtoOAExecutionEvent> PlaceOrderWithTimeInForceAsync(long symbolId, ProtoOAOrderType orderType,
+    public Task<ProtoOAExecutionEvent> PlaceOrderWithTimeInForceAsync(long symbolId, ProtoOAOrderType orderType,
         ProtoOATradeSide side, long volume, string timeInForce, double? limitPrice = null, double? stopPrice = null,
         string? label = null, string? comment = null, CancellationToken cancellationToken = default) =>
         BrokerSubmissionGuard.RunAsync<ProtoOAExecutionEvent>(async dispatchStarted =>
@@ -134,6 +134,30 @@ public sealed partial class BinanceClient
                 ordersByClientId.TryRemove(clientOrderId, out _);
             }
         });
+
+    /// <summary>The symbol's lot-size filter from the exchange info, loaded on first use.</summary>
+    public async Task<LiveBrokerQuantityContract> GetQuantityContractAsync(long symbolId, CancellationToken cancellationToken = default)
+    {
+        _ = await GetSymbolsAsync(cancellationToken).ConfigureAwait(false);
+        return RequireSymbol(symbolId).QuantityContract;
+    }
+
+    /// <summary>One fixed increment: the symbol's price-filter tick size.</summary>
+    public async Task<LiveBrokerPriceContract> GetPriceContractAsync(long symbolId, CancellationToken cancellationToken = default)
+    {
+        _ = await GetSymbolsAsync(cancellationToken).ConfigureAwait(false);
+        var symbol = RequireSymbol(symbolId);
+        return LiveBrokerPriceContract.Fixed(symbol.TickSize, symbol.Pair);
+    }
+
+    /// <summary>A live exchange account holds no simulation state; this throws when called.</summary>
+    public Task ResetSimulationStateAsync(CancellationToken cancellationToken = default) =>
+        throw new InvalidOperationException("Binance accounts have no simulation state to reset.");
+
+    /// <summary>The spot API keeps no history of bid or ask quotes; this throws when called.</summary>
+    public IAsyncEnumerable<(long Timestamp, long Price)> GetTickDataAsync(long symbolId, ProtoOAQuoteType quoteType,
+        long fromTimestamp, long toTimestamp, CancellationToken cancellationToken = default) =>
+        throw new NotSupportedException("Binance publishes no historical bid or ask quotes.");
 
     /// <summary>Body of a stream subscription command.</summary>
     private sealed record Triplet<TMethod, TParams, TId>(TMethod method, TParams @params, TId id);
