@@ -1,0 +1,27 @@
+using System.Text.Json.Serialization;
+using WELVORO.Api.Models;
+using WELVORO.Api.Services;
+using WELVORO.Core.Configuration;
+
+namespace WELVORO.Api.Serialization;
+
+/// <summary>
+/// The API's shared source-generated JSON metadata for its settings stores and request bodies.
+/// Types that callers name here but that do not compile yet (BrokerPositionAccountDto,
+/// LiveSessionSnapshotResponse, BacktestFillStyleSettingsDto, the live fleet's and provider
+/// settings' request bodies) are added once they are in.
+/// </summary>
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, PropertyNameCaseInsensitive = true, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull, UseStringEnumConverter = true)]
+[JsonSerializable(typeof(List<WorkspaceChartsRecord>))]
+[JsonSerializable(typeof(List<ChartDrawingRecord>))]
+[JsonSerializable(typeof(MarketDepthRecordingConfigDto))]
+[JsonSerializable(typeof(RelaySettingsOverride))]
+[JsonSerializable(typeof(List<RemoteWorkerConfiguration>))]
+[JsonSerializable(typeof(LiveReleaseCheckpoint))]
+[JsonSerializable(typeof(LiveSessionStartRequest))]
+[JsonSerializable(typeof(FleetRiskLimitsDto))]
+[JsonSerializable(typeof(LiveBrokerAccountActionRequest))]
+[JsonSerializable(typeof(LiveManualOverrideRequest))]
+public partial class WelvoroJsonSerializerContext : JsonSerializerContext
+{
+}
