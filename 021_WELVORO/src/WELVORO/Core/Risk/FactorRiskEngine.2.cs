@@ -13,7 +13,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
     {
         cancellationToken.ThrowIfCancellationRequested();
         ArgumentNullException.ThrowIfNull(input);
-        Validate(input.Settings);
+        ValidateSettings(input.Settings);
         Require(input.AsOf != default, Text.AsOfParameter(), Text.AsOfRequiredMessage());
         Require(!string.IsNullOrWhiteSpace(input.BaseCurrency), Text.BaseCurrencyParameter(),
             Text.BaseCurrencyRequiredMessage());
@@ -41,14 +41,14 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
         Require(assets.All(asset => !string.IsNullOrWhiteSpace(asset.Id))
                 && factors.All(f => !string.IsNullOrWhiteSpace(f.Id)),
             Text.IdentifierParameter(), Text.IdentifierRequiredMessage());
-        RequireUniqueIds(assets.Select(asset => asset.Id), Text.AssetIdsParameter());
-        RequireUniqueIds(factors.Select(f => f.Id), Text.FactorIdsParameter());
+        RequireUniqueNames(assets.Select(asset => asset.Id), Text.AssetIdsParameter());
+        RequireUniqueNames(factors.Select(f => f.Id), Text.FactorIdsParameter());
         for (int index = 0; index < assets.Length; index++)
         {
             FactorRiskAsset asset = assets[index];
             Require(!string.IsNullOrWhiteSpace(asset.Group), Text.GroupParameter(),
                 string.Concat(Text.AssetPrefix(), asset.Id, Text.GroupRequiredSuffix()));
-            ValidateWeight(asset.Weight);
+            RequireBounded(asset.Weight);
         }
         // At least one non-zero weight is required, because the Max and Min over investedIndexes
         // below throw on an empty sequence.
@@ -56,9 +56,9 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
             Text.InvestedAssetRequiredMessage());
 
         Dictionary<DateOnly, double>[] assetReturns = assets
-            .Select(asset => AlignSeries(asset.Returns, asset.Id)).ToArray();
+            .Select(asset => YearKey(asset.Id, asset.Returns, DateOnly.MaxValue)).ToArray();
         Dictionary<DateOnly, double>[] factorReturns = factors
-            .Select(factor => AlignSeries(factor.Returns, factor.Id)).ToArray();
+            .Select(factor => YearKey(factor.Id, factor.Returns, DateOnly.MaxValue)).ToArray();
         Dictionary<DateOnly, double>[] allSeries = assetReturns.Concat(factorReturns).ToArray();
 
         // This is the union of every date in every series, including dates after AsOf. The
@@ -70,7 +70,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
         Dictionary<DateOnly, DateOnly?>[] availability = observationLists
             .Select(observations => observations.ToDictionary(
                 observation => observation.Date,
-                observation => observation.AvailableOn))
+                observation => observation.PreviousDate))
             .ToArray();
         bool hasTimestamps = availability.Any(series => series.Values.Any(value => value.HasValue));
         // Timestamps are all-or-nothing: if any observation has AvailableOn, every observation in
@@ -114,12 +114,12 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
         // and must stay in step with it.
         int regressionStart = Math.Max(0, alignedDates.Length
             - input.Settings.LookbackObservations);
-        FactorCovarianceEstimate covariance = EstimateCovariance(factorRows, assetRows,
+        EstimateResult covariance = EstimateModel(factorRows, assetRows,
             regressionStart, alignedDates.Length, input.Settings, cancellationToken);
-        FactorRiskFitDiagnostics fitDiagnostics = Diagnose(covariance,
+        FactorRiskFitDiagnostics fitDiagnostics = A(covariance,
             factors.Select(factor => factor.Id).ToArray());
         (double shrinkage, double averageResidualCorrelation) =
-            EstimateResidualNetwork(covariance, cancellationToken);
+            ResidualStatistics(covariance, cancellationToken);
 
         double[] rawVarianceValues = Enumerable.Range(0, assets.Length)
             .Select(index => Variance(assetRows.Select(row => row[index]).ToArray())).ToArray();
@@ -131,7 +131,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
             Text.LimitationNote(),
         };
         diagnostics.Add(Text.CalibrationNote());
-        AddOmittedDatesNote(diagnostics, omittedInvestedDates);
+        AddDiagnostic(diagnostics, omittedInvestedDates);
         // The first training row is skipped because its flag compares it with a row outside the
         // window. Full adjacency is covariance.Count - 1 pairs.
         int adjacentPairs = adjacentToPrevious.Skip(regressionStart + 1).Count(adjacent => adjacent);
@@ -217,11 +217,11 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
         }
 
         // The result is built before the tail because the tail calculation takes the result after
-        // ApplyExposures has run.
+        // Reweight has run.
         FactorRiskResult result = new()
         {
-            SnapshotId = Fingerprint(input, assets, factors, assetReturns, factorReturns),
-            ModelVersion = Text.ModelVersion(),
+            SnapshotId = ComputeFactorRiskFingerprint(input, assets, factors, assetReturns, factorReturns),
+            ModelVersion = CurrentVersion,
             AsOf = input.AsOf,
             DataThrough = alignedDates[^1],
             TrainingStart = alignedDates[Math.Max(0,
@@ -239,27 +239,35 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
             FactorCovariance = covariance.FactorCovariance,
             ResidualCovariance = covariance.ResidualCovariance,
             LaggedAssetCovariance = laggedCovarianceAvailable
-                ? EstimateCrossAutocovariance(assetRows, regressionStart,
+                ? LagCovariance(assetRows, regressionStart,
                     covariance, cancellationToken)
                 : [],
             ResidualShrinkageIntensity = shrinkage,
             ResidualAverageCorrelation = averageResidualCorrelation,
             Assets = assets.Select((asset, index) => new FactorRiskAssetResult
             {
-                AssetId = asset.Id,
-                Quantity = asset.Quantity,
-                Price = asset.Price,
-                Notional = asset.Notional,
+                Id = asset.Id,
+                Name = asset.Name,
                 Weight = asset.Weight,
-                RegimeGroup = asset.Group,
-                Betas = covariance.Betas[index],
+                Group = asset.Group,
+                Intercept = covariance.Intercepts[index],
+                Exposures = factors.Select((factor, k) => (factor.Id, Beta: covariance.Betas[index][k]))
+                    .ToDictionary(x => x.Id, x => x.Beta, StringComparer.Ordinal),
+                DailyVolatility = Math.Sqrt(covariance.AssetCovariance[index][index]),
+                SpecificDailyVolatility = Math.Sqrt(covariance.ResidualCovariance[index][index]),
+                WeightedRSquared = covariance.RSquared[index],
+                Provenance = asset.Provenance,
+                Sector = asset.Sector,
             }).ToArray(),
             Factors = factors.Select((factor, index) => new FactorRiskFactorResult {
                 Id = factor.Id,
-                Variance = covariance.FactorCovariance[index][index],
+                Name = factor.Name,
+                Group = factor.Group,
+                DailyVolatility = Math.Sqrt(covariance.FactorCovariance[index][index]),
+                Provenance = factor.Provenance,
             }).ToArray(),
-            Scenarios = EvaluateScenarios(input.Scenarios, assets, factors,
-                covariance.Betas, covariance.FactorCovariance),
+            Scenarios = input.Scenarios.Select(new o(factors, assets, covariance.Betas,
+                covariance.FactorCovariance).A).ToArray(),
             Validation = Validate(alignedDates, adjacentToPrevious, factorRows, assetRows,
                 assets.Select(asset => asset.Weight).ToArray(),
                 factors.Select(factor => factor.Id).ToArray(),
@@ -282,7 +290,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
             },
             Diagnostics = diagnostics,
         };
-        result = ApplyExposures(result, assets.Select(asset => asset.Notional).ToArray());
+        result = Reweight(result, assets.Select(asset => asset.Weight).ToArray());
 
         // The historical tail needs every invested asset to have a return on every date in the
         // invested window. Otherwise the tail carries only a reason and the horizon.
@@ -291,7 +299,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
             && investedDates.Select((date, index) => index == 0 || investedDates[index - 1] < date)
                 .All(ordered => ordered);
         FactorRiskTailResult tail = historyAvailable
-            ? CalculateHistoricalTail(
+            ? A(
                 investedDates,
                 investedDates.Select(date => investedIndexes.Sum(index =>
                     assets[index].Weight * assetReturns[index][date])).ToArray(),
@@ -312,7 +320,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
                 historicalToModel.GetValueOrDefault().ToString(Text.TwoDecimalFormat()),
                 Text.TailRatioSuffix()));
 
-        AddResultNotes(diagnostics, result);
+        AddDiagnostic(diagnostics, result);
         // The with expression attaches the tail together with the diagnostics list, including the
         // notes added after the result was built.
         return result with { Tail = tail, Diagnostics = diagnostics };

@@ -31,15 +31,15 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
         ArgumentNullException.ThrowIfNull(weights);
         // The weights must have the same count as the assets and contain every asset key, so no
         // extra keys are allowed.
-        Require(weights.Count == snapshot.Assets.Count && snapshot.Assets.All(asset => weights.ContainsKey(asset.AssetKey)), Lui.factor_risk_weight_mapping_changed, Lui.factor_risk_weight_identifier_changed);
-        var assetWeights = snapshot.Assets.Select(asset => weights.TryGetValue(asset.AssetKey, out var weight) ? weight : double.NaN).ToArray();
-        for (var i = 0; i < assetWeights.Length; i++) ValidateWeight(assetWeights[i]);
+        Require(weights.Count == snapshot.Assets.Count && snapshot.Assets.All(asset => weights.ContainsKey(asset.Id)), Lui.factor_risk_weight_mapping_changed, Lui.factor_risk_weight_identifier_changed);
+        var assetWeights = snapshot.Assets.Select(asset => weights.TryGetValue(asset.Id, out var weight) ? weight : double.NaN).ToArray();
+        for (var i = 0; i < assetWeights.Length; i++) RequireBounded(assetWeights[i]);
         Require(assetWeights.Any(weight => weight != 0), Lui.factor_risk_weight_missing, Lui.factor_risk_weight_all_zero);
         // Unchanged weights keep the snapshot id, validation, tail and diagnostics, and only
         // recompute the derived figures.
-        if (snapshot.Assets.Select(asset => asset.RiskWeight).SequenceEqual(assetWeights)) return Reweight(snapshot, assetWeights);
+        if (snapshot.Assets.Select(asset => asset.Weight).SequenceEqual(assetWeights)) return Reweight(snapshot, assetWeights);
         // Compares which assets are invested (non-zero weight), not the weight sizes.
-        var sameInvestedAssets = snapshot.Assets.Select(asset => asset.RiskWeight != 0).SequenceEqual(assetWeights.Select(weight => weight != 0));
+        var sameInvestedAssets = snapshot.Assets.Select(asset => asset.Weight != 0).SequenceEqual(assetWeights.Select(weight => weight != 0));
         var omittedDates = snapshot.OmittedInvestedDates;
         // The omitted-date count is still valid if the invested set is the same, or if nothing was
         // excluded or omitted before. Otherwise it becomes null, which produces the "unavailable"
@@ -66,28 +66,32 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
         var factors = s.Factors;
         // Portfolio factor exposure b[k] = Σ w[i]·B[i][k]. For example, weights 0.6 and 0.4 with
         // loadings 1.0 and 0.5 give b = 0.8.
-        var factorExposures = Enumerable.Range(0, factors.Count).Select(k => s.Assets.Select((asset, i) => w[i] * asset.FactorExposures[k]).Sum()).ToArray();
-        var factorCovarianceExposures = Multiply(s.FactorCovariance, factorExposures);
-        var residualCovarianceWeights = Multiply(s.ResidualCovariance, w);
-        var factorVariance = CheckVariance(Dot(factorExposures, factorCovarianceExposures), Lui.factor_risk_factor_variance);
-        var residualVariance = CheckVariance(Dot(w, residualCovarianceWeights), Lui.factor_risk_residual_variance);
+        var factorExposures = Enumerable.Range(0, factors.Count).Select(k => s.Assets.Select((asset, i) => w[i] * asset.Exposures[factors[k].Id]).Sum()).ToArray();
+        var factorCovarianceExposures = MatrixVector(s.FactorCovariance, factorExposures);
+        var residualCovarianceWeights = MatrixVector(s.ResidualCovariance, w);
+        var factorVariance = Finite(Dot(factorExposures, factorCovarianceExposures), Lui.factor_risk_factor_variance);
+        var residualVariance = Finite(Dot(w, residualCovarianceWeights), Lui.factor_risk_residual_variance);
         var totalVariance = factorVariance + residualVariance;
         var dailyVolatility = Math.Sqrt(totalVariance);
         var annualizationScale = Math.Sqrt(s.Settings.AnnualizationDays);
-        var assetCovarianceWeights = Multiply(s.AssetCovariance, w);
+        var assetCovarianceWeights = MatrixVector(s.AssetCovariance, w);
+        // An asset's factor part: w[i]·Σk B[i][k]·(F·b)[k]; over all assets it sums to b'Fb.
+        var factorContributions = s.Assets.Select((asset, i) => w[i] * factors.Select((f, k) => asset.Exposures[f.Id] * factorCovarianceExposures[k]).Sum()).ToArray();
+        // A variance contribution with its Euler volatility share (variance / σ) and fraction of the total.
+        FactorRiskContribution CreateContribution(string id, string name, string group, double variance) =>
+            new(id, name, group, variance, dailyVolatility > 0 ? variance / dailyVolatility : 0, dailyVolatility > 0 ? variance / dailyVolatility * annualizationScale : 0, totalVariance > 0 ? variance / totalVariance : null);
         var assets = s.Assets.Select((asset, i) =>
         {
             // An asset's contributions sum over assets to the portfolio figures: Σ w[i]·(Σw)[i] =
             // w'Σw.
-            var factorContribution = w[i] * asset.FactorExposures.Select((loading, k) => loading * factorCovarianceExposures[k]).Sum();
             var totalContribution = w[i] * assetCovarianceWeights[i];
-            return asset with { RiskWeight = w[i], NetAmount = w[i] * s.PortfolioValue, FactorExposure = factorContribution, ResidualContribution = totalContribution - factorContribution, TotalRiskContribution = totalContribution };
+            return asset with { Weight = w[i], Contribution = CreateContribution(asset.Id, asset.Name, asset.Group, totalContribution) };
         }).ToArray();
         // Lag-one autocovariance divided by variance, clamped to [0, 0.5]. It is null when lagged
         // data is absent, has the wrong size, or variance is zero; the horizon scale then assumes
         // 0.
-        double? serialCorrelation = s.LaggedAssetCovariance?.Length == w.Length && totalVariance > 0 ? Math.Clamp(Dot(w, Multiply(s.LaggedAssetCovariance, w)) / totalVariance, 0, .5) : null;
-        var horizonScale = ComputeHorizonScale(s.Settings.HorizonDays, serialCorrelation ?? 0);
+        double? serialCorrelation = s.LaggedAssetCovariance?.Length == w.Length && totalVariance > 0 ? Math.Clamp(Dot(w, MatrixVector(s.LaggedAssetCovariance, w)) / totalVariance, 0, .5) : null;
+        var horizonScale = LongRunScale(s.Settings.HorizonDays, serialCorrelation ?? 0);
         var horizonVolatility = dailyVolatility * horizonScale;
         var robustDailyVolatility = dailyVolatility;
         // Shrinks residual variance toward a constant-correlation target. Max ensures the robust
@@ -102,10 +106,10 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
             robustDailyVolatility = Math.Sqrt(factorVariance + Math.Max(residualVariance, (1 - shrinkage) * residualVariance + shrinkage * targetVariance));
         }
         var effectiveObservations = s.EffectiveObservations;
-        // Scales up assets held on fewer days than the effective sample. For example, 250
-        // effective over 100 invested gives a factor of √2.5 ≈ 1.58.
-        var inMarketWeights = w.Select((weight, i) => s.Assets[i].InvestedObservations > 0 ? weight * Math.Sqrt((double)effectiveObservations / s.Assets[i].InvestedObservations) : weight).ToArray();
-        var inMarketDailyVolatility = Math.Sqrt(Math.Max(totalVariance, Dot(inMarketWeights, Multiply(s.AssetCovariance, inMarketWeights))));
+        // Scales up assets held on fewer days than the effective sample. For example, an active
+        // fraction of 0.4 gives a factor of √2.5 ≈ 1.58.
+        var inMarketWeights = w.Select((weight, i) => weight * InverseSqrtScale(s.Assets[i].ActiveFraction, effectiveObservations)).ToArray();
+        var inMarketDailyVolatility = Math.Sqrt(Math.Max(totalVariance, Dot(inMarketWeights, MatrixVector(s.AssetCovariance, inMarketWeights))));
         // The multipliers are the standard-normal 95% and 99% quantiles and the 97.5% normal
         // expected-shortfall factor.
         var result = s with
@@ -130,16 +134,16 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
             FactorDailyVariance = factorVariance,
             ResidualDailyVariance = residualVariance,
             Assets = assets,
-            Factors = factors.Select((f, i) => f with { Exposure = factorExposures[i], VarianceContribution = factorExposures[i] * factorCovarianceExposures[i], CovarianceWithPortfolio = factorCovarianceExposures[i] }).ToArray(),
+            Factors = factors.Select((f, i) => f with { PortfolioExposure = factorExposures[i], Contribution = CreateContribution(f.Id, f.Name, f.Group, factorExposures[i] * factorCovarianceExposures[i]) }).ToArray(),
             ResidualContribution = CreateContribution(Lui.factor_risk_residual_key, Lui.factor_risk_residual_label, Lui.factor_risk_residual_description, residualVariance),
-            Groups = assets.GroupBy(a => a.GroupKey, StringComparer.Ordinal).OrderBy(g => g.Key, StringComparer.Ordinal).Select(g => new FactorRiskContribution { Key = g.Key, FactorExposure = g.Sum(c => c.FactorExposure), ResidualContribution = g.Sum(c => c.ResidualContribution), OutOfSampleResidualContribution = g.Sum(c => c.OutOfSampleResidualContribution), StockSpecificContribution = g.Sum(c => c.StockSpecificContribution), TotalRiskContribution = g.Sum(c => c.TotalRiskContribution) }).ToArray(),
-            Sectors = assets.Any(a => a.SectorKey == Lui.uncategorized) ? assets.GroupBy(a => a.SectorKey, StringComparer.Ordinal).OrderBy(g => g.Key, StringComparer.Ordinal).Select(g => { var factor = g.Sum(c => c.FactorExposure); var residual = g.Sum(c => c.ResidualContribution); var total = factor + residual; return new FactorRiskSectorResult { Key = g.Key, FactorExposure = factor, ResidualContribution = residual, OutOfSampleResidualContribution = g.Sum(c => c.OutOfSampleResidualContribution), StockSpecificContribution = g.Sum(c => c.StockSpecificContribution), TotalRiskContribution = total, TotalRiskPercent = total / totalVariance }; }).ToArray() : [],
-            Scenarios = s.Scenarios.Select(r => { var stress = r.Components.Sum(c => { var t = c.TargetType switch { FactorRiskScenarioTargetType.SectorKey => s.Assets.Where(a => a.SectorKey == c.TargetKey), FactorRiskScenarioTargetType.Group => s.Assets.Where(a => a.GroupKey == c.TargetKey), _ => s.Assets.Where(a => a.AssetKey == c.TargetKey) }; return t.Sum(a => a.CurrentTotalRiskContribution); }); return r with { StressVariance = stress, StressLoss = 2.3263478740408408 * Math.Sqrt(stress), StressVarStatus = Lui.factor_risk_nonselective }; }).ToArray()
+            Groups = assets.GroupBy(a => a.Group, StringComparer.Ordinal).OrderBy(g => g.Key, StringComparer.Ordinal).Select(g => CreateContribution(g.Key, g.Key, g.Key, g.Sum(c => c.Contribution.DailyVarianceContribution))).ToArray(),
+            Sectors = assets.Any(a => a.Sector?.SectorId == Lui.uncategorized) ? Enumerable.Range(0, assets.Length).GroupBy(i => assets[i].Sector?.SectorId ?? Lui.uncategorized, StringComparer.Ordinal).OrderBy(g => g.Key, StringComparer.Ordinal).Select(g => { var factor = g.Sum(i => factorContributions[i]); var total = g.Sum(i => assets[i].Contribution.DailyVarianceContribution); return new FactorRiskSectorResult { Key = g.Key, FactorExposure = factor, ResidualContribution = total - factor, TotalRiskContribution = total, TotalRiskPercent = total / totalVariance }; }).ToArray() : [],
+            Scenarios = s.Scenarios.Select(r => { var direct = s.Assets.Select((a, i) => w[i] * r.AssetReturns.GetValueOrDefault(a.Id)).Sum(); var propagated = s.Assets.Select((a, i) => w[i] * r.PropagatedAssetReturns.GetValueOrDefault(a.Id)).Sum(); return r with { PortfolioReturn = direct, PortfolioPnl = direct * s.PortfolioValue, PropagatedPortfolioReturn = propagated, PropagatedPortfolioPnl = propagated * s.PortfolioValue }; }).ToArray()
         };
         Require(double.IsFinite(result.ValueAtRisk95Amount), Lui.factor_risk_value_at_risk95_finite, Lui.factor_risk_value_at_risk95_invalid);
         // Uses a relative tolerance with a floor of 1e-10 absolute, so tiny variances are not held
         // to an impossible precision.
-        Require(Math.Abs(assets.Sum(a => a.TotalRiskContribution) - totalVariance) <= 1e-10 * Math.Max(1, totalVariance), Lui.factor_risk_reweighted_contributions_incorrect, Lui.factor_risk_reweighted_contributions_mismatch);
+        Require(Math.Abs(assets.Sum(a => a.Contribution.DailyVarianceContribution) - totalVariance) <= 1e-10 * Math.Max(1, totalVariance), Lui.factor_risk_reweighted_contributions_incorrect, Lui.factor_risk_reweighted_contributions_mismatch);
         return result;
     }
 }

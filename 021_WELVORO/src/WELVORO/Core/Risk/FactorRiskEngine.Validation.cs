@@ -39,12 +39,12 @@ public sealed partial class FactorRiskEngine
             cancellationToken.ThrowIfCancellationRequested();
             // Refits on a trailing window of up to LookbackObservations rows ending at the
             // evaluation index. The window is shorter near the start of the series.
-            var model = Model(factorReturns, assetReturns,
+            var model = EstimateModel(factorReturns, assetReturns,
                 Math.Max(0, evaluation - settings.LookbackObservations), evaluation, settings, cancellationToken);
             // Portfolio exposure to each factor is the weighted sum of asset loadings.
             double[] exposure = Enumerable.Range(0, factorNames.Length)
                 .Select(factor => Enumerable.Range(0, weights.Length)
-                    .Sum(asset => weights[asset] * model.Loadings[asset][factor]))
+                    .Sum(asset => weights[asset] * model.Betas[asset][factor]))
                 .ToArray();
             double realized = Dot(weights, assetReturns[evaluation]);
             // This uses the same day's realised factor returns, so its error measures
@@ -53,8 +53,8 @@ public sealed partial class FactorRiskEngine
             double conditionalForecast = Dot(weights, model.Intercepts) + Dot(exposure, factorReturns[evaluation]);
             squaredError += Math.Pow(realized - conditionalForecast, 2.0);
 
-            double forecastVolatility = Math.Sqrt(NonNegative(
-                Dot(weights, Multiply(model.AssetCovariance, weights)),
+            double forecastVolatility = Math.Sqrt(Finite(
+                Dot(weights, MatrixVector(model.AssetCovariance, weights)),
                 "factor risk forecast variance"));
             // Scaling by factor volatility puts exposures from different factors on a comparable
             // footing for the stability check.
@@ -177,7 +177,7 @@ public sealed partial class FactorRiskEngine
             StandardizedReturnUpperBound = kurtosisUpperBound,
             ExposureStability = factorNames.Select((name, factor) =>
                 Stability(name, factor, exposures.Select(row => row[factor]).ToArray())).ToArray(),
-            KupiecPValue = Erfc(Math.Sqrt(kupiecLikelihoodRatio / 2.0)),
+            KupiecPValue = ComplementaryErrorFunction(Math.Sqrt(kupiecLikelihoodRatio / 2.0)),
             Passed = failures.Count == 0,
             Failures = failures,
             Available = true,
