@@ -168,7 +168,7 @@ namespace WELVORO.InteractiveBrokers
                     }
                 }
 
-                connectedClient ??= InteractiveBrokersClient.Create(configuration, loggerFactory);
+                connectedClient ??= InteractiveBrokersClientFactory.Create(configuration, loggerFactory, dataFolder);
                 this.client = connectedClient;
                 logger?.LogInformation(
                     nativeFailure is null
@@ -258,12 +258,12 @@ namespace WELVORO.InteractiveBrokers
                     if (this.client is null)
                     {
                         hydrationClient = NativeInteractiveBrokersClient.TryCreatePreferred(configuration, loggerFactory, out _)
-                        ?? InteractiveBrokersClient.Create(configuration, loggerFactory);
+                        ?? InteractiveBrokersClientFactory.Create(configuration, loggerFactory, dataFolder);
                         this.client = hydrationClient;
                         ownsHydrationClient = true;
                         await this.client.ConnectAsync(cancellationToken);
                     }
-                    var route = await ResolveMarketDataRouteAsync(symbolText, cancellationToken);
+                    var route = await this.client.ResolveMarketDataRouteAsync(symbolText, cancellationToken);
                     var bars = await GetNativeHistoricalBarsAsync(route, resolution, fromDate, toDate, cancellationToken);
                     // The native history source label is used only when both the backend name and
                     // the exact version string match. Any other backend is labelled as the
@@ -278,7 +278,7 @@ namespace WELVORO.InteractiveBrokers
                     // Bars are written in timestamp order. Adjacent evidence is collapsed only for
                     // non-native backends, and only the native backend confirms empty gaps.
                     long published = CryptoDataPaths.UpsertMarketDataWithCoverage(path,
-                    bars.OrderBy(bar => bar.Timestamp), identity, source, fromDate, toDate,
+                    bars.OrderBy(bar => bar.OpenTimeMs), identity, source, fromDate, toDate,
                     (uint)bars.Count,
                     collapseAdjacentEvidence: this.client.BackendName != NativeInteractiveBrokersClient.NativeBackendName,
                     providerConfirmedEmptyACatalogedGap: this.client.BackendName == NativeInteractiveBrokersClient.NativeBackendName);

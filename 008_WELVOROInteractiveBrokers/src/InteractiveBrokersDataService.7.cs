@@ -17,7 +17,7 @@ public sealed partial class InteractiveBrokersDataService : IDisposable
         DateTime toDateUtc,
         CancellationToken cancellationToken)
     {
-        ObjectDisposedException.ThrowIf(_disposed, this);
+        ObjectDisposedException.ThrowIf(disposed, this);
 
         // Equal start and end dates are allowed.
         if (toDateUtc < fromDateUtc)
@@ -67,7 +67,7 @@ public sealed partial class InteractiveBrokersDataService : IDisposable
 
         var historyArchivePath = GetHistoryArchivePath(symbolText, resolution);
         var historyCoverageIdentity = GetHistoryCoverageIdentity(symbolText, resolution);
-        await StageHistoryAsync(symbolText, historyArchivePath, cancellationToken).ConfigureAwait(false);
+        await ValidateArchiveRouteAsync(symbolText, historyArchivePath, cancellationToken).ConfigureAwait(false);
         VerifySourceManifest(symbolText, historyArchivePath);
 
         // If stored coverage already spans the whole normalized range, return 0 before connecting
@@ -193,9 +193,9 @@ public sealed partial class InteractiveBrokersDataService : IDisposable
             if (tempHistoryArchivePath is not null)
             {
                 await PublishHistoryArchiveAsync(
+                    tempHistoryArchivePath,
                     symbolText,
                     historyArchivePath,
-                    tempHistoryArchivePath,
                     historyCoverageIdentity,
                     rangeStart,
                     rangeEnd,

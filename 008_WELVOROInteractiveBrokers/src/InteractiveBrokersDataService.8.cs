@@ -39,7 +39,7 @@ public sealed partial class InteractiveBrokersDataService : IDisposable
         }
 
         // OrderBy is stable, so bars sharing a timestamp keep their arrival order.
-        return bars.OrderBy(static bar => bar.Timestamp).ToList();
+        return bars.OrderBy(static bar => bar.TimestampUtc).ToList();
     }
 
     private async Task RefreshHistoryAsync(string routePath, CancellationToken cancellationToken)

@@ -36,7 +36,7 @@ public sealed partial class InteractiveBrokersDataService : IDisposable
     {
         // Only stock execution routes with a data security type and a positive price magnifier
         // bind. Any other route throws.
-        if (TryResolveMarketDataRoute(symbolText, out var route)
+        if (TryGetRoute(symbolText, out var route)
             && route.ExecutionSecurityType == "STK"
             && !string.IsNullOrWhiteSpace(route.DataSecurityType)
             && route.PriceMagnifier > 0m)
@@ -136,7 +136,7 @@ public sealed partial class InteractiveBrokersDataService : IDisposable
         string symbolText, Timeframe resolution)
     {
         if (!File.Exists(GetHistoryArchivePath(symbolText, resolution)))
-            return true;
+            return false;
         return HasVerifiedHistoryArchiveSource(
             symbolText, resolution);
     }

@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace WELVORO.Data.Loading;
 
-public static class CryptoDataPaths
+public static partial class CryptoDataPaths
 {
     public const string AlpacaProvider = "alpaca-crypto";
     public const string AlpacaDataBasis = "ALPACA_CRY09";
