@@ -1,11 +1,10 @@
-using System.Globalization;
 using System.Text.Json;
+using WELVORO.Core.Models;
 
 namespace WELVORO.Data.Loading;
 
 public static partial class CryptoDataPaths
 {
-    private const string BarRowsHeader = "TimestampUtc,Open,High,Low,Close,Volume";
     private static readonly SemaphoreSlim providerHydrationLock = new(1, 1);
 
     /// <summary>
@@ -28,7 +27,9 @@ public static partial class CryptoDataPaths
         MarketDataCoverageIdentity identity, string source, DateTime fromUtc, DateTime toUtc, uint recordedBarCount,
         bool collapseAdjacentEvidence, bool providerConfirmedEmptyACatalogedGap)
     {
-        long written = MergeBarRows(path, bars);
+        var resolution = identity.Resolution == "Day_1" ? Timeframe.Daily : Timeframe.Minute;
+        long written = MergeArchiveBarsAsync(path, new Symbol(identity.Instrument, AssetClass.Equity, Market.InteractiveBrokers),
+            resolution, bars, CancellationToken.None).GetAwaiter().GetResult();
         var coveragePath = GetCoveragePath(path);
         var covered = new List<MarketDataCoverageRange>();
         var gaps = new List<MarketDataCoverageRange>();
@@ -58,30 +59,33 @@ public static partial class CryptoDataPaths
     }
 
     public static long CountNormalizedFileRows(string path) =>
-        File.Exists(path) ? File.ReadLines(path).Skip(1).LongCount(line => line.Length != 0) : 0;
+        File.Exists(path) ? (long)AmmbHeaderReader.Read(path).RecordCount : 0;
 
     /// <summary>
-    /// Writes the archive as CSV rows in timestamp order; an incoming bar replaces a stored one
-    /// with the same timestamp. Returns the number of incoming rows.
+    /// Rewrites the AMMB archive at path through AmmbTradeBarWriter with the bars it holds plus
+    /// the incoming ones, which replace stored bars of the same time. The symbol only labels the
+    /// bars read back. Returns the number of incoming bars.
     /// </summary>
-    internal static long MergeBarRows(string path, IEnumerable<CryptoArchiveBar> bars)
+    internal static async Task<long> MergeArchiveBarsAsync(string path, Symbol symbol, Timeframe resolution,
+        IEnumerable<CryptoArchiveBar> bars, CancellationToken cancellationToken)
     {
-        var rows = new SortedDictionary<long, string>();
+        var merged = new SortedDictionary<DateTime, Bar>();
         if (File.Exists(path))
-            foreach (var line in File.ReadLines(path).Skip(1).Where(line => line.Length != 0))
-                rows[DateTimeOffset.Parse(line[..line.IndexOf(',')], CultureInfo.InvariantCulture).ToUnixTimeMilliseconds()] = line;
+            await foreach (var stored in BinaryBarReader.ReadBarsAsync(symbol, path, DateTime.UnixEpoch,
+                DateTime.MaxValue.AddDays(-1), TimeZoneInfo.Utc, null, cancellationToken).ConfigureAwait(false))
+                merged[stored.Timestamp] = stored;
         long incoming = 0;
         foreach (var bar in bars)
         {
-            rows[bar.OpenTimeMs] = string.Join(',',
-                DateTimeOffset.FromUnixTimeMilliseconds(bar.OpenTimeMs).UtcDateTime.ToString("o", CultureInfo.InvariantCulture),
-                bar.Open.ToString(CultureInfo.InvariantCulture), bar.High.ToString(CultureInfo.InvariantCulture),
-                bar.Low.ToString(CultureInfo.InvariantCulture), bar.Close.ToString(CultureInfo.InvariantCulture),
-                bar.Volume.ToString(CultureInfo.InvariantCulture));
+            var timestamp = DateTimeOffset.FromUnixTimeMilliseconds(bar.OpenTimeMs).UtcDateTime;
+            merged[timestamp] = new Bar(symbol, timestamp, bar.Open, bar.High, bar.Low, bar.Close,
+                checked((long)bar.Volume), resolution);
             incoming++;
         }
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
-        File.WriteAllLines(path, rows.Values.Prepend(BarRowsHeader));
+        await AmmbTradeBarWriter.WriteAsync(path, merged.Values.ToList(),
+            resolution == Timeframe.Daily ? AmmbBarFileTimeframe.Daily : AmmbBarFileTimeframe.Minute,
+            GetDataBasis(InteractiveBrokersProvider), cancellationToken).ConfigureAwait(false);
         return incoming;
     }
 
