@@ -1,4 +1,5 @@
 using System.Globalization;
+using WELVORO.Api.Models;
 
 namespace WELVORO.Api.Services;
 
@@ -45,4 +46,11 @@ public static class ManualForwardDeclaredIndicators
         var signalWords = string.Join(' ', pieces);
         return char.ToUpperInvariant(signalWords[0]) + signalWords[1..];
     }
+
+    /// <summary>One line a declared indicator, keyed as declared and named for reading.</summary>
+    public static List<AlgorithmDeclaredLineInfo> Lines(IEnumerable<AlgorithmIndicatorInfo> indicators) =>
+        indicators.Select(indicator => new AlgorithmDeclaredLineInfo(indicator.Key, ToDisplayName(indicator.Key))).ToList();
+
+    /// <summary>The declared lines as one text, in declaration order.</summary>
+    public static string Text(IReadOnlyList<string> declarations) => string.Join(", ", declarations);
 }
