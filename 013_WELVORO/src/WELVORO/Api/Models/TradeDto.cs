@@ -1,0 +1,35 @@
+namespace WELVORO.Api.Models;
+
+/// <summary>
+/// One trade of a backtest result: an entry and, once closed, its exit, with its profit in the
+/// execution account's currency and in the portfolio's reporting currency.
+/// </summary>
+public sealed class TradeDto
+{
+    public long Id { get; init; }
+    public string? InstrumentId { get; init; }
+    public string? ExecutionAccountId { get; init; }
+    public string? AccountCurrency { get; init; }
+    public string? ReportingCurrency { get; init; }
+    public string Symbol { get; init; } = string.Empty;
+    public string Direction { get; init; } = string.Empty;
+    public DateTime EntryTime { get; init; }
+    public decimal EntryPrice { get; init; }
+    public DateTime? ExitTime { get; init; }
+    public decimal? ExitPrice { get; init; }
+    public decimal Quantity { get; init; }
+    public decimal? GrossProfitAccountCurrency { get; init; }
+    public decimal CommissionAccountCurrency { get; init; }
+    public decimal SwapAccountCurrency { get; init; }
+    public decimal? NetProfitAccountCurrency { get; init; }
+    public decimal? GrossProfitReportingCurrency { get; init; }
+    public decimal CommissionReportingCurrency { get; init; }
+    public decimal SwapReportingCurrency { get; init; }
+    public decimal? NetProfitReportingCurrency { get; init; }
+    public bool IsOpen { get; init; }
+    public string? FuturesContract { get; init; }
+    public decimal? ChartEntryPrice { get; init; }
+    public decimal? ChartExitPrice { get; init; }
+    public bool IsRollLeg { get; init; }
+    public long? RollGroupId { get; init; }
+}
