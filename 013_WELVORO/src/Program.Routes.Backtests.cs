@@ -1,21 +1,10 @@
-using WELVORO.Api.Services;
-
 public partial class Program
 {
-    // Beside /api/backtests/{backtestId}/trade-markers, which Program.11 maps with the plug-in upload.
+    // The trade-marker route Program.11 maps itself. The paths of the bars, broker-history and
+    // artifact handlers stand only in hidden tables (the REST catalogue's Localization.Messages
+    // entries and the worker client's Resources.ProviderCatalog paths), so those are not mapped.
     static partial void MapBacktestHandlers(WebApplication app)
     {
-        MapPluginLoadEndpoint(app);
         MapBacktestTradeMarkersEndpoint(app);
-        app.MapGet("/api/backtests/{jobId}/bars", (string jobId, DateTime? fromTime, DateTime? toTime, string? instrumentId,
-                string? timeframe, string? dataSource, decimal? priceOverride, int? skip, int? take,
-                JobHistoryCatalogService jobHistoryCatalog, BacktestService backtestService, ResultSerializer resultSerializer,
-                AlgorithmFactory algorithmFactory, PluginAlgorithmLoader pluginLoader, CTraderScheduleStore scheduleStore,
-                LocalExecutionWorkerRouter workerRouter, RemoteJobTracker remoteJobTracker, RemoteWorkerClientFactory workerClientFactory) =>
-            HandleGetBarsAsync(jobId, fromTime, toTime, instrumentId, timeframe, dataSource, priceOverride, skip, take,
-                jobHistoryCatalog, backtestService, resultSerializer, algorithmFactory, pluginLoader, scheduleStore,
-                workerRouter, remoteJobTracker, workerClientFactory));
-        app.MapGet("/api/backtests/{jobId}/broker-history", GetBacktestBrokerHistoryAsync);
-        app.MapGet("/api/backtests/{jobId}/artifact", DownloadBacktestArtifactAsync);
     }
 }

@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using Microsoft.Extensions.DependencyInjection;
+using WELVORO.Api.Models;
 using WELVORO.Api.Services;
 using Xunit;
 
@@ -10,16 +11,21 @@ public sealed class PluginLoaderTests
     private const string PluginName = "SynoVik.MovingAverageCrossover";
 
     [Fact]
-    public async Task The_plug_in_built_into_the_configured_folder_is_loaded_and_listed_with_its_hash()
+    public async Task The_plug_in_built_into_the_watched_folder_is_loaded_and_listed_with_its_hash()
     {
         await using var api = await ApiHost.StartAsync();
-        var folder = Directory.CreateDirectory(Path.Combine(api.DataFolder, "plugins")).FullName;
+        var folder = Path.Combine(api.DataFolder, "plugins");
         var built = Path.Combine(AppContext.BaseDirectory, PluginName + ".dll");
         File.Copy(built, Path.Combine(folder, PluginName + ".dll"));
         File.WriteAllText(Path.Combine(folder, PluginName + ".ammplugin.json"),
             $"{{\"pluginId\":\"{PluginName}\",\"entryAssembly\":\"{PluginName}.dll\"}}");
 
-        var plugin = Assert.Single(api.App.Services.GetRequiredService<PluginAlgorithmLoader>().GetPlugins());
+        // The folder watcher started with the API picks the new files up on its next tick.
+        var loader = api.App.Services.GetRequiredService<PluginAlgorithmLoader>();
+        for (var wait = 0; wait < 50 && !loader.GetPlugins().Any(); wait++)
+            await Task.Delay(200);
+
+        var plugin = Assert.Single(loader.GetPlugins());
         Assert.Equal(PluginName, plugin.Name);
         Assert.Equal(Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(built))), plugin.Hash, ignoreCase: true);
     }
@@ -35,5 +41,38 @@ public sealed class PluginLoaderTests
         Assert.False(result.Success);
         Assert.Empty(loader.GetPlugins());
         Assert.Empty(Directory.GetFiles(Path.Combine(api.DataFolder, "plugins")));
+    }
+
+    [Fact]
+    public async Task Saved_workspace_settings_point_the_loader_at_their_folders()
+    {
+        await using var api = await ApiHost.StartAsync();
+        var management = api.App.Services.GetRequiredService<PluginManagementService>();
+        var extra = Directory.CreateDirectory(Path.Combine(api.DataFolder, "more-plugins")).FullName;
+
+        var saved = await management.SaveSettingsAsync(new UpdatePluginWorkspaceSettingsRequest { WatchedFolders = [extra] });
+
+        // The default folder stays first; the settings are read back as saved.
+        Assert.Equal([Path.Combine(api.DataFolder, "plugins"), extra], saved.WatchedFolders);
+        Assert.Equal(saved.WatchedFolders, management.GetSettings().WatchedFolders);
+        Assert.Equal(saved.WatchedFolders, api.App.Services.GetRequiredService<PluginAlgorithmLoader>().WatchedFolders);
+    }
+
+    [Fact]
+    public async Task The_artifact_catalog_lists_templates_in_the_plug_in_folder_and_skips_broken_ones()
+    {
+        await using var api = await ApiHost.StartAsync();
+        var charts = Directory.CreateDirectory(Path.Combine(api.DataFolder, "plugins", "Demo", "Charts")).FullName;
+        File.WriteAllText(Path.Combine(charts, "trend.json"), "{\"name\":\"Trend chart\"}");
+        File.WriteAllText(Path.Combine(charts, "broken.json"), "{ not json");
+        var catalog = api.App.Services.GetRequiredService<PluginArtifactCatalogService>();
+
+        Assert.True(catalog.Refresh());
+
+        var entry = Assert.Single(catalog.GetCatalog("Demo"));
+        Assert.Equal((PluginArtifactCatalogService.ChartTemplateKind, "Trend chart"), (entry.Kind, entry.Name));
+        Assert.True(catalog.TryGetContent(entry.Id, out var content));
+        Assert.Equal("{\"name\":\"Trend chart\"}", content);
+        Assert.Empty(catalog.GetCatalog("Other"));
     }
 }

@@ -21,6 +21,12 @@ public sealed partial class PluginAlgorithmLoader
     /// <summary>The folders searched for plugin manifests, in priority order.</summary>
     public IReadOnlyList<string> WatchedFolders => watchedFolders;
 
+    /// <summary>The folder uploads are published to.</summary>
+    public string PrimaryPluginsFolder => primaryPluginsFolder;
+
+    /// <summary>The folder loaded plugins are staged in.</summary>
+    public string ShadowCopyRoot => shadowCopyRoot;
+
     public IEnumerable<LoadedPluginInfo> GetPlugins() =>
         plugins.Values.OrderBy(plugin => plugin.Name, StringComparer.OrdinalIgnoreCase).Select(plugin => new LoadedPluginInfo
         {
