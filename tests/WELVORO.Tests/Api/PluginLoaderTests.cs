@@ -11,23 +11,25 @@ public sealed class PluginLoaderTests
     private const string PluginName = "SynoVik.MovingAverageCrossover";
 
     [Fact]
-    public async Task The_plug_in_built_into_the_watched_folder_is_loaded_and_listed_with_its_hash()
+    public async Task The_plug_in_built_into_a_configured_folder_is_loaded_at_start_and_listed_with_its_hash()
     {
-        await using var api = await ApiHost.StartAsync();
-        var folder = Path.Combine(api.DataFolder, "plugins");
+        var folder = Directory.CreateTempSubdirectory("api-plugins-").FullName;
         var built = Path.Combine(AppContext.BaseDirectory, PluginName + ".dll");
         File.Copy(built, Path.Combine(folder, PluginName + ".dll"));
         File.WriteAllText(Path.Combine(folder, PluginName + ".ammplugin.json"),
             $"{{\"pluginId\":\"{PluginName}\",\"entryAssembly\":\"{PluginName}.dll\"}}");
+        try
+        {
+            await using var api = await ApiHost.StartAsync("--Plugins:WatchedFolders:0=" + folder);
 
-        // The folder watcher started with the API picks the new files up on its next tick.
-        var loader = api.App.Services.GetRequiredService<PluginAlgorithmLoader>();
-        for (var wait = 0; wait < 50 && !loader.GetPlugins().Any(); wait++)
-            await Task.Delay(200);
-
-        var plugin = Assert.Single(loader.GetPlugins());
-        Assert.Equal(PluginName, plugin.Name);
-        Assert.Equal(Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(built))), plugin.Hash, ignoreCase: true);
+            var plugin = Assert.Single(api.App.Services.GetRequiredService<PluginAlgorithmLoader>().GetPlugins());
+            Assert.Equal(PluginName, plugin.Name);
+            Assert.Equal(Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(built))), plugin.Hash, ignoreCase: true);
+        }
+        finally
+        {
+            Directory.Delete(folder, recursive: true);
+        }
     }
 
     [Fact]
