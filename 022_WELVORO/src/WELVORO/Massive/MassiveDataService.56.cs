@@ -6,10 +6,10 @@ public sealed partial class MassiveDataService : IDisposable
 {
     public async Task<MassiveDownloadResult> DownloadAsync(
         MassiveDownloadRequest request, 
-        CancellationToken cancellationToken,
         Action<MassiveDownloadProgressEvent>? progress = null,
         Action? completed = null,
-        Action? cleanup = null)
+        Action? cleanup = null,
+        CancellationToken cancellationToken = default)
     {
         ObjectDisposedException.ThrowIf(disposed, this);
         ArgumentNullException.ThrowIfNull(request, Resources.Messages.bw());

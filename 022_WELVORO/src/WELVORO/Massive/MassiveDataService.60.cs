@@ -39,7 +39,7 @@ public sealed partial class MassiveDataService : IDisposable
             ResumeIfPossible = true
         };
 
-        var result = await DownloadAsync(request, cancellationToken).ConfigureAwait(false);
+        var result = await DownloadAsync(request, cancellationToken: cancellationToken).ConfigureAwait(false);
 
         if (!result.Success)
         {

@@ -18,7 +18,7 @@ namespace WELVORO.Massive;
 
 public sealed partial class MassiveDataService : IDisposable
 {
-    public async Task<MassiveSecurityMasterResult> BuildSecurityMasterFilesAsync(
+    public async Task<MassiveSecurityMasterResult> DownloadSecurityMasterAsync(
         CancellationToken cancellationToken = default)
     {
         var tickers = await LoadAllTickerDetailsAsync(cancellationToken).ConfigureAwait(false);

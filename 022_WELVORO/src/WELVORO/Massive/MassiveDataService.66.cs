@@ -14,13 +14,13 @@ namespace WELVORO.Massive
         /// <paramref name="adjustmentMode"/> semantics, or for an explicit <paramref name="asOfUtc"/> cutoff.
         /// Missing splits and dividends are fetched under an in-process gate and a cross-process lock.
         /// </summary>
-        public async Task EnsureCorporateActionsCoveredAsync(
+        public async Task EnsureCorporateActionsAsync(
             string ticker,
             DateOnly coveredFrom,
             DateTime coveredTo,
             string adjustmentMode,
-            DateTime? asOfUtc,
-            CancellationToken ct)
+            CancellationToken ct,
+            DateTime? asOfUtc)
         {
             var normalized = NormalizeHistoricalStockTicker(ticker);
             // An explicit cutoff requires both splits and dividends, whatever the mode.
