@@ -7,7 +7,7 @@ public sealed partial class MassiveDataService : IDisposable
     /// Downloads the quote archive of every day in the given ranges, or, without forced download,
     /// checks the stored day archives against the provider's available windows.
     /// </summary>
-    private async Task EnsureQuoteArchivesAsync(string ticker, IReadOnlyList<(DateTime From, DateTime To)> ranges, bool forceDownload, CancellationToken cancellationToken)
+    internal async Task VerifyCachedQuoteCoverageAsync(string ticker, IReadOnlyList<(DateTime From, DateTime To)> ranges, bool forceDownload, CancellationToken cancellationToken)
     {
         // Returns before the windows are fetched, so empty ranges never throw.
         if (ranges.Count == 0)
