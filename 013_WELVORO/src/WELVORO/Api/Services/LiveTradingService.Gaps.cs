@@ -1,0 +1,268 @@
+using System.Collections.Concurrent;
+using System.Threading.Channels;
+using WELVORO.Algorithms;
+using WELVORO.Api.Models;
+using WELVORO.Core.LiveBroker;
+using WELVORO.Core.Events;
+using WELVORO.Core.Models;
+using WELVORO.Engine;
+using Analytics.Series;
+using Backtesting;
+using Bar = WELVORO.Core.Models.Bar;
+
+namespace WELVORO.Api.Services;
+
+public sealed partial class LiveTradingService
+{
+    /// <summary>
+    /// The session state that the other pieces read and write under these names; the pieces .81
+    /// and .82 hold the rest of the entry.
+    /// </summary>
+    private sealed partial class LiveSessionEntry
+    {
+        public string Id { get; init; } = string.Empty;
+        public string SessionId => Id;
+        public LiveSessionStartRequest Request { get; set; } = null!;
+        public LiveSessionStatus Status { get; set; }
+        public DateTime StartedAt { get; set; }
+        public DateTime CreatedAtUtc { get; init; } = DateTime.UtcNow;
+        public DateTime? CompletedAt { get; set; }
+        public string? Error { get; set; }
+        public CancellationTokenSource Cts { get; set; } = new();
+
+        // Instrument and engine
+        public Symbol Symbol { get; set; } = null!;
+        public Symbol HistoricalSymbol { get; set; } = null!;
+        public Symbol? EngineSymbol { get; set; }
+        public Timeframe Resolution { get; set; }
+        public long SymbolId { get; set; }
+        public long BrokerSymbolId { get; set; }
+        public int SignedLeaveQty { get; set; }
+        public ProtoOASymbol? BrokerSymbolDetails { get; set; }
+        public LiveBrokerQuantityContract QuantityContract { get; set; } = null!;
+        public LiveBrokerPriceContract? PriceContract { get; set; }
+        public object? InstrumentDefinition { get; set; }
+        public object? ContinuousFutures { get; set; }
+        public BacktestEngine? Engine { get; set; }
+        public AlgorithmBase? Algorithm { get; set; }
+        public BacktestConfig LiveConfiguration { get; set; } = null!;
+        public IReadOnlyDictionary<string, string> UserParameters { get; set; } = new Dictionary<string, string>();
+        public IEventBus? EventBus { get; set; }
+        public ChartSessionState ChartSession { get; } = new();
+        public int MaxChartBars { get; set; }
+        public CurrencyGraph? CurrencyGraph { get; set; }
+        public List<AdditionalInstrument> AdditionalInstruments { get; } = new();
+        public ConcurrentDictionary<long, AdditionalInstrument> ExecutionInstruments { get; } = new();
+        public LiveReleaseSessionCheckpoint? ReleaseCheckpoint { get; set; }
+        public bool PreparingRelease { get; set; }
+
+        // Ownership and identity
+        public LiveSessionEntry? ExecutionOwner { get; set; }
+        public string? PortfolioId { get; set; }
+        public string? StrategyKey { get; set; }
+        public string? StrategyRunId { get; set; }
+        public string? PreviousStrategyRunId { get; set; }
+        public string? AllocationBasisId { get; set; }
+        public string SharedBrokerKey { get; set; } = string.Empty;
+        public string? ProviderId { get; set; }
+        public string? DataFeedKey { get; set; }
+        public string? RunningOn { get; set; }
+        public bool IsRemote { get; set; }
+        public bool IsSimulation { get; set; }
+        public bool IsRecoveredSession { get; set; }
+        public string? RemoteSessionId { get; set; }
+        public LiveSessionStatusResponse? RemoteStatus { get; set; }
+        public DateTime? RemoteStartResponseStartedAt { get; set; }
+        public List<LivePositionDto>? RemotePositionRows { get; set; }
+        public List<LiveTradeDto>? RemoteTradeRows { get; set; }
+        public List<LiveLocalOrderDto>? RemoteLocalOrderRows { get; set; }
+        public LiveBrokerSnapshotObservationDto? RemoteBrokerObservation { get; set; }
+        public IReadOnlyList<UnavailableChartIndicatorDto> RemoteUnavailableChartIndicators { get; set; } = Array.Empty<UnavailableChartIndicatorDto>();
+        public IReadOnlyList<LiveManualActionDefinition> RemoteManualActions { get; set; } = Array.Empty<LiveManualActionDefinition>();
+
+        // Broker connection
+        public ILiveBrokerClient BrokerClient { get; set; } = null!;
+        public ILiveBrokerClient? MarketDataClient { get; set; }
+        public LiveVenueConnectionOptions? BrokerVenueOptions { get; set; }
+        public LiveVenueConnectionOptions? DataFeedVenueOptions { get; set; }
+        public LiveVenueConnectionOptions? HistoricalDataVenueOptions { get; set; }
+        public LiveVenueConnectionOptions? SupplementalHistoricalDataVenueOptions { get; set; }
+        public string? BrokerAccountCurrency { get; set; }
+        public string? AccountCurrency { get; set; }
+        public decimal? BrokerAccountBalance { get; set; }
+        public bool HasPushedBalance { get; set; }
+        public string? LastBrokerError { get; set; }
+        public string? BrokerSyncStatus { get; set; }
+        public string? BrokerSyncDetails { get; set; }
+        public string? BrokerSyncDriftReason { get; set; }
+        public DateTime? LastBrokerSyncAtUtc { get; set; }
+        public DateTime? LastBrokerExecutionEventAtUtc { get; set; }
+        public DateTime? LastBrokerFillEventAtUtc { get; set; }
+        public DateTime? LastBrokerAccountSnapshotAtUtc { get; set; }
+        public decimal? LastBrokerAccountSignedQuantityLots { get; set; }
+        public VirtualAllocation? BrokerBackedVirtualAllocation { get; set; }
+        public DateTime? LastBrokerBackedAllocationRefreshAtUtc { get; set; }
+        public long? ExplicitAuthorityRecoveryEpoch { get; set; }
+        public decimal FixedMarginPerLotBuy { get; set; }
+        public decimal FixedMarginPerLotSell { get; set; }
+        public DateTime? FixedMarginObservedAtUtc { get; set; }
+
+        // Risk conversion
+        public string? RiskValuationCurrency { get; set; }
+        public string? RiskConversionSymbol { get; set; }
+        public int RiskConversionSymbolId { get; set; }
+        public decimal? RiskConversionRate { get; set; }
+        public decimal RiskConversionBid { get; set; }
+        public decimal RiskConversionAsk { get; set; }
+        public bool RiskConversionIsInverse { get; set; }
+        public DateTime? RiskConversionObservedAtUtc { get; set; }
+
+        // Live input and market data
+        public string? LiveInputStatus { get; set; }
+        public string? LiveInputDetails { get; set; }
+        public DateTime? LiveInputFaultAtUtc { get; set; }
+        public bool IsLiveInputStale { get; set; }
+        public long LiveInputBrokerErrorRevision { get; set; }
+        public DateTime? LastAcceptedSpotTimestampUtc { get; set; }
+        public DateTime? LiveSpotsBufferedFromUtc { get; set; }
+        public LiveBrokerMarketDataFault? MarketDataFault { get; set; }
+        public EventHandler<LiveBrokerMarketDataFault>? MarketDataFaultHandler { get; set; }
+        public string? MarketDataRecoveryWaitReason { get; set; }
+        public bool MarketDataRecoveryInProgress { get; set; }
+        public Task? MarketDataRecoveryTask { get; set; }
+        public TaskCompletionSource MarketDataRecoveryRestartSignal { get; set; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public Queue<ProtoOASpotEvent> MarketDataRecoverySpotBuffer { get; } = new();
+        public object? LastPublishedFeedHealthState { get; set; }
+        public string? MinuteBarSubscriptionKey { get; set; }
+        public bool MinuteBarSubscriptionActive { get; set; }
+        public bool MinuteBarSubscriptionUsesSharedClient { get; set; }
+        public EventHandler<LiveBrokerMinuteBar>? MinuteBarHandler { get; set; }
+        public Channel<LiveBrokerMinuteBar>? MinuteBarChannel { get; set; }
+        public Bar? LastProcessedMinuteBarPayload { get; set; }
+        public List<PendingBarItem> PendingCompletedMultiInstrumentMinuteBars { get; } = new();
+        public MarketDataSubscription? TradeCandles { get; set; }
+        public TaskCompletionSource ManualChartStartupHistoryReady { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public DateTime? ManualChartHistoryBridgeThroughUtc { get; set; }
+        public Task? uda { get; set; }
+
+        // Orders, positions and trades
+        public ConcurrentDictionary<long, TrackedOrder> TrackedOrders { get; } = new();
+        public ConcurrentDictionary<long, TrackedOrder> uiy { get; } = new();
+        public ConcurrentDictionary<long, string> TrackedOrderKinds { get; } = new();
+        public ConcurrentDictionary<long, long> TrackedTradeIds { get; } = new();
+        public ConcurrentDictionary<long, PendingOrderEntry> PendingOrders { get; } = new();
+        public ConcurrentDictionary<long, long> PendingOrderIdsByBrokerId { get; } = new();
+        public ConcurrentDictionary<long, LiveLocalOrderDto> PendingBrokerLocalOrders { get; } = new();
+        public ConcurrentDictionary<long, LiveOrderDto> OpenOrders { get; } = new();
+        public ConcurrentDictionary<long, LiveOrderDto> Orders { get; } = new();
+        public ConcurrentDictionary<long, LiveLocalOrderDto> LocalOrders { get; } = new();
+        public ConcurrentDictionary<long, TrackedOrder> OrderMappings { get; } = new();
+        public ConcurrentDictionary<long, byte> ReservedLocalOrderIds { get; } = new();
+        public ConcurrentDictionary<long, byte> VirtualOrderIds { get; } = new();
+        public ConcurrentDictionary<long, TrackedOrder> OwnedExitOrders { get; } = new();
+        public ConcurrentDictionary<long, decimal> AwaitedFillQuantities { get; } = new();
+        public ConcurrentDictionary<long, LivePositionDto> uin { get; } = new();
+        public ConcurrentDictionary<long, LivePositionDto> uio { get; } = new();
+        public int OpenPositions { get; set; }
+        public ConcurrentDictionary<long, LivePositionDto> openPositions { get; } = new();
+        public ConcurrentDictionary<long, LivePositionDto> LastPositionsById { get; } = new();
+        public ConcurrentDictionary<long, LivePositionDto> PositionsById { get; } = new();
+        public ConcurrentDictionary<long, LivePositionDto> SharedPositions { get; } = new();
+        public ConcurrentDictionary<long, LivePositionDto> LiveTargetPositions { get; } = new();
+        public ConcurrentDictionary<long, LivePositionDto> AuthoritativePositions { get; } = new();
+        public ConcurrentDictionary<long, PositionMeta> BrokerPositions { get; } = new();
+        public ConcurrentDictionary<long, long> BrokerPositionIds { get; } = new();
+        public ConcurrentDictionary<long, long> BrokerPositionIdsByOrder { get; } = new();
+        public ConcurrentDictionary<string, long> PositionIdsByKey { get; } = new(StringComparer.Ordinal);
+        public ConcurrentDictionary<string, long> ujx { get; } = new(StringComparer.Ordinal);
+        public ConcurrentDictionary<long, PendingBrokerClose> PendingBrokerCloses { get; } = new();
+        public ConcurrentDictionary<long, DateTime> PendingCloseBrokerPositionIds { get; } = new();
+        public ConcurrentDictionary<string, string> PendingCloseAuditRunIds { get; } = new(StringComparer.Ordinal);
+        public ConcurrentDictionary<long, byte> PendingCloseSettlementDealIds { get; } = new();
+        public ConcurrentDictionary<long, LiveBrokerOwnedPositionReductionRequest> PendingReductionRequests { get; } = new();
+        public ConcurrentDictionary<long, DateTime> PositionFillLatencyExemptUntilUtc { get; } = new();
+        public ConcurrentDictionary<long, int> RecentlyExemptedPositionIds { get; } = new();
+        public ConcurrentDictionary<long, (int Rank, long Sequence)> ExternalQuantityAdjustmentRank { get; } = new();
+        public ConcurrentDictionary<string, int> RecordedAllocationAdjustmentKeys { get; } = new(StringComparer.Ordinal);
+        public ConcurrentDictionary<string, LiveTradeDto> Trades { get; } = new(StringComparer.Ordinal);
+        public ConcurrentDictionary<string, LiveTradeDto> RestoredTrades { get; } = new(StringComparer.Ordinal);
+        public ConcurrentDictionary<long, LiveTradeDto> TradesById { get; } = new();
+        public ConcurrentDictionary<long, LiveTradeDto> OpenTrades { get; } = new();
+        public List<LiveTradeAuditEventDto> TradeAuditEvents { get; } = new();
+        public decimal OpenQuantity { get; set; }
+        public ConcurrentDictionary<long, ProtoOADeal> RecentBrokerCloseDeals { get; } = new();
+        public ConcurrentDictionary<long, decimal> RecoveredDealLots { get; } = new();
+        public ConcurrentDictionary<long, byte> AttributedCloseDealIds { get; } = new();
+        public ConcurrentDictionary<long, byte> ReflectedDealIds { get; } = new();
+        public ConcurrentDictionary<long, byte> DealIdsClosedBeforeRestart { get; } = new();
+        public List<ProtoOADeal> RestartDeals { get; } = new();
+        public int RecoveredPositionCount { get; set; }
+        public int RecoveredOrderCount { get; set; }
+        public Dictionary<long, LivePositionDto> FillSnapshots { get; } = new();
+        public List<PositionSnapshot> Snapshots { get; } = new();
+        public IEnumerable<KeyValuePair<long, decimal>> PositionEntryExposures => Array.Empty<KeyValuePair<long, decimal>>();
+
+        // Protection
+        public ConcurrentDictionary<long, ProtectionRequirements> ProtectionRequirementsByBrokerOrder { get; } = new();
+        public ConcurrentDictionary<long, ProtectionRequirements> ProtectionRequirementsByLocalOrder { get; } = new();
+        public ConcurrentDictionary<string, ProtectionRequirements> ProtectionRequirementsByLabel { get; } = new(StringComparer.Ordinal);
+        public ConcurrentDictionary<long, ProtectionRequirements> ProtectionRequirementsByPosition { get; } = new();
+        public ConcurrentDictionary<long, ProtectionRequirements> uka { get; } = new();
+        public ConcurrentDictionary<long, ProtectionRequirements> ukb { get; } = new();
+        public ConcurrentDictionary<long, ProtectionLevels> ujz { get; } = new();
+        public ConcurrentDictionary<long, ProtectionLevels> TrackedProtectionLevels { get; } = new();
+        public ConcurrentDictionary<long, ProtectionOrderRecord> ProtectionOrders { get; } = new();
+        public ConcurrentDictionary<long, ProtectionLevels> PendingProtectionUpdates { get; } = new();
+        public ConcurrentDictionary<long, int> PendingProtectionMasks { get; } = new();
+        public ConcurrentDictionary<long, int> ukn { get; } = new();
+
+        // Symbols and contracts
+        public ConcurrentDictionary<long, int> SymbolDigits { get; } = new();
+        public ConcurrentDictionary<long, int> SymbolDigitsById { get; } = new();
+        public ConcurrentDictionary<long, string> SymbolNames { get; } = new();
+        public ConcurrentDictionary<long, string> SymbolNamesById { get; } = new();
+        public ConcurrentDictionary<long, string> BrokerSymbolNames { get; } = new();
+        public ConcurrentDictionary<long, LiveBrokerQuantityContract> QuantityContracts { get; } = new();
+        public ConcurrentDictionary<long, LiveBrokerQuantityContract> SymbolQuantityContracts { get; } = new();
+        public ConcurrentDictionary<long, LiveBrokerPriceContract> PriceContracts { get; } = new();
+
+        // Execution queues
+        public Queue<CommandEntry> PendingExecutions { get; } = new();
+        public bool ExecutionDrainScheduled { get; set; }
+        public Queue<ProtoOAExecutionEvent> StartupExecutionBuffer { get; } = new();
+        public bool StartupExecutionBuffering { get; set; }
+        public string? StartupExecutionBufferFailure { get; set; }
+        public Queue<(long OrderId, long updatedAt)> ujf { get; } = new();
+        public ManualCommandQueue ManualCommandQueue { get; } = new();
+
+        // Monitored broker accounts
+        public ConcurrentDictionary<string, byte> _monitoredBrokerInstances { get; } = new(StringComparer.Ordinal);
+        public ConcurrentDictionary<string, int> _monitoredBrokerRetryAttempts { get; } = new(StringComparer.Ordinal);
+        public ConcurrentDictionary<string, byte> _monitoredBrokerPendingAccounts { get; } = new(StringComparer.Ordinal);
+        public ConcurrentDictionary<string, byte> _monitoredBrokerTargetWaitRecoveryScheduled { get; } = new(StringComparer.Ordinal);
+        public ConcurrentDictionary<string, byte> _monitoredBrokerUnauthorizedStreakLinkKeys { get; } = new(StringComparer.Ordinal);
+        public ConcurrentDictionary<long, string> _monitoredBrokerOwnerProfileIdByLongLinkKey { get; } = new();
+
+        // Locks
+        public object EngineGate { get; } = new();
+        public object MarketDataProcessingGate { get; } = new();
+        public object MarketDataRecoveryGate { get; } = new();
+        public object MarketDataFaultGate { get; } = new();
+        public object ExposureProjectionGate { get; } = new();
+        public object VirtualAllocationGate { get; } = new();
+        public object DealReconciliationLock { get; } = new();
+        public object DealAttributionGate { get; } = new();
+        public object BrokerSyncLifecycleLock { get; } = new();
+        public object RiskConversionLock { get; } = new();
+        public object StateGate { get; } = new();
+        public object FillSnapshotsLock { get; } = new();
+        public object ExecutionApplyGate { get; } = new();
+        public object ExecutionQueueGate { get; } = new();
+        public object StartupExecutionBufferGate { get; } = new();
+        public object ContractLock { get; } = new();
+        public object brokerSyncLock { get; } = new();
+        public object stateLock { get; } = new();
+        public object ucy { get; } = new();
+        public object ujd { get; } = new();
+    }
+}
