@@ -14,7 +14,7 @@ using System.Runtime.ExceptionServices;
 using System.Text.Json;
 using System.Threading;
 using Microsoft.Extensions.Logging;
-using OpenApiMessages = global::OpenApi.Messages;
+using OpenApiMessages = global::OpenAPI.Net;
 using ServiceRunMode = WELVORO.Execution.RunMode;
 using ServiceRunStatus = WELVORO.Execution.RunStatus;
 

@@ -15,7 +15,7 @@ using WELVORO.Core.LiveBroker;
 using WELVORO.Licensing.Client;
 using System.Diagnostics.CodeAnalysis;
 using Microsoft.Extensions.Options;
-using ProtoOATrendbarPeriod = OpenApiPB.ProtoOATrendbarPeriod;
+using ProtoOATrendbarPeriod = OpenAPI.Net.ProtoOATrendbarPeriod;
 
 namespace WELVORO.Api.Services;
 

@@ -50,8 +50,8 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 {
     private sealed partial class PositionKey
     {
-        private readonly string key;
-        private readonly ILiveBrokerClient brokerClient;
+        private string key;
+        private ILiveBrokerClient brokerClient;
         private readonly string providerId;
         public volatile bool isStopping;
         private bool isConnected;
