@@ -325,4 +325,107 @@ public sealed partial class LiveTradingService
         public ConcurrentDictionary<string, decimal> AccountConversionRates { get; } = new(StringComparer.OrdinalIgnoreCase);
         public ConcurrentDictionary<long, string>? BrokerPositionOwners { get; set; }
     }
+
+    private enum LiveSessionStatus
+    {
+        Starting,
+        WarmingUp,
+        Ready,
+        Running,
+        RemoteRunning,
+        Stopping,
+        Stopped,
+        Failed,
+        Error
+    }
+
+    /// <summary>A session's share of a broker position, in lots, with its entry price and time.</summary>
+    private readonly record struct VirtualAllocation(decimal SignedQuantityLots, decimal EntryPrice, DateTime OpenedAtUtc, string Label);
+
+    private readonly record struct ProtectionLevels(decimal? StopLoss, decimal? TakeProfit);
+
+    private sealed record ProtectionRequirements
+    {
+        public bool RequiresStopLoss { get; init; }
+        public bool RequiresTakeProfit { get; init; }
+        public bool IsIntentionallyUnprotected { get; init; }
+        public decimal? StopLoss { get; init; }
+        public decimal? TakeProfit { get; init; }
+    }
+
+    private sealed class TrackedOrder
+    {
+        public long OrderId { get; init; }
+        public long BrokerOrderId { get; set; }
+        public long? CTraderOrderId { get; set; }
+        public long? CTraderPositionId { get; set; }
+        public string? BrokerLabel { get; set; }
+        public string? Symbol { get; init; }
+        public TradeDirection Side { get; init; }
+        public DateTime CapturedAtUtc { get; set; }
+        public DateTime UpdatedAtUtc { get; set; }
+    }
+
+    private sealed record LiveStatusSnapshot(string? Status, string? Details, DateTime? FaultAtUtc, DateTime? LastLiveInputAtUtc, bool IsStale);
+
+    private sealed record RiskSnapshot(LiveSessionEntry Session, VirtualAllocation Allocation, bool Marker)
+    {
+        public string SessionId => Session.Id;
+        public DateTime StartedAtUtc => Session.StartedAt;
+    }
+
+    private sealed record AuthoritativeExecutionRecord(ProtoOAExecutionEvent Event, DateTime ReceivedAtUtc, TaskCompletionSource<bool> Completion);
+
+    private sealed record CommandEntry(ProtoOAExecutionEvent Event, long? OwnerLocalOrderId, bool ApplyOwnerState, TaskCompletionSource? Applied);
+
+    private sealed record PendingBarItem(Bar Bar, bool IsPrimary, long SourceSymbolId);
+
+    private sealed class FlattenTargetGroup(string sessionId, string? symbol, bool canFlatten, bool isRemote)
+    {
+        public string SessionId { get; } = sessionId;
+        public string? Symbol { get; } = symbol;
+        public bool CanFlatten { get; } = canFlatten;
+        public bool IsRemote { get; } = isRemote;
+        public string? Account { get; init; }
+        public string? ExecutionOwnerKind { get; init; }
+        public string? ExecutionOwnerSessionId { get; init; }
+        public bool IncludeSharedOrders { get; init; }
+        public HashSet<long> OrderIds { get; } = new();
+        public HashSet<long> PositionIds { get; } = new();
+        public HashSet<string> Symbols { get; } = new(StringComparer.Ordinal);
+    }
+
+    private sealed class CurrencyGraph
+    {
+        public DateTime StartUtc { get; set; }
+        public List<CurrencyConversionRouteConfig> Routes { get; } = new();
+        public List<Tick> SeedQuotes { get; } = new();
+        public List<CurrencySource> Sources { get; } = new();
+    }
+
+    private sealed class AdditionalInstrument
+    {
+        public string RequestSymbol { get; init; } = string.Empty;
+        public long SymbolId { get; init; }
+        public long? BrokerSymbolId { get; init; }
+        public Symbol? EngineSymbol { get; set; }
+        public LiveSessionEntry? ExecutionView { get; set; }
+        public object BarLock { get; set; } = new();
+        public Bar? PendingMinuteBar { get; set; }
+        public DateTime LastProcessedMinuteBarTimestamp { get; set; }
+        public bool DisposeRequested { get; set; }
+    }
+
+    private sealed class PositionProjection
+    {
+        public string? ProjectionKey { get; init; }
+        public string? OwningSessionId { get; init; }
+        public string? RunId { get; init; }
+        public AuthorityRecoveryState? AuthorityRecovery { get; init; }
+        public bool OwnerApplicationEligible { get; set; }
+        public bool OwnerApplicationCompleted { get; set; }
+        public string? OwnerApplicationFailure { get; set; }
+        public TaskCompletionSource<bool> OwnerTurn { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public TaskCompletionSource<bool> Settled { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    }
 }
