@@ -428,4 +428,72 @@ public sealed partial class LiveTradingService
         public TaskCompletionSource<bool> OwnerTurn { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public TaskCompletionSource<bool> Settled { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
     }
+
+    private sealed record AuthorityRecoveryState(long ExpectedAuthorityInvalidationEpoch, DateTime StartedAtUtc);
+
+    private sealed record RefreshRun(long AuthorityInvalidationEpoch, CancellationTokenSource Cts)
+    {
+        public Task? Task { get; set; }
+    }
+
+    private sealed record FleetOwnerInfo(string? Kind, string? Name, string? SessionId);
+
+    private sealed record OrderRoute(string? Kind, string? Name, string? SessionId);
+
+    private sealed record ExposureItem(long DealId, long OrderId, string Key, long FilledVolume, decimal Price);
+
+    private readonly record struct PositionProtection2(decimal? StopLoss, decimal? TakeProfit, bool IsLong);
+
+    private sealed record SessionWindow(DateTime Start, DateTime End, DateTime? GapStart, DateTime? GapEnd);
+
+    private sealed class SessionEntry
+    {
+        public DateTime? ObservedAtUtc { get; set; }
+        public long SignedVolume { get; set; }
+        public string? Source { get; set; }
+    }
+
+    private sealed class LiveFlattenStrategyChoice
+    {
+        public string? SessionId { get; init; }
+        public string? StrategyChoice { get; init; }
+        public bool CancelStrategyOrders { get; set; }
+    }
+
+    private sealed class PositionMeta(string? symbol, string? label, string? comment, string? intent, string? direction, string? instrument)
+    {
+        public string? Symbol { get; } = symbol;
+        public string? Label { get; } = label;
+        public string? Comment { get; } = comment;
+        public string? Intent { get; } = intent;
+        public string? Direction { get; } = direction;
+        public string? Instrument { get; } = instrument;
+        public long VolumeUnits { get; set; }
+        public long NativeQuantity { get; set; }
+        public DateTime SubmittedAtUtc { get; set; }
+    }
+
+    private sealed class MarketDataSubscription
+    {
+        public DateTime SubscribedThroughUtc { get; set; }
+        public DateTime? SeedThroughUtc { get; set; }
+        public ConcurrentQueue<ProtoOASpotEvent> Held { get; } = new();
+        public long OutOfOrderPrints;
+        public PendingBarState? UnopenedMinute { get; set; }
+        public HashSet<long> SubscribedSymbolIds { get; } = new();
+    }
+
+    private sealed class CurrencySource
+    {
+        public object Gate { get; } = new();
+        public long SymbolId { get; init; }
+        public ILiveBrokerClient? BrokerClient { get; set; }
+        public bool Buffering { get; set; }
+        public List<ProtoOASpotEvent> Buffered { get; } = new();
+        public TaskCompletionSource<Tick> FirstQuote { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public DateTime? LastAppliedAt { get; set; }
+        public DateTime? RecoveredThroughUtc { get; set; }
+        public Exception? PreparationError { get; set; }
+        public TimeSpan MaxAge { get; init; }
+    }
 }
