@@ -496,4 +496,6 @@ public sealed partial class LiveTradingService
         public Exception? PreparationError { get; set; }
         public TimeSpan MaxAge { get; init; }
     }
+
+    private sealed partial class BarHistoryLoader(LiveTradingService service, LiveSessionEntry session);
 }
