@@ -134,7 +134,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             var accountId = options.GetAccountIdentifier();
             if (string.IsNullOrWhiteSpace(accountId)) return null;
             var isLive = !IsDemoSession(session);
-            return (LiveAccountKey.Build(providerId, isLive, accountId), isLive, providerId, accountId, options.AccountId, options.AccountCode);
+            return (LiveAccountKey.Build(providerId, !isLive, accountId), isLive, providerId, accountId, options.AccountId, options.AccountCode);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
