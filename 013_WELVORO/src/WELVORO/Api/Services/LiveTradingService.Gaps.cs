@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using System.Globalization;
+using System.Text.Json;
 using System.Threading.Channels;
 using WELVORO.Algorithms;
 using WELVORO.Api.Models;
@@ -498,4 +500,108 @@ public sealed partial class LiveTradingService
     }
 
     private sealed partial class BarHistoryLoader(LiveTradingService service, LiveSessionEntry session);
+
+    /// <summary>Lots that differ by less than this count as equal (rounding left by contract conversions).</summary>
+    private const decimal QuantityMatchTolerance = 0.0000001m;
+
+    private static LiveBrokerQuantityContract GetQuantityContract(LiveSessionEntry session) => session.QuantityContract;
+
+    private static Symbol GetSessionSymbol(LiveSessionEntry session) => session.Symbol;
+
+    private static Symbol GetEngineSymbol(LiveSessionEntry session) => session.EngineSymbol ?? session.Symbol;
+
+    private static string DescribeSession(LiveSessionEntry session) => $"session {session.Id} ({session.Request.Symbol})";
+
+    private static string FormatLots(decimal lots) => lots.ToString("0.########", CultureInfo.InvariantCulture);
+
+    private static string FormatQuantity(decimal quantity) => quantity.ToString("0.########", CultureInfo.InvariantCulture);
+
+    private static string FormatPrice(decimal price) => price.ToString(CultureInfo.InvariantCulture);
+
+    private static bool QuantitiesMatch(decimal left, decimal right) => Math.Abs(left - right) < QuantityMatchTolerance;
+
+    private IEnumerable<LiveSessionEntry> GetActiveSessions()
+        => sessions.Values.Where(session => session.Status is not (LiveSessionStatus.Stopped or LiveSessionStatus.Failed or LiveSessionStatus.Error));
+
+    private static string? NormalizeText(string? value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
+
+    private static string? NormalizeOptionalSymbol(string? symbol) => string.IsNullOrWhiteSpace(symbol) ? null : symbol.Trim();
+
+    private static DateTime ToUtc(DateTime value) => value.Kind switch
+    {
+        DateTimeKind.Utc => value,
+        DateTimeKind.Local => value.ToUniversalTime(),
+        _ => DateTime.SpecifyKind(value, DateTimeKind.Utc)
+    };
+
+    /// <summary>A broker's Unix-millisecond timestamp as UTC; null when the broker sent none.</summary>
+    private static DateTime? ToUtc(long unixMilliseconds)
+        => unixMilliseconds > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(unixMilliseconds).UtcDateTime : null;
+
+    private static bool TryFinitePrice(double price, out decimal value)
+    {
+        value = 0m;
+        if (!double.IsFinite(price) || Math.Abs(price) > (double)decimal.MaxValue)
+            return false;
+        value = (decimal)price;
+        return true;
+    }
+
+    /// <summary>A market-data-only venue carries no account, orders or positions.</summary>
+    private static bool IsMarketDataOnlyProvider(string? providerId)
+        => TradingVenueIds.TryNormalize(providerId, out var venue) && venue == TradingVenueIds.Massive;
+
+    /// <summary>The first of the names that the algorithm parameters hold as a number.</summary>
+    private static bool TryGetDecimalParameter(IReadOnlyDictionary<string, object> parameters, out decimal value, string[] names)
+    {
+        foreach (var name in names)
+        {
+            if (parameters.TryGetValue(name, out var raw) && TryConvertParameter(raw, out value))
+                return true;
+        }
+
+        value = 0m;
+        return false;
+    }
+
+    private static bool TryGetLongParameter(IReadOnlyDictionary<string, object> parameters, out long value, string[] names)
+    {
+        foreach (var name in names)
+        {
+            if (parameters.TryGetValue(name, out var raw) && TryConvertParameter(raw, out var number) && number == decimal.Truncate(number))
+            {
+                value = (long)number;
+                return true;
+            }
+        }
+
+        value = 0;
+        return false;
+    }
+
+    private static bool TryConvertParameter(object? raw, out decimal value)
+    {
+        switch (raw)
+        {
+            case JsonElement { ValueKind: JsonValueKind.Number } element:
+                return element.TryGetDecimal(out value);
+            case JsonElement { ValueKind: JsonValueKind.String } element:
+                return decimal.TryParse(element.GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out value);
+            case string text:
+                return decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out value);
+            case IConvertible convertible and not bool:
+                try
+                {
+                    value = convertible.ToDecimal(CultureInfo.InvariantCulture);
+                    return true;
+                }
+                catch (Exception ex) when (ex is FormatException or InvalidCastException or OverflowException)
+                {
+                    break;
+                }
+        }
+
+        value = 0m;
+        return false;
+    }
 }
