@@ -42,4 +42,7 @@ public static class LiveAccountKey
         => TryParse(accountKey, out var providerId, out var accountMode, out var accountId)
             ? Build(providerId, accountMode == LiveBrokerAccountModes.Paper, accountId)
             : null;
+
+    public static bool IsLive(string? accountKey)
+        => TryParse(accountKey, out _, out var accountMode, out _) && accountMode == LiveBrokerAccountModes.Live;
 }

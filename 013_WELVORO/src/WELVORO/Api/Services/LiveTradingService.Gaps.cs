@@ -604,4 +604,45 @@ public sealed partial class LiveTradingService
         value = 0m;
         return false;
     }
+
+    /// <summary>The part of a session's identity that a JSON value belongs to when it is fingerprinted.</summary>
+    private enum StrategyIdentityScope
+    {
+        Other,
+        Request,
+        VenueOptions,
+        CurrencyRoute,
+        GraphDefinition
+    }
+
+    private enum PendingOrderBrokerState
+    {
+        Unread,
+        AwaitingPrice,
+        NotFilled,
+        Resolved
+    }
+
+    private enum WashTradeOrderShape
+    {
+        Market,
+        Limit,
+        Stop,
+        StopLimit
+    }
+
+    private enum ExitCoverage
+    {
+        Covered,
+        NotCovered,
+        CannotJudge
+    }
+
+    private enum LivePortfolioStatus
+    {
+        Pending,
+        Running,
+        Degraded,
+        Failed
+    }
 }
