@@ -68,7 +68,7 @@ namespace WELVORO.Api.Services
                         StringComparison.Ordinal))
                     continue;
                 if (!string.Equals(
-                        GetChartSymbol(candidate).Ticker,
+                        GetSessionSymbol(candidate).Ticker,
                         GetTradingSymbol(candidate).Ticker,
                         StringComparison.Ordinal))
                     continue;

@@ -370,7 +370,7 @@ public sealed partial class LiveTradingService : AccountFigures.IAccountFiguresT
         // Outside hedged accounting, the request is rejected only when both the engine's net
         // position for the symbol is flat and no live position carries the session's symbol.
         if (GetAccountingMode(session) != PositionAccountingMode.Hedged
-            && positions.GetPosition(GetSymbol(session)).IsFlat
+            && positions.GetPosition(GetEngineSymbol(session)).IsFlat
             && !session.LivePositions.Values.Any(position =>
                 string.Equals(position.Symbol, session.Request.Symbol, StringComparison.OrdinalIgnoreCase)))
         {
@@ -378,7 +378,7 @@ public sealed partial class LiveTradingService : AccountFigures.IAccountFiguresT
         }
         // Every request that reaches this point also needs at least one non-flat hedge position
         // for the symbol.
-        if (!positions.GetHedgePositions(GetSymbol(session)).Any(hedge => !hedge.IsFlat))
+        if (!positions.GetHedgePositions(GetEngineSymbol(session)).Any(hedge => !hedge.IsFlat))
         {
             return Rejected(session, kind);
         }

@@ -90,7 +90,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
                 continue;
 
             var engineSymbol = isPrimary
-                ? ResolveEngineSymbol(session)
+                ? GetEngineSymbol(session)
                 : instrument?.EngineSymbol
                     ?? throw new InvalidOperationException(
                         Localization.Messages.EngineSymbolMissingPrefix() + instrument?.RequestSymbol + Localization.Messages.EngineSymbolMissingSuffix());

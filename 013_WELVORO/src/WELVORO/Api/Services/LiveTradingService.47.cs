@@ -313,7 +313,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
                     return;
                 }
 
-                var normalizedBar = bar.WithSymbol(GetChartSymbol(session));
+                var normalizedBar = bar.WithSymbol(GetSessionSymbol(session));
 
                 var lastOnEngine = session.Engine.GetLastProcessedLiveBarEnd(normalizedBar.Symbol);
                 // A bar ending at or before the engine's last processed live bar is already

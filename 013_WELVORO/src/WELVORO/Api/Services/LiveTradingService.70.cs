@@ -230,7 +230,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         }
 
         var isLong = string.Equals(position.Side, Localization.Messages.LongSide(), StringComparison.OrdinalIgnoreCase);
-        var symbol = ResolveEngineSymbol(session);
+        var symbol = GetEngineSymbol(session);
 
         PositionProtection? snapshot = null;
         var engine = session.Engine;

@@ -113,7 +113,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
                 {
                     return false;
                 }
-                filledVolume = GetFilledVolume(session, engine, ResolveEngineSymbol(session), order.Direction);
+                filledVolume = GetFilledVolume(session, engine, GetEngineSymbol(session), order.Direction);
             }
             // Coverage needs a positive filled volume: with filled 2 and 1.5 remaining the order
             // is backed. With nothing filled, any remaining quantity is a shortfall.

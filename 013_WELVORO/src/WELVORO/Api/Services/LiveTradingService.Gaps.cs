@@ -645,4 +645,19 @@ public sealed partial class LiveTradingService
         Degraded,
         Failed
     }
+
+    private string? GetAccountKey(LiveSessionEntry session) => BuildAccountKey(session)?.Key;
+
+    private IEnumerable<LiveSessionEntry> GetAllSessions() => sessions.Values;
+
+    private static bool IsSessionStopping(LiveSessionEntry session) => session.IsStopping;
+
+    private static bool IsSimulationSession(LiveSessionEntry session) => session.IsSimulation;
+
+    private static bool IsFaultedInputStatus(string? status)
+        => string.Equals(status, Localization.Messages.LiveInputFaultedStatus(), StringComparison.Ordinal);
+
+    private static Timeframe ParseResolution(string value) => Timeframe.Parse(value);
+
+    private static Timeframe? NormalizeResolution(string? value) => string.IsNullOrWhiteSpace(value) ? null : Timeframe.Parse(value);
 }
