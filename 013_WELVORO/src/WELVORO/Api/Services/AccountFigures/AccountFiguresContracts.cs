@@ -80,6 +80,22 @@ namespace WELVORO.Api.Services.AccountFigures
         /// </summary>
         public static AccountDayConvention UtcTradingDay { get; } =
             new("utc-trading-day", "CFD and FX trading day, 17:00 US Eastern", "equity weekly, no CFD venue", TimeSpan.FromHours(-5), false);
+
+        /// <summary>
+        /// The clock the day is read on: the machine's own zone for the machine-local convention,
+        /// otherwise a fixed zone at Offset from UTC.
+        /// </summary>
+        public TimeZoneInfo Zone => Kind == MachineLocal.Kind
+            ? TimeZoneInfo.Local
+            : Offset == TimeSpan.Zero
+                ? TimeZoneInfo.Utc
+                : TimeZoneInfo.CreateCustomTimeZone(Kind, Offset, Kind, Kind);
+
+        /// <summary>The local time of day the trading day rolls over at: 17:00 for the CFD and FX day, midnight otherwise.</summary>
+        public TimeSpan Roll => Kind == UtcTradingDay.Kind ? TimeSpan.FromHours(17) : TimeSpan.Zero;
+
+        /// <summary>The CFD and FX trading day runs on weekdays only.</summary>
+        public bool WeekdaysOnly => Kind == UtcTradingDay.Kind;
     }
 
     /// <summary>

@@ -11,5 +11,9 @@ namespace WELVORO.Api.Services.AccountFigures
         decimal? StopLoss,
         decimal? TakeProfit,
         string Label,
-        string Comment);
+        string Comment)
+    {
+        /// <summary>The position's open profit and loss in account currency; null when it cannot be valued.</summary>
+        public decimal? UnrealizedPnl { get; init; }
+    }
 }

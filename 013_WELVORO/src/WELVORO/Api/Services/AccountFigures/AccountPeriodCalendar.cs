@@ -114,9 +114,9 @@ public static partial class AccountPeriodCalendar
             convention,
             utc,
             day,
+            DayStartUtc(nextDay, convention, zone),
             DayStartUtc(week, convention, zone),
-            DayStartUtc(month, convention, zone),
-            DayStartUtc(nextDay, convention, zone));
+            DayStartUtc(month, convention, zone));
     }
 
     /// <summary>
@@ -153,4 +153,10 @@ public static partial class AccountPeriodCalendar
         // Only the weekend path is snapped to the UTC start of the calendar day it lands on.
         return DayStartUtc(localCur.Date, convention, zone);
     }
+
+    private static bool IsTradingDay(DayOfWeek day) => day is not (DayOfWeek.Saturday or DayOfWeek.Sunday);
+
+    /// <summary>The UTC instant at which the trading day labelled with this local date begins.</summary>
+    private static DateTime DayStartUtc(DateTime localDate, AccountDayConvention convention, TimeZoneInfo zone)
+        => TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(localDate.Date + convention.Roll, DateTimeKind.Unspecified), zone);
 }
