@@ -223,12 +223,12 @@ public sealed partial class LiveTradingService : WELVORO.Api.Services.AccountFig
     /// refresh tokens included.
     /// </summary>
     private sealed record PositionAccountMetadata(
-        string Login,
-        string Endpoint,
-        bool UseDemo,
-        string AccessToken,
-        string RefreshToken,
-        string ClientId,
-        LiveVenueConnectionOptions Options,
-        long? AccountNumber);
+        string ScopeId,
+        string AccountKey,
+        bool IsDemo,
+        string ProviderId,
+        string Identifier,
+        string? ProfileId,
+        LiveVenueConnectionOptions VenueOptions,
+        long? CredentialCacheAccountId);
 }

@@ -110,14 +110,16 @@ namespace WELVORO.Api.Services
         }
 
         internal sealed record PendingBrokerClose(
-            long InstrumentId,
-            long? ParentId,
+            long TradeId,
+            long? BrokerPositionId,
             TradeDirection Direction,
             decimal Quantity,
-            DateTime Timestamp,
-            DateTime ExpiresAt,
-            bool IsActive)
+            DateTime EntryTimeUtc,
+            DateTime ClosedAtUtc,
+            bool IsManual)
         {
+            public DateTime ObservedAtUtc => ClosedAtUtc;
+            public bool ConfirmationESentToCore { get; set; }
             /// <summary>
             /// Record equality and with-copies include Version and LastUpdated.
             /// </summary>
