@@ -2,29 +2,23 @@ using WELVORO.Api.Models;
 
 namespace WELVORO.Api.Services;
 
-public sealed record FleetRiskMetrics(
-    string TotalExposure,
-    decimal? CombinedDayPnl,
-    decimal DailyPnlLimit,
-    int VesselCount,
-    decimal PortfolioHeat,
-    string VarDisplay,
-    int OpenPositionCount,
-    string HeatStatus,
-    decimal AggregatedHeat,
-    string SqnDisplay,
-    decimal HeatLimit,
-    decimal? MaxDrawdown,
-    decimal TotalEquity,
-    bool WatchlistEmpty,
-    bool QueueEmpty,
-    bool AggregatedHeatVisible,
-    double CombinedWinRate,
-    int CombinedTradeCount,
-    double CombinedProfitFactor,
-    decimal? AvgDailyBase,
-    double Sqn,
-    int HistoricalTradingDays);
+public sealed record FleetRiskMetrics
+{
+    public decimal? DailyLoss { get; init; }
+    public double DailyLossUnmeasuredSeconds { get; init; }
+    public decimal GrossExposureLots { get; init; }
+    public decimal? UsedMargin { get; init; }
+    public double UsedMarginUnmeasuredSeconds { get; init; }
+    public int OpenPositions { get; init; }
+    public decimal? WorstSessionLoss { get; init; }
+    public string? WorstSessionId { get; init; }
+    public bool HasUnmeasuredSessionLoss { get; init; }
+    public double SessionLossUnmeasuredSeconds { get; init; }
+    public int OrdersPerMinute { get; init; }
+    public string? BusiestSessionId { get; init; }
+    public decimal? FeedSilenceSeconds { get; init; }
+    public string? SilentSessionId { get; init; }
+}
 
 public static class FleetPositionAggregator
 {
