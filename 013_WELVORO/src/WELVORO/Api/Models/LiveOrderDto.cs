@@ -5,6 +5,7 @@ namespace WELVORO.Api.Models;
 /// </summary>
 public sealed class LiveOrderDto
 {
+    public long LocalOrderId { get; init; }
     public long? BrokerOrderId { get; init; }
     public string Symbol { get; init; } = string.Empty;
     public string? Side { get; init; }

@@ -15,6 +15,8 @@ public sealed class LiveSessionStatusResponse
     public string? DataResolution { get; init; }
     public string? BrokerId { get; init; }
     public long AccountId { get; init; }
+    public string? AccountCode { get; init; }
+    public string? BrokerAccountId { get; init; }
     public bool? IsDemo { get; init; }
     public string Status { get; init; } = string.Empty;
     public string? Error { get; init; }
@@ -29,6 +31,8 @@ public sealed class LiveSessionStatusResponse
     public IReadOnlyList<LiveExecutionAccountDto> ExecutionAccounts { get; init; } = [];
     public IReadOnlyList<LivePositionDto> Positions { get; init; } = [];
     public IReadOnlyList<LiveOrderDto> Orders { get; init; } = [];
+    public int? OwnedOpenPositions { get; init; }
+    public decimal? OwnedRunningPnl { get; init; }
     public IReadOnlyList<LiveTradeDto> Trades { get; init; } = [];
     public IReadOnlyList<LiveSessionActionButtonDto> ActionButtons { get; init; } = [];
 }

@@ -16,6 +16,7 @@ public sealed class LiveTradeDto
     public decimal? ExitPrice { get; init; }
     public DateTime? ExitTime { get; init; }
     public bool IsOpen { get; init; }
+    public bool IsClosed => !IsOpen;
     public bool ResultPending { get; init; }
     public bool ResultUnavailable { get; init; }
 }
