@@ -51,6 +51,8 @@ public sealed class LiveSessionStartRequest
     public bool? ConfirmOrdersWithoutMarketData { get; set; }
     public bool? ResizeProtectionAfterOutsideTrade { get; set; }
     public bool? EnableExtendedHours { get; set; }
+    public bool BackfillMissingHistory { get; set; }
+    public decimal? ContractSize { get; set; }
     public bool EnableFixedRiskSizing { get; set; }
     public decimal FixedRiskAmount { get; set; }
     public string? FixedRiskCurrency { get; set; }
