@@ -5,6 +5,7 @@ using WELVORO.Api.Models;
 using WELVORO.Algorithms;
 using WELVORO.Binance;
 using WELVORO.Core.Configuration;
+using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
 using WELVORO.Core.Security;
 using WELVORO.Core.Services;

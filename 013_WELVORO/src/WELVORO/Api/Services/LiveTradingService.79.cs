@@ -7,6 +7,7 @@ using System.Threading;
 using WELVORO.Api.Models;
 using WELVORO.Api.Services.AccountFigures;
 using WELVORO.Api.Services.Notifications;
+using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
 using WELVORO.Core.MarketData;
 using WELVORO.Data;

@@ -13,7 +13,7 @@ using Google.Protobuf.Collections;
 using Serilog;
 using ProtoArray = Google.Protobuf.Collections.RepeatedField<int>;
 using ProtoMessage = Google.Protobuf.IMessage;
-using ProtoPayloadType = ProtoOAPayloadType;
+using ProtoPayloadType = OpenAPI.Net.ProtoOAPayloadType;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;

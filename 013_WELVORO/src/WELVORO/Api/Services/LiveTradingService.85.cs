@@ -1,4 +1,5 @@
 using System.IO;
+using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
 using WELVORO.Engine;
 using WELVORO.CTrader.Api;
