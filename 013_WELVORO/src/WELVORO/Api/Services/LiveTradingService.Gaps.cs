@@ -245,6 +245,24 @@ public sealed partial class LiveTradingService
         public ConcurrentDictionary<string, byte> _monitoredBrokerUnauthorizedStreakLinkKeys { get; } = new(StringComparer.Ordinal);
         public ConcurrentDictionary<long, string> _monitoredBrokerOwnerProfileIdByLongLinkKey { get; } = new();
 
+        // Approved accounts and feeds, graph spots, strategy loop
+        public ConcurrentDictionary<string, LiveSessionEntry> ApprovedExecutionAccounts { get; } = new(StringComparer.Ordinal);
+        public ConcurrentDictionary<string, LiveSessionEntry> ApprovedDataFeeds { get; } = new(StringComparer.Ordinal);
+        public Channel<ControlItem>? GraphSpotChannel { get; set; }
+        public Task? StrategyLoopStopTask { get; set; }
+        public decimal NetPositionQuantity { get; set; }
+        public DateTime LastRefreshCompletedAtUtc { get; set; }
+        private long _lastRequestId;
+        public long NextRequestId() => Interlocked.Increment(ref _lastRequestId);
+        public ConcurrentDictionary<long, long> uja { get; } = new();
+        public ConcurrentDictionary<long, byte> uje { get; } = new();
+        public ConcurrentDictionary<long, byte> ujy { get; } = new();
+        public ConcurrentDictionary<long, byte> ujb { get; } = new();
+        public ConcurrentDictionary<long, byte> ujc { get; } = new();
+        public ConcurrentDictionary<long, byte> uju { get; } = new();
+        public ConcurrentDictionary<long, byte> uiq { get; } = new();
+        public ConcurrentDictionary<long, (int EntrySign, long EntryVolume)> ujs { get; } = new();
+
         // Locks
         public object EngineGate { get; } = new();
         public object MarketDataProcessingGate { get; } = new();
@@ -361,6 +379,7 @@ public sealed partial class LiveTradingService
         public long BrokerOrderId { get; set; }
         public long? CTraderOrderId { get; set; }
         public long? CTraderPositionId { get; set; }
+        public long? CTraderTradeId { get; set; }
         public string? BrokerLabel { get; set; }
         public string? Symbol { get; init; }
         public TradeDirection Side { get; init; }
