@@ -272,9 +272,9 @@ public sealed partial class LiveTradingService
         var requestVenues = ResolveVenueConnections(session);
         // All three venue slots must describe the same connections as the originally approved
         // request.
-        if (DescribeVenueConnection(originalVenues.Item1) != DescribeVenueConnection(requestVenues.Item1)
-            || DescribeVenueConnection(originalVenues.Item2) != DescribeVenueConnection(requestVenues.Item2)
-            || DescribeVenueConnection(originalVenues.Item3) != DescribeVenueConnection(requestVenues.Item3))
+        if (NormalizeVenueOptions(originalVenues.Item1) != NormalizeVenueOptions(requestVenues.Item1)
+            || NormalizeVenueOptions(originalVenues.Item2) != NormalizeVenueOptions(requestVenues.Item2)
+            || NormalizeVenueOptions(originalVenues.Item3) != NormalizeVenueOptions(requestVenues.Item3))
         {
             throw new InvalidOperationException("The legacy approval was granted for different venue connections.");
         }

@@ -679,4 +679,19 @@ public sealed partial class LiveTradingService
     private static Timeframe ParseResolution(string value) => Timeframe.Parse(value);
 
     private static Timeframe? NormalizeResolution(string? value) => string.IsNullOrWhiteSpace(value) ? null : Timeframe.Parse(value);
+
+    /// <summary>Venue options reduced to their connection key after normalization; null for none.</summary>
+    private static string? NormalizeVenueOptions(LiveVenueConnectionOptions? options)
+        => options is null ? null : BuildCacheKey(options.Normalize());
+
+    private static WashTradeOrderShape GetWashTradeOrderShape(ProtoOAOrderType orderType) => orderType switch
+    {
+        ProtoOAOrderType.Limit => WashTradeOrderShape.Limit,
+        ProtoOAOrderType.StopLimit => WashTradeOrderShape.StopLimit,
+        ProtoOAOrderType.Stop or ProtoOAOrderType.StopLossTakeProfit => WashTradeOrderShape.Stop,
+        _ => WashTradeOrderShape.Market
+    };
+
+    /// <summary>An order the broker has accepted and not yet filled, cancelled, expired or rejected.</summary>
+    private static bool IsOpenOrder(ProtoOAOrder order) => order.OrderStatus == ProtoOAOrderStatus.OrderStatusAccepted;
 }
