@@ -25,7 +25,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         if (session.Resolution < Timeframe.Minute)
             return false;
 
-        var executionOptions = GetExecutionVenueOptions(session);
+        var executionOptions = GetVenueOptions(session);
         var marketDataOptions = GetInstanceRuntimeVenueOptions(session);
         // Venue and account checks apply only when cTrader is on either side or the request
         // demands matching data.
@@ -231,7 +231,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 
     private bool IsSupportedVenue(LiveSessionEntry session)
     {
-        var providerId = TradingVenueIds.Normalize(GetExecutionVenueOptions(session).ProviderId);
+        var providerId = TradingVenueIds.Normalize(GetVenueOptions(session).ProviderId);
 
         if (providerId == TradingVenueIds.Alpaca)
             return false;

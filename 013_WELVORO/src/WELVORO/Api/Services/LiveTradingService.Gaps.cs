@@ -694,4 +694,44 @@ public sealed partial class LiveTradingService
 
     /// <summary>An order the broker has accepted and not yet filled, cancelled, expired or rejected.</summary>
     private static bool IsOpenOrder(ProtoOAOrder order) => order.OrderStatus == ProtoOAOrderStatus.OrderStatusAccepted;
+
+    /// <summary>The session's broker (execution) venue options.</summary>
+    private static LiveVenueConnectionOptions GetVenueOptions(LiveSessionEntry session)
+        => session.BrokerVenueOptions ?? session.Request.BrokerVenueOptions!;
+
+    /// <summary>The venue the session's bars come from: its data feed, else its broker.</summary>
+    private static LiveVenueConnectionOptions GetInstanceRuntimeVenueOptions(LiveSessionEntry session)
+        => session.DataFeedVenueOptions ?? GetVenueOptions(session);
+
+    /// <summary>The venue the session's history comes from: its historical venue, else its data feed.</summary>
+    private static LiveVenueConnectionOptions GetHistoricalVenueOptions(LiveSessionEntry session)
+        => session.HistoricalDataVenueOptions ?? GetInstanceRuntimeVenueOptions(session);
+
+    private static bool IsBoundToSharedBroker(LiveSessionEntry session, PositionKey state)
+        => string.Equals(session.SharedBrokerKey, state.Key, StringComparison.Ordinal);
+
+    private IEnumerable<LiveSessionEntry> GetSessionsForSymbol(PositionKey state, long brokerSymbolId)
+        => GetActiveSessions().Where(session => IsBoundToSharedBroker(session, state) && session.BrokerSymbolId == brokerSymbolId);
+
+    private IEnumerable<LiveSessionEntry> GetSessionsForSymbol(PositionKey state, string symbol)
+        => GetActiveSessions().Where(session => IsBoundToSharedBroker(session, state)
+            && string.Equals(session.Symbol.Ticker, symbol, StringComparison.OrdinalIgnoreCase));
+
+    private static decimal? GetCachedUnrealizedPnl(PositionKey state, long positionId)
+        => state.LatestPositionUnrealizedPnl.TryGetValue(positionId, out var pnl) ? pnl.NetUnrealizedPnl : null;
+
+    /// <summary>The start of the bar of this timeframe that holds the time.</summary>
+    private static DateTime AlignToBarStart(Timeframe timeframe, DateTime time) => timeframe.Unit switch
+    {
+        Timeframe.TimeframeUnit.Tick => time,
+        Timeframe.TimeframeUnit.Day => time.Date,
+        Timeframe.TimeframeUnit.Week => time.Date.AddDays(-(((int)time.DayOfWeek + 6) % 7)),
+        Timeframe.TimeframeUnit.Month => new DateTime(time.Year, time.Month, 1, 0, 0, 0, time.Kind),
+        _ => new DateTime(time.Ticks - time.Ticks % timeframe.ToTimeSpan().Ticks, time.Kind)
+    };
+
+    /// <summary>The start of the minute bar that holds the time.</summary>
+    private static DateTime AlignToBarStart(DateTime time) => AlignToBarStart(Timeframe.Minute, time);
+
+    private static DateTime AlignTime(DateTime time) => AlignToBarStart(Timeframe.Minute, time);
 }
