@@ -66,7 +66,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 
         // Starts at the first whole minute after the bridged point. For example, 10:04:37 gives
         // 10:05:00.
-        DateTime windowStart = TruncateToMinute(bridgedThroughUtc.Value).AddMinutes(1d);
+        DateTime windowStart = AlignTime(bridgedThroughUtc.Value).AddMinutes(1d);
         DateTime? windowEnd = ResolveBridgeWindowEnd(windowStart, cutoff);
         if (!windowEnd.HasValue)
         {
