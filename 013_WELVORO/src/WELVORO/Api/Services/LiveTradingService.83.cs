@@ -13,7 +13,7 @@ using Google.Protobuf.Collections;
 using Serilog;
 using ProtoArray = Google.Protobuf.Collections.RepeatedField<int>;
 using ProtoMessage = Google.Protobuf.IMessage;
-using ProtoPayloadType = ProtoOAPayloadType;
+using ProtoPayloadType = OpenAPI.Net.ProtoOAPayloadType;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
@@ -50,8 +50,8 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 {
     private sealed partial class PositionKey
     {
-        private readonly string key;
-        private readonly ILiveBrokerClient brokerClient;
+        private string key;
+        private ILiveBrokerClient brokerClient;
         private readonly string providerId;
         public volatile bool isStopping;
         private bool isConnected;
