@@ -122,7 +122,9 @@ public sealed class RelayDispatchTests : IAsyncLifetime, IRelayUpstreamClientFac
         Assert.True((bool?)(await SendAsync("disconnect", first, null))["success"]);
         Assert.DoesNotContain("Dispose", upstreamCalls);
         await other.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
-        await WaitUntilAsync(async () => (await MetricsAsync()).ActiveSharedConnections == 0);
+        // The shared connection is dropped from the table before its upstream is disposed.
+        await WaitUntilAsync(() => Task.FromResult(upstreamCalls.Contains("Dispose")));
+        Assert.Equal(0, (await MetricsAsync()).ActiveSharedConnections);
         Assert.Equal(["ConnectAsync", "PlaceMarketOrderAsync", "Dispose"], upstreamCalls);
     }
 
