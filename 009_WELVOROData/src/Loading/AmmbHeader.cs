@@ -16,6 +16,7 @@ public sealed record AmmbHeader(
     int RecordSize,
     int DataOffset)
 {
+    public const string FileExtension = ".ammb";
     /// <summary>
     /// uint times int widens to long, so no 32-bit wrap; 64 + 1000*32 = 32064.
     /// </summary>

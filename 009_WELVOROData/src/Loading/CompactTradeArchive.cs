@@ -11,6 +11,7 @@ public static partial class CompactTradeArchive
 {
     public const string Schema = "massive-exact-columns-trades-v1";
     public const string EnvironmentName = "WELVORO_COMPACT_TRADE_ARCHIVE_ROOT";
+    public const string Extension = ".json";
 
     // The archive's market folder and its equity partition: the two folders under Root's first one.
     public static string LogicalRoot => Messages.StringTable.GetCachedString584();

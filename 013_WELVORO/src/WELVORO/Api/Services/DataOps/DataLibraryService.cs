@@ -9,6 +9,7 @@ using WELVORO.Massive;
 using Microsoft.Extensions.Options;
 using Validation;
 using ProviderCatalog = WELVORO.Api.Services.Resources.ProviderCatalog;
+using ListWrappers = App.Collections;
 
 namespace WELVORO.Api.Services.DataOps;
 
