@@ -28,6 +28,17 @@ public sealed record EquityFundamentals
 /// </summary>
 public sealed record FundamentalsLookup
 {
+    /// <summary>The cache's answer for a list of tickers, in the order the service hands it on.</summary>
+    public FundamentalsLookup(IReadOnlyDictionary<string, EquityFundamentals> table, IReadOnlyList<string> noData,
+        IReadOnlyList<string> inFlight, IReadOnlyList<string> misses, int requestsPerMinute)
+    {
+        Table = table;
+        PreviousRehydrateSymbols = noData;
+        RefreshedRehydrateSymbols = inFlight;
+        PreviousSymbolstorageRoot = misses;
+        PreviousRehydrateSymbolsCount = requestsPerMinute;
+    }
+
     /// <summary>Symbol -> latest snapshot row.</summary>
     public IReadOnlyDictionary<string, EquityFundamentals> Table { get; init; } = new Dictionary<string, EquityFundamentals>();
     /// <summary>

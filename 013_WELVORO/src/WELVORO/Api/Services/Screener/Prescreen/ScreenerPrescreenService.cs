@@ -5,6 +5,7 @@ using WELVORO.Api.Services.Instruments;
 using WELVORO.Core.Configuration;
 using WELVORO.Core.Security;
 using WELVORO.Screener.Models;
+using ListWrappers = App.Collections;
 
 namespace WELVORO.Api.Services.Screener.Prescreen;
 
@@ -196,7 +197,7 @@ public sealed partial class ScreenerPrescreenService
             }
             else
             {
-                var group = groupStore.Load(source.GroupId);
+                var group = groupStore.Get(source.GroupId);
                 if (group is null)
                 {
                     warnings.Add("Instrument group \"" + source.GroupId + "\" was not found.");
