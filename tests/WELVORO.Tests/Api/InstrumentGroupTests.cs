@@ -8,14 +8,18 @@ namespace WELVORO.Tests.Api;
 public sealed class InstrumentGroupTests
 {
     // A prescreen's group source reads the group's stored members; a group that is not stored
-    // leaves a warning and the run goes on with the rest.
+    // leaves a warning and the run goes on with the rest. Without a Massive key, fundamentals are
+    // reported unavailable.
     [Fact]
-    public async Task Prescreen_reads_a_stored_groups_members_and_warns_of_a_missing_group()
+    public async Task Prescreen_reads_a_stored_groups_members_warns_of_a_missing_group_and_needs_a_key_for_fundamentals()
     {
         await using var api = await ApiHost.StartAsync();
         Directory.CreateDirectory(Path.Combine(api.DataFolder, "instrument-groups"));
         await File.WriteAllTextAsync(Path.Combine(api.DataFolder, "instrument-groups", "tech.json"),
             """{"id":"tech","name":"Tech","members":[{"market":"nasdaq","symbol":"AAPL"},{"market":"nasdaq","symbol":"MSFT"}]}""");
+
+        var capabilities = await api.Http.GetFromJsonAsync<JsonElement>("/api/screener/prescreen-capabilities");
+        Assert.False(capabilities.GetProperty("fundamentalsAvailable").GetBoolean());
 
         using var started = await api.Http.PostAsJsonAsync("/api/screener/prescreens/run", new
         {

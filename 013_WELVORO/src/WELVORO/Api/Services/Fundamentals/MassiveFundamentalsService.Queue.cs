@@ -1,8 +1,10 @@
 using System.Net;
 using System.Text.Json;
 using WELVORO.Core.Configuration;
+using WELVORO.Core.Security;
 using WELVORO.Massive;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 
 namespace WELVORO.Api.Services.Fundamentals;
 
@@ -26,8 +28,9 @@ public sealed partial class MassiveFundamentalsService
 
     private sealed record CacheEntry(EquityFundamentals? Item, DateTime FetchedUtc);
 
-    public MassiveFundamentalsService(WelvoroConfiguration cfg, ILoggerFactory loggerFactory)
+    public MassiveFundamentalsService(IOptions<WelvoroConfiguration> configuration, IBrokerCredentialService credentials, ILoggerFactory loggerFactory)
     {
+        var cfg = configuration.Value;
         _cfg = cfg;
         _loggerFactory = loggerFactory;
         _logger = loggerFactory.CreateLogger<MassiveFundamentalsService>();
@@ -36,7 +39,10 @@ public sealed partial class MassiveFundamentalsService
         _cache = LoadCache();
     }
 
-    public FundamentalsAvailability GetAvailability() => new(!string.IsNullOrWhiteSpace(_cfg.Massive?.ApiKey));
+    public FundamentalsAvailability GetAvailability() => new(ApiKey() is not null);
+
+    /// <summary>The Massive key of the settings (the credential store keeps Alpaca and Binance keys only); null when unset.</summary>
+    private string? ApiKey() => string.IsNullOrWhiteSpace(_cfg.Massive?.ApiKey) ? null : _cfg.Massive.ApiKey;
 
     private static string NormalizeTicker(string? ticker) => (ticker ?? string.Empty).Trim().ToUpperInvariant();
 
@@ -112,7 +118,8 @@ public sealed partial class MassiveFundamentalsService
     /// <summary>Shares outstanding from the ticker's reference entry; null when Massive has no entry.</summary>
     private async Task<EquityFundamentals?> FetchAsync(HttpClient http, string ticker, CancellationToken cancellationToken)
     {
-        var url = $"{_cfg.Massive!.BaseUrl.TrimEnd('/')}/v3/reference/tickers/{Uri.EscapeDataString(ticker)}?apiKey={Uri.EscapeDataString(_cfg.Massive.ApiKey ?? string.Empty)}";
+        var baseUrl = (_cfg.Massive ?? new MassiveApiConfiguration()).BaseUrl.TrimEnd('/');
+        var url = $"{baseUrl}/v3/reference/tickers/{Uri.EscapeDataString(ticker)}?apiKey={Uri.EscapeDataString(ApiKey() ?? string.Empty)}";
         using var response = await http.GetAsync(url, cancellationToken).ConfigureAwait(false);
         if (response.StatusCode == HttpStatusCode.NotFound)
             return null;
