@@ -1,4 +1,5 @@
 using System.Text.Json;
+using WELVORO.Api.Models;
 using WELVORO.Api.Serialization;
 using WELVORO.Core.Configuration;
 
@@ -37,5 +38,13 @@ public sealed partial class RemoteWorkerClient
             return;
         _disposed = true;
         _http.Dispose();
+    }
+
+    /// <summary>Posts a body to the worker and reads its JSON answer; a failure status throws.</summary>
+    private async Task<HistoricalDataSyncImportResponse?> ywx(string path, HttpContent content, CancellationToken cancellationToken)
+    {
+        using var response = await _http.PostAsync(path, content, cancellationToken).ConfigureAwait(false);
+        response.EnsureSuccessStatusCode();
+        return await WelvoroJsonSerializer.ReadFromJsonAsync<HistoricalDataSyncImportResponse>(response.Content, ReadJsonOptions, cancellationToken).ConfigureAwait(false);
     }
 }

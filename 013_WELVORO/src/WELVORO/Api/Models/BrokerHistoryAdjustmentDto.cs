@@ -1,0 +1,4 @@
+namespace WELVORO.Api.Models;
+
+/// <summary>A balance adjustment in a broker's history; no caller reads a member of it yet.</summary>
+public sealed class BrokerHistoryAdjustmentDto;
