@@ -43,7 +43,7 @@ public partial class Program
                     // catalog broadcast is sent.
                     if (status is < 200 or >= 300)
                     {
-                        return Results.Content(text, contentType ?? WorkerForwarder.JsonContentType, System.Text.Encoding.UTF8, status);
+                        return Results.Content(text, contentType ?? WELVORO.Api.Endpoints.ContentTypes.ApplicationJson, System.Text.Encoding.UTF8, status);
                     }
                     // The worker's reply is not parsed, so both catalog flags are set rather than
                     // taken from counts.
@@ -53,7 +53,7 @@ public partial class Program
                         IndicatorsUpdated = true,
                     });
                     // The remote returns the same PluginLoadResult JSON shape — pass it through unmolested.
-                    return Results.Content(text, contentType ?? WorkerForwarder.JsonContentType, System.Text.Encoding.UTF8, status);
+                    return Results.Content(text, contentType ?? WELVORO.Api.Endpoints.ContentTypes.ApplicationJson, System.Text.Encoding.UTF8, status);
                 }
                 // A null content type counts as not a package and goes to LoadPlugin.
                 var isPackage = request.ContentType?.StartsWith(

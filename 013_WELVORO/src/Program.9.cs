@@ -153,7 +153,7 @@ public partial class Program
         }
         catch (Exception ex) when (ex is not ProfessionalTierRequiredException)
         {
-            return Results.BadRequest(jgn(ex));
+            return Results.BadRequest(ToErrorResponse(ex));
         }
     }
 }

@@ -20,7 +20,7 @@ public sealed partial class RemoteWorkerClient : IDisposable
     /// are returned unchanged so a caller can relay them, and a reply with no Content-Type is
     /// reported as "application/json".
     /// </summary>
-    public async Task<(int StatusCode, string ContentType, string Body)> PostJsonRawAsync<T>(string relativePath, T request, CancellationToken cancellationToken)
+    public async Task<(int StatusCode, string ContentType, string Body)> PostJsonRawAsync<T>(string relativePath, T request, CancellationToken cancellationToken = default)
     {
         using var response = await WelvoroJsonSerializer.PostAsJsonAsync(_http, relativePath, request, WriteJsonOptions, cancellationToken);
         var body = await response.Content.ReadAsStringAsync(cancellationToken);
