@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.IO.Compression;
 using System.Reflection;
 using System.Reflection.Metadata;
 using System.Reflection.PortableExecutable;
@@ -66,6 +67,53 @@ public sealed partial class PluginAlgorithmLoader
             .Select(type => (Info: plugin.Algorithms.FirstOrDefault(info => info.TypeName == type.FullName), Type: type))
             .Where(candidate => candidate.Info is not null)
             .Select(candidate => (candidate.Info!.Name!, plugin.Name, candidate.Type)));
+
+    /// <summary>
+    /// Loads an uploaded zip package: it is unpacked into a folder of its name under the primary
+    /// plugins folder and loaded through the manifest it holds, whose entry assembly defaults to
+    /// the name's DLL. Failures come back as a result, as for a single-file upload.
+    /// </summary>
+    public PluginLoadResult LoadPluginPackage(string pluginName, Stream packageStream)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(pluginName);
+        ArgumentNullException.ThrowIfNull(packageStream);
+        ValidatePluginName(pluginName);
+
+        using var transactionHandle = transactionLocks.AcquireAsync(
+            pluginName.ToUpperInvariant()).AsTask().GetAwaiter().GetResult();
+        string targetFolder = Path.Combine(primaryPluginsFolder, pluginName);
+        try
+        {
+            // Entries that would land outside the target folder make the extraction throw.
+            using (var archive = new ZipArchive(packageStream, ZipArchiveMode.Read, leaveOpen: true))
+                archive.ExtractToDirectory(Directory.CreateDirectory(targetFolder).FullName, overwriteFiles: true);
+
+            string manifestPath = Path.Combine(targetFolder, pluginName + ManifestSuffix);
+            var manifest = JsonSerializer.Deserialize<PluginDiscoveryManifestDocument>(
+                File.ReadAllText(manifestPath), PluginDiscoveryManifestOptions);
+            string entryAssembly = string.IsNullOrWhiteSpace(manifest?.EntryAssembly) ? pluginName + ".dll" : manifest.EntryAssembly;
+            lock (syncRoot)
+            {
+                return LoadFromAssemblyPath(new ChartRequest
+                {
+                    PluginId = pluginName,
+                    AssemblyPath = Path.GetFullPath(Path.Combine(targetFolder, entryAssembly)),
+                    ManifestPath = manifestPath,
+                    RootPriority = ReadRootPriority(manifestPath)
+                });
+            }
+        }
+        catch (Exception exception)
+        {
+            logger.LogError(exception, "Failed to load plugin package {PluginName}", pluginName);
+            return new PluginLoadResult
+            {
+                Success = false,
+                PluginName = pluginName,
+                Error = exception.Message
+            };
+        }
+    }
 
     private void LoadDiscoveredPlugins(HashSet<string> unreadableDirectories)
     {

@@ -1,3 +1,4 @@
+using System.Xml.Linq;
 using WELVORO.Api.Models;
 using WELVORO.Core.Plugins;
 
@@ -57,4 +58,57 @@ public sealed partial class PluginManagementService
 
     /// <summary>The SDK assemblies a scaffold copies are those shipped beside the API.</summary>
     private static string ResolveSdkAssemblyPath(string fileName) => Path.Combine(AppContext.BaseDirectory, fileName);
+
+    /// <summary>
+    /// Copies the SDK assemblies shipped beside the API into the project's App_Data/plugins folder,
+    /// as a scaffold does, and points each reference to them in the project file at those copies.
+    /// Returns the files written. A missing project or assembly, or a project that references
+    /// neither assembly, throws.
+    /// </summary>
+    public IReadOnlyList<string> RepairPluginReferences(PluginReferenceRepairRequest request)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        ArgumentException.ThrowIfNullOrWhiteSpace(request.ProjectFile);
+        var projectFile = ResolvePhysicalPath(request.ProjectFile);
+        if (!File.Exists(projectFile))
+            throw new FileNotFoundException("Plugin project not found.", projectFile);
+
+        var project = XDocument.Load(projectFile, LoadOptions.PreserveWhitespace);
+        var assemblyFolder = Path.Combine(Path.GetDirectoryName(projectFile)!, "App_Data", "plugins");
+        var written = new List<string>();
+        foreach (var assemblyName in new[] { "WELVORO.PluginSdk", "WELVORO.Core" })
+        {
+            var references = project.Descendants()
+                .Where(element => element.Name.LocalName is "Reference" or "ProjectReference"
+                    && Path.GetFileNameWithoutExtension(((string?)element.Attribute("Include") ?? string.Empty).Split(',')[0].Trim())
+                        .Equals(assemblyName, StringComparison.OrdinalIgnoreCase))
+                .ToList();
+            if (references.Count == 0)
+                continue;
+
+            var source = ResolveSdkAssemblyPath(assemblyName + ".dll");
+            if (!File.Exists(source))
+                throw new FileNotFoundException("Required file not found.", source);
+            Directory.CreateDirectory(assemblyFolder);
+            var destination = Path.Combine(assemblyFolder, assemblyName + ".dll");
+            File.Copy(source, destination, overwrite: true);
+            written.Add(destination);
+
+            var ns = references[0].Name.Namespace;
+            foreach (var reference in references)
+            {
+                // The project's own reference options (Private, ExcludeAssets) stay as written.
+                reference.Name = ns + "Reference";
+                reference.SetAttributeValue("Include", assemblyName);
+                reference.SetElementValue(ns + "HintPath", Path.GetRelativePath(Path.GetDirectoryName(projectFile)!, destination));
+            }
+        }
+
+        if (written.Count == 0)
+            throw new InvalidOperationException("The project references no WELVORO SDK assembly: " + projectFile);
+        project.Save(projectFile);
+        written.Add(projectFile);
+        _logger.LogInformation("Repaired SDK references of {ProjectFile}", projectFile);
+        return written;
+    }
 }
