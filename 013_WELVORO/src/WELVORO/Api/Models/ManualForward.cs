@@ -65,6 +65,12 @@ public sealed record ManualForwardChartIndicatorConfiguration
 
 public sealed record ManualForwardConfigurationSummary
 {
+    public Guid? ConfigurationId { get; init; }
+
+    public bool ExecutedInHistory { get; init; }
+
+    public ManualForwardHistorySummary? LatestRun { get; init; }
+
     public Guid? BacktestConfigurationId { get; init; }
 
     public string Name { get; init; } = string.Empty;

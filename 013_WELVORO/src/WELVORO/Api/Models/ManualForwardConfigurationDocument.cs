@@ -7,7 +7,7 @@ namespace WELVORO.Api.Models;
 /// </summary>
 [JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
 public sealed record ManualForwardConfigurationDocument(
-    string ProfileName,
+    string Name,
     int SchemaVersion,
     string? ApplicationVersion,
     Guid? PublicInstanceId,
@@ -15,4 +15,5 @@ public sealed record ManualForwardConfigurationDocument(
     string? OsDescription,
     DateTime SavedAtUtc,
     DateTime ProfileUpdatedAtUtc,
-    ManualForwardWorkspaceConfiguration Configuration);
+    ManualForwardWorkspaceConfiguration Workspace,
+    Guid? ConfigurationId = null);

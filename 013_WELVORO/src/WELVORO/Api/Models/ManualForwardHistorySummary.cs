@@ -7,6 +7,8 @@ public sealed record ManualForwardHistorySummary
     }
 
     public Guid? SessionId { get; init; }
+    public string? ConfigurationName { get; init; }
+    public Guid? ConfigurationId { get; init; }
     /// <summary>
     /// The null-forgiving default leaves these strings null unless set at creation; the compiler
     /// does not require callers to set them.
