@@ -65,7 +65,7 @@ public sealed class ManualForwardConfigurationStore
     /// <summary>
     /// Saves under <paramref name="name"/>. A name held by another configuration is a clash unless
     /// <paramref name="overwrite"/> is set; a <paramref name="configurationId"/> that differs from the
-    /// id stored under the name is always a clash.
+    /// id stored under the name is always a clash, and one stored under another name moves to this name.
     /// </summary>
     public async Task<ManualForwardConfigurationDocument> SaveAsync(
         string name,
@@ -88,6 +88,15 @@ public sealed class ManualForwardConfigurationStore
                     throw new InvalidOperationException("A manual-forward configuration named '" + document.Name + "' already exists.");
                 document = document with { ConfigurationId = existing.ConfigurationId };
                 File.Delete(existingPath!);
+            }
+            else if (configurationId.HasValue)
+            {
+                // The configuration with that id, stored under another name, is saved under the new one.
+                foreach (string path in EnumerateFiles())
+                {
+                    if ((await ReadAsync(path, cancellationToken).ConfigureAwait(false))?.ConfigurationId == configurationId)
+                        File.Delete(path);
+                }
             }
             return await WriteAsync(document, cancellationToken).ConfigureAwait(false);
         }
