@@ -21,7 +21,13 @@ public static partial class ResearchParityService
         return NormalizePct(ratio * 100);
     }
 
-    public static ResearchParityVerdictResponse Parity(ResearchParityVerdictRequest r)
+    /// <summary>A percentage that is not a finite number counts as missing.</summary>
+    private static double? NormalizePct(double? pct) => pct is double v && double.IsFinite(v) ? v : null;
+
+    /// <summary>The feed suffix of a member's market, e.g. "F"; none for a blank market.</summary>
+    private static string? Feed(string? market) => string.IsNullOrWhiteSpace(market) ? null : market.Trim().ToUpperInvariant();
+
+    public static ResearchParityVerdictResponse Verdict(ResearchParityVerdictRequest r)
     {
         if (!string.IsNullOrWhiteSpace(r.Error))
             return new ResearchParityVerdictResponse("broken", 1d, true);
@@ -73,7 +79,7 @@ public static partial class ResearchParityService
         return new ResearchGroupPreviewResponse
         {
             Rows = rows,
-            SymbolsToAdd = rows.Where(x => !x.AlreadyOnUniverse).Select(x => x.PossibleCanonicalSymbol).ToList()
+            SymbolsToAdd = rows.Where(x => x.IsIncluded).Select(x => x.Key).ToList()
         };
     }
 

@@ -22,9 +22,9 @@ public sealed partial class WalkForwardJob : IDisposable
     private CancellationTokenRegistration cancellationRegistration;
 
     /// <summary>Unique job identifier.</summary>
-    public string JobId { get; }
+    public string Id { get; init; } = string.Empty;
     /// <summary>The request that spawned this job.</summary>
-    public WalkForwardRequest Request { get; }
+    public WalkForwardRequest Request { get; init; } = null!;
     /// <summary>Path to downloaded training bars (if any).</summary>
     public string? TrainBarsPath { get; }
     /// <summary>Path to downloaded test bars (if any).</summary>
@@ -32,20 +32,20 @@ public sealed partial class WalkForwardJob : IDisposable
     /// <summary>Timestamp when the job was created.</summary>
     public DateTime CreatedAt { get; private set; }
     /// <summary>Timestamp when the job started executing.</summary>
-    public DateTime? StartedAt { get; private set; }
-    /// <summary>Index of the current fold being processed.</summary>
-    public int CurrentFold { get; private set; }
-    /// <summary>Total number of folds to process.</summary>
-    public int TotalFolds { get; private set; }
+    public DateTime? StartedAt { get; init; }
+    /// <summary>Index of the current window being processed.</summary>
+    public int CurrentWindow { get; internal set; }
+    /// <summary>Total number of windows to process.</summary>
+    public int TotalWindows { get; init; }
     /// <summary>Progress percentage (0-100).</summary>
-    public double ProgressPercent { get; private set; }
+    public double ProgressPercent { get; internal set; }
     /// <summary>Human-readable progress message.</summary>
     public string? ProgressMessage { get; private set; }
     /// <summary>Internal cancellation token source.</summary>
-    public CancellationTokenSource? CancellationSource { get; private set; }
+    public CancellationTokenSource? CancellationSource { get; init; }
     private string? errorMessage;
     /// <summary>Most recent data preparation status.</summary>
-    public RunDataPreparationStatusDto? LastDataPreparationStatus { get; private set; }
+    public RunDataPreparationStatusDto? DataPreparation { get; internal set; }
     private bool hasResult;
     private double? averageInSampleMetric;
     private double? averageOutOfSampleMetric;
