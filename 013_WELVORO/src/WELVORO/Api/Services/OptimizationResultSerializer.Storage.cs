@@ -13,10 +13,8 @@ namespace WELVORO.Api.Services;
 
 public partial class OptimizationResultSerializer
 {
-    public const int MaxCandidatePageSize = 500;
     private Action? ProgressCallback;
     private Action? CompletionCallback;
-    private const string DatabaseFileName = "optimization.sqlite";
     private const int CurrentSchemaVersion = 9;
     private const int LegacySchemaVersion = 8;
     private const string EncodingTagC11 = "c11";
@@ -30,7 +28,6 @@ public partial class OptimizationResultSerializer
     private const long FixedPointScale = 100000000L;
     private const decimal FixedPointScaleDecimal = 100000000m;
     private readonly string _rootDirectory;
-    private readonly ILogger<OptimizationResultSerializer> _logger;
     private long _sequence;
     private static readonly JsonSerializerOptions s_serializerOptions;
     private static readonly JsonSerializerOptions s_rowSerializerOptions;

@@ -17,7 +17,7 @@ using Microsoft.Extensions.Logging;
 
 namespace WELVORO.Api.Services;
 
-public class OptimizationResultSerializer
+public partial class OptimizationResultSerializer
 {
     public const int MaxCandidatePageSize = 500;
 

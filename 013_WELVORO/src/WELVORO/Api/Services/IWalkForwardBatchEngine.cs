@@ -1,0 +1,13 @@
+using WELVORO.Api.Models;
+
+namespace WELVORO.Api.Services;
+
+/// <summary>
+/// The walk-forward runs a batch drives: it reads their jobs and stored results and cancels them.
+/// </summary>
+public interface IWalkForwardBatchEngine
+{
+    WalkForwardJob? GetJob(string jobId);
+    bool CancelJob(string jobId);
+    Task<WalkForwardResultResponse?> GetResultAsync(string jobId);
+}
