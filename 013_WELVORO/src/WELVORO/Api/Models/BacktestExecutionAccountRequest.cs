@@ -20,4 +20,7 @@ public sealed record BacktestExecutionAccountRequest(
     string ReferenceBoundary,
     bool TotalReturnEnabled,
     string TotalReturnTable,
-    BacktestPercentageSwapValuationRequest PercentageSwaps);
+    BacktestPercentageSwapValuationRequest PercentageSwaps)
+{
+    public decimal? MaxDrawdownPct { get; init; }
+}

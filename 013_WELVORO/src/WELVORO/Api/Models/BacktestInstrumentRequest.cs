@@ -59,4 +59,15 @@ public sealed record BacktestInstrumentRequest(
     string? TimeZoneId,
     TimeSpan? LocalSessionOpen,
     TimeSpan? LocalSessionClose,
-    TimeSpan? SettlementTime);
+    TimeSpan? SettlementTime)
+{
+    public string Id { get; init; } = string.Empty;
+    public string? DataFeedId { get; init; }
+    public string? HistoricalAdjustmentMode { get; init; }
+    public string? DataResolution { get; init; }
+    public string? SourceResolution { get; init; }
+    public bool EnableTickCallbacks { get; init; }
+    public bool EnableExtendedHours { get; init; }
+    public string SpreadModel { get; init; } = string.Empty;
+    public decimal SpreadValue { get; init; }
+}

@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using WELVORO.Core.Models;
-using WELVORO.Core.Settings;
 using WELVORO.Optimization;
 
 namespace WELVORO.Api.Models;

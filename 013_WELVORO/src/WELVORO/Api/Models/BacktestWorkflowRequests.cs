@@ -119,6 +119,10 @@ public sealed record BacktestRequest(
         HistoricalQuoteExecution;
     public BacktestTerminalPositionHandlingRequest? TerminalPositionHandling { get; } =
         TerminalPositionHandling;
+    public string? RunOn { get; set; }
+    public bool FillMarketOrdersOnBarClose { get; init; }
+    public decimal? MaxDrawdownStopPct { get; init; }
+    public decimal? MaxDrawdownFromStartPct { get; init; }
 };
 
 public sealed record BacktestIndexUniverseRequest(
