@@ -22,5 +22,6 @@ public sealed record BacktestExecutionAccountRequest(
     string TotalReturnTable,
     BacktestPercentageSwapValuationRequest PercentageSwaps)
 {
+    public string Id { get; init; } = string.Empty;
     public decimal? MaxDrawdownPct { get; init; }
 }

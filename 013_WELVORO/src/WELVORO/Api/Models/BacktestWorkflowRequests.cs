@@ -27,8 +27,8 @@ public sealed record BacktestMarketDataDependencyFile(
 [JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
 public sealed record BacktestRequest(
     List<BacktestInstrumentRequest> Instruments,
-    DateTime From,
-    DateTime To,
+    DateTime StartDate,
+    DateTime EndDate,
     string EventsCsvPath,
     Dictionary<string, object>? Parameters = null,
     Dictionary<string, string>? InstrumentTokens = null,
@@ -63,11 +63,11 @@ public sealed record BacktestRequest(
         Instruments ?? throw new ArgumentNullException(nameof(Instruments));
 
     /// <summary>
-    /// Nothing here checks that From is before To.
+    /// Nothing here checks that StartDate is before EndDate.
     /// </summary>
-    public DateTime From { get; } = From;
+    public DateTime StartDate { get; } = StartDate;
 
-    public DateTime To { get; } = To;
+    public DateTime EndDate { get; } = EndDate;
 
     /// <summary>
     /// The path can only be checked for null here. An empty string still passes.
@@ -115,11 +115,17 @@ public sealed record BacktestRequest(
     public string? ExecutionAccountId { get; } = ExecutionAccountId;
     public string EventsTime { get; } = EventsTime;
     public BacktestIndexUniverseRequest? IndexUniverse { get; } = IndexUniverse;
-    public BacktestHistoricalQuoteExecutionRequest? HistoricalQuoteExecution { get; } =
+    public BacktestHistoricalQuoteExecutionRequest? HistoricalQuoteExecution { get; init; } =
         HistoricalQuoteExecution;
     public BacktestTerminalPositionHandlingRequest? TerminalPositionHandling { get; } =
         TerminalPositionHandling;
     public string? RunOn { get; set; }
+    public string Algorithm { get; init; } = string.Empty;
+    public string? PrimaryInstrumentId { get; init; }
+    public int WarmupDays { get; init; }
+    public string PortfolioReportingCurrency { get; init; } = string.Empty;
+    public List<BacktestCurrencyConversionRouteRequest> CurrencyConversionRoutes { get; init; } = [];
+    public Dictionary<string, string>? FillStyleDefaults { get; init; }
     public bool FillMarketOrdersOnBarClose { get; init; }
     public decimal? MaxDrawdownStopPct { get; init; }
     public decimal? MaxDrawdownFromStartPct { get; init; }
