@@ -20,4 +20,8 @@ public sealed record BacktestExecutionAccountRequest(
     string ReferenceBoundary,
     bool TotalReturnEnabled,
     string TotalReturnTable,
-    BacktestPercentageSwapValuationRequest PercentageSwaps);
+    BacktestPercentageSwapValuationRequest PercentageSwaps)
+{
+    public string Id { get; init; } = string.Empty;
+    public decimal? MaxDrawdownPct { get; init; }
+}
