@@ -76,20 +76,6 @@ public partial class Program
             Localization.Messages.eeG() + jobId + Localization.Messages.tx());
     }
 
-    private static async Task<IResult> GetPortfolioOptimizationResultAsync(PortfolioOptimizationService service,
-                                                                           string jobId)
-    {
-        // No cancellation token is passed, so the lookup is not cut short when the client
-        // disconnects.
-        var result = await service.GetResultAsync(jobId, CancellationToken.None);
-        return result is null
-            ? Results.NotFound(new ErrorResponse
-            {
-                Error = Localization.Messages.azU() + jobId + Localization.Messages.DUP()
-            })
-            : Results.Ok(result);
-    }
-
     private static async Task<IResult> GetSensitivityPointsAsync(PortfolioOptimizationService service, string jobId,
                                                                  CancellationToken cancellationToken)
     {
