@@ -1,0 +1,5 @@
+namespace WELVORO.Api.Services
+{
+    /// <summary>A drawing id or body that the chart-drawing store refuses.</summary>
+    public sealed class ChartDrawingValidationException(string message) : Exception(message);
+}
