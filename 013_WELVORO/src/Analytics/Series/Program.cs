@@ -86,4 +86,6 @@ internal static partial class CalendarSources
         // Any other value throws, and the message quotes the caller's untrimmed source.
         throw new ArgumentException(Localization.Messages.aVi() + source + Localization.Messages.CL(), Localization.Messages.Tq());
     }
+
+    private static HashSet<string> A(IEnumerable<string> providerIds) => new(providerIds, StringComparer.OrdinalIgnoreCase);
 }

@@ -28,7 +28,7 @@ internal static class StopSummary
             return true;
         }
         // The status match ignores case, so "system_aborted" counts too.
-        if (result.Orders.Any(order => string.Equals(order.Status, "System_Aborted", StringComparison.OrdinalIgnoreCase)))
+        if (result.Orders.Any(order => string.Equals(order.Status.ToString(), "System_Aborted", StringComparison.OrdinalIgnoreCase)))
         {
             failureMessage = "Backtest aborted after repeated simulated provider failures.";
             return true;

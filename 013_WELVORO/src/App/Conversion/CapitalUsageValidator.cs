@@ -7,6 +7,8 @@ namespace App.Conversion;
 
 internal static partial class CapitalUsageValidator
 {
+    private static InvalidDataException Missing(string message) => new(message);
+
     public static void ValidateCapitalUsage(BacktestCapitalUsageMetrics metrics, DateTime requestedStartUtc, DateTime requestedEndUtc, decimal startingBalance, decimal endingBalance, bool endClamped, DateTime? stopBarUtc, string expectedReportingCurrency)
     {
         ArgumentNullException.ThrowIfNull(metrics, Localization.Messages.Et());

@@ -23,6 +23,10 @@ namespace Analytics.Series
     {
         private const int MaxSourceFileBytes = 256 * 1024;
 
+        // The document hash algorithms of the Portable PDB format.
+        private static readonly Guid Sha1AlgorithmId = new("ff1816ec-aa5e-4d10-87f7-6f4963833460");
+        private static readonly Guid Sha256AlgorithmId = new("8829d00f-11b8-4213-878b-770e8597ac16");
+
         public static LoadedPluginSourcePayload? FindSourceForType(PluginAlgorithmLoader loader, Type algorithmType)
         {
             var symbolsPath = loader.GetPlugins()
@@ -121,7 +125,7 @@ namespace Analytics.Series
             var strictUtf8 = new UTF8Encoding(false, throwOnInvalidBytes: true);
             var content = strictUtf8.GetString(bytes);
             // GetString keeps a leading byte-order mark as U+FEFF, so it is trimmed here.
-            return new LoadedPluginSourcePayload(fullPath, content.TrimStart('\uFEFF'));
+            return new LoadedPluginSourcePayload { SourcePath = fullPath, Content = content.TrimStart('\uFEFF') };
         }
     }
 }

@@ -9,6 +9,8 @@ namespace WELVORO.Api.Services;
 /// </summary>
 public static partial class ReadRequestStopping
 {
+    private static bool IsStoppingAllowed(string method) => HttpMethods.IsGet(method) || HttpMethods.IsHead(method);
+
     private sealed class AbortLinkScope
     {
         public CancellationToken StoppingToken;

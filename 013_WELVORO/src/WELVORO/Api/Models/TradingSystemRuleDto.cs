@@ -1,0 +1,4 @@
+namespace WELVORO.Api.Models;
+
+/// <summary>One rule of a trading system, as its guide artifact lists it (no member is read yet).</summary>
+public sealed record TradingSystemRuleDto;
