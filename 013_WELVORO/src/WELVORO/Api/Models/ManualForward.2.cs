@@ -107,15 +107,6 @@ public sealed record ManualForwardOperationRequest
     public string RequestedAtUtc { get; init; } = "";
 }
 
-public sealed record ManualForwardSessionStatusResponse
-{
-    /// <summary>
-    /// Built without a session, the response still carries an object of empty strings and zero
-    /// values rather than null.
-    /// </summary>
-    public ManualForwardSessionDto Session { get; init; } = new();
-}
-
 public sealed record ManualForwardSessionStatusRequest
 {
     public string SessionId { get; init; } = "";
@@ -307,10 +298,9 @@ public sealed record ManualForwardParticipantChangeResponse
     public string AccessState { get; init; } = "";
     public string RestartRequirement { get; init; } = "";
     /// <summary>
-    /// This nests the whole status response, so on the wire the session fields sit under
-    /// Session.Session rather than directly under Session.
+    /// This nests the whole status response, so on the wire its fields sit under Session.
     /// </summary>
-    public ManualForwardSessionStatusResponse Session { get; init; } = new();
+    public ManualForwardSessionStatusResponse? Session { get; init; }
     public ManualForwardAccountSnapshot Account { get; init; } = new();
 }
 

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using WELVORO.Api.Models;
-using WELVORO.PluginSdk;
 
 namespace WELVORO.Api.Models;
 public sealed record ManualForwardDeclaredIndicatorDto(

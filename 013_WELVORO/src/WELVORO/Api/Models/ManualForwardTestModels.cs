@@ -1,4 +1,3 @@
-using WELVORO.PluginSdk;
 
 namespace WELVORO.Api.Models;
 
