@@ -5,6 +5,7 @@ namespace WELVORO.Core.LiveBroker;
 /// </summary>
 public static class AssetClasses
 {
+    public const string Equities = "Cash";
     public const string Crypto = "Crypto";
     public const string Futures = "Futures";
 }
