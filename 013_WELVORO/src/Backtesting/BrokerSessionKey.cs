@@ -1,4 +1,4 @@
-using WELVORO.Api.Services;
+using WELVORO.Core.LiveBroker;
 
 namespace Backtesting;
 

@@ -123,7 +123,7 @@ public partial class Program
     {
         // The session id, lots and estimator are handed to the shared handler, which builds the
         // response.
-        return await WELVORO.Api.Endpoints.LiveOrderEstimateEndpoints.HandleAsync(
+        return await WELVORO.Api.Endpoints.LiveOrderEstimateEndpoints.EstimateAsync(
             id,
             body.Lots,
             live.GetOrderEstimateAsync,

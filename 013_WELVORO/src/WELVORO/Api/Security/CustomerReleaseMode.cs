@@ -1,3 +1,4 @@
+using WELVORO.Api.Models;
 using WELVORO.Execution;
 
 namespace WELVORO.Api.Security;
@@ -19,4 +20,8 @@ public static class CustomerReleaseMode
 
         throw new ProfessionalTierRequiredException(operation);
     }
+
+    /// <summary>The answer to a request that needs the Professional tier the gate denied: 403 with the message.</summary>
+    public static IResult ProfessionalTierRequiredResult(string message) =>
+        Results.Json(new ErrorResponse { Error = message }, statusCode: StatusCodes.Status403Forbidden);
 }
