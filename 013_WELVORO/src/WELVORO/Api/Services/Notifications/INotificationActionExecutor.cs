@@ -1,3 +1,4 @@
+using WELVORO.Algorithms;
 using WELVORO.Api.Models;
 
 namespace WELVORO.Api.Services.Notifications;
