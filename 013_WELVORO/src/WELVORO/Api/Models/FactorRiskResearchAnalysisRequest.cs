@@ -12,7 +12,7 @@ public sealed record FactorRiskResearchAnalysisRequest
     /// </summary>
     public decimal Capital { get; init; }
 
-    public List<FactorRiskResearchAsset>? Assets { get; init; }
+    public List<FactorRiskResearchPosition>? Assets { get; init; }
 
     public FactorRiskModelRequest? Model { get; init; }
 

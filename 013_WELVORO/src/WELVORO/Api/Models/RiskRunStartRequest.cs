@@ -1,13 +1,16 @@
 namespace WELVORO.Api.Models;
 
 /// <summary>
-/// Only Method must be non-null; Name may be null and every analysis payload defaults to null.
+/// Only SourceKind must be non-null; Name may be null and every analysis payload defaults to null.
 /// </summary>
 public sealed record RiskRunStartRequest(
-    string Method,
+    string SourceKind,
     string? Name,
-    FactorRiskResearchAnalysisRequest? ResearchRequest = null,
-    FactorRiskHoldingsAnalysisRequest? HoldingsRequest = null,
-    FactorRiskPortfolioAnalysisRequest? PortfolioRequest = null,
-    LiquidityRiskResearchRequest? LiquidityResearchRequest = null,
-    LiquidityRiskHoldingsRequest? LiquidityHoldingsRequest = null);
+    FactorRiskResearchAnalysisRequest? FactorResearch = null,
+    FactorRiskHoldingsAnalysisRequest? FactorHoldings = null,
+    FactorRiskPortfolioAnalysisRequest? FactorPortfolio = null,
+    LiquidityRiskResearchRequest? LiquidityResearch = null,
+    LiquidityRiskHoldingsRequest? LiquidityHoldings = null)
+{
+    public RiskRunStartRequest() : this(null!, null) { }
+}
