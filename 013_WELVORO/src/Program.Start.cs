@@ -11,6 +11,8 @@ using WELVORO.Api.Services;
 using WELVORO.Api.Services.RestApiCatalogue;
 using WELVORO.Core.Configuration;
 using WELVORO.Core.Security;
+using WELVORO.Execution;
+using WELVORO.Licensing.Client;
 using Validation;
 
 /// <summary>
@@ -38,6 +40,7 @@ public partial class Program
 
         // Services of the endpoint groups and handlers
         services.AddSingleton<WebSocketHandler>();
+        services.AddSingleton<NativeLicenseService>();
         AddPluginServices(services, configuration);
         AddWorkerServices(services);
         AddScreenerServices(services, configuration);
@@ -79,6 +82,16 @@ public partial class Program
         app.MapGet("/api/mcp/status", (McpServerControlService control, HttpRequest request) =>
             Results.Ok(control.GetStatus($"{request.Scheme}://{request.Host}")));
         app.MapMcp(app.Services.GetRequiredService<McpClientSnippetBuilder>().HttpPath);
+
+        // Licence routes are mapped unconditionally so an unlicensed install can reach them.
+        app.MapGet("/api/native/license/status", async (NativeLicenseService licenseService, CancellationToken cancellationToken) =>
+            Results.Ok(await licenseService.GetStatusAsync(cancellationToken)));
+        app.MapPost("/api/native/license/activate", async (NativeLicenseService licenseService, ActivateLicenseRequest request, CancellationToken cancellationToken) =>
+            Results.Ok(await licenseService.ActivateAsync(request, cancellationToken)));
+        app.MapPost("/api/native/license/refresh", async (NativeLicenseService licenseService, CancellationToken cancellationToken) =>
+            Results.Ok(await licenseService.RefreshAsync(cancellationToken)));
+        app.MapPost("/api/native/license/deactivate", async (NativeLicenseService licenseService, DeactivateLicenseRequest request, CancellationToken cancellationToken) =>
+            Results.Ok(await licenseService.DeactivateAsync(request, cancellationToken)));
 
         // Endpoint groups and handlers
         app.MapAlgorithmOutputEndpoints();
