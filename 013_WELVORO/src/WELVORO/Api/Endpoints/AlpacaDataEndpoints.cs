@@ -7,7 +7,6 @@ using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
 using WELVORO.Core.Security;
 using WELVORO.Core.Services;
-using WELVORO.Core.Storage;
 using App.Conversion;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Options;
@@ -51,7 +50,7 @@ public static partial class AlpacaDataEndpoints
         // The venue is used for the download baseline, and the asset class is used for the
         // download request itself.
         var venue = useCrypto ? BrokerProtocols.Alpaca.Crypto : BrokerProtocols.Alpaca.Stock;
-        var assetClass = useCrypto ? AssetClass.Crypto : AssetClass.USEquity;
+        var assetClass = useCrypto ? AssetClass.Crypto : AssetClass.Equity;
 
         // POST /api/alpaca/download — start a background download job
         app.MapPost(prefix + Info.DownloadPath, (AlpacaDownloadApiRequest request, IOptions<WelvoroConfiguration> configOptions, ILoggerFactory loggerFactory) =>
