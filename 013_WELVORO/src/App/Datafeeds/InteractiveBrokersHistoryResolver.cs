@@ -5,7 +5,6 @@ using WELVORO.Api.Services;
 using WELVORO.Core;
 using WELVORO.Core.Configuration;
 using WELVORO.Core.LiveBroker;
-using WELVORO.Core.Interfaces;
 using WELVORO.Core.Models;
 using WELVORO.InteractiveBrokers;
 using Microsoft.Extensions.Logging;

@@ -1,7 +1,6 @@
 using System.Globalization;
 using WELVORO.Core.Futures;
 using WELVORO.Core.LiveBroker;
-using WELVORO.Core.Orders;
 
 namespace WELVORO.Api.Endpoints;
 

@@ -1,4 +1,3 @@
-using WELVORO.PluginSdk;
 using System;
 
 namespace WELVORO.Api.Models;

@@ -2,7 +2,6 @@ using System.Collections.Frozen;
 using WELVORO.Api.Serialization;
 using WELVORO.CTrader.Models;
 using Microsoft.Extensions.Logging;
-using WELVORO.Data.Sessions;
 
 namespace WELVORO.Api.Services;
 

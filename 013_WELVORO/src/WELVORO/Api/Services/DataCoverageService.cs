@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using WELVORO.Core;
 using WELVORO.Core.LiveBroker;
-using WELVORO.Core.Exceptions;
 using WELVORO.Core.IO;
 using WELVORO.Core.Models;
 using WELVORO.Core.Configuration;
@@ -10,7 +9,6 @@ using WELVORO.Api.Models;
 using WELVORO.CTrader.Services;
 using WELVORO.Data.Loading;
 using WELVORO.Alpaca;
-using WELVORO.Alpaca.Validation;
 using WELVORO.Massive;
 using WELVORO.InteractiveBrokers;
 using App.Conversion;

@@ -1,6 +1,5 @@
 using WELVORO.Api.Models;
 using WELVORO.CTrader.Models;
-using WELVORO.Core.Bars;
 using WELVORO.Core.Models;
 
 namespace WELVORO.Api.Services;

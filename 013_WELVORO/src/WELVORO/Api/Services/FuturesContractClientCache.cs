@@ -1,4 +1,3 @@
-using WELVORO.Api.Rithmic.Notify;
 using WELVORO.Core.Configuration;
 using WELVORO.Core.LiveBroker;
 using Microsoft.Extensions.Logging;

@@ -7,9 +7,6 @@ using WELVORO.Core.Security;
 using WELVORO.Api.Models;
 using WELVORO.Data.Loading;
 using WELVORO.Data.MarketDepth;
-using WELVORO.Engine.Cqg;
-using WELVORO.Engine.InteractiveBrokers;
-using WELVORO.Engine.Rithmic;
 using App.Conversion;
 
 namespace WELVORO.Api.Services;

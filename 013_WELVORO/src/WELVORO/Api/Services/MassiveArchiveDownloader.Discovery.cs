@@ -1,5 +1,4 @@
 using WELVORO.Api.Models;
-using WELVORO.PluginSdk;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;

@@ -4,7 +4,6 @@ using System.Globalization;
 using WELVORO.Api.Models;
 using WELVORO.Core;
 using WELVORO.Core.Models;
-using WELVORO.Core.Options;
 using WELVORO.Core.Services;
 using WELVORO.Data;
 using WELVORO.Optimization;
