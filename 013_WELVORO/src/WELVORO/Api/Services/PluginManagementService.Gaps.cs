@@ -80,8 +80,8 @@ public sealed partial class PluginManagementService
         {
             var references = project.Descendants()
                 .Where(element => element.Name.LocalName is "Reference" or "ProjectReference"
-                    && Path.GetFileNameWithoutExtension(((string?)element.Attribute("Include") ?? string.Empty).Split(',')[0].Trim())
-                        .Equals(assemblyName, StringComparison.OrdinalIgnoreCase))
+                    && new[] { assemblyName, assemblyName + ".dll", assemblyName + ".csproj" }.Contains(
+                        Path.GetFileName(((string?)element.Attribute("Include") ?? string.Empty).Split(',')[0].Trim()), StringComparer.OrdinalIgnoreCase))
                 .ToList();
             if (references.Count == 0)
                 continue;
