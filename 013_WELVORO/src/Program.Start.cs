@@ -42,6 +42,7 @@ public partial class Program
         services.AddSingleton<WebSocketHandler>();
         services.AddSingleton<NativeLicenseService>();
         AddPluginServices(services, configuration);
+        AddBacktestServices(services);
         AddWorkerServices(services);
         AddScreenerServices(services, configuration);
         AddLiveServices(services);
@@ -125,6 +126,8 @@ public partial class Program
 
     // Services whose classes compile only with other parts; each is written in Program.Services.*.cs.
     static partial void AddPluginServices(IServiceCollection services, WelvoroConfiguration configuration);
+
+    static partial void AddBacktestServices(IServiceCollection services);
 
     static partial void AddWorkerServices(IServiceCollection services);
 
