@@ -43,6 +43,7 @@ namespace WELVORO.Engine.Native
         WideTradeTick = 7,
         WideQuoteTick = 8,
         TradeBarWithExactMetadata = 9,
-        WideRichTradeTick = 10
+        WideRichTradeTick = 10,
+        SymbolMetadata = 11
     }
 }

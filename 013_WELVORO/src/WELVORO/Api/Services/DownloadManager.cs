@@ -11,7 +11,7 @@ public sealed record DataCoverageQuery(
     string Type,
     Timeframe Resolution);
 
-public sealed class DownloadOriginalRequestStore
+public sealed partial class DownloadOriginalRequestStore
 {
     private IOptions<WelvoroConfiguration> _options;
 

@@ -204,7 +204,7 @@ public static partial class PriceChartProjector
 
         var alignment = ResolveStoredBarAlignment(Symbol.Parse(candle.Symbol), dataFeedId);
 
-        if (alignment.Mode == BarPeriodAlignmentMode.ExchangeSessionDaily)
+        if (alignment.Mode == BarPeriodAlignmentMode.NewYorkEquityCalendar)
         {
             var periodEnd = alignment.GetPeriodEnd(barTimeframe, candleTimestamp);
             if (sourceTimeframe.IsIntraday || sourceTimeframe.IsTick)
@@ -217,7 +217,7 @@ public static partial class PriceChartProjector
 
         // On a closed trading date this branch is skipped, and the window falls back to adding the
         // timeframe.
-        if (alignment.Mode == BarPeriodAlignmentMode.CTraderServerTimeDaily
+        if (alignment.Mode == BarPeriodAlignmentMode.CTraderTradingCalendar
             && CTraderTradingCalendarRules.IsTradingDateOpen(candleTimestamp))
         {
             var sourceEnd = CTraderTradingCalendarRules.GetPeriodEndUtc(barTimeframe, candleTimestamp);
