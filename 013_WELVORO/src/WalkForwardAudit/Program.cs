@@ -18,7 +18,7 @@ namespace WalkForwardAudit {
         /// Returns null on success and a 502 problem on the listed failures, including the time
         /// limit; any other exception propagates.
         /// </summary>
-        internal static async Task<IResult?> ResolveResultAsync(
+        internal static async Task<IResult?> TryLoadAsync(
             WelvoroConfiguration configuration,
             IServiceProvider serviceProvider,
             CancellationToken token)

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using WELVORO.Api.Services;
+using WELVORO.Core.LiveBroker;
 
 namespace App.Conversion
 {
