@@ -36,7 +36,7 @@ public sealed partial class OptimizationBacktestResult
     /// to DownsamplePreview with a size of 96, and each returned point is then mapped field by
     /// field into a DTO.
     /// </summary>
-    private OptimizationBacktestSummary ToSummary() => new()
+    internal OptimizationBacktestSummary ToSummary() => new()
     {
         BacktestId = BacktestId,
         Parameters = Parameters,
@@ -71,18 +71,7 @@ public sealed partial class OptimizationBacktestResult
                 Timestamp = e.Timestamp,
                 Equity = e.Equity,
                 Cash = e.Cash,
-                CrossQuoteInterest = e.CrossQuoteInterest,
-                LongInterest = e.LongInterest,
-                ShortInterest = e.ShortInterest,
-                Commission = e.Commission,
-                FinancingCommission = e.FinancingCommission,
-                Balance = e.Balance,
-                UnrealizedPnL = e.UnrealizedPnL,
-                ClosedOrdersCount = e.ClosedOrdersCount,
-                OpenOrdersCount = e.OpenOrdersCount,
-                PendingOrdersCount = e.PendingOrdersCount,
-                AvailableMarginLevel = e.AvailableMarginLevel,
-                TotalMarginLevel = e.TotalMarginLevel
+                UnrealizedProfit = e.UnrealizedProfit
             }).ToList()
             : new List<EquityPointDto>(),
         FinalEquity = Result?.FinalEquity ?? 0,
