@@ -6,7 +6,7 @@ using System.Text.Json;
 using WELVORO.Api.Models;
 using WELVORO.Api.Serialization;
 using WELVORO.Engine;
-using Equality;
+
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 using WalkForwardAudit;

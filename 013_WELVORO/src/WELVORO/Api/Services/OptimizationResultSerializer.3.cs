@@ -1,6 +1,6 @@
 using WELVORO.Api.Models;
 using WELVORO.Core.Models;
-using WELVORO.Optimization.Models;
+
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 using System;
