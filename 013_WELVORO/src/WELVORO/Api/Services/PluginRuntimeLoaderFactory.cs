@@ -1,18 +1,8 @@
-using WELVORO.Core.Costs;
-using WELVORO.Core.EventBus;
-using WELVORO.Core.Indicators;
 using WELVORO.Core.Licensing;
 using WELVORO.Core.Plugins;
-using WELVORO.Data.Persistence;
 using WELVORO.Engine.Native;
-using WELVORO.Platform.Contracts.Editors;
-using WELVORO.Platform.Contracts.Hosting;
-using WELVORO.Platform.Contracts.Persistence;
-using WELVORO.Platform.Contracts.Workspace;
 using WELVORO.Optimization;
 using WELVORO.Core.Configuration;
-using WELVORO.Core.Providers;
-using WELVORO.Data.Cache;
 
 namespace WELVORO.Api.Services;
 
