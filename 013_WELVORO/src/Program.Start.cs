@@ -45,6 +45,7 @@ public partial class Program
         AddWorkerServices(services);
         AddScreenerServices(services, configuration);
         AddLiveServices(services);
+        AddLiveAccountServices(services);
         AddUiControlServices(services);
         AddManualForwardServices(services);
         AddDataOpsServices(services);
@@ -130,6 +131,7 @@ public partial class Program
 
     static partial void AddScreenerServices(IServiceCollection services, WelvoroConfiguration configuration);
     static partial void AddLiveServices(IServiceCollection services);
+    static partial void AddLiveAccountServices(IServiceCollection services);
     static partial void AddUiControlServices(IServiceCollection services);
 
     static partial void AddManualForwardServices(IServiceCollection services);

@@ -4,7 +4,7 @@ using WELVORO.Execution;
 namespace WELVORO.Api.Security;
 
 /// <summary>Release entitlement decisions shared by the Professional-gated API and MCP surfaces.</summary>
-public static class CustomerReleaseMode
+public static partial class CustomerReleaseMode
 {
     public static async Task RequireProfessionalAsync(
         IProfessionalTierGate? gate,

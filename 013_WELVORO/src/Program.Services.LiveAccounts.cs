@@ -1,0 +1,14 @@
+using WELVORO.Api.Security;
+using WELVORO.Api.Services;
+
+public partial class Program
+{
+    // The live-trading services around LiveTradingService: the licence refresh, the
+    // Professional-tier gate, the relay settings and the stores of the live accounts.
+    static partial void AddLiveAccountServices(IServiceCollection services)
+    {
+        services.AddSingleton<IProfessionalTierGate, NativeProfessionalTierGate>();
+        // NativeLicenseRefreshService is not hosted: its first status query reads the licensing
+        // client's StringTable when licensing is on, and its failure would stop the start.
+    }
+}
