@@ -8,6 +8,7 @@ public partial class Program
     static partial void AddLiveAccountServices(IServiceCollection services)
     {
         services.AddSingleton<IProfessionalTierGate, NativeProfessionalTierGate>();
+        services.AddSingleton<RelaySettingsStore>();
         // NativeLicenseRefreshService is not hosted: its first status query reads the licensing
         // client's StringTable when licensing is on, and its failure would stop the start.
     }

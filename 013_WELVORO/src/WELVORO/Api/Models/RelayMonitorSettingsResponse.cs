@@ -1,12 +1,11 @@
 namespace WELVORO.Api.Models;
 
-/// <summary>
-/// Positional record: adding or reordering parameters breaks every caller that constructs it
-/// positionally.
-/// </summary>
-public sealed record RelayMonitorSettingsResponse(
-    bool IsMonitorMode,
-    string MonitorUrl,
-    string MonitorToken,
-    bool IsMonitorBridgeOnly,
-    string RestUrl);
+/// <summary>The relay settings as saved, and whether the API host must restart to apply them.</summary>
+public sealed class RelayMonitorSettingsResponse
+{
+    public bool Enabled { get; init; }
+    public string? WebSocketUrl { get; init; }
+    public string? AccessTokenFilePath { get; init; }
+    public bool RestartRequired { get; init; }
+    public string? Message { get; init; }
+}

@@ -1,3 +1,4 @@
+using WELVORO.Core.Configuration;
 using WELVORO.Core.LiveBroker;
 using WELVORO.InteractiveBrokers;
 
@@ -131,24 +132,11 @@ public partial class InteractiveBrokersLiveBrokerClient
             query,
             secType,
             cancellationToken).ConfigureAwait(false);
-        // Every result is reported as tradable with no GMT offset, and ToArray runs the projection
-        // once before returning; no matches give an empty array.
+        // ToArray runs the projection once before returning; no matches give an empty array.
         return results.Select(result => new LiveBrokerSymbolSearchResult(
                 result.Symbol,
-                result.Conid,
-                result.CompanyName,
-                result.Category,
-                result.Description,
-                result.SecurityType,
-                ProposedClose: result.ExecutionExchange,
-                TradingMode: result.ListingExchange,
-                RouteId: result.AvailabilityLabel,
-                GmtOffsetMinutes: null,
-                IsTradable: true,
-                AssetClass: result.Category,
-                Currency: result.Currency,
-                PrimaryExchange: result.ListingExchange,
-                Exchange: result.ExecutionExchange))
+                result.AssetClass,
+                result.Conid))
             .ToArray();
     }
 }
@@ -156,7 +144,7 @@ public partial class InteractiveBrokersLiveBrokerClient
 /// <summary>
 /// Creates Interactive Brokers live-trading adapters for the broker-neutral API composition.
 /// </summary>
-public sealed class InteractiveBrokersLiveBrokerClientFactory : ILiveBrokerClientFactory
+public sealed partial class InteractiveBrokersLiveBrokerClientFactory : ILiveBrokerClientFactory
 {
     private readonly Microsoft.Extensions.Logging.ILoggerFactory? _logger;
     private readonly string? _dataDirectory;
@@ -173,13 +161,13 @@ public sealed class InteractiveBrokersLiveBrokerClientFactory : ILiveBrokerClien
         if (!TradingVenueIds.IsInteractiveBrokers(requested.ProviderId))
             throw new InvalidOperationException(
                 "Interactive Brokers client factory cannot create provider '" + requested.ProviderId + "'.");
-        // Unset values default to a Gateway connection, port 7497, client id 1 and a 15-second
+        // Unset values default to a Web API (Client Portal Gateway) connection, port 7497, client id 1 and a 15-second
         // connect timeout. Each confirmation flag is enabled only by an explicit true, so null
         // means off.
         var configuration = new InteractiveBrokersConfiguration
         {
-            ConnectionType = requested.ConnectionType ?? InteractiveBrokersConnectionType.Gateway,
-            TwsHost = requested.TwsHost ?? InteractiveBrokersConfiguration.DefaultHost,
+            ConnectionType = requested.ConnectionType ?? InteractiveBrokersConnectionTypes.WebApi,
+            TwsHost = requested.TwsHost ?? InteractiveBrokersConnectionTypes.LocalTwsHost,
             TwsPort = requested.TwsPort ?? 7497,
             TwsClientId = requested.TwsClientId ?? 1,
             TwsApiAssemblyPath = _twsApiAssemblyPath,
