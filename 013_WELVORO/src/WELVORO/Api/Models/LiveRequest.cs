@@ -31,7 +31,7 @@ public sealed record UiMarketScreenerColumnRequest
     public string SparklineTimeframe { get; init; }
 }
 
-public sealed record UiCommandParameterDto(string Name, string DisplayName, bool Required, string Type, string Description);
+public sealed partial record UiCommandParameterDto(string Name, string DisplayName, bool Required, string Type, string Description);
 /// <summary>
 /// Payload is nullable, so a missing payload is null, not a default JsonElement.
 /// </summary>

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using WELVORO.Api.Models;
 using WELVORO.Screener.Models;
@@ -6,11 +7,11 @@ using WELVORO.Screener.Models;
 namespace WELVORO.Api.Services;
 
 public sealed record UiCommandDescriptor(
-    string Id,
-    string Label,
-    string[] Aliases,
+    string Name,
+    string Description,
+    string[] Targets,
     IReadOnlyList<UiCommandParameterDto> Parameters,
-    Func<JsonElement, JsonElement> ToRequest);
+    Func<UiCommandDescriptor, JsonObject, JsonObject> Normalize);
 
 public static partial class UiMarketScreenerConfigFactory
 {

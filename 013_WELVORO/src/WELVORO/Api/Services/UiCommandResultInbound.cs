@@ -1,9 +1,6 @@
 using System.Text.Json;
-using WELVORO.Api.Contracts.Screener;
-using WELVORO.Api.Kernel;
 using WELVORO.Api.Models;
 using WELVORO.Platform.Contracts;
-using WELVORO.Screener.Scanner;
 
 namespace WELVORO.Api.Services;
 
