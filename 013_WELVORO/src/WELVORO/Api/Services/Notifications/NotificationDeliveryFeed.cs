@@ -1,5 +1,4 @@
 using WELVORO.Api.Models;
-using WELVORO.Api.Realtime;
 using Microsoft.Extensions.Logging;
 
 namespace WELVORO.Api.Services.Notifications;
