@@ -24,4 +24,16 @@ public sealed record BacktestExecutionAccountRequest(
 {
     public string Id { get; init; } = string.Empty;
     public decimal? MaxDrawdownPct { get; init; }
+    public string BrokerId { get; init; } = string.Empty;
+    public string BrokerAccountId { get; init; } = string.Empty;
+    public string AccountCurrency { get; init; } = string.Empty;
+    public decimal StartingCash { get; init; }
+    public string AccountingMode { get; init; } = string.Empty;
+    public string TotalMarginCalculationMode { get; init; } = string.Empty;
+    public bool EnforceMargin { get; init; }
+    public decimal StopOutLevelPct { get; init; }
+    public string MarginLiquidationPolicy { get; init; } = string.Empty;
+    public bool EnableSwaps { get; init; }
+    public string? SwapRatesPath { get; init; }
+    public BacktestPercentageSwapValuationRequest? PercentageSwapValuation { get; init; }
 }
