@@ -1,6 +1,7 @@
 using WELVORO.Api.Models;
 using WELVORO.Api.Services;
 using WELVORO.Api.Services.RestApiCatalogue;
+using ApiErrorCodes = WELVORO.Api.Models.ErrorCodes;
 
 namespace WELVORO.Api.Endpoints;
 

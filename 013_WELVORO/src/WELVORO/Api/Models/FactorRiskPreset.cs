@@ -1,4 +1,9 @@
 namespace WELVORO.Api.Models;
 
-/// <summary>A named factor-model setup offered to factor-risk analyses.</summary>
-public sealed record FactorRiskPreset;
+/// <summary>A named factor set that a model request may name by its id.</summary>
+public sealed record FactorRiskPreset
+{
+    public string Id { get; init; } = "";
+
+    public IReadOnlyList<FactorRiskProxyDefinition> Factors { get; init; } = Array.Empty<FactorRiskProxyDefinition>();
+}

@@ -2,6 +2,8 @@ namespace WELVORO.Api.Models;
 
 public sealed record TradingHoursDefinitionDto
 {
+    public string Id { get; init; } = string.Empty;
+    public string Name { get; init; } = string.Empty;
     public string Timezone { get; init; } = string.Empty;
     /// <summary>
     /// A definition built without explicit values reports the static fallback source and status,

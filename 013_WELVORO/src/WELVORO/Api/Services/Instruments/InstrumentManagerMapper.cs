@@ -101,7 +101,7 @@ public static partial class InstrumentManagerMapper
     public static TradingHoursDefinition FromDto(TradingHoursDefinitionDto dto)
     {
         var intervals = new List<TradingHoursInterval>();
-        foreach (var w in dto.WeeklyIntervals)
+        foreach (var w in dto.WeeklySchedule)
         {
             // Out-of-range days are clamped instead of rejected, so 9 is treated as 6 and -1 as 0.
             var dow = Math.Clamp(w.DayOfWeek, 0, 6);
