@@ -19,4 +19,5 @@ public sealed record TradingCalendarAutomationStatusRecord
     /// Unlike the other fields this is not nullable, so a missing value reads as zero.
     /// </summary>
     public int SegmentCount { get; init; }
+    public DateTime? AutomatedGeneratedAtUtc { get; init; }
 }

@@ -8,6 +8,7 @@ using WELVORO.Engine.Portfolio;
 using WELVORO.InteractiveBrokers;
 using WELVORO.Platform.Contracts;
 using WELVORO.Api.Models;
+using ListWrappers = App.Collections;
 
 namespace WELVORO.Api.Services;
 
