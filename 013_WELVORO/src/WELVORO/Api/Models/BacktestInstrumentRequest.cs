@@ -70,4 +70,33 @@ public sealed record BacktestInstrumentRequest(
     public bool EnableExtendedHours { get; init; }
     public string SpreadModel { get; init; } = string.Empty;
     public decimal SpreadValue { get; init; }
+
+    // The members the backtest service reads; those standing in the record under another name
+    // read that member.
+    public InstrumentDeclaration? Declaration => Instrument;
+    public IReadOnlyList<PriceIncrementRule> PriceIncrementRules => TickTiers ?? [];
+    public decimal ContractMultiplier => ContractMultiplierPerLot;
+    public decimal UnitsPerLot => LotSize;
+    public RecordedQuoteScenario? RecordedQuoteScenario => FallbackExecutionQuoteScenario;
+    public string? Source { get; init; }
+    public string? DeclarationState { get; init; }
+    public DateTime? AddedAtUtc { get; init; }
+    public string? FillStyle { get; init; }
+    public string? FillStyleSource { get; init; }
+    public string ExecutionAccountId { get; init; } = string.Empty;
+    public string MarginScheduleId { get; init; } = string.Empty;
+    public bool IsCurrencyConversionOnly { get; init; }
+    public string ProfitCurrency { get; init; } = string.Empty;
+    public decimal? InitialMarginPerContract { get; init; }
+    public bool ReplayMarketDepth { get; init; }
+    public int? MarketDepthLevels { get; init; }
+    public decimal MinimumPriceVariation { get; init; }
+    public bool RoundPricesToTick { get; init; }
+    public string QuantityUnit { get; init; } = nameof(OrderQuantityUnit.Units);
+    public decimal MaximumQuantity { get; init; } = 1_000_000m;
+    public bool EnforceQuantityStep { get; init; }
+    public string SlippageModel { get; init; } = string.Empty;
+    public decimal SlippageValue { get; init; }
+    public string InvalidTickQuotePolicy { get; init; } = string.Empty;
+    public bool? UseRecordedCoarseBars { get; init; }
 }

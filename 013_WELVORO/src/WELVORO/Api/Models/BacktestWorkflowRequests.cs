@@ -121,6 +121,7 @@ public sealed record BacktestRequest(
         TerminalPositionHandling;
     public string? RunOn { get; set; }
     public string Algorithm { get; init; } = string.Empty;
+    public string? Folder { get; init; }
     public string? PrimaryInstrumentId { get; init; }
     public int WarmupDays { get; init; }
     public string PortfolioReportingCurrency { get; init; } = string.Empty;

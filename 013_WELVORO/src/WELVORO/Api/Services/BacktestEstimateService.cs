@@ -103,7 +103,7 @@ public sealed partial class BacktestEstimateService
         // Median throughput of the most recent completed runs that carry
         // usable profiling; the minimum bar count keeps tiny runs out.
         var completedRuns = jobs
-            .Where(job => job.Status == JobStatus.Completed
+            .Where(job => job.Status == BacktestJobStatus.Completed
                 && job.Profiling is not null
                 && job.Profiling.WorkerTickLoopInUtcStorageNanoseconds > 0
                 && job.Profiling.BarCount >= MinimumMeasuredBars)

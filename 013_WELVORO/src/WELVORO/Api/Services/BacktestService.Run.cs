@@ -9,6 +9,8 @@ using WELVORO.Core.Services;
 using WELVORO.Data.Loading;
 using WELVORO.Engine;
 using Microsoft.Extensions.Logging;
+using App.Conversion;
+using Analytics.Series;
 
 namespace WELVORO.Api.Services;
 
@@ -133,7 +135,7 @@ public sealed partial class BacktestService
         if (algorithm is null || _pluginLoader is null)
             return null;
         var source = PluginSourceLocator.FindSourceForType(_pluginLoader, algorithm.GetType());
-        return source is null ? null : new AlgorithmSourceResponse { AlgorithmId = algorithmId, Code = source.Code, Path = source.Path };
+        return source is null ? null : new AlgorithmSourceResponse { AlgorithmId = algorithmId, Code = source.Content, Path = source.SourcePath };
     }
 
     /// <summary>
@@ -142,7 +144,9 @@ public sealed partial class BacktestService
     public async Task<string> StartBacktestAsync(BacktestRequest request, CancellationToken token = default)
     {
         ObjectDisposedException.ThrowIf(Volatile.Read(ref _stopOperationsRejected) != 0, this);
-        await _nativeWorkload.EnsureBacktestAllowedAsync(token).ConfigureAwait(false);
+        // The licence check comes first, as for the other native workloads.
+        var licenseStatus = await _nativeWorkload.CheckStatusAsync("backtest", "start", false, token).ConfigureAwait(false);
+        _nativeWorkload.EnsureFeatureEntitled(licenseStatus, "backtest", "start");
         var normalized = NormalizeRequest(request);
         var job = new BacktestJob(Guid.NewGuid().ToString("N"), normalized);
         var cancellation = CancellationTokenSource.CreateLinkedTokenSource(_shutdown.Token);
@@ -242,7 +246,11 @@ public sealed partial class BacktestService
             Instruments = instruments.ToDictionary(item => item.EngineSymbol),
             InstrumentList = instruments,
             FirstBarCounts = [],
-            CryptoAccountIds = request.ExecutionAccounts!.Where(account => account.AllowsCryptoAssetCurrency).Select(account => account.Id).ToHashSet(StringComparer.Ordinal),
+            // Accounts that trade a crypto instrument may hold crypto asset currencies.
+            CryptoAccountIds = request.Instruments
+                .Where(instrument => string.Equals(instrument.AssetClass, nameof(AssetClass.Crypto), StringComparison.OrdinalIgnoreCase))
+                .Select(instrument => instrument.ExecutionAccountId)
+                .ToHashSet(StringComparer.Ordinal),
             Algorithm = algorithm,
             MarketDepthSources = new Dictionary<string, WELVORO.Data.MarketDepth.IPlannedMarketDepthReplaySource>(),
             MarketSchedules = instruments.Select(item => new MarketScheduleEntry<string, Symbol, string, string>(
@@ -276,8 +284,17 @@ public sealed partial class BacktestService
 
     private static void PreserveStopFailure(List<Exception> exceptions, Exception exception) => exceptions.Add(exception);
 
+    /// <summary>The instrument's local session (its time zone, open and close); the whole day without one.</summary>
     private static BacktestExecutionSession ResolveExecutionSession(BacktestInstrumentRequest request) =>
-        request.EnableExtendedHours ? BacktestExecutionSession.Extended : BacktestExecutionSession.Regular;
+        request.TimeZoneId is null
+            ? new BacktestExecutionSession()
+            : new BacktestExecutionSession
+            {
+                TimeZoneId = request.TimeZoneId,
+                EntrySessionStart = request.LocalSessionOpen ?? TimeSpan.Zero,
+                ExecutionSessionStart = request.LocalSessionOpen ?? TimeSpan.Zero,
+                ExecutionSessionEnd = request.LocalSessionClose ?? TimeSpan.FromDays(1)
+            };
 
     public void Dispose() => DisposeAsync().AsTask().GetAwaiter().GetResult();
 

@@ -10,4 +10,6 @@ public sealed record LoadedPluginSourcePayload
     public string DisplayPath { get; init; } = string.Empty;
     public string Origin { get; init; } = string.Empty;
     public IReadOnlyList<LoadedPluginSourceFile> Files { get; init; } = [];
+    public string Code => Content;
+    public string Path => SourcePath;
 }
