@@ -63,6 +63,7 @@ public sealed record BacktestInstrumentRequest(
 {
     public string Id { get; init; } = string.Empty;
     public string? DataFeedId { get; init; }
+    public string? DataFeedAccountId { get; init; }
     public string? HistoricalAdjustmentMode { get; init; }
     public string? DataResolution { get; init; }
     public string? SourceResolution { get; init; }

@@ -491,7 +491,7 @@ public sealed partial class BacktestService : IDisposable, IAsyncDisposable
                 UnitsPerLot = request.UnitsPerLot,
                 QuantityUnit = Enum.Parse<OrderQuantityUnit>(request.QuantityUnit, false),
                 QuantityStep = request.QuantityStep,
-                MinimumQuantity = request.MinimumQuantity,
+                MinimumQuantity = request.MinimumQuantity ?? 0m,
                 MaximumQuantity = request.MaximumQuantity,
                 EnforceQuantityStep = request.EnforceQuantityStep,
                 RoundPricesToTick = request.RoundPricesToTick,
