@@ -3,7 +3,6 @@ using System.Net;
 using System.Text;
 using System.Text.Json;
 using WELVORO.Api.Models;
-using WELVORO.Data.Models;
 
 namespace WELVORO.Api.Mcp;
 
