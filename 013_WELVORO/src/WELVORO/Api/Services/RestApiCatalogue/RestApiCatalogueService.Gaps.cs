@@ -1,9 +1,12 @@
 using System.Text;
+using System.Text.Json;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Metadata;
 using Microsoft.AspNetCore.Mvc.ApiExplorer;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.AspNetCore.Routing;
+using Microsoft.AspNetCore.Routing.Patterns;
 using Microsoft.Extensions.Options;
 
 namespace WELVORO.Api.Services.RestApiCatalogue;
@@ -44,16 +47,31 @@ public sealed partial class RestApiCatalogueService
             {
                 if (description.HttpMethod is null || description.RelativePath is null)
                     continue;
+                var routePattern = RoutePatternFactory.Parse(description.ActionDescriptor.AttributeRouteInfo?.Template ?? description.RelativePath);
                 var parameters = description.ParameterDescriptions
                     .Where(parameter => GetParameterBindingSource(parameter.Source) is not null)
                     .Select(parameter => new RestApiParameter(parameter.Name, GetParameterBindingSource(parameter.Source)!,
-                        generator.RegisterSchema(parameter.Type), parameter.IsRequired))
+                        generator.RegisterSchema(parameter.Type), parameter.IsRequired)
+                    {
+                        RouteConstraints = routePattern.GetParameter(parameter.Name)?.ParameterPolicies
+                            .Select(policy => policy.Content ?? string.Empty).ToList() ?? [],
+                        CatchAll = routePattern.GetParameter(parameter.Name)?.IsCatchAll ?? false,
+                        OptionalRouteSegment = routePattern.GetParameter(parameter.Name)?.IsOptional ?? false,
+                        DefaultValue = parameter.DefaultValue is null or DBNull ? null : JsonSerializer.SerializeToNode(parameter.DefaultValue, generator.serializerOptions)
+                    })
                     .ToList();
                 var body = description.ParameterDescriptions.FirstOrDefault(parameter => parameter.Source == BindingSource.Body);
                 var metadata = description.ActionDescriptor.EndpointMetadata;
                 var path = "/" + description.RelativePath;
                 foreach (var response in description.SupportedResponseTypes)
                     generator.RegisterSchema(response.Type);
+                var responses = description.SupportedResponseTypes
+                    .Select(response => new RestApiResponse(response.StatusCode, generator.RegisterSchema(response.Type),
+                        response.ApiResponseFormats.Select(format => format.MediaType).ToList())
+                    {
+                        StatusPattern = response.IsDefaultResponse ? "default" : null
+                    })
+                    .ToList();
                 operations.Add(new RestApiOperation(
                     description.HttpMethod.ToUpperInvariant(),
                     path,
@@ -62,17 +80,30 @@ public sealed partial class RestApiCatalogueService
                     metadata.OfType<IEndpointSummaryMetadata>().LastOrDefault()?.Summary,
                     metadata.OfType<IEndpointDescriptionMetadata>().LastOrDefault()?.Description,
                     parameters,
-                    body is null ? null : new RestApiRequestBody(generator.RegisterSchema(body.Type), body.IsRequired),
+                    body is null ? null : new RestApiRequestBody(generator.RegisterSchema(body.Type), body.IsRequired)
+                    {
+                        ContentTypes = description.SupportedRequestFormats.Count > 0
+                            ? description.SupportedRequestFormats.Select(format => format.MediaType).ToList()
+                            : ["application/json"]
+                    },
                     parameters.Count > 0 ? "described" : "none",
                     body is null ? "none" : "described",
-                    description.SupportedResponseTypes.Count > 0 ? "described" : "none"));
+                    description.SupportedResponseTypes.Count > 0 ? "described" : "none")
+                {
+                    Tags = metadata.OfType<ITagsMetadata>().SelectMany(tags => tags.Tags).Distinct().ToList(),
+                    Responses = responses,
+                    RequiresBearerToken = metadata.OfType<IAuthorizeData>().Any() && !metadata.OfType<IAllowAnonymous>().Any()
+                });
             }
 
             foreach (var schema in generator.schemas.Values)
                 NormalizeNode(schema.Schema);
             _cachedSchemaDefinitionCount = generator.schemas.Count;
             _lastDescriptionProviderSnapshot = endpoints;
-            _cachedDocument = new RestApiCatalogueDocument(operations, generator.schemas);
+            _cachedDocument = new RestApiCatalogueDocument(operations, generator.schemas)
+            {
+                SecurityMode = operations.Any(operation => operation.RequiresBearerToken) ? "bearer" : "none"
+            };
             return _cachedDocument;
         }
     }
