@@ -47,4 +47,29 @@ public sealed partial class RemoteWorkerClient
         response.EnsureSuccessStatusCode();
         return await WelvoroJsonSerializer.ReadFromJsonAsync<HistoricalDataSyncImportResponse>(response.Content, ReadJsonOptions, cancellationToken).ConfigureAwait(false);
     }
+
+    /// <summary>The worker's heartbeat snapshot; null when the worker does not serve one (404).</summary>
+    public async Task<WorkerTelemetryResponse?> GetWorkerTelemetryAsync(CancellationToken cancellationToken = default)
+    {
+        using var response = await _http.GetAsync(MalApiPaths.WorkerTelemetry, cancellationToken).ConfigureAwait(false);
+        if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+            return null;
+        response.EnsureSuccessStatusCode();
+        return await WelvoroJsonSerializer.ReadFromJsonAsync<WorkerTelemetryResponse>(response.Content, ReadJsonOptions, cancellationToken).ConfigureAwait(false);
+    }
+
+    // Stand-in: starting, stopping and service control act on the worker's host, which this
+    // client reaches only through the worker's own HTTP API; a host that other machines command is
+    // not rebuilt. The callers fall back to SSH and to their failure paths.
+    public Task<WorkerOperationResult> StartAsync(string executablePath, CancellationToken cancellationToken) =>
+        Task.FromResult(WorkerOperationResult.Failure($"Worker '{configuration.Name}' has no control channel to start {executablePath}."));
+
+    public Task<WorkerOperationResult> StopAsync(CancellationToken cancellationToken) =>
+        Task.FromResult(WorkerOperationResult.Failure($"Worker '{configuration.Name}' has no control channel to stop its process."));
+
+    public Task<WorkerOperationResult> StartWindowsServiceAsync(CancellationToken cancellationToken, bool wait) =>
+        throw new InvalidOperationException($"Worker '{configuration.Name}' has no control channel for its service.");
+
+    public Task<WorkerOperationResult> StopWindowsServiceAsync(CancellationToken cancellationToken, bool wait) =>
+        throw new InvalidOperationException($"Worker '{configuration.Name}' has no control channel for its service.");
 }

@@ -111,7 +111,7 @@ public sealed partial class WorkerManagementService
         // 2. Check configured workers for explicit platform
         var workerConfig = configuration.RemoteWorkers?.FirstOrDefault(w =>
             string.Equals(w.Name, remoteWorkerName, StringComparison.OrdinalIgnoreCase));
-        if (workerConfig?.HostPlatform is { } configured)
+        if (Enum.TryParse<WorkerHostPlatform>(workerConfig?.Platform, ignoreCase: true, out var configured))
             return configured;
 
         // 3. Infer from deploy folder path
@@ -144,8 +144,8 @@ public sealed partial class WorkerManagementService
             string.Equals(w.Name, remoteWorkerName, StringComparison.OrdinalIgnoreCase));
 
         // A configured architecture wins over the one recorded in the installed profile template.
-        if (!string.IsNullOrWhiteSpace(workerConfig?.HostArchitecture))
-            return NormalizeArchitecture(workerConfig.HostArchitecture!);
+        if (!string.IsNullOrWhiteSpace(workerConfig?.Architecture))
+            return NormalizeArchitecture(workerConfig.Architecture!);
 
         var profiles = WorkerDiscoveryService.GetInstalledBladeTemplates(profilesRoot);
         var existing = profiles.FirstOrDefault(w =>
@@ -455,7 +455,7 @@ public sealed partial class WorkerManagementService
         var workerConfig = configuration.RemoteWorkers?.FirstOrDefault(w =>
             string.Equals(w.Name, remoteWorkerName, StringComparison.OrdinalIgnoreCase));
 
-        var client = workerClientFactory.CreateClient(remoteWorkerName, preferDirectHttp: true);
+        var client = workerClientFactory.CreateClient(remoteWorkerName, true);
 
         if (platform == WorkerHostPlatform.Windows)
         {
@@ -490,7 +490,7 @@ public sealed partial class WorkerManagementService
         var workerConfig = configuration.RemoteWorkers?.FirstOrDefault(w =>
             string.Equals(w.Name, remoteWorkerName, StringComparison.OrdinalIgnoreCase));
 
-        var client = workerClientFactory.CreateClient(remoteWorkerName, preferDirectHttp: true);
+        var client = workerClientFactory.CreateClient(remoteWorkerName, true);
 
         if (platform == WorkerHostPlatform.Windows)
         {
@@ -631,7 +631,7 @@ public sealed partial class WorkerManagementService
         string displayName)
     {
         // A null result from this method means the action may proceed. So does a null client.
-        using var client = workerClientFactory.CreateClient(remoteWorkerName, preferDirectHttp: true);
+        using var client = workerClientFactory.CreateClient(remoteWorkerName, true);
         if (client is null)
             return null;
 
@@ -646,7 +646,7 @@ public sealed partial class WorkerManagementService
 
         // Without telemetry, a healthy worker blocks the action because its jobs cannot be
         // counted. An unhealthy or unreachable one does not block.
-        var (healthy, _) = await client.CheckHealthAsync(cancellationToken);
+        var (healthy, _) = await client.PingAsync(cancellationToken);
         return healthy
             ? WorkerOperationResult.Failure(
                 $"{Resources.ProviderCatalog.BvN()}{displayName}{Resources.ProviderCatalog.Bvn()}{remoteWorkerName}{Resources.ProviderCatalog.ErV()}")

@@ -37,4 +37,17 @@ public sealed class RemoteWorkerConfiguration
     public string? SshKeyPath { get; set; }
 
     public string? RemoteDataRoot { get; set; }
+
+    /// <summary>The folder the worker's build is deployed to on its host; null leaves the platform's default.</summary>
+    public string? WorkingDirectory { get; set; }
+
+    /// <summary>Whether the worker runs as an installed service; null counts as <see cref="ServiceInstallPolicy.Optional"/>.</summary>
+    public ServiceInstallPolicy? ServiceInstall { get; set; }
+}
+
+/// <summary>How a worker's service control is used: tried when present, or waited for.</summary>
+public enum ServiceInstallPolicy
+{
+    Optional,
+    Required
 }
