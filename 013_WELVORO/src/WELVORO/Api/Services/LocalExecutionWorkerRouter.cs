@@ -40,4 +40,10 @@ public sealed partial class LocalExecutionWorkerRouter(WelvoroConfiguration conf
         request.RunOn = RouteTarget(request.RunOn);
         return request;
     }
+
+    public BacktestRequest Route(BacktestRequest request)
+    {
+        request.RunOn = RouteTarget(request.RunOn);
+        return request;
+    }
 }
