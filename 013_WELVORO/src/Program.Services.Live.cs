@@ -1,4 +1,6 @@
 using WELVORO.Api.Services;
+using WELVORO.Api.Services.AccountFigures;
+using WELVORO.Api.Services.Notifications;
 using WELVORO.Core.Configuration;
 using WELVORO.Core.Security;
 
@@ -11,5 +13,8 @@ public partial class Program
         services.AddSingleton<LiveSettingsStore>();
         services.AddSingleton<InteractiveBrokersAuthStateStore>();
         services.AddSingleton<InteractiveBrokersGatewayAuthService>();
+        services.AddSingleton<LiveTradingService>();
+        services.AddSingleton<IAccountFiguresTargetSource>(sp => sp.GetRequiredService<LiveTradingService>());
+        services.AddSingleton<INotificationActionExecutor>(sp => sp.GetRequiredService<LiveTradingService>());
     }
 }

@@ -50,7 +50,6 @@ public sealed partial class LiveTradingService
         public BacktestConfig LiveConfiguration { get; set; } = null!;
         public IReadOnlyDictionary<string, string> UserParameters { get; set; } = new Dictionary<string, string>();
         public IEventBus? EventBus { get; set; }
-        public ChartSessionState ChartSession { get; } = new();
         public int MaxChartBars { get; set; }
         public CurrencyGraph? CurrencyGraph { get; set; }
         public List<AdditionalInstrument> AdditionalInstruments { get; } = new();
@@ -177,7 +176,6 @@ public sealed partial class LiveTradingService
         public ConcurrentDictionary<long, long> BrokerPositionIdsByOrder { get; } = new();
         public ConcurrentDictionary<string, long> PositionIdsByKey { get; } = new(StringComparer.Ordinal);
         public ConcurrentDictionary<string, long> ujx { get; } = new(StringComparer.Ordinal);
-        public ConcurrentDictionary<long, PendingBrokerClose> PendingBrokerCloses { get; } = new();
         public ConcurrentDictionary<long, DateTime> PendingCloseBrokerPositionIds { get; } = new();
         public ConcurrentDictionary<string, string> PendingCloseAuditRunIds { get; } = new(StringComparer.Ordinal);
         public ConcurrentDictionary<long, byte> PendingCloseSettlementDealIds { get; } = new();
@@ -286,65 +284,6 @@ public sealed partial class LiveTradingService
         public object ujd { get; } = new();
     }
 
-    /// <summary>
-    /// The broker connection state that the other pieces read under these names; the piece .83
-    /// holds its fields and constructor.
-    /// </summary>
-    private sealed partial class PositionKey
-    {
-        public string Key { get => key; set => key = value; }
-        public ILiveBrokerClient BrokerClient { get => brokerClient; set => brokerClient = value; }
-        public string ProviderId => providerId;
-        public TaskCompletionSource<long> RecoveryReady => recoveryReadySource;
-        public ProtoOAReconcileRes? LastReconcile { get => reconcileResponse; set => reconcileResponse = value!; }
-        public AuthoritativeBrokerAccountCoordinator? AuthoritativeAccountCoordinator { get => coordinator; set => coordinator = value!; }
-        public Channel<AuthoritativeExecutionRecord>? AuthoritativeExecutions => commandChannel;
-        public Exception? AuthoritativeAccountFault { get => fault; set => fault = value!; }
-        public PositionAccountMetadata? PositionAccountMetadata { get => connectionKey; set => connectionKey = value!; }
-        public RefreshRun? DisplayRefresh { get => sessionState; set => sessionState = value!; }
-        public AuthorityRecoveryState? ActiveExplicitAuthorityRecovery { get => closeReason; set => closeReason = value; }
-        public EventHandler<LiveBrokerPositionUnrealizedPnl>? PositionUnrealizedPnlPushHandler { get => pnlHandler; set => pnlHandler = value!; }
-        public SemaphoreSlim PositionSpotSubscriptionGate => subscribeLock;
-        public ConcurrentDictionary<long, string> SymbolNames => symbolsById;
-        public ConcurrentDictionary<long, int> SymbolDigits => digitsById;
-        public ConcurrentDictionary<long, LiveBrokerQuantityContract> QuantityContracts => quantityByPosition;
-        public ConcurrentDictionary<long, LiveBrokerPriceContract> PriceContracts => pricesByPosition;
-        public ConcurrentDictionary<long, LiveBrokerPositionUnrealizedPnl> LatestPositionUnrealizedPnl => pnlByPosition;
-        public List<ProtoOAExecutionEvent> PendingOpenOrderExecutions => executionBuffer;
-        public List<ProtoOAExecutionEvent> PendingPositionExecutions => pendingExecutions;
-        public Queue<PositionProjection> PositionProjections => workItems;
-        public CancellationTokenSource MutationAuthorityCts { get; set; } = new();
-        public CancellationTokenSource PollCts { get; set; } = new();
-        public Task? PositionUnrealizedPnlPollTask { get; set; }
-        public string? AccountCurrency { get; set; }
-        public bool Monitored { get; set; }
-        public bool RetainedForOpenPositions { get; set; }
-        public bool UsesEventDrivenOrderState { get; set; }
-        public bool OpenOrderStateSeeded { get; set; }
-        public bool PositionStateSeeded { get; set; }
-        public bool PositionProjectionInFlight { get; set; }
-        public bool VirtualAllocationValidationPending { get; set; }
-        public bool AuthorityInvalidated { get; set; }
-        public long AuthorityInvalidationEpoch { get; set; }
-        public long LastReconcileAuthorityEpoch { get; set; }
-        public long MutationAuthorityEpoch { get; set; }
-        public long OpenOrderEventRevision { get; set; }
-        public long RecoveryEpoch { get; set; }
-        public long RecoveredTransportGeneration { get; set; }
-        public DateTime? LastReconcileStartedAtUtc { get; set; }
-        public DateTime? LastReconcileAtUtc { get; set; }
-        public DateTime? LastReconcileRequestCompletedAtUtc { get; set; }
-        public long[] OpenBrokerPositionIds { get; set; } = [];
-        public HashSet<long> PositionSpotSymbolIds { get; } = new();
-        public ConcurrentDictionary<long, ProtoOASpotEvent> LatestPositionSpotsBySymbol => spotEvents;
-        public ConcurrentDictionary<long, ProtoOAPosition> AccountPositionsBySymbol { get; } = new();
-        public ConcurrentDictionary<long, decimal> AccountNetBySymbol { get; } = new();
-        public ConcurrentDictionary<long, decimal> ExternalPositionBaselinesBySymbol { get; } = new();
-        public ConcurrentDictionary<long, DateTime> RestingFillAwaitedSinceUtcBySymbol { get; } = new();
-        public ConcurrentDictionary<long, DateTime> LastAccountFillAtUtcBySymbol { get; } = new();
-        public ConcurrentDictionary<string, decimal> AccountConversionRates { get; } = new(StringComparer.OrdinalIgnoreCase);
-        public ConcurrentDictionary<long, string>? BrokerPositionOwners { get; set; }
-    }
 
     private enum LiveSessionStatus
     {
@@ -624,6 +563,82 @@ public sealed partial class LiveTradingService
         return false;
     }
 
+    /// <summary>How a session's orders are carried out (piece .81's CurrentMode); no built piece names a value.</summary>
+    private enum ExecutionMode
+    {
+    }
+
+    /// <summary>The last broker observation a session caches (piece .81); no built piece reads into it.</summary>
+    private sealed class ObservationCache
+    {
+    }
+
+    /// <summary>The venue state kept per connection options (pieces .15 to .19); no built piece reads into it.</summary>
+    private sealed class MarketContext
+    {
+    }
+
+    /// <summary>One spot on a session owner's graph spot channel: the feed session it came from and the spot.</summary>
+    private sealed record ControlItem(LiveSessionEntry Feed, ProtoOASpotEvent Spot);
+
+    /// <summary>A pending order that a position lookup resolves (piece .46); no built piece reads into it.</summary>
+    private sealed class PendingOrderEntry
+    {
+    }
+
+    /// <summary>A position as it stood when snapshotted (piece .90); no built piece reads into it.</summary>
+    private sealed class PositionSnapshot
+    {
+    }
+
+    /// <summary>The protective orders placed for a position (piece .82); no built piece reads into it.</summary>
+    private sealed class ProtectionOrderRecord
+    {
+    }
+
+    /// <summary>
+    /// Runs a session's manual commands one at a time, in the order they were queued (pieces .28,
+    /// .89, .91): each command's completion or failure callback runs before the next starts, and a
+    /// command whose token is cancelled before its turn is skipped.
+    /// </summary>
+    private sealed class ManualCommandQueue
+    {
+        private readonly object gate = new();
+        private Task tail = Task.CompletedTask;
+        private int pendingCount;
+
+        public int PendingCount => Volatile.Read(ref pendingCount);
+
+        public Task Enqueue(CancellationToken cancellationToken, Func<Task> run, Action completed, Action<Exception> failed)
+            => Run(cancellationToken, run, completed, failed);
+
+        public Task Run(CancellationToken cancellationToken, Func<Task> run, Action completed, Action<Exception> failed)
+        {
+            Interlocked.Increment(ref pendingCount);
+            lock (gate)
+            {
+                tail = tail.ContinueWith(async _ =>
+                {
+                    try
+                    {
+                        cancellationToken.ThrowIfCancellationRequested();
+                        await run().ConfigureAwait(false);
+                        completed();
+                    }
+                    catch (Exception ex)
+                    {
+                        failed(ex);
+                    }
+                    finally
+                    {
+                        Interlocked.Decrement(ref pendingCount);
+                    }
+                }, CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.Default).Unwrap();
+                return tail;
+            }
+        }
+    }
+
     /// <summary>The part of a session's identity that a JSON value belongs to when it is fingerprinted.</summary>
     private enum StrategyIdentityScope
     {
@@ -665,8 +680,6 @@ public sealed partial class LiveTradingService
         Failed
     }
 
-    private string? GetAccountKey(LiveSessionEntry session) => BuildAccountKey(session)?.Key;
-
     private IEnumerable<LiveSessionEntry> GetAllSessions() => sessions.Values;
 
     private static bool IsSessionStopping(LiveSessionEntry session) => session.IsStopping;
@@ -679,10 +692,6 @@ public sealed partial class LiveTradingService
     private static Timeframe ParseResolution(string value) => Timeframe.Parse(value);
 
     private static Timeframe? NormalizeResolution(string? value) => string.IsNullOrWhiteSpace(value) ? null : Timeframe.Parse(value);
-
-    /// <summary>Venue options reduced to their connection key after normalization; null for none.</summary>
-    private static string? NormalizeVenueOptions(LiveVenueConnectionOptions? options)
-        => options is null ? null : BuildCacheKey(options.Normalize());
 
     private static WashTradeOrderShape GetWashTradeOrderShape(ProtoOAOrderType orderType) => orderType switch
     {
@@ -707,18 +716,6 @@ public sealed partial class LiveTradingService
     private static LiveVenueConnectionOptions GetHistoricalVenueOptions(LiveSessionEntry session)
         => session.HistoricalDataVenueOptions ?? GetInstanceRuntimeVenueOptions(session);
 
-    private static bool IsBoundToSharedBroker(LiveSessionEntry session, PositionKey state)
-        => string.Equals(session.SharedBrokerKey, state.Key, StringComparison.Ordinal);
-
-    private IEnumerable<LiveSessionEntry> GetSessionsForSymbol(PositionKey state, long brokerSymbolId)
-        => GetActiveSessions().Where(session => IsBoundToSharedBroker(session, state) && session.BrokerSymbolId == brokerSymbolId);
-
-    private IEnumerable<LiveSessionEntry> GetSessionsForSymbol(PositionKey state, string symbol)
-        => GetActiveSessions().Where(session => IsBoundToSharedBroker(session, state)
-            && string.Equals(session.Symbol.Ticker, symbol, StringComparison.OrdinalIgnoreCase));
-
-    private static decimal? GetCachedUnrealizedPnl(PositionKey state, long positionId)
-        => state.LatestPositionUnrealizedPnl.TryGetValue(positionId, out var pnl) ? pnl.NetUnrealizedPnl : null;
 
     /// <summary>The start of the bar of this timeframe that holds the time.</summary>
     private static DateTime AlignToBarStart(Timeframe timeframe, DateTime time) => timeframe.Unit switch

@@ -1,0 +1,337 @@
+using System.Collections.Concurrent;
+using Microsoft.Extensions.Logging;
+using WELVORO.Algorithms;
+using WELVORO.Api.Models;
+using WELVORO.Api.Services.AccountFigures;
+using WELVORO.Api.Services.Notifications;
+using WELVORO.Core.Configuration;
+using WELVORO.Core.Models;
+using WELVORO.Core.LiveBroker;
+
+namespace WELVORO.Api.Services;
+
+/// <summary>
+/// The service's constructor, its session registry and the calls that the live handlers
+/// (Program.21), the fleet, the MCP facade, the required-session runtime and the notification
+/// executor make, which no piece of the first commit holds. The fields and the constructor are
+/// those of pieces .2 and .19 that the built pieces read; the broker connection state, the
+/// engine and the run core (pieces .2, .19, .22 and on) are not in this build, so a start stops
+/// once the broker client is made.
+/// </summary>
+public sealed partial class LiveTradingService
+{
+    private readonly WelvoroConfiguration TradingConfiguration;
+    private readonly ILogger<LiveTradingService> Logger;
+    private readonly ILiveBrokerClientFactory? LiveBrokerClientFactory;
+    private readonly ConcurrentDictionary<string, LiveSessionEntry> sessions = new(StringComparer.OrdinalIgnoreCase);
+    private bool isDisposed;
+
+    public LiveTradingService(
+        WelvoroConfiguration config,
+        ILogger<LiveTradingService> logger,
+        ILiveBrokerClientFactory? brokerClientFactory = null)
+    {
+        TradingConfiguration = config;
+        Logger = logger;
+        LiveBrokerClientFactory = brokerClientFactory;
+    }
+
+    /// <summary>Every session, oldest start first.</summary>
+    public Task<IReadOnlyList<LiveSessionStatusResponse>> GetSessionsAsync(CancellationToken cancellationToken = default)
+    {
+        IReadOnlyList<LiveSessionStatusResponse> statuses = sessions.Values
+            .OrderBy(session => session.StartedAt)
+            .ThenBy(session => session.Id, StringComparer.Ordinal)
+            .Select(ToStatusResponse)
+            .ToList();
+        return Task.FromResult(statuses);
+    }
+
+    /// <summary>The session's status; null for an unknown id.</summary>
+    public Task<LiveSessionStatusResponse?> GetSessionAsync(string sessionId, CancellationToken cancellationToken = default)
+        => GetSessionStatusAsync(sessionId, cancellationToken);
+
+    /// <summary>The session's status; null for an unknown id.</summary>
+    public Task<LiveSessionStatusResponse?> GetSessionStatusAsync(string sessionId, CancellationToken cancellationToken = default)
+        => Task.FromResult(TryGetSession(sessionId, out var session) ? ToStatusResponse(session) : null);
+
+    /// <summary>
+    /// Checks a start request without starting it: the errors are those a start would refuse with.
+    /// </summary>
+    public Task<LiveSessionPreflightResponse> PreflightSessionAsync(
+        LiveSessionStartRequest request,
+        bool preflight,
+        CancellationToken cancellationToken = default)
+    {
+        var errors = ValidateStartRequest(request);
+        return Task.FromResult(new LiveSessionPreflightResponse(
+            null,
+            request,
+            Array.Empty<LiveExecutionAccountDto>(),
+            Array.Empty<LiveSessionInstrumentDto>(),
+            null,
+            null,
+            errors));
+    }
+
+    /// <summary>
+    /// Registers the session and makes its broker client from the request's broker venue. A
+    /// request that fails the preflight checks is refused before anything is made.
+    /// </summary>
+    public async Task<LiveSessionStartResponse> StartSessionAsync(
+        LiveSessionStartRequest request,
+        System.Security.Principal.IPrincipal? ownerPrincipal,
+        CancellationToken cancellationToken)
+    {
+        ObjectDisposedException.ThrowIf(isDisposed, this);
+        var errors = ValidateStartRequest(request);
+        if (errors.Count != 0)
+            throw new InvalidOperationException(string.Join(" ", errors));
+        if (LiveBrokerClientFactory is null)
+            throw new InvalidOperationException("No live broker client factory is registered.");
+
+        var options = ResolveBrokerVenueOptions(request);
+        var session = new LiveSessionEntry
+        {
+            Id = Guid.NewGuid().ToString("N"),
+            Request = request,
+            Status = LiveSessionStatus.Starting,
+            StartedAt = DateTime.UtcNow,
+            ProviderId = options.ProviderId,
+            BrokerVenueOptions = options,
+            DataFeedVenueOptions = request.DataFeedVenueOptions?.Normalize(),
+            HistoricalDataVenueOptions = request.HistoricalDataVenueOptions?.Normalize(),
+            RunningOn = request.RunOn,
+        };
+        sessions[session.Id] = session;
+        try
+        {
+            session.BrokerClient = LiveBrokerClientFactory.Create(options);
+            await session.BrokerClient.ConnectAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            session.Status = LiveSessionStatus.Failed;
+            session.Error = ex.Message;
+            session.CompletedAt = DateTime.UtcNow;
+            Logger.LogWarning(ex, "Live session {SessionId} failed to connect its broker.", session.Id);
+            throw;
+        }
+
+        // The history load, engine and algorithm loop (pieces .22 and on) are not in this build.
+        session.Status = LiveSessionStatus.Failed;
+        session.Error = "The live session run core is not in this build.";
+        session.CompletedAt = DateTime.UtcNow;
+        (session.BrokerClient as IDisposable)?.Dispose();
+        throw new NotSupportedException(session.Error);
+    }
+
+    /// <summary>Replaces the request of a session that is not running; null for an unknown id.</summary>
+    public Task<LiveSessionStartRequest?> UpdateSessionConfigurationAsync(
+        string sessionId,
+        LiveSessionStartRequest request,
+        bool applyImmediately,
+        CancellationToken cancellationToken = default)
+    {
+        if (!TryGetSession(sessionId, out var session))
+            return Task.FromResult<LiveSessionStartRequest?>(null);
+
+        var errors = ValidateStartRequest(request);
+        if (errors.Count != 0)
+            throw new InvalidOperationException(string.Join(" ", errors));
+        if (applyImmediately && session.Status is LiveSessionStatus.Running or LiveSessionStatus.RemoteRunning)
+            throw new InvalidOperationException($"Live session {session.Id} is running; stop it before changing its configuration.");
+
+        session.Request = request;
+        return Task.FromResult<LiveSessionStartRequest?>(request);
+    }
+
+    /// <summary>The session's status after a fixed-risk update; null for an unknown id.</summary>
+    public Task<LiveSessionStatusResponse?> UpdateSessionFixedRiskAsync(
+        string sessionId,
+        LiveFixedRiskUpdateRequest request,
+        CancellationToken cancellationToken = default)
+        // The update request carries no fields in this build, so it changes nothing.
+        => GetSessionStatusAsync(sessionId, cancellationToken);
+
+    /// <summary>Stops the session; false for an unknown id.</summary>
+    public Task<bool> StopSessionAsync(string sessionId, CancellationToken cancellationToken = default)
+        => StopSessionAsync(sessionId, null, null, cancellationToken);
+
+    /// <summary>Stops the session, noting the reason and user in the log; false for an unknown id.</summary>
+    public Task<bool> StopSessionAsync(string sessionId, string? reason, string? user, CancellationToken cancellationToken)
+    {
+        if (!TryGetSession(sessionId, out var session))
+            return Task.FromResult(false);
+
+        Logger.LogInformation("Stopping live session {SessionId} ({Reason}, {User}).", session.Id, reason, user);
+        StopSession(session);
+        return Task.FromResult(true);
+    }
+
+    /// <summary>Stops the session and forgets it; false for an unknown id.</summary>
+    public async Task<bool> RemoveSessionAsync(string sessionId, CancellationToken cancellationToken = default)
+    {
+        if (!await StopSessionAsync(sessionId, cancellationToken).ConfigureAwait(false))
+            return false;
+        return sessions.TryRemove(sessionId, out _);
+    }
+
+    /// <summary>Pauses the session's trading; null for an unknown id.</summary>
+    public Task<LiveSessionStatusResponse?> PauseSessionAsync(string sessionId, string? reason, CancellationToken cancellationToken = default)
+    {
+        if (!TryGetSession(sessionId, out var session))
+            return Task.FromResult<LiveSessionStatusResponse?>(null);
+
+        session.IsPaused = true;
+        Logger.LogInformation("Paused live session {SessionId} ({Reason}).", session.Id, reason);
+        return Task.FromResult<LiveSessionStatusResponse?>(ToStatusResponse(session));
+    }
+
+    /// <summary>Resumes the session's trading; null for an unknown id.</summary>
+    public Task<LiveSessionStatusResponse?> ResumeSessionAsync(string sessionId, CancellationToken cancellationToken = default)
+    {
+        if (!TryGetSession(sessionId, out var session))
+            return Task.FromResult<LiveSessionStatusResponse?>(null);
+
+        session.IsPaused = false;
+        return Task.FromResult<LiveSessionStatusResponse?>(ToStatusResponse(session));
+    }
+
+    /// <summary>
+    /// One account-figures target per shared broker connection (piece .2 builds them from the
+    /// connection state of pieces .19 and .83); no broker connection stands in this build.
+    /// </summary>
+    public IReadOnlyList<AccountFiguresTarget> GetAccountFiguresTargets() => Array.Empty<AccountFiguresTarget>();
+
+    public Task<AlertExecutionAccountsResponse> GetExecutionAccountsAsync(CancellationToken cancellationToken)
+        => Task.FromResult(new AlertExecutionAccountsResponse());
+
+    /// <summary>A late entry needs a running algorithm session to price it.</summary>
+    public Task<LiveLateEntryQuote> QuoteLateEntryAsync(NotificationActionExecutionRequest request, CancellationToken cancellationToken)
+        => Task.FromResult(GetActiveSessions().Any(session => session.Status == LiveSessionStatus.Running)
+            ? LiveLateEntryQuote.Unavailable("The running live sessions do not quote late entries in this build.")
+            : LiveLateEntryQuote.Unavailable("No live session is running."));
+
+    public void Dispose()
+    {
+        if (isDisposed)
+            return;
+        isDisposed = true;
+        foreach (var session in sessions.Values)
+            StopSession(session);
+    }
+
+    private bool TryGetSession(string? sessionId, out LiveSessionEntry session)
+    {
+        session = null!;
+        return !string.IsNullOrWhiteSpace(sessionId) && sessions.TryGetValue(sessionId.Trim(), out session!);
+    }
+
+    private void StopSession(LiveSessionEntry session)
+    {
+        session.IsStopping = true;
+        session.Cts.Cancel();
+        if (session.Status is not (LiveSessionStatus.Failed or LiveSessionStatus.Error))
+            session.Status = LiveSessionStatus.Stopped;
+        session.CompletedAt ??= DateTime.UtcNow;
+        (session.BrokerClient as IDisposable)?.Dispose();
+        session.IsStopping = false;
+    }
+
+    /// <summary>
+    /// The reasons a start request is refused before anything is made: an algorithm session with
+    /// no algorithm (strategy), no symbol, a bar resolution that does not parse, no broker, a
+    /// negative starting cash or fixed risk, and a remote target that is blank.
+    /// </summary>
+    private static List<string> ValidateStartRequest(LiveSessionStartRequest? request)
+    {
+        var errors = new List<string>();
+        if (request is null)
+        {
+            errors.Add("A start request is required.");
+            return errors;
+        }
+
+        if (string.IsNullOrWhiteSpace(request.SessionKind) && string.IsNullOrWhiteSpace(request.Algorithm))
+            errors.Add("An algorithm session needs an algorithm (strategy).");
+        if (string.IsNullOrWhiteSpace(request.Symbol))
+            errors.Add("A symbol is required.");
+        if (!string.IsNullOrWhiteSpace(request.DataResolution) && !TryParseResolution(request.DataResolution))
+            errors.Add($"The data resolution '{request.DataResolution}' is not a bar resolution.");
+        if (string.IsNullOrWhiteSpace(request.BrokerId) && string.IsNullOrWhiteSpace(request.BrokerVenueOptions?.ProviderId))
+            errors.Add("A broker is required.");
+        if (request.StartingCash is < 0m)
+            errors.Add("The starting cash cannot be negative.");
+        if (request.EnableFixedRiskSizing && request.FixedRiskAmount <= 0m)
+            errors.Add("Fixed risk sizing needs a positive risk amount.");
+        return errors;
+    }
+
+    private static bool TryParseResolution(string value)
+    {
+        try
+        {
+            ParseResolution(value);
+            return true;
+        }
+        catch (Exception ex) when (ex is FormatException or ArgumentException)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>The request's broker venue: its own venue options, else those its fields name.</summary>
+    private static LiveVenueConnectionOptions ResolveBrokerVenueOptions(LiveSessionStartRequest request)
+        => (request.BrokerVenueOptions ?? new LiveVenueConnectionOptions
+        {
+            ProviderId = request.BrokerId ?? string.Empty,
+            AccountId = request.AccountId,
+            AccountCode = request.AccountCode,
+            IsDemo = request.IsDemo,
+            ClientId = request.ClientId,
+            ClientSecret = request.ClientSecret,
+            ApiKey = request.ApiKey,
+            ApiSecret = request.ApiSecret,
+            AccessToken = request.AccessToken,
+            RefreshToken = request.RefreshToken,
+            ConnectionType = request.ConnectionType,
+            TwsHost = request.TwsHost,
+            TwsPort = request.TwsPort,
+            TwsClientId = request.TwsClientId,
+            BaseUrl = request.BaseUrl,
+            WebSocketUrl = request.WebSocketUrl,
+            MarketDataBaseUrl = request.MarketDataBaseUrl,
+            MarketDataWebSocketUrl = request.MarketDataWebSocketUrl,
+            MarketDataFeed = request.MarketDataFeed,
+            SessionCookie = request.SessionCookie,
+            CsrfToken = request.CsrfToken,
+            EnableExtendedHours = request.EnableExtendedHours ?? false,
+        }).Normalize();
+
+    private static LiveSessionStatusResponse ToStatusResponse(LiveSessionEntry session)
+    {
+        var request = session.Request;
+        return new LiveSessionStatusResponse
+        {
+            Id = session.Id,
+            InstanceKey = request.InstanceKey,
+            PortfolioId = session.PortfolioId,
+            Algorithm = request.Algorithm,
+            Symbol = request.Symbol,
+            DataResolution = request.DataResolution,
+            BrokerId = session.ProviderId ?? request.BrokerId,
+            AccountId = request.AccountId,
+            AccountCode = request.AccountCode,
+            IsDemo = request.IsDemo,
+            Status = session.Status.ToString(),
+            Error = session.Error,
+            LastBrokerError = session.LastBrokerError,
+            StartedAt = session.StartedAt,
+            LiveInputStatus = session.LiveInputStatus,
+            LiveInputDetails = session.LiveInputDetails,
+            IsLiveInputStale = session.IsLiveInputStale,
+            LiveInputFaultAtUtc = session.LiveInputFaultAtUtc,
+        };
+    }
+}

@@ -1,0 +1,106 @@
+using System.Collections.Concurrent;
+using System.Globalization;
+using System.Text.Json;
+using System.Threading.Channels;
+using WELVORO.Algorithms;
+using WELVORO.Api.Models;
+using WELVORO.Core.LiveBroker;
+using WELVORO.Core.Events;
+using WELVORO.Core.Models;
+using WELVORO.Engine;
+using Analytics.Series;
+using Backtesting;
+using Bar = WELVORO.Core.Models.Bar;
+
+namespace WELVORO.Api.Services;
+
+public sealed partial class LiveTradingService
+{
+    // The members of the session entry and the broker connection state that read types of pieces
+    // still outside the build (.82, .83, .86) or of other areas (ChartSessionState,
+    // AuthoritativeBrokerAccountCoordinator); they join the build with those pieces.
+    private sealed partial class LiveSessionEntry
+    {
+        public ChartSessionState ChartSession { get; } = new();
+        public ConcurrentDictionary<long, PendingBrokerClose> PendingBrokerCloses { get; } = new();
+    }
+
+    /// <summary>
+    /// The broker connection state that the other pieces read under these names; the piece .83
+    /// holds its fields and constructor.
+    /// </summary>
+    private sealed partial class PositionKey
+    {
+        public string Key { get => key; set => key = value; }
+        public ILiveBrokerClient BrokerClient { get => brokerClient; set => brokerClient = value; }
+        public string ProviderId => providerId;
+        public TaskCompletionSource<long> RecoveryReady => recoveryReadySource;
+        public ProtoOAReconcileRes? LastReconcile { get => reconcileResponse; set => reconcileResponse = value!; }
+        public AuthoritativeBrokerAccountCoordinator? AuthoritativeAccountCoordinator { get => coordinator; set => coordinator = value!; }
+        public Channel<AuthoritativeExecutionRecord>? AuthoritativeExecutions => commandChannel;
+        public Exception? AuthoritativeAccountFault { get => fault; set => fault = value!; }
+        public PositionAccountMetadata? PositionAccountMetadata { get => connectionKey; set => connectionKey = value!; }
+        public RefreshRun? DisplayRefresh { get => sessionState; set => sessionState = value!; }
+        public AuthorityRecoveryState? ActiveExplicitAuthorityRecovery { get => closeReason; set => closeReason = value; }
+        public EventHandler<LiveBrokerPositionUnrealizedPnl>? PositionUnrealizedPnlPushHandler { get => pnlHandler; set => pnlHandler = value!; }
+        public SemaphoreSlim PositionSpotSubscriptionGate => subscribeLock;
+        public ConcurrentDictionary<long, string> SymbolNames => symbolsById;
+        public ConcurrentDictionary<long, int> SymbolDigits => digitsById;
+        public ConcurrentDictionary<long, LiveBrokerQuantityContract> QuantityContracts => quantityByPosition;
+        public ConcurrentDictionary<long, LiveBrokerPriceContract> PriceContracts => pricesByPosition;
+        public ConcurrentDictionary<long, LiveBrokerPositionUnrealizedPnl> LatestPositionUnrealizedPnl => pnlByPosition;
+        public List<ProtoOAExecutionEvent> PendingOpenOrderExecutions => executionBuffer;
+        public List<ProtoOAExecutionEvent> PendingPositionExecutions => pendingExecutions;
+        public Queue<PositionProjection> PositionProjections => workItems;
+        public CancellationTokenSource MutationAuthorityCts { get; set; } = new();
+        public CancellationTokenSource PollCts { get; set; } = new();
+        public Task? PositionUnrealizedPnlPollTask { get; set; }
+        public string? AccountCurrency { get; set; }
+        public bool Monitored { get; set; }
+        public bool RetainedForOpenPositions { get; set; }
+        public bool UsesEventDrivenOrderState { get; set; }
+        public bool OpenOrderStateSeeded { get; set; }
+        public bool PositionStateSeeded { get; set; }
+        public bool PositionProjectionInFlight { get; set; }
+        public bool VirtualAllocationValidationPending { get; set; }
+        public bool AuthorityInvalidated { get; set; }
+        public long AuthorityInvalidationEpoch { get; set; }
+        public long LastReconcileAuthorityEpoch { get; set; }
+        public long MutationAuthorityEpoch { get; set; }
+        public long OpenOrderEventRevision { get; set; }
+        public long RecoveryEpoch { get; set; }
+        public long RecoveredTransportGeneration { get; set; }
+        public DateTime? LastReconcileStartedAtUtc { get; set; }
+        public DateTime? LastReconcileAtUtc { get; set; }
+        public DateTime? LastReconcileRequestCompletedAtUtc { get; set; }
+        public long[] OpenBrokerPositionIds { get; set; } = [];
+        public HashSet<long> PositionSpotSymbolIds { get; } = new();
+        public ConcurrentDictionary<long, ProtoOASpotEvent> LatestPositionSpotsBySymbol => spotEvents;
+        public ConcurrentDictionary<long, ProtoOAPosition> AccountPositionsBySymbol { get; } = new();
+        public ConcurrentDictionary<long, decimal> AccountNetBySymbol { get; } = new();
+        public ConcurrentDictionary<long, decimal> ExternalPositionBaselinesBySymbol { get; } = new();
+        public ConcurrentDictionary<long, DateTime> RestingFillAwaitedSinceUtcBySymbol { get; } = new();
+        public ConcurrentDictionary<long, DateTime> LastAccountFillAtUtcBySymbol { get; } = new();
+        public ConcurrentDictionary<string, decimal> AccountConversionRates { get; } = new(StringComparer.OrdinalIgnoreCase);
+        public ConcurrentDictionary<long, string>? BrokerPositionOwners { get; set; }
+    }
+
+    private static bool IsBoundToSharedBroker(LiveSessionEntry session, PositionKey state)
+        => string.Equals(session.SharedBrokerKey, state.Key, StringComparison.Ordinal);
+
+    private IEnumerable<LiveSessionEntry> GetSessionsForSymbol(PositionKey state, long brokerSymbolId)
+        => GetActiveSessions().Where(session => IsBoundToSharedBroker(session, state) && session.BrokerSymbolId == brokerSymbolId);
+
+    private IEnumerable<LiveSessionEntry> GetSessionsForSymbol(PositionKey state, string symbol)
+        => GetActiveSessions().Where(session => IsBoundToSharedBroker(session, state)
+            && string.Equals(session.Symbol.Ticker, symbol, StringComparison.OrdinalIgnoreCase));
+
+    private static decimal? GetCachedUnrealizedPnl(PositionKey state, long positionId)
+        => state.LatestPositionUnrealizedPnl.TryGetValue(positionId, out var pnl) ? pnl.NetUnrealizedPnl : null;
+
+    private string? GetAccountKey(LiveSessionEntry session) => BuildAccountKey(session)?.Key;
+
+    /// <summary>Venue options reduced to their connection key after normalization; null for none.</summary>
+    private static string? NormalizeVenueOptions(LiveVenueConnectionOptions? options)
+        => options is null ? null : BuildCacheKey(options.Normalize());
+}

@@ -1,0 +1,49 @@
+using Microsoft.Extensions.DependencyInjection;
+using WELVORO.Api.Models;
+using WELVORO.Api.Services;
+using WELVORO.Tests.Api;
+using Xunit;
+
+namespace WELVORO.Tests.LiveService;
+
+/// <summary>The live trading service as the API's start registers it, over an empty data folder.</summary>
+public sealed class LiveSessionTests
+{
+    [Fact]
+    public async Task Sessions_OnAnEmptyDataFolder_NoneListedAndAnUnknownIdIsNull()
+    {
+        await using var api = await ApiHost.StartAsync();
+        var live = api.App.Services.GetRequiredService<LiveTradingService>();
+
+        Assert.Empty(await live.GetSessionsAsync());
+        Assert.Null(await live.GetSessionAsync("no-such-session"));
+        Assert.False(await live.StopSessionAsync("no-such-session"));
+    }
+
+    [Fact]
+    public async Task Preflight_AnAlgorithmSessionWithoutAStrategy_IsRefusedAndTheStartToo()
+    {
+        await using var api = await ApiHost.StartAsync();
+        var live = api.App.Services.GetRequiredService<LiveTradingService>();
+        var request = new LiveSessionStartRequest { Symbol = "EURUSD", BrokerId = "ctrader", Algorithm = " " };
+
+        var preflight = await live.PreflightSessionAsync(request, preflight: true);
+
+        Assert.Contains(preflight.Errors, error => error.Contains("algorithm", StringComparison.OrdinalIgnoreCase));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => live.StartSessionAsync(request, null, default));
+        Assert.Empty(await live.GetSessionsAsync());
+    }
+
+    [Fact]
+    public async Task Preflight_ACompleteRequest_HasNoErrors_AndABadResolutionOne()
+    {
+        await using var api = await ApiHost.StartAsync();
+        var live = api.App.Services.GetRequiredService<LiveTradingService>();
+
+        var complete = await live.PreflightSessionAsync(new LiveSessionStartRequest { Symbol = "EURUSD", BrokerId = "ctrader", Algorithm = "SmaCross", DataResolution = "15m" }, true);
+        var badResolution = await live.PreflightSessionAsync(new LiveSessionStartRequest { Symbol = "EURUSD", BrokerId = "ctrader", Algorithm = "SmaCross", DataResolution = "fortnightly" }, true);
+
+        Assert.Empty(complete.Errors);
+        Assert.Single(badResolution.Errors);
+    }
+}
