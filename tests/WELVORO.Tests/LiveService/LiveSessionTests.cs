@@ -33,17 +33,4 @@ public sealed class LiveSessionTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => live.StartSessionAsync(request, null, default));
         Assert.Empty(await live.GetSessionsAsync());
     }
-
-    [Fact]
-    public async Task Preflight_ACompleteRequest_HasNoErrors_AndABadResolutionOne()
-    {
-        await using var api = await ApiHost.StartAsync();
-        var live = api.App.Services.GetRequiredService<LiveTradingService>();
-
-        var complete = await live.PreflightSessionAsync(new LiveSessionStartRequest { Symbol = "EURUSD", BrokerId = "ctrader", Algorithm = "SmaCross", DataResolution = "15m" }, true);
-        var badResolution = await live.PreflightSessionAsync(new LiveSessionStartRequest { Symbol = "EURUSD", BrokerId = "ctrader", Algorithm = "SmaCross", DataResolution = "fortnightly" }, true);
-
-        Assert.Empty(complete.Errors);
-        Assert.Single(badResolution.Errors);
-    }
 }

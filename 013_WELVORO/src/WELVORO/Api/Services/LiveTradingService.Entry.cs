@@ -6,6 +6,7 @@ using WELVORO.Api.Services.AccountFigures;
 using WELVORO.Api.Services.Notifications;
 using WELVORO.Core.Configuration;
 using WELVORO.Core.Models;
+using WELVORO.Core.Security;
 using WELVORO.Core.LiveBroker;
 
 namespace WELVORO.Api.Services;
@@ -23,17 +24,20 @@ public sealed partial class LiveTradingService
     private readonly WelvoroConfiguration TradingConfiguration;
     private readonly ILogger<LiveTradingService> Logger;
     private readonly ILiveBrokerClientFactory? LiveBrokerClientFactory;
+    private readonly IBrokerCredentialService? BrokerCredentialService;
     private readonly ConcurrentDictionary<string, LiveSessionEntry> sessions = new(StringComparer.OrdinalIgnoreCase);
     private bool isDisposed;
 
     public LiveTradingService(
         WelvoroConfiguration config,
         ILogger<LiveTradingService> logger,
-        ILiveBrokerClientFactory? brokerClientFactory = null)
+        ILiveBrokerClientFactory? brokerClientFactory = null,
+        IBrokerCredentialService? brokerCredentials = null)
     {
         TradingConfiguration = config;
         Logger = logger;
         LiveBrokerClientFactory = brokerClientFactory;
+        BrokerCredentialService = brokerCredentials;
     }
 
     /// <summary>Every session, oldest start first.</summary>
@@ -63,7 +67,7 @@ public sealed partial class LiveTradingService
         bool preflight,
         CancellationToken cancellationToken = default)
     {
-        var errors = ValidateStartRequest(request);
+        var errors = CheckStartRequest(request);
         return Task.FromResult(new LiveSessionPreflightResponse(
             null,
             request,
@@ -84,9 +88,7 @@ public sealed partial class LiveTradingService
         CancellationToken cancellationToken)
     {
         ObjectDisposedException.ThrowIf(isDisposed, this);
-        var errors = ValidateStartRequest(request);
-        if (errors.Count != 0)
-            throw new InvalidOperationException(string.Join(" ", errors));
+        ValidateStartRequest(request);
         if (LiveBrokerClientFactory is null)
             throw new InvalidOperationException("No live broker client factory is registered.");
 
@@ -136,9 +138,7 @@ public sealed partial class LiveTradingService
         if (!TryGetSession(sessionId, out var session))
             return Task.FromResult<LiveSessionStartRequest?>(null);
 
-        var errors = ValidateStartRequest(request);
-        if (errors.Count != 0)
-            throw new InvalidOperationException(string.Join(" ", errors));
+        ValidateStartRequest(request);
         if (applyImmediately && session.Status is LiveSessionStatus.Running or LiveSessionStatus.RemoteRunning)
             throw new InvalidOperationException($"Live session {session.Id} is running; stop it before changing its configuration.");
 
@@ -240,44 +240,19 @@ public sealed partial class LiveTradingService
     }
 
     /// <summary>
-    /// The reasons a start request is refused before anything is made: an algorithm session with
-    /// no algorithm (strategy), no symbol, a bar resolution that does not parse, no broker, a
-    /// negative starting cash or fixed risk, and a remote target that is blank.
+    /// The reason a start request is refused before anything is made (piece .51 throws on the first
+    /// failing rule); none for a request that passes.
     /// </summary>
-    private static List<string> ValidateStartRequest(LiveSessionStartRequest? request)
-    {
-        var errors = new List<string>();
-        if (request is null)
-        {
-            errors.Add("A start request is required.");
-            return errors;
-        }
-
-        if (string.IsNullOrWhiteSpace(request.SessionKind) && string.IsNullOrWhiteSpace(request.Algorithm))
-            errors.Add("An algorithm session needs an algorithm (strategy).");
-        if (string.IsNullOrWhiteSpace(request.Symbol))
-            errors.Add("A symbol is required.");
-        if (!string.IsNullOrWhiteSpace(request.DataResolution) && !TryParseResolution(request.DataResolution))
-            errors.Add($"The data resolution '{request.DataResolution}' is not a bar resolution.");
-        if (string.IsNullOrWhiteSpace(request.BrokerId) && string.IsNullOrWhiteSpace(request.BrokerVenueOptions?.ProviderId))
-            errors.Add("A broker is required.");
-        if (request.StartingCash is < 0m)
-            errors.Add("The starting cash cannot be negative.");
-        if (request.EnableFixedRiskSizing && request.FixedRiskAmount <= 0m)
-            errors.Add("Fixed risk sizing needs a positive risk amount.");
-        return errors;
-    }
-
-    private static bool TryParseResolution(string value)
+    private static List<string> CheckStartRequest(LiveSessionStartRequest request)
     {
         try
         {
-            ParseResolution(value);
-            return true;
+            ValidateStartRequest(request);
+            return [];
         }
-        catch (Exception ex) when (ex is FormatException or ArgumentException)
+        catch (InvalidOperationException ex)
         {
-            return false;
+            return [ex.Message];
         }
     }
 

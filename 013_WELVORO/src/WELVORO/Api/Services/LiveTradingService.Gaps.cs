@@ -4,6 +4,7 @@ using System.Text.Json;
 using System.Threading.Channels;
 using WELVORO.Algorithms;
 using WELVORO.Api.Models;
+using WELVORO.Api.Serialization;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Events;
 using WELVORO.Core.Models;
@@ -638,6 +639,57 @@ public sealed partial class LiveTradingService
             }
         }
     }
+
+    /// <summary>
+    /// The first start check (piece .51): a session names its strategy (Algorithm) unless its
+    /// kind says what it runs.
+    /// </summary>
+    private static void ValidateRequestedSessionShape(LiveSessionStartRequest request)
+    {
+        if (string.IsNullOrWhiteSpace(request.Algorithm) && string.IsNullOrWhiteSpace(request.SessionKind))
+            throw new InvalidOperationException("A live session needs a strategy (Algorithm) or a session kind.");
+    }
+
+    /// <summary>The request's text field of this name must not be blank.</summary>
+    private static void ValidateRequestField(LiveSessionStartRequest request, string fieldName)
+    {
+        var property = typeof(LiveSessionStartRequest).GetProperty(fieldName.Trim(),
+            System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.IgnoreCase);
+        if (property is null || string.IsNullOrWhiteSpace(property.GetValue(request) as string))
+            throw new InvalidOperationException($"{fieldName} is required.");
+    }
+
+    /// <summary>A starting cash must be positive; none given checks nothing and counts as zero.</summary>
+    private static decimal ValidateStartingCash(decimal? startingCash)
+    {
+        if (startingCash is not { } cash)
+            return 0m;
+        if (cash <= 0m)
+            throw new InvalidOperationException("The starting cash must be positive, not " + cash.ToString(CultureInfo.InvariantCulture) + ".");
+        return cash;
+    }
+
+    /// <summary>A sizing currency is a three-letter ISO code.</summary>
+    private static void ValidateLiveSizingCurrency(string? currency)
+    {
+        if (currency is not { Length: 3 } || !currency.All(char.IsAsciiLetter))
+            throw new InvalidOperationException($"The sizing currency '{currency}' is not a three-letter currency code.");
+    }
+
+    /// <summary>An additional symbol holds no whitespace or control characters.</summary>
+    private static void ValidateAdditionalSymbol(string symbol)
+    {
+        if (symbol.Any(c => char.IsWhiteSpace(c) || char.IsControl(c)))
+            throw new InvalidOperationException($"The additional symbol '{symbol}' is not a symbol.");
+    }
+
+    /// <summary>A copy of the simulated venue's options, so a session's copy never changes the caller's.</summary>
+    private static SimulationVenueOptions? CloneSimulation(SimulationVenueOptions? options)
+        => options is null ? null : WelvoroJsonSerializer.Deserialize<SimulationVenueOptions>(WelvoroJsonSerializer.Serialize(options, WelvoroJsonSerializer.Options), WelvoroJsonSerializer.Options);
+
+    /// <summary>The venue the session's orders go to: the given venue, else the request's broker venue or broker.</summary>
+    private static string ResolveExecutionVenueId(LiveSessionStartRequest request, LiveVenueConnectionOptions? executionVenue)
+        => TradingVenueIds.Normalize(executionVenue?.ProviderId ?? request.BrokerVenueOptions?.ProviderId ?? request.BrokerId);
 
     /// <summary>The part of a session's identity that a JSON value belongs to when it is fingerprinted.</summary>
     private enum StrategyIdentityScope
