@@ -55,9 +55,9 @@ public sealed partial class LiveTradingService : AccountFigures.IAccountFiguresT
                     .ConfigureAwait(false);
                 Dictionary<long, LiveBrokerExecutionFee> chunkFees = chunkResult
                     .Select(static fee => fee)
-                    .ToDictionary(static fee => fee.ExecutionId);
+                    .ToDictionary(static fee => fee.DealId);
                 // A fee whose ID was not requested in this chunk rejects the whole chunk, so the
-                // catch below logs it and keeps none of its fees. A duplicate ExecutionId makes
+                // catch below logs it and keeps none of its fees. A duplicate DealId makes
                 // ToDictionary throw, with the same result.
                 if (chunkFees.Keys.Any(id => Array.IndexOf(chunk, id) < 0))
                     throw new InvalidDataException(global::Localization.Messages.eSA());
