@@ -4,11 +4,13 @@ using WELVORO.Api.Services;
 
 public partial class Program
 {
-    // The broker credential group, and the Interactive Brokers gateway session routes as the
-    // other versions' starts name them.
+    // The broker credential group, the Interactive Brokers gateway session routes as the other
+    // versions' starts name them, and the live session preflight (the one session route that the
+    // code names in plain text; the others' paths are Localization.Messages entries).
     static partial void MapLiveHandlers(WebApplication app)
     {
         app.MapBrokerCredentialEndpoints();
+        app.MapPost("/api/live/preflight", PreflightLiveSessionAsync);
 
         app.MapPost("/api/live/interactive-brokers/auth/status", async (InteractiveBrokersGatewayAuthService service, InteractiveBrokersAuthRequest request, CancellationToken cancellationToken) =>
         {

@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using WELVORO.Api.Services;
 using WELVORO.Api.Services.AccountFigures;
 using WELVORO.Api.Services.Notifications;
@@ -13,6 +14,9 @@ public partial class Program
         services.AddSingleton<LiveSettingsStore>();
         services.AddSingleton<InteractiveBrokersAuthStateStore>();
         services.AddSingleton<InteractiveBrokersGatewayAuthService>();
+        // The session handlers route a request to its worker first; the workers' hook registers
+        // the same router.
+        services.TryAddSingleton<LocalExecutionWorkerRouter>();
         services.AddSingleton<LiveTradingService>();
         services.AddSingleton<IAccountFiguresTargetSource>(sp => sp.GetRequiredService<LiveTradingService>());
         services.AddSingleton<INotificationActionExecutor>(sp => sp.GetRequiredService<LiveTradingService>());

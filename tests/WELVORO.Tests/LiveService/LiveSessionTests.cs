@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using WELVORO.Api.Models;
 using WELVORO.Api.Services;
@@ -32,5 +35,18 @@ public sealed class LiveSessionTests
         Assert.Contains(preflight.Errors, error => error.Contains("algorithm", StringComparison.OrdinalIgnoreCase));
         await Assert.ThrowsAsync<InvalidOperationException>(() => live.StartSessionAsync(request, null, default));
         Assert.Empty(await live.GetSessionsAsync());
+    }
+
+    [Fact]
+    public async Task PreflightRoute_ARequestWithoutAStrategy_AnswersWithTheRefusal()
+    {
+        await using var api = await ApiHost.StartAsync();
+
+        var response = await api.Http.PostAsJsonAsync("/api/live/preflight", new { symbol = "EURUSD", brokerId = "ctrader" });
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        using var body = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
+        var errors = body.RootElement.GetProperty("errors").EnumerateArray().Select(error => error.GetString()).ToList();
+        Assert.Contains(errors, error => error!.Contains("strategy", StringComparison.OrdinalIgnoreCase));
     }
 }

@@ -11,4 +11,12 @@ public static partial class CustomerReleaseMode
     public static bool IsProfessionalEntitled(NativeLicenseStatusResponse? status) =>
         status is { Enabled: true, Activated: true, Valid: true }
         && string.Equals(status.Edition, "Professional", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// A run target that names a worker: anything but blank or the local framework, which runs in
+    /// this process and so never waits on the Professional-tier lookup.
+    /// </summary>
+    public static bool IsRemoteWorkerTarget(string? runOn) =>
+        !string.IsNullOrWhiteSpace(runOn)
+        && !string.Equals(runOn.Trim(), WELVORO.Api.Services.LocalExecutionWorkerRouter.LocalFrameworkName, StringComparison.OrdinalIgnoreCase);
 }
