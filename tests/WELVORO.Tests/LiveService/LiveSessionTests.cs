@@ -49,4 +49,26 @@ public sealed class LiveSessionTests
         var errors = body.RootElement.GetProperty("errors").EnumerateArray().Select(error => error.GetString()).ToList();
         Assert.Contains(errors, error => error!.Contains("strategy", StringComparison.OrdinalIgnoreCase));
     }
+
+    [Fact]
+    public async Task Portfolio_ASessionThatCannotStart_FailsThePortfolioAndLeavesNoSession()
+    {
+        await using var api = await ApiHost.StartAsync();
+        var live = api.App.Services.GetRequiredService<LiveTradingService>();
+        var request = new LivePortfolioStartRequest
+        {
+            Name = "majors",
+            Sessions = [new LiveSessionStartRequest { Symbol = "EURUSD", BrokerId = "ctrader" }]
+        };
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => live.StartPortfolioAsync(request, default));
+
+        var portfolio = Assert.Single(await live.GetPortfoliosAsync());
+        Assert.Equal("Failed", portfolio.Status);
+        Assert.Contains("strategy", portfolio.Error);
+        Assert.Empty(await live.GetSessionsAsync());
+        Assert.True(await live.RemovePortfolioAsync(portfolio.Id));
+        Assert.Null(await live.GetPortfolioStatusAsync(portfolio.Id));
+        Assert.False(await live.StopPortfolioAsync(portfolio.Id));
+    }
 }

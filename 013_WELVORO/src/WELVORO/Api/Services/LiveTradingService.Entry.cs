@@ -26,6 +26,7 @@ public sealed partial class LiveTradingService
     private readonly ILiveBrokerClientFactory? LiveBrokerClientFactory;
     private readonly IBrokerCredentialService? BrokerCredentialService;
     private readonly ConcurrentDictionary<string, LiveSessionEntry> sessions = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentDictionary<string, PortfolioRun> portfolioRuns = new(StringComparer.OrdinalIgnoreCase);
     private bool isDisposed;
 
     public LiveTradingService(
@@ -82,9 +83,15 @@ public sealed partial class LiveTradingService
     /// Registers the session and makes its broker client from the request's broker venue. A
     /// request that fails the preflight checks is refused before anything is made.
     /// </summary>
-    public async Task<LiveSessionStartResponse> StartSessionAsync(
+    public Task<LiveSessionStartResponse> StartSessionAsync(
         LiveSessionStartRequest request,
         System.Security.Principal.IPrincipal? ownerPrincipal,
+        CancellationToken cancellationToken)
+        => StartSessionCoreAsync(request, null, cancellationToken);
+
+    private async Task<LiveSessionStartResponse> StartSessionCoreAsync(
+        LiveSessionStartRequest request,
+        string? portfolioId,
         CancellationToken cancellationToken)
     {
         ObjectDisposedException.ThrowIf(isDisposed, this);
@@ -104,6 +111,7 @@ public sealed partial class LiveTradingService
             DataFeedVenueOptions = request.DataFeedVenueOptions?.Normalize(),
             HistoricalDataVenueOptions = request.HistoricalDataVenueOptions?.Normalize(),
             RunningOn = request.RunOn,
+            PortfolioId = portfolioId,
         };
         sessions[session.Id] = session;
         try
@@ -196,6 +204,142 @@ public sealed partial class LiveTradingService
 
         session.IsPaused = false;
         return Task.FromResult<LiveSessionStatusResponse?>(ToStatusResponse(session));
+    }
+
+    /// <summary>
+    /// Starts each of the portfolio's sessions in order. When one cannot start, those already
+    /// started are stopped, the portfolio is marked failed and the failure is thrown.
+    /// </summary>
+    public async Task<LivePortfolioStartResponse> StartPortfolioAsync(LivePortfolioStartRequest request, CancellationToken cancellationToken)
+    {
+        if (string.IsNullOrWhiteSpace(request.Name))
+            throw new InvalidOperationException("A live portfolio needs a name.");
+        if (request.Sessions.Count == 0)
+            throw new InvalidOperationException("A live portfolio needs at least one session.");
+
+        var run = new PortfolioRun { Id = Guid.NewGuid().ToString("N"), Request = request, Status = LivePortfolioStatus.Pending, StartedAtUtc = DateTime.UtcNow };
+        portfolioRuns[run.Id] = run;
+        await StartPortfolioSessionsAsync(run, null, cancellationToken).ConfigureAwait(false);
+        var status = ToPortfolioStatus(run);
+        return new LivePortfolioStartResponse { Id = run.Id, Status = status.Status, Portfolio = status };
+    }
+
+    /// <summary>The portfolio's status with its sessions'; null for an unknown id.</summary>
+    public Task<LivePortfolioStatusResponse?> GetPortfolioStatusAsync(string portfolioId, CancellationToken cancellationToken = default)
+        => Task.FromResult(TryGetPortfolio(portfolioId, out var run) ? ToPortfolioStatus(run) : null);
+
+    /// <summary>Every portfolio, oldest start first.</summary>
+    public Task<IReadOnlyList<LivePortfolioStatusResponse>> GetPortfoliosAsync(CancellationToken cancellationToken = default)
+    {
+        IReadOnlyList<LivePortfolioStatusResponse> statuses = portfolioRuns.Values
+            .OrderBy(run => run.StartedAtUtc)
+            .Select(ToPortfolioStatus)
+            .ToList();
+        return Task.FromResult(statuses);
+    }
+
+    /// <summary>Stops the portfolio's sessions; false for an unknown id.</summary>
+    public Task<bool> StopPortfolioAsync(string portfolioId, CancellationToken cancellationToken = default)
+    {
+        if (!TryGetPortfolio(portfolioId, out var run))
+            return Task.FromResult(false);
+
+        StopPortfolioSessions(run);
+        run.Status = LivePortfolioStatus.Stopped;
+        return Task.FromResult(true);
+    }
+
+    /// <summary>
+    /// Stops the portfolio's sessions and starts them again from their requests, with the
+    /// restart's recovery mode when it names one; false for an unknown id.
+    /// </summary>
+    public async Task<bool> RestartPortfolioAsync(string portfolioId, CancellationToken cancellationToken, LiveSessionRestartRequest? restart = null)
+    {
+        if (!TryGetPortfolio(portfolioId, out var run))
+            return false;
+
+        StopPortfolioSessions(run);
+        ForgetPortfolioSessions(run);
+        run.SessionIds.Clear();
+        run.Error = null;
+        run.Status = LivePortfolioStatus.Pending;
+        await StartPortfolioSessionsAsync(run, restart?.RecoveryModeOverride, cancellationToken).ConfigureAwait(false);
+        return true;
+    }
+
+    /// <summary>Stops the portfolio's sessions and forgets them and it; false for an unknown id.</summary>
+    public Task<bool> RemovePortfolioAsync(string portfolioId, CancellationToken cancellationToken = default)
+    {
+        if (!portfolioRuns.TryRemove(portfolioId?.Trim() ?? string.Empty, out var run))
+            return Task.FromResult(false);
+
+        StopPortfolioSessions(run);
+        ForgetPortfolioSessions(run);
+        return Task.FromResult(true);
+    }
+
+    private async Task StartPortfolioSessionsAsync(PortfolioRun run, string? recoveryModeOverride, CancellationToken cancellationToken)
+    {
+        try
+        {
+            foreach (var sessionRequest in run.Request.Sessions)
+            {
+                sessionRequest.RunOn ??= run.Request.RunOn;
+                if (!string.IsNullOrWhiteSpace(recoveryModeOverride))
+                    sessionRequest.RecoveryMode = recoveryModeOverride;
+                var started = await StartSessionCoreAsync(sessionRequest, run.Id, cancellationToken).ConfigureAwait(false);
+                run.SessionIds.Add(started.Id);
+            }
+
+            run.Status = LivePortfolioStatus.Running;
+        }
+        catch (Exception ex)
+        {
+            StopPortfolioSessions(run);
+            run.Status = LivePortfolioStatus.Failed;
+            run.Error = ex.Message;
+            throw;
+        }
+    }
+
+    private void StopPortfolioSessions(PortfolioRun run)
+    {
+        foreach (var session in sessions.Values.Where(session => string.Equals(session.PortfolioId, run.Id, StringComparison.Ordinal)))
+            StopSession(session);
+    }
+
+    private void ForgetPortfolioSessions(PortfolioRun run)
+    {
+        foreach (var session in sessions.Values.Where(session => string.Equals(session.PortfolioId, run.Id, StringComparison.Ordinal)).ToList())
+            sessions.TryRemove(session.Id, out _);
+    }
+
+    private bool TryGetPortfolio(string? portfolioId, out PortfolioRun run)
+    {
+        run = null!;
+        return !string.IsNullOrWhiteSpace(portfolioId) && portfolioRuns.TryGetValue(portfolioId.Trim(), out run!);
+    }
+
+    private LivePortfolioStatusResponse ToPortfolioStatus(PortfolioRun run)
+    {
+        var runSessions = sessions.Values
+            .Where(session => string.Equals(session.PortfolioId, run.Id, StringComparison.Ordinal))
+            .ToList();
+        // A running portfolio with a session that has stopped or failed is degraded.
+        var status = run.Status == LivePortfolioStatus.Running
+            && runSessions.Any(session => session.Status is LiveSessionStatus.Stopped or LiveSessionStatus.Failed or LiveSessionStatus.Error)
+                ? LivePortfolioStatus.Degraded
+                : run.Status;
+        return new LivePortfolioStatusResponse
+        {
+            Id = run.Id,
+            Name = run.Request.Name,
+            RunOn = run.Request.RunOn,
+            Status = status.ToString(),
+            Error = run.Error,
+            StartedAt = run.StartedAtUtc,
+            Sessions = runSessions.OrderBy(session => session.StartedAt).Select(ToStatusResponse).ToList(),
+        };
     }
 
     /// <summary>

@@ -729,7 +729,19 @@ public sealed partial class LiveTradingService
         Pending,
         Running,
         Degraded,
-        Failed
+        Failed,
+        Stopped
+    }
+
+    /// <summary>A live portfolio: its start request and the sessions it started, in request order.</summary>
+    private sealed class PortfolioRun
+    {
+        public string Id { get; init; } = string.Empty;
+        public LivePortfolioStartRequest Request { get; set; } = null!;
+        public List<string> SessionIds { get; } = new();
+        public LivePortfolioStatus Status { get; set; }
+        public string? Error { get; set; }
+        public DateTime StartedAtUtc { get; init; }
     }
 
     private IEnumerable<LiveSessionEntry> GetAllSessions() => sessions.Values;
