@@ -103,4 +103,53 @@ public sealed partial class LiveTradingService
     /// <summary>Venue options reduced to their connection key after normalization; null for none.</summary>
     private static string? NormalizeVenueOptions(LiveVenueConnectionOptions? options)
         => options is null ? null : BuildCacheKey(options.Normalize());
+
+    // Types of the service's fields (pieces .2, .19, .82, .83) that no file declares, written from
+    // their uses; those that no piece reads into stay empty.
+
+    /// <summary>A schedule's market state, reused until it expires or the schedule changes (piece .69).</summary>
+    private sealed record CachedMarketState(WELVORO.Api.Services.Instruments.TradingHoursMarketState State, DateTime ValidUntilUtc);
+
+    /// <summary>Whether a schedule's market is open, reused until it expires (piece .69).</summary>
+    private sealed record CachedOpenState(bool IsOpen, DateTime ValidUntilUtc);
+
+    /// <summary>An account's start prices (piece .19's accountStartPrices).</summary>
+    private sealed class AccountStartPrice
+    {
+    }
+
+    /// <summary>An account's last failure (piece .19's accountFailures).</summary>
+    private sealed class AccountFailure
+    {
+    }
+
+    /// <summary>A broker's reconnect state (piece .19's reconnectStates).</summary>
+    private sealed class BrokerRecord
+    {
+    }
+
+    /// <summary>The simulation state that flows with a call (piece .2's SimulationStateLocal).</summary>
+    private sealed class SimulationScope
+    {
+    }
+
+    /// <summary>A symbol's subscription state per broker client (piece .2's PerAccountSymbolCache).</summary>
+    private sealed class ClientSubscriptionState
+    {
+    }
+
+    /// <summary>An account's state in a broker connection (piece .83's stateByAccount).</summary>
+    private sealed class AccountState
+    {
+    }
+
+    /// <summary>The background work of a session entry (piece .82).</summary>
+    private sealed class TaskRunner
+    {
+    }
+
+    /// <summary>What a session's bar history loader covers for the warm-up (pieces .83, .84, .92).</summary>
+    private interface IWarmupCoverage
+    {
+    }
 }
