@@ -343,6 +343,74 @@ public sealed partial class LiveTradingService
     }
 
     /// <summary>
+    /// Looks the query up as a symbol of the market's broker, through a client made for the
+    /// market's venue and the connection the screener names. A failed search answers with its
+    /// error and what was found.
+    /// </summary>
+    public async Task<(List<ScreenerSymbolEntry> Instruments, string? Error)> SearchInstrumentsAsync(
+        string market,
+        string? query,
+        int? limit,
+        string? assetClass,
+        string? connectionType,
+        string? twsHost,
+        int? twsPort,
+        int? twsClientId,
+        int? twsConnectTimeoutSeconds,
+        string? accountCode,
+        bool? isDemo,
+        WelvoroConfiguration configuration,
+        IServiceProvider services,
+        CancellationToken cancellationToken)
+    {
+        var instruments = new List<ScreenerSymbolEntry>();
+        if (string.IsNullOrWhiteSpace(query) || limit is <= 0)
+            return (instruments, null);
+        var factory = LiveBrokerClientFactory ?? services.GetService(typeof(ILiveBrokerClientFactory)) as ILiveBrokerClientFactory;
+        if (factory is null)
+            return (instruments, "No live broker client factory is registered.");
+
+        ILiveBrokerClient? client = null;
+        try
+        {
+            var options = new LiveVenueConnectionOptions
+            {
+                ProviderId = market,
+                AccountCode = accountCode,
+                IsDemo = isDemo ?? true,
+                ConnectionType = connectionType,
+                TwsHost = twsHost,
+                TwsPort = twsPort,
+                TwsClientId = twsClientId,
+                TwsConnectTimeoutSeconds = twsConnectTimeoutSeconds,
+            }.Normalize();
+            client = factory.Create(options);
+            await client.ConnectAsync(cancellationToken).ConfigureAwait(false);
+            var symbol = query.Trim();
+            if (await client.GetSymbolIdAsync(symbol, cancellationToken).ConfigureAwait(false) is { } symbolId)
+            {
+                instruments.Add(new ScreenerSymbolEntry
+                {
+                    Symbol = symbol,
+                    Market = market,
+                    AssetClass = assetClass,
+                    Name = await client.GetSymbolNameAsync(symbolId, cancellationToken).ConfigureAwait(false) ?? symbol,
+                });
+            }
+
+            return (instruments, null);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
+        {
+            return (instruments, ex.Message);
+        }
+        finally
+        {
+            (client as IDisposable)?.Dispose();
+        }
+    }
+
+    /// <summary>
     /// One account-figures target per shared broker connection (piece .2 builds them from the
     /// connection state of pieces .19 and .83); no broker connection stands in this build.
     /// </summary>
