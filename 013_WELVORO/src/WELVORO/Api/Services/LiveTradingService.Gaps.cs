@@ -405,7 +405,7 @@ public sealed partial class LiveTradingService
 
     private readonly record struct PositionProtection2(decimal? StopLoss, decimal? TakeProfit, bool IsLong);
 
-    private sealed record SessionWindow(DateTime Start, DateTime End, DateTime? GapStart, DateTime? GapEnd);
+    internal sealed record SessionWindow(DateTime Start, DateTime End, DateTime? GapStart, DateTime? GapEnd);
 
     private sealed class SessionEntry
     {
