@@ -38,11 +38,11 @@ namespace Validation
             System.Enum.TryParse(value, true, out mode) && System.Enum.IsDefined(mode);
 
         /// <summary>The trimmed setting; a blank one stops startup, naming the setting.</summary>
-        private static string From(string? value, string name) =>
+        internal static string From(string? value, string name) =>
             string.IsNullOrWhiteSpace(value) ? throw new System.InvalidOperationException(name + " must be set.") : value.Trim();
 
         /// <summary>A wildcard (0.0.0.0, ::, *) gives (null, true); an IP literal gives it; a host name gives (null, false).</summary>
-        private static (System.Net.IPAddress? Address, bool Wildcard) ParseAddress(string address)
+        internal static (System.Net.IPAddress? Address, bool Wildcard) ParseAddress(string address)
         {
             if (address is "*" or "0.0.0.0" or "::" or "[::]")
                 return (null, true);

@@ -143,8 +143,8 @@ namespace Validation
                 throw new InvalidOperationException(Localization.Messages.cZj());
             }
 
-            string bindAddress = ApiListener2.A(deviceAccess.BindAddress, Localization.Messages.cZK());
-            (IPAddress parsedBindAddress, bool listenAnyIp) = ApiListener2.B(bindAddress);
+            string bindAddress = ApiListener2.From(deviceAccess.BindAddress, Localization.Messages.cZK());
+            (IPAddress parsedBindAddress, bool listenAnyIp) = ApiListener2.ParseAddress(bindAddress);
             // An address that fails to parse is only accepted when it means listening on any IP.
             if (!listenAnyIp && parsedBindAddress == null)
             {
