@@ -14,4 +14,6 @@ public sealed class BrokerPositionAccountDto
     public string? RunningOn { get; init; }
     public List<string> ReportedBySessionIds { get; init; } = [];
     public List<LiveFleetPositionDto> Positions { get; init; } = [];
+    /// <summary>Advances each time this account's positions change; the first change gives 1.</summary>
+    public long Revision { get; init; }
 }

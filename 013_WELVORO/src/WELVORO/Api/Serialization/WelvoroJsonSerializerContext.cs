@@ -7,8 +7,7 @@ namespace WELVORO.Api.Serialization;
 
 /// <summary>
 /// The API's shared source-generated JSON metadata for its settings stores and request bodies.
-/// Types that callers name here but that do not compile yet (BrokerPositionAccountDto,
-/// LiveSessionSnapshotResponse, BacktestFillStyleSettingsDto, the live fleet's and provider
+/// Types that callers name here but that do not compile yet (LiveSessionSnapshotResponse, BacktestFillStyleSettingsDto, the live fleet's and provider
 /// settings' request bodies) are added once they are in.
 /// </summary>
 [JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, PropertyNameCaseInsensitive = true, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull, UseStringEnumConverter = true)]
@@ -22,6 +21,7 @@ namespace WELVORO.Api.Serialization;
 [JsonSerializable(typeof(FleetRiskLimitsDto))]
 [JsonSerializable(typeof(LiveBrokerAccountActionRequest))]
 [JsonSerializable(typeof(LiveManualOverrideRequest))]
+[JsonSerializable(typeof(BrokerPositionAccountDto))]
 public partial class WelvoroJsonSerializerContext : JsonSerializerContext
 {
 }
