@@ -55,6 +55,7 @@ public partial class Program
         AddMarketCommentaryServices(services);
         AddMassiveArchiveServices(services);
         AddAlertServices(services);
+        AddOptimizationServices(services, configuration);
 
         // MCP server
         services.AddHttpClient(RestMcpToolAdapter.HttpClientName).ConfigurePrimaryHttpMessageHandler(RestMcpToolAdapter.CreateHttpHandler);
@@ -150,6 +151,8 @@ public partial class Program
     static partial void AddMassiveArchiveServices(IServiceCollection services);
 
     static partial void AddAlertServices(IServiceCollection services);
+
+    static partial void AddOptimizationServices(IServiceCollection services, WelvoroConfiguration configuration);
 
     // The handlers of partial class Program, mapped in Program.Routes.*.cs; a group whose handlers'
     // files do not compile yet is left out of the build with its routes file, and maps nothing.

@@ -56,6 +56,9 @@ public sealed partial class OptimizationJob
     public List<OptimizationBacktestSummary> Summaries { get; } = new();
     public List<OptimizationBacktestResult> Results { get; } = new();
     public List<string> Warnings { get; } = new();
+    public OptimizationRequest Request => request;
+    public CancellationToken CancellationToken => cancellation.Token;
+    public string? Error { get => errorMessage; set => errorMessage = value; }
 
     /// <summary>Cancels the job's token; callbacks run outside syncRoot.</summary>
     private void SignalCancellation()

@@ -408,7 +408,7 @@ public sealed partial class WalkForwardService : IDisposable, IAsyncDisposable, 
             {
                 Id = job.Id,
                 Status = job.Status.ToString(),
-                StartedAt = job.StartedAt,
+                StartedAt = job.StartedAt ?? job.CreatedAt,
                 CompletedAt = job.CompletedAt,
                 Error = job.Error,
                 Algorithm = job.Request.Algorithm,
