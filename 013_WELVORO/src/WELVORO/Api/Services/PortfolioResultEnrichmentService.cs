@@ -1,7 +1,5 @@
 using WELVORO.Api.Models;
 using WELVORO.Core.Models;
-using WELVORO.Data.Services;
-using WELVORO.Optimization.Models;
 
 namespace WELVORO.Api.Services;
 
