@@ -1,4 +1,7 @@
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using WELVORO.Api.Services;
+using WELVORO.Api.Services.AccountFigures;
+using WELVORO.Api.Services.Notifications;
 using WELVORO.Core.Configuration;
 using WELVORO.Core.Security;
 
@@ -11,5 +14,11 @@ public partial class Program
         services.AddSingleton<LiveSettingsStore>();
         services.AddSingleton<InteractiveBrokersAuthStateStore>();
         services.AddSingleton<InteractiveBrokersGatewayAuthService>();
+        // The session handlers route a request to its worker first; the workers' hook registers
+        // the same router.
+        services.TryAddSingleton<LocalExecutionWorkerRouter>();
+        services.AddSingleton<LiveTradingService>();
+        services.AddSingleton<IAccountFiguresTargetSource>(sp => sp.GetRequiredService<LiveTradingService>());
+        services.AddSingleton<INotificationActionExecutor>(sp => sp.GetRequiredService<LiveTradingService>());
     }
 }
