@@ -7,7 +7,7 @@ namespace WELVORO.Api.Models;
 /// vanishing.
 /// </summary>
 [JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
-public sealed record MonitoredIBConnection(
+public sealed partial record MonitoredIBConnection(
     string accountName,
     string? host,
     int? port,

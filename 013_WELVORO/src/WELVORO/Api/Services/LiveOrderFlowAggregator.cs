@@ -42,8 +42,9 @@ public sealed partial class LiveOrderFlowAggregator
         sizeScale = Math.Max(sizeScale.GetValueOrDefault(1L), print.SizeScale);
         DateTime tradeTime = DateTimeOffset.FromUnixTimeMilliseconds(print.TimestampUnixMilliseconds).UtcDateTime;
         decimal price = NormalizePrice(print.Price);
-        decimal bidVolume = print.Aggressor == TradeAggressor.Bid ? volume : 0m;
-        decimal askVolume = print.Aggressor == TradeAggressor.Ask ? volume : 0m;
+        // Sellers hit the bid and buyers lift the ask.
+        decimal bidVolume = print.Aggressor == TradeAggressor.Sell ? volume : 0m;
+        decimal askVolume = print.Aggressor == TradeAggressor.Buy ? volume : 0m;
 
         DateOnly session = sessionDate(tradeTime);
         // The session only moves forward. A print from an earlier session leaves the profile alone
