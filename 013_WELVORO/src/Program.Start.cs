@@ -102,6 +102,7 @@ public partial class Program
         MapBacktestHandlers(app);
         MapScreenerHandlers(app);
         MapLiveHandlers(app);
+        MapLiveAccountHandlers(app);
         MapSystemHandlers(app);
         MapUiControlHandlers(app);
         MapManualForwardHandlers(app);
@@ -163,6 +164,7 @@ public partial class Program
 
     static partial void MapScreenerHandlers(WebApplication app);
     static partial void MapLiveHandlers(WebApplication app);
+    static partial void MapLiveAccountHandlers(WebApplication app);
     static partial void MapSystemHandlers(WebApplication app);
 
     static partial void MapUiControlHandlers(WebApplication app);

@@ -1,0 +1,13 @@
+using WELVORO.Api.Services;
+
+public partial class Program
+{
+    // The native execution boundary's status and start, as the other versions' starts map them.
+    static partial void MapLiveAccountHandlers(WebApplication app)
+    {
+        app.MapGet("/api/native/execution-boundary/status", async (NativeExecutionBoundaryService boundaryService, CancellationToken cancellationToken) =>
+            Results.Ok(await boundaryService.GetStatusAsync(cancellationToken)));
+        app.MapPost("/api/native/execution-boundary/start", async (NativeExecutionBoundaryService boundaryService, CancellationToken cancellationToken) =>
+            Results.Ok(await boundaryService.StartAsync(cancellationToken)));
+    }
+}
