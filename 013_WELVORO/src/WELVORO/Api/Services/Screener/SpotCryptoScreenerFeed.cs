@@ -87,7 +87,7 @@ public partial class SpotCryptoScreenerFeed : IDisposable
         var timestamp = DateTimeOffset.FromUnixTimeMilliseconds(evt.Timestamp).UtcDateTime;
         foreach (var subscription in subscriptions)
         {
-            Dispatch(() => subscription.OnTick?.Invoke(new Tick(subscription.Symbol, timestamp, bid.Value, ask.Value)));
+            Dispatch(() => subscription.OnTick?.Invoke(Tick.Quote(subscription.Symbol, timestamp, bid.Value, ask.Value, 0, 0)));
         }
     }
 
@@ -123,11 +123,11 @@ public partial class SpotCryptoScreenerFeed : IDisposable
             foreach (var print in batch.Prints)
             {
                 // A trade print becomes a tick with bid and ask both set to the trade price.
-                Dispatch(() => subscription.OnTick?.Invoke(new Tick(
+                Dispatch(() => subscription.OnTick?.Invoke(Tick.Quote(
                     subscription.Symbol,
                     DateTimeOffset.FromUnixTimeMilliseconds(print.TimestampUnixMilliseconds).UtcDateTime,
                     print.Price,
-                    print.Price)));
+                    print.Price, 0, 0)));
             }
         }
     }
