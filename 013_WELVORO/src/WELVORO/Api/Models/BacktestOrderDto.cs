@@ -28,4 +28,6 @@ public sealed class BacktestOrderDto
     public DateTime? ExpiredTime { get; init; }
     public bool IsRollLeg { get; init; }
     public ExecutionQuoteAudit? ExecutionQuote { get; init; }
+    public string? OrderId { get; init; }
+    public string? ClientOrderRef { get; init; }
 }

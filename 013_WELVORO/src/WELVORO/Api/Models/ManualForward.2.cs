@@ -182,6 +182,14 @@ public sealed record ManualForwardResultsResponse
     public int EquityPointCount { get; init; }
     public List<ManualForwardEquityPointDto> EquityCurve { get; init; } = new();
     public string SourcePath { get; init; } = "CBot";
+    public long Sequence { get; init; }
+    public string Status { get; init; } = "";
+    public decimal TotalReturnPct { get; init; }
+    public decimal MaxDrawdownPct { get; init; }
+    public decimal ProfitFactor { get; init; }
+    /// <summary>A fraction (0.55) or a percentage (55); the report reads values up to 1 as fractions.</summary>
+    public decimal WinRate { get; init; }
+    public int TotalTrades { get; init; }
 }
 
 public sealed record ManualForwardBarsRequest

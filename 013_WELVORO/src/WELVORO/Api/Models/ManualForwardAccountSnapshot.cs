@@ -25,6 +25,10 @@ namespace WELVORO.Api.Models
         public List<BacktestOrderDto> PendingOrders { get; init; } = [];
         public List<TradeDto> ClosedTrades { get; init; } = [];
         public List<ManualForwardInstrumentMarginDto> InstrumentMargins { get; init; } = [];
+        /// <summary>Every trade of the session, open ones included, and the orders that opened and closed them.</summary>
+        public List<TradeDto> Trades { get; init; } = [];
+        public List<BacktestOrderDto> EntryOrders { get; init; } = [];
+        public List<BacktestOrderDto> ExitOrders { get; init; } = [];
     }
 
     public sealed record ManualForwardInstrumentMarginDto(string InstrumentClientId, string Symbol, string DisplayName, decimal MarginPerLot, decimal? MaxNotionalPerOrder);

@@ -1,53 +1,63 @@
+using WELVORO.Api.Services;
 
 namespace WELVORO.Api.Models;
 
-/// <summary>Manual forward-test response with active run config and comparable simulation metrics.</summary>
+/// <summary>Manual forward-test report: the session's signals and trades, their statistics per strategy, and a summary text.</summary>
 public sealed record ManualForwardReportResponse(
-    string RunId,
-    long FromMs,
-    string BrokerType,
-    string Symbol,
-    long ToMs,
-    int BotsRun,
-    int SignalsLogged,
-    bool SignalsIncluded,
-    DateTime? StartedUtc,
-    DateTime? CompletedUtc,
+    string SessionId,
+    long Sequence,
+    string Title,
+    string Status,
+    long TotalSignals,
+    int SignalsIncluded,
+    int SignalCapacity,
+    bool SignalHistoryComplete,
+    DateTime? FirstSignalUtc,
+    DateTime? LastSignalUtc,
     ManualForwardTradeStatistics Overall,
-    IReadOnlyList<ManualForwardAttributedTrade> AttributedTrades,
+    IReadOnlyList<ManualForwardAttributedTrade> Trades,
     IReadOnlyList<ManualForwardStrategyStatistics> StrategyStatistics,
-    ManualForwardResultsResponse RawResults,
-    string Status = "Completed",
-    IReadOnlyList<ManualForwardSignalEntry>? Signals = null,
-    IReadOnlyList<ManualForwardSignalDecisionDto>? SignalDecisions = null,
-    IReadOnlyList<ManualForwardHistoryParticipant>? Participants = null);
+    ManualForwardAccountSnapshot Account,
+    string SummaryText);
 
-/// <summary>Comparable trade counters and percentages derived from the same simulation result as the backtest.</summary>
+/// <summary>Trade counters over closed trades; the nullable figures are null when no closed trade, or no loss, makes them.</summary>
 public sealed record ManualForwardTradeStatistics(
     int TotalTrades,
     int WinningTrades,
-    decimal TotalPnl,
-    decimal WinRate,
-    decimal? ProfitFactor,
-    decimal? MaxDrawdown,
+    decimal NetPnl,
+    decimal AdjustedNetPnl,
+    decimal? BestTradePnl,
+    decimal? WorstTradePnl,
     long? AverageDurationSeconds,
-    decimal? TotalPoints,
-    decimal? AveragePoints);
+    decimal? ProfitFactor,
+    decimal? WinRatePct);
 
-/// <summary>A simulated trade plus the nearest forward-test signal that triggered it.</summary>
+/// <summary>A simulated trade plus the nearest forward-test signal before it and the kinds of its entry and exit orders.</summary>
 public sealed record ManualForwardAttributedTrade(
     TradeDto Trade,
-    decimal Pnl,
-    decimal? Points,
-    long? DurationSeconds,
-    string ExitReason,
-    ManualForwardSignalDto? NearestSignal);
+    ManualForwardSignalDto? NearestSignal,
+    string? EntryOrderType,
+    string? ExitOrderType)
+{
+    public decimal Pnl => Trade.Pnl;
 
-/// <summary>Per-bot statistics attributed to simulated trades with matching symbol and bot identity.</summary>
+    /// <summary>The price move in the trade's favour; null while it is open.</summary>
+    public decimal? Points => Trade.ExitPrice is decimal exit
+        ? (ManualForwardReportBuilder.IsBuy(Trade) ? exit - Trade.EntryPrice : Trade.EntryPrice - exit)
+        : null;
+
+    public long? DurationSeconds => Trade.DurationSeconds;
+
+    /// <summary>How the trade closed: by its stop (STP), a limit (LMT) or at market (MKT).</summary>
+    public string? ExitReason => ExitOrderType;
+}
+
+/// <summary>Per-strategy trades and signals.</summary>
 public sealed record ManualForwardStrategyStatistics(
-    string BotName,
-    string BotId,
-    string Symbol,
-    long SignalCount,
-    int SignalDecisionCount,
-    ManualForwardTradeStatistics TradeStatistics);
+    string StrategyId,
+    string Name,
+    string Description,
+    int TradeCount,
+    int WinningTrades,
+    decimal NetPnl,
+    long SignalCount);

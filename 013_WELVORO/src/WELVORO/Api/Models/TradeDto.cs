@@ -32,4 +32,18 @@ public sealed class TradeDto
     public decimal? ChartExitPrice { get; init; }
     public bool IsRollLeg { get; init; }
     public long? RollGroupId { get; init; }
+    public string? StrategyId { get; init; }
+    public decimal Pnl { get; init; }
+    public decimal AdjustedPnl { get; init; }
+    public long? DurationSeconds { get; init; }
+    public string? EntryOrderId { get; init; }
+    public List<ExternalOrderId> ExternalIds { get; init; } = [];
+}
+
+/// <summary>An id a venue gave one of the trade's orders.</summary>
+public sealed record ExternalOrderId(ExternalOrderIdType Type, string Value);
+
+public enum ExternalOrderIdType
+{
+    PendingOrderId
 }
