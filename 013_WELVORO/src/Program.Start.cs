@@ -56,6 +56,7 @@ public partial class Program
         AddMarketCommentaryServices(services);
         AddMassiveArchiveServices(services);
         AddAlertServices(services);
+        AddNotificationServices(services);
 
         // MCP server
         services.AddHttpClient(RestMcpToolAdapter.HttpClientName).ConfigurePrimaryHttpMessageHandler(RestMcpToolAdapter.CreateHttpHandler);
@@ -152,6 +153,8 @@ public partial class Program
     static partial void AddMassiveArchiveServices(IServiceCollection services);
 
     static partial void AddAlertServices(IServiceCollection services);
+
+    static partial void AddNotificationServices(IServiceCollection services);
 
     // The handlers of partial class Program, mapped in Program.Routes.*.cs; a group whose handlers'
     // files do not compile yet is left out of the build with its routes file, and maps nothing.

@@ -11,3 +11,10 @@ public sealed record ScreenerAlertDeliveryWsMessage : WsMessage
 {
     public string ScreenerId { get; init; } = "";
 }
+
+/// <summary>A fired event reminder pushed to the terminals.</summary>
+public sealed record EventReminderWsMessage : WsMessage
+{
+    public string Type { get; init; } = "event-reminder";
+    public EventReminderDto Reminder { get; init; } = new();
+}
