@@ -115,6 +115,7 @@ public partial class Program
         MapMarketCommentaryHandlers(app);
         MapMassiveArchiveHandlers(app);
         MapAlertHandlers(app);
+        MapNotificationHandlers(app);
 
         // Companion access, once granted, is published at every start and withdrawn at shutdown.
         app.Lifetime.ApplicationStarted.Register(() =>
@@ -189,4 +190,6 @@ public partial class Program
     static partial void MapMassiveArchiveHandlers(WebApplication app);
 
     static partial void MapAlertHandlers(WebApplication app);
+
+    static partial void MapNotificationHandlers(WebApplication app);
 }

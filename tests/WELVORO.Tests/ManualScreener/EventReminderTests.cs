@@ -1,4 +1,5 @@
-using Microsoft.Extensions.DependencyInjection;
+using System.Net;
+using System.Net.Http.Json;
 using Microsoft.Extensions.Logging.Abstractions;
 using WELVORO.Api.Models;
 using WELVORO.Api.Services;
@@ -17,15 +18,17 @@ public class EventReminderTests
         new() { EventId = eventId, Title = eventId + " release", ScheduledAtUtc = at, MinutesBefore = minutesBefore, Channels = [.. channels] };
 
     [Fact]
-    public async Task TheStartedApiKeepsAReminderInItsDataFolder()
+    public async Task AReminderIsScheduledAndCancelledThroughTheApisRoutes()
     {
         await using var api = await ApiHost.StartAsync();
-        var service = api.App.Services.GetRequiredService<EventReminderService>();
 
-        var (reminder, created) = await service.CreateAsync(Request("cpi", DateTime.UtcNow.AddHours(1), 5, EreChannels.Log), CancellationToken.None);
-
-        Assert.True(created);
+        var created = await api.Http.PostAsJsonAsync("/api/notifications/reminders", Request("cpi", DateTime.UtcNow.AddHours(1), 5, EreChannels.Log));
+        Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+        var reminder = (await created.Content.ReadFromJsonAsync<EventReminderDto>())!;
         Assert.Contains(reminder.Id, File.ReadAllText(Path.Combine(api.DataFolder, "calendar", "event-reminders.json")));
+
+        var cancelled = await api.Http.DeleteFromJsonAsync<EventReminderDto>($"/api/notifications/reminders/{reminder.Id}");
+        Assert.Equal("cancelled", cancelled!.Status);
     }
 
     [Fact]
