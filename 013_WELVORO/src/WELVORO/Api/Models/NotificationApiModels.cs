@@ -3,35 +3,42 @@ using System.Collections.Generic;
 
 namespace WELVORO.Api.Models;
 
-public sealed record NotificationSettingsDto(
-    TelegramNotificationSettingsDto Telegram,
-    DiscordNotificationSettingsDto Discord,
-    MobileNotificationSettingsDto Mobile,
-    bool NotifyAllUsers,
-    bool NotifyAllAccounts,
-    bool FilterSymbols,
-    int DashboardIntervalMinutes,
-    int LogIntervalMinutes);
-
-public sealed record TelegramNotificationSettingsDto(
-    bool Enabled,
-    string? BotToken,
-    bool NotifyAllUsers,
-    string? ChatId,
-    List<string>? ChatIds,
-    List<string>? SelectedUserIds);
-
 /// <summary>
-/// Unlike Telegram, recipients here are picked by username rather than id, and the single ChannelId
-/// sits beside a list still named ChatIds.
+/// The notification settings as the store, the reply processor and the dispatcher read them; a
+/// bot token is kept only in the stored copy, BotTokenConfigured tells whether one is set.
 /// </summary>
-public sealed record DiscordNotificationSettingsDto(
-    bool Enabled,
-    string? BotToken,
-    bool NotifyAllUsers,
-    string? ChannelId,
-    List<string>? ChatIds,
-    List<string>? SelectedUserUsernames);
+public sealed record NotificationSettingsDto
+{
+    public TelegramNotificationSettingsDto Telegram { get; init; } = new();
+    public DiscordNotificationSettingsDto Discord { get; init; } = new();
+    public MobileNotificationSettingsDto Mobile { get; init; } = new();
+    public bool AllowReplyActions { get; init; }
+    public bool AllowLiveAccountActions { get; init; }
+    public bool IncludeChartByDefault { get; init; }
+    public int DefaultChartBars { get; init; } = 120;
+    public int ActionCodeTtlSeconds { get; init; } = 24 * 60 * 60;
+}
+
+public sealed record TelegramNotificationSettingsDto
+{
+    public bool Enabled { get; init; }
+    public string? BotToken { get; init; }
+    public bool BotTokenConfigured { get; init; }
+    public string? DefaultChatId { get; init; }
+    public List<string> AllowedChatIds { get; init; } = [];
+    public List<string> AllowedUserIds { get; init; } = [];
+}
+
+/// <summary>Discord picks its destinations by channel id.</summary>
+public sealed record DiscordNotificationSettingsDto
+{
+    public bool Enabled { get; init; }
+    public string? BotToken { get; init; }
+    public bool BotTokenConfigured { get; init; }
+    public string? DefaultChannelId { get; init; }
+    public List<string> AllowedChannelIds { get; init; } = [];
+    public List<string> AllowedUserIds { get; init; } = [];
+}
 
 public sealed record NotificationProviderStatusDto(
     bool Enabled,

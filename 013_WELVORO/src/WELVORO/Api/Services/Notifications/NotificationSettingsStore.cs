@@ -15,7 +15,7 @@ namespace WELVORO.Api.Services.Notifications
 
         private void WriteSettings(NotificationSettingsDto settings)
         {
-            FileStreams.EnsureDirectory(_directoryPath);
+            Directory.CreateDirectory(_directoryPath);
             // The unique name keeps concurrent writes apart, and CreateNew fails instead of
             // reusing a leftover file.
             var tempPath = $"{_filePath}.{Guid.NewGuid():N}.tmp";
@@ -26,7 +26,7 @@ namespace WELVORO.Api.Services.Notifications
                     settings,
                     WelvoroJsonOptions.Create(writeIndented: true, camelCase: true));
 
-                using (var stream = FileStreams.Open(tempPath, FileMode.CreateNew, FileOptions.None, 4096))
+                using (var stream = FileStreams.OpenWrite(tempPath, FileMode.CreateNew, FileOptions.None, 4096))
                 using (var writer = new StreamWriter(stream, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false)))
                 {
                     writer.Write(json);
@@ -38,11 +38,11 @@ namespace WELVORO.Api.Services.Notifications
 
                 // Permissions are restricted before the move, so the final path never holds the
                 // file with default permissions.
-                FileStreams.RestrictPermissions(tempPath);
+                FileStreams.RestrictAccess(tempPath);
                 // The move replaces the settings file in one step, so readers see the old file or
                 // the new one, never a partial write.
                 File.Move(tempPath, _filePath, overwrite: true);
-                FileStreams.RestrictPermissions(_filePath);
+                FileStreams.RestrictAccess(_filePath);
             }
             catch
             {
