@@ -4,9 +4,9 @@ public partial class Program
 {
     // MapScreenerEndpoints maps these session routes itself, with the screener configuration,
     // runtime and catalog routes; it replaces this line once ScreenerEndpoints.cs compiles (it waits
-    // on LiveTradingService.SearchInstrumentsAsync, TradingVenueCatalogService.GetVenues,
-    // GetDefaultMarkVenueIds and GetDefaultDepthVenueIds, ChartIndicatorCatalogService.GetAll and
-    // PluginAlgorithmLoader.GetIndicatorCatalogEntries). The prescreens are mapped beside them.
+    // on TradingVenueCatalogService.GetVenues, GetDefaultMarkVenueIds and
+    // GetDefaultDepthVenueIds, and ChartIndicatorCatalogService.GetAll). The prescreens are mapped
+    // beside them.
     static partial void MapScreenerHandlers(WebApplication app)
     {
         app.MapScreenerSessionEndpoints();
