@@ -57,6 +57,7 @@ public partial class Program
         AddMassiveArchiveServices(services);
         AddAlertServices(services);
         AddOptimizationServices(services, configuration);
+        AddNotificationServices(services);
 
         // MCP server
         services.AddHttpClient(RestMcpToolAdapter.HttpClientName).ConfigurePrimaryHttpMessageHandler(RestMcpToolAdapter.CreateHttpHandler);
@@ -116,6 +117,7 @@ public partial class Program
         MapMarketCommentaryHandlers(app);
         MapMassiveArchiveHandlers(app);
         MapAlertHandlers(app);
+        MapNotificationHandlers(app);
 
         // Companion access, once granted, is published at every start and withdrawn at shutdown.
         app.Lifetime.ApplicationStarted.Register(() =>
@@ -156,6 +158,7 @@ public partial class Program
     static partial void AddAlertServices(IServiceCollection services);
 
     static partial void AddOptimizationServices(IServiceCollection services, WelvoroConfiguration configuration);
+    static partial void AddNotificationServices(IServiceCollection services);
 
     // The handlers of partial class Program, mapped in Program.Routes.*.cs; a group whose handlers'
     // files do not compile yet is left out of the build with its routes file, and maps nothing.
@@ -191,4 +194,6 @@ public partial class Program
     static partial void MapMassiveArchiveHandlers(WebApplication app);
 
     static partial void MapAlertHandlers(WebApplication app);
+
+    static partial void MapNotificationHandlers(WebApplication app);
 }
