@@ -149,19 +149,14 @@ public sealed class FactorRiskAnalysisService(
         };
         var result = _engine.Calculate(input, ct);
         var coverage = holdings.Coverage.Concat(factorData.Coverage).ToList();
-        return new FactorRiskAnalysisResponse(mode, account, "", "", RecommendedActionBias(result), result, coverage,
+        var diagnostic = DescribeRiskResult(result, coverage);
+        // A result that may not steer an optimization asks for review; any other carries no bias.
+        return new FactorRiskAnalysisResponse(mode, account, "", "", diagnostic is null ? "none" : "review", result, coverage,
             factorProxies.ToList(), holdings, null, true)
         {
-            Notes = DescribeRiskResult(result, coverage),
+            Notes = diagnostic,
         };
     }
-
-    /// <summary>
-    /// "reduce" when the 95% one-day value at risk exceeds a tenth of the portfolio, "hold" when it
-    /// exceeds a fortieth, otherwise "none".
-    /// </summary>
-    private static string RecommendedActionBias(FactorRiskResult result) =>
-        result.ValueAtRisk95 > 0.10 ? "reduce" : result.ValueAtRisk95 > 0.025 ? "hold" : "none";
 
     private static string RequireCurrency(string? currency)
     {
