@@ -19,4 +19,6 @@ public sealed class MarketDepthRecordingSymbolConfiguration
     public string Provider { get; set; } = string.Empty;
 
     public string Symbol { get; set; } = string.Empty;
+
+    public bool Enabled { get; set; } = true;
 }
