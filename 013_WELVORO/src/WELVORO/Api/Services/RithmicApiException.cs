@@ -1,0 +1,9 @@
+namespace WELVORO.Api.Services;
+
+/// <summary>A Rithmic-venue request that fails, with the HTTP status and error code of its answer.</summary>
+public sealed class RithmicApiException(int statusCode, string code, string message) : Exception(message)
+{
+    public int StatusCode { get; } = statusCode;
+
+    public string Code { get; } = code;
+}
