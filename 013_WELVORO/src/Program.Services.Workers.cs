@@ -1,4 +1,5 @@
 using WELVORO.Api.Services;
+using WELVORO.Core.Configuration;
 
 public partial class Program
 {
@@ -6,5 +7,8 @@ public partial class Program
     {
         services.AddSingleton<LocalExecutionWorkerRouter>();
         services.AddSingleton<RemoteWorkerClientFactory>();
+        services.AddSingleton<WorkerManagementService>();
+        // Workers the customer added are saved beside the connection file and read back at start.
+        services.PostConfigure<WelvoroConfiguration>(configuration => WorkerManagementService.ApplyCustomerSavedWorkers(configuration));
     }
 }

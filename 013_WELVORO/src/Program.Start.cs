@@ -114,6 +114,7 @@ public partial class Program
         MapMarketCommentaryHandlers(app);
         MapMassiveArchiveHandlers(app);
         MapAlertHandlers(app);
+        MapWorkerHandlers(app);
 
         // Companion access, once granted, is published at every start and withdrawn at shutdown.
         app.Lifetime.ApplicationStarted.Register(() =>
@@ -186,4 +187,6 @@ public partial class Program
     static partial void MapMassiveArchiveHandlers(WebApplication app);
 
     static partial void MapAlertHandlers(WebApplication app);
+
+    static partial void MapWorkerHandlers(WebApplication app);
 }
