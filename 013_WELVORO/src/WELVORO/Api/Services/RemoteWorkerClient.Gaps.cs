@@ -48,14 +48,30 @@ public sealed partial class RemoteWorkerClient
         return await WelvoroJsonSerializer.ReadFromJsonAsync<HistoricalDataSyncImportResponse>(response.Content, ReadJsonOptions, cancellationToken).ConfigureAwait(false);
     }
 
-    /// <summary>The worker's heartbeat snapshot; null when the worker does not serve one (404).</summary>
+    /// <summary>
+    /// The worker's heartbeat snapshot; null when the worker does not serve one (404) or cannot be
+    /// reached. An error status and a timeout throw.
+    /// </summary>
     public async Task<WorkerTelemetryResponse?> GetWorkerTelemetryAsync(CancellationToken cancellationToken = default)
     {
-        using var response = await _http.GetAsync(MalApiPaths.WorkerTelemetry, cancellationToken).ConfigureAwait(false);
-        if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+        HttpResponseMessage response;
+        try
+        {
+            response = await _http.GetAsync(MalApiPaths.WorkerTelemetry, cancellationToken).ConfigureAwait(false);
+        }
+        catch (HttpRequestException ex) when (ex.StatusCode is null)
+        {
+            logger.LogDebug(ex, "Worker {WorkerName} is unreachable for telemetry", configuration.Name);
             return null;
-        response.EnsureSuccessStatusCode();
-        return await WelvoroJsonSerializer.ReadFromJsonAsync<WorkerTelemetryResponse>(response.Content, ReadJsonOptions, cancellationToken).ConfigureAwait(false);
+        }
+
+        using (response)
+        {
+            if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+                return null;
+            response.EnsureSuccessStatusCode();
+            return await WelvoroJsonSerializer.ReadFromJsonAsync<WorkerTelemetryResponse>(response.Content, ReadJsonOptions, cancellationToken).ConfigureAwait(false);
+        }
     }
 
     // Stand-in: starting, stopping and service control act on the worker's host, which this
