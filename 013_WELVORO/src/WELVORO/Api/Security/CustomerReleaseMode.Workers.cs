@@ -10,4 +10,8 @@ public static partial class CustomerReleaseMode
     /// </summary>
     public static string GetCustomerDataRoot() =>
         Path.GetDirectoryName(LocalApiConnectionFile.DefaultCustomerPath()) ?? string.Empty;
+
+    /// <summary>Throws <see cref="ProfessionalTierRequiredException"/> naming the operation when the gate denies Professional.</summary>
+    public static Task EnsureProfessionalAllowedAsync(IProfessionalTierGate? gate, string operation, CancellationToken cancellationToken) =>
+        RequireProfessionalAsync(gate, operation, cancellationToken);
 }
