@@ -211,19 +211,29 @@ public sealed partial class WorkerManagementService
                 ? $@"{WindowsMasterDevFolder}\{WelvoroApiApplicationDataFolderName}"
                 : $"{LinuxDeployFolder}/{WelvoroApiApplicationDataFolderName}";
 
-    /// <summary>POSIX single quotes; an embedded quote is closed, escaped and reopened.</summary>
-    private static string QuoteForShell(string value) => "'" + value.Replace("'", @"'\''") + "'";
+    /// <summary>
+    /// POSIX single quotes; an embedded quote is closed, escaped and reopened. A leading ~/ stays
+    /// outside the quotes so the remote shell still expands it.
+    /// </summary>
+    private static string QuoteForShell(string value) =>
+        value.StartsWith("~/", StringComparison.Ordinal)
+            ? "~/" + QuoteForShell(value[2..])
+            : "'" + value.Replace("'", @"'\''") + "'";
 
     private static string FormatCommandOutput(SshCommand command) =>
         $"exit {command.ExitStatus}: {command.Result}{command.Error}".TrimEnd();
 
+    /// <summary>The deployed build, in the deploy folder or one of its architecture folders.</summary>
+    private static string FindDeployedExecutable() =>
+        $"ls {LinuxDeployFolder}/{WelvoroApiServiceName} {LinuxDeployFolder}/*/{WelvoroApiServiceName} 2>/dev/null | head -n 1";
+
     private string BuildExeCheckCommand() =>
-        $"test -f {QuoteForShell(LinuxDeployFolder + "/" + WelvoroApiServiceName)} && echo {Resources.ProviderCatalog.BVH()}";
+        $"test -n \"$({FindDeployedExecutable()})\" && echo {Resources.ProviderCatalog.BVH()}";
 
     private static string BuildRuntimeCheckCommand(string? runtime) =>
         runtime is null ? "dotnet --list-runtimes" : "dotnet --list-runtimes | grep " + QuoteForShell(runtime);
 
-    private static string BuildTestRunCommand() => $"{LinuxDeployFolder}/{WelvoroApiServiceName} --urls http://127.0.0.1:0";
+    private static string BuildTestRunCommand() => $"\"$({FindDeployedExecutable()})\" --urls http://127.0.0.1:0";
 
     /// <summary>Runs the test for ten seconds at most, whatever it prints.</summary>
     private static string WrapTestRunCommand(string command) => "timeout 10 " + command + "; echo exit $?";
