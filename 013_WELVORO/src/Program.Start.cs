@@ -118,6 +118,7 @@ public partial class Program
         MapMassiveArchiveHandlers(app);
         MapAlertHandlers(app);
         MapNotificationHandlers(app);
+        MapWorkerHandlers(app);
 
         // Companion access, once granted, is published at every start and withdrawn at shutdown.
         app.Lifetime.ApplicationStarted.Register(() =>
@@ -196,4 +197,5 @@ public partial class Program
     static partial void MapAlertHandlers(WebApplication app);
 
     static partial void MapNotificationHandlers(WebApplication app);
+    static partial void MapWorkerHandlers(WebApplication app);
 }
