@@ -75,4 +75,10 @@ public sealed record TradingSystemCatalogItemDto(
     /// <summary>Whether the entry has indicators.</summary>
     bool HasIndicators,
     /// <summary>Import timestamp.</summary>
-    string ImportedAt);
+    string ImportedAt)
+{
+    // The members the trading-system catalog sorts and counts by; the name is the display name.
+    public string Name => DisplayName;
+    public int Order { get; init; } = int.MaxValue;
+    public bool IsAvailable { get; init; }
+}
