@@ -23,6 +23,7 @@ public sealed record BacktestExecutionAccountRequest(
     BacktestPercentageSwapValuationRequest PercentageSwaps)
 {
     public string Id { get; init; } = string.Empty;
+    public string ExecutionAccountId => Id;
     public decimal? MaxDrawdownPct { get; init; }
     public string BrokerId { get; init; } = string.Empty;
     public string BrokerAccountId { get; init; } = string.Empty;

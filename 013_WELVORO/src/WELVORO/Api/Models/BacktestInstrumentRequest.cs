@@ -74,6 +74,7 @@ public sealed record BacktestInstrumentRequest(
 
     // The members the backtest service reads; those standing in the record under another name
     // read that member.
+    public string InstrumentId => Id;
     public InstrumentDeclaration? Declaration => Instrument;
     public IReadOnlyList<PriceIncrementRule> PriceIncrementRules => TickTiers ?? [];
     public decimal ContractMultiplier => ContractMultiplierPerLot;
