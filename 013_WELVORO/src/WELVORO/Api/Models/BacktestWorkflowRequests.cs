@@ -130,6 +130,9 @@ public sealed record BacktestRequest(
     public bool FillMarketOrdersOnBarClose { get; init; }
     public decimal? MaxDrawdownStopPct { get; init; }
     public decimal? MaxDrawdownFromStartPct { get; init; }
+    public string? FuturesAutoRoll { get; init; }
+    public string? ContinuousRollHandling { get; init; }
+    public string? ContinuousPriceMode { get; init; }
 };
 
 public sealed record BacktestIndexUniverseRequest(

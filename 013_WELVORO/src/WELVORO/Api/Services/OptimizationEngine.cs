@@ -303,45 +303,6 @@ public sealed partial class OptimizationEngine
         return (int)total;
     }
 
-    internal static void ValidateGridConfig(GridSearchConfig gridConfig)
-    {
-        // At least two points are needed so each range yields more than a single value.
-        if (gridConfig.InitialGridPoints < 2)
-        {
-            throw new ArgumentException("Grid search initial grid points must be at least two.", "gridConfig");
-        }
-
-        if (gridConfig.MaxRefinementIterations < 0)
-        {
-            throw new ArgumentException("Grid search maximum refinement iterations must be non-negative.", "gridConfig");
-        }
-
-        bool notFinite = !double.IsFinite(gridConfig.TopPercentileForRefinement);
-        // The top percentile must lie in (0, 1]. NaN fails the finiteness check first.
-        if (notFinite ? true : gridConfig.TopPercentileForRefinement <= 0d)
-        {
-            throw new ArgumentException("Grid search top percentile must be finite and greater than zero.", "gridConfig");
-        }
-
-        if (gridConfig.TopPercentileForRefinement > 1d)
-        {
-            throw new ArgumentException("Grid search top percentile must not exceed one.", "gridConfig");
-        }
-
-        notFinite = !double.IsFinite(gridConfig.RefinementShrinkFactor);
-        // Must lie strictly inside (0, 1), the same rule RefineAroundBestValues enforces.
-        if (notFinite ? true : (gridConfig.RefinementShrinkFactor <= 0d) ? true : gridConfig.RefinementShrinkFactor >= 1d)
-        {
-            throw new ArgumentException("Grid search refinement shrink factor must be finite and strictly between zero and one.", "gridConfig");
-        }
-
-        notFinite = !double.IsFinite(gridConfig.MinImprovementThreshold);
-        if (notFinite ? true : gridConfig.MinImprovementThreshold < 0d)
-        {
-            throw new ArgumentException("Grid search minimum improvement threshold must be finite and non-negative.", "gridConfig");
-        }
-    }
-
     internal sealed partial class ResultBuffer
     {
         private readonly int? capacity;
