@@ -1,10 +1,50 @@
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using WELVORO.Api.Services;
+using WELVORO.Core.Configuration;
+using WELVORO.Core.Services;
 
 public partial class Program
 {
-    /// <summary>The backtest services: the algorithm factory over the plug-in loader's catalog.</summary>
+    /// <summary>The backtest services: the algorithm factory over the plug-in loader's catalog, and BacktestService as Program.4's BuildBacktestService builds it.</summary>
     static partial void AddBacktestServices(IServiceCollection services)
     {
         services.AddSingleton<AlgorithmFactory>();
+        services.AddSingleton<ResultSerializer>();
+        services.AddSingleton<BacktestFillStyleSettingsStore>();
+        services.TryAddSingleton<NativeWorkloadProtectionService>();
+        services.TryAddSingleton(sp => new SymbolPropertiesDatabase(DataFolderOf(sp)));
+        services.TryAddSingleton(sp => new TradingHoursDefinitionStore(DataFolderOf(sp)));
+        // The live broker client factory is registered with the live services where it is built.
+        services.TryAddSingleton(sp => new FuturesContractClientCache(
+            sp.GetService<WELVORO.Core.LiveBroker.ILiveBrokerClientFactory>()!,
+            sp.GetRequiredService<WelvoroConfiguration>(),
+            sp.GetRequiredService<ILogger<FuturesContractClientCache>>()));
+        services.AddSingleton(sp =>
+        {
+            var configuration = sp.GetRequiredService<WelvoroConfiguration>();
+            return new BacktestService(
+                DataFolderOf(sp),
+                sp.GetRequiredService<ILogger<BacktestService>>(),
+                sp.GetRequiredService<ILoggerFactory>(),
+                sp.GetRequiredService<AlgorithmFactory>(),
+                sp.GetRequiredService<WebSocketHandler>(),
+                sp.GetRequiredService<ResultSerializer>(),
+                sp.GetRequiredService<PluginAlgorithmLoader>(),
+                configuration.Backtest.SwapTimeUtc,
+                configuration,
+                sp.GetRequiredService<SymbolPropertiesDatabase>(),
+                sp.GetRequiredService<NativeWorkloadProtectionService>(),
+                sp.GetRequiredService<TradingHoursDefinitionStore>(),
+                null,
+                null,
+                sp.GetRequiredService<FuturesContractClientCache>(),
+                sp.GetRequiredService<BacktestFillStyleSettingsStore>(),
+                () => sp.GetRequiredService<WELVORO.Alpaca.AlpacaDataService>(),
+                sp.GetService<IRunDataPreparation>()!,
+                () => sp.GetRequiredService<WELVORO.Massive.MassiveDataService>());
+        });
     }
+
+    private static string DataFolderOf(IServiceProvider sp) =>
+        sp.GetRequiredService<WelvoroConfiguration>().DataFolder ?? AppContext.BaseDirectory;
 }

@@ -56,10 +56,10 @@ public sealed record BacktestRequest(
     BacktestTerminalPositionHandlingRequest TerminalPositionHandling = null)
 {
     /// <summary>
-    /// Declaring the properties get-only replaces the record's init accessors, so with-expressions
-    /// cannot set them and cannot skip these null checks. An empty list still passes.
+    /// The constructor checks the list for null; with-expressions replace it (the declared and
+    /// index-universe instruments). An empty list still passes.
     /// </summary>
-    public List<BacktestInstrumentRequest> Instruments { get; } =
+    public List<BacktestInstrumentRequest> Instruments { get; init; } =
         Instruments ?? throw new ArgumentNullException(nameof(Instruments));
 
     /// <summary>

@@ -21,6 +21,8 @@ namespace WELVORO.Api.Models
         public string ParameterType { get; set; } = "decimal";
         public decimal? Min { get; set; }
         public decimal? Max { get; set; }
+        /// <summary>The value a run starts from before the search (Min when unset).</summary>
+        public decimal? Start { get; set; }
         public decimal Step { get; set; }
         public List<object>? DiscreteValues { get; set; }
 

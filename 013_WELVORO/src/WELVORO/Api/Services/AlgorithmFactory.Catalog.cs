@@ -58,6 +58,13 @@ public sealed partial class AlgorithmFactory
         var algorithm = pluginLoader!.CreateAlgorithm(entry.Name, entry.PluginId);
         if (algorithm is null)
             return null;
+        ApplyParameters(algorithm, parameters);
+        return algorithm;
+    }
+
+    /// <summary>Sets each named value on the algorithm's public settable property of that name.</summary>
+    internal static void ApplyParameters(AlgorithmBase algorithm, IReadOnlyDictionary<string, object?>? parameters)
+    {
         foreach (var (name, value) in parameters ?? new Dictionary<string, object?>())
         {
             var property = algorithm.GetType().GetProperties()
@@ -66,8 +73,6 @@ public sealed partial class AlgorithmFactory
                 continue;
             property.SetValue(algorithm, ConvertParameter(value, property.PropertyType));
         }
-
-        return algorithm;
     }
 
     private static object? ConvertParameter(object value, Type type)

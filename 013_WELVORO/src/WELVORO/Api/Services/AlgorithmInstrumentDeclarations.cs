@@ -72,18 +72,18 @@ public static partial class AlgorithmInstrumentDeclarations
         // Without declarations, instruments added from the algorithm are dropped. When there are
         // none, the same request object is returned.
         if (!HasDeclarations(algorithm))
-            return request.Instruments.Any(instrument => instrument.Source == InstrumentSource.Algorithm)
+            return request.Instruments.Any(instrument => instrument.Source == nameof(InstrumentSource.Algorithm))
                 ? request with
                 {
                     Instruments = request.Instruments
-                        .Where(instrument => instrument.Source != InstrumentSource.Algorithm)
+                        .Where(instrument => instrument.Source != nameof(InstrumentSource.Algorithm))
                         .ToList()
                 }
                 : request;
 
         var declarations = ReadDeclarations(algorithm!, request.Algorithm);
         var configured = request.Instruments
-            .Where(instrument => instrument.Source != InstrumentSource.Algorithm)
+            .Where(instrument => instrument.Source != nameof(InstrumentSource.Algorithm))
             .ToList();
         // The set is seeded with the configured symbols, so a declaration that reuses a configured
         // symbol is rejected as a duplicate. Matching is case-sensitive.

@@ -77,3 +77,57 @@ internal static class FillStyleDefaultsCopy
         return store.GetDefaults();
     }
 }
+
+public sealed partial class BacktestFillStyleSettingsStore
+{
+    public const string FolderName = "backtest";
+    public const string FileName = "fill-styles.json";
+
+    private readonly ILogger<BacktestFillStyleSettingsStore> _logger;
+    private Dictionary<string, string>? _cachedDefaults;
+    private readonly string _settingsPath;
+
+    /// <summary>
+    /// A missing file, or a JSON, IO or access error, yields a fresh copy of the built-in table, so
+    /// callers never share the table itself. Other exceptions propagate. Unknown candle-type keys
+    /// are logged, and the normalized result is still returned.
+    /// </summary>
+    private Dictionary<string, string> ReadCore()
+    {
+        var unknownTypes = new List<string>();
+        if (!File.Exists(FilePath))
+        {
+            return new Dictionary<string, string>(FillStyleDefaults.BuiltInTable);
+        }
+
+        try
+        {
+            var json = File.ReadAllText(FilePath);
+            var dto = System.Text.Json.JsonSerializer.Deserialize(
+                json,
+                WelvoroJsonSerializerContext.Default.BacktestFillStyleSettingsDto);
+            var normalized = FillStyleDefaults.Normalize(dto?.Defaults, unknownTypes);
+            if (unknownTypes.Count > 0)
+            {
+                _logger.LogError(
+                    "Stored backtest fill-style defaults at {Path} contained unrecognized candle-type key(s): {Types}. These keys were ignored. The file may have been edited manually or written by a mismatched build.",
+                    FilePath,
+                    string.Join(", ", unknownTypes));
+            }
+
+            return normalized;
+        }
+        catch (Exception ex) when (
+            ex is System.Text.Json.JsonException
+            || ex is IOException
+            || ex is UnauthorizedAccessException)
+        {
+            _logger.LogError(
+                ex,
+                "Failed to read backtest fill-style defaults from {Path}. Falling back to built-in defaults.",
+                FilePath);
+            return new Dictionary<string, string>(FillStyleDefaults.BuiltInTable);
+        }
+    }
+
+}

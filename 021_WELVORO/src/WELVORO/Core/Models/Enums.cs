@@ -68,7 +68,9 @@ public enum InstrumentSource
 {
     Form,
     Declared,
-    AddedDuringRun
+    AddedDuringRun,
+    /// <summary>Declared by the algorithm itself (its GetRequiredInstruments).</summary>
+    Algorithm
 }
 
 /// <summary>
