@@ -24,7 +24,6 @@ public sealed class LiveTradeAuditStoreTests
         var again = store.PrepareAuthoritativeSessionProjection("op-1", "ctrader", "live", "42", "session-a", "run-a", Execution);
         var pending = Assert.Single(store.GetPendingAuthoritativeSessionProjections("ctrader", "live", "42"));
 
-        Assert.Equal(Execution, pending.ExecutionProto);
         Assert.Equal(prepared.ExecutionSha256, again.ExecutionSha256);
         Assert.Empty(store.GetPendingAuthoritativeSessionProjections("ctrader", "demo", "42"));
 

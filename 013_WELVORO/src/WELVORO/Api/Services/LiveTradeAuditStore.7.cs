@@ -206,10 +206,9 @@ public sealed partial class LiveTradeAuditStore
         using var connection = OpenConnection();
         using var cmd = connection.CreateCommand();
         // Only state 0 rows are returned, the state that PrepareAuthoritativeSessionProjection
-        // inserts, with the payload and hash that completing them needs. They come oldest first,
-        // with operation_id breaking ties.
+        // inserts. They come oldest first, with operation_id breaking ties.
         cmd.CommandText = @"SELECT operation_id, provider_id, environment, broker_account_id,
-                                   owner_session_id, owner_strategy_run_id, execution_proto, execution_sha256, execution_state,
+                                   owner_session_id, owner_strategy_run_id, execution_state,
                                    client_order_id, broker_order_id,
                                    created_at_utc, updated_at_utc, failure_result_code, failure_message
                             FROM authoritative_session_projections

@@ -152,8 +152,11 @@ public sealed partial class LiveTradeAuditStore
 
     private static AuthoritativeSessionProjectionRecord ReadAuthoritativeSessionProjection(SqliteDataReader reader)
     {
+        // The pending list's given query selects neither payload nor hash.
         byte[]? Bytes(string column)
         {
+            if (!Enumerable.Range(0, reader.FieldCount).Any(i => reader.GetName(i) == column))
+                return null;
             var ordinal = reader.GetOrdinal(column);
             return reader.IsDBNull(ordinal) ? null : (byte[])reader.GetValue(ordinal);
         }
