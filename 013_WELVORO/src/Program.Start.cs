@@ -56,6 +56,8 @@ public partial class Program
         AddMarketCommentaryServices(services);
         AddMassiveArchiveServices(services);
         AddAlertServices(services);
+        AddOptimizationServices(services, configuration);
+        AddNotificationServices(services);
 
         // MCP server
         services.AddHttpClient(RestMcpToolAdapter.HttpClientName).ConfigurePrimaryHttpMessageHandler(RestMcpToolAdapter.CreateHttpHandler);
@@ -102,6 +104,7 @@ public partial class Program
         MapBacktestHandlers(app);
         MapScreenerHandlers(app);
         MapLiveHandlers(app);
+        MapLiveAccountHandlers(app);
         MapSystemHandlers(app);
         MapUiControlHandlers(app);
         MapManualForwardHandlers(app);
@@ -114,6 +117,7 @@ public partial class Program
         MapMarketCommentaryHandlers(app);
         MapMassiveArchiveHandlers(app);
         MapAlertHandlers(app);
+        MapNotificationHandlers(app);
 
         // Companion access, once granted, is published at every start and withdrawn at shutdown.
         app.Lifetime.ApplicationStarted.Register(() =>
@@ -153,6 +157,9 @@ public partial class Program
 
     static partial void AddAlertServices(IServiceCollection services);
 
+    static partial void AddOptimizationServices(IServiceCollection services, WelvoroConfiguration configuration);
+    static partial void AddNotificationServices(IServiceCollection services);
+
     // The handlers of partial class Program, mapped in Program.Routes.*.cs; a group whose handlers'
     // files do not compile yet is left out of the build with its routes file, and maps nothing.
     static partial void MapAlgorithmHandlers(WebApplication app);
@@ -163,6 +170,7 @@ public partial class Program
 
     static partial void MapScreenerHandlers(WebApplication app);
     static partial void MapLiveHandlers(WebApplication app);
+    static partial void MapLiveAccountHandlers(WebApplication app);
     static partial void MapSystemHandlers(WebApplication app);
 
     static partial void MapUiControlHandlers(WebApplication app);
@@ -186,4 +194,6 @@ public partial class Program
     static partial void MapMassiveArchiveHandlers(WebApplication app);
 
     static partial void MapAlertHandlers(WebApplication app);
+
+    static partial void MapNotificationHandlers(WebApplication app);
 }
