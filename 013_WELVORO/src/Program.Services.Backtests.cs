@@ -11,6 +11,7 @@ public partial class Program
         services.AddSingleton<AlgorithmFactory>();
         services.AddSingleton<ResultSerializer>();
         services.AddSingleton<BacktestFillStyleSettingsStore>();
+        services.AddSingleton<BatchBacktestResultSerializer>();
         services.TryAddSingleton<NativeWorkloadProtectionService>();
         services.TryAddSingleton(sp => new SymbolPropertiesDatabase(DataFolderOf(sp)));
         services.TryAddSingleton(sp => new TradingHoursDefinitionStore(DataFolderOf(sp)));
