@@ -68,6 +68,8 @@ public partial class Program
         services.AddSingleton<McpToolCatalog>();
         services.AddSingleton<McpClientSnippetBuilder>();
         services.AddSingleton<McpServerControlService>();
+        // The MCP tools hand their calls to the in-process facade.
+        services.AddSingleton<IWelvoroMcpFacade, InProcessWelvoroMcpFacade>();
         services.AddSingleton(sp => new McpCompanionAccessService(companionFolder, api.HttpPort, api.BindAddress,
             sp.GetRequiredService<ILogger<McpCompanionAccessService>>()));
         services.AddMcpServer(options => options.ServerInfo = new Implementation
@@ -76,6 +78,7 @@ public partial class Program
                 Version = typeof(Program).Assembly.GetName().Version?.ToString(3) ?? "1.0.0"
             })
             .WithHttpTransport()
+            .WithTools<WelvoroLiveTradingMcpTools>()
             .WithListToolsHandler((request, _) =>
                 ValueTask.FromResult(new ListToolsResult { Tools = request.Services!.GetRequiredService<RestMcpToolAdapter>().GetTools().ToList() }))
             .WithCallToolHandler((request, cancellationToken) =>
