@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Text.Json;
 using WELVORO.Algorithms;
 using WELVORO.Api.Models;
 using WELVORO.Core.Models;
@@ -22,6 +23,17 @@ public static partial class AlgorithmInstrumentDeclarations
             && typeof(IEnumerable<InstrumentDeclaration>).IsAssignableFrom(method.ReturnType)
             ? method
             : null;
+
+    /// <summary>
+    /// The preview's request: the posted body read as a backtest request (web naming, misspelled
+    /// fields refused), for the algorithm the route names.
+    /// </summary>
+    public static BacktestRequest ReadPreview(JsonElement body, string algorithm)
+    {
+        var request = body.Deserialize<BacktestRequest>(JsonSerializerOptions.Web)
+            ?? throw new ArgumentException("Request body required.");
+        return request with { Algorithm = algorithm };
+    }
 
     private static IReadOnlyList<InstrumentDeclaration> ReadDeclarations(AlgorithmBase algorithm, string algorithmName) =>
         ReadDeclarationsAsync(algorithm, algorithmName).GetAwaiter().GetResult();
