@@ -22,6 +22,9 @@ public static class FillStyleDefaults
         [AssetClass.Equity] = FillStyle.Standard,
         [AssetClass.Crypto] = FillStyle.Standard,
         [AssetClass.Option] = FillStyle.Standard,
+        [AssetClass.Index] = FillStyle.Standard,
+        [AssetClass.Commodities] = FillStyle.Standard,
+        [AssetClass.Derivatives] = FillStyle.Standard,
     };
 
     /// <summary>Gets the built-in asset class→fill-style mapping.</summary>
