@@ -1,3 +1,4 @@
+using WELVORO.Api.Services;
 using WELVORO.Api.Services.Fundamentals;
 using WELVORO.Api.Services.Instruments;
 using WELVORO.Api.Services.Screener;
@@ -9,7 +10,8 @@ public partial class Program
     /// <summary>
     /// The screener sessions (over the local bars of the data folder) and the stored screener
     /// configurations, one JSON file each under the data folder's screeners folder; the prescreens,
-    /// their instrument groups and the fundamentals cache, each in its own folder there too.
+    /// their instrument groups and the fundamentals cache, each in its own folder there too; the
+    /// chart indicator catalog over the plug-in loader.
     /// </summary>
     static partial void AddScreenerServices(IServiceCollection services, WelvoroConfiguration configuration)
     {
@@ -22,5 +24,6 @@ public partial class Program
         services.AddSingleton(new ScreenerPrescreenStore(Path.Combine(configuration.DataFolder!, "prescreens")));
         services.AddSingleton<ScreenerPrescreenService>();
         services.AddHostedService<ScreenerPrescreenScheduler>();
+        services.AddSingleton<ChartIndicatorCatalogService>();
     }
 }
