@@ -11,7 +11,7 @@ public partial class Program
     /// The screener sessions (over the local bars of the data folder) and the stored screener
     /// configurations, one JSON file each under the data folder's screeners folder; the prescreens,
     /// their instrument groups and the fundamentals cache, each in its own folder there too; the
-    /// chart indicator catalog over the plug-in loader.
+    /// chart indicator catalog over the plug-in loader and the trading venue catalog.
     /// </summary>
     static partial void AddScreenerServices(IServiceCollection services, WelvoroConfiguration configuration)
     {
@@ -25,5 +25,6 @@ public partial class Program
         services.AddSingleton<ScreenerPrescreenService>();
         services.AddHostedService<ScreenerPrescreenScheduler>();
         services.AddSingleton<ChartIndicatorCatalogService>();
+        services.AddSingleton<TradingVenueCatalogService>();
     }
 }
