@@ -19,4 +19,16 @@ public static partial class CustomerReleaseMode
     public static bool IsRemoteWorkerTarget(string? runOn) =>
         !string.IsNullOrWhiteSpace(runOn)
         && !string.Equals(runOn.Trim(), WELVORO.Api.Services.LocalExecutionWorkerRouter.LocalFrameworkName, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// True in a customer release build (compiled with CUSTOMER_RELEASE), which leaves out the
+    /// broker adapters not yet shipped (Rithmic and CQG); a development build keeps them, each
+    /// behind its own Enabled setting.
+    /// </summary>
+    public static bool AreUnshippedBrokersExcluded() =>
+#if CUSTOMER_RELEASE
+        true;
+#else
+        false;
+#endif
 }
