@@ -8,18 +8,38 @@ namespace WELVORO.Api.Services.Notifications;
 public sealed record NotificationEnvelope
 {
     /// <summary>
-    /// Required only forces the initializer to assign these six members. An empty string still
-    /// compiles, so no value check happens here.
+    /// The bell inbox sets these six members; delivery senders (live sessions, screeners) set the
+    /// title, source and message members below instead. An empty string is no error, so no value
+    /// check happens here.
     /// </summary>
-    public required string NotificationId { get; init; }
-    public required string EventId { get; init; }
+    public string NotificationId { get; init; } = "";
+    public string EventId { get; init; } = "";
     public required string Title { get; init; }
-    public required string Body { get; init; }
+    public string Body { get; init; } = "";
     /// <summary>
     /// Severity and SourceKind are free strings that this record does not restrict to a fixed set.
     /// </summary>
-    public required string Severity { get; init; }
+    public string Severity { get; init; } = "";
     public required string SourceKind { get; init; }
+
+    // ── Delivery fields (live sessions, screeners, chat channels) ───────────
+    /// <summary>The alert this notification tells of, when it comes from one.</summary>
+    public string Id { get; init; } = "";
+    public string? SourceId { get; init; }
+    public string? SourceSessionId { get; init; }
+    public string Message { get; init; } = "";
+    public string? Symbol { get; init; }
+    public string? Timeframe { get; init; }
+    public string? Market { get; init; }
+    public IReadOnlyDictionary<string, string> Context { get; init; } = new Dictionary<string, string>();
+    /// <summary>Chat or channel ids to deliver to; empty means each channel's default destination.</summary>
+    public IReadOnlyList<string> DestinationIds { get; init; } = [];
+
+    /// <summary>Source kinds the senders name.</summary>
+    public static class KnownSourceKinds
+    {
+        public const string Strategy = "strategy";
+    }
     /// <summary>
     /// Defaults to an empty string rather than null, so readers get "" when the sender sets no
     /// time. No format is enforced.
