@@ -1,9 +1,10 @@
 namespace WELVORO.Api.Services.DevicePush;
 
-using System.Collections.Concurrent;
-using System.Text.Json;
-
-/// <summary>An app installation's Live Activity push tokens.</summary>
-public sealed record LiveActivityRegistration(
-    string InstallationId, string NotificationToken, string? PushToStartToken,
-    string? UpdateToken, DateTime RegisteredUtc, LiveActivityState? LastState);
+/// <summary>A device's Live Activity push token for one activity, with the app bundle it belongs to.</summary>
+public sealed record LiveActivityRegistration
+{
+    public required string DeviceId { get; init; }
+    public required string ActivityId { get; init; }
+    public required string Token { get; init; }
+    public required string BundleId { get; init; }
+}
