@@ -22,4 +22,5 @@ public sealed record OptimizationResultResponse
     public OptimizationBacktestResultDto? BestBacktest { get; init; }
     public double? BestMetricValue { get; init; }
     public Dictionary<string, object>? BestParameters { get; init; }
+    public JobFailureClassification? FailureClassification { get; init; }
 }

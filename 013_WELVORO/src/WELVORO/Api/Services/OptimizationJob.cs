@@ -59,6 +59,8 @@ public sealed partial class OptimizationJob
     public OptimizationRequest Request => request;
     public CancellationToken CancellationToken => cancellation.Token;
     public string? Error { get => errorMessage; set => errorMessage = value; }
+    public DateTime StartedAt => createdAt;
+    public DateTime? CompletedAt => completedAt;
 
     /// <summary>Cancels the job's token; callbacks run outside syncRoot.</summary>
     private void SignalCancellation()
@@ -89,3 +91,63 @@ public sealed partial class OptimizationJob
         cancellation.Dispose();
     }
 }
+
+public sealed partial class OptimizationJob
+{
+    private volatile OptimizationJobStatus status;
+    private CancellationTokenSource cancellation;
+    private IDisposable? cancellationRegistration;
+    private bool cancelRequested;
+    private bool isFinalized;
+    private readonly string jobId;
+    private readonly OptimizationRequest request;
+    private readonly bool isRehydrated;
+    private string? statusMessage;
+    private RunDataPreparationStatusDto? dataPreparation;
+    private DateTime createdAt;
+    private DateTime? completedAt;
+    private int completedCandidates;
+    private int totalCandidates;
+    private double progress;
+    private string? errorMessage;
+    private JobFailureClassification? failureClassification;
+    private string? failureDetails;
+    private string? resultPath;
+    private Dictionary<string, object>? bestParameters;
+    private double? bestFitness;
+    private string? bestBacktestId;
+    private OptimizationCompletedSummary? completedSummary;
+
+    internal bool TryRequestCancel()
+    {
+        lock (syncRoot)
+        {
+            if (isFinalized)
+            {
+                return false;
+            }
+
+            // Even if the job is not finalized, one already in a final status cannot be cancelled.
+            OptimizationJobStatus current = Status;
+            bool isFinal = current is OptimizationJobStatus.Completed or OptimizationJobStatus.Failed or OptimizationJobStatus.Cancelled;
+            if (isFinal)
+            {
+                return false;
+            }
+
+            cancelRequested = true;
+        }
+
+        // This runs outside the lock so cancellation callbacks do not run while syncRoot is held.
+        // cancelRequested is already set by then.
+        SignalCancellation();
+        return true;
+    }
+}
+
+public sealed record OptimizationCompletedSummary(
+    Dictionary<string, object>? BacktestMetrics,
+    double? RankingMetricValue,
+    OptimizationBacktestSummary? BestBacktest,
+    WELVORO.Api.Models.GeneticGenerationDiagnostics? GeneticDiag,
+    IReadOnlyList<string>? DiagnosticMessages) : IEquatable<OptimizationCompletedSummary>;

@@ -168,6 +168,15 @@ public sealed partial class OptimizationService
         finally
         {
             job.CompleteShutdown(true);
+            try
+            {
+                if (_resultSerializer is not null)
+                    await _resultSerializer.SaveResultsAsync(job.Id, job).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (ex is InvalidDataException or IOException or ArgumentException)
+            {
+                _logger.LogError(ex, "Optimization {OptimizationId} result was not stored", job.Id);
+            }
             if (_leasesByOptimizationId.TryRemove(job.Id, out var lease))
                 lease.Dispose();
         }

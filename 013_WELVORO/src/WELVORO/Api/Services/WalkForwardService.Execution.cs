@@ -4,13 +4,6 @@ using WELVORO.Api.Models;
 
 namespace WELVORO.Api.Services;
 
-/// <summary>One ranked candidate of an optimization as the walk-forward reads it back.</summary>
-public sealed record OptimizationCandidate(
-    string BacktestId,
-    Dictionary<string, object> Parameters,
-    double? TargetMetricValue,
-    int TotalTrades);
-
 /// <summary>The candidates a walk-forward window's in-sample optimization ranked, kept for inner validation.</summary>
 public sealed record WindowResultSet(int WindowNumber, string OptimizationId, IReadOnlyList<OptimizationCandidate> Candidates);
 
