@@ -67,6 +67,8 @@ public sealed record BacktestInstrumentRequest(
     public string? HistoricalAdjustmentMode { get; init; }
     public string? DataResolution { get; init; }
     public string? SourceResolution { get; init; }
+    /// <summary>The instrument streams several timeframes built ahead from ticks (MTF).</summary>
+    public bool MultiTimeframe { get; init; }
     public bool EnableTickCallbacks { get; init; }
     public bool EnableExtendedHours { get; init; }
     public string SpreadModel { get; init; } = string.Empty;

@@ -50,7 +50,7 @@ public static partial class PriceChartProjector
     }
 
     /// <summary>Candlestick, HeikinAshi or Renko by name, ignoring case; numbers and other names fail.</summary>
-    private static bool TryParseChartType(string? text, out PriceChartType chartType)
+    internal static bool TryParseChartType(string? text, out PriceChartType chartType)
     {
         chartType = default;
         if (string.IsNullOrWhiteSpace(text) || char.IsDigit(text.Trim()[0]) || text.Trim()[0] is '-' or '+')

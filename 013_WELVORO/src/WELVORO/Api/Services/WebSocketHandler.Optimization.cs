@@ -1,0 +1,52 @@
+using WELVORO.Api.Models;
+
+namespace WELVORO.Api.Services;
+
+public sealed partial class WebSocketHandler
+{
+    /// <summary>An optimization's data-preparation step, with its counts and phase.</summary>
+    public Task BroadcastOptimizationDataPreparationAsync(string optimizationId, string status, int totalCombinations, string? phase, RunDataPreparationStatusDto dataPreparation) =>
+        BroadcastToAllAsync(new
+        {
+            Type = "optimization_data_preparation",
+            OptimizationId = optimizationId,
+            Status = status,
+            TotalCombinations = totalCombinations,
+            Phase = phase,
+            DataPreparation = dataPreparation
+        });
+
+    /// <summary>One finished candidate backtest of an optimization.</summary>
+    public Task BroadcastOptimizationBacktestAsync(string optimizationId, OptimizationBacktestCompleteMessage message) =>
+        BroadcastToAllAsync(message);
+
+    /// <summary>A walk-forward's progress over its windows.</summary>
+    public Task BroadcastWalkForwardProgressAsync(string jobId, int currentWindow, int totalWindows, string? currentPhase, double progressPercent, string? phase, RunDataPreparationStatusDto? dataPreparation) =>
+        BroadcastToAllAsync(new
+        {
+            Type = "walkforward_progress",
+            JobId = jobId,
+            CurrentWindow = currentWindow,
+            TotalWindows = totalWindows,
+            CurrentPhase = currentPhase,
+            ProgressPercent = progressPercent,
+            Phase = phase,
+            DataPreparation = dataPreparation
+        });
+
+    /// <summary>One finished walk-forward window, with its metrics and the runs behind them.</summary>
+    public Task BroadcastWalkForwardWindowCompleteAsync(string jobId, int windowNumber, double? inSampleMetric, double? outOfSampleMetric, Dictionary<string, object>? optimizedParameters, string? optimizationId, string? validationBacktestId, string? inSampleBacktestId, WalkForwardBacktestSummary? inSampleSummary) =>
+        BroadcastToAllAsync(new
+        {
+            Type = "walkforward_window_complete",
+            JobId = jobId,
+            WindowNumber = windowNumber,
+            InSampleMetric = inSampleMetric,
+            OutOfSampleMetric = outOfSampleMetric,
+            OptimizedParameters = optimizedParameters,
+            OptimizationId = optimizationId,
+            ValidationBacktestId = validationBacktestId,
+            InSampleBacktestId = inSampleBacktestId,
+            InSampleSummary = inSampleSummary
+        });
+}
