@@ -89,4 +89,18 @@ public class OptimizationResultStoreTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    [Fact]
+    public void ACandidatesWalkForwardHoldsItsNonRangedParametersFixedAndABacktestWithoutParametersIsRefused()
+    {
+        var optimization = Request();
+        var executed = OptimizationRequestNormalizer.ToBacktestRequest(optimization, new Dictionary<string, object?> { ["Fast"] = 3, ["Slow"] = 20 });
+        var requests = OptimizationResearchService.CandidateRequests("opt-1", "candidate-000001", optimization, executed);
+        Assert.Equal(["Slow"], requests.WalkForward.FixedParameters.Keys);
+        Assert.Equal("Fast", Assert.Single(requests.WalkForward.Parameters).Name);
+        Assert.Equal((optimization.StartDate, optimization.EndDate), (requests.WalkForward.StartDate, requests.WalkForward.EndDate));
+
+        var bare = new BacktestRequest(executed.Instruments, executed.StartDate, executed.EndDate, string.Empty);
+        Assert.Throws<InvalidDataException>(() => OptimizationResearchService.CandidateRequests("opt-1", "candidate-000001", optimization, bare));
+    }
 }

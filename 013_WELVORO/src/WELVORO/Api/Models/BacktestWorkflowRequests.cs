@@ -133,6 +133,10 @@ public sealed record BacktestRequest(
     public string? FuturesAutoRoll { get; init; }
     public string? ContinuousRollHandling { get; init; }
     public string? ContinuousPriceMode { get; init; }
+    public string? AlgorithmDispatchMode { get; init; }
+    public int? IndicatorHistoryDepth { get; init; }
+    public int? SimulationSeed { get; init; }
+    public DateTime? SimulationStartTimeUtc { get; init; }
 };
 
 public sealed record BacktestIndexUniverseRequest(

@@ -50,7 +50,11 @@ public static partial class OptimizationRequestNormalizer
             MaxDrawdownFromStartPct = request.MaxDrawdownFromStartPct,
             FuturesAutoRoll = request.FuturesAutoRoll,
             ContinuousRollHandling = request.ContinuousRollHandling,
-            ContinuousPriceMode = request.ContinuousPriceMode
+            ContinuousPriceMode = request.ContinuousPriceMode,
+            AlgorithmDispatchMode = request.AlgorithmDispatchMode,
+            IndicatorHistoryDepth = request.IndicatorHistoryDepth,
+            SimulationSeed = request.SimulationSeed,
+            SimulationStartTimeUtc = request.SimulationStartTimeUtc
         };
     }
 }

@@ -64,7 +64,7 @@ public static class OptimizationResearchService
         // Only feasible candidates count. Sorting by drawdown ascending, then return descending,
         // makes the first candidate at each drawdown level the best-returning one, which the
         // strict check below relies on.
-        var sorted = candidates.Where(candidate => candidate.IsFeasible).OrderBy(candidate => candidate.Metrics.MaxDrawdownPct).ThenByDescending(candidate => candidate.Metrics.TotalReturnPct).ToList();
+        var sorted = candidates.Where(candidate => candidate.Feasible).OrderBy(candidate => candidate.Metrics.MaxDrawdownPct).ThenByDescending(candidate => candidate.Metrics.TotalReturnPct).ToList();
         decimal? bestReturn = null; var points = new List<PortfolioFrontierPoint>();
         foreach (var candidate in sorted)
         {
