@@ -108,6 +108,12 @@ public sealed partial class LiveTradeAuditStore
 
     private static object ValueOrDbNull(object? value) => value ?? DBNull.Value;
 
+    /// <summary>A null parameter value is stored as SQL NULL.</summary>
+    private static object Db(object? value) => value ?? DBNull.Value;
+
+    /// <summary>The kind of a legacy request that runs an algorithm, the rule-based kind.</summary>
+    private static string AutomatedExecutionSessionKind => WELVORO.Api.Models.LiveSessionKinds.RuleBased;
+
     private static string ReadString(SqliteDataReader reader, string column) => reader.GetString(reader.GetOrdinal(column));
 
     private static string? ReadNullableStringColumn(SqliteDataReader reader, string column)
