@@ -3,7 +3,7 @@ using Microsoft.Extensions.Logging;
 
 namespace WELVORO.Api.Services;
 
-public sealed record RequiredLiveSessionsSupervisorOptions
+public sealed partial record RequiredLiveSessionsSupervisorOptions
 {
     public const string RequiredInstancesFileEnvVar = "WELVORO_LIVE_REQUIRED_INSTANCES_FILE";
     private const int PortNumberMaxInclusive = 65536;
