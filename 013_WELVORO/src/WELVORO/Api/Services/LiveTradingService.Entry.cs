@@ -267,6 +267,17 @@ public sealed partial class LiveTradingService
         return true;
     }
 
+    /// <summary>
+    /// The chart bars of the session that ran the strategy run, the newest maxBars of them. The
+    /// bar store belongs to the run core (pieces .22 and on), which is not in this build, so a
+    /// session holds no bars and the page is empty.
+    /// </summary>
+    public Task<LiveSessionChartBarsResponse> GetAuditStrategyRunBarsAsync(string strategyRunId, int maxBars, CancellationToken cancellationToken)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(strategyRunId);
+        return Task.FromResult(new LiveSessionChartBarsResponse());
+    }
+
     /// <summary>Stops the portfolio's sessions and forgets them and it; false for an unknown id.</summary>
     public Task<bool> RemovePortfolioAsync(string portfolioId, CancellationToken cancellationToken = default)
     {
