@@ -63,6 +63,8 @@ public sealed class ScheduleInfo
 /// </summary>
 public sealed class ScheduleInterval
 {
+    /// <summary>The day (Sunday = 0) that a per-day interval belongs to, as the weekly chart calendar reads it.</summary>
+    public int DayOfWeek { get; set; }
     public int StartSecond { get; set; }
     public int EndSecond { get; set; }
 }
@@ -77,6 +79,15 @@ public sealed class HolidayInfo
     public string Description { get; set; } = string.Empty;
     public string ScheduleTimeZone { get; set; } = string.Empty;
     public long HolidayDate { get; set; }
+    /// <summary>HolidayDate as a date, as the weekly chart calendar reads and writes it.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public DateOnly Date
+    {
+        get => DateOnly.FromDayNumber(DateOnly.FromDateTime(DateTime.UnixEpoch).DayNumber + (int)HolidayDate);
+        set => HolidayDate = value.DayNumber - DateOnly.FromDateTime(DateTime.UnixEpoch).DayNumber;
+    }
+    public int HolidayTypeId { get; set; }
+    public List<long> InstrumentIds { get; set; } = new();
     public bool IsRecurring { get; set; }
     public int StartSecond { get; set; }
     public int EndSecond { get; set; }

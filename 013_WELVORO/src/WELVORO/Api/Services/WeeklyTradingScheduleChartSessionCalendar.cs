@@ -181,7 +181,7 @@ public sealed partial class WeeklyTradingScheduleChartSessionCalendar : IChartSe
             foreach (var offset in _offsets)
             {
                 yield return TimeZoneInfo.ConvertTimeToUtc(
-                    weekStart.AddSeconds(offset),
+                    weekStart.AddDays(offset),
                     _scheduleTimeZone);
             }
         }
