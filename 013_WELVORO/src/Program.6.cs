@@ -4,12 +4,13 @@ using System.Threading.Tasks;
 using WELVORO.Api.Models;
 using WELVORO.Api.Security;
 using WELVORO.Api.Services;
+using WELVORO.Core.Configuration;
 using Microsoft.AspNetCore.Http;
 
 public partial class Program
 {
     [Serializable]
-    private sealed class ChartBarsEndpoint
+    private sealed partial class ChartBarsEndpoint
     {
         internal static async Task<IResult> RestartWorkerAsync(
             IProfessionalTierGate tierGate,
@@ -73,7 +74,7 @@ public partial class Program
         internal static async Task<IResult> AddWorkerAsync(
             IProfessionalTierGate tierGate,
             CancellationToken token,
-            WorkerConfiguration configuration,
+            RemoteWorkerConfiguration configuration,
             WorkerManagementService workerService)
         {
             if (!await tierGate.IsProfessionalAllowedAsync(token))
