@@ -103,4 +103,27 @@ public class OptimizationResultStoreTests
         var bare = new BacktestRequest(executed.Instruments, executed.StartDate, executed.EndDate, string.Empty);
         Assert.Throws<InvalidDataException>(() => OptimizationResearchService.CandidateRequests("opt-1", "candidate-000001", optimization, bare));
     }
+
+    [Fact]
+    public void TheNormalizersRefuseAMismatchedSearchAndTheSharedBacktestRulesAndKeepTheNormalizedFields()
+    {
+        var optimization = Request();
+        Assert.Throws<ArgumentException>(() => OptimizationRequestNormalizer.ValidateAndNormalize(optimization with { Strategy = OptimizationStrategy.GridSearch }));
+        Assert.Throws<ArgumentOutOfRangeException>(() => OptimizationRequestNormalizer.ValidateAndNormalize(optimization with { MaxDegreeOfParallelism = 0 }));
+        Assert.Equal("spy", optimization.PrimaryInstrumentId);
+
+        var walkForward = new WalkForwardRequest
+        {
+            Algorithm = optimization.Algorithm,
+            Instruments = optimization.Instruments,
+            ExecutionAccounts = optimization.ExecutionAccounts!,
+            StartDate = optimization.StartDate,
+            EndDate = optimization.EndDate,
+            Parameters = optimization.Parameters,
+        };
+        Assert.Equal("spy", WalkForwardRequestNormalizer.ValidateAndNormalize(walkForward).PrimaryInstrumentId);
+        // The walk-forward goes through the single backtest's rules: an instrument on no account is refused.
+        Assert.Throws<ArgumentException>(() => WalkForwardRequestNormalizer.ValidateAndNormalize(walkForward with { ExecutionAccounts = [] }));
+        Assert.Throws<ArgumentOutOfRangeException>(() => WalkForwardRequestNormalizer.ValidateWindowSettings(walkForward with { InSampleRatio = 1 }));
+    }
 }
