@@ -1,12 +1,11 @@
 using WELVORO.Api.Models;
-using WELVORO.Api.Security;
 
 public partial class Program
 {
     /// <summary>
-    /// A portfolio session that needs the Professional tier: one that runs on a remote worker, as
-    /// the in-process MCP facade's portfolio start decides.
+    /// A portfolio session that needs the Professional tier: the in-process MCP facade's
+    /// portfolio-start rule (a session that runs on a remote worker).
     /// </summary>
     private static readonly Func<LiveSessionStartRequest, bool> LiveSessionStartPredicate =
-        session => CustomerReleaseMode.IsRemoteWorkerTarget(session.RunOn);
+        WELVORO.Api.Mcp.SessionFilters.SessionPredicateHolder.gcye;
 }
