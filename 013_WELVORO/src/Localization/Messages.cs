@@ -15,11 +15,11 @@ internal partial class Messages
     /// </summary>
     internal static byte[] Data;
     /// <summary>
-    /// One slot per accessor, 2556 in all; null until the entry is decoded. Nothing assigns it.
+    /// One slot per accessor, 2557 in all; null until the entry is decoded. Nothing assigns it.
     /// </summary>
     internal static string[] Cache;
     /// <summary>
-    /// Entry n runs from Offsets[n] to Offsets[n + 1] in Data (2557 bounds). Nothing assigns it.
+    /// Entry n runs from Offsets[n] to Offsets[n + 1] in Data (2558 bounds). Nothing assigns it.
     /// </summary>
     internal static int[] Offsets;
 
@@ -2586,4 +2586,5 @@ internal partial class Messages
     public static string yr() { return Cache[2553] ?? Decode(2553); }
     public static string ys() { return Cache[2554] ?? Decode(2554); }
     public static string ManualSessionKind() { return Cache[2555] ?? Decode(2555); }
+    public static string add() { return Cache[2556] ?? Decode(2556); }
 }

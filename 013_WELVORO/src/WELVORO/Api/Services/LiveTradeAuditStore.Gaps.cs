@@ -138,6 +138,70 @@ public sealed partial class LiveTradeAuditStore
 
     private static void ValidateEventId(string? value, string name) => ValidateNonWhitespace(value, name);
 
+    private static void ValidateIdentifier(string? value, string name) => ValidateNonWhitespace(value, name);
+
+    private static string Qi(string name) => QuoteIdentifier(name);
+
+    private static string Timestamp(DateTime value) => Utc(value);
+
+    /// <summary>The expected columns of a table by name: declared type, NOT NULL and key position.</summary>
+    private static Dictionary<string, ColumnInfo> BuildColumns((string Name, string Type, bool NotNull, int PrimaryKeyPosition)[] columns) =>
+        columns.ToDictionary(c => c.Name, c => new ColumnInfo(c.Type, c.NotNull, c.PrimaryKeyPosition), StringComparer.Ordinal);
+
+    /// <summary>
+    /// True when every column of the table is an expected one with the expected type, NOT NULL and
+    /// key position, and every required column (all expected ones unless named) is there.
+    /// </summary>
+    private static bool HasColumns(SqliteConnection c, string table, IReadOnlyDictionary<string, ColumnInfo> expected, IReadOnlySet<string>? required = null)
+    {
+        var actual = ReadTableColumns(c, table);
+        foreach (var (name, column) in actual)
+        {
+            if (!expected.TryGetValue(name, out var want) || want != column)
+                return false;
+        }
+
+        return (required ?? expected.Keys.ToHashSet(StringComparer.Ordinal)).All(actual.ContainsKey);
+    }
+
+    /// <summary>True when the table's primary key is exactly these columns, in this order.</summary>
+    private static bool HasKeyColumns(SqliteConnection c, string table, string[] keyColumns) =>
+        ReadTableColumns(c, table)
+            .Where(column => column.Value.PrimaryKeyPosition > 0)
+            .OrderBy(column => column.Value.PrimaryKeyPosition)
+            .Select(column => column.Key)
+            .SequenceEqual(keyColumns, StringComparer.Ordinal);
+
+    /// <summary>
+    /// The foreign key the audit tables other than the trade table hold: their trade id refers to
+    /// the trade table's key and follows its deletion.
+    /// </summary>
+    private static readonly ExpectedObject ajqr = new(Localization.Messages.aeL(), Localization.Messages.aDB(), Localization.Messages.aDB(), "NO ACTION", "CASCADE", "NONE");
+
+    /// <summary>Index names of an older layout whose presence rejects the schema.</summary>
+    private sealed class ExpectationSet
+    {
+        public HashSet<string> A = new(StringComparer.Ordinal);
+
+        public bool ajte((string Type, string Name) schemaObject) => A.Contains(schemaObject.Name);
+    }
+
+    /// <summary>The schema-object filters of the audit schema check.</summary>
+    private static class AuditEventOrdering
+    {
+        public static class Lambdas
+        {
+            private static string TableType => Localization.Messages.aeK();
+            private static string IndexType => Localization.Messages.aep();
+
+            /// <summary>Any object that is neither a table nor an index (a view or trigger).</summary>
+            public static readonly Func<(string Type, string Name), bool> ajsd = o => o.Type != TableType && o.Type != IndexType;
+            public static readonly Func<(string Type, string Name), bool> ajse = o => o.Type == TableType;
+            public static readonly Func<(string Type, string Name), string> ajsf = o => o.Name;
+            public static readonly Func<(string Type, string Name), bool> ajsg = o => o.Type == IndexType;
+        }
+    }
+
     private static void ValidateAuthoritativeSessionScope(string providerId, string environment, string brokerAccountId)
     {
         ValidateNonWhitespace(providerId, nameof(providerId));
@@ -202,6 +266,9 @@ public sealed partial class LiveTradeAuditStore
 
     /// <summary>One key column of an index as PRAGMA index_xinfo reports it: name, descending, collation.</summary>
     private sealed record ColumnInfo2(string Name, bool Descending, string Collation);
+
+    /// <summary>A table column as PRAGMA table_info reports it: declared type, NOT NULL and key position.</summary>
+    private sealed record ColumnInfo(string Type, bool NotNull, int PrimaryKeyPosition);
 
     /// <summary>One foreign key as PRAGMA foreign_key_list reports it.</summary>
     private sealed record ExpectedObject(string Table, string From, string To, string OnUpdate, string OnDelete, string Match);
