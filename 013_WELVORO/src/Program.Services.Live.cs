@@ -12,6 +12,7 @@ public partial class Program
         services.AddSingleton<BrokerCredentialService>(sp => new BrokerCredentialService(sp.GetRequiredService<WelvoroConfiguration>()));
         services.AddSingleton<IBrokerCredentialService>(sp => sp.GetRequiredService<BrokerCredentialService>());
         services.AddSingleton<LiveSettingsStore>();
+        services.AddSingleton<CTraderScheduleStore>();
         services.AddSingleton<InteractiveBrokersAuthStateStore>();
         services.AddSingleton<InteractiveBrokersGatewayAuthService>();
         // The session handlers route a request to its worker first; the workers' hook registers
