@@ -63,8 +63,11 @@ public sealed class ScheduleInfo
 /// </summary>
 public sealed class ScheduleInterval
 {
-    /// <summary>The day (Sunday = 0) that a per-day interval belongs to, as the weekly chart calendar reads it.</summary>
-    public int DayOfWeek { get; set; }
+    private int? _dayOfWeek;
+
+    /// <summary>The day (Sunday = 0) the interval starts on, as the weekly chart calendar reads it; unless set, read from StartSecond's second of the week.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public int DayOfWeek { get => _dayOfWeek ?? StartSecond / 86_400; set => _dayOfWeek = value; }
     public int StartSecond { get; set; }
     public int EndSecond { get; set; }
 }

@@ -7,7 +7,7 @@ namespace WELVORO.Api.Services;
 public sealed partial class WeeklyTradingScheduleChartSessionCalendar : IChartSessionCalendar
 {
     /// <summary>
-    /// Used only to clamp interval seconds into a single day, 0 to 86,400 inclusive.
+    /// Used only to clamp interval seconds into a single week, 0 to 7 × 86,400 inclusive.
     /// </summary>
     private const int SecondsPerDay = 86_400;
 
@@ -54,7 +54,7 @@ public sealed partial class WeeklyTradingScheduleChartSessionCalendar : IChartSe
         _sessionHolidaysByStartDate = BuildSessionHolidaysByStartDate(_sessionHolidays, fixedDateHolidaysRecur);
         _barPeriodAlignment = barPeriodAlignment;
         _fixedDateHolidaysRecur = fixedDateHolidaysRecur;
-        // Intervals are clamped to one day, and each holiday gets its own InstrumentIds list, so
+        // Intervals (seconds of the week) are clamped to one week, and each holiday gets its own InstrumentIds list, so
         // later changes to the caller's lists do not reach this schedule.
         _intradaySchedule = new CTraderMinuteDataSchedule(
             new ScheduleInfo
@@ -64,8 +64,8 @@ public sealed partial class WeeklyTradingScheduleChartSessionCalendar : IChartSe
                 Intervals = intervals.Select(static interval => new ScheduleInterval
                 {
                     DayOfWeek = interval.DayOfWeek,
-                    StartSecond = Math.Clamp(interval.StartSecond, 0, SecondsPerDay),
-                    EndSecond = Math.Clamp(interval.EndSecond, 0, SecondsPerDay)
+                    StartSecond = Math.Clamp(interval.StartSecond, 0, 7 * SecondsPerDay),
+                    EndSecond = Math.Clamp(interval.EndSecond, 0, 7 * SecondsPerDay)
                 }).ToList(),
                 Holidays = holidays?.Select(static holiday => new HolidayInfo
                 {
