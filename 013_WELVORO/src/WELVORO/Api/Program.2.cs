@@ -1,67 +1,15 @@
 using System.Text.Json;
 using System.Collections.Concurrent;
-using WELVORO.Api.Contracts.MarketData;
-using WELVORO.Api.Contracts.Trading;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Serilog;
 using WELVORO.Api.Services;
 using WELVORO.Api.Services.Resources;
 using WELVORO.Api.Models;
-using WELVORO.Api.Services.Accounts;
-using WELVORO.Api.Services.Data;
-using WELVORO.Api.Services.Remote;
-using WELVORO.Api.Services.Ai;
-using WELVORO.Api.Services.Ai.Evaluation;
-using WELVORO.Api.Services.Trading;
-using WELVORO.Api.Services.TradingSessions;
-using WELVORO.Api.Services.Strategy;
-using WELVORO.Api.Services.PriceAlerts;
-using WELVORO.Api.Services.RiskRules;
-using WELVORO.Api.Services.Calculator;
-using WELVORO.Api.Services.BacktestPresets;
-using WELVORO.Api.Services.Backtest;
 using WELVORO.Api.Services.Notifications;
-using WELVORO.Api.Services.MarketOverview;
-using WELVORO.Api.Services.MarketData;
-using WELVORO.Api.Services.Market;
-using WELVORO.Api.Services.Licensing;
-using WELVORO.Api.Services.Journal;
-using WELVORO.Api.Services.Sharing;
-using WELVORO.Api.Services.Signals;
-using WELVORO.Api.Services.RuntimeAccess;
-using WELVORO.Api.Services.CopyTrading;
-using WELVORO.Api.Services.TradeHistory;
-using WELVORO.Api.Services.JobTemplates;
-using WELVORO.Api.Services.Promoted;
-using WELVORO.Api.Services.Selection;
-using WELVORO.Api.Services.JobHistory;
-using WELVORO.Api.Services.MachineLearning;
-using WELVORO.Api.Services.Models;
-using WELVORO.Api.Services.News;
-using WELVORO.Api.Services.Registry;
-using WELVORO.Api.Services.Risk;
-using WELVORO.Api.Services.Dashboard;
-using WELVORO.Api.Services.Strategies;
-using WELVORO.Api.Services.Plugins;
-using WELVORO.Api.Services.Audit;
-using WELVORO.Api.Services.Funding;
-using WELVORO.Api.Services.Settings;
-using WELVORO.Api.Services.Observability;
-using WELVORO.Api.Services.Operations;
-using WELVORO.Api.Services.Workspaces;
-using WELVORO.Api.Services.Subscriptions;
-using WELVORO.Api.Services.Trades;
-using WELVORO.Api.Services.ProfessionalProfiles;
-using WELVORO.Api.Services.WorkerTemplates;
-using WELVORO.Api.Services.OAuth;
-using WELVORO.Api.Services.Workers;
 using WELVORO.Core.Configuration;
-using WELVORO.Data.Database;
-using WELVORO.Data.Database.Models;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.WebSockets;
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 
@@ -74,7 +22,7 @@ public partial class Program
     /// URL, SSH and lifecycle settings are copied into every outcome.
     /// </summary>
     private static async Task<RemoteWorkerInfo?> GetRemoteWorkerStatusAsync(
-        RemoteWorkerClient remoteWorkerClient,
+        RemoteWorkerClientFactory remoteWorkerClient,
         RemoteWorkerConfiguration worker)
     {
         // Disabled workers are never contacted. Unknown status with a null LastHealthCheck marks
@@ -108,7 +56,7 @@ public partial class Program
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
             // A client is created for each check and disposed when the method returns.
             using var client = remoteWorkerClient.CreateClient(worker.Name, true);
-            var (isHealthy, error) = await client.CheckHealthAsync(cts.Token);
+            var (isHealthy, error) = await client.PingAsync(cts.Token);
             WorkerTelemetryResponse? telemetry = null;
 
             if (isHealthy)
