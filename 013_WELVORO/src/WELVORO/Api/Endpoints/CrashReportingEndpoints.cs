@@ -14,4 +14,9 @@ public static class CrashReportingEndpoints
         DateTime? Timestamp,
         string? Route,
         long? DurationMs);
+
+    /// <summary>Payloads PlatformContractJsonContext lists; no file of the first commit names their members.</summary>
+    public sealed record CrashReportingChoice;
+
+    public sealed record CrashReportAcceptedResponse;
 }
