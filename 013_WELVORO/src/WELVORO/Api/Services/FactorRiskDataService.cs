@@ -1,7 +1,6 @@
 using WELVORO.Alpaca;
 using WELVORO.Core.Configuration;
 using WELVORO.Core.Security;
-using WELVORO.Core.EntryRule;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Risk;
 using WELVORO.CTrader.Configuration;

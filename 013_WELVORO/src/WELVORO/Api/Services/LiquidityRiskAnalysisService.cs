@@ -1,5 +1,4 @@
 using WELVORO.Api.Models;
-using WELVORO.Core.BrokerCatalog;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Risk;
 

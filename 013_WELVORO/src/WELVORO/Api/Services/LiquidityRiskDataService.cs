@@ -2,7 +2,6 @@ using WELVORO.Api.Models;
 using WELVORO.Core.Configuration;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Security;
-using WELVORO.Data.DataProviders;
 using WELVORO.Data.Loading;
 using System.Text.RegularExpressions;
 using ProviderCatalog = WELVORO.Api.Services.Resources.ProviderCatalog;
