@@ -15,5 +15,7 @@ public enum NativeAuthoritativeOperationState
 public enum NativeAuthoritativeApplyDisposition
 {
     ApplyRequired = 1,
-    AlreadyApplied = 2
+    AlreadyApplied = 2,
+    /// <summary>The apply was required and has begun: the name the coordinator reads.</summary>
+    Started = ApplyRequired
 }

@@ -7,5 +7,5 @@ public sealed class LiveStrategyRunAuditDetailDto
 {
     public LiveStrategyRunAuditDto StrategyRun { get; init; } = new();
     public IReadOnlyList<LiveTradeAuditEventDto> TradeEvents { get; init; } = [];
-    public decimal CumulativePnl { get; init; }
+    public IReadOnlyList<decimal> CumulativePnl { get; init; } = [];
 }

@@ -26,8 +26,8 @@ public sealed class LiveStrategyRunAuditDto
     public string? StrategyCodeHash { get; init; }
     public string? StrategyCodePath { get; init; }
     public string? RecoveredFromRunId { get; init; }
-    public int RecoveredOrderCount { get; init; }
-    public int RecoveredPositionCount { get; init; }
+    public int? RecoveredOrderCount { get; init; }
+    public int? RecoveredPositionCount { get; init; }
     public int TradeEventCount { get; init; }
     public decimal RealizedPnl { get; init; }
     public string? PnlCurrency { get; init; }

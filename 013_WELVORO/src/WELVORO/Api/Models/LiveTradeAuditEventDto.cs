@@ -5,7 +5,7 @@ namespace WELVORO.Api.Models;
 /// </summary>
 public sealed class LiveTradeAuditEventDto
 {
-    public long EventId { get; init; }
+    public string EventId { get; init; } = string.Empty;
     public string StrategyRunId { get; init; } = string.Empty;
     public string? SessionId { get; init; }
     public string? PortfolioId { get; init; }
@@ -22,11 +22,11 @@ public sealed class LiveTradeAuditEventDto
     public decimal? TargetPrice { get; init; }
     public decimal? PnlAmount { get; init; }
     public string? PnlCurrency { get; init; }
-    public string? WelvoroOrderId { get; init; }
-    public string? WelvoroTradeId { get; init; }
+    public long? WelvoroOrderId { get; init; }
+    public long WelvoroTradeId { get; init; }
     public long? CTraderOrderId { get; init; }
     public long? CTraderPositionId { get; init; }
-    public long? CTraderTradeId { get; init; }
+    public string? CTraderTradeId { get; init; }
     public string? BrokerLabel { get; init; }
     public string? BrokerError { get; init; }
     public string? MetadataJson { get; init; }

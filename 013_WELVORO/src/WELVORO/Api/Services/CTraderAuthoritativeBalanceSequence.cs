@@ -3,13 +3,13 @@ using WELVORO.Api.Models;
 
 namespace WELVORO.Api.Services;
 
-public sealed record CTraderAuthoritativeBalanceMutation(string Symbol,
-    string TradeSide,
-    long BalanceHistoryId,
-    decimal Delta,
+public sealed record CTraderAuthoritativeBalanceMutation(string OperationId,
+    string OperationKind,
+    long BalanceVersion,
+    decimal BalanceDelta,
     decimal ResultingBalance,
-    decimal WithdrawAmount,
-    DateTime ExecutionTime,
+    decimal PreviousBalance,
+    DateTime EventTimeUtc,
     ProtoOADepositWithdraw? DepositWithdraw,
     ProtoOADeal? Deal);
 

@@ -80,7 +80,7 @@ public sealed partial class LiveTradeAuditStore
                     event_id TEXT PRIMARY KEY, operation_id TEXT NOT NULL, event_type TEXT NOT NULL, event_time_utc TEXT NOT NULL,
                     provider_id TEXT NOT NULL, environment TEXT NOT NULL, broker_account_id TEXT NOT NULL, payload_json TEXT NOT NULL,
                     created_at_utc TEXT NOT NULL);
-                """;
+                """ + RecoveryOperationsSchemaSql;
             command.ExecuteNonQuery();
         }
     }
@@ -294,7 +294,23 @@ public sealed record AuthoritativeProjectionEventRecord(
     string Environment,
     string BrokerAccountId,
     string PayloadJson,
-    DateTime CreatedAtUtc);
+    DateTime CreatedAtUtc)
+{
+    /// <summary>The operation kind, the event's type.</summary>
+    public string OperationKind => EventType;
+
+    /// <summary>The balance version the event's payload carries, 0 when it carries none.</summary>
+    public long BalanceVersion
+    {
+        get
+        {
+            using var payload = JsonDocument.Parse(PayloadJson);
+            return payload.RootElement.TryGetProperty("balanceVersion", out var version) && version.ValueKind == JsonValueKind.Number
+                ? version.GetInt64()
+                : 0;
+        }
+    }
+}
 
 /// <summary>
 /// A session's authoritative execution as the audit store keeps it until the broker's deal is
