@@ -6,7 +6,8 @@ public partial class Program
     /// <summary>
     /// The optimization and walk-forward services that compile: the optimization and walk-forward
     /// results, one folder per job under the data folder's optimization and walkforward folders,
-    /// the walk-forward leases under locks/walkforward.
+    /// the walk-forward leases under locks/walkforward; the optimization service, whose candidates
+    /// run as backtests through the engine with the backtest services' settings.
     /// </summary>
     static partial void AddOptimizationServices(IServiceCollection services, WelvoroConfiguration configuration)
     {
@@ -14,5 +15,21 @@ public partial class Program
             sp.GetRequiredService<ILogger<WalkForwardResultSerializer>>()));
         services.AddSingleton(sp => new OptimizationResultSerializer(configuration.DataFolder!,
             sp.GetRequiredService<ILogger<OptimizationResultSerializer>>()));
+        services.AddSingleton(sp => new OptimizationService(
+            configuration.DataFolder!,
+            sp.GetRequiredService<ILogger<OptimizationService>>(),
+            sp.GetRequiredService<ILoggerFactory>(),
+            sp.GetRequiredService<AlgorithmFactory>(),
+            sp.GetRequiredService<WebSocketHandler>(),
+            sp.GetRequiredService<OptimizationResultSerializer>(),
+            configuration.Backtest.SwapTimeUtc,
+            configuration,
+            sp.GetRequiredService<NativeWorkloadProtectionService>(),
+            sp.GetRequiredService<WELVORO.Core.Services.SymbolPropertiesDatabase>(),
+            sp.GetRequiredService<WELVORO.Core.Services.TradingHoursDefinitionStore>(),
+            OptimizationCpuCapacityGovernor.Shared,
+            sp.GetRequiredService<FuturesContractClientCache>(),
+            sp.GetRequiredService<BacktestFillStyleSettingsStore>(),
+            sp.GetService<IRunDataPreparation>()));
     }
 }

@@ -16,12 +16,12 @@ internal static partial class MetricScorer
         double d;
         switch (target)
         {
-            case OptimizationTarget.TotalReturn: d = summary.TotalReturnPct;          break;
+            case OptimizationTarget.TotalReturn: d = (double)summary.TotalReturnPct;          break;
             // Sharpe needs the equity curve, which a summary does not carry.
             case OptimizationTarget.SharpeRatio: throw new InvalidDataException($"{target} requires an equity curve and is not supported here.");
-            case OptimizationTarget.MaxDrawdown: d = summary.MaxDrawdownPct;          break;
-            case OptimizationTarget.ProfitFactor: d = summary.ProfitFactor;           break;
-            case OptimizationTarget.WinRate:      d = summary.WinRate;                break;
+            case OptimizationTarget.MaxDrawdown: d = (double)summary.MaxDrawdownPct;          break;
+            case OptimizationTarget.ProfitFactor: d = (double)summary.ProfitFactor;           break;
+            case OptimizationTarget.WinRate:      d = (double)summary.WinRate;                break;
             case OptimizationTarget.TimeWeightedTradeProfit: d = (double)summary.TimeWeightedTradeProfit; break;
             // Any other target scores 0 without the finiteness check or the sign flip.
             default: return 0;
@@ -43,14 +43,14 @@ internal static partial class MetricScorer
 
         double value = target switch
         {
-            OptimizationTarget.TotalReturn => result.TotalReturnPct,
-            OptimizationTarget.ProfitFactor => result.ProfitFactor,
+            OptimizationTarget.TotalReturn => (double)result.TotalReturnPct,
+            OptimizationTarget.ProfitFactor => (double)result.ProfitFactor,
             OptimizationTarget.AnnualisedProfitToMaxDrawdownRatio => ComputeAnnualisedProfitToMaxDrawdownRatio(result),
-            OptimizationTarget.MaxDrawdown => result.MaxDrawdownPct,
+            OptimizationTarget.MaxDrawdown => (double)result.MaxDrawdownPct,
             OptimizationTarget.SharpeRatio => ComputeSharpeRatio(result, weight),
             OptimizationTarget.SortinoRatio => ComputeSortinoRatio(result, weight),
             OptimizationTarget.CalmarRatio => ComputeCalmarRatio(result, weight),
-            OptimizationTarget.WinRate => result.WinRate,
+            OptimizationTarget.WinRate => (double)result.WinRate,
             OptimizationTarget.RecencyWeightedReturn => ComputeRecencyWeightedReturn(result, weight),
             OptimizationTarget.TopPositiveEquityDeltaContributionPct => ComputeTopPositiveEquityDeltaContributionPct(result),
             OptimizationTarget.MaxPositiveEquityDeltaPctOfStartingEquity => ComputeMaxPositiveEquityDeltaPctOfStartingEquity(result),

@@ -75,7 +75,7 @@ public sealed partial class AlgorithmFactory
         }
     }
 
-    private static object? ConvertParameter(object value, Type type)
+    internal static object? ConvertParameter(object value, Type type)
     {
         var text = value is JsonElement element
             ? element.ValueKind == JsonValueKind.String ? element.GetString() : element.GetRawText()

@@ -111,4 +111,8 @@ internal static class ValueConverter
     /// <summary>Each named value is set on the public settable property of that name (case-insensitive); null values and unknown names are skipped.</summary>
     public static void ApplyParameters(AlgorithmBase algorithm, IReadOnlyDictionary<string, object?>? parameters, string? _) =>
         AlgorithmFactory.ApplyParameters(algorithm, parameters);
+
+    /// <summary>A parameter value (a JSON element, text or number) as the given type, as a property set from it would hold it.</summary>
+    public static object? ConvertValue(object? value, Type type) =>
+        value is null ? null : AlgorithmFactory.ConvertParameter(value, type);
 }

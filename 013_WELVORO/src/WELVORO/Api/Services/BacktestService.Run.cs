@@ -180,26 +180,7 @@ public sealed partial class BacktestService
             var request = job.Request;
             var algorithm = CreateAlgorithm(request)
                 ?? throw new InvalidOperationException("No algorithm was resolved for '" + request.Algorithm + "'.");
-            var state = CreateRunState(job, request, algorithm);
-            var accounts = request.ExecutionAccounts!.Select(state.CreateExecutionAccount).ToList();
-            var symbols = state.InstrumentList
-                .Select(item => state.CreateSymbolConfig((item, state.CreateInstrumentSettings(item))))
-                .ToList();
-            var config = new BacktestConfig(AlgorithmDispatchMode.SequentialOnBar)
-            {
-                StartDate = request.StartDate,
-                EndDate = request.EndDate,
-                PrimaryInstrumentId = request.PrimaryInstrumentId ?? request.Instruments[0].Id,
-                ExecutionAccounts = accounts.Select(pair => pair.Config).ToList(),
-                Symbols = symbols,
-                PortfolioReportingCurrency = string.IsNullOrEmpty(request.PortfolioReportingCurrency) ? "USD" : request.PortfolioReportingCurrency,
-                WarmupDays = request.WarmupDays,
-                SwapTimeUtc = _swapTimeUtc,
-                FillMarketOrdersOnBarClose = request.FillMarketOrdersOnBarClose,
-                MaxDrawdownStopPct = request.MaxDrawdownStopPct,
-                MaxDrawdownFromStartPct = request.MaxDrawdownFromStartPct,
-                IndicatorHistoryDepth = AlgorithmMetadata.ResolveIndicatorHistoryDepth(algorithm, _logger)
-            };
+            var config = BuildEngineConfig(job, algorithm);
 
             loader = _connectedDataLoaderFactory(request);
             _activeLoaders[loader] = 0;
@@ -228,6 +209,48 @@ public sealed partial class BacktestService
                 await RemoveLoaderAsync(loader).ConfigureAwait(false);
             ReleaseRun(cancellation);
         }
+    }
+
+    /// <summary>The engine settings of a job's run: its accounts, instruments, period and limits, and the algorithm's indicator depth.</summary>
+    private BacktestConfig BuildEngineConfig(BacktestJob job, AlgorithmBase algorithm)
+    {
+        var request = job.Request;
+        var state = CreateRunState(job, request, algorithm);
+        var accounts = request.ExecutionAccounts!.Select(state.CreateExecutionAccount).ToList();
+        var symbols = state.InstrumentList
+            .Select(item => state.CreateSymbolConfig((item, state.CreateInstrumentSettings(item))))
+            .ToList();
+        return new BacktestConfig(AlgorithmDispatchMode.SequentialOnBar)
+        {
+            StartDate = request.StartDate,
+            EndDate = request.EndDate,
+            PrimaryInstrumentId = request.PrimaryInstrumentId ?? request.Instruments[0].Id,
+            ExecutionAccounts = accounts.Select(pair => pair.Config).ToList(),
+            Symbols = symbols,
+            PortfolioReportingCurrency = string.IsNullOrEmpty(request.PortfolioReportingCurrency) ? "USD" : request.PortfolioReportingCurrency,
+            WarmupDays = request.WarmupDays,
+            SwapTimeUtc = _swapTimeUtc,
+            FillMarketOrdersOnBarClose = request.FillMarketOrdersOnBarClose,
+            MaxDrawdownStopPct = request.MaxDrawdownStopPct,
+            MaxDrawdownFromStartPct = request.MaxDrawdownFromStartPct,
+            IndicatorHistoryDepth = AlgorithmMetadata.ResolveIndicatorHistoryDepth(algorithm, _logger)
+        };
+    }
+
+    /// <summary>
+    /// The engine settings of a run that no job of this service holds (an optimization's candidate):
+    /// the same conversion over the data folder, by a service that holds only the settings it reads.
+    /// </summary>
+    internal static BacktestConfig BuildEngineConfig(string dataFolder, BacktestRequest request, AlgorithmBase algorithm, TimeSpan swapTimeUtc, ILoggerFactory loggerFactory) =>
+        new BacktestService(dataFolder, loggerFactory, swapTimeUtc).BuildEngineConfig(new BacktestJob(Guid.NewGuid().ToString("N"), request), algorithm);
+
+    /// <summary>A service for the engine conversion alone: it starts no cleanup loop and runs no job.</summary>
+    private BacktestService(string serverId, ILoggerFactory loggerFactory, TimeSpan swapTimeUtc)
+    {
+        _serverId = serverId;
+        _loggerFactory = loggerFactory;
+        _logger = loggerFactory.CreateLogger<BacktestService>();
+        _swapTimeUtc = swapTimeUtc;
     }
 
     /// <summary>The per-run state that turns the request's accounts and instruments into engine settings.</summary>

@@ -176,6 +176,8 @@ public sealed partial class OptimizationEngine
 
     internal TimeSpan RunTimeout => runTimeout;
 
+    internal ILoggerFactory LoggerFactory => loggerFactory;
+
     private static double BestScore(IEnumerable<OptimizationBacktestResult> results) =>
         results.Where(result => result.Success && result.TargetMetricValue is { } metric && double.IsFinite(metric))
             .Select(result => result.TargetMetricValue!.Value)

@@ -386,11 +386,11 @@ public sealed partial class OptimizationService : IDisposable, IAsyncDisposable
 
         var selectedBars = new List<Bar>();
         var symbol = source[0].Symbol;
-        // FX symbols with an unknown asset class bucket on the New York equity calendar, and
-        // everything else buckets on UTC.
+        // FX symbols with an asset class the enum does not name bucket on the New York equity
+        // calendar, and everything else buckets on UTC.
         var alignment = symbol is not null
                         && symbol.Market == Market.Forex
-                        && symbol.AssetClass == AssetClass.Unknown
+                        && !Enum.IsDefined(symbol.AssetClass)
             ? BarPeriodAlignment.NewYorkEquityCalendar
             : BarPeriodAlignment.Utc;
         var consolidator = new BarConsolidator(chartTimeframe, alignment);
