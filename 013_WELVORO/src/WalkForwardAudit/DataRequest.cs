@@ -3,7 +3,7 @@ namespace WalkForwardAudit;
 /// <summary>
 /// Describes one data request: its items, dates, bar count, source and status.
 /// </summary>
-internal sealed record DataRequest(
+internal sealed partial record DataRequest(
     string Name,
     bool IsRequired,
     IReadOnlyList<DataItem> Items,

@@ -61,3 +61,30 @@ internal static partial class BrokerConnectionFactory
     return configuration;
   }
 }
+
+internal static partial class BrokerConnectionFactory
+{
+  /// <summary>
+  /// The configured Alpaca settings as a copy for the stock or crypto venue, with the key pair that
+  /// the credential service, the explicit keys or the configuration give for the environment.
+  /// </summary>
+  internal static AlpacaApiConfiguration A(
+    WelvoroConfiguration configuration,
+    IBrokerCredentialService? credentials,
+    bool crypto,
+    bool isDemo,
+    string? apiKey,
+    string? apiSecret)
+  {
+    var alpaca = (configuration.Alpaca ?? new AlpacaApiConfiguration())
+      .ForVenue(crypto ? TradingVenueIds.AlpacaCrypto : TradingVenueIds.Alpaca);
+    var pair = ResolveCredentialPair(alpaca, credentials, isDemo, alpaca.ResolveTradingBaseUrl(isDemo), apiKey, apiSecret);
+    if (pair is not null)
+    {
+      alpaca.ApiKey = pair.ApiKey;
+      alpaca.ApiSecret = pair.ApiSecret;
+    }
+
+    return alpaca;
+  }
+}

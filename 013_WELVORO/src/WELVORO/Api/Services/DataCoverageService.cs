@@ -16,6 +16,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using Validation;
 using WalkForwardAudit;
+using ListWrappers = App.Collections;
 
 namespace WELVORO.Api.Services;
 
@@ -164,7 +165,7 @@ public sealed partial class DataCoverageService
 
         // Massive tick bars stored as an archive directory are measured from daily archive files
         // instead of an AMMB header.
-        if (feed == Resources.ProviderCatalog.Ff() && timeframe.IsTick && !quotes && ArchiveRecords.A(path))
+        if (feed == Resources.ProviderCatalog.Ff() && timeframe.IsTick && !quotes && ArchiveRecords.IsArchive(path))
             return A(path, symbol, request, cancellationToken, null, false, null);
 
         // Quotes take precedence over the timeframe, and ticks are tested before seconds. Any
@@ -250,7 +251,7 @@ public sealed partial class DataCoverageService
         // Massive intraday or tick stock files are walked by exchange-local dates. Every other
         // case uses the UTC date of the request bounds.
         bool useLocalDates = feed == Resources.ProviderCatalog.Ff()
-            && symbol.AssetClass == AssetClass.Stock
+            && symbol.AssetClass == AssetClass.Equity
             && !quotes
             && (timeframe.IsIntraday || timeframe.IsTick);
         DateOnly firstDay = DateOnly.FromDateTime(
@@ -641,7 +642,7 @@ public sealed partial class DataCoverageService
 
                 using AlpacaDataService alpaca = new(alpacaConfiguration, _dataRoot, null, null);
                 identity = query.Resolution == Resources.ProviderCatalog.Qp()
-                    ? alpaca.GetHistoryCoverageIdentity(symbol.Ticker, AlpacaDownloadResolution.Quotes)
+                    ? alpaca.GetHistoryCoverageIdentity(symbol.Ticker, AlpacaDownloadResolution.QuoteTick)
                     : alpaca.GetHistoryCoverageIdentity(symbol.Ticker, query.Timeframe);
             }
             else if (_configuration is not null && query.Feed == Resources.ProviderCatalog.Ff())
@@ -780,7 +781,7 @@ public sealed partial class DataCoverageService
             return static _ => true;
         }
 
-        if (symbol.AssetClass == AssetClass.Stock && _actionCalendarService is not null)
+        if (symbol.AssetClass == AssetClass.Equity && _actionCalendarService is not null)
         {
             try
             {
@@ -797,10 +798,10 @@ public sealed partial class DataCoverageService
                     HashSet<DateOnly> tradingDays = [];
                     if (from <= to)
                     {
-                        foreach (TradingCalendarDayResponse day in _actionCalendarService
+                        foreach (TradingCalendarDayDto day in _actionCalendarService
                                      .GetRange(from, to, Resources.ProviderCatalog.qg(), false).Days)
                         {
-                            if (day.IsTradingDay)
+                            if (day.IsBusinessDay)
                                 tradingDays.Add(day.Date);
                         }
                     }

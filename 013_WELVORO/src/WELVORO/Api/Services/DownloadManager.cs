@@ -5,11 +5,11 @@ using Microsoft.Extensions.Options;
 namespace WELVORO.Api.Services;
 
 public sealed record DataCoverageQuery(
-    string Provider,
-    string Symbol,
-    IReadOnlyList<string>? Dataset,
-    string Type,
-    Timeframe Resolution);
+    string Feed,
+    string? Account,
+    IReadOnlyList<string>? Symbols,
+    string Resolution,
+    Timeframe Timeframe);
 
 public sealed partial class DownloadOriginalRequestStore
 {

@@ -55,6 +55,19 @@ public sealed partial class TradingCalendarService
         return new TradingCalendarRangeResponse(normalized, startDate, endDate, days);
     }
 
+    /// <summary>
+    /// Whether a generated calendar of the market is stored, and the dates it covers; a market
+    /// without one, or whose file holds no sessions, is not ready.
+    /// </summary>
+    public TradingCalendarStatusResponse GetStatus(string market)
+    {
+        var normalized = (market ?? string.Empty).Trim().ToUpperInvariant();
+        var generated = ReadAutomatedCalendarFile(normalized);
+        return generated is null || generated.Sessions.Count == 0
+            ? new TradingCalendarStatusResponse(normalized, false, null, null)
+            : new TradingCalendarStatusResponse(normalized, true, generated.CoverageStart, generated.CoverageEnd);
+    }
+
     private TradingCalendarAutomatedCalendarFile? ReadAutomatedCalendarFile(string market)
     {
         var path = Path.Combine(_automatedCalendarDirectory, market + ".json");

@@ -10,7 +10,14 @@ namespace WELVORO.Api.Services;
 public static class ArchiveLocator
 {
     /// <summary>Size, last write and span of the files under a folder.</summary>
-    public sealed record DirectorySummary(long Bytes, DateTime LastWriteUtc, long? Records, DateTime? FirstUtc, DateTime? LastUtc);
+    public sealed record DirectorySummary(long Bytes, DateTime LastWriteUtc, long? Records, DateTime? FirstUtc, DateTime? LastUtc)
+    {
+        /// <summary>The dated days under the folder, oldest first, with the files each holds.</summary>
+        public IReadOnlyList<DaySummary> Days { get; init; } = [];
+    }
+
+    /// <summary>One archived day: its UTC start and the files recorded for it.</summary>
+    public sealed record DaySummary(DateTime StartUtc, long Records);
 
     public static string BuildFilePath(string root, string ticker) =>
         Path.Combine(root, ProviderCatalog.PrimaryAssetClass(), ProviderCatalog.PrimaryProvider(), ProviderCatalog.ProviderDataFolder(), ticker);
@@ -31,6 +38,7 @@ public static class ArchiveLocator
         long bytes = 0, records = 0;
         DateTime lastWrite = DateTime.MinValue;
         DateTime? first = null, last = null;
+        SortedDictionary<DateTime, long> days = [];
         foreach (var file in new DirectoryInfo(path).EnumerateFiles(pattern, SearchOption.AllDirectories))
         {
             var day = DayOf(Path.GetRelativePath(path, file.FullName));
@@ -42,13 +50,17 @@ public static class ArchiveLocator
                 lastWrite = file.LastWriteTimeUtc;
             if (day is { } start)
             {
+                days[start] = days.GetValueOrDefault(start) + 1;
                 if (first is null || start < first) first = start;
                 if (last is null || start.AddDays(1) > last) last = start.AddDays(1);
             }
         }
         if (records == 0)
             return null;
-        return new DirectorySummary(bytes, lastWrite, records, first < fromUtc ? fromUtc : first, last > toUtc ? toUtc : last);
+        return new DirectorySummary(bytes, lastWrite, records, first < fromUtc ? fromUtc : first, last > toUtc ? toUtc : last)
+        {
+            Days = days.Select(static day => new DaySummary(day.Key, day.Value)).ToList()
+        };
     }
 
     private static DateTime? DayOf(string relativePath)
