@@ -60,4 +60,21 @@ internal static partial class BrokerConnectionFactory
 
     return configuration;
   }
+
+  /// <summary>
+  /// The Alpaca settings for the stock or crypto venue, with the key pair the explicit keys, the
+  /// credential vault or the configuration give, as the connection endpoints build them.
+  /// </summary>
+  internal static AlpacaApiConfiguration ResolveAlpacaConfiguration(
+    WelvoroConfiguration configuration,
+    IBrokerCredentialService? credentials,
+    bool useCrypto,
+    bool isDemo,
+    string? apiKey,
+    string? apiSecret)
+    => WELVORO.Api.Endpoints.AlpacaDataEndpoints.BuildAlpacaApiConfiguration(
+      configuration,
+      new WELVORO.Api.Models.AlpacaConnectionApiRequest { IsDemo = isDemo, ApiKey = apiKey, ApiSecret = apiSecret },
+      useCrypto,
+      credentials);
 }

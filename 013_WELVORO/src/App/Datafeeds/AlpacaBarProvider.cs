@@ -6,6 +6,7 @@ using WELVORO.Core.Security;
 using App.Conversion;
 using Microsoft.Extensions.Logging;
 using WalkForwardAudit;
+using WelvoroFeedIds = WELVORO.Core.LiveBroker.TradingVenueIds;
 
 namespace App.Datafeeds;
 
@@ -62,7 +63,7 @@ internal sealed partial class AlpacaBarProvider(Func<WelvoroConfiguration> getCo
         // Same credential checks as LoadBars, but failure throws with the same message.
         if (!TryCreateHistoryConfig(instrument, out var configuration, out var error))
             throw new InvalidOperationException(error);
-        using var service = new AlpacaDataService(configuration!, getConfig().DataFolder, logger: null);
+        using var service = new AlpacaDataService(configuration!, getConfig().DataFolder, loggerFactory: null);
         var result = await service.DownloadAsync(new AlpacaDownloadRequest
         {
             AssetClass = instrument.FeedId == WelvoroFeedIds.AlpacaCrypto ? AssetClass.Crypto : AssetClass.Equity,

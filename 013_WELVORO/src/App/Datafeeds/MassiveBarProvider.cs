@@ -2,6 +2,7 @@ using WELVORO.Core.Configuration;
 using WELVORO.Core.Models;
 using WELVORO.Massive;
 using Validation;
+using WELVORO.Api.Services;
 using WalkForwardAudit;
 
 namespace App.Datafeeds;
@@ -41,7 +42,7 @@ internal sealed class MassiveBarProvider(Func<WelvoroConfiguration> getConfig, F
             // accept the shared archive path under the data folder; anything else is unsupported.
             return PathHelper.PathsEqual(archivePath, instrument.Path)
                 ? DataSourceResult.Ready
-                : resolution.IsTick && PathHelper.PathsEqual(ArchiveRecords.ArchivePath(getConfig().DataFolder, instrument.Symbol.Ticker), instrument.Path)
+                : resolution.IsTick && PathHelper.PathsEqual(ArchiveRecords.BuildDirectoryPath(getConfig().DataFolder, instrument.Symbol.Ticker), instrument.Path)
                     ? DataSourceResult.Ready
                     : DataSourceResult.Unsupported($"Massive.com cannot yet download this HMAX archive for {instrument.Symbol.Ticker}.");
         }
@@ -61,7 +62,7 @@ internal sealed class MassiveBarProvider(Func<WelvoroConfiguration> getConfig, F
         var result = await service.DownloadAsync(new MassiveDownloadRequest
         {
             Symbols = [instrument.Symbol.Ticker],
-            Resolution = resolution,
+            Resolution = MassiveDataService.ToDownloadResolution(resolution),
             FromDate = fromUtc,
             ToDate = toUtc,
             ResumeIfPossible = true,

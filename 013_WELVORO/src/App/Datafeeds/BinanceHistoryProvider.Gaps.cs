@@ -1,0 +1,17 @@
+using WELVORO.Core.Configuration;
+using WalkForwardAudit;
+
+namespace App.Datafeeds;
+
+internal sealed partial class BinanceHistoryProvider
+{
+    /// <summary>
+    /// The configured Binance settings; the request's account id must name a profile (demo, paper
+    /// or live), else ArgumentException.
+    /// </summary>
+    private BinanceApiConfiguration ResolveConfiguration(HistoryRequest request)
+    {
+        BinanceApiConfiguration.NormalizeProfile(request.AccountId);
+        return _configurationAccessor().Binance ?? throw new InvalidOperationException("Binance is not configured.");
+    }
+}
