@@ -55,6 +55,9 @@ public sealed record BacktestRequest(
     BacktestHistoricalQuoteExecutionRequest HistoricalQuoteExecution = null,
     BacktestTerminalPositionHandlingRequest TerminalPositionHandling = null)
 {
+    /// <summary>The plug-in payload hash each required plug-in must have on the worker that runs this request.</summary>
+    public Dictionary<string, string>? RequiredPluginRuntimePayloadHashes { get; init; }
+
     /// <summary>
     /// The constructor checks the list for null; with-expressions replace it (the declared and
     /// index-universe instruments). An empty list still passes.

@@ -12,6 +12,9 @@ public sealed record OptimizationRequest
     /// <summary>Algorithm identifier.</summary>
     public string Algorithm { get; init; } = string.Empty;
 
+    /// <summary>The plug-in payload hash each required plug-in must have on the worker that runs this request.</summary>
+    public Dictionary<string, string>? RequiredPluginRuntimePayloadHashes { get; init; }
+
     /// <summary>Algorithm folder name. Optional override when calling directly.</summary>
     public string? Folder { get; init; }
 

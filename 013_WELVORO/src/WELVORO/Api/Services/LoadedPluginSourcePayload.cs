@@ -12,4 +12,5 @@ public sealed record LoadedPluginSourcePayload
     public IReadOnlyList<LoadedPluginSourceFile> Files { get; init; } = [];
     public string Code => Content;
     public string Path => SourcePath;
+    public string RuntimePayloadHash => Hash;
 }

@@ -3,7 +3,6 @@ using System.Text.Json;
 using App.Conversion;
 using WELVORO.Api.Models;
 using WELVORO.Core.Concurrency;
-using WELVORO.Optimization.Core;
 using Microsoft.Extensions.Logging;
 using WalkForwardAudit;
 

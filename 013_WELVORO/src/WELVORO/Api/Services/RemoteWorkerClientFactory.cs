@@ -23,6 +23,9 @@ public sealed partial class RemoteWorkerClientFactory(WelvoroConfiguration confi
     public RemoteWorkerClient? CreateClientForSafetyOrCleanup(string workerName, bool enableRetries = false) =>
         Find(workerName) is { } worker ? Create(worker) : null;
 
+    /// <summary>The configured worker of that name, enabled or not; null when none is configured.</summary>
+    public RemoteWorkerConfiguration? GetWorkerConfig(string workerName) => Find(workerName);
+
     private RemoteWorkerConfiguration? Find(string workerName) =>
         string.IsNullOrWhiteSpace(workerName)
             ? null
