@@ -589,7 +589,7 @@ public static class BinaryBarReader
     {
         public TimeSpan Duration => NextUtc - PreviousUtc;
     }
-    public enum TimestampGapKind { Leading, Internal, Trailing, EmptyWindow }
+    public enum TimestampGapKind { Leading, Internal, Trailing, EmptyWindow, MissingFile }
 
     /// <summary>
     /// The duration must be strictly greater than MinGap. With maxGap of one minute, records

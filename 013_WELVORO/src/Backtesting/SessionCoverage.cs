@@ -42,7 +42,7 @@ internal static partial class SessionCoverage
             from = CmeGlobexSession.GetSessionStartUtc(CmeGlobexSession.GetTradingDate(from));
         }
 
-        state.Stored = MarketDataCoverage.Read(dataPath, CoverageKey(category, symbol, state.Timeframe, Localization.Messages.WY()), state.Now);
+        state.Stored = StoredSpan(MarketDataCoverage.Read(dataPath, CoverageKey(category, symbol, state.Timeframe, Localization.Messages.WY()), state.Now));
         state.Calendar = FuturesChartSessionCalendars.ForSymbol(symbol, DateOnly.FromDateTime(state.Now));
         state.Ranges = [];
 

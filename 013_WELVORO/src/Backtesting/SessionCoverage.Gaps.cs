@@ -1,0 +1,74 @@
+using System.Collections.Concurrent;
+using WELVORO.Api.Services;
+using WELVORO.Core.Futures;
+using WELVORO.Core.Models;
+using WELVORO.Data.Loading;
+
+namespace Backtesting;
+
+/// <summary>
+/// The coverage scan's settings, its coverage identity, the trading-day test and the gap handler.
+/// </summary>
+internal static partial class SessionCoverage
+{
+    static SessionCoverage()
+    {
+        LoadTimeout = TimeSpan.FromSeconds(30);
+        GapThreshold = TimeSpan.FromMinutes(5);
+        Gates = new ConcurrentDictionary<string, SemaphoreSlim>(StringComparer.Ordinal);
+    }
+
+    /// <summary>The coverage identity of a feed's symbol at a timeframe; the feed id is the provider.</summary>
+    private static MarketDataCoverageIdentity CoverageKey(string category, string symbol, Timeframe timeframe, string dataKind) =>
+        new(category, string.Empty, category, symbol.ToUpperInvariant(), dataKind, timeframe.ToString());
+
+    /// <summary>The span the stored receipts confirm, from the first start to the last end; null when none.</summary>
+    private static (DateTime From, DateTime To)? StoredSpan(IReadOnlyList<MarketDataCoverageReceipt> receipts) =>
+        receipts.Count == 0 ? null : (receipts.Min(static r => r.FromUtc), receipts.Max(static r => r.ToUtc));
+
+    /// <summary>Whether any date from first to last (inclusive) passes the test.</summary>
+    private static bool AnyTradingDay(DateOnly first, DateOnly last, Func<DateOnly, bool> isTradingDay)
+    {
+        for (var date = first; date <= last; date = date.AddDays(1))
+        {
+            if (isTradingDay(date))
+                return true;
+        }
+
+        return false;
+    }
+
+    private sealed partial class CoverageState
+    {
+        /// <summary>
+        /// Keeps a gap that the stored coverage does not confirm and in which the symbol's sessions
+        /// expect at least one bar; returns true so the scan goes on to the next gap.
+        /// </summary>
+        internal bool HandleGap(BinaryBarReader.TimestampGap gap)
+        {
+            var from = gap.PreviousUtc;
+            var to = gap.NextUtc;
+            if (to <= from)
+                return true;
+            if (Stored is { } stored && from >= stored.From && to <= stored.To)
+                return true;
+            if (Timeframe != Timeframe.Daily && !ExpectsBar(from, to))
+                return true;
+
+            Ranges.Add((from, to));
+            return true;
+        }
+
+        private bool ExpectsBar(DateTime from, DateTime to)
+        {
+            var minute = new DateTime(from.Ticks - (from.Ticks % TimeSpan.TicksPerMinute), DateTimeKind.Utc).AddMinutes(1);
+            for (; minute < to && minute < Now; minute = minute.AddMinutes(1))
+            {
+                if (Calendar.ShouldHaveCompletedMinuteBar(minute))
+                    return true;
+            }
+
+            return false;
+        }
+    }
+}
