@@ -5,7 +5,7 @@ using WELVORO.Core.Services;
 
 public partial class Program
 {
-    /// <summary>The backtest services: the algorithm factory over the plug-in loader's catalog, and BacktestService as Program.4's BuildBacktestService builds it.</summary>
+    /// <summary>The backtest services: the algorithm factory over the plug-in loader's catalog, the run's data preparation, and BacktestService as Program.4's BuildBacktestService builds it.</summary>
     static partial void AddBacktestServices(IServiceCollection services)
     {
         services.AddSingleton<AlgorithmFactory>();
@@ -20,6 +20,26 @@ public partial class Program
             sp.GetService<WELVORO.Core.LiveBroker.ILiveBrokerClientFactory>()!,
             sp.GetRequiredService<WelvoroConfiguration>(),
             sp.GetRequiredService<ILogger<FuturesContractClientCache>>()));
+        // The run's data preparation: coverage through the data-capacity service, downloads through
+        // the history sources that fetch bars (Alpaca, Massive) and Binance's readiness check.
+        services.TryAddSingleton<IRunDataPreparation>(sp =>
+        {
+            var configuration = sp.GetRequiredService<WelvoroConfiguration>();
+            var loggerFactory = sp.GetRequiredService<ILoggerFactory>();
+            var coverage = sp.GetService<DataCoverageService>() ?? new DataCoverageService(DataFolderOf(sp), configuration,
+                sp.GetService<WELVORO.Core.Security.IBrokerCredentialService>(), null, null, sp.GetService<ILogger<DataCoverageService>>());
+            return new RunDataPreparationService(
+                DataFolderOf(sp),
+                [
+                    new App.Datafeeds.AlpacaBarProvider(() => configuration, () => sp.GetRequiredService<WELVORO.Core.Security.IBrokerCredentialService>(), loggerFactory),
+                    new App.Datafeeds.MassiveBarProvider(() => configuration, () => sp.GetService<WELVORO.Massive.MassiveDataService>()),
+                    new App.Datafeeds.BinanceHistoryProvider(() => configuration, loggerFactory),
+                ],
+                new App.Datafeeds.DataCoverageHandler(coverage),
+                InstrumentClientFactory.Create(configuration, sp.GetRequiredService<FuturesContractClientCache>()),
+                sp.GetRequiredService<SymbolPropertiesDatabase>(),
+                sp.GetRequiredService<ILogger<RunDataPreparationService>>());
+        });
         services.AddSingleton(sp =>
         {
             var configuration = sp.GetRequiredService<WelvoroConfiguration>();
@@ -41,7 +61,7 @@ public partial class Program
                 sp.GetRequiredService<FuturesContractClientCache>(),
                 sp.GetRequiredService<BacktestFillStyleSettingsStore>(),
                 () => sp.GetRequiredService<WELVORO.Alpaca.AlpacaDataService>(),
-                sp.GetService<IRunDataPreparation>()!,
+                sp.GetRequiredService<IRunDataPreparation>(),
                 () => sp.GetRequiredService<WELVORO.Massive.MassiveDataService>());
         });
     }

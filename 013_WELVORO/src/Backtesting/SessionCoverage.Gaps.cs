@@ -3,11 +3,13 @@ using WELVORO.Api.Services;
 using WELVORO.Core.Futures;
 using WELVORO.Core.Models;
 using WELVORO.Data.Loading;
+using WalkForwardAudit;
 
 namespace Backtesting;
 
 /// <summary>
-/// The coverage scan's settings, its coverage identity, the trading-day test and the gap handler.
+/// The coverage scan's settings, its coverage identity, the trading-day test and the gap handler,
+/// and the evidence an account's venue gave that a missing range holds no data.
 /// </summary>
 internal static partial class SessionCoverage
 {
@@ -36,6 +38,48 @@ internal static partial class SessionCoverage
         }
 
         return false;
+    }
+
+    private static readonly ConcurrentDictionary<string, List<(DateTime From, DateTime To)>> Evidence = new(StringComparer.Ordinal);
+
+    private static string EvidenceKey(string feedId, string symbol, Timeframe timeframe, string account) =>
+        string.Join('|', feedId, symbol.ToUpperInvariant(), timeframe.ToString(), account);
+
+    /// <summary>Records that the account's venue was asked for the range and sent no bars.</summary>
+    internal static void RecordEvidence(string feedId, string symbol, Timeframe timeframe, string account, DateTime fromUtc, DateTime toUtc)
+    {
+        var ranges = Evidence.GetOrAdd(EvidenceKey(feedId, symbol, timeframe, account), static _ => []);
+        lock (ranges)
+            ranges.Add((fromUtc, toUtc));
+    }
+
+    /// <summary>The ranges the account's venue has answered empty for the symbol and timeframe.</summary>
+    internal static IReadOnlyList<(DateTime From, DateTime To)> LoadEvidenceRanges(string feedId, string symbol, Timeframe timeframe, string account)
+    {
+        if (!Evidence.TryGetValue(EvidenceKey(feedId, symbol, timeframe, account), out var ranges))
+            return [];
+        lock (ranges)
+            return ranges.ToArray();
+    }
+
+    /// <summary>The parts of a missing range, within the request's window, that no evidence range covers.</summary>
+    internal static IEnumerable<(DateTime StartUtc, DateTime EndUtc)> IntersectEvidence(
+        string root,
+        CoverageRequest request,
+        (DateTime StartUtc, DateTime EndUtc) range,
+        IReadOnlyList<(DateTime From, DateTime To)> evidence)
+    {
+        var start = range.StartUtc < request.FromUtc ? request.FromUtc : range.StartUtc;
+        foreach (var (from, to) in evidence.Where(e => e.To > range.StartUtc && e.From < range.EndUtc).OrderBy(static e => e.From))
+        {
+            if (from > start)
+                yield return (start, from);
+            if (to > start)
+                start = to;
+        }
+
+        if (start < range.EndUtc)
+            yield return (start, range.EndUtc);
     }
 
     private sealed partial class CoverageState

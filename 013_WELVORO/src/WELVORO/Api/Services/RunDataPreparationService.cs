@@ -9,6 +9,7 @@ using WELVORO.Data;
 using WELVORO.Optimization;
 using WELVORO.Platform;
 using WELVORO.Simulation;
+using App.Datafeeds;
 using Backtesting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
