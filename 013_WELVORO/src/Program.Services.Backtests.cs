@@ -21,11 +21,12 @@ public partial class Program
             sp.GetRequiredService<WelvoroConfiguration>(),
             sp.GetRequiredService<ILogger<FuturesContractClientCache>>()));
         // The run's data preparation: coverage through the data-capacity service, downloads through
-        // the history sources that fetch bars (Alpaca, Massive) and Binance's readiness check.
+        // the history sources that fetch bars (Alpaca, Massive) and the readiness checks of Binance and its local bar files.
         services.TryAddSingleton<IRunDataPreparation>(sp =>
         {
             var configuration = sp.GetRequiredService<WelvoroConfiguration>();
             var loggerFactory = sp.GetRequiredService<ILoggerFactory>();
+            var instruments = InstrumentClientFactory.Create(configuration, sp.GetRequiredService<FuturesContractClientCache>());
             var coverage = sp.GetService<DataCoverageService>() ?? new DataCoverageService(DataFolderOf(sp), configuration,
                 sp.GetService<WELVORO.Core.Security.IBrokerCredentialService>(), null, null, sp.GetService<ILogger<DataCoverageService>>());
             return new RunDataPreparationService(
@@ -34,9 +35,10 @@ public partial class Program
                     new App.Datafeeds.AlpacaBarProvider(() => configuration, () => sp.GetRequiredService<WELVORO.Core.Security.IBrokerCredentialService>(), loggerFactory),
                     new App.Datafeeds.MassiveBarProvider(() => configuration, () => sp.GetService<WELVORO.Massive.MassiveDataService>()),
                     new App.Datafeeds.BinanceHistoryProvider(() => configuration, loggerFactory),
+                    new App.Datafeeds.BinaryBarResolver(() => configuration, instruments),
                 ],
                 new App.Datafeeds.DataCoverageHandler(coverage),
-                InstrumentClientFactory.Create(configuration, sp.GetRequiredService<FuturesContractClientCache>()),
+                instruments,
                 sp.GetRequiredService<SymbolPropertiesDatabase>(),
                 sp.GetRequiredService<ILogger<RunDataPreparationService>>());
         });

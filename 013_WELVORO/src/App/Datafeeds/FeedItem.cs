@@ -15,6 +15,7 @@ internal abstract class FeedItem
     {
         AlpacaBarProvider => string.Equals(feedId, TradingVenueIds.AlpacaCrypto, StringComparison.OrdinalIgnoreCase) ? "Alpaca Crypto" : "Alpaca",
         BinanceHistoryProvider => "Binance",
+        BinaryBarResolver => string.Equals(feedId, FeedIds.BinanceFutures, StringComparison.OrdinalIgnoreCase) ? "Binance Futures" : "Binance",
         MassiveBarProvider => "Massive.com",
         _ => feedId ?? GetType().Name,
     };
@@ -24,6 +25,7 @@ internal abstract class FeedItem
     {
         AlpacaBarProvider alpaca => alpaca.LoadBars(request),
         BinanceHistoryProvider binance => binance.ResolveSource(request),
+        BinaryBarResolver binary => binary.ResolveBarFileStatus(request),
         MassiveBarProvider massive => massive.LoadHistory(request),
         _ => DataSourceResult.Indeterminate(GetName(request.FeedId) + " does not serve " + request.FeedId + "."),
     };

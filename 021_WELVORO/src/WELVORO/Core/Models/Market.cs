@@ -33,5 +33,6 @@ public enum Market
     Manual,
     CryptoIbHistorical,
     Tradovate,
-    NinjaTrader
+    NinjaTrader,
+    BinanceFutures
 }
