@@ -216,7 +216,7 @@ public sealed partial class LiveTradingService : AccountFigures.IAccountFiguresT
         try
         {
             // At most 200 ids are returned.
-            var ids = TradeAuditStore.GetSessionIdsForStrategyKey(live.StrategyKey, sessionId, maxRows: 200);
+            var ids = TradeAuditStore.GetSessionIdsForStrategyKey(live.StrategyKey, sessionId, limit: 200);
             accountLabels[sessionId] = (live.StrategyKey, ids);
             return ids;
         }
@@ -369,7 +369,7 @@ public sealed partial class LiveTradingService : AccountFigures.IAccountFiguresT
         var positions = session.Engine.Positions;
         // Outside hedged accounting, the request is rejected only when both the engine's net
         // position for the symbol is flat and no live position carries the session's symbol.
-        if (GetAccountingMode(session) != PositionAccountingMode.Hedged
+        if (GetAccountingMode(session) != PositionAccountingMode.Hedging
             && positions.GetPosition(GetEngineSymbol(session)).IsFlat
             && !session.LivePositions.Values.Any(position =>
                 string.Equals(position.Symbol, session.Request.Symbol, StringComparison.OrdinalIgnoreCase)))

@@ -10,7 +10,6 @@ using WELVORO.InteractiveBrokers;
 using WELVORO.Simulation;
 using Google.Protobuf;
 using OpenAPI.Net;
-using GatewayStatus = WELVORO.CTrader.Protocol.ConnectionStatus;
 using TextResources = Localization.Messages;
 
 namespace WELVORO.Api.Services;

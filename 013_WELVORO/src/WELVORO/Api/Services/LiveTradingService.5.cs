@@ -15,8 +15,6 @@ using System.Text.Json;
 using System.Threading;
 using Microsoft.Extensions.Logging;
 using OpenApiMessages = global::OpenAPI.Net;
-using ServiceRunMode = WELVORO.Execution.RunMode;
-using ServiceRunStatus = WELVORO.Execution.RunStatus;
 
 namespace WELVORO.Api.Services;
 

@@ -123,23 +123,4 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             return snapshot.Connection.LastReconcileStartedAtUtc <= snapshot.StartedAtUtc;
         }
     }
-
-    private (string Key, bool IsLive, string BrokerId, string AccountId, long NumericAccountId, string AccountCode)? BuildAccountKey(LiveSessionEntry session)
-    {
-        // Any failure except OutOfMemoryException is logged and yields no key.
-        try
-        {
-            var options = GetVenueOptions(session);
-            var providerId = TradingVenueIds.Normalize(string.IsNullOrWhiteSpace(options.ProviderId) ? session.Request.BrokerId : options.ProviderId);
-            var accountId = options.GetAccountIdentifier();
-            if (string.IsNullOrWhiteSpace(accountId)) return null;
-            var isLive = !IsDemoSession(session);
-            return (LiveAccountKey.Build(providerId, !isLive, accountId), isLive, providerId, accountId, options.AccountId, options.AccountCode);
-        }
-        catch (Exception ex) when (ex is not OutOfMemoryException)
-        {
-            Logger.LogDebug(ex, Messages.ErrorText.dVG(), session.Id);
-            return null;
-        }
-    }
 }

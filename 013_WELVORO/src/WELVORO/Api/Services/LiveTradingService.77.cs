@@ -87,55 +87,6 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         return normalized;
     }
 
-    private static string BuildCacheKey(LiveVenueConnectionOptions venueOptions)
-    {
-        string?[] parts =
-        [
-            venueOptions.ProviderId,
-            venueOptions.AccountId.ToString(CultureInfo.InvariantCulture),
-            venueOptions.AccountCode,
-            venueOptions.IsDemo.ToString(),
-            venueOptions.ProfileId,
-            venueOptions.CredentialCacheAccountId?.ToString(CultureInfo.InvariantCulture),
-            venueOptions.ClientId,
-            venueOptions.BaseUrl,
-            venueOptions.WebSocketUrl,
-            venueOptions.MarketDataBaseUrl,
-            venueOptions.MarketDataWebSocketUrl,
-            venueOptions.MarketDataFeed,
-            venueOptions.Username?.ToLowerInvariant(),
-            venueOptions.SystemName,
-            venueOptions.AllowInsecureTls.ToString(),
-            venueOptions.EnableExtendedHours.ToString(),
-            TradingVenueIds.IsAlpaca(venueOptions.ProviderId) || venueOptions.ProviderId == TradingVenueIds.TradeStation ? venueOptions.GetAccountIdentifier() : null,
-            venueOptions.Simulation is null
-                ? null
-                : Convert.ToHexString(SHA256.HashData(WelvoroJsonSerializer.SerializeToUtf8Bytes(venueOptions.Simulation)))
-        ];
-
-        // BinaryWriter writes each string with a length prefix, so adjacent fields cannot run
-        // together: "ab"+"c" and "a"+"bc" hash differently. A null part is written as "", so null
-        // and empty give the same key.
-        using var ms = new MemoryStream();
-        using (var w = new BinaryWriter(ms, System.Text.Encoding.UTF8, leaveOpen: true))
-        {
-            foreach (var part in parts)
-            {
-                w.Write(part ?? "");
-            }
-
-            // The socket key is appended after every fixed part and only for IBKR over TWS, so
-            // other connections keep the same byte layout.
-            if (TradingVenueIds.IsInteractiveBrokers(venueOptions.ProviderId)
-                && InteractiveBrokersConnectionTypes.IsTws(venueOptions.ConnectionType))
-            {
-                w.Write(LiveVenueCredentialIdentity.ResolveInteractiveBrokersSocketKey(venueOptions.TwsHost, venueOptions.TwsPort, venueOptions.TwsClientId));
-            }
-        }
-
-        // Keeps the first 32 hex characters (128 bits) of the SHA-256, in lower case.
-        return Convert.ToHexString(SHA256.HashData(ms.ToArray()))[..32].ToLowerInvariant();
-    }
 
     public SymbolQuoteSnapshotDto? TryGetLatestQuoteSnapshot(string market, string symbol, string? accountId = null)
     {

@@ -159,13 +159,4 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         public decimal Tolerance { get; set; }
         public EntryProtectionResult Exit { get; set; }
     }
-
-    private readonly record struct BarRequestKey(
-        ILiveBrokerClient Broker,
-        long FromTime,
-        ProtoOATrendbarPeriod Period,
-        long StartTime,
-        long EndTime,
-        string SymbolName,
-        string TimeframeName);
 }

@@ -129,13 +129,4 @@ public sealed partial class LiveTradingService : AccountFigures.IAccountFiguresT
                 cancellationToken).ConfigureAwait(false);
         }
     }
-
-    private sealed record GapFetchResult(
-        string GapKey,
-        DateTime GapStartUtc,
-        DateTime GapEndUtc,
-        DateTime LastTrendbarUtc,
-        IReadOnlyList<TrendbarSnapshot> Trendbars,
-        IReadOnlyList<TickSnapshot> Ticks,
-        IReadOnlyList<Bar> ExactBars);
 }

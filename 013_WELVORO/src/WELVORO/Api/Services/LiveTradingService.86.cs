@@ -109,24 +109,6 @@ namespace WELVORO.Api.Services
             }
         }
 
-        internal sealed record PendingBrokerClose(
-            long TradeId,
-            long? BrokerPositionId,
-            TradeDirection Direction,
-            decimal Quantity,
-            DateTime EntryTimeUtc,
-            DateTime ClosedAtUtc,
-            bool IsManual)
-        {
-            public DateTime ObservedAtUtc => ClosedAtUtc;
-            public bool ConfirmationESentToCore { get; set; }
-            /// <summary>
-            /// Record equality and with-copies include Version and LastUpdated.
-            /// </summary>
-            public int Version { get; set; }
-            public DateTime LastUpdated { get; set; }
-        }
-
         private sealed record PriceLimits(
             string BrokerKey,
             decimal? StopPrice,

@@ -134,7 +134,7 @@ public sealed partial class LiveTradingService
         public Task? MarketDataRecoveryTask { get; set; }
         public TaskCompletionSource MarketDataRecoveryRestartSignal { get; set; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public Queue<ProtoOASpotEvent> MarketDataRecoverySpotBuffer { get; } = new();
-        public object? LastPublishedFeedHealthState { get; set; }
+        public string? LastPublishedFeedHealthState { get; set; }
         public string? MinuteBarSubscriptionKey { get; set; }
         public bool MinuteBarSubscriptionActive { get; set; }
         public bool MinuteBarSubscriptionUsesSharedClient { get; set; }

@@ -19,6 +19,7 @@ public sealed partial class WebSocketHandler(ILogger<WebSocketHandler> logger)
     {
         var id = Guid.NewGuid();
         _sockets[id] = socket;
+        NotifyClientHandlers(id, true);
         try
         {
             var buffer = new byte[4096];
@@ -38,6 +39,7 @@ public sealed partial class WebSocketHandler(ILogger<WebSocketHandler> logger)
         finally
         {
             _sockets.TryRemove(id, out _);
+            NotifyClientHandlers(id, false);
         }
     }
 

@@ -18,6 +18,7 @@ public static class TradingVenueIds
     public const string Usa = "usa";
     public const string Rithmic = "rithmic";
     public const string Cqg = "cqg";
+    public const string TradeStation = "tradestation";
 
     /// <summary>
     /// Case-insensitive but not trimmed, so " cqg " is false; pass normalized IDs. A null input

@@ -22,6 +22,11 @@ public sealed record HedgePosition
 	public decimal Quantity { get; init; }
 
 	/// <summary>
+	/// Whether no contracts are held.
+	/// </summary>
+	public bool IsFlat => Quantity == 0m;
+
+	/// <summary>
 	/// Direction of the position (Long or Short).
 	/// </summary>
 	public TradeDirection Direction { get; init; }

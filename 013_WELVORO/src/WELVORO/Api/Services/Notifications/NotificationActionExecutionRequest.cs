@@ -9,6 +9,15 @@ public sealed record NotificationActionExecutionRequest
     /// <summary>Configurator reply id (e.g. <c>analyze</c>, <c>open_chart</c>, <c>run_screener</c>).</summary>
     public string? ActionId { get; init; }
 
+    /// <summary>The live session the action targets.</summary>
+    public string? TargetSessionId { get; init; }
+
+    /// <summary>The account key the target session must trade on; null for any.</summary>
+    public string? TargetAccountKey { get; init; }
+
+    /// <summary>The instance key the target session must carry; blank for any.</summary>
+    public string? TargetInstanceKey { get; init; }
+
     /// <summary>Raw user-supplied option text (from the bell input or Telegram reply prefix).</summary>
     public string? UserInput { get; init; }
 

@@ -1,0 +1,10 @@
+namespace WELVORO.Api.Services;
+
+/// <summary>
+/// The user's confirmation of live trading: whether the verified user has turned on one-click
+/// trading for a live account, so that a start on it needs no explicit confirmation.
+/// </summary>
+public interface IUserTradingConfirmation
+{
+    bool IsLiveOneClickEnabled(string accountKey, string userId);
+}
