@@ -6,7 +6,7 @@ namespace Analytics.Series;
 /// Value equality covers every field, so a differing TickCount or IsClosed alone makes snapshots
 /// unequal.
 /// </summary>
-internal readonly record struct PendingBarState(
+internal readonly partial record struct PendingBarState(
     Symbol Symbol,
     DateTime OpenTime,
     decimal Open,
@@ -17,3 +17,9 @@ internal readonly record struct PendingBarState(
     Timeframe Timeframe,
     long TickCount,
     bool IsClosed);
+
+internal readonly partial record struct PendingBarState
+{
+    /// <summary>The bar this pending state stands for.</summary>
+    public Bar ToSourceBar() => new(Symbol, OpenTime, Open, High, Low, Close, Volume, Timeframe, TickCount);
+}

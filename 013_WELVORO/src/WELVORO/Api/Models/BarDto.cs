@@ -19,6 +19,9 @@ public sealed record BarDto
     public decimal? VolumeWeightedAveragePrice { get; init; }
     public long SourceTickCount { get; init; }
 
+    /// <summary>The volume in quantity units: the stored volume divided by its scale.</summary>
+    public decimal QuantityVolume => Volume / (decimal)VolumeScale;
+
     public static BarDto FromBar(Bar bar, WELVORO.Core.Models.Timeframe timeframe) => new()
     {
         Symbol = bar.Symbol.ToString(),

@@ -210,14 +210,14 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         }
 
         var positions = GetSessionLivePositions(session).ToList();
-        if (positions.Any(position => position.UnrealizedPnL is null))
+        if (positions.Any(position => position.UnrealizedPnl is null))
         {
             unavailableReason = "Unrealized PnL is not available for every open position.";
             return null;
         }
 
         // The fallback to 0m never applies, because null PnL was rejected above.
-        var unrealizedNetPnl = positions.Sum(position => position.UnrealizedPnL ?? 0m);
+        var unrealizedNetPnl = positions.Sum(position => position.UnrealizedPnl ?? 0m);
         return ComputeEquity(session.BrokerAccountBalance.Value, unrealizedNetPnl, reconcile.Position);
     }
 

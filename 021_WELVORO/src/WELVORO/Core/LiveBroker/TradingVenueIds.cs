@@ -19,6 +19,7 @@ public static class TradingVenueIds
     public const string Rithmic = "rithmic";
     public const string Cqg = "cqg";
     public const string TradeStation = "tradestation";
+    public const string Darwinex = "darwinex";
 
     /// <summary>
     /// Case-insensitive but not trimmed, so " cqg " is false; pass normalized IDs. A null input

@@ -1,0 +1,70 @@
+using WELVORO.Api.Models;
+using WELVORO.CTrader;
+using WELVORO.Core.LiveBroker;
+using WELVORO.Core.Models;
+
+namespace WELVORO.Api.Services;
+
+public sealed partial class LiveTradingService
+{
+    // Helpers that pieces .3 to .50 call and that no piece holds, written from those calls.
+
+    /// <summary>
+    /// The rate that turns an amount in the commission's currency into the account's (piece .21):
+    /// one for the account's own currency, the inverse of the account's USD rate for USD, none
+    /// otherwise.
+    /// </summary>
+    private static decimal? ResolveCommissionConversionRate(
+        string fromCurrency,
+        string accountCurrency,
+        string? valuationCurrency,
+        decimal? accountToUsd)
+    {
+        if (string.Equals(fromCurrency, accountCurrency, StringComparison.Ordinal))
+            return decimal.One;
+        if (string.Equals(fromCurrency, "USD", StringComparison.Ordinal) && accountToUsd is > 0m)
+            return decimal.One / accountToUsd.Value;
+        return null;
+    }
+
+    /// <summary>The session's open live positions (piece .21).</summary>
+    private static IEnumerable<LivePositionDto> GetSessionLivePositions(LiveSessionEntry session)
+        => session.LivePositions.Values;
+
+    /// <summary>The factor that turns a broker amount in money digits into money: 10^-digits (piece .21).</summary>
+    private static decimal GetMoneyDigitsScale(int moneyDigits)
+    {
+        if (moneyDigits is < 0 or > 18)
+            throw new InvalidDataException($"Money digits {moneyDigits} are outside 0 to 18.");
+        var scale = decimal.One;
+        for (var digit = 0; digit < moneyDigits; digit++)
+            scale /= 10m;
+        return scale;
+    }
+
+    /// <summary>A symbol with no ticker names no history (piece .27).</summary>
+    private static bool IsBlank(Symbol? symbol) => symbol is null || string.IsNullOrWhiteSpace(symbol.Ticker);
+
+    /// <summary>
+    /// History that comes from the broker itself (no history provider of its own, or the broker's)
+    /// must match the execution venue and account (piece .27).
+    /// </summary>
+    private static bool RequiresMatchingDataVenue(LiveSessionStartRequest request)
+        => string.IsNullOrWhiteSpace(request.HistoricalDataProviderId)
+            || string.Equals(request.HistoricalDataProviderId.Trim(), request.BrokerId?.Trim(), StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>Two venues serve the same data when they are one provider in one environment (piece .27).</summary>
+    private static bool AreVenuesCompatible(LiveVenueConnectionOptions execution, LiveVenueConnectionOptions marketData)
+        => string.Equals(execution.ProviderId, marketData.ProviderId, StringComparison.OrdinalIgnoreCase)
+            && execution.IsDemo == marketData.IsDemo;
+
+    /// <summary>A setting of the request's parameters as trimmed text; null when unset (piece .27).</summary>
+    private static string? ResolveRequestSetting(LiveSessionStartRequest request, string name)
+        => request.Parameters is { } parameters && parameters.TryGetValue(name, out var value)
+            ? NormalizeText(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture))
+            : null;
+
+    /// <summary>The market folder of a venue's local bar files: the account's folder; null without one (piece .27).</summary>
+    private static string? BuildScopeKey(LiveVenueConnectionOptions options)
+        => options.AccountId > 0 ? CTraderVenueSupport.ResolveHistoricalMarketFolder(options.AccountId) : null;
+}
