@@ -26,5 +26,5 @@ public sealed class AccountPeriodFigureDto
     public string? Reason { get; init; }
     public string? Source { get; init; }
     public DateTime? SourceTimeUtc { get; init; }
-    public List<string> Notes { get; init; } = [];
+    public IReadOnlyList<string> Notes { get; init; } = [];
 }

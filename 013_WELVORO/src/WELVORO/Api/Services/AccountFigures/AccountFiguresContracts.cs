@@ -49,6 +49,23 @@ namespace WELVORO.Api.Services.AccountFigures
 
             return sum;
         }
+
+        /// <summary>A figure that waits for its source, with the reason it waits.</summary>
+        public static Models.AccountPeriodFigureDto Loading(AccountPeriod period, DateTime startUtc, AccountDayConvention convention, string? reason) => new()
+        {
+            Period = PeriodId(period),
+            Status = "loading",
+            StartUtc = startUtc,
+            StartLabel = AccountPeriodCalendar.Label(startUtc, convention),
+            Reason = reason
+        };
+
+        /// <summary>The period's id as the figures carry it: today, week or month.</summary>
+        public static string PeriodId(AccountPeriod period) => period.ToString().ToLowerInvariant();
+
+        /// <summary>The change as a percentage of the start value; none when the start is zero.</summary>
+        public static decimal? Percent(decimal change, decimal valueAtStart) =>
+            valueAtStart == 0m ? null : Math.Round(change / valueAtStart * 100m, 4);
     }
 
     /// <summary>

@@ -159,4 +159,8 @@ public static partial class AccountPeriodCalendar
     /// <summary>The UTC instant at which the trading day labelled with this local date begins.</summary>
     private static DateTime DayStartUtc(DateTime localDate, AccountDayConvention convention, TimeZoneInfo zone)
         => TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(localDate.Date + convention.Roll, DateTimeKind.Unspecified), zone);
+
+    /// <summary>The period start as the account's calendar day it opens, e.g. "2026-12-14".</summary>
+    public static string Label(DateTime startUtc, AccountDayConvention convention) =>
+        (startUtc + convention.Offset).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
 }

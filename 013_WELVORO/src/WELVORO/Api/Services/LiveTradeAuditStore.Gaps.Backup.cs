@@ -1,0 +1,67 @@
+using System.Globalization;
+using System.Security.Cryptography;
+using System.Text;
+using Microsoft.Data.Sqlite;
+
+namespace WELVORO.Api.Services;
+
+/// <summary>
+/// The short helpers that piece .10's backup check and row-hash refresh call: hash appends,
+/// column readers, parameter values, the database checksum and the release of a backup file.
+/// </summary>
+public sealed partial class LiveTradeAuditStore
+{
+    private static void A(IncrementalHash hash, long value)
+    {
+        Span<byte> bytes = stackalloc byte[sizeof(long)];
+        System.Buffers.Binary.BinaryPrimitives.WriteInt64LittleEndian(bytes, value);
+        hash.AppendData(bytes);
+    }
+
+    /// <summary>Text is hashed as its UTF-8 length, then its bytes.</summary>
+    private static void A(IncrementalHash hash, string value)
+    {
+        var bytes = Encoding.UTF8.GetBytes(value);
+        A(hash, (long)bytes.Length);
+        hash.AppendData(bytes);
+    }
+
+    private static decimal? A(SqliteDataReader reader, string column) => ReadNullableDecimalColumn(reader, column);
+
+    private static string? b(SqliteDataReader reader, string column) => ReadNullableStringColumn(reader, column);
+
+    private static long? C(SqliteDataReader reader, string column) => ReadNullableInt64(reader, column);
+
+    private static DateTime E(SqliteDataReader reader, string column) => ReadUtc(reader, column);
+
+    private static object A(object? value) => value ?? DBNull.Value;
+
+    private static object A(DateTime value) => Utc(value);
+
+    private static object A(decimal? value) => value is { } amount ? amount.ToString(CultureInfo.InvariantCulture) : DBNull.Value;
+
+    /// <summary>The checksum of a database: every table's rows, tables in name order, rows in rowid order.</summary>
+    private static byte[] B(SqliteConnection connection)
+    {
+        var tables = new List<string>();
+        using (var command = connection.CreateCommand())
+        {
+            command.CommandText = "SELECT name FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite_%' ORDER BY name;";
+            using var reader = command.ExecuteReader();
+            while (reader.Read())
+                tables.Add(reader.GetString(0));
+        }
+
+        using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+        foreach (var table in tables)
+        {
+            A(hash, table);
+            HashTableRows(hash, connection, "SELECT * FROM " + QuoteIdentifier(table) + " ORDER BY rowid;");
+        }
+
+        return hash.GetHashAndReset();
+    }
+
+    /// <summary>Releases pooled connections so the backup file is closed on disk.</summary>
+    private static void D(string backupPath) => SqliteConnection.ClearAllPools();
+}
