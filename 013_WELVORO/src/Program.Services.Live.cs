@@ -18,6 +18,8 @@ public partial class Program
         // The session handlers route a request to its worker first; the workers' hook registers
         // the same router.
         services.TryAddSingleton<LocalExecutionWorkerRouter>();
+        services.TryAddSingleton<WELVORO.CTrader.Services.CTraderSecurityMasterRefreshService>();
+        services.AddSingleton<CTraderAccountDataServiceFactory>();
         services.AddSingleton<LiveTradingService>();
         services.AddSingleton<IAccountFiguresTargetSource>(sp => sp.GetRequiredService<LiveTradingService>());
         services.AddSingleton<INotificationActionExecutor>(sp => sp.GetRequiredService<LiveTradingService>());
