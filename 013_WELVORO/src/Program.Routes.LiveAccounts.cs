@@ -2,12 +2,15 @@ using WELVORO.Api.Services;
 
 public partial class Program
 {
-    // The native execution boundary's status and start, as the other versions' starts map them.
+    // The native execution boundary's status and start and the cTrader account catalog, as the
+    // other versions' starts map them.
     static partial void MapLiveAccountHandlers(WebApplication app)
     {
         app.MapGet("/api/native/execution-boundary/status", async (NativeExecutionBoundaryService boundaryService, CancellationToken cancellationToken) =>
             Results.Ok(await boundaryService.GetStatusAsync(cancellationToken)));
         app.MapPost("/api/native/execution-boundary/start", async (NativeExecutionBoundaryService boundaryService, CancellationToken cancellationToken) =>
             Results.Ok(await boundaryService.StartAsync(cancellationToken)));
+        app.MapGet("/api/live/broker-accounts/ctrader", async (LiveBrokerAccountCatalogService service, CancellationToken cancellationToken) =>
+            Results.Ok(await service.GetCTraderAccountsAsync(cancellationToken)));
     }
 }
