@@ -44,4 +44,18 @@ public sealed class LiveTradeAuditStoreTests
             store.MarkAuthoritativeSessionProjectionCompleted("op-2", new byte[32]));
         Assert.Equal(prepared.ExecutionSha256, store.PrepareAuthoritativeSessionProjection("op-2", "ctrader", "live", "42", "session-a", "run-a", Execution).ExecutionSha256);
     }
+
+    /// <summary>A fresh store holds no run to recover, no persisted session request and no trade events of a run.</summary>
+    [Fact]
+    public async Task Fresh_store_has_nothing_to_recover()
+    {
+        await using var api = await ApiHost.StartAsync();
+        var store = api.App.Services.GetRequiredService<LiveTradeAuditStore>();
+
+        Assert.Empty(store.GetStartupRecoveryRuns());
+        Assert.Empty(store.GetPotentiallyActiveRunStatuses());
+        Assert.Null(store.GetPersistedSessionRequestForRecovery("run-a"));
+        Assert.Null(store.GetLatestLocalSessionRequest("instance-a"));
+        Assert.Empty(store.GetTradeEventsForRecoveryChain("run-a"));
+    }
 }

@@ -298,4 +298,8 @@ public sealed partial class LiveTradeAuditStore
             yield return total;
         }
     }
+
+    /// <summary>A persisted session request as it was stored.</summary>
+    private static WELVORO.Api.Models.LiveSessionStartRequest? DeserializeSessionRequest(string requestJson) =>
+        WELVORO.Api.Serialization.WelvoroJsonSerializer.Deserialize<WELVORO.Api.Models.LiveSessionStartRequest>(requestJson, SessionRequestJsonOptions);
 }

@@ -80,7 +80,7 @@ public sealed partial class LiveTradeAuditStore
                     event_id TEXT PRIMARY KEY, operation_id TEXT NOT NULL, event_type TEXT NOT NULL, event_time_utc TEXT NOT NULL,
                     provider_id TEXT NOT NULL, environment TEXT NOT NULL, broker_account_id TEXT NOT NULL, payload_json TEXT NOT NULL,
                     created_at_utc TEXT NOT NULL);
-                """ + RecoveryOperationsSchemaSql;
+                """ + RecoveryOperationsSchemaSql + LiveAuditRecoverySql.SessionAuditSchemaSql;
             command.ExecuteNonQuery();
         }
     }
