@@ -22,4 +22,23 @@ internal static class WalkForwardConfigValidator
         if (value.MinimumClosedTrades < 0)
             throw new ArgumentException(InvalidConfigurationMessage);
     }
+
+    /// <summary>
+    /// The generated windows, each checked to lie inside the request's dates with its in-sample
+    /// span, purge gap and out-of-sample span in order; how many there are is the caller's check.
+    /// </summary>
+    public static List<WalkForwardWindow> Validate(WalkForwardRequest request, List<WalkForwardWindow> windows)
+    {
+        foreach (var window in windows)
+        {
+            var ordered = window.InSampleStart <= window.InSampleEnd
+                          && window.InSampleEnd < window.PurgeGapStart
+                          && window.PurgeGapStart <= window.PurgeGapEnd
+                          && window.PurgeGapEnd <= window.OutOfSampleStart
+                          && window.OutOfSampleStart <= window.OutOfSampleEnd;
+            if (!ordered || window.InSampleStart < request.StartDate || window.OutOfSampleStart > request.EndDate)
+                throw new ArgumentException($"Walk-Forward window {window.WindowNumber} does not fit the request's dates in order.", nameof(request));
+        }
+        return windows;
+    }
 }

@@ -15,7 +15,7 @@ internal static class BacktestInstrumentFeeds
         string dataFolder,
         string? defaultMarketDataFeed) =>
         instruments
-            .Select(instrument => TradingVenueIds.Normalize(instrument.DataFeedId) == TradingVenueIds.Alpaca
+            .Select(instrument => TradingVenueIds.TryNormalize(instrument.DataFeedId, out var venue) && venue == TradingVenueIds.Alpaca
                                   && string.IsNullOrWhiteSpace(instrument.DataFeedAccountId)
                 ? instrument with { DataFeedAccountId = AlpacaStockFeeds.ResolveSelectedFeed(dataFolder, defaultMarketDataFeed) }
                 : instrument)

@@ -27,4 +27,18 @@ public sealed record RunDataPreparationRequest(
         0,
         request.EndDate,
         []);
+
+    /// <summary>
+    /// A walk-forward's data: its instruments from the warm-up days before the first window to the
+    /// last window's end (the request's dates when there are no windows), on the first
+    /// instrument's feed and its execution account.
+    /// </summary>
+    public static RunDataPreparationRequest ForWalkForward(string jobId, WalkForwardRequest request, IReadOnlyList<WalkForwardWindow> windows) => new(
+        request.Instruments.FirstOrDefault()?.DataFeedId ?? string.Empty,
+        request.Instruments.FirstOrDefault()?.ExecutionAccountId ?? string.Empty,
+        request.Instruments,
+        (windows.Count == 0 ? request.StartDate : windows.Min(window => window.InSampleStart)).AddDays(-Math.Max(0, request.WarmupDays)),
+        0,
+        windows.Count == 0 ? request.EndDate : windows.Max(window => window.OutOfSampleEnd),
+        []);
 }

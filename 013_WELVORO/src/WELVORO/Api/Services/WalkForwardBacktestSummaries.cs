@@ -26,4 +26,21 @@ public static class WalkForwardBacktestSummaries
         var stitchedReturnPct = (equity - 1.0) * 100.0;
         return sawSummary && double.IsFinite(stitchedReturnPct) ? stitchedReturnPct : null;
     }
+
+    /// <summary>
+    /// A stored backtest's headline figures; the win rate and profit factor only with the trade
+    /// ratios asked for, and the trade count given when the header counts its trades apart.
+    /// </summary>
+    public static WalkForwardBacktestSummary FromResult(BacktestResultResponse result, bool includeTradeRatios, int? totalTrades)
+    {
+        ArgumentNullException.ThrowIfNull(result);
+        return new WalkForwardBacktestSummary
+        {
+            TotalReturnPct = result.TotalReturnPct,
+            MaxDrawdownPct = result.MaxDrawdownPct,
+            TotalTrades = totalTrades ?? result.TotalTrades,
+            WinRate = includeTradeRatios ? (double)result.WinRate : null,
+            ProfitFactor = includeTradeRatios ? (double)result.ProfitFactor : null
+        };
+    }
 }

@@ -49,4 +49,16 @@ public sealed partial class WebSocketHandler
             InSampleBacktestId = inSampleBacktestId,
             InSampleSummary = inSampleSummary
         });
+
+    /// <summary>A walk-forward's end: its status, robustness score, average out-of-sample metric and error.</summary>
+    public Task BroadcastWalkForwardCompleteAsync(string jobId, string status, double? robustnessScore, double? averageOutOfSampleMetric, string? error) =>
+        BroadcastToAllAsync(new
+        {
+            Type = "walkforward_complete",
+            JobId = jobId,
+            Status = status,
+            RobustnessScore = robustnessScore,
+            AverageOutOfSampleMetric = averageOutOfSampleMetric,
+            Error = error
+        });
 }
