@@ -14,5 +14,7 @@ public partial class Program
             sp.GetRequiredService<ILogger<WalkForwardResultSerializer>>()));
         services.AddSingleton(sp => new OptimizationResultSerializer(configuration.DataFolder!,
             sp.GetRequiredService<ILogger<OptimizationResultSerializer>>()));
+        // The cTrader comparisons: one folder each under ctrader_comparison_cache beside the program.
+        services.AddSingleton<CTraderComparisonService>();
     }
 }

@@ -39,4 +39,12 @@ public sealed record BacktestRunManifest(
     /// other members stay init-only.
     /// </summary>
     public List<BacktestMarketDataDependencyFingerprint> MarketDataDependencies { get; set; } = MarketDataDependencies;
+
+    /// <summary>The execution accounts as the run applied them (the cTrader comparison reads them under this name).</summary>
+    [JsonIgnore]
+    public List<BacktestEffectiveExecutionAccountSettings> EffectiveExecutionAccounts => ExecutionAccounts;
+
+    /// <summary>The dispatch mode the run was started with, by AlgorithmDispatchMode name.</summary>
+    [JsonIgnore]
+    public string? EffectiveAlgorithmDispatchMode => Request?.AlgorithmDispatchMode;
 }

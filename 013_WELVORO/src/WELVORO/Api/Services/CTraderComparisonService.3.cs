@@ -4,12 +4,6 @@ using System.Text.Json;
 using WELVORO.Api.Models;
 using WELVORO.Core.Models;
 using WELVORO.Core.Services;
-using WELVORO.Execution.Backtesting;
-using WELVORO.Execution.Engines;
-using WELVORO.Execution.Strategies;
-using WELVORO.Optimization.Models;
-using WELVORO.Optimization.Services;
-using WELVORO.Optimization.Services.Search;
 using WELVORO.Simulation;
 
 namespace WELVORO.Api.Services;

@@ -88,7 +88,7 @@ public sealed partial class CTraderComparisonService : IDisposable, IAsyncDispos
     internal static string FormatTimeframeCode(string timeframe)
     {
         Timeframe parsed = ParseTimeframe(timeframe);
-        string text = parsed.ToString();
+        string text = ShortText(parsed);
         // The H6, H8 and H12 text forms collapse to H1 before the suffix rules run. Otherwise the
         // unit suffix moves to the front: "15m" becomes "M15" and "1M" becomes "MN1". Minutes and
         // months differ only by letter case.

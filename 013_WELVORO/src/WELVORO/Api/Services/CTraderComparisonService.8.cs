@@ -2,11 +2,9 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Text;
-using WELVORO.Api.HealthChecks;
 using WELVORO.Api.Models;
 using WELVORO.Api.Serialization;
 using WELVORO.Core.Concurrency;
-using WELVORO.Engine.Abstractions;
 using WELVORO.Platform.Contracts;
 
 namespace WELVORO.Api.Services;

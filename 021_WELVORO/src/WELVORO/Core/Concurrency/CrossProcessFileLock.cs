@@ -80,6 +80,22 @@ public sealed class CrossProcessFileLock : IDisposable
     }
   }
 
+  /// <summary>
+  /// Waits up to the timeout, 50 ms between attempts, for the lock of a directory as a whole; null
+  /// when another process still holds it then.
+  /// </summary>
+  public static CrossProcessFileLock? TryAcquire(string lockDirectory, TimeSpan timeout)
+  {
+    DateTime deadline = DateTime.UtcNow + timeout;
+    while (true)
+    {
+      CrossProcessFileLock? acquired = TryAcquire(lockDirectory, "directory");
+      if (acquired is not null || DateTime.UtcNow >= deadline)
+        return acquired;
+      Thread.Sleep(50);
+    }
+  }
+
   public void Dispose()
   {
     // Interlocked ensures repeated or concurrent Dispose calls close the handle only once.

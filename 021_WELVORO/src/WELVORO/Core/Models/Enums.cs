@@ -39,7 +39,9 @@ public enum FillStyleSource
 public enum AlgorithmDispatchMode
 {
     GroupedDataSlice,
-    SequentialOnBar
+    SequentialOnBar,
+    /// <summary>Each instrument's bars go to the algorithm on their own (the mode a cTrader comparison requires).</summary>
+    PerInstrument
 }
 
 /// <summary>
