@@ -33,5 +33,7 @@ public partial class Program
             sp.GetService<IRunDataPreparation>()));
         // The cTrader comparisons: one folder each under ctrader_comparison_cache beside the program.
         services.AddSingleton<CTraderComparisonService>();
+        services.AddSingleton(sp => new PortfolioCTraderOptimizationResultSerializer(configuration.DataFolder!,
+            sp.GetRequiredService<ILogger<PortfolioCTraderOptimizationResultSerializer>>()));
     }
 }
