@@ -110,17 +110,17 @@ public sealed partial class LiveTradingService :
             return null;
         }
 
-        if (protection.Mode == EntryProtectionMode.None)
+        if (protection.Mode == EntryProtectionMode.ExplicitlyUnprotected)
         {
             return null;
         }
 
         BrokerEntryProtection translated = protection.Mode switch
         {
-            EntryProtectionMode.RelativeDistance => BrokerEntryProtection.RelativeDistances(
+            EntryProtectionMode.FillRelativeDistances => BrokerEntryProtection.RelativeDistances(
                 protection.StopLoss,
                 protection.TakeProfit),
-            EntryProtectionMode.AbsolutePrice => BrokerEntryProtection.AbsolutePrices(
+            EntryProtectionMode.AbsolutePrices => BrokerEntryProtection.AbsolutePrices(
                 protection.StopLoss,
                 protection.TakeProfit),
             _ => throw new InvalidOperationException($"Entry protection mode {protection.Mode} is not supported for order {order.Id}.")

@@ -39,7 +39,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 
     // Action keys are matched ordinally, so case must match exactly.
     if (owner.Algorithm is not ILiveManualActionAlgorithm manualActionAlgorithm
-        || !manualActionAlgorithm.ManualActions.Any(action => string.Equals(action.Key, actionKey, StringComparison.Ordinal)))
+        || !manualActionAlgorithm.ManualActions.Any(action => string.Equals(action.ActionId, actionKey, StringComparison.Ordinal)))
       return Respond(false, $"Manual action rejected because '{owner.Request.Algorithm}' does not expose live manual actions.");
 
     // Status, engine and symbol are checked under the same gate that the cancellations run under.
@@ -62,7 +62,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 
       var now = DateTime.UtcNow;
       // The array is taken once, so the loop and the reported count use the same orders.
-      var pendingOrders = engine.Orders.PendingOrders.Where(o => o.IsPending && o.Symbol == symbol).ToArray();
+      var pendingOrders = engine.Orders.PendingOrders.Where(o => o.Status is OrderStatus.Pending or OrderStatus.PartiallyFilled && o.Symbol == symbol).ToArray();
       if (hasFilter && pendingOrders.Length == 0)
         return Respond(false, "Manual action found no pending orders to cancel.");
 
@@ -73,7 +73,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         engine.Orders.CancelOrder(order.Id, cancelTime);
       }
 
-      return Respond(true, $"Manual action cancelled {pendingOrders.Length} pending orders for {GetSessionDisplayName(session)}.");
+      return Respond(true, $"Manual action cancelled {pendingOrders.Length} pending orders for {DescribeSession(session)}.");
     }
   }
 

@@ -43,7 +43,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         }
     }
 
-    internal async Task EnsurePositionSpotSubscriptionAsync(
+    private async Task EnsurePositionSpotSubscriptionAsync(
         LiveSessionEntry session,
         long symbolId,
         CancellationToken cancellationToken)

@@ -455,7 +455,7 @@ public sealed partial class LiveTradingService
         public DateTime? LastAppliedAt { get; set; }
         public DateTime? RecoveredThroughUtc { get; set; }
         public Exception? PreparationError { get; set; }
-        public TimeSpan MaxAge { get; init; }
+        public TimeSpan MaxAge { get; set; }
     }
 
     private sealed partial class BarHistoryLoader(LiveTradingService service, LiveSessionEntry session);

@@ -15,6 +15,9 @@ public interface ILiveBrokerClient : IDisposable
 {
     bool IsConnected { get; }
 
+    /// <summary>The entry protection the venue carries on submitted orders; none unless the client says.</summary>
+    EntryProtectionCapabilities EntryProtectionCapabilities => EntryProtectionCapabilities.None;
+
     long AccountId { get; }
 
     event EventHandler<ProtoOASpotEvent>? SpotEventReceived;

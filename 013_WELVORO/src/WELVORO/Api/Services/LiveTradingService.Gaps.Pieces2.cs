@@ -1,0 +1,164 @@
+using System.Globalization;
+using System.Text;
+using System.Text.Json;
+using WELVORO.Api.Models;
+using WELVORO.Core.Events;
+using WELVORO.Core.LiveBroker;
+using WELVORO.Core.Models;
+
+namespace WELVORO.Api.Services;
+
+/// <summary>
+/// The types and helpers that only the pieces .52 to .99 read and that no file of the first
+/// commit declares, written from those pieces' uses.
+/// </summary>
+public sealed partial class LiveTradingService
+{
+    /// <summary>The ids a manual order action names: a local id, a broker id, or one that may be either.</summary>
+    private sealed record ActionFilterRange(long? LocalId, long? BrokerId, long? GenericId);
+
+    private sealed class CurrencyPathAddition
+    {
+        public List<CurrencyConversionRouteConfig> Routes { get; } = new();
+        public List<CurrencySource> Sources { get; } = new();
+        public List<(CurrencySource Source, TimeSpan MaxAge)> AcceptedAges { get; } = new();
+        public bool Committed { get; set; }
+    }
+
+    private sealed class OrderTargetState2
+    {
+    }
+
+    private sealed record PositionTarget(string AccountKey, long PositionId, long VolumeUnits, string SessionId);
+
+    private sealed record ProtectionResult(PositionProtectionChangedEvent Event, int Mask, string MaskName);
+
+    /// <summary>
+    /// A JSON number in one form whatever its spelling: a whole number as a long, any other as the
+    /// decimal without trailing zeros, so 1, 1.0 and 1e0 fingerprint alike.
+    /// </summary>
+    private static object NormalizeJsonNumber(JsonElement value)
+    {
+        if (value.TryGetInt64(out var whole))
+            return whole;
+        if (!value.TryGetDecimal(out var number))
+            return value.GetDouble();
+        number /= 1.000000000000000000000000000000000m;
+        return number == decimal.Truncate(number) && number >= long.MinValue && number <= long.MaxValue
+            ? (long)number
+            : number;
+    }
+
+    /// <summary>The bar-count keys a cancel-from-until action can name instead of a time.</summary>
+    private static bool IsNamedText(string key)
+        => key is "anchorBarsBack" or "targetBarsBack";
+
+    /// <summary>Whether the local order id is one of this session's orders, under the broker id when one is given.</summary>
+    private static bool IsSessionOrder(LiveSessionEntry session, long localOrderId, long? brokerOrderId)
+    {
+        if (session.Orders.TryGetValue(localOrderId, out var order))
+            return brokerOrderId is null || order.BrokerOrderId is null || order.BrokerOrderId == brokerOrderId;
+        return session.LocalOrders.ContainsKey(localOrderId)
+            || session.TrackedOrders.ContainsKey(localOrderId);
+    }
+
+    /// <summary>An order that carries a label this program placed (current or legacy prefix).</summary>
+    private static bool IsManagedOrder(LiveOrderDto order)
+        => order.Label is { } label && BrokerOrderLabelRules.IsOwned(label);
+
+    private static bool TryGetPositionSymbolId(LiveSessionEntry session, long positionId, out long symbolId)
+    {
+        symbolId = session.PositionsById.TryGetValue(positionId, out var position) ? position.SymbolId : 0L;
+        return symbolId > 0;
+    }
+
+    /// <summary>The broker symbol id of an order found by its local id or its broker id.</summary>
+    private static bool TryGetOrderSymbolId(LiveSessionEntry session, long orderId, out long symbolId)
+    {
+        symbolId = 0;
+        var order = session.Orders.TryGetValue(orderId, out var byLocalId)
+            ? byLocalId
+            : session.Orders.Values.FirstOrDefault(candidate => candidate.BrokerOrderId == orderId);
+        return order is not null && TryMatchSymbolId(session, order.Symbol, out symbolId);
+    }
+
+    /// <summary>The price on the broker's increment grid, the nearest step; unchanged without a price contract.</summary>
+    private static decimal NormalizePrice(LiveSessionEntry session, decimal price)
+    {
+        if (session.PriceContract is not { IncrementRules.Length: > 0 } contract || contract.MinimumIncrement <= 0m)
+            return price;
+        var increment = contract.MinimumIncrement;
+        return Math.Round(price / increment, MidpointRounding.AwayFromZero) * increment;
+    }
+
+    /// <summary>Whether the action's requirement list (the broker action map) names the parameter.</summary>
+    private static bool ActionRequires(string action, string parameter)
+        => BrokerActionMap is not null
+            && BrokerActionMap.TryGetValue(action, out var required)
+            && required.Contains(parameter, StringComparer.OrdinalIgnoreCase);
+
+    private static bool AcceptsLimitPrice(string action) => ActionRequires(action, Localization.Messages.ErrorText.ajf());
+
+    private static bool AcceptsEntryPrice(string action) => ActionRequires(action, Localization.Messages.ErrorText.BEM());
+
+    private static bool AcceptsStopDistance(string action) => ActionRequires(action, Localization.Messages.ErrorText.cdQ());
+
+    private static bool AcceptsTargetDistance(string action) => ActionRequires(action, Localization.Messages.ErrorText.duj());
+
+    /// <summary>The session's venue id, normalized; empty when the venue is not one this program knows.</summary>
+    private static string ResolveVenueId(LiveSessionEntry session)
+        => TradingVenueIds.TryNormalize(GetVenueOptions(session).ProviderId ?? session.ProviderId, out var venueId)
+            ? venueId
+            : string.Empty;
+
+    /// <summary>A venue that trades spot crypto pairs, whose contract size is the pair's own.</summary>
+    private static bool IsSpotVenue(LiveSessionEntry session) => TradingVenueIds.IsSpotCrypto(ResolveVenueId(session));
+
+    /// <summary>The symbol's properties from the catalog, under the session's venue.</summary>
+    private SymbolProperties GetSymbolProperties(LiveSessionEntry session)
+        => SymbolPropertiesDatabase.GetSymbolProperties(session.Symbol.Ticker, ResolveVenueId(session));
+
+    /// <summary>
+    /// The engine's trading-hours predicates from the trading-hours definitions of the session's
+    /// venue: open as the resolved market state says, and enforced for every symbol.
+    /// </summary>
+    private (Func<Symbol, DateTime, bool>? IsOpen, Func<Symbol, bool>? Enforce) ResolveTradingHoursPredicates(LiveSessionEntry session)
+    {
+        var market = ResolveVenueId(session);
+        if (market.Length == 0)
+            return (null, null);
+        var resolver = new WELVORO.Api.Services.Instruments.TradingHoursResolutionService(
+            SymbolPropertiesDatabase,
+            TradingHoursDefinitionStore,
+            Microsoft.Extensions.Options.Options.Create(TradingConfiguration));
+        return ((symbol, atUtc) => resolver.GetMarketState(market, symbol.Ticker, atUtc, TimeSpan.Zero).IsOpen, _ => true);
+    }
+
+    /// <summary>The symbol the engine's trading-hours flag is kept under.</summary>
+    private static Symbol UsesSymbolTradingHoursCatalog(LiveSessionEntry session) => GetEngineSymbol(session);
+
+    /// <summary>The venue's name as a message shows it.</summary>
+    private static string GetBrokerDisplayName(LiveSessionEntry session)
+    {
+        var venueId = ResolveVenueId(session);
+        return venueId.Length == 0 ? "The broker" : venueId;
+    }
+
+    /// <summary>An entry order whose protection names a level and whose type a broker can carry it on.</summary>
+    private static bool CanCarryEntryProtection(Order order)
+        => order.EntryProtection is { } protection
+            && (protection.StopLoss.HasValue || protection.TakeProfit.HasValue)
+            && order.Type is OrderType.Market or OrderType.Limit or OrderType.Stop;
+
+    private static string FormatOrderProtectionIssue(LiveSessionEntry session, long orderId, string issue)
+        => $"{issue} Order {orderId.ToString(CultureInfo.InvariantCulture)}, {DescribeSession(session)}.";
+
+    /// <summary>A label part of letters, digits and underscores only: other characters become '_'.</summary>
+    private static string NormalizeLabelPart(string value)
+    {
+        var text = new StringBuilder(value.Length);
+        foreach (var character in value.Trim())
+            text.Append(char.IsAsciiLetterOrDigit(character) || character == '_' ? character : '_');
+        return text.ToString();
+    }
+}
