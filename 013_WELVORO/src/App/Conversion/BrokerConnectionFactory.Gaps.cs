@@ -60,4 +60,48 @@ internal static partial class BrokerConnectionFactory
 
     return configuration;
   }
+
+  /// <summary>
+  /// The Alpaca settings for the stock or crypto venue, with the key pair the explicit keys, the
+  /// credential vault or the configuration give, as the connection endpoints build them.
+  /// </summary>
+  internal static AlpacaApiConfiguration ResolveAlpacaConfiguration(
+    WelvoroConfiguration configuration,
+    IBrokerCredentialService? credentials,
+    bool useCrypto,
+    bool isDemo,
+    string? apiKey,
+    string? apiSecret)
+    => WELVORO.Api.Endpoints.AlpacaDataEndpoints.BuildAlpacaApiConfiguration(
+      configuration,
+      new WELVORO.Api.Models.AlpacaConnectionApiRequest { IsDemo = isDemo, ApiKey = apiKey, ApiSecret = apiSecret },
+      useCrypto,
+      credentials);
+}
+
+internal static partial class BrokerConnectionFactory
+{
+  /// <summary>
+  /// The configured Alpaca settings as a copy for the stock or crypto venue, with the key pair that
+  /// the credential service, the explicit keys or the configuration give for the environment.
+  /// </summary>
+  internal static AlpacaApiConfiguration A(
+    WelvoroConfiguration configuration,
+    IBrokerCredentialService? credentials,
+    bool crypto,
+    bool isDemo,
+    string? apiKey,
+    string? apiSecret)
+  {
+    var alpaca = (configuration.Alpaca ?? new AlpacaApiConfiguration())
+      .ForVenue(crypto ? TradingVenueIds.AlpacaCrypto : TradingVenueIds.Alpaca);
+    var pair = ResolveCredentialPair(alpaca, credentials, isDemo, alpaca.ResolveTradingBaseUrl(isDemo), apiKey, apiSecret);
+    if (pair is not null)
+    {
+      alpaca.ApiKey = pair.ApiKey;
+      alpaca.ApiSecret = pair.ApiSecret;
+    }
+
+    return alpaca;
+  }
 }
