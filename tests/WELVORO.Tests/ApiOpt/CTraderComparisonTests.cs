@@ -15,6 +15,15 @@ public class CTraderComparisonTests
         var service = api.App.Services.GetRequiredService<CTraderComparisonService>();
         var statuses = service.GetAllStatuses();
         Assert.All(statuses.Zip(statuses.Skip(1)), pair => Assert.True(pair.First.UpdatedAtUtc >= pair.Second.UpdatedAtUtc));
+
+        // Without optimization ids the request is kept; candidates that name only some are refused;
+        // a named optimization that is not stored is reported missing.
+        var plain = new CTraderComparisonRequest { Candidates = [new CTraderComparisonCandidate { BacktestId = "b1" }] };
+        Assert.Same(plain, await service.ResolveOptimizationIdsAsync(plain));
+        var mixed = new CTraderComparisonRequest { Candidates = [new() { BacktestId = "b1", OptimizationId = "opt-1" }, new() { BacktestId = "b2" }] };
+        await Assert.ThrowsAsync<ArgumentException>(() => service.ResolveOptimizationIdsAsync(mixed));
+        var missing = await Assert.ThrowsAsync<InvalidOperationException>(() => service.ResolveOptimizationIdsAsync(plain with { OptimizationId = "opt-1" }));
+        Assert.Contains("opt-1", missing.Message);
     }
 
     [Fact]

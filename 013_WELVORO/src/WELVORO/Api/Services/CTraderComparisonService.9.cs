@@ -52,7 +52,7 @@ public sealed partial class CTraderComparisonService : IDisposable, IAsyncDispos
         {
             String optId = ids[i];
             ct.ThrowIfCancellationRequested();
-            OptimizationResultResponse optResult = await optimizationResultSerializer.LoadOptimizationSummaryAsync(optId).ConfigureAwait(false)
+            OptimizationResultResponse optResult = await optimizationResultSerializer.LoadOptimizationRunSummaryAsync(optId).ConfigureAwait(false)
                 ?? throw new InvalidOperationException($"Optimization '{optId}' was not found.");
             CTraderComparisonRequest fromOptimization = BuildRequestFromOptimization(request, optResult, optId);
             // The first optimization sets the returned request, and every later one must resolve
