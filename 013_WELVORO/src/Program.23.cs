@@ -75,7 +75,7 @@ public partial class Program
         }
     }
 
-    private sealed class AppHost
+    private sealed partial class AppHost
     {
         public ApiListener2 Options;
         public ApiListener Registry;
