@@ -1,4 +1,5 @@
 using WELVORO.CTrader;
+using CTraderTransport = WELVORO.CTrader.Api.CTraderClient;
 
 namespace Backtesting;
 

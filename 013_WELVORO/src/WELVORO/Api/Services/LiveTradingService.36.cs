@@ -166,7 +166,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             if (brokerBaseVolume > 0m && activeEntry.NativeQuantity == brokerBaseVolume)
                 score += 4;
 
-            if (string.Equals(activeEntry.Intent, OrderIntent.DirectionalOpen.ToString(), StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(activeEntry.Intent, OrderIntent.Entry.ToString(), StringComparison.OrdinalIgnoreCase))
                 score += 2;
 
             if (trackedOrder.CTraderOrderId.HasValue)

@@ -28,17 +28,24 @@ public sealed partial class LiveTradingService
     private readonly ConcurrentDictionary<string, LiveSessionEntry> sessions = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<string, PortfolioRun> portfolioRuns = new(StringComparer.OrdinalIgnoreCase);
     private bool isDisposed;
+    // Fields of pieces .2 and .19 that the built pieces read, declared as those pieces declare them.
+    private static readonly string[] dataFileFolders;
+    private readonly ConcurrentDictionary<string, PositionKey> sharedBrokerStates = new(StringComparer.OrdinalIgnoreCase);
+    private readonly LiveTradeAuditStore TradeAuditStore;
 
     public LiveTradingService(
         WelvoroConfiguration config,
         ILogger<LiveTradingService> logger,
         ILiveBrokerClientFactory? brokerClientFactory = null,
-        IBrokerCredentialService? brokerCredentials = null)
+        IBrokerCredentialService? brokerCredentials = null,
+        LiveTradeAuditStore? tradeAuditStore = null)
     {
         TradingConfiguration = config;
         Logger = logger;
         LiveBrokerClientFactory = brokerClientFactory;
         BrokerCredentialService = brokerCredentials;
+        // As in piece .19, only the audit store gets a fallback, so it is never null.
+        TradeAuditStore = tradeAuditStore ?? new LiveTradeAuditStore(config, Microsoft.Extensions.Logging.Abstractions.NullLogger<LiveTradeAuditStore>.Instance);
     }
 
     /// <summary>Every session, oldest start first.</summary>

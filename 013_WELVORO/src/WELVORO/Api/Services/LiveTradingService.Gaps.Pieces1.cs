@@ -67,4 +67,37 @@ public sealed partial class LiveTradingService
     /// <summary>The market folder of a venue's local bar files: the account's folder; null without one (piece .27).</summary>
     private static string? BuildScopeKey(LiveVenueConnectionOptions options)
         => options.AccountId > 0 ? CTraderVenueSupport.ResolveHistoricalMarketFolder(options.AccountId) : null;
+
+    /// <summary>The name of a broker symbol of the session: its own symbol's, else the names the broker reported (piece .36).</summary>
+    private static string? ResolveSymbolForHotPath(LiveSessionEntry live, long symbolId)
+    {
+        if (symbolId == live.BrokerSymbolId)
+            return live.Symbol.ToString();
+        return live.SymbolNames.TryGetValue(symbolId, out var name)
+            || live.SymbolNamesById.TryGetValue(symbolId, out name)
+            || live.BrokerSymbolNames.TryGetValue(symbolId, out name)
+                ? name
+                : null;
+    }
+
+    /// <summary>Forgets the protection the session kept for a closed position (piece .36).</summary>
+    private static void ClearProtectionState(LiveSessionEntry live, long positionId)
+    {
+        live.PendingProtectionUpdates.TryRemove(positionId, out _);
+        live.ProtectionUpdateFailures.TryRemove(positionId, out _);
+        live.ProtectionLevelsByPositionId.TryRemove(positionId, out _);
+        live.PreparedProtectionRequirements.TryRemove(positionId, out _);
+        live.AppliedProtectionRequirements.TryRemove(positionId, out _);
+        live.PositionProtectionSyncIds.TryRemove(positionId, out _);
+        live.PositionProtectionSyncAttemptCounts.TryRemove(positionId, out _);
+        live.PositionProtectionSyncReasons.TryRemove(positionId, out _);
+        live.ProtectionFailureLoggedAtByPositionId.TryRemove(positionId, out _);
+    }
+
+    /// <summary>Stops tracking a closed position's order and broker entry (piece .36).</summary>
+    private static void ReleasePositionTracking(LiveSessionEntry live, long positionId)
+    {
+        live.TrackedOrders.TryRemove(positionId, out _);
+        live.BrokerPositions.TryRemove(positionId, out _);
+    }
 }
