@@ -84,4 +84,21 @@ public sealed class BrokerAccountCatalogTests
         Assert.Throws<InvalidOperationException>(() =>
             CTraderLiveBrokerClientFactory.BuildConfiguration(new LiveVenueConnectionOptions { ProviderId = "alpaca" }));
     }
+
+    /// <summary>
+    /// An account label lists prefix, environment, id, a positive account number, status, the
+    /// balance with its normalized currency, and a positive equity, in that order.
+    /// </summary>
+    [Fact]
+    public void Account_label_keeps_its_order_and_drops_empty_parts()
+    {
+        var label = LiveBrokerAccountCatalogService.FormatAccountLabel(
+            "", false, 42, "Active", new OpenAPI.Net.ProtoOAAsset { DisplayName = " usd" }, 1234.5m, 0m, 0);
+
+        Assert.Equal(
+            string.Join(LiveBrokerLabels.DetailSeparator,
+                LiveBrokerLabels.BrokerAccount, LiveBrokerEnvironmentNames.Live, "42", "Active",
+                LiveBrokerLabels.UsDollar + LiveBrokerLabels.AmountSeparator + 1234.5m.ToString("N2")),
+            label);
+    }
 }
