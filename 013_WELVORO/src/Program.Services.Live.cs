@@ -20,6 +20,7 @@ public partial class Program
         services.TryAddSingleton<LocalExecutionWorkerRouter>();
         services.TryAddSingleton<WELVORO.CTrader.Services.CTraderSecurityMasterRefreshService>();
         services.AddSingleton<CTraderAccountDataServiceFactory>();
+        services.AddSingleton<WELVORO.Core.LiveBroker.ILiveBrokerClientFactory, VenueAwareLiveBrokerClientFactory>();
         services.AddSingleton<LiveTradingService>();
         services.AddSingleton<IAccountFiguresTargetSource>(sp => sp.GetRequiredService<LiveTradingService>());
         services.AddSingleton<INotificationActionExecutor>(sp => sp.GetRequiredService<LiveTradingService>());

@@ -101,4 +101,17 @@ public sealed class BrokerAccountCatalogTests
                 LiveBrokerLabels.UsDollar + LiveBrokerLabels.AmountSeparator + 1234.5m.ToString("N2")),
             label);
     }
+
+    /// <summary>
+    /// The start's live client factory refuses a venue it does not serve (a cTrader client's
+    /// construction stops at the cTrader StringTable, CTraderClient.3.cs:113).
+    /// </summary>
+    [Fact]
+    public async Task Live_client_factory_refuses_a_venue_it_does_not_serve()
+    {
+        await using var api = await ApiHost.StartAsync();
+        var factory = api.App.Services.GetRequiredService<ILiveBrokerClientFactory>();
+
+        Assert.Throws<NotSupportedException>(() => factory.Create(new LiveVenueConnectionOptions { ProviderId = "alpaca" }));
+    }
 }

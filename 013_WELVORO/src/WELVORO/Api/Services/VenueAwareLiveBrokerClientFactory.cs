@@ -1,0 +1,64 @@
+using WELVORO.Core.Configuration;
+using WELVORO.Core.LiveBroker;
+using WELVORO.CTrader.Api;
+using WELVORO.InteractiveBrokers;
+using Microsoft.Extensions.Logging;
+
+namespace WELVORO.Api.Services;
+
+/// <summary>
+/// Opens the live broker client of a venue's connection options: cTrader (Open API and replica)
+/// through its client factory, Interactive Brokers through its own client. A venue whose client
+/// is no live broker client here is refused.
+/// </summary>
+public sealed class VenueAwareLiveBrokerClientFactory : ILiveBrokerClientFactory
+{
+    private readonly ILoggerFactory _loggerFactory;
+    private readonly WelvoroConfiguration _configuration;
+    private readonly CTraderLiveBrokerClientFactory _cTrader;
+
+    public VenueAwareLiveBrokerClientFactory(ILoggerFactory loggerFactory, WelvoroConfiguration configuration, CTraderConnectionRegistry? connectionRegistry = null)
+    {
+        _loggerFactory = loggerFactory;
+        _configuration = configuration;
+        _cTrader = new CTraderLiveBrokerClientFactory(loggerFactory, connectionRegistry);
+    }
+
+    public ILiveBrokerClient Create(LiveVenueConnectionOptions options)
+    {
+        var normalized = (options ?? new LiveVenueConnectionOptions()).Normalize();
+        var providerId = normalized.ProviderId;
+        if (CTraderVenueSupport.IsOpenApiProvider(providerId) || CTraderVenueSupport.IsReplica(providerId))
+            return _cTrader.Create(normalized);
+        if (TradingVenueIds.IsInteractiveBrokers(providerId))
+            return new InteractiveBrokersLiveBrokerClient(InteractiveBrokersClientFactory.Create(
+                BuildInteractiveBrokersConfiguration(normalized), _loggerFactory, _configuration.DataFolder!));
+        throw new NotSupportedException($"Live execution through provider '{providerId}' is not available.");
+    }
+
+    /// <summary>The venue's Interactive Brokers settings over the client's own defaults.</summary>
+    private InteractiveBrokersConfiguration BuildInteractiveBrokersConfiguration(LiveVenueConnectionOptions options)
+    {
+        var configuration = new InteractiveBrokersConfiguration
+        {
+            BaseUrl = options.BaseUrl ?? string.Empty,
+            WebSocketUrl = options.WebSocketUrl!,
+            AccountCode = options.AccountCode ?? string.Empty,
+            IsDemo = options.IsDemo,
+            AccessToken = options.AccessToken!,
+            SessionCookie = options.SessionCookie!,
+            CsrfToken = options.CsrfToken!,
+            AllowInsecureTls = options.AllowInsecureTls,
+            ConfirmPaperStopOrderDisclosure = options.ConfirmPaperStopOrderDisclosure ?? false,
+            ConfirmOrdersWithoutMarketData = options.ConfirmOrdersWithoutMarketData ?? false,
+            ResizeProtectionAfterOutsideTrade = options.ResizeProtectionAfterOutsideTrade == true,
+            TwsApiAssemblyPath = _configuration.InteractiveBrokers?.TwsApiAssemblyPath!
+        };
+        if (options.ConnectionType is { } connectionType) configuration.ConnectionType = connectionType;
+        if (options.TwsHost is { } twsHost) configuration.TwsHost = twsHost;
+        if (options.TwsPort is { } twsPort) configuration.TwsPort = twsPort;
+        if (options.TwsClientId is { } twsClientId) configuration.TwsClientId = twsClientId;
+        if (options.TwsConnectTimeoutSeconds is { } timeout) configuration.TwsConnectTimeoutSeconds = timeout;
+        return configuration;
+    }
+}
