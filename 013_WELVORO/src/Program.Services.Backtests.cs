@@ -21,7 +21,7 @@ public partial class Program
             sp.GetRequiredService<WelvoroConfiguration>(),
             sp.GetRequiredService<ILogger<FuturesContractClientCache>>()));
         // The run's data preparation: coverage through the data-capacity service, downloads through
-        // the history sources that fetch bars (Alpaca, Massive) and the readiness checks of Binance and its local bar files.
+        // the history sources that fetch bars (Alpaca, Massive, cTrader) and the readiness checks of Binance and its local bar files.
         services.TryAddSingleton<IRunDataPreparation>(sp =>
         {
             var configuration = sp.GetRequiredService<WelvoroConfiguration>();
@@ -36,6 +36,8 @@ public partial class Program
                     new App.Datafeeds.MassiveBarProvider(() => configuration, () => sp.GetService<WELVORO.Massive.MassiveDataService>()),
                     new App.Datafeeds.BinanceHistoryProvider(() => configuration, loggerFactory),
                     new App.Datafeeds.BinaryBarResolver(() => configuration, instruments),
+                    new App.Datafeeds.CTraderHistoryProvider(() => configuration,
+                        () => sp.GetService<WELVORO.CTrader.Services.CTraderDataService>()!, () => sp.GetService<CTraderAccountDataServiceFactory>()!),
                 ],
                 new App.Datafeeds.DataCoverageHandler(coverage),
                 instruments,

@@ -45,7 +45,7 @@ internal sealed partial class CTraderHistoryProvider : FeedItem
             return DataSourceResult.Indeterminate(Messages.CTraderServicesUnavailable());
 
         string dataFolder = _configurationAccessor().DataFolder;
-        Symbol symbol = StatusPair.Parse(request.Symbol.Ticker);
+        Symbol symbol = Symbol.Parse(request.Symbol.Ticker);
         string folder = CTraderVenueSupport.ResolveHistoricalMarketFolder(accountId);
 
         // Daily is tested before tick. Every other resolution falls through to the general binary
@@ -58,7 +58,7 @@ internal sealed partial class CTraderHistoryProvider : FeedItem
 
         // A different path means the requested file is not the one built here for this symbol and
         // account folder, so the request is not claimed.
-        if (!PathHelper.SamePath(path, request.Path))
+        if (!PathHelper.PathsEqual(path, request.Path))
         {
             return DataSourceResult.Indeterminate(Messages.CTraderPathMismatchPrefix() + request.Symbol.Ticker + Messages.CTraderPathMismatchSuffix());
         }

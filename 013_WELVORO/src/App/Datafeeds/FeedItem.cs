@@ -15,6 +15,7 @@ internal abstract class FeedItem
     {
         AlpacaBarProvider => string.Equals(feedId, TradingVenueIds.AlpacaCrypto, StringComparison.OrdinalIgnoreCase) ? "Alpaca Crypto" : "Alpaca",
         BinanceHistoryProvider => "Binance",
+        CTraderHistoryProvider => "cTrader",
         BinaryBarResolver => string.Equals(feedId, FeedIds.BinanceFutures, StringComparison.OrdinalIgnoreCase) ? "Binance Futures" : "Binance",
         MassiveBarProvider => "Massive.com",
         _ => feedId ?? GetType().Name,
@@ -25,19 +26,30 @@ internal abstract class FeedItem
     {
         AlpacaBarProvider alpaca => alpaca.LoadBars(request),
         BinanceHistoryProvider binance => binance.ResolveSource(request),
+        CTraderHistoryProvider cTrader => cTrader.ResolveSource(request),
         BinaryBarResolver binary => binary.ResolveBarFileStatus(request),
         MassiveBarProvider massive => massive.LoadHistory(request),
         _ => DataSourceResult.Indeterminate(GetName(request.FeedId) + " does not serve " + request.FeedId + "."),
     };
 
     /// <summary>Whether this source can fetch missing bars, or only tell whether its file is there.</summary>
-    public bool CanDownload => this is AlpacaBarProvider or MassiveBarProvider;
+    public bool CanDownload => this is AlpacaBarProvider or MassiveBarProvider or CTraderHistoryProvider;
 
     /// <summary>Fetches the request's bars of the window into its file; returns the bars written.</summary>
-    public Task<long> DownloadAsync(HistoryRequest request, DateTime fromUtc, DateTime toUtc, CancellationToken cancellationToken) => this switch
+    public async Task<long> DownloadAsync(HistoryRequest request, DateTime fromUtc, DateTime toUtc, CancellationToken cancellationToken)
     {
-        AlpacaBarProvider alpaca => alpaca.DownloadAsync(request.Symbol.Ticker, request.Resolution, fromUtc, toUtc, request, cancellationToken),
-        MassiveBarProvider massive => massive.DownloadAsync(request.Symbol.Ticker, request.Resolution, fromUtc, toUtc, request, cancellationToken),
-        _ => throw new InvalidOperationException(GetName(request.FeedId) + " does not download history."),
-    };
+        switch (this)
+        {
+            case AlpacaBarProvider alpaca:
+                return await alpaca.DownloadAsync(request.Symbol.Ticker, request.Resolution, fromUtc, toUtc, request, cancellationToken).ConfigureAwait(false);
+            case MassiveBarProvider massive:
+                return await massive.DownloadAsync(request.Symbol.Ticker, request.Resolution, fromUtc, toUtc, request, cancellationToken).ConfigureAwait(false);
+            case CTraderHistoryProvider cTrader:
+                // The venue session stays open for this window's download only.
+                using (var source = await cTrader.OpenSourceAsync(request, cancellationToken).ConfigureAwait(false))
+                    return await source.DownloadAsync(fromUtc, toUtc, request, cancellationToken).ConfigureAwait(false);
+            default:
+                throw new InvalidOperationException(GetName(request.FeedId) + " does not download history.");
+        }
+    }
 }

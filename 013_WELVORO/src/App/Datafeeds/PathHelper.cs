@@ -17,4 +17,8 @@ internal static class PathHelper
     /// <summary>A download's errors by symbol, one "symbol: error" each, joined by the separator.</summary>
     public static string Join(IReadOnlyDictionary<string, string>? errors, string separator) =>
         string.Join(separator, (errors ?? new Dictionary<string, string>()).Select(static error => $"{error.Key}: {error.Value}"));
+
+    /// <summary>A download's errors by symbol, one a line, or the fallback message when it gives none.</summary>
+    public static string JoinErrors(IReadOnlyDictionary<string, string>? errors, string fallback) =>
+        errors is { Count: > 0 } ? Join(errors, Environment.NewLine) : fallback;
 }
