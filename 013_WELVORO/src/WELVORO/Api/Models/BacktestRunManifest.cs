@@ -47,4 +47,7 @@ public sealed record BacktestRunManifest(
     /// <summary>The dispatch mode the run was started with, by AlgorithmDispatchMode name.</summary>
     [JsonIgnore]
     public string? EffectiveAlgorithmDispatchMode => Request?.AlgorithmDispatchMode;
+
+    /// <summary>How the stored equity curve was cut (anchored at the start, ...); null for a curve kept whole.</summary>
+    public string? PersistedEquityCurveContract { get; init; }
 }

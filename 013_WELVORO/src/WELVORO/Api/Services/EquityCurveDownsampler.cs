@@ -33,6 +33,13 @@ internal static class EquityCurveDownsampler
         return kept.Select(index => curve[index]).ToList();
     }
 
+    /// <summary>
+    /// A stored curve is read only under a contract its readers know: none (the curve kept whole)
+    /// or the one anchored at the backtest start.
+    /// </summary>
+    internal static bool IsSupportedPersistenceContract(string? contract) =>
+        contract is null || contract == Localization.Messages.eX();
+
     private static int IndexAtOrBefore(IReadOnlyList<EquityPoint> curve, DateTime time)
     {
         int low = 0, high = curve.Count - 1;
