@@ -353,6 +353,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
         var available = GetAccountEquity(account, crp ?? (position => position.AveragePrice), time) - GetUsedMargin(account, time);
         if (required <= available)
             return true;
+        LastMarginRefusal = new MarginRefusal(order.Id, required, available, account.Config.AccountCurrency);
         reason = $"Insufficient margin: required {required:F2}, available {available:F2}";
         return false;
     }

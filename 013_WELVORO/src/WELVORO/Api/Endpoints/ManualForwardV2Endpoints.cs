@@ -15,7 +15,7 @@ public static partial class ManualForwardV2Endpoints
         {
             // A missing body is rejected before the service is called.
             if (request is null)
-                return Results.BadRequest(new ErrorResponse { Error = "Request body must not be empty.", ErrorCode = ErrorCode.ManualForwardInvalidArgument });
+                return Results.BadRequest(new ErrorResponse { Error = "Request body must not be empty.", ErrorCode = ManualForwardErrorCode.InvalidArgument });
 
             // The filter catches only exceptions that MapFailure turns into a result; any other
             // exception propagates unchanged.

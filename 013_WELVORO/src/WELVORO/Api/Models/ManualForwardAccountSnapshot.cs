@@ -8,6 +8,7 @@ namespace WELVORO.Api.Models
     /// </summary>
     public sealed record ManualForwardAccountSnapshot
     {
+        public decimal StartingCash { get; init; }
         public decimal Balance { get; init; }
         public decimal Equity { get; init; }
         public decimal Margin { get; init; }

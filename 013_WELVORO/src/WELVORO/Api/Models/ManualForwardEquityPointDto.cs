@@ -1,4 +1,8 @@
 namespace WELVORO.Api.Models;
 
-/// <summary>One point of a manual-forward session's equity curve.</summary>
-public sealed record ManualForwardEquityPointDto;
+/// <summary>One point of a manual-forward equity curve.</summary>
+public sealed record ManualForwardEquityPointDto
+{
+    public DateTime TimestampUtc { get; init; }
+    public decimal Equity { get; init; }
+}

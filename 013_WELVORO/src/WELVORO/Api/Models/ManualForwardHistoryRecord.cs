@@ -37,4 +37,6 @@ public sealed record ManualForwardHistoryRecord
     /// </summary>
     public JsonElement? SignalEvaluationInputs { get; init; }
     public DateTime? LastProcessedSignalCreatedUtcParsed { get; init; }
+    public JsonElement? Drawings { get; init; }
+    public DateTime? DrawingsUpdatedAtUtc { get; init; }
 }

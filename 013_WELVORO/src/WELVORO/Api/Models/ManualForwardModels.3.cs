@@ -21,7 +21,13 @@ public sealed record ManualForwardPreflightRequest(
     DateTime? EndUtc,
     int? WarmupDays,
     List<ManualForwardPreflightStrategyInput> Strategies
-);
+)
+{
+    /// <summary>An empty check: no name, window or strategies.</summary>
+    public ManualForwardPreflightRequest() : this(string.Empty, null, null, null, [])
+    {
+    }
+}
 
 public sealed record ManualForwardPreflightProblemDto(
     string Code,

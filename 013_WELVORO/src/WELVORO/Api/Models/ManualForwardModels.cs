@@ -16,7 +16,17 @@ public sealed record ManualForwardSessionStartRequest(
     bool AllowDemoBootstrapFallback,
     int ReplayEndCursor,
     List<ManualForwardStrategyRequest> Strategies,
-    List<ManualForwardScreenerRequest> Screeners);
+    List<ManualForwardScreenerRequest> Screeners)
+{
+    /// <summary>Days of bars before the window that the strategies warm up on.</summary>
+    public int WarmupDays { get; init; }
+
+    /// <summary>Replay speed at start: bars of the shortest timeframe a second.</summary>
+    public double InitialSpeed { get; init; } = 1;
+
+    /// <summary>How many bars a chart keeps; clamped to 100-20000.</summary>
+    public int ChartBarCapacity { get; init; } = 5000;
+}
 
 /// <summary>
 /// Also rejects unknown properties; any of the optional fields left out of the JSON stay null.

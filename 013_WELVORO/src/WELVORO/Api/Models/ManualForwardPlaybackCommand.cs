@@ -1,4 +1,9 @@
 namespace WELVORO.Api.Models;
 
-/// <summary>A playback command for a manual-forward session (the body of its playback route).</summary>
-public sealed record ManualForwardPlaybackCommand;
+/// <summary>A playback change: Command is play, pause, step or speed; Speed goes with speed, Steps with step.</summary>
+public sealed record ManualForwardPlaybackCommand
+{
+    public string Command { get; init; } = string.Empty;
+    public double? Speed { get; init; }
+    public int? Steps { get; init; }
+}

@@ -1,7 +1,11 @@
 namespace WELVORO.Api.Models;
 
-/// <summary>The status a manual-forward session reports while it prepares its bars.</summary>
 public static class ManualForwardSessionStatus
 {
     public const string Configuring = "Configuring";
+    public const string Paused = "Paused";
+    public const string Running = "Running";
+    public const string Completed = "Completed";
+    public const string Stopped = "Stopped";
+    public const string Failed = "Failed";
 }

@@ -1,4 +1,10 @@
 namespace WELVORO.Api.Models;
 
-/// <summary>What the user decided about a signal during a manual-forward session.</summary>
-public sealed record ManualForwardSignalDecisionDto;
+/// <summary>The operator's decision on one signal of a session.</summary>
+public sealed record ManualForwardSignalDecisionDto
+{
+    public long SignalId { get; init; }
+    public string Decision { get; init; } = string.Empty;
+    public string? Note { get; init; }
+    public DateTime DecidedAtUtc { get; init; }
+}

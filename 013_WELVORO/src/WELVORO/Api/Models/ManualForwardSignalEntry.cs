@@ -1,4 +1,8 @@
 namespace WELVORO.Api.Models;
 
-/// <summary>A signal a strategy raised during a manual-forward session.</summary>
-public sealed record ManualForwardSignalEntry;
+/// <summary>One signal of a session's history, numbered from 1 in the order it came.</summary>
+public sealed record ManualForwardSignalEntry
+{
+    public long Id { get; init; }
+    public ManualForwardSignalDto Signal { get; init; } = new();
+}

@@ -92,7 +92,7 @@ public sealed partial class ManualForwardTestService : IAsyncDisposable, IDispos
 
     private static DateTime StrategyTimeUtc(ManualForwardSession session, ManualForwardStrategyRuntime strategy)
     {
-        DateTime current = session.CurrentTimeUtc ?? strategy.AddedAtUtc ?? session.Request.StartUtc;
+        DateTime current = session.CurrentTimeUtc ?? strategy.AddedAtUtc ?? session.Request.ForwardWindowStartUtc;
         // The time is clamped to the strategy's lifetime. With the session at 10:00 and the
         // strategy added at 10:30, the result is 10:30. A removal at 09:45 caps it at 09:45 unless
         // the strategy was traded by hand.
@@ -166,7 +166,7 @@ public sealed partial class ManualForwardTestService : IAsyncDisposable, IDispos
                 {
                     // Single throws unless the row id appears exactly once in the screener config.
                     // The ticker match ignores case.
-                    if (screener.Request.Config.Rows.Single(row => row.Id == rowId).Symbol
+                    if (screener.Request.Config.Rows.Single(row => row.RowId == rowId).Symbol
                         .Equals(signal.Bar.Symbol.Ticker, StringComparison.OrdinalIgnoreCase))
                         screener.Session.OnBar(rowId, signal.Bar);
                 }
@@ -201,42 +201,42 @@ public sealed partial class ManualForwardTestService : IAsyncDisposable, IDispos
             strategies = session.Strategies.Values.ToArray();
             screeners = session.ScreenerRuntimes.Values.ToArray();
         }
-        return new ManualForwardSessionStatusResponse
-        {
-            SessionId = session.Id,
-            Sequence = sequence,
-            Name = session.Request.Name,
-            Status = status,
-            StartUtc = session.Request.StartUtc,
-            EndUtc = session.Request.EndUtc,
-            CurrentTimeUtc = session.CurrentTimeUtc,
-            Speed = session.Speed,
-            ProcessedSlices = session.NextSliceIndex,
-            TotalSlices = session.Slices.Count,
-            CreatedAtUtc = session.CreatedAtUtc,
-            CompletedAtUtc = completedAtUtc,
-            Error = error,
-            BarSeconds = ResolveBarSeconds(strategies),
-            Strategies = strategies.Select(strategy => BuildStrategyStatus(session, strategy)).ToList(),
-            Screeners = screeners.Select(screener => BuildScreenerStatus(screener)).ToList()
-        };
+        int total = session.Slices.Count;
+        int processed = session.NextSliceIndex;
+        return new ManualForwardSessionStatusResponse(
+            session.Id,
+            sequence,
+            session.ConfigurationName ?? string.Empty,
+            status,
+            session.Request.ForwardWindowStartUtc,
+            session.CurrentTimeUtc ?? session.Request.ForwardWindowStartUtc,
+            session.Request.ForwardWindowEndUtc,
+            total == 0 ? 0 : (double)processed / total,
+            processed,
+            total - processed,
+            session.CreatedAtUtc,
+            completedAtUtc,
+            error ?? string.Empty,
+            session.Authority?.Engine.Orders.PendingOrders.Count,
+            strategies.Select(strategy => BuildStrategyStatus(session, strategy)).ToList(),
+            screeners.Select(screener => BuildScreenerStatus(screener)).ToList());
     }
 
     private static ManualForwardResultsResponse BuildResults(ManualForwardSession session)
     {
         BacktestResult? final = session.FinalResult;
         var account = BuildAccountSnapshot(session);
-        var trades = account.Trades.Where(trade => trade.IsClosed).ToList();
+        var trades = account.Trades.Where(trade => !trade.IsOpen).ToList();
         int wins = trades.Count(trade => trade.Pnl > 0);
         decimal grossProfit = trades.Where(trade => trade.Pnl > 0).Sum(trade => trade.Pnl);
         decimal grossLoss = Math.Abs(trades.Where(trade => trade.Pnl < 0).Sum(trade => trade.Pnl));
-        var curve = BuildEquityCurve(session.Authority?.Engine.Equity.Points, account.StartingCash, session.Request.StartUtc, trades);
+        var curve = BuildEquityCurve(session.Authority?.Engine.Equity.Points, account.StartingCash, session.Request.ForwardWindowStartUtc, trades);
         return new ManualForwardResultsResponse
         {
             SessionId = session.Id,
             Sequence = Volatile.Read(ref session.Sequence),
             Status = session.Status,
-            CompletedAtUtc = session.CompletedAtUtc,
+            CurrentSimTimeUtc = session.CurrentTimeUtc,
             Account = account,
             TotalReturnPct = final?.TotalReturnPct
                 ?? (account.StartingCash == 0 ? 0 : (account.Equity - account.StartingCash) / account.StartingCash * 100m),
@@ -248,7 +248,7 @@ public sealed partial class ManualForwardTestService : IAsyncDisposable, IDispos
                 ?? (trades.Count == 0 ? 0 : (decimal)wins / trades.Count * 100m),
             TotalTrades = final?.TotalTrades ?? trades.Count,
             EquityCurve = curve.Item1,
-            EquityCurveSource = curve.Item2
+            SourcePath = curve.Item2
         };
     }
 
@@ -295,14 +295,7 @@ public sealed partial class ManualForwardTestService : IAsyncDisposable, IDispos
                     }
                 }
                 var instrument = ResolveInstrumentRequest(strategy, config.Symbol);
-                result.Add(new ManualForwardInstrumentMarginDto
-                {
-                    StrategyId = strategy.Id,
-                    InstrumentId = instrument.Id,
-                    Symbol = instrument.Symbol,
-                    Price = bar.Close,
-                    MarginPerUnit = marginPerUnit
-                });
+                result.Add(new ManualForwardInstrumentMarginDto(instrument.Id, instrument.Symbol, strategy.Id, marginPerUnit ?? 0m, null));
             }
         }
         return result;
@@ -311,11 +304,11 @@ public sealed partial class ManualForwardTestService : IAsyncDisposable, IDispos
     private int CountStatusBars(ManualForwardSession session, ManualForwardStrategyRuntime strategy)
     {
         CountingStatusBarsForTesting?.Invoke(strategy.Id);
-        DateTime start = strategy.AddedAtUtc ?? session.Request.StartUtc;
+        DateTime start = strategy.AddedAtUtc ?? session.Request.ForwardWindowStartUtc;
         int count = 0;
         foreach (var bar in strategy.Prepared.Bars)
         {
-            if (!IsWithinWindow(bar, start, session.Request.EndUtc))
+            if (!IsWithinWindow(bar, start, session.Request.ForwardWindowEndUtc))
                 continue;
             // For a strategy removed without hand trading, bars ending after the removal time are
             // not counted.
@@ -329,9 +322,9 @@ public sealed partial class ManualForwardTestService : IAsyncDisposable, IDispos
     private static ManualForwardSessionStartRequest Normalize(ManualForwardSessionStartRequest request)
     {
         ArgumentNullException.ThrowIfNull(request, Strings.dF());
-        if (request.StartUtc.Kind != DateTimeKind.Utc || request.EndUtc.Kind != DateTimeKind.Utc)
+        if (request.ForwardWindowStartUtc.Kind != DateTimeKind.Utc || request.ForwardWindowEndUtc.Kind != DateTimeKind.Utc)
             throw new ArgumentException(Strings.ajJ(), Strings.dF());
-        if (request.EndUtc <= request.StartUtc)
+        if (request.ForwardWindowEndUtc <= request.ForwardWindowStartUtc)
             throw new ArgumentException(Strings.ajj(), Strings.dF());
         if (request.Strategies.Count == 0)
             throw new ArgumentException(Strings.ajK(), Strings.dF());
@@ -412,8 +405,8 @@ public sealed partial class ManualForwardTestService : IAsyncDisposable, IDispos
     private DepthReplayStream OpenDepthStream(ManualForwardSession session, ManualForwardStrategyRuntime strategy)
     {
         var instrument = ResolveInstrumentRequest(strategy, strategy.Prepared.PrimaryInstrument.Symbol);
-        DateTime start = session.Request.StartUtc;
-        DateTime end = session.Request.EndUtc;
+        DateTime start = session.Request.ForwardWindowStartUtc;
+        DateTime end = session.Request.ForwardWindowEndUtc;
         var symbol = TradingVenueSymbolResolver.ResolveForDataFeed(instrument.Symbol, instrument.DataFeedId);
         // The label combines the data feed and the resolved ticker and appears in the not-found
         // message.
@@ -431,9 +424,9 @@ public sealed partial class ManualForwardTestService : IAsyncDisposable, IDispos
             }
             else
             {
-                source = global::Analytics.Series.BacktestInstrumentResolver.PlanMarketDepthSources(
+                source = global::Backtesting.BacktestInstrumentResolver.PlanMarketDepthSources(
                     _backtest.DataFolder,
-                    new ListWrappers.SingleItemList<(BacktestInstrumentRequest, Symbol)>(
+                    new App.Collections.SingleItemList<(BacktestInstrumentRequest, Symbol)>(
                         (instrument with { ReplayMarketDepth = true, MarketDepthLevels = 100 }, symbol)),
                     start,
                     end)[instrument.Id];
@@ -746,10 +739,9 @@ public sealed partial class ManualForwardTestService : IAsyncDisposable, IDispos
             return new ManualForwardBarsResponse
             {
                 SessionId = session.Id,
-                StrategyId = strategyId ?? string.Empty,
                 Symbol = found.Item1.Symbol,
                 Timeframe = found.Item1.Timeframe,
-                HasMoreBefore = found.Item2.Count > bars.Count,
+                Complete = found.Item2.Count <= bars.Count,
                 Bars = bars
             };
         }

@@ -1,0 +1,45 @@
+using WELVORO.Core.Events;
+using WELVORO.Core.Models;
+
+namespace WELVORO.Engine;
+
+/// <summary>
+/// A run driven bar by bar from outside (the manual-forward replay): the configuration and the
+/// algorithm are set up as a backtest sets them up, then each bar handed in goes through the same
+/// bar step as a backtest's bars; bars that end by the start only prime the algorithm.
+/// </summary>
+public sealed partial class BacktestEngine
+{
+    private Dictionary<Symbol, DateTime>? _liveLastBarEnd;
+    private Dictionary<Symbol, Timeframe>? _liveTimeframes;
+    private ReplayStatistics? _liveStatistics;
+
+    public void InitializeLiveRun(IAlgorithm algorithm, BacktestConfig config)
+    {
+        ArgumentNullException.ThrowIfNull(algorithm);
+        PrepareRun(config, true);
+        _algorithm = algorithm;
+        _isRunning = true;
+        _currentDate = config.StartDate;
+        AdvanceTime(config.StartDate);
+        algorithm.Initialize(this);
+        algorithm.SkipIndicatorUpdateInOnBar = config.AlgorithmDispatchMode == AlgorithmDispatchMode.GroupedDataSlice;
+        _messageBus.Publish(new StartEvent(config.StartDate));
+        algorithm.OnStart();
+        MarkRunStarted();
+        _liveLastBarEnd = [];
+        _liveTimeframes = config.Symbols.GroupBy(symbol => symbol.Symbol).ToDictionary(group => group.Key, group => group.First().DataResolution);
+        _liveStatistics = new ReplayStatistics();
+    }
+
+    /// <summary>One bar through the bar step; with immediateFill, orders the bar raised fill at its close.</summary>
+    public void ProcessLiveBar(Bar bar, bool immediateFill = true)
+    {
+        ArgumentNullException.ThrowIfNull(bar);
+        if (_liveLastBarEnd is null || xp is null)
+            throw new InvalidOperationException("InitializeLiveRun must come before the first live bar.");
+        _currentDate = bar.EndTime;
+        AdvanceTime(bar.EndTime);
+        ProcessBarBatch([bar], xp, _liveLastBarEnd, immediateFill, CancellationToken.None, true, true, _liveTimeframes!, _liveStatistics!, false, null, null, false);
+    }
+}

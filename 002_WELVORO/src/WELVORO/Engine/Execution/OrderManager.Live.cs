@@ -1,0 +1,29 @@
+using WELVORO.Core.Models;
+using WELVORO.Engine.Native;
+
+namespace WELVORO.Engine.Execution;
+
+/// <summary>What a run driven from outside asks of the orders: the last margin refusal, the margin an opening takes, and a fill of a resting order at a price it was matched at.</summary>
+public sealed partial class OrderManager
+{
+    /// <summary>The last order refused for margin; null until one is.</summary>
+    public MarginRefusal? LastMarginRefusal { get; private set; }
+
+    /// <summary>The margin opening quantity at price takes, in the account's currency.</summary>
+    public decimal CalculateOpeningMargin(Symbol symbol, decimal quantity, decimal price) =>
+        ConvertProfitToAccount(symbol, NativeEngine.CalculateRequiredMargin(quantity, price, GetContractSize(symbol), GetLeverage(symbol)), cru);
+
+    /// <summary>
+    /// Fills a resting order whole at price; false when no pending order has the id or the
+    /// quantity is not what it has left, as a part fill is not run here.
+    /// </summary>
+    public bool ApplySimulatedFillDelta(long orderId, decimal quantity, decimal price, DateTime time)
+    {
+        var order = cpb.FirstOrDefault(candidate => candidate.Id == orderId);
+        if (order is null || quantity != order.RemainingQuantity)
+            return false;
+        RemovePending(order);
+        FillOrder(order, price, time);
+        return true;
+    }
+}
