@@ -2,10 +2,8 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
 using WELVORO.Api.Models;
 using WELVORO.Api.Services;
-using WELVORO.Core.Configuration;
 using WELVORO.Tests.Api;
 using Xunit;
 
@@ -46,42 +44,37 @@ public sealed class ManualForwardSessionApiTests
     }
 
     [Fact]
-    public async Task AStoredReplayIsListedFromItsRecordWhenItHasNoSummaryFile()
+    public async Task AStoredReplayIsSummarizedFromItsRecordAndMarksItsConfigurationAsRun()
     {
-        var folder = Directory.CreateTempSubdirectory("replays-").FullName;
-        try
+        await using var api = await ApiHost.StartAsync();
+        var window = new ManualForwardSessionStartRequest("s", new DateTime(2024, 1, 1, 0, 0, 0, DateTimeKind.Utc), new DateTime(2024, 1, 2, 0, 0, 0, DateTimeKind.Utc), 1, 1, false, 0, [], []);
+        var document = new ManualForwardConfigurationDocument("ignored", 0, null, null, null, null, default, default, new ManualForwardWorkspaceConfiguration(window));
+        Assert.True((await api.Http.PutAsJsonAsync("/advice/manual-forward/configurations/Daily", document)).IsSuccessStatusCode);
+        var store = api.App.Services.GetRequiredService<ManualForwardHistoryStore>();
+        await store.QueueWriteAsync(new ManualForwardHistoryRecord
         {
-            var store = new ManualForwardHistoryStore(new WelvoroConfiguration { DataFolder = folder }, NullLogger<ManualForwardHistoryStore>.Instance);
-            await store.QueueWriteAsync(new ManualForwardHistoryRecord
+            SessionId = "fwd_1",
+            ConfigurationName = "daily",
+            ClosedTradeCount = 2,
+            Request = window,
+            Participants = [],
+            SnapshotResults = new ManualForwardResultsResponse
             {
                 SessionId = "fwd_1",
-                Mode = "manual-forward",
-                ClosedTradeCount = 2,
-                CreatedUtcParsed = new DateTime(2024, 1, 3, 0, 0, 0, DateTimeKind.Utc),
-                Request = new ManualForwardSessionStartRequest("fwd_1", new DateTime(2024, 1, 1, 0, 0, 0, DateTimeKind.Utc), new DateTime(2024, 1, 2, 0, 0, 0, DateTimeKind.Utc), 1, 1, false, 0, [], []),
-                Participants = [],
-                SnapshotResults = new ManualForwardResultsResponse
-                {
-                    SessionId = "fwd_1",
-                    Status = ManualForwardSessionStatus.Completed,
-                    Account = new ManualForwardAccountSnapshot { ClosedTrades = [new TradeDto { Pnl = 5m }, new TradeDto { Pnl = -2m }] }
-                },
-                ResultsVersion = 1,
-                SignalEntries = [],
-                SignalDecisions = []
-            });
-            Directory.CreateDirectory(Path.Combine(folder, ManualForwardHistoryStore.FolderName, "not a replay id"));
+                Status = ManualForwardSessionStatus.Completed,
+                Account = new ManualForwardAccountSnapshot { ClosedTrades = [new TradeDto { Pnl = 5m }, new TradeDto { Pnl = -2m }] }
+            },
+            ResultsVersion = 1,
+            SignalEntries = [],
+            SignalDecisions = []
+        });
 
-            var summary = Assert.Single(await store.ListAsync(CancellationToken.None));
+        var configuration = Assert.Single((await api.Http.GetFromJsonAsync<List<ManualForwardConfigurationSummary>>("/advice/manual-forward/configurations"))!);
 
-            Assert.Equal(ManualForwardSessionStatus.Completed, summary.Status);
-            Assert.Equal(new DateTime(2024, 1, 1, 0, 0, 0, DateTimeKind.Utc), summary.RequestedStartUtc);
-            Assert.Equal(2, summary.TradeCount);
-            Assert.Equal(3m, summary.TotalPnl);
-        }
-        finally
-        {
-            Directory.Delete(folder, recursive: true);
-        }
+        Assert.True(configuration.ExecutedInHistory);
+        Assert.Equal(ManualForwardSessionStatus.Completed, configuration.LatestRun!.Status);
+        Assert.Equal(window.ForwardWindowStartUtc, configuration.LatestRun.RequestedStartUtc);
+        Assert.Equal(2, configuration.LatestRun.TradeCount);
+        Assert.Equal(3m, configuration.LatestRun.TotalPnl);
     }
 }

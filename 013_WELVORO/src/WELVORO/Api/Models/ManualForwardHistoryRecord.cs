@@ -37,6 +37,8 @@ public sealed record ManualForwardHistoryRecord
     /// </summary>
     public JsonElement? SignalEvaluationInputs { get; init; }
     public DateTime? LastProcessedSignalCreatedUtcParsed { get; init; }
+    public string? ConfigurationName { get; init; }
+    public Guid? ConfigurationId { get; init; }
     public JsonElement? Drawings { get; init; }
     public DateTime? DrawingsUpdatedAtUtc { get; init; }
 }

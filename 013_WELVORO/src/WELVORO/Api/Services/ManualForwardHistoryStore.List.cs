@@ -38,6 +38,8 @@ public sealed partial class ManualForwardHistoryStore
 
     private static ManualForwardHistorySummary? Summarize(ManualForwardHistoryRecord? record) => record is null ? null : new()
     {
+        ConfigurationName = record.ConfigurationName,
+        ConfigurationId = record.ConfigurationId,
         Status = record.SnapshotResults.Status,
         Symbol = record.Request.Strategies.SelectMany(strategy => strategy.Backtest.Instruments).Select(instrument => instrument.Symbol).FirstOrDefault() ?? string.Empty,
         AccountId = record.SnapshotResults.AccountId.ToString(System.Globalization.CultureInfo.InvariantCulture),

@@ -1186,6 +1186,8 @@ public sealed partial class ManualForwardTestService
         UpdatedUtcParsed = DateTime.UtcNow,
         ClosedTradeCount = session.Authority?.Engine.Orders.AllTrades.Count(trade => trade.ExitTime is not null) ?? 0,
         Request = session.Request,
+        ConfigurationName = session.ConfigurationName,
+        ConfigurationId = session.ConfigurationId,
         Participants = session.Strategies.Values.Select(strategy => new ManualForwardHistoryParticipant
         {
             ParticipantId = strategy.Id,
