@@ -134,7 +134,7 @@ public sealed partial class LiveTradingService
         public Task? MarketDataRecoveryTask { get; set; }
         public TaskCompletionSource MarketDataRecoveryRestartSignal { get; set; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public Queue<ProtoOASpotEvent> MarketDataRecoverySpotBuffer { get; } = new();
-        public object? LastPublishedFeedHealthState { get; set; }
+        public string? LastPublishedFeedHealthState { get; set; }
         public string? MinuteBarSubscriptionKey { get; set; }
         public bool MinuteBarSubscriptionActive { get; set; }
         public bool MinuteBarSubscriptionUsesSharedClient { get; set; }
@@ -455,7 +455,7 @@ public sealed partial class LiveTradingService
         public DateTime? LastAppliedAt { get; set; }
         public DateTime? RecoveredThroughUtc { get; set; }
         public Exception? PreparationError { get; set; }
-        public TimeSpan MaxAge { get; init; }
+        public TimeSpan MaxAge { get; set; }
     }
 
     private sealed partial class BarHistoryLoader(LiveTradingService service, LiveSessionEntry session);
