@@ -103,8 +103,9 @@ public sealed class BrokerAccountCatalogTests
     }
 
     /// <summary>
-    /// The start's live client factory refuses a venue it does not serve (a cTrader client's
-    /// construction stops at the cTrader StringTable, CTraderClient.3.cs:113).
+    /// The start's live client factory refuses a venue it does not serve (the venue clients it
+    /// opens stop at their string tables as they are built: CTraderClient.3.cs:113,
+    /// AlpacaClient.36.cs:31, BinanceClient.cs:219).
     /// </summary>
     [Fact]
     public async Task Live_client_factory_refuses_a_venue_it_does_not_serve()
@@ -112,6 +113,6 @@ public sealed class BrokerAccountCatalogTests
         await using var api = await ApiHost.StartAsync();
         var factory = api.App.Services.GetRequiredService<ILiveBrokerClientFactory>();
 
-        Assert.Throws<NotSupportedException>(() => factory.Create(new LiveVenueConnectionOptions { ProviderId = "alpaca" }));
+        Assert.Throws<NotSupportedException>(() => factory.Create(new LiveVenueConnectionOptions { ProviderId = "rithmic" }));
     }
 }

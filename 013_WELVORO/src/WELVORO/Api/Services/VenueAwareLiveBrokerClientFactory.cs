@@ -1,3 +1,5 @@
+using WELVORO.Alpaca;
+using WELVORO.Binance;
 using WELVORO.Core.Configuration;
 using WELVORO.Core.LiveBroker;
 using WELVORO.CTrader.Api;
@@ -8,8 +10,8 @@ namespace WELVORO.Api.Services;
 
 /// <summary>
 /// Opens the live broker client of a venue's connection options: cTrader (Open API and replica)
-/// through its client factory, Interactive Brokers through its own client. A venue whose client
-/// is no live broker client here is refused.
+/// through its client factory, Alpaca (stocks and crypto), Binance and Interactive Brokers
+/// through their own clients. A venue whose client is no live broker client here is refused.
 /// </summary>
 public sealed class VenueAwareLiveBrokerClientFactory : ILiveBrokerClientFactory
 {
@@ -30,10 +32,44 @@ public sealed class VenueAwareLiveBrokerClientFactory : ILiveBrokerClientFactory
         var providerId = normalized.ProviderId;
         if (CTraderVenueSupport.IsOpenApiProvider(providerId) || CTraderVenueSupport.IsReplica(providerId))
             return _cTrader.Create(normalized);
+        if (TradingVenueIds.IsAlpaca(providerId))
+            return new AlpacaClient(BuildAlpacaConfiguration(normalized), _configuration.DataFolder!, _loggerFactory);
+        if (providerId == TradingVenueIds.Binance)
+            return new BinanceClient(BinanceVenueConfiguration.FromOptions(normalized, _configuration.Binance), _configuration.DataFolder!, _loggerFactory);
         if (TradingVenueIds.IsInteractiveBrokers(providerId))
             return new InteractiveBrokersLiveBrokerClient(InteractiveBrokersClientFactory.Create(
                 BuildInteractiveBrokersConfiguration(normalized), _loggerFactory, _configuration.DataFolder!));
         throw new NotSupportedException($"Live execution through provider '{providerId}' is not available.");
+    }
+
+    /// <summary>
+    /// The venue's Alpaca endpoints for its environment, over the configured Alpaca settings; the
+    /// venue's keys win over the configured ones.
+    /// </summary>
+    private AlpacaApiConfiguration BuildAlpacaConfiguration(LiveVenueConnectionOptions options)
+    {
+        var configured = (_configuration.Alpaca ?? new AlpacaApiConfiguration()).ForVenue(options.ProviderId);
+        var baseUrl = configured.ResolveTradingBaseUrl(options.IsDemo, options.BaseUrl);
+        var webSocketUrl = configured.ResolveTradingWebSocketUrl(options.IsDemo, options.WebSocketUrl);
+        var marketDataFeed = configured.ResolveMarketDataFeed(options.IsDemo, options.MarketDataFeed);
+        var marketDataWebSocketUrl = configured.ResolveMarketDataWebSocketUrl(options.IsDemo, marketDataFeed, options.MarketDataWebSocketUrl);
+        return new AlpacaApiConfiguration
+        {
+            UseCrypto = configured.UseCrypto,
+            CryptoMarketDataWebSocketUrl = marketDataWebSocketUrl,
+            ApiKey = options.ApiKey?.Trim() ?? configured.ApiKey,
+            ApiSecret = options.ApiSecret?.Trim() ?? configured.ApiSecret,
+            LiveTradingBaseUrl = baseUrl,
+            PaperTradingBaseUrl = baseUrl,
+            LiveTradingWebSocketUrl = webSocketUrl,
+            PaperTradingWebSocketUrl = webSocketUrl,
+            MarketDataBaseUrl = configured.ResolveMarketDataBaseUrl(options.MarketDataBaseUrl),
+            LiveMarketDataWebSocketUrl = marketDataWebSocketUrl,
+            PaperMarketDataWebSocketUrl = marketDataWebSocketUrl,
+            DefaultMarketDataFeed = marketDataFeed,
+            EnableExtendedHours = options.EnableExtendedHours,
+            ResizeProtectionAfterOutsideTrade = !configured.UseCrypto && (options.ResizeProtectionAfterOutsideTrade ?? false)
+        };
     }
 
     /// <summary>The venue's Interactive Brokers settings over the client's own defaults.</summary>
