@@ -105,7 +105,7 @@ public sealed class BrokerAccountCatalogTests
     /// <summary>
     /// The start's live client factory refuses a venue it does not serve (the venue clients it
     /// opens stop at their string tables as they are built: CTraderClient.3.cs:113,
-    /// AlpacaClient.36.cs:31, BinanceClient.cs:219).
+    /// AlpacaClient.36.cs:31, BinanceClient.cs:219, InteractiveBrokersClient.20.cs:22).
     /// </summary>
     [Fact]
     public async Task Live_client_factory_refuses_a_venue_it_does_not_serve()
