@@ -84,4 +84,34 @@ public sealed class BrokerAccountCatalogTests
         Assert.Throws<InvalidOperationException>(() =>
             CTraderLiveBrokerClientFactory.BuildConfiguration(new LiveVenueConnectionOptions { ProviderId = "alpaca" }));
     }
+
+    /// <summary>
+    /// An account label lists prefix, environment, id, a positive account number, status, the
+    /// balance with its normalized currency, and a positive equity, in that order.
+    /// </summary>
+    [Fact]
+    public void Account_label_keeps_its_order_and_drops_empty_parts()
+    {
+        var label = LiveBrokerAccountCatalogService.FormatAccountLabel(
+            "", false, 42, "Active", new OpenAPI.Net.ProtoOAAsset { DisplayName = " usd" }, 1234.5m, 0m, 0);
+
+        Assert.Equal(
+            string.Join(LiveBrokerLabels.DetailSeparator,
+                LiveBrokerLabels.BrokerAccount, LiveBrokerEnvironmentNames.Live, "42", "Active",
+                LiveBrokerLabels.UsDollar + LiveBrokerLabels.AmountSeparator + 1234.5m.ToString("N2")),
+            label);
+    }
+
+    /// <summary>
+    /// The start's live client factory refuses a venue it does not serve (a cTrader client's
+    /// construction stops at the cTrader StringTable, CTraderClient.3.cs:113).
+    /// </summary>
+    [Fact]
+    public async Task Live_client_factory_refuses_a_venue_it_does_not_serve()
+    {
+        await using var api = await ApiHost.StartAsync();
+        var factory = api.App.Services.GetRequiredService<ILiveBrokerClientFactory>();
+
+        Assert.Throws<NotSupportedException>(() => factory.Create(new LiveVenueConnectionOptions { ProviderId = "alpaca" }));
+    }
 }
