@@ -7,7 +7,8 @@ public partial class Program
     /// The optimization and walk-forward services that compile: the optimization and walk-forward
     /// results, one folder per job under the data folder's optimization and walkforward folders,
     /// the walk-forward leases under locks/walkforward; the optimization service, whose candidates
-    /// run as backtests through the engine with the backtest services' settings.
+    /// run as backtests through the engine with the backtest services' settings; the exports of
+    /// a stored run (candidates and parameter sensitivity as CSV).
     /// </summary>
     static partial void AddOptimizationServices(IServiceCollection services, WelvoroConfiguration configuration)
     {
@@ -31,6 +32,7 @@ public partial class Program
             sp.GetRequiredService<FuturesContractClientCache>(),
             sp.GetRequiredService<BacktestFillStyleSettingsStore>(),
             sp.GetService<IRunDataPreparation>()));
+        services.AddSingleton<OptimizationExportService>();
         // The cTrader comparisons: one folder each under ctrader_comparison_cache beside the program.
         services.AddSingleton<CTraderComparisonService>();
         services.AddSingleton(sp => new PortfolioCTraderOptimizationResultSerializer(configuration.DataFolder!,

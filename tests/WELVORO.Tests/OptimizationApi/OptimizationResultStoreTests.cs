@@ -9,7 +9,7 @@ namespace WELVORO.Tests.OptimizationApi;
 
 public class OptimizationResultStoreTests
 {
-    private static OptimizationRequest Request()
+    internal static OptimizationRequest Request()
     {
         var account = new BacktestExecutionAccountRequest(null!, null!, null!, null!, 0m, null!, null!, false, null, null!, false, null!, null!)
         {
