@@ -2,7 +2,7 @@ using Microsoft.Extensions.Logging;
 using WELVORO.Algorithms;
 using WELVORO.Api.Services;
 
-namespace Backtesting;
+namespace Analytics.Series;
 
 /// <summary>
 /// The live service's chart gateway: the plug-in loader and log it works with, and the session

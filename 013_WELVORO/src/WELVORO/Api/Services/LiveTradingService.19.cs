@@ -43,8 +43,8 @@ public sealed partial class LiveTradingService : global::WELVORO.Api.Services.Ac
     /// </summary>
     private readonly Dictionary<PositionKey, PositionCache> positionCaches = new();
     private readonly Dictionary<PositionKey, OrderSyncTracker> dealCaches = new();
-    private readonly ConcurrentQueue<(PositionKey, ProtoOAPosition, DateTime, long, long)> pendingPositions = new();
-    private readonly ConcurrentQueue<(PositionKey, ProtoOAOrder, bool, DateTime, long)> orderUpdateQueue = new();
+    private readonly ConcurrentQueue<(PositionKey Key, ProtoOAPosition Pos, DateTime EventTime, long SeqNum, long LogBuild)> pendingPositions = new();
+    private readonly ConcurrentQueue<(PositionKey Key, ProtoOAOrder Order, bool IsUpdate, DateTime EventTime, long SeqNum)> orderUpdateQueue = new();
     /// <summary>
     /// Byte values are unused; the dictionary serves as a concurrent set.
     /// </summary>

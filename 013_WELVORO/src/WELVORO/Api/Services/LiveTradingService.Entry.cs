@@ -8,6 +8,7 @@ using WELVORO.Core.Configuration;
 using WELVORO.Core.Models;
 using WELVORO.Core.Security;
 using WELVORO.Core.LiveBroker;
+using App.Conversion;
 
 namespace WELVORO.Api.Services;
 
@@ -32,6 +33,18 @@ public sealed partial class LiveTradingService
     private static readonly string[] dataFileFolders;
     private readonly ConcurrentDictionary<string, PositionKey> sharedBrokerStates = new(StringComparer.OrdinalIgnoreCase);
     private readonly LiveTradeAuditStore TradeAuditStore;
+    private readonly object outerLock = new();
+    private readonly object executionLock = new();
+    private readonly Dictionary<PositionKey, PositionCache> positionCaches = new();
+    private readonly Dictionary<PositionKey, OrderSyncTracker> dealCaches = new();
+    private readonly ConcurrentQueue<(PositionKey Key, ProtoOAPosition Pos, DateTime EventTime, long SeqNum, long LogBuild)> pendingPositions = new();
+    private readonly ConcurrentQueue<(PositionKey Key, ProtoOAOrder Order, bool IsUpdate, DateTime EventTime, long SeqNum)> orderUpdateQueue = new();
+    private readonly ConcurrentDictionary<PositionKey, byte> activeTargets = new();
+    private readonly ConcurrentDictionary<PositionKey, (string, DateTime?)> errorByTarget = new();
+    private readonly ConcurrentDictionary<PositionKey, DateTime> lastSeenByTarget = new();
+    private readonly ConcurrentDictionary<PositionKey, byte> flaggedTargets = new();
+    private readonly Dictionary<PositionKey, (ProtoOAReconcileRes, DateTime, long)> reconcileByTarget = new();
+    private readonly ConcurrentDictionary<string, byte> ClaimedKeys = new(StringComparer.OrdinalIgnoreCase);
 
     public LiveTradingService(
         WelvoroConfiguration config,
