@@ -31,6 +31,8 @@ public sealed partial class LiveTradingService
     private bool isDisposed;
     // Fields of pieces .2 and .19 that the built pieces read, declared as those pieces declare them.
     private static readonly string[] dataFileFolders;
+    // Piece .79's static constructor gives this value; that piece is not in this build.
+    private static readonly TimeSpan AccountRefreshInterval = TimeSpan.FromSeconds(15);
     private readonly ConcurrentDictionary<string, PositionKey> sharedBrokerStates = new(StringComparer.OrdinalIgnoreCase);
     private readonly LiveTradeAuditStore TradeAuditStore;
     private readonly object outerLock = new();

@@ -100,4 +100,19 @@ public sealed partial class LiveTradingService
         live.TrackedOrders.TryRemove(positionId, out _);
         live.BrokerPositions.TryRemove(positionId, out _);
     }
+
+    /// <summary>Ends a session's wait once the session is stopping or cancelled (piece .SessionWaits).</summary>
+    private static void aa(LiveSessionEntry session)
+    {
+        if (session.IsStopping)
+            throw new OperationCanceledException($"Live session {session.Id} is stopping.");
+        session.Cts.Token.ThrowIfCancellationRequested();
+    }
+
+    /// <summary>Waits the delay, ended early by the session's stop or the caller (piece .SessionWaits).</summary>
+    private static async Task A(LiveSessionEntry session, TimeSpan delay, CancellationToken cancellationToken)
+    {
+        using var linked = CancellationTokenSource.CreateLinkedTokenSource(session.Cts.Token, cancellationToken);
+        await Task.Delay(delay, linked.Token).ConfigureAwait(false);
+    }
 }
