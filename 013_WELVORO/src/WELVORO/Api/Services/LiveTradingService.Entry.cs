@@ -15,10 +15,11 @@ namespace WELVORO.Api.Services;
 /// <summary>
 /// The service's constructor, its session registry and the calls that the live handlers
 /// (Program.21), the fleet, the MCP facade, the required-session runtime and the notification
-/// executor make, which no piece of the first commit holds. The fields and the constructor are
-/// those of pieces .2 and .19 that the built pieces read; the broker connection state, the
-/// engine and the run core (pieces .2, .19, .22 and on) are not in this build, so a start stops
-/// once the broker client is made.
+/// executor make, which no built piece holds. The fields are those of pieces .2 and .19 that the
+/// built pieces read, declared as those pieces declare them; .2 and .19 replace this file's fields
+/// and constructor together once they compile (their left-out reasons say what they wait on).
+/// The engine and the run core (.22 and on) are not in this build, so a start stops once the
+/// broker client is made.
 /// </summary>
 public sealed partial class LiveTradingService
 {
