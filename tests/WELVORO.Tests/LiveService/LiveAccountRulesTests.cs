@@ -1,10 +1,11 @@
 using OpenAPI.Net;
+using WELVORO.Core.Models;
 using WELVORO.Api.Services;
 using Xunit;
 
 namespace WELVORO.Tests.LiveService;
 
-/// <summary>The account rules the live service computes from broker data: commission and equity.</summary>
+/// <summary>The rules the live service computes from broker data: commission, equity and the chart history it merges.</summary>
 public sealed class LiveAccountRulesTests
 {
     private static ProtoOASymbol UsdPerLot(long rate, long minimum = 0) => new()
@@ -49,5 +50,20 @@ public sealed class LiveAccountRulesTests
         Assert.Equal(845m, LiveTradingService.ComputeEquity(1000m, 50m, [position]));
         Assert.Equal(1050m, LiveTradingService.ComputeEquity(1000m, 50m, []));
         Assert.Throws<InvalidDataException>(() => LiveTradingService.ComputeEquity(1000m, 50m, [new ProtoOAPosition { Swap = 1 }]));
+    }
+
+    [Fact]
+    public void History_BroadenedBarsReplaceLocalOnesAndBidsCarryToEachClose()
+    {
+        var symbol = Symbol.Parse("EURUSD");
+        var start = new DateTime(2026, 1, 5, 10, 0, 0, DateTimeKind.Utc);
+        Bar At(int minute, decimal close) => new(symbol, start.AddMinutes(minute), close, close, close, close, 1);
+
+        var merged = LiveTradingService.MergeBars([At(-1, 1m), At(0, 1m), At(1, 1m)], [At(1, 2m), At(2, 2m)], start, start.AddMinutes(5));
+        var aligned = LiveTradingService.AlignBids([(start, 1.1m), (start.AddMinutes(7), 1.2m)], [start.AddMinutes(5), start.AddMinutes(10)], null);
+
+        Assert.Equal([1m, 2m, 2m], merged.Select(bar => bar.Close));
+        Assert.Equal([1.1m, 1.1m, 1.2m, 1.2m], aligned.Select(point => point.Vwap));
+        Assert.Equal(start.AddMinutes(5), aligned[1].Timestamp);
     }
 }
