@@ -32,5 +32,4 @@ public sealed class ManualForwardLiveRunTests
         Assert.Equal((start.AddDays(43), 133m), (fills[1].FilledTime!.Value, fills[1].FillPrice!.Value));
         Assert.Equal(100_024m, engine.Equity.Points[^1].Equity);
     }
-
 }

@@ -984,9 +984,6 @@ public sealed partial class ManualForwardTestService
         }
     }
 
-    private int BuildStrategyStatusBars(ManualForwardSession session, ManualForwardStrategyRuntime strategy) =>
-        CountStatusBars(session, strategy);
-
     private ManualForwardStrategyStatus BuildStrategyStatus(ManualForwardSession session, ManualForwardStrategyRuntime strategy)
     {
         var authority = session.Authority;
@@ -998,7 +995,7 @@ public sealed partial class ManualForwardTestService
             SafetyState = string.Empty,
             Label = strategy.Request.Label,
             Instruments = strategy.Prepared.Request.Instruments,
-            ProcessedBarCount = BuildStrategyStatusBars(session, strategy),
+            ProcessedBarCount = CountStatusBars(session, strategy),
             LastBarTimestamp = strategy.NextBarIndex > 0 ? strategy.Prepared.Bars[strategy.NextBarIndex - 1].EndTime : null,
             OpenTradeCount = authority is null ? 0 : authority.Engine.Orders.AllTrades.Count(trade => trade.ExitTime is null),
             StartedAtUtc = strategy.AddedAtUtc ?? session.CreatedAtUtc,
