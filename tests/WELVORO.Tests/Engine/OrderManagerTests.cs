@@ -12,7 +12,7 @@ public class OrderManagerTests
     private static readonly Symbol Spy = new("SPY", AssetClass.Equity, Market.USA);
     private static readonly DateTime Day = new(2024, 3, 4, 0, 0, 0, DateTimeKind.Utc);
 
-    private static OrderManager Manager(CommissionSchedule? commission = null, PositionManager? positions = null)
+    internal static OrderManager Manager(CommissionSchedule? commission = null, PositionManager? positions = null)
     {
         var manager = new OrderManager(new EventBus(), positions ?? new PositionManager(), new EquityCurve());
         manager.ConfigureExecutionAccounts(BacktestEngineTests.Config().ExecutionAccounts);

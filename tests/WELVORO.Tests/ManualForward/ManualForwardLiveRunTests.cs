@@ -32,4 +32,23 @@ public sealed class ManualForwardLiveRunTests
         Assert.Equal((start.AddDays(43), 133m), (fills[1].FilledTime!.Value, fills[1].FillPrice!.Value));
         Assert.Equal(100_024m, engine.Equity.Points[^1].Equity);
     }
+
+    [Fact]
+    public void ABookMatchFillsARestingOrderWholeAtTheMatchedPriceAndNeverPartly()
+    {
+        var spy = new Symbol("SPY", AssetClass.Equity, Market.USA);
+        var day = new DateTime(2024, 3, 4, 0, 0, 0, DateTimeKind.Utc);
+        var positions = new WELVORO.Engine.Portfolio.PositionManager();
+        var manager = OrderManagerTests.Manager(positions: positions);
+        var limit = manager.SubmitOrder(Order.Limit(spy, 2m, OrderDirection.Buy, 98m, day));
+
+        Assert.False(manager.ApplySimulatedFillDelta(limit.Id, 1m, 97.5m, day));
+        Assert.True(manager.ApplySimulatedFillDelta(limit.Id, 2m, 97.5m, day));
+        Assert.False(manager.ApplySimulatedFillDelta(limit.Id, 2m, 97.5m, day));
+
+        Assert.Equal((2m, 97.5m), (positions.GetPosition(spy).Quantity, positions.GetPosition(spy).AveragePrice));
+        Assert.Empty(manager.PendingOrders);
+        // Unlevered, one unit a contract: the opening takes its whole value.
+        Assert.Equal(195m, manager.CalculateOpeningMargin(spy, 2m, 97.5m));
+    }
 }
