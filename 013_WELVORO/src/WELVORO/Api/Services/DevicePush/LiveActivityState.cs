@@ -1,8 +1,13 @@
 namespace WELVORO.Api.Services.DevicePush;
 
-using System.Text.Json;
-
-/// <summary>The last-known content state of an installation's Live Activity.
-/// `Terse` is the device's own pre-serialized content state JSON.</summary>
+/// <summary>
+/// The content state of a symbol's Live Activity: the open profit text and whether it is a loss,
+/// the positions line, the last price and the status; Ended closes the activity, which the device
+/// dismisses at DismissalEpochSeconds.
+/// </summary>
 public sealed record LiveActivityState(
-    string Terse, bool Valid, string Market, string Symbol, string AccountId);
+    string Pnl, bool Losing, string Positions, string Price, string Status)
+{
+    public bool Ended { get; init; }
+    public long? DismissalEpochSeconds { get; init; }
+}
