@@ -5,6 +5,7 @@ using WELVORO.Api.Services.DataOps;
 using WELVORO.Api.Services.DevicePush;
 using WELVORO.Api.Services.Notifications;
 using WELVORO.Core.Configuration;
+using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Services;
 using WELVORO.CTrader.Api;
 using WELVORO.CTrader.Configuration;

@@ -93,7 +93,7 @@ public partial class Program
             bool invalidStorageMode = !Enum.TryParse(capture.Request.QuoteStorageMode, true, out capture.QuoteStorageMode)
                 || !Enum.IsDefined(capture.QuoteStorageMode)
                 || (capture.Request.CompactArchive
-                    && capture.Resolution is not (MassiveDownloadResolution.Trades or MassiveDownloadResolution.Quotes));
+                    && capture.Resolution is not (MassiveDownloadResolution.Tick or MassiveDownloadResolution.QuoteTick));
             if (invalidStorageMode)
             {
                 return Results.BadRequest(new ErrorResponse { Error = Localization.Messages.dBf() });
@@ -109,7 +109,7 @@ public partial class Program
             // and Full storage mode.
             if (capture.QuoteArchiveTransport == MassiveQuoteArchiveTransport.FlatFiles
                 && (!capture.Request.CompactArchive
-                    || capture.Resolution != MassiveDownloadResolution.Quotes
+                    || capture.Resolution != MassiveDownloadResolution.QuoteTick
                     || capture.QuoteStorageMode != MassiveQuoteStorageMode.Full))
             {
                 return Results.BadRequest(new ErrorResponse { Error = Localization.Messages.dBg() });
@@ -124,7 +124,7 @@ public partial class Program
             // Trade flat-file transport needs a compact archive and Trades resolution.
             if (capture.TradeArchiveTransport == MassiveTradeArchiveTransport.FlatFiles
                 && (!capture.Request.CompactArchive
-                    || capture.Resolution != MassiveDownloadResolution.Trades))
+                    || capture.Resolution != MassiveDownloadResolution.Tick))
             {
                 return Results.BadRequest(new ErrorResponse { Error = Localization.Messages.dBh() });
             }
