@@ -15,7 +15,6 @@ using WELVORO.Core;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
 using WELVORO.InteractiveBrokers;
-using IbkrClient = WELVORO.InteractiveBrokers.Client;
 using WELVORO.Api.Services.Notifications;
 using WELVORO.Engine;
 using WELVORO.Engine.Portfolio;

@@ -17,7 +17,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using StructureEngineOptions = WELVORO.Engine.Core.StructureEngineOptions;
 
 namespace WELVORO.Api.Services;
 

@@ -11,17 +11,9 @@ using WELVORO.Api.Services.Notifications;
 using WELVORO.Api.Services.Screener;
 using WELVORO.Engine.Native;
 using WELVORO.Simulation;
-using CBridge = WELVORO.Api.Services.CTraderLiveAlignmentBridge;
-using ProtoOAExecutionType = WELVORO.Core.LiveBroker.ProtoOAExecutionType;
-using ProtoOAOrderStatus = WELVORO.Core.LiveBroker.ProtoOAOrderStatus;
-using ProtoOAOrderType = WELVORO.Core.LiveBroker.ProtoOAOrderType;
-using ProtoOASymbol = WELVORO.Core.LiveBroker.ProtoOASymbol;
-using ProtoOATrendbarPeriod = WELVORO.Core.LiveBroker.ProtoOATrendbarPeriod;
-using CTraderLiveBrokerClient = WELVORO.Core.LiveBroker.LiveBrokerClient;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using LiveFlowDecision = WELVORO.Core.LiveBroker.LiveFlowDecision;
 using Microsoft.Extensions.Options;
 
 public sealed partial class LiveTradingService : IAccountFiguresTargetSource, IDisposable, INotificationActionExecutor

@@ -148,7 +148,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             .Where(position => string.Equals(position.TradeData?.Label, session.Id, StringComparison.OrdinalIgnoreCase))
             .ToList();
         List<ProtoOAOrder> orders = reconcile.Order
-            .Where(brokerOrder => string.Equals(brokerOrder.Label, session.Id, StringComparison.OrdinalIgnoreCase))
+            .Where(brokerOrder => string.Equals(brokerOrder.TradeData?.Label, session.Id, StringComparison.OrdinalIgnoreCase))
             .ToList();
         List<ProtoOAOrder> openOrders = orders
             .Where(brokerOrder =>

@@ -114,7 +114,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             }
             else
             {
-                response = await ExecuteLocalSessionActionAsync(session, request, cancellationToken);
+                response = await ExecuteSessionActionAsync(session, request, cancellationToken);
             }
 
             // Success needs the guard flag set to true. A null response or a null flag counts as

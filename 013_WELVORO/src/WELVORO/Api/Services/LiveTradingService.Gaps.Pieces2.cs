@@ -17,6 +17,9 @@ public sealed partial class LiveTradingService
     /// <summary>The ids a manual order action names: a local id, a broker id, or one that may be either.</summary>
     private sealed record ActionFilterRange(long? LocalId, long? BrokerId, long? GenericId);
 
+    /// <summary>A shared broker connection as seen at one moment: its authority epoch and when the look was taken.</summary>
+    private sealed record ConnectionSnapshot(PositionKey Connection, long Epoch, DateTime? StartedAtUtc);
+
     private sealed class CurrencyPathAddition
     {
         public List<CurrencyConversionRouteConfig> Routes { get; } = new();
@@ -72,16 +75,6 @@ public sealed partial class LiveTradingService
         return symbolId > 0;
     }
 
-    /// <summary>The broker symbol id of an order found by its local id or its broker id.</summary>
-    private static bool TryGetOrderSymbolId(LiveSessionEntry session, long orderId, out long symbolId)
-    {
-        symbolId = 0;
-        var order = session.Orders.TryGetValue(orderId, out var byLocalId)
-            ? byLocalId
-            : session.Orders.Values.FirstOrDefault(candidate => candidate.BrokerOrderId == orderId);
-        return order is not null && TryMatchSymbolId(session, order.Symbol, out symbolId);
-    }
-
     /// <summary>The price on the broker's increment grid, the nearest step; unchanged without a price contract.</summary>
     private static decimal NormalizePrice(LiveSessionEntry session, decimal price)
     {
@@ -91,20 +84,6 @@ public sealed partial class LiveTradingService
         return Math.Round(price / increment, MidpointRounding.AwayFromZero) * increment;
     }
 
-    /// <summary>Whether the action's requirement list (the broker action map) names the parameter.</summary>
-    private static bool ActionRequires(string action, string parameter)
-        => BrokerActionMap is not null
-            && BrokerActionMap.TryGetValue(action, out var required)
-            && required.Contains(parameter, StringComparer.OrdinalIgnoreCase);
-
-    private static bool AcceptsLimitPrice(string action) => ActionRequires(action, Localization.Messages.ErrorText.ajf());
-
-    private static bool AcceptsEntryPrice(string action) => ActionRequires(action, Localization.Messages.ErrorText.BEM());
-
-    private static bool AcceptsStopDistance(string action) => ActionRequires(action, Localization.Messages.ErrorText.cdQ());
-
-    private static bool AcceptsTargetDistance(string action) => ActionRequires(action, Localization.Messages.ErrorText.duj());
-
     /// <summary>The session's venue id, normalized; empty when the venue is not one this program knows.</summary>
     private static string ResolveVenueId(LiveSessionEntry session)
         => TradingVenueIds.TryNormalize(GetVenueOptions(session).ProviderId ?? session.ProviderId, out var venueId)
@@ -113,26 +92,6 @@ public sealed partial class LiveTradingService
 
     /// <summary>A venue that trades spot crypto pairs, whose contract size is the pair's own.</summary>
     private static bool IsSpotVenue(LiveSessionEntry session) => TradingVenueIds.IsSpotCrypto(ResolveVenueId(session));
-
-    /// <summary>The symbol's properties from the catalog, under the session's venue.</summary>
-    private SymbolProperties GetSymbolProperties(LiveSessionEntry session)
-        => SymbolPropertiesDatabase.GetSymbolProperties(session.Symbol.Ticker, ResolveVenueId(session));
-
-    /// <summary>
-    /// The engine's trading-hours predicates from the trading-hours definitions of the session's
-    /// venue: open as the resolved market state says, and enforced for every symbol.
-    /// </summary>
-    private (Func<Symbol, DateTime, bool>? IsOpen, Func<Symbol, bool>? Enforce) ResolveTradingHoursPredicates(LiveSessionEntry session)
-    {
-        var market = ResolveVenueId(session);
-        if (market.Length == 0)
-            return (null, null);
-        var resolver = new WELVORO.Api.Services.Instruments.TradingHoursResolutionService(
-            SymbolPropertiesDatabase,
-            TradingHoursDefinitionStore,
-            Microsoft.Extensions.Options.Options.Create(TradingConfiguration));
-        return ((symbol, atUtc) => resolver.GetMarketState(market, symbol.Ticker, atUtc, TimeSpan.Zero).IsOpen, _ => true);
-    }
 
     /// <summary>The symbol the engine's trading-hours flag is kept under.</summary>
     private static Symbol UsesSymbolTradingHoursCatalog(LiveSessionEntry session) => GetEngineSymbol(session);
