@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using WELVORO.Api.Models;
-using WELVORO.Core.Events;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
 
@@ -33,14 +32,6 @@ public sealed partial class LiveTradingService
         public List<(CurrencySource Source, TimeSpan MaxAge)> AcceptedAges { get; } = new();
         public bool Committed { get; set; }
     }
-
-    private sealed class OrderTargetState2
-    {
-    }
-
-    private sealed record PositionTarget(string AccountKey, long PositionId, long VolumeUnits, string SessionId);
-
-    private sealed record ProtectionResult(PositionProtectionChangedEvent Event, int Mask, string MaskName);
 
     /// <summary>
     /// A JSON number in one form whatever its spelling: a whole number as a long, any other as the
