@@ -8,16 +8,18 @@ using WELVORO.Core.Configuration;
 using WELVORO.Core.Models;
 using WELVORO.Core.Security;
 using WELVORO.Core.LiveBroker;
+using App.Conversion;
 
 namespace WELVORO.Api.Services;
 
 /// <summary>
 /// The service's constructor, its session registry and the calls that the live handlers
 /// (Program.21), the fleet, the MCP facade, the required-session runtime and the notification
-/// executor make, which no piece of the first commit holds. The fields and the constructor are
-/// those of pieces .2 and .19 that the built pieces read; the broker connection state, the
-/// engine and the run core (pieces .2, .19, .22 and on) are not in this build, so a start stops
-/// once the broker client is made.
+/// executor make, which no built piece holds. The fields are those of pieces .2 and .19 that the
+/// built pieces read, declared as those pieces declare them; .2 and .19 replace this file's fields
+/// and constructor together once they compile (their left-out reasons say what they wait on).
+/// The engine and the run core (.22 and on) are not in this build, so a start stops once the
+/// broker client is made.
 /// </summary>
 public sealed partial class LiveTradingService
 {
@@ -30,8 +32,22 @@ public sealed partial class LiveTradingService
     private bool isDisposed;
     // Fields of pieces .2 and .19 that the built pieces read, declared as those pieces declare them.
     private static readonly string[] dataFileFolders;
+    // Piece .79's static constructor gives this value; that piece is not in this build.
+    private static readonly TimeSpan AccountRefreshInterval = TimeSpan.FromSeconds(15);
     private readonly ConcurrentDictionary<string, PositionKey> sharedBrokerStates = new(StringComparer.OrdinalIgnoreCase);
     private readonly LiveTradeAuditStore TradeAuditStore;
+    private readonly object outerLock = new();
+    private readonly object executionLock = new();
+    private readonly Dictionary<PositionKey, PositionCache> positionCaches = new();
+    private readonly Dictionary<PositionKey, OrderSyncTracker> dealCaches = new();
+    private readonly ConcurrentQueue<(PositionKey Key, ProtoOAPosition Pos, DateTime EventTime, long SeqNum, long LogBuild)> pendingPositions = new();
+    private readonly ConcurrentQueue<(PositionKey Key, ProtoOAOrder Order, bool IsUpdate, DateTime EventTime, long SeqNum)> orderUpdateQueue = new();
+    private readonly ConcurrentDictionary<PositionKey, byte> activeTargets = new();
+    private readonly ConcurrentDictionary<PositionKey, (string, DateTime?)> errorByTarget = new();
+    private readonly ConcurrentDictionary<PositionKey, DateTime> lastSeenByTarget = new();
+    private readonly ConcurrentDictionary<PositionKey, byte> flaggedTargets = new();
+    private readonly Dictionary<PositionKey, (ProtoOAReconcileRes, DateTime, long)> reconcileByTarget = new();
+    private readonly ConcurrentDictionary<string, byte> ClaimedKeys = new(StringComparer.OrdinalIgnoreCase);
 
     public LiveTradingService(
         WelvoroConfiguration config,
