@@ -8,13 +8,11 @@ using WELVORO.CTrader;
 using WELVORO.Api.Models;
 using Microsoft.Extensions.Options;
 using WELVORO.Core.Models;
-using WELVORO.Core.Data;
 using Serilog;
 using Serilog.Events;
 using Serilog.Formatting.Display;
 using Microsoft.AspNetCore.HttpOverrides;
 using WELVORO.Optimization.Portfolio;
-using WELVORO.Api.Controllers;
 using WELVORO.Data;
 using WELVORO.Alpaca;
 using WELVORO.Binance;
@@ -22,14 +20,10 @@ using WELVORO.Simulation;
 using WELVORO.InteractiveBrokers;
 using WELVORO.Massive;
 using WELVORO.Screener;
-using WELVORO.Api.Hosting;
 using WELVORO.Engine.Native;
-using WELVORO.Api.Platform;
-using WELVORO.Api.Plugins;
 using ModelContextProtocol.AspNetCore;
 using WELVORO.Licensing.Client;
 using WELVORO.Execution;
-using OAuthConstants = WELVORO.Api.Models.OAuthConstants;
 
 public partial class Program
 {

@@ -37,5 +37,8 @@ public partial class Program
         services.AddSingleton<CTraderComparisonService>();
         services.AddSingleton(sp => new PortfolioCTraderOptimizationResultSerializer(configuration.DataFolder!,
             sp.GetRequiredService<ILogger<PortfolioCTraderOptimizationResultSerializer>>()));
+        // The portfolio optimizations: one folder each under the data folder's portfolio-optimization folder.
+        services.AddSingleton(sp => new PortfolioOptimizationResultSerializer(configuration.DataFolder!,
+            sp.GetRequiredService<ILogger<PortfolioOptimizationResultSerializer>>()));
     }
 }
