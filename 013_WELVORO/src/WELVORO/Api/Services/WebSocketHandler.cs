@@ -14,6 +14,9 @@ public sealed partial class WebSocketHandler(ILogger<WebSocketHandler> logger)
 
     public AlgorithmOutputStore AlgorithmOutput { get; } = new();
 
+    /// <summary>Each broadcast's JSON, handed to local listeners such as device push before it is sent.</summary>
+    public event Action<byte[]>? Broadcasting;
+
     /// <summary>Keeps the socket until the client closes it; what the client sends is not read as commands.</summary>
     public async Task HandleAsync(WebSocket socket, CancellationToken cancellationToken)
     {
@@ -47,6 +50,7 @@ public sealed partial class WebSocketHandler(ILogger<WebSocketHandler> logger)
     public async Task BroadcastToAllAsync<T>(T message)
     {
         var payload = WelvoroJsonSerializer.SerializeToUtf8Bytes(message);
+        Broadcasting?.Invoke(payload);
         foreach (var (id, socket) in _sockets)
         {
             try

@@ -11,6 +11,11 @@ public sealed record DevicePushOpen(
     string? Timeframe,
     string? SessionId)
 {
+    /// <summary>An open target set field by field; the type starts empty.</summary>
+    public DevicePushOpen() : this(string.Empty, null, null, null, null, null)
+    {
+    }
+
     /// <summary>Writes the type and every non-empty target field into the current JSON object.</summary>
     internal void WriteFields(Utf8JsonWriter writer)
     {

@@ -2,7 +2,7 @@ using System.Globalization;
 using System.Text.Json;
 using WELVORO.Api.Models;
 using WELVORO.Api.Security.DeviceAccess;
-using WELVORO.Api.Services.CTrader;
+
 using Messages = Localization.Messages;
 
 namespace WELVORO.Api.Services.DevicePush;
@@ -265,7 +265,7 @@ public sealed partial class DevicePushService : IHostedService
     public DevicePushReadiness Readiness(string kind)
     {
         var pairedDeviceIds = _devices.List()
-            .Select(device => device.DeviceId)
+            .Select(device => device.Id)
             .ToHashSet(StringComparer.Ordinal);
         var registrations = _store.List()
             .Where(registration => Supports(registration, kind))
@@ -289,21 +289,16 @@ public sealed partial class DevicePushService : IHostedService
         CancellationToken cancelToken)
     {
         var now = _now();
-        var payload = ApnsPushSender.LiveActivityPayload(
-            activity,
-            now.ToUnixTimeSeconds(),
-            isEnd,
-            isEnd ? now.AddMinutes(15).ToUnixTimeSeconds() : null);
-        var result = await sender.SendLiveActivityAsync(registration, payload, isEnd, cancelToken)
+        var state = isEnd ? activity with { Ended = true, DismissalEpochSeconds = now.AddMinutes(15).ToUnixTimeSeconds() } : activity;
+        var result = await sender.SendLiveActivityAsync(new DeviceRegistration(registration.Token, registration.BundleId, null), registration.Token, state)
             .ConfigureAwait(false);
         // Drops the token when it is gone, or after an end update was delivered. A failed end
         // update keeps it.
-        if (result == DevicePushSendResult.TokenGone ||
-            (isEnd && result == DevicePushSendResult.Sent))
+        if (result.Gone || (isEnd && result.Delivered))
         {
             _store.RemoveLiveActivityToken(registration.Token);
         }
-        return result == DevicePushSendResult.Sent;
+        return result.Delivered;
     }
 
     /// <summary>

@@ -1,7 +1,4 @@
-using WELVORO.Api.Contracts;
 using WELVORO.Api.Models;
-using WELVORO.Api.Services.LiveAlerts;
-using WELVORO.Api.Services.Telemetry;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
