@@ -20,6 +20,7 @@ public partial class Program
         services.TryAddSingleton<NotificationSettingsStore>();
         services.TryAddSingleton(sp => new NotificationDeliveryFeed(sp.GetService<WebSocketHandler>(), sp.GetService<ILogger<NotificationDeliveryFeed>>()));
         services.AddSingleton(_ => new NotificationActionStore());
+        services.AddSingleton<NotificationReplyProcessor>();
         services.AddSingleton<NotificationRuntimeStatus>();
         services.AddHttpClient(TelegramBotClient.HttpClientName).ConfigureHttpClient((sp, client) => SetBaseAddress(sp, client, "Notifications:TelegramApiUrl"));
         services.AddHttpClient(DiscordBotClient.HttpClientName).ConfigureHttpClient((sp, client) => SetBaseAddress(sp, client, "Notifications:DiscordApiUrl"));

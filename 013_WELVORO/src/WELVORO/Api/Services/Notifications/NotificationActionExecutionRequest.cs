@@ -44,4 +44,13 @@ public sealed record NotificationActionExecutionRequest
 
     /// <summary>Optional callback that receives feedback text while the action executes.</summary>
     public Func<string?, Task>? OnFeedback { get; init; }
+
+    /// <summary>The reply's parameters, the button's merged with the caller's.</summary>
+    public IReadOnlyDictionary<string, object?>? Parameters { get; init; }
+
+    /// <summary>The word the reply was pressed with.</summary>
+    public string? ActionWord { get; init; }
+
+    /// <summary>True when the entry is taken after the alert's buttons expired.</summary>
+    public bool LateEntry { get; init; }
 }

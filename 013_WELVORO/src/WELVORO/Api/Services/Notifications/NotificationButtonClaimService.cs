@@ -21,6 +21,16 @@ public sealed record ClaimedNotificationAction(
     string? ResultMessage,
     bool Presses)
 {
+    /// <summary>The alert the claimed button was sent with.</summary>
+    public string? AlertId { get; init; }
+    /// <summary>The configurator reply the button runs, and the word it was pressed with.</summary>
+    public string? ActionId { get; init; }
+    public string? ActionWord { get; init; }
+    /// <summary>Where the action runs: the live session, its instance and its account.</summary>
+    public string? TargetSessionId { get; init; }
+    public string? TargetInstanceKey { get; init; }
+    public string? TargetAccountKey { get; init; }
+
     /// <summary>
     /// Result when no live button matches: the token is empty, the kind falls back to
     /// "notificationAcknowledged", no params are carried and Presses is false, so only Kind and the

@@ -10,7 +10,7 @@ namespace WELVORO.Api.Services.Notifications;
 /// Authorizes chat replies to alerts, quotes late entries against the live market and records
 /// button presses.
 /// </summary>
-public sealed class NotificationReplyProcessor(
+public sealed partial class NotificationReplyProcessor(
     NotificationSettingsStore store,
     NotificationActionStore actions,
     IServiceProvider serviceProvider,
@@ -130,7 +130,7 @@ public sealed class NotificationReplyProcessor(
                 TargetInstanceKey = claimed.TargetInstanceKey,
                 TargetAccountKey = claimed.TargetAccountKey,
                 ActionId = claimed.ActionId,
-                Parameters = Merge(claimed.Parameters, parameters),
+                Parameters = Merge(claimed.Params, parameters),
                 ActionWord = claimed.ActionWord,
                 LateEntry = true
             }, cancellationToken).ConfigureAwait(false);
