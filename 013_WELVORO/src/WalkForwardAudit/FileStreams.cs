@@ -3,6 +3,12 @@ namespace WalkForwardAudit;
 /// <summary>File opening and owner-only access for the API's small state files.</summary>
 internal static class FileStreams
 {
+    /// <summary>Makes sure the folder exists.</summary>
+    public static void A(string folder) => Directory.CreateDirectory(folder);
+
+    /// <summary>Leaves the file its owner's alone, as RestrictAccess does.</summary>
+    public static void B(string path) => RestrictAccess(path);
+
     public static FileStream OpenWrite(string path, FileMode mode, FileOptions options, int bufferSize)
         => new(path, mode, FileAccess.Write, FileShare.None, bufferSize, options);
 

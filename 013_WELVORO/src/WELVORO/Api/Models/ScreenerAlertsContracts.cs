@@ -45,6 +45,31 @@ namespace WELVORO.Api.Models
         public string? ThreadId { get; init; }
         public string? ParseMode { get; init; }
         public List<SentAlertPressDto>? Presses { get; init; }
+        // The sent-alert history's fields: where the alert came from, its levels, its delivery and its buttons' state.
+        public string Id { get; init; } = "";
+        public string? SourceKind { get; init; }
+        public DateTime SentAtUtc { get; init; }
+        public string? Headline { get; init; }
+        public string? Market { get; init; }
+        public string? SessionId { get; init; }
+        public string? InstanceKey { get; init; }
+        public string? Algorithm { get; init; }
+        public string? AlertId { get; init; }
+        public string? EventId { get; init; }
+        public string? EventStatus { get; init; }
+        public string? SourceName { get; init; }
+        public decimal? EntryPrice { get; init; }
+        public decimal? StopLoss { get; init; }
+        public decimal? TakeProfit { get; init; }
+        public List<string>? Channels { get; init; }
+        public Dictionary<string, string>? Delivery { get; init; }
+        public bool? DeliverySucceeded { get; init; }
+        public string? DeliveryMessage { get; init; }
+        public bool ChartAvailable { get; init; }
+        public string? ButtonStatus { get; init; }
+        public DateTime? ButtonsExpireAtUtc { get; init; }
+        public string? PressedCode { get; init; }
+        public string? ButtonResult { get; init; }
     }
 
     public sealed record SentAlertPressDto
@@ -57,5 +82,8 @@ namespace WELVORO.Api.Models
         public string? Title { get; init; }
         public string? LeftContent { get; init; }        public string? RightContent { get; init; }
         public string? ButtonLabel { get; init; }
+        /// <summary>What the press came to, and the account it acted on.</summary>
+        public string? Outcome { get; init; }
+        public string? TargetAccountKey { get; init; }
     }
 }

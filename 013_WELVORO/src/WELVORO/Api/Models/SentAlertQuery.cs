@@ -29,6 +29,12 @@ public sealed record SentAlertQuery
     public int PageSize { get; init; }
     public int Offset { get; init; }
     public string? Cursor { get; init; }
+    /// <summary>The first sort column and its direction, then the further ones; the page's size and the client's UTC offset for day groups.</summary>
+    public string? Sort { get; init; }
+    public bool Descending { get; init; } = true;
+    public List<SentAlertSortKey>? ThenBy { get; init; }
+    public int Limit { get; init; } = 100;
+    public int UtcOffsetMinutes { get; init; }
 }
 
 public sealed record SentAlertLateTradeQuote(string? Symbol, bool HadOrderSpecifiedPrices, string? OrderEntryBid, string? OrderEntryAsk, decimal? OrderLimitPrice,

@@ -4,7 +4,21 @@ namespace WELVORO.Api.Models;
 public abstract record WsMessage;
 
 /// <summary>A sent alert pushed to the terminals.</summary>
-public sealed record SentAlertWsMessage : WsMessage;
+public sealed record SentAlertWsMessage : WsMessage
+{
+    public string Type { get; init; } = "sent-alert";
+    public string Id { get; init; } = "";
+    public SentAlertDto? Alert { get; init; }
+}
+
+/// <summary>A change of a live session's algorithm alert source pushed to the terminals.</summary>
+public sealed record AlgorithmAlertSourceWsMessage : WsMessage
+{
+    public string Type { get; init; } = "algorithm-alert-source";
+    public string SessionId { get; init; } = "";
+    public string Change { get; init; } = "";
+    public AlgorithmAlertSourceDto? Source { get; init; }
+}
 
 /// <summary>A screener alert delivery pushed to the terminals watching that screener.</summary>
 public sealed record ScreenerAlertDeliveryWsMessage : WsMessage

@@ -58,7 +58,11 @@ public sealed record NotificationPressRecord(
     string MemberDisplayName,
     string ActionKind,
     string? ClaimedWord,
-    string? ResultMessage);
+    string? ResultMessage)
+{
+    /// <summary>What the press came to.</summary>
+    public string? Outcome { get; init; }
+}
 
 /// <summary>
 /// The in-memory state of a one-use button.
@@ -71,7 +75,13 @@ public sealed record NotificationButtonState(
     DateTime? ExpiresAtUtc,
     string? ProviderType,
     string? BackendAccountId,
-    List<NotificationPressRecord> Presses);
+    List<NotificationPressRecord> Presses)
+{
+    /// <summary>The button's status, the word it was claimed with and the message its action left.</summary>
+    public string? Status { get; init; }
+    public string? ClaimedWord { get; init; }
+    public string? ResultMessage { get; init; }
+}
 
 /// <summary>
 /// The claim that scopes an action on a cross-account alert.

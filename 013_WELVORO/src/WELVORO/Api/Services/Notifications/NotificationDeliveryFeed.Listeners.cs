@@ -14,6 +14,12 @@ public sealed partial class NotificationDeliveryFeed
     /// <summary>Local listeners of screener alert delivery updates.</summary>
     public event Action<ScreenerAlertDeliveryWsMessage>? OnUpdate;
 
+    /// <summary>Raised once a notification went out, with each channel's result (empty when it was sent).</summary>
+    public event Action<NotificationEnvelope, IReadOnlyDictionary<string, string>>? Delivered;
+
+    /// <summary>Tells the listeners a notification went out.</summary>
+    public void ReportDelivered(NotificationEnvelope envelope, IReadOnlyDictionary<string, string> results) => Delivered?.Invoke(envelope, results);
+
     /// <summary>Sends each update to the terminals; null keeps updates local.</summary>
     public WebSocketHandler? Broadcaster { get; }
 }

@@ -56,6 +56,7 @@ public sealed partial class NotificationDispatchHostedService
         var settings = settingsStore.Get(true);
         var problems = new List<string>();
         var delivered = 0;
+        var results = new Dictionary<string, string>(StringComparer.Ordinal);
         var prepared = actionStore.Prepare(envelope, settings.ActionCodeTtlSeconds, settings.AllowReplyActions);
         foreach (var channel in new[] { NotificationChannelBindingStore.ChannelTelegram, NotificationChannelBindingStore.ChannelDiscord })
         {
@@ -79,11 +80,13 @@ public sealed partial class NotificationDispatchHostedService
                         ? await telegramClient.SendMessageAsync(settings.Telegram.BotToken!, destination, text, codes, cancellationToken).ConfigureAwait(false)
                         : await discordClient.SendMessageAsync(settings.Discord.BotToken!, destination, text, codes, cancellationToken).ConfigureAwait(false);
                     delivered++;
+                    results.TryAdd(channel, "");
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
                 {
                     logger.LogWarning(ex, "Notification {NotificationId} could not be sent to {Channel} {Destination}.", envelope.NotificationId, channel, destination);
                     problems.Add(channel + " delivery failed: " + ex.Message);
+                    results[channel] = ex.Message;
                 }
             }
         }
@@ -92,6 +95,8 @@ public sealed partial class NotificationDispatchHostedService
             delivered += await devicePush.SendAsync(BuildPushNotice(envelope)).ConfigureAwait(false);
         if (delivered == 0 && problems.Count == 2)
             logger.LogInformation("Notification {NotificationId}: {Reason}", envelope.NotificationId, InAppOnlyMessage);
+        if (results.Count > 0)
+            deliveryFeed?.ReportDelivered(envelope, results);
         if (envelope.SourceKind == NotificationSources.MarketScreener && deliveryFeed is not null && !string.IsNullOrWhiteSpace(envelope.SourceId))
             await deliveryFeed.PublishAsync(new ScreenerAlertDeliveryWsMessage { ScreenerId = envelope.SourceId }, cancellationToken).ConfigureAwait(false);
         return delivered == 0 && problems.Count == 0 ? [NoChannelMessage] : problems;

@@ -10,6 +10,7 @@ using WELVORO.Api.Models;
 using GlobalString = WELVORO.Api.Services.Resources.ProviderCatalog;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
+using WalkForwardAudit;
 
 namespace WELVORO.Api.Services.Notifications;
 

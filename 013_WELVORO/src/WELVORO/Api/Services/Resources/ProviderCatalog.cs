@@ -15,11 +15,11 @@ internal partial class ProviderCatalog
     /// </summary>
     internal static byte[] Data;
     /// <summary>
-    /// One slot per accessor, 1074 in all; null until the entry is decoded. Nothing assigns it.
+    /// One slot per accessor, 1075 in all; null until the entry is decoded. Nothing assigns it.
     /// </summary>
     internal static string[] Cache;
     /// <summary>
-    /// Entry n runs from Offsets[n] to Offsets[n + 1] in Data (1075 bounds). Nothing assigns it.
+    /// Entry n runs from Offsets[n] to Offsets[n + 1] in Data (1076 bounds). Nothing assigns it.
     /// </summary>
     internal static int[] Offsets;
 
@@ -1104,4 +1104,5 @@ internal partial class ProviderCatalog
     public static string zz() { return Cache[1071] ?? Decode(1071); }
     public static string LiveSettingsFolder() { return Cache[1072] ?? Decode(1072); }
     public static string LiveSettingsCredentialBindingsFile() { return Cache[1073] ?? Decode(1073); }
+    public static string @add() { return Cache[1074] ?? Decode(1074); }
 }
