@@ -91,14 +91,15 @@ public sealed partial class NotificationDispatchHostedService
             }
         }
 
-        if (devicePush is not null && devicePush.AnyConfigured)
-            delivered += await devicePush.SendAsync(BuildPushNotice(envelope)).ConfigureAwait(false);
         if (delivered == 0 && problems.Count == 2)
             logger.LogInformation("Notification {NotificationId}: {Reason}", envelope.NotificationId, InAppOnlyMessage);
         if (results.Count > 0)
             deliveryFeed?.ReportDelivered(envelope, results);
         if (envelope.SourceKind == NotificationSources.MarketScreener && deliveryFeed is not null && !string.IsNullOrWhiteSpace(envelope.SourceId))
             await deliveryFeed.PublishAsync(new ScreenerAlertDeliveryWsMessage { ScreenerId = envelope.SourceId }, cancellationToken).ConfigureAwait(false);
+        // Device push goes last: its sender stops at the APNs payload's hidden key (ProviderCatalog.FbH).
+        if (devicePush is not null && devicePush.AnyConfigured)
+            delivered += await devicePush.SendAsync(BuildPushNotice(envelope)).ConfigureAwait(false);
         return delivered == 0 && problems.Count == 0 ? [NoChannelMessage] : problems;
     }
 
