@@ -5,7 +5,7 @@ namespace WELVORO.Api.Services.Notifications;
 
 public sealed partial class AlertHistorySettingsStore
 {
-    private async Task<SentAlertSettingsDto> SaveSettingsAsync(
+    internal async Task<SentAlertSettingsDto> SaveSettingsAsync(
         SentAlertSettingsDto settings,
         CancellationToken cancellationToken)
     {
