@@ -41,20 +41,24 @@ public sealed partial class DevicePushService
         return Task.CompletedTask;
     }
 
-    /// <summary>The broadcast's kind is its "type" field; messages without one are not wire events.</summary>
+    /// <summary>
+    /// The broadcast's kind is its "type" field; messages without one are not wire events. A
+    /// failing push (the wire kinds are entries of the message table) is logged and never stops
+    /// the broadcast to the terminals.
+    /// </summary>
     private void OnBroadcast(byte[] payload)
     {
-        string kind;
         try
         {
-            using var doc = JsonDocument.Parse(payload);
-            kind = S(doc.RootElement, "type");
+            string kind;
+            using (var doc = JsonDocument.Parse(payload))
+                kind = S(doc.RootElement, "type");
+            if (kind.Length > 0) HandleMessage(kind, payload);
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or NullReferenceException or InvalidOperationException)
         {
-            return;
+            _log?.LogDebug(ex, "Mobile push skipped a broadcast");
         }
-        if (kind.Length > 0) HandleMessage(kind, payload);
     }
 
     /// <summary>Sends the notice to every registration with a token that takes its kind, on a paired device.</summary>
