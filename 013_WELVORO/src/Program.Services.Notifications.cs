@@ -10,7 +10,7 @@ public partial class Program
     // The event reminders: one service, also run in the background to fire the due reminders.
     // The notification queue and its dispatcher to Telegram, Discord (at the addresses of
     // Notifications:TelegramApiUrl / DiscordApiUrl, else their own) and device push (APNs keys
-    // from the DevicePush section; without them no push is sent).
+    // and hosts from the DevicePush section; without keys no push is sent).
     static partial void AddNotificationServices(IServiceCollection services)
     {
         services.AddSingleton<EventReminderService>();
@@ -31,7 +31,11 @@ public partial class Program
         services.AddSingleton(sp => new DevicePushStore(sp.GetRequiredService<ILogger<DevicePushStore>>(), Path.Combine(DataFolderOf(sp), "devices", "push-registrations.json")));
         services.AddSingleton(sp =>
         {
-            var options = sp.GetRequiredService<IConfiguration>().GetSection("DevicePush").Get<DevicePushOptions>();
+            var section = sp.GetRequiredService<IConfiguration>().GetSection("DevicePush");
+            var options = section.Get<DevicePushOptions>();
+            // The push service's addresses are settings too (DevicePush:ApnsHost / ApnsSandboxHost).
+            DevicePushOptions.ApnsHost = section["ApnsHost"] ?? DevicePushOptions.ApnsHost;
+            DevicePushOptions.ApnsSandboxHost = section["ApnsSandboxHost"] ?? DevicePushOptions.ApnsSandboxHost;
             IDevicePushSender[] senders = string.IsNullOrWhiteSpace(options?.ApnsKeyPath) ? []
                 : [new ApnsPushSender(sp.GetRequiredService<IHttpClientFactory>().CreateClient(), options, sp.GetRequiredService<ILogger<ApnsPushSender>>())];
             return new DevicePushService(sp.GetRequiredService<WebSocketHandler>(), sp.GetRequiredService<DevicePushStore>(),
