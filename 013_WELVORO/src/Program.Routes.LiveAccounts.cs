@@ -1,3 +1,4 @@
+using WELVORO.Api.Endpoints;
 using WELVORO.Api.Services;
 
 public partial class Program
@@ -12,5 +13,6 @@ public partial class Program
             Results.Ok(await boundaryService.StartAsync(cancellationToken)));
         app.MapGet("/api/live/broker-accounts/ctrader", async (LiveBrokerAccountCatalogService service, CancellationToken cancellationToken) =>
             Results.Ok(await service.GetCTraderAccountsAsync(cancellationToken)));
+        app.MapAccountFiguresEndpoints();
     }
 }

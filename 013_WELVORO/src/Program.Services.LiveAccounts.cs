@@ -14,6 +14,7 @@ public partial class Program
         services.AddSingleton<WELVORO.CTrader.Configuration.CTraderLinkedIdentityStore>();
         services.AddSingleton<NativeExecutionBoundaryService>();
         services.AddSingleton<LiveBrokerAccountCatalogService>();
+        services.AddSingleton<AccountFiguresStore>();
         // NativeLicenseRefreshService is not hosted: its first status query reads the licensing
         // client's StringTable when licensing is on, and its failure would stop the start.
     }

@@ -1,0 +1,60 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using WELVORO.Api.Services;
+using WELVORO.Api.Services.AccountFigures;
+using WELVORO.Tests.Api;
+using Xunit;
+
+namespace WELVORO.Tests.LiveAround;
+
+public sealed class AccountFiguresTests
+{
+    /// <summary>With no live session open, both account-figure routes answer an empty snapshot.</summary>
+    [Fact]
+    public async Task Account_figure_routes_answer_from_the_start()
+    {
+        await using var api = await ApiHost.StartAsync();
+
+        var figures = await api.Http.GetFromJsonAsync<JsonElement>("/api/account-figures");
+        Assert.Equal(0, figures.GetProperty("accounts").GetArrayLength());
+        var refreshed = await api.Http.GetFromJsonAsync<JsonElement>("/api/risk/account-figures?refresh=true");
+        Assert.Equal(0, refreshed.GetProperty("accounts").GetArrayLength());
+    }
+
+    private sealed class Targets(params AccountFiguresTarget[] targets) : IAccountFiguresTargetSource
+    {
+        public IReadOnlyList<AccountFiguresTarget> GetAccountFiguresTargets() => targets;
+    }
+
+    private static AccountOpenPosition Position(decimal? pnl) =>
+        new(1, 7, "EURUSD", "BUY", 100000, 1.1m, null, null, "", "") { UnrealizedPnl = pnl };
+
+    /// <summary>
+    /// Case-only duplicate keys keep the first account; equity is balance plus open profit, and one
+    /// unvalued position makes both unknown rather than zero.
+    /// </summary>
+    [Fact]
+    public async Task Figures_keep_unknown_apart_from_zero()
+    {
+        var store = new AccountFiguresStore(new Targets(
+            new AccountFiguresTarget { AccountKey = "ctrader:7", PushedBalance = 1000m, Positions = [Position(25m), Position(-5m)] },
+            new AccountFiguresTarget { AccountKey = "CTRADER:7", PushedBalance = 1m },
+            new AccountFiguresTarget { AccountKey = "ctrader:8", PushedBalance = 500m, Positions = [Position(3m), Position(null)] },
+            new AccountFiguresTarget { AccountKey = " " }));
+
+        var figures = await store.RefreshAsync(CancellationToken.None);
+
+        Assert.Equal(2, figures.Accounts.Count);
+        var first = figures.Accounts[0];
+        Assert.Equal(1000m, first.Balance);
+        Assert.Equal(20m, first.OpenPnl);
+        Assert.Equal(1020m, first.Equity);
+        Assert.Equal(2, first.OpenPositions);
+        Assert.Equal("loading", first.Today.Status);
+        Assert.True(first.Week.StartUtc <= first.Today.StartUtc);
+        var second = figures.Accounts[1];
+        Assert.Null(second.OpenPnl);
+        Assert.Null(second.Equity);
+        Assert.Same(figures, store.GetFigures());
+    }
+}
