@@ -14,5 +14,7 @@ public partial class Program
         app.MapGet("/api/live/broker-accounts/ctrader", async (LiveBrokerAccountCatalogService service, CancellationToken cancellationToken) =>
             Results.Ok(await service.GetCTraderAccountsAsync(cancellationToken)));
         app.MapAccountFiguresEndpoints();
+        RithmicApiService.Configure(app.Services.GetRequiredService<WELVORO.Core.Configuration.WelvoroConfiguration>());
+        app.MapRithmicEndpoints();
     }
 }

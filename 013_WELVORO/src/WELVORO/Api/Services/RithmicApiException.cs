@@ -1,9 +1,8 @@
 namespace WELVORO.Api.Services;
 
-/// <summary>A Rithmic-venue request that fails, with the HTTP status and error code of its answer.</summary>
-public sealed class RithmicApiException(int statusCode, string code, string message) : Exception(message)
+/// <summary>A Rithmic route's failure, with the status and error code its response carries.</summary>
+public sealed class RithmicApiException(int statusCode, string errorCode, string message) : Exception(message)
 {
     public int StatusCode { get; } = statusCode;
-
-    public string Code { get; } = code;
+    public string ErrorCode { get; } = errorCode;
 }
