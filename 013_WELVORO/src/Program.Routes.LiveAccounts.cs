@@ -16,5 +16,6 @@ public partial class Program
         app.MapAccountFiguresEndpoints();
         RithmicApiService.Configure(app.Services.GetRequiredService<WELVORO.Core.Configuration.WelvoroConfiguration>());
         app.MapRithmicEndpoints();
+        app.MapCqgEndpoints();
     }
 }

@@ -15,6 +15,9 @@ public partial class Program
         services.AddSingleton<NativeExecutionBoundaryService>();
         services.AddSingleton<LiveBrokerAccountCatalogService>();
         services.AddSingleton<AccountFiguresStore>();
+        services.AddSingleton<CqgCredentialStore>();
+        services.AddSingleton<CqgCredentialService>();
+        services.AddSingleton<ICqgSettingsProvider, CqgSettingsProvider>();
         // NativeLicenseRefreshService is not hosted: its first status query reads the licensing
         // client's StringTable when licensing is on, and its failure would stop the start.
     }

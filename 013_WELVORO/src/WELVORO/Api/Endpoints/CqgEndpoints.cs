@@ -111,7 +111,7 @@ public static class CqgEndpoints
     }
 
     private static IResult Error(int statusCode, string error, string message)
-        => Results.Json(new CqgApiErrorResponse { Ok = false, Error = error, Message = message }, jsonTypeInfo: WelvoroJsonContext.Default.CqgApiErrorResponse, statusCode: statusCode);
+        => Results.Json(new CqgApiErrorResponse { Ok = false, Error = error, Message = message }, jsonTypeInfo: WELVORO.Api.Serialization.WelvoroJsonSerializerContext.Default.CqgApiErrorResponse, statusCode: statusCode);
 
     /// <summary>
     /// A null state and any unlisted value both report "missing".

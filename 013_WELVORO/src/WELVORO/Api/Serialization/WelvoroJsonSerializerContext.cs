@@ -24,6 +24,7 @@ namespace WELVORO.Api.Serialization;
 [JsonSerializable(typeof(LiveManualOverrideRequest))]
 [JsonSerializable(typeof(BacktestFillStyleSettingsDto))]
 [JsonSerializable(typeof(BrokerPositionAccountDto))]
+[JsonSerializable(typeof(CqgApiErrorResponse))]
 public partial class WelvoroJsonSerializerContext : JsonSerializerContext
 {
 }
