@@ -17,5 +17,6 @@ public partial class Program
         RithmicApiService.Configure(app.Services.GetRequiredService<WELVORO.Core.Configuration.WelvoroConfiguration>());
         app.MapRithmicEndpoints();
         app.MapCqgEndpoints();
+        app.MapCTraderIdentityEndpoints(() => true);
     }
 }

@@ -87,6 +87,16 @@ public static class CTraderOAuth
         return value;
     }
 
+    private static readonly HttpClient ExchangeHttpClient = new();
+
+    /// <summary>Exchanges an authorization code with the configured app's client id and secret.</summary>
+    public static Task<CTraderOAuthTokens> ExchangeCodeAsync(
+        WELVORO.Core.Configuration.CTraderApiConfiguration configuration,
+        string redirectUri,
+        string code,
+        CancellationToken cancellationToken = default) =>
+        ExchangeAuthorizationCodeAsync(ExchangeHttpClient, configuration.ClientId, configuration.ClientSecret, redirectUri, code, cancellationToken);
+
     /// <summary>
     /// Exchanges an authorization code for a grant and derives access, refresh, and expiry metadata.
     /// </summary>

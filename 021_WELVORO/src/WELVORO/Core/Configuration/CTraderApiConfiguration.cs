@@ -10,6 +10,8 @@ public sealed class CTraderApiConfiguration
     public string AccessToken { get; set; } = string.Empty;
     public string RefreshToken { get; set; } = string.Empty;
     public string? OAuthRedirectUri { get; set; }
+    /// <summary>The account-discovery REST address; unset, the demo address is used.</summary>
+    public string? RestBaseUrl { get; set; }
     public long AccountId { get; set; }
     public bool IsDemo { get; set; } = true;
     public string? Host { get; set; }
