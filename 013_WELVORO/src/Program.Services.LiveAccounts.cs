@@ -18,6 +18,8 @@ public partial class Program
         services.AddSingleton<CqgCredentialStore>();
         services.AddSingleton<CqgCredentialService>();
         services.AddSingleton<ICqgSettingsProvider, CqgSettingsProvider>();
+        // Its routes stay unmapped: mapping them names each route from the hidden table StrCEc.
+        services.AddSingleton<CTraderSignInService>();
         // NativeLicenseRefreshService is not hosted: its first status query reads the licensing
         // client's StringTable when licensing is on, and its failure would stop the start.
     }

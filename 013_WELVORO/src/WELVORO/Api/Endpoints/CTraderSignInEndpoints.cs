@@ -155,7 +155,7 @@ public static partial class CTraderSignInEndpoints
             NextStepDetail = Messages.DsQ(),
         },
         _ => new BrowserReturnPage(
-            BrowserReturnState.Pending,
+            BrowserReturnState.InProgress,
             Messages.Dsw(),
             Messages.DsX())
         {
