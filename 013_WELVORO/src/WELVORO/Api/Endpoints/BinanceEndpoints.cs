@@ -141,13 +141,11 @@ public static partial class BinanceEndpoints
                             // update.
                             lock (job)
                             {
-                                job.ProgressPercent = progress.Percent;
-                                job.CurrentSymbol = progress.StageKey;
-                                job.CurrentSymbolPercent = progress.Percent;
-                                job.CompletedSymbols = progress.Completed;
-                                job.TotalSymbols = progress.Total;
-                                job.LastMessage = progress.Message;
-                                job.BarsDownloaded = progress.Bars;
+                                job.ProgressPercent = progress.TotalSymbols == 0 ? 0 : 100.0 * progress.AttemptedSymbols / progress.TotalSymbols;
+                                job.CurrentSymbol = progress.Symbol;
+                                job.CompletedSymbols = progress.CompletedSymbols;
+                                job.TotalSymbols = progress.TotalSymbols;
+                                job.BarsDownloaded = progress.BarsDownloaded;
                                 // ToList takes a fresh copy instead of keeping a reference to the
                                 // event's collection.
                                 job.Errors = progress.Errors.ToList();
@@ -264,7 +262,7 @@ public static partial class BinanceEndpoints
             var configuration = BuildConfiguration(options.Value, request);
             using var service = new BinanceDataService(configuration, options.Value.DataFolder, loggerFactory);
             var symbols = await service.GetSymbolsAsync(cancellationToken);
-            return Results.Ok(new BinanceConnectContract(true, true, service.Profile, symbols.Count));
+            return Results.Ok(new BinanceConnectContract(true, true, service.Profile, symbols.Count, true));
         }
         catch (ArgumentException exception)
         {
@@ -291,13 +289,22 @@ public static partial class BinanceEndpoints
             var configuration = BuildConfiguration(options.Value, request);
             using var service = new BinanceDataService(configuration, options.Value.DataFolder, loggerFactory);
             var symbols = await service.GetSymbolsAsync(cancellationToken);
-            return Results.Ok(symbols.Select(static symbol => new BinanceSymbolContract(
+            return Results.Ok(symbols.Select(symbol => new BinanceSymbolContract(
                     symbol.Symbol,
-                    symbol.Base,
-                    symbol.Quote,
+                    symbol.Pair,
+                    symbol.Symbol,
+                    symbol.BaseAsset,
+                    symbol.QuoteAsset,
                     symbol.Status,
-                    symbol.ContractType,
-                    symbol.OnboardDate)));
+                    symbol.MinQuantity,
+                    symbol.QuantityStep,
+                    symbol.EffectiveMaximumQuantity,
+                    symbol.MaxQuantity,
+                    symbol.TickSize,
+                    symbol.MinNotional,
+                    "binance",
+                    "crypto",
+                    service.Profile)));
         }
         catch (ArgumentException exception)
         {

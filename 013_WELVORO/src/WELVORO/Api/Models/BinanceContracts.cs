@@ -58,3 +58,10 @@ public sealed record InteractiveBrokersCryptoStatusContract(
     IReadOnlyList<string> Categories,
     string? Error,
     string DependencyStatusCode);
+
+/// <summary>The answer of a started profile-scoped download: the job, its state and profile.</summary>
+public sealed record ProfileDownloadStartContract(
+    string JobId,
+    string Status,
+    string Profile,
+    DateTime StartedAt);
