@@ -37,5 +37,18 @@ public partial class Program
         services.AddSingleton<CTraderComparisonService>();
         services.AddSingleton(sp => new PortfolioCTraderOptimizationResultSerializer(configuration.DataFolder!,
             sp.GetRequiredService<ILogger<PortfolioCTraderOptimizationResultSerializer>>()));
+        // Batch optimizations: plans run through the optimization service, their snapshots under the
+        // results folder; the data a remote worker needs is copied to it first.
+        services.AddSingleton<HistoricalDataSyncService>();
+        services.AddSingleton(sp => new BatchOptimizationService(
+            sp.GetRequiredService<OptimizationService>(),
+            sp.GetRequiredService<OptimizationResultSerializer>(),
+            configuration.GetResultsFolder(),
+            sp.GetRequiredService<ILogger<BatchOptimizationService>>(),
+            sp.GetRequiredService<WebSocketHandler>(),
+            sp.GetRequiredService<RemoteWorkerClientFactory>(),
+            sp.GetService<IRemoteJobTracker>(),
+            sp.GetRequiredService<HistoricalDataSyncService>(),
+            professionalTierGate: sp.GetService<WELVORO.Api.Security.IProfessionalTierGate>()));
     }
 }

@@ -31,4 +31,17 @@ public static partial class CustomerReleaseMode
 #else
         false;
 #endif
+
+    /// <summary>
+    /// True when a batch asks for remote workers: it distributes, names a remote worker in its
+    /// pool, or pins a remote machine.
+    /// </summary>
+    public static bool RequiresRemoteWorkersForBatch(bool distributeAcrossWorkers, IEnumerable<string>? workerPool, string? machineId) =>
+        distributeAcrossWorkers
+        || workerPool?.Any(IsRemoteWorkerTarget) == true
+        || IsRemoteWorkerTarget(machineId);
+
+    /// <summary>The 403 answer of a Professional-tier operation, with the generic message.</summary>
+    public static Microsoft.AspNetCore.Http.IResult ProfessionalTierRequiredResult() =>
+        ProfessionalTierRequiredResult("This operation requires the Professional tier.");
 }

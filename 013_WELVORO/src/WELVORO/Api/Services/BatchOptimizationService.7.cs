@@ -1,14 +1,10 @@
 using System.Collections.Concurrent;
-using WELVORO.Api.Auth;
 using WELVORO.Api.Models;
 using WELVORO.Core.Interfaces;
 using WELVORO.Core.Models;
 using WELVORO.CTrader.Models;
 using WELVORO.CTrader.Services;
-using WELVORO.Data.Interfaces;
-using WELVORO.Data.Services;
 using WELVORO.Optimization;
-using WELVORO.Optimization.Engine;
 using WELVORO.PluginSdk;
 using WELVORO.Simulation;
 using Microsoft.Extensions.Logging;

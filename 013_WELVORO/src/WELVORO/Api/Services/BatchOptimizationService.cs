@@ -1,9 +1,6 @@
 using WELVORO.Api.Models;
 using WELVORO.Api.Security;
 using WELVORO.Core.Configuration;
-using WELVORO.Core.DataProviders;
-using WELVORO.Core.Enums;
-using WELVORO.Optimization.Evaluation;
 using App.Conversion;
 using Equality;
 using Microsoft.Extensions.Logging;

@@ -52,6 +52,9 @@ public sealed partial class RemoteWorkerClient
     /// The worker's heartbeat snapshot; null when the worker does not serve one (404) or cannot be
     /// reached. An error status and a timeout throw.
     /// </summary>
+    /// <summary>The worker's configured name.</summary>
+    public string WorkerName => configuration.Name;
+
     public async Task<WorkerTelemetryResponse?> GetWorkerTelemetryAsync(CancellationToken cancellationToken = default)
     {
         HttpResponseMessage response;

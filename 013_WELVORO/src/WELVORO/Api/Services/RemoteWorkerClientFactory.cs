@@ -10,6 +10,9 @@ public sealed partial class RemoteWorkerClientFactory(WelvoroConfiguration confi
     private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(1);
 
     /// <summary>True when an enabled worker of that name is configured.</summary>
+    /// <summary>Every configured worker, enabled or not.</summary>
+    public IReadOnlyList<RemoteWorkerConfiguration> Workers => configuration.RemoteWorkers ?? [];
+
     public bool IsWorkerAvailable(string workerName) => Find(workerName) is { Enabled: true };
 
     /// <summary>A client for an enabled worker, or null when none of that name is configured and enabled.</summary>

@@ -61,4 +61,15 @@ public sealed partial class WebSocketHandler
             AverageOutOfSampleMetric = averageOutOfSampleMetric,
             Error = error
         });
+
+    /// <summary>A batch optimization's progress over its optimizations.</summary>
+    public Task BroadcastBatchProgressAsync(string batchId, int completedOptimizations, int totalOptimizations, double progressPercent) =>
+        BroadcastToAllAsync(new
+        {
+            Type = "batch_optimization_progress",
+            BatchId = batchId,
+            CompletedOptimizations = completedOptimizations,
+            TotalOptimizations = totalOptimizations,
+            ProgressPercent = progressPercent
+        });
 }
