@@ -124,9 +124,12 @@ public sealed partial class BatchOptimizationJob
 
     public bool IsCancellationRequested => _isCancellationRequested;
 
+    public bool IsGracefulStop { get; private set; }
+
     /// <summary>A graceful stop cancels the batch's work but leaves its status to the restore.</summary>
     public void CancelForGracefulStop()
     {
+        IsGracefulStop = true;
         _requestCancellationRegistration?.Dispose();
         Cancel();
     }

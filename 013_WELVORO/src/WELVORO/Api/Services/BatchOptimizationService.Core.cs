@@ -94,7 +94,15 @@ public sealed partial class BatchOptimizationService
         job.Cancel();
         foreach (var optimizationId in job.OptimizationIds.ToArray())
             optimizationService.GetJob(optimizationId)?.TryRequestCancel();
-        await job.WaitForCompletionAsync().WaitAsync(cancellationReconciliationTimeout).ConfigureAwait(false);
+        try
+        {
+            await job.WaitForCompletionAsync().WaitAsync(cancellationReconciliationTimeout).ConfigureAwait(false);
+        }
+        catch (TimeoutException)
+        {
+            // Still settling: the answer shows the batch as it stands, which the endpoint reports as a conflict.
+        }
+
         return BuildStatusResponse(job, null, null, null);
     }
 
@@ -414,7 +422,9 @@ public sealed partial class BatchOptimizationService
     private static void ExcludeSlot(BatchOptimizationRuntimeSettingsResponse settings, string slotId, out bool includeLocalWorker, out List<string> workerPool)
     {
         var baseSlot = GetBaseSlotId(slotId);
-        includeLocalWorker = settings.IncludeLocalWorker && !IsLocalWorkerName(baseSlot) || settings.IncludeLocalWorker && !string.Equals(baseSlot, ProviderCatalogLocalSlot, StringComparison.OrdinalIgnoreCase);
+        includeLocalWorker = settings.IncludeLocalWorker
+            && !IsLocalWorkerName(baseSlot)
+            && !string.Equals(baseSlot, ProviderCatalogLocalSlot, StringComparison.OrdinalIgnoreCase);
         workerPool = settings.WorkerPool.ToList();
         var index = workerPool.FindIndex(worker => string.Equals(worker.Trim(), baseSlot, StringComparison.OrdinalIgnoreCase));
         if (index >= 0)
@@ -637,10 +647,17 @@ public sealed partial class BatchOptimizationService
                 .ToList();
             await AwaitWorkersAsync(workers, progressSources).ConfigureAwait(false);
 
+            // A graceful stop leaves the batch Running in its snapshot, for the restore at the next start.
+            if (job.IsGracefulStop)
+            {
+                PersistSnapshot(job, BatchOptimizationStatus.Running, null, null);
+                return;
+            }
+
             var responses = BuildStatusResponse(job, null, null, null).Optimizations;
             var succeeded = responses.Count(response => response.Status == nameof(OptimizationJobStatus.Succeeded));
             job.CompletedAt = DateTime.UtcNow;
-            if (job.IsCancellationRequested && responses.Any(response => !IsTerminalStatus(response)))
+            if (job.IsCancellationRequested && succeeded < responses.Count)
                 job.Status = BatchOptimizationStatus.Cancelled;
             else if (succeeded == responses.Count)
                 job.Status = BatchOptimizationStatus.Completed;
