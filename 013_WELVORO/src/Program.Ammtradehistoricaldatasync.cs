@@ -46,7 +46,7 @@ public partial class Program
             // the first spelling given.
             foreach (string workerName in workerNames.Distinct(StringComparer.OrdinalIgnoreCase))
             {
-                RemoteWorkerClient remoteWorkerClient = clientFactory.CreateClient(workerName, adminScope: true);
+                RemoteWorkerClient remoteWorkerClient = clientFactory.CreateClient(workerName, true);
                 if (remoteWorkerClient == null)
                 {
                     // With no client, nothing is known about this worker, so it is assumed to need
@@ -92,7 +92,7 @@ public partial class Program
             List<HistoricalDataSyncWorkerApplyResult> applyResults = new List<HistoricalDataSyncWorkerApplyResult>();
             foreach (string currentWorkerName in workerNames.Distinct(StringComparer.OrdinalIgnoreCase))
             {
-                RemoteWorkerClient remoteWorkerClient = clientFactory.CreateClient(currentWorkerName, adminScope: true);
+                RemoteWorkerClient remoteWorkerClient = clientFactory.CreateClient(currentWorkerName, true);
                 applyResults.Add((await syncService.ApplyDataToWorkerAsync(remoteWorkerClient, request.DataRequest, cancellationToken)).WorkerResult);
             }
             return Results.Ok(new HistoricalDataSyncApplyResponse
