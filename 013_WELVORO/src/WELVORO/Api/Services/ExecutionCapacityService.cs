@@ -124,7 +124,7 @@ public sealed partial class ExecutionCapacityService
                 };
             }
 
-            var (healthy, _) = await client.CheckHealthAsync(cts.Token).ConfigureAwait(false);
+            var (healthy, _) = await client.PingAsync(cts.Token).ConfigureAwait(false);
             if (!healthy)
             {
                 return new ExecutionCapacityWorker
