@@ -50,5 +50,8 @@ public partial class Program
             sp.GetService<IRemoteJobTracker>(),
             sp.GetRequiredService<HistoricalDataSyncService>(),
             professionalTierGate: sp.GetService<WELVORO.Api.Security.IProfessionalTierGate>()));
+        // The portfolio optimizations: one folder each under the data folder's portfolio-optimization folder.
+        services.AddSingleton(sp => new PortfolioOptimizationResultSerializer(configuration.DataFolder!,
+            sp.GetRequiredService<ILogger<PortfolioOptimizationResultSerializer>>()));
     }
 }

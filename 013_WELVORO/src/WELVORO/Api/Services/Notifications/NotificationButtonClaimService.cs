@@ -21,6 +21,16 @@ public sealed record ClaimedNotificationAction(
     string? ResultMessage,
     bool Presses)
 {
+    /// <summary>The alert the claimed button was sent with.</summary>
+    public string? AlertId { get; init; }
+    /// <summary>The configurator reply the button runs, and the word it was pressed with.</summary>
+    public string? ActionId { get; init; }
+    public string? ActionWord { get; init; }
+    /// <summary>Where the action runs: the live session, its instance and its account.</summary>
+    public string? TargetSessionId { get; init; }
+    public string? TargetInstanceKey { get; init; }
+    public string? TargetAccountKey { get; init; }
+
     /// <summary>
     /// Result when no live button matches: the token is empty, the kind falls back to
     /// "notificationAcknowledged", no params are carried and Presses is false, so only Kind and the
@@ -48,7 +58,11 @@ public sealed record NotificationPressRecord(
     string MemberDisplayName,
     string ActionKind,
     string? ClaimedWord,
-    string? ResultMessage);
+    string? ResultMessage)
+{
+    /// <summary>What the press came to.</summary>
+    public string? Outcome { get; init; }
+}
 
 /// <summary>
 /// The in-memory state of a one-use button.
@@ -61,7 +75,13 @@ public sealed record NotificationButtonState(
     DateTime? ExpiresAtUtc,
     string? ProviderType,
     string? BackendAccountId,
-    List<NotificationPressRecord> Presses);
+    List<NotificationPressRecord> Presses)
+{
+    /// <summary>The button's status, the word it was claimed with and the message its action left.</summary>
+    public string? Status { get; init; }
+    public string? ClaimedWord { get; init; }
+    public string? ResultMessage { get; init; }
+}
 
 /// <summary>
 /// The claim that scopes an action on a cross-account alert.
