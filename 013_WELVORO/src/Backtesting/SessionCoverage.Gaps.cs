@@ -24,6 +24,10 @@ internal static partial class SessionCoverage
     private static MarketDataCoverageIdentity CoverageKey(string category, string symbol, Timeframe timeframe, string dataKind) =>
         new(category, string.Empty, category, symbol.ToUpperInvariant(), dataKind, timeframe.ToString());
 
+    /// <summary>The coverage identity of an account's stored bars of a symbol at a timeframe (live coverage checks).</summary>
+    internal static MarketDataCoverageIdentity ResolveStoredRange(string providerId, string symbol, Timeframe timeframe, string account) =>
+        CoverageKey(providerId, symbol, timeframe, "trendbars") with { Account = account };
+
     /// <summary>The span the stored receipts confirm, from the first start to the last end; null when none.</summary>
     private static (DateTime From, DateTime To)? StoredSpan(IReadOnlyList<MarketDataCoverageReceipt> receipts) =>
         receipts.Count == 0 ? null : (receipts.Min(static r => r.FromUtc), receipts.Max(static r => r.ToUtc));

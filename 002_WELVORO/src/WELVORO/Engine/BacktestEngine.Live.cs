@@ -1,4 +1,5 @@
 using WELVORO.Core.Events;
+using WELVORO.Core.MarketData;
 using WELVORO.Core.Models;
 
 namespace WELVORO.Engine;
@@ -42,4 +43,39 @@ public sealed partial class BacktestEngine
         AdvanceTime(bar.EndTime);
         ProcessBarBatch([bar], xp, _liveLastBarEnd, immediateFill, CancellationToken.None, true, true, _liveTimeframes!, _liveStatistics!, false, null, null, false);
     }
+
+    /// <summary>A bar at or before the execution cursor: it primes the algorithm's state and fills no order.</summary>
+    public void ProcessLiveRecoveryBar(Bar bar)
+    {
+        ArgumentNullException.ThrowIfNull(bar);
+        if (_liveLastBarEnd is null || xp is null)
+            throw new InvalidOperationException("InitializeLiveRun must come before the first live bar.");
+        _currentDate = bar.EndTime;
+        AdvanceTime(bar.EndTime);
+        ProcessBarBatch([bar], xp, _liveLastBarEnd, false, CancellationToken.None, false, true, _liveTimeframes!, _liveStatistics!, true, null, null, false);
+    }
+
+    /// <summary>A market trade print, for an algorithm that consumes them; others ignore it.</summary>
+    public void ProcessLiveMarketTrade(Symbol symbol, TradePrint trade)
+    {
+        ArgumentNullException.ThrowIfNull(symbol);
+        ArgumentNullException.ThrowIfNull(trade);
+        if (_algorithm is IMarketTradeConsumer consumer)
+            consumer.OnMarketTrade(symbol, trade);
+    }
+
+    /// <summary>A depth snapshot, for an algorithm that consumes depth; others ignore it.</summary>
+    public void ProcessLiveMarketDepth(Symbol symbol, DepthSnapshot depth)
+    {
+        ArgumentNullException.ThrowIfNull(symbol);
+        ArgumentNullException.ThrowIfNull(depth);
+        if (_algorithm is IMarketDepthConsumer consumer)
+            consumer.OnMarketDepth(symbol, depth);
+    }
+
+    /// <summary>
+    /// A new live quote for the symbol. This engine fills at bar prices and holds no live quote, so
+    /// nothing is left to clear.
+    /// </summary>
+    public void InvalidateLiveQuote(Symbol symbol) => ArgumentNullException.ThrowIfNull(symbol);
 }

@@ -50,6 +50,22 @@ internal sealed partial class ChartSessionState
 
     public decimal? LastAsk { get; set; }
 
+    /// <summary>The close of the newest live bar.</summary>
+    public decimal? LastPrice { get; set; }
+
+    /// <summary>The bid the chart shows: the live one, else the seeded one.</summary>
+    public decimal? DisplayBid => LastBid ?? SeedBid;
+
+    /// <summary>The ask the chart shows: the live one, else the seeded one.</summary>
+    public decimal? DisplayAsk => LastAsk ?? SeedAsk;
+
+    /// <summary>Drops the seeded quote once a live quote replaces it.</summary>
+    public void ResetEditorQuote()
+    {
+        SeedBid = null;
+        SeedAsk = null;
+    }
+
     /// <summary>The stored bars without the pending live bar, in timestamp order.</summary>
     private List<BarDto> GetStoredChartBars()
     {

@@ -26,4 +26,24 @@ public sealed partial class OrderManager
         FillOrder(order, price, time);
         return true;
     }
+
+    /// <summary>
+    /// A copy of the symbol's stop and target. Protection is kept per symbol (netting), so a hedge
+    /// position id has none.
+    /// </summary>
+    public PositionProtection? GetProtectionSnapshot(Symbol symbol, long? positionId = null)
+    {
+        ArgumentNullException.ThrowIfNull(symbol);
+        if (positionId.HasValue || !cqv.TryGetValue(symbol, out var protection))
+            return null;
+
+        return new PositionProtection
+        {
+            Symbol = protection.Symbol,
+            StopLoss = protection.StopLoss,
+            TakeProfit = protection.TakeProfit,
+            IsLong = protection.IsLong,
+            SetBarTime = protection.SetBarTime
+        };
+    }
 }

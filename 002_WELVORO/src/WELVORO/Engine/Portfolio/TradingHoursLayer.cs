@@ -16,5 +16,7 @@ public enum TradingHoursLayer
     /// fallback resolved the call (neither Layer 1 nor Layer 2 had an answer).</summary>
     SimpleWindow,
     /// <summary>Layer 4: no configuration was found and the session fell through as always-open.</summary>
-    AlwaysOpen
+    AlwaysOpen,
+    /// <summary>A holiday closed the session.</summary>
+    Holiday
 }

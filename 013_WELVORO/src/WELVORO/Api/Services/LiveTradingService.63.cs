@@ -60,7 +60,6 @@ namespace WELVORO.Api.Services
                 Symbol = historicalSymbol,
                 HistoricalSymbol = historicalSymbol,
                 Resolution = Timeframe.Parse(repairRequest.Resolution),
-                AdditionalInstruments = new List<AdditionalInstrument>(),
                 Cts = new CancellationTokenSource(),
                 HistoricalDataVenueOptions = options,
                 DataFeedVenueOptions = options,

@@ -134,7 +134,7 @@ public sealed partial class LiveTradingService : WELVORO.Api.Services.AccountFig
                         Order = LocalOrders.Current;
                         if (Order.Symbol != symbol)
                             continue;
-                        if (Order.Intent != OrderIntent.ConsumerPositionIncrease)
+                        if (Order.Intent != OrderIntent.Entry)
                             continue;
                         if (Order.Direction == direction)
                             continue;

@@ -16,7 +16,7 @@ namespace WELVORO.Api.Services
     {
         private static LiveBrokerOwnedEntry[] CollectOwnedEntries(LiveSessionEntry session, BacktestEngine engine, Symbol symbol, OrderDirection direction, int sign)
         {
-            LiveBrokerQuantityContract contract = bA(session);
+            LiveBrokerQuantityContract contract = RequireQuantityContract(session);
             string symbolText = session.Symbol.ToString();
 
             DateTime? cutoff = null;
@@ -160,7 +160,7 @@ namespace WELVORO.Api.Services
                     return null;
                 }
 
-                Symbol symbol = Bt(session);
+                Symbol symbol = GetEngineSymbol(session);
                 int sign = isLong ? 1 : -1;
                 try
                 {

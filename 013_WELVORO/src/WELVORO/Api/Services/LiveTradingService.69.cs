@@ -28,7 +28,7 @@ public sealed partial class LiveTradingService : WELVORO.Api.Services.AccountFig
         if (!running)
             return false;
 
-        if (!GetSessionPositions(context.Session).Any(context.MatchesPosition) && !GetSessionOrders(context.Session).Any(context.MatchesOrder))
+        if (!GetSessionLivePositions(context.Session).Any(context.MatchesPosition) && !GetSessionOrders(context.Session).Any(context.MatchesOrder))
             return false;
 
         // Cleared before the scan of all sessions so MatchesOtherSession is not tied to a
@@ -111,7 +111,7 @@ public sealed partial class LiveTradingService : WELVORO.Api.Services.AccountFig
 
         try
         {
-            var symbol = ResolveScheduleSymbolTicker(inst);
+            var symbol = ResolveVenueId(inst);
             var ticker = inst.Symbol?.Ticker;
             if (string.IsNullOrWhiteSpace(symbol) || string.IsNullOrWhiteSpace(ticker)) return null;
 
@@ -159,13 +159,13 @@ public sealed partial class LiveTradingService : WELVORO.Api.Services.AccountFig
         if (scheduleState.Layer == TradingHoursLayer.Holiday)
             return null;
 
-        if (!inst.Request.EnableExtendedHours)
+        if (inst.Request.EnableExtendedHours != true)
             return null;
 
         if (!SupportsExtendedHoursTrading(inst))
             return null;
 
-        var symbol = ResolveScheduleSymbolTicker(inst);
+        var symbol = ResolveVenueId(inst);
         var ticker = inst.Symbol?.Ticker;
         // The resolver is created lazily in ResolveMarketState, so until that has run this always
         // returns null.

@@ -149,7 +149,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             return;
         }
 
-        session.Engine.ProcessLiveBar(oneMinuteBar, requireClosedBar: true, executionCursor);
+        session.Engine.ProcessLiveBar(oneMinuteBar);
     }
 
     private ProtectionResult? BuildProtectionChange(
@@ -166,7 +166,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         if (!venueSupported)
         {
             error = Localization.Messages.ProtectionUnsupportedPrefix()
-                + GetVenueDisplayName(session)
+                + GetBrokerDisplayName(session)
                 + Localization.Messages.ProtectionUnsupportedSuffix();
             return null;
         }
@@ -179,7 +179,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 
         if (!IsBrokerReady(session))
         {
-            error = GetVenueDisplayName(session) + Localization.Messages.BrokerNotReadySuffix();
+            error = GetBrokerDisplayName(session) + Localization.Messages.BrokerNotReadySuffix();
             return null;
         }
 

@@ -5,12 +5,14 @@ using WELVORO.Api.Models;
 using WELVORO.Core.Events;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
+using WELVORO.InteractiveBrokers;
 
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The helpers of pieces .56 and .57 that read the service's catalogs and broker action map
-/// (fields of piece .2), written from those pieces' uses.
+/// The helpers of pieces .55 to .70 that read the fields of piece .2 (the catalogs, the broker
+/// action map, the logger factory, the socket handler, the proximity window) or the members of
+/// other pieces, written from those pieces' uses.
 /// </summary>
 public sealed partial class LiveTradingService
 {
@@ -38,6 +40,10 @@ public sealed partial class LiveTradingService
 
     private static bool AcceptsTargetDistance(string action) => ActionRequires(action, Localization.Messages.ErrorText.duj());
 
+    /// <summary>An action that names no action, or one that moves a stop or a target, may edit protection orders.</summary>
+    private static bool ag(string? actionId)
+        => actionId is null || AcceptsStopDistance(actionId) || AcceptsTargetDistance(actionId);
+
     /// <summary>The symbol's properties from the catalog, under the session's venue.</summary>
     private SymbolProperties GetSymbolProperties(LiveSessionEntry session)
         => SymbolPropertiesDatabase.GetSymbolProperties(session.Symbol.Ticker, ResolveVenueId(session));
@@ -57,4 +63,26 @@ public sealed partial class LiveTradingService
             Microsoft.Extensions.Options.Options.Create(TradingConfiguration));
         return ((symbol, atUtc) => resolver.GetMarketState(market, symbol.Ticker, atUtc, TimeSpan.Zero).IsOpen, _ => true);
     }
+
+    /// <summary>The window after a close in which extended-hours trading stays open, as long as the pre-open window.</summary>
+    private static TimeSpan top => ProximityThreshold;
+
+    /// <summary>Whether a terminal is connected to receive the session's quotes.</summary>
+    private bool HasLiveQuoteListeners(LiveSessionEntry session) => WebSocketHandler?.HasClients == true;
+
+    /// <summary>
+    /// The lots that the other sessions on the same broker account and symbol hold on the given
+    /// side (+1 long, -1 short).
+    /// </summary>
+    private decimal GetHeldLots(LiveSessionEntry session, int sign)
+        => sessions.Values
+            .Where(other => !ReferenceEquals(other, session)
+                && other.BrokerSymbolId == session.BrokerSymbolId
+                && string.Equals(other.SharedBrokerKey, session.SharedBrokerKey, StringComparison.OrdinalIgnoreCase))
+            .Select(GetSignedPositionLots)
+            .Where(lots => Math.Sign(lots) == sign)
+            .Sum(Math.Abs);
+
+    private InteractiveBrokersDataService CreateInteractiveBrokersDataService(InteractiveBrokersConfiguration configuration)
+        => new(configuration, TradingConfiguration.DataFolder, LoggerFactory);
 }

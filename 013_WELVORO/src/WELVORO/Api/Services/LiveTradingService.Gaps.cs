@@ -201,7 +201,7 @@ public sealed partial class LiveTradingService
         public int RecoveredOrderCount { get; set; }
         public Dictionary<long, LivePositionDto> FillSnapshots { get; } = new();
         public List<PositionSnapshot> Snapshots { get; } = new();
-        public IEnumerable<KeyValuePair<long, decimal>> PositionEntryExposures => Array.Empty<KeyValuePair<long, decimal>>();
+        public IEnumerable<KeyValuePair<long, (int SourceSign, long Volume)>> PositionEntryExposures => ujs;
 
         // Protection
         public ConcurrentDictionary<long, ProtectionRequirements> ProtectionRequirementsByBrokerOrder { get; } = new();

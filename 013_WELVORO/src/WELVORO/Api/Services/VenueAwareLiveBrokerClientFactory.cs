@@ -38,7 +38,7 @@ public sealed class VenueAwareLiveBrokerClientFactory : ILiveBrokerClientFactory
             return new BinanceClient(BinanceVenueConfiguration.FromOptions(normalized, _configuration.Binance), _configuration.DataFolder!, _loggerFactory);
         if (TradingVenueIds.IsInteractiveBrokers(providerId))
             return new InteractiveBrokersLiveBrokerClient(InteractiveBrokersClientFactory.Create(
-                BuildInteractiveBrokersConfiguration(normalized), _loggerFactory, _configuration.DataFolder!));
+                BuildInteractiveBrokersConfiguration(normalized, _configuration), _loggerFactory, _configuration.DataFolder!));
         throw new NotSupportedException($"Live execution through provider '{providerId}' is not available.");
     }
 
@@ -73,7 +73,7 @@ public sealed class VenueAwareLiveBrokerClientFactory : ILiveBrokerClientFactory
     }
 
     /// <summary>The venue's Interactive Brokers settings over the client's own defaults.</summary>
-    private InteractiveBrokersConfiguration BuildInteractiveBrokersConfiguration(LiveVenueConnectionOptions options)
+    internal static InteractiveBrokersConfiguration BuildInteractiveBrokersConfiguration(LiveVenueConnectionOptions options, WelvoroConfiguration welvoroConfiguration)
     {
         var configuration = new InteractiveBrokersConfiguration
         {
@@ -88,7 +88,7 @@ public sealed class VenueAwareLiveBrokerClientFactory : ILiveBrokerClientFactory
             ConfirmPaperStopOrderDisclosure = options.ConfirmPaperStopOrderDisclosure ?? false,
             ConfirmOrdersWithoutMarketData = options.ConfirmOrdersWithoutMarketData ?? false,
             ResizeProtectionAfterOutsideTrade = options.ResizeProtectionAfterOutsideTrade == true,
-            TwsApiAssemblyPath = _configuration.InteractiveBrokers?.TwsApiAssemblyPath!
+            TwsApiAssemblyPath = welvoroConfiguration.InteractiveBrokers?.TwsApiAssemblyPath!
         };
         if (options.ConnectionType is { } connectionType) configuration.ConnectionType = connectionType;
         if (options.TwsHost is { } twsHost) configuration.TwsHost = twsHost;

@@ -39,7 +39,10 @@ public sealed class LiveBrokerExitNotSentException(
 /// <summary>
 /// An explicit entry identity: an order, or part of an order, that the shutdown is allowed to reduce.
 /// </summary>
-public readonly record struct LiveBrokerOwnedEntry(long OrderId, long FilledVolume);
+public readonly record struct LiveBrokerOwnedEntry(long OrderId, long FilledVolume)
+{
+    public LiveBrokerOwnedEntryDto ToDto() => new() { OrderId = OrderId, FilledVolume = FilledVolume };
+}
 
 public static class LiveBrokerExceptionData
 {

@@ -1,0 +1,403 @@
+using System.Collections.Concurrent;
+using System.Security.Cryptography;
+using System.Text;
+using WELVORO.Api.Models;
+using Microsoft.Extensions.Logging;
+using WELVORO.Core.Events;
+using WELVORO.Core.LiveBroker;
+using WELVORO.Core.Models;
+using WELVORO.CTrader.Configuration;
+using WELVORO.Data.Loading;
+using WELVORO.Engine.Portfolio;
+using WELVORO.InteractiveBrokers;
+
+namespace WELVORO.Api.Services;
+
+/// <summary>
+/// The members and nested types that pieces .55 to .70 read and that no file declares, written
+/// from those pieces' uses.
+/// </summary>
+public sealed partial class LiveTradingService
+{
+    internal sealed class FleetRiskLimitStatusDto { }
+    private sealed class PositionTarget { }
+    private sealed class FilterContext { }
+
+    /// <summary>The session's quantity contract; a session without one cannot size broker volumes.</summary>
+    private static LiveBrokerQuantityContract RequireQuantityContract(LiveSessionEntry session)
+        => session.QuantityContract
+            ?? throw new InvalidOperationException($"Live session {session.Id} has no broker quantity contract.");
+
+    /// <summary>Whether the session trades a resolved symbol on a live broker connection.</summary>
+    private static bool aL(LiveSessionEntry session)
+        => session.BrokerClient is not null && !session.IsSimulation && session.BrokerSymbolId > 0;
+
+    /// <summary>The signed lots of the session's broker-backed virtual allocation, if it has one.</summary>
+    private static decimal? GetBrokerBackedLots(LiveSessionEntry session)
+        => session.BrokerBackedVirtualAllocation?.SignedQuantityLots;
+
+    /// <summary>The key of the connection whose market-data streams (Sessions) serve the session.</summary>
+    private static string GetConnectionKey(LiveSessionEntry session)
+        => (session.ExecutionOwner ?? session).SharedBrokerKey ?? session.Id;
+
+    /// <summary>Closes are told apart as the algorithm's own only on broker-connected sessions.</summary>
+    private static bool TracksPlatformClose(LiveSessionEntry session)
+        => session.BrokerClient is not null && !session.IsSimulation;
+
+    /// <summary>Whether the close was submitted by the algorithm rather than by hand or recovery.</summary>
+    private static bool IsPlatformClose(LiveSessionEntry session, Order order)
+        => order.SubmissionSource == OrderSubmissionSource.Algorithm;
+
+    /// <summary>
+    /// Sends an exit once the session's broker symbol is known; an exit on an unresolved symbol is
+    /// refused as not sent.
+    /// </summary>
+    private Task<ProtoOAExecutionEvent> ExitAfterBrokerIdentity(
+        LiveSessionEntry session, long brokerSymbolId, Func<Task<ProtoOAExecutionEvent>> send)
+    {
+        if (brokerSymbolId <= 0 || session.BrokerClient is null)
+            throw LiveBrokerExitNotSentException.Because(
+                new InvalidOperationException($"Live session {session.Id} has no broker symbol to exit."), false);
+        return send();
+    }
+
+    /// <summary>The exit plan of piece .65's ReducePosition and the broker call that sends it.</summary>
+    private sealed class ReductionState
+    {
+        public CancellationToken CancellationToken;
+        public ILiveBrokerOwnedPositionReduction<ProtoOAExecutionEvent, ProtoOATradeSide>? Reducer;
+        public LiveBrokerOwnedExitPlan<ProtoOATradeSide>? Plan;
+
+        public Task<ProtoOAExecutionEvent> ExecuteAsync() => Reducer!.ReduceOwnedPositionAsync(Plan!, CancellationToken);
+    }
+
+    // Piece .63: history coverage and the repair session.
+
+    /// <summary>A stable identity of a connection key, used for repair requests and stored account codes.</summary>
+    private static string GetEndpointIdentity(string connectionKey)
+        => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(connectionKey ?? string.Empty)));
+
+    /// <summary>
+    /// The venue options a provider's history is read through: the request's historical venue when
+    /// it names that provider, else the request's broker venue under that provider.
+    /// </summary>
+    private static LiveVenueConnectionOptions ResolveProviderVenueOptions(
+        LiveSessionStartRequest request, string providerId, LiveVenueConnectionOptions? fallback)
+    {
+        foreach (var candidate in new[] { request.HistoricalDataVenueOptions, request.DataFeedVenueOptions, fallback })
+        {
+            if (candidate is not null && string.Equals(candidate.ProviderId, providerId, StringComparison.OrdinalIgnoreCase))
+                return candidate.Normalize();
+        }
+
+        return new LiveVenueConnectionOptions
+        {
+            ProviderId = providerId,
+            AccountId = request.AccountId,
+            AccountCode = request.AccountCode,
+            IsDemo = request.IsDemo,
+            MarketDataFeed = request.MarketDataFeed,
+            EnableExtendedHours = request.EnableExtendedHours ?? false,
+        }.Normalize();
+    }
+
+    /// <summary>The market profile whose identifier names the stored archive folder of a cTrader account.</summary>
+    private static CTraderConfiguration ResolveMarketProfile(LiveVenueConnectionOptions options)
+        => new() { AccountId = options.AccountId, IsDemo = options.IsDemo };
+
+    /// <summary>Gap bounds moved to the starts of their bars; ticks keep their bounds.</summary>
+    private static IReadOnlyList<MarketDataCoverageRange> AlignCoverageRanges(
+        IReadOnlyList<MarketDataCoverageRange> ranges, Timeframe timeframe)
+        => timeframe.IsTick
+            ? ranges
+            : ranges
+                .Select(range => new MarketDataCoverageRange(AlignToBarStart(timeframe, range.FromUtc), AlignToBarStart(timeframe, range.ToUtc)))
+                .Where(range => range.ToUtc >= range.FromUtc)
+                .Distinct()
+                .ToArray();
+
+    /// <summary>The symbol the request gives for a role: the historical symbol for the history role, else its symbol.</summary>
+    private static string? ResolveRoleSymbol(LiveSessionStartRequest request, string role)
+        => role == Resources.ProviderCatalog.HistoricalSymbolRole()
+            ? NormalizeOptionalSymbol(request.HistoricalDataSymbol) ?? request.Symbol
+            : request.Symbol;
+
+    /// <summary>The symbol a provider is asked for: the given one, else the fallback ticker.</summary>
+    private static string ResolveProviderSymbol(string? symbol, LiveVenueConnectionOptions options, string fallback)
+        => NormalizeOptionalSymbol(symbol) ?? fallback;
+
+    /// <summary>A symbol the engine builds itself (it carries an engine identity), which no provider stores.</summary>
+    private static bool IsSyntheticSymbol(Symbol symbol) => symbol.EngineIdentity is not null;
+
+    /// <summary>An instrument's symbol must be given and must parse.</summary>
+    private static void ValidateSymbol(string symbol)
+    {
+        if (string.IsNullOrWhiteSpace(symbol))
+            throw new ArgumentException("An instrument needs a symbol.");
+        Symbol.Parse(symbol.Trim());
+    }
+
+    private InteractiveBrokersConfiguration BuildInteractiveBrokersConfiguration(LiveVenueConnectionOptions options)
+        => VenueAwareLiveBrokerClientFactory.BuildInteractiveBrokersConfiguration(options, TradingConfiguration);
+
+    /// <summary>The label of the session's order or position with the id; null when neither holds it.</summary>
+    private static string? ResolveRowLabel(LiveSessionEntry session, long id)
+        => session.Orders.TryGetValue(id, out var order)
+            ? order.Label
+            : GetSessionLivePositions(session).FirstOrDefault(position => position.PositionId == id)?.Label;
+
+    /// <summary>Keeps the gaps in which the session calendar expects a bar (piece .63's GetUncoveredRanges).</summary>
+    private sealed class CoverageFilter
+    {
+        public WeeklyTradingScheduleChartSessionCalendar? Calendar;
+
+        public bool IsWithinSession(MarketDataCoverageRange range)
+        {
+            var now = DateTime.UtcNow;
+            var minute = new DateTime(range.FromUtc.Ticks - (range.FromUtc.Ticks % TimeSpan.TicksPerMinute), DateTimeKind.Utc);
+            for (; minute <= range.ToUtc && minute < now; minute = minute.AddMinutes(1))
+            {
+                if (Calendar!.ShouldHaveCompletedMinuteBar(minute))
+                    return true;
+            }
+
+            return false;
+        }
+    }
+
+    /// <summary>The rows a mapping left out (excluded ids, and rows that failed with their message).</summary>
+    private sealed class ResultRecorder(IEnumerable<long>? excludedIds = null)
+    {
+        private readonly HashSet<long> excluded = new(excludedIds ?? []);
+
+        public List<(long Id, string? Label, string Message, bool IsFlagged)> Rows { get; } = new();
+
+        public bool IsExcluded(long id) => excluded.Contains(id);
+
+        public void Record(long id, string? label, string message, bool isFlagged) => Rows.Add((id, label, message, isFlagged));
+    }
+
+    // Piece .69: trade prints, depth and the extended-hours window.
+
+    /// <summary>The clock the trading-hours checks read; the current UTC time.</summary>
+    private readonly Func<DateTime> MarketHoursClock = () => DateTime.UtcNow;
+
+    /// <summary>The failure codes a live engine fault is reported under.</summary>
+    private static class WelvoroFailureCodes
+    {
+        public const string EngineFaultLiveMarketTrade = "engine_fault_live_market_trade";
+        public const string EngineFaultLiveMarketDepth = "engine_fault_live_market_depth";
+    }
+
+    /// <summary>The session's orders, by local id.</summary>
+    private static IEnumerable<LiveOrderDto> GetSessionOrders(LiveSessionEntry session) => session.Orders.Values;
+
+    /// <summary>The session's orders, oldest first.</summary>
+    private static List<LiveOrderDto> GetSortedOrders(LiveSessionEntry session)
+        => GetSessionOrders(session).OrderBy(order => order.CreatedAt).ThenBy(order => order.LocalOrderId).ToList();
+
+    /// <summary>The symbol the engine trades for the session.</summary>
+    private static Symbol BuildLiveInstrument(LiveSessionEntry session) => GetEngineSymbol(session);
+
+    /// <summary>
+    /// Checked again under the market-data gate: a session stopped or stopping since the caller's
+    /// first check takes no more market data.
+    /// </summary>
+    private static bool MarketDataReceiptHasBeenProcessed(LiveSessionEntry session)
+        => session.Cts.IsCancellationRequested || session.Status != LiveSessionStatus.Running;
+
+    /// <summary>
+    /// Whether a print with this symbol id and millisecond timestamp already went to the engine;
+    /// the first call for a key records it. Keys a minute older than the newest are forgotten.
+    /// </summary>
+    private static bool MarketTradeHasBeenProcessed(LiveSessionEntry session, long symbolId, long timestampUnixMilliseconds)
+    {
+        var seen = session.ProcessedMarketTrades;
+        if (!seen.TryAdd((symbolId, timestampUnixMilliseconds), 0))
+            return true;
+        if (seen.Count > 4096)
+        {
+            var cutoff = seen.Keys.Max(key => key.TimestampMs) - 60_000;
+            foreach (var key in seen.Keys.Where(key => key.TimestampMs < cutoff).ToList())
+                seen.TryRemove(key, out _);
+        }
+
+        return false;
+    }
+
+    /// <summary>Venues that take orders outside regular hours.</summary>
+    private static bool SupportsExtendedHoursTrading(LiveSessionEntry session)
+    {
+        var venueId = ResolveVenueId(session);
+        return TradingVenueIds.IsAlpaca(venueId) || TradingVenueIds.IsInteractiveBrokers(venueId);
+    }
+
+    /// <summary>
+    /// Fails the session on an engine fault, unless its engine was already released (the session
+    /// stopped or replaced it meanwhile).
+    /// </summary>
+    private void FailProductionEngineIfStillOwned(LiveSessionEntry session, string failureCode, string detail, Exception failure)
+    {
+        lock (session.EngineGate)
+        {
+            if (session.Engine is null)
+                return;
+        }
+
+        session.Status = LiveSessionStatus.Failed;
+        session.Error = string.IsNullOrEmpty(detail) ? $"{failureCode}: {failure.Message}" : $"{failureCode}: {detail}";
+        session.CompletedAt ??= DateTime.UtcNow;
+        session.Cts.Cancel();
+        Logger.LogError(failure, "Live session {SessionId} failed: {FailureCode}", session.Id, failureCode);
+    }
+
+    /// <summary>The state of piece .69's IsQuiescent: the session and the symbol a matching item holds.</summary>
+    private sealed class SessionContext
+    {
+        public LiveSessionEntry Session = null!;
+        public LiveTradingService Service = null!;
+        public string? Candidate;
+
+        private string SessionSymbol => Session.Symbol.ToString();
+
+        public bool MatchesPosition(LivePositionDto position) => Matches(position.Symbol);
+
+        public bool MatchesOrder(LiveOrderDto order) => Matches(order.Symbol);
+
+        /// <summary>Another running session on the same account that holds the same symbol.</summary>
+        public bool MatchesOtherSession(LiveSessionEntry other)
+            => !ReferenceEquals(other, Session)
+                && other.Status is LiveSessionStatus.Running or LiveSessionStatus.RemoteRunning
+                && string.Equals(other.SharedBrokerKey, Session.SharedBrokerKey, StringComparison.OrdinalIgnoreCase)
+                && (GetSessionLivePositions(other).Any(position => Matches(position.Symbol))
+                    || GetSessionOrders(other).Any(order => Matches(order.Symbol)));
+
+        private bool Matches(string? symbol)
+        {
+            if (!string.Equals(symbol, SessionSymbol, StringComparison.OrdinalIgnoreCase))
+                return false;
+            Candidate = symbol;
+            return true;
+        }
+    }
+
+    private sealed partial class LiveSessionEntry
+    {
+        /// <summary>The trade prints already sent to the engine, by symbol id and millisecond timestamp.</summary>
+        public ConcurrentDictionary<(long SymbolId, long TimestampMs), byte> ProcessedMarketTrades { get; } = new();
+    }
+
+    // Piece .70: live quotes, live bars and protection edits.
+
+    /// <summary>
+    /// The time (Unix ms) through which the session's engine has executed, if it has a cursor yet.
+    /// The second argument names the asking feed (a quote time or an instrument's symbol id); the
+    /// cursor is the session's own.
+    /// </summary>
+    private static long? ResolveExecutionCursorMs(LiveSessionEntry session, long feedKey)
+        => session.Cursor > 0 ? session.Cursor : null;
+
+    /// <summary>The views of the owner's execution instruments that run as sessions.</summary>
+    private static IEnumerable<LiveSessionEntry> GetAdditionalInstrumentSessions(LiveSessionEntry owner)
+        => owner.ExecutionInstruments.Values
+            .Select(instrument => instrument.ExecutionView)
+            .OfType<LiveSessionEntry>()
+            .Where(view => !ReferenceEquals(view, owner));
+
+    /// <summary>While history is being recovered, live bars only hydrate the engine.</summary>
+    private static bool IsRecoveringHistory(LiveSessionEntry session)
+        => session.IsRecovering || session.MarketDataRecoveryInProgress;
+
+    /// <summary>Protection stays as it is while the session stops or is prepared for release.</summary>
+    private static bool IsProtectionEditLocked(LiveSessionEntry session)
+        => session.IsStopping || session.PreparingRelease;
+
+    private static bool IsBrokerReady(LiveSessionEntry session)
+        => session.BrokerClient is { IsConnected: true };
+
+    private static bool TryGetActivePosition(LiveSessionEntry session, long positionId, out LivePositionDto? position)
+    {
+        position = GetSessionLivePositions(session).FirstOrDefault(candidate => candidate.PositionId == positionId);
+        return position is not null;
+    }
+
+    private static bool IsPositionOpen(LiveSessionEntry session, long positionId)
+        => TryGetActivePosition(session, positionId, out var position) && position!.VolumeUnits > 0;
+
+    /// <summary>The engine's accounting mode for the session's symbol; netting without an engine.</summary>
+    private static PositionAccountingMode GetPositionAccountingMode(LiveSessionEntry session)
+    {
+        var positions = session.Engine?.Positions;
+        if (positions is null)
+            return PositionAccountingMode.Netting;
+        return positions is ExecutionAccountPositionManager manager
+            ? manager.GetMode(GetEngineSymbol(session))
+            : positions.Mode;
+    }
+
+    /// <summary>
+    /// The price of a missing protection leg (1 stop-loss, 2 take-profit): the engine's level,
+    /// else the tracked requirement's. A leg that is not missing, or a level on the wrong side of
+    /// the entry, gives null (the latter with an error).
+    /// </summary>
+    private static decimal? ComputeLevel(
+        int leg,
+        decimal? engineLevel,
+        decimal? requiredLevel,
+        out string? error,
+        LiveSessionEntry session,
+        LivePositionDto position,
+        ProtectionRequirements requirements,
+        bool isLong,
+        int missingMask)
+    {
+        error = null;
+        if ((missingMask & leg) == 0)
+            return null;
+
+        var level = engineLevel ?? requiredLevel;
+        if (level is not decimal price || price <= 0m)
+        {
+            error = $"No {GetProtectionMaskName(leg)} level is known for position {position.PositionId}.";
+            return null;
+        }
+
+        // A stop sits below a long entry and above a short one; a target the other way round.
+        var belowEntry = (leg == 1) == isLong;
+        if (position.EntryPrice > 0m && (belowEntry ? price >= position.EntryPrice : price <= position.EntryPrice))
+        {
+            error = $"The {GetProtectionMaskName(leg)} level {FormatPrice(price)} is on the wrong side of the entry {FormatPrice(position.EntryPrice)}.";
+            return null;
+        }
+
+        return NormalizePrice(session, price);
+    }
+
+    /// <summary>The legs a mask names: 1 stop-loss, 2 take-profit, 3 both.</summary>
+    private static string GetProtectionMaskName(int mask) => mask switch
+    {
+        1 => "stop-loss",
+        2 => "take-profit",
+        3 => "stop-loss and take-profit",
+        _ => "none",
+    };
+
+    /// <summary>The protection change piece .70 builds: the engine event, its leg mask and the mask's name.</summary>
+    private sealed record ProtectionResult(PositionProtectionChangedEvent Change, int Mask, string MaskName);
+
+    /// <summary>
+    /// Takes a broadcast slot when the interval has passed since the last one; the slot is the
+    /// last broadcast's time in ticks, claimed atomically.
+    /// </summary>
+    private static bool ShouldSampleQuoteBroadcast(ref long lastBroadcastTicks, TimeSpan interval)
+    {
+        var now = DateTime.UtcNow.Ticks;
+        var last = Interlocked.Read(ref lastBroadcastTicks);
+        return now - last >= interval.Ticks
+            && Interlocked.CompareExchange(ref lastBroadcastTicks, now, last) == last;
+    }
+
+    /// <summary>Quotes are sampled more sparsely as sessions grow: 100 ms a session, 100 ms to 1 s.</summary>
+    private static TimeSpan GetQuoteBroadcastInterval(int sessionCount)
+        => TimeSpan.FromMilliseconds(Math.Clamp(100 * sessionCount, 100, 1000));
+}
