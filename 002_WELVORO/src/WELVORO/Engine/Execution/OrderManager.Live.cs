@@ -46,4 +46,25 @@ public sealed partial class OrderManager
             SetBarTime = protection.SetBarTime
         };
     }
+
+    /// <summary>
+    /// An order recovered from the broker after a restart, kept in the book as it stands and only
+    /// once; a working one also waits with the pending orders.
+    /// </summary>
+    public void InjectRecoveredPendingOrder(Order order)
+    {
+        ArgumentNullException.ThrowIfNull(order);
+        if (cpg.ContainsKey(order.Id))
+            return;
+
+        StoreOrder(order);
+        if (order.Status is not (OrderStatus.Submitted or OrderStatus.Triggered or OrderStatus.PartiallyFilled))
+            return;
+
+        cpb.Add(order);
+        cpd[order.Id] = order;
+        if (!cpc.TryGetValue(order.Symbol, out var symbolOrders))
+            cpc[order.Symbol] = symbolOrders = new List<Order>();
+        symbolOrders.Add(order);
+    }
 }

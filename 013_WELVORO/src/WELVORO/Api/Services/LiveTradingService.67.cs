@@ -55,8 +55,8 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             var workingOrders = protectionSource.GetWorkingProtectionOrders(session.BrokerSymbolId);
             var buyKeys = buyEntryIds.ToHashSet();
             var sellKeys = sellEntryIds.ToHashSet();
-            var buyProtected = workingOrders.Any(order => order.Direction == WELVORO.Core.Models.OrderDirection.Buy && buyKeys.Contains(order.AuthorizationCode));
-            var sellProtected = workingOrders.Any(order => order.Direction == WELVORO.Core.Models.OrderDirection.Sell && sellKeys.Contains(order.AuthorizationCode));
+            var buyProtected = workingOrders.Any(order => order.IsBuy && buyKeys.Contains(order.ParentOrderId ?? 0));
+            var sellProtected = workingOrders.Any(order => !order.IsBuy && sellKeys.Contains(order.ParentOrderId ?? 0));
             if (buyProtected != sellProtected)
             {
                 isBuySide = buyProtected;
@@ -65,9 +65,9 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         }
 
         // Local fallback: only Stop or Limit orders carrying the protective label count.
-        var protectiveOrders = session.LiveOrders.Values.Where(order => (order.OrderType == WELVORO.Core.Models.OrderType.Stop || order.OrderType == WELVORO.Core.Models.OrderType.Limit) && string.Equals(order.Label, WELVORO.Api.Services.ProtectivePriceLimits.MsOrderLabel, StringComparison.Ordinal)).ToArray();
-        var buyLocal = protectiveOrders.Any(order => order.Direction == WELVORO.Core.Models.OrderDirection.Buy);
-        var sellLocal = protectiveOrders.Any(order => order.Direction == WELVORO.Core.Models.OrderDirection.Sell);
+        var protectiveOrders = session.LiveOrders.Values.Where(order => (order.OrderType == nameof(WELVORO.Core.Models.OrderType.Stop) || order.OrderType == nameof(WELVORO.Core.Models.OrderType.Limit)) && string.Equals(order.Label, WELVORO.Api.Services.ProtectivePriceLimits.MsOrderLabel, StringComparison.Ordinal)).ToArray();
+        var buyLocal = protectiveOrders.Any(order => order.Side == nameof(WELVORO.Core.Models.OrderDirection.Buy));
+        var sellLocal = protectiveOrders.Any(order => order.Side == nameof(WELVORO.Core.Models.OrderDirection.Sell));
         if (buyLocal != sellLocal)
         {
             isBuySide = buyLocal;
@@ -89,7 +89,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         var ordered = orders
             .Where(order => order.Symbol == instrument
                 && order.Status == OrderStatus.Filled
-                && order.Intent == OrderIntent.OpenPosition
+                && order.Intent == OrderIntent.Entry
                 && order.Direction == expectedDirection)
             .Select(order => getDealId(order.Id))
             .Where(dealId => dealId.HasValue && dealId.Value > 0)
@@ -184,7 +184,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
                 // opposite to this deal.
                 var existing = eng.Orders.AllOrders.SingleOrDefault(candidate => candidate.Id == localOrderId);
                 if (existing is null
-                    || existing.Intent != OrderIntent.OpenPosition
+                    || existing.Intent != OrderIntent.Entry
                     || existing.FilledQuantity <= 0
                     || existing.Symbol != symbol
                     || existing.Direction == dir)
@@ -203,7 +203,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 
             // The synthetic order uses the order's volume, not the filled volume.
             var q = GetQuantityContract(session).ConvertTransportToNative(order.TradeData.Volume);
-            var synthetic = WELVORO.Core.Models.Order.Market(symbol, q, dir, DateTimeOffset.FromUnixTimeMilliseconds(deal.ExecutionTimestamp).UtcDateTime, OrderIntent.ClosePosition, null, order.TradeData.Label, null, null, null, OrderSubmissionSource.RecoveredSubmission) with
+            var synthetic = WELVORO.Core.Models.Order.Market(symbol, q, dir, DateTimeOffset.FromUnixTimeMilliseconds(deal.ExecutionTimestamp).UtcDateTime, OrderIntent.Exit, null, order.TradeData.Label, null, null, null, OrderSubmissionSource.BrokerRecovery) with
             {
                 Status = OrderStatus.Filled,
                 Tag = global::Localization.Messages.dvX()
@@ -277,7 +277,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             if (!SupportsProtection(BrokerEntryProtectionKind.AbsolutePrices))
             {
                 // The error text depends on whether the broker supports the other protection kind.
-                error = SupportsProtection(BrokerEntryProtectionKind.FillRelativeDistances)
+                error = SupportsProtection(BrokerEntryProtectionKind.RelativeDistances)
                     ? DescribeSession(session) + global::Localization.Messages.dWA() + stopLoss + global::Localization.Messages.dWB()
                     : DescribeSession(session) + global::Localization.Messages.dvZ() + stopLoss + global::Localization.Messages.dvz();
                 return false;
@@ -297,7 +297,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             return true;
         }
 
-        if (!SupportsProtection(BrokerEntryProtectionKind.FillRelativeDistances))
+        if (!SupportsProtection(BrokerEntryProtectionKind.RelativeDistances))
         {
             error = SupportsProtection(BrokerEntryProtectionKind.AbsolutePrices)
                 ? DescribeSession(session) + global::Localization.Messages.dWA() + stopLoss + global::Localization.Messages.dWa()

@@ -85,4 +85,32 @@ public sealed partial class LiveTradingService
 
     private InteractiveBrokersDataService CreateInteractiveBrokersDataService(InteractiveBrokersConfiguration configuration)
         => new(configuration, TradingConfiguration.DataFolder, LoggerFactory);
+
+    /// <summary>
+    /// The broker ids of the session's open entries on one side: its filled entry orders' broker
+    /// orders and the entries recovered from the broker. Empty when there are none or no engine.
+    /// </summary>
+    private static long[] GetOpenEntryIds(LiveSessionEntry session, bool isBuy)
+    {
+        var sign = isBuy ? 1 : -1;
+        var recovered = session.ujs.Where(entry => entry.Value.EntrySign == sign).Select(entry => entry.Key).ToArray();
+        lock (session.EngineGate)
+        {
+            if (session.Engine is not { } engine)
+                return [];
+            try
+            {
+                return SelectRecoveredOrderIds(
+                    engine.Orders.AllOrders,
+                    GetEngineSymbol(session),
+                    isBuy ? OrderDirection.Buy : OrderDirection.Sell,
+                    orderId => session.TrackedOrders.TryGetValue(orderId, out var tracked) ? tracked.CTraderOrderId : null,
+                    recovered);
+            }
+            catch (InvalidDataException)
+            {
+                return [];
+            }
+        }
+    }
 }

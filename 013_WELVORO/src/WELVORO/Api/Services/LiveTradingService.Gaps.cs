@@ -196,7 +196,8 @@ public sealed partial class LiveTradingService
         public ConcurrentDictionary<long, byte> AttributedCloseDealIds { get; } = new();
         public ConcurrentDictionary<long, byte> ReflectedDealIds { get; } = new();
         public ConcurrentDictionary<long, byte> DealIdsClosedBeforeRestart { get; } = new();
-        public List<ProtoOADeal> RestartDeals { get; } = new();
+        /// <summary>The deals found at a restart, by deal id: the side sign of the position they close and their broker order id.</summary>
+        public ConcurrentDictionary<long, (int, long)> RestartDeals { get; } = new();
         public int RecoveredPositionCount { get; set; }
         public int RecoveredOrderCount { get; set; }
         public Dictionary<long, LivePositionDto> FillSnapshots { get; } = new();

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using WELVORO.Api.Models;
@@ -400,4 +401,40 @@ public sealed partial class LiveTradingService
     /// <summary>Quotes are sampled more sparsely as sessions grow: 100 ms a session, 100 ms to 1 s.</summary>
     private static TimeSpan GetQuoteBroadcastInterval(int sessionCount)
         => TimeSpan.FromMilliseconds(Math.Clamp(100 * sessionCount, 100, 1000));
+
+    // Piece .67: the open entries' sides, recovered deals and entry protection.
+
+    /// <summary>An execution that arrives while the session recovers its broker state after a restart.</summary>
+    private static bool IsRecoveringExecution(LiveSessionEntry session, ProtoOAExecutionEvent execution)
+        => session.IsRecovering && execution.Deal is not null;
+
+    /// <summary>The local order id that ends an order label after its last dash; null when that part is no positive number.</summary>
+    private static long? ParseLabelOrderId(string? label)
+    {
+        if (string.IsNullOrWhiteSpace(label))
+            return null;
+        var tail = label[(label.LastIndexOf('-') + 1)..];
+        return long.TryParse(tail, NumberStyles.None, CultureInfo.InvariantCulture, out var id) && id > 0 ? id : null;
+    }
+
+    /// <summary>
+    /// Reads an optional decimal parameter: absent gives true with has false; a value that is not
+    /// a number gives false with the error set.
+    /// </summary>
+    private static bool GetDecimal(
+        IReadOnlyDictionary<string, object> parameters, string name, out bool has, out decimal value, ref string? error)
+    {
+        has = false;
+        value = 0m;
+        if (!parameters.TryGetValue(name, out var raw) || raw is null)
+            return true;
+        if (!TryConvertParameter(raw, out value))
+        {
+            error = $"The parameter '{name}' is not a number.";
+            return false;
+        }
+
+        has = true;
+        return true;
+    }
 }

@@ -121,6 +121,14 @@ public sealed record EntryProtectionCapabilities
     /// </summary>
     public static EntryProtectionCapabilities None { get; } = new();
 
+    /// <summary>Whether the kind is accepted at market submit, or by pending create / update when pending.</summary>
+    public bool Supports(BrokerEntryProtectionKind kind, bool pending) => kind switch
+    {
+        BrokerEntryProtectionKind.RelativeDistances => pending ? PendingRelativeDistances : MarketRelativeDistances,
+        BrokerEntryProtectionKind.AbsolutePrices => pending ? PendingAbsolutePrices : MarketAbsolutePrices,
+        _ => false,
+    };
+
     /// <summary>
     /// cTrader: distance protection is supported at market and pending entry, while
     /// absolute prices are supported at pending entry only.
