@@ -589,7 +589,9 @@ public static class BinaryBarReader
     {
         public TimeSpan Duration => NextUtc - PreviousUtc;
     }
-    public enum TimestampGapKind { Leading, Internal, Trailing, EmptyWindow, MissingFile }
+    // The last four are the kinds that the live service's gap classifier (LiveTradingService.32)
+    // tells apart; no reader here produces them.
+    public enum TimestampGapKind { Leading, Internal, Trailing, EmptyWindow, MissingFile, LongerThanThreshold, MissingPriorExpectedBar, GridCrossingLowerBound, CrossesExpectedBar }
 
     /// <summary>
     /// The duration must be strictly greater than MinGap. With maxGap of one minute, records

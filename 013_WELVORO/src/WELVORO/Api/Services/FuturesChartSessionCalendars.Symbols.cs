@@ -15,6 +15,10 @@ public static partial class FuturesChartSessionCalendars
             FuturesProductCatalog.ResolveProductGroup(symbol, referenceDate),
             static group => Create(CmeTradingHoursDefinitions.ForGroup(group)));
 
+    /// <summary>Whether the provider's bars follow a futures exchange's session calendar (the futures venues).</summary>
+    internal static bool UsesFuturesSessionCalendar(string? providerId) =>
+        WELVORO.Core.LiveBroker.TradingVenueIds.IsFuturesVenue(providerId);
+
     private static WeeklyTradingScheduleChartSessionCalendar Create(TradingHoursDefinition definition) => new(
         definition.TimeZone,
         [.. definition.Intervals.Select(static interval => new ScheduleInterval { StartSecond = interval.StartSecond, EndSecond = interval.EndSecond })],

@@ -157,7 +157,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         return ConvertAmount(accountUnrealizedPnlUsd, quoteCurrency, accountCurrency, conversionRate);
     }
 
-    private static decimal? GetConversionRate(PositionKey shared, string positionLabel)
+    private decimal? GetConversionRate(PositionKey shared, string positionLabel)
     {
         // A mapped route takes precedence over stored rates. If its spot is missing or unusable,
         // the method returns null without falling back to AccountConversionRates.
@@ -185,7 +185,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 
         // A simulator account with no active sessions yields no rate, even if one was stored
         // earlier.
-        if (shared.ProviderId == TradingVenueIds.Simulator)
+        if (shared.ProviderId == TradingVenueIds.Simulation)
         {
             lock (shared.stateLock)
             {
@@ -211,7 +211,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         // positive. Otherwise they keep the built key.
         if (fallback is { } local
             && !session.IsRemote
-            && local.ProviderId == TradingVenueIds.Simulator)
+            && local.ProviderId == TradingVenueIds.Simulation)
         {
             var resolvedAccountId = ResolveAccountId(session).AccountId;
             if (resolvedAccountId > 0)

@@ -42,6 +42,25 @@ public sealed partial class WeeklyTradingScheduleChartSessionCalendar
         }
     }
 
+    /// <summary>
+    /// True when no minute strictly between the gap's two bars should have had a completed bar,
+    /// so the gap is the schedule's own break (a close, a weekend or a holiday).
+    /// </summary>
+    public bool IsSessionBreak(WELVORO.Data.Loading.BinaryBarReader.TimestampGap gap)
+    {
+        var previous = NormalizeUtc(gap.PreviousUtc);
+        var next = NormalizeUtc(gap.NextUtc);
+        for (var minute = previous.AddMinutes(1); minute < next; minute = minute.AddMinutes(1))
+        {
+            if (ShouldHaveCompletedMinuteBar(minute))
+            {
+                return false;
+            }
+        }
+
+        return true;
+    }
+
     public bool IsTradingDay(DateOnly date)
     {
         var day = (int)date.DayOfWeek;
