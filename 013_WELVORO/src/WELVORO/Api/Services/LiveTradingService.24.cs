@@ -75,8 +75,9 @@ namespace WELVORO.Api.Services
             if (!trade.ExitTime.HasValue)
                 return false;
 
-            long tradeId = trade.Id;
-            if (tradeId > 0 && session.Trades.ContainsKey(tradeId))
+            // The DTO's id is a string; one that is no positive number counts as missing.
+            long.TryParse(trade.Id, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out long tradeId);
+            if (tradeId > 0 && session.Trades.ContainsKey(trade.Id))
                 return false;
             // A trade with no positive id gets one derived from the seed, so the same seed yields
             // the same id.

@@ -153,7 +153,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 
                         try
                         {
-                            var orderDirection = signedDirection > 0 ? OrderDirection.Long : OrderDirection.Short;
+                            var orderDirection = signedDirection > 0 ? OrderDirection.Buy : OrderDirection.Sell;
                             var quantityContract = GetQuantityContract(group);
                             var targetSymbol = GetTargetSymbol(group);
                             pendingLots = group.Engine.Orders.PendingOrders
@@ -251,7 +251,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         // broker id already names a different open local order.
         if (evt.UsesLocalOrderId is null
             && localOrderId != evt.BrokerOrderId
-            && session.OpenOrders.Values.Any(order => order.Id == evt.BrokerOrderId))
+            && session.OpenOrders.Values.Any(order => order.LocalOrderId == evt.BrokerOrderId))
         {
             throw new InvalidOperationException(
                 $"Broker order id {evt.BrokerOrderId} is also a live local order id; broker identity must not be rebound lossily.");

@@ -1,3 +1,8 @@
+using System.Collections.Concurrent;
+using System.Globalization;
+using WELVORO.Api.Models;
+using WELVORO.Core.LiveBroker;
+using WELVORO.Core.Models;
 using WELVORO.Data.Loading;
 using Messages = Localization.Messages;
 
@@ -149,5 +154,100 @@ public sealed partial class LiveTradingService
     {
         var matches = GetActiveSessions().Where(predicate).Take(2).ToList();
         return matches.Count == 1 ? BuildOrderRoute(matches[0]) : null;
+    }
+
+    // Piece .29: fill-latency windows and the lots a session may still allocate.
+
+    private sealed partial class LiveSessionEntry
+    {
+        public object FillStateSync { get; } = new();
+        public object AllocationGate { get; } = new();
+        public bool IsApplyingFill { get; set; }
+        public ConcurrentDictionary<long, decimal> InFlightFills { get; } = new();
+        /// <summary>Position updates still queued for the session, by position id, with the time they were queued.</summary>
+        public ConcurrentDictionary<long, DateTime> PendingPositionUpdates { get; } = new();
+        public ConcurrentQueue<ProtoOAExecutionEvent> QueuedExecutionEvents { get; } = new();
+        /// <summary>Broker protection orders' targets by order id: the sign of the protected side and its lots.</summary>
+        public ConcurrentDictionary<long, (int Direction, decimal Quantity)> BrokerProtectionTargets { get; } = new();
+    }
+
+    /// <summary>The broker connection the session trades through, for the logs.</summary>
+    private static string? GetBrokerKey(LiveSessionEntry session) => session.SharedBrokerKey;
+
+    /// <summary>
+    /// When the fill-latency window ends, the position's grant is released, so a later check
+    /// inside no window treats the position's protection as due again.
+    /// </summary>
+    private static void ArmPositionFillProtection(LiveSessionEntry session, long positionId, TimeSpan remainingWindow)
+        => _ = Task.Delay(remainingWindow, session.Cts.Token).ContinueWith(
+            _ => session.RecentlyExemptedPositionIds.TryRemove(positionId, out int _),
+            CancellationToken.None,
+            TaskContinuationOptions.OnlyOnRanToCompletion,
+            TaskScheduler.Default);
+
+    /// <summary>The session and the execution views of its added instruments, each once.</summary>
+    private static IEnumerable<LiveSessionEntry> EnumerateSessionAccountingGroups(LiveSessionEntry session)
+    {
+        yield return session;
+        foreach (var view in session.ExecutionInstruments.Values
+                     .Select(instrument => instrument.ExecutionView)
+                     .Where(view => view is not null && !ReferenceEquals(view, session))
+                     .Distinct())
+        {
+            yield return view!;
+        }
+    }
+
+    /// <summary>A group on a shared broker connection counts only the allocation that the broker backs.</summary>
+    private static bool RequiresBrokerBackedAllocation(LiveSessionEntry group)
+        => !string.IsNullOrWhiteSpace(group.SharedBrokerKey);
+
+    private static bool IsPositionUpdatePending(LiveSessionEntry group, long positionId)
+        => group.PendingPositionUpdates.ContainsKey(positionId);
+
+    /// <summary>The symbol the engine trades for the group.</summary>
+    private static Symbol GetTargetSymbol(LiveSessionEntry group) => group.EngineSymbol ?? group.Symbol;
+
+    private static decimal ToBrokerLots(LiveBrokerQuantityContract contract, decimal nativeQuantity)
+        => contract.ConvertNativeToLots(nativeQuantity);
+
+    /// <summary>The broker's net position of the session's symbol on its shared connection; null when none is known.</summary>
+    private decimal? GetBrokerNetPositionLots(LiveSessionEntry session)
+        => !string.IsNullOrWhiteSpace(session.SharedBrokerKey)
+           && sharedBrokerStates.TryGetValue(session.SharedBrokerKey, out var shared)
+           && shared.AccountNetBySymbol.TryGetValue(session.BrokerSymbolId, out var net)
+            ? net
+            : null;
+
+    /// <summary>The session's local order id of a broker order: a pending order's mapping, then a tracked or a known order.</summary>
+    private static long? FindLocalOrderId(LiveSessionEntry session, long brokerOrderId)
+    {
+        if (brokerOrderId <= 0)
+        {
+            return null;
+        }
+
+        if (session.PendingOrderIdsByBrokerId.TryGetValue(brokerOrderId, out var pendingLocalId))
+        {
+            return pendingLocalId;
+        }
+
+        foreach (var (localId, tracked) in session.TrackedOrders)
+        {
+            if (tracked.CTraderOrderId == brokerOrderId || tracked.BrokerOrderId == brokerOrderId)
+            {
+                return localId;
+            }
+        }
+
+        foreach (var (localId, order) in session.Orders)
+        {
+            if (order.BrokerOrderId == brokerOrderId)
+            {
+                return localId;
+            }
+        }
+
+        return null;
     }
 }
