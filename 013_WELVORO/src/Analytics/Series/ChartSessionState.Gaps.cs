@@ -50,6 +50,9 @@ internal sealed partial class ChartSessionState
 
     public decimal? LastAsk { get; set; }
 
+    /// <summary>The close of the last live bar the session took; null until one arrives.</summary>
+    public decimal? LastPrice { get; set; }
+
     /// <summary>The stored bars without the pending live bar, in timestamp order.</summary>
     private List<BarDto> GetStoredChartBars()
     {

@@ -7,9 +7,8 @@ namespace WELVORO.Engine.Execution;
 
 public sealed partial class OrderManager : IOrderExecutionContext
 {
-    public sealed partial record FixedRiskConversionQuote
-    {
-    }
+    /// <summary>Conversion quote from the quote currency into the account currency used for fixed-risk sizing.</summary>
+    public sealed partial record FixedRiskConversionQuote(decimal AccountCurrencyPerQuoteCurrency, DateTime ObservedAtUtc, string Source);
 
     /// <summary>
     /// Record equality also compares the conversion delegate, so policies built from lambdas at

@@ -43,7 +43,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
                 ? GetAuthoritativeSessions(state).ToHashSet<LiveSessionEntry>(ReferenceEqualityComparer.Instance)
                 : new HashSet<LiveSessionEntry>();
             foreach (LiveSessionEntry session in GetAllSessions().Where(
-                         session => string.Equals(session.SharedBrokerKey, state.key, StringComparison.Ordinal)))
+                         session => string.Equals(session.SharedBrokerKey, state.Key, StringComparison.Ordinal)))
             {
                 ApplyBrokerSyncStatus(
                     session,

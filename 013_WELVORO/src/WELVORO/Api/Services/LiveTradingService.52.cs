@@ -71,10 +71,9 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 					LoggerFactory.CreateLogger<CryptoDataLoader>(),
 					providerId == TradingVenueIds.Binance
 						? ResolveBinanceHistoricalMarket(normalized)
-						: providerId == TradingVenueIds.CoinbaseExchange
-							? MarketDataProviders.Coinbase
-							: MarketDataProviders.CoinbaseAdvancedTrade,
-					CoinExecutionHistorySourcePolicy.BrokerHistoryOnly);
+						: providerId == TradingVenueIds.InteractiveBrokersCrypto
+							? CryptoDataPaths.InteractiveBrokersProvider
+							: CryptoDataPaths.AlpacaProvider);
 			}
 
 			if (TradingVenueIds.IsAlpaca(providerId))
@@ -96,7 +95,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 						TradingConfiguration.DataFolder,
 						TradingConfiguration,
 						LoggerFactory.CreateLogger<FileDataLoader>(),
-						dataSubDirectory: null));
+						marketFolderOverride: null));
 			}
 
 			// Fallback venues read from a data subdirectory named after the credential profile.
@@ -106,7 +105,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 				TradingConfiguration.DataFolder,
 				TradingConfiguration,
 				LoggerFactory.CreateLogger<FileDataLoader>(),
-				dataSubDirectory: credentialProfileName);
+				marketFolderOverride: credentialProfileName);
 		}
 
 		/// <summary>

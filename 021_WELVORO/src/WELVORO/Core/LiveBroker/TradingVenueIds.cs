@@ -20,6 +20,7 @@ public static class TradingVenueIds
     public const string Cqg = "cqg";
     public const string TradeStation = "tradestation";
     public const string Darwinex = "darwinex";
+    public const string HotForex = "hotforex";
 
     /// <summary>
     /// Case-insensitive but not trimmed, so " cqg " is false; pass normalized IDs. A null input
@@ -28,6 +29,18 @@ public static class TradingVenueIds
     public static bool IsFuturesVenue(string? providerId)
         => string.Equals(providerId, Rithmic, StringComparison.OrdinalIgnoreCase)
         || string.Equals(providerId, Cqg, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>Exactly the simulation id, case-insensitive; null is false.</summary>
+    public static bool IsSimulation(string? providerId)
+        => string.Equals(providerId, Simulation, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>Exactly the Rithmic id, case-insensitive; null is false.</summary>
+    public static bool IsRithmicFutures(string? providerId)
+        => string.Equals(providerId, Rithmic, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>Exactly the CQG id, case-insensitive; null is false.</summary>
+    public static bool IsCqgFutures(string? providerId)
+        => string.Equals(providerId, Cqg, StringComparison.OrdinalIgnoreCase);
 
     public static bool IsAlpaca(string? providerId)
         => providerId is not null
