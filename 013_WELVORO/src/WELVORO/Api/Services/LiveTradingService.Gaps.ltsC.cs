@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Logging;
 using WELVORO.Api.Models;
 using WELVORO.Core.Configuration;
 using WELVORO.Core.LiveBroker;
@@ -98,5 +99,145 @@ public sealed partial class LiveTradingService
     {
         string profile = BinanceApiConfiguration.ProfileFromBaseUrl(new BinanceApiConfiguration().ResolveBaseUrl(options.IsDemo, options.BaseUrl));
         return CryptoDataPaths.GetBinanceProvider(profile == "paper" ? "testnet" : "global");
+    }
+
+    // ---- broker sync status and reconcile (piece .35) ----
+
+    /// <summary>Sets the session's broker error; null clears it.</summary>
+    private static void SetBrokerError(LiveSessionEntry session, string? error) => session.LastBrokerError = error;
+
+    /// <summary>The details of the session's current drift: its drift reason, else its sync details.</summary>
+    private static string? GetCurrentDriftDetails(LiveSessionEntry session)
+        => session.BrokerSyncDriftReason ?? session.BrokerSyncDetails;
+
+    /// <summary>The status is read by polling (GetSessionStatusAsync); a change is published to the log.</summary>
+    private void PublishSessionStatus(LiveSessionEntry session)
+        => Logger.LogInformation(
+            "Live session {SessionId} is {Status}; broker sync {BrokerSyncStatus}: {BrokerSyncDetails}",
+            session.Id, session.Status, session.BrokerSyncStatus, session.BrokerSyncDetails);
+
+    /// <summary>Writes the session's status to its strategy run in the audit store; a session without a run has nothing to write.</summary>
+    private void PersistSessionState(LiveSessionEntry session, CancellationToken cancellationToken = default)
+    {
+        if (string.IsNullOrWhiteSpace(session.StrategyRunId) || cancellationToken.IsCancellationRequested)
+            return;
+        TradeAuditStore.UpdateStrategyRunStatus(session.StrategyRunId, session.Status.ToString(), null, session.CompletedAt, session.Error ?? session.LastBrokerError);
+    }
+
+    /// <summary>A session shares broker state when its shared key names a tracked broker connection.</summary>
+    private bool UsesSharedBrokerState(LiveSessionEntry session)
+        => !session.IsRemote
+           && !string.IsNullOrWhiteSpace(session.SharedBrokerKey)
+           && sharedBrokerStates.ContainsKey(session.SharedBrokerKey);
+
+    /// <summary>A session is broker-authoritative when its shared broker connection keeps order state from the broker's events.</summary>
+    private bool IsBrokerAuthoritative(LiveSessionEntry session)
+        => UsesSharedBrokerState(session) && sharedBrokerStates[session.SharedBrokerKey].UsesEventDrivenOrderState;
+
+    /// <summary>The sessions bound to the shared broker connection that take their order state from it.</summary>
+    private IEnumerable<LiveSessionEntry> GetAuthoritativeSessions(PositionKey state)
+        => GetAllSessions().Where(session => IsBoundToSharedBroker(session, state) && IsBrokerAuthoritative(session));
+
+    /// <summary>Broker work is pending while executions wait for authoritative application or an explicit recovery runs.</summary>
+    private static bool HasPendingBrokerWork(PositionKey state)
+        => state.drainCount > 0
+           || state.ActiveExplicitAuthorityRecovery is not null
+           || (state.AuthoritativeExecutions?.Reader.Count ?? 0) > 0;
+
+    /// <summary>
+    /// Ends the current mutation authority: anything holding its token is cancelled, and a new
+    /// epoch starts; Alpaca connections never hold it, as when the connection is made.
+    /// </summary>
+    private static void ResetMutationAuthority(PositionKey state)
+    {
+        CancellationTokenSource previous = state.MutationAuthorityCts;
+        var next = new CancellationTokenSource();
+        if (TradingVenueIds.IsAlpaca(state.ProviderId))
+            next.Cancel();
+        state.MutationAuthorityCts = next;
+        state.MutationAuthorityEpoch++;
+        previous.Cancel();
+    }
+
+    /// <summary>Forgets the running projection drain, so the next projection starts a new one.</summary>
+    private static void ResetProjectionDrain(PositionKey state) => state.ForgetProjectionDrain();
+
+    private sealed partial class PositionKey
+    {
+        public void ForgetProjectionDrain()
+        {
+            isDraining = false;
+            drainTask = null!;
+        }
+    }
+
+    /// <summary>Asks the session's broker for a reconcile after delayMilliseconds; a shared connection reconciles once for all its sessions.</summary>
+    private void RequestReconcile(LiveSessionEntry session, int delayMilliseconds = 0, bool force = false)
+    {
+        if (!string.IsNullOrWhiteSpace(session.SharedBrokerKey) && sharedBrokerStates.TryGetValue(session.SharedBrokerKey, out PositionKey? state))
+        {
+            RequestReconcile(state, delayMilliseconds, force);
+            return;
+        }
+        if (session.BrokerClient is not ILiveBrokerClient client)
+            return;
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                if (delayMilliseconds > 0)
+                    await Task.Delay(delayMilliseconds, session.Cts.Token).ConfigureAwait(false);
+                await client.ReconcileAsync(session.Cts.Token).ConfigureAwait(false);
+                session.LastBrokerSyncAtUtc = DateTime.UtcNow;
+            }
+            catch (Exception ex) when (ex is not OutOfMemoryException)
+            {
+                Logger.LogWarning(ex, "Broker reconcile failed for live session {SessionId}", session.Id);
+            }
+        });
+    }
+
+    /// <summary>
+    /// Reconciles the shared broker connection after delayMilliseconds and keeps the snapshot,
+    /// unless authority was invalidated again while it ran. Without force, a snapshot already
+    /// taken after the last invalidation is kept.
+    /// </summary>
+    private void RequestReconcile(PositionKey state, int delayMilliseconds = 0, bool force = false)
+    {
+        long epoch;
+        lock (state.stateLock)
+        {
+            if (!force && !state.AuthorityInvalidated && state.LastReconcile is not null
+                && state.LastReconcileAuthorityEpoch == state.AuthorityInvalidationEpoch)
+                return;
+            epoch = state.AuthorityInvalidationEpoch;
+        }
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                if (delayMilliseconds > 0)
+                    await Task.Delay(delayMilliseconds).ConfigureAwait(false);
+                DateTime requestedAtUtc = DateTime.UtcNow;
+                ProtoOAReconcileRes reconcile = await state.BrokerClient.ReconcileAsync().ConfigureAwait(false);
+                lock (state.stateLock)
+                {
+                    if (state.AuthorityInvalidationEpoch != epoch)
+                        return;
+                    state.LastReconcile = reconcile;
+                    state.LastReconcileStartedAtUtc = requestedAtUtc;
+                    state.LastReconcileAtUtc = DateTime.UtcNow;
+                    state.LastReconcileRequestCompletedAtUtc = state.LastReconcileAtUtc;
+                    state.LastReconcileAuthorityEpoch = epoch;
+                    state.OpenOrderStateSeeded = true;
+                    state.PositionStateSeeded = true;
+                    state.AuthorityInvalidated = false;
+                }
+            }
+            catch (Exception ex) when (ex is not OutOfMemoryException)
+            {
+                Logger.LogWarning(ex, "Broker reconcile failed for shared connection {BrokerKey}", state.Key);
+            }
+        });
     }
 }
