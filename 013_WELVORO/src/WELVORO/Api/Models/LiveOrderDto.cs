@@ -18,6 +18,8 @@ public sealed class LiveOrderDto
     public string? Label { get; init; }
     public string? Comment { get; init; }
     public string? Source { get; init; }
+    public string? OwnerKind { get; init; }
+    public string? OwnerSessionId { get; init; }
     public DateTime? CreatedAt { get; init; }
     public DateTime? UpdatedAt { get; init; }
 }

@@ -209,7 +209,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 
         foreach (var (orderId, session) in orderTargets)
         {
-            var order = selectItems(session).Item2.FirstOrDefault(o => o.OrderId == orderId);
+            var order = selectItems(session).Item2.FirstOrDefault(o => o.BrokerOrderId == orderId);
             if (order == null)
                 continue;
 

@@ -31,23 +31,23 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         if (symbolId == owner.BrokerSymbolId && ReferenceEquals(instrument.BrokerClient, owner.BrokerClient))
             return owner;
         // When no execution instrument has the symbol, the original instrument is returned.
-        return owner.ExecutionInstruments.Values.FirstOrDefault(item => item.BrokerSymbolId == symbolId) ?? instrument;
+        return owner.ExecutionInstruments.Values.FirstOrDefault(item => item.BrokerSymbolId == symbolId)?.ExecutionView ?? instrument;
     }
 
 	private InstrumentRequest? ResolveProtectionTargets(LiveSessionEntry instrument, ProtoOAPosition position, ProtectionLevels protectiveLevels)
 	{
 		if (!CanResolveProtection(instrument) || position.PositionId != instrument.BrokerSymbolId) return null;
 		if (position.TradeData is not { } tradeData || tradeData.Volume <= 0 || !LiveBrokerCapabilities.TryGet<ILiveBrokerProtectionOrderSource>(instrument.BrokerClient, out var source) || !TryResolveRequirements(instrument, position.PositionId, out var intent) || intent.IsIntentionallyUnprotected) return null;
-		var working = source!.GetWorkingProtectionOrders(tradeData.SymbolId).Where(order => order.PositionId == position.PositionId).ToArray();
+		var working = source!.GetWorkingProtectionOrders(tradeData.SymbolId).Where(order => order.ParentOrderId == position.PositionId).ToArray();
 		// Any pending order or repeated broker order id rejects, so each order counts once in the
 		// sums below.
-		if (working.Any(IsUnsettledProtectionOrder) || working.Select(order => order.BrokerOrderId).Distinct().Count() != working.Length) return null;
-		var stopLoss = working.Where(order => order.Kind == LiveBrokerProtectionOrderKind.StopLoss).Sum(order => order.Quantity);
-		var takeProfit = working.Where(order => order.Kind == LiveBrokerProtectionOrderKind.TakeProfit).Sum(order => order.Quantity);
+		if (working.Any(IsUnsettledProtectionOrder) || working.Select(order => order.OrderId).Distinct().Count() != working.Length) return null;
+		var stopLoss = working.Where(order => order.StopPrice.HasValue).Sum(order => order.Volume);
+		var takeProfit = working.Where(order => order.LimitPrice.HasValue).Sum(order => order.Volume);
 		// Coverage must equal the position volume exactly, so over-coverage is rejected as well.
 		if (intent.RequiresStopLoss && stopLoss != (decimal)tradeData.Volume) return null;
 		if (intent.RequiresTakeProfit && takeProfit != (decimal)tradeData.Volume) return null;
-		return new InstrumentRequest(protectiveLevels.StopLoss, protectiveLevels.TakeProfit, LiveBrokerRequestOriginKind.LocalStrategy, null, working.Select(order => order.BrokerOrderId).ToArray());
+		return new InstrumentRequest(protectiveLevels.StopLoss, protectiveLevels.TakeProfit, LiveBrokerRequestOriginKind.LocalStrategy, null, working.Select(order => order.OrderId).ToArray());
 	}
 
     private static bool TryReadEnginePosition(LiveSessionEntry instrument, out decimal quantity, out long referenceVolumeUnits, out HashSet<long> protections)
@@ -60,7 +60,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         try
         {
             if (instrument.Engine == null || instrument.QuantityContract == null || instrument.EngineSymbol == null) return false;
-            quantity = instrument.Engine.Positions.GetPosition(ToEngineSymbol(instrument)).Quantity;
+            quantity = instrument.Engine.Positions.GetPosition(GetEngineSymbol(instrument)).Quantity;
             protections = GetActiveProtectionSnapshot(instrument);
             // A flat engine reports success with zero reference volume, so it counts as settled
             // but never as an owner.
@@ -69,7 +69,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             if (protections.Count == 0) return false;
             // Checked arithmetic makes an overflow throw instead of wrapping. The sign carries the
             // side into the transport units.
-            referenceVolumeUnits = checked(Math.Sign(quantity) * CreateExecutionQuantityContract(instrument).ConvertNativeToTransport(Math.Abs(quantity), ExecutionQuantityAudit.BrokerLotStepValidation));
+            referenceVolumeUnits = checked(Math.Sign(quantity) * RequireQuantityContract(instrument).ConvertNativeToTransport(Math.Abs(quantity), ExecutionQuantityAudit.BrokerLotStepValidation));
             return true;
         }
         finally { Monitor.Exit(instrument.EngineGate); }
@@ -78,10 +78,10 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
     private OrderRoute BuildPositionReport(LiveSessionEntry instrument, LivePositionDto position)
     {
         var route = new OrderRoute(UnresolvedRouteStatus, null, null);
-        if (position.VolumeUnits <= 0 || !(position.Side == nameof(ProtoOATradeSide.BUY) || position.Side == nameof(ProtoOATradeSide.SELL))) return route;
+        if (position.VolumeUnits <= 0 || !(position.Side == "BUY" || position.Side == "SELL")) return route;
         if (string.IsNullOrWhiteSpace(instrument.SharedBrokerKey)) return route;
         var terminals = new List<(LiveSessionEntry Instrument, long ReferenceVolumeUnits, HashSet<long> Protections)>();
-        foreach (var terminal in sessions.Values.SelectMany(ExpandSessionEntries).Distinct())
+        foreach (var terminal in sessions.Values.SelectMany(EnumerateSessionAccountingGroups).Distinct())
         {
             if (terminal.IsRemote || terminal.Cts.IsCancellationRequested || !IsEligibleOwner(terminal)) continue;
             if (terminal.BrokerSymbolId != position.PositionId || !string.Equals(terminal.SharedBrokerKey, instrument.SharedBrokerKey, StringComparison.OrdinalIgnoreCase)) continue;
@@ -91,7 +91,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             if (referenceVolumeUnits != 0)
                 terminals.Add((terminal, referenceVolumeUnits, protections));
         }
-        var volumeUnits = position.Side == nameof(ProtoOATradeSide.BUY) ? position.VolumeUnits : -position.VolumeUnits;
+        var volumeUnits = position.Side == "BUY" ? position.VolumeUnits : -position.VolumeUnits;
         // Exactly one owner must hold the same signed volume. For example, SELL 500 becomes -500
         // and must equal that owner's reference volume.
         if (terminals.Count != 1 || terminals[0].ReferenceVolumeUnits != volumeUnits) return route;
@@ -99,17 +99,17 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         if (!LiveBrokerCapabilities.TryGet<ILiveBrokerProtectionOrderSource>(instrument.BrokerClient, out var protectionSource)) return route;
         var workingOrders = protectionSource!.GetWorkingProtectionOrders(position.PositionId);
         if (workingOrders.Count == 0) return route;
-        if (workingOrders.Select(order => order.BrokerOrderId).Distinct().Count() != workingOrders.Count) return route;
-        if (workingOrders.Any(order => !owner.Protections.Contains(order.BrokerOrderId))) return route;
-        if (workingOrders.Where(order => order.Kind == LiveBrokerProtectionOrderKind.StopLoss).Sum(order => order.Quantity) != position.VolumeUnits) return route;
-        if (workingOrders.Where(order => order.Kind == LiveBrokerProtectionOrderKind.TakeProfit).Sum(order => order.Quantity) != position.VolumeUnits) return route;
+        if (workingOrders.Select(order => order.OrderId).Distinct().Count() != workingOrders.Count) return route;
+        if (workingOrders.Any(order => !owner.Protections.Contains(order.OrderId))) return route;
+        if (workingOrders.Where(order => order.StopPrice.HasValue).Sum(order => order.Volume) != position.VolumeUnits) return route;
+        if (workingOrders.Where(order => order.LimitPrice.HasValue).Sum(order => order.Volume) != position.VolumeUnits) return route;
         // The gate was released after the engine read, so it is taken again without blocking, and
         // a busy engine leaves the route unresolved.
         if (!Monitor.TryEnter(owner.Instrument.EngineGate)) return route;
         try
         {
             var protection = BuildProtection(owner.Instrument, position.PositionId, true);
-            return protection != null && protection.Status == LiveBrokerRequestOriginKind.LocalStrategy ? BuildOwnerRoute(owner.Instrument) : route;
+            return protection != null && protection.Description == LiveBrokerRequestOriginKind.LocalStrategy ? BuildOrderRoute(owner.Instrument) : route;
         }
         finally { Monitor.Exit(owner.Instrument.EngineGate); }
     }

@@ -121,6 +121,8 @@ public sealed partial class LiveTradingService
     /// <summary>An account's last failure (piece .19's accountFailures).</summary>
     private sealed class AccountFailure
     {
+        /// <summary>Why the account's sessions are blocked (piece .60 shows it in the session's status).</summary>
+        public string? Reason { get; init; }
     }
 
     /// <summary>A broker's reconnect state (piece .19's reconnectStates).</summary>

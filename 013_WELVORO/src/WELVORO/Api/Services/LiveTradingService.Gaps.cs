@@ -344,6 +344,11 @@ public sealed partial class LiveTradingService
 
     private sealed class FlattenTargetGroup(string sessionId, string? symbol, bool canFlatten, bool isRemote)
     {
+        /// <summary>A group that piece .60 fills by owner, with no session of its own yet.</summary>
+        public FlattenTargetGroup() : this(string.Empty, null, true, false)
+        {
+        }
+
         public string SessionId { get; } = sessionId;
         public string? Symbol { get; } = symbol;
         public bool CanFlatten { get; } = canFlatten;

@@ -437,4 +437,82 @@ public sealed partial class LiveTradingService
         has = true;
         return true;
     }
+
+    // Piece .60: the fleet's status keys, account groups and flatten groups.
+
+    /// <summary>The key the session's broker status is cached under: its account key.</summary>
+    private string? GetStatusLookupKey(LiveSessionEntry session) => GetAccountKey(session);
+
+    /// <summary>A simulated session has no broker connection, so broker status text is held back from it.</summary>
+    private static bool IsStatusPrefixFiltered(LiveSessionEntry session) => IsSimulationSession(session);
+
+    /// <summary>
+    /// One of the two account modes (the live and the demo label), trimmed and lower-cased; a blank
+    /// mode is null unless one is required, and any other mode is refused.
+    /// </summary>
+    private static string? NormalizeAccountMode(string? mode, bool required)
+    {
+        var normalized = mode?.Trim().ToLowerInvariant();
+        if (normalized == Localization.Messages.ErrorText.dD() || normalized == Localization.Messages.ErrorText.dd())
+            return normalized;
+        if (string.IsNullOrEmpty(normalized) && !required)
+            return null;
+        throw new LiveFleetRequestException(400, Localization.Messages.ErrorText.amk(), $"Unknown account mode '{mode}'.");
+    }
+
+    /// <summary>Reads a session's positions and orders as they stand at each call.</summary>
+    private static Func<LiveSessionEntry, (List<LivePositionDto>, List<LiveOrderDto>)> CreateOwnedItemsSelector()
+        => session => (GetSessionLivePositions(session).ToList(), GetSortedOrders(session));
+
+    /// <summary>The account of the owning session; its id when the session is gone or has no account.</summary>
+    private string ResolveSessionAccount(string ownerSessionId)
+        => TryGetSession(ownerSessionId, out var session) ? GetAccountKey(session) ?? ownerSessionId : ownerSessionId;
+
+    /// <summary>The key of the flatten group that gathers the items no owner claims.</summary>
+    private static class LoopCountResetPolicy
+    {
+        public const string syp = "shared";
+    }
+
+    /// <summary>The owner kind of items a session owns: the kind piece .13's order routes give.</summary>
+    private static class ReplayDisplayResetPolicy
+    {
+        public static string sgn => Localization.Messages.dLA();
+    }
+
+    // Piece .64: execution owners and the protection a position's owner holds at the broker.
+
+    /// <summary>A session can have its broker protection resolved when it trades at a broker that reports protection orders.</summary>
+    private static bool CanResolveProtection(LiveSessionEntry session)
+        => aL(session) && LiveBrokerCapabilities.Supports<ILiveBrokerProtectionOrderSource>(session.BrokerClient);
+
+    /// <summary>A protection order not yet settled at the broker: no volume, or neither a stop nor a limit price.</summary>
+    private static bool IsUnsettledProtectionOrder(LiveBrokerProtectionOrder order)
+        => order.Volume <= 0 || (order.StopPrice is null && order.LimitPrice is null);
+
+    /// <summary>The broker order ids of the session's active protection orders.</summary>
+    private static HashSet<long> GetActiveProtectionSnapshot(LiveSessionEntry session) => new(session.ProtectionOrders.Keys);
+
+    /// <summary>A session can own a broker position while it runs with an engine.</summary>
+    private static bool IsEligibleOwner(LiveSessionEntry session)
+        => session.Status == LiveSessionStatus.Running && session.Engine is not null;
+
+    /// <summary>A session's state is settled when it is not recovering and no order of it is in flight.</summary>
+    private static bool IsOwnerStateSettled(LiveSessionEntry session)
+        => !session.IsRecovering && session.PendingOrders.IsEmpty;
+
+    /// <summary>The route kind of a position whose owner cannot be told.</summary>
+    private const string UnresolvedRouteStatus = "unresolved";
+
+    /// <summary>Where a protection request comes from; a request from the session's own strategy resolves to its owner.</summary>
+    private static class LiveBrokerRequestOriginKind
+    {
+        public const string LocalStrategy = "local-strategy";
+    }
+
+    /// <summary>The instrument identity quantity checks name when they refuse a volume off the broker's lot step.</summary>
+    private static class ExecutionQuantityAudit
+    {
+        public const string BrokerLotStepValidation = "broker-lot-step-validation";
+    }
 }
