@@ -108,19 +108,5 @@ namespace WELVORO.Api.Services
                 }
             }
         }
-
-        private sealed record PriceLimits(
-            string BrokerKey,
-            decimal? StopPrice,
-            decimal? LimitPrice,
-            decimal? TakeProfit,
-            decimal? StopLoss);
-
-        private sealed partial record InstrumentRequest(
-            decimal? Threshold,
-            decimal? MinPrice,
-            string Description,
-            string Tag,
-            IReadOnlyList<long> InstrumentIds);
     }
 }

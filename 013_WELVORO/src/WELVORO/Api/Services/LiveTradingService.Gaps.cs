@@ -444,7 +444,7 @@ public sealed partial class LiveTradingService
         public HashSet<long> SubscribedSymbolIds { get; } = new();
     }
 
-    private sealed class CurrencySource
+    private sealed partial class CurrencySource
     {
         public object Gate { get; } = new();
         public long SymbolId { get; init; }

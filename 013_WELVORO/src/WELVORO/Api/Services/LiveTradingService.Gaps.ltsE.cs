@@ -1,0 +1,84 @@
+using WELVORO.Api.Models;
+using WELVORO.Core.LiveBroker;
+using WELVORO.Core.Models;
+using WELVORO.Engine;
+
+namespace WELVORO.Api.Services;
+
+// Members that only pieces .72-.99, .Broker, .BrokerReconciliation, .CurrencyConversion and
+// .PositionUnrealizedPnl (and the types moved out of .85 and .86) read and that no file declares,
+// written from those callers.
+public sealed partial class LiveTradingService
+{
+    /// <summary>A spot event's broker timestamp (Unix milliseconds) as a UTC time.</summary>
+    private static DateTime A(ProtoOASpotEvent spot)
+        => DateTimeOffset.FromUnixTimeMilliseconds(spot.Timestamp).UtcDateTime;
+
+    internal sealed partial class DerivedQuoteSeries
+    {
+        public DerivedQuoteSeries(Symbol instrument, Timeframe period)
+        {
+            Instrument = instrument;
+            Period = period;
+            Ticks = new List<Tick>();
+            CurrentBarStart = long.MinValue;
+        }
+
+        /// <summary>The accepted quotes, oldest first.</summary>
+        public IReadOnlyList<Tick> Quotes => Ticks;
+    }
+
+    internal sealed partial class SpotQuoteConverter
+    {
+        public SpotQuoteConverter(Symbol instrument, TimeSpan maxAge)
+        {
+            Instrument = instrument;
+            MaxAge = maxAge;
+        }
+
+        /// <summary>Forgets both sides and the clock, so the next events build the quote afresh.</summary>
+        public void Reset()
+        {
+            BidPrice = null;
+            AskPrice = null;
+            LastBidTime = null;
+            LastAskTime = null;
+            LastQuoteTime = null;
+        }
+    }
+
+    private sealed partial class CurrencySource
+    {
+        /// <summary>The conversion instrument this source feeds into the run.</summary>
+        public required SymbolConfig SymbolConfig { get; init; }
+
+        public SymbolConfig Instrument => SymbolConfig;
+
+        /// <summary>The session entry whose market-data client delivers this source's spots.</summary>
+        public required LiveSessionEntry Feed { get; init; }
+
+        /// <summary>Builds quotes from the buffered spot events, one side at a time.</summary>
+        public required SpotQuoteConverter Accumulator { get; init; }
+
+        /// <summary>The handler that buffers spots until replay takes over (removed by ReplayBufferedEvents).</summary>
+        public EventHandler<ProtoOASpotEvent>? SeedHandler { get; set; }
+    }
+
+    /// <summary>The quote a buffered spot event completes, or null while a side is missing or stale.</summary>
+    private static Tick? CreateSeedTick(CurrencySource source, ProtoOASpotEvent spot)
+        => source.Accumulator.ToTick(spot);
+
+    /// <summary>
+    /// A quote older than the route allows is still good at the start when the source's history
+    /// was recovered through the start and held no newer quote (the market did not move).
+    /// </summary>
+    private static bool IsQuoteGapCovered(CurrencySource source, DateTime lastQuoteAtUtc, DateTime startUtc, TimeSpan maxAge)
+        => source.RecoveredThroughUtc is { } recovered && recovered >= startUtc && lastQuoteAtUtc <= recovered;
+
+    /// <summary>The request's venues: the ledger's connection options, then the market data's.</summary>
+    private static (LiveVenueConnectionOptions Ledger, LiveVenueConnectionOptions MarketData) ResolveSessionVenue(LiveSessionStartRequest request)
+    {
+        var ledger = ResolveBrokerVenueOptions(request);
+        return (ledger, request.DataFeedVenueOptions ?? ledger);
+    }
+}
