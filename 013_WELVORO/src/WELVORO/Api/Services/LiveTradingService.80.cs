@@ -129,26 +129,4 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         ProtoOASymbol HedgeSymbol,
         LiveBrokerQuantityContract QuantityContract,
         LiveBrokerPriceContract PriceContract);
-
-    /// <summary>
-    /// Record equality compares Levels by reference, not element by element.
-    /// </summary>
-    private sealed record EntryOrderRequest(
-        decimal MinSize,
-        string Label,
-        string Key,
-        PositionProtection2 Protection,
-        IReadOnlyList<long> Levels,
-        decimal Limit)
-    {
-        /// <summary>
-        /// These settable properties take part in record equality, so changing one changes Equals
-        /// and the hash code.
-        /// </summary>
-        public bool IsEnabled { get; set; }
-        public bool IsReduceOnly { get; set; }
-        public bool IsArmed { get; set; }
-        public decimal Tolerance { get; set; }
-        public EntryProtectionResult Exit { get; set; }
-    }
 }

@@ -1,4 +1,5 @@
-// Moved from piece .86, whose InstrumentResolver part nothing constructs.
+// Moved from piece .86, whose InstrumentResolver part nothing constructs, and (EntryOrderRequest)
+// from piece .80, whose other members nothing calls.
 namespace WELVORO.Api.Services
 {
     public sealed partial class LiveTradingService
@@ -16,5 +17,27 @@ namespace WELVORO.Api.Services
             string Description,
             string Tag,
             IReadOnlyList<long> InstrumentIds);
+
+        /// <summary>
+        /// Record equality compares Levels by reference, not element by element.
+        /// </summary>
+        private sealed record EntryOrderRequest(
+            decimal MinSize,
+            string Label,
+            string Key,
+            PositionProtection2 Protection,
+            IReadOnlyList<long> Levels,
+            decimal Limit)
+        {
+            /// <summary>
+            /// These settable properties take part in record equality, so changing one changes Equals
+            /// and the hash code.
+            /// </summary>
+            public bool IsEnabled { get; set; }
+            public bool IsReduceOnly { get; set; }
+            public bool IsArmed { get; set; }
+            public decimal Tolerance { get; set; }
+            public EntryProtectionResult Exit { get; set; }
+        }
     }
 }
