@@ -9,7 +9,7 @@ namespace WELVORO.Api.Services;
 
 public sealed partial class LiveTradingService
 {
-    private bool TryFindPosition(LiveSessionEntry session, long symbolId, out LivePositionDto position)
+    private bool TryFindPosition(LiveSessionEntry session, long symbolId, out PositionMeta position)
     {
         position = null;
         if (!HasBrokerPositionAuthority(session))
@@ -213,7 +213,7 @@ public sealed partial class LiveTradingService
         string orderSide = session.TrackedOrders
             .Where(entry => entry.Value.CTraderPositionId == positionId)
             .OrderByDescending(entry => entry.Value.UpdatedAtUtc)
-            .Select(entry => entry.Value.Side)
+            .Select(entry => (entry.Value.Side == TradeDirection.Short ? OrderDirection.Sell : OrderDirection.Buy).ToString())
             .FirstOrDefault(side => !string.IsNullOrWhiteSpace(side));
         if (!string.IsNullOrWhiteSpace(orderSide))
         {

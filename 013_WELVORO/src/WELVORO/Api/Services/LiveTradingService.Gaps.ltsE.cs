@@ -81,4 +81,50 @@ public sealed partial class LiveTradingService
         var ledger = ResolveBrokerVenueOptions(request);
         return (ledger, request.DataFeedVenueOptions ?? ledger);
     }
+
+    // Piece .Broker.
+
+    /// <summary>
+    /// Broker positions speak for the session only while it trades its own broker symbol through
+    /// a broker client in this process (a remote session's positions belong to its worker).
+    /// </summary>
+    private static bool HasBrokerPositionAuthority(LiveSessionEntry session)
+        => session.BrokerClient is not null && !session.IsRemote && session.BrokerSymbolId > 0;
+
+    /// <summary>Broker symbol names match when both are given, trimmed, ignoring case.</summary>
+    private static bool IsSameBrokerSymbol(string? left, string? right)
+        => !string.IsNullOrWhiteSpace(left)
+            && !string.IsNullOrWhiteSpace(right)
+            && string.Equals(left.Trim(), right.Trim(), StringComparison.OrdinalIgnoreCase);
+
+    private static string? GetBrokerSymbolName(LiveSessionEntry session)
+        => ResolveSymbolForHotPath(session, session.BrokerSymbolId);
+
+    /// <summary>
+    /// The price grid of a broker symbol: the one the broker reported for it, else the session's
+    /// own for its symbol, else the grid of the symbol's digits.
+    /// </summary>
+    private static LiveBrokerPriceContract GetPriceContract(LiveSessionEntry session, long symbolId)
+    {
+        if (session.PriceContracts.TryGetValue(symbolId, out var contract))
+            return contract;
+        if (symbolId == session.BrokerSymbolId && session.PriceContract is not null)
+            return session.PriceContract;
+        return LiveBrokerPriceContract.FromDecimalDigits(
+            session.SymbolDigits[symbolId], symbolId.ToString(System.Globalization.CultureInfo.InvariantCulture));
+    }
+
+    /// <summary>A protection price moved to the nearest step of the symbol's grid (half away from zero).</summary>
+    private static bool TryAlignProtectionPrice(LiveSessionEntry session, long symbolId, decimal price, out decimal aligned)
+    {
+        var increment = GetPriceContract(session, symbolId).ResolveIncrement(price);
+        aligned = increment > 0m
+            ? Math.Round(price / increment, MidpointRounding.AwayFromZero) * increment
+            : price;
+        return aligned > 0m;
+    }
+
+    /// <summary>Whether the broker still reports the position open (a positive volume).</summary>
+    private static bool IsBrokerPositionOpen(LiveSessionEntry session, long positionId)
+        => session.BrokerPositions.TryGetValue(positionId, out var position) && position.VolumeUnits > 0L;
 }
