@@ -78,4 +78,14 @@ public sealed partial class BacktestEngine
     /// nothing is left to clear.
     /// </summary>
     public void InvalidateLiveQuote(Symbol symbol) => ArgumentNullException.ThrowIfNull(symbol);
+
+    /// <summary>
+    /// A live quote of a currency-conversion instrument. This engine runs no currency conversion
+    /// (a run that needs it is refused at its start), so no pool can take the quote.
+    /// </summary>
+    public void ObserveLiveCurrencyQuote(Tick quote)
+    {
+        ArgumentNullException.ThrowIfNull(quote);
+        throw new NotSupportedException("Live currency quotes need currency conversion, which this engine does not run.");
+    }
 }

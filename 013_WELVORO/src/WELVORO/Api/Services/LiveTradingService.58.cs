@@ -32,9 +32,9 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         var graph = session.CurrencyGraph;
         if (graph is null) return false;
         // Because && binds tighter than ||, a source with no broker connection matches every spot,
-        // and the venue check applies only to sources bound to this client.
+        // and the symbol check applies only to sources bound to this client.
         var links = graph.Sources
-            .Where(item => item.Handle.BrokerConnection is null || ReferenceEquals(item.Handle.BrokerConnection, client) && string.Equals(item.Handle.VenueKey, spot.Source.VenueKey, StringComparison.OrdinalIgnoreCase))
+            .Where(item => item.BrokerClient is null || ReferenceEquals(item.BrokerClient, client) && item.SymbolId == spot.SymbolId)
             .ToArray();
         if (links.Length <= 0) return false;
         if (pumpStreamReader)
@@ -56,7 +56,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
                         // A quote with the same timestamp as the last applied one is still
                         // accepted; only a strictly earlier one throws.
                         if (link.LastAppliedAt is { } applied && quoteTime < applied) throw new InvalidDataException("Live source counter reversal was rejected.");
-                        var quote = ToCachedQuote(link, spot);
+                        var quote = CreateSeedTick(link, spot);
                         if (quote is null) continue;
                         session.Engine.ObserveLiveCurrencyQuote(quote);
                         link.LastAppliedAt = quote.Timestamp;
@@ -64,13 +64,11 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
                 }
             }
         }
-        // A live or connectionless linked session sourced from the same broker slot, key and venue
-        // makes this return false.
+        // A linked session fed the same symbol by this client, or by no client, makes this return
+        // false.
         if (GetLinkedSessions(session).Any(item =>
-                item.SourceBrokerSlot == spot.BrokerSlot &&
-                string.Equals(item.SourceBrokerKey, spot.BrokerKey, StringComparison.OrdinalIgnoreCase) &&
-                item.BrokerConnection is null or { IsDisposed: false } &&
-                string.Equals(item.VenueKey, spot.Source.VenueKey, StringComparison.OrdinalIgnoreCase))) return false;
+                (item.MarketDataClient is null || ReferenceEquals(item.MarketDataClient, client)) &&
+                item.BrokerSymbolId == spot.SymbolId)) return false;
         // True only when no additional instrument is waiting to be disposed.
         return !session.AdditionalInstruments.Any(item => item.DisposeRequested);
     }
@@ -79,7 +77,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
     {
         var latest = GetActiveSessions()
             .Where(item => string.Equals(item.SharedBrokerKey, connection.Key, StringComparison.OrdinalIgnoreCase))
-            .Select(item => item.LastRefreshCompletedAtUtc).Append(signalledAt).Max();
+            .Select(item => (DateTime?)item.LastRefreshCompletedAtUtc).Append(signalledAt).Max();
         // Missing reconcile state, an epoch change or a stale last request forces a reconcile.
         if (connection.AuthorityInvalidated || connection.LastReconcile is null || connection.LastReconcileAuthorityEpoch != connection.AuthorityInvalidationEpoch || connection.LastReconcileStartedAtUtc is null || connection.LastReconcileRequestCompletedAtUtc is null || DateTime.UtcNow - connection.LastReconcileRequestCompletedAtUtc.Value > VirtualOrderGrace) return true;
         return latest > connection.LastReconcileStartedAtUtc;

@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Logging;
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
@@ -111,6 +112,30 @@ public sealed partial class LiveTradingService
             {
                 return [];
             }
+        }
+    }
+
+    /// <summary>
+    /// Asks the broker for the account's positions and orders and applies them under the run's
+    /// authority epoch; a failure is kept on the run, so retries wait (piece .58).
+    /// </summary>
+    private async Task RunDisplayRefreshAsync(PositionKey connection, RefreshRun run)
+    {
+        var requestedAtUtc = DateTime.UtcNow;
+        try
+        {
+            var reconcile = await connection.BrokerClient.ReconcileAsync(run.Cts.Token).ConfigureAwait(false);
+            ApplyReconcile(connection, reconcile, requestedAtUtc, run.AuthorityInvalidationEpoch);
+        }
+        catch (Exception ex) when (ex is not ObjectDisposedException)
+        {
+            run.Failure = ex;
+            Logger.LogDebug(ex, "The display refresh of broker connection {ConnectionKey} failed.", connection.Key);
+        }
+        finally
+        {
+            run.CompletedAtUtc = DateTime.UtcNow;
+            run.Cts.Dispose();
         }
     }
 }

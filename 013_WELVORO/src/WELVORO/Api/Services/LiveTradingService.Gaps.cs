@@ -401,6 +401,8 @@ public sealed partial class LiveTradingService
     private sealed record RefreshRun(long AuthorityInvalidationEpoch, CancellationTokenSource Cts)
     {
         public Task? Task { get; set; }
+        public Exception? Failure { get; set; }
+        public DateTime? CompletedAtUtc { get; set; }
     }
 
     private sealed record FleetOwnerInfo(string? Kind, string? Name, string? SessionId);

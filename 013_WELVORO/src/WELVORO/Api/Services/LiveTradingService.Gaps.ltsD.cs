@@ -20,9 +20,6 @@ namespace WELVORO.Api.Services;
 /// </summary>
 public sealed partial class LiveTradingService
 {
-    internal sealed class FleetRiskLimitStatusDto { }
-    private sealed class PositionTarget { }
-    private sealed class FilterContext { }
 
     /// <summary>The session's quantity contract; a session without one cannot size broker volumes.</summary>
     private static LiveBrokerQuantityContract RequireQuantityContract(LiveSessionEntry session)
@@ -515,4 +512,30 @@ public sealed partial class LiveTradingService
     {
         public const string BrokerLotStepValidation = "broker-lot-step-validation";
     }
+
+    // Piece .58: spot quotes into the currency graph, and the display refresh of a connection.
+
+    /// <summary>The broker time of a spot, or now when the spot carries none.</summary>
+    private static DateTime GetSpotTimestamp(ProtoOASpotEvent spot)
+        => spot.HasTimestamp && spot.Timestamp > 0
+            ? DateTimeOffset.FromUnixTimeMilliseconds(spot.Timestamp).UtcDateTime
+            : DateTime.UtcNow;
+
+    /// <summary>The sessions that feed the session's data (its approved data feeds).</summary>
+    private static IEnumerable<LiveSessionEntry> GetLinkedSessions(LiveSessionEntry session)
+        => session.ApprovedDataFeeds.Values.Where(feed => !ReferenceEquals(feed, session));
+
+    /// <summary>The connection still serves the authority epoch the caller read.</summary>
+    private static bool IsAuthorityEpochCurrent(PositionKey connection, long epoch)
+        => !connection.AuthorityInvalidated && connection.AuthorityInvalidationEpoch == epoch;
+
+    /// <summary>A connection is retired once the registry no longer holds it under its key.</summary>
+    private bool IsConnectionRetired(PositionKey connection)
+        => !sharedBrokerStates.TryGetValue(connection.Key, out var current) || !ReferenceEquals(current, connection);
+
+    /// <summary>The display needs a refresh until a reconcile stands that no authority change has voided.</summary>
+    private static bool NeedsDisplayRefresh(PositionKey connection)
+        => connection.LastReconcile is null
+            || connection.AuthorityInvalidated
+            || connection.LastReconcileAuthorityEpoch != connection.AuthorityInvalidationEpoch;
 }
