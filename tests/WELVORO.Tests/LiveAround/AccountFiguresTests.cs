@@ -27,7 +27,7 @@ public sealed class AccountFiguresTests
     }
 
     private static AccountOpenPosition Position(decimal? pnl) =>
-        new(1, 7, "EURUSD", "BUY", 100000, 1.1m, null, null, "", "") { UnrealizedPnl = pnl };
+        new(1, 7, "EURUSD", "BUY", 100000, 1.1m, null, pnl, null, null);
 
     /// <summary>
     /// Case-only duplicate keys keep the first account; equity is balance plus open profit, and one

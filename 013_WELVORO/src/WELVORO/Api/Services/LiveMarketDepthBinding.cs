@@ -22,4 +22,16 @@ public sealed record LiveMarketDepthBinding(
     Action<IReadOnlyList<TradePrint>> OnShadowTradePrints,
     Action<DepthSnapshot> OnExecutionProviderDepthSnapshot)
 {
+    // What the depth service (LiveMarketDepthService) reads of a session's binding; the dispatch
+    // callbacks are the shadow trade-print and execution-provider depth callbacks above.
+    public string SessionId { get; init; } = "";
+    public long SymbolId { get; init; }
+    public WELVORO.Core.LiveBroker.ILiveBrokerClient? Client { get; init; }
+    public bool AlgorithmConsumesDepth { get; init; }
+    public bool AlgorithmConsumesTrades { get; init; }
+    public string? Timeframe { get; init; }
+    public decimal? TickSize { get; init; }
+    public bool SyntheticTradePrints { get; init; }
+    public Action<DepthSnapshot>? DispatchDepth => OnExecutionProviderDepthSnapshot;
+    public Action<IReadOnlyList<TradePrint>>? DispatchTrades => OnShadowTradePrints;
 }

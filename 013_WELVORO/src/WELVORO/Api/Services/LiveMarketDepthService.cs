@@ -391,15 +391,15 @@ public sealed partial class LiveMarketDepthService : IAsyncDisposable
             // Orders beyond orderLimit are omitted. QueuePosition is the zero-based index in the
             // level's order list.
             var orderCount = Math.Min(level.Orders.Count, orderLimit);
-            var orders = new List<LiveMarketByOrderEntryDto>(orderCount);
+            var orders = new List<LiveBrokerMarketByOrderEntryDto>(orderCount);
             for (var orderIndex = 0; orderIndex < orderCount; orderIndex++)
             {
                 var order = level.Orders[orderIndex];
-                orders.Add(new LiveMarketByOrderEntryDto
+                orders.Add(new LiveBrokerMarketByOrderEntryDto
                 {
                     OrderId = order.OrderId,
                     Size = order.Size,
-                    QueuePosition = orderIndex,
+                    QueuePriority = orderIndex,
                     IsOwn = order.IsOwn
                 });
             }

@@ -1,3 +1,5 @@
+using WELVORO.Core.MarketData;
+
 namespace WELVORO.Api.Services;
 
 /// <summary>
@@ -70,4 +72,41 @@ public sealed partial class LiveOrderFlowAggregator
         public decimal PriceVolume { get; set; }
         public decimal PriceSquaredVolume { get; set; }
     }
+}
+
+public sealed partial class LiveOrderFlowAggregator
+{
+    // What the live depth service reads of the aggregator (LiveMarketDepthService).
+    private readonly object gate = new();
+
+    /// <summary>Grows with every print taken in, so a changed grid has a new version.</summary>
+    public long Version { get { lock (gate) return tradePrintCount; } }
+
+    /// <summary>The price cells the retained bars hold.</summary>
+    public int CellCount { get { lock (gate) return retainedCellCount; } }
+
+    public void Add(IReadOnlyList<TradePrint> prints)
+    {
+        lock (gate)
+        {
+            foreach (var print in prints)
+                Ingest(print);
+        }
+    }
+
+    /// <summary>The retained bars oldest first, the session profile by price, and the size scale.</summary>
+    public (IReadOnlyList<Models.LiveOrderFlowBarDto> Bars, IReadOnlyList<Models.LiveOrderFlowLevelDto> Profile, long SizeScale) Snapshot()
+    {
+        lock (gate)
+        {
+            var bars = barsByStart.Select(pair => new Models.LiveOrderFlowBarDto(
+                pair.Key, pair.Value.Open, pair.Value.High, pair.Value.Low, pair.Value.Close,
+                pair.Value.Volume, pair.Value.BidVolume, pair.Value.AskVolume, pair.Value.MaxDelta, pair.Value.MinDelta,
+                ToLevels(pair.Value.Cells))).ToList();
+            return (bars, ToLevels(sessionProfile), sizeScale.GetValueOrDefault(1L));
+        }
+    }
+
+    private static List<Models.LiveOrderFlowLevelDto> ToLevels(SortedDictionary<decimal, OrderFlowCell> cells)
+        => cells.Select(cell => new Models.LiveOrderFlowLevelDto(cell.Key, cell.Value.BidVolume, cell.Value.AskVolume)).ToList();
 }

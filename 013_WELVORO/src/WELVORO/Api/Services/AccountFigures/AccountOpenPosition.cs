@@ -1,19 +1,19 @@
 namespace WELVORO.Api.Services.AccountFigures
 {
-    /// <summary>One open position.</summary>
+    /// <summary>
+    /// One open position: its mark price and open profit and loss in account currency (null when it
+    /// cannot be valued), the currency it would be valued in when the profit must still be derived,
+    /// and why it cannot be valued at all.
+    /// </summary>
     public sealed record AccountOpenPosition(
         long PositionId,
-        long AccountId,
+        long SymbolId,
         string Symbol,
-        string TradeSide,
+        string Side,
         long Volume,
         decimal EntryPrice,
-        decimal? StopLoss,
-        decimal? TakeProfit,
-        string Label,
-        string Comment)
-    {
-        /// <summary>The position's open profit and loss in account currency; null when it cannot be valued.</summary>
-        public decimal? UnrealizedPnl { get; init; }
-    }
+        decimal? CurrentPrice,
+        decimal? UnrealizedPnl,
+        string? ValuationCurrency,
+        string? UnavailableReason);
 }
