@@ -68,3 +68,18 @@ public sealed record LiveOrderFlowBarDto(
     decimal MaxDelta,
     decimal MinDelta,
     IReadOnlyList<LiveOrderFlowLevelDto> Cells);
+
+/// <summary>
+/// A running live session's market-data health (LiveTradingService.PublishFeedHealth): failed
+/// once its feed faulted or the session failed, stale while its live input is stale, else healthy.
+/// </summary>
+public sealed record LiveFeedHealthWsMessage : WsMessage
+{
+    public string Type { get; init; } = "live-feed-health";
+    public string SessionId { get; init; } = "";
+    public string State { get; init; } = "";
+    public string? Details { get; init; }
+    public DateTime? FaultAtUtc { get; init; }
+    public DateTime? LastSpotAtUtc { get; init; }
+    public DateTime ObservedAtUtc { get; init; }
+}

@@ -84,7 +84,7 @@ public sealed partial class LiveTradingService
                 managed.BrokerClient is ILiveBrokerTransportHealthSource,
             PushedBalance = pushedBalance,
             PushedBalanceVersion = pushedBalanceVersion,
-            Positions = GetAccountOpenPositions(
+            Positions = BuildOpenPositionsForEntries(
                 managed,
                 accounts),
             UsesSimulatedClock =
@@ -162,7 +162,7 @@ public sealed partial class LiveTradingService
                 managed.BrokerClient is ILiveBrokerTransportHealthSource,
             PushedBalance = pushedBalance,
             PushedBalanceVersion = pushedBalanceVersion,
-            Positions = GetAccountOpenPositions(managed, shell),
+            Positions = BuildOpenPositionsForProfile(managed, shell),
             UsesSimulatedClock = false
         };
     }
@@ -253,7 +253,7 @@ public sealed partial class LiveTradingService
             {
                 openPosition = openPosition with
                 {
-                    ValuationCurrency = ResolveValuationCurrency(
+                    ValuationCurrency = ResolveProfileValuationCurrency(
                         managed,
                         shell.ProfileId,
                         symbolName)
@@ -293,7 +293,7 @@ public sealed partial class LiveTradingService
         {
             return first.LivePositions.Values
                 .OrderBy(static position => position.PositionId)
-                .Select(position => ToAccountOpenPosition(first, position))
+                .Select(position => BuildOpenPosition(first, position))
                 .ToList();
         }
 
@@ -325,8 +325,8 @@ public sealed partial class LiveTradingService
             // The selected session names the symbol; otherwise the first non-blank name across all
             // sessions is used, else an empty string.
             var symbolName = session != null
-                ? ResolveSymbolName(session, symbolId)
-                : accounts.Select(account => ResolveSymbolName(account, symbolId))
+                ? ResolveSymbolForHotPath(session, symbolId)
+                : accounts.Select(account => ResolveSymbolForHotPath(account, symbolId))
                       .FirstOrDefault(static name => !string.IsNullOrWhiteSpace(name)) ??
                   string.Empty;
             var unrealizedPnL = GetCachedUnrealizedPnl(managed, position.PositionId);

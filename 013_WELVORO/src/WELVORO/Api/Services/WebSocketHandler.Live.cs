@@ -13,3 +13,9 @@ public sealed partial class WebSocketHandler
 
     public Task BroadcastLiveOrderFlowAsync(LiveOrderFlowWsMessage message) => BroadcastToAllAsync(message);
 }
+
+public sealed partial class WebSocketHandler
+{
+    /// <summary>A running live session's feed health (LiveTradingService.PublishFeedHealth).</summary>
+    public Task BroadcastLiveFeedHealthAsync(LiveFeedHealthWsMessage message) => BroadcastToAllAsync(message);
+}

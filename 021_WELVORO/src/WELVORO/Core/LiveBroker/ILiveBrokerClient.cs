@@ -20,6 +20,9 @@ public interface ILiveBrokerClient : IDisposable
 
     long AccountId { get; }
 
+    /// <summary>The connected account as the venue names it: its numeric id unless the client says.</summary>
+    string? AccountIdentifier => AccountId > 0 ? AccountId.ToString(System.Globalization.CultureInfo.InvariantCulture) : null;
+
     event EventHandler<ProtoOASpotEvent>? SpotEventReceived;
 
     event EventHandler<ProtoOAExecutionEvent>? ExecutionEventReceived;
