@@ -1,4 +1,3 @@
-using Microsoft.Extensions.Logging;
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
@@ -12,8 +11,8 @@ namespace WELVORO.Api.Services;
 
 /// <summary>
 /// The helpers of pieces .55 to .70 that read the fields of piece .2 (the catalogs, the broker
-/// action map, the logger factory, the socket handler, the proximity window) or the members of
-/// other pieces, written from those pieces' uses.
+/// action map, the logger factory, the socket handler, the proximity window), written from those
+/// pieces' uses.
 /// </summary>
 public sealed partial class LiveTradingService
 {
@@ -71,71 +70,6 @@ public sealed partial class LiveTradingService
     /// <summary>Whether a terminal is connected to receive the session's quotes.</summary>
     private bool HasLiveQuoteListeners(LiveSessionEntry session) => WebSocketHandler?.HasClients == true;
 
-    /// <summary>
-    /// The lots that the other sessions on the same broker account and symbol hold on the given
-    /// side (+1 long, -1 short).
-    /// </summary>
-    private decimal GetHeldLots(LiveSessionEntry session, int sign)
-        => sessions.Values
-            .Where(other => !ReferenceEquals(other, session)
-                && other.BrokerSymbolId == session.BrokerSymbolId
-                && string.Equals(other.SharedBrokerKey, session.SharedBrokerKey, StringComparison.OrdinalIgnoreCase))
-            .Select(GetSignedPositionLots)
-            .Where(lots => Math.Sign(lots) == sign)
-            .Sum(Math.Abs);
-
     private InteractiveBrokersDataService CreateInteractiveBrokersDataService(InteractiveBrokersConfiguration configuration)
         => new(configuration, TradingConfiguration.DataFolder, LoggerFactory);
-
-    /// <summary>
-    /// The broker ids of the session's open entries on one side: its filled entry orders' broker
-    /// orders and the entries recovered from the broker. Empty when there are none or no engine.
-    /// </summary>
-    private static long[] GetOpenEntryIds(LiveSessionEntry session, bool isBuy)
-    {
-        var sign = isBuy ? 1 : -1;
-        var recovered = session.ujs.Where(entry => entry.Value.EntrySign == sign).Select(entry => entry.Key).ToArray();
-        lock (session.EngineGate)
-        {
-            if (session.Engine is not { } engine)
-                return [];
-            try
-            {
-                return SelectRecoveredOrderIds(
-                    engine.Orders.AllOrders,
-                    GetEngineSymbol(session),
-                    isBuy ? OrderDirection.Buy : OrderDirection.Sell,
-                    orderId => session.TrackedOrders.TryGetValue(orderId, out var tracked) ? tracked.CTraderOrderId : null,
-                    recovered);
-            }
-            catch (InvalidDataException)
-            {
-                return [];
-            }
-        }
-    }
-
-    /// <summary>
-    /// Asks the broker for the account's positions and orders and applies them under the run's
-    /// authority epoch; a failure is kept on the run, so retries wait (piece .58).
-    /// </summary>
-    private async Task RunDisplayRefreshAsync(PositionKey connection, RefreshRun run)
-    {
-        var requestedAtUtc = DateTime.UtcNow;
-        try
-        {
-            var reconcile = await connection.BrokerClient.ReconcileAsync(run.Cts.Token).ConfigureAwait(false);
-            ApplyReconcile(connection, reconcile, requestedAtUtc, run.AuthorityInvalidationEpoch);
-        }
-        catch (Exception ex) when (ex is not ObjectDisposedException)
-        {
-            run.Failure = ex;
-            Logger.LogDebug(ex, "The display refresh of broker connection {ConnectionKey} failed.", connection.Key);
-        }
-        finally
-        {
-            run.CompletedAtUtc = DateTime.UtcNow;
-            run.Cts.Dispose();
-        }
-    }
 }

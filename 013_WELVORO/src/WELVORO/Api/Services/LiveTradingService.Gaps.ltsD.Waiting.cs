@@ -1,0 +1,77 @@
+using Microsoft.Extensions.Logging;
+using WELVORO.Core.Models;
+
+namespace WELVORO.Api.Services;
+
+/// <summary>
+/// The helpers of pieces .58, .65 and .67 that read the members of other pieces not yet built
+/// (.34's ApplyReconcile, .76's GetSignedPositionLots, .67's SelectRecoveredOrderIds); this file
+/// joins together with those pieces.
+/// </summary>
+public sealed partial class LiveTradingService
+{
+    /// <summary>
+    /// The lots that the other sessions on the same broker account and symbol hold on the given
+    /// side (+1 long, -1 short).
+    /// </summary>
+    private decimal GetHeldLots(LiveSessionEntry session, int sign)
+        => sessions.Values
+            .Where(other => !ReferenceEquals(other, session)
+                && other.BrokerSymbolId == session.BrokerSymbolId
+                && string.Equals(other.SharedBrokerKey, session.SharedBrokerKey, StringComparison.OrdinalIgnoreCase))
+            .Select(GetSignedPositionLots)
+            .Where(lots => Math.Sign(lots) == sign)
+            .Sum(Math.Abs);
+
+    /// <summary>
+    /// The broker ids of the session's open entries on one side: its filled entry orders' broker
+    /// orders and the entries recovered from the broker. Empty when there are none or no engine.
+    /// </summary>
+    private static long[] GetOpenEntryIds(LiveSessionEntry session, bool isBuy)
+    {
+        var sign = isBuy ? 1 : -1;
+        var recovered = session.ujs.Where(entry => entry.Value.EntrySign == sign).Select(entry => entry.Key).ToArray();
+        lock (session.EngineGate)
+        {
+            if (session.Engine is not { } engine)
+                return [];
+            try
+            {
+                return SelectRecoveredOrderIds(
+                    engine.Orders.AllOrders,
+                    GetEngineSymbol(session),
+                    isBuy ? OrderDirection.Buy : OrderDirection.Sell,
+                    orderId => session.TrackedOrders.TryGetValue(orderId, out var tracked) ? tracked.CTraderOrderId : null,
+                    recovered);
+            }
+            catch (InvalidDataException)
+            {
+                return [];
+            }
+        }
+    }
+
+    /// <summary>
+    /// Asks the broker for the account's positions and orders and applies them under the run's
+    /// authority epoch; a failure is kept on the run, so retries wait (piece .58).
+    /// </summary>
+    private async Task RunDisplayRefreshAsync(PositionKey connection, RefreshRun run)
+    {
+        var requestedAtUtc = DateTime.UtcNow;
+        try
+        {
+            var reconcile = await connection.BrokerClient.ReconcileAsync(run.Cts.Token).ConfigureAwait(false);
+            ApplyReconcile(connection, reconcile, requestedAtUtc, run.AuthorityInvalidationEpoch);
+        }
+        catch (Exception ex) when (ex is not ObjectDisposedException)
+        {
+            run.Failure = ex;
+            Logger.LogDebug(ex, "The display refresh of broker connection {ConnectionKey} failed.", connection.Key);
+        }
+        finally
+        {
+            run.CompletedAtUtc = DateTime.UtcNow;
+            run.Cts.Dispose();
+        }
+    }
+}
