@@ -1,0 +1,179 @@
+using System.Collections.Concurrent;
+using System.Globalization;
+using WELVORO.Api.Models;
+using WELVORO.Core.LiveBroker;
+using WELVORO.Core.Models;
+
+namespace WELVORO.Api.Services;
+
+/// <summary>
+/// The members that pieces .24 and .31 call and that no file declares, and that read what those
+/// pieces or pieces of other areas still outside the build declare; this file joins the build
+/// with them (its left-out reason says what they wait on).
+/// </summary>
+public sealed partial class LiveTradingService
+{
+    // The screener's spot fan-out, closed-trade restore and order-id resolution.
+
+    /// <summary>The spot handler that a broker connection's screener fan-out forwards to, with the connection's key.</summary>
+    private sealed class SpotSubscription
+    {
+        public LiveTradingService Service = null!;
+        public PositionKey Key = null!;
+
+        public void OnSpotEvent(object? sender, ProtoOASpotEvent spot)
+            => Service.SpotEventHandler?.Invoke(Key.Key, spot);
+    }
+
+    /// <summary>What an order's label resolves to: the session, the trade id the label carries and the order's side.</summary>
+    private sealed class OrderResolution
+    {
+        public LiveSessionEntry Session = null!;
+        public long? LabelTradeId;
+        public OrderDirection Direction;
+
+        /// <summary>The engine's pending order of the label's id on the same side.</summary>
+        public bool MatchesPendingOrder(Order order)
+            => order.Id == LabelTradeId && order.Direction == Direction;
+    }
+
+    private sealed partial class PositionKey
+    {
+        public bool ScreenerSpotFanoutAttached { get; set; }
+        public EventHandler<ProtoOASpotEvent>? ScreenerSpotFanoutHandler { get; set; }
+    }
+
+    private sealed partial class LiveSessionEntry
+    {
+        /// <summary>Broker orders that the session has seen and tied to an order of its own.</summary>
+        public ConcurrentDictionary<long, long> KnownBrokerOrders { get; } = new();
+    }
+
+    /// <summary>A positive id that the same seed always gives (the first eight bytes of its SHA-256, sign bit cleared).</summary>
+    private static long ComputeStableTradeId(string seed)
+    {
+        var hash = System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(seed));
+        var id = BitConverter.ToInt64(hash, 0) & long.MaxValue;
+        return id == 0 ? 1 : id;
+    }
+
+    /// <summary>A copy of the trade under another id.</summary>
+    private static LiveTradeDto CloneTradeWithId(LiveTradeDto trade, long tradeId)
+        => new()
+        {
+            Id = tradeId.ToString(CultureInfo.InvariantCulture),
+            Symbol = trade.Symbol,
+            InstrumentId = trade.InstrumentId,
+            ExecutionAccountId = trade.ExecutionAccountId,
+            Direction = trade.Direction,
+            Quantity = trade.Quantity,
+            EntryPrice = trade.EntryPrice,
+            EntryTime = trade.EntryTime,
+            ExitPrice = trade.ExitPrice,
+            ExitTime = trade.ExitTime,
+            IsOpen = trade.IsOpen,
+            ResultPending = trade.ResultPending,
+            ResultUnavailable = trade.ResultUnavailable,
+        };
+
+    /// <summary>The trade id that ends an order label after its last dash; null when that part is no positive number.</summary>
+    private static long? ParseLabelTradeId(string? label)
+    {
+        if (string.IsNullOrWhiteSpace(label))
+        {
+            return null;
+        }
+
+        var tail = label[(label.LastIndexOf('-') + 1)..];
+        return long.TryParse(tail, NumberStyles.None, CultureInfo.InvariantCulture, out var id) && id > 0 ? id : null;
+    }
+
+    /// <summary>Whether the broker order's trade data is for the session's traded symbol.</summary>
+    private static bool IsTradeDataForSession(LiveSessionEntry session, ProtoOATradeData? tradeData)
+        => tradeData is not null && tradeData.SymbolId == session.BrokerSymbolId;
+
+    // Piece .31: the history a session's warm-up needs, and its delayed-data window.
+
+    /// <summary>The first and last stored bars of the session's history symbol and resolution at its historical venue.</summary>
+    private (DateTime?, DateTime?) GetExistingHistoryRange(LiveSessionEntry session)
+        => GetCoverageBounds(
+            session.HistoricalSymbol,
+            session.Resolution,
+            TradingVenueIds.Normalize(GetHistoricalVenueOptions(session).ProviderId));
+
+    /// <summary>Bar resolutions (not ticks or seconds) must reach the last completed bar.</summary>
+    private static bool RequiresCompletedBarFrontier(Timeframe resolution)
+        => !resolution.IsTick && !resolution.IsSecond;
+
+    /// <summary>The open of the last bar of the session's resolution that completed by the time given.</summary>
+    private static DateTime GetPreviousCompletedDataTimeUtc(LiveSessionEntry session, DateTime endUtc)
+    {
+        var currentBarStart = AlignToBarStart(session.Resolution, ToUtc(endUtc));
+        return session.Resolution.Unit is Timeframe.TimeframeUnit.Month
+            ? currentBarStart.AddMonths(-1)
+            : currentBarStart - session.Resolution.ToTimeSpan();
+    }
+
+    /// <summary>The venue the session's live bars come from.</summary>
+    private static LiveVenueConnectionOptions BuildLiveVenueOptions(LiveSessionEntry session)
+        => GetInstanceRuntimeVenueOptions(session);
+
+    /// <summary>The venue whose history archive a live venue reads: the same connection, normalized.</summary>
+    private static LiveVenueConnectionOptions ResolveArchiveVenueOptions(LiveVenueConnectionOptions venueOptions)
+        => venueOptions.Normalize();
+
+    /// <summary>A history archive reader for the venue, over the configured data folder.</summary>
+    private WELVORO.InteractiveBrokers.InteractiveBrokersDataService CreateDataService(LiveVenueConnectionOptions venue)
+    {
+        var api = TradingConfiguration.InteractiveBrokers ?? new WELVORO.Core.Configuration.InteractiveBrokersApiConfiguration();
+        var configuration = new WELVORO.InteractiveBrokers.InteractiveBrokersConfiguration
+        {
+            ConnectionType = venue.ConnectionType ?? api.ConnectionType,
+            TwsHost = venue.TwsHost ?? api.TwsHost,
+            TwsPort = venue.TwsPort ?? api.TwsPort,
+            TwsClientId = venue.TwsClientId ?? api.TwsClientId,
+            TwsConnectTimeoutSeconds = venue.TwsConnectTimeoutSeconds ?? api.TwsConnectTimeoutSeconds,
+            TwsApiAssemblyPath = api.TwsApiAssemblyPath,
+            BaseUrl = venue.BaseUrl ?? api.ResolveBaseUrl(venue.IsDemo),
+            AccountCode = venue.AccountCode ?? api.AccountCode,
+            IsDemo = venue.IsDemo,
+            AccessToken = venue.AccessToken ?? api.AccessToken,
+            SessionCookie = venue.SessionCookie ?? api.SessionCookie,
+            CsrfToken = venue.CsrfToken ?? api.CsrfToken,
+            AllowInsecureTls = venue.AllowInsecureTls,
+        };
+        return new WELVORO.InteractiveBrokers.InteractiveBrokersDataService(configuration, TradingConfiguration.DataFolder);
+    }
+
+    /// <summary>The venue the session's history comes from.</summary>
+    private static LiveVenueConnectionOptions? ResolveHistoricalDataVenueOptions(LiveSessionEntry session)
+        => GetHistoricalVenueOptions(session);
+
+    /// <summary>Only the venue whose data arrives with the configured delay (Massive) has a delayed window to fill.</summary>
+    private static bool SupportsDelayedHistoryWindow(string? providerId)
+        => string.Equals(providerId, TradingVenueIds.Massive, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>When the session's realtime stream began: its start, in UTC.</summary>
+    private static DateTime ResolveRealtimeStartUtc(LiveSessionEntry session) => ToUtc(session.StartedAt);
+
+    /// <summary>The window ends at the requested end, but never after the realtime stream took over, floored to the minute.</summary>
+    private static DateTime ResolveHistoryWindowEndUtc(LiveSessionEntry session, DateTime endUtc, DateTime realtimeStartUtc)
+    {
+        var end = ToUtc(endUtc);
+        return AlignToBarStart(end < realtimeStartUtc ? end : realtimeStartUtc);
+    }
+
+    /// <summary>
+    /// A history failure's throttle entry: a repeat within the hour keeps the earlier time (so it
+    /// is logged at debug level); one an hour or more later takes this call's time.
+    /// </summary>
+    private sealed class ThrottleMarker
+    {
+        private static readonly TimeSpan Interval = TimeSpan.FromHours(1);
+
+        public DateTime ObservedAtUtc;
+
+        public DateTime Merge(string key, DateTime previousUtc)
+            => ObservedAtUtc - previousUtc >= Interval ? ObservedAtUtc : previousUtc;
+    }
+}
