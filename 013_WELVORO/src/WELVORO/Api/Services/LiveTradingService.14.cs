@@ -29,8 +29,8 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             var mode = positions is ExecutionAccountPositionManager executionPositionManager
                 ? executionPositionManager.GetMode(symbol)
                 : positions.Mode;
-            // In Independent mode the hedge quantities are summed; quantities 2 and 3 give 5.
-            if (mode == PositionAccountingMode.Independent)
+            // In hedging mode the hedge quantities are summed; quantities 2 and 3 give 5.
+            if (mode == PositionAccountingMode.Hedging)
             {
                 return positions
                     .GetHedgePositions(symbol)

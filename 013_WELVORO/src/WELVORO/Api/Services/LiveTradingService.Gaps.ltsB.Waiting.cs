@@ -76,18 +76,6 @@ public sealed partial class LiveTradingService
             ResultUnavailable = trade.ResultUnavailable,
         };
 
-    /// <summary>The trade id that ends an order label after its last dash; null when that part is no positive number.</summary>
-    private static long? ParseLabelTradeId(string? label)
-    {
-        if (string.IsNullOrWhiteSpace(label))
-        {
-            return null;
-        }
-
-        var tail = label[(label.LastIndexOf('-') + 1)..];
-        return long.TryParse(tail, NumberStyles.None, CultureInfo.InvariantCulture, out var id) && id > 0 ? id : null;
-    }
-
     /// <summary>Whether the broker order's trade data is for the session's traded symbol.</summary>
     private static bool IsTradeDataForSession(LiveSessionEntry session, ProtoOATradeData? tradeData)
         => tradeData is not null && tradeData.SymbolId == session.BrokerSymbolId;
@@ -99,7 +87,9 @@ public sealed partial class LiveTradingService
         => GetCoverageBounds(
             session.HistoricalSymbol,
             session.Resolution,
-            TradingVenueIds.Normalize(GetHistoricalVenueOptions(session).ProviderId));
+            TradingVenueIds.TryNormalize(GetHistoricalVenueOptions(session).ProviderId, out var providerId)
+                ? providerId
+                : GetHistoricalVenueOptions(session).ProviderId);
 
     /// <summary>Bar resolutions (not ticks or seconds) must reach the last completed bar.</summary>
     private static bool RequiresCompletedBarFrontier(Timeframe resolution)

@@ -136,13 +136,28 @@ public sealed partial class LiveTradingService
             : MatchSingleSession(session => comment.Contains(session.Id, StringComparison.Ordinal)
                 && (string.IsNullOrWhiteSpace(symbolName) || string.Equals(GetSessionSymbol(session).Ticker, symbolName, StringComparison.OrdinalIgnoreCase)));
 
-    /// <summary>The one running session whose instance key or id ends the order's label.</summary>
+    /// <summary>The one running session that holds the local order whose id the owned label carries.</summary>
     private OrderRoute? MatchOrderByLabel(string? label, string? comment)
-        => string.IsNullOrWhiteSpace(label)
+        => ParseLabelTradeId(label) is not { } localOrderId
             ? null
-            : MatchSingleSession(session => label.EndsWith("-" + session.Id, StringComparison.Ordinal)
-                || (!string.IsNullOrWhiteSpace(session.Request?.InstanceKey)
-                    && label.EndsWith("-" + session.Request.InstanceKey, StringComparison.Ordinal)));
+            : MatchSingleSession(session => session.TrackedOrders.ContainsKey(localOrderId)
+                || session.LocalOrders.ContainsKey(localOrderId));
+
+    /// <summary>
+    /// The local order id of an owned composite label (the digits after the owned prefix, as in
+    /// MS-12-Strategy); null for any other label.
+    /// </summary>
+    private static long? ParseLabelTradeId(string? label)
+    {
+        if (string.IsNullOrEmpty(label) || BrokerOrderLabelRules.RestAfterLocalOrderId(label) is null)
+        {
+            return null;
+        }
+
+        var prefixLength = BrokerOrderLabelRules.OwnedPrefixLength(label);
+        var digits = label.AsSpan(prefixLength, label.IndexOf('-', prefixLength) - prefixLength);
+        return long.TryParse(digits, NumberStyles.None, CultureInfo.InvariantCulture, out var id) && id > 0 ? id : null;
+    }
 
     /// <summary>The one running session that trades the symbol, for an order with no label of its own.</summary>
     private OrderRoute? MatchOrderBySymbol(string? label, string? symbolName)
@@ -249,5 +264,173 @@ public sealed partial class LiveTradingService
         }
 
         return null;
+    }
+
+    // Piece .14: broker execution events queued for the shared connection states.
+
+    private int executionDrainScheduled;
+
+    /// <summary>The symbol the session's engine keeps its positions under.</summary>
+    private static Symbol GetLogicSymbol(LiveSessionEntry session) => session.EngineSymbol ?? session.Symbol;
+
+    /// <summary>Filled, rejected, expired and cancelled orders are done.</summary>
+    private static bool IsTerminal(ProtoOAOrder order)
+        => order.OrderStatus is ProtoOAOrderStatus.OrderStatusFilled
+            or ProtoOAOrderStatus.OrderStatusRejected
+            or ProtoOAOrderStatus.OrderStatusExpired
+            or ProtoOAOrderStatus.OrderStatusCancelled;
+
+    /// <summary>A closing order's execution belongs to the position's close, which the deal path records.</summary>
+    private static bool IsPositionLifecycleEvent(ProtoOAExecutionEvent executionEvent)
+        => executionEvent.Order?.ClosingOrder == true;
+
+    /// <summary>A position without volume carries only its protection (stop loss and take profit), no holding.</summary>
+    private static bool IsProtectionProtoPosition(ProtoOAPosition? position)
+        => position?.TradeData is not { Volume: > 0 };
+
+    /// <summary>The connection's positions are read again from the broker: the seeded state and the last reconcile are dropped.</summary>
+    private static void ResetPositionSubscription(PositionKey key)
+    {
+        lock (key.stateLock)
+        {
+            key.PositionStateSeeded = false;
+            key.LastReconcileAtUtc = null;
+        }
+    }
+
+    /// <summary>
+    /// Applies the queued position and order events on the thread pool, one drain at a time; an
+    /// event of an earlier recovery epoch than its connection's, or of a stopping connection, is
+    /// dropped.
+    /// </summary>
+    private void kick()
+    {
+        if (Interlocked.Exchange(ref executionDrainScheduled, 1) == 1)
+        {
+            return;
+        }
+
+        _ = Task.Run(() =>
+        {
+            try
+            {
+                DrainExecutionQueues();
+            }
+            finally
+            {
+                Volatile.Write(ref executionDrainScheduled, 0);
+            }
+
+            // An event queued after the last dequeue but before the flag was cleared is drained now.
+            if (!pendingPositions.IsEmpty || !orderUpdateQueue.IsEmpty)
+            {
+                kick();
+            }
+        });
+    }
+
+    private void DrainExecutionQueues()
+    {
+        while (pendingPositions.TryDequeue(out var item))
+        {
+            var (key, position, eventTime, recoveryEpoch, _) = item;
+            var symbolId = position.TradeData?.SymbolId ?? 0;
+            if (key.isStopping || symbolId <= 0)
+            {
+                continue;
+            }
+
+            lock (key.stateLock)
+            {
+                if (recoveryEpoch != key.RecoveryEpoch)
+                {
+                    continue;
+                }
+
+                if (position.PositionStatus == ProtoOAPositionStatus.PositionStatusOpen && position.TradeData!.Volume > 0)
+                {
+                    key.AccountPositionsBySymbol[symbolId] = position;
+                    if (key.QuantityContracts.TryGetValue(symbolId, out var contract))
+                    {
+                        var lots = contract.ConvertTransportToLots(position.TradeData.Volume);
+                        key.AccountNetBySymbol[symbolId] = position.TradeData.TradeSide == ProtoOATradeSide.Sell ? -lots : lots;
+                    }
+                }
+                else
+                {
+                    key.AccountPositionsBySymbol.TryRemove(symbolId, out _);
+                    key.AccountNetBySymbol.TryRemove(symbolId, out _);
+                }
+            }
+
+            lastSeenByTarget[key] = eventTime;
+        }
+
+        while (orderUpdateQueue.TryDequeue(out var item))
+        {
+            var (key, order, _, eventTime, recoveryEpoch) = item;
+            if (key.isStopping || recoveryEpoch != key.RecoveryEpoch)
+            {
+                continue;
+            }
+
+            // The sessions that track the broker order keep its status under its id.
+            foreach (var session in GetActiveSessions().Where(session => IsBoundToSharedBroker(session, key)))
+            {
+                if (session.PendingOrderIdsByBrokerId.ContainsKey(order.OrderId)
+                    || session.TrackedOrders.Values.Any(tracked => tracked.CTraderOrderId == order.OrderId))
+                {
+                    session.TrackedOrderKinds[order.OrderId] = order.OrderStatus.ToString();
+                }
+            }
+
+            lastSeenByTarget[key] = eventTime;
+        }
+    }
+
+    /// <summary>The connection's contract of the symbol follows the session's updated contract.</summary>
+    private void RegisterSymbolQuantityContract(LiveSessionEntry session, long brokerSymbolId, LiveBrokerQuantityContract contract)
+    {
+        if (brokerSymbolId > 0
+            && !string.IsNullOrWhiteSpace(session.SharedBrokerKey)
+            && sharedBrokerStates.TryGetValue(session.SharedBrokerKey, out var shared))
+        {
+            shared.QuantityContracts[brokerSymbolId] = contract;
+        }
+    }
+
+    /// <summary>The algorithm's sizing grid takes the session's current contract (unit, lot, minimum, step and maximum).</summary>
+    private static void RefreshQuantityConstraints(LiveSessionEntry session)
+    {
+        var contract = session.QuantityContract;
+        session.Algorithm?.ConfigurePortfolioSizingGrid(contract.QuantityUnit, contract.UnitsPerLot, contract.MinimumQuantity, contract.QuantityStep, contract.MaximumQuantity);
+    }
+
+    /// <summary>
+    /// The contract's first notice and expiration dates still ahead (UTC today or later), each as
+    /// "FirstNotice:yyyy-MM-dd" or "Expiration:yyyy-MM-dd" in date order; null when none is known.
+    /// </summary>
+    private List<string>? BuildUpcomingFuturesEvents(LiveSessionEntry session, string symbol, DateOnly? expirationDate, MarketContext? market)
+    {
+        var today = DateOnly.FromDateTime(DateTime.UtcNow);
+        var spec = TradingVenueIds.TryNormalize(session.BrokerVenueOptions?.ProviderId ?? session.Request?.BrokerId, out var providerId)
+            ? WELVORO.Core.Futures.FuturesProductCatalog.CreateContractSpec(providerId, symbol, today)
+            : null;
+        var events = new List<(DateOnly Date, string Kind)>();
+        if (spec?.FirstNoticeDate is { } firstNotice && firstNotice >= today)
+        {
+            events.Add((firstNotice, "FirstNotice"));
+        }
+
+        if ((expirationDate ?? spec?.ExpirationDate) is { } expiration && expiration >= today)
+        {
+            events.Add((expiration, "Expiration"));
+        }
+
+        return events.Count == 0
+            ? null
+            : events.OrderBy(item => item.Date)
+                .Select(item => item.Kind + ":" + item.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))
+                .ToList();
     }
 }
