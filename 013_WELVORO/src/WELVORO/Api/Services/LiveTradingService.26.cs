@@ -37,7 +37,7 @@ namespace WELVORO.Api.Services;
                 lots,
                 session.Symbol.ToString(),
                 session.UserParameters.Values,
-                session.OpenPositions.ContainsKey(deal.PositionId)))
+                session.openPositions.ContainsKey(deal.PositionId)))
             {
                 return false;
             }

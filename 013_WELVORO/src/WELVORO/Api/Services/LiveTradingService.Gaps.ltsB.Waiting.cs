@@ -166,4 +166,69 @@ public sealed partial class LiveTradingService
         public DateTime Merge(string key, DateTime previousUtc)
             => ObservedAtUtc - previousUtc >= Interval ? ObservedAtUtc : previousUtc;
     }
+
+    // Piece .26's members that read piece .47 (ProcessMinuteBar).
+
+    /// <summary>
+    /// Restarts the feed's recovery: it waits for the feed's restart signal, then drains the spot
+    /// buffer; a fault found there aborts the session's market data.
+    /// </summary>
+    private async Task RecoverPriceFeedAsync(LiveSessionEntry session, CancellationToken cancellationToken)
+    {
+        lock (session.MarketDataRecoveryGate)
+        {
+            session.MarketDataRecoveryInProgress = true;
+        }
+
+        try
+        {
+            await session.MarketDataRecoveryRestartSignal.Task.WaitAsync(cancellationToken).ConfigureAwait(false);
+            DrainRecoverySpotBuffer(session);
+        }
+        catch (MarketDataFaultException exception)
+        {
+            AbortMarketDataSession(session, exception.Fault);
+        }
+        finally
+        {
+            lock (session.MarketDataRecoveryGate)
+            {
+                session.MarketDataRecoveryInProgress = false;
+            }
+        }
+    }
+
+    /// <summary>
+    /// A multi-instrument session's primary bar: the added instruments' bars of that minute or
+    /// earlier that wait for it are handed to their instruments first, then the bar runs.
+    /// </summary>
+    private void ProcessMultiInstrumentBar(LiveSessionEntry session, Bar bar)
+    {
+        List<PendingBarItem> ready;
+        lock (session.PendingCompletedMultiInstrumentMinuteBars)
+        {
+            ready = session.PendingCompletedMultiInstrumentMinuteBars
+                .Where(item => !item.IsPrimary && item.Bar.Timestamp <= bar.Timestamp)
+                .OrderBy(item => item.Bar.Timestamp)
+                .ToList();
+            session.PendingCompletedMultiInstrumentMinuteBars.RemoveAll(item => ready.Contains(item));
+        }
+
+        foreach (var item in ready)
+        {
+            var instrument = session.AdditionalInstruments.FirstOrDefault(candidate => candidate.SymbolId == item.SourceSymbolId || candidate.BrokerSymbolId == item.SourceSymbolId);
+            if (instrument is null)
+            {
+                continue;
+            }
+
+            lock (instrument.BarLock)
+            {
+                instrument.PendingMinuteBar = item.Bar;
+                instrument.LastProcessedMinuteBarTimestamp = item.Bar.Timestamp;
+            }
+        }
+
+        ProcessMinuteBar(session, bar, true);
+    }
 }

@@ -433,4 +433,140 @@ public sealed partial class LiveTradingService
                 .Select(item => item.Kind + ":" + item.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))
                 .ToList();
     }
+
+    // Piece .26: authoritative deals, market-data faults and their recovery, and chart bars.
+
+    /// <summary>A market-data fault raised where the feed's recovery cannot go on.</summary>
+    private sealed class MarketDataFaultException(LiveBrokerMarketDataFault fault, bool recoverable) : Exception(fault.Description)
+    {
+        public LiveBrokerMarketDataFault Fault { get; } = fault;
+        public bool Recoverable { get; } = recoverable;
+    }
+
+    private sealed partial class LiveSessionEntry
+    {
+        /// <summary>Market closures between two observed opens that the session's calendar now knows, by their bounds, with the time they were recorded.</summary>
+        public ConcurrentDictionary<(DateTime PreviousUtc, DateTime NextUtc), DateTime> ClassifiedMarketGaps { get; } = new();
+        /// <summary>Gaps still waiting for recovered bars, by their bounds.</summary>
+        public ConcurrentDictionary<(DateTime PreviousUtc, DateTime NextUtc), DateTime> UnrecoveredMarketGaps { get; } = new();
+    }
+
+    /// <summary>How long a closure that the session observed keeps the calendar from expecting bars inside it.</summary>
+    private static readonly TimeSpan ObservedClosureValidity = TimeSpan.FromDays(7);
+
+    /// <summary>The quantity contract of the broker symbol: the session's own for its symbol, else its connection's.</summary>
+    private LiveBrokerQuantityContract GetLiveSymbolCatalog(LiveSessionEntry session, long symbolId)
+    {
+        if (symbolId != session.BrokerSymbolId
+            && !string.IsNullOrWhiteSpace(session.SharedBrokerKey)
+            && sharedBrokerStates.TryGetValue(session.SharedBrokerKey, out var shared)
+            && shared.QuantityContracts.TryGetValue(symbolId, out var contract))
+        {
+            return contract;
+        }
+
+        return session.QuantityContract;
+    }
+
+    /// <summary>
+    /// A legacy close by symbol: a closing deal of the session's symbol, of positive lots, for a
+    /// position the session does not hold open, whose order or position tag is the symbol or one
+    /// of the strategy's parameter values.
+    /// </summary>
+    private static bool IsLegacySymbolicCloseExecution(
+        ProtoOAExecutionEvent execution,
+        long brokerSymbolId,
+        decimal lots,
+        string symbol,
+        IEnumerable<string> parameterValues,
+        bool positionHeldOpen)
+    {
+        var deal = execution.Deal;
+        if (deal?.ClosePositionDetail is null || deal.SymbolId != brokerSymbolId || lots <= 0m || positionHeldOpen)
+        {
+            return false;
+        }
+
+        var values = parameterValues.Where(value => !string.IsNullOrWhiteSpace(value)).Select(value => value.Trim()).ToList();
+        string?[] tags = [execution.Order?.TradeData?.Comment, execution.Order?.TradeData?.Label, execution.Position?.TradeData?.Comment, execution.Position?.TradeData?.Label];
+        return tags.Any(tag => !string.IsNullOrWhiteSpace(tag)
+            && (string.Equals(tag.Trim(), symbol, StringComparison.OrdinalIgnoreCase)
+                || values.Contains(tag.Trim(), StringComparer.OrdinalIgnoreCase)));
+    }
+
+    /// <summary>Ends the session's run: stopping, cancelled, completed now and stopped (a failed session keeps its status); with persist the run's status is written to the audit store.</summary>
+    private void FinishLiveStop(LiveSessionEntry session, bool persist)
+    {
+        session.IsStopping = true;
+        session.Cts.Cancel();
+        if (session.Status is not (LiveSessionStatus.Failed or LiveSessionStatus.Error))
+        {
+            session.Status = LiveSessionStatus.Stopped;
+        }
+
+        session.CompletedAt ??= DateTime.UtcNow;
+        if (persist && !string.IsNullOrWhiteSpace(session.StrategyRunId))
+        {
+            TradeAuditStore.UpdateStrategyRunStatus(session.StrategyRunId, session.Status.ToString(), null, session.CompletedAt, session.Error);
+        }
+    }
+
+    /// <summary>Stops the session and releases its broker client.</summary>
+    private Task StopLiveAsync(LiveSessionEntry session, CancellationToken cancellationToken)
+    {
+        StopSession(session);
+        return Task.CompletedTask;
+    }
+
+    private static DateTime MinuteStart(DateTime time) => AlignToBarStart(ToUtc(time));
+
+    /// <summary>The time of the broker's current minute-bar phase: now.</summary>
+    private static DateTime ResolveExpectedMinuteBarSource(LiveSessionEntry session) => DateTime.UtcNow;
+
+    /// <summary>A local, running session may record gap evidence.</summary>
+    private static bool CanPersistGapHealth(LiveSessionEntry session) => !session.IsRemote && !session.IsStopping;
+
+    /// <summary>The calendar takes the observed closure as verified, and the session records it.</summary>
+    private static void UpsertClassifiedGapHealth(
+        LiveSessionEntry session,
+        Symbol symbol,
+        WeeklyTradingScheduleChartSessionCalendar calendar,
+        DateTime previousUtc,
+        DateTime nextUtc)
+    {
+        calendar.RegisterProviderVerifiedClosure(previousUtc, nextUtc, DateTime.UtcNow + ObservedClosureValidity);
+        session.ClassifiedMarketGaps[(previousUtc, nextUtc)] = DateTime.UtcNow;
+    }
+
+    /// <summary>A classified closure is no longer a gap waiting for recovered bars.</summary>
+    private static void ClearRecoveredGapHealth(LiveSessionEntry session, Symbol symbol, DateTime previousUtc, DateTime nextUtc)
+        => session.UnrecoveredMarketGaps.TryRemove((previousUtc, nextUtc), out _);
+
+    /// <summary>A bar that the manual chart-history bridge already carries (at or before its end) is a recovery bar.</summary>
+    private static bool IsGraphRecoveryBar(LiveSessionEntry owner, Bar bar)
+        => owner.ManualChartHistoryBridgeThroughUtc is { } bridgeThroughUtc && bar.Timestamp <= bridgeThroughUtc;
+
+    /// <summary>The chart-only path: the chart takes the bar, which becomes the last processed minute.</summary>
+    private static void ProcessGraphMinuteBar(LiveSessionEntry session, Bar bar)
+    {
+        lock (session.ChartSession.BarLock)
+        {
+            session.ChartSession.MergeRecentBar(bar, Math.Max(1, session.MaxChartBars));
+            session.ChartSession.LastPrice = bar.Close;
+        }
+
+        session.LastProcessedMinuteBarPayload = bar;
+    }
+
+    private static DateTime? GetLastProcessedMinuteTimestamp(LiveSessionEntry session)
+        => session.LastProcessedMinuteBarPayload?.Timestamp;
+
+    /// <summary>The same minute with the same prices and volume.</summary>
+    private static bool MatchesProcessedPayload(Bar processed, Bar bar)
+        => processed.Timestamp == bar.Timestamp
+            && processed.Open == bar.Open
+            && processed.High == bar.High
+            && processed.Low == bar.Low
+            && processed.Close == bar.Close
+            && processed.Volume == bar.Volume;
 }
