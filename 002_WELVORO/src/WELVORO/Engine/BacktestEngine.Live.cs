@@ -32,6 +32,10 @@ public sealed partial class BacktestEngine
         _liveStatistics = new ReplayStatistics();
     }
 
+    /// <summary>The end of the last live bar processed for symbol; null before the first one.</summary>
+    public DateTime? GetLastProcessedLiveBarEnd(Symbol symbol)
+        => _liveLastBarEnd is not null && _liveLastBarEnd.TryGetValue(symbol, out var end) ? end : null;
+
     /// <summary>One bar through the bar step; with immediateFill, orders the bar raised fill at its close.</summary>
     public void ProcessLiveBar(Bar bar, bool immediateFill = true)
     {

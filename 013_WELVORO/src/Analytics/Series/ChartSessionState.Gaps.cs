@@ -53,6 +53,9 @@ internal sealed partial class ChartSessionState
     /// <summary>The close of the last live bar the session took; null until one arrives.</summary>
     public decimal? LastPrice { get; set; }
 
+    /// <summary>The timestamp of the last minute bar the session's engine or consolidator took.</summary>
+    public DateTime LastProcessedMinuteBarTimestamp { get; set; }
+
     /// <summary>The stored bars without the pending live bar, in timestamp order.</summary>
     private List<BarDto> GetStoredChartBars()
     {

@@ -19,4 +19,7 @@ internal sealed class TimeBarConsolidator(Timeframe targetTimeframe)
 
     /// <summary>Merges a minute bar into the working bar, starting a new period when it opens one.</summary>
     public void AddMinuteBar(Bar bar) => consolidator.Update(bar);
+
+    /// <summary>Closes the working bar once the minute ending at barEndUtc completes its period.</summary>
+    public void OnMinuteBarReceived(DateTime barEndUtc) => consolidator.FlushIfCompleted(barEndUtc);
 }

@@ -211,13 +211,13 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             return;
         }
 
-        var isReducing = order.Intent is OrderIntent.Close or OrderIntent.Reduce;
+        var isReducing = order.Intent is OrderIntent.Exit or OrderIntent.ReduceOnly;
         var captureSource = isReducing ? Localization.Messages.dsm() : Localization.Messages.dsM();
         var occurredAtUtc = DateTime.UtcNow;
         // A long fill goes into the buy price slot and a short fill into the sell slot. The other
         // slot stays null.
-        var fillPrice = order.Direction == OrderDirection.Long ? order.FillPrice : null;
-        var sellPrice = order.Direction == OrderDirection.Short ? order.FillPrice : null;
+        var fillPrice = order.Direction == OrderDirection.Buy ? order.FillPrice : null;
+        var sellPrice = order.Direction == OrderDirection.Sell ? order.FillPrice : null;
         RecordLedgerEvent(
             session,
             session.StrategyRunId,
@@ -249,7 +249,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
     private void RecordEntryProtection(LiveSessionEntry session, Order order, string side, long tradeId)
     {
         // Only opening orders that carry entry protection are recorded here.
-        if (string.IsNullOrWhiteSpace(session.StrategyRunId) || order.Intent != OrderIntent.Open || order.EntryProtection is null)
+        if (string.IsNullOrWhiteSpace(session.StrategyRunId) || order.Intent != OrderIntent.Entry || order.EntryProtection is null)
         {
             return;
         }
@@ -259,7 +259,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         var metadata = new Dictionary<string, object>
         {
             ["ProtectionMode"] = protection.Mode.ToString(),
-            ["DirectProtection"] = protection.Mode != EntryProtectionMode.Deferred
+            ["DirectProtection"] = protection.Mode != EntryProtectionMode.FillRelativeDistances
         };
         RecordLedgerEvent(
             session,

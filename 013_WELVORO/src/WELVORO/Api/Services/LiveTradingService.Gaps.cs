@@ -166,8 +166,8 @@ public sealed partial class LiveTradingService
         public ConcurrentDictionary<long, LivePositionDto> uin { get; } = new();
         public ConcurrentDictionary<long, LivePositionDto> uio { get; } = new();
         public int OpenPositions { get; set; }
-        public ConcurrentDictionary<long, LivePositionDto> openPositions { get; } = new();
-        public ConcurrentDictionary<long, LivePositionDto> LastPositionsById { get; } = new();
+        public PositionDictionary<LivePositionDto> openPositions { get; } = new();
+        public PositionDictionary<LivePositionDto> LastPositionsById { get; } = new();
         public ConcurrentDictionary<long, LivePositionDto> PositionsById { get; } = new();
         public ConcurrentDictionary<long, LivePositionDto> SharedPositions { get; } = new();
         public ConcurrentDictionary<long, LivePositionDto> LiveTargetPositions { get; } = new();

@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using WELVORO.Api.Models;
 using WELVORO.Core.Configuration;
@@ -240,4 +242,91 @@ public sealed partial class LiveTradingService
             }
         });
     }
+
+    // ---- spot fan-out, position prices and the ledger (piece .47) ----
+
+    private static bool IsSessionRunning(LiveSessionEntry session) => session.Status == LiveSessionStatus.Running;
+
+    private static DateTime ToUtcDateTime(long unixMilliseconds) => DateTimeOffset.FromUnixTimeMilliseconds(unixMilliseconds).UtcDateTime;
+
+    /// <summary>Counts a call on counter; true on every interval-th call, so an interval of one or less samples every call.</summary>
+    private static bool ShouldSample(ref long counter, int interval)
+        => Interlocked.Increment(ref counter) % Math.Max(1, interval) == 0;
+
+    /// <summary>One shared quote is printed by each of n sessions every n-th time, so the prints per quote stay about one.</summary>
+    private static int GetSampleInterval(int sessionCount) => Math.Max(1, sessionCount);
+
+    /// <summary>Puts the repriced positions into the session's live position rows that its status reads.</summary>
+    private static void ProcessTradePrints(LiveSessionEntry session, IReadOnlyList<LivePositionDto> positions)
+    {
+        foreach (LivePositionDto position in positions)
+            session.LivePositions[position.PositionId] = position;
+    }
+
+    /// <summary>The name of a broker symbol: the session's own symbol for its id, else the broker's name for the id.</summary>
+    private static string? SymbolIdToName(LiveSessionEntry session, long symbolId)
+    {
+        if (symbolId == session.BrokerSymbolId)
+            return session.Symbol.ToString();
+        return session.BrokerSymbolNames.TryGetValue(symbolId, out string? name) ? name : null;
+    }
+
+    /// <summary>A position closes against the other side: a buy at the bid, a sell at the ask.</summary>
+    private static decimal ResolveCurrentPriceForSide(string side, decimal bid, decimal ask)
+        => string.Equals(side, "SELL", StringComparison.OrdinalIgnoreCase) ? ask : bid;
+
+    /// <summary>The broker's unrealized P&amp;L of the position, when the broker's figure is to be used and it has one.</summary>
+    private decimal? GetBrokerUnrealizedPnl(LiveSessionEntry session, long positionId, bool useBrokerFigure)
+        => useBrokerFigure
+           && !string.IsNullOrWhiteSpace(session.SharedBrokerKey)
+           && sharedBrokerStates.TryGetValue(session.SharedBrokerKey, out PositionKey? state)
+            ? GetCachedUnrealizedPnl(state, positionId)
+            : null;
+
+    /// <summary>
+    /// (close - entry) x native quantity x contract multiplier, negated for a sell, in the
+    /// symbol's quote currency; null without an entry price.
+    /// </summary>
+    private decimal? CalculateUnrealizedPnl(LiveSessionEntry session, long symbolId, string side, decimal? entryPrice, decimal closePrice, decimal quantityLots)
+    {
+        if (entryPrice is not decimal entry)
+            return null;
+        LiveBrokerQuantityContract contract = GetQuantityContract(session);
+        decimal sign = string.Equals(side, "SELL", StringComparison.OrdinalIgnoreCase) ? -1m : 1m;
+        return (closePrice - entry) * contract.ConvertLotsToNative(quantityLots) * contract.ContractMultiplier * sign;
+    }
+
+    /// <summary>The broker instrument of the session's symbol: its broker symbol id.</summary>
+    private static string? GetBrokerInstrumentId(LiveSessionEntry session)
+        => session.BrokerSymbolId > 0 ? session.BrokerSymbolId.ToString(CultureInfo.InvariantCulture) : null;
+
+    /// <summary>The broker account the session trades in.</summary>
+    private string? GetExecutionAccountId(LiveSessionEntry session) => BuildAccountKey(session)?.AccountId;
+
+    /// <summary>The label of the session's execution account: its account code, else its account id.</summary>
+    private string? GetExecutionAccountLabel(LiveSessionEntry session)
+    {
+        var account = BuildAccountKey(session);
+        return account is null ? null : string.IsNullOrWhiteSpace(account.Value.AccountCode) ? account.Value.AccountId : account.Value.AccountCode;
+    }
+
+    /// <summary>A named figure of the session's shared broker account (its conversion rates by label).</summary>
+    private decimal? GetBrokerFigure(LiveSessionEntry session, string figureName)
+        => !string.IsNullOrWhiteSpace(session.SharedBrokerKey)
+           && sharedBrokerStates.TryGetValue(session.SharedBrokerKey, out PositionKey? state)
+           && state.AccountConversionRates.TryGetValue(figureName, out decimal value)
+            ? value
+            : null;
+
+    private static string SerializeMetadata(IReadOnlyDictionary<string, object> metadata) => JsonSerializer.Serialize(metadata);
+
+    /// <summary>Writes one event of the session's run to the trade audit store, in the store's field order.</summary>
+    private void RecordLedgerEvent(
+        LiveSessionEntry session, string strategyRunId, string sessionId, string? portfolioId, string eventType, DateTime eventTimeUtc,
+        string? instrument, string? direction, long welvoroTradeId, long? welvoroOrderId, long? cTraderOrderId, long? cTraderPositionId,
+        string? cTraderTradeId, string? brokerLabel, decimal? quantityLots, long? volumeUnits, decimal? entryPrice, decimal? exitPrice,
+        decimal? stopLoss, decimal? targetPrice, decimal? pnlAmount, string? pnlCurrency, string? brokerError, string? metadataJson, string? eventId)
+        => TradeAuditStore.LogTradeEvent(strategyRunId, sessionId, portfolioId!, eventType, eventTimeUtc, instrument, direction, welvoroTradeId,
+            welvoroOrderId, cTraderOrderId, cTraderPositionId, cTraderTradeId, brokerLabel, quantityLots, volumeUnits, entryPrice, exitPrice,
+            stopLoss, targetPrice, pnlAmount, pnlCurrency, brokerError, metadataJson, eventId);
 }
