@@ -585,6 +585,11 @@ public sealed partial class LiveTradingService
     /// <summary>A pending order that a position lookup resolves (piece .46); no built piece reads into it.</summary>
     private sealed class PendingOrderEntry
     {
+        /// <summary>The broker position the order opened or works on; null until the broker names it.</summary>
+        public long? BrokerPositionId { get; set; }
+
+        /// <summary>Completed with the execution event that settles the order.</summary>
+        public TaskCompletionSource<ProtoOAExecutionEvent> Completion { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
     }
 
     /// <summary>A position as it stood when snapshotted (piece .90); no built piece reads into it.</summary>

@@ -329,4 +329,173 @@ public sealed partial class LiveTradingService
         => TradeAuditStore.LogTradeEvent(strategyRunId, sessionId, portfolioId!, eventType, eventTimeUtc, instrument, direction, welvoroTradeId,
             welvoroOrderId, cTraderOrderId, cTraderPositionId, cTraderTradeId, brokerLabel, quantityLots, volumeUnits, entryPrice, exitPrice,
             stopLoss, targetPrice, pnlAmount, pnlCurrency, brokerError, metadataJson, eventId);
+
+    // ---- order errors, live input status and pending orders (piece .46) ----
+
+    /// <summary>The Interactive Brokers order error that names a TWS-rejected order mutation (InteractiveBrokersTwsClient's error 103).</summary>
+    private static class IbBrokerClient
+    {
+        public const string InteractiveBrokersOrderErrorCode = "IBKR103";
+    }
+
+    private sealed partial class LiveSessionEntry
+    {
+        /// <summary>Guards IsLive and IsRecovering of the session's live-input sync task.</summary>
+        public readonly object DispatchLock = new();
+    }
+
+    /// <summary>The broker account snapshot no longer stands once the broker refused an order; it is read again.</summary>
+    private static void InvalidateCoordinationSnapshot(LiveSessionEntry session)
+    {
+        session.LastBrokerAccountSnapshotAtUtc = null;
+        session.LastBrokerAccountSignedQuantityLots = null;
+    }
+
+    /// <summary>The broker-backed allocation is refreshed from a broker reconcile.</summary>
+    private void RefreshBrokerBackedAllocation(LiveSessionEntry session, int delayMilliseconds, bool force)
+        => RequestReconcile(session, delayMilliseconds, force);
+
+    /// <summary>An order error changes broker state when it names an order or a position.</summary>
+    private static bool IsStateAffectingError(ProtoOAOrderErrorEvent error) => error.OrderId > 0 || error.PositionId > 0;
+
+    private static string DescribeForLog(ProtoOAOrderErrorEvent error)
+        => $"{error.ErrorCode}: {error.Description} (order {error.OrderId}, position {error.PositionId})";
+
+    private static string FormatOrderError(string? code, string? description)
+        => string.IsNullOrWhiteSpace(description) ? code ?? string.Empty : string.IsNullOrWhiteSpace(code) ? description : $"{code}: {description}";
+
+    /// <summary>Shows an error on the session's live status.</summary>
+    private static void ReportSessionError(LiveSessionEntry session, string message) => session.LastBrokerError = message;
+
+    /// <summary>The latest time the broker was heard from: an execution, a fill or an accepted spot.</summary>
+    private static DateTime? GetLastBrokerEventAtUtc(LiveSessionEntry session)
+        => new[] { session.LastBrokerExecutionEventAtUtc, session.LastBrokerFillEventAtUtc, session.LastAcceptedSpotTimestampUtc }.Max();
+
+    private static string BuildLiveInputDetails(LiveSessionEntry session, string status, bool isStale)
+        => isStale
+            ? $"{status}: live input for {session.Symbol} is stale."
+            : $"{status}: market data for {session.Symbol} continues on a separate connection.";
+
+    /// <summary>An error status is a fault; stale and degraded input are not.</summary>
+    private static bool IsFaultStatus(string? status) => string.Equals(status, "Error", StringComparison.Ordinal);
+
+    private void RecordLiveInputDetails(LiveSessionEntry session, string details)
+        => Logger.LogInformation("Live input of session {SessionId}: {Details}", session.Id, details);
+
+    /// <summary>The session's live-input sync: reconciles with the broker, again while another fault came in meanwhile.</summary>
+    private sealed class SessionDispatchState
+    {
+        public LiveTradingService Owner = null!;
+        public LiveSessionEntry Session = null!;
+
+        public Task RunAsync()
+        {
+            while (true)
+            {
+                Owner.RequestReconcile(Session);
+                lock (Session.DispatchLock)
+                {
+                    if (!Session.IsRecovering)
+                    {
+                        Session.IsLive = false;
+                        return Task.CompletedTask;
+                    }
+                    Session.IsRecovering = false;
+                }
+            }
+        }
+    }
+
+    /// <summary>A position id that an order error names, matched against tracked and pending orders.</summary>
+    private sealed class PositionLookup
+    {
+        public long PositionId;
+
+        public bool MatchesTrackedOrder(TrackedOrder order) => order.CTraderPositionId == PositionId;
+
+        public bool MatchesPendingOrder(PendingOrderEntry pending) => pending.BrokerPositionId == PositionId;
+    }
+
+    /// <summary>The broker position of an execution event, matched against pending orders.</summary>
+    private sealed class ExecutionLookup
+    {
+        public long? PositionId;
+
+        public bool MatchesPendingOrder(PendingOrderEntry pending) => pending.BrokerPositionId == PositionId;
+    }
+
+    /// <summary>Pending orders keyed by local order id whose broker position is PositionId.</summary>
+    private sealed class PositionIdFilter
+    {
+        public long PositionId;
+
+        public bool Matches(KeyValuePair<long, PendingOrderEntry> entry) => entry.Value.BrokerPositionId == PositionId;
+    }
+
+    /// <summary>A session on a shared broker connection owns only what it can name; a session with its own connection owns all.</summary>
+    private string GetOwnershipScope(LiveSessionEntry session) => UsesSharedBrokerState(session) ? "shared" : "session";
+
+    private static bool RequiresStrictOwnership(string scope) => string.Equals(scope, "shared", StringComparison.Ordinal);
+
+    /// <summary>The position id a broker error text names ("position 123", "positionId=123"); false when it names none.</summary>
+    private static bool TryParsePositionId(string? description, out long positionId)
+    {
+        positionId = 0L;
+        if (string.IsNullOrWhiteSpace(description))
+            return false;
+        var match = System.Text.RegularExpressions.Regex.Match(description, @"position\s*(?:id)?\s*[:=#]?\s*(\d+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        return match.Success && long.TryParse(match.Groups[1].Value, NumberStyles.None, CultureInfo.InvariantCulture, out positionId) && positionId > 0;
+    }
+
+    /// <summary>An event of an order that rests at the broker (any type but market).</summary>
+    private static bool IsPendingOrderEvent(ProtoOAExecutionEvent executionEvent)
+        => executionEvent.Order is { } order && order.OrderType != ProtoOAOrderType.Market;
+
+    /// <summary>The broker position of an execution event: the event's position, else its order's.</summary>
+    private static long? GetEventPositionId(ProtoOAExecutionEvent executionEvent)
+    {
+        if (executionEvent.Position is { PositionId: > 0 } position)
+            return position.PositionId;
+        if (executionEvent.Order is { PositionId: > 0 } order)
+            return order.PositionId;
+        return null;
+    }
+
+    /// <summary>The local order that the event's broker order was placed for.</summary>
+    private static long? ResolvePendingOrderKey(LiveSessionEntry session, ProtoOAExecutionEvent executionEvent)
+        => executionEvent.Order is { OrderId: > 0 } order && session.PendingOrderIdsByBrokerId.TryGetValue(order.OrderId, out long localOrderId)
+            ? localOrderId
+            : null;
+
+    /// <summary>Hands the settling execution to whoever waits on the pending order.</summary>
+    private static void CompletePendingOrder(LiveSessionEntry session, PendingOrderEntry pending, ProtoOAExecutionEvent executionEvent)
+    {
+        if (executionEvent.Order is { OrderId: > 0 } order)
+            session.PendingOrderIdsByBrokerId.TryRemove(order.OrderId, out _);
+        pending.Completion.TrySetResult(executionEvent);
+    }
+
+    private static string DescribeExecutionEvent(ProtoOAExecutionEvent executionEvent)
+        => $"{executionEvent.ExecutionType} order {executionEvent.Order?.OrderId} position {executionEvent.Position?.PositionId} deal {executionEvent.Deal?.DealId}";
+
+    private static PositionDictionary<LivePositionDto> GetPositionBook(LiveSessionEntry session) => session.LivePositions;
+
+    /// <summary>Sessions on a shared broker connection take the broker's own P&amp;L figures.</summary>
+    private bool UsesBrokerReportedPnl(LiveSessionEntry session) => UsesSharedBrokerState(session);
+
+    private static decimal SelectMarkPrice(string side, decimal bid, decimal ask) => ResolveCurrentPriceForSide(side, bid, ask);
+
+    private decimal? TryGetBrokerUnrealizedPnl(LiveSessionEntry session, long positionId, bool useBrokerFigure)
+        => GetBrokerUnrealizedPnl(session, positionId, useBrokerFigure);
+
+    private decimal? ComputeUnrealizedPnl(LiveSessionEntry session, string side, decimal? entryPrice, decimal markPrice, decimal quantityLots)
+        => CalculateUnrealizedPnl(session, session.BrokerSymbolId, side, entryPrice, markPrice, quantityLots);
+
+    /// <summary>The owner shown on the session's positions: its strategy key, else its id.</summary>
+    private static string GetPositionOwnerLabel(LiveSessionEntry session) => session.StrategyKey ?? session.Id;
+
+    private string? GetPositionAccountId(LiveSessionEntry session) => GetExecutionAccountId(session);
+
+    /// <summary>The venue of the session's positions: its broker's provider id.</summary>
+    private static string? GetPositionVenue(LiveSessionEntry session) => session.BrokerVenueOptions?.ProviderId ?? session.ProviderId;
 }
