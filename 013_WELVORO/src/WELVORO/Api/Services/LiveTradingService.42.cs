@@ -121,7 +121,7 @@ namespace WELVORO.Api.Services
             var gate = session.ChartSession.BarLock;
             lock (gate)
             {
-                snapshotTimes.Add(session.ChartSession.PendingMinuteBar?.Timestamp);
+                snapshotTimes.Add(session.ChartSession.PendingMinuteBar?.OpenTime);
             }
 
             foreach (var instrument in session.AdditionalInstruments)
@@ -133,7 +133,7 @@ namespace WELVORO.Api.Services
                 }
             }
 
-            foreach (var pending in global::Backtesting.ContractSorter.SortContractsByDate(session.PendingCompletedMultiInstrumentMinuteBars, snapshotTimes))
+            foreach (var pending in ReleasePendingMinuteBars(session.PendingCompletedMultiInstrumentMinuteBars, snapshotTimes))
             {
                 if (pending.IsPrimary)
                 {

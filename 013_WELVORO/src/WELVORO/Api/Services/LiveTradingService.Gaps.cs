@@ -44,7 +44,7 @@ public sealed partial class LiveTradingService
         public ProtoOASymbol? BrokerSymbolDetails { get; set; }
         public LiveBrokerQuantityContract QuantityContract { get; set; } = null!;
         public LiveBrokerPriceContract? PriceContract { get; set; }
-        public object? InstrumentDefinition { get; set; }
+        public BacktestInstrumentRequest? InstrumentDefinition { get; set; }
         public object? ContinuousFutures { get; set; }
         public BacktestEngine? Engine { get; set; }
         public AlgorithmBase? Algorithm { get; set; }

@@ -498,4 +498,43 @@ public sealed partial class LiveTradingService
 
     /// <summary>The venue of the session's positions: its broker's provider id.</summary>
     private static string? GetPositionVenue(LiveSessionEntry session) => session.BrokerVenueOptions?.ProviderId ?? session.ProviderId;
+
+    // ---- spot and minute-bar routing across a session's instruments (piece .42) ----
+
+    /// <summary>The session and the execution views it owns, itself first.</summary>
+    private IEnumerable<LiveSessionEntry> bO(LiveSessionEntry owner)
+        => new[] { owner }.Concat(sessions.Values.Where(session => !ReferenceEquals(session, owner) && ReferenceEquals(session.ExecutionOwner, owner)));
+
+    /// <summary>The source symbol of the session's own bars.</summary>
+    private long bK(LiveSessionEntry session) => session.SymbolId;
+
+    /// <summary>The source symbol of an additional instrument's bars.</summary>
+    private static long A(AdditionalInstrument instrument) => instrument.SymbolId;
+
+    /// <summary>An additional instrument's bar runs on its execution view's engine, which must stand.</summary>
+    private void ai(LiveSessionEntry executionView)
+    {
+        if (executionView.Engine is null)
+            throw new InvalidOperationException($"Execution view {executionView.Id} has no engine for its instrument bars.");
+    }
+
+    /// <summary>
+    /// The completed minute bars that every instrument has moved past: none while an instrument
+    /// has no pending bar; else those at or before the oldest pending bar, oldest first, the
+    /// primary's before an instrument's of the same minute, which leave the queue.
+    /// </summary>
+    private static List<PendingBarItem> ReleasePendingMinuteBars(List<PendingBarItem> pending, IReadOnlyList<DateTime?> pendingBarTimes)
+    {
+        if (pending.Count == 0 || pendingBarTimes.Count == 0 || pendingBarTimes.Any(time => !time.HasValue))
+            return new List<PendingBarItem>();
+        DateTime cutoff = pendingBarTimes.Min(time => time!.Value);
+        List<PendingBarItem> released = pending
+            .Where(item => item.Bar.Timestamp <= cutoff)
+            .OrderBy(item => item.Bar.Timestamp)
+            .ThenByDescending(item => item.IsPrimary)
+            .ThenBy(item => item.SourceSymbolId)
+            .ToList();
+        pending.RemoveAll(item => item.Bar.Timestamp <= cutoff);
+        return released;
+    }
 }
