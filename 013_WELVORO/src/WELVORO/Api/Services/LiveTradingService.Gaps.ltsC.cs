@@ -10,8 +10,9 @@ using WELVORO.Data.Loading;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The members that pieces .35, .37, .38, .40-.43, .45-.47, .50 and .52 call and that no file
-/// declares, written from those calls.
+/// The members that pieces .35, .42, .46, .47, .50 and .52 call and that no file declares,
+/// written from those calls; those that call a member of these pieces stand in
+/// LiveTradingService.Gaps.ltsC.Waiting.cs.
 /// </summary>
 public sealed partial class LiveTradingService
 {
@@ -285,13 +286,16 @@ public sealed partial class LiveTradingService
 
     /// <summary>
     /// (close - entry) x native quantity x contract multiplier, negated for a sell, in the
-    /// symbol's quote currency; null without an entry price.
+    /// symbol's quote currency, with the symbol's own quantity contract where the session holds
+    /// one; null without an entry price.
     /// </summary>
     private decimal? CalculateUnrealizedPnl(LiveSessionEntry session, long symbolId, string side, decimal? entryPrice, decimal closePrice, decimal quantityLots)
     {
         if (entryPrice is not decimal entry)
             return null;
-        LiveBrokerQuantityContract contract = GetQuantityContract(session);
+        LiveBrokerQuantityContract contract = session.SymbolQuantityContracts.TryGetValue(symbolId, out LiveBrokerQuantityContract? symbolContract)
+            ? symbolContract
+            : GetQuantityContract(session);
         decimal sign = string.Equals(side, "SELL", StringComparison.OrdinalIgnoreCase) ? -1m : 1m;
         return (closePrice - entry) * contract.ConvertLotsToNative(quantityLots) * contract.ContractMultiplier * sign;
     }
