@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using WELVORO.Api.Models;
 using WELVORO.Core.Configuration;
@@ -8,8 +10,9 @@ using WELVORO.Data.Loading;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The members that pieces .35, .37, .38, .40-.43, .45-.47, .50 and .52 call and that no file
-/// declares, written from those calls.
+/// The members that pieces .35, .42, .46, .47, .50 and .52 call and that no file declares,
+/// written from those calls; those that call a member of these pieces stand in
+/// LiveTradingService.Gaps.ltsC.Waiting.cs.
 /// </summary>
 public sealed partial class LiveTradingService
 {
@@ -239,5 +242,303 @@ public sealed partial class LiveTradingService
                 Logger.LogWarning(ex, "Broker reconcile failed for shared connection {BrokerKey}", state.Key);
             }
         });
+    }
+
+    // ---- spot fan-out, position prices and the ledger (piece .47) ----
+
+    private static bool IsSessionRunning(LiveSessionEntry session) => session.Status == LiveSessionStatus.Running;
+
+    private static DateTime ToUtcDateTime(long unixMilliseconds) => DateTimeOffset.FromUnixTimeMilliseconds(unixMilliseconds).UtcDateTime;
+
+    /// <summary>Counts a call on counter; true on every interval-th call, so an interval of one or less samples every call.</summary>
+    private static bool ShouldSample(ref long counter, int interval)
+        => Interlocked.Increment(ref counter) % Math.Max(1, interval) == 0;
+
+    /// <summary>One shared quote is printed by each of n sessions every n-th time, so the prints per quote stay about one.</summary>
+    private static int GetSampleInterval(int sessionCount) => Math.Max(1, sessionCount);
+
+    /// <summary>Puts the repriced positions into the session's live position rows that its status reads.</summary>
+    private static void ProcessTradePrints(LiveSessionEntry session, IReadOnlyList<LivePositionDto> positions)
+    {
+        foreach (LivePositionDto position in positions)
+            session.LivePositions[position.PositionId] = position;
+    }
+
+    /// <summary>The name of a broker symbol: the session's own symbol for its id, else the broker's name for the id.</summary>
+    private static string? SymbolIdToName(LiveSessionEntry session, long symbolId)
+    {
+        if (symbolId == session.BrokerSymbolId)
+            return session.Symbol.ToString();
+        return session.BrokerSymbolNames.TryGetValue(symbolId, out string? name) ? name : null;
+    }
+
+    /// <summary>A position closes against the other side: a buy at the bid, a sell at the ask.</summary>
+    private static decimal ResolveCurrentPriceForSide(string side, decimal bid, decimal ask)
+        => string.Equals(side, "SELL", StringComparison.OrdinalIgnoreCase) ? ask : bid;
+
+    /// <summary>The broker's unrealized P&amp;L of the position, when the broker's figure is to be used and it has one.</summary>
+    private decimal? GetBrokerUnrealizedPnl(LiveSessionEntry session, long positionId, bool useBrokerFigure)
+        => useBrokerFigure
+           && !string.IsNullOrWhiteSpace(session.SharedBrokerKey)
+           && sharedBrokerStates.TryGetValue(session.SharedBrokerKey, out PositionKey? state)
+            ? GetCachedUnrealizedPnl(state, positionId)
+            : null;
+
+    /// <summary>
+    /// (close - entry) x native quantity x contract multiplier, negated for a sell, in the
+    /// symbol's quote currency, with the symbol's own quantity contract where the session holds
+    /// one; null without an entry price.
+    /// </summary>
+    private decimal? CalculateUnrealizedPnl(LiveSessionEntry session, long symbolId, string side, decimal? entryPrice, decimal closePrice, decimal quantityLots)
+    {
+        if (entryPrice is not decimal entry)
+            return null;
+        LiveBrokerQuantityContract contract = session.SymbolQuantityContracts.TryGetValue(symbolId, out LiveBrokerQuantityContract? symbolContract)
+            ? symbolContract
+            : GetQuantityContract(session);
+        decimal sign = string.Equals(side, "SELL", StringComparison.OrdinalIgnoreCase) ? -1m : 1m;
+        return (closePrice - entry) * contract.ConvertLotsToNative(quantityLots) * contract.ContractMultiplier * sign;
+    }
+
+    /// <summary>The broker instrument of the session's symbol: its broker symbol id.</summary>
+    private static string? GetBrokerInstrumentId(LiveSessionEntry session)
+        => session.BrokerSymbolId > 0 ? session.BrokerSymbolId.ToString(CultureInfo.InvariantCulture) : null;
+
+    /// <summary>The broker account the session trades in.</summary>
+    private string? GetExecutionAccountId(LiveSessionEntry session) => BuildAccountKey(session)?.AccountId;
+
+    /// <summary>The label of the session's execution account: its account code, else its account id.</summary>
+    private string? GetExecutionAccountLabel(LiveSessionEntry session)
+    {
+        var account = BuildAccountKey(session);
+        return account is null ? null : string.IsNullOrWhiteSpace(account.Value.AccountCode) ? account.Value.AccountId : account.Value.AccountCode;
+    }
+
+    /// <summary>A named figure of the session's shared broker account (its conversion rates by label).</summary>
+    private decimal? GetBrokerFigure(LiveSessionEntry session, string figureName)
+        => !string.IsNullOrWhiteSpace(session.SharedBrokerKey)
+           && sharedBrokerStates.TryGetValue(session.SharedBrokerKey, out PositionKey? state)
+           && state.AccountConversionRates.TryGetValue(figureName, out decimal value)
+            ? value
+            : null;
+
+    private static string SerializeMetadata(IReadOnlyDictionary<string, object> metadata) => JsonSerializer.Serialize(metadata);
+
+    /// <summary>Writes one event of the session's run to the trade audit store, in the store's field order.</summary>
+    private void RecordLedgerEvent(
+        LiveSessionEntry session, string strategyRunId, string sessionId, string? portfolioId, string eventType, DateTime eventTimeUtc,
+        string? instrument, string? direction, long welvoroTradeId, long? welvoroOrderId, long? cTraderOrderId, long? cTraderPositionId,
+        string? cTraderTradeId, string? brokerLabel, decimal? quantityLots, long? volumeUnits, decimal? entryPrice, decimal? exitPrice,
+        decimal? stopLoss, decimal? targetPrice, decimal? pnlAmount, string? pnlCurrency, string? brokerError, string? metadataJson, string? eventId)
+        => TradeAuditStore.LogTradeEvent(strategyRunId, sessionId, portfolioId!, eventType, eventTimeUtc, instrument, direction, welvoroTradeId,
+            welvoroOrderId, cTraderOrderId, cTraderPositionId, cTraderTradeId, brokerLabel, quantityLots, volumeUnits, entryPrice, exitPrice,
+            stopLoss, targetPrice, pnlAmount, pnlCurrency, brokerError, metadataJson, eventId);
+
+    // ---- order errors, live input status and pending orders (piece .46) ----
+
+    /// <summary>The Interactive Brokers order error that names a TWS-rejected order mutation (InteractiveBrokersTwsClient's error 103).</summary>
+    private static class IbBrokerClient
+    {
+        public const string InteractiveBrokersOrderErrorCode = "IBKR103";
+    }
+
+    private sealed partial class LiveSessionEntry
+    {
+        /// <summary>Guards IsLive and IsRecovering of the session's live-input sync task.</summary>
+        public readonly object DispatchLock = new();
+    }
+
+    /// <summary>The broker account snapshot no longer stands once the broker refused an order; it is read again.</summary>
+    private static void InvalidateCoordinationSnapshot(LiveSessionEntry session)
+    {
+        session.LastBrokerAccountSnapshotAtUtc = null;
+        session.LastBrokerAccountSignedQuantityLots = null;
+    }
+
+    /// <summary>The broker-backed allocation is refreshed from a broker reconcile.</summary>
+    private void RefreshBrokerBackedAllocation(LiveSessionEntry session, int delayMilliseconds, bool force)
+        => RequestReconcile(session, delayMilliseconds, force);
+
+    /// <summary>An order error changes broker state when it names an order or a position.</summary>
+    private static bool IsStateAffectingError(ProtoOAOrderErrorEvent error) => error.OrderId > 0 || error.PositionId > 0;
+
+    private static string DescribeForLog(ProtoOAOrderErrorEvent error)
+        => $"{error.ErrorCode}: {error.Description} (order {error.OrderId}, position {error.PositionId})";
+
+    private static string FormatOrderError(string? code, string? description)
+        => string.IsNullOrWhiteSpace(description) ? code ?? string.Empty : string.IsNullOrWhiteSpace(code) ? description : $"{code}: {description}";
+
+    /// <summary>Shows an error on the session's live status.</summary>
+    private static void ReportSessionError(LiveSessionEntry session, string message) => session.LastBrokerError = message;
+
+    /// <summary>The latest time the broker was heard from: an execution, a fill or an accepted spot.</summary>
+    private static DateTime? GetLastBrokerEventAtUtc(LiveSessionEntry session)
+        => new[] { session.LastBrokerExecutionEventAtUtc, session.LastBrokerFillEventAtUtc, session.LastAcceptedSpotTimestampUtc }.Max();
+
+    private static string BuildLiveInputDetails(LiveSessionEntry session, string status, bool isStale)
+        => isStale
+            ? $"{status}: live input for {session.Symbol} is stale."
+            : $"{status}: market data for {session.Symbol} continues on a separate connection.";
+
+    /// <summary>An error status is a fault; stale and degraded input are not.</summary>
+    private static bool IsFaultStatus(string? status) => string.Equals(status, "Error", StringComparison.Ordinal);
+
+    private void RecordLiveInputDetails(LiveSessionEntry session, string details)
+        => Logger.LogInformation("Live input of session {SessionId}: {Details}", session.Id, details);
+
+    /// <summary>The session's live-input sync: reconciles with the broker, again while another fault came in meanwhile.</summary>
+    private sealed class SessionDispatchState
+    {
+        public LiveTradingService Owner = null!;
+        public LiveSessionEntry Session = null!;
+
+        public Task RunAsync()
+        {
+            while (true)
+            {
+                Owner.RequestReconcile(Session);
+                lock (Session.DispatchLock)
+                {
+                    if (!Session.IsRecovering)
+                    {
+                        Session.IsLive = false;
+                        return Task.CompletedTask;
+                    }
+                    Session.IsRecovering = false;
+                }
+            }
+        }
+    }
+
+    /// <summary>A position id that an order error names, matched against tracked and pending orders.</summary>
+    private sealed class PositionLookup
+    {
+        public long PositionId;
+
+        public bool MatchesTrackedOrder(TrackedOrder order) => order.CTraderPositionId == PositionId;
+
+        public bool MatchesPendingOrder(PendingOrderEntry pending) => pending.BrokerPositionId == PositionId;
+    }
+
+    /// <summary>The broker position of an execution event, matched against pending orders.</summary>
+    private sealed class ExecutionLookup
+    {
+        public long? PositionId;
+
+        public bool MatchesPendingOrder(PendingOrderEntry pending) => pending.BrokerPositionId == PositionId;
+    }
+
+    /// <summary>Pending orders keyed by local order id whose broker position is PositionId.</summary>
+    private sealed class PositionIdFilter
+    {
+        public long PositionId;
+
+        public bool Matches(KeyValuePair<long, PendingOrderEntry> entry) => entry.Value.BrokerPositionId == PositionId;
+    }
+
+    /// <summary>A session on a shared broker connection owns only what it can name; a session with its own connection owns all.</summary>
+    private string GetOwnershipScope(LiveSessionEntry session) => UsesSharedBrokerState(session) ? "shared" : "session";
+
+    private static bool RequiresStrictOwnership(string scope) => string.Equals(scope, "shared", StringComparison.Ordinal);
+
+    /// <summary>The position id a broker error text names ("position 123", "positionId=123"); false when it names none.</summary>
+    private static bool TryParsePositionId(string? description, out long positionId)
+    {
+        positionId = 0L;
+        if (string.IsNullOrWhiteSpace(description))
+            return false;
+        var match = System.Text.RegularExpressions.Regex.Match(description, @"position\s*(?:id)?\s*[:=#]?\s*(\d+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        return match.Success && long.TryParse(match.Groups[1].Value, NumberStyles.None, CultureInfo.InvariantCulture, out positionId) && positionId > 0;
+    }
+
+    /// <summary>An event of an order that rests at the broker (any type but market).</summary>
+    private static bool IsPendingOrderEvent(ProtoOAExecutionEvent executionEvent)
+        => executionEvent.Order is { } order && order.OrderType != ProtoOAOrderType.Market;
+
+    /// <summary>The broker position of an execution event: the event's position, else its order's.</summary>
+    private static long? GetEventPositionId(ProtoOAExecutionEvent executionEvent)
+    {
+        if (executionEvent.Position is { PositionId: > 0 } position)
+            return position.PositionId;
+        if (executionEvent.Order is { PositionId: > 0 } order)
+            return order.PositionId;
+        return null;
+    }
+
+    /// <summary>The local order that the event's broker order was placed for.</summary>
+    private static long? ResolvePendingOrderKey(LiveSessionEntry session, ProtoOAExecutionEvent executionEvent)
+        => executionEvent.Order is { OrderId: > 0 } order && session.PendingOrderIdsByBrokerId.TryGetValue(order.OrderId, out long localOrderId)
+            ? localOrderId
+            : null;
+
+    /// <summary>Hands the settling execution to whoever waits on the pending order.</summary>
+    private static void CompletePendingOrder(LiveSessionEntry session, PendingOrderEntry pending, ProtoOAExecutionEvent executionEvent)
+    {
+        if (executionEvent.Order is { OrderId: > 0 } order)
+            session.PendingOrderIdsByBrokerId.TryRemove(order.OrderId, out _);
+        pending.Completion.TrySetResult(executionEvent);
+    }
+
+    private static string DescribeExecutionEvent(ProtoOAExecutionEvent executionEvent)
+        => $"{executionEvent.ExecutionType} order {executionEvent.Order?.OrderId} position {executionEvent.Position?.PositionId} deal {executionEvent.Deal?.DealId}";
+
+    private static PositionDictionary<LivePositionDto> GetPositionBook(LiveSessionEntry session) => session.LivePositions;
+
+    /// <summary>Sessions on a shared broker connection take the broker's own P&amp;L figures.</summary>
+    private bool UsesBrokerReportedPnl(LiveSessionEntry session) => UsesSharedBrokerState(session);
+
+    private static decimal SelectMarkPrice(string side, decimal bid, decimal ask) => ResolveCurrentPriceForSide(side, bid, ask);
+
+    private decimal? TryGetBrokerUnrealizedPnl(LiveSessionEntry session, long positionId, bool useBrokerFigure)
+        => GetBrokerUnrealizedPnl(session, positionId, useBrokerFigure);
+
+    private decimal? ComputeUnrealizedPnl(LiveSessionEntry session, string side, decimal? entryPrice, decimal markPrice, decimal quantityLots)
+        => CalculateUnrealizedPnl(session, session.BrokerSymbolId, side, entryPrice, markPrice, quantityLots);
+
+    /// <summary>The owner shown on the session's positions: its strategy key, else its id.</summary>
+    private static string GetPositionOwnerLabel(LiveSessionEntry session) => session.StrategyKey ?? session.Id;
+
+    private string? GetPositionAccountId(LiveSessionEntry session) => GetExecutionAccountId(session);
+
+    /// <summary>The venue of the session's positions: its broker's provider id.</summary>
+    private static string? GetPositionVenue(LiveSessionEntry session) => session.BrokerVenueOptions?.ProviderId ?? session.ProviderId;
+
+    // ---- spot and minute-bar routing across a session's instruments (piece .42) ----
+
+    /// <summary>The session and the execution views it owns, itself first.</summary>
+    private IEnumerable<LiveSessionEntry> bO(LiveSessionEntry owner)
+        => new[] { owner }.Concat(sessions.Values.Where(session => !ReferenceEquals(session, owner) && ReferenceEquals(session.ExecutionOwner, owner)));
+
+    /// <summary>The source symbol of the session's own bars.</summary>
+    private long bK(LiveSessionEntry session) => session.SymbolId;
+
+    /// <summary>The source symbol of an additional instrument's bars.</summary>
+    private static long A(AdditionalInstrument instrument) => instrument.SymbolId;
+
+    /// <summary>An additional instrument's bar runs on its execution view's engine, which must stand.</summary>
+    private void ai(LiveSessionEntry executionView)
+    {
+        if (executionView.Engine is null)
+            throw new InvalidOperationException($"Execution view {executionView.Id} has no engine for its instrument bars.");
+    }
+
+    /// <summary>
+    /// The completed minute bars that every instrument has moved past: none while an instrument
+    /// has no pending bar; else those at or before the oldest pending bar, oldest first, the
+    /// primary's before an instrument's of the same minute, which leave the queue.
+    /// </summary>
+    private static List<PendingBarItem> ReleasePendingMinuteBars(List<PendingBarItem> pending, IReadOnlyList<DateTime?> pendingBarTimes)
+    {
+        if (pending.Count == 0 || pendingBarTimes.Count == 0 || pendingBarTimes.Any(time => !time.HasValue))
+            return new List<PendingBarItem>();
+        DateTime cutoff = pendingBarTimes.Min(time => time!.Value);
+        List<PendingBarItem> released = pending
+            .Where(item => item.Bar.Timestamp <= cutoff)
+            .OrderBy(item => item.Bar.Timestamp)
+            .ThenByDescending(item => item.IsPrimary)
+            .ThenBy(item => item.SourceSymbolId)
+            .ToList();
+        pending.RemoveAll(item => item.Bar.Timestamp <= cutoff);
+        return released;
     }
 }
