@@ -20,6 +20,7 @@ namespace WELVORO.Api.Services;
 /// </summary>
 public sealed partial class LiveTradingService
 {
+    // Pieces .65 and .66: the lots a session holds and the exit it hands to the broker.
 
     /// <summary>The session's quantity contract; a session without one cannot size broker volumes.</summary>
     private static LiveBrokerQuantityContract RequireQuantityContract(LiveSessionEntry session)
