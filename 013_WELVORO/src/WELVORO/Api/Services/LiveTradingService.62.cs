@@ -35,9 +35,9 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         if (filterContext != null)
             return A(owner, candidates, parameters, filterContext, out position, out error);
 
-        // The numeric filter applies when the parsed value is positive, or when any candidate
-        // passes aL; otherwise the boolean filters below are used instead.
-        if (a(parameters, out search.A, new string[] { Localization.Messages.BpP(), Localization.Messages.Cvb(), Localization.Messages.dmL(), Localization.Messages.BMm() })
+        // The position filter applies when the parsed id is positive, or when any candidate
+        // passes aL; otherwise the order filters below are used instead.
+        if (TryGetLongParameter(parameters, out search.A, new string[] { Localization.Messages.BpP(), Localization.Messages.Cvb(), Localization.Messages.dmL(), Localization.Messages.BMm() })
             && (search.A > 0L || candidates.Any(aL)))
         {
             candidates = candidates.Where(search.ylc).ToArray();
@@ -46,14 +46,14 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         {
             var lookup = new LookupCriteria();
             lookup.yle = search;
-            if (TryGetBoolParameter(parameters, out lookup.A, new string[] { Localization.Messages.bhB() }))
+            if (TryGetLongParameter(parameters, out lookup.A, new string[] { Localization.Messages.bhB() }))
                 candidates = candidates.Where(lookup.ylg).ToArray();
 
             var query = new QueryCriteria();
             query.yli = lookup;
-            // If this second flag is absent and the candidates were not found by symbol, the owner
-            // is returned even when the first flag already narrowed the list.
-            if (TryGetBoolParameter(parameters, out query.A, new string[] { Localization.Messages.BpO(), Localization.Messages.cde() }))
+            // If this second order id is absent and the candidates were not found by symbol, the
+            // owner is returned even when the first id already narrowed the list.
+            if (TryGetLongParameter(parameters, out query.A, new string[] { Localization.Messages.BpO(), Localization.Messages.cde() }))
                 candidates = candidates.Where(query.ylk).ToArray();
             else if (!viaSymbol)
                 return owner;
@@ -181,7 +181,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         if (bid <= 0m || ask < bid)
             return;
 
-        if (!A(ref target.AckCount, B(sessions.Count)))
+        if (!ShouldSampleQuoteBroadcast(ref target.AckCount, GetQuoteBroadcastInterval(sessions.Count)))
             return;
 
         // Not awaited, so the spot path never waits on client sends.
@@ -192,7 +192,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             bid,
             ask,
             (bid + ask) / 2m,
-            MarketDepth.GetQuoteFields(target.Id),
+            MarketDepthService.GetQuoteFields(target.Id),
             false);
     }
 
@@ -224,7 +224,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         if (!S(normalized.ProviderId))
             return;
 
-        var accountKey = aG(BuildConnectionKey(normalized));
+        var accountKey = GetEndpointIdentity(BuildConnectionKey(normalized));
         // Overwrites any options stored earlier under the same account key.
         venueConnectionOptions[accountKey] = normalized;
 
@@ -241,9 +241,9 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         var endUtc = end.ToUniversalTime();
         if (a(timeframe))
         {
-            endUtc = a(endUtc);
-            // The end is never later than one minute before a(DateTime.UtcNow).
-            var latestCompleted = a(DateTime.UtcNow).AddMinutes(-1d);
+            endUtc = AlignTime(endUtc);
+            // The end is never later than one minute before AlignTime(DateTime.UtcNow).
+            var latestCompleted = AlignTime(DateTime.UtcNow).AddMinutes(-1d);
             if (endUtc > latestCompleted)
                 endUtc = latestCompleted;
         }
@@ -264,7 +264,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             IsDemo = normalized.IsDemo,
             EnableExtendedHours = normalized.EnableExtendedHours,
             HistoricalAdjustmentMode = historicalAdjustmentMode,
-            ArchiveKey = aG(BuildCacheKey(symbolText, symbol, repairTimeframe, normalized, DateTime.MinValue, DateTime.MinValue)),
+            ArchiveKey = GetEndpointIdentity(BuildCacheKey(symbolText, symbol, repairTimeframe, normalized, DateTime.MinValue, DateTime.MinValue)),
             Symbol = symbolText,
             HistoricalSymbol = symbol.ToString(),
             Resolution = repairTimeframe.IsTick

@@ -381,6 +381,8 @@ public sealed partial class LiveTradingService
         public Bar? PendingMinuteBar { get; set; }
         public DateTime LastProcessedMinuteBarTimestamp { get; set; }
         public bool DisposeRequested { get; set; }
+        public Channel<LiveBrokerMinuteBar>? MinuteBarChannel { get; set; }
+        public Task? MarketDataTask { get; set; }
     }
 
     private sealed class PositionProjection

@@ -1,0 +1,265 @@
+using System.Collections.Concurrent;
+using System.Globalization;
+using System.Text.Json;
+using System.Threading.Channels;
+using WELVORO.Api.Models;
+using WELVORO.Core.LiveBroker;
+using WELVORO.Core.Models;
+using WELVORO.CTrader.Api;
+
+namespace WELVORO.Api.Services;
+
+/// <summary>
+/// The closures and members of piece .62 (strategy resolution, the spot feed of the currency
+/// graph, quote broadcasts, data-feed runs, history repair), written from its uses; this file
+/// joins together with .62.
+/// </summary>
+public sealed partial class LiveTradingService
+{
+    /// <summary>
+    /// The strategies an owner's action may address: its execution views trading the "symbol"
+    /// parameter when one is named (viaSymbol), else the owner and all its execution views.
+    /// </summary>
+    private LiveSessionEntry[] A(LiveSessionEntry owner, IReadOnlyDictionary<string, object> parameters, out bool viaSymbol)
+    {
+        var candidates = bO(owner).ToArray();
+        var symbol = parameters.TryGetValue("symbol", out var raw)
+            ? raw switch
+            {
+                string text => text,
+                JsonElement { ValueKind: JsonValueKind.String } element => element.GetString(),
+                _ => null,
+            }
+            : null;
+        viaSymbol = !string.IsNullOrWhiteSpace(symbol);
+        if (!viaSymbol)
+            return candidates;
+
+        var wanted = symbol!.Trim();
+        return candidates
+            .Where(candidate => string.Equals(GetSessionSymbol(candidate).Ticker, wanted, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(candidate.Request.Symbol, wanted, StringComparison.OrdinalIgnoreCase))
+            .ToArray();
+    }
+
+    /// <summary>The one candidate that holds a position the filter takes; no match and several matches give different errors.</summary>
+    private static LiveSessionEntry? A(
+        LiveSessionEntry owner,
+        LiveSessionEntry[] candidates,
+        IReadOnlyDictionary<string, object> parameters,
+        FilterContext filter,
+        out LivePositionDto? position,
+        out string? error)
+    {
+        var matches = candidates
+            .SelectMany(candidate => GetSessionLivePositions(candidate).Where(filter.Position).Select(match => (candidate, match)))
+            .ToList();
+        if (matches.Count == 1)
+        {
+            position = matches[0].match;
+            error = null;
+            return matches[0].candidate;
+        }
+
+        position = null;
+        error = matches.Count == 0 ? Localization.Messages.dvg() : Localization.Messages.dvG();
+        return null;
+    }
+
+    /// <summary>Whether the comment carries the tag key with exactly this value.</summary>
+    private static bool B(string? comment, string key, string value)
+        => TryParseCommentTag(comment, key, out var tagged) && string.Equals(tagged, value, StringComparison.Ordinal);
+
+    /// <summary>The session trades on its own broker connection (it is no remote run).</summary>
+    private static bool Bl(LiveSessionEntry session) => session.BrokerClient is not null && !session.IsRemote;
+
+    /// <summary>Quotes are broadcast only for a running session.</summary>
+    private static bool BY(LiveSessionEntry session) => session.Status == LiveSessionStatus.Running;
+
+    /// <summary>... and only while a terminal listens.</summary>
+    private bool BE(LiveSessionEntry session) => HasLiveQuoteListeners(session);
+
+    /// <summary>A spot price in the broker's relative units as a price.</summary>
+    private static decimal m(LiveSessionEntry session, long relativePrice) => CTraderClient.ConvertRelativePrice(relativePrice);
+
+    /// <summary>History can be repaired for every venue but the simulated one.</summary>
+    private static bool S(string providerId)
+    {
+        var venueId = TradingVenueIds.Normalize(providerId);
+        return !string.IsNullOrEmpty(venueId) && !TradingVenueIds.IsSimulation(venueId);
+    }
+
+    /// <summary>Bar timeframes whose ends fall on whole minutes (neither ticks nor days).</summary>
+    private static bool a(Timeframe timeframe) => !timeframe.IsTick && timeframe != Timeframe.Daily;
+
+    /// <summary>The archive a repair writes: the venue's cache key with the symbol, timeframe and range.</summary>
+    private static string BuildCacheKey(string symbolText, Symbol symbol, Timeframe timeframe, LiveVenueConnectionOptions options, DateTime fromUtc, DateTime toUtc)
+        => string.Join(
+            "|",
+            BuildCacheKey(options),
+            symbolText,
+            symbol.ToString(),
+            timeframe.ToString(),
+            fromUtc.ToString("O", CultureInfo.InvariantCulture),
+            toUtc.ToString("O", CultureInfo.InvariantCulture));
+
+    /// <summary>Drains a data feed's spot ingress into the spot updates of its owner.</summary>
+    private void y(LiveSessionEntry feed)
+        => _ = Task.Run(async () =>
+        {
+            var reader = feed.SpotIngressChannel!.Reader;
+            while (await reader.WaitToReadAsync(feed.Cts.Token).ConfigureAwait(false))
+            {
+                while (reader.TryRead(out var spot))
+                    ProcessSpotUpdate(new ControlItem(feed, spot));
+            }
+        }, feed.Cts.Token);
+
+    /// <summary>An additional instrument's minute bar, as a bar of its engine symbol, through the live bar path of its execution view.</summary>
+    private static void ApplyInstrumentMinuteBar(LiveSessionEntry owner, AdditionalInstrument instrument, LiveBrokerMinuteBar bar)
+    {
+        var view = instrument.ExecutionView ?? owner;
+        var symbol = instrument.EngineSymbol ?? GetEngineSymbol(view);
+        var timestamp = DateTimeOffset.FromUnixTimeMilliseconds(bar.TimestampUnixMilliseconds).UtcDateTime;
+        HandleLiveBar(
+            view,
+            new Bar(symbol, timestamp, bar.Open, bar.High, bar.Low, bar.Close, bar.Volume, Timeframe.Minute, 0L, null, null, bar.VolumeScale),
+            bar.TimestampUnixMilliseconds);
+        instrument.LastProcessedMinuteBarTimestamp = timestamp;
+    }
+
+    /// <summary>What an action's strategy filter picks: a position the filter takes.</summary>
+    private sealed class FilterContext
+    {
+        public required Func<LivePositionDto, bool> Position { get; init; }
+    }
+
+    /// <summary>The position filter of ResolveStrategy: the candidate holds position A (and has the required strategy key).</summary>
+    private sealed class SearchContext
+    {
+        public LiveTradingService ykz = null!;
+        public string? yla;
+        public long A;
+
+        public bool HasStrategyKey(LiveSessionEntry candidate) => yla is null || string.Equals(candidate.StrategyKey, yla, StringComparison.Ordinal);
+
+        public bool ylc(LiveSessionEntry candidate)
+            => HasStrategyKey(candidate) && GetSessionLivePositions(candidate).Any(position => position.PositionId == A);
+    }
+
+    /// <summary>The first order filter: the candidate holds local order A.</summary>
+    private sealed class LookupCriteria
+    {
+        public SearchContext yle = null!;
+        public long A;
+
+        public bool ylg(LiveSessionEntry candidate) => yle.HasStrategyKey(candidate) && candidate.Orders.ContainsKey(A);
+    }
+
+    /// <summary>The second order filter: the candidate holds broker order A.</summary>
+    private sealed class QueryCriteria
+    {
+        public LookupCriteria yli = null!;
+        public long A;
+
+        public bool ylk(LiveSessionEntry candidate)
+            => yli.yle.HasStrategyKey(candidate) && candidate.Orders.Values.Any(order => order.BrokerOrderId == A);
+    }
+
+    /// <summary>OwnsPosition's last test: the session lists position A.</summary>
+    private sealed class PositionLookup2
+    {
+        public LivePositionDto A = null!;
+
+        public bool ylx(LivePositionDto position) => position.PositionId == A.PositionId;
+    }
+
+    /// <summary>A spot from feed A: the sessions it converts risk for, the one it quotes and the added instrument it quotes.</summary>
+    private sealed class FeedProcessingState
+    {
+        public ControlItem ymi = null!;
+        public LiveSessionEntry A = null!;
+        public LiveSessionEntry? a;
+
+        public bool ymk(LiveSessionEntry session)
+            => session.RiskConversionSymbolId > 0 && session.RiskConversionSymbolId == ymi.Spot.SymbolId;
+
+        public bool yml(LiveSessionEntry session)
+            => session.SymbolId == ymi.Spot.SymbolId || session.BrokerSymbolId == ymi.Spot.SymbolId;
+
+        public bool ymm(AdditionalInstrument instrument)
+            => instrument.SymbolId == ymi.Spot.SymbolId || instrument.BrokerSymbolId == ymi.Spot.SymbolId;
+    }
+
+    /// <summary>A session's spots into its owner's graph channel, and the one task that drains it.</summary>
+    private sealed class GraphSpotSetup
+    {
+        public LiveTradingService A = null!;
+        public LiveSessionEntry a = null!;
+        public LiveSessionEntry ymr = null!;
+        public ILiveBrokerClient yms = null!;
+
+        public void ymu(object? sender, ProtoOASpotEvent spot) => ymr.GraphSpotChannel?.Writer.TryWrite(new ControlItem(a, spot));
+
+        public async Task ymt()
+        {
+            var reader = ymr.GraphSpotChannel!.Reader;
+            while (await reader.WaitToReadAsync().ConfigureAwait(false))
+            {
+                while (reader.TryRead(out var item))
+                    A.ProcessSpotUpdate(item);
+            }
+        }
+    }
+
+    /// <summary>BroadcastQuote's spot and the session it quotes.</summary>
+    private sealed class QuoteSnapshotContext
+    {
+        public ControlItem A = null!;
+        public ProtoOASpotEvent ymy = null!;
+
+        public bool ymz(LiveSessionEntry session) => session.SymbolId == ymy.SymbolId || session.BrokerSymbolId == ymy.SymbolId;
+    }
+
+    /// <summary>StartDataFeeds' service and session.</summary>
+    private sealed class DataFeedSetup
+    {
+        public LiveTradingService A = null!;
+        public LiveSessionEntry yng = null!;
+    }
+
+    /// <summary>An added instrument's minute-bar run: it drains the instrument's channel until the session stops.</summary>
+    private sealed class InstrumentRunContext
+    {
+        public DataFeedSetup ynh = null!;
+        public AdditionalInstrument A = null!;
+
+        public async Task yni()
+        {
+            var reader = A.MinuteBarChannel!.Reader;
+            var token = ynh.yng.Cts.Token;
+            while (await reader.WaitToReadAsync(token).ConfigureAwait(false))
+            {
+                while (reader.TryRead(out var bar))
+                    ApplyInstrumentMinuteBar(ynh.yng, A, bar);
+            }
+        }
+    }
+
+    private sealed partial class LiveSessionEntry
+    {
+        /// <summary>The market-data clients whose spots this owner's graph takes, with the session each feeds.</summary>
+        public ConcurrentDictionary<ILiveBrokerClient, LiveSessionEntry> GraphSpotClients { get; } = new();
+
+        /// <summary>The handler this session attached to its market-data client's spots.</summary>
+        public EventHandler<ProtoOASpotEvent>? SpotHandler { get; private set; }
+
+        /// <summary>The task draining the graph channel.</summary>
+        public Task? GraphSpotTask { get; set; }
+
+        /// <summary>The spots a data feed has taken in and not yet processed.</summary>
+        public Channel<ProtoOASpotEvent>? SpotIngressChannel { get; set; }
+
+        public void A(EventHandler<ProtoOASpotEvent> handler) => SpotHandler = handler;
+    }
+}
