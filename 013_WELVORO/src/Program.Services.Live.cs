@@ -24,5 +24,7 @@ public partial class Program
         services.AddSingleton<LiveTradingService>();
         services.AddSingleton<IAccountFiguresTargetSource>(sp => sp.GetRequiredService<LiveTradingService>());
         services.AddSingleton<INotificationActionExecutor>(sp => sp.GetRequiredService<LiveTradingService>());
+        // The fleet-risk monitor, as LiveFleetEndpoints.AddUiV2BackendServices adds it.
+        services.AddHostedService<FleetRiskMonitorService>();
     }
 }
