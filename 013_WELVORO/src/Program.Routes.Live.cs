@@ -11,6 +11,9 @@ public partial class Program
     {
         app.MapBrokerCredentialEndpoints();
         app.MapPost("/api/live/preflight", PreflightLiveSessionAsync);
+        // The fleet: trading-account settings, fleet risk, flatten and kill switch, the session
+        // overview and controls, monitored broker accounts and the release routes.
+        app.MapLiveFleetEndpoints();
 
         app.MapPost("/api/live/interactive-brokers/auth/status", async (InteractiveBrokersGatewayAuthService service, InteractiveBrokersAuthRequest request, CancellationToken cancellationToken) =>
         {

@@ -24,7 +24,11 @@ public partial class Program
         services.AddSingleton<LiveTradingService>();
         services.AddSingleton<IAccountFiguresTargetSource>(sp => sp.GetRequiredService<LiveTradingService>());
         services.AddSingleton<INotificationActionExecutor>(sp => sp.GetRequiredService<LiveTradingService>());
-        // The fleet-risk monitor, as LiveFleetEndpoints.AddUiV2BackendServices adds it.
+        // The fleet's services, as LiveFleetEndpoints.AddUiV2BackendServices adds them (that file
+        // waits on services no file declares).
+        services.AddSingleton(_ => new TradingAccountSettingsStore());
+        services.AddSingleton<UserTradingConfirmation>();
+        services.AddSingleton<IUserTradingConfirmation>(sp => new UserTradingConfirmation());
         services.AddHostedService<FleetRiskMonitorService>();
     }
 }

@@ -7,6 +7,12 @@ namespace WELVORO.Api.Models;
 public sealed class LiveSessionStatusResponse
 {
     public string Id { get; init; } = string.Empty;
+    // The fleet overview reads the id and broker under these names.
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string SessionId => Id;
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string? Broker => BrokerId;
+    public bool Paused { get; init; }
     public string? InstanceKey { get; init; }
     public string? PortfolioId { get; init; }
     public string? SavedConfigurationName { get; init; }

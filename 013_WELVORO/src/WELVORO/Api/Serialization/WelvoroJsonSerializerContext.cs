@@ -25,6 +25,15 @@ namespace WELVORO.Api.Serialization;
 [JsonSerializable(typeof(BacktestFillStyleSettingsDto))]
 [JsonSerializable(typeof(BrokerPositionAccountDto))]
 [JsonSerializable(typeof(CqgApiErrorResponse))]
+[JsonSerializable(typeof(TradingAccountSettingsUpdateRequest))]
+[JsonSerializable(typeof(TradingAccountOneClickBulkRequest))]
+[JsonSerializable(typeof(LiveFlattenAllRequest))]
+[JsonSerializable(typeof(LiveKillSwitchRequest))]
+[JsonSerializable(typeof(LiveStaleQuoteOverrideSendRequest))]
+[JsonSerializable(typeof(LiveSessionStopRequest))]
+[JsonSerializable(typeof(LiveSessionPauseRequest))]
+[JsonSerializable(typeof(MonitoredBrokerAccountUpdateRequest))]
+[JsonSerializable(typeof(MonitoredBrokerAccountsBulkRequest))]
 public partial class WelvoroJsonSerializerContext : JsonSerializerContext
 {
 }

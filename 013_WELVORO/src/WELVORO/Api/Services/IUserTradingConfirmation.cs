@@ -7,4 +7,10 @@ namespace WELVORO.Api.Services;
 public interface IUserTradingConfirmation
 {
     bool IsLiveOneClickEnabled(string accountKey, string userId);
+
+    /// <summary>The verified user whose trading-account settings the fleet reads and saves.</summary>
+    Task<VerifiedTradingUser> ResolveVerifiedUserAsync(CancellationToken cancellationToken);
 }
+
+/// <summary>A verified user: the id that owns trading-account settings.</summary>
+public sealed record VerifiedTradingUser(string UserId, bool IsMaintainerBuildUser);

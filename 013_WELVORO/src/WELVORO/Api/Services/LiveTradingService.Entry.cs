@@ -547,6 +547,7 @@ public sealed partial class LiveTradingService
             IsDemo = request.IsDemo,
             Status = session.Status.ToString(),
             Error = session.Error,
+            Paused = session.IsPaused,
             LastBrokerError = session.LastBrokerError,
             StartedAt = session.StartedAt,
             LiveInputStatus = session.LiveInputStatus,

@@ -1,6 +1,8 @@
 using WELVORO.Api.Models;
+using WELVORO.Api.Services.Notifications;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Risk;
+using OpenAPI.Net;
 
 namespace WELVORO.Api.Services;
 
@@ -317,6 +319,330 @@ public sealed partial class LiveTradingService
             breaches.Add($"session {metrics.SilentSessionId} feed silent {metrics.FeedSilenceSeconds:0} s, over {silence} s");
         return breaches;
     }
+
+    // Piece .2 declares this field and no piece sets it; the store is made on first use.
+    private MonitoredBrokerAccountsStore MonitoredBrokerAccountsStore;
+
+    private MonitoredBrokerAccountsStore MonitoredAccounts
+        => MonitoredBrokerAccountsStore ??= new MonitoredBrokerAccountsStore(TradingConfiguration);
+
+    /// <summary>The mode (live or paper) of an account a session or a monitored connection trades; null when none does.</summary>
+    public string? TryGetKnownAccountMode(string accountId)
+    {
+        var key = LiveAccountKey.Normalize(accountId);
+        if (key is null || !(AccountSessions(key).Any() || sharedBrokerStates.Keys.Any(state => string.Equals(LiveAccountKey.Normalize(state), key, StringComparison.OrdinalIgnoreCase))))
+            return null;
+        return LiveAccountKey.IsLive(key) ? LiveBrokerAccountModes.Live : LiveBrokerAccountModes.Paper;
+    }
+
+    /// <summary>
+    /// The trades of a broker account's sessions that opened or closed in the window, newest first;
+    /// null when no session trades the account.
+    /// </summary>
+    public Task<IReadOnlyList<LiveTradeDto>?> GetBrokerAccountHistoryAsync(
+        string brokerAccountId, DateTime? fromUtc, DateTime? toUtc, int limit, CancellationToken cancellationToken)
+    {
+        var key = LiveAccountKey.Normalize(brokerAccountId);
+        var accountSessions = key is null ? [] : AccountSessions(key).ToList();
+        if (accountSessions.Count == 0)
+            return Task.FromResult<IReadOnlyList<LiveTradeDto>?>(null);
+        IReadOnlyList<LiveTradeDto> trades = accountSessions
+            .SelectMany(session => session.Trades.Values)
+            .Where(trade => (fromUtc is null || (trade.ExitTime ?? trade.EntryTime) >= fromUtc) && (toUtc is null || trade.EntryTime <= toUtc))
+            .OrderByDescending(trade => trade.ExitTime ?? trade.EntryTime)
+            .Take(Math.Max(limit, 0))
+            .ToList();
+        return Task.FromResult<IReadOnlyList<LiveTradeDto>?>(trades);
+    }
+
+    /// <summary>
+    /// Pauses the running sessions of the account (or of all accounts) and closes each open
+    /// position at market through the session's broker connection.
+    /// </summary>
+    public async Task<LiveFlattenAllResponse> FlattenAllAsync(LiveFlattenAllRequest request, string? user, CancellationToken cancellationToken)
+        => await FlattenAsync(request.AccountKey, request.Reason, user, stop: false, cancellationToken).ConfigureAwait(false);
+
+    /// <summary>Flattens the account's (or every) session as FlattenAllAsync does, then stops them.</summary>
+    public async Task<LiveFlattenAllResponse> EngageKillSwitchAsync(LiveKillSwitchRequest request, string? user, CancellationToken cancellationToken)
+        => await FlattenAsync(request.AccountKey, request.Reason, user, stop: true, cancellationToken).ConfigureAwait(false);
+
+    /// <summary>
+    /// Sends the order that a stale quote holds back on the account's symbol. The sessions hold
+    /// back no order in this build (their engine is not in it), so a known account refuses.
+    /// </summary>
+    public Task<LiveSessionActionResponse> SendStaleQuoteOverrideAsync(
+        string monitoredBrokerAccountId, string symbol, LiveStaleQuoteOverrideSendRequest request, string? user, CancellationToken cancellationToken)
+    {
+        var key = RequireKnownAccount(monitoredBrokerAccountId);
+        throw new LiveFleetRequestException(409, "stale_quote_override_cannot_send", $"No order of {key} on {symbol} is held back by a stale quote.");
+    }
+
+    /// <summary>The alerts a session has sent, newest first; null for an unknown id. The session keeps none itself: they go to the notification publisher.</summary>
+    public Task<IReadOnlyList<SentAlertDto>?> GetAlertsAsync(string sessionId, int limit, CancellationToken cancellationToken)
+        => Task.FromResult<IReadOnlyList<SentAlertDto>?>(TryGetSession(sessionId, out _) ? Array.Empty<SentAlertDto>() : null);
+
+    /// <summary>The session's feed, broker-sync and order-book health; null for an unknown id.</summary>
+    public Task<LiveSessionDiagnosticsDto?> GetSessionDiagnosticsAsync(string sessionId, CancellationToken cancellationToken)
+    {
+        if (!TryGetSession(sessionId, out var session))
+            return Task.FromResult<LiveSessionDiagnosticsDto?>(null);
+        return Task.FromResult<LiveSessionDiagnosticsDto?>(new LiveSessionDiagnosticsDto
+        {
+            SessionId = session.Id,
+            Status = session.Status.ToString(),
+            Paused = session.IsPaused,
+            Error = session.Error,
+            LiveInputStatus = session.LiveInputStatus,
+            LiveInputDetails = session.LiveInputDetails,
+            IsLiveInputStale = session.IsLiveInputStale,
+            LastAcceptedSpotTimestampUtc = session.LastAcceptedSpotTimestampUtc,
+            BrokerSyncStatus = session.BrokerSyncStatus,
+            BrokerSyncDetails = session.BrokerSyncDetails,
+            LastBrokerError = session.LastBrokerError,
+            LastBrokerSyncAtUtc = session.LastBrokerSyncAtUtc,
+            OpenPositions = session.LivePositions.Count,
+            OpenOrders = session.OpenOrders.Count,
+            PendingOrders = session.PendingOrders.Count,
+        });
+    }
+
+    /// <summary>The monitored accounts of the roster, with whether a connection to each stands and the sessions on it.</summary>
+    public Task<IReadOnlyList<MonitoredBrokerAccountDto>> GetMonitoredBrokerAccountsAsync(CancellationToken cancellationToken)
+        => Task.FromResult<IReadOnlyList<MonitoredBrokerAccountDto>>(MonitoredAccounts.GetAll().Select(record => ToMonitoredAccount(record.AccountKey, record.BrokerId, true)).ToList());
+
+    /// <summary>Turns one account's monitoring on or off.</summary>
+    public Task<MonitoredBrokerAccountDto> SetMonitoredBrokerAccountAsync(string monitoredBrokerAccountId, MonitoredBrokerAccountUpdateRequest request, CancellationToken cancellationToken)
+    {
+        var record = MonitoredAccounts.SetEnabled(monitoredBrokerAccountId, request.Enabled)
+            ?? throw new LiveFleetRequestException(400, "invalid_request", $"'{monitoredBrokerAccountId}' is not an account key (venue:live|paper:account).");
+        return Task.FromResult(ToMonitoredAccount(record.AccountKey, record.BrokerId, request.Enabled));
+    }
+
+    /// <summary>Turns several accounts' monitoring on or off; a key that does not parse refuses them all.</summary>
+    public Task<IReadOnlyList<MonitoredBrokerAccountDto>> SetMonitoredBrokerAccountsBulkAsync(MonitoredBrokerAccountsBulkRequest request, CancellationToken cancellationToken)
+    {
+        var invalid = request.AccountKeys.FirstOrDefault(key => LiveAccountKey.Normalize(key) is null);
+        if (invalid is not null || request.AccountKeys.Count == 0)
+            throw new LiveFleetRequestException(400, "invalid_request", invalid is null ? "Name at least one account." : $"'{invalid}' is not an account key (venue:live|paper:account).");
+        IReadOnlyList<MonitoredBrokerAccountDto> results = request.AccountKeys
+            .Select(key => MonitoredAccounts.SetEnabled(key, request.Enabled)!)
+            .Select(record => ToMonitoredAccount(record.AccountKey, record.BrokerId, request.Enabled))
+            .ToList();
+        return Task.FromResult(results);
+    }
+
+    /// <summary>The open positions of the sessions on a monitored account; null when the account is neither monitored nor traded.</summary>
+    public Task<IReadOnlyList<LivePositionDto>?> GetCurrentPositionsAsync(string monitoredBrokerAccountId, CancellationToken cancellationToken)
+    {
+        var key = LiveAccountKey.Normalize(monitoredBrokerAccountId);
+        if (key is null || (!MonitoredAccounts.IsEnabled(key) && !AccountSessions(key).Any()))
+            return Task.FromResult<IReadOnlyList<LivePositionDto>?>(null);
+        return Task.FromResult<IReadOnlyList<LivePositionDto>?>(AccountSessions(key).SelectMany(GetSessionLivePositions).ToList());
+    }
+
+    /// <summary>
+    /// Closes one broker position of the account at market, through the connection of a session that
+    /// trades it: the opposite side for the position's volume.
+    /// </summary>
+    public async Task<LiveBrokerAccountActionResponse> ExecuteBrokerAccountActionAsync(
+        string monitoredBrokerAccountId, LiveBrokerAccountActionRequest request, string? user, CancellationToken cancellationToken)
+    {
+        var key = RequireKnownAccount(monitoredBrokerAccountId);
+        if (request.PositionId is null || string.IsNullOrWhiteSpace(request.Symbol) || request.VolumeUnits is not > 0
+            || !Enum.TryParse<ProtoOATradeSide>(request.Side, ignoreCase: true, out var side))
+            throw new LiveFleetRequestException(400, "invalid_request", "A position id, symbol, side (Buy or Sell) and positive volume are required.");
+        var session = AccountSessions(key).FirstOrDefault(candidate => candidate.BrokerClient is { IsConnected: true })
+            ?? throw new LiveFleetRequestException(409, "broker_not_connected", $"No session holds a broker connection to {key}.");
+        var symbolId = await session.BrokerClient.GetSymbolIdAsync(request.Symbol.Trim(), cancellationToken).ConfigureAwait(false)
+            ?? throw new LiveFleetRequestException(404, "symbol_not_found", $"{key} does not trade {request.Symbol}.");
+        var closingSide = side == ProtoOATradeSide.Buy ? ProtoOATradeSide.Sell : ProtoOATradeSide.Buy;
+        Logger.LogInformation("Closing position {PositionId} of {AccountKey} for {User}.", request.PositionId, key, user);
+        await session.BrokerClient.PlaceMarketOrderAsync(symbolId, closingSide, request.VolumeUnits.Value, comment: $"close {request.PositionId}", cancellationToken: cancellationToken).ConfigureAwait(false);
+        return new LiveBrokerAccountActionResponse();
+    }
+
+    /// <summary>
+    /// Takes a position or order of the account out of its session's management. The target must be
+    /// one that a session on the account holds.
+    /// </summary>
+    public Task<LiveSessionActionResponse> ManualOverrideAsync(
+        string monitoredBrokerAccountId, LiveManualOverrideRequest request, string? user, CancellationToken cancellationToken)
+    {
+        var key = RequireKnownAccount(monitoredBrokerAccountId);
+        if (request.TargetOrderId is null == request.TargetPositionId is null)
+            throw new LiveFleetRequestException(400, "invalid_request", "Name either a target order or a target position.");
+        var owner = AccountSessions(key).FirstOrDefault(session => request.TargetPositionId is { } positionId
+            ? session.LivePositions.ContainsKey(positionId)
+            : session.OpenOrders.ContainsKey(request.TargetOrderId!.Value))
+            ?? throw new LiveFleetRequestException(404, "target_not_found", $"No session on {key} holds that {(request.TargetPositionId is null ? "order" : "position")}.");
+        if (request.TargetPositionId is { } heldPosition)
+            owner.LivePositions.TryRemove(heldPosition, out _);
+        else
+            owner.OpenOrders.TryRemove(request.TargetOrderId!.Value, out _);
+        Logger.LogInformation("Manual override on {AccountKey} by {User}: session {SessionId} releases its target.", key, user, owner.Id);
+        return Task.FromResult(new LiveSessionActionResponse { SessionId = owner.Id, Accepted = true, IsSuccess = true, Message = "The session no longer manages the target." });
+    }
+
+    private IEnumerable<LiveSessionEntry> AccountSessions(string accountKey)
+        => sessions.Values.Where(session => string.Equals(GetAccountKey(session), accountKey, StringComparison.OrdinalIgnoreCase));
+
+    private string RequireKnownAccount(string accountId)
+    {
+        var key = LiveAccountKey.Normalize(accountId);
+        if (key is null || (!MonitoredAccounts.IsEnabled(key) && !AccountSessions(key).Any()))
+            throw new LiveFleetRequestException(404, "monitored_broker_account_not_found", $"Unknown monitored broker account: {accountId}");
+        return key;
+    }
+
+    private MonitoredBrokerAccountDto ToMonitoredAccount(string accountKey, string? providerId, bool enabled)
+    {
+        var accountSessions = AccountSessions(accountKey).ToList();
+        return new MonitoredBrokerAccountDto
+        {
+            AccountKey = accountKey,
+            ProviderId = providerId,
+            Enabled = enabled,
+            Connected = accountSessions.Any(session => session.BrokerClient is { IsConnected: true })
+                || sharedBrokerStates.Any(state => string.Equals(LiveAccountKey.Normalize(state.Key), accountKey, StringComparison.OrdinalIgnoreCase) && state.Value.BrokerClient is { IsConnected: true }),
+            OpenPositions = accountSessions.Sum(session => session.LivePositions.Count),
+            SessionIds = accountSessions.Select(session => session.Id).ToList(),
+        };
+    }
+
+    private async Task<LiveFlattenAllResponse> FlattenAsync(string? accountKey, string? reason, string? user, bool stop, CancellationToken cancellationToken)
+    {
+        string? key = null;
+        if (!string.IsNullOrWhiteSpace(accountKey))
+            key = LiveAccountKey.Normalize(accountKey) ?? throw new LiveFleetRequestException(400, "invalid_request", "Invalid account id.");
+        var targets = (key is null ? sessions.Values : AccountSessions(key))
+            .Where(session => session.Status is LiveSessionStatus.Running or LiveSessionStatus.Starting)
+            .ToList();
+        Logger.LogWarning("{Action} of {Count} live sessions ({AccountKey}) by {User}: {Reason}.", stop ? "Kill switch" : "Flatten", targets.Count, key ?? "all accounts", user, reason);
+        var closed = 0;
+        var failures = new List<string>();
+        foreach (var session in targets)
+        {
+            session.IsPaused = true;
+            foreach (var position in GetSessionLivePositions(session).ToList())
+            {
+                try
+                {
+                    if (session.BrokerClient is not { IsConnected: true } client)
+                        throw new InvalidOperationException("its broker is not connected");
+                    var side = string.Equals(position.Side, nameof(ProtoOATradeSide.Buy), StringComparison.OrdinalIgnoreCase) ? ProtoOATradeSide.Sell : ProtoOATradeSide.Buy;
+                    await client.PlaceMarketOrderAsync(position.SymbolId, side, position.VolumeUnits, comment: $"flatten {position.PositionId}", cancellationToken: cancellationToken).ConfigureAwait(false);
+                    closed++;
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    failures.Add($"{session.Id} position {position.PositionId}: {ex.Message}");
+                }
+            }
+            if (stop)
+                StopSession(session);
+        }
+        return new LiveFlattenAllResponse { SessionIds = targets.Select(session => session.Id).ToList(), ClosedPositions = closed, Failures = failures, SessionsStopped = stop };
+    }
+
+    /// <summary>
+    /// Prepares a live release: pauses the running sessions and saves a checkpoint of every session
+    /// and portfolio under the data folder, for the next release to take over. Only one release is
+    /// prepared at a time.
+    /// </summary>
+    public Task<LiveReleaseCheckpoint> PrepareReleaseAsync(CancellationToken cancellationToken)
+    {
+        lock (outerLock)
+        {
+            if (File.Exists(ReleaseCheckpointPath))
+                throw new InvalidOperationException("A live release is already prepared; abort it first.");
+            var checkpoint = new LiveReleaseCheckpoint
+            {
+                SchemaVersion = 1,
+                Id = Guid.NewGuid().ToString("N"),
+                // The checkpoint file leaves null values out, and Label must be present to read it back.
+                Label = "prepared",
+                CreatedAtUtc = DateTime.UtcNow,
+                Sessions = sessions.Values.OrderBy(session => session.StartedAt).Select(ToReleaseCheckpoint).ToList(),
+                Portfolios = portfolioRuns.Values.Select(run => new LiveReleasePortfolioCheckpoint
+                {
+                    Id = run.Id,
+                    Name = run.Request.Name ?? run.Id,
+                    StartedAtUtc = run.StartedAtUtc,
+                    Status = run.Status.ToString(),
+                    Error = run.Error,
+                    InactiveMembers = [],
+                }).ToList(),
+            };
+            Directory.CreateDirectory(Path.GetDirectoryName(ReleaseCheckpointPath)!);
+            File.WriteAllText(ReleaseCheckpointPath, System.Text.Json.JsonSerializer.Serialize(checkpoint, WELVORO.Api.Serialization.WelvoroJsonSerializerContext.Default.LiveReleaseCheckpoint));
+            foreach (var session in sessions.Values.Where(session => session.Status is LiveSessionStatus.Running or LiveSessionStatus.Starting && !session.IsPaused))
+            {
+                session.PreparingRelease = true;
+                session.IsPaused = true;
+            }
+            return Task.FromResult(checkpoint);
+        }
+    }
+
+    /// <summary>Aborts the prepared release: the sessions it paused resume and its checkpoint is removed.</summary>
+    public Task<LiveReleaseCheckpoint> AbortReleaseAsync(CancellationToken cancellationToken)
+    {
+        lock (outerLock)
+        {
+            if (!File.Exists(ReleaseCheckpointPath))
+                throw new InvalidOperationException("No live release is prepared.");
+            var checkpoint = System.Text.Json.JsonSerializer.Deserialize(File.ReadAllText(ReleaseCheckpointPath), WELVORO.Api.Serialization.WelvoroJsonSerializerContext.Default.LiveReleaseCheckpoint)
+                ?? throw new InvalidDataException("The prepared live release checkpoint is empty.");
+            foreach (var session in sessions.Values.Where(session => session.PreparingRelease))
+            {
+                session.PreparingRelease = false;
+                session.IsPaused = false;
+            }
+            File.Delete(ReleaseCheckpointPath);
+            return Task.FromResult(checkpoint);
+        }
+    }
+
+    private string ReleaseCheckpointPath => Path.Combine(TradingConfiguration.DataFolder, "live-release", "checkpoint.json");
+
+    private static LiveReleaseSessionCheckpoint ToReleaseCheckpoint(LiveSessionEntry session) => new()
+    {
+        Id = session.Id,
+        PortfolioId = session.PortfolioId ?? string.Empty,
+        Name = session.Request.InstanceKey ?? session.Id,
+        BotId = session.Request.Algorithm ?? string.Empty,
+        Symbol = session.Request.Symbol,
+        LeaderEnabled = false,
+        ActiveLeaderBotId = string.Empty,
+        StartedAtUtc = session.StartedAt,
+        IsPaused = session.IsPaused,
+        Status = session.Status.ToString(),
+        LiveStatus = session.LiveInputStatus ?? string.Empty,
+        LastLiveMessage = session.LiveInputDetails ?? string.Empty,
+        TradeExecutionAudit = session.StrategyRunId ?? string.Empty,
+        SafetyState = session.BrokerSyncStatus ?? string.Empty,
+        BrokerRequests = session.LastBrokerError ?? string.Empty,
+    };
+
+    /// <summary>
+    /// The alert source of every session, by session id: the feed its alerts come from, the algorithm
+    /// kind, when it started and its feed warnings. (Piece functionalize_params builds a fuller one
+    /// from the algorithm, BuildAlertSourceInfo; this reads the session registry only.)
+    /// </summary>
+    public IReadOnlyDictionary<string, LiveAlertSourceInfo> GetAlertSourceInfo()
+        => sessions.Values.ToDictionary(session => session.Id, AlertSourceOf, StringComparer.Ordinal);
+
+    /// <summary>A session's status and alert source; null for an unknown id.</summary>
+    public (LiveSessionStatusResponse Status, LiveAlertSourceInfo Source)? GetAlertSource(string sessionId)
+        => TryGetSession(sessionId, out var session) ? (ToStatusResponse(session), AlertSourceOf(session)) : null;
+
+    private static LiveAlertSourceInfo AlertSourceOf(LiveSessionEntry session)
+        => new(
+            session.DataFeedKey ?? session.ProviderId ?? session.Request.BrokerId ?? string.Empty,
+            "algorithm",
+            [],
+            [session.StartedAt],
+            session.IsLiveInputStale && !string.IsNullOrWhiteSpace(session.LiveInputDetails) ? [session.LiveInputDetails] : []);
 
     /// <summary>One account's fleet-risk budget, its measured figures and the limits they breach.</summary>
     public sealed record FleetRiskEvaluation(

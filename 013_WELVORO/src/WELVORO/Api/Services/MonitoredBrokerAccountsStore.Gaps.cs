@@ -23,6 +23,34 @@ public sealed partial class MonitoredBrokerAccountsStore
         _utcNow = utcNow ?? (() => DateTime.UtcNow);
     }
 
+    /// <summary>Every monitored account, in key order (the fleet's monitored-account list).</summary>
+    public IReadOnlyList<MonitoredBrokerAccountRecord> GetAll()
+    {
+        lock (Gate) return GetCache().Values.OrderBy(record => record.AccountKey, StringComparer.Ordinal).ToList();
+    }
+
+    /// <summary>
+    /// Turns an account's monitoring on, keeping the time it was first enabled, or off; the roster
+    /// is rewritten. Null when the key does not parse.
+    /// </summary>
+    public MonitoredBrokerAccountRecord? SetEnabled(string accountKey, bool enabled)
+    {
+        if (!LiveAccountKey.TryParse(accountKey, out var providerId, out var accountMode, out var accountId))
+            return null;
+        var key = LiveAccountKey.Build(providerId, accountMode == LiveBrokerAccountModes.Paper, accountId);
+        lock (Gate)
+        {
+            var records = GetCache();
+            records.TryGetValue(key, out var existing);
+            if (enabled)
+                records[key] = existing ?? new MonitoredBrokerAccountRecord(key, providerId, accountMode, accountId, null, null, _utcNow(), null);
+            else
+                records.Remove(key);
+            Persist(records);
+            return existing ?? (enabled ? records[key] : new MonitoredBrokerAccountRecord(key, providerId, accountMode, accountId, null, null, default, null));
+        }
+    }
+
     /// <summary>A profile or account identity compares trimmed; blank is no identity.</summary>
     private static string? NormalizeIdentity(string? identity, bool isPaper) =>
         string.IsNullOrWhiteSpace(identity) ? null : identity.Trim();
