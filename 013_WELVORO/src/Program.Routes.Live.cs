@@ -14,6 +14,7 @@ public partial class Program
         // The fleet: trading-account settings, fleet risk, flatten and kill switch, the session
         // overview and controls, monitored broker accounts and the release routes.
         app.MapLiveFleetEndpoints();
+        app.MapLiveAuditReportEndpoints();
 
         app.MapPost("/api/live/interactive-brokers/auth/status", async (InteractiveBrokersGatewayAuthService service, InteractiveBrokersAuthRequest request, CancellationToken cancellationToken) =>
         {

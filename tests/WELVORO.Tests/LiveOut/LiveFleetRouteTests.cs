@@ -82,4 +82,13 @@ public sealed class LiveFleetRouteTests
         Assert.Equal(HttpStatusCode.OK, (await api.Http.PostAsync("/api/live/release/abort", null)).StatusCode);
         Assert.Equal(HttpStatusCode.Conflict, (await api.Http.PostAsync("/api/live/release/abort", null)).StatusCode);
     }
+
+    [Fact]
+    public async Task AuditReport_WithAnOutOfRangeEventLimit_IsRefusedBeforeTheStoreIsRead()
+    {
+        // A read of the store stops at Localization.Messages.aGd (LiveTradeAuditStore.11.cs).
+        await using var api = await ApiHost.StartAsync();
+
+        Assert.Equal(HttpStatusCode.BadRequest, (await api.Http.GetAsync("/strategies/reports/audit/no-such-run?eventLimit=0")).StatusCode);
+    }
 }
