@@ -30,5 +30,6 @@ public partial class Program
         services.AddSingleton<UserTradingConfirmation>();
         services.AddSingleton<IUserTradingConfirmation>(sp => new UserTradingConfirmation());
         services.AddHostedService<FleetRiskMonitorService>();
+        services.AddHostedService<MonitoredAccountsSupervisorService>();
     }
 }

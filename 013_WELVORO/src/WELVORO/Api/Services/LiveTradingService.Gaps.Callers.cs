@@ -483,6 +483,34 @@ public sealed partial class LiveTradingService
         return Task.FromResult(new LiveSessionActionResponse { SessionId = owner.Id, Accepted = true, IsSuccess = true, Message = "The session no longer manages the target." });
     }
 
+    /// <summary>
+    /// Connects every roster account that no shared connection covers yet, through the broker
+    /// client factory; an account that cannot connect is logged and tried again on the next pass.
+    /// </summary>
+    public async Task ConnectMonitoredBrokerAccountsAsync(CancellationToken cancellationToken)
+    {
+        if (LiveBrokerClientFactory is null)
+            return;
+        foreach (var record in MonitoredAccounts.GetAll())
+        {
+            if (sharedBrokerStates.ContainsKey(record.AccountKey))
+                continue;
+            ILiveBrokerClient? client = null;
+            try
+            {
+                var options = ResolveConnectionOptions(record.AccountKey);
+                client = LiveBrokerClientFactory.Create(options);
+                await client.ConnectAsync(cancellationToken).ConfigureAwait(false);
+                sharedBrokerStates[record.AccountKey] = new PositionKey(record.AccountKey, client, options.ProviderId, false) { Monitored = true };
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                (client as IDisposable)?.Dispose();
+                Logger.LogWarning(ex, "Monitored broker account {AccountKey} could not connect.", record.AccountKey);
+            }
+        }
+    }
+
     private IEnumerable<LiveSessionEntry> AccountSessions(string accountKey)
         => sessions.Values.Where(session => string.Equals(GetAccountKey(session), accountKey, StringComparison.OrdinalIgnoreCase));
 
