@@ -29,6 +29,10 @@ public partial class Program
         services.AddSingleton(_ => new TradingAccountSettingsStore());
         services.AddSingleton<UserTradingConfirmation>();
         services.AddSingleton<IUserTradingConfirmation>(sp => new UserTradingConfirmation());
+        services.TryAddSingleton<SystemInfoService>();
+        services.TryAddSingleton(sp => new ConnectionsStatusService(sp.GetRequiredService<WelvoroConfiguration>()));
+        services.TryAddSingleton(sp => new MassiveSettingsService(sp.GetRequiredService<WelvoroConfiguration>()));
+        services.TryAddSingleton<AlpacaAccountCheckService>();
         services.AddHostedService<FleetRiskMonitorService>();
         services.AddHostedService<MonitoredAccountsSupervisorService>();
     }

@@ -78,14 +78,14 @@ public static partial class LiveFleetEndpoints
         }
     }
 
-    private static async Task<T> ReadBodyAsync<T>(HttpContext context, System.Text.Json.Serialization.Metadata.JsonTypeInfo<T> jsonTypeInfo)
+    internal static async Task<T> ReadBodyAsync<T>(HttpContext context, System.Text.Json.Serialization.Metadata.JsonTypeInfo<T> jsonTypeInfo)
         where T : class
     {
         var body = await ReadOptionalBodyAsync(context, jsonTypeInfo).ConfigureAwait(false);
         return body ?? throw new LiveFleetRequestException(400, "invalid_request", "Request body is required.");
     }
 
-    private static async Task<T?> ReadOptionalBodyAsync<T>(HttpContext context, System.Text.Json.Serialization.Metadata.JsonTypeInfo<T> jsonTypeInfo)
+    internal static async Task<T?> ReadOptionalBodyAsync<T>(HttpContext context, System.Text.Json.Serialization.Metadata.JsonTypeInfo<T> jsonTypeInfo)
         where T : class
     {
         // Operator precedence groups this as: no declared length or zero, and also an unreadable

@@ -4,7 +4,6 @@ using WELVORO.Api.Infrastructure.Security;
 using WELVORO.Api.Models;
 using WELVORO.Api.Services;
 using WELVORO.Api.Serialization;
-using WELVORO.Core.Enums;
 using Microsoft.AspNetCore.Mvc;
 using ModelContextProtocol.Protocol;
 

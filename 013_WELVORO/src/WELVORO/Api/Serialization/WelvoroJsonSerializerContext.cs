@@ -34,6 +34,8 @@ namespace WELVORO.Api.Serialization;
 [JsonSerializable(typeof(LiveSessionPauseRequest))]
 [JsonSerializable(typeof(MonitoredBrokerAccountUpdateRequest))]
 [JsonSerializable(typeof(MonitoredBrokerAccountsBulkRequest))]
+[JsonSerializable(typeof(MassiveSettingsUpdateRequest))]
+[JsonSerializable(typeof(AlpacaAccountCheckRequest))]
 public partial class WelvoroJsonSerializerContext : JsonSerializerContext
 {
 }

@@ -7,7 +7,7 @@ namespace WELVORO.Api.Services;
 /// Reports local WELVORO host paths and runtime folders so the desktop shell
 /// can show where data, configuration, logs, and plugins live.
 /// </summary>
-public sealed class SystemInfoService
+public sealed partial class SystemInfoService
 {
     private readonly WelvoroConfiguration _configuration;
     private readonly string? _configurationPath;
