@@ -3,6 +3,22 @@ namespace WELVORO.Api.Models;
 /// <summary>Account snapshot for factor-risk requests.</summary>
 public sealed record FactorRiskAccountData
 {
+    public FactorRiskAccountData()
+    {
+    }
+
+    /// <summary>An account offered by a broker catalog, with its display name and notes.</summary>
+    public FactorRiskAccountData(string accountId, string name, bool isLive, IReadOnlyList<string> diagnostics, string broker)
+    {
+        AccountId = accountId;
+        Name = name;
+        IsLive = isLive;
+        Diagnostics = diagnostics;
+        Broker = broker;
+    }
+
+    public string Name { get; init; } = "";
+    public IReadOnlyList<string> Diagnostics { get; init; } = [];
     public string AccountId { get; init; } = "";
     public string Currency { get; init; } = "USD";
     public string Broker { get; init; } = "";

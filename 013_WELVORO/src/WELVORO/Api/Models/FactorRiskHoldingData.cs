@@ -35,4 +35,8 @@ public sealed record FactorRiskHoldingData
     /// </summary>
     public bool ProxyApplied { get; init; }
     public string? ProxySource { get; init; }
+    /// <summary>The source a holding's history is read from: the name the liquidity checks read ProxySource under.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string? HistoricalSource => ProxySource;
+    public string? AccountKey { get; init; }
 }

@@ -7,7 +7,28 @@ public sealed record LiquidityRiskResearchAsset(
 	double Weight,
 	decimal? MarketValue,
 	decimal? Price,
-	double? RtAverageSpread);
+	double? RtAverageSpread)
+{
+	/// <summary>The names the liquidity analysis reads the proxy, its id and the round-trip spread (bps) under.</summary>
+	[System.Text.Json.Serialization.JsonIgnore]
+	public FactorRiskProxyDefinition Source => Proxy ?? throw new ArgumentException("A liquidity-risk asset requires a proxy.");
+	[System.Text.Json.Serialization.JsonIgnore]
+	public string AssetKey => Proxy?.Id ?? string.Empty;
+	[System.Text.Json.Serialization.JsonIgnore]
+	public double? FullSpreadBps => RtAverageSpread;
+
+	/// <summary>Units held; when unset the weight of the portfolio value is used.</summary>
+	public decimal? Quantity { get; init; }
+	public decimal? ContractMultiplier { get; init; }
+	public LiquidityRiskLiquidityClass LiquidityClass { get; init; }
+}
+
+/// <summary>Whether an asset is liquidated into exchange volume or priced by a dealer's quote.</summary>
+public enum LiquidityRiskLiquidityClass
+{
+	Exchange,
+	DealerQuoted,
+}
 
 /// <summary>
 /// Record equality compares the List members by reference, so two requests holding equal asset

@@ -19,4 +19,17 @@ public sealed record LiquidityRiskResearchRequest(
     string Timeframe,
     decimal AccountEquity,
     List<LiquidityRiskResearchAsset> Assets,
-    LiquidityRiskSettings? FallbackSettings = null);
+    LiquidityRiskSettings? FallbackSettings = null)
+{
+    /// <summary>The names the liquidity analysis reads the as-of date, lookback, settings and value under.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public DateTime AsOfUtc => AsOf;
+    [System.Text.Json.Serialization.JsonIgnore]
+    public int LookbackSessions => HistoricalBarCount;
+    [System.Text.Json.Serialization.JsonIgnore]
+    public LiquidityRiskSettings? Settings => FallbackSettings;
+    [System.Text.Json.Serialization.JsonIgnore]
+    public decimal PortfolioValue => AccountEquity;
+
+    public string ReportingCurrency { get; init; } = "USD";
+}

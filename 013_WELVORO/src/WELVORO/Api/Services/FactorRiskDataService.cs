@@ -45,9 +45,8 @@ public sealed partial class FactorRiskDataService
                 dataFeedId == LiveBrokerId.Binance
                     ? CryptoDataPaths.GetBinanceProvider(proxy.DataFeedAccountId)
                     : dataFeedId == LiveBrokerId.Hyperliquid
-                        ? CryptoDataPaths.XyzProvider
-                        : CryptoDataPaths.AlpacaProvider,
-                CryptoDataPaths.Bars1m);
+                        ? LiveBrokerId.Hyperliquid
+                        : CryptoDataPaths.AlpacaProvider);
         }
 
         if (TradingVenueDataPaths.ShouldUseEquityDataLoader(dataFeedId, GetAvailableSymbols(proxy)))
@@ -55,7 +54,7 @@ public sealed partial class FactorRiskDataService
             return new EquityDataLoader(
                 _welvoroConfiguration.DataFolder,
                 _loggerFactory.CreateLogger<EquityDataLoader>(),
-                TradingVenueDataPaths.ResolveEquityMarketFolders(dataFeedId, _welvoroConfiguration.DataFolder));
+                TradingVenueDataPaths.ResolveEquityMarketFolders(dataFeedId, _welvoroConfiguration.DataFolder, null));
         }
 
         return new FileDataLoader(
@@ -72,7 +71,7 @@ public sealed partial class FactorRiskDataService
     {
         var startDate = DateOnly.FromDateTime(startUtc);
         var endDate = DateOnly.FromDateTime(endUtc);
-        var isUsEquity = proxy.AssetClass == AssetClassIds.Equity
+        var isUsEquity = proxy.AssetClass == FactorRiskAssetClasses.Equity
             && (proxy.DataFeedId == LiveBrokerId.Massive || proxy.DataFeedId == LiveBrokerId.AlpacaEquities);
 
         if (isUsEquity)
@@ -103,7 +102,7 @@ public sealed partial class FactorRiskDataService
         // holiday list, so a holiday between two closes is counted as missing.
         for (var date = startDate; date <= endDate; date = date.AddDays(1))
         {
-            if (proxy.AssetClass == AssetClassIds.Crypto)
+            if (proxy.AssetClass == FactorRiskAssetClasses.Crypto)
             {
                 tradingDays.Add(date);
                 continue;

@@ -147,6 +147,6 @@ public sealed partial class LiquidityRiskAnalysisService
         }
 
         return LiveAccountKey.TryParse(holding.AccountKey, out var namespaceKey, out _, out _)
-            && namespaceKey == TradingVenueIds.Ibkr;
+            && namespaceKey == TradingVenueIds.InteractiveBrokers;
     }
 }
