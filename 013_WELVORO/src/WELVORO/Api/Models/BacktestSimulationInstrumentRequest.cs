@@ -19,4 +19,16 @@ public sealed record BacktestSimulationInstrumentRequest
     [Range(typeof(decimal), "0.000001", "1000000")] public decimal PriceBucketSize { get; init; }
     [Range(typeof(decimal), "0.000000001", "1000000000")] public decimal QuantityBucketSize { get; init; }
     public string AssetClass { get; init; } = WELVORO.Simulation.Models.AssetClass.CryptocurrencyUsdt;
+
+    /// <summary>The class an index backtest checks: a simulated cryptocurrency pair trades as a currency.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public InstrumentClass InstrumentClass =>
+        AssetClass == WELVORO.Simulation.Models.AssetClass.CryptocurrencyUsdt ? InstrumentClass.Currency : InstrumentClass.Other;
+}
+
+/// <summary>Whether a simulated instrument trades as a currency pair.</summary>
+public enum InstrumentClass
+{
+    Other,
+    Currency,
 }

@@ -117,7 +117,7 @@ public sealed record BacktestRequest(
     public List<BacktestMarginScheduleRequest>? MarginSchedules { get; } = MarginSchedules;
     public string? ExecutionAccountId { get; } = ExecutionAccountId;
     public string EventsTime { get; } = EventsTime;
-    public BacktestIndexUniverseRequest? IndexUniverse { get; } = IndexUniverse;
+    public BacktestIndexUniverseRequest? IndexUniverse { get; init; } = IndexUniverse;
     public BacktestHistoricalQuoteExecutionRequest? HistoricalQuoteExecution { get; init; } =
         HistoricalQuoteExecution;
     public BacktestTerminalPositionHandlingRequest? TerminalPositionHandling { get; } =
@@ -148,4 +148,11 @@ public sealed record BacktestIndexUniverseRequest(
     string ContentSha256,
     IndexUniverseDataset Dataset,
     EquitySessionCalendarDataset SessionCalendar,
-    Dictionary<string, string> UniverseParameters);
+    Dictionary<string, string> UniverseParameters)
+{
+    /// <summary>The installed snapshot a request names when it carries no dataset inline.</summary>
+    public string IndexId { get; init; } = string.Empty;
+    public string DatasetVersion { get; init; } = string.Empty;
+    /// <summary>Members left out of the run, by symbol, with the underlying each stands for.</summary>
+    public IReadOnlyDictionary<string, string>? SkippedInstruments { get; init; }
+}
