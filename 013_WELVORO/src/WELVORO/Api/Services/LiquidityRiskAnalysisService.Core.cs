@@ -99,9 +99,10 @@ public sealed partial class LiquidityRiskAnalysisService
         var price = asset.Price ?? bars.LastOrDefault()?.Close;
         var notional = asset.MarketValue
             ?? (asset.Quantity is { } held && price is { } quoted ? held * quoted * multiplier : (decimal)asset.Weight * request.PortfolioValue);
+        // Quantities and volumes are both counted in units (contracts for a multiplied asset).
         double? quantity = asset.Quantity is { } units
-            ? (double)(units * multiplier)
-            : price is > 0m ? (double)(notional / price.Value) : null;
+            ? (double)units
+            : price is > 0m ? (double)(notional / (price.Value * multiplier)) : null;
         var returns = bars.Zip(bars.Skip(1), (previous, current) => (double)(current.Close / previous.Close - 1m)).ToList();
         var gaps = bars.Zip(bars.Skip(1), (previous, current) => (double)(current.Open / previous.Close - 1m)).ToList();
         var position = new LiquidityRiskPosition
@@ -113,7 +114,7 @@ public sealed partial class LiquidityRiskAnalysisService
             QuantityUnit = multiplier == 1m ? "units" : "contracts",
             SignedQuantity = quantity,
             GrossNotional = (double)Math.Abs(notional),
-            AverageDailyVolume = bars.Count == 0 ? null : (double)bars.Average(bar => bar.QuantityVolume) / (double)multiplier,
+            AverageDailyVolume = bars.Count == 0 ? null : (double)bars.Average(bar => bar.QuantityVolume),
             DailyVolatility = returns.Count < 2 ? null : StandardDeviation(returns),
             FullSpreadBps = asset.FullSpreadBps,
             DealerQuoted = asset.LiquidityClass == LiquidityRiskLiquidityClass.DealerQuoted,
