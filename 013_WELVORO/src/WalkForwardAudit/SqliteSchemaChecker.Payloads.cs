@@ -40,4 +40,35 @@ internal static partial class SqliteSchemaChecker
         using var gzip = new GZipStream(new MemoryStream(payload), CompressionMode.Decompress);
         return JsonSerializer.Deserialize<T>(gzip, PayloadOptions);
     }
+
+    /// <summary>An open read-write connection to the database at path, created when missing.</summary>
+    internal static SqliteConnection A(string databasePath) => a(databasePath);
+
+    /// <summary>An open connection to an existing database at path; a missing file is an error.</summary>
+    internal static SqliteConnection OpenConnection(string databasePath) => Open(databasePath, SqliteOpenMode.ReadWrite);
+
+    /// <summary>An open read-only connection to an existing database at path.</summary>
+    internal static SqliteConnection OpenReadOnlyConnection(string databasePath) => Open(databasePath, SqliteOpenMode.ReadOnly);
+
+    internal static SqliteConnection B(string databasePath) => OpenReadOnlyConnection(databasePath);
+
+    /// <summary>A blob parameter of the given name.</summary>
+    internal static SqliteParameter A(string name, byte[] value) => new(name, SqliteType.Blob) { Value = value };
+
+    internal static SqliteParameter CreateBlobParameter(string name, byte[] value) => A(name, value);
+
+    internal static T? DeserializeCompressed<T>(byte[] payload) => A<T>(payload);
+
+    private static SqliteConnection Open(string databasePath, SqliteOpenMode mode)
+    {
+        var connection = new SqliteConnection(new SqliteConnectionStringBuilder
+        {
+            DataSource = databasePath,
+            Mode = mode,
+            Pooling = false,
+            DefaultTimeout = 15
+        }.ToString());
+        connection.Open();
+        return connection;
+    }
 }

@@ -107,6 +107,11 @@ public sealed record ChartIndicatorDefinition
     public bool Visible { get; init; } = true;
 
     /// <summary>
+    /// The instrument the indicator is drawn for; null draws it for every instrument.
+    /// </summary>
+    public string? InstrumentId { get; init; }
+
+    /// <summary>
     /// Whether this indicator's values are included when the UI auto-scales the main chart's
     /// price axis. Set to false when the indicator sits on a different scale from prices.
     /// </summary>

@@ -16,4 +16,8 @@ public static partial class BacktestRequestNormalizer
                 && string.Equals(pair.First.MarginScheduleId, pair.Second.MarginScheduleId, StringComparison.Ordinal)
                 && pair.First.InitialMarginPerContract == pair.Second.InitialMarginPerContract);
     }
+
+    /// <summary>Two margin schedule lists are the same: the same schedules in the same order, field by field.</summary>
+    public static bool AreMarginSchedulesEqual(IReadOnlyList<BacktestMarginScheduleRequest>? left, IReadOnlyList<BacktestMarginScheduleRequest>? right) =>
+        System.Text.Json.JsonSerializer.Serialize(left ?? []) == System.Text.Json.JsonSerializer.Serialize(right ?? []);
 }

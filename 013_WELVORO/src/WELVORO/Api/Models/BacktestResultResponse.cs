@@ -65,11 +65,11 @@ public sealed class BacktestResultResponse
     public string? RemoteJobId { get; init; }
 
     // Members the result artifact keeps or drops by name; their content is carried as stored.
-    public List<BarDto>? Bars { get; init; }
+    public List<BarDto>? Bars { get; set; }
     public JsonElement? CompactTrades { get; init; }
     public JsonElement? Statistics { get; init; }
-    public JsonElement? ChartDrawings { get; init; }
-    public JsonElement? ChartIndicators { get; init; }
+    public JsonElement? ChartDrawings { get; set; }
+    public JsonElement? ChartIndicators { get; set; }
     public int? CompactPayloadVersion { get; init; }
     public JsonElement? DailyStatistics { get; init; }
     public JsonElement? ShardingPlan { get; init; }

@@ -38,6 +38,14 @@ public sealed class TradeDto
     public long? DurationSeconds { get; init; }
     public string? EntryOrderId { get; init; }
     public List<ExternalOrderId> ExternalIds { get; init; } = [];
+
+    /// <summary>The trade's time as the ledger readers key it: its entry time.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public DateTime TimestampUtc => EntryTime;
+
+    /// <summary>The trade's id as the ledger readers order by it.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public long TradeId => Id;
 }
 
 /// <summary>An id a venue gave one of the trade's orders.</summary>

@@ -25,6 +25,7 @@ namespace WELVORO.Api.Serialization;
 [JsonSerializable(typeof(BacktestFillStyleSettingsDto))]
 [JsonSerializable(typeof(BrokerPositionAccountDto))]
 [JsonSerializable(typeof(CqgApiErrorResponse))]
+[JsonSerializable(typeof(BacktestHistoryEntry))]
 public partial class WelvoroJsonSerializerContext : JsonSerializerContext
 {
 }

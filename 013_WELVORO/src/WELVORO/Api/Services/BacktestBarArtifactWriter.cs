@@ -315,7 +315,7 @@ public sealed partial class BacktestBarArtifactWriter : IDisposable
 
             if (state.LastRenkoBar is not null && state.LatestMarketClose is not null)
             {
-                var displayBar = PriceChartProjector.Project(
+                var displayBar = PriceChartProjector.WithLatestRenkoPrice(
                     state.LastRenkoBar,
                     current,
                     _chartSettings.RenkoBrickSize.Value,

@@ -89,7 +89,7 @@ public static partial class PriceChartProjector
     private static BarDto WithTimestamp(BarDto bar, DateTime timestamp) => bar with { Timestamp = timestamp };
 
     /// <summary>The forming brick: from the last brick's close to the latest price, at most one brick tall.</summary>
-    private static BarDto WithLatestRenkoPrice(BarDto lastBrick, DateTime timestamp, decimal brickSize, decimal latestPrice)
+    internal static BarDto WithLatestRenkoPrice(BarDto lastBrick, DateTime timestamp, decimal brickSize, decimal latestPrice)
     {
         var open = lastBrick.Close;
         var close = Math.Clamp(latestPrice, open - brickSize, open + brickSize);

@@ -54,10 +54,10 @@ public sealed partial class ResultSerializer
         // Passing empty lists keeps trades and orders out of the header. They are stored only as
         // chunk rows below.
         var header = SqliteSchemaChecker.A(WithOrdersAndTrades(result, new List<BacktestOrderDto>(), new List<TradeDto>()));
-        var tradeChunks = A<TradeDto>(trades,
+        var tradeChunks = EnumerateChunks<TradeDto>(trades,
             DelegateCache.aujh ??= DelegateCache.KeySelectors.aulq,
             DelegateCache.auji ??= DelegateCache.KeySelectors.aulr);
-        var orderChunks = A<BacktestOrderDto>(orders,
+        var orderChunks = EnumerateChunks<BacktestOrderDto>(orders,
             DelegateCache.aujj ??= DelegateCache.KeySelectors.auls,
             DelegateCache.aujk ??= DelegateCache.KeySelectors.ault);
 
@@ -174,6 +174,6 @@ public sealed partial class ResultSerializer
         {
             throw new InvalidDataException("Backtest result '" + result.Id + "' does not match its persisted run.rv metadata.");
         }
-        a(entry, result.Id);
+        ValidateCompletedEntry(entry, result.Id);
     }
 }

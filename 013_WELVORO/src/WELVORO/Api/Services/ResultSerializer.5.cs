@@ -15,7 +15,7 @@ public sealed partial class ResultSerializer
         if (!reader.Read()
             || reader.GetInt32(0) != 2
             || !string.Equals(reader.GetString(1), runId, StringComparison.Ordinal)
-            || !string.Equals(reader.GetString(2), BacktestBarArtifactWriter.A(request), StringComparison.Ordinal)
+            || !string.Equals(reader.GetString(2), BacktestBarArtifactWriter.ComputeChartConfigurationSha256(request), StringComparison.Ordinal)
             || !string.Equals(reader.GetString(3), Resources.ProviderCatalog.Bef(), StringComparison.Ordinal)
             || reader.IsDBNull(4)
             || reader.Read())

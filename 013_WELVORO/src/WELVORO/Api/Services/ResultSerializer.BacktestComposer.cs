@@ -152,10 +152,10 @@ public sealed partial class ResultSerializer
             throw new InvalidDataException(Resources.ProviderCatalog.Bgz());
     }
 
-    sealed record BarGroupRecord(string Key, string Tag, int Count, long FirstTicks,
-        long LastTicks, int Format, byte[] Payload);
-    sealed record ChunkInfo(int Level, int Rank, int Depth, long FirstTicks, long LastTicks,
-        byte[] Payload);
+    sealed record BarGroupRecord(string InstrumentId, string Timeframe, int Count, long StartUtcTicks,
+        long EndUtcTicks, int Index, byte[] JsonGz);
+    sealed record ChunkInfo(int Index, int StartOffset, int Count, long MinUtcTicks, long MaxUtcTicks,
+        byte[] JsonGz);
 
     private sealed class RollMapper
     {

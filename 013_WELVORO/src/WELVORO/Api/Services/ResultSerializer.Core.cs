@@ -8,7 +8,7 @@ namespace WELVORO.Api.Services;
 public sealed partial class ResultSerializer
 {
     /// <summary>One page of a job's stored bars and the series' total bar count.</summary>
-    private sealed record PersistedBarPage(int Total, List<BarDto> Bars);
+    private sealed record PersistedBarPage(int TotalCount, List<BarDto> Bars);
 
     /// <summary>The stored artifact file's length and SHA-256.</summary>
     private sealed record ArtifactDescriptor(long Length, string Sha256);

@@ -13,10 +13,6 @@ namespace WELVORO.Api.Services;
 /// </summary>
 public sealed partial class ResultSerializer
 {
-    private readonly string rootFolder;
-    private readonly ILogger<ResultSerializer> logger;
-    private const string TerminalFileName = "terminal.json";
-
     private static readonly JsonSerializerOptions TerminalOptions = new()
     {
         WriteIndented = true,

@@ -70,7 +70,7 @@ ORDER BY start_offset;
             PropertyNameCaseInsensitive = true,
             DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
             MaxDepth = 512,
-            TypeInfoResolver = WelvoroHostJsonContext.Default,
+            TypeInfoResolver = WelvoroJsonSerializerContext.Default,
             Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
             Converters = { new JsonStringEnumConverter() }
         };
