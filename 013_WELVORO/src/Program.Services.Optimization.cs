@@ -33,6 +33,15 @@ public partial class Program
             sp.GetRequiredService<BacktestFillStyleSettingsStore>(),
             sp.GetService<IRunDataPreparation>()));
         services.AddSingleton<OptimizationExportService>();
+        // Walk-forward runs: windows optimized and tested through the optimization and backtest services.
+        services.AddSingleton(sp => new WalkForwardService(
+            sp.GetRequiredService<OptimizationService>(),
+            sp.GetRequiredService<BacktestService>(),
+            sp.GetRequiredService<ILogger<WalkForwardService>>(),
+            sp.GetRequiredService<WalkForwardResultSerializer>(),
+            sp.GetRequiredService<WebSocketHandler>(),
+            sp.GetRequiredService<ResultSerializer>(),
+            dataPreparation: sp.GetService<IRunDataPreparation>()));
         // The cTrader comparisons: one folder each under ctrader_comparison_cache beside the program.
         services.AddSingleton<CTraderComparisonService>();
         services.AddSingleton(sp => new PortfolioCTraderOptimizationResultSerializer(configuration.DataFolder!,

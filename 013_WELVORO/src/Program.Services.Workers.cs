@@ -8,6 +8,17 @@ public partial class Program
         services.AddSingleton<LocalExecutionWorkerRouter>();
         services.AddSingleton<RemoteWorkerClientFactory>();
         services.AddSingleton<WorkerManagementService>();
+        // Jobs handed to a remote worker: their envelopes under the results folder, polled until they end.
+        services.AddSingleton(sp => new RemoteJobTracker(
+            sp.GetRequiredService<RemoteWorkerClientFactory>(),
+            sp.GetRequiredService<WebSocketHandler>(),
+            sp.GetRequiredService<ResultSerializer>(),
+            sp.GetRequiredService<OptimizationResultSerializer>(),
+            sp.GetRequiredService<ILogger<RemoteJobTracker>>(),
+            sp.GetRequiredService<WelvoroConfiguration>().GetResultsFolder(),
+            startPolling: true));
+        services.AddSingleton<IRemoteJobTracker>(sp => sp.GetRequiredService<RemoteJobTracker>());
+        services.AddSingleton<WorkerTelemetryService>();
         // Workers the customer added are saved beside the connection file and read back at start.
         services.PostConfigure<WelvoroConfiguration>(configuration => WorkerManagementService.ApplyCustomerSavedWorkers(configuration));
     }

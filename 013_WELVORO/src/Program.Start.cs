@@ -102,6 +102,7 @@ public partial class Program
 
         // Endpoint groups and handlers
         app.MapAlgorithmOutputEndpoints();
+        app.MapWalkForwardEndpoints();
         MapAlgorithmHandlers(app);
         MapPluginHandlers(app);
         MapBacktestHandlers(app);
