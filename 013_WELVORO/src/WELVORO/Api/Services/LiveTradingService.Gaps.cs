@@ -44,7 +44,7 @@ public sealed partial class LiveTradingService
         public ProtoOASymbol? BrokerSymbolDetails { get; set; }
         public LiveBrokerQuantityContract QuantityContract { get; set; } = null!;
         public LiveBrokerPriceContract? PriceContract { get; set; }
-        public object? InstrumentDefinition { get; set; }
+        public BacktestInstrumentRequest? InstrumentDefinition { get; set; }
         public object? ContinuousFutures { get; set; }
         public BacktestEngine? Engine { get; set; }
         public AlgorithmBase? Algorithm { get; set; }
@@ -166,8 +166,8 @@ public sealed partial class LiveTradingService
         public ConcurrentDictionary<long, LivePositionDto> uin { get; } = new();
         public ConcurrentDictionary<long, LivePositionDto> uio { get; } = new();
         public int OpenPositions { get; set; }
-        public ConcurrentDictionary<long, LivePositionDto> openPositions { get; } = new();
-        public ConcurrentDictionary<long, LivePositionDto> LastPositionsById { get; } = new();
+        public PositionDictionary<LivePositionDto> openPositions { get; } = new();
+        public PositionDictionary<LivePositionDto> LastPositionsById { get; } = new();
         public ConcurrentDictionary<long, LivePositionDto> PositionsById { get; } = new();
         public ConcurrentDictionary<long, LivePositionDto> SharedPositions { get; } = new();
         public ConcurrentDictionary<long, LivePositionDto> LiveTargetPositions { get; } = new();
@@ -201,7 +201,7 @@ public sealed partial class LiveTradingService
         public int RecoveredOrderCount { get; set; }
         public Dictionary<long, LivePositionDto> FillSnapshots { get; } = new();
         public List<PositionSnapshot> Snapshots { get; } = new();
-        public IEnumerable<KeyValuePair<long, decimal>> PositionEntryExposures => Array.Empty<KeyValuePair<long, decimal>>();
+        public IEnumerable<KeyValuePair<long, (int SourceSign, long Volume)>> PositionEntryExposures => ujs;
 
         // Protection
         public ConcurrentDictionary<long, ProtectionRequirements> ProtectionRequirementsByBrokerOrder { get; } = new();
@@ -444,7 +444,7 @@ public sealed partial class LiveTradingService
         public HashSet<long> SubscribedSymbolIds { get; } = new();
     }
 
-    private sealed class CurrencySource
+    private sealed partial class CurrencySource
     {
         public object Gate { get; } = new();
         public long SymbolId { get; init; }
@@ -585,6 +585,11 @@ public sealed partial class LiveTradingService
     /// <summary>A pending order that a position lookup resolves (piece .46); no built piece reads into it.</summary>
     private sealed class PendingOrderEntry
     {
+        /// <summary>The broker position the order opened or works on; null until the broker names it.</summary>
+        public long? BrokerPositionId { get; set; }
+
+        /// <summary>Completed with the execution event that settles the order.</summary>
+        public TaskCompletionSource<ProtoOAExecutionEvent> Completion { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
     }
 
     /// <summary>A position as it stood when snapshotted (piece .90); no built piece reads into it.</summary>
