@@ -105,7 +105,7 @@ public partial class Program
             // loaded.
             var access = await catalog.CheckBacktestArtifactAccessAsync(backtestId);
             if (!access.Allowed)
-                return ArtifactAccessResult(access.Error);
+                return ToArtifactAccessResult(access.Error);
             try
             {
                 // A null page means the run or its markers were not found, which gives a 404.

@@ -18,7 +18,7 @@ public partial class Program
 			var access = await jobHistoryCatalog.CheckOptimizationArtifactAccessAsync(runId);
 			if (!access.Allowed)
 			{
-				return Program.jgg(access.Error);
+				return Program.ToArtifactAccessResult(access.Error);
 			}
 
 			// A live job means a missing summary is not written yet, so it answers 409. With no
@@ -61,7 +61,7 @@ public partial class Program
 				var access = await jobHistoryCatalog.CheckOptimizationArtifactAccessAsync(runId);
 				if (!access.Allowed)
 				{
-					return Program.jgg(access.Error);
+					return Program.ToArtifactAccessResult(access.Error);
 				}
 
 				// Same split as the summary: with no job a missing page is 404, with a live job it
@@ -106,7 +106,7 @@ public partial class Program
 				var access = await jobHistoryCatalog.CheckOptimizationArtifactAccessAsync(runId);
 				if (!access.Allowed)
 				{
-					return Program.jgg(access.Error);
+					return Program.ToArtifactAccessResult(access.Error);
 				}
 
 				// Results.File disposes the stream after writing it, so it is not disposed here.

@@ -40,7 +40,7 @@ public partial class Program
                 var access = await catalogService.CheckOptimizationArtifactAccessAsync(artifactName);
                 if (!access.Allowed)
                 {
-                    return Program.jgg(access.Error);
+                    return Program.ToArtifactAccessResult(access.Error);
                 }
 
                 var csv = await exportService.ExportToCsvAsync(artifactName);
@@ -70,7 +70,7 @@ public partial class Program
                 var access = await catalogService.CheckOptimizationArtifactAccessAsync(artifactName);
                 if (!access.Allowed)
                 {
-                    return Program.jgg(access.Error);
+                    return Program.ToArtifactAccessResult(access.Error);
                 }
 
                 var points = await exportService.GetParameterSensitivityAsync(artifactName);
@@ -93,7 +93,7 @@ public partial class Program
                 var access = await catalogService.CheckOptimizationArtifactAccessAsync(artifactName);
                 if (!access.Allowed)
                 {
-                    return Program.jgg(access.Error);
+                    return Program.ToArtifactAccessResult(access.Error);
                 }
 
                 var csv = await exportService.ExportSensitivityToCsvAsync(artifactName);

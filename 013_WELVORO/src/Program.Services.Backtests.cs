@@ -12,6 +12,8 @@ public partial class Program
         services.AddSingleton<ResultSerializer>();
         services.AddSingleton<BacktestFillStyleSettingsStore>();
         services.AddSingleton<BatchBacktestResultSerializer>();
+        // The artifact access check the result handlers run first, over the remote job tracker.
+        services.AddSingleton<JobHistoryCatalogService>();
         services.TryAddSingleton<NativeWorkloadProtectionService>();
         services.TryAddSingleton(sp => new SymbolPropertiesDatabase(DataFolderOf(sp)));
         services.TryAddSingleton(sp => new TradingHoursDefinitionStore(DataFolderOf(sp)));

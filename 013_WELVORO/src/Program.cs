@@ -46,7 +46,7 @@ public partial class Program
         // Access is checked after parameter validation and before any job or history lookup.
         var accessDecision = await jobHistoryCatalog.CheckBacktestArtifactAccessAsync(jobId);
         if (!accessDecision.Allowed)
-            return ToHttpResult(accessDecision.Error!);
+            return ToArtifactAccessResult(accessDecision.Error!);
 
         BacktestJob? activeJob = backtestService.GetJob(jobId);
         // Saved history is read only when no job is in memory or the job has finished, so a
