@@ -9,13 +9,13 @@ namespace WELVORO.Tests.ApiOpt;
 
 public sealed class BatchOptimizationTests
 {
-    /// <summary>The start registers the batch service; building it names its folder from ProviderCatalog, where the run stops.</summary>
+    /// <summary>The start registers the batch service; building it opens the remote job database, whose staging name stands in Localization.Messages, where the run stops.</summary>
     [Fact]
-    public async Task BatchServiceFromTheStartStopsAtItsFolderName()
+    public async Task BatchServiceFromTheStartStopsAtTheRemoteJobDatabase()
     {
         await using var host = await ApiHost.StartAsync();
         var error = Assert.ThrowsAny<Exception>(() => host.App.Services.GetRequiredService<BatchOptimizationService>());
-        Assert.Contains("ProviderCatalog.hk", error.StackTrace);
+        Assert.Contains("RemoteJobDatabase", error.StackTrace);
     }
 
     /// <summary>Stealing skips requests of rejected worker slots and puts them back ahead of the rest.</summary>
