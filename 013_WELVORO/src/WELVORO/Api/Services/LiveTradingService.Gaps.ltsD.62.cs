@@ -66,6 +66,45 @@ public sealed partial class LiveTradingService
         return null;
     }
 
+    /// <summary>
+    /// The owners of a session's broker positions (position id to owning session id): its shared
+    /// connection's map, else one kept per account; null when neither stands.
+    /// </summary>
+    private ConcurrentDictionary<long, string>? GetPositionOwners(LiveSessionEntry run, bool createIfMissing = true)
+    {
+        if (!string.IsNullOrWhiteSpace(run.SharedBrokerKey))
+            return sharedBrokerStates.TryGetValue(run.SharedBrokerKey, out var sharedState) ? sharedState.BrokerPositionOwners : null;
+
+        var account = GetAccountKey(run);
+        if (string.IsNullOrWhiteSpace(account))
+            return null;
+        return createIfMissing
+            ? PositionOwnersByBroker.GetOrAdd(account, static _ => new ConcurrentDictionary<long, string>())
+            : PositionOwnersByBroker.TryGetValue(account, out var owners) ? owners : null;
+    }
+
+    /// <summary>The value of a "key:value" entry of a ';'-separated comment; the key ignores case and the first entry wins.</summary>
+    private static bool TryParseCommentTag(string? comment, string key, out string value)
+    {
+        value = string.Empty;
+        if (string.IsNullOrWhiteSpace(comment) || string.IsNullOrWhiteSpace(key))
+            return false;
+
+        foreach (var part in comment.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        {
+            var separator = part.IndexOf(':');
+            if (separator <= 0 || separator == part.Length - 1)
+                continue;
+            if (string.Equals(part[..separator], key, StringComparison.OrdinalIgnoreCase))
+            {
+                value = part[(separator + 1)..];
+                return true;
+            }
+        }
+
+        return false;
+    }
+
     /// <summary>Whether the comment carries the tag key with exactly this value.</summary>
     private static bool B(string? comment, string key, string value)
         => TryParseCommentTag(comment, key, out var tagged) && string.Equals(tagged, value, StringComparison.Ordinal);

@@ -1,12 +1,10 @@
-using Microsoft.Extensions.Logging;
 using WELVORO.Core.Models;
 
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The helpers of pieces .58, .65 and .67 that read the members of other pieces not yet built
-/// (.34's ApplyReconcile, .76's GetSignedPositionLots, .67's SelectRecoveredOrderIds); this file
-/// joins together with those pieces.
+/// The helpers of pieces .65 and .67 that read the members of other pieces not yet built (.76's
+/// GetSignedPositionLots, .67's SelectRecoveredOrderIds); this file joins together with them.
 /// </summary>
 public sealed partial class LiveTradingService
 {
@@ -48,30 +46,6 @@ public sealed partial class LiveTradingService
             {
                 return [];
             }
-        }
-    }
-
-    /// <summary>
-    /// Asks the broker for the account's positions and orders and applies them under the run's
-    /// authority epoch; a failure is kept on the run, so retries wait (piece .58).
-    /// </summary>
-    private async Task RunDisplayRefreshAsync(PositionKey connection, RefreshRun run)
-    {
-        var requestedAtUtc = DateTime.UtcNow;
-        try
-        {
-            var reconcile = await connection.BrokerClient.ReconcileAsync(run.Cts.Token).ConfigureAwait(false);
-            ApplyReconcile(connection, reconcile, requestedAtUtc, run.AuthorityInvalidationEpoch);
-        }
-        catch (Exception ex) when (ex is not ObjectDisposedException)
-        {
-            run.Failure = ex;
-            Logger.LogDebug(ex, "The display refresh of broker connection {ConnectionKey} failed.", connection.Key);
-        }
-        finally
-        {
-            run.CompletedAtUtc = DateTime.UtcNow;
-            run.Cts.Dispose();
         }
     }
 }

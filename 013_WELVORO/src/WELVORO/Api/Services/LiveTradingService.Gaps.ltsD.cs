@@ -539,4 +539,38 @@ public sealed partial class LiveTradingService
         => connection.LastReconcile is null
             || connection.AuthorityInvalidated
             || connection.LastReconcileAuthorityEpoch != connection.AuthorityInvalidationEpoch;
+
+    /// <summary>
+    /// Asks the broker for the account's positions and orders and keeps them as the connection's
+    /// last reconcile, unless its authority changed meanwhile; a failure is kept on the run, so
+    /// retries wait (piece .58).
+    /// </summary>
+    private async Task RunDisplayRefreshAsync(PositionKey connection, RefreshRun run)
+    {
+        var requestedAtUtc = DateTime.UtcNow;
+        try
+        {
+            var reconcile = await connection.BrokerClient.ReconcileAsync(run.Cts.Token).ConfigureAwait(false);
+            lock (connection.stateLock)
+            {
+                if (connection.AuthorityInvalidationEpoch != run.AuthorityInvalidationEpoch)
+                    throw new InvalidOperationException($"The authority of broker connection {connection.Key} changed during its refresh.");
+                connection.LastReconcile = reconcile;
+                connection.LastReconcileStartedAtUtc = requestedAtUtc;
+                connection.LastReconcileAtUtc = DateTime.UtcNow;
+                connection.LastReconcileRequestCompletedAtUtc = connection.LastReconcileAtUtc;
+                connection.LastReconcileAuthorityEpoch = run.AuthorityInvalidationEpoch;
+            }
+        }
+        catch (Exception ex) when (ex is not ObjectDisposedException)
+        {
+            run.Failure = ex;
+            Logger.LogDebug(ex, "The display refresh of broker connection {ConnectionKey} failed.", connection.Key);
+        }
+        finally
+        {
+            run.CompletedAtUtc = DateTime.UtcNow;
+            run.Cts.Dispose();
+        }
+    }
 }
