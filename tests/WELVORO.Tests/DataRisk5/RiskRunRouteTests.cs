@@ -42,12 +42,13 @@ public sealed class RiskRunRouteTests
         // The holdings stop at a hidden string table (FactorRiskHoldingsDataResult's defaults), so
         // the run ends failed, and the failure is stored with the run.
         JsonElement run;
+        var polls = 0;
         do
         {
             await Task.Delay(50);
             run = JsonDocument.Parse(await api.Http.GetStringAsync("/risk-runs/" + id)).RootElement;
         }
-        while (run.GetProperty("status").GetString() is "queued" or "running");
+        while (run.GetProperty("status").GetString() is "queued" or "running" && ++polls < 200);
         Assert.Equal("failed", run.GetProperty("status").GetString());
         Assert.Equal(500, run.GetProperty("errorStatusCode").GetInt32());
 
