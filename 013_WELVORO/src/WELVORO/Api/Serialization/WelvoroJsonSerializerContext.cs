@@ -36,6 +36,7 @@ namespace WELVORO.Api.Serialization;
 [JsonSerializable(typeof(MonitoredBrokerAccountsBulkRequest))]
 [JsonSerializable(typeof(MassiveSettingsUpdateRequest))]
 [JsonSerializable(typeof(AlpacaAccountCheckRequest))]
+[JsonSerializable(typeof(BacktestHistoryEntry))]
 public partial class WelvoroJsonSerializerContext : JsonSerializerContext
 {
 }
