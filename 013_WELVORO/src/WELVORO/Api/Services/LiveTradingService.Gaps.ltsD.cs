@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using WELVORO.Api.Models;
@@ -19,9 +20,6 @@ namespace WELVORO.Api.Services;
 /// </summary>
 public sealed partial class LiveTradingService
 {
-    internal sealed class FleetRiskLimitStatusDto { }
-    private sealed class PositionTarget { }
-    private sealed class FilterContext { }
 
     /// <summary>The session's quantity contract; a session without one cannot size broker volumes.</summary>
     private static LiveBrokerQuantityContract RequireQuantityContract(LiveSessionEntry session)
@@ -400,4 +398,144 @@ public sealed partial class LiveTradingService
     /// <summary>Quotes are sampled more sparsely as sessions grow: 100 ms a session, 100 ms to 1 s.</summary>
     private static TimeSpan GetQuoteBroadcastInterval(int sessionCount)
         => TimeSpan.FromMilliseconds(Math.Clamp(100 * sessionCount, 100, 1000));
+
+    // Piece .67: the open entries' sides, recovered deals and entry protection.
+
+    /// <summary>An execution that arrives while the session recovers its broker state after a restart.</summary>
+    private static bool IsRecoveringExecution(LiveSessionEntry session, ProtoOAExecutionEvent execution)
+        => session.IsRecovering && execution.Deal is not null;
+
+    /// <summary>The local order id that ends an order label after its last dash; null when that part is no positive number.</summary>
+    private static long? ParseLabelOrderId(string? label)
+    {
+        if (string.IsNullOrWhiteSpace(label))
+            return null;
+        var tail = label[(label.LastIndexOf('-') + 1)..];
+        return long.TryParse(tail, NumberStyles.None, CultureInfo.InvariantCulture, out var id) && id > 0 ? id : null;
+    }
+
+    /// <summary>
+    /// Reads an optional decimal parameter: absent gives true with has false; a value that is not
+    /// a number gives false with the error set.
+    /// </summary>
+    private static bool GetDecimal(
+        IReadOnlyDictionary<string, object> parameters, string name, out bool has, out decimal value, ref string? error)
+    {
+        has = false;
+        value = 0m;
+        if (!parameters.TryGetValue(name, out var raw) || raw is null)
+            return true;
+        if (!TryConvertParameter(raw, out value))
+        {
+            error = $"The parameter '{name}' is not a number.";
+            return false;
+        }
+
+        has = true;
+        return true;
+    }
+
+    // Piece .60: the fleet's status keys, account groups and flatten groups.
+
+    /// <summary>The key the session's broker status is cached under: its account key.</summary>
+    private string? GetStatusLookupKey(LiveSessionEntry session) => GetAccountKey(session);
+
+    /// <summary>A simulated session has no broker connection, so broker status text is held back from it.</summary>
+    private static bool IsStatusPrefixFiltered(LiveSessionEntry session) => IsSimulationSession(session);
+
+    /// <summary>
+    /// One of the two account modes (the live and the demo label), trimmed and lower-cased; a blank
+    /// mode is null unless one is required, and any other mode is refused.
+    /// </summary>
+    private static string? NormalizeAccountMode(string? mode, bool required)
+    {
+        var normalized = mode?.Trim().ToLowerInvariant();
+        if (normalized == Localization.Messages.ErrorText.dD() || normalized == Localization.Messages.ErrorText.dd())
+            return normalized;
+        if (string.IsNullOrEmpty(normalized) && !required)
+            return null;
+        throw new LiveFleetRequestException(400, Localization.Messages.ErrorText.amk(), $"Unknown account mode '{mode}'.");
+    }
+
+    /// <summary>Reads a session's positions and orders as they stand at each call.</summary>
+    private static Func<LiveSessionEntry, (List<LivePositionDto>, List<LiveOrderDto>)> CreateOwnedItemsSelector()
+        => session => (GetSessionLivePositions(session).ToList(), GetSortedOrders(session));
+
+    /// <summary>The account of the owning session; its id when the session is gone or has no account.</summary>
+    private string ResolveSessionAccount(string ownerSessionId)
+        => TryGetSession(ownerSessionId, out var session) ? GetAccountKey(session) ?? ownerSessionId : ownerSessionId;
+
+    /// <summary>The key of the flatten group that gathers the items no owner claims.</summary>
+    private static class LoopCountResetPolicy
+    {
+        public const string syp = "shared";
+    }
+
+    /// <summary>The owner kind of items a session owns: the kind piece .13's order routes give.</summary>
+    private static class ReplayDisplayResetPolicy
+    {
+        public static string sgn => Localization.Messages.dLA();
+    }
+
+    // Piece .64: execution owners and the protection a position's owner holds at the broker.
+
+    /// <summary>A session can have its broker protection resolved when it trades at a broker that reports protection orders.</summary>
+    private static bool CanResolveProtection(LiveSessionEntry session)
+        => aL(session) && LiveBrokerCapabilities.Supports<ILiveBrokerProtectionOrderSource>(session.BrokerClient);
+
+    /// <summary>A protection order not yet settled at the broker: no volume, or neither a stop nor a limit price.</summary>
+    private static bool IsUnsettledProtectionOrder(LiveBrokerProtectionOrder order)
+        => order.Volume <= 0 || (order.StopPrice is null && order.LimitPrice is null);
+
+    /// <summary>The broker order ids of the session's active protection orders.</summary>
+    private static HashSet<long> GetActiveProtectionSnapshot(LiveSessionEntry session) => new(session.ProtectionOrders.Keys);
+
+    /// <summary>A session can own a broker position while it runs with an engine.</summary>
+    private static bool IsEligibleOwner(LiveSessionEntry session)
+        => session.Status == LiveSessionStatus.Running && session.Engine is not null;
+
+    /// <summary>A session's state is settled when it is not recovering and no order of it is in flight.</summary>
+    private static bool IsOwnerStateSettled(LiveSessionEntry session)
+        => !session.IsRecovering && session.PendingOrders.IsEmpty;
+
+    /// <summary>The route kind of a position whose owner cannot be told.</summary>
+    private const string UnresolvedRouteStatus = "unresolved";
+
+    /// <summary>Where a protection request comes from; a request from the session's own strategy resolves to its owner.</summary>
+    private static class LiveBrokerRequestOriginKind
+    {
+        public const string LocalStrategy = "local-strategy";
+    }
+
+    /// <summary>The instrument identity quantity checks name when they refuse a volume off the broker's lot step.</summary>
+    private static class ExecutionQuantityAudit
+    {
+        public const string BrokerLotStepValidation = "broker-lot-step-validation";
+    }
+
+    // Piece .58: spot quotes into the currency graph, and the display refresh of a connection.
+
+    /// <summary>The broker time of a spot, or now when the spot carries none.</summary>
+    private static DateTime GetSpotTimestamp(ProtoOASpotEvent spot)
+        => spot.HasTimestamp && spot.Timestamp > 0
+            ? DateTimeOffset.FromUnixTimeMilliseconds(spot.Timestamp).UtcDateTime
+            : DateTime.UtcNow;
+
+    /// <summary>The sessions that feed the session's data (its approved data feeds).</summary>
+    private static IEnumerable<LiveSessionEntry> GetLinkedSessions(LiveSessionEntry session)
+        => session.ApprovedDataFeeds.Values.Where(feed => !ReferenceEquals(feed, session));
+
+    /// <summary>The connection still serves the authority epoch the caller read.</summary>
+    private static bool IsAuthorityEpochCurrent(PositionKey connection, long epoch)
+        => !connection.AuthorityInvalidated && connection.AuthorityInvalidationEpoch == epoch;
+
+    /// <summary>A connection is retired once the registry no longer holds it under its key.</summary>
+    private bool IsConnectionRetired(PositionKey connection)
+        => !sharedBrokerStates.TryGetValue(connection.Key, out var current) || !ReferenceEquals(current, connection);
+
+    /// <summary>The display needs a refresh until a reconcile stands that no authority change has voided.</summary>
+    private static bool NeedsDisplayRefresh(PositionKey connection)
+        => connection.LastReconcile is null
+            || connection.AuthorityInvalidated
+            || connection.LastReconcileAuthorityEpoch != connection.AuthorityInvalidationEpoch;
 }
