@@ -505,6 +505,73 @@ CREATE TABLE IF NOT EXISTS settings (key TEXT PRIMARY KEY, value INTEGER NOT NUL
         result.ChartDrawings = null;
         result.ChartIndicators = null;
     }
+    /// <summary>The times of a stored series: each in UTC, its bounds in ticks.</summary>
+    private sealed class SequenceProbe<T>
+    {
+        public Func<T, DateTime> TimeSelector = null!;
+
+        internal bool IsInvalid(T item) => TimeSelector(item).Kind != DateTimeKind.Utc;
+
+        internal long MinKey(T item) => TimeSelector(item).Ticks;
+
+        internal long MaxKey(T item) => TimeSelector(item).Ticks;
+    }
+
+    private static bool AreEquivalent<T>(List<T> left, List<T> right) => SchemaEquals(left, right);
+
+    /// <summary>The stored header is the result the caller expects, field by field, its ledger aside.</summary>
+    private static void VerifyResultMatches(BacktestResultResponse stored, BacktestResultResponse expected)
+    {
+        if (!SchemaEquals(WithOrdersAndTrades(stored, [], []), WithOrdersAndTrades(expected, [], [])))
+            throw new InvalidDataException("Backtest result '" + stored.Id + "' does not match the result it was stored from.");
+    }
+
+    /// <summary>
+    /// The stored trades and orders: every row in UTC, as many as expected, and the same rows as
+    /// the expected result where one is given.
+    /// </summary>
+    private static void VerifyStoredLedger(SqliteConnection connection, string jobId, BacktestResultResponse? expectedResult, int? expectedTradeCount, int? expectedOrderCount)
+    {
+        var trades = ReadSegmentRows(connection, Resources.ProviderCatalog.gn(), DelegateCache.KeySelectors.DeserializeTrades);
+        var orders = ReadSegmentRows(connection, Resources.ProviderCatalog.aAk(), DelegateCache.KeySelectors.DeserializeOrders);
+        if ((expectedTradeCount ?? expectedResult?.Trades.Count) is { } tradeCount && trades.Count != tradeCount
+            || (expectedOrderCount ?? expectedResult?.Orders.Count) is { } orderCount && orders.Count != orderCount)
+            throw new InvalidDataException("Backtest result '" + jobId + "' stores another number of trades or orders than its run.");
+        if (trades.Count != 0)
+            AssertSameItems(jobId, "trades", trades, expectedResult?.Trades, static trade => trade.EntryTime, trades.Min(static trade => trade.EntryTime.Ticks), trades.Max(static trade => trade.EntryTime.Ticks));
+        if (orders.Count != 0)
+            AssertSameItems(jobId, "orders", orders, expectedResult?.Orders, static order => order.SubmittedTime, orders.Min(static order => order.SubmittedTime.Ticks), orders.Max(static order => order.SubmittedTime.Ticks));
+    }
+
+    private static List<T> ReadSegmentRows<T>(SqliteConnection connection, string file, Func<byte[], List<T>> decode)
+    {
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT data FROM segment WHERE file = $file ORDER BY idx;";
+        command.Parameters.AddWithValue("$file", file);
+        using var reader = command.ExecuteReader();
+        var rows = new List<T>();
+        while (reader.Read())
+            rows.AddRange(decode((byte[])reader[0]));
+        return rows;
+    }
+
+    /// <summary>The run's own rows: the store's record row, when it has one, is whole.</summary>
+    private static void VerifyRunRows(SqliteConnection connection, string jobId) => VerifyDatabaseRows(connection);
+
+    /// <summary>A stored payload is a JSON object.</summary>
+    private static void ValidateStoredPayload(string json)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(json);
+            if (document.RootElement.ValueKind != JsonValueKind.Object)
+                throw new InvalidDataException("A stored run payload is not a JSON object.");
+        }
+        catch (JsonException error)
+        {
+            throw new InvalidDataException("A stored run payload is not valid JSON.", error);
+        }
+    }
 }
 
 /// <summary>A history entry's small equity line: at most a fixed number of evenly spaced points, the last included.</summary>
