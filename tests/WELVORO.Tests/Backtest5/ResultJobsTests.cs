@@ -25,7 +25,7 @@ public sealed class ResultJobsTests
         Assert.Equal(HttpStatusCode.NotFound, walkForward.StatusCode);
         Assert.Contains("missing", await walkForward.Content.ReadAsStringAsync());
         Assert.Contains("Localization.Messages", tracker!.StackTrace);
-        Assert.Contains("Localization.Messages", telemetry!.StackTrace);
+        Assert.Contains("ProviderCatalog", telemetry!.StackTrace);
         // The trade-marker route's artifact check resolves the catalog over the tracker, so it stops there too.
         var markers = await api.Http.GetAsync("/api/backtests/b1/trade-markers?runId=EURUSD&fromUtc=2024-01-01T00:00:00Z&toUtc=2024-01-02T00:00:00Z");
         Assert.Equal(HttpStatusCode.InternalServerError, markers.StatusCode);

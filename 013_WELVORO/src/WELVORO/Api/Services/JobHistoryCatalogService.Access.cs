@@ -12,7 +12,7 @@ public sealed record ArtifactAccessDecision(bool Allowed, string? Error)
 /// The catalog's access check, as the handlers call it: a job whose artifacts a remote worker
 /// still owns under a conflicting claim is not read locally.
 /// </summary>
-public sealed partial class JobHistoryCatalogService(IRemoteJobTracker remoteJobs)
+public sealed partial class JobHistoryCatalogService(RemoteJobTracker remoteJobs)
 {
     public Task<ArtifactAccessDecision> CheckBacktestArtifactAccessAsync(string jobId) => Task.FromResult(Check(jobId));
 
