@@ -40,7 +40,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         // keep source order because OrderByDescending is stable.
         var latestPositionId = session.uiy
             .Where(pair => pair.Value.Symbol == providerSymbol && this.e(session, pair.Key))
-            .OrderByDescending(pair => pair.Value.LastUpdatedUtc)
+            .OrderByDescending(pair => pair.Value.UpdatedAtUtc)
             .Select(pair => (long?)pair.Key)
             .FirstOrDefault();
         if (latestPositionId.HasValue)
@@ -69,7 +69,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         // state.
         lock (session.EngineGate)
         {
-            if (bj(session) != PositionAccountingMode.TopUp)
+            if (bj(session) != PositionAccountingMode.Hedging)
                 return null;
 
             var engine = session.Engine;

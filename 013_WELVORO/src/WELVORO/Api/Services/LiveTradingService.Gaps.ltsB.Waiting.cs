@@ -231,4 +231,113 @@ public sealed partial class LiveTradingService
 
         ProcessMinuteBar(session, bar, true);
     }
+
+    // Piece .30: a session's cached position ids and its history coverage, under the names it
+    // calls them by (it reads piece .2's ScheduleStore and .31's coverage bounds).
+
+    /// <summary>The key of the session's position cache for the symbol.</summary>
+    private static string e(LiveSessionEntry session, Symbol symbol) => symbol.ToString();
+
+    /// <summary>A broker position id that the session still holds open.</summary>
+    private bool e(LiveSessionEntry session, long positionId)
+        => positionId > 0 && session.openPositions.ContainsKey(positionId);
+
+    /// <summary>The one broker position that the session's tracked orders of the symbol opened; null for none or several.</summary>
+    private static long? g(LiveSessionEntry session, string cacheKey)
+    {
+        var positionIds = session.TrackedOrders.Values
+            .Where(order => string.Equals(order.Symbol, cacheKey, StringComparison.OrdinalIgnoreCase) && order.CTraderPositionId > 0)
+            .Select(order => order.CTraderPositionId!.Value)
+            .Distinct()
+            .Take(2)
+            .ToArray();
+        return positionIds.Length == 1 ? positionIds[0] : null;
+    }
+
+    /// <summary>The engine's position mode for the session's symbol (netting without an engine).</summary>
+    private static PositionAccountingMode bj(LiveSessionEntry session)
+    {
+        var positions = session.Engine?.Positions;
+        if (positions is null)
+        {
+            return PositionAccountingMode.Netting;
+        }
+
+        return positions is WELVORO.Engine.Portfolio.ExecutionAccountPositionManager executionPositions
+            ? executionPositions.GetMode(GetLogicSymbol(session))
+            : positions.Mode;
+    }
+
+    private static Symbol Bt(LiveSessionEntry session) => GetLogicSymbol(session);
+
+    /// <summary>The broker position that the engine hedge position's entry order opened.</summary>
+    private static long? ResolvePositionId(LiveSessionEntry session, HedgePosition position)
+        => session.TrackedOrders.TryGetValue(position.EntryOrderId, out var entryOrder) ? entryOrder.CTraderPositionId : null;
+
+    /// <summary>The venue the session's history comes from.</summary>
+    private static LiveVenueConnectionOptions Bw(LiveSessionEntry session) => GetHistoricalVenueOptions(session);
+
+    /// <summary>Intraday bar resolutions: not ticks, seconds or days.</summary>
+    private static bool a(Timeframe resolution)
+        => !resolution.IsTick && !resolution.IsSecond && resolution != Timeframe.Daily;
+
+    /// <summary>The start of the last minute completed by the time given.</summary>
+    private static DateTime a(DateTime timeUtc) => MinuteStart(timeUtc).AddMinutes(-1);
+
+    /// <summary>The requested end of intraday data: the open of the last bar completed by then.</summary>
+    private static DateTime f(LiveSessionEntry session, DateTime toUtc) => GetPreviousCompletedDataTimeUtc(session, toUtc);
+
+    /// <summary>The first and last stored bars of the session's history.</summary>
+    private (DateTime?, DateTime?) an(LiveSessionEntry session) => GetExistingHistoryRange(session);
+
+    /// <summary>The local data folder of a venue that keeps its history by account.</summary>
+    private static string? G(LiveVenueConnectionOptions options)
+        => options.AccountId > 0 ? CTraderVenueSupport.ResolveHistoricalMarketFolder(options.AccountId) : null;
+
+    /// <summary>The schedule key of the session's history venue: its local data folder, else its provider id.</summary>
+    private static string? BL(LiveSessionEntry session)
+    {
+        var options = Bw(session).Normalize();
+        return CTraderVenueSupport.UsesLocalHistoricalDataPaths(options.ProviderId) ? G(options) : options.ProviderId;
+    }
+
+    /// <summary>
+    /// The stored history that ends before the requested end still reaches it: the manual chart
+    /// bridge covers the rest, or the session's schedule expects no bar between the two.
+    /// </summary>
+    private bool c(LiveSessionEntry session, DateTime availableEndUtc, DateTime requestedEndUtc)
+    {
+        if (requestedEndUtc <= availableEndUtc
+            || session.ManualChartHistoryBridgeThroughUtc is { } bridge && bridge >= requestedEndUtc)
+        {
+            return true;
+        }
+
+        var calendarKey = BL(session);
+        return !string.IsNullOrWhiteSpace(calendarKey)
+            && ScheduleStore?.TryGetSessionCalendar(calendarKey, session.HistoricalSymbol.Ticker) is WeeklyTradingScheduleChartSessionCalendar calendar
+            && calendar.IsSessionBreak(new WELVORO.Data.Loading.BinaryBarReader.TimestampGap(
+                availableEndUtc,
+                requestedEndUtc.AddMinutes(1),
+                WELVORO.Data.Loading.BinaryBarReader.TimestampGapKind.Trailing));
+    }
+
+    /// <summary>Whether the schedule expects a completed minute bar anywhere in the window.</summary>
+    private bool a(string ticker, string calendarKey, DateTime windowStartUtc, DateTime windowEndUtc)
+    {
+        if (ScheduleStore?.TryGetSessionCalendar(calendarKey, ticker) is not WeeklyTradingScheduleChartSessionCalendar calendar)
+        {
+            return false;
+        }
+
+        for (var minute = MinuteStart(windowStartUtc); minute < windowEndUtc; minute = minute.AddMinutes(1))
+        {
+            if (calendar.ShouldHaveCompletedMinuteBar(minute))
+            {
+                return true;
+            }
+        }
+
+        return false;
+    }
 }

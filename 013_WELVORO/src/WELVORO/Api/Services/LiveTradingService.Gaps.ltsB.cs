@@ -569,4 +569,49 @@ public sealed partial class LiveTradingService
             && processed.Low == bar.Low
             && processed.Close == bar.Close
             && processed.Volume == bar.Volume;
+
+    /// <summary>The session's open positions of its symbol, marked at the bar's close and time.</summary>
+    private static List<LivePositionDto> BuildPositionSnapshot(LiveSessionEntry session, decimal price, DateTime observedAtUtc)
+        => session.openPositions.Values
+            .Where(position => position.SymbolId == session.BrokerSymbolId)
+            .OrderBy(position => position.PositionId)
+            .Select(position => MarkPosition(position, price, observedAtUtc))
+            .ToList();
+
+    private static LivePositionDto MarkPosition(LivePositionDto position, decimal price, DateTime observedAtUtc)
+        => new()
+        {
+            PositionId = position.PositionId,
+            SymbolId = position.SymbolId,
+            Symbol = position.Symbol,
+            Side = position.Side,
+            VolumeUnits = position.VolumeUnits,
+            QuantityLots = position.QuantityLots,
+            QuantityUnit = position.QuantityUnit,
+            NativeQuantityText = position.NativeQuantityText,
+            EntryPrice = position.EntryPrice,
+            UnrealizedPnl = position.UnrealizedPnl,
+            StopLoss = position.StopLoss,
+            TakeProfit = position.TakeProfit,
+            ProtectionStatus = position.ProtectionStatus,
+            ProtectionIssue = position.ProtectionIssue,
+            Swap = position.Swap,
+            Commission = position.Commission,
+            UsedMargin = position.UsedMargin,
+            Label = position.Label,
+            Comment = position.Comment,
+            Source = position.Source,
+            InstrumentId = position.InstrumentId,
+            ExecutionAccountId = position.ExecutionAccountId,
+            AccountKey = position.AccountKey,
+            IsRollLeg = position.IsRollLeg,
+            OwnerKind = position.OwnerKind,
+            OwnerName = position.OwnerName,
+            OwnerSessionId = position.OwnerSessionId,
+            Owner = position.Owner,
+            OpenedAt = position.OpenedAt,
+            UpdatedAt = position.UpdatedAt,
+            CurrentPrice = price,
+            PriceObservedAtUtc = observedAtUtc,
+        };
 }
