@@ -24,5 +24,16 @@ public partial class Program
         services.AddSingleton<LiveTradingService>();
         services.AddSingleton<IAccountFiguresTargetSource>(sp => sp.GetRequiredService<LiveTradingService>());
         services.AddSingleton<INotificationActionExecutor>(sp => sp.GetRequiredService<LiveTradingService>());
+        // The fleet's services, as LiveFleetEndpoints.AddUiV2BackendServices adds them (that file
+        // waits on services no file declares).
+        services.AddSingleton(_ => new TradingAccountSettingsStore());
+        services.AddSingleton<UserTradingConfirmation>();
+        services.AddSingleton<IUserTradingConfirmation>(sp => new UserTradingConfirmation());
+        services.TryAddSingleton<SystemInfoService>();
+        services.TryAddSingleton(sp => new ConnectionsStatusService(sp.GetRequiredService<WelvoroConfiguration>()));
+        services.TryAddSingleton(sp => new MassiveSettingsService(sp.GetRequiredService<WelvoroConfiguration>()));
+        services.TryAddSingleton<AlpacaAccountCheckService>();
+        services.AddHostedService<FleetRiskMonitorService>();
+        services.AddHostedService<MonitoredAccountsSupervisorService>();
     }
 }

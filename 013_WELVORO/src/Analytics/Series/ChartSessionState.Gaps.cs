@@ -53,6 +53,9 @@ internal sealed partial class ChartSessionState
     /// <summary>The close of the newest live bar.</summary>
     public decimal? LastPrice { get; set; }
 
+    /// <summary>The timestamp of the last minute bar the session's engine or consolidator took.</summary>
+    public DateTime LastProcessedMinuteBarTimestamp { get; set; }
+
     /// <summary>The bid the chart shows: the live one, else the seeded one.</summary>
     public decimal? DisplayBid => LastBid ?? SeedBid;
 
