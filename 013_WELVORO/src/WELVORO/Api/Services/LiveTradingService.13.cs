@@ -206,7 +206,10 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 
     private (string Key, bool IsDemo, string ProviderId, string AccountId, long NumericAccountId, string? AccountCode)? GetAccountIdentity(LiveSessionEntry session)
     {
-        (string Key, bool IsDemo, string ProviderId, string AccountId, long NumericAccountId, string? AccountCode)? fallback = BuildAccountKey(session);
+        // BuildAccountKey reports whether the account is live; this identity carries whether it is a demo.
+        (string Key, bool IsDemo, string ProviderId, string AccountId, long NumericAccountId, string? AccountCode)? fallback = BuildAccountKey(session) is { } built
+            ? (built.Key, !built.IsLive, built.BrokerId, built.AccountId, built.NumericAccountId, built.AccountCode)
+            : null;
         // Local simulator sessions are keyed by the resolved numeric account id when it is
         // positive. Otherwise they keep the built key.
         if (fallback is { } local
