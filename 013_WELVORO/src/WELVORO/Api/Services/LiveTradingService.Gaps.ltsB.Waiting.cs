@@ -7,13 +7,13 @@ using WELVORO.Core.Models;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The members that pieces .24 and .31 call and that no file declares, and that read what those
+/// The members that pieces .24, .26, .30 and .31 call and that no file declares, and that read what those
 /// pieces or pieces of other areas still outside the build declare; this file joins the build
 /// with them (its left-out reason says what they wait on).
 /// </summary>
 public sealed partial class LiveTradingService
 {
-    // The screener's spot fan-out, closed-trade restore and order-id resolution.
+    // Piece .24: the screener's spot fan-out, closed-trade restore and order-id resolution.
 
     /// <summary>The spot handler that a broker connection's screener fan-out forwards to, with the connection's key.</summary>
     private sealed class SpotSubscription

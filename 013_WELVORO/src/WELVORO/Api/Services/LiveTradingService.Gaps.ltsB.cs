@@ -9,7 +9,8 @@ using Messages = Localization.Messages;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// Members that pieces .11 to .32 call and that no file declares, written from their callers.
+/// Members that pieces .13, .14, .26, .29 and .32 call and that no file declares, written from
+/// their callers.
 /// </summary>
 public sealed partial class LiveTradingService
 {
