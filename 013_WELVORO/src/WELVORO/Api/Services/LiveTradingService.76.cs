@@ -46,18 +46,18 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         long brokerSymbolId = session.BrokerSymbolId;
         calc.A = signedLots < decimal.Zero;
         calc.a = useOwnedState && bP(session);
-        calc.yzk = calc.a ? bp(session) : CB(session);
+        calc.yzk = calc.a ? session.ExecutionOwner! : session;
 
         List<LiveBrokerProtectionOrder> orders = source.GetWorkingProtectionOrders(brokerSymbolId)
             .Where(new Func<LiveBrokerProtectionOrder, bool>(calc.yzm))
             .ToList();
-        calc.yzl = n(session, brokerSymbolId);
+        calc.yzl = GetQuantityContract(session);
         decimal positionQuantity = Math.Abs(signedLots);
         List<LiveBrokerProtectionOrder> stopOrders = orders
-            .Where(DelegateCache.IsProtectionOrderOpen ??= new Func<LiveBrokerProtectionOrder, bool>(DelegateCache.CachedPredicates.xik))
+            .Where(order => order.StopPrice.HasValue)
             .ToList();
         List<LiveBrokerProtectionOrder> takeProfitOrders = orders
-            .Where(DelegateCache.IsProtectionOrderFlagged ??= new Func<LiveBrokerProtectionOrder, bool>(DelegateCache.CachedPredicates.xil))
+            .Where(order => order.LimitPrice.HasValue)
             .ToList();
         decimal stopQuantity = calc.yzn(stopOrders);
         decimal takeProfitQuantity = calc.yzn(takeProfitOrders);
@@ -71,7 +71,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         bool stopCovered = stopPrice.HasValue && stopQuantity >= positionQuantity;
         bool takeProfitCovered = takeProfitPrice.HasValue && takeProfitQuantity >= positionQuantity;
         List<long> orderIds = orders
-            .Select(DelegateCache.ProtectionOrderIdD ??= new Func<LiveBrokerProtectionOrder, long>(DelegateCache.CachedPredicates.xim))
+            .Select(order => order.OrderId)
             .ToList();
 
         // Without stored requirements, the prices and order ids found are still returned so
@@ -97,7 +97,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             // When no order exists, the leg is only listed as missing.
             if (stopPrice.HasValue)
             {
-                mismatches.Add($"{Localization.Messages.dXs()}{tto(stopQuantity)}{Localization.Messages.dXT()}{tto(positionQuantity)}{Localization.Messages.dXt()}");
+                mismatches.Add($"{Localization.Messages.dXs()}{FormatLots(stopQuantity)}{Localization.Messages.dXT()}{FormatLots(positionQuantity)}{Localization.Messages.dXt()}");
             }
         }
 
@@ -106,7 +106,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             missing.Add(Localization.Messages.dlB());
             if (takeProfitPrice.HasValue)
             {
-                mismatches.Add($"{Localization.Messages.dXU()}{tto(takeProfitQuantity)}{Localization.Messages.dXT()}{tto(positionQuantity)}{Localization.Messages.dXt()}");
+                mismatches.Add($"{Localization.Messages.dXU()}{FormatLots(takeProfitQuantity)}{Localization.Messages.dXT()}{FormatLots(positionQuantity)}{Localization.Messages.dXt()}");
             }
         }
 
@@ -117,7 +117,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             return new InstrumentRequest(stopPrice, takeProfitPrice, Localization.Messages.dSW(), null, orderIds);
         }
 
-        string detail = b(session, symbolId, Localization.Messages.dSw()
+        string detail = DescribeForSymbol(session, symbolId, Localization.Messages.dSw()
             + string.Join(Localization.Messages.aJN(), missing)
             + (mismatches.Count == 0
                 ? Localization.Messages.Bc()
@@ -150,7 +150,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         // being updated.
         lock (gate)
         {
-            decimal quantity = engine.Positions.GetPosition(Bt(session)).Quantity;
+            decimal quantity = engine.Positions.GetPosition(GetEngineSymbol(session)).Quantity;
             if (quantity == decimal.Zero)
             {
                 return decimal.Zero;
@@ -158,7 +158,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 
             // The sign carries the side, and only the magnitude goes through the native-to-lots
             // conversion.
-            return Math.Sign(quantity) * bA(session).ConvertNativeToLots(Math.Abs(quantity));
+            return Math.Sign(quantity) * GetQuantityContract(session).ConvertNativeToLots(Math.Abs(quantity));
         }
     }
 
@@ -171,7 +171,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 
         // This fallback tries stored requirements in descending key order and returns the first
         // one whose tracked order has a positive broker order id.
-        foreach (long orderKey in session.uka.Keys.OrderByDescending(DelegateCache.LongPassthrough ??= new Func<long, long>(DelegateCache.CachedPredicates.xip)))
+        foreach (long orderKey in session.uka.Keys.OrderByDescending(orderKey => orderKey))
         {
             if (!session.uiy.TryGetValue(orderKey, out TrackedOrder trackedOrder))
             {
@@ -240,8 +240,8 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         // Each price comes from the first order matching its predicate and is null when no order
         // matches.
         return new ProtectionLevels(
-            orders.FirstOrDefault(DelegateCache.IsProtectionOrderDone ??= new Func<LiveBrokerProtectionOrder, bool>(DelegateCache.CachedPredicates.xis))?.StopPrice,
-            orders.FirstOrDefault(DelegateCache.IsProtectionOrderWaiting ??= new Func<LiveBrokerProtectionOrder, bool>(DelegateCache.CachedPredicates.xit))?.LimitPrice);
+            orders.FirstOrDefault(order => order.StopPrice.HasValue)?.StopPrice,
+            orders.FirstOrDefault(order => order.LimitPrice.HasValue)?.LimitPrice);
     }
 
     /// <summary>

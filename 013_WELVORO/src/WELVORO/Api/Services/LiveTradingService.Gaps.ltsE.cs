@@ -127,4 +127,57 @@ public sealed partial class LiveTradingService
     /// <summary>Whether the broker still reports the position open (a positive volume).</summary>
     private static bool IsBrokerPositionOpen(LiveSessionEntry session, long positionId)
         => session.BrokerPositions.TryGetValue(positionId, out var position) && position.VolumeUnits > 0L;
+
+    // Piece .76.
+
+    /// <summary>
+    /// BuildProtection's working state: the position's side, whether the owner's state is used,
+    /// the session whose orders own the protection and the quantity contract of its volumes.
+    /// </summary>
+    private sealed class ProtectionCalcState
+    {
+        public bool A;
+        public bool a;
+        public LiveSessionEntry yzk = null!;
+        public LiveBrokerQuantityContract yzl = null!;
+
+        /// <summary>
+        /// A working order protects the position when it protects the position's side and, if it
+        /// hangs on a parent order, that parent is one of the owning session's tracked orders.
+        /// </summary>
+        public bool yzm(LiveBrokerProtectionOrder order)
+            => order.IsBuy == !A
+                && (order.ParentOrderId is not { } parent || yzk.uiy.Values.Any(tracked => tracked.CTraderOrderId == parent));
+
+        /// <summary>The orders' protected volume in lots.</summary>
+        public decimal yzn(List<LiveBrokerProtectionOrder> orders)
+            => orders.Sum(order => yzl.ConvertTransportToLots(order.Volume));
+    }
+
+    /// <summary>ComputeProtectionPrices' working state: whether the position is short.</summary>
+    private sealed class PositionProtectionState
+    {
+        public bool A;
+
+        /// <summary>A working order protects the position when it protects the position's side.</summary>
+        public bool yzp(LiveBrokerProtectionOrder order) => order.IsBuy == !A;
+    }
+
+    /// <summary>Whether the session is an instrument whose broker state another session, its execution owner, holds.</summary>
+    private static bool bP(LiveSessionEntry session)
+        => session.ExecutionOwner is { } owner && !ReferenceEquals(owner, session);
+
+    /// <summary>The broker symbol of a session's position: the one reported for the position, else the session's own.</summary>
+    private static bool A(LiveSessionEntry session, long positionId, out long brokerSymbolId)
+    {
+        brokerSymbolId = (session.uio.TryGetValue(positionId, out var position) || session.uin.TryGetValue(positionId, out position))
+            && position.SymbolId > 0
+                ? position.SymbolId
+                : session.BrokerSymbolId;
+        return brokerSymbolId > 0;
+    }
+
+    /// <summary>A protection detail prefixed with the broker symbol it concerns, when the session knows its name.</summary>
+    private static string DescribeForSymbol(LiveSessionEntry session, long symbolId, string detail)
+        => ResolveSymbolForHotPath(session, symbolId) is { } name ? name + ": " + detail : detail;
 }
