@@ -207,12 +207,12 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
     private ProtectionLevels? ComputeProtectionPrices(LiveSessionEntry session, long positionId, LivePositionDto position)
     {
         PositionProtectionState protection = new PositionProtectionState();
-        if (!Bl(session))
+        if (!aL(session))
         {
             return null;
         }
 
-        if (!@as(session))
+        if (GetPositionAccountingMode(session) != WELVORO.Core.Models.PositionAccountingMode.Hedging)
         {
             return null;
         }
