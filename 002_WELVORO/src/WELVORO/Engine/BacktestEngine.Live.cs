@@ -33,6 +33,10 @@ public sealed partial class BacktestEngine
         _liveStatistics = new ReplayStatistics();
     }
 
+    /// <summary>The end of the last live bar processed for symbol; null before the first one.</summary>
+    public DateTime? GetLastProcessedLiveBarEnd(Symbol symbol)
+        => _liveLastBarEnd is not null && _liveLastBarEnd.TryGetValue(symbol, out var end) ? end : null;
+
     /// <summary>One bar through the bar step; with immediateFill, orders the bar raised fill at its close.</summary>
     public void ProcessLiveBar(Bar bar, bool immediateFill = true)
     {
@@ -78,4 +82,14 @@ public sealed partial class BacktestEngine
     /// nothing is left to clear.
     /// </summary>
     public void InvalidateLiveQuote(Symbol symbol) => ArgumentNullException.ThrowIfNull(symbol);
+
+    /// <summary>
+    /// A live quote of a currency-conversion instrument. This engine runs no currency conversion
+    /// (a run that needs it is refused at its start), so no pool can take the quote.
+    /// </summary>
+    public void ObserveLiveCurrencyQuote(Tick quote)
+    {
+        ArgumentNullException.ThrowIfNull(quote);
+        throw new NotSupportedException("Live currency quotes need currency conversion, which this engine does not run.");
+    }
 }

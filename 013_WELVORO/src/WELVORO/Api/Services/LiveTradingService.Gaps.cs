@@ -44,7 +44,7 @@ public sealed partial class LiveTradingService
         public ProtoOASymbol? BrokerSymbolDetails { get; set; }
         public LiveBrokerQuantityContract QuantityContract { get; set; } = null!;
         public LiveBrokerPriceContract? PriceContract { get; set; }
-        public object? InstrumentDefinition { get; set; }
+        public BacktestInstrumentRequest? InstrumentDefinition { get; set; }
         public object? ContinuousFutures { get; set; }
         public BacktestEngine? Engine { get; set; }
         public AlgorithmBase? Algorithm { get; set; }
@@ -166,8 +166,8 @@ public sealed partial class LiveTradingService
         public ConcurrentDictionary<long, LivePositionDto> uin { get; } = new();
         public ConcurrentDictionary<long, LivePositionDto> uio { get; } = new();
         public int OpenPositions { get; set; }
-        public ConcurrentDictionary<long, LivePositionDto> openPositions { get; } = new();
-        public ConcurrentDictionary<long, LivePositionDto> LastPositionsById { get; } = new();
+        public PositionDictionary<LivePositionDto> openPositions { get; } = new();
+        public PositionDictionary<LivePositionDto> LastPositionsById { get; } = new();
         public ConcurrentDictionary<long, LivePositionDto> PositionsById { get; } = new();
         public ConcurrentDictionary<long, LivePositionDto> SharedPositions { get; } = new();
         public ConcurrentDictionary<long, LivePositionDto> LiveTargetPositions { get; } = new();
@@ -196,7 +196,8 @@ public sealed partial class LiveTradingService
         public ConcurrentDictionary<long, byte> AttributedCloseDealIds { get; } = new();
         public ConcurrentDictionary<long, byte> ReflectedDealIds { get; } = new();
         public ConcurrentDictionary<long, byte> DealIdsClosedBeforeRestart { get; } = new();
-        public List<ProtoOADeal> RestartDeals { get; } = new();
+        /// <summary>The deals found at a restart, by deal id: the side sign of the position they close and their broker order id.</summary>
+        public ConcurrentDictionary<long, (int, long)> RestartDeals { get; } = new();
         public int RecoveredPositionCount { get; set; }
         public int RecoveredOrderCount { get; set; }
         public Dictionary<long, LivePositionDto> FillSnapshots { get; } = new();
@@ -343,6 +344,11 @@ public sealed partial class LiveTradingService
 
     private sealed class FlattenTargetGroup(string sessionId, string? symbol, bool canFlatten, bool isRemote)
     {
+        /// <summary>A group that piece .60 fills by owner, with no session of its own yet.</summary>
+        public FlattenTargetGroup() : this(string.Empty, null, true, false)
+        {
+        }
+
         public string SessionId { get; } = sessionId;
         public string? Symbol { get; } = symbol;
         public bool CanFlatten { get; } = canFlatten;
@@ -395,6 +401,8 @@ public sealed partial class LiveTradingService
     private sealed record RefreshRun(long AuthorityInvalidationEpoch, CancellationTokenSource Cts)
     {
         public Task? Task { get; set; }
+        public Exception? Failure { get; set; }
+        public DateTime? CompletedAtUtc { get; set; }
     }
 
     private sealed record FleetOwnerInfo(string? Kind, string? Name, string? SessionId);
@@ -585,6 +593,11 @@ public sealed partial class LiveTradingService
     /// <summary>A pending order that a position lookup resolves (piece .46); no built piece reads into it.</summary>
     private sealed class PendingOrderEntry
     {
+        /// <summary>The broker position the order opened or works on; null until the broker names it.</summary>
+        public long? BrokerPositionId { get; set; }
+
+        /// <summary>Completed with the execution event that settles the order.</summary>
+        public TaskCompletionSource<ProtoOAExecutionEvent> Completion { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
     }
 
     /// <summary>A position as it stood when snapshotted (piece .90); no built piece reads into it.</summary>
