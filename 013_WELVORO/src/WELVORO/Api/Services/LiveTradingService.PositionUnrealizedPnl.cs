@@ -1,8 +1,6 @@
 using WELVORO.Api.Models;
 using WELVORO.Core.LiveBroker;
 using Google.Protobuf.Collections;
-using Microsoft.Extensions.Logging;
-using ListWrappers = App.Collections;
 
 namespace WELVORO.Api.Services;
 
@@ -154,13 +152,13 @@ public sealed partial class LiveTradingService
             if (!IsPositionFeedActive(session)) continue;
             // Broker keys match case-insensitively.
             if (!string.Equals(session.SharedBrokerKey, connection.Key, StringComparison.OrdinalIgnoreCase)) continue;
-            if (session.LivePositions.IsEmpty) continue;
+            if (session.openPositions.IsEmpty) continue;
 
             var updated = new List<LivePositionDto>();
             foreach (var positionId in positionIds)
             {
                 if (!connection.LatestPositionUnrealizedPnl.TryGetValue(positionId, out var pnl)) continue;
-                if (!session.LivePositions.TryGetValue(positionId, out var existing)) continue;
+                if (!session.openPositions.TryGetValue(positionId, out var existing)) continue;
                 // The session's own price and observation time win; the broker's values only fill
                 // in when the session has none.
                 var price = existing.CurrentPrice ?? pnl.MarketPrice;
@@ -168,15 +166,15 @@ public sealed partial class LiveTradingService
                 // print is emitted.
                 if (existing.UnrealizedPnl == pnl.NetUnrealizedPnl && existing.CurrentPrice == price) continue;
                 var copy = CopyPositionWithPrice(
-                    session.LivePositions,
+                    session.openPositions,
                     positionId,
                     existing,
                     price,
                     pnl.NetUnrealizedPnl,
                     existing.PriceObservedAtUtc ?? pnl.ObservedAtUtc,
-                    GetBrokerInstrumentId(session),
-                    GetExecutionAccountId(session),
-                    GetAccountKey(session));
+                    GetSessionAccountId(session),
+                    GetSessionBrokerName(session),
+                    GetSessionAccountCurrency(session));
                 if (copy != null)
                 {
                     updated.Add(copy);
