@@ -23,3 +23,9 @@ internal readonly partial record struct PendingBarState
     /// <summary>The bar this pending state stands for.</summary>
     public Bar ToSourceBar() => new(Symbol, OpenTime, Open, High, Low, Close, Volume, Timeframe, TickCount);
 }
+
+internal readonly partial record struct PendingBarState
+{
+    /// <summary>The bar's open time, as the live candle aggregation (LiveTradingService.79) names it.</summary>
+    public DateTime Timestamp => OpenTime;
+}

@@ -45,4 +45,11 @@ public sealed class BrokerSessionState(PluginAlgorithmLoader pluginLoader, ILogg
         IEnumerable<ChartIndicatorDefinition> indicators,
         IReadOnlyDictionary<string, object>? parameters)
         => indicators.ToList();
+
+    /// <summary>
+    /// The chart indicator series of a live session's snapshot (LiveTradingService piece .49): a
+    /// live session declares no chart indicators in this build, so none is built.
+    /// </summary>
+    internal ChartIndicatorBuildResult a(LiveTradingService.ChartContext context, List<WELVORO.Api.Models.BarDto> bars)
+        => ChartIndicatorBuildResult.Empty;
 }

@@ -110,7 +110,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         if (includeChartData)
         {
             ChartContext chartContext = this.A(executionOwner, false, false, default(BarSeriesKey));
-            recentBars = executionOwner.ChartSession.A(executionOwner.IsRemote, chartContext.ChartSettings, executionOwner.MaxChartBars)
+            recentBars = executionOwner.ChartSession.GetChartBars(executionOwner.IsRemote, chartContext.ChartSettings, executionOwner.MaxChartBars)
                 .Select(barContext.yaq)
                 .ToList();
             ChartIndicatorBuildResult indicatorResult = this.brokerGateway.a(chartContext, recentBars);
@@ -132,12 +132,12 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         {
             Monitor.Enter(executionOwner.ExposureProjectionGate, ref lockTaken);
             brokerObservation = executionOwner.RemoteBrokerObservation;
-            positions = this.BO(executionOwner);
-            orders = this.BP(executionOwner);
+            positions = GetSortedPositions(executionOwner);
+            orders = GetSortedOrders(executionOwner);
             // Remote owners report their own counts, which can differ from the number of rows
             // returned.
             openPositions = executionOwner.IsRemote ? executionOwner.OpenPositions : positions.Count;
-            openOrders = executionOwner.IsRemote ? executionOwner.OpenOrders : A(orders.AsEnumerable());
+            openOrders = executionOwner.IsRemote ? executionOwner.OpenOrders.Count : A(orders.AsEnumerable());
             // Stored remote rows take priority; only when they are null are rows flattened from
             // bO.
             localOrders =

@@ -16,6 +16,7 @@ using WELVORO.Engine.Portfolio;
 using WELVORO.Optimization;
 using WELVORO.Platform;
 using Analytics.Series;
+using App.Collections;
 using Backtesting;
 using Strings = Localization.Messages;
 
@@ -210,8 +211,6 @@ namespace WELVORO.Api.Services
             };
             MarketOpenGrace = TimeSpan.FromDays(2);
             PollIdleDelay = TimeSpan.FromSeconds(1);
-            RiskThresholdLow = new decimal(60);
-            RiskThresholdHigh = new decimal(90);
             VirtualOrderGrace = TimeSpan.FromSeconds(60);
             VirtualDealGrace = TimeSpan.FromSeconds(2);
             ConnectTimeout = TimeSpan.FromSeconds(5);

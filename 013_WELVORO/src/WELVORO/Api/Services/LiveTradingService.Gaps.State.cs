@@ -216,7 +216,7 @@ public sealed partial class LiveTradingService
     }
 
     /// <summary>The session's chart and its settings (pieces .27 and .49).</summary>
-    private sealed record ChartContext(PriceChartSettings ChartSettings);
+    internal sealed record ChartContext(PriceChartSettings ChartSettings);
 
     /// <summary>What happened to an execution that came while the session was starting (piece .43).</summary>
     private enum StartupExecutionBufferResult

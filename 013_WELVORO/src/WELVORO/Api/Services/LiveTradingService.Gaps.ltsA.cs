@@ -1,3 +1,7 @@
+using Backtesting;
+using WELVORO.Algorithms;
+using WELVORO.Core.MarketData;
+using Analytics.Series;
 using System.Collections.Concurrent;
 using System.Globalization;
 using Microsoft.Extensions.Logging;
@@ -201,5 +205,218 @@ public sealed partial class LiveTradingService
                 owner.BrokerClient is null ? null : owner.BrokerClient.IsConnected ? "Connected" : "Disconnected",
                 owner.BrokerSyncStatus);
         }
+    }
+
+    /// <summary>The session and the protection levels piece .79's LoadProtectiveOrders fills in.</summary>
+    private struct EngineContext
+    {
+        public LiveSessionEntry Session;
+        public decimal? StopLoss;
+        public decimal? TakeProfit;
+    }
+
+    // What piece .79 sets and reads that no piece declares.
+    private static readonly TimeSpan EngineLockMaxWait;
+    private static readonly TimeSpan ExtendedQuietWindow;
+
+    /// <summary>A trade print with a positive price, size and size scale.</summary>
+    private static bool IsUsableTradePrint(TradePrint print) => print.Price > 0m && print.Size > 0 && print.SizeScale > 0;
+
+    /// <summary>A minute bar opened by one print.</summary>
+    private static PendingBarState OpenBar(Symbol symbol, DateTime bucket, TradePrint print)
+        => new(symbol, bucket, print.Price, print.Price, print.Price, print.Price, PrintVolume(print), Timeframe.Minute, 1, false);
+
+    /// <summary>The bar with one more print: its high, low, close, volume and tick count move.</summary>
+    private static PendingBarState ExtendBar(PendingBarState bar, TradePrint print)
+        => bar with
+        {
+            High = Math.Max(bar.High, print.Price),
+            Low = Math.Min(bar.Low, print.Price),
+            Close = print.Price,
+            Volume = bar.Volume + PrintVolume(print),
+            TickCount = bar.TickCount + 1,
+        };
+
+    private static long PrintVolume(TradePrint print) => (long)decimal.Truncate(print.QuantitySize);
+
+    // What piece .49 calls that no piece holds, written from its calls and comments: its
+    // compiler closures and cached lambdas, and the short-named helpers.
+
+    /// <summary>The session runs a local engine (piece .49 adds the paused-state buttons only then).</summary>
+    private static bool Bl(LiveSessionEntry session)
+        => !session.IsRemote && session.Status == LiveSessionStatus.Running && session.Engine is not null;
+
+    /// <summary>The session holds positions, so the actions on them are offered.</summary>
+    private static bool r(LiveSessionEntry session) => !session.uin.IsEmpty;
+
+    /// <summary>The session-UI button: no file names one, so none is offered.</summary>
+    private static LiveSessionActionButtonDto? k(LiveSessionEntry session) => null;
+
+    /// <summary>The data-series download button: no file names one, so none is offered.</summary>
+    private static LiveSessionActionButtonDto? M(LiveSessionEntry session) => null;
+
+    /// <summary>The session's projected (broker-backed) positions stand for its positions.</summary>
+    private bool Bm(LiveSessionEntry session) => UsesSharedBrokerState(session);
+
+    private ChartContext A(LiveSessionEntry session, bool includeWarmup, bool forceReload, BarSeriesKey seriesKey)
+        => new(PriceChartSettings.Candlestick);
+
+    /// <summary>The orders counted as open: every working order listed.</summary>
+    private static int A(IEnumerable<LiveOrderDto> orders) => orders.Count();
+
+    private LiveSessionStatusResponse A(LiveSessionEntry session, List<LivePositionDto> positions, int openPositions, int openOrders)
+        => ToStatusResponse(session);
+
+    private static List<LivePositionDto> A(List<LivePositionDto> positions, LiveBrokerSnapshotObservationDto? observation) => positions;
+
+    private static List<LiveOrderDto> A(LiveSessionEntry session, List<LiveOrderDto> orders) => orders;
+
+    /// <summary>The account rows as the session projects them: its own positions and connector orders.</summary>
+    private (List<LivePositionDto> positions, List<LiveOrderDto> connectorOrders) B(LiveSessionEntry session, List<LivePositionDto> positions, List<LiveOrderDto> orders)
+        => (positions, orders);
+
+    /// <summary>A closed position of a reconcile is not applied.</summary>
+    private static bool A(ProtoOAPosition position) => ShouldSkipPosition(position);
+
+    /// <summary>A broker position as the session shows it, with its protection levels.</summary>
+    private LivePositionDto? A(
+        LiveSessionEntry session,
+        ProtoOAPosition position,
+        string correlationId,
+        out ProtectionLevels protection,
+        bool fromReconcile,
+        decimal? markPrice,
+        DateTime? observedAtUtc)
+    {
+        protection = new ProtectionLevels(position.HasStopLoss ? (decimal)position.StopLoss : null, position.HasTakeProfit ? (decimal)position.TakeProfit : null);
+        var trade = position.TradeData;
+        if (trade is null || trade.Volume <= 0)
+            return null;
+        var scale = position.HasMoneyDigits ? (decimal)Math.Pow(10, position.MoneyDigits) : 100m;
+        return new LivePositionDto
+        {
+            PositionId = position.PositionId,
+            SymbolId = trade.SymbolId,
+            Symbol = ResolveSymbolForHotPath(session, trade.SymbolId) ?? string.Empty,
+            Side = trade.TradeSide == ProtoOATradeSide.Sell ? "SELL" : "BUY",
+            VolumeUnits = trade.Volume,
+            QuantityLots = GetQuantityContract(session, trade.SymbolId).ConvertTransportToLots(trade.Volume),
+            EntryPrice = (decimal)position.Price,
+            CurrentPrice = markPrice,
+            PriceObservedAtUtc = observedAtUtc,
+            StopLoss = protection.StopLoss,
+            TakeProfit = protection.TakeProfit,
+            Swap = position.Swap / scale,
+            Commission = position.Commission / scale,
+            UsedMargin = position.UsedMargin / scale,
+            Label = trade.Label,
+            Comment = trade.Comment,
+        };
+    }
+
+    /// <summary>The session keeps its own positions (it does not mirror the broker's).</summary>
+    private bool @as(LiveSessionEntry session) => !Bm(session) && session.Engine is not null;
+
+    /// <summary>The engine's open positions of the session as rows, symbol then id.</summary>
+    private List<LivePositionDto> Br(LiveSessionEntry session)
+        => session.uin.Values.Where(position => position.VolumeUnits > 0)
+            .OrderBy(position => position.Symbol, StringComparer.Ordinal)
+            .ThenBy(position => position.PositionId)
+            .ToList();
+
+    /// <summary>Only a broker's own orders are tracked against the session's order maps.</summary>
+    private static bool T(string? source) => string.IsNullOrWhiteSpace(source) || string.Equals(source, "broker", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>A running local session checks its tracked orders.</summary>
+    private static bool Bq(LiveSessionEntry session) => !session.IsRemote && session.Status == LiveSessionStatus.Running;
+
+    private sealed class ButtonListFilter
+    {
+        public LiveSessionEntry A = null!;
+
+        /// <summary>An action the broker action map lists needs the session's broker client.</summary>
+        internal bool yan(LiveSessionActionButtonDto button)
+            => BrokerActionMap?.ContainsKey(button.ActionId ?? string.Empty) != true || A.BrokerClient is not null;
+    }
+
+    private sealed class ManualActionEntry
+    {
+        public LiveManualActionDefinition A = null!;
+
+        internal bool yao(LiveSessionActionButtonDto button) => string.Equals(button.ActionId, A.ActionId, StringComparison.OrdinalIgnoreCase);
+    }
+
+    private sealed class ActionButtonEntry
+    {
+        public LiveSessionActionButtonDto A = null!;
+
+        internal bool yap(LiveSessionActionButtonDto button) => string.Equals(button.ActionId, A.ActionId, StringComparison.OrdinalIgnoreCase);
+    }
+
+    private sealed class SnapshotContext
+    {
+        public LiveSessionEntry A = null!;
+
+        internal BarDto yaq(BarDto bar) => bar;
+    }
+
+    private sealed class PositionFilter
+    {
+        public LiveTradingService A = null!;
+        public LiveSessionEntry yau = null!;
+
+        /// <summary>An open row of the session's symbol.</summary>
+        internal bool yav(LivePositionDto position)
+            => position.VolumeUnits > 0 && (position.SymbolId == yau.BrokerSymbolId || yau.SymbolQuantityContracts.ContainsKey(position.SymbolId));
+    }
+
+    private sealed class OrderLookup2
+    {
+        public long A;
+
+        internal bool yba(TrackedOrder order) => order.BrokerOrderId == A || order.CTraderOrderId == A;
+    }
+
+    private sealed partial class DelegateCache
+    {
+        internal static readonly DelegateCache CachedPredicates = new();
+        internal static Func<LiveManualActionDefinition, LiveSessionActionButtonDto>? SessionActionButtonPassthrough;
+        internal static Func<LiveSessionEntry, IEnumerable<LiveLocalOrderDto>>? KeyLocalOrderSequence;
+        internal static Func<LiveSessionEntry, IEnumerable<LiveTradeDto>>? KeyTradeSequenceAlt;
+        internal static Func<LiveLocalOrderDto, DateTime>? LocalOrderTime;
+        internal static Func<LiveTradeDto, DateTime>? TradeTime;
+        internal static Func<LiveTradeDto, string>? TradeNumber;
+        internal static Func<LivePositionDto, string>? LivePositionTextB, LivePositionTextC, LivePositionTextD;
+        internal static Func<LivePositionDto, long>? LivePositionNumberEighth, LivePositionNumberNinth, LivePositionNumberTenth;
+
+        internal LiveSessionActionButtonDto wyq(LiveManualActionDefinition action)
+            => new() { ActionId = action.ActionId, Label = action.Label, Description = action.Description };
+        internal IEnumerable<LiveLocalOrderDto> wys(LiveSessionEntry session) => session.LocalOrders.Values;
+        internal IEnumerable<LiveTradeDto> wyt(LiveSessionEntry session) => session.Trades.Values;
+        internal DateTime wyu(LiveLocalOrderDto order) => order.CreatedAt;
+        internal DateTime wyv(LiveTradeDto trade) => trade.EntryTime;
+        internal string wyw(LiveTradeDto trade) => trade.Id;
+        internal string wze(LivePositionDto position) => position.Symbol;
+        internal long wzf(LivePositionDto position) => position.PositionId;
+        internal string wzg(LivePositionDto position) => position.Symbol;
+        internal long wzh(LivePositionDto position) => position.PositionId;
+        internal string wzi(LivePositionDto position) => position.Symbol;
+        internal long wzj(LivePositionDto position) => position.PositionId;
+    }
+}
+
+/// <summary>The projected position map of a live session (LiveTradingService piece .49).</summary>
+internal static class LivePositionMapExtensions
+{
+    /// <summary>Empties the map.</summary>
+    public static void A(this ConcurrentDictionary<long, WELVORO.Api.Models.LivePositionDto> map) => map.Clear();
+
+    /// <summary>Replaces the map's rows with the given ones, keyed by position id.</summary>
+    public static void A(this ConcurrentDictionary<long, WELVORO.Api.Models.LivePositionDto> map, IReadOnlyDictionary<long, WELVORO.Api.Models.LivePositionDto> positions, DateTime? observedAtUtc)
+    {
+        foreach (var id in map.Keys.Where(id => !positions.ContainsKey(id)).ToList())
+            map.TryRemove(id, out _);
+        foreach (var (id, position) in positions)
+            map[id] = position;
     }
 }
