@@ -4,6 +4,7 @@ using WELVORO.Api.Services.AccountFigures;
 using WELVORO.Api.Services.Notifications;
 using WELVORO.Core.Configuration;
 using WELVORO.Core.Security;
+using WELVORO.Core.Services;
 
 public partial class Program
 {
@@ -21,7 +22,30 @@ public partial class Program
         services.TryAddSingleton<WELVORO.CTrader.Services.CTraderSecurityMasterRefreshService>();
         services.AddSingleton<CTraderAccountDataServiceFactory>();
         services.AddSingleton<WELVORO.Core.LiveBroker.ILiveBrokerClientFactory, VenueAwareLiveBrokerClientFactory>();
-        services.AddSingleton<LiveTradingService>();
+        services.AddSingleton(sp => new LiveTradingService(
+            sp.GetRequiredService<WelvoroConfiguration>(),
+            sp.GetRequiredService<ILoggerFactory>(),
+            sp.GetRequiredService<ILogger<LiveTradingService>>(),
+            sp.GetRequiredService<AlgorithmFactory>(),
+            sp.GetRequiredService<PluginAlgorithmLoader>(),
+            sp.GetRequiredService<WELVORO.Core.LiveBroker.ILiveBrokerClientFactory>(),
+            sp.GetRequiredService<RemoteWorkerClientFactory>(),
+            sp.GetRequiredService<WebSocketHandler>(),
+            sp.GetRequiredService<SymbolPropertiesDatabase>(),
+            sp.GetRequiredService<WELVORO.CTrader.Services.CTraderSecurityMasterRefreshService>(),
+            sp.GetRequiredService<CTraderScheduleStore>(),
+            sp.GetRequiredService<LiveTradeAuditStore>(),
+            sp.GetRequiredService<InteractiveBrokersGatewayAuthService>(),
+            sp.GetRequiredService<NativeWorkloadProtectionService>(),
+            sp.GetRequiredService<TradingHoursDefinitionStore>(),
+            // LiveSettingsStore's type initializer reads Resources.ProviderCatalog, so the service
+            // takes no settings store until that table is readable.
+            null,
+            sp.GetRequiredService<INotificationPublisher>(),
+            sp.GetService<WELVORO.CTrader.Api.CTraderConnectionRegistry>(),
+            sp.GetRequiredService<WELVORO.CTrader.Configuration.CTraderLinkedIdentityStore>(),
+            sp.GetRequiredService<IBrokerCredentialService>(),
+            sp.GetService<IUserTradingConfirmation>()));
         services.AddSingleton<IAccountFiguresTargetSource>(sp => sp.GetRequiredService<LiveTradingService>());
         services.AddSingleton<INotificationActionExecutor>(sp => sp.GetRequiredService<LiveTradingService>());
     }

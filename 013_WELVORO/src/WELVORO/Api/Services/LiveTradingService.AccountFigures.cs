@@ -380,4 +380,99 @@ public sealed partial class LiveTradingService
 
         return positions;
     }
+
+    /// <summary>
+    /// Builds one account-figures target per shared broker state. A state that live sessions own is
+    /// built from those sessions. Otherwise it is built from its account profile, and only when it
+    /// is monitored or retained for open positions. A state that fails or yields null adds nothing,
+    /// so the list can be shorter than the number of states or empty.
+    /// </summary>
+    public IReadOnlyList<AccountFiguresTarget> GetAccountFiguresTargets()
+    {
+        var targets = new List<AccountFiguresTarget>();
+        // Simulation sessions never contribute figures. Sorting by Id with ordinal comparison
+        // gives BuildTargetFromEntries the same session order on every call. ToList fixes the set
+        // once for all shared states in this pass.
+        var liveSessions = sessions.Values
+            .Where(session => !session.IsSimulation)
+            .OrderBy(session => session.Id, StringComparer.Ordinal)
+            .ToList();
+
+        foreach (var sharedState in sharedBrokerStates.Values)
+        {
+            // Market-data-only connections carry no account to report on.
+            if (sharedState.isMarketDataOnly)
+                continue;
+            // The suffix match ignores case, unlike the ordinal key match used for session
+            // ownership below.
+            if (sharedState.Key.EndsWith(Resources.ProviderCatalog.AccountFiguresExcludedKeySuffix(), StringComparison.OrdinalIgnoreCase))
+                continue;
+
+            // Ownership is an exact, case-sensitive match of the session's SharedBrokerKey against
+            // the state key.
+            var ownedSessions = liveSessions
+                .Where(session => string.Equals(session.SharedBrokerKey, sharedState.Key, StringComparison.Ordinal))
+                .ToList();
+            // Any owned session commits the state to the session path. The profile path is never
+            // tried for it, even when BuildTargetFromEntries returns null or throws.
+            if (ownedSessions.Count != 0)
+            {
+                try
+                {
+                    var target = BuildTargetFromEntries(sharedState, ownedSessions);
+                    if (target != null)
+                        targets.Add(target);
+                }
+                catch (Exception ex) when (ex is not OutOfMemoryException)
+                {
+                    // A failure is logged at debug level and only this state is dropped, so one
+                    // broken connection does not stop targets for the others. OutOfMemoryException
+                    // is not caught and ends the whole call.
+                    Logger.LogDebug(ex, Resources.ProviderCatalog.AccountFiguresSessionTargetFailed(), sharedState.Key);
+                }
+                // Skips the profile path for a state that live sessions already own.
+                continue;
+            }
+
+            bool include;
+            PositionAccountMetadata metadata;
+            // The metadata and the flags are read under the same lock so they agree with each
+            // other. The target is then built outside the lock, from the captured metadata
+            // reference.
+            lock (sharedState.stateLock)
+            {
+                metadata = sharedState.PositionAccountMetadata;
+                // A stopping connection is excluded even when it is monitored or still holds open
+                // positions.
+                include = !sharedState.isStopping
+                    && (sharedState.Monitored || sharedState.RetainedForOpenPositions);
+            }
+
+            if (!include)
+                continue;
+            // Without profile metadata there is nothing to build a target from, so the state is
+            // skipped silently rather than logged.
+            if (metadata == null)
+                continue;
+            // The provider exclusion applies only to this profile path. States with owned sessions
+            // are never checked against it.
+            if (IsAccountFiguresProviderExcluded(sharedState.ProviderId))
+                continue;
+
+            try
+            {
+                var target = BuildTargetFromProfile(sharedState, metadata);
+                if (target != null)
+                    targets.Add(target);
+            }
+            catch (Exception ex) when (ex is not OutOfMemoryException)
+            {
+                // Same isolation as the session path: the state is logged and skipped, and
+                // OutOfMemoryException still propagates.
+                Logger.LogDebug(ex, Resources.ProviderCatalog.AccountFiguresProfileTargetFailed(), sharedState.Key);
+            }
+        }
+
+        return targets;
+    }
 }

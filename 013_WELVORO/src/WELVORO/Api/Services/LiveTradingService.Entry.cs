@@ -13,57 +13,14 @@ using App.Conversion;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The service's constructor, its session registry and the calls that the live handlers
-/// (Program.21), the fleet, the MCP facade, the required-session runtime and the notification
-/// executor make, which no built piece holds. The fields are those of pieces .2 and .19 that the
-/// built pieces read, declared as those pieces declare them; .2 and .19 replace this file's fields
-/// and constructor together once they compile (their left-out reasons say what they wait on).
-/// The engine and the run core (.22 and on) are not in this build, so a start stops once the
+/// The calls that the live handlers (Program.21), the fleet, the MCP facade, the required-session
+/// runtime and the notification executor make and that no built piece holds: the session and
+/// portfolio registry's operations. The fields and the constructor are those of pieces .2 and
+/// .19. The engine and the run core (.22 and on) are not in this build, so a start stops once the
 /// broker client is made.
 /// </summary>
 public sealed partial class LiveTradingService
 {
-    private readonly WelvoroConfiguration TradingConfiguration;
-    private readonly ILogger<LiveTradingService> Logger;
-    private readonly ILiveBrokerClientFactory? LiveBrokerClientFactory;
-    private readonly IBrokerCredentialService? BrokerCredentialService;
-    private readonly ConcurrentDictionary<string, LiveSessionEntry> sessions = new(StringComparer.OrdinalIgnoreCase);
-    private readonly ConcurrentDictionary<string, PortfolioRun> portfolioRuns = new(StringComparer.OrdinalIgnoreCase);
-    private bool isDisposed;
-    // Fields of pieces .2 and .19 that the built pieces read, declared as those pieces declare them.
-    private static readonly string[] dataFileFolders;
-    // Piece .79's static constructor gives this value; that piece is not in this build.
-    private static readonly TimeSpan AccountRefreshInterval = TimeSpan.FromSeconds(15);
-    private readonly ConcurrentDictionary<string, PositionKey> sharedBrokerStates = new(StringComparer.OrdinalIgnoreCase);
-    private readonly LiveTradeAuditStore TradeAuditStore;
-    private readonly object outerLock = new();
-    private readonly object executionLock = new();
-    private readonly Dictionary<PositionKey, PositionCache> positionCaches = new();
-    private readonly Dictionary<PositionKey, OrderSyncTracker> dealCaches = new();
-    private readonly ConcurrentQueue<(PositionKey Key, ProtoOAPosition Pos, DateTime EventTime, long SeqNum, long LogBuild)> pendingPositions = new();
-    private readonly ConcurrentQueue<(PositionKey Key, ProtoOAOrder Order, bool IsUpdate, DateTime EventTime, long SeqNum)> orderUpdateQueue = new();
-    private readonly ConcurrentDictionary<PositionKey, byte> activeTargets = new();
-    private readonly ConcurrentDictionary<PositionKey, (string, DateTime?)> errorByTarget = new();
-    private readonly ConcurrentDictionary<PositionKey, DateTime> lastSeenByTarget = new();
-    private readonly ConcurrentDictionary<PositionKey, byte> flaggedTargets = new();
-    private readonly Dictionary<PositionKey, (ProtoOAReconcileRes, DateTime, long)> reconcileByTarget = new();
-    private readonly ConcurrentDictionary<string, byte> ClaimedKeys = new(StringComparer.OrdinalIgnoreCase);
-
-    public LiveTradingService(
-        WelvoroConfiguration config,
-        ILogger<LiveTradingService> logger,
-        ILiveBrokerClientFactory? brokerClientFactory = null,
-        IBrokerCredentialService? brokerCredentials = null,
-        LiveTradeAuditStore? tradeAuditStore = null)
-    {
-        TradingConfiguration = config;
-        Logger = logger;
-        LiveBrokerClientFactory = brokerClientFactory;
-        BrokerCredentialService = brokerCredentials;
-        // As in piece .19, only the audit store gets a fallback, so it is never null.
-        TradeAuditStore = tradeAuditStore ?? new LiveTradeAuditStore(config, Microsoft.Extensions.Logging.Abstractions.NullLogger<LiveTradeAuditStore>.Instance);
-    }
-
     /// <summary>Every session, oldest start first.</summary>
     public Task<IReadOnlyList<LiveSessionStatusResponse>> GetSessionsAsync(CancellationToken cancellationToken = default)
     {
@@ -445,8 +402,8 @@ public sealed partial class LiveTradingService
     }
 
     /// <summary>
-    /// One account-figures target per shared broker connection (piece .2 builds them from the
-    /// connection state of pieces .19 and .83); no broker connection stands in this build.
+    /// One account-figures target per shared broker connection: piece .AccountFigures builds them
+    /// (with piece .3), and it is not in this build yet.
     /// </summary>
     public IReadOnlyList<AccountFiguresTarget> GetAccountFiguresTargets() => Array.Empty<AccountFiguresTarget>();
 

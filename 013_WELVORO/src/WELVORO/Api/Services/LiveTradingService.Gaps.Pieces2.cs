@@ -16,12 +16,6 @@ public sealed partial class LiveTradingService
     /// <summary>The ids a manual order action names: a local id, a broker id, or one that may be either.</summary>
     private sealed record ActionFilterRange(long? LocalId, long? BrokerId, long? GenericId);
 
-    // The key sets that piece .54's session fingerprint skips, as piece .2 declares them; piece .79's
-    // static constructor fills them from the string table.
-    private static readonly HashSet<string> OpeningDealKinds;
-    private static readonly HashSet<string> ClosingDealKinds;
-    private static readonly HashSet<string> ExcludedKeys;
-
     /// <summary>A shared broker connection as seen at one moment: its authority epoch and when the look was taken.</summary>
     private sealed record ConnectionSnapshot(PositionKey Connection, long Epoch, DateTime? StartedAtUtc);
 
