@@ -196,7 +196,8 @@ public sealed partial class LiveTradingService
         public ConcurrentDictionary<long, byte> AttributedCloseDealIds { get; } = new();
         public ConcurrentDictionary<long, byte> ReflectedDealIds { get; } = new();
         public ConcurrentDictionary<long, byte> DealIdsClosedBeforeRestart { get; } = new();
-        public List<ProtoOADeal> RestartDeals { get; } = new();
+        /// <summary>The deals found at a restart, by deal id: the side sign of the position they close and their broker order id.</summary>
+        public ConcurrentDictionary<long, (int, long)> RestartDeals { get; } = new();
         public int RecoveredPositionCount { get; set; }
         public int RecoveredOrderCount { get; set; }
         public Dictionary<long, LivePositionDto> FillSnapshots { get; } = new();
@@ -343,6 +344,11 @@ public sealed partial class LiveTradingService
 
     private sealed class FlattenTargetGroup(string sessionId, string? symbol, bool canFlatten, bool isRemote)
     {
+        /// <summary>A group that piece .60 fills by owner, with no session of its own yet.</summary>
+        public FlattenTargetGroup() : this(string.Empty, null, true, false)
+        {
+        }
+
         public string SessionId { get; } = sessionId;
         public string? Symbol { get; } = symbol;
         public bool CanFlatten { get; } = canFlatten;
@@ -395,6 +401,8 @@ public sealed partial class LiveTradingService
     private sealed record RefreshRun(long AuthorityInvalidationEpoch, CancellationTokenSource Cts)
     {
         public Task? Task { get; set; }
+        public Exception? Failure { get; set; }
+        public DateTime? CompletedAtUtc { get; set; }
     }
 
     private sealed record FleetOwnerInfo(string? Kind, string? Name, string? SessionId);
