@@ -101,7 +101,7 @@ public sealed partial class LiveTradingService
     /// the fallback.
     /// </summary>
     private static decimal ResolveProtectionDistance(IReadOnlyDictionary<string, object> parameters, decimal fallback)
-        => TryGetDecimalParameter(parameters, out var distance, new[] { StopLossDistanceField, TakeProfitDistanceField, "distance" }) && distance > 0m
+        => TryGetDecimalParameter(parameters, out var distance, new[] { "distance", StopLossDistanceField, TakeProfitDistanceField }) && distance > 0m
             ? distance
             : fallback;
 
