@@ -16,9 +16,6 @@ namespace WELVORO.Api.Services;
 /// </summary>
 public sealed partial class LiveTradingService
 {
-    // Piece .2 declares this field and no piece sets it; the store is made on first use.
-    private FleetRiskStore FleetRiskStore;
-
     /// <summary>The saved fleet-risk budgets, kept under the data folder's fleet-risk folder.</summary>
     public FleetRiskStore FleetRisk
         => FleetRiskStore ??= new FleetRiskStore(Path.Combine(TradingConfiguration.DataFolder, "fleet-risk"));
@@ -319,9 +316,6 @@ public sealed partial class LiveTradingService
             breaches.Add($"session {metrics.SilentSessionId} feed silent {metrics.FeedSilenceSeconds:0} s, over {silence} s");
         return breaches;
     }
-
-    // Piece .2 declares this field and no piece sets it; the store is made on first use.
-    private MonitoredBrokerAccountsStore MonitoredBrokerAccountsStore;
 
     private MonitoredBrokerAccountsStore MonitoredAccounts
         => MonitoredBrokerAccountsStore ??= new MonitoredBrokerAccountsStore(TradingConfiguration);
