@@ -1,0 +1,27 @@
+namespace WELVORO.Api.Services;
+
+/// <summary>What the sent-alert history reads of the live sessions.</summary>
+public sealed partial class LiveTradingService
+{
+    /// <summary>Raised with a session's id when it starts, stops or goes away.</summary>
+    public event Action<string>? SessionChanged;
+
+    /// <summary>
+    /// The newest running session that took over from a stopped one: same algorithm and symbol,
+    /// started after it. Null for an unknown id, a session still running, or none.
+    /// </summary>
+    public string? FindRunningSuccessorSessionId(string sessionId)
+    {
+        if (!TryGetSession(sessionId, out var stopped)
+            || stopped.Status is LiveSessionStatus.Running or LiveSessionStatus.RemoteRunning)
+            return null;
+        return sessions.Values
+            .Where(session => session.Status is LiveSessionStatus.Running or LiveSessionStatus.RemoteRunning
+                && session.StartedAt > stopped.StartedAt
+                && string.Equals(session.Request.Algorithm, stopped.Request.Algorithm, StringComparison.OrdinalIgnoreCase)
+                && string.Equals(session.Request.Symbol, stopped.Request.Symbol, StringComparison.OrdinalIgnoreCase))
+            .OrderByDescending(session => session.StartedAt)
+            .Select(session => session.Id)
+            .FirstOrDefault();
+    }
+}
