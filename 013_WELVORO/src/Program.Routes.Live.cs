@@ -15,6 +15,7 @@ public partial class Program
         // overview and controls, monitored broker accounts and the release routes.
         app.MapLiveFleetEndpoints();
         app.MapLiveAuditReportEndpoints();
+        app.MapWelvoroLiveSavedSettingsEndpoints();
 
         app.MapPost("/api/live/interactive-brokers/auth/status", async (InteractiveBrokersGatewayAuthService service, InteractiveBrokersAuthRequest request, CancellationToken cancellationToken) =>
         {

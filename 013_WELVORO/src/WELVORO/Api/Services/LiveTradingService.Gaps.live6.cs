@@ -1,6 +1,8 @@
+using WELVORO.Api.Models;
+
 namespace WELVORO.Api.Services;
 
-/// <summary>What the sent-alert history reads of the live sessions.</summary>
+/// <summary>What the sent-alert history and the saved-settings routes read of the live sessions.</summary>
 public sealed partial class LiveTradingService
 {
     /// <summary>Raised with a session's id when it starts, stops or goes away.</summary>
@@ -24,4 +26,29 @@ public sealed partial class LiveTradingService
             .Select(session => session.Id)
             .FirstOrDefault();
     }
+
+    /// <summary>
+    /// The session to save, with the secrets of an active session of the same connection where the
+    /// terminal sent it without them (answers carry no secrets).
+    /// </summary>
+    public LiveSessionStartRequest PreserveActiveSessionSecretsForSave(LiveSessionStartRequest request)
+        => LiveSettingsStore.WithActiveSecrets(request, ActiveRequests());
+
+    /// <summary>The portfolio to save, each session with the secrets of an active session of the same connection.</summary>
+    public LivePortfolioStartRequest PreserveActiveSessionSecretsForSave(LivePortfolioStartRequest request)
+    {
+        var active = ActiveRequests();
+        return new LivePortfolioStartRequest
+        {
+            Name = request.Name,
+            RunOn = request.RunOn,
+            Sessions = request.Sessions.Select(session => LiveSettingsStore.WithActiveSecrets(session, active)).ToList(),
+        };
+    }
+
+    private List<LiveSessionStartRequest> ActiveRequests()
+        => sessions.Values
+            .Where(session => session.Status is LiveSessionStatus.Starting or LiveSessionStatus.Running or LiveSessionStatus.RemoteRunning)
+            .Select(session => session.Request)
+            .ToList();
 }

@@ -1,0 +1,34 @@
+using System.Text;
+
+namespace WELVORO.Api.Endpoints;
+
+/// <summary>
+/// Hidden-string table read by the saved-settings routes. The text behind it is not part of the
+/// project: nothing assigns Data, Cache or Offsets, so a call into the table fails at run time,
+/// as the first commit's own tables do.
+/// </summary>
+[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+internal partial class PlatformCoreValidation
+{
+    /// <summary>
+    /// The UTF-8 bytes of every entry back to back, with no separators. Nothing assigns it.
+    /// </summary>
+    internal static byte[] Data;
+    /// <summary>
+    /// One slot per accessor, 1 in all; null until the entry is decoded. Nothing assigns it.
+    /// </summary>
+    internal static string[] Cache;
+    /// <summary>
+    /// Entry n runs from Offsets[n] to Offsets[n + 1] in Data (2 bounds). Nothing assigns it.
+    /// </summary>
+    internal static int[] Offsets;
+
+    private static string Decode(int id)
+    {
+        string value = Encoding.UTF8.GetString(Data, Offsets[id], Offsets[id + 1] - Offsets[id]);
+        Cache[id] = value;
+        return value;
+    }
+
+    public static string PortfolioRequiresSavedConfigurations => Cache[0] ?? Decode(0);
+}
