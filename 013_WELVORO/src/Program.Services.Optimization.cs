@@ -62,5 +62,13 @@ public partial class Program
         // The portfolio optimizations: one folder each under the data folder's portfolio-optimization folder.
         services.AddSingleton(sp => new PortfolioOptimizationResultSerializer(configuration.DataFolder!,
             sp.GetRequiredService<ILogger<PortfolioOptimizationResultSerializer>>()));
+        services.AddSingleton(sp => new PortfolioOptimizationService(
+            sp.GetRequiredService<PortfolioOptimizationResultSerializer>(),
+            sp.GetRequiredService<OptimizationResultSerializer>(),
+            sp.GetRequiredService<NativeWorkloadProtectionService>(),
+            sp.GetRequiredService<ILogger<PortfolioOptimizationService>>(),
+            sp.GetRequiredService<ILoggerFactory>(),
+            sp.GetRequiredService<WebSocketHandler>(),
+            OptimizationCpuCapacityGovernor.Shared));
     }
 }

@@ -116,6 +116,9 @@ public sealed class PortfolioEquitySeries
     [JsonRequired]
     public required string SamplingContract { get; init; }
 
+    /// <summary>The contract PortfolioBacktestEngine writes: one closing equity per UTC date.</summary>
+    public const string ClosedBarMarkOnTimestampUnion = "daily_utc_last_equity";
+
     public required List<PortfolioEquityPoint> Points { get; init; }
 }
 

@@ -59,6 +59,8 @@ internal static partial class SqliteSchemaChecker
 
     internal static T? DeserializeCompressed<T>(byte[] payload) => A<T>(payload);
 
+    internal static T? ReadCompressedPayload<T>(byte[] payload) => A<T>(payload);
+
     private static SqliteConnection Open(string databasePath, SqliteOpenMode mode)
     {
         var connection = new SqliteConnection(new SqliteConnectionStringBuilder

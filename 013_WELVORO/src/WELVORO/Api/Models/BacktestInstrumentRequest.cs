@@ -103,4 +103,8 @@ public sealed record BacktestInstrumentRequest(
     public decimal SlippageValue { get; init; }
     public string InvalidTickQuotePolicy { get; init; } = string.Empty;
     public bool? UseRecordedCoarseBars { get; init; }
+    // Read by the portfolio evaluator's source descriptors and input hash.
+    public string? DataFidelity { get; init; }
+    public string? Role { get; init; }
+    public string? SimulationMode { get; init; }
 }

@@ -50,4 +50,7 @@ public sealed record BacktestRunManifest(
 
     /// <summary>How the stored equity curve was cut (anchored at the start, ...); null for a curve kept whole.</summary>
     public string? PersistedEquityCurveContract { get; init; }
+
+    /// <summary>The engine runtime the run used, which the portfolio evaluator's forward check reads.</summary>
+    public string? EffectiveEngineRuntime { get; init; }
 }

@@ -44,7 +44,7 @@ public sealed partial class PortfolioArtifactCandidateEvaluator : IPortfolioCand
         var executionAccounts = manifest.Request.ExecutionAccounts.ToDictionary(
             account => account.Id,
             StringComparer.Ordinal);
-        var marketData = manifest.MarketDataFingerprints.ToDictionary(
+        var marketData = manifest.MarketDataArtifacts.ToDictionary(
             value => value.InstrumentId,
             StringComparer.Ordinal);
         var instruments = manifest.Request.Instruments.Select(instrument => new

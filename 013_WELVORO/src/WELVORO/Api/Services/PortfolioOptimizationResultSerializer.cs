@@ -40,6 +40,12 @@ public sealed class PortfolioOptimizationResultSerializer
     public Task MarkPersistenceFailedAsync(string jobId, PortfolioOptimizationStatusResponse status, CancellationToken cancellationToken) =>
         WriteJsonAsync(jobId, StatusFile, status, cancellationToken);
 
+    public Task SaveRequestAsync(string jobId, PortfolioOptimizationRequest request, CancellationToken cancellationToken) =>
+        WriteJsonAsync(jobId, RequestFile, request, cancellationToken);
+
+    public Task SaveResultSummaryAsync(string jobId, PortfolioOptimizationResult result, CancellationToken cancellationToken) =>
+        WriteJsonAsync(jobId, ResultFile, result, cancellationToken);
+
     public Task<PortfolioOptimizationStatusResponse?> LoadStatusAsync(string jobId, CancellationToken cancellationToken) =>
         ReadJsonAsync<PortfolioOptimizationStatusResponse>(jobId, StatusFile, cancellationToken);
 

@@ -14,7 +14,11 @@ public sealed record PortfolioStrategyArtifactDescriptor(
     string SourceResultPath,
     string PortfolioReportingCurrency,
     string? PrimaryInstrumentId,
-    IReadOnlyList<PortfolioArtifactInstrumentDescriptor> Instruments);
+    IReadOnlyList<PortfolioArtifactInstrumentDescriptor> Instruments)
+{
+    /// <summary>For the evaluator, which names each member.</summary>
+    public PortfolioStrategyArtifactDescriptor() : this(string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, null, []) { }
+}
 
 /// <summary>
 /// Trades and Orders compare by reference, so snapshots holding separate but equal lists are

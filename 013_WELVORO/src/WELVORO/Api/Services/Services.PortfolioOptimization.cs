@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using App.Conversion;
+using WELVORO.Api.Models;
 using WELVORO.Core.Concurrency;
 using WELVORO.Optimization.Portfolio;
 using Microsoft.Extensions.Logging;
