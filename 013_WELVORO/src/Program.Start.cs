@@ -123,6 +123,7 @@ public partial class Program
         MapAlertHandlers(app);
         MapNotificationHandlers(app);
         MapWorkerHandlers(app);
+        MapOptimizationHandlers(app);
 
         // Companion access, once granted, is published at every start and withdrawn at shutdown.
         app.Lifetime.ApplicationStarted.Register(() =>
@@ -202,4 +203,5 @@ public partial class Program
 
     static partial void MapNotificationHandlers(WebApplication app);
     static partial void MapWorkerHandlers(WebApplication app);
+    static partial void MapOptimizationHandlers(WebApplication app);
 }

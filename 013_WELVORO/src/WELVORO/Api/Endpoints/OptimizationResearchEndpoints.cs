@@ -3,6 +3,7 @@ using WELVORO.Api.Models;
 using WELVORO.Api.Services;
 using WELVORO.Optimization.Portfolio;
 using App.Conversion;
+using ApiErrorCodes = WELVORO.Api.Models.ErrorCodes;
 
 namespace WELVORO.Api.Endpoints;
 
@@ -180,7 +181,7 @@ public static partial class OptimizationResearchEndpoints
             NameValidation.ValidateName(jobId, nameof(jobId));
             // Only the Quarantined status blocks here. An unknown job does not match the pattern
             // and reaches the result lookup, which answers 404.
-            if (portfolio.GetJob(jobId) is { Status: PortfolioJobStatus.Quarantined })
+            if (portfolio.GetJob(jobId) is { Status: PortfolioJobStatus.PersistenceFailed })
                 return Error(409, ApiErrorCodes.ResearchArtifactQuarantined, "Portfolio optimization artifacts are quarantined.");
 
             PortfolioOptimizationResult? result = await portfolio

@@ -4,7 +4,7 @@ using System.Text.Json;
 
 namespace WELVORO.Api.Services;
 
-public static class OptimizationResearchService
+public static partial class OptimizationResearchService
 {
     public static OptimizationCandidateRequestsResponse CandidateRequests(
         string optimizationId,

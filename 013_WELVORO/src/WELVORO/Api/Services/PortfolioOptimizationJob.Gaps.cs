@@ -82,7 +82,10 @@ public sealed partial class PortfolioOptimizationJob
         return true;
     }
 
-    /// <summary>Ends the job once with its final status; later calls change nothing.</summary>
+    /// <summary>
+    /// Ends the job once with its final status; later calls change nothing. The terminal state
+    /// completes separately, once the final status is stored.
+    /// </summary>
     internal void Complete(PortfolioJobStatus status)
     {
         lock (_gate)
@@ -93,6 +96,7 @@ public sealed partial class PortfolioOptimizationJob
             _status = status;
             CompletedAtUtc = DateTime.UtcNow;
         }
-        _terminal.TrySetResult();
     }
+
+    internal void SignalTerminal() => _terminal.TrySetResult();
 }

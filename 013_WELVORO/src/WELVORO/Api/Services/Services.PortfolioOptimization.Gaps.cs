@@ -69,6 +69,7 @@ public sealed partial class PortfolioOptimizationService
             job.Status = PortfolioJobStatus.PersistenceFailed;
             await TryMarkPersistenceFailedAsync(job, job.CompletedAtUtc ?? DateTime.UtcNow, persistenceError.Message).ConfigureAwait(false);
         }
+        job.SignalTerminal();
         await BroadcastJobCompletionAsync(job, succeeded).ConfigureAwait(false);
     }
 

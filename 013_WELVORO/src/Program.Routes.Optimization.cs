@@ -1,0 +1,10 @@
+using WELVORO.Api.Endpoints;
+
+public partial class Program
+{
+    /// <summary>The optimization research routes: a stored run's surface and candidate commands, a portfolio run's frontier.</summary>
+    static partial void MapOptimizationHandlers(WebApplication app)
+    {
+        app.MapOptimizationResearchEndpoints();
+    }
+}
