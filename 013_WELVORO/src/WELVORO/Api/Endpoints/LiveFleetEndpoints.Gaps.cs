@@ -8,6 +8,10 @@ public static partial class LiveFleetEndpoints
     internal static Microsoft.AspNetCore.Http.IResult Error(int statusCode, string errorCode, string message)
         => Microsoft.AspNetCore.Http.Results.Json(new ErrorResponse { Error = message, ErrorCode = errorCode }, statusCode: statusCode);
 
+    internal static Task<T> ReadBodyAsync<T>(Microsoft.AspNetCore.Http.HttpRequest request, System.Text.Json.Serialization.Metadata.JsonTypeInfo<T> jsonTypeInfo)
+        where T : class
+        => ReadBodyAsync(request.HttpContext, jsonTypeInfo);
+
     private static Microsoft.AspNetCore.Http.IResult SessionNotFound(string sessionId)
         => Error(404, "session_not_found", $"Unknown or ended live trading session: {sessionId}");
 

@@ -15,6 +15,8 @@ namespace WELVORO.Api.Serialization;
 [JsonSerializable(typeof(List<WorkspaceChartsRecord>))]
 [JsonSerializable(typeof(List<ChartDrawingRecord>))]
 [JsonSerializable(typeof(MarketDepthRecordingConfigDto))]
+[JsonSerializable(typeof(WELVORO.Api.Services.AlpacaMarketDataFeedUpdateRequest))]
+[JsonSerializable(typeof(WELVORO.Api.Services.AlpacaMarketDataFeedResponse))]
 [JsonSerializable(typeof(RelaySettingsOverride))]
 [JsonSerializable(typeof(List<RemoteWorkerConfiguration>))]
 [JsonSerializable(typeof(LiveReleaseCheckpoint))]
