@@ -11,4 +11,7 @@ public enum OrderFlowBarType
 
     /// <summary>Aggregates a fixed number of traded observations.</summary>
     Tick = 2,
+
+    /// <summary>The name the API's query reads for delta bars.</summary>
+    Volume = Delta,
 }

@@ -8,4 +8,9 @@ public enum OrderFlowDeltaType
 
     /// <summary>Uses cTrader's typed uptick/downtick classification.</summary>
     UpDownTick = 1,
+
+    /// <summary>The API's names: volume delta is the bid/ask delta, contracts delta the up/down-tick one.</summary>
+    Volume = BidAsk,
+
+    Contracts = UpDownTick,
 }

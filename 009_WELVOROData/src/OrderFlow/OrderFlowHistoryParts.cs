@@ -18,4 +18,7 @@ public enum OrderFlowHistoryParts
 
     /// <summary>Calendar-session boundaries.</summary>
     Sessions = 1 << 3,
+
+    /// <summary>The API's name for the bid/ask footprint bars.</summary>
+    BidAsk = Bars,
 }

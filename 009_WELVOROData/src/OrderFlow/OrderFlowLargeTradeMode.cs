@@ -11,4 +11,11 @@ public enum OrderFlowLargeTradeMode
 
     /// <summary>Disambiguates only blocks whose retained bid and ask values agree.</summary>
     ConsistentBidAsk = 2,
+
+    /// <summary>The API's names, in the same order.</summary>
+    Side = Block,
+
+    SideAggressive = Price,
+
+    Aggressive = ConsistentBidAsk,
 }

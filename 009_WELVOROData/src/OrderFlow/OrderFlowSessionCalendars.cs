@@ -42,13 +42,14 @@ public static class OrderFlowSessionCalendars
 
     /// <summary>
     /// Week keys to the Monday on or before the date: Sunday (0) steps back 6 days and Wednesday
-    /// (3) steps back 2. Month keys to the 1st, and any other value keeps the date.
+    /// (3) steps back 2. Month keys to the 1st, Never to the first date, and any other value keeps the date.
     /// </summary>
     public static DateOnly VwapPeriodKey(DateOnly tradingDate, OrderFlowVwapReset reset) =>
         reset switch
         {
             OrderFlowVwapReset.Week => tradingDate.AddDays(-(((int)tradingDate.DayOfWeek + 6) % 7)),
             OrderFlowVwapReset.Month => new DateOnly(tradingDate.Year, tradingDate.Month, 1),
+            OrderFlowVwapReset.Never => DateOnly.MinValue,
             _ => tradingDate
         };
 

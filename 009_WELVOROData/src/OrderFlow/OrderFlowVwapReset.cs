@@ -11,4 +11,10 @@ public enum OrderFlowVwapReset
 
     /// <summary>Starts a new VWAP accumulation at each calendar month.</summary>
     Month = 2,
+
+    /// <summary>The API's name for a reset at each trading day's session.</summary>
+    Daily = Session,
+
+    /// <summary>No reset: the VWAP runs from the start of the data.</summary>
+    Never = 3,
 }
