@@ -5,6 +5,6 @@ namespace WELVORO.Api.Endpoints;
 public static partial class RithmicEndpoints
 {
     /// <summary>An error response with its own status and error code.</summary>
-    private static IResult Error(int statusCode, string errorCode, string message) =>
+    internal static IResult Error(int statusCode, string errorCode, string message) =>
         Results.Json(new ErrorResponse { Error = message, ErrorCode = errorCode }, statusCode: statusCode);
 }

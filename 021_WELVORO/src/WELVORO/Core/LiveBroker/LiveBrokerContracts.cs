@@ -172,4 +172,30 @@ public interface ILiveBrokerFuturesContractSource
         string exchange,
         Futures.FuturesRollPolicy? policy = null,
         CancellationToken cancellationToken = default);
+
+    /// <summary>The root's contracts of one expiry month (yyyy-MM or yyyyMM); all of them when none is named.</summary>
+    async Task<IReadOnlyList<Futures.FuturesContractSpec>> GetFuturesContractsAsync(string root, string exchange, string? expiryMonth)
+    {
+        var contracts = await GetFuturesContractsAsync(root, exchange).ConfigureAwait(false);
+        var month = Futures.FuturesContractMonths.Parse(expiryMonth);
+        return month is null ? contracts : [.. contracts.Where(contract => contract.ContractMonth == month)];
+    }
+
+    /// <summary>The contract a symbol names, or for a root with an expiry month the root's contract of that month.</summary>
+    async Task<Futures.FuturesContractSpec?> GetFuturesContractSpecAsync(string symbol, string exchange, string? expiryMonth)
+        => Futures.FuturesContractMonths.Parse(expiryMonth) is null
+            ? await GetFuturesContractSpecAsync(symbol, exchange).ConfigureAwait(false)
+            : (await GetFuturesContractsAsync(symbol, exchange, expiryMonth).ConfigureAwait(false)).FirstOrDefault();
+
+    /// <summary>The roll recommendation as of a time: the broker's own now when none is given, else the root's contracts ranked on the UTC date of that time.</summary>
+    async Task<Futures.FuturesRollRecommendation> GetFuturesRollRecommendationAsync(string root, string exchange, Futures.FuturesRollPolicy? policy, DateTime? asOfUtc)
+    {
+        if (asOfUtc is null)
+            return await GetFuturesRollRecommendationAsync(root, exchange, policy).ConfigureAwait(false);
+        var contracts = await GetFuturesContractsAsync(root, exchange).ConfigureAwait(false);
+        if (contracts.Count == 0)
+            throw new InvalidOperationException($"No futures contracts of '{root}' on '{exchange}' are listed.");
+        return Futures.FuturesRollCalculator.Recommend(
+            contracts[0].ProviderId, root, contracts[0].Exchange, contracts, policy ?? Futures.FuturesRollPolicy.Default, DateOnly.FromDateTime(asOfUtc.Value));
+    }
 }
