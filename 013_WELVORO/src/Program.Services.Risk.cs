@@ -10,6 +10,7 @@ public partial class Program
     {
         services.TryAddSingleton<FactorRiskDataService>();
         services.TryAddSingleton<FactorRiskHoldingsDataService>();
+        services.TryAddSingleton<FactorRiskSectorClassificationService>();
         services.AddSingleton<FactorRiskAnalysisService>();
         services.AddSingleton<LiquidityRiskDataService>();
         services.AddSingleton<LiquidityRiskAnalysisService>();

@@ -61,6 +61,8 @@ public static class MarketCommentaryTagTypes
 public static class MarketCommentaryTagCatalog
 {
     public const int MaximumTagsPerItem = 5;
+    /// <summary>Joins a ticker and its one-letter share class in a symbol key (BRK.B).</summary>
+    public const string CompoundSymbolKeySeparator = ".";
     public static readonly IReadOnlyList<string> Currencies = ["USD", "EUR", "JPY", "GBP", "CHF", "CAD", "AUD", "NZD", "SEK", "NOK", "DKK", "SGD", "HKD", "CNH", "CNY", "MXN", "BRL", "TRY", "ZAR", "INR"];
     public static readonly FrozenSet<string> CurrencySet = Currencies.ToFrozenSet(StringComparer.Ordinal);
     /// <summary>

@@ -17,4 +17,11 @@ public sealed record FactorRiskProxyDefinition(
     string QuoteCurrency,
     int? DailyDateOffsetDays,
     string ReturnTransform,
-    string BenchmarkId);
+    string BenchmarkId)
+{
+    /// <summary>A definition with every text blank, for object initializers that set only what they need.</summary>
+    public FactorRiskProxyDefinition()
+        : this("", "", "", "", "", "", "", "", "", "", "", null, "", "")
+    {
+    }
+}
