@@ -10,6 +10,7 @@ public partial class Program
     static partial void MapLiveHandlers(WebApplication app)
     {
         app.MapBrokerCredentialEndpoints();
+        WELVORO.Api.Program.Services = app.Services;
         app.MapPost("/api/live/preflight", PreflightLiveSessionAsync);
         // The fleet: trading-account settings, fleet risk, flatten and kill switch, the session
         // overview and controls, monitored broker accounts and the release routes.
