@@ -29,6 +29,12 @@ public sealed partial class LiveMarketDepthService
     }
 
     /// <summary>
+    /// The extra fields of a session's live quote (LiveTradingService piece .62 sends them with each
+    /// quote). This service keeps no quote fields of its own for a session, so there are none.
+    /// </summary>
+    public IReadOnlyDictionary<string, decimal?>? GetQuoteFields(string sessionId) => null;
+
+    /// <summary>
     /// A larger order-flow grid is sent less often: every 250 ms up to 2,000 cells, then 250 ms
     /// more for each further 2,000, at most 2 s.
     /// </summary>

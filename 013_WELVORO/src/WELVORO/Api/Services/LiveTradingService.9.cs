@@ -158,7 +158,7 @@ namespace WELVORO.Api.Services;
             ClaimedKeys.TryRemove(target.Key, out _);
 
             var closedSessions = GetTargetSessions(target).Where(IsKeyClosed).ToList();
-            var keepClaim = closedSessions.Count > 0 || GetActiveSessions().Any(session => IsBoundToTarget(session, target));
+            var keepClaim = closedSessions.Count > 0 || GetActiveSessions().Any(session => IsBoundToSharedBroker(session, target));
 
             if (CanKeepTarget(target))
             {

@@ -401,12 +401,6 @@ public sealed partial class LiveTradingService
         }
     }
 
-    /// <summary>
-    /// One account-figures target per shared broker connection: piece .AccountFigures builds them
-    /// (with piece .3), and it is not in this build yet.
-    /// </summary>
-    public IReadOnlyList<AccountFiguresTarget> GetAccountFiguresTargets() => Array.Empty<AccountFiguresTarget>();
-
     public Task<AlertExecutionAccountsResponse> GetExecutionAccountsAsync(CancellationToken cancellationToken)
         => Task.FromResult(new AlertExecutionAccountsResponse());
 

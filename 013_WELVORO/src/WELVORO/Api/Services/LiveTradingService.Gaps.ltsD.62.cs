@@ -109,9 +109,6 @@ public sealed partial class LiveTradingService
     private static bool B(string? comment, string key, string value)
         => TryParseCommentTag(comment, key, out var tagged) && string.Equals(tagged, value, StringComparison.Ordinal);
 
-    /// <summary>The session trades on its own broker connection (it is no remote run).</summary>
-    private static bool Bl(LiveSessionEntry session) => session.BrokerClient is not null && !session.IsRemote;
-
     /// <summary>Quotes are broadcast only for a running session.</summary>
     private static bool BY(LiveSessionEntry session) => session.Status == LiveSessionStatus.Running;
 
@@ -127,20 +124,6 @@ public sealed partial class LiveTradingService
         var venueId = TradingVenueIds.Normalize(providerId);
         return !string.IsNullOrEmpty(venueId) && !TradingVenueIds.IsSimulation(venueId);
     }
-
-    /// <summary>Bar timeframes whose ends fall on whole minutes (neither ticks nor days).</summary>
-    private static bool a(Timeframe timeframe) => !timeframe.IsTick && timeframe != Timeframe.Daily;
-
-    /// <summary>The archive a repair writes: the venue's cache key with the symbol, timeframe and range.</summary>
-    private static string BuildCacheKey(string symbolText, Symbol symbol, Timeframe timeframe, LiveVenueConnectionOptions options, DateTime fromUtc, DateTime toUtc)
-        => string.Join(
-            "|",
-            BuildCacheKey(options),
-            symbolText,
-            symbol.ToString(),
-            timeframe.ToString(),
-            fromUtc.ToString("O", CultureInfo.InvariantCulture),
-            toUtc.ToString("O", CultureInfo.InvariantCulture));
 
     /// <summary>Drains a data feed's spot ingress into the spot updates of its owner.</summary>
     private void y(LiveSessionEntry feed)
