@@ -2,6 +2,7 @@ using System.Text.Json;
 using WELVORO.Api.Models;
 using WELVORO.Api.Services;
 using WELVORO.Api.Services.RestApiCatalogue;
+using WELVORO.Api.ViewModels;
 using Microsoft.AspNetCore.Http.Json;
 using Microsoft.Extensions.Options;
 

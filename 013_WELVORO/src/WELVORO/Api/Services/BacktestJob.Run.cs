@@ -28,6 +28,9 @@ public sealed partial class BacktestJob
 
     public string Phase { get; set; } = nameof(BacktestJobStatus.Waiting);
 
+    /// <summary>The remote worker the run was handed to; null while it runs in this API.</summary>
+    public string? RunningOn { get; set; }
+
     public RunDataPreparationStatusDto DataPreparation
     {
         get => _dataPreparation;
