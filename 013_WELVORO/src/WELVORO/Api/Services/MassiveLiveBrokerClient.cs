@@ -1,11 +1,9 @@
 using System.Collections.Concurrent;
 using WELVORO.Core;
 using WELVORO.Core.Configuration;
-using WELVORO.Core.Charts;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.MarketData;
 using WELVORO.Core.Models;
-using WELVORO.Core.Symbols;
 using WELVORO.Data.Loading;
 using WELVORO.Massive;
 using WELVORO.Massive.Models;

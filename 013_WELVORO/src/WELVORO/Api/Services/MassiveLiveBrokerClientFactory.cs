@@ -7,6 +7,7 @@ using System.Text;
 using WELVORO.Core.Configuration;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Massive;
+using WalkForwardAudit;
 
 /// <summary>
 /// Builds Massive live broker clients. WebSocket clients share one stream per API key and stream URI.
@@ -22,7 +23,7 @@ public sealed partial class MassiveLiveBrokerClientFactory(
 		// Null options fall back to defaults before normalizing, so the provider check below
 		// always has a value to compare.
 		var resolved = (options ?? new LiveVenueConnectionOptions()).Normalize();
-		if (!string.Equals(resolved.ProviderId, AssetProviderIds.Massive, StringComparison.OrdinalIgnoreCase))
+		if (!string.Equals(resolved.ProviderId, ProviderIds.Massive, StringComparison.OrdinalIgnoreCase))
 		{
 			throw new InvalidOperationException($"Provider '{resolved.ProviderId}' is not supported by Massive live execution.");
 		}

@@ -11,19 +11,21 @@ namespace WELVORO.Api.Services;
 /// <summary>
 /// Opens the live broker client of a venue's connection options: cTrader (Open API and replica)
 /// through its client factory, Alpaca (stocks and crypto), Binance and Interactive Brokers
-/// through their own clients. A venue whose client is no live broker client here is refused.
+/// through their own clients, and Massive market data through its client factory. A venue whose client is no live broker client here is refused.
 /// </summary>
 public sealed class VenueAwareLiveBrokerClientFactory : ILiveBrokerClientFactory
 {
     private readonly ILoggerFactory _loggerFactory;
     private readonly WelvoroConfiguration _configuration;
     private readonly CTraderLiveBrokerClientFactory _cTrader;
+    private readonly MassiveLiveBrokerClientFactory _massive;
 
     public VenueAwareLiveBrokerClientFactory(ILoggerFactory loggerFactory, WelvoroConfiguration configuration, CTraderConnectionRegistry? connectionRegistry = null)
     {
         _loggerFactory = loggerFactory;
         _configuration = configuration;
         _cTrader = new CTraderLiveBrokerClientFactory(loggerFactory, connectionRegistry);
+        _massive = new MassiveLiveBrokerClientFactory(loggerFactory, configuration.Massive ?? new MassiveApiConfiguration(), configuration.DataFolder!);
     }
 
     public ILiveBrokerClient Create(LiveVenueConnectionOptions options)
@@ -36,6 +38,8 @@ public sealed class VenueAwareLiveBrokerClientFactory : ILiveBrokerClientFactory
             return new AlpacaClient(BuildAlpacaConfiguration(normalized), _configuration.DataFolder!, _loggerFactory);
         if (providerId == TradingVenueIds.Binance)
             return new BinanceClient(BinanceVenueConfiguration.FromOptions(normalized, _configuration.Binance), _configuration.DataFolder!, _loggerFactory);
+        if (providerId == TradingVenueIds.Massive)
+            return _massive.Create(normalized);
         if (TradingVenueIds.IsInteractiveBrokers(providerId))
             return new InteractiveBrokersLiveBrokerClient(InteractiveBrokersClientFactory.Create(
                 BuildInteractiveBrokersConfiguration(normalized, _configuration), _loggerFactory, _configuration.DataFolder!));
