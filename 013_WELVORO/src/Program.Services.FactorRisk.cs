@@ -8,5 +8,7 @@ public partial class Program
         services.AddSingleton<FactorRiskHoldingsDataService>();
         services.AddSingleton<FactorRiskSnapshotStore>();
         services.AddSingleton<FactorRiskBenchmarkService>();
+        services.AddSingleton<IFactorRiskBenchmarkHoldingsProvider>(_ => new FactorRiskEdgarHoldingsProvider(new HttpClient()));
+        services.AddSingleton<FactorRiskRunService>();
     }
 }

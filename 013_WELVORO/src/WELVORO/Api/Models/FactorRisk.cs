@@ -3,12 +3,12 @@ namespace WELVORO.Api.Models;
 /// <summary>
 /// One row in a factor-risk benchmark-replicating portfolio build.
 /// </summary>
-public sealed record FactorRiskBenchmarkRow(
+public sealed partial record FactorRiskBenchmarkRow(
     string Symbol,
     string AssetId,
     string Status,
     string? Reason,
-    double PortfolioWeight,
+    double? PortfolioWeight,
     double? BenchmarkWeight,
     double? ActiveWeight,
     IReadOnlyDictionary<string, double> Exposures,
@@ -20,7 +20,7 @@ public sealed record FactorRiskBenchmarkRow(
 /// <summary>
 /// A matched factor exposure versus the benchmark.
 /// </summary>
-public sealed record FactorRiskBenchmarkFactor(
+public sealed partial record FactorRiskBenchmarkFactor(
     string Id,
     string Name,
     double PortfolioExposure,
@@ -32,7 +32,7 @@ public sealed record FactorRiskBenchmarkFactor(
 /// <summary>
 /// The constituent holdings prepared from one benchmark holdings snapshot.
 /// </summary>
-public sealed record FactorRiskBenchmarkHoldings(
+public sealed partial record FactorRiskBenchmarkHoldings(
     string BenchmarkId,
     string Name,
     DateOnly? AsOf,
@@ -50,7 +50,7 @@ public sealed record FactorRiskBenchmarkHoldings(
 /// <summary>
 /// One constituent in a benchmark holdings snapshot.
 /// </summary>
-public sealed record FactorRiskBenchmarkHolding(
+public sealed partial record FactorRiskBenchmarkHolding(
     string Symbol,
     string CusipReference,
     string Name,

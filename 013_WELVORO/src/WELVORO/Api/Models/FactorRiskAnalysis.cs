@@ -25,7 +25,7 @@ public sealed record FactorRiskAnalysisResponse(
 /// <summary>
 /// Every member is nullable, so a request body may omit any field and still bind.
 /// </summary>
-public sealed record FactorRiskBenchmarkRequest
+public sealed partial record FactorRiskBenchmarkRequest
 {
     public string? Mode { get; init; }
 
@@ -40,7 +40,7 @@ public sealed record FactorRiskBenchmarkRequest
     public List<FactorRiskCustomBenchmarkHolding>? Holdings { get; init; }
 }
 
-public sealed record FactorRiskBenchmarkResponse(
+public sealed partial record FactorRiskBenchmarkResponse(
     string Mode,
     string Account,
     string Environment,

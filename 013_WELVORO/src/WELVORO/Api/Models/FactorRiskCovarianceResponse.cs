@@ -6,7 +6,7 @@ namespace WELVORO.Api.Models;
 /// Record equality compares the matrices and factor lists by reference, so responses holding equal
 /// values in separate arrays never compare equal.
 /// </summary>
-public sealed record FactorRiskCovarianceResponse(
+public sealed partial record FactorRiskCovarianceResponse(
     string Version,
     DateOnly AsOfDate,
     DateOnly StartDate,

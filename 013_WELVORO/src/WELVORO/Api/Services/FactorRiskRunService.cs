@@ -4,7 +4,7 @@ using System.Text.Json;
 
 namespace WELVORO.Api.Services;
 
-public sealed class FactorRiskRunService
+public sealed partial class FactorRiskRunService
 {
     private FactorRiskSnapshotStore _snapshotStore;
     private FactorRiskBenchmarkService? _benchmarkService;

@@ -3,7 +3,7 @@ using WELVORO.Core.Risk;
 
 namespace WELVORO.Api.Services;
 
-public sealed record FactorRiskStoredSnapshot
+public sealed partial record FactorRiskStoredSnapshot
 {
     /// <summary>
     /// An instance created without a value keeps 0 here.
