@@ -9,7 +9,7 @@ namespace WELVORO.Api.Services;
 /// Record equality and hashing are generated over all these private fields, not only over public
 /// members.
 /// </summary>
-public sealed record MassiveArchivePlan
+public sealed partial record MassiveArchivePlan
 {
     private readonly string _evidenceModel;
     private readonly DateOnly _firstDate;
