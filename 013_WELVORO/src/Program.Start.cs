@@ -55,6 +55,7 @@ public partial class Program
         AddFactorRiskServices(services);
         AddMarketCommentaryServices(services);
         AddMassiveArchiveServices(services);
+        AddMarketDepthRecordingServices(services);
         AddAlertServices(services);
         AddOptimizationServices(services, configuration);
         AddNotificationServices(services);
@@ -120,6 +121,7 @@ public partial class Program
         MapFactorRiskHandlers(app);
         MapMarketCommentaryHandlers(app);
         MapMassiveArchiveHandlers(app);
+        MapMarketDepthRecordingHandlers(app);
         MapAlertHandlers(app);
         MapNotificationHandlers(app);
         MapWorkerHandlers(app);
@@ -160,6 +162,7 @@ public partial class Program
     static partial void AddMarketCommentaryServices(IServiceCollection services);
 
     static partial void AddMassiveArchiveServices(IServiceCollection services);
+    static partial void AddMarketDepthRecordingServices(IServiceCollection services);
 
     static partial void AddAlertServices(IServiceCollection services);
 
@@ -198,6 +201,7 @@ public partial class Program
     static partial void MapMarketCommentaryHandlers(WebApplication app);
 
     static partial void MapMassiveArchiveHandlers(WebApplication app);
+    static partial void MapMarketDepthRecordingHandlers(WebApplication app);
 
     static partial void MapAlertHandlers(WebApplication app);
 

@@ -1,23 +1,32 @@
 namespace WELVORO.Api.Models;
 
-/// <summary>
-/// Service is nullable, so clients must handle a response with no service status.
-/// </summary>
-public sealed record MarketDepthRecordingsResponse(
-    MarketDepthRecordingConfigDto Config,
-    string DataRoot,
-    string TimeZone,
-    MarketDepthRecordingServiceStatusDto? Service,
-    List<MarketDepthRecordingSymbolStatusDto> Symbols);
+/// <summary>The recording settings with their source and version, the recorder's state and one row a symbol.</summary>
+public sealed record MarketDepthRecordingsResponse
+{
+    public MarketDepthRecordingConfigDto Config { get; init; } = new();
+    public string ConfigSource { get; init; } = string.Empty;
+    public string Version { get; init; } = string.Empty;
+    public MarketDepthRecordingServiceStatusDto Status { get; init; } = new();
+    public List<MarketDepthRecordingSymbolStatusDto> Symbols { get; init; } = [];
+}
 
-public sealed record MarketDepthRecordingServiceStatusDto(
-    bool Installed,
-    DateTime? LastHeartbeatUtc,
-    long MessageCount,
-    long ProtocolErrorCount,
-    long StorageErrorCount,
-    string Status,
-    string Message);
+public enum MarketDepthRecordingServiceState
+{
+    Stopped,
+    Running,
+    InitializationFailed
+}
+
+public sealed record MarketDepthRecordingServiceStatusDto
+{
+    public MarketDepthRecordingServiceState State { get; init; }
+    public string? Error { get; init; }
+    public bool Running { get; init; }
+    public DateTime? StartedAtUtc { get; init; }
+    public long EventsWritten { get; init; }
+    public long EventsDropped { get; init; }
+    public long EventsRejected { get; init; }
+}
 
 public sealed record MarketDepthRecordingSymbolStatusDto(
     string Symbol,

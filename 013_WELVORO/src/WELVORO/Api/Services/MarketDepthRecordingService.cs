@@ -219,7 +219,7 @@ public sealed partial class MarketDepthRecordingService(
         return new LiveVenueConnectionOptions
         {
             ProviderId = provider,
-            IsDemo = CqgVenueCredentials.IsDemoServer(uri)
+            IsDemo = CqgApiConfiguration.IsDemoServer(uri)
         };
     }
 
