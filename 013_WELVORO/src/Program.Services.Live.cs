@@ -21,7 +21,11 @@ public partial class Program
         services.TryAddSingleton<LocalExecutionWorkerRouter>();
         services.TryAddSingleton<WELVORO.CTrader.Services.CTraderSecurityMasterRefreshService>();
         services.AddSingleton<CTraderAccountDataServiceFactory>();
-        services.AddSingleton<WELVORO.Core.LiveBroker.ILiveBrokerClientFactory, VenueAwareLiveBrokerClientFactory>();
+        services.AddSingleton<VenueAwareLiveBrokerClientFactory>();
+        services.AddSingleton(sp => new BrokerRelayLiveBrokerClientFactory(
+            sp.GetRequiredService<WelvoroConfiguration>().LiveBrokerRelay ?? new(),
+            sp.GetRequiredService<WelvoroConfiguration>().BrokerManager?.WebSocketPath));
+        services.AddSingleton<WELVORO.Core.LiveBroker.ILiveBrokerClientFactory, RelayAwareLiveBrokerClientFactory>();
         services.AddSingleton(sp => new LiveTradingService(
             sp.GetRequiredService<WelvoroConfiguration>(),
             sp.GetRequiredService<ILoggerFactory>(),

@@ -21,6 +21,18 @@ public sealed class RelayAwareLiveBrokerClientFactory : ILiveBrokerClientFactory
     private readonly AlpacaApiConfiguration _alpacaApi;
     private readonly BinanceApiConfiguration _binanceApi;
 
+    public RelayAwareLiveBrokerClientFactory(VenueAwareLiveBrokerClientFactory inner, BrokerRelayLiveBrokerClientFactory relay, WelvoroConfiguration configuration, IBrokerCredentialService credentialService)
+    {
+        _inner = inner;
+        _relay = relay;
+        _rithmicApi = configuration.Rithmic ?? new RithmicApiConfiguration();
+        _cqgApi = configuration.Cqg ?? new CqgApiConfiguration();
+        _dataDirectory = configuration.DataFolder ?? AppContext.BaseDirectory;
+        _credentialService = credentialService;
+        _alpacaApi = configuration.Alpaca ?? new AlpacaApiConfiguration();
+        _binanceApi = configuration.Binance ?? new BinanceApiConfiguration();
+    }
+
     /// <summary>
     /// A null options value is treated as default options. Normalisation runs before venue options
     /// are built, so the provider check sees the completed settings.
