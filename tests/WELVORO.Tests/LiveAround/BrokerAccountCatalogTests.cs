@@ -103,7 +103,9 @@ public sealed class BrokerAccountCatalogTests
     }
 
     /// <summary>
-    /// The start's live client factory refuses a venue it does not serve (the venue clients it
+    /// The start's venue-aware client factory (the relay-aware factory's direct venue, whose own
+    /// Create stops at Localization.Messages in BrokerConnectionFactory.cs:107) refuses a venue it
+    /// does not serve (the venue clients it
     /// opens stop at their string tables as they are built: CTraderClient.3.cs:113,
     /// AlpacaClient.36.cs:31, BinanceClient.cs:219, InteractiveBrokersClient.20.cs:22).
     /// </summary>
@@ -111,7 +113,7 @@ public sealed class BrokerAccountCatalogTests
     public async Task Live_client_factory_refuses_a_venue_it_does_not_serve()
     {
         await using var api = await ApiHost.StartAsync();
-        var factory = api.App.Services.GetRequiredService<ILiveBrokerClientFactory>();
+        var factory = api.App.Services.GetRequiredService<WELVORO.Api.Services.VenueAwareLiveBrokerClientFactory>();
 
         Assert.Throws<NotSupportedException>(() => factory.Create(new LiveVenueConnectionOptions { ProviderId = "rithmic" }));
     }
