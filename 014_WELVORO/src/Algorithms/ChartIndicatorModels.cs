@@ -123,4 +123,11 @@ public sealed record ChartIndicatorDefinition
     /// <see cref="Type"/> is <see cref="ChartIndicatorType.Custom"/>.
     /// </summary>
     public string GetResolvedType() => Type.ToApiType(CustomType);
+
+    /// <summary>
+    /// Whether a chart-indicator plug-in computes this indicator's values: every indicator that
+    /// names a type, that is, all but <see cref="ChartIndicatorType.Custom"/> without a key.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool IsComputed => Type != ChartIndicatorType.Custom || !string.IsNullOrWhiteSpace(CustomType);
 }

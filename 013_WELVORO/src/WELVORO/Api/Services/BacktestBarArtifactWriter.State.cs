@@ -187,7 +187,7 @@ public sealed partial class BacktestBarArtifactWriter
     private static PluginIndicatorBar ToIndicatorBar(Bar bar) => PluginIndicatorBar.FromBar(bar);
 
     /// <summary>The plug-in's view of a stored or display bar, at another time where one is given.</summary>
-    private static PluginIndicatorBar ToIndicatorBar(BarDto bar, DateTime? timestamp) => new()
+    internal static PluginIndicatorBar ToIndicatorBar(BarDto bar, DateTime? timestamp) => new()
     {
         Timestamp = timestamp ?? bar.Timestamp,
         Open = bar.Open,
@@ -265,7 +265,7 @@ public sealed partial class BacktestBarArtifactWriter
     private static byte[] CreateSignalChunkBlob(IndicatorStreamState state) => SqliteSchemaChecker.A(state.Buffer);
 
     /// <summary>The host's session calendar as the plug-in's indicator calendar.</summary>
-    private sealed class SessionCalendarAdapter(IChartSessionCalendar calendar) : IPluginIndicatorSessionCalendar
+    internal sealed class SessionCalendarAdapter(IChartSessionCalendar calendar) : IPluginIndicatorSessionCalendar
     {
         public DateTime GetSessionKeyUtc(DateTime timestampUtc) => calendar.GetDailyBarOpenUtc(timestampUtc);
 

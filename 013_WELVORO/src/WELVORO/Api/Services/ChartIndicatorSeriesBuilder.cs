@@ -73,7 +73,7 @@ public static partial class ChartIndicatorSeriesBuilder
                 unavailable.Add(candidate.Unavailable);
                 continue;
             }
-            // Only exceptions that CanIsolateFailure accepts become an unavailable entry; any
+            // Only exceptions that IsRecoverable accepts become an unavailable entry; any
             // other exception still fails the whole build.
             try
             {
@@ -83,9 +83,9 @@ public static partial class ChartIndicatorSeriesBuilder
                     candidate.Resolved.Plugin!, candidate.Resolved.Definition, evaluation);
                 if (dto is not null) series.Add(dto);
             }
-            catch (Exception ex) when (CanIsolateFailure(ex))
+            catch (Exception ex) when (IsRecoverable(ex))
             {
-                unavailable.Add(Unavailable(candidate.Resolved.Definition.Id, BuildFailureReason(ex)));
+                unavailable.Add(Unavailable(candidate.Resolved.Definition.Id, DescribeFailure(ex)));
             }
         }
 
@@ -120,9 +120,9 @@ public static partial class ChartIndicatorSeriesBuilder
                     ? (new ResolvedIndicator(definition, null), Unavailable(definition.Id, BuildActivityHandlerReason(definition)))
                     : (new ResolvedIndicator(definition, plugin), null));
             }
-            catch (Exception ex) when (CanIsolateFailure(ex))
+            catch (Exception ex) when (IsRecoverable(ex))
             {
-                result.Add((new ResolvedIndicator(definition, null), Unavailable(definition.Id, BuildFailureReason(ex))));
+                result.Add((new ResolvedIndicator(definition, null), Unavailable(definition.Id, DescribeFailure(ex))));
             }
         }
         return result;

@@ -325,7 +325,7 @@ public sealed partial class PluginAlgorithmLoader
 
     private sealed record PluginIndicatorCatalogEntry(string Name, string TypeName);
 
-    private sealed record PluginIndicator(Type Type, PluginIndicatorCatalogEntry Catalog);
+    private sealed partial record PluginIndicator(Type Type, PluginIndicatorCatalogEntry Catalog);
 
     private sealed class LoadedPlugin
     {
