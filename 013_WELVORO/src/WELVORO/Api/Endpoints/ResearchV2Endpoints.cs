@@ -31,7 +31,7 @@ public static partial class ResearchV2Endpoints
         }
     }
 
-    private static async Task<List<TradeDto>?> LoadAllTradePagesAsync(
+    internal static async Task<List<TradeDto>?> LoadAllTradesAsync(
         ResultSerializer serializer,
         string resultKey)
     {

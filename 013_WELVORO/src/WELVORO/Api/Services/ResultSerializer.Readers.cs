@@ -412,6 +412,18 @@ CREATE TABLE IF NOT EXISTS settings (key TEXT PRIMARY KEY, value INTEGER NOT NUL
         return new ArtifactPage<T>(items, total);
     }
 
+    internal sealed record TradesPage(List<TradeDto> Trades, int TotalCount);
+
+    /// <summary>A page of a stored result's trades and their total; null when the job holds no result database.</summary>
+    internal Task<TradesPage?> LoadTradesPageAsync(string jobId, int offset, int count)
+    {
+        var databasePath = GetResultDatabasePath(GetJobFolder(jobId));
+        if (!File.Exists(databasePath))
+            return Task.FromResult<TradesPage?>(null);
+        var page = ReadArtifactPage<TradeDto>(databasePath, jobId, Resources.ProviderCatalog.TradesArtifact(), offset, count, DelegateCache.KeySelectors.DeserializeTrades);
+        return Task.FromResult<TradesPage?>(new TradesPage(page.Items, page.TotalCount));
+    }
+
     private ArtifactPage<T> ReadArtifactPage<T>(string outputFolder, string file, int offset, int count, Func<byte[], List<T>> decode) =>
         ReadArtifactPage(GetResultDatabasePath(Path.IsPathRooted(outputFolder) ? outputFolder : GetJobFolder(outputFolder)), outputFolder, file, offset, count, decode);
 
