@@ -16,8 +16,8 @@ namespace WELVORO.Api.Services;
 /// The calls that the live handlers (Program.21), the fleet, the MCP facade, the required-session
 /// runtime and the notification executor make and that no built piece holds: the session and
 /// portfolio registry's operations. The fields and the constructor are those of pieces .2 and
-/// .19. The engine and the run core (.22 and on) are not in this build, so a start stops once the
-/// broker client is made.
+/// .19. No built piece creates a session's engine and algorithm loop (piece .22, left out, holds
+/// CreateAlgorithm but no run), so a start stops once the broker client is made.
 /// </summary>
 public sealed partial class LiveTradingService
 {
@@ -108,7 +108,7 @@ public sealed partial class LiveTradingService
             throw;
         }
 
-        // The history load, engine and algorithm loop (pieces .22 and on) are not in this build.
+        // No built piece holds the history load, engine and algorithm loop.
         session.Status = LiveSessionStatus.Failed;
         session.Error = "The live session run core is not in this build.";
         session.CompletedAt = DateTime.UtcNow;
@@ -249,7 +249,7 @@ public sealed partial class LiveTradingService
 
     /// <summary>
     /// The chart bars of the session that ran the strategy run, the newest maxBars of them. The
-    /// bar store belongs to the run core (pieces .22 and on), which is not in this build, so a
+    /// bar store belongs to the run core, which no built piece holds, so a
     /// session holds no bars and the page is empty.
     /// </summary>
     public Task<LiveSessionChartBarsResponse> GetAuditStrategyRunBarsAsync(string strategyRunId, int maxBars, CancellationToken cancellationToken)
