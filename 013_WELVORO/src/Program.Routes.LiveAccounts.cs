@@ -18,5 +18,6 @@ public partial class Program
         app.MapRithmicEndpoints();
         app.MapCqgEndpoints();
         app.MapCTraderIdentityEndpoints(() => true);
+        app.MapRelayMonitorRestEndpoints();
     }
 }

@@ -14,5 +14,6 @@ public partial class Program
             message => sp.GetRequiredService<WebSocketHandler>().BroadcastToAllAsync(message), null, sp.GetService<ILogger<SentAlertService>>()));
         services.AddSingleton<StandaloneAlertService>();
         services.AddSingleton<StandaloneAlertDataSourceFactory>();
+        services.AddSingleton<StandaloneAlertMarketDataHub>();
     }
 }

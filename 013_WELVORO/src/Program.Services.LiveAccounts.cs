@@ -9,6 +9,9 @@ public partial class Program
     {
         services.AddSingleton<IProfessionalTierGate, NativeProfessionalTierGate>();
         services.AddSingleton<RelaySettingsStore>();
+        services.AddSingleton<RelayMonitorRestService>();
+        services.AddSingleton<LocalBrokerRelayHostService>();
+        services.AddHostedService(sp => sp.GetRequiredService<LocalBrokerRelayHostService>());
         services.AddSingleton<LiveTradeAuditStore>();
         services.AddSingleton<MonitoredBrokerAccountsStore>();
         services.AddSingleton<WELVORO.CTrader.Configuration.CTraderLinkedIdentityStore>();

@@ -199,7 +199,7 @@ internal static partial class ScreenerFeedAssembler
                     // crypto futures.
                     if (filterFutures
                         && symbol.EndsWith("m", StringComparison.OrdinalIgnoreCase)
-                        && Symbol.Parse(symbol.Replace('-', '/')).AssetClass == AssetClass.CryptoFutures)
+                        && Symbol.Parse(symbol.Replace('-', '/')).AssetClass == AssetClass.Future)
                     {
                         continue;
                     }

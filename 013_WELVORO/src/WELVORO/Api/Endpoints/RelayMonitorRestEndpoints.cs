@@ -1,6 +1,7 @@
 using WELVORO.Api.Models;
 using WELVORO.Api.Security;
 using WELVORO.Api.Services;
+using GateErrorResponse = WELVORO.Api.Models.ErrorResponse;
 
 namespace WELVORO.Api.Endpoints;
 

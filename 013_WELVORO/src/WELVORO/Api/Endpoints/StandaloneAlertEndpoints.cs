@@ -190,7 +190,7 @@ public static partial class StandaloneAlertEndpoints
             {
                 // The chart source is resolved from the alert's market only. Resolution failures
                 // of these two types become a 400 with their message.
-                return Results.Ok(StandaloneAlertChartSourceOf(liveTrading.ResolveAlertChartSource(alert.Market)));
+                return Results.Ok(StandaloneAlertChartSourceOf(liveTrading.ResolveConnectionOptions(alert.Market)));
             }
             catch (Exception error) when (error is ArgumentException or InvalidOperationException)
             {

@@ -8,7 +8,7 @@ namespace WELVORO.Api.Services.Notifications;
 /// Positional record, so equality compares the list and dictionary members by reference, not by
 /// contents; requests built from separate but equal lists are unequal.
 /// </summary>
-public sealed record NotificationChartCaptureRequest(
+public sealed partial record NotificationChartCaptureRequest(
     string Symbol,
     DateTime BucketUtc,
     string? AssetClass,

@@ -19,7 +19,14 @@ public sealed record RestApiResponseContract(
     Type[] Types,
     string[] ContentTypes,
     string? Name,
-    RestApiHeaderContract[] Headers);
+    RestApiHeaderContract[] Headers)
+{
+    /// <summary>A response that documents only its headers: no content types and no name.</summary>
+    public RestApiResponseContract(int StatusCode, Type[] Types, RestApiHeaderContract[] Headers)
+        : this(StatusCode, Types, [], null, Headers)
+    {
+    }
+}
 
 /// <summary>
 /// Body is null when there is no body contract. Query and Responses are arrays, so "none" is
