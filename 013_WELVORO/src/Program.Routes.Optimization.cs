@@ -2,9 +2,10 @@ using WELVORO.Api.Endpoints;
 
 public partial class Program
 {
-    /// <summary>The optimization research routes: a stored run's surface and candidate commands, a portfolio run's frontier.</summary>
+    /// <summary>The optimization research routes: a stored run's surface and candidate commands, a portfolio run's frontier; a portfolio run's removal, a candidate's live routes, live export and score decomposition.</summary>
     static partial void MapOptimizationHandlers(WebApplication app)
     {
         app.MapOptimizationResearchEndpoints();
+        app.MapPortfolioOptimizationV2Endpoints();
     }
 }

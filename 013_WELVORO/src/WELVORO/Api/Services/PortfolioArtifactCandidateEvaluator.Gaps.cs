@@ -57,6 +57,20 @@ public sealed partial class PortfolioArtifactCandidateEvaluator
         logger.LogInformation("Portfolio evaluator prepared {Count} strategy slices.", slices.Count);
     }
 
+    /// <summary>Each inspected strategy's source backtest with its descriptor, trades and orders, for the job to store.</summary>
+    internal List<PortfolioSourceArtifactSnapshot> CaptureSourceSnapshots() =>
+        sourcesByStrategyId.Values.Select(entry => new PortfolioSourceArtifactSnapshot(
+            entry.Descriptor.StrategyId,
+            entry.Descriptor.StrategyType,
+            entry.Descriptor.SourceOptimizationId,
+            entry.Descriptor.SourceBacktestId,
+            entry.Descriptor.SourceResultPath,
+            resultsByStrategyId[entry.Descriptor.StrategyId].StartingEquity,
+            entry.Manifest,
+            entry.Descriptor,
+            resultsByStrategyId[entry.Descriptor.StrategyId].Trades,
+            resultsByStrategyId[entry.Descriptor.StrategyId].Orders)).ToList();
+
     public Task<PortfolioEvaluationResult> EvaluateAsync(
         PortfolioOptimizationRequest request,
         PortfolioEvaluationInput input,

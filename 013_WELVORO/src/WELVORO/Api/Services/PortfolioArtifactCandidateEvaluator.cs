@@ -58,7 +58,10 @@ public sealed partial class PortfolioArtifactCandidateEvaluator : IPortfolioCand
             DataResolution = instrument.DataResolution,
             Role = instrument.Role,
             HistoricalAdjustmentMode = instrument.HistoricalAdjustmentMode,
-            SourceResolution = instrument.SourceResolution ?? instrument.DataResolution
+            SourceResolution = instrument.SourceResolution ?? instrument.DataResolution,
+            Instrument = instrument,
+            ExecutionAccount = executionAccounts[instrument.ExecutionAccountId],
+            MarketDataIdentity = ComputeInputHash(manifest.Request, instrument, marketData.GetValueOrDefault(instrument.Id))
         }).ToList();
         // Rejects a manifest with no instruments, so every captured source has at least one
         // instrument to load bars for.

@@ -1,3 +1,5 @@
+using WELVORO.Api.Models;
+
 namespace WELVORO.Api.Services;
 
 /// <summary>One instrument of a portfolio strategy's source backtest, as its artifact records it.</summary>
@@ -12,4 +14,13 @@ public sealed record PortfolioArtifactInstrumentDescriptor
     public string? Role { get; init; }
     public string? HistoricalAdjustmentMode { get; init; }
     public string? SourceResolution { get; init; }
+
+    /// <summary>The instrument as the source backtest requested it.</summary>
+    public BacktestInstrumentRequest Instrument { get; init; } = null!;
+
+    /// <summary>The execution account the source backtest traded the instrument on.</summary>
+    public BacktestExecutionAccountRequest ExecutionAccount { get; init; } = null!;
+
+    /// <summary>The hash of the instrument's replay inputs (the evaluator's ComputeInputHash).</summary>
+    public string MarketDataIdentity { get; init; } = string.Empty;
 }

@@ -1,3 +1,4 @@
+using WELVORO.Api.Models;
 using WELVORO.Api.Serialization;
 using WELVORO.Optimization.Portfolio;
 using Microsoft.Extensions.Logging;
@@ -18,6 +19,7 @@ public sealed class PortfolioOptimizationResultSerializer
     private const string ResultFile = "result.json";
     private const string SourceMetadataFile = "source-metadata.json";
     private const string CandidatesFile = "candidates.jsonl";
+    private const string SourcesFile = "sources.json";
 
     private readonly string _jobsDirectory;
     private readonly ILogger<PortfolioOptimizationResultSerializer> _logger;
@@ -57,6 +59,90 @@ public sealed class PortfolioOptimizationResultSerializer
 
     public async Task<IReadOnlyList<PortfolioPersistedSourceMetadata>?> LoadSourceMetadataAsync(string jobId, CancellationToken cancellationToken) =>
         await ReadJsonAsync<List<PortfolioPersistedSourceMetadata>>(jobId, SourceMetadataFile, cancellationToken).ConfigureAwait(false);
+
+    /// <summary>
+    /// Stores the job's sources: their metadata, and each source backtest with its trades and
+    /// orders, which the candidate's trade and order pages read.
+    /// </summary>
+    public async Task SaveSourcesAsync(string jobId, IReadOnlyList<PortfolioSourceArtifactSnapshot> sources, CancellationToken cancellationToken)
+    {
+        var metadata = sources.Select(source => new PortfolioPersistedSourceMetadata(source.SourceResultPath, source.SourceBacktestId,
+            source.SourceOptimizationId, source.StrategyType, source.StrategyId, source.StartingEquity, source.RunManifest, source.Descriptor)).ToList();
+        await WriteJsonAsync(jobId, SourceMetadataFile, metadata, cancellationToken).ConfigureAwait(false);
+        await WriteJsonAsync(jobId, SourcesFile, sources, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// A page of the trades of the given strategies' instruments, by entry time, then strategy and
+    /// trade id; with from and to, only the trades open at some time between them. Each closed
+    /// trade carries its source account's equity after it, counted over all the source's trades in
+    /// the order they closed. Null when the job stored no sources.
+    /// </summary>
+    public async Task<PortfolioSourceLedgerPage<PortfolioLedgerTrade>?> LoadSourceTradesPageAsync(string jobId,
+        IReadOnlyDictionary<string, HashSet<string>> instrumentIdsByStrategy, int skip, int take, DateTime? from, DateTime? to,
+        CancellationToken cancellationToken)
+    {
+        var sources = await ReadJsonAsync<List<PortfolioSourceArtifactSnapshot>>(jobId, SourcesFile, cancellationToken).ConfigureAwait(false);
+        if (sources is null)
+            return null;
+        var trades = new List<PortfolioSourceLedgerEntry<PortfolioLedgerTrade>>();
+        foreach (var source in sources)
+        {
+            if (!instrumentIdsByStrategy.TryGetValue(source.StrategyId, out var instrumentIds))
+                continue;
+            var equity = source.StartingEquity;
+            foreach (var trade in source.Trades.OrderBy(trade => trade.ExitTime ?? DateTime.MaxValue).ThenBy(trade => trade.Id))
+            {
+                equity += trade.IsOpen ? 0m : trade.NetProfitReportingCurrency ?? 0m;
+                if (!instrumentIds.Contains(trade.InstrumentId ?? string.Empty)
+                    || (from.HasValue && (trade.EntryTime > to || (trade.ExitTime ?? DateTime.MaxValue) < from)))
+                    continue;
+                trades.Add(new(source.StrategyId, trade.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                    new PortfolioLedgerTrade(trade, source.Descriptor, trade.IsOpen ? null : equity)));
+            }
+        }
+        var ordered = trades.OrderBy(entry => entry.Value.EntryTime).ThenBy(entry => entry.StrategyId, StringComparer.Ordinal)
+            .ThenBy(entry => entry.Value.Trade.Id).ToList();
+        return new(ordered.Count, ordered.Skip(skip).Take(take).ToList());
+    }
+
+    /// <summary>
+    /// A page of the orders of the given strategies' instruments in the scope (all or filled), by
+    /// submission time, then strategy and order id. A job that stored no sources throws
+    /// KeyNotFoundException, an unknown scope ArgumentException.
+    /// </summary>
+    public async Task<PortfolioSourceLedgerPage<BacktestOrderDto>> LoadSourceOrdersPageAsync(string jobId,
+        IReadOnlyDictionary<string, HashSet<string>> instrumentIdsByStrategy, string? scope, int skip, int take,
+        CancellationToken cancellationToken)
+    {
+        var filledOnly = WELVORO.Api.Simulation.BacktestResultSerializer.NormalizeScope(scope) == WELVORO.Api.Simulation.BacktestResultSerializer.FilledScope;
+        var sources = await ReadJsonAsync<List<PortfolioSourceArtifactSnapshot>>(jobId, SourcesFile, cancellationToken).ConfigureAwait(false)
+            ?? throw new KeyNotFoundException("Portfolio optimization result " + jobId + " has no stored sources.");
+        var orders = sources
+            .Where(source => instrumentIdsByStrategy.ContainsKey(source.StrategyId))
+            .SelectMany(source => source.Orders
+                .Where(order => instrumentIdsByStrategy[source.StrategyId].Contains(order.InstrumentId ?? string.Empty)
+                    && (!filledOnly || order.FilledQuantity > 0m))
+                .Select(order => new PortfolioSourceLedgerEntry<BacktestOrderDto>(source.StrategyId,
+                    order.Id.ToString(System.Globalization.CultureInfo.InvariantCulture), order)))
+            .OrderBy(entry => entry.Value.SubmittedTime).ThenBy(entry => entry.StrategyId, StringComparer.Ordinal)
+            .ThenBy(entry => entry.Value.Id).ToList();
+        return new(orders.Count, orders.Skip(skip).Take(take).ToList());
+    }
+
+    /// <summary>All the given strategies' orders; null when the job stored no sources.</summary>
+    public async Task<PortfolioSourceLedgerPage<BacktestOrderDto>?> LoadSourceOrdersPageAsync(string jobId,
+        IReadOnlyDictionary<string, HashSet<string>> instrumentIdsByStrategy, int skip, int take, CancellationToken cancellationToken)
+    {
+        try
+        {
+            return await LoadSourceOrdersPageAsync(jobId, instrumentIdsByStrategy, null, skip, take, cancellationToken).ConfigureAwait(false);
+        }
+        catch (KeyNotFoundException)
+        {
+            return null;
+        }
+    }
 
     /// <summary>Appends each candidate as one JSON line, in the order given.</summary>
     public async Task AppendCandidatesAsync(string jobId, IReadOnlyCollection<PortfolioCandidateResult> candidates, CancellationToken cancellationToken)
@@ -103,6 +189,19 @@ public sealed class PortfolioOptimizationResultSerializer
             HasMore = offset + page.Count < lines.Count,
             Candidates = page
         };
+    }
+
+    /// <summary>
+    /// The job's stored candidates to read line by line: empty while none is stored, null when the
+    /// job has no folder.
+    /// </summary>
+    public TextReader? OpenCandidatesReader(string jobId)
+    {
+        var folder = GetJobFolder(jobId);
+        if (!Directory.Exists(folder))
+            return null;
+        var path = Path.Combine(folder, CandidatesFile);
+        return File.Exists(path) ? new StreamReader(path) : new StringReader(string.Empty);
     }
 
     /// <summary>Moves the job's folder under .deleted and returns where it went; null when there is none.</summary>

@@ -41,6 +41,7 @@ public sealed partial class PortfolioOptimizationService
         try
         {
             var evaluator = await CreateInspectionEvaluatorAsync(job.Request, job.CancellationToken).ConfigureAwait(false);
+            await _resultSerializer.SaveSourcesAsync(job.Id, evaluator.CaptureSourceSnapshots(), job.CancellationToken).ConfigureAwait(false);
             var result = await engine.RunAsync(
                 job.Id,
                 job.Request,
@@ -108,7 +109,7 @@ public sealed partial class PortfolioOptimizationService
     }
 
     /// <summary>A job counts as quarantined when its status, live or stored, is PersistenceFailed.</summary>
-    public async Task<bool> IsPersistenceQuarantinedAsync(string jobId, CancellationToken cancellationToken)
+    public async Task<bool> IsPersistenceQuarantinedAsync(string jobId, CancellationToken cancellationToken = default)
     {
         if (_jobs.TryGetValue(jobId, out var job))
             return job.Status == PortfolioJobStatus.PersistenceFailed;

@@ -218,7 +218,7 @@ public sealed partial class PortfolioOptimizationService : IDisposable, IAsyncDi
         string jobId,
         int offset,
         int limit,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         if (offset < 0)
         {
@@ -274,7 +274,7 @@ public sealed partial class PortfolioOptimizationService : IDisposable, IAsyncDi
         return await _resultSerializer.LoadRequestAsync(jobId, cancellationToken).ConfigureAwait(false);
     }
 
-    public async Task<PortfolioOptimizationResult?> GetResultSummaryAsync(string jobId, CancellationToken cancellationToken)
+    public async Task<PortfolioOptimizationResult?> GetResultSummaryAsync(string jobId, CancellationToken cancellationToken = default)
     {
         if (!_jobs.TryGetValue(jobId, out var job))
         {
