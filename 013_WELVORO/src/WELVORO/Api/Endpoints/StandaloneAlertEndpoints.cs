@@ -36,49 +36,8 @@ public static partial class StandaloneAlertEndpoints
             .WithRestContract(true, true)
             .Produces<StandaloneAlertCatalogResponse>();
 
-        app.MapGet("/api/screener/feeds", async (IOptions<WelvoroConfiguration> settings, TradingVenueCatalogService venueCatalog, LiveTradingService liveTrading, LiveBrokerAccountCatalogService brokerAccounts, CancellationToken cancellationToken) =>
-                Results.Ok(await ScreenerStreamFeedCatalog.ListAsync(settings, venueCatalog, liveTrading, brokerAccounts, cancellationToken)))
-            .WithTags("Notif Alerts")
-            .WithSummary("Lists screener stream feeds that can seed banner or mini-globe chart sources before an alert exists.")
-            .WithRestContract(true, true)
-            .Produces<ScreenerFeedCatalogResponse>();
-
-        app.MapGet("/api/screener/symbols", async ([FromQuery] string marketId, [FromQuery(Name = "q")] string? query, [FromQuery] int? limit, IOptions<WelvoroConfiguration> settings, StandaloneAlertDataSourceFactory alertSources, CancellationToken cancellationToken) =>
-        {
-            try
-            {
-                // The source key and the CTrader flag are both computed from marketId before the
-                // catalog call starts, so an unknown market can fail here and still land in the
-                // catches below.
-                return Results.Ok(await ScreenerFeedAssembler.ListAsync(
-                    settings.Value.DataFolder,
-                    marketId,
-                    query,
-                    limit,
-                    alertSources.GetInstrumentsAsync,
-                    cancellationToken,
-                    alertSources.ResolveSourceKey(marketId),
-                    alertSources.GetSourceType(marketId) == AlertChartSourceTypes.CTrader));
-            }
-            catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
-            {
-                // The filter separates the two cancellations: when the request token has not
-                // fired, the cancellation came from inside the catalog lookup and is reported as a
-                // timeout error. When the client aborts, the exception propagates instead.
-                return Results.BadRequest(new ErrorResponse { Error = "screener_symbol_catalog_timeout" });
-            }
-            catch (Exception error) when (error is InvalidOperationException or NotSupportedException or ArgumentException)
-            {
-                // Only these three exception types become a 400 carrying their message; any other
-                // failure propagates out of the handler.
-                return Results.BadRequest(new ErrorResponse { Error = error.Message });
-            }
-        })
-        .WithTags("Notif Alerts")
-        .WithSummary("Lists symbols for a screener feed, including CTrader and Binance cached reference data.")
-        .WithRestContract(true, true)
-        .Produces<ScreenerSymbolCatalogResponse>()
-        .Produces<ErrorResponse>(StatusCodes.Status400BadRequest);
+        // The screener's feed and symbol catalogs (/api/screener/feeds, /api/screener/symbols) are
+        // ScreenerEndpoints' routes: mapped twice, neither would answer.
 
         // A null id means deliveries across all alerts, capped at 50 entries.
         app.MapGet("/api/alerts/history", async (StandaloneAlertService service, CancellationToken cancellationToken) =>
