@@ -47,8 +47,8 @@ public partial class Program
             sp.GetRequiredService<TelegramBotClient>(), sp.GetRequiredService<DiscordBotClient>(), sp.GetRequiredService<NotificationRuntimeStatus>(),
             sp.GetRequiredService<ILogger<NotificationDispatchHostedService>>(), sp.GetService<NotificationDeliveryFeed>(), sp.GetService<DevicePushService>()));
         services.AddHostedService(sp => sp.GetRequiredService<NotificationDispatchHostedService>());
-        // The sent-alert history, as the alerts' hook registers it (that hook waits on the standalone
-        // alerts); it is made on first use, and its constructor reads ProviderCatalog.bAw.
+        // The sent-alert history, as the alerts' hook registers it first; it is made on first use,
+        // and its constructor reads ProviderCatalog.bAw.
         services.TryAddSingleton(sp => new SentAlertService(sp.GetRequiredService<WelvoroConfiguration>().DataFolder,
             sp.GetRequiredService<NotificationActionStore>(), sp.GetService<NotificationDeliveryFeed>(),
             sp.GetService<NotificationReplyProcessor>(), sp.GetService<AlertHistorySettingsStore>(),
