@@ -80,4 +80,12 @@ public sealed class StandaloneAlertRouteTests
         Assert.StartsWith("Condition must be one of", preview.Error);
         Assert.Equal(HttpStatusCode.BadRequest, (await api.Http.PostAsJsonAsync("/api/alerts/preview", new { })).StatusCode);
     }
+
+    [Fact]
+    public async Task Sources_WithNoPlugInLoaded_ListNoIndicators()
+    {
+        await using var api = await ApiHost.StartAsync();
+
+        Assert.Empty((await api.Http.GetFromJsonAsync<StandaloneAlertCatalogResponse>("/api/alerts/sources"))!.Indicators);
+    }
 }
