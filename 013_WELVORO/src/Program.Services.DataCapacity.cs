@@ -15,6 +15,8 @@ public partial class Program
                 sp.GetService<IBrokerCredentialService>(), sp.GetService<CTraderScheduleStore>(),
                 sp.GetService<TradingCalendarService>(), sp.GetService<ILogger<DataCoverageService>>());
         });
+        services.TryAddSingleton<JobRepository>();
+        services.TryAddSingleton<BatchBacktestService>();
         services.AddSingleton<ExecutionCapacityService>();
         services.TryAddSingleton<BacktestEstimateService>();
     }

@@ -95,4 +95,8 @@ public static partial class BacktestRequestNormalizer
             };
         }).ToList();
     }
+
+    /// <summary>The request's primary instrument: the one PrimaryInstrumentId names, else the first.</summary>
+    public static BacktestInstrumentRequest GetPrimaryInstrument(BacktestRequest request) =>
+        request.Instruments.FirstOrDefault(instrument => instrument.Id == request.PrimaryInstrumentId) ?? request.Instruments[0];
 }

@@ -41,6 +41,13 @@ public sealed partial class BacktestJob
 
     public BacktestRunProfiling? Profiling { get; internal set; }
 
+    /// <summary>The bars the run went through, known once it has finished (all of them, for a completed run).</summary>
+    public long ProcessedBars => Profiling?.BarCount ?? 0;
+
+    public long TotalBars => Profiling?.BarCount ?? 0;
+
+    public BacktestCompletedSummary? CompletedSummary => _completedSummary;
+
     /// <summary>Completes once the job is Completed, Failed or Cancelled.</summary>
     public Task TerminalState => _terminalState.Task;
 
@@ -114,4 +121,19 @@ public sealed partial class BacktestJob
         cts?.Dispose();
         scope?.Dispose();
     }
+}
+
+/// <summary>
+/// The figures of a completed backtest that a batch copies into its record (BatchBacktestService
+/// reads them beside FinalEquity).
+/// </summary>
+public sealed partial record BacktestCompletedSummary
+{
+    public decimal StartingEquity { get; init; }
+    public decimal TotalReturnPct { get; init; }
+    public decimal MaxDrawdownPct { get; init; }
+    public decimal TimeWeightedTradeProfit { get; init; }
+    public decimal ProfitFactor { get; init; }
+    public decimal WinRate { get; init; }
+    public int TotalTrades { get; init; }
 }

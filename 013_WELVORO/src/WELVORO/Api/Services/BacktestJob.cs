@@ -62,7 +62,7 @@ public sealed partial class BacktestJob
     }
 }
 
-public sealed record BacktestCompletedSummary(
+public sealed partial record BacktestCompletedSummary(
     DateTime CompletedAt,
     DateTime StoppedAt,
     decimal OriginalStoppingEquity,

@@ -95,7 +95,7 @@ public static partial class ResearchParityService
             {
                 "symbol" => (A: a.x.Symbol, B: b.x.Symbol),
                 "algorithm" => (A: a.x.Algorithm, B: b.x.Algorithm),
-                "status" => (A: a.x.Status, B: b.x.Status),
+                "status" => (A: a.x.Status.ToString(), B: b.x.Status.ToString()),
                 _ => (A: null as string, B: null as string)
             };
             int cmp;

@@ -72,4 +72,26 @@ public sealed partial class WebSocketHandler
             TotalOptimizations = totalOptimizations,
             ProgressPercent = progressPercent
         });
+
+    /// <summary>One finished backtest of a batch: its status and figures.</summary>
+    public Task BroadcastBatchBacktestItemCompleteAsync(string batchId, string backtestId, string algorithm, string? symbol, string status,
+        decimal? totalReturnPct, decimal? maxDrawdownPct, decimal? timeWeightedTradeProfit, decimal? profitFactor, decimal? winRate,
+        int? totalTrades, decimal? finalEquity, string? error) =>
+        BroadcastToAllAsync(new
+        {
+            Type = "batch_backtest_item_complete",
+            BatchId = batchId,
+            BacktestId = backtestId,
+            Algorithm = algorithm,
+            Symbol = symbol,
+            Status = status,
+            TotalReturnPct = totalReturnPct,
+            MaxDrawdownPct = maxDrawdownPct,
+            TimeWeightedTradeProfit = timeWeightedTradeProfit,
+            ProfitFactor = profitFactor,
+            WinRate = winRate,
+            TotalTrades = totalTrades,
+            FinalEquity = finalEquity,
+            Error = error
+        });
 }
