@@ -17,16 +17,15 @@ public static class ResearchParityEndpoints
 {
     public static IEndpointRouteBuilder MapResearchParityEndpoints(this IEndpointRouteBuilder app)
     {
-        // The template is a default-constructed request, so it reflects the request type's own
-        // property defaults.
-        app.MapGet("/api/v1/optimization/portfolio/strategy-research/request-template", () => Results.Ok(new PortfolioOptimizationRequest()))
+        // The template is RequestTemplateJson, read as a request.
+        app.MapGet("/api/v1/optimization/portfolio/strategy-research/request-template", () => Results.Ok(JsonSerializer.Deserialize<PortfolioOptimizationRequest>(RequestTemplateJson, WELVORO.Api.Serialization.WelvoroJsonOptions.Create())))
             .WithTags(Localization.Messages.Dvm()).WithSummary("Get portfolio strategy-optimization request template").Produces<PortfolioOptimizationRequest>();
         app.MapPost("/api/v1/research/backtest-results/{id}/liquidity-copy", (ResearchLiquidityCopyRequest request) =>
                 Results.Ok(ResearchLiquidityCopyService.Copy(request)))
             .WithTags(Localization.Messages.DWH()).WithSummary("Copy one backtest result with liquidity controls enforced").WithDescription(Localization.Messages.DWI())
             .Produces<ResearchLiquidityCopyResponse>().Produces<ErrorResponse>(400);
         app.MapPost("/api/v1/research/group-preview", (ResearchGroupPreviewRequest request) =>
-                Results.Ok(ResearchMarketDataService.Preview(request.Market)))
+                Results.Ok(ResearchParityService.GroupPreview(request)))
             .WithTags(Localization.Messages.DWe()).WithSummary("Submit a direct Massive group-count preview")
             .Produces<ResearchGroupPreviewResponse>().Produces<ErrorResponse>(400);
         app.MapGet("/api/v1/research/backtests/{id}/report.json", async (string id, BacktestService backtests, ResultSerializer serializer, JobHistoryCatalogService history) =>

@@ -201,7 +201,7 @@ public sealed partial class WalkForwardService
         }, TaskScheduler.Default);
     }
 
-    private WalkForwardResultResponse CreateResultResponse(WalkForwardJob job, WalkForwardJobStatus? status, DateTime? startedAt)
+    internal WalkForwardResultResponse CreateResultResponse(WalkForwardJob job, WalkForwardJobStatus? status, DateTime? startedAt)
     {
         lock (job.SyncRoot)
         {
