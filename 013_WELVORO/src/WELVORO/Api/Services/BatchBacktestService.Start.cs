@@ -101,8 +101,10 @@ public sealed partial class BatchBacktestService
         catch (Exception ex)
         {
             logger.LogError(ex, "Batch backtest {BatchId} could not be finished.", job.BatchId);
+            // A failure while the service stops is reported by the shutdown as well.
             lock (syncRoot)
-                shutdownFailures.Add(ex);
+                if (Volatile.Read(ref shutdownRequested) != 0)
+                    shutdownFailures.Add(ex);
         }
         finally
         {
