@@ -1,3 +1,5 @@
+using Microsoft.AspNetCore.Builder;
+using WELVORO.Api.Endpoints;
 using WELVORO.Api.Models;
 using WELVORO.Api.Services;
 using Xunit;
@@ -6,6 +8,16 @@ namespace WELVORO.Tests.BatchBacktest;
 
 public sealed class ResearchParityRuleTests
 {
+    [Fact]
+    public async Task Mapping_the_research_parity_routes_stops_at_the_message_table_so_the_start_leaves_them_unmapped()
+    {
+        await using var app = WebApplication.CreateBuilder().Build();
+
+        var stop = Record.Exception(() => app.MapResearchParityEndpoints());
+
+        Assert.Contains("Localization.Messages.Dvm", stop!.ToString());
+    }
+
     [Fact]
     public void Parity_agrees_within_one_return_point_only_with_equal_trade_counts_and_finite_returns()
     {
