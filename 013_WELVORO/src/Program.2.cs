@@ -26,9 +26,9 @@ public partial class Program
         var timeframe = Timeframe.Parse(instrument.DataResolution);
 
         var windows= window.Select(b => {
-            var barStart    = timeframe.FromString(b.DateTime.ToUniversalTime());
-            var windowStart = timeframe.FromString(b.DateTime.ToUniversalTime());
-            var windowEnd   = timeframe.UpToString(b.DateTime.ToUniversalTime());
+            var barStart    = timeframe.FromString(b.Timestamp.ToUniversalTime());
+            var windowStart = timeframe.FromString(b.Timestamp.ToUniversalTime());
+            var windowEnd   = timeframe.UpToString(b.Timestamp.ToUniversalTime());
             return (barStart, windowStart, windowEnd);
         }).ToArray();
 

@@ -1,7 +1,7 @@
 public partial class Program
 {
-    // The plug-in load and trade-marker routes Program.11 maps itself. The paths of the bars,
-    // broker-history and artifact handlers stand only in hidden tables (the REST catalogue's
+    // The plug-in load and trade-marker routes Program.11 maps itself. The paths of the bars
+    // (Program.cs), broker-history and artifact handlers stand only in hidden tables (the REST catalogue's
     // Localization.Messages entries and the worker client's Resources.ProviderCatalog paths), so
     // those are not mapped.
     static partial void MapBacktestHandlers(WebApplication app)

@@ -12,6 +12,9 @@ public partial class Program
         services.AddSingleton<ResultSerializer>();
         services.AddSingleton<BacktestFillStyleSettingsStore>();
         services.AddSingleton<BatchBacktestResultSerializer>();
+        // The chart-indicator cache of the candidate charts (Program.4): 64 entries, 512 MB, a day at most.
+        services.AddSingleton(sp => PersistedChartIndicatorCache.CreateUnder(
+            Path.Combine(DataFolderOf(sp), "chart-indicator-cache"), 512L * 1024 * 1024, 64, TimeSpan.FromDays(1)));
         // The artifact access check the result handlers run first, over the remote job tracker.
         services.AddSingleton<JobHistoryCatalogService>();
         services.TryAddSingleton<NativeWorkloadProtectionService>();

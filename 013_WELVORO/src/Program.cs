@@ -128,7 +128,7 @@ public partial class Program
         {
             Dictionary<string, BacktestExecutionAccountRequest> executionAccounts = activeJob.Request.ExecutionAccounts
                 .ToDictionary(account => account.Id, StringComparer.Ordinal);
-            string engineSymbol = BacktestRequestNormalizer.CreateEngineSymbol(primaryInstrument, executionAccounts);
+            string engineSymbol = BacktestRequestNormalizer.CreateEngineSymbol(primaryInstrument, executionAccounts).ToString();
             Timeframe executionTimeframe = Timeframe.Parse(primaryInstrument.DataResolution);
 
             // Fast path: with no time range, the stored timeframe, candlesticks and unchanged
@@ -173,7 +173,7 @@ public partial class Program
             else
             {
                 executionBars = activeJob.GetExecutionBars()
-                    .Where(bar => string.Equals(bar.Symbol, engineSymbol, StringComparison.Ordinal))
+                    .Where(bar => string.Equals(bar.Symbol.ToString(), engineSymbol, StringComparison.Ordinal))
                     .OrderBy(bar => bar.Timestamp)
                     .ToList();
                 executionDtos = executionBars.Select(bar => BarDto.FromBar(bar, executionTimeframe)).ToList();
@@ -192,7 +192,7 @@ public partial class Program
                 List<Bar> signalBars = persistedSignalBars is not null && persistedSignalBars.Count > 0
                     ? PriceChartProjector.RestoreStoredBars(persistedSignalBars, (string?)null)
                     : activeJob.GetSignalBars()
-                        .Where(bar => string.Equals(bar.Symbol, engineSymbol, StringComparison.Ordinal))
+                        .Where(bar => string.Equals(bar.Symbol.ToString(), engineSymbol, StringComparison.Ordinal))
                         .OrderBy(bar => bar.Timestamp)
                         .ToList();
                 if (signalBars.Count > 0)

@@ -15,11 +15,11 @@ internal partial class Messages
     /// </summary>
     internal static byte[] Data;
     /// <summary>
-    /// One slot per accessor, 2559 in all; null until the entry is decoded. Nothing assigns it.
+    /// One slot per accessor, 2560 in all; null until the entry is decoded. Nothing assigns it.
     /// </summary>
     internal static string[] Cache;
     /// <summary>
-    /// Entry n runs from Offsets[n] to Offsets[n + 1] in Data (2560 bounds). Nothing assigns it.
+    /// Entry n runs from Offsets[n] to Offsets[n + 1] in Data (2561 bounds). Nothing assigns it.
     /// </summary>
     internal static int[] Offsets;
 
@@ -2589,4 +2589,5 @@ internal partial class Messages
     public static string add() { return Cache[2556] ?? Decode(2556); }
     public static string CTraderSignInUnknownTitle() { return Cache[2557] ?? Decode(2557); }
     public static string CTraderSignInUnknownDetail() { return Cache[2558] ?? Decode(2558); }
+    public static string RemoteBacktestBarsPathFormat() { return Cache[2559] ?? Decode(2559); }
 }

@@ -41,6 +41,23 @@ internal static partial class SqliteSchemaChecker
         return JsonSerializer.Deserialize<T>(gzip, PayloadOptions);
     }
 
+    /// <summary>The bytes gzip-compressed, as the chart-indicator cache stores its chunks.</summary>
+    internal static byte[] Compress(byte[] bytes)
+    {
+        using var buffer = new MemoryStream();
+        using (var gzip = new GZipStream(buffer, CompressionLevel.Fastest, leaveOpen: true))
+            gzip.Write(bytes);
+        return buffer.ToArray();
+    }
+
+    internal static byte[] Decompress(byte[] payload)
+    {
+        using var gzip = new GZipStream(new MemoryStream(payload), CompressionMode.Decompress);
+        using var buffer = new MemoryStream();
+        gzip.CopyTo(buffer);
+        return buffer.ToArray();
+    }
+
     /// <summary>An open read-write connection to the database at path, created when missing.</summary>
     internal static SqliteConnection A(string databasePath) => a(databasePath);
 

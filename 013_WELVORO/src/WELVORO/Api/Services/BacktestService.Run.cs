@@ -185,7 +185,11 @@ public sealed partial class BacktestService
             loader = _connectedDataLoaderFactory(request);
             _activeLoaders[loader] = 0;
             long bars = 0;
-            config.MarketBarCapture = _ => Interlocked.Increment(ref bars);
+            config.MarketBarCapture = bar =>
+            {
+                Interlocked.Increment(ref bars);
+                job.CaptureExecutionBar(bar);
+            };
             var engine = new BacktestEngine(loader, new EventBus(_loggerFactory.CreateLogger<EventBus>()), _loggerFactory.CreateLogger<BacktestEngine>());
             job.Phase = "Running";
             var clock = System.Diagnostics.Stopwatch.StartNew();

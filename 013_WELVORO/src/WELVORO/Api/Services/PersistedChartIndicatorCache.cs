@@ -173,10 +173,10 @@ public sealed partial class PersistedChartIndicatorCache : IAsyncDisposable
                 for (int seriesIndex = 0; seriesIndex < indicators.Series.Count; seriesIndex++)
                 {
                     ChartIndicatorSeriesDto series = indicators.Series[seriesIndex];
-                    // The main Values are written first, under an empty value key, followed by
-                    // each ExtraValues key.
-                    foreach ((string valueKey, List<ChartIndicatorPointDto> points) in series.ExtraValues.Prepend(
-                        new KeyValuePair<string, List<ChartIndicatorPointDto>>(string.Empty, series.Values)))
+                    // The main Points are written first, under an empty value key, followed by
+                    // each extra value key (Timestamps).
+                    foreach ((string valueKey, List<ChartIndicatorPointDto> points) in series.Timestamps.Prepend(
+                        new KeyValuePair<string, List<ChartIndicatorPointDto>>(string.Empty, series.Points)))
                     {
                         // Chunk numbering restarts for every value key. With 5,000 points the
                         // chunks are 0, 1 and 2, holding 2,048, 2,048 and 904 points.

@@ -2,14 +2,14 @@ using WELVORO.Api.Models;
 
 namespace WELVORO.Api.Services;
 
+/// <summary>One page of a job's stored bars and the series' total bar count.</summary>
+public sealed record PersistedBarPage(int TotalCount, List<BarDto> Bars);
+
 /// <summary>
 /// The serializer's results folder and the page types its readers hand back.
 /// </summary>
 public sealed partial class ResultSerializer
 {
-    /// <summary>One page of a job's stored bars and the series' total bar count.</summary>
-    private sealed record PersistedBarPage(int TotalCount, List<BarDto> Bars);
-
     /// <summary>The stored artifact file's length and SHA-256.</summary>
     private sealed record ArtifactDescriptor(long Length, string Sha256);
 

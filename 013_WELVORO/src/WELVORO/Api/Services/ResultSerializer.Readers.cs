@@ -427,8 +427,8 @@ CREATE TABLE IF NOT EXISTS settings (key TEXT PRIMARY KEY, value INTEGER NOT NUL
     private ArtifactPage<T> ReadArtifactPage<T>(string outputFolder, string file, int offset, int count, Func<byte[], List<T>> decode) =>
         ReadArtifactPage(GetResultDatabasePath(Path.IsPathRooted(outputFolder) ? outputFolder : GetJobFolder(outputFolder)), outputFolder, file, offset, count, decode);
 
-    /// <summary>The stored bars of a job (of one instrument and timeframe where given) inside the range.</summary>
-    private IReadOnlyList<BarDto> ReadPersistedBars(string outputFolder, string backtestId, string instrumentId, string timeframe, DateTime? from, DateTime? to)
+    /// <summary>The stored bars (or, by kind, signal bars) of a job (of one instrument and timeframe where given) inside the range.</summary>
+    private IReadOnlyList<BarDto> ReadPersistedBars(string outputFolder, string backtestId, string instrumentId, string timeframe, DateTime? from, DateTime? to, string kind = "bars")
     {
         var databasePath = GetArtifactDatabasePath(outputFolder);
         if (!File.Exists(databasePath))
@@ -437,7 +437,7 @@ CREATE TABLE IF NOT EXISTS settings (key TEXT PRIMARY KEY, value INTEGER NOT NUL
         using var connection = SqliteSchemaChecker.OpenReadOnlyConnection(databasePath);
         using var command = connection.CreateCommand();
         command.CommandText = StoredBarsSql;
-        command.Parameters.AddWithValue("$kind", "bars");
+        command.Parameters.AddWithValue("$kind", kind);
         command.Parameters.AddWithValue("$instrument_id", instrumentId ?? string.Empty);
         command.Parameters.AddWithValue("$timeframe", timeframe ?? string.Empty);
         using var reader = command.ExecuteReader();
@@ -454,7 +454,7 @@ CREATE TABLE IF NOT EXISTS settings (key TEXT PRIMARY KEY, value INTEGER NOT NUL
     }
 
     /// <summary>The stored indicator series of a timeframe, cut to the anchors' range.</summary>
-    private IReadOnlyList<ChartIndicatorSeriesDto>? LoadChartIndicators(string folderPath, string jobId, string timeframe, DateTime anchorStart, DateTime anchorEnd)
+    private IReadOnlyList<ChartIndicatorSeriesDto>? LoadStoredChartIndicators(string folderPath, string jobId, string timeframe, DateTime anchorStart, DateTime anchorEnd)
     {
         var databasePath = GetArtifactDatabasePath(folderPath);
         if (!File.Exists(databasePath))

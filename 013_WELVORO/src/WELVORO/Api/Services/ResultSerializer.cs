@@ -156,7 +156,7 @@ ORDER BY start_offset;
             var anchorStart = cursor.PageBars[0].Timestamp;
             var anchorEnd = cursor.PageBars[^1].Timestamp;
 
-            var indicators = LoadChartIndicators(cursor.FolderPath, cursor.JobId, cursor.Timeframe, anchorStart, anchorEnd)
+            var indicators = LoadStoredChartIndicators(cursor.FolderPath, cursor.JobId, cursor.Timeframe, anchorStart, anchorEnd)
                 ?? Array.Empty<ChartIndicatorSeriesDto>();
             if (indicators.Count == 0)
                 return indicators;

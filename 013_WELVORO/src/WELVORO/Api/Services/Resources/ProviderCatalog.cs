@@ -15,11 +15,11 @@ internal partial class ProviderCatalog
     /// </summary>
     internal static byte[] Data;
     /// <summary>
-    /// One slot per accessor, 1075 in all; null until the entry is decoded. Nothing assigns it.
+    /// One slot per accessor, 1076 in all; null until the entry is decoded. Nothing assigns it.
     /// </summary>
     internal static string[] Cache;
     /// <summary>
-    /// Entry n runs from Offsets[n] to Offsets[n + 1] in Data (1076 bounds). Nothing assigns it.
+    /// Entry n runs from Offsets[n] to Offsets[n + 1] in Data (1077 bounds). Nothing assigns it.
     /// </summary>
     internal static int[] Offsets;
 
@@ -1105,4 +1105,5 @@ internal partial class ProviderCatalog
     public static string LiveSettingsFolder() { return Cache[1072] ?? Decode(1072); }
     public static string LiveSettingsCredentialBindingsFile() { return Cache[1073] ?? Decode(1073); }
     public static string @add() { return Cache[1074] ?? Decode(1074); }
+    public static string SelectChunksSql() { return Cache[1075] ?? Decode(1075); }
 }
