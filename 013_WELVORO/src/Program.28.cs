@@ -18,6 +18,8 @@ using Serilog;
 using DownloadRequest = WELVORO.CTrader.Services.DownloadRequest;
 using DownloadResolution = WELVORO.CTrader.Services.DownloadResolution;
 using Symbol = WELVORO.Core.Models.Symbol;
+using PortfolioArtifactRecord = Wrappers.PortfolioArtifactRecord;
+using PortfolioOptimizationState = Wrappers.PortfolioOptimizationState;
 
 public partial class Program
 {

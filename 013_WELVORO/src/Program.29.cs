@@ -135,7 +135,7 @@ public partial class Program
         }
     }
 
-    private sealed class SignalShutdownHandler
+    private sealed partial class SignalShutdownHandler
     {
         public string Host;
         public IDisposable Registration;

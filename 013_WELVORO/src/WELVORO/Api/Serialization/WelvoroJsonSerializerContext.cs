@@ -7,8 +7,7 @@ namespace WELVORO.Api.Serialization;
 
 /// <summary>
 /// The API's shared source-generated JSON metadata for its settings stores and request bodies.
-/// Types that callers name here but that do not compile yet (LiveSessionSnapshotResponse, the
-/// live fleet's and provider
+/// Types that callers name here but that do not compile yet (the live fleet's and provider
 /// settings' request bodies) are added once they are in.
 /// </summary>
 [JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, PropertyNameCaseInsensitive = true, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull, UseStringEnumConverter = true)]
@@ -21,6 +20,7 @@ namespace WELVORO.Api.Serialization;
 [JsonSerializable(typeof(List<RemoteWorkerConfiguration>))]
 [JsonSerializable(typeof(LiveReleaseCheckpoint))]
 [JsonSerializable(typeof(LiveSessionStartRequest))]
+[JsonSerializable(typeof(LiveSessionSnapshotResponse))]
 [JsonSerializable(typeof(FleetRiskLimitsDto))]
 [JsonSerializable(typeof(LiveBrokerAccountActionRequest))]
 [JsonSerializable(typeof(LiveManualOverrideRequest))]
