@@ -1,8 +1,6 @@
-using System.Runtime.InteropServices;
-
 /// <summary>
-/// The halves of the download host's helper classes (Program.28, .29) that no file holds: the
-/// cTrader job's error lines, the Massive job's final capture and the host's SIGTERM handling.
+/// The halves of the download host's helper classes (Program.28) that no file holds: the cTrader
+/// job's error lines and the Massive job's final capture (which Program.29 runs).
 /// </summary>
 public partial class Program
 {
@@ -28,16 +26,6 @@ public partial class Program
             {
                 Serilog.Log.Warning(ex, Localization.Messages.dBN(), JobId);
             }
-        }
-    }
-
-    private sealed partial class SignalShutdownHandler
-    {
-        /// <summary>SIGTERM stops the host gracefully instead of ending the process at once.</summary>
-        private void HandlePosixSignal(PosixSignalContext context)
-        {
-            context.Cancel = true;
-            Owner.App.Lifetime.StopApplication();
         }
     }
 }

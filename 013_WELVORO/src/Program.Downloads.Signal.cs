@@ -1,0 +1,15 @@
+using System.Runtime.InteropServices;
+
+/// <summary>The half of the download host's signal handler (Program.29) that no file holds.</summary>
+public partial class Program
+{
+    private sealed partial class SignalShutdownHandler
+    {
+        /// <summary>SIGTERM stops the host gracefully instead of ending the process at once.</summary>
+        private void HandlePosixSignal(PosixSignalContext context)
+        {
+            context.Cancel = true;
+            Owner.App.Lifetime.StopApplication();
+        }
+    }
+}
