@@ -159,7 +159,7 @@ private static async Task<IResult> StartPortfolioCTraderOptimizationWithNativeLi
         }
         catch (Exception exception)
         {
-            return Results.BadRequest(CreateLicenseErrorResponse(exception));
+            return Results.BadRequest(ToErrorResponse(exception));
         }
     }
 private static async Task<IResult> GetPortfolioCTraderOptimizationStatusAsync(
@@ -202,7 +202,7 @@ private static async Task<IResult> GetPortfolioCTraderOptimizationStatusAsync(
             {
                 // Sleeves are fetched only when the stored status has none. A stored empty list is
                 // kept.
-                response.Sleeves ??= await optimizationService.GetSleevesAsync(jobId);
+                response.Sleeves ??= await optimizationService.LoadSleevesAsync(jobId, CancellationToken.None);
             }
         }
 

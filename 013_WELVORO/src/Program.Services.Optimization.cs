@@ -46,6 +46,19 @@ public partial class Program
         services.AddSingleton<CTraderComparisonService>();
         services.AddSingleton(sp => new PortfolioCTraderOptimizationResultSerializer(configuration.DataFolder!,
             sp.GetRequiredService<ILogger<PortfolioCTraderOptimizationResultSerializer>>()));
+        // cTrader portfolio optimizations: a completed portfolio candidate's sleeves backtested in
+        // cTrader; saved jobs left Running by an ended process are marked failed when it is first built.
+        services.AddSingleton(sp =>
+        {
+            var service = new PortfolioCTraderOptimizationService(
+                sp.GetRequiredService<ILogger<PortfolioCTraderOptimizationService>>(),
+                sp.GetRequiredService<PortfolioCTraderOptimizationResultSerializer>(),
+                sp.GetRequiredService<PortfolioOptimizationResultSerializer>(),
+                sp.GetRequiredService<OptimizationResultSerializer>(),
+                sp.GetRequiredService<WebSocketHandler>());
+            service.InitializeAsync().GetAwaiter().GetResult();
+            return service;
+        });
         // Batch optimizations: plans run through the optimization service, their snapshots under the
         // results folder; the data a remote worker needs is copied to it first.
         services.AddSingleton<HistoricalDataSyncService>();

@@ -4,7 +4,9 @@ namespace WELVORO.Api.Models;
 public enum CTraderBacktestTransport
 {
     NativeCli,
-    Docker
+    Docker,
+    // A sidecar reached over HTTP that takes a run as JSON and answers its report.
+    OciTcpJson
 }
 
 /// <summary>

@@ -5,13 +5,10 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.Channels;
-using WELVORO.Alpaca.Services;
 using WELVORO.Api.Models;
 using WELVORO.Core.Concurrency;
 using WELVORO.Data;
 using WELVORO.Optimization.Portfolio;
-using WELVORO.Screener.Services;
-using WELVORO.Screener.Stores;
 using Microsoft.Extensions.Logging;
 
 namespace WELVORO.Api.Services;
@@ -337,7 +334,7 @@ public sealed partial class PortfolioCTraderOptimizationService : IDisposable, I
         ArgumentNullException.ThrowIfNull(
             producer,
             Resources.ProviderCatalog.ProducerParameterName());
-        if (producer.Transport != CTraderAlgoBacktestTransport.LocalFile)
+        if (producer.Transport != CTraderBacktestTransport.NativeCli)
         {
             return;
         }
@@ -458,7 +455,7 @@ public sealed partial class PortfolioCTraderOptimizationService : IDisposable, I
             using var stream = File.OpenRead(path);
             return new WELVORO.Api.Models.CTraderBacktestProducerIdentity
             {
-                Transport = CTraderAlgoBacktestTransport.LocalFile,
+                Transport = CTraderBacktestTransport.NativeCli,
                 Reference = path,
                 CliVersion = "welvoro-ctrader-backtest 0.1.0",
                 CliSha256 = Convert.ToHexString(
@@ -477,7 +474,7 @@ public sealed partial class PortfolioCTraderOptimizationService : IDisposable, I
         {
             return new WELVORO.Api.Models.CTraderBacktestProducerIdentity
             {
-                Transport = CTraderAlgoBacktestTransport.OciTcpJson,
+                Transport = CTraderBacktestTransport.OciTcpJson,
                 Reference = reference,
             };
         }
@@ -502,7 +499,7 @@ public sealed partial class PortfolioCTraderOptimizationService : IDisposable, I
     /// </summary>
     public async Task<WELVORO.Api.Models.PortfolioCTraderOptimizationResult?> GetResultAsync(
         string jobId,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         if (jobs.TryGetValue(jobId, out var job))
         {
