@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Http.Json;
 using Microsoft.Extensions.DependencyInjection;
 using WELVORO.Api.Models;
 using WELVORO.Api.Services;
@@ -26,7 +28,7 @@ public class PortfolioCTraderOptimizationTests
     }
 
     [Fact]
-    public async Task ASavedResultIsReadBackWithItsSleevesAndItsStatusCarriesTheFigures()
+    public async Task ASavedResultIsReadBackWithItsSleevesAndItsStatusAnswersWithTheFigures()
     {
         await using var api = await ApiHost.StartAsync();
         var serializer = api.App.Services.GetRequiredService<PortfolioCTraderOptimizationResultSerializer>();
@@ -53,9 +55,12 @@ public class PortfolioCTraderOptimizationTests
         Assert.Equal((10m, "s1"), (stored!.CTraderMetrics.TotalReturnPct, stored.StrategyResults[0].StrategyId));
         var sleeve = Assert.Single((await service.LoadSleevesAsync("job-1", CancellationToken.None))!);
         Assert.Equal((PortfolioJobStatus.Completed, true, 15m, 11m, 5m), (sleeve.Status, sleeve.Reused, sleeve.WelvoroReturnPct, sleeve.CTraderReturnPct, sleeve.CTraderDrawdownPct));
-        var status = await serializer.LoadStatusAsync("job-1");
-        Assert.Equal(("run-1", 12m, 10m, 100d), (status!.SourcePortfolioOptimizationId, status.WelvoroReturnPct, status.CTraderReturnPct, status.ProgressPercent));
         Assert.Equal("job-1", Assert.Single(serializer.GetSavedOptimizations()).Id);
+
+        var status = await api.Http.GetFromJsonAsync<PortfolioCTraderOptimizationStatusResponse>("/api/portfolio-ctrader-optimization/job-1");
+        Assert.Equal(("run-1", 12m, 10m, 100d), (status!.SourcePortfolioOptimizationId, status.WelvoroReturnPct, status.CTraderReturnPct, status.ProgressPercent));
+        Assert.Equal(11m, Assert.Single(status.Sleeves!).CTraderReturnPct);
+        Assert.Equal(HttpStatusCode.NotFound, (await api.Http.GetAsync("/api/portfolio-ctrader-optimization/no-such-job")).StatusCode);
     }
 
     [Fact]

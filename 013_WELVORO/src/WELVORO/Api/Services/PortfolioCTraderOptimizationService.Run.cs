@@ -213,7 +213,7 @@ public sealed partial class PortfolioCTraderOptimizationService
 
     /// <summary>
     /// With reuse on, the first report under the backtests root whose marker is valid, matches this
-    /// sleeve and still hashes as recorded; otherwise the producer runs into the job folder's runs
+    /// sleeve and whose report still hashes as the marker recorded; otherwise the producer runs into the job folder's runs
     /// folder and the new report is marked for later reuse.
     /// </summary>
     private async Task<(string RunPath, bool Reused)> ResolveRunAsync(
@@ -225,31 +225,31 @@ public sealed partial class PortfolioCTraderOptimizationService
     {
         var algoSha256 = HashFile(candidate.BotProject);
         var request = recorded.Request;
+        var spec = BuildOptimizationSpec(null, algoSha256, candidate,
+            requested.SourceRequest.StartDate, requested.SourceRequest.EndDate, requested.StartingCash, recorded.Producer);
         if (request.ReuseExistingBacktests && !string.IsNullOrWhiteSpace(request.ExistingBacktestsRoot))
         {
             foreach (var markerPath in Directory.EnumerateFiles(Path.GetFullPath(request.ExistingBacktestsRoot), "*" + ReuseMarkerFileName, SearchOption.AllDirectories))
             {
                 var reportPath = markerPath[..^ReuseMarkerFileName.Length];
-                if (!File.Exists(reportPath))
-                    continue;
                 var existing = JsonSerializer.Deserialize<OptimizationSpec>(await File.ReadAllTextAsync(markerPath, cancellationToken).ConfigureAwait(false), SerializerOptions);
-                if (existing is null || !IsValidSpec(existing))
+                if (existing is null || !File.Exists(reportPath) || !IsValidSpec(existing) || !MatchesSpec(existing, spec))
                     continue;
-                var current = BuildOptimizationSpec(LoadRunReport(reportPath), algoSha256, candidate,
+                var report = LoadRunReport(reportPath);
+                if (!string.Equals(existing.ReportSha256, report.Sha256, StringComparison.Ordinal))
+                    continue;
+                // The report's starting balance is checked as a new marker's would be.
+                BuildOptimizationSpec(report, algoSha256, candidate,
                     requested.SourceRequest.StartDate, requested.SourceRequest.EndDate, requested.StartingCash, recorded.Producer);
-                if (MatchesSpec(existing, current) && string.Equals(existing.ReportSha256, current.ReportSha256, StringComparison.Ordinal))
-                    return (reportPath, true);
+                return (reportPath, true);
             }
         }
 
         var runsFolder = Path.Combine(resultSerializer.GetJobFolder(job.Id), "runs");
         Directory.CreateDirectory(runsFolder);
-        var run = new RunSpec(candidate.BotProject, algoSha256);
         var runPath = Path.Combine(runsFolder, candidate.StrategyId + ".json");
-        var spec = BuildOptimizationSpec(null, algoSha256, candidate,
-            requested.SourceRequest.StartDate, requested.SourceRequest.EndDate, requested.StartingCash, recorded.Producer);
         await ProduceRunAsync(recorded.Producer, JsonSerializer.Serialize(spec, SerializerOptions), runPath, request.TimeoutSeconds, cancellationToken).ConfigureAwait(false);
-        await WriteReuseMarkerAsync(request.DataMode, candidate, run, recorded.Producer, runPath, requested, cancellationToken).ConfigureAwait(false);
+        await WriteReuseMarkerAsync(request.DataMode, candidate, new RunSpec(candidate.BotProject, algoSha256), recorded.Producer, runPath, requested, cancellationToken).ConfigureAwait(false);
         return (runPath, false);
     }
 
