@@ -1,6 +1,10 @@
+using System.Globalization;
 using System.Net;
+using System.Reflection;
+using System.Text.Json;
 using System.Net.Http.Json;
 using Microsoft.Extensions.DependencyInjection;
+using WELVORO.Api.Mcp;
 using WELVORO.Api.Models;
 using WELVORO.Api.Services;
 using WELVORO.Optimization.Portfolio;
@@ -79,5 +83,32 @@ public class PortfolioCTraderOptimizationTests
         Assert.Null(await service.LoadSleevesAsync("no-such-job", CancellationToken.None));
         Assert.Null(await service.GetResultAsync("../outside"));
         Assert.Null(service.GetJob("job-2"));
+    }
+
+    private static PortfolioCandidateResult Candidate(Dictionary<string, double> weights, Dictionary<string, Dictionary<string, object>> parameters) => new()
+    {
+        CandidateId = "c", CandidateHash = "h", ObjectiveComponents = [], PenaltyComponents = [], StrategyWeights = weights,
+        StrategyParameters = parameters, Metrics = new PortfolioMetricsSummary(), ConstraintViolations = [], Robustness = new RobustnessSummary(),
+        PortfolioEquity = new PortfolioEquitySeries { SamplingContract = PortfolioEquitySeries.ClosedBarMarkOnTimestampUnion, Points = [] }, PerStrategyMetrics = []
+    };
+
+    [Fact]
+    public void TheCandidateCsvGivesEachStrategysAverageWeightAndItsAllocationSlopeFromItsAllocationParameter()
+    {
+        var buildCsvRows = typeof(McpServerControlService).Assembly.GetType("Program")!.GetMethod("BuildCsvRows", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var candidates = new List<PortfolioCandidateResult>
+        {
+            Candidate(new() { ["a"] = 0.2 }, new() { ["a"] = new() { ["Allocation"] = JsonDocument.Parse("0.5").RootElement } }),
+            Candidate(new() { ["a"] = 0.4, ["b"] = 0.6 }, new() { ["a"] = new() { ["Allocation"] = JsonDocument.Parse("0.5").RootElement }, ["b"] = [] })
+        };
+
+        var rows = (List<string>)buildCsvRows.Invoke(null, [candidates])!;
+
+        Assert.Equal("Strategy,Average Weight,Capital Allocation Slope", rows[0]);
+        var figures = rows.Skip(1).Select(row => row.Split(',')).ToDictionary(cells => cells[0], cells => (Weight: double.Parse(cells[1], CultureInfo.InvariantCulture), Slope: double.Parse(cells[2], CultureInfo.InvariantCulture)));
+        Assert.Equal(["a", "b"], figures.Keys);
+        Assert.Equal(0.3, figures["a"].Weight, 9);
+        Assert.Equal(50d, figures["a"].Slope, 9);
+        Assert.Equal((0.3, 0d), (Math.Round(figures["b"].Weight, 9), figures["b"].Slope));
     }
 }
