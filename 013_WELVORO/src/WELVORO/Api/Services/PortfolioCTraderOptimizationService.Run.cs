@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using WELVORO.Api.Models;
-using WELVORO.Core.Concurrency;
 using WELVORO.Engine;
 using WELVORO.Engine.Portfolio;
 using WELVORO.Optimization.Portfolio;
