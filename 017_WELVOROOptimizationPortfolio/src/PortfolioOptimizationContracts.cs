@@ -63,4 +63,13 @@ public sealed record PortfolioCandidateResult
     public required PortfolioEquitySeries PortfolioEquity { get; init; }
     public PortfolioExposureSeries? PortfolioExposure { get; init; }
     public required Dictionary<string, StrategyMetricsSummary> PerStrategyMetrics { get; init; }
+
+    /// <summary>The strategies the candidate weights, by id.</summary>
+    [JsonIgnore]
+    public IEnumerable<string> Strategies => StrategyWeights.Keys;
+
+    /// <summary>Each strategy's chosen parameters as its configuration.</summary>
+    [JsonIgnore]
+    public IReadOnlyDictionary<string, PortfolioStrategyConfig> StrategyConfigs =>
+        StrategyParameters.ToDictionary(strategy => strategy.Key, strategy => new PortfolioStrategyConfig(strategy.Value), StringComparer.Ordinal);
 }
