@@ -24,6 +24,15 @@ namespace Validation
         /// <summary>True when callers must present the listener's bearer token.</summary>
         public bool RequiresBearer => _accessToken is not null;
 
+        /// <summary>A Host header this listener serves: the name with its port, or the bare name, ignoring case.</summary>
+        public bool IsAllowedHost(Microsoft.AspNetCore.Http.HostString host) =>
+            host.HasValue && (_allowedHosts.Contains(host.Value!) || _allowedHosts.Contains(host.Host));
+
+        /// <summary>The desktop access token as a request presents it: equal to the listener's, compared in fixed time.</summary>
+        public bool a(string? token) =>
+            _accessToken is not null && token is not null
+            && System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(TokenBytes(token), _accessToken);
+
         public void Dispose()
         {
             if (_disposed)

@@ -11,6 +11,10 @@ namespace WELVORO.Api.Services.DataOps;
 public sealed partial class DataLibraryService
 {
     private readonly ConcurrentDictionary<string, IReadOnlyDictionary<string, DateTime>> downloadBaselines = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, DownloadScope> downloadScopes = new(StringComparer.Ordinal);
+
+    /// <summary>The folder and symbols that a job writes; a compact archive's files lie outside the folder.</summary>
+    private sealed record DownloadScope(string Folder, IReadOnlyCollection<string> Symbols, bool CompactArchive);
 
     /// <summary>
     /// Records the data files (path and last write time) under the venue's folder, or under
@@ -18,14 +22,51 @@ public sealed partial class DataLibraryService
     /// </summary>
     public void CaptureDownloadBaseline(string jobId, string venue, string resolution, IReadOnlyCollection<string> symbols, string? dataSubdirectory)
     {
-        var folder = Path.Combine(DataFolder, dataSubdirectory ?? ToFolderToken(venue));
-        var files = Directory.Exists(folder)
+        var scope = downloadScopes.GetOrAdd(jobId, _ => new DownloadScope(Path.Combine(DataFolder, dataSubdirectory ?? ToFolderToken(venue)), symbols.ToList(), false));
+        downloadBaselines[jobId] = SymbolFiles(scope.Folder, symbols);
+    }
+
+    /// <summary>
+    /// Lists job <paramref name="jobId"/>'s folder and symbols now; its baseline is captured when
+    /// the download enters its lane (<see cref="CaptureDownloadBaseline"/>).
+    /// </summary>
+    public void RegisterDeferredDownload(string jobId, string venue, string resolution, IReadOnlyCollection<string> symbols, string? dataSubdirectory, bool compactArchive) =>
+        downloadScopes[jobId] = new DownloadScope(Path.Combine(DataFolder, dataSubdirectory ?? ToFolderToken(venue)), symbols.ToList(), compactArchive);
+
+    /// <summary>
+    /// Each symbol of the job: failed with its error, downloading while it is the current one,
+    /// updated when a file of it is new or newer than the baseline, otherwise unchanged once the job
+    /// ended (pending before). A compact archive's symbols read completed once the job ended. Null for
+    /// a job the library does not know.
+    /// </summary>
+    public List<DownloadSymbolResultDto>? BuildDownloadResults(string jobId, IReadOnlyDictionary<string, string>? errors, string? currentSymbol, bool completed)
+    {
+        if (!downloadScopes.TryGetValue(jobId, out var scope))
+            return null;
+        downloadBaselines.TryGetValue(jobId, out var baseline);
+        var files = scope.CompactArchive ? null : SymbolFiles(scope.Folder, scope.Symbols);
+        return scope.Symbols.Select(symbol =>
+        {
+            if (errors != null && errors.TryGetValue(symbol, out var error))
+                return new DownloadSymbolResultDto(symbol, "failed", error);
+            if (!completed && string.Equals(symbol, currentSymbol, StringComparison.OrdinalIgnoreCase))
+                return new DownloadSymbolResultDto(symbol, "downloading", null);
+            var updated = files != null && files.Any(file => IsSymbolFile(file.Key, symbol)
+                && (baseline == null || !baseline.TryGetValue(file.Key, out var before) || file.Value > before));
+            return new DownloadSymbolResultDto(symbol, updated ? "updated" : !completed ? "pending" : files == null ? "completed" : "unchanged", null);
+        }).ToList();
+    }
+
+    // The data files of the symbols under the folder, by path relative to the data folder.
+    private Dictionary<string, DateTime> SymbolFiles(string folder, IReadOnlyCollection<string> symbols) =>
+        Directory.Exists(folder)
             ? Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories)
-                .Where(path => symbols.Any(symbol => Path.GetFileName(path).Contains(ToFolderToken(symbol), StringComparison.OrdinalIgnoreCase)))
+                .Where(path => symbols.Any(symbol => IsSymbolFile(path, symbol)))
                 .ToDictionary(path => ToRelative(DataFolder, path), File.GetLastWriteTimeUtc, StringComparer.Ordinal)
             : new Dictionary<string, DateTime>(StringComparer.Ordinal);
-        downloadBaselines[jobId] = files;
-    }
+
+    private static bool IsSymbolFile(string path, string symbol) =>
+        Path.GetFileName(path).Contains(ToFolderToken(symbol), StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Counts the rows of the security master files; a missing file counts 0.</summary>
     public SecurityMasterCountsDto CountSecurityMaster(string? symbolsPath, string? schedulePath, string? swapsPath = null) =>
