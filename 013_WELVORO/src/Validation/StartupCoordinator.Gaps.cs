@@ -34,6 +34,24 @@ internal sealed partial class StartupCoordinator
         logger.LogInformation("MCP companion connection file published at {Path}", path);
     }
 
+    /// <summary>How long a stop may take before the process ends (the shutdown hook waits this long).</summary>
+    public static readonly TimeSpan ShutdownGracePeriod = TimeSpan.FromSeconds(30);
+
+    /// <summary>The bearer token that this start publishes with its endpoint; drawn by <see cref="Initialize"/>.</summary>
+    public string? AccessToken { get; private set; }
+
+    /// <summary>Draws this start's access token, once.</summary>
+    public void Initialize() =>
+        AccessToken ??= Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(BearerTokenFile.MinimumDecodedBytes));
+
+    /// <summary>Writes the customer's connection file for the listener at host:port with the given token.</summary>
+    public static void PublishEndpoint(string host, int port, string? accessToken, ILogger logger)
+    {
+        var path = LocalApiConnectionFile.DefaultCustomerPath();
+        LocalApiConnectionFile.Write(path, new LocalApiConnection(new UriBuilder(Uri.UriSchemeHttp, host, port).Uri, accessToken!, Environment.ProcessId));
+        logger.LogInformation("API endpoint published at {Path}", path);
+    }
+
     /// <summary>Removes this process's connection file.</summary>
     public static void RevokeCompanionAccess(string dataRoot) =>
         LocalApiConnectionFile.DeleteIfOwnedBy(Path.Combine(dataRoot, LocalApiConnectionFile.FileName), Environment.ProcessId);
