@@ -59,6 +59,7 @@ public partial class Program
         AddAlertServices(services);
         AddOptimizationServices(services, configuration);
         AddNotificationServices(services);
+        AddDownloadServices(services);
 
         // MCP server
         services.AddHttpClient(RestMcpToolAdapter.HttpClientName).ConfigurePrimaryHttpMessageHandler(RestMcpToolAdapter.CreateHttpHandler);
@@ -168,6 +169,7 @@ public partial class Program
 
     static partial void AddOptimizationServices(IServiceCollection services, WelvoroConfiguration configuration);
     static partial void AddNotificationServices(IServiceCollection services);
+    static partial void AddDownloadServices(IServiceCollection services);
 
     // The handlers of partial class Program, mapped in Program.Routes.*.cs; a group whose handlers'
     // files do not compile yet is left out of the build with its routes file, and maps nothing.

@@ -1,0 +1,11 @@
+public partial class Program
+{
+    // The shared cTrader data service, built by the download host (Program.23) from the CTrader
+    // section, for the cTrader history provider and the account data factory. The download handlers
+    // themselves are unmapped: no file names their routes.
+    static partial void AddDownloadServices(IServiceCollection services)
+    {
+        var host = new AppHost();
+        services.AddSingleton(sp => host.CreateCTraderDataService(sp));
+    }
+}
