@@ -70,8 +70,8 @@ public sealed class DownloadHostTests
 
     /// <summary>
     /// A download's results against the files before it wrote: a symbol whose file changed is updated,
-    /// one left alone unchanged, a failed one carries its error, and while the job runs its current
-    /// symbol is downloading.
+    /// one left alone unchanged (a write after the job's final capture is not its own), a failed one
+    /// carries its error, and while the job runs its current symbol is downloading.
     /// </summary>
     [Fact]
     public async Task Download_results_compare_the_files_with_the_baseline()
@@ -89,6 +89,8 @@ public sealed class DownloadHostTests
         var running = library.BuildDownloadResults("job-1", errors, "GBPUSD", completed: false)!;
         Assert.Equal(["updated", "downloading", "failed"], running.Select(result => result.Status));
 
+        library.CaptureDownloadBaseline("job-1", "ctrader", "Minute", symbols, null);
+        File.SetLastWriteTimeUtc(Path.Combine(folder, "GBPUSD_m1.csv"), DateTime.UtcNow.AddMinutes(10));
         var done = library.BuildDownloadResults("job-1", errors, "GBPUSD", completed: true)!;
         Assert.Equal(["updated", "unchanged", "failed"], done.Select(result => result.Status));
         Assert.Equal("no such symbol", done[2].Error);

@@ -11,6 +11,7 @@ namespace WELVORO.Api.Services.DataOps;
 public sealed partial class DataLibraryService
 {
     private readonly ConcurrentDictionary<string, IReadOnlyDictionary<string, DateTime>> downloadBaselines = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, IReadOnlyDictionary<string, DateTime>> downloadFinals = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, DownloadScope> downloadScopes = new(StringComparer.Ordinal);
 
     /// <summary>The folder and symbols that a job writes; a compact archive's files lie outside the folder.</summary>
@@ -18,12 +19,16 @@ public sealed partial class DataLibraryService
 
     /// <summary>
     /// Records the data files (path and last write time) under the venue's folder, or under
-    /// <paramref name="dataSubdirectory"/> when given, before job <paramref name="jobId"/> writes.
+    /// <paramref name="dataSubdirectory"/> when given, before job <paramref name="jobId"/> writes; a
+    /// second capture of the job records them as the job left them, so its results count its own
+    /// writes only.
     /// </summary>
     public void CaptureDownloadBaseline(string jobId, string venue, string resolution, IReadOnlyCollection<string> symbols, string? dataSubdirectory)
     {
         var scope = downloadScopes.GetOrAdd(jobId, _ => new DownloadScope(Path.Combine(DataFolder, dataSubdirectory ?? ToFolderToken(venue)), symbols.ToList(), false));
-        downloadBaselines[jobId] = SymbolFiles(scope.Folder, symbols);
+        var files = SymbolFiles(scope.Folder, symbols);
+        if (!downloadBaselines.TryAdd(jobId, files))
+            downloadFinals[jobId] = files;
     }
 
     /// <summary>
@@ -44,7 +49,8 @@ public sealed partial class DataLibraryService
         if (!downloadScopes.TryGetValue(jobId, out var scope))
             return null;
         downloadBaselines.TryGetValue(jobId, out var baseline);
-        var files = scope.CompactArchive ? null : SymbolFiles(scope.Folder, scope.Symbols);
+        var files = scope.CompactArchive ? null
+            : downloadFinals.TryGetValue(jobId, out var final) ? final : SymbolFiles(scope.Folder, scope.Symbols);
         return scope.Symbols.Select(symbol =>
         {
             if (errors != null && errors.TryGetValue(symbol, out var error))
