@@ -2,9 +2,13 @@ using WELVORO.Api.Endpoints;
 
 public partial class Program
 {
-    /// <summary>The optimization research routes: a stored run's surface and candidate commands, a portfolio run's frontier.</summary>
+    /// <summary>
+    /// The optimization research routes: a stored run's surface and candidate commands, a portfolio
+    /// run's frontier; the walk-forward batch start and status.
+    /// </summary>
     static partial void MapOptimizationHandlers(WebApplication app)
     {
         app.MapOptimizationResearchEndpoints();
+        app.MapWalkForwardBatchEndpoints();
     }
 }

@@ -42,6 +42,13 @@ public partial class Program
             sp.GetRequiredService<WebSocketHandler>(),
             sp.GetRequiredService<ResultSerializer>(),
             dataPreparation: sp.GetService<IRunDataPreparation>()));
+        // Walk-forward batches: each item runs as a walk-forward through the walk-forward service, a
+        // batch from optimizations starts from the stored runs; one folder a batch under the results folder.
+        services.AddSingleton(sp => new WalkForwardBatchService(
+            sp.GetRequiredService<WalkForwardService>(),
+            configuration.GetResultsFolder(),
+            sp.GetRequiredService<ILogger<WalkForwardBatchService>>(),
+            sp.GetRequiredService<OptimizationResultSerializer>()));
         // The cTrader comparisons: one folder each under ctrader_comparison_cache beside the program.
         services.AddSingleton<CTraderComparisonService>();
         services.AddSingleton(sp => new PortfolioCTraderOptimizationResultSerializer(configuration.DataFolder!,
