@@ -4,11 +4,13 @@ public partial class Program
 {
     /// <summary>
     /// The optimization research routes: a stored run's surface and candidate commands, a portfolio
-    /// run's frontier; the walk-forward batch start and status.
+    /// run's frontier; a portfolio run's removal, a candidate's live routes, live export and score
+    /// decomposition; the walk-forward batch start and status.
     /// </summary>
     static partial void MapOptimizationHandlers(WebApplication app)
     {
         app.MapOptimizationResearchEndpoints();
+        app.MapPortfolioOptimizationV2Endpoints();
         app.MapWalkForwardBatchEndpoints();
     }
 }
