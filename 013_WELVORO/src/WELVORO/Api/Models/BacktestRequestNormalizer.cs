@@ -75,6 +75,15 @@ public static partial class BacktestRequestNormalizer
         return new Symbol(instrument.Symbol!, assetClass, market, identity);
     }
 
+    /// <summary>Each instrument under its engine symbol, as the engine's orders and trades name it.</summary>
+    public static IReadOnlyDictionary<Symbol, BacktestInstrumentRequest> BuildEngineInstrumentMap(
+        IReadOnlyList<BacktestInstrumentRequest> instruments,
+        IReadOnlyList<BacktestExecutionAccountRequest> executionAccounts)
+    {
+        var accounts = executionAccounts.ToDictionary(account => account.Id, StringComparer.Ordinal);
+        return instruments.ToDictionary(instrument => CreateEngineSymbol(instrument, accounts));
+    }
+
     /// <summary>
     /// The fill style each instrument runs with: its own, else the request's table for its asset
     /// class (the built-in table when the request has none).

@@ -39,6 +39,6 @@ public sealed class BrokerDealHistoryEntryDto
     public string? Comment { get; init; }
     public string? Source { get; init; }
     public bool IsRollLeg { get; init; }
-    public string? RollGroupId { get; init; }
+    public long? RollGroupId { get; init; }
     public string? ContinuousFuturesSourceEntryId { get; init; }
 }
