@@ -103,8 +103,8 @@ public partial class Program
         if (historyEntry == null)
             return Results.NotFound(new ErrorResponse { Error = $"No backtest job '{jobId}' exists." });
 
-        var rangeStart = BrokerHistoryBuilder.ResolveRangeStart(fromUtc, historyEntry.BacktestStartDate);
-        var rangeEnd = BrokerHistoryBuilder.ResolveRangeEnd(toUtc, historyEntry.BacktestEndDate);
+        var rangeStart = BrokerHistoryBuilder.ResolveWindowStart(fromUtc, historyEntry.BacktestStartDate);
+        var rangeEnd = BrokerHistoryBuilder.ResolveWindowEnd(toUtc, historyEntry.BacktestEndDate);
         var orders = await serializer.LoadOrdersForHistoryAsync(jobId, rangeStart, rangeEnd, limit);
         var trades = await serializer.LoadTradesForHistoryAsync(jobId, rangeStart, rangeEnd, limit);
 

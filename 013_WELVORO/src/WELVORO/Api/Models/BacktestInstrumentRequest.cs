@@ -81,6 +81,7 @@ public sealed record BacktestInstrumentRequest(
     public IReadOnlyList<PriceIncrementRule> PriceIncrementRules => TickTiers ?? [];
     public decimal ContractMultiplier => ContractMultiplierPerLot;
     public decimal UnitsPerLot => LotSize;
+    public string? BrokerCode => DataFeedId;
     public RecordedQuoteScenario? RecordedQuoteScenario => FallbackExecutionQuoteScenario;
     public string? Source { get; init; }
     public string? DeclarationState { get; init; }

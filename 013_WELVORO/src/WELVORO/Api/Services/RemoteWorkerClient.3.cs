@@ -22,7 +22,7 @@ public sealed partial class RemoteWorkerClient : IDisposable
         return res.StatusCode;
     }
 
-    private async Task<BrokerHistoryResponse?> GetHistoryAsync(string requestPath, DateTime? startDate, DateTime? endDate, int limit, CancellationToken ct)
+    public async Task<BrokerHistoryResponse?> GetBacktestBrokerHistoryAsync(string requestPath, DateTime? startDate, DateTime? endDate, int limit, CancellationToken ct)
     {
         try
         {
