@@ -61,7 +61,8 @@ public partial class Program
         services.TryAddSingleton(sp => new ConnectionsStatusService(sp.GetRequiredService<WelvoroConfiguration>()));
         services.TryAddSingleton(sp => new MassiveSettingsService(sp.GetRequiredService<WelvoroConfiguration>()));
         services.TryAddSingleton<AlpacaAccountCheckService>();
-        services.AddHostedService<FleetRiskMonitorService>();
-        services.AddHostedService<MonitoredAccountsSupervisorService>();
+        // The fleet-risk monitor and the monitored-accounts supervisor stay unregistered: starting
+        // them builds LiveTradingService, whose type initializer reads the hidden table
+        // Localization.Messages (LiveTradingService.79.cs:179), so the API's start would stop there.
     }
 }

@@ -3,7 +3,7 @@ using WELVORO.Api.Services;
 
 public partial class Program
 {
-    // The run queue is worked by the service itself, so it is also started with the host. The
+    // The run queue is worked by the service itself, as a hosted service. The
     // factor and liquidity analyses it runs read their data through the factor-risk data services,
     // which the factor-risk hook registers too.
     static partial void AddRiskServices(IServiceCollection services)
@@ -15,6 +15,8 @@ public partial class Program
         services.AddSingleton<LiquidityRiskDataService>();
         services.AddSingleton<LiquidityRiskAnalysisService>();
         services.AddSingleton<RiskRunService>();
-        services.AddHostedService(sp => sp.GetRequiredService<RiskRunService>());
+        // Its run queue is not started with the host: the factor and liquidity analyses build
+        // LiveTradingService (FactorRiskHoldingsDataService), whose type initializer reads the hidden
+        // table Localization.Messages (LiveTradingService.79.cs:179), so the start would stop there.
     }
 }
