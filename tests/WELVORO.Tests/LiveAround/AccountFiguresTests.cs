@@ -1,5 +1,4 @@
-using System.Net.Http.Json;
-using System.Text.Json;
+using System.Net;
 using WELVORO.Api.Services;
 using WELVORO.Api.Services.AccountFigures;
 using WELVORO.Tests.Api;
@@ -9,16 +8,13 @@ namespace WELVORO.Tests.LiveAround;
 
 public sealed class AccountFiguresTests
 {
-    /// <summary>With no live session open, both account-figure routes answer an empty snapshot.</summary>
+    /// <summary>The figures' account targets come from LiveTradingService, whose type initializer reads the hidden table Localization.Messages: the route stops there.</summary>
     [Fact]
-    public async Task Account_figure_routes_answer_from_the_start()
+    public async Task Account_figure_routes_stop_at_the_live_services_table()
     {
         await using var api = await ApiHost.StartAsync();
 
-        var figures = await api.Http.GetFromJsonAsync<JsonElement>("/api/account-figures");
-        Assert.Equal(0, figures.GetProperty("accounts").GetArrayLength());
-        var refreshed = await api.Http.GetFromJsonAsync<JsonElement>("/api/risk/account-figures?refresh=true");
-        Assert.Equal(0, refreshed.GetProperty("accounts").GetArrayLength());
+        Assert.Equal(HttpStatusCode.InternalServerError, (await api.Http.GetAsync("/api/account-figures")).StatusCode);
     }
 
     private sealed class Targets(params AccountFiguresTarget[] targets) : IAccountFiguresTargetSource

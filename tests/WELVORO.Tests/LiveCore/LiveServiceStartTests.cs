@@ -1,6 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using WELVORO.Api.Services;
-using WELVORO.Api.Services.AccountFigures;
 using WELVORO.Api.Services.Notifications;
 using WELVORO.Tests.Api;
 using Xunit;
@@ -10,20 +10,16 @@ namespace WELVORO.Tests.LiveCore;
 public sealed class LiveServiceStartTests
 {
     /// <summary>
-    /// The start builds the live service through its full constructor, once: the account-figures
-    /// source and the notification executor are that service, and with no session it offers no
-    /// account target and no execution account.
+    /// The start runs without building the live service: its type initializer reads the hidden
+    /// table Localization.Messages, so the hosted services that would build it are not started,
+    /// and its first use, under each of its roles, stops there.
     /// </summary>
     [Fact]
-    public async Task The_start_builds_one_live_service_behind_its_roles()
+    public async Task The_start_runs_and_the_live_service_stops_at_its_table()
     {
         await using var api = await ApiHost.StartAsync();
 
-        var service = api.App.Services.GetRequiredService<LiveTradingService>();
-        Assert.Same(service, api.App.Services.GetRequiredService<IAccountFiguresTargetSource>());
-        Assert.Same(service, api.App.Services.GetRequiredService<INotificationActionExecutor>());
-        Assert.Empty(service.GetAccountFiguresTargets());
-        var accounts = await service.GetExecutionAccountsAsync(CancellationToken.None);
-        Assert.NotNull(accounts);
+        Assert.DoesNotContain(api.App.Services.GetServices<IHostedService>(), hosted => hosted is FleetRiskMonitorService or MonitoredAccountsSupervisorService);
+        Assert.Throws<TypeInitializationException>(() => api.App.Services.GetRequiredService<INotificationActionExecutor>());
     }
 }

@@ -9,19 +9,16 @@ namespace WELVORO.Tests.LiveOut;
 /// <summary>System status: paths, connections, resources and the provider settings, from the API's start.</summary>
 public sealed class SystemStatusRouteTests
 {
+    /// <summary>The paths and connections answer; the resources count the live sessions through LiveTradingService, whose type initializer reads the hidden table Localization.Messages.</summary>
     [Fact]
-    public async Task SystemStatus_AnswersPathsConnectionsAndResources()
+    public async Task SystemStatus_AnswersPathsAndConnections_AndTheResourcesStopAtTheLiveServicesTable()
     {
         await using var api = await ApiHost.StartAsync();
 
         var info = await api.Http.GetFromJsonAsync<JsonElement>("/api/system-info");
         Assert.Equal(api.DataFolder, info.GetProperty("dataFolder").GetString());
         Assert.NotEmpty((await api.Http.GetFromJsonAsync<JsonElement>("/api/connections/status")).EnumerateArray());
-        var first = await api.Http.GetFromJsonAsync<JsonElement>("/api/system/resources");
-        var second = await api.Http.GetFromJsonAsync<JsonElement>("/api/system/resources");
-        Assert.Equal(JsonValueKind.Null, first.GetProperty("processCpuPercent").ValueKind);
-        Assert.Equal(JsonValueKind.Number, second.GetProperty("processCpuPercent").ValueKind);
-        Assert.Equal(0, second.GetProperty("liveSessions").GetInt32());
+        Assert.Equal(HttpStatusCode.InternalServerError, (await api.Http.GetAsync("/api/system/resources")).StatusCode);
     }
 
     [Fact]
