@@ -14,6 +14,9 @@ public partial class Program
 
     private static LiveTradingService _liveTradingService => Services!.GetRequiredService<LiveTradingService>();
 
+    /// <summary>The operation a portfolio start on a real broker account names when it asks for the Professional tier.</summary>
+    private const string PortfolioStartProfessionalRequirement = "live portfolio start";
+
     private const string SessionNotFoundPrefix = "Live session '";
     private const string SessionNotFoundSuffix = "' was not found.";
     private const string SessionStoppedStatus = "stopped";

@@ -88,7 +88,7 @@ public static class LiveMarketDepthEndpoints
                         {
                             Error = permissionDenied.Message,
                             ErrorCode = "market_depth_permission_denied"
-                        }, null, null, 403);
+                        }, (System.Text.Json.JsonSerializerOptions?)null, null, 403);
                     }
                 }
                 else

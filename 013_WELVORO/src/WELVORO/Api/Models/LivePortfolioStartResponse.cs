@@ -6,4 +6,6 @@ public sealed class LivePortfolioStartResponse
     public string Id { get; init; } = string.Empty;
     public string Status { get; init; } = string.Empty;
     public LivePortfolioStatusResponse? Portfolio { get; init; }
+    public bool Accepted { get; init; }
+    public string? Error { get; init; }
 }

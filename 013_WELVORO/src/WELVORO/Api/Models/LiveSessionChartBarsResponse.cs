@@ -5,4 +5,5 @@ public sealed class LiveSessionChartBarsResponse
 {
     public List<BarDto> Bars { get; init; } = [];
     public bool HasMoreBefore { get; init; }
+    public int TotalCount { get; init; }
 }

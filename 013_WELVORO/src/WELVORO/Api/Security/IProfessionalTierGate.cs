@@ -4,4 +4,8 @@ namespace WELVORO.Api.Security;
 public interface IProfessionalTierGate
 {
     Task<bool> IsProfessionalAllowedAsync(CancellationToken cancellationToken);
+
+    /// <summary>Throws <see cref="ProfessionalTierRequiredException"/> naming the requirement when Professional is denied.</summary>
+    Task EnsureProfessionalAccessAsync(string requirement, CancellationToken cancellationToken) =>
+        CustomerReleaseMode.RequireProfessionalAsync(this, requirement, cancellationToken);
 }

@@ -23,6 +23,13 @@ public sealed partial class LocalExecutionWorkerRouter(WelvoroConfiguration conf
 
     public bool ShouldProxyCatalogs => Forwarding;
 
+    /// <summary>True while this process only hosts the customer's services and execution runs on the worker.</summary>
+    public bool HasCustomerServices => Forwarding;
+
+    /// <summary>The answer to a request this process cannot serve while execution runs on the worker.</summary>
+    public IResult UnsupportedRequestResult() =>
+        Results.BadRequest(new ErrorResponse { Error = $"This request is not supported while local execution runs on worker '{WorkerName}'." });
+
     /// <summary>The target a request names, with a local or blank target sent to the worker while forwarding.</summary>
     private string? RouteTarget(string? runOn) =>
         Forwarding && (string.IsNullOrWhiteSpace(runOn) || string.Equals(runOn, LocalFrameworkName, StringComparison.OrdinalIgnoreCase))
