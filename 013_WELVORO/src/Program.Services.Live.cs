@@ -61,7 +61,8 @@ public partial class Program
         services.TryAddSingleton(sp => new ConnectionsStatusService(sp.GetRequiredService<WelvoroConfiguration>()));
         services.TryAddSingleton(sp => new MassiveSettingsService(sp.GetRequiredService<WelvoroConfiguration>()));
         services.TryAddSingleton<AlpacaAccountCheckService>();
-        // The fleet-risk monitor and the monitored-accounts supervisor stay unregistered: starting
+        // The fleet-risk monitor, the monitored-accounts supervisor and the account figures service
+        // (AccountFiguresService, whose targets are the live service's) stay unregistered: starting
         // them builds LiveTradingService, whose type initializer reads the hidden table
         // Localization.Messages (LiveTradingService.79.cs:179), so the API's start would stop there.
     }

@@ -1,4 +1,6 @@
 using System.Net;
+using Microsoft.Extensions.Logging.Abstractions;
+using WELVORO.Api.Models;
 using WELVORO.Api.Services;
 using WELVORO.Api.Services.AccountFigures;
 using WELVORO.Tests.Api;
@@ -15,6 +17,28 @@ public sealed class AccountFiguresTests
         await using var api = await ApiHost.StartAsync();
 
         Assert.Equal(HttpStatusCode.InternalServerError, (await api.Http.GetAsync("/api/account-figures")).StatusCode);
+    }
+
+    /// <summary>
+    /// The figures service's first pass classifies a target without a client, publishes its figures
+    /// once with the time they changed, and keeps them as the latest.
+    /// </summary>
+    [Fact]
+    public async Task The_figures_service_publishes_a_target_it_tracks()
+    {
+        var pushed = new TaskCompletionSource<AccountFiguresDto>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var service = new AccountFiguresService(
+            new Targets(new AccountFiguresTarget { AccountKey = "sim:1", PushedBalance = 100m, Positions = [Position(5m)] }),
+            message => { pushed.TrySetResult(message.Account!); return Task.CompletedTask; },
+            NullLogger<AccountFiguresService>.Instance);
+
+        await service.StartAsync(CancellationToken.None);
+        var figures = await pushed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await service.StopAsync(CancellationToken.None);
+
+        Assert.Equal(105m, figures.Equity);
+        Assert.NotNull(figures.UpdatedAtUtc);
+        Assert.Same(figures, Assert.Single(service.GetFigures()));
     }
 
     private sealed class Targets(params AccountFiguresTarget[] targets) : IAccountFiguresTargetSource

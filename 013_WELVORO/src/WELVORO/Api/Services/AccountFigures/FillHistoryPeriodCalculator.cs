@@ -2,7 +2,11 @@ namespace WELVORO.Api.Services.AccountFigures;
 
 public sealed record AccountFill(long SymbolId, string Side, DateTime TimeUtc, decimal SignedQuantity, decimal DeltaEquityUsd, decimal? Fee = null);
 
-public sealed record AccountFillContract(long PositionId, string Side, decimal? Fee, long SymbolId, string Symbol, string Currency);
+public sealed record AccountFillContract(long PositionId, string Side, decimal? Fee, long SymbolId, string Symbol, string Currency)
+{
+    /// <summary>Transport volume units per native unit (the account figures divide positions by it).</summary>
+    public long TransportUnitsPerNative { get; init; } = 1;
+}
 
 public static class FillHistoryPeriodCalculator
 {
