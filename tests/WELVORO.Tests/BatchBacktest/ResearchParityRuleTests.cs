@@ -44,7 +44,7 @@ public sealed class ResearchParityRuleTests
     }
 
     [Fact]
-    public void A_batch_analysis_counts_its_entries_and_orders_them_by_return_with_missing_returns_last()
+    public void A_batch_analysis_counts_its_entries_and_orders_them_by_return_or_trades_with_missing_values_last()
     {
         BatchBacktestItemStatus Entry(string id, BacktestJobStatus status, decimal? returnPct) =>
             new() { LocalBacktestId = id, Status = status, Stats = returnPct is null ? null : new() { ReturnPct = returnPct } };
@@ -55,6 +55,11 @@ public sealed class ResearchParityRuleTests
         Assert.Equal((4, 3, 1, 10m / 3), (analysis.TotalEntries, analysis.CompletedEntries, analysis.FailedEntries, analysis.AverageReturnPct));
         Assert.Equal(["c", "a", "d", "b"], analysis.Entries.Select(entry => entry.LocalBacktestId));
         Assert.Equal(["a", "d", "c", "b"], ascending.Select(entry => entry.LocalBacktestId));
+        // An item of the batch service carries its trade count as its statistics; zero trades count as missing.
+        var byTrades = ResearchParityService.SortResultsForBatchAnalysis(
+            [new() { LocalBacktestId = "x", TotalTrades = 0 }, new() { LocalBacktestId = "y", TotalTrades = 5 }, new() { LocalBacktestId = "z", TotalTrades = 9 }],
+            new ResearchBatchAnalysisRequest { SortColumn = "trades" });
+        Assert.Equal(["z", "y", "x"], byTrades.Select(entry => entry.LocalBacktestId));
     }
 
     [Fact]

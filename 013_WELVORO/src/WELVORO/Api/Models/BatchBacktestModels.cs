@@ -98,7 +98,15 @@ public sealed record BatchBacktestItemStatus
     public string? Error { get; init; }
     public string? Symbol { get; init; }
     public string? Algorithm { get; init; }
-    public BatchBacktestItemStats? Stats { get; init; }
+
+    /// <summary>The statistics a client sent; without them, the item's own trade count.</summary>
+    public BatchBacktestItemStats? Stats
+    {
+        get => stats ?? (TotalTrades is int trades ? new BatchBacktestItemStats { TradesCount = trades } : null);
+        init => stats = value;
+    }
+
+    private readonly BatchBacktestItemStats? stats;
 }
 
 /// <summary>The figures of a batch item that the batch analysis sorts by.</summary>
