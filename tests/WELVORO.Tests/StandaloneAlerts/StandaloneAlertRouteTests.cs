@@ -33,6 +33,7 @@ public sealed class StandaloneAlertRouteTests
 
         var replaced = await (await api.Http.PutAsJsonAsync("/api/alerts/eur-break", Definition("eur-break", 1.2m))).Content.ReadFromJsonAsync<StandaloneAlertDto>();
         Assert.Equal(1.2m, replaced!.Threshold);
+        Assert.Equal(HttpStatusCode.NotFound, (await api.Http.PutAsJsonAsync("/api/alerts/other", Definition("eur-break", 1.2m))).StatusCode);
         var disabled = await (await api.Http.PostAsJsonAsync("/api/alerts/eur-break/state", new { enabled = false })).Content.ReadFromJsonAsync<StandaloneAlertDto>();
         Assert.Equal("disabled", disabled!.State);
 

@@ -76,22 +76,20 @@ public sealed class StandaloneAlertService
     }
 
     /// <summary>
-    /// Creates the alert (a null route id) or replaces the one of the route id; the definition's id
-    /// must then match it. Null when the route names no alert.
+    /// Creates the alert (a null route id; its id must be new) or creates or replaces the alert of
+    /// the route id. Null when the definition's id is not the route's.
     /// </summary>
     public async Task<StandaloneAlertDto?> SaveAsync(StandaloneAlertDefinition definition, string? routeId, CancellationToken cancellationToken)
     {
+        if (routeId is not null && !string.Equals(routeId.Trim(), definition.Id.Trim(), StringComparison.OrdinalIgnoreCase))
+            return null;
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
             var alerts = await LoadAsync(cancellationToken).ConfigureAwait(false);
-            var existing = Find(alerts, routeId ?? definition.Id);
+            var existing = Find(alerts, definition.Id);
             if (routeId is null && existing is not null)
                 throw new InvalidOperationException($"An alert with id '{definition.Id}' already exists.");
-            if (routeId is not null && existing is null)
-                return null;
-            if (routeId is not null && !string.Equals(routeId, definition.Id, StringComparison.OrdinalIgnoreCase))
-                throw new InvalidOperationException("The alert id in the body does not match the route.");
             var saved = Upsert(alerts, definition, existing, existing?.Origin ?? StandaloneOrigin);
             await WriteAsync(_alertsPath, alerts, cancellationToken).ConfigureAwait(false);
             return saved;
