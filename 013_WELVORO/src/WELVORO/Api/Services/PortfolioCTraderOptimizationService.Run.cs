@@ -77,12 +77,16 @@ public sealed partial class PortfolioCTraderOptimizationService
         var recorded = new PortfolioCTraderOptimizationRecordedRequest { Request = request, Producer = producer };
         await resultSerializer.SaveAsync(job.Id, recorded, null, job.Status, job.StartedAtUtc, null, 0, job.TotalStrategies, null, CancellationToken.None).ConfigureAwait(false);
         jobs[job.Id] = job;
-        var previous = backgroundTask;
-        backgroundTask = Task.Run(async () =>
+        lock (jobs)
         {
-            await previous.ConfigureAwait(false);
-            await RunJobAsync(job, recorded, new RequestedRun(sourceRequest, sourceRequest.StartingCash), source, candidates).ConfigureAwait(false);
-        });
+            var previous = backgroundTask;
+            backgroundTask = Task.Run(async () =>
+            {
+                await previous.ConfigureAwait(false);
+                await RunJobAsync(job, recorded, new RequestedRun(sourceRequest, sourceRequest.StartingCash), source, candidates).ConfigureAwait(false);
+            });
+        }
+
         return CaptureJob(job);
     }
 
