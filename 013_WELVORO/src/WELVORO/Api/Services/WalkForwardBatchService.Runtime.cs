@@ -554,22 +554,12 @@ public sealed partial class WalkForwardBatchService
     private static WalkForwardBatchItemStatus CloneItemStatus(WalkForwardBatchItemStatus item) =>
         item with { PreviousWalkForwardIds = [.. item.PreviousWalkForwardIds] };
 
-    private static (WalkForwardBatchStatusResponse Status, long PersistedRevision) CaptureRunnerState(BatchRunner runner) =>
-        (BuildStatusSnapshot(runner), runner.PersistedRevision);
+    // The snapshot keeps every event, not only the newest a status shows.
+    private (WalkForwardBatchStatusResponse Status, long PersistedRevision) CaptureRunnerState(BatchRunner runner) =>
+        (BuildStatus(runner) with { Events = runner.Events.ToList() }, runner.PersistedRevision);
 
     private static void RestoreRunnerState(BatchRunner runner, (WalkForwardBatchStatusResponse Status, long PersistedRevision) state) =>
         ApplySnapshot(runner, state.Status, state.PersistedRevision);
-
-    private static WalkForwardBatchStatusResponse BuildStatusSnapshot(BatchRunner runner) => new()
-    {
-        Revision = runner.Revision,
-        BatchId = runner.BatchId,
-        Status = runner.Status,
-        Error = runner.Error,
-        CompletedAt = runner.CompletedAt,
-        Items = runner.Items.Select(static item => item.ToStatus()).ToList(),
-        Events = runner.Events.ToList(),
-    };
 
     private static bool ValueEquals(object left, object right)
     {
