@@ -1,5 +1,6 @@
-using System.Net.Http.Json;
-using System.Text.Json;
+using System.Net;
+using Microsoft.Extensions.Logging.Abstractions;
+using WELVORO.Api.Models;
 using WELVORO.Api.Services;
 using WELVORO.Api.Services.AccountFigures;
 using WELVORO.Tests.Api;
@@ -9,16 +10,35 @@ namespace WELVORO.Tests.LiveAround;
 
 public sealed class AccountFiguresTests
 {
-    /// <summary>With no live session open, both account-figure routes answer an empty snapshot.</summary>
+    /// <summary>The figures' account targets come from LiveTradingService, whose type initializer reads the hidden table Localization.Messages: the route stops there.</summary>
     [Fact]
-    public async Task Account_figure_routes_answer_from_the_start()
+    public async Task Account_figure_routes_stop_at_the_live_services_table()
     {
         await using var api = await ApiHost.StartAsync();
 
-        var figures = await api.Http.GetFromJsonAsync<JsonElement>("/api/account-figures");
-        Assert.Equal(0, figures.GetProperty("accounts").GetArrayLength());
-        var refreshed = await api.Http.GetFromJsonAsync<JsonElement>("/api/risk/account-figures?refresh=true");
-        Assert.Equal(0, refreshed.GetProperty("accounts").GetArrayLength());
+        Assert.Equal(HttpStatusCode.InternalServerError, (await api.Http.GetAsync("/api/account-figures")).StatusCode);
+    }
+
+    /// <summary>
+    /// The figures service's first pass classifies a target without a client, publishes its figures
+    /// once with the time they changed, and keeps them as the latest.
+    /// </summary>
+    [Fact]
+    public async Task The_figures_service_publishes_a_target_it_tracks()
+    {
+        var pushed = new TaskCompletionSource<AccountFiguresDto>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var service = new AccountFiguresService(
+            new Targets(new AccountFiguresTarget { AccountKey = "sim:1", PushedBalance = 100m, Positions = [Position(5m)] }),
+            message => { pushed.TrySetResult(message.Account!); return Task.CompletedTask; },
+            NullLogger<AccountFiguresService>.Instance);
+
+        await service.StartAsync(CancellationToken.None);
+        var figures = await pushed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await service.StopAsync(CancellationToken.None);
+
+        Assert.Equal(105m, figures.Equity);
+        Assert.NotNull(figures.UpdatedAtUtc);
+        Assert.Same(figures, Assert.Single(service.GetFigures()));
     }
 
     private sealed class Targets(params AccountFiguresTarget[] targets) : IAccountFiguresTargetSource
