@@ -1,7 +1,5 @@
-using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text;
-using System.Text.Json;
 using App.Conversion;
 using WELVORO.Api.Models;
 using WELVORO.Api.Serialization;
