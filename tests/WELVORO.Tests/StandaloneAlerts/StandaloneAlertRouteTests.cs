@@ -89,4 +89,14 @@ public sealed class StandaloneAlertRouteTests
 
         Assert.Empty((await api.Http.GetFromJsonAsync<StandaloneAlertCatalogResponse>("/api/alerts/sources"))!.Indicators);
     }
+
+    /// <summary>The route takes LiveTradingService, whose static constructor stops at Localization.Messages.</summary>
+    [Fact]
+    public async Task Source_OfAnAlert_StopsAtLiveTradingService()
+    {
+        await using var api = await ApiHost.StartAsync();
+        await api.Http.PostAsJsonAsync("/api/notifications/alerts", Definition("eur", 1m));
+
+        Assert.Equal(HttpStatusCode.InternalServerError, (await api.Http.GetAsync("/api/alerts/eur/source")).StatusCode);
+    }
 }
