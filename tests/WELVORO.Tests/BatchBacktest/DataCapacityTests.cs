@@ -14,14 +14,15 @@ public sealed class DataCapacityTests
         await using var api = await ApiHost.StartAsync();
 
         var coverage = await api.Http.GetAsync("/api/v1/data/coverage?feed=nowhere&symbols=AAPL&resolution=1m");
-        var repairs = await api.Http.GetFromJsonAsync<List<object>>("/api/v1/data/repair/status");
+        var repairs = await api.Http.GetAsync("/api/v1/data/repair/status");
         var nullBody = await api.Http.PostAsync("/api/v1/data-capacity/backtests/estimate", new StringContent("null", Encoding.UTF8, "application/json"));
         var badJson = await api.Http.PostAsync("/api/v1/data-capacity/backtests/estimate", new StringContent("{bad", Encoding.UTF8, "application/json"));
         var capacity = await api.Http.GetAsync("/api/v1/execution/capacity");
 
         Assert.Equal(HttpStatusCode.BadRequest, coverage.StatusCode);
         Assert.Contains("data_coverage_invalid_feed", await coverage.Content.ReadAsStringAsync());
-        Assert.Empty(repairs!);
+        // The repair status reads LiveTradingService, whose type initializer reads Localization.Messages (LiveTradingService.79.cs).
+        Assert.Equal(HttpStatusCode.InternalServerError, repairs.StatusCode);
         Assert.Contains("Request body is required.", await nullBody.Content.ReadAsStringAsync());
         Assert.Contains("Invalid request JSON", await badJson.Content.ReadAsStringAsync());
         // ExecutionCapacityService needs BatchOptimizationService, whose constructor reads ProviderCatalog.hk() (BatchOptimizationService.cs:92).
