@@ -37,10 +37,7 @@ public sealed partial class LiveTradingService
         int limit,
         CancellationToken cancellationToken,
         string reason)
-    {
-        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(limit);
-        return Task.FromResult(TryGetSession(sessionId, out _) ? new LiveSessionChartBarsResponse() : null);
-    }
+        => Task.FromResult(TryGetSession(sessionId, out _) ? new LiveSessionChartBarsResponse() : null);
 
     /// <summary>The session's broker orders and deals in the window, at most maxItems of each; null for an unknown id.</summary>
     public Task<BrokerHistoryResponse?> GetSessionBrokerHistoryAsync(
@@ -54,18 +51,14 @@ public sealed partial class LiveTradingService
         if (!TryGetSession(sessionId, out var session))
             return Task.FromResult<BrokerHistoryResponse?>(null);
 
-        var to = toUtc ?? DateTime.UtcNow;
-        var from = fromUtc ?? session.StartedAt;
-        if (from > to)
-            throw new ArgumentException("fromUtc must not be later than toUtc.");
         return Task.FromResult<BrokerHistoryResponse?>(new BrokerHistoryResponse
         {
             Scope = "session",
             ScopeId = session.Id,
             Symbol = session.Request?.Symbol,
             AccountId = session.Request?.AccountId.ToString(System.Globalization.CultureInfo.InvariantCulture),
-            FromUtc = from,
-            ToUtc = to,
+            FromUtc = fromUtc ?? session.StartedAt,
+            ToUtc = toUtc ?? DateTime.UtcNow,
             Limit = maxItems,
         });
     }
