@@ -227,7 +227,7 @@ internal static class Program
             // the boundary requires TLS.
             if (!string.IsNullOrEmpty(sharedSecret))
             {
-                var supplied = context.Request.Headers["X-BrokerManager-Secret"].ToString();
+                var supplied = context.Request.Headers[WELVORO.Core.LiveBroker.LiveBrokerProtocol.SharedSecretHeader].ToString();
                 // FixedTimeEquals compares without stopping at the first differing byte, so
                 // response time does not reveal how much of the secret matched. Inputs of
                 // different lengths return false.
@@ -270,7 +270,7 @@ internal static class Program
 
             if (!string.IsNullOrEmpty(sharedSecret))
             {
-                var supplied = context.Request.Headers["X-BrokerManager-Secret"].ToString();
+                var supplied = context.Request.Headers[WELVORO.Core.LiveBroker.LiveBrokerProtocol.SharedSecretHeader].ToString();
                 if (!CryptographicOperations.FixedTimeEquals(
                         Encoding.UTF8.GetBytes(supplied),
                         Encoding.UTF8.GetBytes(sharedSecret)))
