@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Json;
 using System.Text;
 using WELVORO.Tests.Api;
 using Xunit;
@@ -8,7 +9,7 @@ namespace WELVORO.Tests.BatchBacktest;
 public sealed class DataCapacityTests
 {
     [Fact]
-    public async Task The_data_capacity_routes_answer_from_the_start_and_the_repair_list_and_execution_capacity_stop_at_their_services_tables()
+    public async Task The_data_capacity_routes_answer_from_the_start_and_the_execution_capacity_stops_at_the_batch_optimizer()
     {
         await using var api = await ApiHost.StartAsync();
 
@@ -20,7 +21,7 @@ public sealed class DataCapacityTests
 
         Assert.Equal(HttpStatusCode.BadRequest, coverage.StatusCode);
         Assert.Contains("data_coverage_invalid_feed", await coverage.Content.ReadAsStringAsync());
-        // The repair list is LiveTradingService's, whose static constructor reads Localization.Messages (LiveTradingService.79.cs).
+        // The repair status reads LiveTradingService, whose static constructor reads Localization.Messages (LiveTradingService.79.cs:179).
         Assert.Equal(HttpStatusCode.InternalServerError, repairs.StatusCode);
         Assert.Contains("Request body is required.", await nullBody.Content.ReadAsStringAsync());
         Assert.Contains("Invalid request JSON", await badJson.Content.ReadAsStringAsync());
