@@ -82,23 +82,9 @@ public partial class Program
 
     private static string ArtifactGroupKeySelector(IGrouping<string, PortfolioArtifactRecord> group) => group.Key;
 
-    /// <summary>
-    /// True when the record trades the target symbol through the reference member's data feed,
-    /// feed account, adjustment, execution account and market data, compared ordinally.
-    /// </summary>
-    private static bool MatchesMember(PortfolioArtifactRecord record, PortfolioArtifactRecord referenceMember, WELVORO.Core.Models.Symbol targetSymbol)
-    {
-        PortfolioArtifactInstrumentDescriptor member = record.Member, reference = referenceMember.Member;
-        return TradingVenueSymbolResolver.ResolveForDataFeed(member.Instrument.Symbol ?? string.Empty, member.Instrument.DataFeedId ?? string.Empty) == targetSymbol
-            && string.Equals(member.Instrument.DataFeedId, reference.Instrument.DataFeedId, StringComparison.Ordinal)
-            && string.Equals(member.Instrument.DataFeedAccountId, reference.Instrument.DataFeedAccountId, StringComparison.Ordinal)
-            && string.Equals(member.Instrument.HistoricalAdjustmentMode, reference.Instrument.HistoricalAdjustmentMode, StringComparison.Ordinal)
-            && string.Equals(member.ExecutionAccount.BrokerId, reference.ExecutionAccount.BrokerId, StringComparison.Ordinal)
-            && string.Equals(member.ExecutionAccount.Id, reference.ExecutionAccount.Id, StringComparison.Ordinal)
-            && string.Equals(member.ExecutionAccount.BrokerAccountId, reference.ExecutionAccount.BrokerAccountId, StringComparison.Ordinal)
-            && string.Equals(member.ExecutionAccount.AccountCurrency, reference.ExecutionAccount.AccountCurrency, StringComparison.Ordinal)
-            && string.Equals(member.MarketDataIdentity, reference.MarketDataIdentity, StringComparison.Ordinal);
-    }
+    /// <summary>True when the record agrees with the reference member in every field the member matcher compares.</summary>
+    private static bool MatchesMember(PortfolioArtifactRecord record, PortfolioArtifactRecord referenceMember, WELVORO.Core.Models.Symbol targetSymbol) =>
+        !new MemberMatcher { TargetSymbol = targetSymbol, ReferenceMember = referenceMember }.MatchesMember(record);
 
     private static bool IsPrimaryStrategyRecord(PortfolioArtifactRecord record, string primaryStrategyId) =>
         string.Equals(record.Run.StrategyId, primaryStrategyId, StringComparison.Ordinal);
@@ -189,6 +175,11 @@ public partial class Program
 
     private sealed partial class CandidateBuilder
     {
+        // Program.27 declares these two fields too, with the download host's files that it waits on;
+        // when it joins, its copies stand and these go.
+        public int Attempts;
+        public PortfolioOptimizationState Context = null!;
+
         /// <summary>
         /// The trade at the candidate's capital scale: its volume and profit scaled by the strategy's
         /// weight, numbered by the candidate's trade count.
@@ -199,6 +190,8 @@ public partial class Program
             Index = tradeNumber,
             StrategyInstance = strategyId,
             StrategyInstanceId = trade.StrategyId,
+            StrategyType = TradeStatisticsService.NormalizeStrategyType(
+                Context.Request.Strategies.FirstOrDefault(spec => spec.StrategyId == strategyId)?.StrategyType),
             Side = trade.Direction,
             EntryTime = trade.EntryTime,
             ExitTime = trade.ExitTime,
