@@ -17,6 +17,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Serilog;
+using PortfolioOptimizationState = Wrappers.PortfolioOptimizationState;
 
 public partial class Program
 {

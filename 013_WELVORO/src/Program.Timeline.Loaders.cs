@@ -1,0 +1,55 @@
+using Microsoft.Extensions.Logging;
+using WELVORO.Api.Models;
+using WELVORO.Api.Services;
+using WELVORO.Core.Models;
+using WELVORO.Data.Loading;
+using WELVORO.Massive;
+
+/// <summary>
+/// The fields of Program.27's chart page loaders and of its Massive start-up holder, which no file
+/// declares.
+/// </summary>
+public partial class Program
+{
+    /// <summary>A page loader over an optimization candidate's stored backtest (Program.27's LoadArtifactAsync).</summary>
+    private sealed partial class ArtifactLoader
+    {
+        public CandidateBarArtifactReader mcz = null!;
+        /// <summary>The optimization id.</summary>
+        public string a = null!;
+        /// <summary>The candidate's backtest id.</summary>
+        public string B = null!;
+        /// <summary>The instrument shown.</summary>
+        public BacktestInstrumentRequest mda = null!;
+        /// <summary>The candidate's backtest, whose run manifest the page is read under.</summary>
+        public BacktestResultResponse mdb = null!;
+    }
+
+    /// <summary>A page loader over a portfolio member's source backtest (Program.27's LoadManifestArtifactAsync).</summary>
+    private sealed partial class ManifestArtifactLoader
+    {
+        public CandidateBarArtifactReader mdo = null!;
+        /// <summary>The source optimization id.</summary>
+        public string b = null!;
+        /// <summary>The source backtest id.</summary>
+        public string C = null!;
+        /// <summary>The member's instrument.</summary>
+        public BacktestInstrumentRequest mdn = null!;
+        /// <summary>The chart timeframe.</summary>
+        public Timeframe mdp;
+        /// <summary>The member, whose stored source holds the run manifest.</summary>
+        public Wrappers.PortfolioArtifactRecord mdm = null!;
+    }
+
+    /// <summary>The logger and Massive service of the start-up tail marking (Program.27's InitializeMassiveAsync).</summary>
+    private sealed class MassiveServiceHolder
+    {
+        public ILogger A = null!;
+        public MassiveDataService? mhm;
+        /// <summary>Set before the marking starts.</summary>
+        public bool mhn;
+
+        /// <summary>The coverage identity of a symbol's history at a timeframe, as the built service names it.</summary>
+        internal MarketDataCoverageIdentity mho(string symbol, Timeframe timeframe) => mhm!.GetHistoryCoverageIdentity(symbol, timeframe);
+    }
+}
