@@ -49,30 +49,7 @@ public partial class Program
                 sp.GetRequiredService<SymbolPropertiesDatabase>(),
                 sp.GetRequiredService<ILogger<RunDataPreparationService>>());
         });
-        services.AddSingleton(sp =>
-        {
-            var configuration = sp.GetRequiredService<WelvoroConfiguration>();
-            return new BacktestService(
-                DataFolderOf(sp),
-                sp.GetRequiredService<ILogger<BacktestService>>(),
-                sp.GetRequiredService<ILoggerFactory>(),
-                sp.GetRequiredService<AlgorithmFactory>(),
-                sp.GetRequiredService<WebSocketHandler>(),
-                sp.GetRequiredService<ResultSerializer>(),
-                sp.GetRequiredService<PluginAlgorithmLoader>(),
-                configuration.Backtest.SwapTimeUtc,
-                configuration,
-                sp.GetRequiredService<SymbolPropertiesDatabase>(),
-                sp.GetRequiredService<NativeWorkloadProtectionService>(),
-                sp.GetRequiredService<TradingHoursDefinitionStore>(),
-                null,
-                null,
-                sp.GetRequiredService<FuturesContractClientCache>(),
-                sp.GetRequiredService<BacktestFillStyleSettingsStore>(),
-                () => sp.GetRequiredService<WELVORO.Alpaca.AlpacaDataService>(),
-                sp.GetRequiredService<IRunDataPreparation>(),
-                () => sp.GetRequiredService<WELVORO.Massive.MassiveDataService>());
-        });
+        services.AddSingleton(BuildBacktestService);
     }
 
     private static string DataFolderOf(IServiceProvider sp) =>

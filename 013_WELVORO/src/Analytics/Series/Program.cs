@@ -17,6 +17,10 @@ internal static partial class CalendarSources
     /// Maps the requested source to the set of provider ids to query. A blank source means the
     /// default source.
     /// </summary>
+    /// <summary>The source's providers under this build's own gates (AllowFallbackSource, AllowDiagnosticSource).</summary>
+    internal static IReadOnlySet<string> ResolveSource(PlatformServicesConfiguration configuration, string source) =>
+        ResolveSource(configuration, source, AllowFallbackSource, AllowDiagnosticSource);
+
     internal static IReadOnlySet<string> ResolveSource(PlatformServicesConfiguration configuration, string source, bool allowFallbackSource, bool allowDiagnosticSource)
     {
         HashSet<string> providers = A(configuration.EconomicCalendarProviderIds);

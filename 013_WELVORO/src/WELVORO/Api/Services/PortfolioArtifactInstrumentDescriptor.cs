@@ -23,4 +23,12 @@ public sealed record PortfolioArtifactInstrumentDescriptor
 
     /// <summary>The hash of the instrument's replay inputs (the evaluator's ComputeInputHash).</summary>
     public string MarketDataIdentity { get; init; } = string.Empty;
+
+    /// <summary>The instrument's id within its strategy's backtest.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string StrategyInstrumentId => InstrumentId;
+
+    /// <summary>The id of the master instrument declaration the strategy's instrument was made from; none without one.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string? MasterInstrumentId => Instrument?.Instrument?.Id;
 }

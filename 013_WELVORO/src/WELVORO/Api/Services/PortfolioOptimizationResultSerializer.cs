@@ -12,7 +12,7 @@ namespace WELVORO.Api.Services;
 /// job's folder moves under the .deleted folder beside them; the execution leases go to
 /// locks/portfolio-optimization.
 /// </summary>
-public sealed class PortfolioOptimizationResultSerializer
+public sealed partial class PortfolioOptimizationResultSerializer
 {
     private const string StatusFile = "status.json";
     private const string RequestFile = "request.json";

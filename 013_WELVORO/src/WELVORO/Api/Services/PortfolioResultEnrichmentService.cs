@@ -18,7 +18,14 @@ public sealed record PortfolioStrategyArtifactDescriptor(
 {
     /// <summary>For the evaluator, which names each member.</summary>
     public PortfolioStrategyArtifactDescriptor() : this(string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, null, []) { }
+
+    /// <summary>The strategy file the descriptor stands for, named by the strategy's id.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public PortfolioStrategyFile StrategyFile => new(StrategyId);
 }
+
+/// <summary>A portfolio strategy's file, by its id.</summary>
+public sealed record PortfolioStrategyFile(string Id);
 
 /// <summary>
 /// Trades and Orders compare by reference, so snapshots holding separate but equal lists are
