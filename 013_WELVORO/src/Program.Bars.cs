@@ -56,7 +56,7 @@ public partial class Program
         executionBars.Count == 0 ? null : executionBars.MaxBy(bar => bar.Timestamp)!.Close;
 
     /// <summary>The cTrader trading schedule of the instrument's data account; none for other feeds or without one.</summary>
-    private static IChartSessionCalendar? ResolveTradingSchedule(CTraderScheduleStore scheduleStore, BacktestInstrumentRequest instrument)
+    internal static IChartSessionCalendar? ResolveTradingSchedule(CTraderScheduleStore scheduleStore, BacktestInstrumentRequest instrument)
     {
         string? account = BacktestDataPaths.ResolveHistoricalDataPath(instrument.DataFeedId, instrument.DataFeedAccountId);
         return account is null || string.IsNullOrWhiteSpace(instrument.Symbol)

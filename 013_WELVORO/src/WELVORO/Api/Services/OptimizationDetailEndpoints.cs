@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Http;
 using WELVORO.Api.Models;
 using WELVORO.Core.Models;
-using App.Conversion;
 using WalkForwardAudit;
 
 namespace WELVORO.Api.Services;
@@ -44,7 +43,7 @@ public static class OptimizationDetailEndpoints
                     is { } batch ? new BarPage(batch.TotalCount, batch.Bars, batch.ArtifactIdentity, batch.SourceEndUtcTicks) : null!,
                 algorithmFactory,
                 pluginLoader,
-                ResolveSessionCalendar(scheduleStore, instrument));
+                global::Program.ResolveTradingSchedule(scheduleStore, instrument));
             return ApiCacheHeaders.Ok(serializer.BuildCandidateChart(page, timeline, OptimizationChartType.Parse(chartType), renkoBrickSize,
                 candidateChartService: source, instrumentId: instrument.Id, indicatorCache: indicatorCache, cancellationToken: cancellationToken), cancellationToken);
         }
@@ -52,14 +51,5 @@ public static class OptimizationDetailEndpoints
         {
             return Results.BadRequest(new ErrorResponse { Error = ex.Message });
         }
-    }
-
-    /// <summary>The cTrader trading schedule of the instrument's data account; none for other feeds or without one.</summary>
-    private static IChartSessionCalendar? ResolveSessionCalendar(CTraderScheduleStore scheduleStore, BacktestInstrumentRequest instrument)
-    {
-        string? account = BacktestDataPaths.ResolveHistoricalDataPath(instrument.DataFeedId, instrument.DataFeedAccountId);
-        return account is null || string.IsNullOrWhiteSpace(instrument.Symbol)
-            ? null
-            : scheduleStore.TryGetSessionCalendar(account, Symbol.Parse(instrument.Symbol).Ticker.ToUpperInvariant());
     }
 }
