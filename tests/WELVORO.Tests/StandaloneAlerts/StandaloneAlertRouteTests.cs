@@ -33,6 +33,7 @@ public sealed class StandaloneAlertRouteTests
 
         var replaced = await (await api.Http.PutAsJsonAsync("/api/alerts/eur-break", Definition("eur-break", 1.2m))).Content.ReadFromJsonAsync<StandaloneAlertDto>();
         Assert.Equal(1.2m, replaced!.Threshold);
+        Assert.Equal(HttpStatusCode.NotFound, (await api.Http.PutAsJsonAsync("/api/alerts/other", Definition("eur-break", 1.2m))).StatusCode);
         var disabled = await (await api.Http.PostAsJsonAsync("/api/alerts/eur-break/state", new { enabled = false })).Content.ReadFromJsonAsync<StandaloneAlertDto>();
         Assert.Equal("disabled", disabled!.State);
 
@@ -87,5 +88,15 @@ public sealed class StandaloneAlertRouteTests
         await using var api = await ApiHost.StartAsync();
 
         Assert.Empty((await api.Http.GetFromJsonAsync<StandaloneAlertCatalogResponse>("/api/alerts/sources"))!.Indicators);
+    }
+
+    /// <summary>The route takes LiveTradingService, whose static constructor stops at Localization.Messages.</summary>
+    [Fact]
+    public async Task Source_OfAnAlert_StopsAtLiveTradingService()
+    {
+        await using var api = await ApiHost.StartAsync();
+        await api.Http.PostAsJsonAsync("/api/notifications/alerts", Definition("eur", 1m));
+
+        Assert.Equal(HttpStatusCode.InternalServerError, (await api.Http.GetAsync("/api/alerts/eur/source")).StatusCode);
     }
 }
