@@ -175,11 +175,6 @@ public partial class Program
 
     private sealed partial class CandidateBuilder
     {
-        // Program.27 declares these two fields too, with the download host's files that it waits on;
-        // when it joins, its copies stand and these go.
-        public int Attempts;
-        public PortfolioOptimizationState Context = null!;
-
         /// <summary>
         /// The trade at the candidate's capital scale: its volume and profit scaled by the strategy's
         /// weight, numbered by the candidate's trade count.
