@@ -45,6 +45,7 @@ public partial class Program
         AddBacktestServices(services);
         AddWorkerServices(services);
         AddScreenerServices(services, configuration);
+        AddInstrumentServices(services, configuration);
         AddLiveServices(services);
         AddLiveAccountServices(services);
         AddUiControlServices(services);
@@ -146,6 +147,7 @@ public partial class Program
     static partial void AddWorkerServices(IServiceCollection services);
 
     static partial void AddScreenerServices(IServiceCollection services, WelvoroConfiguration configuration);
+    static partial void AddInstrumentServices(IServiceCollection services, WelvoroConfiguration configuration);
     static partial void AddLiveServices(IServiceCollection services);
     static partial void AddLiveAccountServices(IServiceCollection services);
     static partial void AddUiControlServices(IServiceCollection services);

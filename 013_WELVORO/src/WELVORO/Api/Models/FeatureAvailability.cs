@@ -1,4 +1,4 @@
 namespace WELVORO.Api.Models;
 
-/// <summary>Whether an instrument-manager feature (import, fundamentals) is available on this node.</summary>
-public sealed record FeatureAvailability;
+/// <summary>Whether an instrument-manager feature (import, fundamentals) is available on this node, and why not.</summary>
+public sealed record FeatureAvailability(bool Available, string? Reason);

@@ -25,3 +25,9 @@ public sealed record InstrumentGroupEdit
     public List<InstrumentRefDto>? AddMembers { get; init; }
     public List<InstrumentRefDto>? RemoveMembers { get; init; }
 }
+
+/// <summary>Every stored group, ordered by name.</summary>
+public sealed record InstrumentGroupsResponse
+{
+    public IReadOnlyList<InstrumentGroupDto> Groups { get; init; } = [];
+}

@@ -21,6 +21,8 @@ public static class TradingVenueIds
     public const string TradeStation = "tradestation";
     public const string Darwinex = "darwinex";
     public const string HotForex = "hotforex";
+    /// <summary>The broker id of an instrument mapping that replays another market's data; its FeedMarket names that market.</summary>
+    public const string Replay = "replay";
 
     /// <summary>
     /// Case-insensitive but not trimmed, so " cqg " is false; pass normalized IDs. A null input

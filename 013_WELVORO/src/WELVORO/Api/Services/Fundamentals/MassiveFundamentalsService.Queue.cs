@@ -41,6 +41,18 @@ public sealed partial class MassiveFundamentalsService
 
     public FundamentalsAvailability GetAvailability() => new(ApiKey() is not null);
 
+    /// <summary>
+    /// The cache's answer for the tickers (normalized, repeats dropped); the ones it does not hold yet
+    /// are queued for the background fetch.
+    /// </summary>
+    public FundamentalsLookup Lookup(IEnumerable<string> tickers)
+    {
+        var normalized = tickers.Select(NormalizeTicker).Where(ticker => ticker.Length > 0).Distinct(StringComparer.Ordinal).ToArray();
+        var (result, _) = BuildLookup(normalized);
+        Enqueue(result.PreviousSymbolstorageRoot);
+        return result;
+    }
+
     /// <summary>The Massive key of the settings (the credential store keeps Alpaca and Binance keys only); null when unset.</summary>
     private string? ApiKey() => string.IsNullOrWhiteSpace(_cfg.Massive?.ApiKey) ? null : _cfg.Massive.ApiKey;
 

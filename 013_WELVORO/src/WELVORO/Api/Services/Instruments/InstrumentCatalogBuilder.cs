@@ -183,7 +183,7 @@ public sealed partial class InstrumentCatalogBuilder
             Description = listing.Name,
             GroupIds = _groups
                 .Where(group => group.Members.Any(member =>
-                    string.Equals(member.BrokerId, WELVORO.Core.LiveBroker.TradingVenueIds.Alpaca, StringComparison.OrdinalIgnoreCase) &&
+                    string.Equals(member.Market, WELVORO.Core.LiveBroker.TradingVenueIds.Alpaca, StringComparison.OrdinalIgnoreCase) &&
                     string.Equals(member.Symbol, listing.Symbol, StringComparison.OrdinalIgnoreCase)))
                 .Select(group => group.Id)
                 .ToArray(),

@@ -27,16 +27,35 @@ public sealed partial class InstrumentGroupStore
     /// <summary>Overwrites the group's file.</summary>
     public bool Save(InstrumentGroupDto group) => Save(group, createOnly: false);
 
+    /// <summary>Removes the group's file; false when no group is stored under the id.</summary>
+    public bool Delete(string id)
+    {
+        var file = GetGroupFile(id);
+        lock (_saveLock)
+        {
+            if (file is null || !File.Exists(file))
+                return false;
+            File.Delete(file);
+        }
+
+        _logger?.LogInformation("[InstrumentGroupStore] Deleted group {GroupId}", id);
+        return true;
+    }
+
     private string? GetGroupFile(string? id) =>
         string.IsNullOrWhiteSpace(id) || id.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || id is "." or ".."
             ? null
             : Path.Combine(_groupsDirectory, id + JsonFileExtension);
 
     /// <summary>Members match by market and symbol, ignoring case and surrounding blanks.</summary>
-    private static string MemberKey(InstrumentRefDto member) =>
+    internal static string MemberKey(InstrumentRefDto member) =>
         member.Market.Trim().ToUpperInvariant() + ":" + member.Symbol.Trim().ToUpperInvariant();
 }
 
 /// <summary>A create found a group already stored under the id.</summary>
 public sealed class InstrumentGroupExistsException(string id, string name)
     : InvalidOperationException($"An instrument group with id '{id}' already exists ('{name}').");
+
+/// <summary>An import into an existing group found the group gone when it came to save it.</summary>
+public sealed class InstrumentGroupDeletedDuringImportException(string id)
+    : InvalidOperationException($"The instrument group '{id}' was deleted while the import ran.");

@@ -33,7 +33,7 @@ public sealed partial class InstrumentGroupStore
     /// Files with empty Ids and files that fail to deserialize are skipped; the latter with a
     /// warning so corruption surfaces instead of silently vanishing.
     /// </remarks>
-    private IReadOnlyList<InstrumentGroupDto> List()
+    public IReadOnlyList<InstrumentGroupDto> List()
     {
         if (!Directory.Exists(_groupsDirectory))
             return Array.Empty<InstrumentGroupDto>();

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text.Json;
 using WELVORO.Api.Models;
 using Microsoft.Extensions.Logging;
@@ -17,6 +18,24 @@ public sealed class InstrumentMappingStore
     private readonly string _root;
     private readonly ILogger<InstrumentMappingStore>? _log;
     private readonly JsonSerializerOptions _jsonOpts;
+
+    public InstrumentMappingStore(string root, ILogger<InstrumentMappingStore>? log = null)
+    {
+        _root = root;
+        _log = log;
+        _jsonOpts = new JsonSerializerOptions(JsonSerializerDefaults.Web) { WriteIndented = true };
+    }
+
+    /// <summary>Writes the mapping of one instrument at one broker, replacing the one stored before.</summary>
+    public void Save(BrokerInstrumentMappingDto mapping)
+    {
+        var name = string.Join("_", mapping.Market, mapping.Symbol, mapping.BrokerId);
+        var safe = string.Concat(name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)).Trim('.', ' ');
+        if (safe.Length == 0)
+            throw new ArgumentException($"Mapping '{name}' cannot be stored under a file name.", nameof(mapping));
+        Directory.CreateDirectory(_root);
+        File.WriteAllText(Path.Combine(_root, safe + JsonExtension), JsonSerializer.Serialize(mapping, _jsonOpts));
+    }
 
     /// <summary>Returns every persisted mapping in the folder. Malformed files
     /// are skipped with a warning, so one bad file never hides the rest of the list.</summary>

@@ -20,6 +20,10 @@ public sealed partial class TradingHoursResolutionService
         _welvoroConfigOptions = welvoroConfigOptions;
     }
 
+    /// <summary>Which trading-hours layer decides the instrument's hours, and why.</summary>
+    public TradingHoursResolution Describe(string market, string symbol)
+        => GetResolverOrThrow(market, out _, out _).Describe(symbol, market);
+
     /// <summary>
     /// A resolver over the market's schedule file, when the data folder has one. Throws when no data
     /// folder is configured, or when the market's schedule file cannot be read.
