@@ -130,26 +130,19 @@ public partial class Program
     }
 
     /// <summary>
-    /// Each series' points (and extra values) moved onto the bars they fall in: per window
-    /// (bar time, start, end) the last point inside it that is not after the cutoff.
+    /// Each series' points (and extra values) moved onto the bars they fall in, by Program.27's
+    /// IndicatorPointAligner: per window (bar time, start, end) the last point inside it that is
+    /// not after the cutoff.
     /// </summary>
     private static IReadOnlyList<ChartIndicatorSeriesDto> AlignIndicatorPoints(
         IReadOnlyList<ChartIndicatorSeriesDto> series, IReadOnlyList<(DateTime BarTime, DateTime Start, DateTime End)> windows, DateTime cutoffUtc)
     {
-        List<ChartIndicatorPointDto> Align(List<ChartIndicatorPointDto>? points)
-        {
-            var ordered = (points ?? []).Where(point => point.Timestamp <= cutoffUtc).OrderBy(point => point.Timestamp).ToList();
-            return windows
-                .Select(window => (window.BarTime, Match: ordered.LastOrDefault(point => point.Timestamp >= window.Start && point.Timestamp < window.End)))
-                .Where(pair => pair.Match is not null)
-                .Select(pair => new ChartIndicatorPointDto { Timestamp = pair.BarTime, Value = pair.Match!.Value })
-                .ToList();
-        }
-
+        var aligner = new IndicatorPointAligner { Ranges = windows, EndTime = cutoffUtc };
+        aligner.SeriesSelector = pair => aligner.AlignPoints(pair.Value ?? []);
         return series.Select(item => item with
         {
-            Points = Align(item.Points),
-            Timestamps = (item.Timestamps ?? []).ToDictionary(pair => pair.Key, pair => Align(pair.Value)),
+            Points = aligner.AlignPoints(item.Points ?? []),
+            Timestamps = (item.Timestamps ?? []).ToDictionary(pair => pair.Key, aligner.SeriesSelector),
         }).ToList();
     }
 }

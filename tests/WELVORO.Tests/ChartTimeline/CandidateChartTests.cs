@@ -128,4 +128,20 @@ public sealed class CandidateChartTests
         Assert.Throws<ArgumentOutOfRangeException>(() => PortfolioOptimizationChartProjection.Project(backtest, 0, 0, -1, null, true));
         Assert.Throws<ArgumentOutOfRangeException>(() => PortfolioOptimizationChartProjection.Project(backtest, 0, 0, 0, 5001, true));
     }
+
+    // Program.27's aligner: each bar takes the last point of its window (09:00 gets 09:03, 09:05
+    // gets 09:07), a window without a point adds nothing, and a point after the cutoff is dropped.
+    [Fact]
+    public void Indicator_points_move_onto_the_last_point_of_their_bars_window_up_to_the_cutoff()
+    {
+        DateTime At(int minute) => new(2024, 1, 2, 9, minute, 0, DateTimeKind.Utc);
+        List<ChartIndicatorPointDto> Points(params int[] minutes) => minutes.Select(minute => new ChartIndicatorPointDto { Timestamp = At(minute), Value = minute }).ToList();
+        IReadOnlyList<(DateTime, DateTime, DateTime)> windows = [(At(0), At(0), At(5)), (At(5), At(5), At(10)), (At(10), At(10), At(15))];
+        IReadOnlyList<ChartIndicatorSeriesDto> series = [new ChartIndicatorSeriesDto { Label = "sma", Points = Points(1, 3, 7, 12), Timestamps = new() { ["upper"] = Points(4) } }];
+
+        var aligned = Assert.Single((IReadOnlyList<ChartIndicatorSeriesDto>)Call("AlignIndicatorPoints", series, windows, At(8))!);
+
+        Assert.Equal([(At(0), 3m), (At(5), 7m)], aligned.Points.Select(point => (point.Timestamp, point.Value)));
+        Assert.Equal((At(0), 4m), (aligned.Timestamps["upper"].Single().Timestamp, aligned.Timestamps["upper"].Single().Value));
+    }
 }
