@@ -4,6 +4,7 @@ using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using WELVORO.Api.Mcp;
 using WELVORO.Api.Services.DataOps;
+using WELVORO.CTrader.Services;
 using WELVORO.Tests.Api;
 using Xunit;
 
@@ -95,5 +96,21 @@ public sealed class DownloadHostTests
         Assert.Equal(["updated", "unchanged", "failed"], done.Select(result => result.Status));
         Assert.Equal("no such symbol", done[2].Error);
         Assert.Null(library.BuildDownloadResults("job-2", null, null, true));
+    }
+
+    /// <summary>
+    /// The start registers the shared cTrader data service through the download host; building it
+    /// logs the CTrader section through Localization.Messages.dBB() (Program.23.cs:121) and stops there.
+    /// </summary>
+    [Fact]
+    public async Task The_shared_ctrader_data_service_stops_at_the_hidden_table()
+    {
+        await using var api = await ApiHost.StartAsync();
+
+        var stop = Record.Exception(() => api.App.Services.GetRequiredService<CTraderDataService>());
+
+        Assert.NotNull(stop);
+        Assert.IsNotType<InvalidOperationException>(stop);
+        Assert.Contains("Localization.Messages", stop.StackTrace);
     }
 }
