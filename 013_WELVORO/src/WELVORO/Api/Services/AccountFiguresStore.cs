@@ -37,30 +37,6 @@ public sealed class AccountFiguresStore(IAccountFiguresTargetSource targets, Tim
         return response;
     }
 
-    private static AccountFiguresDto Build(AccountFiguresTarget target, DateTime nowUtc)
-    {
-        AccountDayConvention convention = AccountDayConvention.Server;
-        AccountPeriodStarts starts = AccountPeriodCalendar.For(nowUtc, convention);
-        decimal? openPnl = AccountPeriodFigures.OpenPnlOf(target.Positions);
-        decimal? equity = target.PushedBalance + openPnl;
-        const string reason = "The period history of this account is not yet read.";
-        return new AccountFiguresDto
-        {
-            AccountKey = target.AccountKey,
-            Currency = target.Currency,
-            IsDemo = target.IsDemo,
-            Connected = target.IsConnected,
-            Balance = target.PushedBalance,
-            Equity = equity,
-            OpenPnl = openPnl,
-            BalanceKind = "balance",
-            DayConvention = convention.Kind,
-            Source = target.BrokerId,
-            OpenPositions = target.Positions?.Count,
-            Today = AccountPeriodFigures.Loading(AccountPeriod.Today, starts.DayStartUtc, convention, reason),
-            Week = AccountPeriodFigures.Loading(AccountPeriod.Week, starts.WeekStartUtc, convention, reason),
-            Month = AccountPeriodFigures.Loading(AccountPeriod.Month, starts.MonthStartUtc, convention, reason),
-            AsOfUtc = nowUtc
-        };
-    }
+    private static AccountFiguresDto Build(AccountFiguresTarget target, DateTime nowUtc) =>
+        AccountFiguresService.FromTarget(target, AccountDayConvention.Server, target.PushedBalance, AccountFiguresService.NoPeriodHistory, nowUtc);
 }

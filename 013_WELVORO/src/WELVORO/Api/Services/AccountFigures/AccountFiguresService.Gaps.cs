@@ -102,7 +102,7 @@ public sealed partial class AccountFiguresService
         builder.Append(Convert.ToString(value, CultureInfo.InvariantCulture)).Append('\u001f');
 
     /// <summary>The figures of a target from what it carries: the pushed balance and its open positions, with loading periods.</summary>
-    private static AccountFiguresDto FromTarget(AccountFiguresTarget target, AccountDayConvention convention, decimal? balance, string? reason, DateTime nowUtc)
+    internal static AccountFiguresDto FromTarget(AccountFiguresTarget target, AccountDayConvention convention, decimal? balance, string? reason, DateTime nowUtc)
     {
         AccountPeriodStarts starts = AccountPeriodCalendar.For(nowUtc, convention);
         decimal? openPnl = AccountPeriodFigures.OpenPnlOf(target.Positions);
@@ -126,7 +126,7 @@ public sealed partial class AccountFiguresService
         };
     }
 
-    private const string NoPeriodHistory = "The period history of this account is not yet read.";
+    internal const string NoPeriodHistory = "The period history of this account is not yet read.";
 
     /// <summary>The opening values of the accounts' days (no file reads one yet).</summary>
     private sealed class AccountDayStartStore;
