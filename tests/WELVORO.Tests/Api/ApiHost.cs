@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Connections;
 using WELVORO.Api.Mcp;
 using Xunit;
 
@@ -18,12 +19,24 @@ public sealed class ApiHost : IAsyncDisposable
     public static async Task<ApiHost> StartAsync(params string[] args)
     {
         var host = new ApiHost();
-        var port = FreePort();
-        host.BaseUrl = new Uri($"http://127.0.0.1:{port}");
         var createApp = typeof(McpServerControlService).Assembly.GetType("Program")!
             .GetMethod("CreateApp", BindingFlags.NonPublic | BindingFlags.Static)!;
-        host.App = (WebApplication)createApp.Invoke(null, [args.Concat(["--contentRoot=" + ShippedFolder(), "--Api:HttpPort=" + port, "--DataFolder=" + host.DataFolder]).ToArray()])!;
-        await host.App.StartAsync();
+        for (var attempt = 1; ; attempt++)
+        {
+            var port = FreePort();
+            host.BaseUrl = new Uri($"http://127.0.0.1:{port}");
+            host.App = (WebApplication)createApp.Invoke(null, [args.Concat(["--contentRoot=" + ShippedFolder(), "--Api:HttpPort=" + port, "--DataFolder=" + host.DataFolder]).ToArray()])!;
+            try
+            {
+                await host.App.StartAsync();
+                break;
+            }
+            // A test running beside this one can take the free port before it is bound: choose another.
+            catch (IOException e) when (e.InnerException is AddressInUseException && attempt < 5)
+            {
+                await host.App.DisposeAsync();
+            }
+        }
         host.Http = new HttpClient { BaseAddress = host.BaseUrl };
         return host;
     }
