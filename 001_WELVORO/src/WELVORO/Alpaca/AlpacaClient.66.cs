@@ -43,11 +43,11 @@ namespace WELVORO.Alpaca
                     // A negative remainder is added to the next order with quantity left after the
                     // cap, so it is not lost when an order is skipped.
                     outstanding += -pendingClose;
-                    pendingClose = decimal.Zero;
                 }
                 outstanding = Math.Min(outstanding, available);
                 if (outstanding <= decimal.Zero) continue;
                 if (!order.StopLoss.HasValue && !order.TakeProfit.HasValue) continue;
+                if (pendingClose < decimal.Zero) pendingClose = decimal.Zero;
                 try
                 {
                     await PlaceOrderAsync(position, order.EntryOrderId, outstanding, new ProtectionLevels(order.StopLoss, order.TakeProfit), null, cancellationToken).ConfigureAwait(false);
