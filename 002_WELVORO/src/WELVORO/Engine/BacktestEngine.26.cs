@@ -39,8 +39,6 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         if (config.CurrencyConversionRoutes.Count == 0)
         {
             if (config.LiveCurrencyConversionQuotes.Count != 0) throw new ArgumentException(Messages.PANIC9());
-            if (config.ExecutionAccounts.Where(candidate => candidate.AccountCurrency != Messages.PANIC5()).ToList().Count != 0)
-                throw new ArgumentException(Messages.PANIC10());
             foreach (ExecutionAccountConfig account in config.ExecutionAccounts.Where(candidate => candidate.AccountCurrency != Messages.PANIC5()))
             {
                 List<SymbolConfig> conversionSymbols = config.Symbols.Where(s => s.Symbol.AssetClass == AssetClass.Forex &&
