@@ -72,7 +72,7 @@ public class ManualForwardReportBuilderTests
         Assert.Contains("Net P&L: 12\n", report.SummaryText);
         Assert.Contains("Win Rate: 50.00%", report.SummaryText);
         Assert.Equal(new ManualForwardStrategyStatistics("s1", "First", "", 1, 1, 12.34m, 0), Assert.Single(report.StrategyStatistics));
-        Assert.EndsWith("\n1,EURUSD,sell,1000,2026-03-02T10:00:00Z,1.1,2026-03-02T11:00:00Z,1.09,12.34,0.01,3600,,2026-03-02T09:50:00Z\n",
+        Assert.EndsWith("\n1,EURUSD,sell,1000,2026-03-02T10:00:00Z,1.1,2026-03-02T11:00:00Z,1.09,12.34,0.01,3600,,,2026-03-02T09:50:00Z,\n",
             ManualForwardReportBuilder.TradesCsv(report));
     }
 }

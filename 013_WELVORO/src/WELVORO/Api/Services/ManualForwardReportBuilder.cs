@@ -102,8 +102,8 @@ public static partial class ManualForwardReportBuilder
             b.AppendLine(string.Join(',', new object?[] { trade.Id, trade.Symbol, IsBuy(trade) ? "buy" : "sell",
                 Fmt(trade.Quantity), Fmt(trade.EntryTime), Fmt(trade.EntryPrice), trade.ExitTime.HasValue ? Fmt(trade.ExitTime.Value) : null,
                 trade.ExitPrice.HasValue ? Fmt(trade.ExitPrice.Value) : null, Fmt(item.Pnl),
-                item.Points.HasValue ? Fmt(item.Points.Value) : null, item.DurationSeconds, item.ExitReason,
-                item.NearestSignal == null ? null : Fmt(item.NearestSignal.TimestampUtc) }.Select(Fmt)));
+                item.Points.HasValue ? Fmt(item.Points.Value) : null, item.DurationSeconds, item.ExitReason, null,
+                item.NearestSignal == null ? null : Fmt(item.NearestSignal.TimestampUtc), null }.Select(Fmt)));
         }
         // AppendLine uses the platform newline, so rows are normalised to match the header's "\n".
         return b.ToString().Replace("\r\n", "\n");
