@@ -184,9 +184,10 @@ namespace welvoro.logging.com.basic {
                 }
                 catch (System.Exception ex) {
                     System.Console.WriteLine(ex);
-                    // Rethrowing ends the thread; none of the writers below are then flushed or
+                    // Stopping here ends the loop so the writers below are still flushed and
                     // closed.
-                    throw;
+                    _shuttingDown = true;
+                    _running = false;
                 }
             }
 
