@@ -14,7 +14,7 @@ public sealed partial class BrokerRelayService : IDisposable
         ValidatePageRange(request.FromTimestamp, request.ToTimestamp, request.PageSize, 0);
         var period = ParseEnumValue<ProtoOATrendbarPeriod>(request.Period, hd.jz.GE());
 
-        result = await RunBrokerRequestAsync(brokerSession, hd.jz.Ce(), innerCt => brokerSession.BrokerClient.GetTrendbarsAsync(period: period, fromTimestamp: request.FromTimestamp, toTimestamp: request.ToTimestamp, ct: innerCt), ct);
+        result = await RunBrokerRequestAsync(brokerSession, hd.jz.Ce(), innerCt => brokerSession.BrokerClient.GetTrendbarsAsync(symbolId: request.SymbolId, period: period, fromTimestamp: request.FromTimestamp, toTimestamp: request.ToTimestamp, ct: innerCt), ct);
 
         return result;
     }
