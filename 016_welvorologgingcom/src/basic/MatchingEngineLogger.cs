@@ -70,9 +70,10 @@ namespace welvoro.logging.com.basic {
                 }
                 catch (System.Exception ex) {
                     System.Console.WriteLine(ex);
-                    // Rethrowing ends the logging thread, so no further entries are written and
-                    // files are left unflushed and open.
-                    throw;
+                    // Stopping here ends the loop, so no further entries are written but the
+                    // files below are still flushed and closed.
+                    _shuttingDown = true;
+                    _running = false;
                 }
             }
 

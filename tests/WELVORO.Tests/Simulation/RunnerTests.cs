@@ -47,6 +47,19 @@ public class RunnerTests
         }
     }
 
+    [Fact]
+    public void ALogFileThatCannotBeCreatedEndsItsLoggerAndNotTheRun()
+    {
+        var logs = Path.Combine(Path.GetTempPath(), "welvoro-sim-" + Guid.NewGuid());
+        Directory.CreateDirectory(Path.Combine(logs, "ABC_NYSE@1_Matching-MatchedOrders.csv"));
+        var config = Path.Combine(Conf, "sim.xlsx");
+
+        var (exitCode, output) = Run("TestRandomTrader", config, logs);
+
+        Assert.True(exitCode == 0, output);
+        Assert.Contains($"Finished OK for TestRandomTrader {config} {logs}", output);
+    }
+
     [Theory]
     [InlineData("NoSuchSimulation", "sim.xlsx", "Unknown SimulationType")]
     [InlineData("RunConfFromFile", "missing.xlsx", "missing.xlsx not found")]
