@@ -4,8 +4,7 @@ namespace Resources;
 
 /// <summary>
 /// Hidden-string table read by the Alpaca, backtest engine, Interactive Brokers, Massive code. The text behind it is not part of the
-/// project: nothing assigns Data, Cache or Offsets, so a call into the table fails at run time,
-/// as the first commit's own tables do.
+/// project: nothing assigns Data, Cache or Offsets, so a call into the table fails at run time.
 /// </summary>
 [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
 internal partial class Messages

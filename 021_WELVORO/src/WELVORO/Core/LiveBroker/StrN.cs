@@ -4,8 +4,7 @@ namespace WELVORO.Core.LiveBroker;
 
 /// <summary>
 /// Hidden-string table read by the live-broker contracts. The text behind it is not part of the
-/// project: nothing assigns Data, Cache or Offsets, so a read of the table fails at run time, as
-/// the first commit's own tables do.
+/// project: nothing assigns Data, Cache or Offsets, so a read of the table fails at run time.
 /// </summary>
 internal static class StrN
 {

@@ -5,7 +5,7 @@ namespace WELVORO.Core.Models;
 /// <summary>
 /// Hidden-string reader of the order model. The text behind it is not part of the project: it
 /// reads the unassigned block of <see cref="aha.aow"/>, and nothing assigns Named, so a call
-/// fails at run time, as the first commit's own tables do.
+/// fails at run time.
 /// </summary>
 internal static class AhaEncoding
 {
