@@ -47,7 +47,7 @@ public sealed class BrokerSessionState(PluginAlgorithmLoader pluginLoader, ILogg
         => indicators.ToList();
 
     /// <summary>
-    /// The chart indicator series of a live session's snapshot (LiveTradingService piece .49): a
+    /// The chart indicator series of a live session's snapshot: a
     /// live session declares no chart indicators in this build, so none is built.
     /// </summary>
     internal ChartIndicatorBuildResult a(LiveTradingService.ChartContext context, List<WELVORO.Api.Models.BarDto> bars)

@@ -1,7 +1,7 @@
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The recovery reads of the live trade audit store (piece .4): a run's trade events, its
+/// The recovery reads of the live trade audit store: a run's trade events, its
 /// recovery parent, the runs that may still be active, the runs to recover at start and the
 /// persisted session requests, over the session audit table with their column and parameter
 /// names.
@@ -23,7 +23,7 @@ internal static class LiveAuditRecoverySql
     public const string BrokerProfileColumn = "broker_profile";
     public const string StrategyIdColumn = "strategy_key";
 
-    /// <summary>The session audit table the recovery reads and piece .5's checks read.</summary>
+    /// <summary>The session audit table that the recovery and the session checks read.</summary>
     public const string SessionAuditSchemaSql = """
         CREATE TABLE IF NOT EXISTS live_session_audit (
             session_id TEXT NOT NULL, strategy_key TEXT, strategy_run_id TEXT NOT NULL, source_strategy_run_id TEXT,

@@ -13,11 +13,10 @@ using App.Conversion;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The calls that the live handlers (Program.21), the fleet, the MCP facade, the required-session
-/// runtime and the notification executor make and that no built piece holds: the session and
-/// portfolio registry's operations. The fields and the constructor are those of pieces .2 and
-/// .19. No built piece creates a session's engine and algorithm loop (piece .22, left out, holds
-/// CreateAlgorithm but no run), so a start stops once the broker client is made.
+/// The calls that the live handlers, the fleet, the MCP facade, the required-session runtime and
+/// the notification executor make: the session and portfolio registry's operations. A session's
+/// engine and algorithm loop are not in this build, so a start stops once the broker client is
+/// made.
 /// </summary>
 public sealed partial class LiveTradingService
 {
@@ -108,7 +107,7 @@ public sealed partial class LiveTradingService
             throw;
         }
 
-        // No built piece holds the history load, engine and algorithm loop.
+        // The history load, engine and algorithm loop are not in this build.
         session.Status = LiveSessionStatus.Failed;
         session.Error = "The live session run core is not in this build.";
         session.CompletedAt = DateTime.UtcNow;
@@ -249,7 +248,7 @@ public sealed partial class LiveTradingService
 
     /// <summary>
     /// The chart bars of the session that ran the strategy run, the newest maxBars of them. The
-    /// bar store belongs to the run core, which no built piece holds, so a
+    /// bar store belongs to the run core, which is not in this build, so a
     /// session holds no bars and the page is empty.
     /// </summary>
     public Task<LiveSessionChartBarsResponse> GetAuditStrategyRunBarsAsync(string strategyRunId, int maxBars, CancellationToken cancellationToken)
@@ -437,8 +436,8 @@ public sealed partial class LiveTradingService
     }
 
     /// <summary>
-    /// The reason a start request is refused before anything is made (piece .51 throws on the first
-    /// failing rule); none for a request that passes.
+    /// The reason a start request is refused before anything is made; none for a request that
+    /// passes.
     /// </summary>
     private static List<string> CheckStartRequest(LiveSessionStartRequest request)
     {

@@ -16,9 +16,7 @@ namespace WELVORO.Api.Services;
 
 public sealed partial class LiveTradingService
 {
-    // The members of the session entry and the broker connection state that read types of pieces
-    // still outside the build (.82, .83, .86) or of other areas (ChartSessionState,
-    // AuthoritativeBrokerAccountCoordinator); they join the build with those pieces.
+    // The session entry's chart session and its pending broker closes.
     private sealed partial class LiveSessionEntry
     {
         public ChartSessionState ChartSession { get; } = new();
@@ -26,8 +24,7 @@ public sealed partial class LiveTradingService
     }
 
     /// <summary>
-    /// The broker connection state that the other pieces read under these names; the piece .83
-    /// holds its fields and constructor.
+    /// The broker connection state under the names the service reads it by.
     /// </summary>
     private sealed partial class PositionKey
     {
@@ -104,53 +101,52 @@ public sealed partial class LiveTradingService
     private static string? NormalizeVenueOptions(LiveVenueConnectionOptions? options)
         => options is null ? null : BuildCacheKey(options.Normalize());
 
-    // Types of the service's fields (pieces .2, .19, .82, .83) that no file declares, written from
-    // their uses; those that no piece reads into stay empty.
+    // Types of the service's fields; those that nothing reads into stay empty.
 
-    /// <summary>A schedule's market state, reused until it expires or the schedule changes (piece .69).</summary>
+    /// <summary>A schedule's market state, reused until it expires or the schedule changes.</summary>
     private sealed record CachedMarketState(WELVORO.Api.Services.Instruments.TradingHoursMarketState State, DateTime ValidUntilUtc);
 
-    /// <summary>Whether a schedule's market is open, reused until it expires (piece .69).</summary>
+    /// <summary>Whether a schedule's market is open, reused until it expires.</summary>
     private sealed record CachedOpenState(bool IsOpen, DateTime ValidUntilUtc);
 
-    /// <summary>An account's start prices (piece .19's accountStartPrices).</summary>
+    /// <summary>An account's start prices (accountStartPrices).</summary>
     private sealed class AccountStartPrice
     {
     }
 
-    /// <summary>An account's last failure (piece .19's accountFailures).</summary>
+    /// <summary>An account's last failure (accountFailures).</summary>
     private sealed class AccountFailure
     {
-        /// <summary>Why the account's sessions are blocked (piece .60 shows it in the session's status).</summary>
+        /// <summary>Why the account's sessions are blocked (shown in the session's status).</summary>
         public string? Reason { get; init; }
     }
 
-    /// <summary>A broker's reconnect state (piece .19's reconnectStates).</summary>
+    /// <summary>A broker's reconnect state (reconnectStates).</summary>
     private sealed class BrokerRecord
     {
     }
 
-    /// <summary>The simulation state that flows with a call (piece .2's SimulationStateLocal).</summary>
+    /// <summary>The simulation state that flows with a call (SimulationStateLocal).</summary>
     private sealed class SimulationScope
     {
     }
 
-    /// <summary>A symbol's subscription state per broker client (piece .2's PerAccountSymbolCache).</summary>
+    /// <summary>A symbol's subscription state per broker client (PerAccountSymbolCache).</summary>
     private sealed class ClientSubscriptionState
     {
     }
 
-    /// <summary>An account's state in a broker connection (piece .83's stateByAccount).</summary>
+    /// <summary>An account's state in a broker connection (stateByAccount).</summary>
     private sealed class AccountState
     {
     }
 
-    /// <summary>The background work of a session entry (piece .82).</summary>
+    /// <summary>The background work of a session entry.</summary>
     private sealed class TaskRunner
     {
     }
 
-    /// <summary>What a session's bar history loader covers for the warm-up (pieces .83, .84, .92).</summary>
+    /// <summary>What a session's bar history loader covers for the warm-up.</summary>
     private interface IWarmupCoverage
     {
     }

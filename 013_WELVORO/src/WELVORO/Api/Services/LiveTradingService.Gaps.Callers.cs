@@ -7,12 +7,12 @@ using OpenAPI.Net;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The calls that files outside the class make on it and that no piece declares: the factor-risk
+/// The calls that files outside the class make on it: the factor-risk
 /// holdings (FactorRiskHoldingsDataService), the fleet-risk budget and its evaluation (the fleet
-/// endpoints and FleetRiskMonitorService), the simulated-state reset (Program.22), the order-flow
+/// endpoints and FleetRiskMonitorService), the simulated-state reset, the order-flow
 /// history target, the connection a market or account key names (the standalone alerts), the
 /// portfolio start's tier rule (Program.Portfolio), manual actions (the worker hosting) and the audit
-/// detail (the audit report). They read the session registry of the interim entry (pieces .2/.19).
+/// detail (the audit report). They read the session registry of the interim entry.
 /// </summary>
 public sealed partial class LiveTradingService
 {
@@ -648,8 +648,7 @@ public sealed partial class LiveTradingService
 
     /// <summary>
     /// The alert source of every session, by session id: the feed its alerts come from, the algorithm
-    /// kind, when it started and its feed warnings. (Piece functionalize_params builds a fuller one
-    /// from the algorithm, BuildAlertSourceInfo; this reads the session registry only.)
+    /// kind, when it started and its feed warnings, from the session registry only.
     /// </summary>
     public IReadOnlyDictionary<string, LiveAlertSourceInfo> GetAlertSourceInfo()
         => sessions.Values.ToDictionary(session => session.Id, AlertSourceOf, StringComparer.Ordinal);

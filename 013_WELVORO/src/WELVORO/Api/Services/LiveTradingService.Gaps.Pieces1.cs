@@ -7,10 +7,8 @@ namespace WELVORO.Api.Services;
 
 public sealed partial class LiveTradingService
 {
-    // Helpers that pieces .3 to .50 call and that no piece holds, written from those calls.
-
     /// <summary>
-    /// The rate that turns an amount in the commission's currency into the account's (piece .21):
+    /// The rate that turns an amount in the commission's currency into the account's:
     /// one for the account's own currency, the inverse of the account's USD rate for USD, none
     /// otherwise.
     /// </summary>
@@ -27,11 +25,11 @@ public sealed partial class LiveTradingService
         return null;
     }
 
-    /// <summary>The session's open live positions (piece .21).</summary>
+    /// <summary>The session's open live positions.</summary>
     private static IEnumerable<LivePositionDto> GetSessionLivePositions(LiveSessionEntry session)
         => session.LivePositions.Values;
 
-    /// <summary>The factor that turns a broker amount in money digits into money: 10^-digits (piece .21).</summary>
+    /// <summary>The factor that turns a broker amount in money digits into money: 10^-digits.</summary>
     private static decimal GetMoneyDigitsScale(int moneyDigits)
     {
         if (moneyDigits is < 0 or > 18)
@@ -42,33 +40,33 @@ public sealed partial class LiveTradingService
         return scale;
     }
 
-    /// <summary>A symbol with no ticker names no history (piece .27).</summary>
+    /// <summary>A symbol with no ticker names no history.</summary>
     private static bool IsBlank(Symbol? symbol) => symbol is null || string.IsNullOrWhiteSpace(symbol.Ticker);
 
     /// <summary>
     /// History that comes from the broker itself (no history provider of its own, or the broker's)
-    /// must match the execution venue and account (piece .27).
+    /// must match the execution venue and account.
     /// </summary>
     private static bool RequiresMatchingDataVenue(LiveSessionStartRequest request)
         => string.IsNullOrWhiteSpace(request.HistoricalDataProviderId)
             || string.Equals(request.HistoricalDataProviderId.Trim(), request.BrokerId?.Trim(), StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>Two venues serve the same data when they are one provider in one environment (piece .27).</summary>
+    /// <summary>Two venues serve the same data when they are one provider in one environment.</summary>
     private static bool AreVenuesCompatible(LiveVenueConnectionOptions execution, LiveVenueConnectionOptions marketData)
         => string.Equals(execution.ProviderId, marketData.ProviderId, StringComparison.OrdinalIgnoreCase)
             && execution.IsDemo == marketData.IsDemo;
 
-    /// <summary>A setting of the request's parameters as trimmed text; null when unset (piece .27).</summary>
+    /// <summary>A setting of the request's parameters as trimmed text; null when unset.</summary>
     private static string? ResolveRequestSetting(LiveSessionStartRequest request, string name)
         => request.Parameters is { } parameters && parameters.TryGetValue(name, out var value)
             ? NormalizeText(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture))
             : null;
 
-    /// <summary>The market folder of a venue's local bar files: the account's folder; null without one (piece .27).</summary>
+    /// <summary>The market folder of a venue's local bar files: the account's folder; null without one.</summary>
     private static string? BuildScopeKey(LiveVenueConnectionOptions options)
         => options.AccountId > 0 ? CTraderVenueSupport.ResolveHistoricalMarketFolder(options.AccountId) : null;
 
-    /// <summary>The name of a broker symbol of the session: its own symbol's, else the names the broker reported (piece .36).</summary>
+    /// <summary>The name of a broker symbol of the session: its own symbol's, else the names the broker reported.</summary>
     private static string? ResolveSymbolForHotPath(LiveSessionEntry live, long symbolId)
     {
         if (symbolId == live.BrokerSymbolId)
@@ -80,7 +78,7 @@ public sealed partial class LiveTradingService
                 : null;
     }
 
-    /// <summary>Forgets the protection the session kept for a closed position (piece .36).</summary>
+    /// <summary>Forgets the protection the session kept for a closed position.</summary>
     private static void ClearProtectionState(LiveSessionEntry live, long positionId)
     {
         live.PendingProtectionUpdates.TryRemove(positionId, out _);
@@ -94,14 +92,14 @@ public sealed partial class LiveTradingService
         live.ProtectionFailureLoggedAtByPositionId.TryRemove(positionId, out _);
     }
 
-    /// <summary>Stops tracking a closed position's order and broker entry (piece .36).</summary>
+    /// <summary>Stops tracking a closed position's order and broker entry.</summary>
     private static void ReleasePositionTracking(LiveSessionEntry live, long positionId)
     {
         live.TrackedOrders.TryRemove(positionId, out _);
         live.BrokerPositions.TryRemove(positionId, out _);
     }
 
-    /// <summary>Ends a session's wait once the session is stopping or cancelled (piece .SessionWaits).</summary>
+    /// <summary>Ends a session's wait once the session is stopping or cancelled.</summary>
     private static void aa(LiveSessionEntry session)
     {
         if (session.IsStopping)
@@ -109,7 +107,7 @@ public sealed partial class LiveTradingService
         session.Cts.Token.ThrowIfCancellationRequested();
     }
 
-    /// <summary>Waits the delay, ended early by the session's stop or the caller (piece .SessionWaits).</summary>
+    /// <summary>Waits the delay, ended early by the session's stop or the caller.</summary>
     private static async Task A(LiveSessionEntry session, TimeSpan delay, CancellationToken cancellationToken)
     {
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(session.Cts.Token, cancellationToken);

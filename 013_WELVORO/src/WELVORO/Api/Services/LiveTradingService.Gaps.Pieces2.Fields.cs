@@ -10,9 +10,8 @@ using WELVORO.InteractiveBrokers;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The helpers of pieces .55 to .70 that read the fields of piece .2 (the catalogs, the broker
-/// action map, the logger factory, the socket handler, the proximity window), written from those
-/// pieces' uses.
+/// The helpers that read the service's fields (the catalogs, the broker action map, the logger
+/// factory, the socket handler, the proximity window).
 /// </summary>
 public sealed partial class LiveTradingService
 {

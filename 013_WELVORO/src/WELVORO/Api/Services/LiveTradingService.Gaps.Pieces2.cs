@@ -7,10 +7,6 @@ using WELVORO.Core.Models;
 
 namespace WELVORO.Api.Services;
 
-/// <summary>
-/// The types and helpers that only the pieces .52 to .99 read and that no file of the first
-/// commit declares, written from those pieces' uses.
-/// </summary>
 public sealed partial class LiveTradingService
 {
     /// <summary>The ids a manual order action names: a local id, a broker id, or one that may be either.</summary>

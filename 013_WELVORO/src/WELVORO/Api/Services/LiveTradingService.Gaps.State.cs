@@ -14,15 +14,14 @@ namespace WELVORO.Api.Services;
 
 public sealed partial class LiveTradingService
 {
-    // Types of the service's fields and of the pieces' signatures that no file declares, written
-    // from their uses in pieces .2 to .50 and .82; those that no piece reads into stay empty.
+    // Types of the service's fields and signatures; those that nothing reads into stay empty.
 
-    /// <summary>A book of live orders, positions or trades keyed by their broker id (piece .82).</summary>
+    /// <summary>A book of live orders, positions or trades keyed by their broker id.</summary>
     internal sealed class PositionDictionary<T> : ConcurrentDictionary<long, T>
     {
     }
 
-    // Types that pieces of both halves read, moved here from pieces .80, .84 and .86.
+    // Bar request keys, gap fetches and pending broker closes.
     private readonly record struct BarRequestKey(
         ILiveBrokerClient Broker,
         long FromTime,
@@ -89,7 +88,7 @@ public sealed partial class LiveTradingService
         public int Version { get; set; }
         public DateTime LastUpdated { get; set; }
     }
-    // Helpers that pieces of both halves call, moved here from pieces .58 and .77.
+    // A session's account key and its hash.
     private (string Key, bool IsLive, string BrokerId, string AccountId, long NumericAccountId, string AccountCode)? BuildAccountKey(LiveSessionEntry session)
     {
         // Any failure except OutOfMemoryException is logged and yields no key.
@@ -161,7 +160,7 @@ public sealed partial class LiveTradingService
         return Convert.ToHexString(SHA256.HashData(ms.ToArray()))[..32].ToLowerInvariant();
     }
 
-    /// <summary>A history fetch that fills a live session's gap, shared by its waiters (piece .28).</summary>
+    /// <summary>A history fetch that fills a live session's gap, shared by its waiters.</summary>
     private sealed class SpotFetchEntry(DateTime startUtc, Lazy<Task<GapFill>> fetch)
     {
         public DateTime CreatedUtc { get; } = DateTime.UtcNow;
@@ -172,29 +171,29 @@ public sealed partial class LiveTradingService
     /// <summary>What a gap fetch brought: the bars and the end of the span they cover.</summary>
     private sealed record GapFill(IReadOnlyList<WELVORO.Core.Models.Bar> Bars, DateTime GapEndUtc);
 
-    /// <summary>The audit record of a balance or swap execution (piece .25).</summary>
+    /// <summary>The audit record of a balance or swap execution.</summary>
     private sealed record PositionClosureRecord(string Key, string Kind, string PayloadHash, DateTime OccurredAtUtc);
 
-    /// <summary>The venues of a stored connection: broker, data and history (piece .6).</summary>
+    /// <summary>The venues of a stored connection: broker, data and history.</summary>
     private sealed record ProfileSettings(
         LiveVenueConnectionOptions BrokerVenueOptions,
         LiveVenueConnectionOptions DataFeedVenueOptions,
         LiveVenueConnectionOptions HistoricalDataVenueOptions);
 
-    /// <summary>The delayed history window of a session's venue (piece .31).</summary>
+    /// <summary>The delayed history window of a session's venue.</summary>
     private sealed record HistoryWindow(
         LiveVenueConnectionOptions VenueOptions,
         DateTime RequestStartUtc,
         DateTime WindowStartUtc,
         DateTime WindowEndUtc);
 
-    /// <summary>A market closure between two observed opens (piece .26).</summary>
+    /// <summary>A market closure between two observed opens.</summary>
     private sealed record SessionWindow2(DateTime PreviousUtc, DateTime NextUtc, bool BothEndsObserved);
 
-    /// <summary>The fills a reconciliation started from, by deal id (piece .39).</summary>
+    /// <summary>The fills a reconciliation started from, by deal id.</summary>
     private sealed record ReconciliationSnapshot(IReadOnlyDictionary<long, string> BaselineFillFingerprints);
 
-    /// <summary>The session's positions and orders at the broker, reconciled (pieces .15 and .94).</summary>
+    /// <summary>The session's positions and orders at the broker, reconciled.</summary>
     private sealed record AccountPositionSnapshot(
         decimal PendingVolume,
         int PendingOrderCount,
@@ -207,7 +206,7 @@ public sealed partial class LiveTradingService
         public decimal AccountSignedContracts => SignedContracts;
     }
 
-    /// <summary>The stop and target an entry carries, in the contract's prices (piece .16).</summary>
+    /// <summary>The stop and target an entry carries, in the contract's prices.</summary>
     private sealed class EntryProtectionResult
     {
         public LiveBrokerPriceContract? Contract { get; init; }
@@ -215,10 +214,10 @@ public sealed partial class LiveTradingService
         public decimal? TakeProfit { get; set; }
     }
 
-    /// <summary>The session's chart and its settings (pieces .27 and .49).</summary>
+    /// <summary>The session's chart and its settings.</summary>
     internal sealed record ChartContext(PriceChartSettings ChartSettings);
 
-    /// <summary>What happened to an execution that came while the session was starting (piece .43).</summary>
+    /// <summary>What happened to an execution that came while the session was starting.</summary>
     private enum StartupExecutionBufferResult
     {
         NotBuffering,
@@ -226,34 +225,34 @@ public sealed partial class LiveTradingService
         Overflow,
     }
 
-    /// <summary>A client's session in the entry's broker registry (piece .82); no piece reads into it.</summary>
+    /// <summary>A client's session in the entry's broker registry; nothing reads into it.</summary>
     private sealed class ClientSession
     {
     }
 
-    /// <summary>A broker account's session in the entry (piece .82); no piece reads into it.</summary>
+    /// <summary>A broker account's session in the entry; nothing reads into it.</summary>
     private sealed class BrokerSession
     {
     }
 
-    /// <summary>An order waiting for its target (piece .82); no piece reads into it.</summary>
+    /// <summary>An order waiting for its target; nothing reads into it.</summary>
     private sealed class PendingOrder
     {
     }
 
-    /// <summary>A protection update the broker refused (piece .82); only its key is read.</summary>
+    /// <summary>A protection update the broker refused; only its key is read.</summary>
     private sealed class ProtectionUpdateFailure
     {
     }
 
-    /// <summary>An account entry waiting for its fill (piece .82); no piece reads into it.</summary>
+    /// <summary>An account entry waiting for its fill; nothing reads into it.</summary>
     private sealed class PendingAccountEntry
     {
     }
 
     /// <summary>
-    /// A market-data stream that a session holds open for a symbol on a connection (piece .19's
-    /// Sessions); touching it keeps it alive for another lease.
+    /// A market-data stream that a session holds open for a symbol on a connection (Sessions);
+    /// touching it keeps it alive for another lease.
     /// </summary>
     private sealed class ConnectionSession(string connectionKey, long symbolId, TimeSpan lease)
     {
@@ -265,13 +264,13 @@ public sealed partial class LiveTradingService
         public void Touch() => ExpiresAtUtc = DateTime.UtcNow + lease;
     }
 
-    /// <summary>Cached bars per request (piece .19's trendbar and bar caches); no piece reads into it.</summary>
+    /// <summary>Cached bars per request (trendbar and bar caches); nothing reads into it.</summary>
     private sealed class BarCache<T>
     {
     }
 
     /// <summary>
-    /// The buffer and signal of piece .83's execution waiter: its lock, the events not yet taken
+    /// The buffer and signal of the execution waiter: its lock, the events not yet taken
     /// and the signal a waiter awaits. Disposing drops the buffer and wakes the waiters.
     /// </summary>
     private sealed partial class EventWaiter
@@ -290,7 +289,7 @@ public sealed partial class LiveTradingService
         }
     }
 
-    /// <summary>Whether this build carries the maintainers' venues (piece .19's availableInBuild).</summary>
+    /// <summary>Whether this build carries the maintainers' venues (availableInBuild).</summary>
     private static class MaintainerVenues
     {
         public const bool AvailableInThisBuild = false;

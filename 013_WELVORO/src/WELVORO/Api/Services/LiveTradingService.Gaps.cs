@@ -18,8 +18,7 @@ namespace WELVORO.Api.Services;
 public sealed partial class LiveTradingService
 {
     /// <summary>
-    /// The session state that the other pieces read and write under these names; the pieces .81
-    /// and .82 hold the rest of the entry.
+    /// The session state under the names the service reads and writes it by.
     /// </summary>
     private sealed partial class LiveSessionEntry
     {
@@ -344,7 +343,7 @@ public sealed partial class LiveTradingService
 
     private sealed class FlattenTargetGroup(string sessionId, string? symbol, bool canFlatten, bool isRemote)
     {
-        /// <summary>A group that piece .60 fills by owner, with no session of its own yet.</summary>
+        /// <summary>A group that the fleet fills by owner, with no session of its own yet.</summary>
         public FlattenTargetGroup() : this(string.Empty, null, true, false)
         {
         }
@@ -574,17 +573,17 @@ public sealed partial class LiveTradingService
         return false;
     }
 
-    /// <summary>How a session's orders are carried out (piece .81's CurrentMode); no built piece names a value.</summary>
+    /// <summary>How a session's orders are carried out (CurrentMode); no value is named.</summary>
     private enum ExecutionMode
     {
     }
 
-    /// <summary>The last broker observation a session caches (piece .81); no built piece reads into it.</summary>
+    /// <summary>The last broker observation a session caches; nothing reads into it.</summary>
     private sealed class ObservationCache
     {
     }
 
-    /// <summary>The venue state kept per connection options (pieces .15 to .19); no built piece reads into it.</summary>
+    /// <summary>The venue state kept per connection options; nothing reads into it.</summary>
     private sealed class MarketContext
     {
     }
@@ -592,7 +591,7 @@ public sealed partial class LiveTradingService
     /// <summary>One spot on a session owner's graph spot channel: the feed session it came from and the spot.</summary>
     private sealed record ControlItem(LiveSessionEntry Feed, ProtoOASpotEvent Spot);
 
-    /// <summary>A pending order that a position lookup resolves (piece .46); no built piece reads into it.</summary>
+    /// <summary>A pending order that a position lookup resolves; nothing reads into it.</summary>
     private sealed class PendingOrderEntry
     {
         /// <summary>The broker position the order opened or works on; null until the broker names it.</summary>
@@ -602,19 +601,19 @@ public sealed partial class LiveTradingService
         public TaskCompletionSource<ProtoOAExecutionEvent> Completion { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
     }
 
-    /// <summary>A position as it stood when snapshotted (piece .90); no built piece reads into it.</summary>
+    /// <summary>A position as it stood when snapshotted; nothing reads into it.</summary>
     private sealed class PositionSnapshot
     {
     }
 
-    /// <summary>The protective orders placed for a position (piece .82); no built piece reads into it.</summary>
+    /// <summary>The protective orders placed for a position; nothing reads into it.</summary>
     private sealed class ProtectionOrderRecord
     {
     }
 
     /// <summary>
-    /// Runs a session's manual commands one at a time, in the order they were queued (pieces .28,
-    /// .89, .91): each command's completion or failure callback runs before the next starts, and a
+    /// Runs a session's manual commands one at a time, in the order they were queued: each
+    /// command's completion or failure callback runs before the next starts, and a
     /// command whose token is cancelled before its turn is skipped.
     /// </summary>
     private sealed class ManualCommandQueue
@@ -656,7 +655,7 @@ public sealed partial class LiveTradingService
     }
 
     /// <summary>
-    /// The first start check (piece .51): a session names its strategy (Algorithm) unless its
+    /// The first start check: a session names its strategy (Algorithm) unless its
     /// kind says what it runs.
     /// </summary>
     private static void ValidateRequestedSessionShape(LiveSessionStartRequest request)

@@ -1,6 +1,6 @@
 namespace WELVORO.Api.Services;
 
-/// <summary>What the host's factory (Program.23's CreateLiveTradingService) hands the live service.</summary>
+/// <summary>What the host's factory (CreateLiveTradingService) hands the live service.</summary>
 public sealed partial class LiveTradingService
 {
     /// <summary>The broker account catalog that lists the cTrader accounts.</summary>

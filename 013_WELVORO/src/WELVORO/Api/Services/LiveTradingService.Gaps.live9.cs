@@ -7,8 +7,8 @@ namespace WELVORO.Api.Services;
 /// <summary>
 /// The calls that the session display and fixed-margin handlers (WELVORO/Api/Program.cs), the
 /// portfolio start (Program.Portfolio.cs) and the market-depth route (LiveMarketDepthEndpoints)
-/// make and that no built piece holds. A session's bars, orders and trades belong to the run core,
-/// which no built piece holds (LiveTradingService.Entry.cs), so a known session answers with its
+/// make. A session's bars, orders and trades belong to the run core, which is not in this build,
+/// so a known session answers with its
 /// status and empty lists.
 /// </summary>
 public sealed partial class LiveTradingService

@@ -13,8 +13,7 @@ namespace WELVORO.Api.Services;
 
 public sealed partial class LiveTradingService
 {
-    // The members that piece .19's field initializers and constructor call and that no piece
-    // holds, written from those calls.
+    // The members that the service's field initializers and constructor call.
 
     /// <summary>Whether the API runs in a hosted container, as the .NET container images report.</summary>
     private static bool DetectHostedBuild()
@@ -69,8 +68,6 @@ public sealed partial class LiveTradingService
     /// <summary>Account figures of market-data-only providers are never built: they hold no account.</summary>
     private static bool IsAccountFiguresProviderExcluded(string? providerId) => IsMarketDataOnlyProvider(providerId);
 
-    // The members that piece .20 calls and that no piece holds, written from those calls.
-
     /// <summary>
     /// A session's feed health: failed once its market data faulted or it failed, stale while its
     /// live input is stale, else healthy.
@@ -109,8 +106,7 @@ public sealed partial class LiveTradingService
     private static PositionAccountingMode GetAccountingMode(LiveSessionEntry session)
         => session.Engine!.Orders.GetAccountingMode(GetEngineSymbol(session));
 
-    // The members that pieces .AccountFigures and .3 call and that no piece holds, written from
-    // those calls.
+    // Account keys, valuation currencies, execution accounts and the session's venues.
 
     /// <summary>An account's figures key: the identity of its broker connection (its venue options' cache key).</summary>
     private static string BuildCloseAttemptKey(LiveVenueConnectionOptions options) => BuildCacheKey(options);
@@ -167,11 +163,11 @@ public sealed partial class LiveTradingService
 
     private sealed partial class LiveSessionEntry
     {
-        /// <summary>The engine's execution accounts when last read (piece .3).</summary>
+        /// <summary>The engine's execution accounts when last read.</summary>
         public IReadOnlyList<WELVORO.Engine.Execution.OrderManager.ExecutionAccountSnapshot>? LastAccountSnapshots { get; set; }
     }
 
-    /// <summary>One session's execution accounts: its engine's snapshots turned into account rows (piece .3).</summary>
+    /// <summary>One session's execution accounts: its engine's snapshots turned into account rows.</summary>
     private sealed class ExecutionAccountContext
     {
         public LiveSessionEntry Session = null!;
@@ -207,7 +203,7 @@ public sealed partial class LiveTradingService
         }
     }
 
-    /// <summary>The session and the protection levels piece .79's LoadProtectiveOrders fills in.</summary>
+    /// <summary>The session and the protection levels LoadProtectiveOrders fills in.</summary>
     private struct EngineContext
     {
         public LiveSessionEntry Session;
@@ -215,7 +211,7 @@ public sealed partial class LiveTradingService
         public decimal? TakeProfit;
     }
 
-    // What piece .79 sets and reads that no piece declares.
+    // The engine lock's wait, the extended-hours quiet window and the bars built from trade prints.
     private static readonly TimeSpan EngineLockMaxWait;
     private static readonly TimeSpan ExtendedQuietWindow;
 
@@ -239,20 +235,19 @@ public sealed partial class LiveTradingService
 
     private static long PrintVolume(TradePrint print) => (long)decimal.Truncate(print.QuantitySize);
 
-    // What piece .49 calls that no piece holds, written from its calls and comments: its
-    // compiler closures and cached lambdas, and the short-named helpers.
+    // The session display's compiler closures and cached lambdas, and the short-named helpers.
 
-    /// <summary>The session runs a local engine (piece .49 adds the paused-state buttons only then).</summary>
+    /// <summary>The session runs a local engine (the paused-state buttons are added only then).</summary>
     private static bool Bl(LiveSessionEntry session)
         => !session.IsRemote && session.Status == LiveSessionStatus.Running && session.Engine is not null;
 
     /// <summary>The session holds positions, so the actions on them are offered.</summary>
     private static bool r(LiveSessionEntry session) => !session.uin.IsEmpty;
 
-    /// <summary>The session-UI button: no file names one, so none is offered.</summary>
+    /// <summary>The session-UI button: none is offered.</summary>
     private static LiveSessionActionButtonDto? k(LiveSessionEntry session) => null;
 
-    /// <summary>The data-series download button: no file names one, so none is offered.</summary>
+    /// <summary>The data-series download button: none is offered.</summary>
     private static LiveSessionActionButtonDto? M(LiveSessionEntry session) => null;
 
     /// <summary>The session's projected (broker-backed) positions stand for its positions.</summary>
@@ -405,7 +400,7 @@ public sealed partial class LiveTradingService
     }
 }
 
-/// <summary>The projected position map of a live session (LiveTradingService piece .49).</summary>
+/// <summary>The projected position map of a live session.</summary>
 internal static class LivePositionMapExtensions
 {
     /// <summary>Empties the map.</summary>

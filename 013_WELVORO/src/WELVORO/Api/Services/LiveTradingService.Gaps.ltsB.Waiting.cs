@@ -7,13 +7,13 @@ using WELVORO.Core.Models;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The members that pieces .24, .26, .30 and .31 call and that no file declares, and that read what those
-/// pieces or pieces of other areas still outside the build declare; this file joins the build
-/// with them (its left-out reason says what they wait on).
+/// The screener's spot fan-out, closed-trade restore and order-id resolution, a session's warm-up
+/// history and delayed-data window, the feed's recovery, and a session's cached position ids and
+/// history coverage.
 /// </summary>
 public sealed partial class LiveTradingService
 {
-    // Piece .24: the screener's spot fan-out, closed-trade restore and order-id resolution.
+    // The screener's spot fan-out, closed-trade restore and order-id resolution.
 
     /// <summary>The spot handler that a broker connection's screener fan-out forwards to, with the connection's key.</summary>
     private sealed class SpotSubscription
@@ -80,7 +80,7 @@ public sealed partial class LiveTradingService
     private static bool IsTradeDataForSession(LiveSessionEntry session, ProtoOATradeData? tradeData)
         => tradeData is not null && tradeData.SymbolId == session.BrokerSymbolId;
 
-    // Piece .31: the history a session's warm-up needs, and its delayed-data window.
+    // The history a session's warm-up needs, and its delayed-data window.
 
     /// <summary>The first and last stored bars of the session's history symbol and resolution at its historical venue.</summary>
     private (DateTime?, DateTime?) GetExistingHistoryRange(LiveSessionEntry session)
@@ -167,7 +167,7 @@ public sealed partial class LiveTradingService
             => ObservedAtUtc - previousUtc >= Interval ? ObservedAtUtc : previousUtc;
     }
 
-    // Piece .26's members that read piece .47 (ProcessMinuteBar).
+    // The feed's recovery, which hands minute bars to ProcessMinuteBar.
 
     /// <summary>
     /// Restarts the feed's recovery: it waits for the feed's restart signal, then drains the spot
@@ -232,8 +232,8 @@ public sealed partial class LiveTradingService
         ProcessMinuteBar(session, bar, true);
     }
 
-    // Piece .30: a session's cached position ids and its history coverage, under the names it
-    // calls them by (it reads piece .2's ScheduleStore and .31's coverage bounds).
+    // A session's cached position ids and its history coverage, which read ScheduleStore and the
+    // warm-up's coverage bounds.
 
     /// <summary>The key of the session's position cache for the symbol.</summary>
     private static string e(LiveSessionEntry session, Symbol symbol) => symbol.ToString();

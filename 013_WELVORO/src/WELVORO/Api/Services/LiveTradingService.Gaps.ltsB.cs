@@ -9,16 +9,16 @@ using Messages = Localization.Messages;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// Members that pieces .13, .14, .26, .29 and .32 call and that no file declares, written from
-/// their callers.
+/// History coverage of the local minute files, spot quotes and order routes, fill-latency windows,
+/// broker execution events, and authoritative deals and market-data faults.
 /// </summary>
 public sealed partial class LiveTradingService
 {
-    // Piece .32: history coverage of the local minute files.
+    // History coverage of the local minute files.
 
     /// <summary>
     /// True when the minute file of the first data folder that holds one has no gap between the
-    /// two dates that the gap classifier (piece .32) leaves unexplained.
+    /// two dates that the gap classifier leaves unexplained.
     /// </summary>
     private bool HasContinuousCoverage(string symbol, string provider, DateTime dataStart, DateTime dataEnd)
         => !ScanForTimestampGaps(symbol, provider, dataStart, dataEnd, TimeSpan.FromMinutes(1));
@@ -62,7 +62,7 @@ public sealed partial class LiveTradingService
         return false;
     }
 
-    // Piece .13: spot quotes, currency conversion and order routes.
+    // Spot quotes, currency conversion and order routes.
 
     /// <summary>
     /// The currency that an amount of the symbol is quoted in: the letters four to six of a
@@ -172,7 +172,7 @@ public sealed partial class LiveTradingService
         return matches.Count == 1 ? BuildOrderRoute(matches[0]) : null;
     }
 
-    // Piece .29: fill-latency windows and the lots a session may still allocate.
+    // Fill-latency windows and the lots a session may still allocate.
 
     private sealed partial class LiveSessionEntry
     {
@@ -267,7 +267,7 @@ public sealed partial class LiveTradingService
         return null;
     }
 
-    // Piece .14: broker execution events queued for the shared connection states.
+    // Broker execution events queued for the shared connection states.
 
     private int executionDrainScheduled;
 
@@ -435,7 +435,7 @@ public sealed partial class LiveTradingService
                 .ToList();
     }
 
-    // Piece .26: authoritative deals, market-data faults and their recovery, and chart bars.
+    // Authoritative deals, market-data faults and their recovery, and chart bars.
 
     /// <summary>A market-data fault raised where the feed's recovery cannot go on.</summary>
     private sealed class MarketDataFaultException(LiveBrokerMarketDataFault fault, bool recoverable) : Exception(fault.Description)

@@ -4,9 +4,8 @@ using WELVORO.Core.Models;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The members that ltsC's pieces call and that no file declares, which themselves call a
-/// member of piece .50 (TryConvertSpotPrices, TryReadBidAsk), not yet built; this file joins
-/// together with that piece.
+/// The members that convert spot prices and read bid and ask (TryConvertSpotPrices,
+/// TryReadBidAsk).
 /// </summary>
 public sealed partial class LiveTradingService
 {

@@ -3,9 +3,7 @@ using WELVORO.Core.LiveBroker;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The members that piece .42 calls and that no file declares, which themselves call members of
-/// pieces .42 (UpdateSpotTimestamp) and .50 (TryConvertSpotPrices); this file joins together
-/// with .42.
+/// The spot routing members that call UpdateSpotTimestamp and TryConvertSpotPrices.
 /// </summary>
 public sealed partial class LiveTradingService
 {

@@ -10,13 +10,12 @@ using WELVORO.Data.Loading;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The members that pieces .35, .42, .46, .47, .50 and .52 call and that no file declares,
-/// written from those calls; those that call a member of these pieces stand in
-/// LiveTradingService.Gaps.ltsC.Waiting.cs.
+/// Quotes, data loaders, broker sync status and reconcile, the spot fan-out and the ledger, order
+/// errors and pending orders, and spot and minute-bar routing.
 /// </summary>
 public sealed partial class LiveTradingService
 {
-    // ---- quotes (piece .50) ----
+    // ---- quotes ----
 
     /// <summary>A buy is priced at the ask, a sell at the bid; any other side at the mid.</summary>
     private static decimal SelectSidePrice(string side, decimal bid, decimal ask)
@@ -63,7 +62,7 @@ public sealed partial class LiveTradingService
         await client.SubscribeSpotsAsync(new[] { session.BrokerSymbolId }, true, cancellationToken).ConfigureAwait(false);
     }
 
-    // ---- data loaders (piece .52) ----
+    // ---- data loaders ----
 
     /// <summary>The adjustment modes of the Alpaca stock history that the loader choice reads.</summary>
     private static class HistoricalAdjustmentModes
@@ -104,7 +103,7 @@ public sealed partial class LiveTradingService
         return CryptoDataPaths.GetBinanceProvider(profile == "paper" ? "testnet" : "global");
     }
 
-    // ---- broker sync status and reconcile (piece .35) ----
+    // ---- broker sync status and reconcile ----
 
     /// <summary>Sets the session's broker error; null clears it.</summary>
     private static void SetBrokerError(LiveSessionEntry session, string? error) => session.LastBrokerError = error;
@@ -244,7 +243,7 @@ public sealed partial class LiveTradingService
         });
     }
 
-    // ---- spot fan-out, position prices and the ledger (piece .47) ----
+    // ---- spot fan-out, position prices and the ledger ----
 
     private static bool IsSessionRunning(LiveSessionEntry session) => session.Status == LiveSessionStatus.Running;
 
@@ -334,7 +333,7 @@ public sealed partial class LiveTradingService
             welvoroOrderId, cTraderOrderId, cTraderPositionId, cTraderTradeId, brokerLabel, quantityLots, volumeUnits, entryPrice, exitPrice,
             stopLoss, targetPrice, pnlAmount, pnlCurrency, brokerError, metadataJson, eventId);
 
-    // ---- order errors, live input status and pending orders (piece .46) ----
+    // ---- order errors, live input status and pending orders ----
 
     /// <summary>The Interactive Brokers order error that names a TWS-rejected order mutation (InteractiveBrokersTwsClient's error 103).</summary>
     private static class IbBrokerClient
@@ -503,7 +502,7 @@ public sealed partial class LiveTradingService
     /// <summary>The venue of the session's positions: its broker's provider id.</summary>
     private static string? GetPositionVenue(LiveSessionEntry session) => session.BrokerVenueOptions?.ProviderId ?? session.ProviderId;
 
-    // ---- spot and minute-bar routing across a session's instruments (piece .42) ----
+    // ---- spot and minute-bar routing across a session's instruments ----
 
     /// <summary>The session and the execution views it owns, itself first.</summary>
     private IEnumerable<LiveSessionEntry> bO(LiveSessionEntry owner)

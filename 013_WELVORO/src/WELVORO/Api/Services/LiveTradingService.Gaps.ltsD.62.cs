@@ -10,9 +10,8 @@ using WELVORO.CTrader.Api;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The closures and members of piece .62 (strategy resolution, the spot feed of the currency
-/// graph, quote broadcasts, data-feed runs, history repair), written from its uses; this file
-/// joins together with .62.
+/// The closures and members of strategy resolution, the spot feed of the currency graph, quote
+/// broadcasts, data-feed runs and history repair.
 /// </summary>
 public sealed partial class LiveTradingService
 {

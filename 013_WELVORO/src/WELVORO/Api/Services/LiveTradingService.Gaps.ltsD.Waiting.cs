@@ -3,8 +3,7 @@ using WELVORO.Core.Models;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The helpers of pieces .65 and .67 that read the members of other pieces not yet built (.76's
-/// GetSignedPositionLots, .67's SelectRecoveredOrderIds); this file joins together with them.
+/// The helpers that read GetSignedPositionLots and SelectRecoveredOrderIds.
 /// </summary>
 public sealed partial class LiveTradingService
 {

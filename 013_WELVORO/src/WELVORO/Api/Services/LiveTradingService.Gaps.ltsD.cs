@@ -15,12 +15,12 @@ using WELVORO.InteractiveBrokers;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The members and nested types that pieces .55 to .70 read and that no file declares, written
-/// from those pieces' uses.
+/// Position lots and exits, history coverage and repair, trade prints and depth, live quotes and
+/// protection edits, recovered deals, the fleet's groups, execution owners and spot quotes.
 /// </summary>
 public sealed partial class LiveTradingService
 {
-    // Pieces .65 and .66: the lots a session holds and the exit it hands to the broker.
+    // The lots a session holds and the exit it hands to the broker.
 
     /// <summary>The session's quantity contract; a session without one cannot size broker volumes.</summary>
     private static LiveBrokerQuantityContract RequireQuantityContract(LiveSessionEntry session)
@@ -60,7 +60,7 @@ public sealed partial class LiveTradingService
         return send();
     }
 
-    /// <summary>The exit plan of piece .65's ReducePosition and the broker call that sends it.</summary>
+    /// <summary>The exit plan of ReducePosition and the broker call that sends it.</summary>
     private sealed class ReductionState
     {
         public CancellationToken CancellationToken;
@@ -70,7 +70,7 @@ public sealed partial class LiveTradingService
         public Task<ProtoOAExecutionEvent> ExecuteAsync() => Reducer!.ReduceOwnedPositionAsync(Plan!, CancellationToken);
     }
 
-    // Piece .63: history coverage and the repair session.
+    // History coverage and the repair session.
 
     /// <summary>A stable identity of a connection key, used for repair requests and stored account codes.</summary>
     private static string GetEndpointIdentity(string connectionKey)
@@ -145,7 +145,7 @@ public sealed partial class LiveTradingService
             ? order.Label
             : GetSessionLivePositions(session).FirstOrDefault(position => position.PositionId == id)?.Label;
 
-    /// <summary>Keeps the gaps in which the session calendar expects a bar (piece .63's GetUncoveredRanges).</summary>
+    /// <summary>Keeps the gaps in which the session calendar expects a bar (GetUncoveredRanges).</summary>
     private sealed class CoverageFilter
     {
         public WeeklyTradingScheduleChartSessionCalendar? Calendar;
@@ -176,7 +176,7 @@ public sealed partial class LiveTradingService
         public void Record(long id, string? label, string message, bool isFlagged) => Rows.Add((id, label, message, isFlagged));
     }
 
-    // Piece .69: trade prints, depth and the extended-hours window.
+    // Trade prints, depth and the extended-hours window.
 
     /// <summary>The clock the trading-hours checks read; the current UTC time.</summary>
     private readonly Func<DateTime> MarketHoursClock = () => DateTime.UtcNow;
@@ -250,7 +250,7 @@ public sealed partial class LiveTradingService
         Logger.LogError(failure, "Live session {SessionId} failed: {FailureCode}", session.Id, failureCode);
     }
 
-    /// <summary>The state of piece .69's IsQuiescent: the session and the symbol a matching item holds.</summary>
+    /// <summary>The state of IsQuiescent: the session and the symbol a matching item holds.</summary>
     private sealed class SessionContext
     {
         public LiveSessionEntry Session = null!;
@@ -286,7 +286,7 @@ public sealed partial class LiveTradingService
         public ConcurrentDictionary<(long SymbolId, long TimestampMs), byte> ProcessedMarketTrades { get; } = new();
     }
 
-    // Piece .70: live quotes, live bars and protection edits.
+    // Live quotes, live bars and protection edits.
 
     /// <summary>
     /// The time (Unix ms) through which the session's engine has executed, if it has a cursor yet.
@@ -381,7 +381,7 @@ public sealed partial class LiveTradingService
         _ => "none",
     };
 
-    /// <summary>The protection change piece .70 builds: the engine event, its leg mask and the mask's name.</summary>
+    /// <summary>A protection change: the engine event, its leg mask and the mask's name.</summary>
     private sealed record ProtectionResult(PositionProtectionChangedEvent Change, int Mask, string MaskName);
 
     /// <summary>
@@ -400,7 +400,7 @@ public sealed partial class LiveTradingService
     private static TimeSpan GetQuoteBroadcastInterval(int sessionCount)
         => TimeSpan.FromMilliseconds(Math.Clamp(100 * sessionCount, 100, 1000));
 
-    // Piece .67: the open entries' sides, recovered deals and entry protection.
+    // The open entries' sides, recovered deals and entry protection.
 
     /// <summary>An execution that arrives while the session recovers its broker state after a restart.</summary>
     private static bool IsRecoveringExecution(LiveSessionEntry session, ProtoOAExecutionEvent execution)
@@ -436,7 +436,7 @@ public sealed partial class LiveTradingService
         return true;
     }
 
-    // Piece .60: the fleet's status keys, account groups and flatten groups.
+    // The fleet's status keys, account groups and flatten groups.
 
     /// <summary>The key the session's broker status is cached under: its account key.</summary>
     private string? GetStatusLookupKey(LiveSessionEntry session) => GetAccountKey(session);
@@ -472,13 +472,13 @@ public sealed partial class LiveTradingService
         public const string syp = "shared";
     }
 
-    /// <summary>The owner kind of items a session owns: the kind piece .13's order routes give.</summary>
+    /// <summary>The owner kind of items a session owns: the kind the order routes give.</summary>
     private static class ReplayDisplayResetPolicy
     {
         public static string sgn => Localization.Messages.dLA();
     }
 
-    // Piece .64: execution owners and the protection a position's owner holds at the broker.
+    // Execution owners and the protection a position's owner holds at the broker.
 
     /// <summary>A session can have its broker protection resolved when it trades at a broker that reports protection orders.</summary>
     private static bool CanResolveProtection(LiveSessionEntry session)
@@ -514,7 +514,7 @@ public sealed partial class LiveTradingService
         public const string BrokerLotStepValidation = "broker-lot-step-validation";
     }
 
-    // Piece .58: spot quotes into the currency graph, and the display refresh of a connection.
+    // Spot quotes into the currency graph, and the display refresh of a connection.
 
     /// <summary>The broker time of a spot, or now when the spot carries none.</summary>
     private static DateTime GetSpotTimestamp(ProtoOASpotEvent spot)
@@ -543,7 +543,7 @@ public sealed partial class LiveTradingService
     /// <summary>
     /// Asks the broker for the account's positions and orders and keeps them as the connection's
     /// last reconcile, unless its authority changed meanwhile; a failure is kept on the run, so
-    /// retries wait (piece .58).
+    /// retries wait.
     /// </summary>
     private async Task RunDisplayRefreshAsync(PositionKey connection, RefreshRun run)
     {

@@ -5,9 +5,7 @@ using WELVORO.Engine;
 
 namespace WELVORO.Api.Services;
 
-// Members that only pieces .72-.99, .Broker, .BrokerReconciliation, .CurrencyConversion and
-// .PositionUnrealizedPnl (and the types moved out of .85 and .86) read and that no file declares,
-// written from those callers.
+// Spot times, derived quotes and currency sources, broker positions and protection prices.
 public sealed partial class LiveTradingService
 {
     /// <summary>A spot event's broker timestamp (Unix milliseconds) as a UTC time.</summary>
@@ -82,8 +80,6 @@ public sealed partial class LiveTradingService
         return (ledger, request.DataFeedVenueOptions ?? ledger);
     }
 
-    // Piece .Broker.
-
     /// <summary>
     /// Broker positions speak for the session only while it trades its own broker symbol through
     /// a broker client in this process (a remote session's positions belong to its worker).
@@ -127,8 +123,6 @@ public sealed partial class LiveTradingService
     /// <summary>Whether the broker still reports the position open (a positive volume).</summary>
     private static bool IsBrokerPositionOpen(LiveSessionEntry session, long positionId)
         => session.BrokerPositions.TryGetValue(positionId, out var position) && position.VolumeUnits > 0L;
-
-    // Piece .76.
 
     /// <summary>
     /// BuildProtection's working state: the position's side, whether the owner's state is used,

@@ -3,9 +3,6 @@ using WELVORO.Core.LiveBroker;
 
 namespace WELVORO.Api.Services;
 
-/// <summary>
-/// The members that pieces .9 and .62 call and that no piece holds, written from their calls.
-/// </summary>
 public sealed partial class LiveTradingService
 {
     /// <summary>The refusal of a legacy-approved start whose request differs from the approved one.</summary>

@@ -1,5 +1,3 @@
-// Moved from piece .86, whose InstrumentResolver part nothing constructs, and (EntryOrderRequest)
-// from piece .80, whose other members nothing calls.
 namespace WELVORO.Api.Services
 {
     public sealed partial class LiveTradingService

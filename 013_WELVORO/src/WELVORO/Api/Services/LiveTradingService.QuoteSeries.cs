@@ -6,7 +6,6 @@ using Messages = Localization.Messages;
 
 namespace WELVORO.Api.Services;
 
-// Moved from piece .85, whose InstrumentResolver part nothing constructs.
 public sealed partial class LiveTradingService
 {
     private sealed record MarketWindow(

@@ -7,7 +7,7 @@ public sealed partial class WebSocketHandler
     /// <summary>Whether any terminal is connected to receive live quotes.</summary>
     public bool HasClients => !_sockets.IsEmpty;
 
-    /// <summary>A live session's quote (LiveTradingService pieces .62 and .70).</summary>
+    /// <summary>A live session's quote.</summary>
     public Task BroadcastLiveQuoteAsync(
         string sessionId,
         string symbol,
