@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.Http;
 /// <summary>
 /// The bars handler's helpers (Program.cs): the page and its response, the range filter, the
 /// chart-settings match, the signal alignment, and the indicator series of a page, stored,
-/// resampled (Program.2's BuildChartIndicators) or computed from the run's own bars.
+/// resampled (BuildChartIndicators) or computed from the run's own bars.
 /// </summary>
 public partial class Program
 {
@@ -130,7 +130,7 @@ public partial class Program
     }
 
     /// <summary>
-    /// Each series' points (and extra values) moved onto the bars they fall in, by Program.27's
+    /// Each series' points (and extra values) moved onto the bars they fall in, by
     /// IndicatorPointAligner: per window (bar time, start, end) the last point inside it that is
     /// not after the cutoff.
     /// </summary>

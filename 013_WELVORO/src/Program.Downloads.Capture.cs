@@ -1,6 +1,6 @@
 /// <summary>
-/// The halves of the download host's helper classes (Program.28) that no file holds: the cTrader
-/// job's error lines and the Massive job's final capture (which Program.29 runs).
+/// The download host's helper classes: the cTrader job's error lines and the Massive job's final
+/// capture.
 /// </summary>
 public partial class Program
 {

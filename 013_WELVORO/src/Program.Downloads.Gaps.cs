@@ -7,7 +7,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 
 /// <summary>
-/// The halves of the download handlers' helper classes (Program.23 to .29) that no file holds:
+/// The download handlers' helper classes:
 /// the cTrader job's context and progress, the Massive job's final capture, the finished-job
 /// worker, and the live service's cached-balance lookup.
 /// </summary>

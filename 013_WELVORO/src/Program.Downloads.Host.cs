@@ -1,6 +1,5 @@
 /// <summary>
-/// The half of the download host that no file holds and that needs its own fields (Program.23):
-/// the worker that forgets finished cTrader download jobs.
+/// The download host's worker that forgets finished cTrader download jobs.
 /// </summary>
 public partial class Program
 {

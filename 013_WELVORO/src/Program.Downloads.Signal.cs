@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 
-/// <summary>The half of the download host's signal handler (Program.29) that no file holds.</summary>
+/// <summary>The download host's signal handler.</summary>
 public partial class Program
 {
     private sealed partial class SignalShutdownHandler

@@ -1,4 +1,4 @@
-/// <summary>The economic calendar handler's filter lists (Program.4's GetEconomicCalendar).</summary>
+/// <summary>The economic calendar handler's filter lists (GetEconomicCalendar).</summary>
 public partial class Program
 {
     /// <summary>A comma-separated list as a set, entries trimmed, blanks dropped, case ignored; none gives an empty set (no filter).</summary>

@@ -5,7 +5,7 @@ using WELVORO.Optimization.Portfolio;
 using PortfolioArtifactRecord = Wrappers.PortfolioArtifactRecord;
 using PortfolioOptimizationState = Wrappers.PortfolioOptimizationState;
 
-/// <summary>The portfolio handlers' records that no file declares (Program.3, .15, .16, .27, .28).</summary>
+/// <summary>The portfolio handlers' records.</summary>
 internal static partial class Wrappers
 {
     /// <summary>A candidate's instrument as the portfolio handlers read it.</summary>
@@ -32,9 +32,9 @@ internal static partial class Wrappers
 }
 
 /// <summary>
-/// The portfolio handlers' helpers that no file holds: the selectors and record builder of the
-/// candidate state (Program.3), the state loads the page handlers call (Program.15, .16), their
-/// page and summary contexts, and the candidate trade builder's half (Program.28).
+/// The portfolio handlers' helpers: the selectors and record builder of the candidate state, the
+/// state loads the page handlers call, their page and summary contexts, and the candidate trade
+/// builder's helpers.
 /// </summary>
 public partial class Program
 {

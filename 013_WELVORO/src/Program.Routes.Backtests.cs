@@ -1,6 +1,6 @@
 public partial class Program
 {
-    // The plug-in load and trade-marker routes Program.11 maps itself. The paths of the bars
+    // The plug-in load and trade-marker routes, which their handlers map. The paths of the bars
     // (Program.cs), broker-history and artifact handlers stand only in hidden tables (the REST catalogue's
     // Localization.Messages entries and the worker client's Resources.ProviderCatalog paths), so
     // those are not mapped.

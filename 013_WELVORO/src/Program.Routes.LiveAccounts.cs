@@ -3,8 +3,7 @@ using WELVORO.Api.Services;
 
 public partial class Program
 {
-    // The native execution boundary's status and start and the cTrader account catalog, as the
-    // other versions' starts map them.
+    // The native execution boundary's status and start and the cTrader account catalog.
     static partial void MapLiveAccountHandlers(WebApplication app)
     {
         app.MapGet("/api/native/execution-boundary/status", async (NativeExecutionBoundaryService boundaryService, CancellationToken cancellationToken) =>

@@ -1,7 +1,7 @@
 public partial class Program
 {
     // Scaffold, repair and hash at the paths the plug-in handlers forward to their worker, which
-    // runs this same API. The load route is mapped with Program.11's other route (see
+    // runs this same API. The load route is mapped with the trade-marker route (see
     // Program.Routes.Backtests.cs). The plug-in list's path is in a hidden table
     // (Localization.Messages.ElW), so ListPluginsAsync is not mapped.
     static partial void MapPluginHandlers(WebApplication app)

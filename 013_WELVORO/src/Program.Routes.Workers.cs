@@ -3,8 +3,8 @@ using WELVORO.Api.Services;
 
 public partial class Program
 {
-    // The worker routes as the other versions' starts name them, and the health answer the worker
-    // client pings on a worker (which runs this same API).
+    // The worker routes, and the health answer the worker client pings on a worker (which runs
+    // this same API).
     static partial void MapWorkerHandlers(WebApplication app)
     {
         app.MapGet("/health", () => Results.Ok());

@@ -5,14 +5,14 @@ using WELVORO.Core.Services;
 
 public partial class Program
 {
-    /// <summary>The backtest services: the algorithm factory over the plug-in loader's catalog, the run's data preparation, and BacktestService as Program.4's BuildBacktestService builds it.</summary>
+    /// <summary>The backtest services: the algorithm factory over the plug-in loader's catalog, the run's data preparation, and BacktestService as BuildBacktestService builds it.</summary>
     static partial void AddBacktestServices(IServiceCollection services)
     {
         services.AddSingleton<AlgorithmFactory>();
         services.AddSingleton<ResultSerializer>();
         services.AddSingleton<BacktestFillStyleSettingsStore>();
         services.AddSingleton<BatchBacktestResultSerializer>();
-        // The chart-indicator cache of the candidate charts (Program.4): 64 entries, 512 MB, a day at most.
+        // The chart-indicator cache of the candidate charts: 64 entries, 512 MB, a day at most.
         services.AddSingleton(sp => PersistedChartIndicatorCache.CreateUnder(
             Path.Combine(DataFolderOf(sp), "chart-indicator-cache"), 512L * 1024 * 1024, 64, TimeSpan.FromDays(1)));
         // The artifact access check the result handlers run first, over the remote job tracker.

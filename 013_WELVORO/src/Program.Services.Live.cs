@@ -52,8 +52,7 @@ public partial class Program
             sp.GetService<IUserTradingConfirmation>()));
         services.AddSingleton<IAccountFiguresTargetSource>(sp => sp.GetRequiredService<LiveTradingService>());
         services.AddSingleton<INotificationActionExecutor>(sp => sp.GetRequiredService<LiveTradingService>());
-        // The fleet's services, as LiveFleetEndpoints.AddUiV2BackendServices adds them (that file
-        // waits on services no file declares).
+        // The fleet's services, as LiveFleetEndpoints.AddUiV2BackendServices adds them.
         services.AddSingleton(_ => new TradingAccountSettingsStore());
         services.AddSingleton<UserTradingConfirmation>();
         services.AddSingleton<IUserTradingConfirmation>(sp => new UserTradingConfirmation());

@@ -6,12 +6,11 @@ using WELVORO.Data.Loading;
 using WELVORO.Massive;
 
 /// <summary>
-/// The fields of Program.27's chart page loaders and of its Massive start-up holder, which no file
-/// declares.
+/// The fields of the chart page loaders and of the Massive start-up holder.
 /// </summary>
 public partial class Program
 {
-    /// <summary>A page loader over an optimization candidate's stored backtest (Program.27's LoadArtifactAsync).</summary>
+    /// <summary>A page loader over an optimization candidate's stored backtest (LoadArtifactAsync).</summary>
     private sealed partial class ArtifactLoader
     {
         public CandidateBarArtifactReader mcz = null!;
@@ -25,7 +24,7 @@ public partial class Program
         public BacktestResultResponse mdb = null!;
     }
 
-    /// <summary>A page loader over a portfolio member's source backtest (Program.27's LoadManifestArtifactAsync).</summary>
+    /// <summary>A page loader over a portfolio member's source backtest (LoadManifestArtifactAsync).</summary>
     private sealed partial class ManifestArtifactLoader
     {
         public CandidateBarArtifactReader mdo = null!;
@@ -41,7 +40,7 @@ public partial class Program
         public Wrappers.PortfolioArtifactRecord mdm = null!;
     }
 
-    /// <summary>The logger and Massive service of the start-up tail marking (Program.27's InitializeMassiveAsync).</summary>
+    /// <summary>The logger and Massive service of the start-up tail marking (InitializeMassiveAsync).</summary>
     private sealed class MassiveServiceHolder
     {
         public ILogger A = null!;

@@ -1,8 +1,7 @@
 namespace Backtesting;
 
 /// <summary>
-/// ArchiveCache's other half, written from its callers (ArchiveCache.cs and LiveTradingService.19):
-/// the construction, the entries and their loads. At most maxEntries windows are held; a load
+/// ArchiveCache's construction, its entries and their loads. At most maxEntries windows are held; a load
 /// beyond maxConcurrentLoads running at once is not started and its caller gets no window.
 /// </summary>
 internal sealed partial class ArchiveCache

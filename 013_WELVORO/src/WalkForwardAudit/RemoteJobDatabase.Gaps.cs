@@ -23,9 +23,8 @@ internal sealed class JobRevisionConflictException(string localJobId, long expec
 }
 
 /// <summary>
-/// The store's other half, written from its callers: the constructor that opens (and on first
-/// use creates) remote-jobs.db under the results folder, the lock, and the checks and helpers
-/// the first half calls.
+/// The store's constructor that opens (and on first use creates) remote-jobs.db under the
+/// results folder, the lock, and its checks and helpers.
 /// </summary>
 internal sealed partial class RemoteJobDatabase
 {

@@ -6,8 +6,8 @@ using WELVORO.Core.Services;
 namespace Analytics.Series;
 
 /// <summary>
-/// The chart state's other half: its locks, the recent bars and projections the chart is drawn
-/// from, the live quote and pending bars, and the helpers that trim, merge and filter bars.
+/// The chart state's locks, the recent bars and projections the chart is drawn from, the live
+/// quote and pending bars, and the helpers that trim, merge and filter bars.
 /// </summary>
 internal sealed partial class ChartSessionState
 {

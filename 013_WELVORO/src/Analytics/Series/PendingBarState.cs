@@ -26,6 +26,6 @@ internal readonly partial record struct PendingBarState
 
 internal readonly partial record struct PendingBarState
 {
-    /// <summary>The bar's open time, as the live candle aggregation (LiveTradingService.79) names it.</summary>
+    /// <summary>The bar's open time, as the live candle aggregation names it.</summary>
     public DateTime Timestamp => OpenTime;
 }

@@ -6,7 +6,7 @@ using Localization;
 
 namespace App.Conversion;
 
-// The other half of BrokerHistoryBuilder, written from the first half's calls: the window, the
+// BrokerHistoryBuilder's window, the
 // order and deal entries of a backtest's orders and trades (each deal checked against the
 // instrument and execution account it maps to), and the check of a worker's history.
 internal static partial class BrokerHistoryBuilder

@@ -3,9 +3,9 @@ using WELVORO.Api.Services;
 namespace WELVORO.Api;
 
 /// <summary>
-/// What the worker-hosting handlers (Program.WorkerHosting.cs) read and no file declares: the live
-/// service they fall back to when no instance is handed in, and their reply texts, in the plain form
-/// this version's handlers (Program.cs) write them.
+/// What the worker-hosting handlers (Program.WorkerHosting.cs) read: the live service they fall
+/// back to when no instance is handed in, and their reply texts, in the plain form the handlers of
+/// Program.cs write them.
 /// </summary>
 public partial class Program
 {

@@ -15,7 +15,7 @@ public static class CrashReportingEndpoints
         string? Route,
         long? DurationMs);
 
-    /// <summary>Payloads PlatformContractJsonContext lists; no file of the first commit names their members.</summary>
+    /// <summary>Payloads PlatformContractJsonContext lists; they have no members.</summary>
     public sealed record CrashReportingChoice;
 
     public sealed record CrashReportAcceptedResponse;

@@ -1,7 +1,7 @@
 namespace WELVORO.Api.Endpoints;
 
 /// <summary>
-/// The release routes' mapping, under the fleet's /api/live prefix (no file names their paths), and
+/// The release routes' mapping, under the fleet's /api/live prefix, and
 /// the loopback check that keeps them to this machine.
 /// </summary>
 internal static partial class LiveReleaseEndpoints

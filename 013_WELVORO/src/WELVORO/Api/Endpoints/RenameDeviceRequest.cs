@@ -1,6 +1,6 @@
 namespace WELVORO.Api.Endpoints;
 
 /// <summary>
-/// A payload PlatformContractJsonContext lists; no file of the first commit names its members.
+/// A payload PlatformContractJsonContext lists; it has no members.
 /// </summary>
 public sealed record RenameDeviceRequest;

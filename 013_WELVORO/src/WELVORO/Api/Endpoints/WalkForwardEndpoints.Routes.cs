@@ -6,7 +6,7 @@ namespace WELVORO.Api.Endpoints;
 
 public static partial class WalkForwardEndpoints
 {
-    /// <summary>The walk-forward result route, at the path the other versions' starts give it.</summary>
+    /// <summary>The walk-forward result route.</summary>
     public static IEndpointRouteBuilder MapWalkForwardEndpoints(this IEndpointRouteBuilder app)
     {
         app.MapGet("/api/walk-forward/{jobId}/result", (string jobId, WalkForwardService service) => GetResultCoreAsync(jobId, service));

@@ -1,7 +1,7 @@
 namespace WELVORO.Api.Models;
 
-// The batch-optimization models, written from what BatchOptimizationService's pieces, its endpoints
-// and the REST catalogue read and write.
+// The batch-optimization models that BatchOptimizationService, its endpoints and the REST
+// catalogue read and write.
 
 /// <summary>A batch of optimizations and how it spreads them over worker slots.</summary>
 public sealed record BatchOptimizationRequest

@@ -1,7 +1,6 @@
 namespace WELVORO.Api.Models;
 
-// The historical-data-sync models, written from Program.Ammtradehistoricaldatasync.cs and
-// BatchOptimizationService, their only readers.
+// The historical-data-sync models, read by the sync handlers and BatchOptimizationService.
 
 /// <summary>The local bar data a run needs: its symbols over its dates.</summary>
 public sealed record HistoricalDataSyncRequest

@@ -1,7 +1,7 @@
 namespace WELVORO.Api.Models;
 
 /// <summary>
-/// Why a job failed, stored by name with its result. No file names a classification, so a
+/// Why a job failed, stored by name with its result. No classification is named, so a
 /// stored one is rejected as unknown.
 /// </summary>
 public enum JobFailureClassification

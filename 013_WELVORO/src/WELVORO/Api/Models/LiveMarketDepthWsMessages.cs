@@ -3,8 +3,7 @@ using WELVORO.Core.MarketData;
 
 namespace WELVORO.Api.Models;
 
-// The live depth service's broadcasts (LiveMarketDepthService), which no file of the first commit
-// declares, written from what the service fills in.
+// The live depth service's broadcasts (LiveMarketDepthService).
 
 /// <summary>A session's Level 2 book, its first levels a side.</summary>
 public sealed record LiveDepthWsMessage : WsMessage

@@ -1,7 +1,7 @@
 namespace WELVORO.Api.Models;
 
-// The research parity answers, written from what ResearchParityEndpoints hands back and
-// ResearchParityService builds.
+// The research parity answers that ResearchParityService builds and ResearchParityEndpoints
+// hands back.
 
 /// <summary>One side of a comparison: a stored backtest's figures, or buy-and-hold over its primary instrument's bars.</summary>
 public sealed record ResearchComparisonSide(

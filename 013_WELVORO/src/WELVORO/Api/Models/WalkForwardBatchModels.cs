@@ -1,7 +1,7 @@
 namespace WELVORO.Api.Models;
 
-// The walk-forward batch models, written from what WalkForwardBatchService, its endpoints and the
-// MCP facade read and write.
+// The walk-forward batch models that WalkForwardBatchService, its endpoints and the MCP facade
+// read and write.
 
 /// <summary>A batch of walk-forward runs and how many of them run at once.</summary>
 public sealed record WalkForwardBatchRequest

@@ -3,7 +3,7 @@ using WELVORO.Api.Models;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// One backtest of a batch, written from BatchBacktestService's reads and writes: its request, the
+/// One backtest of a batch, as BatchBacktestService reads and writes it: its request, the
 /// backtest it ran as and that backtest's state and figures once it has finished.
 /// </summary>
 public sealed class BacktestJobRecord

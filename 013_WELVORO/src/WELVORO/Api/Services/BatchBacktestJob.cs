@@ -3,7 +3,7 @@ using WELVORO.Api.Models;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// A running batch of backtests, written from BatchBacktestService's reads: its items (guarded by
+/// A running batch of backtests, as BatchBacktestService reads it: its items (guarded by
 /// SyncRoot), its state, its cancellation and the task that runs it.
 /// </summary>
 public sealed class BatchBacktestJob : IDisposable

@@ -5,8 +5,8 @@ using Microsoft.Extensions.Logging;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The start half of BatchBacktestService, written from its other half and its callers: the
-/// constructor, the batch list and status, and the run core. A batch runs each item as a backtest
+/// BatchBacktestService's start: the constructor, the batch list and status, and the run core. A
+/// batch runs each item as a backtest
 /// through BacktestService, at most MaxConcurrentBacktests at a time, copies the finished backtest
 /// into its record and saves the batch through BatchBacktestResultSerializer.
 /// </summary>

@@ -4,8 +4,8 @@ using WELVORO.Api.Models;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The other half of BatchOptimizationJob: its identity, plans, queues, slot maps, runtime
-/// settings, cancellation and progress, as BatchOptimizationService's pieces read them.
+/// BatchOptimizationJob's identity, plans, queues, slot maps, runtime settings, cancellation and
+/// progress, as BatchOptimizationService reads them.
 /// </summary>
 public sealed partial class BatchOptimizationJob
 {

@@ -11,7 +11,7 @@ using Microsoft.Extensions.Logging;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The other half of BatchOptimizationService, written from what its pieces call: the state
+/// BatchOptimizationService's state
 /// restore at start, the run core (plans taken by worker slots and run through
 /// OptimizationService), snapshots and history, runtime settings and slot answers.
 /// </summary>

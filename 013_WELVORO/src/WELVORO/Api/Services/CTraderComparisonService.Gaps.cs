@@ -10,10 +10,9 @@ using WELVORO.Engine.Portfolio;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The comparison service's other half, written from its callers: the job folder store (one
-/// folder a comparison under ctrader_comparison_cache, with request.json, summary.json and
-/// summary.md), the recovery queue, the cTrader report reader, and the checks and normalizers
-/// the pieces call.
+/// The comparison service's job folder store (one folder a comparison under
+/// ctrader_comparison_cache, with request.json, summary.json and summary.md), the recovery queue,
+/// the cTrader report reader, and its checks and normalizers.
 /// </summary>
 public sealed partial class CTraderComparisonService
 {

@@ -7,7 +7,7 @@ public sealed record CandidateBarBatch(int TotalCount, IReadOnlyList<BarDto> Bar
 
 /// <summary>
 /// Pages of a candidate backtest's stored bars at a chart timeframe, as the candidate chart loaders
-/// read them (Program.27's ArtifactLoader and ManifestArtifactLoader, the candidate chart's
+/// read them (ArtifactLoader and ManifestArtifactLoader, the candidate chart's
 /// indicator cache).
 /// </summary>
 public sealed class CandidateBarArtifactReader(OptimizationResultSerializer serializer)

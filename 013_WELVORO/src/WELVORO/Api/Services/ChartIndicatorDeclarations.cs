@@ -5,7 +5,7 @@ namespace WELVORO.Api.Services;
 
 /// <summary>
 /// The chart indicators an algorithm declares, with their API descriptions: what the chart
-/// handlers (Program.cs, Program.2.cs) and PersistedChartIndicatorCache resolve before they load or
+/// handlers and PersistedChartIndicatorCache resolve before they load or
 /// build a page of indicator series.
 /// </summary>
 public sealed record ChartIndicatorDeclarations(IReadOnlyList<ChartIndicatorDefinition> Indicators, IReadOnlyList<AlgorithmIndicatorInfo> Info)

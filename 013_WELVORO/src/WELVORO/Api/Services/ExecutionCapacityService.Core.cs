@@ -14,8 +14,8 @@ internal static class WorkloadKinds
 }
 
 /// <summary>
-/// The other half of ExecutionCapacityService, written from its caller (GET /api/v1/execution/capacity):
-/// the constructor and the capacity answer over this API (the listener) and its remote workers.
+/// ExecutionCapacityService's constructor and the capacity answer (GET /api/v1/execution/capacity)
+/// over this API (the listener) and its remote workers.
 /// </summary>
 public sealed partial class ExecutionCapacityService
 {

@@ -12,7 +12,7 @@ using Microsoft.Extensions.Logging;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The other half of the factor-risk data service: its constructor, the proxies' symbols and
+/// The factor-risk data service's constructor, the proxies' symbols and
 /// normalization, the catalog, and the daily return series each proxy's bars on disk give.
 /// </summary>
 public sealed partial class FactorRiskDataService

@@ -5,7 +5,7 @@ using WELVORO.Core.Risk;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The other half of the holdings service: its constructor, the account list the factor-risk
+/// The holdings service's constructor, the account list the factor-risk
 /// routes offer, and the currency-pair helpers its conversion code calls.
 /// </summary>
 public sealed partial class FactorRiskHoldingsDataService

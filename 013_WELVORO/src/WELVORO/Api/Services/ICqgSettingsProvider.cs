@@ -8,7 +8,7 @@ public interface ICqgSettingsProvider
     Task<CqgResolvedSettings> GetResolvedAsync(CancellationToken cancellationToken);
 }
 
-/// <summary>The gateway address and environment of the resolved CQG login; no file names a REST address.</summary>
+/// <summary>The gateway address and environment of the resolved CQG login; no REST address is named.</summary>
 public sealed record CqgResolvedSettings(string? RestBaseUrl, string GatewayWssUrl, string Environment);
 
 public sealed class CqgSettingsProvider(CqgCredentialStore store) : ICqgSettingsProvider

@@ -6,7 +6,7 @@ using WELVORO.Engine;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The other half of the index-universe store: reading and listing the installed snapshots
+/// The index-universe store's reading and listing of the installed snapshots
 /// (<c>&lt;indexId&gt;.&lt;version&gt;.index-universe.json</c>), their descriptors, and the pieces
 /// <see cref="Resolve"/> works with (the session calendar, the index members' template and checks).
 /// </summary>

@@ -5,7 +5,7 @@ using WELVORO.Core.Risk;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The other half of the liquidity analysis: its constructor and the two runs the risk-run
+/// The liquidity analysis's constructor and the two runs the risk-run
 /// executor calls. Each asset's daily bars over the lookback give its average daily volume,
 /// volatility and worst moves; the library's <see cref="LiquidityRiskEngine"/> models the exit.
 /// </summary>

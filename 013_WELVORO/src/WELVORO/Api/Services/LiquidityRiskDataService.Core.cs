@@ -9,7 +9,7 @@ using ProviderCatalog = WELVORO.Api.Services.Resources.ProviderCatalog;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The other half of the liquidity data service: its constructor, the proxy rules the holdings
+/// The liquidity data service's constructor, the proxy rules the holdings
 /// service calls, and the daily bars of a proxy over the sessions before an as-of date.
 /// </summary>
 public sealed partial class LiquidityRiskDataService

@@ -12,7 +12,7 @@ using Microsoft.Extensions.Options;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The account catalog's other half: construction and disposal, the cTrader configuration
+/// The account catalog's construction and disposal, the cTrader configuration
 /// checks, the account-list refresh and its cache, and the per-account detail load (trader and
 /// balance) behind the cached profiles.
 /// </summary>

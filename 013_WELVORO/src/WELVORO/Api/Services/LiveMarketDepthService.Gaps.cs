@@ -6,9 +6,8 @@ using WELVORO.Core.MarketData;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The other half of the live depth service that no file of the first commit holds: its
-/// constructor, the subscription's state and broker handlers, and the messages it broadcasts,
-/// written from the calls that LiveMarketDepthService.cs makes.
+/// The live depth service's constructor, the subscription's state and broker handlers, and the
+/// messages it broadcasts.
 /// </summary>
 public sealed partial class LiveMarketDepthService
 {
@@ -29,8 +28,8 @@ public sealed partial class LiveMarketDepthService
     }
 
     /// <summary>
-    /// The extra fields of a session's live quote (LiveTradingService piece .62 sends them with each
-    /// quote). This service keeps no quote fields of its own for a session, so there are none.
+    /// The extra fields of a session's live quote (the live service sends them with each quote).
+    /// This service keeps no quote fields of its own for a session, so there are none.
     /// </summary>
     public IReadOnlyDictionary<string, decimal?>? GetQuoteFields(string sessionId) => null;
 

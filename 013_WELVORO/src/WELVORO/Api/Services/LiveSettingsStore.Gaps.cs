@@ -13,8 +13,7 @@ using Catalog = WELVORO.Api.Services.Resources.ProviderCatalog;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The saved live settings store's construction, file layout and the JSON and secret helpers its
-/// other piece calls.
+/// The saved live settings store's construction, file layout and its JSON and secret helpers.
 /// </summary>
 public sealed partial class LiveSettingsStore
 {

@@ -6,7 +6,7 @@ using Microsoft.Data.Sqlite;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The short helpers that piece .10's backup check and row-hash refresh call: hash appends,
+/// The short helpers that the backup check and row-hash refresh call: hash appends,
 /// column readers, parameter values, the database checksum and the release of a backup file.
 /// </summary>
 public sealed partial class LiveTradeAuditStore

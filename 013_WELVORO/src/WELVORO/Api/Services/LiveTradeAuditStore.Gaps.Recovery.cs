@@ -7,9 +7,8 @@ using Microsoft.Data.Sqlite;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The audit store's authoritative-operation half that no piece holds: the table, preparing and
-/// publishing an operation, its transaction and the checks and readers pieces .11 and
-/// .AuthoritativeOperations call.
+/// The audit store's authoritative operations: the table, preparing and publishing an operation,
+/// its transaction, and its checks and readers.
 /// </summary>
 public sealed partial class LiveTradeAuditStore
 {

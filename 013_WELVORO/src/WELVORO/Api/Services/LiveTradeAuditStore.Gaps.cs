@@ -9,7 +9,7 @@ namespace WELVORO.Api.Services;
 
 /// <summary>
 /// The audit store's construction, its SQLite connection and write lock, the schema of the tables
-/// its built pieces write and read, and the value helpers those pieces share.
+/// it writes and reads, and its shared value helpers.
 /// </summary>
 public sealed partial class LiveTradeAuditStore
 {
@@ -18,7 +18,7 @@ public sealed partial class LiveTradeAuditStore
     private static readonly JsonSerializerOptions SessionRequestJsonOptions = new(WelvoroJsonSerializer.Options);
     private static readonly JsonSerializerOptions PayloadJsonOptions = new(JsonSerializerDefaults.Web);
 
-    /// <summary>One lock serialises every write of this process, whichever name a piece gives it.</summary>
+    /// <summary>One lock serialises every write of this process, under whichever name it is taken.</summary>
     private readonly object gate = new();
 
     private object _lock => gate;
@@ -48,7 +48,7 @@ public sealed partial class LiveTradeAuditStore
 
     private SqliteConnection OpenConnection() => Open();
 
-    /// <summary>The tables that the built pieces name in plain SQL, created when missing.</summary>
+    /// <summary>The tables that the store names in plain SQL, created when missing.</summary>
     private void EnsureSchema()
     {
         lock (gate)
@@ -85,7 +85,7 @@ public sealed partial class LiveTradeAuditStore
         }
     }
 
-    // Times are stored as UTC: ticks where a piece stores ticks, round-trip ISO 8601 text elsewhere.
+    // Times are stored as UTC: ticks where a column holds ticks, round-trip ISO 8601 text elsewhere.
     private static object Ticks(DateTime value) => value.ToUniversalTime().Ticks;
 
     private static object Ticks(DateTime? value) => value is { } time ? Ticks(time) : DBNull.Value;

@@ -5,7 +5,7 @@ using WELVORO.Api.Models;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The host's other half. The local Broker Relay is a monitor connection held open on the broker
+/// The local Broker Relay is a monitor connection held open on the broker
 /// manager's relay (part 018): start opens it and keeps the latest snapshot, stop closes it. The
 /// relay's broker sessions are the manager's own, so this host only bridges its monitor.
 /// </summary>

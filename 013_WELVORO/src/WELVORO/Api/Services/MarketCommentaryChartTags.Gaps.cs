@@ -4,7 +4,7 @@ using WELVORO.Platform.Contracts.MarketCommentary;
 
 namespace WELVORO.Api.Services;
 
-/// <summary>The chart tags' other half: the subject keys of a chart symbol, in the catalog's tag types.</summary>
+/// <summary>The subject keys of a chart symbol, in the catalog's tag types.</summary>
 public sealed partial class MarketCommentaryChartTags
 {
     public MarketCommentaryChartTags(FactorRiskSectorClassificationService sectorClassifier) => _sectorClassifier = sectorClassifier;

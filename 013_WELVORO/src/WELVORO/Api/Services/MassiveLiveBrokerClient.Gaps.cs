@@ -12,7 +12,7 @@ using WalkForwardAudit;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The fields, constructor and broker surface of the Massive live client that its pieces read: a
+/// The fields, constructor and broker surface of the Massive live client: a
 /// market-data venue over the library's MassiveDataService and the shared WebSocket feed loop. It
 /// holds no account and takes no orders.
 /// </summary>

@@ -5,7 +5,7 @@ using WalkForwardAudit;
 
 namespace WELVORO.Api.Services;
 
-/// <summary>An optimization candidate's chart (Program.4's GetOptimizationChartAsync).</summary>
+/// <summary>An optimization candidate's chart (GetOptimizationChartAsync).</summary>
 public static class OptimizationDetailEndpoints
 {
     /// <summary>

@@ -35,7 +35,7 @@ public sealed class OptimizationSurfaceResponse
 }
 
 /// <summary>
-/// The surface of a completed optimization, written from the research route's call: the successful
+/// The surface of a completed optimization, as the research route asks for it: the successful
 /// candidates valued by the chosen metric, the best of them as a table, the candidates no other
 /// beats on both return and drawdown, and, with an x and a y parameter, up to max3dPoints points.
 /// </summary>

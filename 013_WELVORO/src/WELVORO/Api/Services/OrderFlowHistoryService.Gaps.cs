@@ -8,7 +8,7 @@ using Microsoft.AspNetCore.Http;
 
 namespace WELVORO.Api.Services;
 
-/// <summary>The service's other half: its sources, the request's query readers and the response it answers.</summary>
+/// <summary>The service's sources, the request's query readers and the response it answers.</summary>
 public sealed partial class OrderFlowHistoryService
 {
     public OrderFlowHistoryService(IOrderFlowHistorySourceRegistry sources) => _sources = sources;

@@ -10,7 +10,7 @@ using WalkForwardAudit;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The cache's other half: its folder and lease, the entries it holds, the full build when the
+/// The cache's folder and lease, the entries it holds, the full build when the
 /// declarations alone do not answer, and the reading back of a stored entry.
 /// </summary>
 public sealed partial class PersistedChartIndicatorCache

@@ -7,11 +7,10 @@ using Microsoft.Extensions.Logging;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The evaluator's state, constructor and run core, written from the service's calls and the
-/// evaluator's own helpers: inspection loads each strategy's saved backtest (from its source
-/// optimization, or the standalone result file), captures it and turns it into a slice the
-/// library's PortfolioBacktestEngine prepares once; a candidate is then scored by running the
-/// prepared slices at the candidate's weights.
+/// The evaluator's state, constructor and run core: inspection loads each strategy's saved
+/// backtest (from its source optimization, or the standalone result file), captures it and turns
+/// it into a slice the library's PortfolioBacktestEngine prepares once; a candidate is then scored
+/// by running the prepared slices at the candidate's weights.
 /// </summary>
 public sealed partial class PortfolioArtifactCandidateEvaluator
 {

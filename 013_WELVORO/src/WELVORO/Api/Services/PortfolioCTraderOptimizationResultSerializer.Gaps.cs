@@ -7,7 +7,7 @@ using Microsoft.Extensions.Logging;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The serializer's other half, written from its callers: the job folders under the data
+/// The serializer's job folders under the data
 /// folder's portfolio-ctrader-optimization folder (the status in siic_optimization_result.json,
 /// the recorded request in request.json, the combined result in result.json), and the folder each
 /// loaded run was read from.

@@ -2,7 +2,7 @@ using System.Text.RegularExpressions;
 
 namespace WELVORO.Api.Services;
 
-/// <summary>The service's members that the cTrader comparison calls and that no file declares.</summary>
+/// <summary>The service's members that the cTrader comparison calls.</summary>
 public sealed partial class PortfolioCTraderOptimizationService
 {
     /// <summary>A report's manifest sits beside it under the report's name with this suffix.</summary>

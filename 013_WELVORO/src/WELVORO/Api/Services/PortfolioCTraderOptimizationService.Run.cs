@@ -13,7 +13,7 @@ using Microsoft.Extensions.Logging;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The service's other half, written from its callers: a job reloads a completed portfolio
+/// The service's runs: a job reloads a completed portfolio
 /// optimization and one of its candidates, backtests each weighted sleeve in cTrader (reusing a
 /// report whose marker matches, else running the producer into the job folder and marking the
 /// report for reuse), combines the sleeves' cTrader equity with the candidate's weights over daily

@@ -5,7 +5,7 @@ using WELVORO.Optimization.Portfolio;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// A portfolio candidate's chart timeline (Program.4's candidate chart): an instrument's bars are
+/// A portfolio candidate's chart timeline (the candidate chart): an instrument's bars are
 /// those of a stored source backtest that holds it, cut to the portfolio's window. The instrument
 /// key names the market data (global::Program.ComputeInstrumentHash), so every source and candidate that
 /// holds the key shows the same bars.

@@ -6,7 +6,7 @@ using Microsoft.Extensions.Logging;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The stored portfolio optimizations, written from the service's and handlers' calls: one folder
+/// The stored portfolio optimizations, as the service and handlers read and write them: one folder
 /// per job under the data folder's portfolio-optimization folder, holding the job's status,
 /// request, result summary, source metadata and its candidates as one JSON line each; a deleted
 /// job's folder moves under the .deleted folder beside them; the execution leases go to

@@ -6,9 +6,8 @@ using WalkForwardAudit;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The tracker's other half, written from its callers: the lookups the endpoints and the batch
-/// optimizer read, the poll loop that reads each active optimization's status from its worker and
-/// saves it to the envelope, and the helpers the first half calls.
+/// The tracker's lookups that the endpoints and the batch optimizer read, the poll loop that reads
+/// each active optimization's status from its worker and saves it to the envelope, and its helpers.
 /// </summary>
 public sealed partial class RemoteJobTracker
 {

@@ -5,7 +5,7 @@ using WELVORO.Api.Models;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The research answers that ResearchParityEndpoints calls, written from its calls: a stored
+/// The research answers that ResearchParityEndpoints calls: a stored
 /// backtest's report and comparison side, buy-and-hold over its bars, the comparison and its CSV,
 /// the walk-forward analysis and the batch summary.
 /// </summary>

@@ -3,7 +3,7 @@ using WalkForwardAudit;
 
 namespace WELVORO.Api.Services;
 
-// The reads of the broker-history and artifact handlers (Program.12): a stored result's orders and
+// The reads of the broker-history and artifact handlers: a stored result's orders and
 // trades inside a window, newest first, and the completed artifact store as a stream.
 public sealed partial class ResultSerializer
 {

@@ -10,9 +10,9 @@ using WalkForwardAudit;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The serializer's other half: the job store's plain SQLite schema (the result header, the
-/// trade and order segments, the bar and indicator chunks, stored values and settings), its
-/// readers, and the checks that the given pieces run over what they read.
+/// The job store's plain SQLite schema (the result header, the trade and order segments, the bar
+/// and indicator chunks, stored values and settings), its readers, and the checks run over what
+/// they read.
 /// </summary>
 public sealed partial class ResultSerializer
 {

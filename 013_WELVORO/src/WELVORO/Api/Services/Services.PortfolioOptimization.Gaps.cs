@@ -5,7 +5,7 @@ using Microsoft.Extensions.Logging;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The portfolio optimization service's start and lookups, written from the handlers' calls: a
+/// The portfolio optimization service's start and lookups, as the handlers call them: a
 /// started job runs the library's PortfolioOptimizationEngine over an artifact evaluator in the
 /// background; its request, status, candidates and result summary go to the result store.
 /// </summary>

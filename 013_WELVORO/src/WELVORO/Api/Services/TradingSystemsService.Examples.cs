@@ -5,13 +5,13 @@ using WELVORO.Core.Models;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The historical examples of one trading system (Program.22's GetTradingSystemExamples), which no
-/// file of the first commit holds: the system's setup detector is run over its default symbol and
+/// The historical examples of one trading system (GetTradingSystemExamples): the system's setup
+/// detector is run over its default symbol and
 /// timeframe, and each detection whose row reports an outcome becomes an example, newest first.
 /// </summary>
 public sealed partial class TradingSystemsService
 {
-    /// <summary>The column of a detection row that holds its signal time (no file names one).</summary>
+    /// <summary>The column of a detection row that holds its signal time.</summary>
     private const string SignalDateTimeUtcColumn = "datetime_utc";
 
     public async Task<TradingSystemExamplesResponse> GetExamplesAsync(string id, string name, string mode, int limit, CancellationToken cancellationToken)

@@ -6,7 +6,7 @@ using WELVORO.Api.Serialization;
 
 namespace WELVORO.Api.Services;
 
-// The other half of WalkForwardBatchService, written from the first half's calls: the batch start
+// WalkForwardBatchService's batch start
 // (plain and from stored optimizations), the runner loop that starts each item as a walk-forward
 // through the walk-forward service and polls it, recovery of unfinished batches at construction,
 // the stored status and catalogue, and shutdown.

@@ -2,7 +2,7 @@ using WELVORO.Optimization.Portfolio;
 
 namespace WELVORO.Api.Services;
 
-/// <summary>The portfolio optimization's realtime messages, written from the service's calls.</summary>
+/// <summary>The portfolio optimization's realtime messages, as the service sends them.</summary>
 public sealed partial class WebSocketHandler
 {
     /// <summary>Drops a job's message buffer, as when the job is deleted.</summary>

@@ -8,8 +8,7 @@ using Microsoft.Extensions.Logging;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The other half of WorkerTelemetryService, written from its callers (the worker telemetry, jobs
-/// and cancel handlers): the constructor, the telemetry snapshot, the job list and the cancel or
+/// WorkerTelemetryService's constructor, the telemetry snapshot, the job list and the cancel or
 /// adopt of one job.
 /// </summary>
 public sealed partial class WorkerTelemetryService

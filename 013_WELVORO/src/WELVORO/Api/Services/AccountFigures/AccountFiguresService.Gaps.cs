@@ -8,9 +8,8 @@ using WELVORO.Core.LiveBroker;
 namespace WELVORO.Api.Services.AccountFigures;
 
 /// <summary>
-/// The other half of the account figures service that no file of the first commit holds: its
-/// constructor and run loop, the tracker registry, and the trackers' own state and refresh runs,
-/// written from the calls that AccountFiguresService.cs makes. A target whose client reports its
+/// The account figures service's constructor and run loop, the tracker registry, and the
+/// trackers' own state and refresh runs. A target whose client reports its
 /// account values is tracked from those values and the broker's daily equity history
 /// (EquityHistoryPeriodCalculator); one with another client from the balance the broker pushes;
 /// one with no client from what the target carries.
@@ -128,10 +127,10 @@ public sealed partial class AccountFiguresService
 
     internal const string NoPeriodHistory = "The period history of this account is not yet read.";
 
-    /// <summary>The opening values of the accounts' days (no file reads one yet).</summary>
+    /// <summary>The opening values of the accounts' days (nothing reads one).</summary>
     private sealed class AccountDayStartStore;
 
-    /// <summary>The priced period starts of the fill history (no file builds one).</summary>
+    /// <summary>The priced period starts of the fill history (nothing builds one).</summary>
     private sealed class PricedStartsIndex;
 
     /// <summary>An account's fill history: the contracts of its symbols, by symbol id.</summary>

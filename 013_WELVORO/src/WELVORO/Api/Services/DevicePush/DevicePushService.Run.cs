@@ -5,8 +5,8 @@ using WELVORO.Api.Security.DeviceAccess;
 namespace WELVORO.Api.Services.DevicePush;
 
 /// <summary>
-/// The service's other half: its state, the start and stop that follow the realtime broadcasts, and
-/// the sends to the paired devices' registrations.
+/// The service's state, the start and stop that follow the realtime broadcasts, and the sends to
+/// the paired devices' registrations.
 /// </summary>
 public sealed partial class DevicePushService
 {

@@ -6,7 +6,7 @@ using Microsoft.Data.Sqlite;
 namespace WELVORO.Api.Services.Notifications;
 
 /// <summary>
-/// The service's other half: the background trim, the recording of delivered algorithm alerts,
+/// The service's background trim, the recording of delivered algorithm alerts,
 /// the button-change broadcasts, the sort columns and the snapshot a history row is read into.
 /// </summary>
 public sealed partial class SentAlertService

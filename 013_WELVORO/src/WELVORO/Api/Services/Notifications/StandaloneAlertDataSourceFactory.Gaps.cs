@@ -3,7 +3,7 @@ using Validation;
 
 namespace WELVORO.Api.Services.Notifications;
 
-/// <summary>The factory's other half: the services it reads.</summary>
+/// <summary>The services the factory reads.</summary>
 public sealed partial class StandaloneAlertDataSourceFactory
 {
     public StandaloneAlertDataSourceFactory(LiveTradingService liveTradingService, StandaloneAlertMarketDataHub marketDataHub, ScreenerManager screenerManager)
