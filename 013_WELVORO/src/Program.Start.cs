@@ -173,8 +173,8 @@ public partial class Program
     static partial void AddNotificationServices(IServiceCollection services);
     static partial void AddDownloadServices(IServiceCollection services);
 
-    // The handlers of partial class Program, mapped in Program.Routes.*.cs; a group whose handlers'
-    // files do not compile yet is left out of the build with its routes file, and maps nothing.
+    // The handlers of partial class Program, mapped in Program.Routes.*.cs; a group with no routes
+    // file in the build maps nothing.
     static partial void MapAlgorithmHandlers(WebApplication app);
 
     static partial void MapPluginHandlers(WebApplication app);
