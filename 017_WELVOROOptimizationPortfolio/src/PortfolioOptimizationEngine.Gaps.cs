@@ -16,8 +16,8 @@ internal sealed class ce
 }
 
 /// <summary>
-/// The genetic-search helpers RunAsync (PortfolioOptimizationEngine.7.cs) calls, written from that
-/// call site: the request's checks, random genes within each strategy's weight bounds and parameter
+/// The genetic-search helpers RunAsync calls: the request's checks, random genes within each
+/// strategy's weight bounds and parameter
 /// ranges, their evaluation through the evaluator (cached by candidate hash), and the next
 /// generation bred by tournament, crossover and mutation from the ranked batch.
 /// </summary>

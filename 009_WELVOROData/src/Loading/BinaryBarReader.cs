@@ -589,8 +589,8 @@ public static class BinaryBarReader
     {
         public TimeSpan Duration => NextUtc - PreviousUtc;
     }
-    // The last four are the kinds that the live service's gap classifier (LiveTradingService.32)
-    // tells apart; no reader here produces them.
+    // The last four are the kinds that the live service's gap classifier tells apart; no reader
+    // here produces them.
     public enum TimestampGapKind { Leading, Internal, Trailing, EmptyWindow, MissingFile, LongerThanThreshold, MissingPriorExpectedBar, GridCrossingLowerBound, CrossesExpectedBar }
 
     /// <summary>

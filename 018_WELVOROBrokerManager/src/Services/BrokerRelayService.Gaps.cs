@@ -7,8 +7,7 @@ using Google.Protobuf;
 namespace WELVORO.BrokerManager.Services;
 
 /// <summary>
-/// The members of the relay that its receive loop, snapshots and lifetime call and that no file of
-/// this version holds.
+/// The members of the relay that its receive loop, snapshots and lifetime call.
 /// </summary>
 public sealed partial class BrokerRelayService
 {

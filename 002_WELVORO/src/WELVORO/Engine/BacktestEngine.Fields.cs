@@ -11,7 +11,7 @@ using WELVORO.Engine.Portfolio;
 namespace WELVORO.Engine;
 
 /// <summary>
-/// The engine's run state: the fields the other pieces of the class read and reset.
+/// The engine's run state: the fields the class reads and resets.
 /// </summary>
 public sealed partial class BacktestEngine : IAlgorithmExecutionContext
 {

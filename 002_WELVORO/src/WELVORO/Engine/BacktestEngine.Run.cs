@@ -32,7 +32,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     private bool aac;
     private bool aad;
 
-    // The other pieces of the class name these fields so.
+    // The names the rest of the class reads these fields by.
     private IAlgorithm? _algorithm { get => xe; set => xe = value; }
     private bool _isRunning { get => xc; set => xc = value; }
     private OrderManager _position => wj;

@@ -3,7 +3,7 @@ using WELVORO.Core.Models;
 namespace WELVORO.Engine;
 
 /// <summary>
-/// The nested types that the other pieces of the class name and no file declared.
+/// The nested types that the class names.
 /// </summary>
 public sealed partial class BacktestEngine : IAlgorithmExecutionContext
 {
@@ -157,7 +157,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
             TimestampTicks == other.TimestampTicks && SymbolOrder == other.SymbolOrder;
     }
 
-    // Element types of the state that the piece with the constructor declares.
+    // Element types of the engine's state fields.
     private sealed class IndicatorContext { }
     private sealed class MoneyMarketFundBonusState { }
     private sealed class CorporateActionInfo { }
