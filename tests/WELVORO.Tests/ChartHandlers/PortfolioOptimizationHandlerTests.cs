@@ -8,7 +8,7 @@ using Xunit;
 namespace WELVORO.Tests.ChartHandlers;
 
 /// <summary>
-/// The portfolio optimization handlers of Program.14 (their routes stand only in hidden tables),
+/// The portfolio optimization handlers (their routes stand only in hidden tables),
 /// called with the services the API's start registers, on an empty data folder.
 /// </summary>
 public sealed class PortfolioOptimizationHandlerTests

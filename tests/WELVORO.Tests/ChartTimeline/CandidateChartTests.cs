@@ -13,7 +13,7 @@ using Xunit;
 namespace WELVORO.Tests.ChartTimeline;
 
 /// <summary>
-/// Program.4's candidate chart and economic calendar handlers (no file names their routes), called
+/// The candidate chart and economic calendar handlers (their routes are not named), called
 /// as the program holds them with the services its start registers, and the timeline rules they rest on.
 /// </summary>
 public sealed class CandidateChartTests
@@ -129,7 +129,7 @@ public sealed class CandidateChartTests
         Assert.Throws<ArgumentOutOfRangeException>(() => PortfolioOptimizationChartProjection.Project(backtest, 0, 0, 0, 5001, true));
     }
 
-    // Program.27's aligner: each bar takes the last point of its window (09:00 gets 09:03, 09:05
+    // The indicator point aligner: each bar takes the last point of its window (09:00 gets 09:03, 09:05
     // gets 09:07), a window without a point adds nothing, and a point after the cutoff is dropped.
     [Fact]
     public void Indicator_points_move_onto_the_last_point_of_their_bars_window_up_to_the_cutoff()

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace WELVORO.Tests.Downloads;
 
-/// <summary>The download host's pieces (Program.23 to .26) as the API's start joins them.</summary>
+/// <summary>The download host as the API's start joins it.</summary>
 public sealed class DownloadHostTests
 {
     private static McpObservedRequest Request(string client, int status, long durationMs = 0) =>

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace WELVORO.Tests.Handlers;
 
-/// <summary>The plug-in handlers of Program.10, through the routes the start maps, on an empty data folder.</summary>
+/// <summary>The plug-in handlers, through the routes the start maps, on an empty data folder.</summary>
 public sealed class PluginHandlerTests
 {
     [Fact]

@@ -5,7 +5,7 @@ using Xunit;
 namespace WELVORO.Tests.LivePiecesB;
 
 /// <summary>
-/// The futures rule of the live gap classifier (LiveTradingService piece .32): a gap between two
+/// The futures rule of the live gap classifier: a gap between two
 /// bars is explained when the exchange calendar expected no bar inside it.
 /// </summary>
 public sealed class GapClassificationTests

@@ -12,8 +12,8 @@ using Xunit;
 namespace WELVORO.Tests.PortfolioHandlers;
 
 /// <summary>
-/// The portfolio page handlers (Program.15, .16) are compiled but no file names their routes, so
-/// they are called here as the program holds them, with the services its start registers.
+/// The portfolio page handlers have no mapped routes, so they are called here as the program holds
+/// them, with the services its start registers.
 /// </summary>
 public class PortfolioHandlerRuleTests
 {
