@@ -4,7 +4,7 @@ using WELVORO.Core.Configuration;
 public partial class Program
 {
     /// <summary>
-    /// The optimization and walk-forward services that compile: the optimization and walk-forward
+    /// The optimization and walk-forward services: the optimization and walk-forward
     /// results, one folder per job under the data folder's optimization and walkforward folders,
     /// the walk-forward leases under locks/walkforward; the optimization service, whose candidates
     /// run as backtests through the engine with the backtest services' settings; the exports of

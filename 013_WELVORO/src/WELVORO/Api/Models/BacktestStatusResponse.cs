@@ -1,4 +1,4 @@
 namespace WELVORO.Api.Models;
 
-/// <summary>A backtest job's state as a worker reports it; no caller reads a member of it yet.</summary>
+/// <summary>A backtest job's state as a worker reports it; no caller reads a member of it.</summary>
 public sealed record BacktestStatusResponse;

@@ -7,8 +7,6 @@ namespace WELVORO.Api.Serialization;
 
 /// <summary>
 /// The API's shared source-generated JSON metadata for its settings stores and request bodies.
-/// Types that callers name here but that do not compile yet (the live fleet's and provider
-/// settings' request bodies) are added once they are in.
 /// </summary>
 [JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, PropertyNameCaseInsensitive = true, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull, UseStringEnumConverter = true)]
 [JsonSerializable(typeof(List<WorkspaceChartsRecord>))]

@@ -12,7 +12,7 @@ namespace WELVORO.Api.Services;
 /// endpoints and FleetRiskMonitorService), the simulated-state reset, the order-flow
 /// history target, the connection a market or account key names (the standalone alerts), the
 /// portfolio start's tier rule (Program.Portfolio), manual actions (the worker hosting) and the audit
-/// detail (the audit report). They read the session registry of the interim entry.
+/// detail (the audit report). They read the session registry.
 /// </summary>
 public sealed partial class LiveTradingService
 {
