@@ -32,7 +32,7 @@ public class ScreenerApiTests
     public async Task SessionRoutesListReconfigureAndRemoveASessionFromTheApisStart()
     {
         await using var api = await ApiHost.StartAsync();
-        // The session is opened as the create route (POST /api/config/screeners, not mapped yet) opens it.
+        // The session is opened as the create route (POST /api/config/screeners, not mapped) opens it.
         var id = api.App.Services.GetRequiredService<ScreenerManager>().CreateSession(Config);
 
         var sessions = await api.Http.GetFromJsonAsync<List<ScreenerSessionSummary>>("/api/screener/sessions");
