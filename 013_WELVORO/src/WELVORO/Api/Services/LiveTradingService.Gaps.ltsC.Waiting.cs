@@ -4,8 +4,8 @@ using WELVORO.Core.Models;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The members that convert spot prices and read bid and ask (TryConvertSpotPrices,
-/// TryReadBidAsk).
+/// A spot's mid price and an order's current price, read through TryConvertSpotPrices and
+/// TryReadBidAsk.
 /// </summary>
 public sealed partial class LiveTradingService
 {

@@ -3,7 +3,8 @@ using WELVORO.Core.LiveBroker;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The spot routing members that call UpdateSpotTimestamp and TryConvertSpotPrices.
+/// Spot quotes onto the session's chart and an additional instrument's execution view, through
+/// TryConvertSpotPrices and UpdateSpotTimestamp.
 /// </summary>
 public sealed partial class LiveTradingService
 {

@@ -3,7 +3,8 @@ using WELVORO.Core.Models;
 namespace WELVORO.Api.Services;
 
 /// <summary>
-/// The helpers that read GetSignedPositionLots and SelectRecoveredOrderIds.
+/// The lots other sessions hold and a session's open entry ids, read through
+/// GetSignedPositionLots and SelectRecoveredOrderIds.
 /// </summary>
 public sealed partial class LiveTradingService
 {
