@@ -24,11 +24,11 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     /// </summary>
     private void RunDrawdownStartCheck(decimal accountEquity)
     {
-        if (xr)
+        if (_stoppedEarly)
         {
             return;
         }
-        Nullable<decimal> maxDrawdownFromStartPct = xp?.MaxDrawdownFromStartPct;
+        Nullable<decimal> maxDrawdownFromStartPct = _config?.MaxDrawdownFromStartPct;
         // A missing, zero or negative limit turns the check off entirely.
         if (!maxDrawdownFromStartPct.HasValue
             || maxDrawdownFromStartPct.Value <= decimal.Zero)
@@ -37,11 +37,11 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         }
         // The equity is cached before evaluating, so an untriggered result for the same equity is
         // not evaluated again. Any change in equity triggers a new evaluation.
-        if (yc.HasValue && yc.Value == accountEquity)
+        if (_lastDrawdownCheckEquity.HasValue && _lastDrawdownCheckEquity.Value == accountEquity)
         {
             return;
         }
-        yc = new decimal?(accountEquity);
+        _lastDrawdownCheckEquity = new decimal?(accountEquity);
         NativeDrawdownStopResult drawdownStopResult = NativeCore.EvaluateStartDrawdown(accountEquity, maxDrawdownFromStartPct.Value);
         if (!drawdownStopResult.Triggered)
         {
@@ -49,14 +49,14 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         }
         // Once set, every later call returns at the first guard, so a halt is recorded and logged
         // only once.
-        xr = true;
-        xt = new DateTime?(xb);
-        xs = $"Backtest halted: start-check drawdown ${drawdownStopResult.DrawdownAmount:F4} exceeds limit ${drawdownStopResult.AllowedDrawdown:F4} (threshold={maxDrawdownFromStartPct.Value:F4})";
-        xn.Add(xs);
-        ILogger<BacktestEngine>? logger = wg;
+        _stoppedEarly = true;
+        _stopTime = new DateTime?(_currentTime);
+        _stopReason = $"Backtest halted: start-check drawdown ${drawdownStopResult.DrawdownAmount:F4} exceeds limit ${drawdownStopResult.AllowedDrawdown:F4} (threshold={maxDrawdownFromStartPct.Value:F4})";
+        _warnings.Add(_stopReason);
+        ILogger<BacktestEngine>? logger = _engineLogger;
         if (logger != null)
         {
-            logger.LogWarning("[BacktestEngine] {Reason}", xs);
+            logger.LogWarning("[BacktestEngine] {Reason}", _stopReason);
         }
     }
     #endregion
@@ -68,16 +68,16 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     public void RegisterConsolidator(Symbol symbol, Timeframe targetTimeframe)
     {
         EnsureRegisteredInstrument(symbol);
-        if (!xd)
+        if (!_liveExecution)
         {
-            SymbolConfig? sourceConfig = xp?.Symbols.FirstOrDefault(candidate => candidate.Symbol == symbol);
+            SymbolConfig? sourceConfig = _config?.Symbols.FirstOrDefault(candidate => candidate.Symbol == symbol);
             if (sourceConfig != null
                 && SourceBarResolution.IsCoarse(B(sourceConfig))
                 && targetTimeframe < B(sourceConfig))
             {
                 throw new InvalidOperationException($"[BacktestEngine] RegisterConsolidator for {symbol.Ticker}: target {targetTimeframe} is finer than the coarse source timeframe {B(sourceConfig)}.");
             }
-            SymbolConfig? symbolConfig = xp?.Symbols.FirstOrDefault(candidate => candidate.Symbol == symbol);
+            SymbolConfig? symbolConfig = _config?.Symbols.FirstOrDefault(candidate => candidate.Symbol == symbol);
             if (symbolConfig != null)
             {
                 Timeframe feedTimeframe = SourceBarResolution.Resolve(symbolConfig.DataResolution, symbolConfig.SourceResolution);
@@ -97,16 +97,16 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
             }
         }
 
-        // The feed timeframe in wr takes precedence over wq. A daily target on a daily feed needs
-        // no consolidator and is never recorded in wk.
+        // The feed timeframe in _feedTimeframes takes precedence over _symbolTimeframes. A daily target on a daily feed needs
+        // no consolidator and is never recorded in _consolidatorRegistrations.
         bool isTargetDaily = false;
         if (targetTimeframe == Timeframe.Daily)
         {
-            if (wr.TryGetValue(symbol, out Timeframe feedTimeframe2))
+            if (_feedTimeframes.TryGetValue(symbol, out Timeframe feedTimeframe2))
             {
                 isTargetDaily = feedTimeframe2 == Timeframe.Daily;
             }
-            else if (wq.TryGetValue(symbol, out Timeframe symbolTimeframe))
+            else if (_symbolTimeframes.TryGetValue(symbol, out Timeframe symbolTimeframe))
             {
                 isTargetDaily = symbolTimeframe == Timeframe.Daily;
             }
@@ -115,14 +115,14 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         {
             return;
         }
-        // The pair is recorded whether or not xd is set. Once xd is set, a consolidator is built
+        // The pair is recorded whether or not _liveExecution is set. Once _liveExecution is set, a consolidator is built
         // only when the target is coarser than the feed. An equal or finer target gets none.
-        wk.Add((symbol, targetTimeframe));
-        if (!xd)
+        _consolidatorRegistrations.Add((symbol, targetTimeframe));
+        if (!_liveExecution)
         {
             return;
         }
-        if (!wr.TryGetValue(symbol, out Timeframe feedTimeframe3))
+        if (!_feedTimeframes.TryGetValue(symbol, out Timeframe feedTimeframe3))
         {
             return;
         }
@@ -130,7 +130,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         {
             // TryAdd keeps the first consolidator for a pair, so registering the same pair twice
             // does not replace it.
-            wn.TryAdd(new(symbol, targetTimeframe), new BarConsolidator(targetTimeframe, D(symbol)));
+            _registeredConsolidators.TryAdd(new(symbol, targetTimeframe), new BarConsolidator(targetTimeframe, D(symbol)));
         }
     }
     #endregion
@@ -148,7 +148,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     public decimal GetContractSize(Symbol symbol)
     {
         EnsureRegisteredInstrument(symbol);
-        return wj.GetContractSize(symbol);
+        return _orderManager.GetContractSize(symbol);
     }
 
     /// <summary>Ensures a symbol is part of the declared instrument set.</summary>
@@ -156,11 +156,11 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     {
         ArgumentNullException.ThrowIfNull(symbol, nameof(symbol));
         // Without a config, every symbol is accepted.
-        if (xp == null)
+        if (_config == null)
         {
             return;
         }
-        if (xy.Contains(symbol))
+        if (_declaredSymbols.Contains(symbol))
         {
             return;
         }
@@ -169,7 +169,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         if (!symbol.EngineIdentity.HasValue)
         {
             Symbol symbol2 = symbol.ToProviderSymbol();
-            if (ya.TryGetValue(symbol2, out var registrations) && registrations > 1)
+            if (_providerSymbolRegistrations.TryGetValue(symbol2, out var registrations) && registrations > 1)
             {
                 DefaultInterpolatedStringHandler handler = new DefaultInterpolatedStringHandler(65, 2);
                 handler.AppendLiteral("Requested instrument ");
@@ -193,24 +193,24 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     {
         // Clearing first makes a rebuild replace the earlier registries instead of adding to their
         // counts.
-        xy.Clear();
-        xz.Clear();
-        ya.Clear();
+        _declaredSymbols.Clear();
+        _tradingSymbols.Clear();
+        _providerSymbolRegistrations.Clear();
         foreach (SymbolConfig symbolConfig in config.Symbols)
         {
-            xy.Add(symbolConfig.Symbol);
+            _declaredSymbols.Add(symbolConfig.Symbol);
             // Currency-conversion-only symbols can be accessed but are neither trading symbols nor
             // counted per provider symbol.
             if (symbolConfig.IsCurrencyConversionOnly)
             {
                 continue;
             }
-            xz.Add(symbolConfig.Symbol);
+            _tradingSymbols.Add(symbolConfig.Symbol);
             Symbol providerSymbol = symbolConfig.ProviderSymbol;
             // A missing key leaves registrations at 0. For example, two trading configs with the
             // same provider symbol end at 2.
-            ya.TryGetValue(providerSymbol, out int registrations);
-            ya[providerSymbol] = registrations + 1;
+            _providerSymbolRegistrations.TryGetValue(providerSymbol, out int registrations);
+            _providerSymbolRegistrations[providerSymbol] = registrations + 1;
         }
     }
     #endregion
@@ -228,8 +228,8 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     {
         // Removing and re-adding moves a replaced task to the end of the dispatch order and gives
         // it a new fired-date state.
-        ww.RemoveAll(candidate => candidate.Name == name);
-        ww.Add(new DailyCallback
+        _dailyCallbacks.RemoveAll(candidate => candidate.Name == name);
+        _dailyCallbacks.Add(new DailyCallback
         {
             Name = name,
             TimeOfDay = timeOfDay,
@@ -244,7 +244,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     /// </summary>
     public void Unschedule(string name)
     {
-        ww.RemoveAll(candidate => candidate.Name == name);
+        _dailyCallbacks.RemoveAll(candidate => candidate.Name == name);
     }
 
     /// <summary>
@@ -256,16 +256,16 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     /// </summary>
     private void DispatchTimeRules(DateTime barTimeUtc)
     {
-        if (xh)
+        if (_isWarmingUp)
         {
             return;
         }
-        if (barTimeUtc < xg)
+        if (barTimeUtc < _scheduleStartTime)
         {
             return;
         }
         // Invoke callbacks in declaration order.
-        foreach (DailyCallback call in ww)
+        foreach (DailyCallback call in _dailyCallbacks)
         {
             // Hasn't fired today?
             if (!(barTimeUtc.Date > call.LastFiredDate))
@@ -285,7 +285,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
             }
             catch (Exception ex)
             {
-                ILogger<BacktestEngine>? logger = wg;
+                ILogger<BacktestEngine>? logger = _engineLogger;
                 if (logger != null)
                 {
                     logger.LogError(ex, "Scheduled callback '{Name}' threw", call.Name);
@@ -301,61 +301,61 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         {
             throw new ArgumentException("Timer interval must be positive.", nameof(interval));
         }
-        if (aac && !xd && !aad && xp?.HistoricalQuoteExecution == null)
+        if (_hasScheduledCallbacks && !_liveExecution && !aad && _config?.HistoricalQuoteExecution == null)
         {
-            aaa = true;
-            aab = new DateTime?(xb);
+            _hasExecutionEnvelope = true;
+            _executionEnvelopeUtc = new DateTime?(_currentTime);
         }
         // Timers are matched by delegate equality. Passing a new closure each time creates a new
         // timer instead of restarting the old one.
-        NativeTimer? registered = wx.FirstOrDefault(candidate => candidate.Callback == callback);
+        NativeTimer? registered = _timers.FirstOrDefault(candidate => candidate.Callback == callback);
         if (registered != null)
         {
-            // xa is incremented only on a stopped-to-running transition, so restarting a running
+            // _runningTimerCount is incremented only on a stopped-to-running transition, so restarting a running
             // timer does not count it twice.
             if (!registered.IsRunning)
             {
-                xa++;
+                _runningTimerCount++;
             }
             registered.IsRunning = true;
             registered.Interval = interval;
-            // The first firing is one interval after A(xb, xg). With a 5-minute interval, it falls
+            // The first firing is one interval after A(_currentTime, _scheduleStartTime). With a 5-minute interval, it falls
             // 5 minutes after that time.
-            registered.NextFireUtc = A(xb, xg).Add(interval);
-            NativeCore.StartTimer(registered.NativeId, interval, A(xb, xg));
+            registered.NextFireUtc = A(_currentTime, _scheduleStartTime).Add(interval);
+            NativeCore.StartTimer(registered.NativeId, interval, A(_currentTime, _scheduleStartTime));
             return;
         }
-        // Ids are taken from wz and incremented. Stopped timers stay in wx, so their ids are
+        // Ids are taken from _nextTimerId and incremented. Stopped timers stay in _timers, so their ids are
         // reused on restart and never reissued.
-        int nativeId = wz++;
+        int nativeId = _nextTimerId++;
         var replacement = new NativeTimer
         {
             NativeId = nativeId,
             Interval = interval,
             Callback = callback,
             IsRunning = true,
-            NextFireUtc = A(xb, xg).Add(interval)
+            NextFireUtc = A(_currentTime, _scheduleStartTime).Add(interval)
         };
-        wx.Add(replacement);
-        wy[nativeId] = replacement;
-        xa++;
-        NativeCore.StartTimer(nativeId, interval, A(xb, xg));
+        _timers.Add(replacement);
+        _timersByNativeId[nativeId] = replacement;
+        _runningTimerCount++;
+        NativeCore.StartTimer(nativeId, interval, A(_currentTime, _scheduleStartTime));
     }
 
     /// <summary>Stops the native timer registered for one closure.</summary>
     public void StopTimer(Action callback)
     {
-        NativeTimer? registered = wx.FirstOrDefault(candidate => candidate.Callback == callback);
+        NativeTimer? registered = _timers.FirstOrDefault(candidate => candidate.Callback == callback);
         // Stopping an unknown callback does nothing.
         if (registered == null)
         {
             return;
         }
-        // xa is decremented only for a running timer, so repeated stops cannot push it below the
+        // _runningTimerCount is decremented only for a running timer, so repeated stops cannot push it below the
         // number of running timers.
         if (registered.IsRunning)
         {
-            xa--;
+            _runningTimerCount--;
         }
         registered.IsRunning = false;
         NativeCore.StopTimer(registered.NativeId);
@@ -364,12 +364,12 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     /// <summary>Stops all native timers.</summary>
     public void StopAllTimers()
     {
-        // Entries stay in wx, so a later StartTimer with the same callback reuses its native id.
-        foreach (NativeTimer registered in wx)
+        // Entries stay in _timers, so a later StartTimer with the same callback reuses its native id.
+        foreach (NativeTimer registered in _timers)
         {
             registered.IsRunning = false;
         }
-        xa = 0;
+        _runningTimerCount = 0;
         NativeCore.StopAllTimers();
     }
     #endregion

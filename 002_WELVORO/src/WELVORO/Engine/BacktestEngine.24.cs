@@ -17,20 +17,20 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     {
         // The IsEnabled check skips building the trace message's arguments when trace logging is
         // off.
-        if (wg?.IsEnabled(LogLevel.Trace) ?? false)
-            wg.LogTrace(BacktestInternalDiagnosticMessages.SyncAlgorithmTime, time, xa);
+        if (_engineLogger?.IsEnabled(LogLevel.Trace) ?? false)
+            _engineLogger.LogTrace(BacktestInternalDiagnosticMessages.SyncAlgorithmTime, time, _runningTimerCount);
 
-        // When xa is zero there is nothing to drain, so neither xb nor the native clock is
+        // When _runningTimerCount is zero there is nothing to drain, so neither _currentTime nor the native clock is
         // touched.
-        if (xa == 0)
+        if (_runningTimerCount == 0)
             return;
 
-        if (xd && aag)
+        if (_liveExecution && _deferLiveStart)
             return;
 
-        var originalTime = xb;
+        var originalTime = _currentTime;
 
-        // The finally block puts xb and the native clock back at the time held on entry, even if a
+        // The finally block puts _currentTime and the native clock back at the time held on entry, even if a
         // timer callback throws, so draining never leaves the clock at a timer's due time.
         try
         {
@@ -38,7 +38,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         }
         finally
         {
-            xb = originalTime;
+            _currentTime = originalTime;
             NativeCore.AdvanceTime(originalTime);
         }
     }
@@ -48,12 +48,12 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         var duration = currentTime - previousTime;
         _ = duration.TotalMinutes;
 
-        // As in SyncAlgorithmTime, a zero xa skips the drain, and the finally block restores the
+        // As in SyncAlgorithmTime, a zero _runningTimerCount skips the drain, and the finally block restores the
         // clock if a gap timer throws.
-        if (xa == 0)
+        if (_runningTimerCount == 0)
             return;
 
-        var originalTime = xb;
+        var originalTime = _currentTime;
 
         try
         {
@@ -61,7 +61,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         }
         finally
         {
-            xb = originalTime;
+            _currentTime = originalTime;
             NativeCore.AdvanceTime(originalTime);
         }
     }
@@ -69,18 +69,18 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     private void ProcessOrdersAtClosingRates(DateTime time)
     {
         // Closing-rate settlement is skipped whenever historical quote execution is configured.
-        if (xp?.HistoricalQuoteExecution != null)
+        if (_config?.HistoricalQuoteExecution != null)
             return;
 
-        // The array is a copy, so changes to wp during order processing do not affect this loop.
-        var symbols = wp.ToArray();
+        // The array is a copy, so changes to _symbolsWithBars during order processing do not affect this loop.
+        var symbols = _symbolsWithBars.ToArray();
 
         for (var i = 0; i < symbols.Length; i++)
         {
             var symbol = symbols[i];
-            var spreadModel = xp?.Symbols.FirstOrDefault(item => item.Symbol == symbol)?.SpreadModel;
-            // Symbols priced from source bid/ask are skipped; with no xp no symbol is skipped.
-            if (xp is not null && spreadModel.GetValueOrDefault() == ExecutionSpreadModel.SourceBidAsk)
+            var spreadModel = _config?.Symbols.FirstOrDefault(item => item.Symbol == symbol)?.SpreadModel;
+            // Symbols priced from source bid/ask are skipped; with no _config no symbol is skipped.
+            if (_config is not null && spreadModel.GetValueOrDefault() == ExecutionSpreadModel.SourceBidAsk)
                 continue;
 
             var rate = GetSecurityClosingRate(symbol);
@@ -103,7 +103,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
                 null,
                 1L);
 
-            wj.ProcessOrders(bar, null, true, true);
+            _orderManager.ProcessOrders(bar, null, true, true);
         }
     }
 
@@ -112,11 +112,11 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         PrepareResultState();
         FinalizeAlgorithmState();
 
-        // A default xb means time never advanced, so the configured end date is used.
-        var evaluatedUtc = xb == default ? config.EndDate : xb;
-        if (xd)
+        // A default _currentTime means time never advanced, so the configured end date is used.
+        var evaluatedUtc = _currentTime == default ? config.EndDate : _currentTime;
+        if (_liveExecution)
         {
-            var recordedFinalEquity = wi.LastObservationTimestamp;
+            var recordedFinalEquity = _equityCurve.LastObservationTimestamp;
             // Evaluation moves forward to the last recorded observation if that is later, so the
             // final point is never dated before earlier ones.
             if (recordedFinalEquity.HasValue && recordedFinalEquity.Value > evaluatedUtc)
@@ -125,12 +125,12 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
 
         // The execution time is set before settlements are flushed, so pending commissions are
         // settled at the evaluation time and included in the snapshot.
-        wj.SetExecutionTime(evaluatedUtc);
-        wj.FlushCommissionSettlements(evaluatedUtc);
-        var settlements = wj.CommissionSettlements.ToArray();
+        _orderManager.SetExecutionTime(evaluatedUtc);
+        _orderManager.FlushCommissionSettlements(evaluatedUtc);
+        var settlements = _orderManager.CommissionSettlements.ToArray();
 
         FinalizeExecutionAudits();
-        var trades = NormalizeReportedTrades(wj.AllTrades
+        var trades = NormalizeReportedTrades(_orderManager.AllTrades
             .Select(trade => ConvertTradeToReportingCurrency(trade, config.PortfolioReportingCurrency, evaluatedUtc))
             .ToArray());
 
@@ -144,24 +144,24 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         // ProfitFactor is 4.
         var grossLoss = Math.Abs(losses.Sum());
 
-        var observation = wj.EvaluatePortfolioAccountingObservation(
-            GetPositionNotionalValue, wi.PeakEquity,
-            wi.MaxDrawdown, evaluatedUtc);
+        var observation = _orderManager.EvaluatePortfolioAccountingObservation(
+            GetPositionNotionalValue, _equityCurve.PeakEquity,
+            _equityCurve.MaxDrawdown, evaluatedUtc);
         var finalEquity = observation.EquityUpdate.Equity;
 
-        wi.RecordPortfolioObservation(evaluatedUtc, observation, true);
+        _equityCurve.RecordPortfolioObservation(evaluatedUtc, observation, true);
 
         var capitalUsage = EvaluateCapitalUsage(config, evaluatedUtc, finalEquity);
 
         var profitPoints = exits
             .Select(TimeWeightedTradeProfitPoint.FromTrade)
-            .Concat(yz)
+            .Concat(_timeWeightedProfitPoints)
             .Concat(settlements
                 .Select(settlement => new TimeWeightedTradeProfitPoint(
                     settlement.SettledAtUtc,
                     settlement.ReportingAmount)));
 
-        var executionAccounts = wj.GetExecutionAccountSnapshots(GetPositionNotionalValue)
+        var executionAccounts = _orderManager.GetExecutionAccountSnapshots(GetPositionNotionalValue)
             .Select(static account => new BacktestExecutionAccountResult
             {
                 Id = account.Id, BrokerId = account.BrokerId, BrokerAccountId = account.BrokerAccountId,
@@ -175,16 +175,16 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         // MaxDrawdown is scaled by 100, so 0.25 reports as 25.
         return new BacktestResult
         {
-            HistoricalQuoteExecutionAudit = zr,
+            HistoricalQuoteExecutionAudit = _historicalQuoteExecutionAudit,
             CapitalUsageMetrics = capitalUsage,
             HistoricalQuoteWindows = ApplicableHistoricalQuoteExecutionWindows(config),
             StartDate = config.StartDate,
             EndDate = config.EndDate,
-            StartingEquity = yf,
+            StartingEquity = _startingEquity,
             FinalEquity = finalEquity,
-            TotalReturnPct = wi.TotalReturnPct(finalEquity),
-            MaxDrawdownPct = wi.MaxDrawdown * 100m,
-            MaxPositiveEquityDelta = wi.MaxPositiveEquityDelta,
+            TotalReturnPct = _equityCurve.TotalReturnPct(finalEquity),
+            MaxDrawdownPct = _equityCurve.MaxDrawdown * 100m,
+            MaxPositiveEquityDelta = _equityCurve.MaxPositiveEquityDelta,
             TimeWeightedTradeProfit = BacktestMetricCalculator.CalculateTimeWeightedTradeProfit(
                 profitPoints,
                 config.StartDate,
@@ -197,29 +197,29 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
             AverageLoss = losses.Count > 0 ? grossLoss / losses.Count : 0m,
             ProfitFactor = grossLoss > 0m ? grossProfit / grossLoss : grossProfit > 0m ? decimal.MaxValue : 0m,
             Trades = trades,
-            Orders = wj.AllOrders.ToArray(),
-            EquityCurve = wi.Points.ToArray(),
+            Orders = _orderManager.AllOrders.ToArray(),
+            EquityCurve = _equityCurve.Points.ToArray(),
             CommissionSettlements = settlements,
             CorporateActions = CorporateActionsForEndpoint(config),
             ExecutionAccounts = executionAccounts,
-            Warnings = xn.ToList(),
+            Warnings = _warnings.ToList(),
             TickQuoteQuality = CurrentTickQuoteQuality(),
             RecordedQuoteScenarioAudits = RecordedQuoteScenarioAudits(),
             PercentageSwapValuationAudits = PercentageSwapValuationAudits(),
-            TerminalPositionAudit = zg,
-            MarketDepthReplay = aai.ToList(),
-            ContinuousFuturesRolls = vz.ToList(),
-            ContinuousFuturesAutoRoll = wc,
-            ContinuousFuturesWarnings = wb.ToList(),
+            TerminalPositionAudit = _terminalPositionAudit,
+            MarketDepthReplay = _marketDepthReplay.ToList(),
+            ContinuousFuturesRolls = _continuousFuturesRolls.ToList(),
+            ContinuousFuturesAutoRoll = _continuousFuturesAutoRoll,
+            ContinuousFuturesWarnings = _continuousFuturesWarnings.ToList(),
             AlgorithmDispatchMode = config.AlgorithmDispatchMode,
             AccountingMode = AccountingModeFor(config),
-            TotalSwaps = yv + yw,
-            LongSwaps = yv,
-            ShortSwaps = yw,
-            StoppedEarly = xr,
-            StopReason = xs,
-            StoppedAt = xt,
-            StoppedOut = wj.IsStoppedOut
+            TotalSwaps = _longSwaps + _shortSwaps,
+            LongSwaps = _longSwaps,
+            ShortSwaps = _shortSwaps,
+            StoppedEarly = _stoppedEarly,
+            StopReason = _stopReason,
+            StoppedAt = _stopTime,
+            StoppedOut = _orderManager.IsStoppedOut
         };
     }
 
@@ -229,11 +229,11 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         var conversionTime = trade.ExitTime ?? fallbackExitTime;
         var grossProfitReporting = trade.GrossProfit is null
             ? (decimal?)null
-            : wj.ConvertAccountAmountToReporting(trade.Symbol, trade.GrossProfit.Value, conversionTime);
+            : _orderManager.ConvertAccountAmountToReporting(trade.Symbol, trade.GrossProfit.Value, conversionTime);
         return trade with
         {
-            ExecutionAccountId = wj.GetExecutionAccountId(trade.Symbol),
-            AccountCurrency = wj.GetExecutionAccountCurrency(trade.Symbol),
+            ExecutionAccountId = _orderManager.GetExecutionAccountId(trade.Symbol),
+            AccountCurrency = _orderManager.GetExecutionAccountCurrency(trade.Symbol),
             ReportingCurrency = reportingCurrency,
             GrossProfitReportingCurrency = grossProfitReporting,
             NetProfitReportingCurrency = grossProfitReporting is null ? null :
@@ -249,68 +249,68 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         ye = null;
         yd = null;
 
-        wh.Reset();
-        wi.Reset();
-        wj.Reset();
+        _positionManager.Reset();
+        _equityCurve.Reset();
+        _orderManager.Reset();
 
-        wk.Clear();
-        wl.Clear();
-        wm.Clear();
-        wn.Clear();
-        wo.Clear();
-        wp.Clear();
-        wq.Clear();
-        wr.Clear();
+        _consolidatorRegistrations.Clear();
+        _barHistory.Clear();
+        _lastBars.Clear();
+        _registeredConsolidators.Clear();
+        _lastPrices.Clear();
+        _symbolsWithBars.Clear();
+        _symbolTimeframes.Clear();
+        _feedTimeframes.Clear();
         ws.Clear();
         wt.Clear();
-        wu.Clear();
-        wv.Clear();
-        ww.Clear();
-        wx.Clear();
-        wy.Clear();
-        // wz and xw restart at 1, not 0.
-        wz = 1;
-        xa = 0;
-        xb = default;
-        xd = false;
+        _preparedSymbols.Clear();
+        _futuresRollEvents.Clear();
+        _dailyCallbacks.Clear();
+        _timers.Clear();
+        _timersByNativeId.Clear();
+        // _nextTimerId and xw restart at 1, not 0.
+        _nextTimerId = 1;
+        _runningTimerCount = 0;
+        _currentTime = default;
+        _liveExecution = false;
         ResetDeferredState();
-        aai.Clear();
-        xf.Clear();
-        xi.Clear();
-        xj = false;
-        xk = DateTime.MinValue;
-        xl.Clear();
-        xm.Clear();
-        xn.Clear();
-        aak.Clear();
+        _marketDepthReplay.Clear();
+        _barAlignments.Clear();
+        _symbolSwapRates.Clear();
+        _swapsEnabled = false;
+        _swapsChargedThroughUtc = DateTime.MinValue;
+        _symbolMarketSchedules.Clear();
+        _executionSessions.Clear();
+        _warnings.Clear();
+        _tickQuoteQuality.Clear();
         aaj.Clear();
-        xo = null;
-        xq = null;
-        xr = false;
-        xs = null;
-        xt = null;
-        xu = PriceFeedSettings.Candlestick;
-        yg = null;
+        _lastIntradayBarEnd = null;
+        _primarySymbol = null;
+        _stoppedEarly = false;
+        _stopReason = null;
+        _stopTime = null;
+        _priceFeed = PriceFeedSettings.Candlestick;
+        _marketBarCapture = null;
         // xv is disposed before it is dropped, so the next run starts without it.
         xv?.Dispose();
         xv = null;
         xw = 1;
-        xx.Clear();
-        xy.Clear();
-        xz.Clear();
-        ya.Clear();
+        _referencePrices.Clear();
+        _declaredSymbols.Clear();
+        _tradingSymbols.Clear();
+        _providerSymbolRegistrations.Clear();
         yb = null;
-        yc = null;
-        yh.Clear();
+        _lastDrawdownCheckEquity = null;
+        _swapValuationEvents.Clear();
         yi.Clear();
-        yj.Clear();
-        yk = 0;
+        _swapValuationAudits.Clear();
+        _swapValuationEventCursor = 0;
         yl = 0UL;
-        yv = 0m;
-        yw = 0m;
-        yx = 0;
-        yy = 0;
-        yz.Clear();
+        _longSwaps = 0m;
+        _shortSwaps = 0m;
+        _longSwapMultipliers = 0;
+        _shortSwapMultipliers = 0;
+        _timeWeightedProfitPoints.Clear();
 
         ResetRuntimeState();
     }

@@ -75,25 +75,25 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     {
         // The loader and event bus are required and checked up front, while the logger may stay
         // null, so every logging call has to tolerate its absence.
-        we = dataLoader ?? throw new ArgumentNullException(nameof(dataLoader));
-        wf = eventBus ?? throw new ArgumentNullException(nameof(eventBus));
-        wg = logger;
-        // The same yr lookup, keyed by the data loader, is used by WaitForDataPreparationIdleAsync
+        _dataLoader = dataLoader ?? throw new ArgumentNullException(nameof(dataLoader));
+        _eventBus = eventBus ?? throw new ArgumentNullException(nameof(eventBus));
+        _engineLogger = logger;
+        // The same _dataPreparationTrackers lookup, keyed by the data loader, is used by WaitForDataPreparationIdleAsync
         // and EndDataPreparationLifetimeAsync, so both static methods key on the loader this
         // engine was built with.
-        ys = yq.GetValue(we, static _ => new LoaderSharedState());
-        yt = yr.GetValue(we, static _ => new DataPreparationTracker());
-        wh = new PositionManager();
-        wi = new EquityCurve();
+        _loaderSharedState = _loaderSharedStates.GetValue(_dataLoader, static _ => new LoaderSharedState());
+        _dataPreparationTracker = _dataPreparationTrackers.GetValue(_dataLoader, static _ => new DataPreparationTracker());
+        _positionManager = new PositionManager();
+        _equityCurve = new EquityCurve();
         // The position manager and equity curve are passed into the order manager, so both must be
         // created first or it would receive nulls.
-        wj = new OrderManager(wf, wh, wi);
+        _orderManager = new OrderManager(_eventBus, _positionManager, _equityCurve);
     }
 
     public static Task WaitForDataPreparationIdleAsync(IDataLoader dataLoader)
     {
         ArgumentNullException.ThrowIfNull(dataLoader, nameof(dataLoader));
-        Task trackerIdle = yr.GetValue(dataLoader, static _ => new DataPreparationTracker()).WaitForIdleAsync();
+        Task trackerIdle = _dataPreparationTrackers.GetValue(dataLoader, static _ => new DataPreparationTracker()).WaitForIdleAsync();
         // A loader without the lifetime interface is waited on only through the tracker.
         if (dataLoader is not IDataLoaderPreparationLifetime lifetime)
             return trackerIdle;
@@ -105,7 +105,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     public static Task EndDataPreparationLifetimeAsync(IDataLoader dataLoader)
     {
         ArgumentNullException.ThrowIfNull(dataLoader, nameof(dataLoader));
-        Task trackerEnd = yr.GetValue(dataLoader, static _ => new DataPreparationTracker()).EndLifetimeAsync();
+        Task trackerEnd = _dataPreparationTrackers.GetValue(dataLoader, static _ => new DataPreparationTracker()).EndLifetimeAsync();
         if (dataLoader is not IDataLoaderPreparationLifetime lifetime)
             return trackerEnd;
         // The tracker and the loader's own lifetime are ended together, and the returned task
@@ -113,47 +113,47 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         return Task.WhenAll(trackerEnd, lifetime.EndDataPreparationLifetimeAsync());
     }
 
-    public DateTime CurrentTime => xb;
+    public DateTime CurrentTime => _currentTime;
 
-    public bool IsRunning => xc;
+    public bool IsRunning => _running;
 
-    public bool IsWarmingUp => xh;
+    public bool IsWarmingUp => _isWarmingUp;
 
-    public IEventBus EventBus => wf;
+    public IEventBus EventBus => _eventBus;
 
-    public IPositionManager Positions => wh;
+    public IPositionManager Positions => _positionManager;
 
-    public EquityCurve Equity => wi;
+    public EquityCurve Equity => _equityCurve;
 
     /// <summary>
     /// Interface callers get the same equity curve instance through a narrower view.
     /// </summary>
-    IAlgorithmEquityView IAlgorithmExecutionContext.Equity => wi;
+    IAlgorithmEquityView IAlgorithmExecutionContext.Equity => _equityCurve;
 
-    public OrderManager Orders => wj;
+    public OrderManager Orders => _orderManager;
 
     /// <summary>
     /// The same order manager instance is exposed here as IOrderExecutionContext.
     /// </summary>
-    IOrderExecutionContext IAlgorithmExecutionContext.Orders => wj;
+    IOrderExecutionContext IAlgorithmExecutionContext.Orders => _orderManager;
 
     /// <summary>
     /// The configuration stays null until a run supplies it, so reading this earlier throws instead
     /// of returning a default.
     /// </summary>
     public BacktestConfig Config =>
-        xp ?? throw new InvalidOperationException("Backtest configuration is not available.");
+        _config ?? throw new InvalidOperationException("Backtest configuration is not available.");
 
     /// <summary>
     /// This throws for the same reason until a primary instrument has been set.
     /// </summary>
     public Symbol PrimaryInstrument =>
-        xq ?? throw new InvalidOperationException("Primary instrument is not available.");
+        _primarySymbol ?? throw new InvalidOperationException("Primary instrument is not available.");
 
     public decimal GetAccountEquity()
     {
         // Open positions are valued at their close prices, not at bid or ask.
-        return wj.GetAccountEquityUsingClosePrices(GetPositionClosePrice);
+        return _orderManager.GetAccountEquityUsingClosePrices(GetPositionClosePrice);
     }
 
     public decimal GetAccountEquity(Symbol symbol)
@@ -161,6 +161,6 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         // The symbol is checked before any equity is computed, so an invalid symbol throws instead
         // of yielding a partial figure.
         EnsureRegisteredInstrument(symbol);
-        return wj.GetAccountEquityUsingClosePrices(symbol, GetPositionClosePrice);
+        return _orderManager.GetAccountEquityUsingClosePrices(symbol, GetPositionClosePrice);
     }
 }

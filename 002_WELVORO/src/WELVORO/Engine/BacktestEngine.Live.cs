@@ -41,22 +41,22 @@ public sealed partial class BacktestEngine
     public void ProcessLiveBar(Bar bar, bool immediateFill = true)
     {
         ArgumentNullException.ThrowIfNull(bar);
-        if (_liveLastBarEnd is null || xp is null)
+        if (_liveLastBarEnd is null || _config is null)
             throw new InvalidOperationException("InitializeLiveRun must come before the first live bar.");
         _currentDate = bar.EndTime;
         AdvanceTime(bar.EndTime);
-        ProcessBarBatch([bar], xp, _liveLastBarEnd, immediateFill, CancellationToken.None, true, true, _liveTimeframes!, _liveStatistics!, false, null, null, false);
+        ProcessBarBatch([bar], _config, _liveLastBarEnd, immediateFill, CancellationToken.None, true, true, _liveTimeframes!, _liveStatistics!, false, null, null, false);
     }
 
     /// <summary>A bar at or before the execution cursor: it primes the algorithm's state and fills no order.</summary>
     public void ProcessLiveRecoveryBar(Bar bar)
     {
         ArgumentNullException.ThrowIfNull(bar);
-        if (_liveLastBarEnd is null || xp is null)
+        if (_liveLastBarEnd is null || _config is null)
             throw new InvalidOperationException("InitializeLiveRun must come before the first live bar.");
         _currentDate = bar.EndTime;
         AdvanceTime(bar.EndTime);
-        ProcessBarBatch([bar], xp, _liveLastBarEnd, false, CancellationToken.None, false, true, _liveTimeframes!, _liveStatistics!, true, null, null, false);
+        ProcessBarBatch([bar], _config, _liveLastBarEnd, false, CancellationToken.None, false, true, _liveTimeframes!, _liveStatistics!, true, null, null, false);
     }
 
     /// <summary>A market trade print, for an algorithm that consumes them; others ignore it.</summary>

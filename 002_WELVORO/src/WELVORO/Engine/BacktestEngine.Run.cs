@@ -25,24 +25,24 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     private NativeBacktestCore? nativeCore;
     private BacktestCapitalUsageAccumulator? _capitalUsage;
 
-    // Timers start only once the clock passes xg; aac marks a run whose timers make the result
-    // depend on bar timing, which aaa and aab then record.
-    private bool aaa;
-    private DateTime? aab;
-    private bool aac;
+    // Timers start only once the clock passes _scheduleStartTime; _hasScheduledCallbacks marks a run whose timers make the result
+    // depend on bar timing, which _hasExecutionEnvelope and _executionEnvelopeUtc then record.
+    private bool _hasExecutionEnvelope;
+    private DateTime? _executionEnvelopeUtc;
+    private bool _hasScheduledCallbacks;
     private bool aad;
 
     // The other pieces of the class name these fields so.
-    private IAlgorithm? _algorithm { get => xe; set => xe = value; }
-    private bool _isRunning { get => xc; set => xc = value; }
-    private OrderManager _position => wj;
-    private IEventBus _messageBus => wf;
-    private ILogger<BacktestEngine>? Logger => wg;
-    private ILogger<BacktestEngine>? _logger => wg;
-    private DateTime? _stoppedAt => xt;
+    private IAlgorithm? _algorithm { get => _currentAlgorithm; set => _currentAlgorithm = value; }
+    private bool _isRunning { get => _running; set => _running = value; }
+    private OrderManager _position => _orderManager;
+    private IEventBus _messageBus => _eventBus;
+    private ILogger<BacktestEngine>? Logger => _engineLogger;
+    private ILogger<BacktestEngine>? _logger => _engineLogger;
+    private DateTime? _stoppedAt => _stopTime;
 
     private NativeBacktestCore NativeCore =>
-        nativeCore ??= NativeBacktestCore.Create(xb == default ? Config.StartDate : xb, Config.StartDate, false, yf, Config.CapTimerGapsAtMidnight);
+        nativeCore ??= NativeBacktestCore.Create(_currentTime == default ? Config.StartDate : _currentTime, Config.StartDate, false, _startingEquity, Config.CapTimerGapsAtMidnight);
 
     /// <summary>
     /// Resets the engine and applies the configuration: the accounts, each instrument's account
@@ -62,31 +62,31 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
             throw new NotSupportedException($"Accounts and instruments in currencies other than the reporting currency {reporting} need currency conversion, which this engine does not run.");
 
         ResetState();
-        xp = config;
-        xd = liveExecution;
-        xq = config.Symbols.FirstOrDefault(symbol => symbol.InstrumentId == config.PrimaryInstrumentId)?.Symbol
+        _config = config;
+        _liveExecution = liveExecution;
+        _primarySymbol = config.Symbols.FirstOrDefault(symbol => symbol.InstrumentId == config.PrimaryInstrumentId)?.Symbol
             ?? throw new InvalidOperationException($"Primary instrument '{config.PrimaryInstrumentId}' is not one of the run's instruments.");
-        xu = config.PriceFeed;
-        yg = config.MarketBarCapture;
+        _priceFeed = config.PriceFeed;
+        _marketBarCapture = config.MarketBarCapture;
         BuildRegisteredSymbolHashes(config);
 
-        wj.ConfigureExecutionAccounts(config.ExecutionAccounts);
-        wj.ConfigureCurrencyConversion(config.PortfolioReportingCurrency, null);
-        wj.ConfigureBrokerManagedExecution(config.BrokerManagedExecution);
-        wj.IndexUniverse = config.IndexUniverse;
-        wj.EquitySessionCalendar = config.EquitySessionCalendar;
-        wj.SetTradingHoursOpenFunction(config.TradingHoursOpenFunction);
+        _orderManager.ConfigureExecutionAccounts(config.ExecutionAccounts);
+        _orderManager.ConfigureCurrencyConversion(config.PortfolioReportingCurrency, null);
+        _orderManager.ConfigureBrokerManagedExecution(config.BrokerManagedExecution);
+        _orderManager.IndexUniverse = config.IndexUniverse;
+        _orderManager.EquitySessionCalendar = config.EquitySessionCalendar;
+        _orderManager.SetTradingHoursOpenFunction(config.TradingHoursOpenFunction);
         foreach (var symbol in config.Symbols)
             ConfigureSymbol(config, symbol);
-        wj.IsWarmingUp = () => xh;
-        wj.SetClosePriceFunction(GetPositionClosePrice);
+        _orderManager.IsWarmingUp = () => _isWarmingUp;
+        _orderManager.SetClosePriceFunction(GetPositionClosePrice);
 
-        yf = config.ExecutionAccounts.Sum(account => account.StartingCash);
-        wi.Initialize(yf, config.StartDate, config.StoreEquityCurvePoints, config.EquityCurveRetention);
-        _capitalUsage = config.BrokerManagedExecution ? null : new BacktestCapitalUsageAccumulator(config.PortfolioReportingCurrency, config.StartDate, yf);
-        xb = config.StartDate;
-        xg = config.StartDate;
-        xh = config.WarmupDays > 0;
+        _startingEquity = config.ExecutionAccounts.Sum(account => account.StartingCash);
+        _equityCurve.Initialize(_startingEquity, config.StartDate, config.StoreEquityCurvePoints, config.EquityCurveRetention);
+        _capitalUsage = config.BrokerManagedExecution ? null : new BacktestCapitalUsageAccumulator(config.PortfolioReportingCurrency, config.StartDate, _startingEquity);
+        _currentTime = config.StartDate;
+        _scheduleStartTime = config.StartDate;
+        _isWarmingUp = config.WarmupDays > 0;
         nativeCore?.Dispose();
         nativeCore = null;
     }
@@ -94,32 +94,32 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     private void ConfigureSymbol(BacktestConfig config, SymbolConfig symbol)
     {
         var s = symbol.Symbol;
-        wj.SetExecutionAccount(s, symbol.ExecutionAccountId);
-        wj.SetContractSize(s, symbol.ContractSize);
-        wj.SetLeverage(s, symbol.Leverage);
-        wj.SetPipSize(s, symbol.PipSize);
-        wj.SetTickSize(s, symbol.MinimumPriceVariation);
+        _orderManager.SetExecutionAccount(s, symbol.ExecutionAccountId);
+        _orderManager.SetContractSize(s, symbol.ContractSize);
+        _orderManager.SetLeverage(s, symbol.Leverage);
+        _orderManager.SetPipSize(s, symbol.PipSize);
+        _orderManager.SetTickSize(s, symbol.MinimumPriceVariation);
         if (symbol.PriceIncrementRules.Count != 0)
-            wj.SetPriceIncrementRules(s, symbol.PriceIncrementRules);
-        wj.SetQuantityRules(s, symbol.UnitsPerLot, symbol.QuantityUnit, symbol.QuantityStep, symbol.MinimumQuantity, symbol.MaximumQuantity, symbol.EnforceQuantityStep);
-        wj.SetRoundPricesToTick(s, symbol.RoundPricesToTick);
-        wj.SetFillStyle(s, symbol.FillStyle);
-        wj.SetExecutionSession(s, symbol.ExecutionSession);
-        wj.SetExecutionEconomics(s, symbol.SpreadModel, symbol.Spread, symbol.SlippageBps);
-        wj.SetCurrencyEconomics(s, symbol.ProfitCurrency, symbol.CommissionSchedule);
-        wj.SetEnforceTradingHours(s, config.ShouldEnforceTradingHours?.Invoke(s) ?? false);
+            _orderManager.SetPriceIncrementRules(s, symbol.PriceIncrementRules);
+        _orderManager.SetQuantityRules(s, symbol.UnitsPerLot, symbol.QuantityUnit, symbol.QuantityStep, symbol.MinimumQuantity, symbol.MaximumQuantity, symbol.EnforceQuantityStep);
+        _orderManager.SetRoundPricesToTick(s, symbol.RoundPricesToTick);
+        _orderManager.SetFillStyle(s, symbol.FillStyle);
+        _orderManager.SetExecutionSession(s, symbol.ExecutionSession);
+        _orderManager.SetExecutionEconomics(s, symbol.SpreadModel, symbol.Spread, symbol.SlippageBps);
+        _orderManager.SetCurrencyEconomics(s, symbol.ProfitCurrency, symbol.CommissionSchedule);
+        _orderManager.SetEnforceTradingHours(s, config.ShouldEnforceTradingHours?.Invoke(s) ?? false);
         if (symbol.InitialMarginPerContract is { } marginPerContract)
-            wj.SetInitialMarginPerContract(s, marginPerContract);
+            _orderManager.SetInitialMarginPerContract(s, marginPerContract);
         else if (!string.IsNullOrEmpty(symbol.MarginScheduleId))
-            wj.SetMarginSchedule(s, config.MarginSchedules.Single(schedule => schedule.Id == symbol.MarginScheduleId));
+            _orderManager.SetMarginSchedule(s, config.MarginSchedules.Single(schedule => schedule.Id == symbol.MarginScheduleId));
 
-        wq[s] = symbol.DataResolution;
-        wr[s] = EffectiveSourceResolution(symbol);
-        xf[s] = symbol.BarAlignment ?? (config.SessionStartOffset != TimeSpan.Zero ? BarPeriodAlignment.FixedSession(config.SessionStartOffset) : BarPeriodAlignment.Utc);
+        _symbolTimeframes[s] = symbol.DataResolution;
+        _feedTimeframes[s] = EffectiveSourceResolution(symbol);
+        _barAlignments[s] = symbol.BarAlignment ?? (config.SessionStartOffset != TimeSpan.Zero ? BarPeriodAlignment.FixedSession(config.SessionStartOffset) : BarPeriodAlignment.Utc);
         if (!string.IsNullOrWhiteSpace(symbol.MarketSchedulePath))
-            xl[s] = MarketSchedule.Load(symbol.MarketSchedulePath);
+            _symbolMarketSchedules[s] = MarketSchedule.Load(symbol.MarketSchedulePath);
         if (symbol.ExecutionSession is not null)
-            xm[s] = symbol.ExecutionSession;
+            _executionSessions[s] = symbol.ExecutionSession;
     }
 
     /// <summary>Checks that the loader holds data for every traded instrument of the run.</summary>
@@ -133,10 +133,10 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         foreach (var symbol in symbols ?? config.Symbols.Where(symbol => !symbol.IsCurrencyConversionOnly).ToList())
         {
             ct.ThrowIfCancellationRequested();
-            var (start, end) = we.GetAvailableDateRange(symbol.Symbol, EffectiveSourceResolution(symbol));
-            wu.Add(symbol.Symbol);
+            var (start, end) = _dataLoader.GetAvailableDateRange(symbol.Symbol, EffectiveSourceResolution(symbol));
+            _preparedSymbols.Add(symbol.Symbol);
             if (start is { } first && end is { } last && (last < (fromUtc ?? config.StartDate) || first > (toUtc ?? config.EndDate)))
-                xn.Add($"Data for {symbol.Symbol} covers {first:yyyy-MM-dd} to {last:yyyy-MM-dd}, outside the run.");
+                _warnings.Add($"Data for {symbol.Symbol} covers {first:yyyy-MM-dd} to {last:yyyy-MM-dd}, outside the run.");
         }
 
         return Task.CompletedTask;
@@ -159,15 +159,15 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     {
         foreach (var symbol in config.Symbols.Where(symbol => !symbol.IsCurrencyConversionOnly))
         {
-            if (!wu.Contains(symbol.Symbol))
+            if (!_preparedSymbols.Contains(symbol.Symbol))
                 throw new InvalidOperationException($"Market data for {symbol.Symbol} was not prepared before the run.");
         }
     }
 
     private void MarkRunStarted()
     {
-        xg = xb;
-        aac = ww.Count != 0 || wx.Count != 0;
+        _scheduleStartTime = _currentTime;
+        _hasScheduledCallbacks = _dailyCallbacks.Count != 0 || _timers.Count != 0;
     }
 
     /// <summary>Loads the traded instruments' bars and replays them.</summary>
@@ -195,17 +195,17 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         CancellationToken ct)
     {
         var result = new List<(Symbol Symbol, IReadOnlyList<Bar> Bars)>(symbols.Count);
-        yt.Begin();
+        _dataPreparationTracker.Begin();
         try
         {
             foreach (var symbol in symbols)
             {
                 var source = EffectiveSourceResolution(symbol);
                 var bars = new List<Bar>();
-                var consolidator = source == symbol.DataResolution ? null : new BarConsolidator(symbol.DataResolution, xf[symbol.Symbol]);
+                var consolidator = source == symbol.DataResolution ? null : new BarConsolidator(symbol.DataResolution, _barAlignments[symbol.Symbol]);
                 if (consolidator is not null)
                     consolidator.BarConsolidated += bars.Add;
-                await foreach (var bar in we.LoadSourceBarsAsync(symbol.Symbol, source, fromUtc, config.EndDate, ct).WithCancellation(ct).ConfigureAwait(false))
+                await foreach (var bar in _dataLoader.LoadSourceBarsAsync(symbol.Symbol, source, fromUtc, config.EndDate, ct).WithCancellation(ct).ConfigureAwait(false))
                 {
                     if (consolidator is null)
                         bars.Add(bar);
@@ -218,12 +218,12 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
                 if (bars.Count != 0)
                     result.Add((symbol.Symbol, bars));
                 else
-                    xn.Add($"No bars were loaded for {symbol.Symbol} between {fromUtc:yyyy-MM-dd} and {config.EndDate:yyyy-MM-dd}.");
+                    _warnings.Add($"No bars were loaded for {symbol.Symbol} between {fromUtc:yyyy-MM-dd} and {config.EndDate:yyyy-MM-dd}.");
             }
         }
         finally
         {
-            yt.End();
+            _dataPreparationTracker.End();
         }
 
         return result;
@@ -252,29 +252,29 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         var time = batch[0].EndTime;
         // Bars that complete at or before the start only prime the algorithm.
         var warming = warmupOnly || time <= config.StartDate;
-        if (xh && !warming)
+        if (_isWarmingUp && !warming)
         {
-            xh = false;
-            xe?.OnWarmupComplete();
+            _isWarmingUp = false;
+            _currentAlgorithm?.OnWarmupComplete();
         }
-        xh = warming;
+        _isWarmingUp = warming;
 
         var delivered = new List<Bar>(batch.Count);
         foreach (var bar in batch)
         {
             ct.ThrowIfCancellationRequested();
-            yg?.Invoke(bar);
+            _marketBarCapture?.Invoke(bar);
             observer?.Invoke(bar);
-            wp.Add(bar.Symbol);
+            _symbolsWithBars.Add(bar.Symbol);
             if (processOrders && !warming)
-                wj.ProcessOrders(bar, lastBarEndBySymbol.TryGetValue(bar.Symbol, out var lastEnd) ? lastEnd : null);
-            wm[bar.Symbol] = bar;
-            wo[bar.Symbol] = bar.Close;
-            var (bid, ask) = wj.GetBarCloseQuote(bar);
-            wj.UpdateOpenTrades(bar.Symbol, bar.Close, bid, ask);
+                _orderManager.ProcessOrders(bar, lastBarEndBySymbol.TryGetValue(bar.Symbol, out var lastEnd) ? lastEnd : null);
+            _lastBars[bar.Symbol] = bar;
+            _lastPrices[bar.Symbol] = bar.Close;
+            var (bid, ask) = _orderManager.GetBarCloseQuote(bar);
+            _orderManager.UpdateOpenTrades(bar.Symbol, bar.Close, bid, ask);
             lastBarEndBySymbol[bar.Symbol] = bar.EndTime;
             delivered.Add(bar);
-            foreach (var ((symbol, timeframe), consolidator) in wn)
+            foreach (var ((symbol, timeframe), consolidator) in _registeredConsolidators)
             {
                 if (symbol == bar.Symbol && timeframe > bar.Timeframe)
                 {
@@ -289,7 +289,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
             statistics.ProcessedBars++;
         }
 
-        if (deliverToAlgorithm && xe is { } algorithm)
+        if (deliverToAlgorithm && _currentAlgorithm is { } algorithm)
         {
             if (config.AlgorithmDispatchMode == AlgorithmDispatchMode.SequentialOnBar)
             {
@@ -307,7 +307,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         if (fillAtClose && !warming)
         {
             foreach (var bar in batch)
-                wj.ProcessNewOrdersAtClose(bar);
+                _orderManager.ProcessNewOrdersAtClose(bar);
         }
 
         SyncAlgorithmTime(time);
@@ -326,28 +326,28 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     /// </summary>
     private void RecordEquity(DateTime time, BacktestConfig config)
     {
-        var equity = wj.GetAccountEquityUsingClosePrices(GetPositionClosePrice);
-        wi.Record(time, equity - wi.Cash);
-        _capitalUsage?.RecordSample(time, equity, wj.GetUsedMargin());
+        var equity = _orderManager.GetAccountEquityUsingClosePrices(GetPositionClosePrice);
+        _equityCurve.Record(time, equity - _equityCurve.Cash);
+        _capitalUsage?.RecordSample(time, equity, _orderManager.GetUsedMargin());
         RunDrawdownStartCheck(equity);
-        if (!xr && config.MaxDrawdownStopPct is > 0m and var limit && wi.MaxDrawdown * 100m >= limit)
+        if (!_stoppedEarly && config.MaxDrawdownStopPct is > 0m and var limit && _equityCurve.MaxDrawdown * 100m >= limit)
         {
-            xr = true;
-            xt = time;
-            xs = $"Backtest halted: drawdown {wi.MaxDrawdown * 100m:F4}% reached the {limit:F4}% limit.";
-            xn.Add(xs);
-            wg?.LogWarning("[BacktestEngine] {Reason}", xs);
+            _stoppedEarly = true;
+            _stopTime = time;
+            _stopReason = $"Backtest halted: drawdown {_equityCurve.MaxDrawdown * 100m:F4}% reached the {limit:F4}% limit.";
+            _warnings.Add(_stopReason);
+            _engineLogger?.LogWarning("[BacktestEngine] {Reason}", _stopReason);
         }
 
-        if (xr)
+        if (_stoppedEarly)
             _stopRequested = true;
     }
 
     private void AdvanceTime(DateTime timeUtc)
     {
-        xb = timeUtc;
+        _currentTime = timeUtc;
         _currentDate = timeUtc;
-        wj.SetExecutionTime(timeUtc);
+        _orderManager.SetExecutionTime(timeUtc);
     }
 
     private void AdvanceClock(DateTime timeUtc) => AdvanceTime(timeUtc);
@@ -361,17 +361,17 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
 
     private void CompleteReplay(ReplayStatistics statistics)
     {
-        wg?.LogInformation("Replayed {ProcessedBars} of {TotalBars} bars", statistics.ProcessedBars, statistics.TotalBars);
+        _engineLogger?.LogInformation("Replayed {ProcessedBars} of {TotalBars} bars", statistics.ProcessedBars, statistics.TotalBars);
     }
 
     /// <summary>Bars at an instrument's data resolution or at a registered consolidation reach OnData.</summary>
     private bool IsAggregatedBar(Bar bar) =>
-        wq.TryGetValue(bar.Symbol, out var timeframe) && bar.Timeframe == timeframe || wk.Contains((bar.Symbol, bar.Timeframe));
+        _symbolTimeframes.TryGetValue(bar.Symbol, out var timeframe) && bar.Timeframe == timeframe || _consolidatorRegistrations.Contains((bar.Symbol, bar.Timeframe));
 
     private void RegisterWarmupSymbols(List<SymbolConfig> symbols)
     {
         foreach (var symbol in symbols)
-            wu.Add(symbol.Symbol);
+            _preparedSymbols.Add(symbol.Symbol);
     }
 
     /// <summary>Replays the warm-up window before the start, with orders refused.</summary>
@@ -383,7 +383,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
             .Select(stream => (stream.Symbol, (IReadOnlyList<Bar>)stream.Bars.Where(bar => bar.EndTime <= config.StartDate).ToList()))
             .Where(stream => stream.Item2.Count != 0)
             .ToList();
-        xh = true;
+        _isWarmingUp = true;
         ReplayBarStreams(window, config, new Dictionary<Symbol, DateTime>(), false, ct, symbols.ToDictionary(symbol => symbol.Symbol, symbol => symbol.DataResolution));
     }
 
@@ -397,29 +397,29 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     /// <summary>An open position closes at the bid when long and at the ask when short of its last bar.</summary>
     private (decimal Bid, decimal Ask) ResolveTerminalCloseQuote(Symbol symbol)
     {
-        if (!wm.TryGetValue(symbol, out var bar))
+        if (!_lastBars.TryGetValue(symbol, out var bar))
             throw new InvalidOperationException($"No price was observed for {symbol}.");
-        var (bid, ask) = wj.GetBarCloseQuote(bar);
+        var (bid, ask) = _orderManager.GetBarCloseQuote(bar);
         return (bid, ask);
     }
 
     private decimal GetPositionClosePrice(Position position) =>
-        wm.TryGetValue(position.Symbol, out var bar)
-            ? position.IsLong ? wj.GetBarCloseQuote(bar).BidPrice : wj.GetBarCloseQuote(bar).AskPrice
+        _lastBars.TryGetValue(position.Symbol, out var bar)
+            ? position.IsLong ? _orderManager.GetBarCloseQuote(bar).BidPrice : _orderManager.GetBarCloseQuote(bar).AskPrice
             : position.AveragePrice;
 
     /// <summary>The price a position is valued at: the bid for a long and the ask for a short.</summary>
     private decimal GetPositionNotionalValue(Symbol symbol, bool isLong) =>
-        wm.TryGetValue(symbol, out var bar)
-            ? isLong ? wj.GetBarCloseQuote(bar).BidPrice : wj.GetBarCloseQuote(bar).AskPrice
+        _lastBars.TryGetValue(symbol, out var bar)
+            ? isLong ? _orderManager.GetBarCloseQuote(bar).BidPrice : _orderManager.GetBarCloseQuote(bar).AskPrice
             : throw new InvalidOperationException($"No price was observed for {symbol}.");
 
-    private decimal GetLastPrice(Symbol symbol, decimal defaultPrice) => wo.TryGetValue(symbol, out var price) ? price : defaultPrice;
+    private decimal GetLastPrice(Symbol symbol, decimal defaultPrice) => _lastPrices.TryGetValue(symbol, out var price) ? price : defaultPrice;
 
-    private decimal? GetSecurityClosingRate(Symbol symbol) => wo.TryGetValue(symbol, out var price) ? price : null;
+    private decimal? GetSecurityClosingRate(Symbol symbol) => _lastPrices.TryGetValue(symbol, out var price) ? price : null;
 
     private BarPeriodAlignment D(Symbol symbol) =>
-        xf.TryGetValue(symbol, out var alignment) ? alignment : throw new InvalidOperationException($"Symbol '{symbol}' is not configured for consolidation.");
+        _barAlignments.TryGetValue(symbol, out var alignment) ? alignment : throw new InvalidOperationException($"Symbol '{symbol}' is not configured for consolidation.");
 
     private static Timeframe B(SymbolConfig symbol) => RecordedSourceResolution(symbol);
 
@@ -428,16 +428,16 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     public void InjectRecoveredPosition(Symbol symbol, decimal signedQuantity, decimal entryPrice, DateTime entryTime)
     {
         EnsureRegisteredInstrument(symbol);
-        wj.InjectRecoveredPosition(symbol, signedQuantity, entryPrice, entryTime);
+        _orderManager.InjectRecoveredPosition(symbol, signedQuantity, entryPrice, entryTime);
     }
 
     private void PrepareResultState()
     {
         StopAllTimers();
-        ww.Clear();
+        _dailyCallbacks.Clear();
     }
 
-    private void FinalizeAlgorithmState() => xh = false;
+    private void FinalizeAlgorithmState() => _isWarmingUp = false;
 
     /// <summary>Trades in the order they were entered.</summary>
     private static Trade[] NormalizeReportedTrades(Trade[] trades) =>
@@ -453,7 +453,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     {
         if (_capitalUsage is null)
             return null;
-        _capitalUsage.RecordSample(evaluatedUtc < _capitalUsage.LastUtc ? _capitalUsage.LastUtc : evaluatedUtc, finalEquity, wj.GetUsedMargin());
+        _capitalUsage.RecordSample(evaluatedUtc < _capitalUsage.LastUtc ? _capitalUsage.LastUtc : evaluatedUtc, finalEquity, _orderManager.GetUsedMargin());
         return _capitalUsage.GetMetrics(_capitalUsage.LastUtc, !_stopRequested && _capitalUsage.LastUtc >= config.EndDate);
     }
 
@@ -462,11 +462,11 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
 
     private IReadOnlyList<CorporateActionLedgerEntry> CorporateActionsForEndpoint(BacktestConfig config) => _corporateActionLedger.ToArray();
 
-    private IReadOnlyList<TickQuoteQualityAudit> CurrentTickQuoteQuality() => aak.Values.ToArray();
+    private IReadOnlyList<TickQuoteQualityAudit> CurrentTickQuoteQuality() => _tickQuoteQuality.Values.ToArray();
 
     private static IReadOnlyList<RecordedQuoteScenarioAudit> RecordedQuoteScenarioAudits() => Array.Empty<RecordedQuoteScenarioAudit>();
 
-    private IReadOnlyList<PercentageSwapValuationAudit> PercentageSwapValuationAudits() => yj.ToArray();
+    private IReadOnlyList<PercentageSwapValuationAudit> PercentageSwapValuationAudits() => _swapValuationAudits.ToArray();
 
     private static PositionAccountingMode AccountingModeFor(BacktestConfig config)
     {
@@ -476,22 +476,22 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
 
     private void FinalizeExecutionAudits()
     {
-        if (xp?.TerminalPositionHandling is { } handling)
-            xn.Add($"Terminal positions were handled as {handling}.");
+        if (_config?.TerminalPositionHandling is { } handling)
+            _warnings.Add($"Terminal positions were handled as {handling}.");
     }
 
     private void ResetDataAggregationState()
     {
-        foreach (var consolidator in wn.Values)
+        foreach (var consolidator in _registeredConsolidators.Values)
             consolidator.Reset();
         _corporateActionLedger.Clear();
     }
 
     private void ResetDeferredState()
     {
-        aaa = false;
-        aab = null;
-        aac = false;
+        _hasExecutionEnvelope = false;
+        _executionEnvelopeUtc = null;
+        _hasScheduledCallbacks = false;
         aad = false;
     }
 
@@ -512,13 +512,13 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     /// <summary>Runs a due timer's callback with the clock at its due time.</summary>
     private void FireTimer(NativeTimerFire fire)
     {
-        if (!wy.TryGetValue(fire.TimerId, out var timer) || !timer.IsRunning)
+        if (!_timersByNativeId.TryGetValue(fire.TimerId, out var timer) || !timer.IsRunning)
             return;
-        xb = fire.FireTime;
+        _currentTime = fire.FireTime;
         timer.NextFireUtc = fire.FireTime + timer.Interval;
         timer.Callback();
     }
 
     /// <summary>Draining stops once the run has been asked to stop.</summary>
-    private DateTime? NativeTimerNextDueTime() => _stopRequested ? xb : null;
+    private DateTime? NativeTimerNextDueTime() => _stopRequested ? _currentTime : null;
 }
