@@ -82,19 +82,19 @@ public sealed partial class OrderManager : IOrderExecutionContext
  
          // The latest call wins, and no check is made that the timestamp is newer than the stored
          // quote.
-         crd[symbol] = new Q(timestamp, bid, ask);
+         _observedQuotes[symbol] = new Q(timestamp, bid, ask);
      }
  
      public void SetClosePriceFunction(Func<Position, decimal> getCurrentClosePrice)
      {
-         crp = getCurrentClosePrice
+         _getCurrentClosePrice = getCurrentClosePrice
              ?? throw new ArgumentNullException(nameof(getCurrentClosePrice));
      }
 
      public void SetMarketOpenFunction(Func<Symbol, DateTime, bool>? isMarketOpen)
      {
          // Null is accepted here, unlike the close-price function, which must be non-null.
-         cse = isMarketOpen;
+         _isMarketOpen = isMarketOpen;
      }
 
      public void SetExecutionSession(Symbol symbol, BacktestExecutionSession? executionSession)
@@ -103,34 +103,34 @@ public sealed partial class OrderManager : IOrderExecutionContext
          // Passing null clears the session for the symbol.
          if (executionSession is null)
          {
-             csd.Remove(symbol);
+             _executionSessions.Remove(symbol);
              return;
          }
 
-         csd[symbol] = executionSession;
+         _executionSessions[symbol] = executionSession;
      }
 
      public void SetEnforceTradingHours(Symbol symbol, bool enforce)
      {
-         cqt[symbol] = enforce;
+         _enforceTradingHours[symbol] = enforce;
      }
 
      public void SetFillStyle(Symbol symbol, FillStyle? fillStyle)
      {
          if (fillStyle.HasValue)
          {
-             cqu[symbol] = fillStyle.Value;
+             _fillStyles[symbol] = fillStyle.Value;
              return;
          }
 
          // Passing null removes the style for the symbol.
-         cqu.Remove(symbol);
+         _fillStyles.Remove(symbol);
      }
 
      public bool GetEnforceTradingHours(Symbol symbol)
      {
          // A symbol that was never configured does not enforce trading hours.
-         return cqt.TryGetValue(symbol, out var enforce) && enforce;
+         return _enforceTradingHours.TryGetValue(symbol, out var enforce) && enforce;
      }
 
     /// <summary>
@@ -139,7 +139,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
     /// </summary>
     public void SetTradingHoursOpenFunction(Func<Symbol, DateTime, bool>? isTradingHoursOpen)
     {
-        csf = isTradingHoursOpen;
+        _isTradingHoursOpen = isTradingHoursOpen;
     }
 
     public void SetContractSize(Symbol symbol, decimal contractSize)
@@ -149,14 +149,14 @@ public sealed partial class OrderManager : IOrderExecutionContext
             throw new ArgumentOutOfRangeException(nameof(contractSize));
         }
 
-        cpm[symbol] = contractSize;
+        _contractSizes[symbol] = contractSize;
         // The counter is bumped on every call, even when the size is unchanged.
-        csj++;
+        _portfolioInputVersion++;
     }
 
     public decimal GetContractSize(Symbol symbol)
     {
-        if (!cpm.TryGetValue(symbol, out var contractSize))
+        if (!_contractSizes.TryGetValue(symbol, out var contractSize))
         {
             throw new InvalidOperationException($"Missing ContractSize for {symbol}.");
         }
@@ -171,12 +171,12 @@ public sealed partial class OrderManager : IOrderExecutionContext
             throw new ArgumentOutOfRangeException(nameof(leverage));
         }
 
-        cpn[symbol] = leverage;
+        _leverages[symbol] = leverage;
     }
 
     public decimal GetLeverage(Symbol symbol)
     {
-        if (!cpn.TryGetValue(symbol, out var leverage))
+        if (!_leverages.TryGetValue(symbol, out var leverage))
         {
             throw new InvalidOperationException($"Missing Leverage for {symbol}.");
         }
@@ -201,14 +201,14 @@ public sealed partial class OrderManager : IOrderExecutionContext
 
         // The schedule and InitialMarginPerContract exclude each other, so whichever is set first
         // blocks the other. Setting the same kind again just overwrites it.
-        if (cpp.ContainsKey(symbol))
+        if (_marginPerContract.ContainsKey(symbol))
         {
             throw new InvalidOperationException(
                 $"{symbol} already has InitialMarginPerContract configured. " +
                 "Configure exactly one initial margin basis per symbol.");
         }
 
-        cpo[symbol] = schedule;
+        _marginSchedules[symbol] = schedule;
     }
 
     public void SetInitialMarginPerContract(
@@ -225,19 +225,19 @@ public sealed partial class OrderManager : IOrderExecutionContext
 
         // This mirrors the check in SetMarginSchedule, so each symbol keeps exactly one initial
         // margin basis.
-        if (cpo.ContainsKey(symbol))
+        if (_marginSchedules.ContainsKey(symbol))
         {
             throw new InvalidOperationException(
                 $"{symbol} already has a named margin schedule attached. " +
                 "Configure exactly one initial margin basis per symbol.");
         }
 
-        cpp[symbol] = marginPerContract;
+        _marginPerContract[symbol] = marginPerContract;
     }
 
     public decimal? GetInitialMarginPerContract(Symbol symbol)
     {
-        return cpp.TryGetValue(
+        return _marginPerContract.TryGetValue(
             symbol, out var marginPerContract)
             ? marginPerContract
             : null;
@@ -250,13 +250,13 @@ public sealed partial class OrderManager : IOrderExecutionContext
         // A schedule supplies its own mode, and per-contract margin is always LockedAtFill. The
         // result is false only when neither basis is configured, and mode still defaults to
         // LockedAtFill then.
-        if (cpo.TryGetValue(symbol, out var schedule))
+        if (_marginSchedules.TryGetValue(symbol, out var schedule))
         {
             mode = schedule.RecalculationMode;
             return true;
         }
 
-        if (cpp.ContainsKey(symbol))
+        if (_marginPerContract.ContainsKey(symbol))
         {
             mode = MarginRecalculationMode.LockedAtFill;
             return true;
@@ -273,12 +273,12 @@ public sealed partial class OrderManager : IOrderExecutionContext
             throw new ArgumentOutOfRangeException(nameof(pipSize));
         }
 
-        cpq[symbol] = pipSize;
+        _pipSizes[symbol] = pipSize;
     }
 
     public decimal GetPipSize(Symbol symbol)
     {
-        if (!cpq.TryGetValue(symbol, out var pipSize))
+        if (!_pipSizes.TryGetValue(symbol, out var pipSize))
         {
             throw new InvalidOperationException($"Missing PipSize for {symbol}.");
         }
@@ -293,10 +293,10 @@ public sealed partial class OrderManager : IOrderExecutionContext
             throw new ArgumentOutOfRangeException(nameof(tickSize));
         }
 
-        cpr[symbol] = tickSize;
+        _tickSizes[symbol] = tickSize;
         // Every call replaces the price contract with a single fixed increment and drops any
         // increment rules set earlier. Call SetTickSize before SetPriceIncrementRules, not after.
-        cps[symbol] = CreatePriceContractEntry(LiveBrokerPriceContract.Fixed(
+        _priceContracts[symbol] = CreatePriceContractEntry(LiveBrokerPriceContract.Fixed(
             tickSize,
             $"PriceContract {symbol}"));
     }
@@ -318,12 +318,12 @@ public sealed partial class OrderManager : IOrderExecutionContext
                 $"dependencies captured {previousMinimum:G29}; minimum is {contract.MinimumIncrement:G29}.");
         }
 
-        cps[symbol] = CreatePriceContractEntry(contract);
+        _priceContracts[symbol] = CreatePriceContractEntry(contract);
     }
 
     public decimal GetTickSize(Symbol symbol)
     {
-        if (!cpr.TryGetValue(symbol, out var tickSize))
+        if (!_tickSizes.TryGetValue(symbol, out var tickSize))
         {
             throw new InvalidOperationException($"Missing TickSize for {symbol}.");
         }
@@ -343,7 +343,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
                 "Price cannot be negative.");
         }
 
-        if (!cps.TryGetValue(symbol, out var entry))
+        if (!_priceContracts.TryGetValue(symbol, out var entry))
         {
             throw new InvalidOperationException(
                 $"Missing PriceIncrementRules for {symbol}.");
@@ -389,7 +389,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
             throw new ArgumentOutOfRangeException(nameof(maximumQuantity));
         }
 
-        cpt[symbol] = new SymbolQuantityRules(
+        _quantityRules[symbol] = new SymbolQuantityRules(
             unitsPerLot,
             quantityUnit,
             quantityStep,

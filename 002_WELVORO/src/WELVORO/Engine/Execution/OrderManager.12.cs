@@ -6,7 +6,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
     private SymbolQuantityRules GetConstraintsOrThrow(Symbol symbol)
     {
         ValidateSymbol(symbol);
-        if (!cpt.TryGetValue(symbol, out var constraints)) throw new InvalidOperationException($"No order quantity constraints are registered for {symbol}.");
+        if (!_quantityRules.TryGetValue(symbol, out var constraints)) throw new InvalidOperationException($"No order quantity constraints are registered for {symbol}.");
         return constraints;
     }
 
@@ -34,14 +34,14 @@ public sealed partial class OrderManager : IOrderExecutionContext
     public IReadOnlyList<Order> SubmitTargetHoldings(Symbol symbol, decimal requestedSignedQuantity, DateTime submittedTime)
     {
         ArgumentNullException.ThrowIfNull(symbol);
-        var currentSigned = coz.GetPosition(symbol).Quantity;
+        var currentSigned = _positionManager.GetPosition(symbol).Quantity;
         if (GetAccountingMode(symbol) != PositionAccountingMode.Hedging)
         {
             var delta = requestedSignedQuantity - currentSigned; if (delta == 0m) return Array.Empty<Order>();
             var direction = delta > 0m ? OrderDirection.Buy : OrderDirection.Sell;
             // A flat target uses a Close order only when a closing trade is found. Otherwise it
             // falls through to an Open order of normalized size.
-            if (requestedSignedQuantity == 0m && cra.Count != 0 && cpl.TryGetValue(symbol, out var trade) && cra.Contains(trade.Id))
+            if (requestedSignedQuantity == 0m && _protectionOnlyTradeIds.Count != 0 && _openTradesBySymbol.TryGetValue(symbol, out var trade) && _protectionOnlyTradeIds.Contains(trade.Id))
             {
                 var closeOrder = Order.Market(symbol, Math.Abs(delta), direction, submittedTime, OrderIntent.Exit);
                 if (FindClosingTradeId(closeOrder).HasValue) return [SubmitOrder(closeOrder)];
@@ -49,7 +49,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
             var qty = NormalizeTargetOrderQuantity(symbol, Math.Abs(delta)); if (qty == 0m) return Array.Empty<Order>();
             return [SubmitOrder(Order.Market(symbol, qty, direction, submittedTime, OrderIntent.Entry))];
         }
-        var hedges = coz.GetHedgePositions(symbol).OrderBy(h => h.Id).ToArray();
+        var hedges = _positionManager.GetHedgePositions(symbol).OrderBy(h => h.Id).ToArray();
         decimal target;
         if (requestedSignedQuantity == 0m) target = 0m;
         else

@@ -12,75 +12,75 @@ namespace WELVORO.Engine.Execution;
 public sealed partial class OrderManager : IOrderExecutionContext
 {
     private readonly IEventBus _eventBus;
-    private readonly IPositionManager coz;
-    private readonly EquityCurve cpa;
+    private readonly IPositionManager _positionManager;
+    private readonly EquityCurve _equityCurve;
 
     // Accounts by id, and the account each symbol is routed through.
-    private readonly Dictionary<string, MutableExecutionAccount> cqi = new(StringComparer.Ordinal);
-    private readonly Dictionary<Symbol, MutableExecutionAccount> cqj = new();
+    private readonly Dictionary<string, MutableExecutionAccount> _accountsById = new(StringComparer.Ordinal);
+    private readonly Dictionary<Symbol, MutableExecutionAccount> _accountsBySymbol = new();
 
     // Pending orders (in submission order, by symbol and by id) and the order history with its
     // index by id.
-    private readonly List<Order> cpb = new();
-    private readonly Dictionary<Symbol, List<Order>> cpc = new();
-    private readonly Dictionary<long, Order> cpd = new();
-    private readonly List<Order> cpf = new();
-    private readonly Dictionary<long, int> cpg = new();
+    private readonly List<Order> _pendingOrders = new();
+    private readonly Dictionary<Symbol, List<Order>> _pendingOrdersBySymbol = new();
+    private readonly Dictionary<long, Order> _pendingOrdersById = new();
+    private readonly List<Order> _orderHistory = new();
+    private readonly Dictionary<long, int> _orderHistoryIndexById = new();
 
     // All trades with their index by id, the open trade of each netting symbol, and the trades
     // that carry only protection orders.
-    private readonly List<Trade> cpj = new();
-    private readonly Dictionary<long, int> cpk = new();
-    private readonly Dictionary<Symbol, Trade> cpl = new();
-    private readonly HashSet<long> cra = new();
+    private readonly List<Trade> _trades = new();
+    private readonly Dictionary<long, int> _tradeIndexById = new();
+    private readonly Dictionary<Symbol, Trade> _openTradesBySymbol = new();
+    private readonly HashSet<long> _protectionOnlyTradeIds = new();
 
     // Per-symbol instrument settings.
-    private readonly Dictionary<Symbol, decimal> cpm = new();
-    private readonly Dictionary<Symbol, decimal> cpn = new();
-    private readonly Dictionary<Symbol, MarginScheduleConfig> cpo = new();
-    private readonly Dictionary<Symbol, decimal> cpp = new();
-    private readonly Dictionary<Symbol, decimal> cpq = new();
-    private readonly Dictionary<Symbol, decimal> cpr = new();
-    private readonly Dictionary<Symbol, PriceDistributionRuntime> cps = new();
-    private readonly Dictionary<Symbol, SymbolQuantityRules> cpt = new();
-    private readonly Dictionary<Symbol, bool> cpu = new();
-    private readonly Dictionary<Symbol, decimal> cqc = new();
-    private readonly Dictionary<Symbol, decimal> cqd = new();
-    private readonly Dictionary<Symbol, ExecutionSpreadModel> cqe = new();
-    private readonly Dictionary<Symbol, string> cqf = new();
-    private readonly Dictionary<Symbol, string> cqg = new();
-    private readonly Dictionary<Symbol, CommissionSchedule> cqh = new();
-    private readonly Dictionary<Symbol, bool> cqt = new();
-    private readonly Dictionary<Symbol, FillStyle> cqu = new();
-    private readonly Dictionary<Symbol, BacktestExecutionSession> csd = new();
+    private readonly Dictionary<Symbol, decimal> _contractSizes = new();
+    private readonly Dictionary<Symbol, decimal> _leverages = new();
+    private readonly Dictionary<Symbol, MarginScheduleConfig> _marginSchedules = new();
+    private readonly Dictionary<Symbol, decimal> _marginPerContract = new();
+    private readonly Dictionary<Symbol, decimal> _pipSizes = new();
+    private readonly Dictionary<Symbol, decimal> _tickSizes = new();
+    private readonly Dictionary<Symbol, PriceDistributionRuntime> _priceContracts = new();
+    private readonly Dictionary<Symbol, SymbolQuantityRules> _quantityRules = new();
+    private readonly Dictionary<Symbol, bool> _roundPricesToTick = new();
+    private readonly Dictionary<Symbol, decimal> _slippageBps = new();
+    private readonly Dictionary<Symbol, decimal> _spreads = new();
+    private readonly Dictionary<Symbol, ExecutionSpreadModel> _spreadModels = new();
+    private readonly Dictionary<Symbol, string> _profitCurrencies = new();
+    private readonly Dictionary<Symbol, string> _commissionCurrencies = new();
+    private readonly Dictionary<Symbol, CommissionSchedule> _commissionSchedules = new();
+    private readonly Dictionary<Symbol, bool> _enforceTradingHours = new();
+    private readonly Dictionary<Symbol, FillStyle> _fillStyles = new();
+    private readonly Dictionary<Symbol, BacktestExecutionSession> _executionSessions = new();
 
     // Stop-loss and take-profit levels of netting positions, and the days a symbol was closed.
-    private readonly Dictionary<Symbol, PositionProtection> cqv = new();
-    private readonly HashSet<(Symbol Symbol, DateTime Date)> cqx = new();
+    private readonly Dictionary<Symbol, PositionProtection> _positionProtections = new();
+    private readonly HashSet<(Symbol Symbol, DateTime Date)> _closedSymbolDays = new();
 
     // Quotes observed for order submission checks.
-    private readonly Dictionary<Symbol, Q> crd = new();
-    private readonly List<CommissionSettlement> cqa = new();
-    private readonly Dictionary<(Symbol Symbol, int PeriodKey), decimal[]> cpw = new();
+    private readonly Dictionary<Symbol, Q> _observedQuotes = new();
+    private readonly List<CommissionSettlement> _commissionSettlements = new();
+    private readonly Dictionary<(Symbol Symbol, int PeriodKey), decimal[]> _commissionPeriodBases = new();
 
-    private Func<Position, decimal>? crp;
-    private Func<Symbol, DateTime, bool>? cse;
-    private Func<Symbol, DateTime, bool>? csf;
-    private Func<string, string, decimal, DateTime, decimal>? crw;
-    private string crv = string.Empty;
-    private DateTime cru;
-    private ulong cry;
-    private long csj;
-    private bool csc;
-    private bool crr;
-    private string? crs;
+    private Func<Position, decimal>? _getCurrentClosePrice;
+    private Func<Symbol, DateTime, bool>? _isMarketOpen;
+    private Func<Symbol, DateTime, bool>? _isTradingHoursOpen;
+    private Func<string, string, decimal, DateTime, decimal>? _currencyConverter;
+    private string _reportingCurrency = string.Empty;
+    private DateTime _executionTime;
+    private ulong _accountingMutationVersion;
+    private long _portfolioInputVersion;
+    private bool _brokerManagedExecution;
+    private bool _newEntriesHalted;
+    private string? _haltReason;
     private bool _stoppedOut;
 
     public OrderManager(IEventBus eventBus, IPositionManager positionManager, EquityCurve equityCurve)
     {
         _eventBus = eventBus ?? throw new ArgumentNullException(nameof(eventBus));
-        coz = positionManager ?? throw new ArgumentNullException(nameof(positionManager));
-        cpa = equityCurve ?? throw new ArgumentNullException(nameof(equityCurve));
+        _positionManager = positionManager ?? throw new ArgumentNullException(nameof(positionManager));
+        _equityCurve = equityCurve ?? throw new ArgumentNullException(nameof(equityCurve));
     }
 
     /// <summary>Tells the manager whether the run is still warming up; orders are refused then.</summary>
@@ -89,21 +89,21 @@ public sealed partial class OrderManager : IOrderExecutionContext
     public IndexUniverse? IndexUniverse { get; set; }
     public EquitySessionCalendar? EquitySessionCalendar { get; set; }
 
-    public IReadOnlyList<Order> AllOrders => cpf;
-    public IReadOnlyList<Order> PendingOrders => cpb;
-    public IReadOnlyList<Trade> AllTrades => cpj;
-    public IReadOnlyList<CommissionSettlement> CommissionSettlements => cqa;
+    public IReadOnlyList<Order> AllOrders => _orderHistory;
+    public IReadOnlyList<Order> PendingOrders => _pendingOrders;
+    public IReadOnlyList<Trade> AllTrades => _trades;
+    public IReadOnlyList<CommissionSettlement> CommissionSettlements => _commissionSettlements;
     public bool IsStoppedOut => _stoppedOut;
-    public ulong AccountingMutationVersion => cry;
+    public ulong AccountingMutationVersion => _accountingMutationVersion;
 
     /// <summary>Freezes order entry, e.g. after a drawdown stop; orders that reduce exposure still pass.</summary>
     public void SetNewEntriesHalted(bool halted, string? reason = null)
     {
-        crs = halted ? reason : null;
-        crr = halted;
+        _haltReason = halted ? reason : null;
+        _newEntriesHalted = halted;
     }
 
-    public void ConfigureBrokerManagedExecution(bool brokerManagedExecution) => csc = brokerManagedExecution;
+    public void ConfigureBrokerManagedExecution(bool brokerManagedExecution) => _brokerManagedExecution = brokerManagedExecution;
 
     public void ConfigureExecutionAccounts(IReadOnlyList<ExecutionAccountConfig> accounts)
     {
@@ -124,21 +124,21 @@ public sealed partial class OrderManager : IOrderExecutionContext
                 throw new InvalidOperationException($"Broker account '{account.BrokerId}:{account.BrokerAccountId}' was supplied more than once.");
         }
 
-        cqi.Clear();
+        _accountsById.Clear();
         foreach (var (id, state) in configured)
-            cqi.Add(id, state);
-        cqj.Clear();
+            _accountsById.Add(id, state);
+        _accountsBySymbol.Clear();
     }
 
     public void SetExecutionAccount(Symbol symbol, string executionAccountId)
     {
         ArgumentNullException.ThrowIfNull(symbol);
-        if (!cqi.TryGetValue(executionAccountId, out var state))
+        if (!_accountsById.TryGetValue(executionAccountId, out var state))
             throw new InvalidOperationException($"Execution account '{executionAccountId}' is not configured for symbol {symbol}.");
-        if (!cqj.TryAdd(symbol, state))
+        if (!_accountsBySymbol.TryAdd(symbol, state))
             throw new InvalidOperationException($"Symbol {symbol} is already routed through an execution account.");
         state.Symbols.Add(symbol);
-        csj++;
+        _portfolioInputVersion++;
     }
 
     /// <summary>Sets the spread model, spread and slippage that fills of the symbol pay.</summary>
@@ -146,9 +146,9 @@ public sealed partial class OrderManager : IOrderExecutionContext
     {
         if (spread < 0m || slippageBps < 0m)
             throw new ArgumentOutOfRangeException(nameof(spread), "Spread and slippage cannot be negative.");
-        cqe[symbol] = spreadModel;
-        cqd[symbol] = spread;
-        cqc[symbol] = slippageBps;
+        _spreadModels[symbol] = spreadModel;
+        _spreads[symbol] = spread;
+        _slippageBps[symbol] = slippageBps;
     }
 
     /// <summary>Sets the currency the symbol's profit is made in and its commission schedule.</summary>
@@ -156,15 +156,15 @@ public sealed partial class OrderManager : IOrderExecutionContext
     {
         ArgumentNullException.ThrowIfNull(commissionSchedule);
         var accountCurrency = State(symbol).Config.AccountCurrency;
-        cqf[symbol] = string.IsNullOrWhiteSpace(profitCurrency) ? accountCurrency : profitCurrency.Trim().ToUpperInvariant();
+        _profitCurrencies[symbol] = string.IsNullOrWhiteSpace(profitCurrency) ? accountCurrency : profitCurrency.Trim().ToUpperInvariant();
         if (commissionSchedule.Components.Count != 0)
         {
             commissionSchedule.Validate(symbol.ToString());
             if (commissionSchedule.SettlementMode != CommissionSettlementMode.Immediate)
                 throw new NotSupportedException($"Commission schedule {commissionSchedule.Version} for {symbol} settles at the period end; backtests settle commissions when they are charged.");
         }
-        cqg[symbol] = string.IsNullOrWhiteSpace(commissionSchedule.Currency) ? accountCurrency : commissionSchedule.Currency.Trim().ToUpperInvariant();
-        cqh[symbol] = commissionSchedule;
+        _commissionCurrencies[symbol] = string.IsNullOrWhiteSpace(commissionSchedule.Currency) ? accountCurrency : commissionSchedule.Currency.Trim().ToUpperInvariant();
+        _commissionSchedules[symbol] = commissionSchedule;
     }
 
     /// <summary>
@@ -174,16 +174,16 @@ public sealed partial class OrderManager : IOrderExecutionContext
     public void ConfigureCurrencyConversion(string reportingCurrency, Func<string, string, decimal, DateTime, decimal>? converter)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(reportingCurrency);
-        crv = reportingCurrency.Trim().ToUpperInvariant();
-        crw = converter;
+        _reportingCurrency = reportingCurrency.Trim().ToUpperInvariant();
+        _currencyConverter = converter;
     }
 
     private MutableExecutionAccount State(Symbol symbol) =>
-        cqj.TryGetValue(symbol, out var account)
+        _accountsBySymbol.TryGetValue(symbol, out var account)
             ? account
             : throw new InvalidOperationException($"Symbol {symbol} has no resolved execution account route.");
 
-    private MutableExecutionAccount? ResolveScheduleForSymbol(Symbol symbol) => cqj.GetValueOrDefault(symbol);
+    private MutableExecutionAccount? ResolveScheduleForSymbol(Symbol symbol) => _accountsBySymbol.GetValueOrDefault(symbol);
 
     private void ValidateSymbol(Symbol symbol)
     {
@@ -198,13 +198,13 @@ public sealed partial class OrderManager : IOrderExecutionContext
     public string GetExecutionAccountCurrency(Symbol symbol) => State(symbol).Config.AccountCurrency;
 
     private ExecutionSpreadModel GetExecutionSpreadModel(Symbol symbol) =>
-        cqe.TryGetValue(symbol, out var model)
+        _spreadModels.TryGetValue(symbol, out var model)
             ? model
             : throw new InvalidOperationException("Execution spread model was not configured for " + symbol + ".");
 
-    private decimal GetSpread(Symbol symbol) => cqd.GetValueOrDefault(symbol);
+    private decimal GetSpread(Symbol symbol) => _spreads.GetValueOrDefault(symbol);
 
-    private decimal GetSlippageBps(Symbol symbol) => cqc.GetValueOrDefault(symbol);
+    private decimal GetSlippageBps(Symbol symbol) => _slippageBps.GetValueOrDefault(symbol);
 
     /// <summary>A fixed bid-based spread quotes the ask above the source price, which is the bid.</summary>
     private bool UsesBidAsSyntheticReference(Symbol symbol) => GetExecutionSpreadModel(symbol) == ExecutionSpreadModel.FixedPrice;
@@ -235,15 +235,15 @@ public sealed partial class OrderManager : IOrderExecutionContext
             new NativePriceGrid(rules.Select(rule => rule.LowerEdge).ToArray(), rules.Select(rule => rule.Increment).ToArray()));
     }
 
-    public void SetRoundPricesToTick(Symbol symbol, bool round) => cpu[symbol] = round;
+    public void SetRoundPricesToTick(Symbol symbol, bool round) => _roundPricesToTick[symbol] = round;
 
-    public bool GetRoundPricesToTick(Symbol symbol) => cpu.GetValueOrDefault(symbol);
+    public bool GetRoundPricesToTick(Symbol symbol) => _roundPricesToTick.GetValueOrDefault(symbol);
 
     public decimal RoundPriceToTick(Symbol symbol, decimal price)
     {
         if (!GetRoundPricesToTick(symbol))
             return price;
-        if (!cps.TryGetValue(symbol, out var priceData) || priceData.NativeGrid is null)
+        if (!_priceContracts.TryGetValue(symbol, out var priceData) || priceData.NativeGrid is null)
             throw new InvalidOperationException($"No tick grid is registered for symbol '{symbol}'.");
         return priceData.NativeGrid.Round(price);
     }
@@ -253,7 +253,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
     {
         if (executionTime == default || executionTime.Kind != DateTimeKind.Utc)
             throw new ArgumentException("Execution time must be a valid UTC timestamp.", nameof(executionTime));
-        cru = executionTime;
+        _executionTime = executionTime;
     }
 
     private void AdjustCash(Symbol symbol, decimal accountAmount, DateTime time)
@@ -262,55 +262,55 @@ public sealed partial class OrderManager : IOrderExecutionContext
             return;
         var state = State(symbol);
         state.Cash += accountAmount;
-        cpa.AdjustCash(ConvertAccountAmountToReporting(symbol, accountAmount, time));
-        cry++;
-        csj++;
+        _equityCurve.AdjustCash(ConvertAccountAmountToReporting(symbol, accountAmount, time));
+        _accountingMutationVersion++;
+        _portfolioInputVersion++;
     }
 
-    private string GetProfitCurrency(Symbol symbol) => cqf.TryGetValue(symbol, out var currency) ? currency : State(symbol).Config.AccountCurrency;
+    private string GetProfitCurrency(Symbol symbol) => _profitCurrencies.TryGetValue(symbol, out var currency) ? currency : State(symbol).Config.AccountCurrency;
 
     private decimal ConvertCurrency(string from, string to, decimal amount, DateTime time)
     {
         if (amount == 0m || string.Equals(from, to, StringComparison.Ordinal))
             return amount;
-        if (crw is null)
+        if (_currencyConverter is null)
             throw new InvalidOperationException($"No currency conversion is configured from {from} to {to}.");
-        return crw(from, to, amount, time);
+        return _currencyConverter(from, to, amount, time);
     }
 
     public decimal ConvertProfitToAccount(Symbol symbol, decimal amount, DateTime time) =>
         ConvertCurrency(GetProfitCurrency(symbol), State(symbol).Config.AccountCurrency, amount, time);
 
     public decimal ConvertAccountAmountToReporting(Symbol symbol, decimal amount, DateTime time) =>
-        ConvertCurrency(State(symbol).Config.AccountCurrency, crv.Length == 0 ? State(symbol).Config.AccountCurrency : crv, amount, time);
+        ConvertCurrency(State(symbol).Config.AccountCurrency, _reportingCurrency.Length == 0 ? State(symbol).Config.AccountCurrency : _reportingCurrency, amount, time);
 
     public void Reset()
     {
-        cpb.Clear();
-        cpc.Clear();
-        cpd.Clear();
-        cpf.Clear();
-        cpg.Clear();
-        cpj.Clear();
-        cpk.Clear();
-        cpl.Clear();
-        cra.Clear();
-        cqv.Clear();
-        cqx.Clear();
-        crd.Clear();
-        cqa.Clear();
-        cpw.Clear();
-        foreach (var account in cqi.Values)
+        _pendingOrders.Clear();
+        _pendingOrdersBySymbol.Clear();
+        _pendingOrdersById.Clear();
+        _orderHistory.Clear();
+        _orderHistoryIndexById.Clear();
+        _trades.Clear();
+        _tradeIndexById.Clear();
+        _openTradesBySymbol.Clear();
+        _protectionOnlyTradeIds.Clear();
+        _positionProtections.Clear();
+        _closedSymbolDays.Clear();
+        _observedQuotes.Clear();
+        _commissionSettlements.Clear();
+        _commissionPeriodBases.Clear();
+        foreach (var account in _accountsById.Values)
         {
             account.Cash = account.Config.StartingCash;
             account.StoppedOut = false;
         }
-        coz.Reset();
+        _positionManager.Reset();
         _stoppedOut = false;
-        crr = false;
-        crs = null;
-        cru = default;
-        cry++;
-        csj++;
+        _newEntriesHalted = false;
+        _haltReason = null;
+        _executionTime = default;
+        _accountingMutationVersion++;
+        _portfolioInputVersion++;
     }
 }

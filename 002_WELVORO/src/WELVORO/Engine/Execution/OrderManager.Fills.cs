@@ -19,14 +19,14 @@ public sealed partial class OrderManager : IOrderExecutionContext
     private Order FillOrder(Order order, decimal price, DateTime time)
     {
         var symbol = order.Symbol;
-        var position = coz.GetPosition(symbol);
+        var position = _positionManager.GetPosition(symbol);
         var contractSize = GetContractSize(symbol);
         var signedQuantity = order.IsBuy ? order.RemainingQuantity : -order.RemainingQuantity;
         var commission = CalculateCommission(symbol, order.RemainingQuantity, price, order.IsBuy, time);
         var transition = NativeEngine.CalculateNettingPositionTransition(
             position.Quantity, position.AveragePrice, signedQuantity, price, GetLeverage(symbol), commission, contractSize);
 
-        coz.SetPosition(symbol, transition.NewSignedQuantity, transition.NewAveragePrice);
+        _positionManager.SetPosition(symbol, transition.NewSignedQuantity, transition.NewAveragePrice);
         var filled = order.Fill(price, time);
         ReplaceStoredOrder(filled);
         var realized = ConvertProfitToAccount(symbol, transition.RealizedPnl, time);
@@ -35,13 +35,13 @@ public sealed partial class OrderManager : IOrderExecutionContext
 
         // The commission is split between the closed and the opened part by quantity.
         var closedShare = transition.ClosedQuantity == 0m ? 0m : commission * transition.ClosedQuantity / order.RemainingQuantity;
-        if (transition.ClosedQuantity > 0m && cpl.TryGetValue(symbol, out var open))
+        if (transition.ClosedQuantity > 0m && _openTradesBySymbol.TryGetValue(symbol, out var open))
             CloseTrade(open, transition.ClosedQuantity, price, time, closedShare, realized, filled.Id);
         if (transition.OpenedQuantity > 0m)
             OpenTrade(filled, transition.OpenedQuantity, price, time, commission - closedShare, contractSize);
         if (transition.NewSignedQuantity == 0m)
-            cqv.Remove(symbol);
-        cry++;
+            _positionProtections.Remove(symbol);
+        _accountingMutationVersion++;
         return filled;
     }
 
@@ -54,9 +54,9 @@ public sealed partial class OrderManager : IOrderExecutionContext
             ExecutionAccountId = GetExecutionAccountId(order.Symbol),
             AccountCurrency = GetExecutionAccountCurrency(order.Symbol)
         }.AddCommission(commission, ConvertAccountAmountToReporting(order.Symbol, commission, time));
-        cpl[order.Symbol] = trade;
-        cpk[trade.Id] = cpj.Count;
-        cpj.Add(trade);
+        _openTradesBySymbol[order.Symbol] = trade;
+        _tradeIndexById[trade.Id] = _trades.Count;
+        _trades.Add(trade);
         ApplyEntryProtection(order, price);
         Publish(new TradeEvent(trade, true));
     }
@@ -84,24 +84,24 @@ public sealed partial class OrderManager : IOrderExecutionContext
                 Commission = open.Commission - part.Commission,
                 CommissionReportingCurrency = open.CommissionReportingCurrency - part.CommissionReportingCurrency
             };
-            cpj[cpk[open.Id]] = remainder;
-            cpl[open.Symbol] = remainder;
+            _trades[_tradeIndexById[open.Id]] = remainder;
+            _openTradesBySymbol[open.Symbol] = remainder;
             closed = part.Close(price, time, commission, exitOrderId, grossProfit);
-            cpk[closed.Id] = cpj.Count;
-            cpj.Add(closed);
+            _tradeIndexById[closed.Id] = _trades.Count;
+            _trades.Add(closed);
         }
         else
         {
             closed = open.Close(price, time, commission, exitOrderId, grossProfit);
-            cpj[cpk[open.Id]] = closed;
-            cpl.Remove(open.Symbol);
+            _trades[_tradeIndexById[open.Id]] = closed;
+            _openTradesBySymbol.Remove(open.Symbol);
         }
 
         closed = closed with
         {
             CommissionReportingCurrency = closed.CommissionReportingCurrency + ConvertAccountAmountToReporting(open.Symbol, commission, time)
         };
-        cpj[cpk[closed.Id]] = closed;
+        _trades[_tradeIndexById[closed.Id]] = closed;
         Publish(new TradeEvent(closed));
     }
 
@@ -124,21 +124,21 @@ public sealed partial class OrderManager : IOrderExecutionContext
     /// </summary>
     private decimal CalculateCommission(Symbol symbol, decimal quantity, decimal price, bool isBuy, DateTime time)
     {
-        if (!cqh.TryGetValue(symbol, out var schedule) || schedule.Components.Count == 0 || !schedule.IsEffectiveAt(time))
+        if (!_commissionSchedules.TryGetValue(symbol, out var schedule) || schedule.Components.Count == 0 || !schedule.IsEffectiveAt(time))
             return 0m;
         var components = schedule.Components.Select(component => component.ToNative()).ToList();
         var periodKey = schedule.AccumulationPeriod == CommissionAccumulationPeriod.CalendarMonth ? time.Year * 100 + time.Month
             : schedule.AccumulationPeriod == CommissionAccumulationPeriod.CalendarDay ? time.Year * 10000 + time.Month * 100 + time.Day
             : 0;
-        if (!cpw.TryGetValue((symbol, periodKey), out var prior))
+        if (!_commissionPeriodBases.TryGetValue((symbol, periodKey), out var prior))
             prior = new decimal[components.Count];
-        var rules = cpt.GetValueOrDefault(symbol);
+        var rules = _quantityRules.GetValueOrDefault(symbol);
         var lots = rules.UnitsPerLot > 0m && rules.QuantityUnit == OrderQuantityUnit.Units ? quantity / rules.UnitsPerLot : quantity;
-        var commissionCurrency = cqg.GetValueOrDefault(symbol) ?? State(symbol).Config.AccountCurrency;
+        var commissionCurrency = _commissionCurrencies.GetValueOrDefault(symbol) ?? State(symbol).Config.AccountCurrency;
         var notional = ConvertCurrency(GetProfitCurrency(symbol), commissionCurrency, quantity * price * GetContractSize(symbol), time);
         var calculation = NativeEngine.CalculateCommissionSchedule(quantity, lots, notional, isBuy, components, prior);
         if (periodKey != 0)
-            cpw[(symbol, periodKey)] = prior.Zip(calculation.PeriodBasisDeltas, (basis, delta) => basis + delta).ToArray();
+            _commissionPeriodBases[(symbol, periodKey)] = prior.Zip(calculation.PeriodBasisDeltas, (basis, delta) => basis + delta).ToArray();
         return ConvertCurrency(commissionCurrency, State(symbol).Config.AccountCurrency, calculation.Amount, time);
     }
 
@@ -147,33 +147,33 @@ public sealed partial class OrderManager : IOrderExecutionContext
     {
         if (signedQuantity == 0m)
             throw new ArgumentOutOfRangeException(nameof(signedQuantity), "A recovered position cannot be flat.");
-        if (!coz.GetPosition(symbol).IsFlat)
+        if (!_positionManager.GetPosition(symbol).IsFlat)
             throw new InvalidOperationException($"{symbol} already holds a position.");
-        coz.SetPosition(symbol, signedQuantity, entryPrice);
+        _positionManager.SetPosition(symbol, signedQuantity, entryPrice);
         var trade = new Trade(symbol, signedQuantity > 0m ? TradeDirection.Long : TradeDirection.Short, entryTime, entryPrice, Math.Abs(signedQuantity), GetContractSize(symbol))
         {
             ExecutionAccountId = GetExecutionAccountId(symbol),
             AccountCurrency = GetExecutionAccountCurrency(symbol)
         };
-        cpl[symbol] = trade;
-        cpk[trade.Id] = cpj.Count;
-        cpj.Add(trade);
-        cry++;
+        _openTradesBySymbol[symbol] = trade;
+        _tradeIndexById[trade.Id] = _trades.Count;
+        _trades.Add(trade);
+        _accountingMutationVersion++;
     }
 
     /// <summary>Marks the symbol's open trade for its excursions at the latest price.</summary>
     public void UpdateOpenTrades(Symbol symbol, decimal price, decimal bid, decimal ask)
     {
-        if (!cpl.TryGetValue(symbol, out var trade))
+        if (!_openTradesBySymbol.TryGetValue(symbol, out var trade))
             return;
         var updated = trade.UpdateExtremes(trade.Direction == TradeDirection.Long ? bid : ask);
         if (ReferenceEquals(updated, trade))
             return;
-        cpl[symbol] = updated;
-        cpj[cpk[trade.Id]] = updated;
+        _openTradesBySymbol[symbol] = updated;
+        _trades[_tradeIndexById[trade.Id]] = updated;
     }
 
-    public bool HasOpenTrades(Symbol symbol) => cpl.ContainsKey(symbol);
+    public bool HasOpenTrades(Symbol symbol) => _openTradesBySymbol.ContainsKey(symbol);
 
     /// <summary>
     /// Closes every open position at the end of a run: longs at the bid and shorts at the ask of
@@ -181,30 +181,30 @@ public sealed partial class OrderManager : IOrderExecutionContext
     /// </summary>
     public void CloseAllOpenTrades(Func<Symbol, (decimal Bid, decimal Ask)> resolveQuote)
     {
-        foreach (var position in coz.GetOpenPositions().ToArray())
+        foreach (var position in _positionManager.GetOpenPositions().ToArray())
         {
             var (bid, ask) = resolveQuote(position.Symbol);
-            var order = Order.Market(position.Symbol, Math.Abs(position.Quantity), position.IsLong ? OrderDirection.Sell : OrderDirection.Buy, cru, OrderIntent.Exit, label: "End of backtest").Submit();
+            var order = Order.Market(position.Symbol, Math.Abs(position.Quantity), position.IsLong ? OrderDirection.Sell : OrderDirection.Buy, _executionTime, OrderIntent.Exit, label: "End of backtest").Submit();
             StoreOrder(order);
-            foreach (var pending in cpc.GetValueOrDefault(position.Symbol)?.ToArray() ?? [])
-                CancelOrder(pending.Id, cru);
-            FillOrder(order, position.IsLong ? bid : ask, cru);
+            foreach (var pending in _pendingOrdersBySymbol.GetValueOrDefault(position.Symbol)?.ToArray() ?? [])
+                CancelOrder(pending.Id, _executionTime);
+            FillOrder(order, position.IsLong ? bid : ask, _executionTime);
         }
     }
 
     public IReadOnlyList<SwapPositionSnapshot> GetOpenSwapPositions() =>
-        cpl.Select(pair => new SwapPositionSnapshot(
+        _openTradesBySymbol.Select(pair => new SwapPositionSnapshot(
                 pair.Value.Id,
                 null,
                 pair.Key,
                 pair.Value.Direction,
-                Math.Abs(coz.GetPosition(pair.Key).Quantity),
+                Math.Abs(_positionManager.GetPosition(pair.Key).Quantity),
                 pair.Value.EntryTime))
             .ToArray();
 
     /// <summary>The unrealized profit of the account's positions in the account currency.</summary>
     private decimal GetUnrealizedProfit(MutableExecutionAccount account, Func<Position, decimal> price, DateTime time) =>
-        coz.GetOpenPositions()
+        _positionManager.GetOpenPositions()
             .Where(position => account.Symbols.Contains(position.Symbol))
             .Sum(position => ConvertProfitToAccount(position.Symbol, position.GetUnrealizedProfit(price(position), GetContractSize(position.Symbol)), time));
 
@@ -212,20 +212,20 @@ public sealed partial class OrderManager : IOrderExecutionContext
         NativeEngine.CalculateAccountEquity(account.Cash, 0m, GetUnrealizedProfit(account, price, time));
 
     private decimal GetUsedMargin(MutableExecutionAccount account, DateTime time) =>
-        coz.GetOpenPositions()
+        _positionManager.GetOpenPositions()
             .Where(position => account.Symbols.Contains(position.Symbol))
             .Sum(position => ConvertProfitToAccount(position.Symbol, NativeEngine.CalculateRequiredMargin(Math.Abs(position.Quantity), position.AveragePrice, GetContractSize(position.Symbol), GetLeverage(position.Symbol)), time));
 
-    public decimal GetUsedMargin() => cqi.Values.Sum(account => GetUsedMargin(account, cru));
+    public decimal GetUsedMargin() => _accountsById.Values.Sum(account => GetUsedMargin(account, _executionTime));
 
     /// <summary>The equity of all accounts in the reporting currency, positions valued at the given prices.</summary>
     public decimal GetAccountEquityUsingClosePrices(Func<Position, decimal> getCurrentClosePrice) =>
-        cqi.Values.Sum(account => ConvertCurrency(account.Config.AccountCurrency, ReportingCurrency(account), GetAccountEquity(account, getCurrentClosePrice, cru), cru));
+        _accountsById.Values.Sum(account => ConvertCurrency(account.Config.AccountCurrency, ReportingCurrency(account), GetAccountEquity(account, getCurrentClosePrice, _executionTime), _executionTime));
 
     public decimal GetAccountEquityUsingClosePrices(Symbol symbol, Func<Position, decimal> getCurrentClosePrice) =>
-        GetAccountEquity(State(symbol), getCurrentClosePrice, cru);
+        GetAccountEquity(State(symbol), getCurrentClosePrice, _executionTime);
 
-    private string ReportingCurrency(MutableExecutionAccount account) => crv.Length == 0 ? account.Config.AccountCurrency : crv;
+    private string ReportingCurrency(MutableExecutionAccount account) => _reportingCurrency.Length == 0 ? account.Config.AccountCurrency : _reportingCurrency;
 
     /// <summary>
     /// The portfolio's cash, equity and margin from the native accounting: each open position and
@@ -238,13 +238,13 @@ public sealed partial class OrderManager : IOrderExecutionContext
         decimal maxDrawdown,
         DateTime timestamp)
     {
-        var accounts = cqi.Values.ToArray();
+        var accounts = _accountsById.Values.ToArray();
         var positions = new List<NativePortfolioPositionObservation>();
         var accountObservations = new NativePortfolioAccountObservation[accounts.Length];
         for (var index = 0; index < accounts.Length; index++)
         {
             var account = accounts[index];
-            foreach (var position in coz.GetOpenPositions().Where(position => account.Symbols.Contains(position.Symbol)))
+            foreach (var position in _positionManager.GetOpenPositions().Where(position => account.Symbols.Contains(position.Symbol)))
             {
                 positions.Add(new NativePortfolioPositionObservation(
                     index,
@@ -275,7 +275,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
     }
 
     public IReadOnlyList<ExecutionAccountSnapshot> GetExecutionAccountSnapshots(Func<Symbol, bool, decimal> priceProvider) =>
-        cqi.Values.Select(account => new ExecutionAccountSnapshot(
+        _accountsById.Values.Select(account => new ExecutionAccountSnapshot(
                 account.Config.Id,
                 account.Config.BrokerId,
                 account.Config.BrokerAccountId,
@@ -284,8 +284,8 @@ public sealed partial class OrderManager : IOrderExecutionContext
                 account.Config.TotalMarginCalculationMode,
                 account.Config.StartingCash,
                 account.Cash,
-                GetAccountEquity(account, position => priceProvider(position.Symbol, position.IsLong), cru),
-                GetUsedMargin(account, cru),
+                GetAccountEquity(account, position => priceProvider(position.Symbol, position.IsLong), _executionTime),
+                GetUsedMargin(account, _executionTime),
                 account.StoppedOut))
             .ToArray();
 

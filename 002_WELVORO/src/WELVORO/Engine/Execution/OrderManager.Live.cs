@@ -11,7 +11,7 @@ public sealed partial class OrderManager
 
     /// <summary>The margin opening quantity at price takes, in the account's currency.</summary>
     public decimal CalculateOpeningMargin(Symbol symbol, decimal quantity, decimal price) =>
-        ConvertProfitToAccount(symbol, NativeEngine.CalculateRequiredMargin(quantity, price, GetContractSize(symbol), GetLeverage(symbol)), cru);
+        ConvertProfitToAccount(symbol, NativeEngine.CalculateRequiredMargin(quantity, price, GetContractSize(symbol), GetLeverage(symbol)), _executionTime);
 
     /// <summary>
     /// Fills a resting order whole at price; false when no pending order has the id or the
@@ -19,7 +19,7 @@ public sealed partial class OrderManager
     /// </summary>
     public bool ApplySimulatedFillDelta(long orderId, decimal quantity, decimal price, DateTime time)
     {
-        var order = cpb.FirstOrDefault(candidate => candidate.Id == orderId);
+        var order = _pendingOrders.FirstOrDefault(candidate => candidate.Id == orderId);
         if (order is null || quantity != order.RemainingQuantity)
             return false;
         RemovePending(order);
@@ -34,7 +34,7 @@ public sealed partial class OrderManager
     public PositionProtection? GetProtectionSnapshot(Symbol symbol, long? positionId = null)
     {
         ArgumentNullException.ThrowIfNull(symbol);
-        if (positionId.HasValue || !cqv.TryGetValue(symbol, out var protection))
+        if (positionId.HasValue || !_positionProtections.TryGetValue(symbol, out var protection))
             return null;
 
         return new PositionProtection
@@ -54,17 +54,17 @@ public sealed partial class OrderManager
     public void InjectRecoveredPendingOrder(Order order)
     {
         ArgumentNullException.ThrowIfNull(order);
-        if (cpg.ContainsKey(order.Id))
+        if (_orderHistoryIndexById.ContainsKey(order.Id))
             return;
 
         StoreOrder(order);
         if (order.Status is not (OrderStatus.Submitted or OrderStatus.Triggered or OrderStatus.PartiallyFilled))
             return;
 
-        cpb.Add(order);
-        cpd[order.Id] = order;
-        if (!cpc.TryGetValue(order.Symbol, out var symbolOrders))
-            cpc[order.Symbol] = symbolOrders = new List<Order>();
+        _pendingOrders.Add(order);
+        _pendingOrdersById[order.Id] = order;
+        if (!_pendingOrdersBySymbol.TryGetValue(order.Symbol, out var symbolOrders))
+            _pendingOrdersBySymbol[order.Symbol] = symbolOrders = new List<Order>();
         symbolOrders.Add(order);
     }
 }

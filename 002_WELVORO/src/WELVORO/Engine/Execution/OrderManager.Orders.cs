@@ -10,7 +10,7 @@ namespace WELVORO.Engine.Execution;
 /// </summary>
 public sealed partial class OrderManager : IOrderExecutionContext
 {
-    public bool HasPendingOrders(Symbol symbol) => cpc.TryGetValue(symbol, out var orders) && orders.Count != 0;
+    public bool HasPendingOrders(Symbol symbol) => _pendingOrdersBySymbol.TryGetValue(symbol, out var orders) && orders.Count != 0;
 
     /// <summary>
     /// Validates an order and queues it; it fills on a later bar, or at this bar's close when the
@@ -36,13 +36,13 @@ public sealed partial class OrderManager : IOrderExecutionContext
 
         var submitted = ApplyPriceRounding(order).Submit();
         StoreOrder(submitted);
-        cpb.Add(submitted);
-        cpd[submitted.Id] = submitted;
-        if (!cpc.TryGetValue(submitted.Symbol, out var symbolOrders))
-            cpc[submitted.Symbol] = symbolOrders = new List<Order>();
+        _pendingOrders.Add(submitted);
+        _pendingOrdersById[submitted.Id] = submitted;
+        if (!_pendingOrdersBySymbol.TryGetValue(submitted.Symbol, out var symbolOrders))
+            _pendingOrdersBySymbol[submitted.Symbol] = symbolOrders = new List<Order>();
         symbolOrders.Add(submitted);
         if (IncreasesPosition(submitted) is false)
-            cqx.Add((submitted.Symbol, submitted.SubmittedTime.Date));
+            _closedSymbolDays.Add((submitted.Symbol, submitted.SubmittedTime.Date));
         Publish(new OrderEvent(submitted, OrderStatus.New));
         return submitted;
     }
@@ -70,15 +70,15 @@ public sealed partial class OrderManager : IOrderExecutionContext
 
     private string? FindSubmissionRefusal(Order order)
     {
-        if (!cqj.ContainsKey(order.Symbol))
+        if (!_accountsBySymbol.ContainsKey(order.Symbol))
             return $"Symbol {order.Symbol} is not routed through an execution account.";
         if (!ValidateOrderSize(order.Symbol, order.Quantity, out var sizeReason) && IncreasesPosition(order) != false)
             return "Order Validation Failed: " + sizeReason;
         // Exit and reduce-only orders may only shrink the position.
         if (order.Intent is OrderIntent.Exit or OrderIntent.ReduceOnly && IncreasesPosition(order) != false)
             return "Close order would open or increase a position.";
-        if (crr && IncreasesPosition(order) != false)
-            return crs ?? "Trading is halted. Only orders that reduce exposure are accepted.";
+        if (_newEntriesHalted && IncreasesPosition(order) != false)
+            return _haltReason ?? "Trading is halted. Only orders that reduce exposure are accepted.";
         if (order.Type == OrderType.StopLimit && (order.IsBuy ? order.LimitPrice < order.StopPrice : order.LimitPrice > order.StopPrice))
             return "Stop-limit order limit price is on the wrong side of its stop price.";
         if (IndexUniverse is not null && IncreasesPosition(order) != false && !IndexUniverse.IsMember(order.Symbol.Ticker, order.SubmittedTime))
@@ -92,7 +92,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
     /// </summary>
     private bool? IncreasesPosition(Order order)
     {
-        var position = coz.GetPosition(order.Symbol);
+        var position = _positionManager.GetPosition(order.Symbol);
         if (position.IsFlat || position.IsLong == order.IsBuy)
             return true;
         return order.RemainingQuantity <= Math.Abs(position.Quantity) ? false : null;
@@ -101,7 +101,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
     public bool ValidateOrderSize(Symbol symbol, decimal quantity, out string reason)
     {
         reason = string.Empty;
-        if (!cpt.TryGetValue(symbol, out var rules))
+        if (!_quantityRules.TryGetValue(symbol, out var rules))
             return true;
         if (quantity < rules.Minimum)
         {
@@ -135,15 +135,15 @@ public sealed partial class OrderManager : IOrderExecutionContext
     /// <summary>The open trade that a closing market order for the whole position would close.</summary>
     private long? FindClosingTradeId(Order order)
     {
-        var position = coz.GetPosition(order.Symbol);
+        var position = _positionManager.GetPosition(order.Symbol);
         if (position.IsFlat || position.IsLong == order.IsBuy || order.Quantity != Math.Abs(position.Quantity))
             return null;
-        return cpl.TryGetValue(order.Symbol, out var trade) ? trade.Id : null;
+        return _openTradesBySymbol.TryGetValue(order.Symbol, out var trade) ? trade.Id : null;
     }
 
     public bool CancelOrder(long orderId, DateTime cancelTime)
     {
-        if (!cpd.TryGetValue(orderId, out var order))
+        if (!_pendingOrdersById.TryGetValue(orderId, out var order))
             return false;
         RemovePending(order);
         var cancelled = order.Cancel(cancelTime);
@@ -154,11 +154,11 @@ public sealed partial class OrderManager : IOrderExecutionContext
 
     public void CancelAllOrders(Symbol symbol, DateTime cancelTime)
     {
-        foreach (var order in cpc.TryGetValue(symbol, out var orders) ? orders.ToArray() : [])
+        foreach (var order in _pendingOrdersBySymbol.TryGetValue(symbol, out var orders) ? orders.ToArray() : [])
             CancelOrder(order.Id, cancelTime);
     }
 
-    public bool WasClosedToday(Symbol symbol, long? positionId = null) => cqx.Contains((symbol, cru.Date));
+    public bool WasClosedToday(Symbol symbol, long? positionId = null) => _closedSymbolDays.Contains((symbol, _executionTime.Date));
 
     /// <summary>Netting accounts hold no broker positions, so none was closed.</summary>
     public bool WasHedgePositionClosedToday(long positionId)
@@ -176,29 +176,29 @@ public sealed partial class OrderManager : IOrderExecutionContext
     /// <summary>Sets a level on the open position; false when the symbol is flat.</summary>
     private bool SetProtection(Symbol symbol, decimal? stopLoss, decimal? takeProfit, long? positionId)
     {
-        var position = coz.GetPosition(symbol);
+        var position = _positionManager.GetPosition(symbol);
         if (position.IsFlat || positionId is > 0)
             return false;
-        if (!cqv.TryGetValue(symbol, out var protection))
-            cqv[symbol] = protection = new PositionProtection { Symbol = symbol, IsLong = position.IsLong, SetBarTime = cru };
+        if (!_positionProtections.TryGetValue(symbol, out var protection))
+            _positionProtections[symbol] = protection = new PositionProtection { Symbol = symbol, IsLong = position.IsLong, SetBarTime = _executionTime };
         if (stopLoss.HasValue) protection.StopLoss = RoundPriceToTick(symbol, stopLoss.Value);
         if (takeProfit.HasValue) protection.TakeProfit = RoundPriceToTick(symbol, takeProfit.Value);
-        protection.SetBarTime = cru;
+        protection.SetBarTime = _executionTime;
         return true;
     }
 
-    public decimal? GetStopLoss(Symbol symbol) => cqv.GetValueOrDefault(symbol)?.StopLoss;
+    public decimal? GetStopLoss(Symbol symbol) => _positionProtections.GetValueOrDefault(symbol)?.StopLoss;
 
-    public decimal? GetTakeProfit(Symbol symbol) => cqv.GetValueOrDefault(symbol)?.TakeProfit;
+    public decimal? GetTakeProfit(Symbol symbol) => _positionProtections.GetValueOrDefault(symbol)?.TakeProfit;
 
     public void ClearStopLoss(Symbol symbol)
     {
-        if (cqv.TryGetValue(symbol, out var protection)) protection.StopLoss = null;
+        if (_positionProtections.TryGetValue(symbol, out var protection)) protection.StopLoss = null;
     }
 
     public void ClearTakeProfit(Symbol symbol)
     {
-        if (cqv.TryGetValue(symbol, out var protection)) protection.TakeProfit = null;
+        if (_positionProtections.TryGetValue(symbol, out var protection)) protection.TakeProfit = null;
     }
 
     /// <summary>
@@ -208,10 +208,10 @@ public sealed partial class OrderManager : IOrderExecutionContext
     /// </summary>
     public void ProcessOrders(Bar bar, DateTime? lastBarEndTime, bool gapProcessing = false, bool processProtections = true)
     {
-        cru = bar.Timestamp;
-        if (csc)
+        _executionTime = bar.Timestamp;
+        if (_brokerManagedExecution)
             return;
-        foreach (var order in cpc.TryGetValue(bar.Symbol, out var orders) ? orders.ToArray() : [])
+        foreach (var order in _pendingOrdersBySymbol.TryGetValue(bar.Symbol, out var orders) ? orders.ToArray() : [])
         {
             if (order.SubmittedTime > bar.Timestamp)
                 continue;
@@ -234,16 +234,16 @@ public sealed partial class OrderManager : IOrderExecutionContext
     /// <summary>Fills the market orders submitted at this bar's close at the close.</summary>
     public void ProcessNewOrdersAtClose(Bar bar)
     {
-        cru = bar.EndTime;
-        if (csc)
+        _executionTime = bar.EndTime;
+        if (_brokerManagedExecution)
             return;
-        foreach (var order in cpc.TryGetValue(bar.Symbol, out var orders) ? orders.ToArray() : [])
+        foreach (var order in _pendingOrdersBySymbol.TryGetValue(bar.Symbol, out var orders) ? orders.ToArray() : [])
         {
             if (order.Type != OrderType.Market || order.SubmittedTime < bar.EndTime)
                 continue;
             // The close quote plus slippage; buys pay the ask.
             var (bid, ask) = GetBarQuote(bar, false);
-            var price = NativeEngine.ApplySlippage(order.IsBuy ? ask : bid, GetSlippageBps(bar.Symbol), order.IsBuy, cpr.GetValueOrDefault(bar.Symbol, 0.01m), GetRoundPricesToTick(bar.Symbol));
+            var price = NativeEngine.ApplySlippage(order.IsBuy ? ask : bid, GetSlippageBps(bar.Symbol), order.IsBuy, _tickSizes.GetValueOrDefault(bar.Symbol, 0.01m), GetRoundPricesToTick(bar.Symbol));
             RemovePending(order);
             FillOrder(order, price, bar.EndTime);
         }
@@ -277,7 +277,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
             order.StopPrice.GetValueOrDefault(),
             bidAskTrigger ? 0m : GetSpread(symbol),
             GetSlippageBps(symbol),
-            roundToTick ? GetTickSize(symbol, reference) : cpr.GetValueOrDefault(symbol, 0.01m),
+            roundToTick ? GetTickSize(symbol, reference) : _tickSizes.GetValueOrDefault(symbol, 0.01m),
             roundToTick);
 
         // A stop-limit whose stop was reached but whose limit was not keeps waiting as triggered.
@@ -323,12 +323,12 @@ public sealed partial class OrderManager : IOrderExecutionContext
     /// <summary>Closes the position when the bar's range reaches its stop-loss or take-profit; the stop wins a tie.</summary>
     private void ProcessProtection(Bar bar)
     {
-        if (!cqv.TryGetValue(bar.Symbol, out var protection))
+        if (!_positionProtections.TryGetValue(bar.Symbol, out var protection))
             return;
-        var position = coz.GetPosition(bar.Symbol);
+        var position = _positionManager.GetPosition(bar.Symbol);
         if (position.IsFlat)
         {
-            cqv.Remove(bar.Symbol);
+            _positionProtections.Remove(bar.Symbol);
             return;
         }
 
@@ -350,7 +350,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
         reason = string.Empty;
         var account = State(order.Symbol);
         var required = ConvertProfitToAccount(order.Symbol, NativeEngine.CalculateRequiredMargin(order.RemainingQuantity, fillPrice, GetContractSize(order.Symbol), GetLeverage(order.Symbol)), time);
-        var available = GetAccountEquity(account, crp ?? (position => position.AveragePrice), time) - GetUsedMargin(account, time);
+        var available = GetAccountEquity(account, _getCurrentClosePrice ?? (position => position.AveragePrice), time) - GetUsedMargin(account, time);
         if (required <= available)
             return true;
         LastMarginRefusal = new MarginRefusal(order.Id, required, available, account.Config.AccountCurrency);
@@ -360,35 +360,35 @@ public sealed partial class OrderManager : IOrderExecutionContext
 
     private void StoreOrder(Order order)
     {
-        cpg[order.Id] = cpf.Count;
-        cpf.Add(order);
+        _orderHistoryIndexById[order.Id] = _orderHistory.Count;
+        _orderHistory.Add(order);
     }
 
     private void ReplaceStoredOrder(Order order)
     {
-        if (cpg.TryGetValue(order.Id, out var index))
-            cpf[index] = order;
+        if (_orderHistoryIndexById.TryGetValue(order.Id, out var index))
+            _orderHistory[index] = order;
         else
             StoreOrder(order);
     }
 
     private void RemovePending(Order order)
     {
-        cpb.RemoveAll(candidate => candidate.Id == order.Id);
-        cpd.Remove(order.Id);
-        if (cpc.TryGetValue(order.Symbol, out var orders))
+        _pendingOrders.RemoveAll(candidate => candidate.Id == order.Id);
+        _pendingOrdersById.Remove(order.Id);
+        if (_pendingOrdersBySymbol.TryGetValue(order.Symbol, out var orders))
         {
             orders.RemoveAll(candidate => candidate.Id == order.Id);
             if (orders.Count == 0)
-                cpc.Remove(order.Symbol);
+                _pendingOrdersBySymbol.Remove(order.Symbol);
         }
     }
 
     private void ReplacePending(Order order, Order replacement)
     {
-        cpb[cpb.FindIndex(candidate => candidate.Id == order.Id)] = replacement;
-        cpd[order.Id] = replacement;
-        var orders = cpc[order.Symbol];
+        _pendingOrders[_pendingOrders.FindIndex(candidate => candidate.Id == order.Id)] = replacement;
+        _pendingOrdersById[order.Id] = replacement;
+        var orders = _pendingOrdersBySymbol[order.Symbol];
         orders[orders.FindIndex(candidate => candidate.Id == order.Id)] = replacement;
         ReplaceStoredOrder(replacement);
     }
