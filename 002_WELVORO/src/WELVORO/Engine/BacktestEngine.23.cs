@@ -72,10 +72,10 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         {
             SymbolConfig? sourceConfig = _config?.Symbols.FirstOrDefault(candidate => candidate.Symbol == symbol);
             if (sourceConfig != null
-                && SourceBarResolution.IsCoarse(B(sourceConfig))
-                && targetTimeframe < B(sourceConfig))
+                && SourceBarResolution.IsCoarse(SourceTimeframe(sourceConfig))
+                && targetTimeframe < SourceTimeframe(sourceConfig))
             {
-                throw new InvalidOperationException($"[BacktestEngine] RegisterConsolidator for {symbol.Ticker}: target {targetTimeframe} is finer than the coarse source timeframe {B(sourceConfig)}.");
+                throw new InvalidOperationException($"[BacktestEngine] RegisterConsolidator for {symbol.Ticker}: target {targetTimeframe} is finer than the coarse source timeframe {SourceTimeframe(sourceConfig)}.");
             }
             SymbolConfig? symbolConfig = _config?.Symbols.FirstOrDefault(candidate => candidate.Symbol == symbol);
             if (symbolConfig != null)
@@ -130,7 +130,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         {
             // TryAdd keeps the first consolidator for a pair, so registering the same pair twice
             // does not replace it.
-            _registeredConsolidators.TryAdd(new(symbol, targetTimeframe), new BarConsolidator(targetTimeframe, D(symbol)));
+            _registeredConsolidators.TryAdd(new(symbol, targetTimeframe), new BarConsolidator(targetTimeframe, GetBarAlignment(symbol)));
         }
     }
     #endregion
@@ -319,10 +319,10 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
             }
             registered.IsRunning = true;
             registered.Interval = interval;
-            // The first firing is one interval after A(_currentTime, _scheduleStartTime). With a 5-minute interval, it falls
+            // The first firing is one interval after Later(_currentTime, _scheduleStartTime). With a 5-minute interval, it falls
             // 5 minutes after that time.
-            registered.NextFireUtc = A(_currentTime, _scheduleStartTime).Add(interval);
-            NativeCore.StartTimer(registered.NativeId, interval, A(_currentTime, _scheduleStartTime));
+            registered.NextFireUtc = Later(_currentTime, _scheduleStartTime).Add(interval);
+            NativeCore.StartTimer(registered.NativeId, interval, Later(_currentTime, _scheduleStartTime));
             return;
         }
         // Ids are taken from _nextTimerId and incremented. Stopped timers stay in _timers, so their ids are
@@ -334,12 +334,12 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
             Interval = interval,
             Callback = callback,
             IsRunning = true,
-            NextFireUtc = A(_currentTime, _scheduleStartTime).Add(interval)
+            NextFireUtc = Later(_currentTime, _scheduleStartTime).Add(interval)
         };
         _timers.Add(replacement);
         _timersByNativeId[nativeId] = replacement;
         _runningTimerCount++;
-        NativeCore.StartTimer(nativeId, interval, A(_currentTime, _scheduleStartTime));
+        NativeCore.StartTimer(nativeId, interval, Later(_currentTime, _scheduleStartTime));
     }
 
     /// <summary>Stops the native timer registered for one closure.</summary>

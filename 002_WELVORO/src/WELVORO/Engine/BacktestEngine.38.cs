@@ -22,11 +22,11 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         /// </summary>
         private ScheduledEvent(ScheduledEvent original)
         {
-            aal = original.aal;
-            aam = original.aam;
-            aan = original.aan;
-            aao = original.aao;
-            aap = original.aap;
+            _familyName = original._familyName;
+            _executionTime = original._executionTime;
+            _autoRollTimeUtc = original._autoRollTimeUtc;
+            _lastSafeTimeUtc = original._lastSafeTimeUtc;
+            _lastSafeDate = original._lastSafeDate;
         }
 
         /// <inheritdoc />
@@ -34,11 +34,11 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
             ReferenceEquals(this, other)
             || other is not null
             && EqualityContract == other.EqualityContract
-            && EqualityComparer<string>.Default.Equals(aal, other.aal)
-            && EqualityComparer<TimeOnly>.Default.Equals(aam, other.aam)
-            && EqualityComparer<DateTime>.Default.Equals(aan, other.aan)
-            && EqualityComparer<DateTime?>.Default.Equals(aao, other.aao)
-            && EqualityComparer<DateOnly?>.Default.Equals(aap, other.aap);
+            && EqualityComparer<string>.Default.Equals(_familyName, other._familyName)
+            && EqualityComparer<TimeOnly>.Default.Equals(_executionTime, other._executionTime)
+            && EqualityComparer<DateTime>.Default.Equals(_autoRollTimeUtc, other._autoRollTimeUtc)
+            && EqualityComparer<DateTime?>.Default.Equals(_lastSafeTimeUtc, other._lastSafeTimeUtc)
+            && EqualityComparer<DateOnly?>.Default.Equals(_lastSafeDate, other._lastSafeDate);
 
         /// <summary>Creates a copy of this schedule.</summary>
         public ScheduledEvent Clone() => new(this);

@@ -418,12 +418,12 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
 
     private decimal? GetSecurityClosingRate(Symbol symbol) => _lastPrices.TryGetValue(symbol, out var price) ? price : null;
 
-    private BarPeriodAlignment D(Symbol symbol) =>
+    private BarPeriodAlignment GetBarAlignment(Symbol symbol) =>
         _barAlignments.TryGetValue(symbol, out var alignment) ? alignment : throw new InvalidOperationException($"Symbol '{symbol}' is not configured for consolidation.");
 
-    private static Timeframe B(SymbolConfig symbol) => RecordedSourceResolution(symbol);
+    private static Timeframe SourceTimeframe(SymbolConfig symbol) => RecordedSourceResolution(symbol);
 
-    private static DateTime A(DateTime first, DateTime second) => first >= second ? first : second;
+    private static DateTime Later(DateTime first, DateTime second) => first >= second ? first : second;
 
     public void InjectRecoveredPosition(Symbol symbol, decimal signedQuantity, decimal entryPrice, DateTime entryTime)
     {

@@ -124,31 +124,31 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
 
     private sealed partial class ScheduledEvent
     {
-        private readonly string aal;
-        private readonly TimeOnly aam;
-        private readonly DateTime aan;
-        private readonly DateTime? aao;
-        private readonly DateOnly? aap;
+        private readonly string _familyName;
+        private readonly TimeOnly _executionTime;
+        private readonly DateTime _autoRollTimeUtc;
+        private readonly DateTime? _lastSafeTimeUtc;
+        private readonly DateOnly? _lastSafeDate;
 
         public ScheduledEvent(string FamilyName, TimeOnly ExecutionTime, DateTime AutoRollTimeUtc, DateTime? LastSafeTimeUtc, DateOnly? LastSafeDate)
         {
-            aal = FamilyName;
-            aam = ExecutionTime;
-            aan = AutoRollTimeUtc;
-            aao = LastSafeTimeUtc;
-            aap = LastSafeDate;
+            _familyName = FamilyName;
+            _executionTime = ExecutionTime;
+            _autoRollTimeUtc = AutoRollTimeUtc;
+            _lastSafeTimeUtc = LastSafeTimeUtc;
+            _lastSafeDate = LastSafeDate;
         }
 
         private Type EqualityContract => typeof(ScheduledEvent);
-        public string FamilyName => aal;
-        public TimeOnly ExecutionTime => aam;
-        public DateTime AutoRollTimeUtc => aan;
-        public DateTime? LastSafeTimeUtc => aao;
-        public DateOnly? LastSafeDate => aap;
+        public string FamilyName => _familyName;
+        public TimeOnly ExecutionTime => _executionTime;
+        public DateTime AutoRollTimeUtc => _autoRollTimeUtc;
+        public DateTime? LastSafeTimeUtc => _lastSafeTimeUtc;
+        public DateOnly? LastSafeDate => _lastSafeDate;
 
         public override bool Equals(object? obj) => Equals(obj as ScheduledEvent);
 
-        public override int GetHashCode() => HashCode.Combine(aal, aam, aan, aao, aap);
+        public override int GetHashCode() => HashCode.Combine(_familyName, _executionTime, _autoRollTimeUtc, _lastSafeTimeUtc, _lastSafeDate);
     }
 
     private readonly partial struct BacktestCallbackEvent

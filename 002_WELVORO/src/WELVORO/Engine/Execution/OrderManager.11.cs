@@ -82,7 +82,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
  
          // The latest call wins, and no check is made that the timestamp is newer than the stored
          // quote.
-         _observedQuotes[symbol] = new Q(timestamp, bid, ask);
+         _observedQuotes[symbol] = new ObservedQuote(timestamp, bid, ask);
      }
  
      public void SetClosePriceFunction(Func<Position, decimal> getCurrentClosePrice)

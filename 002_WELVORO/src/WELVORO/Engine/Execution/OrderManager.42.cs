@@ -8,9 +8,9 @@ namespace WELVORO.Engine.Execution;
 
 public sealed partial class OrderManager : IOrderExecutionContext
 {
-    private readonly partial struct Q : IEquatable<Q>
+    private readonly partial struct ObservedQuote : IEquatable<ObservedQuote>
     {
-        public Q(DateTime Timestamp, decimal Bid, decimal Ask)
+        public ObservedQuote(DateTime Timestamp, decimal Bid, decimal Ask)
         {
             this.Timestamp = Timestamp;
             this.Bid = Bid;
@@ -24,7 +24,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
         public override string ToString()
         {
             StringBuilder builder = new();
-            builder.Append(nameof(Q));
+            builder.Append(nameof(ObservedQuote));
             builder.Append("{ ");
             if (PrintMembers(builder))
             {
@@ -49,9 +49,9 @@ public sealed partial class OrderManager : IOrderExecutionContext
             return true;
         }
 
-        public static bool operator !=(Q left, Q right) => !(left == right);
+        public static bool operator !=(ObservedQuote left, ObservedQuote right) => !(left == right);
 
-        public static bool operator ==(Q left, Q right) => left.Equals(right);
+        public static bool operator ==(ObservedQuote left, ObservedQuote right) => left.Equals(right);
 
         /// <summary>
         /// Hashing ignores DateTime.Kind and decimal scale: a UTC and a local timestamp with the
@@ -69,15 +69,15 @@ public sealed partial class OrderManager : IOrderExecutionContext
         {
             // Null or a boxed value of another type fails the type test and returns false rather
             // than throwing.
-            return obj is Q && Equals((Q)obj);
+            return obj is ObservedQuote && Equals((ObservedQuote)obj);
         }
     }
-    private readonly partial struct N : IEquatable<N>
+    private readonly partial struct CommissionGroupKey : IEquatable<CommissionGroupKey>
     {
         public override string ToString()
         {
             StringBuilder builder = new();
-            builder.Append(nameof(N));
+            builder.Append(nameof(CommissionGroupKey));
             builder.Append("{ ");
             if (PrintMembers(builder))
             {
@@ -97,9 +97,9 @@ public sealed partial class OrderManager : IOrderExecutionContext
             return true;
         }
 
-        public static bool operator !=(N left, N right) => !(left == right);
+        public static bool operator !=(CommissionGroupKey left, CommissionGroupKey right) => !(left == right);
 
-        public static bool operator ==(N left, N right) => left.Equals(right);
+        public static bool operator ==(CommissionGroupKey left, CommissionGroupKey right) => left.Equals(right);
 
         public override int GetHashCode()
         {
@@ -110,10 +110,10 @@ public sealed partial class OrderManager : IOrderExecutionContext
 
         public override bool Equals(object obj)
         {
-            return obj is N && Equals((N)obj);
+            return obj is CommissionGroupKey && Equals((CommissionGroupKey)obj);
         }
 
-        public bool Equals(N other)
+        public bool Equals(CommissionGroupKey other)
         {
             return EqualityComparer<string>.Default.Equals(ScopeIdentity, other.ScopeIdentity) && EqualityComparer<string>.Default.Equals(GroupId, other.GroupId);
         }
@@ -128,26 +128,26 @@ public sealed partial class OrderManager : IOrderExecutionContext
     /// Key for one component within one period of a group. Two keys match only when group,
     /// component index and period all match.
     /// </summary>
-    private readonly struct n : IEquatable<n>
+    private readonly struct CommissionComponentPeriodKey : IEquatable<CommissionComponentPeriodKey>
     {
-        public n(N Group, int ComponentIndex, int PeriodKey)
+        public CommissionComponentPeriodKey(CommissionGroupKey Group, int ComponentIndex, int PeriodKey)
         {
             this.Group = Group;
             this.ComponentIndex = ComponentIndex;
             this.PeriodKey = PeriodKey;
         }
 
-        public N Group { get; init; }
+        public CommissionGroupKey Group { get; init; }
         public int ComponentIndex { get; init; }
         public int PeriodKey { get; init; }
 
         public override string ToString()
         {
             StringBuilder builder = new();
-            builder.Append(nameof(n));
+            builder.Append(nameof(CommissionComponentPeriodKey));
             builder.Append("{ ");
             // PrintMembers always returns true, so a space always precedes the closing brace, e.g.
-            // n{ Group = N{ ScopeIdentity = s, GroupId = g }, ComponentIndex = 2, PeriodKey = 7 }.
+            // CommissionComponentPeriodKey{ Group = CommissionGroupKey{ ScopeIdentity = s, GroupId = g }, ComponentIndex = 2, PeriodKey = 7 }.
             if (PrintMembers(builder))
             {
                 builder.Append(' ');
@@ -169,26 +169,26 @@ public sealed partial class OrderManager : IOrderExecutionContext
             return true;
         }
 
-        public static bool operator !=(n left, n right) => !(left == right);
+        public static bool operator !=(CommissionComponentPeriodKey left, CommissionComponentPeriodKey right) => !(left == right);
 
-        public static bool operator ==(n left, n right) => left.Equals(right);
+        public static bool operator ==(CommissionComponentPeriodKey left, CommissionComponentPeriodKey right) => left.Equals(right);
 
         public override int GetHashCode()
         {
-            return (EqualityComparer<N>.Default.GetHashCode(Group) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(ComponentIndex)) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(PeriodKey);
+            return (EqualityComparer<CommissionGroupKey>.Default.GetHashCode(Group) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(ComponentIndex)) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(PeriodKey);
         }
 
         public override bool Equals(object obj)
         {
-            return obj is n && Equals((n)obj);
+            return obj is CommissionComponentPeriodKey && Equals((CommissionComponentPeriodKey)obj);
         }
 
-        public bool Equals(n other)
+        public bool Equals(CommissionComponentPeriodKey other)
         {
-            return EqualityComparer<N>.Default.Equals(Group, other.Group) && EqualityComparer<int>.Default.Equals(ComponentIndex, other.ComponentIndex) && EqualityComparer<int>.Default.Equals(PeriodKey, other.PeriodKey);
+            return EqualityComparer<CommissionGroupKey>.Default.Equals(Group, other.Group) && EqualityComparer<int>.Default.Equals(ComponentIndex, other.ComponentIndex) && EqualityComparer<int>.Default.Equals(PeriodKey, other.PeriodKey);
         }
 
-        public void Deconstruct(out N Group, out int ComponentIndex, out int PeriodKey)
+        public void Deconstruct(out CommissionGroupKey Group, out int ComponentIndex, out int PeriodKey)
         {
             Group = this.Group;
             ComponentIndex = this.ComponentIndex;
@@ -200,9 +200,9 @@ public sealed partial class OrderManager : IOrderExecutionContext
     /// nulls as equal, and Append adds nothing for it. String matching here is ordinal and
     /// case-sensitive.
     /// </summary>
-    private readonly struct O : IEquatable<O>
+    private readonly struct CommissionOrderKey : IEquatable<CommissionOrderKey>
     {
-        public O(N Group, string IdentityDomain, long OrderId, int LifecycleKey)
+        public CommissionOrderKey(CommissionGroupKey Group, string IdentityDomain, long OrderId, int LifecycleKey)
         {
             this.Group = Group;
             this.IdentityDomain = IdentityDomain;
@@ -210,7 +210,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
             this.LifecycleKey = LifecycleKey;
         }
 
-        public N Group { get; init; }
+        public CommissionGroupKey Group { get; init; }
         public string IdentityDomain { get; init; }
         public long OrderId { get; init; }
         public int LifecycleKey { get; init; }
@@ -218,7 +218,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
         public override string ToString()
         {
             StringBuilder builder = new();
-            builder.Append(nameof(O));
+            builder.Append(nameof(CommissionOrderKey));
             builder.Append("{ ");
             if (PrintMembers(builder))
             {
@@ -244,26 +244,26 @@ public sealed partial class OrderManager : IOrderExecutionContext
             return true;
         }
 
-        public static bool operator !=(O left, O right) => !(left == right);
+        public static bool operator !=(CommissionOrderKey left, CommissionOrderKey right) => !(left == right);
 
-        public static bool operator ==(O left, O right) => left.Equals(right);
+        public static bool operator ==(CommissionOrderKey left, CommissionOrderKey right) => left.Equals(right);
 
         public override int GetHashCode()
         {
-            return ((EqualityComparer<N>.Default.GetHashCode(Group) * -1521134295 + EqualityComparer<string>.Default.GetHashCode(IdentityDomain)) * -1521134295 + EqualityComparer<long>.Default.GetHashCode(OrderId)) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(LifecycleKey);
+            return ((EqualityComparer<CommissionGroupKey>.Default.GetHashCode(Group) * -1521134295 + EqualityComparer<string>.Default.GetHashCode(IdentityDomain)) * -1521134295 + EqualityComparer<long>.Default.GetHashCode(OrderId)) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(LifecycleKey);
         }
 
         public override bool Equals(object obj)
         {
-            return obj is O && Equals((O)obj);
+            return obj is CommissionOrderKey && Equals((CommissionOrderKey)obj);
         }
 
-        public bool Equals(O other)
+        public bool Equals(CommissionOrderKey other)
         {
-            return EqualityComparer<N>.Default.Equals(Group, other.Group) && EqualityComparer<string>.Default.Equals(IdentityDomain, other.IdentityDomain) && EqualityComparer<long>.Default.Equals(OrderId, other.OrderId) && EqualityComparer<int>.Default.Equals(LifecycleKey, other.LifecycleKey);
+            return EqualityComparer<CommissionGroupKey>.Default.Equals(Group, other.Group) && EqualityComparer<string>.Default.Equals(IdentityDomain, other.IdentityDomain) && EqualityComparer<long>.Default.Equals(OrderId, other.OrderId) && EqualityComparer<int>.Default.Equals(LifecycleKey, other.LifecycleKey);
         }
 
-        public void Deconstruct(out N Group, out string IdentityDomain, out long OrderId, out int LifecycleKey)
+        public void Deconstruct(out CommissionGroupKey Group, out string IdentityDomain, out long OrderId, out int LifecycleKey)
         {
             Group = this.Group;
             IdentityDomain = this.IdentityDomain;
@@ -275,9 +275,9 @@ public sealed partial class OrderManager : IOrderExecutionContext
     /// Key per execution account, group and period. A null account id is a valid key distinct from
     /// every non-null one.
     /// </summary>
-    private readonly struct o : IEquatable<o>
+    private readonly struct CommissionAccountPeriodKey : IEquatable<CommissionAccountPeriodKey>
     {
-        public o(string ExecutionAccountId, N Group, int PeriodKey)
+        public CommissionAccountPeriodKey(string ExecutionAccountId, CommissionGroupKey Group, int PeriodKey)
         {
             this.ExecutionAccountId = ExecutionAccountId;
             this.Group = Group;
@@ -285,13 +285,13 @@ public sealed partial class OrderManager : IOrderExecutionContext
         }
 
         public string ExecutionAccountId { get; init; }
-        public N Group { get; init; }
+        public CommissionGroupKey Group { get; init; }
         public int PeriodKey { get; init; }
 
         public override string ToString()
         {
             StringBuilder builder = new();
-            builder.Append(nameof(o));
+            builder.Append(nameof(CommissionAccountPeriodKey));
             builder.Append("{ ");
             if (PrintMembers(builder))
             {
@@ -314,40 +314,40 @@ public sealed partial class OrderManager : IOrderExecutionContext
             return true;
         }
 
-        public static bool operator !=(o left, o right) => !(left == right);
+        public static bool operator !=(CommissionAccountPeriodKey left, CommissionAccountPeriodKey right) => !(left == right);
 
-        public static bool operator ==(o left, o right) => left.Equals(right);
+        public static bool operator ==(CommissionAccountPeriodKey left, CommissionAccountPeriodKey right) => left.Equals(right);
 
         public override int GetHashCode()
         {
-            return (EqualityComparer<string>.Default.GetHashCode(ExecutionAccountId) * -1521134295 + EqualityComparer<N>.Default.GetHashCode(Group)) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(PeriodKey);
+            return (EqualityComparer<string>.Default.GetHashCode(ExecutionAccountId) * -1521134295 + EqualityComparer<CommissionGroupKey>.Default.GetHashCode(Group)) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(PeriodKey);
         }
 
         public override bool Equals(object obj)
         {
-            return obj is o && Equals((o)obj);
+            return obj is CommissionAccountPeriodKey && Equals((CommissionAccountPeriodKey)obj);
         }
 
-        public bool Equals(o other)
+        public bool Equals(CommissionAccountPeriodKey other)
         {
-            return EqualityComparer<string>.Default.Equals(ExecutionAccountId, other.ExecutionAccountId) && EqualityComparer<N>.Default.Equals(Group, other.Group) && EqualityComparer<int>.Default.Equals(PeriodKey, other.PeriodKey);
+            return EqualityComparer<string>.Default.Equals(ExecutionAccountId, other.ExecutionAccountId) && EqualityComparer<CommissionGroupKey>.Default.Equals(Group, other.Group) && EqualityComparer<int>.Default.Equals(PeriodKey, other.PeriodKey);
         }
 
-        public void Deconstruct(out string ExecutionAccountId, out N Group, out int PeriodKey)
+        public void Deconstruct(out string ExecutionAccountId, out CommissionGroupKey Group, out int PeriodKey)
         {
             ExecutionAccountId = this.ExecutionAccountId;
             Group = this.Group;
             PeriodKey = this.PeriodKey;
         }
     }
-    private sealed class P
+    private sealed class CommissionPeriodAmounts
     {
         /// <summary>
         /// Both arrays get the same length, so one component index addresses a matching raw and
         /// assessed entry. A count of zero gives empty arrays, and a negative count throws
         /// OverflowException.
         /// </summary>
-        public P(int componentCount)
+        public CommissionPeriodAmounts(int componentCount)
         {
             RawAmounts = new decimal[componentCount];
             AssessedAmounts = new decimal[componentCount];
@@ -361,12 +361,12 @@ public sealed partial class OrderManager : IOrderExecutionContext
         /// </summary>
         public decimal Notional { get; set; }
     }
-    private sealed class p
+    private sealed class DueCommissionLiability
     {
         /// <summary>
         /// The due time is stored as given; nothing here converts it or checks its DateTimeKind.
         /// </summary>
-        public p(R state, Symbol representativeSymbol, string executionAccountId, int periodKey, DateTime dueUtc)
+        public DueCommissionLiability(CommissionScheduleState state, Symbol representativeSymbol, string executionAccountId, int periodKey, DateTime dueUtc)
         {
             State = state;
             RepresentativeSymbol = representativeSymbol;
@@ -375,7 +375,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
             DueUtc = dueUtc;
         }
 
-        public R State { get; }
+        public CommissionScheduleState State { get; }
         public Symbol RepresentativeSymbol { get; }
         public string ExecutionAccountId { get; }
         public int PeriodKey { get; }

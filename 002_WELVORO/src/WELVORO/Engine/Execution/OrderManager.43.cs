@@ -6,9 +6,9 @@ namespace WELVORO.Engine.Execution;
 
 public sealed partial class OrderManager : IOrderExecutionContext
 {
-    private readonly partial struct Q : IEquatable<Q>
+    private readonly partial struct ObservedQuote : IEquatable<ObservedQuote>
     {
-        public bool Equals(Q other)
+        public bool Equals(ObservedQuote other)
         {
             // Two quotes are equal only when all three stored fields match. The DateTime
             // comparison uses ticks alone and ignores Kind.
@@ -28,14 +28,14 @@ public sealed partial class OrderManager : IOrderExecutionContext
         }
     }
 
-    private readonly struct q : IEquatable<q>
+    private readonly struct BidAskBar : IEquatable<BidAskBar>
     {
         /// <summary>
         /// Takes the four bid prices first, then the four ask prices, each in open, high, low,
         /// close order. Deconstruct returns them in the same order, so callers depend on this
         /// sequence.
         /// </summary>
-        public q(decimal BidOpen, decimal BidHigh, decimal BidLow, decimal BidClose, decimal AskOpen, decimal AskHigh, decimal AskLow, decimal AskClose)
+        public BidAskBar(decimal BidOpen, decimal BidHigh, decimal BidLow, decimal BidClose, decimal AskOpen, decimal AskHigh, decimal AskLow, decimal AskClose)
         {
             this.BidOpen = BidOpen;
             this.BidHigh = BidHigh;
@@ -94,12 +94,12 @@ public sealed partial class OrderManager : IOrderExecutionContext
             return true;
         }
 
-        public static bool operator !=(q q1, q q2)
+        public static bool operator !=(BidAskBar q1, BidAskBar q2)
         {
             return !(q1 == q2);
         }
 
-        public static bool operator ==(q q1, q q2)
+        public static bool operator ==(BidAskBar q1, BidAskBar q2)
         {
             return q1.Equals(q2);
         }
@@ -117,14 +117,14 @@ public sealed partial class OrderManager : IOrderExecutionContext
         /// </summary>
         public override bool Equals(object obj)
         {
-            if (obj is q)
+            if (obj is BidAskBar)
             {
-                return Equals((q)obj);
+                return Equals((BidAskBar)obj);
             }
             return false;
         }
 
-        public bool Equals(q other)
+        public bool Equals(BidAskBar other)
         {
             // Decimal equality ignores scale, so 1.0m and 1.00m match here even though ToString
             // prints them differently. Bid and ask fields are compared separately, so a bar with
@@ -157,12 +157,12 @@ public sealed partial class OrderManager : IOrderExecutionContext
     /// arrays are exposed by reference and never reallocated, so callers write into them in place.
     /// Their length stays at ComponentCount for the life of the object.
     /// </summary>
-    private sealed class R
+    private sealed class CommissionScheduleState
     {
         private readonly CommissionSchedule _schedule;
         private readonly NativeCommissionScheduleEvaluator _evaluator;
         private readonly TimeZoneInfo _accumulationTimeZone;
-        private readonly N _groupKey;
+        private readonly CommissionGroupKey _groupKey;
         private readonly decimal[] _priorBasis;
         private readonly decimal[] _basisDeltas;
         private readonly decimal[] _rawComponentAmounts;
@@ -172,7 +172,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
         private readonly decimal[] _nextOrderAssessedAmounts;
         private long _quoteGeneration;
 
-        public R(CommissionSchedule schedule, NativeCommissionScheduleEvaluator evaluator, TimeZoneInfo accumulationTimeZone, N groupKey)
+        public CommissionScheduleState(CommissionSchedule schedule, NativeCommissionScheduleEvaluator evaluator, TimeZoneInfo accumulationTimeZone, CommissionGroupKey groupKey)
         {
             _schedule = schedule;
             _evaluator = evaluator;
@@ -213,7 +213,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
             }
         }
 
-        public N GroupKey
+        public CommissionGroupKey GroupKey
         {
             get
             {
@@ -278,7 +278,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
         }
 
         /// <summary>
-        /// The only mutable scalar in R. It has no range check, and nothing in this class changes
+        /// The only mutable scalar in CommissionScheduleState. It has no range check, and nothing in this class changes
         /// it.
         /// </summary>
         public long QuoteGeneration
@@ -295,17 +295,17 @@ public sealed partial class OrderManager : IOrderExecutionContext
     }
 
     /// <summary>
-    /// Pending commission entry. Every field is set once at construction. default(r) carries a null
+    /// Pending commission entry. Every field is set once at construction. default(PendingCommission) carries a null
     /// State, zero amounts and a zero Generation.
     /// </summary>
-    private readonly struct r : IEquatable<r>
+    private readonly struct PendingCommission : IEquatable<PendingCommission>
     {
         private readonly decimal _sourceAmount;
         private readonly decimal _deferredLiability;
         private readonly int _periodKey;
         private readonly DateTime _fillTime;
-        private readonly R _state;
-        private readonly O? _orderKey;
+        private readonly CommissionScheduleState _state;
+        private readonly CommissionOrderKey? _orderKey;
         private readonly decimal _nextOrderNotional;
         private readonly bool _finalizeOrder;
         private readonly long _generation;
@@ -314,7 +314,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
         /// Positional order must match Deconstruct, which returns the same nine values in the same
         /// order.
         /// </summary>
-        public r(decimal SourceAmount, decimal DeferredLiability, int PeriodKey, DateTime FillTime, R State, O? OrderKey, decimal NextOrderNotional, bool FinalizeOrder, long Generation)
+        public PendingCommission(decimal SourceAmount, decimal DeferredLiability, int PeriodKey, DateTime FillTime, CommissionScheduleState State, CommissionOrderKey? OrderKey, decimal NextOrderNotional, bool FinalizeOrder, long Generation)
         {
             _sourceAmount = SourceAmount;
             _deferredLiability = DeferredLiability;
@@ -379,7 +379,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
             }
         }
 
-        public R State
+        public CommissionScheduleState State
         {
             get
             {
@@ -392,7 +392,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
             }
         }
 
-        public O? OrderKey
+        public CommissionOrderKey? OrderKey
         {
             get
             {
@@ -478,12 +478,12 @@ public sealed partial class OrderManager : IOrderExecutionContext
             DateTime fillTime = FillTime;
             stringBuilder3.Append(fillTime.ToString());
             s.Append(", State = ");
-            // R overrides no ToString, so this writes the type name rather than any buffer values.
+            // CommissionScheduleState overrides no ToString, so this writes the type name rather than any buffer values.
             // A null State appends nothing.
             s.Append((object)State);
             s.Append(", OrderKey = ");
             System.Text.StringBuilder stringBuilder4 = s;
-            O? orderKey = OrderKey;
+            CommissionOrderKey? orderKey = OrderKey;
             stringBuilder4.Append(orderKey.ToString());
             s.Append(", NextOrderNotional = ");
             System.Text.StringBuilder stringBuilder5 = s;
@@ -498,12 +498,12 @@ public sealed partial class OrderManager : IOrderExecutionContext
             return true;
         }
 
-        public static bool operator !=(r r1, r r2)
+        public static bool operator !=(PendingCommission r1, PendingCommission r2)
         {
             return !(r1 == r2);
         }
 
-        public static bool operator ==(r r1, r r2)
+        public static bool operator ==(PendingCommission r1, PendingCommission r2)
         {
             return r1.Equals(r2);
         }
@@ -513,39 +513,39 @@ public sealed partial class OrderManager : IOrderExecutionContext
             // Must agree with Equals. State hashes by identity, and decimal hashes ignore scale,
             // so 2.5m and 2.50m give the same code. The multiply-add chain overflows for most
             // inputs and depends on unchecked arithmetic.
-            return (((((((EqualityComparer<decimal>.Default.GetHashCode(_sourceAmount) * -1521134295 + EqualityComparer<decimal>.Default.GetHashCode(_deferredLiability)) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(_periodKey)) * -1521134295 + EqualityComparer<DateTime>.Default.GetHashCode(_fillTime)) * -1521134295 + EqualityComparer<R>.Default.GetHashCode(_state)) * -1521134295 + EqualityComparer<O?>.Default.GetHashCode(_orderKey)) * -1521134295 + EqualityComparer<decimal>.Default.GetHashCode(_nextOrderNotional)) * -1521134295 + EqualityComparer<bool>.Default.GetHashCode(_finalizeOrder)) * -1521134295 + EqualityComparer<long>.Default.GetHashCode(_generation);
+            return (((((((EqualityComparer<decimal>.Default.GetHashCode(_sourceAmount) * -1521134295 + EqualityComparer<decimal>.Default.GetHashCode(_deferredLiability)) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(_periodKey)) * -1521134295 + EqualityComparer<DateTime>.Default.GetHashCode(_fillTime)) * -1521134295 + EqualityComparer<CommissionScheduleState>.Default.GetHashCode(_state)) * -1521134295 + EqualityComparer<CommissionOrderKey?>.Default.GetHashCode(_orderKey)) * -1521134295 + EqualityComparer<decimal>.Default.GetHashCode(_nextOrderNotional)) * -1521134295 + EqualityComparer<bool>.Default.GetHashCode(_finalizeOrder)) * -1521134295 + EqualityComparer<long>.Default.GetHashCode(_generation);
         }
 
         public override bool Equals(object obj)
         {
-            if (obj is r)
+            if (obj is PendingCommission)
             {
-                return Equals((r)obj);
+                return Equals((PendingCommission)obj);
             }
 
             return false;
         }
 
         /// <summary>
-        /// State goes through the default comparer for R, and R overrides no Equals, so two entries
-        /// match only when they share the same R instance. Separate R objects with identical buffer
+        /// State goes through the default comparer for CommissionScheduleState, and CommissionScheduleState overrides no Equals, so two entries
+        /// match only when they share the same CommissionScheduleState instance. Separate CommissionScheduleState objects with identical buffer
         /// contents still compare unequal. FillTime compares by ticks only, so a Utc value and a
         /// Local value with the same ticks count as equal.
         /// </summary>
-        public bool Equals(r other)
+        public bool Equals(PendingCommission other)
         {
             return EqualityComparer<decimal>.Default.Equals(_sourceAmount, other._sourceAmount)
                 && EqualityComparer<decimal>.Default.Equals(_deferredLiability, other._deferredLiability)
                 && EqualityComparer<int>.Default.Equals(_periodKey, other._periodKey)
                 && EqualityComparer<DateTime>.Default.Equals(_fillTime, other._fillTime)
-                && EqualityComparer<R>.Default.Equals(_state, other._state)
-                && EqualityComparer<O?>.Default.Equals(_orderKey, other._orderKey)
+                && EqualityComparer<CommissionScheduleState>.Default.Equals(_state, other._state)
+                && EqualityComparer<CommissionOrderKey?>.Default.Equals(_orderKey, other._orderKey)
                 && EqualityComparer<decimal>.Default.Equals(_nextOrderNotional, other._nextOrderNotional)
                 && EqualityComparer<bool>.Default.Equals(_finalizeOrder, other._finalizeOrder)
                 && EqualityComparer<long>.Default.Equals(_generation, other._generation);
         }
 
-        public void Deconstruct(out decimal SourceAmount, out decimal DeferredLiability, out int PeriodKey, out DateTime FillTime, out R State, out O? OrderKey, out decimal NextOrderNotional, out bool FinalizeOrder, out long Generation)
+        public void Deconstruct(out decimal SourceAmount, out decimal DeferredLiability, out int PeriodKey, out DateTime FillTime, out CommissionScheduleState State, out CommissionOrderKey? OrderKey, out decimal NextOrderNotional, out bool FinalizeOrder, out long Generation)
         {
             SourceAmount = this.SourceAmount;
             DeferredLiability = this.DeferredLiability;

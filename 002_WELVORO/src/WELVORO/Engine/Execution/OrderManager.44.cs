@@ -112,20 +112,20 @@ public sealed partial class OrderManager: IOrderExecutionContext {
 	/// Pairs a Quote with two decimal amounts. The amounts are stored exactly as given, with no
 	/// conversion or rounding here.
 	/// </summary>
-	private readonly struct S: IEquatable<S> {
-		public S(r Quote, decimal AccountAmount, decimal ReportingAmount) {
+	private readonly struct CommissionAmounts: IEquatable<CommissionAmounts> {
+		public CommissionAmounts(PendingCommission Quote, decimal AccountAmount, decimal ReportingAmount) {
 			this.Quote=Quote;
 			this.AccountAmount=AccountAmount;
 			this.ReportingAmount=ReportingAmount;
 		}
 
-		public r Quote { get; init; }
+		public PendingCommission Quote { get; init; }
 		public decimal AccountAmount { get; init; }
 		public decimal ReportingAmount { get; init; }
 
 		public override string ToString() {
 			StringBuilder builder=new StringBuilder();
-			builder.Append(nameof(S));
+			builder.Append(nameof(CommissionAmounts));
 			builder.Append(" { ");
 			if (PrintMembers(builder))
 				builder.Append(' ');
@@ -148,27 +148,27 @@ public sealed partial class OrderManager: IOrderExecutionContext {
 			return true;
 		}
 
-		public static bool operator !=(S s,S v) {
+		public static bool operator !=(CommissionAmounts s,CommissionAmounts v) {
 			return !(s==v);
 		}
 
-		public static bool operator ==(S s,S v) {
+		public static bool operator ==(CommissionAmounts s,CommissionAmounts v) {
 			return s.Equals(v);
 		}
 
 		public override int GetHashCode() {
-			return (EqualityComparer<r>.Default.GetHashCode(Quote)*-1521134295+EqualityComparer<decimal>.Default.GetHashCode(AccountAmount))*-1521134295+EqualityComparer<decimal>.Default.GetHashCode(ReportingAmount);
+			return (EqualityComparer<PendingCommission>.Default.GetHashCode(Quote)*-1521134295+EqualityComparer<decimal>.Default.GetHashCode(AccountAmount))*-1521134295+EqualityComparer<decimal>.Default.GetHashCode(ReportingAmount);
 		}
 
 		public override bool Equals(object? obj) {
-			return obj is S&&Equals((S)obj);
+			return obj is CommissionAmounts&&Equals((CommissionAmounts)obj);
 		}
 
-		public bool Equals(S other) {
-			return EqualityComparer<r>.Default.Equals(Quote,other.Quote)&&EqualityComparer<decimal>.Default.Equals(AccountAmount,other.AccountAmount)&&EqualityComparer<decimal>.Default.Equals(ReportingAmount,other.ReportingAmount);
+		public bool Equals(CommissionAmounts other) {
+			return EqualityComparer<PendingCommission>.Default.Equals(Quote,other.Quote)&&EqualityComparer<decimal>.Default.Equals(AccountAmount,other.AccountAmount)&&EqualityComparer<decimal>.Default.Equals(ReportingAmount,other.ReportingAmount);
 		}
 
-		public void Deconstruct(out r Quote, out decimal AccountAmount, out decimal ReportingAmount) {
+		public void Deconstruct(out PendingCommission Quote, out decimal AccountAmount, out decimal ReportingAmount) {
 			Quote=this.Quote;
 			AccountAmount=this.AccountAmount;
 			ReportingAmount=this.ReportingAmount;
@@ -179,8 +179,8 @@ public sealed partial class OrderManager: IOrderExecutionContext {
 	/// Four independent flags. The constructor does not make them agree, so
 	/// HasPendingNonMarketOrders can be true while HasPendingOrders is false.
 	/// </summary>
-	private readonly struct T: IEquatable<T> {
-		public T(bool HasPendingOrders, bool HasPendingNonMarketOrders, bool HasProtectionOrders, bool HasOpenTrades) {
+	private readonly struct SymbolOrderFlags: IEquatable<SymbolOrderFlags> {
+		public SymbolOrderFlags(bool HasPendingOrders, bool HasPendingNonMarketOrders, bool HasProtectionOrders, bool HasOpenTrades) {
 			this.HasPendingOrders=HasPendingOrders;
 			this.HasPendingNonMarketOrders=HasPendingNonMarketOrders;
 			this.HasProtectionOrders=HasProtectionOrders;
@@ -194,7 +194,7 @@ public sealed partial class OrderManager: IOrderExecutionContext {
 
 		public override string ToString() {
 			StringBuilder builder=new StringBuilder();
-			builder.Append(nameof(T));
+			builder.Append(nameof(SymbolOrderFlags));
 			builder.Append(" { ");
 			if (PrintMembers(builder))
 				builder.Append(' ');
@@ -221,11 +221,11 @@ public sealed partial class OrderManager: IOrderExecutionContext {
 			return true;
 		}
 
-		public static bool operator !=(T s,T v) {
+		public static bool operator !=(SymbolOrderFlags s,SymbolOrderFlags v) {
 			return !(s==v);
 		}
 
-		public static bool operator ==(T s,T v) {
+		public static bool operator ==(SymbolOrderFlags s,SymbolOrderFlags v) {
 			return s.Equals(v);
 		}
 
@@ -236,10 +236,10 @@ public sealed partial class OrderManager: IOrderExecutionContext {
 		}
 
 		public override bool Equals(object? obj) {
-			return obj is T&&Equals((T)obj);
+			return obj is SymbolOrderFlags&&Equals((SymbolOrderFlags)obj);
 		}
 
-		public bool Equals(T other) {
+		public bool Equals(SymbolOrderFlags other) {
 			return EqualityComparer<bool>.Default.Equals(HasPendingOrders,other.HasPendingOrders)&&EqualityComparer<bool>.Default.Equals(HasPendingNonMarketOrders,other.HasPendingNonMarketOrders)&&EqualityComparer<bool>.Default.Equals(HasProtectionOrders,other.HasProtectionOrders)&&EqualityComparer<bool>.Default.Equals(HasOpenTrades,other.HasOpenTrades);
 		}
 
@@ -255,8 +255,8 @@ public sealed partial class OrderManager: IOrderExecutionContext {
 	/// Holds a closed trade and an open trade together. Equality and hashing defer to Trade's own
 	/// Equals and GetHashCode, so whether two pairs match depends on how Trade compares.
 	/// </summary>
-	private readonly struct t: IEquatable<t> {
-		public t(Trade ClosedTrade, Trade OpenTrade) {
+	private readonly struct TradeTransitionResult: IEquatable<TradeTransitionResult> {
+		public TradeTransitionResult(Trade ClosedTrade, Trade OpenTrade) {
 			this.ClosedTrade=ClosedTrade;
 			this.OpenTrade=OpenTrade;
 		}
@@ -266,7 +266,7 @@ public sealed partial class OrderManager: IOrderExecutionContext {
 
 		public override string ToString() {
 			StringBuilder builder=new StringBuilder();
-			builder.Append(nameof(t));
+			builder.Append(nameof(TradeTransitionResult));
 			builder.Append(" { ");
 			if (PrintMembers(builder))
 				builder.Append(' ');
@@ -286,11 +286,11 @@ public sealed partial class OrderManager: IOrderExecutionContext {
 			return true;
 		}
 
-		public static bool operator !=(t s,t v) {
+		public static bool operator !=(TradeTransitionResult s,TradeTransitionResult v) {
 			return !(s==v);
 		}
 
-		public static bool operator ==(t s,t v) {
+		public static bool operator ==(TradeTransitionResult s,TradeTransitionResult v) {
 			return s.Equals(v);
 		}
 
@@ -299,10 +299,10 @@ public sealed partial class OrderManager: IOrderExecutionContext {
 		}
 
 		public override bool Equals(object? obj) {
-			return obj is t&&Equals((t)obj);
+			return obj is TradeTransitionResult&&Equals((TradeTransitionResult)obj);
 		}
 
-		public bool Equals(t other) {
+		public bool Equals(TradeTransitionResult other) {
 			return EqualityComparer<Trade>.Default.Equals(ClosedTrade,other.ClosedTrade)&&EqualityComparer<Trade>.Default.Equals(OpenTrade,other.OpenTrade);
 		}
 

@@ -59,7 +59,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
     private readonly HashSet<(Symbol Symbol, DateTime Date)> _closedSymbolDays = new();
 
     // Quotes observed for order submission checks.
-    private readonly Dictionary<Symbol, Q> _observedQuotes = new();
+    private readonly Dictionary<Symbol, ObservedQuote> _observedQuotes = new();
     private readonly List<CommissionSettlement> _commissionSettlements = new();
     private readonly Dictionary<(Symbol Symbol, int PeriodKey), decimal[]> _commissionPeriodBases = new();
 

@@ -9,9 +9,9 @@ namespace WELVORO.Engine.Execution;
 public sealed partial class OrderManager : IOrderExecutionContext
 {
     /// <summary>The scope and group that commissions accumulate under.</summary>
-    private readonly partial struct N
+    private readonly partial struct CommissionGroupKey
     {
-        public N(string ScopeIdentity, string GroupId)
+        public CommissionGroupKey(string ScopeIdentity, string GroupId)
         {
             this.ScopeIdentity = ScopeIdentity;
             this.GroupId = GroupId;
