@@ -246,8 +246,8 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         ResetDataAggregationState();
 
         vx = null;
-        ye = null;
-        yd = null;
+        _liveCurrencyConverter = null;
+        _activeCurrencyConverter = null;
 
         _positionManager.Reset();
         _equityCurve.Reset();

@@ -37,8 +37,8 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     private ContinuousFuturesAutoRollResolution? _continuousFuturesAutoRoll;
 
     private object? vx;
-    private Func<string, string, decimal, DateTime, decimal>? yd;
-    private Func<string, string, decimal, DateTime, decimal>? ye;
+    private Func<string, string, decimal, DateTime, decimal>? _activeCurrencyConverter;
+    private Func<string, string, decimal, DateTime, decimal>? _liveCurrencyConverter;
 
     // Consolidator registrations, bar history and per-symbol timeframes.
     private readonly List<(Symbol Symbol, Timeframe Timeframe)> _consolidatorRegistrations = new();
