@@ -17,8 +17,8 @@ public sealed partial class OrderManager : IOrderExecutionContext
     {
         public decimal GrossProfit
         {
-            get => a;
-            init => a = value;
+            get => _grossProfit;
+            init => _grossProfit = value;
         }
 
         /// <summary>
@@ -29,32 +29,32 @@ public sealed partial class OrderManager : IOrderExecutionContext
         /// </summary>
         public decimal CommissionAdjustment
         {
-            get => B;
-            init => B = value;
+            get => _commissionAdjustment;
+            init => _commissionAdjustment = value;
         }
 
         public decimal SwapAdjustment
         {
-            get => b;
-            init => b = value;
+            get => _swapAdjustment;
+            init => _swapAdjustment = value;
         }
 
         public decimal PnlConversionFeeAdjustment
         {
-            get => C;
-            init => C = value;
+            get => _pnlConversionFeeAdjustment;
+            init => _pnlConversionFeeAdjustment = value;
         }
 
         public decimal ResultingAccountBalance
         {
-            get => c;
-            init => c = value;
+            get => _resultingAccountBalance;
+            init => _resultingAccountBalance = value;
         }
 
         public long BalanceVersion
         {
-            get => cuo;
-            init => cuo = value;
+            get => _balanceVersion;
+            init => _balanceVersion = value;
         }
 
         /// <summary>

@@ -23,12 +23,12 @@ public sealed partial class OrderManager : IOrderExecutionContext
 
     public sealed partial record AuthoritativeBrokerCloseEconomics
     {
-        private readonly decimal a;
-        private readonly decimal B;
-        private readonly decimal b;
-        private readonly decimal C;
-        private readonly decimal c;
-        private readonly long cuo;
+        private readonly decimal _grossProfit;
+        private readonly decimal _commissionAdjustment;
+        private readonly decimal _swapAdjustment;
+        private readonly decimal _pnlConversionFeeAdjustment;
+        private readonly decimal _resultingAccountBalance;
+        private readonly long _balanceVersion;
     }
 
     private readonly partial record struct PriceVersionKey
