@@ -28,7 +28,7 @@ public interface IAlgorithmExecutionContext
     /// <summary>
     /// Read-only, unleveraged equity snapshot. Use this (not
     /// <see cref="Positions"/>) for any equity calculation — it guarantees
-    /// each strategy sees only its own capital (design decision #19) for
+    /// each strategy sees only its own capital for
     /// both position delta and cash.
     /// </summary>
     IAlgorithmEquityView Equity { get; }
@@ -45,12 +45,12 @@ public interface IAlgorithmExecutionContext
     /// (<see cref="BacktestConfig.Clock"/>, including the resume start) and
     /// every other run setting to algorithms/plug-ins, which must evaluate
     /// scheduling and decay against the run clock rather than the OS wall
-    /// clock (BUILD-PLAN.md Phase 13.3 exit criteria; PROJECT.md Decision #12).
+    /// clock.
     /// </summary>
     BacktestConfig Config { get; }
 
     /// <summary>
-    /// Phase 12.7.3 / 12.7.4 / 12.7.5: the primary <see cref="Symbol"/>
+    /// The primary <see cref="Symbol"/>
     /// the engine resolved from this algorithm's
     /// <c>[AlgorithmInstrument('...', ...)]</c> attribute(s) — or from
     /// the explicit <c>BacktestConfig.PrimaryInstrument</c> the API /
@@ -63,8 +63,8 @@ public interface IAlgorithmExecutionContext
     /// When the algorithm declares no <c>[AlgorithmInstrument]</c>
     /// AND no <c>BacktestConfig.PrimaryInstrument</c> was supplied,
     /// this defaults to <see cref="WELVORO.Core.Models.Symbol.SPY"/> so
-    /// the legacy single-stock path (every backtest that ran before
-    /// Phase 12.7) keeps working without per-algorithm edits. See
+    /// the legacy single-stock path
+    /// keeps working without per-algorithm edits. See
     /// <see cref="WELVORO.Core.Models.AssetClass"/> for the per-asset-class
     /// margin / tick / contract semantics this Symbol participates in
     /// once the algorithm declares a multi-instrument universe.
@@ -72,11 +72,11 @@ public interface IAlgorithmExecutionContext
     Symbol PrimaryInstrument { get; }
 
     /// <summary>
-    /// Phase 13.3 portfolio-allocation hook: deliver a position that was
+    /// Portfolio-allocation hook: deliver a position that was
     /// recovered from a <see cref="BacktestCheckpoint"/> straight into this
     /// context's <see cref="Positions"/> WITHOUT firing a fill. The
     /// <see cref="IPositionManager"/> mutation surface is deliberately
-    /// fill-only (design decision #19: no external party mutates
+    /// fill-only (no external party mutates
     /// <c>IPositionManager</c> except the adapter's fill path), so recovery —
     /// which is not an exchange fill — uses this sanctioned, explicit door to
     /// restore the per-strategy position a resumed strategy was carrying.
@@ -91,8 +91,8 @@ public interface IAlgorithmExecutionContext
     /// Register a <see cref="BarConsolidator"/> builder for
     /// <paramref name="symbol"/>; the engine instantiates the
     /// consolidator during init and routes every primary-Timeframe
-    /// <see cref="BarEvent"/> through it (BUILD-PLAN.md Phase 14.2 /
-    /// PROJECT.md §5 + §10 invariant #8). The
+    /// <see cref="BarEvent"/> through it.
+    /// The
     /// <paramref name="targetTimeframe"/> must be STRICTLY larger than
     /// the algorithm's primary Timeframe
     /// (<see cref="Config"/>.<see cref="BacktestConfig.Timeframe"/>).
@@ -114,7 +114,7 @@ public interface IAlgorithmExecutionContext
 
     /// <summary>
     /// Latest close price the execution overlay has observed for
-    /// <paramref name="symbol"/> (BUILD-PLAN.md Phase 13.3). Returns
+    /// <paramref name="symbol"/>. Returns
     /// <c>0m</c> when no Bar for that symbol has been observed yet —
     /// the underlying position manager short-circuits margin /
     /// covered-short checks for unpriced symbols (the runtime equivalent
@@ -127,7 +127,7 @@ public interface IAlgorithmExecutionContext
 
     /// <summary>
     /// Contract multiplier (P&amp;L per point move) for
-    /// <paramref name="symbol"/> (BUILD-PLAN.md Phase 13.3). Returns
+    /// <paramref name="symbol"/>. Returns
     /// <c>1m</c> for equity symbols and the contract size for futures,
     /// e.g. <c>50m</c> for the CME E-mini S&amp;P 500.
     /// See <see cref="AssetClass.GetDefaultContractSize"/>.
@@ -135,8 +135,8 @@ public interface IAlgorithmExecutionContext
     decimal GetContractSize(Symbol symbol);
 
     /// <summary>
-    /// Per-symbol effective equity (BUILD-PLAN.md Phase 13.3 +
-    /// design decision #19): the alpha module's slice of account
+    /// Per-symbol effective equity:
+    /// the alpha module's slice of account
     /// equity for ONE asset class. Backtests with a single registered
     /// symbol return <see cref="IPositionManager.Equity"/>;
     /// multi-symbol backtests (where an algorithm uses the same
@@ -169,9 +169,9 @@ public interface IAlgorithmExecutionContext
 
     /// <summary>
     /// Register an additional instrument for execution + bar delivery
-    /// during this backtest (Phase 13.1). Returns the added Symbol.
+    /// during this backtest. Returns the added Symbol.
     ///
-    /// Default behavior: throws NotSupportedException so non-Phase-13
+    /// Default behavior: throws NotSupportedException so
     /// callers (anything still on the v1 single-symbol path) still
     /// fail fast — they need to declare the capability explicitly.
     /// </summary>
