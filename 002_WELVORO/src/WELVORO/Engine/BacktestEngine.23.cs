@@ -41,7 +41,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         {
             return;
         }
-        _lastDrawdownCheckEquity = new decimal?(accountEquity);
+        _lastDrawdownCheckEquity = accountEquity;
         NativeDrawdownStopResult drawdownStopResult = NativeCore.EvaluateStartDrawdown(accountEquity, maxDrawdownFromStartPct.Value);
         if (!drawdownStopResult.Triggered)
         {
@@ -50,7 +50,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         // Once set, every later call returns at the first guard, so a halt is recorded and logged
         // only once.
         _stoppedEarly = true;
-        _stopTime = new DateTime?(_currentTime);
+        _stopTime = _currentTime;
         _stopReason = $"Backtest halted: start-check drawdown ${drawdownStopResult.DrawdownAmount:F4} exceeds limit ${drawdownStopResult.AllowedDrawdown:F4} (threshold={maxDrawdownFromStartPct.Value:F4})";
         _warnings.Add(_stopReason);
         ILogger<BacktestEngine>? logger = _engineLogger;
@@ -304,7 +304,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         if (_hasScheduledCallbacks && !_liveExecution && !aad && _config?.HistoricalQuoteExecution == null)
         {
             _hasExecutionEnvelope = true;
-            _executionEnvelopeUtc = new DateTime?(_currentTime);
+            _executionEnvelopeUtc = _currentTime;
         }
         // Timers are matched by delegate equality. Passing a new closure each time creates a new
         // timer instead of restarting the old one.

@@ -480,7 +480,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
             s.Append(", State = ");
             // CommissionScheduleState overrides no ToString, so this writes the type name rather than any buffer values.
             // A null State appends nothing.
-            s.Append((object)State);
+            s.Append(State);
             s.Append(", OrderKey = ");
             System.Text.StringBuilder stringBuilder4 = s;
             CommissionOrderKey? orderKey = OrderKey;
