@@ -291,9 +291,9 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         _stopTime = null;
         _priceFeed = PriceFeedSettings.Candlestick;
         _marketBarCapture = null;
-        // xv is disposed before it is dropped, so the next run starts without it.
-        xv?.Dispose();
-        xv = null;
+        // _nativeBacktestCore is disposed before it is dropped, so the next run starts without it.
+        _nativeBacktestCore?.Dispose();
+        _nativeBacktestCore = null;
         xw = 1;
         _referencePrices.Clear();
         _declaredSymbols.Clear();

@@ -82,7 +82,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     private string? _stopReason;
     private DateTime? _stopTime;
     private PriceFeedSettings _priceFeed = PriceFeedSettings.Candlestick;
-    private IDisposable? xv;
+    private IDisposable? _nativeBacktestCore;
     private int xw = 1;
     private readonly Dictionary<Symbol, (decimal, decimal, decimal?)> _referencePrices = new();
     private readonly HashSet<Symbol> _declaredSymbols = new();
