@@ -168,24 +168,24 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         // request ambiguous. That case gets its own error.
         if (!symbol.EngineIdentity.HasValue)
         {
-            Symbol symbol2 = symbol.ToProviderSymbol();
-            if (_providerSymbolRegistrations.TryGetValue(symbol2, out var registrations) && registrations > 1)
+            Symbol providerSymbol = symbol.ToProviderSymbol();
+            if (_providerSymbolRegistrations.TryGetValue(providerSymbol, out var registrations) && registrations > 1)
             {
-                DefaultInterpolatedStringHandler handler = new DefaultInterpolatedStringHandler(65, 2);
-                handler.AppendLiteral("Requested instrument ");
-                handler.AppendFormatted(symbol2);
-                handler.AppendLiteral(" has ");
-                handler.AppendFormatted(registrations);
-                handler.AppendLiteral(" live instrument registrations; ");
-                throw new InvalidOperationException(handler.ToStringAndClear()
+                DefaultInterpolatedStringHandler ambiguousMessage = new DefaultInterpolatedStringHandler(65, 2);
+                ambiguousMessage.AppendLiteral("Requested instrument ");
+                ambiguousMessage.AppendFormatted(providerSymbol);
+                ambiguousMessage.AppendLiteral(" has ");
+                ambiguousMessage.AppendFormatted(registrations);
+                ambiguousMessage.AppendLiteral(" live instrument registrations; ");
+                throw new InvalidOperationException(ambiguousMessage.ToStringAndClear()
                     + "user code must access the instrument by its scoped identity, not by the shared Lean ticker/security type.");
             }
         }
-        DefaultInterpolatedStringHandler handler2 = new DefaultInterpolatedStringHandler(55, 1);
-        handler2.AppendLiteral("Requested instrument ");
-        handler2.AppendFormatted(symbol);
-        handler2.AppendLiteral(" is not part of the declared live instrument set; declare all context instruments before accessing them.");
-        throw new InvalidOperationException(handler2.ToStringAndClear());
+        DefaultInterpolatedStringHandler undeclaredMessage = new DefaultInterpolatedStringHandler(55, 1);
+        undeclaredMessage.AppendLiteral("Requested instrument ");
+        undeclaredMessage.AppendFormatted(symbol);
+        undeclaredMessage.AppendLiteral(" is not part of the declared live instrument set; declare all context instruments before accessing them.");
+        throw new InvalidOperationException(undeclaredMessage.ToStringAndClear());
     }
 
     /// <summary>Builds the declared, trading and provider-symbol registries from the validated config.</summary>

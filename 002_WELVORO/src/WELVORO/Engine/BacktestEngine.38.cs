@@ -131,20 +131,20 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         /// </summary>
         public decimal? LastCloseAt(DateTime timestampUtc)
         {
-            int num = Array.BinarySearch(_timestamps, timestampUtc);
+            int searchResult = Array.BinarySearch(_timestamps, timestampUtc);
             // This starts at the last bar that began before the given time. A bar starting exactly
             // at it cannot have ended by then, so it is skipped.
-            int num2 = num >= 0 ? num - 1 : ~num - 1;
+            int index = searchResult >= 0 ? searchResult - 1 : ~searchResult - 1;
 
             // A bar that began earlier but ends after the given time is still forming, so the
             // search keeps walking back. It returns null when the index is empty or no bar has
             // ended yet.
-            for (; num2 >= 0; num2--)
+            for (; index >= 0; index--)
             {
-                if (_unique[num2]
+                if (_unique[index]
                     .EndTime <= timestampUtc)
                 {
-                    return _unique[num2]
+                    return _unique[index]
                         .Close;
                 }
             }
