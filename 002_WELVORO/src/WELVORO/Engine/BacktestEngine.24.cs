@@ -283,7 +283,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         _executionSessions.Clear();
         _warnings.Clear();
         _tickQuoteQuality.Clear();
-        aaj.Clear();
+        _recordedQuoteScenarioStatistics.Clear();
         _lastIntradayBarEnd = null;
         _primarySymbol = null;
         _stoppedEarly = false;
@@ -302,7 +302,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         yb = null;
         _lastDrawdownCheckEquity = null;
         _swapValuationEvents.Clear();
-        yi.Clear();
+        _cashDividendSchedules.Clear();
         _swapValuationAudits.Clear();
         _swapValuationEventCursor = 0;
         yl = 0UL;

@@ -93,7 +93,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     private decimal _startingEquity;
     private Action<Bar>? _marketBarCapture;
     private readonly List<PercentageSwapValuationEvent> _swapValuationEvents = new();
-    private readonly Dictionary<string, PercentageSwapValuationEvent> yi = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, PercentageSwapValuationEvent> _cashDividendSchedules = new(StringComparer.Ordinal);
     private readonly List<PercentageSwapValuationAudit> _swapValuationAudits = new();
     private int _swapValuationEventCursor;
     private ulong yl;
@@ -106,6 +106,6 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     private HistoricalQuoteExecutionAudit? _historicalQuoteExecutionAudit;
     private bool _deferLiveStart;
     private readonly List<MarketDepthReplayStatistics> _marketDepthReplay = new();
-    private readonly Dictionary<Symbol, TickQuoteQualityAudit> aaj = new();
+    private readonly Dictionary<Symbol, TickQuoteQualityAudit> _recordedQuoteScenarioStatistics = new();
     private readonly Dictionary<Symbol, TickQuoteQualityAudit> _tickQuoteQuality = new();
 }
