@@ -53,10 +53,9 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         _stopTime = _currentTime;
         _stopReason = $"Backtest halted: start-check drawdown ${drawdownStopResult.DrawdownAmount:F4} exceeds limit ${drawdownStopResult.AllowedDrawdown:F4} (threshold={maxDrawdownFromStartPct.Value:F4})";
         _warnings.Add(_stopReason);
-        ILogger<BacktestEngine>? logger = _engineLogger;
-        if (logger != null)
+        if (_engineLogger != null)
         {
-            logger.LogWarning("[BacktestEngine] {Reason}", _stopReason);
+            _engineLogger.LogWarning("[BacktestEngine] {Reason}", _stopReason);
         }
     }
     #endregion
@@ -285,10 +284,9 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
             }
             catch (Exception ex)
             {
-                ILogger<BacktestEngine>? logger = _engineLogger;
-                if (logger != null)
+                if (_engineLogger != null)
                 {
-                    logger.LogError(ex, "Scheduled callback '{Name}' threw", call.Name);
+                    _engineLogger.LogError(ex, "Scheduled callback '{Name}' threw", call.Name);
                 }
             }
         }
