@@ -22,11 +22,11 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         /// </summary>
         private ScheduledEvent(ScheduledEvent original)
         {
-            aal = original.aal;
-            aam = original.aam;
-            aan = original.aan;
-            aao = original.aao;
-            aap = original.aap;
+            _familyName = original._familyName;
+            _executionTime = original._executionTime;
+            _autoRollTimeUtc = original._autoRollTimeUtc;
+            _lastSafeTimeUtc = original._lastSafeTimeUtc;
+            _lastSafeDate = original._lastSafeDate;
         }
 
         /// <inheritdoc />
@@ -34,11 +34,11 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
             ReferenceEquals(this, other)
             || other is not null
             && EqualityContract == other.EqualityContract
-            && EqualityComparer<string>.Default.Equals(aal, other.aal)
-            && EqualityComparer<TimeOnly>.Default.Equals(aam, other.aam)
-            && EqualityComparer<DateTime>.Default.Equals(aan, other.aan)
-            && EqualityComparer<DateTime?>.Default.Equals(aao, other.aao)
-            && EqualityComparer<DateOnly?>.Default.Equals(aap, other.aap);
+            && EqualityComparer<string>.Default.Equals(_familyName, other._familyName)
+            && EqualityComparer<TimeOnly>.Default.Equals(_executionTime, other._executionTime)
+            && EqualityComparer<DateTime>.Default.Equals(_autoRollTimeUtc, other._autoRollTimeUtc)
+            && EqualityComparer<DateTime?>.Default.Equals(_lastSafeTimeUtc, other._lastSafeTimeUtc)
+            && EqualityComparer<DateOnly?>.Default.Equals(_lastSafeDate, other._lastSafeDate);
 
         /// <summary>Creates a copy of this schedule.</summary>
         public ScheduledEvent Clone() => new(this);
@@ -131,20 +131,20 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         /// </summary>
         public decimal? LastCloseAt(DateTime timestampUtc)
         {
-            int num = Array.BinarySearch(_timestamps, timestampUtc);
+            int searchResult = Array.BinarySearch(_timestamps, timestampUtc);
             // This starts at the last bar that began before the given time. A bar starting exactly
             // at it cannot have ended by then, so it is skipped.
-            int num2 = num >= 0 ? num - 1 : ~num - 1;
+            int index = searchResult >= 0 ? searchResult - 1 : ~searchResult - 1;
 
             // A bar that began earlier but ends after the given time is still forming, so the
             // search keeps walking back. It returns null when the index is empty or no bar has
             // ended yet.
-            for (; num2 >= 0; num2--)
+            for (; index >= 0; index--)
             {
-                if (_unique[num2]
+                if (_unique[index]
                     .EndTime <= timestampUtc)
                 {
-                    return _unique[num2]
+                    return _unique[index]
                         .Close;
                 }
             }

@@ -9,9 +9,9 @@ namespace WELVORO.Engine.Execution;
 public sealed partial class OrderManager : IOrderExecutionContext
 {
     /// <summary>The scope and group that commissions accumulate under.</summary>
-    private readonly partial struct N
+    private readonly partial struct CommissionGroupKey
     {
-        public N(string ScopeIdentity, string GroupId)
+        public CommissionGroupKey(string ScopeIdentity, string GroupId)
         {
             this.ScopeIdentity = ScopeIdentity;
             this.GroupId = GroupId;
@@ -23,12 +23,12 @@ public sealed partial class OrderManager : IOrderExecutionContext
 
     public sealed partial record AuthoritativeBrokerCloseEconomics
     {
-        private readonly decimal a;
-        private readonly decimal B;
-        private readonly decimal b;
-        private readonly decimal C;
-        private readonly decimal c;
-        private readonly long cuo;
+        private readonly decimal _grossProfit;
+        private readonly decimal _commissionAdjustment;
+        private readonly decimal _swapAdjustment;
+        private readonly decimal _pnlConversionFeeAdjustment;
+        private readonly decimal _resultingAccountBalance;
+        private readonly long _balanceVersion;
     }
 
     private readonly partial record struct PriceVersionKey
