@@ -11,9 +11,9 @@ namespace WalkForwardAudit
     /// </summary>
     internal sealed partial class WebSocketFeedLoop
     {
-        private readonly MassiveApiConfiguration avnw;
-        private readonly TimeProvider avny;
-        private readonly Func<TimeSpan, CancellationToken, Task> avnz;
+        private readonly MassiveApiConfiguration feedConfiguration;
+        private readonly TimeProvider clock;
+        private readonly Func<TimeSpan, CancellationToken, Task> delayAsync;
         private readonly HashSet<string> fullQualitySymbols = new(StringComparer.Ordinal);
         private readonly SemaphoreSlim connectGate = new(1, 1);
         private bool connected;
@@ -26,10 +26,10 @@ namespace WalkForwardAudit
             TimeProvider? timeProvider,
             Func<TimeSpan, CancellationToken, Task>? delay)
         {
-            avnw = configuration;
-            avny = timeProvider ?? TimeProvider.System;
-            avnz = delay ?? ((span, token) => Task.Delay(span, avny, token));
-            Client = new MassiveWebSocketClient(configuration, loggerFactory.CreateLogger<MassiveWebSocketClient>(), avny);
+            feedConfiguration = configuration;
+            clock = timeProvider ?? TimeProvider.System;
+            delayAsync = delay ?? ((span, token) => Task.Delay(span, clock, token));
+            Client = new MassiveWebSocketClient(configuration, loggerFactory.CreateLogger<MassiveWebSocketClient>(), clock);
         }
 
         internal MassiveWebSocketClient Client { get; }

@@ -16,8 +16,8 @@ namespace WalkForwardAudit
         private async Task WaitForFeedTimeAsync(DateTime targetUtc, CancellationToken cancellationToken)
         {
             // Feed time comes from the current clock through the feed's own mapping.
-            DateTime dateTime = avnw.GetWebSocketFeedTimeUtc(avny.GetUtcNow().UtcDateTime);
-            TimeSpan timeSpan = targetUtc - MassiveLiveBrokerClient.C(dateTime);
+            DateTime dateTime = feedConfiguration.GetWebSocketFeedTimeUtc(clock.GetUtcNow().UtcDateTime);
+            TimeSpan timeSpan = targetUtc - MassiveLiveBrokerClient.FeedTimeAsWallTime(dateTime);
             if (timeSpan <= TimeSpan.Zero)
             {
                 return;
@@ -25,14 +25,14 @@ namespace WalkForwardAudit
 
             // The delay is rounded up so it never ends early: 2.3 ms waits 3 ms.
             TimeSpan val = TimeSpan.FromMilliseconds(Math.Ceiling(timeSpan.TotalMilliseconds));
-            // A gap beyond amze throws instead of waiting. The extra 1 ms allows for the rounding
+            // A gap beyond MaximumDelayedFeedLag throws instead of waiting. The extra 1 ms allows for the rounding
             // up.
-            if (val > MassiveLiveBrokerClient.amze.Add(TimeSpan.FromMilliseconds(1L)))
+            if (val > MassiveLiveBrokerClient.MaximumDelayedFeedLag.Add(TimeSpan.FromMilliseconds(1L)))
             {
                 throw new InvalidDataException(Localization.Messages.EOM());
             }
 
-            await avnz(val, cancellationToken).ConfigureAwait(false);
+            await delayAsync(val, cancellationToken).ConfigureAwait(false);
             // Cancellation is checked again even if the delay finished without throwing.
             cancellationToken.ThrowIfCancellationRequested();
         }
@@ -47,7 +47,7 @@ namespace WalkForwardAudit
         public static bool IsSchemaEmpty(string databasePath)
         {
             bool flag;
-            using SqliteConnection sqliteConnection = a(databasePath);
+            using SqliteConnection sqliteConnection = OpenOrCreateConnection(databasePath);
             using (SqliteCommand sqliteCommand = sqliteConnection.CreateCommand())
             {
                 // Both setup statements run on the same connection before the count query.

@@ -121,7 +121,7 @@ internal sealed partial class RemoteJobDatabase
     /// <summary>Checks a database file that already exists: its version and its job columns.</summary>
     private static void D(string path)
     {
-        using var connection = SqliteSchemaChecker.a(path);
+        using var connection = SqliteSchemaChecker.OpenOrCreateConnection(path);
         C(connection);
         a(connection);
     }

@@ -123,7 +123,7 @@ internal sealed partial class RemoteJobDatabase
         ArgumentNullException.ThrowIfNull(job);
         // Validation runs before anything is written, so an invalid job is never stored.
         ValidateJob(job);
-        byte[] payload = SqliteSchemaChecker.A<WELVORO.Api.Services.RemoteJobInfo>(job);
+        byte[] payload = SqliteSchemaChecker.CompressJson<WELVORO.Api.Services.RemoteJobInfo>(job);
         // Each insert gets a fresh 32-character hex token. If a row is deleted and inserted again
         // under the same local id, its revision restarts at 1, so the token is what keeps a caller
         // holding the old pair from updating the new row.
@@ -163,7 +163,7 @@ internal sealed partial class RemoteJobDatabase
         A(expectedRevision);
         B(generationToken);
         ValidateJob(job);
-        byte[] payload = SqliteSchemaChecker.A<WELVORO.Api.Services.RemoteJobInfo>(job);
+        byte[] payload = SqliteSchemaChecker.CompressJson<WELVORO.Api.Services.RemoteJobInfo>(job);
         lock (asvs)
         {
             using SqliteConnection connection = OpenConnection();
@@ -246,7 +246,7 @@ internal sealed partial class RemoteJobDatabase
         {
             // The InvalidDataException for a null payload is thrown inside the try, so the filter
             // below catches it and it becomes the inner exception of the wrapped error.
-            payload = SqliteSchemaChecker.A<WELVORO.Api.Services.RemoteJobInfo>((byte[])reader["payload_json_gz"]) ?? throw new InvalidDataException("Remote-job ownership record '" + localJobId + "' contains no payload.");
+            payload = SqliteSchemaChecker.DecompressJson<WELVORO.Api.Services.RemoteJobInfo>((byte[])reader["payload_json_gz"]) ?? throw new InvalidDataException("Remote-job ownership record '" + localJobId + "' contains no payload.");
         }
         catch (Exception exception) when (exception is JsonException or InvalidDataException)
         {
@@ -273,7 +273,7 @@ internal sealed partial class RemoteJobDatabase
 
     private SqliteConnection OpenConnection()
     {
-        SqliteConnection connection = SqliteSchemaChecker.a(_databasePath);
+        SqliteConnection connection = SqliteSchemaChecker.OpenOrCreateConnection(_databasePath);
         try
         {
             using (SqliteCommand command = connection.CreateCommand())

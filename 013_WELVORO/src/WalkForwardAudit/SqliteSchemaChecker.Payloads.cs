@@ -13,7 +13,7 @@ internal static partial class SqliteSchemaChecker
     private static readonly JsonSerializerOptions PayloadOptions = new(JsonSerializerDefaults.Web);
 
     /// <summary>An open connection to the database at path, created when missing, not pooled.</summary>
-    internal static SqliteConnection a(string databasePath)
+    internal static SqliteConnection OpenOrCreateConnection(string databasePath)
     {
         var builder = new SqliteConnectionStringBuilder
         {
@@ -27,7 +27,7 @@ internal static partial class SqliteSchemaChecker
         return connection;
     }
 
-    internal static byte[] A<T>(T value)
+    internal static byte[] CompressJson<T>(T value)
     {
         using var buffer = new MemoryStream();
         using (var gzip = new GZipStream(buffer, CompressionLevel.Fastest, leaveOpen: true))
@@ -35,7 +35,7 @@ internal static partial class SqliteSchemaChecker
         return buffer.ToArray();
     }
 
-    internal static T? A<T>(byte[] payload)
+    internal static T? DecompressJson<T>(byte[] payload)
     {
         using var gzip = new GZipStream(new MemoryStream(payload), CompressionMode.Decompress);
         return JsonSerializer.Deserialize<T>(gzip, PayloadOptions);
@@ -59,7 +59,7 @@ internal static partial class SqliteSchemaChecker
     }
 
     /// <summary>An open read-write connection to the database at path, created when missing.</summary>
-    internal static SqliteConnection A(string databasePath) => a(databasePath);
+    internal static SqliteConnection OpenReadWriteConnection(string databasePath) => OpenOrCreateConnection(databasePath);
 
     /// <summary>An open connection to an existing database at path; a missing file is an error.</summary>
     internal static SqliteConnection OpenConnection(string databasePath) => Open(databasePath, SqliteOpenMode.ReadWrite);
@@ -67,16 +67,16 @@ internal static partial class SqliteSchemaChecker
     /// <summary>An open read-only connection to an existing database at path.</summary>
     internal static SqliteConnection OpenReadOnlyConnection(string databasePath) => Open(databasePath, SqliteOpenMode.ReadOnly);
 
-    internal static SqliteConnection B(string databasePath) => OpenReadOnlyConnection(databasePath);
+    internal static SqliteConnection OpenReadOnlyDatabase(string databasePath) => OpenReadOnlyConnection(databasePath);
 
     /// <summary>A blob parameter of the given name.</summary>
-    internal static SqliteParameter A(string name, byte[] value) => new(name, SqliteType.Blob) { Value = value };
+    internal static SqliteParameter BlobParameter(string name, byte[] value) => new(name, SqliteType.Blob) { Value = value };
 
-    internal static SqliteParameter CreateBlobParameter(string name, byte[] value) => A(name, value);
+    internal static SqliteParameter CreateBlobParameter(string name, byte[] value) => BlobParameter(name, value);
 
-    internal static T? DeserializeCompressed<T>(byte[] payload) => A<T>(payload);
+    internal static T? DeserializeCompressed<T>(byte[] payload) => DecompressJson<T>(payload);
 
-    internal static T? ReadCompressedPayload<T>(byte[] payload) => A<T>(payload);
+    internal static T? ReadCompressedPayload<T>(byte[] payload) => DecompressJson<T>(payload);
 
     private static SqliteConnection Open(string databasePath, SqliteOpenMode mode)
     {

@@ -34,7 +34,7 @@ internal sealed partial class ChartSessionState
 
     public bool UseTickBasedRenko { get => _useTickBasedRenko; set => _useTickBasedRenko = value; }
 
-    public Backtesting.J? LiveConsolidator { get => _liveConsolidator; set => _liveConsolidator = value; }
+    public Backtesting.LiveBarBuilder? LiveConsolidator { get => _liveConsolidator; set => _liveConsolidator = value; }
 
     public ChartMarketHours? MarketHours { get => _marketHours; set => _marketHours = value; }
 

@@ -12,7 +12,7 @@ internal sealed partial class ChartSessionState
     private DateTime? RenkoBarTimestamp;
     private int RenkoStartupPendingTicks;
     private int RenkoStartupGuardTicks;
-    private Backtesting.J? _liveConsolidator;
+    private Backtesting.LiveBarBuilder? _liveConsolidator;
     private ChartMarketHours? _marketHours;
     private PendingBarState? _pendingMinuteBar;
     private PendingBarState? _pendingSecondBar;

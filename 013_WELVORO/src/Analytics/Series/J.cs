@@ -7,7 +7,7 @@ namespace Backtesting;
 /// TimeBarConsolidator and the daily builders of App/Datafeeds (DailyBarBuilder, TradeBarBuilder),
 /// with the daily stamp and merge they share. Builders that build from trade prints ignore minute bars.
 /// </summary>
-internal abstract class J
+internal abstract class LiveBarBuilder
 {
     /// <summary>The bar of the period being built; null before the first bar.</summary>
     public abstract Bar? WorkingBar { get; }
@@ -26,10 +26,10 @@ internal abstract class J
     }
 
     /// <summary>A daily bar's stamp: the UTC calendar day its session opens on.</summary>
-    protected static DateTime a(DateTime sessionOpenUtc) => DateTime.SpecifyKind(sessionOpenUtc.Date, DateTimeKind.Utc);
+    protected static DateTime DailyStamp(DateTime sessionOpenUtc) => DateTime.SpecifyKind(sessionOpenUtc.Date, DateTimeKind.Utc);
 
     /// <summary>The running daily bar with a later bar merged, keeping its stamp and the daily timeframe.</summary>
-    protected static Bar A(Bar current, Bar bar)
+    protected static Bar MergeDaily(Bar current, Bar bar)
     {
         Bar merged = current.Merge(bar);
         return new Bar(current.Symbol, current.Timestamp, merged.Open, merged.High, merged.Low, merged.Close, merged.Volume, Timeframe.Daily, merged.SourceTickCount, merged.VolumeWeightedAveragePrice, merged.SourceBidAsk, merged.VolumeScale)

@@ -7,7 +7,7 @@ namespace Backtesting;
 /// The live chart's consolidator of a session's minute bars into its timeframe (ChartSessionState's
 /// LiveConsolidator): the data library's bar consolidator, with a preview of the working bar.
 /// </summary>
-internal sealed class TimeBarConsolidator(Timeframe targetTimeframe) : J
+internal sealed class TimeBarConsolidator(Timeframe targetTimeframe) : LiveBarBuilder
 {
     private readonly BarConsolidator consolidator = new(targetTimeframe);
 

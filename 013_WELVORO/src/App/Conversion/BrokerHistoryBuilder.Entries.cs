@@ -72,7 +72,7 @@ internal static partial class BrokerHistoryBuilder
         IReadOnlyDictionary<Symbol, BacktestInstrumentRequest> engineInstruments,
         IReadOnlyDictionary<string, BacktestExecutionAccountRequest> executionAccounts)
     {
-        ResultSerializer.A(order.Symbol, engineInstruments, "Stored order of no requested instrument: ");
+        ResultSerializer.RequireInstrument(order.Symbol, engineInstruments, "Stored order of no requested instrument: ");
         return new BrokerOrderHistoryEntryDto
         {
             OrderId = order.Id,
@@ -102,7 +102,7 @@ internal static partial class BrokerHistoryBuilder
         IReadOnlyDictionary<Symbol, BacktestInstrumentRequest> engineInstruments,
         IReadOnlyDictionary<string, BacktestExecutionAccountRequest> executionAccounts)
     {
-        var instrument = ResultSerializer.A(trade.Symbol, engineInstruments, "Stored trade of no requested instrument: ");
+        var instrument = ResultSerializer.RequireInstrument(trade.Symbol, engineInstruments, "Stored trade of no requested instrument: ");
         var instrumentsById = engineInstruments.Values.ToDictionary(item => item.Id, StringComparer.Ordinal);
         return BuildDeal(
             new DealFacts(

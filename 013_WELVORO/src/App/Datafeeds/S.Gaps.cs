@@ -17,7 +17,7 @@ namespace App.Datafeeds
         public override Bar? WorkingBar => currentBar;
 
         /// <summary>Hands on the finished day's bar and starts the next day empty.</summary>
-        private void B()
+        private void CompleteDay()
         {
             Bar completed = currentBar;
             currentBar = null;
@@ -36,9 +36,9 @@ namespace App.Datafeeds
         public override Bar? WorkingBar => Volatile.Read(ref latestBar);
 
         /// <summary>Closes the accumulated day: it becomes the last completed day and its bar is handed on.</summary>
-        private void A()
+        private void CompleteDay()
         {
-            Bar completed = accumulator.A(symbol);
+            Bar completed = accumulator.ToBar(symbol);
             lastCompletedDay = accumulator.Day;
             accumulator = default;
             Volatile.Write(ref latestBar, null);
@@ -48,7 +48,7 @@ namespace App.Datafeeds
         internal readonly partial record struct BarAccumulator
         {
             /// <summary>The day's bar, stamped with the day and counting the applied prints.</summary>
-            internal Bar A(Symbol symbol) =>
+            internal Bar ToBar(Symbol symbol) =>
                 new(symbol, Day, Open, High, Low, Close, Volume, Timeframe.Daily, Count, null, null, VolumeScale == 0L ? 1L : VolumeScale);
         }
     }

@@ -7,7 +7,7 @@ using Bar = WELVORO.Core.Models.Bar;
 
 namespace App.Datafeeds
 {
-    internal sealed partial class DailyBarBuilder : Backtesting.J
+    internal sealed partial class DailyBarBuilder : Backtesting.LiveBarBuilder
     {
         private readonly IChartSessionCalendar sessionCalendar;
 
@@ -21,24 +21,24 @@ namespace App.Datafeeds
 
         /// <summary>
         /// Order matters: a change of session day is detected against currentDayOpenUtc before that
-        /// field is overwritten below, and B() runs while currentBar still holds the old day.
+        /// field is overwritten below, and CompleteDay() runs while currentBar still holds the old day.
         /// </summary>
         public void Update(Bar bar)
         {
             DateTime dateTime = sessionCalendar.GetDailyBarOpenUtc(bar.Timestamp);
-            DateTime dateTime2 = a(dateTime);
+            DateTime dateTime2 = DailyStamp(dateTime);
             if (currentBar is not null && dateTime != currentDayOpenUtc)
             {
-                B();
+                CompleteDay();
             }
 
             if (currentBar is not null)
             {
-                currentBar = A(currentBar, bar);
+                currentBar = MergeDaily(currentBar, bar);
                 return;
             }
 
-            // The stored bar is stamped with a(dateTime), but the raw session open goes into
+            // The stored bar is stamped with DailyStamp(dateTime), but the raw session open goes into
             // currentDayOpenUtc, and later days are compared against that raw value.
             currentBar = new Bar(bar.Symbol, dateTime2, bar.Open, bar.High, bar.Low, bar.Close, bar.Volume, Timeframe.Daily, 0L, null, null, bar.VolumeScale)
             {
@@ -55,10 +55,10 @@ namespace App.Datafeeds
         public Bar BuildDailyBar(Bar bar)
         {
             DateTime dateTime = sessionCalendar.GetDailyBarOpenUtc(bar.Timestamp);
-            DateTime dateTime2 = a(dateTime);
+            DateTime dateTime2 = DailyStamp(dateTime);
             if (currentBar is not null && dateTime == currentDayOpenUtc)
             {
-                return A(currentBar, bar);
+                return MergeDaily(currentBar, bar);
             }
 
             return new Bar(bar.Symbol, dateTime2, bar.Open, bar.High, bar.Low, bar.Close, bar.Volume, Timeframe.Daily, 0L, null, null, bar.VolumeScale)
@@ -68,7 +68,7 @@ namespace App.Datafeeds
         }
     }
 
-    internal sealed partial class TradeBarBuilder : Backtesting.J
+    internal sealed partial class TradeBarBuilder : Backtesting.LiveBarBuilder
     {
         private Symbol symbol;
         private BarAccumulator accumulator;
@@ -80,7 +80,7 @@ namespace App.Datafeeds
         internal void ProcessTradePrint(TradePrint trade)
         {
             DateTimeOffset dateTimeOffset = DateTimeOffset.FromUnixTimeMilliseconds(trade.TimestampUnixMilliseconds);
-            DateTime dateTime = MassiveLiveBrokerClient.c(dateTimeOffset.UtcDateTime);
+            DateTime dateTime = MassiveLiveBrokerClient.EasternMarketDay(dateTimeOffset.UtcDateTime);
             // Prints on or before the last completed day are dropped, so a finished day never
             // reopens.
             if (dateTime <= lastCompletedDay)
@@ -93,7 +93,7 @@ namespace App.Datafeeds
             {
                 if (dateTime > accumulator.Day)
                 {
-                    A();
+                    CompleteDay();
                 }
                 else if (dateTime < accumulator.Day)
                 {
@@ -111,7 +111,7 @@ namespace App.Datafeeds
 
             accumulator = next;
             // Volatile.Write lets readers on other threads see the new Bar reference.
-            Volatile.Write(ref latestBar, next.A(symbol));
+            Volatile.Write(ref latestBar, next.ToBar(symbol));
         }
 
         internal readonly partial record struct BarAccumulator(DateTime Day, decimal Open, decimal High, decimal Low, decimal Close, long Volume, long VolumeScale, long Count)

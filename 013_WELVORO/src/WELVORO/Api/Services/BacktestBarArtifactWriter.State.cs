@@ -149,7 +149,7 @@ public sealed partial class BacktestBarArtifactWriter
             command.Parameters.AddWithValue("$instrument_id", state.InstrumentId);
             command.Parameters.AddWithValue("$timeframe", timeframe);
             command.Parameters.AddWithValue("$indicator_id", definition.Id);
-            command.Parameters.Add(SqliteSchemaChecker.A("$metadata", SqliteSchemaChecker.A(stream.Metadata)));
+            command.Parameters.Add(SqliteSchemaChecker.BlobParameter("$metadata", SqliteSchemaChecker.CompressJson(stream.Metadata)));
             command.ExecuteNonQuery();
             state.IndicatorStreams.Add(stream);
             _indicatorStates.Add(stream.Identity, stream);
@@ -170,7 +170,7 @@ public sealed partial class BacktestBarArtifactWriter
         command.Transaction = transaction;
         command.CommandText = UnavailableIndicatorsUpsertSql;
         command.Parameters.AddWithValue("$name", UnavailableIndicatorsName);
-        command.Parameters.Add(SqliteSchemaChecker.A("$value", SqliteSchemaChecker.A(_unavailableIndicators)));
+        command.Parameters.Add(SqliteSchemaChecker.BlobParameter("$value", SqliteSchemaChecker.CompressJson(_unavailableIndicators)));
         command.ExecuteNonQuery();
     }
 
@@ -238,7 +238,7 @@ public sealed partial class BacktestBarArtifactWriter
         using var reader = command.ExecuteReader();
         var bars = new List<BarDto>();
         while (reader.Read())
-            bars.AddRange(SqliteSchemaChecker.A<List<BarDto>>((byte[])reader[0]) ?? []);
+            bars.AddRange(SqliteSchemaChecker.DecompressJson<List<BarDto>>((byte[])reader[0]) ?? []);
         return bars;
     }
 
@@ -260,9 +260,9 @@ public sealed partial class BacktestBarArtifactWriter
         state.Buffer = new List<PersistedIndicatorSample>(MaxChunkSize);
     }
 
-    private static byte[] CreateChunkBlob(BarSeriesState state) => SqliteSchemaChecker.A(state.Buffer);
+    private static byte[] CreateChunkBlob(BarSeriesState state) => SqliteSchemaChecker.CompressJson(state.Buffer);
 
-    private static byte[] CreateSignalChunkBlob(IndicatorStreamState state) => SqliteSchemaChecker.A(state.Buffer);
+    private static byte[] CreateSignalChunkBlob(IndicatorStreamState state) => SqliteSchemaChecker.CompressJson(state.Buffer);
 
     /// <summary>The host's session calendar as the plug-in's indicator calendar.</summary>
     internal sealed class SessionCalendarAdapter(IChartSessionCalendar calendar) : IPluginIndicatorSessionCalendar

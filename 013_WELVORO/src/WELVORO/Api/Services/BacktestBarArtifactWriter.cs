@@ -211,7 +211,7 @@ public sealed partial class BacktestBarArtifactWriter : IDisposable
         string? instrumentId)
     {
         if (!File.Exists(artifactPath)) return Array.Empty<UnavailableChartIndicatorDto>();
-        using var connection = SqliteSchemaChecker.B(artifactPath);
+        using var connection = SqliteSchemaChecker.OpenReadOnlyDatabase(artifactPath);
         using var tableCommand = connection.CreateCommand();
         tableCommand.CommandText = Messages.dY();
         if (tableCommand.ExecuteScalar() is null) return Array.Empty<UnavailableChartIndicatorDto>();
@@ -220,7 +220,7 @@ public sealed partial class BacktestBarArtifactWriter : IDisposable
         command.Parameters.AddWithValue(Messages.dv(), Messages.dW());
         var json = command.ExecuteScalar() as byte[];
         if (json is null) return Array.Empty<UnavailableChartIndicatorDto>();
-        var unavailable = SqliteSchemaChecker.A<List<UnavailableChartIndicatorDto>>(json)
+        var unavailable = SqliteSchemaChecker.DecompressJson<List<UnavailableChartIndicatorDto>>(json)
             ?? throw new InvalidDataException(Messages.dZ());
         return instrumentId is null ? unavailable : unavailable.Where(item => item.InstrumentId == instrumentId).ToList();
     }
@@ -565,7 +565,7 @@ public sealed partial class BacktestBarArtifactWriter : IDisposable
         command.Parameters.AddWithValue(Messages.EJ(), bars[0].Timestamp.Ticks);
         command.Parameters.AddWithValue(Messages.Ej(), bars[^1].Timestamp.Ticks);
         command.Parameters.AddWithValue(Messages.EK(), bars.Count);
-        command.Parameters.Add(SqliteSchemaChecker.A(Messages.dw(), encoded));
+        command.Parameters.Add(SqliteSchemaChecker.BlobParameter(Messages.dw(), encoded));
         command.ExecuteNonQuery();
     }
 
@@ -582,7 +582,7 @@ public sealed partial class BacktestBarArtifactWriter : IDisposable
         command.Parameters.AddWithValue(Messages.EJ(), bars[0].Timestamp.Ticks);
         command.Parameters.AddWithValue(Messages.Ej(), bars[^1].Timestamp.Ticks);
         command.Parameters.AddWithValue(Messages.EK(), bars.Count);
-        command.Parameters.Add(SqliteSchemaChecker.A(Messages.dw(), encoded));
+        command.Parameters.Add(SqliteSchemaChecker.BlobParameter(Messages.dw(), encoded));
         command.ExecuteNonQuery();
     }
 }

@@ -19,7 +19,7 @@ namespace WELVORO.Api.Services;
 public sealed partial class MassiveLiveBrokerClient
 {
     /// <summary>The largest gap a delayed feed waits for before it gives up.</summary>
-    internal static readonly TimeSpan amze = TimeSpan.FromMinutes(20);
+    internal static readonly TimeSpan MaximumDelayedFeedLag = TimeSpan.FromMinutes(20);
 
     private readonly object _lifecycleSync = new();
     private readonly CancellationTokenSource _lifetimeCts = new();
@@ -41,7 +41,7 @@ public sealed partial class MassiveLiveBrokerClient
         AggregateRetentionWindow = TimeSpan.FromDays(3);
         EasternTimeZone = TimeZoneInfo.FindSystemTimeZoneById("America/New_York");
         SessionStartTimeOfDay = new TimeSpan(9, 30, 0);
-        DelayedPublicationMaximumLag = amze;
+        DelayedPublicationMaximumLag = MaximumDelayedFeedLag;
     }
 
     /// <summary>A client on the REST transport, with no WebSocket stream.</summary>
@@ -228,16 +228,16 @@ public sealed partial class MassiveLiveBrokerClient
     private static NotSupportedException NotExecuting() => new("Massive is a market-data venue and executes no orders.");
 
     /// <summary>The Eastern market day a UTC time falls on.</summary>
-    internal static DateTime c(DateTime utc) =>
+    internal static DateTime EasternMarketDay(DateTime utc) =>
         DateTime.SpecifyKind(TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(utc, DateTimeKind.Utc), EasternTimeZone).Date, DateTimeKind.Utc);
 
     /// <summary>The feed time as wall time: a UTC time, kind set.</summary>
-    internal static DateTime C(DateTime feedTimeUtc) => DateTime.SpecifyKind(feedTimeUtc, DateTimeKind.Utc);
+    internal static DateTime FeedTimeAsWallTime(DateTime feedTimeUtc) => DateTime.SpecifyKind(feedTimeUtc, DateTimeKind.Utc);
 
     /// <summary>The close of the session a bar of the timeframe stands in; daily bars close at 16:00 ET.</summary>
     internal static DateTime? GetSessionCloseUtc(Timeframe timeframe, DateTime timestampUtc)
     {
-        var day = c(timestampUtc);
+        var day = EasternMarketDay(timestampUtc);
         return timeframe.IsIntraday || !IsMarketDate(day) ? null : GetSessionEndUtc(day);
     }
 
@@ -255,7 +255,7 @@ public sealed partial class MassiveLiveBrokerClient
     /// <summary>The latest market day on or before the UTC time.</summary>
     private static Task<DateTime> GetMarketDateAsync(DateTime utc, CancellationToken cancellationToken)
     {
-        var day = c(utc);
+        var day = EasternMarketDay(utc);
         while (!IsMarketDate(day))
         {
             day = day.AddDays(-1);

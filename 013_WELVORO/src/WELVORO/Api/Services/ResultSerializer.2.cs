@@ -53,17 +53,17 @@ public sealed partial class ResultSerializer
 
         // Passing empty lists keeps trades and orders out of the header. They are stored only as
         // chunk rows below.
-        var header = SqliteSchemaChecker.A(WithOrdersAndTrades(result, new List<BacktestOrderDto>(), new List<TradeDto>()));
+        var header = SqliteSchemaChecker.CompressJson(WithOrdersAndTrades(result, new List<BacktestOrderDto>(), new List<TradeDto>()));
         var tradeChunks = EnumerateChunks<TradeDto>(trades,
-            DelegateCache.aujh ??= DelegateCache.KeySelectors.aulq,
-            DelegateCache.auji ??= DelegateCache.KeySelectors.aulr);
+            DelegateCache.TradeTicks ??= DelegateCache.KeySelectors.TradeEntryTicks,
+            DelegateCache.TradeChunkSerializer ??= DelegateCache.KeySelectors.SerializeTrades);
         var orderChunks = EnumerateChunks<BacktestOrderDto>(orders,
-            DelegateCache.aujj ??= DelegateCache.KeySelectors.auls,
-            DelegateCache.aujk ??= DelegateCache.KeySelectors.ault);
+            DelegateCache.OrderTicks ??= DelegateCache.KeySelectors.OrderSubmittedTicks,
+            DelegateCache.OrderChunkSerializer ??= DelegateCache.KeySelectors.SerializeOrders);
 
-        using var connection = SqliteSchemaChecker.A(b(path));
-        A(connection);
-        a(connection);
+        using var connection = SqliteSchemaChecker.OpenReadWriteConnection(EnsureDirectoryFor(path));
+        CreateSchema(connection);
+        CheckIntegrity(connection);
 
         // The header, trade rows and order rows commit together. If any step throws before Commit,
         // disposing the uncommitted transaction rolls it back, so the file never holds a header
@@ -75,7 +75,7 @@ public sealed partial class ResultSerializer
             // unless the command is enlisted in it, so every command here sets Transaction.
             command.Transaction = transaction;
             command.CommandText = Resources.ProviderCatalog.Ben();
-            command.Parameters.Add(SqliteSchemaChecker.A("$data", header));
+            command.Parameters.Add(SqliteSchemaChecker.BlobParameter("$data", header));
             command.ExecuteNonQuery();
         }
         // The count passed is the full list size, not the number of chunks.
@@ -128,7 +128,7 @@ public sealed partial class ResultSerializer
             d3.Parameters.AddWithValue("$rows", e.Count);
             d3.Parameters.AddWithValue("$n", e.MinUtcTicks);
             d3.Parameters.AddWithValue("$max", e.MaxUtcTicks);
-            d3.Parameters.Add(SqliteSchemaChecker.A("$data", e.JsonGz));
+            d3.Parameters.Add(SqliteSchemaChecker.BlobParameter("$data", e.JsonGz));
             d3.ExecuteNonQuery();
         }
     }

@@ -33,20 +33,20 @@ public sealed partial class ResultSerializer
         {
             var instrument = new InstrumentKey();
             var kind = reader.GetString(0);
-            instrument.A = reader.GetString(1);
-            instrument.a = reader.GetString(2);
+            instrument.Symbol = reader.GetString(1);
+            instrument.Timeframe = reader.GetString(2);
             var chunkIndex = reader.GetInt32(3);
             var firstTicks = reader.GetInt64(4);
             var lastTicks = reader.GetInt64(5);
             var count = reader.GetInt32(6);
-            var key = (kind, instrument.A, instrument.a);
+            var key = (kind, instrument.Symbol, instrument.Timeframe);
             // A missing key leaves the default, so the first chunk of each key must have index 0
             // and skips the overlap test.
             expected.TryGetValue(key, out var state);
-            // Under D the next chunk must start strictly after the previous end; otherwise it may
+            // Under IsStrictlyOrdered the next chunk must start strictly after the previous end; otherwise it may
             // start on the same tick.
             var overlaps = state.LastTimestamp.HasValue
-                && (D(kind, instrument.a) ? firstTicks <= state.LastTimestamp.Value : firstTicks < state.LastTimestamp.Value);
+                && (IsStrictlyOrdered(kind, instrument.Timeframe) ? firstTicks <= state.LastTimestamp.Value : firstTicks < state.LastTimestamp.Value);
             // Rows must come grouped by key in chunk order, since any gap or reordering fails the
             // index check. Requiring count of at least 1 keeps bars[0] and bars[^1] in range once
             // the count matches.
@@ -56,17 +56,17 @@ public sealed partial class ResultSerializer
                 || firstTicks > lastTicks
                 || overlaps)
                 throw new InvalidDataException(Resources.ProviderCatalog.Gb() + runId + Resources.ProviderCatalog.BgN());
-            var bars = global::WalkForwardAudit.SqliteSchemaChecker.A<List<BarDto>>((byte[])reader[7]) ?? throw new InvalidDataException(Resources.ProviderCatalog.Gb() + runId + Resources.ProviderCatalog.Bgn());
+            var bars = global::WalkForwardAudit.SqliteSchemaChecker.DecompressJson<List<BarDto>>((byte[])reader[7]) ?? throw new InvalidDataException(Resources.ProviderCatalog.Gb() + runId + Resources.ProviderCatalog.Bgn());
             if (bars.Count != count
                 || bars[0].Timestamp.Ticks != firstTicks
                 || bars[^1].Timestamp.Ticks != lastTicks
-                || bars.Any(instrument.auoy))
+                || bars.Any(instrument.IsStrayOrNotUtc))
                 throw new InvalidDataException(Resources.ProviderCatalog.Gb() + runId + Resources.ProviderCatalog.BgO());
-            A(bars);
-            A(bars, requests);
+            ValidateBarPrices(bars);
+            ValidateBarInstruments(bars, requests);
             // The ordering rule used between chunks also applies within a chunk.
             for (var index = 1; index < bars.Count; index++)
-                if (D(kind, instrument.a)
+                if (IsStrictlyOrdered(kind, instrument.Timeframe)
                     ? bars[index].Timestamp <= bars[index - 1].Timestamp
                     : bars[index].Timestamp < bars[index - 1].Timestamp)
                     throw new InvalidDataException(Resources.ProviderCatalog.Gb() + runId + Resources.ProviderCatalog.Bgo());
@@ -85,7 +85,7 @@ public sealed partial class ResultSerializer
             while (reader.Read())
             {
                 var key = (reader.GetString(0), reader.GetString(1), reader.GetString(2));
-                var metadataSeries = global::WalkForwardAudit.SqliteSchemaChecker.A<WELVORO.Algorithms.PluginIndicatorSeriesMetadata>((byte[])reader[3]) ?? throw new InvalidDataException(Resources.ProviderCatalog.Gb() + runId + Resources.ProviderCatalog.Bgp());
+                var metadataSeries = global::WalkForwardAudit.SqliteSchemaChecker.DecompressJson<WELVORO.Algorithms.PluginIndicatorSeriesMetadata>((byte[])reader[3]) ?? throw new InvalidDataException(Resources.ProviderCatalog.Gb() + runId + Resources.ProviderCatalog.Bgp());
                 // Rejects unrequested symbols, duplicate keys, a blank Type, and an IndicatorId
                 // that differs from the third key part.
                 if (!requestedSymbols.Contains(key.Item1) || !metadata.TryAdd(key, metadataSeries) || string.IsNullOrWhiteSpace(metadataSeries.Type) || !string.Equals(metadataSeries.IndicatorId, key.Item3, StringComparison.Ordinal))
@@ -115,7 +115,7 @@ public sealed partial class ResultSerializer
                     || firstTicks > lastTicks
                     || (current.LastTimestamp is { } previous && firstTicks < previous))
                     throw new InvalidDataException(Resources.ProviderCatalog.Gb() + runId + Resources.ProviderCatalog.Bgr());
-                var samples = global::WalkForwardAudit.SqliteSchemaChecker.A<List<PersistedIndicatorSample>>((byte[])reader[7]) ?? throw new InvalidDataException(Resources.ProviderCatalog.Gb() + runId + Resources.ProviderCatalog.BgS());
+                var samples = global::WalkForwardAudit.SqliteSchemaChecker.DecompressJson<List<PersistedIndicatorSample>>((byte[])reader[7]) ?? throw new InvalidDataException(Resources.ProviderCatalog.Gb() + runId + Resources.ProviderCatalog.BgS());
                 if (samples.Count != count
                     || samples[0].Timestamp.Ticks != firstTicks
                     || samples[^1].Timestamp.Ticks != lastTicks)

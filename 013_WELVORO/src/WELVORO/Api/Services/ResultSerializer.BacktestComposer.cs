@@ -30,7 +30,7 @@ public sealed partial class ResultSerializer
         string fingerprint,
         BacktestResultResponse result)
     {
-        using var connection = global::WalkForwardAudit.SqliteSchemaChecker.a(databasePath);
+        using var connection = global::WalkForwardAudit.SqliteSchemaChecker.OpenOrCreateConnection(databasePath);
         using var transaction = connection.BeginTransaction();
 
         using (var claimCommand = connection.CreateCommand())
@@ -52,7 +52,7 @@ public sealed partial class ResultSerializer
             headerCommand.Transaction = transaction;
             headerCommand.CommandText = Resources.ProviderCatalog.BgX();
             // The header is written with orders and trades emptied.
-            headerCommand.Parameters.Add(global::WalkForwardAudit.SqliteSchemaChecker.A(Resources.ProviderCatalog.aQE(), global::WalkForwardAudit.SqliteSchemaChecker.A(WithOrdersAndTrades(result, [], []))));
+            headerCommand.Parameters.Add(global::WalkForwardAudit.SqliteSchemaChecker.BlobParameter(Resources.ProviderCatalog.aQE(), global::WalkForwardAudit.SqliteSchemaChecker.CompressJson(WithOrdersAndTrades(result, [], []))));
             if (headerCommand.ExecuteNonQuery() != 1)
                 throw new InvalidDataException(Resources.ProviderCatalog.Bgx());
         }
@@ -136,7 +136,7 @@ public sealed partial class ResultSerializer
         long expectedRevision,
         string expectedFingerprint)
     {
-        using var connection = global::WalkForwardAudit.SqliteSchemaChecker.B(databasePath);
+        using var connection = global::WalkForwardAudit.SqliteSchemaChecker.OpenReadOnlyDatabase(databasePath);
         using var command = connection.CreateCommand();
         command.CommandText = Resources.ProviderCatalog.BgK();
         using var reader = command.ExecuteReader();
@@ -168,7 +168,7 @@ public sealed partial class ResultSerializer
         {
             // Resolves the roll's symbol to its requested instrument, whose Id and Symbol go into
             // the entry.
-            var instrument = ResultSerializer.A(roll.Symbol, SymbolInstrumentMap, Resources.ProviderCatalog.Emt());
+            var instrument = ResultSerializer.RequireInstrument(roll.Symbol, SymbolInstrumentMap, Resources.ProviderCatalog.Emt());
             return new BacktestContinuousFuturesRollDto
             {
                 InstrumentId = instrument.Id,

@@ -68,40 +68,40 @@ CREATE TABLE IF NOT EXISTS settings (key TEXT PRIMARY KEY, value INTEGER NOT NUL
         public string BacktestId = string.Empty;
 
         internal IEnumerable<BarGroupRecord> ToRecords(IGrouping<(string InstrumentId, string Timeframe), BarDto> group) =>
-            EnumerateChunks(group.ToList(), static bar => bar.Timestamp.Ticks, static chunk => SqliteSchemaChecker.A(chunk))
+            EnumerateChunks(group.ToList(), static bar => bar.Timestamp.Ticks, static chunk => SqliteSchemaChecker.CompressJson(chunk))
                 .Select(chunk => new BarGroupRecord(group.Key.InstrumentId, group.Key.Timeframe, chunk.Count,
                     chunk.MinUtcTicks, chunk.MaxUtcTicks, chunk.Index, chunk.JsonGz));
     }
 
-    /// <summary>One stored bar series chunk's owner: A is its symbol, a its timeframe.</summary>
+    /// <summary>One stored bar series chunk's owner: its symbol and its timeframe.</summary>
     private sealed class InstrumentKey
     {
-        public string A = string.Empty;
-        public string a = string.Empty;
+        public string Symbol = string.Empty;
+        public string Timeframe = string.Empty;
 
         /// <summary>A bar that does not belong to the chunk's series or is not in UTC.</summary>
-        internal bool auoy(BarDto bar) =>
-            !string.Equals(bar.Symbol, A, StringComparison.Ordinal)
-            || !string.Equals(bar.Timeframe, a, StringComparison.Ordinal)
+        internal bool IsStrayOrNotUtc(BarDto bar) =>
+            !string.Equals(bar.Symbol, Symbol, StringComparison.Ordinal)
+            || !string.Equals(bar.Timeframe, Timeframe, StringComparison.Ordinal)
             || bar.Timestamp.Kind != DateTimeKind.Utc;
     }
 
     /// <summary>The delegates the segment writers and readers share, built once.</summary>
     private static class DelegateCache
     {
-        internal static Func<TradeDto, long>? aujh;
-        internal static Func<List<TradeDto>, byte[]>? auji;
-        internal static Func<BacktestOrderDto, long>? aujj;
-        internal static Func<List<BacktestOrderDto>, byte[]>? aujk;
+        internal static Func<TradeDto, long>? TradeTicks;
+        internal static Func<List<TradeDto>, byte[]>? TradeChunkSerializer;
+        internal static Func<BacktestOrderDto, long>? OrderTicks;
+        internal static Func<List<BacktestOrderDto>, byte[]>? OrderChunkSerializer;
 
         internal static class KeySelectors
         {
-            internal static readonly Func<TradeDto, long> aulq = static trade => trade.EntryTime.Ticks;
-            internal static readonly Func<List<TradeDto>, byte[]> aulr = static chunk => SqliteSchemaChecker.A(chunk);
-            internal static readonly Func<BacktestOrderDto, long> auls = static order => order.SubmittedTime.Ticks;
-            internal static readonly Func<List<BacktestOrderDto>, byte[]> ault = static chunk => SqliteSchemaChecker.A(chunk);
-            internal static readonly Func<byte[], List<TradeDto>> DeserializeTrades = static payload => SqliteSchemaChecker.A<List<TradeDto>>(payload) ?? [];
-            internal static readonly Func<byte[], List<BacktestOrderDto>> DeserializeOrders = static payload => SqliteSchemaChecker.A<List<BacktestOrderDto>>(payload) ?? [];
+            internal static readonly Func<TradeDto, long> TradeEntryTicks = static trade => trade.EntryTime.Ticks;
+            internal static readonly Func<List<TradeDto>, byte[]> SerializeTrades = static chunk => SqliteSchemaChecker.CompressJson(chunk);
+            internal static readonly Func<BacktestOrderDto, long> OrderSubmittedTicks = static order => order.SubmittedTime.Ticks;
+            internal static readonly Func<List<BacktestOrderDto>, byte[]> SerializeOrders = static chunk => SqliteSchemaChecker.CompressJson(chunk);
+            internal static readonly Func<byte[], List<TradeDto>> DeserializeTrades = static payload => SqliteSchemaChecker.DecompressJson<List<TradeDto>>(payload) ?? [];
+            internal static readonly Func<byte[], List<BacktestOrderDto>> DeserializeOrders = static payload => SqliteSchemaChecker.DecompressJson<List<BacktestOrderDto>>(payload) ?? [];
             internal static readonly Func<BarDto, (string InstrumentId, string Timeframe)> BarGroupKey = static bar => (bar.InstrumentId, bar.Timeframe);
             internal static readonly Func<IGrouping<(string InstrumentId, string Timeframe), BarDto>, string> GroupInstrumentId = static group => group.Key.InstrumentId;
             internal static readonly Func<IGrouping<(string InstrumentId, string Timeframe), BarDto>, string> GroupTimeframe = static group => group.Key.Timeframe;
@@ -113,7 +113,7 @@ CREATE TABLE IF NOT EXISTS settings (key TEXT PRIMARY KEY, value INTEGER NOT NUL
     private static string GetCompletionMarkerPath(string folderPath) => Path.Combine(folderPath, CompletionMarkerFileName);
 
     /// <summary>The store's path, its folder created.</summary>
-    private static string b(string path)
+    private static string EnsureDirectoryFor(string path)
     {
         var directory = Path.GetDirectoryName(path);
         if (!string.IsNullOrEmpty(directory))
@@ -122,10 +122,10 @@ CREATE TABLE IF NOT EXISTS settings (key TEXT PRIMARY KEY, value INTEGER NOT NUL
     }
 
     /// <summary>Creates the store's tables where they are missing.</summary>
-    private static void A(SqliteConnection connection) => EnsureArtifactSchema(connection);
+    private static void CreateSchema(SqliteConnection connection) => EnsureArtifactSchema(connection);
 
     /// <summary>Checks the store file before anything is written to it.</summary>
-    private static void a(SqliteConnection connection) => VerifyIntegrity(connection);
+    private static void CheckIntegrity(SqliteConnection connection) => VerifyIntegrity(connection);
 
     private static void EnsureArtifactSchema(SqliteConnection connection)
     {
@@ -149,7 +149,7 @@ CREATE TABLE IF NOT EXISTS settings (key TEXT PRIMARY KEY, value INTEGER NOT NUL
     }
 
     /// <summary>Every bar's prices hang together: the high and low bound the open and close, the volume is not negative.</summary>
-    private static void A(List<BarDto> bars)
+    private static void ValidateBarPrices(List<BarDto> bars)
     {
         foreach (var bar in bars)
         {
@@ -159,7 +159,7 @@ CREATE TABLE IF NOT EXISTS settings (key TEXT PRIMARY KEY, value INTEGER NOT NUL
     }
 
     /// <summary>Every bar belongs to a requested instrument.</summary>
-    private static void A(List<BarDto> bars, IReadOnlyList<BacktestInstrumentRequest> requests)
+    private static void ValidateBarInstruments(List<BarDto> bars, IReadOnlyList<BacktestInstrumentRequest> requests)
     {
         var symbols = requests.Select(request => request.Symbol).ToHashSet(StringComparer.Ordinal);
         var stray = bars.FirstOrDefault(bar => !symbols.Contains(bar.Symbol));
@@ -168,13 +168,13 @@ CREATE TABLE IF NOT EXISTS settings (key TEXT PRIMARY KEY, value INTEGER NOT NUL
     }
 
     /// <summary>The requested instrument of a symbol.</summary>
-    internal static BacktestInstrumentRequest A(Symbol symbol, IReadOnlyDictionary<Symbol, BacktestInstrumentRequest> instruments, string label) =>
+    internal static BacktestInstrumentRequest RequireInstrument(Symbol symbol, IReadOnlyDictionary<Symbol, BacktestInstrumentRequest> instruments, string label) =>
         instruments.TryGetValue(symbol, out var instrument)
             ? instrument
             : throw new InvalidDataException(label + symbol);
 
     /// <summary>Bars (not tick or Renko series) never share a timestamp within a series.</summary>
-    private static bool D(string kind, string timeframe) =>
+    private static bool IsStrictlyOrdered(string kind, string timeframe) =>
         kind == Resources.ProviderCatalog.Bz() && !Timeframe.Parse(timeframe).IsTick;
 
     private static bool SchemaEquals<T>(T? left, T? right) =>
@@ -280,7 +280,7 @@ CREATE TABLE IF NOT EXISTS settings (key TEXT PRIMARY KEY, value INTEGER NOT NUL
         using var command = connection.CreateCommand();
         command.CommandText = StoredValueSql;
         command.Parameters.AddWithValue("$name", name);
-        return command.ExecuteScalar() is byte[] payload ? SqliteSchemaChecker.A<T>(payload) : null;
+        return command.ExecuteScalar() is byte[] payload ? SqliteSchemaChecker.DecompressJson<T>(payload) : null;
     }
 
     /// <summary>A JSON file of the job's folder, or null when it is missing.</summary>
@@ -443,7 +443,7 @@ CREATE TABLE IF NOT EXISTS settings (key TEXT PRIMARY KEY, value INTEGER NOT NUL
         using var reader = command.ExecuteReader();
         var bars = new List<BarDto>();
         while (reader.Read())
-            bars.AddRange((SqliteSchemaChecker.A<List<BarDto>>((byte[])reader[0]) ?? throw new InvalidDataException($"Backtest result '{backtestId}' has an empty bar chunk.")).Where(filter.Includes));
+            bars.AddRange((SqliteSchemaChecker.DecompressJson<List<BarDto>>((byte[])reader[0]) ?? throw new InvalidDataException($"Backtest result '{backtestId}' has an empty bar chunk.")).Where(filter.Includes));
         return bars;
     }
 
@@ -468,7 +468,7 @@ CREATE TABLE IF NOT EXISTS settings (key TEXT PRIMARY KEY, value INTEGER NOT NUL
             using var reader = command.ExecuteReader();
             while (reader.Read())
                 series.Add((reader.GetString(0), reader.GetString(1),
-                    SqliteSchemaChecker.A<WELVORO.Algorithms.PluginIndicatorSeriesMetadata>((byte[])reader[2])
+                    SqliteSchemaChecker.DecompressJson<WELVORO.Algorithms.PluginIndicatorSeriesMetadata>((byte[])reader[2])
                         ?? throw new InvalidDataException($"Backtest result '{jobId}' has an empty indicator metadata row.")));
         }
         var result = new List<ChartIndicatorSeriesDto>(series.Count);
@@ -485,7 +485,7 @@ CREATE TABLE IF NOT EXISTS settings (key TEXT PRIMARY KEY, value INTEGER NOT NUL
             var points = new List<ChartIndicatorPointDto>();
             while (reader.Read())
             {
-                foreach (var sample in SqliteSchemaChecker.A<List<PersistedIndicatorSample>>((byte[])reader[0]) ?? [])
+                foreach (var sample in SqliteSchemaChecker.DecompressJson<List<PersistedIndicatorSample>>((byte[])reader[0]) ?? [])
                 {
                     if (sample.Value is { } value && sample.Timestamp >= anchorStart && sample.Timestamp <= anchorEnd)
                         points.Add(new ChartIndicatorPointDto { Timestamp = sample.Timestamp, Value = value, DisplayOccurrence = sample.DisplayOccurrence });
