@@ -53,39 +53,39 @@ public partial class Program
         {
             var holder = new MassiveServiceHolder();
             // The logger is created before the try so the outer catch can use it.
-            holder.A = App.Services.GetRequiredService<ILoggerFactory>().CreateLogger(Localization.Messages.eFS());
+            holder.Logger = App.Services.GetRequiredService<ILoggerFactory>().CreateLogger(Localization.Messages.eFS());
             try
             {
                 var config = App.Services.GetRequiredService<IOptions<WelvoroConfiguration>>().Value;
-                holder.mhm = null;
+                holder.Service = null;
                 // A failure while building the service is logged only at debug level. Marking then
                 // runs without a coverage identity.
                 try
                 {
                     MassiveApiConfiguration massive = config.Massive;
                     if (massive != null)
-                        holder.mhm = new MassiveDataService(massive, config.DataFolder);
+                        holder.Service = new MassiveDataService(massive, config.DataFolder);
                 }
                 catch (Exception ex)
                 {
-                    holder.A.LogDebug(ex, Localization.Messages.dBQ());
+                    holder.Logger.LogDebug(ex, Localization.Messages.dBQ());
                 }
 
                 // A using block accepts null, so when no service was built the tails are still
                 // marked and nothing is disposed.
-                using (holder.mhm)
+                using (holder.Service)
                 {
-                    holder.mhn = false;
+                    holder.TailsMarked = false;
                     Func<string, Timeframe, MarketDataCoverageIdentity>? coverageIdentity = null;
-                    if (holder.mhm != null)
-                        coverageIdentity = holder.mho;
+                    if (holder.Service != null)
+                        coverageIdentity = holder.GetCoverageIdentity;
 
                     // Stopping the application cancels this. The resulting
                     // OperationCanceledException is swallowed without logging.
                     var marked = await MassiveDataService.MarkLegacyProvisionalTailsAsync(
                         config.DataFolder, App.Lifetime.ApplicationStopping, coverageIdentity);
                     if (marked > 0)
-                        holder.A.LogInformation(Localization.Messages.eFs(), marked);
+                        holder.Logger.LogInformation(Localization.Messages.eFs(), marked);
                 }
             }
             catch (OperationCanceledException)
@@ -93,7 +93,7 @@ public partial class Program
             }
             catch (Exception ex)
             {
-                holder.A.LogWarning(ex, Localization.Messages.eFT());
+                holder.Logger.LogWarning(ex, Localization.Messages.eFT());
             }
         }
     }
@@ -143,7 +143,7 @@ public partial class Program
     {
         internal async Task<BarPage?> LoadArtifactAsync(bool forceRefresh, int rangeStart, int rangeEnd)
         {
-            var batch = await mcz.A(a, B, forceRefresh, mda.Id, mda.DataResolution, rangeStart, rangeEnd, mdb.RunManifest);
+            var batch = await Reader.LoadBatchAsync(OptimizationId, BacktestId, forceRefresh, Instrument.Id, Instrument.DataResolution, rangeStart, rangeEnd, Backtest.RunManifest);
             if (batch == null)
                 return null;
             return new BarPage(batch.TotalCount, batch.Bars, batch.ArtifactIdentity, batch.SourceEndUtcTicks);
@@ -154,7 +154,7 @@ public partial class Program
     {
         internal async Task<BarPage?> LoadManifestArtifactAsync(bool forceRefresh, int rangeStart, int rangeEnd)
         {
-            var batch = await mdo.A(b, C, forceRefresh, mdn.Id, mdp.ToString(), rangeStart, rangeEnd, mdm.Source.RunManifest);
+            var batch = await Reader.LoadBatchAsync(SourceOptimizationId, SourceBacktestId, forceRefresh, Instrument.Id, ChartTimeframe.ToString(), rangeStart, rangeEnd, Member.Source.RunManifest);
             if (batch == null)
                 return null;
             return new BarPage(batch.TotalCount, batch.Bars, batch.ArtifactIdentity, batch.SourceEndUtcTicks);

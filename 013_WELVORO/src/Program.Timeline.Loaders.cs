@@ -14,42 +14,42 @@ public partial class Program
     /// <summary>A page loader over an optimization candidate's stored backtest (Program.27's LoadArtifactAsync).</summary>
     private sealed partial class ArtifactLoader
     {
-        public CandidateBarArtifactReader mcz = null!;
+        public CandidateBarArtifactReader Reader = null!;
         /// <summary>The optimization id.</summary>
-        public string a = null!;
+        public string OptimizationId = null!;
         /// <summary>The candidate's backtest id.</summary>
-        public string B = null!;
+        public string BacktestId = null!;
         /// <summary>The instrument shown.</summary>
-        public BacktestInstrumentRequest mda = null!;
+        public BacktestInstrumentRequest Instrument = null!;
         /// <summary>The candidate's backtest, whose run manifest the page is read under.</summary>
-        public BacktestResultResponse mdb = null!;
+        public BacktestResultResponse Backtest = null!;
     }
 
     /// <summary>A page loader over a portfolio member's source backtest (Program.27's LoadManifestArtifactAsync).</summary>
     private sealed partial class ManifestArtifactLoader
     {
-        public CandidateBarArtifactReader mdo = null!;
+        public CandidateBarArtifactReader Reader = null!;
         /// <summary>The source optimization id.</summary>
-        public string b = null!;
+        public string SourceOptimizationId = null!;
         /// <summary>The source backtest id.</summary>
-        public string C = null!;
+        public string SourceBacktestId = null!;
         /// <summary>The member's instrument.</summary>
-        public BacktestInstrumentRequest mdn = null!;
+        public BacktestInstrumentRequest Instrument = null!;
         /// <summary>The chart timeframe.</summary>
-        public Timeframe mdp;
+        public Timeframe ChartTimeframe;
         /// <summary>The member, whose stored source holds the run manifest.</summary>
-        public Wrappers.PortfolioArtifactRecord mdm = null!;
+        public Wrappers.PortfolioArtifactRecord Member = null!;
     }
 
     /// <summary>The logger and Massive service of the start-up tail marking (Program.27's InitializeMassiveAsync).</summary>
     private sealed class MassiveServiceHolder
     {
-        public ILogger A = null!;
-        public MassiveDataService? mhm;
+        public ILogger Logger = null!;
+        public MassiveDataService? Service;
         /// <summary>Set before the marking starts.</summary>
-        public bool mhn;
+        public bool TailsMarked;
 
         /// <summary>The coverage identity of a symbol's history at a timeframe, as the built service names it.</summary>
-        internal MarketDataCoverageIdentity mho(string symbol, Timeframe timeframe) => mhm!.GetHistoryCoverageIdentity(symbol, timeframe);
+        internal MarketDataCoverageIdentity GetCoverageIdentity(string symbol, Timeframe timeframe) => Service!.GetHistoryCoverageIdentity(symbol, timeframe);
     }
 }

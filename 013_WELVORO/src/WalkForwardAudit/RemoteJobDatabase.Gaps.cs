@@ -41,13 +41,13 @@ internal sealed partial class RemoteJobDatabase
             """;
 
     /// <summary>The columns of remote_jobs in their order.</summary>
-    private static readonly IReadOnlyList<string> asvt =
+    private static readonly IReadOnlyList<string> RemoteJobColumnNames =
     [
         "local_job_id", "remote_job_id", "worker_name", "job_type", "status",
         "started_at_ticks", "updated_at_ticks", "revision", "generation_token", "payload_json_gz"
     ];
 
-    private readonly object asvs = new();
+    private readonly object _sync = new();
 
     public RemoteJobDatabase(string resultsFolder)
     {
@@ -60,10 +60,10 @@ internal sealed partial class RemoteJobDatabase
     public JobIndexEntry? GetJobSummary(string localJobId)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(localJobId);
-        lock (asvs)
+        lock (_sync)
         {
             using var connection = OpenConnection();
-            C(connection);
+            RequireSchemaVersion(connection);
             using var command = connection.CreateCommand();
             command.CommandText = "SELECT local_job_id, revision, generation_token FROM remote_jobs WHERE local_job_id = $local_job_id";
             command.Parameters.AddWithValue("$local_job_id", localJobId);
@@ -72,37 +72,37 @@ internal sealed partial class RemoteJobDatabase
                 return null;
             long revision = reader.GetInt64(1);
             string generationToken = reader.GetString(2);
-            A(revision);
-            B(generationToken);
+            ValidateRevision(revision);
+            ValidateGenerationToken(generationToken);
             return new JobIndexEntry(reader.GetString(0), revision, generationToken);
         }
     }
 
     /// <summary>SQL text compared without regard to runs of white space.</summary>
-    private static string asvu(string sql) => Regex.Replace(sql.Trim(), @"\s+", " ");
+    private static string NormalizeWhitespace(string sql) => Regex.Replace(sql.Trim(), @"\s+", " ");
 
-    private static void A(long revision)
+    private static void ValidateRevision(long revision)
     {
         if (revision < InitialRevision)
             throw new InvalidDataException("Remote-job ownership revision must be positive.");
     }
 
     /// <summary>A generation token is 32 lowercase hex digits, as InsertJob writes it.</summary>
-    private static void B(string generationToken)
+    private static void ValidateGenerationToken(string generationToken)
     {
         if (generationToken is null || generationToken.Length != 32 || !generationToken.All(ch => ch is >= '0' and <= '9' or >= 'a' and <= 'f'))
             throw new InvalidDataException("Remote-job ownership generation token is invalid.");
     }
 
     /// <summary>Refuses a database of another schema version before any read or write.</summary>
-    private static void C(SqliteConnection connection)
+    private static void RequireSchemaVersion(SqliteConnection connection)
     {
-        if (c(connection) != SchemaVersion)
+        if (ReadUserVersion(connection) != SchemaVersion)
             throw new InvalidDataException("Only the supported remote-job ownership schema version is permitted.");
     }
 
     /// <summary>A lock file beside the database that serializes its creation across processes.</summary>
-    private static IDisposable C(string lockPath)
+    private static IDisposable AcquireCreationLock(string lockPath)
     {
         var deadline = DateTime.UtcNow.AddSeconds(15);
         while (true)
@@ -119,20 +119,20 @@ internal sealed partial class RemoteJobDatabase
     }
 
     /// <summary>Checks a database file that already exists: its version and its job columns.</summary>
-    private static void D(string path)
+    private static void ValidateExistingDatabase(string path)
     {
         using var connection = SqliteSchemaChecker.OpenOrCreateConnection(path);
-        C(connection);
-        a(connection);
+        RequireSchemaVersion(connection);
+        ValidateRemoteJobColumns(connection);
     }
 
-    private static void c(string path)
+    private static void DeleteIfExists(string path)
     {
         if (File.Exists(path))
             File.Delete(path);
     }
 
-    private static int c(SqliteConnection connection)
+    private static int ReadUserVersion(SqliteConnection connection)
     {
         using var command = connection.CreateCommand();
         command.CommandText = "PRAGMA user_version;";
@@ -140,7 +140,7 @@ internal sealed partial class RemoteJobDatabase
     }
 
     /// <summary>Whether the database already holds any table.</summary>
-    private static bool B(SqliteConnection connection)
+    private static bool HasAnyTable(SqliteConnection connection)
     {
         using var command = connection.CreateCommand();
         command.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type = 'table'";
@@ -148,7 +148,7 @@ internal sealed partial class RemoteJobDatabase
     }
 
     /// <summary>Creates the two tables and the control row of a new database.</summary>
-    private static void D(SqliteConnection connection)
+    private static void CreateTables(SqliteConnection connection)
     {
         using var transaction = connection.BeginTransaction();
         foreach (var sql in new[] { CreateRemoteJobsTableSql, CreateRemoteJobControlTableSql })
@@ -169,24 +169,24 @@ internal sealed partial class RemoteJobDatabase
         transaction.Commit();
     }
 
-    private static void A(SqliteConnection connection, int version)
+    private static void WriteUserVersion(SqliteConnection connection, int version)
     {
         using var command = connection.CreateCommand();
         command.CommandText = "PRAGMA user_version = " + version.ToString(CultureInfo.InvariantCulture) + ";";
         command.ExecuteNonQuery();
     }
 
-    private static void a(SqliteConnection connection) => ValidateJobColumns(connection, asvt, "remote jobs");
+    private static void ValidateRemoteJobColumns(SqliteConnection connection) => ValidateJobColumns(connection, RemoteJobColumnNames, "remote jobs");
 
     /// <summary>Two captures match when they hold the same files with the same lengths and hashes.</summary>
-    private static bool A(IReadOnlyList<BackupFileEntry> before, IReadOnlyList<BackupFileEntry> after) =>
+    private static bool CapturesMatch(IReadOnlyList<BackupFileEntry> before, IReadOnlyList<BackupFileEntry> after) =>
         before.Count == after.Count
         && before.Zip(after).All(pair => pair.First.Suffix == pair.Second.Suffix
             && pair.First.Length == pair.Second.Length
             && pair.First.Sha256.AsSpan().SequenceEqual(pair.Second.Sha256));
 
     /// <summary>The parameters every write binds; updatedAt defaults to now.</summary>
-    private static void A(SqliteCommand command, RemoteJobInfo job, byte[] payload, DateTime? updatedAt)
+    private static void BindJobParameters(SqliteCommand command, RemoteJobInfo job, byte[] payload, DateTime? updatedAt)
     {
         command.Parameters.AddWithValue("$local_job_id", job.LocalJobId);
         command.Parameters.AddWithValue("$remote_job_id", job.RemoteJobId);

@@ -37,10 +37,10 @@ internal sealed partial class RemoteJobDatabase
     {
         // The lock serializes calls within this instance. Each call opens and disposes its own
         // connection, and other processes are waited on through the busy timeout.
-        lock (asvs)
+        lock (_sync)
         {
             using var connection = OpenConnection();
-            C(connection);
+            RequireSchemaVersion(connection);
             using var command = connection.CreateCommand();
             command.CommandText = """
                 SELECT local_job_id, remote_job_id, worker_name, job_type, status,
@@ -61,10 +61,10 @@ internal sealed partial class RemoteJobDatabase
 
     public IReadOnlyList<JobIndexEntry> GetJobSummaries()
     {
-        lock (asvs)
+        lock (_sync)
         {
             using var connection = OpenConnection();
-            C(connection);
+            RequireSchemaVersion(connection);
             using var command = connection.CreateCommand();
             // No ORDER BY is given, so entries come back in no guaranteed order. One invalid row
             // fails the whole call.
@@ -77,8 +77,8 @@ internal sealed partial class RemoteJobDatabase
                 long revision = reader.GetInt64(1);
                 string generationToken = reader.GetString(2);
                 ArgumentException.ThrowIfNullOrWhiteSpace(localJobId);
-                A(revision);
-                B(generationToken);
+                ValidateRevision(revision);
+                ValidateGenerationToken(generationToken);
                 entries.Add(new JobIndexEntry(localJobId, revision, generationToken));
             }
 
@@ -89,10 +89,10 @@ internal sealed partial class RemoteJobDatabase
     public StoredJobRecord? GetJob(string localJobId)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(localJobId);
-        lock (asvs)
+        lock (_sync)
         {
             using var connection = OpenConnection();
-            C(connection);
+            RequireSchemaVersion(connection);
             using var command = connection.CreateCommand();
             command.CommandText = """
                 SELECT local_job_id, remote_job_id, worker_name, job_type, status,
@@ -129,10 +129,10 @@ internal sealed partial class RemoteJobDatabase
         // holding the old pair from updating the new row.
         string generationToken = Guid.NewGuid().ToString("N", CultureInfo.InvariantCulture);
         DateTime updatedAt = DateTime.UtcNow;
-        lock (asvs)
+        lock (_sync)
         {
             using SqliteConnection connection = OpenConnection();
-            C(connection);
+            RequireSchemaVersion(connection);
             using var command = connection.CreateCommand();
             command.CommandText = """
                 INSERT INTO remote_jobs (
@@ -142,7 +142,7 @@ internal sealed partial class RemoteJobDatabase
                     $local_job_id, $remote_job_id, $worker_name, $job_type, $status,
                     $started_at_ticks, $updated_at_ticks, $revision, $generation_token, $payload_json_gz)
                 """;
-            A(command, job, payload, updatedAt);
+            BindJobParameters(command, job, payload, updatedAt);
             command.Parameters.AddWithValue("$revision", 1L);
             command.Parameters.AddWithValue("$generation_token", generationToken);
             try
@@ -160,14 +160,14 @@ internal sealed partial class RemoteJobDatabase
     public long AdvanceRevision(WELVORO.Api.Services.RemoteJobInfo job, long expectedRevision, string generationToken)
     {
         ArgumentNullException.ThrowIfNull(job);
-        A(expectedRevision);
-        B(generationToken);
+        ValidateRevision(expectedRevision);
+        ValidateGenerationToken(generationToken);
         ValidateJob(job);
         byte[] payload = SqliteSchemaChecker.CompressJson<WELVORO.Api.Services.RemoteJobInfo>(job);
-        lock (asvs)
+        lock (_sync)
         {
             using SqliteConnection connection = OpenConnection();
-            C(connection);
+            RequireSchemaVersion(connection);
             using SqliteCommand command = connection.CreateCommand();
             command.CommandText = """
                 UPDATE remote_jobs
@@ -182,7 +182,7 @@ internal sealed partial class RemoteJobDatabase
                   AND revision = $expected_revision
                   AND generation_token = $generation_token
                 """;
-            A(command, job, payload, null);
+            BindJobParameters(command, job, payload, null);
             command.Parameters.AddWithValue("$expected_revision", expectedRevision);
             command.Parameters.AddWithValue("$generation_token", generationToken);
             // A missing row, a newer revision or a different generation token all update zero rows
@@ -202,13 +202,13 @@ internal sealed partial class RemoteJobDatabase
     public void UpdateJob(WELVORO.Api.Services.RemoteJobInfo job, long expectedRevision, string generationToken)
     {
         ArgumentNullException.ThrowIfNull(job);
-        A(expectedRevision);
-        B(generationToken);
+        ValidateRevision(expectedRevision);
+        ValidateGenerationToken(generationToken);
         ValidateJob(job);
-        lock (asvs)
+        lock (_sync)
         {
             using SqliteConnection connection = OpenConnection();
-            C(connection);
+            RequireSchemaVersion(connection);
             using var command = connection.CreateCommand();
             command.CommandText = Localization.Messages.BCv();
             command.Parameters.AddWithValue("$local_job_id", job.LocalJobId);
@@ -238,8 +238,8 @@ internal sealed partial class RemoteJobDatabase
         DateTime updatedAt = new DateTime(reader.GetInt64(6), DateTimeKind.Utc);
         long revision = reader.GetInt64(7);
         string generationToken = reader.GetString(8);
-        A(revision);
-        B(generationToken);
+        ValidateRevision(revision);
+        ValidateGenerationToken(generationToken);
 
         WELVORO.Api.Services.RemoteJobInfo payload;
         try
@@ -393,18 +393,18 @@ internal sealed partial class RemoteJobDatabase
     {
         if (File.Exists(path))
         {
-            D(path);
+            ValidateExistingDatabase(path);
             return;
         }
 
         // Double-checked creation. The first check skips the lock for an existing file. This
         // second check is needed because another process may have created the file while this one
         // waited.
-        using (C(path + ".lock"))
+        using (AcquireCreationLock(path + ".lock"))
         {
             if (File.Exists(path))
             {
-                D(path);
+                ValidateExistingDatabase(path);
                 return;
             }
 
@@ -484,9 +484,9 @@ internal sealed partial class RemoteJobDatabase
                     File.Delete(stagingPath);
                 }
 
-                c(stagingPath + "-shm");
-                c(stagingPath + "-wal");
-                c(stagingPath + Localization.Messages.aGC());
+                DeleteIfExists(stagingPath + "-shm");
+                DeleteIfExists(stagingPath + "-wal");
+                DeleteIfExists(stagingPath + Localization.Messages.aGC());
             }
         }
     }
@@ -513,7 +513,7 @@ internal sealed partial class RemoteJobDatabase
                 }
 
                 IReadOnlyList<BackupFileEntry> after = CaptureSnapshotFiles(sourcePath);
-                if (A(before, after))
+                if (CapturesMatch(before, after))
                 {
                     result = targetPath;
                     break;
@@ -525,10 +525,10 @@ internal sealed partial class RemoteJobDatabase
 
             // Target files from a failed attempt are deleted first, so a stale -wal cannot be
             // paired with a later main file.
-            c(targetPath);
-            c(targetPath + "-wal");
-            c(targetPath + Localization.Messages.aGC());
-            c(targetPath + "-shm");
+            DeleteIfExists(targetPath);
+            DeleteIfExists(targetPath + "-wal");
+            DeleteIfExists(targetPath + Localization.Messages.aGC());
+            DeleteIfExists(targetPath + "-shm");
             if (DateTime.UtcNow >= deadline)
             {
                 throw new IOException("A stable remote-job ownership snapshot could not be copied.");
@@ -581,11 +581,11 @@ internal sealed partial class RemoteJobDatabase
 
         try
         {
-            if (c(connection) == 0 && !B(connection))
+            if (ReadUserVersion(connection) == 0 && !HasAnyTable(connection))
             {
-                D(connection);
-                A(connection, 3);
-                a(connection);
+                CreateTables(connection);
+                WriteUserVersion(connection, 3);
+                ValidateRemoteJobColumns(connection);
                 using (SqliteCommand command = connection.CreateCommand())
                 {
                     command.CommandText = "PRAGMA quick_check;";
@@ -629,14 +629,14 @@ internal sealed partial class RemoteJobDatabase
                 || !string.Equals(reader.GetString(1), Localization.Messages.BcQ(), StringComparison.Ordinal)
                 || !string.Equals(reader.GetString(2), Localization.Messages.BcQ(), StringComparison.Ordinal)
                 || reader.IsDBNull(3)
-                || !string.Equals(asvu(reader.GetString(3)), asvu(Localization.Messages.Bcq()), StringComparison.Ordinal)
+                || !string.Equals(NormalizeWhitespace(reader.GetString(3)), NormalizeWhitespace(Localization.Messages.Bcq()), StringComparison.Ordinal)
                 || reader.Read())
             {
                 throw new InvalidDataException("Remote-job control table shape is invalid.");
             }
         }
 
-        ValidateJobColumns(connection, asvt, Localization.Messages.Bcr());
+        ValidateJobColumns(connection, RemoteJobColumnNames, Localization.Messages.Bcr());
     }
 
     private static void ValidateJobColumns(SqliteConnection connection, IReadOnlyList<string> expectedColumns, string description)

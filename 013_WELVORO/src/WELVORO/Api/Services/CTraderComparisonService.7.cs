@@ -27,7 +27,7 @@ namespace WELVORO.Api.Services
 
             // The engine report must carry the hash of this exact file. If the file changed after
             // the run, this throws before any settings are compared.
-            string swapRatesHash = G(request.SwapRatesPath);
+            string swapRatesHash = FileSha256(request.SwapRatesPath);
             if (!string.Equals(engineReport.SwapRatesSha256, swapRatesHash, StringComparison.Ordinal))
             {
                 throw new InvalidDataException(Localization.Messages.PA());
@@ -74,10 +74,10 @@ namespace WELVORO.Api.Services
 
             // Each trade list is checked against both the configured and the reported settings.
             // The comparison is rejected if any of the four checks returns true.
-            if (A(engineReport.Trades, configured)
-                || A(engineReport.Trades, reportedSettings)
-                || A(cTraderReport.Trades, configured)
-                || A(cTraderReport.Trades, reportedSettings))
+            if (HeldOverSwap(engineReport.Trades, configured)
+                || HeldOverSwap(engineReport.Trades, reportedSettings)
+                || HeldOverSwap(cTraderReport.Trades, configured)
+                || HeldOverSwap(cTraderReport.Trades, reportedSettings))
             {
                 throw new InvalidDataException(Localization.Messages.PC());
             }
@@ -106,13 +106,13 @@ namespace WELVORO.Api.Services
                 }
 
                 string label = $"{Localization.Messages.Pe()}{trade.Id}";
-                string direction = A(trade.Direction.ToString(), label);
+                string direction = ToBuyOrSell(trade.Direction.ToString(), label);
                 ValidateTradeTimes(trade.EntryTime, trade.ExitTime.Value, trade.EntryPrice, trade.ExitPrice.Value, trade.Quantity, label);
                 records.Add(new TradeRecord(direction, trade.EntryTime, trade.ExitTime.Value, trade.EntryPrice, trade.ExitPrice.Value, trade.Quantity, trade.GrossProfit.Value));
             }
 
             // The result passes through A together with expectedCount.
-            return A(records, expectedCount);
+            return RequireTradeCount(records, expectedCount);
         }
 
         /// <summary>
@@ -230,8 +230,8 @@ namespace WELVORO.Api.Services
             // Everything else must match exactly. Money values are compared after A with the
             // platform's currency digits, and the trade lists must be equal element by element and
             // in order.
-            bool identical = A(cTraderReport.NetProfit, precision) == A(engineReport.NetProfit, precision)
-                && A(cTraderReport.TotalSwaps, precision) == A(engineReport.TotalSwaps, precision)
+            bool identical = RoundAwayFromZero(cTraderReport.NetProfit, precision) == RoundAwayFromZero(engineReport.NetProfit, precision)
+                && RoundAwayFromZero(cTraderReport.TotalSwaps, precision) == RoundAwayFromZero(engineReport.TotalSwaps, precision)
                 && tradeCountDifference == 0
                 && engineReport.Trades.SequenceEqual(cTraderReport.Trades);
             if (!identical)

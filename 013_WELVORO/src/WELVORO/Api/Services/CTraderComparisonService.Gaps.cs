@@ -169,7 +169,7 @@ public sealed partial class CTraderComparisonService
         return Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();
     }
 
-    private static string G(string path) => ComputeFileSha256(path);
+    private static string FileSha256(string path) => ComputeFileSha256(path);
 
     /// <summary>A parameter value in one culture-free text form, so equal values hash and compare equal.</summary>
     private static string Fingerprint(object? value) => value switch
@@ -268,24 +268,24 @@ public sealed partial class CTraderComparisonService
     }
 
     /// <summary>A positive setting, or ArgumentOutOfRangeException naming it.</summary>
-    private static void A(decimal value, string name)
+    private static void RequirePositive(decimal value, string name)
     {
         if (value <= decimal.Zero)
             throw new ArgumentOutOfRangeException(name, value, "The value must be greater than zero.");
     }
 
     /// <summary>The spread must be expressible in cTrader points for the data mode.</summary>
-    private static void A(CTraderComparisonRequest request, string dataMode)
+    private static void RequireSpreadInPoints(CTraderComparisonRequest request, string dataMode)
     {
         if (!ResolveCTraderSpreadPoints(request, NormalizeCTraderDataType(dataMode)).HasValue)
             throw new NotSupportedException("The spread cannot be expressed in cTrader points.");
     }
 
     /// <summary>The data mode as given, trimmed; a blank one is refused.</summary>
-    private static string d(string? dataMode) =>
+    private static string RequireDataMode(string? dataMode) =>
         string.IsNullOrWhiteSpace(dataMode) ? throw new ArgumentException("A data mode is required.", nameof(dataMode)) : dataMode.Trim();
 
-    private static string NormalizeCTraderDataType(string? dataMode) => d(dataMode).ToLowerInvariant();
+    private static string NormalizeCTraderDataType(string? dataMode) => RequireDataMode(dataMode).ToLowerInvariant();
 
     private static string NormalizeReportedDataType(string? dataType) =>
         string.IsNullOrWhiteSpace(dataType) ? throw new InvalidDataException("cTrader export artifact is missing its data type.") : dataType.Trim().ToLowerInvariant();
@@ -302,30 +302,30 @@ public sealed partial class CTraderComparisonService
     }
 
     /// <summary>"buy" or "sell" from a trade's direction; anything else is refused with its label.</summary>
-    private static string A(string direction, string label) => direction?.Trim().ToLowerInvariant() switch
+    private static string ToBuyOrSell(string direction, string label) => direction?.Trim().ToLowerInvariant() switch
     {
         "buy" or "long" => "buy",
         "sell" or "short" => "sell",
         _ => throw new InvalidDataException(label + " has an unsupported direction '" + direction + "'.")
     };
 
-    private static string NormalizeDirection(string direction, string label) => A(direction, label);
+    private static string NormalizeDirection(string direction, string label) => ToBuyOrSell(direction, label);
 
     /// <summary>The closed trades, which must number as many as the result reports.</summary>
-    private static IReadOnlyList<TradeRecord> A(List<TradeRecord> records, int expectedCount)
+    private static IReadOnlyList<TradeRecord> RequireTradeCount(List<TradeRecord> records, int expectedCount)
     {
         if (records.Count != expectedCount)
             throw new InvalidDataException("The result holds " + records.Count.ToString(CultureInfo.InvariantCulture) + " closed trades but reports " + expectedCount.ToString(CultureInfo.InvariantCulture) + ".");
         return records;
     }
 
-    private static decimal A(decimal value, int precision) => Math.Round(value, precision, MidpointRounding.AwayFromZero);
+    private static decimal RoundAwayFromZero(decimal value, int precision) => Math.Round(value, precision, MidpointRounding.AwayFromZero);
 
     /// <summary>
     /// Whether any trade was held over a swap rollover at a non-zero rate for its side, so that
     /// swap settings would have charged it.
     /// </summary>
-    private static bool A(IReadOnlyList<TradeRecord> trades, SwapSymbolSettings settings)
+    private static bool HeldOverSwap(IReadOnlyList<TradeRecord> trades, SwapSymbolSettings settings)
     {
         foreach (var trade in trades)
         {

@@ -20,10 +20,10 @@ public sealed partial class CTraderComparisonService
             if (!trade.ExitTime.HasValue || !trade.ExitPrice.HasValue || !trade.GrossProfitAccountCurrency.HasValue)
                 throw new InvalidDataException($"{Localization.Messages.Pe()}{trade.Id}{Localization.Messages.PF()}");
             var label = $"{Localization.Messages.Pe()}{trade.Id}";
-            var direction = A(trade.Direction, label);
+            var direction = ToBuyOrSell(trade.Direction, label);
             ValidateTradeTimes(trade.EntryTime, trade.ExitTime.Value, trade.EntryPrice, trade.ExitPrice.Value, trade.Quantity, label);
             records.Add(new TradeRecord(direction, trade.EntryTime, trade.ExitTime.Value, trade.EntryPrice, trade.ExitPrice.Value, trade.Quantity, trade.GrossProfitAccountCurrency.Value));
         }
-        return A(records, expectedCount);
+        return RequireTradeCount(records, expectedCount);
     }
 }

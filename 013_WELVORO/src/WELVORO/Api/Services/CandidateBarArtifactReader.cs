@@ -17,7 +17,7 @@ public sealed class CandidateBarArtifactReader(OptimizationResultSerializer seri
     /// stored); null when the backtest is not stored. Every call reads the stored file, so a forced
     /// refresh reads what any other read does.
     /// </summary>
-    internal async Task<CandidateBarBatch?> A(string optimizationId, string backtestId, bool forceRefresh, string instrumentId,
+    internal async Task<CandidateBarBatch?> LoadBatchAsync(string optimizationId, string backtestId, bool forceRefresh, string instrumentId,
         string? timeframe, int offset, int count, BacktestRunManifest? manifest)
     {
         var stored = await serializer.LoadBacktestBarsAsync(optimizationId, backtestId, manifest!).ConfigureAwait(false);

@@ -20,7 +20,7 @@ public sealed partial class DataCoverageService
     private const string ExchangeTimeZoneId = "America/New_York";
 
     /// <summary>The visited days of each data file, keyed by the file's length, write time and date zone.</summary>
-    private ConcurrentDictionary<CoverageCacheKey, IReadOnlyList<DateOnly>> rxk = new();
+    private ConcurrentDictionary<CoverageCacheKey, IReadOnlyList<DateOnly>> _visitedDaysCache = new();
 
     /// <summary>The download receipts of a data file and the ranges still provisional in it.</summary>
     private sealed record CoverageSource(
@@ -144,7 +144,7 @@ public sealed partial class DataCoverageService
 
         try
         {
-            if (A(query, path, symbol, cancellationToken))
+            if (IsUnwrittenFile(query, path, symbol, cancellationToken))
             {
                 return new DataCoverageSymbol
                 {
@@ -169,8 +169,8 @@ public sealed partial class DataCoverageService
                 };
             }
 
-            TimeZoneInfo? zone = A(query, symbol);
-            IReadOnlyList<DateOnly> visitedDays = A(Volatile.Read(ref rxk), path, handle, header, zone, cancellationToken);
+            TimeZoneInfo? zone = FixedDateZone(query, symbol);
+            IReadOnlyList<DateOnly> visitedDays = ReadVisitedDays(Volatile.Read(ref _visitedDaysCache), path, handle, header, zone, cancellationToken);
             (DateTime FirstUtc, DateTime LastUtc)? span = AmmbHeaderReader.ReadFirstLastTimestampsUtc(handle, header);
             CoverageSource source = ReadCoverageSource(query, path, symbol);
             List<DateOnly> missing = MissingTradingDays(
@@ -179,7 +179,7 @@ public sealed partial class DataCoverageService
                 header,
                 zone,
                 visitedDays,
-                A(query.Feed, path, symbol, query.Timeframe),
+                ConfirmedGaps(query.Feed, path, symbol, query.Timeframe),
                 source.Receipts,
                 out string calendar);
             return new DataCoverageSymbol
@@ -223,7 +223,7 @@ public sealed partial class DataCoverageService
     /// records counts as downloaded, together with the receipts passed in; the missing trading days
     /// are listed one item per day, clipped to what no receipt covers when asked.
     /// </summary>
-    private DataRequest A(
+    private DataRequest SummarizeTickArchive(
         string path,
         Symbol symbol,
         CoverageRequest request,
@@ -248,10 +248,10 @@ public sealed partial class DataCoverageService
         return new DataRequest(path, archive is not null, items, first, last, archive?.Records ?? 0, error);
     }
 
-    private static DateOnly A(DateTime utc) => DateOnly.FromDateTime(utc);
+    private static DateOnly ToDate(DateTime utc) => DateOnly.FromDateTime(utc);
 
     /// <summary>A calendar day's start and exclusive end in UTC, for the day as seen in the zone.</summary>
-    private static (DateTime, DateTime) A(DateOnly day, TimeZoneInfo zone)
+    private static (DateTime, DateTime) DayBoundsUtc(DateOnly day, TimeZoneInfo zone)
     {
         DateTime start = TimeZoneInfo.ConvertTimeToUtc(day.ToDateTime(TimeOnly.MinValue, DateTimeKind.Unspecified), zone);
         DateTime end = TimeZoneInfo.ConvertTimeToUtc(day.AddDays(1).ToDateTime(TimeOnly.MinValue, DateTimeKind.Unspecified), zone);
@@ -262,13 +262,13 @@ public sealed partial class DataCoverageService
     /// The zone the feed fixes for a symbol's dates: Massive stock files are dated on the
     /// exchange's clock; other files use the zone of their own header.
     /// </summary>
-    private static TimeZoneInfo? A(DataCoverageQuery query, Symbol symbol) =>
+    private static TimeZoneInfo? FixedDateZone(DataCoverageQuery query, Symbol symbol) =>
         query.Feed == Resources.ProviderCatalog.Ff() && symbol.AssetClass == AssetClass.Equity
             ? AmmbHeaderReader.ResolveTimeZone(ExchangeTimeZoneId)
             : null;
 
     /// <summary>The zone used when no file tells one: the exchange's clock for stocks, UTC otherwise.</summary>
-    private static TimeZoneInfo A(string feed, Symbol symbol, Timeframe timeframe) =>
+    private static TimeZoneInfo DefaultDateZone(string feed, Symbol symbol, Timeframe timeframe) =>
         symbol.AssetClass == AssetClass.Equity && timeframe != Timeframe.Daily
             ? AmmbHeaderReader.ResolveTimeZone(ExchangeTimeZoneId)
             : TimeZoneInfo.Utc;
@@ -277,7 +277,7 @@ public sealed partial class DataCoverageService
     /// Whether the file is skipped: a file shorter than an AMMB header is one that a download has
     /// created and not yet written.
     /// </summary>
-    private static bool A(DataCoverageQuery query, string path, Symbol symbol, CancellationToken cancellationToken)
+    private static bool IsUnwrittenFile(DataCoverageQuery query, string path, Symbol symbol, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
         return new FileInfo(path).Length < AmmbHeaderReader.HeaderSize;
@@ -287,7 +287,7 @@ public sealed partial class DataCoverageService
     /// The distinct record dates of a file, read once per file version and date zone; a full
     /// cache is replaced by an empty one.
     /// </summary>
-    private IReadOnlyList<DateOnly> A(
+    private IReadOnlyList<DateOnly> ReadVisitedDays(
         ConcurrentDictionary<CoverageCacheKey, IReadOnlyList<DateOnly>> cache,
         string path,
         SafeFileHandle handle,
@@ -306,7 +306,7 @@ public sealed partial class DataCoverageService
         if (cache.Count >= VisitedDayCacheLimit)
         {
             cache = new ConcurrentDictionary<CoverageCacheKey, IReadOnlyList<DateOnly>>();
-            Volatile.Write(ref rxk, cache);
+            Volatile.Write(ref _visitedDaysCache, cache);
         }
 
         cache[key] = days;
@@ -317,7 +317,7 @@ public sealed partial class DataCoverageService
     /// The gaps a file itself confirms: a crypto archive is written around the clock, so a whole
     /// day or more without records inside its span is a day the venue did not trade.
     /// </summary>
-    private static IReadOnlyList<(DateTime, DateTime)> A(string feed, string path, Symbol symbol, Timeframe timeframe)
+    private static IReadOnlyList<(DateTime, DateTime)> ConfirmedGaps(string feed, string path, Symbol symbol, Timeframe timeframe)
     {
         if (symbol.AssetClass != AssetClass.Crypto || timeframe == Timeframe.Daily)
             return Array.Empty<(DateTime, DateTime)>();
@@ -331,10 +331,10 @@ public sealed partial class DataCoverageService
     }
 
     /// <summary>When a day's data is final: at the end of the day in its zone.</summary>
-    private static DateTime A(string feed, Timeframe timeframe, DateOnly day, DateTime dayEnd) => dayEnd;
+    private static DateTime DayFinalUtc(string feed, Timeframe timeframe, DateOnly day, DateTime dayEnd) => dayEnd;
 
     /// <summary>The parts of a window that no download receipt covers.</summary>
-    private static IReadOnlyList<MarketDataCoverageRange> A(
+    private static IReadOnlyList<MarketDataCoverageRange> UncoveredRanges(
         string feed,
         Timeframe timeframe,
         DateTime fromUtc,
@@ -343,8 +343,8 @@ public sealed partial class DataCoverageService
         MarketDataCoverage.GetUncoveredRanges(fromUtc, toUtc, receipts);
 
     /// <summary>The data basis under which the crypto feed writes its archives and receipts.</summary>
-    private static string A(DataCoverageQuery query) => CryptoDataPaths.GetDataBasis(query.Feed);
+    private static string CryptoDataBasis(DataCoverageQuery query) => CryptoDataPaths.GetDataBasis(query.Feed);
 
     /// <summary>The rule when no calendar is known: weekdays trade.</summary>
-    private static bool A(DateOnly date) => date.DayOfWeek is not (DayOfWeek.Saturday or DayOfWeek.Sunday);
+    private static bool IsWeekday(DateOnly date) => date.DayOfWeek is not (DayOfWeek.Saturday or DayOfWeek.Sunday);
 }

@@ -116,15 +116,15 @@ public sealed partial class DataCoverageService
             query,
             symbol,
             ArchiveCalendarZone,
-            A(request.FromUtc),
-            A(request.ToUtc),
+            ToDate(request.FromUtc),
+            ToDate(request.ToUtc),
             out calendarEvidence);
         List<DataItem> missing = [];
 
         foreach (MarketDataCoverageRange range in MarketDataCoverage.GetUncoveredRanges(request.FromUtc, request.ToUtc, receipts))
         {
-            DateOnly firstDay = A(range.FromUtc);
-            DateOnly lastDay = A(range.ToUtc);
+            DateOnly firstDay = ToDate(range.FromUtc);
+            DateOnly lastDay = ToDate(range.ToUtc);
             DateTime rangeEnd = range.ToUtc;
             // Days are walked in UTC, matching the archive calendar zone, and each uncovered range
             // is split into one item per trading day.
@@ -134,7 +134,7 @@ public sealed partial class DataCoverageService
                 if (!isTradingDay(day))
                     continue;
 
-                (DateTime dayStart, DateTime dayEnd) = A(day, ArchiveCalendarZone);
+                (DateTime dayStart, DateTime dayEnd) = DayBoundsUtc(day, ArchiveCalendarZone);
                 DateTime from = dayStart > range.FromUtc ? dayStart : range.FromUtc;
                 // A day that runs past the uncovered range is cut at the range's inclusive end
                 // plus one tick, so the session end stays exclusive like dayEnd.
@@ -166,7 +166,7 @@ public sealed partial class DataCoverageService
         // Massive tick bars stored as an archive directory are measured from daily archive files
         // instead of an AMMB header.
         if (feed == Resources.ProviderCatalog.Ff() && timeframe.IsTick && !quotes && ArchiveRecords.IsArchive(path))
-            return A(path, symbol, request, cancellationToken, null, false, null);
+            return SummarizeTickArchive(path, symbol, request, cancellationToken, null, false, null);
 
         // Quotes take precedence over the timeframe, and ticks are tested before seconds. Any
         // intraday timeframe that is not an hour or 15 minutes falls to the last resolution.
@@ -190,8 +190,8 @@ public sealed partial class DataCoverageService
             new ListWrappers.SingleItemList<string>(symbol.Ticker),
             resolution,
             timeframe);
-        TimeZoneInfo? configuredZone = A(query, symbol);
-        TimeZoneInfo zone = configuredZone ?? A(feed, symbol, timeframe);
+        TimeZoneInfo? configuredZone = FixedDateZone(query, symbol);
+        TimeZoneInfo zone = configuredZone ?? DefaultDateZone(feed, symbol, timeframe);
         IReadOnlyList<DateOnly> visitedDays = Array.Empty<DateOnly>();
         DateTime? lastBarUtc = null;
         long recordCount = 0;
@@ -203,7 +203,7 @@ public sealed partial class DataCoverageService
         {
             try
             {
-                skipped = A(query, path, symbol, cancellationToken);
+                skipped = IsUnwrittenFile(query, path, symbol, cancellationToken);
                 if (skipped)
                 {
                     error = Resources.ProviderCatalog.Qv();
@@ -212,7 +212,7 @@ public sealed partial class DataCoverageService
                 {
                     // Volatile.Read takes the most recently published cache instance, so a cache
                     // swapped in on another thread is seen whole.
-                    ConcurrentDictionary<CoverageCacheKey, IReadOnlyList<DateOnly>> cache = Volatile.Read(ref rxk);
+                    ConcurrentDictionary<CoverageCacheKey, IReadOnlyList<DateOnly>> cache = Volatile.Read(ref _visitedDaysCache);
                     using var handle = AmmbHeaderReader.OpenRead(path);
                     if (!AmmbHeaderReader.TryRead(handle, out AmmbHeader header, out string? headerError))
                     {
@@ -221,7 +221,7 @@ public sealed partial class DataCoverageService
                     else
                     {
                         zone = configuredZone ?? AmmbHeaderReader.ResolveTimeZone(header.TimezoneId);
-                        visitedDays = A(cache, path, handle, header, configuredZone, cancellationToken);
+                        visitedDays = ReadVisitedDays(cache, path, handle, header, configuredZone, cancellationToken);
                         var firstLast = AmmbHeaderReader.ReadFirstLastTimestampsUtc(handle, header);
                         lastBarUtc = firstLast?.Item2;
                         // Records are counted only when the run window is ordered. The end is
@@ -274,7 +274,7 @@ public sealed partial class DataCoverageService
             : queryEvidence ?? source.Receipts;
         // Confirmed gaps are read only from a file that opened without error.
         IReadOnlyList<(DateTime, DateTime)> confirmedGaps = error is null && exists
-            ? A(feed, path, symbol, timeframe)
+            ? ConfirmedGaps(feed, path, symbol, timeframe)
             : Array.Empty<(DateTime, DateTime)>();
         Func<DateOnly, bool>? isTradingDay = null;
         List<DailySession>? run = null;
@@ -283,7 +283,7 @@ public sealed partial class DataCoverageService
         for (DateOnly day = firstDay; day <= lastDay; day = day.AddDays(1))
         {
             cancellationToken.ThrowIfCancellationRequested();
-            (DateTime dayStart, DateTime dayEnd) = A(day, zone);
+            (DateTime dayStart, DateTime dayEnd) = DayBoundsUtc(day, zone);
             // Day bounds are half-open, so a day that only touches the request window at an edge
             // is skipped.
             if (dayStart >= request.ToUtc || dayEnd <= request.FromUtc)
@@ -292,7 +292,7 @@ public sealed partial class DataCoverageService
             // The day counts as closed only once its close (by feed and timeframe) is at or before
             // NowUtc. A day that is still open is never reported missing, and a visited open day
             // is never checked for a partial gap.
-            bool closed = A(feed, timeframe, day, dayEnd) <= request.NowUtc;
+            bool closed = DayFinalUtc(feed, timeframe, day, dayEnd) <= request.NowUtc;
             // A visited day ends the current run of missing days. Each non-partial item is
             // therefore one unbroken stretch of consecutive missing days.
             if (visited.Contains(day))
@@ -335,7 +335,7 @@ public sealed partial class DataCoverageService
                 continue;
             // A day whose receipts leave no part uncovered was downloaded and found empty, so it
             // is not missing.
-            if (A(feed, timeframe, dayStart, dayEnd.AddTicks(-1), receipts).Count == 0)
+            if (UncoveredRanges(feed, timeframe, dayStart, dayEnd.AddTicks(-1), receipts).Count == 0)
                 continue;
 
             (run ??= []).Add(new DailySession(day, dayStart, dayEnd));
@@ -352,14 +352,14 @@ public sealed partial class DataCoverageService
             if (receipts.Count > 0)
             {
                 DateOnly lastBarDay = DateOnly.FromDateTime(TimeZoneInfo.ConvertTimeFromUtc(lastBar, zone));
-                (DateTime lastDayStart, DateTime lastDayEnd) = A(lastBarDay, zone);
-                if (lastDayStart < request.ToUtc && A(feed, timeframe, lastBarDay, lastDayEnd) <= request.NowUtc)
+                (DateTime lastDayStart, DateTime lastDayEnd) = DayBoundsUtc(lastBarDay, zone);
+                if (lastDayStart < request.ToUtc && DayFinalUtc(feed, timeframe, lastBarDay, lastDayEnd) <= request.NowUtc)
                 {
                     DateTime lastTick = lastDayEnd.AddTicks(-1);
                     DateTime windowEnd = request.ToUtc < lastTick ? request.ToUtc : lastTick;
                     if (lastBarDay >= firstDay && lastBarDay <= lastDay)
                     {
-                        IReadOnlyList<MarketDataCoverageRange>? uncovered = A(feed, timeframe, lastDayStart, windowEnd, receipts);
+                        IReadOnlyList<MarketDataCoverageRange>? uncovered = UncoveredRanges(feed, timeframe, lastDayStart, windowEnd, receipts);
                         // This applies only when the uncovered part reaches the end of the window.
                         // The day after the last bar is then open-ended rather than holed in the
                         // middle.
@@ -623,7 +623,7 @@ public sealed partial class DataCoverageService
             }
             else if (query.Feed == Resources.ProviderCatalog.fd())
             {
-                identity = CryptoHistoryCoverage.Identity(path, A(query));
+                identity = CryptoHistoryCoverage.Identity(path, CryptoDataBasis(query));
             }
             else if (TradingVenueIds.IsAlpaca(query.Feed) && _configuration is not null)
             {
@@ -733,7 +733,7 @@ public sealed partial class DataCoverageService
             if (visited.Contains(day) || !isTradingDay(day))
                 continue;
 
-            (DateTime dayStart, DateTime dayEnd) = A(day, zone);
+            (DateTime dayStart, DateTime dayEnd) = DayBoundsUtc(day, zone);
             if (confirmedGaps.Any(gap => gap.Item1 <= dayStart && gap.Item2 >= dayEnd))
                 continue;
             if (MarketDataCoverage.GetUncoveredRanges(dayStart, dayEnd.AddTicks(-1), receipts).Count == 0)
@@ -810,7 +810,7 @@ public sealed partial class DataCoverageService
                     // Dates outside the service's coverage use the fallback rule instead of
                     // reading as non-trading.
                     return date => date < coverageStart || date > coverageEnd
-                        ? A(date)
+                        ? IsWeekday(date)
                         : tradingDays.Contains(date);
                 }
             }
@@ -823,6 +823,6 @@ public sealed partial class DataCoverageService
         }
 
         calendarEvidence = Resources.ProviderCatalog.qF();
-        return A;
+        return IsWeekday;
     }
 }

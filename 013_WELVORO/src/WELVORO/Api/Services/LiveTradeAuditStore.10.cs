@@ -27,13 +27,13 @@ public sealed partial class LiveTradeAuditStore
                 existing.Open();
                 // FixedTimeEquals also returns false when the lengths differ, so a checksum of
                 // another size counts as a mismatch.
-                if (!CryptographicOperations.FixedTimeEquals(B(existing), expectedChecksum))
+                if (!CryptographicOperations.FixedTimeEquals(ComputeDatabaseChecksum(existing), expectedChecksum))
                 {
                     throw new InvalidDataException(Localization.Messages.afA() + backupPath + Localization.Messages.afa());
                 }
                 // An existing file is returned only after it matches, and nothing is copied over
                 // it.
-                D(backupPath);
+                ReleaseBackupFile(backupPath);
                 return backupPath;
             }
         }
@@ -45,7 +45,7 @@ public sealed partial class LiveTradeAuditStore
                 connection.BackupDatabase(backup);
                 // The new copy must match expectedChecksum. A mismatch throws after the file has
                 // already been written.
-                if (!CryptographicOperations.FixedTimeEquals(B(backup), expectedChecksum))
+                if (!CryptographicOperations.FixedTimeEquals(ComputeDatabaseChecksum(backup), expectedChecksum))
                 {
                     throw new InvalidDataException(Localization.Messages.afb() + backupPath + Localization.Messages.afC());
                 }
@@ -54,7 +54,7 @@ public sealed partial class LiveTradeAuditStore
         finally
         {
             // This runs whether or not the copy or its check threw.
-            D(backupPath);
+            ReleaseBackupFile(backupPath);
         }
         // This is reached only after the copy matched. A missing or empty file still ends in an
         // IOException.
@@ -77,10 +77,10 @@ public sealed partial class LiveTradeAuditStore
             command.CommandText = query;
             using (SqliteDataReader reader = command.ExecuteReader())
             {
-                A(hash, (long)reader.FieldCount);
+                AppendInt64(hash, (long)reader.FieldCount);
                 for (int column = 0; column < reader.FieldCount; column++)
                 {
-                    A(hash, reader.GetName(column));
+                    AppendText(hash, reader.GetName(column));
                 }
                 while (reader.Read())
                 {
@@ -111,7 +111,7 @@ public sealed partial class LiveTradeAuditStore
         if (value is long longValue)
         {
             hash.AppendData(new byte[] { 1 });
-            A(hash, longValue);
+            AppendInt64(hash, longValue);
             return;
         }
         if (value is int intValue)
@@ -119,7 +119,7 @@ public sealed partial class LiveTradeAuditStore
             hash.AppendData(new byte[] { 1 });
             // The int is widened to long under the same tag 1, so 5 read as int or as long hashes
             // the same.
-            A(hash, (long)intValue);
+            AppendInt64(hash, (long)intValue);
             return;
         }
         if (value is double doubleValue)
@@ -127,13 +127,13 @@ public sealed partial class LiveTradeAuditStore
             hash.AppendData(new byte[] { 2 });
             // The exact bit pattern is hashed, so 0.0 and -0.0 hash differently and no rounding
             // applies.
-            A(hash, BitConverter.DoubleToInt64Bits(doubleValue));
+            AppendInt64(hash, BitConverter.DoubleToInt64Bits(doubleValue));
             return;
         }
         if (value is string text)
         {
             hash.AppendData(new byte[] { 3 });
-            A(hash, text);
+            AppendText(hash, text);
             return;
         }
         if (value is byte[] bytes)
@@ -141,7 +141,7 @@ public sealed partial class LiveTradeAuditStore
             hash.AppendData(new byte[] { 4 });
             // The length prefix fixes blob boundaries, so blobs {1,2},{3} and {1},{2,3} hash
             // differently.
-            A(hash, (long)bytes.Length);
+            AppendInt64(hash, (long)bytes.Length);
             hash.AppendData(bytes);
             return;
         }
@@ -168,27 +168,27 @@ public sealed partial class LiveTradeAuditStore
                         string rowKey = reader.GetString(reader.GetOrdinal(Localization.Messages.aFF()));
                         string text1 = reader.GetString(reader.GetOrdinal(Localization.Messages.aDB()));
                         string text2 = reader.GetString(reader.GetOrdinal(Localization.Messages.aDe()));
-                        string text3 = b(reader, Localization.Messages.aDi());
+                        string text3 = ReadStringOrNull(reader, Localization.Messages.aDi());
                         string text4 = reader.GetString(reader.GetOrdinal(Localization.Messages.aFf()));
-                        DateTime timestamp = E(reader, Localization.Messages.adE());
+                        DateTime timestamp = ReadUtcTime(reader, Localization.Messages.adE());
                         string text5 = reader.GetString(reader.GetOrdinal(Localization.Messages.adA()));
-                        string text6 = b(reader, Localization.Messages.np());
+                        string text6 = ReadStringOrNull(reader, Localization.Messages.np());
                         long number1 = reader.GetInt64(reader.GetOrdinal(Localization.Messages.adB()));
-                        long? number2 = C(reader, Localization.Messages.aFG());
-                        long? number3 = C(reader, Localization.Messages.aFD());
-                        long? number4 = C(reader, Localization.Messages.aFd());
-                        string text7 = b(reader, Localization.Messages.aFE());
-                        string text8 = b(reader, Localization.Messages.adb());
-                        decimal? amount1 = A(reader, Localization.Messages.adC());
-                        long? number5 = C(reader, Localization.Messages.adc());
-                        decimal? amount2 = A(reader, Localization.Messages.@add());
-                        decimal? amount3 = A(reader, Localization.Messages.adD());
-                        decimal? amount4 = A(reader, Localization.Messages.aFH());
-                        decimal? amount5 = A(reader, Localization.Messages.aFh());
-                        decimal? amount6 = A(reader, Localization.Messages.aFI());
-                        string text9 = b(reader, Localization.Messages.aFi());
-                        string text10 = b(reader, Localization.Messages.aFJ());
-                        string text11 = b(reader, Localization.Messages.aDz());
+                        long? number2 = ReadInt64OrNull(reader, Localization.Messages.aFG());
+                        long? number3 = ReadInt64OrNull(reader, Localization.Messages.aFD());
+                        long? number4 = ReadInt64OrNull(reader, Localization.Messages.aFd());
+                        string text7 = ReadStringOrNull(reader, Localization.Messages.aFE());
+                        string text8 = ReadStringOrNull(reader, Localization.Messages.adb());
+                        decimal? amount1 = ReadDecimalOrNull(reader, Localization.Messages.adC());
+                        long? number5 = ReadInt64OrNull(reader, Localization.Messages.adc());
+                        decimal? amount2 = ReadDecimalOrNull(reader, Localization.Messages.@add());
+                        decimal? amount3 = ReadDecimalOrNull(reader, Localization.Messages.adD());
+                        decimal? amount4 = ReadDecimalOrNull(reader, Localization.Messages.aFH());
+                        decimal? amount5 = ReadDecimalOrNull(reader, Localization.Messages.aFh());
+                        decimal? amount6 = ReadDecimalOrNull(reader, Localization.Messages.aFI());
+                        string text9 = ReadStringOrNull(reader, Localization.Messages.aFi());
+                        string text10 = ReadStringOrNull(reader, Localization.Messages.aFJ());
+                        string text11 = ReadStringOrNull(reader, Localization.Messages.aDz());
                         // The order of this array feeds the hash, so reordering it changes every
                         // stored hash. rowKey is not part of it.
                         byte[] rowHash = ComputeRowHash(new object[] { text1, text2, text3, text4, timestamp, text5, text6, number1, number2, number3, number4, text7, text8, amount1, number5, amount2, amount3, amount4, amount5, amount6, text9, text10, text11 });
@@ -198,27 +198,27 @@ public sealed partial class LiveTradeAuditStore
                         updateCommand.Parameters.AddWithValue(Localization.Messages.acO(), rowKey);
                         updateCommand.Parameters.AddWithValue(Localization.Messages.aCs(), text1);
                         updateCommand.Parameters.AddWithValue(Localization.Messages.aCT(), text2);
-                        updateCommand.Parameters.AddWithValue(Localization.Messages.aCt(), A((object)text3));
+                        updateCommand.Parameters.AddWithValue(Localization.Messages.aCt(), ParameterValue((object)text3));
                         updateCommand.Parameters.AddWithValue(Localization.Messages.aco(), text4);
-                        updateCommand.Parameters.AddWithValue(Localization.Messages.acP(), A(timestamp));
+                        updateCommand.Parameters.AddWithValue(Localization.Messages.acP(), UtcParameterValue(timestamp));
                         updateCommand.Parameters.AddWithValue(Localization.Messages.acl(), text5);
-                        updateCommand.Parameters.AddWithValue(Localization.Messages.acM(), A((object)text6));
+                        updateCommand.Parameters.AddWithValue(Localization.Messages.acM(), ParameterValue((object)text6));
                         updateCommand.Parameters.AddWithValue(Localization.Messages.ach(), number1);
-                        updateCommand.Parameters.AddWithValue(Localization.Messages.acp(), A((object)number2));
-                        updateCommand.Parameters.AddWithValue(Localization.Messages.acI(), A((object)number3));
-                        updateCommand.Parameters.AddWithValue(Localization.Messages.aci(), A((object)number4));
-                        updateCommand.Parameters.AddWithValue(Localization.Messages.acJ(), A((object)text7));
-                        updateCommand.Parameters.AddWithValue(Localization.Messages.acj(), A((object)text8));
-                        updateCommand.Parameters.AddWithValue(Localization.Messages.acQ(), A(amount1));
-                        updateCommand.Parameters.AddWithValue(Localization.Messages.acq(), A((object)number5));
-                        updateCommand.Parameters.AddWithValue(Localization.Messages.acR(), A(amount2));
-                        updateCommand.Parameters.AddWithValue(Localization.Messages.acr(), A(amount3));
-                        updateCommand.Parameters.AddWithValue(Localization.Messages.acS(), A(amount4));
-                        updateCommand.Parameters.AddWithValue(Localization.Messages.acs(), A(amount5));
-                        updateCommand.Parameters.AddWithValue(Localization.Messages.acT(), A(amount6));
-                        updateCommand.Parameters.AddWithValue(Localization.Messages.act(), A((object)text9));
-                        updateCommand.Parameters.AddWithValue(Localization.Messages.acU(), A((object)text10));
-                        updateCommand.Parameters.AddWithValue(Localization.Messages.acu(), A((object)text11));
+                        updateCommand.Parameters.AddWithValue(Localization.Messages.acp(), ParameterValue((object)number2));
+                        updateCommand.Parameters.AddWithValue(Localization.Messages.acI(), ParameterValue((object)number3));
+                        updateCommand.Parameters.AddWithValue(Localization.Messages.aci(), ParameterValue((object)number4));
+                        updateCommand.Parameters.AddWithValue(Localization.Messages.acJ(), ParameterValue((object)text7));
+                        updateCommand.Parameters.AddWithValue(Localization.Messages.acj(), ParameterValue((object)text8));
+                        updateCommand.Parameters.AddWithValue(Localization.Messages.acQ(), DecimalParameterValue(amount1));
+                        updateCommand.Parameters.AddWithValue(Localization.Messages.acq(), ParameterValue((object)number5));
+                        updateCommand.Parameters.AddWithValue(Localization.Messages.acR(), DecimalParameterValue(amount2));
+                        updateCommand.Parameters.AddWithValue(Localization.Messages.acr(), DecimalParameterValue(amount3));
+                        updateCommand.Parameters.AddWithValue(Localization.Messages.acS(), DecimalParameterValue(amount4));
+                        updateCommand.Parameters.AddWithValue(Localization.Messages.acs(), DecimalParameterValue(amount5));
+                        updateCommand.Parameters.AddWithValue(Localization.Messages.acT(), DecimalParameterValue(amount6));
+                        updateCommand.Parameters.AddWithValue(Localization.Messages.act(), ParameterValue((object)text9));
+                        updateCommand.Parameters.AddWithValue(Localization.Messages.acU(), ParameterValue((object)text10));
+                        updateCommand.Parameters.AddWithValue(Localization.Messages.acu(), ParameterValue((object)text11));
                         updateCommand.Parameters.AddWithValue(Localization.Messages.acV(), rowHash);
                         updateCommand.Parameters.AddWithValue(Localization.Messages.acb(), reader.GetString(reader.GetOrdinal(Localization.Messages.aFa())));
 

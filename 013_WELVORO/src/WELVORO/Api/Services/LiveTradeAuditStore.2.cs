@@ -18,9 +18,9 @@ public sealed partial class LiveTradeAuditStore
             using var command = connection.CreateCommand();
             command.CommandText = "UPDATE strategy_runs SET strategy_code = @strategyCode, strategy_code_path = @strategyCodePath, strategy_code_hash = @strategyCodeHash, updated_at_utc = @updatedAtUtc WHERE strategy_run_id = @strategyRunId";
             command.Parameters.AddWithValue("@strategyRunId", strategyRunId);
-            command.Parameters.AddWithValue("@strategyCode", Db(strategyCode));
-            command.Parameters.AddWithValue("@strategyCodePath", Db(strategyCodePath));
-            command.Parameters.AddWithValue("@strategyCodeHash", Db(strategyCodeHash));
+            command.Parameters.AddWithValue("@strategyCode", DbValue(strategyCode));
+            command.Parameters.AddWithValue("@strategyCodePath", DbValue(strategyCodePath));
+            command.Parameters.AddWithValue("@strategyCodeHash", DbValue(strategyCodeHash));
             command.Parameters.AddWithValue("@updatedAtUtc", Utc(DateTime.UtcNow));
             // An unknown run id matches no row and changes nothing, without an error.
             command.ExecuteNonQuery();
@@ -48,10 +48,10 @@ ON CONFLICT(strategy_run_id, welvoro_trade_id) DO UPDATE SET
             command.Parameters.AddWithValue("@strategyRunId", strategyRunId);
             command.Parameters.AddWithValue("@sessionId", sessionId);
             command.Parameters.AddWithValue("@welvoroTradeId", welvoroTradeId);
-            command.Parameters.AddWithValue("@cTraderOrderId", Db(cTraderOrderId));
-            command.Parameters.AddWithValue("@cTraderPositionId", Db(cTraderPositionId));
-            command.Parameters.AddWithValue("@cTraderTradeId", Db(cTraderTradeId));
-            command.Parameters.AddWithValue("@brokerLabel", Db(brokerLabel));
+            command.Parameters.AddWithValue("@cTraderOrderId", DbValue(cTraderOrderId));
+            command.Parameters.AddWithValue("@cTraderPositionId", DbValue(cTraderPositionId));
+            command.Parameters.AddWithValue("@cTraderTradeId", DbValue(cTraderTradeId));
+            command.Parameters.AddWithValue("@brokerLabel", DbValue(brokerLabel));
             command.Parameters.AddWithValue("@createdAtUtc", Utc(now)); command.Parameters.AddWithValue("@updatedAtUtc", Utc(now));
             command.ExecuteNonQuery();
         }
@@ -79,8 +79,8 @@ ON CONFLICT(strategy_run_id, ctrader_position_id) DO UPDATE SET
             command.Parameters.AddWithValue("@sessionId", sessionId);
             command.Parameters.AddWithValue("@brokerPositionId", brokerPositionId);
             command.Parameters.AddWithValue("@instrument", instrument);
-            command.Parameters.AddWithValue("@direction", Db(direction));
-            command.Parameters.AddWithValue("@brokerLabel", Db(brokerLabel));
+            command.Parameters.AddWithValue("@direction", DbValue(direction));
+            command.Parameters.AddWithValue("@brokerLabel", DbValue(brokerLabel));
             command.Parameters.AddWithValue("@firstSeenAtUtc", Utc(now)); command.Parameters.AddWithValue("@updatedAtUtc", Utc(now));
             command.ExecuteNonQuery();
         }
@@ -124,7 +124,7 @@ ON CONFLICT(strategy_run_id, ctrader_position_id) DO UPDATE SET
 INSERT OR IGNORE INTO trade_events (event_id, strategy_run_id, session_id, portfolio_id, event_type, event_time_utc, instrument, direction, welvoro_trade_id, welvoro_order_id, ctrader_order_id, ctrader_position_id, ctrader_trade_id, broker_label, quantity_lots, volume_units, entry_price, exit_price, stop_loss, target_price, pnl_amount, pnl_currency, broker_error, metadata_json, pending_fingerprint, created_at_utc)
 VALUES (@id, @strategyRunId, @sessionId, @portfolioId, @eventType, @eventTime, @instrument, @direction, @welvoroTradeId, @welvoroOrderId, @cTraderOrderId, @cTraderPositionId, @cTraderTradeId, @brokerLabel, @quantityLots, @volumeUnits, @entryPrice, @exitPrice, @stopLoss, @targetPrice, @pnlAmount, @pnlCurrency, @brokerError, @metadataJson, @pendingFingerprint, @createdAtUtc);
 """;
-                command.Parameters.AddWithValue("@id", id); command.Parameters.AddWithValue("@strategyRunId", strategyRunId); command.Parameters.AddWithValue("@sessionId", sessionId); command.Parameters.AddWithValue("@portfolioId", Db(portfolioId)); command.Parameters.AddWithValue("@eventType", eventType); command.Parameters.AddWithValue("@eventTime", Utc(eventTimeUtc)); command.Parameters.AddWithValue("@instrument", instrument); command.Parameters.AddWithValue("@direction", Db(direction)); command.Parameters.AddWithValue("@welvoroTradeId", welvoroTradeId); command.Parameters.AddWithValue("@welvoroOrderId", Db(welvoroOrderId)); command.Parameters.AddWithValue("@cTraderOrderId", Db(cTraderOrderId)); command.Parameters.AddWithValue("@cTraderPositionId", Db(cTraderPositionId)); command.Parameters.AddWithValue("@cTraderTradeId", Db(cTraderTradeId)); command.Parameters.AddWithValue("@brokerLabel", Db(brokerLabel)); command.Parameters.AddWithValue("@quantityLots", Db(quantityLots)); command.Parameters.AddWithValue("@volumeUnits", Db(volumeUnits)); command.Parameters.AddWithValue("@entryPrice", Db(entryPrice)); command.Parameters.AddWithValue("@exitPrice", Db(exitPrice)); command.Parameters.AddWithValue("@stopLoss", Db(stopLoss)); command.Parameters.AddWithValue("@targetPrice", Db(targetPrice)); command.Parameters.AddWithValue("@pnlAmount", Db(pnlAmount)); command.Parameters.AddWithValue("@pnlCurrency", Db(pnlCurrency)); command.Parameters.AddWithValue("@brokerError", Db(brokerError)); command.Parameters.AddWithValue("@metadataJson", Db(metadataJson)); command.Parameters.AddWithValue("@pendingFingerprint", pending); command.Parameters.AddWithValue("@createdAtUtc", Utc(DateTime.UtcNow));
+                command.Parameters.AddWithValue("@id", id); command.Parameters.AddWithValue("@strategyRunId", strategyRunId); command.Parameters.AddWithValue("@sessionId", sessionId); command.Parameters.AddWithValue("@portfolioId", DbValue(portfolioId)); command.Parameters.AddWithValue("@eventType", eventType); command.Parameters.AddWithValue("@eventTime", Utc(eventTimeUtc)); command.Parameters.AddWithValue("@instrument", instrument); command.Parameters.AddWithValue("@direction", DbValue(direction)); command.Parameters.AddWithValue("@welvoroTradeId", welvoroTradeId); command.Parameters.AddWithValue("@welvoroOrderId", DbValue(welvoroOrderId)); command.Parameters.AddWithValue("@cTraderOrderId", DbValue(cTraderOrderId)); command.Parameters.AddWithValue("@cTraderPositionId", DbValue(cTraderPositionId)); command.Parameters.AddWithValue("@cTraderTradeId", DbValue(cTraderTradeId)); command.Parameters.AddWithValue("@brokerLabel", DbValue(brokerLabel)); command.Parameters.AddWithValue("@quantityLots", DbValue(quantityLots)); command.Parameters.AddWithValue("@volumeUnits", DbValue(volumeUnits)); command.Parameters.AddWithValue("@entryPrice", DbValue(entryPrice)); command.Parameters.AddWithValue("@exitPrice", DbValue(exitPrice)); command.Parameters.AddWithValue("@stopLoss", DbValue(stopLoss)); command.Parameters.AddWithValue("@targetPrice", DbValue(targetPrice)); command.Parameters.AddWithValue("@pnlAmount", DbValue(pnlAmount)); command.Parameters.AddWithValue("@pnlCurrency", DbValue(pnlCurrency)); command.Parameters.AddWithValue("@brokerError", DbValue(brokerError)); command.Parameters.AddWithValue("@metadataJson", DbValue(metadataJson)); command.Parameters.AddWithValue("@pendingFingerprint", pending); command.Parameters.AddWithValue("@createdAtUtc", Utc(DateTime.UtcNow));
                 // INSERT OR IGNORE reports 0 rows when the row was skipped for a constraint
                 // conflict rather than inserted.
                 if (command.ExecuteNonQuery() == 0)

@@ -119,7 +119,7 @@ public sealed partial class LiveTradeAuditStore
                 LIMIT $limit;
                 """;
             command.Parameters.AddWithValue("$strategyKey", strategyKey);
-            command.Parameters.AddWithValue("$excludeSessionId", Db(excludeSessionId));
+            command.Parameters.AddWithValue("$excludeSessionId", DbValue(excludeSessionId));
             // A zero or negative limit is raised to 1, so at most one id is returned rather than
             // none.
             command.Parameters.AddWithValue("$limit", Math.Max(1, limit));

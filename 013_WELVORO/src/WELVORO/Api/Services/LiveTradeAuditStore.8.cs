@@ -97,12 +97,12 @@ public sealed partial class LiveTradeAuditStore
         // Three tables must exist and a fourth is optional. Any other table fails the check.
         if (!requiredTables.IsSubsetOf(tables)) return false;
         if (!tables.IsSubsetOf(allowedTables)) return false;
-        expectations.A = new HashSet<string>(StringComparer.Ordinal)
+        expectations.LegacyIndexNames = new HashSet<string>(StringComparer.Ordinal)
         {
             Messages.aeQ(), Messages.aeq(), Messages.aeR(), Messages.aer(),
             Messages.aeS(), Messages.aes(), Messages.aeT(), Messages.aet(),
         };
-        if (actualObjects.Where(AuditEventOrdering.Lambdas.ajsg).Any(expectations.ajte)) return false;
+        if (actualObjects.Where(AuditEventOrdering.Lambdas.ajsg).Any(expectations.IsLegacyIndex)) return false;
 
         var tradeColumns = BuildColumns(new (string, string, bool, int)[]
         {
@@ -137,7 +137,7 @@ public sealed partial class LiveTradeAuditStore
                 (Messages.aFa(), Messages.aeX(), true, 0), (Messages.aFB(), Messages.aeX(), true, 0),
             })))
             return false;
-        if (!VerifyForeignKeys(c, Messages.ael(), new[] { ajqr })) return false;
+        if (!VerifyForeignKeys(c, Messages.ael(), new[] { TradeForeignKey })) return false;
         // This table's key spans two columns, given in this order.
         if (!HasKeyColumns(c, Messages.ael(), new[] { Messages.aFc(), Messages.aFe() })) return false;
 
@@ -158,7 +158,7 @@ public sealed partial class LiveTradeAuditStore
                 (Messages.aFa(), Messages.aeX(), true, 0),
             })))
             return false;
-        if (!VerifyForeignKeys(c, Messages.aeM(), new[] { ajqr })) return false;
+        if (!VerifyForeignKeys(c, Messages.aeM(), new[] { TradeForeignKey })) return false;
         if (!HasKeyColumns(c, Messages.aeM(), new[] { Messages.aFF() })) return false;
 
         // If the optional table is absent, its own checks are skipped, but the shared object
@@ -173,7 +173,7 @@ public sealed partial class LiveTradeAuditStore
                 (Messages.aFB(), Messages.aeX(), true, 0),
             })))
             return false;
-        if (!VerifyForeignKeys(c, Messages.aem(), new[] { ajqr })) return false;
+        if (!VerifyForeignKeys(c, Messages.aem(), new[] { TradeForeignKey })) return false;
         if (!HasKeyColumns(c, Messages.aem(), new[] { Messages.aFj(), Messages.aFk() })) return false;
         return ValidateSchemaObjects(c, actualObjects);
     }
@@ -182,7 +182,7 @@ public sealed partial class LiveTradeAuditStore
     {
         var result = new Dictionary<string, ColumnInfo>(StringComparer.Ordinal);
         using var cmd = c.CreateCommand();
-        cmd.CommandText = "PRAGMA table_info(" + Qi(table) + ")";
+        cmd.CommandText = "PRAGMA table_info(" + QuoteName(table) + ")";
         using var r = cmd.ExecuteReader();
         while (r.Read())
             result.Add(r.GetString(r.GetOrdinal("name")),

@@ -11,7 +11,7 @@ namespace WELVORO.Api.Services;
 /// </summary>
 public sealed partial class LiveTradeAuditStore
 {
-    private static void A(IncrementalHash hash, long value)
+    private static void AppendInt64(IncrementalHash hash, long value)
     {
         Span<byte> bytes = stackalloc byte[sizeof(long)];
         System.Buffers.Binary.BinaryPrimitives.WriteInt64LittleEndian(bytes, value);
@@ -19,29 +19,29 @@ public sealed partial class LiveTradeAuditStore
     }
 
     /// <summary>Text is hashed as its UTF-8 length, then its bytes.</summary>
-    private static void A(IncrementalHash hash, string value)
+    private static void AppendText(IncrementalHash hash, string value)
     {
         var bytes = Encoding.UTF8.GetBytes(value);
-        A(hash, (long)bytes.Length);
+        AppendInt64(hash, (long)bytes.Length);
         hash.AppendData(bytes);
     }
 
-    private static decimal? A(SqliteDataReader reader, string column) => ReadNullableDecimalColumn(reader, column);
+    private static decimal? ReadDecimalOrNull(SqliteDataReader reader, string column) => ReadNullableDecimalColumn(reader, column);
 
-    private static string? b(SqliteDataReader reader, string column) => ReadNullableStringColumn(reader, column);
+    private static string? ReadStringOrNull(SqliteDataReader reader, string column) => ReadNullableStringColumn(reader, column);
 
-    private static long? C(SqliteDataReader reader, string column) => ReadNullableInt64(reader, column);
+    private static long? ReadInt64OrNull(SqliteDataReader reader, string column) => ReadNullableInt64(reader, column);
 
-    private static DateTime E(SqliteDataReader reader, string column) => ReadUtc(reader, column);
+    private static DateTime ReadUtcTime(SqliteDataReader reader, string column) => ReadUtc(reader, column);
 
-    private static object A(object? value) => value ?? DBNull.Value;
+    private static object ParameterValue(object? value) => value ?? DBNull.Value;
 
-    private static object A(DateTime value) => Utc(value);
+    private static object UtcParameterValue(DateTime value) => Utc(value);
 
-    private static object A(decimal? value) => value is { } amount ? amount.ToString(CultureInfo.InvariantCulture) : DBNull.Value;
+    private static object DecimalParameterValue(decimal? value) => value is { } amount ? amount.ToString(CultureInfo.InvariantCulture) : DBNull.Value;
 
     /// <summary>The checksum of a database: every table's rows, tables in name order, rows in rowid order.</summary>
-    private static byte[] B(SqliteConnection connection)
+    private static byte[] ComputeDatabaseChecksum(SqliteConnection connection)
     {
         var tables = new List<string>();
         using (var command = connection.CreateCommand())
@@ -55,7 +55,7 @@ public sealed partial class LiveTradeAuditStore
         using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         foreach (var table in tables)
         {
-            A(hash, table);
+            AppendText(hash, table);
             HashTableRows(hash, connection, "SELECT * FROM " + QuoteIdentifier(table) + " ORDER BY rowid;");
         }
 
@@ -63,5 +63,5 @@ public sealed partial class LiveTradeAuditStore
     }
 
     /// <summary>Releases pooled connections so the backup file is closed on disk.</summary>
-    private static void D(string backupPath) => SqliteConnection.ClearAllPools();
+    private static void ReleaseBackupFile(string backupPath) => SqliteConnection.ClearAllPools();
 }

@@ -75,8 +75,8 @@ public sealed partial class LiveTradeAuditStore
                     cmd.Parameters.AddWithValue("@environment", request.Environment);
                     cmd.Parameters.AddWithValue("@brokerAccountId", request.BrokerAccountId);
                     cmd.Parameters.AddWithValue("@currency", request.AccountCurrency);
-                    cmd.Parameters.AddWithValue("@balanceVersion", Db(request.BalanceVersion));
-                    cmd.Parameters.AddWithValue("@balance", Db(request.ResultingAccountBalance?.ToString(CultureInfo.InvariantCulture)));
+                    cmd.Parameters.AddWithValue("@balanceVersion", DbValue(request.BalanceVersion));
+                    cmd.Parameters.AddWithValue("@balance", DbValue(request.ResultingAccountBalance?.ToString(CultureInfo.InvariantCulture)));
                     cmd.Parameters.AddWithValue("@balanceTime", ToDbUtc(request.BalanceEventTimeUtc));
                     cmd.Parameters.AddWithValue("@eventTime", Utc(request.EventTimeUtc));
                     cmd.Parameters.AddWithValue("@preRevision", request.NativePreRevision);

@@ -109,7 +109,7 @@ public sealed partial class LiveTradeAuditStore
     private static object ValueOrDbNull(object? value) => value ?? DBNull.Value;
 
     /// <summary>A null parameter value is stored as SQL NULL.</summary>
-    private static object Db(object? value) => value ?? DBNull.Value;
+    private static object DbValue(object? value) => value ?? DBNull.Value;
 
     /// <summary>The kind of a legacy request that runs an algorithm, the rule-based kind.</summary>
     private static string AutomatedExecutionSessionKind => WELVORO.Api.Models.LiveSessionKinds.RuleBased;
@@ -140,7 +140,7 @@ public sealed partial class LiveTradeAuditStore
 
     private static void ValidateIdentifier(string? value, string name) => ValidateNonWhitespace(value, name);
 
-    private static string Qi(string name) => QuoteIdentifier(name);
+    private static string QuoteName(string name) => QuoteIdentifier(name);
 
     private static string Timestamp(DateTime value) => Utc(value);
 
@@ -176,14 +176,14 @@ public sealed partial class LiveTradeAuditStore
     /// The foreign key the audit tables other than the trade table hold: their trade id refers to
     /// the trade table's key and follows its deletion.
     /// </summary>
-    private static readonly ExpectedObject ajqr = new(Localization.Messages.aeL(), Localization.Messages.aDB(), Localization.Messages.aDB(), "NO ACTION", "CASCADE", "NONE");
+    private static readonly ExpectedObject TradeForeignKey = new(Localization.Messages.aeL(), Localization.Messages.aDB(), Localization.Messages.aDB(), "NO ACTION", "CASCADE", "NONE");
 
     /// <summary>Index names of an older layout whose presence rejects the schema.</summary>
     private sealed class ExpectationSet
     {
-        public HashSet<string> A = new(StringComparer.Ordinal);
+        public HashSet<string> LegacyIndexNames = new(StringComparer.Ordinal);
 
-        public bool ajte((string Type, string Name) schemaObject) => A.Contains(schemaObject.Name);
+        public bool IsLegacyIndex((string Type, string Name) schemaObject) => LegacyIndexNames.Contains(schemaObject.Name);
     }
 
     /// <summary>The schema-object filters of the audit schema check.</summary>

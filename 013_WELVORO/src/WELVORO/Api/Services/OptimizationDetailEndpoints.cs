@@ -39,7 +39,7 @@ public static class OptimizationDetailEndpoints
             var reader = new CandidateBarArtifactReader(serializer);
             var source = backtest.RunManifest is null ? null : new CandidateChartIndicatorSource(
                 backtest.RunManifest.Request,
-                async (refresh, offset, pageSize) => await reader.A(optimizationId, backtestId, refresh, instrument.Id, timeline.Resolution, offset, pageSize, backtest.RunManifest)
+                async (refresh, offset, pageSize) => await reader.LoadBatchAsync(optimizationId, backtestId, refresh, instrument.Id, timeline.Resolution, offset, pageSize, backtest.RunManifest)
                     is { } batch ? new BarPage(batch.TotalCount, batch.Bars, batch.ArtifactIdentity, batch.SourceEndUtcTicks) : null!,
                 algorithmFactory,
                 pluginLoader,

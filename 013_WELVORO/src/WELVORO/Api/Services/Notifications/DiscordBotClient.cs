@@ -75,7 +75,7 @@ public sealed partial class DiscordBotClient
                 {
                     ["type"] = 2,
                     ["style"] = reply.ExactCode.EndsWith(Resources.ProviderCatalog.baJ(), StringComparison.Ordinal) ? 2 : 1,
-                    ["label"] = A(reply.Label, 38),
+                    ["label"] = FitLabel(reply.Label, 38),
                     ["custom_id"] = customId
                 });
             }

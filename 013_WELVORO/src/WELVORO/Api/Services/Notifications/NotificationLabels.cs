@@ -5,10 +5,10 @@ namespace WELVORO.Api.Services.Notifications;
 public sealed partial class TelegramBotClient
 {
     /// <summary>A button label cut to the protocol's length, its last kept character replaced by an ellipsis.</summary>
-    private static string A(string label, int maxLength) => NotificationLabels.Fit(label, maxLength);
+    private static string FitLabel(string label, int maxLength) => NotificationLabels.Fit(label, maxLength);
 
     /// <summary>An id given as a JSON number or string, as invariant text; false when missing or of another kind.</summary>
-    private static bool A(JsonElement element, string propertyName, out string? value)
+    private static bool TryReadId(JsonElement element, string propertyName, out string? value)
     {
         value = null;
         if (!element.TryGetProperty(propertyName, out var property)) return false;
@@ -20,7 +20,7 @@ public sealed partial class TelegramBotClient
     }
 
     /// <summary>A value that must be a non-empty JSON string.</summary>
-    private static bool a(JsonElement element, string propertyName, out string? value)
+    private static bool TryReadString(JsonElement element, string propertyName, out string? value)
     {
         value = element.TryGetProperty(propertyName, out var property) && property.ValueKind == JsonValueKind.String
             ? property.GetString()
@@ -31,7 +31,7 @@ public sealed partial class TelegramBotClient
 
 public sealed partial class DiscordBotClient
 {
-    private static string A(string label, int maxLength) => NotificationLabels.Fit(label, maxLength);
+    private static string FitLabel(string label, int maxLength) => NotificationLabels.Fit(label, maxLength);
 }
 
 internal static class NotificationLabels

@@ -33,7 +33,7 @@ public sealed partial class TelegramBotClient
             {
                 new JsonObject
                 {
-                    [Localization.Messages.bFW()] = A(replyCode.Label, 48),
+                    [Localization.Messages.bFW()] = FitLabel(replyCode.Label, 48),
                     [Localization.Messages.bFy()] = callbackData,
                     [Localization.Messages.bai()] = replyCode.ExactCode.EndsWith(Localization.Messages.baJ(), StringComparison.Ordinal) ? Localization.Messages.bFZ() : Localization.Messages.aKu()
                 }
@@ -48,10 +48,10 @@ public sealed partial class TelegramBotClient
     private static TelegramInboundMessage? ParseInboundMessage(JsonElement message)
     {
         if (!message.TryGetProperty(Localization.Messages.bfA(), out JsonElement updateIdElement) || !updateIdElement.TryGetInt64(out long updateId) ||
-            !message.TryGetProperty(Localization.Messages.bfa(), out JsonElement senderElement) || !A(senderElement, Localization.Messages.iX(), out string? senderId) ||
+            !message.TryGetProperty(Localization.Messages.bfa(), out JsonElement senderElement) || !TryReadId(senderElement, Localization.Messages.iX(), out string? senderId) ||
             !message.TryGetProperty(Localization.Messages.aFO(), out JsonElement chatElement) || !chatElement.TryGetProperty(Localization.Messages.bfB(), out JsonElement flagElement) ||
             flagElement.ValueKind != JsonValueKind.True ||
-            !A(chatElement, Localization.Messages.iX(), out string? chatId) || !message.TryGetProperty(Localization.Messages.bFW(), out JsonElement textElement) ||
+            !TryReadId(chatElement, Localization.Messages.iX(), out string? chatId) || !message.TryGetProperty(Localization.Messages.bFW(), out JsonElement textElement) ||
             textElement.ValueKind != JsonValueKind.String || !message.TryGetProperty(Localization.Messages.bfb(), out JsonElement messageElement) ||
             !messageElement.TryGetProperty(Localization.Messages.bfA(), out JsonElement messageIdElement) || !messageIdElement.TryGetInt64(out long messageId))
         {
@@ -73,13 +73,13 @@ public sealed partial class TelegramBotClient
     /// </summary>
     private static TelegramInboundCallback? ParseInboundCallback(JsonElement callback)
     {
-        if (!a(callback, Localization.Messages.iX(), out string? updateId) ||
+        if (!TryReadString(callback, Localization.Messages.iX(), out string? updateId) ||
             !callback.TryGetProperty(Localization.Messages.aFO(), out JsonElement senderElement) ||
-            !A(senderElement, Localization.Messages.iX(), out string? senderId) ||
+            !TryReadId(senderElement, Localization.Messages.iX(), out string? senderId) ||
             !senderElement.TryGetProperty(Localization.Messages.bfB(), out JsonElement flagElement) || flagElement.ValueKind != JsonValueKind.True ||
-            !a(callback, Localization.Messages.BCJ(), out string? chatId) ||
+            !TryReadString(callback, Localization.Messages.BCJ(), out string? chatId) ||
             !callback.TryGetProperty(Localization.Messages.JP(), out JsonElement messageElement) ||
-            !messageElement.TryGetProperty(Localization.Messages.bfa(), out JsonElement queryElement) || !A(queryElement, Localization.Messages.iX(), out string? callbackQueryId) ||
+            !messageElement.TryGetProperty(Localization.Messages.bfa(), out JsonElement queryElement) || !TryReadId(queryElement, Localization.Messages.iX(), out string? callbackQueryId) ||
             !messageElement.TryGetProperty(Localization.Messages.bfA(), out JsonElement messageIdElement) || !messageIdElement.TryGetInt64(out long messageId))
         {
             return null;
