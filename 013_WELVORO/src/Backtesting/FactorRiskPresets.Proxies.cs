@@ -5,7 +5,7 @@ namespace Backtesting;
 internal static partial class FactorRiskPresets
 {
     /// <summary>The factors research examples start from: the equity sector set of the provider.</summary>
-    internal static IReadOnlyList<FactorRiskProxyDefinition> A(string provider) => BuildEquitySectorProxies(provider);
+    internal static IReadOnlyList<FactorRiskProxyDefinition> ExampleFactors(string provider) => BuildEquitySectorProxies(provider);
 
     /// <summary>The presets the factor-risk catalog offers: the equity sector set, then the multi-asset set.</summary>
     internal static IReadOnlyList<FactorRiskPreset> Presets(string provider) =>
@@ -18,7 +18,7 @@ internal static partial class FactorRiskPresets
     /// One factor proxy: a named series of the provider's daily bars of a symbol, in a factor group,
     /// quoted in dollars; the id is the symbol in lower case.
     /// </summary>
-    private static FactorRiskProxyDefinition A(string name, string symbol, string group, string? description, string provider) =>
+    private static FactorRiskProxyDefinition Proxy(string name, string symbol, string group, string? description, string provider) =>
         new(
             symbol.ToLowerInvariant(),
             name,

@@ -71,10 +71,10 @@ internal static partial class FactorRiskPresets
 
         return new[]
             {
-                A(Localization.Messages.co(), Localization.Messages.uU(), Localization.Messages.Rw(), Localization.Messages.uu(), provider)
+                Proxy(Localization.Messages.co(), Localization.Messages.uU(), Localization.Messages.Rw(), Localization.Messages.uu(), provider)
             }
             .Concat(sectors.Select(sector =>
-                A(sector.Name, sector.Proxy, Localization.Messages.Rw(), null, provider)))
+                Proxy(sector.Name, sector.Proxy, Localization.Messages.Rw(), null, provider)))
             .ToArray();
     }
 
@@ -97,12 +97,12 @@ internal static partial class FactorRiskPresets
 
         return new[]
             {
-                A(Localization.Messages.co(), Localization.Messages.uU(), Localization.Messages.Rw(), Localization.Messages.uu(), provider),
-                A(Localization.Messages.uV(), Localization.Messages.uv(), Localization.Messages.uW(), Localization.Messages.uw(), provider),
-                A(Localization.Messages.uy(), Localization.Messages.uZ(), Localization.Messages.uz(), Localization.Messages.VA(), provider)
+                Proxy(Localization.Messages.co(), Localization.Messages.uU(), Localization.Messages.Rw(), Localization.Messages.uu(), provider),
+                Proxy(Localization.Messages.uV(), Localization.Messages.uv(), Localization.Messages.uW(), Localization.Messages.uw(), provider),
+                Proxy(Localization.Messages.uy(), Localization.Messages.uZ(), Localization.Messages.uz(), Localization.Messages.VA(), provider)
             }
             .Concat(assets.Select(asset =>
-                A(asset.Name, asset.Proxy, asset.DataSource, null, provider)))
+                Proxy(asset.Name, asset.Proxy, asset.DataSource, null, provider)))
             .ToArray();
     }
 }

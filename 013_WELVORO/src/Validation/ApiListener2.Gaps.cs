@@ -29,7 +29,7 @@ namespace Validation
             host.HasValue && (_allowedHosts.Contains(host.Value!) || _allowedHosts.Contains(host.Host));
 
         /// <summary>The desktop access token as a request presents it: equal to the listener's, compared in fixed time.</summary>
-        public bool a(string? token) =>
+        public bool IsAccessToken(string? token) =>
             _accessToken is not null && token is not null
             && System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(TokenBytes(token), _accessToken);
 

@@ -15,7 +15,7 @@ internal static partial class BarSchedule
     }
 
     /// <summary>The instant as UTC: an unspecified kind is taken as UTC, a local one converted.</summary>
-    private static DateTime A(DateTime value) => value.Kind switch
+    private static DateTime AsUtc(DateTime value) => value.Kind switch
     {
         DateTimeKind.Utc => value,
         DateTimeKind.Local => value.ToUniversalTime(),
@@ -23,7 +23,7 @@ internal static partial class BarSchedule
     };
 
     /// <summary>A period is tradable when any of its minutes is, checked from its start.</summary>
-    private static bool A(DateTime periodStart, DateTime periodEnd, Func<DateTime, bool> isTradable)
+    private static bool AnyMinuteTradable(DateTime periodStart, DateTime periodEnd, Func<DateTime, bool> isTradable)
     {
         for (DateTime minute = periodStart; minute < periodEnd; minute = minute.AddMinutes(1))
         {

@@ -16,7 +16,7 @@ internal static partial class BarSchedule
 
     internal static IReadOnlyList<DateTime> GetCachedDates(string key, DateTime observed, Func<IReadOnlyList<DateTime>> load)
     {
-        DateTime now = A(observed);
+        DateTime now = AsUtc(observed);
 
         if (BoundaryCache.TryGetValue(key, out var cached))
         {
@@ -53,9 +53,9 @@ internal static partial class BarSchedule
         if (timeframe.IsTick)
             return Array.Empty<DateTime>();
 
-        DateTime now = A(observed);
+        DateTime now = AsUtc(observed);
         var times = new List<DateTime>(count);
-        var periodStart = alignment.GetPeriodStart(timeframe, A(anchor ?? now));
+        var periodStart = alignment.GetPeriodStart(timeframe, AsUtc(anchor ?? now));
 
         // A zero count returns the empty list without walking any periods.
         if (count <= 0)
@@ -71,7 +71,7 @@ internal static partial class BarSchedule
             if (periodEnd <= periodStart)
                 break;
 
-            if (A(periodStart, periodEnd, isTradable))
+            if (AnyMinuteTradable(periodStart, periodEnd, isTradable))
             {
                 DateTime? closeTime = periodEnd;
                 if (closeResolver != null)
@@ -110,7 +110,7 @@ internal static partial class BarSchedule
     internal static IReadOnlyList<DateTime> BuildSessionDates(IChartSessionCalendar calendar, DateTime observed, int count = DefaultBarCount)
     {
         var dates = new List<DateTime>(count);
-        DateTime cursor = A(observed);
+        DateTime cursor = AsUtc(observed);
         // Caps calendar lookups at four per requested date, so the default of 3 dates allows 12
         // attempts.
         for (int attempt = 0; attempt < count * 4; attempt++)
@@ -118,7 +118,7 @@ internal static partial class BarSchedule
             DateTime completion;
             try
             {
-                completion = A(calendar.GetDailyBarCompletionUtc(cursor));
+                completion = AsUtc(calendar.GetDailyBarCompletionUtc(cursor));
             }
             catch (InvalidOperationException)
             {
@@ -129,7 +129,7 @@ internal static partial class BarSchedule
             if (completion <= cursor)
                 break;
 
-            if (completion > A(observed) &&
+            if (completion > AsUtc(observed) &&
                 (dates.Count == 0 || completion > dates[dates.Count - 1]))
             {
                 dates.Add(completion);

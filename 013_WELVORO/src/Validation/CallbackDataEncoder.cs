@@ -7,7 +7,7 @@ namespace Validation;
 /// </summary>
 internal static class CallbackDataEncoder
 {
-    internal static string A(string exactCode)
+    internal static string Encode(string exactCode)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(exactCode);
         return exactCode;

@@ -23,21 +23,21 @@ namespace Validation
         /// <summary>The lifetime, logger and grace period that one registered handler acts on.</summary>
         private sealed class ShutdownContext
         {
-            public IHostApplicationLifetime A = null!;
-            public ILogger fwbe = null!;
-            public TimeSpan fwbf;
+            public IHostApplicationLifetime Lifetime = null!;
+            public ILogger Logger = null!;
+            public TimeSpan GracePeriod;
 
             /// <summary>
             /// Every console event stops the application. A close, log-off or shutdown event also
             /// waits for the stop to finish, at most the grace period, because Windows ends the
             /// process when the handler returns.
             /// </summary>
-            public bool fwbg(uint ctrlType)
+            public bool HandleControlEvent(uint ctrlType)
             {
-                fwbe.LogInformation("Console control event {CtrlType}: stopping the application.", ctrlType);
-                A.StopApplication();
+                Logger.LogInformation("Console control event {CtrlType}: stopping the application.", ctrlType);
+                Lifetime.StopApplication();
                 if (ctrlType is CtrlCloseEvent or CtrlLogOffEvent or CtrlShutdownEvent)
-                    A.ApplicationStopped.WaitHandle.WaitOne(fwbf);
+                    Lifetime.ApplicationStopped.WaitHandle.WaitOne(GracePeriod);
                 return true;
             }
         }
@@ -97,7 +97,7 @@ namespace Validation
             => _allowedHostSet.Contains(host.Host);
 
         /// <summary>The request came through device access, where the desktop-only header is refused.</summary>
-        public bool A(HttpContext context) => IsRegistered(context);
+        public bool IsDeviceAccessRequest(HttpContext context) => IsRegistered(context);
 
         public void Dispose()
         {
@@ -110,9 +110,9 @@ namespace Validation
         /// <summary>The certificate that a device-access endpoint serves HTTPS with.</summary>
         private sealed class ListenBinding
         {
-            public X509Certificate2 A = null!;
+            public X509Certificate2 Certificate = null!;
 
-            public void fwbu(ListenOptions listenOptions) => listenOptions.UseHttps(A);
+            public void ConfigureHttps(ListenOptions listenOptions) => listenOptions.UseHttps(Certificate);
         }
     }
 }
@@ -128,7 +128,7 @@ namespace WELVORO.Api.Security.DeviceAccess
 
     public sealed partial class PairedDeviceRegistry
     {
-        private readonly object fwcs = new();
+        private readonly object _sync = new();
 
         /// <summary>Loads the paired devices saved at the store path; a missing store is an empty registry.</summary>
         public PairedDeviceRegistry(string storePath, ILogger<PairedDeviceRegistry> logger, Func<DateTime>? clock = null)
@@ -148,12 +148,12 @@ namespace WELVORO.Api.Security.DeviceAccess
         /// <summary>The paired devices, in pairing order.</summary>
         public IReadOnlyList<PairedDevice> List()
         {
-            lock (fwcs)
+            lock (_sync)
                 return _sessions.Select(session => session.Device).ToList();
         }
 
         /// <summary>Writes the devices to the store through a temporary file, so a failed write leaves the old store.</summary>
-        private void a()
+        private void SaveDevices()
         {
             string? folder = Path.GetDirectoryName(Path.GetFullPath(_storePath));
             if (folder is not null)
@@ -173,9 +173,9 @@ namespace WELVORO.Api.Security.DeviceAccess
 
         private sealed class RevocationState
         {
-            public string A = null!;
+            public string DeviceId = null!;
 
-            public bool fwdy(PairingSession session) => string.Equals(session.Device.Id, A, StringComparison.Ordinal);
+            public bool MatchesDevice(PairingSession session) => string.Equals(session.Device.Id, DeviceId, StringComparison.Ordinal);
         }
     }
 }

@@ -48,13 +48,13 @@ namespace Validation
         public static bool RegisterShutdownHook(IHostApplicationLifetime lifetime, ILogger logger, TimeSpan timeout)
         {
             ShutdownContext context = new ShutdownContext();
-            context.A = lifetime;
-            context.fwbe = logger;
-            context.fwbf = timeout;
+            context.Lifetime = lifetime;
+            context.Logger = logger;
+            context.GracePeriod = timeout;
             // These null checks run before the platform check, so null arguments throw even on
             // non-Windows systems.
-            ArgumentNullException.ThrowIfNull(context.A, Localization.Messages.cyP());
-            ArgumentNullException.ThrowIfNull(context.fwbe, Localization.Messages.aV());
+            ArgumentNullException.ThrowIfNull(context.Lifetime, Localization.Messages.cyP());
+            ArgumentNullException.ThrowIfNull(context.Logger, Localization.Messages.aV());
 
             // On other platforms nothing is registered and false is returned rather than an
             // exception.
@@ -70,12 +70,12 @@ namespace Validation
                 return false;
             }
 
-            ConsoleCtrlHandler handler = new ConsoleCtrlHandler(context.fwbg);
+            ConsoleCtrlHandler handler = new ConsoleCtrlHandler(context.HandleControlEvent);
             if (!SetConsoleCtrlHandler(Marshal.GetFunctionPointerForDelegate(handler), true))
             {
                 // GetLastPInvokeError holds the Win32 error here because the import sets
                 // SetLastError. Failure is logged and reported as false, not thrown.
-                context.fwbe.LogWarning(Localization.Messages.cZg(), Marshal.GetLastPInvokeError());
+                context.Logger.LogWarning(Localization.Messages.cZg(), Marshal.GetLastPInvokeError());
                 return false;
             }
 
@@ -175,22 +175,22 @@ namespace Validation
             }
 
             // An enabled listener without a certificate is a configuration error.
-            binding.A = Certificate ?? throw new InvalidOperationException(Localization.Messages.cZN());
+            binding.Certificate = Certificate ?? throw new InvalidOperationException(Localization.Messages.cZN());
 
             if (ListenAnyIp)
             {
-                options.ListenAnyIP(Port, binding.fwbu);
+                options.ListenAnyIP(Port, binding.ConfigureHttps);
                 return;
             }
 
             // IPAddress.Any binds every IPv4 interface but no IPv6 interface.
             if (ListensOnIPv4Only)
             {
-                options.Listen(IPAddress.Any, Port, binding.fwbu);
+                options.Listen(IPAddress.Any, Port, binding.ConfigureHttps);
                 return;
             }
 
-            options.Listen(ParsedBindAddress ?? throw new InvalidOperationException(Localization.Messages.cZn()), Port, binding.fwbu);
+            options.Listen(ParsedBindAddress ?? throw new InvalidOperationException(Localization.Messages.cZn()), Port, binding.ConfigureHttps);
         }
     }
 }
@@ -258,12 +258,12 @@ namespace WELVORO.Api.Security.DeviceAccess
         public bool Revoke(string id)
         {
             RevocationState state = new RevocationState();
-            state.A = id;
+            state.DeviceId = id;
             PairingSession removed;
 
-            lock (fwcs)
+            lock (_sync)
             {
-                int index = _sessions.FindIndex(state.fwdy);
+                int index = _sessions.FindIndex(state.MatchesDevice);
                 if (index < 0)
                 {
                     // An unknown id returns false without calling a().
@@ -276,7 +276,7 @@ namespace WELVORO.Api.Security.DeviceAccess
                 _sessions.RemoveAt(index);
                 try
                 {
-                    a();
+                    SaveDevices();
                 }
                 catch
                 {
@@ -287,7 +287,7 @@ namespace WELVORO.Api.Security.DeviceAccess
 
             // Cancel runs only once the removal has held, and after the lock has been released.
             removed.Revocation.Cancel();
-            _logger?.LogInformation(Localization.Messages.cZx(), state.A);
+            _logger?.LogInformation(Localization.Messages.cZx(), state.DeviceId);
             return true;
         }
     }

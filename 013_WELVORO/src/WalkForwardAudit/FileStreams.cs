@@ -4,10 +4,10 @@ namespace WalkForwardAudit;
 internal static class FileStreams
 {
     /// <summary>Makes sure the folder exists.</summary>
-    public static void A(string folder) => Directory.CreateDirectory(folder);
+    public static void EnsureFolder(string folder) => Directory.CreateDirectory(folder);
 
     /// <summary>Leaves the file its owner's alone, as RestrictAccess does.</summary>
-    public static void B(string path) => RestrictAccess(path);
+    public static void RestrictToOwner(string path) => RestrictAccess(path);
 
     public static FileStream OpenWrite(string path, FileMode mode, FileOptions options, int bufferSize)
         => new(path, mode, FileAccess.Write, FileShare.None, bufferSize, options);

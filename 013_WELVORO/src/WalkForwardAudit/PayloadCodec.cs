@@ -12,7 +12,7 @@ namespace WalkForwardAudit;
 /// </summary>
 internal static class PayloadCodec
 {
-    public static byte[]? A(ReadOnlyMemory<byte> payload, string sessionId, string key, Func<string, string> transform, out bool acknowledged)
+    public static byte[]? DecodeSessionMessage(ReadOnlyMemory<byte> payload, string sessionId, string key, Func<string, string> transform, out bool acknowledged)
     {
         var envelope = JsonSerializer.Deserialize<KeyValueEnvelope<string, string>>(payload.Span)
             ?? throw new InvalidDataException("Empty worker session message.");

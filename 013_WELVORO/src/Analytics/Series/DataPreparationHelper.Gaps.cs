@@ -6,12 +6,12 @@ internal static partial class DataPreparationHelper
     /// Adds the exception to the list once; an AggregateException adds its inner exceptions
     /// instead, depth first, so the list holds every fault in order.
     /// </summary>
-    private static void A(Exception exception, List<Exception> list, HashSet<Exception> seen)
+    private static void CollectFaults(Exception exception, List<Exception> list, HashSet<Exception> seen)
     {
         if (exception is AggregateException aggregate)
         {
             foreach (var inner in aggregate.InnerExceptions)
-                A(inner, list, seen);
+                CollectFaults(inner, list, seen);
             return;
         }
 

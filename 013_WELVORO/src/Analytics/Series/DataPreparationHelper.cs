@@ -27,9 +27,9 @@ internal static partial class DataPreparationHelper
             HashSet<Exception> seen = new(ReferenceEqualityComparer.Instance);
             if (primaryException != null)
             {
-                A(primaryException, list, seen);
+                CollectFaults(primaryException, list, seen);
             }
-            A(endTask.Exception ?? ex, list, seen);
+            CollectFaults(endTask.Exception ?? ex, list, seen);
             throw new AggregateException(primaryException == null ? Localization.Messages.EGf() : failureMessage, list);
         }
     }

@@ -23,7 +23,7 @@ internal static partial class CalendarSources
 
     internal static IReadOnlySet<string> ResolveSource(PlatformServicesConfiguration configuration, string source, bool allowFallbackSource, bool allowDiagnosticSource)
     {
-        HashSet<string> providers = A(configuration.EconomicCalendarProviderIds);
+        HashSet<string> providers = ToProviderSet(configuration.EconomicCalendarProviderIds);
         // The source is trimmed and lowercased so the ordinal comparisons below match.
         string normalized = string.IsNullOrWhiteSpace(source)
             ? Localization.Messages.aVd()
@@ -91,5 +91,5 @@ internal static partial class CalendarSources
         throw new ArgumentException(Localization.Messages.aVi() + source + Localization.Messages.CL(), Localization.Messages.Tq());
     }
 
-    private static HashSet<string> A(IEnumerable<string> providerIds) => new(providerIds, StringComparer.OrdinalIgnoreCase);
+    private static HashSet<string> ToProviderSet(IEnumerable<string> providerIds) => new(providerIds, StringComparer.OrdinalIgnoreCase);
 }

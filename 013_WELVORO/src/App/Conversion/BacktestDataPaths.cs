@@ -32,7 +32,7 @@ internal static partial class BacktestDataPaths
     /// own folder, any other timeframe in its source-bar folder. The market folder is the one that
     /// is passed, else the feed account's, else the asset class default.
     /// </summary>
-    internal static string A(
+    internal static string GetDataFilePath(
         string dataRoot,
         string feed,
         string? account,

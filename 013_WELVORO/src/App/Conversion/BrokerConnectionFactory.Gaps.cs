@@ -85,7 +85,7 @@ internal static partial class BrokerConnectionFactory
   /// The configured Alpaca settings as a copy for the stock or crypto venue, with the key pair that
   /// the credential service, the explicit keys or the configuration give for the environment.
   /// </summary>
-  internal static AlpacaApiConfiguration A(
+  internal static AlpacaApiConfiguration CreateAlpacaConfiguration(
     WelvoroConfiguration configuration,
     IBrokerCredentialService? credentials,
     bool crypto,

@@ -6,7 +6,7 @@ namespace App.Conversion;
 internal static partial class CapitalUsageValidator
 {
     /// <summary>Two capital usage records are the same: both missing, or equal field by field.</summary>
-    public static bool A(BacktestCapitalUsageMetrics? left, BacktestCapitalUsageMetrics? right) =>
+    public static bool AreSame(BacktestCapitalUsageMetrics? left, BacktestCapitalUsageMetrics? right) =>
         left is null || right is null
             ? left is null && right is null
             : JsonSerializer.Serialize(left) == JsonSerializer.Serialize(right);

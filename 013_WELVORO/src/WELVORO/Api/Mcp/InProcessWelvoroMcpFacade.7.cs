@@ -10,34 +10,34 @@ namespace WELVORO.Api.Mcp;
 public sealed partial class InProcessWelvoroMcpFacade : IWelvoroMcpFacade
 {
     /// <summary>
-    /// Picks one of four job operations by command; each passes context.gcyf with a different
+    /// Picks one of four job operations by command; each passes context.Id with a different
     /// context member.
     /// </summary>
     public async Task<WelvoroOperationResponse> GetJobResultAsync(
         string RawCommand, string Command, CancellationToken ct)
     {
         var context = new OperationContext();
-        context.A = this;
-        context.gcyf = RawCommand;
+        context.Facade = this;
+        context.Id = RawCommand;
 
         // Trimmed and lower-cased with the invariant culture, so " X" and "x" pick the same
         // branch; a null Command throws here.
         var normalizedCommand = Command.Trim().ToLowerInvariant();
 
         if (normalizedCommand == Localization.Messages.akI())
-            return await A(context.gcyf, context.gcyg,
+            return await RunOperationAsync(context.Id, context.StopSession,
                 Localization.Messages.ajT(), Localization.Messages.ali()).ConfigureAwait(false);
 
         if (normalizedCommand == Localization.Messages.Ets())
-            return await A(context.gcyf, context.gcyh,
+            return await RunOperationAsync(context.Id, context.RemoveSession,
                 Localization.Messages.ix(), Localization.Messages.Fca()).ConfigureAwait(false);
 
         if (normalizedCommand == Localization.Messages.aKM())
-            return await A(context.gcyf, context.gcyi,
+            return await RunOperationAsync(context.Id, context.StopPortfolio,
                 Localization.Messages.BuJ(), Localization.Messages.cKp()).ConfigureAwait(false);
 
         if (normalizedCommand == Localization.Messages.FcC())
-            return await A(context.gcyf, context.gcyj,
+            return await RunOperationAsync(context.Id, context.RemovePortfolio,
                 Localization.Messages.bWN(), Localization.Messages.Fcc()).ConfigureAwait(false);
 
         // The message carries Command as given, before normalization.

@@ -19,7 +19,7 @@ public sealed partial class InProcessWelvoroMcpFacade
     public Task<LiveSessionStartResponse> StartLiveSessionAsync(LiveSessionStartRequest request) => StartSessionAsync(request);
 
     /// <summary>Runs an id's operation; false from it is a failed response with the failure message.</summary>
-    private async Task<WelvoroOperationResponse> A(string id, Func<Task<bool>> operation, string successMessage, string failureMessage)
+    private async Task<WelvoroOperationResponse> RunOperationAsync(string id, Func<Task<bool>> operation, string successMessage, string failureMessage)
     {
         var done = await operation().ConfigureAwait(false);
         return new WelvoroOperationResponse
@@ -33,12 +33,12 @@ public sealed partial class InProcessWelvoroMcpFacade
     /// <summary>The id a job command names and the four operations it may run on it.</summary>
     private sealed class OperationContext
     {
-        public InProcessWelvoroMcpFacade A = null!;
-        public string gcyf = string.Empty;
-        public Func<Task<bool>> gcyg => () => A.mLiveSessions.StopSessionAsync(gcyf);
-        public Func<Task<bool>> gcyh => () => A.mLiveSessions.RemoveSessionAsync(gcyf);
-        public Func<Task<bool>> gcyi => () => A.mLiveSessions.StopPortfolioAsync(gcyf);
-        public Func<Task<bool>> gcyj => () => A.mLiveSessions.RemovePortfolioAsync(gcyf);
+        public InProcessWelvoroMcpFacade Facade = null!;
+        public string Id = string.Empty;
+        public Func<Task<bool>> StopSession => () => Facade.mLiveSessions.StopSessionAsync(Id);
+        public Func<Task<bool>> RemoveSession => () => Facade.mLiveSessions.RemoveSessionAsync(Id);
+        public Func<Task<bool>> StopPortfolio => () => Facade.mLiveSessions.StopPortfolioAsync(Id);
+        public Func<Task<bool>> RemovePortfolio => () => Facade.mLiveSessions.RemovePortfolioAsync(Id);
     }
 }
 

@@ -13,7 +13,7 @@ namespace WELVORO.Api.Services;
 /// </summary>
 public sealed partial class AlgorithmFactory
 {
-    private static readonly AsyncLocal<CatalogState?> mko = new();
+    private static readonly AsyncLocal<CatalogState?> pinnedCatalog = new();
 
     public AlgorithmFactory(PluginAlgorithmLoader? pluginLoader, ILogger<AlgorithmFactory> logger)
     {
@@ -22,7 +22,7 @@ public sealed partial class AlgorithmFactory
     }
 
     /// <summary>The payloads of the pinned catalog, or null outside a pin.</summary>
-    public static IReadOnlyList<LoadedPluginSourcePayload>? CurrentPluginPayloads => mko.Value?.Snapshot.Payloads;
+    public static IReadOnlyList<LoadedPluginSourcePayload>? CurrentPluginPayloads => pinnedCatalog.Value?.Snapshot.Payloads;
 
     /// <summary>The pinned payloads' hashes by plug-in name.</summary>
     public static Dictionary<string, string> SnapshotRequiredPluginPayloads() =>
@@ -34,16 +34,16 @@ public sealed partial class AlgorithmFactory
     /// </summary>
     public IDisposable PinPluginPayloads(IReadOnlyDictionary<string, string>? requiredHashes)
     {
-        var registrations = pluginLoader?.A() ?? [];
+        var registrations = pluginLoader?.CreateAlgorithmCandidates() ?? [];
         var payloads = pluginLoader is null || requiredHashes is null
             ? new List<LoadedPluginSourcePayload>()
             : pluginLoader.GetPlugins()
                 .Where(plugin => requiredHashes.TryGetValue(plugin.Name, out var hash) && string.Equals(hash, plugin.Hash, StringComparison.Ordinal))
                 .Select(plugin => new LoadedPluginSourcePayload { PluginName = plugin.Name, Hash = plugin.Hash ?? string.Empty, SourcePath = plugin.SourceDllPath ?? string.Empty })
                 .ToList();
-        var previous = mko.Value;
-        mko.Value = new CatalogState(pluginLoader, new CatalogSnapshot(registrations, payloads));
-        return new PinScope(() => mko.Value = previous);
+        var previous = pinnedCatalog.Value;
+        pinnedCatalog.Value = new CatalogState(pluginLoader, new CatalogSnapshot(registrations, payloads));
+        return new PinScope(() => pinnedCatalog.Value = previous);
     }
 
     /// <summary>
@@ -115,7 +115,7 @@ public sealed record AlgorithmCandidate(string Name, string PluginId, object Plu
 public sealed partial class PluginAlgorithmLoader
 {
     /// <summary>The loaded plug-ins' algorithms, each with a new instance.</summary>
-    internal IReadOnlyList<AlgorithmCandidate> A() =>
+    internal IReadOnlyList<AlgorithmCandidate> CreateAlgorithmCandidates() =>
         EnumerateAlgorithmCandidates()
             .Select(candidate => new AlgorithmCandidate(candidate.Name, candidate.Folder, Activator.CreateInstance(candidate.Type)!))
             .ToList();

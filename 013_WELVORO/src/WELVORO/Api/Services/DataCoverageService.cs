@@ -493,7 +493,7 @@ public sealed partial class DataCoverageService
                 return BinaryBarReader.GetTickBinaryPath(_dataRoot, symbol, marketFolder);
             }
 
-            return BacktestDataPaths.A(
+            return BacktestDataPaths.GetDataFilePath(
                 _dataRoot,
                 feed,
                 account,
@@ -627,7 +627,7 @@ public sealed partial class DataCoverageService
             }
             else if (TradingVenueIds.IsAlpaca(query.Feed) && _configuration is not null)
             {
-                AlpacaApiConfiguration alpacaConfiguration = BrokerConnectionFactory.A(
+                AlpacaApiConfiguration alpacaConfiguration = BrokerConnectionFactory.CreateAlpacaConfiguration(
                     _configuration,
                     _credentials,
                     query.Feed == Resources.ProviderCatalog.fh(),

@@ -58,5 +58,5 @@ public static partial class FactorRiskCovarianceService
 
     /// <summary>Stops a stored covariance that fails a check: the run's data is unusable.</summary>
     [DoesNotReturn]
-    private static void ssq(string message) => throw new InvalidDataException(message);
+    private static void Reject(string message) => throw new InvalidDataException(message);
 }

@@ -37,36 +37,36 @@ public static partial class FactorRiskCovarianceService
     private static void ValidateTrainingCovariance(double[][] covariance, string[] factorIds, IReadOnlyList<string>? declaredIds, string? units, string label)
     {
         double tolerance = 0.0;
-        if (covariance == null) ssq(label + ": training covariance has no state");
+        if (covariance == null) Reject(label + ": training covariance has no state");
         if (covariance.Length != 0)
         {
             if (factorIds.Length == 0 || factorIds.Any(string.IsNullOrWhiteSpace) || factorIds.Distinct(StringComparer.Ordinal).Count() != factorIds.Length)
-                ssq(label + ": training covariance factor IDs are incomplete or duplicated");
+                Reject(label + ": training covariance factor IDs are incomplete or duplicated");
             // Null units are accepted; only a non-null value other than "daily" is rejected.
             if (units != null && units != "daily")
-                ssq(label + ": training covariance units are unavailable");
+                Reject(label + ": training covariance units are unavailable");
             if (declaredIds != null && !factorIds.SequenceEqual(declaredIds, StringComparer.Ordinal))
-                ssq(label + ": training covariance factor order does not match normalized factor returns");
+                Reject(label + ": training covariance factor order does not match normalized factor returns");
             if (covariance.Length != factorIds.Length || covariance.Any(row => row.Length != factorIds.Length))
-                ssq(label + ": training covariance is not square");
+                Reject(label + ": training covariance is not square");
             if (covariance.Any(row => row.Any(value => !double.IsFinite(value))))
-                ssq(label + ": training covariance has non-finite variance");
+                Reject(label + ": training covariance has non-finite variance");
             // The tolerance scales with the largest absolute first-column entry; for example, 4.0
             // gives 4E-12.
             tolerance = covariance.Max(row => Math.Abs(row[0])) * 1E-12;
         }
         for (int k = 0; k < factorIds.Length; k++)
         {
-            if (covariance[k][k] < 0.0) ssq(label + ": training covariance has negative variance");
+            if (covariance[k][k] < 0.0) Reject(label + ": training covariance has negative variance");
             // Only the lower triangle is walked, so each pair is checked once.
             for (int l = 0; l < k; l++)
             {
-                if (Math.Abs(covariance[k][l] - covariance[l][k]) > tolerance) ssq(label + ": training covariance is not symmetric");
+                if (Math.Abs(covariance[k][l] - covariance[l][k]) > tolerance) Reject(label + ": training covariance is not symmetric");
                 double bound = Math.Sqrt(covariance[k][k]) * Math.Sqrt(covariance[l][l]);
                 // A zero variance forces its covariances to exactly zero, with no tolerance
                 // allowed.
                 if (Math.Abs(covariance[k][l]) > bound + tolerance || ((covariance[k][k] == 0.0 || covariance[l][l] == 0.0) && covariance[k][l] != 0.0))
-                    ssq(label + ": training covariance violates Cauchy–Schwarz bounds");
+                    Reject(label + ": training covariance violates Cauchy–Schwarz bounds");
             }
         }
     }

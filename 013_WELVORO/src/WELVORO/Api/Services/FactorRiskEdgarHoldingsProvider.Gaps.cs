@@ -10,7 +10,7 @@ public sealed partial class FactorRiskEdgarHoldingsProvider
     public void Dispose() => httpClient.Dispose();
 
     /// <summary>A filing index date, "yyyy-MM-dd"; any other text is invalid data.</summary>
-    private static DateOnly A(string? value)
+    private static DateOnly ParseFilingDate(string? value)
         => DateOnly.TryParseExact(value, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date)
             ? date
             : throw new InvalidDataException("Filing index date '" + value + "' is not a yyyy-MM-dd date.");

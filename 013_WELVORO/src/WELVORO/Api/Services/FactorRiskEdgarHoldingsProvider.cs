@@ -59,13 +59,13 @@ public sealed partial class FactorRiskEdgarHoldingsProvider : IFactorRiskBenchma
 
             // The filing date is checked before anything else is parsed, so entries filed after
             // backfillFrom are skipped without being validated.
-            DateOnly filed = A(filingDates[index].GetString());
+            DateOnly filed = ParseFilingDate(filingDates[index].GetString());
             if (filed > backfillFrom)
             {
                 continue;
             }
 
-            DateOnly period = A(reportDates[index].GetString());
+            DateOnly period = ParseFilingDate(reportDates[index].GetString());
             if (period > filed)
             {
                 throw new InvalidDataException(Resources.ProviderCatalog.diD());

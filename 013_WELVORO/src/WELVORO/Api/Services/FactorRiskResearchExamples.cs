@@ -25,7 +25,7 @@ public static class FactorRiskResearchExamples
         // Disposing the document invalidates its elements, so ToArray must materialize every
         // response before returning.
         using var document = JsonDocument.Parse(stream);
-        var defaultFactorRiskProxies = FactorRiskPresets.A(provider);
+        var defaultFactorRiskProxies = FactorRiskPresets.ExampleFactors(provider);
         var root = document.RootElement;
 
         // The root must be a JSON array. The two required strings throw when null, and GetProperty

@@ -5,9 +5,9 @@ namespace WELVORO.Api.Services;
 public sealed partial class PlatformEconomicCalendarCache
 {
     /// <summary>Guards the snapshot, so a query sees its events, revision and time together.</summary>
-    private readonly object aqlh = new();
+    private readonly object _sync = new();
 
-    private CalendarSnapshot aqlj = new([], 0, null);
+    private CalendarSnapshot _snapshot = new([], 0, null);
 
     /// <summary>The events as last relayed, with the relay's revision and update time.</summary>
     private sealed record CalendarSnapshot(IReadOnlyList<EconomicCalendarEventContract> Events, long Revision, DateTimeOffset? UpdatedAtUtc);
@@ -18,12 +18,12 @@ public sealed partial class PlatformEconomicCalendarCache
     /// <summary>Where the relay connection stands.</summary>
     public PlatformEconomicCalendarRelayStatus RelayStatus
     {
-        get { lock (aqlh) return _relayStatus; }
+        get { lock (_sync) return _relayStatus; }
     }
 
     internal void SetRelayStatus(PlatformEconomicCalendarRelayStatus status)
     {
-        lock (aqlh)
+        lock (_sync)
             _relayStatus = status;
     }
 
@@ -33,12 +33,12 @@ public sealed partial class PlatformEconomicCalendarCache
     /// </summary>
     internal IReadOnlyList<string>? Replace(IReadOnlyList<EconomicCalendarEventContract> events, long revision, DateTimeOffset? updatedAtUtc)
     {
-        lock (aqlh)
+        lock (_sync)
         {
-            if (revision <= aqlj.Revision && aqlj.Events.Count > 0)
+            if (revision <= _snapshot.Revision && _snapshot.Events.Count > 0)
                 return null;
 
-            Dictionary<string, EconomicCalendarEventContract> before = aqlj.Events
+            Dictionary<string, EconomicCalendarEventContract> before = _snapshot.Events
                 .GroupBy(static item => item.Id, StringComparer.Ordinal)
                 .ToDictionary(static group => group.Key, static group => group.Last(), StringComparer.Ordinal);
             HashSet<string> changed = new(StringComparer.Ordinal);
@@ -52,7 +52,7 @@ public sealed partial class PlatformEconomicCalendarCache
             }
 
             changed.UnionWith(before.Keys);
-            aqlj = new CalendarSnapshot(events.OrderBy(static item => item.ScheduledAtUtc).ToArray(), revision, updatedAtUtc);
+            _snapshot = new CalendarSnapshot(events.OrderBy(static item => item.ScheduledAtUtc).ToArray(), revision, updatedAtUtc);
             return changed.Order(StringComparer.Ordinal).ToArray();
         }
     }

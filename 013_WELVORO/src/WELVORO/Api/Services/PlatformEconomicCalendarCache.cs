@@ -30,9 +30,9 @@ public sealed partial class PlatformEconomicCalendarCache
         var normalizedSeriesId = string.IsNullOrWhiteSpace(seriesId) ? null : seriesId.Trim();
 
         // Events, Revision and UpdatedAtUtc are all read under this one lock.
-        lock (aqlh)
+        lock (_sync)
         {
-            var events = aqlj.Events
+            var events = _snapshot.Events
                 .Where(item => item.ScheduledAtUtc >= fromUtc
                     && item.ScheduledAtUtc <= toUtc
                     && (categories.Count == 0 || categories.Contains(item.Category))
@@ -50,8 +50,8 @@ public sealed partial class PlatformEconomicCalendarCache
             {
                 FromUtc = fromUtc,
                 ToUtc = toUtc,
-                Revision = aqlj.Revision,
-                UpdatedAtUtc = aqlj.UpdatedAtUtc,
+                Revision = _snapshot.Revision,
+                UpdatedAtUtc = _snapshot.UpdatedAtUtc,
                 Events = events,
             };
         }

@@ -60,7 +60,7 @@ public sealed partial class RemoteWorkerClient : IDisposable
             }
             // GetBuffer can be longer than the data, so it is sliced to Length; the cap keeps the
             // checked cast in range.
-            byte[] responseMessage = PayloadCodec.A(payload.GetBuffer().AsMemory(0, checked((int)payload.Length)), sessionId, key, transform, out var acknowledged);
+            byte[] responseMessage = PayloadCodec.DecodeSessionMessage(payload.GetBuffer().AsMemory(0, checked((int)payload.Length)), sessionId, key, transform, out var acknowledged);
             if (acknowledged && !accepted) {
                 accepted = true;
                 // Disarms the pending timeout once, on the first acknowledgement, so it cannot
@@ -93,6 +93,6 @@ public sealed partial class RemoteWorkerClient : IDisposable
         using StreamContent content = new StreamContent(source);
         content.Headers.ContentType = new MediaTypeHeaderValue(Resources.ProviderCatalog.DBj());
         // A null result throws rather than returning null.
-        return (await ywx(Resources.ProviderCatalog.EKr(), content, cancellationToken).ConfigureAwait(continueOnCapturedContext: false)) ?? throw new InvalidOperationException(Resources.ProviderCatalog.AXH());
+        return (await PostForImportAsync(Resources.ProviderCatalog.EKr(), content, cancellationToken).ConfigureAwait(continueOnCapturedContext: false)) ?? throw new InvalidOperationException(Resources.ProviderCatalog.AXH());
     }
 }

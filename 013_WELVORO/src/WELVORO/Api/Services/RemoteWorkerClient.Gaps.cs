@@ -41,7 +41,7 @@ public sealed partial class RemoteWorkerClient
     }
 
     /// <summary>Posts a body to the worker and reads its JSON answer; a failure status throws.</summary>
-    private async Task<HistoricalDataSyncImportResponse?> ywx(string path, HttpContent content, CancellationToken cancellationToken)
+    private async Task<HistoricalDataSyncImportResponse?> PostForImportAsync(string path, HttpContent content, CancellationToken cancellationToken)
     {
         using var response = await _http.PostAsync(path, content, cancellationToken).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();

@@ -170,7 +170,7 @@ public sealed partial class ResultSerializer
             || !entry.ExecutionAccounts.SequenceEqual(result.ExecutionAccounts)
             || !entry.ExecutionAccountResults.SequenceEqual(result.ExecutionAccountResults)
             || !entry.CurrencyConversionRoutes.SequenceEqual(result.CurrencyConversionRoutes)
-            || !CapitalUsageValidator.A(entry.CapitalUsageMetrics, result.CapitalUsageMetrics))
+            || !CapitalUsageValidator.AreSame(entry.CapitalUsageMetrics, result.CapitalUsageMetrics))
         {
             throw new InvalidDataException("Backtest result '" + result.Id + "' does not match its persisted run.rv metadata.");
         }

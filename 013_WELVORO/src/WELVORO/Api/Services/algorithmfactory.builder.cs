@@ -18,7 +18,7 @@ public sealed partial class AlgorithmFactory
 
     private AlgorithmEntry? ResolveEntry(string algorithmName, string requestedPluginId)
     {
-        var state = mko.Value;
+        var state = pinnedCatalog.Value;
         IReadOnlyList<AlgorithmCandidate>? catalog;
         // The cached snapshot is used only when it came from this same loader instance. Otherwise
         // the loader is read directly, and no loader gives an empty catalog.
@@ -28,7 +28,7 @@ public sealed partial class AlgorithmFactory
         }
         else
         {
-            catalog = pluginLoader?.A();
+            catalog = pluginLoader?.CreateAlgorithmCandidates();
             if(catalog is null)
             {
                 catalog = Array.Empty<AlgorithmCandidate>();

@@ -61,13 +61,13 @@ public static partial class EquityHistoryPeriodCalculator
 public static class BrokerValuesPeriodCalculator
 {
     /// <summary>The broker's balance kind, or the default when it names none.</summary>
-    public static string A(LiveBrokerAccountValues values, string defaultBasis) =>
+    public static string BalanceBasis(LiveBrokerAccountValues values, string defaultBasis) =>
         string.IsNullOrWhiteSpace(values.BalanceKind) ? defaultBasis : values.BalanceKind;
 
     /// <summary>The balance the broker reports.</summary>
-    public static decimal? a(LiveBrokerAccountValues values, string basis) => values.Balance;
+    public static decimal? Balance(LiveBrokerAccountValues values, string basis) => values.Balance;
 
     /// <summary>A note when the broker reports no balance; none otherwise.</summary>
-    public static IReadOnlyList<string> A(LiveBrokerAccountValues values, string basis, decimal? startValue, string brokerName) =>
+    public static IReadOnlyList<string> MissingBalanceNotes(LiveBrokerAccountValues values, string basis, decimal? startValue, string brokerName) =>
         startValue.HasValue ? [] : [brokerName + " reports no " + basis + "."];
 }

@@ -34,10 +34,10 @@ public static partial class EquityHistoryPeriodCalculator
         ArgumentException.ThrowIfNullOrWhiteSpace(brokerName);
 
         state.Convention = starts.Convention;
-        state.Basis = BrokerValuesPeriodCalculator.A(values, Localization.Messages.co());
-        state.StartValue = BrokerValuesPeriodCalculator.a(values, state.Basis);
+        state.Basis = BrokerValuesPeriodCalculator.BalanceBasis(values, Localization.Messages.co());
+        state.StartValue = BrokerValuesPeriodCalculator.Balance(values, state.Basis);
         state.CurrentEquity = values.Equity;
-        state.Notes = BrokerValuesPeriodCalculator.A(values, state.Basis, state.StartValue, brokerName);
+        state.Notes = BrokerValuesPeriodCalculator.MissingBalanceNotes(values, state.Basis, state.StartValue, brokerName);
 
         if (!state.CurrentEquity.HasValue)
             return state.BuildResult(state.MissingEquityFigure);

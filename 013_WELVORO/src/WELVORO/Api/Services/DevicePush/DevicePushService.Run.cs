@@ -52,7 +52,7 @@ public sealed partial class DevicePushService
         {
             string kind;
             using (var doc = JsonDocument.Parse(payload))
-                kind = S(doc.RootElement, "type");
+                kind = ReadText(doc.RootElement, "type");
             if (kind.Length > 0) HandleMessage(kind, payload);
         }
         catch (Exception ex) when (ex is JsonException or NullReferenceException or InvalidOperationException)
@@ -144,7 +144,7 @@ public sealed partial class DevicePushService
     private static bool Supports(DevicePushRegistration registration, string kind) =>
         registration.Kinds is null || registration.Kinds.Count == 0 || registration.Kinds.Contains(kind, StringComparer.OrdinalIgnoreCase);
 
-    private static string S(JsonElement value, string name) =>
+    private static string ReadText(JsonElement value, string name) =>
         value.ValueKind == JsonValueKind.Object && value.TryGetProperty(name, out var property) && property.ValueKind == JsonValueKind.String
             ? property.GetString() ?? string.Empty
             : value.ValueKind == JsonValueKind.Object && value.TryGetProperty(name, out property) && property.ValueKind == JsonValueKind.Number

@@ -79,10 +79,10 @@ public sealed partial class DevicePushService : IHostedService
         // activity. The second kind passes a null state.
         if (kind != Messages.BDb() && kind != Messages.BDc())
             return Task.CompletedTask;
-        var sessionId = S(value, "sessionId");
+        var sessionId = ReadText(value, "sessionId");
         if (sessionId.Length == 0 || !_store.HasLiveActivity(sessionId))
             return Task.CompletedTask;
-        var type = S(value, "type");
+        var type = ReadText(value, "type");
         if (kind == Messages.BDc() && type != Messages.ajT() && type != Messages.Hf())
             return Task.CompletedTask;
         return LiveActivityUpdate(sessionId,
@@ -95,13 +95,13 @@ public sealed partial class DevicePushService : IHostedService
         // the session itself. With no symbol there is no state.
         var signal = session.TryGetProperty("signal", out var inner) &&
                      inner.ValueKind == JsonValueKind.Object ? inner : session;
-        var symbol = S(signal, "symbol");
+        var symbol = ReadText(signal, "symbol");
         if (symbol.Length == 0) return null;
 
         var open = SessionTrades(session, "trades").Where(t =>
-            string.Equals(S(t, "symbol"), symbol, StringComparison.OrdinalIgnoreCase)).ToList();
+            string.Equals(ReadText(t, "symbol"), symbol, StringComparison.OrdinalIgnoreCase)).ToList();
         var closedPositions = SessionTrades(session, "closedPositions").Count(t =>
-            string.Equals(S(t, "symbol"), symbol, StringComparison.OrdinalIgnoreCase));
+            string.Equals(ReadText(t, "symbol"), symbol, StringComparison.OrdinalIgnoreCase));
         // Trades without unrealizedPnL count as 0.
         var profit = open.Sum(t => Nullable(t, "unrealizedPnL") ?? 0m);
         // Defaults to 2 digits. The cast truncates, so 2.9 gives 2.
@@ -114,7 +114,7 @@ public sealed partial class DevicePushService : IHostedService
         if (closedPositions > 0)
             detail.Add($"{closedPositions}{Messages.bhg()}{(closedPositions == 1 ? "" : "s")}");
 
-        var status = S(signal, "type");
+        var status = ReadText(signal, "type");
         var mode = open.Count == 0 ? Messages.bhH() : Money(profit, 2, true);
         var loss = profit < 0;
         var message = detail.Count == 0 ? Messages.bhh() : string.Join(" / ", detail);
@@ -130,8 +130,8 @@ public sealed partial class DevicePushService : IHostedService
         if (kind == Messages.Bup())
         {
             if (!Channels(value).Contains(Messages.bFE())) return null;
-            var message = S(value, "message").Trim();
-            var place = string.Join(" / ", new[] { S(value, "symbol"), S(value, "timeframe") }
+            var message = ReadText(value, "message").Trim();
+            var place = string.Join(" / ", new[] { ReadText(value, "symbol"), ReadText(value, "timeframe") }
                 .Where(text => !string.IsNullOrWhiteSpace(text)));
             // Symbol and timeframe are appended only when at least one is non-blank and the
             // message does not already contain the joined text. Symbol "EURUSD" with a blank
@@ -142,18 +142,18 @@ public sealed partial class DevicePushService : IHostedService
                     .Where(text => !string.IsNullOrWhiteSpace(text)));
             var marketId = value.TryGetProperty(Messages.bHO(), out var market) &&
                            market.ValueKind == JsonValueKind.Object
-                ? S(market, Messages.iX())
+                ? ReadText(market, Messages.iX())
                 : "";
             return new DevicePushNotice(
-                "noticies", Fallback(S(value, Messages.bAo()), "Unusual noticies"), body, null)
+                "noticies", Fallback(ReadText(value, Messages.bAo()), "Unusual noticies"), body, null)
             {
                 Open = new DevicePushOpen
                 {
                     Type = "noticies",
                     AlertId = marketId.Length > 0 ? Messages.bFg() + marketId : null,
-                    Symbol = S(value, "symbol"),
-                    Timeframe = S(value, "timeframe"),
-                    Market = S(value, "alertName")
+                    Symbol = ReadText(value, "symbol"),
+                    Timeframe = ReadText(value, "timeframe"),
+                    Market = ReadText(value, "alertName")
                 }
             };
         }
@@ -161,7 +161,7 @@ public sealed partial class DevicePushService : IHostedService
         if (kind == Messages.BuQ())
         {
             return new DevicePushNotice(
-                "noticies", Messages.bHX(), Fallback(S(value, "message"), Messages.bHx()), null)
+                "noticies", Messages.bHX(), Fallback(ReadText(value, "message"), Messages.bHx()), null)
             {
                 Open = new DevicePushOpen { Type = Messages.bCO() }
             };
@@ -175,28 +175,28 @@ public sealed partial class DevicePushService : IHostedService
                     Open = new DevicePushOpen
                     {
                         Type = Messages.aAn(),
-                        SessionId = S(value, "sessionId"),
-                        Symbol = S(value, "symbol")
+                        SessionId = ReadText(value, "sessionId"),
+                        Symbol = ReadText(value, "symbol")
                     }
                 }
                 : null;
         }
 
         if (kind != Messages.BDc()) return null;
-        var type = S(value, "type");
+        var type = ReadText(value, "type");
         if (type != Messages.Hf())
         {
             if (type != Messages.ajT()) return null;
-            if (LiveSessionKinds.IsManual(S(value, Messages.aBs()))) return null;
+            if (LiveSessionKinds.IsManual(ReadText(value, Messages.aBs()))) return null;
         }
-        var symbol = Fallback(S(value, "symbol"), Messages.bHY());
+        var symbol = Fallback(ReadText(value, "symbol"), Messages.bHY());
         // The suffix is added only when the property is literally JSON false. An absent or true
         // property adds nothing.
         var suffix = value.TryGetProperty(Messages.qW(), out var flag) &&
                      flag.ValueKind == JsonValueKind.False
             ? Messages.bHy()
             : "";
-        var open = new DevicePushOpen { Type = "signal", SessionId = S(value, "sessionId") };
+        var open = new DevicePushOpen { Type = "signal", SessionId = ReadText(value, "sessionId") };
         return type == Messages.Hf()
             ? new DevicePushNotice(Messages.bgu(), Messages.bhA() + symbol + suffix, Messages.bha(), null)
             {
@@ -211,12 +211,12 @@ public sealed partial class DevicePushService : IHostedService
     private DevicePushNotice? Prepare(JsonElement value)
     {
         // Lowercased so the type check is case-insensitive and the dedupe key uses one spelling.
-        var type = S(value, "type").ToLowerInvariant();
+        var type = ReadText(value, "type").ToLowerInvariant();
         if (type != "order-filled" && type != "closed-position-updated")
             return null;
         // A fill counts as a duplicate when session, both identifying fields and type all match.
-        var dedupe = $"{S(value, "sessionId")}{Messages.Dx()}{S(value, Messages.aEV())}" +
-                     $"{Messages.Dx()}{S(value, Messages.bhB())}{Messages.Dx()}{type}";
+        var dedupe = $"{ReadText(value, "sessionId")}{Messages.Dx()}{ReadText(value, Messages.aEV())}" +
+                     $"{Messages.Dx()}{ReadText(value, Messages.bhB())}{Messages.Dx()}{type}";
         lock (_seen)
         {
             if (!_seen.Add(dedupe)) return null;
@@ -226,13 +226,13 @@ public sealed partial class DevicePushService : IHostedService
             if (_seenOrder.Count > 500)
                 _seen.Remove(_seenOrder.Dequeue());
         }
-        var action = S(value, "action").ToUpperInvariant();
+        var action = ReadText(value, "action").ToUpperInvariant();
         var quantity = value.TryGetProperty("quantity", out var amount) &&
                        amount.ValueKind == JsonValueKind.Number
             ? amount.GetDecimal().ToString("0.######", CultureInfo.InvariantCulture)
             : "";
         // Blank parts are dropped so the summary never has doubled spaces.
-        var summary = string.Join(' ', new[] { action, quantity, S(value, "symbol") }
+        var summary = string.Join(' ', new[] { action, quantity, ReadText(value, "symbol") }
             .Where(text => !string.IsNullOrWhiteSpace(text)));
         if (type == "order-filled")
         {
@@ -243,7 +243,7 @@ public sealed partial class DevicePushService : IHostedService
             return new DevicePushNotice(Messages.bgU(), Messages.bhD() + summary, price, null);
         }
         return new DevicePushNotice(Messages.bgU(), Messages.bhd() + summary,
-            Fallback(S(value, Messages.ir()), Messages.bhE()), null);
+            Fallback(ReadText(value, Messages.ir()), Messages.bhE()), null);
     }
 
     private static bool IsManual(string value)

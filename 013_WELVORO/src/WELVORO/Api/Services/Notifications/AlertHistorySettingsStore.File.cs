@@ -8,31 +8,31 @@ namespace WELVORO.Api.Services.Notifications;
 public sealed partial class AlertHistorySettingsStore
 {
     /// <summary>The settings file.</summary>
-    private readonly string bbne;
+    private readonly string settingsPath;
     /// <summary>The settings in force.</summary>
-    private SentAlertSettingsDto bbng;
+    private SentAlertSettingsDto currentSettings;
     /// <summary>Listeners told of each saved change.</summary>
-    private event Action<SentAlertSettingsDto>? bbnh;
+    private event Action<SentAlertSettingsDto>? settingsChanged;
 
     public AlertHistorySettingsStore(string dataFolder, ILogger<AlertHistorySettingsStore>? logger)
     {
         var folder = Path.Combine(dataFolder, "sent-alerts");
         Directory.CreateDirectory(folder);
-        bbne = Path.Combine(folder, "settings.json");
-        bbng = new SentAlertSettingsDto();
-        if (!File.Exists(bbne)) return;
+        settingsPath = Path.Combine(folder, "settings.json");
+        currentSettings = new SentAlertSettingsDto();
+        if (!File.Exists(settingsPath)) return;
         try
         {
-            bbng = Normalize(WelvoroJsonSerializer.Deserialize<SentAlertSettingsDto>(File.ReadAllText(bbne)) ?? new SentAlertSettingsDto());
+            currentSettings = Normalize(WelvoroJsonSerializer.Deserialize<SentAlertSettingsDto>(File.ReadAllText(settingsPath)) ?? new SentAlertSettingsDto());
         }
         catch (System.Text.Json.JsonException error)
         {
             // An unreadable file leaves the defaults in force until the next save replaces it.
-            logger?.LogWarning(error, "Sent alert settings {Path} could not be read; defaults apply", bbne);
+            logger?.LogWarning(error, "Sent alert settings {Path} could not be read; defaults apply", settingsPath);
         }
     }
 
-    public SentAlertSettingsDto Current => bbng;
+    public SentAlertSettingsDto Current => currentSettings;
 
     /// <summary>At least a day of history; chart captures are kept no longer than the history they belong to.</summary>
     private static SentAlertSettingsDto Normalize(SentAlertSettingsDto settings)

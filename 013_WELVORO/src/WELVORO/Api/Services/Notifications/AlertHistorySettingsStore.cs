@@ -10,14 +10,14 @@ public sealed partial class AlertHistorySettingsStore
         CancellationToken cancellationToken)
     {
         var normalized = Normalize(settings);
-        // The temp file sits beside bbne, and the overwrite Move replaces bbne whole, never
+        // The temp file sits beside settingsPath, and the overwrite Move replaces settingsPath whole, never
         // half-written.
-        var tempPath = bbne + ".tmp";
+        var tempPath = settingsPath + ".tmp";
         await File.WriteAllTextAsync(tempPath, WelvoroJsonSerializer.Serialize(normalized), cancellationToken).ConfigureAwait(false);
-        File.Move(tempPath, bbne, true);
-        bbng = normalized;
+        File.Move(tempPath, settingsPath, true);
+        currentSettings = normalized;
         // Listeners are notified only after the file is replaced.
-        bbnh?.Invoke(normalized);
+        settingsChanged?.Invoke(normalized);
         return normalized;
     }
 }

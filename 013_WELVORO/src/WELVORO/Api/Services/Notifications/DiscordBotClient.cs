@@ -63,7 +63,7 @@ public sealed partial class DiscordBotClient
             var buttons = new JsonArray();
             foreach (var reply in chunk)
             {
-                string customId = CallbackDataEncoder.A(reply.ExactCode);
+                string customId = CallbackDataEncoder.Encode(reply.ExactCode);
                 // The length is checked after encoding because the encoded id is what is sent. One
                 // oversized id fails the whole message.
                 if (customId.Length > 100)

@@ -128,7 +128,7 @@ public sealed partial class SentAlertService : IDisposable
         Func<DateTime>? clock = null, ILogger<SentAlertService>? logger = null)
     {
         var folder = Path.Combine(dataFolder, GlobalString.bAw());
-        FileStreams.A(folder);
+        FileStreams.EnsureFolder(folder);
         _dbPath = Path.Combine(folder, GlobalString.bcl());
         _settings = history ?? new AlertHistorySettingsStore(dataFolder, null);
         _eventDatabasePath = Path.Combine(folder, GlobalString.bcM());
@@ -166,7 +166,7 @@ public sealed partial class SentAlertService : IDisposable
             command.CommandText = GlobalString.bDJ() + databasePath + GlobalString.bDj()
                 + string.Format(CultureInfo.InvariantCulture, GlobalString.bDK(), GlobalString.bDk()) + GlobalString.bDL();
             command.ExecuteNonQuery();
-            FileStreams.B(_dbPath);
+            FileStreams.RestrictToOwner(_dbPath);
         }
         return connection;
     }

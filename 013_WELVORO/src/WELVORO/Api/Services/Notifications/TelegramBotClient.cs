@@ -22,7 +22,7 @@ public sealed partial class TelegramBotClient
         JsonArray rows = [];
         foreach (PreparedReplyCode replyCode in replyCodes)
         {
-            string callbackData = CallbackDataEncoder.A(replyCode.ExactCode);
+            string callbackData = CallbackDataEncoder.Encode(replyCode.ExactCode);
             // The 64 limit counts UTF-8 bytes, not chars, so multi-byte text reaches it sooner.
             // One oversized code fails the whole keyboard.
             if (Encoding.UTF8.GetByteCount(callbackData) > 64)
