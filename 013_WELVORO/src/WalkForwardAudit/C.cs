@@ -16,23 +16,23 @@ namespace WalkForwardAudit
         private async Task WaitForFeedTimeAsync(DateTime targetUtc, CancellationToken cancellationToken)
         {
             // Feed time comes from the current clock through the feed's own mapping.
-            DateTime dateTime = feedConfiguration.GetWebSocketFeedTimeUtc(clock.GetUtcNow().UtcDateTime);
-            TimeSpan timeSpan = targetUtc - MassiveLiveBrokerClient.FeedTimeAsWallTime(dateTime);
-            if (timeSpan <= TimeSpan.Zero)
+            DateTime feedNow = feedConfiguration.GetWebSocketFeedTimeUtc(clock.GetUtcNow().UtcDateTime);
+            TimeSpan remaining = targetUtc - MassiveLiveBrokerClient.FeedTimeAsWallTime(feedNow);
+            if (remaining <= TimeSpan.Zero)
             {
                 return;
             }
 
             // The delay is rounded up so it never ends early: 2.3 ms waits 3 ms.
-            TimeSpan val = TimeSpan.FromMilliseconds(Math.Ceiling(timeSpan.TotalMilliseconds));
+            TimeSpan wait = TimeSpan.FromMilliseconds(Math.Ceiling(remaining.TotalMilliseconds));
             // A gap beyond MaximumDelayedFeedLag throws instead of waiting. The extra 1 ms allows for the rounding
             // up.
-            if (val > MassiveLiveBrokerClient.MaximumDelayedFeedLag.Add(TimeSpan.FromMilliseconds(1L)))
+            if (wait > MassiveLiveBrokerClient.MaximumDelayedFeedLag.Add(TimeSpan.FromMilliseconds(1L)))
             {
                 throw new InvalidDataException(Localization.Messages.EOM());
             }
 
-            await delayAsync(val, cancellationToken).ConfigureAwait(false);
+            await delayAsync(wait, cancellationToken).ConfigureAwait(false);
             // Cancellation is checked again even if the delay finished without throwing.
             cancellationToken.ThrowIfCancellationRequested();
         }
@@ -46,7 +46,7 @@ namespace WalkForwardAudit
 
         public static bool IsSchemaEmpty(string databasePath)
         {
-            bool flag;
+            bool isEmpty;
             using SqliteConnection sqliteConnection = OpenOrCreateConnection(databasePath);
             using (SqliteCommand sqliteCommand = sqliteConnection.CreateCommand())
             {
@@ -71,13 +71,13 @@ namespace WalkForwardAudit
                     throw new InvalidDataException(Localization.Messages.BhL() + databasePath + Localization.Messages.BhR());
                 }
 
-                int num = reader.GetInt32(0);
-                int num2 = reader.GetInt32(1);
+                int firstCount = reader.GetInt32(0);
+                int secondCount = reader.GetInt32(1);
                 // Empty only when both counted values are zero.
-                flag = num == 0 && num2 == 0;
+                isEmpty = firstCount == 0 && secondCount == 0;
             }
 
-            return flag;
+            return isEmpty;
         }
     }
 }

@@ -78,16 +78,16 @@ namespace App.Conversion
                 }
 
                 long elapsed = Environment.TickCount64 - startedAt;
-                long num = (long)this.normalRequestInterval.TotalMilliseconds - sinceLastDispatch;
-                long num2 = (long)this.throttledRequestInterval.TotalMilliseconds - elapsed;
-                if (num <= 0L || num2 <= 0L)
+                long normalWaitMs = (long)this.normalRequestInterval.TotalMilliseconds - sinceLastDispatch;
+                long throttledWaitMs = (long)this.throttledRequestInterval.TotalMilliseconds - elapsed;
+                if (normalWaitMs <= 0L || throttledWaitMs <= 0L)
                 {
                     return;
                 }
 
                 // Cancelling the entry's token ends the wait with TaskCanceledException instead of
                 // a normal return.
-                await Task.Delay(TimeSpan.FromMilliseconds(Math.Min(num, num2)), entry.Cancellation.Token).ConfigureAwait(continueOnCapturedContext: false);
+                await Task.Delay(TimeSpan.FromMilliseconds(Math.Min(normalWaitMs, throttledWaitMs)), entry.Cancellation.Token).ConfigureAwait(continueOnCapturedContext: false);
             }
         }
     }

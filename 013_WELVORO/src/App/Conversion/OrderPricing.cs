@@ -16,9 +16,9 @@ namespace App.Conversion
                 bool invalidDigits;
                 if (digits.HasValue)
                 {
-                    int num4 = digits.GetValueOrDefault();
+                    int digitCount = digits.GetValueOrDefault();
                     // Only 0 to 18 digits are accepted. A missing value counts as invalid.
-                    invalidDigits = num4 < 0 || num4 > 18;
+                    invalidDigits = digitCount < 0 || digitCount > 18;
                 }
                 else
                 {
@@ -36,7 +36,7 @@ namespace App.Conversion
                     throw new InvalidDataException($"Order {order.OrderId} requires symbol digits to resolve a positive stop movement.");
                 }
 
-                decimal num = order.TradeData.TradeSide switch
+                decimal direction = order.TradeData.TradeSide switch
                 {
                     ProtoOATradeSide.Buy => decimal.One,
                     ProtoOATradeSide.Sell => decimal.MinusOne,
@@ -45,22 +45,22 @@ namespace App.Conversion
 
                 // The point size is built by repeated decimal division, so it stays exact. For 5
                 // digits it is 0.00001.
-                decimal num3 = decimal.One;
+                decimal pointSize = decimal.One;
                 for (int i = 0; i < digits.Value; i++)
                 {
-                    num3 /= 10m;
+                    pointSize /= 10m;
                 }
 
                 // Buys move up and sells move down. Example: stop 1.10500, 20 points, 5 digits
                 // gives 1.10520 for a buy and 1.10480 for a sell.
-                decimal num5 = (decimal)order.StopPrice + num * (decimal)order.SlippageInPoints * num3;
+                decimal slippagePrice = (decimal)order.StopPrice + direction * (decimal)order.SlippageInPoints * pointSize;
                 // Only a sell can reach this, when the slippage exceeds the stop price.
-                if (num5 <= 0.0m)
+                if (slippagePrice <= 0.0m)
                 {
                     throw new InvalidDataException($"Order {order.OrderId} produced a non-positive stop price.");
                 }
 
-                return num5;
+                return slippagePrice;
             }
 
             if (order.LimitPrice == 0.0)

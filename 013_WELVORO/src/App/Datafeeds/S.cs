@@ -25,9 +25,9 @@ namespace App.Datafeeds
         /// </summary>
         public void Update(Bar bar)
         {
-            DateTime dateTime = sessionCalendar.GetDailyBarOpenUtc(bar.Timestamp);
-            DateTime dateTime2 = DailyStamp(dateTime);
-            if (currentBar is not null && dateTime != currentDayOpenUtc)
+            DateTime sessionOpenUtc = sessionCalendar.GetDailyBarOpenUtc(bar.Timestamp);
+            DateTime dayStamp = DailyStamp(sessionOpenUtc);
+            if (currentBar is not null && sessionOpenUtc != currentDayOpenUtc)
             {
                 CompleteDay();
             }
@@ -38,13 +38,13 @@ namespace App.Datafeeds
                 return;
             }
 
-            // The stored bar is stamped with DailyStamp(dateTime), but the raw session open goes into
+            // The stored bar is stamped with DailyStamp(sessionOpenUtc), but the raw session open goes into
             // currentDayOpenUtc, and later days are compared against that raw value.
-            currentBar = new Bar(bar.Symbol, dateTime2, bar.Open, bar.High, bar.Low, bar.Close, bar.Volume, Timeframe.Daily, 0L, null, null, bar.VolumeScale)
+            currentBar = new Bar(bar.Symbol, dayStamp, bar.Open, bar.High, bar.Low, bar.Close, bar.Volume, Timeframe.Daily, 0L, null, null, bar.VolumeScale)
             {
                 VolumeKind = bar.VolumeKind
             };
-            currentDayOpenUtc = dateTime;
+            currentDayOpenUtc = sessionOpenUtc;
             currentCompletionUtc = sessionCalendar.GetDailyBarCompletionUtc(bar.Timestamp);
         }
 
@@ -54,14 +54,14 @@ namespace App.Datafeeds
         /// </summary>
         public Bar BuildDailyBar(Bar bar)
         {
-            DateTime dateTime = sessionCalendar.GetDailyBarOpenUtc(bar.Timestamp);
-            DateTime dateTime2 = DailyStamp(dateTime);
-            if (currentBar is not null && dateTime == currentDayOpenUtc)
+            DateTime sessionOpenUtc = sessionCalendar.GetDailyBarOpenUtc(bar.Timestamp);
+            DateTime dayStamp = DailyStamp(sessionOpenUtc);
+            if (currentBar is not null && sessionOpenUtc == currentDayOpenUtc)
             {
                 return MergeDaily(currentBar, bar);
             }
 
-            return new Bar(bar.Symbol, dateTime2, bar.Open, bar.High, bar.Low, bar.Close, bar.Volume, Timeframe.Daily, 0L, null, null, bar.VolumeScale)
+            return new Bar(bar.Symbol, dayStamp, bar.Open, bar.High, bar.Low, bar.Close, bar.Volume, Timeframe.Daily, 0L, null, null, bar.VolumeScale)
             {
                 VolumeKind = bar.VolumeKind
             };
@@ -79,11 +79,11 @@ namespace App.Datafeeds
 
         internal void ProcessTradePrint(TradePrint trade)
         {
-            DateTimeOffset dateTimeOffset = DateTimeOffset.FromUnixTimeMilliseconds(trade.TimestampUnixMilliseconds);
-            DateTime dateTime = MassiveLiveBrokerClient.EasternMarketDay(dateTimeOffset.UtcDateTime);
+            DateTimeOffset printTime = DateTimeOffset.FromUnixTimeMilliseconds(trade.TimestampUnixMilliseconds);
+            DateTime tradeDay = MassiveLiveBrokerClient.EasternMarketDay(printTime.UtcDateTime);
             // Prints on or before the last completed day are dropped, so a finished day never
             // reopens.
-            if (dateTime <= lastCompletedDay)
+            if (tradeDay <= lastCompletedDay)
             {
                 return;
             }
@@ -91,17 +91,17 @@ namespace App.Datafeeds
             // A default Day means nothing has been accumulated yet.
             if (accumulator.Day != default(DateTime))
             {
-                if (dateTime > accumulator.Day)
+                if (tradeDay > accumulator.Day)
                 {
                     CompleteDay();
                 }
-                else if (dateTime < accumulator.Day)
+                else if (tradeDay < accumulator.Day)
                 {
                     return;
                 }
             }
 
-            BarAccumulator next = accumulator.Apply(dateTime, trade);
+            BarAccumulator next = accumulator.Apply(tradeDay, trade);
             // Apply returns this only when the print changes nothing; any other result has a
             // higher Count, so equality means no change.
             if (next == accumulator)
@@ -118,40 +118,40 @@ namespace App.Datafeeds
         {
             internal BarAccumulator Apply(DateTime day, TradePrint trade)
             {
-                bool flag = trade.UpdatesHighLow && !trade.AdditionalIntradayHighLow;
-                bool flag2 = trade.UpdatesOpenClose && !trade.AdditionalIntradayOpenClose;
+                bool setsHighLow = trade.UpdatesHighLow && !trade.AdditionalIntradayHighLow;
+                bool setsOpenClose = trade.UpdatesOpenClose && !trade.AdditionalIntradayOpenClose;
                 // A print that touches no field returns this and is not counted.
-                if (!flag && !flag2 && !trade.UpdatesVolume)
+                if (!setsHighLow && !setsOpenClose && !trade.UpdatesVolume)
                 {
                     return this;
                 }
 
                 // Zero means a field is not yet set. An open/close-only print still seeds the
                 // range while High is zero: High 0, price 10 gives High 10, Low 10.
-                bool flag3 = flag || (flag2 && High == decimal.Zero);
-                long num;
-                long num2;
+                bool widensRange = setsHighLow || (setsOpenClose && High == decimal.Zero);
+                long newVolume;
+                long newVolumeScale;
                 if (trade.UpdatesVolume)
                 {
                     (long, long) sum = MarketDataQuantityEncoding.Add(Volume, (VolumeScale == 0L) ? trade.SizeScale : VolumeScale, trade.Size, trade.SizeScale);
-                    num = sum.Item1;
-                    num2 = sum.Item2;
+                    newVolume = sum.Item1;
+                    newVolumeScale = sum.Item2;
                 }
                 else
                 {
-                    num = Volume;
+                    newVolume = Volume;
                     // With no volume yet, the print's size scale is adopted.
-                    num2 = (VolumeScale == 0L) ? trade.SizeScale : VolumeScale;
+                    newVolumeScale = (VolumeScale == 0L) ? trade.SizeScale : VolumeScale;
                 }
 
                 return new BarAccumulator(
                     day,
-                    (flag2 && Open == decimal.Zero) ? trade.Price : Open,
-                    flag3 ? Math.Max(High, trade.Price) : High,
-                    flag3 ? ((Low == decimal.Zero) ? trade.Price : Math.Min(Low, trade.Price)) : Low,
-                    flag2 ? trade.Price : Close,
-                    num,
-                    num2,
+                    (setsOpenClose && Open == decimal.Zero) ? trade.Price : Open,
+                    widensRange ? Math.Max(High, trade.Price) : High,
+                    widensRange ? ((Low == decimal.Zero) ? trade.Price : Math.Min(Low, trade.Price)) : Low,
+                    setsOpenClose ? trade.Price : Close,
+                    newVolume,
+                    newVolumeScale,
                     checked(Count + 1L));
             }
         }

@@ -99,37 +99,37 @@ public sealed partial class ResultSerializer
         // Old pages for this file are removed first, so a save with fewer pages than an earlier
         // one leaves no stale pages behind. The delete is undone along with everything else if the
         // transaction rolls back.
-        using (var d1 = connection.CreateCommand())
+        using (var deleteSegments = connection.CreateCommand())
         {
-            d1.Transaction = transaction;
-            d1.CommandText = "DELETE FROM segment WHERE file = $file;";
-            d1.Parameters.AddWithValue("$file", file);
-            d1.ExecuteNonQuery();
+            deleteSegments.Transaction = transaction;
+            deleteSegments.CommandText = "DELETE FROM segment WHERE file = $file;";
+            deleteSegments.Parameters.AddWithValue("$file", file);
+            deleteSegments.ExecuteNonQuery();
         }
-        using (var d2 = connection.CreateCommand())
+        using (var writeFile = connection.CreateCommand())
         {
-            d2.Transaction = transaction;
-            d2.CommandText = Resources.ProviderCatalog.Beo();
-            d2.Parameters.AddWithValue("$file", file);
-            d2.Parameters.AddWithValue("$rows", rowCount);
+            writeFile.Transaction = transaction;
+            writeFile.CommandText = Resources.ProviderCatalog.Beo();
+            writeFile.Parameters.AddWithValue("$file", file);
+            writeFile.Parameters.AddWithValue("$rows", rowCount);
             // The page size is recorded next to the total row count. For example, 2500 rows at
             // 1024 per page span 3 pages, and the last one holds 452.
-            d2.Parameters.AddWithValue(Resources.ProviderCatalog.BAH(), 1024);
-            d2.ExecuteNonQuery();
+            writeFile.Parameters.AddWithValue(Resources.ProviderCatalog.BAH(), 1024);
+            writeFile.ExecuteNonQuery();
         }
         foreach (var e in chunks)
         {
-            using var d3 = connection.CreateCommand();
-            d3.Transaction = transaction;
-            d3.CommandText = Resources.ProviderCatalog.BeP();
-            d3.Parameters.AddWithValue("$file", file);
-            d3.Parameters.AddWithValue("$page", e.Index);
-            d3.Parameters.AddWithValue("$idx", e.StartOffset);
-            d3.Parameters.AddWithValue("$rows", e.Count);
-            d3.Parameters.AddWithValue("$n", e.MinUtcTicks);
-            d3.Parameters.AddWithValue("$max", e.MaxUtcTicks);
-            d3.Parameters.Add(SqliteSchemaChecker.BlobParameter("$data", e.JsonGz));
-            d3.ExecuteNonQuery();
+            using var insertSegment = connection.CreateCommand();
+            insertSegment.Transaction = transaction;
+            insertSegment.CommandText = Resources.ProviderCatalog.BeP();
+            insertSegment.Parameters.AddWithValue("$file", file);
+            insertSegment.Parameters.AddWithValue("$page", e.Index);
+            insertSegment.Parameters.AddWithValue("$idx", e.StartOffset);
+            insertSegment.Parameters.AddWithValue("$rows", e.Count);
+            insertSegment.Parameters.AddWithValue("$n", e.MinUtcTicks);
+            insertSegment.Parameters.AddWithValue("$max", e.MaxUtcTicks);
+            insertSegment.Parameters.Add(SqliteSchemaChecker.BlobParameter("$data", e.JsonGz));
+            insertSegment.ExecuteNonQuery();
         }
     }
 
