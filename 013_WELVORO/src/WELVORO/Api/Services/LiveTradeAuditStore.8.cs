@@ -85,12 +85,12 @@ public sealed partial class LiveTradeAuditStore
         return expectedObjects.SetEquals(actualObjects);
     }
 
-    private static bool ValidateSchemaObjects2(SqliteConnection c, IReadOnlySet<(string Type, string Name)> actualObjects)
+    private static bool IsCompatibleSchema(SqliteConnection c, IReadOnlySet<(string Type, string Name)> actualObjects)
     {
         var expectations = new ExpectationSet();
         // Any object matched by this predicate rejects the whole schema.
-        if (actualObjects.Any(AuditEventOrdering.Lambdas.ajsd)) return false;
-        var tables = actualObjects.Where(AuditEventOrdering.Lambdas.ajse).Select(AuditEventOrdering.Lambdas.ajsf)
+        if (actualObjects.Any(AuditEventOrdering.Lambdas.IsNeitherTableNorIndex)) return false;
+        var tables = actualObjects.Where(AuditEventOrdering.Lambdas.IsTable).Select(AuditEventOrdering.Lambdas.ObjectName)
             .ToHashSet(StringComparer.Ordinal);
         var requiredTables = new HashSet<string>(StringComparer.Ordinal) { Messages.aeL(), Messages.ael(), Messages.aeM() };
         var allowedTables = new HashSet<string>(requiredTables, StringComparer.Ordinal) { Messages.aem() };
@@ -102,7 +102,7 @@ public sealed partial class LiveTradeAuditStore
             Messages.aeQ(), Messages.aeq(), Messages.aeR(), Messages.aer(),
             Messages.aeS(), Messages.aes(), Messages.aeT(), Messages.aet(),
         };
-        if (actualObjects.Where(AuditEventOrdering.Lambdas.ajsg).Any(expectations.IsLegacyIndex)) return false;
+        if (actualObjects.Where(AuditEventOrdering.Lambdas.IsIndex).Any(expectations.IsLegacyIndex)) return false;
 
         var tradeColumns = BuildColumns(new (string, string, bool, int)[]
         {

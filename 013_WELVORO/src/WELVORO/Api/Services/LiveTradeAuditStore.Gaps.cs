@@ -195,10 +195,10 @@ public sealed partial class LiveTradeAuditStore
             private static string IndexType => Localization.Messages.aep();
 
             /// <summary>Any object that is neither a table nor an index (a view or trigger).</summary>
-            public static readonly Func<(string Type, string Name), bool> ajsd = o => o.Type != TableType && o.Type != IndexType;
-            public static readonly Func<(string Type, string Name), bool> ajse = o => o.Type == TableType;
-            public static readonly Func<(string Type, string Name), string> ajsf = o => o.Name;
-            public static readonly Func<(string Type, string Name), bool> ajsg = o => o.Type == IndexType;
+            public static readonly Func<(string Type, string Name), bool> IsNeitherTableNorIndex = o => o.Type != TableType && o.Type != IndexType;
+            public static readonly Func<(string Type, string Name), bool> IsTable = o => o.Type == TableType;
+            public static readonly Func<(string Type, string Name), string> ObjectName = o => o.Name;
+            public static readonly Func<(string Type, string Name), bool> IsIndex = o => o.Type == IndexType;
         }
     }
 

@@ -207,7 +207,7 @@ public sealed partial class ResultSerializer
             ChartIndicatorPointDto point)
         {
             // Timestamps the cursor does not split into ranges are always kept.
-            if (!Cursor.aupi.TryGetValue(point.Timestamp,
+            if (!Cursor.EdgeOccurrences.TryGetValue(point.Timestamp,
                     out (int Start, int Count, int Expected) range))
                 return true;
             int? occurrence = point.DisplayOccurrence;

@@ -33,7 +33,7 @@ public sealed partial class ResultSerializer
         /// <summary>Per edge timestamp: the first occurrence inside the page, how many, and the series' total.</summary>
         public Dictionary<DateTime, (int Start, int Count, int Expected)> BoundaryOccurrences = [];
 
-        internal Dictionary<DateTime, (int Start, int Count, int Expected)> aupi => BoundaryOccurrences;
+        internal Dictionary<DateTime, (int Start, int Count, int Expected)> EdgeOccurrences => BoundaryOccurrences;
 
         /// <summary>
         /// The timestamp of a bar of the whole series; without the whole series in memory
