@@ -77,7 +77,7 @@ public sealed partial class LiveTradeAuditStore
             command.CommandText = query;
             using (SqliteDataReader reader = command.ExecuteReader())
             {
-                AppendInt64(hash, (long)reader.FieldCount);
+                AppendInt64(hash, reader.FieldCount);
                 for (int column = 0; column < reader.FieldCount; column++)
                 {
                     AppendText(hash, reader.GetName(column));
@@ -119,7 +119,7 @@ public sealed partial class LiveTradeAuditStore
             hash.AppendData(new byte[] { 1 });
             // The int is widened to long under the same tag 1, so 5 read as int or as long hashes
             // the same.
-            AppendInt64(hash, (long)intValue);
+            AppendInt64(hash, intValue);
             return;
         }
         if (value is double doubleValue)
@@ -141,7 +141,7 @@ public sealed partial class LiveTradeAuditStore
             hash.AppendData(new byte[] { 4 });
             // The length prefix fixes blob boundaries, so blobs {1,2},{3} and {1},{2,3} hash
             // differently.
-            AppendInt64(hash, (long)bytes.Length);
+            AppendInt64(hash, bytes.Length);
             hash.AppendData(bytes);
             return;
         }

@@ -22,7 +22,7 @@ public sealed partial class LiveTradeAuditStore
     private static void AppendText(IncrementalHash hash, string value)
     {
         var bytes = Encoding.UTF8.GetBytes(value);
-        AppendInt64(hash, (long)bytes.Length);
+        AppendInt64(hash, bytes.Length);
         hash.AppendData(bytes);
     }
 
