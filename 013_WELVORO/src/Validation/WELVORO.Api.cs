@@ -266,11 +266,11 @@ namespace WELVORO.Api.Security.DeviceAccess
                 int index = _sessions.FindIndex(state.MatchesDevice);
                 if (index < 0)
                 {
-                    // An unknown id returns false without calling a().
+                    // An unknown id returns false without calling SaveDevices().
                     return false;
                 }
 
-                // The session is removed before a() runs. If a() throws, it is reinserted at the
+                // The session is removed before SaveDevices() runs. If SaveDevices() throws, it is reinserted at the
                 // same index so the list is unchanged, and the exception propagates.
                 removed = _sessions[index];
                 _sessions.RemoveAt(index);
