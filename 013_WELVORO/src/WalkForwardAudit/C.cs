@@ -47,24 +47,24 @@ namespace WalkForwardAudit
         public static bool IsSchemaEmpty(string databasePath)
         {
             bool isEmpty;
-            using SqliteConnection sqliteConnection = OpenOrCreateConnection(databasePath);
-            using (SqliteCommand sqliteCommand = sqliteConnection.CreateCommand())
+            using SqliteConnection connection = OpenOrCreateConnection(databasePath);
+            using (SqliteCommand firstSetup = connection.CreateCommand())
             {
                 // Both setup statements run on the same connection before the count query.
-                sqliteCommand.CommandText = Localization.Messages.BhQ();
-                sqliteCommand.ExecuteNonQuery();
+                firstSetup.CommandText = Localization.Messages.BhQ();
+                firstSetup.ExecuteNonQuery();
             }
 
-            using (SqliteCommand sqliteCommand2 = sqliteConnection.CreateCommand())
+            using (SqliteCommand secondSetup = connection.CreateCommand())
             {
-                sqliteCommand2.CommandText = Localization.Messages.Bhq();
-                sqliteCommand2.ExecuteNonQuery();
+                secondSetup.CommandText = Localization.Messages.Bhq();
+                secondSetup.ExecuteNonQuery();
             }
 
-            using (SqliteCommand sqliteCommand3 = sqliteConnection.CreateCommand())
+            using (SqliteCommand countCommand = connection.CreateCommand())
             {
-                sqliteCommand3.CommandText = Localization.Messages.BcL();
-                using SqliteDataReader reader = sqliteCommand3.ExecuteReader();
+                countCommand.CommandText = Localization.Messages.BcL();
+                using SqliteDataReader reader = countCommand.ExecuteReader();
                 // A missing result row throws, and the message names the database path.
                 if (!reader.Read())
                 {

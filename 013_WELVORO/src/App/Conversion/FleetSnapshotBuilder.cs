@@ -19,30 +19,30 @@ internal sealed partial class FleetSnapshotBuilder
         {
             // A hash of the serialised account detects changes. An unchanged account reuses its
             // cached DTO and keeps its revision.
-            string value = Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(item, WelvoroJsonSerializerContext.Default.BrokerPositionAccountDto)));
-            if (!_accountCache.TryGetValue(item.ScopeId, out (string, BrokerPositionAccountDto) value2) || value2.Item1 != value)
+            string accountHash = Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(item, WelvoroJsonSerializerContext.Default.BrokerPositionAccountDto)));
+            if (!_accountCache.TryGetValue(item.ScopeId, out (string, BrokerPositionAccountDto) cached) || cached.Item1 != accountHash)
             {
                 // The first change for a scope gets revision 1. Accounts absent from a call keep
                 // their counters, so a returning account continues from its last revision.
-                long value3 = _accountRevisions.GetValueOrDefault<string, long>(item.ScopeId) + 1L;
-                BrokerPositionAccountDto brokerPositionAccountDto = WithRevision(item, value3);
-                _accountCache[item.ScopeId] = (value, brokerPositionAccountDto);
-                _accountRevisions[item.ScopeId] = value3;
+                long revision = _accountRevisions.GetValueOrDefault<string, long>(item.ScopeId) + 1L;
+                BrokerPositionAccountDto brokerPositionAccountDto = WithRevision(item, revision);
+                _accountCache[item.ScopeId] = (accountHash, brokerPositionAccountDto);
+                _accountRevisions[item.ScopeId] = revision;
                 list.Add(brokerPositionAccountDto);
             }
             else
             {
-                list.Add(value2.Item2);
+                list.Add(cached.Item2);
             }
         }
 
-        // The fleet revision advances only when this text differs from the previous call. The
+        // The fleet revision advances only when this fingerprint differs from the previous call. The
         // first call moves it from 0 to 1.
-        string text = string.Join('\n', list.Select((BrokerPositionAccountDto value7) => value7.ScopeId + "=" + string.Join(',', value7.Positions)));
-        if (_lastFingerprint != text)
+        string fingerprint = string.Join('\n', list.Select((BrokerPositionAccountDto account) => account.ScopeId + "=" + string.Join(',', account.Positions)));
+        if (_lastFingerprint != fingerprint)
         {
             _revision++;
-            _lastFingerprint = text;
+            _lastFingerprint = fingerprint;
         }
 
         List<LiveFleetPositionDto> positions = list.SelectMany((BrokerPositionAccountDto account) => account.Positions).ToList();

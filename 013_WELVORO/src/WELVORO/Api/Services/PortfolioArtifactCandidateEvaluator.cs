@@ -649,24 +649,24 @@ public sealed partial class PortfolioArtifactCandidateEvaluator : IPortfolioCand
         StrategyOptimizationSpec strategy,
         OptimizationResultResponse forward)
     {
-        var request2 = forward.Request;
-        if (request2.StartDate != request.StartDate ||
-            request2.EndDate != request.EndDate)
+        var forwardRequest = forward.Request;
+        if (forwardRequest.StartDate != request.StartDate ||
+            forwardRequest.EndDate != request.EndDate)
             throw new InvalidOperationException(
-                $"Portfolio finalist '{forward.Id}' window {request2.StartDate:O}->" +
-                $"{request2.EndDate:O} did not match requested {request.StartDate:O}->" +
+                $"Portfolio finalist '{forward.Id}' window {forwardRequest.StartDate:O}->" +
+                $"{forwardRequest.EndDate:O} did not match requested {request.StartDate:O}->" +
                 $"{request.EndDate:O}.");
         if (!string.Equals(
-                request2.PortfolioReportingCurrency,
+                forwardRequest.PortfolioReportingCurrency,
                 request.PortfolioReportingCurrency,
                 StringComparison.Ordinal))
             throw new InvalidOperationException(
                 $"Portfolio finalist '{forward.Id}' PortfolioReportingCurrency was not preserved; requested " +
-                $"'{request.PortfolioReportingCurrency}', observed '{request2.PortfolioReportingCurrency}'.");
+                $"'{request.PortfolioReportingCurrency}', observed '{forwardRequest.PortfolioReportingCurrency}'.");
         BindForwardInstruments(
             strategy,
-            request2.Instruments,
-            request2.PrimaryInstrumentId,
+            forwardRequest.Instruments,
+            forwardRequest.PrimaryInstrumentId,
             $"Portfolio finalist forward request '{forward.Id}'");
     }
 

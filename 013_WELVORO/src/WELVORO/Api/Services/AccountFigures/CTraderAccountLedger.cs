@@ -39,15 +39,15 @@ public sealed partial class CTraderAccountLedger
     {
         // Keys are copied with ToList first so the collection is not changed while it is being
         // enumerated. Records stamped exactly at utc are kept.
-        foreach (long item in Deals.Where((KeyValuePair<long, CTraderDealRecord> kv) => kv.Value.ExecutionTimeUtc < utc).Select((KeyValuePair<long, CTraderDealRecord> kv) => kv.Key).ToList())
+        foreach (long dealId in Deals.Where((KeyValuePair<long, CTraderDealRecord> kv) => kv.Value.ExecutionTimeUtc < utc).Select((KeyValuePair<long, CTraderDealRecord> kv) => kv.Key).ToList())
         {
-            Deals.Remove(item);
+            Deals.Remove(dealId);
         }
-        foreach (long item2 in (from kv in CashFlows
+        foreach (long cashFlowId in (from kv in CashFlows
             where kv.Value.TimeUtc < utc
             select kv.Key).ToList())
         {
-            CashFlows.Remove(item2);
+            CashFlows.Remove(cashFlowId);
         }
         // The covered start only moves later, and an unset start becomes utc.
         if (!CoveredFromUtc.HasValue || CoveredFromUtc < utc)

@@ -125,7 +125,7 @@ public static partial class RestApiOpenApiDocument
                 }
             }
 
-            JsonObject item2 = new()
+            JsonObject operationItem = new()
             {
                 [RestApiJsonFields.OperationId] = operation.OperationId,
                 [RestApiJsonFields.Tags] = Json(operation.Tags),
@@ -134,15 +134,15 @@ public static partial class RestApiOpenApiDocument
             };
 
             // Operations without a bearer token get an empty security array rather than no member.
-            item2[RestApiJsonFields.Security] = operation.RequiresBearerToken
+            operationItem[RestApiJsonFields.Security] = operation.RequiresBearerToken
                 ? new JsonArray(new JsonObject { [RestApiCatalogueConventions.BearerAuthenticationScheme] = new JsonArray() })
                 : [];
-            item2[RestApiJsonFields.RoutePattern] = operation.RoutePattern;
-            item2[RestApiJsonFields.ApiExplorerVisible] = operation.ApiExplorerVisible;
-            item2[RestApiJsonFields.ParameterMetadataStatus] = operation.ParameterMetadataStatus;
-            item2[RestApiJsonFields.RequestMetadataStatus] = operation.RequestMetadataStatus;
-            item2[RestApiJsonFields.ResponseMetadataStatus] = operation.ResponseMetadataStatus;
-            var methodItem = item2;
+            operationItem[RestApiJsonFields.RoutePattern] = operation.RoutePattern;
+            operationItem[RestApiJsonFields.ApiExplorerVisible] = operation.ApiExplorerVisible;
+            operationItem[RestApiJsonFields.ParameterMetadataStatus] = operation.ParameterMetadataStatus;
+            operationItem[RestApiJsonFields.RequestMetadataStatus] = operation.RequestMetadataStatus;
+            operationItem[RestApiJsonFields.ResponseMetadataStatus] = operation.ResponseMetadataStatus;
+            var methodItem = operationItem;
             if (operation.Summary is not null) methodItem[RestApiJsonFields.Summary] = operation.Summary;
             if (operation.Description is not null) methodItem[RestApiJsonFields.Description] = operation.Description;
             if (requestBody is not null)
