@@ -6,20 +6,20 @@ using System.Text.Json;
 /// alert payload itself, so a repeated alert yields the same key.
 public static partial class DevicePushKeys
 {
-    public static string? For(string type, JsonElement m)
+    public static string? For(string type, JsonElement payload)
     {
         // Unknown types yield no key. Only session_state lowercases the account id, so ids
         // differing just in case collapse.
         string? key = type switch
         {
-            "signal_transition" => m.TryGetProperty("transition", out var transition)
+            "signal_transition" => payload.TryGetProperty("transition", out var transition)
                     && transition.TryGetProperty("id", out var id)
                 ? "signal:" + id.GetString()
-                : "signal:" + Norm(m, "alert_id") + "|" + Norm(m, "fired_at"),
-            "action_push" => "action:" + Norm(m, "session_id") + "|" + Norm(m, "account_id"),
-            "threshold_gap" => "threshold_gap:" + Norm(m, "item_id") + "|" + Norm(m, "fired_at"),
-            "smart_quote" => $"smartquote:{Norm(m, "quote")}|{Norm(m, "in_band")}|{Norm(m, "pending_placed")}|{Norm(m, "algorithm_inputs_hash")}",
-            "session_state" => $"state:{Norm(m, "session_id")}|{Norm(m, "state")}|{Norm(m, "account_id").ToLowerInvariant()}",
+                : "signal:" + Norm(payload, "alert_id") + "|" + Norm(payload, "fired_at"),
+            "action_push" => "action:" + Norm(payload, "session_id") + "|" + Norm(payload, "account_id"),
+            "threshold_gap" => "threshold_gap:" + Norm(payload, "item_id") + "|" + Norm(payload, "fired_at"),
+            "smart_quote" => $"smartquote:{Norm(payload, "quote")}|{Norm(payload, "in_band")}|{Norm(payload, "pending_placed")}|{Norm(payload, "algorithm_inputs_hash")}",
+            "session_state" => $"state:{Norm(payload, "session_id")}|{Norm(payload, "state")}|{Norm(payload, "account_id").ToLowerInvariant()}",
             _ => null,
         };
         if (key == null) return null;
