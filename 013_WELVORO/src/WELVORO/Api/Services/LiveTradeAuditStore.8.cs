@@ -59,9 +59,9 @@ public sealed partial class LiveTradeAuditStore
     /// <summary>
     /// Accepts only an exact trade column list and an exact set of schema objects.
     /// </summary>
-    private static bool IsExpectedSchema(SqliteConnection c, IReadOnlySet<(string Type, string Name)> actualObjects)
+    private static bool IsExpectedSchema(SqliteConnection connection, IReadOnlySet<(string Type, string Name)> actualObjects)
     {
-        using var columns = c.CreateCommand();
+        using var columns = connection.CreateCommand();
         // Names are joined in column-id order, so the same columns in a different order still fail
         // the comparison below.
         columns.CommandText = "SELECT group_concat(name, '|') FROM (SELECT name FROM pragma_table_info('aenl_trades') ORDER BY cid)";
@@ -85,7 +85,7 @@ public sealed partial class LiveTradeAuditStore
         return expectedObjects.SetEquals(actualObjects);
     }
 
-    private static bool IsCompatibleSchema(SqliteConnection c, IReadOnlySet<(string Type, string Name)> actualObjects)
+    private static bool IsCompatibleSchema(SqliteConnection connection, IReadOnlySet<(string Type, string Name)> actualObjects)
     {
         var expectations = new ExpectationSet();
         // Any object matched by this predicate rejects the whole schema.
@@ -124,11 +124,11 @@ public sealed partial class LiveTradeAuditStore
         var requiredTradeColumns = tradeColumns.Keys
             .Except([Messages.aDm(), Messages.aDt(), Messages.aFb(), Messages.aFC(), Messages.aDI()], StringComparer.Ordinal)
             .ToHashSet(StringComparer.Ordinal);
-        if (!HasColumns(c, Messages.aeL(), tradeColumns, requiredTradeColumns)) return false;
-        if (!VerifyForeignKeys(c, Messages.aeL(), Array.Empty<ExpectedObject>())) return false;
-        if (!HasKeyColumns(c, Messages.aeL(), new[] { Messages.aDB() })) return false;
+        if (!HasColumns(connection, Messages.aeL(), tradeColumns, requiredTradeColumns)) return false;
+        if (!VerifyForeignKeys(connection, Messages.aeL(), Array.Empty<ExpectedObject>())) return false;
+        if (!HasKeyColumns(connection, Messages.aeL(), new[] { Messages.aDB() })) return false;
 
-        if (!HasColumns(c, Messages.ael(), BuildColumns(new (string, string, bool, int)[]
+        if (!HasColumns(connection, Messages.ael(), BuildColumns(new (string, string, bool, int)[]
             {
                 (Messages.aFc(), Messages.aeX(), false, 1), (Messages.aDB(), Messages.aeX(), true, 0),
                 (Messages.aDe(), Messages.aeX(), true, 0), (Messages.adB(), Messages.aeY(), true, 0),
@@ -137,11 +137,11 @@ public sealed partial class LiveTradeAuditStore
                 (Messages.aFa(), Messages.aeX(), true, 0), (Messages.aFB(), Messages.aeX(), true, 0),
             })))
             return false;
-        if (!VerifyForeignKeys(c, Messages.ael(), new[] { TradeForeignKey })) return false;
+        if (!VerifyForeignKeys(connection, Messages.ael(), new[] { TradeForeignKey })) return false;
         // This table's key spans two columns, given in this order.
-        if (!HasKeyColumns(c, Messages.ael(), new[] { Messages.aFc(), Messages.aFe() })) return false;
+        if (!HasKeyColumns(connection, Messages.ael(), new[] { Messages.aFc(), Messages.aFe() })) return false;
 
-        if (!HasColumns(c, Messages.aeM(), BuildColumns(new (string, string, bool, int)[]
+        if (!HasColumns(connection, Messages.aeM(), BuildColumns(new (string, string, bool, int)[]
             {
                 (Messages.aFF(), Messages.aeX(), false, 1), (Messages.aDB(), Messages.aeX(), true, 0),
                 (Messages.aDe(), Messages.aeX(), true, 0), (Messages.aDi(), Messages.aeX(), false, 0),
@@ -158,13 +158,13 @@ public sealed partial class LiveTradeAuditStore
                 (Messages.aFa(), Messages.aeX(), true, 0),
             })))
             return false;
-        if (!VerifyForeignKeys(c, Messages.aeM(), new[] { TradeForeignKey })) return false;
-        if (!HasKeyColumns(c, Messages.aeM(), new[] { Messages.aFF() })) return false;
+        if (!VerifyForeignKeys(connection, Messages.aeM(), new[] { TradeForeignKey })) return false;
+        if (!HasKeyColumns(connection, Messages.aeM(), new[] { Messages.aFF() })) return false;
 
         // If the optional table is absent, its own checks are skipped, but the shared object
         // checks still run.
-        if (!tables.Contains(Messages.aem())) return ValidateSchemaObjects(c, actualObjects);
-        if (!HasColumns(c, Messages.aem(), BuildColumns(new (string, string, bool, int)[]
+        if (!tables.Contains(Messages.aem())) return ValidateSchemaObjects(connection, actualObjects);
+        if (!HasColumns(connection, Messages.aem(), BuildColumns(new (string, string, bool, int)[]
             {
                 (Messages.aFj(), Messages.aeX(), false, 1), (Messages.aDB(), Messages.aeX(), true, 0),
                 (Messages.aDe(), Messages.aeX(), true, 0), (Messages.aFK(), Messages.aeY(), true, 0),
@@ -173,15 +173,15 @@ public sealed partial class LiveTradeAuditStore
                 (Messages.aFB(), Messages.aeX(), true, 0),
             })))
             return false;
-        if (!VerifyForeignKeys(c, Messages.aem(), new[] { TradeForeignKey })) return false;
-        if (!HasKeyColumns(c, Messages.aem(), new[] { Messages.aFj(), Messages.aFk() })) return false;
-        return ValidateSchemaObjects(c, actualObjects);
+        if (!VerifyForeignKeys(connection, Messages.aem(), new[] { TradeForeignKey })) return false;
+        if (!HasKeyColumns(connection, Messages.aem(), new[] { Messages.aFj(), Messages.aFk() })) return false;
+        return ValidateSchemaObjects(connection, actualObjects);
     }
 
-    private static Dictionary<string, ColumnInfo> ReadTableColumns(SqliteConnection c, string table)
+    private static Dictionary<string, ColumnInfo> ReadTableColumns(SqliteConnection connection, string table)
     {
         var result = new Dictionary<string, ColumnInfo>(StringComparer.Ordinal);
-        using var cmd = c.CreateCommand();
+        using var cmd = connection.CreateCommand();
         cmd.CommandText = "PRAGMA table_info(" + QuoteName(table) + ")";
         using var r = cmd.ExecuteReader();
         while (r.Read())

@@ -152,9 +152,9 @@ public sealed partial class LiveTradeAuditStore
     /// True when every column of the table is an expected one with the expected type, NOT NULL and
     /// key position, and every required column (all expected ones unless named) is there.
     /// </summary>
-    private static bool HasColumns(SqliteConnection c, string table, IReadOnlyDictionary<string, ColumnInfo> expected, IReadOnlySet<string>? required = null)
+    private static bool HasColumns(SqliteConnection connection, string table, IReadOnlyDictionary<string, ColumnInfo> expected, IReadOnlySet<string>? required = null)
     {
-        var actual = ReadTableColumns(c, table);
+        var actual = ReadTableColumns(connection, table);
         foreach (var (name, column) in actual)
         {
             if (!expected.TryGetValue(name, out var want) || want != column)
@@ -165,8 +165,8 @@ public sealed partial class LiveTradeAuditStore
     }
 
     /// <summary>True when the table's primary key is exactly these columns, in this order.</summary>
-    private static bool HasKeyColumns(SqliteConnection c, string table, string[] keyColumns) =>
-        ReadTableColumns(c, table)
+    private static bool HasKeyColumns(SqliteConnection connection, string table, string[] keyColumns) =>
+        ReadTableColumns(connection, table)
             .Where(column => column.Value.PrimaryKeyPosition > 0)
             .OrderBy(column => column.Value.PrimaryKeyPosition)
             .Select(column => column.Key)

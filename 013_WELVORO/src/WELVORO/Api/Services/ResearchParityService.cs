@@ -27,40 +27,40 @@ public static partial class ResearchParityService
     /// <summary>The feed suffix of a member's market, e.g. "F"; none for a blank market.</summary>
     private static string? Feed(string? market) => string.IsNullOrWhiteSpace(market) ? null : market.Trim().ToUpperInvariant();
 
-    public static ResearchParityVerdictResponse Verdict(ResearchParityVerdictRequest r)
+    public static ResearchParityVerdictResponse Verdict(ResearchParityVerdictRequest request)
     {
-        if (!string.IsNullOrWhiteSpace(r.Error))
+        if (!string.IsNullOrWhiteSpace(request.Error))
             return new ResearchParityVerdictResponse("broken", 1d, true);
         // Missing WELVORO trade counts or any mismatch in trade count is broken, whatever the returns.
-        if (r.WelvoroTrades is null || r.WelvoroTrades != r.CTraderTrades)
+        if (request.WelvoroTrades is null || request.WelvoroTrades != request.CTraderTrades)
             return new ResearchParityVerdictResponse("broken", 1d, true);
-        if (NormalizePct(r.WelvoroReturnPct) is null || NormalizePct(r.CTraderReturnPct) is null)
+        if (NormalizePct(request.WelvoroReturnPct) is null || NormalizePct(request.CTraderReturnPct) is null)
             return new ResearchParityVerdictResponse("broken", 1d, true);
 
-        var a = r.WelvoroReturnPct!.Value;
-        var cT = r.CTraderReturnPct!.Value;
+        var a = request.WelvoroReturnPct!.Value;
+        var cT = request.CTraderReturnPct!.Value;
         // Agree when the returns differ by at most one percentage point; the tiny excess keeps an
         // exact 1.0 gap agreeing despite floating-point rounding.
         if (Math.Abs(a - cT) <= 1.000000001) return new ResearchParityVerdictResponse("agree", 1d, true);
         return new ResearchParityVerdictResponse("broken", 1d, true);
     }
 
-    public static ResearchGroupPreviewResponse GroupPreview(ResearchGroupPreviewRequest r)
+    public static ResearchGroupPreviewResponse GroupPreview(ResearchGroupPreviewRequest request)
     {
-        if (r.Members is null || r.ExistingSymbols is null
-            || r.Members.Any(m => m is null) || r.ExistingSymbols.Any(s => s is null))
+        if (request.Members is null || request.ExistingSymbols is null
+            || request.Members.Any(m => m is null) || request.ExistingSymbols.Any(s => s is null))
             throw new ArgumentException("members required");
-        if (r.Members.Count > 5000 || r.ExistingSymbols.Count > 5000) throw new ArgumentException("too many members");
+        if (request.Members.Count > 5000 || request.ExistingSymbols.Count > 5000) throw new ArgumentException("too many members");
 
         var map = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         // Positions are 1-based so 0 can mean a repeat within this request. TryAdd keeps the first
         // position of a duplicate.
-        for (var i = 0; i < r.ExistingSymbols.Count; i++)
-            map.TryAdd(r.ExistingSymbols[i].Trim(), i + 1);
+        for (var i = 0; i < request.ExistingSymbols.Count; i++)
+            map.TryAdd(request.ExistingSymbols[i].Trim(), i + 1);
 
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var rows = new List<ResearchGroupPreviewRow>();
-        foreach (var m in r.Members)
+        foreach (var m in request.Members)
         {
             var sym = m.Symbol.Trim();
             // Blank symbols get no row at all.
