@@ -11,10 +11,10 @@ public static partial class WalkForwardEndpoints
         string id,
         WalkForwardService wfService)
     {
-        var r = await wfService.GetResultAsync(id);
+        var result = await wfService.GetResultAsync(id);
         // A null result means no run has this id, so the caller gets 404 naming it.
-        return r is not null
-            ? Results.Ok(r)
+        return result is not null
+            ? Results.Ok(result)
             : Results.NotFound(new ErrorResponse { Error = "Walk-forward run " + id + " not found." });
     }
 }

@@ -118,9 +118,9 @@ public sealed partial class LiveTradeAuditStore
         if (reader.IsDBNull(dataOrdinal))
             throw new InvalidDataException($"Column '{columnName}' is NULL; expected INTEGER.");
 
-        var o = reader.GetValue(dataOrdinal);
+        var value = reader.GetValue(dataOrdinal);
         int parsed;
-        switch (o)
+        switch (value)
         {
             case int i:
                 parsed = i;
@@ -137,7 +137,7 @@ public sealed partial class LiveTradeAuditStore
                 // Any other CLR type goes through its string form; a leading sign and surrounding
                 // whitespace are allowed.
                 if (int.TryParse(
-                        o.ToString(),
+                        value.ToString(),
                         NumberStyles.Integer,
                         CultureInfo.InvariantCulture,
                         out var pInvariant))
@@ -147,7 +147,7 @@ public sealed partial class LiveTradeAuditStore
                 }
 
                 throw new InvalidDataException(
-                    $"Unsupported SQLite integer value for '{columnName}': {o}");
+                    $"Unsupported SQLite integer value for '{columnName}': {value}");
         }
 
         return parsed;

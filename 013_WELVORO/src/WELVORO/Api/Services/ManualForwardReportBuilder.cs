@@ -95,18 +95,18 @@ public static partial class ManualForwardReportBuilder
 
     public static string TradesCsv(ManualForwardReportResponse report)
     {
-        var b = new System.Text.StringBuilder("id,symbol,direction,quantity,entryTime,entryPrice,exitTime,exitPrice,pnl,points,durationSeconds,exitReason,exitClassification,nearestSignal,provenance\n");
+        var csv = new System.Text.StringBuilder("id,symbol,direction,quantity,entryTime,entryPrice,exitTime,exitPrice,pnl,points,durationSeconds,exitReason,exitClassification,nearestSignal,provenance\n");
         foreach (var item in report.Trades)
         {
             var trade = item.Trade;
-            b.AppendLine(string.Join(',', new object?[] { trade.Id, trade.Symbol, IsBuy(trade) ? "buy" : "sell",
+            csv.AppendLine(string.Join(',', new object?[] { trade.Id, trade.Symbol, IsBuy(trade) ? "buy" : "sell",
                 Fmt(trade.Quantity), Fmt(trade.EntryTime), Fmt(trade.EntryPrice), trade.ExitTime.HasValue ? Fmt(trade.ExitTime.Value) : null,
                 trade.ExitPrice.HasValue ? Fmt(trade.ExitPrice.Value) : null, Fmt(item.Pnl),
                 item.Points.HasValue ? Fmt(item.Points.Value) : null, item.DurationSeconds, item.ExitReason, null,
                 item.NearestSignal == null ? null : Fmt(item.NearestSignal.TimestampUtc), null }.Select(Fmt)));
         }
         // AppendLine uses the platform newline, so rows are normalised to match the header's "\n".
-        return b.ToString().Replace("\r\n", "\n");
+        return csv.ToString().Replace("\r\n", "\n");
     }
 
     private sealed class SignalLookup

@@ -72,13 +72,13 @@ public partial class OptimizationResultSerializer
         if (!backtest.Success && backtest.TargetMetricValue != null) throw new InvalidDataException($"Failed backtest {backtest.BacktestId} cannot carry TargetMetricValue.");
         if (backtest.StoppedAt is { Kind: not DateTimeKind.Utc } || backtest.EquityCurve?.Any(p => p.Timestamp.Kind != DateTimeKind.Utc) == true)
             throw new InvalidDataException($"Backtest {backtest.BacktestId} timestamps must be UTC.");
-        var u = backtest.CapitalUsageMetrics;
-        if (u != null)
+        var usage = backtest.CapitalUsageMetrics;
+        if (usage != null)
         {
             var curve = backtest.EquityCurve;
             if (curve == null || curve.Count == 0) throw new InvalidDataException("Capital usage metrics require equity curve points.");
             // The first and last curve points supply the start and end equity.
-            CapitalUsageValidator.ValidateCapitalUsage(u, response.Request.StartDate, response.Request.EndDate, curve[0].Equity, curve[curve.Count - 1].Equity, backtest.StoppedEarly, backtest.StoppedAt, response.Request.PortfolioReportingCurrency);
+            CapitalUsageValidator.ValidateCapitalUsage(usage, response.Request.StartDate, response.Request.EndDate, curve[0].Equity, curve[curve.Count - 1].Equity, backtest.StoppedEarly, backtest.StoppedAt, response.Request.PortfolioReportingCurrency);
         }
         // The ratio check applies only to successful backtests scored on this target.
         if (!backtest.Success || response.Request.TargetMetric != OptimizationTarget.AnnualisedProfitToMaxDrawdownRatio) return;

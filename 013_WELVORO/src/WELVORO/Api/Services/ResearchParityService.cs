@@ -37,11 +37,11 @@ public static partial class ResearchParityService
         if (NormalizePct(request.WelvoroReturnPct) is null || NormalizePct(request.CTraderReturnPct) is null)
             return new ResearchParityVerdictResponse("broken", 1d, true);
 
-        var a = request.WelvoroReturnPct!.Value;
-        var cT = request.CTraderReturnPct!.Value;
+        var welvoroReturn = request.WelvoroReturnPct!.Value;
+        var cTraderReturn = request.CTraderReturnPct!.Value;
         // Agree when the returns differ by at most one percentage point; the tiny excess keeps an
         // exact 1.0 gap agreeing despite floating-point rounding.
-        if (Math.Abs(a - cT) <= 1.000000001) return new ResearchParityVerdictResponse("agree", 1d, true);
+        if (Math.Abs(welvoroReturn - cTraderReturn) <= 1.000000001) return new ResearchParityVerdictResponse("agree", 1d, true);
         return new ResearchParityVerdictResponse("broken", 1d, true);
     }
 
