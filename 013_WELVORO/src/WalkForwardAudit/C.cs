@@ -16,23 +16,23 @@ namespace WalkForwardAudit
         private async Task WaitForFeedTimeAsync(DateTime targetUtc, CancellationToken cancellationToken)
         {
             // Feed time comes from the current clock through the feed's own mapping.
-            DateTime dateTime = avnw.GetWebSocketFeedTimeUtc(avny.GetUtcNow().UtcDateTime);
-            TimeSpan timeSpan = targetUtc - MassiveLiveBrokerClient.C(dateTime);
-            if (timeSpan <= TimeSpan.Zero)
+            DateTime feedNow = feedConfiguration.GetWebSocketFeedTimeUtc(clock.GetUtcNow().UtcDateTime);
+            TimeSpan remaining = targetUtc - MassiveLiveBrokerClient.FeedTimeAsWallTime(feedNow);
+            if (remaining <= TimeSpan.Zero)
             {
                 return;
             }
 
             // The delay is rounded up so it never ends early: 2.3 ms waits 3 ms.
-            TimeSpan val = TimeSpan.FromMilliseconds(Math.Ceiling(timeSpan.TotalMilliseconds));
-            // A gap beyond amze throws instead of waiting. The extra 1 ms allows for the rounding
+            TimeSpan wait = TimeSpan.FromMilliseconds(Math.Ceiling(remaining.TotalMilliseconds));
+            // A gap beyond MaximumDelayedFeedLag throws instead of waiting. The extra 1 ms allows for the rounding
             // up.
-            if (val > MassiveLiveBrokerClient.amze.Add(TimeSpan.FromMilliseconds(1L)))
+            if (wait > MassiveLiveBrokerClient.MaximumDelayedFeedLag.Add(TimeSpan.FromMilliseconds(1L)))
             {
                 throw new InvalidDataException(Localization.Messages.EOM());
             }
 
-            await avnz(val, cancellationToken).ConfigureAwait(false);
+            await delayAsync(wait, cancellationToken).ConfigureAwait(false);
             // Cancellation is checked again even if the delay finished without throwing.
             cancellationToken.ThrowIfCancellationRequested();
         }
@@ -46,38 +46,38 @@ namespace WalkForwardAudit
 
         public static bool IsSchemaEmpty(string databasePath)
         {
-            bool flag;
-            using SqliteConnection sqliteConnection = a(databasePath);
-            using (SqliteCommand sqliteCommand = sqliteConnection.CreateCommand())
+            bool isEmpty;
+            using SqliteConnection connection = OpenOrCreateConnection(databasePath);
+            using (SqliteCommand firstSetup = connection.CreateCommand())
             {
                 // Both setup statements run on the same connection before the count query.
-                sqliteCommand.CommandText = Localization.Messages.BhQ();
-                sqliteCommand.ExecuteNonQuery();
+                firstSetup.CommandText = Localization.Messages.BhQ();
+                firstSetup.ExecuteNonQuery();
             }
 
-            using (SqliteCommand sqliteCommand2 = sqliteConnection.CreateCommand())
+            using (SqliteCommand secondSetup = connection.CreateCommand())
             {
-                sqliteCommand2.CommandText = Localization.Messages.Bhq();
-                sqliteCommand2.ExecuteNonQuery();
+                secondSetup.CommandText = Localization.Messages.Bhq();
+                secondSetup.ExecuteNonQuery();
             }
 
-            using (SqliteCommand sqliteCommand3 = sqliteConnection.CreateCommand())
+            using (SqliteCommand countCommand = connection.CreateCommand())
             {
-                sqliteCommand3.CommandText = Localization.Messages.BcL();
-                using SqliteDataReader reader = sqliteCommand3.ExecuteReader();
+                countCommand.CommandText = Localization.Messages.BcL();
+                using SqliteDataReader reader = countCommand.ExecuteReader();
                 // A missing result row throws, and the message names the database path.
                 if (!reader.Read())
                 {
                     throw new InvalidDataException(Localization.Messages.BhL() + databasePath + Localization.Messages.BhR());
                 }
 
-                int num = reader.GetInt32(0);
-                int num2 = reader.GetInt32(1);
+                int firstCount = reader.GetInt32(0);
+                int secondCount = reader.GetInt32(1);
                 // Empty only when both counted values are zero.
-                flag = num == 0 && num2 == 0;
+                isEmpty = firstCount == 0 && secondCount == 0;
             }
 
-            return flag;
+            return isEmpty;
         }
     }
 }

@@ -109,7 +109,7 @@ public sealed partial class LiveTradeAuditStore
     private static object ValueOrDbNull(object? value) => value ?? DBNull.Value;
 
     /// <summary>A null parameter value is stored as SQL NULL.</summary>
-    private static object Db(object? value) => value ?? DBNull.Value;
+    private static object DbValue(object? value) => value ?? DBNull.Value;
 
     /// <summary>The kind of a legacy request that runs an algorithm, the rule-based kind.</summary>
     private static string AutomatedExecutionSessionKind => WELVORO.Api.Models.LiveSessionKinds.RuleBased;
@@ -140,7 +140,7 @@ public sealed partial class LiveTradeAuditStore
 
     private static void ValidateIdentifier(string? value, string name) => ValidateNonWhitespace(value, name);
 
-    private static string Qi(string name) => QuoteIdentifier(name);
+    private static string QuoteName(string name) => QuoteIdentifier(name);
 
     private static string Timestamp(DateTime value) => Utc(value);
 
@@ -152,9 +152,9 @@ public sealed partial class LiveTradeAuditStore
     /// True when every column of the table is an expected one with the expected type, NOT NULL and
     /// key position, and every required column (all expected ones unless named) is there.
     /// </summary>
-    private static bool HasColumns(SqliteConnection c, string table, IReadOnlyDictionary<string, ColumnInfo> expected, IReadOnlySet<string>? required = null)
+    private static bool HasColumns(SqliteConnection connection, string table, IReadOnlyDictionary<string, ColumnInfo> expected, IReadOnlySet<string>? required = null)
     {
-        var actual = ReadTableColumns(c, table);
+        var actual = ReadTableColumns(connection, table);
         foreach (var (name, column) in actual)
         {
             if (!expected.TryGetValue(name, out var want) || want != column)
@@ -165,8 +165,8 @@ public sealed partial class LiveTradeAuditStore
     }
 
     /// <summary>True when the table's primary key is exactly these columns, in this order.</summary>
-    private static bool HasKeyColumns(SqliteConnection c, string table, string[] keyColumns) =>
-        ReadTableColumns(c, table)
+    private static bool HasKeyColumns(SqliteConnection connection, string table, string[] keyColumns) =>
+        ReadTableColumns(connection, table)
             .Where(column => column.Value.PrimaryKeyPosition > 0)
             .OrderBy(column => column.Value.PrimaryKeyPosition)
             .Select(column => column.Key)
@@ -176,14 +176,14 @@ public sealed partial class LiveTradeAuditStore
     /// The foreign key the audit tables other than the trade table hold: their trade id refers to
     /// the trade table's key and follows its deletion.
     /// </summary>
-    private static readonly ExpectedObject ajqr = new(Localization.Messages.aeL(), Localization.Messages.aDB(), Localization.Messages.aDB(), "NO ACTION", "CASCADE", "NONE");
+    private static readonly ExpectedObject TradeForeignKey = new(Localization.Messages.aeL(), Localization.Messages.aDB(), Localization.Messages.aDB(), "NO ACTION", "CASCADE", "NONE");
 
     /// <summary>Index names of an older layout whose presence rejects the schema.</summary>
     private sealed class ExpectationSet
     {
-        public HashSet<string> A = new(StringComparer.Ordinal);
+        public HashSet<string> LegacyIndexNames = new(StringComparer.Ordinal);
 
-        public bool ajte((string Type, string Name) schemaObject) => A.Contains(schemaObject.Name);
+        public bool IsLegacyIndex((string Type, string Name) schemaObject) => LegacyIndexNames.Contains(schemaObject.Name);
     }
 
     /// <summary>The schema-object filters of the audit schema check.</summary>
@@ -195,10 +195,10 @@ public sealed partial class LiveTradeAuditStore
             private static string IndexType => Localization.Messages.aep();
 
             /// <summary>Any object that is neither a table nor an index (a view or trigger).</summary>
-            public static readonly Func<(string Type, string Name), bool> ajsd = o => o.Type != TableType && o.Type != IndexType;
-            public static readonly Func<(string Type, string Name), bool> ajse = o => o.Type == TableType;
-            public static readonly Func<(string Type, string Name), string> ajsf = o => o.Name;
-            public static readonly Func<(string Type, string Name), bool> ajsg = o => o.Type == IndexType;
+            public static readonly Func<(string Type, string Name), bool> IsNeitherTableNorIndex = o => o.Type != TableType && o.Type != IndexType;
+            public static readonly Func<(string Type, string Name), bool> IsTable = o => o.Type == TableType;
+            public static readonly Func<(string Type, string Name), string> ObjectName = o => o.Name;
+            public static readonly Func<(string Type, string Name), bool> IsIndex = o => o.Type == IndexType;
         }
     }
 
