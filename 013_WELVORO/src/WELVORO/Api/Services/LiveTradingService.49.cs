@@ -16,72 +16,72 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 {
     /// <summary>
     /// Remote sessions return only their remote manual actions; the local buttons, algorithm
-    /// actions and the k and M buttons are never added for them.
+    /// actions and the session-UI and data-series download buttons are never added for them.
     /// </summary>
     private static List<LiveSessionActionButtonDto> BuildActionButtons(LiveSessionEntry session)
     {
-        ButtonListFilter buttonFilter = new() { A = session };
+        ButtonListFilter buttonFilter = new() { Session = session };
         if (session.IsRemote)
         {
             return session.RemoteManualActions
-                .Select(DelegateCache.SessionActionButtonPassthrough ?? (DelegateCache.SessionActionButtonPassthrough = new(DelegateCache.CachedPredicates.wyq)))
+                .Select(DelegateCache.SessionActionButtonPassthrough ?? (DelegateCache.SessionActionButtonPassthrough = new(DelegateCache.CachedPredicates.ToActionButton)))
                 .ToList();
         }
 
-        List<LiveSessionActionButtonDto> result = ActionButtonsLive.Where(buttonFilter.yan).ToList();
+        List<LiveSessionActionButtonDto> result = ActionButtonsLive.Where(buttonFilter.IsAvailable).ToList();
         ILiveManualActionAlgorithm manualActionAlgorithm = session.Algorithm as
             ILiveManualActionAlgorithm;
         if (manualActionAlgorithm != null)
         {
             foreach (LiveManualActionDefinition manualAction in manualActionAlgorithm.ManualActions)
             {
-                ManualActionEntry manualEntry = new() { A = manualAction };
+                ManualActionEntry manualEntry = new() { Action = manualAction };
                 // An algorithm action is skipped when any button already in the list satisfies
-                // yao, so buttons added earlier take precedence.
-                if (result.Any(manualEntry.yao))
+                // MatchesAction, so buttons added earlier take precedence.
+                if (result.Any(manualEntry.MatchesAction))
                 {
                     continue;
                 }
 
                 result.Add(new()
                 {
-                    ActionId = manualEntry.A.ActionId,
-                    Label = manualEntry.A.Label,
-                    Description = manualEntry.A.Description
+                    ActionId = manualEntry.Action.ActionId,
+                    Label = manualEntry.Action.Label,
+                    Description = manualEntry.Action.Description
                 });
             }
         }
 
-        // Paused buttons are appended only when Bl holds, and one that yap matches against an
+        // Paused buttons are appended only when RunsLocalEngine holds, and one that MatchesButton matches against an
         // existing button is skipped.
-        if (Bl(session))
+        if (RunsLocalEngine(session))
         {
             foreach (LiveSessionActionButtonDto visualizationAction in ActionButtonsPaused)
             {
-                ActionButtonEntry buttonEntry = new() { A = visualizationAction };
-                if (result.Any(buttonEntry.yap))
+                ActionButtonEntry buttonEntry = new() { Button = visualizationAction };
+                if (result.Any(buttonEntry.MatchesButton))
                 {
                     continue;
                 }
 
-                // The button whose id equals dNI is also dropped unless r holds for the session.
-                if (buttonEntry.A.ActionId == Messages.ErrorText.dNI() && !r(session))
+                // The button whose id equals dNI is also dropped unless HasPositions holds for the session.
+                if (buttonEntry.Button.ActionId == Messages.ErrorText.dNI() && !HasPositions(session))
                 {
                     continue;
                 }
 
-                result.Add(buttonEntry.A);
+                result.Add(buttonEntry.Button);
             }
         }
 
-        // The k and M buttons come last and are added only when they are non-null.
-        LiveSessionActionButtonDto sessionUiAction = k(session);
+        // The session-UI and data-series download buttons come last and are added only when they are non-null.
+        LiveSessionActionButtonDto sessionUiAction = GetSessionUiAction(session);
         if (sessionUiAction != null)
         {
             result.Add(sessionUiAction);
         }
 
-        LiveSessionActionButtonDto dataSeriesDownloadAction = M(session);
+        LiveSessionActionButtonDto dataSeriesDownloadAction = GetDataSeriesDownloadAction(session);
         if (dataSeriesDownloadAction != null)
         {
             result.Add(dataSeriesDownloadAction);
@@ -94,7 +94,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
     {
         // A session with an execution owner is reported entirely from the owner's state.
         LiveSessionEntry executionOwner = session.ExecutionOwner ?? session;
-        SnapshotContext barContext = new() { A = executionOwner };
+        SnapshotContext barContext = new() { Session = executionOwner };
         List<BarDto> recentBars = [];
         List<ChartIndicatorSeriesDto> indicators = [];
         List<UnavailableChartIndicatorDto> unavailableIndicators = [];
@@ -109,9 +109,9 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         // during that work.
         if (includeChartData)
         {
-            ChartContext chartContext = this.A(executionOwner, false, false, default(BarSeriesKey));
+            ChartContext chartContext = this.CreateChartContext(executionOwner, false, false, default(BarSeriesKey));
             recentBars = executionOwner.ChartSession.GetChartBars(executionOwner.IsRemote, chartContext.ChartSettings, executionOwner.MaxChartBars)
-                .Select(barContext.yaq)
+                .Select(barContext.ToChartBar)
                 .ToList();
             ChartIndicatorBuildResult indicatorResult = this.brokerGateway.a(chartContext, recentBars);
             indicators = indicatorResult.Series;
@@ -137,15 +137,15 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             // Remote owners report their own counts, which can differ from the number of rows
             // returned.
             openPositions = executionOwner.IsRemote ? executionOwner.OpenPositions : positions.Count;
-            openOrders = executionOwner.IsRemote ? executionOwner.OpenOrders.Count : A(orders.AsEnumerable());
+            openOrders = executionOwner.IsRemote ? executionOwner.OpenOrders.Count : CountOpenOrders(orders.AsEnumerable());
             // Stored remote rows take priority; only when they are null are rows flattened from
             // bO.
             localOrders =
                 executionOwner.RemoteLocalOrderRows
-                ?? bO(executionOwner).SelectMany(DelegateCache.KeyLocalOrderSequence ?? (DelegateCache.KeyLocalOrderSequence = new(DelegateCache.CachedPredicates.wys))).ToList();
+                ?? bO(executionOwner).SelectMany(DelegateCache.KeyLocalOrderSequence ?? (DelegateCache.KeyLocalOrderSequence = new(DelegateCache.CachedPredicates.GetLocalOrders))).ToList();
             projectionTrades =
                 executionOwner.RemoteTradeRows
-                ?? bO(executionOwner).SelectMany(DelegateCache.KeyTradeSequenceAlt ?? (DelegateCache.KeyTradeSequenceAlt = new(DelegateCache.CachedPredicates.wyt))).ToList();
+                ?? bO(executionOwner).SelectMany(DelegateCache.KeyTradeSequenceAlt ?? (DelegateCache.KeyTradeSequenceAlt = new(DelegateCache.CachedPredicates.GetTrades))).ToList();
         }
         finally
         {
@@ -156,19 +156,19 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         }
 
         (List<LivePositionDto> positions, List<LiveOrderDto> connectorOrders) projectedAccountRows =
-            this.B(executionOwner, positions, orders);
+            this.ProjectAccountRows(executionOwner, positions, orders);
         return new()
         {
-            Session = this.A(executionOwner, positions, openPositions, openOrders),
+            Session = this.BuildStatusResponse(executionOwner, positions, openPositions, openOrders),
             BrokerSnapshot = brokerObservation,
-            Positions = A(projectedAccountRows.positions, brokerObservation),
-            Orders = A(executionOwner, projectedAccountRows.connectorOrders),
+            Positions = ApplyBrokerObservation(projectedAccountRows.positions, brokerObservation),
+            Orders = ProjectOrders(executionOwner, projectedAccountRows.connectorOrders),
             LocalOrders = localOrders
-                .OrderByDescending(DelegateCache.LocalOrderTime ?? (DelegateCache.LocalOrderTime = new(DelegateCache.CachedPredicates.wyu)))
+                .OrderByDescending(DelegateCache.LocalOrderTime ?? (DelegateCache.LocalOrderTime = new(DelegateCache.CachedPredicates.GetLocalOrderTime)))
                 .ToList(),
             Trades = projectionTrades
-                .OrderByDescending(DelegateCache.TradeTime ?? (DelegateCache.TradeTime = new(DelegateCache.CachedPredicates.wyv)))
-                .ThenByDescending(DelegateCache.TradeNumber ?? (DelegateCache.TradeNumber = new(DelegateCache.CachedPredicates.wyw)))
+                .OrderByDescending(DelegateCache.TradeTime ?? (DelegateCache.TradeTime = new(DelegateCache.CachedPredicates.GetTradeEntryTime)))
+                .ThenByDescending(DelegateCache.TradeNumber ?? (DelegateCache.TradeNumber = new(DelegateCache.CachedPredicates.GetTradeId)))
                 .ToList(),
             RecentBars = recentBars,
             Indicators = indicators,
@@ -178,69 +178,69 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 
     private void ReconcilePositions(LiveSessionEntry session, ProtoOAReconcileRes response, string correlationId)
     {
-        // When Bm fails, nothing from the response is applied; only the parameterless uio.A is
+        // When UsesProjectedPositions fails, nothing from the response is applied; only the parameterless uio.ClearPositions is
         // called.
-        if (!Bm(session))
+        if (!UsesProjectedPositions(session))
         {
-            session.uio.A();
+            session.uio.ClearPositions();
             return;
         }
 
         Dictionary<long, LivePositionDto> updatedPositions = new(response.Position.Count);
         foreach (ProtoOAPosition position in response.Position)
         {
-            if (A(position))
+            if (SkipsReconciledPosition(position))
             {
                 continue;
             }
 
-            LivePositionDto updated = this.A(session, position, correlationId, out ProtectionLevels _, false, null, null);
+            LivePositionDto updated = this.ToLivePosition(session, position, correlationId, out ProtectionLevels _, false, null, null);
             if (updated != null)
             {
                 // Keyed by PositionId, so a repeated id keeps the last result; null results and
-                // positions for which A holds are left out.
+                // positions for which SkipsReconciledPosition holds are left out.
                 updatedPositions[position.PositionId] = updated;
             }
         }
 
         // The whole set is applied in one call, even when it is empty.
-        session.uio.A(updatedPositions, null);
+        session.uio.ReplacePositions(updatedPositions, null);
     }
 
     private List<LivePositionDto> GetSortedPositions(LiveSessionEntry session)
     {
-        PositionFilter positionFilter = new() { A = this, yau = session };
-        // Sources are checked in order: remote rows, uio when Bm holds, Br when @as holds, then
+        PositionFilter positionFilter = new() { Service = this, Session = session };
+        // Sources are checked in order: remote rows, uio when UsesProjectedPositions holds, GetEnginePositions when KeepsOwnPositions holds, then
         // filtered uin.
         if (session.IsRemote)
         {
             return (session.RemotePositionRows ?? session.uin.Values.ToList())
-                .OrderBy(DelegateCache.LivePositionTextB ?? (DelegateCache.LivePositionTextB = new(DelegateCache.CachedPredicates.wze)))
-                .ThenBy(DelegateCache.LivePositionNumberEighth ?? (DelegateCache.LivePositionNumberEighth = new(DelegateCache.CachedPredicates.wzf)))
+                .OrderBy(DelegateCache.LivePositionTextB ?? (DelegateCache.LivePositionTextB = new(DelegateCache.CachedPredicates.GetRemotePositionSymbol)))
+                .ThenBy(DelegateCache.LivePositionNumberEighth ?? (DelegateCache.LivePositionNumberEighth = new(DelegateCache.CachedPredicates.GetRemotePositionId)))
                 .ToList();
         }
 
-        if (Bm(session))
+        if (UsesProjectedPositions(session))
         {
             return session.uio.Values
-                .OrderBy(DelegateCache.LivePositionTextC ?? (DelegateCache.LivePositionTextC = new(DelegateCache.CachedPredicates.wzg)))
-                .ThenBy(DelegateCache.LivePositionNumberNinth ?? (DelegateCache.LivePositionNumberNinth = new(DelegateCache.CachedPredicates.wzh)))
+                .OrderBy(DelegateCache.LivePositionTextC ?? (DelegateCache.LivePositionTextC = new(DelegateCache.CachedPredicates.GetProjectedPositionSymbol)))
+                .ThenBy(DelegateCache.LivePositionNumberNinth ?? (DelegateCache.LivePositionNumberNinth = new(DelegateCache.CachedPredicates.GetProjectedPositionId)))
                 .ToList();
         }
 
-        if (@as(session))
+        if (KeepsOwnPositions(session))
         {
-            return Br(session);
+            return GetEnginePositions(session);
         }
 
-        return session.uin.Values.Where(positionFilter.yav)
-            .OrderBy(DelegateCache.LivePositionTextD ?? (DelegateCache.LivePositionTextD = new(DelegateCache.CachedPredicates.wzi)))
-            .ThenBy(DelegateCache.LivePositionNumberTenth ?? (DelegateCache.LivePositionNumberTenth = new(DelegateCache.CachedPredicates.wzj)))
+        return session.uin.Values.Where(positionFilter.IsOpenSessionPosition)
+            .OrderBy(DelegateCache.LivePositionTextD ?? (DelegateCache.LivePositionTextD = new(DelegateCache.CachedPredicates.GetSessionPositionSymbol)))
+            .ThenBy(DelegateCache.LivePositionNumberTenth ?? (DelegateCache.LivePositionNumberTenth = new(DelegateCache.CachedPredicates.GetSessionPositionId)))
             .ToList();
     }
 
     /// <summary>
-    /// Returns true unless the order has a positive broker id, T accepts its source and Bq holds;
+    /// Returns true unless the order has a positive broker id, IsBrokerSource accepts its source and ChecksTrackedOrders holds;
     /// only then is it looked up in uiy and uju.
     /// </summary>
     private bool IsOrderTracked(LiveSessionEntry session, LiveOrderDto order)
@@ -256,24 +256,24 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             return true;
         }
 
-        if (!T(order.Source))
+        if (!IsBrokerSource(order.Source))
         {
             return true;
         }
 
-        if (!Bq(session))
+        if (!ChecksTrackedOrders(session))
         {
             return true;
         }
 
         OrderLookup2 orderLookup = new();
-        orderLookup.A = order.BrokerOrderId.Value;
-        if (session.uiy.Values.Any(orderLookup.yba))
+        orderLookup.OrderId = order.BrokerOrderId.Value;
+        if (session.uiy.Values.Any(orderLookup.MatchesOrderId))
         {
             return true;
         }
 
-        return session.uju.ContainsKey(orderLookup.A);
+        return session.uju.ContainsKey(orderLookup.OrderId);
     }
 
     private void RegisterSymbolDigits(LiveSessionEntry session, long symbolId, int digits)

@@ -127,7 +127,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         setup.a = session;
         setup.ymr = setup.a.ExecutionOwner ?? setup.a;
 
-        if (Bl(setup.ymr)
+        if (RunsLocalEngine(setup.ymr)
             && setup.ymr.Request.ExecutionAccounts.Count == 0
             && setup.ymr.Request.DataFeeds.Count == 0
             && setup.ymr.Request.CurrencyConversionRoutes.Count == 0)

@@ -243,43 +243,43 @@ public sealed partial class LiveTradingService
     // compiler closures and cached lambdas, and the short-named helpers.
 
     /// <summary>The session runs a local engine (piece .49 adds the paused-state buttons only then).</summary>
-    private static bool Bl(LiveSessionEntry session)
+    private static bool RunsLocalEngine(LiveSessionEntry session)
         => !session.IsRemote && session.Status == LiveSessionStatus.Running && session.Engine is not null;
 
     /// <summary>The session holds positions, so the actions on them are offered.</summary>
-    private static bool r(LiveSessionEntry session) => !session.uin.IsEmpty;
+    private static bool HasPositions(LiveSessionEntry session) => !session.uin.IsEmpty;
 
     /// <summary>The session-UI button: no file names one, so none is offered.</summary>
-    private static LiveSessionActionButtonDto? k(LiveSessionEntry session) => null;
+    private static LiveSessionActionButtonDto? GetSessionUiAction(LiveSessionEntry session) => null;
 
     /// <summary>The data-series download button: no file names one, so none is offered.</summary>
-    private static LiveSessionActionButtonDto? M(LiveSessionEntry session) => null;
+    private static LiveSessionActionButtonDto? GetDataSeriesDownloadAction(LiveSessionEntry session) => null;
 
     /// <summary>The session's projected (broker-backed) positions stand for its positions.</summary>
-    private bool Bm(LiveSessionEntry session) => UsesSharedBrokerState(session);
+    private bool UsesProjectedPositions(LiveSessionEntry session) => UsesSharedBrokerState(session);
 
-    private ChartContext A(LiveSessionEntry session, bool includeWarmup, bool forceReload, BarSeriesKey seriesKey)
+    private ChartContext CreateChartContext(LiveSessionEntry session, bool includeWarmup, bool forceReload, BarSeriesKey seriesKey)
         => new(PriceChartSettings.Candlestick);
 
     /// <summary>The orders counted as open: every working order listed.</summary>
-    private static int A(IEnumerable<LiveOrderDto> orders) => orders.Count();
+    private static int CountOpenOrders(IEnumerable<LiveOrderDto> orders) => orders.Count();
 
-    private LiveSessionStatusResponse A(LiveSessionEntry session, List<LivePositionDto> positions, int openPositions, int openOrders)
+    private LiveSessionStatusResponse BuildStatusResponse(LiveSessionEntry session, List<LivePositionDto> positions, int openPositions, int openOrders)
         => ToStatusResponse(session);
 
-    private static List<LivePositionDto> A(List<LivePositionDto> positions, LiveBrokerSnapshotObservationDto? observation) => positions;
+    private static List<LivePositionDto> ApplyBrokerObservation(List<LivePositionDto> positions, LiveBrokerSnapshotObservationDto? observation) => positions;
 
-    private static List<LiveOrderDto> A(LiveSessionEntry session, List<LiveOrderDto> orders) => orders;
+    private static List<LiveOrderDto> ProjectOrders(LiveSessionEntry session, List<LiveOrderDto> orders) => orders;
 
     /// <summary>The account rows as the session projects them: its own positions and connector orders.</summary>
-    private (List<LivePositionDto> positions, List<LiveOrderDto> connectorOrders) B(LiveSessionEntry session, List<LivePositionDto> positions, List<LiveOrderDto> orders)
+    private (List<LivePositionDto> positions, List<LiveOrderDto> connectorOrders) ProjectAccountRows(LiveSessionEntry session, List<LivePositionDto> positions, List<LiveOrderDto> orders)
         => (positions, orders);
 
     /// <summary>A closed position of a reconcile is not applied.</summary>
-    private static bool A(ProtoOAPosition position) => ShouldSkipPosition(position);
+    private static bool SkipsReconciledPosition(ProtoOAPosition position) => ShouldSkipPosition(position);
 
     /// <summary>A broker position as the session shows it, with its protection levels.</summary>
-    private LivePositionDto? A(
+    private LivePositionDto? ToLivePosition(
         LiveSessionEntry session,
         ProtoOAPosition position,
         string correlationId,
@@ -315,66 +315,66 @@ public sealed partial class LiveTradingService
     }
 
     /// <summary>The session keeps its own positions (it does not mirror the broker's).</summary>
-    private bool @as(LiveSessionEntry session) => !Bm(session) && session.Engine is not null;
+    private bool KeepsOwnPositions(LiveSessionEntry session) => !UsesProjectedPositions(session) && session.Engine is not null;
 
     /// <summary>The engine's open positions of the session as rows, symbol then id.</summary>
-    private List<LivePositionDto> Br(LiveSessionEntry session)
+    private List<LivePositionDto> GetEnginePositions(LiveSessionEntry session)
         => session.uin.Values.Where(position => position.VolumeUnits > 0)
             .OrderBy(position => position.Symbol, StringComparer.Ordinal)
             .ThenBy(position => position.PositionId)
             .ToList();
 
     /// <summary>Only a broker's own orders are tracked against the session's order maps.</summary>
-    private static bool T(string? source) => string.IsNullOrWhiteSpace(source) || string.Equals(source, "broker", StringComparison.OrdinalIgnoreCase);
+    private static bool IsBrokerSource(string? source) => string.IsNullOrWhiteSpace(source) || string.Equals(source, "broker", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>A running local session checks its tracked orders.</summary>
-    private static bool Bq(LiveSessionEntry session) => !session.IsRemote && session.Status == LiveSessionStatus.Running;
+    private static bool ChecksTrackedOrders(LiveSessionEntry session) => !session.IsRemote && session.Status == LiveSessionStatus.Running;
 
     private sealed class ButtonListFilter
     {
-        public LiveSessionEntry A = null!;
+        public LiveSessionEntry Session = null!;
 
         /// <summary>An action the broker action map lists needs the session's broker client.</summary>
-        internal bool yan(LiveSessionActionButtonDto button)
-            => BrokerActionMap?.ContainsKey(button.ActionId ?? string.Empty) != true || A.BrokerClient is not null;
+        internal bool IsAvailable(LiveSessionActionButtonDto button)
+            => BrokerActionMap?.ContainsKey(button.ActionId ?? string.Empty) != true || Session.BrokerClient is not null;
     }
 
     private sealed class ManualActionEntry
     {
-        public LiveManualActionDefinition A = null!;
+        public LiveManualActionDefinition Action = null!;
 
-        internal bool yao(LiveSessionActionButtonDto button) => string.Equals(button.ActionId, A.ActionId, StringComparison.OrdinalIgnoreCase);
+        internal bool MatchesAction(LiveSessionActionButtonDto button) => string.Equals(button.ActionId, Action.ActionId, StringComparison.OrdinalIgnoreCase);
     }
 
     private sealed class ActionButtonEntry
     {
-        public LiveSessionActionButtonDto A = null!;
+        public LiveSessionActionButtonDto Button = null!;
 
-        internal bool yap(LiveSessionActionButtonDto button) => string.Equals(button.ActionId, A.ActionId, StringComparison.OrdinalIgnoreCase);
+        internal bool MatchesButton(LiveSessionActionButtonDto button) => string.Equals(button.ActionId, Button.ActionId, StringComparison.OrdinalIgnoreCase);
     }
 
     private sealed class SnapshotContext
     {
-        public LiveSessionEntry A = null!;
+        public LiveSessionEntry Session = null!;
 
-        internal BarDto yaq(BarDto bar) => bar;
+        internal BarDto ToChartBar(BarDto bar) => bar;
     }
 
     private sealed class PositionFilter
     {
-        public LiveTradingService A = null!;
-        public LiveSessionEntry yau = null!;
+        public LiveTradingService Service = null!;
+        public LiveSessionEntry Session = null!;
 
         /// <summary>An open row of the session's symbol.</summary>
-        internal bool yav(LivePositionDto position)
-            => position.VolumeUnits > 0 && (position.SymbolId == yau.BrokerSymbolId || yau.SymbolQuantityContracts.ContainsKey(position.SymbolId));
+        internal bool IsOpenSessionPosition(LivePositionDto position)
+            => position.VolumeUnits > 0 && (position.SymbolId == Session.BrokerSymbolId || Session.SymbolQuantityContracts.ContainsKey(position.SymbolId));
     }
 
     private sealed class OrderLookup2
     {
-        public long A;
+        public long OrderId;
 
-        internal bool yba(TrackedOrder order) => order.BrokerOrderId == A || order.CTraderOrderId == A;
+        internal bool MatchesOrderId(TrackedOrder order) => order.BrokerOrderId == OrderId || order.CTraderOrderId == OrderId;
     }
 
     private sealed partial class DelegateCache
@@ -389,19 +389,19 @@ public sealed partial class LiveTradingService
         internal static Func<LivePositionDto, string>? LivePositionTextB, LivePositionTextC, LivePositionTextD;
         internal static Func<LivePositionDto, long>? LivePositionNumberEighth, LivePositionNumberNinth, LivePositionNumberTenth;
 
-        internal LiveSessionActionButtonDto wyq(LiveManualActionDefinition action)
+        internal LiveSessionActionButtonDto ToActionButton(LiveManualActionDefinition action)
             => new() { ActionId = action.ActionId, Label = action.Label, Description = action.Description };
-        internal IEnumerable<LiveLocalOrderDto> wys(LiveSessionEntry session) => session.LocalOrders.Values;
-        internal IEnumerable<LiveTradeDto> wyt(LiveSessionEntry session) => session.Trades.Values;
-        internal DateTime wyu(LiveLocalOrderDto order) => order.CreatedAt;
-        internal DateTime wyv(LiveTradeDto trade) => trade.EntryTime;
-        internal string wyw(LiveTradeDto trade) => trade.Id;
-        internal string wze(LivePositionDto position) => position.Symbol;
-        internal long wzf(LivePositionDto position) => position.PositionId;
-        internal string wzg(LivePositionDto position) => position.Symbol;
-        internal long wzh(LivePositionDto position) => position.PositionId;
-        internal string wzi(LivePositionDto position) => position.Symbol;
-        internal long wzj(LivePositionDto position) => position.PositionId;
+        internal IEnumerable<LiveLocalOrderDto> GetLocalOrders(LiveSessionEntry session) => session.LocalOrders.Values;
+        internal IEnumerable<LiveTradeDto> GetTrades(LiveSessionEntry session) => session.Trades.Values;
+        internal DateTime GetLocalOrderTime(LiveLocalOrderDto order) => order.CreatedAt;
+        internal DateTime GetTradeEntryTime(LiveTradeDto trade) => trade.EntryTime;
+        internal string GetTradeId(LiveTradeDto trade) => trade.Id;
+        internal string GetRemotePositionSymbol(LivePositionDto position) => position.Symbol;
+        internal long GetRemotePositionId(LivePositionDto position) => position.PositionId;
+        internal string GetProjectedPositionSymbol(LivePositionDto position) => position.Symbol;
+        internal long GetProjectedPositionId(LivePositionDto position) => position.PositionId;
+        internal string GetSessionPositionSymbol(LivePositionDto position) => position.Symbol;
+        internal long GetSessionPositionId(LivePositionDto position) => position.PositionId;
     }
 }
 
@@ -409,10 +409,10 @@ public sealed partial class LiveTradingService
 internal static class LivePositionMapExtensions
 {
     /// <summary>Empties the map.</summary>
-    public static void A(this ConcurrentDictionary<long, WELVORO.Api.Models.LivePositionDto> map) => map.Clear();
+    public static void ClearPositions(this ConcurrentDictionary<long, WELVORO.Api.Models.LivePositionDto> map) => map.Clear();
 
     /// <summary>Replaces the map's rows with the given ones, keyed by position id.</summary>
-    public static void A(this ConcurrentDictionary<long, WELVORO.Api.Models.LivePositionDto> map, IReadOnlyDictionary<long, WELVORO.Api.Models.LivePositionDto> positions, DateTime? observedAtUtc)
+    public static void ReplacePositions(this ConcurrentDictionary<long, WELVORO.Api.Models.LivePositionDto> map, IReadOnlyDictionary<long, WELVORO.Api.Models.LivePositionDto> positions, DateTime? observedAtUtc)
     {
         foreach (var id in map.Keys.Where(id => !positions.ContainsKey(id)).ToList())
             map.TryRemove(id, out _);
