@@ -16,8 +16,8 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
     private LiveSessionEntry? ResolveStrategy(LiveSessionEntry owner, IReadOnlyDictionary<string, object> parameters, out string? error, out LivePositionDto? position, bool includeExecutionOwners = false, FilterContext? filterContext = null, string? requiredStrategyKey = null)
     {
         var search = new SearchContext();
-        search.ykz = this;
-        search.yla = requiredStrategyKey;
+        search.Service = this;
+        search.StrategyKey = requiredStrategyKey;
         error = null;
         position = null;
         // With no filter, no execution instruments and no request for execution owners, the owner
@@ -25,7 +25,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         if (filterContext == null && owner.ExecutionInstruments.IsEmpty && !includeExecutionOwners)
             return owner;
 
-        var candidates = A(owner, parameters, out bool viaSymbol);
+        var candidates = GetActionStrategies(owner, parameters, out bool viaSymbol);
         if (candidates.Length == 0)
         {
             error = Localization.Messages.dvf();
@@ -33,28 +33,28 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         }
 
         if (filterContext != null)
-            return A(owner, candidates, parameters, filterContext, out position, out error);
+            return FindPositionHolder(owner, candidates, parameters, filterContext, out position, out error);
 
         // The position filter applies when the parsed id is positive, or when any candidate
         // passes aL; otherwise the order filters below are used instead.
-        if (TryGetLongParameter(parameters, out search.A, new string[] { Localization.Messages.BpP(), Localization.Messages.Cvb(), Localization.Messages.dmL(), Localization.Messages.BMm() })
-            && (search.A > 0L || candidates.Any(aL)))
+        if (TryGetLongParameter(parameters, out search.PositionId, new string[] { Localization.Messages.BpP(), Localization.Messages.Cvb(), Localization.Messages.dmL(), Localization.Messages.BMm() })
+            && (search.PositionId > 0L || candidates.Any(aL)))
         {
-            candidates = candidates.Where(search.ylc).ToArray();
+            candidates = candidates.Where(search.HoldsPosition).ToArray();
         }
         else
         {
             var lookup = new LookupCriteria();
-            lookup.yle = search;
-            if (TryGetLongParameter(parameters, out lookup.A, new string[] { Localization.Messages.bhB() }))
-                candidates = candidates.Where(lookup.ylg).ToArray();
+            lookup.Search = search;
+            if (TryGetLongParameter(parameters, out lookup.OrderId, new string[] { Localization.Messages.bhB() }))
+                candidates = candidates.Where(lookup.HoldsLocalOrder).ToArray();
 
             var query = new QueryCriteria();
-            query.yli = lookup;
+            query.Lookup = lookup;
             // If this second order id is absent and the candidates were not found by symbol, the
             // owner is returned even when the first id already narrowed the list.
-            if (TryGetLongParameter(parameters, out query.A, new string[] { Localization.Messages.BpO(), Localization.Messages.cde() }))
-                candidates = candidates.Where(query.ylk).ToArray();
+            if (TryGetLongParameter(parameters, out query.BrokerOrderId, new string[] { Localization.Messages.BpO(), Localization.Messages.cde() }))
+                candidates = candidates.Where(query.HoldsBrokerOrder).ToArray();
             else if (!viaSymbol)
                 return owner;
         }
@@ -74,80 +74,80 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
     private bool OwnsPosition(LiveSessionEntry session, LivePositionDto position)
     {
         var lookup = new PositionLookup2();
-        lookup.A = position;
-        if (B(lookup.A.Comment, Localization.Messages.ZI(), session.Id))
+        lookup.Position = position;
+        if (HasCommentTag(lookup.Position.Comment, Localization.Messages.ZI(), session.Id))
             return true;
         // A blank strategy key is never tested against the comment.
-        if (!string.IsNullOrWhiteSpace(session.StrategyKey) && B(lookup.A.Comment, Localization.Messages.JA(), session.StrategyKey))
+        if (!string.IsNullOrWhiteSpace(session.StrategyKey) && HasCommentTag(lookup.Position.Comment, Localization.Messages.JA(), session.StrategyKey))
             return true;
-        if (IsPositionActive(session, lookup.A.PositionId))
+        if (IsPositionActive(session, lookup.Position.PositionId))
             return true;
 
         var owners = GetPositionOwners(session, false);
         // A null owner map means there is no mapped owner, and the remaining checks still run.
         string? mappedOwner = owners == null
             ? null
-            : ((IReadOnlyDictionary<long, string>)owners).GetValueOrDefault(lookup.A.PositionId);
+            : ((IReadOnlyDictionary<long, string>)owners).GetValueOrDefault(lookup.Position.PositionId);
         if (mappedOwner == session.Id)
             return true;
 
-        if (GetSortedPositions(session).Any(lookup.ylx))
+        if (GetSortedPositions(session).Any(lookup.IsSamePosition))
             return true;
 
-        return session.ujy.ContainsKey(lookup.A.PositionId);
+        return session.ujy.ContainsKey(lookup.Position.PositionId);
     }
 
     private void ProcessSpotUpdate(ControlItem item)
     {
         var state = new FeedProcessingState();
-        state.ymi = item;
-        state.A = state.ymi.Feed;
-        var owner = state.A.ExecutionOwner ?? state.A;
+        state.Item = item;
+        state.Feed = state.Item.Feed;
+        var owner = state.Feed.ExecutionOwner ?? state.Feed;
 
         // Conversion rates are updated before the target lookup, so they still change when no
         // session takes this spot directly.
-        foreach (var session in bO(owner).Where(new Func<LiveSessionEntry, bool>(state.ymk)))
-            UpdateRiskConversionRate(session, state.ymi.Spot);
+        foreach (var session in bO(owner).Where(new Func<LiveSessionEntry, bool>(state.ConvertsRiskWith)))
+            UpdateRiskConversionRate(session, state.Item.Spot);
 
-        state.a = bO(owner).FirstOrDefault(state.yml);
-        if (state.a == null)
+        state.QuotedSession = bO(owner).FirstOrDefault(state.IsQuotedBy);
+        if (state.QuotedSession == null)
             return;
 
-        var instrument = owner.AdditionalInstruments.FirstOrDefault(state.ymm);
+        var instrument = owner.AdditionalInstruments.FirstOrDefault(state.IsInstrumentQuotedBy);
         if (instrument != null)
-            A(owner, instrument, state.ymi.Spot, true);
+            A(owner, instrument, state.Item.Spot, true);
         else
-            UpdateSpotTimestamp(state.a, state.ymi.Spot, true);
+            UpdateSpotTimestamp(state.QuotedSession, state.Item.Spot, true);
     }
 
     private bool ConnectSpotFeed(LiveSessionEntry session)
     {
         var setup = new GraphSpotSetup();
-        setup.A = this;
-        setup.a = session;
-        setup.ymr = setup.a.ExecutionOwner ?? setup.a;
+        setup.Service = this;
+        setup.Session = session;
+        setup.Owner = setup.Session.ExecutionOwner ?? setup.Session;
 
-        if (RunsLocalEngine(setup.ymr)
-            && setup.ymr.Request.ExecutionAccounts.Count == 0
-            && setup.ymr.Request.DataFeeds.Count == 0
-            && setup.ymr.Request.CurrencyConversionRoutes.Count == 0)
+        if (RunsLocalEngine(setup.Owner)
+            && setup.Owner.Request.ExecutionAccounts.Count == 0
+            && setup.Owner.Request.DataFeeds.Count == 0
+            && setup.Owner.Request.CurrencyConversionRoutes.Count == 0)
             return false;
 
-        setup.yms = setup.a.MarketDataClient;
+        setup.Client = setup.Session.MarketDataClient;
         // Keyed by market data client: a second call with the same client returns true without
         // attaching the handler again.
-        if (!setup.ymr.GraphSpotClients.TryAdd(setup.yms, setup.a))
+        if (!setup.Owner.GraphSpotClients.TryAdd(setup.Client, setup.Session))
             return true;
 
-        setup.a.A(new EventHandler<ProtoOASpotEvent>(setup.ymu));
-        setup.yms.SpotEventReceived += setup.a.SpotHandler;
+        setup.Session.SetSpotHandler(new EventHandler<ProtoOASpotEvent>(setup.OnSpot));
+        setup.Client.SpotEventReceived += setup.Session.SpotHandler;
 
         // One channel and one draining task per owner; many clients write to it, but only that
         // task reads.
-        if (setup.ymr.GraphSpotChannel == null)
+        if (setup.Owner.GraphSpotChannel == null)
         {
-            setup.ymr.GraphSpotChannel = Channel.CreateUnbounded<ControlItem>(new UnboundedChannelOptions { SingleReader = true, SingleWriter = false });
-            setup.ymr.GraphSpotTask = Task.Run(new Func<Task>(setup.ymt), CancellationToken.None);
+            setup.Owner.GraphSpotChannel = Channel.CreateUnbounded<ControlItem>(new UnboundedChannelOptions { SingleReader = true, SingleWriter = false });
+            setup.Owner.GraphSpotTask = Task.Run(new Func<Task>(setup.DrainGraphSpotsAsync), CancellationToken.None);
         }
 
         return true;
@@ -156,26 +156,26 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
     private void BroadcastQuote(LiveSessionEntry session, ControlItem item)
     {
         var snapshot = new QuoteSnapshotContext();
-        snapshot.A = item;
+        snapshot.Item = item;
         // Captured once so a later change to the property cannot affect this call.
         var handler = WebSocketHandler;
-        snapshot.ymy = snapshot.A.Spot;
+        snapshot.Spot = snapshot.Item.Spot;
         if (handler == null)
             return;
 
-        var target = bO(session).FirstOrDefault(snapshot.ymz);
+        var target = bO(session).FirstOrDefault(snapshot.IsQuotedBy);
         if (target == null)
             return;
-        if (!BY(target))
+        if (!BroadcastsQuotes(target))
             return;
-        if (!BE(target))
+        if (!HasQuoteListeners(target))
             return;
         // A quote missing its timestamp, bid or ask is dropped.
-        if (!snapshot.ymy.HasTimestamp || !snapshot.ymy.HasBid || !snapshot.ymy.HasAsk)
+        if (!snapshot.Spot.HasTimestamp || !snapshot.Spot.HasBid || !snapshot.Spot.HasAsk)
             return;
 
-        var bid = m(target, (long)snapshot.ymy.Bid);
-        var ask = m(target, (long)snapshot.ymy.Ask);
+        var bid = ToSpotPrice(target, (long)snapshot.Spot.Bid);
+        var ask = ToSpotPrice(target, (long)snapshot.Spot.Ask);
         // Crossed quotes, or those with a zero or negative bid, are dropped; a bid of 1.1000 and
         // an ask of 1.1002 give a mid of 1.1001.
         if (bid <= 0m || ask < bid)
@@ -188,7 +188,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         _ = handler.BroadcastLiveQuoteAsync(
             target.Id,
             target.Symbol.ToString(),
-            DateTimeOffset.FromUnixTimeMilliseconds(snapshot.ymy.Timestamp).UtcDateTime,
+            DateTimeOffset.FromUnixTimeMilliseconds(snapshot.Spot.Timestamp).UtcDateTime,
             bid,
             ask,
             (bid + ask) / 2m,
@@ -199,29 +199,29 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
     private void StartDataFeeds(LiveSessionEntry session)
     {
         var setup = new DataFeedSetup();
-        setup.A = this;
-        setup.yng = session;
+        setup.Service = this;
+        setup.Session = session;
 
-        foreach (var feed in setup.yng.ApprovedDataFeeds.Values)
+        foreach (var feed in setup.Session.ApprovedDataFeeds.Values)
         {
             if (feed.SpotIngressChannel != null)
-                y(feed);
+                StartSpotIngress(feed);
         }
 
-        foreach (var instrument in setup.yng.ExecutionInstruments.Values)
+        foreach (var instrument in setup.Session.ExecutionInstruments.Values)
         {
             var run = new InstrumentRunContext();
-            run.ynh = setup;
-            run.A = instrument;
-            if (run.A.MinuteBarChannel != null)
-                run.A.MarketDataTask = Task.Run(new Func<Task>(run.yni), run.ynh.yng.Cts.Token);
+            run.Setup = setup;
+            run.Instrument = instrument;
+            if (run.Instrument.MinuteBarChannel != null)
+                run.Instrument.MarketDataTask = Task.Run(new Func<Task>(run.DrainMinuteBarsAsync), run.Setup.Session.Cts.Token);
         }
     }
 
     private void QueueHistoricalRepair(LiveVenueConnectionOptions options, string symbolText, Symbol symbol, Timeframe timeframe, string historicalAdjustmentMode, DateTime start, DateTime end)
     {
         var normalized = options.Normalize();
-        if (!S(normalized.ProviderId))
+        if (!CanRepairHistory(normalized.ProviderId))
             return;
 
         var accountKey = GetEndpointIdentity(BuildConnectionKey(normalized));

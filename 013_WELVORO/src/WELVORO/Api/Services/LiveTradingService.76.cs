@@ -13,7 +13,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
     private InstrumentRequest? BuildProtection(LiveSessionEntry session, long symbolId, bool useOwnedState = false)
     {
         ProtectionCalcState calc = new ProtectionCalcState();
-        if (!aL(session) && (!useOwnedState || !bP(session)))
+        if (!aL(session) && (!useOwnedState || !IsExecutionView(session)))
         {
             return null;
         }
@@ -30,7 +30,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 
         // In owned-state mode the requested symbol must be the session's broker symbol. Otherwise
         // the working orders belong to another instrument.
-        if (useOwnedState && bP(session) && symbolId != session.BrokerSymbolId)
+        if (useOwnedState && IsExecutionView(session) && symbolId != session.BrokerSymbolId)
         {
             return null;
         }
@@ -44,14 +44,14 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         }
 
         long brokerSymbolId = session.BrokerSymbolId;
-        calc.A = signedLots < decimal.Zero;
-        calc.a = useOwnedState && bP(session);
-        calc.yzk = calc.a ? session.ExecutionOwner! : session;
+        calc.IsShort = signedLots < decimal.Zero;
+        calc.UsesOwnerState = useOwnedState && IsExecutionView(session);
+        calc.OrderOwner = calc.UsesOwnerState ? session.ExecutionOwner! : session;
 
         List<LiveBrokerProtectionOrder> orders = source.GetWorkingProtectionOrders(brokerSymbolId)
-            .Where(new Func<LiveBrokerProtectionOrder, bool>(calc.yzm))
+            .Where(new Func<LiveBrokerProtectionOrder, bool>(calc.Protects))
             .ToList();
-        calc.yzl = GetQuantityContract(session);
+        calc.QuantityContract = GetQuantityContract(session);
         decimal positionQuantity = Math.Abs(signedLots);
         List<LiveBrokerProtectionOrder> stopOrders = orders
             .Where(order => order.StopPrice.HasValue)
@@ -59,8 +59,8 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         List<LiveBrokerProtectionOrder> takeProfitOrders = orders
             .Where(order => order.LimitPrice.HasValue)
             .ToList();
-        decimal stopQuantity = calc.yzn(stopOrders);
-        decimal takeProfitQuantity = calc.yzn(takeProfitOrders);
+        decimal stopQuantity = calc.SumLots(stopOrders);
+        decimal takeProfitQuantity = calc.SumLots(takeProfitOrders);
         // The reported prices come from the first order of each kind only, even when several
         // orders add up to the quantity.
         decimal? stopPrice = stopOrders.FirstOrDefault()?.StopPrice;
@@ -227,15 +227,15 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             return null;
         }
 
-        if (!A(session, positionId, out long brokerSymbolId))
+        if (!TryGetPositionBrokerSymbol(session, positionId, out long brokerSymbolId))
         {
             return null;
         }
 
         // The side is compared case-insensitively.
-        protection.A = string.Equals(position.Side, Localization.Messages.kE(), StringComparison.OrdinalIgnoreCase);
+        protection.IsShort = string.Equals(position.Side, Localization.Messages.kE(), StringComparison.OrdinalIgnoreCase);
         List<LiveBrokerProtectionOrder> orders = source.GetWorkingProtectionOrders(brokerSymbolId)
-            .Where(new Func<LiveBrokerProtectionOrder, bool>(protection.yzp))
+            .Where(new Func<LiveBrokerProtectionOrder, bool>(protection.Protects))
             .ToList();
         // Each price comes from the first order matching its predicate and is null when no order
         // matches.

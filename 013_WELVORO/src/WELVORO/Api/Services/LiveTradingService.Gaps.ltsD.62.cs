@@ -20,7 +20,7 @@ public sealed partial class LiveTradingService
     /// The strategies an owner's action may address: its execution views trading the "symbol"
     /// parameter when one is named (viaSymbol), else the owner and all its execution views.
     /// </summary>
-    private LiveSessionEntry[] A(LiveSessionEntry owner, IReadOnlyDictionary<string, object> parameters, out bool viaSymbol)
+    private LiveSessionEntry[] GetActionStrategies(LiveSessionEntry owner, IReadOnlyDictionary<string, object> parameters, out bool viaSymbol)
     {
         var candidates = bO(owner).ToArray();
         var symbol = parameters.TryGetValue("symbol", out var raw)
@@ -43,7 +43,7 @@ public sealed partial class LiveTradingService
     }
 
     /// <summary>The one candidate that holds a position the filter takes; no match and several matches give different errors.</summary>
-    private static LiveSessionEntry? A(
+    private static LiveSessionEntry? FindPositionHolder(
         LiveSessionEntry owner,
         LiveSessionEntry[] candidates,
         IReadOnlyDictionary<string, object> parameters,
@@ -106,27 +106,27 @@ public sealed partial class LiveTradingService
     }
 
     /// <summary>Whether the comment carries the tag key with exactly this value.</summary>
-    private static bool B(string? comment, string key, string value)
+    private static bool HasCommentTag(string? comment, string key, string value)
         => TryParseCommentTag(comment, key, out var tagged) && string.Equals(tagged, value, StringComparison.Ordinal);
 
     /// <summary>Quotes are broadcast only for a running session.</summary>
-    private static bool BY(LiveSessionEntry session) => session.Status == LiveSessionStatus.Running;
+    private static bool BroadcastsQuotes(LiveSessionEntry session) => session.Status == LiveSessionStatus.Running;
 
     /// <summary>... and only while a terminal listens.</summary>
-    private bool BE(LiveSessionEntry session) => HasLiveQuoteListeners(session);
+    private bool HasQuoteListeners(LiveSessionEntry session) => HasLiveQuoteListeners(session);
 
     /// <summary>A spot price in the broker's relative units as a price.</summary>
-    private static decimal m(LiveSessionEntry session, long relativePrice) => CTraderClient.ConvertRelativePrice(relativePrice);
+    private static decimal ToSpotPrice(LiveSessionEntry session, long relativePrice) => CTraderClient.ConvertRelativePrice(relativePrice);
 
     /// <summary>History can be repaired for every venue but the simulated one.</summary>
-    private static bool S(string providerId)
+    private static bool CanRepairHistory(string providerId)
     {
         var venueId = TradingVenueIds.Normalize(providerId);
         return !string.IsNullOrEmpty(venueId) && !TradingVenueIds.IsSimulation(venueId);
     }
 
     /// <summary>Drains a data feed's spot ingress into the spot updates of its owner.</summary>
-    private void y(LiveSessionEntry feed)
+    private void StartSpotIngress(LiveSessionEntry feed)
         => _ = Task.Run(async () =>
         {
             var reader = feed.SpotIngressChannel!.Reader;
@@ -156,80 +156,80 @@ public sealed partial class LiveTradingService
         public required Func<LivePositionDto, bool> Position { get; init; }
     }
 
-    /// <summary>The position filter of ResolveStrategy: the candidate holds position A (and has the required strategy key).</summary>
+    /// <summary>The position filter of ResolveStrategy: the candidate holds position PositionId (and has the required strategy key).</summary>
     private sealed class SearchContext
     {
-        public LiveTradingService ykz = null!;
-        public string? yla;
-        public long A;
+        public LiveTradingService Service = null!;
+        public string? StrategyKey;
+        public long PositionId;
 
-        public bool HasStrategyKey(LiveSessionEntry candidate) => yla is null || string.Equals(candidate.StrategyKey, yla, StringComparison.Ordinal);
+        public bool HasStrategyKey(LiveSessionEntry candidate) => StrategyKey is null || string.Equals(candidate.StrategyKey, StrategyKey, StringComparison.Ordinal);
 
-        public bool ylc(LiveSessionEntry candidate)
-            => HasStrategyKey(candidate) && GetSessionLivePositions(candidate).Any(position => position.PositionId == A);
+        public bool HoldsPosition(LiveSessionEntry candidate)
+            => HasStrategyKey(candidate) && GetSessionLivePositions(candidate).Any(position => position.PositionId == PositionId);
     }
 
-    /// <summary>The first order filter: the candidate holds local order A.</summary>
+    /// <summary>The first order filter: the candidate holds local order OrderId.</summary>
     private sealed class LookupCriteria
     {
-        public SearchContext yle = null!;
-        public long A;
+        public SearchContext Search = null!;
+        public long OrderId;
 
-        public bool ylg(LiveSessionEntry candidate) => yle.HasStrategyKey(candidate) && candidate.Orders.ContainsKey(A);
+        public bool HoldsLocalOrder(LiveSessionEntry candidate) => Search.HasStrategyKey(candidate) && candidate.Orders.ContainsKey(OrderId);
     }
 
-    /// <summary>The second order filter: the candidate holds broker order A.</summary>
+    /// <summary>The second order filter: the candidate holds broker order BrokerOrderId.</summary>
     private sealed class QueryCriteria
     {
-        public LookupCriteria yli = null!;
-        public long A;
+        public LookupCriteria Lookup = null!;
+        public long BrokerOrderId;
 
-        public bool ylk(LiveSessionEntry candidate)
-            => yli.yle.HasStrategyKey(candidate) && candidate.Orders.Values.Any(order => order.BrokerOrderId == A);
+        public bool HoldsBrokerOrder(LiveSessionEntry candidate)
+            => Lookup.Search.HasStrategyKey(candidate) && candidate.Orders.Values.Any(order => order.BrokerOrderId == BrokerOrderId);
     }
 
-    /// <summary>OwnsPosition's last test: the session lists position A.</summary>
+    /// <summary>OwnsPosition's last test: the session lists position Position.</summary>
     private sealed class PositionLookup2
     {
-        public LivePositionDto A = null!;
+        public LivePositionDto Position = null!;
 
-        public bool ylx(LivePositionDto position) => position.PositionId == A.PositionId;
+        public bool IsSamePosition(LivePositionDto position) => position.PositionId == Position.PositionId;
     }
 
     /// <summary>A spot from feed A: the sessions it converts risk for, the one it quotes and the added instrument it quotes.</summary>
     private sealed class FeedProcessingState
     {
-        public ControlItem ymi = null!;
-        public LiveSessionEntry A = null!;
-        public LiveSessionEntry? a;
+        public ControlItem Item = null!;
+        public LiveSessionEntry Feed = null!;
+        public LiveSessionEntry? QuotedSession;
 
-        public bool ymk(LiveSessionEntry session)
-            => session.RiskConversionSymbolId > 0 && session.RiskConversionSymbolId == ymi.Spot.SymbolId;
+        public bool ConvertsRiskWith(LiveSessionEntry session)
+            => session.RiskConversionSymbolId > 0 && session.RiskConversionSymbolId == Item.Spot.SymbolId;
 
-        public bool yml(LiveSessionEntry session)
-            => session.SymbolId == ymi.Spot.SymbolId || session.BrokerSymbolId == ymi.Spot.SymbolId;
+        public bool IsQuotedBy(LiveSessionEntry session)
+            => session.SymbolId == Item.Spot.SymbolId || session.BrokerSymbolId == Item.Spot.SymbolId;
 
-        public bool ymm(AdditionalInstrument instrument)
-            => instrument.SymbolId == ymi.Spot.SymbolId || instrument.BrokerSymbolId == ymi.Spot.SymbolId;
+        public bool IsInstrumentQuotedBy(AdditionalInstrument instrument)
+            => instrument.SymbolId == Item.Spot.SymbolId || instrument.BrokerSymbolId == Item.Spot.SymbolId;
     }
 
     /// <summary>A session's spots into its owner's graph channel, and the one task that drains it.</summary>
     private sealed class GraphSpotSetup
     {
-        public LiveTradingService A = null!;
-        public LiveSessionEntry a = null!;
-        public LiveSessionEntry ymr = null!;
-        public ILiveBrokerClient yms = null!;
+        public LiveTradingService Service = null!;
+        public LiveSessionEntry Session = null!;
+        public LiveSessionEntry Owner = null!;
+        public ILiveBrokerClient Client = null!;
 
-        public void ymu(object? sender, ProtoOASpotEvent spot) => ymr.GraphSpotChannel?.Writer.TryWrite(new ControlItem(a, spot));
+        public void OnSpot(object? sender, ProtoOASpotEvent spot) => Owner.GraphSpotChannel?.Writer.TryWrite(new ControlItem(Session, spot));
 
-        public async Task ymt()
+        public async Task DrainGraphSpotsAsync()
         {
-            var reader = ymr.GraphSpotChannel!.Reader;
+            var reader = Owner.GraphSpotChannel!.Reader;
             while (await reader.WaitToReadAsync().ConfigureAwait(false))
             {
                 while (reader.TryRead(out var item))
-                    A.ProcessSpotUpdate(item);
+                    Service.ProcessSpotUpdate(item);
             }
         }
     }
@@ -237,33 +237,33 @@ public sealed partial class LiveTradingService
     /// <summary>BroadcastQuote's spot and the session it quotes.</summary>
     private sealed class QuoteSnapshotContext
     {
-        public ControlItem A = null!;
-        public ProtoOASpotEvent ymy = null!;
+        public ControlItem Item = null!;
+        public ProtoOASpotEvent Spot = null!;
 
-        public bool ymz(LiveSessionEntry session) => session.SymbolId == ymy.SymbolId || session.BrokerSymbolId == ymy.SymbolId;
+        public bool IsQuotedBy(LiveSessionEntry session) => session.SymbolId == Spot.SymbolId || session.BrokerSymbolId == Spot.SymbolId;
     }
 
     /// <summary>StartDataFeeds' service and session.</summary>
     private sealed class DataFeedSetup
     {
-        public LiveTradingService A = null!;
-        public LiveSessionEntry yng = null!;
+        public LiveTradingService Service = null!;
+        public LiveSessionEntry Session = null!;
     }
 
     /// <summary>An added instrument's minute-bar run: it drains the instrument's channel until the session stops.</summary>
     private sealed class InstrumentRunContext
     {
-        public DataFeedSetup ynh = null!;
-        public AdditionalInstrument A = null!;
+        public DataFeedSetup Setup = null!;
+        public AdditionalInstrument Instrument = null!;
 
-        public async Task yni()
+        public async Task DrainMinuteBarsAsync()
         {
-            var reader = A.MinuteBarChannel!.Reader;
-            var token = ynh.yng.Cts.Token;
+            var reader = Instrument.MinuteBarChannel!.Reader;
+            var token = Setup.Session.Cts.Token;
             while (await reader.WaitToReadAsync(token).ConfigureAwait(false))
             {
                 while (reader.TryRead(out var bar))
-                    ApplyInstrumentMinuteBar(ynh.yng, A, bar);
+                    ApplyInstrumentMinuteBar(Setup.Session, Instrument, bar);
             }
         }
     }
@@ -282,6 +282,6 @@ public sealed partial class LiveTradingService
         /// <summary>The spots a data feed has taken in and not yet processed.</summary>
         public Channel<ProtoOASpotEvent>? SpotIngressChannel { get; set; }
 
-        public void A(EventHandler<ProtoOASpotEvent> handler) => SpotHandler = handler;
+        public void SetSpotHandler(EventHandler<ProtoOASpotEvent> handler) => SpotHandler = handler;
     }
 }

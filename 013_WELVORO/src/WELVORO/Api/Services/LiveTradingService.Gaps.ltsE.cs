@@ -11,7 +11,7 @@ namespace WELVORO.Api.Services;
 public sealed partial class LiveTradingService
 {
     /// <summary>A spot event's broker timestamp (Unix milliseconds) as a UTC time.</summary>
-    private static DateTime A(ProtoOASpotEvent spot)
+    private static DateTime GetSpotTime(ProtoOASpotEvent spot)
         => DateTimeOffset.FromUnixTimeMilliseconds(spot.Timestamp).UtcDateTime;
 
     internal sealed partial class DerivedQuoteSeries
@@ -136,39 +136,39 @@ public sealed partial class LiveTradingService
     /// </summary>
     private sealed class ProtectionCalcState
     {
-        public bool A;
-        public bool a;
-        public LiveSessionEntry yzk = null!;
-        public LiveBrokerQuantityContract yzl = null!;
+        public bool IsShort;
+        public bool UsesOwnerState;
+        public LiveSessionEntry OrderOwner = null!;
+        public LiveBrokerQuantityContract QuantityContract = null!;
 
         /// <summary>
         /// A working order protects the position when it protects the position's side and, if it
         /// hangs on a parent order, that parent is one of the owning session's tracked orders.
         /// </summary>
-        public bool yzm(LiveBrokerProtectionOrder order)
-            => order.IsBuy == !A
-                && (order.ParentOrderId is not { } parent || yzk.uiy.Values.Any(tracked => tracked.CTraderOrderId == parent));
+        public bool Protects(LiveBrokerProtectionOrder order)
+            => order.IsBuy == !IsShort
+                && (order.ParentOrderId is not { } parent || OrderOwner.uiy.Values.Any(tracked => tracked.CTraderOrderId == parent));
 
         /// <summary>The orders' protected volume in lots.</summary>
-        public decimal yzn(List<LiveBrokerProtectionOrder> orders)
-            => orders.Sum(order => yzl.ConvertTransportToLots(order.Volume));
+        public decimal SumLots(List<LiveBrokerProtectionOrder> orders)
+            => orders.Sum(order => QuantityContract.ConvertTransportToLots(order.Volume));
     }
 
     /// <summary>ComputeProtectionPrices' working state: whether the position is short.</summary>
     private sealed class PositionProtectionState
     {
-        public bool A;
+        public bool IsShort;
 
         /// <summary>A working order protects the position when it protects the position's side.</summary>
-        public bool yzp(LiveBrokerProtectionOrder order) => order.IsBuy == !A;
+        public bool Protects(LiveBrokerProtectionOrder order) => order.IsBuy == !IsShort;
     }
 
     /// <summary>Whether the session is an instrument whose broker state another session, its execution owner, holds.</summary>
-    private static bool bP(LiveSessionEntry session)
+    private static bool IsExecutionView(LiveSessionEntry session)
         => session.ExecutionOwner is { } owner && !ReferenceEquals(owner, session);
 
     /// <summary>The broker symbol of a session's position: the one reported for the position, else the session's own.</summary>
-    private static bool A(LiveSessionEntry session, long positionId, out long brokerSymbolId)
+    private static bool TryGetPositionBrokerSymbol(LiveSessionEntry session, long positionId, out long brokerSymbolId)
     {
         brokerSymbolId = (session.uio.TryGetValue(positionId, out var position) || session.uin.TryGetValue(positionId, out position))
             && position.SymbolId > 0

@@ -118,7 +118,7 @@ public sealed partial class LiveTradingService
         public Tick? ToTick(ProtoOASpotEvent spot)
         {
             // Equal timestamps are allowed here; only a step backwards throws.
-            var timestamp = LiveTradingService.A(spot);
+            var timestamp = LiveTradingService.GetSpotTime(spot);
             if (LastQuoteTime.HasValue && timestamp < LastQuoteTime.Value)
             {
                 throw new InvalidDataException(Messages.ErrorText.eim());
