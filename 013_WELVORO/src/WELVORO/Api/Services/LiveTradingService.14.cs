@@ -91,7 +91,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
                 DateTime.UtcNow,
                 recoveryEpoch));
         }
-        kick();
+        ScheduleExecutionDrain();
     }
 
     private void OnPositionExecution(PositionKey session, ProtoOAExecutionEvent executionEvent)
@@ -110,7 +110,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
                 recoveryEpoch,
                 executionEvent.Deal?.ClosePositionDetail?.BalanceVersion ?? 0));
         }
-        kick();
+        ScheduleExecutionDrain();
     }
 
     private void ProcessExecutionEvent(PositionKey session, ProtoOAExecutionEvent executionEvent)

@@ -19,16 +19,16 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
     private long? ResolveCachedStart(LiveSessionEntry session, Symbol symbol, long? preferredPositionId)
     {
         var providerSymbol = symbol.ToProviderSymbol().ToString();
-        var cacheKey = e(session, symbol);
+        var cacheKey = GetPositionCacheKey(session, symbol);
 
-        // A cached id is reused only while this.e still accepts it. A stale entry falls through
+        // A cached id is reused only while this.HoldsOpenPosition still accepts it. A stale entry falls through
         // and may be overwritten below.
-        if (session.ujx.TryGetValue(cacheKey, out var cachedPositionId) && this.e(session, cachedPositionId))
+        if (session.ujx.TryGetValue(cacheKey, out var cachedPositionId) && this.HoldsOpenPosition(session, cachedPositionId))
             return cachedPositionId;
 
         if (preferredPositionId.HasValue)
         {
-            if (this.e(session, preferredPositionId.Value))
+            if (this.HoldsOpenPosition(session, preferredPositionId.Value))
                 return preferredPositionId.Value;
 
             // A preferred id that fails the check is resolved from the symbol instead, and that
@@ -39,7 +39,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         // Matches on the provider form of the symbol. The newest LastUpdatedUtc wins, and ties
         // keep source order because OrderByDescending is stable.
         var latestPositionId = session.uiy
-            .Where(pair => pair.Value.Symbol == providerSymbol && this.e(session, pair.Key))
+            .Where(pair => pair.Value.Symbol == providerSymbol && this.HoldsOpenPosition(session, pair.Key))
             .OrderByDescending(pair => pair.Value.UpdatedAtUtc)
             .Select(pair => (long?)pair.Key)
             .FirstOrDefault();
@@ -49,7 +49,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             return latestPositionId.Value;
         }
 
-        var resolvedPositionId = g(session, cacheKey);
+        var resolvedPositionId = FindTrackedPositionId(session, cacheKey);
         if (resolvedPositionId.HasValue)
         {
             session.ujx[cacheKey] = resolvedPositionId.Value;
@@ -69,7 +69,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         // state.
         lock (session.EngineGate)
         {
-            if (bj(session) != PositionAccountingMode.Hedging)
+            if (GetPositionMode(session) != PositionAccountingMode.Hedging)
                 return null;
 
             var engine = session.Engine;
@@ -78,7 +78,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 
             // Two results are enough to detect ambiguity. One match returns its id; none or two or
             // more return null rather than picking one.
-            var positionIds = engine.Positions.GetHedgePositions(Bt(session))
+            var positionIds = engine.Positions.GetHedgePositions(GetSessionLogicSymbol(session))
                 .Where(position => ResolvePositionId(session, position) == brokerPositionId)
                 .Select(position => position.Id)
                 .Take(2)
@@ -96,14 +96,14 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         if (BrokerSymbolKeys.IsInternalBrokerSymbolKey(session.HistoricalSymbol.ToString()))
             return true;
 
-        var options = Bw(session);
+        var options = GetHistoryVenue(session);
         // verified has three states. True returns at once, false is final only when a(Resolution)
         // is false, and null falls through to the checks below.
-        var verified = this.HasVerifiedCoverage(session, fromUtc, a(session.Resolution) ? f(session, toUtc) : toUtc, null);
+        var verified = this.HasVerifiedCoverage(session, fromUtc, IsIntradayResolution(session.Resolution) ? GetRequestedIntradayEnd(session, toUtc) : toUtc, null);
         if (verified.GetValueOrDefault())
             return true;
 
-        if (verified == false && !a(session.Resolution))
+        if (verified == false && !IsIntradayResolution(session.Resolution))
             return false;
 
         if (options.ProviderId == Resources.ProviderCatalog.fd())
@@ -121,22 +121,22 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 
         var fromDay = fromUtc.ToUniversalTime().Date;
 
-        if (a(session.Resolution))
+        if (IsIntradayResolution(session.Resolution))
         {
-            var requestedEnd = f(session, toUtc);
-            var (sessionStart, sessionEnd) = this.an(session);
+            var requestedEnd = GetRequestedIntradayEnd(session, toUtc);
+            var (sessionStart, sessionEnd) = this.GetStoredHistoryRange(session);
             // Coverage needs the session to start on or before the first requested day. Its end
-            // must reach the requested end, or c must accept the gap.
+            // must reach the requested end, or HistoryReachesEnd must accept the gap.
             var covered = sessionStart.HasValue
                 && sessionStart.Value.Date <= fromDay
                 && sessionEnd.HasValue
-                && (sessionEnd.Value >= requestedEnd || this.c(session, sessionEnd.Value, requestedEnd));
+                && (sessionEnd.Value >= requestedEnd || this.HistoryReachesEnd(session, sessionEnd.Value, requestedEnd));
             if (!covered)
                 return false;
 
-            var normalized = Bw(session).Normalize();
+            var normalized = GetHistoryVenue(session).Normalize();
             var dataSource = CTraderVenueSupport.UsesLocalHistoricalDataPaths(normalized.ProviderId)
-                ? G(normalized)
+                ? GetAccountDataFolder(normalized)
                 : normalized.ProviderId;
             // Clamps to the earlier end so the range check never asks past the session window.
             var rangeEnd = sessionEnd.Value < requestedEnd ? sessionEnd.Value : requestedEnd;
@@ -148,11 +148,11 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 
         if (session.Resolution.IsSecond || session.Resolution.IsTick)
         {
-            var (windowStart, windowEnd) = this.an(session);
+            var (windowStart, windowEnd) = this.GetStoredHistoryRange(session);
             if (windowStart.HasValue
                 && windowStart.Value.Date <= fromDay
                 && windowEnd.HasValue
-                && this.c(session, windowEnd.Value, toUtc))
+                && this.HistoryReachesEnd(session, windowEnd.Value, toUtc))
             {
                 return true;
             }
@@ -160,12 +160,12 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 
         var toDay = session.Resolution == Timeframe.Daily
             ? toUtc.ToUniversalTime().Date
-            : a(toUtc.ToUniversalTime());
+            : GetLastCompletedMinute(toUtc.ToUniversalTime());
         // A reversed range is compared against the start day alone.
         if (toDay < fromDay)
             toDay = fromDay;
 
-        var (availableStart, availableEnd) = this.CreateDataLoader(Bw(session), session.Request.HistoricalAdjustmentMode)
+        var (availableStart, availableEnd) = this.CreateDataLoader(GetHistoryVenue(session), session.Request.HistoricalAdjustmentMode)
             .GetAvailableDateRange(session.HistoricalSymbol, session.Resolution);
         if (!availableStart.HasValue || !availableEnd.HasValue)
             return false;
@@ -188,23 +188,23 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         if (!this.HasArchiveSource(session))
             return false;
 
-        if (a(session.Resolution))
+        if (IsIntradayResolution(session.Resolution))
         {
-            var requestedTime = f(session, timestampUtc);
-            var sessionEnd = this.an(session).Item2;
+            var requestedTime = GetRequestedIntradayEnd(session, timestampUtc);
+            var sessionEnd = this.GetStoredHistoryRange(session).Item2;
             if (!sessionEnd.HasValue)
                 return false;
 
             if (sessionEnd.Value >= requestedTime)
                 return true;
 
-            return this.c(session, sessionEnd.Value, requestedTime);
+            return this.HistoryReachesEnd(session, sessionEnd.Value, requestedTime);
         }
 
         if (session.Resolution.IsSecond || session.Resolution.IsTick)
         {
-            var windowEnd = this.an(session).Item2;
-            if (windowEnd.HasValue && this.c(session, windowEnd.Value, timestampUtc))
+            var windowEnd = this.GetStoredHistoryRange(session).Item2;
+            if (windowEnd.HasValue && this.HistoryReachesEnd(session, windowEnd.Value, timestampUtc))
                 return true;
         }
 
@@ -212,9 +212,9 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         // passes.
         var day = session.Resolution == Timeframe.Daily
             ? timestampUtc.ToUniversalTime().Date
-            : a(timestampUtc.ToUniversalTime());
+            : GetLastCompletedMinute(timestampUtc.ToUniversalTime());
 
-        var options = Bw(session);
+        var options = GetHistoryVenue(session);
         var (availableStart, availableEnd) = this.CreateDataLoader(options, session.Request.HistoricalAdjustmentMode)
             .GetAvailableDateRange(session.HistoricalSymbol, session.Resolution);
         if (!availableStart.HasValue || !availableEnd.HasValue)
@@ -225,17 +225,17 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 
     private bool IsWithinTradingSession(LiveSessionEntry session, DateTime fromUtc, DateTime toUtc)
     {
-        if (!a(session.Resolution))
+        if (!IsIntradayResolution(session.Resolution))
             return false;
 
-        var calendarKey = BL(session);
+        var calendarKey = GetScheduleKey(session);
         if (string.IsNullOrWhiteSpace(calendarKey))
             return false;
 
         if (!(ScheduleStore?.TryGetSessionCalendar(calendarKey, session.HistoricalSymbol.Ticker) is WeeklyTradingScheduleChartSessionCalendar))
             return false;
 
-        var (sessionStart, sessionEnd) = this.an(session);
+        var (sessionStart, sessionEnd) = this.GetStoredHistoryRange(session);
         if (!sessionStart.HasValue || !sessionEnd.HasValue)
             return false;
 
@@ -251,6 +251,6 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         if (windowEnd <= windowStart)
             return false;
 
-        return this.a(session.HistoricalSymbol.Ticker, calendarKey, windowStart, windowEnd);
+        return this.ExpectsCompletedMinuteBar(session.HistoricalSymbol.Ticker, calendarKey, windowStart, windowEnd);
     }
 }

@@ -50,7 +50,7 @@ namespace WELVORO.Api.Services
             bool matchedRiskConversion = false;
             // One quote can drive the rate of several dependents, so every match is updated and
             // the loop does not stop at the first one.
-            foreach (var dependent in bO(session))
+            foreach (var dependent in GetSessionAndViews(session))
             {
                 if (spotEvent.SymbolId != dependent.RiskConversionSymbolId)
                 {
@@ -76,7 +76,7 @@ namespace WELVORO.Api.Services
             var instrument = session.AdditionalInstruments.FirstOrDefault(candidate => spotEvent.SymbolId == candidate.SymbolId);
             if (instrument != null)
             {
-                A(session, instrument, spotEvent, true);
+                UpdateInstrumentSpotTimestamp(session, instrument, spotEvent, true);
                 return;
             }
 
@@ -112,7 +112,7 @@ namespace WELVORO.Api.Services
                 {
                     throw new InvalidDataException("Pending completed minute bars exceeded the bounded primary quiescence window of 4096; suspending this one session instead of retaining unbounded bar history.");
                 }
-                session.PendingCompletedMultiInstrumentMinuteBars.Add(new(completedMinute, isPrimary, isPrimary ? this.bK(session) : A(observed)));
+                session.PendingCompletedMultiInstrumentMinuteBars.Add(new(completedMinute, isPrimary, isPrimary ? this.GetSourceSymbolId(session) : GetInstrumentSourceSymbolId(observed)));
             }
 
             // Primary snapshot first, then additional instruments in list order. Each lock is
@@ -181,7 +181,7 @@ namespace WELVORO.Api.Services
                         return;
                     }
 
-                    this.ai(executionView);
+                    this.RequireViewEngine(executionView);
                     this.ProcessMinuteBar(executionView, bar, true);
                     instrument.LastProcessedMinuteBarTimestamp = bar.Timestamp;
                 }

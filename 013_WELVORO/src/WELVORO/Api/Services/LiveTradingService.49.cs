@@ -139,13 +139,13 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             openPositions = executionOwner.IsRemote ? executionOwner.OpenPositions : positions.Count;
             openOrders = executionOwner.IsRemote ? executionOwner.OpenOrders.Count : CountOpenOrders(orders.AsEnumerable());
             // Stored remote rows take priority; only when they are null are rows flattened from
-            // bO.
+            // GetSessionAndViews.
             localOrders =
                 executionOwner.RemoteLocalOrderRows
-                ?? bO(executionOwner).SelectMany(DelegateCache.KeyLocalOrderSequence ?? (DelegateCache.KeyLocalOrderSequence = new(DelegateCache.CachedPredicates.GetLocalOrders))).ToList();
+                ?? GetSessionAndViews(executionOwner).SelectMany(DelegateCache.KeyLocalOrderSequence ?? (DelegateCache.KeyLocalOrderSequence = new(DelegateCache.CachedPredicates.GetLocalOrders))).ToList();
             projectionTrades =
                 executionOwner.RemoteTradeRows
-                ?? bO(executionOwner).SelectMany(DelegateCache.KeyTradeSequenceAlt ?? (DelegateCache.KeyTradeSequenceAlt = new(DelegateCache.CachedPredicates.GetTrades))).ToList();
+                ?? GetSessionAndViews(executionOwner).SelectMany(DelegateCache.KeyTradeSequenceAlt ?? (DelegateCache.KeyTradeSequenceAlt = new(DelegateCache.CachedPredicates.GetTrades))).ToList();
         }
         finally
         {

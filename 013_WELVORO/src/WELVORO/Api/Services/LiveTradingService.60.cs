@@ -232,13 +232,13 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             FlattenTargetGroup value;
             if (flag)
             {
-                if (!groups.TryGetValue(LoopCountResetPolicy.syp, out value))
+                if (!groups.TryGetValue(UnclaimedFlattenGroup.Key, out value))
                 {
                     value = new FlattenTargetGroup
                     {
-                        Account = LoopCountResetPolicy.syp,
+                        Account = UnclaimedFlattenGroup.Key,
                     };
-                    groups[LoopCountResetPolicy.syp] = value;
+                    groups[UnclaimedFlattenGroup.Key] = value;
                 }
             }
             else

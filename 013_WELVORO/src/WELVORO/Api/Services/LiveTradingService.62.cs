@@ -36,9 +36,9 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             return FindPositionHolder(owner, candidates, parameters, filterContext, out position, out error);
 
         // The position filter applies when the parsed id is positive, or when any candidate
-        // passes aL; otherwise the order filters below are used instead.
+        // passes TradesOnLiveBroker; otherwise the order filters below are used instead.
         if (TryGetLongParameter(parameters, out search.PositionId, new string[] { Localization.Messages.BpP(), Localization.Messages.Cvb(), Localization.Messages.dmL(), Localization.Messages.BMm() })
-            && (search.PositionId > 0L || candidates.Any(aL)))
+            && (search.PositionId > 0L || candidates.Any(TradesOnLiveBroker)))
         {
             candidates = candidates.Where(search.HoldsPosition).ToArray();
         }
@@ -106,16 +106,16 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 
         // Conversion rates are updated before the target lookup, so they still change when no
         // session takes this spot directly.
-        foreach (var session in bO(owner).Where(new Func<LiveSessionEntry, bool>(state.ConvertsRiskWith)))
+        foreach (var session in GetSessionAndViews(owner).Where(new Func<LiveSessionEntry, bool>(state.ConvertsRiskWith)))
             UpdateRiskConversionRate(session, state.Item.Spot);
 
-        state.QuotedSession = bO(owner).FirstOrDefault(state.IsQuotedBy);
+        state.QuotedSession = GetSessionAndViews(owner).FirstOrDefault(state.IsQuotedBy);
         if (state.QuotedSession == null)
             return;
 
         var instrument = owner.AdditionalInstruments.FirstOrDefault(state.IsInstrumentQuotedBy);
         if (instrument != null)
-            A(owner, instrument, state.Item.Spot, true);
+            UpdateInstrumentSpotTimestamp(owner, instrument, state.Item.Spot, true);
         else
             UpdateSpotTimestamp(state.QuotedSession, state.Item.Spot, true);
     }
@@ -163,7 +163,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         if (handler == null)
             return;
 
-        var target = bO(session).FirstOrDefault(snapshot.IsQuotedBy);
+        var target = GetSessionAndViews(session).FirstOrDefault(snapshot.IsQuotedBy);
         if (target == null)
             return;
         if (!BroadcastsQuotes(target))
@@ -239,7 +239,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
                     : Timeframe.Minute;
 
         var endUtc = end.ToUniversalTime();
-        if (a(timeframe))
+        if (IsIntradayResolution(timeframe))
         {
             endUtc = AlignTime(endUtc);
             // The end is never later than one minute before AlignTime(DateTime.UtcNow).

@@ -145,7 +145,7 @@ namespace WELVORO.Api.Services
 
         private (long[] OrderIds, LiveBrokerOwnedEntry[] Entries, long? Volume)? BuildProtectionSnapshot(LiveSessionEntry session, bool isLong)
         {
-            if (!aL(session) || !LiveBrokerCapabilities.Supports<ILiveBrokerOwnedProtectionAmend<ProtoOAExecutionEvent>>(session.BrokerClient))
+            if (!TradesOnLiveBroker(session) || !LiveBrokerCapabilities.Supports<ILiveBrokerOwnedProtectionAmend<ProtoOAExecutionEvent>>(session.BrokerClient))
             {
                 return null;
             }
@@ -177,7 +177,7 @@ namespace WELVORO.Api.Services
 
         private bool CanApplyAction(LiveSessionEntry session, long symbolId, string actionId = null)
         {
-            if (!aL(session))
+            if (!TradesOnLiveBroker(session))
             {
                 return false;
             }
@@ -201,13 +201,13 @@ namespace WELVORO.Api.Services
                     return true;
                 }
 
-                if (ag(actionId) && EvaluateProtectionOrders(session, out _))
+                if (MayEditProtectionOrders(actionId) && EvaluateProtectionOrders(session, out _))
                 {
                     return true;
                 }
             }
 
-            if (!ag(actionId))
+            if (!MayEditProtectionOrders(actionId))
             {
                 return false;
             }

@@ -13,7 +13,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
     private InstrumentRequest? BuildProtection(LiveSessionEntry session, long symbolId, bool useOwnedState = false)
     {
         ProtectionCalcState calc = new ProtectionCalcState();
-        if (!aL(session) && (!useOwnedState || !IsExecutionView(session)))
+        if (!TradesOnLiveBroker(session) && (!useOwnedState || !IsExecutionView(session)))
         {
             return null;
         }
@@ -207,7 +207,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
     private ProtectionLevels? ComputeProtectionPrices(LiveSessionEntry session, long positionId, LivePositionDto position)
     {
         PositionProtectionState protection = new PositionProtectionState();
-        if (!aL(session))
+        if (!TradesOnLiveBroker(session))
         {
             return null;
         }

@@ -102,7 +102,7 @@ public sealed partial class LiveTradingService
     }
 
     /// <summary>Ends a session's wait once the session is stopping or cancelled (piece .SessionWaits).</summary>
-    private static void aa(LiveSessionEntry session)
+    private static void ThrowIfSessionStopping(LiveSessionEntry session)
     {
         if (session.IsStopping)
             throw new OperationCanceledException($"Live session {session.Id} is stopping.");
@@ -110,7 +110,7 @@ public sealed partial class LiveTradingService
     }
 
     /// <summary>Waits the delay, ended early by the session's stop or the caller (piece .SessionWaits).</summary>
-    private static async Task A(LiveSessionEntry session, TimeSpan delay, CancellationToken cancellationToken)
+    private static async Task DelayForSessionAsync(LiveSessionEntry session, TimeSpan delay, CancellationToken cancellationToken)
     {
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(session.Cts.Token, cancellationToken);
         await Task.Delay(delay, linked.Token).ConfigureAwait(false);

@@ -41,7 +41,7 @@ public sealed partial class LiveTradingService
     private static bool AcceptsTargetDistance(string action) => ActionRequires(action, Localization.Messages.ErrorText.duj());
 
     /// <summary>An action that names no action, or one that moves a stop or a target, may edit protection orders.</summary>
-    private static bool ag(string? actionId)
+    private static bool MayEditProtectionOrders(string? actionId)
         => actionId is null || AcceptsStopDistance(actionId) || AcceptsTargetDistance(actionId);
 
     /// <summary>The symbol's properties from the catalog, under the session's venue.</summary>

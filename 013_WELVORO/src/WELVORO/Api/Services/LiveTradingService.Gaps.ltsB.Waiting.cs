@@ -236,14 +236,14 @@ public sealed partial class LiveTradingService
     // calls them by (it reads piece .2's ScheduleStore and .31's coverage bounds).
 
     /// <summary>The key of the session's position cache for the symbol.</summary>
-    private static string e(LiveSessionEntry session, Symbol symbol) => symbol.ToString();
+    private static string GetPositionCacheKey(LiveSessionEntry session, Symbol symbol) => symbol.ToString();
 
     /// <summary>A broker position id that the session still holds open.</summary>
-    private bool e(LiveSessionEntry session, long positionId)
+    private bool HoldsOpenPosition(LiveSessionEntry session, long positionId)
         => positionId > 0 && session.openPositions.ContainsKey(positionId);
 
     /// <summary>The one broker position that the session's tracked orders of the symbol opened; null for none or several.</summary>
-    private static long? g(LiveSessionEntry session, string cacheKey)
+    private static long? FindTrackedPositionId(LiveSessionEntry session, string cacheKey)
     {
         var positionIds = session.TrackedOrders.Values
             .Where(order => string.Equals(order.Symbol, cacheKey, StringComparison.OrdinalIgnoreCase) && order.CTraderPositionId > 0)
@@ -255,7 +255,7 @@ public sealed partial class LiveTradingService
     }
 
     /// <summary>The engine's position mode for the session's symbol (netting without an engine).</summary>
-    private static PositionAccountingMode bj(LiveSessionEntry session)
+    private static PositionAccountingMode GetPositionMode(LiveSessionEntry session)
     {
         var positions = session.Engine?.Positions;
         if (positions is null)
@@ -268,44 +268,44 @@ public sealed partial class LiveTradingService
             : positions.Mode;
     }
 
-    private static Symbol Bt(LiveSessionEntry session) => GetLogicSymbol(session);
+    private static Symbol GetSessionLogicSymbol(LiveSessionEntry session) => GetLogicSymbol(session);
 
     /// <summary>The broker position that the engine hedge position's entry order opened.</summary>
     private static long? ResolvePositionId(LiveSessionEntry session, HedgePosition position)
         => session.TrackedOrders.TryGetValue(position.EntryOrderId, out var entryOrder) ? entryOrder.CTraderPositionId : null;
 
     /// <summary>The venue the session's history comes from.</summary>
-    private static LiveVenueConnectionOptions Bw(LiveSessionEntry session) => GetHistoricalVenueOptions(session);
+    private static LiveVenueConnectionOptions GetHistoryVenue(LiveSessionEntry session) => GetHistoricalVenueOptions(session);
 
     /// <summary>Intraday bar resolutions: not ticks, seconds or days.</summary>
-    private static bool a(Timeframe resolution)
+    private static bool IsIntradayResolution(Timeframe resolution)
         => !resolution.IsTick && !resolution.IsSecond && resolution != Timeframe.Daily;
 
     /// <summary>The start of the last minute completed by the time given.</summary>
-    private static DateTime a(DateTime timeUtc) => MinuteStart(timeUtc).AddMinutes(-1);
+    private static DateTime GetLastCompletedMinute(DateTime timeUtc) => MinuteStart(timeUtc).AddMinutes(-1);
 
     /// <summary>The requested end of intraday data: the open of the last bar completed by then.</summary>
-    private static DateTime f(LiveSessionEntry session, DateTime toUtc) => GetPreviousCompletedDataTimeUtc(session, toUtc);
+    private static DateTime GetRequestedIntradayEnd(LiveSessionEntry session, DateTime toUtc) => GetPreviousCompletedDataTimeUtc(session, toUtc);
 
     /// <summary>The first and last stored bars of the session's history.</summary>
-    private (DateTime?, DateTime?) an(LiveSessionEntry session) => GetExistingHistoryRange(session);
+    private (DateTime?, DateTime?) GetStoredHistoryRange(LiveSessionEntry session) => GetExistingHistoryRange(session);
 
     /// <summary>The local data folder of a venue that keeps its history by account.</summary>
-    private static string? G(LiveVenueConnectionOptions options)
+    private static string? GetAccountDataFolder(LiveVenueConnectionOptions options)
         => options.AccountId > 0 ? CTraderVenueSupport.ResolveHistoricalMarketFolder(options.AccountId) : null;
 
     /// <summary>The schedule key of the session's history venue: its local data folder, else its provider id.</summary>
-    private static string? BL(LiveSessionEntry session)
+    private static string? GetScheduleKey(LiveSessionEntry session)
     {
-        var options = Bw(session).Normalize();
-        return CTraderVenueSupport.UsesLocalHistoricalDataPaths(options.ProviderId) ? G(options) : options.ProviderId;
+        var options = GetHistoryVenue(session).Normalize();
+        return CTraderVenueSupport.UsesLocalHistoricalDataPaths(options.ProviderId) ? GetAccountDataFolder(options) : options.ProviderId;
     }
 
     /// <summary>
     /// The stored history that ends before the requested end still reaches it: the manual chart
     /// bridge covers the rest, or the session's schedule expects no bar between the two.
     /// </summary>
-    private bool c(LiveSessionEntry session, DateTime availableEndUtc, DateTime requestedEndUtc)
+    private bool HistoryReachesEnd(LiveSessionEntry session, DateTime availableEndUtc, DateTime requestedEndUtc)
     {
         if (requestedEndUtc <= availableEndUtc
             || session.ManualChartHistoryBridgeThroughUtc is { } bridge && bridge >= requestedEndUtc)
@@ -313,7 +313,7 @@ public sealed partial class LiveTradingService
             return true;
         }
 
-        var calendarKey = BL(session);
+        var calendarKey = GetScheduleKey(session);
         return !string.IsNullOrWhiteSpace(calendarKey)
             && ScheduleStore?.TryGetSessionCalendar(calendarKey, session.HistoricalSymbol.Ticker) is WeeklyTradingScheduleChartSessionCalendar calendar
             && calendar.IsSessionBreak(new WELVORO.Data.Loading.BinaryBarReader.TimestampGap(
@@ -323,7 +323,7 @@ public sealed partial class LiveTradingService
     }
 
     /// <summary>Whether the schedule expects a completed minute bar anywhere in the window.</summary>
-    private bool a(string ticker, string calendarKey, DateTime windowStartUtc, DateTime windowEndUtc)
+    private bool ExpectsCompletedMinuteBar(string ticker, string calendarKey, DateTime windowStartUtc, DateTime windowEndUtc)
     {
         if (ScheduleStore?.TryGetSessionCalendar(calendarKey, ticker) is not WeeklyTradingScheduleChartSessionCalendar calendar)
         {

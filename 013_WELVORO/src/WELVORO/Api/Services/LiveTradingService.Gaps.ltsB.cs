@@ -304,7 +304,7 @@ public sealed partial class LiveTradingService
     /// event of an earlier recovery epoch than its connection's, or of a stopping connection, is
     /// dropped.
     /// </summary>
-    private void kick()
+    private void ScheduleExecutionDrain()
     {
         if (Interlocked.Exchange(ref executionDrainScheduled, 1) == 1)
         {
@@ -325,7 +325,7 @@ public sealed partial class LiveTradingService
             // An event queued after the last dequeue but before the flag was cleared is drained now.
             if (!pendingPositions.IsEmpty || !orderUpdateQueue.IsEmpty)
             {
-                kick();
+                ScheduleExecutionDrain();
             }
         });
     }

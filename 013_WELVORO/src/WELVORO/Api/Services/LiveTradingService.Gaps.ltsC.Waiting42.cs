@@ -22,7 +22,7 @@ public sealed partial class LiveTradingService
     }
 
     /// <summary>A quote of an additional instrument goes to the instrument's execution view, whose own symbol it is.</summary>
-    private void A(LiveSessionEntry session, AdditionalInstrument instrument, ProtoOASpotEvent spot, bool isPrimary)
+    private void UpdateInstrumentSpotTimestamp(LiveSessionEntry session, AdditionalInstrument instrument, ProtoOASpotEvent spot, bool isPrimary)
     {
         if (instrument.ExecutionView is { } view)
             UpdateSpotTimestamp(view, spot, isPrimary);

@@ -506,17 +506,17 @@ public sealed partial class LiveTradingService
     // ---- spot and minute-bar routing across a session's instruments (piece .42) ----
 
     /// <summary>The session and the execution views it owns, itself first.</summary>
-    private IEnumerable<LiveSessionEntry> bO(LiveSessionEntry owner)
+    private IEnumerable<LiveSessionEntry> GetSessionAndViews(LiveSessionEntry owner)
         => new[] { owner }.Concat(sessions.Values.Where(session => !ReferenceEquals(session, owner) && ReferenceEquals(session.ExecutionOwner, owner)));
 
     /// <summary>The source symbol of the session's own bars.</summary>
-    private long bK(LiveSessionEntry session) => session.SymbolId;
+    private long GetSourceSymbolId(LiveSessionEntry session) => session.SymbolId;
 
     /// <summary>The source symbol of an additional instrument's bars.</summary>
-    private static long A(AdditionalInstrument instrument) => instrument.SymbolId;
+    private static long GetInstrumentSourceSymbolId(AdditionalInstrument instrument) => instrument.SymbolId;
 
     /// <summary>An additional instrument's bar runs on its execution view's engine, which must stand.</summary>
-    private void ai(LiveSessionEntry executionView)
+    private void RequireViewEngine(LiveSessionEntry executionView)
     {
         if (executionView.Engine is null)
             throw new InvalidOperationException($"Execution view {executionView.Id} has no engine for its instrument bars.");

@@ -22,7 +22,7 @@ public sealed partial class LiveTradingService
     /// </summary>
     private LiveSessionEntry[] GetActionStrategies(LiveSessionEntry owner, IReadOnlyDictionary<string, object> parameters, out bool viaSymbol)
     {
-        var candidates = bO(owner).ToArray();
+        var candidates = GetSessionAndViews(owner).ToArray();
         var symbol = parameters.TryGetValue("symbol", out var raw)
             ? raw switch
             {
@@ -196,7 +196,7 @@ public sealed partial class LiveTradingService
         public bool IsSamePosition(LivePositionDto position) => position.PositionId == Position.PositionId;
     }
 
-    /// <summary>A spot from feed A: the sessions it converts risk for, the one it quotes and the added instrument it quotes.</summary>
+    /// <summary>A spot from Feed: the sessions it converts risk for, the one it quotes and the added instrument it quotes.</summary>
     private sealed class FeedProcessingState
     {
         public ControlItem Item = null!;

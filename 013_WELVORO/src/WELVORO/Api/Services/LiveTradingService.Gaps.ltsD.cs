@@ -28,7 +28,7 @@ public sealed partial class LiveTradingService
             ?? throw new InvalidOperationException($"Live session {session.Id} has no broker quantity contract.");
 
     /// <summary>Whether the session trades a resolved symbol on a live broker connection.</summary>
-    private static bool aL(LiveSessionEntry session)
+    private static bool TradesOnLiveBroker(LiveSessionEntry session)
         => session.BrokerClient is not null && !session.IsSimulation && session.BrokerSymbolId > 0;
 
     /// <summary>The signed lots of the session's broker-backed virtual allocation, if it has one.</summary>
@@ -467,9 +467,9 @@ public sealed partial class LiveTradingService
         => TryGetSession(ownerSessionId, out var session) ? GetAccountKey(session) ?? ownerSessionId : ownerSessionId;
 
     /// <summary>The key of the flatten group that gathers the items no owner claims.</summary>
-    private static class LoopCountResetPolicy
+    private static class UnclaimedFlattenGroup
     {
-        public const string syp = "shared";
+        public const string Key = "shared";
     }
 
     /// <summary>The owner kind of items a session owns: the kind piece .13's order routes give.</summary>
@@ -482,7 +482,7 @@ public sealed partial class LiveTradingService
 
     /// <summary>A session can have its broker protection resolved when it trades at a broker that reports protection orders.</summary>
     private static bool CanResolveProtection(LiveSessionEntry session)
-        => aL(session) && LiveBrokerCapabilities.Supports<ILiveBrokerProtectionOrderSource>(session.BrokerClient);
+        => TradesOnLiveBroker(session) && LiveBrokerCapabilities.Supports<ILiveBrokerProtectionOrderSource>(session.BrokerClient);
 
     /// <summary>A protection order not yet settled at the broker: no volume, or neither a stop nor a limit price.</summary>
     private static bool IsUnsettledProtectionOrder(LiveBrokerProtectionOrder order)

@@ -75,7 +75,7 @@ public sealed partial class LiveTradingService
         {
             while (!transportHealth.GetTransportHealth().IsConnected)
             {
-                aa(session);
+                ThrowIfSessionStopping(session);
                 // The reason is set only once per outage, so the warning is logged once rather
                 // than on every 250 ms poll.
                 if (session.MarketDataRecoveryWaitReason is null)
@@ -84,7 +84,7 @@ public sealed partial class LiveTradingService
                     Logger.LogWarning(Messages.ErrorText.eyS(), session.Id, session.Symbol);
                 }
 
-                await A(session, TimeSpan.FromMilliseconds(250), cancellationToken).ConfigureAwait(false);
+                await DelayForSessionAsync(session, TimeSpan.FromMilliseconds(250), cancellationToken).ConfigureAwait(false);
             }
         }
         finally
