@@ -23,7 +23,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 
         // A cached id is reused only while this.HoldsOpenPosition still accepts it. A stale entry falls through
         // and may be overwritten below.
-        if (session.ujx.TryGetValue(cacheKey, out var cachedPositionId) && this.HoldsOpenPosition(session, cachedPositionId))
+        if (session.CachedPositionIds.TryGetValue(cacheKey, out var cachedPositionId) && this.HoldsOpenPosition(session, cachedPositionId))
             return cachedPositionId;
 
         if (preferredPositionId.HasValue)
@@ -38,21 +38,21 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 
         // Matches on the provider form of the symbol. The newest LastUpdatedUtc wins, and ties
         // keep source order because OrderByDescending is stable.
-        var latestPositionId = session.uiy
+        var latestPositionId = session.TrackedBrokerOrders
             .Where(pair => pair.Value.Symbol == providerSymbol && this.HoldsOpenPosition(session, pair.Key))
             .OrderByDescending(pair => pair.Value.UpdatedAtUtc)
             .Select(pair => (long?)pair.Key)
             .FirstOrDefault();
         if (latestPositionId.HasValue)
         {
-            session.ujx[cacheKey] = latestPositionId.Value;
+            session.CachedPositionIds[cacheKey] = latestPositionId.Value;
             return latestPositionId.Value;
         }
 
         var resolvedPositionId = FindTrackedPositionId(session, cacheKey);
         if (resolvedPositionId.HasValue)
         {
-            session.ujx[cacheKey] = resolvedPositionId.Value;
+            session.CachedPositionIds[cacheKey] = resolvedPositionId.Value;
             return resolvedPositionId.Value;
         }
 

@@ -178,11 +178,11 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 
     private void ReconcilePositions(LiveSessionEntry session, ProtoOAReconcileRes response, string correlationId)
     {
-        // When UsesProjectedPositions fails, nothing from the response is applied; only the parameterless uio.ClearPositions is
+        // When UsesProjectedPositions fails, nothing from the response is applied; only the parameterless OwnedPositionRows.ClearPositions is
         // called.
         if (!UsesProjectedPositions(session))
         {
-            session.uio.ClearPositions();
+            session.OwnedPositionRows.ClearPositions();
             return;
         }
 
@@ -204,17 +204,17 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         }
 
         // The whole set is applied in one call, even when it is empty.
-        session.uio.ReplacePositions(updatedPositions, null);
+        session.OwnedPositionRows.ReplacePositions(updatedPositions, null);
     }
 
     private List<LivePositionDto> GetSortedPositions(LiveSessionEntry session)
     {
         PositionFilter positionFilter = new() { Service = this, Session = session };
-        // Sources are checked in order: remote rows, uio when UsesProjectedPositions holds, GetEnginePositions when KeepsOwnPositions holds, then
-        // filtered uin.
+        // Sources are checked in order: remote rows, OwnedPositionRows when UsesProjectedPositions holds, GetEnginePositions when KeepsOwnPositions holds, then
+        // filtered BrokerPositionRows.
         if (session.IsRemote)
         {
-            return (session.RemotePositionRows ?? session.uin.Values.ToList())
+            return (session.RemotePositionRows ?? session.BrokerPositionRows.Values.ToList())
                 .OrderBy(DelegateCache.LivePositionTextB ?? (DelegateCache.LivePositionTextB = new(DelegateCache.CachedPredicates.GetRemotePositionSymbol)))
                 .ThenBy(DelegateCache.LivePositionNumberEighth ?? (DelegateCache.LivePositionNumberEighth = new(DelegateCache.CachedPredicates.GetRemotePositionId)))
                 .ToList();
@@ -222,7 +222,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 
         if (UsesProjectedPositions(session))
         {
-            return session.uio.Values
+            return session.OwnedPositionRows.Values
                 .OrderBy(DelegateCache.LivePositionTextC ?? (DelegateCache.LivePositionTextC = new(DelegateCache.CachedPredicates.GetProjectedPositionSymbol)))
                 .ThenBy(DelegateCache.LivePositionNumberNinth ?? (DelegateCache.LivePositionNumberNinth = new(DelegateCache.CachedPredicates.GetProjectedPositionId)))
                 .ToList();
@@ -233,7 +233,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             return GetEnginePositions(session);
         }
 
-        return session.uin.Values.Where(positionFilter.IsOpenSessionPosition)
+        return session.BrokerPositionRows.Values.Where(positionFilter.IsOpenSessionPosition)
             .OrderBy(DelegateCache.LivePositionTextD ?? (DelegateCache.LivePositionTextD = new(DelegateCache.CachedPredicates.GetSessionPositionSymbol)))
             .ThenBy(DelegateCache.LivePositionNumberTenth ?? (DelegateCache.LivePositionNumberTenth = new(DelegateCache.CachedPredicates.GetSessionPositionId)))
             .ToList();
@@ -241,7 +241,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 
     /// <summary>
     /// Returns true unless the order has a positive broker id, IsBrokerSource accepts its source and ChecksTrackedOrders holds;
-    /// only then is it looked up in uiy and uju.
+    /// only then is it looked up in TrackedBrokerOrders and TrackedBrokerOrderIds.
     /// </summary>
     private bool IsOrderTracked(LiveSessionEntry session, LiveOrderDto order)
     {
@@ -268,12 +268,12 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 
         OrderLookup2 orderLookup = new();
         orderLookup.OrderId = order.BrokerOrderId.Value;
-        if (session.uiy.Values.Any(orderLookup.MatchesOrderId))
+        if (session.TrackedBrokerOrders.Values.Any(orderLookup.MatchesOrderId))
         {
             return true;
         }
 
-        return session.uju.ContainsKey(orderLookup.OrderId);
+        return session.TrackedBrokerOrderIds.ContainsKey(orderLookup.OrderId);
     }
 
     private void RegisterSymbolDigits(LiveSessionEntry session, long symbolId, int digits)
@@ -293,7 +293,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 
         // Both checks throw before this write, so rejected input changes neither map; a repeated
         // symbolId overwrites its entry.
-        session.ukn[symbolId] = digits;
+        session.CheckedSymbolDigits[symbolId] = digits;
         // The shared state is updated only when the session has a non-blank key and a state exists
         // for it.
         if (string.IsNullOrWhiteSpace(session.SharedBrokerKey))

@@ -94,7 +94,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         if (GetSortedPositions(session).Any(lookup.IsSamePosition))
             return true;
 
-        return session.ujy.ContainsKey(lookup.Position.PositionId);
+        return session.ClaimedPositionIds.ContainsKey(lookup.Position.PositionId);
     }
 
     private void ProcessSpotUpdate(ControlItem item)

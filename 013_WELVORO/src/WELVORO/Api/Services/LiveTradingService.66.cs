@@ -46,7 +46,7 @@ namespace WELVORO.Api.Services
                     continue;
                 }
 
-                if (!session.uiy.TryGetValue(order.Id, out TrackedOrder tracked))
+                if (!session.TrackedBrokerOrders.TryGetValue(order.Id, out TrackedOrder tracked))
                 {
                     continue;
                 }
@@ -75,9 +75,9 @@ namespace WELVORO.Api.Services
                 volumes[orderId] = volumes.TryGetValue(orderId, out long existing) ? Math.Max(existing, volume) : volume;
             }
 
-            // Entries from ujs skip the time cutoff. They are merged by the same maximum rule, and
+            // Entries from EntryExposuresByOrder skip the time cutoff. They are merged by the same maximum rule, and
             // ids at or below zero or on the other side are ignored.
-            foreach (var (orderId, (entrySign, entryVolume)) in session.ujs)
+            foreach (var (orderId, (entrySign, entryVolume)) in session.EntryExposuresByOrder)
             {
                 if (orderId <= 0L || entrySign != sign)
                 {
@@ -218,9 +218,9 @@ namespace WELVORO.Api.Services
                 return false;
             }
 
-            // The local id is the negated largest uiq key, and never above -1. Keys {3, 7} give
+            // The local id is the negated largest LocalSymbolIds key, and never above -1. Keys {3, 7} give
             // -7, and no keys give -1.
-            long localSymbolId = -Math.Max(1L, session.uiq.Keys.DefaultIfEmpty(1L).Max());
+            long localSymbolId = -Math.Max(1L, session.LocalSymbolIds.Keys.DefaultIfEmpty(1L).Max());
             if (symbolId != localSymbolId)
             {
                 return false;

@@ -171,9 +171,9 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 
         // This fallback tries stored requirements in descending key order and returns the first
         // one whose tracked order has a positive broker order id.
-        foreach (long orderKey in session.uka.Keys.OrderByDescending(orderKey => orderKey))
+        foreach (long orderKey in session.ProtectionRequirementsByTrackedOrder.Keys.OrderByDescending(orderKey => orderKey))
         {
-            if (!session.uiy.TryGetValue(orderKey, out TrackedOrder trackedOrder))
+            if (!session.TrackedBrokerOrders.TryGetValue(orderKey, out TrackedOrder trackedOrder))
             {
                 continue;
             }
@@ -184,16 +184,16 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
                 continue;
             }
 
-            if (!session.uka.TryGetValue(orderKey, out requirements))
+            if (!session.ProtectionRequirementsByTrackedOrder.TryGetValue(orderKey, out requirements))
             {
                 continue;
             }
 
             // The match is stored under a positive position id only. Non-positive ids are never
-            // written to ukb.
+            // written to ResolvedProtectionRequirements.
             if (positionId > 0L)
             {
-                session.ukb[positionId] = requirements;
+                session.ResolvedProtectionRequirements[positionId] = requirements;
             }
 
             return true;

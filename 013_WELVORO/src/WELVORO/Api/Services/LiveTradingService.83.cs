@@ -237,30 +237,30 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
                 Task signal;
                 // Scanning the buffer and capturing the signal under one lock leaves no gap
                 // between the two steps inside this method.
-                lock (urf)
+                lock (gate)
                 {
-                    for (int i = 0; i < urg.Count; i++)
+                    for (int i = 0; i < events.Count; i++)
                     {
-                        ProtoOAExecutionEvent executionEvent = urg[i];
+                        ProtoOAExecutionEvent executionEvent = events[i];
                         // The matcher runs while the lock is held, so a slow matcher delays every
                         // other waiter.
                         if (matcher(executionEvent))
                         {
                             // Returning right after RemoveAt means the shifted indices are never
                             // read.
-                            urg.RemoveAt(i);
+                            events.RemoveAt(i);
                             return executionEvent;
                         }
                     }
 
                     // A signal that has already completed is replaced, so the next await really
                     // waits instead of looping on a finished task.
-                    if (urh.Task.IsCompleted)
+                    if (this.signal.Task.IsCompleted)
                     {
-                        urh = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
+                        this.signal = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
                     }
 
-                    signal = urh.Task;
+                    signal = this.signal.Task;
                 }
 
                 try

@@ -276,16 +276,16 @@ public sealed partial class LiveTradingService
     /// </summary>
     private sealed partial class EventWaiter
     {
-        private readonly object urf = new();
-        private readonly List<ProtoOAExecutionEvent> urg = new();
-        private TaskCompletionSource<object> urh = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        private readonly object gate = new();
+        private readonly List<ProtoOAExecutionEvent> events = new();
+        private TaskCompletionSource<object> signal = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
         public void Dispose()
         {
-            lock (urf)
+            lock (gate)
             {
-                urg.Clear();
-                urh.TrySetResult(new object());
+                events.Clear();
+                signal.TrySetResult(new object());
             }
         }
     }

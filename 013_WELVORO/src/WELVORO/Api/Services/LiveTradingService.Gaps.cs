@@ -145,11 +145,11 @@ public sealed partial class LiveTradingService
         public MarketDataSubscription? TradeCandles { get; set; }
         public TaskCompletionSource ManualChartStartupHistoryReady { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public DateTime? ManualChartHistoryBridgeThroughUtc { get; set; }
-        public Task? uda { get; set; }
+        public Task? StreamTask { get; set; }
 
         // Orders, positions and trades
         public ConcurrentDictionary<long, TrackedOrder> TrackedOrders { get; } = new();
-        public ConcurrentDictionary<long, TrackedOrder> uiy { get; } = new();
+        public ConcurrentDictionary<long, TrackedOrder> TrackedBrokerOrders { get; } = new();
         public ConcurrentDictionary<long, string> TrackedOrderKinds { get; } = new();
         public ConcurrentDictionary<long, long> TrackedTradeIds { get; } = new();
         public ConcurrentDictionary<long, PendingOrderEntry> PendingOrders { get; } = new();
@@ -163,8 +163,8 @@ public sealed partial class LiveTradingService
         public ConcurrentDictionary<long, byte> VirtualOrderIds { get; } = new();
         public ConcurrentDictionary<long, TrackedOrder> OwnedExitOrders { get; } = new();
         public ConcurrentDictionary<long, decimal> AwaitedFillQuantities { get; } = new();
-        public ConcurrentDictionary<long, LivePositionDto> uin { get; } = new();
-        public ConcurrentDictionary<long, LivePositionDto> uio { get; } = new();
+        public ConcurrentDictionary<long, LivePositionDto> BrokerPositionRows { get; } = new();
+        public ConcurrentDictionary<long, LivePositionDto> OwnedPositionRows { get; } = new();
         public int OpenPositions { get; set; }
         public PositionDictionary<LivePositionDto> openPositions { get; } = new();
         public PositionDictionary<LivePositionDto> LastPositionsById { get; } = new();
@@ -176,7 +176,7 @@ public sealed partial class LiveTradingService
         public ConcurrentDictionary<long, long> BrokerPositionIds { get; } = new();
         public ConcurrentDictionary<long, long> BrokerPositionIdsByOrder { get; } = new();
         public ConcurrentDictionary<string, long> PositionIdsByKey { get; } = new(StringComparer.Ordinal);
-        public ConcurrentDictionary<string, long> ujx { get; } = new(StringComparer.Ordinal);
+        public ConcurrentDictionary<string, long> CachedPositionIds { get; } = new(StringComparer.Ordinal);
         public ConcurrentDictionary<long, DateTime> PendingCloseBrokerPositionIds { get; } = new();
         public ConcurrentDictionary<string, string> PendingCloseAuditRunIds { get; } = new(StringComparer.Ordinal);
         public ConcurrentDictionary<long, byte> PendingCloseSettlementDealIds { get; } = new();
@@ -202,21 +202,21 @@ public sealed partial class LiveTradingService
         public int RecoveredOrderCount { get; set; }
         public Dictionary<long, LivePositionDto> FillSnapshots { get; } = new();
         public List<PositionSnapshot> Snapshots { get; } = new();
-        public IEnumerable<KeyValuePair<long, (int SourceSign, long Volume)>> PositionEntryExposures => ujs;
+        public IEnumerable<KeyValuePair<long, (int SourceSign, long Volume)>> PositionEntryExposures => EntryExposuresByOrder;
 
         // Protection
         public ConcurrentDictionary<long, ProtectionRequirements> ProtectionRequirementsByBrokerOrder { get; } = new();
         public ConcurrentDictionary<long, ProtectionRequirements> ProtectionRequirementsByLocalOrder { get; } = new();
         public ConcurrentDictionary<string, ProtectionRequirements> ProtectionRequirementsByLabel { get; } = new(StringComparer.Ordinal);
         public ConcurrentDictionary<long, ProtectionRequirements> ProtectionRequirementsByPosition { get; } = new();
-        public ConcurrentDictionary<long, ProtectionRequirements> uka { get; } = new();
-        public ConcurrentDictionary<long, ProtectionRequirements> ukb { get; } = new();
-        public ConcurrentDictionary<long, ProtectionLevels> ujz { get; } = new();
+        public ConcurrentDictionary<long, ProtectionRequirements> ProtectionRequirementsByTrackedOrder { get; } = new();
+        public ConcurrentDictionary<long, ProtectionRequirements> ResolvedProtectionRequirements { get; } = new();
+        public ConcurrentDictionary<long, ProtectionLevels> PositionProtectionLevels { get; } = new();
         public ConcurrentDictionary<long, ProtectionLevels> TrackedProtectionLevels { get; } = new();
         public ConcurrentDictionary<long, ProtectionOrderRecord> ProtectionOrders { get; } = new();
         public ConcurrentDictionary<long, ProtectionLevels> PendingProtectionUpdates { get; } = new();
         public ConcurrentDictionary<long, int> PendingProtectionMasks { get; } = new();
-        public ConcurrentDictionary<long, int> ukn { get; } = new();
+        public ConcurrentDictionary<long, int> CheckedSymbolDigits { get; } = new();
 
         // Symbols and contracts
         public ConcurrentDictionary<long, int> SymbolDigits { get; } = new();
@@ -234,7 +234,7 @@ public sealed partial class LiveTradingService
         public Queue<ProtoOAExecutionEvent> StartupExecutionBuffer { get; } = new();
         public bool StartupExecutionBuffering { get; set; }
         public string? StartupExecutionBufferFailure { get; set; }
-        public Queue<(long OrderId, long updatedAt)> ujf { get; } = new();
+        public Queue<(long OrderId, long updatedAt)> SeenOrderUpdateQueue { get; } = new();
         public ManualCommandQueue ManualCommandQueue { get; } = new();
 
         // Monitored broker accounts
@@ -254,14 +254,14 @@ public sealed partial class LiveTradingService
         public DateTime LastRefreshCompletedAtUtc { get; set; }
         private long _lastRequestId;
         public long NextRequestId() => Interlocked.Increment(ref _lastRequestId);
-        public ConcurrentDictionary<long, long> uja { get; } = new();
-        public ConcurrentDictionary<long, byte> uje { get; } = new();
-        public ConcurrentDictionary<long, byte> ujy { get; } = new();
-        public ConcurrentDictionary<long, byte> ujb { get; } = new();
-        public ConcurrentDictionary<long, byte> ujc { get; } = new();
-        public ConcurrentDictionary<long, byte> uju { get; } = new();
-        public ConcurrentDictionary<long, byte> uiq { get; } = new();
-        public ConcurrentDictionary<long, (int EntrySign, long EntryVolume)> ujs { get; } = new();
+        public ConcurrentDictionary<long, long> LinkedHedgePositionIds { get; } = new();
+        public ConcurrentDictionary<long, byte> SeenOrderUpdateIds { get; } = new();
+        public ConcurrentDictionary<long, byte> ClaimedPositionIds { get; } = new();
+        public ConcurrentDictionary<long, byte> TrackedPositionIds { get; } = new();
+        public ConcurrentDictionary<long, byte> PendingWorkPositionIds { get; } = new();
+        public ConcurrentDictionary<long, byte> TrackedBrokerOrderIds { get; } = new();
+        public ConcurrentDictionary<long, byte> LocalSymbolIds { get; } = new();
+        public ConcurrentDictionary<long, (int EntrySign, long EntryVolume)> EntryExposuresByOrder { get; } = new();
 
         // Locks
         public object EngineGate { get; } = new();
@@ -282,8 +282,8 @@ public sealed partial class LiveTradingService
         public object ContractLock { get; } = new();
         public object brokerSyncLock { get; } = new();
         public object stateLock { get; } = new();
-        public object ucy { get; } = new();
-        public object ujd { get; } = new();
+        public object StreamLock { get; } = new();
+        public object SeenOrderUpdatesLock { get; } = new();
     }
 
 

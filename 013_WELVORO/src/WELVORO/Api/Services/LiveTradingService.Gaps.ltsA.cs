@@ -247,7 +247,7 @@ public sealed partial class LiveTradingService
         => !session.IsRemote && session.Status == LiveSessionStatus.Running && session.Engine is not null;
 
     /// <summary>The session holds positions, so the actions on them are offered.</summary>
-    private static bool HasPositions(LiveSessionEntry session) => !session.uin.IsEmpty;
+    private static bool HasPositions(LiveSessionEntry session) => !session.BrokerPositionRows.IsEmpty;
 
     /// <summary>The session-UI button: no file names one, so none is offered.</summary>
     private static LiveSessionActionButtonDto? GetSessionUiAction(LiveSessionEntry session) => null;
@@ -319,7 +319,7 @@ public sealed partial class LiveTradingService
 
     /// <summary>The engine's open positions of the session as rows, symbol then id.</summary>
     private List<LivePositionDto> GetEnginePositions(LiveSessionEntry session)
-        => session.uin.Values.Where(position => position.VolumeUnits > 0)
+        => session.BrokerPositionRows.Values.Where(position => position.VolumeUnits > 0)
             .OrderBy(position => position.Symbol, StringComparer.Ordinal)
             .ThenBy(position => position.PositionId)
             .ToList();

@@ -28,7 +28,7 @@ public sealed partial class LiveTradingService
     private static long[] GetOpenEntryIds(LiveSessionEntry session, bool isBuy)
     {
         var sign = isBuy ? 1 : -1;
-        var recovered = session.ujs.Where(entry => entry.Value.EntrySign == sign).Select(entry => entry.Key).ToArray();
+        var recovered = session.EntryExposuresByOrder.Where(entry => entry.Value.EntrySign == sign).Select(entry => entry.Key).ToArray();
         lock (session.EngineGate)
         {
             if (session.Engine is not { } engine)

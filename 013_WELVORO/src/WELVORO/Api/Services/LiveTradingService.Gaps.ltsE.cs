@@ -147,7 +147,7 @@ public sealed partial class LiveTradingService
         /// </summary>
         public bool Protects(LiveBrokerProtectionOrder order)
             => order.IsBuy == !IsShort
-                && (order.ParentOrderId is not { } parent || OrderOwner.uiy.Values.Any(tracked => tracked.CTraderOrderId == parent));
+                && (order.ParentOrderId is not { } parent || OrderOwner.TrackedBrokerOrders.Values.Any(tracked => tracked.CTraderOrderId == parent));
 
         /// <summary>The orders' protected volume in lots.</summary>
         public decimal SumLots(List<LiveBrokerProtectionOrder> orders)
@@ -170,7 +170,7 @@ public sealed partial class LiveTradingService
     /// <summary>The broker symbol of a session's position: the one reported for the position, else the session's own.</summary>
     private static bool TryGetPositionBrokerSymbol(LiveSessionEntry session, long positionId, out long brokerSymbolId)
     {
-        brokerSymbolId = (session.uio.TryGetValue(positionId, out var position) || session.uin.TryGetValue(positionId, out position))
+        brokerSymbolId = (session.OwnedPositionRows.TryGetValue(positionId, out var position) || session.BrokerPositionRows.TryGetValue(positionId, out position))
             && position.SymbolId > 0
                 ? position.SymbolId
                 : session.BrokerSymbolId;

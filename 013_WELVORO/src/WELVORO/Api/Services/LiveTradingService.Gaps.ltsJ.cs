@@ -57,7 +57,7 @@ public sealed partial class LiveTradingService
     }
 
     /// <summary>The session holds the broker position open.</summary>
-    private static bool IsPositionActive(LiveSessionEntry session, long positionId) => session.uin.ContainsKey(positionId);
+    private static bool IsPositionActive(LiveSessionEntry session, long positionId) => session.BrokerPositionRows.ContainsKey(positionId);
 
     /// <summary>The first session minute after the anchor: the minute after it, or the next session's open.</summary>
     private static DateTime? ResolveGapStart(WeeklyTradingScheduleChartSessionCalendar calendar, DateTime anchor)
