@@ -54,7 +54,7 @@ public sealed partial class LiveTradingService : WELVORO.Api.Services.AccountFig
                 return Task.CompletedTask;
             }
             // Stopping cancels the current stream and returns its task so the caller can await its
-            // end. With no stream running, this returns whatever StreamTask holds.
+            // end. With no stream running, this returns whatever uda holds.
             session.Cancellation?.Cancel();
             session.Cancellation = null;
             return session.uda;

@@ -44,7 +44,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         if (string.IsNullOrWhiteSpace(sessionId) || !sessions.TryGetValue(sessionId, out var session))
             return null;
 
-        // A target cached in the registry is returned before the bE and RunsLocalEngine checks, so each session
+        // A target cached in the registry is returned before the bE and Bl checks, so each session
         // is built at most once per registry.
         if (registry.ygt.TryGetValue(session.Id, out var target))
             return target;
