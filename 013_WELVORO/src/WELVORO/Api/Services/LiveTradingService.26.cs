@@ -191,7 +191,7 @@ namespace WELVORO.Api.Services;
             LiveSessionEntry session,
             Symbol symbol,
             IChartSessionCalendar chartSessionCalendar,
-            IReadOnlyList<SessionWindow2> sessionClosedGaps)
+            IReadOnlyList<SessionClosedGap> sessionClosedGaps)
         {
             foreach (var pair in sessionClosedGaps)
             {

@@ -199,7 +199,7 @@ namespace WELVORO.Api.Services
                     dataStart.ToUniversalTime(),
                     dataEnd.ToUniversalTime(),
                     tolerance,
-                    tsg => ClassifyGap(symbol, provider, coverage, tsg));
+                    timestampGap => ClassifyGap(symbol, provider, coverage, timestampGap));
                 if (!gap.HasValue)
                 {
                     continue;

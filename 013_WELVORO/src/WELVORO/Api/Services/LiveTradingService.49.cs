@@ -266,7 +266,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             return true;
         }
 
-        OrderLookup2 orderLookup = new();
+        BrokerOrderLookup orderLookup = new();
         orderLookup.OrderId = order.BrokerOrderId.Value;
         if (session.TrackedBrokerOrders.Values.Any(orderLookup.MatchesOrderId))
         {

@@ -243,8 +243,8 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             }
             else
             {
-                bool flag2 = string.Equals(ownerKind, ReplayDisplayResetPolicy.sgn, StringComparison.OrdinalIgnoreCase);
-                if (flag2)
+                bool ownedBySession = string.Equals(ownerKind, SessionOwnerKind.Name, StringComparison.OrdinalIgnoreCase);
+                if (ownedBySession)
                 {
                     if (!groups.TryGetValue(ownerSessionId, out value))
                     {

@@ -73,7 +73,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
     /// </summary>
     private bool OwnsPosition(LiveSessionEntry session, LivePositionDto position)
     {
-        var lookup = new PositionLookup2();
+        var lookup = new OwnedPositionLookup();
         lookup.Position = position;
         if (HasCommentTag(lookup.Position.Comment, Localization.Messages.ZI(), session.Id))
             return true;

@@ -197,20 +197,20 @@ public sealed partial class LiveTradingService : WELVORO.Api.Services.AccountFig
             }
             else
             {
-                // Post-close window. The state is resolved from now shifted back by top. If it was
-                // open and its change fell at or before now, the close was at most top ago.
+                // Post-close window. The state is resolved from now shifted back by PostCloseWindow. If it was
+                // open and its change fell at or before now, the close was at most PostCloseWindow ago.
                 var boundaryState = TradingHoursResolutionService.GetMarketState(
                     symbol,
                     ticker,
-                    resolutionAt - top,
-                    top);
+                    resolutionAt - PostCloseWindow,
+                    PostCloseWindow);
                 if (boundaryState is not null
                     && boundaryState.IsOpen
                     && boundaryState.NextChangeUtc is { } boundaryChange
                     && boundaryChange <= resolutionAt)
                 {
                     isOpen = true;
-                    validUntil = boundaryChange + top;
+                    validUntil = boundaryChange + PostCloseWindow;
                 }
                 else if (scheduleState.NextChangeUtc is { } nextChange && nextChange - ProximityThreshold < validUntil)
                 {

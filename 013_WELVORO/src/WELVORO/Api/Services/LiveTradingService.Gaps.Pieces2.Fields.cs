@@ -65,7 +65,7 @@ public sealed partial class LiveTradingService
     }
 
     /// <summary>The window after a close in which extended-hours trading stays open, as long as the pre-open window.</summary>
-    private static TimeSpan top => ProximityThreshold;
+    private static TimeSpan PostCloseWindow => ProximityThreshold;
 
     /// <summary>Whether a terminal is connected to receive the session's quotes.</summary>
     private bool HasLiveQuoteListeners(LiveSessionEntry session) => WebSocketHandler?.HasClients == true;

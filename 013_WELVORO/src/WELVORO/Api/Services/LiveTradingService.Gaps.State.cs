@@ -189,7 +189,7 @@ public sealed partial class LiveTradingService
         DateTime WindowEndUtc);
 
     /// <summary>A market closure between two observed opens (piece .26).</summary>
-    private sealed record SessionWindow2(DateTime PreviousUtc, DateTime NextUtc, bool BothEndsObserved);
+    private sealed record SessionClosedGap(DateTime PreviousUtc, DateTime NextUtc, bool BothEndsObserved);
 
     /// <summary>The fills a reconciliation started from, by deal id (piece .39).</summary>
     private sealed record ReconciliationSnapshot(IReadOnlyDictionary<long, string> BaselineFillFingerprints);

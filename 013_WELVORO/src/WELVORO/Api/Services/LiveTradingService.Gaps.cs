@@ -413,7 +413,7 @@ public sealed partial class LiveTradingService
 
     private sealed record ExposureItem(long DealId, long OrderId, string Key, long FilledVolume, decimal Price);
 
-    private readonly record struct PositionProtection2(decimal? StopLoss, decimal? TakeProfit, bool IsLong);
+    private readonly record struct SnapshotProtection(decimal? StopLoss, decimal? TakeProfit, bool IsLong);
 
     internal sealed record SessionWindow(DateTime Start, DateTime End, DateTime? GapStart, DateTime? GapEnd);
 

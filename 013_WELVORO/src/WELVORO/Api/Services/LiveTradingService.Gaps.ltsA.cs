@@ -370,7 +370,7 @@ public sealed partial class LiveTradingService
             => position.VolumeUnits > 0 && (position.SymbolId == Session.BrokerSymbolId || Session.SymbolQuantityContracts.ContainsKey(position.SymbolId));
     }
 
-    private sealed class OrderLookup2
+    private sealed class BrokerOrderLookup
     {
         public long OrderId;
 

@@ -189,7 +189,7 @@ public sealed partial class LiveTradingService
     }
 
     /// <summary>OwnsPosition's last test: the session lists position Position.</summary>
-    private sealed class PositionLookup2
+    private sealed class OwnedPositionLookup
     {
         public LivePositionDto Position = null!;
 

@@ -473,9 +473,9 @@ public sealed partial class LiveTradingService
     }
 
     /// <summary>The owner kind of items a session owns: the kind piece .13's order routes give.</summary>
-    private static class ReplayDisplayResetPolicy
+    private static class SessionOwnerKind
     {
-        public static string sgn => Localization.Messages.dLA();
+        public static string Name => Localization.Messages.dLA();
     }
 
     // Piece .64: execution owners and the protection a position's owner holds at the broker.

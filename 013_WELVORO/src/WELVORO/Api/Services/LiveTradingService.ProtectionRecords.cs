@@ -25,7 +25,7 @@ namespace WELVORO.Api.Services
             decimal MinSize,
             string Label,
             string Key,
-            PositionProtection2 Protection,
+            SnapshotProtection Protection,
             IReadOnlyList<long> Levels,
             decimal Limit)
         {
