@@ -142,10 +142,10 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             // GetSessionAndViews.
             localOrders =
                 executionOwner.RemoteLocalOrderRows
-                ?? GetSessionAndViews(executionOwner).SelectMany(DelegateCache.KeyLocalOrderSequence ?? (DelegateCache.KeyLocalOrderSequence = new(DelegateCache.CachedPredicates.GetLocalOrders))).ToList();
+                ?? GetSessionAndViews(executionOwner).SelectMany(DelegateCache.SessionLocalOrders ?? (DelegateCache.SessionLocalOrders = new(DelegateCache.CachedPredicates.GetLocalOrders))).ToList();
             projectionTrades =
                 executionOwner.RemoteTradeRows
-                ?? GetSessionAndViews(executionOwner).SelectMany(DelegateCache.KeyTradeSequenceAlt ?? (DelegateCache.KeyTradeSequenceAlt = new(DelegateCache.CachedPredicates.GetTrades))).ToList();
+                ?? GetSessionAndViews(executionOwner).SelectMany(DelegateCache.SessionTrades ?? (DelegateCache.SessionTrades = new(DelegateCache.CachedPredicates.GetTrades))).ToList();
         }
         finally
         {
@@ -168,7 +168,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
                 .ToList(),
             Trades = projectionTrades
                 .OrderByDescending(DelegateCache.TradeTime ?? (DelegateCache.TradeTime = new(DelegateCache.CachedPredicates.GetTradeEntryTime)))
-                .ThenByDescending(DelegateCache.TradeNumber ?? (DelegateCache.TradeNumber = new(DelegateCache.CachedPredicates.GetTradeId)))
+                .ThenByDescending(DelegateCache.TradeId ?? (DelegateCache.TradeId = new(DelegateCache.CachedPredicates.GetTradeId)))
                 .ToList(),
             RecentBars = recentBars,
             Indicators = indicators,
@@ -215,16 +215,16 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         if (session.IsRemote)
         {
             return (session.RemotePositionRows ?? session.BrokerPositionRows.Values.ToList())
-                .OrderBy(DelegateCache.LivePositionTextB ?? (DelegateCache.LivePositionTextB = new(DelegateCache.CachedPredicates.GetRemotePositionSymbol)))
-                .ThenBy(DelegateCache.LivePositionNumberEighth ?? (DelegateCache.LivePositionNumberEighth = new(DelegateCache.CachedPredicates.GetRemotePositionId)))
+                .OrderBy(DelegateCache.RemotePositionSymbol ?? (DelegateCache.RemotePositionSymbol = new(DelegateCache.CachedPredicates.GetRemotePositionSymbol)))
+                .ThenBy(DelegateCache.RemotePositionId ?? (DelegateCache.RemotePositionId = new(DelegateCache.CachedPredicates.GetRemotePositionId)))
                 .ToList();
         }
 
         if (UsesProjectedPositions(session))
         {
             return session.OwnedPositionRows.Values
-                .OrderBy(DelegateCache.LivePositionTextC ?? (DelegateCache.LivePositionTextC = new(DelegateCache.CachedPredicates.GetProjectedPositionSymbol)))
-                .ThenBy(DelegateCache.LivePositionNumberNinth ?? (DelegateCache.LivePositionNumberNinth = new(DelegateCache.CachedPredicates.GetProjectedPositionId)))
+                .OrderBy(DelegateCache.ProjectedPositionSymbol ?? (DelegateCache.ProjectedPositionSymbol = new(DelegateCache.CachedPredicates.GetProjectedPositionSymbol)))
+                .ThenBy(DelegateCache.ProjectedPositionId ?? (DelegateCache.ProjectedPositionId = new(DelegateCache.CachedPredicates.GetProjectedPositionId)))
                 .ToList();
         }
 
@@ -234,8 +234,8 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         }
 
         return session.BrokerPositionRows.Values.Where(positionFilter.IsOpenSessionPosition)
-            .OrderBy(DelegateCache.LivePositionTextD ?? (DelegateCache.LivePositionTextD = new(DelegateCache.CachedPredicates.GetSessionPositionSymbol)))
-            .ThenBy(DelegateCache.LivePositionNumberTenth ?? (DelegateCache.LivePositionNumberTenth = new(DelegateCache.CachedPredicates.GetSessionPositionId)))
+            .OrderBy(DelegateCache.SessionPositionSymbol ?? (DelegateCache.SessionPositionSymbol = new(DelegateCache.CachedPredicates.GetSessionPositionSymbol)))
+            .ThenBy(DelegateCache.SessionPositionId ?? (DelegateCache.SessionPositionId = new(DelegateCache.CachedPredicates.GetSessionPositionId)))
             .ToList();
     }
 

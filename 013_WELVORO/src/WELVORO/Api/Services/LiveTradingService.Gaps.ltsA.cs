@@ -381,13 +381,13 @@ public sealed partial class LiveTradingService
     {
         internal static readonly DelegateCache CachedPredicates = new();
         internal static Func<LiveManualActionDefinition, LiveSessionActionButtonDto>? SessionActionButtonPassthrough;
-        internal static Func<LiveSessionEntry, IEnumerable<LiveLocalOrderDto>>? KeyLocalOrderSequence;
-        internal static Func<LiveSessionEntry, IEnumerable<LiveTradeDto>>? KeyTradeSequenceAlt;
+        internal static Func<LiveSessionEntry, IEnumerable<LiveLocalOrderDto>>? SessionLocalOrders;
+        internal static Func<LiveSessionEntry, IEnumerable<LiveTradeDto>>? SessionTrades;
         internal static Func<LiveLocalOrderDto, DateTime>? LocalOrderTime;
         internal static Func<LiveTradeDto, DateTime>? TradeTime;
-        internal static Func<LiveTradeDto, string>? TradeNumber;
-        internal static Func<LivePositionDto, string>? LivePositionTextB, LivePositionTextC, LivePositionTextD;
-        internal static Func<LivePositionDto, long>? LivePositionNumberEighth, LivePositionNumberNinth, LivePositionNumberTenth;
+        internal static Func<LiveTradeDto, string>? TradeId;
+        internal static Func<LivePositionDto, string>? RemotePositionSymbol, ProjectedPositionSymbol, SessionPositionSymbol;
+        internal static Func<LivePositionDto, long>? RemotePositionId, ProjectedPositionId, SessionPositionId;
 
         internal LiveSessionActionButtonDto ToActionButton(LiveManualActionDefinition action)
             => new() { ActionId = action.ActionId, Label = action.Label, Description = action.Description };
