@@ -97,7 +97,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             return true;
 
         var options = GetHistoryVenue(session);
-        // verified has three states. True returns at once, false is final only when a(Resolution)
+        // verified has three states. True returns at once, false is final only when IsIntradayResolution(Resolution)
         // is false, and null falls through to the checks below.
         var verified = this.HasVerifiedCoverage(session, fromUtc, IsIntradayResolution(session.Resolution) ? GetRequestedIntradayEnd(session, toUtc) : toUtc, null);
         if (verified.GetValueOrDefault())
