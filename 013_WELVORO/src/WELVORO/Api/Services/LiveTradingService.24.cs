@@ -25,12 +25,11 @@ namespace WELVORO.Api.Services
             // call can still attach.
             if (SpotEventHandler == null)
                 return;
-            object stateLock = subscription.Key.stateLock;
-            lock (stateLock)
+            lock (subscription.Key.stateLock)
             {
                 if (subscription.Key.ScreenerSpotFanoutAttached)
                     return;
-                handler = new EventHandler<ProtoOASpotEvent>(subscription.OnSpotEvent);
+                handler = subscription.OnSpotEvent;
                 subscription.Key.BrokerClient.SpotEventReceived += handler;
                 subscription.Key.ScreenerSpotFanoutHandler = handler;
                 subscription.Key.ScreenerSpotFanoutAttached = true;

@@ -106,7 +106,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 
         // Conversion rates are updated before the target lookup, so they still change when no
         // session takes this spot directly.
-        foreach (var session in GetSessionAndViews(owner).Where(new Func<LiveSessionEntry, bool>(state.ConvertsRiskWith)))
+        foreach (var session in GetSessionAndViews(owner).Where(state.ConvertsRiskWith))
             UpdateRiskConversionRate(session, state.Item.Spot);
 
         state.QuotedSession = GetSessionAndViews(owner).FirstOrDefault(state.IsQuotedBy);
@@ -139,7 +139,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         if (!setup.Owner.GraphSpotClients.TryAdd(setup.Client, setup.Session))
             return true;
 
-        setup.Session.SetSpotHandler(new EventHandler<ProtoOASpotEvent>(setup.OnSpot));
+        setup.Session.SetSpotHandler(setup.OnSpot);
         setup.Client.SpotEventReceived += setup.Session.SpotHandler;
 
         // One channel and one draining task per owner; many clients write to it, but only that

@@ -49,7 +49,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         calc.OrderOwner = calc.UsesOwnerState ? session.ExecutionOwner! : session;
 
         List<LiveBrokerProtectionOrder> orders = source.GetWorkingProtectionOrders(brokerSymbolId)
-            .Where(new Func<LiveBrokerProtectionOrder, bool>(calc.Protects))
+            .Where(calc.Protects)
             .ToList();
         calc.QuantityContract = GetQuantityContract(session);
         decimal positionQuantity = Math.Abs(signedLots);
@@ -235,7 +235,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         // The side is compared case-insensitively.
         protection.IsShort = string.Equals(position.Side, Localization.Messages.kE(), StringComparison.OrdinalIgnoreCase);
         List<LiveBrokerProtectionOrder> orders = source.GetWorkingProtectionOrders(brokerSymbolId)
-            .Where(new Func<LiveBrokerProtectionOrder, bool>(protection.Protects))
+            .Where(protection.Protects)
             .ToList();
         // Each price comes from the first order matching its predicate and is null when no order
         // matches.
