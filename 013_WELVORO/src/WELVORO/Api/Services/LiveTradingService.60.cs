@@ -232,19 +232,19 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             FlattenTargetGroup value;
             if (flag)
             {
-                if (!groups.TryGetValue(LoopCountResetPolicy.syp, out value))
+                if (!groups.TryGetValue(UnclaimedFlattenGroup.Key, out value))
                 {
                     value = new FlattenTargetGroup
                     {
-                        Account = LoopCountResetPolicy.syp,
+                        Account = UnclaimedFlattenGroup.Key,
                     };
-                    groups[LoopCountResetPolicy.syp] = value;
+                    groups[UnclaimedFlattenGroup.Key] = value;
                 }
             }
             else
             {
-                bool flag2 = string.Equals(ownerKind, ReplayDisplayResetPolicy.sgn, StringComparison.OrdinalIgnoreCase);
-                if (flag2)
+                bool ownedBySession = string.Equals(ownerKind, SessionOwnerKind.Name, StringComparison.OrdinalIgnoreCase);
+                if (ownedBySession)
                 {
                     if (!groups.TryGetValue(ownerSessionId, out value))
                     {

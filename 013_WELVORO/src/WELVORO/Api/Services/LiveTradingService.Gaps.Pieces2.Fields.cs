@@ -40,7 +40,7 @@ public sealed partial class LiveTradingService
     private static bool AcceptsTargetDistance(string action) => ActionRequires(action, Localization.Messages.ErrorText.duj());
 
     /// <summary>An action that names no action, or one that moves a stop or a target, may edit protection orders.</summary>
-    private static bool ag(string? actionId)
+    private static bool MayEditProtectionOrders(string? actionId)
         => actionId is null || AcceptsStopDistance(actionId) || AcceptsTargetDistance(actionId);
 
     /// <summary>The symbol's properties from the catalog, under the session's venue.</summary>
@@ -64,7 +64,7 @@ public sealed partial class LiveTradingService
     }
 
     /// <summary>The window after a close in which extended-hours trading stays open, as long as the pre-open window.</summary>
-    private static TimeSpan top => ProximityThreshold;
+    private static TimeSpan PostCloseWindow => ProximityThreshold;
 
     /// <summary>Whether a terminal is connected to receive the session's quotes.</summary>
     private bool HasLiveQuoteListeners(LiveSessionEntry session) => WebSocketHandler?.HasClients == true;

@@ -188,7 +188,7 @@ public sealed partial class LiveTradingService
         DateTime WindowEndUtc);
 
     /// <summary>A market closure between two observed opens.</summary>
-    private sealed record SessionWindow2(DateTime PreviousUtc, DateTime NextUtc, bool BothEndsObserved);
+    private sealed record SessionClosedGap(DateTime PreviousUtc, DateTime NextUtc, bool BothEndsObserved);
 
     /// <summary>The fills a reconciliation started from, by deal id.</summary>
     private sealed record ReconciliationSnapshot(IReadOnlyDictionary<long, string> BaselineFillFingerprints);
@@ -275,16 +275,16 @@ public sealed partial class LiveTradingService
     /// </summary>
     private sealed partial class EventWaiter
     {
-        private readonly object urf = new();
-        private readonly List<ProtoOAExecutionEvent> urg = new();
-        private TaskCompletionSource<object> urh = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        private readonly object gate = new();
+        private readonly List<ProtoOAExecutionEvent> events = new();
+        private TaskCompletionSource<object> signal = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
         public void Dispose()
         {
-            lock (urf)
+            lock (gate)
             {
-                urg.Clear();
-                urh.TrySetResult(new object());
+                events.Clear();
+                signal.TrySetResult(new object());
             }
         }
     }
