@@ -21,7 +21,7 @@ public sealed partial class PortfolioOptimizationEngine
         int maxGenerations = request.Search.MaxGenerations;
         int evaluationLimit = (int)Math.Min((long)request.Search.MaxEvaluations, Math.Min(2147483647L, (long)populationSize * (long)maxGenerations));
         int eliteCount = request.Search.EliteCount;
-        int maxParallelism = PortfolioOptimizationEngine.A(request.Search.MaxDegreeOfParallelism);
+        int maxParallelism = PortfolioOptimizationEngine.ResolveEffectiveParallelism(request.Search.MaxDegreeOfParallelism);
         ConcurrentDictionary<string, PortfolioCandidateResult> evaluationCache = new ConcurrentDictionary<string, PortfolioCandidateResult>(StringComparer.Ordinal);
         List<PortfolioCandidateResult> allCandidates = new List<PortfolioCandidateResult>(evaluationLimit);
         HashSet<string> seenHashes = new HashSet<string>(StringComparer.Ordinal);
@@ -32,13 +32,13 @@ public sealed partial class PortfolioOptimizationEngine
         int emptyGenerations = 0;
         double bestFitness = double.MinValue;
         string? completionReason = null;
-        List<ce> population = PortfolioOptimizationEngine.A(request, populationSize, random);
+        List<PortfolioGene> population = PortfolioOptimizationEngine.CreateRandomGenes(request, populationSize, random);
         int completedCandidates = 0;
         int maxEmptyGenerations = Math.Min(maxGenerations, 3);
         while (generation < maxGenerations && completedCandidates < evaluationLimit && !limitReached)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            List<PortfolioCandidateResult> batch = await A(request, evaluator, population, generation, evaluationCache, maxParallelism, evaluationLimit - completedCandidates, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            List<PortfolioCandidateResult> batch = await EvaluateGenerationAsync(request, evaluator, population, generation, evaluationCache, maxParallelism, evaluationLimit - completedCandidates, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             batch = batch.OrderByDescending(x => x.FitnessScore).ThenBy(x => x.CandidateHash, StringComparer.Ordinal).ToList();
             int newCandidates = 0;
             foreach (PortfolioCandidateResult candidate in batch)
@@ -47,12 +47,12 @@ public sealed partial class PortfolioOptimizationEngine
                 {
                     newCandidates++;
                     completedCandidates++;
-                    allCandidates.Add(PortfolioOptimizationEngine.A(candidate));
+                    allCandidates.Add(PortfolioOptimizationEngine.CloneCandidate(candidate));
                     onCandidate?.Invoke(candidate);
                 }
                 if (bestCandidate == null || candidate.FitnessScore > bestCandidate.FitnessScore)
                 {
-                    bestCandidate = PortfolioOptimizationEngine.A(candidate);
+                    bestCandidate = PortfolioOptimizationEngine.CloneCandidate(candidate);
                 }
                 if (completedCandidates >= evaluationLimit)
                 {
@@ -72,7 +72,7 @@ public sealed partial class PortfolioOptimizationEngine
             if (emptyGenerations >= maxEmptyGenerations)
             {
                 completionReason = ca.ch.Cc();
-                hq?.LogWarning(ca.ch.CD(), emptyGenerations, completedCandidates, evaluationLimit);
+                _logger?.LogWarning(ca.ch.CD(), emptyGenerations, completedCandidates, evaluationLimit);
                 break;
             }
             if (bestCandidate != null && bestCandidate.FitnessScore > bestFitness + 1E-06)
@@ -106,17 +106,17 @@ public sealed partial class PortfolioOptimizationEngine
             }
             if (stagnantGenerations >= 20 || newCandidates == 0)
             {
-                hq?.LogInformation(ca.ch.Cd(), generation, stagnantGenerations, newCandidates, populationSize - eliteCount, populationSize);
-                List<ce> nextPopulation = (from x in batch.Take(eliteCount)
+                _logger?.LogInformation(ca.ch.Cd(), generation, stagnantGenerations, newCandidates, populationSize - eliteCount, populationSize);
+                List<PortfolioGene> nextPopulation = (from x in batch.Take(eliteCount)
                                            select PortfolioOptimizationEngine.ToGene(x)).ToList();
-                List<ce> collection = PortfolioOptimizationEngine.A(request, populationSize - eliteCount, random);
+                List<PortfolioGene> collection = PortfolioOptimizationEngine.CreateRandomGenes(request, populationSize - eliteCount, random);
                 nextPopulation.AddRange(collection);
                 population = nextPopulation;
                 stagnantGenerations = 0;
             }
             else
             {
-                population = PortfolioOptimizationEngine.A(request, batch, populationSize, eliteCount, random);
+                population = PortfolioOptimizationEngine.BreedNextGeneration(request, batch, populationSize, eliteCount, random);
             }
         }
         List<PortfolioCandidateResult> rankedCandidates = allCandidates

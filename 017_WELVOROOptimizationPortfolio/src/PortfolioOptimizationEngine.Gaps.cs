@@ -9,7 +9,7 @@ namespace WELVORO.Optimization.Portfolio;
 /// <summary>
 /// One candidate of the genetic search: a weight per strategy and each strategy's parameter values.
 /// </summary>
-internal sealed class ce
+internal sealed class PortfolioGene
 {
     public required Dictionary<string, double> Weights { get; init; }
     public required Dictionary<string, Dictionary<string, object?>> Parameters { get; init; }
@@ -23,9 +23,9 @@ internal sealed class ce
 /// </summary>
 public sealed partial class PortfolioOptimizationEngine
 {
-    private readonly ILogger<PortfolioOptimizationEngine>? hq;
+    private readonly ILogger<PortfolioOptimizationEngine>? _logger;
 
-    public PortfolioOptimizationEngine(ILogger<PortfolioOptimizationEngine>? logger = null) => hq = logger;
+    public PortfolioOptimizationEngine(ILogger<PortfolioOptimizationEngine>? logger = null) => _logger = logger;
 
     public static void ValidateRequest(PortfolioOptimizationRequest request)
     {
@@ -41,12 +41,12 @@ public sealed partial class PortfolioOptimizationEngine
                 range.Validate(strategy.StrategyId);
     }
 
-    private static int A(int maxDegreeOfParallelism) =>
+    private static int ResolveEffectiveParallelism(int maxDegreeOfParallelism) =>
         maxDegreeOfParallelism > 0 ? maxDegreeOfParallelism : Environment.ProcessorCount;
 
-    private static PortfolioCandidateResult A(PortfolioCandidateResult candidate) => candidate with { };
+    private static PortfolioCandidateResult CloneCandidate(PortfolioCandidateResult candidate) => candidate with { };
 
-    private static ce ToGene(PortfolioCandidateResult candidate) => new()
+    private static PortfolioGene ToGene(PortfolioCandidateResult candidate) => new()
     {
         Weights = new Dictionary<string, double>(candidate.StrategyWeights, StringComparer.Ordinal),
         Parameters = candidate.StrategyParameters.ToDictionary(
@@ -54,9 +54,9 @@ public sealed partial class PortfolioOptimizationEngine
     };
 
     /// <summary>Random genes: weights drawn between each strategy's bounds and summed to one.</summary>
-    private static List<ce> A(PortfolioOptimizationRequest request, int count, Random random)
+    private static List<PortfolioGene> CreateRandomGenes(PortfolioOptimizationRequest request, int count, Random random)
     {
-        var genes = new List<ce>(count);
+        var genes = new List<PortfolioGene>(count);
         for (var i = 0; i < count; i++)
         {
             var weights = request.Strategies.ToDictionary(
@@ -65,7 +65,7 @@ public sealed partial class PortfolioOptimizationEngine
                     ? 0d
                     : (double)s.MinWeight + random.NextDouble() * (double)(s.MaxWeight - s.MinWeight),
                 StringComparer.Ordinal);
-            genes.Add(new ce
+            genes.Add(new PortfolioGene
             {
                 Weights = Normalize(weights, request),
                 Parameters = request.Strategies.ToDictionary(
@@ -78,11 +78,11 @@ public sealed partial class PortfolioOptimizationEngine
     }
 
     /// <summary>The next generation: the elite kept, the rest bred from tournaments over the batch.</summary>
-    private static List<ce> A(PortfolioOptimizationRequest request, List<PortfolioCandidateResult> ranked, int populationSize, int eliteCount, Random random)
+    private static List<PortfolioGene> BreedNextGeneration(PortfolioOptimizationRequest request, List<PortfolioCandidateResult> ranked, int populationSize, int eliteCount, Random random)
     {
         var next = ranked.Take(eliteCount).Select(ToGene).ToList();
         if (ranked.Count == 0)
-            return A(request, populationSize, random);
+            return CreateRandomGenes(request, populationSize, random);
         while (next.Count < populationSize)
         {
             var left = ToGene(Tournament(ranked, request.Search.TournamentSize, random));
@@ -104,7 +104,7 @@ public sealed partial class PortfolioOptimizationEngine
                         values[range.Name] = range.Mutate(random, values.GetValueOrDefault(range.Name));
                 parameters[id] = values;
             }
-            next.Add(new ce { Weights = Normalize(weights, request), Parameters = parameters });
+            next.Add(new PortfolioGene { Weights = Normalize(weights, request), Parameters = parameters });
         }
         return next;
     }
@@ -134,10 +134,10 @@ public sealed partial class PortfolioOptimizationEngine
     /// Scores the population's new genes through the evaluator, at most <paramref name="remaining"/>
     /// of them, in parallel; a gene seen before is answered from the cache.
     /// </summary>
-    private static async Task<List<PortfolioCandidateResult>> A(
+    private static async Task<List<PortfolioCandidateResult>> EvaluateGenerationAsync(
         PortfolioOptimizationRequest request,
         IPortfolioCandidateEvaluator evaluator,
-        List<ce> population,
+        List<PortfolioGene> population,
         int generation,
         ConcurrentDictionary<string, PortfolioCandidateResult> cache,
         int maxParallelism,
@@ -196,7 +196,7 @@ public sealed partial class PortfolioOptimizationEngine
     }
 
     /// <summary>SHA-256 of the gene's weights and parameters in ordinal key order, as lowercase hex.</summary>
-    private static string Hash(ce gene)
+    private static string Hash(PortfolioGene gene)
     {
         var builder = new StringBuilder();
         foreach (var (id, weight) in gene.Weights.OrderBy(w => w.Key, StringComparer.Ordinal))
