@@ -53,8 +53,8 @@ public class NativeAccountingTests
         // NativeTieredLeverageSchedule names its arguments from a hidden string table, so the
         // margin rule is reached here with the tier values the schedule would hand on.
         var tiers = new[] { new TierValue(new NativeLeverageTier(100000m, 50m)), new TierValue(new NativeLeverageTier(0m, 10m)) };
-        Assert.Equal(6000m, NativeEngine.A(1, 50000m, 150000m, 100m, tiers));
-        Assert.Equal(7500m, NativeEngine.A(1, 50000m, 150000m, 20m, tiers));
+        Assert.Equal(6000m, NativeEngine.CalculateTieredMargin(1, 50000m, 150000m, 100m, tiers));
+        Assert.Equal(7500m, NativeEngine.CalculateTieredMargin(1, 50000m, 150000m, 20m, tiers));
 
         Assert.Equal(300m, NativeEngine.CalculateTotalMargin(NativeTotalMarginCalculationMode.Max, 300m, 200m));
         Assert.Equal(100m, NativeEngine.CalculateTotalMargin(NativeTotalMarginCalculationMode.Net, 300m, 200m));

@@ -15,7 +15,7 @@ public static partial class NativeEngine
     /// Rounds to the grid band whose lower edge is the highest one at or below the price; a price
     /// below every edge uses the first band.
     /// </summary>
-    internal static decimal A(decimal price, CompactDecimal[] lowerEdges, CompactDecimal[] increments)
+    internal static decimal RoundToPriceGrid(decimal price, CompactDecimal[] lowerEdges, CompactDecimal[] increments)
     {
         EnsureInitialized();
         var band = FindPriceBand(price, lowerEdges);
@@ -26,10 +26,10 @@ public static partial class NativeEngine
     }
 
     /// <summary>
-    /// Floors to the grid band that holds the price, as <see cref="A(decimal, CompactDecimal[], CompactDecimal[])"/>
+    /// Floors to the grid band that holds the price, as <see cref="RoundToPriceGrid(decimal, CompactDecimal[], CompactDecimal[])"/>
     /// chooses it.
     /// </summary>
-    internal static decimal a(decimal price, CompactDecimal[] lowerEdges, CompactDecimal[] increments)
+    internal static decimal FloorToPriceGrid(decimal price, CompactDecimal[] lowerEdges, CompactDecimal[] increments)
     {
         EnsureInitialized();
         var band = FindPriceBand(price, lowerEdges);
@@ -51,7 +51,7 @@ public static partial class NativeEngine
     /// <summary>
     /// Margin for growing exposure from exposureBefore to exposureAfter across the tiers.
     /// </summary>
-    internal static unsafe decimal A(
+    internal static unsafe decimal CalculateTieredMargin(
         int schemaVersion, decimal exposureBefore, decimal exposureAfter, decimal accountLeverage, TierValue[] tiers)
     {
         EnsureInitialized();

@@ -38,7 +38,7 @@ namespace WELVORO.Engine.Native
 
         public decimal Round(decimal price)
         {
-            return NativeEngine.A(
+            return NativeEngine.RoundToPriceGrid(
                 price,
                 this.lowerEdges,
                 this.increments);
@@ -46,7 +46,7 @@ namespace WELVORO.Engine.Native
 
         public decimal Floor(decimal price)
         {
-            return NativeEngine.a(
+            return NativeEngine.FloorToPriceGrid(
                 price,
                 this.lowerEdges,
                 this.increments);

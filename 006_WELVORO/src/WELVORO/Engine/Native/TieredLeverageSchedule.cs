@@ -136,7 +136,7 @@ namespace WELVORO.Engine.Native
 				throw new ArgumentOutOfRangeException(FormatTokens.ToStringLabels.Cy());
 			}
 
-			return NativeEngine.A(SchemaVersion, exposureBefore, exposureAfter, AccountLeverage, tierValues);
+			return NativeEngine.CalculateTieredMargin(SchemaVersion, exposureBefore, exposureAfter, AccountLeverage, tierValues);
 		}
 	}
 }
