@@ -163,21 +163,21 @@ public sealed class CTraderDataService : IDisposable
     }
 
     /// <summary>The same identity as <see cref="GetCoverageTimeFrame"/>.</summary>
-    public static MarketDataCoverageIdentity a(string archivePath, DownloadResolution resolution)
+    public static MarketDataCoverageIdentity GetCoverageIdentity(string archivePath, DownloadResolution resolution)
         => GetCoverageTimeFrame(archivePath, resolution);
 
     /// <summary>
     /// A daily range ends with the last whole UTC day: today's bar is still open, so a requested
     /// end past yesterday is moved back to the tick before today's midnight.
     /// </summary>
-    public static DateTime A(DateTime toUtc, DateTime nowUtc)
+    public static DateTime ClampToLastClosedDay(DateTime toUtc, DateTime nowUtc)
     {
         DateTime lastClosed = nowUtc.Date.AddTicks(-1);
         return toUtc > lastClosed ? DateTime.SpecifyKind(lastClosed, DateTimeKind.Utc) : toUtc;
     }
 
     /// <summary>Daily receipts widened to the whole UTC days that a daily bar stores.</summary>
-    public static IReadOnlyList<MarketDataCoverageReceipt> A(IReadOnlyList<MarketDataCoverageReceipt> receipts)
+    public static IReadOnlyList<MarketDataCoverageReceipt> AlignDailyReceipts(IReadOnlyList<MarketDataCoverageReceipt> receipts)
         => receipts
             .Select(receipt =>
             {

@@ -613,7 +613,7 @@ public sealed partial class DataCoverageService
             // ranges are read.
             if (CTraderVenueSupport.UsesLocalHistoricalDataPaths(query.Feed))
             {
-                identity = CTraderDataService.a(
+                identity = CTraderDataService.GetCoverageIdentity(
                     path,
                     query.Timeframe.IsTick
                         ? DownloadResolution.Tick
@@ -684,7 +684,7 @@ public sealed partial class DataCoverageService
             IReadOnlyList<MarketDataCoverageReceipt> receipts = MarketDataCoverage.Read(path, identity, null);
             // Daily cTrader receipts go through an extra step before use.
             if (CTraderVenueSupport.UsesLocalHistoricalDataPaths(query.Feed) && query.Timeframe == Timeframe.Daily)
-                receipts = CTraderDataService.A(receipts);
+                receipts = CTraderDataService.AlignDailyReceipts(receipts);
 
             return new CoverageSource(receipts, MarketDataCoverage.ReadProvisional(path, identity));
         }

@@ -101,7 +101,7 @@ namespace WELVORO.Api.Services
             var resolution = timeframe.IsTick
                 ? DownloadResolution.Tick
                 : timeframe == Timeframe.Daily ? DownloadResolution.Daily : DownloadResolution.Minute;
-            var storedRange = CTraderDataService.a(filePath, resolution);
+            var storedRange = CTraderDataService.GetCoverageIdentity(filePath, resolution);
             var uncoveredRanges = AlignCoverageRanges(MarketDataCoverage.GetUncoveredRanges(filePath, storedRange, fromUtc, toUtc), timeframe);
             if (uncoveredRanges.Count == 0)
                 return uncoveredRanges;
@@ -189,7 +189,7 @@ namespace WELVORO.Api.Services
             {
                 if (coverageTimeframe == Timeframe.Daily)
                 {
-                    toUtc = CTraderDataService.A(toUtc, DateTime.UtcNow);
+                    toUtc = CTraderDataService.ClampToLastClosedDay(toUtc, DateTime.UtcNow);
                     // The daily end bound is replaced before the check. If it falls before the
                     // start, the range counts as covered.
                     if (toUtc < fromUtc)
