@@ -295,8 +295,8 @@ public sealed partial class InteractiveBrokersTwsClient :
             // the selected keys must not repeat. A duplicate key fails the whole plan.
             if (entryCount == 0
                 || entryCount > 500
-                || ExitPlan.Entries.Any(DelegateCache.Instance.a)
-                || ExitPlan.Entries.Select<LiveBrokerOwnedEntry, long>(DelegateCache.Instance.B).Distinct().Count() != ExitPlan.Entries.Count)
+                || ExitPlan.Entries.Any(DelegateCache.Instance.IsInvalidOwnedEntry)
+                || ExitPlan.Entries.Select<LiveBrokerOwnedEntry, long>(DelegateCache.Instance.SelectOwnedEntryOrderId).Distinct().Count() != ExitPlan.Entries.Count)
                 throw new ArgumentException(ResourceLookup.Messages.Rj());
 
             return await Client.RunReductionAsync(ExitPlan, false, onSubmitted, CancelToken).ConfigureAwait(false);

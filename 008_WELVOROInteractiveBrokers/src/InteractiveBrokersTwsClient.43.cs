@@ -17,7 +17,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
     {
         IReadOnlyList<object[]> rows = await session.RequestAsync(
             Resources.Messages.Km(),
-            DelegateCache.EmptyRowFactory ??= new Func<int, object[]>(DelegateCache.Instance.b),
+            DelegateCache.EmptyRowFactory ??= new Func<int, object[]>(DelegateCache.Instance.CreateRequestIdRow),
             Resources.Messages.cd(),
             Resources.Messages.@if(),
             cancellationToken,

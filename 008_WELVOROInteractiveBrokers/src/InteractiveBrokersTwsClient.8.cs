@@ -217,7 +217,7 @@ public sealed partial class InteractiveBrokersTwsClient
             // hU.
             var executed = Math.Max(
                 context.ExpectedRecord.Filled,
-                executions.Sum(DelegateCache.ExecutionAmountSelector ??= DelegateCache.Instance.E));
+                executions.Sum(DelegateCache.ExecutionAmountSelector ??= DelegateCache.Instance.GetExecutionQuantity));
             context.ExpectedRecord = context.ExpectedRecord with
             {
                 Filled = executed,

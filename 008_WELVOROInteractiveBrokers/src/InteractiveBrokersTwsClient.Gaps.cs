@@ -34,7 +34,7 @@ public sealed partial class InteractiveBrokersTwsClient
     {
         internal decimal SelectExecutionAmount(ExecutionRecord execution) => execution.Quantity;
 
-        internal decimal E(ExecutionRecord execution) => execution.Quantity;
+        internal decimal GetExecutionQuantity(ExecutionRecord execution) => execution.Quantity;
 
         internal bool IsStopProtection(LiveBrokerProtectionOrder order) => order.StopPrice.HasValue;
 
@@ -47,11 +47,11 @@ public sealed partial class InteractiveBrokersTwsClient
         /// <summary>
         /// An owned entry is refused without a positive order id or with a negative fill.
         /// </summary>
-        internal bool a(LiveBrokerOwnedEntry entry) => entry.OrderId <= 0L || entry.FilledVolume < 0L;
+        internal bool IsInvalidOwnedEntry(LiveBrokerOwnedEntry entry) => entry.OrderId <= 0L || entry.FilledVolume < 0L;
 
-        internal long B(LiveBrokerOwnedEntry entry) => entry.OrderId;
+        internal long SelectOwnedEntryOrderId(LiveBrokerOwnedEntry entry) => entry.OrderId;
 
-        internal object[] b(int requestId) => new object[] { requestId };
+        internal object[] CreateRequestIdRow(int requestId) => new object[] { requestId };
 
         internal LiveBrokerOwnedEntryDto ToOwnedEntryDto(LiveBrokerOwnedEntry entry) =>
             new() { OrderId = entry.OrderId, FilledVolume = entry.FilledVolume };
