@@ -116,7 +116,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
             - input.Settings.LookbackObservations);
         EstimateResult covariance = EstimateModel(factorRows, assetRows,
             regressionStart, alignedDates.Length, input.Settings, cancellationToken);
-        FactorRiskFitDiagnostics fitDiagnostics = A(covariance,
+        FactorRiskFitDiagnostics fitDiagnostics = ComputeFitDiagnostics(covariance,
             factors.Select(factor => factor.Id).ToArray());
         (double shrinkage, double averageResidualCorrelation) =
             ResidualStatistics(covariance, cancellationToken);
@@ -266,8 +266,8 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
                 DailyVolatility = Math.Sqrt(covariance.FactorCovariance[index][index]),
                 Provenance = factor.Provenance,
             }).ToArray(),
-            Scenarios = input.Scenarios.Select(new o(factors, assets, covariance.Betas,
-                covariance.FactorCovariance).A).ToArray(),
+            Scenarios = input.Scenarios.Select(new ScenarioModel(factors, assets, covariance.Betas,
+                covariance.FactorCovariance).Evaluate).ToArray(),
             Validation = Validate(alignedDates, adjacentToPrevious, factorRows, assetRows,
                 assets.Select(asset => asset.Weight).ToArray(),
                 factors.Select(factor => factor.Id).ToArray(),
@@ -299,7 +299,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
             && investedDates.Select((date, index) => index == 0 || investedDates[index - 1] < date)
                 .All(ordered => ordered);
         FactorRiskTailResult tail = historyAvailable
-            ? A(
+            ? ComputeTailRisk(
                 investedDates,
                 investedDates.Select(date => investedIndexes.Sum(index =>
                     assets[index].Weight * assetReturns[index][date])).ToArray(),

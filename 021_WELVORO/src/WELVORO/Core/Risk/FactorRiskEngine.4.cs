@@ -211,7 +211,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
 
     private static (double, double) ResidualStatistics(EstimateResult model, CancellationToken cancellationToken)
     {
-        return NativeEngine.A(model.Weights, model.Residuals, model.ResidualMeans, model.RSquared, cancellationToken);
+        return NativeEngine.ComputeResidualShrinkage(model.Weights, model.Residuals, model.ResidualMeans, model.RSquared, cancellationToken);
     }
 
     private static double[][] LagCovariance(double[][] returns, int start, EstimateResult model, CancellationToken cancellationToken)

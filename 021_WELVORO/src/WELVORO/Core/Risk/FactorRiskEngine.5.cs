@@ -3,7 +3,7 @@ namespace WELVORO.Core.Risk;
 
 public sealed partial class FactorRiskEngine : IFactorRiskEngine
 {
-    private static FactorRiskTailResult A(DateOnly[] dates, double[] returns, DateOnly? previousDate, FactorRiskResult result)
+    private static FactorRiskTailResult ComputeTailRisk(DateOnly[] dates, double[] returns, DateOnly? previousDate, FactorRiskResult result)
     {
         var horizonDays = result.Settings.HorizonDays;
 
@@ -115,7 +115,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
             variance > 0d ? returns.Average(x => Math.Pow(x - averageReturn, order)) / Math.Pow(variance, order / 2d) : null;
     }
 
-    private static FactorRiskFitDiagnostics A(EstimateResult fit, string[] factorIds)
+    private static FactorRiskFitDiagnostics ComputeFitDiagnostics(EstimateResult fit, string[] factorIds)
     {
         var factorCount = factorIds.Length;
         var correlations = Matrix(factorCount, factorCount);

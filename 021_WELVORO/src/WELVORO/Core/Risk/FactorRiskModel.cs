@@ -9,9 +9,9 @@ namespace WELVORO.Core.Risk
     /// </summary>
     public sealed partial class FactorRiskEngine : IFactorRiskEngine
     {
-        private sealed partial class o
+        private sealed partial class ScenarioModel
         {
-            internal FactorRiskScenarioResult A(FactorRiskScenario scenario)
+            internal FactorRiskScenarioResult Evaluate(FactorRiskScenario scenario)
             {
                 // This runs before the loop, which reads FactorShocks.
                 FactorRiskEngine.Require(
@@ -24,35 +24,35 @@ namespace WELVORO.Core.Risk
                     // Every listed shock must name a known factor, be finite and lie within ±100.
                     // One bad entry fails the whole scenario.
                     FactorRiskEngine.Require(
-                        bid.Contains(factorId) && double.IsFinite(shock) && Math.Abs(shock) <= 100d,
+                        _factorIds.Contains(factorId) && double.IsFinite(shock) && Math.Abs(shock) <= 100d,
                         aha.aow.afc(),
                         $"{aha.aow.aHs()}{scenario.Name}{aha.aow.aHT()}{factorId}{aha.aow.bH()}");
                 }
 
                 // Factors absent from the scenario get a zero shock, and the array follows the
-                // order of bie, so index i always matches bie[i].
-                var factorShocks = bie.Select(factor => scenario.FactorShocks.GetValueOrDefault(factor.Id)).ToArray();
+                // order of _factors, so index i always matches _factors[i].
+                var factorShocks = _factors.Select(factor => scenario.FactorShocks.GetValueOrDefault(factor.Id)).ToArray();
 
-                // big is read by the asset's position, so its order must match bif.
-                var assetReturns = bif
-                    .Select((asset, index) => (asset.Id, Value: FactorRiskEngine.Dot(big[index], factorShocks)))
+                // _loadings is read by the asset's position, so its order must match _assets.
+                var assetReturns = _assets
+                    .Select((asset, index) => (asset.Id, Value: FactorRiskEngine.Dot(_loadings[index], factorShocks)))
                     .ToDictionary(x => x.Id, x => x.Value);
 
                 // A factor listed with an explicit zero shock still counts as shocked here, unlike
                 // an absent factor, which only receives the default zero above.
-                var shockedIndices = Enumerable.Range(0, bie.Length)
-                    .Where(index => scenario.FactorShocks.ContainsKey(bie[index].Id))
+                var shockedIndices = Enumerable.Range(0, _factors.Length)
+                    .Where(index => scenario.FactorShocks.ContainsKey(_factors[index].Id))
                     .ToArray();
 
-                var propagatedShocks = FactorRiskEngine.Condition(factorShocks, shockedIndices, a);
+                var propagatedShocks = FactorRiskEngine.Condition(factorShocks, shockedIndices, _factorCovariance);
 
                 return new FactorRiskScenarioResult(scenario.Name, 0d, 0d, assetReturns)
                 {
-                    PropagatedFactorShocks = bie
+                    PropagatedFactorShocks = _factors
                         .Select((factor, index) => (factor.Id, Value: propagatedShocks[index]))
                         .ToDictionary(x => x.Id, x => x.Value),
-                    PropagatedAssetReturns = bif
-                        .Select((asset, index) => (asset.Id, Value: FactorRiskEngine.Dot(big[index], propagatedShocks)))
+                    PropagatedAssetReturns = _assets
+                        .Select((asset, index) => (asset.Id, Value: FactorRiskEngine.Dot(_loadings[index], propagatedShocks)))
                         .ToDictionary(x => x.Id, x => x.Value)
                 };
             }

@@ -8,7 +8,7 @@ public static partial class NativeEngine
     /// target, and that target's average correlation. Assets without an R² (constant returns) and
     /// assets with no residual variance are left out. Both are zero with fewer than two assets left.
     /// </summary>
-    internal static (double, double) A(double[] weights, double[][] residuals, double[] means, double?[] rSquared, CancellationToken cancellationToken)
+    internal static (double, double) ComputeResidualShrinkage(double[] weights, double[][] residuals, double[] means, double?[] rSquared, CancellationToken cancellationToken)
     {
         int[] assets = Enumerable.Range(0, means.Length).Where(asset => rSquared[asset].HasValue).ToArray();
         int count = weights.Length;
