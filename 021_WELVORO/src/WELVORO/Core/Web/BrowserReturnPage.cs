@@ -197,7 +197,7 @@ public sealed record BrowserReturnPage(BrowserReturnState State, string Title, s
         /* A successful result shows no reason, even when one was supplied. */
         var reason = string.IsNullOrWhiteSpace(Reason) || State == BrowserReturnState.Success
             ? ""
-            : "<p class=\"reason\"><span class=\"label\">Reason</span>" + E(Reason) + "</p>";
+            : "<p class=\"reason\"><span class=\"label\">Reason</span>" + HtmlEncode(Reason) + "</p>";
 
         /* Each instance opens the application through its own URL scheme. */
         var scheme = instanceName switch
@@ -216,14 +216,14 @@ public sealed record BrowserReturnPage(BrowserReturnState State, string Title, s
         // With no NextStep, a default prompt appears only when there is no button. An empty
         // NextStep is not null, so it renders an empty step paragraph.
         var next = NextStep ?? (returnLink is null ? "Return to the application" : null);
-        var step = next is null ? "" : "<p class=\"step\">" + E(next) + "</p>";
-        var button = returnLink is null ? "" : $"<a class=\"button\" href=\"{E(returnLink)}\">Back to {ProductName}</a>";
+        var step = next is null ? "" : "<p class=\"step\">" + HtmlEncode(next) + "</p>";
+        var button = returnLink is null ? "" : $"<a class=\"button\" href=\"{HtmlEncode(returnLink)}\">Back to {ProductName}</a>";
         // The immediate refresh into the application happens only for Success, with
         // OpenAppOnSuccess set and a recognised link. Other states always stay on the page.
         var openApp = OpenAppOnSuccess && State == BrowserReturnState.Success && returnLink is not null
-            ? "<meta http-equiv=\"refresh\" content=\"0;url=" + E(returnLink) + "\">"
+            ? "<meta http-equiv=\"refresh\" content=\"0;url=" + HtmlEncode(returnLink) + "\">"
             : "";
-        var nextDetail = string.IsNullOrWhiteSpace(NextStepDetail) ? "" : "<p class=\"detail\">" + E(NextStepDetail) + "</p>";
+        var nextDetail = string.IsNullOrWhiteSpace(NextStepDetail) ? "" : "<p class=\"detail\">" + HtmlEncode(NextStepDetail) + "</p>";
 
         var sb = new System.Text.StringBuilder(8 * 1024);
         // The refresh meta tag, when present, goes in the head before the title, where browsers
@@ -232,7 +232,7 @@ public sealed record BrowserReturnPage(BrowserReturnState State, string Title, s
           .Append("<meta charset=\"utf-8\"><meta name=\"viewport\" content=\"width=device-width,initial-scale=1\">")
           .Append("<meta name=\"robots\" content=\"noindex\"><meta name=\"referrer\" content=\"no-referrer\">")
           .Append(openApp)
-          .Append("<title>").Append(E(Title)).Append(" — ").Append(ProductName).Append("</title>")
+          .Append("<title>").Append(HtmlEncode(Title)).Append(" — ").Append(ProductName).Append("</title>")
           .Append("<meta name=\"color-scheme\" content=\"light dark\">")
           .Append("<style>").Append(Css).Append("</style></head><body>");
         // Service is upper-cased before encoding, so encoded entities are not altered. The tone,
@@ -241,14 +241,14 @@ public sealed record BrowserReturnPage(BrowserReturnState State, string Title, s
         sb.Append("<div class=\"page\"><section class=\"brand-panel\" aria-label=\"Local brokerage login\"><div class=\"brand\">")
           .Append("<svg class=\"mark\" viewBox=\"0 0 32 32\" aria-hidden=\"true\" focusable=\"false\"><rect width=\"32\" height=\"32\" rx=\"7\" fill=\"#8dbbff\"/></svg>")
           .Append("<span>").Append(ProductName).Append("</span></div><div class=\"intro\"><div class=\"eyebrow\"><span class=\"dot\"></span>")
-          .Append(E(Service.ToUpperInvariant())).Append("</div>")
+          .Append(HtmlEncode(Service.ToUpperInvariant())).Append("</div>")
           .Append("<p class=\"lead\">").Append(ProductName).Append(" local brokerage login</p></div>")
           .Append("<p class=\"local\">").Append(ProductName).Append(" holds the credential only until this login completes.</p></section>")
           .Append("<main class=\"panel\"><section class=\"card " + tone + "\" role=\"status\" aria-labelledby=\"s\">")
           .Append("<div class=\"status\"><span class=\"icon\">" + icon + "</span>")
           .Append("<span class=\"state\">").Append(state).Append("</span></div>")
-          .Append("<h1 id=\"s\">" + E(Title) + "</h1>")
-          .Append("<p class=\"message\">" + E(Message) + "</p>")
+          .Append("<h1 id=\"s\">" + HtmlEncode(Title) + "</h1>")
+          .Append("<p class=\"message\">" + HtmlEncode(Message) + "</p>")
           .Append(reason);
         sb.Append("<div class=\"next\">")
           .Append(step)
@@ -263,5 +263,5 @@ public sealed record BrowserReturnPage(BrowserReturnState State, string Title, s
     /// A null value stays null, and StringBuilder.Append of a null string adds nothing, so a null
     /// Title or Message renders empty.
     /// </summary>
-    private static string? E(string? value) => WebUtility.HtmlEncode(value);
+    private static string? HtmlEncode(string? value) => WebUtility.HtmlEncode(value);
 }
