@@ -4,11 +4,11 @@ namespace A
     /// Match-timeout settings of the generated regular expressions: the process-wide default from
     /// the REGEX_DEFAULT_MATCH_TIMEOUT app-context value, else no timeout.
     /// </summary>
-    internal static class K
+    internal static class Utilities
     {
-        internal static readonly TimeSpan apu =
+        internal static readonly TimeSpan s_defaultTimeout =
             AppContext.GetData("REGEX_DEFAULT_MATCH_TIMEOUT") is TimeSpan timeout ? timeout : System.Text.RegularExpressions.Regex.InfiniteMatchTimeout;
 
-        internal static readonly bool apv = apu != System.Text.RegularExpressions.Regex.InfiniteMatchTimeout;
+        internal static readonly bool s_hasTimeout = s_defaultTimeout != System.Text.RegularExpressions.Regex.InfiniteMatchTimeout;
     }
 }

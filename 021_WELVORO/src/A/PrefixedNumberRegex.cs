@@ -16,8 +16,8 @@ namespace A
         {
             pattern = aha.aow.f();
             roptions = System.Text.RegularExpressions.RegexOptions.None;
-            ValidateMatchTimeout(K.apu);
-            internalMatchTimeout = K.apu;
+            ValidateMatchTimeout(Utilities.s_defaultTimeout);
+            internalMatchTimeout = Utilities.s_defaultTimeout;
             factory = new RunnerFactory();
             // Only the whole-match group 0 exists, matching the single Capture(0, ...) call.
             capsize = 1;
@@ -38,7 +38,7 @@ namespace A
                         && runtextpos != inputSpan.Length)
                     {
                         runtextpos++;
-                        if (K.apv)
+                        if (Utilities.s_hasTimeout)
                         {
                             CheckTimeout();
                         }
