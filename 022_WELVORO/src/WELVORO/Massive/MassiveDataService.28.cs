@@ -15,17 +15,17 @@ public sealed partial class MassiveDataService : IDisposable
     {
         public static readonly DelegateCache Instance = new();
 
-        internal bool HasMatchingAvailability(MassiveArchiveSecurityWindow ca)
+        internal bool HasMatchingAvailability(MassiveArchiveSecurityWindow window)
         {
-            return ca.QuoteAvailability == Resources.Messages.Dj();
+            return window.QuoteAvailability == Resources.Messages.Dj();
         }
-        internal bool MatchesDataset(MassiveProviderUnavailableInterval ca)
+        internal bool MatchesDataset(MassiveProviderUnavailableInterval interval)
         {
-            return ca.Dataset == Resources.Messages.bI();
+            return interval.Dataset == Resources.Messages.bI();
         }
-        internal (DateTime FromUtc, DateTime ToUtc) ToUtcRange(MassiveArchiveSecurityWindow ca)
+        internal (DateTime FromUtc, DateTime ToUtc) ToUtcRange(MassiveArchiveSecurityWindow window)
         {
-            return (ca.FromUtc, ca.ToUtc);
+            return (window.FromUtc, window.ToUtc);
         }
         /// <summary>
         /// Only ranges of positive length pass; a range with equal ends is dropped.
@@ -38,33 +38,33 @@ public sealed partial class MassiveDataService : IDisposable
         {
             return x.FromUtc;
         }
-        internal bool IsNotExcludedProperty(JsonProperty ca)
+        internal bool IsNotExcludedProperty(JsonProperty property)
         {
-            return !MassiveDataService.MountedNames.Contains(ca.Name);
+            return !MassiveDataService.MountedNames.Contains(property.Name);
         }
-        internal string GetPropertyName(JsonProperty ca)
+        internal string GetPropertyName(JsonProperty property)
         {
-            return ca.Name;
+            return property.Name;
         }
         /// <summary>
         /// Clone gives an element that stays valid after its JsonDocument is disposed.
         /// </summary>
-        internal JsonElement CloneValue(JsonProperty ca)
+        internal JsonElement CloneValue(JsonProperty property)
         {
-            return ca.Value.Clone();
+            return property.Value.Clone();
         }
         /// <summary>
         /// Only the part before the first '=' is unescaped and compared, ignoring case, so
         /// percent-encoded or differently cased spellings of that name are also filtered.
         /// </summary>
-        internal bool IsNotApiKeyParam(string ca)
+        internal bool IsNotApiKeyParam(string parameter)
         {
-            return !Uri.UnescapeDataString(ca.Split('=')[0]).Equals(Resources.Messages.Gv(), StringComparison.OrdinalIgnoreCase);
+            return !Uri.UnescapeDataString(parameter.Split('=')[0]).Equals(Resources.Messages.Gv(), StringComparison.OrdinalIgnoreCase);
         }
-        internal string NormalizeSymbol(string ca)
+        internal string NormalizeSymbol(string symbol)
         {
             // ToUpperInvariant keeps normalized symbols the same under every culture.
-            return TradingVenueSymbolResolver.NormalizeMassiveSymbol(ca, Resources.Messages.DJ()).ToUpperInvariant();
+            return TradingVenueSymbolResolver.NormalizeMassiveSymbol(symbol, Resources.Messages.DJ()).ToUpperInvariant();
         }
         /// <summary>
         /// True for any gap or overlap, meaning any case where Left.EndUtc differs from
@@ -74,21 +74,21 @@ public sealed partial class MassiveDataService : IDisposable
         {
             return x.Left.EndUtc != x.Right.StartUtc;
         }
-        internal string PassThroughKey(string ca)
+        internal string PassThroughKey(string key)
         {
-            return ca;
+            return key;
         }
-        internal string CountKey(KeyValuePair<string, MassiveQuoteArchive.ArchiveManifest> ca)
+        internal string CountKey(KeyValuePair<string, MassiveQuoteArchive.ArchiveManifest> entry)
         {
-            return ca.Key;
+            return entry.Key;
         }
-        internal long BuildQuoteSelections(KeyValuePair<string, MassiveQuoteArchive.ArchiveManifest> ca)
+        internal long BuildQuoteSelections(KeyValuePair<string, MassiveQuoteArchive.ArchiveManifest> entry)
         {
-            return ca.Value.Records;
+            return entry.Value.Records;
         }
-        internal (string Kind, int Count) PairWithCount(string ca, int cb)
+        internal (string Kind, int Count) PairWithCount(string kind, int count)
         {
-            return (ca, cb);
+            return (kind, count);
         }
         internal bool CreateSymbolCoverage((string Kind, int Count) x)
         {
@@ -103,27 +103,27 @@ public sealed partial class MassiveDataService : IDisposable
         {
             return x.Kind;
         }
-        internal CacheValue CreateResultBatch(CacheKey ca)
+        internal CacheValue CreateResultBatch(CacheKey key)
         {
             return new CacheValue();
         }
-        internal DateTime GetWindowStart(CompactTradeArchive.SelectionWindow ca)
+        internal DateTime GetWindowStart(CompactTradeArchive.SelectionWindow window)
         {
-            return ca.StartUtc;
+            return window.StartUtc;
         }
-        internal DateTime GetWindowEnd(CompactTradeArchive.SelectionWindow ca)
+        internal DateTime GetWindowEnd(CompactTradeArchive.SelectionWindow window)
         {
-            return ca.EndUtc;
+            return window.EndUtc;
         }
-        internal bool HasNoSecurityIdentity(CompactTradeArchive.SelectionWindow ca)
+        internal bool HasNoSecurityIdentity(CompactTradeArchive.SelectionWindow window)
         {
             // Windows are rejected if either end is not DateTimeKind.Utc, even for the same
             // instant, if they are empty or inverted, or if SecurityIdentity is blank.
-            if (ca.StartUtc.Kind != DateTimeKind.Utc || ca.EndUtc.Kind != DateTimeKind.Utc || ca.EndUtc <= ca.StartUtc)
+            if (window.StartUtc.Kind != DateTimeKind.Utc || window.EndUtc.Kind != DateTimeKind.Utc || window.EndUtc <= window.StartUtc)
             {
                 return true;
             }
-            return string.IsNullOrWhiteSpace(ca.SecurityIdentity);
+            return string.IsNullOrWhiteSpace(window.SecurityIdentity);
         }
         /// <summary>
         /// True only when the windows truly overlap; a window ending exactly where the next starts
@@ -133,25 +133,25 @@ public sealed partial class MassiveDataService : IDisposable
         {
             return pair.Left.EndUtc > pair.Right.StartUtc;
         }
-        internal long GetBlockBytes(CompactTradeArchive.Block ca)
+        internal long GetBlockBytes(CompactTradeArchive.Block block)
         {
-            return ca.Bytes;
+            return block.Bytes;
         }
         /// <summary>
         /// The limit of 2 keeps any further '=' inside the value, so "a=b=c" gives "a" and "b=c".
         /// </summary>
-        internal string[] SplitKeyValue(string ca)
+        internal string[] SplitKeyValue(string parameter)
         {
-            return ca.Split('=', 2);
+            return parameter.Split('=', 2);
         }
-        internal bool IsNotApiKeyPair(string[] ca)
+        internal bool IsNotApiKeyPair(string[] parts)
         {
-            return !Uri.UnescapeDataString(ca[0]).Equals(Resources.Messages.Gv(), StringComparison.OrdinalIgnoreCase);
+            return !Uri.UnescapeDataString(parts[0]).Equals(Resources.Messages.Gv(), StringComparison.OrdinalIgnoreCase);
         }
-        internal (string Key, string Value) ToUnescapedPair(string[] ca)
+        internal (string Key, string Value) ToUnescapedPair(string[] parts)
         {
             // A parameter with no '=' gets the resource default as its value.
-            return (Uri.UnescapeDataString(ca[0]), ca.Length == 2 ? Uri.UnescapeDataString(ca[1]) : Resources.Messages.DJ());
+            return (Uri.UnescapeDataString(parts[0]), parts.Length == 2 ? Uri.UnescapeDataString(parts[1]) : Resources.Messages.DJ());
         }
         internal string DateFlag((string Key, string Value) pair)
         {
@@ -167,17 +167,17 @@ public sealed partial class MassiveDataService : IDisposable
             // values survive the rebuild.
             return Uri.EscapeDataString(pair.Key) + Resources.Messages.KJ() + Uri.EscapeDataString(pair.Value);
         }
-        internal bool IsNumberElement(JsonElement ca)
+        internal bool IsNumberElement(JsonElement element)
         {
-            return ca.ValueKind == JsonValueKind.Number;
+            return element.ValueKind == JsonValueKind.Number;
         }
-        internal string GetSymbol(MassiveArchiveSecurityWindow ca)
+        internal string GetSymbol(MassiveArchiveSecurityWindow window)
         {
-            return ca.Symbol;
+            return window.Symbol;
         }
-        internal string GetGroupKey(IGrouping<string, MassiveArchiveSecurityWindow> ca)
+        internal string GetGroupKey(IGrouping<string, MassiveArchiveSecurityWindow> group)
         {
-            return ca.Key;
+            return group.Key;
         }
         internal DateTime DateFlag((DateTime StartUtc, DateTime EndUtc, string SecurityIdentity) scope)
         {
@@ -195,81 +195,81 @@ public sealed partial class MassiveDataService : IDisposable
         {
             return new ArchiveSlice(scope.StartUtc, scope.EndUtc, scope.SecurityIdentity);
         }
-        internal bool HasMultipleCoverages(ArchiveSlice[] ca)
+        internal bool HasMultipleCoverages(ArchiveSlice[] slices)
         {
-            return ca.Length > 1;
+            return slices.Length > 1;
         }
-        internal bool HasCoverageRows(ArchiveSlice ca)
+        internal bool HasCoverageRows(ArchiveSlice slice)
         {
-            return ca.HasRows;
+            return slice.HasRows;
         }
-        internal string PassThroughText(string ca)
+        internal string PassThroughText(string text)
         {
-            return ca;
+            return text;
         }
-        internal List<MassiveQuoteArchive.SelectionWindow> CreateQuoteWindowList(string ca)
+        internal List<MassiveQuoteArchive.SelectionWindow> CreateQuoteWindowList(string symbol)
         {
             return new List<MassiveQuoteArchive.SelectionWindow>();
         }
-        internal string PassThroughSymbol(string ca)
+        internal string PassThroughSymbol(string symbol)
         {
-            return ca;
+            return symbol;
         }
-        internal List<CompactTradeArchive.SelectionWindow> CreateTradeWindowList(string ca)
+        internal List<CompactTradeArchive.SelectionWindow> CreateTradeWindowList(string symbol)
         {
             return new List<CompactTradeArchive.SelectionWindow>();
         }
-        internal string PassThroughLabel(string ca)
+        internal string PassThroughLabel(string label)
         {
-            return ca;
+            return label;
         }
-        internal List<CompactTradeArchive.SelectionWindow> CreateEmptyTradeWindows(string ca)
+        internal List<CompactTradeArchive.SelectionWindow> CreateEmptyTradeWindows(string symbol)
         {
             return new List<CompactTradeArchive.SelectionWindow>();
         }
-        internal string CountKey(KeyValuePair<string, ArchiveSlice[]> ca)
+        internal string CountKey(KeyValuePair<string, ArchiveSlice[]> entry)
         {
-            return ca.Key;
+            return entry.Key;
         }
-        internal bool IsPopulated(ArchiveSlice ca)
+        internal bool IsPopulated(ArchiveSlice slice)
         {
-            return ca.HasRows;
+            return slice.HasRows;
         }
-        internal string GetTickerCode(MassiveHistoricalTicker ca)
+        internal string GetTickerCode(MassiveHistoricalTicker ticker)
         {
-            return ca.Ticker;
+            return ticker.Ticker;
         }
-        internal string GetShareClassFigi(MassiveHistoricalTicker ca)
+        internal string GetShareClassFigi(MassiveHistoricalTicker ticker)
         {
-            return ca.ShareClassFigi;
+            return ticker.ShareClassFigi;
         }
-        internal string GetCompositeFigi(MassiveHistoricalTicker ca)
+        internal string GetCompositeFigi(MassiveHistoricalTicker ticker)
         {
-            return ca.CompositeFigi;
+            return ticker.CompositeFigi;
         }
-        internal string GetCik(MassiveHistoricalTicker ca)
+        internal string GetCik(MassiveHistoricalTicker ticker)
         {
-            return ca.Cik;
+            return ticker.Cik;
         }
-        internal bool IsActiveTicker(MassiveHistoricalTicker ca)
+        internal bool IsActiveTicker(MassiveHistoricalTicker ticker)
         {
-            return ca.Active;
+            return ticker.Active;
         }
-        internal string GetTickerText(MassiveHistoricalTicker ca)
+        internal string GetTickerText(MassiveHistoricalTicker ticker)
         {
-            return ca.Ticker;
+            return ticker.Ticker;
         }
-        internal bool HasActiveStatus(MassiveHistoricalTicker ca)
+        internal bool HasActiveStatus(MassiveHistoricalTicker ticker)
         {
-            return ca.Active;
+            return ticker.Active;
         }
-        internal bool IsInactiveTicker(MassiveHistoricalTicker ca)
+        internal bool IsInactiveTicker(MassiveHistoricalTicker ticker)
         {
-            return !ca.Active;
+            return !ticker.Active;
         }
-        internal bool DividendGroupHasDuplicates(IGrouping<string, MassiveHistoricalTicker> ca)
+        internal bool DividendGroupHasDuplicates(IGrouping<string, MassiveHistoricalTicker> group)
         {
-            return ca.Count() > 1;
+            return group.Count() > 1;
         }
     }
     private sealed class DownloadErrorFilter
@@ -280,11 +280,11 @@ public sealed partial class MassiveDataService : IDisposable
         /// A symbol counts as successful only if it is in SymbolLookup and has no entry in
         /// DownloadResult.Errors.
         /// </summary>
-        internal bool IsSuccessfulSymbol(string ca)
+        internal bool IsSuccessfulSymbol(string symbol)
         {
-            if (SymbolLookup.ContainsKey(ca))
+            if (SymbolLookup.ContainsKey(symbol))
             {
-                return !DownloadResult.Errors.ContainsKey(ca);
+                return !DownloadResult.Errors.ContainsKey(symbol);
             }
             return false;
         }
@@ -305,20 +305,20 @@ public sealed partial class MassiveDataService : IDisposable
         public (DateTime FromUtc, DateTime ToUtc) CoverageBounds;
         public HashSet<string> PendingSymbols;
         public CoverageContext Context;
-        internal bool IsCoverageInBounds(KeyValuePair<string, MarketDataCoverageRange> ca)
+        internal bool IsCoverageInBounds(KeyValuePair<string, MarketDataCoverageRange> entry)
         {
             // A range overlaps the bounds if it starts before ToUtc and ends at or after FromUtc.
             // With bounds 09:30–16:00, a range ending at 09:30 counts but one starting at 16:00
             // does not.
-            if (ca.Value.FromUtc < CoverageBounds.ToUtc)
+            if (entry.Value.FromUtc < CoverageBounds.ToUtc)
             {
-                return ca.Value.ToUtc >= CoverageBounds.FromUtc;
+                return entry.Value.ToUtc >= CoverageBounds.FromUtc;
             }
             return false;
         }
-        internal async Task LoadTradesAsync(string ca)
+        internal async Task LoadTradesAsync(string path)
         {
-            Dictionary<string, List<MassiveTradeTick>> tradesBySymbol = await GetTradeTicksBySymbolAsync(ca, PendingSymbols, TradeDate, Context.CancelToken).ConfigureAwait(false);
+            Dictionary<string, List<MassiveTradeTick>> tradesBySymbol = await GetTradeTicksBySymbolAsync(path, PendingSymbols, TradeDate, Context.CancelToken).ConfigureAwait(false);
             foreach (var (symbol, trades) in tradesBySymbol)
             {
                 var filter = new TradeRangeFilter();
@@ -339,11 +339,11 @@ public sealed partial class MassiveDataService : IDisposable
         /// <summary>
         /// Both ends are inclusive, so ticks stamped exactly at FromUtc or ToUtc are kept.
         /// </summary>
-        internal bool IsWithinRange(MassiveTradeTick ca)
+        internal bool IsWithinRange(MassiveTradeTick tick)
         {
-            if (ca.TimestampUtc >= Range.FromUtc)
+            if (tick.TimestampUtc >= Range.FromUtc)
             {
-                return ca.TimestampUtc <= Range.ToUtc;
+                return tick.TimestampUtc <= Range.ToUtc;
             }
             return false;
         }

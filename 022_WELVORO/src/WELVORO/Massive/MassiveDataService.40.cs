@@ -69,9 +69,9 @@ namespace WELVORO.Massive
             /// True only when the window starts before StartUtc2 and ends after EndUtc2, both
             /// strictly, and its quote availability matches the resource value.
             /// </summary>
-            internal Boolean Overlaps ( MassiveArchiveSecurityWindow ca ) => ca.QuoteAvailability == Resources.Messages.bi ()
-                                                                   && ca.FromUtc < this.StartUtc2
-                                                                   && ca.ToUtc > this.EndUtc2;
+            internal Boolean Overlaps ( MassiveArchiveSecurityWindow window ) => window.QuoteAvailability == Resources.Messages.bi ()
+                                                                   && window.FromUtc < this.StartUtc2
+                                                                   && window.ToUtc > this.EndUtc2;
         }
 
         private sealed class
@@ -86,8 +86,8 @@ namespace WELVORO.Massive
             /// Overlap with shared endpoints excluded: a window from 10:00 to 11:00 against an
             /// interval from 11:00 to 12:00 gives false.
             /// </summary>
-            internal Boolean IsWithinUnavailable ( MassiveArchiveSecurityWindow ca ) => ca.FromUtc < this.UnavailableInterval.ToUtc
-                                                                   && ca.ToUtc > this.UnavailableInterval.FromUtc;
+            internal Boolean IsWithinUnavailable ( MassiveArchiveSecurityWindow window ) => window.FromUtc < this.UnavailableInterval.ToUtc
+                                                                   && window.ToUtc > this.UnavailableInterval.FromUtc;
         }
 
         private sealed class
@@ -99,8 +99,8 @@ namespace WELVORO.Massive
             /// <summary>
             /// Item3 acts as the lower bound and Item4 as the upper bound.
             /// </summary>
-            internal Boolean IsInTupleRange ( MassiveArchiveSecurityWindow ca ) => ca.FromUtc < this.WindowTuple.Item4
-                                                                   && ca.ToUtc > this.WindowTuple.Item3;
+            internal Boolean IsInTupleRange ( MassiveArchiveSecurityWindow window ) => window.FromUtc < this.WindowTuple.Item4
+                                                                   && window.ToUtc > this.WindowTuple.Item3;
         }
 
         private sealed class
@@ -122,20 +122,20 @@ namespace WELVORO.Massive
             /// Excluded ranges are merged into coverage, so they count as covered. The check spans
             /// Day to Day plus one day.
             /// </summary>
-            internal Boolean AcceptsArchive ( MassiveQuoteArchive.ArchiveManifest ca ) =>
-                MassiveQuoteArchive.DescribeManifest ( ca ) == null
+            internal Boolean AcceptsArchive ( MassiveQuoteArchive.ArchiveManifest manifest ) =>
+                MassiveQuoteArchive.DescribeManifest ( manifest ) == null
                 && MassiveQuoteArchive.FindFirstCoverageGap
                    (
-                       MassiveDataService.MergeTimeWindows ( MassiveQuoteArchive.MergeCoverage ( ca ), this.ExcludedRanges ),
+                       MassiveDataService.MergeTimeWindows ( MassiveQuoteArchive.MergeCoverage ( manifest ), this.ExcludedRanges ),
                        this.Day, this.Day.AddDays ( value: 1.0 )
                    ) == null;
 
             /// <summary>
             /// Enabled is tested first, so a disabled context skips the manifest and gap checks.
             /// </summary>
-            internal Boolean AcceptsWithMode ( MassiveQuoteArchive.ArchiveManifest ca ) => this.Enabled
-                                                                   && this.AcceptsArchive ( ca )
-                                                                   && MassiveDataService.MatchesStorageMode ( ca, this.StorageMode );
+            internal Boolean AcceptsWithMode ( MassiveQuoteArchive.ArchiveManifest manifest ) => this.Enabled
+                                                                   && this.AcceptsArchive ( manifest )
+                                                                   && MassiveDataService.MatchesStorageMode ( manifest, this.StorageMode );
         }
 
         private sealed class
@@ -154,11 +154,11 @@ namespace WELVORO.Massive
             /// This is the same rule as AcceptsArchive, applied to an explicit slice instead of a
             /// whole day.
             /// </summary>
-            internal Boolean AcceptsSlice ( MassiveQuoteArchive.ArchiveManifest ca ) =>
-                MassiveQuoteArchive.DescribeManifest ( ca ) == null
+            internal Boolean AcceptsSlice ( MassiveQuoteArchive.ArchiveManifest manifest ) =>
+                MassiveQuoteArchive.DescribeManifest ( manifest ) == null
                 && MassiveQuoteArchive.FindFirstCoverageGap
                    (
-                       MassiveDataService.MergeTimeWindows ( MassiveQuoteArchive.MergeCoverage ( ca ), this.ExcludedWindows ),
+                       MassiveDataService.MergeTimeWindows ( MassiveQuoteArchive.MergeCoverage ( manifest ), this.ExcludedWindows ),
                        this.SliceStart, this.SliceEnd
                    ) == null;
         }
@@ -229,7 +229,7 @@ namespace WELVORO.Massive
             /// The proof bytes are written in one call. The stream is neither flushed nor disposed
             /// here.
             /// </summary>
-            internal Task WriteProofAsync ( Stream ca, CancellationToken cb ) => ca.WriteAsync ( this.Proof.ProofBytes, cb ).AsTask ();
+            internal Task WriteProofAsync ( Stream stream, CancellationToken cancellationToken ) => stream.WriteAsync ( this.Proof.ProofBytes, cancellationToken ).AsTask ();
         }
 
         private sealed class
@@ -241,17 +241,17 @@ namespace WELVORO.Massive
             public DateTime
                 LowerBoundUtc;
 
-            internal Boolean OverlapsRange ( MassiveArchiveSecurityWindow ca ) => ca.FromUtc < this.UpperBoundUtc
-                                                                   && ca.ToUtc > this.LowerBoundUtc;
+            internal Boolean OverlapsRange ( MassiveArchiveSecurityWindow window ) => window.FromUtc < this.UpperBoundUtc
+                                                                   && window.ToUtc > this.LowerBoundUtc;
 
             /// <summary>
             /// This gives the intersection of the window and the bounds. For example, a window from
             /// 09:00 to 17:00 with bounds 10:00 to 12:00 gives (10:00, 12:00). Start is not above
             /// end only when OverlapsRange holds.
             /// </summary>
-            internal (DateTime, DateTime) ClipToRange ( MassiveArchiveSecurityWindow ca ) =>
-                ( ca.FromUtc > this.LowerBoundUtc ? ca.FromUtc : this.LowerBoundUtc,
-                  ca.ToUtc < this.UpperBoundUtc ? ca.ToUtc : this.UpperBoundUtc );
+            internal (DateTime, DateTime) ClipToRange ( MassiveArchiveSecurityWindow window ) =>
+                ( window.FromUtc > this.LowerBoundUtc ? window.FromUtc : this.LowerBoundUtc,
+                  window.ToUtc < this.UpperBoundUtc ? window.ToUtc : this.UpperBoundUtc );
         }
 
         private sealed class
@@ -269,8 +269,8 @@ namespace WELVORO.Massive
             /// This is the same strict containment test as OverlapFilter, without the availability
             /// check.
             /// </summary>
-            internal Boolean OverlapsBound ( MassiveArchiveSecurityWindow ca ) => ca.FromUtc < this.StartUtc3
-                                                                   && ca.ToUtc > this.EndUtc3;
+            internal Boolean OverlapsBound ( MassiveArchiveSecurityWindow window ) => window.FromUtc < this.StartUtc3
+                                                                   && window.ToUtc > this.EndUtc3;
         }
 
         private sealed class
@@ -282,8 +282,8 @@ namespace WELVORO.Massive
             public DateTime
                 EndUtc5;
 
-            internal Boolean OverlapsSpan ( MassiveArchiveSecurityWindow ca ) => ca.FromUtc < this.StartUtc5
-                                                                   && ca.ToUtc > this.EndUtc5;
+            internal Boolean OverlapsSpan ( MassiveArchiveSecurityWindow window ) => window.FromUtc < this.StartUtc5
+                                                                   && window.ToUtc > this.EndUtc5;
         }
 
         private sealed partial class
