@@ -11,59 +11,59 @@ namespace WELVORO.InteractiveBrokers
 		        System.IEquatable<ExecutionRecord>
 		    {
 		        private bool AppendProperties(
-		            StringBuilder @ba)
+		            StringBuilder builder)
 		        {
 		            // Throws InsufficientExecutionStackException when nested ToString calls run
 		            // too deep, rather than letting the stack overflow end the process.
 		            System.Runtime.CompilerServices.RuntimeHelpers.EnsureSufficientExecutionStack();
 
-		            @ba.Append(Resources.Messages.In());
+		            builder.Append(Resources.Messages.In());
 
-		            @ba.Append(Id);
+		            builder.Append(Id);
 
-		            @ba.Append(Resources.Messages.pd());
+		            builder.Append(Resources.Messages.pd());
 
-		            @ba.Append(OrderId);
+		            builder.Append(OrderId);
 
-		            @ba.Append(Resources.Messages.c());
+		            builder.Append(Resources.Messages.c());
 
-		            @ba.Append(Conid);
+		            builder.Append(Conid);
 
-		            @ba.Append(Resources.Messages.Gt());
+		            builder.Append(Resources.Messages.Gt());
 
-		            @ba.Append(SecurityType);
+		            builder.Append(SecurityType);
 
-		            @ba.Append(Resources.Messages.PY());
+		            builder.Append(Resources.Messages.PY());
 
-		            @ba.Append(Account);
+		            builder.Append(Account);
 
-		            @ba.Append(Resources.Messages.BQ());
+		            builder.Append(Resources.Messages.BQ());
 
-		            @ba.Append(Side);
+		            builder.Append(Side);
 
-		            @ba.Append(Resources.Messages.Mg());
+		            builder.Append(Resources.Messages.Mg());
 
-		            @ba.Append(Quantity);
+		            builder.Append(Quantity);
 
-		            @ba.Append(Resources.Messages.Cj());
+		            builder.Append(Resources.Messages.Cj());
 
-		            @ba.Append(Price);
+		            builder.Append(Price);
 
-		            @ba.Append(Resources.Messages.Px());
+		            builder.Append(Resources.Messages.Px());
 
-		            @ba.Append(Timestamp);
+		            builder.Append(Timestamp);
 
-		            @ba.Append(Resources.Messages.MH());
+		            builder.Append(Resources.Messages.MH());
 
-		            @ba.Append(NativeId);
+		            builder.Append(NativeId);
 
-		            @ba.Append(Resources.Messages.Py());
+		            builder.Append(Resources.Messages.Py());
 
-		            @ba.Append(ClientId);
+		            builder.Append(ClientId);
 
-		            @ba.Append(Resources.Messages.Mf());
+		            builder.Append(Resources.Messages.Mf());
 
-		            @ba.Append(Reference);
+		            builder.Append(Reference);
 
 		            // Always true, so ToString always adds a space before the closing brace.
 		            return true;
@@ -72,24 +72,24 @@ namespace WELVORO.InteractiveBrokers
 		        /// <summary>
 		        /// Defined as the negation of == so the two operators can't disagree.
 		        /// </summary>
-		        public static bool operator !=(ExecutionRecord? ba, ExecutionRecord? bb)
+		        public static bool operator !=(ExecutionRecord? left, ExecutionRecord? right)
 		        {
-		            return !(ba == bb);
+		            return !(left == right);
 		        }
 
 		        /// <summary>
 		        /// Defers to Equals, so this and != stay in step with it.
 		        /// </summary>
-		        public static bool operator ==(ExecutionRecord? ba, ExecutionRecord? bb)
+		        public static bool operator ==(ExecutionRecord? left, ExecutionRecord? right)
 		        {
 		            // Also covers both operands being null, which counts as equal. A null left
 		            // operand with a non-null right one falls through to false.
-		            if (ReferenceEquals(ba, bb))
+		            if (ReferenceEquals(left, right))
 		            {
 		                return true;
 		            }
 
-		            return ba is not null && ba.Equals(bb);
+		            return left is not null && left.Equals(right);
 		        }
 
 		        public override int GetHashCode()
@@ -193,42 +193,42 @@ namespace WELVORO.InteractiveBrokers
 		        /// silently swaps values in every caller that deconstructs by position.
 		        /// </summary>
 		        public void Deconstruct(
-		            out string @ba,
-		            out long @bb,
-		            out long @bc,
-		            out string @bd,
-		            out string @be,
-		            out string @bf,
-		            out decimal @bg,
-		            out decimal @bh,
-		            out long @bi,
-		            out int @bj,
-		            out int @bk,
-		            out string @bl)
+		            out string id,
+		            out long orderId,
+		            out long conid,
+		            out string securityType,
+		            out string account,
+		            out string side,
+		            out decimal quantity,
+		            out decimal price,
+		            out long timestamp,
+		            out int nativeId,
+		            out int clientId,
+		            out string reference)
 		        {
-		            @ba = Id;
+		            id = Id;
 
-		            @bb = OrderId;
+		            orderId = OrderId;
 
-		            @bc = Conid;
+		            conid = Conid;
 
-		            @bd = SecurityType;
+		            securityType = SecurityType;
 
-		            @be = Account;
+		            account = Account;
 
-		            @bf = Side;
+		            side = Side;
 
-		            @bg = Quantity;
+		            quantity = Quantity;
 
-		            @bh = Price;
+		            price = Price;
 
-		            @bi = Timestamp;
+		            timestamp = Timestamp;
 
-		            @bj = NativeId;
+		            nativeId = NativeId;
 
-		            @bk = ClientId;
+		            clientId = ClientId;
 
-		            @bl = Reference;
+		            reference = Reference;
 		        }
 		    }
 
@@ -320,33 +320,33 @@ namespace WELVORO.InteractiveBrokers
 		            return stringBuilder.ToString();
 		        }
 
-		        private bool AppendProperties(StringBuilder ba)
+		        private bool AppendProperties(StringBuilder builder)
 		        {
 		            // Throws InsufficientExecutionStackException when nested ToString calls run
 		            // too deep, rather than letting the stack overflow end the process.
 		            System.Runtime.CompilerServices.RuntimeHelpers.EnsureSufficientExecutionStack();
-		            ba.Append(Resources.Messages.In());
-		            ba.Append(Id);
-		            ba.Append(Resources.Messages.pe());
-		            ba.Append(Amount);
-		            ba.Append(Resources.Messages.Bj());
-		            ba.Append(Currency);
+		            builder.Append(Resources.Messages.In());
+		            builder.Append(Id);
+		            builder.Append(Resources.Messages.pe());
+		            builder.Append(Amount);
+		            builder.Append(Resources.Messages.Bj());
+		            builder.Append(Currency);
 		            return true;
 		        }
 
-		        public static bool operator !=(CommissionRecord? ba, CommissionRecord? bb)
+		        public static bool operator !=(CommissionRecord? left, CommissionRecord? right)
 		        {
-		            return !(ba == bb);
+		            return !(left == right);
 		        }
 
-		        public static bool operator ==(CommissionRecord? ba, CommissionRecord? bb)
+		        public static bool operator ==(CommissionRecord? left, CommissionRecord? right)
 		        {
-		            if (ReferenceEquals(ba, bb))
+		            if (ReferenceEquals(left, right))
 		            {
 		                return true;
 		            }
 
-		            return ba is not null && ba.Equals(bb);
+		            return left is not null && left.Equals(right);
 		        }
 
 		        public override int GetHashCode()
@@ -405,15 +405,15 @@ namespace WELVORO.InteractiveBrokers
 		        /// Positional order is Id, Amount, Currency. Callers depend on it.
 		        /// </summary>
 		        public void Deconstruct(
-		            out string @ba,
-		            out decimal @bb,
-		            out string @bc)
+		            out string id,
+		            out decimal amount,
+		            out string currency)
 		        {
-		            @ba = Id;
+		            id = Id;
 
-		            @bb = Amount;
+		            amount = Amount;
 
-		            @bc = Currency;
+		            currency = Currency;
 		        }
 		    }
 
@@ -536,37 +536,37 @@ namespace WELVORO.InteractiveBrokers
 		        /// The labels come from Resources.Messages and the values are written in
 		        /// declaration order.
 		        /// </summary>
-		        private bool AppendProperties(StringBuilder ba)
+		        private bool AppendProperties(StringBuilder builder)
 		        {
 		            // Throws InsufficientExecutionStackException when nested ToString calls run
 		            // too deep, rather than letting the stack overflow end the process.
 		            System.Runtime.CompilerServices.RuntimeHelpers.EnsureSufficientExecutionStack();
-		            ba.Append(Resources.Messages.bA());
-		            ba.Append(Version);
-		            ba.Append(Resources.Messages.pf());
-		            ba.Append(Owned);
-		            ba.Append(Resources.Messages.pG());
-		            ba.Append(Orders);
-		            ba.Append(Resources.Messages.pg());
-		            ba.Append(Executions);
-		            ba.Append(Resources.Messages.pH());
-		            ba.Append(Commissions);
+		            builder.Append(Resources.Messages.bA());
+		            builder.Append(Version);
+		            builder.Append(Resources.Messages.pf());
+		            builder.Append(Owned);
+		            builder.Append(Resources.Messages.pG());
+		            builder.Append(Orders);
+		            builder.Append(Resources.Messages.pg());
+		            builder.Append(Executions);
+		            builder.Append(Resources.Messages.pH());
+		            builder.Append(Commissions);
 		            return true;
 		        }
 
-		        public static bool operator !=(AccountSnapshot? ba, AccountSnapshot? bb)
+		        public static bool operator !=(AccountSnapshot? left, AccountSnapshot? right)
 		        {
-		            return !(ba == bb);
+		            return !(left == right);
 		        }
 
-		        public static bool operator ==(AccountSnapshot? ba, AccountSnapshot? bb)
+		        public static bool operator ==(AccountSnapshot? left, AccountSnapshot? right)
 		        {
-		            if (ReferenceEquals(ba, bb))
+		            if (ReferenceEquals(left, right))
 		            {
 		                return true;
 		            }
 
-		            return ba is not null && ba.Equals(bb);
+		            return left is not null && left.Equals(right);
 		        }
 		    }
 		}
