@@ -25,15 +25,15 @@ namespace WELVORO.InteractiveBrokers
                 OnComplete();
             }
 
-            internal bool MatchesKey((long, long?, string) J)
+            internal bool MatchesKey((long, long?, string) key)
             {
                 // This is an ordinal comparison, so a null ExpectedKey matches only a null key.
-                return string.Equals(J.Item3, ExpectedKey, StringComparison.Ordinal);
+                return string.Equals(key.Item3, ExpectedKey, StringComparison.Ordinal);
             }
 
-            internal bool DiffersFromId((long, long?, string) J)
+            internal bool DiffersFromId((long, long?, string) key)
             {
-                return J.Item1 != ExpectedId;
+                return key.Item1 != ExpectedId;
             }
         }
 
@@ -41,14 +41,14 @@ namespace WELVORO.InteractiveBrokers
         {
             public string Prefix;
 
-            internal bool MatchesPrefix(KeyValuePair<string, AccountValues> J)
+            internal bool MatchesPrefix(KeyValuePair<string, AccountValues> entry)
             {
                 // The match ignores case and accepts either the exact prefix or the prefix
                 // followed by the resource separator. This keeps a longer key that merely starts
                 // with the same letters from matching.
-                if (string.Equals(J.Key, Prefix, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(entry.Key, Prefix, StringComparison.OrdinalIgnoreCase))
                     return true;
-                return J.Key.StartsWith(Prefix + Resources.Messages.aE(), StringComparison.OrdinalIgnoreCase);
+                return entry.Key.StartsWith(Prefix + Resources.Messages.aE(), StringComparison.OrdinalIgnoreCase);
             }
         }
 
@@ -56,9 +56,9 @@ namespace WELVORO.InteractiveBrokers
         {
             public (long, long?, string) Target;
 
-            internal bool MatchesTarget((string, string, long, double) J)
+            internal bool MatchesTarget((string, string, long, double) target)
             {
-                return string.Equals(J.Item2, Target.Item3, StringComparison.Ordinal);
+                return string.Equals(target.Item2, Target.Item3, StringComparison.Ordinal);
             }
         }
 
@@ -73,13 +73,13 @@ namespace WELVORO.InteractiveBrokers
             public ConidHolder ConidSource;
             public Func<OrderSnapshot2, bool> Predicate;
 
-            internal bool MatchesParentOrder(OrderSnapshot2 J)
+            internal bool MatchesParentOrder(OrderSnapshot2 order)
             {
                 // The conid must match before the parent id is compared, so equal parent ids on
                 // different contracts never match.
-                if (J.Conid != ConidSource.Conid4)
+                if (order.Conid != ConidSource.Conid4)
                     return false;
-                return J.ParentOrderId == ParentOrderId2;
+                return order.ParentOrderId == ParentOrderId2;
             }
         }
 
@@ -87,13 +87,13 @@ namespace WELVORO.InteractiveBrokers
         {
             public long NativeOrderId;
 
-            internal bool MatchesNativeOrder(OrderReference J)
+            internal bool MatchesNativeOrder(OrderReference reference)
             {
                 // The kind is compared ordinally, so references of any other kind are rejected
                 // even when their native id is equal.
-                if (!string.Equals(J.Kind, Resources.Messages.hm(), StringComparison.Ordinal))
+                if (!string.Equals(reference.Kind, Resources.Messages.hm(), StringComparison.Ordinal))
                     return false;
-                return J.NativeOrderId == NativeOrderId;
+                return reference.NativeOrderId == NativeOrderId;
             }
         }
 
@@ -101,11 +101,11 @@ namespace WELVORO.InteractiveBrokers
         {
             public ProtoOAPosition Position;
 
-            internal bool MatchesPositionSide(LiveBrokerProtectionOrder J)
+            internal bool MatchesPositionSide(LiveBrokerProtectionOrder order)
             {
                 // A protection order closes the position, so it must be on the opposite side: buy
                 // orders match sell positions and sell orders match buy positions.
-                return J.IsBuy == (Position.TradeData.TradeSide == ProtoOATradeSide.Sell);
+                return order.IsBuy == (Position.TradeData.TradeSide == ProtoOATradeSide.Sell);
             }
         }
 
@@ -113,18 +113,18 @@ namespace WELVORO.InteractiveBrokers
         {
             public bool UseStopPrice;
 
-            internal bool HasPrice(LiveBrokerProtectionOrder J)
+            internal bool HasPrice(LiveBrokerProtectionOrder order)
             {
                 // Only the selected price field is tested; a value in the other field is ignored.
-                decimal? price = UseStopPrice ? J.StopPrice : J.LimitPrice;
+                decimal? price = UseStopPrice ? order.StopPrice : order.LimitPrice;
                 return price.HasValue;
             }
 
-            internal decimal? SelectPrice(LiveBrokerProtectionOrder J)
+            internal decimal? SelectPrice(LiveBrokerProtectionOrder order)
             {
                 if (UseStopPrice)
-                    return J.StopPrice;
-                return J.LimitPrice;
+                    return order.StopPrice;
+                return order.LimitPrice;
             }
         }
 
@@ -151,75 +151,75 @@ namespace WELVORO.InteractiveBrokers
             public Func<OrderBracket, LiveBrokerOwnedEntry> EntryMapper;
             public Func<ProtoOAPosition, bool> PositionFilter;
 
-            internal bool IsPosition(ProtoOAPosition J)
+            internal bool IsPosition(ProtoOAPosition position)
             {
-                return J.PositionId == PositionId9;
+                return position.PositionId == PositionId9;
             }
 
-            internal OrderBracket FindEntry(long J)
+            internal OrderBracket FindEntry(long orderId)
             {
-                OrderBracket fl;
+                OrderBracket bracket;
                 // Returns null when the bracket lookup fails.
-                if (!Owner.ExitProbeField.TryGetLink(J, out fl)) return null;
-                return fl;
+                if (!Owner.ExitProbeField.TryGetLink(orderId, out bracket)) return null;
+                return bracket;
             }
 
-            internal bool IsEntryActive(OrderBracket J)
+            internal bool IsEntryActive(OrderBracket bracket)
             {
-                OrderSnapshot2 fm;
-                if (!Owner.trackedOrders.TryGetValue(J.EntryOrderId, out fm)) return true;
+                OrderSnapshot2 order;
+                if (!Owner.trackedOrders.TryGetValue(bracket.EntryOrderId, out order)) return true;
                 // An entry missing from the tracked orders counts as active. A tracked entry is
                 // inactive only while it is Accepted with zero executed volume; any fill makes it
                 // active again.
-                return fm.Status != ProtoOAOrderStatus.OrderStatusAccepted || fm.ExecutedVolume > 0L;
+                return order.Status != ProtoOAOrderStatus.OrderStatusAccepted || order.ExecutedVolume > 0L;
             }
 
-            internal LiveBrokerOwnedEntry ToOwnedEntry(OrderBracket J)
+            internal LiveBrokerOwnedEntry ToOwnedEntry(OrderBracket bracket)
             {
-                return new LiveBrokerOwnedEntry(J.EntryOrderId, Owner.GetExecutedVolume(J.EntryOrderId));
+                return new LiveBrokerOwnedEntry(bracket.EntryOrderId, Owner.GetExecutedVolume(bracket.EntryOrderId));
             }
 
-            internal bool HasOpenExits(LiveBrokerOwnedEntry J)
+            internal bool HasOpenExits(LiveBrokerOwnedEntry entry)
             {
                 // An entry with a positive filled volume always qualifies. An unfilled one
                 // qualifies only if at least one of its exit orders is tracked and Accepted. The
                 // predicate is created on first use and then reused.
-                if (J.FilledVolume <= 0L)
-                    return Owner.ExitProbeField.GetProtectionOrderIds(J.OrderId).Any(OrderPredicate ??= IsOrderFilled);
+                if (entry.FilledVolume <= 0L)
+                    return Owner.ExitProbeField.GetProtectionOrderIds(entry.OrderId).Any(OrderPredicate ??= IsOrderFilled);
                 return true;
             }
 
-            internal bool IsOrderFilled(long J)
+            internal bool IsOrderFilled(long orderId)
             {
-                OrderSnapshot2 gg;
-                if (Owner.trackedOrders.TryGetValue(J, out gg))
-                    return gg.Status == ProtoOAOrderStatus.OrderStatusAccepted;
+                OrderSnapshot2 order;
+                if (Owner.trackedOrders.TryGetValue(orderId, out order))
+                    return order.Status == ProtoOAOrderStatus.OrderStatusAccepted;
                 return false;
             }
 
-            internal bool HasFilledChild(OrderBracket J)
+            internal bool HasFilledChild(OrderBracket bracket)
             {
                 // True when any exit order of the bracket is tracked with status Accepted. The
                 // predicate is cached on first call.
-                return Owner.ExitProbeField.GetProtectionOrderIds(J.EntryOrderId).Any(FilledOrderPredicate ??= IsOrderFilledStatus);
+                return Owner.ExitProbeField.GetProtectionOrderIds(bracket.EntryOrderId).Any(FilledOrderPredicate ??= IsOrderFilledStatus);
             }
 
-            internal bool IsOrderFilledStatus(long J)
+            internal bool IsOrderFilledStatus(long orderId)
             {
-                OrderSnapshot2 gh;
-                if (Owner.trackedOrders.TryGetValue(J, out gh))
-                    return gh.Status == ProtoOAOrderStatus.OrderStatusAccepted;
+                OrderSnapshot2 order;
+                if (Owner.trackedOrders.TryGetValue(orderId, out order))
+                    return order.Status == ProtoOAOrderStatus.OrderStatusAccepted;
                 return false;
             }
 
-            internal LiveBrokerOwnedEntry BuildOwnedEntry(OrderBracket J)
+            internal LiveBrokerOwnedEntry BuildOwnedEntry(OrderBracket bracket)
             {
-                return new LiveBrokerOwnedEntry(J.EntryOrderId, Owner.GetExecutedVolume(J.EntryOrderId));
+                return new LiveBrokerOwnedEntry(bracket.EntryOrderId, Owner.GetExecutedVolume(bracket.EntryOrderId));
             }
 
-            internal bool MatchesPositionId(ProtoOAPosition J)
+            internal bool MatchesPositionId(ProtoOAPosition position)
             {
-                return J.PositionId == PositionId9;
+                return position.PositionId == PositionId9;
             }
         }
     }
