@@ -125,15 +125,15 @@ namespace WELVORO.Alpaca
                 var kind = eqValue.ValueKind;
                 if (kind == System.Text.Json.JsonValueKind.String)
                 {
-                    if (!decimal.TryParse(eqValue.GetString(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var ebs))
+                    if (!decimal.TryParse(eqValue.GetString(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var parsedEquity))
                         throw new AlpacaApiException(Resources.Messages.x(), null, null);
-                    equityValue = ebs;
+                    equityValue = parsedEquity;
                 }
                 else if (kind == System.Text.Json.JsonValueKind.Number)
                 {
-                    if (!eqValue.TryGetDecimal(out var ed))
+                    if (!eqValue.TryGetDecimal(out var numericEquity))
                         throw new AlpacaApiException(Resources.Messages.x(), null, null);
-                    equityValue = ed;
+                    equityValue = numericEquity;
                 }
                 else
                 {

@@ -77,11 +77,11 @@ public sealed partial class AlpacaDataService : IDisposable
         {
             // If any lock fails or the wait is cancelled, the locks already held are released
             // newest first and the exception is rethrown, so nothing stays locked.
-            for (int ao = acquiredLocks.Count - 1;
-                 ao >= 0;
-                 ao--)
+            for (int index = acquiredLocks.Count - 1;
+                 index >= 0;
+                 index--)
             {
-                acquiredLocks[ao].Dispose();
+                acquiredLocks[index].Dispose();
             }
 
             throw;
@@ -256,17 +256,17 @@ public sealed partial class AlpacaDataService : IDisposable
         /// <summary>
         /// Exact lookup: no trimming, and case handling depends on the set's comparer.
         /// </summary>
-        internal bool IsNotExcludedSymbol(string ad)
+        internal bool IsNotExcludedSymbol(string symbol)
         {
-            return !ExcludedSymbols.Contains(ad);
+            return !ExcludedSymbols.Contains(symbol);
         }
 
-        internal Task WritePayloadAsync(Stream ad, CancellationToken ae)
+        internal Task WritePayloadAsync(Stream stream, CancellationToken cancellationToken)
         {
             return
-                ad.WriteAsync(
+                stream.WriteAsync(
                     Payload,
-                    ae)
+                    cancellationToken)
                 .AsTask();
         }
 
@@ -277,24 +277,24 @@ public sealed partial class AlpacaDataService : IDisposable
 
     private sealed class InstrumentSnapshot
     {
-        internal bool IsNotExcludedTrimmedSymbol(string ad)
+        internal bool IsNotExcludedTrimmedSymbol(string symbol)
         {
             // A null, empty or whitespace-only symbol is never excluded. Other symbols are trimmed
             // before the lookup.
-            if (!string.IsNullOrWhiteSpace(ad))
+            if (!string.IsNullOrWhiteSpace(symbol))
             {
-                return !ExcludedSymbols.Contains(ad.Trim());
+                return !ExcludedSymbols.Contains(symbol.Trim());
             }
 
             return true;
         }
 
-        internal Task WriteBytesAsync(Stream ad, CancellationToken ae)
+        internal Task WriteBytesAsync(Stream stream, CancellationToken cancellationToken)
         {
             return
-                ad.WriteAsync(
+                stream.WriteAsync(
                     Payload,
-                    ae)
+                    cancellationToken)
                 .AsTask();
         }
 
