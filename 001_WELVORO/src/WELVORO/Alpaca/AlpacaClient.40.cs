@@ -184,21 +184,21 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     {
         private readonly long streamGeneration;
         private readonly long timestampMs;
-        private readonly decimal bid2;
-        private readonly decimal ask2;
+        private readonly decimal bid;
+        private readonly decimal ask;
 
         public CachedQuote(long StreamGeneration, long TimestampMs, decimal Bid, decimal Ask)
         {
             streamGeneration = StreamGeneration;
             timestampMs = TimestampMs;
-            bid2 = Bid;
-            ask2 = Ask;
+            bid = Bid;
+            ask = Ask;
         }
 
         public long StreamGeneration { get => streamGeneration; init => streamGeneration = value; }
         public long TimestampMs { get => timestampMs; init => timestampMs = value; }
-        public decimal Bid { get => bid2; init => bid2 = value; }
-        public decimal Ask { get => ask2; init => ask2 = value; }
+        public decimal Bid { get => bid; init => bid = value; }
+        public decimal Ask { get => ask; init => ask = value; }
 
         public override string ToString()
         {
@@ -234,8 +234,8 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         public override int GetHashCode()
             => ((EqualityComparer<long>.Default.GetHashCode(streamGeneration) * -1521134295 +
                  EqualityComparer<long>.Default.GetHashCode(timestampMs)) * -1521134295 +
-                EqualityComparer<decimal>.Default.GetHashCode(bid2)) * -1521134295 +
-               EqualityComparer<decimal>.Default.GetHashCode(ask2);
+                EqualityComparer<decimal>.Default.GetHashCode(bid)) * -1521134295 +
+               EqualityComparer<decimal>.Default.GetHashCode(ask);
 
         public override bool Equals(object? obj)
             => obj is CachedQuote other && Equals(other);
@@ -248,8 +248,8 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         public bool Equals(CachedQuote other)
             => EqualityComparer<long>.Default.Equals(streamGeneration, other.streamGeneration) &&
                EqualityComparer<long>.Default.Equals(timestampMs, other.timestampMs) &&
-               EqualityComparer<decimal>.Default.Equals(bid2, other.bid2) &&
-               EqualityComparer<decimal>.Default.Equals(ask2, other.ask2);
+               EqualityComparer<decimal>.Default.Equals(bid, other.bid) &&
+               EqualityComparer<decimal>.Default.Equals(ask, other.ask);
 
         public void Deconstruct(out long StreamGeneration, out long TimestampMs, out decimal Bid, out decimal Ask)
         {

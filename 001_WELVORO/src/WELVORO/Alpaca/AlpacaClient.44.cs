@@ -20,7 +20,7 @@ public sealed partial class AlpacaClient : ILiveBrokerAccountValuesSource,
 	{
 		internal async Task<ProtoOAExecutionEvent> RunOwnedEntryAsync(Action callback)
 		{
-			long positionId = OrderId5;
+			long positionId = OrderId;
 			if (owner.UseCrypto)
 			{
 				throw new NotSupportedException(Resources.Messages.ok());

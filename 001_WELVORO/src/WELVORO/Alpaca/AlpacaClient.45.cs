@@ -49,10 +49,10 @@ ILiveBrokerProtectionResizePolicy
 	private sealed class ClosePositionContext
 	{
 		public AlpacaClient Owner;
-		public long OrderId9;
+		public long OrderId;
 		public long? EntryOrderId;
 		public CancellationToken CancelToken;
-		public ProtoOATradeSide? Side8;
+		public ProtoOATradeSide? Side;
 		public bool? HasProtectionOverride;
 	}
 
@@ -81,9 +81,9 @@ ILiveBrokerProtectionResizePolicy
 		public AlpacaClient Client;
 		public long PositionId;
 		public bool SkipStopLoss;
-		public double? StopLoss2;
+		public double? StopLoss;
 		public bool SkipTakeProfit;
-		public double? TakeProfit2;
+		public double? TakeProfit;
 		public CancellationToken CancelToken;
 
 		internal async Task<ProtoOAExecutionEvent> AmendProtectionAsync(Action callback)
@@ -97,12 +97,12 @@ ILiveBrokerProtectionResizePolicy
 				throw new NotSupportedException(Resources.Messages.ok());
 			}
 
-			decimal? stopLoss = SkipStopLoss || !StopLoss2.HasValue
+			decimal? stopLoss = SkipStopLoss || !StopLoss.HasValue
 				? null
-				: Client.ToDecimal(StopLoss2.Value, Resources.Messages.El());
-			decimal? takeProfit = SkipTakeProfit || !TakeProfit2.HasValue
+				: Client.ToDecimal(StopLoss.Value, Resources.Messages.El());
+			decimal? takeProfit = SkipTakeProfit || !TakeProfit.HasValue
 				? null
-				: Client.ToDecimal(TakeProfit2.Value, Resources.Messages.EM());
+				: Client.ToDecimal(TakeProfit.Value, Resources.Messages.EM());
 
 			// Holds streamGate for the whole read-check-submit sequence; the finally block
 			// releases it on every path, including throws and early returns.
@@ -198,24 +198,24 @@ ILiveBrokerProtectionResizePolicy
 
 		internal Orders.RemainingEntry CreateSlice(long entryOrderId)
 		{
-			var matcher = new EntryOrderMatcher { OrderId6 = entryOrderId };
+			var matcher = new EntryOrderMatcher { OrderId = entryOrderId };
 			var remaining = Positions.Where(matcher.MatchesOrder).Max(DelegateCache.Instance.GetRemainingOfPositionB);
-			var createdTicks = matcher.OrderId6 > 0L && Dispatch.Client.orderIndex.TryGetEntry(matcher.OrderId6, out var bracket)
+			var createdTicks = matcher.OrderId > 0L && Dispatch.Client.orderIndex.TryGetEntry(matcher.OrderId, out var bracket)
 				? bracket.CreatedTicks
 				: 0L;
 			// A slice never exceeds the position quantity, even if an order reports more
 			// remaining.
-			return new Orders.RemainingEntry(matcher.OrderId6, Math.Min(remaining, Position.Quantity), createdTicks);
+			return new Orders.RemainingEntry(matcher.OrderId, Math.Min(remaining, Position.Quantity), createdTicks);
 		}
 	}
 
 	private sealed class EntryOrderMatcher
 	{
-		public long OrderId6;
+		public long OrderId;
 
 		internal bool MatchesOrder(Orders.BrokerOrder order)
 		{
-			return order.EntryOrderId == OrderId6;
+			return order.EntryOrderId == OrderId;
 		}
 	}
 

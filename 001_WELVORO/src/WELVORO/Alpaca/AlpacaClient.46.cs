@@ -76,8 +76,8 @@ public sealed partial class AlpacaClient : global::WELVORO.Core.LiveBroker.ILive
 
     private sealed class BuildContext
     {
-        public string Symbol5;
-        public ProtoOATradeSide Side9;
+        public string Symbol;
+        public ProtoOATradeSide Side;
         public AlpacaClient Client;
         public Func<OrderSnapshot, bool> SymbolPredicate;
         public Func<OrderSnapshot, bool> SideOpenPredicate;
@@ -86,12 +86,12 @@ public sealed partial class AlpacaClient : global::WELVORO.Core.LiveBroker.ILive
         internal bool MatchesSymbol(OrderSnapshot order)
         {
             // Symbols match case-insensitively, so "aapl" matches "AAPL".
-            return string.Equals(order.Symbol, Symbol5, StringComparison.OrdinalIgnoreCase);
+            return string.Equals(order.Symbol, Symbol, StringComparison.OrdinalIgnoreCase);
         }
 
         internal bool MatchesSideOpen(OrderSnapshot order)
         {
-            if (order.Side != Side9)
+            if (order.Side != Side)
                 return false;
             if (IsOrderFinished(order))
                 return false;
@@ -102,7 +102,7 @@ public sealed partial class AlpacaClient : global::WELVORO.Core.LiveBroker.ILive
 
         internal bool MatchesSideClosed(OrderSnapshot order)
         {
-            if (order.Side != Side9)
+            if (order.Side != Side)
                 return false;
             if (IsOrderFinished(order))
                 return false;
@@ -112,12 +112,12 @@ public sealed partial class AlpacaClient : global::WELVORO.Core.LiveBroker.ILive
 
     private sealed class OrderIdMatcher
     {
-        public string AlpacaOrderId2;
+        public string AlpacaOrderId;
         public Func<OrderSnapshot, bool> OrderIdPredicate;
 
         internal bool MatchesAlpacaOrderId(OrderSnapshot order)
         {
-            return string.Equals(order.AlpacaOrderId, AlpacaOrderId2, StringComparison.OrdinalIgnoreCase);
+            return string.Equals(order.AlpacaOrderId, AlpacaOrderId, StringComparison.OrdinalIgnoreCase);
         }
     }
 
@@ -251,13 +251,13 @@ public sealed partial class AlpacaClient : global::WELVORO.Core.LiveBroker.ILive
     {
         public AlpacaClient Client;
         public long PositionId;
-        public ProtoOATradeSide Side5;
+        public ProtoOATradeSide Side;
         public long Quantity;
         public ProtoOAOrderType OrderType;
         public double? LimitPrice;
         public double? StopPrice;
-        public string Label5;
-        public string Comment5;
+        public string Label;
+        public string Comment;
         public CancellationToken CancellationToken;
         public string Tag;
 
@@ -272,13 +272,13 @@ public sealed partial class AlpacaClient : global::WELVORO.Core.LiveBroker.ILive
             // Entry " is sent as "entry".
             var submitted = await Client.SubmitOrderAsync(
                 symbolEntry.Symbol.Ticker,
-                Side5,
+                Side,
                 FromNanoUnits(Quantity),
                 FormatOrderType(OrderType),
                 LimitPrice,
                 StopPrice,
-                Label5,
-                Comment5,
+                Label,
+                Comment,
                 false,
                 CancellationToken,
                 default(ProtectionLevels),
@@ -301,10 +301,10 @@ public sealed partial class AlpacaClient : global::WELVORO.Core.LiveBroker.ILive
         public long PositionId;
         public double? Quantity;
         public double? LimitPrice;
-        public long Price4;
-        public ProtoOATradeSide Side7;
-        public string Label7;
-        public string Comment7;
+        public long Price;
+        public ProtoOATradeSide Side;
+        public string Label;
+        public string Comment;
         public bool? UseDefaults;
         public CancellationToken CancellationToken;
 
@@ -320,18 +320,18 @@ public sealed partial class AlpacaClient : global::WELVORO.Core.LiveBroker.ILive
             // The same protection value is sent with the close order and attached to the returned
             // event, so the two always agree.
             var protection = Client.AreOptionalTimestampsClose(Quantity, LimitPrice);
-            // The submitted volume comes from Price4 through FromNanoUnits, not from Quantity.
+            // The submitted volume comes from Price through FromNanoUnits, not from Quantity.
             // Quantity only feeds the protection value and the crypto check.
-            var volume = FromNanoUnits(Price4);
+            var volume = FromNanoUnits(Price);
             var submitted = await Client.SubmitOrderAsync(
                 ticker,
-                Side7,
+                Side,
                 volume,
                 Messages.Ly(),
                 null,
                 null,
-                Label7,
-                Comment7,
+                Label,
+                Comment,
                 UseDefaults,
                 CancellationToken,
                 protection,
@@ -351,13 +351,13 @@ public sealed partial class AlpacaClient : global::WELVORO.Core.LiveBroker.ILive
         public long PositionId;
         public double? Quantity;
         public double? LimitPrice;
-        public long Price3;
+        public long Price;
         public ProtoOAOrderType OrderType;
-        public ProtoOATradeSide Side6;
+        public ProtoOATradeSide Side;
         public double? StopPrice;
         public double? TakeProfitPrice;
-        public string Label6;
-        public string Comment6;
+        public string Label;
+        public string Comment;
         public bool? UseDefaults;
         public CancellationToken CancellationToken;
     }

@@ -127,17 +127,17 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
             }
 
             ProtectionLevels protection = Client.AreOptionalTimestampsClose(Quantity, LimitPrice);
-            decimal volume = ToNanoUnits(Price3);
+            decimal volume = ToNanoUnits(Price);
             string orderType = FormatOrderType(OrderType);
             OrderSnapshot submitted = await Client.SubmitOrderAsync(
                 symbol,
-                Side6,
+                Side,
                 volume,
                 orderType,
                 StopPrice,
                 TakeProfitPrice,
-                Label6,
-                Comment6,
+                Label,
+                Comment,
                 UseDefaults,
                 CancellationToken,
                 protection,
@@ -241,7 +241,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
 
     private sealed class CryptoFeeEvidenceMatcher
     {
-        public OrderSnapshot Order3;
+        public OrderSnapshot Order;
 
         public DateTime ExpectedTime;
 
@@ -251,7 +251,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         /// </summary>
         internal bool MatchesEvidence(ValueTuple<AlpacaCryptoFeeActivity, bool> evidence)
         {
-            return string.Equals(evidence.Item1.OrderId, Order3.AlpacaOrderId, StringComparison.Ordinal)
+            return string.Equals(evidence.Item1.OrderId, Order.AlpacaOrderId, StringComparison.Ordinal)
                 && evidence.Item1.TransactionTimeUtc == ExpectedTime;
         }
     }

@@ -365,8 +365,8 @@ public sealed partial class AlpacaClient
         {
             Client = this,
             PositionId = positionId,
-            StopLoss2 = stopLoss,
-            TakeProfit2 = takeProfit,
+            StopLoss = stopLoss,
+            TakeProfit = takeProfit,
             SkipStopLoss = skipStopLoss,
             SkipTakeProfit = skipTakeProfit,
             CancelToken = cancellationToken
@@ -386,7 +386,7 @@ public sealed partial class AlpacaClient
         => new AmendSubmission
         {
             owner = this,
-            OrderId5 = positionId,
+            OrderId = positionId,
             orderIds = entryOrderIds,
             stopPrice = stopLoss,
             limitPrice = takeProfit,
@@ -407,10 +407,10 @@ public sealed partial class AlpacaClient
         {
             Client = this,
             PositionId = plan.SymbolId,
-            Price4 = plan.CloseVolume,
-            Side7 = plan.ClosingSide,
-            Label7 = plan.Label,
-            Comment7 = plan.Comment,
+            Price = plan.CloseVolume,
+            Side = plan.ClosingSide,
+            Label = plan.Label,
+            Comment = plan.Comment,
             UseDefaults = enableExtendedHours,
             CancellationToken = cancellationToken
         }.ClosePositionAsync2(callback);
@@ -430,31 +430,31 @@ public sealed partial class AlpacaClient
         var context = new ClosePositionContext
         {
             Owner = this,
-            OrderId9 = positionId,
+            OrderId = positionId,
             EntryOrderId = volume,
             HasProtectionOverride = enableExtendedHours,
-            Side8 = expectedSide,
+            Side = expectedSide,
             CancelToken = cancellationToken
         };
-        Position? position = await FetchOrderAsync(context.OrderId9, context.CancelToken).ConfigureAwait(false);
+        Position? position = await FetchOrderAsync(context.OrderId, context.CancelToken).ConfigureAwait(false);
         if (position is null || position.Quantity <= 0m)
-            return CreatePositionErrorEvent(context.OrderId9, "POSITION_NOT_FOUND");
+            return CreatePositionErrorEvent(context.OrderId, "POSITION_NOT_FOUND");
         ProtoOATradeSide closingSide = position.IsShort ? ProtoOATradeSide.Buy : ProtoOATradeSide.Sell;
-        if (context.Side8.HasValue && context.Side8.Value != closingSide)
-            return CreatePositionErrorEvent(context.OrderId9, "POSITION_SIDE_MISMATCH");
+        if (context.Side.HasValue && context.Side.Value != closingSide)
+            return CreatePositionErrorEvent(context.OrderId, "POSITION_SIDE_MISMATCH");
         decimal quantity = context.EntryOrderId.HasValue ? Math.Min(FromNanoUnits(context.EntryOrderId.Value), position.Quantity) : position.Quantity;
         OrderSnapshot submitted = await SubmitOrderAsync(
             position.Symbol, closingSide, quantity, FormatOrderType(ProtoOAOrderType.Market), null, null, null, null,
             context.HasProtectionOverride, context.CancelToken, default, null, null, null, true, callback).ConfigureAwait(false);
         OrderSnapshot order = ResolveOrderSnapshot(submitted, out _, false);
-        return ToExecutionEvent(order, context.OrderId9, default);
+        return ToExecutionEvent(order, context.OrderId, default);
     }
 
     /// <summary>The fields the owned-entry protection amendment carries into RunOwnedEntryAsync.</summary>
     private sealed partial class AmendSubmission
     {
         public AlpacaClient owner;
-        public long OrderId5;
+        public long OrderId;
         public IReadOnlyList<long> orderIds;
         public double? stopPrice;
         public double? limitPrice;
@@ -610,7 +610,7 @@ public sealed partial class AlpacaClient
 
     /// <summary>A fee activity belongs to an order's fill when it names the order and the fill's time.</summary>
     private static bool CryptoFeeCandidateMatchesBar(AlpacaCryptoFeeActivity activity, OrderSnapshot order, DateTime tradeAtUtc)
-        => new CryptoFeeEvidenceMatcher { Order3 = order, ExpectedTime = tradeAtUtc }.MatchesEvidence((activity, false));
+        => new CryptoFeeEvidenceMatcher { Order = order, ExpectedTime = tradeAtUtc }.MatchesEvidence((activity, false));
 
     private async Task<HttpResponseMessage> SendTradingRequestAsync(HttpMethod method, string path, HttpContent? content, CancellationToken cancellationToken)
     {

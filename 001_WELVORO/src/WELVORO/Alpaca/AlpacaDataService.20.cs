@@ -129,7 +129,7 @@ public sealed partial class AlpacaDataService : IDisposable
             StartTime = start,
             EndTime = end,
             SeenQuotes = new HashSet<Quote>(),
-            Quotes3 = new List<Quote>(),
+            Quotes = new List<Quote>(),
             LastSequence = 0L,
             NextSequence = 0L
         };
@@ -143,6 +143,6 @@ public sealed partial class AlpacaDataService : IDisposable
             collector.ParseQuote,
             cancellationToken).ConfigureAwait(false);
 
-        return new PagedResponse(collector.Quotes3, new AlpacaQuoteDiscardCounts { NonPositivePrice = collector.LastSequence, CrossedPrice = collector.NextSequence });
+        return new PagedResponse(collector.Quotes, new AlpacaQuoteDiscardCounts { NonPositivePrice = collector.LastSequence, CrossedPrice = collector.NextSequence });
     }
 }

@@ -106,7 +106,7 @@ public sealed partial class AlpacaDataService : IDisposable
         public long LastSequence;
         public long NextSequence;
         public HashSet<Orders.Quote> SeenQuotes;
-        public List<Orders.Quote> Quotes3;
+        public List<Orders.Quote> Quotes;
 
         internal void ParseQuote(JsonElement bar)
         {
@@ -133,9 +133,9 @@ public sealed partial class AlpacaDataService : IDisposable
             }
 
             var normalized = new Orders.Quote(tUtc, bidPrice, askPrice, bidSize, askSize);
-            // Exact repeats are dropped by the set, and Quotes3 keeps first-arrival order.
+            // Exact repeats are dropped by the set, and Quotes keeps first-arrival order.
             if (SeenQuotes.Add(normalized))
-                Quotes3.Add(normalized);
+                Quotes.Add(normalized);
         }
     }
 
