@@ -59,10 +59,10 @@ public sealed partial class SimulatedTradingVenue
 
     private sealed class DayLoader
     {
-        public SimulationOrderFlowEngine Engine2;
+        public SimulationOrderFlowEngine Engine;
         public DateOnly Day;
 
-        internal SimulationOrderFlowDay LoadDay() => Engine2.GetDay(Day);
+        internal SimulationOrderFlowDay LoadDay() => Engine.GetDay(Day);
     }
 
     private sealed class ConnectionLoop
@@ -105,7 +105,7 @@ public sealed partial class SimulatedTradingVenue
 
     private sealed class OrderFillFilter
     {
-        public long OrderId2;
+        public long OrderId;
 
         /// <summary>
         /// An event without an order never matches, and events for the same order with any type
@@ -114,7 +114,7 @@ public sealed partial class SimulatedTradingVenue
         internal bool IsFillOfOrder(ProtoOAExecutionEvent executionEvent)
         {
             var order = executionEvent.Order;
-            var matches = order != null && order.OrderId == OrderId2;
+            var matches = order != null && order.OrderId == OrderId;
             if (matches)
                 return executionEvent.ExecutionType == ProtoOAExecutionType.OrderFilled;
             return false;
