@@ -15,7 +15,7 @@ public sealed partial class CTraderClient : IDisposable
         public CTraderClient Client = null!;
         public ICTraderConnection ExpectedConnection = null!;
         /// <summary>The quote epoch this binding was made under; TryApplySpotEvent drops older ones.</summary>
-        public long AccountId2;
+        public long AccountId;
 
         internal void DispatchMessage(ProtoMessage message) {
             if (Client.activeConnection != ExpectedConnection) {
@@ -33,7 +33,7 @@ public sealed partial class CTraderClient : IDisposable
             }
 
             Client.ApplySpotEvent(spotEvent);
-            if (!Client.TryApplySpotEvent(spotEvent, AccountId2, out var merged)) {
+            if (!Client.TryApplySpotEvent(spotEvent, AccountId, out var merged)) {
                 return;
             }
 

@@ -168,11 +168,11 @@ public sealed partial class CTraderClient : IDisposable
 
         // Quotes are cleared and the counter is bumped under one lock, so no reader sees the new
         // value with old quotes. ReplaceHub bumps the same counter, so each binding or loss yields
-        // a distinct AccountId2.
+        // a distinct AccountId.
         lock (quotesLock)
         {
             latestQuotes.Clear();
-            handler.AccountId2 = ++nextClientMessageId;
+            handler.AccountId = ++nextClientMessageId;
         }
 
         // The generation bump and the quote reset happen before activeHub is published with

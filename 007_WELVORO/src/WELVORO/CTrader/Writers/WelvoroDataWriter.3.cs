@@ -249,7 +249,7 @@ public sealed partial class WelvoroDataWriter
         BarBlockWriter writer = new BarBlockWriter();
         writer.BarsByTime = bars;
         writer.StartTime = startTime;
-        writer.Header2 = Encoding.UTF8.GetBytes(header);
+        writer.Header = Encoding.UTF8.GetBytes(header);
         return WriteFileAsync(path, ct, writer.Serialize);
     }
 

@@ -144,7 +144,7 @@ public sealed partial class WelvoroDataWriter
     {
         public SortedDictionary<long, QuoteBarRecord> BarsByTime;
         public uint StartTime;
-        public byte[] Header2;
+        public byte[] Header;
 
         internal void Serialize(BinaryWriter writer)
         {
@@ -156,11 +156,11 @@ public sealed partial class WelvoroDataWriter
             // There is one record per key, so the key count equals the record count.
             writer.Write((uint)BarsByTime.Count);
             writer.Write(StartTime);
-            writer.Write((ushort)Header2.Length);
+            writer.Write((ushort)Header.Length);
             writer.Write((byte)1);
             writer.Write((byte)0);
             writer.Write(new byte[14]);
-            writer.Write(Header2);
+            writer.Write(Header);
 
             foreach (var bar in BarsByTime.Values)
             {
