@@ -194,13 +194,13 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                     if (string.IsNullOrWhiteSpace(matcher.Ticker)) continue;
                     // A leg without its own quantity borrows the parent quantity, but only for a
                     // recognized ticker.
-                    matcher.Conid3 = ReadOptionalLong(leg, new[] { Resources.Messages.DG() })
+                    matcher.Conid = ReadOptionalLong(leg, new[] { Resources.Messages.DG() })
                         ?? (IsRecognizedSymbol(matcher.Ticker) ? quantity : null);
-                    if (!matcher.Conid3.HasValue || matcher.Conid3.GetValueOrDefault() <= 0L) continue;
+                    if (!matcher.Conid.HasValue || matcher.Conid.GetValueOrDefault() <= 0L) continue;
                     // The first leg matching an existing holding wins, and later matches are
                     // dropped.
                     if (holdings.Any(matcher.MatchesIdentity)) continue;
-                    holdings.Add((matcher.Ticker, matcher.Conid3.Value));
+                    holdings.Add((matcher.Ticker, matcher.Conid.Value));
                 }
             }
 

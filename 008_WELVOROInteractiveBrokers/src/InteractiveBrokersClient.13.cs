@@ -84,22 +84,22 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
 
     private static void ValidatePriceIncrement(PositionSnapshot snapshot, double? stopLoss, double? takeProfit)
     {
-        RmHolder holder = new() { Value2 = snapshot };
-        decimal? increment = holder.Value2.PriceIncrement;
+        RmHolder holder = new() { Value = snapshot };
+        decimal? increment = holder.Value.PriceIncrement;
 
         // This runs before either price is looked at, so a missing increment fails even when both
         // prices are null.
         if (!increment.HasValue || increment.Value <= decimal.Zero ||
-            holder.Value2.PriceIncrementRules.Count == 0)
+            holder.Value.PriceIncrementRules.Count == 0)
         {
             throw new InvalidDataException(
-                $"{holder.Value2.DisplayTicker} relative increment is required before submitting a stop.");
+                $"{holder.Value.DisplayTicker} relative increment is required before submitting a stop.");
         }
 
         // Both checks share one holder by reference, so any change made during the stop-loss check
         // is seen by the take-profit check.
-        ValidatePriceIncrement(stopLoss, "stop-loss", holder.Value2);
-        ValidatePriceIncrement(takeProfit, "take-profit", holder.Value2);
+        ValidatePriceIncrement(stopLoss, "stop-loss", holder.Value);
+        ValidatePriceIncrement(takeProfit, "take-profit", holder.Value);
     }
 
     private static void ValidateOrderType(long volume, PositionSnapshot snapshot, string orderType)

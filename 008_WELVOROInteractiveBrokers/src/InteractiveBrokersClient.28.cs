@@ -283,7 +283,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         public static Func<string, SemaphoreSlim>? CreateSemaphore;
         public static Func<string, RequestPacer>? SessionFactoryAlt;
         public static Func<string, RequestPacer>? SessionFactoryOther;
-        public static Func<DateTime>? UtcNow2;
+        public static Func<DateTime>? UtcNow;
         public static Func<PriceIncrementRule2, PriceIncrementRule>? ToRule;
         public static Func<ProtoOAOrder, long>? OrderIdOne;
         public static Func<ProtoOAOrder, long>? OrderIdTwo;

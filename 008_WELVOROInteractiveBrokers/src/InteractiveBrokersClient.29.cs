@@ -19,7 +19,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             await Client.ConnectAsync(CancelToken);
 
             var instrument = await Client.GetContractAsync(Amount, CancelToken);
-            var volume = ValidateVolume(Timestamp3, instrument);
+            var volume = ValidateVolume(Timestamp, instrument);
             var orderType = Resources.Messages.db();
             double? limitPrice = null;
 
@@ -27,8 +27,8 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             // keep the default order type with no limit price.
             if (instrument.AssetClass == AssetClass.Crypto && TradeSide == ProtoOATradeSide.Buy)
             {
-                ClientOrderId2 = Resources.Messages.qL();
-                InteractiveBrokersCryptoRules.ResolveTimeInForce(true, ClientOrderId2);
+                ClientOrderId = Resources.Messages.qL();
+                InteractiveBrokersCryptoRules.ResolveTimeInForce(true, ClientOrderId);
                 var referencePrice = await Client.GetUnrealizedPnlAsync(instrument, CancelToken);
                 // The limit is derived from the reference price and the contract's price
                 // increment, so it should be marketable and still sit on a valid tick.
@@ -53,19 +53,19 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                 orderType,
                 limitPrice,
                 null,
-                Label5,
+                Label,
                 Note,
                 CancelToken,
-                ClientOrderId2,
+                ClientOrderId,
                 false,
                 tradingAllowed,
                 onOrderPlaced);
 
             // The request is cached under the id the gateway returned, so an entry exists only for
             // orders that were actually placed.
-            Client.orderCache[orderId] = new OrderRequest2(instrument.Conid, TradeSide, volume, ProtoOAOrderType.Market, Label5, Note, instrument.Conid, false, false, null);
+            Client.orderCache[orderId] = new OrderRequest2(instrument.Conid, TradeSide, volume, ProtoOAOrderType.Market, Label, Note, instrument.Conid, false, false, null);
 
-            var execution = await Client.SubmitOrderAsync(orderId, instrument, TradeSide, Label5, Note, CancelToken);
+            var execution = await Client.SubmitOrderAsync(orderId, instrument, TradeSide, Label, Note, CancelToken);
             // A subscription is kept only while the order is still Accepted. Other statuses need
             // no further updates.
             if (execution.Order?.OrderStatus == ProtoOAOrderStatus.OrderStatusAccepted)
@@ -77,16 +77,16 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
 
     private sealed class OrderRequestContext2
     {
-        public ProtoOAOrderType OrderType5;
-        public double? LimitPrice3;
-        public double? StopPrice5;
+        public ProtoOAOrderType OrderType;
+        public double? LimitPrice;
+        public double? StopPrice;
         public InteractiveBrokersClient Client;
         public CancellationToken CancelToken;
-        public long AccountId7;
+        public long AccountId;
         public long PositionId14;
         public bool? ReduceOnly;
         public ProtoOATradeSide Side11;
-        public string Symbol5;
+        public string Symbol;
         public string Venue;
         public string Label11;
 
@@ -94,17 +94,17 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         {
             // Prices are checked before connecting, so an invalid type and price combination fails
             // without any gateway round trip.
-            ValidateOrderPrices(OrderType5, LimitPrice3, StopPrice5);
+            ValidateOrderPrices(OrderType, LimitPrice, StopPrice);
             await Client.ConnectAsync(CancelToken);
 
-            var instrument = await Client.GetContractAsync(AccountId7, CancelToken);
+            var instrument = await Client.GetContractAsync(AccountId, CancelToken);
             // The increment check needs the resolved contract, so it can only run after the
             // lookup.
-            ValidatePriceIncrement(instrument, LimitPrice3, StopPrice5);
+            ValidatePriceIncrement(instrument, LimitPrice, StopPrice);
             var volume = ValidateVolume(PositionId14, instrument);
             // The order code depends on which of the limit and stop prices are set, not on
-            // OrderType5 alone.
-            var orderType = OrderTypeToCode(OrderType5, LimitPrice3, StopPrice5);
+            // OrderType alone.
+            var orderType = OrderTypeToCode(OrderType, LimitPrice, StopPrice);
 
             var tradingAllowed = MarketClock.IsTradingAllowed(
                 ReduceOnly,
@@ -119,9 +119,9 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                 Side11,
                 volume,
                 orderType,
-                LimitPrice3,
-                StopPrice5,
-                Symbol5,
+                LimitPrice,
+                StopPrice,
+                Symbol,
                 Venue,
                 CancelToken,
                 Label11,
@@ -129,7 +129,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                 tradingAllowed,
                 onOrderPlaced);
 
-            var request = new OrderRequest2(instrument.Conid, Side11, volume, OrderType5, Symbol5, Venue, instrument.Conid, false, false, null);
+            var request = new OrderRequest2(instrument.Conid, Side11, volume, OrderType, Symbol, Venue, instrument.Conid, false, false, null);
             Client.orderCache[orderId] = request;
 
             var order = await Client.WaitForOrderAsync(orderId, DelegateCache.Instance.AcceptAllOrders, Resources.Messages.ql(), CancelToken);
@@ -139,7 +139,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             // built locally. A rejected, filled or partly filled order goes through
             // SubmitOrderAsync to get its execution.
             if (order.OrderStatus != ProtoOAOrderStatus.OrderStatusAccepted || order.ExecutedVolume > 0L)
-                execution = await Client.SubmitOrderAsync(orderId, instrument, Side11, Symbol5, Venue, CancelToken);
+                execution = await Client.SubmitOrderAsync(orderId, instrument, Side11, Symbol, Venue, CancelToken);
             else
                 execution = BuildExecutionEvent(order, ProtoOAExecutionType.OrderAccepted);
 
@@ -153,14 +153,14 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
     private sealed partial class PositionCloseContext
     {
         public InteractiveBrokersClient Client;
-        public long? PositionId6;
+        public long? PositionId;
         public CancellationToken CancelToken;
         public long TargetPositionId;
-        public ProtoOATradeSide? Side7;
+        public ProtoOATradeSide? Side;
         public Func<ProtoOAPosition, bool> PositionFilter;
 
         /// <summary>
-        /// Matches on position id only; Side7 and PositionFilter play no part here.
+        /// Matches on position id only; Side and PositionFilter play no part here.
         /// </summary>
         internal bool MatchesPosition(ProtoOAPosition position)
         {

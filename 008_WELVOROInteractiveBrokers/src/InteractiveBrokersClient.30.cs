@@ -22,11 +22,11 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         internal async Task<ProtoOAExecutionEvent> CloseAsync(Action continuation)
         {
             Client.ThrowIfDisposed();
-            // PositionId6 carries the requested close size. Null means close the whole position,
+            // PositionId carries the requested close size. Null means close the whole position,
             // so only a supplied value must be above zero.
-            if (PositionId6.HasValue && PositionId6.GetValueOrDefault() <= 0L)
+            if (PositionId.HasValue && PositionId.GetValueOrDefault() <= 0L)
             {
-                throw new ArgumentOutOfRangeException(ResourceLookup.Messages.VolumeParameterName(), PositionId6, ResourceLookup.Messages.VolumeMustBePositive());
+                throw new ArgumentOutOfRangeException(ResourceLookup.Messages.VolumeParameterName(), PositionId, ResourceLookup.Messages.VolumeMustBePositive());
             }
 
             await Client.ConnectAsync(CancelToken).ConfigureAwait(false);
@@ -50,22 +50,22 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
 
             PositionSnapshot contract = await Client.GetContractAsync(position.TradeData.SymbolId, CancelToken).ConfigureAwait(false);
             // Without a requested size, the full open volume is used. For example, with open
-            // volume 500 and PositionId6 null, 500 is validated and closed.
-            long volume = InteractiveBrokersClient.ValidateVolume(PositionId6 ?? position.TradeData.Volume, contract);
+            // volume 500 and PositionId null, 500 is validated and closed.
+            long volume = InteractiveBrokersClient.ValidateVolume(PositionId ?? position.TradeData.Volume, contract);
             // This compares the validated volume, so a value adjusted by ValidateVolume is what
             // must not exceed the open volume.
             if (volume > position.TradeData.Volume)
             {
                 throw new ArgumentOutOfRangeException(
                     ResourceLookup.Messages.VolumeParameterName(),
-                    PositionId6,
+                    PositionId,
                     $"{ResourceLookup.Messages.VolumeExceedsPositionPrefix()}{volume}{ResourceLookup.Messages.VolumeExceedsPositionSeparator()}{position.TradeData.Volume}{ResourceLookup.Messages.VolumeExceedsPositionSuffix()}");
             }
 
             ProtoOATradeSide side = position.TradeData.TradeSide;
             // A side is optional. When given, it must be the position's own side. The reduction
             // order then goes the opposite way.
-            if (Side7.HasValue && Side7.Value != side)
+            if (Side.HasValue && Side.Value != side)
             {
                 throw new InvalidOperationException(ResourceLookup.Messages.SideMismatch());
             }

@@ -104,13 +104,13 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
 
     private sealed class PositionFilter
     {
-        public long PositionId7;
+        public long PositionId;
 
         public Func<ProtoOAPosition, bool> PositionPredicate;
 
         internal bool HasPositionId(ProtoOAPosition position)
         {
-            return position.PositionId == PositionId7;
+            return position.PositionId == PositionId;
         }
     }
 
@@ -153,11 +153,11 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
     {
         public long NativeOrderId;
 
-        public ProtoOAOrder Order4;
+        public ProtoOAOrder Order;
 
-        public double? Price2;
+        public double? Price;
 
-        public double? StopPrice2;
+        public double? StopPrice;
 
         internal bool HasNativeOrderId(Trading.OrderRequest request)
         {
@@ -172,7 +172,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                 return true;
             }
 
-            return PriceFieldsMatch(order, Order4.OrderType, Price2, StopPrice2);
+            return PriceFieldsMatch(order, Order.OrderType, Price, StopPrice);
         }
     }
 
@@ -199,11 +199,11 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
     {
         public InteractiveBrokersClient Client;
 
-        public ContractRequest Request4;
+        public ContractRequest Request;
 
         internal bool MatchesRequest(PositionSnapshot contract)
         {
-            return Client.MatchesContractQuery(contract, Request4);
+            return Client.MatchesContractQuery(contract, Request);
         }
     }
 
@@ -215,7 +215,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
 
         internal bool MatchesContract(PositionSnapshot candidate)
         {
-            NonCfdContractMatcher matcher = new NonCfdContractMatcher { Contract3 = candidate };
+            NonCfdContractMatcher matcher = new NonCfdContractMatcher { Contract = candidate };
 
             // The candidate must not share its conid with another listed contract of a different
             // security type. A null candidate currency falls back to the request's quote currency
@@ -223,42 +223,42 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             return candidate.AssetClass == AssetClass.Forex
                 && string.Equals(candidate.SecType, Resources.Messages.f(), StringComparison.OrdinalIgnoreCase)
                 && !Contracts.Any(matcher.IsSameNonCfdContract)
-                && NormalizeInstrumentSymbol(candidate.DisplayTicker, candidate.Currency ?? RequestFilter.Request4.QuoteCurrency) == RequestFilter.Request4.BaseSymbol;
+                && NormalizeInstrumentSymbol(candidate.DisplayTicker, candidate.Currency ?? RequestFilter.Request.QuoteCurrency) == RequestFilter.Request.BaseSymbol;
         }
     }
 
     private sealed class NonCfdContractMatcher
     {
-        public PositionSnapshot Contract3;
+        public PositionSnapshot Contract;
 
         internal bool IsSameNonCfdContract(PositionSnapshot candidate)
         {
-            return candidate.Conid == Contract3.Conid && !string.Equals(candidate.SecType, Resources.Messages.f(), StringComparison.OrdinalIgnoreCase);
+            return candidate.Conid == Contract.Conid && !string.Equals(candidate.SecType, Resources.Messages.f(), StringComparison.OrdinalIgnoreCase);
         }
     }
 
     private sealed class AccountContext2
     {
-        public string SecType2;
+        public string SecType;
 
         public IReadOnlyList<string> SecTypes;
 
         internal bool IsAllowedSecType(string secType)
         {
-            return string.Equals(secType, SecType2, StringComparison.OrdinalIgnoreCase) || SecTypes.Contains(secType, StringComparer.OrdinalIgnoreCase);
+            return string.Equals(secType, SecType, StringComparison.OrdinalIgnoreCase) || SecTypes.Contains(secType, StringComparer.OrdinalIgnoreCase);
         }
     }
 
     private sealed class IdentityMatcher
     {
-        public long? Conid3;
+        public long? Conid;
 
         public string Ticker;
 
         internal bool MatchesIdentity((string, long) identity)
         {
-            // Conid3 must be set, because Value throws InvalidOperationException when it is null.
-            return identity.Item2 == Conid3.Value && string.Equals(identity.Item1, Ticker, StringComparison.OrdinalIgnoreCase);
+            // Conid must be set, because Value throws InvalidOperationException when it is null.
+            return identity.Item2 == Conid.Value && string.Equals(identity.Item1, Ticker, StringComparison.OrdinalIgnoreCase);
         }
     }
 
@@ -328,23 +328,23 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
 
         public BrokerEntryProtection EntryProtection;
 
-        public ProtoOATradeSide Side8;
+        public ProtoOATradeSide Side;
 
-        public ProtoOAOrderType OrderType4;
+        public ProtoOAOrderType OrderType;
 
-        public double? EntryPrice2;
+        public double? EntryPrice;
 
         public double? StopLossPrice;
 
         public CancellationToken CancelToken;
 
-        public long PositionId8;
+        public long PositionId;
 
         public bool? IsFilled;
 
-        public long OrderId4;
+        public long OrderId;
 
-        public string Label6;
+        public string Label;
 
         public string Tag;
 
@@ -354,7 +354,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
 
         internal bool MatchesPositionId(ProtoOAPosition position)
         {
-            return position.PositionId == PositionId8;
+            return position.PositionId == PositionId;
         }
     }
 }

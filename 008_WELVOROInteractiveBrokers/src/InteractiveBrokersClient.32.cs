@@ -20,10 +20,10 @@ namespace WELVORO.InteractiveBrokers
                 var tradeData = order.TradeData;
                 // The null check must come first, because the side check below dereferences
                 // TradeData again.
-                if (tradeData is null || tradeData.SymbolId != PositionId8)
+                if (tradeData is null || tradeData.SymbolId != PositionId)
                     return false;
 
-                if (order.TradeData.TradeSide == Side8)
+                if (order.TradeData.TradeSide == Side)
                     return false;
 
                 if (order.OrderStatus != ProtoOAOrderStatus.OrderStatusAccepted)

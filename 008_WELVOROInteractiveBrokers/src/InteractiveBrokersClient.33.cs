@@ -31,28 +31,28 @@ public sealed partial class InteractiveBrokersClient
             EntryProtection.EnsureValid();
             if (EntryProtection.Kind != BrokerEntryProtectionKind.AbsolutePrices)
                 throw new NotSupportedException(Resources.Messages.qn());
-            TradeSideToCode(Side8);
-            if (OrderType4 != ProtoOAOrderType.Market)
-                ValidateOrderPrices(OrderType4, EntryPrice2, StopLossPrice);
+            TradeSideToCode(Side);
+            if (OrderType != ProtoOAOrderType.Market)
+                ValidateOrderPrices(OrderType, EntryPrice, StopLossPrice);
 
             await Broker.ConnectAsync(CancelToken).ConfigureAwait(false);
-            PositionSnapshot contract = await Broker.GetContractAsync(PositionId8, CancelToken).ConfigureAwait(false);
+            PositionSnapshot contract = await Broker.GetContractAsync(PositionId, CancelToken).ConfigureAwait(false);
             Broker.EnsureSupported(contract);
             ValidateAssetClass(contract);
             if (contract.AssetClass == AssetClass.Crypto)
                 throw new NotSupportedException(Resources.Messages.qN());
             // Trading hours are checked against the contract before any order state is created.
             MarketClock.EnsureTradingAllowed(IsFilled, contract.SecType, contract.Currency, contract.Symbol, Broker.ExtendedHoursClock());
-            long volume = ValidateVolume(OrderId4, contract);
-            string orderTypeCode = OrderTypeToCode(OrderType4, EntryPrice2, StopLossPrice);
+            long volume = ValidateVolume(OrderId, contract);
+            string orderTypeCode = OrderTypeToCode(OrderType, EntryPrice, StopLossPrice);
             ValidateOrderType(volume, contract, orderTypeCode);
-            ValidatePriceIncrement(contract, EntryPrice2, StopLossPrice);
+            ValidatePriceIncrement(contract, EntryPrice, StopLossPrice);
             Broker.ValidateProtectionLevels(
                 contract,
-                Side8,
+                Side,
                 (double?)EntryProtection.StopLoss,
                 (double?)EntryProtection.TakeProfit,
-                EntryPrice2 ?? StopLossPrice);
+                EntryPrice ?? StopLossPrice);
 
             // RequestGate serializes submissions, and the finally block releases it on every path.
             // The position and open-order checks below run inside the gate so they see the same
@@ -60,39 +60,39 @@ public sealed partial class InteractiveBrokersClient
             await Broker.RequestGate.WaitAsync(CancelToken).ConfigureAwait(false);
             try
             {
-                await Broker.FlushOrdersAsync(CancelToken, PositionId8).ConfigureAwait(false);
+                await Broker.FlushOrdersAsync(CancelToken, PositionId).ConfigureAwait(false);
                 IReadOnlyList<ProtoOAOrder> openOrders = await Broker.GetOpenOrdersAsync(CancelToken).ConfigureAwait(false);
                 IReadOnlyList<ProtoOAPosition> positions = await Broker.GetPositionsAsync(CancelToken).ConfigureAwait(false);
                 ProtoOAPosition? position = positions.SingleOrDefault(MatchesPositionId);
                 // An existing position on the opposite side is refused, so this path never
                 // reverses a position.
-                if (position?.TradeData != null && position.TradeData.TradeSide != Side8)
+                if (position?.TradeData != null && position.TradeData.TradeSide != Side)
                     throw new InvalidOperationException(Resources.Messages.qO());
                 // An open owned order that is not protective blocks a new entry.
                 if (openOrders.Any(IsOwnedNonProtectiveOrder))
                     throw new InvalidOperationException(Resources.Messages.qo());
 
-                filter.ExpectedKey = CreateClientOrderId(Label6);
+                filter.ExpectedKey = CreateClientOrderId(Label);
                 decimal quantity = FromProviderPrice(volume, contract);
                 // The in-flight record exists before sending so an uncertain outcome can be probed
                 // by key. It is removed only on not sent, rejected or full success, and is kept
                 // with the parent ID when children are missing.
-                Broker.ExitProbeField.UpsertInFlight(filter.ExpectedKey, PositionId8, Resources.Messages.hm(), null);
+                Broker.ExitProbeField.UpsertInFlight(filter.ExpectedKey, PositionId, Resources.Messages.hm(), null);
                 filter.IsCompleted = false;
                 string timeInForce = ResolveOrderTimeInForce(contract, orderTypeCode, null);
-                ProtoOATradeSide protectionSide = OppositeTradeSide(Side8);
+                ProtoOATradeSide protectionSide = OppositeTradeSide(Side);
                 var entryPayload = new Dictionary<string, object>
                 {
                     [Resources.Messages.dF()] = Broker.AccountCode,
-                    [Resources.Messages.DG()] = PositionId8,
+                    [Resources.Messages.DG()] = PositionId,
                     [Resources.Messages.fK()] = orderTypeCode,
-                    [Resources.Messages.dG()] = TradeSideToCode(Side8),
+                    [Resources.Messages.dG()] = TradeSideToCode(Side),
                     [Resources.Messages.dl()] = quantity,
                     [Resources.Messages.MN()] = timeInForce,
                     [Resources.Messages.Fi()] = filter.ExpectedKey,
                 };
-                if (EntryPrice2.HasValue)
-                    entryPayload[Resources.Messages.Dl()] = EntryPrice2.Value;
+                if (EntryPrice.HasValue)
+                    entryPayload[Resources.Messages.Dl()] = EntryPrice.Value;
                 if (StopLossPrice.HasValue)
                 {
                     // With the same order-type code used for stop-loss children, the stop price
@@ -113,7 +113,7 @@ public sealed partial class InteractiveBrokersClient
                     payloads.Add(new Dictionary<string, object>
                     {
                         [Resources.Messages.dF()] = Broker.AccountCode,
-                        [Resources.Messages.DG()] = PositionId8,
+                        [Resources.Messages.DG()] = PositionId,
                         [Resources.Messages.fK()] = Resources.Messages.Cu(),
                         [Resources.Messages.dG()] = TradeSideToCode(protectionSide),
                         [Resources.Messages.dl()] = quantity,
@@ -127,7 +127,7 @@ public sealed partial class InteractiveBrokersClient
                     payloads.Add(new Dictionary<string, object>
                     {
                         [Resources.Messages.dF()] = Broker.AccountCode,
-                        [Resources.Messages.DG()] = PositionId8,
+                        [Resources.Messages.DG()] = PositionId,
                         [Resources.Messages.fK()] = Resources.Messages.Cv(),
                         [Resources.Messages.dG()] = TradeSideToCode(protectionSide),
                         [Resources.Messages.dl()] = quantity,
@@ -198,21 +198,21 @@ public sealed partial class InteractiveBrokersClient
                     parentLink = fallbackLink.Item1 > 0 ? fallbackLink : orderLinks[0];
                 }
                 filter.ExpectedId = parentLink.Item1;
-                Broker.ExitProbeField.UpsertLink(filter.ExpectedId, PositionId8, (int)Side8, Label6, Tag);
+                Broker.ExitProbeField.UpsertLink(filter.ExpectedId, PositionId, (int)Side, Label, Tag);
                 Broker.RegisterClientOrderId(filter.ExpectedId, filter.ExpectedKey);
                 Broker.orderLabelsById[filter.ExpectedId] = timeInForce;
                 Broker.orderCache[filter.ExpectedId] = new OrderRequest2(
-                    PositionId8, Side8, volume, OrderType4, Label6, Tag, PositionId8, false, false, null);
+                    PositionId, Side, volume, OrderType, Label, Tag, PositionId, false, false, null);
 
                 foreach ((long, long?, string) link in orderLinks.Where(filter.DiffersFromId))
                 {
-                    Broker.ExitProbeField.AddProtectionOrderId(filter.ExpectedId, PositionId8, (int)Side8, link.Item1, Label6, Tag);
+                    Broker.ExitProbeField.AddProtectionOrderId(filter.ExpectedId, PositionId, (int)Side, link.Item1, Label, Tag);
                     ProtoOAOrderType protectionOrderType =
                         EntryProtection.StopLoss.HasValue && !EntryProtection.TakeProfit.HasValue
                             ? ProtoOAOrderType.Stop
                             : ProtoOAOrderType.Limit;
                     Broker.orderCache[link.Item1] = new OrderRequest2(
-                        PositionId8, protectionSide, volume, protectionOrderType, Label6, Tag, PositionId8, true, true, null);
+                        PositionId, protectionSide, volume, protectionOrderType, Label, Tag, PositionId, true, true, null);
                 }
 
                 // Children are missing when fewer links came back than payloads and fewer child
@@ -223,7 +223,7 @@ public sealed partial class InteractiveBrokersClient
                 if (orderLinks.Count < payloads.Count &&
                     Broker.ExitProbeField.GetProtectionOrderIds(filter.ExpectedId).Length < expectedProtectionCount)
                 {
-                    Broker.ExitProbeField.UpsertInFlight(filter.ExpectedKey, PositionId8, Resources.Messages.hm(), filter.ExpectedId);
+                    Broker.ExitProbeField.UpsertInFlight(filter.ExpectedKey, PositionId, Resources.Messages.hm(), filter.ExpectedId);
                     throw new LiveBrokerMutationIndeterminateException(
                         $"{Resources.Messages.qR()}{filter.ExpectedId}{Resources.Messages.qQ()}{orderLinks.Count}{Resources.Messages.qq()}{payloads.Count}{Resources.Messages.qp()}");
                 }
@@ -250,7 +250,7 @@ public sealed partial class InteractiveBrokersClient
                 {
                     // A resting non-market order that is accepted and unfilled gets a synthesized
                     // accepted event instead of a second submission call.
-                    if (OrderType4 != ProtoOAOrderType.Market &&
+                    if (OrderType != ProtoOAOrderType.Market &&
                         order != null &&
                         order.ExecutedVolume <= 0 &&
                         order.OrderStatus == ProtoOAOrderStatus.OrderStatusAccepted)
@@ -259,7 +259,7 @@ public sealed partial class InteractiveBrokersClient
                     }
                     else
                     {
-                        executionEvent = await Broker.SubmitOrderAsync(filter.ExpectedId, contract, Side8, Label6, Tag, CancelToken).ConfigureAwait(false);
+                        executionEvent = await Broker.SubmitOrderAsync(filter.ExpectedId, contract, Side, Label, Tag, CancelToken).ConfigureAwait(false);
                     }
                 }
                 finally

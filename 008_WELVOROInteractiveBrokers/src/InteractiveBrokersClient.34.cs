@@ -64,12 +64,12 @@ namespace WELVORO.InteractiveBrokers
 
         private sealed class ConidHolder
         {
-            public long Conid4;
+            public long Conid;
         }
 
         private sealed class ParentOrderFilter
         {
-            public long ParentOrderId2;
+            public long ParentOrderId;
             public ConidHolder ConidSource;
             public Func<OrderSnapshot2, bool> Predicate;
 
@@ -77,9 +77,9 @@ namespace WELVORO.InteractiveBrokers
             {
                 // The conid must match before the parent id is compared, so equal parent ids on
                 // different contracts never match.
-                if (order.Conid != ConidSource.Conid4)
+                if (order.Conid != ConidSource.Conid)
                     return false;
-                return order.ParentOrderId == ParentOrderId2;
+                return order.ParentOrderId == ParentOrderId;
             }
         }
 
@@ -136,10 +136,10 @@ namespace WELVORO.InteractiveBrokers
             public bool HasStopValue;
             public double? StopValue;
             public CancellationToken CancellationToken;
-            public long PositionId9;
+            public long PositionId;
             public IReadOnlyList<long> OrderIds;
             public IReadOnlyList<LiveBrokerOwnedEntry> OwnedEntries;
-            public long? ParentOrderId3;
+            public long? ParentOrderId;
             public Func<ProtoOAPosition, bool> PositionPredicate;
             public Func<long, OrderBracket> EntryLookup;
             public Func<OrderBracket, bool> EntryPredicate;
@@ -153,7 +153,7 @@ namespace WELVORO.InteractiveBrokers
 
             internal bool IsPosition(ProtoOAPosition position)
             {
-                return position.PositionId == PositionId9;
+                return position.PositionId == PositionId;
             }
 
             internal OrderBracket FindEntry(long orderId)
@@ -219,7 +219,7 @@ namespace WELVORO.InteractiveBrokers
 
             internal bool MatchesPositionId(ProtoOAPosition position)
             {
-                return position.PositionId == PositionId9;
+                return position.PositionId == PositionId;
             }
         }
     }

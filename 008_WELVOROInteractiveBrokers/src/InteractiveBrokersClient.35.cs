@@ -58,19 +58,19 @@ public sealed partial class InteractiveBrokersClient :
                 if (isFinal)
                     await Owner.DrainEventsAsync(CancellationToken).ConfigureAwait(false);
                 else
-                    await Owner.FlushOrdersAsync(CancellationToken, PositionId9).ConfigureAwait(false);
+                    await Owner.FlushOrdersAsync(CancellationToken, PositionId).ConfigureAwait(false);
 
                 IReadOnlyList<long> orderIds = OrderIds
-                    ?? Owner.ExitProbeField.GetLinksByConid(PositionId9, null)
+                    ?? Owner.ExitProbeField.GetLinksByConid(PositionId, null)
                         .Select(DelegateCache.Instance.GetDefinitionEntryId)
                         .ToArray();
 
-                await Owner.CancelOrdersAsync(PositionId9, orderIds, CancellationToken).ConfigureAwait(false);
+                await Owner.CancelOrdersAsync(PositionId, orderIds, CancellationToken).ConfigureAwait(false);
 
                 var positions = await Owner.GetPositionsAsync(CancellationToken).ConfigureAwait(false);
                 var position = positions.SingleOrDefault(IsPosition);
 
-                var snapshot = await Owner.GetContractAsync(PositionId9, CancellationToken).ConfigureAwait(false);
+                var snapshot = await Owner.GetContractAsync(PositionId, CancellationToken).ConfigureAwait(false);
                 Owner.EnsureSupported(snapshot);
                 InteractiveBrokersClient.ValidateAssetClass(snapshot);
 
@@ -124,7 +124,7 @@ public sealed partial class InteractiveBrokersClient :
                 {
                     direction = position.TradeData.TradeSide;
 
-                    ownedEntries = Owner.ExitProbeField.GetLinksByConid(PositionId9, (int)direction)
+                    ownedEntries = Owner.ExitProbeField.GetLinksByConid(PositionId, (int)direction)
                         .Where(IsEntryActive)
                         .Select(ToOwnedEntry)
                         .Where(HasOpenExits)
@@ -138,7 +138,7 @@ public sealed partial class InteractiveBrokersClient :
                     if (!isFinal)
                         throw new InvalidOperationException(Resources.Messages.qU());
 
-                    var brackets = Owner.ExitProbeField.GetLinksByConid(PositionId9, null)
+                    var brackets = Owner.ExitProbeField.GetLinksByConid(PositionId, null)
                         .Where(HasFilledChild)
                         .ToArray();
                     var sides = brackets
@@ -157,7 +157,7 @@ public sealed partial class InteractiveBrokersClient :
 
                     // With no open position, this keeps the fallback below from reading a null
                     // position.
-                    ParentOrderId3 = 0L;
+                    ParentOrderId = 0L;
                 }
 
                 // There must be at least one owned entry to amend.
@@ -165,13 +165,13 @@ public sealed partial class InteractiveBrokersClient :
                     throw new InvalidOperationException(Resources.Messages.qt());
 
                 // Unless it was already set, this defaults to the open position's volume.
-                ParentOrderId3 ??= position.TradeData.Volume;
+                ParentOrderId ??= position.TradeData.Volume;
 
                 var entryIds = ownedEntries
                     .Select(DelegateCache.Instance.GetOwnedIdentifier)
                     .ToArray();
-                var legs = Owner.CollectProtectiveOrders(PositionId9, entryIds);
-                var fees = Owner.CalculatePositionFees(PositionId9, entryIds);
+                var legs = Owner.CollectProtectiveOrders(PositionId, entryIds);
+                var fees = Owner.CalculatePositionFees(PositionId, entryIds);
 
                 // Every entry's resulting levels are validated before any order is cancelled, so a
                 // bad level fails with nothing changed.
@@ -199,7 +199,7 @@ public sealed partial class InteractiveBrokersClient :
                 var plan = OrderFillCalculator.BuildSubmissionSummary(
                     ownedEntries,
                     fees,
-                    ParentOrderId3,
+                    ParentOrderId,
                     legs,
                     LimitValue,
                     StopValue,
@@ -211,7 +211,7 @@ public sealed partial class InteractiveBrokersClient :
                 // A clear-only request skipped the flush above, so orders are flushed now if the
                 // plan still adds legs.
                 if (isFinal && plan.AddLegs.Length != 0)
-                    await Owner.FlushOrdersAsync(CancellationToken, PositionId9).ConfigureAwait(false);
+                    await Owner.FlushOrdersAsync(CancellationToken, PositionId).ConfigureAwait(false);
 
                 var cancelIds = plan.CancelOrderIds.ToList();
                 session.OrderIds = cancelIds.ToHashSet();
@@ -330,7 +330,7 @@ public sealed partial class InteractiveBrokersClient :
                     var payload = new Dictionary<string, object>
                     {
                         [Resources.Messages.dF()] = Owner.AccountCode,
-                        [Resources.Messages.DG()] = PositionId9,
+                        [Resources.Messages.DG()] = PositionId,
                         [Resources.Messages.fK()] = role,
                         [Resources.Messages.dG()] = InteractiveBrokersClient.TradeSideToCode(side),
                         [Resources.Messages.dl()] = InteractiveBrokersClient.FromProviderPrice(modify.Target.TotalVolume, snapshot),
@@ -428,7 +428,7 @@ public sealed partial class InteractiveBrokersClient :
                 // SingleOrDefault throws if several positions match. A missing position is
                 // reported as a newly created one with this id and direction.
                 var finalPosition = finalPositions.SingleOrDefault(MatchesPositionId)
-                    ?? InteractiveBrokersClient.CreatePosition(PositionId9, direction);
+                    ?? InteractiveBrokersClient.CreatePosition(PositionId, direction);
 
                 return Owner.ProcessExecution(new ProtoOAExecutionEvent
                 {

@@ -243,7 +243,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
     private sealed partial class ContractFetchState
     {
         public JsonElement Element;
-        public PositionSnapshot Contract4 = null!;
+        public PositionSnapshot Contract = null!;
         public decimal Fallback;
 
         internal decimal? LookupNullableDecimal(string name)

@@ -32,12 +32,12 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
     {
         internal PositionSnapshot AdjustForMultiplier(long key, PositionSnapshot existing)
         {
-            // Only an index position with Contract4's sec type and currency gets Fallback, and
+            // Only an index position with Contract's sec type and currency gets Fallback, and
             // only if it has no multiplier or already has Fallback. Any other position throws, so
             // a conflicting multiplier is never overwritten.
             if (existing.AssetClass == AssetClass.CFD
-                && string.Equals(existing.SecType, Contract4.SecType, StringComparison.OrdinalIgnoreCase)
-                && existing.Currency == Contract4.Currency
+                && string.Equals(existing.SecType, Contract.SecType, StringComparison.OrdinalIgnoreCase)
+                && existing.Currency == Contract.Currency
                 && (!existing.ContractMultiplier.HasValue
                     || existing.ContractMultiplier.GetValueOrDefault() == Fallback))
             {
@@ -173,7 +173,7 @@ private sealed class ClientContext
         Signaled;
 
 
-        public global::Trading.OrderRequest Order5;
+        public global::Trading.OrderRequest Order;
 
 
 
@@ -196,7 +196,7 @@ private sealed class ClientContext
         {
             // The order is stored only after submission completes. If submission throws, neither
             // positionsByKey nor the exit probe is touched.
-            global::Trading.OrderRequest order = Order5 with { Unresolved = false };
+            global::Trading.OrderRequest order = Order with { Unresolved = false };
             // Submission uses CancellationToken.None, so it cannot be cancelled from here.
             await Client.OrderRouterField.SaveAsync(order, CancellationToken.None);
             Client.positionsByKey[OrderKey] = order;

@@ -18,8 +18,8 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         {
             throw new InvalidOperationException(Resources.Messages.Ml());
         }
-        session.Order4 = await GetOrderAsync2(session.NativeOrderId, cancellationToken);
-        if (session.Order4?.TradeData == null)
+        session.Order = await GetOrderAsync2(session.NativeOrderId, cancellationToken);
+        if (session.Order?.TradeData == null)
         {
             // A missing order or trade data is reported to the engine as a rejected execution
             // rather than thrown, so callers get an event either way.
@@ -37,26 +37,26 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             return rejected;
         }
         // Only orders in the accepted state can be amended.
-        if (session.Order4.OrderStatus != ProtoOAOrderStatus.OrderStatusAccepted)
+        if (session.Order.OrderStatus != ProtoOAOrderStatus.OrderStatusAccepted)
         {
             throw new InvalidOperationException(Resources.Messages.Mm());
         }
-        double? currentLimitPrice = session.Order4.HasLimitPrice ? session.Order4.LimitPrice : null;
-        double? currentStopPrice = session.Order4.HasStopPrice ? session.Order4.StopPrice : null;
+        double? currentLimitPrice = session.Order.HasLimitPrice ? session.Order.LimitPrice : null;
+        double? currentStopPrice = session.Order.HasStopPrice ? session.Order.StopPrice : null;
         // Null arguments fall back to the order's current prices. For example, a null limitPrice
         // on an order resting at 101.5 resends 101.5, so only the stop changes.
-        session.Price2 = limitPrice ?? currentLimitPrice;
-        session.StopPrice2 = stopPrice ?? currentStopPrice;
+        session.Price = limitPrice ?? currentLimitPrice;
+        session.StopPrice = stopPrice ?? currentStopPrice;
         // The type code and price checks use the merged prices, not the raw arguments.
-        string orderType = OrderTypeToCode(session.Order4.OrderType, session.Price2, session.StopPrice2);
-        ValidateOrderPrices(session.Order4.OrderType, session.Price2, session.StopPrice2);
-        PositionSnapshot contract = await GetContractAsync(session.Order4.TradeData.SymbolId, cancellationToken);
+        string orderType = OrderTypeToCode(session.Order.OrderType, session.Price, session.StopPrice);
+        ValidateOrderPrices(session.Order.OrderType, session.Price, session.StopPrice);
+        PositionSnapshot contract = await GetContractAsync(session.Order.TradeData.SymbolId, cancellationToken);
         ValidateAssetClass(contract);
-        ValidatePriceIncrement(contract, session.Price2, session.StopPrice2);
+        ValidatePriceIncrement(contract, session.Price, session.StopPrice);
         // The order-type check is skipped once any volume has executed.
-        if (session.Order4.ExecutedVolume <= 0)
+        if (session.Order.ExecutedVolume <= 0)
         {
-            ValidateOrderType(session.Order4.TradeData.Volume, contract, orderType);
+            ValidateOrderType(session.Order.TradeData.Volume, contract, orderType);
         }
         Trading.OrderSnapshot[] protectiveOrders = CollectProtectiveOrders(contract.Conid, new long[] { session.NativeOrderId });
         if (protectiveOrders.Length != 0)
@@ -64,7 +64,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             Trading.OrderSnapshot primaryProtection = protectiveOrders.FirstOrDefault(DelegateCache.Instance.MatchesPrimaryRole);
             Trading.OrderSnapshot secondaryProtection = protectiveOrders.FirstOrDefault(DelegateCache.Instance.MatchesSecondaryRole);
             // When both prices are set, the limit price is checked against the protection levels.
-            ValidateProtectionLevels(contract, session.Order4.TradeData.TradeSide, primaryProtection.Price, secondaryProtection.Price, session.Price2 ?? session.StopPrice2);
+            ValidateProtectionLevels(contract, session.Order.TradeData.TradeSide, primaryProtection.Price, secondaryProtection.Price, session.Price ?? session.StopPrice);
         }
         Trading.OrderRequest request = positionsByKey.Values.FirstOrDefault(session.HasNativeOrderId);
         Dictionary<string, object> dictionary = new Dictionary<string, object>
@@ -72,13 +72,13 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             [Resources.Messages.dF()] = AccountCode,
             [Resources.Messages.DG()] = contract.Conid,
             [Resources.Messages.fK()] = orderType,
-            [Resources.Messages.dG()] = TradeSideToCode(session.Order4.TradeData.TradeSide),
-            [Resources.Messages.dl()] = FromProviderPrice(session.Order4.TradeData.Volume, contract),
+            [Resources.Messages.dG()] = TradeSideToCode(session.Order.TradeData.TradeSide),
+            [Resources.Messages.dl()] = FromProviderPrice(session.Order.TradeData.Volume, contract),
             [Resources.Messages.MN()] = orderLabelsById.TryGetValue(session.NativeOrderId, out string value) ? value : ResolveOrderTimeInForce(contract, orderType, null)
         };
         // Client order id fallback order: pending request, stored id, order label, then a prefix
         // plus the native id.
-        dictionary[Resources.Messages.Fi()] = request?.ClientOrderId ?? (clientIdsByOrderId.TryGetValue(session.NativeOrderId, out string value2) ? value2 : null) ?? session.Order4.TradeData.Label ?? $"{Resources.Messages.Ca()}{session.NativeOrderId}";
+        dictionary[Resources.Messages.Fi()] = request?.ClientOrderId ?? (clientIdsByOrderId.TryGetValue(session.NativeOrderId, out string value2) ? value2 : null) ?? session.Order.TradeData.Label ?? $"{Resources.Messages.Ca()}{session.NativeOrderId}";
         if (request != null && request.OutsideRth)
         {
             dictionary[Resources.Messages.Mn()] = true;
@@ -88,20 +88,20 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         // price. A null or non-positive price is left out.
         if (string.Equals(orderType, Resources.Messages.Cu(), StringComparison.OrdinalIgnoreCase))
         {
-            if (session.StopPrice2 > 0.0)
+            if (session.StopPrice > 0.0)
             {
-                dictionary[Resources.Messages.Dl()] = session.StopPrice2;
+                dictionary[Resources.Messages.Dl()] = session.StopPrice;
             }
         }
         else
         {
-            if (session.Price2 > 0.0)
+            if (session.Price > 0.0)
             {
-                dictionary[Resources.Messages.Dl()] = session.Price2;
+                dictionary[Resources.Messages.Dl()] = session.Price;
             }
-            if (session.StopPrice2 > 0.0)
+            if (session.StopPrice > 0.0)
             {
-                dictionary[Resources.Messages.Dn()] = session.StopPrice2;
+                dictionary[Resources.Messages.Dn()] = session.StopPrice;
             }
         }
         using JsonDocument document = await SendRequestAsync($"{Resources.Messages.MO()}{Uri.EscapeDataString(configuration.AccountCode)}{Resources.Messages.Mo()}{session.NativeOrderId}", dictionary, cancellationToken, onRequestSent);

@@ -163,7 +163,7 @@ public sealed partial class InteractiveBrokersClient :
     private Task<ProtoOAExecutionEvent> DispatchClosePosition(long positionId, long? volume, ProtoOATradeSide? expectedSide,
         CancellationToken cancellationToken) =>
         WELVORO.Core.LiveBroker.BrokerSubmissionGuard.RunAsync(
-            new PositionCloseContext { Client = this, PositionId6 = volume, CancelToken = cancellationToken, TargetPositionId = positionId, Side7 = expectedSide }.CloseAsync,
+            new PositionCloseContext { Client = this, PositionId = volume, CancelToken = cancellationToken, TargetPositionId = positionId, Side = expectedSide }.CloseAsync,
             true);
 
     private static long ToRelativePriceUnits(decimal price, int scale)

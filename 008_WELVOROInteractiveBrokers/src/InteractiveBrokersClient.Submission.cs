@@ -7,11 +7,11 @@ public sealed partial class InteractiveBrokersClient
         public InteractiveBrokersClient Client = null!;
         public CancellationToken CancelToken;
         public long Amount;
-        public long Timestamp3;
+        public long Timestamp;
         public ProtoOATradeSide TradeSide;
-        public string? ClientOrderId2;
+        public string? ClientOrderId;
         public bool? ReduceOnly;
-        public string? Label5;
+        public string? Label;
         public string? Note;
     }
 
@@ -26,10 +26,10 @@ public sealed partial class InteractiveBrokersClient
             Client = this,
             CancelToken = cancellationToken,
             Amount = symbolId,
-            Timestamp3 = volume,
+            Timestamp = volume,
             TradeSide = side,
             ReduceOnly = enableExtendedHours,
-            Label5 = label,
+            Label = label,
             Note = comment
         }.ExecuteAsync(onPlaced);
 
@@ -44,14 +44,14 @@ public sealed partial class InteractiveBrokersClient
         {
             Client = this,
             CancelToken = cancellationToken,
-            OrderType5 = orderType,
-            LimitPrice3 = limitPrice,
-            StopPrice5 = stopPrice,
-            AccountId7 = symbolId,
+            OrderType = orderType,
+            LimitPrice = limitPrice,
+            StopPrice = stopPrice,
+            AccountId = symbolId,
             PositionId14 = volume,
             ReduceOnly = enableExtendedHours,
             Side11 = side,
-            Symbol5 = label,
+            Symbol = label,
             Venue = comment,
             Label11 = timeInForce
         }.ExecuteAsync(onPlaced);

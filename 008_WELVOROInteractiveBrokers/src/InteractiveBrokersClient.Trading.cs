@@ -53,7 +53,7 @@ public sealed partial class InteractiveBrokersClient
         context.OrderKey = !string.IsNullOrWhiteSpace(requestedClientOrderId)
             ? requestedClientOrderId
             : CreateClientOrderId(label);
-        context.Order5 = new Trading.OrderRequest(
+        context.Order = new Trading.OrderRequest(
             1,
             OrderRouterField.Scope,
             context.OrderKey,
@@ -108,8 +108,8 @@ public sealed partial class InteractiveBrokersClient
             }
         }
 
-        await OrderRouterField.SaveAsync(context.Order5, cancellationToken);
-        positionsByKey[context.OrderKey] = context.Order5;
+        await OrderRouterField.SaveAsync(context.Order, cancellationToken);
+        positionsByKey[context.OrderKey] = context.Order;
         ExitProbeField.UpsertInFlight(
             context.OrderKey,
             symbol.Conid,
@@ -153,7 +153,7 @@ public sealed partial class InteractiveBrokersClient
                 // Zero or negative ids are returned without amending the local order.
                 if (response.OrderId.Value > 0)
                 {
-                    await AmendVolumeAsync(context.Order5, response.OrderId.Value);
+                    await AmendVolumeAsync(context.Order, response.OrderId.Value);
                 }
 
                 return response.OrderId.Value;

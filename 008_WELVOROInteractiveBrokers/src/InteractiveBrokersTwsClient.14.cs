@@ -181,9 +181,9 @@ namespace WELVORO.InteractiveBrokers
             AmendRequest request = new AmendRequest();
             request.Client = this;
             request.UseLimit = clearStopLoss;
-            request.LimitPrice5 = stopLoss;
+            request.LimitPrice = stopLoss;
             request.UseStop = clearTakeProfit;
-            request.StopPrice7 = takeProfit;
+            request.StopPrice = takeProfit;
             request.CancelToken = cancellationToken;
             request.PositionId = positionId;
             request.OrderIds = entryOrderIds;

@@ -33,8 +33,8 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         // used in matching.
         if (pendingOrders.TryGetValue(matcher.NativeOrderId, out pending))
         {
-            matcher.Conid6 = pending.Conid;
-            matcher.Reference5 = pending.Reference;
+            matcher.Conid = pending.Conid;
+            matcher.Reference = pending.Reference;
         }
         else
         {
@@ -45,8 +45,8 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
             {
                 return filled;
             }
-            matcher.Conid6 = order.Conid;
-            matcher.Reference5 = order.Reference;
+            matcher.Conid = order.Conid;
+            matcher.Reference = order.Reference;
         }
         executed = contractsBySymbol.Values.Where(matcher.IsNativeMatch).Sum(DelegateCache.ExecutionPriceSelector ?? (DelegateCache.ExecutionPriceSelector = new Func<ExecutionRecord, decimal>(DelegateCache.Instance.SelectExecutionAmount)));
         // The larger of the tracked fill and the summed executions wins, so the result never drops

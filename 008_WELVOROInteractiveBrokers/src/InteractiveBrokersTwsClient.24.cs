@@ -163,7 +163,7 @@ public sealed partial class InteractiveBrokersTwsClient :
                     IReadOnlyList<ProtoOAPosition> positions = await owner.GetPositionsAsync(cancellationToken).ConfigureAwait(false);
                     // The held position is on the opposite side: a sell needs a held buy, and a
                     // buy needs a held sell.
-                    lookup.TradeSide3 = tradeSide == ProtoOATradeSide.Sell ? ProtoOATradeSide.Buy : ProtoOATradeSide.Sell;
+                    lookup.TradeSide = tradeSide == ProtoOATradeSide.Sell ? ProtoOATradeSide.Buy : ProtoOATradeSide.Sell;
 
                     long heldVolume = positions.FirstOrDefault(lookup.MatchesSide)?.TradeData.Volume ?? 0L;
                     if (volume > heldVolume)

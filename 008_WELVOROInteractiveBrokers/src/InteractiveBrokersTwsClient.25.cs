@@ -115,7 +115,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
 
     private sealed class PositionLookup
     {
-        public ProtoOATradeSide TradeSide3;
+        public ProtoOATradeSide TradeSide;
 
         public ArgumentFactory Arguments = null!;
 
@@ -125,7 +125,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
             // returns false.
             if (position.PositionId == Arguments.ResultHolder.symbolId)
             {
-                return position.TradeData.TradeSide == TradeSide3;
+                return position.TradeData.TradeSide == TradeSide;
             }
 
             return false;
@@ -142,12 +142,12 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
 
         public long? ContractId;
 
-        public ProtoOATradeSide? TradeSide4;
+        public ProtoOATradeSide? TradeSide;
 
         public Func<ProtoOAPosition, bool>? PositionFilter;
 
         /// <summary>
-        /// Matches on id only. ContractId and TradeSide4 play no part here.
+        /// Matches on id only. ContractId and TradeSide play no part here.
         /// </summary>
         internal bool MatchesPosition(ProtoOAPosition position)
         {

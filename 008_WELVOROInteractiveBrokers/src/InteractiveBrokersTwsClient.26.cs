@@ -48,7 +48,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
 
             // An expected side, when given, must equal the position's actual side. This stops a
             // stale request from closing the opposite exposure.
-            if (TradeSide4.HasValue && TradeSide4.Value != side)
+            if (TradeSide.HasValue && TradeSide.Value != side)
             {
                 throw new InvalidOperationException(Messages.qm());
             }
@@ -66,24 +66,24 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
 
     private sealed class OrderFilterContext
     {
-        public string Reference4;
-        public long Conid5;
+        public string Reference;
+        public long Conid;
         public InteractiveBrokersTwsClient Owner;
-        public long PermId2;
+        public long PermId;
         public long OrderId13;
         public TrackedOrder ExpectedRecord;
-        public string Account4;
+        public string Account;
 
         internal bool Matches(OrderRecord record)
         {
-            return record.Reference == Reference4 && record.Conid == Conid5;
+            return record.Reference == Reference && record.Conid == Conid;
         }
 
         internal bool Matches(TrackedOrder order)
         {
-            // The PermId2 > 0 check means an unassigned perm id of zero never matches, even
+            // The PermId > 0 check means an unassigned perm id of zero never matches, even
             // against orders that also carry zero.
-            return order.Account == Owner.AccountCode && order.PermId == PermId2 && PermId2 > 0L;
+            return order.Account == Owner.AccountCode && order.PermId == PermId && PermId > 0L;
         }
 
         internal bool Matches(ExecutionRecord execution)
@@ -92,7 +92,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
             // all agree with the expected order.
             return execution.OrderId == OrderId13
                 && execution.ClientId == ExpectedRecord.ClientId
-                && execution.Account == Account4
+                && execution.Account == Account
                 && execution.Conid == ExpectedRecord.Conid
                 && execution.Reference == ExpectedRecord.Reference;
         }
@@ -100,12 +100,12 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
 
     private sealed class MessageContext
     {
-        public int NativeId2;
-        public int ClientId2;
+        public int NativeId;
+        public int ClientId;
 
         internal bool Matches(TrackedOrder order)
         {
-            return order.NativeId == NativeId2 && order.ClientId == ClientId2;
+            return order.NativeId == NativeId && order.ClientId == ClientId;
         }
     }
 
@@ -143,14 +143,14 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
 
     private sealed class SearchRequest
     {
-        public ContractDescriptor Contract6;
+        public ContractDescriptor Contract;
         public string SymbolText;
 
         internal object[] BuildRow(int requestId)
         {
             // For the contract type given by Messages.f(), the contract's symbol is used.
             // Otherwise the trimmed SymbolText is used.
-            return new object[] { requestId, Contract6.Type == Messages.f() ? Contract6.Symbol : SymbolText.Trim() };
+            return new object[] { requestId, Contract.Type == Messages.f() ? Contract.Symbol : SymbolText.Trim() };
         }
     }
 
@@ -191,11 +191,11 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
 
     private sealed class SymbolIdFilter
     {
-        public long SymbolId3;
+        public long SymbolId;
 
         internal bool MatchesSymbol(MarketDataSubscription subscription)
         {
-            return subscription.SymbolId == SymbolId3;
+            return subscription.SymbolId == SymbolId;
         }
     }
 
@@ -218,15 +218,15 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
 
     private sealed class BarRequest
     {
-        public string Symbol8;
-        public string Exchange2;
-        public string Currency2;
+        public string Symbol;
+        public string Exchange;
+        public string Currency;
         public AccountRequestContext Context;
 
         internal object[] BuildArguments(int requestId)
         {
             // The argument order is positional and must stay in this sequence.
-            return new object[] { requestId, Context.Session.Request, Symbol8, Exchange2, Context.Label13, Currency2, 0, 2, false, null };
+            return new object[] { requestId, Context.Session.Request, Symbol, Exchange, Context.Label13, Currency, 0, 2, false, null };
         }
     }
 
@@ -258,13 +258,13 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         public CancellationToken CancelToken;
         public long PositionId;
         public bool? ReduceOnlyFlag;
-        public ProtoOATradeSide TradeSide5;
+        public ProtoOATradeSide TradeSide;
         public long SizeValue;
-        public ProtoOAOrderType OrderType6;
-        public double? StopPrice6;
-        public double? LimitPrice4;
+        public ProtoOAOrderType OrderType;
+        public double? StopPrice;
+        public double? LimitPrice;
         public string Label14;
-        public string Comment8;
+        public string Comment;
         public Func<ProtoOAPosition, bool> PositionPredicate;
 
         internal bool MatchesPosition(ProtoOAPosition position)

@@ -28,12 +28,12 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
             InteractiveBrokersTwsClient.EnsureNotExpired(contract);
             if (contract.SecurityType == Resources.Messages.Df()) throw new NotSupportedException(Resources.Messages.RG());
             MarketClock.EnsureTradingAllowed(ReduceOnlyFlag, contract.SecurityType, contract.Currency, contract.Name, Client.ExtendedHoursClock());
-            if (TradeSide5 is not (ProtoOATradeSide.Buy or ProtoOATradeSide.Sell)) throw new ArgumentException(Resources.Messages.Rb(), Resources.Messages.dG());
+            if (TradeSide is not (ProtoOATradeSide.Buy or ProtoOATradeSide.Sell)) throw new ArgumentException(Resources.Messages.Rb(), Resources.Messages.dG());
             var amount = InteractiveBrokersTwsClient.NormalizeQuantity(contract, SizeValue);
-            InteractiveBrokersTwsClient.ValidateOrderPrices(contract, OrderType6, StopPrice6, LimitPrice4);
+            InteractiveBrokersTwsClient.ValidateOrderPrices(contract, OrderType, StopPrice, LimitPrice);
             // Market entries have no reference price; other types use the stop price, falling back
             // to the limit.
-            InteractiveBrokersTwsClient.ValidateBracketPrices(contract, TradeSide5, Protection.StopLoss, Protection.TakeProfit, OrderType6 != ProtoOAOrderType.Market ? (decimal?)(StopPrice6 ?? LimitPrice4) : null);
+            InteractiveBrokersTwsClient.ValidateBracketPrices(contract, TradeSide, Protection.StopLoss, Protection.TakeProfit, OrderType != ProtoOAOrderType.Market ? (decimal?)(StopPrice ?? LimitPrice) : null);
             using var lease = await Client.session.AcquireGateAsync(CancelToken).ConfigureAwait(false);
             // The gate is static and keyed by the cache file path, so every client sharing that
             // file submits one entry at a time.
@@ -47,37 +47,37 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                 Client.RaiseMutationIndeterminate(PositionId);
                 var position = (await Client.GetPositionsAsync(CancelToken).ConfigureAwait(false)).FirstOrDefault(MatchesPosition);
                 // A position on the opposite side is rejected; a same-side position is added to.
-                if (position is not null && position.TradeData.TradeSide != TradeSide5) throw new InvalidOperationException(Resources.Messages.Rg());
-                clientSession.Side12 = TradeSide5 == ProtoOATradeSide.Buy ? Resources.Messages.dH() : Resources.Messages.eA();
+                if (position is not null && position.TradeData.TradeSide != TradeSide) throw new InvalidOperationException(Resources.Messages.Rg());
+                clientSession.Side12 = TradeSide == ProtoOATradeSide.Buy ? Resources.Messages.dH() : Resources.Messages.eA();
                 // Refuses while a cancelled order matching this session is still known.
                 if (Client.cancelledOrderIds.Keys.Any(clientSession.IsMatchingOpenOrder)) throw new InvalidOperationException(Resources.Messages.qo());
                 int orderId = Client.session.NextOrderId();
                 // Both exits share one OCA group, so a fill on one cancels the other.
                 var ocaGroup = Resources.Messages.pr() + Guid.NewGuid().ToString(Resources.Messages.K());
-                var entryAction = TradeSide5 == ProtoOATradeSide.Buy ? Resources.Messages.eA() : Resources.Messages.dH();
+                var entryAction = TradeSide == ProtoOATradeSide.Buy ? Resources.Messages.eA() : Resources.Messages.dH();
                 // Exits always take the opposite action to the entry.
-                var exitAction = TradeSide5 == ProtoOATradeSide.Buy ? Resources.Messages.dH() : Resources.Messages.eA();
+                var exitAction = TradeSide == ProtoOATradeSide.Buy ? Resources.Messages.dH() : Resources.Messages.eA();
                 var orders = new List<OrderRecord>
                 {
-                    new OrderRecord(orderId, PositionId, Resources.Messages.IB() + Guid.NewGuid().ToString(Resources.Messages.K()), Label14, Comment8, OrderType6, InteractiveBrokersTwsClient.Now, true, DateTime.UtcNow.Ticks, Resources.Messages.hm(), StopPrice6, LimitPrice4, entryAction, amount, false, orderId, 0, Resources.Messages.Ib(), Resources.Messages.cl(), false, false, null, false)
+                    new OrderRecord(orderId, PositionId, Resources.Messages.IB() + Guid.NewGuid().ToString(Resources.Messages.K()), Label14, Comment, OrderType, InteractiveBrokersTwsClient.Now, true, DateTime.UtcNow.Ticks, Resources.Messages.hm(), StopPrice, LimitPrice, entryAction, amount, false, orderId, 0, Resources.Messages.Ib(), Resources.Messages.cl(), false, false, null, false)
                 };
                 if (Protection.TakeProfit.HasValue)
-                    orders.Add(Client.CreatePendingOrder(orderId, orderId, PositionId, exitAction, amount, Resources.Messages.CV(), (double)Protection.TakeProfit.Value, ocaGroup, Label14, Comment8, false));
+                    orders.Add(Client.CreatePendingOrder(orderId, orderId, PositionId, exitAction, amount, Resources.Messages.CV(), (double)Protection.TakeProfit.Value, ocaGroup, Label14, Comment, false));
                 // Take-profit is added before stop-loss, so the stop-loss ends up last when both
                 // exist.
                 if (Protection.StopLoss.HasValue)
-                    orders.Add(Client.CreatePendingOrder(orderId, orderId, PositionId, exitAction, amount, Resources.Messages.CU(), (double)Protection.StopLoss.Value, ocaGroup, Label14, Comment8, false));
+                    orders.Add(Client.CreatePendingOrder(orderId, orderId, PositionId, exitAction, amount, Resources.Messages.CU(), (double)Protection.StopLoss.Value, ocaGroup, Label14, Comment, false));
                 // Only the last order is marked to transmit, so TWS holds the earlier ones until
                 // it arrives. With both exits that is the stop-loss; with neither, the entry
                 // carries the flag itself.
                 orders[^1] = orders[^1] with { Transmit = true };
-                Client.durableGate.UpsertLink(orderId, PositionId, (int)TradeSide5, Label14, Comment8);
+                Client.durableGate.UpsertLink(orderId, PositionId, (int)TradeSide, Label14, Comment);
                 foreach (var order in orders)
                 {
                     Client.pendingOrders[order.Id] = order;
                     var role = order.Role;
                     if (role == Resources.Messages.CU() || role == Resources.Messages.CV())
-                        Client.durableGate.AddProtectionOrderId(orderId, PositionId, (int)TradeSide5, order.Id, Label14, Comment8);
+                        Client.durableGate.AddProtectionOrderId(orderId, PositionId, (int)TradeSide, order.Id, Label14, Comment);
                 }
                 // Entry and exit records are persisted before submission, so a failure during
                 // submission still leaves them on disk.

@@ -102,9 +102,9 @@ public sealed partial class InteractiveBrokersTwsClient :
     {
         public InteractiveBrokersTwsClient Client;
         public bool UseLimit;
-        public double? LimitPrice5;
+        public double? LimitPrice;
         public bool UseStop;
-        public double? StopPrice7;
+        public double? StopPrice;
         public CancellationToken CancelToken;
         public long PositionId;
         public IReadOnlyList<long> OrderIds;
@@ -217,16 +217,16 @@ public sealed partial class InteractiveBrokersTwsClient :
     {
         public int NativeOrderId;
         public InteractiveBrokersTwsClient Client;
-        public long Conid6;
-        public string Reference5;
+        public long Conid;
+        public string Reference;
 
         internal bool IsNativeMatch(ExecutionRecord execution)
         {
             return execution.NativeId == NativeOrderId
                    && execution.Account == Client.AccountCode
                    && execution.ClientId == Client.configuration.TwsClientId
-                   && execution.Conid == Conid6
-                   && (string.IsNullOrEmpty(execution.Reference) || execution.Reference == Reference5);
+                   && execution.Conid == Conid
+                   && (string.IsNullOrEmpty(execution.Reference) || execution.Reference == Reference);
         }
     }
 

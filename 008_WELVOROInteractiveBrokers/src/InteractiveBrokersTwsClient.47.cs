@@ -16,10 +16,10 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
             return [];
 
         await ConnectMarketDataAsync(Token).ConfigureAwait(false);
-        Parameters.Contract6 = ParseContract(Parameters.SymbolText);
+        Parameters.Contract = ParseContract(Parameters.SymbolText);
         string? Text = Pattern?.Trim().ToLowerInvariant();
 
-        if (Parameters.Contract6.Type == Resources.Messages.eL())
+        if (Parameters.Contract.Type == Resources.Messages.eL())
         {
             // In this branch a null pattern means no filter, and only these two pattern values are
             // accepted. Any other value gives an empty result, not an error.
@@ -27,7 +27,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                 return [];
 
             var Candidates = new List<ContractDetails>();
-            foreach (object contract in await QueryOrdersAsync(Parameters.Contract6, Token).ConfigureAwait(false))
+            foreach (object contract in await QueryOrdersAsync(Parameters.Contract, Token).ConfigureAwait(false))
             {
                 ContractDetails details = await ResolveContractDetailsAsync(contract, Token).ConfigureAwait(false);
                 if (details.IsExpired || details.IsExpiryUncertainForTrading)
@@ -60,7 +60,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
 
         // This branch needs a non-empty Currency, and Currency must not be null because its Length
         // is read.
-        if (Parameters.Contract6.Type == Resources.Messages.f() && Parameters.Contract6.Currency.Length > 0)
+        if (Parameters.Contract.Type == Resources.Messages.f() && Parameters.Contract.Currency.Length > 0)
         {
             if (Text is not null && Text != Resources.Messages.s())
                 return [];
@@ -75,7 +75,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
 
         // CryptoOnly sends every remaining query through this single-id lookup, whatever its
         // parsed type, and labels the result with the crypto class.
-        if (Parameters.Contract6.Type == Resources.Messages.EI() || configuration.CryptoOnly)
+        if (Parameters.Contract.Type == Resources.Messages.EI() || configuration.CryptoOnly)
         {
             if (Text is not null && Text != (configuration.CryptoOnly ? Resources.Messages.aV() : Resources.Messages.S()))
                 return [];
@@ -91,7 +91,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         if (Text == Resources.Messages.S())
             return [];
 
-        if (Parameters.Contract6.Type == Resources.Messages.f())
+        if (Parameters.Contract.Type == Resources.Messages.f())
             Text = Resources.Messages.s();
 
         IReadOnlyList<object[]> Rows = await session.RequestAsync(Resources.Messages.KK(), new Func<int, object[]>(Parameters.BuildRow), Resources.Messages.Jq(), Resources.Messages.Jq(), Token, null, false, null, 60, null, true).ConfigureAwait(false);

@@ -43,7 +43,7 @@ public sealed partial class InteractiveBrokersTwsClient : global::WELVORO.Core.L
         closure.CancelToken = cancellationToken;
         closure.PositionId = positionId;
         closure.ContractId = volume;
-        closure.TradeSide4 = expectedSide;
+        closure.TradeSide = expectedSide;
         return BrokerSubmissionGuard.RunAsync<ProtoOAExecutionEvent>(closure.ClosePositionAsync2, true);
     }
 

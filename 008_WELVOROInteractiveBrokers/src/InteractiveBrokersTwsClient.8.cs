@@ -44,22 +44,22 @@ public sealed partial class InteractiveBrokersTwsClient
     {
         var context = new OrderFilterContext();
         context.Owner = this;
-        context.Account4 = ValueReader.ReadText(order, Resources.Messages.Ht());
+        context.Account = ValueReader.ReadText(order, Resources.Messages.Ht());
         var securityType = ValueReader.ReadText(contract, Resources.Messages.HF());
-        if (context.Account4 != AccountCode)
+        if (context.Account != AccountCode)
             return;
         if (!IsAllowedSecurityType(securityType))
             return;
         var clientId = ValueReader.ToInt(ValueReader.ReadMember(order, Resources.Messages.HU()) ?? 0);
-        context.PermId2 = ValueReader.ToLong(ValueReader.ReadMember(order, Resources.Messages.hQ()) ?? 0);
-        context.Reference4 = ValueReader.ReadText(order, Resources.Messages.Hu());
-        context.Conid5 = ValueReader.ToLong(ValueReader.ReadMember(contract, Resources.Messages.hq()));
+        context.PermId = ValueReader.ToLong(ValueReader.ReadMember(order, Resources.Messages.hQ()) ?? 0);
+        context.Reference = ValueReader.ReadText(order, Resources.Messages.Hu());
+        context.Conid = ValueReader.ToLong(ValueReader.ReadMember(contract, Resources.Messages.hq()));
 
         OrderRecord? pending = null;
         // A completed report that carries a reference is matched against orders this client
         // submitted. Taking that order's id and the configured client id keys the record by the
         // raw native id.
-        if (completed && !string.IsNullOrEmpty(context.Reference4))
+        if (completed && !string.IsNullOrEmpty(context.Reference))
         {
             pending = pendingOrders.Values.FirstOrDefault(context.Matches);
             if (pending != null)
@@ -83,7 +83,7 @@ public sealed partial class InteractiveBrokersTwsClient
             }
             else
             {
-                context.OrderId13 = ComputeStableId($"{Resources.Messages.hR()}{context.PermId2}");
+                context.OrderId13 = ComputeStableId($"{Resources.Messages.hR()}{context.PermId}");
             }
         }
         else
@@ -94,7 +94,7 @@ public sealed partial class InteractiveBrokersTwsClient
             // Orders placed by other clients get a stable id built from client id, order id and
             // PermId, so they cannot collide with this client's raw order ids.
             context.OrderId13 = clientId != configuration.TwsClientId
-                ? ComputeStableId($"{Resources.Messages.hr()}{clientId}{Resources.Messages.o()}{orderId}{Resources.Messages.o()}{context.PermId2}")
+                ? ComputeStableId($"{Resources.Messages.hr()}{clientId}{Resources.Messages.o()}{orderId}{Resources.Messages.o()}{context.PermId}")
                 : orderId;
         }
 
@@ -182,12 +182,12 @@ public sealed partial class InteractiveBrokersTwsClient
         context.ExpectedRecord = new TrackedOrder(
             context.OrderId13,
             orderId,
-            context.Conid5,
+            context.Conid,
             securityType,
-            context.Account4,
+            context.Account,
             clientId,
-            context.PermId2,
-            context.Reference4,
+            context.PermId,
+            context.Reference,
             side,
             quantity,
             type,
@@ -241,8 +241,8 @@ public sealed partial class InteractiveBrokersTwsClient
     private void ApplyExecutionStatus(object[] args)
     {
         var context = new MessageContext();
-        context.NativeId2 = ValueReader.ToInt(args[0]);
-        context.ClientId2 = args.Length > 8 ? ValueReader.ToInt(args[8]) : configuration.TwsClientId;
+        context.NativeId = ValueReader.ToInt(args[0]);
+        context.ClientId = args.Length > 8 ? ValueReader.ToInt(args[8]) : configuration.TwsClientId;
         var existing = brokerOrdersById.Values.FirstOrDefault(context.Matches);
         if (existing is null)
             return;

@@ -67,13 +67,13 @@ public sealed partial class InteractiveBrokersTwsClient
             CancelToken = cancellationToken,
             PositionId = symbolId,
             ReduceOnlyFlag = enableExtendedHours,
-            TradeSide5 = side,
+            TradeSide = side,
             SizeValue = volume,
-            OrderType6 = orderType,
-            StopPrice6 = stopPrice,
-            LimitPrice4 = limitPrice,
+            OrderType = orderType,
+            StopPrice = stopPrice,
+            LimitPrice = limitPrice,
             Label14 = label,
-            Comment8 = comment
+            Comment = comment
         };
         return BrokerSubmissionGuard.RunAsync(context.ExecuteAsync, false);
     }

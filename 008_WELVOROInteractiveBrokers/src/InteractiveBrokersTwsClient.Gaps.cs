@@ -88,10 +88,10 @@ public sealed partial class InteractiveBrokersTwsClient
             foreach (var cleared in legs.Where(order => order.Role == Resources.Messages.CU() ? UseLimit : UseStop))
                 await Client.CancelOrderAsync(cleared.Id, CancelToken).ConfigureAwait(false);
             var amended = legs
-                .Where(order => order.Role == Resources.Messages.CU() ? !UseLimit && LimitPrice5.HasValue : !UseStop && StopPrice7.HasValue)
+                .Where(order => order.Role == Resources.Messages.CU() ? !UseLimit && LimitPrice.HasValue : !UseStop && StopPrice.HasValue)
                 .Select(order => order.Role == Resources.Messages.CU()
-                    ? order with { ExpectedStop = LimitPrice5, Mutation = Resources.Messages.ho(), Unresolved = true, Updated = DateTime.UtcNow.Ticks }
-                    : order with { ExpectedLimit = StopPrice7, Mutation = Resources.Messages.ho(), Unresolved = true, Updated = DateTime.UtcNow.Ticks })
+                    ? order with { ExpectedStop = LimitPrice, Mutation = Resources.Messages.ho(), Unresolved = true, Updated = DateTime.UtcNow.Ticks }
+                    : order with { ExpectedLimit = StopPrice, Mutation = Resources.Messages.ho(), Unresolved = true, Updated = DateTime.UtcNow.Ticks })
                 .ToArray();
             return amended.Length == 0
                 ? new ProtoOAExecutionEvent { ExecutionType = ProtoOAExecutionType.OrderReplaced }

@@ -42,14 +42,14 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
             // Checked arithmetic throws OverflowException instead of wrapping when cursor plus the
             // span passes long.MaxValue.
             long end = Math.Min(toTimestamp, checked(cursor + (long)span.TotalMilliseconds));
-            batch.Symbol8 = DateTimeOffset.FromUnixTimeMilliseconds(end).UtcDateTime.ToString(Resources.Messages.HistoricalEndTimeFormat(), CultureInfo.InvariantCulture);
+            batch.Symbol = DateTimeOffset.FromUnixTimeMilliseconds(end).UtcDateTime.ToString(Resources.Messages.HistoricalEndTimeFormat(), CultureInfo.InvariantCulture);
             // Spans of a year or more ask for the maximum duration. Shorter spans ask for their
             // whole days plus one, so the 7-day M5 span becomes 8 days.
-            batch.Exchange2 = span.TotalDays >= 365d
+            batch.Exchange = span.TotalDays >= 365d
                 ? Resources.Messages.MaximumHistoryDuration()
                 : $"{Math.Max(1, (int)Math.Ceiling(span.TotalDays)) + 1}{Resources.Messages.DayDurationSuffix()}";
             string securityType = batch.Context.Session.SecurityType;
-            batch.Currency2 = securityType == Resources.Messages.PrimaryNoVolumeSecurityType() || securityType == Resources.Messages.SecondaryNoVolumeSecurityType()
+            batch.Currency = securityType == Resources.Messages.PrimaryNoVolumeSecurityType() || securityType == Resources.Messages.SecondaryNoVolumeSecurityType()
                 ? Resources.Messages.NoVolumeBarType()
                 : securityType == Resources.Messages.AlternateBarSecurityType()
                     ? Resources.Messages.AlternateBarType()
@@ -77,7 +77,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                 long lowTicks = ToExactLong(low, scale);
                 // A volume of -1, or the no-volume bar type, becomes zero. Crypto volume is scaled
                 // by 1e9.
-                long scaledVolume = volume == decimal.MinusOne || batch.Currency2 == Resources.Messages.NoVolumeBarType()
+                long scaledVolume = volume == decimal.MinusOne || batch.Currency == Resources.Messages.NoVolumeBarType()
                     ? 0L
                     : batch.Context.Session.AssetClass == AssetClass.Crypto
                         ? ToExactLong(volume, 1000000000L)
