@@ -226,7 +226,7 @@ public static partial class CompactTradeArchive
         public AsyncTaskMethodBuilder Builder;
         public IReadOnlyList<Row> Rows;
         public string[] Columns;
-        public Manifest Manifest5;
+        public Manifest Manifest;
         public CompressionLevel Compression;
         public string OutputDirectory;
         public CancellationToken Cancellation;

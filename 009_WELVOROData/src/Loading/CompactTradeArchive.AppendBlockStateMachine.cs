@@ -23,7 +23,7 @@ public static partial class CompactTradeArchive
         stateMachine.Builder = AsyncTaskMethodBuilder.Create();
         stateMachine.Rows = rows;
         stateMachine.Columns = columns;
-        stateMachine.Manifest5 = manifest;
+        stateMachine.Manifest = manifest;
         stateMachine.Compression = compression;
         stateMachine.OutputDirectory = directory;
         stateMachine.Cancellation = ct;
@@ -64,14 +64,14 @@ public static partial class CompactTradeArchive
                     int timeColumn = columnIndexes["trade_time_ns"];
                     firstNs = long.Parse(Payload.rowValues[0][timeColumn], CultureInfo.InvariantCulture);
                     long lastNs = long.Parse(Payload.rowValues[^1][timeColumn], CultureInfo.InvariantCulture);
-                    var symbol = Manifest5.Symbol;
+                    var symbol = Manifest.Symbol;
                     long administrative = Payload.rowValues
                         .LongCount(values => ParseRecordFields(symbol, columnIndexes, values).Item5);
                     // Block paths follow the list position under the block generation, the form
                     // ValidateManifest expects.
-                    var generation = Manifest5.BlockGeneration ?? Manifest5.Generation;
+                    var generation = Manifest.BlockGeneration ?? Manifest.Generation;
                     var path = $"{generation}{StringTable.Literal241()}" +
-                        $"{Manifest5.Blocks.Count.ToString(StringTable.GetCachedString629())}{StringTable.GetCachedString630()}";
+                        $"{Manifest.Blocks.Count.ToString(StringTable.GetCachedString629())}{StringTable.GetCachedString630()}";
                     block = new Block(path, Rows.Count, Payload.encodedBlock.BodyBytes, Payload.encodedBlock.Bytes.LongLength,
                         Hash(Payload.encodedBlock.Bytes), firstNs, lastNs, Rows[0].SourceOrdinal, Rows[^1].SourceOrdinal, administrative);
                     Directory.CreateDirectory(OutputDirectory);
@@ -105,9 +105,9 @@ public static partial class CompactTradeArchive
                         throw new InvalidDataException("compact block does not read back as written");
                 }
 
-                Manifest5.Blocks.Add(block);
-                Manifest5.Records += block.Records;
-                Manifest5.AdministrativeZeroSizeRecords += block.AdministrativeZeroSizeRecords;
+                Manifest.Blocks.Add(block);
+                Manifest.Records += block.Records;
+                Manifest.AdministrativeZeroSizeRecords += block.AdministrativeZeroSizeRecords;
             }
             catch (Exception exception)
             {

@@ -12,7 +12,7 @@ namespace WELVORO.Data.Loading
             // Normalizing first gives equivalent spellings of one path the same lock key and hash.
             coveragePath = global::System.IO.Path.GetFullPath(coveragePath);
             LoadContext context = new LoadContext();
-            context.Identity5 = identity;
+            context.Identity = identity;
             context.RecheckAfter = global::System.DateTime.UtcNow;
             MarketDataCoverageReceipt[] receipts = attemptedReceipts.Where(context.IsRecheckDue).ToArray();
             // With no range and no due receipts there is nothing to write, so this returns before
@@ -35,10 +35,10 @@ namespace WELVORO.Data.Loading
                     CoverageSnapshot current = ReadArchive(coveragePath);
                     // Taken while both locks are held, so the fingerprint matches the snapshot
                     // just read.
-                    context.Archive4 = ComputeArchiveFingerprint(coveragePath);
+                    context.Archive = ComputeArchiveFingerprint(coveragePath);
                     System.Collections.Generic.List<CoverageEntry2> entries = current.Entries.Where(context.Matches).ToList();
                     entries.AddRange(receipts.Where(context.HasArchiveIfObserved).Select(context.CreateObservation));
-                    await LoadRecordsAsync(coveragePath, entries, AppendProvisional(current.Provisional, context.Identity5, attemptedRange), cancellationToken).ConfigureAwait(false);
+                    await LoadRecordsAsync(coveragePath, entries, AppendProvisional(current.Provisional, context.Identity, attemptedRange), cancellationToken).ConfigureAwait(false);
                 }
                 finally
                 {

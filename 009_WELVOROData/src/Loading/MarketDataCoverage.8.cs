@@ -20,9 +20,9 @@ public static partial class MarketDataCoverage
     {
         var query = new CoverageQuery();
         query.TargetIdentity = identity;
-        query.FromUtc2 = from;
-        query.ToUtc2 = to;
-        EnsureUtcOrder(query.FromUtc2, query.ToUtc2);
+        query.FromUtc = from;
+        query.ToUtc = to;
+        EnsureUtcOrder(query.FromUtc, query.ToUtc);
         if (fetchWindow is not null)
             EnsureUtcOrder(fetchWindow.FromUtc, fetchWindow.ToUtc);
         if (observationCount < 0)
@@ -31,17 +31,17 @@ public static partial class MarketDataCoverage
         query.RecheckCutoff = DateTime.UtcNow;
         // A range that starts in the future records nothing, and one that ends in the future is
         // cut off at now.
-        if (query.FromUtc2 > query.RecheckCutoff)
+        if (query.FromUtc > query.RecheckCutoff)
             return;
-        if (query.ToUtc2 > query.RecheckCutoff)
-            query.ToUtc2 = query.RecheckCutoff;
+        if (query.ToUtc > query.RecheckCutoff)
+            query.ToUtc = query.RecheckCutoff;
 
         // A supplied watermark replaces the computed recheck time. Otherwise, an empty result or a
         // range ending within the last 7 days is rechecked after 1 day, and older data after 30
         // days. For example, a range ending 3 days ago gets 1 day, and one ending 10 days ago gets
         // 30.
         var recheckAfterUtc = hydrationWatermarkUtc ?? query.RecheckCutoff.Add(
-            observationCount == 0 || query.ToUtc2 > query.RecheckCutoff.AddDays(-7)
+            observationCount == 0 || query.ToUtc > query.RecheckCutoff.AddDays(-7)
                 ? TimeSpan.FromDays(1)
                 : TimeSpan.FromDays(30));
         if (recheckAfterUtc.Kind != DateTimeKind.Utc)
@@ -55,8 +55,8 @@ public static partial class MarketDataCoverage
         // horizon gets the 30-day recheck.
         var splitAtHorizon = !hydrationWatermarkUtc.HasValue
             && observationCount > 0
-            && query.FromUtc2 < horizon
-            && query.ToUtc2 >= horizon;
+            && query.FromUtc < horizon
+            && query.ToUtc >= horizon;
 
         dailyDataRoot = Path.GetFullPath(dailyDataRoot);
         // Locks are taken in process-then-file order. The file lock name is the SHA-256 of the
@@ -84,18 +84,18 @@ public static partial class MarketDataCoverage
         {
             if (receipt.ObservationCount > 0 && query.TargetArchive is null)
                 continue;
-            if (receipt.FromUtc < query.FromUtc2)
+            if (receipt.FromUtc < query.FromUtc)
             {
                 evidence.Add(new CoverageEntry2(query.TargetIdentity, receipt with
                 {
-                    ToUtc = receipt.ToUtc < query.FromUtc2 ? receipt.ToUtc : query.FromUtc2.AddTicks(-1),
+                    ToUtc = receipt.ToUtc < query.FromUtc ? receipt.ToUtc : query.FromUtc.AddTicks(-1),
                 }, receipt.ObservationCount == 0 ? null : query.TargetArchive));
             }
-            if (receipt.ToUtc > query.ToUtc2)
+            if (receipt.ToUtc > query.ToUtc)
             {
                 evidence.Add(new CoverageEntry2(query.TargetIdentity, receipt with
                 {
-                    FromUtc = receipt.FromUtc > query.ToUtc2 ? receipt.FromUtc : query.ToUtc2.AddTicks(1),
+                    FromUtc = receipt.FromUtc > query.ToUtc ? receipt.FromUtc : query.ToUtc.AddTicks(1),
                 }, receipt.ObservationCount == 0 ? null : query.TargetArchive));
             }
         }
@@ -103,16 +103,16 @@ public static partial class MarketDataCoverage
         if (splitAtHorizon)
         {
             evidence.Add(new CoverageEntry2(query.TargetIdentity,
-                new MarketDataCoverageReceipt(query.FromUtc2, horizon.AddTicks(-1), observationCount, query.RecheckCutoff, query.RecheckCutoff.AddDays(30)),
+                new MarketDataCoverageReceipt(query.FromUtc, horizon.AddTicks(-1), observationCount, query.RecheckCutoff, query.RecheckCutoff.AddDays(30)),
                 query.TargetArchive));
             evidence.Add(new CoverageEntry2(query.TargetIdentity,
-                new MarketDataCoverageReceipt(horizon, query.ToUtc2, observationCount, query.RecheckCutoff, recheckAfterUtc),
+                new MarketDataCoverageReceipt(horizon, query.ToUtc, observationCount, query.RecheckCutoff, recheckAfterUtc),
                 query.TargetArchive));
         }
         else
         {
             evidence.Add(new CoverageEntry2(query.TargetIdentity,
-                new MarketDataCoverageReceipt(query.FromUtc2, query.ToUtc2, observationCount, query.RecheckCutoff, recheckAfterUtc),
+                new MarketDataCoverageReceipt(query.FromUtc, query.ToUtc, observationCount, query.RecheckCutoff, recheckAfterUtc),
                 observationCount == 0 ? null : query.TargetArchive));
         }
 

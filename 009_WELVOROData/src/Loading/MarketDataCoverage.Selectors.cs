@@ -29,13 +29,13 @@ public static partial class MarketDataCoverage
     /// <summary>Receipts of one identity whose recheck time lies ahead and whose observations belong to the current archive.</summary>
     private sealed class IdentityRecheckFilter
     {
-        public MarketDataCoverageIdentity Identity2 = null!;
+        public MarketDataCoverageIdentity Identity = null!;
         public DateTime RecheckAfter;
-        public ArchiveFingerprint? Archive2;
+        public ArchiveFingerprint? Archive;
 
         public bool Matches(CoverageEntry2 entry) =>
-            entry.Identity == Identity2 && entry.Receipt.RecheckAfterUtc > RecheckAfter
-            && (entry.Receipt.ObservationCount == 0 || (Archive2 is not null && entry.Archive == Archive2));
+            entry.Identity == Identity && entry.Receipt.RecheckAfterUtc > RecheckAfter
+            && (entry.Receipt.ObservationCount == 0 || (Archive is not null && entry.Archive == Archive));
     }
 
     private sealed class IdentityMatcher
@@ -47,9 +47,9 @@ public static partial class MarketDataCoverage
 
     private sealed class ArchiveMatcher
     {
-        public ArchiveFingerprint? Archive3;
+        public ArchiveFingerprint? Archive;
 
-        public bool MatchesArchive(CoverageEntry2 entry) => entry.Archive is not null && entry.Archive == Archive3;
+        public bool MatchesArchive(CoverageEntry2 entry) => entry.Archive is not null && entry.Archive == Archive;
     }
 
     private sealed class GridFilterContext
@@ -62,24 +62,24 @@ public static partial class MarketDataCoverage
     /// <summary>State of RecordAsync: the identity's retained receipts are bound to the rewritten archive.</summary>
     private sealed class LoadContext
     {
-        public MarketDataCoverageIdentity Identity5 = null!;
+        public MarketDataCoverageIdentity Identity = null!;
         public DateTime RecheckAfter;
-        public ArchiveFingerprint? Archive4;
+        public ArchiveFingerprint? Archive;
 
         public bool IsRecheckDue(MarketDataCoverageReceipt receipt) => receipt.RecheckAfterUtc > RecheckAfter;
-        public bool Matches(CoverageEntry2 entry) => entry.Identity != Identity5;
-        public bool HasArchiveIfObserved(MarketDataCoverageReceipt receipt) => receipt.ObservationCount == 0 || Archive4 is not null;
+        public bool Matches(CoverageEntry2 entry) => entry.Identity != Identity;
+        public bool HasArchiveIfObserved(MarketDataCoverageReceipt receipt) => receipt.ObservationCount == 0 || Archive is not null;
 
         public CoverageEntry2 CreateObservation(MarketDataCoverageReceipt receipt) =>
-            new(Identity5, receipt, receipt.ObservationCount == 0 ? null! : Archive4!);
+            new(Identity, receipt, receipt.ObservationCount == 0 ? null! : Archive!);
     }
 
     /// <summary>State of RecordSuccessAsync: the completed query's identity, span, clock and archive.</summary>
     private sealed class CoverageQuery
     {
         public MarketDataCoverageIdentity TargetIdentity = null!;
-        public DateTime FromUtc2;
-        public DateTime ToUtc2;
+        public DateTime FromUtc;
+        public DateTime ToUtc;
         public DateTime RecheckCutoff;
         public ArchiveFingerprint? TargetArchive;
 
@@ -87,6 +87,6 @@ public static partial class MarketDataCoverage
         public bool IsRecheckAfterCutoff(MarketDataCoverageReceipt receipt) => receipt.RecheckAfterUtc > RecheckCutoff;
 
         public IEnumerable<ProvisionalRecord> EnumerateRanges(ProvisionalRecord row) =>
-            row.Identity == TargetIdentity ? SplitProvisional(row, FromUtc2, ToUtc2) : [row];
+            row.Identity == TargetIdentity ? SplitProvisional(row, FromUtc, ToUtc) : [row];
     }
 }

@@ -33,9 +33,9 @@ public static partial class MarketDataCoverage
         // Passing nowUtc replaces the clock, so the recheck cutoff can be fixed by the caller.
         var filter = new IdentityRecheckFilter
         {
-            Identity2 = identity,
+            Identity = identity,
             RecheckAfter = nowUtc ?? DateTime.UtcNow,
-            Archive2 = ComputeArchiveFingerprint(archivePath)
+            Archive = ComputeArchiveFingerprint(archivePath)
         };
         return ReadEntries(archivePath).Where(filter.Matches)
             .Select(CachedSelectors.Instance.GetReceipt)
@@ -51,9 +51,9 @@ public static partial class MarketDataCoverage
 
     public static IReadOnlyList<MarketDataCoverageIdentity> ReadArchiveBoundProvenance(string archivePath)
     {
-        var matcher = new ArchiveMatcher { Archive3 = ComputeArchiveFingerprint(archivePath) };
+        var matcher = new ArchiveMatcher { Archive = ComputeArchiveFingerprint(archivePath) };
         // Without an archive fingerprint nothing can match, so the index is not read at all.
-        return matcher.Archive3 is null
+        return matcher.Archive is null
             ? Array.Empty<MarketDataCoverageIdentity>()
             : ReadEntries(archivePath).Where(matcher.MatchesArchive)
                 .Select(CachedSelectors.Instance.GetIdentity).Distinct().ToArray();

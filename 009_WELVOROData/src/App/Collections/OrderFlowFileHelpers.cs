@@ -51,7 +51,7 @@ internal static class OrderFlowFileHelpers
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         var temp = CreateTempName(path);
-        var read = new ReadContext { Divisor3 = divisor, OnRecord = onRecord, Token = cancellationToken };
+        var read = new ReadContext { Divisor = divisor, OnRecord = onRecord, Token = cancellationToken };
         var existing = new FileContext();
         var staged = new FileContext();
         try
@@ -125,14 +125,14 @@ internal static class OrderFlowFileHelpers
         using var existing = File.Exists(path) ? BarFileReader.Open(path, kind, dataBasisId ?? string.Empty) : null;
         var target = Math.Max(divisor, existing?.Divisor ?? divisor);
         var context = new WriteContext { Kind = kind, DataBasisId = dataBasisId ?? string.Empty, Token = cancellationToken };
-        var state = new WriteState { Divisor2 = target, Wide2 = wide || existing?.Wide == true };
-        var buffer = new RecordBuffer { Bytes = new byte[kind == ImportBarFileKind.Second ? 40 : state.Wide2 ? 48 : 28] };
+        var state = new WriteState { Divisor = target, Wide = wide || existing?.Wide == true };
+        var buffer = new RecordBuffer { Bytes = new byte[kind == ImportBarFileKind.Second ? 40 : state.Wide ? 48 : 28] };
         try
         {
             var output = new StreamHolder { Stream = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None) };
             using (output.Stream)
             {
-                WriteHeader(output.Stream, kind, state.Wide2, target, context.DataBasisId);
+                WriteHeader(output.Stream, kind, state.Wide, target, context.DataBasisId);
                 BarRecord bar = default;
                 var hasExisting = existing is not null && existing.ReadRecord(out bar);
                 while (hasExisting && bar.BarKey < fromKey)
@@ -258,7 +258,7 @@ internal static class OrderFlowFileHelpers
         while( c.Position < e.Header.Count )
         {
             e.Stream.ReadExactly( c.Buffer );
-            RichTradeTickFile.RescalePrice( c.Buffer , e.Header.PriceDivisor , t.Divisor3 );
+            RichTradeTickFile.RescalePrice( c.Buffer , e.Header.PriceDivisor , t.Divisor );
             ++c.Position;
             return true;
         }
@@ -274,8 +274,8 @@ internal static class OrderFlowFileHelpers
 
     private static void WriteBar( BarRecord p , uint divisor , ref WriteContext c , ref WriteState t , ref StreamHolder d , ref RecordBuffer s )
     {
-        RescaleTickFilePrices(ref p, divisor, t.Divisor2);
-        WriteRecord( s.Bytes , p , c.Kind , t.Wide2 , c.DataBasisId );
+        RescaleTickFilePrices(ref p, divisor, t.Divisor);
+        WriteRecord( s.Bytes , p , c.Kind , t.Wide , c.DataBasisId );
         d.Stream.Write( s.Bytes );
         ++t.RecordIndex;if((t.RecordIndex & 0xFFFF) == 0) c.Token.ThrowIfCancellationRequested();
     }
@@ -413,9 +413,9 @@ internal static class OrderFlowFileHelpers
 
     private struct WriteState
     {
-        public uint Divisor2;
+        public uint Divisor;
 
-        public bool Wide2;
+        public bool Wide;
 
         public long RecordIndex;
     }
@@ -427,7 +427,7 @@ internal static class OrderFlowFileHelpers
 
     private struct ReadContext
     {
-        public uint Divisor3;
+        public uint Divisor;
 
         public Action<ReadOnlySpan<byte>>? OnRecord;
 
