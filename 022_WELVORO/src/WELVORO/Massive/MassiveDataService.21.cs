@@ -8,17 +8,17 @@ public sealed partial class MassiveDataService : IDisposable {
     private readonly struct DownloadItem : IEquatable<DownloadItem> {
         private readonly Symbol symbol;
         private readonly DateTime from;
-        private readonly DateTime to3;
+        private readonly DateTime to;
         private readonly MassiveDataService.ArchiveSession2 migration;
         public DownloadItem(Symbol Symbol, DateTime From, DateTime To, MassiveDataService.ArchiveSession2 Migration) {
             symbol = Symbol;
             from = From;
-            to3 = To;
+            to = To;
             migration = Migration;
         }
         public Symbol Symbol { get => symbol; init => symbol = value; }
         public DateTime From { get => from; init => from = value; }
-        public DateTime To { get => to3; init => to3 = value; }
+        public DateTime To { get => to; init => to = value; }
         public MassiveDataService.ArchiveSession2 Migration { get => migration; init => migration = value; }
         public override string ToString() {
             var sb = new System.Text.StringBuilder();
@@ -45,7 +45,7 @@ public sealed partial class MassiveDataService : IDisposable {
         /// <summary>
         /// Mixes all four fields that Equals compares, so equal items always hash alike.
         /// </summary>
-        public override int GetHashCode() => ((EqualityComparer<Symbol>.Default.GetHashCode(symbol) * -1521134295 + EqualityComparer<DateTime>.Default.GetHashCode(from)) * -1521134295 + EqualityComparer<DateTime>.Default.GetHashCode(to3)) * -1521134295 + EqualityComparer<MassiveDataService.ArchiveSession2>.Default.GetHashCode(migration);
+        public override int GetHashCode() => ((EqualityComparer<Symbol>.Default.GetHashCode(symbol) * -1521134295 + EqualityComparer<DateTime>.Default.GetHashCode(from)) * -1521134295 + EqualityComparer<DateTime>.Default.GetHashCode(to)) * -1521134295 + EqualityComparer<MassiveDataService.ArchiveSession2>.Default.GetHashCode(migration);
         public override bool Equals(object obj) {
             switch (obj) {
             case DownloadItem other when Equals(other): return true;
@@ -56,7 +56,7 @@ public sealed partial class MassiveDataService : IDisposable {
         /// Migration has no Equals override, so two items are equal only if they share the same
         /// session instance.
         /// </summary>
-        public bool Equals(DownloadItem other) => EqualityComparer<Symbol>.Default.Equals(symbol, other.symbol) && EqualityComparer<DateTime>.Default.Equals(from, other.from) && EqualityComparer<DateTime>.Default.Equals(to3, other.to3) && EqualityComparer<MassiveDataService.ArchiveSession2>.Default.Equals(migration, other.migration);
+        public bool Equals(DownloadItem other) => EqualityComparer<Symbol>.Default.Equals(symbol, other.symbol) && EqualityComparer<DateTime>.Default.Equals(from, other.from) && EqualityComparer<DateTime>.Default.Equals(to, other.to) && EqualityComparer<MassiveDataService.ArchiveSession2>.Default.Equals(migration, other.migration);
         public void Deconstruct(out Symbol Symbol, out DateTime From, out DateTime To, out MassiveDataService.ArchiveSession2 Migration) {
             Symbol = this.Symbol;
             From = this.From;

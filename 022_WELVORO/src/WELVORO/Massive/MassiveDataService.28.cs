@@ -353,7 +353,7 @@ public sealed partial class MassiveDataService : IDisposable
         public MassiveDownloadRequest Request;
         public MassiveDataService Service;
         public CancellationToken CancelToken;
-        public List<string> Symbols6;
+        public List<string> Symbols;
         public Action<MassiveDownloadProgressEvent> ProgressCallback;
         public Dictionary<string, string> Metadata;
         public long ProcessedCount;

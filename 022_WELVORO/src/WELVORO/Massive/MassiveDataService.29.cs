@@ -66,7 +66,7 @@ public sealed partial class MassiveDataService : IDisposable
 				Symbol = string.Join(Resources.Messages.Rw(), symbolSlices.Select(item => item.Symbol.Ticker)),
 				Resolution = MassiveDownloadResolution.Tick,
 				CompletedSymbols = 0,
-				TotalSymbols = Symbols6.Count,
+				TotalSymbols = Symbols.Count,
 				BarsDownloaded = ProcessedCount,
 				CompletedPeriods = BatchIndex,
 				TotalPeriods = State,
@@ -155,7 +155,7 @@ public sealed partial class MassiveDataService : IDisposable
 		public string Symbol21 = null!;
 		public string coverageKey = null!;
 		public DateTime from;
-		public DateTime to2;
+		public DateTime to;
 		public CancellationToken cancellationToken;
 		public List<MassiveAggregateBar> bars = null!;
 	}

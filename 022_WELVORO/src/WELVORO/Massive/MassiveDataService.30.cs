@@ -20,7 +20,7 @@ public sealed partial class MassiveDataService : IDisposable
                 chunkStart,
                 request.coverageKey,
                 request.from,
-                request.to2,
+                request.to,
                 request.cancellationToken,
                 callback ??= MarkBarsDone).ConfigureAwait(false);
             // Bars are added only after the whole fetch succeeds; a fault adds nothing.
@@ -42,9 +42,9 @@ public sealed partial class MassiveDataService : IDisposable
     {
         public string Symbol22;
 
-        public DateTime From2;
+        public DateTime From;
 
-        public DateTime To2;
+        public DateTime To;
 
         public CancellationToken CancellationToken;
 
@@ -69,8 +69,8 @@ public sealed partial class MassiveDataService : IDisposable
                 ticker,
                 Batch.Symbol22,
                 StartTime,
-                Batch.From2,
-                Batch.To2,
+                Batch.From,
+                Batch.To,
                 Batch.CancellationToken,
                 OnTradesDone ??= MarkTradesDone).ConfigureAwait(false);
             Batch.Ticks.AddRange(ticks);

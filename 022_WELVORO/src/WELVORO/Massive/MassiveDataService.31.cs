@@ -76,13 +76,13 @@ namespace WELVORO.Massive
             public (DateTime, DateTime) DateRange;
             public string[] Tickers;
             public ArchiveLoadResult2 Catalog;
-            public SemaphoreSlim Gate4;
+            public SemaphoreSlim Gate;
             public ArchiveRequest[] Sources;
             public MassiveDataService Service;
             public DateTime StartDate;
             public string Prefix;
             public Dictionary<string, List<SecurityWindowGroup>> GroupedWindows;
-            public string Scope3;
+            public string Scope;
             public LoadOptions StoragePlan;
 
             internal List<SecurityWindowGroup> GroupToWindows(IGrouping<string, MassiveArchiveSecurityWindow> group)
@@ -106,7 +106,7 @@ namespace WELVORO.Massive
 
                 // The wait sits outside the try so Release runs only after the gate was acquired.
                 // If cancellation ends the wait, no release happens.
-                await Gate4.WaitAsync(cancellationToken).ConfigureAwait(false);
+                await Gate.WaitAsync(cancellationToken).ConfigureAwait(false);
                 try
                 {
                     // GroupedWindows must hold every loaded symbol, or the indexer throws
@@ -117,13 +117,13 @@ namespace WELVORO.Massive
                         Prefix,
                         symbol,
                         GroupedWindows[symbol],
-                        Scope3,
+                        Scope,
                         StoragePlan,
                         cancellationToken).ConfigureAwait(false);
                 }
                 finally
                 {
-                    Gate4.Release();
+                    Gate.Release();
                 }
             }
         }
@@ -144,14 +144,14 @@ namespace WELVORO.Massive
             public string Key;
             public long ByteCount;
             public SemaphoreSlim Throttle;
-            public LoadOptions Source9;
+            public LoadOptions Source;
             public Dictionary<DateTime, MassiveArchiveObject> ObjectsByDay;
             public SemaphoreSlim ReadGate;
             public SemaphoreSlim WriteGate;
             public bool Paused;
             public Queue<Task<MassiveFilteredSourceReceipt>> PendingReceipts;
             public long TotalBytes;
-            public string[] Symbols9;
+            public string[] Symbols;
             public int Processed;
             public int Limit;
             public DateTime[] Days;

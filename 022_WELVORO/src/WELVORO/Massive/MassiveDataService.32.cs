@@ -35,7 +35,7 @@ public sealed partial class MassiveDataService : IDisposable
         {
             // Substring throws if Sha256 is under 12 characters; a null ToUtc leaves its segment
             // empty.
-            return $"{Messages.KK()}{Source9.Sha256.Substring(0, 12)}{Messages.Kk()}{interval.FromUtc.ToString(Messages.aP())}{Messages.dJ()}{interval.ToUtc?.ToString(Messages.aP())}{Messages.bo()}{interval.Reason}";
+            return $"{Messages.KK()}{Source.Sha256.Substring(0, 12)}{Messages.Kk()}{interval.FromUtc.ToString(Messages.aP())}{Messages.dJ()}{interval.ToUtc?.ToString(Messages.aP())}{Messages.bo()}{interval.Reason}";
         }
     }
 }

@@ -122,54 +122,54 @@ public sealed partial class MassiveDataService : IDisposable
         internal bool HasCurrentSelectionOverlap((DateTime, DateTime) scope)
         {
             var matcher = new ScopeMatcher();
-            matcher.Scope4 = scope;
+            matcher.Scope = scope;
 
             return CompactTradeArchive.GetCurrentSelectionRanges(
                     SourcePartition.Manifest,
-                    matcher.Scope4.Item1,
-                    matcher.Scope4.Item2)
+                    matcher.Scope.Item1,
+                    matcher.Scope.Item2)
                 .Any(matcher.MatchesScopeBounds);
         }
     }
 
     private sealed class ScopeMatcher
     {
-        public (DateTime, DateTime) Scope4;
+        public (DateTime, DateTime) Scope;
 
         internal bool MatchesScopeBounds((DateTime, DateTime) covered)
         {
             // Containment is not enough here, because both bounds must be equal.
-            return covered.Item1 == Scope4.Item1
-                && covered.Item2 == Scope4.Item2;
+            return covered.Item1 == Scope.Item1
+                && covered.Item2 == Scope.Item2;
         }
     }
 
     private sealed class SelectionRanges
     {
-        public (DateTime, DateTime)[] Scopes2;
+        public (DateTime, DateTime)[] Scopes;
 
         internal bool IsScopeUncovered((DateTime, DateTime) scope)
         {
             var matcher = new ScopeCoverageMatcher();
-            matcher.Scope5 = scope;
+            matcher.Scope = scope;
 
             // A scope counts as covered only when a single entry contains it. A scope split across
-            // two adjacent entries still counts as uncovered. When Scopes2 is empty, every scope
+            // two adjacent entries still counts as uncovered. When Scopes is empty, every scope
             // is uncovered.
-            return !Scopes2.Any(matcher.CoversScope);
+            return !Scopes.Any(matcher.CoversScope);
         }
     }
 
     private sealed class ScopeCoverageMatcher
     {
-        public (DateTime, DateTime) Scope5;
+        public (DateTime, DateTime) Scope;
 
         internal bool CoversScope((DateTime, DateTime) covered)
         {
             // Both bounds are inclusive. For example, a covered span from 10:00 to 12:00 covers a
             // scope from 10:00 to 12:00.
-            return covered.Item1 <= Scope5.Item1
-                && covered.Item2 >= Scope5.Item2;
+            return covered.Item1 <= Scope.Item1
+                && covered.Item2 >= Scope.Item2;
         }
     }
 
@@ -294,7 +294,7 @@ public sealed partial class MassiveDataService : IDisposable
         public string SourceKey;
         public string Tag;
         public long? OptionalOffset;
-        public long Offset6;
+        public long Offset;
         public PageRequestContext VolumeResolverState;
     }
 }

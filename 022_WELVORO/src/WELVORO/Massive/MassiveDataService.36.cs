@@ -55,7 +55,7 @@ public sealed partial class MassiveDataService : IDisposable
                     VolumeResolverState.GetOrOpenVolume);
                 // Only flat-file reads update this offset.
                 if (flatFiles)
-                    Offset6 = capacity.Available;
+                    Offset = capacity.Available;
                 return (localPath, capacity.Reason, plan.EstimatedPayloadBytes, capacity.Required);
             }
             catch (Exception ex) when (ex is InvalidDataException or JsonException or IOException)
@@ -74,11 +74,11 @@ public sealed partial class MassiveDataService : IDisposable
 
     private sealed class ByteArrayWriter
     {
-        public byte[] Bytes2;
+        public byte[] Bytes;
 
         internal Task WriteTo(Stream stream, CancellationToken stopToken)
         {
-            return stream.WriteAsync(Bytes2, stopToken).AsTask();
+            return stream.WriteAsync(Bytes, stopToken).AsTask();
         }
     }
 
@@ -94,11 +94,11 @@ public sealed partial class MassiveDataService : IDisposable
 
     private sealed class ArchiveSession
     {
-        public string SourcePath2;
+        public string SourcePath;
 
         internal async Task CopyFileAsync(Stream destination, CancellationToken stopToken)
         {
-            await using FileStream source = OpenReadStream(SourcePath2);
+            await using FileStream source = OpenReadStream(SourcePath);
             await source.CopyToAsync(destination, stopToken).ConfigureAwait(false);
         }
     }

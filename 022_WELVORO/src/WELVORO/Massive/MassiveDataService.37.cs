@@ -68,7 +68,7 @@ public sealed partial class MassiveDataService : IDisposable
     private sealed partial class ArchiveLoader2
     {
         public SemaphoreSlim Semaphore;
-        public MassiveDataService.LoadOptions Manifest9;
+        public MassiveDataService.LoadOptions Manifest;
         public string SourceKey;
         public CancellationToken Cancellation;
         public bool HasCompleted;
@@ -80,12 +80,12 @@ public sealed partial class MassiveDataService : IDisposable
         public MassiveDataService.ArchiveSummary[] Results;
         public List<MassiveDataService.ArchiveRequest2> Sources;
         public string CacheRoot;
-        public string Version2;
+        public string Version;
         public Dictionary<string, IReadOnlyList<MassiveQuoteArchive.SelectionWindow>> SelectionWindows;
-        public long Offset7;
+        public long Offset;
         public string Tag;
         public FileStream OutputStream;
-        public global::Archive.ArchiveLoader Archive5;
+        public global::Archive.ArchiveLoader Archive;
         public Stopwatch Timer;
         public string ErrorMessage;
 
@@ -110,7 +110,7 @@ public sealed partial class MassiveDataService : IDisposable
         {
             // The manifest hash is part of the key, so a different manifest gives a separate cache
             // entry.
-            return $"{CacheRoot}{Resources.Messages.Kl()}{key}{Resources.Messages.O()}{Manifest9?.Sha256 ?? Resources.Messages.M()}";
+            return $"{CacheRoot}{Resources.Messages.Kl()}{key}{Resources.Messages.O()}{Manifest?.Sha256 ?? Resources.Messages.M()}";
         }
 
         internal Task<global::Archive.ArchiveLoader> FetchArchiveAsync(string key) => global::Archive.ArchiveLoader.OpenAsync(

@@ -20,14 +20,14 @@ namespace WELVORO.Massive
                 ArchiveManifest proof = archive.RetainedNewestFirstProof;
                 try
                 {
-                    if (await ValidateCoverageAsync(proof, Sources, Manifest9, SourceKey, Cancellation).ConfigureAwait(false))
+                    if (await ValidateCoverageAsync(proof, Sources, Manifest, SourceKey, Cancellation).ConfigureAwait(false))
                     {
                         return archive;
                     }
 
                     // Only a failed check reaches here; the stale archive's receipt hash names the
                     // key it is reopened under.
-                    Version2 = archive.RetainedSourceReceipt.Sha256;
+                    Version = archive.RetainedSourceReceipt.Sha256;
                 }
                 catch
                 {
@@ -43,7 +43,7 @@ namespace WELVORO.Massive
                     return null;
                 }
 
-                global::Archive.ArchiveLoader latest = await FetchArchiveAsync(BuildCacheKey(Version2)).ConfigureAwait(false);
+                global::Archive.ArchiveLoader latest = await FetchArchiveAsync(BuildCacheKey(Version)).ConfigureAwait(false);
                 ArchiveManifest latestProof = latest.RetainedNewestFirstProof;
                 // A reopened archive without retained proof is returned unchecked.
                 if (latestProof == null)
@@ -53,7 +53,7 @@ namespace WELVORO.Massive
 
                 try
                 {
-                    if (!await ValidateCoverageAsync(latestProof, Sources, Manifest9, SourceKey, Cancellation).ConfigureAwait(false))
+                    if (!await ValidateCoverageAsync(latestProof, Sources, Manifest, SourceKey, Cancellation).ConfigureAwait(false))
                     {
                         throw new InvalidDataException(Resources.Messages.ArchiveProofInvalid());
                     }

@@ -98,9 +98,9 @@ public sealed partial class MassiveDataService : IDisposable
                 // GetBuffer can be longer than the data written, so it is sliced to Length.
                 var chunk = buffer.GetBuffer().AsMemory(0, checked((int)buffer.Length));
                 // Reserves a region of the shared file atomically, so parallel loaders never
-                // overlap. If Offset7 was 1000 and the chunk is 200 bytes, end is 1200 and the
+                // overlap. If Offset was 1000 and the chunk is 200 bytes, end is 1200 and the
                 // write goes at 1000.
-                var end = Interlocked.Add(ref Offset7, chunk.Length);
+                var end = Interlocked.Add(ref Offset, chunk.Length);
                 if (end > RecordCount)
                     throw new IOException(Resources.Messages.rI());
 

@@ -28,14 +28,14 @@ namespace WELVORO.Massive
                     lx =
                         new ()
                         {
-                            CohortSha256 = this.ProviderName, SourceFingerprintId = this.Archive5.SourceFingerprintId, Source = it,
+                            CohortSha256 = this.ProviderName, SourceFingerprintId = this.Archive.SourceFingerprintId, Source = it,
                             SelectedRecords = it.Records,
                             SelectedSymbolRecords =
                                 new Dictionary<string, long>( collection: o, comparer: StringComparer.Ordinal )
                         };
                 lx.SelectedBytes += it.StoredBytes;
                 global::Archive.ArchiveLoader.ReceiptManifestState
-                    state = await this.Archive5.CertifyAsync( it, o, this.Cancellation, null ).ConfigureAwait( continueOnCapturedContext: false );
+                    state = await this.Archive.CertifyAsync( it, o, this.Cancellation, null ).ConfigureAwait( continueOnCapturedContext: false );
                 // A reused manifest state skips processing, but the hash, timing and storage steps
                 // below still run.
                 if ( !state.Reused )
@@ -56,22 +56,22 @@ namespace WELVORO.Massive
         OverlapFilter
         {
             public DateTime
-                StartUtc2;
+                StartUtc;
 
             public DateTime
-                EndUtc2;
+                EndUtc;
 
             public Func<MassiveArchiveSecurityWindow, bool> Predicate;
 
             public OverlapFilter() { }
 
             /// <summary>
-            /// True only when the window starts before StartUtc2 and ends after EndUtc2, both
+            /// True only when the window starts before StartUtc and ends after EndUtc, both
             /// strictly, and its quote availability matches the resource value.
             /// </summary>
             internal Boolean Overlaps ( MassiveArchiveSecurityWindow window ) => window.QuoteAvailability == Resources.Messages.bi ()
-                                                                   && window.FromUtc < this.StartUtc2
-                                                                   && window.ToUtc > this.EndUtc2;
+                                                                   && window.FromUtc < this.StartUtc
+                                                                   && window.ToUtc > this.EndUtc;
         }
 
         private sealed class
@@ -170,19 +170,19 @@ namespace WELVORO.Massive
                 Ticks;
 
             public String
-                SourcePath3;
+                SourcePath;
 
             public MassiveQuoteArchive.ArchiveManifest
-                Archive6;
+                Archive;
 
             public CancellationToken
                 CancelToken;
 
             public DateTime
-                StartUtc4;
+                StartUtc;
 
             public DateTime
-                EndUtc4;
+                EndUtc;
 
             internal async Task WriteAsync ()
             {
@@ -193,19 +193,19 @@ namespace WELVORO.Massive
                     block =
                         await MassiveQuoteArchive.CompressQuoteBlockAsync
                         (
-                            this.SourcePath3, this.Archive6, this.Ticks, this.CancelToken,
+                            this.SourcePath, this.Archive, this.Ticks, this.CancelToken,
                             CompressionLevel.SmallestSize
                         ).ConfigureAwait ( continueOnCapturedContext: false );
                 block.Transport = Resources.Messages.bK ();
                 // Every block gets the job's full start and end bounds, not the times of its own
                 // ticks.
-                block.CoverageStartUtc = this.StartUtc4;
-                block.CoverageEndUtc = this.EndUtc4;
-                this.Archive6.Blocks.Add ( block );
+                block.CoverageStartUtc = this.StartUtc;
+                block.CoverageEndUtc = this.EndUtc;
+                this.Archive.Blocks.Add ( block );
                 // Ticks are cleared only after the block is added. If compression throws, the
                 // buffer and Blocks stay unchanged.
                 this.Ticks.Clear ();
-                MassiveDataService.EnsureDiskSpace ( this.SourcePath3 );
+                MassiveDataService.EnsureDiskSpace ( this.SourcePath );
             }
 
             internal async Task AddTickAsync ( MassiveQuoteTick tick )
@@ -258,10 +258,10 @@ namespace WELVORO.Massive
         MergeContext
         {
             public DateTime
-                StartUtc3;
+                StartUtc;
 
             public DateTime
-                EndUtc3;
+                EndUtc;
 
             public Func<MassiveArchiveSecurityWindow, bool> Predicate;
 
@@ -269,21 +269,21 @@ namespace WELVORO.Massive
             /// This is the same strict containment test as OverlapFilter, without the availability
             /// check.
             /// </summary>
-            internal Boolean OverlapsBound ( MassiveArchiveSecurityWindow window ) => window.FromUtc < this.StartUtc3
-                                                                   && window.ToUtc > this.EndUtc3;
+            internal Boolean OverlapsBound ( MassiveArchiveSecurityWindow window ) => window.FromUtc < this.StartUtc
+                                                                   && window.ToUtc > this.EndUtc;
         }
 
         private sealed class
         ArchiveCursor
         {
             public DateTime
-                StartUtc5;
+                StartUtc;
 
             public DateTime
-                EndUtc5;
+                EndUtc;
 
-            internal Boolean OverlapsSpan ( MassiveArchiveSecurityWindow window ) => window.FromUtc < this.StartUtc5
-                                                                   && window.ToUtc > this.EndUtc5;
+            internal Boolean OverlapsSpan ( MassiveArchiveSecurityWindow window ) => window.FromUtc < this.StartUtc
+                                                                   && window.ToUtc > this.EndUtc;
         }
 
         private sealed partial class

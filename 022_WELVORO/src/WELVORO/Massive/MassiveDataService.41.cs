@@ -34,7 +34,7 @@ public sealed partial class MassiveDataService : IDisposable
 
     private sealed class ProviderOutageContext
     {
-        public LoadOptions Source7;
+        public LoadOptions Source;
 
         public ProviderOutageContext()
         {
@@ -42,9 +42,9 @@ public sealed partial class MassiveDataService : IDisposable
 
         internal MassiveArchiveSecurityWindow ToSecurityWindow(MassiveProviderUnavailableInterval interval)
         {
-            // ToUtc must have a value, and Source7.Sha256 must be at least 12 characters long, or
+            // ToUtc must have a value, and Source.Sha256 must be at least 12 characters long, or
             // this throws.
-            return new MassiveArchiveSecurityWindow(interval.Symbol, interval.FromUtc, interval.ToUtc!.Value, "artifact-" + Source7.Sha256, "KIND2D: dc12b435fa5a", interval.Reason + "-" + Source7.Sha256.Substring(0, 12) + "-KIND2E: 871428a9666e");
+            return new MassiveArchiveSecurityWindow(interval.Symbol, interval.FromUtc, interval.ToUtc!.Value, "artifact-" + Source.Sha256, "KIND2D: dc12b435fa5a", interval.Reason + "-" + Source.Sha256.Substring(0, 12) + "-KIND2E: 871428a9666e");
         }
     }
     private sealed class ArrayPropertyReader
@@ -378,19 +378,19 @@ public sealed partial class MassiveDataService : IDisposable
     {
         public MassiveDataService Service;
 
-        public WELVORO.Core.Models.Symbol Symbol2;
+        public WELVORO.Core.Models.Symbol Symbol;
 
         public BarsWriteState()
         {
         }
 
         internal Task FetchAsync(string path, CancellationToken cancellationToken) =>
-            Service.PrepareSecondArchive(Symbol2, path, cancellationToken);
+            Service.PrepareSecondArchive(Symbol, path, cancellationToken);
     }
 
     private sealed class SecurityGroupState
     {
-        public string Symbol8;
+        public string Symbol;
 
         public (DateTime, DateTime) Range;
 
@@ -424,7 +424,7 @@ public sealed partial class MassiveDataService : IDisposable
         internal bool IsAvailable(MassiveArchiveSecurityWindow window)
         {
             // Only this one symbol is filtered by quote availability; every other symbol passes.
-            if (Symbol8 == "KINDFT: fa4937d0fb6e")
+            if (Symbol == "KINDFT: fa4937d0fb6e")
             {
                 return window.QuoteAvailability == "KINDFU: d667782b689a";
             }

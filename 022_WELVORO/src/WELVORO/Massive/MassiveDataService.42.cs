@@ -39,7 +39,7 @@ public sealed partial class MassiveDataService : IDisposable
 
     private sealed class ManifestSlot
     {
-        public string Symbol9;
+        public string Symbol;
     }
 
     private sealed class ArchiveJob
@@ -53,7 +53,7 @@ public sealed partial class MassiveDataService : IDisposable
         /// </summary>
         internal bool Matches(Archive.SecurityDateRange range)
         {
-            if (range.Symbol != Criteria.Symbol9)
+            if (range.Symbol != Criteria.Symbol)
                 return false;
             // A range with no security identity matches any identity with the same symbol.
             if (range.SecurityIdentity != null && range.SecurityIdentity != Window.SecurityIdentity)
@@ -160,7 +160,7 @@ public sealed partial class MassiveDataService : IDisposable
     {
         public MassiveDataService Service;
         public MassiveDownloadRequest Request;
-        public List<string> Symbols3;
+        public List<string> Symbols;
         public Action<MassiveDownloadProgressEvent> OnProgress;
         public long BarsDownloaded;
         public int CompletedSymbols;
@@ -190,7 +190,7 @@ public sealed partial class MassiveDataService : IDisposable
                         Symbol = symbol.Ticker,
                         Resolution = Request.Resolution,
                         CompletedSymbols = completed,
-                        TotalSymbols = Symbols3.Count,
+                        TotalSymbols = Symbols.Count,
                         BarsDownloaded = Interlocked.Read(in BarsDownloaded)
                     }, OnProgress);
                 }
@@ -219,7 +219,7 @@ public sealed partial class MassiveDataService : IDisposable
                 Symbol = TargetSymbol.Ticker,
                 Resolution = Context.Request.Resolution,
                 CompletedSymbols = CompletedSymbolCount,
-                TotalSymbols = Context.Symbols3.Count,
+                TotalSymbols = Context.Symbols.Count,
                 BarsDownloaded = BarsBefore + progress.SymbolBarsDownloaded,
                 CompletedPeriods = progress.CompletedDays,
                 TotalPeriods = progress.TotalDays,

@@ -23,9 +23,9 @@ namespace WELVORO.Massive
         {
             var job = new ArchiveJob2();
             job.CancelToken = ct;
-            job.StartUtc4 = day;
-            job.SourcePath3 = MassiveQuoteArchive.BuildArchivePath(archiveDirectory, symbol, job.StartUtc4);
-            string directoryPath = Path.GetFullPath(Path.Combine(job.SourcePath3, Resources.Messages.KP()));
+            job.StartUtc = day;
+            job.SourcePath = MassiveQuoteArchive.BuildArchivePath(archiveDirectory, symbol, job.StartUtc);
+            string directoryPath = Path.GetFullPath(Path.Combine(job.SourcePath, Resources.Messages.KP()));
 
             // The in-process lock is taken before the cross-process file lock, and both stay held
             // until the manifest is written.
@@ -40,17 +40,17 @@ namespace WELVORO.Massive
                 using (await CrossProcessFileLock.AcquireUntilAvailableAsync(
                     Path.Combine(archiveRoot, Resources.Messages.bQ()), lockName, job.CancelToken).ConfigureAwait(false))
                 {
-                    var existing = await ImportArchiveAsync(archiveDirectory, symbol, job.StartUtc4, job.CancelToken).ConfigureAwait(false);
+                    var existing = await ImportArchiveAsync(archiveDirectory, symbol, job.StartUtc, job.CancelToken).ConfigureAwait(false);
                     // A reusable archive is returned before any disk check or directory creation.
                     if (existing != null && isReusable(existing))
                         return existing;
 
-                    EnsureDiskSpace(job.SourcePath3);
-                    Directory.CreateDirectory(job.SourcePath3);
-                    job.EndUtc4 = job.StartUtc4.AddDays(1d);
+                    EnsureDiskSpace(job.SourcePath);
+                    Directory.CreateDirectory(job.SourcePath);
+                    job.EndUtc = job.StartUtc.AddDays(1d);
 
                     var selectionWindows = new List<(DateTime Start, DateTime End)>();
-                    var cursor = job.StartUtc4;
+                    var cursor = job.StartUtc;
                     // Ranges must be in start order; the cursor only moves forward, so overlapping
                     // ranges merge and the gaps become windows. For a day with exclusions
                     // 02:00–03:00 and 10:00–12:00, the windows are 00:00–02:00, 03:00–10:00 and
@@ -62,20 +62,20 @@ namespace WELVORO.Massive
                         if (end > cursor)
                             cursor = end;
                     }
-                    if (cursor < job.EndUtc4)
-                        selectionWindows.Add((cursor, job.EndUtc4));
+                    if (cursor < job.EndUtc)
+                        selectionWindows.Add((cursor, job.EndUtc));
 
                     // When the exclusions cover the whole day there is nothing to download, so
                     // this throws. The text from GetDownloadLinkAsync is the message when it is
                     // non-null.
                     if (selectionWindows.Count == 0)
                     {
-                        string reason = await GetDownloadLinkAsync(symbol, job.StartUtc4, job.EndUtc4, job.CancelToken).ConfigureAwait(false);
+                        string reason = await GetDownloadLinkAsync(symbol, job.StartUtc, job.EndUtc, job.CancelToken).ConfigureAwait(false);
                         throw new InvalidDataException(reason
-                            ?? $"{Resources.Messages.KQ()}{symbol}{Resources.Messages.Kq()}{job.StartUtc4.ToString(Resources.Messages.W())}{Resources.Messages.X()}");
+                            ?? $"{Resources.Messages.KQ()}{symbol}{Resources.Messages.Kq()}{job.StartUtc.ToString(Resources.Messages.W())}{Resources.Messages.X()}");
                     }
 
-                    job.Archive6 = MassiveQuoteArchive.CreateDescriptor(symbol, job.StartUtc4, storageMode);
+                    job.Archive = MassiveQuoteArchive.CreateDescriptor(symbol, job.StartUtc, storageMode);
                     job.Ticks = new List<MassiveQuoteTick>(50000);
 
                     var proof = await StreamQuoteTicksAsync(symbol, selectionWindows, job.AddTickAsync, job.CancelToken).ConfigureAwait(false);
@@ -83,20 +83,20 @@ namespace WELVORO.Massive
 
                     // With no ticks an empty block is still added, so the manifest always lists at
                     // least one block.
-                    if (job.Archive6.Blocks.Count == 0)
+                    if (job.Archive.Blocks.Count == 0)
                     {
-                        job.Archive6.Blocks.Add(await MassiveQuoteArchive.CompressQuoteBlockAsync(
-                            job.SourcePath3,
-                            job.Archive6,
+                        job.Archive.Blocks.Add(await MassiveQuoteArchive.CompressQuoteBlockAsync(
+                            job.SourcePath,
+                            job.Archive,
                             Array.Empty<MassiveQuoteTick>(),
                             job.CancelToken,
                             CompressionLevel.SmallestSize).ConfigureAwait(false));
                     }
 
-                    await PersistQuoteCacheAsync(job.SourcePath3, proof, job.CancelToken).ConfigureAwait(false);
+                    await PersistQuoteCacheAsync(job.SourcePath, proof, job.CancelToken).ConfigureAwait(false);
 
                     // Every block records the same source key and hash as the receipt below.
-                    foreach (var block in job.Archive6.Blocks)
+                    foreach (var block in job.Archive.Blocks)
                     {
                         block.SourceObjectKey = proof.ObjectKey;
                         block.SourceSha256 = proof.ProofSha256;
@@ -105,20 +105,20 @@ namespace WELVORO.Massive
                     // Only a single window spanning exactly the whole day counts as full coverage.
                     // Then the fingerprint and windows stay null.
                     bool coversWholeDay = selectionWindows.Count == 1
-                        && selectionWindows[0].Start == job.StartUtc4
-                        && selectionWindows[0].End == job.EndUtc4;
+                        && selectionWindows[0].Start == job.StartUtc
+                        && selectionWindows[0].End == job.EndUtc;
 
-                    job.Archive6.Sources = new List<MassiveQuoteArchive.SourceReceipt>(1)
+                    job.Archive.Sources = new List<MassiveQuoteArchive.SourceReceipt>(1)
                     {
                         new MassiveQuoteArchive.SourceReceipt
                         {
                             Transport = Resources.Messages.bK(),
                             ObjectKey = proof.ObjectKey,
                             Sha256 = proof.ProofSha256,
-                            CoverageStartUtc = job.StartUtc4,
-                            CoverageEndUtc = job.EndUtc4,
+                            CoverageStartUtc = job.StartUtc,
+                            CoverageEndUtc = job.EndUtc,
                             SourceRecords = proof.Records,
-                            StoredRecords = job.Archive6.Records,
+                            StoredRecords = job.Archive.Records,
                             SelectionFingerprint = coversWholeDay ? null : Resources.Messages.KR(),
                             SelectionWindows = coversWholeDay
                                 ? null
@@ -137,8 +137,8 @@ namespace WELVORO.Massive
                     using (await CrossProcessFileLock.AcquireUntilAvailableAsync(
                         Path.Combine(archiveRoot, Resources.Messages.bQ()), Resources.Messages.Kr(), job.CancelToken).ConfigureAwait(false))
                     {
-                        await MassiveQuoteArchive.WriteManifestAsync(job.SourcePath3, job.Archive6, true, job.CancelToken).ConfigureAwait(false);
-                        return job.Archive6;
+                        await MassiveQuoteArchive.WriteManifestAsync(job.SourcePath, job.Archive, true, job.CancelToken).ConfigureAwait(false);
+                        return job.Archive;
                     }
                 }
             }

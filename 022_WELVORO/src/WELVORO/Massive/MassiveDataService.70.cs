@@ -43,8 +43,8 @@ public sealed partial class MassiveDataService : IDisposable
             reader.Cohort = JsonSerializer.Deserialize<MassiveArchiveCohort>(bytes, jsonOptions) ?? throw new InvalidDataException(Resources.Messages.lX());
             ValidateCohort(reader.Cohort);
             reader.Tag = Path.Combine(archiveRoot, Resources.Messages.bG(), Resources.Messages.bg(), Resources.Messages.bH(), reader.SourceKey);
-            // Offset6 is read before either archive is opened.
-            reader.Offset6 = reader.VolumeResolverState.GetOrOpenVolume(reader.Tag).AvailableBytes;
+            // Offset is read before either archive is opened.
+            reader.Offset = reader.VolumeResolverState.GetOrOpenVolume(reader.Tag).AvailableBytes;
             reader.OptionalOffset = null;
 
             var flatFileArchive = await reader.ReadArchiveAsync(flatFilePath, MassiveTradeArchiveTransport.FlatFiles).ConfigureAwait(false);
@@ -62,7 +62,7 @@ public sealed partial class MassiveDataService : IDisposable
                 flatFileArchive.Item2,
                 flatFileArchive.Item3,
                 flatFileArchive.Item4,
-                reader.Offset6,
+                reader.Offset,
                 cohort.Windows.Where(static window => window.UnavailableReason is not null).Select(static window => window.Symbol).Distinct(StringComparer.Ordinal).ToArray(),
                 dayScopedArchive.Item1,
                 dayScopedArchive.Item2 == null,

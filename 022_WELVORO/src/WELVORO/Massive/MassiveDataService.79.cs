@@ -111,12 +111,12 @@ public sealed partial class MassiveDataService : IDisposable
         DownloadRequest request = new DownloadRequest();
         request.Symbol21 = ticker;
         request.from = fromUtc;
-        request.to2 = toUtc;
+        request.to = toUtc;
         request.cancellationToken = cancellationToken;
         request.coverageKey = timespan.Equals(Messages.cG(), StringComparison.OrdinalIgnoreCase) ? Messages.mi() : Messages.Du();
         request.bars = new List<MassiveAggregateBar>();
 
-        foreach (DateTime day in EnumerateDays(request.from, request.to2, request.coverageKey))
+        foreach (DateTime day in EnumerateDays(request.from, request.to, request.coverageKey))
         {
             ChunkRequest chunk = new ChunkRequest();
             chunk.request = request;
@@ -144,7 +144,7 @@ public sealed partial class MassiveDataService : IDisposable
                 // One tick is taken off the day's end because the download's upper bound is
                 // inclusive. This keeps a bar stamped exactly at the next day's start out of this
                 // day.
-                DateTime end = chunk.request.to2 < range.End ? chunk.request.to2 : range.End.AddTicks(-1L);
+                DateTime end = chunk.request.to < range.End ? chunk.request.to : range.End.AddTicks(-1L);
 
                 List<MassiveAggregateBar> fetchedBars = await GetAggregateBarsDetailedAsync(
                     chunk.request.Symbol21,

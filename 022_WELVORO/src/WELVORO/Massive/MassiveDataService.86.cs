@@ -15,13 +15,13 @@ public sealed partial class MassiveDataService : IDisposable
 {
     private static async Task WriteBytesAsync(string filePath, byte[] payload, CancellationToken cancellationToken)
     {
-        var writer = new ByteArrayWriter { Bytes2 = payload };
+        var writer = new ByteArrayWriter { Bytes = payload };
         if (File.Exists(filePath))
         {
             byte[] existing = await File.ReadAllBytesAsync(filePath, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             // An existing file is accepted only if its bytes hash the same as the payload. Any
             // other content throws instead of being overwritten.
-            if (MassiveQuoteArchive.ComputeSha256Hex(existing) != MassiveQuoteArchive.ComputeSha256Hex(writer.Bytes2))
+            if (MassiveQuoteArchive.ComputeSha256Hex(existing) != MassiveQuoteArchive.ComputeSha256Hex(writer.Bytes))
             {
                 throw new InvalidDataException(Resources.Messages.mv());
             }

@@ -102,13 +102,13 @@ public sealed partial class MassiveDataService : IDisposable
                         ledgerCached.Item2 != ledgerInfo.Length)
                     {
                         var outage = new ProviderOutageContext();
-                        outage.Source7 = await LoadCohortAsync(Path.GetDirectoryName(file)!, ct).ConfigureAwait(false);
+                        outage.Source = await LoadCohortAsync(Path.GetDirectoryName(file)!, ct).ConfigureAwait(false);
                         ledgerCached = (
                             ledgerInfo.LastWriteTimeUtc,
                             ledgerInfo.Length,
-                            outage.Source7 is null
+                            outage.Source is null
                                 ? Array.Empty<MassiveArchiveSecurityWindow>()
-                                : outage.Source7.Intervals
+                                : outage.Source.Intervals
                                     .Where(DelegateCache.Instance.MatchesDataset)
                                     .Select(outage.ToSecurityWindow)
                                     .ToArray());
