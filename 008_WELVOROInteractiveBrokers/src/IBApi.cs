@@ -6,7 +6,7 @@ namespace WELVORO.InteractiveBrokers;
 /// </summary>
 internal static class IBApi
 {
-    internal static class IN
+    internal static class IncomingMessage
     {
         public const string MarketDataType = "marketDataType";
         public const string TickPrice = "tickPrice";
@@ -22,7 +22,7 @@ internal static class IBApi
         public const string Error = "error";
     }
 
-    internal static class F
+    internal static class ContractField
     {
         public const string ContractId = "ConId";
     }

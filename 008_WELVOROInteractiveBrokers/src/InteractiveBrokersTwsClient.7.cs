@@ -20,7 +20,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         {
             switch (code)
             {
-                case var _ when code == IBApi.IN.MarketDataType:
+                case var _ when code == IBApi.IncomingMessage.MarketDataType:
                     {
                         // An unknown request id is ignored. Changing the data type clears bid and
                         // ask under the same lock, so old quotes are never read with the new type.
@@ -28,50 +28,50 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                             lock (sub) { sub.MarketDataType = ValueReader.ToInt(args[1]); sub.Bid = default; sub.Ask = default; }
                         break;
                     }
-                case var _ when code == IBApi.IN.TickPrice:
+                case var _ when code == IBApi.IncomingMessage.TickPrice:
                     {
                         HandleSpotUpdate(args);
                         break;
                     }
-                case var _ when code == IBApi.IN.TickByTick:
+                case var _ when code == IBApi.IncomingMessage.TickByTick:
                     {
                         RaiseTradePrintBatch(args);
                         break;
                     }
-                case var _ when code == IBApi.IN.PnlSingle:
+                case var _ when code == IBApi.IncomingMessage.PnlSingle:
                     {
                         HandlePositionPnlUpdate(args);
                         break;
                     }
-                case var _ when code == IBApi.IN.Position:
-                case var _ when code == IBApi.IN.PositionMulti:
+                case var _ when code == IBApi.IncomingMessage.Position:
+                case var _ when code == IBApi.IncomingMessage.PositionMulti:
                     {
                         HandlePositionUpdate(args[0]);
                         break;
                     }
-                case var _ when code == IBApi.IN.ExecDetails:
+                case var _ when code == IBApi.IncomingMessage.ExecDetails:
                     {
                         HandleExecutionDetail(ValueReader.ToInt(args[0]), args[1], args[2]);
                         break;
                     }
-                case var _ when code == IBApi.IN.ExecutionStatus:
+                case var _ when code == IBApi.IncomingMessage.ExecutionStatus:
                     {
                         ApplyExecutionStatus(args);
                         break;
                     }
-                case var _ when code == IBApi.IN.OrderStatus:
+                case var _ when code == IBApi.IncomingMessage.OrderStatus:
                     {
                         ApplyExecutionReport(args[1], args[2], args[3], ValueReader.ToInt(args[0]), false);
                         break;
                     }
-                case var _ when code == IBApi.IN.OpenOrder:
+                case var _ when code == IBApi.IncomingMessage.OpenOrder:
                     {
                         // Open orders carry no separate id argument, so the contract id is read
                         // from args[1], falling back to 0.
-                        ApplyExecutionReport(args[0], args[1], args[2], ValueReader.ToInt(ValueReader.ReadMember(args[1], IBApi.F.ContractId) ?? 0), true);
+                        ApplyExecutionReport(args[0], args[1], args[2], ValueReader.ToInt(ValueReader.ReadMember(args[1], IBApi.ContractField.ContractId) ?? 0), true);
                         break;
                     }
-                case var _ when code == IBApi.IN.ConnectionClosed:
+                case var _ when code == IBApi.IncomingMessage.ConnectionClosed:
                     {
                         // Every pending ack is faulted so awaiters never wait forever for a closed
                         // stream. Quotes are reset so no pre-disconnect price survives.
@@ -82,7 +82,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                             lock (state) { state.Bid = default; state.Ask = default; }
                         break;
                     }
-                case var _ when code == IBApi.IN.Error:
+                case var _ when code == IBApi.IncomingMessage.Error:
                     {
                         var (id, errorCode, message) = TwsSession.ParseHeader(args);
                         // Every error is reported as a quote fault first, whatever its code.
