@@ -18,37 +18,37 @@ namespace WELVORO.Massive
             internal async Task<MassiveFilteredSourceReceipt>
             FilterReceiptAsync
             (
-                MassiveMarketArchiveReceipt it, IReadOnlyDictionary<string, long> o
+                MassiveMarketArchiveReceipt receipt, IReadOnlyDictionary<string, long> symbolRecords
             )
             {
                 // WaitAsync only stops this wait on cancellation; PendingTask itself keeps
                 // running.
                 await this.PendingTask.WaitAsync( this.Cancellation ).ConfigureAwait( false );
                 MassiveFilteredSourceReceipt
-                    lx =
+                    filtered =
                         new ()
                         {
-                            CohortSha256 = this.ProviderName, SourceFingerprintId = this.Archive.SourceFingerprintId, Source = it,
-                            SelectedRecords = it.Records,
+                            CohortSha256 = this.ProviderName, SourceFingerprintId = this.Archive.SourceFingerprintId, Source = receipt,
+                            SelectedRecords = receipt.Records,
                             SelectedSymbolRecords =
-                                new Dictionary<string, long>( collection: o, comparer: StringComparer.Ordinal )
+                                new Dictionary<string, long>( collection: symbolRecords, comparer: StringComparer.Ordinal )
                         };
-                lx.SelectedBytes += it.StoredBytes;
+                filtered.SelectedBytes += receipt.StoredBytes;
                 global::Archive.ArchiveLoader.ReceiptManifestState
-                    state = await this.Archive.CertifyAsync( it, o, this.Cancellation, null ).ConfigureAwait( continueOnCapturedContext: false );
+                    state = await this.Archive.CertifyAsync( receipt, symbolRecords, this.Cancellation, null ).ConfigureAwait( continueOnCapturedContext: false );
                 // A reused manifest state skips processing, but the hash, timing and storage steps
                 // below still run.
                 if ( !state.Reused )
-                    await this.Owner.ProcessReceiptAsync( lx, state, this.Cancellation ).ConfigureAwait( continueOnCapturedContext: false );
-                lx.ManifestHashes
-                        [key: this.Owner.ToRelativeArchivePath( this.Owner.ResolveArchivePath( it.SourcePath ) )] =
-                    it.Sha256;
+                    await this.Owner.ProcessReceiptAsync( filtered, state, this.Cancellation ).ConfigureAwait( continueOnCapturedContext: false );
+                filtered.ManifestHashes
+                        [key: this.Owner.ToRelativeArchivePath( this.Owner.ResolveArchivePath( receipt.SourcePath ) )] =
+                    receipt.Sha256;
                 // Elapsed time is read after certification and processing, so it covers everything
                 // up to storage.
-                lx.CaptureSeconds = this.Timer.Elapsed.TotalSeconds;
+                filtered.CaptureSeconds = this.Timer.Elapsed.TotalSeconds;
                 // The receipt is stored only once the manifest hash and capture time are set.
-                await MassiveDataService.StoreReceiptAsync( this.ErrorMessage, lx, this.Cancellation ).ConfigureAwait( continueOnCapturedContext: false );
-                return lx;
+                await MassiveDataService.StoreReceiptAsync( this.ErrorMessage, filtered, this.Cancellation ).ConfigureAwait( continueOnCapturedContext: false );
+                return filtered;
             }
         }
 
