@@ -85,7 +85,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         public long AccountId;
         public long PositionId14;
         public bool? ReduceOnly;
-        public ProtoOATradeSide Side11;
+        public ProtoOATradeSide Side;
         public string Symbol;
         public string Venue;
         public string Label11;
@@ -116,7 +116,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
 
             var orderId = await Client.PlaceOrderAsync(
                 instrument,
-                Side11,
+                Side,
                 volume,
                 orderType,
                 LimitPrice,
@@ -129,7 +129,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                 tradingAllowed,
                 onOrderPlaced);
 
-            var request = new OrderRequest2(instrument.Conid, Side11, volume, OrderType, Symbol, Venue, instrument.Conid, false, false, null);
+            var request = new OrderRequest2(instrument.Conid, Side, volume, OrderType, Symbol, Venue, instrument.Conid, false, false, null);
             Client.orderCache[orderId] = request;
 
             var order = await Client.WaitForOrderAsync(orderId, DelegateCache.Instance.AcceptAllOrders, Resources.Messages.ql(), CancelToken);
@@ -139,7 +139,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             // built locally. A rejected, filled or partly filled order goes through
             // SubmitOrderAsync to get its execution.
             if (order.OrderStatus != ProtoOAOrderStatus.OrderStatusAccepted || order.ExecutedVolume > 0L)
-                execution = await Client.SubmitOrderAsync(orderId, instrument, Side11, Symbol, Venue, CancelToken);
+                execution = await Client.SubmitOrderAsync(orderId, instrument, Side, Symbol, Venue, CancelToken);
             else
                 execution = BuildExecutionEvent(order, ProtoOAExecutionType.OrderAccepted);
 

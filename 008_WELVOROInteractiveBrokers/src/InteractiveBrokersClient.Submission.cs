@@ -50,7 +50,7 @@ public sealed partial class InteractiveBrokersClient
             AccountId = symbolId,
             PositionId14 = volume,
             ReduceOnly = enableExtendedHours,
-            Side11 = side,
+            Side = side,
             Symbol = label,
             Venue = comment,
             Label11 = timeInForce

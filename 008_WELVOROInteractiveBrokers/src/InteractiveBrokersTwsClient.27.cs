@@ -48,7 +48,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                 var position = (await Client.GetPositionsAsync(CancelToken).ConfigureAwait(false)).FirstOrDefault(MatchesPosition);
                 // A position on the opposite side is rejected; a same-side position is added to.
                 if (position is not null && position.TradeData.TradeSide != TradeSide) throw new InvalidOperationException(Resources.Messages.Rg());
-                clientSession.Side12 = TradeSide == ProtoOATradeSide.Buy ? Resources.Messages.dH() : Resources.Messages.eA();
+                clientSession.Side = TradeSide == ProtoOATradeSide.Buy ? Resources.Messages.dH() : Resources.Messages.eA();
                 // Refuses while a cancelled order matching this session is still known.
                 if (Client.cancelledOrderIds.Keys.Any(clientSession.IsMatchingOpenOrder)) throw new InvalidOperationException(Resources.Messages.qo());
                 int orderId = Client.session.NextOrderId();

@@ -32,7 +32,7 @@ public sealed partial class InteractiveBrokersTwsClient :
 {
     private sealed class ClientSession
     {
-        public string Side12;
+        public string Side;
         public OrderContext Session;
 
         /// <summary>
@@ -44,7 +44,7 @@ public sealed partial class InteractiveBrokersTwsClient :
         {
             if (!Session.Client.brokerOrdersById.TryGetValue(orderId, out var order)
                 || order.Conid != Session.PositionId
-                || order.Side != Side12
+                || order.Side != Side
                 || order.Account != Session.Client.AccountCode
                 || !IsTerminalOrderStatus(order.Status)
                 || Session.Client.durableGate.TryGetEntryIdForClose(order.Id, out long _))
