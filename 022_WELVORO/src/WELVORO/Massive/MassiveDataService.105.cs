@@ -14,7 +14,7 @@ public sealed partial class MassiveDataService : IDisposable
     private static async Task StoreReceiptAsync(string path, MassiveFilteredSourceReceipt receipt, CancellationToken cancellationToken)
     {
         var serializer = new ReceiptSerializer();
-        serializer.Receipt19 = receipt;
+        serializer.Receipt = receipt;
 
         // Keep the previous receipt, filed under its content hash, before it is replaced.
         if (File.Exists(path))

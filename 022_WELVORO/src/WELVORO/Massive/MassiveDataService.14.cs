@@ -176,7 +176,7 @@ public sealed partial class MassiveDataService : IDisposable
                 if (!writers.TryGetValue(tick.Ticker, out ArchiveWriter? writer))
                 {
                     archives[tick.Ticker] = context.OpenArchive(tick.Ticker);
-                    writers[tick.Ticker] = writer = new ArchiveWriter { Symbol23 = tick.Ticker, Ticks = [], Archives = archives, Context = context };
+                    writers[tick.Ticker] = writer = new ArchiveWriter { Symbol = tick.Ticker, Ticks = [], Archives = archives, Context = context };
                 }
                 export.Writer = writer;
                 await export.AppendAsync(tick).ConfigureAwait(false);

@@ -152,7 +152,7 @@ public sealed partial class MassiveDataService : IDisposable
 
 	private sealed class DownloadRequest
 	{
-		public string Symbol21 = null!;
+		public string Symbol = null!;
 		public string coverageKey = null!;
 		public DateTime from;
 		public DateTime to;

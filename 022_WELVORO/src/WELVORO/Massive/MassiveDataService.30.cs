@@ -16,7 +16,7 @@ public sealed partial class MassiveDataService : IDisposable
             // it; a callback set beforehand is passed unchanged.
             List<MassiveAggregateBar> bars = await GetAggregateBarsAsync(
                 ticker,
-                request.Symbol21,
+                request.Symbol,
                 chunkStart,
                 request.coverageKey,
                 request.from,
@@ -40,7 +40,7 @@ public sealed partial class MassiveDataService : IDisposable
 
     private sealed class TickRangeState
     {
-        public string Symbol22;
+        public string Symbol;
 
         public DateTime From;
 
@@ -67,7 +67,7 @@ public sealed partial class MassiveDataService : IDisposable
             // beforehand is passed unchanged.
             List<MassiveTradeTick> ticks = await GetTradeTicksAsync2(
                 ticker,
-                Batch.Symbol22,
+                Batch.Symbol,
                 StartTime,
                 Batch.From,
                 Batch.To,

@@ -79,7 +79,7 @@ public sealed partial class MassiveDataService : IDisposable
 
     private sealed class ArchivePartitionFilter
     {
-        public MassiveMarketArchiveReceipt Receipt18;
+        public MassiveMarketArchiveReceipt Receipt;
         public (DateTime, DateTime)[] Ranges;
         public string DirectoryPath;
         public CompactTradeArchive.CurrentPartition Partition;
@@ -93,7 +93,7 @@ public sealed partial class MassiveDataService : IDisposable
             // A partition is reused only if the source hash and the selection fingerprint both
             // match and every range has an exactly equal current selection range. An empty Ranges
             // array passes the range check.
-            return matcher.SourcePartition.Manifest.SourceSha256 == Receipt18.Sha256
+            return matcher.SourcePartition.Manifest.SourceSha256 == Receipt.Sha256
                 && matcher.SourcePartition.Manifest.SelectionFingerprint ==
                     UnavailableFilter.RangeFilter.DayFilter.exportContext.fingerprint
                 && Ranges.All(matcher.HasCurrentSelectionOverlap);
@@ -256,14 +256,14 @@ public sealed partial class MassiveDataService : IDisposable
 
     private sealed class ReceiptSerializer
     {
-        public MassiveFilteredSourceReceipt Receipt19;
+        public MassiveFilteredSourceReceipt Receipt;
 
         internal Task SerializeReceiptAsync(Stream stream, CancellationToken cancellationToken)
         {
             // The stream is written to but not disposed here.
             return JsonSerializer.SerializeAsync(
                 stream,
-                Receipt19,
+                Receipt,
                 MassiveDataService.jsonOptions,
                 cancellationToken);
         }

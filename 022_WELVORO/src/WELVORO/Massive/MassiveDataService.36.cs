@@ -105,22 +105,22 @@ public sealed partial class MassiveDataService : IDisposable
 
     private sealed class ReceiptComparer
     {
-        public MassiveMarketArchiveReceipt Receipt20;
+        public MassiveMarketArchiveReceipt Receipt;
 
         internal bool MatchesSymbolValue(KeyValuePair<string, long> symbol)
         {
             // Matches only when the receipt has the symbol and maps it to the same id.
-            return Receipt20.Symbols.TryGetValue(symbol.Key, out long securityId) && securityId == symbol.Value;
+            return Receipt.Symbols.TryGetValue(symbol.Key, out long securityId) && securityId == symbol.Value;
         }
     }
 
     private sealed class ArchiveWriteState
     {
-        public MassiveMarketArchiveReceipt Receipt22;
+        public MassiveMarketArchiveReceipt Receipt;
 
         internal Task SerializeReceiptAsync(Stream stream, CancellationToken stopToken)
         {
-            return JsonSerializer.SerializeAsync(stream, Receipt22, jsonOptions, stopToken);
+            return JsonSerializer.SerializeAsync(stream, Receipt, jsonOptions, stopToken);
         }
     }
 

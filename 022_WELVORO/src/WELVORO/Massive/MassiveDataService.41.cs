@@ -99,7 +99,7 @@ public sealed partial class MassiveDataService : IDisposable
 
     private sealed class ArchiveWriter
     {
-        public string Symbol23;
+        public string Symbol;
 
         public List<MassiveQuoteTick> Ticks;
 
@@ -115,12 +115,12 @@ public sealed partial class MassiveDataService : IDisposable
         {
             // With no symbol or an empty buffer nothing is written, so no empty block is ever
             // added to a manifest.
-            if (Symbol23 is not null && Ticks.Count != 0)
+            if (Symbol is not null && Ticks.Count != 0)
             {
-                // Archives must already hold an entry for Symbol23, or this throws
+                // Archives must already hold an entry for Symbol, or this throws
                 // KeyNotFoundException.
-                MassiveQuoteArchive.ArchiveManifest manifest = Archives[Symbol23];
-                string directory = MassiveQuoteArchive.BuildArchivePath(Context.RootDirectory, Symbol23, Context.Date);
+                MassiveQuoteArchive.ArchiveManifest manifest = Archives[Symbol];
+                string directory = MassiveQuoteArchive.BuildArchivePath(Context.RootDirectory, Symbol, Context.Date);
                 // Disk space is checked before the directory is created and before any compressed
                 // data is written.
                 MassiveDataService.EnsureDiskSpace(directory);
@@ -163,7 +163,7 @@ public sealed partial class MassiveDataService : IDisposable
     }
     private sealed class QuoteSequence
     {
-        public MassiveMarketArchiveReceipt Receipt21;
+        public MassiveMarketArchiveReceipt Receipt;
 
         public Dictionary<string, long> SymbolCounts;
 
@@ -176,7 +176,7 @@ public sealed partial class MassiveDataService : IDisposable
         /// reported as changed.
         /// </summary>
         internal bool IsSymbolChanged(string symbol) =>
-            SymbolCounts.GetValueOrDefault(symbol) != Receipt21.Symbols.GetValueOrDefault(symbol);
+            SymbolCounts.GetValueOrDefault(symbol) != Receipt.Symbols.GetValueOrDefault(symbol);
     }
     private sealed class QuoteTickBuildState
     {
@@ -229,7 +229,7 @@ public sealed partial class MassiveDataService : IDisposable
     }
     private sealed class ManifestStage
     {
-        public string Symbol24;
+        public string Symbol;
 
         public (DateTime, DateTime) Range;
 
@@ -242,10 +242,10 @@ public sealed partial class MassiveDataService : IDisposable
         }
 
         internal bool IsOtherSymbol(MassiveArchiveSecurityWindow window) =>
-            window.Symbol != Symbol24;
+            window.Symbol != Symbol;
 
         internal bool IsOtherSymbol(ProbeRecord probe) =>
-            probe.Symbol != Symbol24;
+            probe.Symbol != Symbol;
 
         /// <summary>
         /// Ranges are half-open, so windows that only touch do not overlap. A 10:00–11:00 window

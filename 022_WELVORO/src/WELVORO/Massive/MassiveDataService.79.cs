@@ -109,7 +109,7 @@ public sealed partial class MassiveDataService : IDisposable
         CoverageRecorder? coverage)
     {
         DownloadRequest request = new DownloadRequest();
-        request.Symbol21 = ticker;
+        request.Symbol = ticker;
         request.from = fromUtc;
         request.to = toUtc;
         request.cancellationToken = cancellationToken;
@@ -147,7 +147,7 @@ public sealed partial class MassiveDataService : IDisposable
                 DateTime end = chunk.request.to < range.End ? chunk.request.to : range.End.AddTicks(-1L);
 
                 List<MassiveAggregateBar> fetchedBars = await GetAggregateBarsDetailedAsync(
-                    chunk.request.Symbol21,
+                    chunk.request.Symbol,
                     timespan,
                     start,
                     end,
