@@ -121,27 +121,27 @@ internal sealed class SimulatedSession {
         var events = ScenarioEvents(tradingDate, startMs, seedInput);
         // Rounds half away from zero: open 5000.125 with tick 0.25 gives 20000.5 and then tick
         // 20001.
-        var bt = (int)decimal.Round(deterministicOpen / tick, 0, MidpointRounding.AwayFromZero);
+        var openTick = (int)decimal.Round(deterministicOpen / tick, 0, MidpointRounding.AwayFromZero);
         // This depends only on the product root, so every day of a product gets the same grid
         // weights.
         ulong gridSeed = (uint)SimulationOrderFlowInstruments.Fnv1aHash(string.Concat(StringTable.StringAt57(), product.Root));
-        var tc = (int)decimal.Round(closeAnchor / tick, 0, MidpointRounding.AwayFromZero);
+        var targetCloseTick = (int)decimal.Round(closeAnchor / tick, 0, MidpointRounding.AwayFromZero);
         // Covers ±15% of the open plus 160 ticks. Open 5000 with tick 0.25 gives 3000+160=3160, so
         // the grid is 6320 ticks from 16840.
         var halfRange = (int)Math.Ceiling((double)deterministicOpen * 0.15 / (double)tick) + PaddingTicks + PaddingTicksEnd;
-        var baseTick = bt - halfRange;
-        var gs = 2 * halfRange;
-        var pq = new double[gs];
-        var rq = new double[gs];
-        for (var i = 0; i < gs; i++) {
-            var tk = baseTick + i;
-            var u1 = NextUnitDouble(unchecked((ulong)tk ^ gridSeed));
-            // Addition binds before XOR, so this is (tk+77777)^gridSeed, which keeps u2 apart from
+        var baseTick = openTick - halfRange;
+        var gridSize = 2 * halfRange;
+        var stick = new double[gridSize];
+        var sqrtStick = new double[gridSize];
+        for (var i = 0; i < gridSize; i++) {
+            var gridTick = baseTick + i;
+            var u1 = NextUnitDouble(unchecked((ulong)gridTick ^ gridSeed));
+            // Addition binds before XOR, so this is (gridTick+77777)^gridSeed, which keeps u2 apart from
             // u1.
-            var u2 = NextUnitDouble(unchecked((ulong)tk + 77777uL ^ gridSeed));
+            var u2 = NextUnitDouble(unchecked((ulong)gridTick + 77777uL ^ gridSeed));
             // Log-normal weight from a Box–Muller draw. The 1e-9 keeps Log finite when u1 is 0.
             var rate = Math.Exp(0.22 * Math.Sqrt(-2.0 * Math.Log(u1 + 1e-9)) * Math.Cos(6.283 * u2));
-            var relative = tk * tick;
+            var relative = gridTick * tick;
             if (relative == decimal.Truncate(relative)) {
                 rate *= 1.35;
             }
@@ -149,21 +149,21 @@ internal sealed class SimulatedSession {
             if (relative / 5m == decimal.Truncate(relative / 5m)) {
                 rate *= 1.25;
             }
-            pq[i] = rate;
-            rq[i] = Math.Sqrt(rate);
+            stick[i] = rate;
+            sqrtStick[i] = Math.Sqrt(rate);
         }
-        var ss = new double[62];
-        var sl = new double[62];
-        var ssSqrt = new double[62];
-        var slSqrt = new double[62];
-        for (var i = 0; i < ss.Length; i++) {
+        var targetRth = new double[62];
+        var targetEth = new double[62];
+        var sqrtTargetRth = new double[62];
+        var sqrtTargetEth = new double[62];
+        for (var i = 0; i < targetRth.Length; i++) {
             // Depth is 95 at level 0 and rises by 24 per level to 383 at level 12, then by 3 per
             // level to 530 at level 61. ETH is half.
-            var bp = 95 + 24 * Math.Min(i, 12) + 3 * Math.Max(0, i - 12);
-            ss[i] = bp * product.BookScale;
-            sl[i] = bp * 0.5 * product.BookScale;
-            ssSqrt[i] = Math.Sqrt(ss[i]);
-            slSqrt[i] = Math.Sqrt(sl[i]);
+            var depth = 95 + 24 * Math.Min(i, 12) + 3 * Math.Max(0, i - 12);
+            targetRth[i] = depth * product.BookScale;
+            targetEth[i] = depth * 0.5 * product.BookScale;
+            sqrtTargetRth[i] = Math.Sqrt(targetRth[i]);
+            sqrtTargetEth[i] = Math.Sqrt(targetEth[i]);
         }
         return new SimulatedSession {
             TradingDate = tradingDate,
@@ -175,16 +175,16 @@ internal sealed class SimulatedSession {
             MinuteBaseRate = minuteRate,
             Events = events,
             BaseTick = baseTick,
-            GridSize = gs,
-            OpenTick = bt,
-            TargetCloseTick = tc,
+            GridSize = gridSize,
+            OpenTick = openTick,
+            TargetCloseTick = targetCloseTick,
             DailySdTicks = (double)(deterministicOpen / tick) * product.DailyReturnSd,
-            Stick = pq,
-            SqrtStick = rq,
-            TargetRth = ss,
-            TargetEth = sl,
-            SqrtTargetRth = ssSqrt,
-            SqrtTargetEth = slSqrt,
+            Stick = stick,
+            SqrtStick = sqrtStick,
+            TargetRth = targetRth,
+            TargetEth = targetEth,
+            SqrtTargetRth = sqrtTargetRth,
+            SqrtTargetEth = sqrtTargetEth,
             ProductRateScale = product.RateScale,
             SizeScale = product.SizeScale,
             BookScale = product.BookScale,
