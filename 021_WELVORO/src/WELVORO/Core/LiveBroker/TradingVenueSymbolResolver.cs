@@ -102,33 +102,33 @@ public static class TradingVenueSymbolResolver
     {
         // A null input falls back without trimming; whitespace-only input trims to empty and falls
         // back below.
-        var f = symbolText?.Trim() ?? fallbackTicker;
+        var symbol = symbolText?.Trim() ?? fallbackTicker;
         foreach (var suffix in new[] { aha.aow.xd(), aha.aow.xE(), aha.aow.xe() })
         {
-            if (!f.EndsWith(suffix, StringComparison.OrdinalIgnoreCase))
+            if (!symbol.EndsWith(suffix, StringComparison.OrdinalIgnoreCase))
                 continue;
 
             // Only the first matching suffix is removed, so the order of the array decides which
             // one wins when suffixes overlap.
-            f = f.Substring(0, f.Length - suffix.Length);
+            symbol = symbol.Substring(0, symbol.Length - suffix.Length);
             break;
         }
 
-        return string.IsNullOrWhiteSpace(f) ? fallbackTicker : f.Trim();
+        return string.IsNullOrWhiteSpace(symbol) ? fallbackTicker : symbol.Trim();
     }
 
     /// <summary>Normalizes an Alpaca symbol by stripping the venue suffix.</summary>
     public static string NormalizeAlpacaSymbol(string symbolText, string fallbackTicker = "")
     {
-        var f = symbolText?.Trim() ?? fallbackTicker;
-        if (f.EndsWith(aha.aow.xF(), StringComparison.OrdinalIgnoreCase))
+        var symbol = symbolText?.Trim() ?? fallbackTicker;
+        if (symbol.EndsWith(aha.aow.xF(), StringComparison.OrdinalIgnoreCase))
         {
-            var ff = f;
+            var withSuffix = symbol;
             var j = aha.aow.xF().Length;
-            f = ff.Substring(0, ff.Length - j);
+            symbol = withSuffix.Substring(0, withSuffix.Length - j);
         }
 
-        return string.IsNullOrWhiteSpace(f) ? fallbackTicker : f.Trim();
+        return string.IsNullOrWhiteSpace(symbol) ? fallbackTicker : symbol.Trim();
     }
 
     /// <summary>
@@ -138,17 +138,17 @@ public static class TradingVenueSymbolResolver
     public static string NormalizeAlpacaCryptoSymbol(string symbolText, string fallbackTicker = "")
     {
         // Uppercasing first lets the suffix and quote checks below use Ordinal comparison.
-        var f = (symbolText ?? fallbackTicker).Trim().ToUpperInvariant();
+        var symbol = (symbolText ?? fallbackTicker).Trim().ToUpperInvariant();
         foreach (var suffix in new[] { aha.aow.xf(), aha.aow.xG(), aha.aow.xF() })
         {
-            if (!f.EndsWith(suffix, StringComparison.Ordinal))
+            if (!symbol.EndsWith(suffix, StringComparison.Ordinal))
                 continue;
 
-            f = f.Substring(0, f.Length - suffix.Length);
+            symbol = symbol.Substring(0, symbol.Length - suffix.Length);
             break;
         }
 
-        if (!f.Contains('/'))
+        if (!symbol.Contains('/'))
         {
             // First match wins, so if one quote ends with another the longer one has to be listed
             // first.
@@ -156,21 +156,21 @@ public static class TradingVenueSymbolResolver
             {
                 // Requiring the text to be longer than the quote keeps a bare quote currency from
                 // being split into an empty base.
-                if (f.Length <= quote.Length || !f.EndsWith(quote, StringComparison.Ordinal))
+                if (symbol.Length <= quote.Length || !symbol.EndsWith(quote, StringComparison.Ordinal))
                     continue;
 
-                f = f.Substring(0, f.Length - quote.Length) + aha.aow.dR() + quote;
+                symbol = symbol.Substring(0, symbol.Length - quote.Length) + aha.aow.dR() + quote;
                 break;
             }
         }
 
         // Exactly one slash with a non-empty alphanumeric part on each side; "A/B/C", "/X" and
         // text with no recognised quote all throw.
-        var parts = f.Split('/');
+        var parts = symbol.Split('/');
         if (parts.Length != 2 || parts.Any(IsInvalidPairPart))
             throw new ArgumentException(aha.aow.xg(), aha.aow.oz());
 
-        return f;
+        return symbol;
     }
 
     private static Symbol ParseAlpacaCrypto(string raw)
@@ -184,11 +184,11 @@ public static class TradingVenueSymbolResolver
     /// </summary>
     public static string NormalizeBinanceSymbol(string symbolText, string fallbackTicker = "")
     {
-        var f = (symbolText ?? fallbackTicker).Trim().ToUpperInvariant();
-        if (f.EndsWith(aha.aow.xH(), StringComparison.Ordinal))
-            f = f.Substring(0, f.Length - 8);
+        var symbol = (symbolText ?? fallbackTicker).Trim().ToUpperInvariant();
+        if (symbol.EndsWith(aha.aow.xH(), StringComparison.Ordinal))
+            symbol = symbol.Substring(0, symbol.Length - 8);
 
-        if (!f.Contains('/'))
+        if (!symbol.Contains('/'))
         {
             var quotes = new[]
             {
@@ -197,33 +197,33 @@ public static class TradingVenueSymbolResolver
             };
             foreach (var quote in quotes)
             {
-                if (f.Length <= quote.Length || !f.EndsWith(quote, StringComparison.Ordinal))
+                if (symbol.Length <= quote.Length || !symbol.EndsWith(quote, StringComparison.Ordinal))
                     continue;
 
-                f = f.Substring(0, f.Length - quote.Length) + aha.aow.dR() + quote;
+                symbol = symbol.Substring(0, symbol.Length - quote.Length) + aha.aow.dR() + quote;
                 break;
             }
         }
 
-        var parts = f.Split('/');
+        var parts = symbol.Split('/');
         if (parts.Length != 2 || parts.Any(IsInvalidPairPart))
             throw new ArgumentException(aha.aow.xk(), aha.aow.oz());
 
-        return f;
+        return symbol;
     }
 
     /// <summary>Normalizes an Interactive Brokers symbol by stripping the routing suffix.</summary>
     public static string NormalizeInteractiveBrokersSymbol(string symbolText, string fallbackTicker = "")
     {
-        var f = symbolText?.Trim() ?? fallbackTicker;
-        if (f.EndsWith(aha.aow.oY(), StringComparison.OrdinalIgnoreCase))
+        var symbol = symbolText?.Trim() ?? fallbackTicker;
+        if (symbol.EndsWith(aha.aow.oY(), StringComparison.OrdinalIgnoreCase))
         {
-            var ff = f;
+            var withSuffix = symbol;
             var j = aha.aow.oY().Length;
-            f = ff.Substring(0, ff.Length - j);
+            symbol = withSuffix.Substring(0, withSuffix.Length - j);
         }
 
-        return string.IsNullOrWhiteSpace(f) ? fallbackTicker : f.Trim();
+        return string.IsNullOrWhiteSpace(symbol) ? fallbackTicker : symbol.Trim();
     }
 
     /// <summary>
@@ -231,39 +231,39 @@ public static class TradingVenueSymbolResolver
     /// </summary>
     public static string NormalizeMassiveSymbol(string symbolText, string fallbackTicker = "")
     {
-        var f = symbolText?.Trim() ?? fallbackTicker;
-        foreach (var p in new[] { aha.aow.xL(), aha.aow.xl(), aha.aow.xM(), aha.aow.xm() })
+        var symbol = symbolText?.Trim() ?? fallbackTicker;
+        foreach (var suffix in new[] { aha.aow.xL(), aha.aow.xl(), aha.aow.xM(), aha.aow.xm() })
         {
-            if (!f.EndsWith(p, StringComparison.OrdinalIgnoreCase))
+            if (!symbol.EndsWith(suffix, StringComparison.OrdinalIgnoreCase))
                 continue;
 
-            var ff = f;
-            var span = p.Length;
-            f = ff.Substring(0, ff.Length - span);
+            var withSuffix = symbol;
+            var span = suffix.Length;
+            symbol = withSuffix.Substring(0, withSuffix.Length - span);
             break;
         }
 
-        return string.IsNullOrWhiteSpace(f) ? fallbackTicker : NormalizeShareClassSeparator(f.Trim());
+        return string.IsNullOrWhiteSpace(symbol) ? fallbackTicker : NormalizeShareClassSeparator(symbol.Trim());
     }
 
     /// <summary>Normalizes a Massive reference symbol.</summary>
     public static string NormalizeMassiveReferenceSymbol(string symbolText) =>
         NormalizeMassiveSymbol(symbolText, aha.aow.Cl());
 
-    private static string NormalizeShareClassSeparator(string f)
+    private static string NormalizeShareClassSeparator(string symbol)
     {
         // Rewrites only the shape "alphanumeric body, '-' or '/', one letter", so "BRK-B" and
         // "BRK/B" both become "BRK" plus the canonical separator plus "B"; "BR-B2" and "-B" are
         // left unchanged.
-        if (f.Length >= 3
-            && (f[^2] == '-' || f[^2] == '/')
-            && char.IsAsciiLetter(f[^1])
-            && f.Substring(0, f.Length - 2).All(char.IsAsciiLetterOrDigit))
+        if (symbol.Length >= 3
+            && (symbol[^2] == '-' || symbol[^2] == '/')
+            && char.IsAsciiLetter(symbol[^1])
+            && symbol.Substring(0, symbol.Length - 2).All(char.IsAsciiLetterOrDigit))
         {
-            return f.Substring(0, f.Length - 2) + aha.aow.bE() + f[^1];
+            return symbol.Substring(0, symbol.Length - 2) + aha.aow.bE() + symbol[^1];
         }
 
-        return f;
+        return symbol;
     }
 
     /// <summary>
@@ -343,47 +343,47 @@ public static class TradingVenueSymbolResolver
 
     private static Symbol ParseRithmic(string raw)
     {
-        var f = NormalizeRithmicSymbol(raw, aha.aow.Cl());
-        if (string.IsNullOrWhiteSpace(f))
+        var ticker = NormalizeRithmicSymbol(raw, aha.aow.Cl());
+        if (string.IsNullOrWhiteSpace(ticker))
             throw new ArgumentException(aha.aow.xD(), aha.aow.oz());
 
-        return new Symbol(f, AssetClass.Future, Market.Rithmic);
+        return new Symbol(ticker, AssetClass.Future, Market.Rithmic);
     }
 
     private static Symbol ParseCqg(string raw)
     {
-        var f = NormalizeCqgSymbol(raw, aha.aow.Cl());
-        if (string.IsNullOrWhiteSpace(f))
+        var ticker = NormalizeCqgSymbol(raw, aha.aow.Cl());
+        if (string.IsNullOrWhiteSpace(ticker))
             throw new ArgumentException(aha.aow.xD(), aha.aow.oz());
 
-        return new Symbol(f, AssetClass.Future, Market.Cqg);
+        return new Symbol(ticker, AssetClass.Future, Market.Cqg);
     }
 
     private static Symbol ParseIbkr(string raw)
     {
-        var f = NormalizeInteractiveBrokersSymbol(raw, aha.aow.Cl()).ToUpperInvariant();
+        var normalized = NormalizeInteractiveBrokersSymbol(raw, aha.aow.Cl()).ToUpperInvariant();
         string ticker;
         AssetClass? assetClass = null;
         // CFD suffixes are tested before the equity ones, and each removal count has to equal the
         // length of the suffix it goes with.
-        if (f.EndsWith(aha.aow.lm(), StringComparison.OrdinalIgnoreCase) || f.EndsWith(aha.aow.lO(), StringComparison.OrdinalIgnoreCase))
+        if (normalized.EndsWith(aha.aow.lm(), StringComparison.OrdinalIgnoreCase) || normalized.EndsWith(aha.aow.lO(), StringComparison.OrdinalIgnoreCase))
         {
-            ticker = f.Substring(0, f.Length - 4);
+            ticker = normalized.Substring(0, normalized.Length - 4);
             assetClass = AssetClass.CFD;
         }
-        else if (f.EndsWith(aha.aow.xO(), StringComparison.OrdinalIgnoreCase) || f.EndsWith(aha.aow.xo(), StringComparison.OrdinalIgnoreCase))
+        else if (normalized.EndsWith(aha.aow.xO(), StringComparison.OrdinalIgnoreCase) || normalized.EndsWith(aha.aow.xo(), StringComparison.OrdinalIgnoreCase))
         {
-            ticker = f.Substring(0, f.Length - 4);
+            ticker = normalized.Substring(0, normalized.Length - 4);
             assetClass = AssetClass.Equity;
         }
-        else if (f.EndsWith(aha.aow.xP(), StringComparison.OrdinalIgnoreCase))
+        else if (normalized.EndsWith(aha.aow.xP(), StringComparison.OrdinalIgnoreCase))
         {
-            ticker = f.Substring(0, f.Length - 6);
+            ticker = normalized.Substring(0, normalized.Length - 6);
             assetClass = AssetClass.Equity;
         }
         else
         {
-            ticker = f;
+            ticker = normalized;
         }
 
         // With no suffix hint, Symbol.Parse infers the asset class, but the market is always
@@ -400,37 +400,37 @@ public static class TradingVenueSymbolResolver
 
     private static Symbol ParseAlpaca(string raw)
     {
-        var p = Symbol.Parse(NormalizeAlpacaSymbol(raw, aha.aow.Cl()).ToUpperInvariant());
-        return new Symbol(p.Ticker, p.AssetClass, Market.Alpaca);
+        var parsed = Symbol.Parse(NormalizeAlpacaSymbol(raw, aha.aow.Cl()).ToUpperInvariant());
+        return new Symbol(parsed.Ticker, parsed.AssetClass, Market.Alpaca);
     }
 
     private static Symbol ParseCTrader(string raw)
     {
-        var f = NormalizeCTraderSymbol(raw, aha.aow.Cl()).ToUpperInvariant();
-        var f2 = new Symbol(f, CTraderAssetClassRules.Determine(f), Market.CTrader);
-        return f2;
+        var ticker = NormalizeCTraderSymbol(raw, aha.aow.Cl()).ToUpperInvariant();
+        var symbol = new Symbol(ticker, CTraderAssetClassRules.Determine(ticker), Market.CTrader);
+        return symbol;
     }
 
     private static Symbol ParseMassiveEquity(string raw)
     {
         var ticker = NormalizeMassiveArchiveTicker(NormalizeMassiveSymbol(raw, aha.aow.Cl()));
-        var f = new Symbol(ticker, GetMassiveAssetClass(ticker), Market.Massive);
-        return f;
+        var symbol = new Symbol(ticker, GetMassiveAssetClass(ticker), Market.Massive);
+        return symbol;
     }
 
     private static Symbol ParseCustom(string raw)
     {
-        var f = raw.Trim().ToUpperInvariant();
+        var normalized = raw.Trim().ToUpperInvariant();
         // The Ordinal check is only correct because the text was uppercased just above.
-        if (!f.EndsWith(aha.aow.xp(), StringComparison.Ordinal))
+        if (!normalized.EndsWith(aha.aow.xp(), StringComparison.Ordinal))
             return Symbol.Parse(raw);
 
         // This removes four characters, which has to equal the length of the suffix checked above.
-        var value2 = f.Substring(0, f.Length - 4);
+        var value2 = normalized.Substring(0, normalized.Length - 4);
         // A futures result keeps the full uppercased text with its suffix, while every other path
         // re-parses the original raw text.
         return LooksLikeFuturesSymbol(value2)
-            ? new Symbol(f, AssetClass.Future, Market.Custom)
+            ? new Symbol(normalized, AssetClass.Future, Market.Custom)
             : Symbol.Parse(raw);
     }
 
@@ -438,32 +438,32 @@ public static class TradingVenueSymbolResolver
     public static AssetClass GetMassiveAssetClass(string ticker)
     {
         // Uppercasing here matters because the futures check compares its prefix ordinally.
-        var f = ticker.ToUpperInvariant();
-        if (LooksLikeFuturesSymbol(f))
+        var normalized = ticker.ToUpperInvariant();
+        if (LooksLikeFuturesSymbol(normalized))
             return AssetClass.Future;
         else
-            return Symbol.Parse(f).AssetClass;
+            return Symbol.Parse(normalized).AssetClass;
     }
 
-    private static bool LooksLikeFuturesSymbol(string f)
+    private static bool LooksLikeFuturesSymbol(string symbol)
     {
-        if (f.StartsWith(aha.aow.dR(), StringComparison.Ordinal))
+        if (symbol.StartsWith(aha.aow.dR(), StringComparison.Ordinal))
             return true;
 
-        if (f.EndsWith(aha.aow.xQ(), StringComparison.OrdinalIgnoreCase) || f.EndsWith(aha.aow.xq(), StringComparison.OrdinalIgnoreCase))
+        if (symbol.EndsWith(aha.aow.xQ(), StringComparison.OrdinalIgnoreCase) || symbol.EndsWith(aha.aow.xq(), StringComparison.OrdinalIgnoreCase))
             return true;
 
-        if (f.Length < 3)
+        if (symbol.Length < 3)
             return false;
 
         // Starting at index 1 and stopping before the last character means the marker can never be
         // first and at least one digit must follow it, which keeps "All" off an empty tail.
-        for (var i = 1; i < f.Length - 1; i++)
+        for (var i = 1; i < symbol.Length - 1; i++)
         {
-            if (!aha.aow.xR().Contains(f[i]))
+            if (!aha.aow.xR().Contains(symbol[i]))
                 continue;
 
-            if (f.Substring(i + 1).All(char.IsDigit))
+            if (symbol.Substring(i + 1).All(char.IsDigit))
                 return true;
         }
 
