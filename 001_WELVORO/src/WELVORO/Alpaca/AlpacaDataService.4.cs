@@ -9,9 +9,9 @@ namespace WELVORO.Alpaca;
 
 public sealed partial class AlpacaDataService : IDisposable
 {
-    private static string ReadSingleCharCode(JsonElement o)
+    private static string ReadSingleCharCode(JsonElement element)
     {
-        var d = GetTrimmedString(o, Messages.FJ(), Messages.Fj());
+        var d = GetTrimmedString(element, Messages.FJ(), Messages.Fj());
         // A null result fails the pattern too, so absence throws.
         var ok = d is { Length: 1 } && d[0] is >= 'A' and <= 'Z';
         if (!ok)
@@ -20,10 +20,10 @@ public sealed partial class AlpacaDataService : IDisposable
         return d;
     }
 
-    private static string GetTrimmedString(JsonElement o, string key, string label)
+    private static string GetTrimmedString(JsonElement element, string key, string label)
     {
-        if (o.ValueKind == JsonValueKind.Object)
-            if (o.TryGetProperty(key, out var p))
+        if (element.ValueKind == JsonValueKind.Object)
+            if (element.TryGetProperty(key, out var p))
                 if (p.ValueKind == JsonValueKind.String)
                 {
                     var t = p.GetString();
@@ -39,10 +39,10 @@ public sealed partial class AlpacaDataService : IDisposable
         return null;
     }
 
-    private static bool GetRequiredBoolean(JsonElement o, string key, string label)
+    private static bool GetRequiredBoolean(JsonElement element, string key, string label)
     {
-        if (o.ValueKind == JsonValueKind.Object)
-            if (o.TryGetProperty(key, out var p))
+        if (element.ValueKind == JsonValueKind.Object)
+            if (element.TryGetProperty(key, out var p))
                 return p.ValueKind switch
                 {
                     JsonValueKind.True => true,
@@ -53,17 +53,17 @@ public sealed partial class AlpacaDataService : IDisposable
         throw new InvalidDataException($"{Messages.aa()}{label}{Messages.dQ()}{key}{Messages.FL()}");
     }
 
-    private static decimal GetPositiveDecimal(JsonElement o, string key, string label)
+    private static decimal GetPositiveDecimal(JsonElement element, string key, string label)
     {
-        var n = TryGetDecimalValue(o, key, out var v);
+        var n = TryGetDecimalValue(element, key, out var v);
         if (!n || v <= 0)
             throw new InvalidDataException($"{Messages.aa()}{label}{Messages.dQ()}{key}{Messages.FM()}");
         return v;
     }
 
-    private static decimal GetDecimal(JsonElement o, string key, string label)
+    private static decimal GetDecimal(JsonElement element, string key, string label)
     {
-        if (o.ValueKind != JsonValueKind.Object || !o.TryGetProperty(key, out var p))
+        if (element.ValueKind != JsonValueKind.Object || !element.TryGetProperty(key, out var p))
             throw new InvalidDataException($"{Messages.aa()}{label}{Messages.dQ()}{key}{Messages.FL()}");
 
         // Unlike TryGetDecimalValue, quoted numbers are rejected here.
@@ -73,46 +73,46 @@ public sealed partial class AlpacaDataService : IDisposable
         throw new InvalidDataException($"{Messages.aa()}{label}{Messages.dQ()}{key}{Messages.Fm()}");
     }
 
-    private static bool TryGetDecimalValue(JsonElement o, string key, out decimal v)
+    private static bool TryGetDecimalValue(JsonElement element, string key, out decimal value)
     {
-        v = 0;
-        if (o.ValueKind == JsonValueKind.Object)
-            if (o.TryGetProperty(key, out var p))
+        value = 0;
+        if (element.ValueKind == JsonValueKind.Object)
+            if (element.TryGetProperty(key, out var p))
             {
                 if (p.ValueKind == JsonValueKind.String)
-                    return decimal.TryParse(p.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out v);
+                    return decimal.TryParse(p.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out value);
                 if (p.ValueKind == JsonValueKind.Number)
-                    return p.TryGetDecimal(out v);
+                    return p.TryGetDecimal(out value);
             }
 
         // Absent keys, JSON null and other kinds all give false, and v stays 0.
         return false;
     }
 
-    private static long GetPositiveInt64(JsonElement o, string key, string label)
+    private static long GetPositiveInt64(JsonElement element, string key, string label)
     {
-        var b = GetInt64(o, key, label);
+        var b = GetInt64(element, key, label);
         if (b <= 0)
             throw new InvalidDataException($"{Messages.aa()}{label}{Messages.dQ()}{key}{Messages.dr()}");
 
         return b;
     }
 
-    private static long GetNonNegativeInt64(JsonElement o, string key, string label)
+    private static long GetNonNegativeInt64(JsonElement element, string key, string label)
     {
-        var b = GetInt64(o, key, label);
+        var b = GetInt64(element, key, label);
         if (b < 0)
             throw new InvalidDataException($"{Messages.aa()}{label}{Messages.dQ()}{key}{Messages.eX()}");
 
         return b;
     }
 
-    private static long GetInt64(JsonElement o, string key, string label)
+    private static long GetInt64(JsonElement element, string key, string label)
     {
-        if (o.ValueKind != JsonValueKind.Object)
+        if (element.ValueKind != JsonValueKind.Object)
             throw new InvalidDataException($"{Messages.aa()}{label}{Messages.dQ()}{key}{Messages.FL()}");
 
-        if (!o.TryGetProperty(key, out var p))
+        if (!element.TryGetProperty(key, out var p))
             throw new InvalidDataException($"{Messages.aa()}{label}{Messages.dQ()}{key}{Messages.FL()}");
 
         long n;
