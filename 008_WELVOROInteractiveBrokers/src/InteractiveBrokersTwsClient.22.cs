@@ -32,14 +32,14 @@ public sealed partial class InteractiveBrokersTwsClient :
         /// </summary>
         public override int GetHashCode()
         {
-            var ca = System.Collections.Generic.EqualityComparer<System.Type>.Default.GetHashCode(this.EqualityContract);
-            ca = (ca * -1521134295) + System.Collections.Generic.EqualityComparer<int>.Default.GetHashCode(this.version);
+            var hash = System.Collections.Generic.EqualityComparer<System.Type>.Default.GetHashCode(this.EqualityContract);
+            hash = (hash * -1521134295) + System.Collections.Generic.EqualityComparer<int>.Default.GetHashCode(this.version);
             // Arrays hash by reference here, so two snapshots holding different arrays with
             // identical contents usually hash differently.
-            ca = (ca * -1521134295) + System.Collections.Generic.EqualityComparer<InteractiveBrokersTwsClient.OrderRecord[]>.Default.GetHashCode(this.owned);
-            ca = (ca * -1521134295) + System.Collections.Generic.EqualityComparer<InteractiveBrokersTwsClient.TrackedOrder[]>.Default.GetHashCode(this.orderEntries);
-            ca = (ca * -1521134295) + System.Collections.Generic.EqualityComparer<InteractiveBrokersTwsClient.ExecutionRecord[]>.Default.GetHashCode(this.executionEntries);
-            return (ca * -1521134295) + System.Collections.Generic.EqualityComparer<InteractiveBrokersTwsClient.CommissionRecord[]>.Default.GetHashCode(this.commissionEntries);
+            hash = (hash * -1521134295) + System.Collections.Generic.EqualityComparer<InteractiveBrokersTwsClient.OrderRecord[]>.Default.GetHashCode(this.owned);
+            hash = (hash * -1521134295) + System.Collections.Generic.EqualityComparer<InteractiveBrokersTwsClient.TrackedOrder[]>.Default.GetHashCode(this.orderEntries);
+            hash = (hash * -1521134295) + System.Collections.Generic.EqualityComparer<InteractiveBrokersTwsClient.ExecutionRecord[]>.Default.GetHashCode(this.executionEntries);
+            return (hash * -1521134295) + System.Collections.Generic.EqualityComparer<InteractiveBrokersTwsClient.CommissionRecord[]>.Default.GetHashCode(this.commissionEntries);
         }
         public override bool Equals(object? obj) => this.Equals(obj as InteractiveBrokersTwsClient.AccountSnapshot);
         public bool Equals(InteractiveBrokersTwsClient.AccountSnapshot? other)
