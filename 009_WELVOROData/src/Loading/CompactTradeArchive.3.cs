@@ -157,12 +157,12 @@ public static partial class CompactTradeArchive
     /// The value becomes a path segment, so separators, invalid file-name characters and the two
     /// listed literals are refused.
     /// </summary>
-    private static void ValidatePathSegment(string d)
+    private static void ValidatePathSegment(string segment)
     {
-        var ag = string.IsNullOrWhiteSpace(d);
-        if (!ag && d.IndexOfAny(Path.GetInvalidFileNameChars()) < 0 &&
-            !d.Contains('\\') && !d.Contains('/') &&
-            d != StringTable.Literal84() && d != StringTable.Literal330())
+        var isBlank = string.IsNullOrWhiteSpace(segment);
+        if (!isBlank && segment.IndexOfAny(Path.GetInvalidFileNameChars()) < 0 &&
+            !segment.Contains('\\') && !segment.Contains('/') &&
+            segment != StringTable.Literal84() && segment != StringTable.Literal330())
             return;
         throw new InvalidDataException(StringTable.GetCachedString632());
     }

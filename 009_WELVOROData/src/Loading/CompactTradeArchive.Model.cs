@@ -53,40 +53,40 @@ public static partial class CompactTradeArchive
         return new SelectionStatistics(seq, zeroSize, minimum, maximum);
     }
 
-    private static string? GetColumnText(string d, ref CertificateIndex f)
+    private static string? GetColumnText(string columnName, ref CertificateIndex certificate)
     {
         // Empty text is treated the same as an absent column.
-        return f.OffsetsByName.TryGetValue(d, out var index) && f.Names[index].Length > 0
-            ? f.Names[index]
+        return certificate.OffsetsByName.TryGetValue(columnName, out var index) && certificate.Names[index].Length > 0
+            ? certificate.Names[index]
             : null;
     }
 
-    private static long? ParseColumnLong(string d, ref CertificateIndex f)
+    private static long? ParseColumnLong(string columnName, ref CertificateIndex certificate)
     {
-        var text = GetColumnText(d, ref f);
+        var text = GetColumnText(columnName, ref certificate);
         return text is not null
             ? long.Parse(text, CultureInfo.InvariantCulture)
             : null;
     }
 
-    private static int? ParseColumnInt(string d, ref CertificateIndex f)
+    private static int? ParseColumnInt(string columnName, ref CertificateIndex certificate)
     {
-        var value = ParseColumnLong(d, ref f);
+        var value = ParseColumnLong(columnName, ref certificate);
         // The checked cast throws OverflowException for values outside the int range.
         return value == null ? null : checked((int)value.Value);
     }
 
-    private static string? GetRowText(string d, ref ParseContext f)
+    private static string? GetRowText(string columnName, ref ParseContext context)
     {
-        if (f.OffsetsByName.TryGetValue(d, out var index))
+        if (context.OffsetsByName.TryGetValue(columnName, out var index))
         {
             // A row shorter than the column map yields null instead of throwing.
-            if (index >= f.Names.Length)
+            if (index >= context.Names.Length)
             {
                 return null;
             }
 
-            return f.Names[index].Length > 0 ? f.Names[index] : null;
+            return context.Names[index].Length > 0 ? context.Names[index] : null;
         }
 
         return null;
