@@ -14,8 +14,8 @@ public sealed partial class MassiveWebSocketClient : IDisposable
 	public async Task UnsubscribeAsync(IEnumerable<string> symbols, CancellationToken cancellationToken = default)
 	{
 		ObjectDisposedException.ThrowIf(disposeRequested, this);
-		string[] qv = NormalizeChannels(symbols);
-		if (qv.Length == 0)
+		string[] channels = NormalizeChannels(symbols);
+		if (channels.Length == 0)
 		{
 			return;
 		}
@@ -27,7 +27,7 @@ public sealed partial class MassiveWebSocketClient : IDisposable
 			if (this.socket.State == WebSocketState.Open)
 			{
 				HashSet<string> subscribed = new HashSet<string>(this.GetChannelKeys(), StringComparer.Ordinal);
-				string[] array = qv.Where(new Func<string, bool>(subscribed.Contains)).ToArray<string>();
+				string[] array = channels.Where(new Func<string, bool>(subscribed.Contains)).ToArray<string>();
 				if (array.Length != 0)
 				{
 					// Linking the shutdown token lets disposal cancel the request, and
@@ -41,7 +41,7 @@ public sealed partial class MassiveWebSocketClient : IDisposable
 			}
 			// Runs even when the socket is not open or the server was told nothing, so the
 			// requested symbols always leave the local channel set.
-			this.RemoveChannels(qv);
+			this.RemoveChannels(channels);
 		}
 		finally
 		{
