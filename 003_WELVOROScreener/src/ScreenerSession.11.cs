@@ -109,9 +109,9 @@ public sealed partial class ScreenerSession
     {
         public string ColumnId;
 
-        internal bool MatchesColumn(ScreenerColumnSpec m)
+        internal bool MatchesColumn(ScreenerColumnSpec column)
         {
-            return string.Equals(m.Id, ColumnId, StringComparison.Ordinal);
+            return string.Equals(column.Id, ColumnId, StringComparison.Ordinal);
         }
     }
 
@@ -119,9 +119,9 @@ public sealed partial class ScreenerSession
     {
         public ScreenerGroupSpec Group;
 
-        internal bool MatchesGroup(ScreenerGroupSpec m)
+        internal bool MatchesGroup(ScreenerGroupSpec group)
         {
-            return string.Equals(m.GroupId, Group.GroupId, StringComparison.Ordinal);
+            return string.Equals(group.GroupId, Group.GroupId, StringComparison.Ordinal);
         }
     }
 
@@ -131,9 +131,9 @@ public sealed partial class ScreenerSession
 
         public List<ScreenerGroupSpec> Groups;
 
-        internal int GetGroupIndex(ScreenerGroupSpec m)
+        internal int GetGroupIndex(ScreenerGroupSpec group)
         {
-            if (!GroupIndexes.TryGetValue(m.GroupId, out var value))
+            if (!GroupIndexes.TryGetValue(group.GroupId, out var value))
             {
                 // Groups without an index sort after all indexed ones.
                 return int.MaxValue;
@@ -149,9 +149,9 @@ public sealed partial class ScreenerSession
 
         public GroupOrderLookup GroupLookup;
 
-        internal bool MatchesGroupAtIndex(ScreenerGroupSpec m)
+        internal bool MatchesGroupAtIndex(ScreenerGroupSpec group)
         {
-            return string.Equals(m.GroupId, GroupLookup.Groups[GroupIndex].GroupId, StringComparison.Ordinal);
+            return string.Equals(group.GroupId, GroupLookup.Groups[GroupIndex].GroupId, StringComparison.Ordinal);
         }
     }
 
@@ -161,14 +161,14 @@ public sealed partial class ScreenerSession
 
         public Func<(string, string), bool> PairFilter;
 
-        internal bool ContainsRow(ScreenerRowSpec m)
+        internal bool ContainsRow(ScreenerRowSpec row)
         {
-            return RowIds.Contains(m.RowId);
+            return RowIds.Contains(row.RowId);
         }
 
-        internal bool ContainsPairKey((string, string) k)
+        internal bool ContainsPairKey((string, string) pair)
         {
-            return RowIds.Contains(k.Item1);
+            return RowIds.Contains(pair.Item1);
         }
     }
 
@@ -176,9 +176,9 @@ public sealed partial class ScreenerSession
     {
         public ScreenerTextRowSpec TextRow;
 
-        internal bool MatchesTextRowId(ScreenerTextRowSpec m)
+        internal bool MatchesTextRowId(ScreenerTextRowSpec textRow)
         {
-            return string.Equals(m.Id, TextRow.Id, StringComparison.Ordinal);
+            return string.Equals(textRow.Id, TextRow.Id, StringComparison.Ordinal);
         }
     }
 
@@ -192,29 +192,29 @@ public sealed partial class ScreenerSession
 
         public Func<ScreenerRowSpec, bool> OtherRowFilter;
 
-        internal bool MatchesRowGroup(ScreenerRowSpec m)
+        internal bool MatchesRowGroup(ScreenerRowSpec row)
         {
-            return string.Equals(m.GroupId, Group.GroupId, StringComparison.Ordinal);
+            return string.Equals(row.GroupId, Group.GroupId, StringComparison.Ordinal);
         }
 
-        internal bool MatchesTextRowGroup(ScreenerTextRowSpec m)
+        internal bool MatchesTextRowGroup(ScreenerTextRowSpec textRow)
         {
-            return string.Equals(m.GroupId, Group.GroupId, StringComparison.Ordinal);
+            return string.Equals(textRow.GroupId, Group.GroupId, StringComparison.Ordinal);
         }
 
-        internal bool TextRowInGroup(ScreenerTextRowSpec m)
+        internal bool TextRowInGroup(ScreenerTextRowSpec textRow)
         {
-            return string.Equals(m.GroupId, Group.GroupId, StringComparison.Ordinal);
+            return string.Equals(textRow.GroupId, Group.GroupId, StringComparison.Ordinal);
         }
 
-        internal bool RowInGroup(ScreenerRowSpec m)
+        internal bool RowInGroup(ScreenerRowSpec row)
         {
-            return string.Equals(m.GroupId, Group.GroupId, StringComparison.Ordinal);
+            return string.Equals(row.GroupId, Group.GroupId, StringComparison.Ordinal);
         }
 
-        internal bool RowBelongsToGroup(ScreenerRowSpec m)
+        internal bool RowBelongsToGroup(ScreenerRowSpec row)
         {
-            return string.Equals(m.GroupId, Group.GroupId, StringComparison.Ordinal);
+            return string.Equals(row.GroupId, Group.GroupId, StringComparison.Ordinal);
         }
     }
 
