@@ -66,10 +66,10 @@ internal sealed class ReadOnlyArrayList<T0>(T0[] items) :
     /// </summary>
     object ICollection.SyncRoot => this;
 
-    void ICollection.CopyTo(Array array, int i) => ((ICollection)items).CopyTo(array, i);
+    void ICollection.CopyTo(Array array, int index) => ((ICollection)items).CopyTo(array, index);
 
-    object IList.this[int i] {
-        get => items[i];
+    object IList.this[int index] {
+        get => items[index];
         set => throw new NotSupportedException();
     }
 
@@ -85,42 +85,42 @@ internal sealed class ReadOnlyArrayList<T0>(T0[] items) :
 
     int IList.IndexOf(object value) => ((IList)items).IndexOf(value);
 
-    void IList.Insert(int i, object value) => throw new NotSupportedException();
+    void IList.Insert(int index, object value) => throw new NotSupportedException();
 
     void IList.Remove(object value) => throw new NotSupportedException();
 
-    void IList.RemoveAt(int i) => throw new NotSupportedException();
+    void IList.RemoveAt(int index) => throw new NotSupportedException();
 
     IEnumerator<T0> IEnumerable<T0>.GetEnumerator() => ((IEnumerable<T0>)items).GetEnumerator();
 
     int IReadOnlyCollection<T0>.Count => items.Length;
 
-    T0 IReadOnlyList<T0>.this[int i] => items[i];
+    T0 IReadOnlyList<T0>.this[int index] => items[index];
 
     int ICollection<T0>.Count => items.Length;
 
     bool ICollection<T0>.IsReadOnly => true;
 
-    void ICollection<T0>.Add(T0 i) => throw new NotSupportedException();
+    void ICollection<T0>.Add(T0 item) => throw new NotSupportedException();
 
     void ICollection<T0>.Clear() => throw new NotSupportedException();
 
-    bool ICollection<T0>.Contains(T0 i) => ((ICollection<T0>)items).Contains(i);
+    bool ICollection<T0>.Contains(T0 item) => ((ICollection<T0>)items).Contains(item);
 
-    void ICollection<T0>.CopyTo(T0[] array, int i) => ((ICollection<T0>)items).CopyTo(array, i);
+    void ICollection<T0>.CopyTo(T0[] array, int arrayIndex) => ((ICollection<T0>)items).CopyTo(array, arrayIndex);
 
-    bool ICollection<T0>.Remove(T0 i) => throw new NotSupportedException();
+    bool ICollection<T0>.Remove(T0 item) => throw new NotSupportedException();
 
-    T0 IList<T0>.this[int i] {
-        get => items[i];
+    T0 IList<T0>.this[int index] {
+        get => items[index];
         set => throw new NotSupportedException();
     }
 
-    int IList<T0>.IndexOf(T0 i) => ((IList<T0>)items).IndexOf(i);
+    int IList<T0>.IndexOf(T0 item) => ((IList<T0>)items).IndexOf(item);
 
-    void IList<T0>.Insert(int i, T0 j) => throw new NotSupportedException();
+    void IList<T0>.Insert(int index, T0 item) => throw new NotSupportedException();
 
-    void IList<T0>.RemoveAt(int i) => throw new NotSupportedException();
+    void IList<T0>.RemoveAt(int index) => throw new NotSupportedException();
 }
 
 /// <summary>
@@ -137,11 +137,11 @@ internal sealed class SingleItemList<T0>(T0 item) :
 
     object ICollection.SyncRoot => this;
 
-    void ICollection.CopyTo(Array array, int i) => array.SetValue(item, i);
+    void ICollection.CopyTo(Array array, int index) => array.SetValue(item, index);
 
-    object IList.this[int i] {
+    object IList.this[int index] {
         // Only index 0 is valid; any other index throws IndexOutOfRangeException.
-        get => i switch {
+        get => index switch {
             0 => item,
             _ => throw new IndexOutOfRangeException()
         };
@@ -165,18 +165,18 @@ internal sealed class SingleItemList<T0>(T0 item) :
     int IList.IndexOf(object value) =>
         EqualityComparer<T0>.Default.Equals(item, (T0)value) ? 0 : -1;
 
-    void IList.Insert(int i, object value) => throw new NotSupportedException();
+    void IList.Insert(int index, object value) => throw new NotSupportedException();
 
     void IList.Remove(object value) => throw new NotSupportedException();
 
-    void IList.RemoveAt(int i) => throw new NotSupportedException();
+    void IList.RemoveAt(int index) => throw new NotSupportedException();
 
     IEnumerator<T0> IEnumerable<T0>.GetEnumerator() => new SingleItemEnumerator(item);
 
     int IReadOnlyCollection<T0>.Count => 1;
 
-    T0 IReadOnlyList<T0>.this[int i] =>
-        i switch {
+    T0 IReadOnlyList<T0>.this[int index] =>
+        index switch {
             0 => item,
             _ => throw new IndexOutOfRangeException()
         };
@@ -185,32 +185,32 @@ internal sealed class SingleItemList<T0>(T0 item) :
 
     bool ICollection<T0>.IsReadOnly => true;
 
-    void ICollection<T0>.Add(T0 i) => throw new NotSupportedException();
+    void ICollection<T0>.Add(T0 value) => throw new NotSupportedException();
 
     void ICollection<T0>.Clear() => throw new NotSupportedException();
 
-    bool ICollection<T0>.Contains(T0 i) => EqualityComparer<T0>.Default.Equals(item, i);
+    bool ICollection<T0>.Contains(T0 value) => EqualityComparer<T0>.Default.Equals(item, value);
 
     /// <summary>
     /// Writes into array[i] with no check of its own; the array's bounds check is the only one.
     /// </summary>
-    void ICollection<T0>.CopyTo(T0[] array, int i) => array[i] = item;
+    void ICollection<T0>.CopyTo(T0[] array, int arrayIndex) => array[arrayIndex] = item;
 
-    bool ICollection<T0>.Remove(T0 i) => throw new NotSupportedException();
+    bool ICollection<T0>.Remove(T0 value) => throw new NotSupportedException();
 
-    T0 IList<T0>.this[int i] {
-        get => i switch {
+    T0 IList<T0>.this[int index] {
+        get => index switch {
             0 => item,
             _ => throw new IndexOutOfRangeException()
         };
         set => throw new NotSupportedException();
     }
 
-    int IList<T0>.IndexOf(T0 i) => EqualityComparer<T0>.Default.Equals(item, i) ? 0 : -1;
+    int IList<T0>.IndexOf(T0 value) => EqualityComparer<T0>.Default.Equals(item, value) ? 0 : -1;
 
-    void IList<T0>.Insert(int i, T0 j) => throw new NotSupportedException();
+    void IList<T0>.Insert(int index, T0 value) => throw new NotSupportedException();
 
-    void IList<T0>.RemoveAt(int i) => throw new NotSupportedException();
+    void IList<T0>.RemoveAt(int index) => throw new NotSupportedException();
 
     private sealed class SingleItemEnumerator(T0 current) : IEnumerator<T0>, IEnumerator, IDisposable {
         private bool moved;
