@@ -41,8 +41,8 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
             throw BuildErrorException(code, message, false);
         }
 
-        string T = GetRequiredString2(el, "T", "streaming message");
-        switch (T) {
+        string messageType = GetRequiredString2(el, "T", "streaming message");
+        switch (messageType) {
             case "q": HandleSpotMessage(el); return;
             case "b":           HandleBarMessage(el); return;
             // Order-book and trade messages are handled only for crypto; for stocks they fall
@@ -62,7 +62,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
             case "u": HandleSymbolUpdate(el); return;
             case "subscription": ApplySubscriptions(el, null); return;
         }
-        throw new WebSocketException($"Unknown Alpaca message type '{T}'");
+        throw new WebSocketException($"Unknown Alpaca message type '{messageType}'");
     }
 
     private void HandleSpotMessage(JsonElement el) {
