@@ -16,7 +16,7 @@ public sealed partial class CTraderClient : IDisposable
         CTraderClient Client,
         long FromTime,
         long ToTime,
-        long AccountId5,
+        long SymbolId,
         ProtoOATrendbarPeriod Period,
         CancellationToken CallerToken) : IAsyncEnumerable<ProtoOATrendbar>
     {
@@ -62,7 +62,7 @@ public sealed partial class CTraderClient : IDisposable
                 var request = new ProtoOAGetTrendbarsReq
                 {
                     CtidTraderAccountId = Client.configuration.AccountId,
-                    SymbolId = AccountId5,
+                    SymbolId = SymbolId,
                     Period = Period,
                     FromTimestamp = chunkEnd2,
                     ToTimestamp = chunkEnd
@@ -145,7 +145,7 @@ public sealed partial class CTraderClient : IDisposable
                         alignedStart,
                         chunkEnd2,
                         chunkEnd,
-                        AccountId5,
+                        SymbolId,
                         Period);
 
                 if (outlierCount > 0)
@@ -156,7 +156,7 @@ public sealed partial class CTraderClient : IDisposable
                         chunkEnd,
                         earliestOutlier,
                         latestOutlier,
-                        AccountId5,
+                        SymbolId,
                         Period);
 
                 // Only this chunk's bars are sorted; order across chunks comes from the stack.
