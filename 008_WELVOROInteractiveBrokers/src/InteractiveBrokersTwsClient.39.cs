@@ -28,31 +28,31 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
     /// Returns null for a blank alias. Otherwise it returns a cached id, or searches and accepts
     /// exactly one distinct contract id, which it then caches.
     /// </summary>
-    public async Task<long?> GetSymbolIdAsync(string AccountId8, CancellationToken CancellationToken = default)
+    public async Task<long?> GetSymbolIdAsync(string symbolName, CancellationToken CancellationToken = default)
     {
-        if (string.IsNullOrWhiteSpace(AccountId8))
+        if (string.IsNullOrWhiteSpace(symbolName))
         {
             return null;
         }
 
-        var Request17 = ParseContract(AccountId8);
+        var parsedContract = ParseContract(symbolName);
         // Connects before the cache check because a cache hit still makes a request to re-check
         // expiry.
         await ConnectMarketDataAsync(CancellationToken).ConfigureAwait(false);
         // A cached id is not trusted blindly. If the contract has since expired, this throws
         // instead of returning it.
-        if (symbolIdsByName.TryGetValue(AccountId8, out var contractId))
+        if (symbolIdsByName.TryGetValue(symbolName, out var contractId))
         {
             InteractiveBrokersTwsClient.EnsureNotExpired(
                 await RequestAccountStateAsync(contractId, CancellationToken).ConfigureAwait(false));
             return contractId;
         }
 
-        Request17.Deconstruct(out var currency, out var exchange, out var localSymbol, out _);
+        parsedContract.Deconstruct(out var currency, out var exchange, out var localSymbol, out _);
         var Contracts = new List<ContractDetails>();
         if (exchange == Resources.Messages.eL())
         {
-            var rows = await QueryOrdersAsync(Request17, CancellationToken).ConfigureAwait(false);
+            var rows = await QueryOrdersAsync(parsedContract, CancellationToken).ConfigureAwait(false);
             foreach (var row in rows)
             {
                 Contracts.Add(await ResolveContractDetailsAsync(row, CancellationToken).ConfigureAwait(false));
@@ -116,12 +116,12 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         if (unique.Length == 0)
         {
             throw new InteractiveBrokersApiException(
-                Resources.Messages.QB() + AccountId8 + Resources.Messages.cm());
+                Resources.Messages.QB() + symbolName + Resources.Messages.cm());
         }
 
         if (unique.Length != 1)
         {
-            throw new InteractiveBrokersApiException(Resources.Messages.Qb() + AccountId8 +
+            throw new InteractiveBrokersApiException(Resources.Messages.Qb() + symbolName +
                                                      Resources.Messages.QC() +
                                                      string.Join(Resources.Messages.EQ(),
                                                          unique.Select(static item => item.Id)) +
@@ -134,7 +134,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         // Both maps are written only after validation and the expiry check pass, so a rejected
         // contract is never cached.
         contractsById[only.Id] = only;
-        symbolIdsByName[AccountId8] = only.Id;
+        symbolIdsByName[symbolName] = only.Id;
         return only.Id;
     }
 }

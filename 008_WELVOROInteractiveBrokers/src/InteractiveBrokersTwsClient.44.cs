@@ -13,17 +13,17 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
     private async Task<IReadOnlyList<object[]>> QueryAccountRowsAsync(
         CancellationToken CancelToken, bool ForceRefresh)
     {
-        var Request15 = new PositionSubscriptionState();
-        Request15.RequestId = 0;
+        var subscription = new PositionSubscriptionState();
+        subscription.RequestId = 0;
         if (ForceRefresh)
         {
             Interlocked.Increment(ref lifecycleState);
         }
 
-        Request15.Tracker = new LiveSymbolTracker();
-        Request15.Owner = this;
+        subscription.Tracker = new LiveSymbolTracker();
+        subscription.Owner = this;
         // Servers at version 200 or above also get the manager accounts field.
-        Request15.Request = session.ServerVersion >= 200
+        subscription.Request = session.ServerVersion >= 200
             ? TwsObject.Of((Resources.Messages.AccountKey(), (object)AccountCode),
                 (Resources.Messages.ManagerAccountsKey(), (object)7))
             : TwsObject.Of((Resources.Messages.AccountKey(), (object)AccountCode));
@@ -32,7 +32,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         {
             var Rows = await session.RequestAsync(
                     Resources.Messages.AccountRowsRequest(),
-                    Request15.BuildRequestArgs,
+                    subscription.BuildRequestArgs,
                     Resources.Messages.AccountRowsEnd(),
                     Resources.Messages.AccountRowsCancel(),
                     CancelToken,
@@ -50,7 +50,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                 // Polls every 25 ms for at most 250 ms (about ten checks) while any returned row
                 // key is still pending. Cancellation ends the wait with an exception rather than
                 // returning partial rows.
-                while (Fields.Any(Request15.IsPending) && DateTime.UtcNow < NextRefreshUtc)
+                while (Fields.Any(subscription.IsPending) && DateTime.UtcNow < NextRefreshUtc)
                 {
                     await Task.Delay(25, CancelToken).ConfigureAwait(false);
                 }
@@ -60,9 +60,9 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         }
         finally
         {
-            if (Request15.RequestId != 0)
+            if (subscription.RequestId != 0)
             {
-                ordersByRequestId.TryRemove(Request15.RequestId, out _);
+                ordersByRequestId.TryRemove(subscription.RequestId, out _);
             }
 
             // Pairs with the increment above, so the counter stays balanced when the request
@@ -76,12 +76,12 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
             (string, long, long)[] newlyLive;
             // Takes the snapshot and clears NewlyLive under the tracker lock, so each newly live
             // entry is handed on at most once.
-            lock (Request15.Tracker.Sync)
+            lock (subscription.Tracker.Sync)
             {
-                Request15.Tracker.Flag = true;
-                count = Request15.Tracker.Count;
-                newlyLive = Request15.Tracker.NewlyLive.ToArray();
-                Request15.Tracker.NewlyLive.Clear();
+                subscription.Tracker.Flag = true;
+                count = subscription.Tracker.Count;
+                newlyLive = subscription.Tracker.NewlyLive.ToArray();
+                subscription.Tracker.NewlyLive.Clear();
             }
 
             if (!isDisposed && count > 0)
@@ -121,10 +121,10 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
     }
 
     public async Task<InteractiveBrokersMarketDataRoute> ResolveMarketDataRouteAsync(
-        string Symbol10,
+        string symbolName,
         CancellationToken CancelToken)
     {
-        var sourceSymbolId = await GetSymbolIdAsync(Symbol10, CancelToken).ConfigureAwait(false);
+        var sourceSymbolId = await GetSymbolIdAsync(symbolName, CancelToken).ConfigureAwait(false);
         if (!sourceSymbolId.HasValue)
         {
             throw new InvalidDataException(Resources.Messages.SymbolIdMissing());

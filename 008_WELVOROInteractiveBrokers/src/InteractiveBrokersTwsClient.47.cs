@@ -131,12 +131,12 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                 if (derivativeTypes is null || !derivativeTypes.Cast<object>().Any(DelegateCache.Instance.MatchesExpectedCode))
                     continue;
 
-                string Symbol6 = ValueReader.ReadText(contract, Resources.Messages.Hf());
+                string contractSymbol = ValueReader.ReadText(contract, Resources.Messages.Hf());
                 // Each qualifying match sends a separate awaited request, so one search can make
                 // up to 25 lookups per row, one after another.
                 IReadOnlyList<object> variants = await ProcessTwsObjectAsync(TwsObject.Of(new (string, object)[]
                 {
-                    (Resources.Messages.Hf(), Symbol6),
+                    (Resources.Messages.Hf(), contractSymbol),
                     (Resources.Messages.HF(), Resources.Messages.f()),
                     (Resources.Messages.HG(), ValueReader.ReadText(contract, Resources.Messages.HG())),
                     (Resources.Messages.HH(), Resources.Messages.HI()),
@@ -148,7 +148,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                     // Only candidates with the same type and the same symbol as the source are
                     // kept. Anything else the lookup returns is ignored.
                     if (ValueReader.ReadText(candidate, Resources.Messages.HF()) == Resources.Messages.f()
-                        && ValueReader.ReadText(candidate, Resources.Messages.Hf()) == Symbol6)
+                        && ValueReader.ReadText(candidate, Resources.Messages.Hf()) == contractSymbol)
                     {
                         Results.Add(new InteractiveBrokersSymbolSearchResult(BuildRawKey(candidate), Resources.Messages.s(), ValueReader.ToLong(ValueReader.ReadMember(candidate, Resources.Messages.hq()))));
                     }
