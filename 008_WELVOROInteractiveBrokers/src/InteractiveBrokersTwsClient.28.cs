@@ -32,7 +32,7 @@ public sealed partial class InteractiveBrokersTwsClient :
 {
     private sealed class ClientSession
     {
-        public string Side12;
+        public string Side;
         public OrderContext Session;
 
         /// <summary>
@@ -44,7 +44,7 @@ public sealed partial class InteractiveBrokersTwsClient :
         {
             if (!Session.Client.brokerOrdersById.TryGetValue(orderId, out var order)
                 || order.Conid != Session.PositionId
-                || order.Side != Side12
+                || order.Side != Side
                 || order.Account != Session.Client.AccountCode
                 || !IsTerminalOrderStatus(order.Status)
                 || Session.Client.durableGate.TryGetEntryIdForClose(order.Id, out long _))
@@ -102,9 +102,9 @@ public sealed partial class InteractiveBrokersTwsClient :
     {
         public InteractiveBrokersTwsClient Client;
         public bool UseLimit;
-        public double? LimitPrice5;
+        public double? LimitPrice;
         public bool UseStop;
-        public double? StopPrice7;
+        public double? StopPrice;
         public CancellationToken CancelToken;
         public long PositionId;
         public IReadOnlyList<long> OrderIds;
@@ -217,16 +217,16 @@ public sealed partial class InteractiveBrokersTwsClient :
     {
         public int NativeOrderId;
         public InteractiveBrokersTwsClient Client;
-        public long Conid6;
-        public string Reference5;
+        public long Conid;
+        public string Reference;
 
         internal bool IsNativeMatch(ExecutionRecord execution)
         {
             return execution.NativeId == NativeOrderId
                    && execution.Account == Client.AccountCode
                    && execution.ClientId == Client.configuration.TwsClientId
-                   && execution.Conid == Conid6
-                   && (string.IsNullOrEmpty(execution.Reference) || execution.Reference == Reference5);
+                   && execution.Conid == Conid
+                   && (string.IsNullOrEmpty(execution.Reference) || execution.Reference == Reference);
         }
     }
 
@@ -295,8 +295,8 @@ public sealed partial class InteractiveBrokersTwsClient :
             // the selected keys must not repeat. A duplicate key fails the whole plan.
             if (entryCount == 0
                 || entryCount > 500
-                || ExitPlan.Entries.Any(DelegateCache.Instance.a)
-                || ExitPlan.Entries.Select<LiveBrokerOwnedEntry, long>(DelegateCache.Instance.B).Distinct().Count() != ExitPlan.Entries.Count)
+                || ExitPlan.Entries.Any(DelegateCache.Instance.IsInvalidOwnedEntry)
+                || ExitPlan.Entries.Select<LiveBrokerOwnedEntry, long>(DelegateCache.Instance.SelectOwnedEntryOrderId).Distinct().Count() != ExitPlan.Entries.Count)
                 throw new ArgumentException(ResourceLookup.Messages.Rj());
 
             return await Client.RunReductionAsync(ExitPlan, false, onSubmitted, CancelToken).ConfigureAwait(false);

@@ -16,10 +16,10 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
             return [];
 
         await ConnectMarketDataAsync(Token).ConfigureAwait(false);
-        Parameters.Contract6 = ParseContract(Parameters.SymbolText);
+        Parameters.Contract = ParseContract(Parameters.SymbolText);
         string? Text = Pattern?.Trim().ToLowerInvariant();
 
-        if (Parameters.Contract6.Type == Resources.Messages.eL())
+        if (Parameters.Contract.Type == Resources.Messages.eL())
         {
             // In this branch a null pattern means no filter, and only these two pattern values are
             // accepted. Any other value gives an empty result, not an error.
@@ -27,7 +27,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                 return [];
 
             var Candidates = new List<ContractDetails>();
-            foreach (object contract in await QueryOrdersAsync(Parameters.Contract6, Token).ConfigureAwait(false))
+            foreach (object contract in await QueryOrdersAsync(Parameters.Contract, Token).ConfigureAwait(false))
             {
                 ContractDetails details = await ResolveContractDetailsAsync(contract, Token).ConfigureAwait(false);
                 if (details.IsExpired || details.IsExpiryUncertainForTrading)
@@ -60,7 +60,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
 
         // This branch needs a non-empty Currency, and Currency must not be null because its Length
         // is read.
-        if (Parameters.Contract6.Type == Resources.Messages.f() && Parameters.Contract6.Currency.Length > 0)
+        if (Parameters.Contract.Type == Resources.Messages.f() && Parameters.Contract.Currency.Length > 0)
         {
             if (Text is not null && Text != Resources.Messages.s())
                 return [];
@@ -75,7 +75,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
 
         // CryptoOnly sends every remaining query through this single-id lookup, whatever its
         // parsed type, and labels the result with the crypto class.
-        if (Parameters.Contract6.Type == Resources.Messages.EI() || configuration.CryptoOnly)
+        if (Parameters.Contract.Type == Resources.Messages.EI() || configuration.CryptoOnly)
         {
             if (Text is not null && Text != (configuration.CryptoOnly ? Resources.Messages.aV() : Resources.Messages.S()))
                 return [];
@@ -91,7 +91,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         if (Text == Resources.Messages.S())
             return [];
 
-        if (Parameters.Contract6.Type == Resources.Messages.f())
+        if (Parameters.Contract.Type == Resources.Messages.f())
             Text = Resources.Messages.s();
 
         IReadOnlyList<object[]> Rows = await session.RequestAsync(Resources.Messages.KK(), new Func<int, object[]>(Parameters.BuildRow), Resources.Messages.Jq(), Resources.Messages.Jq(), Token, null, false, null, 60, null, true).ConfigureAwait(false);
@@ -131,12 +131,12 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                 if (derivativeTypes is null || !derivativeTypes.Cast<object>().Any(DelegateCache.Instance.MatchesExpectedCode))
                     continue;
 
-                string Symbol6 = ValueReader.ReadText(contract, Resources.Messages.Hf());
+                string contractSymbol = ValueReader.ReadText(contract, Resources.Messages.Hf());
                 // Each qualifying match sends a separate awaited request, so one search can make
                 // up to 25 lookups per row, one after another.
                 IReadOnlyList<object> variants = await ProcessTwsObjectAsync(TwsObject.Of(new (string, object)[]
                 {
-                    (Resources.Messages.Hf(), Symbol6),
+                    (Resources.Messages.Hf(), contractSymbol),
                     (Resources.Messages.HF(), Resources.Messages.f()),
                     (Resources.Messages.HG(), ValueReader.ReadText(contract, Resources.Messages.HG())),
                     (Resources.Messages.HH(), Resources.Messages.HI()),
@@ -148,7 +148,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                     // Only candidates with the same type and the same symbol as the source are
                     // kept. Anything else the lookup returns is ignored.
                     if (ValueReader.ReadText(candidate, Resources.Messages.HF()) == Resources.Messages.f()
-                        && ValueReader.ReadText(candidate, Resources.Messages.Hf()) == Symbol6)
+                        && ValueReader.ReadText(candidate, Resources.Messages.Hf()) == contractSymbol)
                     {
                         Results.Add(new InteractiveBrokersSymbolSearchResult(BuildRawKey(candidate), Resources.Messages.s(), ValueReader.ToLong(ValueReader.ReadMember(candidate, Resources.Messages.hq()))));
                     }

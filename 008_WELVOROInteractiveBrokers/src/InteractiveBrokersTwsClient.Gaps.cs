@@ -34,7 +34,7 @@ public sealed partial class InteractiveBrokersTwsClient
     {
         internal decimal SelectExecutionAmount(ExecutionRecord execution) => execution.Quantity;
 
-        internal decimal E(ExecutionRecord execution) => execution.Quantity;
+        internal decimal GetExecutionQuantity(ExecutionRecord execution) => execution.Quantity;
 
         internal bool IsStopProtection(LiveBrokerProtectionOrder order) => order.StopPrice.HasValue;
 
@@ -47,11 +47,11 @@ public sealed partial class InteractiveBrokersTwsClient
         /// <summary>
         /// An owned entry is refused without a positive order id or with a negative fill.
         /// </summary>
-        internal bool a(LiveBrokerOwnedEntry entry) => entry.OrderId <= 0L || entry.FilledVolume < 0L;
+        internal bool IsInvalidOwnedEntry(LiveBrokerOwnedEntry entry) => entry.OrderId <= 0L || entry.FilledVolume < 0L;
 
-        internal long B(LiveBrokerOwnedEntry entry) => entry.OrderId;
+        internal long SelectOwnedEntryOrderId(LiveBrokerOwnedEntry entry) => entry.OrderId;
 
-        internal object[] b(int requestId) => new object[] { requestId };
+        internal object[] CreateRequestIdRow(int requestId) => new object[] { requestId };
 
         internal LiveBrokerOwnedEntryDto ToOwnedEntryDto(LiveBrokerOwnedEntry entry) =>
             new() { OrderId = entry.OrderId, FilledVolume = entry.FilledVolume };
@@ -88,10 +88,10 @@ public sealed partial class InteractiveBrokersTwsClient
             foreach (var cleared in legs.Where(order => order.Role == Resources.Messages.CU() ? UseLimit : UseStop))
                 await Client.CancelOrderAsync(cleared.Id, CancelToken).ConfigureAwait(false);
             var amended = legs
-                .Where(order => order.Role == Resources.Messages.CU() ? !UseLimit && LimitPrice5.HasValue : !UseStop && StopPrice7.HasValue)
+                .Where(order => order.Role == Resources.Messages.CU() ? !UseLimit && LimitPrice.HasValue : !UseStop && StopPrice.HasValue)
                 .Select(order => order.Role == Resources.Messages.CU()
-                    ? order with { ExpectedStop = LimitPrice5, Mutation = Resources.Messages.ho(), Unresolved = true, Updated = DateTime.UtcNow.Ticks }
-                    : order with { ExpectedLimit = StopPrice7, Mutation = Resources.Messages.ho(), Unresolved = true, Updated = DateTime.UtcNow.Ticks })
+                    ? order with { ExpectedStop = LimitPrice, Mutation = Resources.Messages.ho(), Unresolved = true, Updated = DateTime.UtcNow.Ticks }
+                    : order with { ExpectedLimit = StopPrice, Mutation = Resources.Messages.ho(), Unresolved = true, Updated = DateTime.UtcNow.Ticks })
                 .ToArray();
             return amended.Length == 0
                 ? new ProtoOAExecutionEvent { ExecutionType = ProtoOAExecutionType.OrderReplaced }

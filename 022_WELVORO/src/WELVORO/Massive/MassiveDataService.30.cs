@@ -16,11 +16,11 @@ public sealed partial class MassiveDataService : IDisposable
             // it; a callback set beforehand is passed unchanged.
             List<MassiveAggregateBar> bars = await GetAggregateBarsAsync(
                 ticker,
-                request.Symbol21,
+                request.Symbol,
                 chunkStart,
                 request.coverageKey,
                 request.from,
-                request.to2,
+                request.to,
                 request.cancellationToken,
                 callback ??= MarkBarsDone).ConfigureAwait(false);
             // Bars are added only after the whole fetch succeeds; a fault adds nothing.
@@ -40,11 +40,11 @@ public sealed partial class MassiveDataService : IDisposable
 
     private sealed class TickRangeState
     {
-        public string Symbol22;
+        public string Symbol;
 
-        public DateTime From2;
+        public DateTime From;
 
-        public DateTime To2;
+        public DateTime To;
 
         public CancellationToken CancellationToken;
 
@@ -67,10 +67,10 @@ public sealed partial class MassiveDataService : IDisposable
             // beforehand is passed unchanged.
             List<MassiveTradeTick> ticks = await GetTradeTicksAsync2(
                 ticker,
-                Batch.Symbol22,
+                Batch.Symbol,
                 StartTime,
-                Batch.From2,
-                Batch.To2,
+                Batch.From,
+                Batch.To,
                 Batch.CancellationToken,
                 OnTradesDone ??= MarkTradesDone).ConfigureAwait(false);
             Batch.Ticks.AddRange(ticks);

@@ -55,7 +55,7 @@ public sealed partial class MassiveDataService : IDisposable
                     VolumeResolverState.GetOrOpenVolume);
                 // Only flat-file reads update this offset.
                 if (flatFiles)
-                    Offset6 = capacity.Available;
+                    Offset = capacity.Available;
                 return (localPath, capacity.Reason, plan.EstimatedPayloadBytes, capacity.Required);
             }
             catch (Exception ex) when (ex is InvalidDataException or JsonException or IOException)
@@ -74,11 +74,11 @@ public sealed partial class MassiveDataService : IDisposable
 
     private sealed class ByteArrayWriter
     {
-        public byte[] Bytes2;
+        public byte[] Bytes;
 
         internal Task WriteTo(Stream stream, CancellationToken stopToken)
         {
-            return stream.WriteAsync(Bytes2, stopToken).AsTask();
+            return stream.WriteAsync(Bytes, stopToken).AsTask();
         }
     }
 
@@ -94,33 +94,33 @@ public sealed partial class MassiveDataService : IDisposable
 
     private sealed class ArchiveSession
     {
-        public string SourcePath2;
+        public string SourcePath;
 
         internal async Task CopyFileAsync(Stream destination, CancellationToken stopToken)
         {
-            await using FileStream source = OpenReadStream(SourcePath2);
+            await using FileStream source = OpenReadStream(SourcePath);
             await source.CopyToAsync(destination, stopToken).ConfigureAwait(false);
         }
     }
 
     private sealed class ReceiptComparer
     {
-        public MassiveMarketArchiveReceipt Receipt20;
+        public MassiveMarketArchiveReceipt Receipt;
 
         internal bool MatchesSymbolValue(KeyValuePair<string, long> symbol)
         {
             // Matches only when the receipt has the symbol and maps it to the same id.
-            return Receipt20.Symbols.TryGetValue(symbol.Key, out long securityId) && securityId == symbol.Value;
+            return Receipt.Symbols.TryGetValue(symbol.Key, out long securityId) && securityId == symbol.Value;
         }
     }
 
     private sealed class ArchiveWriteState
     {
-        public MassiveMarketArchiveReceipt Receipt22;
+        public MassiveMarketArchiveReceipt Receipt;
 
         internal Task SerializeReceiptAsync(Stream stream, CancellationToken stopToken)
         {
-            return JsonSerializer.SerializeAsync(stream, Receipt22, jsonOptions, stopToken);
+            return JsonSerializer.SerializeAsync(stream, Receipt, jsonOptions, stopToken);
         }
     }
 

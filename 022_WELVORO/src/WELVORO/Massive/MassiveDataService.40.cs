@@ -18,37 +18,37 @@ namespace WELVORO.Massive
             internal async Task<MassiveFilteredSourceReceipt>
             FilterReceiptAsync
             (
-                MassiveMarketArchiveReceipt it, IReadOnlyDictionary<string, long> o
+                MassiveMarketArchiveReceipt receipt, IReadOnlyDictionary<string, long> symbolRecords
             )
             {
                 // WaitAsync only stops this wait on cancellation; PendingTask itself keeps
                 // running.
                 await this.PendingTask.WaitAsync( this.Cancellation ).ConfigureAwait( false );
                 MassiveFilteredSourceReceipt
-                    lx =
+                    filtered =
                         new ()
                         {
-                            CohortSha256 = this.ProviderName, SourceFingerprintId = this.Archive5.SourceFingerprintId, Source = it,
-                            SelectedRecords = it.Records,
+                            CohortSha256 = this.ProviderName, SourceFingerprintId = this.Archive.SourceFingerprintId, Source = receipt,
+                            SelectedRecords = receipt.Records,
                             SelectedSymbolRecords =
-                                new Dictionary<string, long>( collection: o, comparer: StringComparer.Ordinal )
+                                new Dictionary<string, long>( collection: symbolRecords, comparer: StringComparer.Ordinal )
                         };
-                lx.SelectedBytes += it.StoredBytes;
+                filtered.SelectedBytes += receipt.StoredBytes;
                 global::Archive.ArchiveLoader.ReceiptManifestState
-                    state = await this.Archive5.CertifyAsync( it, o, this.Cancellation, null ).ConfigureAwait( continueOnCapturedContext: false );
+                    state = await this.Archive.CertifyAsync( receipt, symbolRecords, this.Cancellation, null ).ConfigureAwait( continueOnCapturedContext: false );
                 // A reused manifest state skips processing, but the hash, timing and storage steps
                 // below still run.
                 if ( !state.Reused )
-                    await this.Owner.ProcessReceiptAsync( lx, state, this.Cancellation ).ConfigureAwait( continueOnCapturedContext: false );
-                lx.ManifestHashes
-                        [key: this.Owner.ToRelativeArchivePath( this.Owner.ResolveArchivePath( it.SourcePath ) )] =
-                    it.Sha256;
+                    await this.Owner.ProcessReceiptAsync( filtered, state, this.Cancellation ).ConfigureAwait( continueOnCapturedContext: false );
+                filtered.ManifestHashes
+                        [key: this.Owner.ToRelativeArchivePath( this.Owner.ResolveArchivePath( receipt.SourcePath ) )] =
+                    receipt.Sha256;
                 // Elapsed time is read after certification and processing, so it covers everything
                 // up to storage.
-                lx.CaptureSeconds = this.Timer.Elapsed.TotalSeconds;
+                filtered.CaptureSeconds = this.Timer.Elapsed.TotalSeconds;
                 // The receipt is stored only once the manifest hash and capture time are set.
-                await MassiveDataService.StoreReceiptAsync( this.ErrorMessage, lx, this.Cancellation ).ConfigureAwait( continueOnCapturedContext: false );
-                return lx;
+                await MassiveDataService.StoreReceiptAsync( this.ErrorMessage, filtered, this.Cancellation ).ConfigureAwait( continueOnCapturedContext: false );
+                return filtered;
             }
         }
 
@@ -56,22 +56,22 @@ namespace WELVORO.Massive
         OverlapFilter
         {
             public DateTime
-                StartUtc2;
+                StartUtc;
 
             public DateTime
-                EndUtc2;
+                EndUtc;
 
             public Func<MassiveArchiveSecurityWindow, bool> Predicate;
 
             public OverlapFilter() { }
 
             /// <summary>
-            /// True only when the window starts before StartUtc2 and ends after EndUtc2, both
+            /// True only when the window starts before StartUtc and ends after EndUtc, both
             /// strictly, and its quote availability matches the resource value.
             /// </summary>
-            internal Boolean Overlaps ( MassiveArchiveSecurityWindow ca ) => ca.QuoteAvailability == Resources.Messages.bi ()
-                                                                   && ca.FromUtc < this.StartUtc2
-                                                                   && ca.ToUtc > this.EndUtc2;
+            internal Boolean Overlaps ( MassiveArchiveSecurityWindow window ) => window.QuoteAvailability == Resources.Messages.bi ()
+                                                                   && window.FromUtc < this.StartUtc
+                                                                   && window.ToUtc > this.EndUtc;
         }
 
         private sealed class
@@ -86,8 +86,8 @@ namespace WELVORO.Massive
             /// Overlap with shared endpoints excluded: a window from 10:00 to 11:00 against an
             /// interval from 11:00 to 12:00 gives false.
             /// </summary>
-            internal Boolean IsWithinUnavailable ( MassiveArchiveSecurityWindow ca ) => ca.FromUtc < this.UnavailableInterval.ToUtc
-                                                                   && ca.ToUtc > this.UnavailableInterval.FromUtc;
+            internal Boolean IsWithinUnavailable ( MassiveArchiveSecurityWindow window ) => window.FromUtc < this.UnavailableInterval.ToUtc
+                                                                   && window.ToUtc > this.UnavailableInterval.FromUtc;
         }
 
         private sealed class
@@ -99,8 +99,8 @@ namespace WELVORO.Massive
             /// <summary>
             /// Item3 acts as the lower bound and Item4 as the upper bound.
             /// </summary>
-            internal Boolean IsInTupleRange ( MassiveArchiveSecurityWindow ca ) => ca.FromUtc < this.WindowTuple.Item4
-                                                                   && ca.ToUtc > this.WindowTuple.Item3;
+            internal Boolean IsInTupleRange ( MassiveArchiveSecurityWindow window ) => window.FromUtc < this.WindowTuple.Item4
+                                                                   && window.ToUtc > this.WindowTuple.Item3;
         }
 
         private sealed class
@@ -122,20 +122,20 @@ namespace WELVORO.Massive
             /// Excluded ranges are merged into coverage, so they count as covered. The check spans
             /// Day to Day plus one day.
             /// </summary>
-            internal Boolean AcceptsArchive ( MassiveQuoteArchive.ArchiveManifest ca ) =>
-                MassiveQuoteArchive.DescribeManifest ( ca ) == null
+            internal Boolean AcceptsArchive ( MassiveQuoteArchive.ArchiveManifest manifest ) =>
+                MassiveQuoteArchive.DescribeManifest ( manifest ) == null
                 && MassiveQuoteArchive.FindFirstCoverageGap
                    (
-                       MassiveDataService.MergeTimeWindows ( MassiveQuoteArchive.MergeCoverage ( ca ), this.ExcludedRanges ),
+                       MassiveDataService.MergeTimeWindows ( MassiveQuoteArchive.MergeCoverage ( manifest ), this.ExcludedRanges ),
                        this.Day, this.Day.AddDays ( value: 1.0 )
                    ) == null;
 
             /// <summary>
             /// Enabled is tested first, so a disabled context skips the manifest and gap checks.
             /// </summary>
-            internal Boolean AcceptsWithMode ( MassiveQuoteArchive.ArchiveManifest ca ) => this.Enabled
-                                                                   && this.AcceptsArchive ( ca )
-                                                                   && MassiveDataService.MatchesStorageMode ( ca, this.StorageMode );
+            internal Boolean AcceptsWithMode ( MassiveQuoteArchive.ArchiveManifest manifest ) => this.Enabled
+                                                                   && this.AcceptsArchive ( manifest )
+                                                                   && MassiveDataService.MatchesStorageMode ( manifest, this.StorageMode );
         }
 
         private sealed class
@@ -154,11 +154,11 @@ namespace WELVORO.Massive
             /// This is the same rule as AcceptsArchive, applied to an explicit slice instead of a
             /// whole day.
             /// </summary>
-            internal Boolean AcceptsSlice ( MassiveQuoteArchive.ArchiveManifest ca ) =>
-                MassiveQuoteArchive.DescribeManifest ( ca ) == null
+            internal Boolean AcceptsSlice ( MassiveQuoteArchive.ArchiveManifest manifest ) =>
+                MassiveQuoteArchive.DescribeManifest ( manifest ) == null
                 && MassiveQuoteArchive.FindFirstCoverageGap
                    (
-                       MassiveDataService.MergeTimeWindows ( MassiveQuoteArchive.MergeCoverage ( ca ), this.ExcludedWindows ),
+                       MassiveDataService.MergeTimeWindows ( MassiveQuoteArchive.MergeCoverage ( manifest ), this.ExcludedWindows ),
                        this.SliceStart, this.SliceEnd
                    ) == null;
         }
@@ -170,19 +170,19 @@ namespace WELVORO.Massive
                 Ticks;
 
             public String
-                SourcePath3;
+                SourcePath;
 
             public MassiveQuoteArchive.ArchiveManifest
-                Archive6;
+                Archive;
 
             public CancellationToken
                 CancelToken;
 
             public DateTime
-                StartUtc4;
+                StartUtc;
 
             public DateTime
-                EndUtc4;
+                EndUtc;
 
             internal async Task WriteAsync ()
             {
@@ -193,19 +193,19 @@ namespace WELVORO.Massive
                     block =
                         await MassiveQuoteArchive.CompressQuoteBlockAsync
                         (
-                            this.SourcePath3, this.Archive6, this.Ticks, this.CancelToken,
+                            this.SourcePath, this.Archive, this.Ticks, this.CancelToken,
                             CompressionLevel.SmallestSize
                         ).ConfigureAwait ( continueOnCapturedContext: false );
                 block.Transport = Resources.Messages.bK ();
                 // Every block gets the job's full start and end bounds, not the times of its own
                 // ticks.
-                block.CoverageStartUtc = this.StartUtc4;
-                block.CoverageEndUtc = this.EndUtc4;
-                this.Archive6.Blocks.Add ( block );
+                block.CoverageStartUtc = this.StartUtc;
+                block.CoverageEndUtc = this.EndUtc;
+                this.Archive.Blocks.Add ( block );
                 // Ticks are cleared only after the block is added. If compression throws, the
                 // buffer and Blocks stay unchanged.
                 this.Ticks.Clear ();
-                MassiveDataService.EnsureDiskSpace ( this.SourcePath3 );
+                MassiveDataService.EnsureDiskSpace ( this.SourcePath );
             }
 
             internal async Task AddTickAsync ( MassiveQuoteTick tick )
@@ -229,7 +229,7 @@ namespace WELVORO.Massive
             /// The proof bytes are written in one call. The stream is neither flushed nor disposed
             /// here.
             /// </summary>
-            internal Task WriteProofAsync ( Stream ca, CancellationToken cb ) => ca.WriteAsync ( this.Proof.ProofBytes, cb ).AsTask ();
+            internal Task WriteProofAsync ( Stream stream, CancellationToken cancellationToken ) => stream.WriteAsync ( this.Proof.ProofBytes, cancellationToken ).AsTask ();
         }
 
         private sealed class
@@ -241,27 +241,27 @@ namespace WELVORO.Massive
             public DateTime
                 LowerBoundUtc;
 
-            internal Boolean OverlapsRange ( MassiveArchiveSecurityWindow ca ) => ca.FromUtc < this.UpperBoundUtc
-                                                                   && ca.ToUtc > this.LowerBoundUtc;
+            internal Boolean OverlapsRange ( MassiveArchiveSecurityWindow window ) => window.FromUtc < this.UpperBoundUtc
+                                                                   && window.ToUtc > this.LowerBoundUtc;
 
             /// <summary>
             /// This gives the intersection of the window and the bounds. For example, a window from
             /// 09:00 to 17:00 with bounds 10:00 to 12:00 gives (10:00, 12:00). Start is not above
             /// end only when OverlapsRange holds.
             /// </summary>
-            internal (DateTime, DateTime) ClipToRange ( MassiveArchiveSecurityWindow ca ) =>
-                ( ca.FromUtc > this.LowerBoundUtc ? ca.FromUtc : this.LowerBoundUtc,
-                  ca.ToUtc < this.UpperBoundUtc ? ca.ToUtc : this.UpperBoundUtc );
+            internal (DateTime, DateTime) ClipToRange ( MassiveArchiveSecurityWindow window ) =>
+                ( window.FromUtc > this.LowerBoundUtc ? window.FromUtc : this.LowerBoundUtc,
+                  window.ToUtc < this.UpperBoundUtc ? window.ToUtc : this.UpperBoundUtc );
         }
 
         private sealed class
         MergeContext
         {
             public DateTime
-                StartUtc3;
+                StartUtc;
 
             public DateTime
-                EndUtc3;
+                EndUtc;
 
             public Func<MassiveArchiveSecurityWindow, bool> Predicate;
 
@@ -269,21 +269,21 @@ namespace WELVORO.Massive
             /// This is the same strict containment test as OverlapFilter, without the availability
             /// check.
             /// </summary>
-            internal Boolean OverlapsBound ( MassiveArchiveSecurityWindow ca ) => ca.FromUtc < this.StartUtc3
-                                                                   && ca.ToUtc > this.EndUtc3;
+            internal Boolean OverlapsBound ( MassiveArchiveSecurityWindow window ) => window.FromUtc < this.StartUtc
+                                                                   && window.ToUtc > this.EndUtc;
         }
 
         private sealed class
         ArchiveCursor
         {
             public DateTime
-                StartUtc5;
+                StartUtc;
 
             public DateTime
-                EndUtc5;
+                EndUtc;
 
-            internal Boolean OverlapsSpan ( MassiveArchiveSecurityWindow ca ) => ca.FromUtc < this.StartUtc5
-                                                                   && ca.ToUtc > this.EndUtc5;
+            internal Boolean OverlapsSpan ( MassiveArchiveSecurityWindow window ) => window.FromUtc < this.StartUtc
+                                                                   && window.ToUtc > this.EndUtc;
         }
 
         private sealed partial class
