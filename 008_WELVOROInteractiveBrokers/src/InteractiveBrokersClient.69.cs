@@ -32,9 +32,9 @@ public sealed partial class InteractiveBrokersClient : WELVORO.Core.LiveBroker.I
 		// With no client ids the three sweeps below could add nothing, so they are skipped.
 		if (hashSet2.Count > 0)
 		{
-			foreach (string item2 in hashSet2)
+			foreach (string clientOrderId in hashSet2)
 			{
-				if (!positionsByKey.TryGetValue(item2, out var value))
+				if (!positionsByKey.TryGetValue(clientOrderId, out var value))
 				{
 					continue;
 				}
@@ -43,19 +43,19 @@ public sealed partial class InteractiveBrokersClient : WELVORO.Core.LiveBroker.I
 					hashSet.Add(value.NativeOrderId.Value);
 				}
 			}
-			foreach (OrderSnapshot2 value2 in trackedOrders.Values)
+			foreach (OrderSnapshot2 trackedOrder in trackedOrders.Values)
 			{
-				if (string.IsNullOrWhiteSpace(value2.ClientOrderId) || !hashSet2.Contains(value2.ClientOrderId))
+				if (string.IsNullOrWhiteSpace(trackedOrder.ClientOrderId) || !hashSet2.Contains(trackedOrder.ClientOrderId))
 				{
 					continue;
 				}
-				hashSet.Add(value2.OrderId);
+				hashSet.Add(trackedOrder.OrderId);
 			}
-			foreach (KeyValuePair<long, string> item3 in clientIdsByOrderId)
+			foreach (KeyValuePair<long, string> clientIdByOrderId in clientIdsByOrderId)
 			{
-				if (!string.IsNullOrWhiteSpace(item3.Value) && hashSet2.Contains(item3.Value))
+				if (!string.IsNullOrWhiteSpace(clientIdByOrderId.Value) && hashSet2.Contains(clientIdByOrderId.Value))
 				{
-					hashSet.Add(item3.Key);
+					hashSet.Add(clientIdByOrderId.Key);
 				}
 			}
 		}

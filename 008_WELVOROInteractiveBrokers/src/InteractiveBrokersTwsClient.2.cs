@@ -203,12 +203,12 @@ namespace WELVORO.InteractiveBrokers
             // two, or this date when start was unset.
             string text = ValueReader.ReadText(details, Messages.Hk());
             if(text.Length>0) {
-                if(!DateOnly.TryParseExact(text, Messages.cw(), CultureInfo.InvariantCulture, DateTimeStyles.None, out DateOnly value2)) {
+                if(!DateOnly.TryParseExact(text, Messages.cw(), CultureInfo.InvariantCulture, DateTimeStyles.None, out DateOnly date)) {
                     throw new InvalidDataException(
                         $"{Messages.Hj()}{conid}{Messages.HL()}");
                 }
 
-                start=(start.HasValue && start.Value<value2) ? start : value2;
+                start=(start.HasValue && start.Value<date) ? start : date;
             }
 
             return (start: start, end: end);

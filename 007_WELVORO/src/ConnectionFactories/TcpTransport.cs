@@ -89,10 +89,10 @@ internal sealed class TcpTransport : ICTraderConnection, IDisposable
         Action<Exception>? action = errorHandlers;
         while (true)
         {
-            Action<Exception>? action2 = action;
-            Action<Exception>? value2 = (Action<Exception>)Delegate.Combine(action2, value);
-            action = Interlocked.CompareExchange(ref errorHandlers, value2, action2);
-            if ((object?)action == action2)
+            Action<Exception>? previous = action;
+            Action<Exception>? combined = (Action<Exception>)Delegate.Combine(previous, value);
+            action = Interlocked.CompareExchange(ref errorHandlers, combined, previous);
+            if ((object?)action == previous)
             {
                 break;
             }
@@ -104,10 +104,10 @@ internal sealed class TcpTransport : ICTraderConnection, IDisposable
         Action<Exception>? action = errorHandlers;
         while (true)
         {
-            Action<Exception>? action2 = action;
-            Action<Exception>? value2 = (Action<Exception>?)Delegate.Remove(action2, value);
-            action = Interlocked.CompareExchange(ref errorHandlers, value2, action2);
-            if ((object?)action == action2)
+            Action<Exception>? previous = action;
+            Action<Exception>? remaining = (Action<Exception>?)Delegate.Remove(previous, value);
+            action = Interlocked.CompareExchange(ref errorHandlers, remaining, previous);
+            if ((object?)action == previous)
             {
                 break;
             }

@@ -295,12 +295,12 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     /// </summary>
     private static TimeSpan ComputeBackoffDelay(int attempt)
     {
-        int num = Math.Clamp(attempt, 0, 7);
-        double num2 = Math.Min(30000.0, 250.0 * Math.Pow(2.0, num));
+        int clampedAttempt = Math.Clamp(attempt, 0, 7);
+        double delayMs = Math.Min(30000.0, 250.0 * Math.Pow(2.0, clampedAttempt));
         // Jitter multiplies by a factor in [0.8, 1.2). Attempt 3 gives 2000 ms, so 1600 to 2400
         // ms. At the cap the product is capped again, so the delay lands between 24000 and 30000
         // ms.
-        double value = 0.8 + Random.Shared.NextDouble() * 0.4;
-        return TimeSpan.FromMilliseconds(Math.Min(30000.0, num2 * value));
+        double jitter = 0.8 + Random.Shared.NextDouble() * 0.4;
+        return TimeSpan.FromMilliseconds(Math.Min(30000.0, delayMs * jitter));
     }
 }

@@ -279,9 +279,9 @@ public sealed partial class SimulatedTradingVenue : IDisposable
 
         // GetDay runs outside the lock, so slow loading does not block subscribe calls. Its result
         // is discarded.
-        foreach (SimulationOrderFlowEngine item2 in list)
+        foreach (SimulationOrderFlowEngine engine in list)
         {
-            _ = item2.GetDay(i.Value);
+            _ = engine.GetDay(i.Value);
         }
     }
 }

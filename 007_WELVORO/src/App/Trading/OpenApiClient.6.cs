@@ -14,9 +14,9 @@ internal sealed partial class OpenApiClient : IAsyncDisposable
         // symbol.
         ProtoOASymbol protoOASymbol = await this.GetSymbolAsync(request.SymbolId, cancellationToken).ConfigureAwait(false);
 
-        await foreach (var (item, item2) in this.venue.GetTickDataAsync(request.SymbolId, request.Type, request.FromTimestamp, request.ToTimestamp, cancellationToken).ConfigureAwait(false))
+        await foreach (var (timestamp, price) in this.venue.GetTickDataAsync(request.SymbolId, request.Type, request.FromTimestamp, request.ToTimestamp, cancellationToken).ConfigureAwait(false))
         {
-            list.Add((item, ToProviderPrice(item2, protoOASymbol)));
+            list.Add((timestamp, ToProviderPrice(price, protoOASymbol)));
             // Checked after adding, so the reply holds at most TickDataLimit ticks, yet at least
             // one whenever the venue yields any, even with a limit of zero or less. Breaking stops
             // the venue stream early.

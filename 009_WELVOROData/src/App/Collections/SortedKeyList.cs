@@ -217,14 +217,14 @@ namespace App.Collections
             // Each side is capped at sizeCount before the counts are compared. With 5 and 3 levels
             // and sizeCount 4, the capped counts are 4 and 3, so the result is false. With 10 and
             // 7 levels and sizeCount 5, only the first 5 levels are compared.
-            int num = Math.Min(this.Count, sizeCount);
-            int num2 = Math.Min(other.Count, sizeCount);
-            if (num != num2)
+            int ownCount = Math.Min(this.Count, sizeCount);
+            int otherCount = Math.Min(other.Count, sizeCount);
+            if (ownCount != otherCount)
             {
                 return false;
             }
 
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < ownCount; i++)
             {
                 if (this._prices[i] != other._prices[i])
                 {
@@ -284,37 +284,37 @@ namespace App.Collections
         /// </remarks>
         private int BinarySearch(long price, out bool found)
         {
-            int num = 0;
-            int num2 = this.Count - 1;
-            while (num <= num2)
+            int low = 0;
+            int high = this.Count - 1;
+            while (low <= high)
             {
-                // The unsigned shift keeps the midpoint correct even if num + num2 overflows int,
+                // The unsigned shift keeps the midpoint correct even if low + high overflows int,
                 // because the wrapped sum is read back as an unsigned value before halving.
-                int num3 = (num + num2) >>> 1;
-                long num4 = this._prices[num3];
-                if (num4 == price)
+                int middle = (low + high) >>> 1;
+                long middlePrice = this._prices[middle];
+                if (middlePrice == price)
                 {
                     found = true;
-                    return num3;
+                    return middle;
                 }
 
                 // In descending order a larger stored price sorts before the target, so the search
                 // moves right. For example, searching 102 in [105, 103, 101] passes 103 and
                 // returns insertion index 2.
-                if (this.Descending ? (num4 > price) : (num4 < price))
+                if (this.Descending ? (middlePrice > price) : (middlePrice < price))
                 {
-                    num = num3 + 1;
+                    low = middle + 1;
                 }
                 else
                 {
-                    num2 = num3 - 1;
+                    high = middle - 1;
                 }
             }
 
             found = false;
-            // When the price is absent, num is the insertion point and ranges from 0 to Count
+            // When the price is absent, low is the insertion point and ranges from 0 to Count
             // inclusive.
-            return num;
+            return low;
         }
 
         /// <summary>

@@ -426,10 +426,10 @@ public static class TradingVenueSymbolResolver
             return Symbol.Parse(raw);
 
         // This removes four characters, which has to equal the length of the suffix checked above.
-        var value2 = normalized.Substring(0, normalized.Length - 4);
+        var root = normalized.Substring(0, normalized.Length - 4);
         // A futures result keeps the full uppercased text with its suffix, while every other path
         // re-parses the original raw text.
-        return LooksLikeFuturesSymbol(value2)
+        return LooksLikeFuturesSymbol(root)
             ? new Symbol(normalized, AssetClass.Future, Market.Custom)
             : Symbol.Parse(raw);
     }
