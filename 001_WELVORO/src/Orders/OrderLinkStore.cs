@@ -107,6 +107,21 @@ internal sealed class OrderLinkStore
    }
    catch
    {
+    // A partial load is discarded, and the unreadable file is kept aside so a later save cannot
+    // replace its only copy.
+    _entries.Clear();
+    _orders.Clear();
+    _orderIdsByAlpacaId.Clear();
+    _followUps.Clear();
+    _symbolCloses.Clear();
+
+    try
+    {
+     File.Copy(_filePath, _filePath + ".corrupt." + DateTime.UtcNow.Ticks, false);
+    }
+    catch
+    {
+    }
 
     return;
    }
