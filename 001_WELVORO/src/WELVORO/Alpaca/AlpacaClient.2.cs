@@ -222,7 +222,8 @@ namespace WELVORO.Alpaca
 
                 // AssumeUniversal makes text without an offset count as UTC rather than
                 // machine-local time.
-                if (System.DateTimeOffset.TryParse(text, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out var offset))
+                if (!System.DateTime.TryParseExact(text, Resources.Messages.ad(), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out _)
+                    && System.DateTimeOffset.TryParse(text, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out var offset))
                     return offset.UtcDateTime;
 
                 // A non-blank field that fails both parses throws here instead of falling through
