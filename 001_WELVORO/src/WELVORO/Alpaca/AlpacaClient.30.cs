@@ -157,7 +157,7 @@ public sealed partial class AlpacaClient
         };
         lock (depthLock)
         {
-            hasPendingFault = false;
+            hasPendingFault = true;
             lastFault = fault;
         }
         // lastFault is stored even when no event is raised, so BuildSnapshot still returns it.
