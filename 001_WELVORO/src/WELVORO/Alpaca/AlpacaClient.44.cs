@@ -124,7 +124,7 @@ public sealed partial class AlpacaClient : ILiveBrokerAccountValuesSource,
 						: null;
 				// When every entry was skipped, the lowest id takes the explicit target, or else
 				// the same-side position quantity, capped by that quantity on the same side.
-				if (entriesToReduce.Count == 0)
+				if (entriesToReduce.Count == 0 && positiveIds.Length > 0)
 				{
 					decimal fallback = target ?? (sameSide ? order2.Quantity : 0m);
 					long firstId = positiveIds[0];
