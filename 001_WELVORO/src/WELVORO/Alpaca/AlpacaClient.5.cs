@@ -31,15 +31,15 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         if (residualQuantity == 0m)
             return;
         var selected = cryptoFeeActivities.Values
-            .Where(entry => entry.Item2 || CryptoFeeCandidateMatchesBar(
+            .Where(entry => !entry.Item2 && CryptoFeeCandidateMatchesBar(
                 entry.Item1,
                 order,
                 tradeAtUtc))
             .ToArray();
         // The fee is applied only to a buy whose residual is negative and smaller in size than the
         // gross fill, for a trade after lastBarUtc, with exactly one matching candidate that has
-        // not been adjusted yet. Entries already marked adjusted are always selected, so they
-        // count toward that single match.
+        // not been adjusted yet. Entries already marked adjusted are never selected, so they
+        // do not count toward that single match.
         if (order.Side != ProtoOATradeSide.Buy ||
             residualQuantity >= 0m ||
             -residualQuantity >= grossQuantity ||
