@@ -81,7 +81,7 @@ public sealed partial class AlpacaClient
                     throw new AlpacaApiException("Alpaca crypto-fee activity object must have string id.");
                 }
 
-                string activityType = GetRequiredString(element, "activity_sub_type", "activity_type");
+                string activityType = GetRequiredString(element, "activity_type", "activity_type");
                 if (activityType != "CFEE" && activityType != "CSD")
                 {
                     throw new AlpacaApiException("Alpaca crypto-fee activity transaction_time is missing or malformed.");
