@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Net.WebSockets;
 using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using WELVORO.Core;
@@ -62,17 +63,22 @@ namespace WELVORO.Alpaca
                 }
 
                 connectionCts?.Cancel();
+                Exception loopFault = null;
                 if (heartbeatLoopTask != null)
                 {
                     try
                     {
                         // Cancellation is the expected way for the loop to end, so it is
-                        // swallowed. Any other exception propagates, and the finally block still
-                        // releases the gate.
+                        // swallowed. Any other exception is rethrown once the state below has
+                        // been reset, and the finally block still releases the gate.
                         await heartbeatLoopTask.ConfigureAwait(false);
                     }
                     catch (OperationCanceledException)
                     {
+                    }
+                    catch (Exception ex)
+                    {
+                        loopFault = ex;
                     }
                 }
 
@@ -96,6 +102,11 @@ namespace WELVORO.Alpaca
                     barSymbols.Clear();
                     depthSymbols.Clear();
                     RefreshMarketDataReadiness();
+                }
+
+                if (loopFault != null)
+                {
+                    ExceptionDispatchInfo.Capture(loopFault).Throw();
                 }
             }
             finally
@@ -137,6 +148,7 @@ namespace WELVORO.Alpaca
             try
             {
                 connectCancellation?.Cancel();
+                Exception loopFault = null;
                 if (readLoopTask != null)
                 {
                     try
@@ -147,6 +159,10 @@ namespace WELVORO.Alpaca
                     }
                     catch (OperationCanceledException)
                     {
+                    }
+                    catch (Exception ex)
+                    {
+                        loopFault = ex;
                     }
                 }
 
@@ -160,6 +176,11 @@ namespace WELVORO.Alpaca
                 {
                     isReconnecting = false;
                     RenewRefreshSignal();
+                }
+
+                if (loopFault != null)
+                {
+                    ExceptionDispatchInfo.Capture(loopFault).Throw();
                 }
             }
             finally
