@@ -24,14 +24,16 @@ public sealed partial class AlpacaDataService
         if (!string.Equals(
                 normalizedFeed,
                 "iex",
-                StringComparison.Ordinal))
+                StringComparison.Ordinal)
+            && !string.Equals(normalizedFeed, "sip", StringComparison.Ordinal))
             throw new InvalidOperationException(
                 "Unsupported Alpaca stock feed '"
                 + StockFeed
                 + "'. Expected ");
 
         // The entitlement is checked only after the feed is accepted.
-        if (!configuration.HasSipMarketDataEntitlement)
+        if (string.Equals(normalizedFeed, "sip", StringComparison.Ordinal)
+            && !configuration.HasSipMarketDataEntitlement)
             throw new InvalidOperationException(
                 "Alpaca SIP market-data entitlement is not confirmed.");
     }
