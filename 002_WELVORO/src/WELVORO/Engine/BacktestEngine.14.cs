@@ -91,11 +91,13 @@ namespace WELVORO.Engine
                         : ResolveExecutionPriority(selectedState.Config.Symbol);
 
                     var candidateWinsPriority = selectedState is null ||
-                        symbolPriority == PreciousMetalExecutionPriority.Gold && selectedPriority != PreciousMetalExecutionPriority.Gold ||
+                        state.CurrentEventTime.Value < selectedEventTime ||
+                        (state.CurrentEventTime.Value == selectedEventTime &&
+                        (symbolPriority == PreciousMetalExecutionPriority.Gold && selectedPriority != PreciousMetalExecutionPriority.Gold ||
                         symbolPriority == PreciousMetalExecutionPriority.Silver &&
-                        selectedPriority is not PreciousMetalExecutionPriority.Gold and not PreciousMetalExecutionPriority.Silver;
+                        selectedPriority is not PreciousMetalExecutionPriority.Gold and not PreciousMetalExecutionPriority.Silver));
 
-                    if (candidateWinsPriority && selectedState is not null &&
+                    if (!candidateWinsPriority && selectedState is not null &&
                         symbolPriority == selectedPriority &&
                         state.CurrentEventTime.Value == selectedEventTime)
                     {
