@@ -50,8 +50,8 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     }
 
     /// <summary>
-    /// Concurrent callers for the same request share one load task while it is in flight. The
-    /// finally block clears it, so a failed load is not remembered and the next call retries.
+    /// Concurrent callers for the same request share one load task while it is in flight. Its
+    /// completion clears it, so a failed load is not remembered and the next call retries.
     /// </summary>
     private Task<List<Bar>> GetOrCreateHistoricalPayloadAsync(
         HistoricalDataRequest request,
@@ -60,14 +60,17 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         IDataLoader? sourceLoader = null)
     {
         var cache = ym.GetValue(sourceLoader ?? we, static _ => new HistoricalCacheState());
-        return cache.InFlight.GetOrAdd(request, async _ =>
+        var task = cache.InFlight.GetOrAdd(request, async _ =>
         {
             List<Bar> retained;
             try
             {
                 var loaded = await loadAsync(cancellationToken).ConfigureAwait(false);
                 retained = loaded.ToList();
-                StoreHistoricalPayload(cache, request, retained);
+                lock (cache.SyncRoot)
+                {
+                    StoreHistoricalPayload(cache, request, retained);
+                }
             }
             finally
             {
@@ -76,6 +79,8 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
 
             return retained;
         });
+        _ = task.ContinueWith(t => cache.InFlight.TryRemove(KeyValuePair.Create(request, t)), TaskScheduler.Default);
+        return task;
     }
 
     /// <summary>
