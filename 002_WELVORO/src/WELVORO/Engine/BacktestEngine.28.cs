@@ -270,7 +270,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         {
             // Single throws unless exactly one trade matches the snapshot.
             var trade = wj.AllTrades.Single(candidate => candidate.Id == snapshot.TradeId);
-            if (!trade.IsOpen)
+            if (trade.IsOpen)
                 continue;
 
             var mark = ResolvePositionTerminalMark(snapshot, accountingEndUtc);
