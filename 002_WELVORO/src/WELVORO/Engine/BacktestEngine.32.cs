@@ -63,9 +63,9 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         if (!xc || xp is null)
             throw new InvalidOperationException("Instruments must be declared before replay starts.");
 
-        // SingleOrDefault throws if two run symbols carry equal declarations. A match returns the
+        // SingleOrDefault throws if two run symbols carry the same instrument id. A match returns the
         // existing symbol instead of registering it again.
-        var symbolConfig = xp.Symbols.SingleOrDefault(s => s.Declaration == declaration);
+        var symbolConfig = xp.Symbols.SingleOrDefault(s => s.Declaration is not null && s.Declaration.Id == declaration.Id);
         if (symbolConfig is not null)
         {
             if (symbolConfig.Declaration == declaration || A(symbolConfig, declaration))
