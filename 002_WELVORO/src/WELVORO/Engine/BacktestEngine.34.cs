@@ -214,7 +214,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
             symbolConfiguration,
             dataLoader,
             barCount);
-        DateTime visibleEnd = DateTime.UtcNow;
+        DateTime visibleEnd = xb;
         return await LoadHistoricalBarsAsync(
             symbolConfiguration,
             dataLoader,
