@@ -203,7 +203,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         var vz = n.GetConsumedWindows()
             .Where(bh => string.Equals(
                 bh.AccountId,
-                nameof(HistoricalExecutionQuoteSource.ManifestAccountId),
+                HistoricalExecutionQuoteSource.ManifestAccountId,
                 StringComparison.Ordinal)
                 && this.aaj.Keys.Contains(bh.Symbol));
         return vz;
