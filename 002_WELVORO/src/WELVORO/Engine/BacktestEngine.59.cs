@@ -140,7 +140,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
                 var hasLastSourceBarEnd = _lastSourceBarEndTimes.TryGetValue(symbol, out var lastSourceBarEnd);
                 var replayIndex = 0;
                 // Finds the first bar to replay: skipped bars are those before the resume time or
-                // at or before the last source bar end already recorded. The timeframe check
+                // starting before the last source bar end already recorded. The timeframe check
                 // covers only the bars scanned up to that first one.
                 while (replayIndex < bars.Count)
                 {
@@ -156,7 +156,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
                         continue;
                     }
 
-                    if (hasLastSourceBarEnd && bars[replayIndex].Timestamp <= lastSourceBarEnd)
+                    if (hasLastSourceBarEnd && bars[replayIndex].Timestamp < lastSourceBarEnd)
                     {
                         replayIndex++;
                         continue;
