@@ -361,7 +361,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
         // Required margin equal to the available margin passes.
         if (requiredMargin > availableMargin)
         {
-            crt = new MarginRefusal(order.Id, requiredMargin, availableMargin, FindAccountSequence(order.Symbol).Config.AccountCurrency);
+            crt = new MarginRefusal(order.Id, requiredMargin, availableMargin, FindAccountSequence(order.Symbol)?.Config.AccountCurrency ?? crv);
             reason = $"Insufficient margin: required {requiredMargin:F2}, available {availableMargin:F2}";
             return false;
         }
