@@ -164,7 +164,7 @@ namespace WELVORO.Engine.Execution
             {
                 Core.Models.Order rejected = order.Reject(orderError, order.SubmittedTime);
                 C(rejected);
-                this.A(new Core.Events.OrderEvent(rejected, Core.Models.OrderStatus.New));
+                this.A(new Core.Events.OrderEvent(rejected, Core.Models.OrderStatus.Rejected));
                 return rejected;
             }
 
@@ -240,7 +240,7 @@ namespace WELVORO.Engine.Execution
             if (!crg.TryGetValue(order.Symbol, out FixedMarginPolicy? policy))
                 return true;
 
-            Decimal? marginPerQuantity = policy.ResolveMarginPerQuantity(order.Direction, DateTime.UtcNow);
+            Decimal? marginPerQuantity = policy.ResolveMarginPerQuantity(order.Direction, cru);
             if (!marginPerQuantity.HasValue || marginPerQuantity.Value <= 0m)
             {
                 error = "No positive margin per quantity is available for fixed margin sizing.";
