@@ -65,7 +65,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
         {
             resolvedEntryPrice = entryPrice.Value;
         }
-        else if (!TryGetQuote(order, policy.RoundDown, out resolvedEntryPrice, out var quoteFailure, out overriddenQuote))
+        else if (!TryGetQuote(order, false, out resolvedEntryPrice, out var quoteFailure, out overriddenQuote))
         {
             failureReason = quoteFailure;
             RecordRejectedFixedRiskDecision(order, policy, recordDecision, failureReason, null, null, null, null, null, null);
