@@ -455,7 +455,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
         var liabilityKey = new o(accountId, state.GroupKey, quote.PeriodKey);
         if (cpz.TryGetValue(liabilityKey, out var liability))
         {
-            _ = liability.RawLiability + quote.DeferredLiability;
+            liability.RawLiability += quote.DeferredLiability;
             return;
         }
 
