@@ -275,11 +275,11 @@ public sealed partial class OrderManager
                     : null,
                 null));
         }
-        // Only entries with at least one level are taken. The symbol is matched by reference
-        // identity, not by value.
+        // Only entries with at least one level are taken. The symbol is matched by value
+        // equality.
         foreach (var protection in tradeProtections
             .Where(static kvp => kvp.Value.StopLoss is not null || kvp.Value.TakeProfit is not null)
-            .Where(kvp => ReferenceEquals(kvp.Value.Symbol, symbol))
+            .Where(kvp => Equals(kvp.Value.Symbol, symbol))
             .OrderBy(static kvp => kvp.Key))
         {
             originalProtection = protection.Value;
