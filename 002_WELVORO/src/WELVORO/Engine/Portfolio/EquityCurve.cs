@@ -353,7 +353,8 @@ public sealed class EquityCurve : IAlgorithmEquityView
                     .ToArray();
 
                 // An unreplaced starting point goes first.
-                if (!_startingObservationReplaced && _startingObservation is { } startingObservation)
+                if (!_startingObservationReplaced && _startingObservation is { } startingObservation
+                    && !dailyExtrema.ContainsKey(startingObservation.Timestamp))
                     return new[] { startingObservation }.Concat(orderedDailyExtrema).ToArray();
 
                 return orderedDailyExtrema;
