@@ -2,6 +2,7 @@ namespace welvoro.engine.com.agents.helpers
 {
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using welvoro.collections.time;
     using welvoro.collections.utils;
     using welvoro.model.api.com.config.latency;
@@ -26,7 +27,7 @@ namespace welvoro.engine.com.agents.helpers
             // "1.5" are rejected rather than rounded.
             var minLatencyNs = Time.MicrosecToNanosec(Convert.ToInt64(externalConfig["minLatency"]));            
             var meanlatencyNs = Time.MicrosecToNanosec(Convert.ToInt64(externalConfig["meanLatency"]));
-            var latencyShape = Convert.ToDouble(externalConfig["latencyDistributionShape"]);
+            var latencyShape = Convert.ToDouble(externalConfig["latencyDistributionShape"], CultureInfo.InvariantCulture);
 
             // The market id is cast to int when the generator is picked, so ids outside the int
             // range wrap around.
@@ -50,7 +51,7 @@ namespace welvoro.engine.com.agents.helpers
         {
             var minLatencyNs = Time.MicrosecToNanosec(Convert.ToInt64(externalConfig["minLatency"]));            
             var meanlatencyNs = Time.MicrosecToNanosec(Convert.ToInt64(externalConfig["meanLatency"]));
-            var latencyStdevPct = Convert.ToDouble(externalConfig["latencyStdevPct"]);
+            var latencyStdevPct = Convert.ToDouble(externalConfig["latencyStdevPct"], CultureInfo.InvariantCulture);
 
             return new GaussianLatencySettings(            
                 orderFromAgentNanosMean: meanlatencyNs,                
