@@ -56,8 +56,8 @@ public class ExcelConfigurationReader
 
                     foreach (Cell cell in row.Descendants<Cell>())
                     {
-                        // Cells without a value are skipped without advancing headerPtr, so a
-                        // blank cell shifts later values onto earlier header names.
+                        // Cells without a value are skipped but still advance headerPtr, so
+                        // later values stay under their own header names.
                         if (cell.CellValue is not null)
                         {
                             // Parse cell value
@@ -65,10 +65,10 @@ public class ExcelConfigurationReader
 
                             // Add to config
                             configuration[header[headerPtr]] = value;
-
-                            // Iterate
-                            headerPtr += 1;
                         }
+
+                        // Iterate
+                        headerPtr += 1;
                     }
 
                     // Only add if there is at least one element
@@ -96,10 +96,10 @@ public class ExcelConfigurationReader
                 // Try to find the configuration
                 if (foundConfiguration == false)
                 {
-                    // First() throws on a row that has no cells.
-                    Cell firstCell = row.Descendants<Cell>().First();
+                    // FirstOrDefault() returns null on a row that has no cells.
+                    Cell firstCell = row.Descendants<Cell>().FirstOrDefault();
 
-                    if (firstCell.CellValue is not null)
+                    if (firstCell?.CellValue is not null)
                     {
                         string value = getCellContent(firstCell, workbookPart);
 
@@ -126,9 +126,9 @@ public class ExcelConfigurationReader
         string value = "";
         int sstIndex;
 
-        // A numeric inner text with a data type set is read as an index into the shared string
-        // table; numbers without a data type are returned as their raw text.
-        if ( int.TryParse(cell.InnerText, out sstIndex) && cell.DataType is not null)
+        // A numeric inner text with the shared string data type is read as an index into the shared
+        // string table; other values are returned as their raw text.
+        if ( int.TryParse(cell.InnerText, out sstIndex) && cell.DataType is not null && cell.DataType.Value == CellValues.SharedString)
         {
             // Shared string id
             value = workbookPart.SharedStringTablePart.SharedStringTable
@@ -136,7 +136,7 @@ public class ExcelConfigurationReader
                                                       .ElementAt(sstIndex).InnerText;
         } else {
             // Number, boolean, date and time, or string formula
-            value = cell.CellValue.InnerText;
+            value = cell.CellValue?.InnerText ?? "";
         }
 
         return value;
