@@ -583,7 +583,7 @@ namespace welvoro.engine.com.agents.intraday
             _isOpen = true;
             SetLastUpdateNanos(e.Timestamp, $"MarketOpen{e.Instrument.Symbol}");
 
-            if (_eodWTarget[e.Instrument])
+            if (_eodWTarget.TryGetValue(e.Instrument, out var eodWTarget) && eodWTarget)
             {
                 _sodCallChk[e.Instrument] = true;
                 _eodWTarget[e.Instrument] = false;
