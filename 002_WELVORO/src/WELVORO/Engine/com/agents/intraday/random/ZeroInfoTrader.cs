@@ -138,7 +138,7 @@ public class ZeroInfoTrader : IntradayAgent{
             // A trade that flips or flattens the position is shrunk by the reversion factor. For
             // example, position 100 with a trade of -300 gives -200, and a factor of 0.5 makes it
             // -100.
-            if (Math.Sign(newPosint) != Math.Sign(targetSize)) newPosint = (long)Math.Round(newPosint * (1 - this.zeroInfoReversionFactor));
+            if (Math.Sign(newPosint) * Math.Sign(_expectedPosition[inst]) < 0) newPosint = (long)Math.Round(newPosint * (1 - this.zeroInfoReversionFactor));
             
             // A result of zero takes the short branch, so its stop sits above the price.
             if (newPosint > 0) {
@@ -155,17 +155,17 @@ public class ZeroInfoTrader : IntradayAgent{
     }
 
     /// <summary>
-    /// Only the first open after a close starts the signal chain, and only for an instrument that
+    /// Each open starts the signal chain for its instrument, but only for an instrument that
     /// already has a timer name.
     /// </summary>
     public void HandleMarketOpen(object? sender, InstrumentEventArgs e){
         if (!_isOpen){
             _isOpen = true;
+        }
          
-            if (_instrumentToTimerName.TryGetValue(e.Instrument, out string timerName))
-            {
-                Manager.ScheduleTimerEvent(timerName, GetNextTimerOffset());
-            }
+        if (_instrumentToTimerName.TryGetValue(e.Instrument, out string timerName))
+        {
+            Manager.ScheduleTimerEvent(timerName, GetNextTimerOffset());
         }
     }
     
