@@ -112,7 +112,7 @@ public class ScalperReversion : IntradayAgent
                 }
                 else if(_lastFireDirection<-EPSILON)
                 {
-                    if(retVal.Item3 < -EPSILON)
+                    if(retVal.Item3 > EPSILON)
                         continue;
                     _lastFireDirection = 0;
                 }
