@@ -370,11 +370,14 @@ namespace welvoro.engine.com.agents.marketmaker
                 _ActiveInstruments.Remove(e.Instrument.Symbol);
                 _InstrumentsWaitingForOpen.Add(e.Instrument.Symbol);
                 _justTraded[e.Instrument] = false;
-                // This requires a time-and-sales print for the instrument. If none arrived, the
-                // dictionary lookup throws.
-                var dayReturn = Math.Abs(_lastTimeAndSales[e.Instrument].TimeAndSales.Price - _openingPrice[e.Instrument]);
-                _dailyReturns[e.Instrument].Add(dayReturn);
-                _dailyReturnsShort[e.Instrument].Add(dayReturn);
+                // This uses the day's last time-and-sales print for the instrument, which is
+                // consumed here. If none arrived, no day return is recorded.
+                if (_lastTimeAndSales.Remove(e.Instrument, out var lastTrade))
+                {
+                    var dayReturn = Math.Abs(lastTrade.TimeAndSales.Price - _openingPrice[e.Instrument]);
+                    _dailyReturns[e.Instrument].Add(dayReturn);
+                    _dailyReturnsShort[e.Instrument].Add(dayReturn);
+                }
                 // Work size is rescaled only after more than three closing days are recorded. The
                 // z-score of the recent two-day EMA against the 20-day history is clamped to ±2.
                 if (_scaleWorkSize && _dailyReturns[e.Instrument].getLength() > 3)
@@ -646,8 +649,7 @@ namespace welvoro.engine.com.agents.marketmaker
                 // The top level already rests at priceLastSweep, so it is not set again. The loop
                 // then steps down one tick per level, and after the loop startingBid points one
                 // tick below the last level painted, so everything at or below it is removed.
-                if (i == 0 && startingBid == priceLastSweep) continue;
-                currentPassive.SetBid(startingBid, size);
+                if (i != 0 || startingBid != priceLastSweep) currentPassive.SetBid(startingBid, size);
                 startingBid--;
             }
 
@@ -671,8 +673,7 @@ namespace welvoro.engine.com.agents.marketmaker
 
             for (int i = 0; i < levels; i++)
             {
-                if (i == 0 && startingAsk == priceLastSweep) continue;
-                currentPassive.SetAsk(startingAsk, size);
+                if (i != 0 || startingAsk != priceLastSweep) currentPassive.SetAsk(startingAsk, size);
                 startingAsk++;
             }
 
