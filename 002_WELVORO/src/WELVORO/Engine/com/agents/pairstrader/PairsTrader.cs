@@ -259,7 +259,8 @@ namespace welvoro.engine.com.agents.pairstrader
                 {
                     double volatility = kvPair.Value.CloseCloseReturns.getStdDev();
                     _volatility[kvPair.Key] = volatility;
-                    var size = Math.Max(MinimumSize, (int)Math.Round(allocation / (AnnualizedScaler * volatility)));
+                    // A flat window has no volatility to size by, so it gets the minimum size.
+                    var size = volatility > 0 ? Math.Max(MinimumSize, (int)Math.Round(allocation / (AnnualizedScaler * volatility))) : MinimumSize;
                     _worksize[kvPair.Key] = size;
                 }
             }
