@@ -147,7 +147,7 @@ public class RandomTrader : AMAgent
             _manager.GetPosition(e.Instrument).ResetPositionTo(initialSize, initialPrice);
             _waitingAllocations.Remove(e.Instrument);
             // Volatility is tracked only for instruments that received a starting position, and
-            // GetVolatility throws for any other instrument.
+            // GetVolatility reports 0 for any other instrument.
             _volatilityCollector.AddStream(e.Instrument, _volatilityLookback);
             if (_eodSignaler == null)
             {
@@ -182,8 +182,8 @@ public class RandomTrader : AMAgent
             _meanTimeBetweenUpdates = (long)(_weibullScale * SpecialFunctions.Gamma(1 + 1/_weibullShape));
             long meanTimeMilli = Time.SecToMillis(_meanTimeBetweenUpdates);
             // Square root of the number of update intervals in a trading year; the division is
-            // integer, and a mean below one second gives 0 milliseconds and a division by zero.
-            _annualizedScaler = (double)Math.Sqrt(Time.MillisPerTradingYear / meanTimeMilli);
+            // floating point, so a mean below one second gives 0 milliseconds and an infinite scaler.
+            _annualizedScaler = (double)Math.Sqrt(Time.MillisPerTradingYear / (double)meanTimeMilli);
              _volatilityCollector = new VolatilityCollector(_eventsHandler, _manager, _meanTimeBetweenUpdates,_name);
             _logOnHeartBeat = randConfig.LogOnHeartBeat;
             if (_logOnHeartBeat)
@@ -449,8 +449,8 @@ public class VolatilityCollector
 
     public double GetVolatility(IInstrument instrument)
     {
-        // Volatility is the mean bar range over the lookback window; the instrument must have been
-        // added with AddStream.
-        return _ohlcvs[instrument].Ranges.getMean();
+        // Volatility is the mean bar range over the lookback window; an instrument not added with
+        // AddStream reports 0.
+        return _ohlcvs.TryGetValue(instrument, out var bars) ? bars.Ranges.getMean() : 0;
     }
 }
