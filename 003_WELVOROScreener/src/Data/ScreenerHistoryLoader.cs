@@ -106,7 +106,7 @@ public static class ScreenerHistoryLoader
             // Flush emits the bar that is still being built from the last ticks.
             consolidator.Flush();
         }
-        else if (source == timeframe || timeframe.IsTick)
+        else if ((source == timeframe && (!timeframe.IsSecond || timeframe.ToTimeSpan() == TimeSpan.FromSeconds(1))) || timeframe.IsTick)
         {
             await foreach (var bar in LoadBarsAsync(loader, symbol, source, start, end, cancellationToken).ConfigureAwait(false))
             {
