@@ -61,7 +61,6 @@ public sealed class ScreenerIndicatorEngine
     {
         ArgumentNullException.ThrowIfNull(column);
         ArgumentNullException.ThrowIfNull(rowSpec);
-        ArgumentNullException.ThrowIfNull(seedBars);
 
         // Note: We don't replace existing columns with same ID to avoid warmup issues.
         if (_pluginColumns.ContainsKey(column.Id))
