@@ -51,10 +51,10 @@ public sealed class ScreenerConditionalFormatter
         foreach (var rule in _rules)
         {
             if (rule.Scope != ConditionalFormatScope.Cell) continue;
-            // A rule with no ColumnId never reaches evaluation, because the next check compares it
-            // with a non-null columnId, so ruleColumnId always equals columnId there.
+            // A rule with no ColumnId falls back to the columnId being colored, so it applies to
+            // every column, and ruleColumnId always equals columnId there.
             string? savedColumnId = rule.ColumnId ?? columnId;
-            if (!string.Equals(rule.ColumnId, columnId, StringComparison.Ordinal)) continue;
+            if (!string.Equals(savedColumnId, columnId, StringComparison.Ordinal)) continue;
 
             var resolved = ResolveRuleColor(
                 rule, savedColumnId, columnId, current, previous);
