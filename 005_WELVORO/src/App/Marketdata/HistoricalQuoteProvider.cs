@@ -54,7 +54,10 @@ internal sealed class HistoricalQuoteProvider : IQuoteProvider
 
             // This is the index of the last tick at or before at.
             var index = FindFloorIndex(ticks.Keys, at) - 1;
-            return ticks.Values[Math.Max(0, index)];
+            if (index < 0)
+                return null;
+
+            return ticks.Values[index];
         }
     }
 
