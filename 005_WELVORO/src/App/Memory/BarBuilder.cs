@@ -16,7 +16,7 @@ internal static partial class BarBuilder
         DateTime endTime = start + durationFromStart;
 
         if (endTime > end)
-            endTime = end;
+            endTime = DateTime.SpecifyKind(end, DateTimeKind.Utc);
 
         if (endTime <= start)
             return null;
