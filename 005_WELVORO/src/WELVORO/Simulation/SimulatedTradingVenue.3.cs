@@ -47,7 +47,27 @@ public sealed partial class SimulatedTradingVenue : IDisposable
             string? rejection;
             lock (syncRoot)
             {
-                TryExecuteOrder(symbolId, side, volume, out executionPrice, out rejection, acceptedExecutions);
+                // Protections are checked against the quote before the book is touched, so a
+                // rejected order consumes no liquidity.
+                var preNettingSide = ResolveNettingSide(symbolId, side, volume);
+                (double? StopLoss, double? TakeProfit) preProtectionPrices;
+                try
+                {
+                    preProtectionPrices = ComputeProtectionPrices(symbolId, preNettingSide, executionPrice, entryProtection);
+                }
+                catch (Exception ex) when (ex is InvalidDataException or OverflowException)
+                {
+                    preProtectionPrices = (double.NaN, double.NaN);
+                }
+
+                if (!AreProtectionsWithinQuote(symbolId, preNettingSide, quote, preProtectionPrices.StopLoss, preProtectionPrices.TakeProfit))
+                {
+                    rejection = StringTable.StringAt79();
+                }
+                else
+                {
+                    TryExecuteOrder(symbolId, side, volume, out executionPrice, out rejection, acceptedExecutions);
+                }
             }
 
             // Book executions are published after the lock is released, so handlers never run
