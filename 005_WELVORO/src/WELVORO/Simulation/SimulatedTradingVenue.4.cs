@@ -230,7 +230,7 @@ public sealed partial class SimulatedTradingVenue : IDisposable
             await Task.Yield();
             // The price is scaled by 100000 and rounded, so 1.23456 becomes 123456. One sample is
             // taken per minute, and end is exclusive.
-            yield return (new DateTimeOffset(cursor).ToUnixTimeMilliseconds(), (int)Math.Round((quoteType == ProtoOAQuoteType.Ask ? bar.Ask : bar.Bid) * 100000));
+            yield return (new DateTimeOffset(cursor).ToUnixTimeMilliseconds(), (long)Math.Round((quoteType == ProtoOAQuoteType.Ask ? bar.Ask : bar.Bid) * 100000));
             cursor = cursor.AddMinutes(1);
         }
     }
