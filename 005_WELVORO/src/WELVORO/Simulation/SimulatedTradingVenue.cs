@@ -255,7 +255,6 @@ public sealed partial class SimulatedTradingVenue : IDisposable
         // Passing CancellationToken.None lets the delegate always start. The loop itself watches
         // loopToken.
         connectionTask = Task.Run(() => RunSessionAsync(loopToken), CancellationToken.None);
-        orderErrorEvent?.Invoke(this, new ProtoOAOrderErrorEvent());
 
         logger?.LogInformation(
             "Simulated venue connected for provider {ProviderId}, account {AccountId}, mode {Mode}, anchor {AnchorTimeUtc}.",
