@@ -157,7 +157,7 @@ public sealed class SimulationOrderFlowDay
 
         bidTick = StepBidTick[step];
         askTick = bidTick + StepSpread[step];
-        stepEndMs = Plan.StartMs + (step * StepMilliseconds);
+        stepEndMs = Plan.StartMs + ((step + 1L) * StepMilliseconds);
         return true;
     }
 
