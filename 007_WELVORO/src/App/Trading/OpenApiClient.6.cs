@@ -9,20 +9,22 @@ internal sealed partial class OpenApiClient : IAsyncDisposable
     private async Task HandleGetTickDataAsync(ProtoMessage requestMessage, string clientMsgId, CancellationToken cancellationToken)
     {
         ProtoOAGetTickDataReq request = ProtoOAGetTickDataReq.Parser.ParseFrom(requestMessage.Payload);
-        List<(long, long)> list = new List<(long, long)>();
+        Queue<(long, long)> list = new Queue<(long, long)>();
+        bool hasMore = false;
         // Fetched once before streaming because every price conversion in the loop needs the
         // symbol.
         ProtoOASymbol protoOASymbol = await this.GetSymbolAsync(request.SymbolId, cancellationToken).ConfigureAwait(false);
 
         await foreach (var (timestamp, price) in this.venue.GetTickDataAsync(request.SymbolId, request.Type, request.FromTimestamp, request.ToTimestamp, cancellationToken).ConfigureAwait(false))
         {
-            list.Add((timestamp, ToProviderPrice(price, protoOASymbol)));
-            // Checked after adding, so the reply holds at most TickDataLimit ticks, yet at least
-            // one whenever the venue yields any, even with a limit of zero or less. Breaking stops
-            // the venue stream early.
-            if (list.Count >= this.options.TickDataLimit)
+            list.Enqueue((timestamp, ToProviderPrice(price, protoOASymbol)));
+            // The venue yields oldest first, and the client pages backwards from toTimestamp, so
+            // the reply keeps the newest TickDataLimit ticks (at least one) and HasMore tells that
+            // older ones were left out.
+            if (list.Count > Math.Max(this.options.TickDataLimit, 1))
             {
-                break;
+                list.Dequeue();
+                hasMore = true;
             }
         }
 
@@ -30,7 +32,7 @@ internal sealed partial class OpenApiClient : IAsyncDisposable
         {
             PayloadType = ProtoOAPayloadType.ProtoOaGetTickDataRes,
             CtidTraderAccountId = this.ResolveAccountId(request.CtidTraderAccountId),
-            HasMore = false
+            HasMore = hasMore
         };
         message.TickData.AddRange(ToTickData(list));
 
