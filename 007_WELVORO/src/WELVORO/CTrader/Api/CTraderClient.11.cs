@@ -138,6 +138,10 @@ public sealed partial class CTraderClient : IDisposable
             if (StopLoss is { } stopLoss)
             {
                 request.StopLoss = stopLoss;
+                if (UseTrailingStop)
+                {
+                    request.TrailingStopLoss = true;
+                }
             }
             else
             {
