@@ -170,7 +170,7 @@ internal sealed class TcpTransport : ICTraderConnection, IDisposable
         this.enableLiveness = enableLiveness;
     }
 
-    public async Task DisconnectAsync(CancellationToken ctValue)
+    public async Task ConnectAsync(CancellationToken ctValue)
     {
         using CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(ctValue);
         ObjectDisposedException.ThrowIf(Volatile.Read(in disposed) != 0, this);

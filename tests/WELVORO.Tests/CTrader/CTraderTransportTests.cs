@@ -64,8 +64,7 @@ public class CTraderTransportTests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             var connection = new PlainConnectionFactory().Schedule("127.0.0.1", port, TimeSpan.FromSeconds(10));
             var accepting = listener.AcceptTcpClientAsync();
-            // The transport's DisconnectAsync is the call that opens its socket.
-            await connection.DisconnectAsync(CancellationToken.None);
+            await connection.ConnectAsync(CancellationToken.None);
             return (connection, await accepting);
         }
         finally

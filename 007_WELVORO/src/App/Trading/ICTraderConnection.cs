@@ -8,7 +8,7 @@ namespace App.Trading
     /// </summary>
     internal interface ICTraderConnection : IDisposable
     {
-        Task DisconnectAsync(CancellationToken cancellationToken);
+        Task ConnectAsync(CancellationToken cancellationToken);
 
         IObservable<TMessage> ObserveMessages<TMessage>() where TMessage : class;
 

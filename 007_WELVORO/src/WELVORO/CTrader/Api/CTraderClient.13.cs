@@ -52,7 +52,7 @@ public sealed partial class CTraderClient : IDisposable
         connection.SubscribeErrors(ex => HandleTransportFault(connection, ex));
         try
         {
-            await connection.DisconnectAsync(ct);
+            await connection.ConnectAsync(ct);
         }
         catch
         {
