@@ -114,8 +114,8 @@ public sealed class TrendbarDownloader
 
         // Both dates are read as UTC calendar days whatever their Kind. A toDate at any time on
         // day D becomes D 23:59:59.999, so that whole day is included.
-        var fromMs = new DateTimeOffset(fromDate.Date, TimeSpan.Zero).ToUnixTimeMilliseconds();
-        var toMs   = new DateTimeOffset(toDate.Date.AddDays(1).AddMilliseconds(-1), TimeSpan.Zero).ToUnixTimeMilliseconds();
+        var fromMs = new DateTimeOffset(DateTime.SpecifyKind(fromDate.Date, DateTimeKind.Utc), TimeSpan.Zero).ToUnixTimeMilliseconds();
+        var toMs   = new DateTimeOffset(DateTime.SpecifyKind(toDate.Date.AddDays(1).AddMilliseconds(-1), DateTimeKind.Utc), TimeSpan.Zero).ToUnixTimeMilliseconds();
         var bars   = new List<(DateTime, decimal, decimal, decimal, decimal, long)>();
 
         // These bars are not checked for prices, so bars the daily download would skip come back
@@ -172,8 +172,8 @@ public sealed class TrendbarDownloader
 
         // With continueFromLast the window keeps its times of day. Otherwise it spans from the
         // start of fromDate to the last millisecond of toDate.
-        var fromMs = new DateTimeOffset(continueFromLast ? fromDate : fromDate.Date, TimeSpan.Zero).ToUnixTimeMilliseconds();
-        var toMs   = new DateTimeOffset(continueFromLast ? toDate : toDate.Date.AddDays(1).AddMilliseconds(-1), TimeSpan.Zero).ToUnixTimeMilliseconds();
+        var fromMs = new DateTimeOffset(DateTime.SpecifyKind(continueFromLast ? fromDate : fromDate.Date, DateTimeKind.Utc), TimeSpan.Zero).ToUnixTimeMilliseconds();
+        var toMs   = new DateTimeOffset(DateTime.SpecifyKind(continueFromLast ? toDate : toDate.Date.AddDays(1).AddMilliseconds(-1), DateTimeKind.Utc), TimeSpan.Zero).ToUnixTimeMilliseconds();
 
         // Only dates are logged, so a continueFromLast window shows no time of day.
         _logger?.LogInformation("Downloading {Period} bars for {Symbol} from {From:yyyy-MM-dd} to {To:yyyy-MM-dd}",
