@@ -18,13 +18,12 @@ public sealed partial class WelvoroDataWriter
             if (mark.Length < 4 || mark[0] != 65 || mark[1] != 77 || mark[2] != 77 || mark[3] != 66)
                 return null;
             if (reader.ReadUInt16() != 2) return null;
-            reader.ReadByte();
-            ushort extraLength = reader.ReadUInt16();
-            byte kind = reader.ReadByte();
-            reader.ReadBytes(14);
-            if (kind != expectedKind) return null;
             uint count = reader.ReadUInt32();
             uint priceDivisor = reader.ReadUInt32();
+            ushort extraLength = reader.ReadUInt16();
+            byte kind = reader.ReadByte();
+            reader.ReadBytes(15);
+            if (kind != expectedKind) return null;
             var extra = reader.ReadBytes(extraLength);
             if (extra.Length != extraLength) return null;
             // The fixed header is 32 bytes, e.g. 3 extra bytes put the first bar at offset 35.
