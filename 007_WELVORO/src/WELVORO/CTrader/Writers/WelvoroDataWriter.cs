@@ -142,7 +142,12 @@ public sealed partial class WelvoroDataWriter
         // The integrity check runs again so that a file left by the failed first attempt is
         // checked before the second write.
         QuarantineIfCorrupt(path);
-        return await SaveIndexAsync(path, ticks, precision, cancellationToken).ConfigureAwait(false);
+        var groups = GroupQuotes(ticks, precision);
+        if (groups.Count == 0)
+            return false;
+
+        await WriteQuoteFileAsync(path, groups, cancellationToken).ConfigureAwait(false);
+        return true;
     }
 
     /// <summary>
