@@ -76,10 +76,9 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         // Zero or negative volume means no PnL.
         if (volume <= 0) return 0;
         var quantity = FromProviderPrice(volume, snapshot);
-        var pnl = NativeEngine.CalculateDirectionalPnl(entry, current, quantity, decimal.One, tradeSide == ProtoOATradeSide.Buy);
+        var pnl = decimal.Round(NativeEngine.CalculateDirectionalPnl(entry, current, quantity, decimal.One, tradeSide == ProtoOATradeSide.Buy), 2, MidpointRounding.AwayFromZero);
         var converted = NativeEngine.ToProviderRelativePrice(pnl, 2);
-        // The round trip must give back the same value, so a PnL such as 12.345 throws instead of
-        // being rounded to 2 places.
+        // The PnL is rounded to 2 places first, so the round trip must give back the same value.
         if (NativeEngine.ConvertProviderPrice(converted, 2) != pnl)
             throw new InvalidDataException($"Provider PnL {pnl.ToString(IbkrSupport.PriceFormat)} cannot be represented exactly at 2 decimal places.");
         return converted;
