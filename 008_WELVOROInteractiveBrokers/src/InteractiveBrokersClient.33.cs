@@ -204,11 +204,13 @@ public sealed partial class InteractiveBrokersClient
                 Broker.orderCache[filter.ExpectedId] = new OrderRequest2(
                     PositionId, Side, volume, OrderType, Label, Tag, PositionId, false, false, null);
 
+                // Child links follow payload order, so the stop-loss child comes first when present.
+                int protectionIndex = 0;
                 foreach ((long, long?, string) link in orderLinks.Where(filter.DiffersFromId))
                 {
                     Broker.ExitProbeField.AddProtectionOrderId(filter.ExpectedId, PositionId, (int)Side, link.Item1, Label, Tag);
                     ProtoOAOrderType protectionOrderType =
-                        EntryProtection.StopLoss.HasValue && !EntryProtection.TakeProfit.HasValue
+                        EntryProtection.StopLoss.HasValue && protectionIndex++ == 0
                             ? ProtoOAOrderType.Stop
                             : ProtoOAOrderType.Limit;
                     Broker.orderCache[link.Item1] = new OrderRequest2(
