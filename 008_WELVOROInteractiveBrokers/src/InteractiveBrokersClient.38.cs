@@ -35,7 +35,8 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                         // one is kept in ExecutionEvent for the caller.
                         foreach (ProtoOAExecutionEvent fill in deals.Take(deals.Count - 1))
                             client.ProcessExecution(fill);
-                        this.ExecutionEvent = deals[deals.Count - 1];
+                        if (deals.Count > 0)
+                            this.ExecutionEvent = deals[deals.Count - 1];
                         // A partial fill also counts as Filled, because any executed volume on the
                         // key is enough even when the final status is not Filled.
                         return this.ExistingOrder.OrderStatus == ProtoOAOrderStatus.OrderStatusFilled || client.GetExecutedVolume(this.OrderKey) > 0
