@@ -132,7 +132,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         // The period is fixed at 1Y and the range is applied locally. A range reaching further
         // back than the endpoint returns simply yields fewer points.
         var query = new Dictionary<string, string?> { ["acctIds"] = configuration.AccountCode, ["period"] = EquityPeriod };
-        var history = await readArray(EquityPerformanceEndpoint, query, requiredOnEachLevel: EquityPerformanceEndpoint, preferPostForOversizedGet: false, cancellationToken);
+        var history = await readArray(EquityPerformanceEndpoint, query, requiredOnEachLevel: configuration.AccountCode, preferPostForOversizedGet: false, cancellationToken);
         // A range that matches nothing returns an empty list. An empty upstream series throws
         // instead.
         return history.Where(point => point.TimeUtc.Date >= from && point.TimeUtc.Date <= to).ToList();
@@ -147,7 +147,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             var body = await (await getAsync(path, readQuery, readCancellationToken, preferPostForOversizedGet)).Content.ReadAsStringAsync(readCancellationToken);
             using var document = JsonDocument.Parse(body);
             // The object shape needs nav to hold a property named by requiredOnEachLevel, which is
-            // the endpoint path here, as well as the dates and data arrays.
+            // the account code here, as well as the dates and data arrays.
             if (document.RootElement.ValueKind == JsonValueKind.Object
                 && document.RootElement.TryGetProperty("nav", out var nav)
                 && nav.ValueKind == JsonValueKind.Object
@@ -170,15 +170,15 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
 
             if (document.RootElement.ValueKind == JsonValueKind.Array)
             {
-                // The first element carrying the required property is used, and that element is
-                // then enumerated as the row array. Every row must have a numeric nav and a
+                // The first element carrying the required property is used, and that property's
+                // value is then enumerated as the row array. Every row must have a numeric nav and a
                 // yyyyMMdd date, or parsing throws.
-                var rows = document.RootElement.EnumerateArray().FirstOrDefault(row => row.TryGetProperty(requiredOnEachLevel, out _));
+                var rows = document.RootElement.EnumerateArray().FirstOrDefault(row => row.ValueKind == JsonValueKind.Object && row.TryGetProperty(requiredOnEachLevel, out _));
                 if (rows.ValueKind == JsonValueKind.Undefined)
                 {
                     throw new InvalidDataException($"{PortfolioPnlSourceName} array did not include account '{requiredOnEachLevel}', endpoint {path}.");
                 }
-                var points = rows.EnumerateArray()
+                var points = rows.GetProperty(requiredOnEachLevel).EnumerateArray()
                     .Select(row => new LiveBrokerEquityPoint
                     {
                         TimeUtc = ParseEquityTimestamp(row),
