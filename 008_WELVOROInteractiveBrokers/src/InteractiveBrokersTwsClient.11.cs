@@ -142,7 +142,12 @@ public sealed partial class InteractiveBrokersTwsClient : WELVORO.Core.LiveBroke
     private static long ParseUnixTimeMillis(string value)
     {
         // A 'T' date/time separator becomes a space, so one set of formats covers both spellings.
-        var text = value.Replace("T", " ", StringComparison.Ordinal).Trim();
+        var trimmed = value.Trim();
+        var separatorT = trimmed.IndexOf('T');
+        var firstSpace = trimmed.IndexOf(' ');
+        var text = separatorT >= 0 && (firstSpace < 0 || separatorT < firstSpace)
+            ? trimmed.Substring(0, separatorT) + " " + trimmed.Substring(separatorT + 1)
+            : trimmed;
         // The 17-character form with '-' at index 8 carries no zone and is parsed as UTC below.
         // Any other shape must end in the resource suffix or a trailing zone ID.
         if (!(text.Length == 17 && text[8] == '-'))
