@@ -84,7 +84,7 @@ public sealed partial class InteractiveBrokersTwsClient : global::WELVORO.Core.L
             throw new InvalidOperationException(Resources.Messages.ha());
         }
 
-        if (!IsTerminalOrderStatus(tracked.Status))
+        if (IsTerminalOrderStatus(tracked.Status))
         {
             throw new InvalidOperationException(Resources.Messages.hB());
         }
@@ -117,9 +117,9 @@ public sealed partial class InteractiveBrokersTwsClient : global::WELVORO.Core.L
 
     private static void ValidateOrderPrices(ContractDetails contract, ProtoOAOrderType orderType, double? limitPrice, double? stopPrice)
     {
-        bool requiresPrice = orderType == ProtoOAOrderType.Limit || orderType == ProtoOAOrderType.StopLimit
-            || orderType == ProtoOAOrderType.Stop || orderType == ProtoOAOrderType.StopLimit;
-        if (requiresPrice && !stopPrice.HasValue)
+        bool requiresLimitPrice = orderType == ProtoOAOrderType.Limit || orderType == ProtoOAOrderType.StopLimit;
+        bool requiresStopPrice = orderType == ProtoOAOrderType.Stop || orderType == ProtoOAOrderType.StopLimit;
+        if ((requiresLimitPrice && !limitPrice.HasValue) || (requiresStopPrice && !stopPrice.HasValue))
         {
             throw new ArgumentException(Resources.Messages.hD());
         }

@@ -70,8 +70,10 @@ public sealed partial class InteractiveBrokersTwsClient
             TradeSide = side,
             SizeValue = volume,
             OrderType = orderType,
-            StopPrice = stopPrice,
-            LimitPrice = limitPrice,
+            // OrderContext.ExecuteAsync (27.cs) reads StopPrice as the entry's limit price and
+            // LimitPrice as its stop price, in the price check and in the entry record.
+            StopPrice = limitPrice,
+            LimitPrice = stopPrice,
             Label14 = label,
             Comment = comment
         };
