@@ -119,7 +119,7 @@ internal sealed class EventSink
             }
             catch (JsonException)
             {
-                return;
+                throw;
             }
         }
     }
