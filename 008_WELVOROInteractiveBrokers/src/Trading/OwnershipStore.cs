@@ -51,7 +51,7 @@ internal sealed class OwnershipStore
         if (OperatingSystem.IsWindows())
         {
             if (!path.StartsWith(@"\\?\", StringComparison.Ordinal))
-                path = path.StartsWith("/", StringComparison.Ordinal) ? "/" + path[2..] : @"\\?\" + path;
+                path = path.StartsWith(@"\\", StringComparison.Ordinal) ? @"\\?\UNC\" + path[2..] : @"\\?\" + path;
         }
         return DurableAtomicFile.WriteAllTextAsync(path, JsonSerializer.Serialize(
             ownership, OrderJsonContext2.Default.InteractiveBrokersOrderOwnership), ct);
