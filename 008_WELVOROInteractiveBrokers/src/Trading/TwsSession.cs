@@ -352,7 +352,18 @@ internal sealed class TwsSession : IDisposable
         SemaphoreSlim? gate = gateKey.HasValue ? this.requestGates.GetOrAdd(gateKey.Value, _ => new SemaphoreSlim(1, 1)) : null;
         if (gate != null)
         {
-            await gate.WaitAsync(token).ConfigureAwait(false);
+            try
+            {
+                await gate.WaitAsync(token).ConfigureAwait(false);
+            }
+            catch
+            {
+                if (isGlobal)
+                {
+                    this.globalRequestGate.Release();
+                }
+                throw;
+            }
         }
         int key = gateKey ?? this.NextRequestId();
         PendingRequest pending = new PendingRequest(key, row, end, isGlobal);
