@@ -101,7 +101,16 @@ namespace WELVORO.Data.Consolidation
                 return _wideBucket.Append(bar).ToBar();
             }
 
-            Bar merged = _workingBar.Merge(bar);
+            Bar merged;
+
+            try
+            {
+                merged = _workingBar.Merge(bar);
+            }
+            catch (OverflowException) when (Bar.WideTradeBucket.CanDefer(_workingBar, bar))
+            {
+                return new Bar.WideTradeBucket(_workingBar).Append(bar).ToBar();
+            }
 
             return new Bar(_workingBar.Symbol, _workingBar.Timestamp, merged.Open, merged.High, merged.Low, merged.Close, merged.Volume, _targetTimeframe, merged.SourceTickCount, merged.VolumeWeightedAveragePrice, merged.SourceBidAsk, merged.VolumeScale) { VolumeKind = merged.VolumeKind };
         }
