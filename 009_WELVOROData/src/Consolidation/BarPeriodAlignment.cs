@@ -233,7 +233,21 @@ public readonly struct BarPeriodAlignment : IEquatable<BarPeriodAlignment>
                 periodStartUtc);
         }
 
-        return timeframe.AddTo(periodStartUtc);
+        var periodEndUtc = timeframe.AddTo(periodStartUtc);
+
+        // Intraday buckets restart at every shifted day, so the last bucket of a day ends there.
+        if (timeframe.Unit is
+                Timeframe.TimeframeUnit.Second or
+                Timeframe.TimeframeUnit.Minute or
+                Timeframe.TimeframeUnit.Hour)
+        {
+            var offset = GetLocalTradingDateOpenUtc(periodStartUtc);
+            var nextDayStartUtc = (periodStartUtc - offset).Date.AddDays(1) + offset;
+            if (periodEndUtc > nextDayStartUtc)
+                periodEndUtc = nextDayStartUtc;
+        }
+
+        return periodEndUtc;
     }
 
     private bool UsesNewYorkEquityCalendar(Timeframe timeframe)
