@@ -809,12 +809,12 @@ public static class BinaryBarReader
         NativeEngine.AmmbTickReader tickReader;
         try
         {
-            // ToUniversalTime shifts an Unspecified value as if it were local time; only Utc-kind
-            // values pass through unchanged.
+            // Local values are converted to UTC, and Unspecified values are taken as UTC without
+            // shifting.
             tickReader = NativeEngine.OpenAmmbTickReader(
                 binaryPath,
-                DateTime.SpecifyKind(startUtc.ToUniversalTime(), DateTimeKind.Utc),
-                DateTime.SpecifyKind(endExclusiveUtc.ToUniversalTime(), DateTimeKind.Utc),
+                NormalizeToUtc(startUtc),
+                NormalizeToUtc(endExclusiveUtc),
                 defaultTimezone.Id,
                 readBatchRecords);
         }
