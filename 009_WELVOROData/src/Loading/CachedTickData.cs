@@ -44,10 +44,10 @@ public readonly record struct CachedTickData(
         : 0m;
 
     /// <summary>
-    /// Uses the bid when one is stored, even for a trade tick.
+    /// Uses the bid when one is stored on a quote tick; a trade tick uses its traded Price.
     /// </summary>
-    public decimal LastPrice => BidPrice ?? Price;
-    public decimal BarPrice => BidPrice ?? Price;
+    public decimal LastPrice => TickType == TickType.Quote ? BidPrice ?? Price : Price;
+    public decimal BarPrice => TickType == TickType.Quote ? BidPrice ?? Price : Price;
     public bool UpdatesPrice => UpdatesHighLow || UpdatesOpenClose;
 
     public bool HasAdditionalIntradayPriceUpdates => (_flags & (FlagAdditionalIntradayHighLow | FlagAdditionalIntradayOpenClose)) != 0;
