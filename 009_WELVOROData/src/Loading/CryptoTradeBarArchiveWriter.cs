@@ -112,8 +112,10 @@ public static class CryptoTradeBarArchiveWriter
                 output.Write(AmmbPriceEncoding.EncodeExactInt64(current.High, 9, provider));
                 output.Write(AmmbPriceEncoding.EncodeExactInt64(current.Low, 9, provider));
                 output.Write(AmmbPriceEncoding.EncodeExactInt64(current.Close, 9, provider));
-                // This is exact because the chosen scale makes every volume times the scale an
+                // The check below makes this exact: every volume times the scale must be an
                 // integer that fits in a long.
+                if (!IsExact(current.Volume, expectedScale))
+                    throw new InvalidDataException("Incoming crypto archive volume cannot be encoded at the existing pricing exponent.");
                 output.Write((long)(current.Volume * expectedScale));
                 count = checked(count + 1);
             }
