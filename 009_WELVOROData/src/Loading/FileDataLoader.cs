@@ -219,7 +219,7 @@ public sealed partial class FileDataLoader : IDataLoader, ITickReplayDataLoader,
         var localSymbol = symbol;
         var binaryPath = BinaryBarReader.GetSecondBinaryPath(DataFolder, localSymbol, MarketFolder);
 
-        if (!AmmbFileIntegrity.RequireUsableForRead(binaryPath, Logger))
+        if (!IsFileUsable(localSymbol.ToProviderSymbol(), binaryPath, cancellationToken))
             yield break;
 
         await foreach (var bar in BinaryBarReader.ReadSecondBarsAsync(symbol, binaryPath, startDate, endDate, ResolveTimeZone(symbol), Logger, cancellationToken))
