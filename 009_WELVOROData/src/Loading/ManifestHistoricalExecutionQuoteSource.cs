@@ -83,8 +83,11 @@ public sealed class ManifestHistoricalExecutionQuoteSource : IHistoricalExecutio
             Task<HistoricalExecutionQuote[]> task;
             // Concurrent callers for the same file share one task. The oldest files are evicted
             // beyond 32, but callers already awaiting an evicted task still finish.
-            lock(_sync){if(!_cache.TryGetValue(cacheFile,out task!)){task=LoadCacheFileAsync(entry,symbol,cancellationToken);_cache.Add(cacheFile,task);_order.Enqueue(cacheFile);while(_order.Count>32)_cache.Remove(_order.Dequeue());}}
-            var quotes=await task;
+            lock(_sync){if(!_cache.TryGetValue(cacheFile,out task!)){task=LoadCacheFileAsync(entry,symbol,CancellationToken.None);_cache.Add(cacheFile,task);_order.Enqueue(cacheFile);while(_order.Count>32)_cache.Remove(_order.Dequeue());}}
+            HistoricalExecutionQuote[] quotes;
+            // A load that failed is dropped from the cache so a later caller loads the file again.
+            try{quotes=await task.WaitAsync(cancellationToken);}
+            catch{if(task.IsFaulted||task.IsCanceled)lock(_sync){if(_cache.TryGetValue(cacheFile,out var cached)&&cached==task)_cache.Remove(cacheFile);}throw;}
             var low=0;var high=quotes.Length;
             // Finds the first quote at or after the start. This relies on the ascending order that
             // loading enforces.
