@@ -7,7 +7,7 @@ namespace WELVORO.Data.OrderFlow.Import;
 /// <summary>Finds raw NinjaTrader parts and extracts large release ZIPs without loading entries into memory.</summary>
 public static class NinjaTraderExportLayout
 {
-    private static readonly string[] ManagedExtensions = [".sqlite", ".ini", ".json", ".gz"];
+    private static readonly string[] ManagedExtensions = [".sqlite", ".db", ".ini", ".json", ".gz"];
 
     public static IReadOnlyList<NinjaTraderExportPart> FindParts(string folder)
     {
