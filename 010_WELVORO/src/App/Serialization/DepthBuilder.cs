@@ -92,8 +92,14 @@ internal sealed class DepthBuilder(long symbolId, int levels)
                 _synchronized = false;
                 _hasAppliedUpdates = false;
                 Snapshot = null;
-                // The gapped update is put back so the next snapshot is checked against it.
+                // The gapped update is put back at the front so the next snapshot is checked against it.
+                var remaining = _pending.Count;
                 _pending.Enqueue(update);
+                for (var i = 0; i < remaining; i++)
+                {
+                    _pending.Enqueue(_pending.Dequeue());
+                }
+
                 return false;
             }
 
