@@ -21,11 +21,13 @@ public sealed partial class BinanceClient :
     ILiveBrokerTimeInForceCapability,
     ILiveBrokerExecutionInventoryAdjustmentSource
 {
+    private volatile bool symbolCacheComplete;
+
     public async Task<IReadOnlyList<BinanceSymbol>> GetSymbolsAsync(
         CancellationToken cancellationToken = default)
     {
         // This fast path skips the lock once the cache is filled.
-        if (!symbolsById.IsEmpty)
+        if (!symbolsById.IsEmpty && symbolCacheComplete)
         {
             return symbolsById.Values.OrderBy(static symbol => symbol.Pair).ToArray();
         }
@@ -41,6 +43,8 @@ public sealed partial class BinanceClient :
                 return symbolsById.Values.OrderBy(static symbol => symbol.Pair).ToArray();
             }
 
+            symbolCacheComplete = false;
+            var loadedSymbols = new List<BinanceSymbol>();
             using var document = await SendRequestAsync(
                     HttpMethod.Get,
                     BinanceApiPaths.ExchangeInfo,
@@ -137,6 +141,18 @@ public sealed partial class BinanceClient :
                         .Select(static permission => permission.GetString() ?? WELVOROConstants.EmptyString)
                         .ToArray());
 
+                loadedSymbols.Add(symbol);
+            }
+
+            // Nothing is cached here, so the next call fetches again.
+            if (loadedSymbols.Count == 0)
+            {
+                throw new BinanceApiException(
+                    BinanceExceptionMessages.ExchangeInfoNoPublicSymbols);
+            }
+
+            foreach (var symbol in loadedSymbols)
+            {
                 // Each instrument is reachable by id, by symbol, by pair, and by the pair with '/'
                 // turned into '-', so "A/B" is also found as "A-B". A later instrument with the
                 // same key replaces the earlier one.
@@ -146,12 +162,7 @@ public sealed partial class BinanceClient :
                 symbolsByName[symbol.Pair.Replace('/', '-')] = symbol;
             }
 
-            // Nothing is cached here, so the next call fetches again.
-            if (symbolsById.IsEmpty)
-            {
-                throw new BinanceApiException(
-                    BinanceExceptionMessages.ExchangeInfoNoPublicSymbols);
-            }
+            symbolCacheComplete = true;
 
             // The store is written only on the call that loads the list. Later calls return from
             // the cache without writing.
