@@ -134,10 +134,8 @@ internal sealed partial class ChartSessionState
             foreach (BarDto bar in window)
                 RecentBars.Enqueue(bar);
 
-            // The projections came from the replaced bars, so they are discarded.
-            ProjectedBarsCache = [];
-            ProjectedBarBuilder = null;
-            HeikinAshiBuilder = null;
+            // The projections came from the replaced bars, so they are rebuilt from the new window.
+            ApplySettings(ProjectedBarsSettings, window, windowMinutes);
         }
     }
 
