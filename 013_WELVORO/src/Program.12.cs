@@ -108,11 +108,11 @@ public partial class Program
         var orders = await serializer.LoadOrdersForHistoryAsync(jobId, rangeStart, rangeEnd, limit);
         var trades = await serializer.LoadTradesForHistoryAsync(jobId, rangeStart, rangeEnd, limit);
 
-        // Single throws unless exactly one instrument carries the broker code.
-        var instrument = historyEntry.Instruments.Single(instrument => string.Equals(instrument.BrokerCode, WELVORO.Api.Services.CTraderSimulationDefaults.BrokerCode, StringComparison.OrdinalIgnoreCase));
+        // The first instrument carrying the broker code gives the symbol; with none, the symbol is null.
+        var instrument = historyEntry.Instruments.FirstOrDefault(instrument => string.Equals(instrument.BrokerCode, WELVORO.Api.Services.CTraderSimulationDefaults.BrokerCode, StringComparison.OrdinalIgnoreCase));
         return Results.Ok(BrokerHistoryBuilder.BuildHistoryFromBacktest(
             historyEntry.Id,
-            instrument.Symbol,
+            instrument?.Symbol,
             historyEntry.BacktestStartDate,
             historyEntry.BacktestEndDate,
             fromUtc,
