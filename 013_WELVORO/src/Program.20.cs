@@ -178,7 +178,7 @@ builder.Services.AddSingleton<IEngineRuntimeControlTransport, WELVORO.Engine.Int
 builder.Services.AddSingleton<EngineEventBridge>();
 builder.Services.AddHostedService(sp => sp.GetRequiredService<EngineEventBridge>());
 builder.Services.AddSingleton<SimulationHost>(sp =>
-    new SimulationHost(sp.GetRequiredService<ISimulationEngine>(), sp.GetRequiredService<ISimulationStore>()));
+    new SimulationHost(sp.GetRequiredService<ISimulationEngine>(), sp.CreateScope().ServiceProvider.GetRequiredService<ISimulationStore>()));
 builder.Services.AddSingleton<WELVORO.Core.StrategyAuthoring.IStrategyAuthoringService>(sp =>
     new SimulationHostStrategyAuthoringService(sp.GetRequiredService<SimulationHost>()));
 builder.Services.AddSingleton<WELVORO.Data.Contracts.IClosedTradeHistoryStore>(sp =>
