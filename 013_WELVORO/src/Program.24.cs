@@ -237,7 +237,7 @@ public partial class Program
                     job.CurrentPeriod,
                     job.Message,
                     job.Error,
-                    job.Errors,
+                    Errors = job.Errors != null ? new Dictionary<string, string>(job.Errors) : null,
                     Results = dataLibrary.BuildDownloadResults(jobId, job.Errors, job.CurrentSymbol, job.CompletedAt.HasValue)
                 });
             }
