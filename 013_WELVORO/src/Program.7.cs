@@ -19,6 +19,7 @@ using WELVORO.Core.Interfaces;
 using WELVORO.Execution;
 using WELVORO.Licensing.Client;
 using WELVORO.Platform.Contracts;
+using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http.Json;
 using Serilog;
@@ -139,8 +140,12 @@ builder.WebHost.ConfigureKestrel(options =>
     }
     else
     {
-        // A missing key path is passed as an empty string.
-        options.ListenAnyIP(webPort, listenOptions => listenOptions.UseHttps(certFile, keyFile ?? ""));
+        // A missing key path loads the certificate file with an empty password; otherwise the
+        // certificate and its key are loaded from the two PEM files.
+        if (string.IsNullOrEmpty(keyFile))
+            options.ListenAnyIP(webPort, listenOptions => listenOptions.UseHttps(certFile, ""));
+        else
+            options.ListenAnyIP(webPort, listenOptions => listenOptions.UseHttps(X509Certificate2.CreateFromPemFile(certFile, keyFile)));
     }
 });
 
@@ -148,7 +153,7 @@ var secretsRootResolver = new SecretsRootPathResolver(AppContext.BaseDirectory);
 
 // Operator API keys: cfg/ApiKeys.json lives beside the rest of the cfg store.
 var apiKeysRootResolver = new PersistencePathResolver(AppContext.BaseDirectory);
-var apiKeysFilePath = apiKeysRootResolver.ResolveRoot("ApiKeys", builder.Configuration.GetValue<string>("ApiKeys:StorageRoot"));
+var apiKeysFilePath = Path.Combine(apiKeysRootResolver.ResolveRoot("ApiKeys", builder.Configuration.GetValue<string>("ApiKeys:StorageRoot")), "ApiKeys.json");
 
 // Cloud-node identity registry: a file-backed JSON store under the same cfg root as ApiKeys.
 var cloudNodeStorageRoot = apiKeysRootResolver.ResolveRoot("CloudNode", builder.Configuration.GetValue<string>("CloudNode:StorageRoot"));
@@ -375,7 +380,7 @@ builder.Services.AddHttpClient<WelvoroCloudAvailabilityService>()
         };
     });
 
-builder.Services.AddHostedService<ServiceAccountIssuer>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<ServiceAccountIssuer>());
 builder.Services.AddWelvoroApiServices();
 
 // Admin worker background service: spawns, monitors and cleans up worker processes.
