@@ -35,7 +35,9 @@ public static partial class CTraderIdentityEndpoints
                    HttpContext ctx,
                    Microsoft.Extensions.Logging.ILogger<WELVORO.CTrader.Configuration.CTraderLinkedIdentityStore> logger,
                    CancellationToken ct) =>
-                await ReconnectAsync(request,
+                !apiEnabled()
+                    ? Results.NotFound()
+                    : await ReconnectAsync(request,
                     options.Value.CTrader ?? new CTraderApiConfiguration(),
                     resolveStore(ctx.RequestServices),
                     logger,
