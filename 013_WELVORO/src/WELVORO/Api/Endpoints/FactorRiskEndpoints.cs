@@ -121,9 +121,9 @@ public static partial class FactorRiskEndpoints
             .Produces<ErrorResponse>(StatusCodes.Status422UnprocessableEntity)
             .Produces<ErrorResponse>(StatusCodes.Status503ServiceUnavailable);
 
-        g.MapGet("/analyze-run", async (string runDirectory,
+        g.MapGet("/analyze-run", (string runDirectory,
                 FactorRiskSnapshotStore store, CancellationToken ct) =>
-                Results.Ok(await store.LoadAsync(runDirectory, ct).ConfigureAwait(false)))
+                GuardAsync(async () => Results.Ok(await store.LoadAsync(runDirectory, ct).ConfigureAwait(false))))
             .WithName("AnalyzeFactorRiskRun")
             .WithSummary("Analyze a persisted factor risk run result file or per-run working directory")
             .Produces<FactorRiskStoredSnapshot>()
