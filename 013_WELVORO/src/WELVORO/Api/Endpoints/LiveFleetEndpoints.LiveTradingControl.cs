@@ -11,17 +11,20 @@ public static partial class LiveFleetEndpoints
     {
         ArgumentNullException.ThrowIfNull(app);
 
-        // This handler is not wrapped in HandleAsync, so an exception from resolving the user is
-        // not turned into an error response here.
+        // This handler is wrapped in HandleAsync, so an exception from resolving the user is
+        // turned into an error response here.
         app.MapGet("/api/live/ui-v2/trading-user", async (
             IUserTradingConfirmation confirmation,
             CancellationToken cancellationToken) =>
         {
-            var user = await confirmation.ResolveVerifiedUserAsync(cancellationToken).ConfigureAwait(false);
-            return Microsoft.AspNetCore.Http.Results.Ok(new TradingUserIdentityResponse
+            return await HandleAsync(async () =>
             {
-                UserId = user.UserId,
-                IsMaintainerBuildUser = user.IsMaintainerBuildUser
+                var user = await confirmation.ResolveVerifiedUserAsync(cancellationToken).ConfigureAwait(false);
+                return Microsoft.AspNetCore.Http.Results.Ok(new TradingUserIdentityResponse
+                {
+                    UserId = user.UserId,
+                    IsMaintainerBuildUser = user.IsMaintainerBuildUser
+                });
             });
         });
 
