@@ -58,7 +58,8 @@ public static partial class ManualForwardEndpoints
         // null rather than throwing.
         return Results.Ok(summaries.Select(summary => summary with
         {
-            ExecutedInHistory = latestByConfigurationName.Contains(summary.Name),
+            ExecutedInHistory = latestByConfigurationName.Contains(summary.Name)
+                || (summary.ConfigurationId is not null && latestByConfigurationId.Contains(summary.ConfigurationId)),
             LatestRun = (summary.ConfigurationId is not null
                     ? latestByConfigurationId[summary.ConfigurationId.Value].FirstOrDefault()
                     : null)
