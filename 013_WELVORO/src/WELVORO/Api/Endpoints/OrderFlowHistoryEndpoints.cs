@@ -23,12 +23,14 @@ public static partial class OrderFlowHistoryEndpoints
         if (session is null)
             return Error(404, "NOT_FOUND", $"Strategy '{target}' not found.");
 
-        var query = request.Query;
-        if (!query.ContainsKey("strategyId"))
+        IQueryCollection query = request.Query;
         {
             // The copy uses case-insensitive keys, the same as the incoming query collection.
             var replacement = new Dictionary<string, Microsoft.Extensions.Primitives.StringValues>(query, StringComparer.OrdinalIgnoreCase);
-            replacement["strategyId"] = session.Timeframe;
+            replacement["symbol"] = session.Symbol;
+            replacement["venue"] = session.VenueId;
+            if (!replacement.ContainsKey("strategyId"))
+                replacement["strategyId"] = session.Timeframe;
             query = new QueryCollection(replacement);
         }
 
