@@ -142,7 +142,7 @@ public static class ResearchParityEndpoints
     /// <summary>
     /// Every handled error becomes 400, whatever its type.
     /// </summary>
-    private static IResult Failure(Exception error) => Results.BadRequest(new ErrorResponse { Error = error.Message, Detail = error.StackTrace });
+    private static IResult Failure(Exception error) => Results.BadRequest(new ErrorResponse { Error = error.Message });
     private const string RequestTemplateJson =
 @"{
   ""strategies"": [],
