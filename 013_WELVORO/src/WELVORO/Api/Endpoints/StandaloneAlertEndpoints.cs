@@ -114,7 +114,8 @@ public static partial class StandaloneAlertEndpoints
                 if (validation is not null) return Results.BadRequest(new ErrorResponse { Error = validation });
                 // The route id is passed separately from the definition. A null result from the
                 // save maps to 404.
-                return await service.SaveAsync(definition, id, cancellationToken) is { } alert ? Results.Ok(alert) : Results.NotFound(new ErrorResponse { Error = Resources.AlertNotFound });
+                try { return await service.SaveAsync(definition, id, cancellationToken) is { } alert ? Results.Ok(alert) : Results.NotFound(new ErrorResponse { Error = Resources.AlertNotFound }); }
+                catch (InvalidOperationException error) { return Results.BadRequest(new ErrorResponse { Error = error.Message }); }
             })
             .WithTags("Notif Alerts")
             .WithSummary("Creates or replaces a standalone alert subscription by ID.")
