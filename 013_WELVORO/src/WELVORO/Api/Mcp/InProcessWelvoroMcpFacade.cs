@@ -364,10 +364,8 @@ public sealed partial class InProcessWelvoroMcpFacade : IWelvoroMcpFacade
         var job = _backtestJobs.GetJob(jobId);
         if (job?.Result != null)
         {
-            // Trades are capped before saving, so the stored history and the entry read back below
-            // hold the capped list. Orders and trades from GetOrdersAsync and GetTradesAsync
-            // therefore come from the capped data too.
-            BacktestJobManager.CapTradesForResponseBudget(job.Result);
+            // The full result is saved, so the stored history keeps every trade. Trades are capped
+            // only on the entry read back below, and only when full is not requested.
             await _backtestJobs.SaveResultsAsync(jobId, job).ConfigureAwait(false);
         }
 
@@ -377,6 +375,11 @@ public sealed partial class InProcessWelvoroMcpFacade : IWelvoroMcpFacade
         if (entry == null)
         {
             return null;
+        }
+
+        if (!full && entry.BacktestResult != null)
+        {
+            BacktestJobManager.CapTradesForResponseBudget(entry.BacktestResult);
         }
 
         // The full flag decides how bars are applied to the entry before it is returned.
@@ -399,9 +402,10 @@ public sealed partial class InProcessWelvoroMcpFacade : IWelvoroMcpFacade
     public async Task<WelvoroOperationResponse> CancelBacktestAsync(string jobId)
     {
         var job = _backtestJobs.GetJob(jobId);
-        // Statuses are compared by their string form. Every status except Cancelled goes to
-        // Cancel, and the response then reports Cancelled.
-        if (job != null && job.Status.ToString() != BacktestJobStatus.Cancelled.ToString())
+        // Statuses are compared by their string form. Every status except Cancelled, Completed and
+        // Failed goes to Cancel, and the response then reports Cancelled.
+        if (job != null && job.Status.ToString() != BacktestJobStatus.Cancelled.ToString()
+            && job.Status != BacktestJobStatus.Completed && job.Status != BacktestJobStatus.Failed)
         {
             _backtestJobs.Cancel(jobId);
             return new WelvoroOperationResponse
@@ -412,12 +416,12 @@ public sealed partial class InProcessWelvoroMcpFacade : IWelvoroMcpFacade
             };
         }
 
-        // This point is reached only when the job is missing or already cancelled. A missing job
-        // reports Failed, and an already-cancelled one reports Cancelled.
+        // This point is reached only when the job is missing or already finished. A missing job
+        // reports Failed, and a finished one reports its current status.
         return new WelvoroOperationResponse
         {
             Id = jobId,
-            Status = job != null ? BacktestJobStatus.Cancelled.ToString() : BacktestJobStatus.Failed.ToString(),
+            Status = job != null ? job.Status.ToString() : BacktestJobStatus.Failed.ToString(),
             Message = job == null
                 ? $"Backtest job {jobId} was not found."
                 : $"Backtest job {jobId} cannot be cancelled (current status={job.Status})."
