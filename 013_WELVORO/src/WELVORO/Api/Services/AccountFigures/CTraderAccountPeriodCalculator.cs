@@ -104,7 +104,7 @@ public static partial class CTraderAccountPeriodCalculator
                 symbol = firstClosing.Symbol;
             }
 
-            foreach (var other in positionDeals)
+            foreach (var other in Enumerable.Reverse(positionDeals))
             {
                 if (string.IsNullOrWhiteSpace(symbol) && !string.IsNullOrWhiteSpace(other.Symbol)) symbol = other.Symbol;
                 if (symbolId <= 0) symbolId = other.SymbolId;
