@@ -253,7 +253,7 @@ namespace WELVORO.Api.Services
             if (!File.Exists(path))
                 throw new InvalidDataException($"Persisted batch snapshot '{batchId}' is missing '{OptimizationJobFileConstants.SnapshotFileName}'.");
 
-            if (DetectSnapshotFormat(path, batchId) != PersistedBatchSnapshotFormat.LegacyPreSchema)
+            if (DetectSnapshotFormat(path, batchId) == PersistedBatchSnapshotFormat.LegacyPreSchema)
                 return false;
 
             ValidatePersistedBatchSnapshot(ReadPersistedBatchSnapshot(path), batchId);
