@@ -70,9 +70,9 @@ public sealed partial class CTraderComparisonService : IDisposable, IAsyncDispos
         markdown.AppendLine("| --- | ---: | ---: | ---: | ---: | ---: | ---: | ---: | ---: | --- | --- | --- | ---: | --- | --- |");
         foreach (var result in response.Results)
         {
-            // A null TradeSequenceMatches is treated as not matching and shows the first mismatch
-            // text instead of "Yes".
-            markdown.AppendLine($"| {result.Algorithm} | {result.WelvoroNetProfit:0.00} | {result.CTraderNetProfit:0.00} | {result.NetProfitDiff:0.00} | {result.WelvoroSwaps:0.00} | {result.CTraderSwaps:0.00} | {result.SwapDiff:0.00} | {result.WelvoroTrades} | {result.CTraderTrades} | {(result.TradeSequenceMatches == true ? "Yes" : Markdown(result.FirstTradeMismatch))} | {Markdown(result.CTraderDataType)} | {result.CTraderSpread:0.00} | {result.DivergenceClassification} | {Markdown(result.Error)} |");
+            // A null TradeSequenceMatches is treated as not matching and shows "No"; the first
+            // mismatch text has its own column.
+            markdown.AppendLine($"| {result.Algorithm} | {result.WelvoroNetProfit:0.00} | {result.CTraderNetProfit:0.00} | {result.NetProfitDiff:0.00} | {result.WelvoroSwaps:0.00} | {result.CTraderSwaps:0.00} | {result.SwapDiff:0.00} | {result.WelvoroTrades} | {result.CTraderTrades} | {(result.TradeSequenceMatches == true ? "Yes" : "No")} | {Markdown(result.FirstTradeMismatch)} | {Markdown(result.CTraderDataType)} | {result.CTraderSpread:0.00} | {result.DivergenceClassification} | {Markdown(result.Error)} |");
         }
         return markdown.ToString();
     }
