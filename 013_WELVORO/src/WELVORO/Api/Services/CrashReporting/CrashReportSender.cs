@@ -193,7 +193,7 @@ public static partial class OsCrashReportScanner
                     string mod = f.TryGetProperty("module", out var imageRaw) && imageRaw.TryGetInt32(out var image) && image >= 0 && image < frames.Length
                         ? frames[image]
                         : "-";
-                    string number = f.TryGetProperty("descriptiveText", out var text) && text.TryGetInt64(out var offset)
+                    string number = f.TryGetProperty("descriptiveText", out var text) && text.ValueKind == JsonValueKind.Number && text.TryGetInt64(out var offset)
                         ? "+" + offset.ToString(Messages.OffsetFormat(), System.Globalization.CultureInfo.InvariantCulture)
                         : "-";
                     var symbol = Str(f, "symbol");
