@@ -152,6 +152,8 @@ public sealed partial class DevicePushStore
                 Token = token,
                 BundleId = bundleId,
             };
+
+            PersistLiveActivitiesBestEffort();
         }
     }
 
