@@ -60,7 +60,7 @@ public sealed partial class DownloadOriginalRequestStore
         foreach (var property in request)
         {
             var name = property.Key;
-            if (!s_secretLikePropertyNames.Contains(name))
+            if (s_secretLikePropertyNames.Contains(name))
             {
                 continue;
             }
