@@ -26,11 +26,11 @@ public sealed partial class FactorRiskBenchmarkService(
 
         // Rows follow the portfolio's asset order.
         var portfolioSymbols = snapshot.Analysis.Assets.Select(entry => entry.Symbol).ToArray();
-        var missingSymbols = benchmarkBySymbol.Keys.Except(
-                portfolioSymbols,
+        var missingSymbols = portfolioSymbols.Except(
+                benchmarkBySymbol.Keys,
                 StringComparer.Ordinal)
             .ToArray();
-        // Any benchmark symbol absent from the portfolio aborts scoring, and the message lists at
+        // Any portfolio symbol absent from the benchmark aborts scoring, and the message lists at
         // most 12 of them.
         if (missingSymbols.Length > 0)
         {
@@ -290,7 +290,7 @@ public sealed partial class FactorRiskBenchmarkService(
             MatchedCount = matchedRows.Length,
             EligibleCount = rows.Count(row => row.Eligible && row.BenchmarkWeight.HasValue),
             BenchmarkHoldingCount = benchmark.Holdings.Count,
-            Rows = rows,
+            Rows = responseRows,
             SourceUrl = benchmark.SourceUrl,
             SourceHash = benchmark.SourceHash,
             RetrievedAtUtc = benchmark.RetrievedAtUtc,
