@@ -109,11 +109,11 @@ public sealed partial class FleetRiskStore
             return _limits;
         }
 
-        _limits = new Dictionary<string, FleetRiskLimitsDto>(StringComparer.OrdinalIgnoreCase);
+        var limits = new Dictionary<string, FleetRiskLimitsDto>(StringComparer.OrdinalIgnoreCase);
 
         if (!File.Exists(_limitsPath))
         {
-            return _limits;
+            return _limits = limits;
         }
 
         var file = JsonSerializer.Deserialize<LimitsSnapshot>(File.ReadAllText(_limitsPath), SerializerOptions);
@@ -124,11 +124,11 @@ public sealed partial class FleetRiskStore
             var key = LiveAccountKey.Normalize(item.AccountKey);
             if (key is not null)
             {
-                _limits[key] = item;
+                limits[key] = item;
             }
         }
 
-        return _limits;
+        return _limits = limits;
     }
 
     private LinkedList<FleetRiskBreachDto> Breaches()
