@@ -104,7 +104,8 @@ public sealed partial class InstrumentGroupImportService(
             // An ISIN is a two-letter country prefix, nine characters and a check digit, so
             // characters 2 to 10 give the nine-character middle. Example: a 12-character ISIN
             // drops its first two and its last character.
-            if (cusip.Length == 0 && isin.Length == 12)
+            if (cusip.Length == 0 && isin.Length == 12
+                && (isin.StartsWith("US", StringComparison.Ordinal) || isin.StartsWith("CA", StringComparison.Ordinal)))
             {
                 cusip = isin.Substring(2, 9);
             }
