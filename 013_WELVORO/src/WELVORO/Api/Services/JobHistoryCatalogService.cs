@@ -39,11 +39,11 @@ public sealed partial class JobHistoryCatalogService
         // any state still keeps its saved result out of the list.
         reconciledIdentityKeys
             .UnionWith(activeRemote.Select(job => job.JobId));
-        // An optimization job with created bests and child jobs adds its own id to the backtest
-        // exclusion set.
+        // An optimization job with created bests and child jobs adds its child job ids to the
+        // backtest exclusion set.
         reconciledIdentityKeys.UnionWith(_optimizationService.GetAllJobs()
             .Where(job => job.CreatedBests is { Count: > 0 } && job.ChildJobIds is { Count: > 0 })
-            .Select(job => job.Id));
+            .SelectMany(job => job.ChildJobIds!));
         // The set holds every id the tracked jobs already cover, so saved results for those ids
         // are left out.
         var historicalBacktests = _resultSerializer.GetSavedResults(reconciledIdentityKeys);
