@@ -163,7 +163,7 @@ public sealed partial class LiquidityRiskDataService
         {
             TradingCalendarRuleSets tradingCalendarRuleSets = new TradingCalendarRuleSets(
                 _configuration.DataFolder, new UsEquityTradingCalendarGenerator());
-            return from session in tradingCalendarRuleSets.Find("DataFeedId").Generate(start, end).Sessions
+            return from session in tradingCalendarRuleSets.Find(proxy.DataFeedId).Generate(start, end).Sessions
                    select DateOnly.FromDateTime(session.SessionOpenUtc.UtcDateTime);
         }
 
