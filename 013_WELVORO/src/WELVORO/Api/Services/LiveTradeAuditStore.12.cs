@@ -211,8 +211,8 @@ WHERE r.run_type = 'BrokerTrade' AND EXISTS (
     WHERE h.strategy_run_id = @sid
       AND h.run_type <> 'BrokerTrade'
       AND (
-        json_extract(h.metadata_json, '$.strategyRunInstanceId') = @sid
-        OR h.strategy_run_id = @sid
+        json_extract(r.metadata_json, '$.strategyRunInstanceId') = @sid
+        OR r.strategy_run_id = @sid
       )
 )
 ORDER BY datetime(e.created_at_utc) ASC, e.id ASC;";
