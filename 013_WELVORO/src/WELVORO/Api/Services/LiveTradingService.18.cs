@@ -80,8 +80,8 @@ public sealed partial class LiveTradingService : AccountFigures.IAccountFiguresT
                 restoreCheckpoint.Portfolios.Count,
                 checkpointSource,
                 restoreCheckpoint.CheckpointId);
-            // The caller receives session labels, compared ordinally.
-            return restoreCheckpoint.Sessions.Select(SessionCheckpointLabel).ToHashSet(StringComparer.Ordinal);
+            // The caller receives strategy run ids, compared ordinally.
+            return restorableStartupRuns.Select(run => run.StrategyRunId).ToHashSet(StringComparer.Ordinal);
         }
         catch (Exception exception)
         {
