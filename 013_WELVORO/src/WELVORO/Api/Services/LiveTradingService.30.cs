@@ -143,7 +143,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             if (string.IsNullOrWhiteSpace(dataSource))
                 return false;
 
-            return !this.HasCoverageForRange(session.HistoricalSymbol.Ticker, dataSource, session.Resolution, fromUtc, rangeEnd, 3);
+            return this.HasCoverageForRange(session.HistoricalSymbol.Ticker, dataSource, session.Resolution, fromUtc, rangeEnd, 3);
         }
 
         if (session.Resolution.IsSecond || session.Resolution.IsTick)
