@@ -126,7 +126,7 @@ public sealed partial class LiveTradingService : AccountFigures.IAccountFiguresT
         // When a range check is requested, the archive-start check below never runs.
         if (requireRangeCheck)
         {
-            if (HasCoverageForRange(session.HistoricalSymbol.Ticker, LocalizedText.Ff(), timeframe, startUtc, endUtc, 3))
+            if (!HasCoverageForRange(session.HistoricalSymbol.Ticker, LocalizedText.Ff(), timeframe, startUtc, endUtc, 3))
             {
                 throw new InvalidOperationException(
                     $"{LocalizedText.dpD()}{session.HistoricalSymbol}{LocalizedText.dpd()}{LocalizedText.dpE()}{startUtc.ToString(LocalizedText.DQ())}{LocalizedText.dpe()}{endUtc.ToString(LocalizedText.DQ())}{LocalizedText.CY()}");
