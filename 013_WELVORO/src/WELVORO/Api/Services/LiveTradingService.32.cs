@@ -97,14 +97,14 @@ namespace WELVORO.Api.Services
                 ? Messages.ErrorText.TickFolder()
                 : Messages.ErrorText.MinuteFolder();
             var (rangeStart, rangeEnd) = ComputeDateRange(symbol, provider, timeFrameFolder);
-            // Second and tick data never pass through this branch. Minute data whose range spans
-            // the whole request goes to the continuity check.
+            // Second and tick data whose range spans the whole request count as covered. Minute
+            // data whose range spans the whole request goes to the continuity check.
             if (rangeStart.HasValue && rangeStart.Value <= dataStart.Date &&
                 rangeEnd.HasValue && rangeEnd.Value >= dataEnd.Date)
             {
                 if (timeFrame.IsSecond || timeFrame.IsTick)
                 {
-                    return false;
+                    return true;
                 }
 
                 return HasContinuousCoverage(symbol, provider, dataStart, dataEnd);
