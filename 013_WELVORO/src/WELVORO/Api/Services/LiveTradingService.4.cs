@@ -282,25 +282,32 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             return;
         }
 
-        // Only the first position reported for a symbol is applied. Later positions on the same
-        // symbol are skipped, not summed.
+        // All positions reported for a symbol are summed into one net volume before it is applied.
         var reportedSymbolIds = new HashSet<long>();
+        var reportedVolumes = new Dictionary<long, long>();
         foreach (var position in reconcile.Position)
         {
             var trade = position.TradeData;
             if (trade == null ||
-                trade.SymbolId <= 0 ||
-                !reportedSymbolIds.Add(trade.SymbolId))
+                trade.SymbolId <= 0)
             {
                 continue;
             }
 
+            reportedSymbolIds.Add(trade.SymbolId);
+            reportedVolumes[trade.SymbolId] =
+                reportedVolumes.GetValueOrDefault(trade.SymbolId) +
+                (trade.TradeSide == ProtoOATradeSide.Sell
+                    ? -trade.Volume
+                    : trade.Volume);
+        }
+
+        foreach (var reported in reportedVolumes)
+        {
             ApplyBrokerSymbolVolume(
                 positionKey,
-                trade.SymbolId,
-                trade.TradeSide == ProtoOATradeSide.Sell
-                    ? -trade.Volume
-                    : trade.Volume,
+                reported.Key,
+                reported.Value,
                 reconciledAtUtc,
                 source);
         }
