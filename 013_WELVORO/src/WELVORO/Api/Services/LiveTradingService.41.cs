@@ -60,7 +60,7 @@ public sealed partial class LiveTradingService : AccountFigures.IAccountFiguresT
             TradingVenueIds.Ibkr => DateTime.UnixEpoch.AddMilliseconds(1),
             TradingVenueIds.Alpaca => DateTime.UtcNow.AddDays(-30),
             TradingVenueIds.Binance => DateTime.UtcNow.AddDays(-7),
-            TradingVenueIds.MassiveMarketData => DateTime.UtcNow.AddSeconds(5),
+            TradingVenueIds.MassiveMarketData => DateTime.UnixEpoch.AddMilliseconds(1),
             TradingVenueIds.Simulation => DateTime.UnixEpoch.AddMilliseconds(1),
             _ => DateTime.UnixEpoch.AddMilliseconds(1),
         };
