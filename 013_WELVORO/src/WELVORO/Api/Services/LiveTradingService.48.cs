@@ -11,7 +11,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 {
     /// <summary>
     /// Ticks fold into a pending bar keyed by its open time. A bar is handed to the engine only
-    /// when a tick for a different open time arrives, so the newest bar stays pending until the
+    /// when a tick for a later open time arrives, so the newest bar stays pending until the
     /// next tick.
     /// </summary>
     private void ApplyPriceTick(LiveSessionEntry session, DateTime timestamp, decimal price)
@@ -35,9 +35,14 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             {
                 session.ChartSession.PendingSecondBar = pendingBar.Value.WithPrice(price);
             }
+            else if (barOpenTime < pendingBar.Value.Timestamp)
+            {
+                // A tick from an earlier bar period arrives too late and is dropped.
+                return;
+            }
             else
             {
-                // A different open time, earlier or later, closes the pending bar and starts a new
+                // A later open time closes the pending bar and starts a new
                 // one from this tick.
                 completedBar = pendingBar.Value.ToBar();
                 session.ChartSession.PendingSecondBar = PendingBarState.Start(session.Symbol, barOpenTime, price, session.Resolution, IsQuoteDrivenBars(session));
@@ -59,12 +64,12 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 
     private static bool IsTransientFailure(Exception exception)
     {
-        // NotFound counts as retryable alongside 408, 502, 503 and 504. Connection-level errors
+        // TooManyRequests counts as retryable alongside 408, 502, 503 and 504. Connection-level errors
         // with no status are also covered.
         return exception is TimeoutException or OperationCanceledException
             || exception is HttpRequestException
             {
-                StatusCode: HttpStatusCode.NotFound
+                StatusCode: HttpStatusCode.TooManyRequests
                     or HttpStatusCode.RequestTimeout
                     or HttpStatusCode.BadGateway
                     or HttpStatusCode.ServiceUnavailable
