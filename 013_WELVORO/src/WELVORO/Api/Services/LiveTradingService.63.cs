@@ -170,7 +170,10 @@ namespace WELVORO.Api.Services
             var coverageTimeframe = timeframe.IsSecond || timeframe.IsTick
                 ? Timeframe.Tick
                 : timeframe == Timeframe.Daily ? Timeframe.Daily : Timeframe.Minute;
-            var historicalSymbol = ResolveProviderSymbol(session.Request.Symbol, historicalOptions, session.HistoricalSymbol.Ticker);
+            var historicalSymbol = ResolveProviderSymbol(
+                ResolveRoleSymbol(session.Request, Resources.ProviderCatalog.HistoricalSymbolRole()),
+                historicalOptions,
+                session.HistoricalSymbol.Ticker);
             if (TradingVenueIds.IsAlpaca(historicalOptions.ProviderId))
             {
                 using var alpacaDataService = new AlpacaDataService(BuildAlpacaConfiguration(historicalOptions), TradingConfiguration.DataFolder, LoggerFactory, null);
