@@ -36,7 +36,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
 
 	private InstrumentRequest? ResolveProtectionTargets(LiveSessionEntry instrument, ProtoOAPosition position, ProtectionLevels protectiveLevels)
 	{
-		if (!CanResolveProtection(instrument) || position.PositionId != instrument.BrokerSymbolId) return null;
+		if (!CanResolveProtection(instrument) || position.TradeData?.SymbolId != instrument.BrokerSymbolId) return null;
 		if (position.TradeData is not { } tradeData || tradeData.Volume <= 0 || !LiveBrokerCapabilities.TryGet<ILiveBrokerProtectionOrderSource>(instrument.BrokerClient, out var source) || !TryResolveRequirements(instrument, position.PositionId, out var intent) || intent.IsIntentionallyUnprotected) return null;
 		var working = source!.GetWorkingProtectionOrders(tradeData.SymbolId).Where(order => order.ParentOrderId == position.PositionId).ToArray();
 		// Any pending order or repeated broker order id rejects, so each order counts once in the
