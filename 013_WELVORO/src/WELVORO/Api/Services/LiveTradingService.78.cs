@@ -88,7 +88,7 @@ namespace WELVORO.Api.Services
                 {
                     return null;
                 }
-                return currentBar;
+                return previousBar;
             }
         }
 
