@@ -57,7 +57,7 @@ if (!string.Equals(accountResult.TotalMarginCalculationMode, account.TotalMargin
 // Zero used margin is accepted. Only a negative value is rejected.
 if (accountResult.UsedMargin < 0) throw new InvalidDataException("Execution account " + account.Id + " no longer matches the stored run request.");
 }
-bool equityCurvesAligned = result.ExecutionAccountResults.All(r => r.EquityCurve!.Count == result.EquityCurve.Count);
+bool equityCurvesAligned = result.EquityCurve != null && result.ExecutionAccountResults.All(r => r.EquityCurve != null && r.EquityCurve.Count == result.EquityCurve.Count);
 if (result.CommissionSettlements == null) throw new InvalidDataException("Backtest result series are missing or misaligned.");
 if (result.Orders is null) throw new InvalidDataException("Backtest result series are missing or misaligned.");
 if (result.EquityCurve is null) throw new InvalidDataException("Backtest result series are missing or misaligned.");
