@@ -175,7 +175,7 @@ public partial class OptimizationResultSerializer
                 value = 0d;
                 return false;
             }
-            if (!string.Equals(reader.GetString(0), key, StringComparison.Ordinal))
+            if (!string.Equals(reader.GetString(0), ParameterComparer.NormalizeKey(key), StringComparison.Ordinal))
                 throw new InvalidDataException($"Optimization lookup '{name}' returned a row for a different key.");
             // A stored NULL still counts as found and reads as double.MinValue, the lowest finite
             // double, instead of returning false.
