@@ -163,6 +163,7 @@ public partial class OptimizationResultSerializer
               VALUES ($runIndex, $backtestId, $metricValue, $success, $resultJson, $paramsJson, $parametersHash);";
         byte[] optimizationResultJson;
         byte[]? bestParametersJson;
+        int? bestRunIndex = null;
         using (var insert = connection.CreateCommand())
         {
             insert.Transaction = transaction;
@@ -196,6 +197,11 @@ public partial class OptimizationResultSerializer
                 // rows come back in the order they were saved.
                 runIndexParam.Value = i;
                 backtestIdParam.Value = backtest.BacktestId;
+                if (bestRunIndex == null && response.BestBacktest != null &&
+                    backtest.BacktestId == response.BestBacktest.BacktestId)
+                {
+                    bestRunIndex = i;
+                }
                 // A run with no target metric value is stored as SQL NULL, not as zero.
                 metricValueParam.Value = backtest.TargetMetricValue ?? (object)DBNull.Value;
                 paramsJsonParam.Value = paramsJson;
@@ -214,7 +220,7 @@ public partial class OptimizationResultSerializer
             summary.CommandText = upsertSummarySql;
             summary.Parameters.Add(
                 SqliteSchemaChecker.CreateBlobParameter("$bestResultJson", optimizationResultJson));
-            summary.Parameters.AddWithValue("$bestRunIndex", (object?)response.BestBacktest?.BacktestId ?? DBNull.Value);
+            summary.Parameters.AddWithValue("$bestRunIndex", (object?)bestRunIndex ?? DBNull.Value);
             summary.Parameters.AddWithValue("$bestMetricValue", (object?)response.BestMetricValue ?? DBNull.Value);
             summary.Parameters.Add(
                 new SqliteParameter("$bestParametersJson", SqliteType.Blob)
