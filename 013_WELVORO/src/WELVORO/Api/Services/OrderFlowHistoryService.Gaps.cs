@@ -108,7 +108,7 @@ public sealed class OrderFlowHistorySourceRegistry(IEnumerable<IOrderFlowHistory
     }
 }
 
-/// <summary>The period of a time bar in an order-flow session calendar, and a chart calendar's daily alignment.</summary>
+/// <summary>The period of a time bar in an order-flow session calendar.</summary>
 internal static class OrderFlowSessionBars
 {
     /// <summary>The bar of <paramref name="timeframe"/> holding the time: a day is the trading date's session, an intraday bar is counted from the session's start and ends no later than the session.</summary>
@@ -124,21 +124,4 @@ internal static class OrderFlowSessionBars
         var close = open.AddTicks(length);
         return (open, close < end ? close : end);
     }
-
-    public static ChartBarPeriodAlignment ToBarPeriodAlignment(this IChartSessionCalendar calendar) => new(calendar);
-}
-
-internal enum BarPeriodUnit
-{
-    Day,
-}
-
-/// <summary>The opens of a chart calendar's bar periods.</summary>
-internal sealed class ChartBarPeriodAlignment(IChartSessionCalendar calendar)
-{
-    public DateTime GetContainingAlignedOpen(DateTime timestampUtc, BarPeriodUnit unit) => unit switch
-    {
-        BarPeriodUnit.Day => calendar.GetDailyBarOpenUtc(timestampUtc),
-        _ => throw new ArgumentOutOfRangeException(nameof(unit)),
-    };
 }

@@ -259,11 +259,9 @@ public sealed partial class OrderFlowHistoryService
         }
 
         // For daily futures bars, the open comes from the instrument calendar passed in, but the
-        // end is the aligned day open from the exchange session anchor that contains the
-        // timestamp.
-        var sessionAnchorUtc = exchangeCalendar.ToBarPeriodAlignment();
+        // end is the completion of the exchange session's daily bar that holds the timestamp.
         return (timestamp => utcCalendar.GetSession(timestamp, timeframe).OpenUtc,
-                timestamp => sessionAnchorUtc.GetContainingAlignedOpen(timestamp, BarPeriodUnit.Day));
+                timestamp => exchangeCalendar.GetDailyBarCompletionUtc(timestamp));
     }
 
     internal sealed record OrderFlowHistoryKey(
