@@ -137,6 +137,7 @@ public sealed partial class PluginAlgorithmLoader
         // meanwhile by a reload stays.
         if (!plugins.TryRemove(new KeyValuePair<string, LoadedPlugin>(pluginId, existing)))
             return RemovalResult.NotRemoved;
+        existing.Context?.Unload();
 
         logger.LogInformation(
             "Removed plugin {PluginName} whose manifest {ManifestPath} is no longer available",
@@ -363,11 +364,13 @@ public sealed partial class PluginAlgorithmLoader
 
             // Read before the assignment below, so WasUpdated is true only when an earlier load
             // existed.
-            bool wasUpdated = plugins.TryGetValue(request.PluginId, out _);
+            bool wasUpdated = plugins.TryGetValue(request.PluginId, out var previous);
             // Publishing comes before the dictionary update. If it throws, the catch unloads the
             // new context and the previous entry stays.
             publish?.Invoke();
             plugins[request.PluginId] = loadedPlugin;
+            if (previous != null && !ReferenceEquals(previous.Context, isolatedLoadContext))
+                previous.Context?.Unload();
 
             logger.LogInformation(
                 "Loaded plugin {PluginId}: {AlgorithmCount} algorithms, {IndicatorCount} indicators from {AssemblyPath}",
