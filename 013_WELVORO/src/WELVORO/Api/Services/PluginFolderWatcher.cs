@@ -136,7 +136,7 @@ public sealed partial class PluginFolderWatcher : IHostedService, IDisposable
         {
             writer.Write(Path.GetFullPath(entryAssemblyPath));
             writer.Write(Path.GetFullPath(dependencyAssemblyPath));
-            writer.Write(File.ReadAllText(entryAssemblyPath));
+            writer.Write(SHA256.HashData(File.ReadAllBytes(entryAssemblyPath)));
             writer.Write(outputSignature);
             writer.Flush();
         }
