@@ -149,7 +149,7 @@ public sealed partial class PortfolioArtifactCandidateEvaluator : IPortfolioCand
         using (var integrity = connection.CreateCommand())
         {
             integrity.CommandText = "PRAGMA integrity_check(1);";
-            if (integrity.ExecuteScalar() is null)
+            if (!string.Equals(integrity.ExecuteScalar() as string, "ok", StringComparison.Ordinal))
                 throw new InvalidDataException(
                     "Portfolio market-data SQLite source failed integrity_check: " +
                     sourcePath);
