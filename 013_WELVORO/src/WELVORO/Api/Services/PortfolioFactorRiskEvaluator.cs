@@ -40,16 +40,16 @@ public static class PortfolioFactorRiskEvaluator
     }
 
     /// <summary>
-    /// Weights come only from capital growth divided by the total of all growth entries;
-    /// initialWeights contributes only its keys, each of which must exist there. Growth 1.2 and 0.8
-    /// give weights 0.6 and 0.4.
+    /// Weights are each initial weight times its capital growth, divided by the total of those
+    /// products; every initialWeights key must exist in capital growth. Initial weights 0.5 and
+    /// 0.5 with growth 1.2 and 0.8 give weights 0.6 and 0.4.
     /// </summary>
     public static Dictionary<string, double> CurrentWeights(FactorRiskStoredSnapshot snapshot, IReadOnlyDictionary<string, double> initialWeights)
     {
-        var total = snapshot.CapitalGrowth.Sum(x => x.Value);
-        if (total <= 0 || !double.IsFinite(total)) throw new FactorRiskException(ProviderCatalog.azM(), ProviderCatalog.azm());
         if (initialWeights.Any(x => !snapshot.CapitalGrowth.ContainsKey(x.Key))) throw new FactorRiskException(ProviderCatalog.azL(), ProviderCatalog.azl());
-        return snapshot.Analysis.Assets.ToDictionary(x => x.Id, x => snapshot.CapitalGrowth[x.Id] / total, StringComparer.Ordinal);
+        var total = initialWeights.Sum(x => x.Value * snapshot.CapitalGrowth[x.Key]);
+        if (total <= 0 || !double.IsFinite(total)) throw new FactorRiskException(ProviderCatalog.azM(), ProviderCatalog.azm());
+        return snapshot.Analysis.Assets.ToDictionary(x => x.Id, x => (initialWeights.TryGetValue(x.Id, out var w) ? w : 0d) * snapshot.CapitalGrowth[x.Id] / total, StringComparer.Ordinal);
     }
 
     public static void Apply(FactorRiskStoredSnapshot snapshot, PortfolioFactorRiskConstraints limits, IReadOnlyDictionary<string, double> weights, List<RiskViolation> violations, Dictionary<string, double> penalties)
