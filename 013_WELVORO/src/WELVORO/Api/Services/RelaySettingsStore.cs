@@ -92,6 +92,7 @@ public sealed partial class RelaySettingsStore
         _initialEnabled = config.LiveBrokerRelay.Enabled;
         _initialUrl = config.LiveBrokerRelay.WebSocketUrl;
         _initialTokenPath = config.LiveBrokerRelay.AccessTokenFilePath;
+        _savedAccessTokenFilePath = _initialTokenPath;
     }
 
     public RelayMonitorSettingsResponse Save(UpdateRelaySettingsRequest request)
@@ -106,8 +107,8 @@ public sealed partial class RelaySettingsStore
             var url = string.IsNullOrWhiteSpace(request.WebSocketUrl)
                 ? (_savedWebSocketUrl ?? _config.LiveBrokerRelay.WebSocketUrl)
                 : request.WebSocketUrl!.Trim();
-            // A null path keeps the last path saved in this process, which is null before any
-            // save. A blank path clears it.
+            // A null path keeps the last path saved in this process, which is the configured path
+            // before any save. A blank path clears it.
             var tokenPath = request.AccessTokenFilePath is null
                 ? _savedAccessTokenFilePath
                 : string.IsNullOrWhiteSpace(request.AccessTokenFilePath)
