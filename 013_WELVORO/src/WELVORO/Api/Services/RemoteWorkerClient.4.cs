@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using WELVORO.Api.Models;
 using WELVORO.Api.Serialization;
@@ -76,9 +77,9 @@ public sealed partial class RemoteWorkerClient : IDisposable
     {
         try
         {
-            // String.Format runs without a format provider, so lots is written in the current
-            // culture.
-            string query = string.Format(Localization.Messages.ELH(), (object)Uri.EscapeDataString(key), (object)lots);
+            // String.Format runs with the invariant culture, so lots is written the same way
+            // whatever the current culture is.
+            string query = string.Format(CultureInfo.InvariantCulture, Localization.Messages.ELH(), (object)Uri.EscapeDataString(key), (object)lots);
             using var response = await _http.GetAsync(Localization.Messages.ELn() + key + Localization.Messages.ElN() + query, ct);
             if (response.StatusCode == HttpStatusCode.NotFound) return null;
             response.EnsureSuccessStatusCode();
