@@ -24,7 +24,7 @@ public static partial class RestApiOpenApiDocument
             }
 
             JsonArray parameters = [];
-            foreach (var parameter in operation.Parameters.Where(parameter => parameter.Source is not RestApiParameterSource.Body and not RestApiParameterSource.Header))
+            foreach (var parameter in operation.Parameters.Where(parameter => parameter.Source is not RestApiParameterSource.Body and not RestApiParameterSource.Form))
             {
                 var node = new JsonObject
                 {
