@@ -67,16 +67,18 @@ public static partial class TradingRestApiContracts
             (404, typeof(ErrorResponse)),
             (409, typeof(ErrorResponse)),
             (422, typeof(ErrorResponse))));
-        // HttpMethods.Get and HttpMethods.Post are used here only as route suffixes. Both
-        // contracts are declared through Post, so the catalogue shows two POST routes whose text
-        // differs by the appended method name.
+        // HttpMethods.Get and HttpMethods.Post select the method of each contract, so the cancel
+        // route is declared once with each method, with identical responses.
         foreach (var suffix in new[] { HttpMethods.Get, HttpMethods.Post })
         {
-            yield return Post(TradingApiRoutes.MassiveArchiveJobCancel + suffix, Responses(
+            var responses = Responses(
                 Json<MassiveArchiveJob>(200),
                 (404, typeof(ErrorResponse)),
                 (409, typeof(ErrorResponse)),
-                (422, typeof(ErrorResponse))));
+                (422, typeof(ErrorResponse)));
+            yield return suffix == HttpMethods.Get
+                ? Get(TradingApiRoutes.MassiveArchiveJobCancel, responses)
+                : Post(TradingApiRoutes.MassiveArchiveJobCancel, responses);
         }
         yield return Get(TradingApiRoutes.MassiveDownloadStatus, Responses(Json<MassiveDownloadStatusContract>(200), (404, typeof(ErrorResponse))));
         yield return Post(TradingApiRoutes.MassiveDownloadCancel, Responses(Json<DownloadCancelContract>(200), (404, typeof(ErrorResponse))));
