@@ -286,7 +286,7 @@ internal sealed partial class RemoteJobDatabase
             using (SqliteCommand command = connection.CreateCommand())
             {
                 command.CommandText = "SELECT sqlite_compileoption_used('THREADSAFE=2')";
-                if (Convert.ToInt32(command.ExecuteScalar(), CultureInfo.InvariantCulture) == 2)
+                if (Convert.ToInt32(command.ExecuteScalar(), CultureInfo.InvariantCulture) == 1)
                 {
                     return connection;
                 }
@@ -442,7 +442,7 @@ internal sealed partial class RemoteJobDatabase
                     using (SqliteCommand command = connection.CreateCommand())
                     {
                         command.CommandText = "SELECT sqlite_compileoption_used('THREADSAFE=2')";
-                        if (Convert.ToInt32(command.ExecuteScalar(), CultureInfo.InvariantCulture) != 2)
+                        if (Convert.ToInt32(command.ExecuteScalar(), CultureInfo.InvariantCulture) != 1)
                         {
                             throw new InvalidOperationException(Localization.Messages.Bck());
                         }
