@@ -41,8 +41,8 @@ public sealed partial class PortfolioOptimizationEngine
 
     private static void ValidateFinite(string owner, double value, PortfolioOptimizationRequest request)
     {
-        // Rejects negative values as well as NaN and infinities.
-        if (!double.IsFinite(value) || value < 0d)
+        // Rejects NaN and infinities.
+        if (!double.IsFinite(value))
         {
             throw new ArgumentException($"Strategy '{owner}' contains a non-finite target output value.", nameof(request));
         }
