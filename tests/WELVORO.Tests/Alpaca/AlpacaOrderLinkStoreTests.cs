@@ -36,4 +36,17 @@ public sealed class AlpacaOrderLinkStoreTests : IDisposable
         Assert.True(reopened.TryGetEntryOrderId(13, out var parent));
         Assert.Equal(11, parent);
     }
+
+    [Fact]
+    public void An_unreadable_file_is_kept_aside_before_the_next_save_replaces_it()
+    {
+        var path = Path.Combine(folder, "links.json");
+        File.WriteAllText(path, "{\"Version\":1,\"Links\":[");
+        var store = new OrderLinkStore(path);
+        store.RecordEntry(21, "entry-b", 7, "AAPL", 1, "bot", "");
+
+        var kept = Assert.Single(Directory.GetFiles(folder, "links.json.corrupt.*"));
+        Assert.Equal("{\"Version\":1,\"Links\":[", File.ReadAllText(kept));
+        Assert.True(new OrderLinkStore(path).TryGetEntry(21, out _));
+    }
 }
