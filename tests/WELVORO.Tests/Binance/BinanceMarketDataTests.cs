@@ -33,6 +33,23 @@ public class BinanceMarketDataTests
     }
 
     /// <summary>
+    /// An update that leaves a gap while the snapshot replays the buffer stays at the front, so the
+    /// next snapshot that covers it is accepted and replays the buffer in order.
+    /// </summary>
+    [Fact]
+    public void AGapInTheBufferWaitsAtTheFrontForTheNextSnapshot()
+    {
+        var book = new DepthBuilder(7, 2);
+        book.ApplyUpdate(Update(101, 102, [(100m, 1m)], []));
+        book.ApplyUpdate(Update(104, 105, [(100m, 2m)], []));
+        book.ApplyUpdate(Update(106, 107, [(100m, 3m)], []));
+        Assert.False(book.LoadSnapshot(100, [], []));
+
+        Assert.True(book.LoadSnapshot(103, [], []));
+        Assert.Equal(3 * book.Snapshot!.SizeScale, book.Snapshot.Bids[0].Size);
+    }
+
+    /// <summary>
     /// Kline volumes are stored at the finest power-of-ten scale that holds every value exactly;
     /// a value too large for it lowers the scale, and one finer than nine places is refused.
     /// </summary>
