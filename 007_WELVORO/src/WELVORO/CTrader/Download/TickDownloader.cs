@@ -96,7 +96,7 @@ public sealed partial class TickDownloader
         var carriedQuote = LoadDayBarRange(
             _writer, symbolName, assetClass, DateTime.SpecifyKind(fromDate.Date, DateTimeKind.Utc));
 
-        for (var date = fromDate.Date; date <= toDate.Date; date = date.AddDays(1))
+        for (var date = DateTime.SpecifyKind(fromDate.Date, DateTimeKind.Utc); date <= toDate.Date; date = date.AddDays(1))
         {
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -163,8 +163,7 @@ public sealed partial class TickDownloader
     {
         var from = new DateTimeOffset(utcDate, TimeSpan.Zero).ToUnixTimeMilliseconds();
         // The range covers the whole day with inclusive ends, so to = from + 86,399,999 ms and
-        // consecutive days never overlap. A DateTime of kind Local with a nonzero local offset
-        // makes this constructor throw.
+        // consecutive days never overlap.
         var to = new DateTimeOffset(utcDate.AddDays(1).AddMilliseconds(-1), TimeSpan.Zero).ToUnixTimeMilliseconds();
 
         var bidTicks = new List<(long Timestamp, decimal Value)>();
