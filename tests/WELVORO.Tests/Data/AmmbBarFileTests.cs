@@ -1,5 +1,6 @@
 using System.Text;
 using WELVORO.Core.Models;
+using WELVORO.Data.Consolidation;
 using WELVORO.Data.Loading;
 using Xunit;
 
@@ -86,5 +87,19 @@ public class AmmbBarFileTests : IDisposable
 
         Assert.Equal([new(Day, Day.AddTicks(9)), new(Day.AddTicks(50), Day.AddTicks(59))], missing);
         Assert.Equal([new MarketDataCoverageRange(Day, Day.AddTicks(99))], MarketDataCoverage.GetUncoveredRanges(Day, Day.AddTicks(99), []));
+    }
+
+    [Fact]
+    public void TheShortLastBucketOfADayClosesAtTheDayRestart()
+    {
+        var completed = new List<Bar>();
+        var consolidator = new BarConsolidator(Timeframe.Hours(5));
+        consolidator.BarConsolidated += completed.Add;
+
+        consolidator.Update(new Bar(Btc, Day.AddHours(21), 10m, 11m, 9m, 10m, 5, Timeframe.Minute));
+        consolidator.Update(new Bar(Btc, Day.AddHours(24.5), 20m, 21m, 19m, 20m, 7, Timeframe.Minute));
+
+        Assert.Equal((Day.AddHours(20), 5L), (Assert.Single(completed).Timestamp, completed[0].Volume));
+        Assert.Equal(Day.AddDays(1), consolidator.WorkingBar!.Timestamp);
     }
 }
