@@ -8,8 +8,8 @@ namespace WELVORO.Tests.FactorRisk7;
 
 /// <summary>
 /// The factor-risk groups through the API's start, on an empty data folder: saved runs are listed
-/// (none yet) and a missing one is 404; a stored run that is not there is 404 to the covariance view
-/// and to the benchmark comparison, whose custom holdings are checked before any run is read.
+/// (none yet) and a missing one is 404; a stored run that is not there is 404 to the covariance view,
+/// to the run analysis and to the benchmark comparison, whose custom holdings are checked before any run is read.
 /// </summary>
 public sealed class FactorRiskRouteTests
 {
@@ -45,6 +45,9 @@ public sealed class FactorRiskRouteTests
         var covariance = await api.Http.GetAsync("/risk/nope/factor-covariance");
         Assert.Equal(HttpStatusCode.NotFound, covariance.StatusCode);
         Assert.Equal("factor_data_not_found", await ErrorCode(covariance));
+        var analyzed = await api.Http.GetAsync("/risk/analyze-run?runDirectory=nope");
+        Assert.Equal(HttpStatusCode.NotFound, analyzed.StatusCode);
+        Assert.Equal("factor_data_not_found", await ErrorCode(analyzed));
 
         object Benchmark(string? identifier) => new
         {
