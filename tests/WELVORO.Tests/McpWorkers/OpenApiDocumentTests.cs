@@ -20,7 +20,8 @@ public sealed class OpenApiDocumentTests
         };
         var upload = Operation("POST", "/api/upload",
             new RestApiParameter("file", RestApiParameterSource.Form, "file", true),
-            new RestApiParameter("note", RestApiParameterSource.Form, "text", false));
+            new RestApiParameter("note", RestApiParameterSource.Form, "text", false),
+            new RestApiParameter("X-Upload-Id", RestApiParameterSource.Header, "text", false));
         var catalogue = new RestApiCatalogueDocument(
             [get, get with { Method = "HEAD" }, Operation("HEAD", "/api/ping"), upload],
             new Dictionary<string, RestApiSchema>
@@ -45,8 +46,9 @@ public sealed class OpenApiDocumentTests
         Assert.Equal("#/components/schemas/thing/properties/parent",
             document["components"]!["schemas"]!["thing"]!["properties"]!["child"]!["$ref"]!.GetValue<string>());
 
-        // Form fields become one multipart body that requires the required ones; no response is described, so the default stands.
+        // Form fields become one multipart body that requires the required ones, and only the header stays a parameter; no response is described, so the default stands.
         var post = paths["/api/upload"]!["post"]!;
+        Assert.Equal(["X-Upload-Id"], post["parameters"]!.AsArray().Select(parameter => parameter!["name"]!.GetValue<string>()));
         var form = post["requestBody"]!["content"]!["multipart/form-data"]!["schema"]!;
         Assert.Equal(["file"], form["required"]!.AsArray().Select(name => name!.GetValue<string>()));
         Assert.True(post["requestBody"]!["required"]!.GetValue<bool>());
