@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using WELVORO.Api.Models;
 using WELVORO.Api.Services;
 using WELVORO.BrokerManager.Services;
@@ -55,6 +56,20 @@ public sealed class RelayHostTests : IAsyncLifetime, IRelayUpstreamClientFactory
         LiveBrokerRelay = new LiveBrokerRelayConfiguration { WebSocketUrl = url ?? new UriBuilder(manager.Urls.First()) { Scheme = "ws" }.Uri.ToString() },
         BrokerManager = new BrokerManagerConfiguration { MonitorWebSocketPath = "/ws/monitor" },
     };
+
+    /// <summary>A save that names no token path keeps the configured one, as a blank URL keeps the configured URL.</summary>
+    [Fact]
+    public void Settings_saved_without_a_token_path_keep_the_configured_one()
+    {
+        var folder = Directory.CreateTempSubdirectory("relay-settings-").FullName;
+        var configuration = Configuration();
+        configuration.LiveBrokerRelay!.AccessTokenFilePath = "relay.token";
+
+        var saved = new RelaySettingsStore(configuration, NullLogger<RelaySettingsStore>.Instance, folder).Save(new UpdateRelaySettingsRequest { Enabled = false });
+
+        Directory.Delete(folder, recursive: true);
+        Assert.Equal("relay.token", saved.AccessTokenFilePath);
+    }
 
     /// <summary>With licensing on, the gate's licence status stops at StringTable.Text185; off, it refuses the plan.</summary>
     [Fact]
