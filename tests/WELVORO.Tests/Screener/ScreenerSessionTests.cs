@@ -58,6 +58,15 @@ public class ScreenerSessionTests
     }
 
     [Fact]
+    public void ACellRuleWithoutAColumnColoursTheCellBeingColoured()
+    {
+        var formatter = new ScreenerConditionalFormatter([new ConditionalFormatRule { Id = "any", Scope = ConditionalFormatScope.Cell, Kind = ScreenerCellFormatKind.Solid, Condition = CloseAbove(150), Background = "#ff0000" }]);
+
+        Assert.Equal("#ff0000", formatter.ResolveCellColor("close", new Close(160m), null));
+        Assert.Null(formatter.ResolveCellColor("close", new Close(140m), null));
+    }
+
+    [Fact]
     public void CrossoverAlertFiresOnEachCrossingButNotWhileTheConditionHolds()
     {
         var now = Day;
