@@ -49,7 +49,8 @@ namespace welvoro.engine.com.agents.pairstrader
                 return;
             }
 
-            if (_volatility[_a] == null || _volatility[_b] == null)
+            // A flat B has no volatility to hedge by, so the pair waits until it has some.
+            if (_volatility[_a] == null || !(_volatility[_b] > 0))
             {
                 return;
             }
