@@ -4,6 +4,7 @@ using WELVORO.Core.Events;
 using WELVORO.Core.Models;
 using WELVORO.Data.Loading;
 using WELVORO.Engine;
+using WELVORO.Engine.Portfolio;
 using Xunit;
 
 namespace WELVORO.Tests.Engine;
@@ -22,8 +23,9 @@ public class BacktestEngineTests
         return closes.Select((close, day) => new Bar(Spy, Start.AddDays(day), close, close + 1m, close - 1m, close, 1_000L, Timeframe.Daily, 0L, null, null)).ToList();
     }
 
-    internal static BacktestConfig Config() => new(AlgorithmDispatchMode.SequentialOnBar)
+    internal static BacktestConfig Config(EquityCurveRetentionMode retention = EquityCurveRetentionMode.Full) => new(AlgorithmDispatchMode.SequentialOnBar)
     {
+        EquityCurveRetention = retention,
         StartDate = Start,
         EndDate = Start.AddDays(60),
         PrimaryInstrumentId = "spy",
@@ -84,6 +86,18 @@ public class BacktestEngineTests
         // The result's final portfolio observation needs NativePortfolioAccountObservation, whose
         // constructor reads the hidden FormatTokens table.
         Assert.Contains("NativePortfolioAccountObservation", error!.StackTrace);
+    }
+
+    [Fact]
+    public async Task DailyExtremaRetentionKeepsTheStartingPointOnce()
+    {
+        var engine = new BacktestEngine(new BarLoader(FallRiseFall()), new EventBus());
+
+        await Record.ExceptionAsync(() => engine.RunAsync(new MovingAverageCrossoverAlgorithm { FastPeriod = 3, SlowPeriod = 6 }, Config(EquityCurveRetentionMode.DailyExtrema)));
+
+        var points = engine.Equity.Points;
+        Assert.Equal(Start, points[0].Timestamp);
+        Assert.Equal(points.Count, points.Select(point => point.Timestamp).Distinct().Count());
     }
 
     [Fact]
