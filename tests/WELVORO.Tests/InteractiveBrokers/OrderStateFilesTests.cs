@@ -31,6 +31,17 @@ public class OrderStateFilesTests
     }
 
     [Fact]
+    public void A_partly_written_state_file_is_refused_rather_than_loaded_empty_and_overwritten()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "ib-state-" + Guid.NewGuid().ToString("N"), "links.json");
+        new EventSink(path).UpsertLink(101, 265598, 1, "entry", "note");
+        var text = File.ReadAllText(path);
+        File.WriteAllText(path, text[..(text.Length / 2)]);
+
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => new EventSink(path));
+    }
+
+    [Fact]
     public async Task Saved_order_ownership_loads_back_and_a_file_under_another_client_id_is_refused()
     {
         var folder = Path.Combine(Path.GetTempPath(), "ib-orders-" + Guid.NewGuid().ToString("N"));
