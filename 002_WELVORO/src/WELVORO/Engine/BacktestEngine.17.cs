@@ -62,19 +62,11 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         var cache = ym.GetValue(sourceLoader ?? we, static _ => new HistoricalCacheState());
         var task = cache.InFlight.GetOrAdd(request, async _ =>
         {
-            List<Bar> retained;
-            try
+            var loaded = await loadAsync(cancellationToken).ConfigureAwait(false);
+            List<Bar> retained = loaded.ToList();
+            lock (cache.SyncRoot)
             {
-                var loaded = await loadAsync(cancellationToken).ConfigureAwait(false);
-                retained = loaded.ToList();
-                lock (cache.SyncRoot)
-                {
-                    StoreHistoricalPayload(cache, request, retained);
-                }
-            }
-            finally
-            {
-                cache.InFlight.TryRemove(request, out _);
+                StoreHistoricalPayload(cache, request, retained);
             }
 
             return retained;
