@@ -438,14 +438,9 @@ public sealed partial class BrokerManagerSecurityBoundary : IDisposable
             return true;
         }
 
-        // A bearer token is honoured only in TlsBearer mode and only over HTTPS; a token hash in
-        // any other mode never authenticates.
-        if (!this.RequiresTls)
-        {
-            return false;
-        }
-
-        if (!request.IsHttps)
+        // In TlsBearer mode a bearer token is honoured only over HTTPS; in loopback mode the
+        // optional token is checked on the loopback listener.
+        if (this.RequiresTls && !request.IsHttps)
         {
             return false;
         }
