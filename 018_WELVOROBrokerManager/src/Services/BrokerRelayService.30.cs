@@ -57,22 +57,28 @@ public sealed partial class BrokerRelayService : IDisposable
     {
         try
         {
-            await RecordRelayEventAsync(
-                hd.jz.FZ(),
-                hd.jz.dz(),
-                hd.jz.fA(),
-                null,
-                null,
-                upstream.Key,
-                null,
-                null,
-                null,
-                exception.Message,
-                null,
-                null,
-                JsonSerializer.Serialize(new EventDetails<int>(failureCount)));
-            // Skipped if recording the event throws; that error is logged instead.
-            await StopUpstreamAsync(upstream);
+            try
+            {
+                await RecordRelayEventAsync(
+                    hd.jz.FZ(),
+                    hd.jz.dz(),
+                    hd.jz.fA(),
+                    null,
+                    null,
+                    upstream.Key,
+                    null,
+                    null,
+                    null,
+                    exception.Message,
+                    null,
+                    null,
+                    JsonSerializer.Serialize(new EventDetails<int>(failureCount)));
+            }
+            finally
+            {
+                // Runs even if recording the event throws; that error is logged below.
+                await StopUpstreamAsync(upstream);
+            }
         }
         catch (Exception ex)
         {
