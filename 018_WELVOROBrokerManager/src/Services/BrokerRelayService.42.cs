@@ -61,7 +61,7 @@ public sealed partial class BrokerRelayService : IDisposable
                     .Where(leaseSymbolIds.Contains)
                     .ToList();
                 symbolIdsToRemove = leaseSymbols
-                    .Where(symbolId => !brokerSession.ActiveMinuteBarSubscriptions.Contains(symbolId))
+                    .Where(symbolId => brokerSession.MinuteBarSubscriberCounts.GetValueOrDefault(symbolId) <= 1)
                     .ToList();
             }
 
