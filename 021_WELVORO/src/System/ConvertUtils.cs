@@ -18,7 +18,7 @@ namespace System
         {
             // Adding half a unit in the last kept place stops binary fractions such as 0.29999...
             // from producing spurious trailing digits.
-            value = value + roundOffAmount[maxDecimalPlaces];
+            value = Math.Abs(value) + roundOffAmount[maxDecimalPlaces];
                 long intPart = (long) value;
                 double decimalPart = value - intPart;
                 int numSignificantPlaces = 0;
