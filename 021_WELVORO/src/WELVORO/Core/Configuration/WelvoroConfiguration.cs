@@ -103,7 +103,7 @@ public sealed class WelvoroConfiguration
         // On Windows a slash-rooted path counts as foreign.
         if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
         {
-            return rootedForOtherHosts;
+            return rootedForOtherHosts && !hasLeadingSlash;
         }
 
         return hasLeadingSlash;
