@@ -196,13 +196,13 @@ public static class FuturesProductCatalog
     public static int PipPositionForTick(decimal tickSize)
     {
         var pip = 0;
-        var remainder = 1m;
+        var remainder = tickSize;
         // A tick of zero or below, or above 1, never enters the loop and throws. A tick of 0.25
-        // returns 0 on the first pass, because 1 is an exact multiple of it.
-        while (tickSize > 0m && pip <= 10 && remainder >= tickSize)
+        // returns 2, the number of decimal places needed to show it.
+        while (tickSize > 0m && tickSize <= 1m && pip <= 10)
         {
-            if (remainder % tickSize == 0m) return pip;
-            remainder /= 10m;
+            if (remainder % 1m == 0m) return pip;
+            remainder *= 10m;
             pip++;
         }
 
