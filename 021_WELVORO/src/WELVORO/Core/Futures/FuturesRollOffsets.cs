@@ -70,7 +70,9 @@ public static class FuturesRollOffsets
             // timestamp.
             var fromBar = LatestDailyOnOrBefore(fromDaily, pricingDate, rollUtc);
             var toBar = LatestDailyOnOrBefore(toDaily, pricingDate, rollUtc);
-            if (fromBar is not null && toBar is not null)
+            if (fromBar is not null && toBar is not null
+                && CmeGlobexSession.GetTradingDate(fromBar.Timestamp) == pricingDate
+                && CmeGlobexSession.GetTradingDate(toBar.Timestamp) == pricingDate)
             {
                 return new FuturesRollPrices(
                     fromBar.Close,
