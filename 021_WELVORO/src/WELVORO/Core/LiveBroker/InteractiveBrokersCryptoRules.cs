@@ -44,9 +44,9 @@ public static class InteractiveBrokersCryptoRules
     {
         var value = symbolText?.Trim().ToUpperInvariant() ?? string.Empty;
         baseAsset = string.Empty;
-        foreach (var suffix in new[] { "USD", "ZUSD", "USDT" })
+        foreach (var suffix in new[] { "ZUSD", "USDT", "USD" })
         {
-            if (!value.EndsWith(suffix, StringComparison.Ordinal) || value.Length <= suffix.Length) continue;
+            if (!value.EndsWith(suffix, StringComparison.Ordinal) || value.Length <= suffix.Length || value.IndexOfAny(['/', '.', '-']) >= 0) continue;
             // The first suffix that matches decides the result. The base must be 1 to 10 ASCII
             // letters or digits.
             var b = value[..^suffix.Length]; return !string.IsNullOrEmpty(b) && b.Length <= 10 && b.All(char.IsAsciiLetterOrDigit) ? (baseAsset = b) is not null : false;
