@@ -8,7 +8,7 @@ public static class MarketDataQuantityEncoding
             throw new ArgumentOutOfRangeException(nameof(leftScale), "Quantity scale must be greater than zero.");
 
         // Example: 15 at scale 10 plus 3 at scale 100 gives (153, 100).
-        var scale = Math.Max(leftScale, rightScale);
+        var scale = checked(leftScale / Gcd(leftScale, rightScale) * rightScale);
 
         var added = (decimal)left * (scale / leftScale) + (decimal)right * (scale / rightScale);
         // Trailing zeros are dropped only to fit long. If that fails, the cast throws
@@ -20,5 +20,12 @@ public static class MarketDataQuantityEncoding
         }
 
         return ((long)added, scale);
+    }
+
+    private static long Gcd(long a, long b)
+    {
+        while (b != 0)
+            (a, b) = (b, a % b);
+        return a;
     }
 }
