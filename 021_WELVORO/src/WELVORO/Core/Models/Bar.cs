@@ -446,9 +446,8 @@ public sealed class Bar
         if (!rightBidAsk.HasValue)
             return null;
 
-        // On equal timestamps the left bar counts as first, supplying the opens while the right
-        // bar supplies the closes.
-        var first = left.Timestamp <= right.Timestamp
+        // On equal timestamps the right bar supplies both the opens and the closes, as in MergeCore.
+        var first = left.Timestamp < right.Timestamp
             ? leftBidAsk.Value
             : rightBidAsk.Value;
         var second = left.Timestamp <= right.Timestamp
@@ -459,8 +458,8 @@ public sealed class Bar
         // share that scale.
         return new BarBidAsk(
             first.BidOpen,
-            Math.Max(first.BidHigh, second.BidHigh),
-            Math.Min(first.BidLow, second.BidLow),
+            Math.Max(leftBidAsk.Value.BidHigh, rightBidAsk.Value.BidHigh),
+            Math.Min(leftBidAsk.Value.BidLow, rightBidAsk.Value.BidLow),
             second.BidClose,
             CombineVolume(
                 leftBidAsk.Value.BidVolume,
@@ -469,8 +468,8 @@ public sealed class Bar
                 right.VolumeScale,
                 mergedScale),
             first.AskOpen,
-            Math.Max(first.AskHigh, second.AskHigh),
-            Math.Min(first.AskLow, second.AskLow),
+            Math.Max(leftBidAsk.Value.AskHigh, rightBidAsk.Value.AskHigh),
+            Math.Min(leftBidAsk.Value.AskLow, rightBidAsk.Value.AskLow),
             second.AskClose,
             CombineVolume(
                 leftBidAsk.Value.AskVolume,
