@@ -30,7 +30,7 @@ public sealed class Symbol : IEquatable<Symbol>
             ? TradingVenueSymbolResolver.NormalizeMassiveArchiveTicker(ticker)
             : ticker.ToUpperInvariant();
         if (market == Market.InteractiveBrokers && assetClass == AssetClass.CFD && HasCfdSuffix(normalized))
-            normalized = normalized.Substring(0, normalized.Length - 4);
+            normalized = normalized.Substring(0, normalized.Length - 2);
         // This is checked again because normalization can empty a ticker that passed the first
         // check.
         if (string.IsNullOrWhiteSpace(normalized))
@@ -129,7 +129,7 @@ public sealed class Symbol : IEquatable<Symbol>
         // With no market, or an InteractiveBrokers one, a matching suffix always yields an
         // InteractiveBrokers CFD.
         if ((!marketParsed || market == Market.InteractiveBrokers) && HasCfdSuffix(ticker))
-            return new Symbol(ticker.Substring(0, ticker.Length - 4), AssetClass.CFD, Market.InteractiveBrokers, identity);
+            return new Symbol(ticker.Substring(0, ticker.Length - 2), AssetClass.CFD, Market.InteractiveBrokers, identity);
 
         AssetClass assetClass;
         if (marketParsed && market is Market.Binance or Market.Coinbase)
