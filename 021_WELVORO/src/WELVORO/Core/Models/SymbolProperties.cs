@@ -113,6 +113,7 @@ public sealed record SymbolProperties
                 ContractMultiplier = 1m,
                 MinimumPriceVariation = 0.00000001m,
                 LotSize = 0.0001m,
+                MinVolume = 0.0001m,
                 PipPosition = 8,
                 Digits = 8,
                 QuoteCurrency = GetQuoteCurrency(symbol)
