@@ -266,7 +266,7 @@ EndGlobal
       "id": "{{pluginId}}",
       "kind": "{{kindName}}",
       "acceleration": "managed",
-      "assembly": "{{pluginId}}.dll",
+      "assembly": "{{GetAssemblyName(pluginId)}}.dll",
       "displayName": "{{pluginId}}",
       "description": "Generated plugin scaffold {{pluginId}}",
       "category": "GeneratedPlugins",
