@@ -200,7 +200,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
         {
             double variance = Enumerable.Range(start, end - start)
                 .Sum(row => weights[row - start] * (source[row][index] - means[index]) * (source[row][index] - means[index])) / denominator;
-            return Math.Sqrt(variance / value);
+            return value > 0d ? Math.Sqrt(variance / value) : 1d;
         }).ToArray();
     }
 
