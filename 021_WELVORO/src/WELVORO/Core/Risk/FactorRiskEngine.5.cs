@@ -60,7 +60,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
             .Select(x =>
             {
                 var worst = Enumerable.Repeat(0, returns.Length - x + 1)
-                    .Select((_, start) => (Return: Math.Exp(returns.Skip(start).Take(x).Sum()) - 1d, EndIndex: start + x - 1))
+                    .Select((_, start) => (Return: returns.Skip(start).Take(x).Aggregate(1d, (growth, value) => growth * (1d + value)) - 1d, EndIndex: start + x - 1))
                     .OrderBy(row => row.Return)
                     .First();
                 return new FactorRiskStressWindow(x, worst.Return, worst.Return * result.PortfolioValue, dates[worst.EndIndex - x + 1], dates[worst.EndIndex]);
