@@ -98,7 +98,8 @@ public sealed partial class FactorRiskEngine
                 directReturns[index] = assets[index].ScenarioFactorResidual;
                 for (int factor = 0; factor < factors.Length; factor++)
                 {
-                    if (!scenario.FactorReturns!.TryGetValue(factors[factor].Name, out double value))
+                    if (scenario.FactorReturns is null ||
+                        !scenario.FactorReturns.TryGetValue(factors[factor].Name, out double value))
                     {
                         return new FactorRiskScenarioResult(scenario.Name)
                         {
