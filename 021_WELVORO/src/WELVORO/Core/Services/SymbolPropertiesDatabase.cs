@@ -470,10 +470,10 @@ public sealed class SymbolPropertiesDatabase
                     SecurityType = ParseSecurityType(parts[2].Trim()),
                     Description = parts[3].Trim(),
                     QuoteCurrency = parts[4].Trim(),
-                    ContractMultiplier = decimal.Parse(parts[5].Trim()),
-                    MinimumPriceVariation = decimal.Parse(parts[6].Trim()),
-                    LotSize = decimal.Parse(parts[7].Trim()),
-                    PipPosition = int.Parse(parts[8].Trim())
+                    ContractMultiplier = decimal.Parse(parts[5].Trim(), CultureInfo.InvariantCulture),
+                    MinimumPriceVariation = decimal.Parse(parts[6].Trim(), CultureInfo.InvariantCulture),
+                    LotSize = decimal.Parse(parts[7].Trim(), CultureInfo.InvariantCulture),
+                    PipPosition = int.Parse(parts[8].Trim(), CultureInfo.InvariantCulture)
                 };
 
                 // Optional: Digits (column 9), may be blank.
@@ -488,7 +488,7 @@ public sealed class SymbolPropertiesDatabase
                 if (parts.Length > 11 && TimeSpan.TryParse(parts[11].Trim(), out var marketCloseUtc))
                     symbolProperties = symbolProperties with { MarketCloseUtc = marketCloseUtc };
 
-                if (parts.Length > 13 && decimal.TryParse(parts[13].Trim(), out var typicalSpread))
+                if (parts.Length > 13 && decimal.TryParse(parts[13].Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out var typicalSpread))
                     symbolProperties = symbolProperties with { TypicalSpread = typicalSpread };
 
                 // Optional: volume limits (columns 14-16)
