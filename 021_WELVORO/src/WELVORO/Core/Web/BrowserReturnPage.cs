@@ -187,7 +187,7 @@ public sealed record BrowserReturnPage(BrowserReturnState State, string Title, s
             BrowserReturnState.Cancelled => ("cancelled", CancelIcon),
             BrowserReturnState.Expired => ("expired", ExpiredIcon),
             BrowserReturnState.InProgress => ("check the final response", ExpiredIcon),
-            _ => ("expired", PendingIcon),
+            _ => ("invalid", PendingIcon),
         };
         // The tone class is the enum member name in lower case, for example InProgress becomes
         // "inprogress". It must match the .success, .failure, .cancelled, .expired, .inprogress
