@@ -53,11 +53,11 @@ namespace welvoro.core.com.ExternalRPCMarket
             // so requests are handled one day at a time in order.
             _channel.BasicQos(0, 1, false);
             _consumer = new EventingBasicConsumer(_channel);
+            // The handler is attached before BasicConsume, so every delivered message has a
+            // handler to receive it.
+            _consumer.Received += TargetsReceived;
             _channel.BasicConsume(queue: _queueName, autoAck: false, consumer: _consumer);
             Console.WriteLine("Connected and awaiting RPC requests");
-            // The handler is attached after BasicConsume, so a message delivered before this line
-            // has no handler to receive it.
-            _consumer.Received += TargetsReceived;
         }
 
         private void TargetsReceived(object? model, BasicDeliverEventArgs ea)
