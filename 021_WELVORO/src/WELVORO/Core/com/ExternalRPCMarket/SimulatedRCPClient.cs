@@ -18,6 +18,7 @@ public class SimulatedRCPClient : IExternalMarketRPCClient
 
     public SimulatedRCPClient(Random random)
     {
+        _random = random;
         
     }
 
