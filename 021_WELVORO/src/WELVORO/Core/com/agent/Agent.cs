@@ -245,6 +245,8 @@ public abstract partial class Agent : IAgent<IAgentConfig>, IRunnable, AMAgentMa
             {
                 ProcessAgentEvents(events);
             }
+
+            ProcessAgentEvents(events);
         }
     }
 
@@ -427,7 +429,7 @@ public abstract partial class Agent : IAgent<IAgentConfig>, IRunnable, AMAgentMa
                             // The old state is saved before assignment so ProcessAlgoStateChange
                             // receives both values.
                             AlgoStateEnum cachedState = _algoState;
-                            AlgoState = newAlgoState;
+                            _algoState = newAlgoState;
                             ProcessAlgoStateChange(newAlgoState, cachedState);
                             _engine.SendNotification(new AlgoStateNotification(Name, newAlgoState));
                         }
