@@ -24,6 +24,7 @@ namespace welvoro.core.com.agent
         private long _delayMs;
         long futureFireTimeMes;
 
+        [Serializable]
         private class VirtualScheduledFuture
         { 
             private bool cancelled = false;
