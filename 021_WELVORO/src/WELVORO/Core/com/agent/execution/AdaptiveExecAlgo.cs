@@ -116,7 +116,7 @@ namespace welvoro.core.com.agent.execution
                 var deltaT = _marketStateUtil.GetNextClose(_inst, e.Timestamp) - e.Timestamp;
                 // The rate is worked out again on every slice, so fills that fall behind or run
                 // ahead are spread over the time left.
-                _ordersPerMilliTarget = (double)_targetVolume / (double)Time.NanoToMillisec(deltaT);
+                _ordersPerMilliTarget = (double)(_targetVolume - _directionalVolume) / (double)Time.NanoToMillisec(deltaT);
 
                 var nextDelay = NextDelay;
 
