@@ -35,6 +35,7 @@ namespace welvoro.core.com.agent.execution
         private double _allocationThresholdPct;
         private RandomAllocationTargeter _targeter;
         private bool _readyToTrade;
+        private bool _execPending;
         private int _daysRemaining;
 
         /// <summary>
@@ -77,6 +78,7 @@ namespace welvoro.core.com.agent.execution
             // The first exec timer uses the cooldown range, so no timed order fires in the opening
             // minutes.
             _manager.ScheduleTimerEvent(_updateExec, NextCooldown);
+            _execPending = true;
 
             _checkAllocation = "check_allocation" + _inst.Symbol;
             // Re-reads the target every five minutes so a moved target is picked up during the
@@ -164,9 +166,14 @@ namespace welvoro.core.com.agent.execution
                     return;
                 }
 
-                // Pushes the timed execution back, so a fresh book update delays the next timer
-                // pass.
-                _manager.ScheduleTimerEvent(_updateExec, NextDelay);
+                // Makes sure a timed execution is pending, without pushing back one already
+                // scheduled. HasTimerEvent stays true after a timer has fired, so the pending pass
+                // is tracked here.
+                if (!_execPending)
+                {
+                    _execPending = true;
+                    _manager.ScheduleTimerEvent(_updateExec, NextDelay);
+                }
                 long order = 0;
 
                 if (VolumeToGo < 0)
@@ -201,6 +208,7 @@ namespace welvoro.core.com.agent.execution
 
             if (e.TimerId.Equals(_updateExec))
             {
+                _execPending = false;
 
                 // While cooling down, make sure a cooldown timer exists, because otherwise nothing
                 // would set _readyToTrade back.
