@@ -299,7 +299,7 @@ public class RandFIFO : TickReplayLogic
             long RemPricBoundary = priceTicks + 1;
             PassiveOrders.RemoveBidAndHigher(RemPricBoundary);
 
-            double RemovePrice = instrument.ConvertTicksToPrice(RemPricBoundary - 1);
+            double RemovePrice = instrument.ConvertTicksToPrice(RemPricBoundary);
 
             if (_lastBookSet != null)
             {
