@@ -37,7 +37,7 @@ namespace welvoro.core.com.agent.valuation
         private Dictionary<IInstrument, (DividendValuator, PositionExecutor, InstrumentExecutor)> _handlers;
         /// <summary>
         /// True marks an instrument whose entry trigger has already fired; it is reset to false at
-        /// market open and after a trigger fires.
+        /// market open and after an opening trigger fires.
         /// </summary>
         protected Dictionary<IInstrument, bool> _tradedToday = new Dictionary<IInstrument, bool>();
         private double _valuationStd;
@@ -131,7 +131,7 @@ namespace welvoro.core.com.agent.valuation
                 {
                     if (CheckForEntryTrigger(next.Key, next.Value.Midprice, false))
                     {
-                        _tradedToday[next.Key] = false;
+                        _tradedToday[next.Key] = true;
                     }
                     
                 }
