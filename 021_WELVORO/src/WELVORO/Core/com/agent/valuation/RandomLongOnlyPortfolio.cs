@@ -38,7 +38,6 @@ namespace welvoro.core.com.agent.valuation
             }
             if (_daysWaited < _daysToWait)
             {
-                _daysWaited++;
                 return;
             }
 
@@ -91,6 +90,10 @@ namespace welvoro.core.com.agent.valuation
 
                 _waitingForBooks.Remove(e.Instrument);
                 CheckValuation(e.Instrument, e.OrderBook.Midprice);
+                if (_waitingForBooks.Count == 0 && _daysWaited < _daysToWait)
+                {
+                    _daysWaited++;
+                }
             }
             
             // Once every instrument has been checked for the day, the handler unsubscribes and
