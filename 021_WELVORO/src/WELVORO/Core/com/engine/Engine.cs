@@ -129,11 +129,10 @@ namespace welvoro.core.com.engine
             ra.Clock = MarketConfigManager.Instance.GetActiveMarket(mec.Name).GetClock();
             AgentConfigManager.Instance.StartAgent(ra, rac);
 
-            // Stops waiting at the first non-empty subscription list, not the full count, so a
-            // partial list reaches the check below and throws.
+            // Waits until the subscription list holds every instrument, or the polling times out.
             for (int i = 0; i < 100; i++)
             {
-                if (AgentConfigManager.Instance.GetAgent(rac.Name).GetInstrumentInfo().Count != 0)
+                if (AgentConfigManager.Instance.GetAgent(rac.Name).GetInstrumentInfo().Count == instruments.Count)
                 {
                     break;
                 }
