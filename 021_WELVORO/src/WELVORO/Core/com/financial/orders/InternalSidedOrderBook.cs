@@ -213,16 +213,42 @@ namespace welvoro.core.com.financial.orders
 
             // Kept to work out the level size change; e.g. 50 replaced by 80 adds 30 to the level.
             long unchangedQuantity = vos.OrderQty;
+            double oldPrice = vos.Price;
+            long oldLeaves = vos.LeavesQty;
 
             if (!vos.Replace(or))
+            {
+                orderMap[or.OrigClOrdID] = vos;
                 return null;
+            }
 
             // Only the new id is added; the old id stays removed.
             orderMap[or.ClOrdID] = vos;
 
             // delayed orders are not held in the book levels
             if (orderMap == _activeOrdersMap)
-                _book[vos.Price].ChangeQty(or.OrderQty - unchangedQuantity);
+            {
+                if (vos.Price == oldPrice)
+                    _book[vos.Price].ChangeQty(or.OrderQty - unchangedQuantity);
+                else
+                {
+                    BookLevel oldLevel = _book[oldPrice];
+                    oldLevel.Remove(vos);
+                    oldLevel.ChangeQty(-1 * oldLeaves);
+                    oldLevel.RemoveOrder();
+                    if (oldLevel.Count == 0)
+                        _book.Remove(oldPrice);
+                    BookLevel newLevel;
+                    if (!_book.Find(vos.Price, out newLevel))
+                    {
+                        newLevel = new BookLevel(vos.Price);
+                        _book.Add(vos.Price, newLevel);
+                    }
+                    newLevel.AddLast(vos);
+                    newLevel.AddOrder(or.OrderQty - vos.CumFilledQty);
+                    UpdateBestPrice();
+                }
+            }
 
             return vos;
         }
