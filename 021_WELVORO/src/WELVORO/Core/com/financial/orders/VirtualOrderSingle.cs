@@ -120,6 +120,7 @@ namespace welvoro.core.com.financial.orders
 				SetClOrdID (or.ClOrdID);
 				SetOrderQty (or.OrderQty);
 				Price = or.Price;
+				_executionReport.Price = Price;
 
 				_executionReport.LastShares = 0L;
 				_executionReport.LastPx = 0.0d;
@@ -146,9 +147,10 @@ namespace welvoro.core.com.financial.orders
 				_executionReport.ExecTransType = ExecTransTypeEnum.NEW;
 				_executionReport.OrdStatus = ordStatus.CANCELED;
 				SetLeavesQty (0);
-				// The cancel's AvgPx overwrites the report's average fill price. That is 0 unless
-				// the cancel was built from a report.
-				_executionReport.AvgPx = oc.AvgPx;
+				// A non-zero AvgPx on the cancel overwrites the report's average fill price. It is 0
+				// unless the cancel was built from a report.
+				if (oc.AvgPx != 0.0d)
+					_executionReport.AvgPx = oc.AvgPx;
 				_executionReport.LastPx = 0.0d;
 				_executionReport.LastShares = 0L;
 				return true;
