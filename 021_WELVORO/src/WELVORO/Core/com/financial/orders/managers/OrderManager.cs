@@ -29,11 +29,11 @@ namespace welvoro.core.com.financial.orders.managers
         public IInstrument Instrument { get; }
 
         /// <summary>
-        /// These read the level maps directly, so they throw if no order has yet been added on that
-        /// side and the lazy properties below were never touched.
+        /// These read the level maps through the lazy properties below, so a side with no orders
+        /// yet reports no pending quantity.
         /// </summary>
-        public bool HasPendingAsks => _sellLevelOrdersMap.Map.Values.Any(b => b.PendingQty != 0);
-        public bool HasPendingBids => _buyLevelOrdersMap.Map.Values.Any(b => b.PendingQty != 0);
+        public bool HasPendingAsks => SellLevelOrdersMap.Map.Values.Any(b => b.PendingQty != 0);
+        public bool HasPendingBids => BuyLevelOrdersMap.Map.Values.Any(b => b.PendingQty != 0);
         public bool HasPendingOrders => HasPendingAsks || HasPendingBids;
         private readonly object omLocker = new object();
 
@@ -319,11 +319,14 @@ namespace welvoro.core.com.financial.orders.managers
         }
 
         /// <summary>
-        /// Market orders are registered by id only. They take no lock and join no price level.
+        /// Market orders are registered by id only. They join no price level.
         /// </summary>
         public void MarketOrderAdd(string clOrdId, IMarketOrderWrapper aow)
         {
-            _idOrderMap[clOrdId] = aow;
+            lock (omLocker)
+            {
+                _idOrderMap[clOrdId] = aow;
+            }
         }
 
         public List<IOrderWrapper> GetStalePendingOrders(long stalenessCutoffTimestampMs)
@@ -334,7 +337,7 @@ namespace welvoro.core.com.financial.orders.managers
             {
                 foreach (OrderWrapper order in GetOrders())
                 {
-                    if (order.isPending() && order.GetType() == typeof(IOrderAction))
+                    if (order.isPending() && order.PendingOrderAction is IOrderAction)
                     {
                         IOrderAction pendingOrderAction = order.PendingOrderAction;
                         if (pendingOrderAction != null && pendingOrderAction.TransactTime < stalenessCutoffTimestampMs)
