@@ -159,7 +159,7 @@ namespace welvoro.core.com.financial.orders.managers
                         if (isPending())
                         {
                             // partial fills come in afterward - adjust the orderQtyChg accordingly
-                            long newPendingQty = Math.Min(0, _pendingQtyChg + lastShares);
+                            long newPendingQty = _pendingQtyChg < 0 ? Math.Min(0, _pendingQtyChg + lastShares) : _pendingQtyChg;
                             _levelInBook.AddPendingQty(newPendingQty - _pendingQtyChg);
                             _pendingQtyChg = newPendingQty;
 
