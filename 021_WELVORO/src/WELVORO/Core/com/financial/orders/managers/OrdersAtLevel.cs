@@ -49,13 +49,14 @@ namespace welvoro.core.com.financial.orders.managers
 
         public void RemoveOrder(IOrderWrapper order)
         {
-            // A null next pointer marks the tail, so the tail moves back to the previous order.
-            if (order.DLL_next == null)
+            // Removing the tail moves it back to the previous order; an order that is not linked
+            // here changes nothing.
+            if (order == _lastOrder)
             {
                 // this is the / a last order (indicated by price/level 0)
                 _lastOrder = order.DLL_prev;
             }
-            else
+            else if (order.DLL_next != null)
             {
                 order.DLL_next.DLL_prev = order.DLL_prev;
             }
@@ -67,9 +68,9 @@ namespace welvoro.core.com.financial.orders.managers
             order.DLL_next = null;
             order.DLL_prev = null;
 
-            // When the last order goes, the level removes itself from its map, and a later add
-            // creates a new level object.
-            if (_lastOrder == null)
+            // When the last order goes, the level removes itself from its map if it is still the
+            // map's level there, and a later add creates a new level object.
+            if (_lastOrder == null && Map.GetLevel(LevelNum) == this)
             {
                 // NULLIFY LEVEL - no more orders at current level
                 Map.Remove(LevelNum);
