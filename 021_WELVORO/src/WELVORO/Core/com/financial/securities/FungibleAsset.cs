@@ -37,7 +37,7 @@ namespace welvoro.core.com.financial.securities {
 		/// <summary>
 		/// Only exact FungibleAsset instances compare equal, and the asset type is ignored.
 		/// </summary>
-		public bool Equals(object obj) {
+		public override bool Equals(object obj) {
 			if (obj.GetType() == typeof(FungibleAsset)) {
 				FungibleAsset fungibleAsset = (FungibleAsset)obj;
 				if (fungibleAsset._matchingMarketID != _matchingMarketID) {
@@ -54,7 +54,7 @@ namespace welvoro.core.com.financial.securities {
 		/// Hashes on the asset string alone, so the same asset on different markets lands in the
 		/// same bucket.
 		/// </summary>
-		public int GetHashCode() {
+		public override int GetHashCode() {
 			return _asset.GetHashCode();
 		}
 
