@@ -131,7 +131,8 @@ namespace welvoro.core.com.market {
 			return GetInstrumentInfo(inst)?.OrderManagerByAgent(name);
 		}
 		/// <summary>
-		/// The first subscriber for an instrument creates the request, gives it the next request
+		/// The first subscriber for an instrument, or any subscriber while the instrument has no
+		/// active request, creates the request, gives it the next request
 		/// ID, makes sure a book exists, and subscribes at the exchange. Later subscribers are only
 		/// added, and duplicates are ignored. A non-null subscriber is attached as an agent either
 		/// way.
@@ -139,10 +140,14 @@ namespace welvoro.core.com.market {
 		public virtual void RegisterMarketDataEventListener (welvoro.model.api.com.financial.securities.IInstrument instrument,
 				welvoro.model.com.financial.marketdata.IMarketDataSubscription sub) {
 			lock (_mdRequestMap) {
-				if (!_mdEventListeners.TryGetValue(instrument, out System.Collections.Generic.List<welvoro.model.com.financial.marketdata.IMarketDataSubscription> listeners)) {
-					listeners = new System.Collections.Generic.List<welvoro.model.com.financial.marketdata.IMarketDataSubscription>();
-					_mdEventListeners.Add(instrument, listeners);
-					listeners.Add(sub);
+				if (!_mdEventListeners.TryGetValue(instrument, out System.Collections.Generic.List<welvoro.model.com.financial.marketdata.IMarketDataSubscription> listeners) || !_mdRequestMap.ContainsKey(instrument)) {
+					if (null == listeners) {
+						listeners = new System.Collections.Generic.List<welvoro.model.com.financial.marketdata.IMarketDataSubscription>();
+						_mdEventListeners.Add(instrument, listeners);
+					}
+					if (!listeners.Contains(sub)) {
+						listeners.Add(sub);
+					}
 					// The request holds a clone of the instrument, so changes made to the caller's
 					// instance later do not change the request that was sent.
 					welvoro.model.com.financial.marketdata.IMarketDataRequest request = new welvoro.core.com.financial.marketdata.MarketDataRequest(instrument.Clone());
@@ -1181,8 +1186,9 @@ namespace welvoro.core.com.market {
 
 					break;
 				default:
-					// Any other status only tags ExecAgent. When no market order matches, the
-					// report still goes to the UI and false is returned.
+					// Any other status tags ExecAgent, and a partial fill or trade is also added
+					// to FilledAmount and sent to the agent as a TRADE. When no market order
+					// matches, the report still goes to the UI and false is returned.
 					string clOrdID = tmpErm.ClOrdID;
 					welvoro.model.com.financial.orders.managers.IMarketOrderWrapper marketOrder = momanager.GetMarketOrder(clOrdID);
 					if (null == marketOrder) {
@@ -1193,6 +1199,13 @@ namespace welvoro.core.com.market {
 					welvoro.model.com.financial.orders.IMarketOrder details = marketOrder.MarketOrder;
 					tmpErm.ExecAgent = details.Source.Name;
 					erm.ExecAgent = details.Source.Name;
+					if (erm.ExecType.innerEnumValue == welvoro.model.com.financial.orders.enums.ExecTypeEnum.InnerEnum.FILL ||
+							erm.ExecType.innerEnumValue == welvoro.model.com.financial.orders.enums.ExecTypeEnum.InnerEnum.PARTIAL_FILL ||
+							erm.ExecType.innerEnumValue == welvoro.model.com.financial.orders.enums.ExecTypeEnum.InnerEnum.TRADE) {
+						details.FilledAmount = details.FilledAmount + tmpErm.LastShares;
+						welvoro.core.com.agent.events.AgentEvent partialFillEvent = new welvoro.core.com.agent.events.AgentEvent(this, GetClock().GetNanoTime(), welvoro.model.com.agent.enums.AgentEventTypeEnum.TRADE, null, tmpErm);
+						EnqueueAgentEvent(details.Source, partialFillEvent);
+					}
 					break;
 			}
 
