@@ -198,7 +198,11 @@ namespace welvoro.core.com.market.matching{
 
                     if (MarketState != MarketStateEnum.CLOSED && LoggedIn())
                     {
-                        FIFOEntry head = _inboundMessages.Count > 0 ? _inboundMessages.Peek() : null;
+                        FIFOEntry head;
+                        lock (_inboundMDLocker)
+                        {
+                            head = _inboundMessages.Count > 0 ? _inboundMessages.Peek() : null;
+                        }
                         if (head == null || head.Entry.data is not IInstrument)
                         {
                             if (head == null)
