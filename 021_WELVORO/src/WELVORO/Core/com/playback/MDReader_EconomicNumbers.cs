@@ -144,8 +144,7 @@ namespace welvoro.core.com.playback
 
             /// <summary>
             /// Keeps events at or after the given date and resets the cursor to the start. The
-            /// pending event built in the constructor is not rebuilt here, so the next call still
-            /// returns the old first event.
+            /// pending event is rebuilt from the first kept event.
             /// </summary>
             public void BurnUntilDate(DateTime dt)
             {
@@ -162,6 +161,10 @@ namespace welvoro.core.com.playback
                 }
                 _currentIdx = 0;
                 _marketEventList = newMarketEventList;
+                _nextTimestampedData = _marketEventList.Count > 0
+                    ? new TimestampedData<IInstrument>(_marketEventList[_currentIdx], _instrument,
+                        _marketEventList[_currentIdx].Timestamp)
+                    : null;
             
             }
 
