@@ -26,7 +26,7 @@ namespace welvoro.core.com.playback
             // Start reading data
             try
             {
-                    _reader = new StreamReader(new GZipStream(File.OpenRead(_filePath), CompressionMode.Decompress, leaveOpen: true));
+                    _reader = new StreamReader(new GZipStream(File.OpenRead(_filePath), CompressionMode.Decompress, leaveOpen: false));
                     _reader.ReadLine();  //this is the column headers
                     _nextTimestampedData = LoadNextTimestampedData();
                     entryName = "Trade_" + instrument.UniqueId + "_";
@@ -34,6 +34,7 @@ namespace welvoro.core.com.playback
             catch (Exception e)
             {
                 Console.WriteLine(e);
+                _reader?.Dispose();
                 _reader = null;
                 throw;
             }
@@ -63,6 +64,7 @@ namespace welvoro.core.com.playback
             
             if (_reader.EndOfStream)
             {
+                _reader.Dispose();
                 _reader = null;
                 return null;
             }
