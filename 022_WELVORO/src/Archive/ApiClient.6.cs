@@ -45,7 +45,7 @@ internal sealed partial class ApiClient : IDisposable
             using var request = new HttpRequestMessage(HttpMethod.Get, uri);
             if (compressed)
             {
-                request.Headers.AcceptEncoding.ParseAdd("gzip, deflate, br");
+                request.Headers.AcceptEncoding.ParseAdd("gzip");
             }
 
             HttpStatusCode statusCode;
