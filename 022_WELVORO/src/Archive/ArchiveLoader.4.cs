@@ -85,6 +85,8 @@ internal sealed partial class ArchiveLoader : IAsyncDisposable
             JsonSerializer.Serialize(resumeState.CertifiedSelection, Options) !=
             JsonSerializer.Serialize(certifiedSelection, Options))
         {
+            var previousCertifiedSelection = resumeState.CertifiedSelection;
+            var previousSourceFingerprintId = resumeState.SourceFingerprintId;
             resumeState.CertifiedSelection = certifiedSelection;
 
             // A changed certified selection yields a distinct source fingerprint: base id, separator, selection hash.
@@ -103,7 +105,16 @@ internal sealed partial class ArchiveLoader : IAsyncDisposable
                 baseFingerprint,
                 Resources.Messages.FingerprintSeparator(),
                 selectionHash);
-            ValidateSelection(resumeState);
+            try
+            {
+                ValidateSelection(resumeState);
+            }
+            catch
+            {
+                resumeState.CertifiedSelection = previousCertifiedSelection;
+                resumeState.SourceFingerprintId = previousSourceFingerprintId;
+                throw;
+            }
             // The plan under the new fingerprint is saved to a sibling folder named from that
             // fingerprint.
             await SaveBlockAsync(
