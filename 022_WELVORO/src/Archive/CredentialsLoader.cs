@@ -125,6 +125,6 @@ namespace Archive
         /// Non-alphanumeric runs become "_", so "Access Key ID" and "access key id" both give
         /// "access_key_id".
         /// </summary>
-        private static string NormalizeLabel(string value) => Regex.Replace(value.Trim(), "[^0-9A-Za-z]+", "_").Trim(':', '-', ' ').ToLowerInvariant();
+        private static string NormalizeLabel(string value) => Regex.Replace(value.Trim(), "[^0-9A-Za-z]+", "_").Trim(':', '-', ' ', '_').ToLowerInvariant();
     }
 }
