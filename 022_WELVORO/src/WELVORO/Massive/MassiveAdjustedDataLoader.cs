@@ -1154,15 +1154,17 @@ public sealed partial class MassiveAdjustedDataLoader : IDataLoader, ITickReplay
             IReadOnlyList<MassiveSplitRecord> splits)
         {
             // These are suffix products. scales[i] is the product of SplitTo/SplitFrom for split i
-            // and every later split. The extra last slot is identity, for dates on or after the
-            // final split. Example: ratios 2/1 then 3/1 give [6, 3, 1], so a bar before both
-            // splits has its volume multiplied by 6.
+            // and every later split, counting same-date records once. The extra last slot is
+            // identity, for dates on or after the final split. Example: ratios 2/1 then 3/1 give
+            // [6, 3, 1], so a bar before both splits has its volume multiplied by 6.
             var scales = new AdjustmentFactor[splits.Count + 1];
             scales[^1] = AdjustmentFactor.Identity;
             for (var index = splits.Count - 1; index >= 0; index--)
             {
                 var split = splits[index];
-                scales[index] = AdjustmentFactor.FromDecimals(split.SplitTo, split.SplitFrom).Multiply(scales[index + 1]);
+                scales[index] = index + 1 < splits.Count && splits[index + 1].ExecutionDate == split.ExecutionDate
+                    ? scales[index + 1]
+                    : AdjustmentFactor.FromDecimals(split.SplitTo, split.SplitFrom).Multiply(scales[index + 1]);
             }
 
             return scales;
