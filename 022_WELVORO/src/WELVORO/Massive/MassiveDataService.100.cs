@@ -27,6 +27,7 @@ public sealed partial class MassiveDataService : IDisposable
             availableWindows = await GetAvailableWindowsAsync(ticker, cancellationToken).ConfigureAwait(false);
         }
 
+        var coverageGapFound = false;
         foreach (var (from, to) in ranges)
         {
             // Days run from midnight of from up to but not including to, so 09:30 to 10:00 two
@@ -55,16 +56,16 @@ public sealed partial class MassiveDataService : IDisposable
                     var end = coverageEnd < to ? coverageEnd : to;
                     if (MassiveQuoteArchive.FindFirstCoverageGap(availableWindows, start, end).HasValue)
                     {
-                        return;
+                        coverageGapFound = true;
+                        break;
                     }
                 }
             }
         }
 
-        if (!forceDownload)
+        if (!forceDownload && coverageGapFound)
         {
-            // Reached when no day returned early, including when every day was skipped or the
-            // ranges held no days.
+            // Reached when the stored coverage of some day left a gap in the available windows.
             throw new InvalidDataException(string.Concat(ArchiveLayout.QuoteArchiveUnusablePrefix(), ticker, ArchiveLayout.QuoteArchiveUnusableSuffix()));
         }
     }
