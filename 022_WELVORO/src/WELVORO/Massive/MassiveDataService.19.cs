@@ -18,7 +18,7 @@ public sealed partial class MassiveDataService : IDisposable
     /// <summary>
     /// Records compare by value, so two entries differ if any count, path or SHA-256 hash differs.
     /// </summary>
-    private sealed record ArchiveEntry3(
+    private sealed partial record ArchiveEntry3(
         string Symbol,
         long Records,
         string SourcePath,
