@@ -47,7 +47,7 @@ namespace WELVORO.Massive {
                         // callers for a key all await the same Ready task.
                         entry = new CacheEntry {
                             Path = path,
-                            Ready = Task.Run(() => produce(path, cancellationToken), cancellationToken)
+                            Ready = Task.Run(() => produce(path, CancellationToken.None), CancellationToken.None)
                         };
                         entries[key] = entry;
                     }
