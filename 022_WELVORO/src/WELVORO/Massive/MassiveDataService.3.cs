@@ -266,7 +266,7 @@ public sealed partial class MassiveDataService : IDisposable
                         // daily zips only.
                         rows += bars.Count;
 
-                        stream.Complete(path, stocksRows, sha256);
+                        stream.Complete(path, bars.Count, sha256);
                         onProgress?.Invoke(new MassiveDownloadProgressEvent
                         {
                             CurrentSymbol = symbol,
@@ -511,9 +511,12 @@ public sealed partial class MassiveDataService : IDisposable
         async Task<MassiveTickerDetails> FetchOneAsync(string? ticker, CancellationToken ct)
         {
             var details = await GetTickerDetailsAsync(ticker!, ct).ConfigureAwait(false);
-            MassiveTickerReferenceCheckpointStore.Enqueue(details);
+            if (details is not null)
+            {
+                MassiveTickerReferenceCheckpointStore.Enqueue(details);
+            }
 
-            return details;
+            return details!;
         }
 
         // Symbols whose cached details NeedsMarriageOrPorter are fetched again one by one, with
@@ -530,8 +533,9 @@ public sealed partial class MassiveDataService : IDisposable
             requestOneSlotWork: false).ConfigureAwait(false);
 
         MassiveHistoricalSymbolCatalog.ForgetActiveOnlyDetails(activeSymbols);
-        return detailsByTicker.Values.Concat(missingDetails)
-            .Where(details => details.IsActive
+        return missingDetails.Concat(detailsByTicker.Values)
+            .Where(details => details is not null
+                && details.IsActive
                 && !string.IsNullOrWhiteSpace(details.Ticker)
                 && IsGuiVisibleStockSymbol(details.Ticker))
             .GroupBy(details => details.Ticker, StringComparer.Ordinal)
