@@ -59,7 +59,7 @@ public sealed partial class MassiveDataService : IDisposable
         {
             IReadOnlyList<MassiveSplitRecord> splits = await GetStockSplitsAsync(ticker, today, cancellationToken).ConfigureAwait(false);
             // A null splitsFrom compares as false, so it alone never asks for full history.
-            bool needsFullHistory = splitsFrom < lookbackStart || existing?.SplitsCoveredFrom == MassiveCorporateActionsStore.DividendEpoch;
+            bool needsFullHistory = splitsFrom < lookbackStart || existing?.SplitsCoveredFrom == MassiveCorporateActionsStore.SplitEpoch;
             // The archive check runs only when no fetched split is executed by the cutoff and full
             // history is needed.
             bool coversEpoch = splits.Any(filter.IsSplitExecutedBy)
@@ -70,7 +70,7 @@ public sealed partial class MassiveDataService : IDisposable
             filter.CorporateActions = filter.CorporateActions with
             {
                 Splits = splits,
-                SplitsCoveredFrom = coversEpoch ? MassiveCorporateActionsStore.DividendEpoch : lookbackStart,
+                SplitsCoveredFrom = coversEpoch ? MassiveCorporateActionsStore.SplitEpoch : lookbackStart,
                 SplitsObservedAtUtc = capturedUtc
             };
             MassiveAdjustedDataLoader.AdjustmentTable.Build(filter.CorporateActions, ticker, "splits");
@@ -79,14 +79,14 @@ public sealed partial class MassiveDataService : IDisposable
         if (refreshDividends)
         {
             IReadOnlyList<MassiveDividendRecord> dividends = await GetDividendsAsync(ticker, today, cancellationToken).ConfigureAwait(false);
-            bool needsFullHistory = dividendsFrom < lookbackStart || existing?.DividendsCoveredFrom == MassiveCorporateActionsStore.SplitEpoch;
+            bool needsFullHistory = dividendsFrom < lookbackStart || existing?.DividendsCoveredFrom == MassiveCorporateActionsStore.DividendEpoch;
             bool coversEpoch = dividends.Any(filter.IsDividendExDateBy)
                 || needsFullHistory && await EnsureArchiveAsync("dividends", "v3/reference/dividends", filter.CutoffDate, cancellationToken).ConfigureAwait(false);
 
             filter.CorporateActions = filter.CorporateActions with
             {
                 Dividends = dividends,
-                DividendsCoveredFrom = coversEpoch ? MassiveCorporateActionsStore.SplitEpoch : lookbackStart,
+                DividendsCoveredFrom = coversEpoch ? MassiveCorporateActionsStore.DividendEpoch : lookbackStart,
                 DividendsObservedAtUtc = capturedUtc
             };
             MassiveAdjustedDataLoader.AdjustmentTable.Build(filter.CorporateActions, ticker, "dividends");
