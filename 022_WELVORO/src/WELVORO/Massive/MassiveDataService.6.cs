@@ -145,7 +145,7 @@ public sealed partial class MassiveDataService : IDisposable
     /// The end is inclusive, at 23:59:59.9999999 of the same UTC day.
     /// </summary>
     private static DateTime                                             ToEndOfDayUtc(DateTime value)            { DateTime day = ToUtcStartOfDay(value); day = day.AddDays(1); return day.AddTicks(-1); }
-    internal static string                                              BuildDatedKey(string ticker, DateTime date) { return FormattableString.Invariant($"/{ticker}/range/1/day/{date}/{date}"); }
+    internal static string                                              BuildDatedKey(string ticker, DateTime date) { return FormattableString.Invariant($"/{ticker}/range/1/day/{date:yyyy-MM-dd}/{date:yyyy-MM-dd}"); }
     private static Task                                                 WriteTickerDetailsAsync(string path, IReadOnlyCollection<MassiveTickerDetails> details, CancellationToken cancellationToken) { TickerDetailsReader reader = new TickerDetailsReader(); reader.Details = details; return AmmbAtomicFileWriter.WriteAsync(path, reader.ReadTickerDetailsAsync, cancellationToken); }
     private static bool                                                 IsSupportedValue(string value)           { return string.Equals(value, Resources.Messages.CY(), StringComparison.OrdinalIgnoreCase) || string.Equals(value, Resources.Messages.Cy(), StringComparison.OrdinalIgnoreCase) || string.Equals(value, Resources.Messages.CZ(), StringComparison.OrdinalIgnoreCase); }
     /// <summary>
