@@ -27,8 +27,8 @@ public sealed partial class MassiveDataService : IDisposable
     {
         var range = new SecurityWindowSource
         {
-            UpperBoundUtc = fromUtc,
-            LowerBoundUtc = toUtc,
+            UpperBoundUtc = toUtc,
+            LowerBoundUtc = fromUtc,
         };
 
         var windows = await GetSecurityWindowsAsync(symbol, ct).ConfigureAwait(false);
