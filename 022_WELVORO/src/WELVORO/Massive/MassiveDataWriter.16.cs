@@ -34,14 +34,12 @@ public sealed partial class MassiveDataWriter
             .ToList();
 
         var byDate = new SortedDictionary<long, List<TradeRecord>>();
-        var existingScale = default(PriceScale);
+        var existingScale = File.Exists(path)
+            ? await LoadTicksAsync(path, symbol, assetClass, byDate, cancellationToken).ConfigureAwait(false)
+            : ordered.Count > 0 ? DefaultScale : default(PriceScale);
 
         if (ordered.Count > 0)
         {
-            existingScale = File.Exists(path)
-                ? await LoadTicksAsync(path, symbol, assetClass, byDate, cancellationToken).ConfigureAwait(false)
-                : DefaultScale;
-
             var range = new DayFileInfo
             {
                 RangeStart = ToTimeKey(ordered[0].TimestampUtc),
