@@ -132,7 +132,7 @@ public sealed class MassiveHistoricalExecutionQuoteSource : IHistoricalExecution
     {
         _service = service ?? throw new ArgumentNullException(nameof(service));
         _cacheDirectory = Path.GetFullPath(string.IsNullOrWhiteSpace(cacheDirectory)
-            ? service.QuoteArchiveDirectory
+            ? Path.Combine(service.QuoteArchiveDirectory, "execution-cache")
             : cacheDirectory);
         _download = downloadMissingQuotes;
         // With no explicit policy, the environment variable is used. Unset or blank values fall
