@@ -63,7 +63,7 @@ public sealed record MassiveStreamBackfillRequest(
 
     /// <summary>The channel's inclusive start, or the global start for ad-hoc requests.</summary>
     public DateTime GetChannelStartUtc(string channel)
-        => ChannelStartsUtc?.GetValueOrDefault(channel) ?? FromUtc;
+        => ChannelStartsUtc != null && ChannelStartsUtc.TryGetValue(channel, out var start) ? start : FromUtc;
     public DateTime TickThroughUtc
     {
         get
