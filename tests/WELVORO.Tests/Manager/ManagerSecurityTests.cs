@@ -1,5 +1,11 @@
+using System.Net;
+using System.Net.Http.Headers;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using WELVORO.BrokerManager.Security;
 using WELVORO.Core.Configuration;
 using Xunit;
@@ -58,5 +64,42 @@ public class ManagerSecurityTests
             new ConfigurationBuilder().Build(), ["--https:port=5443"]));
         Assert.Throws<InvalidOperationException>(() => BrokerManagerSecurityBoundary.RejectAlternateListenerConfiguration(
             new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["URLS:0"] = "http://0.0.0.0:80" }).Build(), []));
+    }
+
+    [Fact]
+    public async Task ALoopbackListenerWithATokenFileAdmitsItsBearerOverPlainHttp()
+    {
+        const string token = "q2Xx1zY0b4mN8pR5tU7wV9aC3dE6fG1hJ2kL4nP6rS8";
+        var tokenFile = Path.Combine(Directory.CreateTempSubdirectory("welvoro-manager-").FullName, "token");
+        File.WriteAllText(tokenFile, token);
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(tokenFile, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+        using var boundary = BrokerManagerSecurityBoundary.Create(new BrokerManagerConfiguration
+        {
+            BindAddress = "127.0.0.1",
+            HttpPort = 5110,
+            Security = new BrokerManagerSecurityConfiguration { Mode = "LoopbackOnly", AccessTokenFilePath = tokenFile }
+        });
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.Logging.ClearProviders();
+        builder.Services.AddCors();
+        await using var app = builder.Build();
+        app.UseBrokerManagerSecurity(boundary);
+        app.MapGet("/api/broker-manager/metrics", () => "ok");
+        await app.StartAsync();
+        using var http = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
+
+        async Task<HttpStatusCode> GetAsync(string bearer)
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Get, "/api/broker-manager/metrics");
+            request.Headers.Host = "127.0.0.1:5110";
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
+            using var response = await http.SendAsync(request);
+            return response.StatusCode;
+        }
+
+        Assert.Equal(HttpStatusCode.OK, await GetAsync(token));
+        Assert.Equal(HttpStatusCode.Unauthorized, await GetAsync(token[..^1] + "A"));
+        Directory.Delete(Path.GetDirectoryName(tokenFile)!, recursive: true);
     }
 }
