@@ -1,6 +1,7 @@
 using WELVORO.Api.Services;
 using WELVORO.Core.Configuration;
 using WELVORO.Core.Futures;
+using WELVORO.Core.Models;
 using WELVORO.Core.Services;
 using Xunit;
 
@@ -83,5 +84,23 @@ public sealed class FuturesRollTableTests : IDisposable
         var rows = await _service.ListAsync("rithmic", "ES", from, from.AddMonths(12).AddDays(-1), CancellationToken.None);
         Assert.Equal(["ESH", "ESM", "ESU", "ESZ"], rows.Select(row => row.Symbol[..3]));
         Assert.All(rows, row => Assert.InRange(row.RollTradingDate, from, from.AddMonths(12)));
+    }
+
+    [Fact]
+    public void A_roll_offset_pairs_daily_closes_only_from_the_pricing_session()
+    {
+        // The roll on Thursday 2025-03-13 is priced from Wednesday's session. June has no bar for
+        // that session, so its Tuesday close may not be paired with March's Wednesday close and
+        // frozen; the first common bar after the roll prices it instead, and that never freezes.
+        var roll = new DateTime(2025, 3, 13, 14, 0, 0, DateTimeKind.Utc);
+        static Bar Daily(string symbol, int day, decimal close) =>
+            new(Symbol.Parse(symbol), new DateTime(2025, 3, day, 12, 0, 0, DateTimeKind.Utc), close, close, close, close, 1L, Timeframe.Daily);
+        Bar[] march = [Daily("ESH5", 11, 5700m), Daily("ESH5", 12, 5710m), Daily("ESH5", 14, 5720m)];
+        Bar[] june = [Daily("ESM5", 11, 5760m), Daily("ESM5", 14, 5790m)];
+
+        var prices = FuturesRollOffsets.TryPrice(roll, march, june, null, null);
+
+        Assert.Equal((FuturesRollOffsetSource.FirstCommonBarAfterRoll, 5720m, 5790m), (prices!.Source, prices.FromPrice, prices.ToPrice));
+        Assert.False(FuturesRollOffsets.CanFreeze(prices.Source, roll, roll.AddDays(7)));
     }
 }
