@@ -33,4 +33,13 @@ public class OrderRulesTests
         Assert.Equal([200L, 0L], trimmed);
         Assert.Equal([300L, 300L], kept);
     }
+
+    [Fact]
+    public void A_crypto_pair_normalizes_again_from_its_own_canonical_form()
+    {
+        // The symbol resolver hands the client "BTC/USD", which the client normalizes once more
+        // before building the contract; a dash separator reads the same way.
+        Assert.Equal("BTC/USD", InteractiveBrokersCryptoRules.NormalizePair(InteractiveBrokersCryptoRules.NormalizePair(" btcusd ")));
+        Assert.Equal("ETH/USD", InteractiveBrokersCryptoRules.NormalizePair("eth-usd"));
+    }
 }
