@@ -32,4 +32,15 @@ public class SystemInfoTests
         Assert.Null(paths.ConfigFile);
         Directory.Delete(data, true);
     }
+
+    [Fact]
+    public void A_configured_plugin_folder_rooted_for_this_host_is_the_default_one()
+    {
+        // A slash-rooted folder is native on Linux and macOS and a drive-letter one on Windows;
+        // either is used as given rather than swapped for the platform default.
+        var folder = OperatingSystem.IsWindows() ? @"C:\welvoro-plugins" : "/tmp/welvoro-plugins";
+        var configuration = new WelvoroConfiguration { Plugins = new PluginsConfiguration { DefaultFolder = folder } };
+
+        Assert.Equal(folder, new SystemInfoService(configuration).GetPaths().PluginFolders[0]);
+    }
 }
