@@ -102,4 +102,21 @@ public class AmmbBarFileTests : IDisposable
         Assert.Equal((Day.AddHours(20), 5L), (Assert.Single(completed).Timestamp, completed[0].Volume));
         Assert.Equal(Day.AddDays(1), consolidator.WorkingBar!.Timestamp);
     }
+
+    [Fact]
+    public void QuoteBarsOfTheSameMinuteMergeTheirBidAskSidecars()
+    {
+        static Bar Quote(decimal open, decimal high, decimal low, decimal close) =>
+            new(Btc, Day, open, high, low, close, 5, Timeframe.Minute,
+                sourceBidAsk: new BarBidAsk(open, high, low, close, 2, open + 1m, high + 1m, low + 1m, close + 1m, 3));
+        var consolidator = new BarConsolidator(Timeframe.Hours(1));
+
+        consolidator.Update(Quote(10m, 12m, 9m, 11m));
+        consolidator.Update(Quote(10.5m, 11m, 10m, 10.5m));
+
+        // On equal timestamps the later bar gives the open and the close, and both give the range.
+        var merged = consolidator.WorkingBar!;
+        Assert.Equal((10.5m, 12m, 9m, 10.5m, 10L), (merged.Open, merged.High, merged.Low, merged.Close, merged.Volume));
+        Assert.Equal(new BarBidAsk(10.5m, 12m, 9m, 10.5m, 4, 11.5m, 13m, 10m, 11.5m, 6), merged.SourceBidAsk);
+    }
 }
