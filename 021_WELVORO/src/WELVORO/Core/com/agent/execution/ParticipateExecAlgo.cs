@@ -31,6 +31,7 @@ namespace welvoro.core.com.agent.execution
         private long _directionalVolume;
         double _valuation;
         private bool _readyToTrade;
+        private bool _execPending;
 
         /// <summary>
         /// Same as in the allocation algorithm: a negative value means net fills have gone past the
@@ -62,6 +63,7 @@ namespace welvoro.core.com.agent.execution
 
             _valuation = valuation;
             _manager.ScheduleTimerEvent(_updateExec, NextCooldown);
+            _execPending = true;
 
         }
 
@@ -95,8 +97,12 @@ namespace welvoro.core.com.agent.execution
                 }
 
                 // Scheduled before the valuation check, but CloseDay cancels this timer if the
-                // check passes.
-                _manager.ScheduleTimerEvent(_updateExec, NextDelay);
+                // check passes. One already pending is not pushed back.
+                if (!_execPending)
+                {
+                    _execPending = true;
+                    _manager.ScheduleTimerEvent(_updateExec, NextDelay);
+                }
 
                 // Buying stops at or above the valuation and selling stops at or below it. A NaN
                 // valuation never matches either test.
@@ -134,6 +140,7 @@ namespace welvoro.core.com.agent.execution
 
             if (e.TimerId.Equals(_updateExec))
             {
+                _execPending = false;
                 if(!_readyToTrade)
                 {
                     if (!_manager.HasTimerEvent(_cooldownScheduler))
