@@ -26,7 +26,7 @@ namespace welvoro.core.com.playback
             // Start reading data
             try
             {
-                _reader = new StreamReader(new GZipStream(File.OpenRead(_filePath), CompressionMode.Decompress, leaveOpen: true));
+                _reader = new StreamReader(new GZipStream(File.OpenRead(_filePath), CompressionMode.Decompress, leaveOpen: false));
                 _reader.ReadLine();  //this is the column headers
                 _nextTimestampedData = LoadNextTimestampedData();
                 // entryName is assigned after the first row is loaded, so entries in the first
@@ -36,6 +36,7 @@ namespace welvoro.core.com.playback
             catch (Exception e)
             {
                 Console.WriteLine(e);
+                _reader?.Dispose();
                 _reader = null;
                 throw;
             }
@@ -70,6 +71,7 @@ namespace welvoro.core.com.playback
             if (_reader.EndOfStream)
             {
                 // Dropping the reader makes every later call return null straight away.
+                _reader.Dispose();
                 _reader = null;
                 return null;
             }
