@@ -111,7 +111,7 @@ namespace welvoro.core.com.playback
                     
                     try
                     {
-                        reader = new StreamReader(new GZipStream(File.OpenRead(filePath), CompressionMode.Decompress, leaveOpen: true));
+                        reader = new StreamReader(new GZipStream(File.OpenRead(filePath), CompressionMode.Decompress, leaveOpen: false));
                         reader.ReadLine();
                         IEconomicNumberEvent econEvent = null;
 
