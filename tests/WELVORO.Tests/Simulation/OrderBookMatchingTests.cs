@@ -49,4 +49,22 @@ public class OrderBookMatchingTests
         Assert.Equal((100.0, 50L), (matches["second"].Key, matches["second"].Value));
         Assert.False(matches.ContainsKey("worse"));
     }
+
+    [Fact]
+    public void AReplaceToANewPriceMovesTheOrderToThatLevelAndReportsIt()
+    {
+        var instrument = new Instrument { Symbol = "ABC", SecurityExchange = "NYSE@1" };
+        var engine = new FifoEngine(instrument);
+        engine.Book.AddOrder(Order(instrument, "ask", SideEnum.SELL, 100, 101.0));
+        var replace = new OrderReplace { OrigClOrdID = "ask", ClOrdID = "ask2", Side = SideEnum.SELL, OrderQty = 100, Price = 100.0, Instrument = instrument };
+
+        var replaced = engine.Book.ReplaceOrder(replace);
+        var buy = Order(instrument, "buy", SideEnum.BUY, 100, 100.0);
+        engine.Book.AddOrder(buy);
+        var matches = engine.Matches(buy);
+
+        Assert.Equal(100.0, ((IExecutionReport)replaced.GetExecutionReport()).Price);
+        Assert.Equal(1, engine.Book.Offers.Book.Count);
+        Assert.Equal((100.0, 100L), (matches["ask2"].Key, matches["ask2"].Value));
+    }
 }
