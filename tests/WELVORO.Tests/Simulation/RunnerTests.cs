@@ -60,6 +60,24 @@ public class RunnerTests
         Assert.Contains($"Finished OK for TestRandomTrader {config} {logs}", output);
     }
 
+    [Fact]
+    public void AMarketOrderFilledInSeveralPartsCompletesWithItsWholeQuantity()
+    {
+        var logs = Path.Combine(Path.GetTempPath(), "welvoro-sim-" + Guid.NewGuid());
+        var config = Path.Combine(Conf, "sim.xlsx");
+
+        var (exitCode, output) = Run("TestMarketMaker", config, logs);
+
+        Assert.True(exitCode == 0, output);
+        var completed = Directory.GetFiles(logs, "*-MarketOrders.csv")
+            .SelectMany(file => File.ReadLines(file).Skip(1))
+            .Select(line => line.Split(','))
+            .Where(row => row[3] == "COMPLETE")
+            .ToList();
+        Assert.NotEmpty(completed);
+        Assert.All(completed, row => Assert.Equal(row[6], row[8]));
+    }
+
     [Theory]
     [InlineData("NoSuchSimulation", "sim.xlsx", "Unknown SimulationType")]
     [InlineData("RunConfFromFile", "missing.xlsx", "missing.xlsx not found")]
