@@ -106,7 +106,7 @@ public sealed class BrokerAccountCatalogTests
     /// The start's venue-aware client factory (the relay-aware factory's direct venue, whose own
     /// Create stops at Localization.Messages in BrokerConnectionFactory.cs:107) refuses a venue it
     /// does not serve (the venue clients it
-    /// opens stop at their string tables as they are built: CTraderClient.3.cs:113,
+    /// opens stop at their string tables as they are built: CTraderClient.CredentialCache.cs:113,
     /// AlpacaClient.36.cs:31, BinanceClient.cs:219, InteractiveBrokersClient.20.cs:22).
     /// </summary>
     [Fact]
