@@ -1,4 +1,3 @@
-using A;
 using WELVORO.Alpaca;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Core.MarketData;

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text;
-using A;
 using WELVORO.Alpaca;
 using WELVORO.Core.Configuration;
 using WELVORO.Core.LiveBroker;

@@ -2,7 +2,7 @@ using WELVORO.Alpaca;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 
-namespace A;
+namespace WELVORO.BrokerManager.Services;
 
 internal sealed class SharedAlpacaStream(
     AlpacaClient client,
