@@ -13,7 +13,7 @@ public sealed partial class ScreenerSession
         private readonly HashSet<string> massiveSparklineResets = new(StringComparer.Ordinal);
         private readonly Dictionary<Timeframe, BarBuilder> additionalMassiveTrades = [];
         private readonly Dictionary<Timeframe, IReadOnlyList<Bar>> barSnapshots = [];
-        private bool initialized = true;
+        private bool passed = true;
 
         public ScreenerRowState(
             ScreenerRowSpec spec,
@@ -26,7 +26,7 @@ public sealed partial class ScreenerSession
             Spec = spec;
             TargetSymbol = symbol;
             RequestedTimeframe = effectiveTimeframe;
-            PrimaryTimeframe = ScreenerTimeframe.Parse(spec.Timeframe);
+            primaryRequestedTimeframe = ScreenerTimeframe.Parse(spec.Timeframe);
             IndicatorEngine = ScreenerIndicatorEngine.Build(columns, spec, pluginFactory);
             foreach (var column in columns)
             {
@@ -42,9 +42,9 @@ public sealed partial class ScreenerSession
 
             QuoteState = new ScreenerQuoteState();
             CellValues = new Dictionary<string, ScreenerCellValue>(StringComparer.Ordinal);
-            Sparklines2 = new Dictionary<string, ScreenerSparklineBuffer>(StringComparer.Ordinal);
+            sparklines = new Dictionary<string, ScreenerSparklineBuffer>(StringComparer.Ordinal);
             SparklineTimes = new Dictionary<string, DateTime>(StringComparer.Ordinal);
-            SparklineSequences2 = new Dictionary<string, long>(StringComparer.Ordinal);
+            sparklineSequences = new Dictionary<string, long>(StringComparer.Ordinal);
             RecentBars2 = new List<Bar>(Math.Min(retainedBarCapacity, 256));
             // RecentBars is the list stored under the primary key, so primary bars are appended to
             // the same instance.
@@ -71,7 +71,7 @@ public sealed partial class ScreenerSession
             RetainedBarCapacity = retainedBarCapacity;
             WarmingUp = true;
             HasData = false;
-            SparklineWindow = ComputeStalenessThreshold(effectiveTimeframe);
+            stalenessThreshold = ComputeStalenessThreshold(effectiveTimeframe);
             foreach (var column in columns)
             {
                 if (column.Kind != ScreenerColumnKind.Sparkline)
@@ -93,16 +93,16 @@ public sealed partial class ScreenerSession
         public ScreenerRowSpec Spec { get => RowSpec; set => RowSpec = value; }
         public Symbol Symbol => TargetSymbol;
         public Timeframe EffectiveTimeframe => RequestedTimeframe;
-        public Timeframe PrimaryRequestedTimeframe => PrimaryTimeframe;
+        public Timeframe PrimaryRequestedTimeframe => primaryRequestedTimeframe;
         public ScreenerIndicatorEngine Engine => IndicatorEngine;
         public ScreenerQuoteState Quote => QuoteState;
         public Dictionary<string, ScreenerCellValue> Cells => CellValues;
-        public Dictionary<string, ScreenerSparklineBuffer> Sparklines => Sparklines2;
+        public Dictionary<string, ScreenerSparklineBuffer> Sparklines => sparklines;
         public Dictionary<string, DateTime> SparklineBuckets => SparklineTimes;
-        public Dictionary<string, long> SparklineSequences => SparklineSequences2;
-        public TimeSpan StalenessThreshold => SparklineWindow;
-        public DateTime? LastReceivedUtc { get => LastBarTime2; set => LastBarTime2 = value; }
-        public bool HasData { get => IsWarmingUp; set => IsWarmingUp = value; }
+        public Dictionary<string, long> SparklineSequences => sparklineSequences;
+        public TimeSpan StalenessThreshold => stalenessThreshold;
+        public DateTime? LastReceivedUtc { get => lastReceivedUtc; set => lastReceivedUtc = value; }
+        public bool HasData { get => hasData; set => hasData = value; }
         /// <summary>
         /// Non-tick, non-second timeframes allow 2.5 bar periods, clamped to between 15 seconds and
         /// 10 minutes. For example, 1-minute bars give 150 seconds, and 1-hour bars give 9000
@@ -232,8 +232,8 @@ public sealed partial class ScreenerSession
         private Dictionary<Timeframe, Timeframe> EffectiveTimeframes => RequestedTimeframes;
         public IReadOnlyList<Timeframe> AdditionalRequestedTimeframes => TimeframeBars.Keys.Where(
             timeframe => timeframe != PrimaryRequestedTimeframe).ToArray();
-        public int RetainedBarCapacity { get => Revision; private set => Revision = value; }
-        public bool WarmingUp { get => IsPassed; set => IsPassed = value; }
+        public int RetainedBarCapacity { get => retainedCapacity; private set => retainedCapacity = value; }
+        public bool WarmingUp { get => warmingUp; set => warmingUp = value; }
 
         public void AddPrimaryBar(Bar bar)
         {

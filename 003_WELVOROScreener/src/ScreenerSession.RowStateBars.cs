@@ -13,7 +13,7 @@ public sealed partial class ScreenerSession
     private sealed partial class ScreenerRowState
     {
         // Per‑symbol state -----------------------------------------------------------------------------------------------
-        public bool Passed { get { return initialized; } set { initialized = value; } }
+        public bool Passed { get { return passed; } set { passed = value; } }
         public IScreenerRowValues? Current { get { return RowValues; } set { RowValues = value; } }
         public IScreenerRowValues? Previous { get { return PreviousRowValues; } set { PreviousRowValues = value; } }
         public DateTime LastBarTime { get { return LastUpdate; } set { LastUpdate = value; } }
