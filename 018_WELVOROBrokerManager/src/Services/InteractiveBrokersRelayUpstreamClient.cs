@@ -489,11 +489,11 @@ public class InteractiveBrokersRelayUpstreamClient :
 		return tradePrintStream.UnsubscribeTradePrintsAsync(symbolId, cancellationToken);
 	}
 
-	private void OnTradePrintsReceived(object sender, TradePrintBatch b)
+	private void OnTradePrintsReceived(object sender, TradePrintBatch batch)
 	{
 		// Re-raised with this wrapper as sender, so subscribers never see the inner client. The
 		// same applies to the other forwarding handlers below.
-		this.TradePrintsReceived?.Invoke(this, b);
+		this.TradePrintsReceived?.Invoke(this, batch);
 	}
 
 	/// <summary>
@@ -525,28 +525,28 @@ public class InteractiveBrokersRelayUpstreamClient :
 		innerClient.Dispose();
 	}
 
-	private void OnSpotEventReceived(object sender, ProtoOASpotEvent b)
+	private void OnSpotEventReceived(object sender, ProtoOASpotEvent spotEvent)
 	{
-		this.SpotEventReceived?.Invoke(this, b);
+		this.SpotEventReceived?.Invoke(this, spotEvent);
 	}
 
-	private void OnMarketDataStreamFaulted(object sender, LiveBrokerMarketDataFault b)
+	private void OnMarketDataStreamFaulted(object sender, LiveBrokerMarketDataFault fault)
 	{
-		this.MarketDataStreamFaulted?.Invoke(this, b);
+		this.MarketDataStreamFaulted?.Invoke(this, fault);
 	}
 
-	private void OnExecutionEventReceived(object sender, ProtoOAExecutionEvent b)
+	private void OnExecutionEventReceived(object sender, ProtoOAExecutionEvent executionEvent)
 	{
-		this.ExecutionEventReceived?.Invoke(this, b);
+		this.ExecutionEventReceived?.Invoke(this, executionEvent);
 	}
 
-	private void OnOrderErrorEventReceived(object sender, ProtoOAOrderErrorEvent b)
+	private void OnOrderErrorEventReceived(object sender, ProtoOAOrderErrorEvent orderErrorEvent)
 	{
-		this.OrderErrorEventReceived?.Invoke(this, b);
+		this.OrderErrorEventReceived?.Invoke(this, orderErrorEvent);
 	}
 
-	private void OnAccountPositionChanged(object b, LiveBrokerAccountPosition c)
+	private void OnAccountPositionChanged(object sender, LiveBrokerAccountPosition position)
 	{
-		this.AccountPositionChanged?.Invoke(this, c);
+		this.AccountPositionChanged?.Invoke(this, position);
 	}
 }
