@@ -7,12 +7,12 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
 {
     private async Task<IReadOnlyList<Bar>> A(BacktestConfig config, CancellationToken cancellationToken)
     {
-        ArgumentNullException.ThrowIfNull(config, sa.va.gP());
+        ArgumentNullException.ThrowIfNull(config, StringTable.gP());
         // Overlapping runs are refused. The flag is cleared in finally, so a failed or cancelled
         // run still lets the next run start.
         if (xc)
         {
-            throw new InvalidOperationException(sa.va.QJ());
+            throw new InvalidOperationException(StringTable.QJ());
         }
         xc = true;
         try

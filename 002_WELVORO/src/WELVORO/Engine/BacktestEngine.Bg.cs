@@ -54,7 +54,7 @@ public sealed partial class BacktestEngine
                 var bar = cursor.ago < cursor.Bars.Count ? cursor.Bars[cursor.ago] : null;
                 var currentBar = bar is not null && bar.Timestamp == aws ? bar : null;
                 var executeWindow = awq.HistoricalEventQuotesEnabled ||
-                    awq.wj.RequiresHistoricalQuoteWindow(symbol.Symbol, currentBar, awq.xp.HistoricalQuoteExecution.Mode == sa.va.cA());
+                    awq.wj.RequiresHistoricalQuoteWindow(symbol.Symbol, currentBar, awq.xp.HistoricalQuoteExecution.Mode == StringTable.cA());
                 if (awz.Contains(symbol.Symbol))
                 {
                     // An already opened window can only be upgraded to executing, never
@@ -129,7 +129,7 @@ public sealed partial class BacktestEngine
                     var bar = cursor.ago < cursor.Bars.Count ? cursor.Bars[cursor.ago] : null;
                     queue.ExecuteWindow = awq.HistoricalEventQuotesEnabled ||
                         awq.wj.RequiresHistoricalQuoteWindow(symbol.Symbol, bar is not null && bar.Timestamp == aws ? bar : null,
-                            awq.xp.HistoricalQuoteExecution.Mode == sa.va.cA());
+                            awq.xp.HistoricalQuoteExecution.Mode == StringTable.cA());
                     axa.Add(symbol.Symbol, queue);
                     awq.zr = awq.zr with
                     {

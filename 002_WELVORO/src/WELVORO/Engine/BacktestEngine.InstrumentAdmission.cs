@@ -46,12 +46,12 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         {
             // Until the configuration is assigned, nothing has been changed, so the catch block
             // skips rollback and only wraps the error.
-            resolved = admissionFactory() ?? throw new InvalidOperationException(sa.va.jJ());
-            admission.aya = resolved.Configuration ?? throw new InvalidOperationException(sa.va.jJ());
-            WELVORO.Data.Loading.IDataLoader dataLoader = resolved.DataLoader ?? throw new InvalidOperationException(sa.va.jj());
+            resolved = admissionFactory() ?? throw new InvalidOperationException(StringTable.jJ());
+            admission.aya = resolved.Configuration ?? throw new InvalidOperationException(StringTable.jJ());
+            WELVORO.Data.Loading.IDataLoader dataLoader = resolved.DataLoader ?? throw new InvalidOperationException(StringTable.jj());
             if (admission.aya.InstrumentId != declaration.Id)
             {
-                throw new InvalidOperationException(string.Concat(sa.va.jk(), admission.aya.InstrumentId, sa.va.jK(), declaration.Id, sa.va.aD()));
+                throw new InvalidOperationException(string.Concat(StringTable.jk(), admission.aya.InstrumentId, StringTable.jK(), declaration.Id, StringTable.aD()));
             }
             // From here on xp is changed, and any failure is undone through the catch block
             // because admission.aya is now set.
@@ -64,7 +64,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
             {
                 if (!xd)
                 {
-                    throw new NotSupportedException(sa.va.jL());
+                    throw new NotSupportedException(StringTable.jL());
                 }
                 foreach (SymbolConfig conversionInstrument in conversion.Instruments)
                 {
@@ -72,7 +72,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
                     // instrument aborts the admission.
                     if (!conversionInstrument.IsCurrencyConversionOnly)
                     {
-                        throw new InvalidOperationException(sa.va.jl());
+                        throw new InvalidOperationException(StringTable.jl());
                     }
                     xp.Symbols.Add(conversionInstrument);
                     conversionInstruments.Add(conversionInstrument);
@@ -86,7 +86,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
                 // them again through addedRoutes.
                 if (conversion.Quotes.Any(new Func<WELVORO.Core.Models.Tick, bool>(admission.A)))
                 {
-                    throw new InvalidOperationException(sa.va.jM());
+                    throw new InvalidOperationException(StringTable.jM());
                 }
             }
             // Accounts and margin schedules are rebuilt from xp after the new symbols are added,
@@ -111,7 +111,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
                     || configuredRoute.MaxQuoteAge != TimeSpan.FromSeconds(routeMatch.ayc.MaxQuoteAgeSeconds)
                     || configuredRoute.Direction.ToString() != routeMatch.ayc.Direction)
                 {
-                    throw new InvalidOperationException(sa.va.jm() + routeMatch.ayc.Id + sa.va.jN());
+                    throw new InvalidOperationException(StringTable.jm() + routeMatch.ayc.Id + StringTable.jN());
                 }
             }
             if (xd)
@@ -159,7 +159,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
             }
             else if (admission.aya.CorporateActionPolicy != null)
             {
-                throw new NotSupportedException(sa.va.jn());
+                throw new NotSupportedException(StringTable.jn());
             }
             Func<SymbolConfig, CancellationToken, Task> prepare = resolved.PrepareAsync;
             if (prepare != null)
@@ -173,13 +173,13 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
                 history.ayd = preparedHistory();
                 if (history.ayd.Item1.Any(new Func<WELVORO.Core.Models.Tick, bool>(history.A)))
                 {
-                    throw new NotSupportedException(sa.va.jn());
+                    throw new NotSupportedException(StringTable.jn());
                 }
                 // The prepared history's cutoff must be UTC and must not be earlier than the
                 // admission time.
                 if (history.ayd.Item2.Kind != DateTimeKind.Utc || history.ayd.Item2 < admission.axy)
                 {
-                    throw new InvalidOperationException(sa.va.jO());
+                    throw new InvalidOperationException(StringTable.jO());
                 }
                 ye.A(history.ayd.Item1);
             }
@@ -201,7 +201,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
                 yd = ye;
                 wj.ConfigureCurrencyConversion(xp.PortfolioReportingCurrency, new Func<string, string, decimal, DateTime, decimal>(yd.A), new Func<string, string, DateTime, WELVORO.Engine.Native.NativeCurrencyConversionObservation>(yd.A));
             }
-            (wh as WELVORO.Engine.Portfolio.ExecutionAccountPositionManager ?? throw new InvalidOperationException(sa.va.jo())).RegisterSymbol(admission.aya.Symbol, account.AccountingMode);
+            (wh as WELVORO.Engine.Portfolio.ExecutionAccountPositionManager ?? throw new InvalidOperationException(StringTable.jo())).RegisterSymbol(admission.aya.Symbol, account.AccountingMode);
             // This flag tells the catch block to unregister the main symbol and clear its
             // per-symbol state.
             symbolRegistered = true;
@@ -371,7 +371,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
             }
             // Every failure is rethrown as R with the declaration id, symbol and admission time,
             // keeping the cause as the inner exception.
-            throw new BacktestEngine.R($"{sa.va.jP()}{declaration.Id}{sa.va.jp()}{declaration.Symbol}{sa.va.jQ()}{admission.axy.ToString(sa.va.Cy())}{sa.va.Jt()}{exception.Message}", exception);
+            throw new BacktestEngine.R($"{StringTable.jP()}{declaration.Id}{StringTable.jp()}{declaration.Symbol}{StringTable.jQ()}{admission.axy.ToString(StringTable.Cy())}{StringTable.Jt()}{exception.Message}", exception);
         }
         finally
         {

@@ -198,8 +198,8 @@ public sealed partial class BacktestEngine
             public override string ToString()
             {
                 var builder = new StringBuilder();
-                builder.Append(sa.va.Ss());
-                builder.Append(sa.va.a());
+                builder.Append(StringTable.Ss());
+                builder.Append(StringTable.a());
                 if (A(builder))
                 {
                     builder.Append(' ');
@@ -214,9 +214,9 @@ public sealed partial class BacktestEngine
                 // Throws InsufficientExecutionStackException instead of overflowing the stack if
                 // formatting Producer recurses deeply.
                 RuntimeHelpers.EnsureSufficientExecutionStack();
-                builder.Append(sa.va.ST());
+                builder.Append(StringTable.ST());
                 builder.Append(Producer);
-                builder.Append(sa.va.St());
+                builder.Append(StringTable.St());
                 builder.Append(RequestOwnerCancellation.ToString());
                 return true;
             }

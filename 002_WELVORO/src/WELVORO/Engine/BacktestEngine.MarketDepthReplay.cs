@@ -33,7 +33,7 @@ namespace WELVORO.Engine
 
             if (config.HistoricalQuoteExecution != null || config.ExecutionQuoteSource is not null)
             {
-                throw new ArgumentException(sa.va.jV());
+                throw new ArgumentException(StringTable.jV());
             }
 
             // Without a depth consumer no runner is built; each configured replay still gets a
@@ -43,7 +43,7 @@ namespace WELVORO.Engine
                 foreach (var symbolConfig in configuredReplays)
                 {
                     var warning =
-                        $"{sa.va.jv()}{symbolConfig.Symbol}{sa.va.jW()}{xe?.GetType().Name ?? sa.va.jw()}{sa.va.jX()}";
+                        $"{StringTable.jv()}{symbolConfig.Symbol}{StringTable.jW()}{xe?.GetType().Name ?? StringTable.jw()}{StringTable.jX()}";
 
                     xn.Add(warning);
                     aai.Add(
@@ -133,7 +133,7 @@ namespace WELVORO.Engine
                     MarketDepthRecordingCoverage.OpenDuration(config.StartDate, config.EndDate, openIntervalCalendar) > TimeSpan.Zero)
                 {
                     xn.Add(
-                        $"{sa.va.jY()}{symbol}{sa.va.IX()}{source.SourceLabel}{sa.va.jy()}{I(config.StartDate)}{sa.va.hW()}{I(config.EndDate)}{sa.va.jZ()}");
+                        $"{StringTable.jY()}{symbol}{StringTable.IX()}{source.SourceLabel}{StringTable.jy()}{I(config.StartDate)}{StringTable.hW()}{I(config.EndDate)}{StringTable.jZ()}");
                 }
 
                 return;
@@ -164,27 +164,27 @@ namespace WELVORO.Engine
                     ? coveredDuration.Ticks * 100d / totalDuration.Ticks
                     : 0d;
                 var firstMissingSegments = string.Join(
-                    sa.va.Ex(),
+                    StringTable.Ex(),
                     missingSegments.Take(5).Select(segment => segment.ToString()));
                 // Only the first five gaps are listed; for example, eight gaps list five and
                 // report three more.
                 var moreMissingSegments = missingSegments.Count > 5
-                    ? $"{sa.va.jz()}{missingSegments.Count - 5}{sa.va.KA()}"
+                    ? $"{StringTable.jz()}{missingSegments.Count - 5}{StringTable.KA()}"
                     : string.Empty;
                 var openHoursSuffix = openIntervalCalendar is not null
-                    ? sa.va.Ka()
+                    ? StringTable.Ka()
                     : string.Empty;
 
                 xn.Add(
-                    $"{sa.va.jv()}{symbol}{sa.va.IX()}{source.SourceLabel}{sa.va.KB()}{FormatTimeSpan(coveredDuration)}{sa.va.Ir()}{FormatTimeSpan(totalDuration)}{openHoursSuffix}{sa.va.IX()}{coveredPercent.ToString(sa.va.Kb(), CultureInfo.InvariantCulture)}{sa.va.KC()}{I(config.StartDate)}{sa.va.hW()}{I(config.EndDate)}{sa.va.Kc()}{firstMissingSegments}{moreMissingSegments}{sa.va.Jy()}"
-                    + sa.va.KD());
+                    $"{StringTable.jv()}{symbol}{StringTable.IX()}{source.SourceLabel}{StringTable.KB()}{FormatTimeSpan(coveredDuration)}{StringTable.Ir()}{FormatTimeSpan(totalDuration)}{openHoursSuffix}{StringTable.IX()}{coveredPercent.ToString(StringTable.Kb(), CultureInfo.InvariantCulture)}{StringTable.KC()}{I(config.StartDate)}{StringTable.hW()}{I(config.EndDate)}{StringTable.Kc()}{firstMissingSegments}{moreMissingSegments}{StringTable.Jy()}"
+                    + StringTable.KD());
             }
 
             // A recorded level count of zero skips this check.
             if (source.RecordedLevels > 0 && source.RecordedLevels < replayConfig.Levels)
             {
                 xn.Add(
-                    $"{sa.va.jv()}{symbol}{sa.va.Kd()}{source.RecordedLevels}{sa.va.KE()}{replayConfig.Levels}{sa.va.gU()}{sa.va.Ke()}{source.RecordedLevels}{sa.va.Co()}");
+                    $"{StringTable.jv()}{symbol}{StringTable.Kd()}{source.RecordedLevels}{StringTable.KE()}{replayConfig.Levels}{StringTable.gU()}{StringTable.Ke()}{source.RecordedLevels}{StringTable.Co()}");
             }
         }
 
@@ -306,7 +306,7 @@ namespace WELVORO.Engine
                 // The warm-up notice goes out before this timestamp's depth is delivered.
                 if (c(timestamp))
                 {
-                    wg?.LogInformation(sa.va.Kh());
+                    wg?.LogInformation(StringTable.Kh());
                     xe?.OnWarmupComplete();
                 }
 

@@ -429,8 +429,8 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         public override string ToString()
         {
             StringBuilder builder = new StringBuilder();
-            builder.Append(sa.va.pp());
-            builder.Append(sa.va.a());
+            builder.Append(StringTable.pp());
+            builder.Append(StringTable.a());
             // PrintMembers always returns true, so a space always comes before the closing brace.
             if (PrintMembers(builder))
             {
@@ -443,9 +443,9 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
 
         private bool PrintMembers(StringBuilder builder)
         {
-            builder.Append(sa.va.pQ());
+            builder.Append(StringTable.pQ());
             builder.Append(TimestampTicks.ToString());
-            builder.Append(sa.va.pq());
+            builder.Append(StringTable.pq());
             builder.Append(SymbolOrder.ToString());
             return true;
         }

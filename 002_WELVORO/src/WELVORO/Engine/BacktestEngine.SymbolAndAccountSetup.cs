@@ -29,7 +29,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         if (!string.IsNullOrWhiteSpace(symbolConfig.MarketSchedulePath))
         {
             xl[symbol] = MarketSchedule.Load(symbolConfig.MarketSchedulePath);
-            wg?.LogInformation(sa.va.HM(), symbol, symbolConfig.MarketSchedulePath);
+            wg?.LogInformation(StringTable.HM(), symbol, symbolConfig.MarketSchedulePath);
         }
 
         if (symbolConfig.ExecutionSession != null)
@@ -90,7 +90,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         if (symbolConfig.UseRecordedCoarseBars
             && !SourceBarResolution.AcceptsRecordedCoarseBars(symbolConfig.SourceResolution))
         {
-            throw new InvalidOperationException($"{sa.va.Hm()}{symbol}{sa.va.HN()}");
+            throw new InvalidOperationException($"{StringTable.Hm()}{symbol}{StringTable.HN()}");
         }
 
         wr[symbol] = ResolveSourceTimeframe(symbolConfig);
@@ -127,12 +127,12 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         // An empty account list or an empty symbol list fails before any per-item checks run.
         if (config.ExecutionAccounts.Count == 0)
         {
-            throw new InvalidOperationException(sa.va.Hn());
+            throw new InvalidOperationException(StringTable.Hn());
         }
 
         if (config.Symbols.Count == 0)
         {
-            throw new InvalidOperationException(sa.va.HO());
+            throw new InvalidOperationException(StringTable.HO());
         }
 
         // The reporting currency is checked as a crypto currency if any account is crypto, and as
@@ -142,7 +142,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
             config.ExecutionAccounts.Any(account => account.AssetClass == AssetClass.Crypto)
                 ? AssetClass.Crypto
                 : AssetClass.Forex,
-            sa.va.Ho());
+            StringTable.Ho());
 
         var accounts = new Dictionary<string, ExecutionAccountConfig>(StringComparer.Ordinal);
         // The broker id and broker account id pair must be unique across accounts, even when the
@@ -151,18 +151,18 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         foreach (ExecutionAccountConfig account in config.ExecutionAccounts)
         {
             // A null entry throws before Validate is called on it.
-            ArgumentNullException.ThrowIfNull(account, sa.va.HP());
+            ArgumentNullException.ThrowIfNull(account, StringTable.HP());
             account.Validate();
 
             if (!accounts.TryAdd(account.Id, account))
             {
-                throw new InvalidOperationException(sa.va.Hp() + account.Id + sa.va.HQ());
+                throw new InvalidOperationException(StringTable.Hp() + account.Id + StringTable.HQ());
             }
 
             if (!brokerAccounts.Add((account.BrokerId, account.BrokerAccountId)))
             {
                 throw new InvalidOperationException(
-                    $"{sa.va.Hq()}{account.BrokerId}{sa.va.Dc()}{account.BrokerAccountId}{sa.va.HQ()}");
+                    $"{StringTable.Hq()}{account.BrokerId}{StringTable.Dc()}{account.BrokerAccountId}{StringTable.HQ()}");
             }
         }
 
@@ -175,23 +175,23 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
             ValidateCurrency(
                 symbolConfig.ProfitCurrency,
                 symbolConfig.Symbol.AssetClass,
-                $"{sa.va.Hm()}{symbolConfig.Symbol}{sa.va.HR()}");
+                $"{StringTable.Hm()}{symbolConfig.Symbol}{StringTable.HR()}");
             ValidateCurrency(
                 symbolConfig.CommissionCurrency,
                 symbolConfig.Symbol.AssetClass,
-                $"{sa.va.Hm()}{symbolConfig.Symbol}{sa.va.Hr()}");
+                $"{StringTable.Hm()}{symbolConfig.Symbol}{StringTable.Hr()}");
             ValidateIdentifier(
                 symbolConfig.InstrumentId,
-                $"{sa.va.Hm()}{symbolConfig.Symbol}{sa.va.HS()}");
+                $"{StringTable.Hm()}{symbolConfig.Symbol}{StringTable.HS()}");
             ValidateIdentifier(
                 symbolConfig.ExecutionAccountId,
-                $"{sa.va.Hm()}{symbolConfig.Symbol}{sa.va.Hs()}");
+                $"{StringTable.Hm()}{symbolConfig.Symbol}{StringTable.Hs()}");
 
             // Account ids are compared ordinally, so ids that differ only in case do not match.
             if (!accounts.TryGetValue(symbolConfig.ExecutionAccountId, out ExecutionAccountConfig account))
             {
                 throw new InvalidOperationException(
-                    $"{sa.va.Hm()}{symbolConfig.Symbol}{sa.va.HT()}{sa.va.aF()}{symbolConfig.ExecutionAccountId}{sa.va.aD()}");
+                    $"{StringTable.Hm()}{symbolConfig.Symbol}{StringTable.HT()}{StringTable.aF()}{symbolConfig.ExecutionAccountId}{StringTable.aD()}");
             }
 
             usedAccountIds.Add(symbolConfig.ExecutionAccountId);
@@ -199,7 +199,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
             EngineInstrumentIdentity? engineIdentity = symbolConfig.Symbol.EngineIdentity;
             if (!engineIdentity.HasValue)
             {
-                throw new InvalidOperationException($"{sa.va.Hm()}{symbolConfig.Symbol}{sa.va.Ht()}");
+                throw new InvalidOperationException($"{StringTable.Hm()}{symbolConfig.Symbol}{StringTable.Ht()}");
             }
 
             EngineInstrumentExecutionScope scope;
@@ -211,7 +211,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
             }
             catch (FormatException ex)
             {
-                throw new InvalidOperationException($"{sa.va.Hm()}{symbolConfig.Symbol}{sa.va.HU()}", ex);
+                throw new InvalidOperationException($"{StringTable.Hm()}{symbolConfig.Symbol}{StringTable.HU()}", ex);
             }
 
             // The scope parsed from the engine identity must match the configured instrument,
@@ -223,17 +223,17 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
                 || !string.Equals(scope.ExecutionBrokerAccountId, account.BrokerAccountId, StringComparison.Ordinal))
             {
                 throw new InvalidOperationException(
-                    $"{sa.va.Hm()}{symbolConfig.Symbol}{sa.va.Hu()}{sa.va.aF()}{symbolConfig.InstrumentId}{sa.va.HV()}{account.Id}{sa.va.aD()}");
+                    $"{StringTable.Hm()}{symbolConfig.Symbol}{StringTable.Hu()}{StringTable.aF()}{symbolConfig.InstrumentId}{StringTable.HV()}{account.Id}{StringTable.aD()}");
             }
 
             if (!seenInstrumentIds.Add(symbolConfig.InstrumentId))
             {
-                throw new InvalidOperationException(sa.va.HX() + symbolConfig.InstrumentId + sa.va.Hx());
+                throw new InvalidOperationException(StringTable.HX() + symbolConfig.InstrumentId + StringTable.Hx());
             }
 
             if (!seenSymbols.Add(symbolConfig.Symbol))
             {
-                throw new NotSupportedException($"{sa.va.Hv()}{symbolConfig.Symbol}{sa.va.HW()}" + sa.va.Hw());
+                throw new NotSupportedException($"{StringTable.Hv()}{symbolConfig.Symbol}{StringTable.HW()}" + StringTable.Hw());
             }
         }
 
@@ -243,7 +243,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         {
             if (!allowUnusedAccounts && !usedAccountIds.Contains(accountId))
             {
-                throw new InvalidOperationException(sa.va.aB() + accountId + sa.va.HY());
+                throw new InvalidOperationException(StringTable.aB() + accountId + StringTable.HY());
             }
         }
 
@@ -251,7 +251,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         {
             if (group.Count() > 1 && group.Any(symbolConfig => symbolConfig.FuturesRolls is { Count: > 0 }))
             {
-                throw new NotSupportedException($"{sa.va.Hy()}{group.Key}{sa.va.HZ()}" + sa.va.Hz());
+                throw new NotSupportedException($"{StringTable.Hy()}{group.Key}{StringTable.HZ()}" + StringTable.Hz());
             }
         }
 

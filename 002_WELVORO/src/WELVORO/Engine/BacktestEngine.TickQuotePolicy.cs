@@ -21,7 +21,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         {
             if (wg != null)
             {
-                wg.LogInformation(sa.va.KI(), stream.Delivered, stream.Symbol, stream.SourceLabel);
+                wg.LogInformation(StringTable.KI(), stream.Delivered, stream.Symbol, stream.SourceLabel);
             }
 
             aai.Add(new MarketDepthReplayStatistics
@@ -68,19 +68,19 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
             item.RecordedQuoteScenario.Validate();
             if (restrictedMode || config.BrokerManagedExecution || config.HistoricalQuoteExecution != null || item.IsCurrencyConversionOnly || item.SpreadModel != ExecutionSpreadModel.SourceBidAsk)
             {
-                throw new ArgumentException(sa.va.Ki());
+                throw new ArgumentException(StringTable.Ki());
             }
 
             if (!(item.SourceResolution ?? item.DataResolution).IsTick || item.MarketDepthReplay != null || item.Symbol.AssetClass == AssetClass.Option || item.FuturesRolls.Count != 0 || item.FuturesContract != null)
             {
-                throw new ArgumentException(sa.va.Ki());
+                throw new ArgumentException(StringTable.Ki());
             }
 
             // Only one rule, starting at zero, is allowed. That way C's single increment applies
             // at every price.
             if (item.PriceIncrementRules == null || item.PriceIncrementRules.Count > 1)
             {
-                throw new ArgumentException(sa.va.Ki());
+                throw new ArgumentException(StringTable.Ki());
             }
 
             if (item.PriceIncrementRules.Count == 1)
@@ -88,14 +88,14 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
                 PriceIncrementRule priceIncrementRule = item.PriceIncrementRules[0];
                 if (priceIncrementRule.LowerEdge != 0m)
                 {
-                    throw new ArgumentException(sa.va.Ki());
+                    throw new ArgumentException(StringTable.Ki());
                 }
             }
 
             // The increment is the divisor when snapping quotes, so it must be positive.
             if (C(item) <= 0m)
             {
-                throw new ArgumentException(sa.va.Ki());
+                throw new ArgumentException(StringTable.Ki());
             }
         }
     }
@@ -120,7 +120,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         // defined per recorded quote.
         if (raw.SourceTickCount != 1 || raw.AggregateEndTimestamp != raw.Timestamp)
         {
-            throw new InvalidDataException(sa.va.KJ());
+            throw new InvalidDataException(StringTable.KJ());
         }
 
         // .Value throws if either side of the quote is missing.
@@ -145,24 +145,24 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
 
                 if (newBid <= 0m)
                 {
-                    throw new InvalidDataException(sa.va.Kj());
+                    throw new InvalidDataException(StringTable.Kj());
                 }
 
                 if (newAsk < newBid)
                 {
-                    throw new InvalidDataException(sa.va.Kj());
+                    throw new InvalidDataException(StringTable.Kj());
                 }
 
                 // A multiplier below one or a negative addition would move quotes inward, and that
                 // is rejected.
                 if (newBid > bid || newAsk < ask)
                 {
-                    throw new InvalidDataException(sa.va.Kj());
+                    throw new InvalidDataException(StringTable.Kj());
                 }
 
                 if (newAsk - newBid < targetSpread)
                 {
-                    throw new InvalidDataException(sa.va.Kj());
+                    throw new InvalidDataException(StringTable.Kj());
                 }
 
                 adjusted = raw with
@@ -174,7 +174,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
             }
             catch (OverflowException ex)
             {
-                throw new InvalidDataException(sa.va.KK(), ex);
+                throw new InvalidDataException(StringTable.KK(), ex);
             }
         }
 
@@ -220,7 +220,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     {
         foreach (SymbolConfig item in xp.Symbols.Where(symbol => symbol.RecordedQuoteScenario is { IsNeutral: false }))
         {
-            xn.Add($"{sa.va.Kk()}{item.InstrumentId}{sa.va.KL()}{sa.va.iu()}{sa.va.KL()}{sa.va.Kl()}{item.RecordedQuoteScenario.SpreadMultiplier}{sa.va.KM()}{item.RecordedQuoteScenario.AdditionalSpreadPrice}{sa.va.Jy()}" + sa.va.Km());
+            xn.Add($"{StringTable.Kk()}{item.InstrumentId}{StringTable.KL()}{StringTable.iu()}{StringTable.KL()}{StringTable.Kl()}{item.RecordedQuoteScenario.SpreadMultiplier}{StringTable.KM()}{item.RecordedQuoteScenario.AdditionalSpreadPrice}{StringTable.Jy()}" + StringTable.Km());
         }
     }
 
@@ -231,19 +231,19 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
             // This rejects integer values cast to the enum that name no member.
             if (!Enum.IsDefined(item.InvalidTickQuotePolicy))
             {
-                throw new ArgumentException(sa.va.KN());
+                throw new ArgumentException(StringTable.KN());
             }
 
             if (item.InvalidTickQuotePolicy == InvalidTickQuotePolicy.Abstain)
             {
                 if (restrictedMode || config.BrokerManagedExecution || config.HistoricalQuoteExecution != null || item.IsCurrencyConversionOnly || item.SpreadModel != ExecutionSpreadModel.SourceBidAsk)
                 {
-                    throw new ArgumentException(sa.va.Kn());
+                    throw new ArgumentException(StringTable.Kn());
                 }
 
                 if (!(item.SourceResolution ?? item.DataResolution).IsTick)
                 {
-                    throw new ArgumentException(sa.va.Kn());
+                    throw new ArgumentException(StringTable.Kn());
                 }
             }
         }

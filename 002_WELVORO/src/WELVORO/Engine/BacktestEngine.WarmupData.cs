@@ -33,14 +33,14 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
                 // .Days truncates, and the count goes negative when data begins after StartDate (5
                 // days after gives -5), so the log clamps it to 0.
                 int availableDays = (config.StartDate - earliestAvailable.Value).Days;
-                wg?.LogWarning(sa.va.qm(), symbolConfig.Symbol, config.WarmupDays, warmupStart, earliestAvailable.Value, Math.Max(0, availableDays));
+                wg?.LogWarning(StringTable.qm(), symbolConfig.Symbol, config.WarmupDays, warmupStart, earliestAvailable.Value, Math.Max(0, availableDays));
             }
         }
 
         var cacheKey = A(config, symbolConfig, warmupStart);
         if (A(cacheKey, out List<Bar> bars, (IDataLoader?)null))
         {
-            wg?.LogDebug(sa.va.qO(), symbolConfig.Symbol, bars.Count);
+            wg?.LogDebug(StringTable.qO(), symbolConfig.Symbol, bars.Count);
         }
         else
         {
@@ -56,7 +56,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         // A failed check is only reported, and the bars are still fed and the symbol registered.
         if (!A((IReadOnlyList<Bar>)bars, symbolConfig, config))
         {
-            C($"{sa.va.qN()}{symbolConfig.Symbol}{sa.va.qn()}{config.StartDate.ToString(sa.va.Dd())}{sa.va.Qh()}{config.EndDate.ToString(sa.va.Dd())}{sa.va.EY()}");
+            C($"{StringTable.qN()}{symbolConfig.Symbol}{StringTable.qn()}{config.StartDate.ToString(StringTable.Dd())}{StringTable.Qh()}{config.EndDate.ToString(StringTable.Dd())}{StringTable.EY()}");
         }
 
         IReadOnlyList<Bar> preparedBars = A(symbolConfig.Symbol, (IReadOnlyList<Bar>)bars);

@@ -38,7 +38,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
             time,
             order.Id,
             updatedOrder.Status == OrderStatus.Filled,
-            sa.va.Ma());
+            StringTable.Ma());
         var tradeEvents = new List<TradeEvent>(2);
 
         HedgePosition? existing = null;
@@ -59,7 +59,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
             if (matches.Count > 1)
             {
                 throw new InvalidDataException(
-                    $"{sa.va.oT()}{order.Id}{sa.va.ot()}");
+                    $"{StringTable.oT()}{order.Id}{StringTable.ot()}");
             }
 
             existing = matches.SingleOrDefault();
@@ -113,7 +113,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
                     trade.EntryPrice != existing.EntryPrice)
                 {
                     throw new InvalidDataException(
-                        $"{sa.va.oU()}{order.Id}{sa.va.ou()}");
+                        $"{StringTable.oU()}{order.Id}{StringTable.ou()}");
                 }
 
                 var quantity = existing.Quantity + fillQty;
@@ -156,7 +156,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
             if (position is null || fillQty > position.Quantity)
             {
                 throw new InvalidDataException(
-                    $"{sa.va.oV()}{fillQty}{sa.va.ov()}");
+                    $"{StringTable.oV()}{fillQty}{StringTable.ov()}");
             }
 
             // The open trade keyed by the hedge Id must mirror the hedge before costs can be split
@@ -169,7 +169,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
                 trade.EntryPrice != position.EntryPrice)
             {
                 throw new InvalidDataException(
-                    $"{sa.va.oD()}{position.Id}{sa.va.oW()}");
+                    $"{StringTable.oD()}{position.Id}{StringTable.oW()}");
             }
 
             var closeAccounting = NativeEngine.CloseHedgePosition(

@@ -28,7 +28,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
         _orderExpirations.Remove(orderId);
         var s = v.Cancel(cancelTime);
         ArchiveOrder(orderId, s);
-        SetOrderComment(orderId, sa.va.Ma());
+        SetOrderComment(orderId, StringTable.Ma());
         if (_brokerCancelSync)
             QueueBrokerCancellation(orderId);
         Publish(new OrderEvent(s, v.Status));
@@ -136,7 +136,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
             // Closing trade of equal size and opposite sign. For example, a quantity of 2.5 is
             // closed with -2.5.
             decimal newSignedQuantity = -position.Quantity;
-            var quote = CalculateCommission(symbol, Math.Abs(position.Quantity), closePrice, position.IsShort, closeTime, 0L, true, sa.va.Ma());
+            var quote = CalculateCommission(symbol, Math.Abs(position.Quantity), closePrice, position.IsShort, closeTime, 0L, true, StringTable.Ma());
             var transition = NativeEngine.CalculateNettingPositionTransition(
                 position.Quantity,
                 position.AveragePrice,
@@ -223,7 +223,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
         _lastMarginLevel = null;
         _lastMarginRefusal = null;
         _lastAccountingTime = default;
-        _accountCurrency = sa.va.z();
+        _accountCurrency = StringTable.z();
         _lastAccountSnapshot = null;
         _lastPortfolioSnapshot = null;
         _accountingRevision = 0UL;

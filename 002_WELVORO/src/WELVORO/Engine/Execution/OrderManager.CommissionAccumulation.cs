@@ -14,7 +14,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
 		// totals.
 		if (fill.State.QuoteGeneration != fill.Generation)
 		{
-			throw new InvalidOperationException($"{sa.va.md()}{symbol}{sa.va.mE()}");
+			throw new InvalidOperationException($"{StringTable.md()}{symbol}{StringTable.mE()}");
 		}
 
 		// Zero means the schedule has no accumulation period (GetPeriodKey returns 0 for None), so
@@ -124,7 +124,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
 			// The key reads as yyyymm, e.g. month 3 gives year*100 + 3.
 			return localTime.Year * 100 + localTime.Month;
 		}
-		throw new InvalidOperationException($"{sa.va.mf()}{accumulationPeriod}{sa.va.Co()}");
+		throw new InvalidOperationException($"{StringTable.mf()}{accumulationPeriod}{StringTable.Co()}");
 	}
 
 	/// <summary>
@@ -140,7 +140,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
 	{
 		if (string.IsNullOrWhiteSpace(timeZoneId))
 		{
-			throw new InvalidOperationException($"{sa.va.mG()}{symbol}{sa.va.Co()}");
+			throw new InvalidOperationException($"{StringTable.mG()}{symbol}{StringTable.Co()}");
 		}
 		try
 		{
@@ -148,7 +148,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
 		}
 		catch (Exception ex) when (ex is TimeZoneNotFoundException || ex is InvalidTimeZoneException)
 		{
-			throw new InvalidOperationException($"{sa.va.mg()}{timeZoneId}{sa.va.mH()}{symbol}{sa.va.Co()}", ex);
+			throw new InvalidOperationException($"{StringTable.mg()}{timeZoneId}{StringTable.mH()}{symbol}{StringTable.Co()}", ex);
 		}
 	}
 
@@ -156,7 +156,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
 	{
 		if (schedule.AccumulationPeriod == CommissionAccumulationPeriod.None)
 		{
-			return new OrderManager.N($"{sa.va.mh()}{symbol}", string.Empty);
+			return new OrderManager.N($"{StringTable.mh()}{symbol}", string.Empty);
 		}
 		OrderManager.ut clone = B(symbol);
 		string text;
@@ -169,13 +169,13 @@ public sealed partial class OrderManager : IOrderExecutionContext
 		{
 			if (string.IsNullOrWhiteSpace(clone.Config.BrokerId))
 			{
-				throw new InvalidOperationException($"{sa.va.mJ()}{symbol}{sa.va.mi()}");
+				throw new InvalidOperationException($"{StringTable.mJ()}{symbol}{StringTable.mi()}");
 			}
-			text = sa.va.mI() + clone.Config.BrokerId;
+			text = StringTable.mI() + clone.Config.BrokerId;
 		}
 		else
 		{
-			throw new InvalidOperationException(sa.va.mj());
+			throw new InvalidOperationException(StringTable.mj());
 		}
 		return new OrderManager.N(text, schedule.AccumulationGroupId);
 	}

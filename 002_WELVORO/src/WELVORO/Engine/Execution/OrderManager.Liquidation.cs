@@ -33,7 +33,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
             foreach (HedgePosition hedge in GetOpenHedges(state))
             {
                 if (!_effectiveNotionalsByHedge.TryGetValue(hedge.Id, out decimal notional))
-                    throw new InvalidDataException($"{sa.va.kh()}{hedge.Id}{sa.va.lk()}");
+                    throw new InvalidDataException($"{StringTable.kh()}{hedge.Id}{StringTable.lk()}");
 
                 // Ties go to the lowest hedge id, so the same hedge is chosen on every run.
                 if (notional > largestHedgeNotional
@@ -46,7 +46,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
 
             // Callers must only liquidate while at least one hedge is open; an empty set throws.
             if (largestHedge == null)
-                throw new InvalidOperationException(sa.va.Nu());
+                throw new InvalidOperationException(StringTable.Nu());
 
             // The price selector takes a Position, so the hedge is wrapped in one carrying its
             // signed quantity and entry price.
@@ -68,7 +68,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
         foreach (Position position in GetOpenPositions(state))
         {
             if (!_latestRatesBySymbol.TryGetValue(position.Symbol, out decimal notional))
-                throw new InvalidDataException($"{sa.va.Nr()}{position.Symbol}{sa.va.lk()}");
+                throw new InvalidDataException($"{StringTable.Nr()}{position.Symbol}{StringTable.lk()}");
 
             // Ties go to the ordinally smallest symbol, so the choice does not depend on
             // enumeration order.
@@ -83,12 +83,12 @@ public sealed partial class OrderManager : IOrderExecutionContext
         }
 
         if (largestPosition == null)
-            throw new InvalidOperationException(sa.va.NV());
+            throw new InvalidOperationException(StringTable.NV());
 
         decimal price = NormalizePrice(largestPosition.Symbol, priceSelector(largestPosition));
         decimal openQuantity = Math.Abs(largestPosition.Quantity);
         decimal liquidationQuantity = CalculateLiquidationQuantity(policy, largestPosition.Symbol, null, openQuantity, largestPosition.AveragePrice, price, largestPosition.IsShort, time, equity, usedMargin, targetMarginLevel);
-        ClosePosition(largestPosition.Symbol, largestPosition, price, time, sa.va.Nv(), liquidationQuantity, false);
+        ClosePosition(largestPosition.Symbol, largestPosition, price, time, StringTable.Nv(), liquidationQuantity, false);
     }
 
     private decimal CalculateLiquidationQuantity(MarginLiquidationPolicy policy, Symbol symbol, long? hedgeId, decimal quantity, decimal entryPrice, decimal price, bool isBuy, DateTime time, decimal equity, decimal usedMargin, decimal targetMarginLevel)
@@ -106,13 +106,13 @@ public sealed partial class OrderManager : IOrderExecutionContext
         if (TryGetMarginRecalculationMode(symbol, out MarginRecalculationMode mode))
         {
             if (mode != MarginRecalculationMode.Notional)
-                throw new NotSupportedException(sa.va.NW());
+                throw new NotSupportedException(StringTable.NW());
 
             decimal notional = hedgeId.HasValue
                 ? _effectiveNotionalsByHedge.GetValueOrDefault(hedgeId.Value)
                 : _latestRatesBySymbol.GetValueOrDefault(symbol);
             if (notional <= 0m)
-                throw new InvalidDataException($"{sa.va.Nw()}{symbol}{sa.va.NX()}");
+                throw new InvalidDataException($"{StringTable.Nw()}{symbol}{StringTable.NX()}");
 
             // Notional mode prices the cut per unit of notional, so contract size and leverage are
             // forced to 1. Example: notional 50,000 over quantity 2 gives a reference price of
@@ -136,12 +136,12 @@ public sealed partial class OrderManager : IOrderExecutionContext
             // If commission is still moving after the 16th round, this throws rather than using a
             // size sized against a stale commission.
             if (iteration == 15)
-                throw new InvalidDataException($"{sa.va.Nx()}{symbol}{sa.va.Co()}");
+                throw new InvalidDataException($"{StringTable.Nx()}{symbol}{StringTable.Co()}");
         }
 
         // The result must lie in (0, quantity]; anything else throws instead of being clamped.
         if (liquidationQuantity <= 0m || liquidationQuantity > quantity)
-            throw new InvalidDataException($"{sa.va.NY()}{liquidationQuantity}{sa.va.gU()}{sa.va.Ny()}{symbol}{sa.va.NZ()}{quantity}{sa.va.Co()}");
+            throw new InvalidDataException($"{StringTable.NY()}{liquidationQuantity}{StringTable.gU()}{StringTable.Ny()}{symbol}{StringTable.NZ()}{quantity}{StringTable.Co()}");
 
         return liquidationQuantity;
     }
@@ -149,22 +149,22 @@ public sealed partial class OrderManager : IOrderExecutionContext
     private decimal EstimateCommissionInAccountCurrency(Symbol symbol, decimal quantity, decimal price, bool isBuy, DateTime time)
     {
         if (quantity <= 0m)
-            throw new ArgumentOutOfRangeException(sa.va.MN());
+            throw new ArgumentOutOfRangeException(StringTable.MN());
 
-        CommissionQuote quote = EstimateCommission(symbol, quantity, price, isBuy, time, 0L, true, sa.va.Ma());
+        CommissionQuote quote = EstimateCommission(symbol, quantity, price, isBuy, time, 0L, true, StringTable.Ma());
         return ConvertCommissionToAccount(symbol, quote.SourceAmount, time);
     }
 
     private void LiquidateHedgePosition(HedgePosition hedge, decimal quantity, decimal price, DateTime time)
     {
         if (quantity <= 0m || quantity > hedge.Quantity)
-            throw new ArgumentOutOfRangeException(sa.va.MN());
+            throw new ArgumentOutOfRangeException(StringTable.MN());
 
         bool fullClose = quantity == hedge.Quantity;
         OrderDirection direction = hedge.IsLong ? OrderDirection.Sell : OrderDirection.Buy;
-        CommissionCharge commission = CalculateCommissionCharge(hedge.Symbol, quantity, price, direction == OrderDirection.Buy, time, 0L, true, sa.va.Ma());
+        CommissionCharge commission = CalculateCommissionCharge(hedge.Symbol, quantity, price, direction == OrderDirection.Buy, time, 0L, true, StringTable.Ma());
 
-        Order order = Order.Market(hedge.Symbol, quantity, direction, time, fullClose ? OrderIntent.Close : OrderIntent.PartialClose, hedge.Id) with { Tag = sa.va.Nv() };
+        Order order = Order.Market(hedge.Symbol, quantity, direction, time, fullClose ? OrderIntent.Close : OrderIntent.PartialClose, hedge.Id) with { Tag = StringTable.Nv() };
         Order filledOrder = FillOrderAtPrice(order, price, time);
         RegisterOrder(order);
         ReplaceOrder(order.Id, filledOrder);

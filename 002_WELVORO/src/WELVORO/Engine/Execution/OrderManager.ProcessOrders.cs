@@ -55,7 +55,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
 
             if (!limitBeyondStop)
             {
-                failureReason = order.IsBuy ? sa.va.Oe() : sa.va.OE();
+                failureReason = order.IsBuy ? StringTable.Oe() : StringTable.OE();
                 return false;
             }
         }
@@ -86,15 +86,15 @@ public sealed partial class OrderManager : IOrderExecutionContext
         failureReason = order.Type switch
         {
             OrderType.Limit => order.IsBuy
-                ? $"{sa.va.OF()}{order.LimitPrice}{sa.va.Of()}{ask}"
-                : $"{sa.va.OG()}{order.LimitPrice}{sa.va.Og()}{bid}",
+                ? $"{StringTable.OF()}{order.LimitPrice}{StringTable.Of()}{ask}"
+                : $"{StringTable.OG()}{order.LimitPrice}{StringTable.Og()}{bid}",
             OrderType.Stop => order.IsBuy
-                ? $"{sa.va.OH()}{order.StopPrice}{sa.va.Oh()}{ask}"
-                : $"{sa.va.OI()}{order.StopPrice}{sa.va.Oi()}{bid}",
+                ? $"{StringTable.OH()}{order.StopPrice}{StringTable.Oh()}{ask}"
+                : $"{StringTable.OI()}{order.StopPrice}{StringTable.Oi()}{bid}",
             OrderType.StopLimit => order.IsBuy
-                ? $"{sa.va.OJ()}{order.StopPrice}{sa.va.Oh()}{ask}"
-                : $"{sa.va.Oj()}{order.StopPrice}{sa.va.Oi()}{bid}",
-            _ => sa.va.OK()
+                ? $"{StringTable.OJ()}{order.StopPrice}{StringTable.Oh()}{ask}"
+                : $"{StringTable.Oj()}{order.StopPrice}{StringTable.Oi()}{bid}",
+            _ => StringTable.OK()
         };
         return false;
     }

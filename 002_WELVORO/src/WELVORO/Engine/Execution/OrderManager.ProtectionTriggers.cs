@@ -160,7 +160,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
                 continue;
             if (coz.GetHedgePosition(ticket) == null)
             {
-                closes.Add((ticket, 0m, sa.va.Ok()));
+                closes.Add((ticket, 0m, StringTable.Ok()));
                 continue;
             }
             var hit = EvaluateProtectionTrigger(p, bid, ask);
@@ -183,7 +183,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
                 continue;
             OrderDirection direction = hp.IsLong ? OrderDirection.Sell : OrderDirection.Buy;
             decimal fillPrice = A(hp.Symbol, price, direction, true);
-            var closeEconomics = a(hp.Symbol, hp.Quantity, fillPrice, direction == OrderDirection.Buy, barTime, 0L, true, sa.va.Ma());
+            var closeEconomics = a(hp.Symbol, hp.Quantity, fillPrice, direction == OrderDirection.Buy, barTime, 0L, true, StringTable.Ma());
             Order closeOrder = Order.Market(
                 hp.Symbol,
                 hp.Quantity,
@@ -213,15 +213,15 @@ public sealed partial class OrderManager : IOrderExecutionContext
         if (protection.IsLong)
         {
             if (protection.StopLoss.HasValue && bid <= protection.StopLoss.Value)
-                return (new decimal?(bid), sa.va.OL());
+                return (new decimal?(bid), StringTable.OL());
             if (protection.TakeProfit.HasValue && bid >= protection.TakeProfit.Value)
-                return (new decimal?(bid), sa.va.Ol());
-            return (null, sa.va.Ok());
+                return (new decimal?(bid), StringTable.Ol());
+            return (null, StringTable.Ok());
         }
         if (protection.StopLoss.HasValue && ask >= protection.StopLoss.Value)
-            return (new decimal?(ask), sa.va.OL());
+            return (new decimal?(ask), StringTable.OL());
         if (protection.TakeProfit.HasValue && ask <= protection.TakeProfit.Value)
-            return (new decimal?(ask), sa.va.Ol());
-        return (null, sa.va.Ok());
+            return (new decimal?(ask), StringTable.Ol());
+        return (null, StringTable.Ok());
     }
 }

@@ -30,7 +30,7 @@ public sealed partial class OrderManager
         if (hasPosition && bar.Timestamp > prot.SetBarTime)
         {
             decimal? execPrice = null;
-            string closeTag = sa.va.Ok();
+            string closeTag = StringTable.Ok();
 
             var dnaBar = BuildDnaBar(bar);
             // A long closes by selling, so it is tested on bid prices. A short buys back, so it is
@@ -43,7 +43,7 @@ public sealed partial class OrderManager
                     // A gap past the level fills at the open, which is better than TP. With TP
                     // 1.1000 and BidOpen 1.1020, the fill is 1.1020.
                     execPrice = Math.Max(dnaBar.BidOpen, prot.TakeProfit.Value);
-                    closeTag = sa.va.Ol();
+                    closeTag = StringTable.Ol();
                 }
                 // SL: stop — Bid.Low crosses SL level from above
                 else if (prot.StopLoss.HasValue && dnaBar.BidLow <= prot.StopLoss.Value)
@@ -51,7 +51,7 @@ public sealed partial class OrderManager
                     // A gap through the stop fills at the open, which is worse than SL. With SL
                     // 1.0950 and BidOpen 1.0930, the fill is 1.0930.
                     execPrice = Math.Min(dnaBar.BidOpen, prot.StopLoss.Value);
-                    closeTag = sa.va.OL();
+                    closeTag = StringTable.OL();
                 }
             }
             else
@@ -60,13 +60,13 @@ public sealed partial class OrderManager
                 if (prot.TakeProfit.HasValue && dnaBar.AskLow <= prot.TakeProfit.Value)
                 {
                     execPrice = Math.Min(dnaBar.AskOpen, prot.TakeProfit.Value);
-                    closeTag = sa.va.Ol();
+                    closeTag = StringTable.Ol();
                 }
                 // SL: stop — Ask.High crosses SL level from below
                 else if (prot.StopLoss.HasValue && dnaBar.AskHigh >= prot.StopLoss.Value)
                 {
                     execPrice = Math.Max(dnaBar.AskOpen, prot.StopLoss.Value);
-                    closeTag = sa.va.OL();
+                    closeTag = StringTable.OL();
                 }
             }
 
@@ -94,29 +94,29 @@ public sealed partial class OrderManager
             if (coz.GetHedgePosition(legId) is null)
             {
                 // A price of 0m marks a leg with no hedge position. The second loop only drops it.
-                expired.Add((legId, 0m, sa.va.Ok()));
+                expired.Add((legId, 0m, StringTable.Ok()));
                 continue;
             }
 
             if (bar.Timestamp <= prot.SetBarTime) continue;
 
             decimal? execPrice = null;
-            string closeTag = sa.va.Ok();
+            string closeTag = StringTable.Ok();
 
             var dnaBar = BuildDnaBar(bar);
             if (prot.IsLong)
             {
                 if (prot.TakeProfit.HasValue && dnaBar.BidHigh >= prot.TakeProfit.Value)
-                { execPrice = Math.Max(dnaBar.BidOpen, prot.TakeProfit.Value); closeTag = sa.va.Ol(); }
+                { execPrice = Math.Max(dnaBar.BidOpen, prot.TakeProfit.Value); closeTag = StringTable.Ol(); }
                 else if (prot.StopLoss.HasValue && dnaBar.BidLow <= prot.StopLoss.Value)
-                { execPrice = Math.Min(dnaBar.BidOpen, prot.StopLoss.Value); closeTag = sa.va.OL(); }
+                { execPrice = Math.Min(dnaBar.BidOpen, prot.StopLoss.Value); closeTag = StringTable.OL(); }
             }
             else
             {
                 if (prot.TakeProfit.HasValue && dnaBar.AskLow <= prot.TakeProfit.Value)
-                { execPrice = Math.Min(dnaBar.AskOpen, prot.TakeProfit.Value); closeTag = sa.va.Ol(); }
+                { execPrice = Math.Min(dnaBar.AskOpen, prot.TakeProfit.Value); closeTag = StringTable.Ol(); }
                 else if (prot.StopLoss.HasValue && dnaBar.AskHigh >= prot.StopLoss.Value)
-                { execPrice = Math.Max(dnaBar.AskOpen, prot.StopLoss.Value); closeTag = sa.va.OL(); }
+                { execPrice = Math.Max(dnaBar.AskOpen, prot.StopLoss.Value); closeTag = StringTable.OL(); }
             }
 
             if (execPrice.HasValue)
@@ -137,7 +137,7 @@ public sealed partial class OrderManager
             }
 
             var closeDir = hedge.IsLong ? OrderDirection.Sell : OrderDirection.Buy;
-            var settlement = BuildCloseSettlement(hedge.Symbol, hedge.Quantity, price, closeDir == OrderDirection.Buy, bar.Timestamp, 0L, true, sa.va.Ma());
+            var settlement = BuildCloseSettlement(hedge.Symbol, hedge.Quantity, price, closeDir == OrderDirection.Buy, bar.Timestamp, 0L, true, StringTable.Ma());
             var closeOrder = Order.Market(hedge.Symbol, hedge.Quantity, closeDir, bar.Timestamp, OrderIntent.Close, legId) with { Tag = tag };
             TrackOrder(closeOrder);
             var filled = ExecuteOrder(closeOrder, price, bar.Timestamp);
@@ -160,10 +160,10 @@ public sealed partial class OrderManager
         var closeQty = quantity.GetValueOrDefault(openQty);
         if (closeQty <= 0m || closeQty > openQty)
         {
-            throw new ArgumentOutOfRangeException(sa.va.MZ());
+            throw new ArgumentOutOfRangeException(StringTable.MZ());
         }
 
-        var settlement = BuildCloseSettlement(symbol, closeQty, price, closeDir == OrderDirection.Buy, timestamp, 0L, true, sa.va.Ma());
+        var settlement = BuildCloseSettlement(symbol, closeQty, price, closeDir == OrderDirection.Buy, timestamp, 0L, true, StringTable.Ma());
         var closeOrder = Order.Market(symbol, closeQty, closeDir, timestamp, OrderIntent.Close) with { Tag = tag };
         TrackOrder(closeOrder);
         var filled = ExecuteOrder(closeOrder, price, timestamp);
