@@ -125,7 +125,6 @@ public sealed partial class SimulatedTradingVenue : IDisposable
 	public Task UnsubscribeMarketByOrderAsync(long symbolId, CancellationToken cancellationToken = default)
 	{
 		AccountState state;
-		int num;
 		lock (this.syncRoot)
 		{
 			if (!this.subscriptions.TryGetValue(symbolId, out state))
@@ -133,8 +132,7 @@ public sealed partial class SimulatedTradingVenue : IDisposable
 				return Task.CompletedTask;
 			}
 
-			num = state.MboRefs - 1;
-			state.MboRefs = num;
+			state.MboRefs--;
 			// Once the last reference goes, the book and the seeded flag are cleared so the next
 			// subscriber starts from a fresh seed.
 			if (state.MboRefs <= 0)
@@ -164,7 +162,6 @@ public sealed partial class SimulatedTradingVenue : IDisposable
     public Task UnsubscribeTradePrintsAsync(long symbolId, CancellationToken cancellationToken = default)
     {
         AccountState state;
-        int num;
         lock (this.syncRoot)
         {
             if (!this.subscriptions.TryGetValue(symbolId, out state))
@@ -172,8 +169,7 @@ public sealed partial class SimulatedTradingVenue : IDisposable
                 return Task.CompletedTask;
             }
 
-            num = state.PrintRefs - 1;
-            state.PrintRefs = num;
+            state.PrintRefs--;
             if (state.PrintRefs <= 0)
             {
                 // Queued prints are dropped once nobody listens, so they do not pile up.
