@@ -10,7 +10,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     /// <summary>
     /// Cancellable operation runner that reports completion and faults to its coordinator.
     /// </summary>
-    private sealed partial class M<T0> : sy
+    private sealed partial class InFlightLoad<T0> : sy
     {
         /// <summary>
         /// Runs one attempt of the operation under <paramref name="attemptCts"/>, which is

@@ -5,12 +5,12 @@ namespace WELVORO.Engine;
 
 public sealed partial class BacktestEngine
 {
-    private sealed partial class sw : IEquatable<sw>
+    private sealed partial class SeriesCacheKey : IEquatable<SeriesCacheKey>
     {
         /// <summary>
         /// Copies all ten fields; A() uses this to produce an equal but separate key instance.
         /// </summary>
-        private sw(sw original)
+        private SeriesCacheKey(SeriesCacheKey original)
         {
             aea = original.aea;
             aeb = original.aeb;
@@ -24,7 +24,7 @@ public sealed partial class BacktestEngine
             aei = original.aei;
         }
 
-        public bool Equals(sw? other)
+        public bool Equals(SeriesCacheKey? other)
         {
             if (ReferenceEquals(this, other))
             {
@@ -47,7 +47,7 @@ public sealed partial class BacktestEngine
                 && EqualityComparer<bool>.Default.Equals(aei, other.aei);
         }
 
-        public sw A() => new sw(this);
+        public SeriesCacheKey A() => new SeriesCacheKey(this);
 
         /// <summary>
         /// Hands out all ten key components in one call through out parameters.
