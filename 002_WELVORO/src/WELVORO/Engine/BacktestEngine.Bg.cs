@@ -79,7 +79,7 @@ public sealed partial class BacktestEngine
             // At most four loads run at once, and each group finishes before the next begins.
             for (var offset = 0; offset < pending.Count; offset += batchSize)
             {
-                var queues = new List<Q>();
+                var queues = new List<ExecutionQuoteStream>();
                 var loads = new List<Task<bool>>();
                 for (var position = offset; position < Math.Min(offset + batchSize, pending.Count); position++)
                 {
@@ -94,7 +94,7 @@ public sealed partial class BacktestEngine
                     // the load returns false.
                     awz.Add(symbol.Symbol);
 
-                    Q queue;
+                    ExecutionQuoteStream queue;
                     Task<bool> load;
                     // A prefetched queue is reused only if it ends at the same bound and starts at
                     // the same window start. Clearing prefetch.ahb hands the queue over so it
@@ -116,7 +116,7 @@ public sealed partial class BacktestEngine
                         if (prefetch?.ahb != null)
                             await prefetch.A();
                         var source = prefetch?.Source ?? awt;
-                        queue = new Q(symbol.Symbol, 0, source, source.LoadQuotesAsync(symbol.Symbol, windowStart, a, awu).GetAsyncEnumerator(awu))
+                        queue = new ExecutionQuoteStream(symbol.Symbol, 0, source, source.LoadQuotesAsync(symbol.Symbol, windowStart, a, awu).GetAsyncEnumerator(awu))
                         {
                             MinimumObservation = start,
                             MinimumObservationNanoseconds = minimumNanoseconds

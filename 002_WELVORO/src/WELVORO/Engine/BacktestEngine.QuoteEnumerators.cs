@@ -33,9 +33,9 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         }
     }
 
-    private sealed class Q
+    private sealed class ExecutionQuoteStream
     {
-        public Q(
+        public ExecutionQuoteStream(
             Symbol symbol,
             int order,
             IHistoricalExecutionQuoteSource source,
@@ -133,7 +133,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
     /// Merges depth streams into one feed in timestamp order. When timestamps tie, the stream with
     /// the lower Order goes first.
     /// </summary>
-    private sealed class r : IDisposable
+    private sealed class MarketDepthReplayRunner : IDisposable
     {
         public IReadOnlyList<S> Streams => streams;
 

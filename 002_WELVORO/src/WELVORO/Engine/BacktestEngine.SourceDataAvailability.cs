@@ -77,7 +77,7 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
             var windowEnd = windowStart.AddMinutes(1);
             await using (var enumerator = quoteSource.LoadQuotesAsync(sc.Symbol, windowStart, windowEnd, ct).GetAsyncEnumerator(ct))
             {
-                var reader = new Q(sc.Symbol, 0, quoteSource, enumerator);
+                var reader = new ExecutionQuoteStream(sc.Symbol, 0, quoteSource, enumerator);
                 while (await reader.A(windowStart, windowEnd))
                 {
                     var quote = reader.Current;
