@@ -183,7 +183,7 @@ public class RandomTrader : AMAgent
             long meanTimeMilli = Time.SecToMillis(_meanTimeBetweenUpdates);
             // Square root of the number of update intervals in a trading year; the division is
             // floating point, so a mean below one second gives 0 milliseconds and an infinite scaler.
-            _annualizedScaler = (double)Math.Sqrt(Time.MillisPerTradingYear / (double)meanTimeMilli);
+            _annualizedScaler = Math.Sqrt(Time.MillisPerTradingYear / (double)meanTimeMilli);
              _volatilityCollector = new VolatilityCollector(_eventsHandler, _manager, _meanTimeBetweenUpdates,_name);
             _logOnHeartBeat = randConfig.LogOnHeartBeat;
             if (_logOnHeartBeat)
