@@ -5,7 +5,7 @@ namespace WELVORO.Api.Services;
 public sealed partial class CTraderComparisonService
 {
     /// <summary>
-    /// The stored trades' form of ProjectClosedTrades (CTraderComparisonService.7.cs), which the
+    /// The stored trades' form of ProjectClosedTrades (CTraderComparisonService.TradeComparison.cs), which the
     /// trade loader calls with a saved result's trades: open trades are dropped, and a closed trade
     /// missing its exit or its gross profit in account currency throws, with the trade id.
     /// </summary>
