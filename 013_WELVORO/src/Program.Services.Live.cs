@@ -63,6 +63,6 @@ public partial class Program
         // The fleet-risk monitor, the monitored-accounts supervisor and the account figures service
         // (AccountFiguresService, whose targets are the live service's) stay unregistered: starting
         // them builds LiveTradingService, whose type initializer reads the hidden table
-        // Localization.Messages (LiveTradingService.79.cs:179), so the API's start would stop there.
+        // Localization.Messages (LiveTradingService.StaticConstructor.cs:179), so the API's start would stop there.
     }
 }

@@ -17,6 +17,6 @@ public partial class Program
         services.AddSingleton<RiskRunService>();
         // Its run queue is not started with the host: the factor and liquidity analyses build
         // LiveTradingService (FactorRiskHoldingsDataService), whose type initializer reads the hidden
-        // table Localization.Messages (LiveTradingService.79.cs:179), so the start would stop there.
+        // table Localization.Messages (LiveTradingService.StaticConstructor.cs:179), so the start would stop there.
     }
 }

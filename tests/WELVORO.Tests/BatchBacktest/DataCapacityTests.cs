@@ -21,7 +21,7 @@ public sealed class DataCapacityTests
 
         Assert.Equal(HttpStatusCode.BadRequest, coverage.StatusCode);
         Assert.Contains("data_coverage_invalid_feed", await coverage.Content.ReadAsStringAsync());
-        // The repair status reads LiveTradingService, whose static constructor reads Localization.Messages (LiveTradingService.79.cs:179).
+        // The repair status reads LiveTradingService, whose static constructor reads Localization.Messages (LiveTradingService.StaticConstructor.cs:179).
         Assert.Equal(HttpStatusCode.InternalServerError, repairs.StatusCode);
         Assert.Contains("Request body is required.", await nullBody.Content.ReadAsStringAsync());
         Assert.Contains("Invalid request JSON", await badJson.Content.ReadAsStringAsync());

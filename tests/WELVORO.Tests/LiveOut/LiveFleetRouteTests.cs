@@ -6,7 +6,7 @@ namespace WELVORO.Tests.LiveOut;
 
 /// <summary>
 /// The live fleet's routes from the API's start: each takes LiveTradingService, whose type
-/// initializer reads the hidden table Localization.Messages (LiveTradingService.79.cs), so each
+/// initializer reads the hidden table Localization.Messages (LiveTradingService.StaticConstructor.cs), so each
 /// stops there and answers 500.
 /// </summary>
 public sealed class LiveFleetRouteTests
