@@ -265,7 +265,7 @@ public sealed partial class LiveTradeAuditStore
     }
 
     /// <summary>One key column of an index as PRAGMA index_xinfo reports it: name, descending, collation.</summary>
-    private sealed record ColumnInfo2(string Name, bool Descending, string Collation);
+    private sealed record IndexColumnInfo(string Name, bool Descending, string Collation);
 
     /// <summary>A table column as PRAGMA table_info reports it: declared type, NOT NULL and key position.</summary>
     private sealed record ColumnInfo(string Type, bool NotNull, int PrimaryKeyPosition);
@@ -274,7 +274,7 @@ public sealed partial class LiveTradeAuditStore
     private sealed record ExpectedObject(string Table, string From, string To, string OnUpdate, string OnDelete, string Match);
 
     /// <summary>One index as PRAGMA index_list and index_xinfo report it.</summary>
-    private sealed record IndexInfo(bool Unique, bool Partial, string Origin, IReadOnlyList<ColumnInfo2> Columns);
+    private sealed record IndexInfo(bool Unique, bool Partial, string Origin, IReadOnlyList<IndexColumnInfo> Columns);
 }
 
 /// <summary>One page of an account scope's projection events, newest first, with the cursor of the next page.</summary>

@@ -39,7 +39,7 @@ public sealed partial class LiveTradeAuditStore
         SqliteConnection connection,
         IReadOnlySet<(string Type, string Name)> actualObjects)
     {
-        var expectedIndexes = new Dictionary<string, (string Table, ColumnInfo2[] Columns)>(StringComparer.Ordinal);
+        var expectedIndexes = new Dictionary<string, (string Table, IndexColumnInfo[] Columns)>(StringComparer.Ordinal);
         expectedIndexes[Localization.Messages.aeQ()] = (Localization.Messages.aeL(), [
             new(Localization.Messages.aDu(), true, Localization.Messages.aFq())]);
         expectedIndexes[Localization.Messages.aeq()] = (Localization.Messages.ael(), [
@@ -100,7 +100,7 @@ public sealed partial class LiveTradeAuditStore
         // The list reader is already disposed before these per-index queries run.
         foreach ((string name, bool unique, string origin, bool partial) in indexList)
         {
-            List<ColumnInfo2> columns = [];
+            List<IndexColumnInfo> columns = [];
             using var infoCommand = connection.CreateCommand();
             infoCommand.CommandText = "pragma index_xinfo(" + QuoteIdentifier(name) + "); ";
             using var infoReader = infoCommand.ExecuteReader();
