@@ -83,7 +83,7 @@ public sealed partial class RunDataPreparationService
     }
 
     /// <summary>Downloads the missing sessions through the first feed that serves the row.</summary>
-    private async Task<DownloadResult2> FillGapsAsync(
+    private async Task<InstrumentDownloadResult> FillGapsAsync(
         string runId,
         HistoryRequest row,
         CoverageRequest coverage,
@@ -112,7 +112,7 @@ public sealed partial class RunDataPreparationService
             var reason = feed is null
                 ? refusal?.Reason ?? "No feed serves " + row.FeedId + " for " + row.Symbol.Ticker + "."
                 : feed.GetName(row.FeedId) + " does not download history.";
-            return new DownloadResult2(feed ?? feeds[0], row, new FeedAvailability(false, reason), beforeCheck, null, 0, false, null);
+            return new InstrumentDownloadResult(feed ?? feeds[0], row, new FeedAvailability(false, reason), beforeCheck, null, 0, false, null);
         }
 
         long bars = 0;
@@ -140,7 +140,7 @@ public sealed partial class RunDataPreparationService
         reporter.Bars += bars;
         var lengthAfter = File.Exists(row.Path) ? new FileInfo(row.Path).Length : -1;
         var after = dataDownloader.QueryCoverage(row, coverage with { NowUtc = utcNow() }, cancellationToken);
-        return new DownloadResult2(feed, row, new FeedAvailability(true, string.Empty), beforeCheck, after, bars, lengthAfter != lengthBefore, downloadError);
+        return new InstrumentDownloadResult(feed, row, new FeedAvailability(true, string.Empty), beforeCheck, after, bars, lengthAfter != lengthBefore, downloadError);
     }
 
     /// <summary>The data file the run reads for the instrument, as the file loader names it.</summary>
@@ -182,7 +182,7 @@ public sealed partial class RunDataPreparationService
     private sealed record CoverageCheck(DataRequest Report, string? Error);
 
     /// <summary>One instrument's download: its feed, the coverage before and after, and what was fetched.</summary>
-    private sealed record DownloadResult2(
+    private sealed record InstrumentDownloadResult(
         FeedItem Feed,
         HistoryRequest Instrument,
         FeedAvailability Availability,
@@ -206,7 +206,7 @@ public sealed partial class RunDataPreparationService
 
         public int InstrumentsTotal { get; init; }
 
-        public List<DownloadResult2> Instruments { get; } = [];
+        public List<InstrumentDownloadResult> Instruments { get; } = [];
 
         public List<string> SkippedInstruments { get; } = [];
 

@@ -46,7 +46,7 @@ public sealed partial class RunDataPreparationService : IRunDataPreparation
         };
     }
 
-    private static string DescribeInstrumentOutcome(DownloadResult2 result)
+    private static string DescribeInstrumentOutcome(InstrumentDownloadResult result)
     {
         // A download error takes precedence over the availability reason.
         if (result.DownloadError is not null) return result.DownloadError;
@@ -72,7 +72,7 @@ public sealed partial class RunDataPreparationService : IRunDataPreparation
         return feedName + Resources.ProviderCatalog.InstrumentOpen() + FormatInstrument(result.Instrument) + Resources.ProviderCatalog.InstrumentClose();
     }
 
-    private static string RangeLabel(DownloadResult2 result, CoverageRequest request, string before)
+    private static string RangeLabel(InstrumentDownloadResult result, CoverageRequest request, string before)
     {
         var range = FormatDateRange(DateOnly.FromDateTime(request.RunStartUtc), DateOnly.FromDateTime(request.ToUtc));
         // The marker appears only when the instrument cannot be downloaded and no download error
