@@ -236,31 +236,31 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         return new PositionProtection2(context.StopLoss, context.TakeProfit, snapshot.SignedContracts > 0m);
     }
 
-    private static bool IsProtectionApplicable(ProtoOAOrder kw, PositionProtection2 protection)
+    private static bool IsProtectionApplicable(ProtoOAOrder order, PositionProtection2 protection)
     {
         if (protection is null)
             return false;
 
-        if (kw.TradeData == null)
+        if (order.TradeData == null)
             return false;
 
         // A protective order closes the position, so its side must be opposite to the position's
         // side.
         var closingSide = protection.IsLong ? ProtoOATradeSide.Sell : ProtoOATradeSide.Buy;
-        if (kw.TradeData.TradeSide != closingSide)
+        if (order.TradeData.TradeSide != closingSide)
             return false;
 
         var sl = protection.StopLoss;
         var tp = protection.TakeProfit;
 
-        switch (kw.OrderType)
+        switch (order.OrderType)
         {
             case ProtoOAOrderType.Limit:
-                return kw.HasLimitPrice && tp.HasValue && PriceMatches(kw.LimitPrice, tp.Value);
+                return order.HasLimitPrice && tp.HasValue && PriceMatches(order.LimitPrice, tp.Value);
 
             case ProtoOAOrderType.Stop:
             case ProtoOAOrderType.StopLimit:
-                return kw.HasStopPrice && sl.HasValue && PriceMatches(kw.StopPrice, sl.Value);
+                return order.HasStopPrice && sl.HasValue && PriceMatches(order.StopPrice, sl.Value);
 
             default:
                 return false;
