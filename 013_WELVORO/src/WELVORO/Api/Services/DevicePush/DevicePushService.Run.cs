@@ -101,7 +101,7 @@ public sealed partial class DevicePushService
                 ended = _liveActivities.Values.ToArray();
                 _liveActivities.Clear();
             }
-            var last = ended.Select(entry => entry.Pending2 ?? entry.Activity).LastOrDefault(activity => activity is not null);
+            var last = ended.Select(entry => entry.LastSent ?? entry.Activity).LastOrDefault(activity => activity is not null);
             return last is null ? Task.CompletedTask : SendLiveActivityAsync(sessionId, last with { Ended = true, Status = type }, true, CancellationToken.None);
         }
         var symbol = sessionId;

@@ -32,14 +32,14 @@ public sealed partial class DevicePushService : IHostedService
     private CancellationTokenSource? _cts;
 
     /// <summary>
-    /// Per-symbol live activity state. Activity is the newest unsent state, Pending2 the last state
+    /// Per-symbol live activity state. Activity is the newest unsent state, LastSent the last state
     /// handed to a send, SentAt when that hand-off happened.
     /// </summary>
     private sealed class LiveActivityEntry
     {
         public DateTimeOffset SentAt;
         public LiveActivityState? Activity;
-        public LiveActivityState? Pending2;
+        public LiveActivityState? LastSent;
         public bool Dirty;
     }
 
@@ -319,7 +319,7 @@ public sealed partial class DevicePushService : IHostedService
             activity = entry.Activity;
             if (activity is null) return;
             entry.Activity = null;
-            entry.Pending2 = activity;
+            entry.LastSent = activity;
             entry.SentAt = _now();
         }
         await SendLiveActivityAsync(symbol, activity, false, CancellationToken.None)
