@@ -88,7 +88,7 @@ public static partial class AlgorithmInstrumentDeclarations
 /// <summary>The algorithm and its captured declaration call, read off the request thread.</summary>
 internal sealed class DeclarationLoadContext
 {
-    public AlgorithmBase? Algorithm2 { get; set; }
+    public AlgorithmBase? Algorithm { get; set; }
     public Func<IEnumerable<InstrumentDeclaration>?>? Declarations { get; set; }
 
     public IReadOnlyList<InstrumentDeclaration> LoadDeclarations() => (Declarations?.Invoke() ?? []).ToList();

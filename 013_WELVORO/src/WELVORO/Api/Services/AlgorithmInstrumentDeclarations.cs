@@ -115,15 +115,15 @@ public static partial class AlgorithmInstrumentDeclarations
         string algorithmName)
     {
         var context = new DeclarationLoadContext();
-        context.Algorithm2 = algorithm;
-        if (!HasDeclarations(context.Algorithm2)) return [];
+        context.Algorithm = algorithm;
+        if (!HasDeclarations(context.Algorithm)) return [];
 
         // Task.Run so a synchronous user implementation cannot execute on the
         // caller's (request / UI) thread; the continuation-based WaitAsync then
         // returns the caller to its own context after at most DeclarationTimeLimit.
         try
         {
-            context.Declarations = ValueConverter.CaptureDeclarations(context.Algorithm2);
+            context.Declarations = ValueConverter.CaptureDeclarations(context.Algorithm);
             // On timeout, WaitAsync stops waiting but does not stop the Task.Run work.
             return await Task.Run(() => context.LoadDeclarations())
                 .WaitAsync(DeclarationTimeLimit)
