@@ -49,62 +49,62 @@ public sealed partial class LiveTradingService : WELVORO.Api.Services.AccountFig
 			{
 				continue;
 			}
-			string text = current.SharedBrokerKey;
-			if (text == null)
+			string sharedBrokerKey = current.SharedBrokerKey;
+			if (sharedBrokerKey == null)
 			{
 				continue;
 			}
-			if (!sharedBrokerStates.TryGetValue(text, out var value2))
+			if (!sharedBrokerStates.TryGetValue(sharedBrokerKey, out var sharedState))
 			{
 				continue;
 			}
 			// Remote sessions, cancelled sessions and shared states that are stopping or
 			// market-data-only never match. A matching session ends the search even when its
 			// metadata is null, so the fallback pass is not tried.
-			if (value2.isMarketDataOnly || value2.isStopping || current.IsRemote || current.Cts.IsCancellationRequested)
+			if (sharedState.isMarketDataOnly || sharedState.isStopping || current.IsRemote || current.Cts.IsCancellationRequested)
 			{
 				continue;
 			}
-			object stateLock = value2.stateLock;
-			PositionAccountMetadata item;
+			object stateLock = sharedState.stateLock;
+			PositionAccountMetadata metadata;
 			lock (stateLock)
 			{
-				item = value2.PositionAccountMetadata;
+				metadata = sharedState.PositionAccountMetadata;
 			}
 			// Metadata is built only for the same provider and the same broker client instance as
 			// the session. It is returned but not stored on the shared state here.
-			if (item == null && createIfMissing && SupportsAccountMetadata(value2.ProviderId) && value2.ProviderId == value.Item3 && value2.BrokerClient == current.BrokerClient)
+			if (metadata == null && createIfMissing && SupportsAccountMetadata(sharedState.ProviderId) && sharedState.ProviderId == value.Item3 && sharedState.BrokerClient == current.BrokerClient)
 			{
 				LiveVenueConnectionOptions liveVenueConnectionOptions = GetVenueOptions(current);
-				item = new PositionAccountMetadata(scopeId, value.Item1, true, value.Item3, value.Item4, liveVenueConnectionOptions.ProfileId, liveVenueConnectionOptions, liveVenueConnectionOptions.CredentialCacheAccountId);
+				metadata = new PositionAccountMetadata(scopeId, value.Item1, true, value.Item3, value.Item4, liveVenueConnectionOptions.ProfileId, liveVenueConnectionOptions, liveVenueConnectionOptions.CredentialCacheAccountId);
 			}
-			return (value2, current, item);
+			return (sharedState, current, metadata);
 		}
 		// Fallback pass: finds a shared state whose stored metadata already carries this scope id,
 		// with no session bound.
-		foreach (PositionKey current2 in sharedBrokerStates.Values)
+		foreach (PositionKey sharedState in sharedBrokerStates.Values)
 		{
-			if (current2.isMarketDataOnly)
+			if (sharedState.isMarketDataOnly)
 			{
 				continue;
 			}
-			if (current2.isStopping)
+			if (sharedState.isStopping)
 			{
 				continue;
 			}
-			if (current2.PollCts.IsCancellationRequested)
+			if (sharedState.PollCts.IsCancellationRequested)
 			{
 				continue;
 			}
-			PositionAccountMetadata item2;
-			object stateLock2 = current2.stateLock;
-			lock (stateLock2)
+			PositionAccountMetadata metadata;
+			object stateLock = sharedState.stateLock;
+			lock (stateLock)
 			{
-				item2 = current2.PositionAccountMetadata;
+				metadata = sharedState.PositionAccountMetadata;
 			}
-			if (item2 != null && string.Equals(item2.ScopeId, scopeId, StringComparison.Ordinal))
+			if (metadata != null && string.Equals(metadata.ScopeId, scopeId, StringComparison.Ordinal))
 			{
-				return (current2, null, item2);
+				return (sharedState, null, metadata);
 			}
 		}
 		return (null, null, null);
@@ -152,14 +152,14 @@ public sealed partial class LiveTradingService : WELVORO.Api.Services.AccountFig
 		{
 			return null;
 		}
-		List<LiveSessionEntry> list2 = GetSessionsForSymbol(shared, symbol).ToList();
-		if (list2.Count <= 0)
+		List<LiveSessionEntry> sessions = GetSessionsForSymbol(shared, symbol).ToList();
+		if (sessions.Count <= 0)
 		{
 			return null;
 		}
-		if (list2.Count == 1)
+		if (sessions.Count == 1)
 		{
-			return list2[0].Id;
+			return sessions[0].Id;
 		}
 		return Localization.Messages.dwj();
 	}
@@ -265,11 +265,11 @@ public sealed partial class LiveTradingService : WELVORO.Api.Services.AccountFig
 		{
 			throw WELVORO.Core.LiveBroker.LiveBrokerExceptionData.MarkSubmissionNotSent<NotSupportedException>(new NotSupportedException(Localization.Messages.dwo()));
 		}
-		double? num = command.LimitPrice;
-		double? num2 = command.StopPrice;
+		double? limitPrice = command.LimitPrice;
+		double? stopPrice = command.StopPrice;
 		// Any price, time in force, entry protection or extended-hours flag is rejected before
 		// submit is called. A plain market order cannot carry them.
-		if (command.TimeInForce != null || num.HasValue || num2.HasValue || command.HasEntryProtection || command.ExtendedHours)
+		if (command.TimeInForce != null || limitPrice.HasValue || stopPrice.HasValue || command.HasEntryProtection || command.ExtendedHours)
 		{
 			throw WELVORO.Core.LiveBroker.LiveBrokerExceptionData.MarkSubmissionNotSent<InvalidOperationException>(new InvalidOperationException(Localization.Messages.dwP()));
 		}
