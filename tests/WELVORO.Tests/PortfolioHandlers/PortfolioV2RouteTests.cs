@@ -59,7 +59,7 @@ public class PortfolioV2RouteTests
     }
 
     // DeleteJob checks the id's name against the hidden table Resources.ProviderCatalog first
-    // (Services.PortfolioOptimization.cs:70), so the route stops there.
+    // (PortfolioOptimizationService.cs:70), so the route stops there.
     [Fact]
     public async Task RemovingAJobStopsAtTheHiddenProviderCatalog()
     {
