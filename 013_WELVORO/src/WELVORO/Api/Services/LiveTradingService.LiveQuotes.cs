@@ -113,8 +113,7 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
             return null;
         }
 
-        var cursor = DateTimeOffset.FromUnixTimeMilliseconds(cursorMs.Value).UtcDateTime;
-        return cursor;
+        return DateTimeOffset.FromUnixTimeMilliseconds(cursorMs.Value).UtcDateTime;
     }
 
     private static void HandleLiveBar(LiveSessionEntry session, Bar oneMinuteBar, long quoteMs)

@@ -65,8 +65,7 @@ public sealed partial class RunDataPreparationService : IRunDataPreparation
         // instead of the instrument.
         if (result.BarsDownloaded > 0 && !result.FileChanged)
         {
-            var summary = $"{feedName}{Resources.ProviderCatalog.BarsDownloadedOpen()}{result.BarsDownloaded:N0}{Resources.ProviderCatalog.BarsDownloadedClose()}";
-            return summary;
+            return $"{feedName}{Resources.ProviderCatalog.BarsDownloadedOpen()}{result.BarsDownloaded:N0}{Resources.ProviderCatalog.BarsDownloadedClose()}";
         }
 
         return feedName + Resources.ProviderCatalog.InstrumentOpen() + FormatInstrument(result.Instrument) + Resources.ProviderCatalog.InstrumentClose();
