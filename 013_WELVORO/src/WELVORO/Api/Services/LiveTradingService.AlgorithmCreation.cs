@@ -158,9 +158,9 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         return createdAlgorithm;
     }
 
-    void ReleaseSharedBrokerIfIdle(LiveSessionEntry request)
+    void ReleaseSharedBrokerIfIdle(LiveSessionEntry session)
     {
-        string brokerKey = request.SharedBrokerKey;
+        string brokerKey = session.SharedBrokerKey;
 
         if (string.IsNullOrWhiteSpace(brokerKey))
         {
@@ -179,13 +179,13 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
         // Projections are read under the connection's stateLock.
         lock (projectionsLock)
         {
-            hasRemainingProjection = connection.PositionProjections.Any(projection => string.Equals(projection.RunId, request.Id, StringComparison.Ordinal));
+            hasRemainingProjection = connection.PositionProjections.Any(projection => string.Equals(projection.RunId, session.Id, StringComparison.Ordinal));
         }
 
         if (hasRemainingProjection)
         {
             // A resync happens only while this run still owns projections.
-            SyncBrokerState(connection, $"Live run:{request.Id} stopping with protected broker positions pending confirmation.");
+            SyncBrokerState(connection, $"Live run:{session.Id} stopping with protected broker positions pending confirmation.");
         }
     }
 

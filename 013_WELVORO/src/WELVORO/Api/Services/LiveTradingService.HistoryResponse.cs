@@ -52,10 +52,10 @@ public sealed partial class LiveTradingService : AccountFigures.IAccountFiguresT
     /// Start times are chosen per normalised provider. Alpaca reaches back 30 days, Binance 7, and
     /// any unlisted provider starts one millisecond after the Unix epoch.
     /// </summary>
-    private DateTime GetHistoryStartTime(LiveSessionEntry creds)
-        => TradingVenueIds.Normalize((creds.BrokerVenueOptions ?? ResolveVenueConnectionOptions(
-            creds.Request,
-            creds.Request.BrokerId)).ProviderId) switch
+    private DateTime GetHistoryStartTime(LiveSessionEntry session)
+        => TradingVenueIds.Normalize((session.BrokerVenueOptions ?? ResolveVenueConnectionOptions(
+            session.Request,
+            session.Request.BrokerId)).ProviderId) switch
         {
             TradingVenueIds.Ibkr => DateTime.UnixEpoch.AddMilliseconds(1),
             TradingVenueIds.Alpaca => DateTime.UtcNow.AddDays(-30),
@@ -99,7 +99,7 @@ public sealed partial class LiveTradingService : AccountFigures.IAccountFiguresT
         }
     }
 
-    private Task<BrokerHistoryResponse> BuildHistoryFailureResponse(LiveSessionEntry creds
+    private Task<BrokerHistoryResponse> BuildHistoryFailureResponse(LiveSessionEntry session
         , LiveVenueConnectionOptions connection
         , DateTime from
         , DateTime to
@@ -119,20 +119,20 @@ public sealed partial class LiveTradingService : AccountFigures.IAccountFiguresT
         if (isTimeoutOrCancelled)
         {
             Logger.LogWarning("Session {SessionId} could not fetch {BrokerId} {Operation} for account {AccountId} ({AccountCode}) in time: {Reason}",
-                creds.Id, connection.ProviderId, operation, connection.AccountId, connection.AccountCode, ex.Message);
+                session.Id, connection.ProviderId, operation, connection.AccountId, connection.AccountCode, ex.Message);
         }
         else
         {
             Logger.LogWarning(ex, "Session {SessionId} failed to fetch {BrokerId} {Operation} for account {AccountId} ({AccountCode}).",
-                creds.Id, connection.ProviderId, operation, connection.AccountId, connection.AccountCode);
+                session.Id, connection.ProviderId, operation, connection.AccountId, connection.AccountCode);
         }
 
         // Orders and deals already fetched are kept in the empty history. A preview failure skips
         // building adjustments and returns an empty list.
-        return Task.FromResult(CreateEmptyHistory(creds, connection, from, to, cap, false, false
+        return Task.FromResult(CreateEmptyHistory(session, connection, from, to, cap, false, false
             , orders ?? new List<BrokerOrderHistoryEntryDto>()
             , deals ?? new List<BrokerDealHistoryEntryDto>()
-            , previewFailure ? new List<BrokerHistoryAdjustmentDto>() : BuildHistoryAdjustments(creds, from, to, cap)
+            , previewFailure ? new List<BrokerHistoryAdjustmentDto>() : BuildHistoryAdjustments(session, from, to, cap)
             , fetchIssue
             , previewFailure
             , null));
@@ -192,13 +192,13 @@ public sealed partial class LiveTradingService : AccountFigures.IAccountFiguresT
         };
     }
 
-    private void HandleSpotEvent(LiveSessionEntry creds, ProtoOASpotEvent ev, bool allowOwnerRiskFallback)
+    private void HandleSpotEvent(LiveSessionEntry session, ProtoOASpotEvent ev, bool allowOwnerRiskFallback)
     {
-        var owner = creds.ExecutionOwner ?? creds;
+        var owner = session.ExecutionOwner ?? session;
         // The owner-risk fallback flag is passed inverted.
         var positionAttributionUpdated = TryApplySpotEvent(
             owner,
-            creds.MarketDataClient,
+            session.MarketDataClient,
             ev,
             !allowOwnerRiskFallback);
 
@@ -208,7 +208,7 @@ public sealed partial class LiveTradingService : AccountFigures.IAccountFiguresT
         {
             // Symbol ids are compared only for mirrors fed by the same market data client as the
             // event.
-            if (!ReferenceEquals(mirror.MarketDataClient, creds.MarketDataClient))
+            if (!ReferenceEquals(mirror.MarketDataClient, session.MarketDataClient))
                 continue;
 
             if (ev.SymbolId != mirror.RiskConversionSymbolId)
@@ -222,7 +222,7 @@ public sealed partial class LiveTradingService : AccountFigures.IAccountFiguresT
         if (positionAttributionUpdated)
             return;
 
-        if (ReferenceEquals(owner.MarketDataClient, creds.MarketDataClient) && ev.SymbolId == owner.SymbolId)
+        if (ReferenceEquals(owner.MarketDataClient, session.MarketDataClient) && ev.SymbolId == owner.SymbolId)
         {
             UpdateSpotTimestamp(owner, ev, false);
             return;
