@@ -17,7 +17,7 @@ namespace WELVORO.Api.Services;
         /// connection, account and confirmation field must match the originally approved request,
         /// or the start is refused.
         /// </summary>
-        private static void ValidateStartRequest2(LiveSessionStartRequest request)
+        private static void ValidateLegacyApproval(LiveSessionStartRequest request)
         {
             var legacy = request.TrustedLegacyApproval;
             if (legacy is null || request.ApprovalToken != null)
