@@ -281,12 +281,12 @@ public partial class OptimizationResultSerializer
         }
         catch (Exception ex) when (IsRecoverable(ex))
         {
-            apai.LogError(ex, "Failed to load optimization history entry {JobId}", jobId);
+            _logger.LogError(ex, "Failed to load optimization history entry {JobId}", jobId);
             return null;
         }
     }
 
-    private BacktestResultResponse? LoadBacktestResult2(string jobId, string backtestId)
+    private BacktestResultResponse? LoadLegacyBacktestResult(string jobId, string backtestId)
     {
         var dbPath = Path.Combine(GetJobFolder(jobId), "backtests.db");
         // A missing store returns null, the same as a missing backtest.

@@ -57,7 +57,7 @@ public partial class OptimizationResultSerializer
         // manifest is kept.
         if (GetPersistenceSchemaVersion(connection, null) == LegacySchemaVersion)
         {
-            var legacyResult = LoadBacktestResult2(jobId, backtestJobId);
+            var legacyResult = LoadLegacyBacktestResult(jobId, backtestJobId);
             return Task.FromResult<LoadedBacktest?>(
                 legacyResult != null ? new LoadedBacktest(legacyResult.RunManifest) : null);
         }

@@ -38,7 +38,7 @@ public partial class OptimizationResultSerializer
             // general message.
             if (schemaVersion is 8 or 9)
             {
-                apai.LogError(ex,
+                _logger.LogError(ex,
                     Resources.ProviderCatalog.aQN(),
                     jobId,
                     database,
@@ -46,7 +46,7 @@ public partial class OptimizationResultSerializer
             }
             else
             {
-                apai.LogError(ex,
+                _logger.LogError(ex,
                     Resources.ProviderCatalog.aQn(),
                     jobId,
                     database);
