@@ -23,7 +23,7 @@ public sealed class BatchBacktestTests
         var status = batches.GetBatchStatus(batchId)!;
         var stored = api.App.Services.GetRequiredService<JobRepository>().LoadBatchManifest(batchId)!;
 
-        // Each item's start reads Localization.StringTable in the licence check (NativeLicenseService.2.cs:31).
+        // Each item's start reads Localization.StringTable in the licence check (NativeLicenseService.PathsAndReasons.cs:31).
         Assert.Equal(nameof(BatchBacktestStatus.Failed), status.Status);
         Assert.Equal((2, 2, 0, 100d), (status.CompletedBacktests, status.FailedBacktests, status.SuccessfulBacktests, status.ProgressPercent));
         Assert.All(status.Items, item => Assert.Equal(BacktestJobStatus.Failed, item.Status));
