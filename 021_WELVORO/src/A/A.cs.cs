@@ -181,8 +181,8 @@ namespace A
             }
         }
 
-        private string provider = aha.aow.Cl();
-        private string profile = aha.aow.Cl();
+        private string provider = WELVORO.Core.Resources.StringTable.Cl();
+        private string profile = WELVORO.Core.Resources.StringTable.Cl();
         /// <summary>
         /// Stays 0 until assigned, and updatedAtUtc stays DateTime.MinValue.
         /// </summary>

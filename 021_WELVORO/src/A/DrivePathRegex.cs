@@ -6,9 +6,9 @@ namespace A
     {
         private DrivePathRegex()
         {
-            // Pattern text and its timeout come from aha.aow.d() and K.apu; they are not given
+            // Pattern text and its timeout come from WELVORO.Core.Resources.StringTable.d() and K.apu; they are not given
             // inline here.
-            pattern = aha.aow.d();
+            pattern = WELVORO.Core.Resources.StringTable.d();
             roptions = global::System.Text.RegularExpressions.RegexOptions.None;
             // Throws before any field is set if K.apu is not a valid match timeout.
             global::System.Text.RegularExpressions.Regex.ValidateMatchTimeout(K.apu);
@@ -68,10 +68,10 @@ namespace A
                         {
                             char c = slice[i];
                             // ASCII letters take the fast path. Other characters are tested
-                            // against the class from aha.aow.aGz().
+                            // against the class from WELVORO.Core.Resources.StringTable.aGz().
                             bool isLetter = c < 128
                                 ? char.IsAsciiLetter(c)
-                                : global::System.Text.RegularExpressions.RegexRunner.CharInClass(c, aha.aow.aGz());
+                                : global::System.Text.RegularExpressions.RegexRunner.CharInClass(c, WELVORO.Core.Resources.StringTable.aGz());
                             if (!isLetter)
                             {
                                 continue;

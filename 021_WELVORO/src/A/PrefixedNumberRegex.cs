@@ -14,7 +14,7 @@ namespace A
 
         private PrefixedNumberRegex()
         {
-            pattern = aha.aow.f();
+            pattern = WELVORO.Core.Resources.StringTable.f();
             roptions = System.Text.RegularExpressions.RegexOptions.None;
             ValidateMatchTimeout(Utilities.s_defaultTimeout);
             internalMatchTimeout = Utilities.s_defaultTimeout;
@@ -52,7 +52,7 @@ namespace A
                     // A match needs at least two characters.
                     if (pos <= inputSpan.Length - 2)
                     {
-                        int i = inputSpan.Slice(pos).IndexOfAny(aha.aow.aHa().AsSpan());
+                        int i = inputSpan.Slice(pos).IndexOfAny(WELVORO.Core.Resources.StringTable.aHa().AsSpan());
                         if (i >= 0)
                         {
                             runtextpos = pos + i;
@@ -135,13 +135,13 @@ namespace A
 
                 private static bool IsLeadingChar(char ch) =>
                     ch < 128
-                        ? (aha.aow.agZ()[ch >> 4] & (1 << (ch & 0xF))) != 0
-                        : CharInClass(ch, aha.aow.agy());
+                        ? (WELVORO.Core.Resources.StringTable.agZ()[ch >> 4] & (1 << (ch & 0xF))) != 0
+                        : CharInClass(ch, WELVORO.Core.Resources.StringTable.agy());
 
                 private static bool IsTrailingChar(char ch) =>
                     ch < 128
-                        ? (aha.aow.aHA()[ch >> 4] & (1 << (ch & 0xF))) != 0
-                        : CharInClass(ch, aha.aow.agz());
+                        ? (WELVORO.Core.Resources.StringTable.aHA()[ch >> 4] & (1 << (ch & 0xF))) != 0
+                        : CharInClass(ch, WELVORO.Core.Resources.StringTable.agz());
             }
         }
     }

@@ -74,7 +74,7 @@ public sealed class CandidateChartTests
         Assert.Contains("ProviderCatalog", Assert.ThrowsAny<Exception>(() => services.GetRequiredService<PersistedChartIndicatorCache>()).StackTrace);
 
         // The candidate's instruments are keyed by Program.ComputeInstrumentHash, whose venue symbol
-        // stands in the hidden table aha.aow: the run stops there.
+        // stands in the hidden table WELVORO.Core.Resources.StringTable: the run stops there.
         Assert.Contains("TradingVenueSymbolResolver", (await Assert.ThrowsAsync<NullReferenceException>(() => Chart(null))).StackTrace);
 
         // Past that stop the chart draws the source's bars inside the window at the timeline's resolution.

@@ -11,7 +11,7 @@ namespace WELVORO.Tests.MarketDataRisk;
 /// <summary>
 /// The rule sets of a trading-hours definition saved in the data folder, read through the
 /// calendar service's range: holidays close or shorten a day, and a day with a gap between two
-/// intervals gets a break. (The US equity rules stop at the library's hidden table aha.aow, and
+/// intervals gets a break. (The US equity rules stop at the library's hidden table WELVORO.Core.Resources.StringTable, and
 /// cTrader session templates at ProviderCatalog.ScheduleFolderName().)
 /// </summary>
 public sealed class TradingCalendarRuleTests : IDisposable

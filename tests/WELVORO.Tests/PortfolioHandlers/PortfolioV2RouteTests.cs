@@ -28,7 +28,7 @@ public class PortfolioV2RouteTests
     }
 
     // The routes are listed by the symbol resolved for each instrument's data feed; the resolver
-    // reads the hidden table aha.aow for every known feed (TradingVenueSymbolResolver.cs:33).
+    // reads the hidden table WELVORO.Core.Resources.StringTable for every known feed (TradingVenueSymbolResolver.cs:33).
     [Fact]
     public async Task ACandidatesLiveRoutesStopAtTheResolversHiddenTable()
     {

@@ -19,9 +19,9 @@ public static class CrashReportKinds
     /// </summary>
     public static readonly IReadOnlySet<string> All = new HashSet<string>(StringComparer.Ordinal)
     {
-        aha.aow.abJ(),
-        aha.aow.abj(),
-        aha.aow.abK(),
-        aha.aow.abk()
+        WELVORO.Core.Resources.StringTable.abJ(),
+        WELVORO.Core.Resources.StringTable.abj(),
+        WELVORO.Core.Resources.StringTable.abK(),
+        WELVORO.Core.Resources.StringTable.abk()
     };
 }

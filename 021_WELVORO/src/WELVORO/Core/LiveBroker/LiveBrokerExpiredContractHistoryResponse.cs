@@ -16,7 +16,7 @@ public sealed class LiveBrokerExpiredContractHistoryResponse
     public void Validate()
     {
         if (Contracts == null || Gaps == null || ActiveRolls == null)
-            throw new InvalidDataException(aha.aow.pS());
+            throw new InvalidDataException(WELVORO.Core.Resources.StringTable.pS());
 
         var totalBars = 0;
 
@@ -25,14 +25,14 @@ public sealed class LiveBrokerExpiredContractHistoryResponse
             if (item == null
                 || string.IsNullOrWhiteSpace(item.Contract)
                 || item.Bars == null)
-                throw new InvalidDataException(aha.aow.ps());
+                throw new InvalidDataException(WELVORO.Core.Resources.StringTable.ps());
 
             var resolution = item.Resolution;
             // Ordinal, case-sensitive match against the two accepted values; a null resolution
             // fails.
-            if (resolution != aha.aow.mS()
-                && resolution != aha.aow.mW())
-                throw new InvalidDataException(aha.aow.ps());
+            if (resolution != WELVORO.Core.Resources.StringTable.mS()
+                && resolution != WELVORO.Core.Resources.StringTable.mW())
+                throw new InvalidDataException(WELVORO.Core.Resources.StringTable.ps());
 
             totalBars += item.Bars.Count;
 
@@ -44,13 +44,13 @@ public sealed class LiveBrokerExpiredContractHistoryResponse
                 || b.Volume < 0);
 
             if (hasInvalidBar)
-                throw new InvalidDataException(aha.aow.pT());
+                throw new InvalidDataException(WELVORO.Core.Resources.StringTable.pT());
         }
 
         // The cap covers the sum over all contracts and is checked only after every item passed:
         // three contracts of 3,000 bars (9,000) are rejected.
         if (totalBars > 8192)
-            throw new InvalidDataException(aha.aow.pt());
+            throw new InvalidDataException(WELVORO.Core.Resources.StringTable.pt());
 
         // A gap whose UntilUtc equals FromUtc passes, and gap times are not checked for
         // DateTimeKind.
@@ -60,7 +60,7 @@ public sealed class LiveBrokerExpiredContractHistoryResponse
             || b.UntilUtc < b.FromUtc);
 
         if (hasInvalidGap)
-            throw new InvalidDataException(aha.aow.pU());
+            throw new InvalidDataException(WELVORO.Core.Resources.StringTable.pU());
 
         var hasInvalidRoll = ActiveRolls.Any(b =>
             b == null
@@ -68,7 +68,7 @@ public sealed class LiveBrokerExpiredContractHistoryResponse
             || string.IsNullOrWhiteSpace(b.ToContract));
 
         if (hasInvalidRoll)
-            throw new InvalidDataException(aha.aow.pu());
+            throw new InvalidDataException(WELVORO.Core.Resources.StringTable.pu());
     }
 }
 

@@ -10,9 +10,9 @@ public static class TradingVenueSymbolResolver
     /// <summary>
     /// Compared ordinally against an uppercased candidate.
     /// </summary>
-    private static readonly string[] KnownFuturesExchanges = { aha.aow.xr(), aha.aow.xS(), aha.aow.xs(), aha.aow.xT() };
+    private static readonly string[] KnownFuturesExchanges = { WELVORO.Core.Resources.StringTable.xr(), WELVORO.Core.Resources.StringTable.xS(), WELVORO.Core.Resources.StringTable.xs(), WELVORO.Core.Resources.StringTable.xT() };
 
-    private static readonly string[] FuturesSymbolSuffixes = { aha.aow.xt(), aha.aow.xU() };
+    private static readonly string[] FuturesSymbolSuffixes = { WELVORO.Core.Resources.StringTable.xt(), WELVORO.Core.Resources.StringTable.xU() };
 
     /// <summary>
     /// Resolves <paramref name="symbolText"/> into a <see cref="Symbol"/> for the given data provider.
@@ -22,7 +22,7 @@ public static class TradingVenueSymbolResolver
         // A null input becomes empty, so it takes the same throw as blank text.
         var raw = (symbolText ?? string.Empty).Trim();
         if (string.IsNullOrWhiteSpace(raw))
-            throw new ArgumentException(aha.aow.xD(), aha.aow.oz());
+            throw new ArgumentException(WELVORO.Core.Resources.StringTable.xD(), WELVORO.Core.Resources.StringTable.oz());
 
         // A null result from Normalize, meaning no provider matched, uses generic parsing with no
         // venue-specific rules.
@@ -30,35 +30,35 @@ public static class TradingVenueSymbolResolver
         if (id == null)
             return Symbol.Parse(raw);
 
-        if (id == aha.aow.nf())
+        if (id == WELVORO.Core.Resources.StringTable.nf())
             return ParseMassiveEquity(raw);
 
-        if (id == aha.aow.Cj())
+        if (id == WELVORO.Core.Resources.StringTable.Cj())
             return ParseRithmic(raw);
 
-        if (id == aha.aow.CK())
+        if (id == WELVORO.Core.Resources.StringTable.CK())
             return ParseCqg(raw);
 
-        if (id == aha.aow.CN())
+        if (id == WELVORO.Core.Resources.StringTable.CN())
             return ParseIbkr(raw);
 
-        if (id == aha.aow.wY())
+        if (id == WELVORO.Core.Resources.StringTable.wY())
             return new Symbol(InteractiveBrokersCryptoRules.NormalizePair(raw), AssetClass.Crypto, Market.InteractiveBrokersCrypto);
 
-        if (id == aha.aow.Cn())
+        if (id == WELVORO.Core.Resources.StringTable.Cn())
             return ParseAlpaca(raw);
 
-        if (id == aha.aow.wx())
+        if (id == WELVORO.Core.Resources.StringTable.wx())
             return ParseAlpacaCrypto(raw);
 
-        if (id == aha.aow.CO())
-            return new Symbol(NormalizeBinanceSymbol(raw, aha.aow.Cl()), AssetClass.Crypto, Market.Binance);
+        if (id == WELVORO.Core.Resources.StringTable.CO())
+            return new Symbol(NormalizeBinanceSymbol(raw, WELVORO.Core.Resources.StringTable.Cl()), AssetClass.Crypto, Market.Binance);
 
         // Both ids share the cTrader parsing rules.
-        if (id == aha.aow.CG() || id == aha.aow.oP())
+        if (id == WELVORO.Core.Resources.StringTable.CG() || id == WELVORO.Core.Resources.StringTable.oP())
             return ParseCTrader(raw);
 
-        if (id == aha.aow.op())
+        if (id == WELVORO.Core.Resources.StringTable.op())
             return ParseCustom(raw);
 
         // A recognised provider without dedicated rules also falls back to generic parsing.
@@ -72,23 +72,23 @@ public static class TradingVenueSymbolResolver
     public static string NormalizeLookupSymbol(string symbolText, string providerId, string fallbackTicker)
     {
         var id = TradingVenueIds.Normalize(providerId);
-        if (id == aha.aow.CG() || id == aha.aow.oP())
+        if (id == WELVORO.Core.Resources.StringTable.CG() || id == WELVORO.Core.Resources.StringTable.oP())
             return NormalizeCTraderSymbol(symbolText, fallbackTicker);
-        if (id == aha.aow.Cn())
+        if (id == WELVORO.Core.Resources.StringTable.Cn())
             return NormalizeAlpacaSymbol(symbolText, fallbackTicker);
-        if (id == aha.aow.wx())
+        if (id == WELVORO.Core.Resources.StringTable.wx())
             return NormalizeAlpacaCryptoSymbol(symbolText, fallbackTicker);
-        if (id == aha.aow.CO())
+        if (id == WELVORO.Core.Resources.StringTable.CO())
             return NormalizeBinanceSymbol(symbolText, fallbackTicker);
-        if (id == aha.aow.CN())
+        if (id == WELVORO.Core.Resources.StringTable.CN())
             return NormalizeInteractiveBrokersSymbol(symbolText, fallbackTicker);
-        if (id == aha.aow.wY())
+        if (id == WELVORO.Core.Resources.StringTable.wY())
             return InteractiveBrokersCryptoRules.NormalizePair(string.IsNullOrWhiteSpace(symbolText) ? fallbackTicker : symbolText);
-        if (id == aha.aow.nf())
+        if (id == WELVORO.Core.Resources.StringTable.nf())
             return NormalizeMassiveSymbol(symbolText, fallbackTicker);
-        if (id == aha.aow.Cj())
+        if (id == WELVORO.Core.Resources.StringTable.Cj())
             return NormalizeRithmicSymbol(symbolText, fallbackTicker);
-        if (id == aha.aow.CK())
+        if (id == WELVORO.Core.Resources.StringTable.CK())
             return NormalizeCqgSymbol(symbolText, fallbackTicker);
         // For an unrecognised provider the symbol text is ignored and the fallback is returned
         // unchanged.
@@ -103,7 +103,7 @@ public static class TradingVenueSymbolResolver
         // A null input falls back without trimming; whitespace-only input trims to empty and falls
         // back below.
         var symbol = symbolText?.Trim() ?? fallbackTicker;
-        foreach (var suffix in new[] { aha.aow.xd(), aha.aow.xE(), aha.aow.xe() })
+        foreach (var suffix in new[] { WELVORO.Core.Resources.StringTable.xd(), WELVORO.Core.Resources.StringTable.xE(), WELVORO.Core.Resources.StringTable.xe() })
         {
             if (!symbol.EndsWith(suffix, StringComparison.OrdinalIgnoreCase))
                 continue;
@@ -121,10 +121,10 @@ public static class TradingVenueSymbolResolver
     public static string NormalizeAlpacaSymbol(string symbolText, string fallbackTicker = "")
     {
         var symbol = symbolText?.Trim() ?? fallbackTicker;
-        if (symbol.EndsWith(aha.aow.xF(), StringComparison.OrdinalIgnoreCase))
+        if (symbol.EndsWith(WELVORO.Core.Resources.StringTable.xF(), StringComparison.OrdinalIgnoreCase))
         {
             var withSuffix = symbol;
-            var j = aha.aow.xF().Length;
+            var j = WELVORO.Core.Resources.StringTable.xF().Length;
             symbol = withSuffix.Substring(0, withSuffix.Length - j);
         }
 
@@ -139,7 +139,7 @@ public static class TradingVenueSymbolResolver
     {
         // Uppercasing first lets the suffix and quote checks below use Ordinal comparison.
         var symbol = (symbolText ?? fallbackTicker).Trim().ToUpperInvariant();
-        foreach (var suffix in new[] { aha.aow.xf(), aha.aow.xG(), aha.aow.xF() })
+        foreach (var suffix in new[] { WELVORO.Core.Resources.StringTable.xf(), WELVORO.Core.Resources.StringTable.xG(), WELVORO.Core.Resources.StringTable.xF() })
         {
             if (!symbol.EndsWith(suffix, StringComparison.Ordinal))
                 continue;
@@ -152,14 +152,14 @@ public static class TradingVenueSymbolResolver
         {
             // First match wins, so if one quote ends with another the longer one has to be listed
             // first.
-            foreach (var quote in new[] { aha.aow.jY(), aha.aow.jy(), aha.aow.cf(), aha.aow.cd() })
+            foreach (var quote in new[] { WELVORO.Core.Resources.StringTable.jY(), WELVORO.Core.Resources.StringTable.jy(), WELVORO.Core.Resources.StringTable.cf(), WELVORO.Core.Resources.StringTable.cd() })
             {
                 // Requiring the text to be longer than the quote keeps a bare quote currency from
                 // being split into an empty base.
                 if (symbol.Length <= quote.Length || !symbol.EndsWith(quote, StringComparison.Ordinal))
                     continue;
 
-                symbol = symbol.Substring(0, symbol.Length - quote.Length) + aha.aow.dR() + quote;
+                symbol = symbol.Substring(0, symbol.Length - quote.Length) + WELVORO.Core.Resources.StringTable.dR() + quote;
                 break;
             }
         }
@@ -168,14 +168,14 @@ public static class TradingVenueSymbolResolver
         // text with no recognised quote all throw.
         var parts = symbol.Split('/');
         if (parts.Length != 2 || parts.Any(IsInvalidPairPart))
-            throw new ArgumentException(aha.aow.xg(), aha.aow.oz());
+            throw new ArgumentException(WELVORO.Core.Resources.StringTable.xg(), WELVORO.Core.Resources.StringTable.oz());
 
         return symbol;
     }
 
     private static Symbol ParseAlpacaCrypto(string raw)
     {
-        return new Symbol(NormalizeAlpacaCryptoSymbol(raw, aha.aow.Cl()), AssetClass.Crypto, Market.AlpacaCrypto);
+        return new Symbol(NormalizeAlpacaCryptoSymbol(raw, WELVORO.Core.Resources.StringTable.Cl()), AssetClass.Crypto, Market.AlpacaCrypto);
     }
 
     /// <summary>
@@ -185,29 +185,29 @@ public static class TradingVenueSymbolResolver
     public static string NormalizeBinanceSymbol(string symbolText, string fallbackTicker = "")
     {
         var symbol = (symbolText ?? fallbackTicker).Trim().ToUpperInvariant();
-        if (symbol.EndsWith(aha.aow.xH(), StringComparison.Ordinal))
+        if (symbol.EndsWith(WELVORO.Core.Resources.StringTable.xH(), StringComparison.Ordinal))
             symbol = symbol.Substring(0, symbol.Length - 8);
 
         if (!symbol.Contains('/'))
         {
             var quotes = new[]
             {
-                aha.aow.xh(), aha.aow.jY(), aha.aow.jy(), aha.aow.xI(), aha.aow.xi(), aha.aow.xJ(), aha.aow.cd(), aha.aow.cE(), aha.aow.xj(),
-                aha.aow.cf(), aha.aow.cG(), aha.aow.cg(), aha.aow.ch(), aha.aow.xK(), aha.aow.cN(), aha.aow.cH(), aha.aow.cm()
+                WELVORO.Core.Resources.StringTable.xh(), WELVORO.Core.Resources.StringTable.jY(), WELVORO.Core.Resources.StringTable.jy(), WELVORO.Core.Resources.StringTable.xI(), WELVORO.Core.Resources.StringTable.xi(), WELVORO.Core.Resources.StringTable.xJ(), WELVORO.Core.Resources.StringTable.cd(), WELVORO.Core.Resources.StringTable.cE(), WELVORO.Core.Resources.StringTable.xj(),
+                WELVORO.Core.Resources.StringTable.cf(), WELVORO.Core.Resources.StringTable.cG(), WELVORO.Core.Resources.StringTable.cg(), WELVORO.Core.Resources.StringTable.ch(), WELVORO.Core.Resources.StringTable.xK(), WELVORO.Core.Resources.StringTable.cN(), WELVORO.Core.Resources.StringTable.cH(), WELVORO.Core.Resources.StringTable.cm()
             };
             foreach (var quote in quotes)
             {
                 if (symbol.Length <= quote.Length || !symbol.EndsWith(quote, StringComparison.Ordinal))
                     continue;
 
-                symbol = symbol.Substring(0, symbol.Length - quote.Length) + aha.aow.dR() + quote;
+                symbol = symbol.Substring(0, symbol.Length - quote.Length) + WELVORO.Core.Resources.StringTable.dR() + quote;
                 break;
             }
         }
 
         var parts = symbol.Split('/');
         if (parts.Length != 2 || parts.Any(IsInvalidPairPart))
-            throw new ArgumentException(aha.aow.xk(), aha.aow.oz());
+            throw new ArgumentException(WELVORO.Core.Resources.StringTable.xk(), WELVORO.Core.Resources.StringTable.oz());
 
         return symbol;
     }
@@ -216,10 +216,10 @@ public static class TradingVenueSymbolResolver
     public static string NormalizeInteractiveBrokersSymbol(string symbolText, string fallbackTicker = "")
     {
         var symbol = symbolText?.Trim() ?? fallbackTicker;
-        if (symbol.EndsWith(aha.aow.oY(), StringComparison.OrdinalIgnoreCase))
+        if (symbol.EndsWith(WELVORO.Core.Resources.StringTable.oY(), StringComparison.OrdinalIgnoreCase))
         {
             var withSuffix = symbol;
-            var j = aha.aow.oY().Length;
+            var j = WELVORO.Core.Resources.StringTable.oY().Length;
             symbol = withSuffix.Substring(0, withSuffix.Length - j);
         }
 
@@ -232,7 +232,7 @@ public static class TradingVenueSymbolResolver
     public static string NormalizeMassiveSymbol(string symbolText, string fallbackTicker = "")
     {
         var symbol = symbolText?.Trim() ?? fallbackTicker;
-        foreach (var suffix in new[] { aha.aow.xL(), aha.aow.xl(), aha.aow.xM(), aha.aow.xm() })
+        foreach (var suffix in new[] { WELVORO.Core.Resources.StringTable.xL(), WELVORO.Core.Resources.StringTable.xl(), WELVORO.Core.Resources.StringTable.xM(), WELVORO.Core.Resources.StringTable.xm() })
         {
             if (!symbol.EndsWith(suffix, StringComparison.OrdinalIgnoreCase))
                 continue;
@@ -248,7 +248,7 @@ public static class TradingVenueSymbolResolver
 
     /// <summary>Normalizes a Massive reference symbol.</summary>
     public static string NormalizeMassiveReferenceSymbol(string symbolText) =>
-        NormalizeMassiveSymbol(symbolText, aha.aow.Cl());
+        NormalizeMassiveSymbol(symbolText, WELVORO.Core.Resources.StringTable.Cl());
 
     private static string NormalizeShareClassSeparator(string symbol)
     {
@@ -260,7 +260,7 @@ public static class TradingVenueSymbolResolver
             && char.IsAsciiLetter(symbol[^1])
             && symbol.Substring(0, symbol.Length - 2).All(char.IsAsciiLetterOrDigit))
         {
-            return symbol.Substring(0, symbol.Length - 2) + aha.aow.bE() + symbol[^1];
+            return symbol.Substring(0, symbol.Length - 2) + WELVORO.Core.Resources.StringTable.bE() + symbol[^1];
         }
 
         return symbol;
@@ -278,7 +278,7 @@ public static class TradingVenueSymbolResolver
         // All-lowercase tickers are accepted and uppercased; only text that mixes cases is
         // rejected.
         if (ticker.Any(char.IsLower) && ticker.Any(char.IsUpper))
-            throw new ArgumentException(aha.aow.xN(), aha.aow.lM());
+            throw new ArgumentException(WELVORO.Core.Resources.StringTable.xN(), WELVORO.Core.Resources.StringTable.lM());
 
         return NormalizeShareClassSeparator(ticker).ToUpperInvariant();
     }
@@ -325,8 +325,8 @@ public static class TradingVenueSymbolResolver
             var candidate = raw.Substring(idx + 1).Trim().ToUpperInvariant();
             // A trailing suffix on the exchange code is removed before the lookup, so a code
             // carrying that suffix still matches.
-            if (candidate.EndsWith(aha.aow.xn(), StringComparison.Ordinal))
-                candidate = candidate.Substring(0, candidate.Length - aha.aow.xn().Length);
+            if (candidate.EndsWith(WELVORO.Core.Resources.StringTable.xn(), StringComparison.Ordinal))
+                candidate = candidate.Substring(0, candidate.Length - WELVORO.Core.Resources.StringTable.xn().Length);
 
             // An exchange is split off only when the code is known; otherwise the whole text,
             // separator included, stays as the ticker.
@@ -343,40 +343,40 @@ public static class TradingVenueSymbolResolver
 
     private static Symbol ParseRithmic(string raw)
     {
-        var ticker = NormalizeRithmicSymbol(raw, aha.aow.Cl());
+        var ticker = NormalizeRithmicSymbol(raw, WELVORO.Core.Resources.StringTable.Cl());
         if (string.IsNullOrWhiteSpace(ticker))
-            throw new ArgumentException(aha.aow.xD(), aha.aow.oz());
+            throw new ArgumentException(WELVORO.Core.Resources.StringTable.xD(), WELVORO.Core.Resources.StringTable.oz());
 
         return new Symbol(ticker, AssetClass.Future, Market.Rithmic);
     }
 
     private static Symbol ParseCqg(string raw)
     {
-        var ticker = NormalizeCqgSymbol(raw, aha.aow.Cl());
+        var ticker = NormalizeCqgSymbol(raw, WELVORO.Core.Resources.StringTable.Cl());
         if (string.IsNullOrWhiteSpace(ticker))
-            throw new ArgumentException(aha.aow.xD(), aha.aow.oz());
+            throw new ArgumentException(WELVORO.Core.Resources.StringTable.xD(), WELVORO.Core.Resources.StringTable.oz());
 
         return new Symbol(ticker, AssetClass.Future, Market.Cqg);
     }
 
     private static Symbol ParseIbkr(string raw)
     {
-        var normalized = NormalizeInteractiveBrokersSymbol(raw, aha.aow.Cl()).ToUpperInvariant();
+        var normalized = NormalizeInteractiveBrokersSymbol(raw, WELVORO.Core.Resources.StringTable.Cl()).ToUpperInvariant();
         string ticker;
         AssetClass? assetClass = null;
         // CFD suffixes are tested before the equity ones, and each removal count has to equal the
         // length of the suffix it goes with.
-        if (normalized.EndsWith(aha.aow.lm(), StringComparison.OrdinalIgnoreCase) || normalized.EndsWith(aha.aow.lO(), StringComparison.OrdinalIgnoreCase))
+        if (normalized.EndsWith(WELVORO.Core.Resources.StringTable.lm(), StringComparison.OrdinalIgnoreCase) || normalized.EndsWith(WELVORO.Core.Resources.StringTable.lO(), StringComparison.OrdinalIgnoreCase))
         {
             ticker = normalized.Substring(0, normalized.Length - 4);
             assetClass = AssetClass.CFD;
         }
-        else if (normalized.EndsWith(aha.aow.xO(), StringComparison.OrdinalIgnoreCase) || normalized.EndsWith(aha.aow.xo(), StringComparison.OrdinalIgnoreCase))
+        else if (normalized.EndsWith(WELVORO.Core.Resources.StringTable.xO(), StringComparison.OrdinalIgnoreCase) || normalized.EndsWith(WELVORO.Core.Resources.StringTable.xo(), StringComparison.OrdinalIgnoreCase))
         {
             ticker = normalized.Substring(0, normalized.Length - 4);
             assetClass = AssetClass.Equity;
         }
-        else if (normalized.EndsWith(aha.aow.xP(), StringComparison.OrdinalIgnoreCase))
+        else if (normalized.EndsWith(WELVORO.Core.Resources.StringTable.xP(), StringComparison.OrdinalIgnoreCase))
         {
             ticker = normalized.Substring(0, normalized.Length - 6);
             assetClass = AssetClass.Equity;
@@ -400,20 +400,20 @@ public static class TradingVenueSymbolResolver
 
     private static Symbol ParseAlpaca(string raw)
     {
-        var parsed = Symbol.Parse(NormalizeAlpacaSymbol(raw, aha.aow.Cl()).ToUpperInvariant());
+        var parsed = Symbol.Parse(NormalizeAlpacaSymbol(raw, WELVORO.Core.Resources.StringTable.Cl()).ToUpperInvariant());
         return new Symbol(parsed.Ticker, parsed.AssetClass, Market.Alpaca);
     }
 
     private static Symbol ParseCTrader(string raw)
     {
-        var ticker = NormalizeCTraderSymbol(raw, aha.aow.Cl()).ToUpperInvariant();
+        var ticker = NormalizeCTraderSymbol(raw, WELVORO.Core.Resources.StringTable.Cl()).ToUpperInvariant();
         var symbol = new Symbol(ticker, CTraderAssetClassRules.Determine(ticker), Market.CTrader);
         return symbol;
     }
 
     private static Symbol ParseMassiveEquity(string raw)
     {
-        var ticker = NormalizeMassiveArchiveTicker(NormalizeMassiveSymbol(raw, aha.aow.Cl()));
+        var ticker = NormalizeMassiveArchiveTicker(NormalizeMassiveSymbol(raw, WELVORO.Core.Resources.StringTable.Cl()));
         var symbol = new Symbol(ticker, GetMassiveAssetClass(ticker), Market.Massive);
         return symbol;
     }
@@ -422,7 +422,7 @@ public static class TradingVenueSymbolResolver
     {
         var normalized = raw.Trim().ToUpperInvariant();
         // The Ordinal check is only correct because the text was uppercased just above.
-        if (!normalized.EndsWith(aha.aow.xp(), StringComparison.Ordinal))
+        if (!normalized.EndsWith(WELVORO.Core.Resources.StringTable.xp(), StringComparison.Ordinal))
             return Symbol.Parse(raw);
 
         // This removes four characters, which has to equal the length of the suffix checked above.
@@ -447,10 +447,10 @@ public static class TradingVenueSymbolResolver
 
     private static bool LooksLikeFuturesSymbol(string symbol)
     {
-        if (symbol.StartsWith(aha.aow.dR(), StringComparison.Ordinal))
+        if (symbol.StartsWith(WELVORO.Core.Resources.StringTable.dR(), StringComparison.Ordinal))
             return true;
 
-        if (symbol.EndsWith(aha.aow.xQ(), StringComparison.OrdinalIgnoreCase) || symbol.EndsWith(aha.aow.xq(), StringComparison.OrdinalIgnoreCase))
+        if (symbol.EndsWith(WELVORO.Core.Resources.StringTable.xQ(), StringComparison.OrdinalIgnoreCase) || symbol.EndsWith(WELVORO.Core.Resources.StringTable.xq(), StringComparison.OrdinalIgnoreCase))
             return true;
 
         if (symbol.Length < 3)
@@ -460,7 +460,7 @@ public static class TradingVenueSymbolResolver
         // first and at least one digit must follow it, which keeps "All" off an empty tail.
         for (var i = 1; i < symbol.Length - 1; i++)
         {
-            if (!aha.aow.xR().Contains(symbol[i]))
+            if (!WELVORO.Core.Resources.StringTable.xR().Contains(symbol[i]))
                 continue;
 
             if (symbol.Substring(i + 1).All(char.IsDigit))

@@ -51,21 +51,21 @@ public static class UsEquityCalendarRules
             DateOnly newYear = new DateOnly(year, 1, 1);
             // A Saturday New Year is not moved to a Friday; only a Sunday moves to Monday.
             DateOnly newYearObserved = ((newYear.DayOfWeek == DayOfWeek.Sunday) ? newYear.AddDays(1) : newYear);
-            AddClosure(newYearObserved, aha.aow.OJ());
-            AddClosure(NthWeekday(year, 1, DayOfWeek.Monday, 3), aha.aow.Oj());
-            AddClosure(NthWeekday(year, 2, DayOfWeek.Monday, 3), aha.aow.OK());
-            AddClosure(GoodFriday(year), aha.aow.Ok());
-            AddClosure(LastWeekday(year, 5, DayOfWeek.Monday), aha.aow.OL());
+            AddClosure(newYearObserved, WELVORO.Core.Resources.StringTable.OJ());
+            AddClosure(NthWeekday(year, 1, DayOfWeek.Monday, 3), WELVORO.Core.Resources.StringTable.Oj());
+            AddClosure(NthWeekday(year, 2, DayOfWeek.Monday, 3), WELVORO.Core.Resources.StringTable.OK());
+            AddClosure(GoodFriday(year), WELVORO.Core.Resources.StringTable.Ok());
+            AddClosure(LastWeekday(year, 5, DayOfWeek.Monday), WELVORO.Core.Resources.StringTable.OL());
             if (year >= 2022)
             {
-                AddClosure(ObservedDate(new DateOnly(year, 6, 19)), aha.aow.Ol());
+                AddClosure(ObservedDate(new DateOnly(year, 6, 19)), WELVORO.Core.Resources.StringTable.Ol());
             }
 
-            AddClosure(ObservedDate(new DateOnly(year, 7, 4)), aha.aow.OM());
-            AddClosure(NthWeekday(year, 9, DayOfWeek.Monday, 1), aha.aow.Om());
+            AddClosure(ObservedDate(new DateOnly(year, 7, 4)), WELVORO.Core.Resources.StringTable.OM());
+            AddClosure(NthWeekday(year, 9, DayOfWeek.Monday, 1), WELVORO.Core.Resources.StringTable.Om());
             DateOnly thanksgiving = NthWeekday(year, 11, DayOfWeek.Thursday, 4);
-            AddClosure(thanksgiving, aha.aow.ON());
-            AddClosure(ObservedDate(new DateOnly(year, 12, 25)), aha.aow.On());
+            AddClosure(thanksgiving, WELVORO.Core.Resources.StringTable.ON());
+            AddClosure(ObservedDate(new DateOnly(year, 12, 25)), WELVORO.Core.Resources.StringTable.On());
 
             // Historical entries overwrite computed holidays on the same date and are added before
             // early closes, so their custom close times (e.g. 15:56) win.
@@ -76,14 +76,14 @@ public static class UsEquityCalendarRules
                 dictionary[date] = exception;
             }
 
-            AddEarlyClose(thanksgiving.AddDays(1), aha.aow.OO());
-            AddEarlyClose(new DateOnly(year, 12, 24), aha.aow.Oo());
+            AddEarlyClose(thanksgiving.AddDays(1), WELVORO.Core.Resources.StringTable.OO());
+            AddEarlyClose(new DateOnly(year, 12, 24), WELVORO.Core.Resources.StringTable.Oo());
             DateOnly julyThird = new DateOnly(year, 7, 3);
             // Before 2013 a July 3 that falls on a Wednesday gets no early close; from 2013 on
             // every weekday July 3 does.
             if (year >= 2013 || julyThird.DayOfWeek != DayOfWeek.Wednesday)
             {
-                AddEarlyClose(julyThird, aha.aow.OP());
+                AddEarlyClose(julyThird, WELVORO.Core.Resources.StringTable.OP());
             }
 
             return dictionary.ToFrozenDictionary();
@@ -97,19 +97,19 @@ public static class UsEquityCalendarRules
     static UsEquityCalendarRules()
     {
         Dictionary<DateOnly, (string Label, TimeOnly? Close)> closures = new Dictionary<DateOnly, (string, TimeOnly?)>();
-        closures[new DateOnly(2001, 9, 11)] = (aha.aow.Op(), null);
-        closures[new DateOnly(2001, 9, 12)] = (aha.aow.Op(), null);
-        closures[new DateOnly(2001, 9, 13)] = (aha.aow.Op(), null);
-        closures[new DateOnly(2001, 9, 14)] = (aha.aow.Op(), null);
-        closures[new DateOnly(2002, 7, 5)] = (aha.aow.OQ(), EarlyClose);
-        closures[new DateOnly(2003, 12, 26)] = (aha.aow.Oq(), EarlyClose);
-        closures[new DateOnly(2004, 6, 11)] = (aha.aow.OR(), null);
-        closures[new DateOnly(2005, 6, 1)] = (aha.aow.Or(), new TimeOnly(15, 56));
-        closures[new DateOnly(2007, 1, 2)] = (aha.aow.OS(), null);
-        closures[new DateOnly(2012, 10, 29)] = (aha.aow.Os(), null);
-        closures[new DateOnly(2012, 10, 30)] = (aha.aow.Os(), null);
-        closures[new DateOnly(2018, 12, 5)] = (aha.aow.OT(), null);
-        closures[new DateOnly(2025, 1, 9)] = (aha.aow.OT(), null);
+        closures[new DateOnly(2001, 9, 11)] = (WELVORO.Core.Resources.StringTable.Op(), null);
+        closures[new DateOnly(2001, 9, 12)] = (WELVORO.Core.Resources.StringTable.Op(), null);
+        closures[new DateOnly(2001, 9, 13)] = (WELVORO.Core.Resources.StringTable.Op(), null);
+        closures[new DateOnly(2001, 9, 14)] = (WELVORO.Core.Resources.StringTable.Op(), null);
+        closures[new DateOnly(2002, 7, 5)] = (WELVORO.Core.Resources.StringTable.OQ(), EarlyClose);
+        closures[new DateOnly(2003, 12, 26)] = (WELVORO.Core.Resources.StringTable.Oq(), EarlyClose);
+        closures[new DateOnly(2004, 6, 11)] = (WELVORO.Core.Resources.StringTable.OR(), null);
+        closures[new DateOnly(2005, 6, 1)] = (WELVORO.Core.Resources.StringTable.Or(), new TimeOnly(15, 56));
+        closures[new DateOnly(2007, 1, 2)] = (WELVORO.Core.Resources.StringTable.OS(), null);
+        closures[new DateOnly(2012, 10, 29)] = (WELVORO.Core.Resources.StringTable.Os(), null);
+        closures[new DateOnly(2012, 10, 30)] = (WELVORO.Core.Resources.StringTable.Os(), null);
+        closures[new DateOnly(2018, 12, 5)] = (WELVORO.Core.Resources.StringTable.OT(), null);
+        closures[new DateOnly(2025, 1, 9)] = (WELVORO.Core.Resources.StringTable.OT(), null);
         HistoricalClosures = closures;
     }
 

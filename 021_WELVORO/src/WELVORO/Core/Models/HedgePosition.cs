@@ -72,24 +72,24 @@ public sealed record HedgePosition
 		// Values go through StringBuilder.Append overloads, so the decimals and EntryTime are
 		// formatted with the current culture.
 		var sb = new System.Text.StringBuilder();
-		sb.Append(aha.aow.ke());
-		sb.Append(aha.aow.BO());
+		sb.Append(WELVORO.Core.Resources.StringTable.ke());
+		sb.Append(WELVORO.Core.Resources.StringTable.BO());
 
-		sb.Append(aha.aow.FM());               sb.Append(Id);
-		sb.Append(aha.aow.IK());             sb.Append(this.Symbol);
-		sb.Append(aha.aow.kF());          sb.Append(Quantity);
-		sb.Append(aha.aow.Kc());        sb.Append(Direction);
-		sb.Append(aha.aow.kf());     sb.Append(EntryPrice);
-		sb.Append(aha.aow.kG());       sb.Append(EntryTime);
+		sb.Append(WELVORO.Core.Resources.StringTable.FM());               sb.Append(Id);
+		sb.Append(WELVORO.Core.Resources.StringTable.IK());             sb.Append(this.Symbol);
+		sb.Append(WELVORO.Core.Resources.StringTable.kF());          sb.Append(Quantity);
+		sb.Append(WELVORO.Core.Resources.StringTable.Kc());        sb.Append(Direction);
+		sb.Append(WELVORO.Core.Resources.StringTable.kf());     sb.Append(EntryPrice);
+		sb.Append(WELVORO.Core.Resources.StringTable.kG());       sb.Append(EntryTime);
 		// A null Label appends nothing here.
-		sb.Append(aha.aow.kg());         sb.Append(Label);
-		sb.Append(aha.aow.kH());  sb.Append(EntryOrderId);
+		sb.Append(WELVORO.Core.Resources.StringTable.kg());         sb.Append(Label);
+		sb.Append(WELVORO.Core.Resources.StringTable.kH());  sb.Append(EntryOrderId);
 		// IsLong and IsShort both print False for any Direction other than Long or Short.
-		sb.Append(aha.aow.kh());      sb.Append(IsLong);
-		sb.Append(aha.aow.kI());      sb.Append(IsShort);
+		sb.Append(WELVORO.Core.Resources.StringTable.kh());      sb.Append(IsLong);
+		sb.Append(WELVORO.Core.Resources.StringTable.kI());      sb.Append(IsShort);
 		// With Quantity 3 and Direction Short this prints -3, while Quantity itself stays
 		// unsigned.
-		sb.Append(aha.aow.IM());   sb.Append(SignedQuantity);
+		sb.Append(WELVORO.Core.Resources.StringTable.IM());   sb.Append(SignedQuantity);
 		// The closing brace follows a space, so the text always ends with " }".
 		sb.Append(' ');
 		sb.Append('}');

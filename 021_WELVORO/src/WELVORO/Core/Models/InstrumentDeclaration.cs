@@ -40,22 +40,22 @@ public sealed record InstrumentDeclaration
 	public override string ToString()
 	{
 		var sb = new System.Text.StringBuilder();
-		sb.Append(aha.aow.ki());
-		sb.Append(aha.aow.BO());
+		sb.Append(WELVORO.Core.Resources.StringTable.ki());
+		sb.Append(WELVORO.Core.Resources.StringTable.BO());
 
-		sb.Append(aha.aow.FM());		  sb.Append(Id);
-		sb.Append(aha.aow.IK());		  sb.Append(this.Symbol);
-		sb.Append(aha.aow.kJ());		  sb.Append(BrokerSymbol);
-		sb.Append(aha.aow.kj());		  sb.Append(LiveDataSymbol);
-		sb.Append(aha.aow.kK());		  sb.Append(HistoricalDataSymbol);
-		sb.Append(aha.aow.KB());		  sb.Append(DataFeedId);
-		sb.Append(aha.aow.Kb());		  sb.Append(DataFeedAccountId);
-		sb.Append(aha.aow.Kn());	  sb.Append(ExecutionAccountId);
-		sb.Append(aha.aow.kk());		  sb.Append(DataResolution);
-		sb.Append(aha.aow.KC());		  sb.Append(SourceResolution);
+		sb.Append(WELVORO.Core.Resources.StringTable.FM());		  sb.Append(Id);
+		sb.Append(WELVORO.Core.Resources.StringTable.IK());		  sb.Append(this.Symbol);
+		sb.Append(WELVORO.Core.Resources.StringTable.kJ());		  sb.Append(BrokerSymbol);
+		sb.Append(WELVORO.Core.Resources.StringTable.kj());		  sb.Append(LiveDataSymbol);
+		sb.Append(WELVORO.Core.Resources.StringTable.kK());		  sb.Append(HistoricalDataSymbol);
+		sb.Append(WELVORO.Core.Resources.StringTable.KB());		  sb.Append(DataFeedId);
+		sb.Append(WELVORO.Core.Resources.StringTable.Kb());		  sb.Append(DataFeedAccountId);
+		sb.Append(WELVORO.Core.Resources.StringTable.Kn());	  sb.Append(ExecutionAccountId);
+		sb.Append(WELVORO.Core.Resources.StringTable.kk());		  sb.Append(DataResolution);
+		sb.Append(WELVORO.Core.Resources.StringTable.KC());		  sb.Append(SourceResolution);
 		// An array's ToString gives its type name, not the routes.
-		sb.Append(aha.aow.kL());		  sb.Append(CurrencyConversionRoutes);
-		sb.Append(aha.aow.kl());		 sb.Append(FillStyle);
+		sb.Append(WELVORO.Core.Resources.StringTable.kL());		  sb.Append(CurrencyConversionRoutes);
+		sb.Append(WELVORO.Core.Resources.StringTable.kl());		 sb.Append(FillStyle);
 		sb.Append(' ');
 		sb.Append('}');
 

@@ -12,7 +12,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
     {
         cancellationToken.ThrowIfCancellationRequested();
         int observations = end - start;
-        Require(observations >= settings.MinimumObservations, aha.aow.aFa(), aha.aow.aFB());
+        Require(observations >= settings.MinimumObservations, WELVORO.Core.Resources.StringTable.aFa(), WELVORO.Core.Resources.StringTable.aFB());
         int factorCount = factors[0].Length;
         int assetCount = returns[0].Length;
         double correlationHalfLife = settings.CorrelationHalfLifeObservations ?? settings.HalfLifeObservations;
@@ -21,7 +21,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
         // Effective sample size. Example: equal weights over 60 rows give Σw² = 1/60, so this is
         // 60.
         double effective = 1d / sumOfSquaredWeights;
-        Require(effective > factorCount + 2, aha.aow.aFb(), aha.aow.aFC());
+        Require(effective > factorCount + 2, WELVORO.Core.Resources.StringTable.aFb(), WELVORO.Core.Resources.StringTable.aFC());
         double[] meanFactors = Weighted(factors, start, end, weights);
         double[] meanReturns = Weighted(returns, start, end, weights);
         double[][] sampleFactorCov = EwmaCovariance(factors, start, end, weights, meanFactors, cancellationToken);
@@ -29,7 +29,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
 
         for (int factor = 0; factor < factorCount; factor++)
         {
-            Require(factorStdDevs[factor] > 1e-12 && double.IsFinite(factorStdDevs[factor]), aha.aow.aFc(), $"{aha.aow.aFD()}{factor}{aha.aow.aFd()}");
+            Require(factorStdDevs[factor] > 1e-12 && double.IsFinite(factorStdDevs[factor]), WELVORO.Core.Resources.StringTable.aFc(), $"{WELVORO.Core.Resources.StringTable.aFD()}{factor}{WELVORO.Core.Resources.StringTable.aFd()}");
         }
 
         double[][] correlation = Matrix(factorCount, factorCount);
@@ -45,7 +45,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
 
         // The result is not kept; this runs Inverse on the unpenalized matrix with a 1e-10
         // tolerance, before the ridge added next can mask near-collinear factors.
-        Inverse(correlation, 1e-10, aha.aow.aFE());
+        Inverse(correlation, 1e-10, WELVORO.Core.Resources.StringTable.aFE());
 
         for (int factor = 0; factor < factorCount; factor++)
         {
@@ -54,7 +54,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
             correlation[factor][factor] += settings.RidgePenalty;
         }
 
-        double[][] factorInverse = Inverse(correlation, 1e-14, aha.aow.aey());
+        double[][] factorInverse = Inverse(correlation, 1e-14, WELVORO.Core.Resources.StringTable.aey());
         double[][] betas = Matrix(assetCount, factorCount);
         double[] alphas = new double[assetCount];
         double[][] residuals = Matrix(observations, assetCount);
@@ -77,7 +77,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
                 }
             }
 
-            Require(double.IsFinite(returnVariance), aha.aow.aFe(), $"{aha.aow.aFF()}{asset}{aha.aow.aFf()}");
+            Require(double.IsFinite(returnVariance), WELVORO.Core.Resources.StringTable.aFe(), $"{WELVORO.Core.Resources.StringTable.aFF()}{asset}{WELVORO.Core.Resources.StringTable.aFf()}");
 
             // A constant asset keeps zero betas, zero residuals and a null rSquared, and its alpha
             // is the constant. This check must come before the variance floor below, which would
@@ -88,7 +88,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
                 continue;
             }
 
-            Require(returnVariance > 1e-24, aha.aow.aFG(), $"{aha.aow.aFF()}{asset}{aha.aow.aFg()}");
+            Require(returnVariance > 1e-24, WELVORO.Core.Resources.StringTable.aFG(), $"{WELVORO.Core.Resources.StringTable.aFF()}{asset}{WELVORO.Core.Resources.StringTable.aFg()}");
             double[] standardizedBetas = MatrixVector(factorInverse, crossMoments);
 
             for (int factor = 0; factor < factorCount; factor++)
@@ -166,7 +166,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
             for (int column = 0; column <= row; column++)
             {
                 double value = Dot(betas[row], exposures[column]) + residualCov[row][column];
-                Require(double.IsFinite(value), aha.aow.aey(), aha.aow.aFH());
+                Require(double.IsFinite(value), WELVORO.Core.Resources.StringTable.aey(), WELVORO.Core.Resources.StringTable.aFH());
                 covariance[row][column] = covariance[column][row] = value;
             }
         }

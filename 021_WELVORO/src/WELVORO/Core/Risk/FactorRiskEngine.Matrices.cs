@@ -14,25 +14,25 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
 
     private static void ValidateSettings(FactorRiskSettings settings)
     {
-        Require(settings is not null, aha.aow.hS(), aha.aow.hs());
+        Require(settings is not null, WELVORO.Core.Resources.StringTable.hS(), WELVORO.Core.Resources.StringTable.hs());
         Require(settings.MinimumObservations >= 10
             && settings.LookbackObservations >= settings.MinimumObservations
             && settings.LookbackObservations <= 5000,
-            aha.aow.aFW(), aha.aow.aFw());
+            WELVORO.Core.Resources.StringTable.aFW(), WELVORO.Core.Resources.StringTable.aFw());
         Require(double.IsFinite(settings.HalfLifeObservations) && settings.HalfLifeObservations > 0 && settings.HalfLifeObservations <= 10000
             && (settings.CorrelationHalfLifeObservations is null or (> 0d and <= 10000d)),
-            aha.aow.aFX(), aha.aow.aFx());
+            WELVORO.Core.Resources.StringTable.aFX(), WELVORO.Core.Resources.StringTable.aFx());
         Require(double.IsFinite(settings.RidgePenalty) && settings.RidgePenalty >= 0 && settings.RidgePenalty <= 1,
-            aha.aow.aFY(), aha.aow.aFy());
+            WELVORO.Core.Resources.StringTable.aFY(), WELVORO.Core.Resources.StringTable.aFy());
         Require(double.IsFinite(settings.CovarianceShrinkage) && settings.CovarianceShrinkage is >= 0d and <= 1d
             && double.IsFinite(settings.ResidualCovarianceShrinkage) && settings.ResidualCovarianceShrinkage is >= 0d and <= 1d,
-            aha.aow.aFZ(), aha.aow.aFz());
+            WELVORO.Core.Resources.StringTable.aFZ(), WELVORO.Core.Resources.StringTable.aFz());
         Require(settings.AnnualizationDays is >= 1 and <= 366 && settings.HorizonDays is >= 1 and <= 366,
-            aha.aow.afA(), aha.aow.afa());
+            WELVORO.Core.Resources.StringTable.afA(), WELVORO.Core.Resources.StringTable.afa());
         Require(settings.MinimumValidationObservations is >= 2 and <= 500
             && settings.ValidationObservations is >= 0 and <= 500
             && (settings.ValidationObservations == 0 || settings.ValidationObservations >= settings.MinimumValidationObservations),
-            aha.aow.afB(), aha.aow.afb());
+            WELVORO.Core.Resources.StringTable.afB(), WELVORO.Core.Resources.StringTable.afb());
     }
 
     private static string ComputeFactorRiskFingerprint(
@@ -45,7 +45,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
         using var stream = new MemoryStream();
         using var writer = new BinaryWriter(stream, System.Text.Encoding.UTF8, true);
 
-        writer.Write(aha.aow.aeN());
+        writer.Write(WELVORO.Core.Resources.StringTable.aeN());
         writer.Write(input.AsOf.DayNumber);
         writer.Write(input.BaseCurrency);
         writer.Write(input.PortfolioValue);
@@ -64,7 +64,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
         // This block is written only when some sector is set, so all-null sectors add no bytes.
         if (assets.Any(asset => asset.Sector is not null))
         {
-            writer.Write(aha.aow.afC());
+            writer.Write(WELVORO.Core.Resources.StringTable.afC());
             foreach (var asset in assets)
             {
                 writer.Write(JsonSerializer.Serialize(asset.Sector));
@@ -82,7 +82,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
         foreach (var scenario in input.Scenarios)
         {
             Require(scenario is not null && scenario.FactorShocks is not null && !string.IsNullOrWhiteSpace(scenario.Name),
-                aha.aow.afc(), aha.aow.afD());
+                WELVORO.Core.Resources.StringTable.afc(), WELVORO.Core.Resources.StringTable.afD());
             writer.Write(scenario.Name);
             writer.Write(scenario.FactorShocks.Count);
             // Shocks are sorted by ordinal key so that dictionary order cannot change the hash.
@@ -94,7 +94,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
             }
         }
 
-        return aha.aow.aeu() + Convert.ToHexString(SHA256.HashData(stream.ToArray())).ToLowerInvariant();
+        return WELVORO.Core.Resources.StringTable.aeu() + Convert.ToHexString(SHA256.HashData(stream.ToArray())).ToLowerInvariant();
     }
 
     /// <summary>
@@ -203,7 +203,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
                 {
                     // Each pivot must exceed jitterScale, not merely be positive, so near-singular
                     // matrices fail with the given name instead of producing huge entries.
-                    Require(double.IsFinite(sum) && sum > jitterScale, name, aha.aow.afd());
+                    Require(double.IsFinite(sum) && sum > jitterScale, name, WELVORO.Core.Resources.StringTable.afd());
                     lower[row][column] = Math.Sqrt(sum);
                 }
                 else
@@ -292,7 +292,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
     {
         // Rounding noise down to −1e-14 is accepted and clamped to zero. For example, −1e-16
         // becomes 0.
-        Require(double.IsFinite(value) && value >= -1e-14, aha.aow.aey(), aha.aow.afE() + name + aha.aow.afe());
+        Require(double.IsFinite(value) && value >= -1e-14, WELVORO.Core.Resources.StringTable.aey(), WELVORO.Core.Resources.StringTable.afE() + name + WELVORO.Core.Resources.StringTable.afe());
         return Math.Max(0d, value);
     }
 

@@ -12,7 +12,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
         if (returns.Length < 60 + horizonDays - 1)
             return new FactorRiskTailResult
             {
-                UnavailableReason = $"{aha.aow.aFh()}{60 + horizonDays - 1}{aha.aow.aFI()}{returns.Length}{aha.aow.aFi()}",
+                UnavailableReason = $"{WELVORO.Core.Resources.StringTable.aFh()}{60 + horizonDays - 1}{WELVORO.Core.Resources.StringTable.aFI()}{returns.Length}{WELVORO.Core.Resources.StringTable.aFi()}",
                 HorizonDays = horizonDays
             };
 
@@ -136,7 +136,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
             }
         }
 
-        var inverse = Inverse(correlations, 1e-10, aha.aow.aFE());
+        var inverse = Inverse(correlations, 1e-10, WELVORO.Core.Resources.StringTable.aFE());
         var multipliers = Matrix(factorCount, factorCount);
 
         for (var j = 0; j < factorCount; j++)

@@ -16,8 +16,8 @@ namespace WELVORO.Core.Risk
                 // This runs before the loop, which reads FactorShocks.
                 FactorRiskEngine.Require(
                     scenario is not null && !string.IsNullOrWhiteSpace(scenario.Name) && scenario.FactorShocks is not null,
-                    aha.aow.afc(),
-                    aha.aow.aHS());
+                    WELVORO.Core.Resources.StringTable.afc(),
+                    WELVORO.Core.Resources.StringTable.aHS());
 
                 foreach (var (factorId, shock) in scenario.FactorShocks)
                 {
@@ -25,8 +25,8 @@ namespace WELVORO.Core.Risk
                     // One bad entry fails the whole scenario.
                     FactorRiskEngine.Require(
                         _factorIds.Contains(factorId) && double.IsFinite(shock) && Math.Abs(shock) <= 100d,
-                        aha.aow.afc(),
-                        $"{aha.aow.aHs()}{scenario.Name}{aha.aow.aHT()}{factorId}{aha.aow.bH()}");
+                        WELVORO.Core.Resources.StringTable.afc(),
+                        $"{WELVORO.Core.Resources.StringTable.aHs()}{scenario.Name}{WELVORO.Core.Resources.StringTable.aHT()}{factorId}{WELVORO.Core.Resources.StringTable.bH()}");
                 }
 
                 // Factors absent from the scenario get a zero shock, and the array follows the

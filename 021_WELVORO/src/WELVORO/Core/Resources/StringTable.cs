@@ -1,13 +1,13 @@
 using System.Text;
 
-namespace aha;
+namespace WELVORO.Core.Resources;
 
 /// <summary>
 /// Hidden-string table read by the Core code. The text behind it is not part of the
 /// project: nothing assigns Data, Cache or Offsets, so a call into the table fails at run time.
 /// </summary>
 [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
-internal partial class aow
+internal partial class StringTable
 {
     /// <summary>
     /// The UTF-8 bytes of every entry back to back, with no separators. Nothing assigns it.
