@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
-namespace A
+namespace WELVORO.Core.Security
 {
     internal sealed class CredentialStoreDocument
     {

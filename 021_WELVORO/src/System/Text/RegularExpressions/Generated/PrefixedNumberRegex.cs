@@ -1,7 +1,7 @@
 using System;
 using System.Text.RegularExpressions;
 
-namespace A
+namespace System.Text.RegularExpressions.Generated
 {
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Text.RegularExpressions.Generator", "10.0.14.37416")]
 

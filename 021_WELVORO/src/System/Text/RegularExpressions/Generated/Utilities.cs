@@ -1,4 +1,4 @@
-namespace A
+namespace System.Text.RegularExpressions.Generated
 {
     /// <summary>
     /// Match-timeout settings of the generated regular expressions: the process-wide default from

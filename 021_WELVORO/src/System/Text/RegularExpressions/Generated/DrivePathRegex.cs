@@ -1,5 +1,5 @@
 #nullable disable
-namespace A
+namespace System.Text.RegularExpressions.Generated
 {
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Text.RegularExpressions.Generator", "10.0.14.37416")]
     internal sealed partial class DrivePathRegex : global::System.Text.RegularExpressions.Regex
