@@ -68,19 +68,19 @@ public sealed class LiveBrokerEquityHistoryRequest
         if (FromUtc.Kind != DateTimeKind.Utc || ToUtc.Kind != DateTimeKind.Utc)
         {
             throw new InvalidDataException(
-                StrN.PP);
+                LiveBrokerStrings.PP);
         }
         // This must run before the span check, because a reversed range has a negative span that
         // would pass it. Equal bounds are allowed since both ends are inclusive.
         if (ToUtc < FromUtc)
         {
-            throw new InvalidDataException(StrN.PQ);
+            throw new InvalidDataException(LiveBrokerStrings.PQ);
         }
         // A span of exactly 400 days passes; one tick more fails.
         if (ToUtc - FromUtc > MaximumSpan)
         {
             throw new InvalidDataException(
-                StrN.PR);
+                LiveBrokerStrings.PR);
         }
     }
 }
@@ -141,7 +141,7 @@ public static class LiveBrokerCapabilityNames
         ArgumentException.ThrowIfNullOrWhiteSpace(duration, nameof(duration));
         if (!IsSupportedTimeInForceCode(duration))
         {
-            throw new ArgumentException(StrN.PU, nameof(duration));
+            throw new ArgumentException(LiveBrokerStrings.PU, nameof(duration));
         }
         return TimeInForceDurationPrefix + duration;
     }
@@ -194,7 +194,7 @@ public static class LiveBrokerCapabilityNames
     {
         // A null type throws rather than returning null, so null always means "no mapped
         // capability".
-        ArgumentNullException.ThrowIfNull(capabilityInterface, StrN.PV);
+        ArgumentNullException.ThrowIfNull(capabilityInterface, LiveBrokerStrings.PV);
         if (capabilityInterface == typeof(ILiveBrokerDepthStream))
         {
             return Depth;

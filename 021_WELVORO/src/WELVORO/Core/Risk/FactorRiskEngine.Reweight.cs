@@ -9,11 +9,11 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
     {
         if (!lagDays.HasValue)
         {
-            diagnostics.Add(Lui.factor_risk_nonsynchronous_calendar_unavailable);
+            diagnostics.Add(FactorRiskStrings.factor_risk_nonsynchronous_calendar_unavailable);
             return;
         }
         // A zero lag adds no message.
-        if (lagDays > 0) diagnostics.Add($"{Lui.factor_risk_nonsynchronous_calendar_prefix}{lagDays.Value}{Lui.factor_risk_nonsynchronous_calendar_day}{(lagDays == 1 ? Lui.factor_risk_nonsynchronous_calendar_suffix_singular : Lui.factor_risk_nonsynchronous_calendar_suffix_plural)}{Lui.factor_risk_nonsynchronous_calendar_end}");
+        if (lagDays > 0) diagnostics.Add($"{FactorRiskStrings.factor_risk_nonsynchronous_calendar_prefix}{lagDays.Value}{FactorRiskStrings.factor_risk_nonsynchronous_calendar_day}{(lagDays == 1 ? FactorRiskStrings.factor_risk_nonsynchronous_calendar_suffix_singular : FactorRiskStrings.factor_risk_nonsynchronous_calendar_suffix_plural)}{FactorRiskStrings.factor_risk_nonsynchronous_calendar_end}");
     }
 
     private static void AddDiagnostic(List<string> diagnostics, FactorRiskResult result)
@@ -22,7 +22,7 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
         // Reported only for multi-day horizons, where √h scaling would understate risk. A null
         // correlation never triggers the message.
         if (result.SerialCorrelation > concernThreshold && result.Settings.HorizonDays > 1)
-            diagnostics.Add($"{Lui.factor_risk_serial_correlation_prefix}{result.SerialCorrelation:F4}{Lui.factor_risk_stress_var_sqrt_scale}{result.HorizonScale:F4}; assumption sqrt(h)={Math.Sqrt(result.Settings.HorizonDays):F4}{Lui.factor_risk_serial_correlation_suffix}");
+            diagnostics.Add($"{FactorRiskStrings.factor_risk_serial_correlation_prefix}{result.SerialCorrelation:F4}{FactorRiskStrings.factor_risk_stress_var_sqrt_scale}{result.HorizonScale:F4}; assumption sqrt(h)={Math.Sqrt(result.Settings.HorizonDays):F4}{FactorRiskStrings.factor_risk_serial_correlation_suffix}");
     }
 
     public FactorRiskResult Reweight(FactorRiskResult snapshot, IReadOnlyDictionary<string, double> weights)
@@ -31,10 +31,10 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
         ArgumentNullException.ThrowIfNull(weights);
         // The weights must have the same count as the assets and contain every asset key, so no
         // extra keys are allowed.
-        Require(weights.Count == snapshot.Assets.Count && snapshot.Assets.All(asset => weights.ContainsKey(asset.Id)), Lui.factor_risk_weight_mapping_changed, Lui.factor_risk_weight_identifier_changed);
+        Require(weights.Count == snapshot.Assets.Count && snapshot.Assets.All(asset => weights.ContainsKey(asset.Id)), FactorRiskStrings.factor_risk_weight_mapping_changed, FactorRiskStrings.factor_risk_weight_identifier_changed);
         var assetWeights = snapshot.Assets.Select(asset => weights.TryGetValue(asset.Id, out var weight) ? weight : double.NaN).ToArray();
         for (var i = 0; i < assetWeights.Length; i++) RequireBounded(assetWeights[i]);
-        Require(assetWeights.Any(weight => weight != 0), Lui.factor_risk_weight_missing, Lui.factor_risk_weight_all_zero);
+        Require(assetWeights.Any(weight => weight != 0), FactorRiskStrings.factor_risk_weight_missing, FactorRiskStrings.factor_risk_weight_all_zero);
         // Unchanged weights keep the snapshot id, validation, tail and diagnostics, and only
         // recompute the derived figures.
         if (snapshot.Assets.Select(asset => asset.Weight).SequenceEqual(assetWeights)) return Reweight(snapshot, assetWeights);
@@ -47,12 +47,12 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
         if (!sameInvestedAssets && !(snapshot.ExcludedDates == 0 && omittedDates == 0)) omittedDates = null;
         // Round-trip ("R") invariant formatting gives each distinct double distinct text. The same
         // base snapshot and weights therefore always hash to the same id.
-        var components = snapshot.SnapshotId + Lui.factor_risk_components_newline + string.Join(Lui.factor_risk_components_newline, assetWeights.Select(v => v.ToString("R", System.Globalization.CultureInfo.InvariantCulture)));
+        var components = snapshot.SnapshotId + FactorRiskStrings.factor_risk_components_newline + string.Join(FactorRiskStrings.factor_risk_components_newline, assetWeights.Select(v => v.ToString("R", System.Globalization.CultureInfo.InvariantCulture)));
         // Validation and tail results were computed for the old weights, so they are replaced with
         // "unavailable" markers rather than carried over.
-        var result = Reweight(snapshot with { SnapshotId = Lui.factor_risk_reweighted_snapshot_sep + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(components))).ToLowerInvariant(), OmittedInvestedDates = omittedDates, Validation = new FactorRiskValidationResult { UnavailableReason = Lui.factor_risk_weight_only_snapshot }, Tail = new FactorRiskTailResult { HorizonDays = snapshot.Settings.HorizonDays, UnavailableReason = Lui.factor_risk_tail_new_inputs } }, assetWeights);
+        var result = Reweight(snapshot with { SnapshotId = FactorRiskStrings.factor_risk_reweighted_snapshot_sep + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(components))).ToLowerInvariant(), OmittedInvestedDates = omittedDates, Validation = new FactorRiskValidationResult { UnavailableReason = FactorRiskStrings.factor_risk_weight_only_snapshot }, Tail = new FactorRiskTailResult { HorizonDays = snapshot.Settings.HorizonDays, UnavailableReason = FactorRiskStrings.factor_risk_tail_new_inputs } }, assetWeights);
         // Removes the messages that are rebuilt below so they are not duplicated or left stale.
-        var diagnostics = snapshot.Diagnostics.Where(message => !message.StartsWith(Lui.factor_risk_calendar_omitted, StringComparison.Ordinal) && !message.StartsWith(Lui.factor_risk_calendar_exposures, StringComparison.Ordinal) && !(message.Contains(Lui.factor_risk_returns_sqrt_scaled, StringComparison.Ordinal) && message.Contains(Lui.factor_risk_residual_sqrt_scaled, StringComparison.Ordinal)) && !message.Contains(Lui.factor_risk_stress_var_sqrt_scale, StringComparison.Ordinal) && !message.StartsWith(Lui.factor_risk_nonsynchronous_calendar_prefix, StringComparison.Ordinal)).ToList();
+        var diagnostics = snapshot.Diagnostics.Where(message => !message.StartsWith(FactorRiskStrings.factor_risk_calendar_omitted, StringComparison.Ordinal) && !message.StartsWith(FactorRiskStrings.factor_risk_calendar_exposures, StringComparison.Ordinal) && !(message.Contains(FactorRiskStrings.factor_risk_returns_sqrt_scaled, StringComparison.Ordinal) && message.Contains(FactorRiskStrings.factor_risk_residual_sqrt_scaled, StringComparison.Ordinal)) && !message.Contains(FactorRiskStrings.factor_risk_stress_var_sqrt_scale, StringComparison.Ordinal) && !message.StartsWith(FactorRiskStrings.factor_risk_nonsynchronous_calendar_prefix, StringComparison.Ordinal)).ToList();
         AddDiagnostic(diagnostics, omittedDates);
         AddDiagnostic(diagnostics, result);
         return result with { Diagnostics = diagnostics };
@@ -69,8 +69,8 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
         var factorExposures = Enumerable.Range(0, factors.Count).Select(k => s.Assets.Select((asset, i) => w[i] * asset.Exposures[factors[k].Id]).Sum()).ToArray();
         var factorCovarianceExposures = MatrixVector(s.FactorCovariance, factorExposures);
         var residualCovarianceWeights = MatrixVector(s.ResidualCovariance, w);
-        var factorVariance = Finite(Dot(factorExposures, factorCovarianceExposures), Lui.factor_risk_factor_variance);
-        var residualVariance = Finite(Dot(w, residualCovarianceWeights), Lui.factor_risk_residual_variance);
+        var factorVariance = Finite(Dot(factorExposures, factorCovarianceExposures), FactorRiskStrings.factor_risk_factor_variance);
+        var residualVariance = Finite(Dot(w, residualCovarianceWeights), FactorRiskStrings.factor_risk_residual_variance);
         var totalVariance = factorVariance + residualVariance;
         var dailyVolatility = Math.Sqrt(totalVariance);
         var annualizationScale = Math.Sqrt(s.Settings.AnnualizationDays);
@@ -135,15 +135,15 @@ public sealed partial class FactorRiskEngine : IFactorRiskEngine
             ResidualDailyVariance = residualVariance,
             Assets = assets,
             Factors = factors.Select((f, i) => f with { PortfolioExposure = factorExposures[i], Contribution = CreateContribution(f.Id, f.Name, f.Group, factorExposures[i] * factorCovarianceExposures[i]) }).ToArray(),
-            ResidualContribution = CreateContribution(Lui.factor_risk_residual_key, Lui.factor_risk_residual_label, Lui.factor_risk_residual_description, residualVariance),
+            ResidualContribution = CreateContribution(FactorRiskStrings.factor_risk_residual_key, FactorRiskStrings.factor_risk_residual_label, FactorRiskStrings.factor_risk_residual_description, residualVariance),
             Groups = assets.GroupBy(a => a.Group, StringComparer.Ordinal).OrderBy(g => g.Key, StringComparer.Ordinal).Select(g => CreateContribution(g.Key, g.Key, g.Key, g.Sum(c => c.Contribution.DailyVarianceContribution))).ToArray(),
-            Sectors = assets.Any(a => a.Sector?.SectorId == Lui.uncategorized) ? Enumerable.Range(0, assets.Length).GroupBy(i => assets[i].Sector?.SectorId ?? Lui.uncategorized, StringComparer.Ordinal).OrderBy(g => g.Key, StringComparer.Ordinal).Select(g => { var factor = g.Sum(i => factorContributions[i]); var total = g.Sum(i => assets[i].Contribution.DailyVarianceContribution); return new FactorRiskSectorResult { Key = g.Key, FactorExposure = factor, ResidualContribution = total - factor, TotalRiskContribution = total, TotalRiskPercent = total / totalVariance }; }).ToArray() : [],
+            Sectors = assets.Any(a => a.Sector?.SectorId == FactorRiskStrings.uncategorized) ? Enumerable.Range(0, assets.Length).GroupBy(i => assets[i].Sector?.SectorId ?? FactorRiskStrings.uncategorized, StringComparer.Ordinal).OrderBy(g => g.Key, StringComparer.Ordinal).Select(g => { var factor = g.Sum(i => factorContributions[i]); var total = g.Sum(i => assets[i].Contribution.DailyVarianceContribution); return new FactorRiskSectorResult { Key = g.Key, FactorExposure = factor, ResidualContribution = total - factor, TotalRiskContribution = total, TotalRiskPercent = total / totalVariance }; }).ToArray() : [],
             Scenarios = s.Scenarios.Select(r => { var direct = s.Assets.Select((a, i) => w[i] * r.AssetReturns.GetValueOrDefault(a.Id)).Sum(); var propagated = s.Assets.Select((a, i) => w[i] * r.PropagatedAssetReturns.GetValueOrDefault(a.Id)).Sum(); return r with { PortfolioReturn = direct, PortfolioPnl = direct * s.PortfolioValue, PropagatedPortfolioReturn = propagated, PropagatedPortfolioPnl = propagated * s.PortfolioValue }; }).ToArray()
         };
-        Require(double.IsFinite(result.ValueAtRisk95Amount), Lui.factor_risk_value_at_risk95_finite, Lui.factor_risk_value_at_risk95_invalid);
+        Require(double.IsFinite(result.ValueAtRisk95Amount), FactorRiskStrings.factor_risk_value_at_risk95_finite, FactorRiskStrings.factor_risk_value_at_risk95_invalid);
         // Uses a relative tolerance with a floor of 1e-10 absolute, so tiny variances are not held
         // to an impossible precision.
-        Require(Math.Abs(assets.Sum(a => a.Contribution.DailyVarianceContribution) - totalVariance) <= 1e-10 * Math.Max(1, totalVariance), Lui.factor_risk_reweighted_contributions_incorrect, Lui.factor_risk_reweighted_contributions_mismatch);
+        Require(Math.Abs(assets.Sum(a => a.Contribution.DailyVarianceContribution) - totalVariance) <= 1e-10 * Math.Max(1, totalVariance), FactorRiskStrings.factor_risk_reweighted_contributions_incorrect, FactorRiskStrings.factor_risk_reweighted_contributions_mismatch);
         return result;
     }
 }

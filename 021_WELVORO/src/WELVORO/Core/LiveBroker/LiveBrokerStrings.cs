@@ -6,7 +6,7 @@ namespace WELVORO.Core.LiveBroker;
 /// Hidden-string table read by the live-broker contracts. The text behind it is not part of the
 /// project: nothing assigns Data, Cache or Offsets, so a read of the table fails at run time.
 /// </summary>
-internal static class StrN
+internal static class LiveBrokerStrings
 {
     /// <summary>
     /// The UTF-8 bytes of every entry back to back, with no separators. Nothing assigns it.

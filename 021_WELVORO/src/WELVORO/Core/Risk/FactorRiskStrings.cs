@@ -7,7 +7,7 @@ namespace WELVORO.Core.Risk;
 /// project: nothing assigns Data, Cache or Offsets, so a call into the table fails at run time.
 /// </summary>
 [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
-internal partial class Lui
+internal partial class FactorRiskStrings
 {
     /// <summary>
     /// The UTF-8 bytes of every entry back to back, with no separators. Nothing assigns it.
