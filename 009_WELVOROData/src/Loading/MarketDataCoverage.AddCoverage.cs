@@ -28,7 +28,7 @@ public static partial class MarketDataCoverage
             .AcquireAsync(Path.Combine(Path.GetDirectoryName(path)!, StringTable.LoadString1139()), Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(path))), cancellationToken)
             .ConfigureAwait(false);
         var document = ReadArchive(path);
-        var retained = new List<CoverageEntry2>();
+        var retained = new List<FingerprintedCoverageEntry>();
         foreach (var entry in document.Entries)
         {
             if (entry.Identity != identity)
@@ -58,7 +58,7 @@ public static partial class MarketDataCoverage
             }
         }
 
-        await LoadRecordsAsync(path, retained, document.Provisional, cancellationToken).ConfigureAwait(false);
+        await WriteArchiveAsync(path, retained, document.Provisional, cancellationToken).ConfigureAwait(false);
     }
 
     public static async Task AddProvisionalCoverageAsync(
@@ -76,6 +76,6 @@ public static partial class MarketDataCoverage
             .AcquireAsync(Path.Combine(Path.GetDirectoryName(path)!, StringTable.LoadString1139()), Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(path))), cancellationToken)
             .ConfigureAwait(false);
         var document = ReadArchive(path);
-        await LoadRecordsAsync(path, document.Entries, AppendProvisional(document.Provisional, identity, range), cancellationToken).ConfigureAwait(false);
+        await WriteArchiveAsync(path, document.Entries, AppendProvisional(document.Provisional, identity, range), cancellationToken).ConfigureAwait(false);
     }
 }

@@ -17,13 +17,13 @@ public static partial class MarketDataCoverage
     private sealed record ArchiveFile(
         int Version,
         string ArchivePath,
-        IReadOnlyList<CoverageEntry2> Entries,
+        IReadOnlyList<FingerprintedCoverageEntry> Entries,
         [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] IReadOnlyList<ProvisionalRecord>? Provisional = null);
 
     /// <summary>
     /// Unlike ArchiveFile, Provisional here is declared non-nullable.
     /// </summary>
-    private sealed record CoverageSnapshot(IReadOnlyList<CoverageEntry2> Entries, IReadOnlyList<ProvisionalRecord> Provisional);
+    private sealed record CoverageSnapshot(IReadOnlyList<FingerprintedCoverageEntry> Entries, IReadOnlyList<ProvisionalRecord> Provisional);
 
     private sealed partial record ProvisionalRecord(MarketDataCoverageIdentity Identity, DateTime FromUtc, DateTime ToUtc);
 }

@@ -43,7 +43,7 @@ public static partial class MarketDataCoverage
         // being hashed, so the hash and the fingerprint stored below describe the same file.
         if (MarketDataCoverage.ComputeArchiveFingerprint(path) != oldArchive)
             throw new IOException(StringTable.LoadString1141());
-        var writable = new List<CoverageEntry2>();
+        var writable = new List<FingerprintedCoverageEntry>();
         foreach (CoverageEntry confirmation in old.Entries)
         {
             MarketDataCoverageIdentity oldIdentity = confirmation?.Identity
@@ -62,7 +62,7 @@ public static partial class MarketDataCoverage
             if (receipt.RecheckAfterUtc <= DateTime.UtcNow)
                 continue;
             // Zero-observation receipts keep no fingerprint.
-            writable.Add(new CoverageEntry2(oldIdentity, receipt,
+            writable.Add(new FingerprintedCoverageEntry(oldIdentity, receipt,
                 receipt.ObservationCount == 0 ? null : oldArchive));
         }
         // Provisional records are all checked before anything is written, so one bad record aborts
@@ -74,7 +74,7 @@ public static partial class MarketDataCoverage
             MarketDataCoverage.EnsureUtcOrder(confirmation.FromUtc, confirmation.ToUtc);
         }
         await MarketDataCoverage
-            .LoadRecordsAsync(path, writable, MarketDataCoverage.MergeProvisional(old.Provisional ?? Array.Empty<ProvisionalRecord>()), cancellationToken)
+            .WriteArchiveAsync(path, writable, MarketDataCoverage.MergeProvisional(old.Provisional ?? Array.Empty<ProvisionalRecord>()), cancellationToken)
             .ConfigureAwait(false);
     }
 }

@@ -16,7 +16,7 @@ public static partial class MarketDataCoverage
     private sealed record ArchiveFingerprint(long Length, long LastWriteTicks, long CreationTicks, string HeaderHash);
 
     /// <summary>Pairs a recorded identity and its receipt with the fingerprint of the archive it was read from.</summary>
-    private sealed record CoverageEntry2(MarketDataCoverageIdentity Identity, MarketDataCoverageReceipt Receipt, ArchiveFingerprint Archive);
+    private sealed record FingerprintedCoverageEntry(MarketDataCoverageIdentity Identity, MarketDataCoverageReceipt Receipt, ArchiveFingerprint Archive);
 
     /// <summary>Returns distinct recorded identities in first-appearance order.</summary>
     public static IReadOnlyList<MarketDataCoverageIdentity> ReadRecordedIdentities(string archivePath) =>

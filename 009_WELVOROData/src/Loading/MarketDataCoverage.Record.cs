@@ -36,9 +36,9 @@ namespace WELVORO.Data.Loading
                     // Taken while both locks are held, so the fingerprint matches the snapshot
                     // just read.
                     context.Archive = ComputeArchiveFingerprint(coveragePath);
-                    System.Collections.Generic.List<CoverageEntry2> entries = current.Entries.Where(context.Matches).ToList();
+                    System.Collections.Generic.List<FingerprintedCoverageEntry> entries = current.Entries.Where(context.Matches).ToList();
                     entries.AddRange(receipts.Where(context.HasArchiveIfObserved).Select(context.CreateObservation));
-                    await LoadRecordsAsync(coveragePath, entries, AppendProvisional(current.Provisional, context.Identity, attemptedRange), cancellationToken).ConfigureAwait(false);
+                    await WriteArchiveAsync(coveragePath, entries, AppendProvisional(current.Provisional, context.Identity, attemptedRange), cancellationToken).ConfigureAwait(false);
                 }
                 finally
                 {

@@ -86,14 +86,14 @@ public static partial class MarketDataCoverage
                 continue;
             if (receipt.FromUtc < query.FromUtc)
             {
-                evidence.Add(new CoverageEntry2(query.TargetIdentity, receipt with
+                evidence.Add(new FingerprintedCoverageEntry(query.TargetIdentity, receipt with
                 {
                     ToUtc = receipt.ToUtc < query.FromUtc ? receipt.ToUtc : query.FromUtc.AddTicks(-1),
                 }, receipt.ObservationCount == 0 ? null : query.TargetArchive));
             }
             if (receipt.ToUtc > query.ToUtc)
             {
-                evidence.Add(new CoverageEntry2(query.TargetIdentity, receipt with
+                evidence.Add(new FingerprintedCoverageEntry(query.TargetIdentity, receipt with
                 {
                     FromUtc = receipt.FromUtc > query.ToUtc ? receipt.FromUtc : query.ToUtc.AddTicks(1),
                 }, receipt.ObservationCount == 0 ? null : query.TargetArchive));
@@ -102,16 +102,16 @@ public static partial class MarketDataCoverage
 
         if (splitAtHorizon)
         {
-            evidence.Add(new CoverageEntry2(query.TargetIdentity,
+            evidence.Add(new FingerprintedCoverageEntry(query.TargetIdentity,
                 new MarketDataCoverageReceipt(query.FromUtc, horizon.AddTicks(-1), observationCount, query.RecheckCutoff, query.RecheckCutoff.AddDays(30)),
                 query.TargetArchive));
-            evidence.Add(new CoverageEntry2(query.TargetIdentity,
+            evidence.Add(new FingerprintedCoverageEntry(query.TargetIdentity,
                 new MarketDataCoverageReceipt(horizon, query.ToUtc, observationCount, query.RecheckCutoff, recheckAfterUtc),
                 query.TargetArchive));
         }
         else
         {
-            evidence.Add(new CoverageEntry2(query.TargetIdentity,
+            evidence.Add(new FingerprintedCoverageEntry(query.TargetIdentity,
                 new MarketDataCoverageReceipt(query.FromUtc, query.ToUtc, observationCount, query.RecheckCutoff, recheckAfterUtc),
                 observationCount == 0 ? null : query.TargetArchive));
         }
@@ -119,7 +119,7 @@ public static partial class MarketDataCoverage
         var provisional = AppendProvisional(snapshot.Provisional, query.TargetIdentity, fetchWindow)
             .SelectMany(query.EnumerateRanges)
             .ToArray();
-        await LoadRecordsAsync(dailyDataRoot, evidence, provisional, ct).ConfigureAwait(false);
+        await WriteArchiveAsync(dailyDataRoot, evidence, provisional, ct).ConfigureAwait(false);
     }
 
     /// <summary>

@@ -7,15 +7,15 @@ public static partial class MarketDataCoverage
     {
         public static readonly CachedSelectors Instance = new();
 
-        public MarketDataCoverageReceipt GetReceipt(CoverageEntry2 entry) => entry.Receipt;
+        public MarketDataCoverageReceipt GetReceipt(FingerprintedCoverageEntry entry) => entry.Receipt;
         public DateTime GetReceiptFromUtc(MarketDataCoverageReceipt receipt) => receipt.FromUtc;
         public DateTime GetReceiptStartUtc(MarketDataCoverageReceipt receipt) => receipt.FromUtc;
-        public MarketDataCoverageIdentity GetIdentity(CoverageEntry2 entry) => entry.Identity;
+        public MarketDataCoverageIdentity GetIdentity(FingerprintedCoverageEntry entry) => entry.Identity;
         public MarketDataCoverageRange ToRange(ProvisionalRecord row) => new(row.FromUtc, row.ToUtc);
         public MarketDataCoverageIdentity GetRangeIdentity(ProvisionalRecord row) => row.Identity;
         public DateTime GetRangeFromUtc(ProvisionalRecord row) => row.FromUtc;
 
-        public bool IsReceiptWellFormed(CoverageEntry2 entry) =>
+        public bool IsReceiptWellFormed(FingerprintedCoverageEntry entry) =>
             entry?.Identity is not null && entry.Receipt is { } receipt
             && IsUtcRange(receipt.FromUtc, receipt.ToUtc) && receipt.ObservationCount >= 0;
 
@@ -33,7 +33,7 @@ public static partial class MarketDataCoverage
         public DateTime RecheckAfter;
         public ArchiveFingerprint? Archive;
 
-        public bool Matches(CoverageEntry2 entry) =>
+        public bool Matches(FingerprintedCoverageEntry entry) =>
             entry.Identity == Identity && entry.Receipt.RecheckAfterUtc > RecheckAfter
             && (entry.Receipt.ObservationCount == 0 || (Archive is not null && entry.Archive == Archive));
     }
@@ -49,7 +49,7 @@ public static partial class MarketDataCoverage
     {
         public ArchiveFingerprint? Archive;
 
-        public bool MatchesArchive(CoverageEntry2 entry) => entry.Archive is not null && entry.Archive == Archive;
+        public bool MatchesArchive(FingerprintedCoverageEntry entry) => entry.Archive is not null && entry.Archive == Archive;
     }
 
     private sealed class GridFilterContext
@@ -67,10 +67,10 @@ public static partial class MarketDataCoverage
         public ArchiveFingerprint? Archive;
 
         public bool IsRecheckDue(MarketDataCoverageReceipt receipt) => receipt.RecheckAfterUtc > RecheckAfter;
-        public bool Matches(CoverageEntry2 entry) => entry.Identity != Identity;
+        public bool Matches(FingerprintedCoverageEntry entry) => entry.Identity != Identity;
         public bool HasArchiveIfObserved(MarketDataCoverageReceipt receipt) => receipt.ObservationCount == 0 || Archive is not null;
 
-        public CoverageEntry2 CreateObservation(MarketDataCoverageReceipt receipt) =>
+        public FingerprintedCoverageEntry CreateObservation(MarketDataCoverageReceipt receipt) =>
             new(Identity, receipt, receipt.ObservationCount == 0 ? null! : Archive!);
     }
 
@@ -83,7 +83,7 @@ public static partial class MarketDataCoverage
         public DateTime RecheckCutoff;
         public ArchiveFingerprint? TargetArchive;
 
-        public bool MatchesObservation(CoverageEntry2 entry) => entry.Identity != TargetIdentity;
+        public bool MatchesObservation(FingerprintedCoverageEntry entry) => entry.Identity != TargetIdentity;
         public bool IsRecheckAfterCutoff(MarketDataCoverageReceipt receipt) => receipt.RecheckAfterUtc > RecheckCutoff;
 
         public IEnumerable<ProvisionalRecord> EnumerateRanges(ProvisionalRecord row) =>

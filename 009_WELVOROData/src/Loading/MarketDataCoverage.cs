@@ -138,14 +138,14 @@ public static partial class MarketDataCoverage
         MarketDataCoverageRange? provisional = null)
         => RecordSuccessAsync(identity, fromUtc, toUtc, provisional, archivePath, observationCount, recheckAfterUtc, retainedReceipts, token);
 
-    private static IReadOnlyList<CoverageEntry2> ReadEntries(string archivePath)
+    private static IReadOnlyList<FingerprintedCoverageEntry> ReadEntries(string archivePath)
         => ReadArchive(archivePath).Entries;
 
     private static CoverageSnapshot ReadArchive(string archivePath)
     {
         // A missing file, another version, an index written for a different archive path, or
         // absent entries all read as no coverage.
-        var empty = new CoverageSnapshot(Array.Empty<CoverageEntry2>(), Array.Empty<ProvisionalRecord>());
+        var empty = new CoverageSnapshot(Array.Empty<FingerprintedCoverageEntry>(), Array.Empty<ProvisionalRecord>());
         var path = archivePath + StringTable.LoadText773();
         if (!File.Exists(path)) return empty;
         try
