@@ -509,7 +509,7 @@ public static class AmmbFileIntegrity
     /// with a record type, one skipped byte and 14 reserved bytes. The UTF-8 timezone id comes
     /// after that.
     /// </summary>
-    private static bool ReadHeader(Stream stream, out AmmbHeader2 header, out string? failureReason)
+    private static bool ReadHeader(Stream stream, out ParsedAmmbHeader header, out string? failureReason)
     {
         header = default;
         failureReason = null;
@@ -544,7 +544,7 @@ public static class AmmbFileIntegrity
                 string legacyTimezoneId = Encoding.UTF8.GetString(reader.ReadBytes(timezoneLength));
                 // Version 1 files carry no record type, so they always use 28-byte Trade records
                 // and have no trailing payload.
-                header = new AmmbHeader2(version, recordCount, HeaderSize + timezoneLength, 28, BarLoading.BarType.Trade, 0L, legacyTimezoneId);
+                header = new ParsedAmmbHeader(version, recordCount, HeaderSize + timezoneLength, 28, BarLoading.BarType.Trade, 0L, legacyTimezoneId);
                 return true;
             }
 
@@ -596,7 +596,7 @@ public static class AmmbFileIntegrity
                     return false;
             }
 
-            header = new AmmbHeader2(version, recordCount, dataOffset, recordSize, recordType, trailingPayloadSize, timezoneId);
+            header = new ParsedAmmbHeader(version, recordCount, dataOffset, recordSize, recordType, trailingPayloadSize, timezoneId);
             return true;
         }
         catch (EndOfStreamException)
@@ -697,7 +697,7 @@ public static class AmmbFileIntegrity
         return true;
     }
 
-    private readonly record struct AmmbHeader2(
+    private readonly record struct ParsedAmmbHeader(
         ushort Version,
         uint RecordCount,
         int DataOffset,
