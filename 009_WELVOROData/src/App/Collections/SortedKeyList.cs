@@ -122,12 +122,12 @@ namespace App.Collections
         /// </returns>
         public bool TryInsert(long price, long size, int orders)
         {
-            // The flag reports whether the price is already stored. i is either its index or the
+            // found reports whether the price is already stored. i is either its index or the
             // slot where it would be inserted.
-            int i = this.BinarySearch(price, out bool flag);
+            int i = this.BinarySearch(price, out bool found);
             if (size > 0)
             {
-                if (!flag)
+                if (!found)
                 {
                     this.Insert(i, price, size, orders);
                     return true;
@@ -145,7 +145,7 @@ namespace App.Collections
             }
 
             // A non-positive size for a price that is not stored is a no-op and returns false.
-            if (!flag)
+            if (!found)
             {
                 return false;
             }
