@@ -11,7 +11,7 @@ namespace WELVORO.Data.Loading
         {
             // Normalizing first gives equivalent spellings of one path the same lock key and hash.
             coveragePath = global::System.IO.Path.GetFullPath(coveragePath);
-            LoadContext context = new LoadContext();
+            RecordContext context = new RecordContext();
             context.Identity = identity;
             context.RecheckAfter = global::System.DateTime.UtcNow;
             MarketDataCoverageReceipt[] receipts = attemptedReceipts.Where(context.IsRecheckDue).ToArray();
@@ -36,7 +36,7 @@ namespace WELVORO.Data.Loading
                     // Taken while both locks are held, so the fingerprint matches the snapshot
                     // just read.
                     context.Archive = ComputeArchiveFingerprint(coveragePath);
-                    System.Collections.Generic.List<FingerprintedCoverageEntry> entries = current.Entries.Where(context.Matches).ToList();
+                    System.Collections.Generic.List<FingerprintedCoverageEntry> entries = current.Entries.Where(context.IsOtherIdentity).ToList();
                     entries.AddRange(receipts.Where(context.HasArchiveIfObserved).Select(context.CreateObservation));
                     await WriteArchiveAsync(coveragePath, entries, AppendProvisional(current.Provisional, context.Identity, attemptedRange), cancellationToken).ConfigureAwait(false);
                 }

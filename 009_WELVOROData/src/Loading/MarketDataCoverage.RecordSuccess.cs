@@ -74,7 +74,7 @@ public static partial class MarketDataCoverage
 
         var snapshot = ReadArchive(dailyDataRoot);
         var evidence = snapshot.Entries
-            .Where(query.MatchesObservation)
+            .Where(query.IsOtherIdentity)
             .ToList();
 
         var ledger = fallbackLedger ?? Read(dailyDataRoot, query.TargetIdentity, query.RecheckCutoff);

@@ -60,14 +60,14 @@ public static partial class MarketDataCoverage
     }
 
     /// <summary>State of RecordAsync: the identity's retained receipts are bound to the rewritten archive.</summary>
-    private sealed class LoadContext
+    private sealed class RecordContext
     {
         public MarketDataCoverageIdentity Identity = null!;
         public DateTime RecheckAfter;
         public ArchiveFingerprint? Archive;
 
         public bool IsRecheckDue(MarketDataCoverageReceipt receipt) => receipt.RecheckAfterUtc > RecheckAfter;
-        public bool Matches(FingerprintedCoverageEntry entry) => entry.Identity != Identity;
+        public bool IsOtherIdentity(FingerprintedCoverageEntry entry) => entry.Identity != Identity;
         public bool HasArchiveIfObserved(MarketDataCoverageReceipt receipt) => receipt.ObservationCount == 0 || Archive is not null;
 
         public FingerprintedCoverageEntry CreateObservation(MarketDataCoverageReceipt receipt) =>
@@ -83,7 +83,7 @@ public static partial class MarketDataCoverage
         public DateTime RecheckCutoff;
         public ArchiveFingerprint? TargetArchive;
 
-        public bool MatchesObservation(FingerprintedCoverageEntry entry) => entry.Identity != TargetIdentity;
+        public bool IsOtherIdentity(FingerprintedCoverageEntry entry) => entry.Identity != TargetIdentity;
         public bool IsRecheckAfterCutoff(MarketDataCoverageReceipt receipt) => receipt.RecheckAfterUtc > RecheckCutoff;
 
         public IEnumerable<ProvisionalRecord> EnumerateRanges(ProvisionalRecord row) =>
