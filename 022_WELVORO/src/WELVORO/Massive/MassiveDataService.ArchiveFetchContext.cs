@@ -75,7 +75,7 @@ namespace WELVORO.Massive
         {
             public (DateTime, DateTime) DateRange;
             public string[] Tickers;
-            public ArchiveLoadResult2 Catalog;
+            public FilteredSourceCatalog Catalog;
             public SemaphoreSlim Gate;
             public ArchiveRequest[] Sources;
             public MassiveDataService Service;
@@ -128,7 +128,7 @@ namespace WELVORO.Massive
             }
         }
 
-        private sealed partial class DownloadContext5
+        private sealed partial class CohortDownloadContext
         {
             public MassiveDataService Service;
             public MassiveDownloadRequest Request;

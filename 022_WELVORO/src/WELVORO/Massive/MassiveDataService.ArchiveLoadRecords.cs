@@ -18,7 +18,7 @@ public sealed partial class MassiveDataService : IDisposable
     /// <summary>
     /// Records compare by value, so two entries differ if any count, path or SHA-256 hash differs.
     /// </summary>
-    private sealed partial record ArchiveEntry3(
+    private sealed partial record SymbolArchiveBinding(
         string Symbol,
         long Records,
         string SourcePath,
@@ -38,7 +38,7 @@ public sealed partial class MassiveDataService : IDisposable
         DateTime EndUtc,
         string ObjectKey,
         long Records,
-        IReadOnlyList<ArchiveEntry3> Symbols);
+        IReadOnlyList<SymbolArchiveBinding> Symbols);
 
     private sealed record ArchiveRequest(
         string Directory,
@@ -49,7 +49,7 @@ public sealed partial class MassiveDataService : IDisposable
     /// Pairs one symbol's entry with its source receipt and size in bytes.
     /// </summary>
     private sealed partial record ReceiptBinding(
-        ArchiveEntry3 Binding,
+        SymbolArchiveBinding Binding,
         MassiveMarketArchiveReceipt Source,
         long Bytes);
 }

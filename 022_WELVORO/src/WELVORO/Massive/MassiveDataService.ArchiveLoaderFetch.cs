@@ -11,9 +11,9 @@ namespace WELVORO.Massive;
 
 public sealed partial class MassiveDataService : IDisposable
 {
-    private sealed partial class ArchiveLoader2
+    private sealed partial class SourceArchiveLoader
     {
-        private async Task<ArchiveSummary> FetchSourceAsync(ArchiveRequest2 request, CancellationToken cancellationToken)
+        private async Task<ArchiveSummary> FetchSourceAsync(SymbolScope request, CancellationToken cancellationToken)
         {
             var fromNanos = MassiveQuoteArchive.ToUnixNanoseconds(request.FromUtc);
             var toNanos = MassiveQuoteArchive.ToUnixNanoseconds(request.ToUtc);

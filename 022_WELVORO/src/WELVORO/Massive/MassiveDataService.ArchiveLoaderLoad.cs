@@ -6,7 +6,7 @@ namespace WELVORO.Massive
 {
     public sealed partial class MassiveDataService : IDisposable
     {
-        private sealed partial class ArchiveLoader2
+        private sealed partial class SourceArchiveLoader
         {
             public async Task<global::Archive.ArchiveLoader> LoadArchiveAsync(string key)
             {

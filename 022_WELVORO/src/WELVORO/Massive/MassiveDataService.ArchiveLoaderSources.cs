@@ -15,7 +15,7 @@ public sealed partial class MassiveDataService : IDisposable
         /// <summary>
         /// Returns true when the scope breaks any rule, and false only when every check passes.
         /// </summary>
-        internal bool IsRequestValid(MassiveDataService.ArchiveRequest3 scope)
+        internal bool IsRequestValid(MassiveDataService.ManifestScope scope)
         {
             if (scope is null)
                 return true;
@@ -65,7 +65,7 @@ public sealed partial class MassiveDataService : IDisposable
         }
     }
 
-    private sealed partial class ArchiveLoader2
+    private sealed partial class SourceArchiveLoader
     {
         public SemaphoreSlim Semaphore;
         public MassiveDataService.LoadOptions Manifest;
@@ -78,7 +78,7 @@ public sealed partial class MassiveDataService : IDisposable
         public long RecordCount;
         public Task PendingTask;
         public MassiveDataService.ArchiveSummary[] Results;
-        public List<MassiveDataService.ArchiveRequest2> Sources;
+        public List<MassiveDataService.SymbolScope> Sources;
         public string CacheRoot;
         public string Version;
         public Dictionary<string, IReadOnlyList<MassiveQuoteArchive.SelectionWindow>> SelectionWindows;

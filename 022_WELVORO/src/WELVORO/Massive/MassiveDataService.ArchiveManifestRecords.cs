@@ -11,10 +11,10 @@ public sealed partial class MassiveDataService : IDisposable
 {
     private sealed partial class ArchivePage;
     /// <summary>
-    /// Pairs one ArchiveRequest2 scope with its record and condition totals and its list of pages.
+    /// Pairs one SymbolScope with its record and condition totals and its list of pages.
     /// </summary>
     private sealed record ArchiveSummary(
-        ArchiveRequest2 Scope,
+        SymbolScope Scope,
         long Records,
         long ConditionsChecked,
         List<ArchivePage> Pages);
@@ -22,7 +22,7 @@ public sealed partial class MassiveDataService : IDisposable
     /// Nullable CertifiedEmpty, MissingConditions and ConditionsChecked keep "not recorded" apart
     /// from false or zero, so readers must handle null separately.
     /// </summary>
-    internal sealed record ArchiveRequest3(
+    internal sealed record ManifestScope(
         string Symbol, DateTime FromUtc, DateTime ToUtc,
         string SecurityIdentity, long Records,
         bool? CertifiedEmpty,
@@ -41,5 +41,5 @@ public sealed partial class MassiveDataService : IDisposable
         DateTime StartUtc,
         DateTime EndUtc,
         long Records,
-        ArchiveRequest3[] Scopes);
+        ManifestScope[] Scopes);
 }

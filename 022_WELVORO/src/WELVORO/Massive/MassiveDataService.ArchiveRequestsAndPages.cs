@@ -14,7 +14,7 @@ namespace WELVORO.Massive
 {
     public sealed partial class MassiveDataService : IDisposable
     {
-        private sealed class ArchiveRequest2 : IEquatable<ArchiveRequest2>
+        private sealed class SymbolScope : IEquatable<SymbolScope>
         {
             private readonly string symbol;
             private readonly DateTime fromUtc;
@@ -25,7 +25,7 @@ namespace WELVORO.Massive
             /// Nothing is checked here: null strings and a FromUtc later than ToUtc are both stored
             /// as given.
             /// </summary>
-            public ArchiveRequest2(string Symbol, DateTime FromUtc, DateTime ToUtc, string SecurityIdentity)
+            public SymbolScope(string Symbol, DateTime FromUtc, DateTime ToUtc, string SecurityIdentity)
             {
                 symbol = Symbol;
                 fromUtc = FromUtc;
@@ -36,7 +36,7 @@ namespace WELVORO.Massive
             /// The class is sealed, so this is always the same Type. It only adds a constant term
             /// to the hash.
             /// </summary>
-            private Type EqualityContract => typeof(ArchiveRequest2);
+            private Type EqualityContract => typeof(SymbolScope);
 
             public string Symbol
             {
@@ -92,12 +92,12 @@ namespace WELVORO.Massive
                 return true;
             }
 
-            public static bool operator !=(ArchiveRequest2 left, ArchiveRequest2 right) => !(left == right);
+            public static bool operator !=(SymbolScope left, SymbolScope right) => !(left == right);
 
             /// <summary>
             /// Two nulls compare equal. A null on only one side gives false without calling Equals.
             /// </summary>
-            public static bool operator ==(ArchiveRequest2 left, ArchiveRequest2 right)
+            public static bool operator ==(SymbolScope left, SymbolScope right)
             {
                 if ((object)left != right)
                     return (object)left != null && left.Equals(right);
@@ -113,9 +113,9 @@ namespace WELVORO.Massive
                 return (((EqualityComparer<Type>.Default.GetHashCode(this.EqualityContract) * -1521134295 + EqualityComparer<string>.Default.GetHashCode(symbol)) * -1521134295 + EqualityComparer<DateTime>.Default.GetHashCode(fromUtc)) * -1521134295 + EqualityComparer<DateTime>.Default.GetHashCode(toUtc)) * -1521134295 + EqualityComparer<string>.Default.GetHashCode(securityIdentity);
             }
 
-            public override bool Equals(object? obj) => Equals(obj as ArchiveRequest2);
+            public override bool Equals(object? obj) => Equals(obj as SymbolScope);
 
-            public bool Equals(ArchiveRequest2? other)
+            public bool Equals(SymbolScope? other)
             {
                 // DateTime equality compares ticks only and ignores Kind. A Local and a Utc value
                 // with the same ticks count as the same request. String fields compare ordinally
@@ -129,9 +129,9 @@ namespace WELVORO.Massive
             /// Copies the four fields. The strings are shared references, which is harmless because
             /// strings are immutable.
             /// </summary>
-            public ArchiveRequest2 Clone() => new ArchiveRequest2(this);
+            public SymbolScope Clone() => new SymbolScope(this);
 
-            private ArchiveRequest2(ArchiveRequest2 original)
+            private SymbolScope(SymbolScope original)
             {
                 symbol = original.symbol;
                 fromUtc = original.fromUtc;

@@ -19,7 +19,7 @@ namespace WELVORO.Massive;
 
 public sealed partial class MassiveDataService : IDisposable
 {
-    private sealed partial class CohortContext2
+    private sealed partial class SymbolWindowFilter
     {
         internal bool MatchesSymbol(MassiveArchiveSecurityWindow window)
         {

@@ -11,7 +11,7 @@ namespace WELVORO.Massive;
 
 public sealed partial class MassiveDataService : IDisposable
 {
-    private sealed partial class DownloadContext5
+    private sealed partial class CohortDownloadContext
     {
         /// <summary>
         /// Counts a window starting by CutoffUtc and ending strictly after LastAvailableUtc; one

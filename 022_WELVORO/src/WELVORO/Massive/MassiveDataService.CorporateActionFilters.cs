@@ -212,7 +212,7 @@ public sealed partial class MassiveDataService : IDisposable
         public long BarsBefore;
         public DownloadContext Context;
 
-        internal void ReportProgress(DownloadProgress2 progress)
+        internal void ReportProgress(DayDownloadProgress progress)
         {
             Context.Service.RaiseProgress(new MassiveDownloadProgressEvent
             {

@@ -8,10 +8,10 @@ namespace WELVORO.Massive
     {
         private sealed partial record ReceiptBinding;
 
-        private sealed record ArchiveLoadResult2(MassiveFilteredSourceReceipt Receipt,
+        private sealed record FilteredSourceCatalog(MassiveFilteredSourceReceipt Receipt,
             Dictionary<string, ReceiptBinding> Symbols, HashSet<string> RefreshSymbols);
 
-        private readonly partial record struct DownloadProgress2(int CompletedDays, int TotalDays,
+        private readonly partial record struct DayDownloadProgress(int CompletedDays, int TotalDays,
             DateTime CurrentDayUtc, long SymbolBarsDownloaded);
 
         private sealed class CoverageRecorder

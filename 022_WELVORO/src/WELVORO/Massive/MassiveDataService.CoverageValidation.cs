@@ -6,7 +6,7 @@ public sealed partial class MassiveDataService : IDisposable
 {
     private static async Task<bool> ValidateCoverageAsync(
         ArchiveManifest manifest,
-        IReadOnlyList<ArchiveRequest2> requests,
+        IReadOnlyList<SymbolScope> requests,
         LoadOptions? ledger,
         string rootPath,
         CancellationToken cancellationToken)
@@ -14,12 +14,12 @@ public sealed partial class MassiveDataService : IDisposable
         // Scopes must match the requests one for one and in the same order; a mismatch throws
         // instead of returning false.
         if (!manifest.Scopes
-                .Select(scope => new ArchiveRequest2(scope.Symbol, scope.FromUtc, scope.ToUtc, scope.ConditionPolicy))
+                .Select(scope => new SymbolScope(scope.Symbol, scope.FromUtc, scope.ToUtc, scope.ConditionPolicy))
                 .SequenceEqual(requests))
             throw new InvalidDataException(Resources.Messages.ma());
 
         HashSet<string> seenLedgerShas = new(StringComparer.Ordinal);
-        foreach (ArchiveRequest3 scope in manifest.Scopes)
+        foreach (ManifestScope scope in manifest.Scopes)
         {
             bool hasUnavailableInterval = ledger?.FindInterval(
                 scope.Symbol,

@@ -16,11 +16,11 @@ public sealed partial class MassiveDataService : IDisposable
     private sealed partial class DayDownloadContext
     {
         public DateTime SelectedDay;
-        public DownloadContext3 exportContext;
+        public DayExportContext exportContext;
         public Func<MassiveArchiveSecurityWindow, bool> windowFilter;
     }
 
-    private sealed class DownloadContext3
+    private sealed class DayExportContext
     {
         public DateTime anchorDate;
         public string fingerprint;

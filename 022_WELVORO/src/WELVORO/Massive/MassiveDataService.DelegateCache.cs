@@ -299,7 +299,7 @@ public sealed partial class MassiveDataService : IDisposable
     /// Loads a single trade date for one set of pending symbols, shrinking that set as results
     /// arrive.
     /// </summary>
-    private sealed class CoverageLoader2
+    private sealed class TradeDateCoverageLoader
     {
         public DateTime TradeDate;
         public (DateTime FromUtc, DateTime ToUtc) CoverageBounds;
@@ -348,7 +348,7 @@ public sealed partial class MassiveDataService : IDisposable
             return false;
         }
     }
-    private sealed partial class DownloadContext2
+    private sealed partial class TradeTickDownloadContext
     {
         public MassiveDownloadRequest Request;
         public MassiveDataService Service;

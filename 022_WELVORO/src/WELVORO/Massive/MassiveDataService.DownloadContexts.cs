@@ -13,7 +13,7 @@ namespace WELVORO.Massive;
 
 public sealed partial class MassiveDataService : IDisposable
 {
-	private sealed partial class DownloadContext2
+	private sealed partial class TradeTickDownloadContext
 	{
 		internal async Task DownloadAsync4()
 		{
@@ -78,7 +78,7 @@ public sealed partial class MassiveDataService : IDisposable
 	private sealed class DateFilter
 	{
 		public DateTime periodStart;
-		public DownloadContext2 downloader = null!;
+		public TradeTickDownloadContext downloader = null!;
 
 		internal bool IsPeriodUncovered(DownloadItem slice)
 		{
@@ -112,7 +112,7 @@ public sealed partial class MassiveDataService : IDisposable
 	private sealed class CoverageRangeFactory
 	{
 		public DateTime periodStart;
-		public DownloadContext2 downloader = null!;
+		public TradeTickDownloadContext downloader = null!;
 
 		internal MarketDataCoverageRange CreateCoverageRange(DownloadItem slice)
 		{

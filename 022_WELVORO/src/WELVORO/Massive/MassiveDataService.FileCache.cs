@@ -9,8 +9,8 @@ public sealed partial class MassiveDataService : IDisposable {
         private readonly Symbol symbol;
         private readonly DateTime from;
         private readonly DateTime to;
-        private readonly MassiveDataService.ArchiveSession2 migration;
-        public DownloadItem(Symbol Symbol, DateTime From, DateTime To, MassiveDataService.ArchiveSession2 Migration) {
+        private readonly MassiveDataService.MigrationSession migration;
+        public DownloadItem(Symbol Symbol, DateTime From, DateTime To, MassiveDataService.MigrationSession Migration) {
             symbol = Symbol;
             from = From;
             to = To;
@@ -19,7 +19,7 @@ public sealed partial class MassiveDataService : IDisposable {
         public Symbol Symbol { get => symbol; init => symbol = value; }
         public DateTime From { get => from; init => from = value; }
         public DateTime To { get => to; init => to = value; }
-        public MassiveDataService.ArchiveSession2 Migration { get => migration; init => migration = value; }
+        public MassiveDataService.MigrationSession Migration { get => migration; init => migration = value; }
         public override string ToString() {
             var sb = new System.Text.StringBuilder();
             sb.Append(global::Resources.Messages.jj());
@@ -45,7 +45,7 @@ public sealed partial class MassiveDataService : IDisposable {
         /// <summary>
         /// Mixes all four fields that Equals compares, so equal items always hash alike.
         /// </summary>
-        public override int GetHashCode() => ((EqualityComparer<Symbol>.Default.GetHashCode(symbol) * -1521134295 + EqualityComparer<DateTime>.Default.GetHashCode(from)) * -1521134295 + EqualityComparer<DateTime>.Default.GetHashCode(to)) * -1521134295 + EqualityComparer<MassiveDataService.ArchiveSession2>.Default.GetHashCode(migration);
+        public override int GetHashCode() => ((EqualityComparer<Symbol>.Default.GetHashCode(symbol) * -1521134295 + EqualityComparer<DateTime>.Default.GetHashCode(from)) * -1521134295 + EqualityComparer<DateTime>.Default.GetHashCode(to)) * -1521134295 + EqualityComparer<MassiveDataService.MigrationSession>.Default.GetHashCode(migration);
         public override bool Equals(object obj) {
             switch (obj) {
             case DownloadItem other when Equals(other): return true;
@@ -56,8 +56,8 @@ public sealed partial class MassiveDataService : IDisposable {
         /// Migration has no Equals override, so two items are equal only if they share the same
         /// session instance.
         /// </summary>
-        public bool Equals(DownloadItem other) => EqualityComparer<Symbol>.Default.Equals(symbol, other.symbol) && EqualityComparer<DateTime>.Default.Equals(from, other.from) && EqualityComparer<DateTime>.Default.Equals(to, other.to) && EqualityComparer<MassiveDataService.ArchiveSession2>.Default.Equals(migration, other.migration);
-        public void Deconstruct(out Symbol Symbol, out DateTime From, out DateTime To, out MassiveDataService.ArchiveSession2 Migration) {
+        public bool Equals(DownloadItem other) => EqualityComparer<Symbol>.Default.Equals(symbol, other.symbol) && EqualityComparer<DateTime>.Default.Equals(from, other.from) && EqualityComparer<DateTime>.Default.Equals(to, other.to) && EqualityComparer<MassiveDataService.MigrationSession>.Default.Equals(migration, other.migration);
+        public void Deconstruct(out Symbol Symbol, out DateTime From, out DateTime To, out MassiveDataService.MigrationSession Migration) {
             Symbol = this.Symbol;
             From = this.From;
             To = this.To;
@@ -67,10 +67,10 @@ public sealed partial class MassiveDataService : IDisposable {
     /// <summary>
     /// Owns the archive: disposing the session disposes it, while Queries is left as is.
     /// </summary>
-    private sealed class ArchiveSession2 : IDisposable {
+    private sealed class MigrationSession : IDisposable {
         private readonly MassiveDataWriter.MassiveFileSession archive;
         private readonly System.Collections.Generic.List<(DateTime From, DateTime End, long Start)> queries = [];
-        public ArchiveSession2(MassiveDataWriter.MassiveFileSession archive) {
+        public MigrationSession(MassiveDataWriter.MassiveFileSession archive) {
             this.archive = archive;
         }
         public MassiveDataWriter.MassiveFileSession Archive => archive;

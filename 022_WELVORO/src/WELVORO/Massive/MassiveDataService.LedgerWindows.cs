@@ -7,12 +7,12 @@ public sealed partial class MassiveDataService : IDisposable
     public string QuoteArchiveDirectory =>
         System.IO.Path.Combine(archiveRoot, "MassiveData", "Archives", "QuoteArchives");
 
-    private static List<ArchiveRequest2> ClipWindows(
+    private static List<SymbolScope> ClipWindows(
         IReadOnlyList<MassiveArchiveSecurityWindow> windows,
         DateTime fromUtc,
         DateTime toUtc)
     {
-        var result = new List<ArchiveRequest2>();
+        var result = new List<SymbolScope>();
         // Sorting by symbol, then start, keeps each symbol's windows together, so the merge below
         // only needs to compare against the last entry.
         foreach (var window in windows.Where(window => window.FromUtc < toUtc && window.ToUtc > fromUtc)
@@ -21,7 +21,7 @@ public sealed partial class MassiveDataService : IDisposable
         {
             var clippedFrom = window.FromUtc > fromUtc ? window.FromUtc : fromUtc;
             var clippedTo = window.ToUtc < toUtc ? window.ToUtc : toUtc;
-            var clipped = new ArchiveRequest2(window.Symbol, clippedFrom, clippedTo, window.SecurityIdentity);
+            var clipped = new SymbolScope(window.Symbol, clippedFrom, clippedTo, window.SecurityIdentity);
             if (result.Count > 0)
             {
                 var last = result[^1];
@@ -34,7 +34,7 @@ public sealed partial class MassiveDataService : IDisposable
                         throw new InvalidDataException(
                             "Massive cohort windows of one symbol overlap with different security identities.");
                     if (clipped.ToUtc > last.ToUtc)
-                        result[^1] = new ArchiveRequest2(last.Symbol, last.FromUtc, clipped.ToUtc, last.SecurityIdentity);
+                        result[^1] = new SymbolScope(last.Symbol, last.FromUtc, clipped.ToUtc, last.SecurityIdentity);
                     continue;
                 }
             }

@@ -24,7 +24,7 @@ public sealed partial class MassiveDataService : IDisposable
         private readonly DateTime startUtc = StartUtc;
         private readonly DateTime endUtc = EndUtc;
         private readonly long records = Records;
-        private readonly ArchiveRequest3[] scopes = Scopes;
+        private readonly ManifestScope[] scopes = Scopes;
 
         public string Transport { get => transport; init => transport = value; }
         public string Order { get => order; init => order = value; }
@@ -33,7 +33,7 @@ public sealed partial class MassiveDataService : IDisposable
         public DateTime StartUtc { get => startUtc; init => startUtc = value; }
         public DateTime EndUtc { get => endUtc; init => endUtc = value; }
         public long Records { get => records; init => records = value; }
-        public ArchiveRequest3[] Scopes { get => scopes; init => scopes = value; }
+        public ManifestScope[] Scopes { get => scopes; init => scopes = value; }
 
         /// <summary>
         /// Clips every window to each matching scope that is not certified empty, keeping only
@@ -59,7 +59,7 @@ public sealed partial class MassiveDataService : IDisposable
             out DateTime startUtc,
             out DateTime endUtc,
             out long records,
-            out ArchiveRequest3[] scopes
+            out ManifestScope[] scopes
         )
         {
             version = Version;

@@ -39,7 +39,7 @@ public sealed partial class MassiveDataService : IDisposable
         }
     }
 
-    private async Task FinalizeMigrationAsync(Symbol symbol, ArchiveSession2 session, CancellationToken cancellationToken)
+    private async Task FinalizeMigrationAsync(Symbol symbol, MigrationSession session, CancellationToken cancellationToken)
     {
         if (session.Queries.Any(DelegateCache.Instance.DateFlag))
         {
@@ -94,7 +94,7 @@ public sealed partial class MassiveDataService : IDisposable
         // The file is read back after publishing so that its hash covers the bytes as written.
         byte[] array = await File.ReadAllBytesAsync(filePath, cancellationToken).ConfigureAwait(false);
 
-        ArchiveEntry3 data = new ArchiveEntry3(manifest.Symbol, manifest.Records, receipt.SourcePath, receipt.Sha256, ToRelativeArchivePath(filePath), MassiveQuoteArchive.ComputeSha256Hex(array));
+        SymbolArchiveBinding data = new SymbolArchiveBinding(manifest.Symbol, manifest.Records, receipt.SourcePath, receipt.Sha256, ToRelativeArchivePath(filePath), MassiveQuoteArchive.ComputeSha256Hex(array));
         // `checked` makes an overflowing byte total throw OverflowException instead of wrapping.
         return new ReceiptBinding(data, receipt, checked(receipt.StoredBytes + array.Length + manifest.Blocks.Sum(DelegateCache.Instance.BlockByteCount)));
     }

@@ -24,7 +24,7 @@ public sealed partial class MassiveDataService : IDisposable
         Action<MassiveDownloadProgressEvent>? progress,
         CancellationToken cancellationToken)
     {
-        var context = new DownloadContext5();
+        var context = new CohortDownloadContext();
         context.Service = this;
         context.Request = request;
         context.OnProgress = progress;

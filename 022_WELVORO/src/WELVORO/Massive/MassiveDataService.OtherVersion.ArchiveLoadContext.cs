@@ -26,7 +26,7 @@ namespace WELVORO.Massive;
 
 public sealed partial class MassiveDataService:IDisposable
 {
-private sealed partial class DownloadContext5
+private sealed partial class CohortDownloadContext
 {
 internal async Task ExecuteAsync()
 {
@@ -54,7 +54,7 @@ private sealed class LoadContext
 {
 public(DateTime Item1,DateTime Item2)RequestedRange;
 public bool HasProvider;
-public DownloadContext5 Context;
+public CohortDownloadContext Context;
 internal bool MatchesSecurityWindow(MassiveArchiveSecurityWindow window)
 {
 // Quote windows must also be marked available; other datasets match on time alone.
@@ -91,7 +91,7 @@ private sealed class DownloadTarget
 {
 public DateTime StartUtc8;
 public Task ReceiptTask;
-public DownloadContext5 Context;
+public CohortDownloadContext Context;
 internal Task<MassiveFilteredSourceReceipt> Run()
 {
 return Context.DownloadDayAsync(StartUtc8,ReceiptTask);

@@ -40,7 +40,7 @@ public sealed partial class MassiveDataService : IDisposable
             .OrderBy(static g => g.Key, StringComparer.Ordinal)
             .ToDictionary(static g => g.Key, context.GroupToWindows, StringComparer.Ordinal);
 
-        ArchiveLoadResult2? catalog = null;
+        FilteredSourceCatalog? catalog = null;
         if (!force && File.Exists(cohortPath))
             catalog = await ProcessQuotesAsync(cohortPath, context.StartDate, context.DateRange, context.Prefix, context.GroupedWindows, context.Scope3, context.StoragePlan, cancellationToken).ConfigureAwait(false);
         context.Catalog = catalog;
@@ -67,7 +67,7 @@ public sealed partial class MassiveDataService : IDisposable
         MassiveFilteredSourceReceipt cohortReceipt = new MassiveFilteredSourceReceipt();
         cohortReceipt.CohortSha256 = context.Scope3;
         cohortReceipt.SourceFingerprintId = context.Prefix;
-        List<ArchiveEntry3> captureBindings = new List<ArchiveEntry3>(context.Sources.Length);
+        List<SymbolArchiveBinding> captureBindings = new List<SymbolArchiveBinding>(context.Sources.Length);
 
         for (int i = 0; i < context.Tickers.Length; i++)
         {

@@ -36,7 +36,7 @@ public sealed partial class MassiveDataService : IDisposable
         bool resume,
         bool requireExistingSource)
     {
-        var context = new ArchiveLoader2();
+        var context = new SourceArchiveLoader();
         context.Semaphore = semaphore;
         context.Manifest9 = options;
         context.SourceKey = archiveRoot;

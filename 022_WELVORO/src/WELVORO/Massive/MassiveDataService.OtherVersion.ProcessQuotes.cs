@@ -16,7 +16,7 @@ public sealed partial class MassiveDataService : IDisposable
     /// rejects it on the first mismatch. Returns a binding for each security, plus the securities
     /// whose outage ledger the provider has no interval for.
     /// </summary>
-    private async Task<ArchiveLoadResult2> ProcessQuotesAsync(string receiptPath, DateTime nyDate, (DateTime StartUtc, DateTime EndUtc) window, string sourceKey, Dictionary<string, IReadOnlyList<SecurityWindowGroup>> windowsBySymbol, string cohortSha256, LoadOptions provider, CancellationToken cancellationToken)
+    private async Task<FilteredSourceCatalog> ProcessQuotesAsync(string receiptPath, DateTime nyDate, (DateTime StartUtc, DateTime EndUtc) window, string sourceKey, Dictionary<string, IReadOnlyList<SecurityWindowGroup>> windowsBySymbol, string cohortSha256, LoadOptions provider, CancellationToken cancellationToken)
     {
         var receiptBytes = await File.ReadAllBytesAsync(receiptPath, cancellationToken).ConfigureAwait(false);
         var receipt = JsonSerializer.Deserialize<MassiveFilteredSourceReceipt>(receiptBytes, jsonOptions)
@@ -243,6 +243,6 @@ public sealed partial class MassiveDataService : IDisposable
             || receipt.Source.LastNs != receipt.TradeSourceOverrides.Values.Max(static value => value.LastNs))
             throw CreateInvalidDateException(nyDate, Resources.Messages.SelectedBytesMismatch());
 
-        return new ArchiveLoadResult2(receipt, bindings, pendingSymbols);
+        return new FilteredSourceCatalog(receipt, bindings, pendingSymbols);
     }
 }

@@ -13,7 +13,7 @@ namespace WELVORO.Massive
     partial
     class MassiveDataService: IDisposable
     {
-        private sealed partial class ArchiveLoader2
+        private sealed partial class SourceArchiveLoader
         {
             internal async Task<MassiveFilteredSourceReceipt>
             FilterReceiptAsync
@@ -104,7 +104,7 @@ namespace WELVORO.Massive
         }
 
         private sealed class
-        LoadContext2
+        QuoteArchiveReadContext
         {
             public IReadOnlyList<(DateTime, DateTime)>
                 ExcludedRanges;
@@ -164,7 +164,7 @@ namespace WELVORO.Massive
         }
 
         private sealed class
-        ArchiveJob2
+        QuoteArchiveSaveContext
         {
             public List<MassiveQuoteTick>
                 Ticks;
@@ -287,7 +287,7 @@ namespace WELVORO.Massive
         }
 
         private sealed partial class
-        CohortContext2
+        SymbolWindowFilter
         {
             public String
                 Label;

@@ -5,7 +5,7 @@ namespace WELVORO.Massive;
 
 public sealed partial class MassiveDataService : IDisposable
 {
-    private sealed partial record ArchiveEntry2;
+    private sealed partial record DiskSpaceRequirement;
 
     /// <summary>
     /// Record equality compares all three fields, so two windows match only when both bounds and

@@ -10,7 +10,7 @@ namespace WELVORO.Massive;
 
 public sealed partial class MassiveDataService : IDisposable
 {
-	private async Task<long> DownloadPeriodAsync(Symbol symbol, DateTime fromDate, DateTime toDate, ArchiveSession2 target, CancellationToken ct)
+	private async Task<long> DownloadPeriodAsync(Symbol symbol, DateTime fromDate, DateTime toDate, MigrationSession target, CancellationToken ct)
 	{
 		var list = await GetTradeTicksAsync3(symbol.Ticker, fromDate, toDate, ct).ConfigureAwait(continueOnCapturedContext: false);
 		long stored;

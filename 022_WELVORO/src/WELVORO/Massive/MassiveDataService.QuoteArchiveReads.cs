@@ -21,7 +21,7 @@ public sealed partial class MassiveDataService : IDisposable
         CancellationToken cancellationToken,
         MassiveQuoteStorageMode? storageMode = null)
     {
-        var context = new LoadContext2();
+        var context = new QuoteArchiveReadContext();
         context.Day = date;
         context.Enabled = reuseExisting;
         context.StorageMode = storageMode;

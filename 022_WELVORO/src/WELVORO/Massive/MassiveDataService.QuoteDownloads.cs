@@ -18,7 +18,7 @@ public sealed partial class MassiveDataService : IDisposable
     private async Task<long> DownloadQuotesAsync(
         Symbol symbol,
         MassiveDownloadRequest request,
-        Action<DownloadProgress2>? progressCallback,
+        Action<DayDownloadProgress>? progressCallback,
         CancellationToken cancellationToken)
     {
         // Truncating to midnight makes the loop step over whole calendar days.
@@ -53,7 +53,7 @@ public sealed partial class MassiveDataService : IDisposable
             totalRecords += archive.Records;
             
             // Pre-increment makes the first report read 1 of totalDays.
-            progressCallback?.Invoke(new DownloadProgress2(++processedDays, totalDays, dateUtc, totalRecords));
+            progressCallback?.Invoke(new DayDownloadProgress(++processedDays, totalDays, dateUtc, totalRecords));
         }
         
         return totalRecords;

@@ -21,7 +21,7 @@ namespace WELVORO.Massive
             Func<MassiveQuoteArchive.ArchiveManifest, bool> isReusable,
             CancellationToken ct)
         {
-            var job = new ArchiveJob2();
+            var job = new QuoteArchiveSaveContext();
             job.CancelToken = ct;
             job.StartUtc = day;
             job.SourcePath = MassiveQuoteArchive.BuildArchivePath(archiveDirectory, symbol, job.StartUtc);

@@ -48,7 +48,7 @@ public sealed partial class MassiveDataService : IDisposable
         string symbol,
         CancellationToken ct)
     {
-        var symbolFilter = new CohortContext2 { Label = symbol };
+        var symbolFilter = new SymbolWindowFilter { Label = symbol };
         var windows = new List<MassiveArchiveSecurityWindow>();
         string[] candidatePaths =
         {

@@ -219,7 +219,7 @@ public sealed partial class MassiveDataService : IDisposable
             : line;
     }
 
-    private sealed partial record ArchiveEntry2(string Path, long Required, long Available, long WorkingRequired)
+    private sealed partial record DiskSpaceRequirement(string Path, long Required, long Available, long WorkingRequired)
     {
         /// <summary>
         /// Null when Available equals or exceeds Required; for example, 100 required with 99

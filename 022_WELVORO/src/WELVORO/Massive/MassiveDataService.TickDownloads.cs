@@ -63,7 +63,7 @@ public sealed partial class MassiveDataService : IDisposable
         return null;
     }
 
-    private async Task<long> DownloadTicksAsync (Symbol symbol, MassiveDownloadRequest request, Action<DownloadProgress2> onTickDayProgress, CancellationToken cancellationToken) {
+    private async Task<long> DownloadTicksAsync (Symbol symbol, MassiveDownloadRequest request, Action<DayDownloadProgress> onTickDayProgress, CancellationToken cancellationToken) {
         var totalRows=0L; var startUtc=NormalizeDownloadDateUtc(request.FromDate); var requestedEndExclusive=NormalizeDownloadDateUtc(request.ToDate);
         // The end is exclusive and must be strictly after the start.
         if(requestedEndExclusive<=startUtc) throw new ArgumentOutOfRangeException(nameof(request));
@@ -82,9 +82,9 @@ public sealed partial class MassiveDataService : IDisposable
             var dayStart=day; var dayEndExclusive=day.AddDays(1); if(dayStart>safeEndUtc) break; if(dayEndExclusive>requestedEndExclusive) dayEndExclusive=requestedEndExclusive;
             // A day reaching into the open period is not downloaded. Progress is reported once and
             // the loop stops, so only closed days are stored.
-            if(dayEndExclusive>currentStorageStartUtc) { onTickDayProgress?.Invoke(new DownloadProgress2(dayIndex,totalDays,day,totalRows)); break; }
+            if(dayEndExclusive>currentStorageStartUtc) { onTickDayProgress?.Invoke(new DayDownloadProgress(dayIndex,totalDays,day,totalRows)); break; }
             cancellationToken.ThrowIfCancellationRequested();
-            onTickDayProgress?.Invoke(new DownloadProgress2(dayIndex,totalDays,day,totalRows));
+            onTickDayProgress?.Invoke(new DayDownloadProgress(dayIndex,totalDays,day,totalRows));
             var rows=await GetTradeTicksAsync3(symbol.Ticker,dayStart,dayEndExclusive,cancellationToken); totalRows+= rows.Count;
             if(rows.Count>0)
                 await SaveTradeTicksAsync(symbol,migration,rows,cancellationToken).ConfigureAwait(false);
@@ -95,11 +95,11 @@ public sealed partial class MassiveDataService : IDisposable
         return totalRows;
     }
 
-    private ArchiveSession2 PrepareMigration (Symbol symbol) { 
-        var day=dataWriter.OpenSymbolCache(symbol); return day==null?null:new ArchiveSession2(day);
+    private MigrationSession PrepareMigration (Symbol symbol) { 
+        var day=dataWriter.OpenSymbolCache(symbol); return day==null?null:new MigrationSession(day);
     }
 
-    private Task SaveTradeTicksAsync (Symbol symbol, ArchiveSession2 migration, IReadOnlyList<MassiveMarketData.MassiveTradeTick> ticks, CancellationToken cancellationToken) {
+    private Task SaveTradeTicksAsync (Symbol symbol, MigrationSession migration, IReadOnlyList<MassiveMarketData.MassiveTradeTick> ticks, CancellationToken cancellationToken) {
         if(migration is not null) return migration.Archive.WriteAsync(ticks,cancellationToken);
         return dataWriter.AppendTradeTicksAsync(symbol.Ticker,symbol.AssetClass,ticks,cancellationToken);
     }
@@ -110,7 +110,7 @@ public sealed partial class MassiveDataService : IDisposable
     /// open, and the archive already covers it. Without resume, or with a session open, the window
     /// is always downloaded.
     /// </summary>
-    private (DateTime UtcStart,DateTime UtcEnd,bool Ok) ResolveDownloadWindow (Symbol symbol, MassiveDownloadRequest request, ArchiveSession2 migration) { var from=NormalizeDownloadDateUtc(request.FromDate); var to=NormalizeDownloadDateUtc(request.ToDate); if(to<from) throw new ArgumentOutOfRangeException(nameof(request)); var resolved=GetResolvedRange(MassiveDownloadResolution.Tick,from,to); from=resolved.Item1; to=resolved.Item2; var aligned=MarketDataCoverage.AlignToStoragePeriod(from,to,TimeSpan.TicksPerMillisecond); from=aligned.Item1; to=aligned.Item2; var now=DateTime.UtcNow; var currentStorageStartUtc=new DateTime(now.Ticks/TimeSpan.TicksPerMillisecond*TimeSpan.TicksPerMillisecond,DateTimeKind.Utc); var safeEndUtc=currentStorageStartUtc.AddTicks(-1); if(to>safeEndUtc) to=safeEndUtc; if(to<from) return (from,to,true); if(!request.ResumeIfPossible) return (from,to,false); if(migration!=null) return (from,to,false); if(MarketDataCoverage.Covers(BuildArchiveFilePath(symbol,MassiveDownloadResolution.Tick),CreateCoverageIdentity(symbol,MassiveDownloadResolution.Tick),from,to)) return (from,to,true); return (from,to,false); }
+    private (DateTime UtcStart,DateTime UtcEnd,bool Ok) ResolveDownloadWindow (Symbol symbol, MassiveDownloadRequest request, MigrationSession migration) { var from=NormalizeDownloadDateUtc(request.FromDate); var to=NormalizeDownloadDateUtc(request.ToDate); if(to<from) throw new ArgumentOutOfRangeException(nameof(request)); var resolved=GetResolvedRange(MassiveDownloadResolution.Tick,from,to); from=resolved.Item1; to=resolved.Item2; var aligned=MarketDataCoverage.AlignToStoragePeriod(from,to,TimeSpan.TicksPerMillisecond); from=aligned.Item1; to=aligned.Item2; var now=DateTime.UtcNow; var currentStorageStartUtc=new DateTime(now.Ticks/TimeSpan.TicksPerMillisecond*TimeSpan.TicksPerMillisecond,DateTimeKind.Utc); var safeEndUtc=currentStorageStartUtc.AddTicks(-1); if(to>safeEndUtc) to=safeEndUtc; if(to<from) return (from,to,true); if(!request.ResumeIfPossible) return (from,to,false); if(migration!=null) return (from,to,false); if(MarketDataCoverage.Covers(BuildArchiveFilePath(symbol,MassiveDownloadResolution.Tick),CreateCoverageIdentity(symbol,MassiveDownloadResolution.Tick),from,to)) return (from,to,true); return (from,to,false); }
 
     private async Task<List<MassiveMarketData.MassiveAggregateBar>> GetAggregateBarsAsync (string ticker, string timespan, DateTime fromUtc, DateTime toUtc, CancellationToken cancellationToken, int multiplier = 1, MassiveDataService.CoverageRecorder refresh = null) {
         if (string.IsNullOrWhiteSpace(timespan))

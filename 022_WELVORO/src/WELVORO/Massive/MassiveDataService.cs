@@ -91,7 +91,7 @@ public sealed partial class MassiveDataService : IDisposable
         EnsureFreeSpace(path, FilteredArchiveDiskReserve);
     }
 
-    private ArchiveEntry2 BuildFilteredSource(
+    private DiskSpaceRequirement BuildFilteredSource(
         MassiveArchiveCohort cohort,
         string targetDirectory,
         string[] datasetNames,
@@ -159,7 +159,7 @@ public sealed partial class MassiveDataService : IDisposable
         if (workingDirectory != null)
             locations[workingDirectory] = (locations.GetValueOrDefault(workingDirectory).Item1, true);
 
-        ArchiveEntry2? tightest = null;
+        DiskSpaceRequirement? tightest = null;
         var workingRequired = 0L;
         foreach (var group in locations
                      .Select(entry => (entry.Key, entry.Value, resolver(entry.Key)))
@@ -182,7 +182,7 @@ public sealed partial class MassiveDataService : IDisposable
             // Headroom is available minus required. The comparison is strict, so on a tie the
             // first group seen wins.
             if (tightest is null || available - required < tightest.Available - tightest.Required)
-                tightest = new ArchiveEntry2(location.Item1, required, available, 0L);
+                tightest = new DiskSpaceRequirement(location.Item1, required, available, 0L);
         }
 
         // Never null here: targetDirectory is always added to locations, so at least one group is
