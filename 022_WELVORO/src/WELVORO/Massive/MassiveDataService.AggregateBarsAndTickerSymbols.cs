@@ -82,7 +82,7 @@ public sealed partial class MassiveDataService : IDisposable
 
     #endregion
 
-    private async Task<List<MassiveTradeTick>> GetTradeTicksAsync3(string symbol, DateTime fromUtc, DateTime toUtc, CancellationToken cancellationToken)
+    private async Task<List<MassiveTradeTick>> GetTradeTicksPreferringFlatFilesAsync(string symbol, DateTime fromUtc, DateTime toUtc, CancellationToken cancellationToken)
     {
         (fromUtc, toUtc) = NormalizeUtcRange(fromUtc, toUtc, Messages.Ie());
         // Flat files are used only when preferred and a client exists.

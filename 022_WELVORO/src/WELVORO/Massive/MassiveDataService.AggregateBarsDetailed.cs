@@ -39,7 +39,7 @@ public sealed partial class MassiveDataService : IDisposable
         Dictionary<DateTime, MassiveAggregateBar> barsByTime = [];
 
         // The per-page callback is wired only when a coverage recorder was supplied.
-        Action<JsonElement, int, bool>? onPage = callbacks.loader is null ? null : callbacks.Invoke2;
+        Action<JsonElement, int, bool>? onPage = callbacks.loader is null ? null : callbacks.OnPage;
 
         await foreach (JsonElement item
             in RestClient.EnumerateElements(path, query, cancellationToken, adjusted, descending, onPage).ConfigureAwait(false))

@@ -65,7 +65,7 @@ public sealed partial class MassiveDataService : IDisposable
         {
             // When OnTradesDone is null it becomes MarkTradesDone and stays stored; a handler set
             // beforehand is passed unchanged.
-            List<MassiveTradeTick> ticks = await GetTradeTicksAsync2(
+            List<MassiveTradeTick> ticks = await ReadTradeTicksFromFileAsync(
                 ticker,
                 Batch.Symbol,
                 StartTime,

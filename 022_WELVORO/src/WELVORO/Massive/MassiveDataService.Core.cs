@@ -112,13 +112,13 @@ public sealed partial class MassiveDataService
                     // Process oldest day while the next ones are loading
                     if (pipelineQueue.Count > maxConcurrentDays)
                     {
-                        await DownloadAsync4().ConfigureAwait(false);
+                        await SaveNextDayAsync().ConfigureAwait(false);
                     }
                 }
 
                 while (pipelineQueue.Count > 0)
                 {
-                    await DownloadAsync4().ConfigureAwait(false);
+                    await SaveNextDayAsync().ConfigureAwait(false);
                 }
 
                 foreach (var item in items)
@@ -157,7 +157,7 @@ public sealed partial class MassiveDataService
                 }
             }
 
-            async Task DownloadAsync4()
+            async Task SaveNextDayAsync()
             {
                 var (_, symbolsToFetch, dayTask) = pipelineQueue.Dequeue();
                 var dayTicks = await dayTask.ConfigureAwait(false);
@@ -186,7 +186,7 @@ public sealed partial class MassiveDataService
                     }
                 }
 
-                // No locking is needed because DownloadAsync4 is awaited one call at a time. The
+                // No locking is needed because SaveNextDayAsync is awaited one call at a time. The
                 // percentage uses integer division, so 7 of 9 days gives 77.
                 var done = ++completedDays;
                 if (done % 20 == 0 || done == totalDays)

@@ -15,7 +15,7 @@ public sealed partial class MassiveDataService : IDisposable
 {
 	private sealed partial class TradeTickDownloadContext
 	{
-		internal async Task DownloadAsync4()
+		internal async Task SaveNextDayAsync()
 		{
 			(DateTime currentDay, List<DownloadItem> symbolSlices, Task<Dictionary<string, List<MassiveTradeTick>>> pending) = PendingBatches.Dequeue();
 			Dictionary<string, List<MassiveTradeTick>> results = await pending.ConfigureAwait(false);
@@ -144,7 +144,7 @@ public sealed partial class MassiveDataService : IDisposable
 		public int? limit;
 		public Action<JsonElement, int, bool> onProgress = null!;
 
-		internal void Invoke2(JsonElement page, int count, bool isLast)
+		internal void OnPage(JsonElement page, int count, bool isLast)
 		{
 			loader.ReadCompletionProof(page, count, isLast, limit);
 		}

@@ -56,7 +56,7 @@ public sealed partial class MassiveDataService : IDisposable
             FlatFileClient != null &&
             configuration.PreferFlatFiles)
         {
-            MassiveDownloadResult flatFileResult = await DownloadAsync3(symbols, request, onProgress, cancellationToken).ConfigureAwait(false);
+            MassiveDownloadResult flatFileResult = await DownloadTickersAsync(symbols, request, onProgress, cancellationToken).ConfigureAwait(false);
             return request.RefreshCorporateActions
                 ? await ContinueDownloadAsync(symbols, flatFileResult, cancellationToken).ConfigureAwait(false)
                 : flatFileResult;

@@ -12,7 +12,7 @@ public sealed partial class MassiveDataService : IDisposable
 {
 	private async Task<long> DownloadPeriodAsync(Symbol symbol, DateTime fromDate, DateTime toDate, MigrationSession target, CancellationToken ct)
 	{
-		var list = await GetTradeTicksAsync3(symbol.Ticker, fromDate, toDate, ct).ConfigureAwait(continueOnCapturedContext: false);
+		var list = await GetTradeTicksPreferringFlatFilesAsync(symbol.Ticker, fromDate, toDate, ct).ConfigureAwait(continueOnCapturedContext: false);
 		long stored;
 		// An empty result skips both the save and the log line, so nothing is written to the
 		// archive and zero is returned.

@@ -130,7 +130,7 @@ public sealed partial class MassiveDataService : IDisposable
         DeriveExecutionCoreArchiveAsync(entry, directory, cancellationToken);
 
     /// <summary>Downloads the given tickers as the request asks, one symbol at a time.</summary>
-    private Task<MassiveDownloadResult> DownloadAsync3(IReadOnlyList<string> tickers, MassiveDownloadRequest request, Action<MassiveDownloadProgressEvent> progress, CancellationToken cancellationToken) =>
+    private Task<MassiveDownloadResult> DownloadTickersAsync(IReadOnlyList<string> tickers, MassiveDownloadRequest request, Action<MassiveDownloadProgressEvent> progress, CancellationToken cancellationToken) =>
         DownloadSymbolsAsync(request, [.. tickers], progress, cancellationToken);
 
     /// <summary>

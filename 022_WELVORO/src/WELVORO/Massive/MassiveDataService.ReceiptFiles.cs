@@ -53,7 +53,7 @@ public sealed partial class MassiveDataService : IDisposable
     private static Task WriteReceiptAsync(string path, MassiveMarketArchiveReceipt receipt, CancellationToken cancellationToken) =>
         AmmbAtomicFileWriter.WriteAsync(path, (stream, ct) => JsonSerializer.SerializeAsync(stream, receipt, jsonOptions, ct), cancellationToken);
 
-    private static Task WriteBytesAsync2(string path, byte[] bytes, CancellationToken cancellationToken) =>
+    private static Task WriteBytesAtomicallyAsync(string path, byte[] bytes, CancellationToken cancellationToken) =>
         AmmbAtomicFileWriter.WriteAsync(path, (stream, ct) => stream.WriteAsync(bytes, ct).AsTask(), cancellationToken);
 
     internal static string BuildDatePrefix(DateTime day) =>

@@ -85,7 +85,7 @@ public sealed partial class MassiveDataService : IDisposable
             if(dayEndExclusive>currentStorageStartUtc) { onTickDayProgress?.Invoke(new DayDownloadProgress(dayIndex,totalDays,day,totalRows)); break; }
             cancellationToken.ThrowIfCancellationRequested();
             onTickDayProgress?.Invoke(new DayDownloadProgress(dayIndex,totalDays,day,totalRows));
-            var rows=await GetTradeTicksAsync3(symbol.Ticker,dayStart,dayEndExclusive,cancellationToken); totalRows+= rows.Count;
+            var rows=await GetTradeTicksPreferringFlatFilesAsync(symbol.Ticker,dayStart,dayEndExclusive,cancellationToken); totalRows+= rows.Count;
             if(rows.Count>0)
                 await SaveTradeTicksAsync(symbol,migration,rows,cancellationToken).ConfigureAwait(false);
             // Runs after every closed day, including days with no rows, so each day's archive

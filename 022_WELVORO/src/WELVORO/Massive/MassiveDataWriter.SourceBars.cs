@@ -198,7 +198,7 @@ public sealed partial class MassiveDataWriter
     }
 
     /// <summary>Atomically writes a trade tick file.</summary>
-    private static Task WriteTradeTicksAsync2(
+    private static Task WriteTradeTickRangeAsync(
         string path, long rangeStart, long rangeEnd, IReadOnlyList<MassiveTradeTick> ticks,
         long totalVolume, long targetQuantityScale, PriceScale currentScale, PriceScale basePriceScale,
         CancellationToken token, long rangeMin = 0L, long rangeMax = 0L)

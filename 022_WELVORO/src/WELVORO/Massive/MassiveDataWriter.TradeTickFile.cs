@@ -70,7 +70,7 @@ public sealed partial class MassiveDataWriter
             // Searching for lastKey + 1 puts records stamped exactly lastKey inside the replaced
             // range. The checked add throws at long.MaxValue.
             long spliceEnd = FindRecordIndex(filePath, dataOffset, existingCount, checked(lastKey + 1L));
-            await WriteTradeTicksAsync2(filePath, dataOffset, spliceStart, orderedTicks, sizeScale, targetSizeScale, priceScale, targetPriceScale, cancellationToken, spliceEnd, existingCount - spliceEnd).ConfigureAwait(false);
+            await WriteTradeTickRangeAsync(filePath, dataOffset, spliceStart, orderedTicks, sizeScale, targetSizeScale, priceScale, targetPriceScale, cancellationToken, spliceEnd, existingCount - spliceEnd).ConfigureAwait(false);
             return;
         }
 
@@ -79,7 +79,7 @@ public sealed partial class MassiveDataWriter
         // re-encoded from insertIndex. Otherwise the ticks are appended as-is.
         if (insertIndex < existingCount || sizeScale != targetSizeScale || targetPriceScale != priceScale)
         {
-            await WriteTradeTicksAsync2(filePath, dataOffset, insertIndex, orderedTicks, sizeScale, targetSizeScale, priceScale, targetPriceScale, cancellationToken, 0L, 0L).ConfigureAwait(false);
+            await WriteTradeTickRangeAsync(filePath, dataOffset, insertIndex, orderedTicks, sizeScale, targetSizeScale, priceScale, targetPriceScale, cancellationToken, 0L, 0L).ConfigureAwait(false);
         }
         else
         {

@@ -95,7 +95,7 @@ public sealed partial class MassiveWebSocketClient : IDisposable
         internal bool IsNotBlank(string value) =>
             !string.IsNullOrWhiteSpace(value);
 
-        internal string Trim2(string value) =>
+        internal string TrimValue(string value) =>
             value.Trim();
 
         internal int? ReadNullableInt(JsonElement value)

@@ -19,7 +19,7 @@ public sealed partial class MassiveWebSocketClient : IDisposable
         MaxBackoff = TimeSpan.FromSeconds(30);
         CloseTimeout = TimeSpan.FromSeconds(15);
         DefaultHeartbeatInterval = TimeSpan.FromSeconds(20);
-        CloseTimeout2 = TimeSpan.FromSeconds(10);
+        DefaultHeartbeatTimeout = TimeSpan.FromSeconds(10);
     }
 
     private void RaiseHandlers<T>(EventHandler<T>? subscribers, T args, string failureMessage)

@@ -38,7 +38,7 @@ namespace WELVORO.Massive
                 // One deadline covers connect, sign-in and the whole wait for confirmation.
                 lnk.CancelAfter(CloseTimeout);
                 await socket.ConnectAsync(endpoint, lnk.Token).ConfigureAwait(false);
-                await SubscribeAsync2(Resources.Messages.Rg(), apiKey, lnk.Token).ConfigureAwait(false);
+                await SendActionAsync(Resources.Messages.Rg(), apiKey, lnk.Token).ConfigureAwait(false);
                 await RunReceiveLoopAsync(lnk.Token).ConfigureAwait(false);
 
                 string[] syms = GetChannelKeys();
@@ -48,7 +48,7 @@ namespace WELVORO.Massive
                 }
 
                 PendingRequest subscription = new PendingRequest(syms, GetFeedTimeUtc());
-                await SubscribeAsync2(Resources.Messages.RH(), string.Join(',', syms), lnk.Token).ConfigureAwait(false);
+                await SendActionAsync(Resources.Messages.RH(), string.Join(',', syms), lnk.Token).ConfigureAwait(false);
 
                 while (!subscription.Completion.Task.IsCompleted)
                 {

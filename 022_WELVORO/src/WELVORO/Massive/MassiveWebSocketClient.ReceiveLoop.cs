@@ -35,7 +35,7 @@ public sealed partial class MassiveWebSocketClient : IDisposable
 					using (CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, this.shutdownSource.Token))
 					{
 						timeout.CancelAfter(MassiveWebSocketClient.CloseTimeout);
-						await this.SubscribeAsync2(Resources.Messages.Rk(), string.Join(',', array), timeout.Token).ConfigureAwait(false);
+						await this.SendActionAsync(Resources.Messages.Rk(), string.Join(',', array), timeout.Token).ConfigureAwait(false);
 					}
 				}
 			}

@@ -16,7 +16,7 @@ public sealed partial class MassiveWebSocketClient : IDisposable
             using CancellationTokenSource linkedSource = CancellationTokenSource.CreateLinkedTokenSource(shutdownSource.Token);
             // Cancels on shutdown or after CloseTimeout, whichever comes first.
             linkedSource.CancelAfter(CloseTimeout);
-            await SubscribeAsync2(Resources.Messages.Rk(), string.Join(',', channels), linkedSource.Token).ConfigureAwait(continueOnCapturedContext: false);
+            await SendActionAsync(Resources.Messages.Rk(), string.Join(',', channels), linkedSource.Token).ConfigureAwait(continueOnCapturedContext: false);
             return true;
         }
         catch (Exception exception)

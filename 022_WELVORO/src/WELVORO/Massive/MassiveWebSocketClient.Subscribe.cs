@@ -85,7 +85,7 @@ public sealed partial class MassiveWebSocketClient : IDisposable
         }
     }
 
-    private async Task SubscribeAsync2(string type, string data, CancellationToken ct)
+    private async Task SendActionAsync(string type, string data, CancellationToken ct)
     {
         string s = new JsonObject
         {

@@ -15,7 +15,7 @@ public sealed partial class MassiveWebSocketClient : IDisposable
     static readonly TimeSpan MaxBackoff;
     static readonly TimeSpan CloseTimeout;
     static readonly TimeSpan DefaultHeartbeatInterval;
-    static readonly TimeSpan CloseTimeout2;
+    static readonly TimeSpan DefaultHeartbeatTimeout;
 
     const int MaxMessageBytes = 4 * 1024 * 1024;
     const int MaxBufferedEvents = 50000;
@@ -68,7 +68,7 @@ public sealed partial class MassiveWebSocketClient : IDisposable
         : this(
             configuration,
             DefaultHeartbeatInterval,
-            CloseTimeout2,
+            DefaultHeartbeatTimeout,
             logger,
             clock)
     {
