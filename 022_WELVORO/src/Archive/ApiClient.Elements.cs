@@ -1,5 +1,4 @@
 using System.Text.Json;
-using RV = Resources.Messages;
 
 namespace Archive;
 
@@ -12,7 +11,7 @@ internal sealed partial class ApiClient
             ? await SendRequestAsync(path, queryParams, ct, compact).ConfigureAwait(false)
             : new RequestResult(await SendJsonAsync(path, queryParams, ct).ConfigureAwait(false), null);
         JsonElement root = result.Document.RootElement;
-        if (root.TryGetProperty(RV.EN(), out JsonElement data) && data.ValueKind == JsonValueKind.Array)
+        if (root.TryGetProperty(Resources.Messages.EN(), out JsonElement data) && data.ValueKind == JsonValueKind.Array)
         {
             ReadStringValue(root);
             JsonElement[] elements = new JsonElement[data.GetArrayLength()];
@@ -28,6 +27,6 @@ internal sealed partial class ApiClient
         }
 
         // Reached when the root lacks the property or it is not an array.
-        throw new InvalidDataException(RV.pq());
+        throw new InvalidDataException(Resources.Messages.pq());
     }
 }

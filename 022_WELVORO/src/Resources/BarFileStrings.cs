@@ -7,7 +7,7 @@ namespace Resources;
 /// project: nothing assigns Data, Cache or Offsets, so a call into the table fails at run time.
 /// </summary>
 [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
-internal partial class vt
+internal partial class BarFileStrings
 {
     /// <summary>
     /// The UTF-8 bytes of every entry back to back, with no separators. Nothing assigns it.

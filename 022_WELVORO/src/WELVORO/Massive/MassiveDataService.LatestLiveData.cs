@@ -6,7 +6,6 @@ using System.Text.Json;
 using WELVORO.Core.LiveBroker;
 using WELVORO.Massive.Models;
 using Microsoft.Extensions.Logging;
-using rr = Resources;
 
 namespace WELVORO.Massive;
 
@@ -23,21 +22,21 @@ public sealed partial class MassiveDataService : IDisposable
     /// <returns>The latest valid trade, or null when none was found.</returns>
     public async Task<MassiveTradeTick?> GetLatestLiveTradeTickAsync(string symbol, DateTime from, DateTime to, bool useDelayedFeed, CancellationToken cancellationToken)
     {
-        string normalizedSymbol = TradingVenueSymbolResolver.NormalizeMassiveSymbol(symbol, rr.ArchiveLayout.DJ());
-        (from, to) = NormalizeUtcRange(from, to, rr.ArchiveLayout.MH());
+        string normalizedSymbol = TradingVenueSymbolResolver.NormalizeMassiveSymbol(symbol, Resources.ArchiveLayout.DJ());
+        (from, to) = NormalizeUtcRange(from, to, Resources.ArchiveLayout.MH());
         long fromNanoseconds = MassiveQuoteArchive.ToUnixNanoseconds(from);
         // Adding one tick (100 ns) moves the inclusive end just past `to`, so a trade stamped
         // exactly at `to` still falls inside the range. For example, 12:00:00.0000000 becomes
         // 12:00:00.0000001.
         long endNanoseconds = MassiveQuoteArchive.ToUnixNanoseconds(to.AddTicks(1L));
-        string path = string.Concat(rr.ArchiveLayout.kB(), Uri.EscapeDataString(normalizedSymbol));
+        string path = string.Concat(Resources.ArchiveLayout.kB(), Uri.EscapeDataString(normalizedSymbol));
         var query = new Dictionary<string, string>
         {
-            [rr.ArchiveLayout.dl()] = fromNanoseconds.ToString(CultureInfo.InvariantCulture),
-            [rr.ArchiveLayout.dM()] = endNanoseconds.ToString(CultureInfo.InvariantCulture),
-            [rr.ArchiveLayout.dm()] = rr.ArchiveLayout.km(),
-            [rr.ArchiveLayout.dn()] = rr.ArchiveLayout.dO(),
-            [rr.ArchiveLayout.@do()] = rr.ArchiveLayout.Mh()
+            [Resources.ArchiveLayout.dl()] = fromNanoseconds.ToString(CultureInfo.InvariantCulture),
+            [Resources.ArchiveLayout.dM()] = endNanoseconds.ToString(CultureInfo.InvariantCulture),
+            [Resources.ArchiveLayout.dm()] = Resources.ArchiveLayout.km(),
+            [Resources.ArchiveLayout.dn()] = Resources.ArchiveLayout.dO(),
+            [Resources.ArchiveLayout.@do()] = Resources.ArchiveLayout.Mh()
         };
 
         // The first flag is set when either the caller or the configuration asks for the delayed
@@ -78,36 +77,36 @@ public sealed partial class MassiveDataService : IDisposable
     /// <returns>The normalized latest quote.</returns>
     public async Task<MassiveQuoteTick> GetLatestStockQuoteAsync(string symbol, CancellationToken cancellationToken)
     {
-        string normalizedSymbol = TradingVenueSymbolResolver.NormalizeMassiveSymbol(symbol, rr.ArchiveLayout.DJ());
-        using (JsonDocument document = await RestClient.SendJsonAsync(string.Concat(rr.ArchiveLayout.MI(), Uri.EscapeDataString(normalizedSymbol)), null, cancellationToken).ConfigureAwait(false))
+        string normalizedSymbol = TradingVenueSymbolResolver.NormalizeMassiveSymbol(symbol, Resources.ArchiveLayout.DJ());
+        using (JsonDocument document = await RestClient.SendJsonAsync(string.Concat(Resources.ArchiveLayout.MI(), Uri.EscapeDataString(normalizedSymbol)), null, cancellationToken).ConfigureAwait(false))
         {
             // A missing or non-object results property does not return null. It falls through to
             // the exception below.
-            if (document.RootElement.TryGetProperty(rr.ArchiveLayout.EN(), out JsonElement results)
+            if (document.RootElement.TryGetProperty(Resources.ArchiveLayout.EN(), out JsonElement results)
                 && results.ValueKind == JsonValueKind.Object)
             {
-                long timestamp = ReadPositiveLong(results, rr.ArchiveLayout.hV(), normalizedSymbol);
-                (decimal bidPrice, long bidSize) = ReadPriceAndSize(results, rr.ArchiveLayout.Ib(), rr.ArchiveLayout.Ic(), normalizedSymbol);
-                (decimal askPrice, long askSize) = ReadPriceAndSize(results, rr.ArchiveLayout.Mj(), rr.ArchiveLayout.MK(), normalizedSymbol);
+                long timestamp = ReadPositiveLong(results, Resources.ArchiveLayout.hV(), normalizedSymbol);
+                (decimal bidPrice, long bidSize) = ReadPriceAndSize(results, Resources.ArchiveLayout.Ib(), Resources.ArchiveLayout.Ic(), normalizedSymbol);
+                (decimal askPrice, long askSize) = ReadPriceAndSize(results, Resources.ArchiveLayout.Mj(), Resources.ArchiveLayout.MK(), normalizedSymbol);
                 return new MassiveQuoteTick(
                     normalizedSymbol,
-                    UnixMicrosToDateTime(timestamp, normalizedSymbol, rr.ArchiveLayout.Mk()),
+                    UnixMicrosToDateTime(timestamp, normalizedSymbol, Resources.ArchiveLayout.Mk()),
                     bidPrice,
                     askPrice,
                     bidSize,
                     askSize,
                     timestamp,
                     null,
-                    GetOptionalInt64(results, rr.ArchiveLayout.hY()),
+                    GetOptionalInt64(results, Resources.ArchiveLayout.hY()),
                     null,
                     null,
                     null,
-                    GetInt32Array(results, rr.ArchiveLayout.IA()),
+                    GetInt32Array(results, Resources.ArchiveLayout.IA()),
                     null,
                     null);
             }
 
-            throw new InvalidDataException(string.Concat(rr.ArchiveLayout.Mi(), normalizedSymbol, rr.ArchiveLayout.MJ()));
+            throw new InvalidDataException(string.Concat(Resources.ArchiveLayout.Mi(), normalizedSymbol, Resources.ArchiveLayout.MJ()));
         }
     }
 
@@ -125,8 +124,8 @@ public sealed partial class MassiveDataService : IDisposable
     /// <returns>Fetched bars for the requested range.</returns>
     public async Task<IReadOnlyList<MassiveAggregateBar>> GetLiveAggregateBarsAsync(string symbol, string timespan, DateTime from, DateTime to, CancellationToken cancellationToken, int multiplier, bool adjusted, bool marketHoursOnly)
     {
-        (from, to) = NormalizeUtcRange(from, to, rr.ArchiveLayout.ML());
+        (from, to) = NormalizeUtcRange(from, to, Resources.ArchiveLayout.ML());
         // The range is normalized before the symbol. The last two arguments are always null here.
-        return await GetAggregateBarsDetailedAsync(TradingVenueSymbolResolver.NormalizeMassiveSymbol(symbol, rr.ArchiveLayout.DJ()), timespan, from, to, cancellationToken, multiplier, adjusted, marketHoursOnly, null, null).ConfigureAwait(false);
+        return await GetAggregateBarsDetailedAsync(TradingVenueSymbolResolver.NormalizeMassiveSymbol(symbol, Resources.ArchiveLayout.DJ()), timespan, from, to, cancellationToken, multiplier, adjusted, marketHoursOnly, null, null).ConfigureAwait(false);
     }
 }

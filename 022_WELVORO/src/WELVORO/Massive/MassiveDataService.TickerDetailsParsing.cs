@@ -10,7 +10,6 @@ using System.Text.Json;
 using Archive;
 using WELVORO.Massive.Models;
 using Microsoft.Extensions.Logging;
-using M = WELVORO.Massive.Models;
 
 namespace WELVORO.Massive;
 
@@ -136,7 +135,7 @@ public sealed partial class MassiveDataService : IDisposable
 		}
 	}
 
-	private static M.MassiveTickerDetails ParseTickerDetails(JsonElement element, string? ticker)
+	private static MassiveTickerDetails ParseTickerDetails(JsonElement element, string? ticker)
 	{
 		if (element.ValueKind != JsonValueKind.Object)
 		{
@@ -149,7 +148,7 @@ public sealed partial class MassiveDataService : IDisposable
 		string text = ReadTrimmedString(element, "ticker", expectedTicker);
 		// Arguments are positional and must stay in the constructor's order. A missing or blank
 		// "type" becomes an empty string, not null.
-		return new M.MassiveTickerDetails(text, ReadTrimmedString(element, "name", text), ReadTrimmedString(element, "market", text), ReadTrimmedString(element, "locale", text), ReadOptionalString(element, "type", text) ?? string.Empty, ReadTrimmedString(element, "currency_name", text), ReadBool(element, "active", text), ReadTrimmedString(element, "primary_exchange", text), ReadOptionalString(element, "cik", text), ReadOptionalDate(element, "list_date", text), ReadInt(element, "market_cap", text), ReadOptionalLong(element, "weighted_shares_outstanding"), ReadOptionalLong(element, "share_class_shares_outstanding"), ReadOptionalPositiveDecimal(element, "round_lot"));
+		return new MassiveTickerDetails(text, ReadTrimmedString(element, "name", text), ReadTrimmedString(element, "market", text), ReadTrimmedString(element, "locale", text), ReadOptionalString(element, "type", text) ?? string.Empty, ReadTrimmedString(element, "currency_name", text), ReadBool(element, "active", text), ReadTrimmedString(element, "primary_exchange", text), ReadOptionalString(element, "cik", text), ReadOptionalDate(element, "list_date", text), ReadInt(element, "market_cap", text), ReadOptionalLong(element, "weighted_shares_outstanding"), ReadOptionalLong(element, "share_class_shares_outstanding"), ReadOptionalPositiveDecimal(element, "round_lot"));
 	}
 
 	private static string ReadTrimmedString(JsonElement element, string name, string ticker)

@@ -6,7 +6,6 @@ using System.Linq;
 using WELVORO.Core.MarketData;
 using WELVORO.Massive.Models;
 using WELVORO.Data.Loading;
-using rr = Resources;
 namespace WELVORO.Massive;
 
 /// <summary>
@@ -37,15 +36,15 @@ public sealed partial class MassiveDataService : IDisposable
     {
         return File.Exists(Path.Combine(
             archiveRoot,
-            rr.ArchiveLayout.bG(),
-            rr.ArchiveLayout.bg(),
-            rr.ArchiveLayout.Cg(),
+            Resources.ArchiveLayout.bG(),
+            Resources.ArchiveLayout.bg(),
+            Resources.ArchiveLayout.Cg(),
             subdirectory,
-            day.ToString(rr.ArchiveLayout.CH(), CultureInfo.InvariantCulture),
-            day.ToString(rr.ArchiveLayout.W(), CultureInfo.InvariantCulture) + rr.ArchiveLayout.Ch()));
+            day.ToString(Resources.ArchiveLayout.CH(), CultureInfo.InvariantCulture),
+            day.ToString(Resources.ArchiveLayout.W(), CultureInfo.InvariantCulture) + Resources.ArchiveLayout.Ch()));
     }
 
-    private string FlatFileWorkDirectory => Path.Combine(archiveRoot, rr.ArchiveLayout.bG(), rr.ArchiveLayout.bg(), rr.ArchiveLayout.CI());
+    private string FlatFileWorkDirectory => Path.Combine(archiveRoot, Resources.ArchiveLayout.bG(), Resources.ArchiveLayout.bg(), Resources.ArchiveLayout.CI());
 
     /// <summary>
     /// A negative index marks a column the header lacks, and a blank field reads as absent; only a
@@ -61,10 +60,10 @@ public sealed partial class MassiveDataService : IDisposable
         {
             return null;
         }
-        long value = ParseInt64Field(fields, index, rr.ArchiveLayout.Ci());
+        long value = ParseInt64Field(fields, index, Resources.ArchiveLayout.Ci());
         if (value < 0L)
         {
-            throw new InvalidDataException(rr.ArchiveLayout.CJ());
+            throw new InvalidDataException(Resources.ArchiveLayout.CJ());
         }
         return value;
     }
@@ -77,24 +76,24 @@ public sealed partial class MassiveDataService : IDisposable
     {
         List<string> header = SplitCsvFields(headerLine);
         Dictionary<string, int> columns = BuildHeaderIndex(header);
-        int first = GetRequiredColumnIndex(columns, rr.ArchiveLayout.Bw(), headerLine);
-        int price = GetRequiredColumnIndex(columns, rr.ArchiveLayout.CB(), headerLine);
-        int size = GetRequiredColumnIndex(columns, rr.ArchiveLayout.CC(), headerLine);
-        int fourth = GetRequiredColumnIndex(columns, rr.ArchiveLayout.Cc(), headerLine);
-        int sip = GetRequiredColumnIndex(columns, rr.ArchiveLayout.bx(), headerLine);
+        int first = GetRequiredColumnIndex(columns, Resources.ArchiveLayout.Bw(), headerLine);
+        int price = GetRequiredColumnIndex(columns, Resources.ArchiveLayout.CB(), headerLine);
+        int size = GetRequiredColumnIndex(columns, Resources.ArchiveLayout.CC(), headerLine);
+        int fourth = GetRequiredColumnIndex(columns, Resources.ArchiveLayout.Cc(), headerLine);
+        int sip = GetRequiredColumnIndex(columns, Resources.ArchiveLayout.bx(), headerLine);
         return new TradeRecord(
             first,
             price,
             size,
             fourth,
-            FindColumnIndex(columns, rr.ArchiveLayout.CD()),
-            FindColumnIndex(columns, rr.ArchiveLayout.Cf()),
-            FindColumnIndex(columns, rr.ArchiveLayout.Cd()),
-            FindColumnIndex(columns, rr.ArchiveLayout.CE()),
+            FindColumnIndex(columns, Resources.ArchiveLayout.CD()),
+            FindColumnIndex(columns, Resources.ArchiveLayout.Cf()),
+            FindColumnIndex(columns, Resources.ArchiveLayout.Cd()),
+            FindColumnIndex(columns, Resources.ArchiveLayout.CE()),
             sip,
-            FindColumnIndex(columns, rr.ArchiveLayout.bY()),
-            FindColumnIndex(columns, rr.ArchiveLayout.by()),
-            FindColumnIndex(columns, rr.ArchiveLayout.CG()),
+            FindColumnIndex(columns, Resources.ArchiveLayout.bY()),
+            FindColumnIndex(columns, Resources.ArchiveLayout.by()),
+            FindColumnIndex(columns, Resources.ArchiveLayout.CG()),
             header.Count);
     }
 
@@ -104,11 +103,11 @@ public sealed partial class MassiveDataService : IDisposable
     /// </summary>
     private static MassiveTradeTick ParseTradeTick(IReadOnlyList<string> fields, TradeRecord columns, string ticker, DateTime timestampUtc)
     {
-        decimal price = ParseDecimalField(fields, columns.Price, rr.ArchiveLayout.CB());
-        decimal size = ParseDecimalField(fields, columns.Size, rr.ArchiveLayout.CC());
+        decimal price = ParseDecimalField(fields, columns.Price, Resources.ArchiveLayout.CB());
+        decimal size = ParseDecimalField(fields, columns.Size, Resources.ArchiveLayout.CC());
         if (price <= decimal.Zero)
         {
-            throw new InvalidDataException(rr.ArchiveLayout.Cj() + ticker + rr.ArchiveLayout.CK());
+            throw new InvalidDataException(Resources.ArchiveLayout.Cj() + ticker + Resources.ArchiveLayout.CK());
         }
         IReadOnlyList<int> conditions = ParseIntArray(fields, columns.Conditions);
         int? correction = ParseOptionalInt32(fields, columns.Correction);
@@ -123,9 +122,9 @@ public sealed partial class MassiveDataService : IDisposable
             ParseOptionalInt32(fields, columns.Exchange),
             GetTrimmedValueAt(fields, columns.TradeId),
             ParseOptionalInt64(fields, columns.Sequence),
-            ParsePositiveInt64Field(fields, columns.Sip, rr.ArchiveLayout.bx()),
-            ParseRequiredPositiveLong(fields, columns.Participant, rr.ArchiveLayout.bY()),
-            ParseRequiredNonNegativeLong(fields, columns.Trf, rr.ArchiveLayout.by()),
+            ParsePositiveInt64Field(fields, columns.Sip, Resources.ArchiveLayout.bx()),
+            ParseRequiredPositiveLong(fields, columns.Participant, Resources.ArchiveLayout.bY()),
+            ParseRequiredNonNegativeLong(fields, columns.Trf, Resources.ArchiveLayout.by()),
             ParseOptionalInt32(fields, columns.TrfId));
     }
 
@@ -138,9 +137,9 @@ public sealed partial class MassiveDataService : IDisposable
         if (UsEquityCalendarRules.IsInRegularSession(trade.TimestampUtc))
         {
             throw new InvalidDataException(
-                rr.ArchiveLayout.Ck() + trade.Ticker +
-                rr.ArchiveLayout.CL() + trade.TimestampUtc.ToString(rr.ArchiveLayout.aP()) +
-                rr.ArchiveLayout.Cl());
+                Resources.ArchiveLayout.Ck() + trade.Ticker +
+                Resources.ArchiveLayout.CL() + trade.TimestampUtc.ToString(Resources.ArchiveLayout.aP()) +
+                Resources.ArchiveLayout.Cl());
         }
         return false;
     }
@@ -177,7 +176,7 @@ public sealed partial class MassiveDataService : IDisposable
         {
             return index;
         }
-        throw new InvalidDataException(rr.ArchiveLayout.CM() + name + rr.ArchiveLayout.Cm() + headerLine);
+        throw new InvalidDataException(Resources.ArchiveLayout.CM() + name + Resources.ArchiveLayout.Cm() + headerLine);
     }
 
     /// <summary>
@@ -191,10 +190,10 @@ public sealed partial class MassiveDataService : IDisposable
             return;
         }
         throw new InvalidDataException(
-            rr.ArchiveLayout.CN() + fields.Count +
-            rr.ArchiveLayout.Cn() + expectedCount +
-            rr.ArchiveLayout.CO() + line.Substring(0, Math.Min(120, line.Length)) +
-            rr.ArchiveLayout.aA());
+            Resources.ArchiveLayout.CN() + fields.Count +
+            Resources.ArchiveLayout.Cn() + expectedCount +
+            Resources.ArchiveLayout.CO() + line.Substring(0, Math.Min(120, line.Length)) +
+            Resources.ArchiveLayout.aA());
     }
 
     /// <summary>
@@ -238,7 +237,7 @@ public sealed partial class MassiveDataService : IDisposable
         {
             return value;
         }
-        throw new InvalidDataException(rr.ArchiveLayout.Co() + name + rr.ArchiveLayout.CP());
+        throw new InvalidDataException(Resources.ArchiveLayout.Co() + name + Resources.ArchiveLayout.CP());
     }
 
     /// <summary>
@@ -252,7 +251,7 @@ public sealed partial class MassiveDataService : IDisposable
         {
             return value;
         }
-        throw new InvalidDataException(rr.ArchiveLayout.Co() + name + rr.ArchiveLayout.Cp());
+        throw new InvalidDataException(Resources.ArchiveLayout.Co() + name + Resources.ArchiveLayout.Cp());
     }
 
     /// <summary>
@@ -263,7 +262,7 @@ public sealed partial class MassiveDataService : IDisposable
         long value = ParseInt64Field(fields, index, name);
         if (value <= 0L)
         {
-            throw new InvalidDataException(rr.ArchiveLayout.Co() + name + rr.ArchiveLayout.CQ());
+            throw new InvalidDataException(Resources.ArchiveLayout.Co() + name + Resources.ArchiveLayout.CQ());
         }
         return value;
     }
@@ -287,7 +286,7 @@ public sealed partial class MassiveDataService : IDisposable
         {
             return value;
         }
-        throw new InvalidDataException(rr.ArchiveLayout.Cq() + index + rr.ArchiveLayout.CR());
+        throw new InvalidDataException(Resources.ArchiveLayout.Cq() + index + Resources.ArchiveLayout.CR());
     }
 
     private static long? ParseOptionalInt64(IReadOnlyList<string> fields, int index)
@@ -305,6 +304,6 @@ public sealed partial class MassiveDataService : IDisposable
         {
             return value;
         }
-        throw new InvalidDataException(rr.ArchiveLayout.Cr() + index + rr.ArchiveLayout.CR());
+        throw new InvalidDataException(Resources.ArchiveLayout.Cr() + index + Resources.ArchiveLayout.CR());
     }
 }

@@ -5,7 +5,6 @@ using WELVORO.Massive.Models;
 using global::WELVORO.Engine.Native;
 
 using Microsoft.Extensions.Logging;
-using rr = Resources;
 
 namespace WELVORO.Massive;
 
@@ -26,9 +25,9 @@ public sealed partial class MassiveDataWriter
       string path = Path.Combine(
          dataFolder,
          GetAssetClassFolder(assetClass),
-         rr.vt.bg(),
+         Resources.BarFileStrings.bg(),
          folderName,
-         symbol.ToLowerInvariant() + rr.vt.bS());
+         symbol.ToLowerInvariant() + Resources.BarFileStrings.bS());
       writer.BarsByTime = new SortedDictionary<DateTime, MassiveAggregateBar>();
 
       if (File.Exists(path))
@@ -39,9 +38,9 @@ public sealed partial class MassiveDataWriter
             or BinaryBarReader.BarType.TradeBarWithCount
             or BinaryBarReader.BarType.TradeBarWithExactMetadata;
          if (!supported)
-            throw CreateFormatException(path, rr.vt.oL());
+            throw CreateFormatException(path, Resources.BarFileStrings.oL());
 
-         AmmbFileIntegrity.RequireCompatibleForMerge(path, 2, (int)header.RecordType, writer.Timeframe, null, true, rr.vt.ol(), null);
+         AmmbFileIntegrity.RequireCompatibleForMerge(path, 2, (int)header.RecordType, writer.Timeframe, null, true, Resources.BarFileStrings.ol(), null);
          long scale = ReadQuantityScale(path);
          var range = BinaryBarReader.GetTimestampRange(path);
          if (range.HasValue)
@@ -98,11 +97,11 @@ public sealed partial class MassiveDataWriter
       // A negative index means no scale fits even the wide format. The check also keeps the table
       // lookup below in range.
       if (writer.PriceScaleExponent < 0)
-         throw new InvalidDataException(rr.vt.oM());
+         throw new InvalidDataException(Resources.BarFileStrings.oM());
 
       writer.HeaderFlags = LookupTable[writer.PriceScaleExponent];
       writer.BarKind = writer.HasTradeCounts ? BinaryBarReader.BarType.TradeBarWithExactMetadata : BinaryBarReader.BarType.TradeBarWithCount;
-      string headerText = writer.Timeframe == NativeAmmbTimeframeType.Daily ? rr.vt.Fd() : rr.vt.aR();
+      string headerText = writer.Timeframe == NativeAmmbTimeframeType.Daily ? Resources.BarFileStrings.Fd() : Resources.BarFileStrings.aR();
       writer.Payload = Encoding.UTF8.GetBytes(headerText);
       await AmmbAtomicFileWriter.WriteAsync(path, writer.WriteAsync, onFileWritten, cancellationToken).ConfigureAwait(false);
    }
@@ -117,13 +116,13 @@ public sealed partial class MassiveDataWriter
    {
       // Materialized once because the bars are enumerated more than once.
       var barList = bars.ToList();
-      ValidateBars(barList, rr.vt.Lu());
-      if (IsCachedFileCurrent(symbol, assetClass, rr.vt.DT(), barList))
+      ValidateBars(barList, Resources.BarFileStrings.Lu());
+      if (IsCachedFileCurrent(symbol, assetClass, Resources.BarFileStrings.DT(), barList))
       {
          await WriteBarsAsync(
             symbol,
             assetClass,
-            rr.vt.DT(),
+            Resources.BarFileStrings.DT(),
             NativeAmmbTimeframeType.Second,
             barList,
             cancellationToken,
@@ -132,9 +131,9 @@ public sealed partial class MassiveDataWriter
          return;
       }
 
-      string directory = Path.Combine(dataFolder, GetAssetClassFolder(assetClass), rr.vt.bg(), rr.vt.DT());
+      string directory = Path.Combine(dataFolder, GetAssetClassFolder(assetClass), Resources.BarFileStrings.bg(), Resources.BarFileStrings.DT());
       Directory.CreateDirectory(directory);
-      string filePath = Path.Combine(directory, symbol.ToLowerInvariant() + rr.vt.bS());
+      string filePath = Path.Combine(directory, symbol.ToLowerInvariant() + Resources.BarFileStrings.bS());
       var encodedBars = new SortedDictionary<long, EncodedBar>();
       if (File.Exists(filePath))
          await WriteIntKeyedFileAsync(filePath, encodedBars, cancellationToken, coverage).ConfigureAwait(false);
@@ -157,12 +156,12 @@ public sealed partial class MassiveDataWriter
             EncodePrice(bar.High),
             EncodePrice(bar.Low),
             EncodePrice(bar.Close),
-            MassiveQuantity.RequireWholeUnits(bar.Volume, rr.vt.om()),
-            ToInt32Checked(bar.TradeCount.GetValueOrDefault(), rr.vt.oN()),
+            MassiveQuantity.RequireWholeUnits(bar.Volume, Resources.BarFileStrings.om()),
+            ToInt32Checked(bar.TradeCount.GetValueOrDefault(), Resources.BarFileStrings.oN()),
             EncodeOptionalPrice(bar.VolumeWeightedPrice));
       }
 
-      await WriteTickFileWithHookAsync(filePath, rr.vt.aR(), encodedBars, onFileWritten, cancellationToken).ConfigureAwait(false);
-      logger?.LogDebug(rr.vt.on(), encodedBars.Count, symbol);
+      await WriteTickFileWithHookAsync(filePath, Resources.BarFileStrings.aR(), encodedBars, onFileWritten, cancellationToken).ConfigureAwait(false);
+      logger?.LogDebug(Resources.BarFileStrings.on(), encodedBars.Count, symbol);
    }
 }
