@@ -861,7 +861,7 @@ public sealed partial class MassiveAdjustedDataLoader : IDataLoader, ITickReplay
     {
         // The IANA id is tried first, with the Windows id as a fallback. If neither is found, the
         // type initializer fails.
-        if (TimeZoneInfo.TryFindSystemTimeZoneById("America/New_York", out var iana))
+        if (TimeZoneInfo.TryFindSystemTimeZoneById(MassiveMarketCalendarBuilder.MarketTimeZoneId, out var iana))
         {
             return iana;
         }

@@ -20,7 +20,7 @@ public sealed class MassiveCorporateActionsStore
     private const int LookbackYears = 1;
 
     private static readonly TimeZoneInfo MarketZone = TimeZoneInfo.FindSystemTimeZoneById(
-        OperatingSystem.IsWindows() ? "Eastern Standard Time" : "America/New_York");
+        OperatingSystem.IsWindows() ? "Eastern Standard Time" : MassiveMarketCalendarBuilder.MarketTimeZoneId);
 
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 

@@ -100,7 +100,7 @@ public sealed partial class MassiveDataService : IDisposable
             new Dictionary<string, string>
             {
                 ["ticker"] = ticker,
-                ["execution_date.lte"] = asOfDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+                ["execution_date.lte"] = asOfDate.ToString(MassiveConstants.DateFormat, CultureInfo.InvariantCulture),
                 ["sort"] = "execution_date.desc"
             },
             cancellationToken).ConfigureAwait(false);

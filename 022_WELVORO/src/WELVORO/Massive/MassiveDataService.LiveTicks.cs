@@ -55,7 +55,7 @@ public sealed partial class MassiveDataService : IDisposable
         // ns, so a toUtc of N ns queries timestamp.lte = N + 100.
         var endNanoseconds = checked(MassiveQuoteArchive.ToUnixNanoseconds(toUtc) + 100);
 
-        var query2 = new Dictionary<string, string>
+        var query = new Dictionary<string, string>
         {
             ["timestamp.gte"] = startNanoseconds.ToString(CultureInfo.InvariantCulture),
             ["timestamp.lte"] = endNanoseconds.ToString(CultureInfo.InvariantCulture),
@@ -69,13 +69,13 @@ public sealed partial class MassiveDataService : IDisposable
         var stream = this.configuration.UsesDelayedLiveWebSocket()
             ? this.RestClient.EnumerateElements(
                 $"{MassiveDataConstants.Stocks.QuotesEndpoint}{Uri.EscapeDataString(normalizedSymbol)}",
-                query2,
+                query,
                 cancellationToken,
                 true,
                 includeExtended)
             : this.RestClient.EnumerateElements(
                 $"{MassiveDataConstants.Stocks.QuotesEndpoint}{Uri.EscapeDataString(normalizedSymbol)}",
-                query2,
+                query,
                 cancellationToken);
         var quotes = new List<MassiveQuoteTick>();
         var structuralSequenceGroups = new Dictionary<(long SipTimestampNanoseconds, long? SequenceNumber), MassiveQuoteTick>();

@@ -48,7 +48,7 @@ public sealed partial class MassiveDataService
                                {
                                    ["market"] = "stocks",
                                    ["locale"] = "us",
-                                   ["date"] = asOf.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+                                   ["date"] = asOf.ToString(MassiveConstants.DateFormat, CultureInfo.InvariantCulture),
                                    ["active"] = active ? "true" : "false",
                                    ["order"] = "asc",
                                    ["sort"] = "ticker",
@@ -131,7 +131,7 @@ public sealed partial class MassiveDataService
             Tickers: sorted);
 
         // Write snapshot
-        var outDir = Path.Combine(archiveRoot, "snapshots", "universe", asOf.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+        var outDir = Path.Combine(archiveRoot, "snapshots", "universe", asOf.ToString(MassiveConstants.DateFormat, CultureInfo.InvariantCulture));
 
         // A fresh GUID per run means repeated snapshots for the same date never overwrite each
         // other.

@@ -161,9 +161,9 @@ public sealed partial class MassiveDataService : IDisposable
         var trf = GetOptionalLong(element, "trf_timestamp");
         var quote = GetOptionalLong(element, "quote_timestamp");
         // Timestamp preference is participant, then TRF, then quote.
-        var t = participant ?? trf ?? quote;
-        if (t == null) throw new InvalidDataException("Compressed Massive tick missing timestamp for " + ticker + ".");
-        var tsNs = t.Value;
+        var timestamp = participant ?? trf ?? quote;
+        if (timestamp == null) throw new InvalidDataException("Compressed Massive tick missing timestamp for " + ticker + ".");
+        var tsNs = timestamp.Value;
         if (tsNs <= 0L) throw new InvalidDataException("Compressed Massive tick has non-positive timestamp for " + ticker + ".");
         // The tick must fall in the half-open shard [shardStartNs, shardEndNs).
         if (tsNs < shardStartNs || tsNs >= shardEndNs) throw new InvalidDataException("Compressed Massive tick timestamp outside day shard for " + ticker + ".");

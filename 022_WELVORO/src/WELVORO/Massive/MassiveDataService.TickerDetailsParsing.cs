@@ -109,9 +109,9 @@ public sealed partial class MassiveDataService : IDisposable
 
 		// Quoted integers such as "42" are also accepted. NumberStyles.Integer allows a sign and
 		// surrounding spaces, but not decimals or group separators.
-		if (value.ValueKind == JsonValueKind.String && long.TryParse(value.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var result2))
+		if (value.ValueKind == JsonValueKind.String && long.TryParse(value.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed))
 		{
-			return result2;
+			return parsed;
 		}
 
 		throw new InvalidDataException($"Massive details for {ticker} contain invalid {name}: must be a value of type Int64.");
@@ -216,7 +216,7 @@ public sealed partial class MassiveDataService : IDisposable
 
 			// Only the exact pattern passes. "2004-08-19" is accepted, while "2004-8-19" or a
 			// value with a time part throws.
-			if (value.ValueKind != JsonValueKind.String || !DateOnly.TryParseExact(value.GetString(), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var result))
+			if (value.ValueKind != JsonValueKind.String || !DateOnly.TryParseExact(value.GetString(), MassiveConstants.DateFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var result))
 			{
 				throw new InvalidDataException($"Massive details for {ticker} contain invalid {name}: must be a YYYY-MM-DD date string.");
 			}

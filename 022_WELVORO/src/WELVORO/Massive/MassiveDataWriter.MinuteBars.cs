@@ -44,10 +44,10 @@ public sealed partial class MassiveDataWriter
         foreach (var bar in barList)
         {
             // Drops the time of day, so every bar from one UTC date maps to one key.
-            var c = DateTime.SpecifyKind(bar.TimestampUtc.Date, DateTimeKind.Utc);
+            var utcDate = DateTime.SpecifyKind(bar.TimestampUtc.Date, DateTimeKind.Utc);
             // Packs the date as an integer, e.g. 2024-03-07 becomes 2024*10000 + 3*100 + 7 =
             // 20240307.
-            var yyyymmdd = c.Year * 10000 + c.Month * 100 + c.Day;
+            var yyyymmdd = utcDate.Year * 10000 + utcDate.Month * 100 + utcDate.Day;
             // Keyed by trading date, so a new bar replaces any earlier entry for that date, and
             // among duplicates in barList the last one wins. Sorted keys give ascending date
             // order.

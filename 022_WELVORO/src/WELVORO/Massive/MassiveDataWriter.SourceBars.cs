@@ -11,7 +11,7 @@ public sealed partial class MassiveDataWriter
 {
     static MassiveDataWriter()
     {
-        MarketZone = TimeZoneInfo.FindSystemTimeZoneById("America/New_York");
+        MarketZone = TimeZoneInfo.FindSystemTimeZoneById(MassiveMarketCalendarBuilder.MarketTimeZoneId);
         // A divisor of 10000 matches the four decimals used by EncodePrice and the divisor check
         // in IsCachedFileCurrent.
         DefaultScale = new PriceScale(10000u, false);

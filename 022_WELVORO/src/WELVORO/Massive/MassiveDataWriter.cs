@@ -18,7 +18,7 @@ public sealed partial class MassiveDataWriter
     /// <summary>
     /// Windows and other platforms use different time zone ids for the same zone.
     /// </summary>
-    private static readonly TimeZoneInfo MarketZone = TimeZoneInfo.FindSystemTimeZoneById(OperatingSystem.IsWindows() ? "Eastern Standard Time" : "America/New_York");
+    private static readonly TimeZoneInfo MarketZone = TimeZoneInfo.FindSystemTimeZoneById(OperatingSystem.IsWindows() ? "Eastern Standard Time" : MassiveMarketCalendarBuilder.MarketTimeZoneId);
 
     private const int FormatVersion = 112;
     private const int TimestampSize = 8;

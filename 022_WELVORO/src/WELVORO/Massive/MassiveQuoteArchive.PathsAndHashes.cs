@@ -148,7 +148,7 @@ public static partial class MassiveQuoteArchive
         }
         // The invariant date format keeps the folder name independent of the current culture.
         return Path.Combine(Path.GetFullPath(root), value.ToLowerInvariant(),
-            date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+            date.ToString(MassiveConstants.DateFormat, CultureInfo.InvariantCulture));
     }
 
     internal static long ToUnixNanoseconds(DateTime value)

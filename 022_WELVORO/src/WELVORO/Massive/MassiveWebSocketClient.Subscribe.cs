@@ -87,12 +87,12 @@ public sealed partial class MassiveWebSocketClient : IDisposable
 
     private async Task SendActionAsync(string type, string data, CancellationToken ct)
     {
-        string s = new JsonObject
+        string json = new JsonObject
         {
             [Resources.Messages.RQ()] = type,
             [Resources.Messages.Rq()] = data
         }.ToJsonString();
-        byte[] action = Encoding.UTF8.GetBytes(s);
+        byte[] action = Encoding.UTF8.GetBytes(json);
         await this.socket.SendAsync(new ArraySegment<byte>(action), WebSocketMessageType.Text, endOfMessage: true, ct).ConfigureAwait(false);
     }
 
