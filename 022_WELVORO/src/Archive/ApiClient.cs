@@ -303,10 +303,10 @@ internal sealed partial class ApiClient : IDisposable
             separator: '&',
             values: dictionary.OrderBy(
                     keySelector: pair => pair.Key,
-                    comparer: (IComparer<string>)StringComparer.OrdinalIgnoreCase)
+                    comparer: StringComparer.OrdinalIgnoreCase)
                 .ThenBy(
                     keySelector: pair => pair.Value,
-                    comparer: (IComparer<string>)StringComparer.Ordinal)
+                    comparer: StringComparer.Ordinal)
                 .Select(DelegateCache.Instance.FormatQueryPair));
         return uriBuilder.Uri.AbsoluteUri;
     }

@@ -53,7 +53,7 @@ namespace Archive {
       largestInterval=Math.Max(largestInterval,duration);
       // Equal timestamps give an accepted zero gap. Every gap feeds the largest interval; only
       // gaps strictly over the threshold are counted and kept.
-      if((decimal)duration<=thresholdNanoseconds)
+      if(duration<=thresholdNanoseconds)
         return;
       intervalsExceedingThreshold++;
       var gap=new WELVORO.Massive.MassiveQuoteObservationGap(label,from.ToString(System.Globalization.CultureInfo.InvariantCulture),to.ToString(System.Globalization.CultureInfo.InvariantCulture),duration);

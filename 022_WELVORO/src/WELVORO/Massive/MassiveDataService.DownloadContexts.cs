@@ -42,7 +42,7 @@ public sealed partial class MassiveDataService : IDisposable
 					if (trades.Count > 0) {
 						if (cursor.request.Migration != null) {
 							await cursor.request.Migration.Archive.WriteAsync(trades, CancelToken).ConfigureAwait(false);
-							cursor.request.Migration.Queries.Add((windowStart, windowEnd, (long)trades.Count));
+							cursor.request.Migration.Queries.Add((windowStart, windowEnd, trades.Count));
 						} else {
 							await Service.SaveTradeTicksAsync(cursor.request.Symbol, null, trades, CancelToken).ConfigureAwait(false);
 						}

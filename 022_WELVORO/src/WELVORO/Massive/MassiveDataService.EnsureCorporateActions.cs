@@ -70,8 +70,8 @@ namespace WELVORO.Massive
                 normalized,
                 needsSplits,
                 needsDividends,
-                needsSplits ? (DateOnly?)lookbackFrom : null,
-                needsDividends ? (DateOnly?)lookbackFrom : null,
+                needsSplits ? lookbackFrom : null,
+                needsDividends ? lookbackFrom : null,
                 ct).ConfigureAwait(false);
             MassiveCorporateActionsStore.ApplyRequiredAdjustments(
                 snapshot, normalized, coveredFrom, coveredTo, adjustmentMode, asOfUtc);

@@ -31,13 +31,13 @@ public sealed partial class MassiveDataService : IDisposable {
         }
         private bool AppendFields(System.Text.StringBuilder sb) {
             sb.Append(global::Resources.Messages.Eo());
-            sb.Append((object)Symbol);
+            sb.Append(Symbol);
             sb.Append(global::Resources.Messages.jK());
             sb.Append(From.ToString());
             sb.Append(global::Resources.Messages.jk());
             sb.Append(To.ToString());
             sb.Append(global::Resources.Messages.jL());
-            sb.Append((object)Migration);
+            sb.Append(Migration);
             return true;
         }
         public static bool operator !=(DownloadItem left, DownloadItem right) => !(left == right);

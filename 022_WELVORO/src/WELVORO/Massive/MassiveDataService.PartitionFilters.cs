@@ -249,7 +249,7 @@ public sealed partial class MassiveDataService : IDisposable
         internal string LookupOrDefault(string key)
         {
             // A missing key and a null value both fall back to ArchiveLayout.DJ().
-            return ((IReadOnlyDictionary<string, string>)Lookup).GetValueOrDefault(key)
+            return Lookup.GetValueOrDefault(key)
                 ?? ArchiveLayout.DJ();
         }
     }

@@ -41,7 +41,7 @@ public sealed partial class MassiveDataService : IDisposable
             if (type == null || !IsSupportedValue(type))
                 continue;
 
-            var details = ParseTickerDetails(element, (string)null);
+            var details = ParseTickerDetails(element, null);
             if (!details.Active)
                 continue;
 

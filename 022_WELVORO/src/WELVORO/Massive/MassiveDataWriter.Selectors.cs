@@ -193,7 +193,7 @@ public sealed partial class MassiveDataWriter
             // leaveOpen is true so disposing the writer does not close the output, which the
             // buffer copy still uses after the loop.
             using var writer = new BinaryWriter(output, Encoding.UTF8, true);
-            WriteHeaderWithVersion(writer, (uint)TradeRecords.Count, SymbolBytes, SizeScale, PriceEncoder, (byte)0);
+            WriteHeaderWithVersion(writer, (uint)TradeRecords.Count, SymbolBytes, SizeScale, PriceEncoder, 0);
             foreach (var entry in TradeRecords)
             {
                 cancellationToken.ThrowIfCancellationRequested();

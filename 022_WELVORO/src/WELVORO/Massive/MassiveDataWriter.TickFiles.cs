@@ -47,7 +47,7 @@ public sealed partial class MassiveDataWriter
 
     private static void WriteHeader(BinaryWriter writer, uint recordCount, byte[] metadata, long quantityScale, PriceScale priceScale)
     {
-        WriteHeaderWithVersion(writer, recordCount, metadata, quantityScale, priceScale, (byte)1);
+        WriteHeaderWithVersion(writer, recordCount, metadata, quantityScale, priceScale, 1);
     }
 
     /// <summary>
@@ -276,6 +276,6 @@ public sealed partial class MassiveDataWriter
 
     private static long ComposeKey(int date, int msFromMidnight)
     {
-        return (long)date * 100000000L + (long)msFromMidnight;
+        return date * 100000000L + msFromMidnight;
     }
 }

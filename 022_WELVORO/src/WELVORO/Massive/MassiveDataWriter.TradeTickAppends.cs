@@ -62,7 +62,7 @@ public sealed partial class MassiveDataWriter
             writer.Flush();
 
             // Records after the new ticks
-            source.Position = RangeStart + RangeMin * (long)recordSize;
+            source.Position = RangeStart + RangeMin * recordSize;
             await CopyAsync(RangeMax).ConfigureAwait(false);
 
             // totalLength counts records, not bytes. Zero copies nothing.

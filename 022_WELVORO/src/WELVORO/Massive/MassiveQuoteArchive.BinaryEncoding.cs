@@ -334,7 +334,7 @@ namespace WELVORO.Massive
             private bool AppendValues(StringBuilder builder)
             {
                 builder.Append(Resources.Messages.QL());
-                builder.Append((object)Values);
+                builder.Append(Values);
                 return true;
             }
 

@@ -28,7 +28,7 @@ public static partial class MassiveQuoteArchive
         var v=new QuoteGroup(rows[i]);if(!dictionary.TryGetValue(v,out var id)){id=groups.Count;dictionary.Add(v,id);groups.Add(rows[i]);}ids[i]=id;}
         // A null row is written as count -1. The ids follow the groups because the reader needs
         // the group count first.
-        w.Write(groups.Count);foreach(var v in groups){w.Write(v!=null?v.Count:-1);if(v==null)continue;foreach(var item in v)WriteZigZagInt64(w,(long)item);}WriteIntList(w,ids);
+        w.Write(groups.Count);foreach(var v in groups){w.Write(v!=null?v.Count:-1);if(v==null)continue;foreach(var item in v)WriteZigZagInt64(w,item);}WriteIntList(w,ids);
     }
     private static IReadOnlyList<int>[] ReadRows(BinaryReader r,int rowCount)
     {

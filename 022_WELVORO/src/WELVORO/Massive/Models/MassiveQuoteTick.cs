@@ -101,10 +101,10 @@ public sealed record MassiveQuoteTick(
         builder.Append("Conditions").Append(" = ");
         // Appending the list as an object uses its ToString, which for common list types gives the
         // type name rather than the codes.
-        builder.Append((object?)Conditions);
+        builder.Append(Conditions);
         builder.Append(", ");
         builder.Append("Indicators").Append(" = ");
-        builder.Append((object?)Indicators);
+        builder.Append(Indicators);
         builder.Append(", ");
         builder.Append("AdditionalFieldsJson").Append(" = ");
         builder.Append((object?)AdditionalFieldsJson);
