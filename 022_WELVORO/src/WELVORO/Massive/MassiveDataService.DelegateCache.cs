@@ -30,7 +30,7 @@ public sealed partial class MassiveDataService : IDisposable
         /// <summary>
         /// Only ranges of positive length pass; a range with equal ends is dropped.
         /// </summary>
-        internal bool GetPairKey((DateTime FromUtc, DateTime ToUtc) x)
+        internal bool IsNonEmptyRange((DateTime FromUtc, DateTime ToUtc) x)
         {
             return x.ToUtc > x.FromUtc;
         }
@@ -70,7 +70,7 @@ public sealed partial class MassiveDataService : IDisposable
         /// True for any gap or overlap, meaning any case where Left.EndUtc differs from
         /// Right.StartUtc.
         /// </summary>
-        internal bool DateFlag((ArchiveEntry Left, ArchiveEntry Right) x)
+        internal bool HasGapOrOverlap((ArchiveEntry Left, ArchiveEntry Right) x)
         {
             return x.Left.EndUtc != x.Right.StartUtc;
         }
@@ -82,7 +82,7 @@ public sealed partial class MassiveDataService : IDisposable
         {
             return entry.Key;
         }
-        internal long BuildQuoteSelections(KeyValuePair<string, MassiveQuoteArchive.ArchiveManifest> entry)
+        internal long ManifestRecordCount(KeyValuePair<string, MassiveQuoteArchive.ArchiveManifest> entry)
         {
             return entry.Value.Records;
         }
@@ -90,7 +90,7 @@ public sealed partial class MassiveDataService : IDisposable
         {
             return (kind, count);
         }
-        internal bool CreateSymbolCoverage((string Kind, int Count) x)
+        internal bool IsUnmountedKind((string Kind, int Count) x)
         {
             // One kind is always excluded, and so is any name in MountedNames.
             if (x.Kind != Resources.Messages.Bw())
@@ -103,7 +103,7 @@ public sealed partial class MassiveDataService : IDisposable
         {
             return x.Kind;
         }
-        internal CacheValue CreateResultBatch(CacheKey key)
+        internal CacheValue CreateCacheValue(CacheKey key)
         {
             return new CacheValue();
         }
@@ -115,7 +115,7 @@ public sealed partial class MassiveDataService : IDisposable
         {
             return window.EndUtc;
         }
-        internal bool HasNoSecurityIdentity(CompactTradeArchive.SelectionWindow window)
+        internal bool IsInvalidWindow(CompactTradeArchive.SelectionWindow window)
         {
             // Windows are rejected if either end is not DateTimeKind.Utc, even for the same
             // instant, if they are empty or inverted, or if SecurityIdentity is blank.
@@ -129,7 +129,7 @@ public sealed partial class MassiveDataService : IDisposable
         /// True only when the windows truly overlap; a window ending exactly where the next starts
         /// is not flagged.
         /// </summary>
-        internal bool DateFlag((CompactTradeArchive.SelectionWindow Left, CompactTradeArchive.SelectionWindow Right) pair)
+        internal bool WindowsOverlap((CompactTradeArchive.SelectionWindow Left, CompactTradeArchive.SelectionWindow Right) pair)
         {
             return pair.Left.EndUtc > pair.Right.StartUtc;
         }
@@ -153,15 +153,15 @@ public sealed partial class MassiveDataService : IDisposable
             // A parameter with no '=' gets the resource default as its value.
             return (Uri.UnescapeDataString(parts[0]), parts.Length == 2 ? Uri.UnescapeDataString(parts[1]) : Resources.Messages.DJ());
         }
-        internal string DateFlag((string Key, string Value) pair)
+        internal string QueryKey((string Key, string Value) pair)
         {
             return pair.Key;
         }
-        internal string GetPairValue((string Key, string Value) pair)
+        internal string QueryValue((string Key, string Value) pair)
         {
             return pair.Value;
         }
-        internal string GetScopeSymbol((string Key, string Value) pair)
+        internal string EscapedQueryPair((string Key, string Value) pair)
         {
             // Both parts are escaped again before joining, so reserved characters in keys or
             // values survive the rebuild.
@@ -179,19 +179,19 @@ public sealed partial class MassiveDataService : IDisposable
         {
             return group.Key;
         }
-        internal DateTime DateFlag((DateTime StartUtc, DateTime EndUtc, string SecurityIdentity) scope)
+        internal DateTime ScopeStart((DateTime StartUtc, DateTime EndUtc, string SecurityIdentity) scope)
         {
             return scope.StartUtc;
         }
-        internal DateTime GetPairValue((DateTime StartUtc, DateTime EndUtc, string SecurityIdentity) scope)
+        internal DateTime ScopeEnd((DateTime StartUtc, DateTime EndUtc, string SecurityIdentity) scope)
         {
             return scope.EndUtc;
         }
-        internal string GetScopeSymbol((DateTime StartUtc, DateTime EndUtc, string SecurityIdentity) scope)
+        internal string ScopeIdentity((DateTime StartUtc, DateTime EndUtc, string SecurityIdentity) scope)
         {
             return scope.SecurityIdentity;
         }
-        internal ArchiveSlice CreateSymbolCoverage((DateTime StartUtc, DateTime EndUtc, string SecurityIdentity) scope)
+        internal ArchiveSlice ToArchiveSlice((DateTime StartUtc, DateTime EndUtc, string SecurityIdentity) scope)
         {
             return new ArchiveSlice(scope.StartUtc, scope.EndUtc, scope.SecurityIdentity);
         }

@@ -41,7 +41,7 @@ public sealed partial class MassiveDataService : IDisposable
 
     private async Task FinalizeMigrationAsync(Symbol symbol, MigrationSession session, CancellationToken cancellationToken)
     {
-        if (session.Queries.Any(DelegateCache.Instance.DateFlag))
+        if (session.Queries.Any(DelegateCache.Instance.BroughtRows))
         {
             pendingKeys.TryAdd(symbol.Ticker, 0);
         }

@@ -108,7 +108,7 @@ public sealed partial class MassiveDataService : IDisposable
                 cancellationToken,
                 loadContext.WindowsBySymbol.ToDictionary(
                     static pair => pair.Key,
-                    DelegateCache.Instance.BuildQuoteSelections,
+                    DelegateCache.Instance.ManifestRecordCount,
                     StringComparer.Ordinal),
                 FilteredArchiveCompression,
                 CreateQuoteSink(loadContext.Slices),

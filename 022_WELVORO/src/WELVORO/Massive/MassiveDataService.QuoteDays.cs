@@ -240,7 +240,7 @@ public sealed partial class MassiveDataService : IDisposable
         }
         Dictionary<string, string> dictionary = header
             .Select<string, (string, int)>(DelegateCache.Instance.PairWithCount)
-            .Where(DelegateCache.Instance.CreateSymbolCoverage)
+            .Where(DelegateCache.Instance.IsUnmountedKind)
             .ToDictionary<(string, int), string, string>(DelegateCache.Instance.GetPairKey, state.ReadField);
         // A quote timestamp is in Unix nanoseconds, and a .NET tick is 100 ns. So
         // 1_700_000_000_123_456_789 becomes 17_000_000_001_234_567 ticks after the epoch. The last
@@ -304,9 +304,9 @@ public sealed partial class MassiveDataService : IDisposable
         // Sorting uses a case-insensitive comparer on the first key, then an ordinal comparer on
         // the value. This fixes the order even when keys differ only in case.
         string canonicalUrl = uri.GetLeftPart(UriPartial.Path) + "?" + string.Join('&', list
-            .OrderBy<(string, string), string>(DelegateCache.Instance.DateFlag, StringComparer.OrdinalIgnoreCase)
-            .ThenBy<(string, string), string>(DelegateCache.Instance.GetPairValue, StringComparer.Ordinal)
-            .Select<(string, string), string>(DelegateCache.Instance.GetScopeSymbol));
+            .OrderBy<(string, string), string>(DelegateCache.Instance.QueryKey, StringComparer.OrdinalIgnoreCase)
+            .ThenBy<(string, string), string>(DelegateCache.Instance.QueryValue, StringComparer.Ordinal)
+            .Select<(string, string), string>(DelegateCache.Instance.EscapedQueryPair));
         return MassiveQuoteArchive.ComputeSha256Hex(Encoding.UTF8.GetBytes(canonicalUrl));
     }
 }

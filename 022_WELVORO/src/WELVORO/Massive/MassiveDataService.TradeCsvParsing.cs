@@ -151,8 +151,8 @@ public sealed partial class MassiveDataService : IDisposable
     {
         return header
             .Select<string, (string, int)>(DelegateCache.Instance.NormalizePair)
-            .Where<(string, int)>(DelegateCache.Instance.DateFlag)
-            .ToDictionary<(string, int), string, int>(DelegateCache.Instance.GetPairValue, DelegateCache.Instance.GetScopeSymbol, StringComparer.OrdinalIgnoreCase);
+            .Where<(string, int)>(DelegateCache.Instance.HasColumnName)
+            .ToDictionary<(string, int), string, int>(DelegateCache.Instance.ColumnName, DelegateCache.Instance.ColumnIndex, StringComparer.OrdinalIgnoreCase);
     }
 
     /// <summary>

@@ -163,19 +163,19 @@ public sealed partial class MassiveDataService : IDisposable
         var workingRequired = 0L;
         foreach (var group in locations
                      .Select(entry => (entry.Key, entry.Value, resolver(entry.Key)))
-                     .GroupBy(DelegateCache.Instance.DateFlag))
+                     .GroupBy(DelegateCache.Instance.VolumeRoot))
         {
-            var workingOnVolume = group.Any(DelegateCache.Instance.GetPairValue);
+            var workingOnVolume = group.Any(DelegateCache.Instance.IsWorkingLocation);
             // The sum is checked, so an overflowing total throws instead of wrapping to a small
             // requirement.
             var required = checked(FilteredArchiveDiskReserve
-                + (group.Any(DelegateCache.Instance.GetScopeSymbol) ? archiveBytes : 0L)
+                + (group.Any(DelegateCache.Instance.IsArchiveLocation) ? archiveBytes : 0L)
                 + (workingOnVolume ? workingReserve : 0L));
             // This records the requirement of the group holding the working directory. It stays
             // zero when no group does.
             if (workingOnVolume)
                 workingRequired = required;
-            var location = group.MinBy(DelegateCache.Instance.CreateSymbolCoverage);
+            var location = group.MinBy(DelegateCache.Instance.AvailableBytes);
             var available = location.Item3.AvailableBytes;
             if (available < 0L)
                 throw new IOException(Resources.Messages.bJ() + location.Item1 + Resources.Messages.ah());

@@ -90,7 +90,7 @@ public sealed partial class MassiveWebSocketClient : IDisposable
 
     private sealed partial class ChannelDelegates
     {
-        public static readonly ChannelDelegates IntSelectors = new ChannelDelegates();
+        public static readonly ChannelDelegates Instance = new ChannelDelegates();
 
         internal bool IsNotBlank(string value) =>
             !string.IsNullOrWhiteSpace(value);

@@ -235,7 +235,7 @@ public sealed partial class MassiveWebSocketClient : IDisposable
 
         // Entries for which ReadInt32 gives no value are dropped.
         var values = property.EnumerateArray()
-            .Select(entry => ChannelDelegates.IntSelectors.ReadNullableInt(entry))
+            .Select(entry => ChannelDelegates.Instance.ReadNullableInt(entry))
            .Where(value => value.HasValue)
             .Select(value => value!.Value)
             .ToArray();
