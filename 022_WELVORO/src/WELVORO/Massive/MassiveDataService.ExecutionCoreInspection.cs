@@ -32,8 +32,7 @@ public sealed partial class MassiveDataService : IDisposable
             throw new ArgumentException(Resources.Messages.kt(), Resources.Messages.kU());
         }
         var manifest = await ReadQuoteArchiveAsync(symbol, dateUtc, QuoteArchiveDirectory, true, false, cancellationToken, MassiveQuoteStorageMode.ExecutionCore).ConfigureAwait(continueOnCapturedContext: false);
-        var summary = await MassiveQuoteArchive.InspectAsync(Path.Combine(MassiveQuoteArchive.BuildArchivePath(QuoteArchiveDirectory, manifest.Symbol, manifest.StartUtc), $"{manifest.Generation}{Resources.Messages.Kh()}"), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        return summary;
+        return await MassiveQuoteArchive.InspectAsync(Path.Combine(MassiveQuoteArchive.BuildArchivePath(QuoteArchiveDirectory, manifest.Symbol, manifest.StartUtc), $"{manifest.Generation}{Resources.Messages.Kh()}"), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
     }
 
     private async Task FetchBarsAsync(Symbol symbol, MassiveDownloadResolution resolution, DateTime dateUtc, CancellationToken cancellationToken)
