@@ -44,7 +44,7 @@ public sealed partial class MassiveDataService : IDisposable
                 var schemasToValidate = flatFiles
                     ? new[] { Resources.Messages.bk(), Resources.Messages.bI() }
                     : new[] { Resources.Messages.bk() };
-                var capacity = owner.BuildFilteredSource(
+                var capacity = owner.FindTightestVolume(
                     Cohort, Tag,
                     schemasToValidate,
                     Cohort.FromUtc,

@@ -179,7 +179,7 @@ public sealed partial class MassiveDataService : IDisposable
                 ? FilteredTransferDirectory
                 : null;
 
-        var entry = BuildFilteredSource(
+        var entry = FindTightestVolume(
             context.Cohort,
             context.Label,
             new[] { context.DatasetName },

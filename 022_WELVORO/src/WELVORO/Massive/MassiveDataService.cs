@@ -91,7 +91,7 @@ public sealed partial class MassiveDataService : IDisposable
         EnsureFreeSpace(path, FilteredArchiveDiskReserve);
     }
 
-    private DiskSpaceRequirement BuildFilteredSource(
+    private DiskSpaceRequirement FindTightestVolume(
         MassiveArchiveCohort cohort,
         string targetDirectory,
         string[] datasetNames,
