@@ -100,7 +100,7 @@ public sealed class DownloadHostTests
 
     /// <summary>
     /// The start registers the shared cTrader data service through the download host; building it
-    /// logs the CTrader section through Localization.Messages.dBB() (Program.23.cs:121) and stops there.
+    /// logs the CTrader section through Localization.Messages.dBB() (Program.Downloads.CTrader.cs:121) and stops there.
     /// </summary>
     [Fact]
     public async Task The_shared_ctrader_data_service_stops_at_the_hidden_table()

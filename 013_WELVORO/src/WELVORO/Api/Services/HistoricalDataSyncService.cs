@@ -9,7 +9,7 @@ namespace WELVORO.Api.Services;
 /// <summary>
 /// Copies the local bar files a run needs to a remote worker (another machine running this API),
 /// as one zip posted to the worker's historical-data-sync import. Its callers are the sync
-/// handlers (Program.Ammtradehistoricaldatasync.cs) and the batch optimization's data sync.
+/// handlers (Program.WorkerJobsAndDataSync.cs) and the batch optimization's data sync.
 /// </summary>
 public sealed class HistoricalDataSyncService(WelvoroConfiguration configuration)
 {
