@@ -59,17 +59,17 @@ public partial class Program
         var to = toUtc ?? now.AddDays(90);
         // Only a reversed window is rejected; from equal to to is allowed.
         if (from > to)
-            return Microsoft.AspNetCore.Http.Results.BadRequest(new Equality.ErrorResponse2<string>(Localization.Messages.EconomicCalendarQueryWindowInvalid()));
+            return Microsoft.AspNetCore.Http.Results.BadRequest(new PlainErrorResponse<string>(Localization.Messages.EconomicCalendarQueryWindowInvalid()));
         IReadOnlySet<string> resolvedProviders;
         // Only ArgumentException and InvalidOperationException become a 400 carrying the exception
         // message; any other exception from source resolution propagates.
         try { resolvedProviders = Analytics.Series.CalendarSources.ResolveSource(configuration.Value.PlatformServices, source); }
-        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException) { return Microsoft.AspNetCore.Http.Results.BadRequest(new Equality.ErrorResponse2<string>(ex.Message)); }
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException) { return Microsoft.AspNetCore.Http.Results.BadRequest(new PlainErrorResponse<string>(ex.Message)); }
         var requestedProviders = ParseSet(providers);
         // Every requested provider must belong to the set resolved from source; a single unknown
         // name fails the whole request instead of being dropped.
         if (requestedProviders.Count > 0 && requestedProviders.Any(provider => !resolvedProviders.Contains(provider)))
-            return Microsoft.AspNetCore.Http.Results.BadRequest(new Equality.ErrorResponse2<string>(Localization.Messages.EconomicCalendarProviderUnknown()));
+            return Microsoft.AspNetCore.Http.Results.BadRequest(new PlainErrorResponse<string>(Localization.Messages.EconomicCalendarProviderUnknown()));
         // An empty providers list queries every resolved provider. A null limit becomes 25000, and
         // any limit is clamped to 1..25000, so 0 or a negative value yields 1. includeWithdrawn
         // defaults to false.
@@ -88,7 +88,7 @@ public partial class Program
     private static async System.Threading.Tasks.Task<IResult> CancelWorkerJobAsync(WorkerTelemetryService service, string id, System.Threading.CancellationToken cancellationToken) => Results.Ok(await service.CancelJobAsync(id, cancellationToken));
 
     private static PortfolioCandidateInstrumentDto ToCandidateInstrumentDto(
-        Equality.PortfolioCandidateGroup<string, List<Equality.PortfolioCandidateArtifact<PortfolioStrategyArtifactDescriptor, PortfolioPersistedSourceMetadata, PortfolioArtifactInstrumentDescriptor, string, bool>>> g)
+        PortfolioCandidateGroup<string, List<PortfolioCandidateArtifact<PortfolioStrategyArtifactDescriptor, PortfolioPersistedSourceMetadata, PortfolioArtifactInstrumentDescriptor, string, bool>>> g)
     {
         // Shared fields come from the first member, so the group must have at least one member or
         // the indexer throws.

@@ -12,7 +12,6 @@ using WELVORO.Api.Services.DataOps;
 using WELVORO.Core.LiveBroker;
 using WELVORO.CTrader.Services;
 using WELVORO.Massive;
-using Equality;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
 using DownloadRequest = WELVORO.CTrader.Services.DownloadRequest;

@@ -15,7 +15,7 @@ internal static partial class Wrappers
         PortfolioArtifactInstrumentDescriptor Member,
         string InstrumentKey,
         bool IsPrimaryInstrument)
-        : Equality.PortfolioCandidateArtifact<PortfolioStrategyArtifactDescriptor, PortfolioPersistedSourceMetadata,
+        : PortfolioCandidateArtifact<PortfolioStrategyArtifactDescriptor, PortfolioPersistedSourceMetadata,
             PortfolioArtifactInstrumentDescriptor, string, bool>(Run, Source, Member, InstrumentKey, IsPrimaryInstrument);
 
     /// <summary>

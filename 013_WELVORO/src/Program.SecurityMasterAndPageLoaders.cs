@@ -11,7 +11,6 @@ using WELVORO.Core.Models;
 using WELVORO.Data.Loading;
 using WELVORO.Massive;
 using Analytics.Series;
-using Equality;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -30,7 +29,7 @@ public partial class Program
                 var result = await dataService.DownloadSecurityMasterAsync(cancellation);
                 var counts = App.Services.GetRequiredService<WELVORO.Api.Services.DataOps.DataLibraryService>()
                     .CountSecurityMaster(result.SymbolsPath, result.SchedulePath, null);
-                return Results.Ok(new Record7<bool, int, string, string, string, string, SecurityMasterCountsDto>(
+                return Results.Ok(new SecurityMasterDownloadResponse<bool, int, string, string, string, string, SecurityMasterCountsDto>(
                     result.Success,
                     result.SymbolCount,
                     result.SymbolsPath,

@@ -4,7 +4,7 @@ using WELVORO.Core.LiveBroker;
 using WELVORO.Core.Models;
 using WELVORO.CTrader.Services;
 using WELVORO.Data.Loading;
-using Equality;
+using WELVORO.Api.Models;
 using Localization;
 using WalkForwardAudit;
 

@@ -13,7 +13,6 @@ using App.Conversion;
 using Analytics.Series;
 using Backtesting;
 using WalkForwardAudit;
-using Equality;
 
 namespace WELVORO.Api.Services;
 

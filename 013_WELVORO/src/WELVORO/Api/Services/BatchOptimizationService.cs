@@ -2,7 +2,6 @@ using WELVORO.Api.Models;
 using WELVORO.Api.Security;
 using WELVORO.Core.Configuration;
 using App.Conversion;
-using Equality;
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
 using System.Linq;

@@ -1,4 +1,4 @@
-namespace Equality;
+namespace WELVORO.Api.Models;
 
 /// <summary>
 /// One instrument of one strategy in a portfolio candidate: the strategy's artifact (Run), its
