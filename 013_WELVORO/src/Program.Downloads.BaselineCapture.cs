@@ -148,7 +148,7 @@ public partial class Program
             Owner.Endpoints.Initialize();
             if (!string.IsNullOrWhiteSpace(Host))
             {
-                StartupCoordinator.PublishEndpoint(Host, Owner.Options.Port, Owner.Endpoints.AccessToken, Owner.App.Logger);
+                StartupCoordinator.PublishEndpoint(Host, Owner.Listener.Port, Owner.Endpoints.AccessToken, Owner.App.Logger);
             }
 
             Registration = StartupCoordinator.StartWatching(Owner.App.Lifetime, Owner.App.Logger);

@@ -78,8 +78,8 @@ public partial class Program
 
     private sealed partial class AppHost
     {
-        public ApiListener2 Options;
-        public ApiListener Registry;
+        public SecuredApiListener Listener;
+        public ApiListener DeviceAccessListener;
         public WelvoroConfiguration Configuration;
         public DevicePushOptions DevicePushOptions;
         public bool UseCTraderRegistry;

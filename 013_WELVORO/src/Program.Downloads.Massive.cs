@@ -280,11 +280,11 @@ public partial class Program
 
         internal async Task HostGateAsync(HttpContext context, Func<Task> next)
         {
-            // Registered contexts are checked against the registry's allowed hosts, and all others
-            // against Options.
-            bool allowed = Registry.IsRegistered(context)
-                ? Registry.IsAllowedHost(context.Request.Host)
-                : Options.IsAllowedHost(context.Request.Host);
+            // Registered contexts are checked against the device-access listener's allowed hosts, and
+            // all others against Listener.
+            bool allowed = DeviceAccessListener.IsRegistered(context)
+                ? DeviceAccessListener.IsAllowedHost(context.Request.Host)
+                : Listener.IsAllowedHost(context.Request.Host);
 
             if (!allowed)
             {

@@ -17,7 +17,7 @@ public partial class Program
                 // When the header is present, more than one value or either failed check ends the
                 // request with 403 and never calls next. A request without the header goes through
                 // unchecked.
-                if (values.Count != 1 || Registry.IsDeviceAccessRequest(context) || !Options.IsAccessToken(values[0]))
+                if (values.Count != 1 || DeviceAccessListener.IsDeviceAccessRequest(context) || !Listener.IsAccessToken(values[0]))
                 {
                     context.Response.StatusCode = 403;
                     return;

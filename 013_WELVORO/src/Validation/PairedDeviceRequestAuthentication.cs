@@ -15,7 +15,7 @@ public static class PairedDeviceAuthenticationDefaults
 
 internal sealed partial class DeviceAuthenticationHandler : AuthenticationHandler<AuthenticationSchemeOptions>
 {
-	private readonly ApiListener2 listener;
+	private readonly SecuredApiListener listener;
 
 	protected override Task<AuthenticateResult> HandleAuthenticateAsync()
 	{

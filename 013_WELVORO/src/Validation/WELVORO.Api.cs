@@ -143,22 +143,22 @@ namespace Validation
                 throw new InvalidOperationException(Localization.Messages.cZj());
             }
 
-            string bindAddress = ApiListener2.From(deviceAccess.BindAddress, Localization.Messages.cZK());
-            (IPAddress parsedBindAddress, bool listenAnyIp) = ApiListener2.ParseAddress(bindAddress);
+            string bindAddress = SecuredApiListener.From(deviceAccess.BindAddress, Localization.Messages.cZK());
+            (IPAddress parsedBindAddress, bool listenAnyIp) = SecuredApiListener.ParseAddress(bindAddress);
             // An address that fails to parse is only accepted when it means listening on any IP.
             if (!listenAnyIp && parsedBindAddress == null)
             {
                 throw new InvalidOperationException(Localization.Messages.cZk());
             }
 
-            List<string> allowedHosts = ApiListener2.NormalizeHosts(deviceAccess.AllowedHosts ?? new List<string>());
+            List<string> allowedHosts = SecuredApiListener.NormalizeHosts(deviceAccess.AllowedHosts ?? new List<string>());
             // A null or missing AllowedHosts becomes an empty list and is rejected here.
             if (allowedHosts.Count == 0)
             {
                 throw new InvalidOperationException(Localization.Messages.cZL());
             }
 
-            X509Certificate2 certificate = ApiListener2.LoadCertificate(deviceAccess.CertificatePath, Localization.Messages.cZl(), deviceAccess.CertificatePasswordFilePath, Localization.Messages.cZM(), allowedHosts, Localization.Messages.cZm());
+            X509Certificate2 certificate = SecuredApiListener.LoadCertificate(deviceAccess.CertificatePath, Localization.Messages.cZl(), deviceAccess.CertificatePasswordFilePath, Localization.Messages.cZM(), allowedHosts, Localization.Messages.cZm());
 
             return new ApiListener(true, deviceAccess.Port, bindAddress, parsedBindAddress, listenAnyIp, certificate, allowedHosts, serverName);
         }

@@ -14,7 +14,7 @@ namespace WELVORO.Api.Mcp;
 public sealed partial class McpClientSnippetBuilder
 {
     private readonly WelvoroConfiguration configuration;
-    private readonly ApiListener2? listener;
+    private readonly SecuredApiListener? listener;
     private readonly bool httpTransportEnabled;
     private readonly bool? includeBillingTools;
     private readonly string installDirectory;

@@ -3,7 +3,7 @@ using System.Security.Cryptography.X509Certificates;
 
 namespace Validation
 {
-    internal sealed partial class ApiListener2 : System.IDisposable
+    internal sealed partial class SecuredApiListener : System.IDisposable
     {
         private const int MaxCertificateBytes = 1048576;
         private const int MaxSecretFileBytes = 4096;
@@ -18,7 +18,7 @@ namespace Validation
         private readonly bool _listenAll;
         private readonly System.Security.Cryptography.X509Certificates.X509Certificate2? _certificate;
 
-        public static ApiListener2 Create(WELVORO.Core.Configuration.ApiConfiguration apiConfig, string? localAccessToken = null)
+        public static SecuredApiListener Create(WELVORO.Core.Configuration.ApiConfiguration apiConfig, string? localAccessToken = null)
         {
             System.ArgumentNullException.ThrowIfNull(apiConfig);
             // Port 0 is rejected as well, so the OS never picks the port.
@@ -85,7 +85,7 @@ namespace Validation
 
                 // The wildcard flag is always false here because ExternalHttp rejected wildcards
                 // above.
-                return new ApiListener2(mode, apiConfig.HttpPort, address, addr, false, null, accessToken, hosts, origins);
+                return new SecuredApiListener(mode, apiConfig.HttpPort, address, addr, false, null, accessToken, hosts, origins);
             }
 
             // TLS mode needs at least one allowed host, and the certificate must cover every one
@@ -108,7 +108,7 @@ namespace Validation
                 // token file fails.
                 certificate.Dispose(); throw;
             }
-            return new ApiListener2(mode, apiConfig.HttpPort, address, addr, wildcard, certificate, tokenBytes, allowedHosts, origins);
+            return new SecuredApiListener(mode, apiConfig.HttpPort, address, addr, wildcard, certificate, tokenBytes, allowedHosts, origins);
         }
 
         /// <summary>

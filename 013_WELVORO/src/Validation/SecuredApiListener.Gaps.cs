@@ -1,8 +1,8 @@
 namespace Validation
 {
-    internal sealed partial class ApiListener2
+    internal sealed partial class SecuredApiListener
     {
-        private ApiListener2(WELVORO.Api.Security.ApiListenerSecurityMode mode, int port, string bindAddress, System.Net.IPAddress? address, bool listenAll,
+        private SecuredApiListener(WELVORO.Api.Security.ApiListenerSecurityMode mode, int port, string bindAddress, System.Net.IPAddress? address, bool listenAll,
             System.Security.Cryptography.X509Certificates.X509Certificate2? certificate, byte[]? accessToken,
             System.Collections.Generic.IEnumerable<string> allowedHosts, System.Collections.Generic.IEnumerable<string> allowedOrigins)
         {
