@@ -7,7 +7,7 @@ namespace Backtesting;
 internal sealed partial class ArchiveCache
 {
     private readonly object _gate = new();
-    private readonly Dictionary<BarSeriesKey2, Entry> _entries = new();
+    private readonly Dictionary<ArchiveBarSeriesKey, Entry> _entries = new();
     private readonly CancellationTokenSource _cts = new();
 
     public ArchiveCache(int maxEntries, int maxConcurrentLoads, TimeSpan? idleTimeout, Func<DateTime>? clock)
@@ -27,7 +27,7 @@ internal sealed partial class ArchiveCache
     }
 
     // Called under _gate. A load still running keeps going for the callers that wait on it.
-    private void Remove(BarSeriesKey2 key, Entry entry)
+    private void Remove(ArchiveBarSeriesKey key, Entry entry)
     {
         if (_entries.TryGetValue(key, out var current) && ReferenceEquals(current, entry))
             _entries.Remove(key);
@@ -46,7 +46,7 @@ internal sealed partial class ArchiveCache
         return true;
     }
 
-    private void StartLoad(BarSeriesKey2 key, Entry entry, Func<CancellationToken, Task<BarWindow>> load, CancellationToken token)
+    private void StartLoad(ArchiveBarSeriesKey key, Entry entry, Func<CancellationToken, Task<BarWindow>> load, CancellationToken token)
     {
         lock (_gate)
         {
@@ -93,9 +93,9 @@ internal readonly record struct BarSeriesArchive(string Source)
     public bool IsEnabled() => !string.IsNullOrWhiteSpace(Source);
 }
 
-internal static class BarSeriesKey2Archive
+internal static class ArchiveBarSeriesKeyExtensions
 {
-    extension(BarSeriesKey2 key)
+    extension(ArchiveBarSeriesKey key)
     {
         /// <summary>The archive of the key's source.</summary>
         public BarSeriesArchive Archive => new(key.Source);

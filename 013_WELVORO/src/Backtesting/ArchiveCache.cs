@@ -10,7 +10,7 @@ internal sealed partial class ArchiveCache : IDisposable
     private int _activeLoads;
 
     public async Task<(BarWindow? Window, bool FromCache)> GetOrLoadAsync(
-        BarSeriesKey2 key, Func<CancellationToken, Task<BarWindow>> load, CancellationToken ct)
+        ArchiveBarSeriesKey key, Func<CancellationToken, Task<BarWindow>> load, CancellationToken ct)
     {
         ct.ThrowIfCancellationRequested();
         if (!key.Archive.IsEnabled())

@@ -8,7 +8,7 @@ namespace WELVORO.Tests.LiveService;
 /// <summary>The bar-archive cache of the live service: one load per series, shared by its callers.</summary>
 public sealed class LiveServiceCoreTests
 {
-    private static BarSeriesKey2 Key(string source) => new(
+    private static ArchiveBarSeriesKey Key(string source) => new(
         source, BarSeriesVariant.Raw, new Symbol("EURUSD", default, default), "venue", Timeframe.Minute,
         default(BarPeriodAlignment), new DateTime(2026, 1, 1), new DateTime(2026, 1, 2), new DateTime(2026, 1, 2), 1);
 

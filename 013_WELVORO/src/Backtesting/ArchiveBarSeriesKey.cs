@@ -6,7 +6,7 @@ namespace Backtesting;
 /// <summary>
 /// Value equality over all fields; differing AsOfUtc or Revision gives distinct keys.
 /// </summary>
-internal sealed record BarSeriesKey2(
+internal sealed record ArchiveBarSeriesKey(
     string Source,
     BarSeriesVariant Variant,
     Symbol Symbol,
