@@ -56,6 +56,6 @@ internal static partial class Wrappers
 {
     public sealed record DownloadAcceptance<TJobId, TStatus, TStartedAt>(TJobId JobId, TStatus Status, TStartedAt StartedAt);
 
-    public sealed record SevenPartRecord<T1, T2, T3, T4, T5, T6, T7>(
+    public sealed record SecurityMasterRefreshResponse<T1, T2, T3, T4, T5, T6, T7>(
         T1 Success, T2 SymbolCount, T3 SymbolsPath, T4 SwapsPath, T5 SchedulePath, T6 Error, T7 Counts);
 }

@@ -170,7 +170,7 @@ public partial class Program
                 if (result.Success)
                     App.Services.GetRequiredService<SymbolPropertiesDatabase>().Reload();
 
-                return Results.Ok(new Wrappers.SevenPartRecord<bool, int, string, string, string, string, SecurityMasterCountsDto>(
+                return Results.Ok(new Wrappers.SecurityMasterRefreshResponse<bool, int, string, string, string, string, SecurityMasterCountsDto>(
                     result.Success,
                     result.SymbolCount,
                     result.SymbolsPath,
