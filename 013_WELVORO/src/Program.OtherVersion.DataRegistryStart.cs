@@ -88,7 +88,7 @@ else
 
     var loggerConfig = new LoggerConfiguration()
         .MinimumLevel.Is(minimumLevel)
-        // ND-7: per-area overrides from appsettings.json MarketScanLogging section.
+        // Per-area overrides from appsettings.json MarketScanLogging section.
         .MinimumLevel.Override("WELVORO.Runner.Desktop.Screener.MarketScanLogFilter",
             filterOverrides.ScannerOutput)
         .MinimumLevel.Override("WELVORO.Runner.Desktop.TradabilityMatrix",
