@@ -69,7 +69,7 @@ if (result.CorporateActions is null) throw new InvalidDataException("Backtest re
 if (!equityCurvesAligned) throw new InvalidDataException("Backtest result series are missing or misaligned.");
 OrderWriter.Validate(result);
 BacktestOrderValidator.ValidateOrders(result);
-BacktestResultValidator2.ValidateResult(result);
+BacktestResultHistoryValidator.ValidateResult(result);
 BacktestResultValidator.ValidateEquityCurve(result);
 CorporateActionProcessor.ApplyCorporateActions(result);
 SettlementValidator.Validate(result);

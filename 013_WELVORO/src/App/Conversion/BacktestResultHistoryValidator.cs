@@ -8,7 +8,7 @@ namespace App.Conversion;
 /// Rejects a backtest result that does not contain a complete, internally
 /// consistent audit history.
 /// </summary>
-internal static class BacktestResultValidator2
+internal static class BacktestResultHistoryValidator
 {
     /// <summary>
     /// The checks run in order, and the first failure throws InvalidDataException.
