@@ -97,7 +97,7 @@ public partial class Program
         {
             // The lease is disposed only after the job's final state is written, on every path
             // including exceptions.
-            using (var dataServiceLease = AccountDataServices.Acquire(SharedCTraderService, Request2.AccountId, Request2.IsDemo))
+            using (var dataServiceLease = AccountDataServices.Acquire(SharedCTraderService, Request.AccountId, Request.IsDemo))
             {
                 var dataService = dataServiceLease.Service;
                 try
@@ -119,11 +119,11 @@ public partial class Program
 
                     var request = new DownloadRequest
                     {
-                        Symbols = Request2.Symbols,
-                        Resolution = Enum.Parse<DownloadResolution>(Request2.Resolution, true),
-                        FromDate = Request2.FromDate,
-                        ToDate = Request2.ToDate,
-                        ResumeIfPossible = Request2.ResumeIfPossible
+                        Symbols = Request.Symbols,
+                        Resolution = Enum.Parse<DownloadResolution>(Request.Resolution, true),
+                        FromDate = Request.FromDate,
+                        ToDate = Request.ToDate,
+                        ResumeIfPossible = Request.ResumeIfPossible
                     };
 
                     var result = await dataService.DownloadAsync(request, ReportProgress, default);

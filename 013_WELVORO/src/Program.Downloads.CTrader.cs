@@ -160,7 +160,7 @@ public partial class Program
             // The holder keeps the provider so its LookupCachedBalance can be set below as the
             // cached balance lookup.
             var holder = new ServiceProviderHolder();
-            holder.Services2 = sp;
+            holder.Services = sp;
 
             var options = sp.GetRequiredService<IOptions<WelvoroConfiguration>>().Value;
             var loggerFactory = sp.GetRequiredService<ILoggerFactory>();
@@ -214,11 +214,11 @@ public partial class Program
             var download = new DownloadContext();
             download.AccountDataServices = accountDataServices;
             download.SharedCTraderService = sharedCTraderService;
-            download.Request2 = request;
+            download.Request = request;
 
             // A null or empty symbol list is rejected before any job id is created or any job is
             // stored.
-            if (download.Request2.Symbols == null || download.Request2.Symbols.Count == 0)
+            if (download.Request.Symbols == null || download.Request.Symbols.Count == 0)
                 return Results.BadRequest(new ErrorResponse { Error = Localization.Messages.dBD() });
 
             download.JobId = Localization.Messages.dBd() + Guid.NewGuid().ToString(Localization.Messages.CS());
@@ -227,8 +227,8 @@ public partial class Program
                 Id = download.JobId,
                 Status = Localization.Messages.ix(),
                 StartedAt = DateTime.UtcNow,
-                TotalSymbols = download.Request2.Symbols.Count,
-                Request = download.Request2
+                TotalSymbols = download.Request.Symbols.Count,
+                Request = download.Request
             };
             // The job is stored before the baseline capture and the background start, so it is
             // already listed when its id is returned to the caller.
@@ -237,8 +237,8 @@ public partial class Program
             App.Services.GetRequiredService<DataLibraryService>().CaptureDownloadBaseline(
                 download.JobId,
                 Localization.Messages.mB(),
-                download.Request2.Resolution,
-                download.Request2.Symbols,
+                download.Request.Resolution,
+                download.Request.Symbols,
                 null);
 
             // The job task is not awaited. The request returns at once, and any failure inside

@@ -17,7 +17,7 @@ public partial class Program
     {
         public CTraderAccountDataServiceFactory AccountDataServices;
         public CTraderDataService SharedCTraderService;
-        public CTraderDownloadRequest Request2;
+        public CTraderDownloadRequest Request;
         public string JobId;
         public CTraderDownloadJob Job;
 
@@ -35,7 +35,7 @@ public partial class Program
 
     private sealed class ServiceProviderHolder
     {
-        public IServiceProvider Services2;
+        public IServiceProvider Services;
 
         /// <summary>
         /// The currency and balance that the account catalog last loaded for a cTrader account;
@@ -43,10 +43,10 @@ public partial class Program
         /// </summary>
         public (string, decimal?)? LookupCachedBalance(long accountId, bool isDemo)
         {
-            var configuration = Services2.GetRequiredService<IOptions<WelvoroConfiguration>>().Value.CTrader;
+            var configuration = Services.GetRequiredService<IOptions<WelvoroConfiguration>>().Value.CTrader;
             return configuration is null
                 ? null
-                : Services2.GetRequiredService<LiveBrokerAccountCatalogService>().GetCachedBalance(configuration, accountId, isDemo);
+                : Services.GetRequiredService<LiveBrokerAccountCatalogService>().GetCachedBalance(configuration, accountId, isDemo);
         }
     }
 }
