@@ -136,9 +136,9 @@ namespace Orders
                 return CreateOwnedEntryRefInfo(options);
             if (type == typeof(OrderFill[]))
                 return CreateOwnedEntryRefArrayInfo(options);
-            if (type == typeof(PositionCloseRecord2))
+            if (type == typeof(CloseOrderRecord))
                 return CreatePendingCloseFollowUpInfo(options);
-            if (type == typeof(PositionCloseRecord2[]))
+            if (type == typeof(CloseOrderRecord[]))
                 return CreatePendingCloseFollowUpArrayInfo(options);
             if (type == typeof(PositionCloseRecord))
                 return CreateRestorableProtectionInfo(options);

@@ -23,7 +23,7 @@ internal sealed class OrderLinkStore
  private readonly Dictionary<long, BracketOrder> _entries = [];
  private readonly Dictionary<long, OrderRecord> _orders = [];
  private readonly Dictionary<string, long> _orderIdsByAlpacaId = new(StringComparer.OrdinalIgnoreCase);
- private readonly Dictionary<long, PositionCloseRecord2> _followUps = [];
+ private readonly Dictionary<long, CloseOrderRecord> _followUps = [];
  private readonly Dictionary<long, HashSet<long>> _symbolCloses = [];
  private readonly object _sync = new();
  private bool _loaded;
@@ -812,7 +812,7 @@ internal sealed class OrderLinkStore
   }
  }
 
- public void RecordCloseOrder(PositionCloseRecord2 order)
+ public void RecordCloseOrder(CloseOrderRecord order)
  {
   lock (_sync)
   {
@@ -833,7 +833,7 @@ internal sealed class OrderLinkStore
   }
  }
 
- public IReadOnlyList<PositionCloseRecord2> GetPendingFollowUps(long? symbolId = null)
+ public IReadOnlyList<CloseOrderRecord> GetPendingFollowUps(long? symbolId = null)
  {
   lock (_sync)
   {

@@ -70,7 +70,7 @@ ILiveBrokerProtectionResizePolicy
 	{
 		public long CloseOrderId;
 
-		internal bool MatchesCloseOrder(Orders.PositionCloseRecord2 record)
+		internal bool MatchesCloseOrder(Orders.CloseOrderRecord record)
 		{
 			return record.CloseOrderId == CloseOrderId;
 		}

@@ -58,7 +58,7 @@ public sealed partial class AlpacaClient : global::WELVORO.Core.LiveBroker.ILive
     {
         public long? CloseOrderId;
 
-        internal bool MatchesCloseOrder(PositionCloseRecord2 record)
+        internal bool MatchesCloseOrder(CloseOrderRecord record)
         {
             // With no CloseOrderId set, every close record matches.
             if (!CloseOrderId.HasValue)
@@ -66,7 +66,7 @@ public sealed partial class AlpacaClient : global::WELVORO.Core.LiveBroker.ILive
             return record.CloseOrderId == CloseOrderId.Value;
         }
 
-        internal bool MatchesCloseOrderCheck(PositionCloseRecord2 record)
+        internal bool MatchesCloseOrderCheck(CloseOrderRecord record)
         {
             if (!CloseOrderId.HasValue)
                 return true;
@@ -216,7 +216,7 @@ public sealed partial class AlpacaClient : global::WELVORO.Core.LiveBroker.ILive
     {
         public long CloseOrderId;
 
-        internal bool MatchesCloseOrderId(PositionCloseRecord2 record)
+        internal bool MatchesCloseOrderId(CloseOrderRecord record)
         {
             return record.CloseOrderId == CloseOrderId;
         }

@@ -1,5 +1,0 @@
-namespace Orders;
-/// <summary>
-/// The last three parameters are optional, defaulting to false, zero and null.
-/// </summary>
-internal sealed record PositionCloseRecord2(long CloseOrderId, string CloseAlpacaOrderId, long SymbolId, string Symbol, int ClosingSide, decimal HolderBeforeClose, OrderFill[] Entries, PositionCloseRecord[] RestorableProtections, long CreatedTicks, bool IsAccountWideClose = false, decimal OutsideSharesBeforeClose = 0, string ClientOrderId = null);
