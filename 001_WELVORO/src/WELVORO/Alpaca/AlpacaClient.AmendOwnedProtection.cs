@@ -66,12 +66,12 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         else if (protection.StopLoss.HasValue)
         {
             payload[Resources.Messages.i()] = Resources.Messages.cb();
-            payload[Resources.Messages.bT()] = FormatPrice2(protection.StopLoss.Value);
+            payload[Resources.Messages.bT()] = FormatValidatedPrice(protection.StopLoss.Value);
         }
         else
         {
             payload[Resources.Messages.i()] = Resources.Messages.cC();
-            payload[Resources.Messages.bs()] = FormatPrice2(protection.TakeProfit.Value);
+            payload[Resources.Messages.bs()] = FormatValidatedPrice(protection.TakeProfit.Value);
         }
 
         var state = new ProtectionState(

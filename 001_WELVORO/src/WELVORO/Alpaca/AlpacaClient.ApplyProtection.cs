@@ -117,7 +117,7 @@ namespace WELVORO.Alpaca
             }
         }
 
-        private async Task SendRequestAsync(IWebSocketConnection transport, CancellationToken cancellationToken)
+        private async Task ReceiveMessagesAsync(IWebSocketConnection transport, CancellationToken cancellationToken)
         {
             while (!cancellationToken.IsCancellationRequested)
             {

@@ -23,7 +23,7 @@ public sealed partial class AlpacaClient
                     {
                         Uri uri = new Uri(apiConfiguration.ResolveTradingWebSocketUrl(default(bool?), null),
                             UriKind.Absolute);
-                        await ConnectAsync3(connection, uri, Lq(), cancellationToken).ConfigureAwait(false);
+                        await ConnectWithTimeoutAsync(connection, uri, Lq(), cancellationToken).ConfigureAwait(false);
                         ClientSession session = new ClientSession();
                         await PlaceOrderAsync(connection, session, cancellationToken).ConfigureAwait(false);
                         lock (stateLock)

@@ -36,8 +36,8 @@ public sealed partial class AlpacaClient :
         // Registered before the cancel is sent so it already exists when this position's update
         // comes back. The using disposes it on every exit, including exceptions.
         using var waiter = RegisterOrderWaiter(positionId);
-        await CancelOrderAsync2(alpacaOrderId, cancellationToken, null).ConfigureAwait(false);
-        var order = await SendRequestAsync(waiter, Resources.Messages.jH(), Resources.Messages.jh(), cancellationToken).ConfigureAwait(false);
+        await SendCancelRequestAsync(alpacaOrderId, cancellationToken, null).ConfigureAwait(false);
+        var order = await WaitForOrderUpdateAsync(waiter, Resources.Messages.jH(), Resources.Messages.jh(), cancellationToken).ConfigureAwait(false);
         var snapshot = ResolveOrderSnapshot(order, out _, false);
         return ToExecutionEvent(snapshot, null, default(ProtectionLevels));
     }

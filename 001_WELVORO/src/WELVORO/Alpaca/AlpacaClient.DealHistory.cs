@@ -37,7 +37,7 @@ public sealed partial class AlpacaClient :
         cancellationToken.ThrowIfCancellationRequested();
         ValidateCredentials();
         var symbol = GetPositionSymbol(symbolId);
-        var asset = await SendRequestAsync(symbol, cancellationToken).ConfigureAwait(false);
+        var asset = await FetchAssetAsync(symbol, cancellationToken).ConfigureAwait(false);
         if (!IsActiveAsset(asset))
         {
             // The maximum is long.MaxValue divided by the nano scale, so the largest quantity
@@ -78,7 +78,7 @@ public sealed partial class AlpacaClient :
         // The call runs only for fractionable assets, and its result alone then decides, so
         // non-fractionable assets always stay whole-share.
         if (fractional)
-            fractional = await ConnectAsync2(cancellationToken).ConfigureAwait(false);
+            fractional = await IsFractionalTradingEnabledAsync(cancellationToken).ConfigureAwait(false);
         // Nano units: 1 is 0.000000001 share and 1_000_000_000 is one whole share.
         long minimum = fractional ? 1L : 1_000_000_000L;
         long step = minimum;

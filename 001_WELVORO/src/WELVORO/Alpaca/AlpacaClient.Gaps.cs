@@ -187,7 +187,7 @@ public sealed partial class AlpacaClient
             IsPreservedUnobservedSnapshot: true);
 
     /// <summary>The asset of one symbol, read from the trading API's asset endpoint.</summary>
-    private async Task<AssetInfo> SendRequestAsync(SymbolEntry symbol, CancellationToken cancellationToken)
+    private async Task<AssetInfo> FetchAssetAsync(SymbolEntry symbol, CancellationToken cancellationToken)
     {
         var request = new AssetRequest { AssetPath = Uri.EscapeDataString(symbol.Symbol.Ticker) };
         ApiResponse response = await SendWithRetryAsync(request.BuildAssetRequest, cancellationToken).ConfigureAwait(false);
@@ -220,7 +220,7 @@ public sealed partial class AlpacaClient
         int cancelled = 0;
         foreach (CancelGroup group in groups)
         {
-            await CancelOrderAsync2(group.PrimaryCancelAlpacaOrderId, cancellationToken, mode).ConfigureAwait(false);
+            await SendCancelRequestAsync(group.PrimaryCancelAlpacaOrderId, cancellationToken, mode).ConfigureAwait(false);
             foreach (long orderId in group.AllLegOrderIdsInGroup)
             {
                 OrderSnapshot? order = await FetchOrderRecordAsync(orderId, cancellationToken).ConfigureAwait(false);
@@ -266,9 +266,9 @@ public sealed partial class AlpacaClient
             ["client_order_id"] = CreateClientOrderId(clientOrderId ?? label ?? string.Empty, comment ?? string.Empty)
         };
         if (limitPrice.HasValue)
-            payload["limit_price"] = FormatPrice2(ToValidatedDecimal(limitPrice.Value, "limitPrice"));
+            payload["limit_price"] = FormatValidatedPrice(ToValidatedDecimal(limitPrice.Value, "limitPrice"));
         if (stopPrice.HasValue)
-            payload["stop_price"] = FormatPrice2(ToValidatedDecimal(stopPrice.Value, "stopPrice"));
+            payload["stop_price"] = FormatValidatedPrice(ToValidatedDecimal(stopPrice.Value, "stopPrice"));
         if (extendedHours == true)
             payload["extended_hours"] = true;
         if (reduceOnly)
@@ -606,7 +606,7 @@ public sealed partial class AlpacaClient
     }
 
     private Task<AssetInfo> FetchSpecificationAsync(long symbolId, CancellationToken cancellationToken)
-        => SendRequestAsync(GetPositionSymbol(symbolId), cancellationToken);
+        => FetchAssetAsync(GetPositionSymbol(symbolId), cancellationToken);
 
     /// <summary>A fee activity belongs to an order's fill when it names the order and the fill's time.</summary>
     private static bool CryptoFeeCandidateMatchesBar(AlpacaCryptoFeeActivity activity, OrderSnapshot order, DateTime tradeAtUtc)

@@ -198,7 +198,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     private readonly ConcurrentDictionary<long, string> OwnedSymbolNamesById = new();
     private readonly SemaphoreSlim streamGate = new(1, 1);
     private readonly SemaphoreSlim orderGate = new(1, 1);
-    private int connectionGeneration = -1;
+    private int fractionalTradingState = -1;
     private readonly object sessionLock = new();
     private readonly LinkedList<string> lruOrder = new();
     private readonly Dictionary<string,

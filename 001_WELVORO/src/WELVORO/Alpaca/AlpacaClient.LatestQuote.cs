@@ -21,18 +21,18 @@ WELVORO.Core.LiveBroker.ILiveBrokerOwnedPositionReduction<OpenAPI.Net.ProtoOAExe
 WELVORO.Core.LiveBroker.ILiveBrokerOwnedExitOrderProbe,
 WELVORO.Core.LiveBroker.ILiveBrokerProtectionResizePolicy
 {
-    private async Task<bool> ConnectAsync2(System.Threading.CancellationToken cancellationToken)
+    private async Task<bool> IsFractionalTradingEnabledAsync(System.Threading.CancellationToken cancellationToken)
     {
-        // connectionGeneration is negative until the feature check succeeds, then 1 if enabled and
+        // fractionalTradingState is negative until the feature check succeeds, then 1 if enabled and
         // 0 if not, so the request runs only until one answer is cached.
-        int state=System.Threading.Volatile.Read(in connectionGeneration);
+        int state=System.Threading.Volatile.Read(in fractionalTradingState);
         if (state>=0) return state==1;
         await requestGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
             // Re-read under the gate so callers that waited behind a finished check reuse its
             // answer instead of sending the request again.
-            state=System.Threading.Volatile.Read(in connectionGeneration);
+            state=System.Threading.Volatile.Read(in fractionalTradingState);
             if (state>=0) return state==1;
             using JsonDocument document=await GetJsonAsync(Messages.kH(), null, cancellationToken).ConfigureAwait(false);
             JsonElement root=document.RootElement;
@@ -41,7 +41,7 @@ WELVORO.Core.LiveBroker.ILiveBrokerProtectionResizePolicy
             bool enabled=GetRequiredBool(root,Messages.kI(),Messages.ki());
             // Written only after a successful parse; if anything throws, the value stays negative
             // and the next call retries.
-            System.Threading.Volatile.Write(ref connectionGeneration, enabled?1:0);
+            System.Threading.Volatile.Write(ref fractionalTradingState, enabled?1:0);
             return enabled;
         }
         finally

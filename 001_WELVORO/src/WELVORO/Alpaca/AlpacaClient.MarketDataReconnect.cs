@@ -26,7 +26,7 @@ public sealed partial class AlpacaClient
         }
     }
 
-    private async Task ConnectAsync3(IWebSocketConnection transport, Uri endpoint, string operation, CancellationToken token)
+    private async Task ConnectWithTimeoutAsync(IWebSocketConnection transport, Uri endpoint, string operation, CancellationToken token)
     {
         using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(token);
         try
@@ -53,7 +53,7 @@ public sealed partial class AlpacaClient
         }
     }
 
-    private async Task SendRequestAsync(string operationName, int attempt, string detail, CancellationToken token)
+    private async Task DelayBeforeRetryAsync(string operationName, int attempt, string detail, CancellationToken token)
     {
         // The delay doubles with each attempt: a 500 ms base gives 500, 1000 and 2000 ms for
         // attempts 0, 1 and 2.
@@ -62,7 +62,7 @@ public sealed partial class AlpacaClient
         await Task.Delay(delay, token).ConfigureAwait(false);
     }
 
-    private async Task CancelOrderAsync2(string path, CancellationToken token, ProtectionMode? mode)
+    private async Task SendCancelRequestAsync(string path, CancellationToken token, ProtectionMode? mode)
     {
         var request = new DeleteOrderRequest { Path = path };
         if (string.IsNullOrWhiteSpace(request.Path))
@@ -80,7 +80,7 @@ public sealed partial class AlpacaClient
         ApiResponse response = await pending.ConfigureAwait(false);
 
         // Retryable statuses are checked before success and throw with the retryable flag set.
-        if (IsRetryableStatus2(response.StatusCode))
+        if (IsTimeoutOrServerError(response.StatusCode))
         {
             EnsureAccountRunning(generation, Resources.Messages.jh());
             string message = $"{Resources.Messages.jS()}{(int)response.StatusCode}{Resources.Messages.js()}";

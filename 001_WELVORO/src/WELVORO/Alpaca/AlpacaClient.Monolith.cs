@@ -23,7 +23,7 @@ public sealed partial class AlpacaClient
         var response = await pending.ConfigureAwait(false);
 
         // Retryable statuses skip the refusal and not-sent marking and raise no order error.
-        if (IsRetryableStatus2(response.StatusCode))
+        if (IsTimeoutOrServerError(response.StatusCode))
         {
             EnsureAccountRunning(startTicks, Resources.Messages.LI());
             string message = $"{Resources.Messages.Li()}{(int)response.StatusCode}{Resources.Messages.LJ()}" + Resources.Messages.Lj();

@@ -15,7 +15,7 @@ public sealed partial class AlpacaClient : ILiveBrokerMinuteBarStream, ILiveBrok
         int maxRows,
         CancellationToken cancellationToken)
     {
-        var orders = await this.GetOrderHistoryAsync2(fromTimestampMs, toTimestampMs, maxRows, cancellationToken)
+        var orders = await this.GetOrderSnapshotHistoryAsync(fromTimestampMs, toTimestampMs, maxRows, cancellationToken)
             .ConfigureAwait(false);
 
         // Only orders that RegisterOrderTicker accepts reach conversion, so registration always
@@ -53,7 +53,7 @@ public sealed partial class AlpacaClient : ILiveBrokerMinuteBarStream, ILiveBrok
         return this.ParseOrder(document.RootElement, null, null, false);
     }
 
-    private async Task<IReadOnlyList<OrderSnapshot>> GetOrderHistoryAsync2(
+    private async Task<IReadOnlyList<OrderSnapshot>> GetOrderSnapshotHistoryAsync(
         long fromTimestampMs,
         long toTimestampMs,
         int maxRows,

@@ -80,7 +80,7 @@ public sealed partial class AlpacaClient
         {
             payload[Resources.Messages.Eq()] = new Dictionary<string, object>
             {
-                [Resources.Messages.bs()] = FormatPrice2(levels.TakeProfit.Value)
+                [Resources.Messages.bs()] = FormatValidatedPrice(levels.TakeProfit.Value)
             };
         }
 
@@ -88,12 +88,12 @@ public sealed partial class AlpacaClient
         {
             payload[Resources.Messages.ER()] = new Dictionary<string, object>
             {
-                [Resources.Messages.bT()] = FormatPrice2(levels.StopLoss.Value)
+                [Resources.Messages.bT()] = FormatValidatedPrice(levels.StopLoss.Value)
             };
         }
     }
 
-    private string FormatPrice2(decimal price)
+    private string FormatValidatedPrice(decimal price)
     {
         // Prices go through the quantity increment rule, so a stock price of 12.345 is rejected
         // before it reaches the payload.
@@ -162,7 +162,7 @@ public sealed partial class AlpacaClient
         }
     }
 
-    private static bool IsRetryableStatus2(HttpStatusCode statusCode)
+    private static bool IsTimeoutOrServerError(HttpStatusCode statusCode)
     {
         // 408 and every 5xx are retried. Other 4xx codes, 429 included, are not.
         if (statusCode == HttpStatusCode.RequestTimeout)

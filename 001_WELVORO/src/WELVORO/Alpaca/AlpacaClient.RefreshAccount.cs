@@ -27,7 +27,7 @@ public sealed partial class AlpacaClient :
     /// Reads frames until one holds the element whose type equals symbol, and returns it. Update
     /// elements arriving before it go to sink, so they are not lost while waiting.
     /// </summary>
-    private static async Task<JsonElement> SendRequestAsync(IWebSocketConnection source, string symbol, ClientSession sink, CancellationToken cancellationToken)
+    private static async Task<JsonElement> AwaitStreamReplyAsync(IWebSocketConnection source, string symbol, ClientSession sink, CancellationToken cancellationToken)
     {
         while (true)
         {

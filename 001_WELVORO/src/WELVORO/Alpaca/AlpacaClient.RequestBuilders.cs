@@ -25,12 +25,12 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         Dictionary<string, object> parameters = new Dictionary<string, object>();
         if (stopPrice.HasValue)
         {
-            parameters[Resources.Messages.StopPriceKey()] = FormatPrice2(ToValidatedDecimal(stopPrice.Value, Resources.Messages.StopPriceParameter()));
+            parameters[Resources.Messages.StopPriceKey()] = FormatValidatedPrice(ToValidatedDecimal(stopPrice.Value, Resources.Messages.StopPriceParameter()));
         }
 
         if (limitPrice.HasValue)
         {
-            parameters[Resources.Messages.LimitPriceKey()] = FormatPrice2(ToValidatedDecimal(limitPrice.Value, Resources.Messages.LimitPriceParameter()));
+            parameters[Resources.Messages.LimitPriceKey()] = FormatValidatedPrice(ToValidatedDecimal(limitPrice.Value, Resources.Messages.LimitPriceParameter()));
         }
 
         // For crypto, the live order is fetched and its symbol validated before any amend is sent,

@@ -21,7 +21,7 @@ public sealed partial class AlpacaClient
 
         // Retryable statuses are checked before the general failure path, so they are never marked
         // refused or not sent and raise no order error.
-        if (IsRetryableStatus2(response.StatusCode))
+        if (IsTimeoutOrServerError(response.StatusCode))
         {
             EnsureAccountRunning(startTicks, Resources.Messages.Lf());
             string message = $"{Resources.Messages.LG()}{(int)response.StatusCode}{Resources.Messages.js()}";

@@ -44,7 +44,7 @@ public sealed partial class AlpacaClient :
                     }
 
                     var uri = new Uri(apiConfiguration.ResolveMarketDataWebSocketUrl(null, null, null), UriKind.Absolute);
-                    await ConnectAsync3(connection, uri, Resources.Messages.Ln(), cancellationToken).ConfigureAwait(false);
+                    await ConnectWithTimeoutAsync(connection, uri, Resources.Messages.Ln(), cancellationToken).ConfigureAwait(false);
                     var messages = await FetchJsonElementsAsync(connection, cancellationToken).ConfigureAwait(false);
 
                     lock (depthLock)
@@ -69,7 +69,7 @@ public sealed partial class AlpacaClient :
                         }
                     }
 
-                    await SendRequestAsync(connection, cancellationToken).ConfigureAwait(false);
+                    await ReceiveMessagesAsync(connection, cancellationToken).ConfigureAwait(false);
                     // The stream ending without an error is treated as a dropped connection, so it
                     // goes through the same cleanup and reconnect path.
                     throw new System.Net.WebSockets.WebSocketException(Resources.Messages.LV());

@@ -65,7 +65,7 @@ namespace WELVORO.Alpaca
             using CancellationTokenSource authCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             authCancellation.CancelAfter(AuthTimeout);
 
-            JsonElement authorization = await SendRequestAsync(socket, Resources.Messages.jb(), session, authCancellation.Token).ConfigureAwait(false);
+            JsonElement authorization = await AwaitStreamReplyAsync(socket, Resources.Messages.jb(), session, authCancellation.Token).ConfigureAwait(false);
             string status = GetRequiredString2(GetRequiredElement(authorization, Resources.Messages.dt(), Resources.Messages.jC()), Resources.Messages.y(), Resources.Messages.jC());
             // Comparison is ordinal. The received status goes into the exception text.
             if (!string.Equals(status, Resources.Messages.jc(), StringComparison.Ordinal))
@@ -73,7 +73,7 @@ namespace WELVORO.Alpaca
 
             await socket.SendAsync(Resources.Messages.jd(), cancellationToken).ConfigureAwait(false);
 
-            JsonElement listening = await SendRequestAsync(socket, Resources.Messages.jE(), session, authCancellation.Token).ConfigureAwait(false);
+            JsonElement listening = await AwaitStreamReplyAsync(socket, Resources.Messages.jE(), session, authCancellation.Token).ConfigureAwait(false);
             List<string> streams = GetStringList(GetRequiredElement(listening, Resources.Messages.dt(), Resources.Messages.je()), Resources.Messages.jF());
             // Exactly one confirmed stream is accepted. An empty or longer list fails.
             if (streams.Count != 1 || !string.Equals(streams[0], Resources.Messages.jf(), StringComparison.Ordinal))

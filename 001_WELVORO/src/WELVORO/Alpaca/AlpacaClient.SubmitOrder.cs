@@ -106,9 +106,9 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
                 // order as it is.
                 Dictionary<string, object> body = new Dictionary<string, object>();
                 if (currentLeg.StopPrice.HasValue)
-                    body["stop_price"] = FormatPrice2(currentLeg.StopPrice.Value);
+                    body["stop_price"] = FormatValidatedPrice(currentLeg.StopPrice.Value);
                 if (currentLeg.LimitPrice.HasValue)
-                    body["limit_price"] = FormatPrice2(currentLeg.LimitPrice.Value);
+                    body["limit_price"] = FormatValidatedPrice(currentLeg.LimitPrice.Value);
                 Orders.OrderSnapshot snapshot = await SendPayloadAsync(currentLeg.AlpacaOrderId, body, cancel, legMode).ConfigureAwait(false);
                 ApplyOrderEvent(currentLeg, snapshot);
             }

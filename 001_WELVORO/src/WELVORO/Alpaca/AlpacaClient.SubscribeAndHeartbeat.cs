@@ -96,7 +96,7 @@ public sealed partial class AlpacaClient :
         }
     }
 
-    private async Task<OrderSnapshot> SendRequestAsync(OrderCompletionWaiter waiter, string operation, string logCategory, CancellationToken cancellationToken)
+    private async Task<OrderSnapshot> WaitForOrderUpdateAsync(OrderCompletionWaiter waiter, string operation, string logCategory, CancellationToken cancellationToken)
     {
         try
         {

@@ -36,7 +36,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     /// </summary>
     private async Task<AssetInfo> GetSpecificationAsync(long symbolId, CancellationToken cancellationToken)
     {
-        await ConnectAsync2(cancellationToken).ConfigureAwait(false);
+        await IsFractionalTradingEnabledAsync(cancellationToken).ConfigureAwait(false);
         return orderStates.TryGetValue(symbolId, out var spec)
             ? spec
             : await FetchSpecificationAsync(symbolId, cancellationToken).ConfigureAwait(false);
@@ -90,7 +90,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     /// <inheritdoc/>
     public async Task<ProtoOAReconcileRes> ReconcileAsync(CancellationToken cancellationToken = default)
     {
-        await ConnectAsync2(cancellationToken).ConfigureAwait(false);
+        await IsFractionalTradingEnabledAsync(cancellationToken).ConfigureAwait(false);
 
         return new ProtoOAReconcileRes
         {
@@ -101,7 +101,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     /// <inheritdoc/>
     public async Task<ProtoOATrader> GetTraderAsync(CancellationToken cancellationToken = default)
     {
-        await ConnectAsync2(cancellationToken).ConfigureAwait(false);
+        await IsFractionalTradingEnabledAsync(cancellationToken).ConfigureAwait(false);
 
         var account = await GetAccountAsync(cancellationToken).ConfigureAwait(false);
         return new ProtoOATrader
@@ -121,7 +121,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     /// <inheritdoc/>
     public async Task<string?> GetAccountCurrencyAsync(CancellationToken cancellationToken = default)
     {
-        await ConnectAsync2(cancellationToken).ConfigureAwait(false);
+        await IsFractionalTradingEnabledAsync(cancellationToken).ConfigureAwait(false);
 
         var account = await GetAccountAsync(cancellationToken).ConfigureAwait(false);
         return account.Currency;
@@ -152,7 +152,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     public async IAsyncEnumerable<ProtoOATrendbar> GetTrendbarsAsync(long symbolId, ProtoOATrendbarPeriod period,
         long fromTimestamp, long toTimestamp, [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
-        await ConnectAsync2(cancellationToken).ConfigureAwait(false);
+        await IsFractionalTradingEnabledAsync(cancellationToken).ConfigureAwait(false);
 
         // The bounds are Unix milliseconds and are converted before the request.
         await foreach (var bar in GetTrendbarsAsync(symbolId, fromTimestamp, toTimestamp, period, cancellationToken).ConfigureAwait(false))
@@ -166,7 +166,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         ProtoOAQuoteType quoteType, long fromTimestamp, long toTimestamp,
         [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
-        await ConnectAsync2(cancellationToken).ConfigureAwait(false);
+        await IsFractionalTradingEnabledAsync(cancellationToken).ConfigureAwait(false);
 
         // The specification's Digits value becomes the precision, so Digits outside 0..9 makes
         // every quote throw.

@@ -151,7 +151,7 @@ public sealed partial class AlpacaClient :
                 $"{Resources.Messages.kz()}{liveBrokerSymbolId}");
         }
 
-        AssetInfo asset = await SendRequestAsync(
+        AssetInfo asset = await FetchAssetAsync(
             symbolEntry,
             ct).ConfigureAwait(false);
 
