@@ -95,7 +95,7 @@ namespace WELVORO.Alpaca
                         match = element.Clone();
                         continue;
                     }
-                    var type = GetRequiredString2(element, Resources.Messages.Dr(), Resources.Messages.Lp());
+                    var type = GetRequiredMessageString(element, Resources.Messages.Dr(), Resources.Messages.Lp());
                     var expected = type == Resources.Messages.Ds()
                         || type == Resources.Messages.aS()
                         || type == Resources.Messages.Dt()

@@ -331,7 +331,7 @@ public sealed partial class AlpacaClient :
 
     private void ApplyDepthUpdate(JsonElement message)
     {
-        var symbol = GetRequiredString2(message, "S", "T").Trim().ToUpperInvariant();
+        var symbol = GetRequiredMessageString(message, "S", "T").Trim().ToUpperInvariant();
         // Updates for symbols not in the id map are dropped silently rather than treated as
         // errors.
         if (!symbolIds.TryGetValue(symbol, out var symbolId))

@@ -54,7 +54,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
 
     private void HandleExecutionReport(JsonElement message)
     {
-        var eventType = GetRequiredString2(message, Messages.cE(), Messages.ce()).Trim().ToLowerInvariant();
+        var eventType = GetRequiredMessageString(message, Messages.cE(), Messages.ce()).Trim().ToLowerInvariant();
         if (!KnownCashFlowCodes.Contains(eventType))
             throw new WebSocketException(Messages.cF() + eventType + Messages.I());
         if (!message.TryGetProperty(Messages.cf(), out var orderElement) || orderElement.ValueKind != JsonValueKind.Object)
@@ -83,12 +83,12 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
             throw new WebSocketException(Messages.cJ(), ex);
         }
         var timestamp = ReadNullableUtcTimestamp(message, Messages.U()) ?? order.UpdatedAtUtc;
-        var executionId = GetOptionalString2(message, Messages.cj());
+        var executionId = GetOptionalMessageString(message, Messages.cj());
         // Fills must carry an execution id. Other events fall back to a second field for their
         // identity.
         if (isFillEvent && string.IsNullOrWhiteSpace(executionId))
             throw new WebSocketException(Messages.aa() + eventType + Messages.cK());
-        var executionIdentity = executionId ?? GetOptionalString2(message, Messages.ck());
+        var executionIdentity = executionId ?? GetOptionalMessageString(message, Messages.ck());
         if (TryApplyExecution(eventType, order, timestamp, executionIdentity, message))
             return;
         if (!ProcessFill(order, eventType, timestamp, executionIdentity, message, out var drainExecutions))

@@ -90,9 +90,9 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         throw new WebSocketException(context + Resources.Messages.dN() + propertyName + Resources.Messages.I());
     }
 
-    private static string GetRequiredString2(JsonElement element, string propertyName, string context)
+    private static string GetRequiredMessageString(JsonElement element, string propertyName, string context)
     {
-        string value = GetOptionalString2(element, propertyName);
+        string value = GetOptionalMessageString(element, propertyName);
         if (string.IsNullOrWhiteSpace(value))
         {
             throw new WebSocketException(context + Resources.Messages.dn() + propertyName + Resources.Messages.I());
@@ -100,7 +100,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         return value;
     }
 
-    private static string GetOptionalString2(JsonElement element, string propertyName)
+    private static string GetOptionalMessageString(JsonElement element, string propertyName)
     {
         // A JSON null, a number or a missing property all give null here, never an error.
         if (element.TryGetProperty(propertyName, out JsonElement value) && value.ValueKind == JsonValueKind.String)
@@ -223,12 +223,12 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
 
     private static bool TryReadSuccessPayload(JsonElement message, out string payload)
     {
-        if (string.Equals(GetOptionalString2(message, Resources.Messages.aM()), Resources.Messages.Cc(), StringComparison.Ordinal))
+        if (string.Equals(GetOptionalMessageString(message, Resources.Messages.aM()), Resources.Messages.Cc(), StringComparison.Ordinal))
         {
             // Once the type matches, the nested object is required, so a malformed success message
             // throws instead of returning false.
             JsonElement jsonElement = GetRequiredElement(message, Resources.Messages.dt(), Resources.Messages.dU());
-            payload = GetOptionalString2(jsonElement, Resources.Messages.du()) ?? Resources.Messages.dV();
+            payload = GetOptionalMessageString(jsonElement, Resources.Messages.du()) ?? Resources.Messages.dV();
             return true;
         }
         payload = string.Empty;
@@ -237,11 +237,11 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
 
     private static bool TryReadErrorCode(JsonElement message, out int code, out string error)
     {
-        if (string.Equals(GetOptionalString2(message, Resources.Messages.Dr()), Resources.Messages.Cc(), StringComparison.Ordinal))
+        if (string.Equals(GetOptionalMessageString(message, Resources.Messages.Dr()), Resources.Messages.Cc(), StringComparison.Ordinal))
         {
             // A missing or non-Int32 code becomes 0.
             code = ((message.TryGetProperty(Resources.Messages.Cd(), out JsonElement jsonElement) && jsonElement.TryGetInt32(out int value)) ? value : 0);
-            string text = GetOptionalString2(message, Resources.Messages.dv()) ?? Resources.Messages.dW();
+            string text = GetOptionalMessageString(message, Resources.Messages.dv()) ?? Resources.Messages.dW();
             DefaultInterpolatedStringHandler defaultInterpolatedStringHandler = new DefaultInterpolatedStringHandler(38, 2);
             defaultInterpolatedStringHandler.AppendLiteral(Resources.Messages.dw());
             defaultInterpolatedStringHandler.AppendFormatted(code);

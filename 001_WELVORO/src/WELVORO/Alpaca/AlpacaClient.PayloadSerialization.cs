@@ -150,7 +150,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
 
         // The handler list is captured here and each handler is called on its own, so one that
         // throws is logged and the rest still run.
-        var handlers = TradePrintsReceived2?.GetInvocationList() ?? Array.Empty<Delegate>();
+        var handlers = tradePrintsReceivedHandlers?.GetInvocationList() ?? Array.Empty<Delegate>();
         for (var i = 0; i < handlers.Length; i++)
         {
           var handler = (EventHandler<TradePrintBatch>)handlers[i];

@@ -42,7 +42,7 @@ public sealed partial class AlpacaClient :
                 {
                     throw new WebSocketProtocolException(error);
                 }
-                String type = GetOptionalString2(element, Resources.Messages.Lr());
+                String type = GetOptionalMessageString(element, Resources.Messages.Lr());
                 if (string.Equals(type, Resources.Messages.jf(), StringComparison.Ordinal))
                 {
                     sink.AddUpdate(GetRequiredElement(element, Resources.Messages.dt(), Resources.Messages.ce()));
@@ -87,7 +87,7 @@ public sealed partial class AlpacaClient :
                 {
                     throw new WebSocketException(error);
                 }
-                String type = GetOptionalString2(element, Resources.Messages.Lr());
+                String type = GetOptionalMessageString(element, Resources.Messages.Lr());
                 if (!string.Equals(type, Resources.Messages.jf(), StringComparison.Ordinal))
                 {
                     throw new WebSocketException(string.Concat(Resources.Messages.Lt(), type ?? Resources.Messages.jl(), Resources.Messages.I()));

@@ -66,7 +66,7 @@ namespace WELVORO.Alpaca
             authCancellation.CancelAfter(AuthTimeout);
 
             JsonElement authorization = await AwaitStreamReplyAsync(socket, Resources.Messages.jb(), session, authCancellation.Token).ConfigureAwait(false);
-            string status = GetRequiredString2(GetRequiredElement(authorization, Resources.Messages.dt(), Resources.Messages.jC()), Resources.Messages.y(), Resources.Messages.jC());
+            string status = GetRequiredMessageString(GetRequiredElement(authorization, Resources.Messages.dt(), Resources.Messages.jC()), Resources.Messages.y(), Resources.Messages.jC());
             // Comparison is ordinal. The received status goes into the exception text.
             if (!string.Equals(status, Resources.Messages.jc(), StringComparison.Ordinal))
                 throw new WebSocketProtocolException(Resources.Messages.jD() + status + Resources.Messages.I());

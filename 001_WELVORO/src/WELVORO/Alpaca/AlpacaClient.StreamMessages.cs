@@ -41,7 +41,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
             throw BuildErrorException(code, message, false);
         }
 
-        string messageType = GetRequiredString2(el, "T", "streaming message");
+        string messageType = GetRequiredMessageString(el, "T", "streaming message");
         switch (messageType) {
             case "q": HandleSpotMessage(el); return;
             case "b":           HandleBarMessage(el); return;
@@ -66,10 +66,10 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     }
 
     private void HandleSpotMessage(JsonElement el) {
-        string symbol = GetRequiredString2(el, "S", "quote").Trim().ToUpperInvariant();
+        string symbol = GetRequiredMessageString(el, "S", "quote").Trim().ToUpperInvariant();
         decimal bid = GetDecimal(el, "bp", "quote");
         decimal ask = GetDecimal(el, "ap", "quote");
-        string timestampText = GetRequiredString2(el, "t", "quote");
+        string timestampText = GetRequiredMessageString(el, "t", "quote");
 
         logger?.LogDebug("Alpaca quote {Symbol} bid={Bid} ask={Ask} at {Timestamp}", symbol, bid, ask, timestampText);
 
@@ -123,7 +123,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     private void HandleSymbolUpdate(JsonElement el) {
         const string message = "Alpaca updated minute bar revised a bar that was already received";
 
-        string sym    = GetRequiredString2(el, "S", "updated bar").Trim().ToUpperInvariant();
+        string sym    = GetRequiredMessageString(el, "S", "updated bar").Trim().ToUpperInvariant();
 
         if (!symbolIds.TryGetValue(sym, out var symId))
             throw new WebSocketException(message);
@@ -138,14 +138,14 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     }
 
     private void HandleBarMessage(JsonElement el) {
-        string sym = GetRequiredString2(el, "S", "bar").Trim().ToUpperInvariant();
+        string sym = GetRequiredMessageString(el, "S", "bar").Trim().ToUpperInvariant();
         if (!symbolIds.TryGetValue(sym, out long symId))
             throw new WebSocketException($"Alpaca minute bar for '{sym}' is not an active subscription");
 
         if (!OwnedSymbolNamesById.ContainsKey(symId))
             throw new WebSocketException($"Alpaca minute bar for '{sym}' is not an active subscription");
 
-        if (!DateTimeOffset.TryParse(GetRequiredString2(el, "t", "bar"),
+        if (!DateTimeOffset.TryParse(GetRequiredMessageString(el, "t", "bar"),
                                      CultureInfo.InvariantCulture,
                                      DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal,
                                      out var timestamp))

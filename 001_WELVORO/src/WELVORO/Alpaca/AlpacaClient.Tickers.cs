@@ -64,7 +64,7 @@ public sealed partial class AlpacaClient :
 
                 // The invocation list is captured once, so handlers added or removed during this
                 // pass do not change who receives this snapshot.
-                var subscribers = DepthUpdated2?.GetInvocationList() ?? Array.Empty<Delegate>();
+                var subscribers = depthUpdatedHandlers?.GetInvocationList() ?? Array.Empty<Delegate>();
                 for (var subscriber = 0; subscriber < subscribers.Length; subscriber++)
                 {
                     var depthUpdated = (EventHandler<DepthSnapshot>)subscribers[subscriber];

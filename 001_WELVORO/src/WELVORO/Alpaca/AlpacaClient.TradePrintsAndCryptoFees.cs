@@ -31,7 +31,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
 
     private void ParseTradePrints(JsonElement payload)
     {
-        var symbol = GetRequiredString2(payload, "S", "trade").Trim().ToUpperInvariant();
+        var symbol = GetRequiredMessageString(payload, "S", "trade").Trim().ToUpperInvariant();
         if (!symbolIds.TryGetValue(symbol, out var symbolId) || !OrderSymbolIds.ContainsKey(symbolId))
             return;
         var timestamp = ParseTimestampMillis(payload, "trade");
@@ -40,7 +40,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         if (!payload.TryGetProperty("i", out var idElement) || idElement.ValueKind != JsonValueKind.Number || !idElement.TryGetInt64(out var numericId) || numericId <= 0L)
             throw new Orders.WebSocketException("Alpaca trade id is missing or invalid.");
         var tradeId = numericId.ToString(CultureInfo.InvariantCulture);
-        var takerSide = GetRequiredString2(payload, "tks", "trade");
+        var takerSide = GetRequiredMessageString(payload, "tks", "trade");
         var aggressor = takerSide == "B" ? TradeAggressor.Buy
             : takerSide == "S" ? TradeAggressor.Sell
             : throw new Orders.WebSocketException($"Alpaca trade taker side '{takerSide}' is not recognized.");
@@ -84,7 +84,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
 
     private static long ParseTimestampMillis(JsonElement payload, string context)
     {
-        if (DateTimeOffset.TryParse(GetRequiredString2(payload, "t", "Alpaca " + context), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var timestamp)
+        if (DateTimeOffset.TryParse(GetRequiredMessageString(payload, "t", "Alpaca " + context), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var timestamp)
             && timestamp.ToUnixTimeMilliseconds() > 0L)
             return timestamp.ToUnixTimeMilliseconds();
         throw new Orders.WebSocketException("Alpaca " + context + " timestamp is invalid.");

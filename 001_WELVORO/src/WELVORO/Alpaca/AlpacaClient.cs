@@ -37,8 +37,8 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     private int consecutiveFailures;
     private int dispatchActive;
     private int pendingCount;
-    private EventHandler<DepthSnapshot>? DepthUpdated2;
-    private EventHandler<TradePrintBatch>? TradePrintsReceived2;
+    private EventHandler<DepthSnapshot>? depthUpdatedHandlers;
+    private EventHandler<TradePrintBatch>? tradePrintsReceivedHandlers;
     private const int MaxDepthLevels = 2_048;
     private DateTime lastBarUtc;
     private const int MaxParallelRequests = 4;

@@ -27,24 +27,24 @@ namespace WELVORO.Alpaca
         {
             add
             {
-                var current = this.DepthUpdated2;
+                var current = this.depthUpdatedHandlers;
                 while (true)
                 {
                     var snapshot = current;
                     var combined = System.Delegate.Combine(snapshot, value);
-                    current = System.Threading.Interlocked.CompareExchange(ref this.DepthUpdated2, (System.EventHandler<DepthSnapshot>?)combined, snapshot);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.depthUpdatedHandlers, (System.EventHandler<DepthSnapshot>?)combined, snapshot);
                     if (object.ReferenceEquals(current, snapshot))
                         break;
                 }
             }
             remove
             {
-                var current = this.DepthUpdated2;
+                var current = this.depthUpdatedHandlers;
                 while (true)
                 {
                     var snapshot = current;
                     var reduced = System.Delegate.Remove(snapshot, value);
-                    current = System.Threading.Interlocked.CompareExchange(ref this.DepthUpdated2, (System.EventHandler<DepthSnapshot>?)reduced, snapshot);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.depthUpdatedHandlers, (System.EventHandler<DepthSnapshot>?)reduced, snapshot);
                     if (object.ReferenceEquals(current, snapshot))
                         break;
                 }
@@ -55,24 +55,24 @@ namespace WELVORO.Alpaca
         {
             add
             {
-                var current = this.TradePrintsReceived2;
+                var current = this.tradePrintsReceivedHandlers;
                 while (true)
                 {
                     var snapshot = current;
                     var combined = System.Delegate.Combine(snapshot, value);
-                    current = System.Threading.Interlocked.CompareExchange(ref this.TradePrintsReceived2, (System.EventHandler<TradePrintBatch>?)combined, snapshot);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.tradePrintsReceivedHandlers, (System.EventHandler<TradePrintBatch>?)combined, snapshot);
                     if (object.ReferenceEquals(current, snapshot))
                         break;
                 }
             }
             remove
             {
-                var current = this.TradePrintsReceived2;
+                var current = this.tradePrintsReceivedHandlers;
                 while (true)
                 {
                     var snapshot = current;
                     var reduced = System.Delegate.Remove(snapshot, value);
-                    current = System.Threading.Interlocked.CompareExchange(ref this.TradePrintsReceived2, (System.EventHandler<TradePrintBatch>?)reduced, snapshot);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.tradePrintsReceivedHandlers, (System.EventHandler<TradePrintBatch>?)reduced, snapshot);
                     if (object.ReferenceEquals(current, snapshot))
                         break;
                 }
