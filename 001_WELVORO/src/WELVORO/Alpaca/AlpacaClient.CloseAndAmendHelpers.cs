@@ -56,7 +56,7 @@ ILiveBrokerProtectionResizePolicy
 		public bool? HasProtectionOverride;
 	}
 
-	private sealed class CancellationFlag2
+	private sealed class CancellationFlag
 	{
 		public bool IsCancelled;
 
@@ -66,7 +66,7 @@ ILiveBrokerProtectionResizePolicy
 		}
 	}
 
-	private sealed class CloseOrderFilter2
+	private sealed class CloseOrderFilter
 	{
 		public long CloseOrderId;
 
