@@ -149,8 +149,8 @@ public sealed partial class AlpacaDataService : IDisposable
         return TimeZoneInfo.FindSystemTimeZoneById(Messages.ES());
     }
 
-    internal static string FormatUnixNanoseconds(long a)
-        => DateTimeOffset.FromUnixTimeSeconds(Math.DivRem(a, 1000_000_000, out var nanos))
+    internal static string FormatUnixNanoseconds(long nanoseconds)
+        => DateTimeOffset.FromUnixTimeSeconds(Math.DivRem(nanoseconds, 1000_000_000, out var nanos))
                .ToString(Messages.FO(), CultureInfo.InvariantCulture) + Messages.By() +
            nanos.ToString(Messages.Fo(), CultureInfo.InvariantCulture) + Messages.FP();
 
