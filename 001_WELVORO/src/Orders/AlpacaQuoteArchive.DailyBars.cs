@@ -20,7 +20,7 @@ internal sealed partial class AlpacaQuoteArchive
         // touched.
         List<Bar> orderedBars = bars.OrderBy(static bar => bar.TimestampUtc).ToList();
         foreach (Bar bar in orderedBars)
-            ProviderMarketDataValidation.RequireValidBar(Messages.ProviderName(), bar.TimestampUtc, bar.Open, bar.High, bar.Low, bar.Close, (decimal)bar.Volume);
+            ProviderMarketDataValidation.RequireValidBar(Messages.ProviderName(), bar.TimestampUtc, bar.Open, bar.High, bar.Low, bar.Close, bar.Volume);
         string bucketDirectory = Path.Combine(dataFolder, GetAssetClassLabel(assetClass), tickMarketFolder, Messages.BinaryBucketFolderName());
         Directory.CreateDirectory(bucketDirectory);
         // The symbol is lower-cased, so symbols differing only in case share one bucket file.

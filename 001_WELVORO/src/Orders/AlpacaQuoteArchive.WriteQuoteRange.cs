@@ -47,7 +47,7 @@ internal sealed partial class AlpacaQuoteArchive
                         while (bytesLeft > 0)
                         {
                             ct.ThrowIfCancellationRequested();
-                            var toRead = (int)Math.Min((long)buffer.Length, bytesLeft);
+                            var toRead = (int)Math.Min(buffer.Length, bytesLeft);
                             var read = await source.ReadAsync(buffer.AsMemory(0, toRead), ct).ConfigureAwait(false);
                             if (read <= 0)
                                 throw new EndOfStreamException(Resources.Messages.Od());

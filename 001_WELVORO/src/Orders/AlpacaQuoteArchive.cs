@@ -177,7 +177,7 @@ internal sealed partial class AlpacaQuoteArchive
         // Milliseconds of a day stay below 86,400,000, so they fit under the 100,000,000
         // multiplier and values sort by date, then time. The long cast keeps the multiplication
         // from overflowing int.
-        return (long)dateInt * 100_000_000L
+        return dateInt * 100_000_000L
             + (int)et.TimeOfDay.TotalMilliseconds;
     }
 
@@ -277,12 +277,12 @@ internal sealed partial class AlpacaQuoteArchive
                 return TryInvalid(
                     "Quote tick record count differs from its data region.",
                     out failure);
-            if (dataBytes / RecordSizeBytes != (long)recordCount)
+            if (dataBytes / RecordSizeBytes != recordCount)
                 return TryInvalid(
                     "Quote tick record count differs from its data region.",
                     out failure);
 
-            return ((long)recordCount, dataOffset);
+            return (recordCount, dataOffset);
         }
         catch (IOException exception)
         {

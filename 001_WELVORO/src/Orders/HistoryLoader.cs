@@ -321,7 +321,7 @@ internal sealed class HistoryLoader
         List<MarketRecord> records = [];
         using FileStream stream = new(path, FileMode.Open, FileAccess.Read, FileShare.Read);
         using BinaryReader reader = new(stream);
-        stream.Position = (long)header.DataOffset;
+        stream.Position = header.DataOffset;
         // Column counts must match what the Load methods build. Bars have 4 prices and 1 integer,
         // trades have 1 price and 2 integers, and quotes have 2 and 2.
         int priceCount = expectedType == BinaryBarReader.BarType.TradeBarWide ? 4 : expectedType == BinaryBarReader.BarType.Trade ? 1 : 2,

@@ -49,7 +49,7 @@ public sealed partial class AlpacaClient :
                 ContractMultiplier = 1m,
                 MinimumQuantity = 0.000000001m,
                 QuantityStep = 0.000000001m,
-                MaximumQuantity = (decimal)long.MaxValue / 1_000_000_000m,
+                MaximumQuantity = long.MaxValue / 1_000_000_000m,
                 TransportUnitsPerNativeQuantity = 1_000_000_000L
             }.EnsureValid($"{Resources.Messages.SymbolContractPrefix()}{symbolId}");
         }
@@ -69,7 +69,7 @@ public sealed partial class AlpacaClient :
                 ContractMultiplier = 1m,
                 MinimumQuantity = asset.MinimumOrderSize,
                 QuantityStep = asset.QuantityIncrement,
-                MaximumQuantity = (decimal)maximumNano / 1_000_000_000m,
+                MaximumQuantity = maximumNano / 1_000_000_000m,
                 TransportUnitsPerNativeQuantity = 1_000_000_000L
             }.EnsureValid($"{Resources.Messages.CryptoSymbolContractPrefix()}{symbolId}");
         }
@@ -91,9 +91,9 @@ public sealed partial class AlpacaClient :
             QuantityUnit = OrderQuantityUnit.Shares,
             UnitsPerLot = 1m,
             ContractMultiplier = 1m,
-            MinimumQuantity = (decimal)minimum / 1_000_000_000m,
-            QuantityStep = (decimal)step / 1_000_000_000m,
-            MaximumQuantity = (decimal)maximum / 1_000_000_000m,
+            MinimumQuantity = minimum / 1_000_000_000m,
+            QuantityStep = step / 1_000_000_000m,
+            MaximumQuantity = maximum / 1_000_000_000m,
             TransportUnitsPerNativeQuantity = 1_000_000_000L
         }.EnsureValid($"{Resources.Messages.SymbolContractPrefix()}{symbolId}");
     }

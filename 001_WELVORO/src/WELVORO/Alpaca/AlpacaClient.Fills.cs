@@ -170,7 +170,7 @@ public sealed partial class AlpacaClient :
 
         var state = new PositionSnapshot(signedNetQuantity, averageEntryPrice);
         // The previous net is carried only in crypto mode; otherwise it is null.
-        return new PositionChange(symbolId, signedNetQuantity, state, UseCrypto ? previousNetQuantity : (decimal?)null);
+        return new PositionChange(symbolId, signedNetQuantity, state, UseCrypto ? previousNetQuantity : null);
     }
 
     private ProtoOAPosition BuildPosition(OrderSnapshot order, PositionChange delta)

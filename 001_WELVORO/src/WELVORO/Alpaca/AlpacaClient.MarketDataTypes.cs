@@ -87,11 +87,11 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
             RuntimeHelpers.EnsureSufficientExecutionStack();
             builder.Append(Resources.Messages.QuotesMemberLabel());
             // The cast to object makes the builder append the array's type name, not its symbols.
-            builder.Append((object)Quotes);
+            builder.Append(Quotes);
             builder.Append(Resources.Messages.BarsMemberLabel());
-            builder.Append((object)Bars);
+            builder.Append(Bars);
             builder.Append(Resources.Messages.UpdatedBarsMemberLabel());
-            builder.Append((object)UpdatedBars);
+            builder.Append(UpdatedBars);
             return true;
         }
 

@@ -88,7 +88,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
                     : null;
                 // Exactly one of snapshot and raw element is set. Clone detaches the element from
                 // its JsonDocument so it outlives the parsed reply.
-                list.Add(new BrokerOrderRecord(orderId, submittedAt, updatedAt, snapshot, snapshot == null ? current.Clone() : (JsonElement?)null));
+                list.Add(new BrokerOrderRecord(orderId, submittedAt, updatedAt, snapshot, snapshot == null ? current.Clone() : null));
             }
             return list;
         }
@@ -101,7 +101,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     {
         try
         {
-            return ParseOrder(order, (string)null, (string)null, false);
+            return ParseOrder(order, null, null, false);
         }
         catch (AlpacaApiException ex) when (tolerateIncomplete && IsErrorPayload(order))
         {

@@ -120,7 +120,7 @@ public sealed partial class AlpacaClient : ILiveBrokerAccountValuesSource,
 				bool sameSide = hasPosition && order2.IsShort == (side == ProtoOATradeSide.Sell);
 				// Null symbolId means no explicit target; zero or negative gives a target of 0.
 				decimal? target = symbolId.HasValue
-						? (decimal?)(symbolId.Value > 0L ? FromNanoUnits(symbolId.Value) : 0m)
+						? (symbolId.Value > 0L ? FromNanoUnits(symbolId.Value) : 0m)
 						: null;
 				// When every entry was skipped, the lowest id takes the explicit target, or else
 				// the same-side position quantity, capped by that quantity on the same side.
@@ -165,7 +165,7 @@ public sealed partial class AlpacaClient : ILiveBrokerAccountValuesSource,
 						? order2
 						: new Position(clientOrderId, hasPosition ? Math.Max(0m, reduceVolume) : 0m,
 							order2?.AverageEntryPrice ?? 0m, side == ProtoOATradeSide.Sell,
-							hasPosition ? (decimal?)null : 0m);
+							hasPosition ? null : 0m);
 				return await owner.SubmitOrderAsync(targetPosition, positionId, entriesToReduce,
 					protectionOrders, quantity, price, reduceOnly, flag, reduceVolume, callback,
 					request, cancellation, hasPosition).ConfigureAwait(false);

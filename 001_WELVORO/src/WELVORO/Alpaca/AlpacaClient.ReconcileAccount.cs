@@ -32,7 +32,7 @@ public sealed partial class AlpacaClient : IDisposable,
         var (positions, dealById) = await LoadSnapshotAsync(cancellationToken).ConfigureAwait(false);
         // The typed null chooses the ProtectionMode? overload of QueryDealsAsync. The call at the
         // end uses the long? overload instead.
-        IReadOnlyList<OrderSnapshot> orders = await QueryDealsAsync(cancellationToken, (ProtectionMode?)null).ConfigureAwait(false);
+        IReadOnlyList<OrderSnapshot> orders = await QueryDealsAsync(cancellationToken, null).ConfigureAwait(false);
         var materialized = BuildReconcileSnapshot(
             account,
             since,

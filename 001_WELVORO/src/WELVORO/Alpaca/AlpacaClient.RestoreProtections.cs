@@ -21,7 +21,7 @@ namespace WELVORO.Alpaca
             var matcher = new CloseOrderMatcher { CloseOrderId = closeOrderId };
             // This check runs before taking the gate, so calls with no matching record never wait
             // on streamGate.
-            if (!orderIndex.GetPendingFollowUps((long?)null).Any(matcher.MatchesCloseOrder))
+            if (!orderIndex.GetPendingFollowUps(null).Any(matcher.MatchesCloseOrder))
                 return;
 
             // Waiting happens outside the try, so a cancelled wait never calls Release on a gate
@@ -31,7 +31,7 @@ namespace WELVORO.Alpaca
             {
                 try
                 {
-                    var records = orderIndex.GetPendingFollowUps((long?)null).Where(matcher.MatchesCloseOrderCheck).ToArray();
+                    var records = orderIndex.GetPendingFollowUps(null).Where(matcher.MatchesCloseOrderCheck).ToArray();
                     if (records.Length == 0)
                         return;
 

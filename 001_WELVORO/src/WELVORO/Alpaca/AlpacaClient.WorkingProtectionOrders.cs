@@ -189,7 +189,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
                 continue;
             }
 
-            candidates.Add((ownerDto.SubmittedAtUtc, ownerDto.UpdatedAtUtc, new LiveBrokerProtectionOrder(ownerAlpacaOrderId, symbolId, ownerDto.Side == ProtoOATradeSide.Buy, ToNanoUnits(remaining), stopLoss, takeProfit, protectiveAlpacaOrderId > 0L ? protectiveAlpacaOrderId : (long?)null, BrokerOrderLabelRules.IsAlgorithmOrderLabel(label))));
+            candidates.Add((ownerDto.SubmittedAtUtc, ownerDto.UpdatedAtUtc, new LiveBrokerProtectionOrder(ownerAlpacaOrderId, symbolId, ownerDto.Side == ProtoOATradeSide.Buy, ToNanoUnits(remaining), stopLoss, takeProfit, protectiveAlpacaOrderId > 0L ? protectiveAlpacaOrderId : null, BrokerOrderLabelRules.IsAlgorithmOrderLabel(label))));
         }
 
         // Newest submitted first. Update time and then order id break ties, so equal timestamps
