@@ -150,7 +150,7 @@ namespace WELVORO.Alpaca
         public bool ResizeProtectionAfterOutsideTrade
         {
             // Crypto always reports false, whatever value was stored.
-            get => !UseCrypto && isDisposed2;
+            get => !UseCrypto && resizeProtectionAfterOutsideTrade;
         }
 
         public bool SupportsCapability(System.Type capabilityInterface)
@@ -179,7 +179,7 @@ namespace WELVORO.Alpaca
             if (UseCrypto)
                 throw WELVORO.Core.LiveBroker.LiveBrokerExceptionData.MarkSubmissionNotSent<NotSupportedException>(
                     new NotSupportedException(Resources.Messages.Cy()));
-            isDisposed2 = enabled;
+            resizeProtectionAfterOutsideTrade = enabled;
             return System.Threading.Tasks.Task.CompletedTask;
         }
 

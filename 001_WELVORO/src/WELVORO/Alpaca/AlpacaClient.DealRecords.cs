@@ -31,7 +31,7 @@ public sealed partial class AlpacaClient: ILiveBrokerReadableDealHistorySource<P
         lock(this.syncRoot)
         {
             this.orderProtections.Clear();
-            this.executionEvents2.Clear();
+            this.bufferedExecutionEvents.Clear();
             this.dealsById.Clear();
             this.hasSession=false;
         }
@@ -46,7 +46,7 @@ public sealed partial class AlpacaClient: ILiveBrokerReadableDealHistorySource<P
         long milliseconds;
         lock(this.syncRoot)
         {
-            foreach(var pending in this.executionEvents2)
+            foreach(var pending in this.bufferedExecutionEvents)
             {
                 var timestamp=pending.EventTimestampUtc;
                 var offset=new DateTimeOffset(timestamp.ToUniversalTime());

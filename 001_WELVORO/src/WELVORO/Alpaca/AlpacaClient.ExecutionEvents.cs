@@ -26,16 +26,16 @@ public sealed partial class AlpacaClient :
 {
 	private IReadOnlyList<ExecutionOrderPair> BuildExecutionEvents()
 	{
-		if (executionEvents2.Count == 0)
+		if (bufferedExecutionEvents.Count == 0)
 		{
 			hasSession = true;
 			return Array.Empty<ExecutionOrderPair>();
 		}
 
-		var knownFlags = new bool[executionEvents2.Count];
-		var knownDealIds = new long[executionEvents2.Count];
+		var knownFlags = new bool[bufferedExecutionEvents.Count];
+		var knownDealIds = new long[bufferedExecutionEvents.Count];
 		var lastKnownIndexBySymbol = new Dictionary<long, int>();
-		var groups = executionEvents2.Select((item, index) => (item, index)).GroupBy(entry => entry.item.SymbolId);
+		var groups = bufferedExecutionEvents.Select((item, index) => (item, index)).GroupBy(entry => entry.item.SymbolId);
 		foreach (var group in groups)
 		{
 			decimal brokerQuantity = orderProtections.TryGetValue(group.Key, out var snapshot)
@@ -80,7 +80,7 @@ public sealed partial class AlpacaClient :
 				continue;
 			}
 
-			var lastKnown = executionEvents2[lastKnownIndex];
+			var lastKnown = bufferedExecutionEvents[lastKnownIndex];
 			// The last known event must leave exactly the broker's current quantity.
 			if (lastKnown.ResultingQuantity != brokerQuantity)
 				throw new AlpacaApiException($"Unmatched Alpaca trade history leaves position {group.Key} at {lastKnown.ResultingQuantity}, broker at {brokerQuantity}.");
@@ -88,10 +88,10 @@ public sealed partial class AlpacaClient :
 			lastKnownIndexBySymbol[group.Key] = lastKnownIndex;
 		}
 
-		var results = new List<ExecutionOrderPair>(executionEvents2.Count);
-		for (int index = 0; index < executionEvents2.Count; index++)
+		var results = new List<ExecutionOrderPair>(bufferedExecutionEvents.Count);
+		for (int index = 0; index < bufferedExecutionEvents.Count; index++)
 		{
-			var buffered = executionEvents2[index];
+			var buffered = bufferedExecutionEvents[index];
 			bool isKnown = knownFlags[index];
 			bool isLastKnown = isKnown && lastKnownIndexBySymbol[buffered.SymbolId] == index;
 			PositionChange? change = null;
@@ -126,7 +126,7 @@ public sealed partial class AlpacaClient :
 			dealsById.Remove(knownDealIds[index]);
 		}
 
-		executionEvents2.Clear();
+		bufferedExecutionEvents.Clear();
 		hasSession = true;
 		return results;
 	}

@@ -142,11 +142,11 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
                 return false;
             // The buffer is capped at 1024 events. A stream that keeps filling before the session
             // is ready fails instead of growing without bound.
-            if (executionEvents2.Count >= 1024)
+            if (bufferedExecutionEvents.Count >= 1024)
                 throw new WebSocketException(Messages.cP());
             // Clone detaches the element from its JsonDocument, so the buffered copy stays
             // readable after the message is released.
-            executionEvents2.Add(new BufferedExecutionEvent(eventType, order, timestamp, executionIdentity, payload.Clone(),
+            bufferedExecutionEvents.Add(new BufferedExecutionEvent(eventType, order, timestamp, executionIdentity, payload.Clone(),
                 symbolId, previousQuantity, positionQuantity, DateTime.UtcNow));
             // Checked arithmetic throws on overflow rather than wrapping the revision counter.
             positionRevision = checked(positionRevision + 1L);

@@ -413,13 +413,13 @@ public sealed partial class AlpacaClient
             Comment = plan.Comment,
             UseDefaults = enableExtendedHours,
             CancellationToken = cancellationToken
-        }.ClosePositionAsync2(callback);
+        }.ClosePositionAsync(callback);
 
     /// <summary>
     /// Closes a position with a market order on the opposite side: the given volume, or the whole
     /// position the broker reports when none is given.
     /// </summary>
-    private async Task<ProtoOAExecutionEvent> ClosePositionAsync3(
+    private async Task<ProtoOAExecutionEvent> ClosePositionWithMarketOrderAsync(
         long positionId,
         long? volume,
         bool? enableExtendedHours,

@@ -222,7 +222,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     private readonly Dictionary<long, DateTime> lastEventUtc =
         new();
     private readonly Dictionary<long, PositionSnapshot> orderProtections = new();
-    private readonly List<BufferedExecutionEvent> executionEvents2 = new();
+    private readonly List<BufferedExecutionEvent> bufferedExecutionEvents = new();
     private readonly Dictionary<long, DealExecution> dealsById = new();
     private readonly Dictionary<long, CachedQuote> latestQuotes = new();
     private readonly Dictionary<long, LiveBrokerMinuteBar?> lastMinuteBars = new();
@@ -252,7 +252,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         if (heartbeatTimeout <= TimeSpan.Zero)
             throw new ArgumentOutOfRangeException(nameof(orderUpdateTimeout));
         dataService = new AlpacaDataService(configuration, dataFolder, loggerFactory, httpMessageHandler);
-        isDisposed2 = configuration.ResizeProtectionAfterOutsideTrade;
+        resizeProtectionAfterOutsideTrade = configuration.ResizeProtectionAfterOutsideTrade;
         orderIndex = ResolveStorageLocation(dataFolder, configuration);
         utcClock = utcNowProvider ?? (() => DateTime.UtcNow);
         logger = loggerFactory?.CreateLogger<AlpacaClient>();

@@ -308,7 +308,7 @@ public sealed partial class AlpacaClient : global::WELVORO.Core.LiveBroker.ILive
         public bool? UseDefaults;
         public CancellationToken CancellationToken;
 
-        internal async Task<ProtoOAExecutionEvent> ClosePositionAsync2(Action callback)
+        internal async Task<ProtoOAExecutionEvent> ClosePositionAsync(Action callback)
         {
             var ticker = Client.GetPositionSymbol(PositionId).Symbol.Ticker;
             // Symbol validation and the crypto check run before anything is submitted. On crypto,

@@ -184,7 +184,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
             lock (syncRoot)
             {
                 // This requires a session, no queued execution events and no pending actions.
-                if (!hasSession || executionEvents2.Count > 0 || hasPendingActions)
+                if (!hasSession || bufferedExecutionEvents.Count > 0 || hasPendingActions)
                     throw new InvalidOperationException(Resources.Messages.Df());
             }
             // The generation returned here is what EnsureAccountRunning later checks against.

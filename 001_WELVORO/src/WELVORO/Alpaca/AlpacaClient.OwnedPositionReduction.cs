@@ -86,7 +86,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         ProtoOATradeSide? side = null)
     {
         return BrokerSubmissionGuard.RunAsync(guardedSubmit =>
-            ClosePositionAsync3(orderId, entryOrderId, hasProtectionOverride, side, cancellationToken, guardedSubmit), true);
+            ClosePositionWithMarketOrderAsync(orderId, entryOrderId, hasProtectionOverride, side, cancellationToken, guardedSubmit), true);
     }
 
     private Task<ProtoOAExecutionEvent> SubmitAmendProtection(

@@ -32,7 +32,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         CancellationToken cancel,
         bool completed)
     {
-        var reductionContext = Orders.OrderAllocator.BuildProtectionPlan(requests, positions, requestedVolume, protectionPrice, isReduceOnly, isNativeProtection, remainingVolume, isDisposed2);
+        var reductionContext = Orders.OrderAllocator.BuildProtectionPlan(requests, positions, requestedVolume, protectionPrice, isReduceOnly, isNativeProtection, remainingVolume, resizeProtectionAfterOutsideTrade);
         if (!string.IsNullOrWhiteSpace(reductionContext.RefusalReason))
             throw new InvalidOperationException(reductionContext.RefusalReason);
         // A plan that needs patches or resubmissions returns an error event when completed is

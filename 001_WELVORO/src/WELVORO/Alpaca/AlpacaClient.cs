@@ -61,7 +61,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     private const int MaxReconnectStreak = 2;
     private static TimeSpan StaleDataThreshold;
     private const int MaxReceiveBufferSize = 1_024;
-    private volatile bool isDisposed2;
+    private volatile bool resizeProtectionAfterOutsideTrade;
     public const string MarketDataContinuityLostFaultCode = "ALPACA_MARKET_DATA_CONTINUITY_LOST";
     public const string MarketDataResubscribedFaultCode = "ALPACA_MARKET_DATA_RESUBSCRIBED";
     public const string MarketDataRelayConfirmedFaultCode = "ALPACA_MARKET_DATA_RELAY_CONFIRMED";
