@@ -14,7 +14,7 @@ public sealed partial class AlpacaClient
         bool connected = false;
         while (!cancellationToken.IsCancellationRequested)
         {
-            using (Orders.IWebSocketConnection connection = retryPolicy.CreateConnection())
+            using (Orders.IWebSocketConnection connection = socketFactory.CreateConnection())
             {
                 bool stop = false;
                 try

@@ -93,7 +93,7 @@ namespace WELVORO.Alpaca
                 // reconnect state is reset only here, after the loop has stopped.
                 lock (depthLock)
                 {
-                    reconnectState = null;
+                    streamConnection = null;
                     isAuthenticating = false;
                     cachedSubscriptions = null;
                     latestQuotes.Clear();

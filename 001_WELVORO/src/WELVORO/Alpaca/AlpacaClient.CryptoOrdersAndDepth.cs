@@ -142,7 +142,7 @@ public sealed partial class AlpacaClient :
                 symbolId,
                 1,
                 static (_, current) => checked(current + 1));
-            shouldUpdateServer = subscribers == 1 && reconnectState is not null;
+            shouldUpdateServer = subscribers == 1 && streamConnection is not null;
             if (shouldUpdateServer)
             {
                 ++MarketDataValidationGeneration;
@@ -219,7 +219,7 @@ public sealed partial class AlpacaClient :
                 }
             }
 
-            shouldUpdateServer = OrderSymbolIds.IsEmpty && reconnectState is not null;
+            shouldUpdateServer = OrderSymbolIds.IsEmpty && streamConnection is not null;
             // When the last trade-print subscriber of any symbol leaves, depth books and price
             // sequences are cleared as well.
             if (OrderSymbolIds.IsEmpty)

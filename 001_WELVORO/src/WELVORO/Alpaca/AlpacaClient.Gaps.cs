@@ -53,7 +53,7 @@ public sealed partial class AlpacaClient
         string[] addedBars;
         lock (depthLock)
         {
-            session = reconnectState;
+            session = streamConnection;
             cachedSubscriptions = wanted;
             removedQuotes = activeTickers.Except(wanted.Quotes, StringComparer.OrdinalIgnoreCase).ToArray();
             removedBars = barSymbols.Except(wanted.Bars, StringComparer.OrdinalIgnoreCase).ToArray();
@@ -74,7 +74,7 @@ public sealed partial class AlpacaClient
     {
         IWebSocketConnection? session;
         lock (depthLock)
-            session = reconnectState;
+            session = streamConnection;
         return session is null
             ? throw new System.Net.WebSockets.WebSocketException(WebSocketError.InvalidState)
             : session.SendAsync(message, cancellationToken);
@@ -85,7 +85,7 @@ public sealed partial class AlpacaClient
     {
         IWebSocketConnection? session;
         lock (depthLock)
-            session = reconnectState;
+            session = streamConnection;
         _ = session?.CloseAsync(WebSocketCloseStatus.NormalClosure, "resubscribe", CancellationToken.None);
     }
 

@@ -238,7 +238,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     internal AlpacaClient(AlpacaApiConfiguration configuration, string dataFolder, ILoggerFactory? loggerFactory, HttpMessageHandler? httpMessageHandler, Func<DateTime>? utcNowProvider, IWebSocketFactory webSocketFactory, Func<TimeSpan, CancellationToken, Task>? streamDelayAsync = null, Func<int, TimeSpan>? reconnectDelayProvider = null, TimeSpan? marketDataSubscriptionAcknowledgementTimeout = null, TimeSpan? orderUpdateTimeout = null, TimeSpan? streamConnectTimeout = null)
     {
         apiConfiguration = configuration ?? throw new ArgumentNullException(nameof(configuration));
-        retryPolicy = webSocketFactory ?? throw new ArgumentNullException(nameof(webSocketFactory));
+        socketFactory = webSocketFactory ?? throw new ArgumentNullException(nameof(webSocketFactory));
         reconnectDelayFunc = streamDelayAsync ?? ((delay, token) => Task.Delay(delay, token));
         backoffDelayFunc = reconnectDelayProvider ?? ComputeBackoffDelay;
         // Each timeout override falls back to its default and must be positive. Otherwise

@@ -141,10 +141,10 @@ namespace WELVORO.Alpaca
                 }
 
                 var sessionDate = UnixSecondsToExchangeDate(epoch);
-                // Each point is stamped at the session date plus ReconnectDelay as market-zone
+                // Each point is stamped at the session date plus MarketCloseTimeOfDay as market-zone
                 // wall time, then moved to UTC; ParseNullableDate uses the same time of day so the
                 // two line up.
-                var recordedAtUtc = System.TimeZoneInfo.ConvertTimeToUtc(sessionDate + ReconnectDelay, marketTimeZone);
+                var recordedAtUtc = System.TimeZoneInfo.ConvertTimeToUtc(sessionDate + MarketCloseTimeOfDay, marketTimeZone);
                 // Both range bounds are inclusive and are compared against the stamped time, not
                 // the raw epoch.
                 if (recordedAtUtc < fromDateUtc)
@@ -243,7 +243,7 @@ namespace WELVORO.Alpaca
             // Null, blank or text not in the exact date format gives null rather than throwing.
             if (!System.DateOnly.TryParseExact(text, Resources.Messages.ad(), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var date))
                 return null;
-            return System.TimeZoneInfo.ConvertTimeToUtc(date.ToDateTime(System.TimeOnly.FromTimeSpan(AlpacaClient.ReconnectDelay), System.DateTimeKind.Unspecified), AlpacaClient.marketTimeZone);
+            return System.TimeZoneInfo.ConvertTimeToUtc(date.ToDateTime(System.TimeOnly.FromTimeSpan(AlpacaClient.MarketCloseTimeOfDay), System.DateTimeKind.Unspecified), AlpacaClient.marketTimeZone);
         }
 
         private static System.Nullable<decimal> ReadOptionalDecimal(System.Text.Json.JsonElement node, string fieldName)

@@ -57,7 +57,7 @@ public sealed partial class AlpacaClient
     {
         // The delay doubles with each attempt: a 500 ms base gives 500, 1000 and 2000 ms for
         // attempts 0, 1 and 2.
-        TimeSpan delay = TimeSpan.FromMilliseconds(RegularSessionStart.TotalMilliseconds * (1 << attempt));
+        TimeSpan delay = TimeSpan.FromMilliseconds(RetryBaseDelay.TotalMilliseconds * (1 << attempt));
         logger?.LogWarning(Resources.Messages.jq(), operationName, detail, (int)delay.TotalMilliseconds, attempt + 1, 3);
         await Task.Delay(delay, token).ConfigureAwait(false);
     }

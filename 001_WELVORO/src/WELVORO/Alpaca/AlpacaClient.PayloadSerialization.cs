@@ -18,10 +18,10 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
   /// </summary>
   static AlpacaClient()
   {
-    ReconnectDelay = TimeSpan.FromHours(16);
+    MarketCloseTimeOfDay = TimeSpan.FromHours(16);
     StaleDataThreshold = TimeSpan.FromSeconds(75);
     HeartbeatInterval = TimeSpan.FromMinutes(1);
-    RegularSessionStart = TimeSpan.FromMilliseconds(100);
+    RetryBaseDelay = TimeSpan.FromMilliseconds(100);
     RegularSessionEnd = TimeSpan.FromMilliseconds(250);
     ConnectTimeout = TimeSpan.FromSeconds(10);
     AuthTimeout = TimeSpan.FromSeconds(10);

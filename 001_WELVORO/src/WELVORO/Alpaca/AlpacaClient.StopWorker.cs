@@ -30,7 +30,7 @@ public sealed partial class AlpacaClient :
 
         while (!cancellationToken.IsCancellationRequested)
         {
-            using var connection = retryPolicy.CreateConnection();
+            using var connection = socketFactory.CreateConnection();
             try
             {
                 try
@@ -49,7 +49,7 @@ public sealed partial class AlpacaClient :
 
                     lock (depthLock)
                     {
-                        reconnectState = connection;
+                        streamConnection = connection;
                         faultException = null;
                         lastFault = null;
                         isAuthenticating = true;
@@ -87,7 +87,7 @@ public sealed partial class AlpacaClient :
 
                     lock (depthLock)
                     {
-                        reconnectState = null;
+                        streamConnection = null;
                         isAuthenticating = false;
                         activeTickers.Clear();
                         barSymbols.Clear();
@@ -134,9 +134,9 @@ public sealed partial class AlpacaClient :
                 {
                     // The state is cleared only if it still refers to this connection, so a newer
                     // one is never dropped.
-                    if (ReferenceEquals(reconnectState, connection))
+                    if (ReferenceEquals(streamConnection, connection))
                     {
-                        reconnectState = null;
+                        streamConnection = null;
                     }
                 }
 

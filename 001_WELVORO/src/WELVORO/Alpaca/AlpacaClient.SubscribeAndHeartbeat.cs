@@ -36,7 +36,7 @@ public sealed partial class AlpacaClient :
                 throw new WebSocketException(Resources.Messages.Md());
             // This is reference equality, so a session object replaced by a reconnect fails this
             // call even if its subscriptions match.
-            if (!ReferenceEquals(reconnectState, expectedSession))
+            if (!ReferenceEquals(streamConnection, expectedSession))
                 throw new WebSocketException(Resources.Messages.Md());
             // Sorted copies are taken under the lock so the comparison sees one consistent
             // snapshot.
@@ -64,7 +64,7 @@ public sealed partial class AlpacaClient :
                 throw new WebSocketException(Resources.Messages.MD() + faultException.Message, faultException);
             if (!isAuthenticating)
                 throw new WebSocketException(Resources.Messages.Md());
-            if (!ReferenceEquals(reconnectState, expectedSession))
+            if (!ReferenceEquals(streamConnection, expectedSession))
                 throw new WebSocketException(Resources.Messages.Md());
             string[] currentTickers = activeTickers.Order(StringComparer.Ordinal).ToArray();
             string[] currentBars = barSymbols.Order(StringComparer.Ordinal).ToArray();

@@ -33,7 +33,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     /// most 999 days. Changing the poll interval changes that limit too.
     /// </summary>
     private const int PollIntervalMs = 1000;
-    private static readonly TimeSpan ReconnectDelay;
+    private static readonly TimeSpan MarketCloseTimeOfDay;
     private int consecutiveFailures;
     private int dispatchActive;
     private int pendingCount;
@@ -80,7 +80,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     private static readonly TimeSpan SubscribeTimeout;
     private static readonly TimeSpan CloseTimeout;
     private static readonly HashSet<string> KnownCashFlowCodes;
-    private readonly IWebSocketFactory retryPolicy;
+    private readonly IWebSocketFactory socketFactory;
     private readonly Func<TimeSpan, CancellationToken, Task> reconnectDelayFunc;
     private readonly Func<int, TimeSpan> backoffDelayFunc;
     private readonly TimeSpan minReconnectDelay;
@@ -90,7 +90,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     private CancellationTokenSource? connectionCts;
     private Task? readLoopTask;
     private Task? heartbeatLoopTask;
-    private IWebSocketConnection? reconnectState;
+    private IWebSocketConnection? streamConnection;
     private MarketDataBatch? cachedSubscriptions;
     private string? accountId;
     private Exception? lastException;
@@ -112,7 +112,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     private const int BarWaitMs = 2_000;
     private const int MaxContinuityRetries = 3;
     private const int ContinuityRetryDelaySeconds = 2;
-    private static readonly TimeSpan RegularSessionStart;
+    private static readonly TimeSpan RetryBaseDelay;
     private static readonly TimeSpan RegularSessionEnd;
     private const int MarketOpenMinuteOfDay = 570;
     private const int MarketCloseMinuteOfDay = 960;
