@@ -154,7 +154,7 @@ public sealed partial class AlpacaDataService : IDisposable
 
             if (loadResult.Quotes.Count > 0)
             {
-                await lazyGateway.Value.WriteQuotesAsync(
+                await quoteArchive.Value.WriteQuotesAsync(
                     Symbol.Ticker,
                     Symbol.AssetClass,
                     loadResult.Quotes,

@@ -93,11 +93,11 @@ public sealed partial class AlpacaDataService : IDisposable
 
             if (resolution == AlpacaDownloadResolution.Daily)
             {
-                await lazyGateway.Value.SaveDailyBarsAsync(target.Ticker, target.AssetClass, items, cancellationToken).ConfigureAwait(false);
+                await quoteArchive.Value.SaveDailyBarsAsync(target.Ticker, target.AssetClass, items, cancellationToken).ConfigureAwait(false);
             }
             else
             {
-                await lazyGateway.Value.SaveMinuteBarsAsync(target.Ticker, target.AssetClass, items, cancellationToken).ConfigureAwait(false);
+                await quoteArchive.Value.SaveMinuteBarsAsync(target.Ticker, target.AssetClass, items, cancellationToken).ConfigureAwait(false);
             }
 
             return items.Count;

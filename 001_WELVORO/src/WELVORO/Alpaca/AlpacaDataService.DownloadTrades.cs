@@ -25,7 +25,7 @@ public sealed partial class AlpacaDataService : IDisposable
 		var trades = await GetTradesAsync(symbol.Ticker, fromUtc, toUtc, ct).ConfigureAwait(false);
 		// With no trades, the gateway is never called.
 		if (trades.Count == 0) return 0L;
-		await lazyGateway.Value.WriteBarsAsync(symbol.Ticker, symbol.AssetClass, trades, ct).ConfigureAwait(false);
+		await quoteArchive.Value.WriteBarsAsync(symbol.Ticker, symbol.AssetClass, trades, ct).ConfigureAwait(false);
 		return trades.Count;
 	}
 

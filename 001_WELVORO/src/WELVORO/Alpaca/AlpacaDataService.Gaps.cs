@@ -16,7 +16,7 @@ public sealed partial class AlpacaDataService
     static AlpacaDataService()
     {
         keyedAsyncLock = new KeyedAsyncLock(StringComparer.OrdinalIgnoreCase);
-        ClientCache = new ConcurrentDictionary<string, ArchiveStore>(StringComparer.Ordinal);
+        ClientCache = new ConcurrentDictionary<string, RequestRateLimiter>(StringComparer.Ordinal);
         sharedHandler = new SocketsHttpHandler();
     }
 

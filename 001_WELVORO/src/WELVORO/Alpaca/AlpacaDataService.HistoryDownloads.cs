@@ -59,7 +59,7 @@ public sealed partial class AlpacaDataService : IDisposable
         var apiKeySalt = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(this.configuration.ApiKey ?? string.Empty)));
         logger = loggerFactory?.CreateLogger<AlpacaDataService>();
         // The archive is created only when the instrument catalog is first requested.
-        lazyGateway = new Lazy<AlpacaQuoteArchive>(new ClientFactory { SymbolKey = dataFolder, LoggerFactory = loggerFactory, Configuration = this.configuration, Service = this }.CreateClient);
+        quoteArchive = new Lazy<AlpacaQuoteArchive>(new ClientFactory { SymbolKey = dataFolder, LoggerFactory = loggerFactory, Configuration = this.configuration, Service = this }.CreateClient);
         historyStore = new HistoryLoader(dataFolder);
         apiHttp = CreateHttpClient(
             NormalizeBaseUrl(this.configuration.ResolveTradingBaseUrl()),
@@ -71,14 +71,14 @@ public sealed partial class AlpacaDataService : IDisposable
             this.configuration.ApiKey,
             this.configuration.ApiSecret,
             httpMessageHandler);
-        // Stores are cached per key hash, role and URL authority. Clients that differ only in base
-        // path share one store, while trading and data stores stay apart.
-        archiveStore = ClientCache.GetOrAdd(
+        // Rate limiters are cached per key hash, role and URL authority. Clients that differ only in base
+        // path share one limiter, while trading and data limiters stay apart.
+        tradingRateLimiter = ClientCache.GetOrAdd(
             $"{apiKeySalt}|trading|{apiHttp.BaseAddress!.GetLeftPart(UriPartial.Authority)}",
-            static _ => new ArchiveStore());
-        manifestStore = ClientCache.GetOrAdd(
+            static _ => new RequestRateLimiter());
+        dataRateLimiter = ClientCache.GetOrAdd(
             $"{apiKeySalt}|data|{marketDataHttp.BaseAddress!.GetLeftPart(UriPartial.Authority)}",
-            static _ => new ArchiveStore());
+            static _ => new RequestRateLimiter());
     }
 
     /// <summary>

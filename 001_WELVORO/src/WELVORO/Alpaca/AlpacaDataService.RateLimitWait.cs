@@ -2,7 +2,7 @@ namespace WELVORO.Alpaca;
 
 public sealed partial class AlpacaDataService
 {
-    private sealed partial class ArchiveStore
+    private sealed partial class RequestRateLimiter
     {
         /// <summary>Waits until the next request slot is free, then reserves the following one.</summary>
         internal async Task WaitAsync(CancellationToken cancellationToken)

@@ -55,7 +55,7 @@ namespace WELVORO.Alpaca
             public bool IsExplicitClosedMarketOnly => QueriedDayCount > 0 && QueriedDayCount == ExplicitClosedMarketDayCount;
         }
 
-        private sealed partial class ArchiveStore
+        private sealed partial class RequestRateLimiter
         {
             private DateTimeOffset lastAttemptTime;
             private readonly SemaphoreSlim _httpRateLimitSemaphore = new(1, 1);

@@ -13,7 +13,7 @@ namespace WELVORO.Alpaca;
 public sealed partial class AlpacaDataService : IDisposable {
     private async Task<JsonDocument> SendJsonRequestAsync(HttpClient client, string path, IReadOnlyDictionary<string, string> query, CancellationToken cancellation, Action<HttpResponseMessage> responseInspector = null) {
         var isPrimaryClient = ReferenceEquals(client, marketDataHttp);
-        var limiter = isPrimaryClient ? manifestStore : archiveStore;
+        var limiter = isPrimaryClient ? dataRateLimiter : tradingRateLimiter;
         for (int i = 0; i < 5; ++i) {
             // Every attempt, retries included, waits for the limiter.
             await limiter.WaitAsync(cancellation).ConfigureAwait(false);

@@ -22,17 +22,17 @@ namespace WELVORO.Alpaca;
 public sealed partial class AlpacaDataService : IDisposable
 {
     private static readonly KeyedAsyncLock keyedAsyncLock;
-    private static readonly ConcurrentDictionary<string, ArchiveStore> ClientCache;
+    private static readonly ConcurrentDictionary<string, RequestRateLimiter> ClientCache;
     private static readonly SocketsHttpHandler sharedHandler;
     private readonly AlpacaApiConfiguration configuration;
     private readonly string dataFolder;
     private readonly ILogger<AlpacaDataService> logger;
-    private readonly Lazy<AlpacaQuoteArchive> lazyGateway;
+    private readonly Lazy<AlpacaQuoteArchive> quoteArchive;
     private readonly HistoryLoader historyStore;
     private readonly HttpClient apiHttp;
     private readonly HttpClient marketDataHttp;
-    private readonly ArchiveStore archiveStore;
-    private readonly ArchiveStore manifestStore;
+    private readonly RequestRateLimiter tradingRateLimiter;
+    private readonly RequestRateLimiter dataRateLimiter;
     private readonly Func<DateTime> utcClock;
     private bool disposed;
     private EventHandler<AlpacaDownloadProgressEvent>? downloadProgressHandler;
