@@ -123,7 +123,7 @@ public sealed partial class AlpacaClient :
         CancellationToken cancellationToken = default)
     {
         if (UseCrypto &&
-            !positionStates.ContainsKey(symbolId))
+            !symbolEntries.ContainsKey(symbolId))
         {
             throw new ArgumentException(
                 $"Crypto stream trade prints for symbol {symbolId.ToString(CultureInfo.InvariantCulture)} require a declared crypto contract before subscription.",

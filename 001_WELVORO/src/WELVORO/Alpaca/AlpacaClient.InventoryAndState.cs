@@ -184,9 +184,9 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     private readonly Dictionary<string, (AlpacaCryptoFeeActivity Activity,
         bool Adjusted)> cryptoFeeActivities = new(StringComparer.Ordinal);
     private readonly Queue<string> recentFeeOrderIds = new();
-    private readonly ConcurrentDictionary<long, SymbolEntry> positionStates = new();
+    private readonly ConcurrentDictionary<long, SymbolEntry> symbolEntries = new();
     private readonly ConcurrentDictionary<string, long> symbolIds = new(StringComparer.OrdinalIgnoreCase);
-    private readonly ConcurrentDictionary<long, AssetInfo> orderStates = new();
+    private readonly ConcurrentDictionary<long, AssetInfo> assetsBySymbolId = new();
     private readonly ConcurrentDictionary<long, Lazy<SemaphoreSlim>> dealLocks = new();
     private readonly SemaphoreSlim requestGate = new(1, 1);
     private readonly ConcurrentDictionary<long, string> alpacaOrderIds = new();

@@ -101,12 +101,12 @@ public sealed partial class AlpacaClient : WELVORO.Core.LiveBroker.ILiveBrokerRe
             return;
         }
 
-        if (ReferenceEquals(source, this) || positionStates.ContainsKey(positionId))
+        if (ReferenceEquals(source, this) || symbolEntries.ContainsKey(positionId))
         {
             return;
         }
 
-        if (!source.positionStates.TryGetValue(positionId, out var existing))
+        if (!source.symbolEntries.TryGetValue(positionId, out var existing))
         {
             return;
         }
@@ -119,7 +119,7 @@ public sealed partial class AlpacaClient : WELVORO.Core.LiveBroker.ILiveBrokerRe
 
     private SymbolEntry GetPositionSymbol(long positionId)
     {
-        if (!positionStates.TryGetValue(positionId, out var position))
+        if (!symbolEntries.TryGetValue(positionId, out var position))
         {
             throw new AlpacaApiException($"Alpaca position {positionId} is not registered in this session.", null, null);
         }

@@ -32,12 +32,12 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
 
     /// <summary>
     /// A cache hit returns the stored specification. On a miss the fetched result is returned but
-    /// not added to orderStates on this path.
+    /// not added to assetsBySymbolId on this path.
     /// </summary>
     private async Task<AssetInfo> GetSpecificationAsync(long symbolId, CancellationToken cancellationToken)
     {
         await IsFractionalTradingEnabledAsync(cancellationToken).ConfigureAwait(false);
-        return orderStates.TryGetValue(symbolId, out var spec)
+        return assetsBySymbolId.TryGetValue(symbolId, out var spec)
             ? spec
             : await FetchSpecificationAsync(symbolId, cancellationToken).ConfigureAwait(false);
     }
@@ -214,7 +214,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         }
 
         requestGate.Dispose();
-        orderStates.Clear();
+        assetsBySymbolId.Clear();
 
         // Cancel every pending order wait before clearing the map, so callers awaiting a result
         // get a cancellation instead of waiting forever.

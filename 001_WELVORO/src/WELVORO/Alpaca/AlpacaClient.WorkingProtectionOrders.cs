@@ -16,7 +16,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
         }
 
         // A non-positive id or an untracked symbol yields an empty list.
-        if (symbolId <= 0L || !positionStates.TryGetValue(symbolId, out SymbolEntry state))
+        if (symbolId <= 0L || !symbolEntries.TryGetValue(symbolId, out SymbolEntry state))
         {
             return Array.Empty<LiveBrokerProtectionOrder>();
         }
