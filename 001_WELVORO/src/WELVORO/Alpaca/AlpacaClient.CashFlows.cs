@@ -70,7 +70,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
                 [Resources.Messages.jZ()] = fromUtc.AddDays(-1.0).ToString(Resources.Messages.cw(), CultureInfo.InvariantCulture),
                 [Resources.Messages.jz()] = toUtc.AddDays(1.0).ToString(Resources.Messages.cw(), CultureInfo.InvariantCulture),
                 [Resources.Messages.KA()] = Resources.Messages.Ka(),
-                [Resources.Messages.KB()] = 100.ToString(CultureInfo.InvariantCulture),
+                [Resources.Messages.KB()] = MaxBatchSize.ToString(CultureInfo.InvariantCulture),
                 [Resources.Messages.Kb()] = pageToken
             };
             using JsonDocument document = await this.GetJsonAsync(Resources.Messages.jx(), query, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
@@ -78,13 +78,13 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
             {
                 throw new AlpacaApiException(Resources.Messages.KC());
             }
-            JsonElement[] array = [.. document.RootElement.EnumerateArray()];
-            if (array.Length > 100)
+            JsonElement[] rows = [.. document.RootElement.EnumerateArray()];
+            if (rows.Length > MaxBatchSize)
             {
-                throw new AlpacaApiException($"{Resources.Messages.Kc()}{array.Length}{Resources.Messages.KD()}{100}{Resources.Messages.By()}");
+                throw new AlpacaApiException($"{Resources.Messages.Kc()}{rows.Length}{Resources.Messages.KD()}{MaxBatchSize}{Resources.Messages.By()}");
             }
             string activityId = null;
-            foreach (JsonElement row in array)
+            foreach (JsonElement row in rows)
             {
                 if (row.ValueKind != JsonValueKind.Object)
                 {
@@ -105,7 +105,7 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
             }
             // Only a short page ends paging, and an empty page returns at once. A page of exactly
             // 100 always triggers another request.
-            if (array.Length < 100)
+            if (rows.Length < MaxBatchSize)
             {
                 // Rows arrive in page order, so the result is sorted by time.
                 return cashFlows.OrderBy(cashFlow => cashFlow.TimeUtc).ToArray();

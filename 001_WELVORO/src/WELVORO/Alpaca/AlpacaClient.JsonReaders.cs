@@ -163,10 +163,10 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
     private static decimal GetPositiveDecimal(JsonElement element, string propertyName, string context)
     {
         // This accepts a JSON number or a numeric string. Zero and negatives are rejected.
-        decimal num = ParseDecimal(element, propertyName, context);
-        if (num > 0m)
+        decimal value = ParseDecimal(element, propertyName, context);
+        if (value > 0m)
         {
-            return num;
+            return value;
         }
         throw new WebSocketException(context + Resources.Messages.dQ() + propertyName + Resources.Messages.dq());
     }
