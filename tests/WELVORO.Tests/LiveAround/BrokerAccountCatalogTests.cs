@@ -107,7 +107,7 @@ public sealed class BrokerAccountCatalogTests
     /// Create stops at Localization.Messages in BrokerConnectionFactory.cs:107) refuses a venue it
     /// does not serve (the venue clients it
     /// opens stop at their string tables as they are built: CTraderClient.CredentialCache.cs:113,
-    /// AlpacaClient.PayloadSerialization.cs:31, BinanceClient.cs:219, InteractiveBrokersClient.20.cs:22).
+    /// AlpacaClient.PayloadSerialization.cs:31, BinanceClient.cs:219, InteractiveBrokersClient.JsonPropertiesAndLoops.cs:22).
     /// </summary>
     [Fact]
     public async Task Live_client_factory_refuses_a_venue_it_does_not_serve()
