@@ -90,7 +90,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         do
         {
             cancellationToken.ThrowIfCancellationRequested();
-            ProtoOAOrder order = await GetOrderAsync2(orderId, cancellationToken);
+            ProtoOAOrder order = await GetOrderAsync(orderId, cancellationToken);
             if (order != null && predicate(order))
             {
                 return order;

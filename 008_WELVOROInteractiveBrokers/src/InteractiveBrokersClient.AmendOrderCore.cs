@@ -18,7 +18,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         {
             throw new InvalidOperationException(Resources.Messages.Ml());
         }
-        session.Order = await GetOrderAsync2(session.NativeOrderId, cancellationToken);
+        session.Order = await GetOrderAsync(session.NativeOrderId, cancellationToken);
         if (session.Order?.TradeData == null)
         {
             // A missing order or trade data is reported to the engine as a rejected execution

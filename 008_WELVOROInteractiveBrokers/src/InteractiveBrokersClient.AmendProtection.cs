@@ -128,7 +128,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
 
         foreach (var link in links)
         {
-            await GetOrderAsync2(link.Item1, cancellationToken).ConfigureAwait(false);
+            await GetOrderAsync(link.Item1, cancellationToken).ConfigureAwait(false);
         }
     }
 }

@@ -231,7 +231,7 @@ public sealed partial class InteractiveBrokersClient
                 }
 
                 Broker.ExitProbeField.RemoveInFlight(filter.ExpectedKey);
-                ProtoOAOrder? order = await Broker.GetOrderAsync2(filter.ExpectedId, CancelToken).ConfigureAwait(false);
+                ProtoOAOrder? order = await Broker.GetOrderAsync(filter.ExpectedId, CancelToken).ConfigureAwait(false);
                 // When the fetch returns null, the tracked snapshot is used, and this may also be
                 // null.
                 if (order == null)
@@ -239,7 +239,7 @@ public sealed partial class InteractiveBrokersClient
                 long[] protectionOrderIds = Broker.ExitProbeField.GetProtectionOrderIds(filter.ExpectedId);
                 foreach (long protectionOrderId in protectionOrderIds)
                 {
-                    await Broker.GetOrderAsync2(protectionOrderId, CancelToken).ConfigureAwait(false);
+                    await Broker.GetOrderAsync(protectionOrderId, CancelToken).ConfigureAwait(false);
                     // Child snapshots that do not yet record a parent are linked to the entry
                     // order.
                     if (Broker.trackedOrders.TryGetValue(protectionOrderId, out OrderSnapshot2? snapshot) && !(snapshot.ParentOrderId > 0))

@@ -34,7 +34,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
 
     private async Task<ProtoOAExecutionEvent> CancelPendingOrderAsync(long orderId, CancellationToken ct)
     {
-        ProtoOAOrder order = await this.GetOrderAsync2(orderId, ct);
+        ProtoOAOrder order = await this.GetOrderAsync(orderId, ct);
         // A missing order sends no cancel. Callers and listeners get a rejected event that carries
         // only the id.
         if (order == null)

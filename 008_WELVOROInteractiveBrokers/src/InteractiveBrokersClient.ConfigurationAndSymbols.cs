@@ -225,7 +225,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                     0L,
                     0L,
                     null,
-                    Array.Empty<PriceIncrementRule2>(),
+                    Array.Empty<BrokerPriceIncrementRule>(),
                     new HashSet<NativeProviderOrderType>(),
                     null));
             }

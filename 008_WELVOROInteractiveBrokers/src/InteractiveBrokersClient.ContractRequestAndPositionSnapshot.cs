@@ -75,7 +75,7 @@ public sealed partial class InteractiveBrokersClient :
         long StepVolume,
         long MaxVolume,
         decimal? PriceIncrement,
-        IReadOnlyList<PriceIncrementRule2> PriceIncrementRules,
+        IReadOnlyList<BrokerPriceIncrementRule> PriceIncrementRules,
         IReadOnlySet<NativeProviderOrderType> FractionalOrderTypes,
         decimal? ContractMultiplier)
     {

@@ -78,7 +78,7 @@ public sealed partial class InteractiveBrokersClient :
             0L,
             0L,
             null,
-            Array.Empty<PriceIncrementRule2>(),
+            Array.Empty<BrokerPriceIncrementRule>(),
             new HashSet<NativeProviderOrderType>(),
             null);
         var resolved = await this.EnrichContractAsync(placeholder, cancellationToken);

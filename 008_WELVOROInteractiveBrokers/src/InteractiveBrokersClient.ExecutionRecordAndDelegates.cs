@@ -284,7 +284,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         public static Func<string, RequestPacer>? SessionFactoryAlt;
         public static Func<string, RequestPacer>? SessionFactoryOther;
         public static Func<DateTime>? UtcNow;
-        public static Func<PriceIncrementRule2, PriceIncrementRule>? ToRule;
+        public static Func<BrokerPriceIncrementRule, PriceIncrementRule>? ToRule;
         public static Func<ProtoOAOrder, long>? OrderIdOne;
         public static Func<ProtoOAOrder, long>? OrderIdTwo;
         public static Func<ProtoOADeal, long>? DealIdOne;
@@ -327,7 +327,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         public static Func<JsonElement, bool>? IsJsonLive;
         public static Func<PositionSnapshot, long>? PositionEntryIdAlt;
         public static Func<PositionSnapshot, long>? PositionEntryIdOther;
-        public static Func<PriceIncrementRule2, decimal>? PriceSpecDecimal;
+        public static Func<BrokerPriceIncrementRule, decimal>? PriceSpecDecimal;
         public static Func<JsonElement, string>? JsonElementToString;
         public static Func<string, bool>? IsNonEmptyString;
         public static Func<string, string>? TrimmedString;

@@ -55,7 +55,7 @@ namespace WELVORO.InteractiveBrokers
 					{
 						try
 						{
-							var order = await GetOrderAsync2(closeOrder.CloseOrderId, cancellationToken).ConfigureAwait(false);
+							var order = await GetOrderAsync(closeOrder.CloseOrderId, cancellationToken).ConfigureAwait(false);
 							if (order == null)
 							{
 								continue;
@@ -94,7 +94,7 @@ namespace WELVORO.InteractiveBrokers
 											// Re-read after the cancel to see fills that arrived
 											// first. If the re-read returns null, the earlier
 											// snapshot is kept.
-											order = await GetOrderAsync2(closeOrder.CloseOrderId, cancellationToken).ConfigureAwait(false) ?? order;
+											order = await GetOrderAsync(closeOrder.CloseOrderId, cancellationToken).ConfigureAwait(false) ?? order;
 											if (Math.Max(GetExecutedVolume(closeOrder.CloseOrderId), order.ExecutedVolume) > 0)
 											{
 												closeOrderExecuted = true;

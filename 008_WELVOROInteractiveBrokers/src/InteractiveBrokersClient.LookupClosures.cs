@@ -19,7 +19,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             while (DateTime.UtcNow < deadline)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                this.ExistingOrder = await client.GetOrderAsync2(this.OrderKey, cancellationToken).ConfigureAwait(false);
+                this.ExistingOrder = await client.GetOrderAsync(this.OrderKey, cancellationToken).ConfigureAwait(false);
                 if (this.ExistingOrder != null && this.ExistingOrder.OrderStatus != ProtoOAOrderStatus.OrderStatusAccepted)
                 {
                     IReadOnlyList<ProtoOAExecutionEvent>? deals = await client.GetOrderExecutionsAsync(this.ExistingOrder, cancellationToken).ConfigureAwait(false);

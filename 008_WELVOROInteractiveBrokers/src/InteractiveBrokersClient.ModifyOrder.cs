@@ -26,7 +26,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             cancellationToken.ThrowIfCancellationRequested();
             try
             {
-                order = await GetOrderAsync2(orderId, cancellationToken);
+                order = await GetOrderAsync(orderId, cancellationToken);
                 if (order != null)
                 {
                     IReadOnlyList<ProtoOAExecutionEvent> executions = await GetOrderExecutionsAsync(order, cancellationToken);
@@ -96,7 +96,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         while (order?.OrderStatus == ProtoOAOrderStatus.OrderStatusAccepted && IsWorkingOrder(orderId) && DateTime.UtcNow < deadline)
         {
             await Task.Delay(100, cancellationToken).ConfigureAwait(false);
-            order = await GetOrderAsync2(orderId, cancellationToken).ConfigureAwait(false);
+            order = await GetOrderAsync(orderId, cancellationToken).ConfigureAwait(false);
         }
 
         return order;

@@ -49,7 +49,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             .ToList();
     }
 
-    private async Task<ProtoOAOrder> GetOrderAsync2(long orderId, CancellationToken cancellationToken)
+    private async Task<ProtoOAOrder> GetOrderAsync(long orderId, CancellationToken cancellationToken)
     {
         using JsonDocument document = await SendDocumentRequestAsync(HttpMethod.Get, $"{Resources.Messages.Nw()}{orderId}", null, cancellationToken);
         ProtoOAOrder order = await MapOrderAsync(document.RootElement, cancellationToken, false);

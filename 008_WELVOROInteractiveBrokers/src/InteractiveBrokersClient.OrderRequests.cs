@@ -24,7 +24,7 @@ public sealed partial class InteractiveBrokersClient
       ILiveBrokerProtectionResizePolicy,
       ILiveBrokerCapabilityGate
 {
-    private sealed partial record PriceIncrementRule2;
+    private sealed partial record BrokerPriceIncrementRule;
 
     /// <summary>
     /// Immutable order request with value equality, so two requests with identical fields compare

@@ -85,14 +85,14 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         {
             if (!openOrderIds.Contains(positionId))
             {
-                await GetOrderAsync2(positionId, cancellationToken).ConfigureAwait(false);
+                await GetOrderAsync(positionId, cancellationToken).ConfigureAwait(false);
             }
 
             foreach (long orderId in ExitProbeField.GetProtectionOrderIds(positionId))
             {
                 if (!openOrderIds.Contains(orderId))
                 {
-                    await GetOrderAsync2(orderId, cancellationToken).ConfigureAwait(false);
+                    await GetOrderAsync(orderId, cancellationToken).ConfigureAwait(false);
                 }
             }
         }

@@ -142,7 +142,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         return orderTypes;
     }
 
-    private static IReadOnlyList<PriceIncrementRule2> ParsePriceIncrementRules(
+    private static IReadOnlyList<BrokerPriceIncrementRule> ParsePriceIncrementRules(
         JsonElement magnifier,
         decimal minimumIncrement,
         int volumeDigits,
@@ -157,7 +157,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                 $"Contract {conid} did not include a supported price-magnifier object.");
         }
 
-        List<PriceIncrementRule2> rules = new(increments.GetArrayLength());
+        List<BrokerPriceIncrementRule> rules = new(increments.GetArrayLength());
         decimal? previousEdge = null;
         foreach (JsonElement range in increments.EnumerateArray())
         {
@@ -173,7 +173,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                     $"Contract {conid} returned an invalid price-magnifier range.");
             }
 
-            rules.Add(new PriceIncrementRule2(lowerEdge.Value, increment.Value));
+            rules.Add(new BrokerPriceIncrementRule(lowerEdge.Value, increment.Value));
             previousEdge = lowerEdge.Value;
         }
 

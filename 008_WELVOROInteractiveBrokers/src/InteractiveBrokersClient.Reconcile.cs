@@ -70,7 +70,7 @@ public sealed partial class InteractiveBrokersClient : WELVORO.Core.LiveBroker.I
 			.Where((long id) => !knownOrderIds.Contains(id))
 			.ToArray())
 		{
-			ProtoOAOrder protoOAOrder = await GetOrderAsync2(num, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+			ProtoOAOrder protoOAOrder = await GetOrderAsync(num, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 			// A null lookup is dropped. Add returning false keeps an order already in the list
 			// from being appended again.
 			if (protoOAOrder != null && knownOrderIds.Add(protoOAOrder.OrderId))

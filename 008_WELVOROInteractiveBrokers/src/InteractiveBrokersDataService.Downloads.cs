@@ -95,15 +95,15 @@ namespace WELVORO.InteractiveBrokers
             // The archive check runs first, so a missing file returns false before any marker is
             // read.
             return MarketDataCoverage.Covers(GetHistoryArchivePath(symbolText, resolution),
-                GetHistoryCoverageIdentity(symbolText, resolution), ToUtc2(fromUtc), ToUtc2(toUtc));
+                GetHistoryCoverageIdentity(symbolText, resolution), NormalizeToUtc(fromUtc), NormalizeToUtc(toUtc));
         }
 
         private static (DateTime From, DateTime To) GetUtcRange(DateTime from, DateTime to, Timeframe resolution)
         {
-            var fromDate = ToUtc2(from).Date;
+            var fromDate = NormalizeToUtc(from).Date;
             // Makes the end date inclusive. A to value at 14:00 on some day becomes that day's
             // final tick, before the clamp to the last closed bucket.
-            var toDate = ToUtc2(to).Date.AddDays(1).AddTicks(-1);
+            var toDate = NormalizeToUtc(to).Date.AddDays(1).AddTicks(-1);
             DateTime now = DateTime.UtcNow;
             long durationTicks = resolution == Timeframe.Daily
             ? TimeSpan.TicksPerDay
@@ -127,7 +127,7 @@ namespace WELVORO.InteractiveBrokers
         /// Unspecified kinds are taken as already UTC and relabelled, not converted. Only Local
         /// values are shifted.
         /// </summary>
-        private static DateTime ToUtc2(DateTime value) => value.Kind == DateTimeKind.Local
+        private static DateTime NormalizeToUtc(DateTime value) => value.Kind == DateTimeKind.Local
             ? value.ToUniversalTime()
             : DateTime.SpecifyKind(value, DateTimeKind.Utc);
 

@@ -30,7 +30,7 @@ internal sealed class OwnershipStore
             // One bad file throws and fails the whole load.
             string json = await File.ReadAllTextAsync(path, ct);
             OrderRequest ownership = JsonSerializer.Deserialize(
-                json, OrderJsonContext2.Default.InteractiveBrokersOrderOwnership)
+                json, OrderOwnershipJsonContext.Default.InteractiveBrokersOrderOwnership)
                 ?? throw new InvalidDataException("Interactive Brokers order ownership was null.");
             Validate(ownership);
             // A record is accepted only from a file named after its own ClientOrderId, which is
@@ -54,7 +54,7 @@ internal sealed class OwnershipStore
                 path = path.StartsWith(@"\\", StringComparison.Ordinal) ? @"\\?\UNC\" + path[2..] : @"\\?\" + path;
         }
         return DurableAtomicFile.WriteAllTextAsync(path, JsonSerializer.Serialize(
-            ownership, OrderJsonContext2.Default.InteractiveBrokersOrderOwnership), ct);
+            ownership, OrderOwnershipJsonContext.Default.InteractiveBrokersOrderOwnership), ct);
     }
 
     private void Validate(OrderRequest ownership)

@@ -21,5 +21,5 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
     /// Pairs a price level edge with its tick increment; a list of these forms the tick rules by
     /// price level.
     /// </summary>
-    private sealed partial record PriceIncrementRule2(decimal LowerEdge, decimal Increment);
+    private sealed partial record BrokerPriceIncrementRule(decimal LowerEdge, decimal Increment);
 }
