@@ -105,7 +105,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             orderLabelsById[link.Item1] = Resources.Messages.Oc();
             // Any role other than the stop role is tracked as a limit take-profit.
             bool isStop = entry.Role == Resources.Messages.CU();
-            orderCache[link.Item1] = new OrderRequest2(
+            orderCache[link.Item1] = new CachedOrderRequest(
                 instrument.Conid,
                 closingSide,
                 entry.Volume <= 0L ? orders[0].Volume : entry.Volume,

@@ -33,7 +33,7 @@ public sealed partial class InteractiveBrokersClient :
     {
         public async Task<ProtoOAExecutionEvent> ExecuteAsync(Action onMutation)
         {
-            var session = new BrokerSession2 { Holder = this, Callback = onMutation };
+            var session = new AmendProtectionScope { Holder = this, Callback = onMutation };
 
             Owner.ThrowIfDisposed();
             if (!Owner.SupportsAmendPositionProtection)

@@ -201,7 +201,7 @@ public sealed partial class InteractiveBrokersClient
                 Broker.ExitProbeField.UpsertLink(filter.ExpectedId, PositionId, (int)Side, Label, Tag);
                 Broker.RegisterClientOrderId(filter.ExpectedId, filter.ExpectedKey);
                 Broker.orderLabelsById[filter.ExpectedId] = timeInForce;
-                Broker.orderCache[filter.ExpectedId] = new OrderRequest2(
+                Broker.orderCache[filter.ExpectedId] = new CachedOrderRequest(
                     PositionId, Side, volume, OrderType, Label, Tag, PositionId, false, false, null);
 
                 // Child links follow payload order, so the stop-loss child comes first when present.
@@ -213,7 +213,7 @@ public sealed partial class InteractiveBrokersClient
                         EntryProtection.StopLoss.HasValue && protectionIndex++ == 0
                             ? ProtoOAOrderType.Stop
                             : ProtoOAOrderType.Limit;
-                    Broker.orderCache[link.Item1] = new OrderRequest2(
+                    Broker.orderCache[link.Item1] = new CachedOrderRequest(
                         PositionId, protectionSide, volume, protectionOrderType, Label, Tag, PositionId, true, true, null);
                 }
 
@@ -235,14 +235,14 @@ public sealed partial class InteractiveBrokersClient
                 // When the fetch returns null, the tracked snapshot is used, and this may also be
                 // null.
                 if (order == null)
-                    order = Broker.trackedOrders.TryGetValue(filter.ExpectedId, out OrderSnapshot2? trackedOrder) ? trackedOrder.ProtoOrder : null;
+                    order = Broker.trackedOrders.TryGetValue(filter.ExpectedId, out TrackedOrderSnapshot? trackedOrder) ? trackedOrder.ProtoOrder : null;
                 long[] protectionOrderIds = Broker.ExitProbeField.GetProtectionOrderIds(filter.ExpectedId);
                 foreach (long protectionOrderId in protectionOrderIds)
                 {
                     await Broker.GetOrderAsync(protectionOrderId, CancelToken).ConfigureAwait(false);
                     // Child snapshots that do not yet record a parent are linked to the entry
                     // order.
-                    if (Broker.trackedOrders.TryGetValue(protectionOrderId, out OrderSnapshot2? snapshot) && !(snapshot.ParentOrderId > 0))
+                    if (Broker.trackedOrders.TryGetValue(protectionOrderId, out TrackedOrderSnapshot? snapshot) && !(snapshot.ParentOrderId > 0))
                         Broker.trackedOrders[protectionOrderId] = snapshot with { ParentOrderId = filter.ExpectedId };
                 }
                 await Broker.GetOpenOrdersAsync(CancelToken).ConfigureAwait(false);

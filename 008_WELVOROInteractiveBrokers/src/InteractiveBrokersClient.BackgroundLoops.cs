@@ -95,8 +95,8 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
     {
         try
         {
-            using PeriodicTimer timer = new PeriodicTimer(RequestTimeout2);
-            // do-while checks right away instead of waiting a full RequestTimeout2 period for the
+            using PeriodicTimer timer = new PeriodicTimer(WatchdogInterval);
+            // do-while checks right away instead of waiting a full WatchdogInterval period for the
             // first tick.
             do
             {

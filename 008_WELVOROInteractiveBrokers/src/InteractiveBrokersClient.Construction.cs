@@ -97,7 +97,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
     private readonly SemaphoreSlim protectionLock = new(1, 1);
     private readonly ConcurrentDictionary<string, long> conidByCacheKey = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<long, PositionSnapshot> instrumentsByConid = new();
-    private readonly ConcurrentDictionary<long, OrderRequest2> orderCache = new();
+    private readonly ConcurrentDictionary<long, CachedOrderRequest> orderCache = new();
     private readonly ConcurrentDictionary<long, EntryOrderRequest> positionCache = new();
     private readonly ConcurrentDictionary<long, int> positionQuantities = new();
     private volatile IReadOnlyList<string> accountCodes = Array.Empty<string>();
@@ -115,7 +115,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
     private readonly ConcurrentDictionary<long, byte> pendingCloses = new();
     private readonly ConcurrentDictionary<string, Trading.OrderRequest> positionsByKey = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<long, string> clientIdsByOrderId = new();
-    private readonly ConcurrentDictionary<long, OrderSnapshot2> trackedOrders = new();
+    private readonly ConcurrentDictionary<long, TrackedOrderSnapshot> trackedOrders = new();
     private readonly ConcurrentDictionary<long, ConcurrentDictionary<long, long>> dealVolumes = new();
 
     public InteractiveBrokersClient(

@@ -179,7 +179,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         }
     }
 
-    private sealed partial record OrderSnapshot2 : IEquatable<OrderSnapshot2>
+    private sealed partial record TrackedOrderSnapshot : IEquatable<TrackedOrderSnapshot>
     {
         private bool AppendMembers(StringBuilder builder)
         {
@@ -249,7 +249,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                 + EqualityComparer<ProtoOAOrder>.Default.GetHashCode(ProtoOrder!);
         }
 
-        public bool Equals(OrderSnapshot2? other)
+        public bool Equals(TrackedOrderSnapshot? other)
         {
             if ((object)this == other)
                 return true;
@@ -282,9 +282,9 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         /// Shallow copy: every field is assigned as is, so the copy shares the same ProtoOrder
         /// instance, and a change made to that message shows through both snapshots.
         /// </summary>
-        public OrderSnapshot2 Clone11() => new OrderSnapshot2(this);
+        public TrackedOrderSnapshot Clone11() => new TrackedOrderSnapshot(this);
 
-        private OrderSnapshot2(OrderSnapshot2 original)
+        private TrackedOrderSnapshot(TrackedOrderSnapshot original)
         {
             OrderId = original.OrderId;
             Conid = original.Conid;

@@ -291,8 +291,8 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         public static Func<ProtoOADeal, long>? DealIdTwo;
         public static Func<long, bool>? IsPositiveEntryId;
         public static Func<long, bool>? IsPositiveParentId;
-        public static Func<OrderSnapshot2, bool>? IsOrderSnapshotActive;
-        public static Func<OrderSnapshot2, long>? OrderSnapshotId;
+        public static Func<TrackedOrderSnapshot, bool>? IsOrderSnapshotActive;
+        public static Func<TrackedOrderSnapshot, long>? OrderSnapshotId;
         public static Func<Trading.OrderRequest, bool>? IsTradeDealActive;
         public static Func<Trading.OrderRequest, long>? TradeDealId;
         public static Func<Trading.OrderReference, bool>? IsProtectionEntryActive;
@@ -306,8 +306,8 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         public static Func<ProtoOAOrder, long>? OrderIdThree;
         public static Func<Trading.OrderReference, bool>? IsProtectionEntryLive;
         public static Func<Trading.OrderReference, long>? ProtectionEntryLiveId;
-        public static Func<OrderSnapshot2, bool>? IsOrderSnapshotLive;
-        public static Func<OrderSnapshot2, long>? OrderSnapshotLiveId;
+        public static Func<TrackedOrderSnapshot, bool>? IsOrderSnapshotLive;
+        public static Func<TrackedOrderSnapshot, long>? OrderSnapshotLiveId;
         public static Func<char, bool>? IsLetterAlt;
         public static Func<ProtoOAOrder, bool>? IsOrderWithTimestamp;
         public static Func<InteractiveBrokersSymbolSearchResult, string>? SearchResultSymbol;

@@ -63,7 +63,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
 
             // The request is cached under the id the gateway returned, so an entry exists only for
             // orders that were actually placed.
-            Client.orderCache[orderId] = new OrderRequest2(instrument.Conid, TradeSide, volume, ProtoOAOrderType.Market, Label, Note, instrument.Conid, false, false, null);
+            Client.orderCache[orderId] = new CachedOrderRequest(instrument.Conid, TradeSide, volume, ProtoOAOrderType.Market, Label, Note, instrument.Conid, false, false, null);
 
             var execution = await Client.SubmitOrderAsync(orderId, instrument, TradeSide, Label, Note, CancelToken);
             // A subscription is kept only while the order is still Accepted. Other statuses need
@@ -75,20 +75,20 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         }
     }
 
-    private sealed class OrderRequestContext2
+    private sealed class OrderSubmissionRequest
     {
         public ProtoOAOrderType OrderType;
         public double? LimitPrice;
         public double? StopPrice;
         public InteractiveBrokersClient Client;
         public CancellationToken CancelToken;
-        public long AccountId;
-        public long PositionId14;
-        public bool? ReduceOnly;
+        public long SymbolId;
+        public long Volume;
+        public bool? EnableExtendedHours;
         public ProtoOATradeSide Side;
-        public string Symbol;
-        public string Venue;
-        public string Label11;
+        public string Label;
+        public string Comment;
+        public string TimeInForce;
 
         internal async Task<ProtoOAExecutionEvent> ExecuteAsync(Action onOrderPlaced)
         {
@@ -97,17 +97,17 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             ValidateOrderPrices(OrderType, LimitPrice, StopPrice);
             await Client.ConnectAsync(CancelToken);
 
-            var instrument = await Client.GetContractAsync(AccountId, CancelToken);
+            var instrument = await Client.GetContractAsync(SymbolId, CancelToken);
             // The increment check needs the resolved contract, so it can only run after the
             // lookup.
             ValidatePriceIncrement(instrument, LimitPrice, StopPrice);
-            var volume = ValidateVolume(PositionId14, instrument);
+            var volume = ValidateVolume(Volume, instrument);
             // The order code depends on which of the limit and stop prices are set, not on
             // OrderType alone.
             var orderType = OrderTypeToCode(OrderType, LimitPrice, StopPrice);
 
             var tradingAllowed = MarketClock.IsTradingAllowed(
-                ReduceOnly,
+                EnableExtendedHours,
                 instrument.SecType,
                 instrument.Currency,
                 instrument.Symbol,
@@ -121,15 +121,15 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                 orderType,
                 LimitPrice,
                 StopPrice,
-                Symbol,
-                Venue,
+                Label,
+                Comment,
                 CancelToken,
-                Label11,
+                TimeInForce,
                 false,
                 tradingAllowed,
                 onOrderPlaced);
 
-            var request = new OrderRequest2(instrument.Conid, Side, volume, OrderType, Symbol, Venue, instrument.Conid, false, false, null);
+            var request = new CachedOrderRequest(instrument.Conid, Side, volume, OrderType, Label, Comment, instrument.Conid, false, false, null);
             Client.orderCache[orderId] = request;
 
             var order = await Client.WaitForOrderAsync(orderId, DelegateCache.Instance.AcceptAllOrders, Resources.Messages.ql(), CancelToken);
@@ -139,7 +139,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             // built locally. A rejected, filled or partly filled order goes through
             // SubmitOrderAsync to get its execution.
             if (order.OrderStatus != ProtoOAOrderStatus.OrderStatusAccepted || order.ExecutedVolume > 0L)
-                execution = await Client.SubmitOrderAsync(orderId, instrument, Side, Symbol, Venue, CancelToken);
+                execution = await Client.SubmitOrderAsync(orderId, instrument, Side, Label, Comment, CancelToken);
             else
                 execution = BuildExecutionEvent(order, ProtoOAExecutionType.OrderAccepted);
 

@@ -124,7 +124,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                 throw;
             }
             PlanMatcher.Client.pendingCloses[OrderKey] = 0;
-            PlanMatcher.Client.orderCache[OrderKey] = new OrderRequest2(
+            PlanMatcher.Client.orderCache[OrderKey] = new CachedOrderRequest(
                 PlanMatcher.Context.Conid,
                 PlanMatcher.Plan.ClosingSide,
                 SequenceNumber,

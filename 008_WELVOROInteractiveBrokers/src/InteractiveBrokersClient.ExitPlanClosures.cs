@@ -10,7 +10,7 @@ namespace WELVORO.InteractiveBrokers;
 
 public sealed partial class InteractiveBrokersClient
 {
-    private sealed class BrokerSession2
+    private sealed class AmendProtectionScope
     {
         public Action Callback;
         public HashSet<long> OrderIds;
@@ -20,7 +20,7 @@ public sealed partial class InteractiveBrokersClient
     private sealed class CancelContext
     {
         public Dictionary<long, long> FilledVolumes;
-        public BrokerSession2 Context;
+        public AmendProtectionScope Context;
 
         internal LiveBrokerOwnedEntry ResolveEntry(long orderId)
         {
@@ -46,7 +46,7 @@ public sealed partial class InteractiveBrokersClient
     private sealed class GroupedOrderFilter
     {
         public IGrouping<long, AddLeg> Group;
-        public BrokerSession2 Context;
+        public AmendProtectionScope Context;
         public Func<Trading.OrderSnapshot, bool> Predicate;
 
         /// <summary>
@@ -77,7 +77,7 @@ public sealed partial class InteractiveBrokersClient
     private sealed class ModifyContext
     {
         public ModifyLeg Target;
-        public BrokerSession2 Context;
+        public AmendProtectionScope Context;
 
         internal bool IsMatchingOrder(ProtoOAOrder order)
         {

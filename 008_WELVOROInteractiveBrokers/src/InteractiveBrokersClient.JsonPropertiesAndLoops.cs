@@ -25,7 +25,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         PnlTagNames = [Resources.Messages.dl(), Resources.Messages.dM()];
         AccountTagNames = [Resources.Messages.Ge(), Resources.Messages.GF(), Resources.Messages.Gf(), Resources.Messages.GG(), Resources.Messages.Gg()];
         ExecutionTagNames = [Resources.Messages.GH(), Resources.Messages.Gh(), Resources.Messages.GI(), Resources.Messages.Gi(), Resources.Messages.GJ()];
-        RequestTimeout2 = TimeSpan.FromSeconds(45);
+        WatchdogInterval = TimeSpan.FromSeconds(45);
         PollInterval = TimeSpan.FromSeconds(5);
         ContractLookup = new ConcurrentDictionary<string, RequestPacer>(StringComparer.OrdinalIgnoreCase);
         EligibleVenueCodes = new HashSet<string>

@@ -115,7 +115,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         }
     }
 
-    private sealed class PositionFilter2
+    private sealed class SymbolValueMatcher
     {
         public string SymbolValue = null!;
 
@@ -125,7 +125,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         }
     }
 
-    private sealed class JsonStringLookup2
+    private sealed class JsonOptionalStringLookup
     {
         public JsonElement Document;
 

@@ -126,7 +126,7 @@ public sealed partial class InteractiveBrokersClient : IInteractiveBrokersClient
         var comment = GetOrderComment(orderId);
         // An existing request keeps its other fields, such as PositionId. Only these five are
         // refreshed.
-        var orderRequest = (existing ?? new OrderRequest2(contract.Conid, side, timestamp, orderType, orderLabel, comment, contract.Conid, false, false, null)) with
+        var orderRequest = (existing ?? new CachedOrderRequest(contract.Conid, side, timestamp, orderType, orderLabel, comment, contract.Conid, false, false, null)) with
         {
             Side = side,
             Volume = timestamp,
@@ -158,7 +158,7 @@ public sealed partial class InteractiveBrokersClient : IInteractiveBrokersClient
         if (!reduceOnly && !string.IsNullOrWhiteSpace(label))
             orderTypeCode = label.Trim().ToUpperInvariant();
 
-        var snapshot = new OrderSnapshot2(
+        var snapshot = new TrackedOrderSnapshot(
             orderId,
             contract.Conid,
             side,

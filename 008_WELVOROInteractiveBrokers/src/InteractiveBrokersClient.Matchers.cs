@@ -85,20 +85,20 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         }
     }
 
-    private sealed class OrderContext2
+    private sealed class OrderDealMatcher
     {
-        public ProtoOAOrder Order11;
+        public ProtoOAOrder Order;
 
         internal bool IsDealForOrder(ProtoOADeal deal)
         {
             // Both the order id and the symbol must match.
-            return deal.OrderId == Order11.OrderId && deal.SymbolId == Order11.TradeData.SymbolId;
+            return deal.OrderId == Order.OrderId && deal.SymbolId == Order.TradeData.SymbolId;
         }
 
         internal bool IsPositionForSymbol(ProtoOAPosition position)
         {
             // Positions without trade data yield null here and never match.
-            return position.TradeData?.SymbolId == Order11.TradeData.SymbolId;
+            return position.TradeData?.SymbolId == Order.TradeData.SymbolId;
         }
     }
 
@@ -237,7 +237,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         }
     }
 
-    private sealed class AccountContext2
+    private sealed class SecTypeFilter
     {
         public string SecType;
 
@@ -284,7 +284,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         }
     }
 
-    private sealed class AccountCache2
+    private sealed class EquityCutoffFilter
     {
         public DateTime ToUtc;
 

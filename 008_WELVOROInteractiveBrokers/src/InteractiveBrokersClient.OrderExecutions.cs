@@ -19,8 +19,8 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
 {
 	private async Task<IReadOnlyList<ProtoOAExecutionEvent>> GetOrderExecutionsAsync(ProtoOAOrder order, CancellationToken cancellationToken)
 	{
-		var context = new OrderContext2();
-		context.Order11 = order;
+		var context = new OrderDealMatcher();
+		context.Order = order;
 		// An accepted order with nothing executed, either locally or as reported, has no events to
 		// rebuild.
 		if (order.OrderStatus == ProtoOAOrderStatus.OrderStatusAccepted && GetExecutedVolume(order.OrderId) == 0L && order.ExecutedVolume == 0L)
@@ -77,7 +77,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
 
 		// The newest position for the symbol is relabelled from the cached request, and the
 		// position cache entry is replaced.
-		if (position?.TradeData != null && orderCache.TryGetValue(order.OrderId, out OrderRequest2 request))
+		if (position?.TradeData != null && orderCache.TryGetValue(order.OrderId, out CachedOrderRequest request))
 		{
 			position.TradeData = BuildTradeData(request.SymbolId, position.TradeData.TradeSide, position.TradeData.Volume, request.Label, request.Comment);
 			positionCache[position.PositionId] = new EntryOrderRequest(request.SymbolId, position.TradeData.TradeSide, position.TradeData.Volume, request.Label, request.Comment, (decimal)position.Price, null, null);

@@ -39,7 +39,7 @@ public sealed partial class InteractiveBrokersClient :
     /// </summary>
     private readonly record struct ApiResponse(long? OrderId, string ReplyId);
 
-    private sealed partial record OrderSnapshot2(
+    private sealed partial record TrackedOrderSnapshot(
         long OrderId,
         long Conid,
         ProtoOATradeSide Side,

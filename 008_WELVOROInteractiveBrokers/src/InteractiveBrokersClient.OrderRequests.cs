@@ -32,7 +32,7 @@ public sealed partial class InteractiveBrokersClient
     /// ProtectionKind to be set when IsProtectiveOrder is true, nor a PositionId when
     /// IsClosingOrder is true.
     /// </summary>
-    private sealed record OrderRequest2(
+    private sealed record CachedOrderRequest(
         long SymbolId,
         ProtoOATradeSide Side,
         long Volume,

@@ -33,9 +33,9 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
   return ExitProbeField.GetTotalAllocatedVolume(entryOrderIds, closeOrderId);
  }
 
- private static OrderRequest2 ToProtectedOrder(Trading.OrderRequest order)
+ private static CachedOrderRequest ToProtectedOrder(Trading.OrderRequest order)
  {
-  return new OrderRequest2(order.SymbolId, (ProtoOATradeSide)order.Side, order.Volume, (ProtoOAOrderType)order.OrderType, order.Label, order.Comment, order.SymbolId, order.IsClosingOrder, false, null);
+  return new CachedOrderRequest(order.SymbolId, (ProtoOATradeSide)order.Side, order.Volume, (ProtoOAOrderType)order.OrderType, order.Label, order.Comment, order.SymbolId, order.IsClosingOrder, false, null);
  }
 
  private static int ResolveVolumeDigits(Trading.OrderRequest order, PositionSnapshot contract)
@@ -59,7 +59,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
   return null;
  }
 
- private void TrackOrder(OrderSnapshot2 order)
+ private void TrackOrder(TrackedOrderSnapshot order)
  {
   if (trackedOrders.TryGetValue(order.OrderId, out var existing))
   {
@@ -103,7 +103,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
    ApplyOrderLabels(order, closeLink);
  }
 
- private void ApplyOrderLabels(OrderSnapshot2 order, OrderBracket link)
+ private void ApplyOrderLabels(TrackedOrderSnapshot order, OrderBracket link)
  {
   // A non-blank label or comment on the link takes precedence over the order's own.
   var label = !string.IsNullOrWhiteSpace(link.Label) ? link.Label : order.ProtoOrder.TradeData?.Label;
@@ -115,7 +115,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
   var isStopLoss = isStopOrder
    || order.RawOrderType.Contains(Resources.Messages.Cu(), StringComparison.OrdinalIgnoreCase)
    || order.RawOrderType.Contains(Resources.Messages.Fu(), StringComparison.OrdinalIgnoreCase);
-  orderCache[order.OrderId] = new OrderRequest2(order.Conid, order.Side, order.Volume, order.OrderType, label, comment, order.Conid, true, true, isStopLoss ? ProtectiveKind.StopLoss : ProtectiveKind.TakeProfit);
+  orderCache[order.OrderId] = new CachedOrderRequest(order.Conid, order.Side, order.Volume, order.OrderType, label, comment, order.Conid, true, true, isStopLoss ? ProtectiveKind.StopLoss : ProtectiveKind.TakeProfit);
   order.ProtoOrder.ClosingOrder = true;
   if (order.ProtoOrder.TradeData == null) return;
   if (!string.IsNullOrWhiteSpace(label)) order.ProtoOrder.TradeData.Label = label;

@@ -225,7 +225,7 @@ public sealed partial class InteractiveBrokersClient :
    {
       HashSet<long> entryIds = entryOrderIds.ToHashSet();
       var protectiveOrders = new List<Trading.OrderSnapshot>();
-      foreach (OrderSnapshot2 order in trackedOrders.Values)
+      foreach (TrackedOrderSnapshot order in trackedOrders.Values)
       {
          if (order.Conid != conid || order.Status != ProtoOAOrderStatus.OrderStatusAccepted)
             continue;
@@ -252,7 +252,7 @@ public sealed partial class InteractiveBrokersClient :
          bool isStopLoss = isStopType
             || order.RawOrderType.Contains(Messages.Cu(), StringComparison.OrdinalIgnoreCase)
             || order.RawOrderType.Contains(Messages.Fu(), StringComparison.OrdinalIgnoreCase)
-            || (orderCache.TryGetValue(order.OrderId, out OrderRequest2 request)
+            || (orderCache.TryGetValue(order.OrderId, out CachedOrderRequest request)
                && request.ProtectionKind == ProtectiveKind.StopLoss);
          string role = isStopLoss ? Messages.CU() : Messages.CV();
          double? price = isStopLoss ? order.StopPrice : order.LimitPrice;

@@ -71,9 +71,9 @@ namespace WELVORO.InteractiveBrokers
         {
             public long ParentOrderId;
             public ConidHolder ConidSource;
-            public Func<OrderSnapshot2, bool> Predicate;
+            public Func<TrackedOrderSnapshot, bool> Predicate;
 
-            internal bool MatchesParentOrder(OrderSnapshot2 order)
+            internal bool MatchesParentOrder(TrackedOrderSnapshot order)
             {
                 // The conid must match before the parent id is compared, so equal parent ids on
                 // different contracts never match.
@@ -166,7 +166,7 @@ namespace WELVORO.InteractiveBrokers
 
             internal bool IsEntryActive(OrderBracket bracket)
             {
-                OrderSnapshot2 order;
+                TrackedOrderSnapshot order;
                 if (!Owner.trackedOrders.TryGetValue(bracket.EntryOrderId, out order)) return true;
                 // An entry missing from the tracked orders counts as active. A tracked entry is
                 // inactive only while it is Accepted with zero executed volume; any fill makes it
@@ -191,7 +191,7 @@ namespace WELVORO.InteractiveBrokers
 
             internal bool IsOrderFilled(long orderId)
             {
-                OrderSnapshot2 order;
+                TrackedOrderSnapshot order;
                 if (Owner.trackedOrders.TryGetValue(orderId, out order))
                     return order.Status == ProtoOAOrderStatus.OrderStatusAccepted;
                 return false;
@@ -206,7 +206,7 @@ namespace WELVORO.InteractiveBrokers
 
             internal bool IsOrderFilledStatus(long orderId)
             {
-                OrderSnapshot2 order;
+                TrackedOrderSnapshot order;
                 if (Owner.trackedOrders.TryGetValue(orderId, out order))
                     return order.Status == ProtoOAOrderStatus.OrderStatusAccepted;
                 return false;

@@ -152,7 +152,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         return units;
     }
 
-    private static ProtoOAOrder BuildOrder(System.Int64 orderId, InteractiveBrokersClient.PositionSnapshot symbol, InteractiveBrokersClient.OrderRequest2 request, ProtoOAOrderStatus status, System.Int64 updatedTimestamp, System.Nullable<System.Double> executionPrice, System.Nullable<System.Double> limitPrice, System.Nullable<System.Double> stopPrice)
+    private static ProtoOAOrder BuildOrder(System.Int64 orderId, InteractiveBrokersClient.PositionSnapshot symbol, InteractiveBrokersClient.CachedOrderRequest request, ProtoOAOrderStatus status, System.Int64 updatedTimestamp, System.Nullable<System.Double> executionPrice, System.Nullable<System.Double> limitPrice, System.Nullable<System.Double> stopPrice)
     {
         // A request without a position id is sent as position 0.
         ProtoOAOrder order = new ProtoOAOrder() { OrderId = orderId, PositionId = request.PositionId.GetValueOrDefault(), OrderType = request.OrderType, OrderStatus = status, ClosingOrder = request.IsClosingOrder, TradeData = BuildTradeData(symbol.Conid, request.Side, request.Volume, request.Label, request.Comment), UtcLastUpdateTimestamp = updatedTimestamp };

@@ -43,7 +43,7 @@ public sealed partial class InteractiveBrokersClient : WELVORO.Core.LiveBroker.I
 					hashSet.Add(value.NativeOrderId.Value);
 				}
 			}
-			foreach (OrderSnapshot2 trackedOrder in trackedOrders.Values)
+			foreach (TrackedOrderSnapshot trackedOrder in trackedOrders.Values)
 			{
 				if (string.IsNullOrWhiteSpace(trackedOrder.ClientOrderId) || !hashSet2.Contains(trackedOrder.ClientOrderId))
 				{

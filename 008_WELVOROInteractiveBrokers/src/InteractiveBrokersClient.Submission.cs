@@ -34,26 +34,26 @@ public sealed partial class InteractiveBrokersClient
         }.ExecuteAsync(onPlaced);
 
     /// <summary>
-    /// Sends an order of the given type through OrderRequestContext2, with the time in force when
+    /// Sends an order of the given type through OrderSubmissionRequest, with the time in force when
     /// one is given.
     /// </summary>
     private Task<ProtoOAExecutionEvent> SubmitOrderCoreAsync(ProtoOAOrderType orderType, ProtoOATradeSide side, long volume, long symbolId,
         string? clientOrderId, double? limitPrice, double? stopPrice, string? label, string? comment, Action onPlaced, bool isMarket,
         CancellationToken cancellationToken, bool? enableExtendedHours, string? timeInForce = null) =>
-        new OrderRequestContext2
+        new OrderSubmissionRequest
         {
             Client = this,
             CancelToken = cancellationToken,
             OrderType = orderType,
             LimitPrice = limitPrice,
             StopPrice = stopPrice,
-            AccountId = symbolId,
-            PositionId14 = volume,
-            ReduceOnly = enableExtendedHours,
+            SymbolId = symbolId,
+            Volume = volume,
+            EnableExtendedHours = enableExtendedHours,
             Side = side,
-            Symbol = label,
-            Venue = comment,
-            Label11 = timeInForce
+            Label = label,
+            Comment = comment,
+            TimeInForce = timeInForce
         }.ExecuteAsync(onPlaced);
 
     /// <summary>

@@ -66,7 +66,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         "account group", "accountgroup", "allocation", "allocations",
         "model portfolio", "modelportfolio",
     ];
-    private static readonly TimeSpan RequestTimeout2 = PacingWindow;
+    private static readonly TimeSpan WatchdogInterval = PacingWindow;
     private static readonly TimeSpan PollInterval = RequestTimeout;
     private const int BufferSize = 4096;
     private static readonly ConcurrentDictionary<string, RequestPacer> ContractLookup = new(StringComparer.Ordinal);
