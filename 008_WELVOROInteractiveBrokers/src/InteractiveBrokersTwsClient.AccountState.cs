@@ -15,7 +15,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         long ContractId,
         CancellationToken cancellationToken = default)
     {
-        ContractDetails? metadata = await this.RequestAccountStateAsync(ContractId, cancellationToken).ConfigureAwait(false);
+        ContractDetails? metadata = await this.RequestContractDetailsAsync(ContractId, cancellationToken).ConfigureAwait(false);
         return metadata!.Quantity;
     }
 
@@ -51,12 +51,12 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         return deals;
     }
 
-    private async Task<ContractDetails?> RequestAccountStateAsync(
-        long accountId,
+    private async Task<ContractDetails?> RequestContractDetailsAsync(
+        long contractId,
         CancellationToken cancellationToken)
     {
         CtidFilter filter = new CtidFilter();
-        filter.ExpectedHash = accountId;
+        filter.ExpectedHash = contractId;
         // A cache hit still passes the same two-type check as a fresh response.
         if (this.contractsById.TryGetValue(filter.ExpectedHash, out ContractDetails? cached))
         {

@@ -187,7 +187,7 @@ public sealed partial class InteractiveBrokersTwsClient :
             // account's currency codes are taken as conversion trades and skipped.
             if (missingPosition)
             {
-                ContractDetails details = await this.RequestAccountStateAsync(positionId, cancellationToken).ConfigureAwait(false);
+                ContractDetails details = await this.RequestContractDetailsAsync(positionId, cancellationToken).ConfigureAwait(false);
                 string currency = ValueReader.ReadText(details.Request, Messages.Hf());
                 if (currencies.Contains(currency))
                 {

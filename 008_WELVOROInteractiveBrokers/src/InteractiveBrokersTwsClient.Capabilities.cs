@@ -74,7 +74,7 @@ public sealed partial class InteractiveBrokersTwsClient
             // LimitPrice as its stop price, in the price check and in the entry record.
             StopPrice = limitPrice,
             LimitPrice = stopPrice,
-            Label14 = label,
+            Label = label,
             Comment = comment
         };
         return BrokerSubmissionGuard.RunAsync(context.ExecuteAsync, false);

@@ -70,7 +70,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         public long Conid;
         public InteractiveBrokersTwsClient Owner;
         public long PermId;
-        public long OrderId13;
+        public long OrderId;
         public TrackedOrder ExpectedRecord;
         public string Account;
 
@@ -90,7 +90,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         {
             // An execution counts only when its order id, client id, account, conid and reference
             // all agree with the expected order.
-            return execution.OrderId == OrderId13
+            return execution.OrderId == OrderId
                 && execution.ClientId == ExpectedRecord.ClientId
                 && execution.Account == Account
                 && execution.Conid == ExpectedRecord.Conid
@@ -210,23 +210,23 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         }
     }
 
-    private sealed class AccountRequestContext
+    private sealed class TrendbarRequestContext
     {
-        public ContractDetails Session;
-        public string Label13;
+        public ContractDetails Contract;
+        public string BarSize;
     }
 
     private sealed class BarRequest
     {
-        public string Symbol;
-        public string Exchange;
-        public string Currency;
-        public AccountRequestContext Context;
+        public string EndTime;
+        public string Duration;
+        public string BarType;
+        public TrendbarRequestContext Context;
 
         internal object[] BuildArguments(int requestId)
         {
             // The argument order is positional and must stay in this sequence.
-            return new object[] { requestId, Context.Session.Request, Symbol, Exchange, Context.Label13, Currency, 0, 2, false, null };
+            return new object[] { requestId, Context.Contract.Request, EndTime, Duration, Context.BarSize, BarType, 0, 2, false, null };
         }
     }
 
@@ -263,7 +263,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         public ProtoOAOrderType OrderType;
         public double? StopPrice;
         public double? LimitPrice;
-        public string Label14;
+        public string Label;
         public string Comment;
         public Func<ProtoOAPosition, bool> PositionPredicate;
 

@@ -138,7 +138,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         CancellationToken cancellationToken)
     {
         // Only the price part of the fetched details is returned.
-        var details = await RequestAccountStateAsync(contractId, cancellationToken)
+        var details = await RequestContractDetailsAsync(contractId, cancellationToken)
             .ConfigureAwait(false);
         return details.Price;
     }

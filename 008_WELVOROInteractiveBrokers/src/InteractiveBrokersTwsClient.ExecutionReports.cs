@@ -79,11 +79,11 @@ public sealed partial class InteractiveBrokersTwsClient
             {
                 orderId = tracked.NativeId;
                 clientId = tracked.ClientId;
-                context.OrderId13 = tracked.Id;
+                context.OrderId = tracked.Id;
             }
             else
             {
-                context.OrderId13 = ComputeStableId($"{Resources.Messages.hR()}{context.PermId}");
+                context.OrderId = ComputeStableId($"{Resources.Messages.hR()}{context.PermId}");
             }
         }
         else
@@ -93,12 +93,12 @@ public sealed partial class InteractiveBrokersTwsClient
                 return;
             // Orders placed by other clients get a stable id built from client id, order id and
             // PermId, so they cannot collide with this client's raw order ids.
-            context.OrderId13 = clientId != configuration.TwsClientId
+            context.OrderId = clientId != configuration.TwsClientId
                 ? ComputeStableId($"{Resources.Messages.hr()}{clientId}{Resources.Messages.o()}{orderId}{Resources.Messages.o()}{context.PermId}")
                 : orderId;
         }
 
-        var existing = brokerOrdersById.GetValueOrDefault(context.OrderId13);
+        var existing = brokerOrdersById.GetValueOrDefault(context.OrderId);
         var status = ValueReader.ReadText(orderState, Resources.Messages.hS());
         if (string.IsNullOrWhiteSpace(status))
             status = ValueReader.ReadText(orderState, Resources.Messages.hs());
@@ -180,7 +180,7 @@ public sealed partial class InteractiveBrokersTwsClient
                 CultureInfo.InvariantCulture)
             : pending.Transmit;
         context.ExpectedRecord = new TrackedOrder(
-            context.OrderId13,
+            context.OrderId,
             orderId,
             context.Conid,
             securityType,
@@ -227,7 +227,7 @@ public sealed partial class InteractiveBrokersTwsClient
             };
         }
 
-        brokerOrdersById[context.OrderId13] = context.ExpectedRecord;
+        brokerOrdersById[context.OrderId] = context.ExpectedRecord;
         ReconcileOrder(context.ExpectedRecord);
         SaveState();
         ReportExecution(context.ExpectedRecord);

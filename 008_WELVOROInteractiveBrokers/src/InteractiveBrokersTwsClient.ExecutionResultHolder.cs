@@ -59,8 +59,8 @@ public sealed partial class InteractiveBrokersTwsClient :
             await owner.ConnectAsync(cancellationToken).ConfigureAwait(false);
             await owner.GetAccountCurrencyAsync(cancellationToken).ConfigureAwait(false);
 
-            arguments.Request13 = await owner.RequestAccountStateAsync(symbolId, cancellationToken).ConfigureAwait(false);
-            ContractDetails contract = arguments.Request13;
+            arguments.Contract = await owner.RequestContractDetailsAsync(symbolId, cancellationToken).ConfigureAwait(false);
+            ContractDetails contract = arguments.Contract;
 
             owner.ValidateSecurityType(contract);
             EnsureNotExpired(contract);

@@ -78,7 +78,7 @@ public sealed partial class InteractiveBrokersTwsClient
         internal async Task<ProtoOAExecutionEvent> RunOwnedEntriesAsync(Action onSubmitted)
         {
             await Client.ConnectAsync(CancelToken).ConfigureAwait(false);
-            var contract = await Client.RequestAccountStateAsync(PositionId, CancelToken).ConfigureAwait(false);
+            var contract = await Client.RequestContractDetailsAsync(PositionId, CancelToken).ConfigureAwait(false);
             var entryIds = (OrderIds ?? Client.durableGate.GetLinksByConid(PositionId).Select(link => link.EntryOrderId).ToArray()).ToHashSet();
             var legs = Client.pendingOrders.Values
                 .Where(order => order.Conid == contract.Id && entryIds.Contains(order.ParentId) && !order.Rejected

@@ -30,7 +30,7 @@ public sealed partial class InteractiveBrokersTwsClient :
         long contractId,
         CancellationToken cancellationToken)
     {
-        var requested = await RequestAccountStateAsync(contractId, cancellationToken).ConfigureAwait(false);
+        var requested = await RequestContractDetailsAsync(contractId, cancellationToken).ConfigureAwait(false);
         var underlying = requested;
 
         if (requested.SecurityType == Resources.Messages.f())
@@ -42,7 +42,7 @@ public sealed partial class InteractiveBrokersTwsClient :
                  underlyingType == Resources.Messages.aX() ||
                  underlyingType == Resources.Messages.EI()))
             {
-                var resolved = await RequestAccountStateAsync(requested.UnderlyingId, cancellationToken).ConfigureAwait(false);
+                var resolved = await RequestContractDetailsAsync(requested.UnderlyingId, cancellationToken).ConfigureAwait(false);
                 // A null lookup leaves the requested contract as its own data source.
                 if (resolved != null)
                 {

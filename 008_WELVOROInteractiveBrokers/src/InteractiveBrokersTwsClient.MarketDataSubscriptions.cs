@@ -26,7 +26,7 @@ public sealed partial class InteractiveBrokersTwsClient
             }
 
             InteractiveBrokersMarketDataRoute route = await ResolveMarketDataRouteAsync(conid, cancellationToken).ConfigureAwait(false);
-            ContractDetails details = await RequestAccountStateAsync(route.DataConid, cancellationToken).ConfigureAwait(false);
+            ContractDetails details = await RequestContractDetailsAsync(route.DataConid, cancellationToken).ConfigureAwait(false);
             int requestId = session.NextRequestId();
             // Registered before sending, so a reply for this request id finds its entry. It is
             // removed again if the send fails, so the lookup above never reuses a request that was

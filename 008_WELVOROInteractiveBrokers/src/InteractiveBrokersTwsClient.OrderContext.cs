@@ -23,7 +23,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
             if (Protection.Kind != BrokerEntryProtectionKind.AbsolutePrices) throw new NotSupportedException(Resources.Messages.Rf());
             await Client.ConnectAsync(CancelToken).ConfigureAwait(false);
             await Client.GetAccountCurrencyAsync(CancelToken).ConfigureAwait(false);
-            var contract = await Client.RequestAccountStateAsync(PositionId, CancelToken).ConfigureAwait(false);
+            var contract = await Client.RequestContractDetailsAsync(PositionId, CancelToken).ConfigureAwait(false);
             Client.ValidateSecurityType(contract);
             InteractiveBrokersTwsClient.EnsureNotExpired(contract);
             if (contract.SecurityType == Resources.Messages.Df()) throw new NotSupportedException(Resources.Messages.RG());
@@ -59,25 +59,25 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                 var exitAction = TradeSide == ProtoOATradeSide.Buy ? Resources.Messages.dH() : Resources.Messages.eA();
                 var orders = new List<OrderRecord>
                 {
-                    new OrderRecord(orderId, PositionId, Resources.Messages.IB() + Guid.NewGuid().ToString(Resources.Messages.K()), Label14, Comment, OrderType, InteractiveBrokersTwsClient.Now, true, DateTime.UtcNow.Ticks, Resources.Messages.hm(), StopPrice, LimitPrice, entryAction, amount, false, orderId, 0, Resources.Messages.Ib(), Resources.Messages.cl(), false, false, null, false)
+                    new OrderRecord(orderId, PositionId, Resources.Messages.IB() + Guid.NewGuid().ToString(Resources.Messages.K()), Label, Comment, OrderType, InteractiveBrokersTwsClient.Now, true, DateTime.UtcNow.Ticks, Resources.Messages.hm(), StopPrice, LimitPrice, entryAction, amount, false, orderId, 0, Resources.Messages.Ib(), Resources.Messages.cl(), false, false, null, false)
                 };
                 if (Protection.TakeProfit.HasValue)
-                    orders.Add(Client.CreatePendingOrder(orderId, orderId, PositionId, exitAction, amount, Resources.Messages.CV(), (double)Protection.TakeProfit.Value, ocaGroup, Label14, Comment, false));
+                    orders.Add(Client.CreatePendingOrder(orderId, orderId, PositionId, exitAction, amount, Resources.Messages.CV(), (double)Protection.TakeProfit.Value, ocaGroup, Label, Comment, false));
                 // Take-profit is added before stop-loss, so the stop-loss ends up last when both
                 // exist.
                 if (Protection.StopLoss.HasValue)
-                    orders.Add(Client.CreatePendingOrder(orderId, orderId, PositionId, exitAction, amount, Resources.Messages.CU(), (double)Protection.StopLoss.Value, ocaGroup, Label14, Comment, false));
+                    orders.Add(Client.CreatePendingOrder(orderId, orderId, PositionId, exitAction, amount, Resources.Messages.CU(), (double)Protection.StopLoss.Value, ocaGroup, Label, Comment, false));
                 // Only the last order is marked to transmit, so TWS holds the earlier ones until
                 // it arrives. With both exits that is the stop-loss; with neither, the entry
                 // carries the flag itself.
                 orders[^1] = orders[^1] with { Transmit = true };
-                Client.durableGate.UpsertLink(orderId, PositionId, (int)TradeSide, Label14, Comment);
+                Client.durableGate.UpsertLink(orderId, PositionId, (int)TradeSide, Label, Comment);
                 foreach (var order in orders)
                 {
                     Client.pendingOrders[order.Id] = order;
                     var role = order.Role;
                     if (role == Resources.Messages.CU() || role == Resources.Messages.CV())
-                        Client.durableGate.AddProtectionOrderId(orderId, PositionId, (int)TradeSide, order.Id, Label14, Comment);
+                        Client.durableGate.AddProtectionOrderId(orderId, PositionId, (int)TradeSide, order.Id, Label, Comment);
                 }
                 // Entry and exit records are persisted before submission, so a failure during
                 // submission still leaves them on disk.

@@ -24,7 +24,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
             throw new InvalidOperationException(Resources.Messages.Qs());
         try
         {
-            await SendRequestAsync2(requestId, command, arguments, ct, onSent)
+            await SendWithoutReplyAsync(requestId, command, arguments, ct, onSent)
                 .ConfigureAwait(false);
             return await responseSource.Task.WaitAsync(TimeSpan.FromSeconds(30), ct)
                 .ConfigureAwait(false);
@@ -45,7 +45,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         }
     }
 
-    async Task SendRequestAsync2(int requestId, string command, object[] arguments,
+    async Task SendWithoutReplyAsync(int requestId, string command, object[] arguments,
         CancellationToken ct, Action? onSent)
     {
         try

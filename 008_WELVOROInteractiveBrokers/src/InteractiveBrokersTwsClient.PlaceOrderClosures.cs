@@ -43,7 +43,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                     TrackedOrder order = Client.FindOrderById(AccountNumber);
                     // The contract is flagged indeterminate before its state is read or changed.
                     Client.RaiseMutationIndeterminate(new long?(order.Conid));
-                    ContractDetails details = await Client.RequestAccountStateAsync(order.Conid, CancelToken).ConfigureAwait(false);
+                    ContractDetails details = await Client.RequestContractDetailsAsync(order.Conid, CancelToken).ConfigureAwait(false);
                     var orderType = InteractiveBrokersTwsClient.ParseOrderType(order.Type);
                     string type = order.Type;
                     // Only these three types are accepted. Any other type throws before the
@@ -95,7 +95,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
 
     private sealed class ArgumentFactory
     {
-        public ContractDetails Request13 = null!;
+        public ContractDetails Contract = null!;
 
         public ExecutionResultHolder ResultHolder = null!;
 
@@ -104,7 +104,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
             return new object[6]
             {
                 requestId,
-                Request13.Request,
+                Contract.Request,
                 Resources.Messages.cl(),
                 true,
                 false,

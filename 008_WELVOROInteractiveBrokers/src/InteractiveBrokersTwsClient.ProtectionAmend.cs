@@ -18,7 +18,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
     /// On failure it cancels what was sent, except protective legs once the first order has a fill,
     /// then reports the failure as not sent, rejected or indeterminate.
     /// </summary>
-    private async Task<ProtoOAExecutionEvent> RunProtectionAmendAsync(ContractDetails request12, IReadOnlyList<OrderRecord> trades, CancellationToken cancellationToken)
+    private async Task<ProtoOAExecutionEvent> RunProtectionAmendAsync(ContractDetails contract, IReadOnlyList<OrderRecord> trades, CancellationToken cancellationToken)
     {
         // Continuations run asynchronously, so completing a source from the event side never runs
         // this method inline on that thread.
@@ -49,7 +49,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                     requestIds.Add(order.Id);
                     if (order.Transmit)
                         isLocked = true;
-                    await SendRequestAsync2(order.Id, Resources.Messages.Kn(), [order.Id, request12.Request, BuildOrderPayload(order, order.Type, order.ExpectedLimit, order.ExpectedStop, order.Role == Resources.Messages.Ib() ? Resources.Messages.da() : Resources.Messages.Oc())], cancellationToken, null).ConfigureAwait(false);
+                    await SendWithoutReplyAsync(order.Id, Resources.Messages.Kn(), [order.Id, contract.Request, BuildOrderPayload(order, order.Type, order.ExpectedLimit, order.ExpectedStop, order.Role == Resources.Messages.Ib() ? Resources.Messages.da() : Resources.Messages.Oc())], cancellationToken, null).ConfigureAwait(false);
                 }
 
                 // A timeout here raises TimeoutException, which ends up reported as indeterminate.

@@ -20,7 +20,7 @@ public sealed partial class InteractiveBrokersTwsClient : IInteractiveBrokersCli
         request.IsFinal = skipsReduction;
         await ConnectAsync(request.CancelToken).ConfigureAwait(false);
         await GetAccountCurrencyAsync(request.CancelToken).ConfigureAwait(false);
-        request.Context = await RequestAccountStateAsync(request.ExitPlan.SymbolId, request.CancelToken).ConfigureAwait(false);
+        request.Context = await RequestContractDetailsAsync(request.ExitPlan.SymbolId, request.CancelToken).ConfigureAwait(false);
         // Validation runs on fresh account state before the session or gate is taken.
         ValidateSecurityType(request.Context);
         EnsureNotExpired(request.Context);

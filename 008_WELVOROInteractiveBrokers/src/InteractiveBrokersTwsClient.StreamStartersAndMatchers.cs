@@ -71,7 +71,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         }
     }
 
-    private sealed class OrderIdFilter2
+    private sealed class WantedSymbolFilter
     {
         public long WantedSymbolId;
 

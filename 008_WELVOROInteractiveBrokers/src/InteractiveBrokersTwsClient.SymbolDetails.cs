@@ -16,7 +16,7 @@ namespace WELVORO.InteractiveBrokers
                 return null;
             }
 
-            ContractDetails details = await RequestAccountStateAsync(symbolId, cancellationToken).ConfigureAwait(false);
+            ContractDetails details = await RequestContractDetailsAsync(symbolId, cancellationToken).ConfigureAwait(false);
             int digits = details.Digits;
 
             if (details.SecurityType == Resources.Messages.f() && details.UnderlyingId > 0L)
@@ -26,7 +26,7 @@ namespace WELVORO.InteractiveBrokers
                 if (route.UsesUnderlying)
                 {
                     int baseDigits = digits;
-                    ContractDetails dataDetails = await RequestAccountStateAsync(route.DataConid, cancellationToken).ConfigureAwait(false);
+                    ContractDetails dataDetails = await RequestContractDetailsAsync(route.DataConid, cancellationToken).ConfigureAwait(false);
                     // Keep the finer precision of the contract and the contract its data comes
                     // from. For example, 2 digits on the contract and 4 on the data contract gives
                     // 4.

@@ -44,7 +44,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         if (symbolIdsByName.TryGetValue(symbolName, out var contractId))
         {
             InteractiveBrokersTwsClient.EnsureNotExpired(
-                await RequestAccountStateAsync(contractId, CancellationToken).ConfigureAwait(false));
+                await RequestContractDetailsAsync(contractId, CancellationToken).ConfigureAwait(false));
             return contractId;
         }
 

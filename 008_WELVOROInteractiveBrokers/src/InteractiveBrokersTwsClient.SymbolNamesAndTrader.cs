@@ -33,7 +33,7 @@ namespace WELVORO.InteractiveBrokers
             {
                 return null;
             }
-            var details = await RequestAccountStateAsync(contractId, cancellationToken).ConfigureAwait(false);
+            var details = await RequestContractDetailsAsync(contractId, cancellationToken).ConfigureAwait(false);
             return details.Name;
         }
 

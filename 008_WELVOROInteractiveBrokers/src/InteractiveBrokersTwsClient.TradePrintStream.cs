@@ -32,7 +32,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                     continue;
                 }
                 InteractiveBrokersMarketDataRoute route = await ResolveMarketDataRouteAsync(symbolId, cancellationToken).ConfigureAwait(false);
-                ContractDetails contract = await RequestAccountStateAsync(route.DataConid, cancellationToken).ConfigureAwait(false);
+                ContractDetails contract = await RequestContractDetailsAsync(route.DataConid, cancellationToken).ConfigureAwait(false);
                 ProtoOASymbol symbol = await GetSymbolDetailsAsync(symbolId, cancellationToken).ConfigureAwait(false);
                 int requestId = session.NextRequestId();
                 var subscriptionSession = new MarketDataSubscription(requestId, symbolId, contract.Request, symbol.Digits);

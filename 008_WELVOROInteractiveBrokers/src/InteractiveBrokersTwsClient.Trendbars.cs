@@ -12,13 +12,13 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
 {
     public async IAsyncEnumerable<ProtoOATrendbar> GetTrendbarsAsync(long symbolId, ProtoOATrendbarPeriod period, long fromTimestamp, long toTimestamp, [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
-        AccountRequestContext context = new();
+        TrendbarRequestContext context = new();
         // Equal bounds are allowed and produce a single window.
         if (fromTimestamp <= 0L || toTimestamp < fromTimestamp)
             throw new ArgumentOutOfRangeException(Resources.Messages.TrendbarRangeParameter());
         InteractiveBrokersMarketDataRoute route = await ResolveMarketDataRouteAsync(symbolId, cancellationToken).ConfigureAwait(false);
         await ConnectMarketDataAsync(cancellationToken).ConfigureAwait(false);
-        context.Session = await RequestAccountStateAsync(route.DataConid, cancellationToken).ConfigureAwait(false);
+        context.Contract = await RequestContractDetailsAsync(route.DataConid, cancellationToken).ConfigureAwait(false);
         ProtoOASymbol symbol = await GetSymbolDetailsAsync(symbolId, cancellationToken).ConfigureAwait(false);
         (string barSize, TimeSpan span) = period switch
         {
@@ -32,7 +32,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
             ProtoOATrendbarPeriod.W1 => (Resources.Messages.BarSizeOneWeek(), TimeSpan.FromDays(365)),
             _ => throw new NotSupportedException(Resources.Messages.UnsupportedTrendbarPeriodPrefix() + period + Resources.Messages.UnsupportedTrendbarPeriodSuffix())
         };
-        context.Label13 = barSize;
+        context.BarSize = barSize;
         HashSet<long> seen = [];
         long cursor = fromTimestamp;
         while (cursor <= toTimestamp)
@@ -42,14 +42,14 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
             // Checked arithmetic throws OverflowException instead of wrapping when cursor plus the
             // span passes long.MaxValue.
             long end = Math.Min(toTimestamp, checked(cursor + (long)span.TotalMilliseconds));
-            batch.Symbol = DateTimeOffset.FromUnixTimeMilliseconds(end).UtcDateTime.ToString(Resources.Messages.HistoricalEndTimeFormat(), CultureInfo.InvariantCulture);
+            batch.EndTime = DateTimeOffset.FromUnixTimeMilliseconds(end).UtcDateTime.ToString(Resources.Messages.HistoricalEndTimeFormat(), CultureInfo.InvariantCulture);
             // Spans of a year or more ask for the maximum duration. Shorter spans ask for their
             // whole days plus one, so the 7-day M5 span becomes 8 days.
-            batch.Exchange = span.TotalDays >= 365d
+            batch.Duration = span.TotalDays >= 365d
                 ? Resources.Messages.MaximumHistoryDuration()
                 : $"{Math.Max(1, (int)Math.Ceiling(span.TotalDays)) + 1}{Resources.Messages.DayDurationSuffix()}";
-            string securityType = batch.Context.Session.SecurityType;
-            batch.Currency = securityType == Resources.Messages.PrimaryNoVolumeSecurityType() || securityType == Resources.Messages.SecondaryNoVolumeSecurityType()
+            string securityType = batch.Context.Contract.SecurityType;
+            batch.BarType = securityType == Resources.Messages.PrimaryNoVolumeSecurityType() || securityType == Resources.Messages.SecondaryNoVolumeSecurityType()
                 ? Resources.Messages.NoVolumeBarType()
                 : securityType == Resources.Messages.AlternateBarSecurityType()
                     ? Resources.Messages.AlternateBarType()
@@ -77,9 +77,9 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                 long lowTicks = ToExactLong(low, scale);
                 // A volume of -1, or the no-volume bar type, becomes zero. Crypto volume is scaled
                 // by 1e9.
-                long scaledVolume = volume == decimal.MinusOne || batch.Currency == Resources.Messages.NoVolumeBarType()
+                long scaledVolume = volume == decimal.MinusOne || batch.BarType == Resources.Messages.NoVolumeBarType()
                     ? 0L
-                    : batch.Context.Session.AssetClass == AssetClass.Crypto
+                    : batch.Context.Contract.AssetClass == AssetClass.Crypto
                         ? ToExactLong(volume, 1000000000L)
                         : ToExactLong(volume, 1L);
                 InteractiveBrokersClient.ValidateBarPrices(time, open, high, low, close, scaledVolume);
