@@ -15,9 +15,9 @@ internal static class IBApi
         public const string Position = "position";
         public const string PositionMulti = "positionMulti";
         public const string ExecDetails = "execDetails";
-        public const string ExecutionStatus = "orderStatus";
-        public const string OrderStatus = "openOrder";
-        public const string OpenOrder = "completedOrder";
+        public const string OrderStatus = "orderStatus";
+        public const string OpenOrder = "openOrder";
+        public const string CompletedOrder = "completedOrder";
         public const string ConnectionClosed = "connectionClosed";
         public const string Error = "error";
     }

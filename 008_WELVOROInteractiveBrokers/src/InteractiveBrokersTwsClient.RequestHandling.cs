@@ -54,17 +54,17 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                         HandleExecutionDetail(ValueReader.ToInt(args[0]), args[1], args[2]);
                         break;
                     }
-                case var _ when code == IBApi.IncomingMessage.ExecutionStatus:
+                case var _ when code == IBApi.IncomingMessage.OrderStatus:
                     {
                         ApplyExecutionStatus(args);
                         break;
                     }
-                case var _ when code == IBApi.IncomingMessage.OrderStatus:
+                case var _ when code == IBApi.IncomingMessage.OpenOrder:
                     {
                         ApplyExecutionReport(args[1], args[2], args[3], ValueReader.ToInt(args[0]), false);
                         break;
                     }
-                case var _ when code == IBApi.IncomingMessage.OpenOrder:
+                case var _ when code == IBApi.IncomingMessage.CompletedOrder:
                     {
                         // Open orders carry no separate id argument, so the contract id is read
                         // from args[1], falling back to 0.
