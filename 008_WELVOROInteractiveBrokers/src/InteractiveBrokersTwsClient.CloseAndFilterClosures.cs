@@ -111,11 +111,11 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
 
     private sealed class OrderIdFilter
     {
-        public long OrderId14;
+        public long OrderId;
 
         internal bool Matches(ExecutionRecord execution)
         {
-            return execution.OrderId == OrderId14;
+            return execution.OrderId == OrderId;
         }
     }
 
