@@ -6,7 +6,7 @@ namespace WELVORO.InteractiveBrokers;
 /// </summary>
 internal static class InteractiveBrokersOrderCapabilities
 {
-    public const string SmartRoutingId = "STK";
+    public const string StockSecurityType = "STK";
 
-    public const string ExtendedHoursTime = "USD";
+    public const string UsDollarCurrency = "USD";
 }

@@ -69,21 +69,21 @@ internal static class MarketClock
 	/// Both values must match, ignoring case; a mismatch in either returns false.
 	/// </summary>
 	public static bool
-	  MatchesCredentials(
+	  IsUsStock(
 	    string?
-	      route,
+	      securityType,
 	    string?
-	      time) =>
+	      currency) =>
 	  string.Equals(
-	    route,
+	    securityType,
 	    InteractiveBrokersOrderCapabilities.
-	      SmartRoutingId,
+	      StockSecurityType,
 	    StringComparison.
 	      OrdinalIgnoreCase) &&
 	  string.Equals(
-	    time,
+	    currency,
 	    InteractiveBrokersOrderCapabilities.
-	      ExtendedHoursTime,
+	      UsDollarCurrency,
 	    StringComparison.
 	      OrdinalIgnoreCase);
 
@@ -143,9 +143,9 @@ internal static class MarketClock
 	    bool?
 	      useExtendedHours,
 	    string?
-	      route,
+	      securityType,
 	    string?
-	      time,
+	      currency,
 	    string?
 	      symbol,
 	    bool
@@ -158,9 +158,9 @@ internal static class MarketClock
 			return
 			  (false);
 
-		if (!MatchesCredentials(
-		       route,
-		       time))
+		if (!IsUsStock(
+		       securityType,
+		       currency))
 			return
 			  (false);
 
@@ -182,7 +182,7 @@ internal static class MarketClock
 	}
 
 	/// <summary>
-	/// This returns silently unless an extended-hours order on the matching route and time falls
+	/// This returns silently unless an extended-hours order for a US stock falls
 	/// outside regular hours.
 	/// </summary>
 	public static void
@@ -190,9 +190,9 @@ internal static class MarketClock
 	    bool?
 	      useExtendedHours,
 	    string?
-	      route,
+	      securityType,
 	    string?
-	      time,
+	      currency,
 	    string?
 	      symbol,
 	    DateTime
@@ -201,9 +201,9 @@ internal static class MarketClock
 		if (useExtendedHours != true)
 			return;
 
-		if (!MatchesCredentials(
-		       route,
-		       time))
+		if (!IsUsStock(
+		       securityType,
+		       currency))
 			return;
 
 		if (!IsMarketOpen(
