@@ -41,7 +41,7 @@ public sealed partial class InteractiveBrokersClient :
 
             // Setting a leg's flag and giving a value for that same leg conflict. When the flag is
             // set, that leg's price becomes null below.
-            if ((HasLimitValue && LimitValue.HasValue) || (HasStopValue && StopValue.HasValue))
+            if ((ClearStopLoss && StopLoss.HasValue) || (ClearTakeProfit && TakeProfit.HasValue))
                 throw new ArgumentException(Resources.Messages.qS());
 
             await Owner.ConnectAsync(CancellationToken).ConfigureAwait(false);
@@ -53,7 +53,7 @@ public sealed partial class InteractiveBrokersClient :
                 // True only when at least one flag is set and no new level is given. Such requests
                 // drain events instead of flushing orders, and are the only ones allowed to go
                 // ahead without a position.
-                var isFinal = (HasLimitValue | HasStopValue) && !LimitValue.HasValue && !StopValue.HasValue;
+                var isFinal = (ClearStopLoss | ClearTakeProfit) && !StopLoss.HasValue && !TakeProfit.HasValue;
 
                 if (isFinal)
                     await Owner.DrainEventsAsync(CancellationToken).ConfigureAwait(false);
@@ -157,7 +157,7 @@ public sealed partial class InteractiveBrokersClient :
 
                     // With no open position, this keeps the fallback below from reading a null
                     // position.
-                    ParentOrderId = 0L;
+                    HolderVolume = 0L;
                 }
 
                 // There must be at least one owned entry to amend.
@@ -165,7 +165,7 @@ public sealed partial class InteractiveBrokersClient :
                     throw new InvalidOperationException(Resources.Messages.qt());
 
                 // Unless it was already set, this defaults to the open position's volume.
-                ParentOrderId ??= position.TradeData.Volume;
+                HolderVolume ??= position.TradeData.Volume;
 
                 var entryIds = ownedEntries
                     .Select(DelegateCache.Instance.GetOwnedIdentifier)
@@ -184,27 +184,27 @@ public sealed partial class InteractiveBrokersClient :
 
                     // A set flag clears the level. Otherwise the new value wins, then the existing
                     // primary price if that leg is eligible.
-                    double? limitPrice = HasLimitValue
+                    double? stopLoss = ClearStopLoss
                         ? null
-                        : LimitValue ?? (OrderFillCalculator.IsEligibleOrder(primary) ? primary.Price : null);
+                        : StopLoss ?? (OrderFillCalculator.IsEligibleOrder(primary) ? primary.Price : null);
 
-                    double? stopPrice = HasStopValue
+                    double? takeProfit = ClearTakeProfit
                         ? null
-                        : StopValue ?? (OrderFillCalculator.IsEligibleOrder(secondary) ? secondary.Price : null);
+                        : TakeProfit ?? (OrderFillCalculator.IsEligibleOrder(secondary) ? secondary.Price : null);
 
-                    Owner.ValidateProtectionLevels(snapshot, direction, limitPrice, stopPrice, null);
+                    Owner.ValidateProtectionLevels(snapshot, direction, stopLoss, takeProfit, null);
                 }
 
                 var trailingBiases = Owner.ExitProbeField.GetAllocatedVolumes(entryIds, 0L);
                 var plan = OrderFillCalculator.BuildSubmissionSummary(
                     ownedEntries,
                     fees,
-                    ParentOrderId,
+                    HolderVolume,
                     legs,
-                    LimitValue,
-                    StopValue,
-                    HasLimitValue,
-                    HasStopValue,
+                    StopLoss,
+                    TakeProfit,
+                    ClearStopLoss,
+                    ClearTakeProfit,
                     Owner.configuration.ResizeProtectionAfterOutsideTrade,
                     trailingBiases);
 

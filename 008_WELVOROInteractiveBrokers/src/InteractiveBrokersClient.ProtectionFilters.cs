@@ -131,15 +131,15 @@ namespace WELVORO.InteractiveBrokers
         private sealed partial class AmendProtectionState
         {
             public InteractiveBrokersClient Owner;
-            public bool HasLimitValue;
-            public double? LimitValue;
-            public bool HasStopValue;
-            public double? StopValue;
+            public bool ClearStopLoss;
+            public double? StopLoss;
+            public bool ClearTakeProfit;
+            public double? TakeProfit;
             public CancellationToken CancellationToken;
             public long PositionId;
             public IReadOnlyList<long> OrderIds;
             public IReadOnlyList<LiveBrokerOwnedEntry> OwnedEntries;
-            public long? ParentOrderId;
+            public long? HolderVolume;
             public Func<ProtoOAPosition, bool> PositionPredicate;
             public Func<long, OrderBracket> EntryLookup;
             public Func<OrderBracket, bool> EntryPredicate;
