@@ -322,7 +322,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         }
     }
 
-    private sealed partial class AsyncBuilderHolder
+    private sealed partial class ProtectedOrderSubmission
     {
         public InteractiveBrokersClient Broker;
 
@@ -332,21 +332,21 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
 
         public ProtoOAOrderType OrderType;
 
-        public double? EntryPrice;
+        public double? LimitPrice;
 
-        public double? StopLossPrice;
+        public double? StopPrice;
 
         public CancellationToken CancelToken;
 
-        public long PositionId;
+        public long Conid;
 
-        public bool? IsFilled;
+        public bool? EnableExtendedHours;
 
-        public long OrderId;
+        public long Volume;
 
         public string Label;
 
-        public string Tag;
+        public string Comment;
 
         public Func<ProtoOAPosition, bool> PositionPredicate;
 
@@ -354,7 +354,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
 
         internal bool MatchesPositionId(ProtoOAPosition position)
         {
-            return position.PositionId == PositionId;
+            return position.PositionId == Conid;
         }
     }
 }

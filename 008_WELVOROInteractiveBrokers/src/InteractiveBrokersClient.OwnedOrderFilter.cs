@@ -13,14 +13,14 @@ namespace WELVORO.InteractiveBrokers
         ILiveBrokerProtectionResizePolicy,
         ILiveBrokerCapabilityGate
     {
-        private sealed partial class AsyncBuilderHolder
+        private sealed partial class ProtectedOrderSubmission
         {
             internal bool IsOwnedNonProtectiveOrder(ProtoOAOrder order)
             {
                 var tradeData = order.TradeData;
                 // The null check must come first, because the side check below dereferences
                 // TradeData again.
-                if (tradeData is null || tradeData.SymbolId != PositionId)
+                if (tradeData is null || tradeData.SymbolId != Conid)
                     return false;
 
                 if (order.TradeData.TradeSide == Side)

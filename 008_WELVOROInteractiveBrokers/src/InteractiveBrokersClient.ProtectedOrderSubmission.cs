@@ -17,7 +17,7 @@ public sealed partial class InteractiveBrokersClient
       WELVORO.Core.LiveBroker.ILiveBrokerOwnedProtectionAmend<ProtoOAExecutionEvent>, WELVORO.Core.LiveBroker.ILiveBrokerOwnedExitOrderProbe,
       WELVORO.Core.LiveBroker.ILiveBrokerProtectionResizePolicy, WELVORO.Core.LiveBroker.ILiveBrokerCapabilityGate
 {
-    private sealed partial class AsyncBuilderHolder
+    private sealed partial class ProtectedOrderSubmission
     {
         internal async Task<ProtoOAExecutionEvent> ExecuteAsync(Action onComplete)
         {
@@ -33,26 +33,26 @@ public sealed partial class InteractiveBrokersClient
                 throw new NotSupportedException(Resources.Messages.qn());
             TradeSideToCode(Side);
             if (OrderType != ProtoOAOrderType.Market)
-                ValidateOrderPrices(OrderType, EntryPrice, StopLossPrice);
+                ValidateOrderPrices(OrderType, LimitPrice, StopPrice);
 
             await Broker.ConnectAsync(CancelToken).ConfigureAwait(false);
-            PositionSnapshot contract = await Broker.GetContractAsync(PositionId, CancelToken).ConfigureAwait(false);
+            PositionSnapshot contract = await Broker.GetContractAsync(Conid, CancelToken).ConfigureAwait(false);
             Broker.EnsureSupported(contract);
             ValidateAssetClass(contract);
             if (contract.AssetClass == AssetClass.Crypto)
                 throw new NotSupportedException(Resources.Messages.qN());
             // Trading hours are checked against the contract before any order state is created.
-            MarketClock.EnsureTradingAllowed(IsFilled, contract.SecType, contract.Currency, contract.Symbol, Broker.ExtendedHoursClock());
-            long volume = ValidateVolume(OrderId, contract);
-            string orderTypeCode = OrderTypeToCode(OrderType, EntryPrice, StopLossPrice);
+            MarketClock.EnsureTradingAllowed(EnableExtendedHours, contract.SecType, contract.Currency, contract.Symbol, Broker.ExtendedHoursClock());
+            long volume = ValidateVolume(Volume, contract);
+            string orderTypeCode = OrderTypeToCode(OrderType, LimitPrice, StopPrice);
             ValidateOrderType(volume, contract, orderTypeCode);
-            ValidatePriceIncrement(contract, EntryPrice, StopLossPrice);
+            ValidatePriceIncrement(contract, LimitPrice, StopPrice);
             Broker.ValidateProtectionLevels(
                 contract,
                 Side,
                 (double?)EntryProtection.StopLoss,
                 (double?)EntryProtection.TakeProfit,
-                EntryPrice ?? StopLossPrice);
+                LimitPrice ?? StopPrice);
 
             // RequestGate serializes submissions, and the finally block releases it on every path.
             // The position and open-order checks below run inside the gate so they see the same
@@ -60,7 +60,7 @@ public sealed partial class InteractiveBrokersClient
             await Broker.RequestGate.WaitAsync(CancelToken).ConfigureAwait(false);
             try
             {
-                await Broker.FlushOrdersAsync(CancelToken, PositionId).ConfigureAwait(false);
+                await Broker.FlushOrdersAsync(CancelToken, Conid).ConfigureAwait(false);
                 IReadOnlyList<ProtoOAOrder> openOrders = await Broker.GetOpenOrdersAsync(CancelToken).ConfigureAwait(false);
                 IReadOnlyList<ProtoOAPosition> positions = await Broker.GetPositionsAsync(CancelToken).ConfigureAwait(false);
                 ProtoOAPosition? position = positions.SingleOrDefault(MatchesPositionId);
@@ -77,31 +77,31 @@ public sealed partial class InteractiveBrokersClient
                 // The in-flight record exists before sending so an uncertain outcome can be probed
                 // by key. It is removed only on not sent, rejected or full success, and is kept
                 // with the parent ID when children are missing.
-                Broker.ExitProbeField.UpsertInFlight(filter.ExpectedKey, PositionId, Resources.Messages.hm(), null);
+                Broker.ExitProbeField.UpsertInFlight(filter.ExpectedKey, Conid, Resources.Messages.hm(), null);
                 filter.IsCompleted = false;
                 string timeInForce = ResolveOrderTimeInForce(contract, orderTypeCode, null);
                 ProtoOATradeSide protectionSide = OppositeTradeSide(Side);
                 var entryPayload = new Dictionary<string, object>
                 {
                     [Resources.Messages.dF()] = Broker.AccountCode,
-                    [Resources.Messages.DG()] = PositionId,
+                    [Resources.Messages.DG()] = Conid,
                     [Resources.Messages.fK()] = orderTypeCode,
                     [Resources.Messages.dG()] = TradeSideToCode(Side),
                     [Resources.Messages.dl()] = quantity,
                     [Resources.Messages.MN()] = timeInForce,
                     [Resources.Messages.Fi()] = filter.ExpectedKey,
                 };
-                if (EntryPrice.HasValue)
-                    entryPayload[Resources.Messages.Dl()] = EntryPrice.Value;
-                if (StopLossPrice.HasValue)
+                if (LimitPrice.HasValue)
+                    entryPayload[Resources.Messages.Dl()] = LimitPrice.Value;
+                if (StopPrice.HasValue)
                 {
                     // With the same order-type code used for stop-loss children, the stop price
                     // goes into the main price field and replaces any entry price set above. Other
                     // types keep it in the separate stop field.
                     if (orderTypeCode == Resources.Messages.Cu())
-                        entryPayload[Resources.Messages.Dl()] = StopLossPrice.Value;
+                        entryPayload[Resources.Messages.Dl()] = StopPrice.Value;
                     else
-                        entryPayload[Resources.Messages.Dn()] = StopLossPrice.Value;
+                        entryPayload[Resources.Messages.Dn()] = StopPrice.Value;
                 }
 
                 var payloads = new List<Dictionary<string, object>> { entryPayload };
@@ -113,7 +113,7 @@ public sealed partial class InteractiveBrokersClient
                     payloads.Add(new Dictionary<string, object>
                     {
                         [Resources.Messages.dF()] = Broker.AccountCode,
-                        [Resources.Messages.DG()] = PositionId,
+                        [Resources.Messages.DG()] = Conid,
                         [Resources.Messages.fK()] = Resources.Messages.Cu(),
                         [Resources.Messages.dG()] = TradeSideToCode(protectionSide),
                         [Resources.Messages.dl()] = quantity,
@@ -127,7 +127,7 @@ public sealed partial class InteractiveBrokersClient
                     payloads.Add(new Dictionary<string, object>
                     {
                         [Resources.Messages.dF()] = Broker.AccountCode,
-                        [Resources.Messages.DG()] = PositionId,
+                        [Resources.Messages.DG()] = Conid,
                         [Resources.Messages.fK()] = Resources.Messages.Cv(),
                         [Resources.Messages.dG()] = TradeSideToCode(protectionSide),
                         [Resources.Messages.dl()] = quantity,
@@ -198,23 +198,23 @@ public sealed partial class InteractiveBrokersClient
                     parentLink = fallbackLink.Item1 > 0 ? fallbackLink : orderLinks[0];
                 }
                 filter.ExpectedId = parentLink.Item1;
-                Broker.ExitProbeField.UpsertLink(filter.ExpectedId, PositionId, (int)Side, Label, Tag);
+                Broker.ExitProbeField.UpsertLink(filter.ExpectedId, Conid, (int)Side, Label, Comment);
                 Broker.RegisterClientOrderId(filter.ExpectedId, filter.ExpectedKey);
                 Broker.orderLabelsById[filter.ExpectedId] = timeInForce;
                 Broker.orderCache[filter.ExpectedId] = new CachedOrderRequest(
-                    PositionId, Side, volume, OrderType, Label, Tag, PositionId, false, false, null);
+                    Conid, Side, volume, OrderType, Label, Comment, Conid, false, false, null);
 
                 // Child links follow payload order, so the stop-loss child comes first when present.
                 int protectionIndex = 0;
                 foreach ((long, long?, string) link in orderLinks.Where(filter.DiffersFromId))
                 {
-                    Broker.ExitProbeField.AddProtectionOrderId(filter.ExpectedId, PositionId, (int)Side, link.Item1, Label, Tag);
+                    Broker.ExitProbeField.AddProtectionOrderId(filter.ExpectedId, Conid, (int)Side, link.Item1, Label, Comment);
                     ProtoOAOrderType protectionOrderType =
                         EntryProtection.StopLoss.HasValue && protectionIndex++ == 0
                             ? ProtoOAOrderType.Stop
                             : ProtoOAOrderType.Limit;
                     Broker.orderCache[link.Item1] = new CachedOrderRequest(
-                        PositionId, protectionSide, volume, protectionOrderType, Label, Tag, PositionId, true, true, null);
+                        Conid, protectionSide, volume, protectionOrderType, Label, Comment, Conid, true, true, null);
                 }
 
                 // Children are missing when fewer links came back than payloads and fewer child
@@ -225,7 +225,7 @@ public sealed partial class InteractiveBrokersClient
                 if (orderLinks.Count < payloads.Count &&
                     Broker.ExitProbeField.GetProtectionOrderIds(filter.ExpectedId).Length < expectedProtectionCount)
                 {
-                    Broker.ExitProbeField.UpsertInFlight(filter.ExpectedKey, PositionId, Resources.Messages.hm(), filter.ExpectedId);
+                    Broker.ExitProbeField.UpsertInFlight(filter.ExpectedKey, Conid, Resources.Messages.hm(), filter.ExpectedId);
                     throw new LiveBrokerMutationIndeterminateException(
                         $"{Resources.Messages.qR()}{filter.ExpectedId}{Resources.Messages.qQ()}{orderLinks.Count}{Resources.Messages.qq()}{payloads.Count}{Resources.Messages.qp()}");
                 }
@@ -261,7 +261,7 @@ public sealed partial class InteractiveBrokersClient
                     }
                     else
                     {
-                        executionEvent = await Broker.SubmitOrderAsync(filter.ExpectedId, contract, Side, Label, Tag, CancelToken).ConfigureAwait(false);
+                        executionEvent = await Broker.SubmitOrderAsync(filter.ExpectedId, contract, Side, Label, Comment, CancelToken).ConfigureAwait(false);
                     }
                 }
                 finally
