@@ -18,8 +18,8 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         {
             await Client.ConnectAsync(CancelToken);
 
-            var instrument = await Client.GetContractAsync(Amount, CancelToken);
-            var volume = ValidateVolume(Timestamp, instrument);
+            var instrument = await Client.GetContractAsync(SymbolId, CancelToken);
+            var volume = ValidateVolume(Volume, instrument);
             var orderType = Resources.Messages.db();
             double? limitPrice = null;
 
@@ -39,7 +39,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             }
 
             var tradingAllowed = MarketClock.IsTradingAllowed(
-                ReduceOnly,
+                EnableExtendedHours,
                 instrument.SecType,
                 instrument.Currency,
                 instrument.Symbol,
@@ -54,7 +54,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                 limitPrice,
                 null,
                 Label,
-                Note,
+                Comment,
                 CancelToken,
                 ClientOrderId,
                 false,
@@ -63,9 +63,9 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
 
             // The request is cached under the id the gateway returned, so an entry exists only for
             // orders that were actually placed.
-            Client.orderCache[orderId] = new CachedOrderRequest(instrument.Conid, TradeSide, volume, ProtoOAOrderType.Market, Label, Note, instrument.Conid, false, false, null);
+            Client.orderCache[orderId] = new CachedOrderRequest(instrument.Conid, TradeSide, volume, ProtoOAOrderType.Market, Label, Comment, instrument.Conid, false, false, null);
 
-            var execution = await Client.SubmitOrderAsync(orderId, instrument, TradeSide, Label, Note, CancelToken);
+            var execution = await Client.SubmitOrderAsync(orderId, instrument, TradeSide, Label, Comment, CancelToken);
             // A subscription is kept only while the order is still Accepted. Other statuses need
             // no further updates.
             if (execution.Order?.OrderStatus == ProtoOAOrderStatus.OrderStatusAccepted)

@@ -6,13 +6,13 @@ public sealed partial class InteractiveBrokersClient
     {
         public InteractiveBrokersClient Client = null!;
         public CancellationToken CancelToken;
-        public long Amount;
-        public long Timestamp;
+        public long SymbolId;
+        public long Volume;
         public ProtoOATradeSide TradeSide;
         public string? ClientOrderId;
-        public bool? ReduceOnly;
+        public bool? EnableExtendedHours;
         public string? Label;
-        public string? Note;
+        public string? Comment;
     }
 
     /// <summary>
@@ -25,12 +25,12 @@ public sealed partial class InteractiveBrokersClient
         {
             Client = this,
             CancelToken = cancellationToken,
-            Amount = symbolId,
-            Timestamp = volume,
+            SymbolId = symbolId,
+            Volume = volume,
             TradeSide = side,
-            ReduceOnly = enableExtendedHours,
+            EnableExtendedHours = enableExtendedHours,
             Label = label,
-            Note = comment
+            Comment = comment
         }.ExecuteAsync(onPlaced);
 
     /// <summary>
