@@ -65,15 +65,13 @@ public sealed partial class InteractiveBrokersTwsClient
             Client = this,
             Protection = entryProtection,
             CancelToken = cancellationToken,
-            PositionId = symbolId,
-            ReduceOnlyFlag = enableExtendedHours,
+            SymbolId = symbolId,
+            EnableExtendedHours = enableExtendedHours,
             TradeSide = side,
-            SizeValue = volume,
+            Volume = volume,
             OrderType = orderType,
-            // OrderContext.ExecuteAsync (27.cs) reads StopPrice as the entry's limit price and
-            // LimitPrice as its stop price, in the price check and in the entry record.
-            StopPrice = limitPrice,
-            LimitPrice = stopPrice,
+            LimitPrice = limitPrice,
+            StopPrice = stopPrice,
             Label = label,
             Comment = comment
         };

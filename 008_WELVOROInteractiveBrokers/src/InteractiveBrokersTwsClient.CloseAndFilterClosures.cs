@@ -256,20 +256,20 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         public InteractiveBrokersTwsClient Client;
         public BrokerEntryProtection Protection;
         public CancellationToken CancelToken;
-        public long PositionId;
-        public bool? ReduceOnlyFlag;
+        public long SymbolId;
+        public bool? EnableExtendedHours;
         public ProtoOATradeSide TradeSide;
-        public long SizeValue;
+        public long Volume;
         public ProtoOAOrderType OrderType;
-        public double? StopPrice;
         public double? LimitPrice;
+        public double? StopPrice;
         public string Label;
         public string Comment;
         public Func<ProtoOAPosition, bool> PositionPredicate;
 
         internal bool MatchesPosition(ProtoOAPosition position)
         {
-            return position.PositionId == PositionId;
+            return position.PositionId == SymbolId;
         }
     }
 }

@@ -43,7 +43,7 @@ public sealed partial class InteractiveBrokersTwsClient :
         internal bool IsMatchingOpenOrder(long orderId)
         {
             if (!Session.Client.brokerOrdersById.TryGetValue(orderId, out var order)
-                || order.Conid != Session.PositionId
+                || order.Conid != Session.SymbolId
                 || order.Side != Side
                 || order.Account != Session.Client.AccountCode
                 || !IsTerminalOrderStatus(order.Status)

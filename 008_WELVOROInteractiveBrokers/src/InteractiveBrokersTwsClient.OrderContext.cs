@@ -23,17 +23,17 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
             if (Protection.Kind != BrokerEntryProtectionKind.AbsolutePrices) throw new NotSupportedException(Resources.Messages.Rf());
             await Client.ConnectAsync(CancelToken).ConfigureAwait(false);
             await Client.GetAccountCurrencyAsync(CancelToken).ConfigureAwait(false);
-            var contract = await Client.RequestContractDetailsAsync(PositionId, CancelToken).ConfigureAwait(false);
+            var contract = await Client.RequestContractDetailsAsync(SymbolId, CancelToken).ConfigureAwait(false);
             Client.ValidateSecurityType(contract);
             InteractiveBrokersTwsClient.EnsureNotExpired(contract);
             if (contract.SecurityType == Resources.Messages.Df()) throw new NotSupportedException(Resources.Messages.RG());
-            MarketClock.EnsureTradingAllowed(ReduceOnlyFlag, contract.SecurityType, contract.Currency, contract.Name, Client.ExtendedHoursClock());
+            MarketClock.EnsureTradingAllowed(EnableExtendedHours, contract.SecurityType, contract.Currency, contract.Name, Client.ExtendedHoursClock());
             if (TradeSide is not (ProtoOATradeSide.Buy or ProtoOATradeSide.Sell)) throw new ArgumentException(Resources.Messages.Rb(), Resources.Messages.dG());
-            var amount = InteractiveBrokersTwsClient.NormalizeQuantity(contract, SizeValue);
-            InteractiveBrokersTwsClient.ValidateOrderPrices(contract, OrderType, StopPrice, LimitPrice);
+            var amount = InteractiveBrokersTwsClient.NormalizeQuantity(contract, Volume);
+            InteractiveBrokersTwsClient.ValidateOrderPrices(contract, OrderType, LimitPrice, StopPrice);
             // Market entries have no reference price; other types use the stop price, falling back
             // to the limit.
-            InteractiveBrokersTwsClient.ValidateBracketPrices(contract, TradeSide, Protection.StopLoss, Protection.TakeProfit, OrderType != ProtoOAOrderType.Market ? (decimal?)(StopPrice ?? LimitPrice) : null);
+            InteractiveBrokersTwsClient.ValidateBracketPrices(contract, TradeSide, Protection.StopLoss, Protection.TakeProfit, OrderType != ProtoOAOrderType.Market ? (decimal?)(LimitPrice ?? StopPrice) : null);
             using var lease = await Client.session.AcquireGateAsync(CancelToken).ConfigureAwait(false);
             // The gate is static and keyed by the cache file path, so every client sharing that
             // file submits one entry at a time.
@@ -42,9 +42,9 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
             try
             {
                 var clientSession = new ClientSession { Session = this };
-                Client.RaiseMutationIndeterminate(PositionId);
+                Client.RaiseMutationIndeterminate(SymbolId);
                 await Client.GetOpenDealIdsAsync(CancelToken).ConfigureAwait(false);
-                Client.RaiseMutationIndeterminate(PositionId);
+                Client.RaiseMutationIndeterminate(SymbolId);
                 var position = (await Client.GetPositionsAsync(CancelToken).ConfigureAwait(false)).FirstOrDefault(MatchesPosition);
                 // A position on the opposite side is rejected; a same-side position is added to.
                 if (position is not null && position.TradeData.TradeSide != TradeSide) throw new InvalidOperationException(Resources.Messages.Rg());
@@ -59,25 +59,25 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                 var exitAction = TradeSide == ProtoOATradeSide.Buy ? Resources.Messages.dH() : Resources.Messages.eA();
                 var orders = new List<OrderRecord>
                 {
-                    new OrderRecord(orderId, PositionId, Resources.Messages.IB() + Guid.NewGuid().ToString(Resources.Messages.K()), Label, Comment, OrderType, InteractiveBrokersTwsClient.Now, true, DateTime.UtcNow.Ticks, Resources.Messages.hm(), StopPrice, LimitPrice, entryAction, amount, false, orderId, 0, Resources.Messages.Ib(), Resources.Messages.cl(), false, false, null, false)
+                    new OrderRecord(orderId, SymbolId, Resources.Messages.IB() + Guid.NewGuid().ToString(Resources.Messages.K()), Label, Comment, OrderType, InteractiveBrokersTwsClient.Now, true, DateTime.UtcNow.Ticks, Resources.Messages.hm(), LimitPrice, StopPrice, entryAction, amount, false, orderId, 0, Resources.Messages.Ib(), Resources.Messages.cl(), false, false, null, false)
                 };
                 if (Protection.TakeProfit.HasValue)
-                    orders.Add(Client.CreatePendingOrder(orderId, orderId, PositionId, exitAction, amount, Resources.Messages.CV(), (double)Protection.TakeProfit.Value, ocaGroup, Label, Comment, false));
+                    orders.Add(Client.CreatePendingOrder(orderId, orderId, SymbolId, exitAction, amount, Resources.Messages.CV(), (double)Protection.TakeProfit.Value, ocaGroup, Label, Comment, false));
                 // Take-profit is added before stop-loss, so the stop-loss ends up last when both
                 // exist.
                 if (Protection.StopLoss.HasValue)
-                    orders.Add(Client.CreatePendingOrder(orderId, orderId, PositionId, exitAction, amount, Resources.Messages.CU(), (double)Protection.StopLoss.Value, ocaGroup, Label, Comment, false));
+                    orders.Add(Client.CreatePendingOrder(orderId, orderId, SymbolId, exitAction, amount, Resources.Messages.CU(), (double)Protection.StopLoss.Value, ocaGroup, Label, Comment, false));
                 // Only the last order is marked to transmit, so TWS holds the earlier ones until
                 // it arrives. With both exits that is the stop-loss; with neither, the entry
                 // carries the flag itself.
                 orders[^1] = orders[^1] with { Transmit = true };
-                Client.durableGate.UpsertLink(orderId, PositionId, (int)TradeSide, Label, Comment);
+                Client.durableGate.UpsertLink(orderId, SymbolId, (int)TradeSide, Label, Comment);
                 foreach (var order in orders)
                 {
                     Client.pendingOrders[order.Id] = order;
                     var role = order.Role;
                     if (role == Resources.Messages.CU() || role == Resources.Messages.CV())
-                        Client.durableGate.AddProtectionOrderId(orderId, PositionId, (int)TradeSide, order.Id, Label, Comment);
+                        Client.durableGate.AddProtectionOrderId(orderId, SymbolId, (int)TradeSide, order.Id, Label, Comment);
                 }
                 // Entry and exit records are persisted before submission, so a failure during
                 // submission still leaves them on disk.
