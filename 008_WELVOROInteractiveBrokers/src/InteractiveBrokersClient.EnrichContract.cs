@@ -37,33 +37,33 @@ public sealed partial class InteractiveBrokersClient
             null,
             cancellationToken);
         var element = document.RootElement;
-        var responseText = ReadOptionalString(element, [Resources.Messages.Db()]);
+        var secType = ReadOptionalString(element, [Resources.Messages.Db()]);
         var currencyCode = ReadOptionalString(element, [Resources.Messages.mB()]);
-        var errorMessage = ReadOptionalString(element, [Resources.Messages.DU()]);
-        var price = ReadRequiredDecimal(element, [Resources.Messages.mb()]);
+        var symbol = ReadOptionalString(element, [Resources.Messages.DU()]);
+        var multiplier = ReadRequiredDecimal(element, [Resources.Messages.mb()]);
         JsonElement payload = default;
         var isValid = element.ValueKind == JsonValueKind.Object
             && element.TryGetProperty(Resources.Messages.mc(), out payload)
             && payload.ValueKind == JsonValueKind.Object;
-        decimal? quantity = isValid ? ReadRequiredDecimal(payload, [Resources.Messages.ey()]) : null;
-        long? openTime = isValid ? ReadOptionalLong(payload, [Resources.Messages.mD()]) : null;
-        long? closeTime = isValid ? ReadOptionalLong(payload, [Resources.Messages.md()]) : null;
-        decimal? stopPrice = isValid ? ReadRequiredDecimal(payload, [Resources.Messages.mE()]) : null;
+        decimal? priceIncrement = isValid ? ReadRequiredDecimal(payload, [Resources.Messages.ey()]) : null;
+        long? priceDigitCount = isValid ? ReadOptionalLong(payload, [Resources.Messages.mD()]) : null;
+        long? sizeDigitCount = isValid ? ReadOptionalLong(payload, [Resources.Messages.md()]) : null;
+        decimal? sizeIncrementAmount = isValid ? ReadRequiredDecimal(payload, [Resources.Messages.mE()]) : null;
         IReadOnlySet<NativeProviderOrderType> providerOrderTypes = isValid
             ? ParseFractionalOrderTypes(payload)
             : new HashSet<NativeProviderOrderType>();
         var currency = ReadOptionalString(element, [Resources.Messages.DD()])?.Trim().ToUpperInvariant();
-        var commission = ReadRequiredDecimal(element, [Resources.Messages.DE(), Resources.Messages.De()]);
+        var magnifier = ReadRequiredDecimal(element, [Resources.Messages.DE(), Resources.Messages.De()]);
         decimal? payloadMagnifier = isValid ? ReadRequiredDecimal(payload, [Resources.Messages.De()]) : null;
 
         // The top-level magnifier (either key) and the payload magnifier may each be absent. Any
         // value present must be positive, and when both are present they must match.
-        if (commission is <= 0m
+        if (magnifier is <= 0m
             || payloadMagnifier is <= 0m
-            || commission.HasValue && payloadMagnifier.HasValue && commission != payloadMagnifier)
+            || magnifier.HasValue && payloadMagnifier.HasValue && magnifier != payloadMagnifier)
             throw new InteractiveBrokersApiException(
                 $"{Resources.Messages.DC()}{result.Conid}{Resources.Messages.me()}");
-        commission ??= payloadMagnifier;
+        magnifier ??= payloadMagnifier;
 
         // Contract details are fetched only when the currency is blank. Their magnifier must also
         // be positive and agree with any magnifier already found.
@@ -73,44 +73,44 @@ public sealed partial class InteractiveBrokersClient
             currency = ReadOptionalString(details, [Resources.Messages.DD()])?.Trim().ToUpperInvariant();
             var detailMagnifier = ReadRequiredDecimal(details, [Resources.Messages.DE(), Resources.Messages.De()]);
             if (detailMagnifier is <= 0m
-                || commission.HasValue && detailMagnifier.HasValue && commission != detailMagnifier)
+                || magnifier.HasValue && detailMagnifier.HasValue && magnifier != detailMagnifier)
                 throw new InteractiveBrokersApiException(
                     $"{Resources.Messages.DC()}{result.Conid}{Resources.Messages.me()}");
-            commission ??= detailMagnifier;
+            magnifier ??= detailMagnifier;
         }
 
         // For cash contracts, size digits are always 9, whatever the payload reports.
-        var isCash = string.Equals(responseText?.Trim(), Resources.Messages.Dp(), StringComparison.OrdinalIgnoreCase);
+        var isCash = string.Equals(secType?.Trim(), Resources.Messages.Dp(), StringComparison.OrdinalIgnoreCase);
         if (isCash)
-            closeTime = 9L;
+            sizeDigitCount = 9L;
 
         // Every payload-derived value is null unless the payload object was present, so passing
         // this check also means isValid is true. The payload reads below rely on that.
-        if (string.IsNullOrWhiteSpace(responseText)
+        if (string.IsNullOrWhiteSpace(secType)
             || string.IsNullOrWhiteSpace(currencyCode)
-            || string.IsNullOrWhiteSpace(errorMessage)
+            || string.IsNullOrWhiteSpace(symbol)
             || string.IsNullOrWhiteSpace(currency)
-            || !quantity.HasValue
-            || quantity.Value <= 0m
-            || !openTime.HasValue
-            || openTime.Value is < 0 or > 9
-            || !closeTime.HasValue
-            || closeTime.Value is < 0 or > 9
-            || !stopPrice.HasValue
-            || stopPrice.Value <= 0m)
+            || !priceIncrement.HasValue
+            || priceIncrement.Value <= 0m
+            || !priceDigitCount.HasValue
+            || priceDigitCount.Value is < 0 or > 9
+            || !sizeDigitCount.HasValue
+            || sizeDigitCount.Value is < 0 or > 9
+            || !sizeIncrementAmount.HasValue
+            || sizeIncrementAmount.Value <= 0m)
             throw new InteractiveBrokersApiException(
                 $"{Resources.Messages.eX()}{result.Conid}{Resources.Messages.mF()}");
 
-        if (!TryParseAssetClass(responseText, out var assetClass))
+        if (!TryParseAssetClass(secType, out var assetClass))
             throw new InteractiveBrokersApiException(
-                $"{Resources.Messages.eX()}{result.Conid}{Resources.Messages.cm()}{responseText}{Resources.Messages.mf()}");
+                $"{Resources.Messages.eX()}{result.Conid}{Resources.Messages.cm()}{secType}{Resources.Messages.mf()}");
 
-        if (price is <= 0m)
+        if (multiplier is <= 0m)
             throw new InteractiveBrokersApiException(
-                $"{Resources.Messages.eX()}{result.Conid}{Resources.Messages.mC()}{price?.ToString(Resources.Messages.@do())}{Resources.Messages.aE()}");
+                $"{Resources.Messages.eX()}{result.Conid}{Resources.Messages.mC()}{multiplier?.ToString(Resources.Messages.@do())}{Resources.Messages.aE()}");
 
-        var priceDigits = checked((int)openTime.Value);
-        var sizeDigits = checked((int)closeTime.Value);
+        var priceDigits = checked((int)priceDigitCount.Value);
+        var sizeDigits = checked((int)sizeDigitCount.Value);
         // Except for cash, volume precision never drops below the digits already recorded for this
         // contract in positionQuantities.
         var volumeDigits = isCash || !positionQuantities.TryGetValue(result.Conid, out var existingDigits)
@@ -124,9 +124,9 @@ public sealed partial class InteractiveBrokersClient
                 $"{Resources.Messages.mH()}{result.Conid}{Resources.Messages.mh()}");
 
         // The tick must carry exactly priceDigits decimal places, so 0.0001 needs priceDigits 4.
-        if (GetDecimalPlaces(quantity.Value) != priceDigits)
+        if (GetDecimalPlaces(priceIncrement.Value) != priceDigits)
             throw new InteractiveBrokersApiException(
-                $"{Resources.Messages.eX()}{result.Conid}{Resources.Messages.mG()}{quantity.Value.ToString(Resources.Messages.@do())}{Resources.Messages.mg()}{priceDigits}{Resources.Messages.aE()}");
+                $"{Resources.Messages.eX()}{result.Conid}{Resources.Messages.mG()}{priceIncrement.Value.ToString(Resources.Messages.@do())}{Resources.Messages.mg()}{priceDigits}{Resources.Messages.aE()}");
 
         // Asset classes not listed here throw NotSupportedException, not the API exception.
         var lotMultiplier = assetClass switch
@@ -138,7 +138,7 @@ public sealed partial class InteractiveBrokersClient
         };
 
         var lotSize = ToRelativePriceChecked(lotMultiplier, volumeDigits, Resources.Messages.mi());
-        var sizeIncrement = ToRelativePriceChecked(stopPrice.Value, volumeDigits, Resources.Messages.mJ());
+        var sizeIncrement = ToRelativePriceChecked(sizeIncrementAmount.Value, volumeDigits, Resources.Messages.mJ());
         // Fractional sizing needs both nonzero size digits and at least one supported fractional
         // order type.
         var fractional = sizeDigits > 0 && providerOrderTypes.Count > 0;
@@ -169,7 +169,7 @@ public sealed partial class InteractiveBrokersClient
             throw new InteractiveBrokersApiException(
                 $"{Resources.Messages.eX()}{result.Conid}{Resources.Messages.ml()}");
 
-        var incrementRules = ParsePriceIncrementRules(payload, quantity.Value, priceDigits, result.Conid);
+        var incrementRules = ParsePriceIncrementRules(payload, priceIncrement.Value, priceDigits, result.Conid);
         // An exchange already on the snapshot wins. The looked-up exchange is applied only to cash
         // contracts.
         var exchange = result.Exchange ?? SelectExchange(ReadOptionalString(
@@ -179,11 +179,11 @@ public sealed partial class InteractiveBrokersClient
         // price value.
         var enriched = result with
         {
-            Symbol = errorMessage,
+            Symbol = symbol,
             DisplayTicker = isCash
-                ? ResolvePairSymbol(errorMessage, currency)
+                ? ResolvePairSymbol(symbol, currency)
                 : BuildNormalizedSymbolKey(currencyCode, assetClass, currency),
-            SecType = responseText,
+            SecType = secType,
             AssetClass = assetClass,
             Exchange = isCash ? exchange : result.Exchange,
             Currency = currency,
@@ -195,12 +195,12 @@ public sealed partial class InteractiveBrokersClient
             MinVolume = minVolume,
             StepVolume = stepVolume,
             MaxVolume = maxVolume,
-            PriceIncrement = quantity.Value,
+            PriceIncrement = priceIncrement.Value,
             PriceIncrementRules = incrementRules,
             FractionalOrderTypes = providerOrderTypes,
-            ContractMultiplier = price,
+            ContractMultiplier = multiplier,
             UnderlyingConid = ReadOptionalLong(element, [Resources.Messages.mm()]),
-            PriceMagnifier = commission,
+            PriceMagnifier = magnifier,
             ExecutionPriceDigits = priceDigits
         };
 
