@@ -27,26 +27,26 @@ public sealed partial class InteractiveBrokersClient : IInteractiveBrokersClient
             return null;
 
         var orderId = request.NativeId.Value;
-        var clientOrderId = ReadOptionalString(payload, new[] { Resources.Messages.dI(), Resources.Messages.di() });
+        var rawStatus = ReadOptionalString(payload, new[] { Resources.Messages.dI(), Resources.Messages.di() });
         request.ClientId = ReadOptionalString(payload, new[] { Resources.Messages.FI(), Resources.Messages.Fi(), Resources.Messages.fS() });
         var parentIdText = ReadOptionalString(payload, new[] { Resources.Messages.fs(), Resources.Messages.fT(), Resources.Messages.ft(), Resources.Messages.fU() });
         // A parent id that is non-numeric or not positive becomes null.
-        long? volume = long.TryParse(parentIdText, out var parentId) && parentId > 0L ? parentId : null;
-        var takeProfitPrice = ReadRequiredDecimal(payload, new[] { Resources.Messages.dL(), Resources.Messages.dk(), Resources.Messages.dl() });
+        long? parentOrderId = long.TryParse(parentIdText, out var parentId) && parentId > 0L ? parentId : null;
+        var totalQuantity = ReadRequiredDecimal(payload, new[] { Resources.Messages.dL(), Resources.Messages.dk(), Resources.Messages.dl() });
 
         // True when any local store already knows this order id. It decides whether a malformed
         // record is an error or just another party's order.
-        var isMarketOrder = trackedOrders.ContainsKey(orderId)
+        var isKnownOrder = trackedOrders.ContainsKey(orderId)
             || orderCache.ContainsKey(orderId)
             || ExitProbeField.TryGetLink(orderId, out OrderBracket _)
             || ExitProbeField.TryGetEntryIdForClose(orderId, out long _)
             || positionsByKey.Values.Any(request.MatchesOrder);
-        if (!isMarketOrder && !IsOwnAccount(payload))
+        if (!isKnownOrder && !IsOwnAccount(payload))
             return null;
         // A missing position id is fatal only for an order already known here.
         if (!positionId.HasValue || positionId.Value <= 0L)
         {
-            if (!isMarketOrder)
+            if (!isKnownOrder)
                 return null;
             throw new InvalidDataException(Resources.Messages.ny());
         }
@@ -59,18 +59,18 @@ public sealed partial class InteractiveBrokersClient : IInteractiveBrokersClient
         var label = ReadOptionalString(payload, new[] { Resources.Messages.fK(), Resources.Messages.fk(), Resources.Messages.nw() });
         // When the label parses as an order type, prices are checked against that type and the
         // stop-loss price is required. Otherwise plain optional decimals are read.
-        var reduceOnly = TryParseOrderType(label, out var parsedOrderType);
-        var orderType = reduceOnly ? parsedOrderType : ResolveOrderType(label, payload);
-        var stopLossPrice = reduceOnly
+        var hasParsedOrderType = TryParseOrderType(label, out var parsedOrderType);
+        var orderType = hasParsedOrderType ? parsedOrderType : ResolveOrderType(label, payload);
+        var stopLossPrice = hasParsedOrderType
             ? ReadRequiredDecimal(payload, new[] { Resources.Messages.nx(), Resources.Messages.nf(), Resources.Messages.nY(), Resources.Messages.fV() })
             : ReadOptionalDecimal(payload, new[] { Resources.Messages.nx(), Resources.Messages.nf(), Resources.Messages.nY(), Resources.Messages.fV() });
 
         var limitPriceInvalid = false;
-        var limitPrice = reduceOnly
+        var limitPrice = hasParsedOrderType
             ? ReadOptionalPrice(payload, orderType, out limitPriceInvalid)
             : ReadOptionalDecimal(payload, new[] { Resources.Messages.Dl(), Resources.Messages.DM(), Resources.Messages.Dm(), Resources.Messages.DN() });
         var stopPriceInvalid = false;
-        var stopPrice = reduceOnly
+        var stopPrice = hasParsedOrderType
             ? ReadOptionalPrice(payload, orderType, true, out stopPriceInvalid)
             : ReadOptionalDecimal(payload, new[] { Resources.Messages.Dn(), Resources.Messages.DO(), Resources.Messages.Do() });
         if (limitPriceInvalid || stopPriceInvalid)
@@ -88,32 +88,32 @@ public sealed partial class InteractiveBrokersClient : IInteractiveBrokersClient
         if (requiresStopPrice && !(stopPrice.GetValueOrDefault() > 0m))
             throw new InvalidDataException($"{Resources.Messages.Fy()}{orderId}{Resources.Messages.nz()}");
 
-        long timestamp;
+        long volume;
         // Negative values throw. Zero or missing values fall back to the tracked volume, then the
         // cached request volume, then the contract minimum, in that order.
-        if (takeProfitPrice.GetValueOrDefault() > 0m)
-            timestamp = ToProviderRelativePriceOrThrow(takeProfitPrice, contract, Resources.Messages.nW(), false);
-        else if (takeProfitPrice.HasValue && takeProfitPrice.Value != 0m)
+        if (totalQuantity.GetValueOrDefault() > 0m)
+            volume = ToProviderRelativePriceOrThrow(totalQuantity, contract, Resources.Messages.nW(), false);
+        else if (totalQuantity.HasValue && totalQuantity.Value != 0m)
             throw new InvalidDataException($"{Resources.Messages.nV()}{orderId}{Resources.Messages.nv()}");
         else
-            timestamp = trackedOrders.TryGetValue(orderId, out var tracked) ? tracked.Volume
+            volume = trackedOrders.TryGetValue(orderId, out var tracked) ? tracked.Volume
                 : orderCache.TryGetValue(orderId, out var cachedRequest) ? cachedRequest.Volume
                 : contract.MinVolume;
 
         var filled = ReadRequiredDecimal(payload, new[] { Resources.Messages.Gd(), Resources.Messages.dm(), Resources.Messages.GE() });
-        // Filled must lie in [0, takeProfitPrice]. For example, 5 filled against 3 throws.
-        if (filled.HasValue && (filled.Value < 0m || takeProfitPrice.HasValue && filled.Value > takeProfitPrice.Value))
+        // Filled must lie in [0, totalQuantity]. For example, 5 filled against 3 throws.
+        if (filled.HasValue && (filled.Value < 0m || totalQuantity.HasValue && filled.Value > totalQuantity.Value))
             throw new InvalidDataException($"{Resources.Messages.Fy()}{orderId}{Resources.Messages.OA()}");
 
         ProtoOAOrderStatus status;
-        if (string.Equals(clientOrderId, Resources.Messages.hG(), StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(rawStatus, Resources.Messages.hG(), StringComparison.OrdinalIgnoreCase))
         {
             logger?.LogWarning(Resources.Messages.nZ(), orderId, positionId.Value);
             status = ProtoOAOrderStatus.OrderStatusRejected;
         }
         else
         {
-            status = MapOrderStatus(clientOrderId);
+            status = MapOrderStatus(rawStatus);
         }
 
         var updatedAt = ParseOptionalInt64(payload);
@@ -126,10 +126,10 @@ public sealed partial class InteractiveBrokersClient : IInteractiveBrokersClient
         var comment = GetOrderComment(orderId);
         // An existing request keeps its other fields, such as PositionId. Only these five are
         // refreshed.
-        var orderRequest = (existing ?? new CachedOrderRequest(contract.Conid, side, timestamp, orderType, orderLabel, comment, contract.Conid, false, false, null)) with
+        var orderRequest = (existing ?? new CachedOrderRequest(contract.Conid, side, volume, orderType, orderLabel, comment, contract.Conid, false, false, null)) with
         {
             Side = side,
-            Volume = timestamp,
+            Volume = volume,
             OrderType = orderType,
             Label = orderLabel,
             Comment = comment,
@@ -143,7 +143,7 @@ public sealed partial class InteractiveBrokersClient : IInteractiveBrokersClient
         if (filled.HasValue)
             order.ExecutedVolume = filled.Value == 0m ? 0L : ToProviderRelativePriceOrThrow(filled, contract, Resources.Messages.Oa(), false);
 
-        await ParseExecutionAsync(payload, orderId, positionId.Value, timestamp, side, contract);
+        await ParseExecutionAsync(payload, orderId, positionId.Value, volume, side, contract);
         RegisterClientOrderId(orderId, ReadOptionalString(payload, new[] { Resources.Messages.FI(), Resources.Messages.Fi() }));
 
         var orderTypeCode = orderType switch
@@ -155,7 +155,7 @@ public sealed partial class InteractiveBrokersClient : IInteractiveBrokersClient
             _ => label?.Trim().ToUpperInvariant() ?? string.Empty,
         };
         // An unparsed but non-blank label overrides the code even for known types.
-        if (!reduceOnly && !string.IsNullOrWhiteSpace(label))
+        if (!hasParsedOrderType && !string.IsNullOrWhiteSpace(label))
             orderTypeCode = label.Trim().ToUpperInvariant();
 
         var snapshot = new TrackedOrderSnapshot(
@@ -165,12 +165,12 @@ public sealed partial class InteractiveBrokersClient : IInteractiveBrokersClient
             orderTypeCode,
             orderType,
             status,
-            clientOrderId ?? string.Empty,
-            timestamp,
+            rawStatus ?? string.Empty,
+            volume,
             order.ExecutedVolume,
             (double?)limitPrice,
             (double?)stopPrice,
-            volume,
+            parentOrderId,
             request.ClientId,
             GetLoginName(payload),
             updatedAt.Value,
