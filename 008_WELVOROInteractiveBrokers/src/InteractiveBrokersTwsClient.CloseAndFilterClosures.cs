@@ -23,7 +23,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         /// Connection and initialization run before the position lookup, so the positions list
         /// comes from an initialized client.
         /// </summary>
-        internal async Task<ProtoOAExecutionEvent> ClosePositionAsync2(Action onSubmitted)
+        internal async Task<ProtoOAExecutionEvent> CloseAsync(Action onSubmitted)
         {
             await Client.ConnectAsync(CancelToken).ConfigureAwait(false);
             await Client.InitializeAsync(CancelToken).ConfigureAwait(false);
@@ -33,9 +33,9 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
             // position has this PositionId.
             ProtoOAPosition position = positions.FirstOrDefault(PositionFilter ??= MatchesPosition) ?? throw new InvalidOperationException(Messages.Re());
 
-            // When ContractId is null, the whole open volume is closed. Otherwise it is used as
+            // When Volume is null, the whole open volume is closed. Otherwise it is used as
             // the requested volume.
-            long volume = ContractId ?? position.TradeData.Volume;
+            long volume = Volume ?? position.TradeData.Volume;
 
             // The requested volume must be in the range 1 to the open volume. For example, with
             // 100000 open, 0 and 150000 both throw, while 100000 closes everything.

@@ -14,12 +14,12 @@ public sealed partial class InteractiveBrokersTwsClient : global::WELVORO.Core.L
         var closure = new AmendOrderClosure();
         closure.Client = this;
         closure.CancelToken = cancellationToken;
-        closure.AccountNumber = orderId;
-        closure.ExpectedPrice = limitPrice;
-        closure.FallbackPrice = stopPrice;
+        closure.OrderId = orderId;
+        closure.LimitPrice = limitPrice;
+        closure.StopPrice = stopPrice;
         // The amend runs only through the pre-dispatch guard. The closure carries the order id and
         // both prices, and either price may be null.
-        return BrokerSubmissionGuard.RunAsync<ProtoOAExecutionEvent>(closure.PlaceOrderAsync, false);
+        return BrokerSubmissionGuard.RunAsync<ProtoOAExecutionEvent>(closure.AmendAsync, false);
     }
 
     public Task<ProtoOAExecutionEvent> ClosePositionAsync(long positionId, long? volume = null, CancellationToken cancellationToken = default)
@@ -42,9 +42,9 @@ public sealed partial class InteractiveBrokersTwsClient : global::WELVORO.Core.L
         closure.Client = this;
         closure.CancelToken = cancellationToken;
         closure.PositionId = positionId;
-        closure.ContractId = volume;
+        closure.Volume = volume;
         closure.TradeSide = expectedSide;
-        return BrokerSubmissionGuard.RunAsync<ProtoOAExecutionEvent>(closure.ClosePositionAsync2, true);
+        return BrokerSubmissionGuard.RunAsync<ProtoOAExecutionEvent>(closure.CloseAsync, true);
     }
 
     /// <summary>

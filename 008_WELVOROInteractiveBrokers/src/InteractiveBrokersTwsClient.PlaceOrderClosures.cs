@@ -23,11 +23,11 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
     {
         public InteractiveBrokersTwsClient Client = null!;
         public CancellationToken CancelToken;
-        public long AccountNumber;
-        public double? ExpectedPrice;
-        public double? FallbackPrice;
+        public long OrderId;
+        public double? LimitPrice;
+        public double? StopPrice;
 
-        internal async Task<ProtoOAExecutionEvent> PlaceOrderAsync(Action onPlaced)
+        internal async Task<ProtoOAExecutionEvent> AmendAsync(Action onPlaced)
         {
             await Client.ConnectAsync(CancelToken).ConfigureAwait(false);
             using (await Client.session.AcquireGateAsync(CancelToken).ConfigureAwait(false))
@@ -40,7 +40,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                 try
                 {
                     await Client.GetOpenDealIdsAsync(CancelToken).ConfigureAwait(false);
-                    TrackedOrder order = Client.FindOrderById(AccountNumber);
+                    TrackedOrder order = Client.FindOrderById(OrderId);
                     // The contract is flagged indeterminate before its state is read or changed.
                     Client.RaiseMutationIndeterminate(new long?(order.Conid));
                     ContractDetails details = await Client.RequestContractDetailsAsync(order.Conid, CancelToken).ConfigureAwait(false);
@@ -51,13 +51,13 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                     bool supported = type == Resources.Messages.Cv() || type == Resources.Messages.Cu() || type == Resources.Messages.fL();
                     if (!supported)
                     {
-                        throw new InvalidOperationException($"{Resources.Messages.cJ()}{AccountNumber}{Resources.Messages.Rd()}{order.Type}{Resources.Messages.RE()}");
+                        throw new InvalidOperationException($"{Resources.Messages.cJ()}{OrderId}{Resources.Messages.Rd()}{order.Type}{Resources.Messages.RE()}");
                     }
 
-                    // A null override keeps the order's current price. For example, no expected
+                    // A null override keeps the order's current price. For example, no limit
                     // price and a current limit of 101.5 sends 101.5 again.
-                    double? limitPrice = ExpectedPrice ?? order.Limit;
-                    double? stopPrice = FallbackPrice ?? order.Stop;
+                    double? limitPrice = LimitPrice ?? order.Limit;
+                    double? stopPrice = StopPrice ?? order.Stop;
                     InteractiveBrokersTwsClient.ValidateOrderPrices(details, orderType, limitPrice, stopPrice);
 
                     OrderRecord updated = Client.pendingOrders[order.NativeId] with
@@ -140,14 +140,14 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
 
         public long PositionId;
 
-        public long? ContractId;
+        public long? Volume;
 
         public ProtoOATradeSide? TradeSide;
 
         public Func<ProtoOAPosition, bool>? PositionFilter;
 
         /// <summary>
-        /// Matches on id only. ContractId and TradeSide play no part here.
+        /// Matches on id only. Volume and TradeSide play no part here.
         /// </summary>
         internal bool MatchesPosition(ProtoOAPosition position)
         {
