@@ -13,10 +13,10 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             // still counts.
             long volume = Math.Max(PlanMatcher.Client.GetExecutedVolume(OrderKey), ExistingOrder?.ExecutedVolume ?? 0L);
             // A filled order with no executed volume recorded anywhere is counted as filled at
-            // SequenceNumber, the volume the exit order is placed with.
+            // CloseVolume, the volume the exit order is placed with.
             if (volume <= 0L && ExistingOrder?.OrderStatus == ProtoOAOrderStatus.OrderStatusFilled)
             {
-                volume = SequenceNumber;
+                volume = CloseVolume;
             }
             // Only volume beyond OppositeVolume is reduced, and never below zero. Executed 300
             // with OppositeVolume 100 reduces 200; executed 80 reduces nothing.
@@ -102,7 +102,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                 OrderKey = await PlanMatcher.Client.PlaceOrderAsync(
                     PlanMatcher.Context,
                     PlanMatcher.Plan.ClosingSide,
-                    SequenceNumber,
+                    CloseVolume,
                     Resources.Messages.db(),
                     default,
                     default,
@@ -127,7 +127,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             PlanMatcher.Client.orderCache[OrderKey] = new CachedOrderRequest(
                 PlanMatcher.Context.Conid,
                 PlanMatcher.Plan.ClosingSide,
-                SequenceNumber,
+                CloseVolume,
                 ProtoOAOrderType.Market,
                 PlanMatcher.Plan.Label,
                 PlanMatcher.Plan.Comment,

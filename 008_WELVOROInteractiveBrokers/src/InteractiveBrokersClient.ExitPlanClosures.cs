@@ -213,7 +213,7 @@ public sealed partial class InteractiveBrokersClient
         public LiveBrokerOwnedEntry[] Entries;
         public long RemainingVolume;
         public long OppositeVolume;
-        public long SequenceNumber;
+        public long CloseVolume;
         public long OrderKey;
         public ProtoOAOrder ExistingOrder;
         public ProtoOAExecutionEvent ExecutionEvent;

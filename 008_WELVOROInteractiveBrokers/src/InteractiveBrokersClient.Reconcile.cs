@@ -78,7 +78,7 @@ public sealed partial class InteractiveBrokersClient : WELVORO.Core.LiveBroker.I
 				list.Add(protoOAOrder);
 			}
 		}
-		await DelayAsync(cancellationToken, null).ConfigureAwait(continueOnCapturedContext: false);
+		await EnsureNoUnresolvedMutationAsync(cancellationToken, null).ConfigureAwait(continueOnCapturedContext: false);
 		foreach (ProtoOAOrder item4 in list.Where((ProtoOAOrder order) => hashSet.Contains(order.OrderId)))
 		{
 			EnsureSubscription(item4.OrderId);

@@ -87,8 +87,8 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             }
 
             long[] entryIds = exitSnapshot.Entries.Select(DelegateCache.Instance.GetOwnedOrderRef).ToArray();
-            // SequenceNumber carries the volume to send, starting at the requested close volume.
-            exitSnapshot.SequenceNumber = plan.CloseVolume;
+            // CloseVolume carries the volume to send, starting at the requested close volume.
+            exitSnapshot.CloseVolume = plan.CloseVolume;
             Dictionary<long, long> filledVolumes = exitSnapshot.Entries.Length == 0
                 ? new Dictionary<long, long>()
                 : ExitProbeField.GetAllocatedVolumes(entryIds, 0L);
@@ -114,10 +114,10 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                 alreadyClosedVolume = plan.HolderVolumeBeforeExit is long holderVolume
                     ? Math.Min(remainingVolume, Math.Max(0L, holderVolume - ownedFilledVolume))
                     : Math.Min(remainingVolume, Math.Max(0L, plan.CloseVolume - ownedFilledVolume));
-                exitSnapshot.SequenceNumber = Math.Max(0L, plan.CloseVolume - alreadyClosedVolume);
+                exitSnapshot.CloseVolume = Math.Max(0L, plan.CloseVolume - alreadyClosedVolume);
                 // Nothing left to close: a filled event is returned with no order sent and without
                 // ProcessExecution.
-                if (exitSnapshot.SequenceNumber <= 0L)
+                if (exitSnapshot.CloseVolume <= 0L)
                 {
                     return new ProtoOAExecutionEvent
                     {
@@ -128,9 +128,9 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                 }
 
                 // Never closes more than the program's own fills.
-                if (exitSnapshot.SequenceNumber > ownedFilledVolume)
+                if (exitSnapshot.CloseVolume > ownedFilledVolume)
                 {
-                    exitSnapshot.SequenceNumber = ownedFilledVolume;
+                    exitSnapshot.CloseVolume = ownedFilledVolume;
                 }
             }
 
@@ -148,7 +148,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                 throw new InvalidOperationException(Messages.NoHeldVolume());
             }
 
-            if (exitSnapshot.SequenceNumber > closableVolume)
+            if (exitSnapshot.CloseVolume > closableVolume)
             {
                 throw new ArgumentOutOfRangeException(
                     Messages.CloseVolumeParamName(),
@@ -157,8 +157,8 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             }
 
             // The returned value replaces the volume to send.
-            exitSnapshot.SequenceNumber = ValidateVolume(exitSnapshot.SequenceNumber, exitContext.Context);
-            ValidateOrderType(exitSnapshot.SequenceNumber, exitContext.Context, Messages.OwnedCloseOrderType());
+            exitSnapshot.CloseVolume = ValidateVolume(exitSnapshot.CloseVolume, exitContext.Context);
+            ValidateOrderType(exitSnapshot.CloseVolume, exitContext.Context, Messages.OwnedCloseOrderType());
 
             // Reversal only: held volume not owned by the plan, e.g. held 800 with owned 300 gives
             // 500, so the override below becomes 300.

@@ -43,10 +43,10 @@ public sealed partial class InteractiveBrokersClient
             holding);
     }
 
-    private async Task DelayAsync(CancellationToken cancellationToken, long? orderId)
+    private async Task EnsureNoUnresolvedMutationAsync(CancellationToken cancellationToken, long? symbolId)
     {
         var request = new OrderRequest();
-        request.SymbolFilter = orderId;
+        request.SymbolFilter = symbolId;
 
         // Pending events are drained first so the checks below see the latest order updates.
         await DrainEventsAsync(cancellationToken).ConfigureAwait(false);
