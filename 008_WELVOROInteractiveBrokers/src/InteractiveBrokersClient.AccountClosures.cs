@@ -198,9 +198,9 @@ private sealed class ClientContext
             // positionsByKey nor the exit probe is touched.
             global::Trading.OrderRequest order = Order with { Unresolved = false };
             // Submission uses CancellationToken.None, so it cannot be cancelled from here.
-            await Client.OrderRouterField.SaveAsync(order, CancellationToken.None);
+            await Client.ownershipStore.SaveAsync(order, CancellationToken.None);
             Client.positionsByKey[OrderKey] = order;
-            Client.ExitProbeField.RemoveInFlight(OrderKey);
+            Client.orderLinkStore.RemoveInFlight(OrderKey);
         }
     }
 }

@@ -14,7 +14,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         BrokerSession session = new BrokerSession();
         session.NativeOrderId = orderId;
         // An order id matched here is refused before any broker call is made.
-        if (ExitProbeField.TryGetEntryIdForClose(session.NativeOrderId, out _))
+        if (orderLinkStore.TryGetEntryIdForClose(session.NativeOrderId, out _))
         {
             throw new InvalidOperationException(Resources.Messages.Ml());
         }

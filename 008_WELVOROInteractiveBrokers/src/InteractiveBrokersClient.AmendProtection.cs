@@ -96,7 +96,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                 entry = entries[i];
             }
 
-            ExitProbeField.AddProtectionOrderId(accountId, instrument.Conid, (int)side, link.Item1, label, reference);
+            orderLinkStore.AddProtectionOrderId(accountId, instrument.Conid, (int)side, link.Item1, label, reference);
             if (!string.IsNullOrEmpty(entry.ClientOrderId))
             {
                 RegisterClientOrderId(link.Item1, entry.ClientOrderId);

@@ -61,7 +61,7 @@ public sealed partial class InteractiveBrokersClient :
                     await Owner.FlushOrdersAsync(CancellationToken, PositionId).ConfigureAwait(false);
 
                 IReadOnlyList<long> orderIds = OrderIds
-                    ?? Owner.ExitProbeField.GetLinksByConid(PositionId, null)
+                    ?? Owner.orderLinkStore.GetLinksByConid(PositionId, null)
                         .Select(DelegateCache.Instance.GetDefinitionEntryId)
                         .ToArray();
 
@@ -124,7 +124,7 @@ public sealed partial class InteractiveBrokersClient :
                 {
                     direction = position.TradeData.TradeSide;
 
-                    ownedEntries = Owner.ExitProbeField.GetLinksByConid(PositionId, (int)direction)
+                    ownedEntries = Owner.orderLinkStore.GetLinksByConid(PositionId, (int)direction)
                         .Where(IsEntryActive)
                         .Select(ToOwnedEntry)
                         .Where(HasOpenExits)
@@ -138,7 +138,7 @@ public sealed partial class InteractiveBrokersClient :
                     if (!isFinal)
                         throw new InvalidOperationException(Resources.Messages.qU());
 
-                    var brackets = Owner.ExitProbeField.GetLinksByConid(PositionId, null)
+                    var brackets = Owner.orderLinkStore.GetLinksByConid(PositionId, null)
                         .Where(HasFilledChild)
                         .ToArray();
                     var sides = brackets
@@ -195,7 +195,7 @@ public sealed partial class InteractiveBrokersClient :
                     Owner.ValidateProtectionLevels(snapshot, direction, stopLoss, takeProfit, null);
                 }
 
-                var trailingBiases = Owner.ExitProbeField.GetAllocatedVolumes(entryIds, 0L);
+                var trailingBiases = Owner.orderLinkStore.GetAllocatedVolumes(entryIds, 0L);
                 var plan = OrderFillCalculator.BuildSubmissionSummary(
                     ownedEntries,
                     fees,
@@ -411,7 +411,7 @@ public sealed partial class InteractiveBrokersClient :
 
                     // The bracket's label and comment carry over when it is still tracked, and are
                     // null otherwise.
-                    var bracket = Owner.ExitProbeField.TryGetLink(entryId, out var foundBracket) ? foundBracket : null;
+                    var bracket = Owner.orderLinkStore.TryGetLink(entryId, out var foundBracket) ? foundBracket : null;
 
                     session.Callback();
                     await Owner.AmendProtectionAsync(

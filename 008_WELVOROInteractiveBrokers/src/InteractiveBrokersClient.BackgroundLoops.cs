@@ -15,8 +15,8 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
 {
     public async Task LoadLiveOrdersAsync(CancellationToken ct = default)
     {
-        IReadOnlyList<global::Trading.OrderRequest> orders = await OrderRouterField.LoadAllAsync(ct).ConfigureAwait(false);
-        ExitProbeField.Load();
+        IReadOnlyList<global::Trading.OrderRequest> orders = await ownershipStore.LoadAllAsync(ct).ConfigureAwait(false);
+        orderLinkStore.Load();
         foreach (global::Trading.OrderRequest item in orders)
         {
             // Keyed by client order id, so a repeated id keeps the last order. Orders without a

@@ -148,9 +148,9 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         // The ownership file and the request gate are both keyed by this store's Scope. The store
         // is built from base URL, account code and demo flag, so clients with the same values
         // share one file and one semaphore.
-        OrderRouterField = new Trading.OwnershipStore(folder, configuration.BaseUrl, configuration.AccountCode, configuration.IsDemo);
-        ExitProbeField = new Trading.EventSink(Path.Combine(folder, "state", "ownership", OrderRouterField.Scope + ".json"));
-        RequestGate = AccountLocks.GetOrAdd(OrderRouterField.Scope, DelegateCache.Instance.MakeSemaphore);
+        ownershipStore = new Trading.OwnershipStore(folder, configuration.BaseUrl, configuration.AccountCode, configuration.IsDemo);
+        orderLinkStore = new Trading.OrderLinkStore(Path.Combine(folder, "state", "ownership", ownershipStore.Scope + ".json"));
+        RequestGate = AccountLocks.GetOrAdd(ownershipStore.Scope, DelegateCache.Instance.MakeSemaphore);
     }
 
     public bool IsConnected => StreamsStarted && !ProtectionsEnabled;

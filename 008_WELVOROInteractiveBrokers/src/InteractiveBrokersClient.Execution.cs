@@ -26,7 +26,7 @@ public sealed partial class InteractiveBrokersClient
         // A positive order id already known as a close returns at once, before any of the
         // client-id checks below.
         if (executionOrderId is > 0 &&
-            (ExitProbeField.TryGetEntryIdForClose(executionOrderId.Value, out _) ||
+            (orderLinkStore.TryGetEntryIdForClose(executionOrderId.Value, out _) ||
              orderCache.TryGetValue(executionOrderId.Value, out var request) &&
              request.IsClosingOrder))
         {

@@ -38,7 +38,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         public async Task<ProtoOAExecutionEvent> ProcessExitAsync(CancellationToken cancellationToken)
         {
             // Removed before the position read, so it is gone even if that read throws.
-            PlanMatcher.Client.ExitProbeField.RemoveFollowUp(OrderKey);
+            PlanMatcher.Client.orderLinkStore.RemoveFollowUp(OrderKey);
             ProtoOAPosition position;
             // A failed position read is tolerated only while protections are disabled, and then a
             // position is built from the plan symbol. With protections enabled the exception
@@ -65,7 +65,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
 
         public async Task<ProtoOAExecutionEvent> EndWithoutFillAsync(CancellationToken cancellationToken)
         {
-            PlanMatcher.Client.ExitProbeField.RemoveFollowUp(OrderKey);
+            PlanMatcher.Client.orderLinkStore.RemoveFollowUp(OrderKey);
             // More than one match makes SingleOrDefault throw, and no match falls back to a
             // position built from the plan symbol. Unlike ProcessExitAsync, a failed read is never
             // caught here.
@@ -96,7 +96,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                 o);
             // Registered under the client order id before sending, because the broker order id
             // exists only once PlaceOrderAsync returns.
-            PlanMatcher.Client.ExitProbeField.AddUnassignedFollowUp(o, pending);
+            PlanMatcher.Client.orderLinkStore.AddUnassignedFollowUp(o, pending);
             try
             {
                 OrderKey = await PlanMatcher.Client.PlaceOrderAsync(
@@ -120,7 +120,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             {
                 // Only a submission that was not sent or was rejected drops the unassigned
                 // follow-up. Any other failure leaves it registered under o.
-                PlanMatcher.Client.ExitProbeField.RemoveUnassignedFollowUp(o);
+                PlanMatcher.Client.orderLinkStore.RemoveUnassignedFollowUp(o);
                 throw;
             }
             PlanMatcher.Client.pendingCloses[OrderKey] = 0;
@@ -137,13 +137,13 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                 null);
             // When the follow-up cannot be assigned, the plan symbol is recorded against the close
             // order id instead.
-            if (!PlanMatcher.Client.ExitProbeField.AssignFollowUp(o, OrderKey))
+            if (!PlanMatcher.Client.orderLinkStore.AssignFollowUp(o, OrderKey))
             {
-                PlanMatcher.Client.ExitProbeField.SetCloseConid(OrderKey, PlanMatcher.Plan.SymbolId);
+                PlanMatcher.Client.orderLinkStore.SetCloseConid(OrderKey, PlanMatcher.Plan.SymbolId);
             }
 
             CloseOrder closeEvidence = pending with { CloseOrderId = OrderKey };
-            PlanMatcher.Client.ExitProbeField.SetFollowUp(closeEvidence);
+            PlanMatcher.Client.orderLinkStore.SetFollowUp(closeEvidence);
         }
     }
 }

@@ -226,7 +226,7 @@ public sealed partial class InteractiveBrokersClient
             var client = PlanMatcher.Client;
             // The close is recorded before the subscription and order steps, so the record exists
             // even if a later step throws.
-            client.ExitProbeField.SetFollowUp(new CloseOrder(
+            client.orderLinkStore.SetFollowUp(new CloseOrder(
                 OrderKey,
                 PlanMatcher.Plan.SymbolId,
                 (int)PlanMatcher.Plan.ClosingSide,

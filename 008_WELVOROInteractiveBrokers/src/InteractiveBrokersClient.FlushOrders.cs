@@ -24,7 +24,7 @@ namespace WELVORO.InteractiveBrokers
 	{
 		private async Task FlushOrdersAsync(CancellationToken cancellationToken, long? closeOrderId)
 		{
-			if (ExitProbeField.GetFollowUpsByConid((long?)null).Length == 0)
+			if (orderLinkStore.GetFollowUpsByConid((long?)null).Length == 0)
 			{
 				return;
 			}
@@ -33,7 +33,7 @@ namespace WELVORO.InteractiveBrokers
 			try
 			{
 				// Read again under the gate, since the list may have changed while waiting.
-				var closeOrders = ExitProbeField.GetFollowUpsByConid((long?)null)
+				var closeOrders = orderLinkStore.GetFollowUpsByConid((long?)null)
 					.Where(closeOrder => closeOrderId is null || closeOrder.CloseOrderId == closeOrderId.Value)
 					.ToArray();
 
@@ -78,7 +78,7 @@ namespace WELVORO.InteractiveBrokers
 									{
 										var currentEntries = closeOrder.Entries.Select(entry => new LiveBrokerOwnedEntry(entry.OrderId, entry.FilledVolume)).ToArray();
 										var protectiveOrders = CollectProtectiveOrders(closeOrder.Conid, entryOrderIds);
-										var closeFills = ExitProbeField.GetAllocatedVolumes(entryOrderIds, closeOrder.CloseOrderId);
+										var closeFills = orderLinkStore.GetAllocatedVolumes(entryOrderIds, closeOrder.CloseOrderId);
 										long openVolume = OrderFillCalculator.CapVolumeToOpen(
 											OrderFillCalculator.SumNetFilledVolume(currentEntries, filledByEntry, closeFills, protectiveOrders),
 											filledVolume,
@@ -101,7 +101,7 @@ namespace WELVORO.InteractiveBrokers
 											}
 											else
 											{
-												ExitProbeField.RemoveFollowUp(closeOrder.CloseOrderId);
+												orderLinkStore.RemoveFollowUp(closeOrder.CloseOrderId);
 											}
 										}
 									}
@@ -128,7 +128,7 @@ namespace WELVORO.InteractiveBrokers
 							long reductionVolume = Math.Max(0L, executedVolume - closeOrder.OutsideSharesBeforeClose);
 							if (reductionVolume <= 0 || closeOrder.Entries.Length == 0)
 							{
-								ExitProbeField.RemoveFollowUp(closeOrder.CloseOrderId);
+								orderLinkStore.RemoveFollowUp(closeOrder.CloseOrderId);
 								continue;
 							}
 
@@ -144,7 +144,7 @@ namespace WELVORO.InteractiveBrokers
 								closeOrder.PreProtFilled,
 								reductionVolume,
 								closingSide).ConfigureAwait(false);
-							ExitProbeField.RemoveFollowUp(closeOrder.CloseOrderId);
+							orderLinkStore.RemoveFollowUp(closeOrder.CloseOrderId);
 						}
 						catch (Exception ex) when (ex is not OperationCanceledException)
 						{

@@ -40,7 +40,7 @@ namespace WELVORO.InteractiveBrokers
 
             // The router call is awaited before any cache is written, so if it throws, no cache or
             // exit tracking is updated for this order.
-            await OrderRouterField.SaveAsync(pendingOrder, CancellationToken.None).ConfigureAwait(false);
+            await ownershipStore.SaveAsync(pendingOrder, CancellationToken.None).ConfigureAwait(false);
             positionsByKey[pendingOrder.ClientOrderId] = pendingOrder;
             RegisterClientOrderId(orderId, pendingOrder.ClientOrderId);
             orderCache[orderId] = ToProtectedOrder(pendingOrder);
@@ -48,16 +48,16 @@ namespace WELVORO.InteractiveBrokers
 
             if (request.IsClosingOrder)
             {
-                ExitProbeField.SetCloseConid(orderId, request.SymbolId);
-                ExitProbeField.AssignFollowUp(request.ClientOrderId, orderId);
+                orderLinkStore.SetCloseConid(orderId, request.SymbolId);
+                orderLinkStore.AssignFollowUp(request.ClientOrderId, orderId);
             }
             else
             {
-                ExitProbeField.UpsertLink(orderId, request.SymbolId, request.Side, request.Label, request.Comment);
+                orderLinkStore.UpsertLink(orderId, request.SymbolId, request.Side, request.Label, request.Comment);
             }
 
-            ExitProbeField.RemoveInFlight(request.ClientOrderId);
-            ExitProbeField.RemoveInFlightByNativeOrderId(orderId);
+            orderLinkStore.RemoveInFlight(request.ClientOrderId);
+            orderLinkStore.RemoveInFlightByNativeOrderId(orderId);
         }
 
         public async Task ConnectAsync(CancellationToken cancellationToken = default)

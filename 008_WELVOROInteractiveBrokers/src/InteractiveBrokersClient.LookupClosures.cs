@@ -56,7 +56,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             // The probe is recorded before throwing so the close can be looked up later. When no
             // client id is known, one is built from the order key.
             string clientOrderId = client.clientIdsByOrderId.GetValueOrDefault(this.OrderKey) ?? $"{Resources.Messages.qy()}{this.OrderKey}";
-            client.ExitProbeField.UpsertInFlight(clientOrderId, this.PlanMatcher.Plan.SymbolId, Resources.Messages.ET(), this.OrderKey);
+            client.orderLinkStore.UpsertInFlight(clientOrderId, this.PlanMatcher.Plan.SymbolId, Resources.Messages.ET(), this.OrderKey);
             throw new LiveBrokerMutationIndeterminateException(
                 $"{Resources.Messages.qZ()}{this.OrderKey}{Resources.Messages.qz()}");
         }

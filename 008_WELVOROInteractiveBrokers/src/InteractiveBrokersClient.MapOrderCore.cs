@@ -38,8 +38,8 @@ public sealed partial class InteractiveBrokersClient : IInteractiveBrokersClient
         // record is an error or just another party's order.
         var isKnownOrder = trackedOrders.ContainsKey(orderId)
             || orderCache.ContainsKey(orderId)
-            || ExitProbeField.TryGetLink(orderId, out OrderBracket _)
-            || ExitProbeField.TryGetEntryIdForClose(orderId, out long _)
+            || orderLinkStore.TryGetLink(orderId, out OrderBracket _)
+            || orderLinkStore.TryGetEntryIdForClose(orderId, out long _)
             || positionsByKey.Values.Any(request.MatchesOrder);
         if (!isKnownOrder && !IsOwnAccount(payload))
             return null;

@@ -31,7 +31,7 @@ namespace WELVORO.InteractiveBrokers
 
                 // Exit probes are rejected before the cache lookup, whatever their cached request
                 // says.
-                if (Broker.ExitProbeField.TryGetEntryIdForClose(order.OrderId, out _))
+                if (Broker.orderLinkStore.TryGetEntryIdForClose(order.OrderId, out _))
                     return false;
 
                 if (Broker.orderCache.TryGetValue(order.OrderId, out var request))

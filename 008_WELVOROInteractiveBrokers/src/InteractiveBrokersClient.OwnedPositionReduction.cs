@@ -30,7 +30,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
 
  private long ResolveEntryVolume(long conid, IReadOnlyList<long> entryOrderIds, long closeOrderId = 0L)
  {
-  return ExitProbeField.GetTotalAllocatedVolume(entryOrderIds, closeOrderId);
+  return orderLinkStore.GetTotalAllocatedVolume(entryOrderIds, closeOrderId);
  }
 
  private static CachedOrderRequest ToProtectedOrder(Trading.OrderRequest order)
@@ -75,14 +75,14 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
   trackedOrders[order.OrderId] = order;
   // Once the broker reports the order, it is no longer in flight under either its client id or its
   // native id.
-  if (!string.IsNullOrWhiteSpace(order.ClientOrderId)) ExitProbeField.RemoveInFlight(order.ClientOrderId);
-  ExitProbeField.RemoveInFlightByNativeOrderId(order.OrderId);
+  if (!string.IsNullOrWhiteSpace(order.ClientOrderId)) orderLinkStore.RemoveInFlight(order.ClientOrderId);
+  orderLinkStore.RemoveInFlightByNativeOrderId(order.OrderId);
 
   if (order.ParentOrderId is long parentOrderId && parentOrderId > 0L)
   {
-   if (ExitProbeField.TryGetLink(parentOrderId, out var link))
+   if (orderLinkStore.TryGetLink(parentOrderId, out var link))
    {
-    ExitProbeField.AddProtectionOrderId(link.EntryOrderId, order.Conid, link.Side, order.OrderId, link.Label, link.Comment);
+    orderLinkStore.AddProtectionOrderId(link.EntryOrderId, order.Conid, link.Side, order.OrderId, link.Label, link.Comment);
     ApplyOrderLabels(order, link);
     return;
    }
@@ -93,13 +93,13 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
    if (order.Status != ProtoOAOrderStatus.OrderStatusAccepted && parent.Status != ProtoOAOrderStatus.OrderStatusAccepted) return;
    var label = parent.ProtoOrder.TradeData?.Label;
    var comment = parent.ProtoOrder.TradeData?.Comment;
-   ExitProbeField.UpsertLink(parent.OrderId, parent.Conid, (int)parent.Side, label, comment);
-   ExitProbeField.AddProtectionOrderId(parent.OrderId, order.Conid, (int)parent.Side, order.OrderId, label, comment);
-   if (ExitProbeField.TryGetLink(parent.OrderId, out var parentLink)) ApplyOrderLabels(order, parentLink);
+   orderLinkStore.UpsertLink(parent.OrderId, parent.Conid, (int)parent.Side, label, comment);
+   orderLinkStore.AddProtectionOrderId(parent.OrderId, order.Conid, (int)parent.Side, order.OrderId, label, comment);
+   if (orderLinkStore.TryGetLink(parent.OrderId, out var parentLink)) ApplyOrderLabels(order, parentLink);
    return;
   }
 
-  if (ExitProbeField.TryGetEntryIdForClose(order.OrderId, out var entryOrderId) && ExitProbeField.TryGetLink(entryOrderId, out var closeLink))
+  if (orderLinkStore.TryGetEntryIdForClose(order.OrderId, out var entryOrderId) && orderLinkStore.TryGetLink(entryOrderId, out var closeLink))
    ApplyOrderLabels(order, closeLink);
  }
 

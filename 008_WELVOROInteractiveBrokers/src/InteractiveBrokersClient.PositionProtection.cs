@@ -27,7 +27,7 @@ public sealed partial class InteractiveBrokersClient : IInteractiveBrokersClient
         foreach (var entryOrderId in entryOrderIds)
         {
             long executedVolume = 0L;
-            var protectionOrderIds = ExitProbeField.GetProtectionOrderIds(entryOrderId);
+            var protectionOrderIds = orderLinkStore.GetProtectionOrderIds(entryOrderId);
             for (int index = 0; index < protectionOrderIds.Length; index++)
             {
                 long protectionOrderId = protectionOrderIds[index];
@@ -42,7 +42,7 @@ public sealed partial class InteractiveBrokersClient : IInteractiveBrokersClient
             // Children already counted through the protection links are skipped, so no fill is
             // added twice.
             foreach (var childOrder in childOrders)
-                if (!ExitProbeField.GetProtectionOrderIds(entryOrderId).Contains(childOrder.OrderId))
+                if (!orderLinkStore.GetProtectionOrderIds(entryOrderId).Contains(childOrder.OrderId))
                     executedVolume = checked(executedVolume + this.GetExecutedVolume(childOrder.OrderId));
 
             result[entryOrderId] = executedVolume;
@@ -62,9 +62,9 @@ public sealed partial class InteractiveBrokersClient : IInteractiveBrokersClient
             // An order maps to an entry through its close link first, then through a parent that
             // has a link. Orders with neither are not protection.
             long entryOrderId = 0L;
-            if (ExitProbeField.TryGetEntryIdForClose(order.OrderId, out var closeEntryOrderId))
+            if (orderLinkStore.TryGetEntryIdForClose(order.OrderId, out var closeEntryOrderId))
                 entryOrderId = closeEntryOrderId;
-            else if (order.ParentOrderId.GetValueOrDefault() > 0L && ExitProbeField.TryGetLink(order.ParentOrderId.Value, out _))
+            else if (order.ParentOrderId.GetValueOrDefault() > 0L && orderLinkStore.TryGetLink(order.ParentOrderId.Value, out _))
                 entryOrderId = order.ParentOrderId.Value;
 
             if (entryOrderId <= 0L)
@@ -76,7 +76,7 @@ public sealed partial class InteractiveBrokersClient : IInteractiveBrokersClient
             if (order.ParentOrderId.GetValueOrDefault() > 0L)
             {
                 long parentOrderId = order.ParentOrderId.Value;
-                bool parentInFlight = ExitProbeField.GetInFlightByConid(null).Any(reference => reference.NativeOrderId == parentOrderId);
+                bool parentInFlight = orderLinkStore.GetInFlightByConid(null).Any(reference => reference.NativeOrderId == parentOrderId);
                 bool parentPending = false;
                 if (trackedOrders.TryGetValue(parentOrderId, out var parentOrder))
                 {
@@ -102,7 +102,7 @@ public sealed partial class InteractiveBrokersClient : IInteractiveBrokersClient
                 continue;
 
             // The linked label takes precedence over the order's own trade label.
-            string label = ExitProbeField.TryGetLink(entryOrderId, out var link)
+            string label = orderLinkStore.TryGetLink(entryOrderId, out var link)
                 ? link.Label
                 : order.ProtoOrder.TradeData?.Label;
             decimal? stopPrice = order.StopPrice.HasValue ? (decimal)order.StopPrice.Value : null;
@@ -121,7 +121,7 @@ public sealed partial class InteractiveBrokersClient : IInteractiveBrokersClient
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(candidateOrderIds, nameof(candidateOrderIds));
-        return Task.FromResult<IReadOnlyCollection<long>>(ExitProbeField.GetMatchingCloseOrderIds(symbolId, candidateOrderIds));
+        return Task.FromResult<IReadOnlyCollection<long>>(orderLinkStore.GetMatchingCloseOrderIds(symbolId, candidateOrderIds));
     }
 
     private void SyncProtectionFromOrders(ProtoOAPosition position)

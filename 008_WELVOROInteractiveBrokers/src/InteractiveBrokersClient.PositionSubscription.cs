@@ -88,7 +88,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                 await GetOrderAsync(positionId, cancellationToken).ConfigureAwait(false);
             }
 
-            foreach (long orderId in ExitProbeField.GetProtectionOrderIds(positionId))
+            foreach (long orderId in orderLinkStore.GetProtectionOrderIds(positionId))
             {
                 if (!openOrderIds.Contains(orderId))
                 {

@@ -77,7 +77,7 @@ public sealed partial class InteractiveBrokersClient
                 // The in-flight record exists before sending so an uncertain outcome can be probed
                 // by key. It is removed only on not sent, rejected or full success, and is kept
                 // with the parent ID when children are missing.
-                Broker.ExitProbeField.UpsertInFlight(filter.ExpectedKey, Conid, Resources.Messages.hm(), null);
+                Broker.orderLinkStore.UpsertInFlight(filter.ExpectedKey, Conid, Resources.Messages.hm(), null);
                 filter.IsCompleted = false;
                 string timeInForce = ResolveOrderTimeInForce(contract, orderTypeCode, null);
                 ProtoOATradeSide protectionSide = OppositeTradeSide(Side);
@@ -158,7 +158,7 @@ public sealed partial class InteractiveBrokersClient
                     // may retry.
                     if (!filter.IsCompleted)
                     {
-                        Broker.ExitProbeField.RemoveInFlight(filter.ExpectedKey);
+                        Broker.orderLinkStore.RemoveInFlight(filter.ExpectedKey);
                         LiveBrokerExceptionData.MarkSubmissionNotSent(exception);
                         throw;
                     }
@@ -171,13 +171,13 @@ public sealed partial class InteractiveBrokersClient
                     {
                         if (IsNotSentException(apiException))
                         {
-                            Broker.ExitProbeField.RemoveInFlight(filter.ExpectedKey);
+                            Broker.orderLinkStore.RemoveInFlight(filter.ExpectedKey);
                             LiveBrokerExceptionData.MarkSubmissionNotSent(apiException);
                             throw;
                         }
                         if (LiveBrokerExceptionData.IsSubmissionRejected(apiException) || IsRefusalException(apiException))
                         {
-                            Broker.ExitProbeField.RemoveInFlight(filter.ExpectedKey);
+                            Broker.orderLinkStore.RemoveInFlight(filter.ExpectedKey);
                             LiveBrokerExceptionData.MarkSubmissionRejected(apiException);
                             throw;
                         }
@@ -198,7 +198,7 @@ public sealed partial class InteractiveBrokersClient
                     parentLink = fallbackLink.Item1 > 0 ? fallbackLink : orderLinks[0];
                 }
                 filter.ExpectedId = parentLink.Item1;
-                Broker.ExitProbeField.UpsertLink(filter.ExpectedId, Conid, (int)Side, Label, Comment);
+                Broker.orderLinkStore.UpsertLink(filter.ExpectedId, Conid, (int)Side, Label, Comment);
                 Broker.RegisterClientOrderId(filter.ExpectedId, filter.ExpectedKey);
                 Broker.orderLabelsById[filter.ExpectedId] = timeInForce;
                 Broker.orderCache[filter.ExpectedId] = new CachedOrderRequest(
@@ -208,7 +208,7 @@ public sealed partial class InteractiveBrokersClient
                 int protectionIndex = 0;
                 foreach ((long, long?, string) link in orderLinks.Where(filter.DiffersFromId))
                 {
-                    Broker.ExitProbeField.AddProtectionOrderId(filter.ExpectedId, Conid, (int)Side, link.Item1, Label, Comment);
+                    Broker.orderLinkStore.AddProtectionOrderId(filter.ExpectedId, Conid, (int)Side, link.Item1, Label, Comment);
                     ProtoOAOrderType protectionOrderType =
                         EntryProtection.StopLoss.HasValue && protectionIndex++ == 0
                             ? ProtoOAOrderType.Stop
@@ -223,20 +223,20 @@ public sealed partial class InteractiveBrokersClient
                 // leave one child unknown.
                 int expectedProtectionCount = payloads.Count - 1;
                 if (orderLinks.Count < payloads.Count &&
-                    Broker.ExitProbeField.GetProtectionOrderIds(filter.ExpectedId).Length < expectedProtectionCount)
+                    Broker.orderLinkStore.GetProtectionOrderIds(filter.ExpectedId).Length < expectedProtectionCount)
                 {
-                    Broker.ExitProbeField.UpsertInFlight(filter.ExpectedKey, Conid, Resources.Messages.hm(), filter.ExpectedId);
+                    Broker.orderLinkStore.UpsertInFlight(filter.ExpectedKey, Conid, Resources.Messages.hm(), filter.ExpectedId);
                     throw new LiveBrokerMutationIndeterminateException(
                         $"{Resources.Messages.qR()}{filter.ExpectedId}{Resources.Messages.qQ()}{orderLinks.Count}{Resources.Messages.qq()}{payloads.Count}{Resources.Messages.qp()}");
                 }
 
-                Broker.ExitProbeField.RemoveInFlight(filter.ExpectedKey);
+                Broker.orderLinkStore.RemoveInFlight(filter.ExpectedKey);
                 ProtoOAOrder? order = await Broker.GetOrderAsync(filter.ExpectedId, CancelToken).ConfigureAwait(false);
                 // When the fetch returns null, the tracked snapshot is used, and this may also be
                 // null.
                 if (order == null)
                     order = Broker.trackedOrders.TryGetValue(filter.ExpectedId, out TrackedOrderSnapshot? trackedOrder) ? trackedOrder.ProtoOrder : null;
-                long[] protectionOrderIds = Broker.ExitProbeField.GetProtectionOrderIds(filter.ExpectedId);
+                long[] protectionOrderIds = Broker.orderLinkStore.GetProtectionOrderIds(filter.ExpectedId);
                 foreach (long protectionOrderId in protectionOrderIds)
                 {
                     await Broker.GetOrderAsync(protectionOrderId, CancelToken).ConfigureAwait(false);

@@ -233,7 +233,7 @@ public sealed partial class InteractiveBrokersClient :
          long entryOrderId = 0L;
          // The exit-probe link is checked before the parent id. An order linked to neither
          // requested entry is left out.
-         if (ExitProbeField.TryGetEntryIdForClose(order.OrderId, out long linkedEntryId) && entryIds.Contains(linkedEntryId))
+         if (orderLinkStore.TryGetEntryIdForClose(order.OrderId, out long linkedEntryId) && entryIds.Contains(linkedEntryId))
             entryOrderId = linkedEntryId;
          else if (order.ParentOrderId is long parentOrderId && parentOrderId > 0L && entryIds.Contains(parentOrderId))
             entryOrderId = parentOrderId;

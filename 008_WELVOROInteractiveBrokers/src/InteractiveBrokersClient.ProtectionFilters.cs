@@ -160,7 +160,7 @@ namespace WELVORO.InteractiveBrokers
             {
                 OrderBracket bracket;
                 // Returns null when the bracket lookup fails.
-                if (!Owner.ExitProbeField.TryGetLink(orderId, out bracket)) return null;
+                if (!Owner.orderLinkStore.TryGetLink(orderId, out bracket)) return null;
                 return bracket;
             }
 
@@ -185,7 +185,7 @@ namespace WELVORO.InteractiveBrokers
                 // qualifies only if at least one of its exit orders is tracked and Accepted. The
                 // predicate is created on first use and then reused.
                 if (entry.FilledVolume <= 0L)
-                    return Owner.ExitProbeField.GetProtectionOrderIds(entry.OrderId).Any(OrderPredicate ??= IsOrderFilled);
+                    return Owner.orderLinkStore.GetProtectionOrderIds(entry.OrderId).Any(OrderPredicate ??= IsOrderFilled);
                 return true;
             }
 
@@ -201,7 +201,7 @@ namespace WELVORO.InteractiveBrokers
             {
                 // True when any exit order of the bracket is tracked with status Accepted. The
                 // predicate is cached on first call.
-                return Owner.ExitProbeField.GetProtectionOrderIds(bracket.EntryOrderId).Any(FilledOrderPredicate ??= IsOrderFilledStatus);
+                return Owner.orderLinkStore.GetProtectionOrderIds(bracket.EntryOrderId).Any(FilledOrderPredicate ??= IsOrderFilledStatus);
             }
 
             internal bool IsOrderFilledStatus(long orderId)

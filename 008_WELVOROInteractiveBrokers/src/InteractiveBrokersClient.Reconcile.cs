@@ -15,15 +15,15 @@ public sealed partial class InteractiveBrokersClient : WELVORO.Core.LiveBroker.I
 		where !string.IsNullOrWhiteSpace(item.ClientOrderId)
 		select item.OrderId).Concat(from item in positionsByKey.Values
 		where item.NativeOrderId.HasValue
-		select item.NativeOrderId.Value).Concat(from item in ExitProbeField.GetInFlightByConid(null)
+		select item.NativeOrderId.Value).Concat(from item in orderLinkStore.GetInFlightByConid(null)
 		where item.NativeOrderId.HasValue
-		select item.NativeOrderId.Value).Concat(from item in ExitProbeField.GetFollowUpsByConid(null)
+		select item.NativeOrderId.Value).Concat(from item in orderLinkStore.GetFollowUpsByConid(null)
 		where item.CloseOrderId > 0
 		select item.CloseOrderId).ToHashSet();
 		// Client ids compare ordinally, so ids differing only in case count as different.
 		HashSet<string> hashSet2 = (from item in positionsByKey.Values
 		where !string.IsNullOrWhiteSpace(item.ClientOrderId)
-		select item.ClientOrderId).Concat(from item in ExitProbeField.GetInFlightByConid(null)
+		select item.ClientOrderId).Concat(from item in orderLinkStore.GetInFlightByConid(null)
 		where !string.IsNullOrWhiteSpace(item.ClientOrderId)
 		select item.ClientOrderId).ToHashSet(StringComparer.Ordinal);
 		IReadOnlyList<ProtoOAOrder> orders = await GetOpenOrdersAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
@@ -62,7 +62,7 @@ public sealed partial class InteractiveBrokersClient : WELVORO.Core.LiveBroker.I
 		// Fetches, one by one, the position ids from in-flight probes and tracked orders that the
 		// open-order list does not already contain. Distinct stops the same id being requested
 		// twice.
-		foreach (long num in ExitProbeField.GetInFlightByConid(null).Where(x => x.NativeOrderId > 0).Select(x => x.NativeOrderId!.Value)
+		foreach (long num in orderLinkStore.GetInFlightByConid(null).Where(x => x.NativeOrderId > 0).Select(x => x.NativeOrderId!.Value)
 			.Concat(from x in trackedOrders.Values
 				where x.OrderId > 0
 				select x.OrderId)

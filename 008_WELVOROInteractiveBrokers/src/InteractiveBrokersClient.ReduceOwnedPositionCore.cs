@@ -39,7 +39,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             // A reversal takes its ids from the brackets on the held side, and a plain exit from
             // the plan's own entries.
             long[] positionIds = isReversal
-                ? ExitProbeField.GetLinksByConid(plan.SymbolId, (int)exitSnapshot.PositionSide).Select(DelegateCache.Instance.GetDefinitionEntryKey).ToArray()
+                ? orderLinkStore.GetLinksByConid(plan.SymbolId, (int)exitSnapshot.PositionSide).Select(DelegateCache.Instance.GetDefinitionEntryKey).ToArray()
                 : plan.Entries.Select(DelegateCache.Instance.GetOwnedIdValue).ToArray();
             if (positionIds.Length != 0)
             {
@@ -71,7 +71,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
                 {
                     OpenOrderIds = protectiveOrders.Select(DelegateCache.Instance.GetRoleEntryId).ToHashSet()
                 };
-                exitSnapshot.Entries = ExitProbeField.GetLinksByConid(plan.SymbolId, (int)exitSnapshot.PositionSide)
+                exitSnapshot.Entries = orderLinkStore.GetLinksByConid(plan.SymbolId, (int)exitSnapshot.PositionSide)
                     .Where(exitContext.HasFilledEntry)
                     .Select(exitContext.CreateEntry)
                     .Where(filter.IsWorkingOrder)
@@ -91,7 +91,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             exitSnapshot.CloseVolume = plan.CloseVolume;
             Dictionary<long, long> filledVolumes = exitSnapshot.Entries.Length == 0
                 ? new Dictionary<long, long>()
-                : ExitProbeField.GetAllocatedVolumes(entryIds, 0L);
+                : orderLinkStore.GetAllocatedVolumes(entryIds, 0L);
             Trading.OrderSnapshot[] entryOrders = exitSnapshot.Entries.Length == 0
                 ? Array.Empty<Trading.OrderSnapshot>()
                 : CollectProtectiveOrders(plan.SymbolId, entryIds);

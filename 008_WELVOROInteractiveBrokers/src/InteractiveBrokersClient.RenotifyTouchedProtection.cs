@@ -28,7 +28,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
 
         var beforePositions = CollectProtectiveOrders(route.Conid, entryOrderIds);
         var beforeVolumes = CalculatePositionFees(route.Conid, entryOrderIds);
-        var afterVolumes = ExitProbeField.GetAllocatedVolumes(entryOrderIds, positionKey);
+        var afterVolumes = orderLinkStore.GetAllocatedVolumes(entryOrderIds, positionKey);
         var filledVolume = OrderFillCalculator.CapVolumeToOpen(
             OrderFillCalculator.SumNetFilledVolume(ownedEntries, beforeVolumes, afterVolumes, beforePositions),
             beforeVolumes.Values.Sum(),
@@ -47,7 +47,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         {
             // Only positive closed amounts are recorded.
             if (update.ClosedAmount > 0)
-                ExitProbeField.AddCloseAllocation(positionKey, route.Conid, update.EntryOrderId, update.ClosedAmount, (int)executionSide);
+                orderLinkStore.AddCloseAllocation(positionKey, route.Conid, update.EntryOrderId, update.ClosedAmount, (int)executionSide);
 
             foreach (var warning in update.UntouchedWarnings)
                 logger?.LogWarning(Resources.Messages.mT(), warning);
@@ -103,7 +103,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             {
                 // The existing bracket's label and comment are reused. Both are null when no
                 // bracket is found.
-                var bracket = ExitProbeField.TryGetLink(update.EntryOrderId, out OrderBracket existing) ? existing : null;
+                var bracket = orderLinkStore.TryGetLink(update.EntryOrderId, out OrderBracket existing) ? existing : null;
                 await AmendProtectionAsync(route, update.EntryOrderId, executionSide, bracket?.Label,
                     bracket?.Comment, replacements, CancellationToken.None).ConfigureAwait(false);
             }

@@ -53,7 +53,7 @@ public sealed partial class InteractiveBrokersClient
 
         // If an order's outcome is still unknown, this throws instead of going on with another
         // mutation.
-        var exitReference = ExitProbeField.FindInFlightByConid(request.SymbolFilter);
+        var exitReference = orderLinkStore.FindInFlightByConid(request.SymbolFilter);
         if (exitReference != null)
             throw new LiveBrokerMutationIndeterminateException(
                 $"{Resources.Messages.mN()}{exitReference.ClientOrderId}{Resources.Messages.Cw()}{exitReference.Kind}{Resources.Messages.mn()}"

@@ -55,7 +55,7 @@ public sealed partial class InteractiveBrokersClient
             : CreateClientOrderId(label);
         context.Order = new Trading.OrderRequest(
             1,
-            OrderRouterField.Scope,
+            ownershipStore.Scope,
             context.OrderKey,
             symbol.Conid,
             volume,
@@ -108,9 +108,9 @@ public sealed partial class InteractiveBrokersClient
             }
         }
 
-        await OrderRouterField.SaveAsync(context.Order, cancellationToken);
+        await ownershipStore.SaveAsync(context.Order, cancellationToken);
         positionsByKey[context.OrderKey] = context.Order;
-        ExitProbeField.UpsertInFlight(
+        orderLinkStore.UpsertInFlight(
             context.OrderKey,
             symbol.Conid,
             reduceOnly ? Resources.Messages.ET() : Resources.Messages.hm(),

@@ -96,8 +96,8 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         "unknownOrderId",
     };
     private static readonly ConcurrentDictionary<string, SemaphoreSlim> AccountLocks = new(StringComparer.Ordinal);
-    private readonly OwnershipStore OrderRouterField;
-    private readonly EventSink ExitProbeField;
+    private readonly OwnershipStore ownershipStore;
+    private readonly OrderLinkStore orderLinkStore;
     private readonly SemaphoreSlim RequestGate = new(1, 1);
     private static readonly ConcurrentDictionary<string, SemaphoreSlim> ScopeGates;
     private static readonly AsyncLocal<string> CurrentRequestScope;

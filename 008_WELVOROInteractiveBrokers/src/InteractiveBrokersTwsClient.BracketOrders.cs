@@ -23,8 +23,8 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
             decimal quantity = NormalizeQuantity(spec, instruction.Volume);
             OrderRecord pendingOrder = CreatePendingOrder((int)orderId, 0, spec.Id, label, quantity, instruction.Role, instruction.Price, account, venue, note, true);
             pendingOrders[pendingOrder.Id] = pendingOrder;
-            durableGate.AddProtectionOrderId(orderId, spec.Id, (int)side, (long)pendingOrder.Id, venue, note);
-            durableGate.UpsertInFlight(pendingOrder.Reference, spec.Id, Resources.Messages.ProtectionReferenceKind(), (long?)pendingOrder.Id);
+            orderLinkStore.AddProtectionOrderId(orderId, spec.Id, (int)side, (long)pendingOrder.Id, venue, note);
+            orderLinkStore.UpsertInFlight(pendingOrder.Reference, spec.Id, Resources.Messages.ProtectionReferenceKind(), (long?)pendingOrder.Id);
             // The leg is saved before it is sent, so an interruption mid-send still leaves a
             // record of it.
             SaveState();
@@ -45,7 +45,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
 
                 // A reply means the outcome is known, so the reference is released before checking
                 // for rejection.
-                durableGate.RemoveInFlight(pendingOrder.Reference);
+                orderLinkStore.RemoveInFlight(pendingOrder.Reference);
                 if (protoOAExecutionEvent.ExecutionType == ProtoOAExecutionType.OrderRejected)
                 {
                     throw LiveBrokerExceptionData.MarkSubmissionRejected(new InvalidOperationException(protoOAExecutionEvent.ErrorCode));
@@ -57,11 +57,11 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                 // may have reached the broker.
                 if (LiveBrokerExceptionData.IsSubmissionNotSent(ex))
                 {
-                    durableGate.RemoveInFlight(pendingOrder.Reference);
+                    orderLinkStore.RemoveInFlight(pendingOrder.Reference);
                 }
                 else if (LiveBrokerExceptionData.IsSubmissionRejected(ex))
                 {
-                    durableGate.RemoveInFlight(pendingOrder.Reference);
+                    orderLinkStore.RemoveInFlight(pendingOrder.Reference);
                 }
 
                 throw;

@@ -81,8 +81,8 @@ public sealed partial class InteractiveBrokersTwsClient
         {
             // Removing the in-flight mark before recording the follow-up means the close is
             // tracked as a follow-up rather than as in flight.
-            Scope.Client.durableGate.RemoveInFlight(ExitKey);
-            var gate = Scope.Client.durableGate;
+            Scope.Client.orderLinkStore.RemoveInFlight(ExitKey);
+            var gate = Scope.Client.orderLinkStore;
             gate.SetFollowUp(new CloseOrder(
                 ExitOrderId,
                 Scope.ExitPlan.SymbolId,
@@ -113,7 +113,7 @@ public sealed partial class InteractiveBrokersTwsClient
         internal async Task NotifyExitAsync(CancellationToken cancellationToken)
         {
             var client = Scope.Client;
-            client.durableGate.RemoveInFlight(ExitKey);
+            client.orderLinkStore.RemoveInFlight(ExitKey);
             var filled = ToExactLong(client.GetFilledAmount(ExitOrderId), 1000000000L);
             // Only volume filled beyond the baseline is exited. A fill of 3,000,000,000 over a
             // baseline of 1,000,000,000 passes 2,000,000,000, and the result is clamped at zero.
@@ -130,8 +130,8 @@ public sealed partial class InteractiveBrokersTwsClient
             var client = Scope.Client;
             // Clearing both marks first means this close is no longer pending, whatever the lookup
             // below does.
-            client.durableGate.RemoveInFlight(ExitKey);
-            client.durableGate.RemoveFollowUp(ExitOrderId);
+            client.orderLinkStore.RemoveInFlight(ExitKey);
+            client.orderLinkStore.RemoveFollowUp(ExitOrderId);
 
             ProtoOAPosition position;
             try

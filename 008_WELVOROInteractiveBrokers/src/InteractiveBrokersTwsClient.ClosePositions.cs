@@ -54,7 +54,7 @@ public sealed partial class InteractiveBrokersTwsClient : global::WELVORO.Core.L
     private void RaiseMutationIndeterminate(long? conid = null)
     {
         LoadState();
-        var inFlight = durableGate.FindInFlightByConid(conid);
+        var inFlight = orderLinkStore.FindInFlightByConid(conid);
         if (inFlight is null)
         {
             return;

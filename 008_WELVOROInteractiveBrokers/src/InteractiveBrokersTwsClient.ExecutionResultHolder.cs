@@ -207,11 +207,11 @@ public sealed partial class InteractiveBrokersTwsClient :
                 owner.pendingOrders[orderId] = record;
                 if (isExit)
                 {
-                    owner.durableGate.UpsertInFlight(clientOrderId, symbolId, Resources.Messages.hm(), orderId);
+                    owner.orderLinkStore.UpsertInFlight(clientOrderId, symbolId, Resources.Messages.hm(), orderId);
                 }
                 else
                 {
-                    owner.durableGate.UpsertLink(orderId, symbolId, (int)tradeSide, label, comment);
+                    owner.orderLinkStore.UpsertLink(orderId, symbolId, (int)tradeSide, label, comment);
                 }
 
                 owner.SaveState();

@@ -79,7 +79,7 @@ public sealed partial class InteractiveBrokersTwsClient
         {
             await Client.ConnectAsync(CancelToken).ConfigureAwait(false);
             var contract = await Client.RequestContractDetailsAsync(PositionId, CancelToken).ConfigureAwait(false);
-            var entryIds = (OrderIds ?? Client.durableGate.GetLinksByConid(PositionId).Select(link => link.EntryOrderId).ToArray()).ToHashSet();
+            var entryIds = (OrderIds ?? Client.orderLinkStore.GetLinksByConid(PositionId).Select(link => link.EntryOrderId).ToArray()).ToHashSet();
             var legs = Client.pendingOrders.Values
                 .Where(order => order.Conid == contract.Id && entryIds.Contains(order.ParentId) && !order.Rejected
                                 && (order.Role == Resources.Messages.CU() || order.Role == Resources.Messages.CV()))
@@ -218,7 +218,7 @@ public sealed partial class InteractiveBrokersTwsClient
             var allocated = Math.Min(left, entry.FilledVolume);
             if (allocated <= 0L)
                 continue;
-            durableGate.AddCloseAllocation(exitOrderId, contract.Id, entry.OrderId, allocated, (int)closingSide);
+            orderLinkStore.AddCloseAllocation(exitOrderId, contract.Id, entry.OrderId, allocated, (int)closingSide);
             left -= allocated;
         }
 

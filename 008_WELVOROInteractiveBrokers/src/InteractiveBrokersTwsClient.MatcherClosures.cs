@@ -37,7 +37,7 @@ public sealed partial class InteractiveBrokersTwsClient :
 
         /// <summary>
         /// True only for an order on this position's contract, side and account whose status passes
-        /// IsTerminalOrderStatus and which durableGate does not already hold. An order missing from
+        /// IsTerminalOrderStatus and which orderLinkStore does not already hold. An order missing from
         /// brokerOrdersById counts as no match.
         /// </summary>
         internal bool IsMatchingOpenOrder(long orderId)
@@ -47,7 +47,7 @@ public sealed partial class InteractiveBrokersTwsClient :
                 || order.Side != Side
                 || order.Account != Session.Client.AccountCode
                 || !IsTerminalOrderStatus(order.Status)
-                || Session.Client.durableGate.TryGetEntryIdForClose(order.Id, out long _))
+                || Session.Client.orderLinkStore.TryGetEntryIdForClose(order.Id, out long _))
                 return false;
 
             // A pending record whose role is CU or CV also excludes the order. A pending record
@@ -118,7 +118,7 @@ public sealed partial class InteractiveBrokersTwsClient :
 
         internal OrderBracket FindRecord(long orderId)
         {
-            return Client.durableGate.TryGetLink(orderId, out OrderBracket bracket) ? bracket : null;
+            return Client.orderLinkStore.TryGetLink(orderId, out OrderBracket bracket) ? bracket : null;
         }
 
         internal LiveBrokerOwnedEntry ToOwnedEntry(OrderBracket bracket)

@@ -106,7 +106,7 @@ public sealed partial class InteractiveBrokersTwsClient :
         var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(environment)));
         cacheFilePath = Path.Combine(shared, $"{hash}{Resources.Messages.k()}");
 
-        durableGate = new global::Trading.EventSink(
+        orderLinkStore = new global::Trading.OrderLinkStore(
             Path.Combine(folder, Resources.Messages.Ho(), $"{hash}{Resources.Messages.k()}"));
         LoadState();
     }

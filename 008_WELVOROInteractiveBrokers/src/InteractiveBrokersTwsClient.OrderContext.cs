@@ -71,13 +71,13 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                 // it arrives. With both exits that is the stop-loss; with neither, the entry
                 // carries the flag itself.
                 orders[^1] = orders[^1] with { Transmit = true };
-                Client.durableGate.UpsertLink(orderId, SymbolId, (int)TradeSide, Label, Comment);
+                Client.orderLinkStore.UpsertLink(orderId, SymbolId, (int)TradeSide, Label, Comment);
                 foreach (var order in orders)
                 {
                     Client.pendingOrders[order.Id] = order;
                     var role = order.Role;
                     if (role == Resources.Messages.CU() || role == Resources.Messages.CV())
-                        Client.durableGate.AddProtectionOrderId(orderId, SymbolId, (int)TradeSide, order.Id, Label, Comment);
+                        Client.orderLinkStore.AddProtectionOrderId(orderId, SymbolId, (int)TradeSide, order.Id, Label, Comment);
                 }
                 // Entry and exit records are persisted before submission, so a failure during
                 // submission still leaves them on disk.

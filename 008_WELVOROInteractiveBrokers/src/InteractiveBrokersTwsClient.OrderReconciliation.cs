@@ -49,7 +49,7 @@ public sealed partial class InteractiveBrokersTwsClient :
             // Classification is exclusive and checked in order: close, then entry, then follow-up.
             // An order that is both a close and a linked entry counts only as a close.
             bool isClose =
-                durableGate.TryGetEntryIdForClose(
+                orderLinkStore.TryGetEntryIdForClose(
                     order.NativeId,
                     out long entryOrderId);
 
@@ -57,14 +57,14 @@ public sealed partial class InteractiveBrokersTwsClient :
 
             bool isEntry =
                 !isClose &&
-                durableGate.TryGetLink(
+                orderLinkStore.TryGetLink(
                     order.NativeId,
                     out entryLink);
 
             bool isFollowUp =
                 !isClose &&
                 !isEntry &&
-                durableGate
+                orderLinkStore
                     .GetFollowUpsByConid(order.Conid)
                     .Any(filter.MatchesCloseOrder);
 
@@ -88,7 +88,7 @@ public sealed partial class InteractiveBrokersTwsClient :
             {
                 // A close order takes its label and comment from its entry's bracket, or none when
                 // that bracket is absent.
-                link = durableGate.TryGetLink(
+                link = orderLinkStore.TryGetLink(
                     entryOrderId,
                     out OrderBracket? entryBracket)
                     ? entryBracket
@@ -180,7 +180,7 @@ public sealed partial class InteractiveBrokersTwsClient :
 
         if (mayReduceFollowUps &&
             !cancelledOrderIds2.ContainsKey(order.NativeId) &&
-            durableGate
+            orderLinkStore
                 .GetFollowUpsByConid(order.Conid)
                 .Any(filter.IsCloseOrderOf))
         {
@@ -190,12 +190,12 @@ public sealed partial class InteractiveBrokersTwsClient :
         // This out argument writes the entry id into the filter, which MatchesEntryOrderId then
         // reads for every follow-up below.
         if (order.Filled > 0m &&
-            durableGate.TryGetEntryIdForClose(
+            orderLinkStore.TryGetEntryIdForClose(
                 order.NativeId,
                 out filter.EntryOrderId))
         {
             CloseOrder[] followUps =
-                durableGate.GetFollowUpsByConid(order.Conid);
+                orderLinkStore.GetFollowUpsByConid(order.Conid);
 
             for (int index = 0; index < followUps.Length; index++)
             {
@@ -290,7 +290,7 @@ public sealed partial class InteractiveBrokersTwsClient :
         // Only records that participate leave the in-flight set.
         if (participates)
         {
-            durableGate.RemoveInFlightByNativeOrderId(order.NativeId);
+            orderLinkStore.RemoveInFlightByNativeOrderId(order.NativeId);
         }
     }
 

@@ -34,7 +34,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
             {
                 parentBrokerOrderId = order.ParentId;
             }
-            else if (durableGate.TryGetEntryIdForClose(order.Id, out var entryId) && bracketSet.Contains(entryId))
+            else if (orderLinkStore.TryGetEntryIdForClose(order.Id, out var entryId) && bracketSet.Contains(entryId))
             {
                 parentBrokerOrderId = entryId;
             }
@@ -76,7 +76,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         foreach (var brokerOrderId in brokerOrderIds)
         {
             // The set keeps ids known to both sources from being counted twice.
-            var lineage = new HashSet<long>(durableGate.GetProtectionOrderIds(brokerOrderId));
+            var lineage = new HashSet<long>(orderLinkStore.GetProtectionOrderIds(brokerOrderId));
             decimal quantityOnId = 0;
             foreach (var order in pendingOrders.Values)
             {

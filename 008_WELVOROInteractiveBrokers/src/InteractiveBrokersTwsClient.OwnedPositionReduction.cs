@@ -85,7 +85,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         }
         // When several links exist for this position and side, the last one supplies the label and
         // comment.
-        link = durableGate.GetLinksByConid(matcher.Position.PositionId, (int)matcher.Position.TradeData.TradeSide).LastOrDefault();
+        link = orderLinkStore.GetLinksByConid(matcher.Position.PositionId, (int)matcher.Position.TradeData.TradeSide).LastOrDefault();
         if (link is not null)
         {
             matcher.Position.TradeData.Label = link.Label ?? "ar5e";
@@ -150,7 +150,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
     {
         // The owned volume is whatever the durable gate has allocated to these entry orders. A
         // closeOrderId of 0 is the default.
-        return durableGate.GetTotalAllocatedVolume(entryOrderIds, closeOrderId);
+        return orderLinkStore.GetTotalAllocatedVolume(entryOrderIds, closeOrderId);
     }
 
     public event EventHandler<TradePrintBatch> TradePrintsReceived

@@ -65,7 +65,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                     Unresolved = false,
                     Updated = DateTime.UtcNow.Ticks
                 };
-            this.durableGate.RemoveInFlightByNativeOrderId((long)requestId);
+            this.orderLinkStore.RemoveInFlightByNativeOrderId((long)requestId);
             // State is saved before rethrowing, so the persisted record already shows the resolved
             // order.
             SaveState();

@@ -75,7 +75,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                     // marked Unresolved with the mutation recorded.
                     Client.pendingOrders[order.NativeId] = updated;
 
-                    Client.durableGate.UpsertInFlight(updated.Reference, order.Conid, Resources.Messages.ho(), new long?((long)order.NativeId));
+                    Client.orderLinkStore.UpsertInFlight(updated.Reference, order.Conid, Resources.Messages.ho(), new long?((long)order.NativeId));
                     Client.SaveState();
                     TwsObject payload = Client.BuildOrderPayload(updated, orderType, limitPrice, stopPrice, order.Tif);
                     // This callback runs before the request is sent, so it has already fired even

@@ -27,7 +27,7 @@ namespace WELVORO.InteractiveBrokers
                 // The position is looked up in a fixed order: the durable close link first, then
                 // the broker parent id, then this client's own pending record. Only records with
                 // role CU or CV count.
-                if (durableGate.TryGetEntryIdForClose(order.Id, out long entryId))
+                if (orderLinkStore.TryGetEntryIdForClose(order.Id, out long entryId))
                 {
                     positionId = entryId;
                 }
@@ -77,7 +77,7 @@ namespace WELVORO.InteractiveBrokers
                 if (remaining <= 0) continue;
 
                 string? label;
-                if (durableGate.TryGetLink(positionId, out var link))
+                if (orderLinkStore.TryGetLink(positionId, out var link))
                     label = link.Label;
                 else if (positionId <= int.MaxValue)
                     label = pendingOrders.TryGetValue((int)positionId, out var positionOwner) ? positionOwner?.Label : null;
@@ -104,7 +104,7 @@ namespace WELVORO.InteractiveBrokers
             LoadState();
 
             // The set dedups ids matched both by the durable gate and by pending records.
-            HashSet<long> resolved = durableGate.GetMatchingCloseOrderIds(symbolId, orderIds).ToHashSet();
+            HashSet<long> resolved = orderLinkStore.GetMatchingCloseOrderIds(symbolId, orderIds).ToHashSet();
             foreach (long childId in orderIds)
             {
                 // Ids outside the positive int range can only be matched by the durable gate

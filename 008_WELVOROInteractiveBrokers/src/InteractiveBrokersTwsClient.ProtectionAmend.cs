@@ -45,7 +45,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                     cancellationToken.ThrowIfCancellationRequested();
                     // The id is recorded before sending, so if the send throws, cleanup still
                     // treats the order as possibly at the broker.
-                    durableGate.UpsertInFlight(order.Reference, order.Conid, Resources.Messages.hm(), order.Id);
+                    orderLinkStore.UpsertInFlight(order.Reference, order.Conid, Resources.Messages.hm(), order.Id);
                     requestIds.Add(order.Id);
                     if (order.Transmit)
                         isLocked = true;
@@ -55,7 +55,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                 // A timeout here raises TimeoutException, which ends up reported as indeterminate.
                 ProtoOAExecutionEvent[] events = await Task.WhenAll(pendingRequests.Values.Select(pending => pending.Task)).WaitAsync(TimeSpan.FromSeconds(30), cancellationToken).ConfigureAwait(false);
                 foreach (OrderRecord order in trades)
-                    durableGate.RemoveInFlight(order.Reference);
+                    orderLinkStore.RemoveInFlight(order.Reference);
                 if (events.Any(executionEvent => executionEvent.ExecutionType == ProtoOAExecutionType.OrderRejected))
                     throw new InvalidOperationException(Resources.Messages.Qv());
 
@@ -79,7 +79,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                     if (!requestIds.Contains(order.Id))
                     {
                         pendingOrders[order.Id] = pendingOrders[order.Id] with { Unresolved = false, Updated = DateTime.UtcNow.Ticks };
-                        durableGate.RemoveInFlight(order.Reference);
+                        orderLinkStore.RemoveInFlight(order.Reference);
                         continue;
                     }
 
@@ -92,13 +92,13 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
 
                     if (keep)
                     {
-                        durableGate.RemoveInFlight(order.Reference);
+                        orderLinkStore.RemoveInFlight(order.Reference);
                         continue;
                     }
 
                     if (pendingOrders[order.Id].Rejected || brokerOrdersById.TryGetValue(order.Id, out TrackedOrder? tracked) && !IsTerminalOrderStatus(tracked.Status))
                     {
-                        durableGate.RemoveInFlight(order.Reference);
+                        orderLinkStore.RemoveInFlight(order.Reference);
                         continue;
                     }
 
@@ -194,7 +194,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                     foreach (OrderRecord order in trades)
                     {
                         pendingOrders[order.Id] = pendingOrders[order.Id] with { Unresolved = false, Updated = DateTime.UtcNow.Ticks };
-                        durableGate.RemoveInFlight(order.Reference);
+                        orderLinkStore.RemoveInFlight(order.Reference);
                     }
 
                     SaveState();

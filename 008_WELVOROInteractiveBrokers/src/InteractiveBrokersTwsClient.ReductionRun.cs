@@ -42,7 +42,7 @@ public sealed partial class InteractiveBrokersTwsClient : IInteractiveBrokersCli
                 if (request.IsFinal)
                 {
                     var holdingFilter = new ExitHoldingFilter();
-                    var links = durableGate.GetLinksByConid(request.ExitPlan.SymbolId, (int)context.ClosingSide);
+                    var links = orderLinkStore.GetLinksByConid(request.ExitPlan.SymbolId, (int)context.ClosingSide);
                     var linkIds = links.Select(DelegateCache.Instance.GetBracketKey).ToArray();
                     // With no links, the broker snapshot lookup is skipped and the filled set is
                     // empty.
@@ -70,7 +70,7 @@ public sealed partial class InteractiveBrokersTwsClient : IInteractiveBrokersCli
                 var closeVolume = request.ExitPlan.CloseVolume;
                 // With no owned entries, allocations, snapshots and unfilled volume are all empty,
                 // and net filled is 0.
-                var allocated = context.OwnedEntries.Length != 0 ? durableGate.GetAllocatedVolumes(ids, 0L) : new Dictionary<long, long>();
+                var allocated = context.OwnedEntries.Length != 0 ? orderLinkStore.GetAllocatedVolumes(ids, 0L) : new Dictionary<long, long>();
                 Trading.OrderSnapshot[] snapshots = context.OwnedEntries.Length != 0
                     ? BuildOrderSnapshots(request.ExitPlan.SymbolId, ids)
                     : Array.Empty<Trading.OrderSnapshot>();
@@ -164,9 +164,9 @@ public sealed partial class InteractiveBrokersTwsClient : IInteractiveBrokersCli
                 // before anything is sent.
                 cancelledOrderIds2[context.ExitOrderId] = 0;
                 pendingOrders[context.ExitOrderId] = context.ExitSnapshotState;
-                durableGate.SetCloseConid(context.ExitOrderId, request.ExitPlan.SymbolId);
-                durableGate.UpsertInFlight(context.ExitKey, request.ExitPlan.SymbolId, Resources.Messages.ET(), context.ExitOrderId);
-                durableGate.SetFollowUp(new Trading.CloseOrder(
+                orderLinkStore.SetCloseConid(context.ExitOrderId, request.ExitPlan.SymbolId);
+                orderLinkStore.UpsertInFlight(context.ExitKey, request.ExitPlan.SymbolId, Resources.Messages.ET(), context.ExitOrderId);
+                orderLinkStore.SetFollowUp(new Trading.CloseOrder(
                     context.ExitOrderId,
                     request.ExitPlan.SymbolId,
                     (int)request.ExitPlan.ClosingSide,
@@ -207,7 +207,7 @@ public sealed partial class InteractiveBrokersTwsClient : IInteractiveBrokersCli
                         // A reduction is scheduled only if this close's follow-up record still
                         // exists and either the broker order is not terminal or unfilled volume
                         // grew past the baseline taken before sending.
-                        if (durableGate.GetFollowUpsByConid(request.ExitPlan.SymbolId).Any(context.MatchesCloseOrder))
+                        if (orderLinkStore.GetFollowUpsByConid(request.ExitPlan.SymbolId).Any(context.MatchesCloseOrder))
                         {
                             var stillWorking = brokerOrdersById.TryGetValue(context.ExitOrderId, out var order) && !IsTerminalOrderStatus(order.Status);
                             var unfilledRemains = ids.Length != 0 && SumUnfilledByFamily(request.ExitPlan.SymbolId, ids).Values.Sum() > context.RequestTicks;

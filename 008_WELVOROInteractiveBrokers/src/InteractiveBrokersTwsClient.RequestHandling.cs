@@ -126,7 +126,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
                             };
                             // The in-flight entry is removed before SaveState so the saved state
                             // no longer lists it.
-                            durableGate.RemoveInFlightByNativeOrderId(id);
+                            orderLinkStore.RemoveInFlightByNativeOrderId(id);
                             SaveState();
                         }
                         var rejected = new ProtoOAExecutionEvent

@@ -38,7 +38,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         lock (gate)
         {
             // The durable gate loads even when no cache file exists.
-            durableGate.Load();
+            orderLinkStore.Load();
 
             if (!File.Exists(cacheFilePath))
                 return;

@@ -16,8 +16,8 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         internal async Task<ProtoOAExecutionEvent> ExecuteWithEventAsync(CancellationToken cancellationToken)
         {
             var client = Scope.Client;
-            client.durableGate.RemoveInFlight(ExitKey);
-            client.durableGate.RemoveFollowUp(ExitOrderId);
+            client.orderLinkStore.RemoveInFlight(ExitKey);
+            client.orderLinkStore.RemoveFollowUp(ExitOrderId);
             var pending = client.pendingOrders;
             // The record is copied with Unresolved cleared and a fresh tick stamp. It is saved
             // before the awaits below, so the persisted state already holds it.
@@ -68,7 +68,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
             {
                 // Only BrokerRequestException gets this call before being wrapped. Other
                 // exceptions propagate without it.
-                client.durableGate.RemoveFollowUp(ExitOrderId);
+                client.orderLinkStore.RemoveFollowUp(ExitOrderId);
                 throw ExitCloseHelpers.WrapNotSent(ex, false);
             }
         }

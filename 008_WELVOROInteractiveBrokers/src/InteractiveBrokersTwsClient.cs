@@ -12,7 +12,7 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
     private readonly TwsSession session;
     private readonly ILogger<InteractiveBrokersTwsClient> logger;
     private readonly string cacheFilePath;
-    private readonly EventSink durableGate;
+    private readonly OrderLinkStore orderLinkStore;
     private const byte StateDisconnected = 0, StateConnecting = 1, StateConnected = 2, StateFaulted = 3;
     private int lifecycleState;
     private InteractiveBrokersClient? client;

@@ -9,13 +9,13 @@ public class OrderStateFilesTests
     public void Links_in_flight_orders_and_follow_ups_survive_a_reload_of_the_state_file()
     {
         var path = Path.Combine(Path.GetTempPath(), "ib-state-" + Guid.NewGuid().ToString("N"), "links.json");
-        var sink = new EventSink(path);
+        var sink = new OrderLinkStore(path);
         sink.UpsertLink(101, 265598, 1, "entry", "note");
         sink.AddProtectionOrderId(101, 265598, 1, 102);
         sink.UpsertInFlight("CE00AABBCCDDEEFF0011", 265598, "place");
         sink.SetFollowUp(new CloseOrder(201, 265598, 2, null, [], DateTime.UtcNow.Ticks));
 
-        var reloaded = new EventSink(path);
+        var reloaded = new OrderLinkStore(path);
         reloaded.Load();
 
         Assert.True(reloaded.TryGetLink(101, out var link));
@@ -25,7 +25,7 @@ public class OrderStateFilesTests
         Assert.Equal(201, Assert.Single(reloaded.GetFollowUpsByConid(265598)).CloseOrderId);
 
         reloaded.RemoveFollowUp(201);
-        var again = new EventSink(path);
+        var again = new OrderLinkStore(path);
         again.Load();
         Assert.Empty(again.GetFollowUpsByConid(null));
     }
@@ -34,11 +34,11 @@ public class OrderStateFilesTests
     public void A_partly_written_state_file_is_refused_rather_than_loaded_empty_and_overwritten()
     {
         var path = Path.Combine(Path.GetTempPath(), "ib-state-" + Guid.NewGuid().ToString("N"), "links.json");
-        new EventSink(path).UpsertLink(101, 265598, 1, "entry", "note");
+        new OrderLinkStore(path).UpsertLink(101, 265598, 1, "entry", "note");
         var text = File.ReadAllText(path);
         File.WriteAllText(path, text[..(text.Length / 2)]);
 
-        Assert.ThrowsAny<System.Text.Json.JsonException>(() => new EventSink(path));
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => new OrderLinkStore(path));
     }
 
     [Fact]

@@ -7,7 +7,7 @@ namespace Trading;
 /// Keeps entry-order links, orders awaiting broker confirmation and close follow-ups in memory, and
 /// rewrites the whole JSON file after every change that alters state.
 /// </summary>
-internal sealed class EventSink
+internal sealed class OrderLinkStore
 {
     private readonly string filePath;
 
@@ -41,7 +41,7 @@ internal sealed class EventSink
     /// </summary>
     private readonly Dictionary<long, long> conidsByCloseOrderId = [];
 
-    public EventSink(string filePath)
+    public OrderLinkStore(string filePath)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(filePath);
         this.filePath = filePath;
