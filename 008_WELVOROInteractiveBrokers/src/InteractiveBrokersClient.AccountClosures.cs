@@ -133,7 +133,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         {
         }
         internal bool
-        MatchesOrder(global::Trading.OrderRequest order)
+        MatchesOrder(global::Trading.OrderOwnership order)
         {
             // NativeId must have a value here, because reading Value on an empty nullable throws
             // InvalidOperationException.
@@ -173,7 +173,7 @@ private sealed class ClientContext
         Signaled;
 
 
-        public global::Trading.OrderRequest Order;
+        public global::Trading.OrderOwnership Order;
 
 
 
@@ -196,7 +196,7 @@ private sealed class ClientContext
         {
             // The order is stored only after submission completes. If submission throws, neither
             // positionsByKey nor the exit probe is touched.
-            global::Trading.OrderRequest order = Order with { Unresolved = false };
+            global::Trading.OrderOwnership order = Order with { Unresolved = false };
             // Submission uses CancellationToken.None, so it cannot be cancelled from here.
             await Client.ownershipStore.SaveAsync(order, CancellationToken.None);
             Client.positionsByKey[OrderKey] = order;

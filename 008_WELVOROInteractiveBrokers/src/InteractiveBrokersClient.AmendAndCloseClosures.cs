@@ -91,13 +91,13 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         public long NativeOrderId;
         public double? TargetPrice;
         public double? ProtectionPrice;
-        public Func<Trading.OrderRequest, bool> OrderMatcher;
+        public Func<Trading.OrderOwnership, bool> OrderMatcher;
 
         /// <summary>
         /// Only NativeOrderId is compared. Orders with the same id match regardless of their other
         /// fields.
         /// </summary>
-        internal bool MatchesOrder(Trading.OrderRequest order)
+        internal bool MatchesOrder(Trading.OrderOwnership order)
         {
             return order.NativeOrderId == NativeOrderId;
         }

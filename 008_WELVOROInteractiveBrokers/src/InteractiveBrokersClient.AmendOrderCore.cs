@@ -66,7 +66,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             // When both prices are set, the limit price is checked against the protection levels.
             ValidateProtectionLevels(contract, session.Order.TradeData.TradeSide, primaryProtection.Price, secondaryProtection.Price, session.Price ?? session.StopPrice);
         }
-        Trading.OrderRequest request = positionsByKey.Values.FirstOrDefault(session.HasNativeOrderId);
+        Trading.OrderOwnership request = positionsByKey.Values.FirstOrDefault(session.HasNativeOrderId);
         Dictionary<string, object> dictionary = new Dictionary<string, object>
         {
             [Resources.Messages.dF()] = AccountCode,

@@ -15,9 +15,9 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
 {
     public async Task LoadLiveOrdersAsync(CancellationToken ct = default)
     {
-        IReadOnlyList<global::Trading.OrderRequest> orders = await ownershipStore.LoadAllAsync(ct).ConfigureAwait(false);
+        IReadOnlyList<global::Trading.OrderOwnership> orders = await ownershipStore.LoadAllAsync(ct).ConfigureAwait(false);
         orderLinkStore.Load();
-        foreach (global::Trading.OrderRequest item in orders)
+        foreach (global::Trading.OrderOwnership item in orders)
         {
             // Keyed by client order id, so a repeated id keeps the last order. Orders without a
             // native id are still recorded here.

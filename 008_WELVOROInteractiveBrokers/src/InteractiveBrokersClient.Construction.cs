@@ -113,7 +113,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
     private TimeSpan closeFillWait = TimeSpan.FromSeconds(6);
     private readonly ConcurrentDictionary<long, byte> activeSubscriptions = new();
     private readonly ConcurrentDictionary<long, byte> pendingCloses = new();
-    private readonly ConcurrentDictionary<string, Trading.OrderRequest> positionsByKey = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, Trading.OrderOwnership> positionsByKey = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<long, string> clientIdsByOrderId = new();
     private readonly ConcurrentDictionary<long, TrackedOrderSnapshot> trackedOrders = new();
     private readonly ConcurrentDictionary<long, ConcurrentDictionary<long, long>> dealVolumes = new();

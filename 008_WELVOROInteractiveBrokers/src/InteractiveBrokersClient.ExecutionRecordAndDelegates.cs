@@ -293,14 +293,14 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         public static Func<long, bool>? IsPositiveParentId;
         public static Func<TrackedOrderSnapshot, bool>? IsOrderSnapshotActive;
         public static Func<TrackedOrderSnapshot, long>? OrderSnapshotId;
-        public static Func<Trading.OrderRequest, bool>? IsTradeDealActive;
-        public static Func<Trading.OrderRequest, long>? TradeDealId;
+        public static Func<Trading.OrderOwnership, bool>? IsTradeDealActive;
+        public static Func<Trading.OrderOwnership, long>? TradeDealId;
         public static Func<Trading.OrderReference, bool>? IsProtectionEntryActive;
         public static Func<Trading.OrderReference, long>? ProtectionEntryId;
         public static Func<Trading.CloseOrder, bool>? IsExitOrderActive;
         public static Func<Trading.CloseOrder, long>? ExitOrderId;
-        public static Func<Trading.OrderRequest, bool>? IsTradeDealMatch;
-        public static Func<Trading.OrderRequest, string>? TradeDealSymbol;
+        public static Func<Trading.OrderOwnership, bool>? IsTradeDealMatch;
+        public static Func<Trading.OrderOwnership, string>? TradeDealSymbol;
         public static Func<Trading.OrderReference, bool>? IsProtectionMatch;
         public static Func<Trading.OrderReference, string>? ProtectionSymbol;
         public static Func<ProtoOAOrder, long>? OrderIdThree;

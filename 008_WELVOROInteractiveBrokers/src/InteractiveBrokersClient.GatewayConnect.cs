@@ -34,7 +34,7 @@ namespace WELVORO.InteractiveBrokers
                 : new InteractiveBrokersGatewaySessionInfo(cookieHeader, configuration.CsrfToken, token, DateTime.UtcNow);
         }
 
-        private async Task AmendVolumeAsync(Trading.OrderRequest request, long orderId)
+        private async Task AmendVolumeAsync(Trading.OrderOwnership request, long orderId)
         {
             var pendingOrder = request with { Unresolved = false, NativeOrderId = orderId };
 

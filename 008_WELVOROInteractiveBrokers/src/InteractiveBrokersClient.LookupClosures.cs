@@ -104,11 +104,11 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
         }
     }
 
-    private sealed class OrderRequest
+    private sealed class UnresolvedSymbolFilter
     {
         public long? SymbolFilter;
 
-        internal bool IsUnresolvedSymbolMatch(global::Trading.OrderRequest request)
+        internal bool IsUnresolvedSymbolMatch(global::Trading.OrderOwnership request)
         {
             // Only unresolved requests match; no filter accepts any symbol.
             return request.Unresolved && (!this.SymbolFilter.HasValue || request.SymbolId == this.SymbolFilter.Value);

@@ -33,7 +33,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
             await Client.DrainEventsAsync(CancellationToken).ConfigureAwait(false);
 
             // The matcher delegate is built once and cached, so repeated calls reuse it.
-            Trading.OrderRequest? request = Client.positionsByKey.Values.FirstOrDefault(OrderMatcher ??= new Func<Trading.OrderRequest, bool>(MatchesOrder));
+            Trading.OrderOwnership? request = Client.positionsByKey.Values.FirstOrDefault(OrderMatcher ??= new Func<Trading.OrderOwnership, bool>(MatchesOrder));
 
             // The contract id is resolved from the first source that knows the order: an open
             // position request, then the order cache, then tracked orders. It stays null when none
@@ -159,7 +159,7 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
 
         public double? StopPrice;
 
-        internal bool HasNativeOrderId(Trading.OrderRequest request)
+        internal bool HasNativeOrderId(Trading.OrderOwnership request)
         {
             return request.NativeOrderId == NativeOrderId;
         }

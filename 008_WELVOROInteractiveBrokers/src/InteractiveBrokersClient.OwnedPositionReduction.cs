@@ -33,17 +33,17 @@ public sealed partial class InteractiveBrokersClient : ILiveBrokerAccountPositio
   return orderLinkStore.GetTotalAllocatedVolume(entryOrderIds, closeOrderId);
  }
 
- private static CachedOrderRequest ToProtectedOrder(Trading.OrderRequest order)
+ private static CachedOrderRequest ToProtectedOrder(Trading.OrderOwnership order)
  {
   return new CachedOrderRequest(order.SymbolId, (ProtoOATradeSide)order.Side, order.Volume, (ProtoOAOrderType)order.OrderType, order.Label, order.Comment, order.SymbolId, order.IsClosingOrder, false, null);
  }
 
- private static int ResolveVolumeDigits(Trading.OrderRequest order, PositionSnapshot contract)
+ private static int ResolveVolumeDigits(Trading.OrderOwnership order, PositionSnapshot contract)
  {
   return order.VolumeDigits ?? contract.OrderVolumeDigits;
  }
 
- private static long? ComputeLotSize(Trading.OrderRequest order, PositionSnapshot contract)
+ private static long? ComputeLotSize(Trading.OrderOwnership order, PositionSnapshot contract)
  {
   // The order's own precision wins. The contract's order precision applies only when the order
   // gives none.

@@ -45,21 +45,21 @@ public sealed partial class InteractiveBrokersClient
 
     private async Task EnsureNoUnresolvedMutationAsync(CancellationToken cancellationToken, long? symbolId)
     {
-        var request = new OrderRequest();
-        request.SymbolFilter = symbolId;
+        var filter = new UnresolvedSymbolFilter();
+        filter.SymbolFilter = symbolId;
 
         // Pending events are drained first so the checks below see the latest order updates.
         await DrainEventsAsync(cancellationToken).ConfigureAwait(false);
 
         // If an order's outcome is still unknown, this throws instead of going on with another
         // mutation.
-        var exitReference = orderLinkStore.FindInFlightByConid(request.SymbolFilter);
+        var exitReference = orderLinkStore.FindInFlightByConid(filter.SymbolFilter);
         if (exitReference != null)
             throw new LiveBrokerMutationIndeterminateException(
                 $"{Resources.Messages.mN()}{exitReference.ClientOrderId}{Resources.Messages.Cw()}{exitReference.Kind}{Resources.Messages.mn()}"
                 + Resources.Messages.mO());
 
-        var pendingOrder = positionsByKey.Values.FirstOrDefault(request.IsUnresolvedSymbolMatch);
+        var pendingOrder = positionsByKey.Values.FirstOrDefault(filter.IsUnresolvedSymbolMatch);
         if (pendingOrder != null)
             throw new LiveBrokerMutationIndeterminateException(
                 Resources.Messages.mN() + pendingOrder.ClientOrderId + Resources.Messages.mo());

@@ -53,7 +53,7 @@ public sealed partial class InteractiveBrokersClient
         context.OrderKey = !string.IsNullOrWhiteSpace(requestedClientOrderId)
             ? requestedClientOrderId
             : CreateClientOrderId(label);
-        context.Order = new Trading.OrderRequest(
+        context.Order = new Trading.OrderOwnership(
             1,
             ownershipStore.Scope,
             context.OrderKey,

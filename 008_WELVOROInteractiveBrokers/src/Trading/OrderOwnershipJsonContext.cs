@@ -1,6 +1,6 @@
 namespace Trading
 {
-    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Trading.OrderRequest), TypeInfoPropertyName = "InteractiveBrokersOrderOwnership")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Trading.OrderOwnership), TypeInfoPropertyName = "InteractiveBrokersOrderOwnership")]
     internal partial class OrderOwnershipJsonContext : global::System.Text.Json.Serialization.JsonSerializerContext
     {
     }

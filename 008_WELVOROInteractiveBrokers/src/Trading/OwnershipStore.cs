@@ -20,16 +20,16 @@ internal sealed class OwnershipStore
         folder = Path.Combine(dataFolder, "state", "orders", Scope);
     }
 
-    public async Task<IReadOnlyList<OrderRequest>> LoadAllAsync(
+    public async Task<IReadOnlyList<OrderOwnership>> LoadAllAsync(
         CancellationToken ct)
     {
-        if (!Directory.Exists(folder)) return Array.Empty<OrderRequest>();
-        List<OrderRequest> ownerships = new();
+        if (!Directory.Exists(folder)) return Array.Empty<OrderOwnership>();
+        List<OrderOwnership> ownerships = new();
         foreach (string path in Directory.EnumerateFiles(folder, "*.json"))
         {
             // One bad file throws and fails the whole load.
             string json = await File.ReadAllTextAsync(path, ct);
-            OrderRequest ownership = JsonSerializer.Deserialize(
+            OrderOwnership ownership = JsonSerializer.Deserialize(
                 json, OrderOwnershipJsonContext.Default.InteractiveBrokersOrderOwnership)
                 ?? throw new InvalidDataException("Interactive Brokers order ownership was null.");
             Validate(ownership);
@@ -42,7 +42,7 @@ internal sealed class OwnershipStore
         return ownerships;
     }
 
-    public Task SaveAsync(OrderRequest ownership, CancellationToken ct)
+    public Task SaveAsync(OrderOwnership ownership, CancellationToken ct)
     {
         // Validating first means nothing is written that LoadAllAsync would reject.
         Validate(ownership);
@@ -57,7 +57,7 @@ internal sealed class OwnershipStore
             ownership, OrderOwnershipJsonContext.Default.InteractiveBrokersOrderOwnership), ct);
     }
 
-    private void Validate(OrderRequest ownership)
+    private void Validate(OrderOwnership ownership)
     {
         // Version 2 records must not be closing orders, must have an anchor in the client order id
         // format, and must have a registration equal to their own id; version 1 records have

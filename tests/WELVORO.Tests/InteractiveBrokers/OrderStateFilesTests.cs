@@ -46,7 +46,7 @@ public class OrderStateFilesTests
     {
         var folder = Path.Combine(Path.GetTempPath(), "ib-orders-" + Guid.NewGuid().ToString("N"));
         var store = new OwnershipStore(folder, "https://127.0.0.1:5000/v1/api", "DU1234567", true);
-        var order = new OrderRequest(1, store.Scope, "CE00AABBCCDDEEFF0011", 265598, 100, 1, 1, "entry", "note", "DAY", false, 7001);
+        var order = new OrderOwnership(1, store.Scope, "CE00AABBCCDDEEFF0011", 265598, 100, 1, 1, "entry", "note", "DAY", false, 7001);
 
         await store.SaveAsync(order, CancellationToken.None);
         Assert.Equal(order, Assert.Single(await store.LoadAllAsync(CancellationToken.None)));

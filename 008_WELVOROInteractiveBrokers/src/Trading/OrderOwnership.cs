@@ -4,7 +4,7 @@ namespace Trading
     /// Equality compares every field by value; omitted trailing arguments leave digits and
     /// references null and flags false.
     /// </summary>
-    internal sealed record OrderRequest(
+    internal sealed record OrderOwnership(
         int Version,
         string AccountScope,
         string ClientOrderId,
