@@ -204,12 +204,13 @@ builder.Services.AddSingleton<CloudLiveTradingAccountStore>();
 builder.Services.AddScoped<CloudOptimizationActorResolver>();
 
 // ── CORS Configuration ────────────────────────────────────────────────────
-// Allow the frontend app (Electron/React via Vite dev server) to call this backend API.
+// Allow the frontend app (Electron/React via Vite dev server) to call this backend API;
+// only loopback and app:// origins, so other web pages cannot drive it.
 builder.Services.AddCors(options =>
 {
     options.AddPolicy("WELVORO", policy =>
     {
-        policy.AllowAnyOrigin()
+        policy.SetIsOriginAllowed(origin => Uri.TryCreate(origin, UriKind.Absolute, out var uri) && (uri.IsLoopback || uri.Scheme == "app"))
               .AllowAnyHeader()
               .WithMethods("GET", "POST", "PUT", "DELETE", "OPTIONS");
     });
