@@ -319,11 +319,11 @@ if (useMcpStdio)
 else
 {
     // ── Kestrel Server Configuration ──────────────────────────────────────────
-    // Listen on all network interfaces (0.0.0.0) so the frontend can connect via
-    // localhost (127.0.0.1) regardless of the machine's network configuration.
+    // Listen on the loopback interface only: the frontend connects via localhost
+    // (127.0.0.1), and no route enforces authentication, so other hosts must not reach it.
     builder.WebHost.ConfigureKestrel(options =>
     {
-        options.ListenAnyIP(5197);                                         // HTTP: 0.0.0.0:5197
+        options.ListenLocalhost(5197);                                     // HTTP: localhost:5197
         options.ListenLocalhost(5002, listenOptions => listenOptions.UseHttps()); // HTTPS: localhost:5002
     });
 }
