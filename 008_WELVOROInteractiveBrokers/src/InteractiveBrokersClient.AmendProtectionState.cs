@@ -164,8 +164,9 @@ public sealed partial class InteractiveBrokersClient :
                 if (ownedEntries.Length == 0)
                     throw new InvalidOperationException(Resources.Messages.qt());
 
-                // Unless it was already set, this defaults to the open position's volume.
-                HolderVolume ??= position.TradeData.Volume;
+                // Unless it was already set, this defaults to the open position's volume, or to
+                // zero when no position is open.
+                HolderVolume ??= position?.TradeData.Volume ?? 0L;
 
                 var entryIds = ownedEntries
                     .Select(DelegateCache.Instance.GetOwnedIdentifier)
