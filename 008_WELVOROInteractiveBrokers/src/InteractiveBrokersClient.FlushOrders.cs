@@ -22,7 +22,7 @@ namespace WELVORO.InteractiveBrokers
 			ILiveBrokerCapabilityGate,
 			IDisposable
 	{
-		private async Task FlushOrdersAsync(CancellationToken cancellationToken, long? closeOrderId)
+		private async Task FlushOrdersAsync(CancellationToken cancellationToken, long? conid)
 		{
 			if (orderLinkStore.GetFollowUpsByConid((long?)null).Length == 0)
 			{
@@ -34,7 +34,7 @@ namespace WELVORO.InteractiveBrokers
 			{
 				// Read again under the gate, since the list may have changed while waiting.
 				var closeOrders = orderLinkStore.GetFollowUpsByConid((long?)null)
-					.Where(closeOrder => closeOrderId is null || closeOrder.CloseOrderId == closeOrderId.Value)
+					.Where(closeOrder => conid is null || closeOrder.Conid == conid.Value)
 					.ToArray();
 
 				foreach (var closeOrder in closeOrders)
