@@ -15,8 +15,9 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
         long ContractId,
         CancellationToken cancellationToken = default)
     {
-        ContractDetails? metadata = await this.RequestContractDetailsAsync(ContractId, cancellationToken).ConfigureAwait(false);
-        return metadata!.Quantity;
+        ContractDetails metadata = await this.RequestContractDetailsAsync(ContractId, cancellationToken).ConfigureAwait(false)
+            ?? throw new NotSupportedException($"IB TWS contract {ContractId} has an unsupported security type.");
+        return metadata.Quantity;
     }
 
     public async Task<IReadOnlyList<ProtoOADeal>> GetRecentDealHistoryAsync(

@@ -139,7 +139,8 @@ public sealed partial class InteractiveBrokersTwsClient : ILiveBrokerAccountPosi
     {
         // Only the price part of the fetched details is returned.
         var details = await RequestContractDetailsAsync(contractId, cancellationToken)
-            .ConfigureAwait(false);
+            .ConfigureAwait(false)
+            ?? throw new NotSupportedException($"IB TWS contract {contractId} has an unsupported security type.");
         return details.Price;
     }
 }
