@@ -72,7 +72,7 @@ internal sealed class HistoryLoader
         IReadOnlyList<Trade> trades,
         CancellationToken cancellationToken) => WriteAsync(
             provider,
-            Symbols.EquityBest,
+            Resources.Messages.eG(),
             BinaryBarReader.BarType.Trade,
             BinaryBarReader.TimeframeType.Tick,
             trades.Select(static trade => new MarketRecord(
@@ -87,7 +87,7 @@ internal sealed class HistoryLoader
         IReadOnlyList<Quote> quotes,
         CancellationToken cancellationToken) => WriteAsync(
             provider,
-            Symbols.EquityBest,
+            Resources.Messages.DateDomain(),
             BinaryBarReader.BarType.Quote,
             BinaryBarReader.TimeframeType.Tick,
             quotes.Select(static quote => new MarketRecord(
