@@ -36,12 +36,12 @@ public sealed partial class AlpacaClient : IDisposable, ILiveBrokerReadableDealH
       // A new array is stored, so previous still holds the old depths for the rollback below. The
       // new depth is appended to the existing ones rather than replacing them.
       depthSubscriptions[symbolId] = [.. previous, depth];
-      await RefreshAsync(cancellationToken).ConfigureAwait(false);
       try {
+        await RefreshAsync(cancellationToken).ConfigureAwait(false);
         await StartAsync(cancellationToken).ConfigureAwait(false);
       } catch (Exception) {
-        // On a failed start the map returns to its earlier state: a symbol that had no depths
-        // loses its key instead of keeping an empty array.
+        // On a failed refresh or start the map returns to its earlier state: a symbol that had no
+        // depths loses its key instead of keeping an empty array.
         if (previous.Length != 0) {
           depthSubscriptions[symbolId] = previous;
         } else {
