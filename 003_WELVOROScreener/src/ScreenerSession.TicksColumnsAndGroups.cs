@@ -129,7 +129,7 @@ public sealed partial class ScreenerSession
     public bool AddColumn(ScreenerColumnSpec spec)
     {
         ArgumentNullException.ThrowIfNull(spec);
-        if (!string.IsNullOrWhiteSpace(spec.Timeframe)) throw new ArgumentException("Screener column timeframe is required.", nameof(spec));
+        if (string.IsNullOrWhiteSpace(spec.Timeframe)) throw new ArgumentException("Screener column timeframe is required.", nameof(spec));
         lock (syncRoot)
         {
             // Reject duplicate column ids.

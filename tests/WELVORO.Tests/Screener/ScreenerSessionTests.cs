@@ -51,6 +51,18 @@ public class ScreenerSessionTests
         Assert.All(alerts, alert => Assert.Equal("breakout", alert.RuleId));
     }
 
+    [Fact]
+    public void AnAddedColumnNeedsItsTimeframe()
+    {
+        var session = new ScreenerSession(new ScreenerConfig { Name = "added", Rows = [Row("AAPL")] }, clock: () => Day);
+        session.OnTick("AAPL", Trade("AAPL", 0, 140m));
+        var close = new ScreenerColumnSpec { Id = "close", Kind = ScreenerColumnKind.Quote, QuoteField = ScreenerQuoteField.Close, Title = "Close" };
+
+        Assert.Throws<ArgumentException>(() => session.AddColumn(close));
+        Assert.True(session.AddColumn(close with { Timeframe = "1m" }));
+        Assert.Equal(140m, session.GetRowColumnValue("AAPL", "close"));
+    }
+
     private sealed record Close(decimal? Value) : IScreenerRowValues
     {
         public decimal? GetColumnValue(string columnId) => columnId == "close" ? Value : null;
