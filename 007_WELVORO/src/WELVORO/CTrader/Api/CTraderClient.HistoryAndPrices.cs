@@ -105,7 +105,7 @@ public sealed partial class CTraderClient : IDisposable {
                 if (resp.Trendbar == null || resp.Trendbar.Count == 0) break;
                 long largestTimestamp = 0;
                 foreach (var bar in resp.Trendbar) {
-                    long timestamp = (long)((resp.TimestampInMinutes * 60L + (long)bar.UtcTimestampInMinutes) * 1000L);
+                    long timestamp = (long)bar.UtcTimestampInMinutes * 60000L;
                     // Bars outside the requested range are not yielded but still advance the
                     // cursor.
                     if (timestamp >= fromTimestamp && timestamp <= toTimestamp) {
