@@ -9,7 +9,8 @@ namespace WELVORO.CTrader.Download;
 
 /// <summary>
 /// Downloads trendbars for one symbol and period and stores them through the writer. Daily bars are
-/// checked and filtered first. Intraday bars are stored as received.
+/// checked and filtered first. Minute bars are stored as received. The writer has no file for other
+/// periods, so those are refused before any bar is requested.
 /// </summary>
 public sealed class TrendbarDownloader
 {
@@ -181,7 +182,7 @@ public sealed class TrendbarDownloader
 
         int barCount = 0;
 
-        // Only daily bars are checked. Intraday bars skip this block and are always stored.
+        // Only daily bars are checked. Minute bars skip this block and are always stored.
         if (period == ProtoOATrendbarPeriod.D1)
         {
             var dailyBars = new List<DailyBar>();
@@ -233,6 +234,11 @@ public sealed class TrendbarDownloader
         }
         else
         {
+            // The intraday writer files every bar as a minute bar, so hourly and four-hour bars
+            // would be mixed into the minute file.
+            if (period != ProtoOATrendbarPeriod.M1)
+                throw new NotSupportedException($"Only minute and daily trendbars can be stored, not {period}.");
+
             var quoteBars = new List<QuoteBar>();
 
             await foreach (var bar in _client.GetTrendbarsAsync(
