@@ -27,12 +27,11 @@ public sealed partial class BinanceClient :
         [EnumeratorCancellation] CancellationToken token
         )
     {
-        // M4 and M10 have no matching exchange interval and are rejected with the period in the
-        // message. Any other unlisted value is also rejected.
+        // M2, M4 and M10 have no matching exchange interval and are rejected with the period in
+        // the message. Any other unlisted value is also rejected.
         var interval = period switch
         {
                 ProtoOATrendbarPeriod.M1  => StringTable.ResourceText136(),
-                ProtoOATrendbarPeriod.M2  => StringTable.ResourceText136(),
                 ProtoOATrendbarPeriod.M3  => StringTable.ResourceText304(),
                 ProtoOATrendbarPeriod.M5  => StringTable.ResourceText305(),
                 ProtoOATrendbarPeriod.M15 => StringTable.ResourceText306(),
@@ -43,7 +42,7 @@ public sealed partial class BinanceClient :
                 ProtoOATrendbarPeriod.D1  => StringTable.ResourceText138(),
                 ProtoOATrendbarPeriod.W1  => StringTable.ResourceText143(),
                 ProtoOATrendbarPeriod.MN1 => StringTable.ResourceText144(),
-                ProtoOATrendbarPeriod.M4 or ProtoOATrendbarPeriod.M10 => throw new NotSupportedException(
+                ProtoOATrendbarPeriod.M2 or ProtoOATrendbarPeriod.M4 or ProtoOATrendbarPeriod.M10 => throw new NotSupportedException(
                     $"{StringTable.ResourceText329()}{period}{StringTable.ResourceText330()}"),
             _ => throw new NotSupportedException(StringTable.ResourceText331()),
         };
