@@ -92,17 +92,22 @@ public sealed partial class BinanceClient : IDisposable, ILiveBrokerAccountValue
         double? stopPrice = null,
         CancellationToken cancellationToken = default)
     {
-        // A failed cancel throws here, so no replaced event is returned.
+        // Binance cannot change a working order's prices, so the open order is read first, then
+        // cancelled and placed again with its symbol, side, type and unfilled volume at the new
+        // prices. A price not given keeps the order's own.
+        var working = (await ReconcileAsync(cancellationToken)).Order.FirstOrDefault(order => order.OrderId == orderId)
+            ?? throw new InvalidOperationException($"Binance order {orderId} is not open.");
+        // A failed cancel throws here, so no replacement is placed and no replaced event is returned.
         await CancelOrderAsync(orderId, cancellationToken);
-        return new ProtoOAExecutionEvent
-        {
-            ExecutionType = ProtoOAExecutionType.OrderReplaced,
-            Order = new ProtoOAOrder
-            {
-                OrderId = orderId,
-                OrderStatus = ProtoOAOrderStatus.OrderStatusCancelled
-            }
-        };
+        var replacement = await PlacePendingOrderAsync(working.TradeData.SymbolId, working.OrderType, working.TradeData.TradeSide,
+            working.TradeData.Volume - working.ExecutedVolume,
+            limitPrice ?? (working.HasLimitPrice ? working.LimitPrice : null),
+            stopPrice ?? (working.HasStopPrice ? working.StopPrice : null),
+            working.TradeData.Label, working.TradeData.Comment, cancellationToken: cancellationToken);
+        // The accepted replacement is reported as the replaced order; a fill or rejection keeps its own type.
+        if (replacement.ExecutionType == ProtoOAExecutionType.OrderAccepted)
+            replacement.ExecutionType = ProtoOAExecutionType.OrderReplaced;
+        return replacement;
     }
 
     private ProtoOADeal BuildDeal(BinanceSymbol symbol, long dealId, long orderId, ProtoOATradeSide tradeSide, decimal volume, decimal executionPrice, long timestamp, decimal commission, string commissionAsset)
