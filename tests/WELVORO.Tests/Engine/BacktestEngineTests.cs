@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using SynoVik.MovingAverageCrossover;
+using WELVORO.Algorithms;
 using WELVORO.Core.Events;
 using WELVORO.Core.Models;
 using WELVORO.Data.Loading;
@@ -111,6 +112,37 @@ public class BacktestEngineTests
 
         Assert.Contains("App.Text.StringTable", error!.StackTrace);
         Assert.Contains("FetchInitialTradeableSymbolDataAsync", error.StackTrace);
+    }
+
+    /// <summary>Schedules a daily task that, on its first day, cancels itself and schedules another.</summary>
+    private sealed class ReschedulingAlgorithm : AlgorithmBase
+    {
+        public int SecondRuns;
+        public int ThirdRuns;
+
+        protected override void OnInit()
+        {
+            Engine.Schedule("first", TimeSpan.Zero, () =>
+            {
+                Engine.Unschedule("first");
+                Engine.Schedule("second", TimeSpan.Zero, () => SecondRuns++);
+            });
+            Engine.Schedule("third", TimeSpan.Zero, () => ThirdRuns++);
+        }
+    }
+
+    [Fact]
+    public async Task AScheduledTaskMayScheduleAndUnscheduleWhileTheDayIsDispatched()
+    {
+        var engine = new BacktestEngine(new BarLoader(FallRiseFall()), new EventBus());
+        var algorithm = new ReschedulingAlgorithm();
+
+        var error = await Record.ExceptionAsync(() => engine.RunAsync(algorithm, Config()));
+
+        // The task after the changing one still fires on the first day, and the new task from the
+        // next day on; the run again stops at the accounting table.
+        Assert.Contains("NativePortfolioAccountObservation", error!.StackTrace);
+        Assert.Equal((59, 60), (algorithm.SecondRuns, algorithm.ThirdRuns));
     }
 
     [Theory]

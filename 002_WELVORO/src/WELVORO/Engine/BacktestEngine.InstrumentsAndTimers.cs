@@ -263,9 +263,14 @@ public sealed partial class BacktestEngine : IAlgorithmExecutionContext
         {
             return;
         }
-        // Invoke callbacks in declaration order.
-        foreach (DailyCallback call in _dailyCallbacks)
+        // Invoke callbacks in declaration order, over a copy, so a callback may Schedule or
+        // Unschedule; a task removed earlier in the same pass does not fire.
+        foreach (DailyCallback call in _dailyCallbacks.ToArray())
         {
+            if (!_dailyCallbacks.Contains(call))
+            {
+                continue;
+            }
             // Hasn't fired today?
             if (!(barTimeUtc.Date > call.LastFiredDate))
             {
