@@ -284,7 +284,7 @@ public sealed partial class OrderManager : IOrderExecutionContext
         }
 
         // Fails rather than assuming zero when the position has no tracked margin.
-        if (!_localVirtualBasePrice.TryGetValue(position.Id, out var currentPositionMargin))
+        if (!_positionMargins.TryGetValue(position.Id, out var currentPositionMargin))
         {
             throw new InvalidDataException(
                 $"No locked margin is tracked for hedge position {position.Id}.");
