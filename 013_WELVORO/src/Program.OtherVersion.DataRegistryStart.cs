@@ -437,6 +437,8 @@ app.MapScalarApiReference();
 // pages that must never be cached or served by the browser.
 // Also blocks any non-asset file directly at wwwroot root (e.g. admin.html).
 // Allowed exceptions: CSS/JS/image/font assets in the 3 Dispatch asset folders.
+// A request that routing matched to an endpoint is no static file and passes; the
+// catch-all route below repeats this check for the paths it takes.
 app.Use(async (ctx, next) =>
 {
     static bool IsBlockedStaticRequest(PathString path)
@@ -463,7 +465,7 @@ app.Use(async (ctx, next) =>
         return string.IsNullOrEmpty(topSegment) || (!inAssetFolder || !isAsset);
     }
 
-    if (ctx.Request.Method is "GET" or "HEAD" && IsBlockedStaticRequest(ctx.Request.Path))
+    if (ctx.Request.Method is "GET" or "HEAD" && ctx.GetEndpoint() is null && IsBlockedStaticRequest(ctx.Request.Path))
     {
         ctx.Response.StatusCode = 404;
         return;
