@@ -180,7 +180,9 @@ app.MapGet("/api/panels/workers/telemetry/professional/{workerId}", async Task<M
 });
 
 // WebApplication runs these in the order listed, ahead of the mapped endpoints, even though they
-// are added after the MapGet calls.
+// are added after the MapGet calls. CORS comes first, so a rejection from the security layers
+// below still carries the CORS headers and a preflight is answered before them.
+app.UseCors("BrowserWorkerCabinet");
 app.UseMiddleware<WELVORO.Api.Security.CustomerApiKeyMiddleware>();
 app.UseMiddleware<WELVORO.Api.Security.TierCacheResetAfterIdentityMiddleware>();
 app.UseMiddleware<WELVORO.Api.Security.WorkerSessionLeaseMiddleware>();
@@ -196,7 +198,6 @@ var initialSummary = await WELVORO.Api.Services.HistoricalDatasetService.BuildWo
 app.TryAutoConnectInteractiveBrokersOnStartup();
 
 app.TryAutoConnectMetaTraderOnStartup();
-app.UseCors("BrowserWorkerCabinet");
 
 app.Run();
 }
