@@ -79,8 +79,6 @@ namespace Archive {
                 throw new InvalidDataException(Resources.Messages.oZ());
             }
 
-            await ObserveRetainedBlockAsync(receipt, key, cancellationToken, callback).ConfigureAwait(false);
-
             receipt.ReceiptSha256 = MassiveQuoteArchive.ComputeSha256Hex(fileBytes);
             if (context.Receipt != null)
             {
@@ -95,6 +93,8 @@ namespace Archive {
                     throw new InvalidDataException(Resources.Messages.oz());
                 }
             }
+
+            await ObserveRetainedBlockAsync(receipt, key, cancellationToken, callback).ConfigureAwait(false);
 
             pendingBlockKey = filePath;
             resumeState = receipt;
