@@ -89,6 +89,6 @@ public sealed partial class MassiveDataService : IDisposable
         DateTime toUtc,
         CancellationToken ct = default)
     {
-        return await GetTradeTicksAsync(NormalizeHistoricalStockTicker(ticker), fromUtc, toUtc, ct).ConfigureAwait(false);
+        return await GetTradeTicksPreferringFlatFilesAsync(NormalizeHistoricalStockTicker(ticker), fromUtc, toUtc, ct).ConfigureAwait(false);
     }
 }
