@@ -95,7 +95,7 @@ namespace WELVORO.Massive
                     key,
                     async body =>
                     {
-                        ticks.AddRange(await WriteZstdTemporaryAndDecompressGzipAsync(body, ct).ConfigureAwait(false));
+                        ticks.AddRange(await ReadTradeTicksFromFileAsync(body, ticker, dayUtc, fromUtc, toUtc, ct).ConfigureAwait(false));
                         tradesDone = true;
                     },
                     ct,
