@@ -47,7 +47,7 @@
             block.Sha256 = ComputeSha256Hex(bsonBytes);
             block.Bytes = bsonBytes.Length;
             List<MassiveQuoteTick> readBack =
-                await ReadTicksAsync(workspace, block, manifest.Symbol, cancellationToken).ConfigureAwait(false);
+                await ReadAsync(workspace, block, manifest.Symbol, cancellationToken).ConfigureAwait(false);
             if (readBack.Count != ticks.Count)
                 throw new InvalidDataException("MassiveQuoteArchive copy-free block count disagrees.");
             // Conditions and Indicators are nulled in both copies, so the with-copy equality
