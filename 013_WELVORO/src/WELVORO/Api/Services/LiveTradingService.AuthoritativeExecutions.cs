@@ -27,7 +27,8 @@ namespace WELVORO.Api.Services
             binder.A = positionKey;
             binder.ztd = this;
             // Any stored handler means this key is already subscribed, so returning here keeps
-            // events from being handled twice.
+            // events from being handled twice. The spot handler is stored under the same lock, so
+            // a concurrent call for this key sees it and returns.
             lock (binder.A.stateLock)
             {
                 if (binder.A.AccountPositionSpotHandler != null
@@ -37,8 +38,8 @@ namespace WELVORO.Api.Services
                 {
                     return;
                 }
+                binder.A.AccountPositionSpotHandler = new EventHandler<ProtoOASpotEvent>(binder.zte);
             }
-            binder.A.AccountPositionSpotHandler = new EventHandler<ProtoOASpotEvent>(binder.zte);
             binder.A.BrokerClient.SpotEventReceived += binder.A.AccountPositionSpotHandler;
             this.SubscribeToUnrealizedPnl(binder.A);
             // This provider gets execution and order-error handlers and returns before the
