@@ -56,9 +56,9 @@ public sealed partial class LiveTradingService : IAccountFiguresTargetSource, ID
       if (symbol is null)
         return Respond(false, "Manual action rejected because the live session is no longer running.");
 
-      // Only whether the "time" parameter parses matters here. When it does, an empty pending list
-      // is a failure; otherwise cancelling zero orders still succeeds.
-      var hasFilter = TryGetBoolParameter(parameters, out _, new[] { "time" });
+      // Only whether the "time" parameter parses as a positive integer matters here. When it does,
+      // an empty pending list is a failure; otherwise cancelling zero orders still succeeds.
+      var hasFilter = parameters.TryGetValue("time", out var time) && TryConvertToLong(time, out var parsedTime) && parsedTime > 0L;
 
       var now = DateTime.UtcNow;
       // The array is taken once, so the loop and the reported count use the same orders.
