@@ -506,8 +506,8 @@ public static partial class AlpacaDataEndpoints
             useCrypto ? BrokerProtocols.Alpaca.Crypto : BrokerProtocols.Alpaca.Stock);
         var tradingBaseUrl = alpacaConfig.ResolveTradingBaseUrl(isDemo, request?.BaseUrl);
         var marketDataBaseUrl = alpacaConfig.ResolveMarketDataBaseUrl(request?.MarketDataBaseUrl);
-        var marketDataFeed = alpacaConfig.ResolveMarketDataFeed(isDemo, request?.MarketDataFeed);
         alpacaConfig.DefaultMarketDataFeed = AlpacaStockFeeds.ResolveSelectedFeed(config.DataFolder, alpacaConfig.DefaultMarketDataFeed);
+        var marketDataFeed = alpacaConfig.ResolveMarketDataFeed(isDemo, request?.MarketDataFeed);
         // Crypto data does not have IEX/SIP stock-feed stream variants.
         var marketDataWebSocketUrl = useCrypto || AlpacaStockFeeds.StreamPath(marketDataFeed) is not null
             ? alpacaConfig.ResolveMarketDataWebSocketUrl(isDemo, marketDataFeed, request?.MarketDataWebSocketUrl)
