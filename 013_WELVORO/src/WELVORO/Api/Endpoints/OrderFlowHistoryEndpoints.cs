@@ -11,7 +11,7 @@ public static partial class OrderFlowHistoryEndpoints
     }
 
     /// <summary>
-    /// Symbol and venue always come from the resolved strategy. A strategyId sent by the caller is
+    /// Symbol and venue always come from the resolved strategy. A timeframe sent by the caller is
     /// kept; otherwise the session's Timeframe fills it.
     /// </summary>
     public static async Task<IResult> GetOrdersForStrategy(string target, HttpRequest request, OrderFlowHistoryService service, LiveTradingService liveTradingService, CancellationToken cancellationToken)
@@ -29,8 +29,8 @@ public static partial class OrderFlowHistoryEndpoints
             var replacement = new Dictionary<string, Microsoft.Extensions.Primitives.StringValues>(query, StringComparer.OrdinalIgnoreCase);
             replacement["symbol"] = session.Symbol;
             replacement["venue"] = session.VenueId;
-            if (!replacement.ContainsKey("strategyId"))
-                replacement["strategyId"] = session.Timeframe;
+            if (!replacement.ContainsKey("timeframe"))
+                replacement["timeframe"] = session.Timeframe;
             query = new QueryCollection(replacement);
         }
 
