@@ -45,6 +45,19 @@ public sealed class LiveTradeAuditStoreTests
         Assert.Equal(prepared.ExecutionSha256, store.PrepareAuthoritativeSessionProjection("op-2", "ctrader", "live", "42", "session-a", "run-a", Execution).ExecutionSha256);
     }
 
+    /// <summary>A broker position or a trade event without an instrument is still recorded, as SQL NULL.</summary>
+    [Fact]
+    public async Task Writes_without_an_instrument_are_recorded()
+    {
+        await using var api = await ApiHost.StartAsync();
+        var store = api.App.Services.GetRequiredService<LiveTradeAuditStore>();
+
+        store.UpsertBrokerPositionRecovery("run-a", "session-a", 7, null, "Buy", null);
+        store.DeleteBrokerPositionRecovery("run-a", 7);
+        store.LogTradeEvent("run-a", "session-a", "portfolio-a", "Opened", DateTime.UtcNow, null, "Buy", 1, null, null, null, null, null,
+            null, null, null, null, null, null, null, null, null, null);
+    }
+
     /// <summary>A fresh store holds no run to recover, no persisted session request and no trade events of a run.</summary>
     [Fact]
     public async Task Fresh_store_has_nothing_to_recover()
