@@ -219,10 +219,10 @@ namespace WELVORO.Api.Serialization
                 new global::System.Text.Json.Serialization.Metadata.JsonObjectInfoValues<global::WELVORO.Api.Models.BacktestCommissionTierRequest>
                 {
                     ObjectCreator = null,
-                    ObjectWithParameterizedConstructorCreator = static (object[] args) => new global::WELVORO.Api.Models.BacktestCommissionTierRequest((decimal)args[0], (decimal)args[1], (decimal)args[2]),
+                    ObjectWithParameterizedConstructorCreator = static (object[] args) => new global::WELVORO.Api.Models.BacktestCommissionTierRequest((decimal)args[0], (decimal)args[1]),
                     PropertyMetadataInitializer = (global::System.Text.Json.Serialization.JsonSerializerContext _) => PlatformContractJsonContext.CreateCommissionTierPropertyInfos(options),
                     ConstructorParameterMetadataInitializer = global::WELVORO.Api.Serialization.PlatformContractJsonContext.GetCommissionTierParameterValues,
-                    ConstructorAttributeProviderFactory = static () => typeof(global::WELVORO.Api.Models.BacktestCommissionTierRequest).GetConstructor(global::System.Reflection.BindingFlags.Instance | global::System.Reflection.BindingFlags.Public | global::System.Reflection.BindingFlags.NonPublic, null, [typeof(decimal), typeof(decimal), typeof(decimal)], null),
+                    ConstructorAttributeProviderFactory = static () => typeof(global::WELVORO.Api.Models.BacktestCommissionTierRequest).GetConstructor(global::System.Reflection.BindingFlags.Instance | global::System.Reflection.BindingFlags.Public | global::System.Reflection.BindingFlags.NonPublic, null, [typeof(decimal), typeof(decimal)], null),
                     SerializeHandler = this.WriteBacktestCommissionTierRequest,
                 };
 
