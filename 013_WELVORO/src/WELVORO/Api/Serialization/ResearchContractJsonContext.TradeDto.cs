@@ -124,17 +124,17 @@ namespace WELVORO.Api.Serialization
                 new global::System.Text.Json.Serialization.Metadata.JsonParameterInfoValues
                 {
                                 Name = "NetProfitReportingCurrency",
-                    ParameterType = typeof(decimal),
+                    ParameterType = typeof(decimal?),
                     Position = 13,
-                    IsNullable = false,
+                    IsNullable = true,
                     IsMemberInitializer = true,
                 },
                 new global::System.Text.Json.Serialization.Metadata.JsonParameterInfoValues
                 {
                                 Name = "GrossProfitAccountCurrency",
-                    ParameterType = typeof(decimal),
+                    ParameterType = typeof(decimal?),
                     Position = 14,
-                    IsNullable = false,
+                    IsNullable = true,
                     IsMemberInitializer = true,
                 },
                 new global::System.Text.Json.Serialization.Metadata.JsonParameterInfoValues
@@ -148,9 +148,9 @@ namespace WELVORO.Api.Serialization
                 new global::System.Text.Json.Serialization.Metadata.JsonParameterInfoValues
                 {
                                 Name = "CommissionReportingCurrency",
-                    ParameterType = typeof(decimal?),
+                    ParameterType = typeof(decimal),
                     Position = 16,
-                    IsNullable = true,
+                    IsNullable = false,
                     IsMemberInitializer = true,
                 },
                 new global::System.Text.Json.Serialization.Metadata.JsonParameterInfoValues
@@ -172,9 +172,9 @@ namespace WELVORO.Api.Serialization
                 new global::System.Text.Json.Serialization.Metadata.JsonParameterInfoValues
                 {
                                 Name = "SwapAccountCurrency",
-                    ParameterType = typeof(decimal?),
+                    ParameterType = typeof(decimal),
                     Position = 19,
-                    IsNullable = true,
+                    IsNullable = false,
                     IsMemberInitializer = true,
                 },
                 new global::System.Text.Json.Serialization.Metadata.JsonParameterInfoValues
