@@ -8,7 +8,8 @@ public class ManualForwardReportBuilderTests
 {
     private static readonly DateTime Nine = new(2026, 3, 2, 9, 0, 0, DateTimeKind.Utc);
 
-    private static TradeDto Trade(long id, decimal pnl, bool closed = true, string symbol = "EURUSD", string? entryOrderId = null) => new()
+    private static TradeDto Trade(long id, decimal pnl, bool closed = true, string symbol = "EURUSD", string? entryOrderId = null,
+        string? exitOrderId = null) => new()
     {
         Id = id,
         Symbol = symbol,
@@ -22,7 +23,8 @@ public class ManualForwardReportBuilderTests
         AdjustedPnl = pnl - 1m,
         DurationSeconds = closed ? 3600 : null,
         StrategyId = "s1",
-        EntryOrderId = entryOrderId
+        EntryOrderId = entryOrderId,
+        ExitOrderId = exitOrderId
     };
 
     private static ManualForwardSignalDto Signal(DateTime at, string symbol = "EURUSD") =>
@@ -58,8 +60,10 @@ public class ManualForwardReportBuilderTests
             TotalTrades = 1,
             Account = new ManualForwardAccountSnapshot
             {
-                Trades = [Trade(1, 12.34m, entryOrderId: "o-1")],
-                EntryOrders = [new BacktestOrderDto { OrderId = "o-1", Type = "StopLimit", Tag = "take", Label = "profit" }]
+                Trades = [Trade(1, 12.34m, entryOrderId: "o-1", exitOrderId: "o-2")],
+                EntryOrders = [new BacktestOrderDto { OrderId = "o-1", Type = "StopLimit", Tag = "take", Label = "profit" }],
+                // The exit order is found by the trade's exit order id, not its entry order id.
+                ExitOrders = [new BacktestOrderDto { OrderId = "o-1", Type = "Stop" }, new BacktestOrderDto { OrderId = "o-2", Type = "Limit" }]
             }
         };
 
@@ -67,12 +71,12 @@ public class ManualForwardReportBuilderTests
             reportingCurrency: "USD");
 
         var trade = Assert.Single(report.Trades);
-        Assert.Equal((Nine.AddMinutes(50), "STP", null), (trade.NearestSignal!.TimestampUtc, trade.EntryOrderType, trade.ExitOrderType));
+        Assert.Equal((Nine.AddMinutes(50), "STP", "LMT"), (trade.NearestSignal!.TimestampUtc, trade.EntryOrderType, trade.ExitOrderType));
         Assert.False(report.SignalHistoryComplete);
         Assert.Contains("Net P&L: 12\n", report.SummaryText);
         Assert.Contains("Win Rate: 50.00%", report.SummaryText);
         Assert.Equal(new ManualForwardStrategyStatistics("s1", "First", "", 1, 1, 12.34m, 0), Assert.Single(report.StrategyStatistics));
-        Assert.EndsWith("\n1,EURUSD,sell,1000,2026-03-02T10:00:00Z,1.1,2026-03-02T11:00:00Z,1.09,12.34,0.01,3600,,,2026-03-02T09:50:00Z,\n",
+        Assert.EndsWith("\n1,EURUSD,sell,1000,2026-03-02T10:00:00Z,1.1,2026-03-02T11:00:00Z,1.09,12.34,0.01,3600,LMT,,2026-03-02T09:50:00Z,\n",
             ManualForwardReportBuilder.TradesCsv(report));
     }
 }

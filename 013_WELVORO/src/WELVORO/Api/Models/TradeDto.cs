@@ -37,6 +37,7 @@ public sealed class TradeDto
     public decimal AdjustedPnl { get; init; }
     public long? DurationSeconds { get; init; }
     public string? EntryOrderId { get; init; }
+    public string? ExitOrderId { get; init; }
     public List<ExternalOrderId> ExternalIds { get; init; } = [];
 
     /// <summary>The trade's time as the ledger readers key it: its entry time.</summary>

@@ -38,13 +38,13 @@ public static partial class ManualForwardReportBuilder
         return nearest;
     }
 
-    private static string? Order(TradeDto trade, IEnumerable<BacktestOrderDto> orders)
+    private static string? Order(TradeDto trade, string? orderId, IEnumerable<BacktestOrderDto> orders)
     {
         var exitTime = trade.ExitTime;
         if (!exitTime.HasValue) return null;
         // LastOrDefault means the last matching order wins when several share an id.
-        var order = orders.LastOrDefault(candidate => string.Equals(candidate.OrderId, trade.EntryOrderId,
-            StringComparison.OrdinalIgnoreCase) || string.Equals(candidate.ClientOrderRef, trade.EntryOrderId,
+        var order = orders.LastOrDefault(candidate => string.Equals(candidate.OrderId, orderId,
+            StringComparison.OrdinalIgnoreCase) || string.Equals(candidate.ClientOrderRef, orderId,
             StringComparison.OrdinalIgnoreCase) || (trade.ExternalIds.Any()
             && trade.ExternalIds.Any(id => id.Type == ExternalOrderIdType.PendingOrderId
                 && string.Equals(candidate.OrderId, id.Value, StringComparison.OrdinalIgnoreCase))));
@@ -66,8 +66,8 @@ public static partial class ManualForwardReportBuilder
         var allSignals = signals;
         var signalLookup = BuildSignalLookup(allSignals);
         var trades = results.Account.Trades.Select(trade => new ManualForwardAttributedTrade(trade,
-            signalLookup.FindNearestSignal(trade), Order(trade, results.Account.EntryOrders),
-            Order(trade, results.Account.ExitOrders))).ToArray();
+            signalLookup.FindNearestSignal(trade), Order(trade, trade.EntryOrderId, results.Account.EntryOrders),
+            Order(trade, trade.ExitOrderId, results.Account.ExitOrders))).ToArray();
         var total = Statistics(results.Account.Trades);
         var strategyStatistics = strategies.Select(strategy =>
         {

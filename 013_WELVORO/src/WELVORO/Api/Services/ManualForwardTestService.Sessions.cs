@@ -1130,7 +1130,8 @@ public sealed partial class ManualForwardTestService
             Pnl = pnl,
             AdjustedPnl = pnl,
             DurationSeconds = trade.ExitTime is DateTime exit ? (long)(exit - trade.EntryTime).TotalSeconds : null,
-            EntryOrderId = trade.EntryOrderId?.ToString(CultureInfo.InvariantCulture)
+            EntryOrderId = trade.EntryOrderId?.ToString(CultureInfo.InvariantCulture),
+            ExitOrderId = trade.ExitOrderId?.ToString(CultureInfo.InvariantCulture)
         };
     }
 
