@@ -78,5 +78,10 @@ public class ManualForwardReportBuilderTests
         Assert.Equal(new ManualForwardStrategyStatistics("s1", "First", "", 1, 1, 12.34m, 0), Assert.Single(report.StrategyStatistics));
         Assert.EndsWith("\n1,EURUSD,sell,1000,2026-03-02T10:00:00Z,1.1,2026-03-02T11:00:00Z,1.09,12.34,0.01,3600,LMT,,2026-03-02T09:50:00Z,\n",
             ManualForwardReportBuilder.TradesCsv(report));
+
+        // A closed trade with no order ids is matched to no order.
+        results.Account.Trades[0] = Trade(1, 12.34m);
+        var unlinked = Assert.Single(ManualForwardReportBuilder.Build(results, "Run", [], 0, 0, []).Trades);
+        Assert.Equal((null, null), (unlinked.EntryOrderType, unlinked.ExitOrderType));
     }
 }

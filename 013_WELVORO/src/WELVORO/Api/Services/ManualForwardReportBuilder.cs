@@ -42,10 +42,11 @@ public static partial class ManualForwardReportBuilder
     {
         var exitTime = trade.ExitTime;
         if (!exitTime.HasValue) return null;
-        // LastOrDefault means the last matching order wins when several share an id.
-        var order = orders.LastOrDefault(candidate => string.Equals(candidate.OrderId, orderId,
+        // LastOrDefault means the last matching order wins when several share an id. A missing id
+        // matches no order, not every order without a client reference.
+        var order = orders.LastOrDefault(candidate => orderId != null && (string.Equals(candidate.OrderId, orderId,
             StringComparison.OrdinalIgnoreCase) || string.Equals(candidate.ClientOrderRef, orderId,
-            StringComparison.OrdinalIgnoreCase) || (trade.ExternalIds.Any()
+            StringComparison.OrdinalIgnoreCase)) || (trade.ExternalIds.Any()
             && trade.ExternalIds.Any(id => id.Type == ExternalOrderIdType.PendingOrderId
                 && string.Equals(candidate.OrderId, id.Value, StringComparison.OrdinalIgnoreCase))));
         if (order == null) return null;
