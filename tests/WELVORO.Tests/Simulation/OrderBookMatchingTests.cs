@@ -67,4 +67,18 @@ public class OrderBookMatchingTests
         Assert.Equal(1, engine.Book.Offers.Book.Count);
         Assert.Equal((100.0, 100L), (matches["ask2"].Key, matches["ask2"].Value));
     }
+
+    [Fact]
+    public void PassiveOrdersAreEquivalentOnlyWhenBothHoldTheSameLevels()
+    {
+        var held = new PassiveOrders();
+        held.SetBid(100, 5);
+        var more = new PassiveOrders();
+        held.CopyTo(more);
+        Assert.True(held.IsEquivalentTo(more));
+
+        more.SetAsk(101, 5);
+
+        Assert.False(held.IsEquivalentTo(more));
+    }
 }

@@ -376,12 +376,12 @@ namespace welvoro.core.com.financial.orders
 
 
         /// <summary>
-        /// Only checks that every level here is found in the other book with the same size. Extra
-        /// levels in the other book do not make this false, so the check runs one way only.
+        /// True when both books hold the same number of levels on each side and every level here is
+        /// found in the other book with the same size.
         /// </summary>
         public bool IsEquivalentTo(AMPassiveOrders t)
         {
-            if (t == null) 
+            if (t == null || t.Bids.Count != _bids.Count || t.Asks.Count != _offers.Count) 
                 return false;
 
             foreach (var kvp in _bids)
