@@ -116,13 +116,14 @@ public abstract partial class Agent : IAgent<IAgentConfig>, IRunnable, AMAgentMa
     public AlgoStateEnum AlgoState
     {
         get { return _algoState; }
-        // The setter queues an ALGO_STATE_CHANGE event and processes it inline when not threaded;
-        // the backing field is written after that event has been handled.
+        // The setter queues an ALGO_STATE_CHANGE event carrying the new state and processes it
+        // inline when not threaded; the backing field is written after that event has been handled.
         set
         {
             try
             {
                 AgentData ad = new AgentData(Name);
+                ad.AlgoState = value;
                 AgentEvent agentEvent = new AgentEvent(null, _clock.GetNanoTime(),
                     AgentEventTypeEnum.ALGO_STATE_CHANGE, null, ad);
 
