@@ -272,8 +272,8 @@ public sealed class Bar
     /// <summary>Gets the typical price ((H+L+C)/3).</summary>
     public decimal TypicalPrice => (High + Low + Close) / 3m;
 
-    /// <summary>Gets the VWAP computed from OHLC and volume.</summary>
-    public decimal VWAP => TypicalPrice * QuantityVolume;
+    /// <summary>Gets the VWAP computed from OHLC; one bar's volume weights only its typical price.</summary>
+    public decimal VWAP => TypicalPrice;
 
     /// <summary>Creates a copy of this bar with a different symbol.</summary>
     public Bar WithSymbol(Symbol symbol) =>
