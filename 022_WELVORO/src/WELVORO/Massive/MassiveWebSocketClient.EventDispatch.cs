@@ -56,13 +56,14 @@ public sealed partial class MassiveWebSocketClient : IDisposable
         if (message.ValueKind != JsonValueKind.Object) return;
 
         // A status message completes the pending subscription before handlers see it, and is never
-        // dispatched as market data.
+        // dispatched as market data. CompleteSubscription raises the status to the handlers itself.
         if (TryParseStatus(message, out MassiveStreamStatusEvent status))
         {
             var pending = Volatile.Read(in activeSession);
             if (pending is not null)
             {
                 CompleteSubscription(pending, status);
+                return;
             }
 
             RaiseHandlers(statusChanged, status, Resources.Messages.Gz());
