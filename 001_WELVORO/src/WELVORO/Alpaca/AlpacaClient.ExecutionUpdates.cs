@@ -113,15 +113,15 @@ public sealed partial class AlpacaClient : ILiveBrokerReadableDealHistorySource<
             }
             tracker.StreamAppliedCumulativeFilledQuantity = order.FilledQuantity;
             trackedOrders[orderKey] = tracker;
-            if (change.HasValue && updateProtections)
-            {
-                // A net quantity of zero means the position is flat, so its protection state is
-                // dropped.
-                if (change.Value.NetQuantity == decimal.Zero)
-                    orderProtections.Remove(change.Value.SymbolId);
-                else
-                    orderProtections[change.Value.SymbolId] = change.Value.State;
-            }
+        }
+        if (change.HasValue && updateProtections)
+        {
+            // A net quantity of zero means the position is flat, so its protection state is
+            // dropped.
+            if (change.Value.NetQuantity == decimal.Zero)
+                orderProtections.Remove(change.Value.SymbolId);
+            else
+                orderProtections[change.Value.SymbolId] = change.Value.State;
         }
 
         // Checked arithmetic throws rather than wrapping if a revision counter overflows.
