@@ -69,11 +69,11 @@ public sealed partial class AlpacaDataService : IDisposable
 
       await Task.WhenAll(cacheTasks);
 
-      // At this point merged still holds only the cached bars; fresh bars are appended on the next
-      // line.
+      // At this point merged still holds only the cached bars; fresh bars are merged in on the
+      // next line, deduplicated as in the cache.
       WriteCountsManifestSync(GetCountsManifestPath(), merged);
       // Every key of fresh is in freshGrouped, so this lookup cannot miss.
-      foreach (string ticker in freshSymbols) merged[ticker] = [.. merged[ticker], .. freshGrouped[ticker]];
+      foreach (string ticker in freshSymbols) merged[ticker] = MergeAndDedupe(merged[ticker], freshGrouped[ticker]);
     }
 
     var grouped = new Dictionary<string, List<AlpacaOhlcv>>(distinct.Length, StringComparer.Ordinal);
