@@ -124,7 +124,7 @@ public sealed partial class WelvoroDataWriter
 
         try
         {
-            await WriteQuoteFileAsync(path, groups, cancellationToken).ConfigureAwait(false);
+            await SaveQuoteFileAsync(path, groups, precision, cancellationToken).ConfigureAwait(false);
             return true;
         }
         catch (IOException)
@@ -146,9 +146,22 @@ public sealed partial class WelvoroDataWriter
         if (groups.Count == 0)
             return false;
 
-        await WriteQuoteFileAsync(path, groups, cancellationToken).ConfigureAwait(false);
+        await SaveQuoteFileAsync(path, groups, precision, cancellationToken).ConfigureAwait(false);
         return true;
     }
+
+    /// <summary>
+    /// Writes the quote tick file with its AMMB header and scale. A stored file is merged with the
+    /// new records, so the ticks of earlier days stay.
+    /// </summary>
+    private static Task SaveQuoteFileAsync(
+        string path,
+        SortedDictionary<long, List<QuoteRecord>> groups,
+        uint precision,
+        CancellationToken cancellationToken) =>
+        ReadHeader(path, 3, 28, BarDateSelectors.Instance.ReadTimestampKeyAlt) is { } header
+            ? AmmbAtomicFileWriter.WriteAsync(path, new ArchiveJob { filePath = path, header = header, position = precision, quotes = groups.Values.SelectMany(list => list).ToList() }.ReadQuotesAsync, cancellationToken)
+            : WriteBarGroupsAsync(path, string.Empty, precision, groups, cancellationToken);
 
     /// <summary>
     /// Groups quotes by time key; a repeated identical quote at one time is kept once.
