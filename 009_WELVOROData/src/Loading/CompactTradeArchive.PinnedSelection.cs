@@ -84,6 +84,15 @@ public static partial class CompactTradeArchive
         public IReadOnlyList<LedgerFingerprint> Ledgers => fingerprints;
 
         /// <summary>
+        /// Equal only for selections of the same ticker, end bound, manifest blocks and windows,
+        /// native file revision and outage ledgers.
+        /// </summary>
+        internal string CacheIdentity => Ticker + ":" + Hash(System.Text.Encoding.UTF8.GetBytes(string.Join('\n', partitions
+            .Select(partition => $"{partition.Manifest.Generation}:{string.Join(',', partition.Manifest.Blocks.Select(block => block.Sha256))}:{string.Join(',', GetActiveWindows(partition.Manifest).Select(window => $"{window.StartUtc:O}-{window.EndUtc:O}"))}")
+            .Append($"{endExclusiveUtc:O}:{NativePath}@{fileLength}/{createdAt.Ticks}")
+            .Concat(fingerprints.Select(ledger => $"{ledger.Path}={ledger.Sha256}")))));
+
+        /// <summary>
         /// Checks the UTC calendar day as the half-open span from midnight to the next midnight.
         /// </summary>
         internal bool HasPartitionOn(DateTime day) =>

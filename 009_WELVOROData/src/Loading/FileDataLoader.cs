@@ -25,7 +25,8 @@ public sealed partial class FileDataLoader : IDataLoader, ITickReplayDataLoader,
     /// equal.
     /// </summary>
     public string CacheIdentity =>
-        $"folder={Path.GetFullPath(DataFolder)}|market={MarketFolder ?? "default"}|spread={SyntheticBidAsk.CacheIdentity}|ticks={TickAggregation.CacheIdentity}|timestamps={TickTimestampFilter?.CacheIdentity ?? "none"}";
+        $"folder={Path.GetFullPath(DataFolder)}|market={MarketFolder ?? "default"}|spread={SyntheticBidAsk.CacheIdentity}|ticks={TickAggregation.CacheIdentity}|timestamps={TickTimestampFilter?.CacheIdentity ?? "none"}" +
+        $"|timezones={(Configuration == null ? "utc" : string.Join(',', Configuration.DataSources.OrderBy(source => source.Key, StringComparer.OrdinalIgnoreCase).Select(source => $"{source.Key}={source.Value.Timezone}")))}|pinned={PinnedTrades?.CacheIdentity ?? "none"}";
 
     public FileDataLoader(string dataFolder, ILogger<FileDataLoader>? logger, string? marketFolderOverride,
         SyntheticBidAskOptions? syntheticBidAskOptions, TickAggregationOptions? tickAggregationOptions)
