@@ -61,4 +61,21 @@ public class BinanceMarketDataTests
         Assert.Throws<InvalidDataException>(() => BinanceVolumeEncoding.SelectScale([0.0000000001m]));
         Assert.Throws<InvalidDataException>(() => BinanceVolumeEncoding.Encode(1.5m, 3));
     }
+
+    /// <summary>
+    /// An ownership record whose client order id is "welvoro-" and hex digits is saved and loaded
+    /// back as it was.
+    /// </summary>
+    [Fact]
+    public async Task OwnershipRecordsAreSavedAndLoaded()
+    {
+        var store = new OrderOwnershipStore(Directory.CreateTempSubdirectory("welvoro-binance-").FullName, "account", "USDT");
+        var symbol = new BinanceSymbol("BTCUSDT", "BTC", "USDT", "TRADING", 0.001m, 0.001m, 100m, 0.01m, 0.01m, 1_000_000m,
+            0m, 0m, 0m, 5m, 0m, true, false, 5, ["LIMIT"]);
+        var ownership = store.CreateOwnership("welvoro-" + Guid.NewGuid().ToString("N")[..28], symbol, "label", "comment");
+
+        await store.SaveAsync(ownership, CancellationToken.None);
+
+        Assert.Equal(ownership, Assert.Single(await store.LoadAllAsync(CancellationToken.None)));
+    }
 }

@@ -97,7 +97,7 @@ internal sealed class OrderOwnershipStore
 
     private void Validate(OrderOwnership record)
     {
-        // A client order id must be "welvoro-" followed by 32 hex digits, 36 characters in all, so it
+        // A client order id must be "welvoro-" followed by 28 hex digits, 36 characters in all, so it
         // cannot hold path separators when used as a file name. A null NativeOrderId passes,
         // because the lifted comparison with null is false.
         if (record.Version != 1 ||
@@ -107,7 +107,7 @@ internal sealed class OrderOwnershipStore
             string.IsNullOrEmpty(record.ClientOrderId) ||
             record.ClientOrderId.Length != 36 ||
             !record.ClientOrderId.StartsWith("welvoro-", StringComparison.Ordinal) ||
-            !record.ClientOrderId.Skip(4).All(char.IsAsciiHexDigit) ||
+            !record.ClientOrderId.Skip(8).All(char.IsAsciiHexDigit) ||
             record.NativeOrderId <= 0)
         {
             throw new InvalidDataException("Invalid Binance local order ownership record.");

@@ -96,7 +96,7 @@ public sealed partial class BinanceClient
             ValidateOrderQuantity(symbol, type, quantity, limit, stop);
             await SubmitOrderAsync(symbol, type, quantity, limit ?? stop, cancellationToken).ConfigureAwait(false);
 
-            var clientOrderId = "wv" + Guid.NewGuid().ToString("N");
+            var clientOrderId = "welvoro-" + Guid.NewGuid().ToString("N")[..28];
             var parameters = new Dictionary<string, string>
             {
                 ["symbol"] = symbol.Symbol,
