@@ -29,7 +29,7 @@ public sealed partial class BinanceClient : IDisposable, ILiveBrokerAccountValue
             {
                 await SendRequestAsync(new HttpMethod(StringTable.ResourceText69()), StringTable.ResourceText54(), null, true, ct);
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 break;
             }
