@@ -453,7 +453,7 @@ app.Use(async (ctx, next) =>
         }
 
         normalizedPath = normalizedPath.TrimStart('/');
-        var parentSegments = Path.GetDirectoryName(normalizedPath)!
+        var parentSegments = (Path.GetDirectoryName(normalizedPath) ?? "")
             .Split('/', StringSplitOptions.RemoveEmptyEntries);
         var topSegment = parentSegments.FirstOrDefault() ?? "";
         var ext        = Path.GetExtension(normalizedPath);
@@ -516,7 +516,7 @@ app.MapGet("/{**path}", (HttpContext ctx) =>
         }
 
         normalizedPath = normalizedPath.TrimStart('/');
-        var parentSegments = Path.GetDirectoryName(normalizedPath)!
+        var parentSegments = (Path.GetDirectoryName(normalizedPath) ?? "")
             .Split('/', StringSplitOptions.RemoveEmptyEntries);
         var topSegment = parentSegments.FirstOrDefault() ?? "";
         var ext        = Path.GetExtension(normalizedPath);
