@@ -501,8 +501,9 @@ app.MapGet("/dispatch/{**path}", (HttpContext ctx) =>
     return Results.Empty;
 }).AllowAnonymous();
 
-// ── Root: block all requests for internal assets (admin.html etc.) ──
-app.MapGet("/{**path}", (HttpContext ctx) =>
+// ── Root: block all requests for internal assets; file paths (admin.html, assets) are not
+// taken here, so the check above and the static files below answer them ──
+app.MapGet("/{**path:nonfile}", (HttpContext ctx) =>
 {
     static bool IsBlockedStaticRequest(PathString path)
     {
