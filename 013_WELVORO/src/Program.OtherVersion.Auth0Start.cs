@@ -372,7 +372,9 @@ app.MapWhen(
 });
 app.MapWelvoroHistoricalActivityEndpoints();
 app.MapWelvoroOperationsEndpoints();
-app.MapGet("/", () => Results.Redirect("http://127.0.0.1:5111", true));
+app.MapGet("/", () => Directory.Exists(supportedClientUiPath)
+    ? Results.File(Path.Combine(supportedClientUiPath, "index.html"), contentType: "text/html; charset=UTF-8")
+    : Results.Redirect("http://127.0.0.1:5111", true));
 // Pre-activation routes deliberately predate the Auth0/licence client gate. They
 // are the desktop shell's first reachable API boundary and host no profile,
 // account, credential, strategy, or order behaviour.
