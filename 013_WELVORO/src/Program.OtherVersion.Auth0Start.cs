@@ -64,7 +64,7 @@ await CodebaseCensus.TryRunFromEnvironmentAsync("WELVORO.Api");
 var supportedClientUiPath = Path.Combine(builder.Environment.ContentRootPath, "wwwroot", "client");
 if (Directory.Exists(supportedClientUiPath))
 {
-    builder.WebHost.UseWebRoot(supportedClientUiPath);
+    builder.Environment.WebRootPath = supportedClientUiPath;
     builder.Configuration["urls"] = "http://127.0.0.1:5111";
     builder.Configuration["http-port"] = "5111";
     builder.Configuration["http-host"] = "127.0.0.1";
