@@ -301,7 +301,7 @@ public sealed partial class FactorRiskBenchmarkService(
                 Name = factor.Name,
                 Kind = factor.Kind,
                 PortfolioExposure = factor.Exposure,
-                BenchmarkExposure = factor.Exposure,
+                BenchmarkExposure = factor.Exposure - factor.ActiveExposure,
                 ActiveExposure = factor.ActiveExposure,
                 CovarianceVariance = factor.CovarianceVariance,
                 CovarianceMarginalRisk = factor.CovarianceMarginalRisk,
