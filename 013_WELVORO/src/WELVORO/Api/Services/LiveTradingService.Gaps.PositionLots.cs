@@ -206,18 +206,19 @@ public sealed partial class LiveTradingService
         => session.Cts.IsCancellationRequested || session.Status != LiveSessionStatus.Running;
 
     /// <summary>
-    /// Whether a print with this symbol id and millisecond timestamp already went to the engine;
-    /// the first call for a key records it. Keys a minute older than the newest are forgotten.
+    /// Whether an equal print (symbol id, timestamp, price, size, trade id and the rest) already went
+    /// to the engine; the first call for a print records it. Prints a minute older than the newest
+    /// are forgotten.
     /// </summary>
-    private static bool MarketTradeHasBeenProcessed(LiveSessionEntry session, long symbolId, long timestampUnixMilliseconds)
+    private static bool MarketTradeHasBeenProcessed(LiveSessionEntry session, WELVORO.Core.MarketData.TradePrint trade)
     {
         var seen = session.ProcessedMarketTrades;
-        if (!seen.TryAdd((symbolId, timestampUnixMilliseconds), 0))
+        if (!seen.TryAdd(trade, 0))
             return true;
         if (seen.Count > 4096)
         {
-            var cutoff = seen.Keys.Max(key => key.TimestampMs) - 60_000;
-            foreach (var key in seen.Keys.Where(key => key.TimestampMs < cutoff).ToList())
+            var cutoff = seen.Keys.Max(key => key.TimestampUnixMilliseconds) - 60_000;
+            foreach (var key in seen.Keys.Where(key => key.TimestampUnixMilliseconds < cutoff).ToList())
                 seen.TryRemove(key, out _);
         }
 
@@ -282,8 +283,8 @@ public sealed partial class LiveTradingService
 
     private sealed partial class LiveSessionEntry
     {
-        /// <summary>The trade prints already sent to the engine, by symbol id and millisecond timestamp.</summary>
-        public ConcurrentDictionary<(long SymbolId, long TimestampMs), byte> ProcessedMarketTrades { get; } = new();
+        /// <summary>The trade prints already sent to the engine, compared by all their values.</summary>
+        public ConcurrentDictionary<WELVORO.Core.MarketData.TradePrint, byte> ProcessedMarketTrades { get; } = new();
     }
 
     // Live quotes, live bars and protection edits.

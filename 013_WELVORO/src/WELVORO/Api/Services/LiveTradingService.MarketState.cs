@@ -60,9 +60,9 @@ public sealed partial class LiveTradingService : WELVORO.Api.Services.AccountFig
                     instrument = BuildLiveInstrument(inst);
                     foreach (TradePrint trade in trades)
                     {
-                        // Prints already applied, keyed by symbol id and millisecond timestamp,
-                        // are skipped so a replayed batch does not feed the engine twice.
-                        if (!MarketTradeHasBeenProcessed(inst, trade.SymbolId, trade.TimestampUnixMilliseconds))
+                        // Prints already applied, compared by all their values, are skipped so a
+                        // replayed batch does not feed the engine twice.
+                        if (!MarketTradeHasBeenProcessed(inst, trade))
                             engine.ProcessLiveMarketTrade(instrument, trade);
                     }
                 }
