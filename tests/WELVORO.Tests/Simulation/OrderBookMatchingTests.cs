@@ -1,5 +1,6 @@
 using welvoro.core.com.agent;
 using welvoro.core.com.financial.orders;
+using welvoro.core.com.financial.orders.managers;
 using welvoro.core.com.financial.securities;
 using welvoro.core.com.market.matching;
 using welvoro.core.com.market.matching.engine;
@@ -66,6 +67,22 @@ public class OrderBookMatchingTests
         Assert.Equal(100.0, ((IExecutionReport)replaced.GetExecutionReport()).Price);
         Assert.Equal(1, engine.Book.Offers.Book.Count);
         Assert.Equal((100.0, 100L), (matches["ask2"].Key, matches["ask2"].Value));
+    }
+
+    [Fact]
+    public void ACancelRejectRebuildsTheLevelCountingAnOrderAwaitingItsAckAsPendingOnly()
+    {
+        var instrument = new Instrument { Symbol = "ABC", SecurityExchange = "NYSE@1" };
+        var manager = new OrderManager(instrument);
+        manager.AddOrder(Order(instrument, "acked", SideEnum.BUY, 10, 100.0));
+        manager.AddOrder(Order(instrument, "waiting", SideEnum.BUY, 5, 100.0));
+        manager.ProcessNew(new ExecutionReport { ClOrdID = "acked", OrderQty = 10, LeavesQty = 10 });
+        manager.CancelOrder(manager.GetOrder("acked")!, new OrderCancel());
+
+        manager.ProcessCancelReject(new CancelReject { OrigClOrdID = "acked", ClOrdID = "acked-cxl" });
+
+        var level = manager.GetOrder("waiting")!.OrdersAtLevel!;
+        Assert.Equal((10L, 5L), (level.ActiveQty, level.PendingQty));
     }
 
     [Fact]

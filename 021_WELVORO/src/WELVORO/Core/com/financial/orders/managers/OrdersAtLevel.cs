@@ -99,7 +99,8 @@ namespace welvoro.core.com.financial.orders.managers
         // our source of truth....
         public void RebuildLevelCnts()
         {
-            // Counts are recomputed from the linked orders. DEAD orders contribute nothing.
+            // Counts are recomputed from the linked orders. DEAD orders contribute nothing, and a
+            // new order awaiting its first ack counts only as pending, as AddOrder left it.
             _pendingQty = 0;
             _activeQty = 0;
             // This casts each order to OrderWrapper, so any other IOrderWrapper in the list makes
@@ -108,7 +109,7 @@ namespace welvoro.core.com.financial.orders.managers
             {
                 if (ow.OrderState != OrderStateEnum.DEAD)
                 {
-                    _activeQty += ow.Quantity;
+                    _activeQty += ow.ExecutionReport?.LeavesQty ?? 0;
 
                     // whatever the pendingQtyChg here - it's a replace or (new with no active qty)
                     _pendingQty += ow.PendingQtyChg;
