@@ -4,7 +4,7 @@ namespace WELVORO.Core.Concurrency;
 
 /// <summary>
 /// Serializes work per key. Each key gets its own State, and a holder releases the lock by
-/// disposing the returned IDisposable.
+/// disposing the returned IDisposable. A key's State is removed once no holder or waiter uses it.
 /// </summary>
 public sealed class KeyedAsyncLock
 {
@@ -29,7 +29,7 @@ public sealed class KeyedAsyncLock
         // A token that is already cancelled throws here, before any State is created or queued.
         cancellationToken.ThrowIfCancellationRequested();
 
-        State state = _locks.GetOrAdd(key, _ => new State());
+        State state = Rent(key);
         return state.AcquireAsync(highPriority, cancellationToken);
     }
 
@@ -48,16 +48,55 @@ public sealed class KeyedAsyncLock
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(key);
 
-        State state = _locks.GetOrAdd(key, _ => new State());
-        return state.TryAcquire();
+        State state = Rent(key);
+        IDisposable? releaser = state.TryAcquire();
+        if (releaser is null)
+        {
+            Return(state);
+        }
+        return releaser;
+    }
+
+    // Every holder and waiter counts as a user of its key's State. Counting and removal share one
+    // lock, so an entry goes only when no one uses it and two holders of a key never get two States.
+    private State Rent(string key)
+    {
+        lock (_locks)
+        {
+            State state = _locks.GetOrAdd(key, k => new State(this, k));
+            state.Users++;
+            return state;
+        }
+    }
+
+    private void Return(State state)
+    {
+        lock (_locks)
+        {
+            if (--state.Users == 0)
+            {
+                _locks.TryRemove(state.Key, out _);
+            }
+        }
     }
 
     private sealed class State
     {
+        private readonly KeyedAsyncLock _owner;
         private readonly object _sync = new();
         private readonly Queue<Waiter> _queue = new();
         private readonly Queue<Waiter> _highPriorityQueue = new();
         private bool _locked;
+
+        public State(KeyedAsyncLock owner, string key)
+        {
+            _owner = owner;
+            Key = key;
+        }
+
+        public string Key { get; }
+        // Changed only under the owner's _locks.
+        public int Users { get; set; }
 
         public ValueTask<IDisposable> AcquireAsync(bool highPriority, CancellationToken cancellationToken)
         {
@@ -134,6 +173,9 @@ public sealed class KeyedAsyncLock
             }
         }
 
+        public void Return()
+            => _owner.Return(this);
+
         public void Release()
         {
             Waiter? next = null;
@@ -203,6 +245,7 @@ public sealed class KeyedAsyncLock
             // callback.
             registration.Unregister();
             waiter.Completion.TrySetCanceled(cancellationToken);
+            Return();
         }
 
         private static Waiter? DequeueLive(Queue<Waiter> queue)
@@ -284,6 +327,9 @@ public sealed class KeyedAsyncLock
             // Repeated Dispose calls release only once.
             State? state = Interlocked.Exchange(ref _state, null);
             state?.Release();
+            // Only after the lock is passed on or freed, so the key never has a second State while
+            // this one is held.
+            state?.Return();
         }
     }
 }
