@@ -161,7 +161,7 @@ public sealed partial class WelvoroDataWriter
         CancellationToken cancellationToken) =>
         ReadHeader(path, 3, 28, BarDateSelectors.Instance.ReadTimestampKeyAlt) is { } header
             ? AmmbAtomicFileWriter.WriteAsync(path, new ArchiveJob { filePath = path, header = header, position = precision, quotes = groups.Values.SelectMany(list => list).ToList() }.ReadQuotesAsync, cancellationToken)
-            : WriteBarGroupsAsync(path, string.Empty, precision, groups, cancellationToken);
+            : WriteBarGroupsAsync(path, Localization.StringTable.LoadString534(), precision, groups, cancellationToken);
 
     /// <summary>
     /// Groups quotes by time key; a repeated identical quote at one time is kept once.
