@@ -14,10 +14,9 @@ public class ScalperReversion : IntradayAgent
     string _timerName;
     TimerKeeper? _timerKeeper;
     /// <summary>
-    /// Shared across all instruments, so one instrument's last fire direction blocks re-entry on
-    /// the others.
+    /// Each instrument's last fire direction, which blocks re-entry on that instrument only.
     /// </summary>
-    private int _lastFireDirection;
+    private Dictionary<IInstrument, int> _lastFireDirection = new Dictionary<IInstrument, int>();
     private Dictionary<IInstrument, OHLCVStream> _ohlcvs = new Dictionary<IInstrument, OHLCVStream>();
     private Dictionary<IInstrument, Signaler> _signalers = new Dictionary<IInstrument, Signaler>();
     /// <summary>
@@ -104,17 +103,17 @@ public class ScalperReversion : IntradayAgent
             {
                 // After a long fire, further signals are skipped while the z-score stays above
                 // zero; the block clears once it returns to zero or below. Short mirrors this.
-                if(_lastFireDirection>EPSILON)
+                if(_lastFireDirection.GetValueOrDefault(pair.Key)>EPSILON)
                 {
                     if(retVal.Item3 > EPSILON)
                         continue;
-                    _lastFireDirection = 0;
+                    _lastFireDirection[pair.Key] = 0;
                 }
-                else if(_lastFireDirection<-EPSILON)
+                else if(_lastFireDirection.GetValueOrDefault(pair.Key)<-EPSILON)
                 {
                     if(retVal.Item3 > EPSILON)
                         continue;
-                    _lastFireDirection = 0;
+                    _lastFireDirection[pair.Key] = 0;
                 }
                 // Unlike the other agents, entry is triggered at once, so the position is taken at
                 // the bar close instead of waiting for price to reach entry.
@@ -124,14 +123,14 @@ public class ScalperReversion : IntradayAgent
                     IntradayTarget t = new IntradayTarget(retVal.Item2, CalcTargetSize(pair.Key), false, retVal.Item2 - amt, retVal.Item2 + amt);
                     t.TriggerEntry();
                     SetTarget(pair.Key, t);
-                    _lastFireDirection = 1;
+                    _lastFireDirection[pair.Key] = 1;
                 }
                 else if(retVal.Item1 < 0.0)
                 {
                     IntradayTarget t = new IntradayTarget(retVal.Item2, -CalcTargetSize(pair.Key), false, retVal.Item2 + amt, retVal.Item2 - amt);
                     t.TriggerEntry();
                     SetTarget(pair.Key, t);
-                    _lastFireDirection = -1;
+                    _lastFireDirection[pair.Key] = -1;
                 }
             }
         }
