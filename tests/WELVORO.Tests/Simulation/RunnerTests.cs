@@ -1,4 +1,8 @@
 using System.Diagnostics;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
+using welvoro.engine.com.agents.helpers;
 using Xunit;
 
 namespace WELVORO.Tests.Simulation;
@@ -76,6 +80,30 @@ public class RunnerTests
             .ToList();
         Assert.NotEmpty(completed);
         Assert.All(completed, row => Assert.Equal(row[6], row[8]));
+    }
+
+    [Fact]
+    public void AnAgentBlockEndsAtTheBlankRowBeforeTheNextBlockOnItsSheet()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "welvoro-conf-" + Guid.NewGuid() + ".xlsx");
+        var rows = new (uint Index, string[] Values)[]
+        {
+            (1, ["ScalperReversion"]), (2, ["name", "lookback"]), (3, ["Scalper-0", "20", "note"]),
+            (5, ["ZeroInfo"]), (6, ["name", "agentSymbols", "lookback"]), (7, ["ZeroInfo-0", "ABC", "20"]),
+        };
+        using (var document = SpreadsheetDocument.Create(path, SpreadsheetDocumentType.Workbook))
+        {
+            var workbookPart = document.AddWorkbookPart();
+            var worksheetPart = workbookPart.AddNewPart<WorksheetPart>();
+            worksheetPart.Worksheet = new Worksheet(new SheetData(rows.Select(row => new Row(row.Values.Select(value =>
+                new Cell { DataType = CellValues.String, CellValue = new CellValue(value) })) { RowIndex = row.Index })));
+            workbookPart.Workbook = new Workbook(new Sheets(new Sheet { Id = workbookPart.GetIdOfPart(worksheetPart), SheetId = 1, Name = "Agents" }));
+        }
+
+        var configurations = new ExcelConfigurationReader(path).GetAgentConfigurationList("ScalperReversion");
+
+        var configuration = Assert.Single(configurations);
+        Assert.Equal(new Dictionary<string, string> { ["name"] = "Scalper-0", ["lookback"] = "20" }, configuration);
     }
 
     [Theory]

@@ -25,13 +25,14 @@ public class ExcelConfigurationReader
 
     /// <summary>
     /// Scans sheets in order for a row whose first cell equals agentType; the next row is taken as
-    /// the header and every later row on that sheet as one configuration, keyed by header name.
-    /// Returns an empty list when no sheet has a match.
+    /// the header and every later row on that sheet, up to the first blank row, as one
+    /// configuration, keyed by header name. Returns an empty list when no sheet has a match.
     /// </summary>
     public List<Dictionary<string, string>> GetAgentConfigurationList(string agentType)
     {
         bool foundConfiguration = false;
         bool lookingForConfigurationValues = false;
+        uint nextRowIndex = 0;
 
         List<string> header = new List<string>();
         List<Dictionary<string, string>> configurationList = new List<Dictionary<string, string>>();
@@ -44,21 +45,26 @@ public class ExcelConfigurationReader
 
             foundConfiguration = false;
 
-            // Once the header has been read, every following row is treated as values, so a later
-            // agent block on the same sheet would also be collected.
+            // Once the header has been read, every following row is treated as values until a blank
+            // row, so a later agent block on the same sheet is not collected.
             foreach (Row row in sheetData)
             {
                 // Search for the configuration values
                 if (lookingForConfigurationValues == true)
                 {
+                    // A blank row that the sheet leaves out ends the block
+                    if (row.RowIndex is not null && row.RowIndex.Value != nextRowIndex) { break; }
+                    nextRowIndex += 1;
+
                     Dictionary<string, string> configuration = new Dictionary<string, string>();
                     int headerPtr = 0;
 
                     foreach (Cell cell in row.Descendants<Cell>())
                     {
                         // Cells without a value are skipped but still advance headerPtr, so
-                        // later values stay under their own header names.
-                        if (cell.CellValue is not null)
+                        // later values stay under their own header names. Cells past the header
+                        // are skipped.
+                        if (cell.CellValue is not null && headerPtr < header.Count)
                         {
                             // Parse cell value
                             string value = getCellContent(cell, workbookPart);
@@ -71,8 +77,9 @@ public class ExcelConfigurationReader
                         headerPtr += 1;
                     }
 
-                    // Only add if there is at least one element
-                    if (configuration.Count > 0) { configurationList.Add(configuration); }
+                    // A row without any element is blank and ends the block
+                    if (configuration.Count == 0) { break; }
+                    configurationList.Add(configuration);
                 }
 
                 // Looking for the configuration header
@@ -91,6 +98,7 @@ public class ExcelConfigurationReader
                     // but the header's first cell would have to equal agentType to re-trigger.
                     foundConfiguration = false;
                     lookingForConfigurationValues = true;
+                    nextRowIndex = (row.RowIndex?.Value ?? 0) + 1;
                 }
 
                 // Try to find the configuration
